@@ -1,0 +1,10 @@
+namespace Braroro.Enums;
+
+enum TickerType
+{
+    /// <summary>
+    /// Ticker is 0 and BookTicker is 1.
+    /// </summary>
+    Ticker,
+    BookTicker
+}

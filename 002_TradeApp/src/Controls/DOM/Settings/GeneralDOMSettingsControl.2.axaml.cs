@@ -1,0 +1,13 @@
+using Avalonia.Controls;
+using TradeApp.Services.Settings;
+
+namespace TradeApp.Controls.DOM.Settings;
+
+public partial class GeneralDOMSettingsControl : UserControl
+{
+    public GeneralDOMSettingsControl(DOMSettingsService DOMSettingsService)
+    {
+        // Loads the markup layout; named controls exist only after this call.
+        InitializeComponent();
+    }
+}

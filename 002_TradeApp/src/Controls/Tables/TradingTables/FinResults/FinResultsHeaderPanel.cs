@@ -1,0 +1,22 @@
+using Avalonia.Collections;
+using Avalonia.Controls;
+using Avalonia.Media;
+using Avalonia.Media.Immutable;
+using TradeApp.Core.Converters.XAML;
+using TradeApp.Core.Models.Common;
+using TradeApp.Core.ViewModels.FinResults;
+
+namespace TradeApp.Controls.Tables.TradingTables.FinResults
+{
+    public partial class FinResultsHeaderPanel : UserControl
+    {
+        /// <summary>
+        /// All header behaviour lives in the markup; the DataContext is assumed to be a
+        /// FinResultsViewModel, as the compiled bindings require.
+        /// </summary>
+        public FinResultsHeaderPanel()
+        {
+            InitializeComponent();
+        }
+    }
+}

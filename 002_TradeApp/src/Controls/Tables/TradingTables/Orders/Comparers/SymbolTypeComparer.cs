@@ -1,0 +1,24 @@
+using System.Collections;
+using TradeApp.Models.Tables.TradingTables;
+
+namespace TradeApp.Controls.Tables.TradingTables.Orders.Comparers;
+
+/// <summary>
+/// Orders rows by instrument kind title ignoring case; non-records sort first.
+/// </summary>
+internal sealed class SymbolTypeComparer : IComparer
+{
+    public int Compare(object x, object y)
+    {
+        var a = x as OrderRecord;
+        var b = y as OrderRecord;
+        if (a is null && b is null)
+            return 0;
+        if (a is not null && b is null)
+            return 1;
+        if (a is null)
+            return -1;
+        // Math.Sign clamps the ordinal difference to -1, 0 or 1, so "Future" and "future" give 0.
+        return Math.Sign(string.Compare(a.SymbolTypeTitle, b.SymbolTypeTitle, StringComparison.OrdinalIgnoreCase));
+    }
+}

@@ -1,0 +1,13 @@
+namespace TradeApp.Core.Configuration
+{
+    /// <summary>
+    /// Kinds of operation performed on a crypto profile.
+    /// </summary>
+    internal enum CryptoProfileOperationKind
+    {
+        Import,
+        Reset,
+        TradingView,
+        Recovery
+    }
+}

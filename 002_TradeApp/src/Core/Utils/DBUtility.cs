@@ -1,0 +1,48 @@
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore.Storage;
+using System.Data;
+using TradeApp.Models.Notification;
+
+namespace TradeApp.Core.Utils;
+
+internal static class DBUtility
+{
+    /// <summary>
+    /// Возвращает все изменения, выполненные для базы данных в транзакции
+    /// </summary>
+    /// <param name="transaction"></param>
+    /// <param name="type"></param>
+    internal static void Rollback(SqliteTransaction transaction, RollbackType type)
+    {
+        // Rolls back only while the connection is still open. A null or closed transaction is
+        // ignored silently.
+        if (transaction != null && transaction.Connection != null && transaction.Connection.State == ConnectionState.Open)
+            try { transaction.Rollback(); }
+            catch (SqliteException ex) { ProgramCore.LogManager.Logging(AppNotification.RollbackException, type, ex); }
+    } // Rollback
+
+    internal static void Rollback(IDbContextTransaction transaction, RollbackType type)
+    {
+        // Requires the underlying DbTransaction to still have a connection. Its state is not
+        // checked here.
+        if (transaction != null && transaction.GetDbTransaction()?.Connection != null)
+            try { transaction.Rollback(); }
+            catch (SqliteException ex) { ProgramCore.LogManager.Logging(AppNotification.RollbackException, type, ex); }
+    } // Rollback
+
+    /// <summary>
+    /// Identifies which component asked for the rollback, so the log entry shows where it failed.
+    /// </summary>
+    internal enum RollbackType
+    {
+        KlinesCache = 0,
+        TradingSystem = 1,
+        ExchangeStorage = 2,
+        HotkeysManager = 3,
+        Layout = 4,
+        ConfigManager = 5,
+        DBTradeCache = 6,
+        MemoryTradeCache = 7,
+        AccountCache = 8
+    } // RollbackType
+}

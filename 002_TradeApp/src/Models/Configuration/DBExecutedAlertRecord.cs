@@ -1,0 +1,18 @@
+using TradeApp.Models.Tables.Notifications;
+
+namespace TradeApp.Models.Configuration
+{
+    internal sealed class DBExecutedAlertRecord : ExecutedAlertRecord
+    {
+        public DBExecutedAlertRecord() : base() { }
+
+        /// <summary>
+        /// Copies the loaded fields into a plain ExecutedAlertRecord so callers do not hold the
+        /// database subclass.
+        /// </summary>
+        public ExecutedAlertRecord GetSource() => new ExecutedAlertRecord(this.ID, this.Date,
+            this.Exchange, this.SymbolName, this.SymbolType,
+            this.AlertSource, this.Price, this.TickSizeFormat,
+            this.AlertSignal, this.Volume, this.VolumeType, this.HasPush);
+    }
+}

@@ -1,0 +1,21 @@
+using TradeApp.Core.Models;
+using TradeApp.Models.Notification;
+using Braroro.Enums;
+
+namespace TradeApp.Models.TradingSystem;
+
+/// <summary>
+/// Immutable outcome of checking exchange credentials; the reason and message describe why
+/// validation failed.
+/// </summary>
+internal readonly struct CredentialValidationResult(
+    ExchangeCredentialValidationStatus status,
+    AppNotification? invalidReason,
+    string invalidNotificationMessage)
+{
+    public ExchangeCredentialValidationStatus Status { get; } = status;
+
+    public AppNotification? InvalidReason { get; } = invalidReason;
+
+    public string InvalidNotificationMessage { get; } = invalidNotificationMessage;
+}

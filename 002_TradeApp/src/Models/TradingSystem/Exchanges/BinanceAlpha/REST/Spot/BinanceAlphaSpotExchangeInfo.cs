@@ -1,0 +1,16 @@
+using System.Runtime.Serialization;
+using JetBrains.Annotations;
+using TradeApp.Core.Attributes;
+using TradeApp.REST.Models.BinanceAlpha;
+
+namespace TradeApp.Models.TradingSystem.Exchanges.BinanceAlpha.REST.Spot;
+
+[PublicAPI]
+internal sealed record BinanceAlphaSpotExchangeInfo
+{
+    /// <summary>
+    /// Starts as an empty array, but a JSON null can still leave it null.
+    /// </summary>
+    [DataMember(Name = "symbols")]
+    public BinanceAlphaSpotSymbol[]? Symbols { get; set; } = [];
+}

@@ -1,0 +1,31 @@
+using TradeApp.Models.TradingSystem.Exchanges.BingX.Enums;
+using Braroro.Enums;
+
+namespace TradeApp.Models.TradingSystem.Exchanges.BingX;
+
+internal static class BingXEnumConverters
+{
+    /// <summary>
+    /// Intervals with no direct match fall back: two hours uses one hour, and anything unlisted
+    /// uses one minute.
+    /// </summary>
+    internal static BingXKlineIntervalType ConvertToKlineIntervalType(KlineIntervalType intervalType)
+    {
+        var type = intervalType switch
+        {
+            KlineIntervalType.OneMinute => BingXKlineIntervalType.OneMinute,
+            KlineIntervalType.FiveMinutes => BingXKlineIntervalType.FiveMinutes,
+            KlineIntervalType.FifteenMinutes => BingXKlineIntervalType.FifteenMinutes,
+            KlineIntervalType.ThirtyMinutes => BingXKlineIntervalType.ThirtyMinutes,
+            KlineIntervalType.OneHour => BingXKlineIntervalType.OneHour,
+            KlineIntervalType.TwoHours => BingXKlineIntervalType.OneHour,
+            KlineIntervalType.FourHours => BingXKlineIntervalType.FourHours,
+            KlineIntervalType.OneDay => BingXKlineIntervalType.OneDay,
+            KlineIntervalType.OneWeek => BingXKlineIntervalType.OneWeek,
+            KlineIntervalType.OneMonth => BingXKlineIntervalType.OneMonth,
+            _ => BingXKlineIntervalType.OneMinute,
+        };
+
+        return type;
+    }
+}

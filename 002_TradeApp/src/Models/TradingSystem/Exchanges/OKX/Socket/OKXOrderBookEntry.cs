@@ -1,0 +1,22 @@
+using SpanJson;
+using TradeApp.TradingSystem.Exchanges.OKX.JsonFormatters;
+using Braroro;
+
+namespace TradeApp.Models.TradingSystem.Exchanges.OKX.Socket;
+
+/// <summary>
+/// Parsed by a custom formatter rather than by property names. The price is kept as a RawDecimal.
+/// </summary>
+[JsonCustomSerializer(typeof(OKXSocketOrderBookEntryFormatter))]
+internal readonly struct OKXOrderBookEntry
+{
+    public OKXOrderBookEntry(RawDecimal price, decimal quantity)
+    {
+        Price = price;
+        Quantity = quantity;
+    }
+
+    public RawDecimal Price { get; }
+
+    public decimal Quantity { get; }
+}

@@ -1,0 +1,325 @@
+using MessagePack;
+using MessagePack.Internal;
+using Newtonsoft.Json;
+using SpanJson;
+using System.Net;
+using System.Net.Http;
+using System.Reactive.Subjects;
+using System.Runtime.InteropServices;
+using Microsoft.EntityFrameworkCore;
+using TradeApp.Controllers;
+using TradeApp.Core;
+using TradeApp.Core.Extensions;
+using TradeApp.Models.Configurations.Braroro;
+using TradeApp.Models.Enums;
+using TradeApp.Models.Notification;
+using TradeApp.Models.TradingSystem;
+using TradeApp.Models.TradingSystem.Cache.Json;
+using TradeApp.Models.TradingSystem.Enums;
+using TradeApp.Models.TradingSystem.Keys;
+using TradeApp.Models.TradingSystem.PriceLevels;
+using TradeApp.Models.TradingSystem.BraroroLK;
+using TradeApp.Models.TradingSystem.BraroroLK.CloudConfig;
+using TradeApp.Models.TradingSystem.BraroroLK.CloudConfig.REST;
+using TradeApp.Models.TradingSystem.BraroroLK.CloudConfig.Socket;
+using TradeApp.Protos.CloudConfig;
+using TradeApp.Services.BraroroLK;
+using TradeApp.TradingSystem.NetworkModule;
+using TradeApp.TradingSystem.BraroroLK;
+using Braroro.Enums;
+using Braroro.Models.Payloads.BinanceCache.V1;
+using Braroro.Models.Payloads.CloudConfig.V1;
+using Braroro.Models.Payloads.OrderBook.V1;
+using Braroro.Models.Payloads.OrderLadder.V1;
+using Braroro.Models.Payloads.PositionResponse.V1;
+
+namespace TradeApp.TradingSystem.Braroro;
+
+internal sealed partial class BraroroCloudConfig
+{
+	private sealed class rt<T>
+	{
+		public string apiKey;
+
+		public string secretKey;
+
+		public BraroroCloudConfig braroroCloudConfig;
+
+		public int generation;
+
+		public string account;
+
+		public BraroroMultiEndpointApiClient client;
+	}
+
+	private sealed class ru<T>
+	{
+		public string queryParamsStr;
+
+		public Guid requestId;
+
+		public int attempt;
+
+		public int currentPage;
+
+		public rt<T> context;
+
+		internal async ValueTask<BraroroCloudConfigResponse<T>> FetchPageAsync(CancellationToken ct)
+		{
+			HttpResponseMessage response;
+			// The attempt count rises before each send and is passed with the same requestId, so
+			// retries of one page share an id but carry different attempt numbers.
+			int attempt = this.attempt + 1;
+			this.attempt = attempt;
+			response = await BraroroCloudConfig.xc490uRi5bt(this.context.client, "/v1/terminal/cloud_config/", this.queryParamsStr, this.context.apiKey, this.context.secretKey, HttpMethod.Get, null, false, BraroroSignatureVersion.V2, ct, this.requestId, attempt, "SyncSectionFromServer").ConfigureAwait(continueOnCapturedContext: false);
+			try
+			{
+				// A null response still yields an empty body, so the status checks below run the
+				// same way.
+				byte[] data = ((response == null) ? Array.Empty<byte>() : (await response.Content.ReadAsByteArrayAsync(ct).ConfigureAwait(continueOnCapturedContext: false)));
+				if (response?.IsSuccessStatusCode ?? false)
+				{
+					return SpanJson.JsonSerializer.Generic.Utf8.Deserialize<BraroroCloudConfigResponse<T>>(data);
+				}
+				// BadRequest and Forbidden reset the generation snapshot and return null instead
+				// of throwing; any other failure throws, giving the page number and status.
+				if (response != null && (response.StatusCode == HttpStatusCode.BadRequest || response.StatusCode == HttpStatusCode.Forbidden))
+				{
+					context.braroroCloudConfig.ResetGenerationSnapshot(response, data, context.generation, context.account, false);
+					return null;
+				}
+				throw new HttpRequestException(string.Format("Cloud config page {0} fetch failed, status {1}", currentPage, (int?)response?.StatusCode));
+			}
+			finally
+			{
+				if (response != null)
+				{
+					((IDisposable)response).Dispose();
+				}
+			}
+		}
+	}
+
+	private sealed class rv
+	{
+		public BraroroLK BraroroLK;
+
+		internal ConnectionStatus GetSocketStatus()
+		{
+			return this.BraroroLK.BraroroSocket.SocketStatus;
+		}
+
+		internal Task<BraroroCloudConfigClientUpdateMessage?> SendUpdateAndAwaitAckAsync(BraroroCloudConfigSectionType section, BraroroSocketRequest request, CancellationToken token)
+		{
+			return this.BraroroLK.BraroroSocket.SendCloudConfigUpdateAndAwaitAck(section, request, BraroroCloudConfig.Drq9HXLVfNO, token);
+		}
+	}
+
+	private sealed class rw
+	{
+		public PriceLevel settingsData;
+
+		internal bool MatchesId(BraroroPriceLevelConfig item)
+		{
+			return item.Id == this.settingsData.ID;
+		}
+
+		internal bool MatchesIdSecond(BraroroPriceLevelConfig item)
+		{
+			return item.Id == this.settingsData.ID;
+		}
+
+		internal bool MatchesIdThird(BraroroPriceLevelConfig item)
+		{
+			return item.Id == this.settingsData.ID;
+		}
+
+		internal bool MatchesIdFourth(BraroroPriceLevelConfig item)
+		{
+			return item.Id == this.settingsData.ID;
+		}
+	}
+
+	private async Task ApplyServerLevelUpdateAsync(BraroroCloudConfigServerUpdateResponse<BraroroPriceLevelConfig> update, CancellationToken cancellationToken)
+	{
+		if (!IsDeviceSyncEnabled || !AreLevelsEnabled)
+		{
+			return;
+		}
+		// Generation, account and revision are captured before the lock is awaited; isB90ngHn9Y
+		// later compares them to spot a switch made in the meantime.
+		int generation = GenerationCounter;
+		string account = GetAccount();
+		long revision = LevelsRevision;
+		using CancellationTokenSource linkedCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, migrationCts.Token);
+		bool lockTaken = false;
+		try
+		{
+			await levelsUpdateLock.WaitAsync(linkedCts.Token).ConfigureAwait(continueOnCapturedContext: false);
+			lockTaken = true;
+			if (!IsDeviceSyncEnabled || !isB90ngHn9Y(generation, account))
+			{
+				return;
+			}
+			bool needsRecovery;
+			lock (levelsLock)
+			{
+				// Drops an update whose target version equals the version already held, so a
+				// replayed or duplicate push is not applied twice.
+				if (Hb290YoJR1C() && update.NewVersion == XNR9H2mnFip)
+				{
+					return;
+				}
+				// An update counts as complete only when Data is present and no item lacks
+				// SettingsData; a null Data array fails this check.
+				bool dataComplete = update.Data != null && !Array.Exists(update.Data, (BraroroCloudConfigServerUpdateItem<BraroroPriceLevelConfig> item) => item.SettingsData == null);
+				// Fast path: items are applied in place against the existing level that matches,
+				// and the stored version is left untouched.
+				if (dataComplete && o8o90kicY4J(update, revision))
+				{
+					BraroroCloudConfigServerUpdateItem<BraroroPriceLevelConfig>[] entries = update.Data;
+					for (int i = 0; i < entries.Length; i++)
+					{
+						BraroroCloudConfigServerUpdateItem<BraroroPriceLevelConfig> updateEntry = entries[i];
+						// The account, generation or sync flags can change while items are
+						// applied, so each item checks again and stops partway if the context is
+						// gone.
+						if (!isB90ngHn9Y(generation, account) || !IsDeviceSyncEnabled || !AreLevelsEnabled)
+						{
+							return;
+						}
+						// Skips levels with a local change still pending, so a server echo does
+						// not overwrite an edit that has not been acknowledged yet.
+						if (!IsOwnPendingLevelChange(updateEntry.SettingsData.Id))
+						{
+							BraroroPriceLevelConfig existingLevel = Dd393RiZEPh.Levels.Find((BraroroPriceLevelConfig level) => LevelsAreEquivalent(level, updateEntry.SettingsData));
+							ApplyLevel(updateEntry.Action, null, existingLevel ?? updateEntry.SettingsData, true);
+						}
+					}
+					return;
+				}
+				InvalidateLimitsForServerUpdate(update);
+				needsRecovery = true;
+				// Recovery can be avoided only when the update's previous version matches the held
+				// one; a new version below it still forces a full reload.
+				if (dataComplete && Hb290YoJR1C() && update.NewVersion.HasValue && update.PrevVersion == XNR9H2mnFip)
+				{
+					needsRecovery = update.NewVersion < XNR9H2mnFip;
+				}
+				if (!needsRecovery && update.Data != null)
+				{
+					foreach (BraroroCloudConfigServerUpdateItem<BraroroPriceLevelConfig> updateItem in update.Data)
+					{
+						if (!isB90ngHn9Y(generation, account) || !IsDeviceSyncEnabled || !AreLevelsEnabled)
+						{
+							return;
+						}
+						if (!IsOwnPendingLevelChange(updateItem.SettingsData.Id))
+						{
+							ApplyLevel(updateItem.Action, null, updateItem.SettingsData, false);
+						}
+						oIr9HlWGqfp(updateItem.SettingsData, updateItem.Action);
+					}
+					if (!isB90ngHn9Y(generation, account) || !IsDeviceSyncEnabled || !AreLevelsEnabled)
+					{
+						return;
+					}
+					// The version is advanced only after every item has been applied and the
+					// context checked once more, so an interrupted run keeps the old version.
+					XNR9H2mnFip = update.NewVersion;
+					ApplyAckedVersion(update.Section, update.NewVersion);
+					Dqw90xZV5f1();
+					Sbi902ecVDd();
+				}
+				else
+				{
+					needsRecovery = true;
+					InvalidateLevelsSnapshot("ApplyServerLevelUpdateAsync");
+				}
+			}
+			// The snapshot reload runs outside levelsLock, so the lock is not held while awaiting
+			// the server; levelsUpdateLock still keeps other updates out.
+			if (needsRecovery)
+			{
+				BraroroCloudConfigFullSyncResult result = await LoadSnapshotFromServerAsync(BraroroCloudConfigSectionType.LEVELS, "ApplyServerLevelUpdateAsync:server_event_recovery").WaitAsync(linkedCts.Token).ConfigureAwait(continueOnCapturedContext: false);
+				if (result?.Levels != null && isB90ngHn9Y(generation, account) && IsDeviceSyncEnabled)
+				{
+					ApplyLevelsSnapshot();
+				}
+			}
+		}
+		catch (OperationCanceledException) when (linkedCts.IsCancellationRequested)
+		{
+		}
+		catch (Exception exception)
+		{
+			// The snapshot is invalidated only when the failure belongs to the current generation
+			// and account, so a stale run cannot clear fresh state.
+			if (isB90ngHn9Y(generation, account))
+			{
+				InvalidateLevelsSnapshot("ApplyServerLevelUpdateAsync");
+			}
+			ProgramCore.LogManager.Logging(AppNotification.CloudConfigException, exception);
+		}
+		finally
+		{
+			if (lockTaken)
+			{
+				levelsUpdateLock.Release();
+			}
+		}
+	}
+
+	private async Task ApplyServerSettingsAsync(bool enabled, CancellationToken cancellationToken)
+	{
+		if (cancellationToken.IsCancellationRequested)
+		{
+			return;
+		}
+		// Turning sync off needs no server round trip: the flag is cleared, the account recorded
+		// and the snapshot applied at once.
+		if (!enabled)
+		{
+			AreLevelsEnabled = false;
+			lastLevelsAccount = GetAccount();
+			await SetDeviceLevelSyncEnabledAsync(enabled: false).ConfigureAwait(continueOnCapturedContext: false);
+			ApplyLevelsSnapshot();
+			return;
+		}
+		using CancellationTokenSource linkedCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, migrationCts.Token);
+		// Enabling is bounded by MigrationTimeout and ends early if migrationCts is cancelled.
+		linkedCts.CancelAfter(MigrationTimeout);
+		int generation = GenerationCounter;
+		string account = GetAccount();
+		try
+		{
+			BraroroCloudConfigSettingsResponse settings = await GetSettingsAsync(GetApiClient(), linkedCts, "ApplyServerSettingsAsync").ConfigureAwait(continueOnCapturedContext: false);
+			// Results arriving after a cancel or an account or generation switch are dropped
+			// without reporting a failure.
+			if (linkedCts.IsCancellationRequested || !isB90ngHn9Y(generation, account))
+			{
+				return;
+			}
+			if (settings == null)
+			{
+				OnSyncFailed(SynchronizationError ?? ProgramCore.Localizer["PublicWalletConnectionFailed"]);
+				return;
+			}
+			// AreLevelsEnabled can be cleared while the settings request is in flight; device sync
+			// is then turned off and the snapshot reapplied.
+			if (!AreLevelsEnabled)
+			{
+				await SetDeviceLevelSyncEnabledAsync(enabled: false).ConfigureAwait(continueOnCapturedContext: false);
+				ApplyLevelsSnapshot();
+			}
+		}
+		catch (Exception exception)
+		{
+			ProgramCore.LogManager.Logging(AppNotification.CloudConfigException, exception);
+			if (isB90ngHn9Y(generation, account))
+			{
+				OnSyncFailed(ProgramCore.Localizer["PublicWalletConnectionFailed"]);
+			}
+		}
+	}
+}

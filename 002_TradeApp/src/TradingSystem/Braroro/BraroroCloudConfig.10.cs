@@ -1,0 +1,302 @@
+using System;
+using System.Collections.Generic;
+using System.Net.Http;
+using System.Linq;
+using System.Net.Http.Headers;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Security.Cryptography;
+using TradeApp.Core;
+using TradeApp.Core.Logger;
+using TradeApp.Core.Net;
+using TradeApp.Core.Net.PollyPolicies;
+using System.Text.Json;
+using TradeApp.Models.Notification;
+using TradeApp.Models.Signals;
+using TradeApp.Models.TradingSystem;
+using TradeApp.Models.TradingSystem.Enums;
+using TradeApp.Models.TradingSystem.BraroroLK.CloudConfig;
+using TradeApp.Models.TradingSystem.BraroroLK.CloudConfig.REST;
+using TradeApp.Models.TradingSystem.Profiles;
+using TradeApp.Models.TradingSystem.PriceLevels;
+using TradeApp.Models.TradingSystem.BraroroLK;
+using TradeApp.Core.DataStorage.ProfilesStorage;
+using TradeApp.Models.TradingSystem.Braroro;
+
+namespace TradeApp.TradingSystem.Braroro;
+
+internal sealed partial class BraroroCloudConfig
+{
+    private async Task<bool> TryUploadPriceLevelSnapshotAsync(CloudConfigUpload upload)
+    {
+        if (!IsSyncContextCurrent(upload.Generation, upload.Account))
+            return false;
+
+        var section = upload.SectionType;
+        List<BraroroPriceLevelConfig>? payload = null;
+
+        if (section.HasFlag(BraroroCloudConfigSectionType.LEVELS))
+        {
+            // Device sync being off is not an error; it returns success without touching the
+            // journal.
+            if (!IsDeviceSyncEnabled)
+                return true;
+
+            var pendingUpload = await GetPriceLevelSyncJournalAsync(upload.Generation, upload.Account).ConfigureAwait(false);
+            if (pendingUpload == null || !IsSyncContextCurrent(upload.Generation, upload.Account))
+                return false;
+
+            var limits = await PersonalAccount.UserLimits.GetForValidationAsync().ConfigureAwait(false);
+            if (!IsSyncContextCurrent(upload.Generation, upload.Account))
+                return false;
+
+            while (true)
+            {
+                // Checked on every pass because each retry awaits again, and the context or
+                // preference can change in the meantime.
+                if (!IsSyncContextCurrent(upload.Generation, upload.Account) || !IsDeviceSyncEnabled)
+                    return false;
+
+                var snapshot = await pendingUpload.SnapshotForUploadAsync().ConfigureAwait(false);
+                // Levels without a GlobalId are excluded from both the payload and the marked
+                // candidates, so they stay pending for a later upload.
+                var candidates = snapshot.Where(x => !string.IsNullOrWhiteSpace(x.GlobalId)).ToArray();
+                payload = candidates.Select(static x => new BraroroPriceLevelConfig
+                {
+                    GlobalId = x.GlobalId,
+                    Instrument = x.Instrument,
+                    Price = x.Price,
+                    State = x.State,
+                    ComponentComment = x.ComponentComment,
+                    PackComment = x.PackComment,
+                    Base = x.Base
+                }).ToList();
+
+                // Nothing to send and nothing in device scope means there is no work, which counts
+                // as success rather than failure.
+                if (payload.Count == 0 && upload.IsDeviceScopeEmpty)
+                    return true;
+
+                // A negative SignalLimit means no limit. Example: limit 50 with 51 levels rejects
+                // the whole upload; nothing is truncated.
+                if (limits.SignalLimit >= 0 && payload.Count > limits.SignalLimit)
+                {
+                    using (SyncRejectionLock.EnterScope())
+                    {
+                        // Re-checked under the lock so a stale generation or account cannot
+                        // overwrite rejection details recorded for the current one.
+                        if (!IsSyncContextCurrent(upload.Generation, upload.Account))
+                            return false;
+
+                        SyncRejectionAccount = upload.Account;
+                        SyncRejectionLevelCount = payload.Count;
+                        SyncRejectionSignalLimit = limits.SignalLimit;
+                        IsInitializationRejected = true;
+                    }
+
+                    SyncErrorMessage(LevelLimitError);
+                    return false;
+                }
+
+                // Marking can fail if the journal changed after the snapshot was taken; the loop
+                // then re-snapshots so the uploaded payload matches exactly what was marked.
+                if (!await pendingUpload.TryMarkForUploadAsync(candidates).ConfigureAwait(false))
+                    continue;
+                break;
+            }
+        }
+
+        if (payload != null)
+        {
+            // With an empty device scope the pending levels are flushed instead of a snapshot
+            // being sent.
+            if (upload.IsDeviceScopeEmpty)
+                return await FlushPendingLevelsCoreAsync(upload.Generation, upload.Account, true).ConfigureAwait(false);
+
+            // Linked to the component lifetime so shutdown cancels the upload, with UploadTimeout
+            // as an upper bound.
+            using var linked = CancellationTokenSource.CreateLinkedTokenSource(LifetimeCts.Token);
+            linked.CancelAfter(UploadTimeout);
+            return await SendSnapshotAsync(payload, linked, upload).ConfigureAwait(false);
+        }
+
+        return true;
+    }
+
+    private async Task SyncServerTimeAndDisposeAsync(CancellationTokenSource cts)
+    {
+        try
+        {
+            await SyncServerTimeAsync(cts).ConfigureAwait(false);
+        }
+        finally
+        {
+            cts.Dispose();
+        }
+    }
+
+    public async Task<bool> SetDeviceLevelSyncPreferenceAsync(bool enabled)
+    {
+        var preferenceKey = DeviceLevelSyncPreferenceKey;
+        // Periodic sync is stopped and the stored preference set to off before any
+        // re-initialisation, so no tick runs against a half-changed state.
+        StopPeriodicSync(false);
+        if (!ProgramCore.ConfigManager.UpdateDeviceLevelSyncPreference(preferenceKey, false, false)) { SyncErrorMessage(ProgramCore.Localizer["PublicWalletConnectionFailed"]); return false; }
+        // The generation is captured so the pending marker is tied to this sync context; -1 means
+        // nothing is pending.
+        PendingLevelSyncGeneration = enabled ? SyncGeneration : -1;
+        ProgramCore.ConfigManager.General.UpdateLevelSyncState();
+        if (!enabled) return true;
+        using var cts = new CancellationTokenSource(InitializationTimeout);
+        var generation = SyncGeneration;
+        var account = GetSyncAccount();
+        // Success also needs the context to be unchanged and cloud sync still on, because
+        // InitializeAsync can finish after an account switch.
+        try { return await InitializeAsync(cts).ConfigureAwait(false) && IsSyncContextCurrent(generation, account) && ProgramCore.ConfigManager.General.UseCloudSync; }
+        catch (Exception ex) { ProgramCore.LogManager.Logging(AppNotification.CloudConfigException, ex); if (IsSyncContextCurrent(generation, account)) SyncErrorMessage(ProgramCore.Localizer["PublicWalletConnectionFailed"]); return false; }
+        finally { if (IsSyncContextCurrent(generation, account)) { PendingLevelSyncGeneration = -1; ProgramCore.ConfigManager.General.UpdateLevelSyncState(); } }
+    }
+
+    public async Task<bool> StartPeriodicTimerAsync(CancellationTokenSource? cancellationToken = null)
+    {
+        lock (PeriodicTimerLock)
+        {
+            // Replacing the timer under the lock keeps concurrent callers from leaving two timers
+            // running.
+            PeriodicTimer?.Dispose();
+            PeriodicTimer = new Timer(OnPeriodicTimerTick, null, PeriodicSyncInterval, PeriodicSyncInterval);
+        }
+        return await SyncServerTimeAsync(cancellationToken).ConfigureAwait(false);
+    }
+
+    private async Task<CloudSectionPullResult<T>?> FetchSectionAsync<T>(
+        BraroroCloudConfigSectionType section,
+        CancellationTokenSource cancellationToken)
+    {
+        var result = new List<T>();
+        // Snapshot values are taken once so every page is fetched with the same credentials and
+        // context, and the caller can compare the starting revision.
+        var revisionBefore = LevelsRevision;
+        var generation = SyncGeneration;
+        var account = GetSyncAccount();
+        var apiKey = ApiKey;
+        var secretKey = GetSecretKey();
+
+        try
+        {
+            var client = GetApiClient();
+            var currentPage = 1;
+            var pagesTotal = 1;
+            BraroroCloudConfigResponse<T>? previousPage = null;
+
+            while (currentPage <= pagesTotal)
+            {
+                if (!IsSyncContextCurrent(generation, account))
+                    return null;
+
+                var queryParamsStr = $"section={section}&page={currentPage}";
+                var requestedPage = currentPage;
+                // One request ID is shared by all retry attempts for a page, so server logs can
+                // group them.
+                var requestId = Guid.NewGuid();
+                var attempt = 0;
+
+                var response = await CloudConfigReadPipeline.ExecuteAsync<BraroroCloudConfigResponse<T>>(async token =>
+                {
+                    attempt++;
+                    if (!IsSyncContextCurrent(generation, account))
+                        return null;
+
+                    var requestUri = BuildAuthenticatedUri(
+                        CloudHost,
+                        CloudBasePath,
+                        "/api/braroro/v1/cloud-config",
+                        queryParamsStr,
+                        apiKey,
+                        secretKey);
+
+                    using var req = new HttpRequestMessage(HttpMethod.Get, requestUri);
+                    req.Headers.Add("X-Request-ID", requestId.ToString());
+
+                    try
+                    {
+                        // Headers only, so the body read below gets its own BodyReadTimeout within
+                        // the retry token.
+                        using var res = await client.SendAsync(
+                            req,
+                            HttpCompletionOption.ResponseHeadersRead,
+                            token).ConfigureAwait(false);
+                        using var bodyTimeout = CancellationTokenSource.CreateLinkedTokenSource(token);
+                        bodyTimeout.CancelAfter(BodyReadTimeout);
+                        var body = await res.Content.ReadAsByteArrayAsync(bodyTimeout.Token).ConfigureAwait(false);
+                        return DeserializeResponse<T>((res.IsSuccessStatusCode, body), out _);
+                    }
+                    catch (Exception ex) when (token.IsCancellationRequested)
+                    {
+                        ProgramCore.LogManager.Debug(ex, AppNotification.CloudConfigException, $"Cloud config request {requestId} (page {requestedPage}, attempt {attempt}) timed out");
+                        return null;
+                    }
+                    catch (Exception ex)
+                    {
+                        ProgramCore.LogManager.Debug(ex, AppNotification.CloudConfigException, $"Cloud config request {requestId} (page {requestedPage}, attempt {attempt}) failed");
+                        return null;
+                    }
+                }, cancellationToken.Token).ConfigureAwait(false);
+
+                if (response == null)
+                    return null;
+
+                ProgramCore.LogManager.Logging(
+                    AppNotification.CloudSnapshotDiagnostic,
+                    new object[]
+                    {
+                        section,
+                        response.Page,
+                        response.PagesTotal,
+                        response.SectionVersion,
+                        LevelsVersion,
+                        response.Data?.Length ?? 0,
+                        "page-received"
+                    },
+                    null);
+
+                // Consistency guard: the server must echo the requested page, and after the first
+                // page the section version and page count must match. A mismatch means the section
+                // was edited between requests, so the partial merge is discarded via the catch
+                // below instead of mixing two versions.
+                if (response.Page != requestedPage ||
+                    previousPage != null &&
+                    (response.SectionVersion != previousPage.SectionVersion || response.PagesTotal != pagesTotal))
+                {
+                    throw new InvalidOperationException($"Cloud config section {section} changed during pagination");
+                }
+
+                // A null array or null element is treated as a malformed payload and fails the
+                // whole section.
+                if (response.Data == null || Array.Exists(response.Data, static x => x == null))
+                    throw new FormatException($"Cloud config section {section} contains null data");
+
+                result.AddRange(response.Data);
+                previousPage = response;
+                // The first page sets the real page count; later pages must agree with it.
+                pagesTotal = response.PagesTotal;
+                currentPage++;
+            }
+
+            if (!IsSyncContextCurrent(generation, account))
+                return null;
+
+            return new CloudSectionPullResult<T>(result, previousPage?.SectionVersion, revisionBefore);
+        }
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+        {
+            ProgramCore.LogManager.Logging(AppNotification.CloudConfigException, new TimeoutException($"Cloud config section {section} pull timed out"));
+            return null;
+        }
+        catch (Exception ex)
+        {
+            ProgramCore.LogManager.Logging(AppNotification.CloudConfigException, ex);
+            return null;
+        }
+    }
+}

@@ -1,0 +1,648 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using System.Threading.Tasks;
+using TradeApp.Models.TradingSystem;
+using TradeApp.Models.TradingSystem.Enums;
+using TradeApp.Models.TradingSystem.PriceLevels;
+using TradeApp.Models.TradingSystem.BraroroLK;
+using TradeApp.Models.TradingSystem.BraroroLK.CloudConfig;
+using TradeApp.Models.TradingSystem.BraroroLK.CloudConfig.Socket;
+
+namespace TradeApp.TradingSystem.Braroro
+{
+    internal sealed partial class BraroroCloudConfig
+    {
+        /// <summary>
+        /// The returned action restores only levels the server already knows (non-empty
+        /// BaseVersion) that are not deleted or sync-disabled. It is null when there is no journal
+        /// or nothing matches.
+        /// </summary>
+        internal Action? PrepareLocalLevelDeletions(Symbol symbol)
+        {
+            var currentAccount = GetCurrentAccount();
+            PriceLevelSyncJournal? journal;
+            lock (WyN9Hwi48Qd)
+            {
+                journal = string.Equals(lea9Hb6dpHC, currentAccount, StringComparison.Ordinal)
+                    ? BXE9HFV63oA
+                    : null;
+            }
+            // If the active journal belongs to another account, the per-account journal dictionary
+            // is used instead.
+            if (journal == null)
+                lock (z6O9HLO15Jj)
+                {
+                    Emj9Hyb6CxI.TryGetValue(currentAccount, out journal);
+                }
+            if (journal == null)
+                return null;
+
+            var removed = journal.Snapshot()
+                .Where(entry =>
+                    !entry.Deleted &&
+                    !entry.IsSynchronizationDisabled &&
+                    entry.Level.Symbol == symbol &&
+                    entry.Level.BaseVersion != Guid.Empty)
+                .ToArray();
+            if (removed.Length > 0)
+                return () =>
+                {
+                    foreach (var item in removed)
+                        journal.Restore(item.Level.Id);
+                };
+
+            return null;
+        }
+
+        internal bool IsOwnPendingLevelChange(Guid levelId)
+        {
+            lock (WyN9Hwi48Qd)
+            {
+                var entry = BXE9HFV63oA?.Find(levelId);
+                // A pending journal entry counts as our own change unless it is a deleted,
+                // sync-disabled entry while device sync is on and server levels are loaded.
+                // Otherwise the publisher map decides.
+                if (entry != null &&
+                    !(entry.Deleted &&
+                      entry.IsSynchronizationDisabled &&
+                      IsDeviceSyncEnabled &&
+                      Dd393RiZEPh?.Levels != null))
+                    return true;
+                return bvg93HYawIs.TryGetValue(levelId, out var publisher) &&
+                       string.Equals(publisher, GetCurrentAccount(), StringComparison.Ordinal);
+            }
+        }
+
+        internal Task<bool> ValidateSignalAsync(
+            BraroroPriceLevelConfig current,
+            BraroroPriceLevelConfig updated,
+            Action<int>? onLimitReached = null
+        ) => ValidateSignalAsync(current, updated, onLimitReached, false);
+
+        private async Task<bool> ValidateSignalAsync(
+            BraroroPriceLevelConfig? current,
+            BraroroPriceLevelConfig updated,
+            Action<int>? onLimitReached,
+            bool initializing
+        )
+        {
+            var updateLimit = BraroroUserLimitService.IsInfrastructureKind(updated.Type);
+            if (!updateLimit && updated.Type != global::Braroro.Enums.PriceLevelType.Graphic)
+                return true;
+            // Limits are refreshed only when there is no proxy and none are known. If they are
+            // still unknown afterwards, validation passes rather than blocking the user.
+            if (v0A9H4ZUrd3.Proxy == null && v0A9H4ZUrd3.UserLimits.Limits == null)
+                await v0A9H4ZUrd3.UserLimits.RefreshAsync();
+            if (v0A9H4ZUrd3.Proxy == null && v0A9H4ZUrd3.UserLimits.Limits == null)
+                return true;
+            var exceeded = BraroroUserLimitService.GetExceededLimit(
+                IncludePendingCrossings(v0A9H4ZUrd3.UserLimits.Limits!, updated.Id), current, updated);
+            if (exceeded is not { } limit)
+                return true;
+            onLimitReached?.Invoke(limit);
+            return false;
+        }
+
+        internal int? GetKnownCreationLimit(
+            PriceLevelsStorage source,
+            BraroroPriceLevelConfig updated
+        )
+        {
+            if (v0A9H4ZUrd3.UserLimits.Limits is not { } limits)
+                return null;
+            limits = IncludePendingCrossings(limits, updated.Id);
+
+            var journal = string.Equals(
+                lea9Hb6dpHC,
+                GetCurrentAccount(),
+                StringComparison.Ordinal
+            )
+                ? BXE9HFV63oA
+                : null;
+            int signals = 0, crossings = 0;
+            foreach (var level in source.GetLevelsSnapshot())
+            {
+                // The level being edited and levels without a positive price are excluded from the
+                // count.
+                if (level.ID == updated.Id || level.Price <= 0)
+                    continue;
+                var existing = journal?.Find(level.ID);
+                // Every level counts except one that is sync-disabled and not deleted.
+                if (existing is not { IsSynchronizationDisabled: true, Deleted: false })
+                {
+                    signals++;
+                    if (level.Type == global::Braroro.Enums.PriceLevelType.ServerAlert &&
+                        (!level.IsActivated || level.IsRepeatable))
+                        crossings++;
+                }
+            }
+
+            var counted = limits.Clone();
+            // Max keeps local counts from lowering server-reported ones. If the server says 5
+            // signals and 3 are counted here, 5 is used.
+            counted.SignalsCreated = Math.Max(limits.SignalsCreated, signals);
+            counted.CrossingsCreated = Math.Max(limits.CrossingsCreated, crossings);
+            return counted.GetExceededLimit(null, updated);
+        }
+
+        internal BraroroUserLimits IncludePendingCrossings(
+            BraroroUserLimits limits,
+            Guid levelId
+        )
+        {
+            // The whole calculation runs under the same lock that guards the journal and snapshot
+            // fields.
+            using var _ = WyN9Hwi48Qd.EnterScope();
+            // Current limits take precedence over the argument, which is only a fallback.
+            limits = v0A9H4ZUrd3.UserLimits.Limits ?? limits;
+            var server = Dd393RiZEPh?.Levels?.Count ?? 0;
+            var pending = limits.Clone();
+            // The server list size is a floor for created signals. With 7 levels on the server and
+            // a limit reporting 4, 7 is used.
+            pending.SignalsCreated = Math.Max(limits.SignalsCreated, server);
+            limits = pending;
+            if (BXE9HFV63oA == null ||
+                !string.Equals(
+                    lea9Hb6dpHC,
+                    GetCurrentAccount(),
+                    StringComparison.Ordinal
+                ))
+                return limits;
+
+            int crossings = 0, signals = 0;
+            foreach (var entry in BXE9HFV63oA.Snapshot())
+            {
+                // The level under validation is skipped so that it is not counted twice against
+                // its own creation.
+                if (entry.Level.Id == levelId ||
+                    entry.Deleted ||
+                    entry.IsSynchronizationDisabled)
+                    continue;
+
+                var accepted = Dd393RiZEPh?.Levels?.Find(x => x.Id == entry.Level.Id);
+                // If the server copy is newer than the pending entry, the server already reflects
+                // it.
+                if (accepted is not null && accepted.Timestamp > entry.Level.Timestamp)
+                    continue;
+                // New signals are counted only when the server list is loaded or the entry was
+                // never uploaded.
+                if (accepted is null &&
+                    (Dd393RiZEPh?.Levels is not null || entry.IsLocalOnly))
+                    signals++;
+                if (BraroroUserLimits.IsTracked(entry.Level) &&
+                    !BraroroUserLimits.IsTracked(accepted))
+                    if (Dd393RiZEPh?.Levels is not null || entry.IsLocalOnly)
+                        crossings++;
+            }
+
+            var result = limits.Clone();
+            // Without a server list, pending counts are added to the limits. With one, the larger
+            // of the limits and the server-plus-pending count wins. For example, limits 4, 3
+            // tracked on the server and 2 pending gives max(4, 5) = 5.
+            result.CrossingsCreated = Dd393RiZEPh?.Levels is null
+                ? limits.CrossingsCreated + crossings
+                : Math.Max(limits.CrossingsCreated,
+                    Dd393RiZEPh.Levels.Count(BraroroUserLimits.IsTracked) + crossings);
+            result.SignalsCreated = Dd393RiZEPh?.Levels is null
+                ? limits.SignalsCreated + signals
+                : Math.Max(limits.SignalsCreated, server + signals);
+            return result;
+        }
+
+        internal void DeviceSyncChanged()
+        {
+            // Bumping the generation makes in-flight flushes and patch applications bail out at
+            // their generation checks.
+            Interlocked.Increment(ref ye19HMuN7I4);
+            a319HhyHfxV = -1;
+            Cnh9HYYQ75D = -1;
+            // The new token is installed before the old one is cancelled, so code reacting to
+            // cancellation already sees the replacement.
+            var previous = Interlocked.Exchange(
+                ref h6g9HvnbLkO,
+                new CancellationTokenSource()
+            );
+            previous.Cancel();
+            previous.Dispose();
+            Publish(null);
+        }
+
+        internal void RefreshLevelLimit()
+        {
+            lock (WyN9Hwi48Qd)
+            {
+                if (!string.Equals(UKW93sSADys, GetCurrentAccount(), StringComparison.Ordinal))
+                    return;
+                // The count is refreshed only from the journal of the same account that was
+                // rejected.
+                if (BXE9HFV63oA != null &&
+                    string.Equals(lea9Hb6dpHC, UKW93sSADys, StringComparison.Ordinal))
+                    rZN93KdOmu8 = BXE9HFV63oA.Snapshot().Count(item => !item.Deleted);
+                var limits = v0A9H4ZUrd3.UserLimits.Limits;
+                if (limits != null)
+                    Sgi93ZAkFtV = limits.SignalLimit;
+                // A negative limit means no cap. The rejection is cleared once the live count fits
+                // under the limit.
+                if (Sgi93ZAkFtV < 0 || rZN93KdOmu8 <= Sgi93ZAkFtV)
+                {
+                    UKW93sSADys = null;
+                    IsInitializationRejected = false;
+                }
+            }
+            Publish(LevelLimitError);
+        }
+
+        internal Task<bool> FlushPendingLevelsAsync()
+        {
+            return FlushPendingLevelsCoreAsync(ye19HMuN7I4, GetCurrentAccount(), false);
+        }
+
+        private async Task<bool> FlushPendingLevelsCoreAsync(
+            int generation,
+            string account,
+            bool initializing
+        )
+        {
+            if (v0A9H4ZUrd3.Proxy == null)
+                return false;
+
+            var load = await LoadPriceLevelSyncStateAsync(account, initializing);
+            // Generation and account are checked again after the await. A device-sync change or
+            // account switch during the load makes this flush obsolete.
+            if (generation != ye19HMuN7I4 ||
+                !string.Equals(account, GetCurrentAccount(), StringComparison.Ordinal))
+                return false;
+            if (load == null)
+                return false;
+            return await UploadPriceLevelsAsync(load, initializing);
+        }
+
+        internal async Task ApplyServerLevelUpdateAsync(
+            BraroroCloudConfigServerUpdateResponse<BraroroPriceLevelConfig> update,
+            CancellationToken cancellationToken = default
+        )
+        {
+            if (!CanApplyRestrictedServerPatch(update, update.PrevVersion))
+                return;
+
+            var generation = ye19HMuN7I4;
+            var account = GetCurrentAccount();
+            BraroroCloudConfigFullSyncResult? snapshot;
+            long baseRevision;
+            lock (WyN9Hwi48Qd)
+            {
+                if (Dd393RiZEPh == null ||
+                    !string.Equals(lea9Hb6dpHC, account, StringComparison.Ordinal) ||
+                    BXE9HFV63oA == null)
+                    return;
+                snapshot = CloneSnapshot(Dd393RiZEPh);
+                baseRevision = xBG93lZRwoh;
+            }
+
+            // This runs outside the lock because it awaits. Everything read before it is rechecked
+            // under the lock below.
+            var load = await LoadPriceLevelSyncStateAsync(account, false);
+            if (load == null || generation != ye19HMuN7I4 ||
+                cancellationToken.IsCancellationRequested)
+                return;
+            var (journal, _, _, _) = load;
+
+            lock (WyN9Hwi48Qd)
+            {
+                if (!string.Equals(lea9Hb6dpHC, account, StringComparison.Ordinal) ||
+                    journal != BXE9HFV63oA)
+                    return;
+
+                if (xBG93lZRwoh != baseRevision || !ReferenceEquals(
+                        Dd393RiZEPh,
+                        snapshot
+                    ))
+                    return;
+
+                var levels = new List<BraroroPriceLevelConfig>(
+                    snapshot.Levels ?? []
+                );
+                var pending = new PriceLevelUploadBatch();
+                // All patch items are merged through the journal batch so that conflicting local
+                // entries are resolved per level id.
+                foreach (var item in update.Data!)
+                {
+                    pending.TrackSection(journal);
+                    pending.Add(journal, item.SettingsData);
+                }
+                var serverIds = levels.Select(x => x.Id).ToHashSet();
+                // Only levels missing from the server snapshot are added. Existing ones were
+                // already verified identical by the patch check.
+                foreach (var group in pending.Levels.Where(
+                    group => !serverIds.Contains(group.Key)))
+                {
+                    var local = BraroroPriceLevelSettingsValidator.ResolveWinner(
+                        group.Value
+                    );
+                    if (local == null)
+                        continue;
+                    // A deletion is represented by an id-only placeholder in the snapshot list.
+                    var deleted = local.Action == BraroroCloudConfigAction.DELETE;
+                    levels.Add(
+                        deleted ? new BraroroPriceLevelConfig { Id = local.Id } : local
+                    );
+                    // The level is recorded as published by this account so that
+                    // IsOwnPendingLevelChange recognises it.
+                    if (local.Id != Guid.Empty)
+                        bvg93HYawIs[local.Id] = account;
+                }
+                snapshot.Levels = levels;
+                // Without a version from the batch, the last acknowledged version is kept.
+                snapshot.Version = pending.NewVersion ?? LevelsVersion;
+                NormalizeLevelLimitViolation();
+                PublishLocalStateChanged();
+                // The flush is started on the thread pool so that nothing is awaited while the
+                // lock is held.
+                _ = Task.Run(Task () => FlushAsync(generation, account, false));
+            }
+        }
+
+        private bool CanApplyRestrictedServerPatch(
+            BraroroCloudConfigServerUpdateResponse<BraroroPriceLevelConfig> update,
+            long revision
+        )
+        {
+            // Patches are applied only for LEVELS with data and a new version, with a usable
+            // current snapshot whose version equals LevelsVersion, applied after the given
+            // revision, and not newer than the snapshot.
+            if (update.Section != BraroroCloudConfigSectionType.LEVELS ||
+                update.Data is not { Length: > 0 } ||
+                update.NewVersion == null ||
+                !CanUseRestrictedPriceLevelReply() ||
+                XNR9H2mnFip != LevelsVersion ||
+                rTy9HnsKXoj <= revision ||
+                update.NewVersion > XNR9H2mnFip)
+                return false;
+            foreach (var item in update.Data)
+            {
+                var settings = item.SettingsData;
+                if (settings == null)
+                    return false;
+                // These non-null assertions rely on CanUseRestrictedPriceLevelReply having checked
+                // that Levels is loaded.
+                var snapshotItem = Dd393RiZEPh!.Levels!.Find(x => x.Id == settings.Id);
+                // An empty id rejects the whole patch.
+                if (settings.Id == Guid.Empty)
+                    return false;
+                // A DELETE is accepted only if the level is already absent. ADD and UPDATE must
+                // match an existing snapshot level exactly.
+                if (item.Action == BraroroCloudConfigAction.DELETE)
+                {
+                    if (snapshotItem != null)
+                        return false;
+                }
+                else if (item.Action is not (BraroroCloudConfigAction.ADD or BraroroCloudConfigAction.UPDATE) ||
+                         snapshotItem == null ||
+                         !IsSameLevel(settings, snapshotItem))
+                    return false;
+            }
+            return true;
+        }
+
+        private static bool IsSameLevel(
+            BraroroPriceLevelConfig local,
+            BraroroPriceLevelConfig server
+        )
+        {
+            if (local.Timestamp != server.Timestamp ||
+                local.LevelDate != server.LevelDate ||
+                !string.Equals(local.Exchange, server.Exchange, StringComparison.Ordinal) ||
+                !string.Equals(local.Symbol, server.Symbol, StringComparison.Ordinal) ||
+                local.SymbolType != server.SymbolType ||
+                local.LevelType != server.LevelType ||
+                local.Color != server.Color ||
+                local.Width != server.Width ||
+                local.LineType != server.LineType ||
+                local.Repeatable != server.Repeatable ||
+                local.Triggered != server.Triggered)
+                return false;
+            // DrawingType and TriggerType are compared only when the local side sets them.
+            if (local.DrawingType.HasValue &&
+                local.DrawingType.Value != server.DrawingType.GetValueOrDefault())
+                return false;
+            if (local.TriggerType != default && local.TriggerType != server.TriggerType)
+                return false;
+            // A level without trigger prices never matches, even if both sides are empty.
+            if (local.TriggerPrices is not { Length: > 0 } ||
+                server.TriggerPrices == null ||
+                local.TriggerPrices.Length != server.TriggerPrices.Length)
+                return false;
+
+            // Trigger dates matter only for drawings with a non-default DrawingType.
+            var compareDates = local.DrawingType.GetValueOrDefault() != default;
+            for (var i = 0; i < local.TriggerPrices.Length; i++)
+            {
+                if (local.TriggerPrices[i].Price != server.TriggerPrices[i].Price ||
+                    compareDates && local.TriggerPrices[i].Date != server.TriggerPrices[i].Date)
+                    return false;
+            }
+            return true;
+        }
+
+        internal void InvalidateLimitsForServerUpdate(
+            BraroroCloudConfigServerUpdateResponse<BraroroPriceLevelConfig> update
+        )
+        {
+            if (update.Section != BraroroCloudConfigSectionType.LEVELS)
+                return;
+            var invalidate = false;
+            lock (WyN9Hwi48Qd)
+            {
+                var knownVersion = XNR9H2mnFip ?? LevelsVersion;
+                // An update already at the known version changes nothing.
+                if (update.NewVersion == knownVersion)
+                    return;
+                // The limits go stale when the patch does not chain from the known version, or
+                // when it touches unknown ids other than via ADD.
+                invalidate = knownVersion.HasValue && update.PrevVersion != knownVersion.Value;
+                foreach (var item in update.Data ?? [])
+                {
+                    if (item?.SettingsData == null || item.SettingsData.Id == Guid.Empty)
+                        invalidate = true;
+                    else if (Dd393RiZEPh?.Levels?.Find(
+                             x => x.Id == item.SettingsData.Id) == null &&
+                             item.Action != BraroroCloudConfigAction.ADD)
+                        invalidate = true;
+                }
+            }
+            if (invalidate)
+                v0A9H4ZUrd3.UserLimits.Invalidate();
+        }
+
+        internal void ApplyAckedVersion(
+            BraroroCloudConfigSectionType section,
+            long? newVersion
+        )
+        {
+            if (newVersion == null)
+                return;
+
+            if (section == BraroroCloudConfigSectionType.LEVELS)
+                lock (WyN9Hwi48Qd)
+                {
+                    // Max stops out-of-order acknowledgements from moving the version backwards. A
+                    // missing version counts as 0.
+                    LevelsVersion = Math.Max(LevelsVersion ?? 0, newVersion.Value);
+                    // The revision bump makes snapshot applications started before this
+                    // acknowledgement fail their revision check.
+                    xBG93lZRwoh++;
+                }
+        }
+
+        internal BraroroMultiEndpointApiClient GetApiClient()
+        {
+            using var _ = qgM9HpN64t9.EnterScope();
+            var account = GetCurrentAccount();
+            var proxy = v0A9H4ZUrd3.Proxy;
+            (string Host, int Port, string Login, string PasswordEncrypted)? proxySnapshot = proxy == null
+                ? null
+                : (
+                    proxy.Host,
+                    proxy.Port,
+                    proxy.Login,
+                    proxy.PasswordEncrypted
+                );
+
+            // The client is rebuilt when the account or any of the four proxy fields change. Tuple
+            // equality compares them field by field. The old client is disposed first.
+            if (c8M9HksqWqT == null ||
+                !string.Equals(DvS9HjNggCB, account, StringComparison.Ordinal) ||
+                FPk9HUWhZgf != proxySnapshot)
+            {
+                c8M9HksqWqT?.Dispose();
+                c8M9HksqWqT = xl79HogOuDb();
+                DvS9HjNggCB = account;
+                FPk9HUWhZgf = proxySnapshot;
+            }
+
+            return c8M9HksqWqT;
+        }
+
+        internal bool TryApplyLevelsSnapshot(
+            List<BraroroPriceLevelConfig> levels,
+            long? version,
+            long observedRevision
+        )
+        {
+            lock (WyN9Hwi48Qd)
+            {
+                // The apply is rejected on a stale observed revision, a null version, or any
+                // tracked level whose symbol is not allowed.
+                if (observedRevision != xBG93lZRwoh || version is null ||
+                    levels.Exists(level => BraroroUserLimits.IsTracked(level) &&
+                                           !SignalOptionsService.IsAllowedSymbol(level.SymbolType, level.Symbol)))
+                    return false;
+
+                LevelsVersion = version;
+                xBG93lZRwoh++;
+                // The revision at which the snapshot was applied is recorded, and restricted
+                // patches must carry an earlier revision.
+                rTy9HnsKXoj = xBG93lZRwoh;
+                Dd393RiZEPh ??= new BraroroCloudConfigFullSyncResult();
+                Dd393RiZEPh.Levels = levels;
+                XNR9H2mnFip = version;
+                cVx9HDdMltp = GetCurrentAccount();
+                // The patch is dropped if the revision moved or the snapshot object was replaced
+                // while the journal loaded. Merging onto a stale base would resurrect or lose
+                // levels.
+                fhQ9HWmGmUy = ye19HMuN7I4;
+                ApplyLevelTrackedCount();
+                PublishLocalStateChanged();
+                return true;
+            }
+        }
+
+        internal void InvalidateLevelsSnapshot([CallerMemberName] string caller = "")
+        {
+            lock (WyN9Hwi48Qd)
+            {
+                // Clearing the snapshot version disables restricted patches until a new snapshot
+                // is applied.
+                XNR9H2mnFip = null;
+                xBG93lZRwoh++;
+                PublishLocalStateChanged();
+            }
+        }
+
+        private BraroroCloudConfigReadyGate? GetReadyBootstrapGate()
+        {
+            lock (WyN9Hwi48Qd)
+                return ztF9HuYFhJn?.Completion.Task.IsCompleted == true
+                    ? ztF9HuYFhJn
+                    : null;
+        }
+
+        private Task<bool> CreatePriceLevelUploadTask(
+            BraroroCloudConfigSectionType sections,
+            int generation,
+            string account,
+            BraroroCloudConfigReadyGate? completedUpload,
+            string caller,
+            bool allowDisabledDeviceSync = false
+        )
+        {
+            // Only the LEVELS bit is handled here. Any other section completes immediately as
+            // success.
+            sections &= BraroroCloudConfigSectionType.LEVELS;
+            if (sections == 0)
+                return Task.FromResult(true);
+
+            BraroroCloudConfigReadyGate gate;
+            bool isOwner;
+            lock (WyN9Hwi48Qd)
+            {
+                if (!IsCurrent(generation, account))
+                    return Task.FromResult(false);
+                // A running gate for the same generation, account and sections is shared. A new
+                // one is created when the caller passes that gate in as already completed.
+                isOwner = ztF9HuYFhJn == null ||
+                          ztF9HuYFhJn.Generation != generation ||
+                          !string.Equals(ztF9HuYFhJn.Account, account, StringComparison.Ordinal) ||
+                          ztF9HuYFhJn.Sections != sections ||
+                          ReferenceEquals(ztF9HuYFhJn, completedUpload);
+                gate = isOwner
+                    ? new BraroroCloudConfigReadyGate(
+                        generation,
+                        account,
+                        sections,
+                        allowDisabledDeviceSync
+                    )
+                    : ztF9HuYFhJn!;
+                if (isOwner)
+                    ztF9HuYFhJn = gate;
+            }
+
+            // Only the creator of the gate publishes to it. Callers sharing it just await its
+            // completion.
+            if (isOwner)
+                _ = PublishOwnerReadyAsync(gate, caller);
+            return gate.Completion.Task;
+        }
+
+        private bool CanUseRestrictedPriceLevelReply() =>
+            XNR9H2mnFip.HasValue &&
+            Dd393RiZEPh?.Levels != null &&
+            IsCurrent(fhQ9HWmGmUy, cVx9HDdMltp);
+
+        private void ApplyLevelTrackedCount()
+        {
+            var tracked = 0;
+            var levels = Dd393RiZEPh?.Levels;
+            if (levels == null)
+                return;
+            foreach (var level in levels)
+                if (BraroroUserLimits.IsTracked(level))
+                    tracked++;
+            // Both the tracked count and the total level count are passed on.
+            v0A9H4ZUrd3.UserLimits.ApplyTrackedCount(tracked, levels.Count);
+        }
+    }
+}

@@ -1,0 +1,298 @@
+using MessagePack;
+using System.Collections.Concurrent;
+using System.Data.Common;
+using TradeApp.Core;
+using TradeApp.Core.Interfaces;
+using TradeApp.Core.Utils;
+using TradeApp.Models.Exceptions;
+using TradeApp.Models.Notification;
+using TradeApp.Models.TradingSystem;
+using TradeApp.Models.TradingSystem.Arguments;
+using TradeApp.Models.TradingSystem.Attributes;
+using TradeApp.Models.TradingSystem.Enums;
+using TradeApp.Models.TradingSystem.Exchanges.Aster.Enums;
+using TradeApp.Models.TradingSystem.Exchanges.Aster.JSON;
+using TradeApp.Models.TradingSystem.Exchanges.Aster.Mappers;
+using TradeApp.Models.TradingSystem.Exchanges.Aster.REST;
+using TradeApp.Models.TradingSystem.Exchanges.Aster.REST.Futures;
+using TradeApp.Models.TradingSystem.Exchanges.Aster.Socket.Futures;
+using TradeApp.Models.TradingSystem.Exchanges.Binance.REST;
+using TradeApp.Models.TradingSystem.Exchanges.Binance.Socket.Futures;
+using TradeApp.TradingSystem.Exchanges.Aster.Data;
+using TradeApp.TradingSystem.Interfaces;
+using TradeApp.TradingSystem.Interfaces.Data;
+using Braroro.Enums;
+
+namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
+{
+    internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByType
+    {
+        private void CB_AuthorizedEventHandler(AsterFuturesOrderMessage futuresOrderItem)
+        {
+            OrderUpdates? orderUpdate = AsterOrderMapper.ToOrderUpdate(futuresOrderItem.UpdateData, Exchange);
+
+            if (orderUpdate != null)
+            {
+                Owner.Account.Append(orderUpdate.Value.Order);
+                Owner.Account.Append(orderUpdate.Value.Trade, futuresOrderItem.UpdateData.OrderId.ToString(System.Globalization.CultureInfo.InvariantCulture), futuresOrderItem.UpdateData.ClientOrderId);
+
+                ProgramCore.BusService.SendMessage(this, TradingCore.TradingSystem, Owner.Account, GuidUtility.GenerateNotCryptoQualityGuid());
+
+                // Balances are refreshed only when the update carried a trade, since a plain order
+                // state change does not move assets.
+                if (orderUpdate.Value.Trade != null)
+                    UpdateAccountAssetsIfNeededAsync();
+            }
+        }
+
+        private void CB_ExchangeWebSocket_StatusChanged(object? sender, EventArgs e)
+        {
+            // While a connect or disconnect is in progress, socket status changes are ignored.
+            // This stops the transitional state from being overwritten.
+            if (Status == ConnectionStatus.Connecting || Status == ConnectionStatus.Disconnecting)
+                return;
+
+            if (GfdR69pfmTf == null) 
+                return;
+            
+            LastConnectionIssue = GfdR69pfmTf.LastConnectionIssue;
+            Status = GfdR69pfmTf.Status;
+        }
+
+        private void CB_ExchangeWebSocket_ConnectionIssueChanged(ExchangeWebSocket ws)
+        {
+            LastConnectionIssue = ws.LastConnectionIssue;
+        }
+
+        private void CallFuturesClosePosition(Order order, string senderID)
+        {
+            // Closing is forced to reduce-only, so the order can only shrink the position and
+            // never flip or enlarge it.
+            order.ReduceOnly = true;
+            PlaceNewOrderAsync(order, senderID);
+        }
+
+        private async Task LoadOrdersAsync(List<Order> orders, string senderID)
+        {
+            try
+            {
+                using var cancellationTokenSource = new CancellationTokenSource(ConnectionSetting.RequestTimeoutBetweenAccountInitializationCallTime);
+
+                var update = await Exchange.OrderDataProvider.GetOpenOrdersAsync(cancellationTokenSource);
+
+                // The timeout source is cancelled once the call has returned, so its timer does
+                // not keep running.
+                await cancellationTokenSource.CancelAsync();
+
+                if (update == null)
+                {
+                    ProgramCore.LogManager.Logging(
+                        notification: AppNotification.UpdateLoadRequestNullResponse,
+                        arguments: [Exchange.Type, SymbolType]);
+
+                    return;
+                }
+
+                // Only exchange orders whose client id matches one of the requested orders are
+                // kept. Orders placed elsewhere are ignored.
+                bool IsValid(AsterFuturesOrder order) =>
+                    orders.Select(x => x.ClientID).Contains(order.ClientOrderId);
+
+                var apiOrders = update.Where(IsValid).ToList();
+                var mappedOrders = LINQExtensions.Select(apiOrders, x => AsterOrderMapper.ToOrder(x, Exchange));
+                // Orders that fail to map, or are no longer Placed, are dropped from the load
+                // result.
+                var acmOrders = mappedOrders.Where(o => o != null && o.Status == OrderStatus.Placed).Select(o => o!).ToList();
+
+                ProgramCore.BusService.SendMessage(this, TradingCore.TradingSystem, new OrdersLoadResult(acmOrders, true), senderID);
+            }
+            catch (Exception ex)
+            {
+                ProgramCore.LogManager.Logging(
+                    notification: AppNotification.UnhandledException,
+                    arguments: ex);
+            }
+        }
+
+        private async Task<AsterInitializationResult> InitializeAsync(CancellationTokenSource? cancellationTokenSource = null)
+        {
+            cancellationTokenSource ??= new CancellationTokenSource(ConnectionSetting.RequestTimeoutBetweenAccountInitializationCallTime);
+
+            var account = await Exchange.AccountDataProvider.GetAccountInfoAsync(cancellationTokenSource);
+
+            if (account == null)
+                return AsterInitializationResult.FromFailed(AsterInitializationFailureType.NetworkError);
+
+            // After the open orders load, a pending restart is checked so that stale data is not
+            // applied.
+            var openOrders = await LoadWithRestartCheckAsync(cts => Exchange.OrderDataProvider.GetOpenOrdersAsync(cts), cancellationTokenSource);
+
+            if (openOrders == null)
+                return AsterInitializationResult.FromFailed(AsterInitializationFailureType.NetworkError);
+
+            await InitializeAccountSettingsSafeAsync(account, openOrders, cancellationTokenSource);
+
+            return AsterInitializationResult.FromSuccess(openOrders.Length);
+        }
+
+        private async Task InitializeAccountSettingsSafeAsync(AsterFuturesAccount account, AsterFuturesOrder[] openOrders, CancellationTokenSource? cancellationTokenSource = null)
+        {
+            var positions = new List<Position>();
+
+            foreach (var position in account.Positions)
+            {
+                var symbol = Exchange.SymbolStorage[position.Symbol, SymbolType.Future];
+
+                if (symbol == null)
+                    continue;
+
+                if (position.Leverage != null)
+                    Owner.Account.AddOrUpdateLeverage(symbol, null, null, position.Leverage.Value, false, LeverageSetupType.User);
+
+                Position? translatedPosition = position.ToPosition(Exchange);
+
+                if (translatedPosition == null)
+                    continue;
+
+                // The private stream is authorised again for each translated position, and any
+                // earlier listen key is released first. One failed authorisation aborts the whole
+                // initialisation through InitializeException.
+                var initialVerificationStatus = await VerifyListenKeyAsync(translatedPosition, cancellationTokenSource).ConfigureAwait(false);
+
+                if (!initialVerificationStatus)
+                    throw new InitializeException();
+
+                ThrowIfRestartInitialize();
+
+                positions.Add(translatedPosition);
+            }
+
+            // Auto-deleverage ranks are fetched only when at least one position survived mapping.
+            // This avoids a request when the account holds no tracked positions.
+            AsterAdlRank[]? assetSymbols = positions.Count == 0
+                ? null
+                : await GetAdlRanksAsync(cancellationTokenSource).ConfigureAwait(false);
+
+            // The risk tiers and each position's ADL level are updated under the same lock, so
+            // readers never see levels computed against a half-updated rank table.
+            if (assetSymbols != null)
+                lock (_locker)
+                {
+                    UpdateRiskTier(assetSymbols);
+
+                    foreach (var position in positions)
+                        if (position != null)
+                            position.AdlRiskLevel = GetAdlRiskLevel(_adlRanks, position);
+                }
+
+            // Positions and assets are appended only after ADL levels are set, so the account
+            // never publishes positions without a risk level when ranks were available.
+            Owner.Account.Append(positions);
+            Owner.Account.Append(account.Assets.Select(AsterAccountMapper.ToAsset));
+
+            foreach (var openOrder in openOrders)
+            {
+                Order? order = openOrder.ToOrder(Exchange);
+
+                if (order == null)
+                    continue;
+
+                // Stop-limit and take-profit orders start in a Loading modifying state, because
+                // their trigger details may still be incomplete after the open-orders snapshot.
+                if (order.Type == OrderType.StopLimit || order.Type == OrderType.TakeProfit)
+                    order.ModifyingStatus = OrderModifyingStatus.Loading;
+
+                Owner.Account.Append(order);
+            }
+
+            // A restart request raised during the loop or the ADL fetch is checked once more
+            // before initialisation is reported as finished.
+            ThrowIfRestartInitialize();
+        }
+
+        private async Task<bool> VerifyListenKeyAsync(Position position, CancellationTokenSource? cancellationTokenSource)
+        {
+            ProgramCore.LogManager.Logging(
+                    notification: AppNotification.ListenKeyAuthorizationStarted,
+                    arguments: [Exchange.Type, SymbolType]);
+
+            if (UserListenKey != null)
+                Exchange.Authorizer.RemoveListenKey(this);
+
+            UserListenKey = await Exchange.Authorizer.AuthorizeAsync(this).ConfigureAwait(false);
+
+            if (UserListenKey == null)
+            {
+                ProgramCore.LogManager.Logging(
+                    notification: AppNotification.ListenKeyAuthorizationFailed,
+                    arguments: [Exchange.Type, SymbolType]);
+
+                return false;
+            }
+
+            // Expiry is subscribed on each newly issued key so the stream can be re-authorised
+            // when the key lapses.
+            UserListenKey.OnExpired += UserListenKeyExpired;
+
+            ProgramCore.LogManager.Logging(
+                notification: AppNotification.ListenKeyAuthorizationAuthorized,
+                arguments: [Exchange.Type, SymbolType]);
+
+            return true;
+        }
+
+        private async Task<T> LoadWithRestartCheckAsync<T>(Func<CancellationTokenSource?, Task<T>> loadFunc, CancellationTokenSource? cancellationTokenSource = null)
+        {
+            var result = await loadFunc(cancellationTokenSource);
+
+            ThrowIfRestartInitialize();
+
+            return result;
+        }
+
+        private void ThrowIfRestartInitialize()
+        {
+            if (YPTR60sPGaU)
+                throw new RestartInitializeException();
+        }
+
+        private decimal? CalculateMaximumOrderValue(Symbol symbol, decimal leverage, decimal notionalTargetValue, bool isQuoteAsset)
+        {
+            decimal? markPrice;
+            // The live tick price is preferred, with the ticker's last price as a fallback. When
+            // neither exists no limit can be computed, so null is returned.
+            var lastTick = symbol.LastTick?.Price ?? symbol.LastTicker?.LastPrice;
+
+            if (lastTick == null)
+                return null;
+
+            markPrice = symbol.GetRealPrice(lastTick.Value);
+
+            // Requested order value before the tier cap: margin times leverage, so 100 at leverage
+            // 20 gives a notional of 2000.
+            var dusty = notionalTargetValue * leverage;
+
+            // With no tiers stored for the symbol, or an empty tier set, the uncapped leveraged
+            // value is returned without any bracket limit.
+            if (lvflzzd4AFG.TryGetValue(symbol, out var tier) && tier.Count > 0)
+            {
+                // Takes the first tier, in the collection's enumeration order, whose MaxLeverage
+                // is at least the requested leverage. When none qualifies, the last tier is used.
+                var brackets = tier.Values
+                    .Where(x => x.MaxLeverage >= leverage)
+                    .FirstOrDefault() ?? tier.Values.Last();
+
+                // Caps the notional at the chosen tier's limit. With 2000 requested and a cap of
+                // 1500, the result is 1500.
+                var res = Math.Min(dusty, brackets.NotionalCap);
+
+                // For a base-asset result the capped notional is divided by the price, so 1500 at
+                // a price of 30 gives 50. The result is in quote units only when isQuoteAsset is
+                // set.
+                return isQuoteAsset ? res : res / markPrice;
+            }
+
+            return isQuoteAsset ? dusty : dusty / markPrice;
+        }
+    }
+}

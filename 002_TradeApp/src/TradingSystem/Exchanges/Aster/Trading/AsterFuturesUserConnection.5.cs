@@ -1,0 +1,290 @@
+using System;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.RateLimiting;
+using System.Threading.Tasks;
+using TradeApp.Core;
+using TradeApp.Core.Exchanges;
+using TradeApp.Core.Interfaces;
+using TradeApp.Models.Exceptions;
+using TradeApp.Models.Notification;
+using TradeApp.Models.TradingSystem;
+using TradeApp.Models.TradingSystem.Exchanges.Aster.REST;
+using TradeApp.Models.TradingSystem.Exchanges.Aster.REST.Errors;
+using TradeApp.Models.TradingSystem.Exchanges.Aster.Trading;
+using TradeApp.Models.TradingSystem.Exchanges.Aster.WS;
+using TradeApp.Models.TradingSystem.Exchanges.Aster.WS.Enums;
+using TradeApp.Models.TradingSystem.Trading.Files;
+using TradeApp.Models.TradingSystem.Trading.Orders;
+using TradeApp.Models.TradingSystem.Trading.Trade;
+using TradeApp.TradingSystem.Exchanges.Aster.Core;
+using TradeApp.TradingSystem.Exchanges.Aster.Helper;
+using TradeApp.TradingSystem.Interfaces;
+using TradeApp.TradingSystem.Interfaces.Data;
+using TradeApp.TradingSystem.Managers;
+using TradeApp.TradingSystem.Mapper;
+using TradeApp.Utils;
+using Braroro.Enums;
+using Braroro.Utils;
+
+namespace TradeApp.TradingSystem.Exchanges.Aster.Trading;
+
+internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByType, IRestProvider, IAsyncDisposable, IAuthorizable, IBusSender
+{
+    public async Task DisconnectAsync()
+    {
+        await _semaphore.WaitAsync().ConfigureAwait(false);
+        try
+        {
+            await DisconnectCoreAsync().ConfigureAwait(false);
+        }
+        finally
+        {
+            _semaphore.Release();
+        }
+    }
+
+    /// <summary>
+    /// The caller holds _semaphore. Once disposed this does nothing, so a repeated disconnect
+    /// cannot stop the watcher or dispose REST twice.
+    /// </summary>
+    private async Task DisconnectCoreAsync()
+    {
+        if (_isDisposed)
+        {
+            return;
+        }
+
+        _isStopped = true;
+        await _reconnectWatcher.StopAsync().ConfigureAwait(false);
+
+        // Only a live or reconnecting connection is detached from the lifecycle and releases its
+        // listen key. Other states just close sockets and dispose REST, and Disabled becomes
+        // Disconnected.
+        switch (Status)
+        {
+            case ConnectionStatus.Connected:
+            case ConnectionStatus.Reconnecting:
+                {
+                    LastConnectionIssue = ConnectionIssueReason.User;
+                    Status = ConnectionStatus.Disconnecting;
+                    ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeDisconnecting, new object[] { SymbolType, Owner.Settings.Title, Owner.Type });
+
+                    Exchange.Lifecycle.Detach(this);
+
+                    await CloseAllSocketsAsync().ConfigureAwait(false);
+
+                    if (_listenKey is not null)
+                    {
+                        // The handler is unhooked before the key is removed so an expiry firing
+                        // during teardown cannot reach this connection.
+                        _listenKey.OnExpired -= this.OnListenKeyExpired;
+                        Exchange.Authorizer.RemoveListenKey(this);
+                    }
+
+                    _restService?.Dispose();
+                    Status = ConnectionStatus.Disconnected;
+                    ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeDisconnected, new object[] { SymbolType, Owner.Settings.Title, Owner.Type });
+                    break;
+                }
+            default:
+                {
+                    if (Status == ConnectionStatus.Disabled)
+                    {
+                        Status = ConnectionStatus.Disconnected;
+                    }
+                    await CloseAllSocketsAsync().ConfigureAwait(false);
+                    _restService?.Dispose();
+                    break;
+                }
+        }
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await _semaphore.WaitAsync().ConfigureAwait(false);
+        try
+        {
+            if (_isDisposed)
+            {
+                return;
+            }
+
+            // Disconnect runs while _semaphore is still held, which is why it calls the core
+            // method and not DisconnectAsync, since the semaphore is not re-entrant.
+            await DisconnectCoreAsync().ConfigureAwait(false);
+
+            lock (_lock)
+            {
+                // _lifetimeCts is cancelled, disposed and nulled inside _lock so that other code
+                // reading it under the same lock never gets a disposed source.
+                _lifetimeCts?.Cancel();
+                _lifetimeCts?.Dispose();
+                _lifetimeCts = null;
+            }
+
+            GC.SuppressFinalize(this);
+            // The flag is set last, so if disconnect throws, a later DisposeAsync can try again.
+            _isDisposed = true;
+        }
+        finally
+        {
+            _semaphore.Release();
+        }
+    }
+
+    /// <summary>
+    /// Runs without taking _semaphore, unlike DisconnectAsync and DisposeAsync, so a connect can
+    /// overlap a disconnect or dispose. Returns true when futures are switched off for this
+    /// exchange, with Status set to None; false means a failed or cancelled attempt.
+    /// </summary>
+    public async Task<bool> ConnectAsync(CancellationTokenSource? cancellationTokenSource)
+    {
+        if (_isDisposed)
+        {
+            return false;
+        }
+
+        // Stopping the reconnect watcher first keeps it from starting its own reconnect while this
+        // attempt rebuilds the REST service.
+        _isStopped = true;
+        await _reconnectWatcher.StopAsync().ConfigureAwait(false);
+        if (TradingCore.ExchangeStorage[Owner.Type].IsConnectFutures == false)
+        {
+            Status = ConnectionStatus.None;
+            return true;
+        }
+
+        try
+        {
+            Status = ConnectionStatus.Connecting;
+            _isStopped = false;
+            CancellationToken? ct = cancellationTokenSource?.Token;
+            ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeConnecting, new object[] { SymbolType, Owner.Settings.Title, Owner.Type });
+
+            _restService?.Dispose();
+
+            HttpClient client = HttpUtility.Create(Uri, Exchange.Proxy);
+            ISignatureService? service = null;
+
+            service = new AsterPublicWalletSignatureService(Owner.Settings.Credential.APISecret);
+
+            _restService = new AsterWalletRestService(
+                client,
+                Owner.Settings.Credential.PublicWallet,
+                apiKey: Owner.Settings.Credential.APIKey,
+                SymbolType.Future,
+                service,
+                Exchange.Proxy is not null || Uri != null);
+
+			// With a custom Uri the connection returns true right after the REST client is built.
+			// Server time, account, risk tiers, sockets and account data are skipped, and Status
+			// stays Connecting.
+			if (Uri != null)
+			{
+				return true;
+			}
+
+            // Each step folds into success with &=, so one failed step leaves it false. The check
+            // after each step can then stop the sequence before the next request is sent.
+            bool success = !(await GetServerTimeAsync(cancellationTokenSource).ConfigureAwait(false)).IsEmpty();
+            BaseRootUserConnection.ThrowIfCancellationRequested(ct, success);
+            success &= await LoadAccountInfoAsync(cancellationTokenSource).ConfigureAwait(false);
+
+            BaseRootUserConnection.ThrowIfCancellationRequested(ct, success);
+
+            // A non-trading account only produces a toast and a log entry. It does not end the
+            // connect sequence.
+            if (AccountCanTrade == false)
+            {
+                ProgramCore.Notifier.PublishToast(AppNotification.InvalidAccountStatus, Owner.Settings.Title);
+                ProgramCore.LogManager.Logging(AppNotification.InvalidAccountStatus, new object[] { SymbolType, Owner.Type, Owner.Settings.Title });
+            }
+
+            success &= await LoadRiskTiersAsync(cancellationTokenSource).ConfigureAwait(false);
+            BaseRootUserConnection.ThrowIfCancellationRequested(ct, success);
+
+            success &= await InitializeSocketAsync(cancellationTokenSource).ConfigureAwait(false);
+            BaseRootUserConnection.ThrowIfCancellationRequested(ct, success);
+
+            success &= await InitializeAccountAsync(cancellationTokenSource).ConfigureAwait(false);
+            BaseRootUserConnection.ThrowIfCancellationRequested(ct, success);
+
+            if (success)
+            {
+                Status = ConnectionStatus.Connected;
+                Exchange.Lifecycle.Attach(this);
+                ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeConnected, new object[] { SymbolType, Owner.Settings.Title, Owner.Type });
+            }
+            else
+            {
+                // A false result from any step ends up here, so it is logged and reported as
+                // ConnectionLost rather than AppIssue.
+                throw new ConnectionLostException();
+            }
+            return success;
+        }
+        catch (OperationCanceledException)
+        {
+            LastConnectionIssue = ConnectionIssueReason.User;
+            Status = ConnectionStatus.Disconnecting;
+            // Passing through Disconnecting before Disconnected matches the order a normal
+            // disconnect uses, for anything that reacts to Status changes.
+            Status = ConnectionStatus.Disconnected;
+            return false;
+        }
+        catch (ConnectionLostException)
+        {
+            LastConnectionIssue = ConnectionIssueReason.ConnectionLost;
+            Status = ConnectionStatus.Disconnecting;
+            Status = ConnectionStatus.Disconnected;
+            ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeCantConnect, new object[] { Owner.Type, SymbolType, Owner.Settings.Title });
+            return false;
+        }
+        catch (Exception ex)
+        {
+            LastConnectionIssue = ConnectionIssueReason.AppIssue;
+            Status = ConnectionStatus.Disconnecting;
+            Status = ConnectionStatus.Disconnected;
+            ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeCantConnect, new object[] { Owner.Type, SymbolType, Owner.Settings.Title }, ex);
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// Returns null when the REST service is missing or disposed, or when the request fails.
+    /// Failures are reported here and not thrown.
+    /// </summary>
+    private async Task<string?> GetUserListenKey()
+    {
+        if (_restService is null || _restService.IsDisposed == true)
+        {
+            return null;
+        }
+        // The 120 second token covers the whole request, separate from the 45000 value passed with
+        // the signed call.
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(120));
+        
+        try
+        {
+            var resp = await _restService
+                .SendSignedAsync<AsterListenKey>(
+                    "/fapi/v3/listenKey",
+                    HttpMethod.Post,
+                    SyncDateTime,
+                    45000,
+                    cts.Token)
+                .ConfigureAwait(false);
+            return resp.ListenKey;
+        }
+        catch (DefaultRestException restException)
+        {
+            restException.ProcessException(ExchangeType, SymbolType, this);
+        }
+        catch (Exception ex)
+        {
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeCreateListenKeyFailed, new object[] { Owner.Type, SymbolType, Owner.Settings.Title }, ex);
+        }
+        return null;
+    }
+}

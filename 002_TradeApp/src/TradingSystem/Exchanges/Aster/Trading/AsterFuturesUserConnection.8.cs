@@ -1,0 +1,358 @@
+using Enums.NET;
+using Newtonsoft.Json;
+using System;
+using System.Buffers;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Net.Http;
+using System.Reactive.Linq;
+using System.Threading;
+using System.Threading.RateLimiting;
+using System.Threading.Tasks;
+using TradeApp.Core;
+using TradeApp.Core.Interfaces;
+using TradeApp.Core.ProgramCore;
+using TradeApp.Models.Exchanges.CandleStorage;
+using TradeApp.Models.Notification;
+using TradeApp.Models.Settings;
+using TradeApp.Models.TradingSystem;
+using TradeApp.Models.TradingSystem.Enums;
+using TradeApp.Models.TradingSystem.Exchanges;
+using TradeApp.Models.TradingSystem.Exchanges.Aster.REST;
+using TradeApp.Models.TradingSystem.Exchanges.Aster.REST.Futures;
+using TradeApp.Models.TradingSystem.Exchanges.Aster.REST.Requests;
+using TradeApp.Models.TradingSystem.Exchanges.Aster.WebSocket.Dtos;
+using TradeApp.Models.TradingSystem.Exchanges.Service;
+using TradeApp.Models.TradingSystem.Exchanges.WebSocket;
+using TradeApp.TradingSystem.Exchanges.Aster.WebSocket;
+using TradeApp.TradingSystem.Interfaces;
+using Braroro.Enums;
+using Braroro.gRPC.Contracts.ExchangeConnector;
+using Braroro.gRPC.Contracts.ExchangeService;
+
+namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
+{
+    internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByType, IRestProvider, IAsyncDisposable, IAuthorizable, IBusSender
+    {
+        public async Task CancellAllOpenOrdersAsync(List<Order> modifiedOrders, string senderID)
+        {
+            var ordersDistinctBySymbol = new List<Order>(5);
+
+            foreach (var order in modifiedOrders)
+            {
+                // Only Limit, StopLimit and StopMarket orders are collected; orders of any other
+                // type are skipped and never cancelled here.
+                switch (order.Type)
+                {
+                    case OrderType.Limit:
+                    case OrderType.StopLimit:
+                    case OrderType.StopMarket:
+                        // Orders are sent in batches of at most five: the sixth cancellable order
+                        // flushes the current five before it is added, so ten orders go out as two
+                        // batches of five.
+                        if (ordersDistinctBySymbol.Count == 5)
+                        {
+                            await CancelOrdersAsync(ordersDistinctBySymbol, senderID).ConfigureAwait(false);
+
+                            // Removal runs without being awaited, so the next batch can start
+                            // before the local list reflects the previous one.
+                            _ = RemoveCanceledOrdersAsync(ordersDistinctBySymbol, senderID).ConfigureAwait(false);
+
+                            // A 100 ms pause between full batches spaces out the cancel requests,
+                            // so twenty orders add about 300 ms of waiting.
+                            await Task.Delay(100).ConfigureAwait(false);
+
+                            // A fresh list is needed because the removal started above may still
+                            // be reading the old one.
+                            ordersDistinctBySymbol = new List<Order>(5);
+                        }
+
+                        ordersDistinctBySymbol.Add(order);
+                        break;
+                }
+            }
+
+            // Sends the last partial batch; with an empty input or no cancellable orders nothing
+            // is sent.
+            if (ordersDistinctBySymbol.Count > 0)
+            {
+                await CancelOrdersAsync(ordersDistinctBySymbol, senderID).ConfigureAwait(false);
+                _ = RemoveCanceledOrdersAsync(ordersDistinctBySymbol, senderID).ConfigureAwait(false);
+            }
+
+            // Assets are refreshed even when no order was cancelled, and the call is not awaited.
+            _ = UpdateAssetsAsync().ConfigureAwait(false);
+        }
+
+        public async Task<long?> PingAsync(bool isLoggable)
+        {
+            if (_httpClient == null || _httpClient.IsDisposed)
+            {
+                return null;
+            }
+
+            try
+            {
+                using var pingCts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+
+                var pingSw = Stopwatch.StartNew();
+
+                await _httpClient
+                    .SendPublicAsync<dynamic>("/fapi/v3/ping", HttpMethod.Get, pingCts.Token)
+                    .ConfigureAwait(false);
+
+                pingSw.Stop();
+
+                // A successful ping clears any ban state recorded by an earlier -1003 response.
+                BannedUntil = null;
+                IsBanned = false;
+
+                return pingSw.ElapsedMilliseconds;
+            }
+            catch (DefaultRestException drexc)
+            {
+                // Code -1003 marks the ban case; the ban is recorded only on the first such error
+                // so a later ping does not overwrite the existing BannedUntil.
+                if (drexc.ApiException?.Code == -1003)
+                {
+                    if (!IsBanned)
+                    {
+                        drexc.ProcessException(ExchangeType, SymbolType, this, null, null, null, null, out var bannedUntil);
+
+                        BannedUntil = bannedUntil;
+                        IsBanned = true;
+                    }
+                }
+                else if (drexc.ApiException?.Code != -1099)
+                {
+                    _ = drexc.ProcessException(ExchangeType, SymbolType, this, null, null, null, null, out _);
+                }
+            }
+            catch (Exception exc)
+            {
+                if (isLoggable)
+                {
+                    LogManager.Logging(AppNotification.ExchangePingFailed, new object[] { Owner.Type, SymbolType, Owner.Settings.Title }, exc);
+                }
+            }
+
+            // Null means the latency is unknown, whether from a ban, an API error or any other
+            // failure.
+            return null;
+        }
+
+        public async Task<bool> PingListenKeyAsync(string listenKey)
+        {
+            if (_httpClient == null || _httpClient.IsDisposed)
+            {
+                return false;
+            }
+
+            try
+            {
+                using var pingCts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+
+                await _httpClient
+                    .SendSignedAsync<dynamic>("/fapi/v3/listenKey", HttpMethod.Put, SyncDateTime, 45000, pingCts.Token, new Dictionary<string, object>(StringComparer.Ordinal) { { "listenKey", listenKey } })
+                    .ConfigureAwait(false);
+
+                return true;
+            }
+            catch (DefaultRestException drexc)
+            {
+                LogManager.Logging(AppNotification.ExchangePingListenKeyFailed, new object[] { Owner.Type, SymbolType, Owner.Settings.Title }, drexc);
+
+                // On an API error the key is treated as lost: after a new authorization the
+                // private socket reconnects with the new listen key, and true is returned only
+                // when that reconnect was started.
+                if (await AuthorizeAsync().ConfigureAwait(false))
+                {
+                    if (_wsPrivate is ExchangeWebSocket wsPrivate && _listenKey?.Key is string newListenKey)
+                    {
+                        await wsPrivate.ReconnectAsync(ConnectionIssueReason.ListenKeyExpired, $"wss://fstream.asterdex.com/ws/{newListenKey}").ConfigureAwait(false);
+                        return true;
+                    }
+                }
+            }
+            catch (Exception exc)
+            {
+                LogManager.Logging(AppNotification.ExchangePingListenKeyFailed, new object[] { Owner.Type, SymbolType, Owner.Settings.Title }, exc);
+            }
+
+            return false;
+        }
+
+        public async Task PlaceNewOrderAsync(Order order, string? senderID)
+        {
+            if (_httpClient == null || _httpClient.IsDisposed)
+            {
+                LogManager.Logging(AppNotification.RestServiceDisposed, "Aster.Futures.PlaceNewOrder");
+                return;
+            }
+
+            Dictionary<string, object>? query = null;
+            Stopwatch? sw = null;
+
+            try
+            {
+                query = GeneratePlaceOrderQuery(order, Owner.Settings.Credential.APIKey, false, Owner.Settings.ConnectionType == UserConnectionType.Wallet);
+
+                sw = Stopwatch.StartNew();
+
+                using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+                var response = await _httpClient.SendSignedAsync<AsterOrder>("/fapi/v3/order", HttpMethod.Post, SyncDateTime, timeoutMS: 45000, cts.Token, query).ConfigureAwait(false);
+
+                sw.Stop();
+
+                order.Ping = (uint?)sw.ElapsedMilliseconds;
+
+                PlaceNewOrderEvent?.Invoke(this, new OrderPlacedEventArgs(response.OrderID, response.ClientOrderID));
+
+                await UpdateAssetsAsync().ConfigureAwait(false);
+            }
+            catch (DefaultRestException exc)
+            {
+                sw?.Stop();
+
+                order.Ping = (uint?)(sw?.ElapsedMilliseconds ?? 0);
+
+                // When the error calls for fewer requests, the order is rescheduled, and the
+                // position flag and open-order status event below are skipped.
+                if (CheckIfNeedReduceRequest(order, Owner.Account, exc.ApiException?.Code ?? -1))
+                {
+                    _ = exc.ProcessException(ExchangeType, SymbolType, this, senderID, order.Symbol, order, query, out _);
+
+                    // Reduce the number of requests
+                    _ = ScheduleRestRequest(order, senderID);
+
+                    return;
+                }
+
+                // A failed placement leaves the position open, so its closing flag is reset so
+                // that it can be closed again.
+                if (order.Position != null)
+                {
+                    order.Position.IsClosing = false;
+                }
+
+                AddOpenOrderStatusEvent?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+
+                _ = exc.ProcessException(ExchangeType, SymbolType, this, senderID, order.Symbol, order, query, out _);
+            }
+            catch (Exception exc)
+            {
+                sw?.Stop();
+
+                order.Ping = (uint?)(sw?.ElapsedMilliseconds ?? 0);
+
+                if (order.Position != null)
+                {
+                    order.Position.IsClosing = false;
+                }
+
+                AddOpenOrderStatusEvent?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+
+                LogManager.Logging(AppNotification.ExchangePlaceOrderFailed, new object[] { Owner.Type, Owner.Settings.Title, order }, exc);
+            }
+            finally
+            {
+                sw?.Stop();
+
+                order.Ping = (uint?)(sw?.ElapsedMilliseconds ?? 0);
+            }
+        }
+
+        public async Task PlaceModifyOrdersAsync(List<Order> orders, string senderID)
+        {
+            if (_httpClient == null || _httpClient.IsDisposed)
+            {
+                LogManager.Logging(AppNotification.RestServiceDisposed, "Aster.Futures.ModifyOrders");
+                return;
+            }
+
+            if (orders.Count == 0)
+            {
+                return;
+            }
+
+            Stopwatch? sw = null;
+            Dictionary<string, object>? query = null;
+
+            try
+            {
+                sw = Stopwatch.StartNew();
+
+                // The copy is serialized instead of the caller's list, so a change to the list
+                // during the request does not alter the payload.
+                var ordersArray = new Order[orders.Count];
+                orders.CopyTo(ordersArray, 0);
+
+                query = new Dictionary<string, object>(3, StringComparer.Ordinal)
+                {
+                    { "orders", JsonConvert.SerializeObject(ordersArray.Select(o =>
+                        {
+                            var od = new AsterFuturesModifyOrder
+                            {
+                                Symbol = o.Symbol.Title,
+                                Quantity = o.Symbol.GetRoundVolume(Math.Abs(o.Quantity)),
+                                Price = o.Symbol.GetRoundPrice(o.PriceTarget!.Value),
+                                Side = o.Side,
+                            };
+
+                            // Retail connections identify each order by its client ID, and every
+                            // other connection type uses the exchange order ID.
+                            if (Owner.Settings.ConnectionType == UserConnectionType.Retail)
+                            {
+                                od.ClientOrderID = o.ClientID!;
+                            }
+                            else
+                            {
+                                od.OrderID = o.ExchangeOrderID;
+                            }
+
+                            return od;
+                        }
+                    ).ToArray())}
+                };
+
+                using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+
+                var response = await _httpClient
+                    .SendSignedAsync<AsterFuturesModifyOrder[]>("/fapi/v3/batchOrders", HttpMethod.Put, SyncDateTime, 45000, cts.Token, query)
+                    .ConfigureAwait(false);
+
+                sw.Stop();
+            }
+            catch (DefaultRestException exc)
+            {
+                sw?.Stop();
+
+                // A failed batch is handled order by order: orders that need fewer requests are
+                // rescheduled, and the rest are logged individually.
+                foreach (var o in orders)
+                {
+                    if (CheckIfNeedReduceRequest(o, Owner.Account, exc.ApiException?.Code ?? -1))
+                    {
+                        ScheduleRestRequest(o, senderID);
+                    }
+                    else
+                    {
+                        ProgramCore.LogManager.Logging(AppNotification.ExchangeModifyOrders, new object[] { ExchangeType, SymbolType, o }, exc);
+                    }
+                }
+
+                _ = exc.ProcessException(ExchangeType, SymbolType, this, senderID, null, null, query, out _);
+            }
+            catch (Exception exc)
+            {
+                sw?.Stop();
+
+                // The general failure is logged against the first order only, which is safe
+                // because an empty list returned earlier.
+                ProgramCore.LogManager.Logging(AppNotification.ExchangeModifyOrders, new object[] { ExchangeType, SymbolType, orders.First() }, exc);
+            }
+        }
+    }
+}

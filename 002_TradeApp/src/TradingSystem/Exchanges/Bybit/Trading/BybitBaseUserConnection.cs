@@ -1,0 +1,312 @@
+using System.Collections.Concurrent;
+using System.Net.Http;
+using System.Runtime.Serialization;
+using TradeApp.Core;
+using TradeApp.Core.Interfaces;
+using TradeApp.Core.Net;
+using TradeApp.Core.Utils;
+using TradeApp.Models.TradingSystem;
+using TradeApp.Models.TradingSystem.Enums;
+using TradeApp.Models.TradingSystem.Exchanges.Bybit.Enums;
+using TradeApp.Models.TradingSystem.Exchanges.Bybit.REST;
+using TradeApp.TradingSystem.Interfaces;
+using Braroro.Enums;
+
+namespace TradeApp.TradingSystem.Exchanges.Bybit.Trading;
+
+internal abstract partial class BybitBaseUserConnection
+    : IExchangeUserConnectionByType, IRestProvider, IAsyncDisposable, ISecureConnection, IBusSender
+{
+    private readonly IExchangeUserConnection _owner;
+
+    private readonly HttpMessageHandler _handler;
+
+    /// <summary>
+    /// Trades are kept per symbol with ordinal keys, so symbol names differing only in case are
+    /// separate entries.
+    /// </summary>
+    private readonly ConcurrentDictionary<string, List<Trade>> _tradesBySymbol = new(StringComparer.Ordinal);
+
+    /// <summary>
+    /// Topics for the private user data stream: positions, executions, orders and wallet balances.
+    /// </summary>
+    private readonly List<string> _userStreamTopics =
+    [
+        "position",
+        "execution",
+        "order",
+        "wallet"
+    ];
+
+    private readonly Lock _syncLock = new Lock();
+
+    /// <summary>
+    /// Allows only one holder at a time, serializing the async sections that take it.
+    /// </summary>
+    private readonly SemaphoreSlim _semaphore = new SemaphoreSlim(1, 1);
+
+    private IRestService _restService;
+
+    private ExchangeWebSocket _socketUserStream;
+
+    private TradeApp.Core.Net.WebSocketState _socketState;
+
+    private bool _isPingLimitExceeded;
+
+    private ConnectionStatus _status = ConnectionStatus.Disconnected;
+
+    private bool _isRotten;
+
+    private bool _wasConnected;
+
+    private bool _isInitialized;
+
+    private ISignatureService _signatureService;
+
+    private BybitLocationZone _locationZone;
+
+    private CancellationTokenSource _reconnectCancellation;
+
+    private readonly TimeSpan? _socketUserStreamResponseTimeout = TimeSpan.FromSeconds(20.0);
+
+    /// <summary>
+    /// Fee rates are looked up by symbol with ordinal comparison; the initial capacity of 512 only
+    /// sizes the table up front.
+    /// </summary>
+    private Dictionary<string, BybitFeeRate> _feeRates = new Dictionary<string, BybitFeeRate>(512,
+        StringComparer.Ordinal);
+
+    private volatile bool _isConnecting;
+
+    private volatile bool _isSynchronizing;
+
+    private bool _isUnmatchedIp;
+
+    public abstract SymbolType SymbolType { get; }
+
+    public abstract int MaxBatchModifyOrdersCount { get; }
+
+    protected abstract BybitCategory BybitCategory { get; }
+
+    protected BybitBaseUserConnection(IExchangeUserConnection owner, HttpMessageHandler handler = null)
+    {
+        _owner = owner;
+        _handler = handler;
+    }
+
+    public event EventHandler<OrderPlacedEventArgs> OnOrderPlaced;
+
+    public event EventHandler<EventArgs> OnStatusChanged;
+
+    public event EventHandler<OrderIdInfo> OnOrderPlacedError;
+
+    public event EventHandler<OrderCancelledEventArgs> OnOrderCancelled;
+
+    public event EventHandler<OrderIdInfo> OnOrderCancelledError;
+
+    public event EventHandler<OrdersCancelledEventArgs> OnOrdersCancelled;
+
+    public ConnectionStatus Status
+    {
+        get => _status;
+        protected set
+        {
+            // Setting the same status again is a no-op, so no bus message or event is repeated.
+            if (value == _status)
+            {
+                return;
+            }
+
+            // Leaving Connected marks the link as having been connected once; only after that do
+            // later Disconnected or Connected values trigger clearing or restoring.
+            if (_status == ConnectionStatus.Connected)
+            {
+                _wasConnected = true;
+            }
+            else
+            {
+                if (_wasConnected)
+                {
+                    if (value == ConnectionStatus.Disconnected)
+                    {
+                        // Cancelling any pending reconnect before clearing account data stops a
+                        // restore from repopulating the account after it was wiped for this symbol
+                        // type.
+                        using (_syncLock.EnterScope())
+                        {
+                            _reconnectCancellation?.Cancel();
+                        }
+                        // After an established connection drops to Disconnected, account data for
+                        // this symbol type is cleared and the connection must be initialized again
+                        // before use.
+                        Owner.Account.ClearAccount(SymbolType);
+                        _isInitialized = false;
+                    }
+
+                    if (value == ConnectionStatus.Connected)
+                    {
+                        // Returning to Connected after a drop is not published here: the method
+                        // returns before the bus message, the field update and OnStatusChanged, so
+                        // the stored status stays unchanged while the restore task runs unawaited.
+                        RestoreAfterReconnectAsync().ConfigureAwait(continueOnCapturedContext: false);
+                        return;
+                    }
+                }
+                else if (value == ConnectionStatus.Connected)
+                {
+                    // On a first connection any leftover reconnect token is cancelled, disposed
+                    // and dropped under the lock, so a later reconnect starts with a fresh source.
+                    using (_syncLock.EnterScope())
+                    {
+                        _reconnectCancellation?.Cancel();
+                        _reconnectCancellation?.Dispose();
+                        _reconnectCancellation = null;
+                    }
+                }
+            }
+
+            // The bus message goes out before the field is updated, so bus subscribers reading
+            // Status at that point still see the previous value, while OnStatusChanged handlers
+            // see the new one.
+            ProgramCore.BusService.SendMessage(this, TradingCore.TradingSystem, value, GuidUtility.GenerateNotCryptoQualityGuid());
+            _status = value;
+            OnStatusChanged?.Invoke(this, EventArgs.Empty);
+        }
+    }
+
+    public ConnectionIssueReason? LastConnectionIssue { get; protected set; }
+
+    public virtual RiskTiersLoadStatus RiskTiersLoadStatus { get; protected set; }
+
+    public SyncDateTime SyncDateTime { get; private set; }
+
+    public string BaseURL => DefaultBaseUrl;
+
+    [IgnoreDataMember]
+    public ExchangeType ExchangeType => Owner.Type;
+
+    [IgnoreDataMember]
+    public bool AccountCanTrade { get; private set; }
+
+    [IgnoreDataMember]
+    public bool IsRotten
+    {
+        get => _isRotten;
+        set
+        {
+            if (_isRotten == value)
+            {
+                return;
+            }
+
+            _isRotten = value;
+            // A rotten link reports ConnectionLost and shows Reconnecting; clearing the flag drops
+            // the reason and takes the user stream's own status, or Disconnected when there is no
+            // stream.
+            LastConnectionIssue = (IsRotten ? new ConnectionIssueReason?(ConnectionIssueReason.ConnectionLost) : null);
+            Status = (IsRotten
+                ? ConnectionStatus.Reconnecting
+                : SocketUserStream?.Status ?? ConnectionStatus.Disconnected);
+        }
+    }
+
+    public DateTime? BannedUntil { get; set; }
+
+    protected IExchangeUserConnection Owner => _owner;
+
+    protected HttpMessageHandler Handler => _handler;
+
+    protected IRestService RestService
+    {
+        get => _restService;
+        private set => _restService = value;
+    }
+
+    protected ExchangeWebSocket SocketUserStream
+    {
+        get => _socketUserStream;
+        set => _socketUserStream = value;
+    }
+
+    [IgnoreDataMember]
+    protected IExchange Exchange => TradingCore.ExchangeStorage[Owner.Type];
+
+    protected ISignatureService SignatureService
+    {
+        get => _signatureService;
+        private set => _signatureService = value;
+    }
+
+    protected TimeSpan? SocketUserStreamResponseTimeout => _socketUserStreamResponseTimeout;
+
+    protected Dictionary<string, BybitFeeRate> FeeRates
+    {
+        get => _feeRates;
+        set => _feeRates = value;
+    }
+
+    /// <summary>
+    /// The REST base address follows the selected location zone, so changing the zone changes where
+    /// requests go.
+    /// </summary>
+    protected string DefaultBaseUrl => BybitConsts.GetRestUrl(_locationZone);
+
+    protected bool IsUmatchedIp
+    {
+        get => _isUnmatchedIp;
+        set => _isUnmatchedIp = value;
+    }
+
+    /// <summary>
+    /// Each subclass serves exactly one symbol type.
+    /// </summary>
+    public bool IsSupportType(SymbolType type)
+    {
+        return type == SymbolType;
+    }
+
+    /// <summary>
+    /// Always reports success without loading anything; assets come through other paths.
+    /// </summary>
+    public Task<bool> UpdateAssetsAsync()
+    {
+        return Task.FromResult(result: true);
+    }
+
+    public bool IsSupportOrder(Order order)
+    {
+        return true;
+    }
+
+    public abstract Task CancelOrdersAsync(List<Order> orders, string senderID);
+
+    public abstract Task ModifyOrdersAsync(List<Order> modifiedOrders, List<Order> originalOrders, string senderID, Guid chainID);
+
+    public virtual Task<bool> SetLeverageAsync(Symbol symbol, object leverage, CancellationTokenSource cancellationTokenSource = null)
+    {
+        return Task.FromResult(result: false);
+    }
+
+    public abstract decimal? GetMaxPurchasingPower(Symbol symbol, decimal? leverage);
+
+    public virtual decimal? GetMaxPositionByLeverage(Symbol symbol, decimal targetLeverage)
+    {
+        return null;
+    }
+
+    public virtual Task<bool> LoadRiskTiersAsync(Symbol symbol, CancellationTokenSource cancellationTokenSource = null)
+    {
+        return Task.FromResult(result: true);
+    }
+
+    public virtual Task<bool> LoadCurrentLeverageAsync(Symbol symbol, CancellationTokenSource cancellationTokenSource = null)
+    {
+        return Task.FromResult(result: true);
+    }
+
+    protected abstract Task<List<BybitPosition>> LoadPositionsAsync(CancellationTokenSource cancellationTokenSource = null);
+
+    protected abstract Task<List<BybitOrder>> LoadOpenOrdersAsync(CancellationTokenSource cancellationTokenSource = null);
+
+    protected abstract Task<BybitRestMaxtrixResponse<BybitUserTrade>> LoadSymbolTradesAsync(Symbol symbol, string cursor = null, CancellationTokenSource cancellationTokenSource = null);
+}

@@ -1,0 +1,275 @@
+using System.Diagnostics;
+using System.Text;
+using TradeApp.Core.Http;
+using CommunityToolkit.HighPerformance.Buffers;
+using TradeApp.Core;
+using TradeApp.Core.Interfaces;
+using TradeApp.Core.ProgramCore;
+using TradeApp.Core.Utils;
+using TradeApp.Models;
+using TradeApp.Models.Exceptions;
+using TradeApp.Models.Messages.Messages.Markets;
+using TradeApp.Models.Messages.Messages.Markets.Trades.Order.CancelOrder;
+using TradeApp.Models.Messages.Messages.Markets.Trades.Order.CreateOrder;
+using TradeApp.Models.Messages.Messages.Markets.Trades.Order.ModifyOrder;
+using TradeApp.Models.Messages.Messages.Markets.Trades.Position.SetUpLeverage;
+using TradeApp.Models.Notification;
+using TradeApp.Models.TradingSystem;
+using TradeApp.Models.TradingSystem.Enums;
+using TradeApp.Models.TradingSystem.Exchanges.GateIo;
+using TradeApp.Models.TradingSystem.Exchanges.GateIo.Enums;
+using TradeApp.Models.TradingSystem.Exchanges.GateIo.Http;
+using TradeApp.Models.TradingSystem.Exchanges.GateIo.Mappers;
+using TradeApp.Models.TradingSystem.Exchanges.GateIo.REST.Futures;
+using TradeApp.Models.TradingSystem.Exchanges.GateIo.WS.Futures;
+using TradeApp.Models.TradingSystem.Interfaces;
+using TradeApp.TradingSystem.Interfaces;
+using TradeApp.TradingSystem.Exchanges.GateIo.Trading.Responses;
+using Braroro.Enums;
+using Braroro.Settings.Archive.Interfaces;
+using Position = TradeApp.Models.TradingSystem.Position;
+
+namespace TradeApp.TradingSystem.Exchanges.GateIo.Trading;
+
+internal sealed partial class GateIoFuturesUserConnection(
+    ExchangeConnection exchange,
+    StateController stateController,
+    Wallet wallet,
+    IArchiveFile archiveFile,
+    bool dustMode)
+    : IExchangeUserConnectionByType, IRestProvider, IAsyncDisposable, IBusSender
+{
+    /// <summary>
+    /// Выполнить полную инициализацию состояния аккаунта для Futures:
+    /// сбросить кэш плечей, загрузить открытые позиции (вместе с параметрами плеча),
+    /// добавить активы и все текущие активные ордера (обычные и trigger/stop).
+    /// </summary>
+    public async Task InitAccountAsync(
+        List<GateIoFuturesPosition> positions,
+        CancellationTokenSource cancellationTokenSource,
+        List<GateIoFuturesAccount> accounts,
+        List<GateIoFuturesOrder> openOrders,
+        List<GateIoFuturesTriggerOrder<GateIoFuturesTriggerOrderInitialRest>> triggerOrders)
+    {
+        // Список позиций строится локально и добавляется одним пакетом через `Append(...)` ниже.
+        List<Position> loadedPositions = new List<Position>();
+
+        // Очищать перед загрузкой, чтобы не накапливать устаревшие плечи при каждом новом вызове.
+        GetConnection().Account.ClearLeveragesInfo();
+
+        foreach (GateIoFuturesPosition position in positions)
+        {
+            var symbol = Exchange.SymbolStorage[position.Contract, SymbolType.Future];
+            if (symbol == null)
+                continue;
+
+            // A zero Leverage is read as cross margin, so the cross leverage is rounded to an int
+            // with banker's rounding: 2.5 gives 2, 3.5 gives 4.
+            var leverage = position.Leverage > 0
+                ? position.Leverage
+                : (int)Math.Round(position.CrossLeverage, MidpointRounding.ToEven);
+
+            // Leverage is recorded before the zero-quantity check, so contracts with no open
+            // position still get their leverage and max leverage cached.
+            GetConnection().Account.AddOrUpdateLeverage(symbol, null, position.MaxLeverage, leverage);
+
+            if (position.Quantity == 0) continue;
+
+            var item = position.ToPosition(symbol);
+            if (item is not null)
+            {
+                // One position that fails to initialise aborts the whole account load with
+                // InitializeException rather than being skipped.
+                if (!await InitPositionAsync(item, cancellationTokenSource).ConfigureAwait(false))
+                    throw new InitializeException();
+                UpdateAccountState();
+
+                loadedPositions.Add(item);
+            }
+        }
+
+        // Positions are appended once, after the loop, so the account receives the full set in one
+        // batch.
+        GetConnection().Account.Append(loadedPositions);
+        // Only balances whose settle asset matches the connection's default settle asset are
+        // added; the others are dropped.
+        GetConnection().Account.Append(accounts.Where(x => x.Settle == exchange.DefaultSettleAsset).Select(ConvertToAsset));
+
+        foreach (var order in openOrders)
+        {
+            Order? item = order.ToOrder(Exchange);
+            if (item is not null)
+            {
+                item.ExchangeConnectionID = GetConnection().ID;
+
+                // Stop-limit and take-profit orders start in Loading, so they are marked as not
+                // yet ready to modify when they first appear.
+                if (item.Type is OrderType.StopLimit or OrderType.TakeProfit)
+                    item.ModifyingStatus = OrderModifyingStatus.Loading;
+
+                GetConnection().Account.Append(item);
+            }
+        }
+
+        foreach (var order in triggerOrders)
+        {
+            Order? item = order.ToOrder(Exchange);
+            if (item is not null)
+            {
+                item.ExchangeConnectionID = GetConnection().ID;
+                if (item.Type is OrderType.StopLimit or OrderType.TakeProfit)
+                    item.ModifyingStatus = OrderModifyingStatus.Loading;
+
+                GetConnection().Account.Append(item);
+            }
+        }
+
+        UpdateAccountState();
+    }
+
+    /// <summary>
+    /// Only account-wide flags are checked (any New order, any Untriggered order), not per symbol,
+    /// so a request may go out for a symbol that has nothing of that kind.
+    /// </summary>
+    public async Task<bool> CancelOrderAsync(Symbol symbol, string senderID = null)
+    {
+        var staticTasks = new List<Task<bool>>(2);
+        var hasOrders = GetConnection().Account.GetOrders().Exists(x => x.Status == OrderStatus.New);
+        var hasStopOrders = GetConnection().Account.GetOrders().Exists(x => x.Status == OrderStatus.Untriggered);
+
+        if (hasOrders)
+            staticTasks.Add(CancelAllOrdersAsync(symbol, GateIoConsts.ProcessFuturesOrderUrl, senderID));
+
+        if (hasStopOrders)
+            staticTasks.Add(CancelAllOrdersAsync(symbol, GateIoConsts.ProcessFuturesTriggerOrdersUrl, senderID));
+
+        // With no matching orders the task list is empty, WhenAll returns an empty array and All
+        // gives true.
+        var results = await Task.WhenAll(staticTasks).ConfigureAwait(false);
+
+        // Returns true only when every cancel request issued succeeded.
+        return results.All(x => x);
+    }
+
+    private async Task<bool> CancelAllOrdersAsync(Symbol symbol, CompositeFormat url, string senderID = null)
+    {
+        // A missing or disposed REST service counts as failure and nothing is sent.
+        if (RestService?.IsDisposed ?? true)
+        {
+            LogManager.Logging(AppNotification.RestServiceDisposed, $"GateIO.{SymbolType}.CancelAllOrders");
+            return false;
+        }
+
+        var settle = GateIoEnumConverters.ConvertToSettleAssetType(symbol.QuoteAsset);
+        var parameters = new Dictionary<string, object>(StringComparer.Ordinal)
+        {
+            { "contract", symbol.Name },
+            { "settle", settle },
+        };
+
+        var result = false;
+        try
+        {
+            // The token cancels the request after 15 seconds, shorter than the 45000 value passed
+            // to SendSignedAsync.
+            using var cancellationTokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+            // The URL template takes the settle asset as its only argument; contract and settle go
+            // in the signed parameters.
+            var orders = await RestService.SendSignedAsync<GateIoFuturesOrder[]>(string.Format(CultureInfoUtility.DefaultCultureInfo, url, settle), HttpMethod.Delete, SyncDateTime, 45000,
+					cancellationTokenSource.Token, parameters).ConfigureAwait(false);
+
+            // The exchange returns the orders it cancelled, and each one is reported in a single
+            // batch event.
+            OrdersCancelled?.Invoke(this, new OrdersCancelledEventArgs(symbol, orders.Select(x => new OrderCancelledEventArgs(x))));
+            result = true;
+        }
+        catch (DefaultRestException ex)
+        {
+            // REST errors are passed to the shared handler with the request parameters; the method
+            // still returns false.
+            HandleRestException(ex, senderID, symbol, rest: parameters);
+        }
+        catch (Exception e)
+        {
+            LogManager.Logging(AppNotification.ExchangeCancelAllOrdersFailed, new object[] { Exchange.Type, GetConnection().Settings.Title, symbol.Title }, e);
+        }
+
+        return result;
+    }
+
+    public async Task CancelOrderAsync(Order order, string senderID = null)
+    {
+        switch (order.Type)
+        {
+            // Stop-type orders go through the trigger-order endpoint. That call is not awaited, so
+            // this method returns before that cancel has finished.
+            case OrderType.StopLimit or OrderType.StopMarket or OrderType.StopLoss:
+                CancelTriggerOrder(order, senderID);
+                return;
+            default:
+                if (RestService?.IsDisposed ?? true)
+                {
+                    LogManager.Logging(AppNotification.RestServiceDisposed, $"GateIO.{SymbolType}.CancelOrder");
+                    return;
+                }
+
+                var settle = GateIoEnumConverters.ConvertToSettleAssetType(order.Symbol.QuoteAsset);
+                var parameters = new Dictionary<string, object>(StringComparer.Ordinal)
+                {
+                    { "settle", settle },
+                };
+
+                var stopwatch = Stopwatch.StartNew();
+                // Ping is cleared first so that the old round-trip time is never shown while the
+                // request is pending.
+                order.Ping = null;
+
+                try
+                {
+                    // Builds the path from the settle-specific order URL, then "/" and the
+                    // exchange order ID.
+                    var url = string.Concat(string.Format(CultureInfoUtility.DefaultCultureInfo, GateIoConsts.ProcessFuturesOrderUrl, settle), "/", order.ExchangeOrderID);
+
+                    using var cancellationTokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+                    var o = await RestService.SendSignedAsync<GateIoFuturesOrder>(url, HttpMethod.Delete, SyncDateTime, 45000,
+						cancellationTokenSource.Token, parameters).ConfigureAwait(false);
+
+                    stopwatch.Stop();
+                    // The round trip is recorded on every exit path (success, REST error, other
+                    // error) so Ping always shows the last attempt.
+                    order.Ping = (uint)stopwatch.ElapsedMilliseconds;
+                    OrderCancelled?.Invoke(this, new OrderCancelledEventArgs(o.Id, o.Text));
+                }
+                catch (DefaultRestException e)
+                {
+                    stopwatch.Stop();
+                    order.Ping = (uint)stopwatch.ElapsedMilliseconds;
+                    // Only an ORDER_NOT_FOUND label is treated as success: the order is already
+                    // gone on the exchange, so it is marked Cancelled and reported with
+                    // OrderNotExist instead of as a failed cancel.
+                    if (e.ApiException?.Label != null && e.ApiException.Label.Contains("ORDER_NOT_FOUND", StringComparison.Ordinal))
+                    {
+                        order.Status = OrderStatus.Cancelled;
+                        OrderCancelled?.Invoke(this, new OrderCancelledEventArgs(order.ExchangeOrderID, order.ClientID) { OrderNotExist = true });
+                    }
+                    else
+                    {
+                        OrderCancelFailed?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+                    }
+
+                    // The shared handler runs even after ORDER_NOT_FOUND has been handled as a
+                    // cancel.
+                    HandleRestException(e, senderID, order.Symbol, order, parameters);
+                }
+                catch (Exception e)
+                {
+                    stopwatch.Stop();
+                    order.Ping = (uint)stopwatch.ElapsedMilliseconds;
+                    LogManager.Logging(AppNotification.ExchangeCancelOrderFailed, new object[] { order, Exchange.Type, SymbolType, GetConnection().Settings.Title }, e);
+                    OrderCancelFailed?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+                }
+
+                break;
+        }
+    }
+}

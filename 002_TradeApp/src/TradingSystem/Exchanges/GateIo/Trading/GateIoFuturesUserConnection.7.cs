@@ -1,0 +1,215 @@
+using System.Net.Http;
+using System.Reactive.Linq;
+using System.Threading.Channels;
+using MessagePack;
+using TradeApp.Core.Data;
+using TradeApp.Core.Data.Entities;
+using TradeApp.Core.Extensions;
+using TradeApp.Core.Interfaces;
+using TradeApp.Core.ProgramCore;
+using TradeApp.Core.Utils;
+using TradeApp.Models.CCXT;
+using TradeApp.Models.CCXT.Structs;
+using TradeApp.Models.Converters.TradingSystem;
+using TradeApp.Models.Database.Entity;
+using TradeApp.Models.Events.TradingSystemMessages.UserConnectionMessages.Events;
+using TradeApp.Models.Exceptions;
+using TradeApp.Models.Notification;
+using TradeApp.Models.OrderGrid;
+using TradeApp.Models.PrivateWebSocket.General;
+using TradeApp.Models.Public.RequestMessages;
+using TradeApp.Models.Public.ResponseMessages;
+using TradeApp.Models.TradingSystem;
+using TradeApp.Models.TradingSystem.Exchanges.GateIo;
+using TradeApp.Models.TradingSystem.Exchanges.GateIo.REST;
+using TradeApp.Models.TradingSystem.Exchanges.GateIo.REST.Futures;
+using TradeApp.Models.TradingSystem.Exchanges.GateIo.WS.PrivateWS;
+using TradeApp.Models.TradingSystem.Exchanges.GateIo.WS.PrivateWS.FuturesWS;
+using TradeApp.Models.TradingSystem.Exchanges.GateIo.WS.PublicWS;
+using TradeApp.Models.TradingSystem.Indicators;
+using TradeApp.Models.TradingSystem.SymbolTypes;
+using TradeApp.Models.TradingSystem.TradingModels;
+using TradeApp.Models.TradingSystem.TradingModels.ExchangeUser;
+using TradeApp.Models.TradingSystem.TradingModels.OrderCommands;
+using TradeApp.Models.TradingSystem.TradingModels.TradingCoreOrders;
+using TradeApp.Terminal.Core.TradingSystem.Exchanges.GateIo.Channels;
+using TradeApp.Terminal.Core.TradingSystem.Exchanges.GateIo.Enums;
+using TradeApp.Terminal.Core.TradingSystem.Exchanges.GateIo.Signing;
+using TradeApp.Terminal.Core.TradingSystem.Exchanges.GateIo.WS.PublicWS.FuturesWS;
+using TradeApp.TradingSystem.Interfaces;
+using TradeApp.TradingSystem.Interfaces.Providers;
+using TradeApp.TradingSystem.WebSocket;
+using Braroro.Enums;
+using Braroro.Terminal.Core.SerializationModels;
+using Braroro.Utils;
+
+namespace TradeApp.TradingSystem.Exchanges.GateIo.Trading;
+
+internal sealed partial class GateIoFuturesUserConnection :
+    IExchangeUserConnectionByType, IRestProvider, IAsyncDisposable, IBusSender
+{
+    public async Task<SyncDateTime?> GetServerTime(CancellationTokenSource? cancellationTokenSource)
+    {
+        // With no usable client, the last synced value is returned unchanged, which is null if no
+        // sync has succeeded yet.
+        if (_restClient?.IsDisposed ?? true)
+            return SyncDateTime;
+        try
+        {
+            // With no caller token, a standalone source still enforces the timeout; otherwise it
+            // is linked, so caller cancellation also ends the request.
+            using var timeoutTokenSource = cancellationTokenSource == null
+                ? new CancellationTokenSource()
+                : CancellationTokenSource.CreateLinkedTokenSource(cancellationTokenSource.Token);
+            // The request is abandoned after 120 seconds even if the caller never cancels.
+            timeoutTokenSource.CancelAfter(TimeSpan.FromSeconds(120));
+            var res = await _restClient.SendPublicAsync<GateIoServerTime>(GateIoConsts.GetServerTimeUri,
+                    HttpMethod.Get, timeoutTokenSource.Token).ConfigureAwait(false);
+            // Pairs the server time with the local UTC time at receipt, so the offset between the
+            // two clocks can be derived later.
+            SyncDateTime = new SyncDateTime(DateTimeUtility.ConvertNixDateTime(res.ServerTimeMs), DateTime.UtcNow, 0);
+        }
+        catch (DefaultRestException ex)
+        {
+            HandleRestException(ex);
+            // On failure null is returned, but the earlier SyncDateTime is kept.
+            return null;
+        }
+        catch (Exception ex)
+        {
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeServerTimeFailed, [GetExchangeUser().Type, SymbolType, GetExchangeUser().Settings.Title], ex);
+            return null;
+        }
+
+        return SyncDateTime;
+    }
+
+    public async Task<bool> LoadAccountInfo(CancellationTokenSource? cancellationTokenSource)
+    {
+        try
+        {
+            _isLoadingAccount = true;
+            while (true)
+            {
+                try
+                {
+                    // Cleared before each pass; a reload request raised while this pass runs sets
+                    // it again and forces another pass.
+                    _reloadRequested = false;
+                    // The account is cleared at the start of every pass, so a retried pass never
+                    // stacks a new snapshot on top of stale balances, positions or orders.
+                    GetExchangeUser().Account.ClearAccount(SymbolType);
+                    List<GateIoFuturesAccount> accounts = await ExecuteRequestWithRetries(RequestFuturesAccounts,
+                            cancellationTokenSource)
+                        .ConfigureAwait(false);
+                    var positions = await ExecuteRequestWithRetries(RequestFuturesPositions,
+                        cancellationTokenSource).ConfigureAwait(false);
+                    var netOrdersResult = await ExecuteRequestWithRetries(RequestOpenOrders,
+                        cancellationTokenSource).ConfigureAwait(false);
+                    // A null order result means no snapshot is applied, leaving the account
+                    // cleared even though accounts and positions were fetched.
+                    if (netOrdersResult != null)
+                    {
+                        var (orders, triggerOrders) = netOrdersResult.Value;
+                        await ApplyAccountSnapshot(accounts, positions, orders, triggerOrders, cancellationTokenSource)
+                            .ConfigureAwait(false);
+                    }
+                }
+                catch (RestartInitializeException)
+                {
+                }
+
+                // A RestartInitializeException is swallowed above, so the loop repeats only if a
+                // reload was requested; otherwise a restart simply ends loading and the method
+                // still reports success.
+                if (_reloadRequested) continue;
+                break;
+            }
+        }
+        catch (InitializeException)
+        {
+            return false;
+        }
+        finally
+        {
+            // Reset in finally so the flag never stays set after a failure or an escaping
+            // exception.
+            _isLoadingAccount = false;
+        }
+
+        return true;
+    }
+
+    public async Task<bool> RefreshAccount(CancellationTokenSource? cancellationTokenSource)
+    {
+        // A failed reload leaves AccountCanTrade and the reported-state flags untouched.
+        if (!await ReloadAccountAsync(cancellationTokenSource).ConfigureAwait(false))
+            return false;
+
+        ProgramCore.BusService.SendMessage(this,
+            TradingCore.TradingSystem,
+            GetExchangeUser().Account, GuidUtility.GenerateNotCryptoQualityGuid());
+        // The account is restored after the bus message carrying it has been sent.
+        GetExchangeUser().Account.RestoreAccountData(GetExchangeUser(), SymbolType.Future);
+        AccountCanTrade = true;
+        // Reset so that a later inability to trade is reported again.
+        _accountCantTradeReported = false;
+        ProgramCore.LogManager.CriticalErrorResolved(AppNotification
+            .UserConnectionByTypeAccountCantTrade);
+        return true;
+    }
+
+    public async Task Disconnect()
+    {
+        if (_isDisposed)
+            return;
+
+        // Only an active or pending connection is recorded as a user disconnect and has its REST
+        // client disposed; other states just have pending work stopped and streams closed.
+        if (Status is ConnectionStatus.Connected or ConnectionStatus.Reconnecting or
+            ConnectionStatus.Connecting)
+        {
+            LastConnectionIssue = ConnectionIssueReason.User;
+            Status = ConnectionStatus.Disconnecting;
+            ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeDisconnecting, [SymbolType,
+                GetExchangeUser().Settings.Title, GetExchangeUser().Type]);
+            // Detached before work is stopped and streams are closed.
+            Exchange.Lifecycle.Detach(this);
+
+            StopPendingWork();
+            await CloseStreamsAsync().ConfigureAwait(false);
+            _restClient?.Dispose();
+            Status = ConnectionStatus.Disconnected;
+            ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeDisconnected, [SymbolType,
+                GetExchangeUser().Settings.Title, GetExchangeUser().Type]);
+            return;
+        }
+
+        if (ConnectionStatus.Disabled == Status)
+            Status = ConnectionStatus.Disconnected;
+
+        StopPendingWork();
+        await CloseStreamsAsync().ConfigureAwait(false);
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        if (_isDisposed)
+            return;
+
+        // The disconnect runs before the cancellation source is cancelled and disposed.
+        await DisconnectAsync().ConfigureAwait(false);
+        lock (_cancellationLock)
+        {
+            _cancellationTokenSource?.Cancel();
+            _cancellationTokenSource?.Dispose();
+            _cancellationTokenSource = null;
+        }
+
+        StopPendingWork();
+        GC.SuppressFinalize(this);
+        // Set last, so a dispose call that returns early never sees a half-finished teardown as
+        // already complete.
+        _isDisposed = true;
+    }
+}

@@ -1,0 +1,307 @@
+using System.Net.Http;
+
+using Avalonia.Threading;
+
+using EnumsNET;
+
+using QRCoder;
+
+using TradeApp.Core;
+using TradeApp.Core.Extensions;
+using TradeApp.Core.Interfaces;
+using TradeApp.Core.Net;
+using TradeApp.Core.Net.Messages;
+using TradeApp.Core.Net.Messages.Messages;
+using TradeApp.Core.Net.Messages.Notification;
+using TradeApp.Core.Serialization;
+using TradeApp.Core.SqliteDatabase;
+using TradeApp.Core.Utils;
+using TradeApp.Editor.ViewModels;
+using TradeApp.Models;
+using TradeApp.Models.Analytics.Trades;
+using TradeApp.Models.Chains;
+using TradeApp.Models.Notification;
+using TradeApp.Models.TradingSystem;
+using TradeApp.Models.TradingSystem.Exchanges.GateIo.Enums;
+using TradeApp.Models.TradingSystem.Exchanges.GateIo.REST.Futures;
+using TradeApp.Presentation.Avalonia.Main;
+using TradeApp.Presentation.Avalonia.Main.ViewModels.Analytics;
+using TradeApp.Presentation.Avalonia.Main.ViewModels.Base;
+using TradeApp.Presentation.Avalonia.Main.ViewModels.BotJobs;
+using TradeApp.Presentation.Avalonia.Main.ViewModels.Churners;
+using TradeApp.Presentation.Avalonia.Main.ViewModels.Grids.Grid;
+using TradeApp.Presentation.Avalonia.Main.ViewModels.Grids.Grids;
+using TradeApp.Presentation.Avalonia.Main.ViewModels.MarketRunner.MarketRuns;
+using TradeApp.Presentation.Avalonia.Main.ViewModels.Notifications;
+using TradeApp.Presentation.Avalonia.Main.ViewModels.Orders.OrderExecutionSequences;
+using TradeApp.Presentation.Avalonia.Main.ViewModels.Orders.OrderMonitors.OrderMonitors;
+using TradeApp.Presentation.Avalonia.Main.ViewModels.Sessions;
+using TradeApp.Presentation.Avalonia.Main.ViewModels.StrategyExecution;
+using TradeApp.Presentation.Avalonia.Main.Views.StrategyExecution.Columns;
+using TradeApp.TradingSystem.Assistant.Trading;
+using TradeApp.TradingSystem.Exchanges.General;
+using TradeApp.TradingSystem.Exchanges.GateIo.MarketData;
+using TradeApp.TradingSystem.Extensions;
+using TradeApp.TradingSystem.Interfaces;
+using TradeApp.TradingSystem.Trading;
+using TradeApp.TradingSystem.Trading.Account;
+
+using SpanJson;
+
+using TradeApp.Presentation.Avalonia.Main.ViewModels.Orders.OrderMonitors.Monitors;
+using System.Threading;
+using System.Text.Json;
+using System.Threading.Tasks;
+using System.Collections.Generic;
+using System;
+using DynamicData;
+using System.Linq;
+using Braroro.Enums;
+using TradeApp.Models.TradingSystem.Constants;
+using TradeApp.Models.TradingSystem.Exchanges.GateIo.WebsocketMessage.Requests;
+using TradeApp.Models.TradingSystem.Exchanges.GateIo.WebsocketMessage.Responses.Private;
+using TradeApp.Models.TradingSystem.Exchanges.GateIo.WebsocketMessage.Responses.Private.Order;
+using TradeApp.Models.TradingSystem.Exchanges.GateIo.WebsocketMessage.Responses.Private.PositionClose;
+using TradeApp.Models.TradingSystem.Exchanges.GateIo.WebsocketMessage.Responses.Public;
+using TradeApp.Models.TradingSystem.Interfaces;
+using TradeApp.Presentation.Avalonia.Main.ViewModels.ContractAnalysis;
+using TradeApp.TradingSystem.Exchanges.GateIo.MarketData.Extensions;
+using UserOrder = TradeApp.Models.TradingSystem.Exchanges.GateIo.WebsocketMessage.Responses.Private.Order.UserOrder;
+using Grpc.Core;
+
+namespace TradeApp.TradingSystem.Exchanges.GateIo.Trading;
+
+internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnectionByType, IRestProvider, IAsyncDisposable, IBusSender
+{
+    #region Methods
+
+    public async Task<bool> ConnectUserStreamAsync(CancellationTokenSource cancellationTokenSource)
+    {
+        // Any state other than Disconnected, including InProgress, counts as success so a second
+        // call never opens duplicate sockets.
+        if (PrivateSocketStatus.Disconnected != PrivateSocketStatus)
+        {
+            return true;
+        }
+
+        PrivateSocketStatus = PrivateSocketStatus.InProgress;
+        var allSuccessful = true;
+
+        foreach (var assetType in Enums.GetValues<GateIoFuturesSettleAssetType>())
+        {
+            // Only the default settlement asset and usdt get a private socket; every other value
+            // of the enum is skipped.
+            if (assetType != default && assetType != GateIoFuturesSettleAssetType.usdt)
+            {
+                continue;
+            }
+
+            // Every asset must be attempted even after a failure, so the result is AND-ed rather
+            // than returned early; a single false makes the whole connect fail.
+            allSuccessful &= await ConnectUserStreamByAssetTypeAsync(assetType, cancellationTokenSource)
+                .ConfigureAwait(false);
+        }
+        
+        if (!allSuccessful)
+        {
+            // A partial connect is torn down completely, so sockets that did connect for other
+            // assets are not left running while the status reports failure.
+            await DisconnectUserStreamAsync().ConfigureAwait(false);
+            return false;
+        }
+        
+        return true;
+    }
+
+    private async Task<bool> ConnectUserStreamByAssetTypeAsync(GateIoFuturesSettleAssetType settlementAsset,
+        CancellationTokenSource cancellationTokenSource)
+    {
+        // A socket already registered for this asset is reused; because the entry is added before
+        // ConnectAsync, a socket whose connect failed also returns true here until it is removed.
+        if (_privateWebsocket.TryGetValue(settlementAsset, out _))
+        {
+            return true;
+        }
+
+        var url = GateIoMarketDataProviderHelper.GetSocketUrl(Exchange.ServerType, SymbolType.Future, settlementAsset);
+        var websocket = new ExchangeWebSocket(_webSocketOwner, Exchange.Proxy, url, true,
+            requestHeaders: GateIoRestService.RequsetHeaders);
+        websocket.OnMessageReceived += Websocket_DataReceived;
+        websocket.OnReconnected += Websocket_Reconnected;
+        websocket.OnStatusChanged += WebsocketOnOnStatusChanged;
+
+        var requests = GetInitSubscribeRequests();
+        // Periodic subscription args are attached before any Subscribe call and before connecting,
+        // so they are in place when the socket first opens.
+        websocket.AttachSubscriptionArgs(null, GetPeriodicSocketSubscriptionArgs());
+
+        foreach (var request in requests)
+        {
+            websocket.Subscribe(request);
+        }
+
+        // The socket and its state must be registered before ConnectAsync, because the event
+        // handlers wired above can fire during the connect and look the socket up.
+        _privateWebsocket.Add(settlementAsset, websocket);
+        WebsocketStates.Add(websocket,
+            new WebSocketState(_socketUserProvider)
+                { IsAuthenticated = true, ConfirmationTimer = new Timer(CheckConfirmationState, websocket, -1, -1) });
+
+        if (!await websocket.ConnectAsync(cancellationTokenSource).ConfigureAwait(false))
+        {
+            LogManager.Logging(AppNotification.UserConnectionByTypeUserStreamConnectionFailed,
+                [this.SymbolType, this.GetUnspecifiedExchangeType().Type, null]);
+            return false;
+        }
+
+        return true;
+    }
+    
+    public async Task<bool> RefreshFeeRatesAsync(CancellationTokenSource? cancellationTokenSource)
+    {
+        // Rates are rebuilt from scratch on each refresh, and any failing asset clears them again
+        // so callers never see a partial mix of old and new rates.
+        ExchangeFeeRates.Clear();
+        
+        foreach (var settlementAsset in Enums.GetValues<GateIoFuturesSettleAssetType>())
+        {
+            var settlementAccount = await this.GetFeeRatesBySettlementAssetAsync(settlementAsset, cancellationTokenSource).ConfigureAwait(false);
+        
+            if (settlementAccount == null)
+            {
+                ExchangeFeeRates.Clear();
+                return false;
+            }
+            
+            foreach (var kv in settlementAccount)
+            {
+                // Contracts that the symbol storage does not know as futures are dropped silently.
+                if (Exchange.SymbolStorage[kv.Key, SymbolType.Future] is { } symbol)
+                {
+                    // Later settlement assets overwrite earlier ones if the same symbol appears
+                    // under more than one.
+                    ExchangeFeeRates[symbol] = kv.Value;
+                }
+            }
+        }
+
+        return true;
+    }
+    
+    public async Task<Dictionary<string, GateIoFuturesFeeRate>?> GetFeeRatesBySettlementAssetAsync(
+        GateIoFuturesSettleAssetType settlementAsset, CancellationTokenSource? cancellationTokenSource = null)
+    {
+        // This returns null both when the service is missing and when it has been disposed, so a
+        // null result means "could not load", not "no rates".
+        if (_restService?.IsDisposed != false)
+        {
+            return null;
+        }
+
+        // Without a caller token, a private source still lets the 120-second limit below apply;
+        // the source is disposed when the method returns.
+        using var linkedCancellationTokenSource =
+            null == cancellationTokenSource
+                ? new CancellationTokenSource()
+                : CancellationTokenSource.CreateLinkedTokenSource(cancellationTokenSource.Token);
+
+        try
+        {
+            // The overall 120-second cap covers the whole call, while the 45000 ms value passed to
+            // SendSignedAsync is its own per-request timeout.
+            linkedCancellationTokenSource.CancelAfter(TimeSpan.FromSeconds(120));
+            
+            return await _restService.SendSignedAsync<Dictionary<string, GateIoFuturesFeeRate>>(
+                string.Format(CultureInfoUtility.DefaultCultureInfo, GateIoConsts.GetFeeRates, settlementAsset),
+                HttpMethod.Get, SyncDateTime, 45000, linkedCancellationTokenSource.Token).ConfigureAwait(false);
+        }
+        catch (DefaultRestException e)
+        {
+            // Error messages listed in WithoutWarningsCodes are treated as "nothing to report" and
+            // give an empty ordinal dictionary instead of null, so the refresh carries on.
+            if (WithoutWarningsCodes.Any(i => i.Equals(e.Message, StringComparison.OrdinalIgnoreCase)))
+            {
+                return new Dictionary<string, GateIoFuturesFeeRate>(StringComparer.Ordinal);
+            }
+            
+            ManageDefaultErrorMessage(e, null, null, null, null);
+        }
+        catch (Exception e)
+        {
+            LogManager.Logging(AppNotification.ExchangeLoadFeeRatesFailed, [this.GetUnspecifiedExchangeType().Type, this.SymbolType, this.GetUnspecifiedExchangeType().Settings.Title], e);
+        }
+
+        return null;
+    }
+
+    public async Task<GateIoFuturesAccount?> GetAccountBySettlementAssetAsync(
+        GateIoFuturesSettleAssetType settlementAsset,
+        CancellationTokenSource? cancellationTokenSource = null)
+    {
+        if (_restService?.IsDisposed != false)
+        {
+            return null;
+        }
+        
+        using var linkedCancellationTokenSource =
+            null == cancellationTokenSource
+                ? new CancellationTokenSource()
+                : CancellationTokenSource.CreateLinkedTokenSource(cancellationTokenSource.Token);
+
+        try
+        {
+            linkedCancellationTokenSource.CancelAfter(TimeSpan.FromSeconds(120));
+            
+            return await _restService.SendSignedAsync<GateIoFuturesAccount>(
+                string.Format(CultureInfoUtility.DefaultCultureInfo, GateIoConsts.GetFuturesAccountUrl, settlementAsset),
+                HttpMethod.Get, SyncDateTime, timeoutMilliseconds: 45000, linkedCancellationTokenSource.Token).ConfigureAwait(false);
+        }
+        catch (DefaultRestException e)
+        {
+            if (WithoutWarningsCodes.Any(i => i.Equals(e.Message, StringComparison.OrdinalIgnoreCase)))
+            {
+                // A listed error gives an empty account rather than null, so the loop over all
+                // assets does not abort because of it.
+                return new GateIoFuturesAccount();
+            }
+            
+            ManageDefaultErrorMessage(e, null, null, null, null);
+        }
+        catch (Exception e)
+        {
+            LogManager.Logging(AppNotification.ExchangeLoadAccountFailed, [this.GetUnspecifiedExchangeType().Type, this.SymbolType, this.GetUnspecifiedExchangeType().Settings.Title], e);
+        }
+
+        return null;
+    }
+    
+    public async Task<List<GateIoFuturesAccount>?> GetAccountByAllSettlementAssetsAsync(
+        CancellationTokenSource? cancellationTokenSource = null)
+    {
+        var result = new List<GateIoFuturesAccount>();
+        ((GateIoExchangeAccount)this.GetUnspecifiedExchangeType().Account).HedgeModeAssets.Clear();
+
+        foreach (var settlementAsset in Enums.GetValues<GateIoFuturesSettleAssetType>())
+        {
+            var settlementAccount = await this.GetAccountBySettlementAssetAsync(settlementAsset, cancellationTokenSource).ConfigureAwait(false);
+            
+            if (settlementAccount == null)
+            {
+                // One failed asset voids the whole result, so callers never get a list covering
+                // only some assets.
+                return null;
+            }
+
+            if (settlementAccount.IsHedgeMode)
+            {
+                ((GateIoExchangeAccount)this.GetUnspecifiedExchangeType().Account).HedgeModeAssets.Add(settlementAsset);
+            }
+            
+            result.Add(settlementAccount);
+        }
+
+        return result;
+    }
+
+    #endregion
+}

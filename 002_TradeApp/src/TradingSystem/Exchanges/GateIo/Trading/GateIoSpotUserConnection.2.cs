@@ -1,0 +1,723 @@
+using CommunityToolkit.HighPerformance.Buffers;
+using System.Buffers;
+using System.Buffers.Binary;
+using System.Buffers.Text;
+using System.Collections.Concurrent;
+using System.Text;
+using System.Text.Json.Serialization;
+using TradeApp.Core;
+using TradeApp.Core.Enums;
+using TradeApp.Core.Interfaces;
+using TradeApp.Core.Net;
+using TradeApp.Core.Utils;
+using TradeApp.Core.WebMessages;
+using TradeApp.Models;
+using TradeApp.Models.Exceptions;
+using TradeApp.Models.Notification;
+using TradeApp.Models.TradingSystem;
+using TradeApp.Models.TradingSystem.Exchanges.GateIo;
+using TradeApp.Models.TradingSystem.Exchanges.GateIo.Enums;
+using TradeApp.Models.TradingSystem.Exchanges.GateIo.Mappers;
+using TradeApp.Models.TradingSystem.Exchanges.GateIo.REST;
+using TradeApp.Models.TradingSystem.Exchanges.GateIo.REST.Spot;
+using TradeApp.Models.TradingSystem.Exchanges.GateIo.REST.Spot.Input;
+using TradeApp.Models.TradingSystem.Exchanges.GateIo.Socket;
+using TradeApp.Models.TradingSystem.Exchanges.GateIo.Socket.Common;
+using TradeApp.Models.TradingSystem.Exchanges.GateIo.Socket.Spot;
+using TradeApp.Models.TradingSystem.RestApi;
+using TradeApp.TradingSystem.Interfaces;
+using TradeApp.TradingSystem.Services;
+using TradeApp.TradingSystem.Services.RestApi;
+using TradeApp.TradingSystem.Trading;
+using SpanJson;
+using Braroro.Enums;
+
+namespace TradeApp.TradingSystem.Exchanges.GateIo.Trading;
+
+internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnectionByType, IRestProvider, IAsyncDisposable, ISecureConnection, IBusSender
+{
+    public Task LoadTradesAsync(Symbol symbol)
+    {
+        Pagination pagination = new()
+        {
+            Page = 1,
+            Limit = 1000,
+            From = ((DateTimeOffset)DateTime.UtcNow.AddMonths(-TimeWindow.Month6.ToResolveWindowOrZero())).ToUnixTimeSeconds()
+        };
+        return Task.CompletedTask;
+    }
+
+    public string GenerateClientOrderID() => $"t-{GuidUtility.GenerateOrderID()}";
+
+    /// <summary>
+    /// Builds the REST body for a plain spot order. Stop, stop-limit and stop-loss types throw
+    /// here, because they go through ToTriggerPlaceOrderQuery instead.
+    /// </summary>
+    internal static Dictionary<string, object> GeneratePlaceOrderQuery(Order order, Tick? lastTick)
+    {
+        // The ordinal comparer keeps key lookup exact. "text" carries the client ID, so exchange
+        // updates can be matched back to the local order.
+        Dictionary<string, object> query = new(StringComparer.Ordinal)
+        {
+            { "currency_pair", order.Symbol.Name },
+            { "side", order.Side == OrderSide.Buy ? GateIoOrderSide.buy : GateIoOrderSide.sell },
+            { "text", order.ClientID }
+        };
+        switch (order.Type)
+        {
+            case OrderType.Market:
+                query.Add("type", GateIoNewOrderType.market);
+                query.Add("time_in_force", "ioc");
+                // A market buy sends its amount in quote currency: quantity times the real price,
+                // formatted with the symbol's tick size. Example: quantity 2 at a real price of
+                // 30000 gives an amount of 60000.
+                if (order.Side == OrderSide.Buy)
+                {
+                    // Uses the last tick price first and falls back to the current price service.
+                    // If both are zero, the amount becomes zero.
+                    long price = lastTick?.Price ?? 0;
+                    price = price == 0 ? order.CurrentPriceService.GetValueOrDefault() : price;
+                    query["amount"] = (order.Quantity * order.Symbol.GetRealPrice(price)).ToString(order.Symbol.TickSizeFormat, CultureInfoUtility.DefaultCultureInfo);
+                }
+                else
+                {
+                    // A market sell sends its amount in base units, so no price is needed.
+                    query["amount"] = order.Quantity.ToString(CultureInfoUtility.DefaultCultureInfo);
+                }
+                break;
+            case OrderType.Limit:
+                query.Add("type", GateIoNewOrderType.limit);
+                // Limit and take-profit orders dereference Price and StopPrice with "!". A missing
+                // value throws InvalidOperationException instead of sending the order.
+                query.Add("price", order.Symbol.GetRealPrice(order.Price!.Value).ToString(CultureInfoUtility.DefaultCultureInfo));
+                query.Add("time_in_force", GateIoEnumConverters.ConvertTimeInForce(order.TimeInForce).ToString());
+                query["amount"] = order.Quantity.ToString(CultureInfoUtility.DefaultCultureInfo);
+                break;
+            // A take-profit is sent as a plain GTC limit order at its stop price. No trigger is
+            // registered on the exchange.
+            case OrderType.TakeProfit:
+                query.Add("type", GateIoNewOrderType.limit);
+                query.Add("price", order.Symbol.GetRealPrice(order.StopPrice!.Value).ToString(CultureInfoUtility.DefaultCultureInfo));
+                query.Add("time_in_force", "gtc");
+                query["amount"] = order.Quantity.ToString(CultureInfoUtility.DefaultCultureInfo);
+                break;
+            case OrderType.StopLimit:
+            case OrderType.StopMarket:
+            case OrderType.StopLoss:
+                throw new AppException(AppNotification.ExchangeOrderNotSupportedType, order.Symbol.Type, order);
+        }
+
+        return query;
+    }
+
+    internal Task IsValidAPIKeyByExchange()
+    {
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Пинг на недопущение падения сокета по таймауту работы запроса
+    /// Значение выбрано как среднее меду параметром таймаута и максимальным временем пустой подписки
+    /// </summary>
+    private static PeriodicSocketSubscriptionArgs Ping() => new(SpanJson.JsonSerializer.Generic.Utf16.Serialize(new GateIoSocketRequest(null, "spot.ping", string.Empty, null)), 5);
+
+    /// <summary>
+    /// Builds the body for a trigger order: a "trigger" condition, the "put" order placed when it
+    /// fires, and the market name.
+    /// </summary>
+    private Dictionary<string, object> ToTriggerPlaceOrderQuery(Order order)
+    {
+        Dictionary<string, object> dic = new(StringComparer.Ordinal);
+        {
+            Dictionary<string, object> put = new(StringComparer.Ordinal)
+            {
+                { "side", order.Side == OrderSide.Buy ? GateIoOrderSide.buy : GateIoOrderSide.sell },
+                { "account", "normal" },
+                { "time_in_force", "ioc" },
+                { "text", order.ClientID }
+            };
+            dic.Add("trigger", new Dictionary<string, object>(StringComparer.Ordinal)
+            {
+                { "price", order.Symbol.GetRealPrice(order.StopPrice!.Value).ToString(CultureInfoUtility.DefaultCultureInfo) },
+                { "rule", order.Side == OrderSide.Sell ? "<=" : ">=" }
+            });
+            // Only stop-market, stop-loss and stop-limit fill in "type" and "amount". Any other
+            // order type leaves "put" without them.
+            switch (order.Type)
+            {
+                case OrderType.StopMarket:
+                case OrderType.StopLoss:
+                    put["type"] = "market";
+                    put["amount"] = order.Quantity.ToString(CultureInfoUtility.DefaultCultureInfo);
+                    break;
+                case OrderType.StopLimit:
+                    put["type"] = "limit";
+                    put["price"] = order.Symbol.GetRealPrice(order.Price!.Value).ToString(CultureInfoUtility.DefaultCultureInfo);
+                    put["amount"] = order.Quantity.ToString(CultureInfoUtility.DefaultCultureInfo);
+                    break;
+            }
+
+            dic.Add("put", put);
+        }
+        dic.Add("market", order.Symbol.Name);
+
+        return dic;
+    }
+
+    /// <summary>
+    /// Cancels the backward order, then places the forward one under a fresh client ID. The new ID
+    /// keeps the exchange from linking the replacement to the cancelled order's text.
+    /// </summary>
+    private void MoveCanceledOrderReceivedByWebSocket(Order forward, Order backward, string senderID)
+    {
+        _ = ProgramCore.BusService.SendMessage(this, (IBusListener)Owner, new InputCancelOrder(backward));
+        forward.ClientID = GenerateClientOrderID();
+
+        _ = ProgramCore.BusService.SendMessage(this, (IBusListener)Owner, new InputPlaceOrder(forward));
+    }
+
+    private List<ISocketRequest> GenerateSocketSubscribeOrderList()
+    {
+        // The list is given a capacity of 3 but receives four requests, so it grows once.
+        List<ISocketRequest> array = new(3);
+        {
+            GateIoSocketAuthRequest request = new(static r => r.ToAuthString(), "spot.usertrades", "subscribe", NJvlBJhCugB);
+            array.Add(request);
+            request = new GateIoSocketAuthRequest(static r => r.ToAuthString(), "spot.orders", "subscribe", NJvlBJhCugB);
+            array.Add(request);
+            // The balances channel subscribes without the extra argument that the other three
+            // channels pass.
+            request = new GateIoSocketAuthRequest(static r => r.ToAuthString(), "spot.balances", "subscribe", null);
+            array.Add(request);
+            request = new GateIoSocketAuthRequest(static r => r.ToAuthString(), "spot.priceorders", "subscribe", NJvlBJhCugB);
+            array.Add(request);
+        }
+        return array;
+    }
+
+    /// <summary>
+    /// Races a one-shot balances subscription against a 15-second delay. The call returns null on
+    /// timeout or on a non-completed state, and an empty array on an exception.
+    /// </summary>
+    private async Task<GateIoSpotBalance[]?>
+    GetSpotBalanceByWebSocket(CancellationTokenSource? cancellationTokenSource = null)
+    {
+        // When the caller passes no source, the 15-second source also cancels the delay and the
+        // continuation, so a timeout ends as a cancelled task.
+        cancellationTokenSource ??= new(TimeSpan.FromSeconds(15));
+        Task<GateIoSpotBalance[]?> op = Task.Delay(TimeSpan.FromSeconds(15), cancellationTokenSource.Token).ContinueWith(static _ => default(GateIoSpotBalance[]), cancellationTokenSource.Token);
+        List<ISocketRequest> l =
+        [
+            new GateIoSocketAuthRequest(static r => r.ToAuthString(), "spot.balances", "subscribe", null)
+        ];
+        try
+        {
+            Task<GateIoSpotBalance[]?> oA = (await Owner.SendPrivateWebSocketMessage<GateIoSpotBalance[]?>([.. l])).ContinueWith(o => o.Result?.State == GateIoConsts.CompletedResult ? o.Result.Result : null);
+            Task<GateIoSpotBalance[]?> oB = await Task.WhenAny(oA, op);
+            // Cancels the losing delay so it does not keep running after the reply arrives.
+            _ = cancellationTokenSource?.CancelAsync();
+            return await oB;
+        }
+        catch (Exception ex)
+        {
+            _ = cancellationTokenSource!.CancelAsync();
+            ProgramCore.LogManager.Logging(AppNotification.BadRestApiFromConnection, "Expectation 200 result code. Result for state: " + string.Concat(l.ConvertAll(r => '(' + r.ToJson() + $") for id={r.Id}.\n")), ex);
+            return [];
+        }
+    }
+
+    private async Task<GateIoSpotSymbolOrders[]?>
+    GetSpotOrderByRestAPI(int page, CancellationTokenSource? cancellationTokenSource = null)
+    {
+        SpanJsonRestApiQuery req = new(RestApiRequestFormat.JSON, method: GateIoConsts.Get);
+        req.Add(nameof(page), page);
+        return null;
+    }
+
+    private async Task<GateIoSpotTriggerOrder[]?>
+ GetTriggerOrderByRestAPI(int offset, CancellationTokenSource? cancellationTokenSource = null)
+    {
+        SpanJsonRestApiQuery req = new(RestApiRequestFormat.JSON, method: GateIoConsts.Get);
+        req.Add(nameof(offset), offset);
+        if (offset != 0)
+        {
+            PaginationForOffsetMode pagination = new()
+            {
+                Page = 1,
+                Limit = 100,
+                offset = offset
+            };
+            req.Add("request", pagination.ToSpanHelperSpanEncoded());
+        }
+        return null;
+    }
+
+    private async Task<GateIoSpotUserTrade[]?>
+ RequestSpotOrderHistory(Symbol symbol)
+    {
+        Pagination pagination = new()
+        {
+            Page = 1,
+            Limit = 100,
+            From = DateTime.UtcNow - GateSpotUnit.H8 * 16,
+        };
+        SpanJsonRestApiQuery req = new(RestApiRequestFormat.JSON)
+        {
+            Method = GateIoConsts.Get,
+            Querys = [
+                new("currency_pair", symbol.Name),
+                new("request", pagination.ToSpanHelperSpanEncoded())
+            ]
+        };
+        return null;
+    }
+
+    /// <summary>
+    /// Этот метод предназначен при переходе нового подключения к подтверждению входа в сокет из этого следует что новые сообщения приватные сообщения с сервера должны откладываться
+    /// </summary>
+    private async Task<bool> ConfirmPrivateWebSocketSubscribe(CancellationTokenSource? cancellationTokenSource = null)
+    {
+        cancellationTokenSource ??= new(TimeSpan.FromSeconds(15));
+        int current = 0;
+        while (!sa7lq1dSgDZ && Owner.IsSessionOwner && current++ < 30)
+        {
+            try
+            {
+                await Task.Delay(250, cancellationTokenSource.Token);
+            }
+            catch (OperationCanceledException)
+            {
+                if (sa7lq1dSgDZ)
+                {
+                    ProgramCore.LogManager.Logging(AppNotification.WebSocketSubscribedByTimeLimit, TimeSpan.FromSeconds(15));
+                }
+                else
+                {
+                    // The post-decrement passes the step count minus one into the logged wait time
+                    // and then lowers current.
+                    ProgramCore.LogManager.Logging(AppNotification.WebSocketSubscribedByTimeLimit, TimeSpan.FromSeconds(15).Add(TimeSpan.FromMilliseconds(250 * current--)));
+                }
+                break;
+            }
+            AppNotification.WebSocketHasNotReceivedData.Log(current, 30);
+        }
+
+        return sa7lq1dSgDZ;
+    }
+
+    /// <summary>
+    /// Reads only the channel and event keys before deserializing, so pongs and subscribe
+    /// acknowledgements return without a full parse.
+    /// </summary>
+    private void ParseMessage(ExchangeWebSocket socket, ReadOnlySpan<byte> message, long timestamp)
+    {
+        try
+        {
+            ReadOnlySpan<byte> channel = BinaryPrimitivesUtility.ExtractKeyValueString(GateIoConsts.ChannelKey, message);
+            if (channel.SequenceEqual(GateIoConsts.ChannelSpotPongValue))
+            {
+                return;
+            }
+            // A subscribe acknowledgement records the confirmed channel and retries loading
+            // orders. Each confirmation can therefore trigger another load attempt.
+            if (BinaryPrimitivesUtility.ExtractKeyValueString(GateIoConsts.EventKey, message).SequenceEqual(GateIoConsts.EventSubscribeValue))
+            {
+                T56lq7FURAG?.ConfirmedChannels.Add(Encoding.UTF8.GetString(channel) ?? "");
+                TryToLoadOrders();
+                return;
+            }
+            else if (channel.SequenceEqual(GateIoConsts.SpotUserTradesChannelNameBytes))
+            {
+                // Any data message on a private channel copies g5xlqiIrOGq into the flag that
+                // ConfirmPrivateWebSocketSubscribe polls.
+                sa7lq1dSgDZ = g5xlqiIrOGq;
+                GateIoSocketMessage<GateIoSpotUserTradeMessage[]> t = SpanJson.JsonSerializer.Generic.Utf8.Deserialize<GateIoSocketMessage<GateIoSpotUserTradeMessage[]>>(message);
+                SpotUserTrades(t.Result);
+            }
+            else if (channel.SequenceEqual(GateIoConsts.SpotOrdersChannelNameBytes))
+            {
+                sa7lq1dSgDZ = g5xlqiIrOGq;
+                GateIoSocketMessage<GateIoSpotOrderMessage[]> t = SpanJson.JsonSerializer.Generic.Utf8.Deserialize<GateIoSocketMessage<GateIoSpotOrderMessage[]>>(message);
+                SpotOrders(t.Result);
+            }
+            else if (channel.SequenceEqual(GateIoConsts.SpotBalancesChannelNameBytes))
+            {
+                sa7lq1dSgDZ = g5xlqiIrOGq;
+                GateIoSocketMessage<GateIoSpotBalanceMessage[]> t = SpanJson.JsonSerializer.Generic.Utf8.Deserialize<GateIoSocketMessage<GateIoSpotBalanceMessage[]>>(message);
+                SpotBalances(t.Result);
+            }
+            else if (channel.SequenceEqual(GateIoConsts.SpotPriceOrdersChannelNameBytes))
+            {
+                sa7lq1dSgDZ = g5xlqiIrOGq;
+                // Trigger updates carry a single object, while the other channels carry arrays.
+                GateIoSocketMessage<GateIoSpotTriggerOrderMessage> t = SpanJson.JsonSerializer.Generic.Utf8.Deserialize<GateIoSocketMessage<GateIoSpotTriggerOrderMessage>>(message);
+                Trigger(t.Result);
+            }
+        }
+        catch (Exception ex)
+        {
+            // Logs the raw message on any failure, so one bad frame does not break the receive
+            // loop.
+            ProgramCore.LogManager.Logging(AppNotification.BadSocketMessage, Encoding.UTF8.GetString(message), ex);
+        }
+    }
+
+    private void SpotOrders(GateIoSpotOrderMessage[]? args)
+    {
+        if (args == null) { return; }
+        foreach (var item in args)
+        {
+            ProcessOrder(item);
+        }
+    }
+
+    private void ProcessOrder(GateIoSpotOrderMessage item)
+    {
+        try
+        {
+            Order o = item.ToOrder(Exchange);
+            if (o == null)
+            {
+                return;
+            }
+            Owner.Account.Append(o);
+            // Trades that arrived before their order was known are replayed once the order is
+            // appended. TryRemove makes sure each buffered list is applied only once.
+            if (JEqlBnoLEZw.TryRemove(o.ExchangeOrderID, out List<Trade>? l) && l != null)
+            {
+                foreach (var trade in l)
+                {
+                    Owner.Account.Append(trade, o.ExchangeOrderID, o.ClientID);
+                }
+            }
+
+            // The send result is not awaited. The account is published to the trading system with
+            // a new non-cryptographic message ID.
+            ProgramCore.BusService.SendMessage(this, TradingCore.TradingSystem, Owner.Account, GuidUtility.GenerateNotCryptoQualityGuid());
+        }
+        catch (NotSupportedException)
+        {
+        }
+    }
+
+    private void Trigger(GateIoSpotTriggerOrderMessage mes)
+    {
+        Order? o;
+        List<Trade>? l;
+        try
+        {
+            // The semaphore guards the map from exchange ID to client ID, so a pending placement
+            // and this update do not race. The entry is removed after use, so it maps only once.
+            JdHlBWTAfhx.Wait();
+            try
+            {
+                if (h6blBDGB868.TryGetValue(mes.Id, out string? value))
+                {
+                    mes.ClientID = value;
+                    _ = h6blBDGB868.Remove(mes.Id);
+                }
+            }
+            finally
+            {
+                _ = JdHlBWTAfhx.Release();
+            }
+
+            o = mes.ToOrder(Exchange);
+            if (o == null)
+            {
+                return;
+            }
+            Owner.Account.Append(o);
+            if (JEqlBnoLEZw.TryRemove(o.ExchangeOrderID, out l) && l != null)
+            {
+                foreach (var trade in l)
+                {
+                    Owner.Account.Append(trade, o.ExchangeOrderID, o.ClientID);
+                }
+            }
+            ProgramCore.BusService.SendMessage(this, TradingCore.TradingSystem, Owner.Account, GuidUtility.GenerateNotCryptoQualityGuid());
+        }
+        catch (NotSupportedException)
+        {
+        }
+    }
+
+    private void SpotBalances(GateIoSpotBalanceMessage[]? items)
+    {
+        // A null array is not checked here, so Select would throw. That exception is caught and
+        // logged by ParseMessage.
+        Owner.Account.Append(items.Select(static item => item.ToAsset()));
+    }
+
+    private void SpotUserTrades(GateIoSpotUserTradeMessage[]? item)
+    {
+        if (item == null) return;
+        foreach (var mes in item)
+        {
+            try
+            {
+                Trade? o = mes.ToTrade(Exchange, SymbolType);
+                if (o == null) { continue; }
+
+                Order? order = Owner.Account.GetOrder(mes.OrderId);
+                // Falls back to matching on exchange ID, algo ID, client ID or algo client ID,
+                // because a trade can name the trigger or client ID instead of the order ID.
+                order ??= Owner.Account.GetOrders().Find(t => (t.ExchangeOrderID == mes.OrderId) || (t.AlgoOrderID == mes.OrderId) || (t.ClientID == mes.Text) || (t.ClientAlgoID == mes.Text));
+                // Trades for an order not yet marked as executed (non-market, not filled, executed
+                // quantity 0) are buffered until the order update arrives. This keeps fills from
+                // applying to a stale order state.
+                if (order != null && order.Status != OrderStatus.Filled && order.ExecutedQuantity == 0 && order.Type != OrderType.Market)
+                {
+                    // The TryGetValue and TryAdd pair is not atomic. Concurrent callers for the
+                    // same order could each create a list, and TryAdd would drop the second one.
+                    if (JEqlBnoLEZw.TryGetValue(order.ExchangeOrderID, out List<Trade>? l))
+                    {
+                        l.Add(o);
+                    }
+                    else
+                    {
+                        _ = JEqlBnoLEZw.TryAdd(order.ExchangeOrderID, [o]);
+                    }
+                }
+                else
+                {
+                    Owner.Account.Append(o, mes.OrderId, mes.Text);
+                    ProgramCore.BusService.SendMessage(this, TradingCore.TradingSystem, Owner.Account, GuidUtility.GenerateNotCryptoQualityGuid());
+                }
+            }
+            catch (NotSupportedException)
+            {
+                continue;
+            }
+        }
+    }
+
+    private void WebSocketStateChanged(object? sender, EventArgs e)
+    {
+        // Transitions this connection starts itself are ignored, so socket events do not overwrite
+        // them.
+        if (this.Status is ConnectionStatus.Connecting or ConnectionStatus.Disconnecting) { return; }
+        if (this.Oa9lBzG0mKs == null) { return; }
+        LastConnectionIssue = (sender as ExchangeWebSocket)?.LastConnectionIssue;
+        Status = this.Oa9lBzG0mKs.Status; //Последнее необходимо во избежении активации Disconnection
+    }
+
+    private void Socket_Opening(ExchangeWebSocket socket) => LastConnectionIssue = socket.LastConnectionIssue;
+
+    private void Socket_StateChanged(object? sender, EventArgs e)
+    {
+        if (sender is not ExchangeWebSocket s) return;
+        if (s.Status == ConnectionStatus.Connected)
+        {
+            // A new connection restarts the 20-second confirmation timer as a one-shot, with no
+            // period.
+            T56lq7FURAG?.ConfirmationTimer?.Change(TimeSpan.FromSeconds(20), Timeout.InfiniteTimeSpan);
+        }
+        else
+        {
+            if (this.Status is ConnectionStatus.Connecting or ConnectionStatus.Disconnecting) { return; }
+            Status = s.Status; //отправляем уведомление раньше чем статус результата на вебсокете, что бы отменить потоки ожидающие по сокетам
+            T56lq7FURAG?.ResetSocketState();
+            LastConnectionIssue = s.LastConnectionIssue;
+        }
+    }
+
+    /// <summary>
+    /// Pairs local and exchange orders in update-time order. Replaced pairs are recorded in
+    /// received, pairs to re-place in moving, and the rest in modified and original.
+    /// </summary>
+    private async Task ReconcileOrdersAsync(List<Order>? modifiedOrders, List<Order>? originalOrders, string senderID, Guid chainID)
+    {
+        //Временная защита от переодического дубляжа одиночного добавления ордеров, что замедляет и захламляет систему.
+        if (!Owner.IsTradingSessionInitiator) { return; }
+        modifiedOrders ??= [];
+        originalOrders ??= [];
+        // Both lists are sorted in place by LastUpdateTime. The merge below depends on the same
+        // order on both sides, so it changes the caller's lists.
+        modifiedOrders.Sort((a, b) => a.LastUpdateTime.CompareTo(b.LastUpdateTime));
+        originalOrders.Sort((a, b) => a.LastUpdateTime.CompareTo(b.LastUpdateTime));
+
+        Dictionary<string, string> received = [];
+        List<Order> modified = [];
+        List<Order> original = [];
+        List<Order> moving = [];
+        List<string> wrongId = [];
+
+        {
+            int skipIndex = -1;
+            int aIndex = 0;
+            int bIndex = 0;
+            int originalSameIdCount = 0;
+            int modifiedSameIdCount = 0;
+
+            while (aIndex < modifiedOrders.Count && bIndex < originalOrders.Count)
+            {
+                int textCompare;
+                if ((modifiedOrders[aIndex].Id == originalOrders[bIndex].Id) && ((textCompare = modifiedOrders[aIndex].CancelReason.CompareTo(originalOrders[bIndex].CancelReason)) != 0) && (textCompare > 0))
+                {
+                    while ((aIndex < modifiedOrders.Count) && modifiedOrders[aIndex].Id == originalOrders[bIndex].Id && modifiedOrders[aIndex].CancelReason.CompareTo(originalOrders[bIndex].CancelReason) == 1 && skipIndex < 0.Max(bIndex - 1))
+                    {
+                        _ = moving.AddIf(skipIndex + 1 <= bIndex, originalOrders[++skipIndex]);
+                        if ((modifiedOrders[aIndex].CancelReason == Order.MovingSuccess) && (originalOrders[bIndex].CancelReason == Order.MovingFill))
+                        {
+                            _ = moving.AddIf(skipIndex + 1 <= bIndex, originalOrders[++skipIndex]);
+                        }
+                        _ = modified.AddIf(skipIndex + 1 <= bIndex, modifiedOrders[aIndex]);
+                        _ = received.TryAdd(originalOrders[bIndex].ExchangeOrderID, modifiedOrders[aIndex].ExchangeOrderID);
+                        aIndex++;
+                        originalSameIdCount = 0;
+                        modifiedSameIdCount = 0;
+                    }
+                    while ((skipIndex + 1 <= bIndex) && (skipIndex < originalOrders.Count))
+                    {
+                        _ = modified.AddIf(skipIndex + 1 <= bIndex, originalOrders[++skipIndex]);
+                    }
+                    bIndex = skipIndex;
+                    bIndex++;
+                    continue;
+                }
+                while ((modifiedOrders[aIndex].Id == originalOrders[bIndex].Id) && (modifiedOrders[aIndex].CancelReason == ".ERROR") && skipIndex < originalOrders.Count && modifiedOrders[aIndex].CancelReason.CompareTo(originalOrders[bIndex].CancelReason) == -1)
+                {
+                    _ = moving.AddIf(skipIndex + 1 <= bIndex, modifiedOrders[aIndex]);
+                    _ = received.TryAdd(originalOrders[bIndex].ExchangeOrderID, modifiedOrders[aIndex].ExchangeOrderID);
+                    _ = wrongId.AddIf((skipIndex + 1 <= bIndex) && (aIndex + 1 <= modifiedOrders.Count), modifiedOrders[aIndex].ClientID);
+                    aIndex++;
+                    _ = moving.AddIf(skipIndex + 1 <= bIndex, originalOrders[++skipIndex]);
+                }
+
+                if (modifiedOrders[aIndex].Id == originalOrders[bIndex].Id)
+                {
+                    skipIndex = skipIndex.Max(bIndex - 1);
+                    while ((skipIndex + 1 <= bIndex) && (skipIndex < originalOrders.Count))
+                    {
+                        _ = modified.AddIf(skipIndex + 1 <= bIndex, originalOrders[++skipIndex]);
+                    }
+                    if (++aIndex < modifiedOrders.Count) { originalSameIdCount = 0; } else { modifiedSameIdCount++; }
+                    if (++bIndex < originalOrders.Count) { modifiedSameIdCount = 0; } else { originalSameIdCount++; }
+                    continue;
+                }
+
+                int x = moving.FindIndex(r => r.ExchangeOrderID == originalOrders[bIndex].ExchangeOrderID);
+                if (x < 0 && received.Remove(originalOrders[bIndex].ExchangeOrderID))
+                {
+                    _ = original.AddIf(skipIndex + 1 <= bIndex, originalOrders[bIndex]);
+                    _ = modified.AddIf(aIndex + 1 <= modifiedOrders.Count, modifiedOrders[aIndex]);
+                    aIndex++;
+                    continue;
+                }
+                int y = modified.FindIndex(r => r.ExchangeOrderID == modifiedOrders[aIndex].ExchangeOrderID);
+                if (y < 0 && wrongId.Remove(originalOrders[bIndex].ExchangeOrderID))
+                {
+                    _ = modified.AddIf(aIndex + 1 <= modifiedOrders.Count, modifiedOrders[aIndex]);
+                    _ = moving.AddIf(skipIndex + 1 <= bIndex, originalOrders[bIndex]);
+                    aIndex++;
+                    continue;
+                }
+                if (x < 0)
+                {
+                    _ = original.AddIf(skipIndex + 1 <= bIndex, originalOrders[bIndex]);
+                    modified.Add(modifiedOrders[aIndex]);
+                    if (++aIndex < modifiedOrders.Count) { originalSameIdCount = 0; } else { modifiedSameIdCount++; }
+                    continue;
+                }
+                if (y < 0)
+                {
+                    modified.Add(modifiedOrders[aIndex]);
+                    _ = moving.AddIf(skipIndex + 1 <= bIndex, originalOrders[bIndex]);
+                    if (++aIndex < modifiedOrders.Count) { originalSameIdCount = 0; } else { modifiedSameIdCount++; }
+                    continue;
+                }
+                original.Add(originalOrders[bIndex]);
+                _ = modified.AddIf(aIndex + 1 <= modifiedOrders.Count, modifiedOrders[aIndex]);
+                received.Add(originalOrders[bIndex].ExchangeOrderID, modifiedOrders[aIndex].ExchangeOrderID);
+                if (++aIndex < modifiedOrders.Count) { originalSameIdCount = 0; } else { modifiedSameIdCount++; }
+                if (++bIndex < originalOrders.Count) { modifiedSameIdCount = 0; } else { originalSameIdCount++; }
+            }
+        }
+        {
+            int index = 0;
+            // Matched entries are blanked with Order.Empty and then removed by Id 0. Empty must
+            // keep Id 0 for this to work.
+            int balance = modifiedOrders.Count - modified.Count;
+            while (balance-- > 0)
+            {
+                foreach (var item in modified)
+                {
+                    if (modifiedOrders[index].ExchangeOrderID == item.ExchangeOrderID)
+                    {
+                        modifiedOrders[index] = Order.Empty;
+                    }
+                }
+            }
+            modifiedOrders.RemoveAll(static item => item.Id == 0);
+            balance = originalOrders.Count - original.Count;
+            while (balance-- > 0)
+            {
+                foreach (var item in original)
+                {
+                    if (originalOrders[index].ExchangeOrderID == item.ExchangeOrderID)
+                    {
+                        originalOrders[index] = Order.Empty;
+                    }
+                }
+            }
+            originalOrders.RemoveAll(static item => item.Id == 0);
+        }
+
+        // Keeps only the last of any duplicate exchange IDs, so each order is moved at most once.
+        List<string> movingIds = moving.Select(item => item.ExchangeOrderID).ToList();
+        for (int i = 0; i < movingIds.Count; i++)
+        {
+            for (int i1 = i + 1; i1 < movingIds.Count; i1++)
+            {
+                if (movingIds[i] == movingIds[i1])
+                {
+                    moving.RemoveAt(i);
+                    movingIds.RemoveAt(i);
+                    i--;
+                    break;
+                }
+            }
+        }
+
+        // Captured before the updates below, so an empty received set means no replacement
+        // happened. In that case the block state depends only on connection status.
+        string? firstReceivedZero = received.Count > 0 ? received.First().Key : null;
+
+        // The block is provisional when this session is not the initiator or the owner is already
+        // blocked, and it grows while updates are pending.
+        IsProvisionalBlockState = !Owner.IsTradingSessionInitiator || Owner.IsProvisionalBlockState; //если оффлайн или заменил данные то это это временный блок
+        if (received.Count > 0)
+        {
+            IsProvisionalBlockState |= Owner.Account.GetOrders(static order => order.UpdateRequested, Status != ConnectionStatus.Connected).Count > 0;
+            //Запись одного ордера без замен ордеров
+            foreach (var item in received)
+            {
+                IsProvisionalBlockState |= Owner.Account.TryUpdateOrderByExchangeID(item.Key, item.Value, senderID);
+            }
+        }
+        if (firstReceivedZero == null)
+        {
+            IsProvisionalBlockState = Status != ConnectionStatus.Connected;
+        }
+        //Запись закрытых ордеров (и групповое добавление)
+        {
+            IsProvisionalBlockState |= Owner.IsProvisionalBlockState;
+            Owner.Account.AppendRange([.. modifiedOrders]);
+        }
+
+        // Resets to the owner's block state on both exits, so the provisional state never outlives
+        // this call.
+        if (moving.Count == 0) { IsProvisionalBlockState = Owner.IsProvisionalBlockState; return; }
+
+        //Применение позиций ордеров
+        foreach (var item in moving)
+        {
+            // Each moved order is re-added as New with the MovingModify reason before the
+            // replacement is sent.
+            MoveCanceledOrderReceivedByWebSocket(Owner.Account.Append(new Order(item, status: OrderStatus.New, cancelReasonRaw: Order.MovingModify)), item, senderID);
+        }
+
+        IsProvisionalBlockState = Owner.IsProvisionalBlockState;
+    }
+}

@@ -1,0 +1,415 @@
+using System.Diagnostics;
+using System.Globalization;
+using System.Reactive.Linq;
+using TradeApp.Core;
+using TradeApp.Core.Helpers;
+using TradeApp.Core.Interfaces;
+using TradeApp.Models.Notification;
+using TradeApp.Models.TradingSystem;
+using TradeApp.Models.TradingSystem.Exchanges.GateIo;
+using TradeApp.Models.TradingSystem.Exchanges.GateIo.REST;
+using TradeApp.Models.TradingSystem.Exchanges.GateIo.REST.Spot;
+using TradeApp.Models.TradingSystem.Exchanges.GateIo.Sockets.Spot;
+using TradeApp.TradingSystem.Interfaces;
+using TradeApp.TradingSystem.Json;
+using Braroro.Enums;
+
+namespace TradeApp.TradingSystem.Exchanges.GateIo.Trading;
+
+internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnectionByType, IRestProvider, IAsyncDisposable,
+                                                         ISecureConnection, IBusSender {
+    // Cancel all trigger orders
+    public async Task<bool> CancelOrdersAsync(string senderID, Symbol symbol) {
+        // A null client is treated the same as a disposed one: log and report failure without
+        // sending anything.
+        if (_restClient?.IsDisposed ?? true) {
+            #region FixTooltipMessage
+            const AppNotification appNotification = AppNotification.RestServiceDisposed;
+            string logMessage = $"GateIO.{SymbolType}.CancelAllTriggerOrders";
+            ProgramCore.LogManager.Logging(appNotification: appNotification, log: logMessage, innerException: null);
+            #endregion
+
+            return false;
+        }
+
+        // This endpoint takes the pair as "market", unlike the single-order endpoints, which use
+        // "currency_pair".
+        Dictionary<string, object> parameters = new(StringComparer.Ordinal) { { "market", symbol.Name } };
+
+        try {
+            using CancellationTokenSource cts = new(TimeSpan.FromSeconds(15));
+
+            // recvWindow is 45000 ms, the tolerance the signed request allows between SyncDateTime
+            // and the exchange clock.
+            GateIoSpotTriggerOrder[] response = await _restClient
+                                               .SendSignedAsync<GateIoSpotTriggerOrder[]>(path: "/api/v4/spot/price_orders",
+                                                                                          method: HttpMethod.Delete,
+                                                                                          syncTime: SyncDateTime,
+                                                                                          recvWindow: 45000,
+                                                                                          ct: cts.Token,
+                                                                                          query: parameters,
+                                                                                          body: null)
+                                               .ConfigureAwait(continueOnCapturedContext: false);
+
+            // Every trigger order the exchange returns is reported in one event. An empty array
+            // still counts as success and yields an empty list.
+            OnOrdersCancelled?.Invoke(this, new OrdersCancelledEventArgs(TriggerSymbol: symbol,
+                                                                         Cancelled: response.Select(selector: x =>
+                                                                                                new OrderCancelledEventArgs(
+                                                                                                 OrderID: x.Id.ToString(
+                                                                                                     provider: NumberFormatInfo.CurrentInfo))
+                                                                                           )));
+
+            // True means only that the request succeeded, not that any order was cancelled.
+            return true;
+        } catch (DefaultRestException exc) {
+            HandleExceptionAsBackOffIfNeed(exception: exc,
+                                           senderID: senderID,
+                                           symbol: symbol,
+                                           inputParams: parameters);
+        } catch (Exception exc) {
+            #region FixTooltipMessage
+            const AppNotification appNotification = AppNotification.ExchangeCancelAllOrdersFailed;
+            object[] messageParameters = { Exchange.Type, Owner.Settings.Title, symbol.Title };
+            ProgramCore.LogManager.Logging(appNotification: appNotification,
+                                           messageParameters: messageParameters,
+                                           innerException: exc); // let's see log
+            #endregion
+        }
+
+        return false;
+    }
+
+    // Cancel order
+    public async Task CancelOrderAsync(Order order, string senderID) {
+        if (order.Type is OrderType.StopLimit or OrderType.StopMarket or OrderType.StopLoss) {
+            // Stop-type orders live under the trigger-order endpoint (price_orders), so they are
+            // sent there. This method then returns without using the regular-order path below.
+            CancelTriggerOrder(order: order, senderID: senderID);
+
+            return;
+        }
+
+        // A null or disposed client ends the call after logging; no cancel events are raised, and
+        // Ping is left untouched.
+        if (_restClient?.IsDisposed ?? true) {
+            #region FixTooltipMessage
+            const AppNotification appNotification = AppNotification.RestServiceDisposed;
+            string logMessage = $"GateIO.{SymbolType}.CancelOrder";
+            ProgramCore.LogManager.Logging(appNotification: appNotification, log: logMessage, innerException: null);
+            #endregion
+
+            return;
+        }
+
+        Dictionary<string, object> parameters = new(StringComparer.Ordinal) {
+                                                                                { "currency_pair",
+                                                                                  order.Symbol.Name }
+                                                                            };
+
+        Stopwatch sw = Stopwatch.StartNew();
+        // Ping is cleared before the request so a stale value is not shown while it is in flight.
+        // Every exit path after this sets it again.
+        order.Ping = null;
+
+        try {
+            using CancellationTokenSource cts = new(TimeSpan.FromSeconds(15));
+
+            GateIoSpotOrder response = await _restClient
+                                            .SendSignedAsync<GateIoSpotOrder>(path:
+                                                                              $"/api/v4/spot/orders/{order.ExchangeOrderID}",
+                                                                              method: HttpMethod.Delete,
+                                                                              syncTime: SyncDateTime,
+                                                                              recvWindow: 45000,
+                                                                              ct: cts.Token,
+                                                                              query: parameters,
+                                                                              body: null)
+                                            .ConfigureAwait(continueOnCapturedContext: false);
+
+            sw.Stop();
+            // Elapsed milliseconds fit in uint for about 49 days; the 15-second timeout keeps the
+            // value far below that.
+            order.Ping = (uint)sw.ElapsedMilliseconds;
+
+            OnOrderCancelled?.Invoke(this, new OrderCancelledEventArgs(OrderID: response.Id, Text: response.Text));
+        } catch (DefaultRestException exc) {
+            // Ping is set on the error path too, so the UI shows how long the failed call took.
+            sw.Stop();
+            order.Ping = (uint)sw.ElapsedMilliseconds;
+
+            // Already deleted in exchange
+            if (exc.ApiException?.Label is not null &&
+                exc.ApiException.Label.Contains(value: "ORDER_NOT_FOUND", comparisonType: StringComparison.Ordinal)) {
+                order.Status = OrderStatus.Cancelled;
+                OnOrderCancelled?.Invoke(this,
+                                         new OrderCancelledEventArgs(order.ExchangeOrderID, order.ClientID) {
+                                                                               OrderNotExist = true
+                                                                           });
+            } else {
+                OnOrderIdExists?.Invoke(this, new OrderIdInfo(ExchangeID: order.ExchangeOrderID, ClientID: order.ClientID));
+            }
+
+            // Back-off handling runs for every API error, including ORDER_NOT_FOUND, after the
+            // order state has been reported.
+            HandleExceptionAsBackOffIfNeed(exception: exc,
+                                           senderID: senderID,
+                                           symbol: order.Symbol,
+                                           order: order,
+                                           inputParams: parameters);
+        } catch (Exception exc) {
+            sw.Stop();
+            order.Ping = (uint)sw.ElapsedMilliseconds;
+
+            #region FixTooltipMessage
+            const AppNotification appNotification = AppNotification.ExchangeCancelOrderFailed;
+            object[] messageParameters = { order, Exchange.Type, SymbolType, Owner.Settings.Title };
+            ProgramCore.LogManager.Logging(appNotification: appNotification,
+                                           messageParameters: messageParameters,
+                                           innerException: exc);
+            #endregion
+            // After an unexpected failure the order is assumed to still exist on the exchange.
+            OnOrderIdExists?.Invoke(this, new OrderIdInfo(ExchangeID: order.ExchangeOrderID, ClientID: order.ClientID));
+        }
+    }
+
+    // Cancel multiple orders
+    public async Task CancelOrdersAsync(List<Order> orders, string senderID) {
+        // With no usable client, nothing is sent and no order receives a Ping or event.
+        if (_restClient?.IsDisposed ?? true) {
+            #region FixTooltipMessage
+            const AppNotification appNotification = AppNotification.RestServiceDisposed;
+            string logMessage = $"GateIO.{SymbolType}.CancelOrders";
+            ProgramCore.LogManager.Logging(appNotification: appNotification, log: logMessage, innerException: null);
+            #endregion
+
+            return;
+        }
+
+        // One dictionary per order, so the request body is an array in the same order as the input
+        // list.
+        List<Dictionary<string, object>> parameters = new(capacity: orders.Count);
+
+        for (int i = 0; i < orders.Count; i++) {
+            Order order = orders[index: i];
+
+            Dictionary<string, object> dict = new(StringComparer.Ordinal) {
+                                                                                { "currency_pair",
+                                                                                  order.Symbol.Name },
+                                                                                {
+                                                                                    "id",
+                                                                                    string.IsNullOrWhiteSpace(value: order
+                                                                                             .ExchangeOrderID)
+                                                                                        ? order.ClientID
+                                                                                        : order.ExchangeOrderID
+                                                                                }
+                                                                            };
+
+            parameters.Add(item: dict);
+        }
+
+        // One stopwatch covers the whole batch, so every order gets the same Ping.
+        Stopwatch sw = Stopwatch.StartNew();
+
+        try {
+            using CancellationTokenSource cts = new(TimeSpan.FromSeconds(15));
+
+            GateIoSpotCancelOrderResult[] result = await _restClient
+                                                        .SendSignedAsync<GateIoSpotCancelOrderResult[]>(path:
+                                                                                                        "/api/v4/spot/cancel_batch_orders",
+                                                                                                        method: HttpMethod
+                                                                                                           .Post,
+                                                                                                        syncTime:
+                                                                                                        SyncDateTime,
+                                                                                                        recvWindow:
+                                                                                                        45000,
+                                                                                                        ct: cts.Token,
+                                                                                                        query: null,
+                                                                                                        body: parameters)
+                                                        .ConfigureAwait(continueOnCapturedContext: false);
+
+            // The clock stops before the results are processed, so event handlers do not count
+            // toward Ping.
+            sw.Stop();
+
+            for (int i = 0; i < result.Length; i++) {
+                GateIoSpotCancelOrderResult item = result[i];
+                // Results are matched to orders by position. This relies on the response listing
+                // results in the same order as the request body built above. An order past the end
+                // of the result array gets no Ping and no event here.
+                Order order = orders[index: i];
+                order.Ping = (uint)sw.ElapsedMilliseconds;
+
+                if (!item.Succeeded) {
+                    OnOrderIdExists?.Invoke(this,
+                                            new OrderIdInfo(ExchangeID: order.ExchangeOrderID,
+                                                            ClientID: order.ClientID));
+
+                    // fake exception
+                    DefaultRestException exc = new(exceptionMessage: item.ErrorMessage) {
+                                                                                             ApiException = new
+                                                                                                 GateIoApiException(
+                                                                                                  item.ErrorMessage,
+                                                                                                  0)
+                                                                                         };
+                    HandleExceptionAsBackOffIfNeed(exception: exc,
+                                                   senderID: senderID,
+                                                   symbol: order.Symbol,
+                                                   order: order,
+                                                   inputParams: parameters);
+                } else {
+                    // A successful item is reported with the local exchange and client IDs, not
+                    // values from the result.
+                    OnOrderCancelled?.Invoke(this,
+                                             new OrderCancelledEventArgs(OrderID: order.ExchangeOrderID,
+                                                                         Text: order.ClientID));
+                }
+            }
+        } catch (DefaultRestException exc) {
+            // The whole batch failed, so every order is treated alike: Ping set, still existing,
+            // back-off once per order.
+            sw.Stop();
+
+            foreach (Order order in orders) {
+                order.Ping = (uint)sw.ElapsedMilliseconds;
+                // Clearing IsClosing lets the position be closed again, since this cancel did not
+                // go through.
+                if (order.Position is not null) {
+                    order.Position.IsClosing = false;
+                }
+
+                OnOrderIdExists?.Invoke(this,
+                                        new OrderIdInfo(ExchangeID: order.ExchangeOrderID, ClientID: order.ClientID));
+
+                HandleExceptionAsBackOffIfNeed(exception: exc,
+                                               senderID: senderID,
+                                               symbol: order.Symbol,
+                                               order: order,
+                                               inputParams: parameters);
+            }
+        } catch (Exception exc) {
+            // Each order is logged separately, so a batch of N orders produces N log entries for
+            // one exception.
+            sw.Stop();
+
+            foreach (Order order in orders) {
+                order.Ping = (uint)sw.ElapsedMilliseconds;
+                if (order.Position is not null) {
+                    order.Position.IsClosing = false;
+                }
+
+                OnOrderIdExists?.Invoke(this,
+                                        new OrderIdInfo(ExchangeID: order.ExchangeOrderID, ClientID: order.ClientID));
+
+                #region FixTooltipMessage
+                const AppNotification appNotification = AppNotification.ExchangeModifyOrderFailed;
+                object[] messageParameters = { order.ClientID, Owner.Type, SymbolType, Owner.Settings.Title };
+                ProgramCore.LogManager.Logging(appNotification: appNotification,
+                                               messageParameters: messageParameters,
+                                               innerException: exc);
+                #endregion
+            }
+        }
+    }
+
+    // Cancel trigger order
+    private async Task CancelTriggerOrder(Order order, string senderID) {
+        if (_restClient?.IsDisposed ?? true) {
+            #region FixTooltipMessage
+            const AppNotification appNotification = AppNotification.RestServiceDisposed;
+            string logMessage = $"GateIO.{SymbolType}.CancelTriggerOrder";
+            ProgramCore.LogManager.Logging(appNotification: appNotification, log: logMessage, innerException: null);
+            #endregion
+
+            return;
+        }
+
+        // Timing starts before the lock wait, so Ping includes time spent queued behind other
+        // trigger cancels.
+        Stopwatch sw = Stopwatch.StartNew();
+        order.Ping = null;
+
+        try {
+            // The lock serialises trigger-order cancellations around _cancelledTriggerOrderIds. It
+            // is taken before the request, so only one trigger cancel is in flight at a time from
+            // this connection.
+            await _triggerOrdersLock.WaitAsync().ConfigureAwait(continueOnCapturedContext: false);
+
+            long cancelledTriggerOrderID;
+
+            try {
+                using CancellationTokenSource cts = new(TimeSpan.FromSeconds(15));
+
+                GateIoBaseTriggerOrder response = await _restClient
+                                                       .SendSignedAsync<GateIoBaseTriggerOrder>(path:
+                                                                                                $"/api/v4/spot/price_orders/{order.ExchangeOrderID}",
+                                                                                                method:
+                                                                                                HttpMethod.Delete,
+                                                                                                syncTime: SyncDateTime,
+                                                                                                recvWindow: 45000,
+                                                                                                ct: cts.Token,
+                                                                                                query: null,
+                                                                                                body: null)
+                                                       .ConfigureAwait(continueOnCapturedContext: false);
+
+                // Dictionary.Add throws if this ID is already recorded. That exception is caught
+                // by the general handler below, which reports a failed cancel even though the
+                // exchange accepted it. The key uses invariant culture so it matches IDs formatted
+                // elsewhere the same way.
+                _cancelledTriggerOrderIds.Add(key: response.Id.ToString(provider: CultureInfo.InvariantCulture),
+                                              value: order.ClientID);
+                // The ID is copied out so the event can be raised after the lock is released.
+                // Subscribers then never run while the lock is held.
+                cancelledTriggerOrderID = response.Id;
+            } finally {
+                // Released in finally so a failed or timed-out request does not leave the lock
+                // held and block every later trigger cancel.
+                _triggerOrdersLock.Release();
+            }
+
+            sw.Stop();
+            order.Ping = (uint)sw.ElapsedMilliseconds;
+
+            OnOrderCancelled?.Invoke(this,
+                                     new OrderCancelledEventArgs(OrderID: cancelledTriggerOrderID,
+                                                                 Text: order.ClientID));
+        } catch (DefaultRestException exc) {
+            // Ping is set before the order is reported, so handlers see the final timing.
+            sw.Stop();
+            order.Ping = (uint)sw.ElapsedMilliseconds;
+
+            // Already deleted in exchange
+            if (exc.ApiException?.Label is not null &&
+                exc.ApiException.Label.Contains(value: "ORDER_NOT_FOUND", comparisonType: StringComparison.Ordinal)) {
+                order.Status = OrderStatus.Cancelled;
+                OnOrderCancelled?.Invoke(this,
+                                         new OrderCancelledEventArgs(order.ExchangeOrderID, order.ClientID) {
+                                                                               OrderNotExist = true
+                                                                           });
+            } else {
+                OnOrderIdExists?.Invoke(this, new OrderIdInfo(ExchangeID: order.ExchangeOrderID, ClientID: order.ClientID));
+            }
+
+            // No query was sent to this endpoint, so an empty string is passed as the input
+            // parameters.
+            HandleExceptionAsBackOffIfNeed(exception: exc,
+                                           senderID: senderID,
+                                           symbol: order.Symbol,
+                                           order: order,
+                                           inputParams: string.Empty);
+        } catch (Exception exc) {
+            sw.Stop();
+            order.Ping = (uint)sw.ElapsedMilliseconds;
+
+            #region FixTooltipMessage
+            const AppNotification appNotification = AppNotification.ExchangeCancelOrderFailed;
+            object[] messageParameters = { order, Exchange.Type, SymbolType, Owner.Settings.Title };
+            ProgramCore.LogManager.Logging(appNotification: appNotification,
+                                           messageParameters: messageParameters,
+                                           innerException: exc);
+            #endregion
+            // As with regular orders, an unexpected failure leaves the trigger order reported as
+            // still existing.
+            OnOrderIdExists?.Invoke(this, new OrderIdInfo(ExchangeID: order.ExchangeOrderID, ClientID: order.ClientID));
+        }
+    }
+}

@@ -1,0 +1,236 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Net.Http;
+using System.Diagnostics;
+using System.Reactive.Disposables;
+using Braroro.Utils;
+using Braroro.Enums;
+using TradeApp.Core;
+using TradeApp.Core.Net;
+using TradeApp.Core.Net.WebSockets.Extensions;
+using TradeApp.DBProvider;
+using TradeApp.Exchange;
+using TradeApp.Models;
+using TradeApp.Models.Chart;
+using TradeApp.Models.Notification;
+using TradeApp.Models.TradingSystem;
+using TradeApp.Models.TradingSystem.Exchanges.GateIo;
+using TradeApp.Models.TradingSystem.Exchanges.GateIo.REST.Spot;
+using TradeApp.Models.TradingSystem.Exchanges.GateIo.REST;
+using SpanJson;
+using TradeApp.Core.Net.WebSockets;
+using TradeApp.TradingSystem.Interfaces;
+using TradeApp.TradingSystem.Interfaces.Data;
+using TradeApp.TradingSystem.Exchanges.GateIo.SpotWebSocket;
+using TradeApp.Controls.TradingSystem.Controls.GateIo;
+using QRCoder;
+
+namespace TradeApp.TradingSystem.Exchanges.GateIo.Trading
+{
+    internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnectionByType
+    {
+        /// <summary>
+        /// Places a regular order over the signed web API and reports the outcome through
+        /// OnOrderPlaced or OnOrderFailed. Failures are caught, reported and logged here rather
+        /// than thrown to the caller.
+        /// </summary>
+        public async Task PlaceNewOrderAsync(Order order, string senderID)
+        {
+            // Stop-limit orders go through a separate path and return right away, before the
+            // disposed check and before any round-trip time is recorded.
+            if (order.Type is OrderType.StopLimit)
+            {
+                PlaceStopLimitOrder(order, senderID);
+                return;
+            }
+            // A null Rest counts the same as a disposed one. Either way the order is only logged,
+            // and neither OnOrderPlaced nor OnOrderFailed is raised.
+            if (Rest?.IsDisposed != false)
+            {
+                ProgramCore.LogManager.Logging(AppNotification.RestServiceDisposed, $"GateIO.{SymbolType}.PlaceNewOrder");
+                return;
+            }
+            Dictionary<string, object>? parameters = null;
+            Stopwatch? stopwatch = null;
+            try
+            {
+                // Built inside the try block so that a failure while building the query is
+                // reported as a failed order. It is still passed to HandleOrderError, where it may
+                // be null.
+                parameters = GeneratePlaceOrderQuery(order, order.Symbol.LastTick);
+                // The stopwatch starts after the query is built, so Ping measures only the request
+                // round trip.
+                stopwatch = Stopwatch.StartNew();
+                using CancellationTokenSource cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+                // The 15-second token can cancel the call before the 45,000 value passed alongside
+                // it. A cancellation lands in the general catch as a failed order.
+                GateIoSpotOrder result = await Rest.SendSignedAsync<GateIoSpotOrder>("/api/v4/spot/orders", HttpMethod.Post,
+                    SyncDateTime, 45_000, cts.Token, parameters: parameters).ConfigureAwait(false);
+                stopwatch.Stop();
+                // The cast keeps only the low 32 bits of the elapsed milliseconds. That stays
+                // exact below about 49 days.
+                order.Ping = (uint)stopwatch.ElapsedMilliseconds;
+                OnOrderPlaced?.Invoke(this, new OrderPlacedEventArgs(result.Id, result.Text));
+            }
+            catch (DefaultRestException rex)
+            {
+                stopwatch?.Stop();
+                // Stays 0 if the failure happened before the stopwatch started, for example while
+                // building the query.
+                order.Ping = (uint?)stopwatch?.ElapsedMilliseconds ?? 0;
+                // Clears the closing flag so the position can be closed again after a failed
+                // attempt.
+                if (order.Position != null) order.Position.IsClosing = false;
+                OnOrderFailed?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+                HandleOrderError(rex, senderID, order.Symbol, order, parameters);
+            }
+            catch (Exception ex)
+            {
+                stopwatch?.Stop();
+                order.Ping = (uint?)stopwatch?.ElapsedMilliseconds ?? 0;
+                if (order.Position != null) order.Position.IsClosing = false;
+                OnOrderFailed?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+                ProgramCore.LogManager.Logging(AppNotification.ExchangePlaceOrderFailed, Exchange.Type,
+                    Owner.Settings.Title, order, ex);
+            }
+        }
+
+        /// <summary>
+        /// Places a trigger (price) order. It reports and logs outcomes the same way as
+        /// PlaceNewOrderAsync.
+        /// </summary>
+        public async Task PlaceNewTriggerOrderAsync(Order order, string senderID)
+        {
+            if (Rest?.IsDisposed != false)
+            {
+                ProgramCore.LogManager.Logging(AppNotification.RestServiceDisposed, $"GateIO.{SymbolType}.PlaceNewTriggerOrder");
+                return;
+            }
+            Dictionary<string, object>? parameters = null;
+            Stopwatch? stopwatch = null;
+            try
+            {
+                parameters = CreateTriggerOrderParameters(order);
+                stopwatch = Stopwatch.StartNew();
+                // Serializes trigger placements so that each returned id is added to _orders one
+                // at a time. Ping includes any time spent waiting here.
+                await _SemaphoreSlim.WaitAsync().ConfigureAwait(false);
+                long id;
+                try
+                {
+                    using CancellationTokenSource cts1 = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+                    GateIoBaseTriggerOrder result = await Rest.SendSignedAsync<GateIoBaseTriggerOrder>("/api/v4/spot/price_orders", HttpMethod.Post,
+                        SyncDateTime, 45_000, cts1.Token, parameters: parameters).ConfigureAwait(false);
+                    // Maps the exchange id, written in invariant text form, to the client id. Add
+                    // on a Dictionary throws if the key already exists, and that would surface as
+                    // a failed order after it was already placed.
+                    _orders.Add(result.Id.ToString(System.Globalization.CultureInfo.InvariantCulture), order.ClientID);
+                    id = result.Id;
+                }
+                finally
+                {
+                    // Released in finally so that a failed request does not leave later trigger
+                    // placements blocked.
+                    _SemaphoreSlim.Release();
+                }
+                stopwatch.Stop();
+                order.Ping = (uint)stopwatch.ElapsedMilliseconds;
+                // Unlike a regular order, the event carries the client id rather than text
+                // returned by the exchange.
+                OnOrderPlaced?.Invoke(this, new OrderPlacedEventArgs(id, order.ClientID));
+            }
+            catch (DefaultRestException rex)
+            {
+                stopwatch?.Stop();
+                order.Ping = (uint?)stopwatch?.ElapsedMilliseconds ?? 0;
+                if (order.Position != null) order.Position.IsClosing = false;
+                OnOrderFailed?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+                HandleOrderError(rex, senderID, order.Symbol, order, parameters);
+            }
+            catch (Exception ex)
+            {
+                stopwatch?.Stop();
+                order.Ping = (uint?)stopwatch?.ElapsedMilliseconds ?? 0;
+                if (order.Position != null) order.Position.IsClosing = false;
+                OnOrderFailed?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+                ProgramCore.LogManager.Logging(AppNotification.ExchangePlaceOrderFailed, Exchange.Type,
+                    Owner.Settings.Title, order, ex);
+            }
+        }
+
+        /// <summary>
+        /// Starts a new connection attempt and cancels any attempt still in progress. Exceptions
+        /// are absorbed, and Status only changes on success.
+        /// </summary>
+        public async Task ConnectAsync()
+        {
+            CancellationToken connectionToken;
+            // Swapping the token source under the lock means only the latest attempt stays
+            // uncancelled when several calls overlap.
+            lock (_connectionLock)
+            {
+                _connectionCancellationTokenSource?.Cancel();
+                _connectionCancellationTokenSource?.Dispose();
+                _connectionCancellationTokenSource = new CancellationTokenSource();
+                connectionToken = _connectionCancellationTokenSource.Token;
+            }
+            bool isConnected = false;
+            using CancellationTokenSource linkedSource = CancellationTokenSource.CreateLinkedTokenSource(connectionToken);
+            try
+            {
+                // The delegate ignores the token the pipeline passes in, so cancelling only takes
+                // effect between retries.
+                isConnected = await PollyPolicies.ReInitializeAccountPipeline.ExecuteAsync(
+                    async token => await InitPrivateSocketAsync(0).ConfigureAwait(false),
+                    linkedSource.Token).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException)
+            {
+                isConnected = false;
+            }
+            catch (Exception ex)
+            {
+                ProgramCore.LogManager.Logging(AppNotification.UnhandledException, ex);
+                isConnected = false;
+            }
+            if (isConnected) Status = ConnectionStatus.Connected;
+        }
+
+        public async Task<bool> InitPrivateSocketAsync(int reconnectionCount)
+        {
+            // Closes any old socket first so that a retry never leaves two private sockets open.
+            await EnsureSocketClosedAsync().ConfigureAwait(false);
+            bool result = await InitializeSocketAsync(null).ConfigureAwait(false);
+            // Records the reconnection count only when a socket object is present. The result is
+            // returned either way.
+            if (result && WebSocket != null)
+            {
+                WebSocket.ReconnectionCount = reconnectionCount;
+                return true;
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Handlers are removed before disposal so that no callbacks reach this object while the
+        /// socket is closing.
+        /// </summary>
+        public async Task CloseAsync()
+        {
+            if (_ExchangeSocket != null)
+            {
+                _ExchangeSocket.OnMessageReceived -= _ExchangeSocket_OnMessageReceived;
+                _ExchangeSocket.OnStatusChanged -= ExchangeSocket_OnStatusChanged;
+                _ExchangeSocket.OnReconnected -= _ExchangeSocket_OnReconnected;
+                await _ExchangeSocket.DisposeAsync().ConfigureAwait(false);
+                _ExchangeSocket = null;
+            }
+            WebSocket?.ResetSocketState();
+            WebSocket?.Dispose();
+            PrivateSocketStatus = PrivateSocketStatus.Disconnected;
+        }
+    }
+}

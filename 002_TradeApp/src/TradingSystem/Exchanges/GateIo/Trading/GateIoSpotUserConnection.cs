@@ -1,0 +1,770 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Net.Http;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using TradeApp.Core;
+using TradeApp.Core.Interfaces;
+using TradeApp.Core.Net;
+using TradeApp.Core.Utils;
+using TradeApp.Models.TradingSystem;
+using TradeApp.TradingSystem;
+using TradeApp.TradingSystem.Exchanges.GateIo.MarketData;
+using TradeApp.TradingSystem.Interfaces;
+using Braroro.Enums;
+
+namespace TradeApp.TradingSystem.Exchanges.GateIo.Trading;
+
+internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnectionByType, IRestProvider, IAsyncDisposable, ISecureConnection, IBusSender
+{
+    private static readonly string[] SubscribeChannels = ["spot.usertrades", "spot.orders", "spot.balances", "spot.autoorders"];
+    private readonly TimeSpan? _accountUpdateInterval = TimeSpan.FromSeconds(20);
+    private readonly ConcurrentDictionary<string, List<Trade>> _currentOrderTrades = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, string> _listIds = new(StringComparer.Ordinal);
+    private readonly SemaphoreSlim _listIdSemaphoreSlim = new(1, 1);
+    private readonly List<string> _pendingPayloads = [];
+    private readonly Lock _socketLock = new();
+    private ExchangeWebSocket? _currentSocket;
+    private GateIoRestService _currentTraderService;
+    private bool _isRotten;
+    private ConnectionStatus _localStatus = ConnectionStatus.Disconnected;
+    private bool _privateSocketAuthenticated;
+    private bool _resetAccount;
+    private bool _resetSocket;
+    private GateIoSignatureService _signatureService = null!;
+    private WebSocketState _socketStatus;
+    private CancellationTokenSource? _subscribeCancellationTokenSource;
+    private volatile bool _isDisposing;
+    private volatile bool _isPinging;
+    private bool _isRestStatusBanned;
+    private PrivateSocketStatus _privateSocketStatus = PrivateSocketStatus.Disconnected;
+    private ConnectionIssueReason? lastConnectionIssue;
+    private SyncDateTime? _syncDateTime;
+    private bool? tradeEnabled;
+    private DateTime? _bannedUntil;
+
+    public GateIoSpotUserConnection(IExchangeUserConnection owner, HttpMessageHandler? handler = null)
+    {
+        Owner = owner;
+        Handler = handler;
+    }
+
+    public event EventHandler<OrderPlacedEventArgs>? OnOrderPlaced;
+
+    public event EventHandler<EventArgs>? OnStatusChanged;
+
+    public event EventHandler<OrderIdInfo>? OnOrderPlacedError;
+
+    public event EventHandler<OrderCancelledEventArgs>? OnOrderCancelled;
+
+    public event EventHandler<OrderIdInfo>? OnOrderCancelledError;
+
+    public event EventHandler<OrdersCancelledEventArgs>? OnOrdersCancelled;
+
+    public SymbolType SymbolType => SymbolType.Spot;
+
+    public ConnectionStatus Status
+    {
+        get => _localStatus;
+        private set
+        {
+            if (value == _localStatus)
+                return;
+
+            // Leaving the Connected state only marks the account for reset here. The account is
+            // cleared later, once the status reaches Disconnected, so a brief drop into
+            // Reconnecting keeps balances and orders in place.
+            if (_localStatus == ConnectionStatus.Connected && _isDisposing is false)
+            {
+                _resetAccount = true;
+            }
+            else if (_resetAccount)
+            {
+                // This runs only when a reset is pending and the status has already left
+                // Connected. The subscribe token is cancelled under the socket lock before the
+                // account is cleared, so no subscribe work is still filling the account while it
+                // is wiped.
+                if (value == ConnectionStatus.Disconnected)
+                {
+                    using (_socketLock.EnterScope())
+                    {
+                        _subscribeCancellationTokenSource?.Cancel();
+                    }
+
+                    Owner.Account.ClearAccount(SymbolType);
+                    _isRestStatusBanned = false;
+                }
+
+                // On a return to Connected after a reset, the assets are refreshed and the method
+                // returns early. In that case no bus message is sent, _localStatus stays as it was
+                // and OnStatusChanged is not raised.
+                if (value == ConnectionStatus.Connected)
+                {
+                    _ = UpdateAssetsAsync();
+                    return;
+                }
+            }
+            else if (value == ConnectionStatus.Connected)
+            {
+                // On a first connect with no reset pending, any leftover subscribe token source is
+                // cancelled, disposed and cleared under the lock, so a stale token cannot cancel
+                // the new session.
+                using (_socketLock.EnterScope())
+                {
+                    _subscribeCancellationTokenSource?.Cancel();
+                    _subscribeCancellationTokenSource?.Dispose();
+                    _subscribeCancellationTokenSource = null;
+                }
+            }
+
+            // The bus message goes out before _localStatus changes. Listeners that read Status
+            // from the bus handler still see the old value. OnStatusChanged handlers see the new
+            // one.
+            ProgramCore.BusService.SendMessage(this, TradingCore.TradingSystem, value, GuidUtility.GenerateNotCryptoQualityGuid());
+            _localStatus = value;
+            OnStatusChanged?.Invoke(this, EventArgs.Empty);
+        }
+    }
+
+    public ConnectionIssueReason? LastConnectionIssue
+    {
+        get => lastConnectionIssue;
+        private set => lastConnectionIssue = value;
+    }
+
+    public SyncDateTime SyncDateTime
+    {
+        // This returns the stored value without a null check. The field is never assigned in this
+        // class, so callers get null unless it is set elsewhere.
+        get => _syncDateTime!;
+        private set => _syncDateTime = value;
+    }
+
+    public string BaseURL => GateIoMarketDataProviderHelper.GetRestUrl(Exchange.ServerType);
+
+    [IgnoreDataMember] public ExchangeType ExchangeType => Owner.Type;
+
+    [IgnoreDataMember]
+    public bool AccountCanTrade
+    {
+        // A null tradeEnabled, meaning no connect attempt has finished yet, reads as false.
+        get => tradeEnabled is true;
+        private set => tradeEnabled = value;
+    }
+
+    [IgnoreDataMember]
+    public bool IsRotten
+    {
+        get => _isRotten;
+        set
+        {
+            if (_isRotten == value)
+                return;
+
+            _isRotten = value;
+            // Setting IsRotten also drives Status through its setter. When true, it reports
+            // Reconnecting. When false, it takes the socket's own status, or Disconnected if there
+            // is no socket.
+            LastConnectionIssue = IsRotten ? ConnectionIssueReason.ConnectionLost : null;
+            Status = IsRotten ? ConnectionStatus.Reconnecting : _currentSocket?.Status ?? ConnectionStatus.Disconnected;
+        }
+    }
+
+    [IgnoreDataMember]
+    public DateTime? BannedUntil
+    {
+        get => _bannedUntil;
+        set => _bannedUntil = value;
+    }
+
+    internal bool IsBanned
+    {
+        get => _isRestStatusBanned;
+        set
+        {
+            if (_isRestStatusBanned == value)
+                return;
+
+            _isRestStatusBanned = value;
+            // The ban flag is copied to the spot market-data provider and published on the bus, so
+            // the REST and market-data sides agree on the ban state.
+            Exchange.MarketDataProvider[SymbolType].IsBanned = value;
+            ProgramCore.BusService.SendMessage(this, typeof(IBannedStatusListener), new BannedStatusMessage(_isRestStatusBanned));
+            LastConnectionIssue = value ? ConnectionIssueReason.ConnectionBanned : null;
+        }
+    }
+
+    internal IExchangeUserConnection Owner { get; }
+
+    internal HttpMessageHandler? Handler { get; }
+
+    [IgnoreDataMember] private IExchange Exchange => TradingCore.ExchangeStorage[Owner.Type]!;
+
+    public bool IsSupportType(SymbolType type) => type == SymbolType;
+
+    /// <summary>
+    /// This uses a fixed 3-second timeout and the account's first symbol, so it throws if the
+    /// account has no symbols. It returns null when the request is not valid.
+    /// </summary>
+    public async Task<long?> PingAsync(bool isLoggable)
+    {
+        using var rest = new GateIoRestService(this);
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(3));
+        var (valid, response) = await rest.GetAsync<bool>(Owner.Account.Symbols[0], "", cts, false).ConfigureAwait(false);
+
+        return valid is false ? null : response!.Item2;
+    }
+
+    /// <summary>
+    /// A failed request returns SyncDateTime(0, 0, 0) rather than throwing, so callers must treat
+    /// an all-zero result as no sync.
+    /// </summary>
+    public async Task<SyncDateTime> GetServerTimeAsync(CancellationTokenSource? cancellationTokenSource = null)
+    {
+        using var rest = new GateIoRestService(this);
+
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+        var (valid, response) = await rest.GetServerTimeAsync(Owner.Account.Symbols[0], "", cts, true).ConfigureAwait(false);
+        if (valid is false)
+            return new SyncDateTime(0, 0, 0);
+
+        var serverReceiveTicks = response!.Item2.ToUnixTimeMilliseconds();
+        var syncTime = new SyncDateTime(serverReceiveTicks, response.Item3, response.Item4);
+        return syncTime;
+    }
+
+    public async Task<bool> InitializeAccountAsync(CancellationTokenSource? cancellationTokenSource = null)
+    {
+        if (ApiKey is null || BaseURL is null)
+        {
+            LastConnectionIssue = ConnectionIssueReason.ConfigurationInvalid;
+            return false;
+        }
+
+        var success = false;
+
+        // Each step gets the caller's token source or a fresh one that never cancels. Fees are
+        // loaded only after both the asset update and the trade-enabled check succeed.
+        var (valid, response) = await _currentTraderService.UpdateAssetsAsync(cancellationTokenSource ?? new CancellationTokenSource()).ConfigureAwait(false);
+        if (valid)
+        {
+            success = await _currentTraderService.GetTradeEnabledAsync(cancellationTokenSource ?? new CancellationTokenSource()).ConfigureAwait(false);
+            if (success)
+            {
+                await _currentTraderService.GetFeesAsync(cancellationTokenSource ?? new CancellationTokenSource()).ConfigureAwait(false);
+                foreach (var assetValue in Owner.Account.Assets.Values)
+                {
+                    // IsUpdated is reset on every asset after a successful load, so later updates
+                    // can be told apart from this initial snapshot.
+                    assetValue.IsUpdated = false;
+                }
+            }
+        }
+
+        if (success)
+            LastConnectionIssue = null;
+
+        if (success)
+        {
+            return true;
+        }
+
+        return false;
+    }
+
+    public async Task<bool> InitializeSocketAsync(CancellationTokenSource? cancellationTokenSource = null)
+    {
+        // Authentication state, queued payloads and per-order trade lists are reset before the old
+        // socket is disposed, so nothing from the previous session carries over. The dictionary
+        // keys are kept and only their lists are emptied.
+        _privateSocketAuthenticated = false;
+        _pendingPayloads.Clear();
+        foreach (var item in _currentOrderTrades)
+        {
+            item.Value.Clear();
+        }
+
+        if (_currentSocket is not null)
+        {
+            await _currentSocket.DisposeAsync();
+        }
+
+        if (ApiKey is null || BaseURL is null)
+        {
+            LastConnectionIssue = ConnectionIssueReason.ConfigurationInvalid;
+            return false;
+        }
+
+        {
+            // All handlers are attached before the socket is published and initialized, so no
+            // early status or message event is missed.
+            var tempSocket = new ExchangeWebSocket(this);
+            tempSocket.OnStatusChanged += SocketOnStatusChanged;
+            tempSocket.OnReceived += SocketOnOnReceived;
+            tempSocket.OnClosed += SocketOnOnClosed;
+            tempSocket.OnError += SocketOnOnError;
+            _currentSocket = tempSocket;
+        }
+
+        return await _currentSocket.InitializeAsync(true, cancellationTokenSource ?? new CancellationTokenSource()).ConfigureAwait(false);
+    }
+
+    public async Task<bool> ConnectAsync(CancellationTokenSource? cancellationTokenSource = null)
+    {
+        // An existing socket is torn down first. DisconnectAsync also drives Status to
+        // Disconnected, which clears the account if a reset was pending.
+        if (_isDisposing is false && _currentSocket is not null)
+        {
+            await DisconnectAsync();
+            LastConnectionIssue = null;
+        }
+
+        // The socket is started only after the account check succeeds. The dispose flag is checked
+        // again so a connection started during disposal does not reconnect.
+        if (_isDisposing is false && await InitializeAccountAsync(cancellationTokenSource)
+         && await InitializeSocketAsync(cancellationTokenSource))
+        {
+            AccountCanTrade = true;
+            LastConnectionIssue = null;
+            // After a successful connect, the reset flags are cleared, so the next drop from
+            // Connected starts a fresh reset cycle.
+            _resetAccount = false;
+            _resetSocket = false;
+            return true;
+        }
+
+        AccountCanTrade = false;
+        return false;
+    }
+
+    public async Task DisconnectAsync()
+    {
+        _pendingPayloads.Clear();
+        _privateSocketAuthenticated = false;
+        // Setting _resetSocket marks the socket for rebuild. The subscribe token is cancelled
+        // before the socket is disposed, so any pending subscribe work stops first.
+        _resetSocket = true;
+        _subscribeCancellationTokenSource?.Cancel();
+        if (_currentSocket is not null)
+        {
+            await _currentSocket.DisposeAsync();
+            _currentSocket = null;
+        }
+
+        Status = ConnectionStatus.Disconnected;
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        var chainID = GuidUtility.GenerateNotCryptoQualityGuid();
+        // _isDisposing is set before disconnecting, so the Status setter does not mark the account
+        // for reset while tearing down.
+        _isDisposing = true;
+        await DisconnectAsync();
+        // The bus message passes this connection as its payload to the trading core after
+        // disconnect.
+        ProgramCore.BusService.SendMessage(this, TradingSystem.Bus.BusEntries.TradingCore, this, chainID);
+    }
+
+    public async Task PlaceNewOrderAsync(Order order, string senderID)
+    {
+        // An order without a symbol exchange or name is treated as a programming error rather than
+        // a user error.
+        if (order.Symbol?.Exchange is null || order.Symbol.Name is null)
+            throw new UnreachableException();
+
+        await _currentTraderService.CalculatePrice(order).ConfigureAwait(false);
+
+        var requestObject = new SpotNewOrderObject
+        {
+            Channel = SubscribeChannels[0],
+            Event = DataSendingOperationType.Subscribe,
+            Time = TimeManager.Time.ToUnixTimeSeconds()
+        };
+        var requestParams = requestObject.MapToSpotNewOrderParams(order);
+        await _currentSocket!.SendAsync(requestParams, SocketMessageIDs.SpotNewOrderRequest,
+            (_, value) =>
+            {
+                // Only a status of "1" with a body counts as success. The order is parsed from the
+                // body directly, or else from data.result.
+                if (value.Item3 is "1" && value.Item2 is not null)
+                {
+                    var newOrder = value.Item2?.CreateResponse<SpotNewOrderResponse>()
+                                   ?? value.Item2?.RootElement.GetProperty("data").GetProperty("result").CreateResponse<SpotNewOrderResponse>();
+                    if (newOrder is not null)
+                    {
+                        try
+                        {
+                            var tempSym = Owner.Account.Symbols;
+                            // The symbol is looked up again by the pair name the exchange
+                            // returned. First throws if the name is not in the account's symbols,
+                            // and the catch below logs it, so OnOrderPlaced is then not raised.
+                            order.Symbol = tempSym.First(a => a.Name == newOrder.Currency_pair);
+                            order.ID = newOrder.Id;
+                            order.CalculateOrderState(Exchange);
+                            order.IsWorking = true;
+                            order.ParentID = newOrder.Text;
+                            order.Profile = Owner.Profile;
+
+                            // Base and quote assets are created if missing and stamped with the
+                            // order's update time.
+                            if (Owner.Account.Assets.GetOrAdd(order.Symbol.BaseAsset, a => new Asset(a)) is { } baseAsset)
+                            {
+                                baseAsset.Time = order.UpdatedTime;
+                            }
+
+                            if (Owner.Account.Assets.GetOrAdd(order.Symbol.QuoteAsset, a => new Asset(a)) is { } quoteAsset)
+                            {
+                                quoteAsset.Time = order.UpdatedTime;
+                            }
+
+                            Owner.Account.TradingOrders.GetOrAdd(order.Symbol, new TradingOrder()).Add(EntityConverter.ConvertTo<Order, SimpleOrder>(order));
+                            OnOrderPlaced?.Invoke(this, new OrderPlacedEventArgs(order));
+                        }
+                        catch (Exception ex)
+                        {
+                            ProgramCore.LogService.Log(this, nameof(PlaceNewOrderAsync), ex);
+                        }
+                    }
+                }
+            },
+            _ =>
+            {
+                if (OnOrderPlacedError is { } placedError)
+                {
+                    try
+                    {
+                        placedError(this, new OrderIdInfo(senderID));
+                    }
+                    catch (Exception ex)
+                    {
+                        ProgramCore.LogService.Log(this, nameof(PlaceNewOrderAsync), ex);
+                    }
+                }
+            },
+            s => s.Add("X-Gate-Exptime", ((long)_signatureService.NonceFromTimestamp.TotalMilliseconds).ToString()))
+            .ConfigureAwait(false);
+    }
+
+    public bool IsSupportOrder(Order order)
+    {
+        // Stop-market and stop-loss orders are the only types rejected here.
+        return order.Type is OrderType.StopMarket or OrderType.StopLoss
+            ? false
+            : true;
+    }
+
+    public async Task CancelOrderAsync(Order order, string senderID)
+    {
+        var requestObject = new SpotCancelOrdersObject
+        {
+            Channel = SubscribeChannels[0],
+            Event = DataSendingOperationType.Subscribe,
+            Time = TimeManager.Time.ToUnixTimeSeconds()
+        };
+
+        var requestParams = requestObject.MapToSpotCancelOrdersParams(order);
+
+        await _currentSocket!.SendAsync(requestParams, SocketMessageIDs.SpotCancelOrderRequest,
+            (values, oldOrder) =>
+            {
+                // Only the orders that belong to this connection's symbol are passed to cancel
+                // listeners.
+                var retrievedOrders = values.Where(OrderIsFromThisSymbol).ToList();
+
+                if (oldOrder.Item3 is "1")
+                {
+                    try
+                    {
+                        // A status of "1" still fails if the body does not parse into a response
+                        // with Args. That case raises the error event instead of the cancel event.
+                        if (oldOrder.Item2?.Deserialize<SpotCancelOrderResponse>() is { Args: not null })
+                        {
+                            OnOrderCancelled?.Invoke(this, new OrderCancelledEventArgs(this, retrievedOrders, senderID, default, oldOrder.Item2.Value));
+                        }
+                        else
+                        {
+                            ProgramCore.LogService.Log(this, nameof(CancelOrderAsync), new ConnectionRequestException(oldOrder.Item3));
+                            if (OnOrderCancelledError is { } handler)
+                            {
+                                handler(this, new OrderIdInfo(senderID));
+                            }
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        ProgramCore.LogService.Log(this, nameof(CancelOrderAsync), ex);
+                    }
+                }
+                else
+                {
+                    ProgramCore.LogService.Log(this, nameof(CancelOrderAsync), new ConnectionRequestException(oldOrder.Item3));
+                    if (OnOrderCancelledError is { } handler)
+                    {
+                        handler(this, new OrderIdInfo(senderID));
+                    }
+                }
+            })
+            .ConfigureAwait(false);
+    }
+
+    public Task CancelOrdersAsync(List<Order> orders, string senderID)
+    {
+        // Orders are grouped in fives. Each group is started without awaiting, so groups run in
+        // parallel, while the orders inside a group are sent one by one. Failures are reported
+        // only through OnOrdersCancelled. For example, 12 orders make groups of 5, 5 and 2.
+        var index = 0;
+        var buffer = new List<Order>(5);
+        foreach (var order in orders)
+        {
+            if (index == 5)
+            {
+                _ = CancelTwentyOrdersAsync(buffer, senderID);
+                index = 0;
+                buffer = new List<Order>(5);
+            }
+
+            buffer.Add(order);
+            index++;
+        }
+
+        if (buffer.Count > 0)
+        {
+            _ = CancelTwentyOrdersAsync(buffer, senderID);
+        }
+
+        // The returned task completes immediately and does not wait for any cancellation.
+        return Task.CompletedTask;
+
+        async Task CancelTwentyOrdersAsync(List<Order> tempOrders, string tempSenderID)
+        {
+            var requestObject = new SpotCancelOrdersObject
+            {
+                Channel = SubscribeChannels[0],
+                Event = DataSendingOperationType.Subscribe,
+                Time = TimeManager.Time.ToUnixTimeSeconds()
+            };
+
+            foreach (var temporder in tempOrders)
+            {
+                var requestParams = requestObject.MapToSpotCancelOrdersParams(temporder);
+
+                await _currentSocket!.SendAsync(requestParams, SocketMessageIDs.SpotCancelOrderRequest,
+                    (values, oldOrder) =>
+                    {
+                        var retrievedOrders = values.Where(OrderIsFromThisSymbol).ToList();
+
+                        // Only failures raise OnOrdersCancelled here, with status 400. A
+                        // successful cancel produces no event from this callback.
+                        if (oldOrder.Item3 is not "1")
+                        {
+                            ProgramCore.LogService.Log(this, nameof(CancelTwentyOrdersAsync), new ConnectionRequestException(oldOrder.Item3));
+                            if (OnOrdersCancelled is not null)
+                            {
+                                OnOrdersCancelled(this, new OrdersCancelledEventArgs(this, retrievedOrders, tempSenderID, default, 400));
+                            }
+                        }
+                    })
+                    .ConfigureAwait(false);
+            }
+        }
+    }
+
+    public async Task<bool> CancelAllOrdersAsync(Symbol symbol, string senderID)
+    {
+        // Cancel all orders on the specified currency pair.
+        var requestObject = new SpotCancelMassOrdersObject
+        {
+            Channel = SubscribeChannels[0],
+            Event = DataSendingOperationType.Subscribe,
+            Time = TimeManager.Time.ToUnixTimeSeconds(),
+            Payload = new SpotCancelMassOrdersParams
+            {
+                Account = "spot",
+                Currency_pair = symbol.Name
+            }
+        };
+
+        try
+        {
+            await _currentSocket!.SendAsync(requestObject, SocketMessageIDs.SpotCancelOrdersRequest, (_, _) =>
+            {
+                // The callback always logs. OnOrdersCancelled is raised with an empty list only
+                // when the socket is not Connected. The method returns true once the send
+                // completes, whatever the reply.
+                if (_socketStatus == WebSocketState.Connected)
+                {
+                    ProgramCore.LogService.Log(this, nameof(CancelAllOrdersAsync), new ConnectionRequestException("The request did not return an error code"));
+                }
+                else
+                {
+                    ProgramCore.LogService.Log(this, nameof(CancelAllOrdersAsync), new ConnectionRequestException("The request did not return an error code"));
+                    if (OnOrdersCancelled is not null)
+                    {
+                        OnOrdersCancelled(this, new OrdersCancelledEventArgs(this, [], senderID, default, 400));
+                    }
+                }
+            }).ConfigureAwait(false);
+
+            return true;
+        }
+        catch (Exception ex)
+        {
+            ProgramCore.LogService.Log(this, nameof(CancelAllOrdersAsync), ex);
+        }
+
+        return false;
+    }
+
+    public Task ModifyOrdersAsync(List<Order> modifiedOrders, List<Order> originalOrders, string senderID, Guid chainID)
+    {
+        var index = 0;
+        var bufferModified = new List<Order>(5);
+        var bufferOriginal = new List<Order>(5);
+        for (var i = 0; i < modifiedOrders.Count; i++)
+        {
+            // Stop-limit and stop-market orders are each replaced on their own. All other orders
+            // go in groups of five, as in CancelOrdersAsync. Both lists are indexed together and
+            // must be the same length.
+            if (modifiedOrders[i].Type is Braroro.Enums.OrderType.StopLimit or Braroro.Enums.OrderType.StopMarket)
+            {
+                _ = ModifySingleOrderAsync(modifiedOrders[i], originalOrders[i], senderID);
+            }
+            else
+            {
+                if (index == 5)
+                {
+                    _ = ModifyTwentyOrdersAsync(bufferModified, bufferOriginal, senderID, chainID);
+                    index = 0;
+                    bufferModified = new List<Order>(5);
+                    bufferOriginal = new List<Order>(5);
+                }
+
+                bufferModified.Add(modifiedOrders[i]);
+                bufferOriginal.Add(originalOrders[i]);
+                index++;
+            }
+        }
+
+        if (bufferModified.Count > 0)
+        {
+            _ = ModifyTwentyOrdersAsync(bufferModified, bufferOriginal, senderID, chainID);
+        }
+
+        return Task.CompletedTask;
+
+        async Task ModifySingleOrderAsync(Order modifiedOrder, Order originalOrder, string tempSenderID)
+        {
+            try
+            {
+                // Gate.io spot API does not support modifying open orders directly.
+                // Cancel current order and place a replacement order.
+                await CancelOrderAsync(originalOrder, tempSenderID).ConfigureAwait(false);
+
+                var replacementOrder = modifiedOrder.CloneOrder();
+                // The clone's ID and creation time are cleared and its update time set to now, so
+                // it is placed as a new order rather than tracked as the old one.
+                replacementOrder.ID = null;
+                replacementOrder.Time = default;
+                replacementOrder.UpdatedTime = TimeManager.DateTimeNow;
+                replacementOrder.ModifiedFromNetwork = false;
+
+                await PlaceNewOrderAsync(replacementOrder, tempSenderID).ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                ProgramCore.LogService.Log(this, nameof(ModifySingleOrderAsync), ex);
+            }
+        }
+
+        async Task ModifyTwentyOrdersAsync(List<Order> tempModifiedOrders, List<Order> tempOriginalOrders, string tempSenderID, Guid tempChainID)
+        {
+            for (var index = 0; index < tempModifiedOrders.Count; index++)
+            {
+                try
+                {
+                    await CancelOrderAsync(tempOriginalOrders[index], tempSenderID).ConfigureAwait(false);
+
+                    var replacementOrder = tempModifiedOrders[index].CloneOrder();
+                    replacementOrder.ID = null;
+                    replacementOrder.Time = default;
+                    replacementOrder.UpdatedTime = TimeManager.DateTimeNow;
+                    replacementOrder.ModifiedFromNetwork = false;
+
+                    await PlaceNewOrderAsync(replacementOrder, tempSenderID).ConfigureAwait(false);
+                }
+                catch (Exception ex)
+                {
+                    ProgramCore.LogService.Log(this, nameof(ModifyTwentyOrdersAsync), ex);
+                }
+            }
+        }
+    }
+
+    public Task<bool> SetLeverageAsync(Symbol symbol, object leverage, CancellationTokenSource? cancellationTokenSource = null)
+    {
+        // For spot trading, leverage is not applicable
+        return Task.FromResult(false);
+    }
+
+    public decimal? GetMaxPositionByLeverage(Symbol symbol, decimal targetLeverage)
+    {
+        return null;
+    }
+
+    public decimal? GetMaxPurchasingPower(Symbol symbol, decimal? leverage)
+    {
+        // Purchasing power is the full quote-asset balance. Leverage is ignored, and the result is
+        // null when the asset is missing.
+        var quoteAsset = Owner.Account.GetAsset(symbol.QuoteAsset, AssetType.Spot);
+
+        return quoteAsset?.TotalBalance;
+    }
+
+    public Task<bool> LoadRiskTiersAsync(Symbol symbol, CancellationTokenSource? cancellationTokenSource = null)
+    {
+        return Task.FromResult(true);
+    }
+
+    public Task<bool> LoadCurrentLeverageAsync(Symbol symbol, CancellationTokenSource? cancellationTokenSource = null)
+    {
+        return Task.FromResult(true);
+    }
+
+    public Task<bool> UpdateAssetsAsync()
+    {
+        // For spot trading, balances come from websocket updates (spot.balances channel)
+        // Return true to signal that no additional fetch is needed at this time
+        return Task.FromResult(true);
+    }
+
+    public async Task<CredentialValidationResult> IsValidAsync(ExchangeCredential credential, CancellationTokenSource cancellationToken)
+    {
+        // A throwaway connection is built for the credential check. Network use is blocked through
+        // an empty handler when the options forbid network access.
+        var userConn = new GateIoSpotUserConnection(new ForeignExchangeUserConnection(new SyncFileExchange(ExchangeType), handler: TradingCore.Options.ForbidNetwork ? new EmptyHttpMessageHandler() : null));
+        try
+        {
+            await userConn.ConnectAsync().ConfigureAwait(false);
+        }
+        catch (Exception ex)
+        {
+            ProgramCore.LogService.Log(this, nameof(IsValidAsync), ex);
+            return new CredentialValidationResult(false, ValidationFailureReason.NetworkError, userConn.LastConnectionIssue);
+        }
+        finally
+        {
+            // The probe connection is always disposed. The result comes from AccountCanTrade,
+            // which ConnectAsync sets only when both the account and socket setup succeeded.
+            await userConn.DisposeAsync();
+        }
+
+        return userConn.AccountCanTrade
+            ? new CredentialValidationResult(true, null, null)
+            : new CredentialValidationResult(false, ValidationFailureReason.InvalidCredentials, userConn.LastConnectionIssue);
+    }
+}

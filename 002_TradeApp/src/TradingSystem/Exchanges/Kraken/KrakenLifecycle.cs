@@ -1,0 +1,9 @@
+using TradeApp.TradingSystem.Interfaces;
+using TradeApp.TradingSystem.LifecycleManagement;
+
+namespace TradeApp.TradingSystem.Exchanges.Kraken;
+
+/// <summary>
+///     Manages the lifecycle of Kraken Spot components.
+/// </summary>
+internal sealed class KrakenLifecycle(IExchange owner) : BaseExchangeLifecycle(owner);

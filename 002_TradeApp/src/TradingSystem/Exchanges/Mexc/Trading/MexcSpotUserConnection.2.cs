@@ -1,0 +1,748 @@
+using MessagePack;
+using System;
+using System.Buffers;
+using System.Buffers.Binary;
+using System.Buffers.Text;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO.Compression;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Collections.Immutable;
+using TradeApp.TradingSystem.Exchanges.Bybit.Trading;
+using TradeApp.TradingSystem.Exchanges.Mexc.MarketData;
+using TradeApp.Core;
+using TradeApp.Core.Cryptography;
+using TradeApp.Core.Extensions;
+using TradeApp.Core.Interfaces;
+using TradeApp.Core.Net;
+using TradeApp.Core.Utils;
+using TradeApp.Models;
+using TradeApp.Models.Exceptions;
+using TradeApp.Models.Message.Json;
+using TradeApp.Models.Notification;
+using TradeApp.Models.TradingSystem;
+using TradeApp.Models.TradingSystem.Exchanges.Mexc;
+using TradeApp.Models.TradingSystem.Exchanges.Mexc.Enums;
+using TradeApp.Models.TradingSystem.Exchanges.Mexc.Mappers;
+using TradeApp.Models.TradingSystem.Exchanges.Mexc.REST;
+using TradeApp.Models.TradingSystem.Exchanges.Mexc.REST.Spot;
+using TradeApp.Models.TradingSystem.Exchanges.Mexc.Socket;
+using TradeApp.Models.TradingSystem.Exchanges.Mexc.Socket.Spot;
+using TradeApp.Models.TradingSystem.Extensions;
+using TradeApp.Models.TradingSystem.REST;
+using TradeApp.Models.TradingSystem.REST.Filter;
+using TradeApp.TradingSystem.Extensions;
+using TradeApp.TradingSystem.Interfaces;
+using TradeApp.TradingSystem.Interfaces.Data;
+using TradeApp.TradingSystem.Serialization.Options.RequestOptions;
+using TradeApp.TradingSystem.Trading;
+using Braroro.Enums;
+using Braroro.Utils;
+using SizeEx = TradeApp.Core.Utils.SizeUtility;
+using SpanJson;
+using TradeApp.Core.Helpers;
+using TradeApp.Core.Cryptography.ARC4;
+using Mexc.Protobuf;
+using Google.Protobuf;
+
+namespace TradeApp.TradingSystem.Exchanges.Mexc.Trading;
+
+internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionByType, IRestProvider, IAsyncDisposable, ISecureConnection, IBusSender, IAuthorizable
+{
+    #region Methods
+
+    #region ListenKey
+
+    public async Task<string> CreateListenKeyAsync()
+    {
+        using var source = new CancellationTokenSource(ProgramConst.TimeForLoadingExchangeUserConnection);
+
+        return await ProgramCore.RestService.GetAsync<MexcListenKeyResponse>(ProgramConst.MexcListenKeyURI, method: HttpMethodTypeEx.POST, signed: true, cancellationToken: source.Token).ConfigureAwait(false);
+    }
+
+    public async Task<bool> AuthorizeAsync()
+    {
+        // While reconnecting, the attempt budget comes from AttemptTimeForLoadConnection,
+        // otherwise from AttemptCount. With a count of 3, i is 2, 1 and 0 inside the loop, so the
+        // last failure rethrows.
+        for (var i = Status == ConnectionStatus.Reconnecting ? ProgramCore.Settings.System.AttemptTimeForLoadConnection : ProgramCore.Settings.System.AttemptCount; i-- > 0;)
+        {
+            using var source = new CancellationTokenSource(ProgramConst.TimeForLoadingExchangeUserConnection);
+            try
+            {
+                var exchangeConnection = ExchangeUserConnectionByType;
+                if (exchangeConnection != null)
+                {
+                    using var timeoutCts = new CancellationTokenSource(ProgramConst.MinimalLoadingDataSeconds * 1000);
+                    using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(source.Token, timeoutCts.Token);
+
+                    var account = await ProgramCore.RestService.GetAsync<MexcAccountInfo>(ProgramConst.MexcAccountURI, null, true, false, cancellationToken: linkedCts.Token).ConfigureAwait(false);
+                    var openOrders = await ProgramCore.RestService.GetAsync<MexcSpotOrder[]>(ProgramConst.MexcSpotOpenOrdersURI, null, true, cancellationToken: linkedCts.Token).ConfigureAwait(false);
+                    // If the connection became Reserved during the REST calls, the snapshot is
+                    // dropped: false when the program is closing, otherwise a restart of
+                    // initialization.
+                    if (exchangeConnection.Status == ConnectionStatus.Reserved)
+                    {
+                        //there are no security issues with being closed
+                        if (ProgramCore.IsClosed)
+                        {
+                            return false;
+                        }
+                        throw new RestartInitializeException();
+                    }
+                    SetAccountInfo(account, openOrders);
+                }
+                // With no connection by type, nothing is loaded and this still counts as success.
+                return true;
+            }
+            catch (RestartInitializeException)
+            {
+                //there are no security issues with being closed
+                if (ProgramCore.IsClosed)
+                {
+                    return false;
+                }
+                throw;
+            }
+            catch (Exception)
+            {
+                if (i == 0)
+                {
+                    throw;
+                }
+                await Task.Delay(ProgramConst.AccountConnectionAttemptInterval).ConfigureAwait(false);
+            }
+        }
+        return false;
+    }
+
+    private void OnListenKeyExpired(IListenKey expiredKey, IListenKey newKey)
+    {
+        // The handler moves to the new key before reconnecting, so the expired key raises no more
+        // events and the URL below uses the new key.
+        expiredKey.OnExpired -= OnListenKeyExpired;
+        NuH9ucGlVmd = newKey;
+        NuH9ucGlVmd.OnExpired += OnListenKeyExpired;
+        // Waits synchronously for the reconnect, which blocks the thread that raised the expiry
+        // event.
+        uTN9uZyM9oH?.ReconnectAsync(ConnectionIssueReason.ListenKeyExpired, GetSocketUrl()).Wait();
+    }
+
+    private string GetSocketUrl()
+    {
+        if (NuH9ucGlVmd != null)
+        {
+            // Without a listen key the bare URL is used and the private channels get no
+            // authentication.
+            return "wss://wbs-api.mexc.com/ws?listenKey=" + NuH9ucGlVmd.Key;
+        }
+        return "wss://wbs-api.mexc.com/ws";
+    }
+
+    #endregion ListenKey
+
+    #region Connection
+
+    private static PeriodicSocketSubscriptionArgs PingArgs()
+    {
+        // The ping is sent every 15 units of the periodic sender's interval; the pong reply is
+        // ignored in OnMessageReceived.
+        return new PeriodicSocketSubscriptionArgs(SpanJson.JsonSerializer.Generic.Utf16.Serialize(new MexcSpotSocketRequest("ping", null)), 15);
+    }
+
+    private async Task? LoadExchangeUserConnectionByTypeAsync()
+    {
+        var cancellationTokenSource = new CancellationTokenSource(ProgramConst.TimeForLoadingExchangeUserConnectionByType);
+
+        var account = Account;
+        if (account.BrowserSymbols.Count == 0)
+        {
+            account.BrowserSymbols = await (ExchangeUserConnectionByType?.GetBrowserSymbolsAsync(cancellationTokenSource, false, false) ?? MexcSpotUserConnection.GetBrowserSymbolsAsync(cancellationTokenSource, false, false)).ConfigureAwait(false);
+        }
+    }
+
+    private void OnWebSocketDisconnected(ExchangeWebSocket socket)
+    {
+        LastConnectionIssue = socket.LastConnectionIssue;
+    }
+
+    private void OnWebSocketConnectionStatusChanged(object sender, EventArgs _)
+    {
+        var socket = sender as ExchangeWebSocket;
+        if (socket == null)
+        {
+            return;
+        }
+
+        // On Connected only the confirmation timer is armed; the status changes later, once all
+        // channels are confirmed.
+        if (socket.Status == ConnectionStatus.Connected)
+        {
+            Gma9uAUTpuB?.ConfirmationTimer?.Change(TimeSpan.FromSeconds(20), Timeout.InfiniteTimeSpan);
+            return;
+        }
+
+        // During Connecting or Disconnecting, socket status changes do not overwrite the
+        // connection status.
+        if (Status == ConnectionStatus.Connecting || Status == ConnectionStatus.Disconnecting)
+        {
+            return;
+        }
+
+        Status = socket.Status;
+        // Any socket state other than Connected clears the confirmation state.
+        Gma9uAUTpuB?.ResetSocketState();
+        LastConnectionIssue = socket.LastConnectionIssue;
+    }
+
+    private void OnWebSocketException(DefaultRestException exception, string? senderID, Symbol? symbol, Order? order, object? data)
+    {
+        exception.ProcessException(ExchangeType, SymbolType, this, senderID, symbol, order, data);
+    }
+
+    #endregion Connection
+
+    #region Account
+
+    private async Task? SetAccountInfoAsync()
+    {
+        using var cancellationTokenSource = new CancellationTokenSource(ProgramConst.TimeForLoadingExchangeUserConnection);
+
+        var accountInfoTask = GetAccountInfo(cancellationTokenSource);
+        var openOrdersTask = GetOpenOrders(cancellationTokenSource);
+
+        var account = await accountInfoTask.ConfigureAwait(false);
+        var openOrders = await openOrdersTask.ConfigureAwait(false);
+
+        SetAccountInfo(account, openOrders);
+    }
+
+    private async void OnSocketClosed(object? state) => await TryToReconnectAsync((int)(state ?? 0));
+
+    private void OnSocketSubscriptionFailed(WebSocketState state)
+    {
+        ProgramCore.LogManager.Logging(AppNotification.SocketSubscriptionFailed, new object[] { ExchangeType, SymbolType }, null);
+        // The reconnection counter restarts at zero before the whole exchange connection
+        // reconnects.
+        state.ReconnectionCount = 0;
+        GetExchangeUserConnection().ReconnectAsync();
+    }
+
+    private async Task<bool> TryToReconnectAsync(int reconnectionCount)
+    {
+        // Another initialization is pending, so nothing is started here.
+        if (ConnectionInitializationStatus == ConnectionInitializationStatus.Pending) return false;
+
+        var status = Status;
+
+        if (status == ConnectionStatus.Connected)
+        {
+            return false;
+        }
+        // Consider the Reconnecting status.
+        else if (status == ConnectionStatus.Reconnecting || status == ConnectionStatus.FailureConnection || status == ConnectionStatus.Connecting || status == ConnectionStatus.Disconnecting || status == ConnectionStatus.AuthenticationFailure)
+        {
+            return false;
+        }
+        if (status == ConnectionStatus.Reserved)
+        {
+            // A Reserved connection does not reconnect now; it marks initialization as pending.
+            ConnectionInitializationStatus = ConnectionInitializationStatus.Pending;
+            return false;
+        }
+
+        // No reconnect when this symbol type has no active exchange connection.
+        var connectionSettings = ExchangeUserConnectionSettings[SymbolType];
+        if (connectionSettings.ActiveExchangeConnectionID == null)
+        {
+            return false;
+        }
+
+        await ReconnectSocketAsync().ConfigureAwait(false);
+        return true;
+    }
+
+    #endregion Account
+
+    #region Subscribe
+
+    private List<ISocketRequest> GetSubscriptionMessages()
+    {
+        // Capacity matches the three private channels added below.
+        var subRequests = new List<ISocketRequest>(3);
+
+        // SUB TO PRIVATE CHANNELS
+	    var sub = new MexcSpotSocketRequest("SUBSCRIPTION", new List<string>() { "spot@private.account.v3.api.pb" });
+	    subRequests.Add(sub);
+
+	    sub = new MexcSpotSocketRequest("SUBSCRIPTION", new List<string>() { "spot@private.deals.v3.api.pb" });
+	    subRequests.Add(sub);
+
+	    sub = new MexcSpotSocketRequest("SUBSCRIPTION", new List<string>() { "spot@private.orders.v3.api.pb" });
+	    subRequests.Add(sub);
+
+        return subRequests;
+    }
+
+    #endregion Subscribe
+
+    #endregion Methods
+
+    #region Responses
+
+    #region Socket
+
+    private void OnMessageReceived(ExchangeWebSocket socket, ReadOnlySpan<byte> message, long _)
+    {
+        try
+        {
+            if (message.Length == 0)
+                return;
+
+            byte firstNonWhiteSpace = message[0];
+            // Text frames starting with '[' or '{' are control replies; every other frame is
+            // parsed as a protobuf push wrapper.
+            if (firstNonWhiteSpace == '[' || firstNonWhiteSpace == '{')
+            {
+                ReadOnlySpan<byte> responseType = BinaryPrimitivesUtility.ExtractKeyValueString(MexcConsts.MessageKey, message);
+                if (responseType.SequenceEqual(MexcConsts.PongMessageBytes))
+                {
+
+                }
+                else if (responseType.SequenceEqual(MexcConsts.AccountMessageBytes) || responseType.SequenceEqual(MexcConsts.DealsMessageBytes) || responseType.SequenceEqual(MexcConsts.OrdersMessageBytes))
+                {
+                    // A zero code confirms one subscription. Once the confirmed channels match the
+                    // required ones in count, the connection is marked connected.
+                    var _response = JsonSerializer.Generic.Utf8.Deserialize<MexcSocketResponse>(ref message);
+                    if (_response.Code == 0)
+                    {
+                        // A missing message is recorded as an empty channel name; it still adds to
+                        // the count.
+                        Gma9uAUTpuB?.ConfirmedChannels.Add(_response.Message ?? "");
+                        UpdateStatusAndCancelReconfirmation();
+                    }
+                }
+                // ignore any other response, we don't subscribe to any other channels
+            }
+            else
+            {
+                var response = PushDataV3ApiWrapper.Parser.ParseFrom(message);
+
+                switch (response.BodyCase)
+                {
+                    case PushDataV3ApiWrapper.BodyOneofCase.PrivateDeals:
+                        // Any private push sets the socket-data flag from the REST flag; Confirm
+                        // returns this value, and SetAccountInfo restarts initialization when it
+                        // is set.
+                        Fm39uNqnd1X = Iy99uTQJuMX;
+                        OnSpotTradeMessageReceived(response);
+                        break;
+                    case PushDataV3ApiWrapper.BodyOneofCase.PrivateAccount:
+                        Fm39uNqnd1X = Iy99uTQJuMX;
+                        OnSpotAccountMessageReceived(response.PrivateAccount);
+                        break;
+                    case PushDataV3ApiWrapper.BodyOneofCase.PrivateOrders:
+                        Fm39uNqnd1X = Iy99uTQJuMX;
+                        OnSpotOrderMessageReceived(response);
+                        break;
+                }
+
+            }
+        }
+        catch (Exception ex)
+        {
+            // A failed frame is logged as UTF-8 text, even if it was a protobuf frame.
+            ProgramCore.LogManager.Logging(AppNotification.BadSocketMessage, Encoding.UTF8.GetString(message), ex);
+        }
+    }
+
+    private void UpdateStatusAndCancelReconfirmation()
+    {
+        // The reset and the status change only happen after every required channel is confirmed.
+        if (Gma9uAUTpuB == null || Gma9uAUTpuB.ConfirmedChannels.Count != Gma9uAUTpuB.RequiredChannels.Count)
+        {
+            return;
+        }
+
+        if (Gma9uAUTpuB != null)
+        {
+            Gma9uAUTpuB.ReconnectionCount = 0;
+            // Stops the confirmation timer that is started 20 seconds after the socket connects,
+            // so no reconfirmation runs.
+            Gma9uAUTpuB.ConfirmationTimer?.Change(-1, -1);
+        }
+
+        kbL9uSxs5ip = PrivateSocketStatus.Connected;
+
+        var status = Status;
+        if (status == ConnectionStatus.Connecting || status == ConnectionStatus.Reconnecting)
+        {
+            TryToConfirmAccountManagement();
+            ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeConnected, new object[] { SymbolType.GetDescription(), GetExchangeUserConnection().Settings.Title, GetExchangeUserConnection().Type }, null);
+        }
+    }
+
+    private void TryToConfirmAccountManagement()
+    {
+        // Both the private socket and the second flag must be set. Either call order works, since
+        // each path checks the other's state here.
+        if (kbL9uSxs5ip != PrivateSocketStatus.Connected || !QGo9ueXq6Ye)
+        {
+            return;
+        }
+
+        if (TradingPermissionExtension.HasPermission(GetExchangeUserConnection().Account.Permissions, SymbolType))
+        {
+            AccountCanTrade = true;
+            // The status becomes Connected either way; only AccountCanTrade depends on the spot
+            // permission.
+            Status = ConnectionStatus.Connected;
+            return;
+        }
+
+        AccountCanTrade = false;
+        Status = ConnectionStatus.Connected;
+    }
+
+    #endregion Socket
+
+    #region REST
+
+    private async Task<bool> Confirm(CancellationTokenSource? cancellationTokenSource = default)
+    {
+        // The REST flag is cleared first so that a push arriving during these calls leaves the
+        // socket-data flag false.
+        Iy99uTQJuMX = false;
+
+        cancellationTokenSource = new CancellationTokenSource(ProgramConst.TimeForLoadingExchangeUserConnection);
+        try
+        {
+            using var timeoutCts = new CancellationTokenSource(ProgramConst.MinimalLoadingDataSeconds * 1000);
+            using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationTokenSource.Token, timeoutCts.Token);
+
+            var account = await ProgramCore.RestService.GetAsync<MexcAccountInfo>(ProgramConst.MexcAccountURI, null, true, false, cancellationToken: linkedCts.Token).ConfigureAwait(false);
+            var openOrders = await ProgramCore.RestService.GetAsync<MexcSpotOrder[]>(ProgramConst.MexcSpotOpenOrdersURI, null, true, cancellationToken: linkedCts.Token).ConfigureAwait(false);
+            // Both calls must succeed before the REST flag is set and the snapshot applied; a null
+            // on either leaves the flag false and returns false.
+            if (account is not null && openOrders is not null) //null only when the task is cancelled (with other status code and error data with code 408)
+            {
+                Iy99uTQJuMX = true;
+                SetAccountInfo(account, openOrders);
+                // Returns whether socket data has arrived; a snapshot that loaded but had no push
+                // yet still yields false.
+                return Fm39uNqnd1X;
+            }
+        }
+        catch { }
+
+        return false;
+    }
+
+    #endregion REST
+
+    #region Parsers
+
+    private Dictionary<string, object> GetOrderArguments(Order order, bool socketAPIEnabled)
+    {
+        // Both socket and REST get the same keys; the socket form sends enums and decimals as
+        // strings in the exchange number format, the REST form sends typed values.
+        var side = order.Side == OrderSide.Buy ? MexcOrderSide.BUY : MexcOrderSide.SELL;
+        var dic = new Dictionary<string, object>(StringComparer.Ordinal)
+        {
+            { "symbol", order.Symbol.Name },
+            { "side", socketAPIEnabled ? side.ToString() : (object)side },
+            { "newClientOrderId", order.ClientID },
+            { "quantity", socketAPIEnabled ? order.Quantity.ToString(Exchange.NumberFormatInfo) : (object)order.Quantity },
+        };
+        switch (order.Type)
+        {
+            case OrderType.Market:
+                dic.Add("type", socketAPIEnabled ? MexcOrderType.MARKET.ToString() : (object)MexcOrderType.MARKET);
+                break;
+
+            case OrderType.Limit:
+                // Limit orders must carry a price; Price is dereferenced without a check. The time
+                // in force decides the exchange order type.
+                var price = order.Symbol.GetRealPrice(order.Price!.Value);
+                var type = MexcEnumConverters.ConvertTimeInForce(order.TimeInForce);
+                dic.Add("type", socketAPIEnabled ? type.ToString() : (object)type);
+                dic.Add("price", socketAPIEnabled ? price.ToString(Exchange.NumberFormatInfo) : (object)price);
+                break;
+        }
+        return dic;
+    }
+
+    private Dictionary<string, object>? GetOrderArgumentsFromBrowserSymbolInformation(Order order)
+    {
+        var browserSymbol = ((MexcSpotMarketDataProvider)Exchange.MarketDataProvider[SymbolType]).GetBrowserSymbolInfo(order.Symbol);
+        if (browserSymbol == null)
+        {
+            ProgramCore.Notifier.PublishToast(AppNotification.ExchangeSymbolIsNotSupported);
+            return null;
+        }
+        var dic = new Dictionary<string, object>(StringComparer.Ordinal);
+        // Falls back from the order price to the last tick, then the last ticker price. If none is
+        // known, the argument map goes out without a price.
+        var preciseorderPrice = order.Price ?? order.Symbol.LastTick?.Price ?? order.Symbol.LastTicker?.LastPrice;
+        if (preciseorderPrice != null)
+        {
+            var price = order.Symbol.GetRealPrice(preciseorderPrice.Value);
+            dic.Add("price", price.ToString(Exchange.NumberFormatInfo));
+        }
+        dic.Add("quantity", order.Quantity.ToString(Exchange.NumberFormatInfo));
+        dic.Add("orderType", order.Type == OrderType.Market ? "MARKET_ORDER" : "LIMIT_ORDER");
+        dic.Add("currencyId", browserSymbol.CurrencyID);
+        dic.Add("tradeType", order.Side == OrderSide.Buy ? "BUY" : "SELL");
+        dic.Add("marketCurrencyId", browserSymbol.MarketCurrencyID);
+        return dic;
+    }
+
+    private async Task<MexcSpotUserTrade[]> GetSymbolTransactions(Symbol symbol)
+    {
+        using var cancelSource = new CancellationTokenSource(ProgramConst.TimeForLoadingExchangeUserConnection);
+        // A null response becomes an empty array, so callers never see null.
+        return await ProgramCore.RestService.GetAsync<MexcSpotUserTrade[]>(ProgramConst.MexcTransactionLogURI, new Dictionary<string, object>(StringComparer.Ordinal) { { "symbol", symbol.Name } }, true, cancellationToken: cancelSource.Token) ?? EmptyArray<MexcSpotUserTrade>.Value;
+    }
+
+    /// <summary>
+    /// Converts an asynchronous action into a task, runs it, and catches exceptions.
+    /// </summary>
+    private async Task<T> ExceptionCatchingTask<T>(Func<CancellationTokenSource, Task<T>> loadFunc, CancellationTokenSource? cancellationTokenSource = default)
+    {
+        var exchangeUserConnection = GetExchangeUserConnection();
+        if (cancellationTokenSource == null)
+        {
+            cancellationTokenSource = new CancellationTokenSource(ProgramConst.TimeForLoadingExchangeUserConnection);
+        }
+        try
+        {
+            return await loadFunc(cancellationTokenSource).ConfigureAwait(false);
+        }
+        catch (RestartInitializeException)
+        {
+            // Restart signals pass through unchanged and leave the connection status as it is.
+            throw;
+        }
+        catch (BraroroException)
+        {
+            // The handler is removed while the status is set to Reserved and then added back, so
+            // this change does not run OnUserConnectionCredentialsChanging.
+            exchangeUserConnection.Settings.PropertyChanging -= OnUserConnectionCredentialsChanging;
+            exchangeUserConnection.Status = ConnectionStatus.Reserved;
+            exchangeUserConnection.Settings.PropertyChanging += OnUserConnectionCredentialsChanging;
+            throw;
+        }
+    }
+
+    private void ProcessRestartInitialize()
+    {
+        if (Fm39uNqnd1X)
+        {
+            throw new RestartInitializeException();
+        }
+    }
+
+    private void SetAccountInfo(MexcAccountInfo accountInfo, MexcSpotOrder[] openOrders)
+    {
+        // Only clears trading ability; a CanTrade of true does not set it, that is left to
+        // TryToConfirmAccountManagement.
+        if (!accountInfo.CanTrade)
+        {
+            AccountCanTrade = false;
+        }
+
+        // The SPOT permission is compared case-insensitively and added or removed to match the
+        // response.
+        if (accountInfo.Permissions.Contains("SPOT", StringComparer.OrdinalIgnoreCase))
+        {
+            GetExchangeUserConnection().Account.Permissions |= TradingPermissionType.Spot;
+        }
+        else
+        {
+            GetExchangeUserConnection().Account.Permissions &= ~TradingPermissionType.Spot;
+        }
+
+        GetExchangeUserConnection().Account.Append(MexcAccountMapper.ToAsset(accountInfo, Exchange, AssetType.Spot));
+
+        foreach (var order in openOrders)
+        {
+            var convertedOrder = MexcOrderMapper.ToOrder(order, Exchange);
+            if (convertedOrder != null)
+            {
+                convertedOrder.ExchangeConnectionID = GetExchangeUserConnection().ID;
+                // Stop-limit and take-profit orders from the snapshot start in the Loading
+                // modifying status.
+                if (convertedOrder.Type == OrderType.StopLimit || convertedOrder.Type == OrderType.TakeProfit)
+                {
+                    convertedOrder.ModifyingStatus = OrderModifyingStatus.Loading;
+                }
+                GetExchangeUserConnection().Account.Append(convertedOrder);
+            }
+        }
+        // Runs after the snapshot is applied; if socket data has already arrived it throws
+        // RestartInitializeException, which AuthorizeAsync passes on unless the program is
+        // closing.
+        ProcessRestartInitialize();
+    }
+
+    #endregion Parsers
+
+    #region Private spot socket message processing
+
+    private void OnSpotTradeMessageReceived(PushDataV3ApiWrapper pushMessage)
+    {
+        try
+        {
+            var trade = GetSpotTrade(pushMessage);
+            if (trade is null)
+            {
+                return;
+            }
+
+            var order = GetExchangeUserConnection().Account.GetOrder(pushMessage.PrivateDeals.OrderId);
+
+            // An order might already be filled when its status comes in the orders push message.
+            // We don't want to update networth when the trade comes in and order is already filled.
+            if (order is not null && order.Status != OrderStatus.Filled && order.ExecutedQuantity == 0 && order.Type != OrderType.Market)
+            {
+                // The order is not filled yet and it is not a Market order, this can mean two things:
+                // 1) The trade message came before order message - let's store the trade to store in the future
+                // 2) The order is a limit order which might have multiple trades
+
+                if (yAg9uKvoK70.TryGetValue(order.ExchangeOrderID, out var trades))
+                {
+                    trades.Add(trade);
+                }
+                else
+                {
+                    _ = yAg9uKvoK70.TryAdd(order.ExchangeOrderID, new List<Trade>(1) { trade });
+                }
+            }
+            else
+            {
+                // The order is already filled or it is a market order
+                GetExchangeUserConnection().Account.Append(trade, pushMessage.PrivateDeals.OrderId, pushMessage.PrivateDeals.ClientOrderId);
+                ProgramCore.BusService.SendMessage(this, TradingCore.TradingSystem, GetExchangeUserConnection().Account, GuidUtility.GenerateNotCryptoQualityGuid());
+            }
+        }
+        catch (NotSupportedException) { }
+    }
+
+    private void OnSpotOrderMessageReceived(PushDataV3ApiWrapper pushMessage)
+    {
+        try
+        {
+            var order = GetSpotOrder(pushMessage);
+            if (order is null)
+            {
+                return;
+            }
+
+            GetExchangeUserConnection().Account.Append(order);
+
+            // Removing the held trades here drops them from the pending map, so a later orders
+            // push for the same order will not append them a second time.
+            if (yAg9uKvoK70.TryRemove(order.ExchangeOrderID, out var trades))
+            {
+                // Dump all stored trades to Account to avoid networth desync
+                foreach (var trade in trades)
+                {
+                    GetExchangeUserConnection().Account.Append(trade, order.ExchangeOrderID, order.ClientID);
+                }
+            }
+
+            ProgramCore.BusService.SendMessage(this, TradingCore.TradingSystem, GetExchangeUserConnection().Account, GuidUtility.GenerateNotCryptoQualityGuid());
+        }
+        catch (NotSupportedException) { }
+    }
+
+    private void OnSpotAccountMessageReceived(PrivateAccountV3Api privateAccount)
+    {
+        var quantity = NumericUtility.ParseDecimal(privateAccount.BalanceAmount);
+        // The free amount is the balance minus the frozen amount; for example, 10 balance and 2.5
+        // frozen give 7.5 free.
+        var freeQuantity = quantity - NumericUtility.ParseDecimal(privateAccount.FrozenAmount);
+        var asset = new Asset(privateAccount.VcoinName, AssetType.Spot, quantity, freeQuantity);
+        GetExchangeUserConnection().Account.Append(new[] { asset });
+    }
+
+    private Order? GetSpotOrder(PushDataV3ApiWrapper pushMessage)
+    {
+        var symbol = Exchange.SymbolStorage[pushMessage.Symbol, SymbolType.Spot];
+        if (symbol == null)
+        {
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderMissingSymbol, new object[] { Exchange.Type, this }, null);
+            return null;
+        }
+
+        var data = pushMessage.PrivateOrders;
+        var orderType = MexcEnumConverters.ConvertOrderProtoType(data.OrderType);
+
+        var position = GetExchangeUserConnection().Account.GetPosition(symbol);
+        // A non-limit order with proto status 4 and cumulative quantity "0" while its position is
+        // closing ends the close: the flag is cleared, listeners get the order ids and the order
+        // itself is not added.
+        if (position != null && position.IsClosing && orderType != OrderType.Limit && data.Status == 4 && string.Equals(data.CumulativeQuantity, "0", StringComparison.Ordinal))
+        {
+            position.IsClosing = false;
+            R0c9uONe8dY?.Invoke(this, new OrderIdInfo(data.Id, data.ClientId));
+            return null;
+        }
+
+        var quantity = NumericUtility.ParseDecimal(data.Quantity);
+        var price = NumericUtility.ParseDecimal(data.Price);
+        // Take-profit orders from the push are dropped.
+        if (orderType == OrderType.TakeProfit)
+        {
+            return null;
+        }
+        // The order is keyed by client id, falling back to the exchange id. Trade type 1 means
+        // buy; any other value means sell.
+        var convertedOrder = new Order(data.ClientId ?? data.Id, symbol, orderType, data.TradeType == 1 ? OrderSide.Buy : OrderSide.Sell, DateTimeUtility.ConvertFromMilliseconds(data.CreateTime))
+        {
+            ExchangeOrderID = data.Id,
+            ExecutedQuantity = quantity - NumericUtility.ParseDecimal(data.RemainQuantity),
+            Price = symbol.GetLongPrice(price),
+            Quantity = quantity,
+            Status = MexcEnumConverters.ConvertOrderProtoStatus(data.Status),
+            UpdateTime = DateTimeUtility.ConvertFromMilliseconds(pushMessage.SendTime)
+        };
+        // Order types the mapper does not recognise are logged and skipped.
+        if (convertedOrder.Type == OrderType.Unknown)
+        {
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderNotSupportedType, new object[] { Exchange.Type, this }, null);
+            return null;
+        }
+        return convertedOrder;
+    }
+
+    private Trade? GetSpotTrade(PushDataV3ApiWrapper pushMessage)
+    {
+        var symbol = Exchange.SymbolStorage[pushMessage.Symbol, SymbolType.Spot];
+        if (symbol == null)
+        {
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderMissingSymbol, new object[] { Exchange.Type, this }, null);
+            return null;
+        }
+
+        var data = pushMessage.PrivateDeals;
+        var tradeType = data.TradeType == 1 ? OrderSide.Buy : OrderSide.Sell;
+
+        var price = NumericUtility.ParseDecimal(data.Price);
+        var quantity = NumericUtility.ParseDecimal(data.Quantity);
+        // Price and quantity are stored in the symbol's long integer form; the fee stays a
+        // decimal.
+        return new Trade(symbol, symbol.GetLongPrice(price), symbol.GetLongQuantity(quantity), DateTimeUtility.ConvertFromMilliseconds(data.Time), tradeType)
+        {
+            Fee = NumericUtility.ParseDecimal(data.FeeAmount)
+        };
+    }
+
+    #endregion Private spot socket message processing
+
+    #endregion Responses
+}

@@ -1,0 +1,123 @@
+using System;
+using System.Diagnostics.CodeAnalysis;
+using System.Net.Http;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using Avalonia.Threading;
+using MessagePack;
+using TradeApp.Core.ExtensionMethods;
+using TradeApp.Core.Interfaces;
+using TradeApp.Core.Net;
+using TradeApp.Core.ProgramCore;
+using TradeApp.Core.Tools;
+using TradeApp.Models.MarketInstruments;
+using TradeApp.Models.Notification;
+using TradeApp.Models.Pnl;
+using TradeApp.Models.Trades;
+using TradeApp.Models.TradingSystem;
+using TradeApp.Models.TradingSystem.Balances;
+using TradeApp.Models.TradingSystem.Exchanges.Mexc;
+using TradeApp.Models.TradingSystem.Exchanges.Mexc.MexcBalance;
+using TradeApp.Models.TradingSystem.Exchanges.Mexc.MexcOrderResult;
+using TradeApp.Models.TradingSystem.Exchanges.Mexc.MexcSpotNotification;
+using TradeApp.Models.TradingSystem.Exchanges.Mexc.MexcUserTrade;
+using TradeApp.Models.TradingSystem.Exchanges.Mexc.ProtobufMessages;
+using TradeApp.Models.TradingSystem.Klines;
+using TradeApp.Models.TradingSystem.OrderBooks;
+using TradeApp.Models.TradingSystem.Orders;
+using TradeApp.Models.TradingSystem.Positions;
+using TradeApp.Models.TradingSystem.Settings;
+using TradeApp.Models.TradingSystem.Trades;
+using TradeApp.TradingSystem.Exchanges.Mexc.Trading.Order;
+using TradeApp.TradingSystem.Interfaces;
+using TradeApp.TradingSystem.Services;
+using TradeApp.TradingSystem.Tools;
+using TradeApp.TradingSystem.Tools.Sockets;
+using Braroro.Enums;
+using Braroro.Enums.Extensions;
+
+namespace TradeApp.TradingSystem.Exchanges.Mexc.Trading;
+
+internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionByType, IRestProvider, IAsyncDisposable, ISecureConnection, IBusSender, IAuthorizable
+{
+	public async Task ReInitializeConnection()
+	{
+		CancellationToken reinitializeToken;
+		using (_reinitializeLock.EnterScope())
+		{
+			// Cancel any reinitialization still running before starting a new one, so only the
+			// latest call keeps a live token.
+			_reinitializeCancellation?.Cancel();
+			_reinitializeCancellation?.Dispose();
+			_reinitializeCancellation = new CancellationTokenSource();
+			// Read the token inside the lock, because a concurrent call can replace the source as
+			// soon as the lock is released.
+			reinitializeToken = _reinitializeCancellation.Token;
+		}
+		using CancellationTokenSource linkedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(reinitializeToken);
+		var cancellationToken = linkedTokenSource.Token;
+		bool flag = false;
+		try
+		{
+			// The pipeline may retry ReInitializeAccountAsync; a cancelled token stops further
+			// attempts and surfaces as OperationCanceledException.
+			flag = await PollyPolicies.ReInitializeAccountPipeline.ExecuteAsync(ReInitializeAccountAsync, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+		}
+		catch (OperationCanceledException)
+		{
+			flag = false;
+			// A newer call cancelled this one; the status is reset only if a reinitialization was
+			// still flagged as in progress.
+			if (_isReinitializing)
+			{
+				_isReinitializing = false;
+				Status = ConnectionStatus.Disconnected;
+			}
+		}
+		catch (Exception ex)
+		{
+			LogManager.Logging(AppNotification.UnhandledException, ex);
+			flag = false;
+		}
+		// Connected is set only on success; a false result or any exception leaves the status as
+		// it was.
+		if (flag)
+		{
+			Status = ConnectionStatus.Connected;
+		}
+	}
+
+	private async Task<bool> ReconnectSocketAsync(int reconnectionCount)
+	{
+		await ResetSocketAsync().ConfigureAwait(continueOnCapturedContext: false);
+		// The reconnect count is restored only when a fresh socket manager exists; otherwise the
+		// caller gets false and the count is lost.
+		if (await InitializeSocketAsync(null).ConfigureAwait(continueOnCapturedContext: false) && _socketManager != null)
+		{
+			_socketManager.ReconnectionCount = reconnectionCount;
+			return true;
+		}
+		return false;
+	}
+
+	public async Task CloseSubscription()
+	{
+		if (_webSocket != null)
+		{
+			// Handlers are detached before disposal so events raised while the socket closes do
+			// not reach this connection.
+			_webSocket.OnMessageReceived -= OnSocketMessageReceived;
+			_webSocket.OnStatusChanged -= OnSocketStatusChanged;
+			_webSocket.OnReconnected -= OnSocketReconnected;
+			await _webSocket.DisposeAsync().ConfigureAwait(continueOnCapturedContext: false);
+			_webSocket = null;
+		}
+		// The socket manager state is reset and disposed even when no socket exists, and the
+		// private status always ends as Disconnected.
+		_socketManager?.ResetSocketState();
+		_socketManager?.Dispose();
+		_privateSocketStatus = PrivateSocketStatus.Disconnected;
+	}
+}

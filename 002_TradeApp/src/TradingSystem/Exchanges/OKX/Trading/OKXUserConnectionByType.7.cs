@@ -1,0 +1,198 @@
+#nullable enable
+
+using System;
+using System.Collections.Generic;
+using System.Net.Http;
+using System.Threading.Tasks;
+using TradeApp.Core;
+using TradeApp.Core.Exceptions;
+using TradeApp.Core.Interfaces;
+using TradeApp.Core.Logging;
+using TradeApp.Core.Net;
+using TradeApp.Core.Utils;
+using TradeApp.Models.ExchangeConnection.WebSocket;
+using TradeApp.Models.Notification;
+using TradeApp.Models.TradingSystem;
+using TradeApp.Models.TradingSystem.Account;
+using TradeApp.Models.TradingSystem.Exchanges.OKX;
+using TradeApp.Models.TradingSystem.Exchanges.OKX.REST;
+using TradeApp.Models.TradingSystem.Exchanges.OKX.Trade;
+using TradeApp.Models.TradingSystem.Exchanges.OKX.WebSocket;
+using TradeApp.Models.TradingSystem.Order.Logic.Price;
+using TradeApp.Models.TradingSystem.Symbol;
+using TradeApp.TradingSystem.Interfaces;
+using TradeApp.TradingSystem.Order.Logic.Price;
+using TradeApp.TradingSystem.Order.Market;
+using Braroro.Enums;
+using Braroro.Exchange.Symbol;
+using System.Threading;
+using TradeApp.Models.Exceptions;
+
+namespace TradeApp.TradingSystem.Exchanges.OKX.Trading;
+
+internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType
+{
+    /// <summary>
+    /// Returns default when the REST service is missing or disposed, or when a non-REST failure is
+    /// logged; callers must treat default as "no sync".
+    /// </summary>
+    private async Task<SyncDateTime> GetExchangeServerTime(CancellationTokenSource? cancellationTokenSource)
+    {
+        if (RestService?.IsDisposed ?? true)
+            return default;
+        try
+        {
+            // The linked source lets the caller cancel while the 120-second cap below still bounds
+            // the request; without a caller source only the timeout applies.
+            using var linkedSource = cancellationTokenSource == null ? new CancellationTokenSource() : CancellationTokenSource.CreateLinkedTokenSource(cancellationTokenSource.Token);
+            linkedSource.CancelAfter(TimeSpan.FromSeconds(120));
+            var serverTimeResponse = await RestService.SendPublicAsync<OKXRestResponse<OKXServerTime[]>>("/api/v5/public/time", HttpMethod.Get, cancellationToken: linkedSource.Token).ConfigureAwait(false);
+            if (serverTimeResponse?.Data == null || serverTimeResponse.Data.Length == 0)
+                throw new InvalidOperationException("Exchange returned an empty response.");
+
+            // A response with data can still carry a positive error code, so the code is checked
+            // after the empty-data guard.
+            if (serverTimeResponse.ErrorCode > 0)
+            {
+                var message = serverTimeResponse.ErrorMessage ?? string.Empty;
+                throw new DefaultRestException(message)
+                {
+                    ApiException = new DefaultApiException(message, serverTimeResponse.ErrorCode)
+                };
+            }
+
+            // Pairs the exchange time with local UTC taken right after the reply, so later offsets
+            // are measured from this moment.
+            SyncDateTime = new SyncDateTime(serverTimeResponse.Data[0].Time, DateTime.UtcNow);
+        }
+        catch (DefaultRestException restException)
+        {
+            // A REST error does not return default here; it falls through and returns the previous
+            // SyncDateTime value.
+            OnDefaultRestExceptionOccurred(restException);
+        }
+        catch (Exception exception)
+        {
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeServerTimeFailed, [Owner.Type, SymbolType, Owner.Settings.Title], exception);
+            return default;
+        }
+
+        return SyncDateTime;
+    }
+
+    private async Task<bool> ConnectUserAccount(CancellationTokenSource cancellationTokenSource)
+    {
+        if (!await InitializeUserStreamConnection(cancellationTokenSource).ConfigureAwait(false))
+            return false;
+
+        // The account is handed to the trading system before it is restored and before
+        // AccountCanTrade is set.
+        ProgramCore.BusService.SendMessage(this, TradingCore.TradingSystem, Owner.Account, GuidUtility.GenerateNotCryptoQualityGuid());
+        Owner.Account.RestoreAccountData(Owner, SymbolType.Spot);
+        Owner.Account.RestoreAccountData(Owner, SymbolType.Future);
+        AccountCanTrade = true;
+        _isAccountCantTradeErrorRaised = false;
+        ProgramCore.LogManager.CriticalErrorResolved(AppNotification.UserConnectionByTypeAccountCantTrade);
+        return true;
+    }
+
+    private async Task<bool> ConnectPrivateSocket(CancellationTokenSource cancellationTokenSource)
+    {
+        // The Timeout.Infinite timer created below stays idle until it is armed elsewhere, and
+        // OnConfirmationTimeout receives this socket as its state.
+        SocketBusinessStream = new ExchangeWebSocket(SocketUserStreamResponseTimeout, Exchange.Proxy, OKXConsts.GetBusinessSocketUrl(IsDemo));
+        if (SocketBusinessStream == null)
+            return false;
+
+        SocketBusinessStream.OnMessageReceived += OnMessageReceived;
+        SocketBusinessStream.OnReconnected += OnReconnected;
+        SocketBusinessStream.OnStatusChanged += OnStatusChanged;
+
+        var liveSubscribeArgs = OKXLifecycle.GetPeriodicPingArgs();
+        var requests = GetSocketCommonRequests();
+        // The authentication request and periodic ping arguments are attached before subscribing,
+        // so the stream can resend them on reconnect.
+        SocketBusinessStream.AttachSubscriptionArgs(AuthenticateRequest, liveSubscribeArgs);
+
+        foreach (var request in requests)
+            SocketBusinessStream.Subscribe(request);
+        _connectionState.Add(SocketBusinessStream, new WebSocketState(AuthenticationConfirmTimeout)
+        {
+            ConfirmationTimer = new Timer(OnConfirmationTimeout, SocketBusinessStream, Timeout.Infinite, Timeout.Infinite)
+        });
+        return await SocketBusinessStream.ConnectAsync(cancellationTokenSource).ConfigureAwait(false);
+    }
+
+    private async Task<bool> AccountDataInitialize(CancellationTokenSource cancellationTokenSource)
+    {
+        _isAccountDataInitializing = true;
+
+        try
+        {
+            // The loop reruns the whole load whenever a restart is requested, and each pass clears
+            // both account types first so a restart never mixes data from two passes.
+            do
+            {
+                // Reset before loading so that a request raised during this pass triggers one more
+                // pass.
+                _isAccountDataReinitializeRequested = false;
+                Owner.Account.ClearAccount(SymbolType.Future);
+                Owner.Account.ClearAccount(SymbolType.Spot);
+
+                try
+                {
+                    var balancesElement = await ExecuteWithAuthenticationCheck(GetRestBalances, cancellationTokenSource).ConfigureAwait(false);
+                    var usdtPosition = await ExecuteWithAuthenticationCheck(GetRestPositions, cancellationTokenSource).ConfigureAwait(false);
+                    var orders = await ExecuteWithAuthenticationCheck(GetRestOpenOrders, cancellationTokenSource).ConfigureAwait(false);
+                    var ordersPending = await ExecuteWithAuthenticationCheck(GetRestPendingOrders, cancellationTokenSource).ConfigureAwait(false);
+                    var listOrders = new List<OKXOrder>();
+                    listOrders.AddRange(orders);
+                    listOrders.AddRange(ordersPending);
+                    await ApplyAccountResponse(balancesElement, usdtPosition, listOrders, cancellationTokenSource).ConfigureAwait(false);
+                }
+                catch (RestartInitializeException)
+                {
+                }
+            }
+            while (_isAccountDataReinitializeRequested);
+        }
+        catch (InitializeException)
+        {
+            return false;
+        }
+        finally
+        {
+            // Cleared on every exit path, including exceptions, so later initializations are not
+            // blocked.
+            _isAccountDataInitializing = false;
+        }
+
+        return true;
+    }
+    
+    private async Task<bool> InitializeUserStreamConnection(CancellationTokenSource cancellationTokenSource)
+    {
+        // Any status other than Disconnected, including InProgress, counts as success, so
+        // concurrent callers do not open a second socket.
+        if (PrivateSocketStatus != PrivateSocketStatus.Disconnected)
+            return true;
+        
+        PrivateSocketStatus = PrivateSocketStatus.InProgress;
+
+        var isPrivateSocketConnected = await ConnectPrivateSocket(cancellationTokenSource).ConfigureAwait(false);
+        // The REST load runs even when the socket failed, and both results are checked together
+        // afterwards.
+        var isRestInitialize = await AccountDataInitialize(cancellationTokenSource).ConfigureAwait(false);
+
+        if (!isPrivateSocketConnected || !isRestInitialize)
+        {
+            // On either failure the whole connection is torn down rather than keeping a
+            // half-initialized state.
+            await OnDisconnect().ConfigureAwait(false);
+            ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeUserStreamConnectionFailed, [SymbolType, Owner.Type, null], null);
+            return false;
+        }
+
+        return isPrivateSocketConnected;
+    }
+}

@@ -1,0 +1,7 @@
+using TradeApp.Models.TradingSystem;
+
+namespace TradeApp.TradingSystem.Interfaces.Data;
+
+internal interface IAlert{
+	Symbol Symbol{ get; }
+}

@@ -1,0 +1,18 @@
+using TradeApp.Models.TradingSystem;
+using Braroro.Enums;
+
+namespace TradeApp.TradingSystem.Interfaces;
+
+/// <summary>
+/// Defines a converter to the application's data.
+/// </summary>
+/// <typeparam name="T">The converted type from.</typeparam>
+internal interface IAppDataSymbolConvertable<out T>
+{
+    /// <summary>
+    /// Converts the implemented object to the <typeparamref name="T"/> instance.
+    /// </summary>
+    /// <param name="symbol">The symbol used for the conversion.</param>
+    /// <returns>An converted instance to <typeparamref name="T"/>.</returns>
+    T Convert(Symbol symbol);
+}

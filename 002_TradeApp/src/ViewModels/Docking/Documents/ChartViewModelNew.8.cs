@@ -1,0 +1,275 @@
+using CommunityToolkit.HighPerformance;
+using System;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Threading.Channels;
+using System.Threading.Tasks;
+using TradeApp.Connections.CommunicationPort;
+using TradeApp.Controls.ChartControl.Drawables;
+using TradeApp.Controls.ChartControl.Drawables.DrawingsTool;
+using TradeApp.Controls.ChartControl.Drawables.Formulas;
+using TradeApp.Controls.Render;
+using TradeApp.Core;
+using TradeApp.Core.Homelessness;
+using TradeApp.Core.Interfaces;
+using TradeApp.Core.ProgramCore;
+using TradeApp.Core.Settings;
+using TradeApp.Core.Utils;
+using TradeApp.Interfaces;
+using TradeApp.Models.Bus;
+using TradeApp.Models.Cells;
+using TradeApp.Models.Charts;
+using TradeApp.Models.Notification;
+using TradeApp.Models.TradingSystem;
+using TradeApp.Services.Bus;
+using TradeApp.Services.NativeMemory;
+using TradeApp.TradingSystem;
+using TradeApp.TradingSystem.Exchanges;
+using TradeApp.TradingSystem.Interfaces;
+using TradeApp.TradingSystem.Models;
+using TradeApp.TradingSystem.Streams.CandleStream;
+using TradeApp.TradingSystem.Streams.TradeStream;
+using TradeApp.ViewModels.AppPagesVM;
+using TradeApp.ViewModels.AppPagesVM.Popups;
+using TradeApp.ViewModels.Charts;
+using TradeApp.ViewModels.Charts.Loaders;
+using TradeApp.ViewModels.Charts.OrdersChartsControls;
+using TradeApp.ViewModels.Charts.Waterline;
+using TradeApp.ViewModels.Controls;
+using TradeApp.Windows.ChartNew;
+using TradeApp.Windows.ChartNew.Elements;
+using TradeApp.Windows.ChartNew.Elements.Formulas;
+using Braroro.Enums;
+using Braroro.Extensions;
+using Braroro.TgChartNew.Extensions;
+using Braroro.Utils;
+using Braroro.Utils.Json;
+using KlineIntervalTypeUtility = TradeApp.Core.Utils.KlineIntervalTypeUtility;
+using NewOrderCell = TradeApp.Controls.Render.NewOrderCell;
+
+namespace TradeApp.ViewModels.Docking.Documents;
+
+internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectModel, IWindowViewModel, IDisposable, ISymbolsSelector, IHasConnection, IBusSender, IBusListener, ILinkListener, IDockTabProvider, ITickListener, IBannedStatusListener, ITradeListener, IBatchTickersListener, IChartViewModel, IOrderListener, IOpenInterestListener
+{
+	/// <summary>
+	/// Drains the tick channel until the process token is cancelled; exits also when the channel
+	/// completes. On exit the token source is disposed and cleared, so a new loop needs a new
+	/// source.
+	/// </summary>
+	private async void ProcessTicksAsync()
+	{
+		try
+		{
+			// Registers a wake-up on cancel so the wait below returns instead of blocking forever
+			// on an empty channel.
+			using var ctr = TickMessages.Writer.WakeReaderOnCancel(ticksProcessTokenSource?.Token ?? CancellationToken.None);
+			while ((!ticksProcessTokenSource?.IsCancellationRequested ?? false) && await TickMessages.Reader.WaitToReadAsync().ConfigureAwait(false))
+			{
+				try
+				{
+					// The token is rechecked per tick so a cancelled loop stops mid-batch rather
+					// than draining the whole queue.
+					while (TickMessages.Reader.TryRead(out var tick) && ticksProcessTokenSource != null && !ticksProcessTokenSource.IsCancellationRequested)
+					{
+						if ((currentSymbol != null) && chartTokenSource?.IsCancellationRequested == false)
+						{
+							var tickLocal = tick;
+							var symbolLocal = tick.Symbol;
+							// Ticks with zero or negative price are dropped for both alerts and
+							// the chart.
+							if (tickLocal.Price > 0)
+							{
+								if (alertIntervalsBySymbol.TryGetValue(symbolLocal, out var alertIntervals))
+								{
+									// Alert pages are read under the lock because the page
+									// dictionaries can be changed elsewhere while ticks are being
+									// processed.
+									using (alertPagesLock.EnterScope())
+									{
+										if (alertPagesBySymbol.TryGetValue(symbolLocal, out var allPagesByInterval))
+											foreach (var (interval, _) in alertIntervals)
+												if (allPagesByInterval.TryGetValue(interval, out var pages) && pages.Count > 0)
+													OwnerVM_OnTickFired(pages, tickLocal, interval, symbolLocal);
+									}
+								}
+
+								if (symbolLocal.Equals(currentSymbol))
+								{
+									// Interval enum value is seconds, so this is the candle length
+									// in milliseconds, e.g. a value of 60 gives 60000.
+									var ticksGroupMs = (int)currentInterval * 1000L;
+									// Monthly candles start on the first day of the tick's month,
+									// so the time is truncated before conversion.
+									var tickTimeMs = DateTimeUtility.ConvertToSeconds(
+										currentInterval == KlineIntervalType.OneMonth
+											? new DateTime(tickLocal.TradeTime.Year, tickLocal.TradeTime.Month, 1)
+											: tickLocal.TradeTime)!.Value;
+									var tickKlineStartTimeMs = tickTimeMs;
+									if (currentInterval == KlineIntervalType.OneWeek)
+										tickKlineStartTimeMs = DateTimeUtility.GetStartOfWeekSeconds(tickKlineStartTimeMs, currentSymbol.Owner.StartWeekTimeframe(currentSymbol));
+									else if (currentInterval == KlineIntervalType.OneDay)
+										tickKlineStartTimeMs = DateTimeUtility.GetStartOfDaySeconds(tickKlineStartTimeMs, currentSymbol.Owner.StartDayTimeframe(currentSymbol));
+									else if (currentInterval != KlineIntervalType.OneMonth)
+									{
+										tickKlineStartTimeMs /= (int)currentInterval;
+										tickKlineStartTimeMs *= (int)currentInterval;
+									}
+									tickKlineStartTimeMs *= 1_000;
+
+									// After a socket state change the first tick checks for a gap
+									// between the last stored candle and this tick and requests
+									// the missing candles once; the flag is reset before loading
+									// so only one request is made.
+									if (SocketStateChanged && Klines.HistotyLoaded && currentInterval >= KlineIntervalType.OneMinute)
+									{
+										SocketStateChanged = false;
+										var lastKline = Klines.GetLast();
+										if (lastKline != null)
+										{
+											var nextKlineStartTime = KlineIntervalTypeUtility.ShiftTime(currentInterval, lastKline.StartTime, 1);
+											if (nextKlineStartTime < tickKlineStartTimeMs)
+											{
+												this.LoadMissingKlines(this.currentInterval, symbolLocal, nextKlineStartTime, tickKlineStartTimeMs);
+											}
+										}
+									}
+
+									if (Klines.HistotyLoaded)
+									{
+										var tickTime = DateTimeUtility.ConvertToSeconds(tickLocal.TradeTime)!.Value * 1_000;
+
+										// In this mode the tick is placed into the bar the time
+										// bar considers current, which can differ from the
+										// computed start when the time bar shifts times
+										// differently.
+										if (IsPropMode && currentInterval != KlineIntervalType.OneMonth)
+										{
+											var timebarArea = OwnerWindow?.RootArea.ChartArea.TimeBar;
+											if (timebarArea != null)
+											{
+												var lastKline = Klines.GetLast();
+												if (lastKline != null)
+												{
+													var currentBarStartTime = lastKline.IsClosed ? timebarArea.ShiftTime(lastKline.StartTime, 1) : lastKline.StartTime;
+													var nextBarStartTime = timebarArea.ShiftTime(currentBarStartTime, 1);
+													if (tickTime >= currentBarStartTime && tickTime < nextBarStartTime)
+														tickKlineStartTimeMs = currentBarStartTime;
+												}
+											}
+										}
+
+										var lastKlineX = Klines.GetLast();
+										if (lastKlineX == null)
+										{
+											var openPriceT2 = symbolLocal.GetRealPrice(tickLocal.Price);
+											lastKlineX = new Kline { OpenPrice = openPriceT2, LowPrice = openPriceT2, HighPrice = openPriceT2, ClosePrice = openPriceT2, StartTime = tickKlineStartTimeMs, IntervalType = currentInterval, IsClosed = false };
+											Klines.Add(lastKlineX);
+										}
+										// A tick older than the last candle trims candles after
+										// its start; the result may be null, so a fresh candle is
+										// created below.
+										if (lastKlineX.StartTime > tickKlineStartTimeMs)
+											lastKlineX = Klines.RemoveAfter(tickKlineStartTimeMs);
+
+										if (lastKlineX == null)
+										{
+											var openPriceT2 = symbolLocal.GetRealPrice(tickLocal.Price);
+											lastKlineX = new Kline { OpenPrice = openPriceT2, LowPrice = openPriceT2, HighPrice = openPriceT2, ClosePrice = openPriceT2, StartTime = tickKlineStartTimeMs, IntervalType = currentInterval, IsClosed = false };
+											Klines.Add(lastKlineX);
+										}
+
+										// Starting a new candle closes the previous one. Without
+										// time compression the next candle directly follows the
+										// last one; if that leaves a gap, it opens flat at the
+										// previous close instead of the tick price.
+										if (lastKlineX.StartTime != tickKlineStartTimeMs)
+										{
+											var nextKline = currentInterval != KlineIntervalType.OneMonth && !(OwnerWindow?.RootArea.ChartArea.TimeBar.IsTimeCompressed ?? false)
+												? (lastKlineX.StartTime + ticksGroupMs)
+												: tickKlineStartTimeMs;
+											var newKlineStartTime = nextKline;
+											var openPriceT = symbolLocal.GetRealPrice(tickLocal.Price);
+											lastKlineX.IsClosed = true;
+											lastKlineX = new Kline { OpenPrice = newKlineStartTime == tickKlineStartTimeMs ? openPriceT : lastKlineX.ClosePrice, LowPrice = newKlineStartTime == tickKlineStartTimeMs ? openPriceT : lastKlineX.ClosePrice, HighPrice = newKlineStartTime == tickKlineStartTimeMs ? openPriceT : lastKlineX.ClosePrice, ClosePrice = newKlineStartTime == tickKlineStartTimeMs ? openPriceT : lastKlineX.ClosePrice, StartTime = newKlineStartTime, IntervalType = currentInterval, IsClosed = false };
+											Klines.Add(lastKlineX);
+										}
+										// The tick then updates the open candle; for a flat gap
+										// candle this moves it away from the previous close.
+										lastKlineX?.UpdateFromTick(tickLocal);
+
+										// Only flags are set here; redrawing is left to whoever
+										// reads these flags.
+										NeedUpdateData = true;
+										var windowX = OwnerWindow;
+										if ((object)windowX != null)
+											windowX.NeedUpdateLabels = true;
+									}
+								}
+							}
+						}
+					}
+				}
+				catch (OperationCanceledException)
+				{
+					// Cancellation while the loop is still wanted is swallowed and reading
+					// continues; only requested cancellation ends the loop.
+					if (ticksProcessTokenSource.IsCancellationRequested)
+						throw;
+				}
+				catch (Exception ex)
+				{
+					LogManager.Logging(AppNotification.ChartError, ex);
+				}
+			}
+		}
+		catch (OperationCanceledException)
+		{
+		}
+		catch (Exception ex)
+		{
+			LogManager.Logging(AppNotification.ChartError, ex);
+		}
+		finally
+		{
+			ticksProcessTokenSource?.Dispose();
+			ticksProcessTokenSource = null;
+		}
+	}
+
+	/// <summary>
+	/// With collapsed gaps and incomplete history, finds where real history begins before loading
+	/// missing candles from there.
+	/// </summary>
+	private async Task LoadKlinesHistoryForFirstPageAsync(KlinesRequest request, long previousFirst, CancellationToken token)
+	{
+		if (OwnerWindow?.RootArea.ChartArea.TimeBar is { CollapseAllGaps: true } timebar && !Klines.AllLoaded && KlinesPages.GetEmptyHistoryStart(request.GetEndTime(), request.GetStartTime(), previousFirst) is { } emptyHistoryStart)
+		{
+			// For intervals shorter than an hour, hourly candles are probed over growing windows:
+			// 24, 48, 96 and so on, up to 768 hours.
+			if (request.GetInterval() < KlineIntervalType.OneHour)
+			{
+				for (int hours = 24; hours <= 768; hours *= 2) // Нужно загрузить хотя бы пару часов свечей, чтобы определить реальное время начала истории
+				{
+					// Clamped at zero so the window never goes before the epoch; reaching zero
+					// ends the probing.
+					long nowClosedKlineStart = Math.Max(0, request.GetEndTime() - (hours * 3600 * 1_000L));
+					var hourKlines = await request.Symbol.Klines.GetKlines(KlineIntervalType.OneHour, nowClosedKlineStart, request.GetEndTime(), token).ConfigureAwait(false);
+					// A newer request replaces this one, so stale results are discarded.
+					if (!IsActualRequest(request))
+						return;
+					if (KlinesPages.GetLastHour(hourKlines, request.GetEndTime()) is { } validHour)
+					{
+						Klines.FirstRequestedDate = validHour.Item2;
+						LastRequestedHistoryDate = validHour.Item2;
+						this.LoadMissingKlines(request.GetInterval(), request.Symbol, validHour.Item1, validHour.Item2);
+						return;
+					}
+					if (nowClosedKlineStart == 0)
+						break; // уже загрузили с самого начала, больше нет истории
+				}
+			}
+			this.LoadMissingKlines(request.GetInterval(), request.Symbol, emptyHistoryStart, request.GetEndTime());
+		}
+	}
+}

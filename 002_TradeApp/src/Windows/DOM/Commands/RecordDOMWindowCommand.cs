@@ -1,0 +1,31 @@
+using TradeApp.Core.Enums.HotKeys;
+using TradeApp.Core.HotKeys;
+using TradeApp.ViewModels.Docking.Documents;
+
+namespace TradeApp.Windows.DOM.Commands;
+
+/// <summary>
+/// Hidden hotkey group; it returns early when the argument is not a DOM or the DOM has no owner
+/// window.
+/// </summary>
+internal sealed class RecordDOMWindowCommand : HotkeyCommand
+{
+	public RecordDOMWindowCommand()
+	{
+		Name = TitleKey = nameof(RecordDOMWindowCommand);
+		ToolTipKey = Name + HintKey;
+		DefaultValue = null;
+		VisualOrder = 20;
+		Type = HotkeyType.DOM;
+		Group = HotkeyGroup.Hidden;
+		HandledList.Add(typeof(DomViewModel));
+	}
+
+	protected override void CommandExecute(in HotkeyCommandArgs args)
+	{
+		if (args.Window is not DomViewModel dom || dom.OwnerWindow is not { })
+		{
+			return;
+		}
+	}
+}

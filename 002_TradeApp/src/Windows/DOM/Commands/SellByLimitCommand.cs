@@ -1,0 +1,33 @@
+using TradeApp.Core.Enums.HotKeys;
+using TradeApp.Core.HotKeys;
+using TradeApp.ViewModels.Docking.Documents;
+
+namespace TradeApp.Windows.DOM.Commands;
+
+/// <summary>
+/// Trading hotkey that places a limit sell from the DOM; it does nothing while an auction blocks
+/// hotkey trading.
+/// </summary>
+internal sealed class SellByLimitCommand : HotkeyCommand
+{
+	public SellByLimitCommand()
+	{
+		Name = TitleKey = nameof(SellByLimitCommand);
+		ToolTipKey = Name + HintKey;
+		DefaultValue = null;
+		VisualOrder = 3;
+		Type = HotkeyType.DOM;
+		Group = HotkeyGroup.Trading;
+		HandledList.Add(typeof(DomViewModel));
+	}
+
+	protected override void CommandExecute(in HotkeyCommandArgs args)
+	{
+		if (args.Window is not DomViewModel dom || dom.IsHotkeyTradingBlockedByAuction())
+		{
+			return;
+		}
+
+		dom.SellByLimit(true, false);
+	}
+}

@@ -1,0 +1,44 @@
+using Avalonia.Input;
+
+using TradeApp.Core;
+using TradeApp.Core.Enums.HotKeys;
+using TradeApp.Core.HotKeys;
+using TradeApp.ViewModels.Docking.Documents;
+using TradeApp.Windows.DOM.Messages;
+
+namespace TradeApp.Windows.DOM.Commands;
+
+/// <summary>
+/// Applies preset scale 5 (Shift+5) from the price or percent list to match the view mode, then
+/// centres the DOM.
+/// </summary>
+internal sealed class SetScale5Command : HotkeyCommand
+{
+	public SetScale5Command()
+	{
+		Name = TitleKey = nameof(SetScale5Command);
+		ToolTipKey = Name + HintKey;
+		DefaultValue = new HotKey(Key.D5, KeyModifiers.Shift);
+		VisualOrder = 7;
+		Type = HotkeyType.DOM;
+		Group = HotkeyGroup.Scaling;
+		HandledList.Add(typeof(DomViewModel));
+	}
+
+	protected override void CommandExecute(in HotkeyCommandArgs args)
+	{
+		if (args.Window is not DomViewModel dom)
+		{
+			return;
+		}
+
+		// Index 4 of the configured list; an index beyond the end of a list throws.
+		decimal scale = dom.UserSettings.ScalesViewMode == DomScalesViewModeEnum.Price
+			? (decimal)ProgramCore.ConfigManager.DOM.ScalesPrice[4]
+			: ProgramCore.ConfigManager.DOM.ScalesPercent[4];
+		dom.ChangeScalePrice(scale, true, true, false);
+
+		// Centring comes after the scale change so it uses the new scale.
+		ProgramCore.BusService.SendMessage(dom, dom, new DomCenteringMessage());
+	}
+}

@@ -1,0 +1,25 @@
+using Avalonia.Media;
+
+using SkiaSharp;
+
+using System.Collections.Generic;
+
+using TradeApp.Controls.Render.Commands;
+using TradeApp.ViewModels.Docking.Documents;
+using TradeApp.Windows.DOM.Elements.Deals.Buttons.Crypto;
+
+namespace TradeApp.Windows.DOM.Elements.Deals.Buttons.Prop;
+
+/// <summary>
+/// Timeframe button for competition accounts. It draws text without a background, in the shared
+/// competition-account typography.
+/// </summary>
+internal sealed class PropTimeFrameButton(DealsArea parent) : TimeFrameButton(parent)
+{
+    protected override bool ShouldDrawBackground() => false;
+
+    protected override void AddText(ref List<IRenderCommand> res, string text, SKRect rect, Color color, DomViewModel viewModel)
+    {
+        PropControlTypography.AddText(ref res, text, rect, color, viewModel);
+    }
+}

@@ -1,0 +1,15 @@
+using TradeApp.Core.HotKeys;
+
+namespace TradeApp.Windows.MainWindow.Commands;
+
+internal sealed class OpenChartCommand : HotkeyCommand
+{
+    public OpenChartCommand() : base(Arguments.Empty(), HotkeyHolder.Default.Get("chart"))
+    {
+    }
+
+    protected override void CommandExecute(HotkeyCommandArgs args)
+    {
+        ((global::TradeApp.MainWindow)args.Window).ViewModel?.OpenChart();
+    }
+}

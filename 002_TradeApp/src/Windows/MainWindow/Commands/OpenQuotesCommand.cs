@@ -1,0 +1,15 @@
+using TradeApp.Core.HotKeys;
+
+namespace TradeApp.Windows.MainWindow.Commands;
+
+internal sealed class OpenQuotesCommand : HotkeyCommand
+{
+    public OpenQuotesCommand() : base(Arguments.Empty(), HotkeyHolder.Default.Get("quotes"))
+    {
+    }
+
+    protected override void CommandExecute(HotkeyCommandArgs args)
+    {
+        ((global::TradeApp.MainWindow)args.Window).ViewModel?.OpenQuotes();
+    }
+}

@@ -1,0 +1,73 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using System;
+using TradeApp.Core.Enums.HotKeys;
+using TradeApp.Core.Interfaces;
+using TradeApp.ViewModels.Tables.Notifications;
+
+namespace TradeApp.Windows.Tables.Notifications;
+
+internal sealed partial class AlertsWindow : UserControl, IWindow, IDisposable
+{
+    public HotkeyType HotkeyType => HotkeyType.AlertsTable;
+
+    private AlertsWindowViewModel? ViewModel
+    {
+        get;
+        set;
+    }
+
+    internal void UpdateClearButtonVisiblity()
+    {
+        if (ViewModel != null)
+        {
+            // Layout needs 16 left margin + 3 × 120 toggles + 76 button + 16 right margin = 468,
+            // so above 475 the button fits beside the tabs without overlapping them.
+            var isWidthMoreMinimum = Bounds.Width > 475;
+            // The clear button is hidden on the team tab whatever the width.
+            var isTableSelected = !ViewModel.IsTeamTableSelected;
+
+            ViewModel.IsClearButtonVisible = isWidthMoreMinimum && isTableSelected;
+        }
+    }
+
+    protected override void OnDataContextChanged(EventArgs e)
+    {
+        // A DataContext of another type leaves ViewModel null, and the tables keep their previous
+        // contexts.
+        ViewModel = DataContext as AlertsWindowViewModel;
+
+        if (ViewModel != null)
+        {
+            ActiveAlertsTable.DataContext = ViewModel.ActiveAlertsViewModel;
+            ExecutedAlertsTable.DataContext = ViewModel.ExecutedAlertsViewModel;
+            TeamAlertsTable.DataContext = ViewModel.TeamAlertsViewModel;
+
+            // Each table gets its DataContext before InitControl. Null child view models are
+            // skipped.
+            ViewModel.ActiveAlertsViewModel?.InitControl(ActiveAlertsTable);
+            ViewModel.ExecutedAlertsViewModel?.InitControl(ExecutedAlertsTable);
+            ViewModel.TeamAlertsViewModel?.InitControl(TeamAlertsTable);
+        }
+
+        base.OnDataContextChanged(e);
+    }
+
+    protected override void OnDetachedFromVisualTree(VisualTreeAttachmentEventArgs e)
+    {
+        // Leaving the visual tree disposes this control.
+        Dispose();
+        base.OnDetachedFromVisualTree(e);
+    }
+
+    private void OnGotFocus(object? sender, FocusChangedEventArgs e)
+    {
+        ViewModel?.Activate();
+    }
+
+    private void OnSizeChanged(object? sender, SizeChangedEventArgs e)
+    {
+        UpdateClearButtonVisiblity();
+    }
+}
