@@ -2,7 +2,6 @@ using System;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
-using Dock.Avalonia.Controls.Recycling;
 using TradeApp.Core;
 
 namespace TradeApp;

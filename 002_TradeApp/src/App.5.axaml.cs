@@ -10,9 +10,6 @@ using ReactiveUI;
 using System;
 using System.Collections.Generic;
 using System.Reactive.Linq;
-using TerminalMainWindow;
-using Braroro.Terminal.Services;
-using Language = Braroro.Terminal.Core.Language;
 
 namespace TradeApp
 {

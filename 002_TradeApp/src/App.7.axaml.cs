@@ -13,8 +13,6 @@ using Avalonia.Styling;
 using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using TradeApp.Views;
-using TradeApp.Serializers;
-using TradeApp.Services;
 
 namespace TradeApp;
 

@@ -6,8 +6,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using System;
-using TradeApp.Bcap.Backend;
-using TradeApp.Bcap.Views.Dialogs.Sample;
 
 namespace TradeApp;
 

@@ -10,7 +10,6 @@ using TradeApp.Core.Configuration;
 using TradeApp.Core.Docking;
 using TradeApp.Core.Product;
 using TradeApp.Core.Utils;
-using TradeApp.Core.Utils.Native;
 using TradeApp.Core.Utils.Native.Win;
 using TradeApp.Models.Authorization;
 using TradeApp.Models.Notification;

@@ -1,3 +1,4 @@
+using TradeApp.Models.TradingSystem;
 using Braroro.Enums;
 
 namespace Braroro;

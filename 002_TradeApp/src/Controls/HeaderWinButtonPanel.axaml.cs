@@ -10,7 +10,7 @@ using Avalonia.Markup.Xaml;
 using CommunityToolkit.HighPerformance;
 using System.Diagnostics.CodeAnalysis;
 using TradeApp.Core.Docking;
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Core.Utils;
 
 

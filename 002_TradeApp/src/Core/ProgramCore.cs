@@ -31,7 +31,6 @@ using TradeApp.Core.Product;
 using TradeApp.Core.SoundNotifications;
 using TradeApp.Core.UserNotifications;
 using TradeApp.Core.Utils;
-using TradeApp.Core.Utils.Native;
 using TradeApp.Core.Utils.Native.Win;
 using TradeApp.Models.Configuration.App;
 using TradeApp.Models.Configuration.DOM;

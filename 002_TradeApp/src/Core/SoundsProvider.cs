@@ -6,10 +6,8 @@ using TradeApp.Core.Enums;
 using TradeApp.Core.Extensions;
 using TradeApp.Core.SoundPlayers;
 using TradeApp.Core.Utils;
-using TradeApp.Core.WindowsPlatform.Sounds;
 using TradeApp.Models.Configuration;
 using TradeApp.Models.Notification;
-using static TradeApp.Core.WindowsPlatform.Sounds.NativeMethods;
 
 
 namespace TradeApp.Core

@@ -9,7 +9,6 @@ using TradeApp.Core.Mocks;
 using TradeApp.Models.Notification;
 using TradeApp.TradingSystem.Alerts;
 using TradeApp.TradingSystem.Cache;
-using TradeApp.TradingSystem.Enums;
 using TradeApp.TradingSystem.Exchanges;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Trading;

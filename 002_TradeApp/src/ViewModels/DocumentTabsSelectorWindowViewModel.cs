@@ -6,7 +6,7 @@ using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
 using Dock.Avalonia.Controls;
 using Dock.Model.Core;
-using Dock.Model.ReactiveUI.Controls;
+using Dock.Model.Avalonia.Controls;
 using System.Collections.Generic;
 using System.Linq;
 using TradeApp.Core;

@@ -4,7 +4,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Platform;
-using TradeApp.Core.Loggers;
 using TradeApp.Core.Product;
 using TradeApp.ViewModels;
 

@@ -1,6 +1,6 @@
 using System;
 using Avalonia.Media;
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Core.Utils;
 
 namespace TradeApp.Windows;

@@ -15,7 +15,7 @@ using TradeApp.Core.Product;
 using TradeApp.Core.UserNotifications;
 using TradeApp.Core.Utils;
 using TradeApp.Models.Notification;
-using TradeApp.TradingSystem.TradingCore;
+using static TradeApp.TradingSystem.TradingCore;
 using TradeApp.ViewModels;
 using TradeApp.ViewModels.Controls.Settings;
 using Braroro.Enums;

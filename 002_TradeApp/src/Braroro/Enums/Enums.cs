@@ -1,5 +1,4 @@
 using System;
-using Braroro.terminal.Helpers;
 
 namespace Braroro.Enums
 {

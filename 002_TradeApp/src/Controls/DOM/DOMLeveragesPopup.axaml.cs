@@ -7,7 +7,7 @@ using Avalonia.Styling;
 using Avalonia.VisualTree;
 using System;
 using System.Linq;
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Core.Utils;
 using TradeApp.ViewModels.Controls.DOM.Leverages;
 using TradeApp.ViewModels.Docking.Documents;

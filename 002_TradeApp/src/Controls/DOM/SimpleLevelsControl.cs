@@ -8,14 +8,8 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using TradeApp.Controls.Base;
 using TradeApp.Models;
-using TradeApp.Models.Base;
-using TradeApp.Services;
-using TradeApp.Services.Localization;
-using TradeApp.Settings.Controls;
 using TradeApp.ViewModels.Controls.DOM;
-using TradeApp.ViewModels.Controls.DOM.Base;
 
 namespace TradeApp.Controls.DOM;
 

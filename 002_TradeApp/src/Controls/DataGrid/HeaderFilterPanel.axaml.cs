@@ -6,7 +6,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 
 using TradeApp.Core.Enums;
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 
 namespace TradeApp.Controls.DataGrid;
 

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using TradeApp.Core;
-using TradeApp.Core.Helpers;
 using TradeApp.Core.Interfaces;
 using TradeApp.Models.Notification;
 

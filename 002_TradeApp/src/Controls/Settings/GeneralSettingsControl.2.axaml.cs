@@ -15,7 +15,6 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 using System.Globalization;
-using TradeApp.Core.Convertors;
 using TradeApp.Core.Localization;
 
 namespace TradeApp.Controls.Settings

@@ -7,7 +7,6 @@ using Avalonia.Interactivity;
 using TradeApp.Controls;
 using TradeApp.Core.Interfaces;
 using TradeApp.ViewModels.Controls.SymbolsSelector;
-using Braroro.Terminal.Foundation.Controls;
 
 namespace TradeApp.Controls.SymbolsSelector;
 

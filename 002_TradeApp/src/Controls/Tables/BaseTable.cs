@@ -12,15 +12,10 @@ using Avalonia.Controls.Notifications;
 
 using ReactiveUI;
 
-using TradeApp.Client;
 using TradeApp.Controls.DataGrid;
 using TradeApp.Core.Enums;
-using TradeApp.Core.Model;
-using TradeApp.Core.Providers;
-using TradeApp.Core.ServiceProvider;
 using TradeApp.ViewModels;
 using TradeApp.ViewModels.Tables;
-using TradeApp.ViewModels.Settings;
 using Avalonia.VisualTree;
 using TradeApp.Core.Product;
 

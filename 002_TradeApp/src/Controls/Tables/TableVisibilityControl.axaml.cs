@@ -8,7 +8,6 @@ using Avalonia.Controls;
 using Avalonia.VisualTree;
 
 using TradeApp.ViewModels.Tables;
-using TradeApp.ViewModels.Settings;
 
 public partial class TableVisibilityControl : UserControl
 {

@@ -8,7 +8,6 @@ using Avalonia.Interactivity;
 using Avalonia.Threading;
 using TradeApp.ViewModels.Docking.Documents;
 using TradeApp.Windows.ChartNew.Elements;
-using TradeApp.Windows.ChartNew.Utils;
 using Braroro.Utils;
 
 namespace TradeApp.Controls.VChart;

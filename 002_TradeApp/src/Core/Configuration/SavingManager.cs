@@ -4,8 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using TradeApp.Core.Enums;
-using TradeApp.Core.Exceptions;
-using TradeApp.Core.Exceptions.Notification;
 using TradeApp.Core.Product;
 using TradeApp.Models.Configuration.Credentials;
 using TradeApp.Models.Notification;

@@ -1,5 +1,5 @@
 using Microsoft.Data.Sqlite;
-using ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -13,27 +13,22 @@ using Braroro.Enums;
 using Braroro.Utils;
 using Dock.Model;
 using Dock.Model.Core;
-using Dock.Model.ReactiveUI.Controls;
+using Dock.Model.Avalonia.Controls;
 using TradeApp.Core.Bus.GeneralMessages.VChart;
 using Dock.Model.Controls;
 using TradeApp.Core.Bus;
 using TradeApp.Core.Bus.GeneralMessages;
-using TradeApp.Core.DataSeries;
 using TradeApp.Core.DB;
 using TradeApp.Core.Enums;
 using TradeApp.Core.Interfaces;
-using TradeApp.Core.Layout;
 using TradeApp.Core.Product;
 using TradeApp.Models.Configuration.DOM;
-using TradeApp.Models.DTO;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.ViewModels;
 using TradeApp.ViewModels.Docking.Documents;
-using TradeApp.ViewModels.Docking.Tools;
 using TradeApp.ViewModels.Tables.Notifications;
 using TradeApp.ViewModels.Tables.TradingTables;
-using TradeApp.ViewModels.Tables.Watchlist;
 
 namespace TradeApp.Core.Docking
 {

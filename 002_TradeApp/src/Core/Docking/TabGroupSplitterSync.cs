@@ -6,7 +6,7 @@ using Avalonia.Layout;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Dock.Avalonia.Controls;
-using ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using System;
 using System.Linq;
 using TradeApp.Core.Interfaces;

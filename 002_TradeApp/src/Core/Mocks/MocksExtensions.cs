@@ -1,11 +1,4 @@
 using TradeApp.Core.Interfaces;
-using TradeApp.Core.Interfaces.Network;
-using TradeApp.Core.Interfaces.Trading;
-using TradeApp.Core.TradingSystem;
-using TradeApp.Core.TradingSystem.Brackets;
-using TradeApp.Core.TradingSystem.Clusters;
-using TradeApp.Core.TradingSystem.Exchanges.Binance;
-using TradeApp.Exchanges.Extensions;
 using TradeApp.Protos;
 
 namespace TradeApp.Core.Mocks;

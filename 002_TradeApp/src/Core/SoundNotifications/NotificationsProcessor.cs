@@ -24,7 +24,6 @@ using Braroro.Utils;
 using TradeApp.ViewModels.Docking.Documents;
 using TradeApp.TradingSystem;
 using static TradeApp.TradingSystem.TradingCore;
-using Braroro.DataCore;
 using NotificationType = TradeApp.Core.Enums.NotificationType;
 using ToastNotificationType = Avalonia.Controls.Notifications.NotificationType;
 

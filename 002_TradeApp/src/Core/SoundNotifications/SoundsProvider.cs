@@ -9,7 +9,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using TradeApp.Core.Enums;
-using TradeApp.Core.Firmware;
 using TradeApp.Core.Localization;
 using TradeApp.Core.SoundPlayers;
 using TradeApp.Core.Utils;

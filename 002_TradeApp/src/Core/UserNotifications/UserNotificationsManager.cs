@@ -11,7 +11,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using TradeApp.Core.Bus.GeneralMessages;
 using TradeApp.Core.Interfaces;
-using TradeApp.Helpers;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Windows;

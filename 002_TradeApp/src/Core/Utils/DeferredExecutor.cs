@@ -1,7 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using System.Threading;
-using ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Models.Notification;
 
 namespace TradeApp.Core.Utils

@@ -1,6 +1,6 @@
 using System;
 using System.Threading.Tasks;
-using ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Models.Notification;
 
 namespace TradeApp.Core.Utils

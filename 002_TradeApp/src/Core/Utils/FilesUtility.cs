@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Compression;
-using ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Models.Notification;
 
 namespace TradeApp.Core.Utils

@@ -9,7 +9,6 @@ using TradeApp.Core.Configuration.Contexts;
 using TradeApp.Models.Configuration;
 using TradeApp.Models.TradingSystem.Exchanges.Binance;
 using TradeApp.Models.TradingSystem.Exchanges.Bybit;
-using TradeApp.Models.TradingSystem.Exchanges.Braroro;
 
 #nullable disable
 

@@ -2,7 +2,7 @@ using System.Text.Json.Serialization;
 using Avalonia.Media;
 using DynamicData;
 using TradeApp.Core.Converters.JSON;
-using TradeApp.TradingSystem.TradingCore;
+using static TradeApp.TradingSystem.TradingCore;
 
 namespace TradeApp.Models.Authorization;
 

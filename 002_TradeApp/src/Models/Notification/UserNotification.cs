@@ -1,3 +1,4 @@
+using TradeApp.Models.TradingSystem;
 using System;
 using System.Diagnostics.CodeAnalysis;
 

@@ -1,4 +1,3 @@
-using TradeApp.Core.Models;
 using TradeApp.Models.Notification;
 using Braroro.Enums;
 

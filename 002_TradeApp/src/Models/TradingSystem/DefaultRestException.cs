@@ -3,7 +3,6 @@ using TradeApp.Core;
 using TradeApp.Core.Enums;
 using TradeApp.Core.Extensions;
 using TradeApp.Core.Interfaces;
-using TradeApp.Core.Models;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem.Exchanges;
 using TradeApp.TradingSystem;

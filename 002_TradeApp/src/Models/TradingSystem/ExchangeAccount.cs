@@ -13,7 +13,6 @@ using TradeApp.TradingSystem.Messages;
 using TradeApp.TradingSystem.Trading;
 using TradeApp.ViewModels.Docking.Documents;
 using Braroro.Enums;
-using Braroro.Shared.Utils;
 using Braroro.Utils;
 
 namespace TradeApp.Models.TradingSystem;

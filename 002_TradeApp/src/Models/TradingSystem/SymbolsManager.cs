@@ -3,7 +3,6 @@ namespace TradeApp.Models.TradingSystem;
 using Grpc.Net.Client;
 using System.Net.Http;
 using TradeApp.Core;
-using TradeApp.Core.Config;
 using TradeApp.Core.Enums;
 using TradeApp.Core.Utils;
 using TradeApp.Models.Configuration.App.Enums;

@@ -1,8 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Text;
 
-using TradeApp.Models.TradingSystem.Contract;
-using TradeApp.Models.TradingSystem.HFT;
 
 using Braroro.Enums;
 

@@ -1,9 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 
-using TradeApp.Models.Experiments;
-using TradeApp.Models.Settings;
-using TradeApp.Models.Tests;
-using TradeApp.Models.TradingSystem.Contract;
 
 using Braroro.Enums;
 

@@ -1,26 +1,15 @@
 using Avalonia.Logging;
 using SpanJson;
 using TradeApp.Core;
-using TradeApp.Core.Helpers;
 using TradeApp.Core.Interfaces;
 using TradeApp.Core.Net;
-using TradeApp.Core.Settings;
-using TradeApp.Core.UI;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
-using TradeApp.Models.TradingSystem.Calculator;
-using TradeApp.Models.TradingSystem.Chart;
 using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.Models.TradingSystem.PriceLevels;
 using TradeApp.Models.TradingSystem.BraroroLK;
 using TradeApp.Models.TradingSystem.BraroroLK.CloudConfig;
 using TradeApp.Models.TradingSystem.BraroroLK.CloudConfig.REST;
-using TradeApp.Models.TradingSystem.BraroroLK.CloudConfig.Section;
-using TradeApp.Models.TradingSystem.BraroroLK.REST;
-using TradeApp.Models.TradingSystem.BraroroLK.REST.Dictionaries.DTO;
-using TradeApp.ViewModels.Sys.Errors;
-using TradeApp.ViewModels.System.Braroro;
-using TradeApp.ViewModels.Terminal.Trading;
 
 
 namespace TradeApp.TradingSystem.Braroro;

@@ -7,7 +7,6 @@ using TradeApp.Models.Exceptions;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Enums;
-using TradeApp.Models.TradingSystem.BraroroLK.Requests;
 using TradeApp.Models.TradingSystem.BraroroLK.Validation;
 using Braroro.Enums;
 

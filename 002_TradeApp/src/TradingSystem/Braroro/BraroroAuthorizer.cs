@@ -1,20 +1,16 @@
 using System.Net;
 using System.Net.Http.Json;
 using TradeApp.Core;
-using TradeApp.Core.Authorization;
-using TradeApp.Core.Cached;
 using TradeApp.Core.Configuration;
 using TradeApp.Core.Converters.JSON;
 using TradeApp.Core.Enums;
-using TradeApp.Core.Extensions.System.Collections;
-using TradeApp.Core.Extensions.System.Json;
 using TradeApp.Core.Product;
 using TradeApp.Core.Utils;
 using TradeApp.Models.Authorization;
 using TradeApp.Models.Notification;
 using TradeApp.TradingSystem.Exchanges;
 using TradeApp.TradingSystem.Exchanges.Hyperliquid;
-using TradingCore;
+using static TradeApp.TradingSystem.TradingCore;
 using Braroro.Utils;
 
 namespace TradeApp.TradingSystem.Braroro;

@@ -9,19 +9,14 @@ using System.Security.Cryptography;
 using TradeApp.Core;
 using TradeApp.Core.Logger;
 using TradeApp.Core.Net;
-using TradeApp.Core.Net.PollyPolicies;
 using System.Text.Json;
 using TradeApp.Models.Notification;
-using TradeApp.Models.Signals;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.Models.TradingSystem.BraroroLK.CloudConfig;
 using TradeApp.Models.TradingSystem.BraroroLK.CloudConfig.REST;
-using TradeApp.Models.TradingSystem.Profiles;
 using TradeApp.Models.TradingSystem.PriceLevels;
 using TradeApp.Models.TradingSystem.BraroroLK;
-using TradeApp.Core.DataStorage.ProfilesStorage;
-using TradeApp.Models.TradingSystem.Braroro;
 
 namespace TradeApp.TradingSystem.Braroro;
 

@@ -1,5 +1,5 @@
 using SpanJson;
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.Models.TradingSystem.PriceLevels;

@@ -3,19 +3,13 @@ using Avalonia.Media;
 using QRCoder;
 using TradeApp.Core;
 using TradeApp.Core.Interfaces;
-using TradeApp.Core.Ticks;
-using TradeApp.Models.Timer;
 using System.Runtime.CompilerServices;
-using TradeApp.Core.Notification;
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Models.Notification;
-using TradeApp.Models.TradingSystem.ArbitrageStatistics;
 using Braroro.Enums;
 using TradeApp.Models.TradingSystem.PriceLevels;
-using TradeApp.Models.TradingSystem.BraroroEvents;
 using TradeApp.Models.TradingSystem.BraroroLK.CloudConfig;
 using TradeApp.Models.TradingSystem.BraroroLK.CloudConfig.REST;
-using TradeApp.Models.TradingSystem.BraroroLK.CloudConfig.Request;
 
 namespace TradeApp.TradingSystem.Braroro;
 

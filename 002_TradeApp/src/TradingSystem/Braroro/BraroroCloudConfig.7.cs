@@ -11,10 +11,7 @@ using System.Threading.Tasks;
 using TradeApp.Models.TradingSystem.BraroroLK;
 using TradeApp.Models.TradingSystem.BraroroLK.CloudConfig;
 using TradeApp.Models.TradingSystem.BraroroLK.CloudConfig.REST;
-using Braroro.Commands;
 using Braroro.Enums;
-using Braroro.Handlers;
-using Braroro.Models.Commands;
 using TradeApp.Models.TradingSystem.PriceLevels;
 
 namespace TradeApp.TradingSystem.Braroro;

@@ -17,7 +17,6 @@ using TradeApp.Models.TradingSystem.BraroroLK.CloudConfig.REST;
 using TradeApp.Models.TradingSystem.BraroroLK.CloudConfig.Socket;
 using TradeApp.Models.TradingSystem.BraroroLK.Mappers;
 using TradeApp.TradingSystem.Exchanges;
-using TradeApp.TradingSystem.BraroroCloudConfigLogs;
 using Braroro.Enums;
 using Braroro.Utils;
 using static TradeApp.Core.ProgramCore;

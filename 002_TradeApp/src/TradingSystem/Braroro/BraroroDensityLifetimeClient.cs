@@ -5,7 +5,7 @@ using TradeApp.Core;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.VolumeDensity;
-using TradingCore;
+using static TradeApp.TradingSystem.TradingCore;
 using Braroro.Enums;
 using Braroro.Utils;
 using VolumesTtlServer.Protos;

@@ -5,15 +5,13 @@ using System.Threading.Channels;
 using Grpc.Core;
 using Grpc.Net.Client;
 using TradeApp.Core.Enums;
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.History;
 using Braroro.Enums;
 using Braroro.HistoryService.Protos;
 using HSE = Braroro.HistoryService.Protos.HistoryStreamService.HistoryStreamServiceClient;
-using TSC = TradingCore.SymbolsManager;
-using TVL = TradingCore.BraroroLK;
 
 namespace TradeApp.TradingSystem.Braroro;
 

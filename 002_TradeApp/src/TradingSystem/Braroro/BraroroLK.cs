@@ -1,3 +1,14 @@
+using TradeApp.TradingSystem.Exchanges;
+using TradeApp.Models.TradingSystem.Enums;
+using TradeApp.Models.TradingSystem.BraroroLK.Validation;
+using TradeApp.Models.TradingSystem.BraroroLK.Leverages;
+using TradeApp.Models.TradingSystem.BraroroLK.CloudConfig.REST;
+using TradeApp.Models.TradingSystem.BraroroLK.CloudConfig;
+using TradeApp.Models.TradingSystem.BraroroLK;
+using TradeApp.Models.TradingSystem;
+using TradeApp.Models.Tables.Notifications;
+using TradeApp.Models.Authorization;
+using TradeApp.Core.Enums;
 using System.ComponentModel;
 using System.Net;
 using System.Text.RegularExpressions;

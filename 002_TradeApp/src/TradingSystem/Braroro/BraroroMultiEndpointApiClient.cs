@@ -16,7 +16,7 @@ using TradeApp.Core.Utils;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Enums;
-using TradingCore;
+using static TradeApp.TradingSystem.TradingCore;
 using Braroro.Utils;
 
 namespace TradeApp.TradingSystem.Braroro;

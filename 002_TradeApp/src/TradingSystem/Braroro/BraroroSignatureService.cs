@@ -1,5 +1,4 @@
 using System.Text;
-using Braroro.Services;
 
 namespace TradeApp.TradingSystem.Braroro;
 

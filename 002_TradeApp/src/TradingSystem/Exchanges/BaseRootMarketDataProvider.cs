@@ -9,7 +9,6 @@ using Polly.Retry;
 using TradeApp.Core;
 using TradeApp.Core.Configuration.Contexts;
 using TradeApp.Core.Interfaces;
-using TradeApp.Core.Services.Bus;
 using TradeApp.Core.Utils;
 using TradeApp.Models.Configuration;
 using TradeApp.Models.Notification;

@@ -19,8 +19,6 @@ using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.TradingSystem.Exchanges.Bybit;
-using TradeApp.TradingSystem.Exchanges.Bybit.Data.Constants;
-using TradeApp.TradingSystem.Exchanges.Braroro.Data;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Interfaces.Data;
 using TradeApp.TradingSystem.Trading;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using TradeApp.Core;
-using TradeApp.Core.Net.PollyPolicies;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using Braroro.Enums;

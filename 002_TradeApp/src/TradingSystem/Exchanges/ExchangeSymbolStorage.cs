@@ -1,4 +1,4 @@
-using Enums.NET;
+using EnumsNET;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -7,7 +7,7 @@ using TradeApp.Core.Configuration.Contexts;
 using TradeApp.Core.Enums;
 using TradeApp.Core.Extensions;
 using TradeApp.Core.Product;
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Core.Utils;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;

@@ -7,7 +7,7 @@ using Braroro.Enums;
 using TradeApp.Core;
 using TradeApp.Core.Enums.Net;
 using TradeApp.Core.Net;
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Core.Utils;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;

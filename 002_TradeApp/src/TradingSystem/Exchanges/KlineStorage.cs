@@ -3,7 +3,6 @@ using System.Globalization;
 using TradeApp.Core.Enums;
 using TradeApp.Core.Product;
 using TradeApp.Models.TradingSystem;
-using TradeApp.Models.TradingSystem.Exchange;
 using TradeApp.Models.TradingSystem.History;
 using TradeApp.TradingSystem.Braroro;
 

@@ -1,12 +1,10 @@
 using Braroro.Enums;
 using TradeApp.Core.Interfaces;
-using TradeApp.Models.Interfaces;
 using TradeApp.Models.TradingSystem;
 using TradeApp.TradingSystem.Interfaces.Data;
 using System.Net.Http;
 using Avalonia.Collections;
 using TradeApp.TradingSystem.Exchanges;
-using TradeApp.TradingSystem.Exchanges.SymbolQuery.Strategies;
 
 namespace TradeApp.TradingSystem.Interfaces;
 

@@ -4,7 +4,6 @@ using TradeApp.Core.Interfaces;
 using TradeApp.Core.Utils;
 using TradeApp.Models.TradingSystem;
 using TradeApp.TradingSystem.Trading;
-using Braroro.TerminalSharedContent.Helpers;
 
 namespace TradeApp.TradingSystem.Interfaces;
 

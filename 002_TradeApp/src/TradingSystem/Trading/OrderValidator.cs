@@ -2,10 +2,9 @@ using TradeApp.Core;
 using TradeApp.Core.Enums;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
-using TradeApp.TradingSystem.Data;
 using TradeApp.TradingSystem.Interfaces;
 using System.Globalization;
-using Enums.NET;
+using EnumsNET;
 using Braroro.Enums;
 
 namespace TradeApp.TradingSystem.Trading;

@@ -1,4 +1,4 @@
-using Enums.NET;
+using EnumsNET;
 using System;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
@@ -9,7 +9,6 @@ using TradeApp.Models;
 using TradeApp.Models.TradingSystem;
 using System.Threading.Channels;
 using System.Threading;
-using TradeApp.Core.Logging;
 using System.Threading.Tasks;
 using TradeApp.Core.Bus;
 using TradeApp.Core.Extensions;

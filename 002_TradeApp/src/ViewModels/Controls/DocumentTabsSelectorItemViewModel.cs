@@ -2,16 +2,13 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Media;
 using Dock.Model.Core;
-using Dock.Model.ReactiveUI.Core;
+using Dock.Model.Avalonia.Core;
 using ReactiveUI;
 using System.Reactive;
 using TradeApp.Core;
 using TradeApp.Core.Interfaces;
-using TradeApp.Resources;
 using TradeApp.ViewModels.Docking.Documents;
-using TradeApp.ViewModels.Docking.Documents.Cryptopia;
 using TradeApp.Windows;
-using TradeApp.Windows.DOM.Tape;
 
 namespace TradeApp.ViewModels.Controls;
 

@@ -1,6 +1,5 @@
 using System.Reactive;
 using ReactiveUI;
-using TradeApp.ViewModels.Docking.FloatingWindows;
 
 namespace TradeApp.ViewModels.Docking;
 

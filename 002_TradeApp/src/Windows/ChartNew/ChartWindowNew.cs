@@ -15,17 +15,12 @@ using SkiaSharp;
 using TradeApp.Controls.Render;
 using TradeApp.Controls.Render.Commands;
 using TradeApp.Core;
-using TradeApp.Core.Inputs;
 using TradeApp.Core.Interfaces;
 using TradeApp.Core.Utils;
-using TradeApp.Gen.Grpc;
-using TradeApp.Models.Chart;
-using TradeApp.Models.Settings;
 using TradeApp.Models.TradingSystem.PriceLevels;
 using TradeApp.ViewModels.Docking.Documents;
 using TradeApp.Windows.Chart.Drawings;
 using TradeApp.Windows.ChartNew.Elements;
-using static TradeApp.Windows.ChartNew.Elements.RootArea;
 
 namespace TradeApp.Windows.ChartNew
 {

@@ -5,13 +5,7 @@ using Avalonia.Markup.Xaml;
 using HarfBuzzSharp;
 using ReactiveUI;
 using System.Timers;
-using TradeApp.Interface;
 using TradeApp.ViewModels;
-using TradeApp.ViewModels.Functions;
-using TradeApp.ViewModels.ToolsWindow;
-using TradeApp.Windows.ChartNew.Abstract;
-using TradeApp.Windows.ChartNew.FiguresObjects;
-using TradeApp.Windows.ChartNew.Indicators.Adjusters;
 
 namespace TradeApp.Windows.ChartNew
 {

@@ -9,11 +9,10 @@ using Avalonia.Threading;
 using Avalonia.Utilities;
 using Avalonia.VisualTree;
 using TradeApp.Core.Utils;
-using TradeApp.Core.Utils.XAML;
 using TradeApp.ViewModels.Controls.TradeTape;
 using TradeApp.Models.Configuration.TradeTape;
 using TradeApp.Windows.TradeTape.Enums;
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 
 namespace TradeApp.Windows.TradeTape
 {

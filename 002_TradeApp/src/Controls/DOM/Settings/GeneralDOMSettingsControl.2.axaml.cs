@@ -1,5 +1,4 @@
 using Avalonia.Controls;
-using TradeApp.Services.Settings;
 
 namespace TradeApp.Controls.DOM.Settings;
 

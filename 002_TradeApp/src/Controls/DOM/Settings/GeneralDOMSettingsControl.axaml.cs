@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using TradeApp.Interfaces.DOM;
 using TradeApp.ViewModels.Controls.DOM.Settings;
 using TradeApp.Windows.DOM;
 

@@ -17,8 +17,6 @@ using TradeApp.Core.Docking;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.PriceLevels;
 using TradeApp.ViewModels.Docking.Documents;
-using TradeApp.ViewModels.Docking.Documents.Data;
-using TradeApp.Windows.Main;
 using TradeApp.Windows.TradeTape.Commands;
 
 namespace TradeApp.Controls.Docking.Tabs

@@ -14,7 +14,7 @@ using Avalonia.Threading;
 using SkiaSharp;
 using TradeApp.Core.Enums;
 using TradeApp.Core.Interfaces;
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Models.Notification;
 
 namespace TradeApp.Controls.Render.Recording;

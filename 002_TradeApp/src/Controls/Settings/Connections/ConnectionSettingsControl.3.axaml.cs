@@ -22,17 +22,8 @@ using System.Runtime.InteropServices;
 using DynamicData.Binding;
 using ReactiveUI;
 using TradeApp.Core;
-using TradeApp.Core.Bridge;
-using TradeApp.Core.DataBase.Tables.Basic;
 using TradeApp.Core.Localization;
-using TradeApp.Core.ServiceInterface;
-using TradeApp.Core.ViewInterface.Connecting;
-using TradeApp.ViewModels.Controls.ConnectionControl;
-using TradeApp.ViewModels.Controls.Base;
-using TradeApp.ViewModels.Controls.CustomDialog;
 using TradeApp.ViewModels.Controls.Settings;
-using TradeApp.Views.CustomDialog.Settings.Connections;
-using TradeApp.Core.ApiClients.Common;
 using ShapePath = Avalonia.Controls.Shapes.Path;
 
 namespace TradeApp.Controls.Settings.Connections;

@@ -3,7 +3,6 @@ using Avalonia.Markup.Xaml;
 using ReactiveUI;
 using ReactiveUI.Avalonia;
 using TradeApp.ViewModels.Controls.Settings;
-using Braroro.SDK.Localization;
 
 namespace TradeApp.Controls.Settings.Connections;
 

@@ -14,7 +14,6 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using EnumsNET;
 using TradeApp.Core;
-using TradeApp.Core.Controls.SkiaSharpChart;
 using TradeApp.Core.Docking;
 using TradeApp.Core.Extensions;
 using TradeApp.Core.Utils;
@@ -24,7 +23,6 @@ using TradeApp.TradingSystem;
 using TradeApp.Models.TradingSystem.Enums;
 using Braroro.Enums;
 using Braroro.Utils;
-using Braroro.Model.Utils;
 using ProxyType = Braroro.Enums.ProxyType;
 using MarginMode = Braroro.Enums.MarginMode;
 

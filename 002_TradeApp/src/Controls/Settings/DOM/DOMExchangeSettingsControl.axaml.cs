@@ -6,11 +6,9 @@ using Avalonia.Data;
 using Avalonia.VisualTree;
 using TradeApp.Core;
 using TradeApp.Core.Product;
-using TradeApp.Utils;
 using Braroro.Enums;
 using Braroro.Utils;
-using Braroro.ViewModels;
-using TradeApp.TradingSystem.TradingCore;
+using static TradeApp.TradingSystem.TradingCore;
 using TradeApp.ViewModels.Controls.Settings;
 
 namespace TradeApp.Controls.Settings.DOM;

@@ -12,7 +12,6 @@ using Core.Utils;
 using EnumsNET;
 using Models.Configuration.App.Enums;
 using ViewModels.Controls;
-using ViewModels.Controls.AssetStats;
 using ViewModels.Controls.Settings;
 
 public partial class DOMSettingsControl : UserControl

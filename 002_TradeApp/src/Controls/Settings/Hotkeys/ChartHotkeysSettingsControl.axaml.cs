@@ -3,7 +3,6 @@ using TradeApp.ViewModels.Controls.Settings.Hotkeys;
 using Avalonia.Controls;
 using ReactiveUI;
 using Avalonia.LogicalTree;
-using TradeApp.Controls.Base;
 
 namespace TradeApp.Controls.Settings.Hotkeys;
 

@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using TradeApp.Core;
 using TradeApp.Core.Localization;
-using TradeApp.Core.Services.Configuration.Chart;
 
 namespace TradeApp.Controls.Settings.Hotkeys
 {

@@ -7,9 +7,7 @@ using System.Linq;
 using TradeApp.Controls.SymbolsSelector;
 using TradeApp.Core;
 using TradeApp.Core.Docking;
-using TradeApp.Core.ProgramSettings;
 using TradeApp.Core.Utils;
-using TradeApp.ViewModels.Tables.Watchlist;
 
 namespace TradeApp.Controls.Tables.Watchlist
 {

@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Input;
-using TradeApp.ViewModels.Tables.Watchlist;
 
 namespace TradeApp.Controls.Tables.Watchlist
 {

@@ -1,11 +1,9 @@
 using Avalonia.Media;
 using TradeApp.Core.Configuration;
-using TradeApp.Core.Configuration.DB;
 using TradeApp.Core.DB;
 using TradeApp.Core.Utils;
 using TradeApp.Models;
 using TradeApp.Models.Configuration;
-using TradeApp.Models.Configuration.DB;
 using TradeApp.Models.Configuration.Layout;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.Aster;
@@ -25,10 +23,8 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
-using ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using System.IO;
-using ProgramCore.ProgramEnums;
-using ProgramCore.Utils;
 
 namespace TradeApp.Core.Configuration.Contexts
 {

@@ -1,11 +1,9 @@
 using Avalonia.Media;
 using TradeApp.Core.Configuration;
-using TradeApp.Core.Configuration.DB;
 using TradeApp.Core.DB;
 using TradeApp.Core.Utils;
 using TradeApp.Models;
 using TradeApp.Models.Configuration;
-using TradeApp.Models.Configuration.DB;
 using TradeApp.Models.Configuration.Layout;
 using TradeApp.Models.TradingSystem.Exchanges.Binance;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.BraroroLink;
@@ -16,9 +14,8 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
-using ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using System.IO;
-using ProgramCore.ProgramEnums;
 
 namespace TradeApp.Core.Configuration.Contexts
 {

@@ -1,12 +1,10 @@
 using TradeApp.Core.Configuration;
-using TradeApp.Core.Configuration.DB;
 using TradeApp.Core.DB;
 using TradeApp.Models.Configuration;
-using TradeApp.Models.Configuration.DB;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.EntityFrameworkCore.Infrastructure;
-using ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using System.IO;
 
 namespace TradeApp.Core.Configuration.Contexts

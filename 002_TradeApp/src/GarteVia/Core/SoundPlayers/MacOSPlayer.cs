@@ -1,3 +1,4 @@
+using TradeApp.Core.SoundPlayers;
 using System;
 using System.IO;
 

@@ -2,11 +2,7 @@ using System.Globalization;
 using Microsoft.EntityFrameworkCore;
 using TradeApp.Core.Interfaces;
 using TradeApp.Core.Utils;
-using TradeApp.Models.DB;
-using TradeApp.Models.Differences;
-using TradeApp.Models.K_V;
 using TradeApp.Models.TradingSystem;
-using Braroro.Core.Utils;
 using Braroro.Enums;
 
 namespace TradeApp.Models.Configuration.App;

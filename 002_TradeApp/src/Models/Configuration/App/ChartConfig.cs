@@ -14,7 +14,6 @@ using TradeApp.Core.Interfaces;
 using TradeApp.Core.Product;
 using TradeApp.Models.Configuration.App.Enums;
 using TradeApp.Models.Notification;
-using TradeApp.Services.Docking;
 using TradeApp.ViewModels;
 using TradeApp.Windows.Chart.Drawings;
 using TradeApp.Windows.Chart.Settings;

@@ -10,10 +10,8 @@ using System.Globalization;
 using System.Linq;
 using TradeApp.Core;
 using TradeApp.Core.Enums;
-using TradeApp.Core.File;
 using TradeApp.Core.Interfaces;
-using TradeApp.Core.ProgramCore;
-using TradeApp.Core.ValueObjects;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Models.Configuration.App.Enums;
 
 #nullable disable

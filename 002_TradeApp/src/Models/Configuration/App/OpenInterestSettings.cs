@@ -10,7 +10,7 @@ using TradeApp.Core.Utils;
 using TradeApp.Models.Configuration.VChart;
 using TradeApp.Models.TradingSystem;
 using TradeApp.TradingSystem.Interfaces;
-using TradeApp.TradingSystem.TradingCore;
+using static TradeApp.TradingSystem.TradingCore;
 using TradeApp.Windows.ChartNew.Elements;
 using TradeApp.Windows.ChartNew.Settings;
 using Braroro.Enums;

@@ -10,7 +10,6 @@ using SpanJson;
 using TradeApp.Core.Enums;
 using TradeApp.Core.Utils;
 using TradeApp.Models.Configuration.App.Enums;
-using TradeApp.ViewModels.Core;
 using TradeApp.ViewModels.Docking.Documents;
 using TradeApp.TradingSystem;
 using TradeApp.TradingSystem.Interfaces;

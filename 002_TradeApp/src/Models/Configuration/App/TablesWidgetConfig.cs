@@ -3,14 +3,10 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using TradeApp.Core.Configuration.Common;
-using TradeApp.Core.Configuration.Database.ApplicationDatabase;
 using TradeApp.Core.Configuration.Contexts;
 using TradeApp.Core.Enums;
-using TradeApp.Models.Enums;
 using TradeApp.Models.Tables;
 using Braroro.Utils;
-using AC = TradeApp.Core.Configuration.Common.ApplicationSettingsConfig;
 
 namespace TradeApp.Models.Configuration.App;
 

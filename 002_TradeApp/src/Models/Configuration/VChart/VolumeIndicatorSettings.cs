@@ -1,11 +1,10 @@
+using TradeApp.Models.Configuration.App;
 using System.Text.Json.Nodes;
 using SkiaSharp;
-using SkiaSharp.Views.Desktop;
 using SpanJson;
 using TradeApp.Core.Utils;
 using TradeApp.Models.TradingSystem;
 using Braroro.Enums;
-using static TradeApp.Core.Converters.SpanJSON.FontFamilyConverter;
 
 namespace TradeApp.Models.Configuration.VChart;
 

@@ -3,7 +3,6 @@ using Braroro.Enums;
 using TradeApp.Core.Interfaces;
 using ReactiveUI;
 using System.ComponentModel.DataAnnotations.Schema;
-using TradeApp.Core.Menu.Notifications;
 
 namespace TradeApp.Models.Tables.Notifications;
 

@@ -1,7 +1,7 @@
 using System.Buffers.Binary;
 using System.Globalization;
 using System.IO.MemoryMappedFiles;
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Core.Utils;
 using TradeApp.Models.Notification;
 using TradeApp.TradingSystem.Cache;

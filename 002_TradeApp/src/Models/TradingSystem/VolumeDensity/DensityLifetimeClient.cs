@@ -9,9 +9,8 @@ using Grpc.Core;
 using Grpc.Net.Client;
 using TradeApp.Core;
 using TradeApp.Models.Notification;
-using TradeApp.TradingSystem.TradingCore;
+using static TradeApp.TradingSystem.TradingCore;
 using Braroro.Enums;
-using Braroro.Shared.Utils;
 using VolumesTtlServer.Protos;
 using DensityLifetimeProtoClient = VolumesTtlServer.Protos.DensityLifetime.DensityLifetimeClient;
 

@@ -7,7 +7,6 @@ using TradeApp.Core;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.TradingSystem.Interfaces;
-using TradeApp.TradingSystem.Interfaces.Places;
 using Braroro.Enums;
 using Braroro.Utils;
 

@@ -1,7 +1,4 @@
 using TradeApp.Models.Exceptions;
-using TradeApp.TradingSystem.Enums;
-using TradeApp.TradingSystem.Events.Infrastructure;
-using TradeApp.TradingSystem.Exchanges.Aster.REST;
 using TradeApp.TradingSystem.Interfaces;
 
 namespace TradeApp.TradingSystem.Exchanges.Aster

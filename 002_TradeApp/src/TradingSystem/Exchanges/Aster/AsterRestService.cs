@@ -6,8 +6,6 @@ using System.Net.Http;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using Braroro.Exceptions;
-using Braroro.Interfaces;
 using Braroro.Utils;
 using TradeApp.Models.Exceptions;
 using TradeApp.Models.Notification;

@@ -8,7 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using TradeApp.Core;
 using Braroro.Enums;
-using TradeApp.Interfaces;
 using TradeApp.Models.Exceptions;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;

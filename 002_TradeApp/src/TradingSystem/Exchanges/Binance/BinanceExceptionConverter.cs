@@ -1,10 +1,9 @@
+using Braroro.Enums;
 namespace TradeApp.TradingSystem.Exchanges.Binance;
 
 using Models.Notification;
 using Models.TradingSystem;
 using Interfaces;
-using Braroro.Enums;
-using Braroro.Utils;
 using Core;
 using System.Text.RegularExpressions;
 using System;

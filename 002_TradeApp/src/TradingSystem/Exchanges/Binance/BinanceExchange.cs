@@ -13,17 +13,12 @@ using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.Models.TradingSystem.Exchanges;
 using TradeApp.Models.TradingSystem.Exchanges.Binance;
-using TradeApp.Resources.Languages;
-using TradeApp.TradingSystem.Converters;
 using TradeApp.TradingSystem.Exchanges.Binance.MarketData;
 using TradeApp.TradingSystem.Exchanges.Binance.Trading;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Interfaces.Data;
-using TradeApp.Utils;
-using TradeApp.Windows.Balance.Wallets;
 using TradeApp.Windows.Chart;
 using TradeApp.Windows.Chart.Settings;
-using TradeApp.Windows.Chart.Timeframes;
 using Braroro.Enums;
 using Braroro.Utils;
 

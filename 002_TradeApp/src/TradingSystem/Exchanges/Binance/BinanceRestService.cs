@@ -1,18 +1,14 @@
 using System.Buffers;
 using System.Net.Http.Json;
 using System.Text;
-using Enums.NET;
+using EnumsNET;
 using SpanJson;
 using TradeApp.Models.Exceptions;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
-using TradeApp.Models.TradingSystem.Exceptions;
-using TradeApp.TradingSystem.Exchanges.Binance.Models.Errors;
 using TradeApp.TradingSystem.Exchanges.RateLimiting;
 using TradeApp.TradingSystem.Interfaces;
-using TradeApp.Utils.Extensions;
 using Braroro.Enums;
-using Braroro.SourceGeneratedCode;
 using Braroro.Utils;
 
 namespace TradeApp.TradingSystem.Exchanges.Binance;

@@ -20,7 +20,6 @@ using TradeApp.TradingSystem.Exchanges.BinanceAlpha.MarketData;
 using TradeApp.TradingSystem.Exchanges.BinanceAlpha.Trading;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Interfaces.Data;
-using TradeApp.TradingSystem.Interfaces.TradingAccounts;
 using TradeApp.Windows.Chart;
 using TradeApp.Windows.Chart.Settings;
 using Braroro.Enums;

@@ -2,10 +2,8 @@ using MessagePack;
 using SpanJson;
 using System.Net.Http;
 using System.Text;
-using TradeApp.Models.Base;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.BinanceAlpha.REST;
-using TradeApp.TradingSystem.Exchanges.BinanceAlpha.Exceptions;
 using TradeApp.TradingSystem.Interfaces;
 using Braroro.Utils;
 

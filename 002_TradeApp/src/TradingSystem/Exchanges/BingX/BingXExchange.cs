@@ -5,8 +5,6 @@ using Braroro.Utils;
 using TradeApp.Core;
 using TradeApp.Core.Configuration;
 using TradeApp.Core.Configuration.Contexts;
-using TradeApp.Core.Notifications;
-using TradeApp.Core.TradingSystem.Components;
 using TradeApp.Core.Utils;
 using TradeApp.Models.Configuration;
 using TradeApp.Models.Configuration.App;

@@ -1,8 +1,5 @@
-using TradeApp.Logger.Data;
-using TradeApp.TradingSystem.Exchanges.BingX.Models.WS;
 using TradeApp.TradingSystem.Exchanges.BingX.Trading;
 using TradeApp.TradingSystem.Interfaces;
-using Braroro.Logger;
 
 namespace TradeApp.TradingSystem.Exchanges.BingX;
 

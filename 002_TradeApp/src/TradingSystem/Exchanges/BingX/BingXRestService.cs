@@ -8,15 +8,10 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using TradeApp.Core;
-using TradeApp.Http;
-using TradeApp.Logger.Data;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.BingX.REST;
 using TradeApp.TradingSystem.Interfaces;
-using TradeApp.TradingSystem.Serialization;
 using Braroro.Enums;
-using Braroro.Logger;
-using Braroro.Logger.Interfaces;
 using Avalonia.Threading;
 
 namespace TradeApp.TradingSystem.Exchanges.BingX;

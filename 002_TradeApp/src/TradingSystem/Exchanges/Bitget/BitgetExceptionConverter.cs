@@ -2,12 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using TradeApp.Core;
-using TradeApp.Logging;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
-using TradeApp.TradingSystem.Implementation;
 using TradeApp.TradingSystem.Interfaces;
-using Braroro.Ats.Sdk.Extensions;
 using Braroro.Enums;
 
 namespace TradeApp.TradingSystem.Exchanges.Bitget;

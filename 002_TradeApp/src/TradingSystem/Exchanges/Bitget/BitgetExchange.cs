@@ -4,7 +4,6 @@ using Avalonia.Svg.Skia;
 using TradeApp.Core;
 using TradeApp.Core.Configuration.Contexts;
 using TradeApp.Core.Interfaces;
-using TradeApp.Core.Services.LogService.Writers;
 using TradeApp.Models.Configuration;
 using TradeApp.Models.Configuration.App;
 using TradeApp.Models.Notification;
@@ -18,7 +17,6 @@ using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Interfaces.Data;
 using Braroro.Enums;
 using Braroro.Utils;
-using TradeApp.Utils.Extensions;
 using TradeApp.Windows.Chart.Settings;
 
 namespace TradeApp.TradingSystem.Exchanges.Bitget

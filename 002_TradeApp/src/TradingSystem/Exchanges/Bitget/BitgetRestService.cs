@@ -11,7 +11,6 @@ using TradeApp.Models.Exceptions;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.Bitget.REST;
-using TradeApp.Models.TradingSystem.Exchanges.Bitget.REST.Enums;
 using TradeApp.TradingSystem.Interfaces;
 using Braroro.Utils;
 

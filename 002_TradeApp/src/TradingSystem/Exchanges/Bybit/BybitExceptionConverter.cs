@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using TradeApp.Core.Enums;
 using global::Braroro.Enums;
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.TradingSystem.Interfaces;

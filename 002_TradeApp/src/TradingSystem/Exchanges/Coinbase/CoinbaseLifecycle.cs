@@ -1,7 +1,6 @@
 namespace TradeApp.TradingSystem.Exchanges.Coinbase;
 
 using Core;
-using Core.TradingSystem;
 using Interfaces;
 
 /// <summary>

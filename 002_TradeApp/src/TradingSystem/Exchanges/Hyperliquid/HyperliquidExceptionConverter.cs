@@ -4,7 +4,7 @@ using TradeApp.Core;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.TradingSystem.Interfaces;
-using Enums.NET;
+using EnumsNET;
 using global::Braroro.Enums;
 
 namespace TradeApp.TradingSystem.Exchanges.Hyperliquid;

@@ -9,27 +9,19 @@ using TradeApp.Core.Extensions;
 using TradeApp.Core.Interfaces;
 using TradeApp.Models.Configuration;
 using TradeApp.Models.Configuration.App;
-using TradeApp.Models.Logger;
 using TradeApp.Models.Notification;
-using TradeApp.Models.TradeJournal;
-using TradeApp.Models.Trading;
-using TradeApp.Models.TradingCore.Exchanges;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.Models.TradingSystem.Exchanges;
 using TradeApp.Models.TradingSystem.Exchanges.Hyperliquid;
 using TradeApp.TradingSystem.Exchanges.Hyperliquid.MarketData;
 using TradeApp.TradingSystem.Exchanges.Hyperliquid.Trading;
-using TradeApp.TradingSystem.Exchanges.Storages;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Interfaces.Data;
 using TradeApp.Windows.Chart;
 using TradeApp.Windows.Chart.Settings;
-using TradingTerminal.Helpers;
 using Braroro.Enums;
-using Braroro.Helpers;
 using Braroro.Utils;
-using TradingTerminal.HotKeys;
 
 namespace TradeApp.TradingSystem.Exchanges.Hyperliquid;
 

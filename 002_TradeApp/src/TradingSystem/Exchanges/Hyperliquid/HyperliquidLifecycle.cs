@@ -1,13 +1,5 @@
-using TradeApp.Core.TradingSystem.Domain;
-using TradeApp.Core.TradingSystem.Exchanges;
-using TradeApp.Interfaces.Factory.TradingSystem;
 using TradeApp.TradingSystem.Exchanges;
-using TradeApp.TradingSystem.Exchanges.Hyperliquid.V1.Private.Rest;
 using TradeApp.TradingSystem.Interfaces;
-using TradeApp.TradingSystem.Plugins.ServerRender;
-using TradeApp.TradingSystem.PluginsApi.RestClientApi;
-using TradeApp.TradingSystem.PluginsApi.ServerClientApi;
-using TradeApp.TradingSystem.PluginsApi.UpdateClientApi;
 
 namespace TradeApp.TradingSystem.Exchanges.Hyperliquid;
 

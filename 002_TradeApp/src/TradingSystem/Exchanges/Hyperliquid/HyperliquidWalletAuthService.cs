@@ -15,10 +15,8 @@ using TradeApp.Core.Enums;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem.Exchanges.Hyperliquid;
 using TradeApp.Models.TradingSystem.Exchanges.Hyperliquid.REST;
-using TradeApp.TradingSystem.Exchanges.Hyperliquid.REST;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Interfaces.Data;
-using Braroro.Core.Services.Exchanges.Hyperliquid;
 
 namespace TradeApp.TradingSystem.Exchanges.Hyperliquid
 {

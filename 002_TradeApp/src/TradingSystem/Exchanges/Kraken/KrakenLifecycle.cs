@@ -1,5 +1,4 @@
 using TradeApp.TradingSystem.Interfaces;
-using TradeApp.TradingSystem.LifecycleManagement;
 
 namespace TradeApp.TradingSystem.Exchanges.Kraken;
 

@@ -1,3 +1,4 @@
+using Braroro.Enums;
 namespace TradeApp.TradingSystem.Exchanges.Mexc
 {
     using System;
@@ -23,8 +24,6 @@ namespace TradeApp.TradingSystem.Exchanges.Mexc
     using TradeApp.TradingSystem.Interfaces;
     using TradeApp.TradingSystem.Interfaces.Data;
     using TradeApp.Windows.Chart.Settings;
-    using Braroro.Enums;
-    using Braroro.Utils;
 
     internal sealed class MexcExchange<T> : IExchange, IAsyncDisposable
         where T : class, IUserConnectionSettings

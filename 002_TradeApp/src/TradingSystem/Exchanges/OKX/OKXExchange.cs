@@ -15,7 +15,6 @@ using TradeApp.Models.TradingSystem.Exchanges;
 using TradeApp.Models.TradingSystem.Exchanges.OKX;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Interfaces.Data;
-using TradeApp.TradingSystem.Interfaces.MarketData;
 using TradeApp.TradingSystem.Exchanges.OKX.MarketData;
 using TradeApp.TradingSystem.Exchanges.OKX.Trading;
 using TradeApp.Windows.Chart;

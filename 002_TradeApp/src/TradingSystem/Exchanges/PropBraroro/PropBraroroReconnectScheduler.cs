@@ -1,4 +1,4 @@
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Models.Notification;
 
 namespace TradeApp.TradingSystem.Exchanges.PropBraroro;

@@ -20,7 +20,6 @@ using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.Models.TradingSystem.Exchanges;
 using TradeApp.TradingSystem.Interfaces.Data;
 using TradeApp.TradingSystem.Interfaces;
-using TradeApp.Utils;
 using Braroro.Enums;
 using Braroro.Utils;
 using TradeApp.Windows.Chart.Settings;

@@ -1,12 +1,8 @@
-using TradeApp.Core.Logging;
-using TradeApp.Core.ViewModels.System.Dialogs;
-using TradeApp.Models.Parsing.DataPipe.MarketData;
 using TradeApp.Models.TradingSystem.Exchanges.UpBit.Socket;
 using TradeApp.TradingSystem.Exchanges.UpBit.MarketData;
 using TradeApp.TradingSystem.Exchanges.UpBit.Trading;
 using TradeApp.TradingSystem.Interfaces;
 using Braroro.Enums;
-using Braroro.Utils.Logging.Contracts.Sources.Base;
 
 namespace TradeApp.TradingSystem.Exchanges.UpBit
 {

@@ -1,5 +1,4 @@
 using System;
-using TradeApp.Services.Storage.DB.Entities;
 using Braroro.Enums;
 
 namespace TradeApp.TradingSystem.Interfaces.Data

@@ -1,8 +1,5 @@
 using System;
 using TradeApp.Core.Interfaces;
-using TradeApp.Services.Localization;
-using TradeApp.Services.MeanlessEventsLogging;
-using TradeApp.TradingSystem.Interfaces.Localization;
 using Braroro;
 using TradeApp.Models.TradingSystem;
 using OrderModifyingStatus = Braroro.Enums.OrderModifyingStatus;

@@ -1,3 +1,4 @@
+using TradeApp.Models.Configuration.App.Enums;
 using System;
 using System.Collections.Generic;
 using TradeApp.Core.Interfaces;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using TradeApp.Core.Interfaces;
-using TradeApp.TradingSystem.API.PublicAPIs;
 using TradeApp.TradingSystem.Trading;
 using Braroro.Enums;
 using TradeApp.Models.TradingSystem.PriceLevels;

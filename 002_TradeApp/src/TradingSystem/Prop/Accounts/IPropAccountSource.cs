@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using TradeApp.Models.TradingSystem.Account;
 
 namespace TradeApp.TradingSystem.Prop.Accounts;
 

@@ -1,10 +1,8 @@
 using System.Threading;
 using System.Threading.Tasks;
 using TradeApp.Models.TradingSystem;
-using TradeApp.Models.TradingSystem.Candle;
 using TradeApp.Models.TradingSystem.History;
 using Braroro.Enums;
-using Braroro.Protocol;
 
 namespace TradeApp.TradingSystem.Prop.History;
 

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 
 using global::Braroro.Enums;
 
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Models.Notification;
 using TradeApp.TradingSystem.Prop.Infrastructure.Clients;
 using TradeApp.TradingSystem.Prop.Infrastructure.Protocol;

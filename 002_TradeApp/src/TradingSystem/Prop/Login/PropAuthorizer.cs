@@ -1,7 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using TradeApp.Core.Enums;
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Core.Product;
 using TradeApp.Models.Authorization;
 using TradeApp.Models.Notification;

@@ -1,11 +1,9 @@
 using System.Runtime.CompilerServices;
 using TradeApp.Models.TradingSystem;
-using TradeApp.Models.TradingSystem.Order;
 using TradeApp.Models.TradingSystem.Order.DepthMarket;
 using TradeApp.TradingSystem.Prop.Infrastructure.Protocol;
 using TradeApp.TradingSystem.Prop.Instruments;
 using Braroro.Enums;
-using Braroro.Protocol;
 
 namespace TradeApp.TradingSystem.Prop.MarketData;
 

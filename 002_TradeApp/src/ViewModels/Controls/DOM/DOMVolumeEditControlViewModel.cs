@@ -11,7 +11,7 @@ using System;
 using System.Globalization;
 using System.Runtime.CompilerServices;
 using TradeApp.Core.Configuration;
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Core.Utils;
 using TradeApp.ViewModels.Docking.Documents;
 using DOMUserConfig = TradeApp.Models.Configuration.DOM.DOMUserConfig;

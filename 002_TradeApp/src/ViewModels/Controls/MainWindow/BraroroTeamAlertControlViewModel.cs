@@ -3,7 +3,6 @@ using Avalonia.Media;
 using Avalonia.Svg.Skia;
 using Avalonia.Threading;
 using TradeApp.Controls.MainWindow;
-using TradeApp.Controls.MainWindow.Trails.Teams;
 using TradeApp.Core;
 using TradeApp.Core.Utils;
 using TradeApp.Models.TradingSystem;
@@ -12,9 +11,7 @@ using TradeApp.Models.TradingSystem.BraroroLK.Teams;
 using TradeApp.TradingSystem;
 using TradeApp.TradingSystem.Extensions;
 using TradeApp.TradingSystem.Interfaces;
-using TradeApp.TradingSystem.BraroroLK.Teams;
 using TradeApp.ViewModels.Docking.Documents;
-using TradeApp.ViewModels.Services;
 using Braroro.Enums;
 using Braroro.Utils;
 

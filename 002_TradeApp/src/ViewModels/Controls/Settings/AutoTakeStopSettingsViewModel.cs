@@ -1,5 +1,4 @@
 using TradeApp.Models.Configuration;
-using TradeApp.Core.Mvvm;
 
 namespace TradeApp.ViewModels.Controls.Settings
 {

@@ -9,7 +9,7 @@ using EnumsNET;
 using TradeApp.Core.Utils;
 using TradeApp.ViewModels.Docking.Documents;
 using Braroro.Enums;
-using TradeApp.TradingSystem.TradingCore;
+using static TradeApp.TradingSystem.TradingCore;
 using TradeApp.Models.Configuration.App;
 using TradeApp.Core;
 using TradeApp.Core.Enums;

@@ -14,7 +14,7 @@ using TradeApp.Core.Enums;
 using TradeApp.Core.Product;
 using TradeApp.Models.Configuration;
 using TradeApp.Models.Configuration.App;
-using TradeApp.TradingSystem.TradingCore;
+using static TradeApp.TradingSystem.TradingCore;
 using TradeApp.TradingSystem.TradingCore.BraroroLK;
 using TradeApp.ViewModels;
 using TradeApp.Windows;

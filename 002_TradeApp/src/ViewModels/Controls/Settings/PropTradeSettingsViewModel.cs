@@ -8,7 +8,7 @@ using TradeApp.Core;
 using TradeApp.Core.Product;
 using TradeApp.Models.Configuration;
 using TradeApp.Models.Configuration.App;
-using TradeApp.TradingSystem.TradingCore;
+using static TradeApp.TradingSystem.TradingCore;
 
 using Braroro.Enums;
 using Braroro.Utils;

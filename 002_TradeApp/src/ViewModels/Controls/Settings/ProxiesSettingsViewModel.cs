@@ -11,7 +11,7 @@ using ReactiveUI;
 using TradeApp.Core;
 using TradeApp.TradingSystem.Exchanges;
 using TradeApp.TradingSystem.Interfaces;
-using TradeApp.TradingSystem.TradingCore;
+using static TradeApp.TradingSystem.TradingCore;
 
 using Braroro.Enums;
 

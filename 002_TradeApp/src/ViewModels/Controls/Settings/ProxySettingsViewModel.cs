@@ -11,7 +11,7 @@ using TradeApp.Core.Enums;
 using TradeApp.Core.Localization;
 using TradeApp.TradingSystem.Exchanges;
 using TradeApp.TradingSystem.Interfaces;
-using TradeApp.TradingSystem.TradingCore;
+using static TradeApp.TradingSystem.TradingCore;
 
 using Braroro.Enums;
 using Braroro.Utils;

@@ -8,7 +8,6 @@ using TradeApp.TradingSystem;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.ViewModels.Controls.Settings;
 using Braroro.Enums;
-using TradeApp.Core.Mvvm;
 
 namespace TradeApp.ViewModels.Controls.SymbolsSelector
 {

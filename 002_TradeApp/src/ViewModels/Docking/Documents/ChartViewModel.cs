@@ -40,7 +40,7 @@ using TradeApp.TradingSystem.Exchanges;
 using TradeApp.TradingSystem.Extensions;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Interfaces.Data;
-using TradeApp.TradingSystem.TradingCore;
+using static TradeApp.TradingSystem.TradingCore;
 using TradeApp.TradingSystem.Trading;
 using TradeApp.ViewModels.Controls.SymbolsSelector;
 using TradeApp.Windows.Chart;

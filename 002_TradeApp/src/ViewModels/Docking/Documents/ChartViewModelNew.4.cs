@@ -21,7 +21,6 @@ using TradeApp.Core.Utils;
 using TradeApp.Models.Configuration.App;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
-using TradeApp.ServicesTrading.MarketData.Clients;
 using TradeApp.TradingSystem;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Interfaces.Data;

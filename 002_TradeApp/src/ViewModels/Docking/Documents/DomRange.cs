@@ -6,7 +6,6 @@ using TradeApp.Models.TradingSystem;
 using TradeApp.TradingSystem.Exchanges;
 using Braroro.Enums;
 
-using KucoinOrderBook = TradeApp.TradingSystem.Exchanges.KucoinFutures.KucoinOrderBook;
 
 namespace TradeApp.ViewModels.Docking.Documents
 {

@@ -1,3 +1,8 @@
+using TradeApp.Windows.DOM.Elements;
+using TradeApp.Windows.DOM;
+using TradeApp.Models.Configuration.App.Enums;
+using TradeApp.Core.Render;
+using TradeApp.Core.Configuration.Contexts;
 #region
 
 using System.Diagnostics.CodeAnalysis;

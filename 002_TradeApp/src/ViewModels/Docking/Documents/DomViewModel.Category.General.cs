@@ -22,16 +22,12 @@ using TradeApp.TradingSystem;
 using TradeApp.TradingSystem.AutoPopulate;
 using TradeApp.TradingSystem.Exchanges;
 using TradeApp.TradingSystem.Trading;
-using TradeApp.Utilities;
 using TradeApp.Windows.DOM;
 using TradeApp.Windows.DOM.Commands;
 using TradeApp.Windows.DOM.Elements;
 using TradeApp.Windows.DOM.Elements.Deals.Buttons.Crypto;
 using TradeApp.Windows.DOM.Elements.General;
-using TradeApp.Windows.DOM.Elements.General.ContextMenus.Instrument;
-using TradeApp.Windows.DOM.Elements.Trading;
 using TradeApp.Windows.DOM.Indicators;
-using TradeApp.Windows.Utilities;
 using Braroro.Enums;
 
 namespace TradeApp.ViewModels.Docking.Documents;

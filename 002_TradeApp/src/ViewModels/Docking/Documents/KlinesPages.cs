@@ -4,12 +4,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Braroro.Enums;
-using Braroro.Share.Constants;
-using Braroro.Share.Enums;
-using Braroro.Share.Extensions;
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Core.Utils;
-using TradeApp.ViewModels.Settings;
 using TradeApp.Models.TradingSystem;
 
 namespace TradeApp.ViewModels.Docking.Documents

@@ -1,6 +1,6 @@
 using System;
 using System.Threading;
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Windows.DOM.Elements.Deals;
 
 namespace TradeApp.ViewModels.Docking.Documents;

@@ -3,7 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Dock.Model.Core;
 using Dock.Model.Controls;
-using Dock.Model.ReactiveUI.Controls;
+using Dock.Model.Avalonia.Controls;
 using ReactiveUI;
 using System;
 using System.Linq;
@@ -13,7 +13,7 @@ using System.Threading.Tasks;
 using TradeApp.Controls.Docking;
 using TradeApp.Core.Converters.XAML;
 using TradeApp.Core.Interfaces;
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Core.Docking;
 using TradeApp.Windows;
 

@@ -1,5 +1,4 @@
 using ReactiveUI;
-using Svg.Controls.Skia;
 using System.IO;
 using System.Reactive;
 using TradeApp.Core.Enums;

@@ -17,7 +17,6 @@ using TradeApp.Models.Tables.TradingTables;
 using TradeApp.TradingSystem;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.Models.TradingSystem;
-using TradeApp.Questions;
 using System.Linq;
 using System.Reactive;
 using System.Threading;

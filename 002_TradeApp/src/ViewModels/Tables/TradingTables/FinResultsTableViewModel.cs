@@ -1,3 +1,4 @@
+using TradeApp.Controls.Tables;
 namespace TradeApp.ViewModels.Tables.TradingTables;
 
 using System.Collections.Generic;
@@ -6,7 +7,6 @@ using System.Linq;
 using Avalonia.Collections;
 using Avalonia.Controls;
 using Avalonia.Threading;
-using Controls.Tables;
 using Core;
 using Core.Bus;
 using Core.Configuration.Contexts;
@@ -14,7 +14,6 @@ using Core.Enums;
 using Core.Interfaces;
 using Docking;
 using Docking.Documents;
-using Extensions;
 using Models;
 using Models.Configuration;
 using Models.Configuration.App;
@@ -26,7 +25,6 @@ using System.Reactive;
 using TradingSystem;
 using TradingSystem.Interfaces;
 using Braroro.Utils;
-using Window.TradingTables;
 
 /// <summary>
 /// Lists one row per account asset, adding fee and profit or loss from the financial results that

@@ -1,7 +1,6 @@
 using TradeApp.Core;
 using TradeApp.Core.Enums.HotKeys;
 using TradeApp.Core.HotKeys;
-using TradeApp.Core.Models;
 using TradeApp.ViewModels.Docking.Documents;
 
 namespace TradeApp.Windows.Chart.Commands

@@ -1,6 +1,5 @@
 using TradeApp.Core.Enums.HotKeys;
 using TradeApp.Core.HotKeys;
-using TradeApp.Core.Models;
 using TradeApp.ViewModels.Docking.Documents;
 
 namespace TradeApp.Windows.Chart.Commands

@@ -1,5 +1,4 @@
 using TradeApp.Core.HotKeys;
-using TradeApp.Core.Models;
 using TradeApp.ViewModels.Docking.Documents;
 using Avalonia.Input;
 

@@ -10,7 +10,7 @@ using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Trading;
-using TradeApp.TradingSystem.TradingCore;
+using static TradeApp.TradingSystem.TradingCore;
 using Braroro.Enums;
 using Color = Avalonia.Media.Color;
 

@@ -7,7 +7,7 @@ using TradeApp.Core.Enums;
 using TradeApp.Core.Interfaces;
 using TradeApp.Models.Notification;
 using SpanJson;
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Core.Utils;
 using TradeApp.Models.TradingSystem.PriceLevels;
 using TradeApp.Models.TradingSystem;

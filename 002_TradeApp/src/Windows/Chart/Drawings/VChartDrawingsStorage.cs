@@ -14,8 +14,8 @@ using TradeApp.Core.Utils;
 using TradeApp.Models.Configuration;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.PriceLevels;
-using TradeApp.Core.ProgramCore;
-using TradeApp.TradingSystem.TradingCore;
+using static TradeApp.Core.ProgramCore;
+using static TradeApp.TradingSystem.TradingCore;
 using DashStyle = TradeApp.Core.Enums.DashStyle;
 
 namespace TradeApp.Windows.Chart.Drawings;

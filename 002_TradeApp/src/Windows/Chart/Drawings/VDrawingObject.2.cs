@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using Braroro.Enums;
 using TradeApp.Models.TradingSystem;
-using TradeApp.Windows.Chart.Elements;
-using TradeApp.Core.Configuration.Serialization;
 using TradeApp.Models;
 using Avalonia.Media;
 

@@ -13,7 +13,6 @@ using TradeApp.Controls.Render;
 using TradeApp.Controls.Render.Commands;
 using TradeApp.Core;
 using TradeApp.Core.Interfaces;
-using TradeApp.Enums;
 using TradeApp.Models;
 using TradeApp.Models.TradingSystem.PriceLevels;
 using TradeApp.Windows.Chart;

@@ -5,12 +5,9 @@ using Avalonia.Input;
 using SkiaSharp;
 using TradeApp.Controls.Render;
 using TradeApp.Controls.Render.Commands;
-using TradeApp.Controls.Render.ContextMenu;
 using TradeApp.Core.Interfaces;
-using TradeApp.Core.ProgramCore;
-using TradeApp.Resources;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Windows.ChartNew.Elements.Buttons;
-using TradeApp.Windows.ChartNew.Rendering;
 
 namespace TradeApp.Windows.ChartNew.Elements;
 

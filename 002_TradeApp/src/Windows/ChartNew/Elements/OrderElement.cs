@@ -1,16 +1,12 @@
 using Avalonia;
 using Avalonia.Controls.Primitives;
-using NetFrameworkEx.Enums;
 using NLog;
 using SkiaSharp;
 using Svg.Skia;
 using TradeApp.Controls.Render.Commands;
-using TradeApp.Extensions;
 using TradeApp.Models.TradingSystem;
-using TradeApp.TradingSystem.History;
 using TradeApp.ViewModels.Docking.Documents;
 using TradeApp.Windows.Chart.Drawings;
-using TradeApp.Windows.ChartNew.Utils;
 
 namespace TradeApp.Windows.ChartNew.Elements
 {

@@ -1,7 +1,6 @@
 using Avalonia;
 using Avalonia.Input;
 using TradeApp.Core.Interfaces;
-using TradeApp.Resources;
 using TradeApp.TradingSystem;
 using TradeApp.TradingSystem.Trading;
 

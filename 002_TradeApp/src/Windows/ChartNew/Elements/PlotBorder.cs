@@ -1,15 +1,12 @@
 using Avalonia;
 using Avalonia.Input;
 using Avalonia.Media;
-using TradeApp.Core.Attributes;
 using TradeApp.Core.Interfaces;
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Core.Render.EngineElements;
 using TradeApp.Controls.Render.Commands;
 using TradeApp.Controls.Render;
 using TradeApp.ViewModels.Docking.Documents;
-using TradeApp.Windows.Chart.Drawing.EngineElements;
-using TradeApp.Windows.Chart.Drawing.VisualObjects.StartMark;
 using TradeApp.Windows.Chart.Drawings;
 using TradeApp.Windows.ChartNew;
 using TradeApp.Windows.DOM.Elements;

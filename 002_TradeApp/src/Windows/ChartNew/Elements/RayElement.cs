@@ -6,7 +6,6 @@ using Avalonia.Media;
 using SkiaSharp;
 using TradeApp.Controls.Render.Commands;
 using TradeApp.Controls.Render;
-using TradeApp.Core.Attributes;
 using TradeApp.Core.Interfaces;
 using TradeApp.Core.Render.EngineElements;
 using TradeApp.Models;

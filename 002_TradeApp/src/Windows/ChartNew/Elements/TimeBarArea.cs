@@ -9,7 +9,7 @@ using TradeApp.Controls.Render;
 using TradeApp.Controls.Render.Commands;
 using TradeApp.Core.Interfaces;
 using TradeApp.Core.Product;
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Core.Render.EngineElements;
 using TradeApp.Core.Utils;
 using TradeApp.Models.TradingSystem;

@@ -3,7 +3,6 @@ using SkiaSharp;
 using TradeApp.Controls.Render;
 using TradeApp.Controls.Render.Commands;
 using TradeApp.Core.Render.EngineElements;
-using TradeApp.Windows.ChartNew.TradingViewHost;
 using TradeApp.Windows.DOM.Elements;
 
 namespace TradeApp.Windows.ChartNew.Elements;

@@ -1,3 +1,4 @@
+using TradeApp.Models.Configuration.VChart;
 using System;
 using System.Collections.Generic;
 using System.Linq;

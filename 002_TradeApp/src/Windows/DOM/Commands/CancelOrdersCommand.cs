@@ -2,9 +2,8 @@ using System;
 using ReactiveUI;
 using TradeApp.Core.Enums.HotKeys;
 using TradeApp.Core.HotKeys;
-using TradeApp.Core.Structure.ViewModels;
 using TradeApp.Models.TradingSystem;
-using TradeApp.TradingSystem.TradingCore;
+using static TradeApp.TradingSystem.TradingCore;
 using TradeApp.ViewModels.Docking.Documents;
 
 namespace TradeApp.Windows.DOM.Commands

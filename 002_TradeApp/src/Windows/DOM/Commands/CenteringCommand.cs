@@ -3,7 +3,6 @@ using TradeApp.Core;
 using TradeApp.Core.Enums.HotKeys;
 using TradeApp.Core.HotKeys;
 using TradeApp.Core.Interfaces;
-using TradeApp.Core.Structure.ViewModels;
 using TradeApp.ViewModels.Docking.Documents;
 using TradeApp.Windows.DOM.Messages;
 

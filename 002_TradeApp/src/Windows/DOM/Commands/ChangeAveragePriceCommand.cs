@@ -1,7 +1,6 @@
 namespace TradeApp.Windows.DOM.Commands;
 
 using Core.HotKeys;
-using Core.HotKeys.Args;
 using Core.Utils;
 using ViewModels;
 

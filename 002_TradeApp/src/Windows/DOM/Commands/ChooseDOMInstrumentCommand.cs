@@ -1,7 +1,6 @@
 using Avalonia.Input;
 using TradeApp.Core.Enums.HotKeys;
 using TradeApp.Core.HotKeys;
-using TradeApp.Core.Structure.ViewModels;
 using TradeApp.ViewModels.Docking.Documents;
 
 namespace TradeApp.Windows.DOM.Commands

@@ -3,7 +3,6 @@ using Avalonia.Input;
 using TradeApp.Core;
 using TradeApp.Core.Enums.HotKeys;
 using TradeApp.Core.HotKeys;
-using TradeApp.Core.Structure.ViewModels;
 using TradeApp.ViewModels;
 using TradeApp.ViewModels.Docking.Documents;
 

@@ -4,7 +4,6 @@ using ReactiveUI;
 using TradeApp.Core;
 using TradeApp.Core.Enums.HotKeys;
 using TradeApp.Core.HotKeys;
-using TradeApp.Core.Structure.ViewModels;
 using TradeApp.TradingSystem;
 using TradeApp.TradingSystem.Trading;
 using TradeApp.ViewModels;

@@ -2,7 +2,6 @@ using System.Globalization;
 using TradeApp.Core;
 using TradeApp.Core.Enums.HotKeys;
 using TradeApp.Core.HotKeys;
-using TradeApp.Core.Structure.ViewModels;
 using TradeApp.Models.Configuration.DOM;
 using TradeApp.ViewModels.Docking.Documents;
 

@@ -5,7 +5,6 @@ using TradeApp.Core.Enums.HotKeys;
 using TradeApp.Core.HotKeys;
 using TradeApp.TradingSystem;
 using TradeApp.ViewModels.Docking.Documents;
-using TradeApp.ViewModels.Docking.Tools;
 using TradeApp.Windows.DOM.Indicators;
 
 namespace TradeApp.Windows.DOM.Commands

@@ -4,7 +4,6 @@ using TradeApp.Controls.Render;
 using TradeApp.Core;
 using TradeApp.Core.Enums;
 using TradeApp.Core.Enums.HotKeys;
-using TradeApp.Core.Enums.Logging;
 using TradeApp.Core.HotKeys;
 using TradeApp.Models.Notification;
 using TradeApp.ViewModels.Docking.Documents;

@@ -1,6 +1,6 @@
 using TradeApp.Core.Enums.HotKeys;
 using TradeApp.Core.HotKeys;
-using TradeApp.TradingSystem.TradingCore;
+using static TradeApp.TradingSystem.TradingCore;
 using TradeApp.ViewModels.Docking.Documents;
 
 namespace TradeApp.Windows.DOM.Commands;

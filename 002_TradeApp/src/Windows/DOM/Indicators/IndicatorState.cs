@@ -2,7 +2,6 @@ using System;
 using Braroro.Enums;
 using TradeApp.Core.Configuration.Contexts;
 using TradeApp.Models.TradingSystem;
-using TradeApp.Core.Configuration.Serialization;
 using TradeApp.Models;
 
 namespace TradeApp.Windows.DOM.Indicators;

@@ -5,7 +5,6 @@ using Avalonia.Interactivity;
 using TradeApp.Core;
 using TradeApp.Core.HotKeys;
 using TradeApp.ViewModels.Docking.Documents;
-using TradeApp.Windows.Base;
 
 namespace TradeApp.Windows.DOM.Indicators;
 

@@ -4,7 +4,7 @@ using Avalonia.Input;
 using TradeApp.Core.Docking;
 using TradeApp.Core.Enums.HotKeys;
 using TradeApp.Core.Interfaces;
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Core.Utils;
 using TradeApp.Controls;
 using TradeApp.Controls.Tables.Notifications.Listings;

@@ -1,8 +1,6 @@
 using System.Runtime.CompilerServices;
-using TradeApp.Core.Utils.DecimalUtils;
 using TradeApp.Models.Configuration.TradeTape;
 using TradeApp.Models.TradingSystem;
-using TradeApp.Utils;
 using TradeApp.Windows.TradeTape.Enums;
 
 namespace TradeApp.Windows.TradeTape.Elements;

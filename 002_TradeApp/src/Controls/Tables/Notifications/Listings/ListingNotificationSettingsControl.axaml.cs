@@ -1,4 +1,3 @@
-using TradeApp.Infrastructure.Localization;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;

@@ -12,13 +12,10 @@ using Avalonia.LogicalTree;
 using Avalonia.Platform;
 using Avalonia.VisualTree;
 using TradeApp.Controls.DataGrid;
-using TradeApp.Controls.Documents;
 using TradeApp.Core;
 using TradeApp.Core.Enums;
 using TradeApp.Core.Utils;
 using TradeApp.ViewModels.Tables.Notifications;
-using TradeApp.ViewModels.Utilities;
-using TradeApp.Controls.Tables.Notifications.Listings.Converters;
 using TradeApp.Models.Tables.Notifications;
 using static TradeApp.Core.ProgramCore;
 

@@ -3,8 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using TradeApp.Core.Converters.XAML;
-using TradeApp.Core.Models.Common;
-using TradeApp.Core.ViewModels.FinResults;
 
 namespace TradeApp.Controls.Tables.TradingTables.FinResults
 {

@@ -13,17 +13,12 @@ using System.Threading.Tasks;
 using TradeApp.Controls.DataGrid;
 using TradeApp.Controls.Tables.TradingTables.Orders;
 using TradeApp.Core.Enums;
-using TradeApp.Core.EventArguments;
 using TradeApp.Core.Extensions;
 using TradeApp.Core.Interfaces;
 using TradeApp.Core.Utils;
 using TradeApp.Models.Tables.TradingTables;
-using TradeApp.Services;
 using TradeApp.ViewModels.Tables;
-using TradeApp.ViewModels.Tables.TableManager;
 using TradeApp.ViewModels.Tables.TradingTables;
-using TradeApp.ViewModels.UserControls.SymbolSearch;
-using TradeApp.Views.UserControls.Widget;
 
 namespace TradeApp.Controls.Tables.TradingTables.Orders;
 

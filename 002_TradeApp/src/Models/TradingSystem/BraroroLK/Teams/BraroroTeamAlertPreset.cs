@@ -2,10 +2,8 @@ using System;
 using System.Runtime.Serialization;
 using SpanJson;
 using Braroro.JSON;
-using TradeApp.Language;
 using TradeApp.Core;
 using TradeApp.Models.TradingSystem.Enums;
-using YY.Expansions;
 using JetBrains.Annotations;
 
 namespace TradeApp.Models.TradingSystem.BraroroLK.Teams;

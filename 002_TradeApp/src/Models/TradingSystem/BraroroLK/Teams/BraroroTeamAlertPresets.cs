@@ -1,5 +1,4 @@
 using System.Runtime.Serialization;
-using TradeApp.Language;
 using TradeApp.Core;
 using JetBrains.Annotations;
 

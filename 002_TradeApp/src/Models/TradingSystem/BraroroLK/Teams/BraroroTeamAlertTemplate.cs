@@ -1,5 +1,4 @@
 using System;
-using YY.Expansions;
 using JetBrains.Annotations;
 using TradeApp.Core;
 using TradeApp.Models.TradingSystem.Enums;

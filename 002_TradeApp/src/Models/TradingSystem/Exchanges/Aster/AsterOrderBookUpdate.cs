@@ -1,4 +1,3 @@
-using TradeApp.Models.BinanceModels.Common.Helpers;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.Aster
 {

@@ -1,7 +1,6 @@
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.Enums;
-using TradeApp.Models.TradingSystem.TradingCore;
 using Braroro.Enums;
 using TradingSystemStatic = TradeApp.TradingSystem.TradingCore.TradingSystem;
 

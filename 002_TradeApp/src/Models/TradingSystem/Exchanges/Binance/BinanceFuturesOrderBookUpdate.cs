@@ -1,9 +1,7 @@
 #nullable enable
 using TradeApp.Models.TradingSystem.Exchanges.BingX;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.REST.Futures;
-using TradeApp.Models.TradingSystem.Exchanges.Binance.WebSocket;
 using Braroro.Enums;
-using Braroro.Exceptions;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.Binance;
 

@@ -1,13 +1,4 @@
 using TradeApp.Models.TradingSystem.Exchanges.Bybit.Enums;
-using TradeApp.Models.TradingSystem.Exchanges.Bybit.WebSocket.Entities;
-using TradeApp.Models.TradingSystem.Exchanges.Bybit.WebSocket.Private.OrderEvent;
-using TradeApp.Models.TradingSystem.Exchanges.Bybit.WebSocket.Private.PositionEvent;
-using TradeApp.Models.TradingSystem.Exchanges.Bybit.WebSocket.Private.WalletEvent;
-using TradeApp.Models.TradingSystem.Exchanges.Bybit.WebSocket.Public.TickerEvent;
-using TradeApp.Models.TradingSystem.Exchanges.Bybit.WebSocket.Public.TradeEvent;
-using TradeApp.Models.TradingSystem.Exchanges.Bybit.WebSocket.Shared;
-using TradeApp.Models.TradingSystem.Positions;
-using TradeApp.Models.TradingSystem.Trades;
 using TradeApp.TradingSystem.Interfaces.Data;
 using Braroro.Enums;
 using Braroro.Utils;

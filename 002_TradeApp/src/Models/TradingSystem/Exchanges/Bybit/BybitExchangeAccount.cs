@@ -1,10 +1,7 @@
 using TradeApp.Models.TradingSystem.Exchanges.Bybit.Enums;
-using TradeApp.Models.TradingSystem.Exchanges.Bybit.IO.Private.Accounts;
-using TradeApp.Models.TradingSystem.Exchanges.Bybit.REST.Accounts;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.TradingCore.Exchanges.Network.Private.Responses;
 using Braroro.Enums;
-using Braroro.Exceptions;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.Bybit;
 /// <summary>

@@ -2,8 +2,6 @@ using System.ComponentModel.DataAnnotations;
 using System.Text.Json.Serialization;
 using ReactiveUI;
 using TradeApp.Core.Utils;
-using TradeApp.Models.TradingSystem.Exchanges.Bybit.IO.Private.Accounts;
-using TradeApp.Rendering.OpenGL.Models;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Interfaces.Data;
 using TradeApp.ViewModels;

@@ -1,5 +1,4 @@
 using TradeApp.Models.TradingSystem.Exchanges.Coinbase.Enums;
-using TradeApp.Models.TradingSystem.Exchanges.Common.Enums;
 using Braroro.Enums;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.Coinbase;

@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using TradeApp.Models.TradingSystem.Models.Socket.Update.OrderUpdates;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.GateIo;
 

@@ -7,7 +7,7 @@ using TradeApp.Core.Utils;
 using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Interfaces.Data;
-using TradeApp.TradingSystem.TradingCore;
+using static TradeApp.TradingSystem.TradingCore;
 using TradeApp.ViewModels;
 using Braroro.Enums;
 

@@ -4,7 +4,7 @@ using System.ComponentModel.DataAnnotations;
 using TradeApp.Core.Utils;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Interfaces.Data;
-using TradeApp.TradingSystem.TradingCore;
+using static TradeApp.TradingSystem.TradingCore;
 using Braroro.Enums;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.Hyperliquid;

@@ -1,18 +1,11 @@
 using System.Net.WebSockets;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using TradeApp.Models.TradingSystem.Exchanges.Kraken.Sockets.Json;
-using TradeApp.Models.TradingSystem.Signals;
-using TradeApp.Models.TradingSystem.Sockets;
 using Braroro.Enums;
-using Braroro.Shared.Utils;
 using TradeApp.Models.Notification;
 using TradeApp.Core;
 using TradeApp.Models.TradingSystem.Exchanges.Kraken.Enums;
-using TradeApp.TradingSystem.DataStorage;
-using TradeApp.Models.TradingSystem.Exchanges.Kraken.Socket.Json;
 using TradeApp.TradingSystem.Interfaces;
-using Braroro.Extensions.Clients;
 using Kline = TradeApp.Models.TradingSystem.Kline;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.Kraken;

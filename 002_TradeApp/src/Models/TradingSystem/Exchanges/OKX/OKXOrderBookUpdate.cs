@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using System.Diagnostics.CodeAnalysis;
 
-using TradeApp.Extensions;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.OKX;
 

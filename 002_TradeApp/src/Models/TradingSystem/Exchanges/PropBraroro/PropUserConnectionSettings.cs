@@ -9,7 +9,7 @@ using TradeApp.ViewModels;
 using TradeApp.Core.Enums;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Interfaces.Data;
-using TradeApp.TradingSystem.TradingCore;
+using static TradeApp.TradingSystem.TradingCore;
 using TradeApp.Core.Utils;
 using Braroro.Enums;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Net.Http;
 using EnumsNET;
 using Braroro.Enums;
-using TradeApp.Implementation.API.ExternalExchanges;
 using TradeApp.Models.TradingSystem;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Trading;

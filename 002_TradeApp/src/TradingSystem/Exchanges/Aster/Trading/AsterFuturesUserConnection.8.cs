@@ -1,4 +1,4 @@
-using Enums.NET;
+using EnumsNET;
 using Newtonsoft.Json;
 using System;
 using System.Buffers;
@@ -13,24 +13,15 @@ using System.Threading.RateLimiting;
 using System.Threading.Tasks;
 using TradeApp.Core;
 using TradeApp.Core.Interfaces;
-using TradeApp.Core.ProgramCore;
-using TradeApp.Models.Exchanges.CandleStorage;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Models.Notification;
-using TradeApp.Models.Settings;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.Models.TradingSystem.Exchanges;
 using TradeApp.Models.TradingSystem.Exchanges.Aster.REST;
 using TradeApp.Models.TradingSystem.Exchanges.Aster.REST.Futures;
-using TradeApp.Models.TradingSystem.Exchanges.Aster.REST.Requests;
-using TradeApp.Models.TradingSystem.Exchanges.Aster.WebSocket.Dtos;
-using TradeApp.Models.TradingSystem.Exchanges.Service;
-using TradeApp.Models.TradingSystem.Exchanges.WebSocket;
-using TradeApp.TradingSystem.Exchanges.Aster.WebSocket;
 using TradeApp.TradingSystem.Interfaces;
 using Braroro.Enums;
-using Braroro.gRPC.Contracts.ExchangeConnector;
-using Braroro.gRPC.Contracts.ExchangeService;
 
 namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
 {

@@ -7,14 +7,8 @@ using TradeApp.Models.Configuration.App.Enums;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.Aster.REST;
 using TradeApp.Models.TradingSystem.Exchanges.Aster.REST.Futures;
-using TradeApp.Models.TradingSystem.Exchanges.Aster.REST.Orders;
-using TradeApp.Models.TradingSystem.Exchanges.Aster.WebSocket;
-using TradeApp.Server.Net.Http.Exceptions;
-using TradeApp.TradingSystem.Exchanges.Aster.REST.EndPoints;
-using TradeApp.TradingSystem.Exchanges.Aster.WebSocket;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Trading;
-using TradeApp.TradingSystem.Utility;
 
 namespace TradeApp.TradingSystem.Exchanges.Aster.Trading;
 

@@ -3,16 +3,10 @@ using System.Runtime.Serialization;
 using System.Threading.Channels;
 using TradeApp.Core;
 using TradeApp.Core.Interfaces;
-using TradeApp.Core.Messages;
 using TradeApp.Models.TradingSystem;
-using TradeApp.Models.TradingSystem.Exchanges.Aster.Messages;
-using TradeApp.Models.TradingSystem.Exchanges.Aster.REST.Base;
 using TradeApp.Models.TradingSystem.Exchanges.Aster.REST.Futures;
-using TradeApp.Models.TradingSystem.Exchanges.Aster.WebSocket;
-using TradeApp.TradingSystem.Exchanges.Aster.REST;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Interfaces.Data;
-using TradeApp.TradingSystem.Managers;
 using Braroro.Enums;
 
 namespace TradeApp.TradingSystem.Exchanges.Aster.Trading;

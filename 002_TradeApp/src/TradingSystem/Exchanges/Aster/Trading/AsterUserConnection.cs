@@ -4,9 +4,6 @@ using System.Net.Http;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.Aster;
-using TradeApp.Resources.Locales;
-using TradeApp.TradingSystem.Exchanges.Factory;
-using TradeApp.TradingSystem.Exchanges.Interfaces;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Interfaces.Data;
 

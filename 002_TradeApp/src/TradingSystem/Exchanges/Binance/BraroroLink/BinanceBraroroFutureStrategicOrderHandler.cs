@@ -1,8 +1,6 @@
 using Newtonsoft.Json;
 using System.Net.Http;
 using TradeApp.Core.Interfaces;
-using TradeApp.Models.TradingSystem.Exchanges.Binance.FutureOrder;
-using TradeApp.Models.TradingSystem.Exchanges.Binance.Utils;
 using TradeApp.TradingSystem.Exchanges.Binance.Trading;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Trading;

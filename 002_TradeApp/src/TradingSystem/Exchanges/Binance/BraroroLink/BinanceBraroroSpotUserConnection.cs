@@ -1,5 +1,4 @@
 using System.Net.Http;
-using TradeApp.Core.Configuration.App.Models;
 using TradeApp.TradingSystem.Exchanges.Binance.Trading;
 using TradeApp.TradingSystem.Interfaces;
 

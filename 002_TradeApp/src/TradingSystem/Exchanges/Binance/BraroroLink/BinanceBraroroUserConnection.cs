@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.Net.Http;
-using TradeApp.Core.Configuration.App.Models;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.BraroroLink;
-using TradeApp.TradingSystem.Exchanges.Binance.Data;
 using TradeApp.TradingSystem.Exchanges.Binance.Trading;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Interfaces.Data;

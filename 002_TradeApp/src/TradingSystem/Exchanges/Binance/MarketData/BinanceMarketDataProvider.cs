@@ -9,7 +9,6 @@ using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Trading;
 using SpanJson;
 using TradeApp.Models.TradingSystem.Exchanges.Binance;
-using TradeApp.TradingSystem.Exchanges.Binance.MarketData.Rest;
 using TradeApp.Core.Enums;
 using System.Net.Http;
 

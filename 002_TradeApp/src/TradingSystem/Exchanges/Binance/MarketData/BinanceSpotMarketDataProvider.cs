@@ -13,7 +13,7 @@ using Braroro.Enums;
 using Braroro.Utils;
 using TradeApp.Core;
 using TradeApp.Core.Configuration.Contexts;
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Core.Utils;
 using TradeApp.Models.Configuration.App;
 using TradeApp.Models.Exceptions;
@@ -30,7 +30,6 @@ using TradeApp.TradingSystem;
 using TradeApp.TradingSystem.Exchanges;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Trading;
-using TradeApp.Utils;
 
 namespace TradeApp.TradingSystem.Exchanges.Binance.MarketData;
 

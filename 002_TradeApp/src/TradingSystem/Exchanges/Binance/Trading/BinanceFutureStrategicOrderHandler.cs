@@ -4,7 +4,6 @@ using System.Linq;
 using TradeApp.Core;
 using TradeApp.Core.Interfaces;
 using TradeApp.Models.TradingSystem;
-using TradeApp.Models.TradingSystem.Exchanges.Binance.FutureOrder;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Trading;
 using Braroro.Enums;

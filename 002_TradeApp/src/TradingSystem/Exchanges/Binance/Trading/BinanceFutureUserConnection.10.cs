@@ -10,11 +10,9 @@ using TradeApp.Core;
 using TradeApp.Core.Interfaces;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
-using TradeApp.Models.TradingSystem.Exchanges.Binance.Helpers;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.Mappers;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.REST;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.REST.Futures;
-using TradeApp.TradingSystem.Exchanges.Binance.WS;
 using TradeApp.TradingSystem.Interfaces;
 using Braroro.Enums;
 

@@ -16,7 +16,6 @@ using TradeApp.Models.TradingSystem.Exchanges.Binance.Socket.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.REST.Futures;
 using TradeApp.TradingSystem.Interfaces;
 using Braroro.Enums;
-using BraroroUtilsExchangeTypeUtility = Braroro.Utils.ExchangeTypeUtility;
 
 namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
 {

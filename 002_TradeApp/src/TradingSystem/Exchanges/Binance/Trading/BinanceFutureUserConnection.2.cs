@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using TradeApp.Core;
 using TradeApp.Core.Enums;
 using TradeApp.Core.Interfaces;
-using TradeApp.Core.Interfaces.TradingSystem;
 using TradeApp.Core.Utils;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
@@ -18,11 +17,9 @@ using TradeApp.Models.TradingSystem.Exchanges.Binance.REST;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.REST.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.Socket;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.Socket.Futures;
-using TradeApp.TradingSystem.Exchanges.Binance.Account;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Trading;
 using Braroro.Enums;
-using Braroro.Models.API;
 using Braroro.Utils;
 
 namespace TradeApp.TradingSystem.Exchanges.Binance.Trading

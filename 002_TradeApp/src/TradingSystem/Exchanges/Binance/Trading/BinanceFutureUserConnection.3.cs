@@ -9,8 +9,6 @@ using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.Mappers;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.REST.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.Socket.Futures;
-using TradeApp.TradingSystem.Exchanges.Binance.Communication.Futures;
-using TradeApp.TradingSystem.Exchanges.Binance.Handlers;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Interfaces.Data;
 using Braroro.Enums;

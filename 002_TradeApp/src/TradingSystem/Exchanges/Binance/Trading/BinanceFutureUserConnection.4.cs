@@ -12,24 +12,15 @@ using CommunityToolkit.HighPerformance.Buffers;
 using MessagePack;
 using Braroro.Enums;
 using TradeApp.Core.Interfaces;
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Interfaces.Data;
 using TradeApp.Models.Exceptions;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
-using TradeApp.Models.TradingSystem.EventArguments;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.Mappers;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.REST;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.REST.Futures;
-using TradeApp.Models.TradingSystem.Exchanges.Binance.SymbolConfigurations;
-using TradeApp.Models.TradingSystem.Exchanges.Binance.Trading;
-using TradeApp.Models.TradingSystem.Exchanges.Binance.REST.Futures.Analytics;
-using TradeApp.Models.TradingSystem.Exchanges.Binance.REST.Futures.Klines;
-using TradeApp.Models.TradingSystem.Exchanges.Binance.REST.Futures.Orders;
-using TradeApp.Models.TradingSystem.Exchanges.Binance.REST.Futures.Streams;
-using TradeApp.Models.TradingSystem.Exchanges.Binance.REST.Futures.Streams.User;
-using TradeApp.TradingSystem.Interfaces.Candle;
 
 namespace TradeApp.TradingSystem.Exchanges.Binance.Trading;
 

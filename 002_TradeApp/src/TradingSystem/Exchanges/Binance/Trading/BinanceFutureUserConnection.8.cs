@@ -1,19 +1,14 @@
 using System.Text.Json;
-using TradeApp.Core.ProgramCore;
-using TradeApp.Models.Extensions;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Models.Exceptions;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.REST.Futures;
-using TradeApp.TradingSystem.Exchanges.Binance.Data;
-using TradeApp.TradingSystem.Exchanges.Binance.Model.Websocket.TradeStream;
-using TradeApp.TradingSystem.Exchanges.Binance.Trading.Controllers;
 using TradeApp.TradingSystem.Extensions;
 using TradeApp.Core.Interfaces;
 using TradeApp.Core.Enums;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges;
 using TradeApp.TradingSystem.Interfaces;
-using UserStreamRequest = TradeApp.TradingSystem.Exchanges.Binance.Model.Websocket.UserStreamRespondRequest;
 
 namespace TradeApp.TradingSystem.Exchanges.Binance.Trading;
 

@@ -1,39 +1,20 @@
 #region --- Using ---
 
 using TradeApp.Core.Interfaces;
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Models;
-using TradeApp.Models.Cryptography.WebSigner;
 using TradeApp.Models.Exceptions;
 using TradeApp.Models.Notification;
-using TradeApp.Models.Progress;
 using TradeApp.Models.TradingSystem;
-using TradeApp.Models.TradingSystem.Exchange;
 using TradeApp.Models.TradingSystem.Exchanges.Binance;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.REST;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.REST.Futures;
-using TradeApp.Models.TradingSystem.Exchanges.Binance.WebSocket.Manager;
-using TradeApp.Models.TradingSystem.Exchanges.Binance.WebSocket.Parser;
-using TradeApp.Models.TradingSystem.Exchanges.Binance.WebSocket.Parser.Futures.UserData;
-using TradeApp.Models.TradingSystem.Exchanges.Binance.WebSocket.Public.UserData;
-using TradeApp.Models.TradingSystem.Extensions;
-using TradeApp.Models.TradingSystem.Orders;
-using TradeApp.Models.TradingSystem.Positions;
-using TradeApp.TradingSystem.Exchanges.Binance.Trading.Algo;
-using TradeApp.TradingSystem.Exchanges.Binance.Trading.Default;
-using TradeApp.TradingSystem.Exchanges.Binance.Trading.Default.Futures;
-using TradeApp.TradingSystem.Exchanges.Binance.WebSocket.Manager;
-using TradeApp.TradingSystem.Exchanges.Binance.WebSocket.Parser;
 using TradeApp.TradingSystem.Extensions;
 using TradeApp.TradingSystem.Interfaces;
-using TradeApp.TradingSystem.Interfaces.Order.Entry.Default;
 using Braroro.Enums;
 using TradeAsset = TradeApp.Models.TradingSystem.Asset;
-using TradePositionSide = TradeApp.Models.TradingSystem.Enums.PositionSide;
 using IntEnums = Braroro.Enums;
 using Order = TradeApp.Models.TradingSystem.Order;
-using TradeExchange = TradeApp.Models.TradingSystem.Exchange.Exchange;
-using static TradeApp.Core.ProgramSettings;
 
 // ReSharper disable InconsistentNaming
 

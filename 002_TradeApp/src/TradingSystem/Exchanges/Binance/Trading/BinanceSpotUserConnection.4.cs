@@ -1,7 +1,6 @@
 using System.Collections.Frozen;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using RuntimeLogging;
 using TradeApp.Core;
 using TradeApp.Core.Interfaces;
 using TradeApp.Core.Utils;
@@ -11,15 +10,9 @@ using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.Binance;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.REST;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.REST.Spot;
-using TradeApp.TradingSystem.Exchanges.Binance.APIs;
-using TradeApp.TradingSystem.Exchanges.Binance.Tools;
-using TradeApp.TradingSystem.Exchanges.Binance.Trading.Converters;
-using TradeApp.TradingSystem.Exchanges.Binance.Trading.Handlers;
 using TradeApp.TradingSystem.Extensions;
 using TradeApp.TradingSystem.Interfaces;
-using Braroro.BaseHttpClient;
 using Braroro.Enums;
-using Braroro.Enums.Extensions;
 using Braroro.Utils;
 
 namespace TradeApp.TradingSystem.Exchanges.Binance.Trading;

@@ -13,24 +13,17 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using TradeApp.Core;
-using TradeApp.Core.Helpers;
 using TradeApp.Core.Interfaces;
 using TradeApp.Models.Exceptions;
-using TradeApp.Models.Exceptions.Exchange;
-using TradeApp.Models.Exchange;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.Mappers;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.REST;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.REST.Spot;
-using TradeApp.Models.TradingSystem.Exchanges.Binance.WebSocket.Spot;
 using TradeApp.TradingSystem.Extensions;
-using TradeApp.TradingSystem.Helpers;
 using TradeApp.TradingSystem.Interfaces;
 using Braroro.Enums;
-using Braroro.Models;
-using Braroro.Models.Extensions;
 
 namespace TradeApp.TradingSystem.Exchanges.Binance.Trading;
 

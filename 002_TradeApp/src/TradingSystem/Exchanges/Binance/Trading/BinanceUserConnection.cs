@@ -7,17 +7,10 @@ using TradeApp.Core;
 using TradeApp.Models;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
-using TradeApp.Models.TradingSystem.Converters;
 using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Binance;
-using TradeApp.Models.TradingSystem.Extensions;
-using TradeApp.Models.TradingSystem.Localization;
-using TradeApp.Models.TradingSystem.WebSocket;
-using TradeApp.TradingSystem.Exchanges.Binance.Models.TradingSystem.Enums;
-using TradeApp.TradingSystem.Exchanges.Binance.Trading.Models;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Interfaces.Data;
-using Braroro.Core.Extensions;
 using Braroro.Enums;
 
 namespace TradeApp.TradingSystem.Exchanges.Binance.Trading;

@@ -1,13 +1,10 @@
 using MessagePack;
 using MessagePack.Resolvers;
 using System.Net.Http;
-using TradeApp.Core.Constants;
 using TradeApp.Core.Enums;
-using TradeApp.Core.Helpers;
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Core.ProgramCore.Settings;
 using TradeApp.Core.Utils;
-using TradeApp.Models.Generic;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.BinanceAlpha;

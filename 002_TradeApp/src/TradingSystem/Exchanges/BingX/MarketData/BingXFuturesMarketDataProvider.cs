@@ -17,9 +17,7 @@ using TradeApp.Models.TradingSystem.Exchanges.BingX.Mappers;
 using TradeApp.Models.TradingSystem.Exchanges.BingX.Socket;
 using TradeApp.Models.TradingSystem.Exchanges.BingX.Socket.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.BingX.Enums;
-using TradeApp.TradingSystem.Exchanges.BingX.MarketData.Futures;
 using TradeApp.TradingSystem.Interfaces;
-using TradingCore.TradingSystem;
 
 namespace TradeApp.TradingSystem.Exchanges.BingX.MarketData;
 

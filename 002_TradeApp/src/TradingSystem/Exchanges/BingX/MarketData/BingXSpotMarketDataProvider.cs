@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Core.Utils;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;

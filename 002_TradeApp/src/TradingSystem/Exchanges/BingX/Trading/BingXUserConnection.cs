@@ -1,14 +1,10 @@
 using System.Net.Http;
 using Avalonia.Threading;
-using TradeApp.Logger;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.BingX;
-using TradeApp.Models.TradingSystem.Exchanges.BingX.Commands.Account;
-using TradeApp.Models.TradingSystem.Exchanges.BingX.WS;
 using TradeApp.TradingSystem.Cache;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Interfaces.Data;
-using TradeApp.TradingSystem.Interfaces.Trading;
 using Braroro.Enums;
 
 namespace TradeApp.TradingSystem.Exchanges.BingX.Trading;

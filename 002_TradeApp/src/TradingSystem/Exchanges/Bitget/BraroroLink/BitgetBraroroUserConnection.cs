@@ -1,6 +1,4 @@
 using System.Net.Http;
-using TradeApp.Models.TradingSystem.Exchanges.Bitget.WebSocket.Private.Base;
-using TradeApp.Models.TradingSystem.Exchanges.Bitget.WebSocket.Public;
 using TradeApp.TradingSystem.Exchanges.Bitget.Trading;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Interfaces.Data;

@@ -4,8 +4,6 @@ using SpanJson;
 using TradeApp.Core;
 using TradeApp.Core.Configuration.Contexts;
 using TradeApp.Core.Converters;
-using TradeApp.Core.Exchanges.Bitget;
-using TradeApp.Core.PriceExchangesManager;
 using TradeApp.Core.Utils;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
@@ -22,8 +20,6 @@ using TradeApp.TradingSystem.Exchanges;
 using TradeApp.TradingSystem.Exchanges.Bitget.MarketData;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Trading;
-using Braroro.Common;
-using Braroro.Dispatchers;
 using Braroro.Enums;
 using Braroro.Utils;
 

@@ -9,11 +9,8 @@ using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Bitget;
 using TradeApp.Models.TradingSystem.Exchanges.Bitget.REST;
-using TradeApp.Models.TradingSystem.Exchanges.Bitget.REST.Contracts;
 using TradeApp.Models.TradingSystem.Exchanges.Bitget.REST.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.Bitget.REST.Spot;
-using TradeApp.Models.TradingSystem.Exchanges.Bitget.WS;
-using TradeApp.Models.TradingSystem.Exchanges.Bitget.WS.Futures;
 using Braroro.Enums;
 
 namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading;

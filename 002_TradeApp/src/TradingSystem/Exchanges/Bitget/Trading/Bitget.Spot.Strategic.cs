@@ -3,7 +3,6 @@ using TradeApp.Core;
 using TradeApp.Core.Interfaces;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Args;
-using TradeApp.Models.TradingSystem.Exchanges.Bitget.WS.Spot;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Trading;
 using Braroro.Enums;

@@ -15,17 +15,14 @@ using TradeApp.Models.TradingSystem.Args;
 using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Bitget;
 using TradeApp.Models.TradingSystem.Exchanges.Bitget.Enums;
-using TradeApp.Models.TradingSystem.Exchanges.Bitget.Extensions;
 using TradeApp.Models.TradingSystem.Exchanges.Bitget.REST.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.Bitget.Socket;
 using TradeApp.Models.TradingSystem.Exchanges.Bitget.Socket.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.Bybit.Socket.Futures;
-using TradeApp.TradingSystem.Exchanges.ByBit.REST;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Trading;
 using Braroro.Enums;
 using MessagePack;
-using TradeApp.Core.Messages;
 using static TradeApp.Core.ProgramCore;
 
 namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading;

@@ -10,7 +10,6 @@ using TradeApp.Models.TradingSystem.Exchanges.Bitget;
 using TradeApp.Models.TradingSystem.Exchanges.Bitget.Mappers;
 using TradeApp.Models.TradingSystem.Exchanges.Bitget.REST;
 using TradeApp.Models.TradingSystem.Exchanges.Bitget.REST.Futures;
-using TradeApp.Models.TradingSystem.Exchanges.Implementations;
 
 namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading
 {

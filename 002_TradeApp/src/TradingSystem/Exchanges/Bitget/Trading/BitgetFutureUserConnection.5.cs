@@ -7,15 +7,12 @@ using SpanJson;
 using TradeApp.Core;
 using TradeApp.Core.Enums;
 using TradeApp.Core.Interfaces;
-using TradeApp.Models.Credits.Auth;
-using TradeApp.Models.Enums;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.Bitget.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Bitget.REST;
 using TradeApp.Models.TradingSystem.Exchanges.Bitget.REST.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.Bitget.REST.Spot;
-using TradeApp.TradingSystem.Exchanges.ByBit.REST.Futures.GetOpenOrders;
 using Braroro.Utils;
 
 namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading;

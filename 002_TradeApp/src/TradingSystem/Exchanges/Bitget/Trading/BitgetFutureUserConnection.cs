@@ -9,7 +9,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using TradeApp.Core;
-using TradeApp.Core.Async;
 using TradeApp.Core.Utils;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Args;
@@ -20,9 +19,7 @@ using TradeApp.Models.TradingSystem.Exchanges.Bitget.Socket;
 using TradeApp.Models.TradingSystem.Exchanges.Bitget.Socket.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.Bybit.Socket.Futures;
 using TradeApp.TradingSystem.Interfaces;
-using TradeApp.TradingSystem.Tools;
 using Braroro.Enums;
-using Braroro.Exectuors.Interfaces;
 
 namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading
 {

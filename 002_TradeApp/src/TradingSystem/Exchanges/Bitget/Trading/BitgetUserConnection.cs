@@ -12,8 +12,6 @@ using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Interfaces.Data;
 using TradeApp.TradingSystem.Messages;
 using Braroro.Enums;
-using Braroro.Enums.TradingSystem.Exchanges.Bitget;
-using PersistentStorage = TradeApp.Models.TradingSystem.PersistentStorage;
 
 namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading;
 

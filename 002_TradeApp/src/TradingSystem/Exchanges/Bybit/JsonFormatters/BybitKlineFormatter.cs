@@ -2,8 +2,6 @@ using SpanJson;
 using System;
 using TradeApp.Models.TradingSystem.Exchanges.Bybit.REST;
 using System.Globalization;
-using TradeApp.Models.Events;
-using Braroro.Extensions;
 using Braroro.Utils;
 using Braroro.JSON;
 

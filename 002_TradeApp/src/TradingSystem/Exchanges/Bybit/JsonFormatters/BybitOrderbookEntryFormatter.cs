@@ -1,8 +1,6 @@
 using SpanJson;
 using System;
 using TradeApp.Models.TradingSystem.Exchanges.Bybit.REST;
-using TradeApp.Models.Events;
-using Braroro.Extensions;
 using Braroro.Utils;
 using Braroro.JSON;
 using TradeApp.Models.TradingSystem.Exchanges.Bybit;

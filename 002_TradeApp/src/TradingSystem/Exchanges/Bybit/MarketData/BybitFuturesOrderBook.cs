@@ -1,4 +1,4 @@
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using MessagePack;
 using System;
 using System.Collections.Concurrent;
@@ -8,13 +8,10 @@ using System.Threading.Tasks;
 using TradeApp.Core;
 using TradeApp.Core.Utils;
 using TradeApp.Models.Configuration.App;
-using TradeApp.Models.Configuration.App.Bybit;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.Bybit;
 using TradeApp.Models.TradingSystem.Exchanges.Bybit.Enums;
-using TradeApp.TradingSystem.Exceptions;
 using TradeApp.TradingSystem.Interfaces;
-using TradeApp.TradingSystem.Ticker;
 using TradeApp.TradingSystem.Trading;
 using Braroro.Enums;
 

@@ -1,21 +1,19 @@
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using MessagePack;
 using SpanJson;
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
 using System.Text.Json;
-using TradeApp.Core.ProgramCore;
-using TradeApp.Core.ProgramCore;
-using TradeApp.Models.Configuration.App.Bybit;
+using static TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
-using TradeApp.TradingSystem.Exceptions;
 using TradeApp.TradingSystem.Interfaces;
 using Braroro.Enums;
 using TradeApp.TradingSystem.Trading;
 using EnumsNET;
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Models.TradingSystem.Exchanges.Bybit;
 
 namespace TradeApp.TradingSystem.Exchanges.Bybit.MarketData

@@ -1,6 +1,5 @@
 using System.Text;
-using TradingCore.TradingSystem;
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.Bybit.Mappers;

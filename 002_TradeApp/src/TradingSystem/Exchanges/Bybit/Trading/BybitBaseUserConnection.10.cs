@@ -4,7 +4,6 @@ using Newtonsoft.Json;
 using TradeApp.Core;
 using TradeApp.Core.Interfaces;
 using TradeApp.Core.Net;
-using TradeApp.Core.Net.JsonConverters;
 using TradeApp.Models.Exceptions;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
@@ -12,13 +11,9 @@ using TradeApp.Models.TradingSystem.Exchanges.Bybit;
 using TradeApp.Models.TradingSystem.Exchanges.Bybit.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Bybit.Mappers;
 using TradeApp.Models.TradingSystem.Exchanges.Bybit.REST;
-using TradeApp.Models.TradingSystem.Exchanges.Bybit.REST.Item;
 using TradeApp.Models.TradingSystem.Exchanges.Bybit.Socket;
-using TradeApp.Models.TradingSystem.Exchanges.Bybit.Socket.SocketItem;
 using TradeApp.TradingSystem.Interfaces;
-using Braroro.Entities.Models.TradingSystem;
 using Braroro.Enums;
-using Braroro.Utilities.Helpers;
 
 namespace TradeApp.TradingSystem.Exchanges.Bybit.Trading;
 

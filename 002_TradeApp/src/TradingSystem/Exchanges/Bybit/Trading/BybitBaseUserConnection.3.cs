@@ -16,11 +16,9 @@ using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Bybit.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Bybit.REST;
 using TradeApp.Models.TradingSystem.Exchanges.Bybit.Socket;
-using TradeApp.TradingSystem.Exchanges.Bybit.Trading.Socket;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Trading;
 using Braroro.Enums;
-using Braroro.ILogger.LogManagement;
 using Braroro.Utils;
 using TradeApp.TradingSystem.Extensions;
 

@@ -1,3 +1,4 @@
+using Braroro.Enums;
 namespace TradeApp.TradingSystem.Exchanges.Bybit.Trading;
 
 using System;
@@ -7,7 +8,6 @@ using TradeApp.Core.Interfaces;
 using TradeApp.Models.Configuration.App.Enums;
 using TradeApp.Models.TradingSystem;
 using TradeApp.TradingSystem.Trading;
-using Braroro.Enums;
 
 internal class BybitSpotStrategicOrderHandler : ExchangeStrategicOrderHandler
 {

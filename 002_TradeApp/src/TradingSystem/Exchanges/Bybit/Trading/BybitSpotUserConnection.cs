@@ -9,17 +9,13 @@ using System.Threading.Tasks;
 using TradeApp.Core;
 using TradeApp.Core.Bus;
 using TradeApp.Core.Utils;
-using TradeApp.Models.Logging;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.Bybit.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Bybit.REST;
-using TradeApp.Models.TradingSystem.Exchanges.Bybit.Streams;
-using TradeApp.TradingSystem.Exchanges.Bybit.REST;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Trading;
 using TradeApp.Models.TradingSystem.Exchanges.Bybit;
-using TradeApp.Models.TradingSystem.Exchanges.Bybit.Options.Settings;
 using Braroro.Enums;
 using Braroro.Utils;
 

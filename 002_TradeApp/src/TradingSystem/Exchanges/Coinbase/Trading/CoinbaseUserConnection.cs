@@ -1,6 +1,5 @@
 namespace TradeApp.TradingSystem.Exchanges.Coinbase.Trading;
 
-using Core.TradingSystem;
 using Models.TradingSystem.Exchanges.Coinbase;
 using Interfaces;
 using Interfaces.Data;

@@ -1,7 +1,6 @@
 using SpanJson;
 using System;
 using TradeApp.Models.TradingSystem.Exchanges.GateIo.REST;
-using TradeApp.Models.TradingSystem.WebSockets;
 using Braroro.JSON;
 
 namespace TradeApp.TradingSystem.Exchanges.GateIo.JsonFormatters;

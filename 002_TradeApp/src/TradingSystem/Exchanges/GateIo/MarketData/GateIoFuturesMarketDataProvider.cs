@@ -23,7 +23,6 @@ using TradeApp.Models.TradingSystem.Exchanges.GateIo.Socket;
 using TradeApp.Models.TradingSystem.Exchanges.GateIo.Socket.Futures;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Trading;
-using TradingCore.TradingSystem;
 using Braroro.Enums;
 using Braroro.Utils;
 

@@ -2,7 +2,7 @@ using EnumsNET;
 using Braroro.Enums;
 using TradeApp.Core.Utils;
 using TradeApp.Models.TradingSystem;
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.GateIo.Enums;

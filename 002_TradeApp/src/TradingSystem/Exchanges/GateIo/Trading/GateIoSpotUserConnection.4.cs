@@ -2,16 +2,13 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Reactive.Linq;
 using TradeApp.Core;
-using TradeApp.Core.Helpers;
 using TradeApp.Core.Interfaces;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.GateIo;
 using TradeApp.Models.TradingSystem.Exchanges.GateIo.REST;
 using TradeApp.Models.TradingSystem.Exchanges.GateIo.REST.Spot;
-using TradeApp.Models.TradingSystem.Exchanges.GateIo.Sockets.Spot;
 using TradeApp.TradingSystem.Interfaces;
-using TradeApp.TradingSystem.Json;
 using Braroro.Enums;
 
 namespace TradeApp.TradingSystem.Exchanges.GateIo.Trading;

@@ -8,7 +8,7 @@ using Braroro.Utils;
 using Braroro.Enums;
 using TradeApp.Core.Enums;
 using TradeApp.Core.Interfaces;
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Core.Utils;
 using TradeApp.Models.Exceptions;
 using TradeApp.Models.Notification;

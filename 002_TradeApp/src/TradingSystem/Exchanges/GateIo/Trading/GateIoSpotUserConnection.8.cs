@@ -7,7 +7,7 @@ using ReactiveUI;
 using TradeApp.Core.Bus;
 using TradeApp.Core.Interfaces;
 using TradeApp.Core.Net;
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Core.Utils;
 using TradeApp.Models.Exceptions;
 using TradeApp.Models.Notification;

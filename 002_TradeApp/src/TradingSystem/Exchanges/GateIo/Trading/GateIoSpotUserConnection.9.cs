@@ -10,22 +10,15 @@ using Braroro.Utils;
 using Braroro.Enums;
 using TradeApp.Core;
 using TradeApp.Core.Net;
-using TradeApp.Core.Net.WebSockets.Extensions;
-using TradeApp.DBProvider;
-using TradeApp.Exchange;
 using TradeApp.Models;
-using TradeApp.Models.Chart;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.GateIo;
 using TradeApp.Models.TradingSystem.Exchanges.GateIo.REST.Spot;
 using TradeApp.Models.TradingSystem.Exchanges.GateIo.REST;
 using SpanJson;
-using TradeApp.Core.Net.WebSockets;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Interfaces.Data;
-using TradeApp.TradingSystem.Exchanges.GateIo.SpotWebSocket;
-using TradeApp.Controls.TradingSystem.Controls.GateIo;
 using QRCoder;
 
 namespace TradeApp.TradingSystem.Exchanges.GateIo.Trading

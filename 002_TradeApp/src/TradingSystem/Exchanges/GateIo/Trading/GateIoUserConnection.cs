@@ -9,7 +9,6 @@ using Braroro.Enums;
 using Braroro.Utils;
 using System.Net.Http;
 using System.Globalization;
-using TradeApp.Exchange;
 
 namespace TradeApp.TradingSystem.Exchanges.GateIo.Trading
 {

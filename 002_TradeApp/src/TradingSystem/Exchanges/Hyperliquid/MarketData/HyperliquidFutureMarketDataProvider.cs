@@ -7,7 +7,6 @@ using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.Hyperliquid.Mappers;
 using TradeApp.Models.TradingSystem.Exchanges.Hyperliquid.REST.Futures;
-using TradeApp.TradingSystem.Exchanges.Base.MarketData;
 using TradeApp.TradingSystem.Interfaces;
 using Braroro.Enums;
 

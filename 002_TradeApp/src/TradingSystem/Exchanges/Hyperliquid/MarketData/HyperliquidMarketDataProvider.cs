@@ -6,8 +6,6 @@ using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.Hyperliquid.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Hyperliquid.Mappers;
-using TradeApp.Services.Exchanges.Hyperliquid;
-using TradeApp.TradingSystem.Exchanges.Base.MarketData;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Trading;
 using Braroro.Enums;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using TradeApp.Core;
 using TradeApp.Core.Extensions;
-using TradeApp.Core.Models;
 using TradeApp.Models.Configuration.App.Enums;
 using TradeApp.Models.TradingSystem;
 using TradeApp.TradingSystem.Interfaces;

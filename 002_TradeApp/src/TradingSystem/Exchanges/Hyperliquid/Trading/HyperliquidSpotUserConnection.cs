@@ -7,7 +7,6 @@ using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.Hyperliquid.Mappers;
 using TradeApp.Models.TradingSystem.Exchanges.Hyperliquid.REST;
-using TradeApp.Models.UI.Fields;
 using TradeApp.TradingSystem.Interfaces;
 using Braroro.Enums;
 

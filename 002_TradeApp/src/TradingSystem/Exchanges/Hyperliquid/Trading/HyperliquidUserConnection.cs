@@ -1,7 +1,6 @@
 using System.Net.Http;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.Hyperliquid;
-using TradeApp.Models.UI.Fields;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Interfaces.Data;
 using Braroro.Enums;

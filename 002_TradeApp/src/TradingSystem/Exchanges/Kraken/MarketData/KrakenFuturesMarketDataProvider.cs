@@ -1,3 +1,9 @@
+using TradeApp.TradingSystem.Trading;
+using TradeApp.TradingSystem.Interfaces;
+using TradeApp.Models.TradingSystem;
+using TradeApp.Core.Utils;
+using TradeApp.Core.Configuration.Contexts;
+using Braroro.Enums;
 using System.Security.Cryptography;
 
 namespace TradeApp.TradingSystem.Exchanges.Kraken.MarketData;

@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using System.Net.Http;
 using TradeApp.Models.TradingSystem;
-using TradeApp.Models.TradingSystem.Constants;
 using TradeApp.Models.TradingSystem.Exchanges.Kraken;
-using TradeApp.TradingSystem.Exchanges.Kraken.Streams.Spot;
 using TradeApp.TradingSystem.Interfaces.Data;
 
 namespace TradeApp.TradingSystem.Exchanges.Kraken.Trading;

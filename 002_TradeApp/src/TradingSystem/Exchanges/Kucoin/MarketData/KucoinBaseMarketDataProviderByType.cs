@@ -2,7 +2,7 @@ using EnumsNET;
 using MessagePack;
 using SpanJson;
 using TradeApp.Core.Configuration.Contexts;
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Core.Utils;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
@@ -10,7 +10,7 @@ using TradeApp.Models.TradingSystem.Exchanges.Kucoin.REST;
 using TradeApp.Models.TradingSystem.Exchanges.Kucoin.Socket;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Trading;
-using TradingCore;
+using static TradeApp.TradingSystem.TradingCore;
 using Braroro.Enums;
 using Braroro.Utils;
 

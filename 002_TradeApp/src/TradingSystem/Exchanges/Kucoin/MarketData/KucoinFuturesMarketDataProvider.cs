@@ -9,11 +9,10 @@ using System.Threading.Tasks;
 using Braroro.Enums;
 using SpanJson;
 using TradeApp.Core.Interfaces;
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.Kucoin;
-using TradeApp.Models.TradingSystem.Exchanges.Kucoin.Helpers;
 using TradeApp.Models.TradingSystem.Exchanges.Kucoin.REST.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.Kucoin.Mappers;
 using TradeApp.Models.TradingSystem.Exchanges.Kucoin.REST;
@@ -21,7 +20,7 @@ using TradeApp.Models.TradingSystem.Exchanges.Kucoin.Socket;
 using TradeApp.Models.TradingSystem.Exchanges.Kucoin.Socket.Futures;
 using TradeApp.TradingSystem.Extensions;
 using TradeApp.TradingSystem.Interfaces;
-using TradingCore;
+using static TradeApp.TradingSystem.TradingCore;
 
 namespace TradeApp.TradingSystem.Exchanges.Kucoin.MarketData;
 

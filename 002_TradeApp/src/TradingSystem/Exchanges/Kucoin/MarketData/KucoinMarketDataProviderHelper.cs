@@ -4,7 +4,6 @@ using TradeApp.Models.TradingSystem;
 using TradeApp.Core.Utils;
 using SpanJson;
 using Braroro.Enums;
-using TradeApp.TradingSystem.Exchanges.Kucoin.Socket.Spot.SubscriptionRequests;
 
 namespace TradeApp.TradingSystem.Exchanges.Kucoin.MarketData;
 

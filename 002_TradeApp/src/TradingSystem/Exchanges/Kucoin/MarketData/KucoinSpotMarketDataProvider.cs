@@ -2,7 +2,6 @@ using System.Net.Http;
 using System.Text;
 using Google.Protobuf;
 using SpanJson;
-using TradeApp.Attributes;
 using TradeApp.Core;
 using TradeApp.Core.Interfaces;
 using TradeApp.Core.Utils;

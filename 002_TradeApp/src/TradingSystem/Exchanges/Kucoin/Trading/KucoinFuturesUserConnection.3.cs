@@ -8,7 +8,6 @@ using System.Threading.Channels;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using TradeApp.Core;
-using TradeApp.Models.Accounts;
 using TradeApp.Models.Exceptions;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
@@ -17,7 +16,6 @@ using TradeApp.Models.TradingSystem.Exchanges;
 using TradeApp.Models.TradingSystem.Exchanges.Kucoin.REST;
 using TradeApp.Models.TradingSystem.Exchanges.Kucoin.REST.Futures;
 using TradeApp.TradingSystem.Messages;
-using TradeApp.TradingSystem.Services;
 using TradeApp.ViewModels.Docking.Documents;
 using Braroro.Enums;
 

@@ -8,18 +8,10 @@ using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Kucoin;
 using TradeApp.Models.TradingSystem.Exchanges.Kucoin.REST;
-using TradeApp.Models.TradingSystem.Exchanges.Kucoin.REST.Coints;
 using TradeApp.Models.TradingSystem.Exchanges.Kucoin.REST.Futures;
-using TradeApp.Models.TradingSystem.Json;
-using TradeApp.Models.TradingSystem.Settings;
-using TradeApp.Models.TradingSystem.WebSocket.Json;
-using TradeApp.TradingSystem.Binance;
 using TradeApp.TradingSystem.Messages;
-using TradeApp.TradingSystem.WebSockets.States;
-using TradeApp.TradingSystem.WebSockets.WebSocketMessages;
 using TradeApp.ViewModels.Docking.Documents;
 using TradeApp.Core.Interfaces;
-using TradeApp.Models.TradingSystem.Exchanges.Kucoin.WebSocket.WebSocketMessages.Futures;
 
 namespace TradeApp.TradingSystem.Exchanges.Kucoin.Trading;
 

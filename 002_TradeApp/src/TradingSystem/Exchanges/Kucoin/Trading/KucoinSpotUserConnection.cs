@@ -21,7 +21,6 @@ using TradeApp.Models.TradingSystem.Exchanges.Kucoin.REST;
 using TradeApp.Models.TradingSystem.Exchanges.Kucoin.REST.Spot;
 using TradeApp.Models.TradingSystem.Exchanges.Kucoin.Socket;
 using TradeApp.Models.TradingSystem.Exchanges.Kucoin.Socket.Spot;
-using TradeApp.Models.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Interfaces;
 using Braroro.Enums;
 

@@ -1,6 +1,6 @@
 using System.Runtime.CompilerServices;
 using System.Text;
-using Enums.NET;
+using EnumsNET;
 using SpanJson;
 using TradeApp.Core.Configuration.Contexts;
 using TradeApp.Core.Utils;
@@ -13,13 +13,9 @@ using TradeApp.Models.TradingSystem.Exchanges.Mexc.REST;
 using TradeApp.Models.TradingSystem.Exchanges.Mexc.REST.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.Mexc.Socket;
 using TradeApp.Models.TradingSystem.Exchanges.Mexc.Socket.Futures;
-using TradeApp.TradingSystem.Exchanges.Okx.Mappers;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Trading;
-using TradeApp.Utils;
-using TradingCore;
-using TradingCore.TradingSystem;
-using TradingCore.TradingSystem.SpotMargin.Mappers;
+using static TradeApp.TradingSystem.TradingCore;
 using Braroro.Enums;
 using Braroro.Utils;
 

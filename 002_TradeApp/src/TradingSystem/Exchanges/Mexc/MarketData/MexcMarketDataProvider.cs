@@ -1,6 +1,5 @@
 using System.Net.Http;
 using TradeApp.TradingSystem.Interfaces;
-using TradeApp.TradingSystem.MarketData;
 using TradeApp.Models.TradingSystem;
 using Braroro.Enums;
 

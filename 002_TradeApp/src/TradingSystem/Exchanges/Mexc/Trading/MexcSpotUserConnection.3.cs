@@ -1,16 +1,9 @@
 using TradeApp.Core;
-using TradeApp.Core.Json;
-using TradeApp.Core.Notification;
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Core.Utils;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.Mexc.REST.Spot;
-using TradeApp.Models.TradingSystem.Exchanges.Mexc.WS;
-using TradeApp.Services.AppWebSocketServer;
-using TradeApp.TradingSystem.Exchanges.Mexc.REST;
-using TradeApp.TradingSystem.Exchanges.Mexc.WS.Priv;
-using TradeApp.TradingSystem.Exchanges.Mexc.WS.Stream.Trade;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Interfaces.Data;
 using Newtonsoft.Json;

@@ -9,7 +9,6 @@ using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.Mexc.REST;
 using TradeApp.Models.TradingSystem.Exchanges.Mexc.REST.Spot;
-using TradeApp.TradingSystem.Sockets;
 using Braroro.Enums;
 using ProgramCore = TradeApp.Core.ProgramCore;
 

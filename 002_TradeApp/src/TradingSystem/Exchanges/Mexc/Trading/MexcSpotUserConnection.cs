@@ -1,4 +1,4 @@
-using Enums.NET;
+using EnumsNET;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -15,11 +15,8 @@ using TradeApp.Core.Enums;
 using TradeApp.Core.Interfaces;
 using TradeApp.Core.Net;
 using TradeApp.Core.Utils;
-using TradeApp.TradingSystem.Exchanges.Mexc.Websocket;
-using TradeApp.TradingSystem.Exchanges.Mexc.Websocket.Protobuf;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Interfaces.Data;
-using TradeApp.TradingSystem.Utils;
 using TradeApp.Models.TradingSystem;
 using Braroro.Enums;
 using Asset = TradeApp.Models.TradingSystem.Asset;

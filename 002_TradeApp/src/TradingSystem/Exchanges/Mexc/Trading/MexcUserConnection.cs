@@ -1,25 +1,11 @@
 using System.Net.Http;
-using TradeApp.Core.ExtensionMethods;
 using TradeApp.Core.Interfaces;
-using TradeApp.Core.ProgramCore;
-using TradeApp.Core.Tools;
-using TradeApp.Models.Currencies;
-using TradeApp.Models.Trades;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.Mexc;
-using TradeApp.Models.TradingSystem.Settings;
-using TradeApp.TradingSystem.Exchanges.Mexc.Trading.Order;
-using TradeApp.TradingSystem.Exchanges.Mexc.Trading.OrderList;
-using TradeApp.TradingSystem.Exchanges.Mexc.Trading.Rest;
-using TradeApp.TradingSystem.Exchanges.Mexc.Trading.RiskPlan;
-using TradeApp.TradingSystem.Exchanges.Mexc.Trading.Symbols;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Interfaces.Data;
-using TradeApp.TradingSystem.Interfaces.WebSocket;
-using TradeApp.TradingSystem.Services;
-using TradeApp.TradingSystem.Tools;
 using Braroro.Enums;
-using Braroro.Enums.Extensions;
 
 namespace TradeApp.TradingSystem.Exchanges.Mexc.Trading;
 

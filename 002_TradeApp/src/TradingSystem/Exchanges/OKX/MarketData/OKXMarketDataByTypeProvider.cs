@@ -8,13 +8,12 @@ using System.Threading;
 using System.Threading.Tasks;
 using TradeApp.Core.Configuration.Contexts;
 using TradeApp.Core.Interfaces;
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Core.Utils;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.OKX.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.OKX.Socket;
-using TradeApp.TradingSystem.Exchanges.OKX.Socket;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Trading;
 

@@ -1,9 +1,7 @@
 using System.Net.Http;
 using TradeApp.Models.TradingSystem;
-using TradeApp.TradingSystem.Exchanges.OKX.MarketData.Exceptions;
 using TradeApp.TradingSystem.Interfaces;
 using Braroro.Enums;
-using Braroro.TradeLib;
 
 namespace TradeApp.TradingSystem.Exchanges.OKX.MarketData;
 

@@ -1,4 +1,4 @@
-using Enums.NET;
+using EnumsNET;
 using SpanJson;
 using System.Buffers;
 using System.Net.WebSockets;
@@ -7,22 +7,11 @@ using TradeApp.Core;
 using TradeApp.Core.Utils;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
-using TradeApp.Models.TradingSystem.Candles;
 using TradeApp.Models.TradingSystem.Exchanges.OKX;
-using TradeApp.Models.TradingSystem.Exchanges.OKX.Books;
-using TradeApp.Models.TradingSystem.Exchanges.OKX.Candles;
 using TradeApp.Models.TradingSystem.Exchanges.OKX.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.OKX.Socket;
-using TradeApp.Models.TradingSystem.Exchanges.OKX.Tickers;
-using TradeApp.Models.TradingSystem.Exchanges.OKX.Trading;
-using TradeApp.Models.TradingSystem.Exchanges.OKX.Trading.Rest;
-using TradeApp.TradingSystem.Exchanges.OKX.MarketData.Exceptions;
-using TradeApp.TradingSystem.Exchanges.OKX.MarketData.History;
 using TradeApp.TradingSystem.Trading;
-using TradeApp.TradingSystem.Utils;
 using Braroro.Enums;
-using Braroro.TradeLib.OKX.WebSocket;
-using Braroro.TradeLib.Utils;
 using Encoding = System.Text.Encoding;
 
 namespace TradeApp.TradingSystem.Exchanges.OKX.MarketData;

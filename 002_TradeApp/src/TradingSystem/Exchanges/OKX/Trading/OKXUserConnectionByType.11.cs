@@ -15,12 +15,9 @@ using TradeApp.Core.Net;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.OKX.REST;
-using TradeApp.TradingSystem.Exchanges.OKX.Mappers;
 using TradeApp.TradingSystem.Extensions;
 using TradeApp.TradingSystem.Interfaces;
-using TradeApp.Views.Control;
 using Braroro.Enums;
-using Braroro.Finance;
 
 namespace TradeApp.TradingSystem.Exchanges.OKX.Trading
 {

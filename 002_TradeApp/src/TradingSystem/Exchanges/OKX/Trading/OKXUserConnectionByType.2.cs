@@ -1,3 +1,4 @@
+using Braroro.Enums;
 namespace TradeApp.TradingSystem.Exchanges.OKX.Trading;
 
 using System;
@@ -21,7 +22,6 @@ using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.OKX.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.OKX.REST;
 using TradeApp.Models.TradingSystem.Exchanges.OKX.Socket;
-using Braroro.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.OKX;
 
 /// <summary>

@@ -1,3 +1,7 @@
+using TradeApp.TradingSystem.Interfaces;
+using TradeApp.Models.TradingSystem.Exchanges.OKX.REST;
+using TradeApp.Models.TradingSystem.Exchanges.OKX.Enums;
+using TradeApp.Models.TradingSystem;
 using static TradeApp.TradingSystem.Exchanges.OKX.OKXConsts;
 using TradeApp.Core.Utils;
 using TradeApp.Models.Exceptions;

@@ -20,8 +20,6 @@ using TradeApp.Models.TradingSystem.Exchanges.OKX.REST;
 using TradeApp.TradingSystem.Interfaces;
 using Braroro.Enums;
 using Braroro.Utils;
-using BraroroTerminalAPI.gRPC.Files.Account;
-using BraroroTerminalAPI.gRPC.Files.Loggers;
 
 namespace TradeApp.TradingSystem.Exchanges.OKX.Trading;
 

@@ -13,16 +13,11 @@ using System.Threading.Channels;
 using System.Threading.Tasks;
 using TradeApp.Core;
 using TradeApp.Models.Exceptions;
-using TradeApp.Models.Exchange;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.OKX.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.OKX.REST;
 using TradeApp.Models.TradingSystem.Exchanges.OKX.Socket;
-using TradeApp.Models.TradingSystem.Exchanges.OKX.Socket.Enums;
-using TradeApp.Models.TradingSystem.Exchanges.OKX.Socket.Requests;
-using TradeApp.Models.TradingSystem.Exchanges.OKX.Socket.Responses;
-using Braroro.Models;
 using Braroro.Utils;
 
 namespace TradeApp.TradingSystem.Exchanges.OKX.Trading

@@ -6,17 +6,12 @@ using System.Threading.Tasks;
 using EnumsNET;
 using TradeApp.Core.Interfaces;
 using TradeApp.Core.Net;
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Core.Utils;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.OKX.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.OKX.REST;
-using TradeApp.Models.TradingSystem.Exchanges.OKX.Socket.WebSocketLiquidation.Orders;
-using TradeApp.Models.TradingSystem.Exchanges.OKX.Socket.WebSocketUser.Account;
-using TradeApp.Models.TradingSystem.Exchanges.OKX.Socket.WebSocketUser.Orders;
-using TradeApp.Models.TradingSystem.Exchanges.OKX.Socket.WebSocketUser.Position;
-using TradeApp.Models.TradingSystem.Exchanges.OKX.Socket.WebSocketUser.PriceLimit;
 using TradeApp.TradingSystem.Interfaces;
 using Braroro.Enums;
 

@@ -11,7 +11,6 @@ using TradeApp.Core;
 using TradeApp.Core.Configuration.Contexts;
 using TradeApp.Core.Enums;
 using TradeApp.Core.Utils;
-using TradeApp.Features.Settings.Panels.API;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.PropBraroro.Infrastructure;

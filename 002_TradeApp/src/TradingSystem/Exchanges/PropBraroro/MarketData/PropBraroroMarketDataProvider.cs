@@ -4,7 +4,6 @@ using Polly.Retry;
 using TradeApp.Core;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
-using TradeApp.Models.TradingSystem.Exchanges.PropBraroro.Rest.Enums;
 using TradeApp.TradingSystem.Exchanges.PropBraroro.MarketData.History;
 using TradeApp.TradingSystem.Interfaces;
 using Braroro.Enums;

@@ -1,7 +1,7 @@
 using System.Globalization;
 using System.IO;
 using System.Text;
-using Enums.NET;
+using EnumsNET;
 using TradeApp.Models.TradingSystem.Exchanges.PropBraroro.Infrastructure.Protocol;
 
 namespace TradeApp.TradingSystem.Exchanges.PropBraroro.MarketData;

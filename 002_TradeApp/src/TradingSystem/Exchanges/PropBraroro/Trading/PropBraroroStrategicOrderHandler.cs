@@ -2,7 +2,6 @@ using System.Linq;
 using TradeApp.Core;
 using TradeApp.Models.Configuration.App.Enums;
 using TradeApp.Models.TradingSystem;
-using TradeApp.Models.TradingSystem.Exceptions;
 using TradeApp.Models.TradingSystem.Exchanges.PropBraroro;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Trading;

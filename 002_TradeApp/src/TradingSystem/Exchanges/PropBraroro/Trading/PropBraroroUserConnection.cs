@@ -5,7 +5,6 @@ using TradeApp.Core.Bus.GeneralMessages;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.PropBraroro;
-using TradeApp.Models.TradingSystem.Market;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Interfaces.Data;
 using Order = TradeApp.Models.TradingSystem.Order;

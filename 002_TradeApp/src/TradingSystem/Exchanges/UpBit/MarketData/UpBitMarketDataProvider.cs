@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
-using TradeApp.Core.Logging;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.UpBit.Socket;
 using TradeApp.TradingSystem.Interfaces;
-using TradeApp.TradingSystem.Interfaces.Exchanges;
 using Braroro.Enums;
-using Braroro.Utils.Logging.Contracts.Sources.Base;
 
 namespace TradeApp.TradingSystem.Exchanges.UpBit.MarketData
 {

@@ -1,17 +1,11 @@
 using System.Collections.Generic;
 using System.Net.Http;
 using TradeApp.Core;
-using TradeApp.Core.Interfaces.Windows;
-using TradeApp.Core.Logging;
-using TradeApp.Core.ViewModels.System;
-using TradeApp.Core.ViewModels.System.Connections.Settings;
-using TradeApp.Core.ViewModels.System.Dialogs;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.UpBit;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Interfaces.Data;
 using Braroro.Enums;
-using Braroro.Utils.Logging.Contracts.Sources.Base;
 
 namespace TradeApp.TradingSystem.Exchanges.UpBit.Trading
 {

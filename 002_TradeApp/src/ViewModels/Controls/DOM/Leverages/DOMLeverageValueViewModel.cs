@@ -1,5 +1,4 @@
 using TradeApp.Core.Utils;
-using TradeApp.ViewModels.Controls.Legacy;
 
 namespace TradeApp.ViewModels.Controls.DOM.Leverages;
 

@@ -5,13 +5,11 @@ using System;
 using System.Linq;
 using TradeApp.Core;
 using TradeApp.Core.Product;
-using TradeApp.Core.Services;
 using TradeApp.Core.Utils;
 using TradeApp.Models.Configuration.App.Enums;
 using TradeApp.Models.Configuration.DOM;
 using TradeApp.ViewModels.Docking;
 using TradeApp.ViewModels.Docking.Documents;
-using TradeApp.Views.Controls.DOM.Settings;
 
 namespace TradeApp.ViewModels.Controls.DOM.Settings;
 

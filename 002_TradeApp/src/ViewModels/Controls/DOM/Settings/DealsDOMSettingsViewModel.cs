@@ -3,7 +3,7 @@ using ReactiveUI;
 using TradeApp.Core.Product;
 using TradeApp.Models.Configuration.DOM;
 using TradeApp.Models.TradingSystem;
-using TradeApp.TradingSystem.TradingCore;
+using static TradeApp.TradingSystem.TradingCore;
 using Symbol = TradeApp.Models.TradingSystem.Symbol;
 
 namespace TradeApp.ViewModels.Controls.DOM.Settings;

@@ -3,15 +3,14 @@ using System.Globalization;
 using System.Reactive;
 using ReactiveUI;
 using Avalonia.Controls;
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Core.Product;
 using TradeApp.Models.Configuration;
 using TradeApp.Models.Configuration.App;
 using TradeApp.Models.Configuration.DOM;
 using TradeApp.Models.TradingSystem;
 using TradeApp.TradingSystem.AutoPopulate;
-using TradeApp.TradingSystem.TradingCore;
-using TradeApp.TradingSystem.Utils;
+using static TradeApp.TradingSystem.TradingCore;
 using TradeApp.ViewModels.Docking.Documents;
 
 namespace TradeApp.ViewModels.Controls.DOM.Settings;

@@ -11,7 +11,7 @@ using TradeApp.Core.Enums;
 using TradeApp.Core.Product;
 using TradeApp.Models.Configuration.App;
 using TradeApp.Models.Configuration.DOM;
-using TradeApp.TradingSystem.TradingCore;
+using static TradeApp.TradingSystem.TradingCore;
 using TradeApp.ViewModels.Controls.Settings;
 using TradeApp.ViewModels.Docking.Documents;
 using TradeApp.Windows;

@@ -10,8 +10,7 @@ using TradeApp.Models.Configuration;
 using TradeApp.Models.Configuration.DOM;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
-using TradeApp.TradingSystem.TradingCore;
-using TradeApp.UI.Styling;
+using static TradeApp.TradingSystem.TradingCore;
 
 namespace TradeApp.ViewModels.Controls.DOM.Settings;
 

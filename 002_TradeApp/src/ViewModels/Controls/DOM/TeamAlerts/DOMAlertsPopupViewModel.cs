@@ -8,7 +8,7 @@ using System.Reactive;
 using TradeApp.Core;
 using TradeApp.Models.TradingSystem.BraroroLK.Teams;
 using TradeApp.TradingSystem.Braroro;
-using TradeApp.TradingSystem.TradingCore;
+using static TradeApp.TradingSystem.TradingCore;
 using TradeApp.ViewModels.Docking.Documents;
 using Braroro.Utils;
 

@@ -6,10 +6,7 @@ using TradeApp.Core;
 using TradeApp.Core.Enums;
 using TradeApp.Core.Interfaces;
 using TradeApp.Models.Configuration.App;
-using TradeApp.Models.Configuration.Trading;
-using TradeApp.Models.ExchangeConnection;
 using TradeApp.Models.TradingSystem;
-using TradeApp.Resources;
 using TradeApp.ViewModels.Controls.SymbolsSelector;
 
 namespace TradeApp.ViewModels.Controls.VChart.Settings;

@@ -4,10 +4,8 @@ using System;
 using System.Collections.Specialized;
 using Braroro.Enums;
 using TradeApp.Core;
-using TradeApp.Core.Analytics;
 using TradeApp.Core.Interfaces;
 using TradeApp.Models.Configuration.App;
-using TradeApp.Resources;
 using Avalonia.Media;
 using SkiaSharp;
 

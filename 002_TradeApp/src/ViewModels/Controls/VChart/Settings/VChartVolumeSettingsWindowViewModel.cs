@@ -1,3 +1,4 @@
+using TradeApp.Models.Configuration.VChart;
 using Avalonia.Media;
 using TradeApp.Core;
 using TradeApp.Core.Utils;

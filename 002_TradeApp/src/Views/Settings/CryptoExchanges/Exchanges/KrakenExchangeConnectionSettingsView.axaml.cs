@@ -7,7 +7,6 @@ using Avalonia.Interactivity;
 using Avalonia.Media;
 using Dock.Avalonia.Controls;
 using ReactiveUI;
-using TradeApp.Components.CryptoExchange;
 using TradeApp.Core;
 using TradeApp.Core.Utils;
 using TradeApp.Models.TradingSystem.Exchanges.Kraken;

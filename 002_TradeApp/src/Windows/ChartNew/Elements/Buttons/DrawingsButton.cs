@@ -9,7 +9,7 @@ using SkiaSharp;
 using Svg.Skia;
 using TradeApp.Controls.Render;
 using TradeApp.Controls.Render.Commands;
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.ViewModels.Docking.Documents;
 using TradeApp.Windows.Chart.Drawings;
 using TradeApp.Windows.ChartNew.Settings;

@@ -3,7 +3,6 @@ namespace TradeApp.Windows.DOM.Elements.Deals;
 using System;
 using System.Runtime.CompilerServices;
 
-using Core.Common.Collections;
 using Models.Configuration.DOM;
 using ViewModels.Docking.Documents;
 

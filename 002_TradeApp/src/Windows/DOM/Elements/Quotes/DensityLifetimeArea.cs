@@ -2,9 +2,7 @@ using SkiaSharp;
 using System.Collections.Generic;
 using TradeApp.Controls.Render;
 using TradeApp.Controls.Render.Commands;
-using TradeApp.Core.NativeOs;
 using TradeApp.Core.Render.EngineElements;
-using TradeApp.Core.Settings;
 using TradeApp.ViewModels.Docking.Documents;
 using TradeApp.Windows.DOM.Elements.General;
 

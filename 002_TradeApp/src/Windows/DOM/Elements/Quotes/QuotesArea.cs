@@ -14,7 +14,6 @@ using TradeApp.Core.Render.EngineElements;
 using TradeApp.Core.Utils;
 using TradeApp.Controls.Render;
 using TradeApp.Controls.Render.Commands;
-using TradeApp.Controls.Render.Enums;
 
 using TradeApp.Models.Configuration.App.Enums;
 using TradeApp.Models.Configuration.DOM;

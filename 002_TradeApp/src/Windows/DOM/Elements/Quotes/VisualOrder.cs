@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using SkiaSharp;
-using TradeApp.Extensions;
 using TradeApp.Models.TradingSystem;
 using TradeApp.TradingSystem.TradingCore.TradingSystem;
 using TradeApp.ViewModels.Docking.Documents;

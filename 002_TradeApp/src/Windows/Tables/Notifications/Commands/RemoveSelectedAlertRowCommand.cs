@@ -3,7 +3,6 @@ using Avalonia.Input;
 using TradeApp.Core.Enums.HotKeys;
 using TradeApp.Core.HotKeys;
 using TradeApp.Core.Localization;
-using TradeApp.Core.Tables.AlertsTable;
 using TradeApp.ViewModels.Tables.Notifications;
 
 namespace TradeApp.Windows.Tables.Notifications.Commands;

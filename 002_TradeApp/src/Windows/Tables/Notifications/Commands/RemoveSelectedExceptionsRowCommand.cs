@@ -1,7 +1,6 @@
 using System;
 using Avalonia.Input;
 using TradeApp.Core.Enums.HotKeys;
-using TradeApp.Core.Enums.Terminal;
 using TradeApp.Core.HotKeys;
 using TradeApp.Core.Localization;
 using TradeApp.ViewModels.Tables.Notifications;

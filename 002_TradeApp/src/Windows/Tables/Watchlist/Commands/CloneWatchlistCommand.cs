@@ -1,7 +1,6 @@
 using System.Security;
 using TradeApp.Core;
 using TradeApp.Core.HotKeys;
-using TradeApp.ViewModels.Tables.Watchlist;
 
 namespace TradeApp.Windows.Tables.Watchlist.Commands
 {

@@ -9,19 +9,12 @@ using Dock.Avalonia.Controls;
 using ReactiveUI;
 using System;
 using System.Collections.Generic;
-using TradeApp.Controls.Docking.Tabs.Consolidations.DOM;
-using TradeApp.Controls.Docking.Tabs.Tables.Notifications.Filters;
-using TradeApp.Controls.Docking.Tabs.Tables.Trading.Filters;
 using TradeApp.Core;
-using TradeApp.Core.Base;
 using TradeApp.Core.Utils;
-using TradeApp.TradingSystem.TradingCore;
+using static TradeApp.TradingSystem.TradingCore;
 using TradeApp.ViewModels.Docking;
 using TradeApp.ViewModels.Docking.Documents;
-using TradeApp.ViewModels.Drawers.FindEditor;
-using TradeApp.ViewModels.Services.LayoutSerializer;
 using TradeApp.ViewModels.Tables.Notifications;
-using TradeApp.ViewModels.Tables.Notifications.Filters;
 
 namespace TradeApp.Controls.Docking.Tabs.Tables.Notifications
 {

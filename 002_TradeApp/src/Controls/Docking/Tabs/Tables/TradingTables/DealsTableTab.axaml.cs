@@ -16,7 +16,6 @@ using Dock.Avalonia.Controls;
 using Dock.Model.Core;
 using ReactiveUI;
 using TradeApp.Core;
-using TradeApp.Core.Resources;
 using TradeApp.Core.Utils;
 using TradeApp.ViewModels.Docking;
 using TradeApp.ViewModels.Docking.Documents;

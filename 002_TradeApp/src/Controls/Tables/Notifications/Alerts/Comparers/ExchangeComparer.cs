@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using TradeApp.Models.Tables.Notifications;
-using Braroro.Core.Definitions;
 using Braroro.Utils;
 
 namespace TradeApp.Controls.Tables.Notifications.Alerts.Comparers

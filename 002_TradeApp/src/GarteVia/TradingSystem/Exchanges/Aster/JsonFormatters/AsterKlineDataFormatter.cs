@@ -1,6 +1,6 @@
+using TradeApp.Models.TradingSystem.Exchanges.Aster.REST;
 using System;
 using SpanJson;
-using GarteVia.Models.TradingSystem.Exchanges.Aster.REST;
 using Braroro.Utils;
 
 namespace GarteVia.TradingSystem.Exchanges.Aster.JsonFormatters;

@@ -14,26 +14,11 @@ using TradeApp.Models.TradingSystem.Exchanges.Aster.Socket.Spot;
 using Braroro.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Aster.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Aster.REST.Spot;
-using TradeApp.Models.TradingSystem.Exchanges.Aster.REST.Modules.Futures.Market;
 using TradeApp.Models.TradingSystem.Exchanges.Aster.REST.Futures;
-using TradeApp.Models.TradingSystem.Exchanges.Aster.REST.Modules.Futures.Trade;
 using System.Net.Http.Headers;
-using TradeApp.Models.TradingSystem.Exchanges.Aster.REST.Modules.Futures.Listenkey;
-using TradeApp.Models.TradingSystem.Exchanges.Aster.Modules.Futures;
-using TradeApp.Modules.Config.Modules;
 using MessagePack;
-using TradeApp.Models.TradingSystem.Credentials;
-using TradeApp.Models.TradingSystem.Exchanges.Aster.REST.Modules.Futures.Account;
-using TradeApp.Models.TradingSystem.Exchanges.Aster.Modules.Data;
-using TradeApp.Models.TradingSystem.Exchanges.Aster.REST.Modules.Spot.Userdata;
-using TradeApp.Models.TradingSystem.Exchanges.Aster.REST.Modules.Spot.Market;
-using TradeApp.Models.TradingSystem.Exchanges.Aster.Modules.Spot;
 using TradeApp.Models.TradingSystem.Exchanges.Aster.Mappers;
-using BarRange=TradeApp.Models.TradingSystem.Exchanges.Binance.Enums.BarRange;
-using TradeApp.Models.TradingSystem.Exchanges.Aster.REST.Modules.Spot.Tradedata;
-using TradeApp.Models.TradingSystem.Exchanges.Aster.REST.Modules.Parsing.Data;
 using Braroro.Utils;
-using TradeApp.Models.TradingSystem.Exchanges.Aster.REST.AsterEx;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.Aster.Mappers
 {

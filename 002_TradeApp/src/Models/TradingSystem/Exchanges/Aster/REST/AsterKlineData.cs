@@ -1,7 +1,7 @@
+using GarteVia.TradingSystem.Exchanges.Aster.JsonFormatters;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using SpanJson;
-using TradeApp.TradingSystem.Exchanges.Aster.JsonFormatters;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.Aster.REST;
 

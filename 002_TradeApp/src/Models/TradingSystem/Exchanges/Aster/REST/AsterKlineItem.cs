@@ -1,7 +1,6 @@
 using SpanJson;
 using SpanJson.Serialization;
 using Braroro.JSON;
-using Braroro.Options;
 
 #pragma warning disable CS8618
 

@@ -4,7 +4,6 @@ using SpanJson;
 using TradeApp.Models.TradingSystem.Exchanges.Aster.Socket;
 using Braroro;
 using Braroro.JSON;
-using Braroro.Options;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.Aster.REST;
 

@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using System.Runtime.Serialization;
-using TradeApp.Models.TradingSystem.Exchanges.Aster.Encoding.Socket;
 using TradeApp.Models.TradingSystem.Exchanges.Aster.Socket.Spot;
 using DataMember = System.Runtime.Serialization.DataMemberAttribute;
 using IgnoreDataMember = System.Runtime.Serialization.IgnoreDataMemberAttribute;

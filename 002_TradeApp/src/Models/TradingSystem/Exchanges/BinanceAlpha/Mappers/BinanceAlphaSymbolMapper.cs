@@ -5,7 +5,6 @@ using TradeApp.TradingSystem.Interfaces;
 using Braroro.Enums;
 
 using BinanceFilterModel = TradeApp.Models.TradingSystem.Exchanges.BinanceAlpha.REST.BinanceAlphaFilterModel;
-using ExchangeSymbol = TradeApp.Symbol;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.BinanceAlpha.Mappers;
 

@@ -2,7 +2,6 @@ using System.Runtime.Serialization;
 using SpanJson;
 using Braroro.JSON;
 using TradeApp.Models.TradingSystem.Exchanges.BinanceAlpha.Enums;
-using TradeApp.Models.Trading;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.BinanceAlpha.REST;
 

@@ -1,6 +1,5 @@
 using JetBrains.Annotations;
 using SpanJson;
-using TradeApp.REST.Models.BinanceAlpha;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.BinanceAlpha.REST;
 

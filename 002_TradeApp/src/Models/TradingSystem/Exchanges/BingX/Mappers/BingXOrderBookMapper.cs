@@ -3,7 +3,6 @@ using TradeApp.Models.TradingSystem.Exchanges.BingX.Socket.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.BingX.Socket.Spot;
 using TradeApp.TradingSystem.Interfaces;
 using Braroro.Enums;
-using Braroro.Shared.Utils;
 using Braroro.Utils;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.BingX.Mappers;

@@ -1,6 +1,6 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem.Exchanges.Bitget.REST;
 using TradeApp.Models.TradingSystem.Exchanges.Bitget.REST.Spot;

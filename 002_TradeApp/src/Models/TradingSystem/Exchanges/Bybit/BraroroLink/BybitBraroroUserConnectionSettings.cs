@@ -1,6 +1,6 @@
 using TradeApp.Core.Utils;
 using TradeApp.TradingSystem.Interfaces;
-using TradeApp.TradingSystem.TradingCore;
+using static TradeApp.TradingSystem.TradingCore;
 using Braroro.Enums;
 using Braroro.JSON;
 using System.Linq;

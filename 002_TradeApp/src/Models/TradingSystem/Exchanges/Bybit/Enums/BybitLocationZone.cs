@@ -1,4 +1,3 @@
-using TradeApp.Attributes;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.Bybit.Enums;
 

@@ -1,4 +1,3 @@
-using TradeApp.Core.Shared.Exchanges;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem.Exchanges.Bybit.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Bybit.REST.Futures;

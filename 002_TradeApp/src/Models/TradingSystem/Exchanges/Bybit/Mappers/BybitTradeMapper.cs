@@ -1,5 +1,4 @@
-using TradeApp.Core.ProgramCore;
-using TradeApp.Core.Shared.Exchanges;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem.Exchanges.Bybit.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Bybit.REST;

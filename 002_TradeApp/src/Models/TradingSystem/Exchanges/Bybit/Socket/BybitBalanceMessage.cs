@@ -1,4 +1,3 @@
-using TradeApp.Models.TradingSystem.Exchanges.Bybit.Converters;
 using TradeApp.Models.TradingSystem.Exchanges.Bybit.Enums;
 using Braroro.JSON;
 using SpanJson;

@@ -1,6 +1,5 @@
 using System.Runtime.Serialization;
 using SpanJson;
-using TradeApp.Models.TradingSystem.Common;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.Bybit.Socket;
 

@@ -1,7 +1,6 @@
 using System.Runtime.Serialization;
 using TradeApp.Models.TradingSystem.Exchanges.Coinbase.Enums;
 using MessagePack;
-using Braroro.JSON.Formatters;
 using SpanJson;
 using Braroro.JSON;
 

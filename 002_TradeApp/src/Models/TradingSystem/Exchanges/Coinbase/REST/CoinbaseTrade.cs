@@ -1,5 +1,4 @@
 using System.Runtime.Serialization;
-using Braroro.JSON.Formatters;
 using SpanJson;
 using Braroro.JSON;
 using TradeApp.Models.TradingSystem.Exchanges.Coinbase.Enums;

@@ -1,7 +1,6 @@
 using TradeApp.Models.TradingSystem.Exchanges.GateIo.REST.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.GateIo.REST.Spot;
 using TradeApp.Models.TradingSystem.Exchanges.GateIo.Socket.Spot;
-using TradeApp.Models.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Interfaces;
 using Braroro.Enums;
 

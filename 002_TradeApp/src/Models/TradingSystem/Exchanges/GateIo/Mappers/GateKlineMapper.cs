@@ -3,10 +3,8 @@ using TradeApp.Models.TradingSystem.Exchanges.GateIo.REST.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.GateIo.REST.Spot;
 using TradeApp.Models.TradingSystem.Exchanges.GateIo.Socket.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.GateIo.Socket.Spot;
-using TradeApp.Models.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Interfaces;
 using Braroro.Enums;
-using Braroro.Shared.Utils;
 using Braroro.Utils;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.GateIo.Mappers;

@@ -1,6 +1,5 @@
 using TradeApp.Models.TradingSystem.Exchanges.GateIo.Socket.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.GateIo.Socket.Spot;
-using TradeApp.Models.TradingSystem.Interfaces;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.GateIo.Mappers;
 

@@ -1,12 +1,11 @@
 using System.Globalization;
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem.Exchanges.GateIo.Interfaces;
 using TradeApp.Models.TradingSystem.Exchanges.GateIo.REST.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.GateIo.REST.Spot;
 using TradeApp.Models.TradingSystem.Exchanges.GateIo.Socket.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.GateIo.Socket.Spot;
-using TradeApp.Models.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Interfaces;
 using Braroro.Enums;
 

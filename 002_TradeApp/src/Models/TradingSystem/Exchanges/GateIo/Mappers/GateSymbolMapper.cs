@@ -1,6 +1,5 @@
 using TradeApp.Models.TradingSystem.Exchanges.GateIo.REST.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.GateIo.REST.Spot;
-using TradeApp.Models.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Interfaces;
 using Braroro.Enums;
 using Braroro.Utils;

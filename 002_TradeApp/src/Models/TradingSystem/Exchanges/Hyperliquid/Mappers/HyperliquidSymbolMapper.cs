@@ -1,5 +1,4 @@
 using TradeApp.TradingSystem.Exchanges.Hyperliquid;
-using TradeApp.Utils;
 using Braroro.Enums;
 using Braroro.Utils;
 using TradeApp.Models.TradingSystem.Exchanges.Hyperliquid.REST.Futures;

@@ -1,7 +1,6 @@
 using TradeApp.Models.TradingSystem.Exchanges.Kraken.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Kraken.REST.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.Kraken.REST.Spot;
-using TradeApp.Models.TradingSystem.Exchanges.Kraken.Socket.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.Kraken.Socket.Spot;
 using Braroro.Enums;
 

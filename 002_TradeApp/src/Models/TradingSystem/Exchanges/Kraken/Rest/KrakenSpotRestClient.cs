@@ -2,27 +2,16 @@ using System.Net.Http.Json;
 using System.Text.Json.Serialization;
 using TradeApp.Models.TradingSystem.Exchanges.Kraken.Enums;
 using Braroro.Enums;
-using TradeApp.Models.TradingSystem.Exchanges.Kraken.Json;
-using TradeApp.Models.TradingSystem.Exchanges.Kraken.Rest.JsonModels;
-using TradeApp.Models.TradingSystem.Exchanges.Kraken.Rest.Models;
-using TradeApp.Models.TradingSystem.Rest;
 using TradeApp.TradingSystem.Interfaces.Data;
 using System.Text.Json;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using TradeApp.Core;
-using TradeApp.Models.TradingSystem.Exchanges.Kraken.RateLimits;
-using TradeApp.Models.TradingSystem.Proxy;
-using TradeApp.TradingSystem.Interfaces.Trading;
 using TradeApp.TradingSystem;
-using Braroro.Shared.Utils;
 using KrakenEnumConverters = TradeApp.Models.TradingSystem.Exchanges.Kraken.KrakenEnumConverters;
 using Symbol = TradeApp.Models.TradingSystem.Symbol;
 using TradeApp.Models.Notification;
-using TradeApp.Models.TradingSystem.RateLimits;
-using TradeApp.TradingSystem.DataStorage;
-using TradeApp.Models.TradingSystem.Exchanges.Kraken.Rest.Json;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.Kraken.Rest;
 

@@ -6,7 +6,6 @@ using TradeApp.Models.TradingSystem.Exchanges.Kucoin.REST.Spot;
 using TradeApp.Models.TradingSystem.Exchanges.Kucoin.Socket.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.Kucoin.Socket.Spot;
 using Braroro.Enums;
-using Braroro.Shared.Utils;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.Kucoin.Mappers;
 

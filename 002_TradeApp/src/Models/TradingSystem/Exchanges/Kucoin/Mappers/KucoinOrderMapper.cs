@@ -10,7 +10,6 @@ using TradeApp.Core.Utils;
 using System.Globalization;
 using TradeApp.Core;
 using TradeApp.Models.TradingSystem;
-using Braroro.Shared.Utils;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.Kucoin.Mappers;
 

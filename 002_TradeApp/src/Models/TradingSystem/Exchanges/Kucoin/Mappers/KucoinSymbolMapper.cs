@@ -1,4 +1,4 @@
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Models.TradingSystem.Exchanges.Kucoin.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Kucoin.REST.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.Kucoin.REST.Spot;

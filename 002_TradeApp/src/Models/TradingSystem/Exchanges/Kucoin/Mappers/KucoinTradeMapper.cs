@@ -7,7 +7,6 @@ using TradeApp.TradingSystem.Interfaces;
 using Braroro.Enums;
 using TradeApp.Core;
 using TradeApp.Models.Notification;
-using Braroro.Shared.Utils;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.Kucoin.Mappers;
 

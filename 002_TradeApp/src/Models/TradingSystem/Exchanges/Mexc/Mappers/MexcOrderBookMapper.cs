@@ -1,7 +1,6 @@
 using TradeApp.Models.TradingSystem.Exchanges.Mexc.REST.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.Mexc.REST.Spot;
 using TradeApp.Models.TradingSystem.Exchanges.Mexc.Socket.Futures;
-using Braroro.Shared.Utils;
 using Braroro.Utils;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.Mexc.Mappers;

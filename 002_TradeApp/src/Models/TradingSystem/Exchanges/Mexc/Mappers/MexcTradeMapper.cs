@@ -1,6 +1,5 @@
 using Braroro.Enums;
 using TradeApp.Core;
-using Braroro.Shared.Utils;
 using Braroro.Utils;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem.Exchanges.Mexc.REST.Futures;

@@ -1,7 +1,6 @@
 #region Using Directives
 
 using Braroro.Enums;
-using Braroro.Shared.Utils;
 
 using TradeApp.Models.TradingSystem.Exchanges.OKX.REST;
 

@@ -1,11 +1,11 @@
 using System;
 using System.Globalization;
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem.Exchanges.OKX.REST;
 using TradeApp.Models.TradingSystem.Exchanges.OKX.Socket;
 using TradeApp.TradingSystem.Interfaces;
-using TradeApp.TradingSystem.TradingCore;
+using static TradeApp.TradingSystem.TradingCore;
 using TradeApp.TradingSystem.TradingCore.Enums;
 using Braroro.Enums;
 

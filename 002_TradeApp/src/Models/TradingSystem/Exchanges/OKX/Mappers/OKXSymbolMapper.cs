@@ -2,7 +2,6 @@ using System;
 using TradeApp.Models.TradingSystem.Exchanges.OKX.REST;
 using TradeApp.TradingSystem.Interfaces;
 using Braroro.Enums;
-using Braroro.Shared.Utils;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.OKX.Mappers;
 

@@ -1,6 +1,6 @@
 using System;
 using TradeApp.TradingSystem.Interfaces;
-using TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem.Exchanges.OKX.REST;
 using Braroro.Enums;

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Text;
-using TradeApp.TradingSystem.Exchanges.OKX.JsonFormatters;
 using Braroro.JSON;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.OKX.REST;

@@ -1,5 +1,4 @@
 using SpanJson;
-using TradeApp.TradingSystem.Exchanges.OKX.JsonFormatters;
 using Braroro;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.OKX.Socket;

@@ -1,3 +1,4 @@
+using TradeApp.TradingSystem.Prop.Login;
 namespace TradeApp.Models.TradingSystem.Exchanges.PropBraroro.Login;
 
 internal interface IPropBraroroLoginTransport

@@ -1,6 +1,5 @@
 using SpanJson;
 using TradeApp.Models.TradingSystem.Exchanges.Aster.Enums;
-using TradeApp.Models.TradingSystem.NonExchanges.OrderBook;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.Aster.REST.Spot;
 

@@ -1,6 +1,6 @@
 using System;
 using System.Runtime.Serialization;
-using Enums.NET;
+using EnumsNET;
 using SpanJson;
 using TradeApp.Models.TradingSystem.Exchanges.Aster.Enums;
 using Braroro.JSON;

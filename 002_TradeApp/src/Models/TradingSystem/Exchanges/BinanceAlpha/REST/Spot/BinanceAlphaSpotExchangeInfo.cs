@@ -1,7 +1,5 @@
 using System.Runtime.Serialization;
 using JetBrains.Annotations;
-using TradeApp.Core.Attributes;
-using TradeApp.REST.Models.BinanceAlpha;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.BinanceAlpha.REST.Spot;
 

@@ -2,9 +2,7 @@ using System.Collections.Generic;
 using System.Runtime.Serialization;
 using JetBrains.Annotations;
 using SpanJson;
-using TradeApp.Core.Attributes;
 using TradeApp.TradingSystem.Exchanges.Binance.JsonFormatters;
-using TradeApp.REST.Models.BinanceAlpha;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.BinanceAlpha.REST.Spot;
 

@@ -1,8 +1,6 @@
 using System.Runtime.Serialization;
 using JetBrains.Annotations;
 using SpanJson;
-using TradeApp.Core.Attributes;
-using TradeApp.REST.Models.BinanceAlpha;
 using Braroro.JSON;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.BinanceAlpha.REST.Spot;

@@ -1,7 +1,6 @@
 using JetBrains.Annotations;
 using SpanJson;
 using System.Runtime.Serialization;
-using TradeApp.Core.TradingSystem.Mapping;
 using Braroro.JSON;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.GateIo.Socket.Spot

@@ -1,7 +1,6 @@
 using SpanJson;
 using System;
 using System.Runtime.Serialization;
-using TradeApp.Core.TradingSystem.Mapping;
 using Braroro.JSON;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.GateIo.Socket.Spot

@@ -6,7 +6,6 @@ using System.Runtime.Serialization;
 using MessagePack;
 using SpanJson;
 using Braroro.JSON;
-using Braroro.Extensions;
 namespace TradeApp.Models.TradingSystem.Exchanges.Kucoin.REST.Spot;
 /// <summary>
 /// Value equality covers every rule field, so any change in limits or flags makes an updated symbol

@@ -1,4 +1,3 @@
-using TradeApp.Models.OrderBook;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.Kucoin.Socket.Futures
 {

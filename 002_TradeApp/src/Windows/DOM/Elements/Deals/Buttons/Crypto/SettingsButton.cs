@@ -5,19 +5,16 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Media;
 
-using TradeApp.Common;
 using TradeApp.Controls.Docking;
 using TradeApp.Controls.Render;
 using TradeApp.Controls.Render.Commands;
 using TradeApp.Core.Interfaces;
 using TradeApp.Models.Configuration.DOM;
 using TradeApp.ViewModels.Docking.Documents;
-using TradeApp.Windows.DOM.Views.DealsPanel;
 
 
 using SkiaSharp;
 using System;
-using TradeApp.Controls.Extensions;
 
 namespace TradeApp.Windows.DOM.Elements.Deals.Buttons.Crypto;
 

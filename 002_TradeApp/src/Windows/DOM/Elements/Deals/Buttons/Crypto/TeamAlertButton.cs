@@ -9,8 +9,7 @@ using TradeApp.Core.Enums;
 using TradeApp.Core.Interfaces;
 using TradeApp.ViewModels.Docking.Documents;
 using SkiaSharp;
-using TradeApp.Windows.Popups.Crypto;
-using TradeApp.TradingSystem.TradingCore;
+using static TradeApp.TradingSystem.TradingCore;
 
 namespace TradeApp.Windows.DOM.Elements.Deals.Buttons.Crypto;
 
