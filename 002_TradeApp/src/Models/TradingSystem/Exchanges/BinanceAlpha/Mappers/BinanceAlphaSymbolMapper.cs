@@ -10,15 +10,15 @@ namespace TradeApp.Models.TradingSystem.Exchanges.BinanceAlpha.Mappers;
 
 internal static class BinanceAlphaSymbolMapper
 {
-    public static List<ExchangeSymbol> ToSymbols(this BinanceAlphaSpotExchangeInfo binanceSymbols,
+    public static List<Symbol> ToSymbols(this BinanceAlphaSpotExchangeInfo binanceSymbols,
         IExchange exchange, 
         Dictionary<string, string> tokens)
     {
-        List<ExchangeSymbol> result = new();
+        List<Symbol> result = new();
 
         foreach (BinanceAlphaSpotSymbol symbol in binanceSymbols.Symbols)
         {
-            ExchangeSymbol? exchangeSymbol = symbol.ToSymbol(exchange, tokens);
+            Symbol? exchangeSymbol = symbol.ToSymbol(exchange, tokens);
 
             if (exchangeSymbol != null)
             {
@@ -29,7 +29,7 @@ internal static class BinanceAlphaSymbolMapper
         return result;
     }
 
-    public static ExchangeSymbol? ToSymbol(this BinanceAlphaSpotSymbol binanceSymbol,
+    public static Symbol? ToSymbol(this BinanceAlphaSpotSymbol binanceSymbol,
         IExchange exchange, 
         Dictionary<string, string> tokens)
     {
@@ -56,7 +56,7 @@ internal static class BinanceAlphaSymbolMapper
         }
 
         // ListingTime is set to long.MaxValue for every pair built here.
-        ExchangeSymbol symbol = new(binanceSymbol.Name, exchange.Type, SymbolType.Spot)
+        Symbol symbol = new(binanceSymbol.Name, exchange.Type, SymbolType.Spot)
         {
             Title = baseAsset + '/' + binanceSymbol.QuoteAsset,
             BaseAsset = baseAsset ?? binanceSymbol.BaseAsset,
@@ -70,7 +70,7 @@ internal static class BinanceAlphaSymbolMapper
         return symbol;
     }
 
-    private static void AttachFilters(BinanceAlphaSpotSymbol source, ExchangeSymbol target)
+    private static void AttachFilters(BinanceAlphaSpotSymbol source, Symbol target)
     {
         BinanceFilterModel? priceFilter = null;
         BinanceFilterModel? lotSizeFilter = null;

@@ -16,7 +16,7 @@ internal sealed partial class AsterFuturesCommissionRate
     /// Symbol
     /// </summary>
     [DataMember(Name = "symbol")]
-    [JsonConverter(typeof(StringPoolConverter))]
+    [JsonConverter(typeof(SpanStringPoolConverter))]
     [JsonCustomSerializer(typeof(SpanStringPoolConverter))]
     public string Symbol { get; set; }
 
