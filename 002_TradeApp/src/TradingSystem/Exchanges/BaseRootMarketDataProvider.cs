@@ -17,6 +17,7 @@ using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Trading;
 using Braroro.Enums;
+using EnumsNET;
 
 namespace TradeApp.TradingSystem.Exchanges;
 

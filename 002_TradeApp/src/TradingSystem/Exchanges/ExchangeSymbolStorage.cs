@@ -278,9 +278,9 @@ namespace TradeApp.TradingSystem.Exchanges
                 foreach (var symbolHash in symbolHashes)
                 {
                     // A hash can remain in a group after its symbol is gone, so symbol may be null
-                    // here. Only Regular contracts are returned.
+                    // here. Only Perpetual (not Timed) contracts are returned.
                     _symbols.TryGetValue(symbolHash, out var symbol);
-                    if (symbol?.ContractType == ContractType.Regular)
+                    if (symbol?.ContractType == ContractType.Perpetual)
                     {
                         result.Add(symbol);
                     }

@@ -25,7 +25,7 @@ namespace TradeApp.Models.TradingSystem.Exchanges.Aster
         /// Collapses the exchange's order statuses into four terminal states; anything unlisted is
         /// logged and becomes None rather than throwing.
         /// </summary>
-        internal static OrderStatus ConvertOrderStatus(AsterOrderStatus asterStatus)
+        internal static OrderStatus ConvertOrderStatus(this AsterOrderStatus asterStatus)
         {
             switch (asterStatus)
             {
@@ -81,7 +81,7 @@ namespace TradeApp.Models.TradingSystem.Exchanges.Aster
         /// StopMarket.
         /// </summary>
         internal static Braroro.Enums.OrderType ConvertOrderType(
-            AsterFuturesOrderType asterType,
+            this AsterFuturesOrderType asterType,
             decimal orderQuantity)
         {
             if (asterType == AsterFuturesOrderType.STOP_MARKET)
@@ -116,7 +116,7 @@ namespace TradeApp.Models.TradingSystem.Exchanges.Aster
         /// Spot STOP is ambiguous: orders known to StrategicOrderHandler become StopLoss, and all
         /// others become StopLimit.
         /// </summary>
-        internal static Braroro.Enums.OrderType ConvertOrderType(AsterSpotOrderType asterType, string orderId)
+        internal static Braroro.Enums.OrderType ConvertOrderType(this AsterSpotOrderType asterType, string orderId)
         {
             if (asterType == AsterSpotOrderType.STOP)
             {
@@ -136,7 +136,7 @@ namespace TradeApp.Models.TradingSystem.Exchanges.Aster
             return side == Braroro.Enums.OrderSide.Buy ? AsterOrderSide.BUY : AsterOrderSide.SELL;
         }
 
-        internal static Braroro.Enums.OrderSide ConvertOrderSide(AsterOrderSide side)
+        internal static Braroro.Enums.OrderSide ConvertOrderSide(this AsterOrderSide side)
         {
             return side == AsterOrderSide.BUY ? Braroro.Enums.OrderSide.Buy : Braroro.Enums.OrderSide.Sell;
         }
@@ -210,7 +210,7 @@ namespace TradeApp.Models.TradingSystem.Exchanges.Aster
         /// <summary>
         /// Any exchange value other than FOK, GTX or IOC becomes GTC, including unknown ones.
         /// </summary>
-        internal static TradingSystem.Enums.TimeInForce ConvertTimeInForce(AsterTimeInForce exchangeTimeInForce)
+        internal static TradingSystem.Enums.TimeInForce ConvertTimeInForce(this AsterTimeInForce exchangeTimeInForce)
         {
             return exchangeTimeInForce switch
             {

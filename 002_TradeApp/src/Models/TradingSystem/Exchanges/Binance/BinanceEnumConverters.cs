@@ -2,7 +2,6 @@ using static TradeApp.Core.ProgramCore;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.Enums;
 using Braroro.Enums;
-using TradingSystemStatic = TradeApp.TradingSystem.TradingCore.TradingSystem;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.Binance;
 
@@ -115,7 +114,7 @@ internal static class BinanceEnumConverters
         // registry decides which one it is.
         if (binanceType == BinanceSpotOrderType.STOP_LOSS_LIMIT)
         {
-            if (TradingSystemStatic.StrategicOrderHandler.IsStrategicOrder(orderId, true))
+            if (TradeApp.TradingSystem.TradingCore.TradingSystem.StrategicOrderHandler.IsStrategicOrder(orderId, true))
                 return OrderType.StopLoss;
             else
                 return OrderType.StopLimit;

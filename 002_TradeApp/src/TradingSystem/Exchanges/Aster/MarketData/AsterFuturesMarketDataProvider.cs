@@ -1506,7 +1506,7 @@ internal sealed class AsterFuturesMarketDataProvider : IMarketDataProvider, IAsy
                 _combinedWebsockets.Add(combinedWs);
             }
 
-            foreach (var type in subscriptionParams.Type.GetUniqueFlags())
+            foreach (var type in EnumExtension.GetUniqueFlags(subscriptionParams.Type))
             {
                 // Stream types already on the socket are skipped, so resubscribing the same flags
                 // sends nothing new.
@@ -1552,7 +1552,7 @@ internal sealed class AsterFuturesMarketDataProvider : IMarketDataProvider, IAsy
             return false;
         }
 
-        var types = subscriptionParams.Type.GetUniqueFlags().ToList();
+        var types = EnumExtension.GetUniqueFlags(subscriptionParams.Type).ToList();
         foreach (var type in types)
         {
             if (!ws.IsUnsubscribed(type))

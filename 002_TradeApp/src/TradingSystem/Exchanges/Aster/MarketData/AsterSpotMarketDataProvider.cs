@@ -1031,7 +1031,7 @@ internal sealed class AsterSpotMarketDataProvider : IMarketDataProvider, IAsyncD
 
 			// Stream types that are already subscribed are skipped, so repeated calls add no
 			// duplicate streams.
-			foreach (SubscriptionType subscriptionType in subscriptionParams.Type.GetUniqueFlags())
+			foreach (SubscriptionType subscriptionType in EnumExtension.GetUniqueFlags(subscriptionParams.Type))
 			{
 				if (socketWrapper.IsSubscribed(subscriptionType)) continue;
 
@@ -1069,7 +1069,7 @@ internal sealed class AsterSpotMarketDataProvider : IMarketDataProvider, IAsyncD
 				return false;
 			}
 
-			foreach (SubscriptionType subscriptionType in subscriptionParams.Type.GetUniqueFlags())
+			foreach (SubscriptionType subscriptionType in EnumExtension.GetUniqueFlags(subscriptionParams.Type))
 			{
 				if (!socketWrapper.IsUnsubscribed(subscriptionType)) continue;
 

@@ -1751,7 +1751,7 @@ internal sealed class BinanceFutureMarketDataProvider : IMarketDataProvider, IAs
         lock (this.lockObject)
         {
             var symbolHashCode = symbol.GetHashCode();
-            var singleEvents = subscriptionParams.Type.GetUniqueFlags();
+            var singleEvents = EnumExtension.GetUniqueFlags(subscriptionParams.Type);
 
             CombinedWebSocketWrapper? wrapper = null;
             var useExperimentalDom = TradingCore.ExchangeStorage.GetDOMConfig(this.Exchange.Type)
@@ -1819,7 +1819,7 @@ internal sealed class BinanceFutureMarketDataProvider : IMarketDataProvider, IAs
         lock (this.lockObject)
         {
             var symbolHashCode = symbol.GetHashCode();
-            var singleEvents = subscriptionParams.Type.GetUniqueFlags();
+            var singleEvents = EnumExtension.GetUniqueFlags(subscriptionParams.Type);
             var useExperimentalDom =
                 TradingCore.ExchangeStorage.GetDOMConfig(this.Exchange.Type).IsExperimentalDom;
 

@@ -11,6 +11,7 @@ using SpanJson;
 using Braroro;
 using Braroro.Enums;
 using Braroro.Utils;
+using EnumsNET;
 using TradeApp.Core;
 using TradeApp.Core.Configuration.Contexts;
 using static TradeApp.Core.ProgramCore;
@@ -1280,7 +1281,7 @@ internal sealed class BinanceSpotMarketDataProvider : IMarketDataProvider, IAsyn
 
             // Each flag in the request becomes its own SUBSCRIBE; flags already on the socket are
             // skipped.
-            foreach (var subscriptionType in subscriptionParams.Type.GetUniqueFlags())
+            foreach (var subscriptionType in EnumExtension.GetUniqueFlags(subscriptionParams.Type))
             {
                 // socket is already subscribed
                 if (searchSocket.IsSubscribed(subscriptionType))
@@ -1338,7 +1339,7 @@ internal sealed class BinanceSpotMarketDataProvider : IMarketDataProvider, IAsyn
             }
 
             // search subscription
-            foreach (var subscriptionType in subscriptionParams.Type.GetUniqueFlags())
+            foreach (var subscriptionType in EnumExtension.GetUniqueFlags(subscriptionParams.Type))
             {
                 // IsUnsubscribed is used as a test-and-mark, so a flag that is not subscribed or
                 // already removed gets no request.

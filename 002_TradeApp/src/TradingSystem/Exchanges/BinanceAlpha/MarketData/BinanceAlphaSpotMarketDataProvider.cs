@@ -785,7 +785,7 @@ internal sealed class BinanceAlphaSpotMarketDataProvider : IMarketDataProvider, 
 
             // One SUBSCRIBE is sent per flag not yet on this symbol's socket. A new socket sends
             // them as its initial requests on connect.
-            foreach (var subscriptionType in subscriptionParams.Type.GetUniqueFlags())
+            foreach (var subscriptionType in EnumExtension.GetUniqueFlags(subscriptionParams.Type))
             {
                 if (ws.IsSubscribed(subscriptionType)) continue;
 
@@ -822,7 +822,7 @@ internal sealed class BinanceAlphaSpotMarketDataProvider : IMarketDataProvider, 
                 return false;
             }
 
-            foreach (var subscriptionType in subscriptionParams.Type.GetUniqueFlags())
+            foreach (var subscriptionType in EnumExtension.GetUniqueFlags(subscriptionParams.Type))
             {
                 if (!ws.IsUnsubscribed(subscriptionType)) continue;
 

@@ -71,9 +71,9 @@ namespace TradeApp.Models.TradingSystem.Exchanges.Aster.Mappers
                 return null;
             }
 
-            // Perpetual or untyped contracts become Bidirectional; every other contract type
-            // becomes Unidirectional.
-            var contractType = (asterSymbol.ContractType == null || asterSymbol.ContractType == (AsterContractType.PERPETUAL)) ? ContractType.Bidirectional : ContractType.Unidirectional;
+            // Perpetual or untyped contracts become Perpetual; every other contract type
+            // becomes Timed.
+            var contractType = (asterSymbol.ContractType == null || asterSymbol.ContractType == (AsterContractType.PERPETUAL)) ? ContractType.Perpetual : ContractType.Timed;
 
             Symbol result = new Symbol(asterSymbol.Name, exchange.Type, SymbolType.Future)
             {

@@ -1,8 +1,6 @@
 using System.Runtime.CompilerServices;
 using System.Runtime.Serialization;
 using TradeApp.Models.TradingSystem.Exchanges.Aster.Socket.Spot;
-using DataMember = System.Runtime.Serialization.DataMemberAttribute;
-using IgnoreDataMember = System.Runtime.Serialization.IgnoreDataMemberAttribute;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.Aster.Socket;
 

@@ -1,6 +1,4 @@
 using System.Runtime.Serialization;
-using DataMember = System.Runtime.Serialization.DataMemberAttribute;
-using IgnoreDataMember = System.Runtime.Serialization.IgnoreDataMemberAttribute;
 using Braroro.JSON;
 using SpanJson;
 

@@ -1,5 +1,4 @@
 using System.Runtime.Serialization;
-using DataMember = System.Runtime.Serialization.DataMemberAttribute;
 using Braroro.JSON;
 using SpanJson;
 using Braroro;

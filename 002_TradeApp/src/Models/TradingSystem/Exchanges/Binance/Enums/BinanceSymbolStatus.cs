@@ -20,5 +20,6 @@ public enum BinanceSymbolStatus
     PRE_SETTLE = 12,
     SETTLING = 13,
     TRADING_CANCEL_ONLY = 14,
-    CANCEL_ONLY = 15
+    CANCEL_ONLY = 15,
+    DELIVERED = 16
 }

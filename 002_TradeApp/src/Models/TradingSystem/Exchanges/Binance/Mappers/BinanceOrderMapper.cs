@@ -59,7 +59,7 @@ internal static class BinanceOrderMapper
             return null;
         }
 
-        var order = new Order(binanceAlgoOrder.ClientOrderId, symbol, OrderType.Invalid, binanceAlgoOrder.Side == TradeApp.Models.TradingSystem.Exchanges.Binance.Enums.BinanceFuturesOrderSide.SELL ? OrderSide.Sell : OrderSide.Buy, binanceAlgoOrder.CreateTime)
+        var order = new Order(binanceAlgoOrder.ClientOrderId, symbol, OrderType.Invalid, binanceAlgoOrder.Side == TradeApp.Models.TradingSystem.Exchanges.Binance.Enums.BinanceOrderSide.SELL ? OrderSide.Sell : OrderSide.Buy, binanceAlgoOrder.CreateTime)
         {
             ExchangeOrderID = binanceAlgoOrder.Id.ToString(System.Globalization.CultureInfo.InvariantCulture),
             IsPositionClose = binanceAlgoOrder.ClosePosition,
@@ -95,7 +95,7 @@ internal static class BinanceOrderMapper
             return null;
         }
 
-        var order = new Order(binanceOrder.ClientOrderId, symbol, OrderType.Invalid, binanceOrder.Side == TradeApp.Models.TradingSystem.Exchanges.Binance.Enums.BinanceFuturesOrderSide.SELL ? OrderSide.Sell : OrderSide.Buy, binanceOrder.CreateTime)
+        var order = new Order(binanceOrder.ClientOrderId, symbol, OrderType.Invalid, binanceOrder.Side == TradeApp.Models.TradingSystem.Exchanges.Binance.Enums.BinanceOrderSide.SELL ? OrderSide.Sell : OrderSide.Buy, binanceOrder.CreateTime)
         {
             ExchangeOrderID = binanceOrder.Id.ToString(System.Globalization.CultureInfo.InvariantCulture),
             ExecutedQuantity = binanceOrder.LastFilledQuantity,

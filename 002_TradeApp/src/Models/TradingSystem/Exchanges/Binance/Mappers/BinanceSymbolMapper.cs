@@ -84,7 +84,7 @@ internal static class BinanceSymbolMapper
         }
         
         // A null contract type is treated as perpetual, matching the filter in ToSymbols.
-        var contractType = binanceSymbol.ContractType is null or BinanceContractType.PERPETUAL or BinanceContractType.PERPETUAL_DELIVERING or BinanceContractType.TRADIFI_PERPETUAL ? ContractType.Perpetual : ContractType.Dated;
+        var contractType = binanceSymbol.ContractType is null or BinanceContractType.PERPETUAL or BinanceContractType.PERPETUAL_DELIVERING or BinanceContractType.TRADIFI_PERPETUAL ? ContractType.Perpetual : ContractType.Timed;
 
         var symbol = new Symbol(binanceSymbol.Name, exchange.Type, SymbolType.Future)
         {

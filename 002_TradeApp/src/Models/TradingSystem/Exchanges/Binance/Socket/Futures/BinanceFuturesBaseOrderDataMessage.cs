@@ -22,7 +22,7 @@ internal abstract record BinanceFuturesBaseOrderDataMessage : BinanceSocketMessa
         = string.Empty;
     
     public virtual BinanceOrderSide Side { get; set; }
-        = BinanceOrderSide.Unknown;
+        = default;
     
     /// <summary>
     /// Type, TimeInForce and Status are read from JSON strings by a string-to-enum converter, not
@@ -30,11 +30,11 @@ internal abstract record BinanceFuturesBaseOrderDataMessage : BinanceSocketMessa
     /// </summary>
     [JsonCustomSerializerAttribute(typeof(SpanEnumFromStringConverter<BinanceFuturesOrderType>))]
     public virtual BinanceFuturesOrderType Type { get; set; }
-        = BinanceFuturesOrderType.None;
+        = BinanceFuturesOrderType.UNKNOWN;
     
     [JsonCustomSerializerAttribute(typeof(SpanEnumFromStringConverter<BinanceTimeInForce>))]
     public virtual BinanceTimeInForce TimeInForce { get; set; }
-        = BinanceTimeInForce.None;
+        = BinanceTimeInForce.Unknown;
     
     /// <summary>
     /// Quantity, Price, StopPrice, OrderId and Fee default to zero, so a missing field cannot be
@@ -51,7 +51,7 @@ internal abstract record BinanceFuturesBaseOrderDataMessage : BinanceSocketMessa
     
     [JsonCustomSerializerAttribute(typeof(SpanEnumFromStringConverter<BinanceOrderStatus>))]
     public virtual BinanceOrderStatus Status { get; set; }
-        = BinanceOrderStatus.None;
+        = BinanceOrderStatus.Unknown;
     
     public virtual long OrderId { get; set; }
         = 0;
