@@ -273,10 +273,9 @@ internal abstract class BaseExchangeLifecycle : IDisposable
             if (banned != null && banned > DateTime.UtcNow)
                 return;
 
-            // forceRotten is the inverse of IsRotten: a healthy endpoint is pinged with
-            // forceRotten true and a rotten one with false, so the flag's effect lives in
-            // PingAsync.
-            var responseMs = await client.PingAsync(forceRotten: !client.IsRotten).ConfigureAwait(false);
+            // isLoggable is the inverse of IsRotten: a healthy endpoint is pinged with logging and
+            // a rotten one without, so the flag's effect lives in PingAsync.
+            var responseMs = await client.PingAsync(isLoggable: !client.IsRotten).ConfigureAwait(false);
 
             // Uses the same Lock object as the EnterScope calls, so the check and the timestamp
             // update cannot interleave with Attach or Detach.

@@ -21,8 +21,8 @@ internal sealed class CombinedWebSocketWrapper : BaseWebSocketWrapper
     private readonly PeriodicSocketSubscriptionArgs? _periodicSubscription;
     private readonly int _ownerHash;
 
-    public CombinedWebSocketWrapper(int ownerHash, Func<Task<string>> getLoginRequest,
-        PeriodicSocketSubscriptionArgs? periodicSubscription)
+    public CombinedWebSocketWrapper(int ownerHash, Func<Task<string>>? getLoginRequest = null,
+        PeriodicSocketSubscriptionArgs? periodicSubscription = null)
     {
         _ownerHash = ownerHash;
         _getLoginRequest = getLoginRequest;

@@ -369,7 +369,7 @@ namespace TradeApp.TradingSystem.Exchanges
         }
 
         /// <summary>
-        /// Symbols missing from the new array are removed only in AddCollection mode, and only when
+        /// Symbols missing from the new array are removed only in Snapshot mode, and only when
         /// the stored count of this type exceeds the incoming count. Except relies on Symbol
         /// equality.
         /// </summary>
@@ -381,7 +381,7 @@ namespace TradeApp.TradingSystem.Exchanges
             }
 
             var oldSymbols = GetSymbols(type, onlyActive: false);
-            if (insertMode == SymbolsStorageInsertMode.AddCollection
+            if (insertMode == SymbolsStorageInsertMode.Snapshot
                 && (oldSymbols.Count > symbols.Length))
             {
                 var unused = oldSymbols.Except(symbols);

@@ -309,7 +309,7 @@ internal sealed class ExchangeWebSocket : IAsyncDisposable
     /// </summary>
     /// <param name="getLoginRequest"> Login subscription request </param>
     /// <param name="periodicSubscription"> Periodic subscription request </param>
-    public void AttachSubscriptionArgs(Func<Task<string>> getLoginRequest, PeriodicSocketSubscriptionArgs? periodicSubscription)
+    public void AttachSubscriptionArgs(Func<Task<string>>? getLoginRequest, PeriodicSocketSubscriptionArgs? periodicSubscription)
     {
         _getLoginRequest = getLoginRequest;
         _periodicSubscription = periodicSubscription;

@@ -16,7 +16,7 @@ internal sealed class ListingWebSocketWrapper : BaseWebSocketWrapper
     /// Делегат который предоставляет JSON-строку с параметрами авторизации (LOGIN).<br/>
     /// Если не поддерживается - null.
     /// </summary>
-    private readonly Func<Task<string>> getLoginRequest;
+    private readonly Func<Task<string>>? getLoginRequest;
     /// <summary>
     /// Экземпляр класса аргументов для периодической подписки асинхронного WS-я,
     /// который используется для активации/деактивации таймера подписки
@@ -30,7 +30,7 @@ internal sealed class ListingWebSocketWrapper : BaseWebSocketWrapper
     /// Объект для синхронизации
     /// </summary>
     private readonly Lock lockObject = new(); 
-    public ListingWebSocketWrapper(Func<Task<string>> getLoginRequest, PeriodicSocketSubscriptionArgs? periodicSubscription)
+    public ListingWebSocketWrapper(Func<Task<string>>? getLoginRequest = null, PeriodicSocketSubscriptionArgs? periodicSubscription = null)
     {
         // May be null when login is not supported, as the field's summary states.
         this.getLoginRequest = getLoginRequest;

@@ -3,7 +3,7 @@ using TradeApp.Models.TradingSystem;
 
 namespace TradeApp.TradingSystem.Exchanges;
 
-internal sealed class WatchlistWebSocketWrapper(Func<Task<string>> getLoginRequest, PeriodicSocketSubscriptionArgs? periodicSubscription) : BaseWebSocketWrapper
+internal sealed class WatchlistWebSocketWrapper(Func<Task<string>>? getLoginRequest = null, PeriodicSocketSubscriptionArgs? periodicSubscription = null) : BaseWebSocketWrapper
 {
     private readonly Lock _lock = new();
     /// <summary>
@@ -12,7 +12,7 @@ internal sealed class WatchlistWebSocketWrapper(Func<Task<string>> getLoginReque
     /// </summary>
     private readonly Dictionary<int, int> _usageCounterPerSymbol = new();
 
-    private readonly Func<Task<string>> _getLoginRequest = getLoginRequest;
+    private readonly Func<Task<string>>? _getLoginRequest = getLoginRequest;
     private readonly PeriodicSocketSubscriptionArgs? _periodicSubscription = periodicSubscription;
 
     internal int SubscriptionsCount

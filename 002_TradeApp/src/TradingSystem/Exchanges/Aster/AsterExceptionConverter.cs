@@ -134,10 +134,10 @@ internal sealed class AsterExceptionConverter : IExchangeExceptionConverter {
             case -4164: // minNotional filter violated. Try to build the notification from order data first.
                 if (order != null) {
                     AppRestExceptionInfo? exceptionInfo1 = null;
-                    var minNotionalNotification = TradingCore.ExchangeUserConnectionStorage[order.ExchangeConnectionID]?.GetMinNotionalNotification(order, ref exceptionInfo1);
+                    var minNotionalNotification1 = TradingCore.ExchangeUserConnectionStorage[order.ExchangeConnectionID]?.GetMinNotionalNotification(order, ref exceptionInfo1);
 
-                    if (minNotionalNotification != null) {
-                        return minNotionalNotification;
+                    if (minNotionalNotification1 != null) {
+                        return minNotionalNotification1;
                     }
                 }
                 // Reuses the price-filter parser, since the notional message also carries its

@@ -284,7 +284,7 @@ namespace TradeApp.TradingSystem.Exchanges.Aster
 
 		public List<RelatedSymbolsException> RelatedSymbolsExceptions => relatedSymbolsExceptions;
 		public Dictionary<string, string> GroupSymbolsExceptions => groupSymbolsExceptions;
-		public AppNotification HedgeModeNotification => AppNotification.ExchangeHedgeModeEnabled;
+		public AppNotification? HedgeModeNotification => AppNotification.ExchangeHedgeModeEnabled;
 
 		public ExchangeProxy? Proxy
 		{

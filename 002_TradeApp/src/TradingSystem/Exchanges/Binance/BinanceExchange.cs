@@ -167,7 +167,7 @@ internal class BinanceExchange<T> : IExchange, IAsyncDisposable, IBusSender
   public bool IsDisabled { get => _isDisabled; set => _isDisabled = value; }
   public List<RelatedSymbolsException> RelatedSymbolsExceptions => _relatedSymbolsExceptions;
   public Dictionary<string, string> GroupSymbolsExceptions => _groupSymbolsExceptions;
-  public AppNotification HedgeModeNotification => AppNotification.ExchangeHedgeModeEnabled;
+  public AppNotification? HedgeModeNotification => AppNotification.ExchangeHedgeModeEnabled;
   public ExchangeProxy? Proxy
   {
     get => _proxy;

@@ -92,6 +92,19 @@ internal sealed partial class BinanceRateLimiterCoordinator : RestRateLimiterCoo
     private DateTimeOffset _sharedBackoffUntilUtc;
 
     /// <summary>
+    /// A null clock means the system clock. Orders get a limiter that waits for a server limit
+    /// before it throttles anything.
+    /// </summary>
+    internal BinanceRateLimiterCoordinator(TimeProvider? clock, int spotIpLimit, int futuresIpLimit)
+        : base(null, CreateLimiter)
+    {
+        _clock = clock ?? TimeProvider.System;
+        _spotIp = new IPMinuteBucket(spotIpLimit);
+        _futuresIp = new IPMinuteBucket(futuresIpLimit);
+        _disabledOrderLimiter = CreateLimiter(default);
+    }
+
+    /// <summary>
     /// Returns the documented IP weight for a Binance REST request URI.
     /// </summary>
     public static int GetWeight(string requestUri) => GetWeight(requestUri, null);

@@ -6,6 +6,7 @@ using SpanJson;
 using TradeApp.Models.Exceptions;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
+using TradeApp.Models.TradingSystem.Exchanges.Binance.REST;
 using TradeApp.TradingSystem.Exchanges.RateLimiting;
 using TradeApp.TradingSystem.Interfaces;
 using Braroro.Enums;
@@ -134,7 +135,7 @@ internal sealed partial class BinanceRestService : IRestService, IDisposable
         else
         {
             // Build query string
-            StringBuilder sb = HttpUtility.BuildQueryString(query, destroy: false, allowSeparators: true);
+            StringBuilder sb = HttpUtility.BuildQueryString(query!, false, true);
             // An empty dictionary adds no "?" so the URI stays bare.
             if (sb.Length > 0) requestUri += "?" + sb;
             rateLimitContext = await AcquireRateLimitAsync(requestUri, httpMethod, token).ConfigureAwait(false);
@@ -178,9 +179,8 @@ internal sealed partial class BinanceRestService : IRestService, IDisposable
         }
 
         StringBuilder sb = new();
-        // With destroy set, the builder may consume the query dictionary, so it must not be read
-        // again after this line.
-        if (query is not null) sb = HttpUtility.BuildQueryString(query, destroy: true, allowSeparators: true);
+        // Parameters keep the caller's insertion order, so the signed text matches the sent query.
+        if (query is not null) sb = HttpUtility.BuildQueryString(query!, false, true);
 
         // The signature covers exactly the query string built so far, so the signature parameter
         // must come last and must not be part of the signed text.
@@ -214,6 +214,65 @@ internal sealed partial class BinanceRestService : IRestService, IDisposable
 
     #endregion
     #region Private member
+
+    /// <summary>
+    /// Sends the request with the API key header. Every reply is reported to the rate-limit
+    /// coordinator; a failed one is thrown as <see cref="DefaultRestException"/> with the exchange's
+    /// error code and message when the body carries them.
+    /// </summary>
+    private async Task<T> SendRequestAsync<T>(string requestUri, HttpMethod httpMethod,
+        RateLimitRequestContext<EndpointSlidingWindowLimiter> rateLimitContext, CancellationToken token, object? content = null)
+    {
+        using HttpRequestMessage request = new(httpMethod, _baseUrl + requestUri);
+        if (!string.IsNullOrEmpty(_apiKey))
+            request.Headers.Add("X-MBX-APIKEY", _apiKey);
+        if (content != null)
+            request.Content = new StringContent(JsonSerializer.Generic.Utf16.Serialize(content), Encoding.UTF8, "application/json");
+
+        HttpResponseMessage res = await _httpClient.SendAsync(request, token).ConfigureAwait(false);
+        using HttpContent resContent = res.Content;
+        byte[] jsonBytes = await resContent.ReadAsByteArrayAsync(token).ConfigureAwait(false);
+        if (res.IsSuccessStatusCode)
+        {
+            _rateLimitCoordinator.UpdateFromHeaders(rateLimitContext, res.Headers);
+            try
+            {
+                return typeof(T) == typeof(string)
+                    ? (T)(object)Encoding.UTF8.GetString(jsonBytes)
+                    : JsonSerializer.Generic.Utf8.Deserialize<T>(jsonBytes);
+            }
+            catch (Exception e) when (e is InvalidOperationException or JsonParserException or InvalidCastException)
+            {
+                throw new DefaultRestException($"Failed to map response from {requestUri}", e)
+                {
+                    StatusCode = (int)res.StatusCode,
+                    Headers = res.Headers.ToDictionary(h => h.Key, h => h.Value, StringComparer.Ordinal),
+                    Data = { { "ResponseContent", Encoding.UTF8.GetString(jsonBytes) } }
+                };
+            }
+        }
+
+        string body = Encoding.UTF8.GetString(jsonBytes);
+        DefaultRestException exception = new(body);
+        int? apiExceptionCode = null;
+        if (!string.IsNullOrWhiteSpace(body))
+        {
+            try
+            {
+                exception.ApiException = JsonSerializer.Generic.Utf8.Deserialize<BinanceAPIException>(jsonBytes);
+                apiExceptionCode = exception.ApiException?.Code;
+            }
+            catch (JsonParserException)
+            {
+                // A body that is not the exchange's error object (an HTML page) stays the message.
+            }
+        }
+
+        _rateLimitCoordinator.ProcessResponse(rateLimitContext, res.StatusCode, res.Headers, body, apiExceptionCode);
+        exception.StatusCode = (int)res.StatusCode;
+        exception.Headers = res.Headers.ToDictionary(h => h.Key, h => h.Value, StringComparer.Ordinal);
+        throw exception;
+    }
 
     /// <summary>
     /// Represents the HTTP client used for sending requests to the Binance API.

@@ -184,7 +184,7 @@ internal sealed class BinanceAlphaExchange<T> : IExchange where T : class, IUser
     private readonly List<RelatedSymbolsException> _RelatedSymbolsExceptions = [];
     public List<RelatedSymbolsException> RelatedSymbolsExceptions => _RelatedSymbolsExceptions;
 
-    public AppNotification HedgeModeNotification { get; } = AppNotification.ExchangeHedgeModeEnabled;
+    public AppNotification? HedgeModeNotification { get; } = AppNotification.ExchangeHedgeModeEnabled;
 
     private ExchangeProxy? _Proxy = null;
     private ProxyType _ProxyType = ProxyType.None;

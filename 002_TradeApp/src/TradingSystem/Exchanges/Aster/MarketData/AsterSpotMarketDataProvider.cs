@@ -1228,7 +1228,7 @@ internal sealed class AsterSpotMarketDataProvider : IMarketDataProvider, IAsyncD
 						// Fast UI updates after warmup (300ms throttle)
 						if (now - symbol.LastPingUIUpdate >= 300)
 						{
-							PingHandler.SendMarketPing(symbol);
+							TradingCore.TradingSystem.PingHandler.SendMarketPing(symbol);
 							symbol.LastPingUIUpdate = now;
 						}
 					}

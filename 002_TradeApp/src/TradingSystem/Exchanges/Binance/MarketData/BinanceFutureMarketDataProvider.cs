@@ -23,6 +23,7 @@ using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Trading;
 using Braroro.Enums;
 using Braroro.Utils;
+using RestFuturesOrderBook = TradeApp.Models.TradingSystem.Exchanges.Binance.REST.Futures.BinanceFuturesOrderBook;
 
 namespace TradeApp.TradingSystem.Exchanges.Binance.MarketData;
 
@@ -1159,7 +1160,7 @@ internal sealed class BinanceFutureMarketDataProvider : IMarketDataProvider, IAs
     /// </summary>
     /// <param name="symbol">Символ (например, BTCUSDT).</param>
     /// <returns>Объект BinanceFuturesOrderBook при успехе; null при ошибке.</returns>
-    private async Task<BinanceFuturesOrderBook?> GetOrderBookSnapshotAsync(Symbol symbol)
+    private async Task<RestFuturesOrderBook?> GetOrderBookSnapshotAsync(Symbol symbol)
     {
         if (this._restService?.IsDisposed ?? true)
         {
@@ -1180,7 +1181,7 @@ internal sealed class BinanceFutureMarketDataProvider : IMarketDataProvider, IAs
             };
 
             using var timeoutCts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
-            var response = await this._restService.SendPublicAsync<BinanceFuturesOrderBook>(
+            var response = await this._restService.SendPublicAsync<RestFuturesOrderBook>(
                     "/fapi/v1/depth",
                     HttpMethod.Get,
                     timeoutCts.Token,

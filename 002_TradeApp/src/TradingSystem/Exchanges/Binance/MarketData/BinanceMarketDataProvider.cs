@@ -17,7 +17,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.MarketData;
 internal sealed class BinanceMarketDataProvider(
     MarketDataProviderType type,
     IExchange exchange,
-    ExchangeCredential credential,
+    ExchangeCredential? credential = null,
     HttpMessageHandler? handler = null)
     : BaseRootMarketDataProvider(type, exchange, credential, handler)
 {

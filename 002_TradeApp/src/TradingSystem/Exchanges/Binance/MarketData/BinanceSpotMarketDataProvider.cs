@@ -31,6 +31,7 @@ using TradeApp.TradingSystem;
 using TradeApp.TradingSystem.Exchanges;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Trading;
+using RestSpotOrderBook = TradeApp.Models.TradingSystem.Exchanges.Binance.REST.Spot.BinanceSpotOrderBook;
 
 namespace TradeApp.TradingSystem.Exchanges.Binance.MarketData;
 
@@ -1375,7 +1376,7 @@ internal sealed class BinanceSpotMarketDataProvider : IMarketDataProvider, IAsyn
     }
 
     // request OrderBook
-    private async Task<BinanceSpotOrderBook?> RequestOrderBookSnapshotAsync(Symbol symbol)
+    private async Task<RestSpotOrderBook?> RequestOrderBookSnapshotAsync(Symbol symbol)
     {
         if (restApiService is null || restApiService.IsDisposed)
         {
@@ -1386,8 +1387,8 @@ internal sealed class BinanceSpotMarketDataProvider : IMarketDataProvider, IAsyn
         {
             var depthInfo = GetDomDepthInfo(symbol);
 
-            // The Lv2 depth type asks for 500 levels and every other type asks for 1000.
-            var limit = depthInfo!.DepthType == BinanceDomDepthType.Lv2 ? 500 : 1000;
+            // The FiveHundred depth type asks for 500 levels and every other type asks for 1000.
+            var limit = depthInfo!.DepthType == BinanceDomDepthType.FiveHundred ? 500 : 1000;
             var parameters = new Dictionary<string, object>(2, StringComparer.Ordinal)
             {
                 { "symbol", symbol.Name },
@@ -1395,7 +1396,7 @@ internal sealed class BinanceSpotMarketDataProvider : IMarketDataProvider, IAsyn
             };
 
             using var cancellationTokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(15));
-            var response = await restApiService.SendPublicAsync<BinanceSpotOrderBook>("/api/v3/depth",
+            var response = await restApiService.SendPublicAsync<RestSpotOrderBook>("/api/v3/depth",
                 HttpMethod.Get, cancellationTokenSource.Token, parameters).ConfigureAwait(false);
             IsBanned = false;
 

@@ -23,7 +23,7 @@ namespace TradeApp.TradingSystem.Exchanges.BinanceAlpha.MarketData;
 /// </summary>
 internal sealed class BinanceAlphaMarketDataProvider : BaseRootMarketDataProvider
 {
-    public BinanceAlphaMarketDataProvider(MarketDataProviderType type, IExchange exchange, ExchangeCredential credential, HttpMessageHandler? handler = null) : base(type, exchange, credential, handler) { }
+    public BinanceAlphaMarketDataProvider(MarketDataProviderType type, IExchange exchange, ExchangeCredential? credential = null, HttpMessageHandler? handler = null) : base(type, exchange, credential, handler) { }
 
     public override void SubscribeWatchlist(Symbol[] symbols, bool includeFundingRate = true, bool includeMarkPrice = false)
     {

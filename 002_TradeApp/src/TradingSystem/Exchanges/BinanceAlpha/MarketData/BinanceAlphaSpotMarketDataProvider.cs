@@ -339,7 +339,7 @@ internal sealed class BinanceAlphaSpotMarketDataProvider : IMarketDataProvider, 
 
             // Each symbol is copied and initialized with this provider before it is stored, rather
             // than stored as received.
-            var newSymbol = new Symbol(symbol.Name, Exchange.Type, symbol.Type);
+            var newSymbol = new TradingSymbol(symbol.Name, Exchange.Type, symbol.Type);
             symbol.Map(newSymbol);
             newSymbol.Initialize(this);
             symbols[index++] = newSymbol;
@@ -443,7 +443,7 @@ internal sealed class BinanceAlphaSpotMarketDataProvider : IMarketDataProvider, 
 
         UnsubscribeListing(symbol);
 
-        var symbol2 = new Symbol(symbol.Name, symbol.Exchange, symbol.Type);
+        var symbol2 = new TradingSymbol(symbol.Name, symbol.Exchange, symbol.Type);
         symbol.Map(symbol2);
         symbol2.Status = TradeStatus.Trading;
         Storage.AddRange([symbol2], SymbolType.Spot, SymbolsStorageInsertMode.Modify);
