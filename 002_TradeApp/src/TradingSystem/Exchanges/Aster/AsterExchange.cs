@@ -429,7 +429,7 @@ namespace TradeApp.TradingSystem.Exchanges.Aster
 			{
 				// This waits for any connect or disconnect in progress, so that ShortStatus
 				// reflects a settled state.
-				await MarketDataProvider.InProgressDelay().ConfigureAwait(false);
+				await BaseRootMarketDataProvider.InProgressDelay(MarketDataProvider).ConfigureAwait(false);
 				switch (MarketDataProvider.ShortStatus)
 				{
 					case ExchangeStatus.Disconnected:

@@ -1,4 +1,5 @@
 using Braroro.Enums;
+using Braroro.Utils;
 namespace TradeApp.TradingSystem.Exchanges.Binance;
 
 using Models.Notification;

@@ -39,7 +39,7 @@ internal class BinanceExchange<T> : IExchange, IAsyncDisposable, IBusSender
   private ExchangeStatus _status = ExchangeStatus.Disconnected;
   private IExchangeUserConnection? _defaultExchangeUserConnection;
   private ExchangeProxy? _proxy;
-  private ProxyType _proxyType = ProxyType.NoProxy;
+  private ProxyType _proxyType = default;
   private bool _isConnectSpot, _isConnectFutures;
 
   private readonly BaseExchangeLifecycle _lifecycle;
@@ -395,7 +395,7 @@ internal class BinanceExchange<T> : IExchange, IAsyncDisposable, IBusSender
     if (MarketDataProvider.IsEnabled)
     {
       // Waits for any in-progress operation, so the status checked below has settled.
-      await MarketDataProvider.InProgressDelay().ConfigureAwait(false);
+      await BaseRootMarketDataProvider.InProgressDelay(MarketDataProvider).ConfigureAwait(false);
 
       switch (MarketDataProvider.ShortStatus)
       {

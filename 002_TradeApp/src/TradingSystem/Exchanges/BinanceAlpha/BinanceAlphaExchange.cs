@@ -187,8 +187,8 @@ internal sealed class BinanceAlphaExchange<T> : IExchange where T : class, IUser
     public AppNotification? HedgeModeNotification { get; } = AppNotification.ExchangeHedgeModeEnabled;
 
     private ExchangeProxy? _Proxy = null;
-    private ProxyType _ProxyType = ProxyType.None;
-    private ServerType _ServerType = ServerType.Base;
+    private ProxyType _ProxyType = default;
+    private ServerType _ServerType = ServerType.Default;
     private bool _IsConnectSpot = false;
     private bool _IsConnectFutures = false;
 
@@ -388,7 +388,7 @@ internal sealed class BinanceAlphaExchange<T> : IExchange where T : class, IUser
         var result = true;
         // Waits out any connect or disconnect already in progress before checking status, so two
         // calls do not both start a connection.
-        await MarketDataProvider.InProgressDelay().ConfigureAwait(false);
+        await BaseRootMarketDataProvider.InProgressDelay(MarketDataProvider).ConfigureAwait(false);
 
         // Only a fully disconnected provider is reconnected; when it is already connected or
         // connecting the credential is left unchanged and true is returned.

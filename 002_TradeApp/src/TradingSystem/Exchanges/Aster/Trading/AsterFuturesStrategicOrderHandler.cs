@@ -39,7 +39,7 @@ internal sealed class AsterFuturesStrategicOrderHandler : ExchangeStrategicOrder
         // long gives a signed offset of -2.
         order.StopPrice = StrategicOrderHandler.UseOffsetStopOrders(
             autoOrderParams.EntryPrice ?? position.GetAveragePrice(CalculateAveragePriceType.Dynamic),
-            (order.Side == Braroro.Enums.OrderSide.Buy ? 1 : -1) * autoOrderParams.Offset,
+            (order.Side == OrderSide.Buy ? 1 : -1) * autoOrderParams.Offset,
             autoOrderParams.OffsetMode, autoOrderParams.Symbol);
 
         return order;
@@ -61,7 +61,7 @@ internal sealed class AsterFuturesStrategicOrderHandler : ExchangeStrategicOrder
         // above the price, and a short's gets -Offset, below it.
         order.StopPrice = StrategicOrderHandler.UseOffsetStopOrders(
             autoOrderParams.EntryPrice ?? position.GetAveragePrice(CalculateAveragePriceType.Dynamic),
-            (order.Side == Braroro.Enums.OrderSide.Buy ? -1 : 1) * autoOrderParams.Offset,
+            (order.Side == OrderSide.Buy ? -1 : 1) * autoOrderParams.Offset,
             autoOrderParams.OffsetMode, autoOrderParams.Symbol);
 
         return order;

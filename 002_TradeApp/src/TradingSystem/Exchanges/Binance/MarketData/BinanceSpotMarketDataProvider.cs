@@ -1388,7 +1388,7 @@ internal sealed class BinanceSpotMarketDataProvider : IMarketDataProvider, IAsyn
             var depthInfo = GetDomDepthInfo(symbol);
 
             // The FiveHundred depth type asks for 500 levels and every other type asks for 1000.
-            var limit = depthInfo!.DepthType == BinanceDomDepthType.FiveHundred ? 500 : 1000;
+            var limit = depthInfo!.DepthType == (int)BinanceDomDepthType.FiveHundred ? 500 : 1000;
             var parameters = new Dictionary<string, object>(2, StringComparer.Ordinal)
             {
                 { "symbol", symbol.Name },

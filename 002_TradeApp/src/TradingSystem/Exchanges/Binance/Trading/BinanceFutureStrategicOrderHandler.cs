@@ -3,6 +3,7 @@ using System;
 using System.Linq;
 using TradeApp.Core;
 using TradeApp.Core.Interfaces;
+using TradeApp.Models.Configuration.App.Enums;
 using TradeApp.Models.TradingSystem;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Trading;
@@ -52,7 +53,7 @@ internal class BinanceFutureStrategicOrderHandler : ExchangeStrategicOrderHandle
         // The offset is signed against the close side. For example, a long closed by a Sell gets
         // -Offset, so with entry 100 and offset 2 the stop lands below the entry. The entry price
         // falls back to the position's average price.
-        res.StopPrice = StrategicOrderHandler.UseOffsetStopOrders(autoOrderParams.EntryPrice ?? position.GetAveragePrice(), (res.Side == OrderSide.Buy ? 1 : -1) * autoOrderParams.Offset, autoOrderParams.OffsetMode, autoOrderParams.Symbol);
+        res.StopPrice = StrategicOrderHandler.UseOffsetStopOrders(autoOrderParams.EntryPrice ?? position.GetAveragePrice(CalculateAveragePriceType.Dynamic), (res.Side == OrderSide.Buy ? 1 : -1) * autoOrderParams.Offset, autoOrderParams.OffsetMode, autoOrderParams.Symbol);
         return res;
     }
 
@@ -71,7 +72,7 @@ internal class BinanceFutureStrategicOrderHandler : ExchangeStrategicOrderHandle
         Order res = CreateFutureProtectiveOrder(clientOrderID, autoOrderParams, position);
         // Opposite sign to the stop-loss. For example, a long closed by a Sell gets +Offset,
         // placing the take-profit above the entry.
-        res.StopPrice = StrategicOrderHandler.UseOffsetStopOrders(autoOrderParams.EntryPrice ?? position.GetAveragePrice(), (res.Side == OrderSide.Buy ? -1 : 1) * autoOrderParams.Offset, autoOrderParams.OffsetMode, autoOrderParams.Symbol);
+        res.StopPrice = StrategicOrderHandler.UseOffsetStopOrders(autoOrderParams.EntryPrice ?? position.GetAveragePrice(CalculateAveragePriceType.Dynamic), (res.Side == OrderSide.Buy ? -1 : 1) * autoOrderParams.Offset, autoOrderParams.OffsetMode, autoOrderParams.Symbol);
         return res;
     }
 
