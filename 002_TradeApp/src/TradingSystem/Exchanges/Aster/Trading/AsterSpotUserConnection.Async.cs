@@ -30,7 +30,7 @@ internal partial class AsterSpotUserConnection
     {
       cts.CancelAfter(TimeSpan.FromSeconds(120));
       return await _rest.SendSignedAsync<AsterSpotAccount>("/api/v3/account",
-        HttpMethod.Get, SyncDateTime, 45000, cancelToken: cts.Token).ConfigureAwait(false);
+        HttpMethod.Get, SyncDateTime, 45000, token: cts.Token).ConfigureAwait(false);
     }
     catch (DefaultRestException ex)
     {
@@ -58,7 +58,7 @@ internal partial class AsterSpotUserConnection
     {
       cts.CancelAfter(TimeSpan.FromSeconds(120));
       return await _rest.SendSignedAsync<AsterSpotOrder[]>("/api/v3/openOrders", HttpMethod.Get,
-        SyncDateTime, 45000, cancelToken: cts.Token).ConfigureAwait(false);
+        SyncDateTime, 45000, token: cts.Token).ConfigureAwait(false);
     }
     catch (DefaultRestException ex)
     {
@@ -88,7 +88,7 @@ internal partial class AsterSpotUserConnection
     try
     {
       return await _rest.SendSignedAsync<AsterUserTrade[]>("/api/v3/userTrades", HttpMethod.Get,
-        SyncDateTime, 45000, cancelToken: cts.Token, query: query).ConfigureAwait(false);
+        SyncDateTime, 45000, token: cts.Token, query: query).ConfigureAwait(false);
     }
     catch (DefaultRestException ex)
     {
@@ -225,7 +225,7 @@ internal partial class AsterSpotUserConnection
   /// </summary>
   protected async Task IsValidAPIKeyByExchange()
   {
-    var httpClient = Braroro.Utils.HttpUtility.Create(Handler, Exchange.Proxy);
+    var httpClient = global::Braroro.Utils.HttpUtility.Create(Handler, Exchange.Proxy);
     var signature = new AsterPublicWalletSignatureService(Owner.Settings.Credential.APISecret);
 
     using var rest = new AsterWalletRestService(httpClient, Owner.Settings.Credential.PublicWallet,
@@ -235,7 +235,7 @@ internal partial class AsterSpotUserConnection
     using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(120)))
     {
       var serverTime = await rest.SendPublicAsync<AsterServerTime>("/api/v3/time", HttpMethod.Get,
-        cancelToken: cts.Token).ConfigureAwait(false);
+        token: cts.Token).ConfigureAwait(false);
 
       SyncDateTime = new SyncDateTime(serverTime.ServerTime, DateTime.UtcNow, 0);
     }
@@ -249,7 +249,7 @@ internal partial class AsterSpotUserConnection
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(120));
 
         await rest.SendSignedAsync<AsterSpotAccount>("/api/v3/account", HttpMethod.Get,
-          SyncDateTime, 45000, cancelToken: cts.Token).ConfigureAwait(false);
+          SyncDateTime, 45000, token: cts.Token).ConfigureAwait(false);
 
         // Ends the loop after success.
         attempts = 5;

@@ -174,7 +174,7 @@ internal partial class AsterSpotUserConnection : IExchangeUserConnectionByType, 
       {
         // возможно, это выдаст ошибку 403 (заблокирован IP за частые запросы)
         var sw = Stopwatch.StartNew();
-        await _rest.SendPublicAsync<object>("/api/v3/ping", HttpMethod.Get, cancelToken: cts.Token)
+        await _rest.SendPublicAsync<object>("/api/v3/ping", HttpMethod.Get, token: cts.Token)
           .ConfigureAwait(false);
         sw.Stop();
 
@@ -234,7 +234,7 @@ internal partial class AsterSpotUserConnection : IExchangeUserConnectionByType, 
       // The 120 second cap applies even when the caller's token never fires.
       cts.CancelAfter(TimeSpan.FromSeconds(120));
       var serverTime = await _rest.SendPublicAsync<AsterServerTime>("/api/v3/time", HttpMethod.Get,
-        cancelToken: cts.Token).ConfigureAwait(false);
+        token: cts.Token).ConfigureAwait(false);
 
       // Pairs the server timestamp with the local UTC clock so later signed requests can be
       // stamped in server time.
@@ -270,7 +270,7 @@ internal partial class AsterSpotUserConnection : IExchangeUserConnectionByType, 
       using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
 
       await _rest.SendSignedAsync<object>("/api/v3/listenKey", HttpMethod.Put, SyncDateTime, 45000,
-          cancelToken: cts.Token,
+          token: cts.Token,
           query: new Dictionary<string, object>(StringComparer.Ordinal) { { "listenKey", listenKey } })
         .ConfigureAwait(false);
 
@@ -535,7 +535,7 @@ internal partial class AsterSpotUserConnection : IExchangeUserConnectionByType, 
 
       _rest?.Dispose();
 
-      var httpHandler = Braroro.Utils.HttpUtility.Create(Handler, Exchange.Proxy);
+      var httpHandler = global::Braroro.Utils.HttpUtility.Create(Handler, Exchange.Proxy);
       AsterPublicWalletSignatureService? signature = null;
 
       signature = new AsterPublicWalletSignatureService(Owner.Settings.Credential.APISecret);
@@ -700,7 +700,7 @@ internal partial class AsterSpotUserConnection : IExchangeUserConnectionByType, 
     try
     {
       var result = await _rest.SendSignedAsync<AsterListenKey>("/api/v3/listenKey", HttpMethod.Post,
-        SyncDateTime, 45000, cancelToken: cts.Token).ConfigureAwait(false);
+        SyncDateTime, 45000, token: cts.Token).ConfigureAwait(false);
 
       return result.ListenKey;
     }
@@ -746,13 +746,13 @@ internal partial class AsterSpotUserConnection : IExchangeUserConnectionByType, 
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
 
         var result = await _rest.SendSignedAsync<AsterOrder>("/api/v3/order", HttpMethod.Post,
-            SyncDateTime, 45000, cancelToken: cts.Token, query: query)
+            SyncDateTime, 45000, token: cts.Token, query: query)
           .ConfigureAwait(false);
 
         stopwatch.Stop();
         order.Ping = (uint)stopwatch.ElapsedMilliseconds;
 
-        OnOrderPlaced?.Invoke(this, new OrderPlacedEventArgs(result.OrderID, result.ClientOrderID));
+        OnOrderPlaced?.Invoke(this, new OrderPlacedEventArgs(result.OrderID.ToString(System.Globalization.CultureInfo.InvariantCulture), result.ClientOrderID));
       }
       catch (DefaultRestException ex)
       {
@@ -812,13 +812,13 @@ internal partial class AsterSpotUserConnection : IExchangeUserConnectionByType, 
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
 
         var result = await _rest.SendSignedAsync<AsterOrder>("/api/v3/order", HttpMethod.Delete,
-            SyncDateTime, 45000, cancelToken: cts.Token, query: query)
+            SyncDateTime, 45000, token: cts.Token, query: query)
           .ConfigureAwait(false);
 
         sw.Stop();
         order.Ping = (uint)sw.ElapsedMilliseconds;
 
-        OnOrderCancelled?.Invoke(this, new OrderCancelledEventArgs(result.OrderID, result.ClientOrderID));
+        OnOrderCancelled?.Invoke(this, new OrderCancelledEventArgs(result.OrderID.ToString(System.Globalization.CultureInfo.InvariantCulture), result.ClientOrderID));
       }
       catch (DefaultRestException ex)
       {
@@ -900,7 +900,7 @@ internal partial class AsterSpotUserConnection : IExchangeUserConnectionByType, 
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
 
         await _rest.SendSignedAsync<AsterAPIException>("/api/v3/allOpenOrders", HttpMethod.Delete,
-            SyncDateTime, 45000, cancelToken: cts.Token, query: query)
+            SyncDateTime, 45000, token: cts.Token, query: query)
           .ConfigureAwait(false);
 
         OnOrdersCancelled?.Invoke(this,
@@ -990,7 +990,7 @@ internal partial class AsterSpotUserConnection : IExchangeUserConnectionByType, 
       if (Owner.Settings.ConnectionType == UserConnectionType.Wallet)
         return new CredentialValidationResult(ExchangeCredentialValidationStatus.Valid);
       
-      if (Owner.Settings.IsReferralUser is UserReferralStatus.Checking or UserReferralStatus.NotReferral)
+      if (Owner.Settings.IsReferralUser is UserReferralStatus.Unknown or UserReferralStatus.NotReferral)
       {
         var result = await TradingCore.BraroroLK.ValidateAsterReferralAsync(
           Owner.Settings.Credential.PublicWallet!, cancellationToken).ConfigureAwait(false);
@@ -1156,7 +1156,7 @@ internal partial class AsterSpotUserConnection : IExchangeUserConnectionByType, 
     var query = new Dictionary<string, object>(StringComparer.Ordinal)
     {
       {"symbol",order.Symbol.Name},
-      {"side",order.Side == Side.Buy ? AsterOrderSide.BUY : AsterOrderSide.SELL},
+      {"side",order.Side == OrderSide.Buy ? AsterOrderSide.BUY : AsterOrderSide.SELL},
       {"type",type},
       {"newClientOrderId",order.ClientID},
     };

@@ -45,7 +45,7 @@ internal class BinanceUserConnection : BaseRootUserConnection
         var localizeText = base.GetMinNotionalNotification(order, ref exceptionInfo);
         exceptionInfo = new AppRestExceptionInfo(
             AppNotification.ExchangeMinNotionalError,
-            (int)MainStrings.VolumeXYIsLow, 
+            4164, 
             NotificationOutputType.Local)
         {
             KnowledgeBaseLink = "KBVolumeXYIsLow"
