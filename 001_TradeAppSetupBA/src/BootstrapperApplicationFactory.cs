@@ -1,5 +1,8 @@
 using WixToolset.Mba.Core;
 
+// Names the factory to the WiX host, which creates the bootstrapper application through it.
+[assembly: BootstrapperApplicationFactory(typeof(TradeApp.Setup.BA.BootstrapperApplicationFactory))]
+
 namespace TradeApp.Setup.BA
 {
     public class BootstrapperApplicationFactory : BaseBootstrapperApplicationFactory
