@@ -22,8 +22,8 @@ internal sealed partial class AppNotificationInfoAttribute : Attribute
 		AppNotificationType type,
 		AppNotificationGroupType groupType,
 		string loggerPatternKey,
-		string userNotificationPatternKey,
-		string iconAssetPath)
+		string userNotificationPatternKey = null,
+		string iconAssetPath = null)
 	{
 		Type = type;
 		GroupType = groupType;
