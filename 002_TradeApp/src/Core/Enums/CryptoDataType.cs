@@ -6,6 +6,8 @@ namespace TradeApp.Core.Enums
     internal enum CryptoDataType
     {
         Pass,
-        File
+        File,
+        // Legacy credentials file (config.sec) read by CryptoLegacyProfilePreparation.
+        Text
     }
 }

@@ -4,6 +4,7 @@ using System.Text;
 using Braroro.Enums;
 using Avalonia.Media;
 using TradeApp.Core.Enums;
+using DashStyle = TradeApp.Core.Enums.DashStyle;
 using TradeApp.Core.Extensions;
 using TradeApp.Models.Configuration;
 using TradeApp.Models.TradingSystem;

@@ -115,7 +115,7 @@ internal sealed class Position : IMappable<Position>
 	/// </summary>
 	public decimal CurrentProfit { get; set; }
 
-	public Enums.TradeStateEnum LastTradeState { get; private set; }
+	public Braroro.Enums.TradeStateEnum LastTradeState { get; private set; }
 
 	public override string ToString()
 	{

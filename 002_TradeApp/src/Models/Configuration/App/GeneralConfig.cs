@@ -1271,7 +1271,7 @@ internal sealed class GeneralConfig : ViewModelBase, IDBSettings, IDBData, IAppl
         {
             json = JsonSerializer.Generic.Utf16.Serialize(_deviceLevelSyncPreferences);
         }
-        var propertyId = GetPropertyID(nameof(BraroroLKSettings.DeviceLevelSyncPreferences));
+        var propertyId = GetPropertyID("DeviceLevelSyncPreferences");
         // Unlike SaveToDB's other keys, this row is updated in place when it is already tracked or
         // stored, so repeated saves on one context do not add a second row with the same ID.
         var dbSettings = context.Find<DBSettingItem>(propertyId);
@@ -1287,7 +1287,7 @@ internal sealed class GeneralConfig : ViewModelBase, IDBSettings, IDBData, IAppl
 
     internal void LoadDeviceLevelSyncPreferences(DbContext context)
     {
-        var item = context.Find<DBSettingItem>(GetPropertyID(nameof(BraroroLKSettings.DeviceLevelSyncPreferences)));
+        var item = context.Find<DBSettingItem>(GetPropertyID("DeviceLevelSyncPreferences"));
 
         using var scope = _deviceLevelSyncPreferenceLock.EnterScope();
         // Swaps in a whole new dictionary under the lock instead of filling the old one. A missing

@@ -9,7 +9,7 @@ namespace TradeApp.Models.TradingSystem.Cache
     /// Per-time-slot volume clusters keyed by scaled price, serialized with MessagePack by key
     /// index, so keys must not be renumbered.
     /// </summary>
-    [MessagePackObject(AllowPrivate = true)]
+    [MessagePackObject]
     internal sealed class ClusterInfo
     {
         [Key(0)]

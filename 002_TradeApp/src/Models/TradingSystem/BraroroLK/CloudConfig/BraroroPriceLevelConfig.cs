@@ -62,7 +62,7 @@ public sealed record BraroroPriceLevelConfig
     public BraroroPriceLevelTriggerPrice[] TriggerPrices { get; set; }
 
     [DataMember(Name = "color")]
-    [JsonCustomSerializer(typeof(SpanColorFromStringConverter))]
+    [JsonCustomSerializer(typeof(Braroro.JSON.SpanColorFromStringConverter))]
     public Color Color { get; set; }
 
     [DataMember(Name = "width")]
