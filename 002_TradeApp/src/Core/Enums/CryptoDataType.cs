@@ -6,8 +6,6 @@ namespace TradeApp.Core.Enums
     internal enum CryptoDataType
     {
         Pass,
-        File,
-        // Legacy credentials file (config.sec) read by CryptoLegacyProfilePreparation.
-        Text
+        File
     }
 }
