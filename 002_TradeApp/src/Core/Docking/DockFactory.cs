@@ -405,7 +405,7 @@ internal sealed class DockFactory : Factory, IDisposable
     /// Создать экземпляр TabDocumentDock
     /// </summary>
     /// <returns>Модель <see cref="TabDocumentDock"/></returns>
-    public override ITabDocumentDock CreateTabDocumentDock() => new TabDocumentDock();
+    public ITabDocumentDock CreateTabDocumentDock() => new TabDocumentDock();
 
     /// <summary>
     /// Создать окно с документом.
