@@ -15,6 +15,8 @@ using TradeApp.Models.Authorization;
 using TradeApp.Models.Notification;
 using TradeApp.TradingSystem;
 using TradeApp.TradingSystem.Authorization;
+using TradeApp.TradingSystem.Braroro;
+using TradeApp.TradingSystem.Prop.Login;
 using TradeApp.Windows;
 using TradeApp.Windows.Chart;
 using Xilium.CefGlue;
@@ -23,7 +25,9 @@ namespace TradeApp;
 
 public partial class App : Application
 {
-    private static readonly ProductAuthorizer ProductAuthorizer = new();
+    private static readonly ProductAuthorizer ProductAuthorizer = new(
+        credential => BraroroAuthorizer.AuthorizeAsync(credential),
+        new PropBraroroAuthorizer(new PropBraroroLoginService(new PropBraroroLoginTcpTransport(TimeSpan.FromSeconds(30)))));
 
     public override void Initialize()
     {

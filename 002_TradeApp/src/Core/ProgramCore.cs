@@ -725,7 +725,7 @@ internal static class ProgramCore
         Process.Start(Environment.ProcessPath, args);
     }
 
-    internal static async Task<bool> ShowUpdateWindowAsync(Window? owner)
+    internal static async Task<bool> ShowUpdateWindowAsync(Window? owner = null)
     {
         UpdateWindow = new(owner is null);
 
