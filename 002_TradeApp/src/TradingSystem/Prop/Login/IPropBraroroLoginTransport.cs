@@ -1,6 +1,5 @@
 using System.Threading;
 using System.Threading.Tasks;
-using SpanJson;
 using TradeApp.Core.Enums;
 
 namespace TradeApp.TradingSystem.Prop.Login;

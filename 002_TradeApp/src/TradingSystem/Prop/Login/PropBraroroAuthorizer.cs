@@ -13,7 +13,7 @@ namespace TradeApp.TradingSystem.Prop.Login;
 /// credentials with the fixed Braroro login endpoint and publishing the validated Login&apos;s update information
 /// once the exchange succeeds.
 /// </summary>
-internal sealed class PropBraroroAuthorizer : IPropBraroroAuthorizer
+internal sealed class PropBraroroAuthorizer : IPropBraroroAuthorizer, TradeApp.Models.TradingSystem.Exchanges.PropBraroro.Login.IPropBraroroAuthorizer
 {
     // The client version handshake uses a constant instead of the real assembly version.
     internal const string BackendAppVersion = "1.0.0";

@@ -41,9 +41,15 @@ internal static class PropBraroroLoginEndpointCatalog
 
     internal static IReadOnlyList<PropBraroroLoginEndpoint> All => Endpoints;
 
+    /// <summary>
+    /// Setting for runs and tests: "host:port" here sends every environment's login to that address
+    /// (this machine) instead of its fixed one.
+    /// </summary>
+    internal const string EndpointOverrideVariable = "TRADEAPP_PROP_LOGIN_ENDPOINT";
+
     internal static PropBraroroLoginEndpoint Get(PropBraroroLoginEnvironment environment)
     {
-        return environment switch
+        var endpoint = environment switch
         {
             PropBraroroLoginEnvironment.Primary => Primary,
             PropBraroroLoginEnvironment.Backup => Backup,
@@ -51,5 +57,15 @@ internal static class PropBraroroLoginEndpointCatalog
             _ => throw new ArgumentOutOfRangeException(nameof(environment), environment,
                 "Prop login environment is not supported.")
         };
+        return TryGetOverride(out var host, out var port) ? new PropBraroroLoginEndpoint(environment, host, port) : endpoint;
+    }
+
+    internal static bool TryGetOverride(out string host, out int port)
+    {
+        var value = System.Environment.GetEnvironmentVariable(EndpointOverrideVariable);
+        var colon = value?.LastIndexOf(':') ?? -1;
+        host = colon > 0 ? value![..colon] : string.Empty;
+        port = 0;
+        return colon > 0 && int.TryParse(value.AsSpan(colon + 1), out port);
     }
 }

@@ -9,6 +9,11 @@ internal sealed class PropBraroroLoginTcpTransport : IPropBraroroLoginTransport
 	private static readonly TimeSpan DefaultTimeout = TimeSpan.FromSeconds(30);
 	private readonly TimeSpan _timeout;
 
+	internal PropBraroroLoginTcpTransport()
+		: this(DefaultTimeout)
+	{
+	}
+
 	internal PropBraroroLoginTcpTransport(TimeSpan timeout)
 	{
 		if (timeout <= TimeSpan.Zero)
@@ -34,7 +39,7 @@ internal sealed class PropBraroroLoginTcpTransport : IPropBraroroLoginTransport
 		CancellationToken attemptToken = attemptCts.Token;
 		byte[]? response = null;
 		Exception? failure = null;
-		var connection = new Transport.PropBraroroTcpConnection();
+		var connection = new TradeApp.Models.TradingSystem.Exchanges.PropBraroro.Transport.PropBraroroTcpConnection(TradeApp.TradingSystem.Exchanges.PropBraroro.PropBraroroConsts.PingInterval);
 		try
 		{
 			await connection.ConnectAsync(endpoint.Host, endpoint.Port, attemptToken).ConfigureAwait(false);

@@ -60,13 +60,16 @@ namespace TradeApp.TradingSystem.Prop.Login
         /// </summary>
         internal static PropLoginEndpoint Get(PropLoginEnvironment environment)
         {
-            return environment switch
+            PropLoginEndpoint endpoint = environment switch
             {
                 PropLoginEnvironment.Primary => PrimaryEndpoint,
                 PropLoginEnvironment.Backup => BackupEndpoint,
                 PropLoginEnvironment.Test => TestEndpoint,
                 _ => throw new ArgumentOutOfRangeException(nameof(environment), environment, "Prop login environment is not supported."),
             };
+            return PropBraroroLoginEndpointCatalog.TryGetOverride(out string host, out int port)
+                ? new PropLoginEndpoint(environment, host, port)
+                : endpoint;
         }
     }
 }
