@@ -28,7 +28,7 @@ public class PropLoginServiceTests
         await PropLoopbackServer.WriteFrameAsync(stream, output.ToArray());
     });
 
-    private static async Task<TradingSystem.Prop.Login.Data.LoginResponse> LoginAsync(string login, string password)
+    private static async Task<TradeApp.Models.TradingSystem.Exchanges.PropBraroro.Login.Data.LoginResponse> LoginAsync(string login, string password)
     {
         await using var server = StartLoginServer();
         Environment.SetEnvironmentVariable(PropBraroroLoginEndpointCatalog.EndpointOverrideVariable, $"127.0.0.1:{server.Port}");

@@ -1,5 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
+using SpanJson;
 using TradeApp.Core.Enums;
 
 namespace TradeApp.TradingSystem.Prop.Login;

@@ -4,6 +4,7 @@ using TradeApp.Core;
 using TradeApp.Core.Enums;
 using TradeApp.Core.Product;
 using TradeApp.Models.Authorization;
+using TradeApp.Models.TradingSystem.Exchanges.PropBraroro.Login;
 using TradeApp.Models.Notification;
 
 namespace TradeApp.TradingSystem.Prop.Login;
@@ -13,7 +14,7 @@ namespace TradeApp.TradingSystem.Prop.Login;
 /// credentials with the fixed Braroro login endpoint and publishing the validated Login&apos;s update information
 /// once the exchange succeeds.
 /// </summary>
-internal sealed class PropBraroroAuthorizer : IPropBraroroAuthorizer, TradeApp.Models.TradingSystem.Exchanges.PropBraroro.Login.IPropBraroroAuthorizer
+internal sealed class PropBraroroAuthorizer : IPropBraroroAuthorizer
 {
     // The client version handshake uses a constant instead of the real assembly version.
     internal const string BackendAppVersion = "1.0.0";

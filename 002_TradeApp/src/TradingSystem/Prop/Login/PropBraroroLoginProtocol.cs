@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Text.Json;
 using TradeApp.TradingSystem.Prop.Login.Data;
+using LoginResponse = TradeApp.Models.TradingSystem.Exchanges.PropBraroro.Login.Data.LoginResponse;
 using TradeApp.TradingSystem.Prop.Login.Messages;
 
 namespace TradeApp.TradingSystem.Prop.Login;

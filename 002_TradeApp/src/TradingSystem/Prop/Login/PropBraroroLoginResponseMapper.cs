@@ -1,5 +1,5 @@
 using TradeApp.Models.Authorization;
-using TradeApp.TradingSystem.Prop.Login.Data;
+using TradeApp.Models.TradingSystem.Exchanges.PropBraroro.Login.Data;
 
 namespace TradeApp.TradingSystem.Prop.Login;
 

@@ -3,6 +3,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using TradeApp.Core.Enums;
 using TradeApp.TradingSystem.Prop.Login.Data;
+using TradeApp.Models.TradingSystem.Exchanges.PropBraroro.Login;
+using LoginResponse = TradeApp.Models.TradingSystem.Exchanges.PropBraroro.Login.Data.LoginResponse;
 
 namespace TradeApp.TradingSystem.Prop.Login;
 

@@ -1,4 +1,4 @@
-using TradeApp.TradingSystem.Prop.Login.Data;
+using TradeApp.Models.TradingSystem.Exchanges.PropBraroro.Login.Data;
 
 namespace TradeApp.TradingSystem.Prop.Login;
 

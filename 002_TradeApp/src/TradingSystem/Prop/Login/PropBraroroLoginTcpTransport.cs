@@ -1,3 +1,5 @@
+using TradeApp.Models.TradingSystem.Exchanges.PropBraroro.Login;
+
 namespace TradeApp.TradingSystem.Prop.Login;
 
 /// <summary>
