@@ -4,6 +4,7 @@ using TradeApp.Core;
 using TradeApp.Core.Enums;
 using TradeApp.Core.Product;
 using TradeApp.Models.Authorization;
+using TradeApp.Models.TradingSystem.Exchanges.PropBraroro.Login;
 using TradeApp.Models.Notification;
 
 namespace TradeApp.TradingSystem.Prop.Login;
