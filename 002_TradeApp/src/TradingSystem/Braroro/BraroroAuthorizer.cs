@@ -27,7 +27,7 @@ internal static class BraroroAuthorizer
     {
         // Works on a copy, so later changes never reach the caller's credential object.
         credential = new NetworkCredential(credential.UserName, credential.Password);
-        var server = BraroroLK.ServerType;
+        var server = TradingCore.BraroroLK.ServerType;
         // Clears the pending state of any earlier crypto sign-in, so a failure here cannot leave a
         // stale response for CompleteCryptoAuthorization or EnsureCryptoAuthorization.
         if (ProductContext.Current.IsCrypto)
@@ -70,7 +70,7 @@ internal static class BraroroAuthorizer
             // either way the next pass runs direct and the loop ends.
             var isProxied = cryptoAuthorization is not null
                 ? !bypassProxy && cryptoAuthorization.Proxy is not null
-                : BraroroLK.Proxy is not null;
+                : TradingCore.BraroroLK.Proxy is not null;
 
             try
             {
@@ -104,7 +104,7 @@ internal static class BraroroAuthorizer
                     authorizeResponse.UpdateUserInfo();
                     if (!ProductContext.Current.IsCrypto)
                         authorizeResponse.UpdateQuotesServerInfo();
-                    BraroroLK.SetServiceCredentials(authorizeResponse.ApiKey, authorizeResponse.SecretKey);
+                    TradingCore.BraroroLK.SetServiceCredentials(authorizeResponse.ApiKey, authorizeResponse.SecretKey);
                     HyperliquidConsts.GoldRushApiKey =
                         ProgramCore.CryptoProvider.Decrypt(authorizeResponse.GoldKey, CryptoDataType.Pass);
                     if (ProductContext.Current.IsCrypto)
@@ -139,7 +139,7 @@ internal static class BraroroAuthorizer
                 // once.
                 if (isProxied)
                 {
-                    var proxy = cryptoAuthorization?.Proxy ?? BraroroLK.Proxy;
+                    var proxy = cryptoAuthorization?.Proxy ?? TradingCore.BraroroLK.Proxy;
                     ProgramCore.LogManager.Logging(AppNotification.AppAuthProxyException,
                         new object[] { proxy?.ToString() ?? "unknown" }, exception);
                     if (cryptoAuthorization is not null)
@@ -148,7 +148,7 @@ internal static class BraroroAuthorizer
                     }
                     else
                     {
-                        BraroroLK.Proxy = null;
+                        TradingCore.BraroroLK.Proxy = null;
                     }
                 }
                 else
@@ -244,7 +244,7 @@ internal static class BraroroAuthorizer
         if (response is null)
             throw new InvalidOperationException("Crypto authorization has not completed.");
         if (_cryptoAuthorizationBypassedProxy)
-            BraroroLK.Proxy = null;
+            TradingCore.BraroroLK.Proxy = null;
         if (_cryptoAuthorizationWorkingDomain is not null)
             BraroroMultiEndpointApiClient.ApplyAuthorizedWorkingDomain(_cryptoAuthorizationWorkingDomain);
         response.UpdateQuotesServerInfo();

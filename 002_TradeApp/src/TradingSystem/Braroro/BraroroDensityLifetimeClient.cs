@@ -191,7 +191,7 @@ internal sealed class BraroroDensityLifetimeClient : IDisposable
         {
             Version = "1.0",
             ApiKey = SymbolsManager.ServerApiKey,
-            User = BraroroLK.UserID,
+            User = TradingCore.BraroroLK.UserID,
             Time = SymbolsManager.AuthorizeTimeStamp,
             Exchange = MapExchange(exchange),
             Market = MapMarket(market),
@@ -323,7 +323,7 @@ internal sealed class BraroroDensityLifetimeClient : IDisposable
 
     private void InitializeClient()
     {
-        var proxy = BraroroLK.Proxy?.ConvertToHTTPProxy();
+        var proxy = TradingCore.BraroroLK.Proxy?.ConvertToHTTPProxy();
         // Keep-alive pings detect dead HTTP/2 connections between calls. Multiple HTTP/2
         // connections let concurrent calls exceed one connection's stream limit.
         var httpHandler = new SocketsHttpHandler

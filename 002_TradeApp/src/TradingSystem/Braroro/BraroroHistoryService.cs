@@ -12,7 +12,6 @@ using TradeApp.Models.TradingSystem.History;
 using static TradeApp.TradingSystem.TradingCore;
 using Braroro.Enums;
 using Braroro.HistoryService.Protos;
-using Braroro.ScreenerService.Protos;
 using Braroro.Utils;
 
 namespace TradeApp.TradingSystem.Braroro;
@@ -229,7 +228,7 @@ internal sealed class BraroroHistoryService : IDisposable
             {
                 Version = "1.1",
                 ApiKey = SymbolsManager.ServerApiKey,
-                User = BraroroLK.UserID,
+                User = TradingCore.BraroroLK.UserID,
                 Time = SymbolsManager.AuthorizeTimeStamp
             };
 
@@ -381,7 +380,7 @@ internal sealed class BraroroHistoryService : IDisposable
         {
             Version = "1.1",
             ApiKey = SymbolsManager.ServerApiKey,
-            User = BraroroLK.UserID,
+            User = TradingCore.BraroroLK.UserID,
             Time = SymbolsManager.AuthorizeTimeStamp,
             Exchange = (uint)ExchangeTypeUtility.GetBaseExchangeType(symbol.Exchange),
             Market = (uint)symbol.Type,
@@ -532,7 +531,7 @@ internal sealed class BraroroHistoryService : IDisposable
         {
             Version = "1.1",
             ApiKey = SymbolsManager.ServerApiKey,
-            User = BraroroLK.UserID,
+            User = TradingCore.BraroroLK.UserID,
             Time = SymbolsManager.AuthorizeTimeStamp,
             Exchange = (uint)ExchangeTypeUtility.GetBaseExchangeType(symbol.Exchange),
             Market = (uint)symbol.Type,

@@ -266,7 +266,7 @@ internal sealed class BraroroHistoryServiceClient : IDisposable
         {
             Version = "1.1",
             ApiKey = SymbolsManager.ServerApiKey,
-            User = BraroroLK.UserID,
+            User = TradingCore.BraroroLK.UserID,
             Time = SymbolsManager.AuthorizeTimeStamp,
             // Биржа выбирается по базовому значению символа, сама рыночная группа передается отдельным полем.
             Exchange = (uint)symbol.Exchange.GetBaseExchangeType(),
@@ -427,7 +427,7 @@ internal sealed class BraroroHistoryServiceClient : IDisposable
         {
             Version = "1.1",
             ApiKey = SymbolsManager.ServerApiKey,
-            User = BraroroLK.UserID,
+            User = TradingCore.BraroroLK.UserID,
             Time = SymbolsManager.AuthorizeTimeStamp,
             // Биржа выбирается по базовому значению символа, сама рыночная группа передается отдельным полем.
             Exchange = (uint)symbol.Exchange.GetBaseExchangeType(),
@@ -618,7 +618,7 @@ internal sealed class BraroroHistoryServiceClient : IDisposable
         {
             Version = "1.1",
             ApiKey = SymbolsManager.ServerApiKey,
-            User = BraroroLK.UserID,
+            User = TradingCore.BraroroLK.UserID,
             Time = SymbolsManager.AuthorizeTimeStamp
         };
         // All servers are queried in parallel. A failed server yields null, so it does not stop
@@ -741,7 +741,7 @@ internal sealed class BraroroHistoryServiceClient : IDisposable
     [MemberNotNull(nameof(_httpClient))]
     private void InitializeHttpClient()
     {
-        var proxy = BraroroLK.Proxy?.ConvertToHTTPProxy();
+        var proxy = TradingCore.BraroroLK.Proxy?.ConvertToHTTPProxy();
         var handler = new SocketsHttpHandler
         {
             KeepAlivePingDelay = TimeSpan.FromSeconds(20),

@@ -30,6 +30,7 @@ internal sealed class BraroroMultiEndpointApiClient : IDisposable
     internal static readonly HashSet<int> ValidStatusCodes = [400, 409, 429, 401, 403, 404];
 
     private static readonly List<string> KnownHosts;
+    private static readonly string HostScheme = "https";
 
     private static readonly DeferredExecutor ConfigStoreExecutor = new(saveCooldown: 2000);
     /// <summary>
@@ -55,7 +56,7 @@ internal sealed class BraroroMultiEndpointApiClient : IDisposable
 
     static BraroroMultiEndpointApiClient()
     {
-        KnownHosts = BraroroLK.ServerType switch
+        KnownHosts = TradingCore.BraroroLK.ServerType switch
         {
             AppAuthorizationServerType.Prod =>
             [
@@ -72,6 +73,14 @@ internal sealed class BraroroMultiEndpointApiClient : IDisposable
             AppAuthorizationServerType.Sandbox => ["sb1api.devhost.example"],
             _ => [],
         };
+
+        // TRADEAPP_ACCOUNT_SERVER (a base URL such as http://127.0.0.1:5080) points the client at
+        // that one server in place of the environment's hosts.
+        if (Uri.TryCreate(Environment.GetEnvironmentVariable("TRADEAPP_ACCOUNT_SERVER"), UriKind.Absolute, out var accountServer))
+        {
+            KnownHosts = [accountServer.Authority];
+            HostScheme = accountServer.Scheme;
+        }
 
         // This runs once per process, after KnownHosts is set. A saved domain that is not in the
         // current environment's list is ignored.
@@ -90,12 +99,12 @@ internal sealed class BraroroMultiEndpointApiClient : IDisposable
         // list. Otherwise the instance starts with no preferred host.
         if (authorizationSettings?.WorkingDomain is { } workingDomain
             && KnownHosts.Contains(workingDomain, StringComparer.OrdinalIgnoreCase))
-            _authorizedUri = new Uri($"https://{workingDomain}");
+            _authorizedUri = new Uri($"{HostScheme}://{workingDomain}");
 
         // The shared client uses the global proxy. An authorized client uses its own proxy, unless
         // disableAuthorizationProxy is set.
         var proxy = authorizationSettings is null
-            ? BraroroLK.Proxy?.ConvertToHTTPProxy()
+            ? TradingCore.BraroroLK.Proxy?.ConvertToHTTPProxy()
             : disableAuthorizationProxy
                 ? null
                 : authorizationSettings.Proxy?.ConvertToHTTPProxy();
@@ -157,14 +166,14 @@ internal sealed class BraroroMultiEndpointApiClient : IDisposable
             if (content != null)
                 queryStr = HttpUtility.BuildQueryString(content, false, true).ToString();
 
-            signature = BraroroLK.SignatureService.Sign(string.Concat(defaultURL, queryStr, serviceSecretKey));
+            signature = TradingCore.BraroroLK.SignatureService.Sign(string.Concat(defaultURL, queryStr, serviceSecretKey));
         }
         else
         {
             // V2 signs with the method, path, raw query, the exact UTF-8 body bytes that are sent,
             // and a Unix-seconds timestamp. The timestamp also goes out as X-Timestamp.
             timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString(CultureInfo.InvariantCulture);
-            signature = BraroroLK.SignatureService.SignV2(
+            signature = TradingCore.BraroroLK.SignatureService.SignV2(
                 method.Method,
                 defaultURL,
                 queryParams,
@@ -199,11 +208,11 @@ internal sealed class BraroroMultiEndpointApiClient : IDisposable
                         1) Fiddler key required, but not available
                         2) Proxy is incorrect
                     */
-        catch (HttpRequestException httpEx) when (BraroroLK.Proxy != null)
+        catch (HttpRequestException httpEx) when (TradingCore.BraroroLK.Proxy != null)
         {
             ProgramCore.LogManager.Logging(
                 AppNotification.ProxyNotAvailable,
-                [BraroroLK.Proxy.ToString()],
+                [TradingCore.BraroroLK.Proxy.ToString()],
                 httpEx);
 
             ProgramCore.Notifier.PublishToast(AppNotification.ProxyNotAvailable);
@@ -257,7 +266,7 @@ internal sealed class BraroroMultiEndpointApiClient : IDisposable
             if (string.Equals(host, lastEndpoint?.Authority, StringComparison.OrdinalIgnoreCase))
                 continue;
 
-            var uri = new Uri($"https://{host}");
+            var uri = new Uri($"{HostScheme}://{host}");
 
             using var reqNewEndpoint = BraroroMultiEndpointApiClient.CreateRequestForUri(originalRequest, uri, bufferedContent);
             var response = await SendAttemptAsync(reqNewEndpoint, completionOption, failOn400x, cancellationToken).ConfigureAwait(false);
@@ -286,7 +295,7 @@ internal sealed class BraroroMultiEndpointApiClient : IDisposable
         if (!KnownHosts.Contains(domain, StringComparer.OrdinalIgnoreCase))
             throw new ArgumentException("Unknown LK API domain.", nameof(domain));
 
-        UpdateLastWorkingUri(new Uri($"https://{domain}"));
+        UpdateLastWorkingUri(new Uri($"{HostScheme}://{domain}"));
     }
 
     private static HttpRequestMessage CreateRequestForUri(
@@ -334,7 +343,7 @@ internal sealed class BraroroMultiEndpointApiClient : IDisposable
         if (string.IsNullOrWhiteSpace(domain) || !KnownHosts.Contains(domain))
             return;
 
-        LastWorkingUri = new Uri($"https://{domain}");
+        LastWorkingUri = new Uri($"{HostScheme}://{domain}");
     }
 
     private static void UpdateLastWorkingUri(Uri uri)
