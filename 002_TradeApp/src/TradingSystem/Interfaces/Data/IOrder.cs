@@ -20,11 +20,11 @@ namespace TradeApp.TradingSystem.Interfaces.Data
         string ExchangeOrderID { get; set; }
         string ClientID { get; set; }
         ISymbol Symbol { get; }
-        Braroro.Enums.OrderType Type { get; set; }
-        Braroro.Enums.OrderSide Side { get; }
+        global::Braroro.Enums.OrderType Type { get; set; }
+        global::Braroro.Enums.OrderSide Side { get; }
 
-        Braroro.Enums.OrderStatus Status { get; set; }
-        Braroro.Enums.OrderRejectReason? RejectReason { get; set; }
+        global::Braroro.Enums.OrderStatus Status { get; set; }
+        global::Braroro.Enums.OrderRejectReason? RejectReason { get; set; }
         string RejectReasonOriginal { get; set; }
         long? Price { get; set; }
 
