@@ -3,6 +3,7 @@ using System.Globalization;
 using TradeApp.Core;
 using TradeApp.Models.Configuration.App;
 using TradeApp.Models.Configuration.DOM;
+using GeneralConfig = TradeApp.Models.Configuration.DOM.GeneralConfig;
 using TradeApp.Models.TradingSystem;
 using TradeApp.ViewModels.Docking.Documents;
 

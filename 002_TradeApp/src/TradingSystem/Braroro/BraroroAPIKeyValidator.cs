@@ -28,7 +28,7 @@ namespace TradeApp.TradingSystem.Braroro
                 // and '=', which must be percent-encoded in a query string.
                 var queryParameters = $"api_key={Uri.EscapeDataString(Encrypt(apiKey))}";
 
-                using var apiClient = new BraroroMultiEndpointApiClient(handler, proxy: null);
+                using var apiClient = new BraroroMultiEndpointApiClient(handler);
                 using var response = await apiClient.SendSignedAsync("/v2/terminal/validatekey", queryParameters,
                     servicePublicKey, serviceSecretKey, HttpMethod.Post, null, true, BraroroSignatureVersion.V1,
                     cancellationToken?.Token ?? CancellationToken.None).ConfigureAwait(false);
@@ -97,10 +97,10 @@ namespace TradeApp.TradingSystem.Braroro
                 { "wallet_address", publicWallet },
             };
 
-            using var apiClient = new BraroroMultiEndpointApiClient(handler, proxy: null);
+            using var apiClient = new BraroroMultiEndpointApiClient(handler);
             using var response = await apiClient.SendSignedAsync("/v1/terminal/validateasterref", string.Empty,
                 servicePublicKey, serviceSecretKey, HttpMethod.Post, dict, cancellationToken: cancellationToken?.Token ?? CancellationToken.None,
-                version: BraroroSignatureVersion.V1).ConfigureAwait(false);
+                signatureVersion: BraroroSignatureVersion.V1).ConfigureAwait(false);
 
             // Returns null when no response arrived, true only for OK, and false for any other
             // status.

@@ -76,7 +76,7 @@ internal static class BraroroAuthorizer
             {
                 using var endpointClient = new BraroroMultiEndpointApiClient(handler, cryptoAuthorization, bypassProxy);
                 using var res = await endpointClient
-                    .SendAsync(req, HttpCompletionOption.ResponseHeadersRead, cancellationToken: CancellationToken.None)
+                    .SendAsync(req, HttpCompletionOption.ResponseHeadersRead, false, cancellationToken: CancellationToken.None)
                     .ConfigureAwait(false);
                 if (res == null)
                 {

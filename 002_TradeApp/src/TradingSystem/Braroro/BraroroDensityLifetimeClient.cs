@@ -40,7 +40,7 @@ internal sealed class BraroroDensityLifetimeClient : IDisposable
         if (!TryCreateRequest(symbol, minFullPriceUsdt, out var request))
             return DensityLifetimeFetchResult.Fail(DensityLifetimeFetchStatus.UnsupportedSymbol);
 
-        var addresses = SymbolsManager.VolumesTtlServerAddresses;
+        var addresses = TradingCore.SymbolsManager.VolumesTtlServerAddresses;
         // An empty address list raises a toast and then throws, rather than returning a failed
         // result.
         if (addresses.Count == 0)
@@ -190,9 +190,9 @@ internal sealed class BraroroDensityLifetimeClient : IDisposable
         request = new DensityLifetimeRequest
         {
             Version = "1.0",
-            ApiKey = SymbolsManager.ServerApiKey,
+            ApiKey = TradingCore.SymbolsManager.ServerApiKey,
             User = TradingCore.BraroroLK.UserID,
-            Time = SymbolsManager.AuthorizeTimeStamp,
+            Time = TradingCore.SymbolsManager.AuthorizeTimeStamp,
             Exchange = MapExchange(exchange),
             Market = MapMarket(market),
             Symbol = databaseSymbol,

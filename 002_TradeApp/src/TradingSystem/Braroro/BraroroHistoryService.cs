@@ -227,9 +227,9 @@ internal sealed class BraroroHistoryService : IDisposable
             var request = new GetSupportedExchangesRequest
             {
                 Version = "1.1",
-                ApiKey = SymbolsManager.ServerApiKey,
+                ApiKey = TradingCore.SymbolsManager.ServerApiKey,
                 User = TradingCore.BraroroLK.UserID,
-                Time = SymbolsManager.AuthorizeTimeStamp
+                Time = TradingCore.SymbolsManager.AuthorizeTimeStamp
             };
 
             try
@@ -379,9 +379,9 @@ internal sealed class BraroroHistoryService : IDisposable
         var request = new GetClustersRequest
         {
             Version = "1.1",
-            ApiKey = SymbolsManager.ServerApiKey,
+            ApiKey = TradingCore.SymbolsManager.ServerApiKey,
             User = TradingCore.BraroroLK.UserID,
-            Time = SymbolsManager.AuthorizeTimeStamp,
+            Time = TradingCore.SymbolsManager.AuthorizeTimeStamp,
             Exchange = (uint)ExchangeTypeUtility.GetBaseExchangeType(symbol.Exchange),
             Market = (uint)symbol.Type,
             Symbol = symbol.Name,
@@ -530,9 +530,9 @@ internal sealed class BraroroHistoryService : IDisposable
         var request = new GetKlinesRequest
         {
             Version = "1.1",
-            ApiKey = SymbolsManager.ServerApiKey,
+            ApiKey = TradingCore.SymbolsManager.ServerApiKey,
             User = TradingCore.BraroroLK.UserID,
-            Time = SymbolsManager.AuthorizeTimeStamp,
+            Time = TradingCore.SymbolsManager.AuthorizeTimeStamp,
             Exchange = (uint)ExchangeTypeUtility.GetBaseExchangeType(symbol.Exchange),
             Market = (uint)symbol.Type,
             Symbol = symbol.Name,

@@ -265,9 +265,9 @@ internal sealed class BraroroHistoryServiceClient : IDisposable
         var request = new GetClustersRequest
         {
             Version = "1.1",
-            ApiKey = SymbolsManager.ServerApiKey,
+            ApiKey = TradingCore.SymbolsManager.ServerApiKey,
             User = TradingCore.BraroroLK.UserID,
-            Time = SymbolsManager.AuthorizeTimeStamp,
+            Time = TradingCore.SymbolsManager.AuthorizeTimeStamp,
             // Биржа выбирается по базовому значению символа, сама рыночная группа передается отдельным полем.
             Exchange = (uint)symbol.Exchange.GetBaseExchangeType(),
             Market = (uint)symbol.Type,
@@ -426,9 +426,9 @@ internal sealed class BraroroHistoryServiceClient : IDisposable
         var request = new GetKlinesRequest
         {
             Version = "1.1",
-            ApiKey = SymbolsManager.ServerApiKey,
+            ApiKey = TradingCore.SymbolsManager.ServerApiKey,
             User = TradingCore.BraroroLK.UserID,
-            Time = SymbolsManager.AuthorizeTimeStamp,
+            Time = TradingCore.SymbolsManager.AuthorizeTimeStamp,
             // Биржа выбирается по базовому значению символа, сама рыночная группа передается отдельным полем.
             Exchange = (uint)symbol.Exchange.GetBaseExchangeType(),
             Market = (uint)symbol.Type,
@@ -617,9 +617,9 @@ internal sealed class BraroroHistoryServiceClient : IDisposable
         var request = new GetSupportedExchangesRequest
         {
             Version = "1.1",
-            ApiKey = SymbolsManager.ServerApiKey,
+            ApiKey = TradingCore.SymbolsManager.ServerApiKey,
             User = TradingCore.BraroroLK.UserID,
-            Time = SymbolsManager.AuthorizeTimeStamp
+            Time = TradingCore.SymbolsManager.AuthorizeTimeStamp
         };
         // All servers are queried in parallel. A failed server yields null, so it does not stop
         // the others.

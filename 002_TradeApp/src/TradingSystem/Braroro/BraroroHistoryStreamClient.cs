@@ -205,9 +205,9 @@ internal sealed class BraroroHistoryStreamClient : IDisposable
 			Hello = new()
 			{
 				Version = "2.0",
-				ApiKey = TSC.ServerApiKey,
-				User = TVL.UserID,
-				Time = TSC.AuthorizeTimeStamp
+				ApiKey = TradingCore.SymbolsManager.ServerApiKey,
+				User = TradingCore.BraroroLK.UserID,
+				Time = TradingCore.SymbolsManager.AuthorizeTimeStamp
 			}
 		};
 

@@ -7,7 +7,10 @@ using TradeApp.Models.TradingSystem.BraroroLK.CloudConfig;
 using TradeApp.Models.TradingSystem.BraroroLK;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.Tables.Notifications;
+using TradeApp.Models.Notification;
+using TradeApp.Models.Configuration.Layout;
 using TradeApp.Models.Authorization;
+using TradeApp.Core;
 using TradeApp.Core.Enums;
 using System.ComponentModel;
 using System.Net;
@@ -17,6 +20,8 @@ using Polly;
 using Polly.Retry;
 using ReactiveUI;
 using SpanJson;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
 using TradeApp.Core.Configuration.Contexts;
 using TradeApp.Core.Product;
 using TradeApp.Core.Utils;
@@ -341,8 +346,9 @@ internal sealed class BraroroLK : IAsyncDisposable
 
         using HttpResponseMessage? response = await CloudConfig.GetApiClient().SendSignedAsync(
                 "/v1/users/limits/",
-                signatureApiKey: apiKeyAtRequest,
-                signatureSecretKey: SecretKey,
+                string.Empty,
+                servicePublicKey: apiKeyAtRequest,
+                serviceSecretKey: SecretKey,
                 method: HttpMethod.Get,
                 signatureVersion: BraroroSignatureVersion.V2,
                 cancellationToken: cancellationTokenSource.Token)

@@ -39,8 +39,7 @@ internal static class BraroroLeveragesProcessor
                 servicePublicKey,
                 serviceSecretKey,
                 HttpMethod.Get,
-                body: null,
-                compactEncoding: false,
+                content: null,
                 signatureVersion: BraroroSignatureVersion.V1,
                 cancellationToken: cancellationToken.Token
             ).ConfigureAwait(false);
@@ -87,12 +86,11 @@ internal static class BraroroLeveragesProcessor
             using var client = new BraroroMultiEndpointApiClient();
             using var response = await client.SendSignedAsync(
                 DefaultURL,
-                query: string.Empty,
+                queryParamsStr: string.Empty,
                 servicePublicKey,
                 serviceSecretKey,
                 HttpMethod.Put,
-                body: body,
-                compactEncoding: false,
+                content: body,
                 signatureVersion: BraroroSignatureVersion.V1,
                 cancellationToken: cancellationToken?.Token ?? CancellationToken.None
             ).ConfigureAwait(false);

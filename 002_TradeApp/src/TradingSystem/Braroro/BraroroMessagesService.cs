@@ -26,8 +26,8 @@ internal static class BraroroMessagesService
 			// A new client is created and disposed on every call.
 			using var apiClient = new BraroroMultiEndpointApiClient();
 			using var response = await apiClient.SendSignedAsync(
-				path: "/v2/messages/",
-				body: string.Empty,
+				defaultURL: "/v2/messages/",
+				queryParamsStr: string.Empty,
 				servicePublicKey: servicePublicKey,
 				serviceSecretKey: serviceSecretKey,
 				method: HttpMethod.Get,
@@ -81,8 +81,8 @@ internal static class BraroroMessagesService
 		{
 			using var apiClient = new BraroroMultiEndpointApiClient();
 			using var response = await apiClient.SendSignedAsync(
-				path: "/v2/messages/read",
-				body: string.Empty,
+				defaultURL: "/v2/messages/read",
+				queryParamsStr: string.Empty,
 				servicePublicKey: servicePublicKey,
 				serviceSecretKey: serviceSecretKey,
 				method: HttpMethod.Post,

@@ -32,7 +32,7 @@ internal sealed class BraroroMultiEndpointApiClient : IDisposable
     private static readonly List<string> KnownHosts;
     private static readonly string HostScheme = "https";
 
-    private static readonly DeferredExecutor ConfigStoreExecutor = new(saveCooldown: 2000);
+    private static readonly DeferredExecutor ConfigStoreExecutor = new(2000);
     /// <summary>
     /// Hard cap for each request attempt.
     /// </summary>

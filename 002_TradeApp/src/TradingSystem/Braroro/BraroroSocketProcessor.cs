@@ -9,6 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Threading.RateLimiting;
 using SpanJson;
+using TradeApp.Core;
 using TradeApp.Core.Enums;
 using static TradeApp.Core.ProgramCore;
 using TradeApp.Core.UserNotifications;
@@ -506,8 +507,7 @@ internal sealed class BraroroSocketProcessor
                         var body = BraroroCloudDiagnostics.DescribeResponse(
                             message,
                             TradingCore.BraroroLK.ApiKey,
-                            TradingCore.BraroroLK.SecretKey,
-                            maskLargePayload: true);
+                            TradingCore.BraroroLK.SecretKey);
 
                         ProgramCore.LogManager.Logging(
                             AppNotification.BraroroCloudConfigError,

@@ -13,6 +13,7 @@ using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.Models.TradingSystem.BraroroLK.Teams;
+using Braroro.Enums;
 using Braroro.Utils;
 
 namespace TradeApp.TradingSystem.Braroro;
@@ -32,7 +33,7 @@ internal sealed class BraroroTeams
     internal event Action<BraroroTeamAppAlert>? OnAlertReceived;
     internal event Action? OnBraroroTeamsInitialized;
     internal event Action? OnAvailableTeamsChanged;
-    private static readonly DeferredExecutor _lastUsedTeamSaveExecutor = new(millisecondsDelay: 2000);
+    private static readonly DeferredExecutor _lastUsedTeamSaveExecutor = new(2000);
     public static string DefaultTeamUid => Guid.Empty.ToString();
 
     public static BraroroTeam DefaultBraroroTeam => new()
@@ -228,7 +229,7 @@ internal sealed class BraroroTeams
             if (template.Preset == null ||
                 template.Preset.IsRequired(BraroroPresetRequiredParam.section))
             {
-                jsonContent.Add("section", symbol.Type == SymbolType.SPOT ? "spot" : "futures");
+                jsonContent.Add("section", symbol.Type == SymbolType.Spot ? "spot" : "futures");
             }
         }
 

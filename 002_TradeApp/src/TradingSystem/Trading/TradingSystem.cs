@@ -340,7 +340,7 @@ internal sealed class TradingSystem : ITradingSystem, IBusSender, IBusListener, 
                 }
                 // Same loop guard for trigger orders. Only the first valid order is forwarded, and
                 // any further split parts are dropped.
-                if (inputPlaceOrder.Order.Type is OrderType.TriggerLimit or OrderType.TriggerMarket && message.Sender is not TriggerOrderHandler)
+                if (inputPlaceOrder.Order.Type is OrderType.TriggerLimit or OrderType.TriggerMarket && message.Sender is not Trading.TriggerOrderHandler)
                 {
                     if (result.ValidOrders.Count <= 0)
                         break;
@@ -747,7 +747,7 @@ internal sealed class TradingSystem : ITradingSystem, IBusSender, IBusListener, 
             return;
         }
         var notFromStrategicSender = message.Value != null && message.Sender is not IStrategicOrderBusSender;
-        var notFromTriggerHandler = message.Value != null && message.Sender is not TriggerOrderHandler;
+        var notFromTriggerHandler = message.Value != null && message.Sender is not Trading.TriggerOrderHandler;
         // Messages coming back from the strategic or trigger handler skip their own handler and go
         // on to the exchange.
         if (notFromStrategicSender && (order.Type == OrderType.AppStopLoss || order.Type == OrderType.AppTakeProfit || StrategicOrderHandler.IsStrategicOrder(order.ClientID, false)))

@@ -37,9 +37,9 @@ internal sealed class BybitOiWorker : IOiWorker
                 // Полная инициализация каждой попытки переподключения.
                 _ws?.Dispose();
                 _ws = new ClientWebSocket();
-                await _ws.ConnectAsync(new(Addr.BybitPublicWss), ct).ConfigureAwait(false);
+                await _ws.ConnectAsync(new("wss://stream.bybit.com/v5/public/linear"), ct).ConfigureAwait(false);
                 var args = $"[\"tickers.{_symbol.Name}\"]";
-                await _ws.SendTextAsync($"{{\"op\":\"subscribe\",\"args\":{args}}}", ct).ConfigureAwait(false);
+                await _ws.SendAsync(System.Text.Encoding.UTF8.GetBytes($"{{\"op\":\"subscribe\",\"args\":{args}}}"), WebSocketMessageType.Text, true, ct).ConfigureAwait(false);
 
                 // Messages larger than the buffer are assembled from several frames in the memory
                 // stream until EndOfMessage.
