@@ -71,7 +71,7 @@ internal static class AutoPopulateSettingsHelper
         DOMUserConfig.AddOrUpdateSettings(
             hashCode,
             viewModel.UserSettings.Clone(hashCode.ToString(CultureInfo.InvariantCulture)),
-            save: true
+            true
         );
     }
     /// <summary>
@@ -110,7 +110,7 @@ internal static class AutoPopulateSettingsHelper
         DOMUserConfig.AddOrUpdateSettings(
             hashCode,
             viewModel.UserSettings.Clone(hashCode.ToString(CultureInfo.InvariantCulture)),
-            save: true
+            true
         );
     }
 
@@ -163,7 +163,7 @@ internal static class AutoPopulateSettingsHelper
         DOMUserConfig.AddOrUpdateSettings(
             hashCode,
             viewModel.UserSettings.Clone(hashCode.ToString(CultureInfo.InvariantCulture)),
-            save: true
+            true
         );
 
         // This runs after the save, so the saved snapshot holds the zeroed values. The
@@ -210,7 +210,7 @@ internal static class AutoPopulateSettingsHelper
         DOMUserConfig.AddOrUpdateSettings(
             hashcode,
             viewModel.UserSettings.Clone(hashcode.ToString(CultureInfo.InvariantCulture)),
-            save: true
+            true
         );
     }
     

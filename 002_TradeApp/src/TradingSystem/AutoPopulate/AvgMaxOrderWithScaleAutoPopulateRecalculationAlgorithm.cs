@@ -60,7 +60,7 @@ internal sealed class AvgMaxOrderWithScaleAutoPopulateRecalculationAlgorithm
         System.Int128 middleValue = res / limits.Count;
         // Converts the averaged raw money value by the symbol's MoneySizeCount before it becomes a
         // decimal.
-        System.Int128 scale = middleValue.ScaleValue(symbol.MoneySizeCount, 0);
+        System.Int128 scale = LongUtility.ScaleValue(middleValue, symbol.MoneySizeCount, 0);
         
         // The cast to decimal throws OverflowException if the scaled value is beyond decimal
         // range.

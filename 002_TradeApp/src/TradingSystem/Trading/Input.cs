@@ -13,7 +13,7 @@ internal sealed class InputCancelOrder(Order order)
     public string SourceID { get; set; }
 }
 
-internal sealed class InputCancelOrders(Symbol symbol, Guid exchangeConnectionID, string sourceID)
+internal sealed class InputCancelOrders(Symbol symbol, Guid exchangeConnectionID, string? sourceID = null)
 {
     public Symbol Symbol { get; set; } = symbol;
     public Guid ExchangeConnectionID { get; set; } = exchangeConnectionID;

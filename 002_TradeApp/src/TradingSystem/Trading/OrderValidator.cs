@@ -118,7 +118,7 @@ internal sealed class OrderValidator
         if (userConnection is not null && userConnection.IsSupportOrder(order) is false)
         {
             ProgramCore.Notifier.PublishToast(AppNotification.ExchangeOrderTypeNotSupported, order.Type);
-            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderTypeNotSupported, symbol.Exchange, symbol.Type, order.Type);
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderTypeNotSupported, [symbol.Exchange, symbol.Type, order.Type]);
 
             return result;
         }
@@ -266,7 +266,7 @@ internal sealed class OrderValidator
 
             order.Quantity = order.Symbol.AdjustQuantityByStepSize(order.Quantity);
 
-            ProgramCore.LogManager.Logging(AppNotification.OrderQuantityCorrected, order, origQty, order.Quantity);
+            ProgramCore.LogManager.Logging(AppNotification.OrderQuantityCorrected, [order, origQty, order.Quantity]);
 
             var settings = new NotificationSettings(NotificationType.Both).WithExchange(symbol.Exchange);
             ProgramCore.Notifier.Publish(AppNotification.OrderQuantityCorrected, settings, origQty, order.Quantity);
@@ -324,7 +324,7 @@ internal sealed class OrderValidator
             result.ValidOrders[0].ClientID = order.ClientID; /// ордер остается ордером, не создаем новый
             result.ValidOrders[0].ExchangeOrderID = order.ExchangeOrderID; /// ордер остается ордером, не создаем новый
 
-            ProgramCore.LogManager.Logging(AppNotification.OrderQuantitySplitted, order, result.ValidOrders);
+            ProgramCore.LogManager.Logging(AppNotification.OrderQuantitySplitted, [order, result.ValidOrders]);
 
             var settings = new NotificationSettings(NotificationType.Both).WithExchange(symbol.Exchange);
             ProgramCore.Notifier.Publish(AppNotification.OrderQuantitySplitted, settings, maxQuantity.ToString(symbol.TickSizeFormat, CultureInfo.InvariantCulture));

@@ -971,7 +971,7 @@ internal sealed class StrategicOrderHandler : IStrategicOrderHandler, IStrategic
 
             case PingMessage:
                 // Echoes the ping back to its sender with the same chain ID.
-                ProgramCore.BusService.SendMessage(this, busMessage.Value, chainID: busMessage.ChainID);
+                ProgramCore.BusService.SendMessage(this, busMessage.Value, id: busMessage.ChainID);
                 break;
         }
     }

@@ -213,7 +213,7 @@ internal sealed class TradingSystem : ITradingSystem, IBusSender, IBusListener, 
                 // pruned.
                 ProgramCore.BusService.SendMessage(this, message.Value, 0, message.ChainID);
 
-                ProgramCore.LogManager.Logging(AppNotification.ReceiveOrdersSymbolCancellation, outputCancelOrders.Symbol?.Title ?? string.Empty, exchangeUserConnection.Settings.Title);
+                ProgramCore.LogManager.Logging(AppNotification.ReceiveOrdersSymbolCancellation, [outputCancelOrders.Symbol?.Title ?? string.Empty, exchangeUserConnection.Settings.Title]);
 
                 List<Order> ordersCopy;
                 _ordersLock.EnterReadLock();
@@ -362,7 +362,7 @@ internal sealed class TradingSystem : ITradingSystem, IBusSender, IBusListener, 
                 }
 
                 // Must run before sending, so the ping round trip is measured from this point.
-                _pingHandler.PrepareOrderPing(message, result.Order.Symbol.GetHashCode(), placing: true);
+                _pingHandler.PrepareOrderPing(message, result.Order.Symbol.GetHashCode(), useSource: true);
 
                 // If the connection ID is unknown or no order passed validation, nothing is sent
                 // and the request is silently dropped.
@@ -399,11 +399,11 @@ internal sealed class TradingSystem : ITradingSystem, IBusSender, IBusListener, 
                         ProgramCore.NotificationProvider.TriggerOrderPlacementNotification(placeOrder.Order);
                     }
                     if (placeOrder.Order != null)
-                        _pingHandler.SendOrderPing(message, placeOrder.Order.Ping ?? 0, addConnectionLifeFix: false);
+                        _pingHandler.SendOrderPing(message, placeOrder.Order.Ping ?? 0);
                     else
                         _pingHandler.SendOrderPing(message);
                     
-                    ProgramCore.LogManager.Logging(AppNotification.ReceivePlaceOrder, placeOrder.Order, placeOrder.IsSuccess);
+                    ProgramCore.LogManager.Logging(AppNotification.ReceivePlaceOrder, [placeOrder.Order, placeOrder.IsSuccess]);
                     // placeOrder.Order is dereferenced here even though it is null-checked above,
                     // so a success reply is expected to carry an order.
                     ProgramCore.BusService.SendMessage(this, message.Value, placeOrder.Order.Symbol.GetHashCode(), message.ChainID);
@@ -432,7 +432,7 @@ internal sealed class TradingSystem : ITradingSystem, IBusSender, IBusListener, 
                     if (order is not null)
                     {
                         order.ModifyingStatus = OrderModifyingStatus.None;
-                        _pingHandler.SendOrderPing(message, order.Ping ?? 0, addConnectionLifeFix: false);
+                        _pingHandler.SendOrderPing(message, order.Ping ?? 0);
                         ProgramCore.LogManager.Logging(AppNotification.ReceiveOrderCancellation, order);
                     }
                     else
@@ -460,7 +460,7 @@ internal sealed class TradingSystem : ITradingSystem, IBusSender, IBusListener, 
                 var validationResults = new List<OrderValidationResult>(inputModifyOrders.ModifiedOrders.Count);
                 // Uses the first modified order's symbol for the ping, or 0 when the list is
                 // empty.
-                _pingHandler.PrepareOrderPing(message, inputModifyOrders.ModifiedOrders.FirstOrDefault()?.Symbol.GetHashCode() ?? 0, placing: true);
+                _pingHandler.PrepareOrderPing(message, inputModifyOrders.ModifiedOrders.FirstOrDefault()?.Symbol.GetHashCode() ?? 0, useSource: true);
                 for (var i = 0; i < inputModifyOrders.ModifiedOrders.Count; i++)
                 {
                     var order = inputModifyOrders.ModifiedOrders[i];
@@ -540,7 +540,7 @@ internal sealed class TradingSystem : ITradingSystem, IBusSender, IBusListener, 
                 if (message.Sender is IExchangeUserConnection)
                 {
                     FixOutputModifyOrder(modifyOrder);
-                    _pingHandler.SendOrderPing(message, modifyOrder.Order.Ping ?? 0, addConnectionLifeFix: false);
+                    _pingHandler.SendOrderPing(message, modifyOrder.Order.Ping ?? 0);
                     ProgramCore.BusService.SendMessage(this, message.Value, modifyOrder.Order.Symbol.GetHashCode(), message.ChainID);
                     ProgramCore.LogManager.Logging(AppNotification.ReceiveModifyOrder, modifyOrder.Order);
                 }
@@ -686,7 +686,7 @@ internal sealed class TradingSystem : ITradingSystem, IBusSender, IBusListener, 
             case PriceLevelActionType.Alerted:
                 var jmsg = (PriceLevelMessage)message.Value!;
                 TradingCore.ExchangeStorage.RaisePriceLevelAlerted(jmsg.Symbol, jmsg.Level, ProgramCore.Localizer["SignalLevelNotificationTitle"]
-                    , silent: jmsg.IsSilentForUser);
+                    , isSilentForUser: jmsg.IsSilentForUser);
                 break;
             case PriceLevelActionType.ResetAlertedState:
                 jmsg = (PriceLevelMessage)message.Value!;
@@ -727,7 +727,7 @@ internal sealed class TradingSystem : ITradingSystem, IBusSender, IBusListener, 
                         if (TradingCore.ExchangeUserConnectionStorage[o.ExchangeConnectionID] is not IBusListener busListener || message.Value == null) break;
                 
                         // order is null on this path, so the ping symbol hash is always 0.
-                        _pingHandler.PrepareOrderPing(message, order?.Symbol.GetHashCode() ?? 0, placing: false);
+                        _pingHandler.PrepareOrderPing(message, order?.Symbol.GetHashCode() ?? 0, useSource: false);
                         ProgramCore.BusService.SendMessage(this, busListener, message.Value, message.ChainID);
                         ProgramCore.LogManager.Logging(AppNotification.SendingOrderCancellation, o);
                         break;
@@ -756,7 +756,7 @@ internal sealed class TradingSystem : ITradingSystem, IBusSender, IBusListener, 
             ProgramCore.BusService.SendMessage(this, _triggerOrderHandler, message.Value, message.ChainID);
         else if (TradingCore.ExchangeUserConnectionStorage[order.ExchangeConnectionID] is IBusListener busListener && message.Value != null)
         {
-            _pingHandler.PrepareOrderPing(message, order?.Symbol.GetHashCode() ?? 0, placing: false);
+            _pingHandler.PrepareOrderPing(message, order?.Symbol.GetHashCode() ?? 0, useSource: false);
             ProgramCore.BusService.SendMessage(this, busListener, message.Value, message.ChainID);
             ProgramCore.LogManager.Logging(AppNotification.SendingOrderCancellation, order);
         }
@@ -814,7 +814,7 @@ internal sealed class TradingSystem : ITradingSystem, IBusSender, IBusListener, 
     private void AddOrder(Order order)
     {
         // Orders in a final state are never tracked.
-        if (order.Status is OrderStatus.Canceled or OrderStatus.Rejected or OrderStatus.Filled)
+        if (order.Status is OrderStatus.Cancelled or OrderStatus.Rejected or OrderStatus.Filled)
             return;
 
         var foundOrder = GetOrderByID(order.ClientID);
