@@ -8,4 +8,5 @@ internal enum AutoTakeStopMode
 	Money,
 	Percent,
 	Ticks,
+	None,
 }

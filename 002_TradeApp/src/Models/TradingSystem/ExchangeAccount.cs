@@ -396,7 +396,7 @@ class ExchangeAccount(IExchangeUserConnection owner) : IBusSender
 			// A reversal means the sign changes from long to short or back. For example, +3 with a
 			// sell of 5 gives -2, which counts as reversed. Going from flat to nonzero also counts
 			// as a reversal, because sign 0 differs from ±1.
-			var quantity = trade.Side == TradeSide.Buy ? trade.Quantity : -trade.Quantity;
+			var quantity = trade.Side == OrderSide.Buy ? trade.Quantity : -trade.Quantity;
 			var newSign = Math.Sign(position.Quantity + quantity);
 			reverse = !(newSign == Math.Sign(position.Quantity));
 		}

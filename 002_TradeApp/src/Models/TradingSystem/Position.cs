@@ -175,7 +175,7 @@ internal sealed class Position : IMappable<Position>
 
 		if (userConnection == null
 		    || exchangeUserConnectionByType == null
-		    || exchangeUserConnectionByType.Status != Enums.ConnectionStatus.Connected)
+		    || exchangeUserConnectionByType.Status != Braroro.Enums.ConnectionStatus.Connected)
 			return null;
 
 		return new Order(
@@ -478,7 +478,7 @@ internal sealed class Position : IMappable<Position>
 
 		var exchangeUserConnectionByType = userConnection?.GetUserConnection(Symbol.Type);
 
-		if (exchangeUserConnectionByType != null && exchangeUserConnectionByType.Status == Enums.ConnectionStatus.Connected)
+		if (exchangeUserConnectionByType != null && exchangeUserConnectionByType.Status == Braroro.Enums.ConnectionStatus.Connected)
 			exchangeUserConnectionByType.UpdateAssetsAsync().ConfigureAwait(false);
 
 		PositionClosed?.Invoke(this, new PositionClosedEventArgs(lastDeal, isReversal));

@@ -13,6 +13,7 @@ using TradeApp.Core;
 using TradeApp.Core.Interfaces;
 using TradeApp.Core.Product;
 using TradeApp.Models.Configuration.App.Enums;
+using TradeApp.Models.Configuration.VChart;
 using TradeApp.Models.Notification;
 using TradeApp.ViewModels;
 using TradeApp.Windows.Chart.Drawings;

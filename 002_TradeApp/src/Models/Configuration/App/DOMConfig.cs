@@ -709,8 +709,8 @@ namespace TradeApp.Models.Configuration.App
 
             var timeToFunding = context.Find<DBSettingItem>(GetPropertyID(nameof(TimeToFunding)));
             // Parsed with Enum.TryParse, unlike the other enums that use FromString. A missing or
-            // bad value gives Hided.
-            TimeToFunding = timeToFunding is not null && Enum.TryParse(timeToFunding.Data, out TimeToFundingMode timeToFundingValue) ? timeToFundingValue : TimeToFundingMode.Hided;
+            // bad value gives NotSet.
+            TimeToFunding = timeToFunding is not null && Enum.TryParse(timeToFunding.Data, out TimeToFundingMode timeToFundingValue) ? timeToFundingValue : TimeToFundingMode.NotSet;
 
             var fundingPercent = context.Find<DBSettingItem>(GetPropertyID(nameof(FundingPercent)));
             // The stored text is first normalized with ToCulteredNumberStr before invariant
@@ -772,8 +772,8 @@ namespace TradeApp.Models.Configuration.App
             ScaleViewModeByDefault = scaleViewModeByDefault is null ? DOMScalesViewMode.Price : scaleViewModeByDefault.Data.FromString(DOMScalesViewMode.Price);
 
             var ordersSum = context.Find<DBSettingItem>(GetPropertyID(nameof(OrdersSum)));
-            // A missing or unparsable value gives BidsAsks.
-            OrdersSum = ordersSum is not null && Enum.TryParse(ordersSum.Data, out OrdersSumType ordersSumValue) ? ordersSumValue : OrdersSumType.BidsAsks;
+            // A missing or unparsable value gives All.
+            OrdersSum = ordersSum is not null && Enum.TryParse(ordersSum.Data, out OrdersSumType ordersSumValue) ? ordersSumValue : OrdersSumType.All;
 
             var enableDoubleClickClustersHide = context.Find<DBSettingItem>(GetPropertyID(nameof(EnableDoubleClickClustersHide)));
             EnableDoubleClickClustersHide = enableDoubleClickClustersHide is not null && bool.TryParse(enableDoubleClickClustersHide.Data, out bool enableDoubleClickClustersHideValue) ? enableDoubleClickClustersHideValue : default;

@@ -9,6 +9,7 @@ using TradeApp.Models.TradingSystem;
 using TradeApp.TradingSystem;
 using TradeApp.TradingSystem.Exchanges;
 using Braroro.Enums;
+using VolumeDensity = TradeApp.Models.TradingSystem.VolumeDensity;
 
 namespace TradeApp.Models.Configuration.App
 {

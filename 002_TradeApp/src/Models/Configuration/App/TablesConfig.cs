@@ -6,6 +6,7 @@ using System.Linq;
 using TradeApp.Core.Configuration.Contexts;
 using TradeApp.Core.Enums;
 using TradeApp.Models.Configuration.App.Enums;
+using TradeApp.Models.Tables.TradingTables;
 using Braroro.Utils;
 
 namespace TradeApp.Models.Configuration.App;
@@ -168,22 +169,22 @@ internal sealed class TablesConfig
         // config.
         if (Core.ProgramCore.ConfigManager.Tables.ColumnsInfo.TryGetValue(TableType.FinResults, out var finDictionary) && finDictionary.Count == 7)
         {
-            finDictionary.Add(nameof(FinResult.SymbolTypeTitle), new(nameof(FinResult.SymbolTypeTitle), 1) { IsVisible = true, Width = 30 });
+            finDictionary.Add(nameof(FinancialResultRecord.SymbolTypeTitle), new(nameof(FinancialResultRecord.SymbolTypeTitle), 1) { IsVisible = true, Width = 30 });
         }
 
         if (Core.ProgramCore.ConfigManager.Tables.ColumnsInfo.TryGetValue(TableType.Deals, out var dealDictionary) && dealDictionary.Count == 11)
         {
-            dealDictionary.Add(nameof(Deal.SymbolTypeTitle), new(nameof(Deal.SymbolTypeTitle), 1) { IsVisible = true, Width = 30 });
+            dealDictionary.Add(nameof(DealRecord.SymbolTypeTitle), new(nameof(DealRecord.SymbolTypeTitle), 1) { IsVisible = true, Width = 30 });
         }
 
         if (Core.ProgramCore.ConfigManager.Tables.ColumnsInfo.TryGetValue(TableType.Orders, out var orderDictionary) && orderDictionary.Count == 8)
         {
-            orderDictionary.Add(nameof(Order.SymbolTypeTitle), new(nameof(Order.SymbolTypeTitle), 1) { IsVisible = true, Width = 30 });
+            orderDictionary.Add(nameof(OrderRecord.SymbolTypeTitle), new(nameof(OrderRecord.SymbolTypeTitle), 1) { IsVisible = true, Width = 30 });
         }
 
         if (Core.ProgramCore.ConfigManager.Tables.ColumnsInfo.TryGetValue(TableType.Positions, out var positionDictionary) && positionDictionary.Count == 5)
         {
-            positionDictionary.Add(nameof(Position.SymbolTypeTitle), new(nameof(Position.SymbolTypeTitle), 1) { IsVisible = true, Width = 30 });
+            positionDictionary.Add(nameof(PositionRecord.SymbolTypeTitle), new(nameof(PositionRecord.SymbolTypeTitle), 1) { IsVisible = true, Width = 30 });
         }
     }
 }

@@ -41,8 +41,8 @@ internal sealed class TradingConfig : IDBSettings
 
             field = value;
             // Choosing the method also overwrites PnlDisplay: Dynamic forces Total, every other
-            // method forces Euro, so a saved PnlDisplay must be applied after this property.
-            PnlDisplay = value == CalculateAveragePriceType.Dynamic ? PnlDisplayType.Total : PnlDisplayType.Euro;
+            // method forces Remainder, so a saved PnlDisplay must be applied after this property.
+            PnlDisplay = value == CalculateAveragePriceType.Dynamic ? PnlDisplayType.Total : PnlDisplayType.Remainder;
             OnPropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(CalculateAveragePrice)));
         }
     }

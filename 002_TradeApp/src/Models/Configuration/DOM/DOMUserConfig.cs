@@ -623,14 +623,14 @@ namespace TradeApp.Models.Configuration.DOM
                 var globalVolumes = TradingCore.ExchangeStorage.GetGlobalVolumes(symbol.Exchange);
                 // Crypto symbols use the spot settings and all others use the futures settings,
                 // for both volumes and trading.
-                var globalSettings = symbol.Type == SymbolType.Crypto ?
+                var globalSettings = symbol.Type == SymbolType.Spot ?
                     globalVolumes.SpotSettings : globalVolumes.FuturesSettings;
                 VolumesConfig.ApplyGlobalSettings(globalSettings, domViewModel);
                 VolumesConfig.LastChangedTimestamp = globalVolumes.LastAppliedTimestamp;
             }
 
             var tradingExchangeConfig = TradingCore.ExchangeStorage.GetTradingConfig(symbol.Exchange);
-            var tradingSettings = symbol.Type == SymbolType.Crypto ?
+            var tradingSettings = symbol.Type == SymbolType.Spot ?
                 tradingExchangeConfig.SpotSettings : tradingExchangeConfig.FuturesSettings;
             TradingConfig.ApplyGlobalSettings(tradingSettings);
             ApplyNotificationGlobalSettings(symbol);
@@ -646,7 +646,7 @@ namespace TradeApp.Models.Configuration.DOM
             if (JsonVersion >= 7) { return; }
 
             var tradingExchangeConfig = TradingCore.ExchangeStorage.GetTradingConfig(symbol.Exchange);
-            var tradingSettings = symbol.Type == SymbolType.Crypto
+            var tradingSettings = symbol.Type == SymbolType.Spot
                 ? tradingExchangeConfig.SpotSettings
                 : tradingExchangeConfig.FuturesSettings;
 

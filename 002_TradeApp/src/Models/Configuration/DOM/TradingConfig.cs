@@ -82,9 +82,9 @@ namespace TradeApp.Models.Configuration.DOM
         public bool StopOrderSlippageIsPercent
         {
             get => StopOrderSlippageMode == SlippageMode.Percent;
-            // Unlike the auto-stop and auto-take modes, false maps to Money here. This setter
-            // never produces a non-Money, non-Percent slippage mode.
-            set => StopOrderSlippageMode = value ? SlippageMode.Percent : SlippageMode.Money;
+            // Unlike the auto-stop and auto-take modes, false maps to Ticks here. This setter
+            // never produces a mode other than Ticks or Percent.
+            set => StopOrderSlippageMode = value ? SlippageMode.Percent : SlippageMode.Ticks;
         }
         // Special flag to indicate if displayed local changes aren't synchronized with global settings.
         // If `true` - don't apply global setting
@@ -96,7 +96,7 @@ namespace TradeApp.Models.Configuration.DOM
         public bool TriggerOrderSlippageIsPercent
         {
             get => TriggerOrderSlippageMode == SlippageMode.Percent;
-            set => TriggerOrderSlippageMode = value ? SlippageMode.Percent : SlippageMode.Money;
+            set => TriggerOrderSlippageMode = value ? SlippageMode.Percent : SlippageMode.Ticks;
         }
         // Special flag to indicate if displayed local changes aren't synchronized with global settings.
         // If `true` - don't apply global setting

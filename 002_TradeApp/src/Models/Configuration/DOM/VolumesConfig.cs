@@ -177,7 +177,7 @@ internal sealed class VolumesConfig
                         // second to percent or leverage depending on symbol type, unlike the other
                         // branches.
                         Volumes[LocalVolumeModeType.Lot][i] = actualUssdtVolume;
-                        if (domainViewModel.Symbol.Type == Braroro.Enums.SymbolType.Futures)
+                        if (domainViewModel.Symbol.Type == Braroro.Enums.SymbolType.Future)
                         {
                             Volumes[LocalVolumeModeType.PercentFromPurchasingPower][i] = actualLotVolume;
                         }

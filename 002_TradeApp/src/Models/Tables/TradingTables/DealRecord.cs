@@ -199,7 +199,7 @@ internal sealed class DealRecord : ViewModelBase
     /// </summary>
     public string FeeValueString
     {
-        get => m_symbolType == SymbolType.Crypto ?
+        get => m_symbolType == SymbolType.Spot ?
             NumericUtility.FormatUSDTCommission(Fee) :
             Fee.ToString(TickSizeFormat, NumericUtility.InvariantCultureInfo);
     }

@@ -10,5 +10,9 @@ public enum BraroroDrawingType
     HORRAY,
     LINE,
     RAY,
-    RECTANGLE
+    RECTANGLE,
+    // Drawings with no single price; they map to no price level.
+    BALLOON,
+    LOCK_ICON,
+    VERTICAL_LINE
 }

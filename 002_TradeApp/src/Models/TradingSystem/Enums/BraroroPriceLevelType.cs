@@ -8,5 +8,7 @@ public enum BraroroPriceLevelType
 {
     SIMPLE,
     SIGNAL,
-    SERVER_ALERT
+    SERVER_ALERT,
+    // Simple level and server alert at once.
+    BOTH
 }

@@ -115,7 +115,7 @@ public sealed record BraroroPriceLevelConfig
         LevelDate = date;
 
         // Мы не знаем ничего о том, есть ли у горизантального ценового уровня время, поэтому при HORRAY смотрим не на дату создания, а на timepoint (если есть)
-        DrawingType = level.TimePoint <= 0 ? BraroroDrawingType.HRAY : BraroroDrawingType.HORRAY;
+        DrawingType = level.TimePoint <= 0 ? BraroroDrawingType.HORLINE : BraroroDrawingType.HORRAY;
         var date2 = DrawingType == BraroroDrawingType.HORRAY
             ? DateTimeOffset.FromUnixTimeMilliseconds(level.TimePoint).UtcDateTime
             : date;

@@ -60,7 +60,7 @@ namespace TradeApp.Models.TradingSystem.BraroroLK.Teams
         /// </summary>
         public bool CanSendAlert => IsActive
             && UserStatus == BraroroTeamUserStatus.approved
-            && (Role is BraroroTeamRole.owner
+            && (Role is BraroroTeamRole.lead
                 or BraroroTeamRole.admin || !AdminAlertsOnly);
     }
 }

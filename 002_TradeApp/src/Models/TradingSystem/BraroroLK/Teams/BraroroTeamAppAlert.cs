@@ -65,7 +65,7 @@ namespace TradeApp.Models.TradingSystem.BraroroLK.Teams
             {
                 var exchangeType    = ExchangeTypeUtility.FromLK(braroroAlert.Exchange);
                 // Any section other than exactly "spot" (case-sensitive) maps to futures.
-                var symbolType      = string.Equals(braroroAlert.Section, "spot", StringComparison.Ordinal) ? SymbolType.SPOT : SymbolType.FUTURES;
+                var symbolType      = string.Equals(braroroAlert.Section, "spot", StringComparison.Ordinal) ? SymbolType.Spot : SymbolType.Future;
 
                 Symbol              = TradingCore.ExchangeStorage[exchangeType].SymbolStorage[braroroAlert.SymbolName, symbolType];
 
