@@ -27,6 +27,13 @@ class TableColumnInfo(string name, string titleKey, bool isVisible, double width
     private bool _isVisible = isVisible;
     private double _width = width;
 
+    /// <summary>
+    /// A visible column of automatic width (-1) whose title key is its name.
+    /// </summary>
+    public TableColumnInfo(string name, byte visualOrder) : this(name, name, true, -1.0, visualOrder)
+    {
+    }
+
     public static List<TableColumnInfo> FromListString(string filtersStr)
     {
         // Entries are separated by ';' and empty entries are skipped, so an empty string yields an

@@ -10,6 +10,17 @@ namespace TradeApp.Models.Configuration;
 /// </summary>
 internal sealed class DBTableColumnInfo : TableColumnInfo
 {
+    // For EF Core, which fills the properties after construction.
+    private DBTableColumnInfo() : base(string.Empty, string.Empty, false, 0, 0)
+    {
+    }
+
+    public DBTableColumnInfo(TableType tableType, TableColumnInfo source)
+        : base(source.Name, source.TitleKey, source.IsVisible, source.Width, source.VisualOrder)
+    {
+        TableType = tableType;
+    }
+
     /// <summary>
     /// Основной ключ для БД.
     /// </summary>

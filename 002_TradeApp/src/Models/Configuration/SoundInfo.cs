@@ -3,7 +3,7 @@ namespace TradeApp.Models.Configuration
 	/// <summary>
 	/// Immutable pair of a sound name and whether it is a system sound.
 	/// </summary>
-	public readonly struct SoundInfo
+	public sealed class SoundInfo
 	{
 		private readonly string _name;
 		private readonly bool _isSystem;

@@ -643,6 +643,23 @@ namespace TradeApp.Models.TradingSystem
         /// </summary>
         public override int GetHashCode() => HashCode ??= GetHashCode(Name, Type, Exchange);
 
+        /// <summary>
+        /// The identity hash of a symbol from its name, type and exchange, the same in every run
+        /// (FNV-1a), so callers without a Symbol (storages, layouts, saved chart settings) get the
+        /// value the Symbol itself sends on the bus.
+        /// </summary>
+        public static int GetHashCode(string name, SymbolType type, ExchangeType exchange)
+        {
+            unchecked
+            {
+                int hash = (int)2166136261;
+                foreach (char c in name)
+                    hash = (hash ^ c) * 16777619;
+                hash = (hash ^ (int)type) * 16777619;
+                return (hash ^ (int)exchange) * 16777619;
+            }
+        }
+
         public override string ToString() => $"{Exchange}/{Title}";
         
         public long GetLongPrice(Decimal price)

@@ -1,4 +1,5 @@
 using System.ComponentModel.DataAnnotations;
+using Braroro.Enums;
 using TradeApp.Models.Tables.Notifications;
 
 namespace TradeApp.Models.Configuration.Layout
@@ -9,6 +10,19 @@ namespace TradeApp.Models.Configuration.Layout
     /// </summary>
     internal sealed class DBExceptionRecord : NotificationRecord
     {
+        public DBExceptionRecord(NotificationRecord record)
+            : base(record.Date, record.Exchange, record.ExceptionID, record.ExceptionMessage, record.Link, record.ShowLinkButton)
+        {
+            ID = Guid.NewGuid().ToString();
+        }
+
+        // EF Core binds these parameters to the properties of the same names.
+        private DBExceptionRecord(string id, DateTime date, ExchangeType exchange, string exceptionID, string exceptionMessage, string link, bool showLinkButton)
+            : base(date, exchange, exceptionID, exceptionMessage, link, showLinkButton)
+        {
+            ID = id;
+        }
+
         [Key]
         public string ID { get; set; }
 

@@ -8,6 +8,17 @@ namespace TradeApp.Models.Configuration.Layout
     /// </summary>
     internal sealed class DBMessageRecord : MessageRecord
     {
+        public DBMessageRecord(MessageRecord record)
+            : base(record.ID, record.CreateDate, record.Message, record.Link, record.LinkButtonCaption, record.IsSeen)
+        {
+        }
+
+        // EF Core binds these parameters to the properties of the same names.
+        private DBMessageRecord(Guid id, DateTime createDate, string message, string link, string linkButtonCaption, bool isSeen)
+            : base(id, createDate, message, link, linkButtonCaption, isSeen)
+        {
+        }
+
         public MessageRecord GetSource()
         {
             return new MessageRecord(this.ID, this.CreateDate, this.Message, this.Link, this.LinkButtonCaption, this.IsSeen);

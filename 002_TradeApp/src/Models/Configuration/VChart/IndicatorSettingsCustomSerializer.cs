@@ -139,7 +139,7 @@ internal sealed class IndicatorSettingsCustomSerializer : ICustomJsonFormatter<I
             // Every field falls back on a failed parse: flags to false, colours to white, numbers
             // to zero, and the enum to its default value, so a damaged record loads silently
             // rather than throwing.
-            args = new LazyScalpSettings(syncEvents: true)
+            args = new LazyScalpSettings(check: true)
             {
                 ShowTitles = bool.TryParse(reader.ReadSection(), out var z) && z,
                 ShowDailyVolume = bool.TryParse(reader.ReadSection(), out z) && z,
@@ -174,7 +174,7 @@ internal sealed class IndicatorSettingsCustomSerializer : ICustomJsonFormatter<I
         }
         else if (string.Equals(type, nameof(OpenInterestSettings), StringComparison.Ordinal))
         {
-            var q = new OpenInterestSettings(syncEvents: false);
+            var q = new OpenInterestSettings(check: false);
             var exchanges = reader.ReadSection();
             // Empty entries are dropped, but an unrecognised description maps to the default
             // ExchangeType rather than being removed, so it can produce duplicates.
