@@ -34,7 +34,7 @@ internal abstract class DBSettingItemBase
     /// Enum names are matched case-insensitively and unknown ones are skipped; if nothing valid
     /// remains, a copy of the defaults is returned. Entries are not trimmed here.
     /// </summary>
-    public HashSet<T> FromStringToHashEnum<T>(T[] enumsInString) where T : Enum
+    public HashSet<T> FromStringToHashEnum<T>(params T[] enumsInString) where T : Enum
     {
         var subStrings = Data.Split(';', StringSplitOptions.RemoveEmptyEntries);
 
@@ -57,7 +57,7 @@ internal abstract class DBSettingItemBase
     /// Entries are trimmed and empty ones dropped; unparseable entries are skipped, and if none
     /// parse a copy of the defaults is returned. Duplicates are kept.
     /// </summary>
-    public T[] FromStringToValues<T>(T[] defaultValues)
+    public T[] FromStringToValues<T>(params T[] defaultValues)
     {
         var subStrings = Data?.Split(';', StringSplitOptions.RemoveEmptyEntries
                                           | StringSplitOptions.TrimEntries) ?? [];
