@@ -11,6 +11,7 @@ using SpanJson;
 using Braroro;
 using Braroro.Enums;
 using Braroro.Utils;
+using EnumsNET;
 using TradeApp.Core;
 using TradeApp.Core.Configuration.Contexts;
 using static TradeApp.Core.ProgramCore;
@@ -30,6 +31,7 @@ using TradeApp.TradingSystem;
 using TradeApp.TradingSystem.Exchanges;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Trading;
+using RestSpotOrderBook = TradeApp.Models.TradingSystem.Exchanges.Binance.REST.Spot.BinanceSpotOrderBook;
 
 namespace TradeApp.TradingSystem.Exchanges.Binance.MarketData;
 
@@ -1280,7 +1282,7 @@ internal sealed class BinanceSpotMarketDataProvider : IMarketDataProvider, IAsyn
 
             // Each flag in the request becomes its own SUBSCRIBE; flags already on the socket are
             // skipped.
-            foreach (var subscriptionType in subscriptionParams.Type.GetUniqueFlags())
+            foreach (var subscriptionType in EnumExtension.GetUniqueFlags(subscriptionParams.Type))
             {
                 // socket is already subscribed
                 if (searchSocket.IsSubscribed(subscriptionType))
@@ -1338,7 +1340,7 @@ internal sealed class BinanceSpotMarketDataProvider : IMarketDataProvider, IAsyn
             }
 
             // search subscription
-            foreach (var subscriptionType in subscriptionParams.Type.GetUniqueFlags())
+            foreach (var subscriptionType in EnumExtension.GetUniqueFlags(subscriptionParams.Type))
             {
                 // IsUnsubscribed is used as a test-and-mark, so a flag that is not subscribed or
                 // already removed gets no request.
@@ -1374,7 +1376,7 @@ internal sealed class BinanceSpotMarketDataProvider : IMarketDataProvider, IAsyn
     }
 
     // request OrderBook
-    private async Task<BinanceSpotOrderBook?> RequestOrderBookSnapshotAsync(Symbol symbol)
+    private async Task<RestSpotOrderBook?> RequestOrderBookSnapshotAsync(Symbol symbol)
     {
         if (restApiService is null || restApiService.IsDisposed)
         {
@@ -1385,8 +1387,8 @@ internal sealed class BinanceSpotMarketDataProvider : IMarketDataProvider, IAsyn
         {
             var depthInfo = GetDomDepthInfo(symbol);
 
-            // The Lv2 depth type asks for 500 levels and every other type asks for 1000.
-            var limit = depthInfo!.DepthType == BinanceDomDepthType.Lv2 ? 500 : 1000;
+            // The FiveHundred depth type asks for 500 levels and every other type asks for 1000.
+            var limit = depthInfo!.DepthType == (int)BinanceDomDepthType.FiveHundred ? 500 : 1000;
             var parameters = new Dictionary<string, object>(2, StringComparer.Ordinal)
             {
                 { "symbol", symbol.Name },
@@ -1394,7 +1396,7 @@ internal sealed class BinanceSpotMarketDataProvider : IMarketDataProvider, IAsyn
             };
 
             using var cancellationTokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(15));
-            var response = await restApiService.SendPublicAsync<BinanceSpotOrderBook>("/api/v3/depth",
+            var response = await restApiService.SendPublicAsync<RestSpotOrderBook>("/api/v3/depth",
                 HttpMethod.Get, cancellationTokenSource.Token, parameters).ConfigureAwait(false);
             IsBanned = false;
 
