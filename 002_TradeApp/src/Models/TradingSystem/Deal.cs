@@ -9,6 +9,15 @@ internal sealed class Deal(Symbol symbol, DateTime openTime, DateTime closeTime,
     /// </summary>
     private byte? _tickSizeCount = tickSizeCount;
 
+    /// <summary>
+    /// A closed round trip from its first and last trades; the side is the first trade's.
+    /// </summary>
+    public Deal(Trade firstTrade, Trade lastTrade, long maxQuantity, decimal profit, decimal fee)
+        : this(firstTrade.Symbol, firstTrade.CreateTime, lastTrade.CreateTime, firstTrade.Price, lastTrade.Price,
+            firstTrade.Symbol.TickSizeCount, firstTrade.Side, maxQuantity, profit, fee)
+    {
+    }
+
     public Guid ConnectionId { get; set; }
 
     public Symbol Symbol { get; } = symbol;

@@ -5,6 +5,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using static TradeApp.Core.ProgramCore;
+using TradeApp.Core;
 using TradeApp.Models.Configuration.VChart;
 using TradeApp.Models.TradingSystem;
 using TradeApp.TradingSystem;

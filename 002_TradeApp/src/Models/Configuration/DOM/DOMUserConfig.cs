@@ -16,6 +16,7 @@ using TradeApp.Models.Configuration.App.Enums;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using static TradeApp.TradingSystem.TradingCore;
+using TradeApp.TradingSystem;
 using TradeApp.ViewModels;
 using TradeApp.ViewModels.Docking.Documents;
 using Braroro.Enums;

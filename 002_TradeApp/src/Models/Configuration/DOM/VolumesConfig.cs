@@ -196,7 +196,7 @@ internal sealed class VolumesConfig
 
     public void RefreshChangeTimestamp()
     {
-        LastChangedTimestamp = TradingSystem.TradingCore.GetFastUnixTimeMs();
+        LastChangedTimestamp = TradeApp.TradingSystem.TradingCore.GetFastUnixTimeMs();
     }
 
     /// <summary>

@@ -1,6 +1,7 @@
 using System;
 using Braroro.Enums;
 using TradeApp.Core.Interfaces;
+using TradeApp.Models.TradingSystem;
 using ReactiveUI;
 using System.ComponentModel.DataAnnotations.Schema;
 
@@ -44,6 +45,16 @@ internal abstract class BaseLevelAlertRecord : BaseAlertRecord
     public IPriceLevel Source { get => _source; init => _source = value; }
 
     protected BaseLevelAlertRecord() : base() { }
+
+    /// <summary>
+    /// A row for a level of a symbol: the symbol gives exchange, name, type and price format, the
+    /// level the shown date, source and price.
+    /// </summary>
+    protected BaseLevelAlertRecord(Symbol symbol, IPriceLevel level)
+        : this(GetDisplayDate(level), symbol.Exchange, symbol.Name, symbol.Type, level.Source, level.Price, symbol.TickSizeFormatSeparated)
+    {
+        _source = level;
+    }
 
     protected BaseLevelAlertRecord(
         DateTime? date,
