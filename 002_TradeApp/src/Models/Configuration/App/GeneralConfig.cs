@@ -24,6 +24,7 @@ using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.ViewModels.Docking.Documents;
 using Braroro.Enums;
 using static TradeApp.TradingSystem.TradingCore;
+using TradingCore = TradeApp.TradingSystem.TradingCore;
 using TradeApp.Windows.ChartNew.Settings;
 using TradeApp.ViewModels;
 using TradeApp.Core.Interfaces;
@@ -205,7 +206,7 @@ internal sealed class GeneralConfig : ViewModelBase, IDBSettings, IDBData, IAppl
     }
     public string? LevelSyncError
     {
-        get => !string.IsNullOrEmpty(BraroroLK.CloudConfig.SynchronizationError) ? ProgramCore.Localizer["PublicWalletConnectionFailed"] : null;
+        get => !string.IsNullOrEmpty(TradingCore.BraroroLK.CloudConfig.SynchronizationError) ? ProgramCore.Localizer["PublicWalletConnectionFailed"] : null;
     }
 
     /// <summary>
@@ -213,7 +214,7 @@ internal sealed class GeneralConfig : ViewModelBase, IDBSettings, IDBData, IAppl
     /// </summary>
     public bool HasLevelSyncError => !HasLevelSyncLimitWarning && !string.IsNullOrEmpty(LevelSyncError);
 
-    public string? LevelSyncLimitWarning => BraroroLK.CloudConfig.LevelLimitError;
+    public string? LevelSyncLimitWarning => TradingCore.BraroroLK.CloudConfig.LevelLimitError;
 
     public bool HasLevelSyncLimitWarning => !string.IsNullOrEmpty(LevelSyncLimitWarning);
 
@@ -502,7 +503,7 @@ internal sealed class GeneralConfig : ViewModelBase, IDBSettings, IDBData, IAppl
     {
         get
         {
-            BraroroCloudConfig cloudConfig = BraroroLK.CloudConfig;
+            BraroroCloudConfig cloudConfig = TradingCore.BraroroLK.CloudConfig;
 
             return cloudConfig.IsDeviceSyncEnabled || cloudConfig.IsLevelSyncEnabling;
         }
@@ -512,16 +513,16 @@ internal sealed class GeneralConfig : ViewModelBase, IDBSettings, IDBData, IAppl
             // still in progress, through IsLevelSyncEnabling.
             if (SyncPriceLevels != value)
             {
-                BraroroLK.CloudConfig.SetDeviceLevelSyncEnabledAsync(value);
+                TradingCore.BraroroLK.CloudConfig.SetDeviceLevelSyncEnabledAsync(value);
             }
         }
     }
     public bool IsLevelSyncToggleEnabled => true;
 
-    public bool IsLevelSyncDisabledOnServer => BraroroLK.CloudConfig.HasServerSettings && !BraroroLK.CloudConfig.AreLevelsEnabled;
+    public bool IsLevelSyncDisabledOnServer => TradingCore.BraroroLK.CloudConfig.HasServerSettings && !TradingCore.BraroroLK.CloudConfig.AreLevelsEnabled;
 
     public bool IsLevelSyncStateUnknown
-        => !BraroroLK.CloudConfig.HasServerSettings
+        => !TradingCore.BraroroLK.CloudConfig.HasServerSettings
             && !HasLevelSyncError;
 
     public bool IsLevelPushEnabled => UseCloudSync;
@@ -696,7 +697,7 @@ internal sealed class GeneralConfig : ViewModelBase, IDBSettings, IDBData, IAppl
             // The retry is cancelled after 90 seconds.
             using var syncCts = new CancellationTokenSource(TimeSpan.FromSeconds(90));
 
-            BraroroCloudConfig cloudConfig = BraroroLK.CloudConfig;
+            BraroroCloudConfig cloudConfig = TradingCore.BraroroLK.CloudConfig;
 
             // When cloud sync is on, levels are pushed. Otherwise device sync state is
             // re-signalled and the cloud config is re-initialized.
