@@ -26,6 +26,20 @@ internal sealed class DBPriceLevel : PriceLevel
         : base(PriceLevelType.Simple, default) =>
         ID = string.Empty;
 
+    /// <summary>
+    /// A stored copy of a level under a key made by GenerateID; GetSource turns it back.
+    /// </summary>
+    public DBPriceLevel(string id, int ownerID, PriceLevel level)
+        : base(level.ID, level.SymbolName, level.ExchangeType, level.SymbolType, level.Type, level.Timestamp,
+            level.Price, level.Color, level.Thick, level.IsRepeatable, level.IsActivated, level.TickSize, level.DashStyle)
+    {
+        ID = id;
+        OwnerID = ownerID;
+        TimePoint = level.TimePoint;
+        TimeFrame = level.TimeFrame;
+        Source = level.Source;
+    }
+
     #region Ключевое поле
 
     /// <summary>

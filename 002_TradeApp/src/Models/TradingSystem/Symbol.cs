@@ -22,6 +22,7 @@ using TradeApp.TradingSystem.Exchanges.Kucoin.MarketData;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Recording;
 using TradeApp.TradingSystem.Trading;
+using TradingCore = TradeApp.TradingSystem.TradingCore;
 using TradeApp.Windows.Chart;
 using TradeApp.Windows.Chart.Drawings;
 using Braroro.Enums;
@@ -526,7 +527,7 @@ namespace TradeApp.Models.TradingSystem
             return LongUtility.ScaleValue(mantissa, decimalScale, targetScale);
         }
         
-        public async Task<bool> CombinedSubscribeAsync(SubscriptionParams subscriptionParams, bool delaySubscribe)
+        public async Task<bool> CombinedSubscribeAsync(SubscriptionParams subscriptionParams, bool delaySubscribe = false)
         {
             // Ping smoothing starts over for each new subscription.
             IsPingWarmedUp = false;

@@ -919,7 +919,7 @@ internal sealed class NotificationConfig : IDBSettings, IDBData
         if (string.IsNullOrEmpty(deletedSoundName))
             return;
 
-        SoundInfo[] remaining = SoundsProvider.GetSounds();
+        SoundInfo[] remaining = ProgramCore.SoundsProvider.GetSounds();
 
         if (remaining.Length == 0)
             return;
@@ -985,7 +985,7 @@ internal sealed class NotificationConfig : IDBSettings, IDBData
             SelectedVoice = VoiceProvider.GetVoices().FirstOrDefault().Name;
         }
 
-        SoundInfo[] allSounds = SoundsProvider.GetSounds();
+        SoundInfo[] allSounds = ProgramCore.SoundsProvider.GetSounds();
         HashSet<string> soundNames = allSounds.Select(s => s.Name).ToHashSet(StringComparer.Ordinal);
 
         // Находим минимальный звук для фоллбэка

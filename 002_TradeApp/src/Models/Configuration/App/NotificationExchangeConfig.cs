@@ -5,6 +5,7 @@ using Microsoft.EntityFrameworkCore;
 using TradeApp.Core.Enums;
 using TradeApp.Core.Interfaces;
 using TradeApp.Core.Product;
+using TradeApp.Core;
 using static TradeApp.Core.ProgramCore;
 using TradeApp.Core.Utils;
 using TradeApp.ViewModels.Controls.Settings;

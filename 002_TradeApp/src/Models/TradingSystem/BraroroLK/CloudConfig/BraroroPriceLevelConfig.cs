@@ -95,6 +95,13 @@ public sealed record BraroroPriceLevelConfig
     public bool Triggered { get; set; }
 
     /// <summary>
+    /// A clone dated by the level's own timestamp.
+    /// </summary>
+    internal BraroroPriceLevelConfig(IPriceLevel level) : this(level, level.Timestamp.ToUniversalTime())
+    {
+    }
+
+    /// <summary>
     /// Делает клон (не маппинг, а именно клон) <see cref="DefaultPriceLevelWrapper"/>, созданного на основе <see cref="IPriceLevel"/>
     /// </summary>
     /// <param name="date"></param>
