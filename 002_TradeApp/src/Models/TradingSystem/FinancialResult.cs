@@ -19,6 +19,13 @@ sealed class FinancialResult
 	}
 
 	/// <summary>
+	/// The result of a closed deal, dated by its close.
+	/// </summary>
+	public FinancialResult(Deal deal) : this(deal.Symbol, deal.CloseTime, deal.Fee, deal.Profit, deal.ConnectionId)
+	{
+	}
+
+	/// <summary>
 	/// Settable, unlike the other members, so the connection can be reassigned after construction.
 	/// </summary>
 	public Guid ConnectionId { get; set; }
