@@ -94,9 +94,9 @@ internal sealed class CryptoProfileCredentialsStore
             ? new System.Text.Json.Nodes.JsonObject()
             : System.Text.Json.Nodes.JsonNode.Parse(json) as System.Text.Json.Nodes.JsonObject
               ?? throw new InvalidDataException("Invalid bootstrap credentials.");
-        bootstrap["Login"] = login;
-        bootstrap["PasswordEncrypted"] = passwordEncrypted;
-        bootstrap["AutoLogin"] = autoLogin;
+        bootstrap["login"] = login;
+        bootstrap["password"] = passwordEncrypted;
+        bootstrap["auto_login"] = autoLogin;
         WriteProtected(_bootstrapPath, bootstrap.ToJsonString());
     }
 
@@ -111,8 +111,8 @@ internal sealed class CryptoProfileCredentialsStore
             ? new System.Text.Json.Nodes.JsonObject()
             : System.Text.Json.Nodes.JsonNode.Parse(json) as System.Text.Json.Nodes.JsonObject
               ?? throw new InvalidDataException("Invalid bootstrap credentials.");
-        bootstrap["Login"] = string.Empty;
-        bootstrap["PasswordEncrypted"] = string.Empty;
+        bootstrap["login"] = string.Empty;
+        bootstrap["password"] = string.Empty;
         WriteProtected(_bootstrapPath, bootstrap.ToJsonString());
         // Set only after the write succeeds; if writing throws, later SaveBootstrap calls still
         // run.

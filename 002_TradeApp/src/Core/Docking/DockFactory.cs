@@ -185,7 +185,7 @@ internal sealed class DockFactory : Factory, IDisposable
     /// <param name="dock">Док панель.</param>
     public override void CollapseDock(IDock? dock)
     {
-        IBaseDocumentDock? documentDock = dock as IBaseDocumentDock;
+        IDocumentDock? documentDock = dock as IDocumentDock;
 
         if (documentDock is not null)
         {
@@ -224,7 +224,7 @@ internal sealed class DockFactory : Factory, IDisposable
         {
             IList<IDockable> dockables = root.VisibleDockables;
 
-            List<IDockable> docks = dockables.OfType<IBaseDocumentDock>()
+            List<IDockable> docks = dockables.OfType<IDocumentDock>()
                 .Where(item => item.VisibleDockables is null || item.VisibleDockables.Count == 0)
                 .Cast<IDockable>()
                 .ToList();
@@ -2023,7 +2023,7 @@ internal sealed class DockFactory : Factory, IDisposable
         AddOrSetNewDock(dockable, activeTabDocument);
     }
 
-    private void AddEmptyDocDockToActiveTab(IBaseDocumentDock documentDock)
+    private void AddEmptyDocDockToActiveTab(IDocumentDock documentDock)
     {
         TabDocumentViewModel? tabDocument =
             FindOwner<TabDocumentDock>(documentDock)?.ActiveDockable as TabDocumentViewModel;

@@ -8,6 +8,7 @@ using Avalonia.Layout;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Dock.Avalonia.Controls;
+using Dock.Controls.ProportionalStackPanel;
 using Dock.Model.Controls;
 using Dock.Model.Core;
 using Dock.Model.Avalonia.Controls;
@@ -111,8 +112,8 @@ internal static class SplitterSync
                     // for each splitter.
                     if (!HasValidProportion(p1) || !HasValidProportion(p2)) return;
 
-                    ProportionalStackPanelSplitter.SetProportion(targetPrev, p1);
-                    ProportionalStackPanelSplitter.SetProportion(targetNext, p2);
+                    ProportionalStackPanel.SetProportion(targetPrev, p1);
+                    ProportionalStackPanel.SetProportion(targetNext, p2);
 
                     panel.InvalidateMeasure();
                     panel.InvalidateArrange();
@@ -348,8 +349,8 @@ internal static class SplitterSync
         if (panel is null || panel.Orientation != Orientation.Vertical) return false;
         if (!TryGetChartSplitSiblings(splitter, panel, out prev, out next)) return false;
 
-        p1 = ProportionalStackPanelSplitter.GetProportion(prev);
-        p2 = ProportionalStackPanelSplitter.GetProportion(next);
+        p1 = ProportionalStackPanel.GetProportion(prev);
+        p2 = ProportionalStackPanel.GetProportion(next);
 
         return HasValidProportion(p1) && HasValidProportion(p2);
     }

@@ -6,6 +6,7 @@ using Avalonia.Layout;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Dock.Avalonia.Controls;
+using Dock.Controls.ProportionalStackPanel;
 using static TradeApp.Core.ProgramCore;
 using System;
 using System.Linq;
@@ -37,8 +38,8 @@ namespace TradeApp.Core.Docking
                 if (!TryGetNeighbors(splitter, thisPanel, out var topControl, out var bottomControl))
                     return;
 
-                double top = ProportionalStackPanelSplitter.GetProportion(topControl);
-                double bottom = ProportionalStackPanelSplitter.GetProportion(bottomControl);
+                double top = ProportionalStackPanel.GetProportion(topControl);
+                double bottom = ProportionalStackPanel.GetProportion(bottomControl);
 
                 if (!IsFinitePositive(top) || !IsFinitePositive(bottom))
                     return;
@@ -88,8 +89,8 @@ namespace TradeApp.Core.Docking
                         if (!IsFinitePositive(top) || !IsFinitePositive(bottom))
                             return;
 
-                        ProportionalStackPanelSplitter.SetProportion(otherTop, top);
-                        ProportionalStackPanelSplitter.SetProportion(otherBottom, bottom);
+                        ProportionalStackPanel.SetProportion(otherTop, top);
+                        ProportionalStackPanel.SetProportion(otherBottom, bottom);
 
                         otherPanel.InvalidateMeasure();
                         otherPanel.InvalidateArrange();

@@ -4,6 +4,7 @@ using System.Runtime.CompilerServices;
 using System.Speech.Synthesis;
 using TradeApp.Models.Configuration;
 using TradeApp.Models.Notification;
+using VoiceInfo = TradeApp.Models.Configuration.VoiceInfo;
 
 namespace TradeApp.Core.Voices
 {
