@@ -1,9 +1,7 @@
-namespace TradeApp.Core.Interfaces
-{
-    /// <summary>
-    /// A bus listener that takes the notification messages NotificationProvider sends.
-    /// </summary>
-    internal interface INotificationListener
-    {
-    }
-}
+namespace TradeApp.Core.Interfaces;
+
+/// <summary>
+/// Marks a bus listener that receives notifications: senders pass typeof(INotificationListener) to BusService, which
+/// delivers only to listeners of that type.
+/// </summary>
+internal interface INotificationListener;
