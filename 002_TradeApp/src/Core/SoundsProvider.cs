@@ -54,7 +54,7 @@ namespace TradeApp.Core
         {
             _systemSounds = new Dictionary<string, SoundCacheEntry>(StringComparer.Ordinal);
             _userSounds = new Dictionary<string, SoundCacheEntry>(StringComparer.Ordinal);
-            _soundPlayer = new WindowsPlayer();
+            _soundPlayer = System.OperatingSystem.IsWindows() ? new WindowsPlayer() : new LinuxPlayer();
 
             // Runs the asset seeding and disk scan in the constructor, so construction does file
             // IO and needs ProgramCore.SavingManager to be ready.
