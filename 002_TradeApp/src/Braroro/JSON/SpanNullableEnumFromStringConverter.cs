@@ -8,7 +8,7 @@ namespace Braroro.JSON {
     /// Maps a JSON string to an enum by member name, ignoring case. Empty or unknown text gives
     /// default(T).
     /// </summary>
-    internal sealed class SpanNullableEnumFromStringConverter<T> : ICustomJsonFormatter<T> where T : struct {
+    internal sealed class SpanNullableEnumFromStringConverter<T> : ICustomJsonFormatter<T> {
         public static readonly SpanNullableEnumFromStringConverter<T> Default = new();
 
         private static readonly Type EnumType = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);

@@ -5,6 +5,8 @@ using EnumsNET;
 
 namespace Braroro.Utils;
 
+using Enums = EnumsNET.Enums;
+
 internal static class EnumExtension
 {
     public static string AsString(this Enum value)
