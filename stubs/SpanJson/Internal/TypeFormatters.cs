@@ -385,7 +385,8 @@ public sealed class TypeFormatters<TSymbol> where TSymbol : struct
                 foreach (var info in type.GetProperties(flags).Where(p => p.GetMethod is { IsPublic: true } && p.GetIndexParameters().Length == 0)
                              .Cast<MemberInfo>().Concat(type.GetFields(flags)))
                 {
-                    if (info.IsDefined(typeof(IgnoreDataMemberAttribute))) continue;
+                    // A member hidden by a derived one ('new') is left out.
+                    if (info.IsDefined(typeof(IgnoreDataMemberAttribute)) || members.Any(m => m.Info.Name == info.Name)) continue;
                     var name = info.GetCustomAttribute<DataMemberAttribute>()?.Name ??
                                (set._camelCase ? Escaping.ToCamelCase(info.Name) : info.Name);
                     var memberType = info is PropertyInfo property ? property.PropertyType : ((FieldInfo)info).FieldType;
@@ -435,12 +436,14 @@ public sealed class TypeFormatters<TSymbol> where TSymbol : struct
             return target;
         }
 
-        /// <summary>The parameterless constructor where there is one, else the widest public one with
-        /// its parameters matched to members by name.</summary>
+        /// <summary>The parameterless constructor where there is one (for a struct: where every member
+        /// read can be set), else the widest public one with its parameters matched to members by name.</summary>
         private object Construct(List<(Member Member, object? Value)> values, out HashSet<Member> passed)
         {
             var used = passed = [];
-            if (type.IsValueType || type.GetConstructor(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, Type.EmptyTypes) is not null)
+            // A struct whose members are read-only is built through its constructor.
+            if (type.IsValueType ? values.All(v => v.Member.CanWrite) || type.GetConstructors().Length == 0
+                    : type.GetConstructor(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, Type.EmptyTypes) is not null)
                 return Activator.CreateInstance(type, true)!;
             var constructor = type.GetConstructors().OrderByDescending(c => c.GetParameters().Length).FirstOrDefault()
                               ?? throw new NotSupportedException($"{type} has no public constructor.");
