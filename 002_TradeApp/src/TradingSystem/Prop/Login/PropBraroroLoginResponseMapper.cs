@@ -1,3 +1,4 @@
+using TradeApp.Core.Enums;
 using TradeApp.Models.Authorization;
 using TradeApp.Models.TradingSystem.Exchanges.PropBraroro.Login.Data;
 
