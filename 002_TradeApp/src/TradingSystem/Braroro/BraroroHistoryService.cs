@@ -12,7 +12,6 @@ using TradeApp.Models.TradingSystem.History;
 using static TradeApp.TradingSystem.TradingCore;
 using Braroro.Enums;
 using Braroro.HistoryService.Protos;
-using Braroro.ScreenerService.Protos;
 using Braroro.Utils;
 
 namespace TradeApp.TradingSystem.Braroro;
@@ -228,9 +227,9 @@ internal sealed class BraroroHistoryService : IDisposable
             var request = new GetSupportedExchangesRequest
             {
                 Version = "1.1",
-                ApiKey = SymbolsManager.ServerApiKey,
-                User = BraroroLK.UserID,
-                Time = SymbolsManager.AuthorizeTimeStamp
+                ApiKey = TradingCore.SymbolsManager.ServerApiKey,
+                User = TradingCore.BraroroLK.UserID,
+                Time = TradingCore.SymbolsManager.AuthorizeTimeStamp
             };
 
             try
@@ -380,9 +379,9 @@ internal sealed class BraroroHistoryService : IDisposable
         var request = new GetClustersRequest
         {
             Version = "1.1",
-            ApiKey = SymbolsManager.ServerApiKey,
-            User = BraroroLK.UserID,
-            Time = SymbolsManager.AuthorizeTimeStamp,
+            ApiKey = TradingCore.SymbolsManager.ServerApiKey,
+            User = TradingCore.BraroroLK.UserID,
+            Time = TradingCore.SymbolsManager.AuthorizeTimeStamp,
             Exchange = (uint)ExchangeTypeUtility.GetBaseExchangeType(symbol.Exchange),
             Market = (uint)symbol.Type,
             Symbol = symbol.Name,
@@ -531,9 +530,9 @@ internal sealed class BraroroHistoryService : IDisposable
         var request = new GetKlinesRequest
         {
             Version = "1.1",
-            ApiKey = SymbolsManager.ServerApiKey,
-            User = BraroroLK.UserID,
-            Time = SymbolsManager.AuthorizeTimeStamp,
+            ApiKey = TradingCore.SymbolsManager.ServerApiKey,
+            User = TradingCore.BraroroLK.UserID,
+            Time = TradingCore.SymbolsManager.AuthorizeTimeStamp,
             Exchange = (uint)ExchangeTypeUtility.GetBaseExchangeType(symbol.Exchange),
             Market = (uint)symbol.Type,
             Symbol = symbol.Name,
