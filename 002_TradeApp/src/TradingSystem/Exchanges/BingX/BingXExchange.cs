@@ -130,7 +130,7 @@ where T : class, IUserConnectionSettings
   public string RegistrationURL => string.Empty;
   public List<RelatedSymbolsException> RelatedSymbolsExceptions { get; } = [];
 
-  public AppNotification HedgeModeNotification => AppNotification.ExchangeHedgeModeEnabled;
+  public AppNotification? HedgeModeNotification => AppNotification.ExchangeHedgeModeEnabled;
 
   public ExchangeProxy? Proxy
   {

@@ -98,7 +98,7 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget
         public bool IsDisabled { get; set; }
         public List<RelatedSymbolsException> RelatedSymbolsExceptions { get; }
         public Dictionary<string, string> GroupSymbolsExceptions { get; }
-        public AppNotification HedgeModeNotification => AppNotification.ExchangeHedgeModeEnabled;
+        public AppNotification? HedgeModeNotification => AppNotification.ExchangeHedgeModeEnabled;
         #endregion
         public ExchangeProxy? Proxy
         {

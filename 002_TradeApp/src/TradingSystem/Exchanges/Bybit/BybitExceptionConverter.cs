@@ -9,6 +9,7 @@ using TradeApp.TradingSystem.Interfaces;
 
 namespace TradeApp.TradingSystem.Exchanges.Bybit;
 
+using TradeApp.Core;
 /// <summary>
 /// Maps exchange error codes and messages to app notifications, with an output scope and an
 /// optional help-article key. The table is filled once, in the constructor, and is only read

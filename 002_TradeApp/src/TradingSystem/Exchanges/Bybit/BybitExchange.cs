@@ -261,7 +261,7 @@ namespace TradeApp.TradingSystem.Exchanges.Bybit
         /// <summary>
         /// Gets the notification shown when hedge mode is detected on Bybit.
         /// </summary>
-        public AppNotification HedgeModeNotification => AppNotification.ExchangeHedgeModeEnabled;
+        public AppNotification? HedgeModeNotification => AppNotification.ExchangeHedgeModeEnabled;
 
         /// <summary>
         /// Gets or sets the proxy configuration. Triggers connection reload when set.

@@ -217,7 +217,7 @@ internal class OKXExchange<T> : IExchange where T : class, IUserConnectionSettin
         { "ONUSDT", "" }
     };
 
-    public AppNotification HedgeModeNotification { get { return AppNotification.ExchangeHedgeModeEnabled; } }
+    public AppNotification? HedgeModeNotification { get { return AppNotification.ExchangeHedgeModeEnabled; } }
 
     public ExchangeProxy Proxy
     {

@@ -1,6 +1,5 @@
 using TradeApp.Models.TradingSystem.Exchanges.Bybit.Enums;
 using TradeApp.TradingSystem.Interfaces;
-using TradeApp.TradingSystem.TradingCore.Exchanges.Network.Private.Responses;
 using Braroro.Enums;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.Bybit;

@@ -22,7 +22,7 @@ internal static class OKXEnumConverters
     /// Returns null for instrument types the terminal has no SymbolType for, so callers must handle
     /// null.
     /// </summary>
-    internal static SymbolType? ConvertSymbolType(OKXInstrumentType okxSymbolType) => okxSymbolType switch
+    internal static SymbolType? ConvertSymbolType(this OKXInstrumentType okxSymbolType) => okxSymbolType switch
     {
           OKXInstrumentType.SPOT  => SymbolType.Spot,
           OKXInstrumentType.SWAP  => SymbolType.Future,
@@ -43,7 +43,7 @@ internal static class OKXEnumConverters
     /// <summary>
     /// Partial fills stay Open; unknown states become None instead of throwing.
     /// </summary>
-    internal static OrderStatus ConvertOrderStatus(OKXOrderState okxStatus) => okxStatus switch
+    internal static OrderStatus ConvertOrderStatus(this OKXOrderState okxStatus) => okxStatus switch
     {
         OKXOrderState.filled            => OrderStatus.Filled,
         OKXOrderState.live              => OrderStatus.Open,
@@ -53,7 +53,7 @@ internal static class OKXEnumConverters
         _                               => OrderStatus.None 
     };
 
-    internal static OrderStatus ConvertAlgoOrderStatus(OKXAlgoOrderState okxStatus) => okxStatus switch
+    internal static OrderStatus ConvertAlgoOrderStatus(this OKXAlgoOrderState okxStatus) => okxStatus switch
     {
         OKXAlgoOrderState.effective            => OrderStatus.Filled,
         OKXAlgoOrderState.live                 => OrderStatus.Open,
@@ -140,7 +140,7 @@ internal static class OKXEnumConverters
     /// <summary>
     /// Maps the venue's numeric source code string; unlisted codes, null or empty give Unknown.
     /// </summary>
-    internal static OKXOrderSource ConvertOrderSource(string source)
+    internal static OKXOrderSource ConvertOrderSource(this string source)
     {
         if (string.Equals(source, "6", StringComparison.OrdinalIgnoreCase))
             return OKXOrderSource.TriggerOrder;
@@ -160,10 +160,10 @@ internal static class OKXEnumConverters
     /// <summary>
     /// Anything other than buy is treated as Sell.
     /// </summary>
-    internal static OrderSide ConvertOrderSide(OKXOrderSide okxOrderSide) => 
+    internal static OrderSide ConvertOrderSide(this OKXOrderSide okxOrderSide) => 
         okxOrderSide == OKXOrderSide.buy ? OrderSide.Buy : OrderSide.Sell;
 
-    internal static TimeInForce ConvertTimeInForce(OKXOrderType okxTimeInForce) => okxTimeInForce switch
+    internal static TimeInForce ConvertTimeInForce(this OKXOrderType okxTimeInForce) => okxTimeInForce switch
     {
         OKXOrderType.post_only => TimeInForce.GTX,
         OKXOrderType.fok       => TimeInForce.FOK,

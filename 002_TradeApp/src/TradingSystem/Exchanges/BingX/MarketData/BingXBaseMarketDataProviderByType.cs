@@ -2,7 +2,7 @@ using System.Buffers;
 using System.Buffers.Binary;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using LibDeflate;
+using System.IO.Compression;
 using Microsoft.Extensions.ObjectPool;
 using TradeApp.Core.Configuration.Contexts;
 using TradeApp.Core.Utils;
@@ -45,8 +45,6 @@ internal class BingXBaseMarketDataProviderByType(
     private readonly Lock _syncObject = new();
 
     private readonly HttpMessageHandler? _handler = handler;
-    private readonly ObjectPool<GzipDecompressor> _gzipDecompressors
-        = new DefaultObjectPool<GzipDecompressor>(new DefaultPooledObjectPolicy<GzipDecompressor>());
 
     private ConnectionStatus _status = ConnectionStatus.Disconnected;
     private CancellationTokenSource? _pingCancellationTokenSource;
@@ -840,15 +838,14 @@ internal class BingXBaseMarketDataProviderByType(
         if (estimateDecompressedSize < 0 || estimateDecompressedSize > (long)zippedData.Length * MaxDeflateRatio)
             return;
 
-        var decompressor = _gzipDecompressors.Get();
         // The pooled array may be longer than requested, so only the first decompressedBytes bytes
         // are treated as payload. A frame whose real output exceeds the trailer size fails to
         // decompress and is silently skipped.
         var buffer = System.Buffers.ArrayPool<byte>.Shared.Rent(estimateDecompressedSize);
         
         try {
-            var result = decompressor.Decompress(zippedData, buffer, out var decompressedBytes);
-            if (result == OperationStatus.Done) {
+            var decompressedBytes = Gunzip(zippedData, buffer.AsSpan(0, estimateDecompressedSize));
+            if (decompressedBytes >= 0) {
                 var data = buffer.AsSpan(0, decompressedBytes);
 
                 // The server's keep-alive arrives compressed like any other message and must be
@@ -863,7 +860,21 @@ internal class BingXBaseMarketDataProviderByType(
             }
         } finally {
             System.Buffers.ArrayPool<byte>.Shared.Return(buffer);
-            _gzipDecompressors.Return(decompressor);
+        }
+    }
+
+    /// <summary>
+    /// Inflates one gzip frame into output (System.IO.Compression); -1 when it is not valid gzip.
+    /// </summary>
+    private static unsafe int Gunzip(ReadOnlySpan<byte> zippedData, Span<byte> output) {
+        fixed (byte* source = zippedData) {
+            using var stream = new UnmanagedMemoryStream(source, zippedData.Length);
+            using var gzip = new GZipStream(stream, CompressionMode.Decompress);
+            try {
+                return gzip.ReadAtLeast(output, output.Length, throwOnEndOfStream: false);
+            } catch (InvalidDataException) {
+                return -1;
+            }
         }
     }
 

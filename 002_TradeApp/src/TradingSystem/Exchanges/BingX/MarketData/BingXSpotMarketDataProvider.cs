@@ -17,6 +17,7 @@ using TradeApp.Models.TradingSystem.Exchanges.BingX.Socket.Spot;
 using TradeApp.TradingSystem.Interfaces;
 using Braroro.Enums;
 using Braroro.Utils;
+using TradeApp.Core;
 using BraroroSymbol = TradeApp.Models.TradingSystem.Symbol;
 
 namespace TradeApp.TradingSystem.Exchanges.BingX.MarketData

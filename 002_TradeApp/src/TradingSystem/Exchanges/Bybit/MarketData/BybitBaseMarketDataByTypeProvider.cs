@@ -24,6 +24,7 @@ using Braroro.Utils;
 
 namespace TradeApp.TradingSystem.Exchanges.Bybit.MarketData;
 
+using TradeApp.Core;
 internal abstract class BybitBaseMarketDataByTypeProvider : IMarketDataProvider, IAsyncDisposable, IBusSender
 {
     protected const string ExchangeInformationUri = "/v5/market/instruments-info";

@@ -15,6 +15,7 @@ using Braroro.Enums;
 
 namespace TradeApp.TradingSystem.Exchanges.Bybit.MarketData;
 
+using TradeApp.Core;
 /// <summary>
 /// Spot-market data provider: pages in the instrument list over REST and routes streamed
 /// order-book, trade, ticker and listing messages to the stored spot symbols.

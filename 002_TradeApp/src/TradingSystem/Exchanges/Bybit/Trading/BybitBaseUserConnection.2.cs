@@ -9,7 +9,6 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using AsyncAwaitBestPractices;
 using EnumsNET;
 using Microsoft.Extensions.Logging;
 using SpanJson;

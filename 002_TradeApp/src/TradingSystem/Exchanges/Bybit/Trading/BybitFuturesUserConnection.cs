@@ -30,6 +30,7 @@ using TradeApp.ViewModels.Docking.Documents;
 
 namespace TradeApp.TradingSystem.Exchanges.Bybit.Trading;
 
+using TradeApp.Core;
 internal class BybitFuturesUserConnection : BybitBaseUserConnection
 {
     /// <summary>

@@ -23,6 +23,7 @@ using TradeApp.Models.TradingSystem.Exchanges.OKX.REST;
 using System.Threading.Channels;
 using System.ComponentModel.Design;
 
+using TradeApp.Core;
 namespace TradeApp.TradingSystem.Exchanges.OKX.MarketData
 {
     /// <summary>

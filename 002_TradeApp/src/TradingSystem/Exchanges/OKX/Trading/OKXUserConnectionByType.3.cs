@@ -5,6 +5,8 @@ using TradeApp.Models.TradingSystem;
 using static TradeApp.TradingSystem.Exchanges.OKX.OKXConsts;
 using TradeApp.Core.Utils;
 using TradeApp.Models.Exceptions;
+using TradeApp.Core;
+using TradeApp.Models.Notification;
 using ApiKeyValidationStatus = Braroro.Enums.ApiKeyValidationStatus;
 
 namespace TradeApp.TradingSystem.Exchanges.OKX.Trading;

@@ -17,6 +17,7 @@ using Braroro.Enums;
 
 namespace TradeApp.TradingSystem.Exchanges.OKX.Trading;
 
+using TradeApp.Core;
 internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, IRestProvider, IAsyncDisposable, ISecureConnection, IBusSender
 {
     public async Task<CredentialValidationResult> IsValidApiKey()

@@ -10,6 +10,7 @@ using Braroro.Enums;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.Bitget.Mappers;
 
+using TradeApp.Core;
 [SuppressMessage("Style", "IDE1006:Naming Styles", Justification = "Platform naming")]
 internal static class BitgetOrderMapper
 {
@@ -23,7 +24,7 @@ internal static class BitgetOrderMapper
 
         if (symbol is null)
         {
-            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderMissingSymbol, exchange.Type, bitgetOrder);
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderMissingSymbol, new object[] { exchange.Type, bitgetOrder });
             return null;
         }
 
@@ -73,7 +74,7 @@ internal static class BitgetOrderMapper
         // order and is logged instead.
         if (order.Type == OrderType.Invalid)
         {
-            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderNotSupportedType, exchange.Type, bitgetOrder);
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderNotSupportedType, new object[] { exchange.Type, bitgetOrder });
             return null;
         }
 
@@ -90,7 +91,7 @@ internal static class BitgetOrderMapper
 
         if (symbol is null)
         {
-            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderMissingSymbol, exchange.Type, bitgetOrder);
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderMissingSymbol, new object[] { exchange.Type, bitgetOrder });
             return null;
         }
 
@@ -129,7 +130,7 @@ internal static class BitgetOrderMapper
 
         if (order.Type == OrderType.Invalid)
         {
-            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderNotSupportedType, exchange.Type, bitgetOrder);
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderNotSupportedType, new object[] { exchange.Type, bitgetOrder });
             return null;
         }
 
@@ -145,7 +146,7 @@ internal static class BitgetOrderMapper
 
         if (symbol is null)
         {
-            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderMissingSymbol, exchange.Type, bitgetOrder);
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderMissingSymbol, new object[] { exchange.Type, bitgetOrder });
             return null;
         }
 
@@ -186,7 +187,7 @@ internal static class BitgetOrderMapper
 
         if (order.Type == OrderType.Invalid)
         {
-            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderNotSupportedType, exchange.Type, bitgetOrder);
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderNotSupportedType, new object[] { exchange.Type, bitgetOrder });
             return null;
         }
 
@@ -202,7 +203,7 @@ internal static class BitgetOrderMapper
 
         if (symbol is null)
         {
-            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderMissingSymbol, exchange.Type, bitgetOrder);
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderMissingSymbol, new object[] { exchange.Type, bitgetOrder });
             return null;
         }
 
@@ -255,7 +256,7 @@ internal static class BitgetOrderMapper
 
         if (order.Type == OrderType.Invalid)
         {
-            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderNotSupportedType, exchange.Type, bitgetOrder);
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderNotSupportedType, new object[] { exchange.Type, bitgetOrder });
             return null;
         }
 

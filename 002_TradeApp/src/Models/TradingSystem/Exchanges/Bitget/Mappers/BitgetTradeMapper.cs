@@ -12,6 +12,7 @@ using Braroro.Enums;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.Bitget.Mappers;
 
+using TradeApp.Core;
 [SuppressMessage("Style", "IDE1006:Naming Styles", Justification = "Platform naming")]
 [SuppressMessage("Naming", "CA1707:Identifiers should not contain underscores")]
 internal static class BitgetTradeMapper
@@ -26,11 +27,11 @@ internal static class BitgetTradeMapper
 
         if (symbol is null)
         {
-            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderMissingSymbol, exchange.Type, bitgetTrade);
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderMissingSymbol, new object[] { exchange.Type, bitgetTrade });
             return null;
         }
 
-        OrderSide side = bitgetTrade.Side == Enums.BitgetSide.Buy ? OrderSide.Buy : OrderSide.Sell;
+        OrderSide side = bitgetTrade.Side == Enums.BitgetOrderSide.buy ? OrderSide.Buy : OrderSide.Sell;
 
         decimal fee = default;
         // With no fee detail, feeCoin stays empty and fee stays zero, so both checks below add
@@ -65,11 +66,11 @@ internal static class BitgetTradeMapper
 
         if (symbol is null)
         {
-            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderMissingSymbol, exchange.Type, bitgetTrade);
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderMissingSymbol, new object[] { exchange.Type, bitgetTrade });
             return null;
         }
 
-        OrderSide side = bitgetTrade.Side == Enums.BitgetSide.Buy ? OrderSide.Buy : OrderSide.Sell;
+        OrderSide side = bitgetTrade.Side == Enums.BitgetOrderSide.buy ? OrderSide.Buy : OrderSide.Sell;
 
         decimal fee = default;
         string feeCoin = string.Empty;
@@ -97,11 +98,11 @@ internal static class BitgetTradeMapper
 
         if (symbol is null)
         {
-            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderMissingSymbol, exchange.Type, bitgetTrade);
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderMissingSymbol, new object[] { exchange.Type, bitgetTrade });
             return null;
         }
 
-        OrderSide side = bitgetTrade.Side == Enums.BitgetSide.Buy ? OrderSide.Buy : OrderSide.Sell;
+        OrderSide side = bitgetTrade.Side == Enums.BitgetOrderSide.buy ? OrderSide.Buy : OrderSide.Sell;
 
         decimal fee = default;
 
@@ -124,7 +125,7 @@ internal static class BitgetTradeMapper
     {
         // The side is inverted here, unlike the REST trade mapping below; changing it flips the
         // side of every socket tick.
-        var side = bitgetTrade.Side != Enums.BitgetSide.Buy ? OrderSide.Buy : OrderSide.Sell;
+        var side = bitgetTrade.Side != Enums.BitgetOrderSide.buy ? OrderSide.Buy : OrderSide.Sell;
 
         var tick = new Tick(symbol, symbol.GetLongPrice(bitgetTrade.Price), symbol.GetLongQuantity(bitgetTrade.Quantity), bitgetTrade.Timestamp, side);
 
@@ -133,7 +134,7 @@ internal static class BitgetTradeMapper
 
     public static Tick ToTick(this BitgetTrade bitgetTrade, Symbol symbol)
     {
-        var side = bitgetTrade.Side == Enums.BitgetSide.Buy ? OrderSide.Buy : OrderSide.Sell;
+        var side = bitgetTrade.Side == Enums.BitgetOrderSide.buy ? OrderSide.Buy : OrderSide.Sell;
 
         var tick = new Tick(symbol, symbol.GetLongPrice(bitgetTrade.Price), symbol.GetLongQuantity(bitgetTrade.Quantity), bitgetTrade.Timestamp, side);
 

@@ -10,6 +10,7 @@ using Braroro.Enums;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.Bybit.Mappers;
 
+using TradeApp.Core;
 internal static class BybitTradeMapper
 {
     /// <summary>

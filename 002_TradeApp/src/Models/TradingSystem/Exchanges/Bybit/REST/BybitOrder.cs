@@ -1,6 +1,7 @@
 using System.Runtime.Serialization;
 using TradeApp.Models.TradingSystem.Exchanges.Bybit.Enums;
 using Braroro.JSON;
+using SpanJson;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.Bybit.REST;
 

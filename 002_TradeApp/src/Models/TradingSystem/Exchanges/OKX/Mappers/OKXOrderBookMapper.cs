@@ -8,6 +8,7 @@ using TradeApp.Models.TradingSystem.Exchanges.OKX.REST;
 using TradeApp.TradingSystem.Exchanges.OKX.MarketData;
 
 using OKXRestOrderBook = TradeApp.Models.TradingSystem.Exchanges.OKX.REST.OKXOrderBook;
+using OKXOrderBook = TradeApp.TradingSystem.Exchanges.OKX.MarketData.OKXOrderBook;
 using OKXOrderBookEntry = TradeApp.Models.TradingSystem.Exchanges.OKX.REST.OKXOrderBookEntry;
 using OKXSocketOrderBookEntry = TradeApp.Models.TradingSystem.Exchanges.OKX.Socket.OKXOrderBookEntry;
 

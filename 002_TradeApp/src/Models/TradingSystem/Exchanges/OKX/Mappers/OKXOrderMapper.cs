@@ -6,7 +6,6 @@ using TradeApp.Models.TradingSystem.Exchanges.OKX.REST;
 using TradeApp.Models.TradingSystem.Exchanges.OKX.Socket;
 using TradeApp.TradingSystem.Interfaces;
 using static TradeApp.TradingSystem.TradingCore;
-using TradeApp.TradingSystem.TradingCore.Enums;
 using Braroro.Enums;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.OKX.Mappers;
@@ -269,7 +268,7 @@ internal static class OKXOrderMapper
 		return new OrderUpdates(order, updatesTrade);
 	}
 
-	public static TradeApp.Core.ProgramCore.Position? ToPosition(this OKXPosition okxPosition, Symbol symbol)
+	public static Position? ToPosition(this OKXPosition okxPosition, Symbol symbol)
 	{
 		decimal positionQuantity = okxPosition.Quantity ?? decimal.Zero;
 		decimal averagePrice = okxPosition.AveragePrice ?? decimal.Zero;
@@ -278,7 +277,7 @@ internal static class OKXOrderMapper
 		if (averagePrice == 0m && positionQuantity == 0m)
 			return null;
 
-		TradeApp.Core.ProgramCore.Position position = new TradeApp.Core.ProgramCore.Position(symbol)
+		Position position = new Position(symbol)
 		{
 			EntryPrice = symbol.GetLongPrice(averagePrice),
 			UnrealizedPnl = okxPosition.UnrealizedPnl ?? decimal.Zero,

@@ -20,7 +20,7 @@ internal static class OKXTradeMapper
 		// Side is inverted for public trades, so a trade reported as buy becomes Sell here.
 		OrderSide tradeSide = okxTrade.Side switch
 		{
-			Enums.OKXOrderSide.buy => OrderSide.Sell,
+			Enums.OKXTradeSide.buy => OrderSide.Sell,
 			_ => OrderSide.Buy,
 		};
 
@@ -80,7 +80,7 @@ internal static class OKXTradeMapper
 			tradeQuantity = symbol.GetLongQuantity(okxTrade.Quantity);
 		OrderSide tradeSide = okxTrade.Side switch
 		{
-			Enums.OKXOrderSide.buy => OrderSide.Buy,
+			Enums.OKXTradeSide.buy => OrderSide.Buy,
 			_ => OrderSide.Sell,
 		};
 

@@ -9,7 +9,7 @@ namespace TradeApp.Models.TradingSystem.Exchanges.OKX.REST;
 /// The whole type is read by its own formatter, so the per-property converters below apply only
 /// where that formatter uses them.
 /// </summary>
-[JsonCustomSerializer(typeof(TradeApp.TradingSystem.Exchanges.OKX.JsonFormatters.OKXCandlestickFormatter))]
+[JsonCustomSerializer(typeof(TradeApp.TradingSystem.Exchanges.OKX.Converters.OKXCandlestickConverter))]
 internal sealed class OKXCandlestick(
     long time,
     decimal openPrice,

@@ -17,11 +17,11 @@ sealed internal class OKXOrderBook : IEquatable<OKXOrderBook?>
 {
     private Type EqualityContract => typeof(OKXOrderBook);
 
-    [JsonCustomSerializer(typeof(OKXRestOrderBookSideFormatter))]
+    [JsonCustomSerializer(typeof(TradeApp.TradingSystem.Exchanges.OKX.JsonFormatters.OKXRestOrderBookSideFormatter))]
     [DataMember(Name = "asks")]
     public OKXOrderBookSide Asks { get; set; }
 
-    [JsonCustomSerializer(typeof(OKXRestOrderBookSideFormatter))]
+    [JsonCustomSerializer(typeof(TradeApp.TradingSystem.Exchanges.OKX.JsonFormatters.OKXRestOrderBookSideFormatter))]
     [DataMember(Name = "bids")]
     public OKXOrderBookSide Bids { get; set; }
 
@@ -120,7 +120,7 @@ sealed internal class OKXOrderBook : IEquatable<OKXOrderBook?>
     public OKXOrderBook With() => new(this);
 }
 
-[JsonCustomSerializer(typeof(OKXRestOrderBookEntryFormatter))]
+[JsonCustomSerializer(typeof(TradeApp.TradingSystem.Exchanges.OKX.Converters.OKXRestOrderBookEntryConverter))]
 readonly struct OKXOrderBookEntry(Braroro.RawDecimal price, decimal quantity)
 {
     public Braroro.RawDecimal Price { get; } = price;
