@@ -36,7 +36,7 @@ internal sealed class BinanceAlphaExceptionConverter : IExchangeExceptionConvert
 	}
 
 	// https://binance-docs.github.io/apidocs/spot/en/#limits
-	public AppRestExceptionInfo GetTooManyRequestsException() => new(AppNotification.TooManyRequestsWebAppException);
+	public AppRestExceptionInfo GetTooManyRequestsException() => new(AppNotification.TooManyRequestsWebAppException, null, NotificationOutputType.Global);
 
 	private static AppRestExceptionInfo GetFromDictionary(Dictionary<int, AppRestExceptionInfo> dictionary, int code)
 	{
@@ -49,7 +49,7 @@ internal sealed class BinanceAlphaExceptionConverter : IExchangeExceptionConvert
 	private static AppRestExceptionInfo GetUnknownException()
 	{
 		// A new instance per call, with an empty knowledge base link.
-		return new AppRestExceptionInfo(AppNotification.ExchangeUnspecifiedError)
+		return new AppRestExceptionInfo(AppNotification.ExchangeUnspecifiedError, null, NotificationOutputType.Global)
 		{
 			KnowledgeBaseLink = string.Empty
 		};

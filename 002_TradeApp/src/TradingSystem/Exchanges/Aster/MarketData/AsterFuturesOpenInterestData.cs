@@ -6,7 +6,6 @@ using System.Text;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 using SpanJson;
-using JsonCustomSerializer = SpanJson.JsonCustomSerializerAttribute;
 
 namespace TradeApp.TradingSystem.Exchanges.Aster.MarketData;
 
