@@ -33,6 +33,15 @@ internal interface ILogger : IDisposable
 	/// </summary>
 	void Logging(AppNotification notification, object messageParameter, Exception? exception = null);
 	void Logging(AppNotification notification, object[] messageParameters, Exception? exception = null);
+	/// <summary>
+	/// Several message parameters written one by one, as the callers pass them.
+	/// </summary>
+	void Logging(AppNotification notification, object? messageParameter1, object? messageParameter2, Exception? exception = null) =>
+		Logging(notification, new[] { messageParameter1, messageParameter2 }, exception);
+	void Logging(AppNotification notification, object? messageParameter1, object? messageParameter2, object? messageParameter3, Exception? exception = null) =>
+		Logging(notification, new[] { messageParameter1, messageParameter2, messageParameter3 }, exception);
+	void Logging(AppNotification notification, object? messageParameter1, object? messageParameter2, object? messageParameter3, object? messageParameter4, Exception? exception = null) =>
+		Logging(notification, new[] { messageParameter1, messageParameter2, messageParameter3, messageParameter4 }, exception);
 	Task LogHttpResponseAsync(HttpResponseMessage response);
 	/// <summary>
 	/// Returns a Guid identifying the chain; EndChain takes no argument, so begin and end calls

@@ -6,6 +6,11 @@ namespace TradeApp.Models.Configuration
     {
         public DBExecutedAlertRecord() : base() { }
 
+        public DBExecutedAlertRecord(ExecutedAlertRecord source) : base(source.ID, source.Date,
+            source.Exchange, source.SymbolName, source.SymbolType,
+            source.AlertSource, source.Price, source.TickSizeFormat,
+            source.AlertSignal, source.Volume, source.VolumeType, source.HasPush) { }
+
         /// <summary>
         /// Copies the loaded fields into a plain ExecutedAlertRecord so callers do not hold the
         /// database subclass.

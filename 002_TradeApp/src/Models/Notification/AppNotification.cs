@@ -956,6 +956,12 @@ public enum AppNotification
     [AppNotificationInfo(AppNotificationType.Error, AppNotificationGroupType.Network, "Failed to connect {providerName}.{symbolType} market data provider")]
     MarketDataProviderConnectionError,
 
+    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.Network, "{providerName} market data provider not connected: {message}")]
+    MarketDataNotConnected,
+
+    [AppNotificationInfo(AppNotificationType.Info, AppNotificationGroupType.Network, "Binance websocket message: {message}")]
+    BinanceWebsocketMessage,
+
     /// <summary>
     /// The Prop market-data entries are Debug severity except the rejected subscription, which is a
     /// Warning.
@@ -1259,6 +1265,12 @@ public enum AppNotification
 
     [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.Exchange, "Requests to the exchange not allowed – connection not found")]
     ConnectionNotFound,
+
+    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.Exchange, "Connection to the exchange failed")]
+    ExchangeConnectionFailed,
+
+    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.Exchange, "Connection to the exchange forbidden")]
+    ExchangeConnectionForbidden,
 
     /// <summary>
     /// This is an Error, while SubscriptionNotExist and SubscriptionUrlNotSet below are only Debug.

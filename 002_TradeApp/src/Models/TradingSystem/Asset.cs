@@ -7,7 +7,7 @@ namespace TradeApp.Models.TradingSystem;
 /// <summary>
 /// Класс, описывающий реальный доступный баланс актива
 /// </summary>
-internal sealed class Asset(string name, AssetType type, decimal totalBalance, decimal availableBalance, decimal valueInUsd) : IMappable<Asset>
+internal sealed class Asset(string name, AssetType type, decimal totalBalance, decimal availableBalance, decimal valueInUsd = 0) : IMappable<Asset>
 {
     public string Name { get; } = name;
     public Guid ConnectionId { get; set; }

@@ -9,12 +9,12 @@ namespace TradeApp.Models.TradingSystem;
 /// </summary>
 internal readonly struct CredentialValidationResult(
     ExchangeCredentialValidationStatus status,
-    AppNotification? invalidReason,
-    string invalidNotificationMessage)
+    AppNotification? invalidReason = null,
+    string? invalidNotificationMessage = null)
 {
     public ExchangeCredentialValidationStatus Status { get; } = status;
 
     public AppNotification? InvalidReason { get; } = invalidReason;
 
-    public string InvalidNotificationMessage { get; } = invalidNotificationMessage;
+    public string? InvalidNotificationMessage { get; } = invalidNotificationMessage;
 }

@@ -41,9 +41,14 @@ internal class DefaultRestException : Exception
 
     public IExchangeException? ApiException { get; set; }
 
-    public void ProcessException(ExchangeType exchangeType, SymbolType symbolType, IBusSender? busSender, string? orderSenderID, Symbol? symbol = null, Order? order = null, object? query = null)
+    public void ProcessException(ExchangeType exchangeType, SymbolType symbolType, IBusSender? busSender = null, string? orderSenderID = null, Symbol? symbol = null, Order? order = null, object? query = null)
     {
         ProcessException(exchangeType, symbolType, busSender, orderSenderID, symbol, order, query, out _);
+    }
+
+    public void ProcessException(ExchangeType exchangeType, SymbolType symbolType, out DateTime? bannedUntil)
+    {
+        ProcessException(exchangeType, symbolType, null, null, null, null, null, out bannedUntil);
     }
 
     /// <summary>

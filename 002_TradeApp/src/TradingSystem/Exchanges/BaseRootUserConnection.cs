@@ -30,7 +30,7 @@ using Task = System.Threading.Tasks.Task;
 
 namespace TradeApp.TradingSystem.Exchanges;
 
-internal abstract class BaseRootUserConnection : IExchangeUserConnection
+internal abstract class BaseRootUserConnection : IExchangeUserConnection, IBusListener, IBusSender
 {
     #region Fields
     private readonly Task? messageProcessingTask;
@@ -216,7 +216,7 @@ internal abstract class BaseRootUserConnection : IExchangeUserConnection
     private void SendInvalidAuthNotification(AppNotification notification, string? message)
     {
         var messageText = message ??
-            NotificationService.GetNotificationMessage(AppNotificationInfoAttribute.GetAttribute(notification));
+            ProgramCore.Notifier.GetNotificationMessage(AppNotificationInfoAttribute.GetAttribute(notification), []);
 
         var history = Little();
         history.Append(": ");
@@ -611,8 +611,8 @@ internal abstract class BaseRootUserConnection : IExchangeUserConnection
                 if (owner.IsBraroro)
                 {
                     owner.Settings.IsKeyBelongsToAuthUser = validationResult.IsKeyBelongsToAuthorizedUser
-                        ? KeyBelongsToAuthUserEnum.Yes
-                        : KeyBelongsToAuthUserEnum.No;
+                        ? KeyBelongsToAuthUserEnum.IsBelongs
+                        : KeyBelongsToAuthUserEnum.NotBelongs;
 
                     if (!validationResult.IsKeyBelongsToAuthorizedUser)
                     {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using TradeApp.Core;
+using static TradeApp.Core.Net.PollyPolicies;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using Braroro.Enums;

@@ -257,7 +257,7 @@ internal sealed class ExchangeStorage : IEnumerable<IExchange>
             {
                 LogManager.Logging(AppNotification.DBSavingExchangeConnectionsError, ex);
                 // tx may still be null if creating the context or beginning the transaction threw.
-                tx.Rollback(DBUtility.RollbackType.ExchangeStorage);
+                DBUtility.Rollback(tx, DBUtility.RollbackType.ExchangeStorage);
                 if (throwOnError)
                 {
                     throw;
@@ -312,7 +312,7 @@ internal sealed class ExchangeStorage : IEnumerable<IExchange>
             catch (Exception ex)
             {
                 LogManager.Logging(AppNotification.DBSavingExchangeConnectionsError, ex);
-                tx.Rollback(DBUtility.RollbackType.ExchangeStorage);
+                DBUtility.Rollback(tx, DBUtility.RollbackType.ExchangeStorage);
                 if (throwOnError)
                 {
                     throw;
@@ -524,7 +524,7 @@ internal sealed class ExchangeStorage : IEnumerable<IExchange>
         // History gets a record only for price levels and thunderbolts that are repeatable, are
         // drawing objects, or are no longer the stored level with this ID while carrying a signal
         // or volume. The event below is raised in every case.
-        if (level.Type is PriceLevelType.PriceLevel or PriceLevelType.Thunderbolt
+        if (level.Type is PriceLevelType.Simple or PriceLevelType.Signal
             && (level.IsRepeatable || level is DrawingObject || (symbol.PriceLevels[level.ID] != level && (!string.IsNullOrWhiteSpace(alertSignal) || volume.HasValue))))
         {
             AddToPriceLevelAlertsHistory(symbol, level, rowIdentifier, alertSignal, volume, volumeType);
@@ -732,7 +732,7 @@ internal sealed class ExchangeStorage : IEnumerable<IExchange>
             catch (Exception ex)
             {
                 LogManager.Logging(AppNotification.DBSavingExchangeConnectionsError, ex);
-                tx.Rollback(DBUtility.RollbackType.ExchangeStorage);
+                DBUtility.Rollback(tx, DBUtility.RollbackType.ExchangeStorage);
 
                 // When throwing, the snapshotted symbols are queued again so a later save retries
                 // them. When errors are swallowed, those symbols stay unqueued until something

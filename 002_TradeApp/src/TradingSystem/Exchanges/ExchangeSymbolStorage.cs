@@ -7,6 +7,7 @@ using TradeApp.Core.Configuration.Contexts;
 using TradeApp.Core.Enums;
 using TradeApp.Core.Extensions;
 using TradeApp.Core.Product;
+using TradeApp.Core;
 using static TradeApp.Core.ProgramCore;
 using TradeApp.Core.Utils;
 using TradeApp.Models.Notification;

@@ -21,6 +21,8 @@ using TradeApp.Windows.Chart.Settings;
 using Braroro.Enums;
 using Braroro.Utils;
 
+using TradeApp.TradingSystem.Extensions;
+
 namespace TradeApp.TradingSystem.Exchanges.Aster
 {
 	/// <summary>

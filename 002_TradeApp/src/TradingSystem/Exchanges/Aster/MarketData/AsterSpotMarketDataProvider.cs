@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using TradeApp.Core.Configuration.Contexts;
 using TradeApp.Core.Interfaces;
+using TradeApp.Core;
 using static TradeApp.Core.ProgramCore;
 using TradeApp.Core.Utils;
 using TradeApp.Models.Exceptions;

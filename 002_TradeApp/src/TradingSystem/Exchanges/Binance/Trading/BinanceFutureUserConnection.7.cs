@@ -20,6 +20,7 @@ using TradeApp.Core.Bus;
 using TradeApp.Core.Enums;
 using TradeApp.Core.Extensions;
 using TradeApp.Core.Interfaces;
+using TradeApp.Core;
 using static TradeApp.Core.ProgramCore;
 using TradeApp.Core.Utils;
 using TradeApp.Models.Notification;

@@ -1,6 +1,7 @@
 #region --- Using ---
 
 using TradeApp.Core.Interfaces;
+using TradeApp.Core;
 using static TradeApp.Core.ProgramCore;
 using TradeApp.Models;
 using TradeApp.Models.Exceptions;

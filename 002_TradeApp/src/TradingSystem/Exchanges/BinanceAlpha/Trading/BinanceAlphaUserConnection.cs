@@ -3,7 +3,7 @@ using MessagePack.Resolvers;
 using System.Net.Http;
 using TradeApp.Core.Enums;
 using static TradeApp.Core.ProgramCore;
-using TradeApp.Core.ProgramCore.Settings;
+using TradeApp.Core;
 using TradeApp.Core.Utils;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;

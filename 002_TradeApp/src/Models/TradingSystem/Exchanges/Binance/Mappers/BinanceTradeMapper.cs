@@ -90,18 +90,14 @@ namespace TradeApp.Models.TradingSystem.Exchanges.Binance.Mappers
         public static Ticker? ToTicker(this BinanceTickerMessage binanceTicker, Symbol symbol)
         {
             return new Ticker(
-                symbol: symbol,
-                nullablePrice: NumericUtility.ToScaled(binanceTicker.LastPrice, symbol.TickSizeCount),
-                nullableVolume: binanceTicker.TotalQuoteAssetVolume,
-                nullableTickCount: binanceTicker.TotalTrades,
-                nullablePriceChangePercent: binanceTicker.PriceChangePercent,
-                nullableBidPrice: binanceTicker.BestBidPrice,
-                nullableAskPrice: binanceTicker.BestAskPrice,
-                updateType: UpdateType.Snapshot,
-                nullableLow24h: null,
-                nullableTurnover24h: null,
-                nullableVolume24h: null,
-                nullableHigh24h: null
+                symbol,
+                NumericUtility.ToScaled(binanceTicker.LastPrice, symbol.TickSizeCount),
+                binanceTicker.TotalQuoteAssetVolume,
+                binanceTicker.TotalTrades,
+                binanceTicker.PriceChangePercent,
+                binanceTicker.BestBidPrice,
+                binanceTicker.BestAskPrice,
+                UpdateType.Snapshot
             );
         }
 

@@ -13,7 +13,7 @@ internal static class BinanceAlphaTradeMapper
 {
     public static Ticker ToTicker(this BinanceAlphaSpotTicker binanceTicker, Symbol symbol)
     {
-        return new Ticker(symbol, binanceTicker.LastPrice.ToScaled(symbol.TickSizeCount));
+        return new Ticker(symbol, binanceTicker.LastPrice.ToScaled(symbol.TickSizeCount), null, null, null, null, null);
     }
 
     public static Tick ToTick(this BinanceSpotTradeMessage binanceTrade, Symbol symbol, BinanceAlphaTickState? state)
