@@ -1,13 +1,8 @@
 namespace Braroro;
 
 /// <summary>
-<<<<<<< HEAD
-/// A number kept as the exchange wrote it: an integer mantissa and the count of its fractional
-/// digits, so "12.345" is 12345 with 3 decimals (see SpanRawDecimalConverter.Parse).
-=======
 /// A decimal number as the exchange sent it: an integer mantissa and the count of its fractional
 /// digits. "12.345" is Value 12345 with Decimals 3.
->>>>>>> spanjson
 /// </summary>
 public readonly struct RawDecimal(long value, byte decimals)
 {
