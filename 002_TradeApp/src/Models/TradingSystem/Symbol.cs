@@ -22,6 +22,7 @@ using TradeApp.TradingSystem.Exchanges.Kucoin.MarketData;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Recording;
 using TradeApp.TradingSystem.Trading;
+using TradingCore = TradeApp.TradingSystem.TradingCore;
 using TradeApp.Windows.Chart;
 using TradeApp.Windows.Chart.Drawings;
 using Braroro.Enums;
@@ -526,7 +527,7 @@ namespace TradeApp.Models.TradingSystem
             return LongUtility.ScaleValue(mantissa, decimalScale, targetScale);
         }
         
-        public async Task<bool> CombinedSubscribeAsync(SubscriptionParams subscriptionParams, bool delaySubscribe)
+        public async Task<bool> CombinedSubscribeAsync(SubscriptionParams subscriptionParams, bool delaySubscribe = false)
         {
             // Ping smoothing starts over for each new subscription.
             IsPingWarmedUp = false;
@@ -642,6 +643,23 @@ namespace TradeApp.Models.TradingSystem
         /// also the key used for bus messages and the storage-owner lookups.
         /// </summary>
         public override int GetHashCode() => HashCode ??= GetHashCode(Name, Type, Exchange);
+
+        /// <summary>
+        /// The identity hash of a symbol from its name, type and exchange, the same in every run
+        /// (FNV-1a), so callers without a Symbol (storages, layouts, saved chart settings) get the
+        /// value the Symbol itself sends on the bus.
+        /// </summary>
+        public static int GetHashCode(string name, SymbolType type, ExchangeType exchange)
+        {
+            unchecked
+            {
+                int hash = (int)2166136261;
+                foreach (char c in name)
+                    hash = (hash ^ c) * 16777619;
+                hash = (hash ^ (int)type) * 16777619;
+                return (hash ^ (int)exchange) * 16777619;
+            }
+        }
 
         public override string ToString() => $"{Exchange}/{Title}";
         
