@@ -11,7 +11,7 @@ namespace Braroro.Utils;
 /// '.' as the decimal separator, and scaled integers (a value times 10^scale) for prices and
 /// quantities.
 /// </summary>
-internal static class NumericUtility
+public static class NumericUtility
 {
     public static readonly CultureInfo InvariantCultureInfo = CultureInfo.InvariantCulture;
 
@@ -95,27 +95,33 @@ internal static class NumericUtility
     }
 
     /// <summary>The value as an integer of <paramref name="scale"/> decimals, rounded half away from zero.</summary>
+    public static long ToScaled(decimal value, int scale) => ParseLongFromDecimal(value, scale);
+
+    /// <summary>The value as an integer of <paramref name="scale"/> decimals, rounded half away from zero.</summary>
     public static long ParseLongFromDecimal(decimal value, int scale)
     {
         return decimal.ToInt64(Math.Round(value * Pow10Decimal(scale), MidpointRounding.AwayFromZero));
     }
 
+    /// <summary>As <see cref="ParseLongFromDecimal(decimal, int)"/>, for invariant text.</summary>
+    public static long ParseLongFromDecimal(string? value, int scale) => ParseLongFromDecimal(ParseDecimal(value), scale);
+
     /// <summary>The same value without trailing zeros: 1.500 gives 1.5.</summary>
-    public static decimal Normalize(decimal value)
+    public static decimal Normalize(this decimal value)
     {
         return value / 1.0000000000000000000000000000m;
     }
 
     /// <summary>
     /// A format string with as many decimals as the tick size has (0.01 gives "0.00"); separated puts
-    /// thousands separators in the whole part, optionalDecimals writes the decimals only where they
-    /// are not zero ("0.##").
+    /// thousands separators in the whole part; without fixedDecimals the decimals are written only
+    /// where they are not zero ("0.##").
     /// </summary>
-    public static string GetNumericFormatByTickSize(this decimal tickSize, bool separated = false, bool optionalDecimals = false)
+    public static string GetNumericFormatByTickSize(this decimal tickSize, bool separated = false, bool fixedDecimals = true)
     {
         var decimals = Normalize(tickSize).Scale;
         var format = separated ? SeparatedThousandsFormat : "0";
-        return decimals == 0 ? format : format + DecimalSeparator + new string(optionalDecimals ? '#' : '0', decimals);
+        return decimals == 0 ? format : format + DecimalSeparator + new string(fixedDecimals ? '0' : '#', decimals);
     }
 
     /// <summary>A commission in USDT: up to 8 decimals, trailing zeros left out.</summary>

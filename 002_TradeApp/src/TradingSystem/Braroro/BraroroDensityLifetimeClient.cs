@@ -40,7 +40,7 @@ internal sealed class BraroroDensityLifetimeClient : IDisposable
         if (!TryCreateRequest(symbol, minFullPriceUsdt, out var request))
             return DensityLifetimeFetchResult.Fail(DensityLifetimeFetchStatus.UnsupportedSymbol);
 
-        var addresses = SymbolsManager.VolumesTtlServerAddresses;
+        var addresses = TradingCore.SymbolsManager.VolumesTtlServerAddresses;
         // An empty address list raises a toast and then throws, rather than returning a failed
         // result.
         if (addresses.Count == 0)
@@ -190,9 +190,9 @@ internal sealed class BraroroDensityLifetimeClient : IDisposable
         request = new DensityLifetimeRequest
         {
             Version = "1.0",
-            ApiKey = SymbolsManager.ServerApiKey,
-            User = BraroroLK.UserID,
-            Time = SymbolsManager.AuthorizeTimeStamp,
+            ApiKey = TradingCore.SymbolsManager.ServerApiKey,
+            User = TradingCore.BraroroLK.UserID,
+            Time = TradingCore.SymbolsManager.AuthorizeTimeStamp,
             Exchange = MapExchange(exchange),
             Market = MapMarket(market),
             Symbol = databaseSymbol,
@@ -323,7 +323,7 @@ internal sealed class BraroroDensityLifetimeClient : IDisposable
 
     private void InitializeClient()
     {
-        var proxy = BraroroLK.Proxy?.ConvertToHTTPProxy();
+        var proxy = TradingCore.BraroroLK.Proxy?.ConvertToHTTPProxy();
         // Keep-alive pings detect dead HTTP/2 connections between calls. Multiple HTTP/2
         // connections let concurrent calls exceed one connection's stream limit.
         var httpHandler = new SocketsHttpHandler

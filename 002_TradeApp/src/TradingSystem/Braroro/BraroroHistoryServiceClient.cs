@@ -265,9 +265,9 @@ internal sealed class BraroroHistoryServiceClient : IDisposable
         var request = new GetClustersRequest
         {
             Version = "1.1",
-            ApiKey = SymbolsManager.ServerApiKey,
-            User = BraroroLK.UserID,
-            Time = SymbolsManager.AuthorizeTimeStamp,
+            ApiKey = TradingCore.SymbolsManager.ServerApiKey,
+            User = TradingCore.BraroroLK.UserID,
+            Time = TradingCore.SymbolsManager.AuthorizeTimeStamp,
             // Биржа выбирается по базовому значению символа, сама рыночная группа передается отдельным полем.
             Exchange = (uint)symbol.Exchange.GetBaseExchangeType(),
             Market = (uint)symbol.Type,
@@ -426,9 +426,9 @@ internal sealed class BraroroHistoryServiceClient : IDisposable
         var request = new GetKlinesRequest
         {
             Version = "1.1",
-            ApiKey = SymbolsManager.ServerApiKey,
-            User = BraroroLK.UserID,
-            Time = SymbolsManager.AuthorizeTimeStamp,
+            ApiKey = TradingCore.SymbolsManager.ServerApiKey,
+            User = TradingCore.BraroroLK.UserID,
+            Time = TradingCore.SymbolsManager.AuthorizeTimeStamp,
             // Биржа выбирается по базовому значению символа, сама рыночная группа передается отдельным полем.
             Exchange = (uint)symbol.Exchange.GetBaseExchangeType(),
             Market = (uint)symbol.Type,
@@ -617,9 +617,9 @@ internal sealed class BraroroHistoryServiceClient : IDisposable
         var request = new GetSupportedExchangesRequest
         {
             Version = "1.1",
-            ApiKey = SymbolsManager.ServerApiKey,
-            User = BraroroLK.UserID,
-            Time = SymbolsManager.AuthorizeTimeStamp
+            ApiKey = TradingCore.SymbolsManager.ServerApiKey,
+            User = TradingCore.BraroroLK.UserID,
+            Time = TradingCore.SymbolsManager.AuthorizeTimeStamp
         };
         // All servers are queried in parallel. A failed server yields null, so it does not stop
         // the others.
@@ -741,7 +741,7 @@ internal sealed class BraroroHistoryServiceClient : IDisposable
     [MemberNotNull(nameof(_httpClient))]
     private void InitializeHttpClient()
     {
-        var proxy = BraroroLK.Proxy?.ConvertToHTTPProxy();
+        var proxy = TradingCore.BraroroLK.Proxy?.ConvertToHTTPProxy();
         var handler = new SocketsHttpHandler
         {
             KeepAlivePingDelay = TimeSpan.FromSeconds(20),
