@@ -11,7 +11,7 @@ namespace Braroro.Utils;
 /// '.' as the decimal separator, and scaled integers (a value times 10^scale) for prices and
 /// quantities.
 /// </summary>
-internal static class NumericUtility
+public static class NumericUtility
 {
     public static readonly CultureInfo InvariantCultureInfo = CultureInfo.InvariantCulture;
 
@@ -98,10 +98,16 @@ internal static class NumericUtility
     public static long ToScaled(decimal value, int scale) => ParseLongFromDecimal(value, scale);
 
     /// <summary>The value as an integer of <paramref name="scale"/> decimals, rounded half away from zero.</summary>
+    public static long ToScaled(decimal value, int scale) => ParseLongFromDecimal(value, scale);
+
+    /// <summary>The value as an integer of <paramref name="scale"/> decimals, rounded half away from zero.</summary>
     public static long ParseLongFromDecimal(decimal value, int scale)
     {
         return decimal.ToInt64(Math.Round(value * Pow10Decimal(scale), MidpointRounding.AwayFromZero));
     }
+
+    /// <summary>As <see cref="ParseLongFromDecimal(decimal, int)"/>, for invariant text.</summary>
+    public static long ParseLongFromDecimal(string? value, int scale) => ParseLongFromDecimal(ParseDecimal(value), scale);
 
     /// <summary>The same value without trailing zeros: 1.500 gives 1.5.</summary>
     public static decimal Normalize(this decimal value)
