@@ -159,7 +159,7 @@ internal sealed class BingXRestService : IRestService
         if (restData == null)
         {
             // -1 means no exchange error code could be read from the reply.
-            exception.ApiException = new(
+            exception.ApiException = new DefaultApiException(
                 "Unsuccessful response with no content",
                 -1);
         }
@@ -169,7 +169,7 @@ internal sealed class BingXRestService : IRestService
             {
                 // A missing message becomes an empty string, so the API error always has text.
                 var errorMessage = restData.Message ?? string.Empty;
-                exception.ApiException = new(errorMessage, restData.Code);
+                exception.ApiException = new DefaultApiException(errorMessage, restData.Code);
             }
             catch (JsonParserException e)
             {

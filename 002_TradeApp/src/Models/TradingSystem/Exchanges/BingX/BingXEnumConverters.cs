@@ -9,7 +9,7 @@ internal static class BingXEnumConverters
     /// Intervals with no direct match fall back: two hours uses one hour, and anything unlisted
     /// uses one minute.
     /// </summary>
-    internal static BingXKlineIntervalType ConvertToKlineIntervalType(KlineIntervalType intervalType)
+    internal static BingXKlineIntervalType ConvertToKlineIntervalType(this KlineIntervalType intervalType)
     {
         var type = intervalType switch
         {

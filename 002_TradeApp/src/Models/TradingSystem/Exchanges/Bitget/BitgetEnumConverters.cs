@@ -15,7 +15,7 @@ namespace TradeApp.Models.TradingSystem.Exchanges.Bitget
         /// other quote, such as "BTC", gives USDC_FUTURES. A null quoteAsset throws for Future
         /// only. Unknown symbol types become SPOT.
         /// </summary>
-        internal static Enums.BitgetSymbolType ConvertToSymbolType(SymbolType symbolType, string quoteAsset)
+        internal static Enums.BitgetSymbolType ConvertToSymbolType(this SymbolType symbolType, string quoteAsset)
         {
             return symbolType switch
             {
@@ -43,7 +43,7 @@ namespace TradeApp.Models.TradingSystem.Exchanges.Bitget
         /// <summary>
         /// Unlisted intervals become OneMinute.
         /// </summary>
-        internal static Enums.BitgetKlineIntervalType ConvertToKlineIntervalType(KlineIntervalType intervalType)
+        internal static Enums.BitgetKlineIntervalType ConvertToKlineIntervalType(this KlineIntervalType intervalType)
         {
             return intervalType switch
             {
@@ -85,7 +85,7 @@ namespace TradeApp.Models.TradingSystem.Exchanges.Bitget
         /// Contract codes differ from spot codes ("1m" vs "1min", "1H" vs "1h"), so the two tables
         /// cannot be shared. Daily and weekly match spot with isReality false.
         /// </summary>
-        internal static string GetContractKlineDescription(Enums.BitgetKlineIntervalType intervalType)
+        internal static string GetContractKlineDescription(this Enums.BitgetKlineIntervalType intervalType)
         {
             return intervalType switch
             {

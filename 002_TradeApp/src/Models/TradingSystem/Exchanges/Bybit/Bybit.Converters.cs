@@ -18,7 +18,7 @@ internal static class BybitEnumConverters
     /// </summary>
     /// <param name="symbolType">Тип символа</param>
     /// <returns>BybitCategory</returns>
-    internal static BybitCategory ConvertCategory(SymbolType symbolType)
+    internal static BybitCategory ConvertCategory(this SymbolType symbolType)
     {
         // Any symbol type other than Spot or Future falls back to the spot category.
         return symbolType switch
@@ -154,7 +154,7 @@ internal static class BybitEnumConverters
     /// </summary>
     /// <param name="intervalType">Тип интервала</param>
     /// <returns>BybitKlineIntervalType</returns>
-    internal static BybitKlineIntervalType ConvertToKlineIntervalType(KlineIntervalType intervalType)
+    internal static BybitKlineIntervalType ConvertToKlineIntervalType(this KlineIntervalType intervalType)
         => (BybitKlineIntervalType)intervalType;
 
     /// <summary>

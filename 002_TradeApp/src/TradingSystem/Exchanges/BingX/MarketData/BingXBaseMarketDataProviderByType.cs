@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using System.IO.Compression;
 using Microsoft.Extensions.ObjectPool;
 using TradeApp.Core.Configuration.Contexts;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Core.Utils;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
@@ -979,7 +980,7 @@ internal class BingXBaseMarketDataProviderByType(
             var client = HttpUtility.Create(_handler, Proxy);
             // The HTTP client is disposed with the service only when it was built for a proxy or a
             // custom handler.
-            return new BingXRestService(client, DefaultBaseRESTUrl, isDisposeClient: Proxy != null || _handler != null);
+            return new BingXRestService(client, DefaultBaseRESTUrl, useProxy: Proxy != null || _handler != null);
         } catch (Exception) {
             throw;
         }

@@ -342,7 +342,7 @@ internal sealed class BingXFuturesMarketDataProvider : BingXBaseMarketDataProvid
                 {
                     if (receivedAtMs - symbol.LastPingUIUpdate >= 300)
                     {
-                        PingHandler.SendMarketPing(symbol);
+                        TradingCore.TradingSystem.PingHandler.SendMarketPing(symbol);
                         symbol.LastPingUIUpdate = receivedAtMs;
                     }
                 }

@@ -6,4 +6,4 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget.BraroroLink;
 
 /// <summary>User connection спота Bitget.</summary>
 internal sealed class BitgetBraroroSpotUserConnection(IExchangeUserConnection owner, System.Net.Http.HttpMessageHandler? handler = null)
-    : BitgetSpotUserConnection(owner, handler, ExchangeType.BitgetBraroro);
+    : BitgetSpotUserConnection(owner, handler);

@@ -1234,7 +1234,7 @@ internal sealed class BitgetFuturesMarketDataProvider : IMarketDataProvider, IAs
     {
         try
         {
-            return new(HttpUtility.Create(_handler, Proxy), exchangeBaseUrl: "https://api.bitget.com", proxy: Proxy != null || _handler != null);
+            return new(HttpUtility.Create(_handler, Proxy), baseUrl: "https://api.bitget.com", useProxy: Proxy != null || _handler != null);
         }
         catch (Exception)
         {

@@ -11,7 +11,7 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget.MarketData;
 
 internal sealed class BitgetMarketDataProvider : BaseRootMarketDataProvider
 {
-    public BitgetMarketDataProvider(MarketDataProviderType type, IExchange exchange, Models.TradingSystem.ExchangeCredential credential, HttpMessageHandler? handler = null) : base(type, exchange, credential, handler)
+    public BitgetMarketDataProvider(MarketDataProviderType type, IExchange exchange, Models.TradingSystem.ExchangeCredential? credential = null, HttpMessageHandler? handler = null) : base(type, exchange, credential, handler)
     {
     }
 

@@ -31,9 +31,9 @@ internal static class BitgetMarketDataProviderHelper
         var available = EnumsNET.Enums.GetValues(typeof(SubscriptionType)).Cast<SubscriptionType>();
         var instType = BitgetSymbolType.SPOT;
         // Futures quoted in USDT map to the USDT contract type, and any other quote asset maps to
-        // the coin contract type; the match ignores case.
+        // the USDC contract type, as in BitgetEnumConverters; the match ignores case.
         if (symbolType == SymbolType.Future)
-            instType = quoteAsset.Equals("USDT", StringComparison.OrdinalIgnoreCase) ? BitgetSymbolType.USDT_FUTURE : BitgetSymbolType.COIN_FUTURE;
+            instType = quoteAsset.Equals("USDT", StringComparison.OrdinalIgnoreCase) ? BitgetSymbolType.USDT_FUTURES : BitgetSymbolType.USDC_FUTURES;
         // One argument dictionary per requested flag, so asking for Tickers and Trades gives two
         // entries with the same instType and instId.
         foreach (var subscriptionType in available)
@@ -60,7 +60,7 @@ internal static class BitgetMarketDataProviderHelper
     /// Returns an empty span for pongs, subscription acknowledgements, messages without a channel
     /// and parse failures, so callers can test for length zero.
     /// </summary>
-    internal static ReadOnlySpan<byte> ExtractChannelName(ReadOnlySpan<byte> data)
+    internal static ReadOnlySpan<byte> ExtractChannelName(this ReadOnlySpan<byte> data)
     {
         if (data.SequenceEqual(BitgetConsts.PongMessage)) return null;
         try
@@ -82,7 +82,7 @@ internal static class BitgetMarketDataProviderHelper
     internal static ReadOnlySpan<byte> ExtractChannelValue(ReadOnlySpan<byte> data)
         => BinaryPrimitivesUtility.ExtractKeyValueString(BitgetConsts.ChannelKey, data);
 
-    internal static ReadOnlySpan<byte> ExtractActionValue(ReadOnlySpan<byte> data)
+    internal static ReadOnlySpan<byte> ExtractActionValue(this ReadOnlySpan<byte> data)
         => BinaryPrimitivesUtility.ExtractKeyValueString(BitgetConsts.ActionKey, data);
 
     private static string GetSubscriptionType(SubscriptionType subscriptionType) => subscriptionType switch

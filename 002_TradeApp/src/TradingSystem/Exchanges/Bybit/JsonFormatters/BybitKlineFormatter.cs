@@ -37,7 +37,7 @@ namespace TradeApp.TradingSystem.Exchanges.Bybit.JsonFormatters
             // fields fails at the closing bracket.
             reader.ReadBeginArrayOrThrow();
             var span = reader.ReadUtf8StringSpan();
-            var openTime = Braroro.JSON.SpanLongFromStringConverter.Parse(in span);
+            var openTime = global::Braroro.JSON.SpanLongFromStringConverter.Parse(in span);
 
             // Steps past the separator between elements before the next string is read; the same
             // step follows every field but the last.

@@ -216,7 +216,7 @@ internal sealed class BybitFuturesMarketDataProvider : BybitBaseMarketDataByType
 
         // An update id of 1 is handled like a snapshot: the book is restarted and force-applied
         // rather than merged as a delta.
-        if (message.Type == BybitSocketMessageType.Snapshot || message.Data.UpdateId == 1)
+        if (message.Type == BybitTopicType.snapshot || message.Data.UpdateId == 1)
         {
             symbol.OrderBook.RestartProcess();
             updateInfo.IsSnapshot = true;
@@ -257,7 +257,7 @@ internal sealed class BybitFuturesMarketDataProvider : BybitBaseMarketDataByType
                 // After warm-up, the UI ping is pushed at most once every 300 ms per symbol.
                 if (receivedAtMs - symbol.LastPingUIUpdate >= 300)
                 {
-                    global::TradingCore.TradingSystem.PingHandler.SendMarketPing(symbol);
+                    TradingCore.TradingSystem.PingHandler.SendMarketPing(symbol);
                     symbol.LastPingUIUpdate = receivedAtMs;
                 }
             }

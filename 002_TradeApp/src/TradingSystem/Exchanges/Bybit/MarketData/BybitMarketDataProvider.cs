@@ -26,7 +26,7 @@ namespace TradeApp.TradingSystem.Exchanges.Bybit.MarketData
         public BybitMarketDataProvider(
             MarketDataProviderType type,
             IExchange exchange,
-            ExchangeCredential credential,
+            ExchangeCredential? credential = null,
             HttpMessageHandler? handler = null)
             : base(type, exchange, credential, handler)
         { }

@@ -16,7 +16,7 @@ internal sealed class OKXMarketDataProvider : BaseRootMarketDataProvider
     /// <param name="type">Тип синглтона.</param>
     /// <param name="exchange">Биржа.</param>
     /// <param name="credential">Учётные данные биржи.</param>
-    public OKXMarketDataProvider(MarketDataProviderType type, IExchange exchange, ExchangeCredential credential,
+    public OKXMarketDataProvider(MarketDataProviderType type, IExchange exchange, ExchangeCredential? credential = null,
         HttpMessageHandler? handler = null) : base(type, exchange, credential, handler)
     {
     }

@@ -15,6 +15,10 @@ internal sealed class BitgetAPIException : IExchangeException
         Code = -1;
     }
 
+    public BitgetAPIException(string message) : this(message, -1)
+    {
+    }
+
     public BitgetAPIException(string message, int code)
     {
         Code = code;

@@ -12,7 +12,7 @@ internal sealed record BybitSocketRequest : ISocketRequest
 	/// <summary>
 	/// The parameters array is stored as given, not copied.
 	/// </summary>
-	public BybitSocketRequest(string operation, object[] parameters, string requestId)
+	public BybitSocketRequest(string operation, object[]? parameters = null, string? requestId = null)
 	{
 		Operation = operation;
 		Parameters = parameters;
