@@ -31,7 +31,7 @@ internal sealed class BitgetExceptionConverter : IExchangeExceptionConverter
     {
         // Any symbol type other than Futures uses the spot table, so a new type silently takes
         // spot mappings.
-        var map = symbolType == SymbolType.Futures ? _feuturesMap : _spotMap;
+        var map = symbolType == SymbolType.Future ? _feuturesMap : _spotMap;
 
         // A null exception and an unknown code both produce the global unspecified error rather
         // than null, so callers always get an info object.

@@ -23,6 +23,18 @@ internal sealed class BybitRateLimiterCoordinator
 
     internal static BybitRateLimiterCoordinator Shared { get; } = new();
 
+    /// <summary>
+    /// The address limiter follows the exchange's 600 requests in 5 seconds a client address (50
+    /// slots of 100 ms); each endpoint gets its own limiter from GetEndpointRateLimit.
+    /// </summary>
+    private BybitRateLimiterCoordinator()
+        : base(new BybitIpRequestLimiter(50, TimeSpan.FromMilliseconds(100), 600, 599), CreateEndpointLimiter)
+    {
+    }
+
+    private static EndpointSlidingWindowLimiter CreateEndpointLimiter((string IdentityKey, string EndpointName) endpointKey) =>
+        new(GetEndpointRateLimit(endpointKey.EndpointName).RequestLimit, PerSecondWindow, 1, FallbackBlockDuration);
+
     public override void UpdateFromHeaders(
         RateLimitRequestContext<EndpointSlidingWindowLimiter> context,
         HttpResponseHeaders headers)

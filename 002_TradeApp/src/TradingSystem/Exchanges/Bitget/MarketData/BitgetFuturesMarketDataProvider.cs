@@ -367,8 +367,8 @@ internal sealed class BitgetFuturesMarketDataProvider : IMarketDataProvider, IAs
                     _watchlistWebSockets.Add(watchlistSocket);
                     
                     watchlistSocket.Connect("wss://ws.bitget.com/v2/ws/public", [combinedSubscriptionRequest], subList.Select(x => x.SymbolHash),
-                        websocketProxy: Proxy,
-                        messageReceivedEventHandler: (socket, data, receivedAtMs) => WatchlistSocketOnMessage(data, receivedAtMs),
+                        proxy: Proxy,
+                        action: (socket, data, receivedAtMs) => WatchlistSocketOnMessage(data, receivedAtMs),
                         reconnectSecondsDelay: _reconnectDelaySeconds);
                     
                     subList.Clear();
@@ -389,8 +389,8 @@ internal sealed class BitgetFuturesMarketDataProvider : IMarketDataProvider, IAs
                     _watchlistWebSockets.Add(webSocket);
                     
                     webSocket.Connect("wss://ws.bitget.com/v2/ws/public", [combinedSubscriptionRequest], subList.Select(x => x.SymbolHash),
-                        websocketProxy: Proxy,
-                        messageReceivedEventHandler: (socket, data, receivedAtMs) => WatchlistSocketOnMessage(data, receivedAtMs),
+                        proxy: Proxy,
+                        action: (socket, data, receivedAtMs) => WatchlistSocketOnMessage(data, receivedAtMs),
                         reconnectSecondsDelay: _reconnectDelaySeconds);
                 }
                 else
@@ -520,8 +520,8 @@ internal sealed class BitgetFuturesMarketDataProvider : IMarketDataProvider, IAs
                     _listWebSockets.Add(watchlistSocket);
                     
                     watchlistSocket.Connect("wss://ws.bitget.com/v2/ws/public", [combinedSubscriptionRequest], subList.Select(x => x.SymbolHash),
-                        websocketProxy: Proxy,
-                        messageReceivedEventHandler: (socket, data, receivedAtMs) => ListingSocketOnMessage(data),
+                        proxy: Proxy,
+                        action: (socket, data, receivedAtMs) => ListingSocketOnMessage(data),
                         reconnectSecondsDelay: _reconnectDelaySeconds);
 
                     subList.Clear();
@@ -542,8 +542,8 @@ internal sealed class BitgetFuturesMarketDataProvider : IMarketDataProvider, IAs
                     _listWebSockets.Add(webSocket);
                     
                     webSocket.Connect("wss://ws.bitget.com/v2/ws/public", [combinedSubscriptionRequest], subList.Select(x => x.SymbolHash),
-                        websocketProxy: Proxy,
-                        messageReceivedEventHandler: (socket, data, receivedAtMs) => ListingSocketOnMessage(data),
+                        proxy: Proxy,
+                        action: (socket, data, receivedAtMs) => ListingSocketOnMessage(data),
                         reconnectSecondsDelay: _reconnectDelaySeconds);
                 }
                 else
@@ -1319,7 +1319,7 @@ internal sealed class BitgetFuturesMarketDataProvider : IMarketDataProvider, IAs
             }
 
             if (reconnect)
-                webSocket.Connect("wss://ws.bitget.com/v2/ws/public", subscribeRequestList, websocketProxy: Proxy, messageReceivedEventHandler: eventHandler, reconnectSecondsDelay: 0);
+                webSocket.Connect("wss://ws.bitget.com/v2/ws/public", subscribeRequestList, proxy: Proxy, action: eventHandler, reconnectSecondsDelay: 0);
             else
                 webSocket.Subscribe(subscribeRequestList);
         }

@@ -34,13 +34,13 @@ internal sealed class OKXCandlestickConverter : ICustomJsonFormatter<OKXCandlest
     /// </summary>
     private static OKXCandlestick DeserializeArray(string[] a) =>
         new(
-            timestamp: Convert.ToInt64(a[0], CultureInfo.InvariantCulture),
+            time: Convert.ToInt64(a[0], CultureInfo.InvariantCulture),
             openPrice: NumericUtility.ParseDecimal(a[1]),
             highPrice: NumericUtility.ParseDecimal(a[2]),
             lowPrice: NumericUtility.ParseDecimal(a[3]),
             closePrice: NumericUtility.ParseDecimal(a[4]),
             volume: NumericUtility.ParseDecimal(a[5]),
-            volumeContract: NumericUtility.ParseDecimal(a[6]),
-            volumeQuote: NumericUtility.ParseDecimal(a[7]),
+            volumeCurrency: NumericUtility.ParseDecimal(a[6]),
+            volumeCurrencyQuote: NumericUtility.ParseDecimal(a[7]),
             confirm: SpanBoolFromStringConverter.Parse(a[8]));
 }

@@ -34,8 +34,8 @@ internal static class BybitOrderBookMapper
             // Price is scaled by the symbol's tick precision and quantity by its step precision.
             // The same raw value can map to different numbers on different symbols.
             entries[j] = new OrderBookEntry(
-                price: NumericUtility.ToScaled(in bybitOrderbookEntry.Price, symbol.TickSizeCount),
-                quantity: NumericUtility.ToScaled(in bybitOrderbookEntry.Quantity, symbol.StepSizeCount)
+                price: NumericUtility.ToScaled(bybitOrderbookEntry.Price, symbol.TickSizeCount),
+                quantity: NumericUtility.ToScaled(bybitOrderbookEntry.Quantity, symbol.StepSizeCount)
             );
         }
 
