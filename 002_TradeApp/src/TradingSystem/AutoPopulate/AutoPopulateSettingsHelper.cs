@@ -3,6 +3,7 @@ using System.Globalization;
 using TradeApp.Core;
 using TradeApp.Models.Configuration.App;
 using TradeApp.Models.Configuration.DOM;
+using GeneralConfig = TradeApp.Models.Configuration.DOM.GeneralConfig;
 using TradeApp.Models.TradingSystem;
 using TradeApp.ViewModels.Docking.Documents;
 
@@ -70,7 +71,7 @@ internal static class AutoPopulateSettingsHelper
         DOMUserConfig.AddOrUpdateSettings(
             hashCode,
             viewModel.UserSettings.Clone(hashCode.ToString(CultureInfo.InvariantCulture)),
-            save: true
+            true
         );
     }
     /// <summary>
@@ -109,7 +110,7 @@ internal static class AutoPopulateSettingsHelper
         DOMUserConfig.AddOrUpdateSettings(
             hashCode,
             viewModel.UserSettings.Clone(hashCode.ToString(CultureInfo.InvariantCulture)),
-            save: true
+            true
         );
     }
 
@@ -162,7 +163,7 @@ internal static class AutoPopulateSettingsHelper
         DOMUserConfig.AddOrUpdateSettings(
             hashCode,
             viewModel.UserSettings.Clone(hashCode.ToString(CultureInfo.InvariantCulture)),
-            save: true
+            true
         );
 
         // This runs after the save, so the saved snapshot holds the zeroed values. The
@@ -209,7 +210,7 @@ internal static class AutoPopulateSettingsHelper
         DOMUserConfig.AddOrUpdateSettings(
             hashcode,
             viewModel.UserSettings.Clone(hashcode.ToString(CultureInfo.InvariantCulture)),
-            save: true
+            true
         );
     }
     

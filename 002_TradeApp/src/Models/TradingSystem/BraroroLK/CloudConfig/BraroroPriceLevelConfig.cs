@@ -95,6 +95,13 @@ public sealed record BraroroPriceLevelConfig
     public bool Triggered { get; set; }
 
     /// <summary>
+    /// A clone dated by the level's own timestamp.
+    /// </summary>
+    internal BraroroPriceLevelConfig(IPriceLevel level) : this(level, level.Timestamp.ToUniversalTime())
+    {
+    }
+
+    /// <summary>
     /// Делает клон (не маппинг, а именно клон) <see cref="DefaultPriceLevelWrapper"/>, созданного на основе <see cref="IPriceLevel"/>
     /// </summary>
     /// <param name="date"></param>
@@ -115,7 +122,7 @@ public sealed record BraroroPriceLevelConfig
         LevelDate = date;
 
         // Мы не знаем ничего о том, есть ли у горизантального ценового уровня время, поэтому при HORRAY смотрим не на дату создания, а на timepoint (если есть)
-        DrawingType = level.TimePoint <= 0 ? BraroroDrawingType.HRAY : BraroroDrawingType.HORRAY;
+        DrawingType = level.TimePoint <= 0 ? BraroroDrawingType.HORLINE : BraroroDrawingType.HORRAY;
         var date2 = DrawingType == BraroroDrawingType.HORRAY
             ? DateTimeOffset.FromUnixTimeMilliseconds(level.TimePoint).UtcDateTime
             : date;
