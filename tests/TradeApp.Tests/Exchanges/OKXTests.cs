@@ -1,6 +1,7 @@
 using System.Text;
 using System.Text.Json;
 using TradeApp.Models.TradingSystem.Exchanges.OKX.Enums;
+using TradeApp.Models.TradingSystem.Exchanges.OKX.REST;
 using TradeApp.Models.TradingSystem.Exchanges.OKX.Socket;
 
 namespace TradeApp.Tests.Exchanges;
@@ -40,5 +41,21 @@ public class OKXTests
         Assert.Equal("error", error.Event);
         Assert.Equal(60012, error.Code);
         Assert.Equal("Invalid request", error.Message);
+    }
+
+    [Fact]
+    public void CandlestickRows_ReadVolumesAndTheConfirmFlag()
+    {
+        // market/candles rows: ts, o, h, l, c, vol, volCcy, volCcyQuote, confirm.
+        var candles = SpanJson.JsonSerializer.Generic.Utf8.Deserialize<OKXCandlestick[]>(Encoding.UTF8.GetBytes(
+            """[["1597026383085","3.721","3.743","3.677","3.708","8422410","22698348.04828491","12698348.04828491","0"],["1597026323085","3.731","3.799","3.494","3.72","24912403","67632347.24399722","37632347.24399722","1"]]"""));
+
+        Assert.Equal(1597026383085L, candles[0].Time);
+        Assert.Equal(3.708m, candles[0].ClosePrice);
+        Assert.Equal(8422410m, candles[0].Volume);
+        Assert.Equal(22698348.04828491m, candles[0].VolumeCurrency);
+        Assert.Equal(12698348.04828491m, candles[0].VolumeCurrencyQuote);
+        Assert.False(candles[0].Confirm);
+        Assert.True(candles[1].Confirm);
     }
 }
