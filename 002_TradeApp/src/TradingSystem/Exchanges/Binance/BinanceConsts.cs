@@ -9,6 +9,13 @@ namespace TradeApp.TradingSystem.Exchanges.Binance;
 internal static class BinanceConsts
 {
     internal const int SocketConfirmationTimeout = 20;
+    /// <summary>
+    /// ADL quantiles refresh on the exchange every 30 s; the scheduler rebuilds at that pace and
+    /// looks for a requested rebuild every second in between.
+    /// </summary>
+    internal const int AdlRebuildIntervalMs = 30000;
+    internal const int SchedulerIdleMs = 1000;
+    internal const int AdlRequestTimeoutSeconds = 15;
     internal const string SocketSpotUrl = "wss://ws-api.binance.com:443/ws-api/v3";
     /// <summary>
     /// Byte prefixes searched for in raw socket frames; each ends where the value begins, so a

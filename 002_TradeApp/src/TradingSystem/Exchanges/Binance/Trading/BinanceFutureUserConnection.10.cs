@@ -22,14 +22,14 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
     {
         public async Task<bool> SendPingListenKeyAsync(string listenKey)
         {
-            if (restClient == null || restClient.IsDisposed)
+            if (_restService == null || _restService.IsDisposed)
                 return false;
             try
             {
                 using CancellationTokenSource cts = new(TimeSpan.FromSeconds(15));
                 // The listen key travels as a query parameter on an unsigned request. Only the API
                 // key identifies the account.
-                await restClient.SendPublicAsync<object>("/fapi/v1/listenKey", HttpMethod.Put, cts.Token, new Dictionary<string, object>(StringComparer.Ordinal)
+                await _restService.SendPublicAsync<object>("/fapi/v1/listenKey", HttpMethod.Put, cts.Token, new Dictionary<string, object>(StringComparer.Ordinal)
                 {
                     { "listenKey", listenKey }
                 }).ConfigureAwait(false);
@@ -44,7 +44,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                 // that key's URL.
                 if (await AuthorizeAsync().ConfigureAwait(false))
                 {
-                    if (userWebSocket is { } webSocket && listenKeyResponse?.Key is { } newListenKey)
+                    if (_futureUserHandler is { } webSocket && _listenKey?.Key is { } newListenKey)
                     {
                         await webSocket.ReconnectAsync(ConnectionIssueReason.ListenKeyExpired, $"wss://fstream.binance.com/private/ws/{newListenKey}").ConfigureAwait(false);
                         // True here means the stream was recovered, not that the ping itself
@@ -65,7 +65,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
 
         private async Task<long?> PingOrderAPIAsync(bool isLoggable)
         {
-            if (restClient == null || restClient.IsDisposed)
+            if (_restService == null || _restService.IsDisposed)
                 return null;
             try
             {
@@ -73,7 +73,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                 using (CancellationTokenSource cts = new(TimeSpan.FromSeconds(15)))
                 {
                     Stopwatch sw = Stopwatch.StartNew();
-                    await restClient.SendPublicAsync<object>("/fapi/v1/ping", HttpMethod.Get, cts.Token).ConfigureAwait(false);
+                    await _restService.SendPublicAsync<object>("/fapi/v1/ping", HttpMethod.Get, cts.Token).ConfigureAwait(false);
                     sw.Stop();
                     pingMs = sw.ElapsedMilliseconds;
                 }
@@ -119,7 +119,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
         #region Common REST-methods
         public async Task PlaceNewOrderAsync(Order order, string senderID)
         {
-            if (restClient == null || restClient.IsDisposed)
+            if (_restService == null || _restService.IsDisposed)
             {
                 ProgramCore.LogManager.Logging(AppNotification.RestServiceDisposed, "Binance.Futures.PlaceNewOrder");
                 return;
@@ -137,8 +137,8 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                 // result type.
                 var createdOrder = order.Type switch
                 {
-                    OrderType.StopLimit or OrderType.TakeProfitLimit or OrderType.LimitGTD => (BinanceBaseOrder)await restClient.SendSignedAsync<BinanceOrder>("/fapi/v1/order", HttpMethod.Post, SyncDateTime, 45000, cts.Token, query).ConfigureAwait(false),
-                    _ => await restClient.SendSignedAsync<BinanceAlgoOrder>("/fapi/v1/algoOrder", HttpMethod.Post, SyncDateTime, 45000, cts.Token, query).ConfigureAwait(false),
+                    OrderType.StopLimit or OrderType.TakeProfitLimit or OrderType.LimitGTD => (BinanceBaseOrder)await _restService.SendSignedAsync<BinanceOrder>("/fapi/v1/order", HttpMethod.Post, SyncDateTime, 45000, cts.Token, query).ConfigureAwait(false),
+                    _ => await _restService.SendSignedAsync<BinanceAlgoOrder>("/fapi/v1/algoOrder", HttpMethod.Post, SyncDateTime, 45000, cts.Token, query).ConfigureAwait(false),
                 };
                 sw.Stop();
                 // Ping covers only the round trip of the send. Query generation and the asset

@@ -45,7 +45,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
 
         async Task<bool> IExchangeUserConnectionByType.BalanceChangeAsync(TradeApp.Models.TradingSystem.Symbol symbol, object leverage, CancellationTokenSource? cancellationTokenSource)
         {
-            if (RestRequester?.IsDisposed ?? true)
+            if (_restService?.IsDisposed ?? true)
             {
                 ProgramCore.LogManager.Logging(AppNotification.RestServiceDisposed, "Binance.Futures.SetLeverage");
                 return false;
@@ -68,7 +68,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                 // The 15-second token is used only when the caller passes no token of its own.
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
 
-                var response = await RestRequester.SendSignedAsync<BinanceFuturesLeverageResponse>(
+                var response = await _restService.SendSignedAsync<BinanceFuturesLeverageResponse>(
                     "/fapi/v1/leverage", HttpMethod.Post, SyncDateTime, 45000, cancellationTokenSource?.Token ?? cts.Token, dict).ConfigureAwait(false);
 
                 // Every failure path removes the pending entry added above, so a failed change
@@ -121,13 +121,13 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
         {
             // Handlers are detached before disposal so no message or status event reaches this
             // object from a socket being torn down.
-            if (userSocket != null)
+            if (_futureUserHandler != null)
             {
-                userSocket.OnMessageReceived -= SocketOnMessageReceived;
-                userSocket.OnStatusChanged -= OnUserSocketStatusChanged;
-                userSocket.OnReconnected -= OnUserSocketReconnected;
-                await userSocket.DisposeAsync().ConfigureAwait(false);
-                userSocket = null;
+                _futureUserHandler.OnMessageReceived -= SocketOnMessageReceived;
+                _futureUserHandler.OnStatusChanged -= OnUserSocketStatusChanged;
+                _futureUserHandler.OnReconnected -= OnUserSocketReconnected;
+                await _futureUserHandler.DisposeAsync().ConfigureAwait(false);
+                _futureUserHandler = null;
             }
         }
 

@@ -27,77 +27,6 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
     internal partial class BinanceFutureUserConnection : IExchangeUserConnectionByType, IRestProvider,
         IAsyncDisposable, IAuthorizable, IBusSender
     {
-        public Task ModifyOrdersAsync(List<Order> modifiedOrders, List<Order> originalOrders, string senderID,
-            Guid chainID)
-        {
-            var countOrders = 0;
-            var countStopOrders = 0;
-            var orders = new List<Order>(5);
-            var stopOrders = new List<Order>(5);
-            foreach (var order in modifiedOrders)
-                switch (order.Type)
-                {
-                    // Every combined flag value and every app-side or plain stop-loss/take-profit
-                    // type is skipped, so only the two groups below ever reach the exchange from
-                    // here.
-                    case OrderType.Invalid:
-                    case OrderType.Market:
-                    case OrderType.Market | OrderType.Limit:
-                    case OrderType.Market | OrderType.StopLimit:
-                    case OrderType.Limit | OrderType.StopLimit:
-                    case OrderType.Market | OrderType.Limit | OrderType.StopLimit:
-                    case OrderType.StopLoss:
-                    case OrderType.TakeProfit:
-                    case OrderType.AppStopLoss:
-                    case OrderType.AppTakeProfit:
-                        continue;
-                    case OrderType.Limit:
-                    case OrderType.LimitGTD:
-                        // Each group is sent in chunks of at most five orders. When a sixth order
-                        // arrives, the five collected so far are sent and a fresh list starts. For
-                        // example, 12 limit orders go out as 5, 5 and then 2.
-                        if (countOrders == 5)
-                        {
-                            // This call is not awaited, so chunks are sent concurrently and their
-                            // order of completion is not fixed. A new list is allocated afterwards
-                            // rather than cleared, because the running call still holds the old
-                            // one.
-                            ModifyLimitOrdersAsync(orders, originalOrders, senderID, chainID);
-                            countOrders = 0;
-                            orders = new List<Order>(5);
-                        }
-
-                        orders.Add(order);
-                        countOrders += 1;
-                        break;
-                    case OrderType.StopLimit:
-                    case OrderType.StopMarket:
-                        if (countStopOrders == 5)
-                        {
-                            ModifyStopOrdersAsync(stopOrders, senderID, chainID);
-                            countStopOrders = 0;
-                            stopOrders = new List<Order>(5);
-                        }
-
-                        stopOrders.Add(order);
-                        countStopOrders += 1;
-                        break;
-                }
-
-            // Sends the remainder that did not fill a full chunk. An input with no eligible orders
-            // sends nothing.
-            if (orders.Count > 0)
-                ModifyLimitOrdersAsync(orders, originalOrders, senderID, chainID);
-            if (stopOrders.Count > 0)
-                ModifyStopOrdersAsync(stopOrders, senderID, chainID);
-
-            // The asset refresh runs fire-and-forget. The method returns before any modification
-            // or refresh has finished, so the returned task says nothing about their outcome.
-            _ = UpdateAssetsAsync().ConfigureAwait(false);
-
-            return Task.CompletedTask;
-        }
-
         public virtual async Task<bool> SetLeverageAsync(Symbol symbol, object leverage,
             CancellationTokenSource cancellationTokenSource = null)
         {
@@ -160,14 +89,6 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
         public Task<bool> LoadCurrentLeverageAsync(Symbol symbol, CancellationTokenSource cancellationTokenSource = null)
         {
             return Task.FromResult(true);
-        }
-
-        public async ValueTask DisposeAsync()
-        {
-            // Jobs are stopped before the source is disposed. StopAdlMarginRatioJobs has already
-            // cleared the field by then, so this dispose only acts on a value set later.
-            StopAdlMarginRatioJobs();
-            lBLlvueUX4E?.Dispose();
         }
 
         public bool IsSupportType(SymbolType type)

@@ -19,8 +19,8 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
     {
         static BinanceFutureUserConnection()
         {
-            o4FlvFQgGj1 = TimeSpan.FromSeconds(30);
-            DJ1lvkw8TPS = TimeSpan.FromMilliseconds(500);
+            TimeOut = TimeSpan.FromSeconds(30);
+            RefreshDelay = TimeSpan.FromMilliseconds(500);
         }
 
         /// <summary>

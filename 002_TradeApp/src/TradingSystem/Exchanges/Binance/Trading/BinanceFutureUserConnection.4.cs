@@ -122,19 +122,19 @@ internal partial class BinanceFutureUserConnection : IExchangeUserConnectionByTy
 
         // Any earlier listen key is removed before a new one is requested, so a second
         // authorization replaces the first rather than adding to it.
-        if (ListenKeyData != null)
+        if (_listenKey != null)
             Exchange.Authorizer.RemoveListenKey(this);
         
-        ListenKeyData = await Exchange.Authorizer.AuthorizeAsync(this).ConfigureAwait(false);
+        _listenKey = await Exchange.Authorizer.AuthorizeAsync(this).ConfigureAwait(false);
 
-        if (ListenKeyData == null)
+        if (_listenKey == null)
         {
             LogManager.Logging(AppNotification.ListenKeyAuthorizationFailed, new object[] { Exchange.Type, SymbolType }, null);
             return false;
         }
         
         // The expiry handler is attached only to a key that was actually granted.
-        ListenKeyData.OnExpired += OnExpired;
+        _listenKey.OnExpired += ListenKey_OnExpired;
         LogManager.Logging(AppNotification.ListenKeyAuthorizationAuthorized, new object[] { Exchange.Type, SymbolType }, null);
         return true;
     }
@@ -166,7 +166,7 @@ internal partial class BinanceFutureUserConnection : IExchangeUserConnectionByTy
     private async Task<bool> CancelOpenOrders(Symbol symbol, string url, string senderID)
     {
         var hasChanges = false;
-        if (_restClient is not { IsDisposed: false })
+        if (_restService is not { IsDisposed: false })
         {
             LogManager.Logging(AppNotification.RestServiceDisposed, "Binance.Futures.CancelAllOrders", null);
             return false;
@@ -182,7 +182,7 @@ internal partial class BinanceFutureUserConnection : IExchangeUserConnectionByTy
             // The 15-second token bounds the whole request, separate from the 45000 value passed
             // to the client.
             using var cancellationTokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(15));
-            var response = await _restClient.SendSignedAsync<BinanceAPIException>(
+            var response = await _restService.SendSignedAsync<BinanceAPIException>(
                                              url, HttpMethod.Delete, SyncDateTime,
                                              45000,
                                              cancellationTokenSource.Token, parameters, null)

@@ -21,7 +21,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading {
         /// origClientOrderId. Every other type uses the algo endpoint keyed by clientalgoid.
         /// </summary>
         public async Task CancelOrderAsync(Order order, string senderID) {
-            if (restService?.IsDisposed ?? true) {
+            if (_restService?.IsDisposed ?? true) {
                 ProgramCore.LogManager.Logging(AppNotification.RestServiceDisposed, "Binance.Futures.CancelOrder", null);
             } else {
                 var param = new Dictionary<string, object>(StringComparer.Ordinal)
@@ -41,11 +41,11 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading {
                         case OrderType.Market:
                         case OrderType.LimitGTD:
                             param.Add("origClientOrderId", order.ClientID);
-                            restOrder = await restService.SendSignedAsync<BinanceOrder>("/fapi/v1/order", HttpMethod.Delete, SyncDateTime, 45000, cts.Token, param).ConfigureAwait(false);
+                            restOrder = await _restService.SendSignedAsync<BinanceOrder>("/fapi/v1/order", HttpMethod.Delete, SyncDateTime, 45000, cts.Token, param).ConfigureAwait(false);
                             break;
                         default:
                             param.Add("clientalgoid", order.ClientID);
-                            restOrder = await restService.SendSignedAsync<BinanceAlgoOrder>("/fapi/v1/algoOrder", HttpMethod.Delete, SyncDateTime, 45000, cts.Token, param).ConfigureAwait(false);
+                            restOrder = await _restService.SendSignedAsync<BinanceAlgoOrder>("/fapi/v1/algoOrder", HttpMethod.Delete, SyncDateTime, 45000, cts.Token, param).ConfigureAwait(false);
                             break;
                     }
 
@@ -98,7 +98,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading {
             if (orders.Count == 0) {
                 return;
             }
-            if (restService?.IsDisposed ?? true) {
+            if (_restService?.IsDisposed ?? true) {
                 ProgramCore.LogManager.Logging(AppNotification.RestServiceDisposed, "Binance.Futures.CancelOrders", null);
                 return;
             }
@@ -140,7 +140,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading {
             var stopwatch = Stopwatch.StartNew();
             try {
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
-                var result = await restService.SendSignedAsync<BinanceFuturesModifyOrder[]>("/fapi/v1/batchOrders", HttpMethod.Delete, SyncDateTime, 45000, cts.Token, param).ConfigureAwait(false);
+                var result = await _restService.SendSignedAsync<BinanceFuturesModifyOrder[]>("/fapi/v1/batchOrders", HttpMethod.Delete, SyncDateTime, 45000, cts.Token, param).ConfigureAwait(false);
                 stopwatch.Stop();
                 for (var i = 0; i < result.Length; i++) {
                     var restOrder = result[i];

@@ -170,11 +170,11 @@ internal partial class BinanceFutureUserConnection : IExchangeUserConnectionByTy
         await DisposeStreamAsync().ConfigureAwait(false);
 
         // [Listenкey] ---------------------------------
-        if (_listenKeyManager != null)
+        if (_listenKey != null)
         {
             // Unsubscribing before removing the key keeps expiry handling from firing for a
             // connection that is going away.
-            _listenKeyManager.OnExpired -= HandleListenKeyExpiredAsync;
+            _listenKey.OnExpired -= ListenKey_OnExpired;
             Exchange.Authorizer.RemoveListenKey(this);
         }
 

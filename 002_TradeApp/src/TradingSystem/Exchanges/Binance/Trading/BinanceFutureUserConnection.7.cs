@@ -48,7 +48,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
         public async Task<SyncDateTime> RequestPingAsync(CancellationTokenSource? cancellationTokenSource = null)
         {
             // A missing or disposed REST client gives a default SyncDateTime instead of throwing.
-            if(_restClient?.IsDisposed ?? true)
+            if(_restService?.IsDisposed ?? true)
             {
                 return default;
             }
@@ -62,7 +62,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                 try
                 {
                     timeoutCts.CancelAfter(TimeSpan.FromSeconds(120));
-                    BinanceServerTime serverTime = await _restClient.SendPublicAsync<BinanceServerTime>("/fapi/v1/time", HttpMethod.Get, timeoutCts.Token).ConfigureAwait(false);
+                    BinanceServerTime serverTime = await _restService.SendPublicAsync<BinanceServerTime>("/fapi/v1/time", HttpMethod.Get, timeoutCts.Token).ConfigureAwait(false);
                     // The server time is paired with the local UTC time at the moment the reply
                     // arrives. Later signed requests use this pair.
                     SyncDateTime = new SyncDateTime(serverTime.ServerTime, DateTime.UtcNow, 15000);
@@ -123,7 +123,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
         public async Task ModifyOrdersAsync(List<Order> modifiedOrders, List<Order> originalOrders, string senderID, Guid chainID = default)
         {
             // Without a usable REST client nothing is sent, and no order is registered or changed.
-            if(_restClient?.IsDisposed ?? true)
+            if(_restService?.IsDisposed ?? true)
             {
                 ProgramCore.LogManager.Logging(AppNotification.RestServiceDisposed, "Binance.Futures.ModifyLimitOrders");
                 return;
@@ -162,7 +162,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                 // The whole batch request, including the reply, must finish within 15 seconds.
                 using (CancellationTokenSource timeoutCts = new CancellationTokenSource(TimeSpan.FromSeconds(15)))
                 {
-                    BinanceFuturesModifyOrder[] modifiedOrdersResult = await _restClient.SendSignedAsync<BinanceFuturesModifyOrder[]>("/fapi/v1/batchOrders", HttpMethod.Put, SyncDateTime, 45000, timeoutCts.Token, requestParameters).ConfigureAwait(false);
+                    BinanceFuturesModifyOrder[] modifiedOrdersResult = await _restService.SendSignedAsync<BinanceFuturesModifyOrder[]>("/fapi/v1/batchOrders", HttpMethod.Put, SyncDateTime, 45000, timeoutCts.Token, requestParameters).ConfigureAwait(false);
                     stopwatch.Stop();
 
                     // Each result is paired with the order at the same position in modifiedOrders.

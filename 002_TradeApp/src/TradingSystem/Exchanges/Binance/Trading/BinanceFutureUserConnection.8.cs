@@ -82,7 +82,7 @@ partial class BinanceFutureUserConnection : IExchangeUserConnectionByType, IRest
     public async Task<bool> InitializeStreamAsync(CancellationTokenSource? cancellationTokenSource)
     {
         // An existing socket counts as already connected, so a repeat call opens no second stream.
-        if (_userStreamSocket != null)
+        if (_futureUserHandler != null)
             return true;
 
 
@@ -99,22 +99,22 @@ partial class BinanceFutureUserConnection : IExchangeUserConnectionByType, IRest
 
         string url = $"wss://fstream.binance.com/private/ws/{_listenKey.Key}";
 
-        _userStreamSocket = new ExchangeWebSocket(_futureSocket, Exchange.Proxy, url, true, 0);
-        if (_userStreamSocket == null)
+        _futureUserHandler = new ExchangeWebSocket(_futureSocket, Exchange.Proxy, url, true, 0);
+        if (_futureUserHandler == null)
             return false;
 
         // Handlers are attached before connecting so that no early message or status change is
         // missed.
-        _userStreamSocket.OnMessageReceived += SocketOnMessageReceived;
-        _userStreamSocket.OnStatusChanged += UserStreamSocketOnStatusChanged;
-        _userStreamSocket.OnReconnected += UserStreamSocketOnReconnected;
+        _futureUserHandler.OnMessageReceived += SocketOnMessageReceived;
+        _futureUserHandler.OnStatusChanged += UserStreamSocketOnStatusChanged;
+        _futureUserHandler.OnReconnected += UserStreamSocketOnReconnected;
 
         // The periodic listen key subscription is attached before connecting, so it is in place
         // from the first connection.
         var periodArgs = CreateListenKeySubscriptionArgs();
-        _userStreamSocket.AttachSubscriptionArgs(null, periodArgs);
+        _futureUserHandler.AttachSubscriptionArgs(null, periodArgs);
 
-        if (!await _userStreamSocket.ConnectAsync(cancellationTokenSource).ConfigureAwait(false))
+        if (!await _futureUserHandler.ConnectAsync(cancellationTokenSource).ConfigureAwait(false))
         {
             // A failed connect closes the socket, which lets a later call try again instead of
             // returning early on the first check.
@@ -132,7 +132,7 @@ partial class BinanceFutureUserConnection : IExchangeUserConnectionByType, IRest
     /// </summary>
     private async Task<BinanceFuturesAccount?> LoadAccountInformationAsync(CancellationTokenSource? cancellationTokenSource)
     {
-        if (_restProvider?.IsDisposed ?? true)
+        if (_restService?.IsDisposed ?? true)
         {
             LogManager.Logging(AppNotification.RestServiceDisposed, "Binance.Futures.LoadAccount");
             return null;
@@ -144,7 +144,7 @@ partial class BinanceFutureUserConnection : IExchangeUserConnectionByType, IRest
             // The call is cut off after 120 seconds even when no outside token is given.
             cts.CancelAfter(TimeSpan.FromSeconds(120));
 
-            return await _restProvider.SendSignedAsync<BinanceFuturesAccount>("/fapi/v2/account", HttpMethod.Get, SyncDateTime, cancellationTokenSource: cts.Token).ConfigureAwait(false);
+            return await _restService.SendSignedAsync<BinanceFuturesAccount>("/fapi/v2/account", HttpMethod.Get, SyncDateTime, cancellationTokenSource: cts.Token).ConfigureAwait(false);
         }
         catch (DefaultRestException restException)
         {
@@ -173,7 +173,7 @@ partial class BinanceFutureUserConnection : IExchangeUserConnectionByType, IRest
 
     private async Task<BinanceAdlRank[]?> LoadAdlQuantiles(CancellationTokenSource? cancellationTokenSource)
     {
-        if (_restProvider?.IsDisposed ?? true)
+        if (_restService?.IsDisposed ?? true)
         {
             LogManager.Logging(AppNotification.RestServiceDisposed, "Binance.Futures.LoadAdlQuantiles");
             return null;
@@ -183,11 +183,11 @@ partial class BinanceFutureUserConnection : IExchangeUserConnectionByType, IRest
         {
             // The shared provider is switched to the futures type before sending the signed
             // request.
-            _restProvider.Type = global::Braroro.Enums.SymbolType.Future;
+            _restService.Type = global::Braroro.Enums.SymbolType.Future;
             using CancellationTokenSource cts = cancellationTokenSource == null ? new CancellationTokenSource() : CancellationTokenSource.CreateLinkedTokenSource(cancellationTokenSource.Token);
             cts.CancelAfter(TimeSpan.FromSeconds(15));
 
-            return await _restProvider.SendSignedAsync<BinanceAdlRank[]>("/fapi/v1/adlQuantile", HttpMethod.Get, SyncDateTime, cancellationTokenSource: cts.Token).ConfigureAwait(false);
+            return await _restService.SendSignedAsync<BinanceAdlRank[]>("/fapi/v1/adlQuantile", HttpMethod.Get, SyncDateTime, cancellationTokenSource: cts.Token).ConfigureAwait(false);
         }
         catch (OperationCanceledException) when (cancellationTokenSource?.IsCancellationRequested != true)
         {
