@@ -1,3 +1,4 @@
+using System.Globalization;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -144,7 +145,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                 // Ping covers only the round trip of the send. Query generation and the asset
                 // refresh are excluded.
                 order.Ping = (uint)sw.ElapsedMilliseconds;
-                OrderPlaced?.Invoke(this, new OrderPlacedEventArgs(createdOrder.OrderID, createdOrder.ClientOrderID));
+                OnOrderPlaced?.Invoke(this, new OrderPlacedEventArgs(createdOrder.OrderID.ToString(CultureInfo.InvariantCulture), createdOrder.ClientOrderID));
                 await UpdateAssetsAsync().ConfigureAwait(false);
             }
             catch (Models.TradingSystem.DefaultRestException e)
@@ -164,7 +165,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                 // listeners are told the order is gone.
                 if (order.Position != null)
                     order.Position.IsClosing = false;
-                OrderCanceled?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+                OnOrderPlacedError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
                 e.ProcessException(ExchangeType, SymbolType, this, senderID, order.Symbol, order, query, out _);
             }
             catch (Exception e)
@@ -173,7 +174,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                 order.Ping = sw == null ? 0U : (uint)sw.ElapsedMilliseconds;
                 if (order.Position != null)
                     order.Position.IsClosing = false;
-                OrderCanceled?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+                OnOrderPlacedError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
                 ProgramCore.LogManager.Logging(AppNotification.ExchangePlaceOrderFailed, [Owner.Type, Owner.Settings.Title, order], e);
             }
             finally

@@ -193,7 +193,7 @@ internal partial class BinanceFutureUserConnection : IExchangeUserConnectionByTy
             {
                 // The event carries an empty list because this endpoint cancels every order on the
                 // symbol without listing them one by one.
-                AllOrdersCancelled?.Invoke(this, new OrdersCancelledEventArgs(symbol, new List<OrderCancelledEventArgs>()));
+                OnOrdersCancelled?.Invoke(this, new OrdersCancelledEventArgs(symbol, new List<OrderCancelledEventArgs>()));
                 UpdateAssetsAsync();
             }
             else throw new DefaultRestException(response.Message) { ApiException = response };

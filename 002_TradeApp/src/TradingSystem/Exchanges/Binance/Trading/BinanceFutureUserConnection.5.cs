@@ -54,7 +54,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading {
                     // the response.
                     order.Ping = (uint)stopwatch.ElapsedMilliseconds;
 
-                    OrderCancelled?.Invoke(this, new OrderCancelledEventArgs(restOrder.OrderID, restOrder.ClientOrderID));
+                    OnOrderCancelled?.Invoke(this, new OrderCancelledEventArgs(restOrder.OrderID.ToString(CultureInfo.InvariantCulture), restOrder.ClientOrderID));
 
                     // Balances are refreshed only after a successful cancel, not on failure.
                     _ = await UpdateAssetsAsync().ConfigureAwait(false);
@@ -65,19 +65,19 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading {
                     // cancelled and reported with OrderNotExist, not as a failure.
                     if (ex.ApiException?.Message != null && ex.ApiException.Message.Contains("Unknown order", StringComparison.Ordinal)) {
                         order.Status = OrderStatus.Cancelled;
-                        OrderCancelled?.Invoke(this, new OrderCancelledEventArgs(order.ExchangeOrderID, order.ClientID) { OrderNotExist = true });
+                        OnOrderCancelled?.Invoke(this, new OrderCancelledEventArgs(order.ExchangeOrderID, order.ClientID) { OrderNotExist = true });
                     } else {
-                        OrderCancelFailed?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+                        OnOrderCancelledError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
                     }
 
                     // The REST error is still passed on for shared handling, even when the
                     // unknown-order case was already resolved above.
-                    _ = ex.ProcessException(ExchangeType, SymbolType, this, senderID, order.Symbol, order, param, out _);
+                    ex.ProcessException(ExchangeType, SymbolType, this, senderID, order.Symbol, order, param, out _);
                 } catch (Exception ex) {
                     stopwatch.Stop();
                     order.Ping = (uint)stopwatch.ElapsedMilliseconds;
                     ProgramCore.LogManager.Logging(AppNotification.ExchangeCancelOrderFailed, new object[] { order, Exchange.Type, SymbolType, Owner.Settings.Title }, ex);
-                    OrderCancelFailed?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+                    OnOrderCancelledError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
                 } finally {
                     // Every path stops the stopwatch itself. This block only covers an exit that
                     // skipped those stops.
@@ -151,11 +151,11 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading {
                     // A nonzero code marks a per-order failure inside a successful batch. It is
                     // reported and processed without failing the other entries.
                     if (restOrder.Code != 0) {
-                        OrderCancelFailed?.Invoke(this, new OrderIdInfo(restOrder.Id.ToString(CultureInfo.InvariantCulture), restOrder.ClientOrderId));
+                        OnOrderCancelledError?.Invoke(this, new OrderIdInfo(restOrder.Id.ToString(CultureInfo.InvariantCulture), restOrder.ClientOrderId));
                         var error = new DefaultRestException(restOrder.Message) { ApiException = new BinanceAPIException(restOrder.Message, restOrder.Code) };
-                        _ = error.ProcessException(ExchangeType, SymbolType.Future, this, senderID, order.Symbol, order, param);
+                        error.ProcessException(ExchangeType, SymbolType.Future, this, senderID, order.Symbol, order, param);
                     } else {
-                        OrderCancelled?.Invoke(this, new OrderCancelledEventArgs(restOrder.Id, restOrder.ClientOrderId));
+                        OnOrderCancelled?.Invoke(this, new OrderCancelledEventArgs(restOrder.Id.ToString(CultureInfo.InvariantCulture), restOrder.ClientOrderId));
                     }
                 }
             } catch (DefaultRestException ex) {
@@ -168,14 +168,14 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading {
                         order.Position.IsClosing = false;
                     }
 
-                    OrderCancelFailed?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
-                    _ = ex.ProcessException(ExchangeType, SymbolType.Future, this, senderID, order.Symbol, order, param);
+                    OnOrderCancelledError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+                    ex.ProcessException(ExchangeType, SymbolType.Future, this, senderID, order.Symbol, order, param);
                 }
             } catch (Exception ex) {
                 stopwatch.Stop();
                 foreach (var order in sOrders) {
                     order.Ping = (uint)stopwatch.ElapsedMilliseconds;
-                    OrderCancelFailed?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+                    OnOrderCancelledError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
                     ProgramCore.LogManager.Logging(AppNotification.ExchangeCancelOrderFailed, new object[] { order, Exchange.Type, SymbolType, Owner.Settings.Title }, ex);
                 }
             } finally {

@@ -181,7 +181,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                                 order.Price = originalOrder.Price;
                                 order.StopPrice = originalOrder.StopPrice;
                             }
-                            OrderCanceled?.Invoke(this, new OrderIdInfo(modifiedOrder.Id.ToString(CultureInfo.InvariantCulture), modifiedOrder.ClientOrderId));
+                            OnOrderPlacedError?.Invoke(this, new OrderIdInfo(modifiedOrder.Id.ToString(CultureInfo.InvariantCulture), modifiedOrder.ClientOrderId));
 
                             new DefaultRestException(modifiedOrder.Message)
                             {
@@ -191,7 +191,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                         else
                         {
                             order.Ping = (uint)stopwatch.ElapsedMilliseconds;
-                            OrderPlaced?.Invoke(this, new OrderPlacedEventArgs(modifiedOrder.Id, modifiedOrder.ClientOrderId));
+                            OnOrderPlaced?.Invoke(this, new OrderPlacedEventArgs(modifiedOrder.Id.ToString(CultureInfo.InvariantCulture), modifiedOrder.ClientOrderId));
                         }
                         order.ModifyingStatus = OrderModifyingStatus.None;
                     }
@@ -218,7 +218,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                         {
                             order.Position.IsClosing = false;
                         }
-                        OrderCanceled?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+                        OnOrderPlacedError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
 
                         exception.ProcessException(ExchangeType, SymbolType.Future, this, senderID, order.Symbol, order, requestParameters, out DateTime? unbanDate);
                     }
@@ -234,7 +234,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                     {
                         order.Position.IsClosing = false;
                     }
-                    OrderCanceled?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+                    OnOrderPlacedError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
 
                     ProgramCore.LogManager.Logging(AppNotification.ExchangeModifyOrderFailed,
                     [
