@@ -28,10 +28,10 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
         private async Task UpdateAdlRanksAsync(CancellationToken token)
         {
             if (Status != ConnectionStatus.Connected) return;
-            List<Position> positions = GetOpenPositions();
+            List<Position> positions = GetFuturesPositionsSnapshot();
             if (positions.Count == 0) return;
             using CancellationTokenSource cts = CancellationTokenSource.CreateLinkedTokenSource(token);
-            BinanceAdlRank[]? adlRank = await RequestAdlRanksAsync(cts).ConfigureAwait(false);
+            BinanceAdlRank[]? adlRank = await LoadAdlQuantiles(cts).ConfigureAwait(false);
 
             // A null response means the request failed or was cancelled; ranks from the last
             // successful refresh stay as they are.
@@ -40,10 +40,10 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                 return;
             }
 
-            ApplyAdlRanks(adlRank, positions);
+            ApplyAdlUpdate(adlRank, positions);
         }
 
-        async Task<bool> IExchangeUserConnectionByType.BalanceChangeAsync(TradeApp.Models.TradingSystem.Symbol symbol, object leverage, CancellationTokenSource? cancellationTokenSource)
+        public async Task<bool> SetLeverageAsync(TradeApp.Models.TradingSystem.Symbol symbol, object leverage, CancellationTokenSource? cancellationTokenSource = null)
         {
             if (_restService?.IsDisposed ?? true)
             {
@@ -99,11 +99,11 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
         /// Async void event handler, so every exception must be caught here or it would escape to
         /// the synchronisation context.
         /// </summary>
-        private async void OnSymbolListed(ListingEventArgs e)
+        private async void OnSymbolListed(object? sender, ListingEventArgs e)
         {
             // Reacts only to Binance futures listings while connected; spot or other-exchange
             // listings need no reload.
-            if (e.Symbol.Type != SymbolType.Future || BraroroUtilsExchangeTypeUtility.GetBaseExchangeType(e.Symbol.Exchange) != ExchangeType.Binance || Status != ConnectionStatus.Connected) return;
+            if (e.Symbol.Type != SymbolType.Future || ExchangeTypeUtility.GetBaseExchangeType(e.Symbol.Exchange) != ExchangeType.Binance || Status != ConnectionStatus.Connected) return;
             try
             {
                 // Risk tiers load before assets, so asset data is refreshed only once the new
@@ -124,8 +124,8 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
             if (_futureUserHandler != null)
             {
                 _futureUserHandler.OnMessageReceived -= SocketOnMessageReceived;
-                _futureUserHandler.OnStatusChanged -= OnUserSocketStatusChanged;
-                _futureUserHandler.OnReconnected -= OnUserSocketReconnected;
+                _futureUserHandler.OnStatusChanged -= ProcessStreamConnection_ConnectionStateChanged;
+                _futureUserHandler.OnReconnected -= ProcessStreamConnection_OnReconnectionHappened;
                 await _futureUserHandler.DisposeAsync().ConfigureAwait(false);
                 _futureUserHandler = null;
             }
@@ -133,7 +133,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
 
         private async Task<bool> LoadAccountAsync()
         {
-            BinanceFuturesAccount? account = await RequestAccountAsync(null).ConfigureAwait(false);
+            BinanceFuturesAccount? account = await LoadAccountInformationAsync(null).ConfigureAwait(false);
             if (account == null)
             {
                 return false;

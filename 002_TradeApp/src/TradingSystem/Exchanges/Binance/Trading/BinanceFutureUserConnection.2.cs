@@ -27,37 +27,6 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
     internal partial class BinanceFutureUserConnection : IExchangeUserConnectionByType, IRestProvider,
         IAsyncDisposable, IAuthorizable, IBusSender
     {
-        public virtual async Task<bool> SetLeverageAsync(Symbol symbol, object leverage,
-            CancellationTokenSource cancellationTokenSource = null)
-        {
-            if (!s11lvJ7WlSA)
-                return false;
-
-            var query = new Dictionary<string, object>
-            {
-                ["symbol"] = symbol.Name,
-                ["leverage"] = leverage,
-                ["apiKey"] = Owner.ApiKey
-            };
-            var response =
-                await oW9lvPDbA00.PerformApiActionAsync(RequestType.ChangeInitialLeverage, QueryType.Futures, query,
-                    executeSource: cancellationTokenSource);
-            if (response.Success)
-            {
-                // Success is only logged. Failure raises a toast carrying the exchange error code,
-                // or 0 when the response has no error.
-                ProgramCore.LogManager.Logging(AppNotification.ExchangeLeverageChanged,
-                    new object[] { symbol.Name, leverage });
-                return true;
-            }
-
-            var notification = new NotificationSettings(NotificationType.Toast)
-                .WithExchange(ExchangeType);
-            ProgramCore.Notifier.Publish(AppNotification.ExchangeLeverageChangingError, notification,
-                response.Error?.Code ?? 0);
-            return false;
-        }
-
         public virtual decimal? GetMaxPositionByLeverage(Symbol symbol, decimal targetLeverage)
         {
             // A missing futures asset counts as a zero balance rather than null.
@@ -65,7 +34,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                 Owner.Account.GetAsset(symbol.QuoteAsset, AssetType.Future)?.AvailableBalance ?? decimal.Zero;
             // Available balance and the user's dollar setting are used here. GetMaxPurchasingPower
             // uses the total balance and always dollars.
-            return ComputeMaxPosition(symbol, targetLeverage, availableBalance,
+            return NormalizeVolume(symbol, targetLeverage, availableBalance,
                 ProgramCore.ConfigManager.DOM.OrdersInDollars);
         }
 
@@ -77,7 +46,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
 
             var totalBalance =
                 Owner.Account.GetAsset(symbol.QuoteAsset, AssetType.Future)?.TotalBalance ?? decimal.Zero;
-            return ComputeMaxPosition(symbol, leverage.Value, totalBalance, true);
+            return NormalizeVolume(symbol, leverage.Value, totalBalance, true);
         }
 
         public virtual Task<bool> LoadRiskTiersAsync(Symbol symbol,
@@ -251,7 +220,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                     isKlhRY7qN3 = lLilhl8ZrGb;
                     var update = SpanJson.JsonSerializer.Generic.Utf8.Deserialize<BinanceFuturesAccountMessage>(
                         message);
-                    OnAccountUpdateMessage(update);
+                    ProcessOrderWs_OnBinanceAccountUpdate(update);
                     return;
                 }
 
@@ -262,7 +231,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                         SpanJson.JsonSerializer.Generic.Utf8.Deserialize<BinanceAccountConfigMessage>(
                             message);
                     // A config update is wrapped in a one-item list, and the leverage may be null.
-                    OnAccountConfigUpdateMessage(new List<(string, int?)>
+                    UpdateLeverages(new List<(string, int?)>
                         { (update.AccountConfig.Symbol, update.AccountConfig.Leverage) });
                     return;
                 }
@@ -273,7 +242,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                     var update =
                         SpanJson.JsonSerializer.Generic.Utf8
                             .Deserialize<BinanceFuturesOrderMessage<BinanceFuturesOrderDataMessage>>(message);
-                    OnOrderUpdateMessage(update.UpdateData);
+                    ProcessOrderWs_OnOrderUpdateMessage(update.UpdateData);
                     return;
                 }
 
@@ -283,7 +252,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                     var update =
                         SpanJson.JsonSerializer.Generic.Utf8
                             .Deserialize<BinanceFuturesOrderMessage<BinanceFuturesAlgoOrderDataMessage>>(message);
-                    OnAlgoOrderUpdateMessage(update.UpdateData);
+                    ProcessOrderWs_OnAlgoOrderUpdateMessage(update.UpdateData);
                     return;
                 }
 
@@ -355,24 +324,16 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
             // this method.
             var watchdogSource = cancellationTokenSource ?? new CancellationTokenSource(TimeSpan.FromSeconds(5));
             var needDisposeSource = cancellationTokenSource is null;
-            var query = new Dictionary<string, object>
-            {
-                ["apiKey"] = Owner.ApiKey
-            };
-            var response =
-                await oW9lvPDbA00.PerformApiActionAsync<BinanceAdlRank[]>(RequestType.CheckAdlStatus,
-                    QueryType.Futures,
-                    query,
-                    executeSource: watchdogSource);
+            var adlRanks = await LoadAdlQuantiles(watchdogSource).ConfigureAwait(false);
 
-            if (!(response?.Success ?? false))
+            if (adlRanks is null)
             {
                 if (needDisposeSource)
                     watchdogSource.Cancel();
                 return false;
             }
 
-            ApplyAdlUpdate(response.Data, GetFuturesPositionsSnapshot());
+            ApplyAdlUpdate(adlRanks, GetFuturesPositionsSnapshot());
             return true;
         }
 
@@ -531,21 +492,12 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
             using var watchdogSource = CancellationTokenSource.CreateLinkedTokenSource(token);
             watchdogSource.CancelAfter(TimeSpan.FromSeconds(BinanceConsts.AdlRequestTimeoutSeconds));
 
-            var query = new Dictionary<string, object>
-            {
-                ["apiKey"] = Owner.ApiKey
-            };
-
-            var response =
-                await oW9lvPDbA00.PerformApiActionAsync<BinanceAdlRank[]>(RequestType.CheckAdlStatus,
-                    QueryType.Futures,
-                    query,
-                    executeSource: watchdogSource);
+            var adlRanks = await LoadAdlQuantiles(watchdogSource).ConfigureAwait(false);
             // A failed or null response leaves cached levels and positions unchanged.
-            if (!(response?.Success ?? false))
+            if (adlRanks is null)
                 return;
 
-            ApplyAdlUpdate(response.Data, GetFuturesPositionsSnapshot());
+            ApplyAdlUpdate(adlRanks, GetFuturesPositionsSnapshot());
         }
 
         private async Task RefreshPositionsFromAccountAsync(CancellationToken token)

@@ -71,13 +71,13 @@ internal partial class BinanceFutureUserConnection : IExchangeUserConnectionByTy
         // without positions save the call.
         var currentAdlRank = futurePositionSymbols.Count == 0
             ? null
-            : await GetFuturesCurrentAdlRankAsync(cancellationTokenSource).ConfigureAwait(false);
+            : await LoadAdlQuantiles(cancellationTokenSource).ConfigureAwait(false);
         if (currentAdlRank != null)
         {
             // ADL ranks are stored and applied to the positions under _adlRankLock, so other
             // readers of _adlRanks never see a half-written list.
             using var adlLockScope = _adlRankLock.EnterScope();
-            SetAdlRankList(currentAdlRank);
+            ReplaceAdlCaches(currentAdlRank);
             foreach (var trackPosition in futurePositionSymbols)
             {
                 if (trackPosition == null)

@@ -53,34 +53,34 @@ internal partial class BinanceFutureUserConnection : IExchangeUserConnectionByTy
 
             // [RestService] -------------------------------
             _restService?.Dispose();
-            var httpClient = HttpUtility.Create(_baseAddress, Exchange.Proxy, null);
-            _restService = new BinanceRestService(httpClient, Owner.Settings.Credential.APIKey, SymbolType.Future, new BinanceSignatureService(Owner.Settings.Credential.APISecret), Exchange.Proxy != null || _baseAddress != null);
+            var httpClient = HttpUtility.Create(_handler, Exchange.Proxy, null);
+            _restService = new BinanceRestService(httpClient, Owner.Settings.Credential.APIKey, SymbolType.Future, new BinanceSignatureService(Owner.Settings.Credential.APISecret), Exchange.Proxy != null || _handler != null);
             // With a custom base address the client is built and the method reports success
             // without time sync, permission checks, risk tiers, socket or account loading; Status
             // stays Connecting.
-            if (_baseAddress != null) return true;
+            if (_handler != null) return true;
 
             var isSuccess = !(await GetServerTimeAsync(cancellationTokenSource).ConfigureAwait(false)).IsEmpty();
             BaseRootUserConnection.ThrowIfCancellationRequested(cancellationToken, isSuccess);
 
             // Permissions are fetched only when still None, so values already on the account are
             // reused across reconnects.
-            if (Owner.Account.Permissions == TradingPermissionType.None)
+            if (Owner.Account.Permissions == TradingPermissionType.Unknown)
             {
-                Owner.Account.Permissions = await GetAccountPermissionsAsync(cancellationTokenSource).ConfigureAwait(false);
+                Owner.Account.Permissions = await LoadPermissions(cancellationTokenSource).ConfigureAwait(false);
             }
 
             // Each step ANDs into isSuccess but later steps still run after a failure unless
             // ThrowIfCancellationRequested throws; the combined result is checked once before
             // Connected.
-            isSuccess &= Owner.Account.Permissions != TradingPermissionType.None;
+            isSuccess &= Owner.Account.Permissions != TradingPermissionType.Unknown;
             if (isSuccess && !Owner.Account.Permissions.HasPermission(SymbolType))
             {
                 AccountCanTrade = false;
                 ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeAccountCantTrade, [SymbolType, Owner.Type, Owner.Settings.Title]);
             }
 
-            isSuccess &= await CheckAccountStatusAsync(cancellationTokenSource).ConfigureAwait(false);
+            isSuccess &= await UpdateAccountCanTradeAsync(cancellationTokenSource).ConfigureAwait(false);
             BaseRootUserConnection.ThrowIfCancellationRequested(cancellationToken, isSuccess);
 
             // Reached when the status check cleared AccountCanTrade although permissions allow
@@ -159,7 +159,7 @@ internal partial class BinanceFutureUserConnection : IExchangeUserConnectionByTy
         if (Status is not (ConnectionStatus.Connected or ConnectionStatus.Reconnecting))
         {
             if (Status is ConnectionStatus.Disabled) Status = ConnectionStatus.Disconnected;
-            await DisposeStreamAsync().ConfigureAwait(false);
+            await DisposeUserSocketAsync().ConfigureAwait(false);
             return;
         }
 
@@ -167,7 +167,7 @@ internal partial class BinanceFutureUserConnection : IExchangeUserConnectionByTy
         Status = ConnectionStatus.Disconnecting;
         ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeDisconnecting, [SymbolType, Owner.Settings.Title, Owner.Type]);
         Exchange.Lifecycle.Detach(this);
-        await DisposeStreamAsync().ConfigureAwait(false);
+        await DisposeUserSocketAsync().ConfigureAwait(false);
 
         // [Listenкey] ---------------------------------
         if (_listenKey != null)
@@ -192,7 +192,7 @@ internal partial class BinanceFutureUserConnection : IExchangeUserConnectionByTy
     {
         if (IsDisposed) return;
 
-        TradingCore.SymbolsManager.OnListing -= ListingSymbols;
+        TradingCore.SymbolsManager.OnListing -= OnSymbolListed;
         // Disconnect runs before IsDisposed is set, since DisconnectAsync returns at once when
         // already disposed.
         await DisconnectAsync().ConfigureAwait(false);

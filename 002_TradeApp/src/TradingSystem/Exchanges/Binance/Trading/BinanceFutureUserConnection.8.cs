@@ -44,14 +44,14 @@ partial class BinanceFutureUserConnection : IExchangeUserConnectionByType, IRest
 
                     try
                     {
-                        var account = await ExecuteInitializationRequestAsync<BinanceFuturesAccount?>(cancellationTokenSource => LoadAccountInformationAsync(cancellationTokenSource), cancellationTokenSource).ConfigureAwait(false);
+                        var account = await LoadRequired<BinanceFuturesAccount?>(cancellationTokenSource => LoadAccountInformationAsync(cancellationTokenSource), cancellationTokenSource).ConfigureAwait(false);
 
                         // Open orders and conditional orders load after the account and before
                         // trading setup, which receives all three together.
-                        var openOrders = await ExecuteInitializationRequestAsync(cancellationTokenSource => LoadOrdersAsync(cancellationTokenSource), cancellationTokenSource).ConfigureAwait(false);
-                        var openAlgoOrders = await ExecuteInitializationRequestAsync(cancellationTokenSource => LoadAlgoOrdersAsync(cancellationTokenSource), cancellationTokenSource).ConfigureAwait(false);
+                        var openOrders = await LoadRequired(cancellationTokenSource => LoadOpenOrders(cancellationTokenSource), cancellationTokenSource).ConfigureAwait(false);
+                        var openAlgoOrders = await LoadRequired(cancellationTokenSource => LoadOpenAlgoOrders(cancellationTokenSource), cancellationTokenSource).ConfigureAwait(false);
 
-                        await HandleTradingInitialization(account, openOrders, openAlgoOrders, cancellationTokenSource).ConfigureAwait(false);
+                        await InitializeFuturesInternal(account, cancellationTokenSource, openOrders, openAlgoOrders).ConfigureAwait(false);
                         // The account is taken as non-null here; a null account at this point
                         // throws instead of reading as false.
                         isCanUseOrderProcessing = account!.CanTrade;
@@ -99,26 +99,26 @@ partial class BinanceFutureUserConnection : IExchangeUserConnectionByType, IRest
 
         string url = $"wss://fstream.binance.com/private/ws/{_listenKey.Key}";
 
-        _futureUserHandler = new ExchangeWebSocket(_futureSocket, Exchange.Proxy, url, true, 0);
+        _futureUserHandler = new ExchangeWebSocket(Timeout, Exchange.Proxy, url, true, 0);
         if (_futureUserHandler == null)
             return false;
 
         // Handlers are attached before connecting so that no early message or status change is
         // missed.
         _futureUserHandler.OnMessageReceived += SocketOnMessageReceived;
-        _futureUserHandler.OnStatusChanged += UserStreamSocketOnStatusChanged;
-        _futureUserHandler.OnReconnected += UserStreamSocketOnReconnected;
+        _futureUserHandler.OnStatusChanged += ProcessStreamConnection_ConnectionStateChanged;
+        _futureUserHandler.OnReconnected += ProcessStreamConnection_OnReconnectionHappened;
 
         // The periodic listen key subscription is attached before connecting, so it is in place
         // from the first connection.
-        var periodArgs = CreateListenKeySubscriptionArgs();
+        var periodArgs = CreatePeriodicPingArgs();
         _futureUserHandler.AttachSubscriptionArgs(null, periodArgs);
 
         if (!await _futureUserHandler.ConnectAsync(cancellationTokenSource).ConfigureAwait(false))
         {
             // A failed connect closes the socket, which lets a later call try again instead of
             // returning early on the first check.
-            await CloseUserStreamSocketAsync().ConfigureAwait(false);
+            await DisposeUserSocketAsync().ConfigureAwait(false);
             LogManager.Logging(AppNotification.UserConnectionByTypeUserStreamConnectionFailed, new object[] { SymbolType, Owner.Type, _listenKey });
             return false;
         }
@@ -144,7 +144,7 @@ partial class BinanceFutureUserConnection : IExchangeUserConnectionByType, IRest
             // The call is cut off after 120 seconds even when no outside token is given.
             cts.CancelAfter(TimeSpan.FromSeconds(120));
 
-            return await _restService.SendSignedAsync<BinanceFuturesAccount>("/fapi/v2/account", HttpMethod.Get, SyncDateTime, cancellationTokenSource: cts.Token).ConfigureAwait(false);
+            return await _restService.SendSignedAsync<BinanceFuturesAccount>("/fapi/v2/account", HttpMethod.Get, SyncDateTime, BinanceRestService.DefaultRecvWindow, cts.Token).ConfigureAwait(false);
         }
         catch (DefaultRestException restException)
         {
@@ -187,7 +187,7 @@ partial class BinanceFutureUserConnection : IExchangeUserConnectionByType, IRest
             using CancellationTokenSource cts = cancellationTokenSource == null ? new CancellationTokenSource() : CancellationTokenSource.CreateLinkedTokenSource(cancellationTokenSource.Token);
             cts.CancelAfter(TimeSpan.FromSeconds(15));
 
-            return await _restService.SendSignedAsync<BinanceAdlRank[]>("/fapi/v1/adlQuantile", HttpMethod.Get, SyncDateTime, cancellationTokenSource: cts.Token).ConfigureAwait(false);
+            return await _restService.SendSignedAsync<BinanceAdlRank[]>("/fapi/v1/adlQuantile", HttpMethod.Get, SyncDateTime, BinanceRestService.DefaultRecvWindow, cts.Token).ConfigureAwait(false);
         }
         catch (OperationCanceledException) when (cancellationTokenSource?.IsCancellationRequested != true)
         {

@@ -168,10 +168,10 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading {
                 // untouched, because the clear only happens after this check.
                 if (data == null || data.Length == 0) return false;
 
-                using (_leverageBracketsLock.EnterScope()) {
+                using (_riskTiersLock.EnterScope()) {
                     // The whole table is rebuilt under the lock, so readers holding the lock never
                     // see a mix of old and new tiers.
-                    _leverageBrackets.Clear();
+                    _riskTiers.Clear();
 
                     foreach (var leverageBracket in data) {
                         // Symbols the local storage does not know as futures are skipped, so a
@@ -179,9 +179,9 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading {
                         var symbol = Exchange.SymbolStorage[leverageBracket.Symbol, SymbolType.Future];
                         if (symbol == null) continue;
 
-                        if (!_leverageBrackets.TryGetValue(symbol, out var map)) {
+                        if (!_riskTiers.TryGetValue(symbol, out var map)) {
                             map = new SortedDictionary<decimal, BinanceFuturesRiskTier>();
-                            _leverageBrackets.Add(symbol, map);
+                            _riskTiers.Add(symbol, map);
                         }
 
                         // Each symbol's tiers are keyed by their maximum leverage, so the sorted

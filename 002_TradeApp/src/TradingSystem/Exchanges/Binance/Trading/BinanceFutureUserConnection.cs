@@ -144,12 +144,12 @@ internal partial class BinanceFutureUserConnection : IExchangeUserConnectionByTy
                 // Subscribing and unsubscribing follow the state change. The early return on equal
                 // values keeps a repeated Connected from adding a second OnListing handler.
                 LoadBalanceUpdateLoop();
-                TradingCore.SymbolsManager.OnListing += SymbolsManagerOnOnListing;
+                TradingCore.SymbolsManager.OnListing += OnSymbolListed;
             }
             else
             {
                 StopBalanceUpdateLoop(_futureUserHandler);
-                TradingCore.SymbolsManager.OnListing -= SymbolsManagerOnOnListing;
+                TradingCore.SymbolsManager.OnListing -= OnSymbolListed;
             }
 
             OnStatusChanged?.Invoke(this, EventArgs.Empty);
