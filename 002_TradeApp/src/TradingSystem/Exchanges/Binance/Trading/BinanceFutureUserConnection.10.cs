@@ -133,12 +133,12 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                 query = GeneratePlaceOrderQuery(order, Owner.Settings.Credential.APIKey, false);
                 sw = Stopwatch.StartNew();
                 using CancellationTokenSource cts = new(TimeSpan.FromSeconds(15));
-                // StopLimit, TakeProfitLimit and LimitGTD go to the regular order endpoint. Every
+                // StopLimit and LimitGTD go to the regular order endpoint. Every
                 // other type goes to the algo order endpoint. The cast gives both arms a common
                 // result type.
                 var createdOrder = order.Type switch
                 {
-                    OrderType.StopLimit or OrderType.TakeProfitLimit or OrderType.LimitGTD => (BinanceBaseOrder)await _restService.SendSignedAsync<BinanceOrder>("/fapi/v1/order", HttpMethod.Post, SyncDateTime, 45000, cts.Token, query).ConfigureAwait(false),
+                    OrderType.StopLimit or OrderType.LimitGTD => (BinanceBaseOrder)await _restService.SendSignedAsync<BinanceOrder>("/fapi/v1/order", HttpMethod.Post, SyncDateTime, 45000, cts.Token, query).ConfigureAwait(false),
                     _ => await _restService.SendSignedAsync<BinanceAlgoOrder>("/fapi/v1/algoOrder", HttpMethod.Post, SyncDateTime, 45000, cts.Token, query).ConfigureAwait(false),
                 };
                 sw.Stop();
@@ -158,7 +158,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                     // On this path no OrderCanceled is raised and the position's closing flag is
                     // kept, because the order is expected to be resent.
                     e.ProcessException(ExchangeType, SymbolType, this, senderID, order.Symbol, order, query, out DateTime? _);
-                    ReduceMaxOrdersPerSecond(order, senderID);
+                    SendReduceRequest(order, senderID);
                     return;
                 }
                 // Any other rejection counts as final. The position can be closed again, and
@@ -191,7 +191,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
         /// </summary>
         private async Task SendGetAllUserTradesAsync(Symbol symbol)
         {
-            var userTrades = await SendGetUserTradesAsync(symbol, null, null).ConfigureAwait(false);
+            var userTrades = await LoadTrades(symbol, null, null).ConfigureAwait(false);
             // A null response leaves the stored trades untouched. An empty array still overwrites
             // them with an empty list.
             if (userTrades != null)

@@ -14,8 +14,10 @@ using TradeApp.Models.TradingSystem.Args;
 using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.Socket.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.REST.Futures;
+using TradeApp.Models.TradingSystem.Exchanges.Binance.Mappers;
 using TradeApp.TradingSystem.Interfaces;
 using Braroro.Enums;
+using Braroro.Utils;
 
 namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
 {
@@ -139,7 +141,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                 return false;
             }
 
-            Owner.Account.Append(account.Assets.Select(x => x.Convert()));
+            Owner.Account.Append(account.Assets.Select(x => x.ToAsset()));
 
             // Positions whose symbol is absent from storage are skipped, and so are positions
             // without a leverage value.

@@ -13,6 +13,7 @@ using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Binance;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.Enums;
+using TradeApp.Models.TradingSystem.Exchanges.Binance.Mappers;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.REST;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.REST.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.Socket;
@@ -508,24 +509,13 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
             using var watchdogSource = CancellationTokenSource.CreateLinkedTokenSource(token);
             watchdogSource.CancelAfter(TimeSpan.FromSeconds(BinanceConsts.AdlRequestTimeoutSeconds));
 
-            var query = new Dictionary<string, object>
-            {
-                ["apiKey"] = Owner.ApiKey
-            };
-
-            var response =
-                await oW9lvPDbA00.PerformApiActionAsync<ExchangeAccountUpdateData>(RequestType.ExchangeCommonInfo,
-                    QueryType.Futures,
-                    query,
-                    executeSource: watchdogSource);
-            if (!(response?.Success ?? false))
+            var account = await LoadAccountInformationAsync(watchdogSource).ConfigureAwait(false);
+            if (account is null)
                 return;
 
-            var account = ExchangeAccountUpdateData.ToExchangeAccount(response.Data, ExchangeType,
-                Owner.Account, null);
             // Leverage is passed per symbol from the raw response next to the converted positions.
-            ApplyPositionsFromRest(account.Positions.Values.ToList(),
-                response.Data.Positions.Select(x => (x.Symbol, x.Leverage)).ToList());
+            ApplyPositionsFromRest(account.Positions.Select(x => x.ToPosition(Exchange)).OfType<Position>().ToList(),
+                account.Positions.Select(x => (x.Symbol, x.Leverage)).ToList());
         }
 
         private void ApplyAdlUpdate(BinanceAdlRank[] adlRanks, IReadOnlyCollection<Position> positions)

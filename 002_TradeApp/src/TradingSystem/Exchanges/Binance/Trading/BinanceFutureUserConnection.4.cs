@@ -147,10 +147,10 @@ internal partial class BinanceFutureUserConnection : IExchangeUserConnectionByTy
         var tasks = new List<Task<bool>>(2);
         var orders = Owner.Account.GetOrders();
         // Any regular order in the local book, in any status, triggers the regular cancel request,
-        // but only algo orders still in status New trigger the algo request. Both checks look at
+        // but only algo orders still open trigger the algo request. Both checks look at
         // the whole account, not just this symbol.
-        var hasRegular = orders.Exists(static x => !x.IsAlgoOrder);
-        var hasAlgo = orders.Exists(static x => x.Status == OrderStatus.New && x.IsAlgoOrder);
+        var hasRegular = orders.Exists(static x => x.Type is OrderType.Limit or OrderType.Market or OrderType.LimitGTD);
+        var hasAlgo = orders.Exists(static x => x.Status == OrderStatus.Open && x.Type is not (OrderType.Limit or OrderType.Market or OrderType.LimitGTD));
         
         if (hasRegular) tasks.Add(CancelOpenOrders(symbol, "/fapi/v1/allOpenOrders", senderID));
         if (hasAlgo) tasks.Add(CancelOpenOrders(symbol, "/fapi/v1/algoOpenOrders", senderID));

@@ -34,7 +34,6 @@ using TradeApp.TradingSystem.Trading;
 using Braroro.Enums;
 using Braroro.Utils;
 using static Avalonia.Controls.Grid;
-using static WsProto.WebSocket;
 #endregion
 
 namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
@@ -208,7 +207,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                     if(CheckIfNeedReduceRequest(order, Owner.Account, exception.ApiException?.Code ?? -1))
                     {
                         exception.ProcessException(ExchangeType, SymbolType.Future, this, senderID, order.Symbol, order, requestParameters, out DateTime? unbanDate);
-                        RequestSuccessfully(order, senderID);
+                        SendReduceRequest(order, senderID);
                     }
                     else
                     {
@@ -258,7 +257,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
 
         public async Task<bool> CheckPermissionsAsync(CancellationTokenSource? cancellationTokenSource = default)
         {
-            BinanceInitializationResult BinanceFuturesModifyOrder = await InitializeConnectionAsync(cancellationTokenSource).ConfigureAwait(false);
+            BinanceInitializationResult BinanceFuturesModifyOrder = await InitializeAsync(cancellationTokenSource).ConfigureAwait(false);
             // A failed initialization returns false before the account is sent or restored.
             if(!BinanceFuturesModifyOrder.Result)
             {

@@ -1,6 +1,10 @@
 using System.Threading;
 using System.Threading.Tasks;
+using TradeApp.Core;
+using Braroro.Utils;
+using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
+using TradeApp.Models.TradingSystem.Exchanges.Binance.Mappers;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.REST.Futures;
 using TradeApp.TradingSystem.Interfaces.Data;
 using Braroro.Enums;
@@ -30,6 +34,7 @@ internal partial class BinanceFutureUserConnection
     /// Loads completed during the current initialization.
     /// </summary>
     private int _initializeProgress;
+    private bool _authorizationCheckStarted;
 
     private BinanceRestService? oW9lvPDbA00 { get => _restService; set => _restService = value; }
     private ConnectionStatus c4Jlv23owEj { get => _status; set => _status = value; }
@@ -47,6 +52,95 @@ internal partial class BinanceFutureUserConnection
     private ref int mdnlh9Uc1vV => ref _adlDirectRebuildRunning;
     private bool isKlhRY7qN3 { get => _needReinitialize; set => _needReinitialize = value; }
     private bool lLilhl8ZrGb => _isInitializing;
+
+    /// <summary>
+    /// Sends again, reduce-only, an order the exchange refused because it would have grown the
+    /// position it opposes (see <see cref="CheckIfNeedReduceRequest"/>).
+    /// </summary>
+    private void SendReduceRequest(Order order, string senderID)
+    {
+        order.ReduceOnly = true;
+        _ = PlaceNewOrderAsync(order, senderID);
+    }
+
+    /// <summary>
+    /// Places the copies made by a modification one by one.
+    /// </summary>
+    private async Task PlacePostOnlyOrdersAsync(List<Order> orders, string senderID)
+    {
+        foreach (var order in orders)
+            await PlaceNewOrderAsync(order, senderID).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Rebuilds an open position from the account's trades, newest first, until they add up to
+    /// its size. When the history falls short the position is restored by hand.
+    /// </summary>
+    private async Task<bool> TrackPosition(Position position, CancellationTokenSource cancellationTokenSource)
+    {
+        var symbol = position.Symbol;
+        long requiredQty = position.Quantity;
+        var tradesForThisPosition = new List<Trade>();
+        long? endTime = null;
+
+        while (requiredQty != 0)
+        {
+            var tradeBatch = await LoadTrades(symbol, endTime, cancellationTokenSource).ConfigureAwait(false);
+            if (tradeBatch == null)
+                return false;
+            if (tradeBatch.Length == 0)
+                break;
+
+            // A buy adds to the position and a sell subtracts, so walking back from the newest
+            // trade reaches zero where the position was opened.
+            for (int i = tradeBatch.Length - 1; i >= 0 && requiredQty != 0; i--)
+            {
+                var trade = BinanceTradeMapper.ToTrade(tradeBatch[i], Exchange, symbol.Type);
+                if (trade == null)
+                    continue;
+
+                tradesForThisPosition.Add(trade);
+                requiredQty -= trade.Quantity * (trade.Side == OrderSide.Sell ? -1 : 1);
+            }
+
+            // The next page ends just before the oldest trade of this one.
+            var nextEndTime = DateTimeUtility.ConvertToMilliseconds(tradeBatch[0].DateTime) - 1;
+            if (endTime.HasValue && nextEndTime >= endTime.Value)
+                break;
+            endTime = nextEndTime;
+        }
+
+        if (requiredQty != 0)
+        {
+            position.RestorePositionManually();
+            ProgramCore.LogManager.Logging(AppNotification.RestorePositionTradeFailed, symbol.Name);
+            return true;
+        }
+
+        // Replayed oldest first after the quantity and PnL are reset.
+        tradesForThisPosition.Reverse();
+        position.Quantity = 0;
+        position.UnrealizedPnl = decimal.Zero;
+        foreach (var trade in tradesForThisPosition)
+            position.AddTrade(trade);
+
+        return true;
+    }
+
+    /// <summary>
+    /// Puts positions read over REST into the account with their ADL level, then their leverages.
+    /// </summary>
+    private void ApplyPositionsFromRest(List<Position> positions, List<(string Symbol, int? Leverage)> leverages)
+    {
+        using (_adlRankLock.EnterScope())
+        {
+            foreach (var position in positions)
+                position.AdlRiskLevel = GetAdlRiskLevel(_adlRanks, position);
+        }
+
+        Owner.Account.Append(positions);
+        UpdateLeverages(leverages);
+    }
 
     private void UpdateInitializeProgress() => Interlocked.Increment(ref _initializeProgress);
 
