@@ -142,6 +142,12 @@ internal partial class BinanceFutureUserConnection
         UpdateLeverages(leverages);
     }
 
+    /// <summary>
+    /// A fill changes the position on the exchange first, so the positions are read again over
+    /// REST without holding up the socket.
+    /// </summary>
+    private void UpdatePositionsInBackground() => _ = RefreshPositionsFromAccountAsync(CancellationToken.None);
+
     private void UpdateInitializeProgress() => Interlocked.Increment(ref _initializeProgress);
 
     /// <summary>
