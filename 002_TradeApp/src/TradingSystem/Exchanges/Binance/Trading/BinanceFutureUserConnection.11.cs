@@ -45,7 +45,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
             ApplyAdlUpdate(adlRank, positions);
         }
 
-        public async Task<bool> SetLeverageAsync(TradeApp.Models.TradingSystem.Symbol symbol, object leverage, CancellationTokenSource? cancellationTokenSource = null)
+        public virtual async Task<bool> SetLeverageAsync(TradeApp.Models.TradingSystem.Symbol symbol, object leverage, CancellationTokenSource? cancellationTokenSource = null)
         {
             if (_restService?.IsDisposed ?? true)
             {
