@@ -195,7 +195,7 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
 	/// Инициализация аккаунта: перепроверка прав, запрос баланса
 	/// </summary>
 	/// <returns>Successful</returns>
-	protected async Task<bool> InitializeAccountAsync(CancellationTokenSource? cancellationTokenSource)
+	public async Task<bool> InitializeAccountAsync(CancellationTokenSource? cancellationTokenSource = null)
 	{
 		var result = await FillupSpotAccountAsync(cancellationTokenSource).ConfigureAwait(false);
 
