@@ -74,13 +74,6 @@ internal partial class AsterFuturesUserConnection :
         return Task.FromResult(true);
     }
 
-    public async ValueTask DisposeAsync()
-    {
-        // Work is stopped before disposal so that no update runs on a disposed object.
-        await N9ulzD7x5QT.StopAsync().ConfigureAwait(false);
-        N9ulzD7x5QT.Dispose();
-    }
-
     public bool IsSupportType(SymbolType type) => SymbolType == type;
     /// <summary>
     /// Client order IDs carry the "x--" prefix.

@@ -128,7 +128,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
         return new AsterInitializationResult(result: true, flag);
     }
 
-    private async Task<bool> InitializeAccountAsync(CancellationTokenSource? cancellationTokenSource)
+    public async Task<bool> InitializeAccountAsync(CancellationTokenSource? cancellationTokenSource = null)
     {
         AsterInitializationResult initializationResult = await LoadAccountStateAsync(cancellationTokenSource).ConfigureAwait(continueOnCapturedContext: false);
         if (!initializationResult.Result)
