@@ -22,7 +22,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
 {
     public async Task<bool> CancelAllOrdersAsync(Symbol? symbol, string? senderID)
     {
-        if (_restService?.IsDisposed ?? true)
+        if (baseService?.IsDisposed ?? true)
         {
             LogManager.Logging(AppNotification.RestServiceDisposed, "Aster.Futures.CancelAllOrders", null);
             return false;
@@ -38,7 +38,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
         {
             using CancellationTokenSource cancellationTokenSource = new(TimeSpan.FromSeconds(15));
 
-            AsterAPIException response = await _restService
+            AsterAPIException response = await baseService
                 .SendSignedAsync<AsterAPIException>("/fapi/v3/allOpenOrders", HttpMethod.Delete, SyncDateTime,
                 cancellationToken: cancellationTokenSource.Token, requestPayload: payload)
                 .ConfigureAwait(false)!;
@@ -49,7 +49,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
             {
                 // The empty collection is passed because this endpoint cancels everything for the
                 // symbol and reports no individual order IDs.
-                OrdersCancelled?.Invoke(this, new OrdersCancelledEventArgs(symbol, []));
+                __OrdersCancelled?.Invoke(this, new OrdersCancelledEventArgs(symbol, []));
                 // Balances are refreshed without awaiting, so the method returns as soon as the
                 // cancel is confirmed.
                 _ = UpdateAssetsAsync();
@@ -73,7 +73,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
 
     public async Task CancelOrderAsync(Order order, string senderID)
     {
-        if (_restService?.IsDisposed ?? true)
+        if (baseService?.IsDisposed ?? true)
         {
             LogManager.Logging(AppNotification.RestServiceDisposed, "Aster.Futures.CancelOrder", null);
             return;
@@ -93,14 +93,14 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
         {
             using CancellationTokenSource cancellationTokenSource = new(TimeSpan.FromSeconds(15));
 
-            AsterOrder response = await _restService
+            AsterOrder response = await baseService
                 .SendSignedAsync<AsterOrder>("/fapi/v3/order", HttpMethod.Delete, SyncDateTime,
                 cancellationToken: cancellationTokenSource.Token, requestPayload: payload).ConfigureAwait(false);
 
             swatch.Stop();
             order.Ping = (uint)swatch.ElapsedMilliseconds;
 
-            OrderCancelled?.Invoke(this, new OrderCancelledEventArgs(response.OrderID, response.ClientOrderID));
+            __OrderCancelled?.Invoke(this, new OrderCancelledEventArgs(response.OrderID, response.ClientOrderID));
             await UpdateAssetsAsync().ConfigureAwait(false);
         }
         catch (DefaultRestException ex)
@@ -113,10 +113,10 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
             if (ex.ApiException?.Message?.Contains("Unknown order", StringComparison.Ordinal) == true)
             {
                 order.Status = OrderStatus.Cancelled;
-                OrderCancelled?.Invoke(this, new OrderCancelledEventArgs(order.ExchangeOrderID, order.ClientID)
+                __OrderCancelled?.Invoke(this, new OrderCancelledEventArgs(order.ExchangeOrderID, order.ClientID)
                 { OrderNotExist = true });
             }
-            else OrderCancelFailed?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+            else __OrderCancellingError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
 
             _ = ex.ProcessException(ExchangeType, SymbolType, this, senderID, order.Symbol, order, payload,
                 out DateTime? timeToRepeatUtc);
@@ -127,7 +127,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
             order.Ping = (uint)swatch.ElapsedMilliseconds;
             LogManager.Logging(AppNotification.ExchangeCancelOrderFailed,
                 [order, Exchange.Type, SymbolType, Owner.Settings.Title], ex);
-            OrderCancelFailed?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+            __OrderCancellingError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
         }
         finally
         {
@@ -145,7 +145,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
     {
         if (orders.Count == 0) return;
 
-        if (_restService?.IsDisposed ?? true)
+        if (baseService?.IsDisposed ?? true)
         {
             LogManager.Logging(AppNotification.RestServiceDisposed, "Aster.Futures.CancelOrders", null);
             return;
@@ -177,7 +177,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
         try
         {
             using CancellationTokenSource cancellationTokenSource = new(TimeSpan.FromSeconds(15));
-            AsterFuturesModifyOrder[] response = await _restService
+            AsterFuturesModifyOrder[] response = await baseService
                 .SendSignedAsync<AsterFuturesModifyOrder[]>("/fapi/v3/batchOrders", HttpMethod.Delete, SyncDateTime,
                 cancellationToken: cancellationTokenSource.Token, requestPayload: payload).ConfigureAwait(false);
 
@@ -193,7 +193,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
 
                 if (item.Code != 0)
                 {
-                    OrderCancelFailed?.Invoke(this,
+                    __OrderCancellingError?.Invoke(this,
                         new OrderIdInfo(item.Id.ToString(System.Globalization.CultureInfo.InvariantCulture),
                         item.ClientOrderId));
                     new DefaultRestException(item.Message)
@@ -201,7 +201,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
                         ApiException = new AsterAPIException(item.Message, item.Code)
                     }.ProcessException(ExchangeType, SymbolType.Future, this, senderID, orderResult.Symbol, orderResult, payload);
                 }
-                else OrderCancelled?.Invoke(this, new OrderCancelledEventArgs(item.Id, item.ClientOrderId));
+                else __OrderCancelled?.Invoke(this, new OrderCancelledEventArgs(item.Id, item.ClientOrderId));
             }
         }
         catch (DefaultRestException ex)
@@ -216,7 +216,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
                 if (order.Position is not null)
                     order.Position.IsClosing = false;
 
-                OrderCancelFailed?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+                __OrderCancellingError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
                 ex.ProcessException(ExchangeType, SymbolType.Future, this, senderID, order.Symbol, order, payload);
             }
         }
@@ -226,7 +226,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
             foreach (Order order in orders)
             {
                 order.Ping = (uint)swatch.ElapsedMilliseconds;
-                OrderCancelFailed?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+                __OrderCancellingError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
                 LogManager.Logging(AppNotification.ExchangeCancelOrderFailed,
                     [order, Exchange.Type, SymbolType, Owner.Settings.Title], ex);
             }

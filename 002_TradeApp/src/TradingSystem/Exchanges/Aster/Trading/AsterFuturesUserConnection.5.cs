@@ -37,7 +37,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
     /// </summary>
     private async Task DisconnectCoreAsync()
     {
-        if (_isDisposed)
+        if (isDisposed)
         {
             return;
         }
@@ -61,15 +61,15 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
 
                     await CloseAllSocketsAsync().ConfigureAwait(false);
 
-                    if (_listenKey is not null)
+                    if (listenKey is not null)
                     {
                         // The handler is unhooked before the key is removed so an expiry firing
                         // during teardown cannot reach this connection.
-                        _listenKey.OnExpired -= this.OnListenKeyExpired;
+                        listenKey.OnExpired -= this.OnListenKeyExpired;
                         Exchange.Authorizer.RemoveListenKey(this);
                     }
 
-                    _restService?.Dispose();
+                    baseService?.Dispose();
                     Status = ConnectionStatus.Disconnected;
                     ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeDisconnected, new object[] { SymbolType, Owner.Settings.Title, Owner.Type });
                     break;
@@ -81,7 +81,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
                         Status = ConnectionStatus.Disconnected;
                     }
                     await CloseAllSocketsAsync().ConfigureAwait(false);
-                    _restService?.Dispose();
+                    baseService?.Dispose();
                     break;
                 }
         }
@@ -92,7 +92,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
         await _semaphore.WaitAsync().ConfigureAwait(false);
         try
         {
-            if (_isDisposed)
+            if (isDisposed)
             {
                 return;
             }
@@ -101,9 +101,9 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
             // method and not DisconnectAsync, since the semaphore is not re-entrant.
             await DisconnectCoreAsync().ConfigureAwait(false);
 
-            lock (_lock)
+            lock (operationLock)
             {
-                // _lifetimeCts is cancelled, disposed and nulled inside _lock so that other code
+                // _lifetimeCts is cancelled, disposed and nulled inside operationLock so that other code
                 // reading it under the same lock never gets a disposed source.
                 _lifetimeCts?.Cancel();
                 _lifetimeCts?.Dispose();
@@ -112,7 +112,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
 
             GC.SuppressFinalize(this);
             // The flag is set last, so if disconnect throws, a later DisposeAsync can try again.
-            _isDisposed = true;
+            isDisposed = true;
         }
         finally
         {
@@ -127,7 +127,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
     /// </summary>
     public async Task<bool> ConnectAsync(CancellationTokenSource? cancellationTokenSource)
     {
-        if (_isDisposed)
+        if (isDisposed)
         {
             return false;
         }
@@ -149,14 +149,14 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
             CancellationToken? ct = cancellationTokenSource?.Token;
             ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeConnecting, new object[] { SymbolType, Owner.Settings.Title, Owner.Type });
 
-            _restService?.Dispose();
+            baseService?.Dispose();
 
             HttpClient client = HttpUtility.Create(Uri, Exchange.Proxy);
             ISignatureService? service = null;
 
             service = new AsterPublicWalletSignatureService(Owner.Settings.Credential.APISecret);
 
-            _restService = new AsterWalletRestService(
+            baseService = new AsterWalletRestService(
                 client,
                 Owner.Settings.Credential.PublicWallet,
                 apiKey: Owner.Settings.Credential.APIKey,
@@ -244,7 +244,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
     /// </summary>
     private async Task<string?> GetUserListenKey()
     {
-        if (_restService is null || _restService.IsDisposed == true)
+        if (baseService is null || baseService.IsDisposed == true)
         {
             return null;
         }
@@ -254,7 +254,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
         
         try
         {
-            var resp = await _restService
+            var resp = await baseService
                 .SendSignedAsync<AsterListenKey>(
                     "/fapi/v3/listenKey",
                     HttpMethod.Post,

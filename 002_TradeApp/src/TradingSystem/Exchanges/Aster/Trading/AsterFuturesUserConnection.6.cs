@@ -22,7 +22,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
     {
         // An existing socket counts as connected, so calling this again never opens a second user
         // stream.
-        if (_userStreamSocket != null)
+        if (socket != null)
         {
             return true;
         }
@@ -35,7 +35,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
             return false;
         }
 
-        if (_listenKey == null)
+        if (listenKey == null)
         {
             ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeListenKeyNotObtained, new object[3]
             {
@@ -46,14 +46,14 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
             return false;
         }
 
-        string socketUrlAddress = "wss://fstream.asterdex.com/ws/" + _listenKey.Key;
-        _userStreamSocket = new ExchangeWebSocket(WebSocketOwner, Exchange.Proxy, socketUrlAddress);
-        if (_userStreamSocket == null)
+        string socketUrlAddress = "wss://fstream.asterdex.com/ws/" + listenKey.Key;
+        socket = new ExchangeWebSocket(WebSocketOwner, Exchange.Proxy, socketUrlAddress);
+        if (socket == null)
         {
             return false;
         }
 
-        ExchangeWebSocket socket = _userStreamSocket;
+        ExchangeWebSocket socket = socket;
         // Handlers and subscription arguments are attached before ConnectAsync so the first
         // messages and status changes after connecting are not missed.
         socket.OnMessageReceived += OnUserStreamMessageReceived;
@@ -71,7 +71,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
             {
                 SymbolType,
                 Owner.Type,
-                _listenKey
+                listenKey
             });
             return false;
         }
@@ -183,7 +183,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
 
     private async Task<SyncDateTime> SyncServerTimeAsync(CancellationTokenSource? cancellationTokenSource)
     {
-        if (_restClient?.IsDisposed ?? true)
+        if (baseService?.IsDisposed ?? true)
         {
             // A missing or disposed REST client gives the default SyncDateTime instead of an
             // error; callers get the same value when the request fails.
@@ -196,7 +196,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
         try
         {
             cancellationTokenSource2.CancelAfter(120000);
-            AsterServerTime asterServerTime = await _restClient!.SendPublicAsync<AsterServerTime>("/fapi/v3/time", HttpMethod.Get, cancellationTokenSource2.Token).ConfigureAwait(continueOnCapturedContext: false);
+            AsterServerTime asterServerTime = await baseService!.SendPublicAsync<AsterServerTime>("/fapi/v3/time", HttpMethod.Get, cancellationTokenSource2.Token).ConfigureAwait(continueOnCapturedContext: false);
             // Pairs the exchange's reported time with the local UTC time read right after the
             // reply, so signed requests can use the offset between the two clocks.
             SyncDateTime = new SyncDateTime(asterServerTime.ServerTime, DateTime.UtcNow);
@@ -225,7 +225,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
 
     private async Task<AsterFuturesAccount?> LoadAccountAsync(CancellationTokenSource? cancellationTokenSource)
     {
-        if (_restClient?.IsDisposed ?? true)
+        if (baseService?.IsDisposed ?? true)
         {
             ProgramCore.LogManager.Logging(AppNotification.RestServiceDisposed, "Aster.Futures.LoadAccount");
             return null;
@@ -239,7 +239,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
                 cancellationTokenSource2.CancelAfter(120000);
                 // Two limits apply: the 45000 value passed with the signed request and the 120000
                 // ms cancellation on the token.
-                return await _restClient!.SendSignedAsync<AsterFuturesAccount>("/fapi/v3/account", HttpMethod.Get, SyncDateTime, 45000, cancellationTokenSource2.Token).ConfigureAwait(continueOnCapturedContext: false);
+                return await baseService!.SendSignedAsync<AsterFuturesAccount>("/fapi/v3/account", HttpMethod.Get, SyncDateTime, 45000, cancellationTokenSource2.Token).ConfigureAwait(continueOnCapturedContext: false);
             }
             finally
             {
@@ -265,7 +265,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
 
     private async Task<AsterAdlRank[]?> LoadAdlRanksAsync(CancellationTokenSource? cancellationTokenSource)
     {
-        if (_restClient?.IsDisposed ?? true)
+        if (baseService?.IsDisposed ?? true)
         {
             ProgramCore.LogManager.Logging(AppNotification.RestServiceDisposed, "Aster.Futures.LoadAccount");
             return null;
@@ -279,7 +279,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
                 linkedTokenSource.CancelAfter(120000);
                 // Uses the same SyncDateTime as the account request, so a stale time sync affects
                 // both signed calls alike.
-                return await _restClient!.SendSignedAsync<AsterAdlRank[]>("/fapi/v1/adlQuantile", HttpMethod.Get, SyncDateTime, 45000, linkedTokenSource.Token).ConfigureAwait(continueOnCapturedContext: false);
+                return await baseService!.SendSignedAsync<AsterAdlRank[]>("/fapi/v1/adlQuantile", HttpMethod.Get, SyncDateTime, 45000, linkedTokenSource.Token).ConfigureAwait(continueOnCapturedContext: false);
             }
             finally
             {

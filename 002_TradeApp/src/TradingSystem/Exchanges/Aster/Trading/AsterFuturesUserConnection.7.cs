@@ -24,7 +24,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
     public async Task<AsterAdlRank[]?> LoadAdlQuantiles(CancellationTokenSource? cancellationTokenSource = null)
     {
         // A missing or disposed REST service is logged and returns null rather than throwing.
-        if (restService?.IsDisposed ?? true)
+        if (baseService?.IsDisposed ?? true)
         {
             ProgramCore.LogManager.Logging(AppNotification.RestServiceDisposed, "Aster.Futures.LoadAdlQuantiles");
             return null;
@@ -36,7 +36,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
             // caller's source when that timeout fires.
             using var cts = cancellationTokenSource == null ? new CancellationTokenSource() : CancellationTokenSource.CreateLinkedTokenSource(cancellationTokenSource.Token);
             cts.CancelAfter(TimeSpan.FromSeconds(15));
-            return await restService.SendSignedAsync<AsterAdlRank[]?>("/fapi/v3/adlQuantile", HttpMethod.Get, SyncDateTime, token: cts.Token).ConfigureAwait(false);
+            return await baseService.SendSignedAsync<AsterAdlRank[]?>("/fapi/v3/adlQuantile", HttpMethod.Get, SyncDateTime, token: cts.Token).ConfigureAwait(false);
         }
         catch (OperationCanceledException) when (cancellationTokenSource?.IsCancellationRequested != true) { return null; }
         catch (OperationCanceledException) { throw; }
@@ -47,14 +47,14 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
 
     public async Task<AsterFuturesOrder[]?> LoadOpenOrders(CancellationTokenSource? cancellationTokenSource = null)
     {
-        if (restService?.IsDisposed ?? true) { ProgramCore.LogManager.Logging(AppNotification.RestServiceDisposed, "Aster.Futures.LoadOpenOrders"); return null; }
+        if (baseService?.IsDisposed ?? true) { ProgramCore.LogManager.Logging(AppNotification.RestServiceDisposed, "Aster.Futures.LoadOpenOrders"); return null; }
 
         try
         {
             using var cts = cancellationTokenSource == null ? new CancellationTokenSource() : CancellationTokenSource.CreateLinkedTokenSource(cancellationTokenSource.Token);
             cts.CancelAfter(TimeSpan.FromSeconds(120));
 #pragma warning disable CA2000 // Удалить вызовы объектов, если значение больше не требуется
-            return await restService.SendSignedAsync<AsterFuturesOrder[]?>("/fapi/v3/openOrders", HttpMethod.Get, SyncDateTime, token: cts.Token).ConfigureAwait(false);
+            return await baseService.SendSignedAsync<AsterFuturesOrder[]?>("/fapi/v3/openOrders", HttpMethod.Get, SyncDateTime, token: cts.Token).ConfigureAwait(false);
 #pragma warning restore CA2000 // Удалить вызовы объектов, если значение больше не требуется
         }
         catch (DefaultRestException exceptionRest) { exceptionRest.ProcessException(this.ExchangeType, SymbolType, this); }
@@ -69,17 +69,17 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
 
     public async Task<bool> LoadAccount(CancellationTokenSource? cancellationTokenSource = null)
     {
-        if (restService?.IsDisposed ?? true) { ProgramCore.LogManager.Logging(AppNotification.RestServiceDisposed, "Aster.Futures.LoadAccount"); return false; }
+        if (baseService?.IsDisposed ?? true) { ProgramCore.LogManager.Logging(AppNotification.RestServiceDisposed, "Aster.Futures.LoadAccount"); return false; }
 
         try
         {
             using var cts = cancellationTokenSource == null ? new CancellationTokenSource() : CancellationTokenSource.CreateLinkedTokenSource(cancellationTokenSource.Token);
             cts.CancelAfter(TimeSpan.FromSeconds(120));
-            // An empty or missing bracket list returns false before leverageBrackets is cleared,
+            // An empty or missing bracket list returns false before riskTiersBySymbol is cleared,
             // so the previously loaded tiers stay in place.
-            if (await restService.SendSignedAsync<AsterFuturesRiskTiers[]?>("/fapi/v3/leverageBracket", HttpMethod.Get, SyncDateTime, token: cts.Token).ConfigureAwait(false) is not { } riskArray || riskArray.Length == 0) return false;
+            if (await baseService.SendSignedAsync<AsterFuturesRiskTiers[]?>("/fapi/v3/leverageBracket", HttpMethod.Get, SyncDateTime, token: cts.Token).ConfigureAwait(false) is not { } riskArray || riskArray.Length == 0) return false;
 
-            leverageBrackets.Clear();
+            riskTiersBySymbol.Clear();
 
             foreach (var item in riskArray)
             {
@@ -87,11 +87,11 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
                 var sym = Exchange.SymbolStorage[item.Symbol, global::Braroro.Enums.SymbolType.Future];
                 if (sym != null)
                 {
-                    if (!leverageBrackets.TryGetValue(sym, out var sortedBrackets))
+                    if (!riskTiersBySymbol.TryGetValue(sym, out var sortedBrackets))
                     {
                         //Для каждого символа лежат свои тиры - сортированный набор конкретных плечей, который нужно сохранить
                         sortedBrackets = new SortedDictionary<decimal, AsterFuturesRiskTier>();
-                        leverageBrackets.Add(sym, sortedBrackets);
+                        riskTiersBySymbol.Add(sym, sortedBrackets);
                     }
 
                     // Tiers are keyed by MaxLeverage, so the sorted keys run from lowest to
@@ -119,7 +119,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
 
     public async Task<AsterUserTrade[]?> LoadTrades(Symbol symbol, long? endTime = null, CancellationTokenSource? cancellationTokenSource = null)
     {
-        if (restService?.IsDisposed ?? true) { ProgramCore.LogManager.Logging(AppNotification.RestServiceDisposed, "Aster.Futures.LoadTrades"); return null; }
+        if (baseService?.IsDisposed ?? true) { ProgramCore.LogManager.Logging(AppNotification.RestServiceDisposed, "Aster.Futures.LoadTrades"); return null; }
 
         try
         {
@@ -130,7 +130,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
             using var cts = cancellationTokenSource == null ? new CancellationTokenSource() : CancellationTokenSource.CreateLinkedTokenSource(cancellationTokenSource.Token);
             cts.CancelAfter(TimeSpan.FromSeconds(120));
 #pragma warning disable CA2000 // Удалить вызовы объектов, если значение больше не требуется
-            return await restService.SendSignedAsync<AsterUserTrade[]?>("/fapi/v3/userTrades", HttpMethod.Get, SyncDateTime, dict, token: cts.Token).ConfigureAwait(false);
+            return await baseService.SendSignedAsync<AsterUserTrade[]?>("/fapi/v3/userTrades", HttpMethod.Get, SyncDateTime, dict, token: cts.Token).ConfigureAwait(false);
 #pragma warning restore CA2000 // Удалить вызовы объектов, если значение больше не требуется
         }
         catch (DefaultRestException exceptionRest) { exceptionRest.ProcessException(this.ExchangeType, SymbolType, this); }

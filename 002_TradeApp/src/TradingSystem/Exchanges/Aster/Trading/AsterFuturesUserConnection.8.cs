@@ -79,7 +79,7 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
 
         public async Task<long?> PingAsync(bool isLoggable)
         {
-            if (_httpClient == null || _httpClient.IsDisposed)
+            if (baseService == null || baseService.IsDisposed)
             {
                 return null;
             }
@@ -90,7 +90,7 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
 
                 var pingSw = Stopwatch.StartNew();
 
-                await _httpClient
+                await baseService
                     .SendPublicAsync<dynamic>("/fapi/v3/ping", HttpMethod.Get, pingCts.Token)
                     .ConfigureAwait(false);
 
@@ -136,7 +136,7 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
 
         public async Task<bool> PingListenKeyAsync(string listenKey)
         {
-            if (_httpClient == null || _httpClient.IsDisposed)
+            if (baseService == null || baseService.IsDisposed)
             {
                 return false;
             }
@@ -145,7 +145,7 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
             {
                 using var pingCts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
 
-                await _httpClient
+                await baseService
                     .SendSignedAsync<dynamic>("/fapi/v3/listenKey", HttpMethod.Put, SyncDateTime, 45000, pingCts.Token, new Dictionary<string, object>(StringComparer.Ordinal) { { "listenKey", listenKey } })
                     .ConfigureAwait(false);
 
@@ -160,7 +160,7 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
                 // when that reconnect was started.
                 if (await AuthorizeAsync().ConfigureAwait(false))
                 {
-                    if (_wsPrivate is ExchangeWebSocket wsPrivate && _listenKey?.Key is string newListenKey)
+                    if (socket is ExchangeWebSocket wsPrivate && listenKey?.Key is string newListenKey)
                     {
                         await wsPrivate.ReconnectAsync(ConnectionIssueReason.ListenKeyExpired, $"wss://fstream.asterdex.com/ws/{newListenKey}").ConfigureAwait(false);
                         return true;
@@ -177,7 +177,7 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
 
         public async Task PlaceNewOrderAsync(Order order, string? senderID)
         {
-            if (_httpClient == null || _httpClient.IsDisposed)
+            if (baseService == null || baseService.IsDisposed)
             {
                 LogManager.Logging(AppNotification.RestServiceDisposed, "Aster.Futures.PlaceNewOrder");
                 return;
@@ -193,13 +193,13 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
                 sw = Stopwatch.StartNew();
 
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
-                var response = await _httpClient.SendSignedAsync<AsterOrder>("/fapi/v3/order", HttpMethod.Post, SyncDateTime, timeoutMS: 45000, cts.Token, query).ConfigureAwait(false);
+                var response = await baseService.SendSignedAsync<AsterOrder>("/fapi/v3/order", HttpMethod.Post, SyncDateTime, timeoutMS: 45000, cts.Token, query).ConfigureAwait(false);
 
                 sw.Stop();
 
                 order.Ping = (uint?)sw.ElapsedMilliseconds;
 
-                PlaceNewOrderEvent?.Invoke(this, new OrderPlacedEventArgs(response.OrderID, response.ClientOrderID));
+                __OrderPlaced?.Invoke(this, new OrderPlacedEventArgs(response.OrderID, response.ClientOrderID));
 
                 await UpdateAssetsAsync().ConfigureAwait(false);
             }
@@ -228,7 +228,7 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
                     order.Position.IsClosing = false;
                 }
 
-                AddOpenOrderStatusEvent?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+                __OrderPlacingError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
 
                 _ = exc.ProcessException(ExchangeType, SymbolType, this, senderID, order.Symbol, order, query, out _);
             }
@@ -243,7 +243,7 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
                     order.Position.IsClosing = false;
                 }
 
-                AddOpenOrderStatusEvent?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+                __OrderPlacingError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
 
                 LogManager.Logging(AppNotification.ExchangePlaceOrderFailed, new object[] { Owner.Type, Owner.Settings.Title, order }, exc);
             }
@@ -257,7 +257,7 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
 
         public async Task PlaceModifyOrdersAsync(List<Order> orders, string senderID)
         {
-            if (_httpClient == null || _httpClient.IsDisposed)
+            if (baseService == null || baseService.IsDisposed)
             {
                 LogManager.Logging(AppNotification.RestServiceDisposed, "Aster.Futures.ModifyOrders");
                 return;
@@ -310,7 +310,7 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
 
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
 
-                var response = await _httpClient
+                var response = await baseService
                     .SendSignedAsync<AsterFuturesModifyOrder[]>("/fapi/v3/batchOrders", HttpMethod.Put, SyncDateTime, 45000, cts.Token, query)
                     .ConfigureAwait(false);
 

@@ -27,7 +27,7 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
     {
         public async Task PlaceOrders(List<Order> orders, string senderID)
         {
-            if (RestService?.IsDisposed ?? true)
+            if (baseService?.IsDisposed ?? true)
             {
                 ProgramCore.LogManager.Logging(AppNotification.RestServiceDisposed, "Aster.Futures.PlaceOrders");
                 return;
@@ -53,7 +53,7 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
                 // Passed as the cancellation token so the wait ends after 15 seconds regardless of
                 // the 45000 value given to the service.
                 using var timeoutCts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
-                var batchResult = await RestService.SendSignedAsync<AsterFuturesModifyOrder[]>(
+                var batchResult = await baseService.SendSignedAsync<AsterFuturesModifyOrder[]>(
                     "/fapi/v3/batchOrders",
                     HttpMethod.Post,
                     SyncDateTime,
@@ -88,7 +88,7 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
                         {
                             // The exchange rejected this order, but it is still raised as
                             // uncertain so listeners can reconcile its state.
-                            OnOrderUncertain?.Invoke(this, new OrderIdInfo(result.Id.ToString(CultureInfo.InvariantCulture), result.ClientOrderId));
+                            __OrderPlacingError?.Invoke(this, new OrderIdInfo(result.Id.ToString(CultureInfo.InvariantCulture), result.ClientOrderId));
                             var exception = new DefaultRestException(result.Message)
                             {
                                 ApiException = new AsterAPIException(result.Message, result.Code)
@@ -120,7 +120,7 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
                         // Clearing IsClosing lets the position be closed again, since the outcome
                         // of this close order is unknown.
                         if (order.Position != null) order.Position.IsClosing = false;
-                        OnOrderUncertain?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+                        __OrderPlacingError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
                         exception.ProcessException(this.ExchangeType, SymbolType.Future, this, senderID, order.Symbol, order, parameters, out _);
                     }
                 }
@@ -132,7 +132,7 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
                 {
                     order.Ping = (uint)(stopwatch is null ? 0 : stopwatch.ElapsedMilliseconds);
                     if (order.Position != null) order.Position.IsClosing = false;
-                    OnOrderUncertain?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+                    __OrderPlacingError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
                     ProgramCore.LogManager.Logging(AppNotification.ExchangeModifyOrderFailed,
                         order.ClientID, Owner.Type, this.SymbolType, Owner.Settings.Title, exception: exception);
                 }
@@ -272,7 +272,7 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
 
         public async Task<bool> SetLeverage(Braroro.Enums.SymbolType symbolType, Symbol symbol, object? leverage, CancellationTokenSource? cancellationTokenSource = null)
         {
-            if (RestService?.IsDisposed ?? true)
+            if (baseService?.IsDisposed ?? true)
             {
                 ProgramCore.LogManager.Logging(AppNotification.RestServiceDisposed, "Aster.Futures.SetLeverage");
                 return false;
@@ -294,7 +294,7 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
                 };
 
                 using var timeoutCts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
-                var result = await RestService.SendSignedAsync<AsterFuturesLeverageResponse>(
+                var result = await baseService.SendSignedAsync<AsterFuturesLeverageResponse>(
                         "/fapi/v3/leverage",
                         HttpMethod.Post,
                         SyncDateTime,
@@ -326,14 +326,14 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
 
         public async Task CloseUserWebSocket()
         {
-            if (this.WebSocket == null) return;
+            if (this.socket == null) return;
             // Handlers are detached before disposal so no message or status event reaches this
             // connection during or after shutdown.
-            WebSocket.OnMessageReceived -= HandleWebSocketMessage;
-            WebSocket.OnStatusChanged -= HandleWebsocketStatusChanged;
-            WebSocket.OnReconnected -= HandleReconnected;
-            await this.WebSocket.DisposeAsync().ConfigureAwait(false);
-            this.WebSocket = null;
+            socket.OnMessageReceived -= HandleWebSocketMessage;
+            socket.OnStatusChanged -= HandleWebsocketStatusChanged;
+            socket.OnReconnected -= HandleReconnected;
+            await this.socket.DisposeAsync().ConfigureAwait(false);
+            this.socket = null;
         }
 
         public async Task UpdateADLRanks(CancellationToken token = default)

@@ -1,3 +1,4 @@
+using TradeApp.Models.Notification;
 using System.Collections.Concurrent;
 using System.Runtime.Serialization;
 using System.Threading.Channels;
