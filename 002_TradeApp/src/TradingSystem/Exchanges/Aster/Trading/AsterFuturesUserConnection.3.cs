@@ -84,7 +84,7 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
                 {
                     ProgramCore.LogManager.Logging(
                         notification: AppNotification.UpdateLoadRequestNullResponse,
-                        arguments: [Exchange.Type, SymbolType]);
+                        messageParameters: [Exchange.Type, SymbolType]);
 
                     return;
                 }
@@ -172,13 +172,13 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
             // The risk tiers and each position's ADL level are updated under the same lock, so
             // readers never see levels computed against a half-updated rank table.
             if (assetSymbols != null)
-                lock (_locker)
+                lock (operationLock)
                 {
                     UpdateRiskTier(assetSymbols);
 
                     foreach (var position in positions)
                         if (position != null)
-                            position.AdlRiskLevel = GetAdlRiskLevel(_adlRanks, position);
+                            position.AdlRiskLevel = GetAdlRiskLevel(adlRanks, position);
                 }
 
             // Positions and assets are appended only after ADL levels are set, so the account
@@ -210,29 +210,29 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
         {
             ProgramCore.LogManager.Logging(
                     notification: AppNotification.ListenKeyAuthorizationStarted,
-                    arguments: [Exchange.Type, SymbolType]);
+                    messageParameters: [Exchange.Type, SymbolType]);
 
-            if (UserListenKey != null)
+            if (listenKey != null)
                 Exchange.Authorizer.RemoveListenKey(this);
 
-            UserListenKey = await Exchange.Authorizer.AuthorizeAsync(this).ConfigureAwait(false);
+            listenKey = await Exchange.Authorizer.AuthorizeAsync(this).ConfigureAwait(false);
 
-            if (UserListenKey == null)
+            if (listenKey == null)
             {
                 ProgramCore.LogManager.Logging(
                     notification: AppNotification.ListenKeyAuthorizationFailed,
-                    arguments: [Exchange.Type, SymbolType]);
+                    messageParameters: [Exchange.Type, SymbolType]);
 
                 return false;
             }
 
             // Expiry is subscribed on each newly issued key so the stream can be re-authorised
             // when the key lapses.
-            UserListenKey.OnExpired += UserListenKeyExpired;
+            listenKey.OnExpired += UserListenKeyExpired;
 
             ProgramCore.LogManager.Logging(
                 notification: AppNotification.ListenKeyAuthorizationAuthorized,
-                arguments: [Exchange.Type, SymbolType]);
+                messageParameters: [Exchange.Type, SymbolType]);
 
             return true;
         }

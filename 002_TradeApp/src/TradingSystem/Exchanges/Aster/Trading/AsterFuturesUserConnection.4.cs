@@ -40,7 +40,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
 
             AsterAPIException response = await baseService
                 .SendSignedAsync<AsterAPIException>("/fapi/v3/allOpenOrders", HttpMethod.Delete, SyncDateTime,
-                cancellationToken: cancellationTokenSource.Token, requestPayload: payload)
+                AsterBaseRestService.DefaultRecvWindow, cancellationTokenSource.Token, payload)
                 .ConfigureAwait(false)!;
 
             // Only code 200 counts as success; any other code is rethrown as DefaultRestException
@@ -60,7 +60,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
         }
         catch (DefaultRestException ex)
         {
-            _ = ex.ProcessException(ExchangeType, SymbolType.Future, this, senderID, symbol, requestPayload: payload);
+            ex.ProcessException(ExchangeType, SymbolType.Future, this, senderID, symbol, query: payload);
         }
         catch (Exception ex)
         {
@@ -95,7 +95,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
 
             AsterOrder response = await baseService
                 .SendSignedAsync<AsterOrder>("/fapi/v3/order", HttpMethod.Delete, SyncDateTime,
-                cancellationToken: cancellationTokenSource.Token, requestPayload: payload).ConfigureAwait(false);
+                AsterBaseRestService.DefaultRecvWindow, cancellationTokenSource.Token, payload).ConfigureAwait(false);
 
             swatch.Stop();
             order.Ping = (uint)swatch.ElapsedMilliseconds;
@@ -118,7 +118,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
             }
             else __OrderCancellingError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
 
-            _ = ex.ProcessException(ExchangeType, SymbolType, this, senderID, order.Symbol, order, payload,
+            ex.ProcessException(ExchangeType, SymbolType, this, senderID, order.Symbol, order, payload,
                 out DateTime? timeToRepeatUtc);
         }
         catch (Exception ex)
@@ -179,7 +179,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
             using CancellationTokenSource cancellationTokenSource = new(TimeSpan.FromSeconds(15));
             AsterFuturesModifyOrder[] response = await baseService
                 .SendSignedAsync<AsterFuturesModifyOrder[]>("/fapi/v3/batchOrders", HttpMethod.Delete, SyncDateTime,
-                cancellationToken: cancellationTokenSource.Token, requestPayload: payload).ConfigureAwait(false);
+                AsterBaseRestService.DefaultRecvWindow, cancellationTokenSource.Token, payload).ConfigureAwait(false);
 
             swatch.Stop();
             // Results are matched to buildOrders by index, so this relies on the response listing

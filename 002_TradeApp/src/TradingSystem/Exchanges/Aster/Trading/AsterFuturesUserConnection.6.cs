@@ -22,7 +22,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
     {
         // An existing socket counts as connected, so calling this again never opens a second user
         // stream.
-        if (socket != null)
+        if (this.socket != null)
         {
             return true;
         }
@@ -47,13 +47,13 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
         }
 
         string socketUrlAddress = "wss://fstream.asterdex.com/ws/" + listenKey.Key;
-        socket = new ExchangeWebSocket(WebSocketOwner, Exchange.Proxy, socketUrlAddress);
-        if (socket == null)
+        this.socket = new ExchangeWebSocket(WebSocketOwner, Exchange.Proxy, socketUrlAddress);
+        if (this.socket == null)
         {
             return false;
         }
 
-        ExchangeWebSocket socket = socket;
+        ExchangeWebSocket socket = this.socket;
         // Handlers and subscription arguments are attached before ConnectAsync so the first
         // messages and status changes after connecting are not missed.
         socket.OnMessageReceived += OnUserStreamMessageReceived;

@@ -36,7 +36,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
             // caller's source when that timeout fires.
             using var cts = cancellationTokenSource == null ? new CancellationTokenSource() : CancellationTokenSource.CreateLinkedTokenSource(cancellationTokenSource.Token);
             cts.CancelAfter(TimeSpan.FromSeconds(15));
-            return await baseService.SendSignedAsync<AsterAdlRank[]?>("/fapi/v3/adlQuantile", HttpMethod.Get, SyncDateTime, token: cts.Token).ConfigureAwait(false);
+            return await baseService.SendSignedAsync<AsterAdlRank[]?>("/fapi/v3/adlQuantile", HttpMethod.Get, SyncDateTime, AsterBaseRestService.DefaultRecvWindow, cts.Token).ConfigureAwait(false);
         }
         catch (OperationCanceledException) when (cancellationTokenSource?.IsCancellationRequested != true) { return null; }
         catch (OperationCanceledException) { throw; }
@@ -54,7 +54,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
             using var cts = cancellationTokenSource == null ? new CancellationTokenSource() : CancellationTokenSource.CreateLinkedTokenSource(cancellationTokenSource.Token);
             cts.CancelAfter(TimeSpan.FromSeconds(120));
 #pragma warning disable CA2000 // Удалить вызовы объектов, если значение больше не требуется
-            return await baseService.SendSignedAsync<AsterFuturesOrder[]?>("/fapi/v3/openOrders", HttpMethod.Get, SyncDateTime, token: cts.Token).ConfigureAwait(false);
+            return await baseService.SendSignedAsync<AsterFuturesOrder[]?>("/fapi/v3/openOrders", HttpMethod.Get, SyncDateTime, AsterBaseRestService.DefaultRecvWindow, cts.Token).ConfigureAwait(false);
 #pragma warning restore CA2000 // Удалить вызовы объектов, если значение больше не требуется
         }
         catch (DefaultRestException exceptionRest) { exceptionRest.ProcessException(this.ExchangeType, SymbolType, this); }
@@ -77,7 +77,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
             cts.CancelAfter(TimeSpan.FromSeconds(120));
             // An empty or missing bracket list returns false before riskTiersBySymbol is cleared,
             // so the previously loaded tiers stay in place.
-            if (await baseService.SendSignedAsync<AsterFuturesRiskTiers[]?>("/fapi/v3/leverageBracket", HttpMethod.Get, SyncDateTime, token: cts.Token).ConfigureAwait(false) is not { } riskArray || riskArray.Length == 0) return false;
+            if (await baseService.SendSignedAsync<AsterFuturesRiskTiers[]?>("/fapi/v3/leverageBracket", HttpMethod.Get, SyncDateTime, AsterBaseRestService.DefaultRecvWindow, cts.Token).ConfigureAwait(false) is not { } riskArray || riskArray.Length == 0) return false;
 
             riskTiersBySymbol.Clear();
 
@@ -130,7 +130,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
             using var cts = cancellationTokenSource == null ? new CancellationTokenSource() : CancellationTokenSource.CreateLinkedTokenSource(cancellationTokenSource.Token);
             cts.CancelAfter(TimeSpan.FromSeconds(120));
 #pragma warning disable CA2000 // Удалить вызовы объектов, если значение больше не требуется
-            return await baseService.SendSignedAsync<AsterUserTrade[]?>("/fapi/v3/userTrades", HttpMethod.Get, SyncDateTime, dict, token: cts.Token).ConfigureAwait(false);
+            return await baseService.SendSignedAsync<AsterUserTrade[]?>("/fapi/v3/userTrades", HttpMethod.Get, SyncDateTime, AsterBaseRestService.DefaultRecvWindow, cts.Token, dict).ConfigureAwait(false);
 #pragma warning restore CA2000 // Удалить вызовы объектов, если значение больше не требуется
         }
         catch (DefaultRestException exceptionRest) { exceptionRest.ProcessException(this.ExchangeType, SymbolType, this); }

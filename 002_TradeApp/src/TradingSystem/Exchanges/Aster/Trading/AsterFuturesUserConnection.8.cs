@@ -118,7 +118,7 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
                 }
                 else if (drexc.ApiException?.Code != -1099)
                 {
-                    _ = drexc.ProcessException(ExchangeType, SymbolType, this, null, null, null, null, out _);
+                    drexc.ProcessException(ExchangeType, SymbolType, this, null, null, null, null, out _);
                 }
             }
             catch (Exception exc)
@@ -193,7 +193,7 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
                 sw = Stopwatch.StartNew();
 
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
-                var response = await baseService.SendSignedAsync<AsterOrder>("/fapi/v3/order", HttpMethod.Post, SyncDateTime, timeoutMS: 45000, cts.Token, query).ConfigureAwait(false);
+                var response = await baseService.SendSignedAsync<AsterOrder>("/fapi/v3/order", HttpMethod.Post, SyncDateTime, 45000, cts.Token, query).ConfigureAwait(false);
 
                 sw.Stop();
 
@@ -213,7 +213,7 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
                 // position flag and open-order status event below are skipped.
                 if (CheckIfNeedReduceRequest(order, Owner.Account, exc.ApiException?.Code ?? -1))
                 {
-                    _ = exc.ProcessException(ExchangeType, SymbolType, this, senderID, order.Symbol, order, query, out _);
+                    exc.ProcessException(ExchangeType, SymbolType, this, senderID, order.Symbol, order, query, out _);
 
                     // Reduce the number of requests
                     _ = ScheduleRestRequest(order, senderID);
@@ -230,7 +230,7 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
 
                 __OrderPlacingError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
 
-                _ = exc.ProcessException(ExchangeType, SymbolType, this, senderID, order.Symbol, order, query, out _);
+                exc.ProcessException(ExchangeType, SymbolType, this, senderID, order.Symbol, order, query, out _);
             }
             catch (Exception exc)
             {
@@ -334,7 +334,7 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
                     }
                 }
 
-                _ = exc.ProcessException(ExchangeType, SymbolType, this, senderID, null, null, query, out _);
+                exc.ProcessException(ExchangeType, SymbolType, this, senderID, null, null, query, out _);
             }
             catch (Exception exc)
             {
