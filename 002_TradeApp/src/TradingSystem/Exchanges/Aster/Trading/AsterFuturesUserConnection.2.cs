@@ -34,30 +34,15 @@ internal partial class AsterFuturesUserConnection :
     IAuthorizable,
     IBusSender
 {
-    public virtual async Task<bool> SetLeverageAsync(Symbol symbol, object leverage, CancellationTokenSource? cancellationTokenSource = null)
-    {
-        var (response, _) = await HttpApiRestClient.Api.SetLeverageAsync(symbol.Name, leverage, cancellationTokenSource);
-
-        if (response?.Leverage is not null)
-        {
-            // The response leverage is stored with zero for the two other values. The method
-            // returns false whenever the exchange returns no leverage, including on request
-            // errors.
-            Owner.Account.AddOrUpdateLeverage(symbol, decimal.Zero, decimal.Zero,
-                response.Leverage);
-
-            return true;
-        }
-
-        return false;
-    }
+    public virtual Task<bool> SetLeverageAsync(Symbol symbol, object leverage, CancellationTokenSource? cancellationTokenSource = null)
+        => SetLeverage(SymbolType, symbol, leverage, cancellationTokenSource);
 
     public virtual decimal? GetMaxPositionByLeverage(Symbol symbol, decimal targetLeverage)
     {
         // A missing futures asset counts as a zero balance.
         var availableBalance = Owner.Account.GetAsset(symbol.QuoteAsset, AssetType.Future)?.AvailableBalance ?? decimal.Zero;
 
-        return GetAvailableMaxPositionNominalByAvailableBalance(symbol, targetLeverage, availableBalance, ProgramCore.ConfigManager.DOM.OrdersInDollars);
+        return CalculateMaximumOrderValue(symbol, targetLeverage, availableBalance, ProgramCore.ConfigManager.DOM.OrdersInDollars);
     }
 
     public virtual Task<bool> LoadRiskTiersAsync(
@@ -90,7 +75,7 @@ internal partial class AsterFuturesUserConnection :
         // GetMaxPositionByLeverage uses the available balance and the DOM setting instead.
         var totalBalance = Owner.Account.GetAsset(symbol.QuoteAsset, AssetType.Future)?.TotalBalance ?? decimal.Zero;
 
-        return GetAvailableMaxPositionNominalByAvailableBalance(symbol, leverage.Value, totalBalance, true);
+        return CalculateMaximumOrderValue(symbol, leverage.Value, totalBalance, true);
     }
 
     #region RequestHandler
@@ -204,11 +189,7 @@ internal partial class AsterFuturesUserConnection :
 
     protected virtual async Task<bool> LoadRiskTiersAsync(CancellationTokenSource? cancellationTokenSource = null)
     {
-        var (tiers, err) = await HttpApiRestClient.Api.GetLeverageBracketAsync(cancellationTokenSource);
-        if (err is not null)
-            return false;
-
-        return true;
+        return await LoadAccount(cancellationTokenSource).ConfigureAwait(false);
     }
     #endregion
 
@@ -246,14 +227,12 @@ internal partial class AsterFuturesUserConnection :
 
     private async Task<Models.TradingSystem.Exchanges.Aster.REST.Futures.AsterFuturesAccount?> GetUserAccountDataAsync(CancellationTokenSource? cancellationTokenSource = null)
     {
-        var (account, _) = await HttpApiRestClient.Api.GetUserAccountDataAsync(cancellationTokenSource: cancellationTokenSource); 
-        return account;
+        return await LoadAccountAsync(cancellationTokenSource).ConfigureAwait(false);
     }
 
     private async Task<AsterAdlRank[]?> GetAdlRankAsync(CancellationTokenSource? cancellationTokenSource = null)
     {
-        var (response, _) = await HttpApiRestClient.Api.GetUserAdlRankAsync(cancellationTokenSource);
-        return response?.Ranks;
+        return await LoadAdlQuantiles(cancellationTokenSource).ConfigureAwait(false);
     }
 
     private void RefreshPositionsRiskWithAdlRank(AsterAdlRank[] adlRanks, IReadOnlyCollection<Position> positions)
@@ -334,8 +313,7 @@ internal partial class AsterFuturesUserConnection :
 
     private async Task<AsterFuturesOrder[]?> GetAllOpenOrdersAsync(CancellationTokenSource? cancellationTokenSource = null)
     {
-        var (response, _) = await HttpApiRestClient.Api.GetAllOpenOrdersAsync(cancellationTokenSource: cancellationTokenSource);
-        return response?.Select(o => o.ToAsterFuturesOrder()).ToArray();
+        return await LoadOpenOrders(cancellationTokenSource).ConfigureAwait(false);
     }
 
     private void OnListenKeyChangeHandler(IListenKey oldListenKey, IListenKey newListenKey)

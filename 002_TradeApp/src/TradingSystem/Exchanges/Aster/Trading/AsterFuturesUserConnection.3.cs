@@ -167,7 +167,7 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
             // This avoids a request when the account holds no tracked positions.
             AsterAdlRank[]? assetSymbols = positions.Count == 0
                 ? null
-                : await GetAdlRanksAsync(cancellationTokenSource).ConfigureAwait(false);
+                : await LoadAdlQuantiles(cancellationTokenSource).ConfigureAwait(false);
 
             // The risk tiers and each position's ADL level are updated under the same lock, so
             // readers never see levels computed against a half-updated rank table.
@@ -228,7 +228,7 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
 
             // Expiry is subscribed on each newly issued key so the stream can be re-authorised
             // when the key lapses.
-            listenKey.OnExpired += UserListenKeyExpired;
+            listenKey.OnExpired += OnListenKeyChangeHandler;
 
             ProgramCore.LogManager.Logging(
                 notification: AppNotification.ListenKeyAuthorizationAuthorized,

@@ -247,7 +247,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
 
         try
         {
-            return await AuthorizeCoreAsync(cancellationTokenSource).ConfigureAwait(false);
+            return await VerifyListenKeyAsync(null!, cancellationTokenSource).ConfigureAwait(false);
         }
         finally
         {

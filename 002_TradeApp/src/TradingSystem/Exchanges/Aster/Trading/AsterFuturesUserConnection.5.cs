@@ -59,13 +59,13 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
 
                     Exchange.Lifecycle.Detach(this);
 
-                    await CloseAllSocketsAsync().ConfigureAwait(false);
+                    await CloseUserWebSocket().ConfigureAwait(false);
 
                     if (listenKey is not null)
                     {
                         // The handler is unhooked before the key is removed so an expiry firing
                         // during teardown cannot reach this connection.
-                        listenKey.OnExpired -= this.OnListenKeyExpired;
+                        listenKey.OnExpired -= this.OnListenKeyChangeHandler;
                         Exchange.Authorizer.RemoveListenKey(this);
                     }
 
@@ -80,7 +80,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
                     {
                         Status = ConnectionStatus.Disconnected;
                     }
-                    await CloseAllSocketsAsync().ConfigureAwait(false);
+                    await CloseUserWebSocket().ConfigureAwait(false);
                     baseService?.Dispose();
                     break;
                 }
@@ -176,7 +176,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
             // after each step can then stop the sequence before the next request is sent.
             bool success = !(await GetServerTimeAsync(cancellationTokenSource).ConfigureAwait(false)).IsEmpty();
             BaseRootUserConnection.ThrowIfCancellationRequested(ct, success);
-            success &= await LoadAccountInfoAsync(cancellationTokenSource).ConfigureAwait(false);
+            success &= await LoadAccountAsync(cancellationTokenSource).ConfigureAwait(false);
 
             BaseRootUserConnection.ThrowIfCancellationRequested(ct, success);
 

@@ -47,7 +47,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
         }
 
         string socketUrlAddress = "wss://fstream.asterdex.com/ws/" + listenKey.Key;
-        this.socket = new ExchangeWebSocket(WebSocketOwner, Exchange.Proxy, socketUrlAddress);
+        this.socket = new ExchangeWebSocket(_timeOffset, Exchange.Proxy, socketUrlAddress);
         if (this.socket == null)
         {
             return false;
@@ -56,17 +56,17 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
         ExchangeWebSocket socket = this.socket;
         // Handlers and subscription arguments are attached before ConnectAsync so the first
         // messages and status changes after connecting are not missed.
-        socket.OnMessageReceived += OnUserStreamMessageReceived;
-        socket.OnStatusChanged += OnUserStreamStatusChanged;
-        socket.OnReconnected += OnUserStreamReconnected;
-        PeriodicSocketSubscriptionArgs subscriptionArgs = CreateUserStreamSubscriptionArgs();
+        socket.OnMessageReceived += HandleUserData;
+        socket.OnStatusChanged += CB_ExchangeWebSocket_StatusChanged;
+        socket.OnReconnected += CB_ExchangeWebSocket_ConnectionIssueChanged;
+        PeriodicSocketSubscriptionArgs subscriptionArgs = GetKeepUserSocketAliveParams();
         socket.AttachSubscriptionArgs(null, subscriptionArgs);
         bool num = await socket.ConnectAsync(cancellationTokenSource).ConfigureAwait(continueOnCapturedContext: false);
         if (!num)
         {
             // A failed connect disposes the socket so the null check at the top lets a later call
             // try again instead of returning true for a dead socket.
-            await DisposeUserStreamAsync().ConfigureAwait(continueOnCapturedContext: false);
+            await CloseUserWebSocket().ConfigureAwait(continueOnCapturedContext: false);
             ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeUserStreamConnectionFailed, new object[3]
             {
                 SymbolType,
@@ -96,12 +96,12 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
                 Owner.Account.ClearAccount(SymbolType);
                 try
                 {
-                    AsterFuturesAccount asterFuturesAccount = await ExecuteRestRequestAsync<AsterFuturesAccount>(LoadAccountAsync, cancellationTokenSource).ConfigureAwait(continueOnCapturedContext: false);
+                    AsterFuturesAccount asterFuturesAccount = await LoadWithRestartCheckAsync<AsterFuturesAccount>(LoadAccountAsync, cancellationTokenSource).ConfigureAwait(continueOnCapturedContext: false);
                     // The account and open orders are fetched before anything is applied, so a
                     // restart request raised while either is loading discards both and the loop
                     // fetches them again.
-                    AsterFuturesOrder[] asterFuturesOrders = await ExecuteRestRequestAsync<AsterFuturesOrder[]>(LoadOpenOrdersAsync, cancellationTokenSource).ConfigureAwait(continueOnCapturedContext: false);
-                    await ApplyAccountDataAsync(asterFuturesAccount, asterFuturesOrders, cancellationTokenSource).ConfigureAwait(continueOnCapturedContext: false);
+                    AsterFuturesOrder[] asterFuturesOrders = await LoadWithRestartCheckAsync<AsterFuturesOrder[]?>(LoadOpenOrders, cancellationTokenSource).ConfigureAwait(continueOnCapturedContext: false);
+                    await InitializeAccountSettingsSafeAsync(asterFuturesAccount, asterFuturesOrders!, cancellationTokenSource).ConfigureAwait(continueOnCapturedContext: false);
                     // Only a pass that completes ApplyAccountDataAsync updates the flag; a pass
                     // ended by a restart request leaves it at its previous value.
                     flag = asterFuturesAccount.CanTrade;
@@ -116,7 +116,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
         {
             // Any InitializeException, from any pass, ends the whole load as failed with trading
             // reported as disabled; a RestartInitializeException only ends the current pass.
-            return new AsterInitializationResult(result: false, canTrade: false);
+            return new AsterInitializationResult(Result: false, CanTrade: false);
         }
         finally
         {
@@ -125,7 +125,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
             _isInitializing = false;
         }
 
-        return new AsterInitializationResult(result: true, flag);
+        return new AsterInitializationResult(Result: true, flag);
     }
 
     public async Task<bool> InitializeAccountAsync(CancellationTokenSource? cancellationTokenSource = null)

@@ -165,7 +165,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
         var result = await loadFunc(cancellationTokenSource!).ConfigureAwait(false);
         if (result == null) throw new InitializeException();
 
-        HandleShutdownRequest();
+        ThrowIfRestartInitialize();
         return result;
     }
     #endregion

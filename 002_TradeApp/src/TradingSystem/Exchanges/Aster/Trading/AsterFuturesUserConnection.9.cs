@@ -7,6 +7,7 @@ using TradeApp.Models.Configuration.App.Enums;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.Aster.REST;
 using TradeApp.Models.TradingSystem.Exchanges.Aster.REST.Futures;
+using TradeApp.Models.TradingSystem.Exchanges.Aster.Mappers;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Trading;
 
@@ -20,12 +21,12 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
     /// </summary>
     private async Task<bool> UpdateAccount()
     {
-        var account = await GetAccount(null).ConfigureAwait(false);
+        var account = await LoadAccountAsync(null).ConfigureAwait(false);
 
         // A failed fetch leaves the stored account untouched and sends no message.
         if (account == null) return false;
 
-        Owner.Account.Append(account.Assets.Select(static a => a));
+        Owner.Account.Append(account.Assets.Select(static a => a.ToAsset()));
 
         // Notifies only after the merge, so the trading core receives the account with the new
         // assets already in it.

@@ -203,7 +203,7 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
                     ? DateTimeUtility.ConvertToMilliseconds(fromDate)
                     : null;
 
-                var tradeBatch = await GetUserTradesAsync(symbol, fromDateMs, cancellationTokenSource).ConfigureAwait(false);
+                var tradeBatch = await LoadTrades(symbol, fromDateMs, cancellationTokenSource).ConfigureAwait(false);
                 if (tradeBatch == null)
                     return false;
                 if (tradeBatch.Length == 0)
@@ -329,9 +329,9 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
             if (this.socket == null) return;
             // Handlers are detached before disposal so no message or status event reaches this
             // connection during or after shutdown.
-            socket.OnMessageReceived -= HandleWebSocketMessage;
-            socket.OnStatusChanged -= HandleWebsocketStatusChanged;
-            socket.OnReconnected -= HandleReconnected;
+            socket.OnMessageReceived -= HandleUserData;
+            socket.OnStatusChanged -= CB_ExchangeWebSocket_StatusChanged;
+            socket.OnReconnected -= CB_ExchangeWebSocket_ConnectionIssueChanged;
             await this.socket.DisposeAsync().ConfigureAwait(false);
             this.socket = null;
         }
@@ -348,7 +348,7 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
                 return;
 
             using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(token);
-            var response = await this.GetAdlRanksAsync(linkedCts).ConfigureAwait(false);
+            var response = await this.LoadAdlQuantiles(linkedCts).ConfigureAwait(false);
 
             if (response == null)
                 return;
