@@ -14,8 +14,10 @@ using TradeApp.Models.TradingSystem.Args;
 using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.Socket.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.REST.Futures;
+using TradeApp.Models.TradingSystem.Exchanges.Binance.Mappers;
 using TradeApp.TradingSystem.Interfaces;
 using Braroro.Enums;
+using Braroro.Utils;
 
 namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
 {
@@ -28,10 +30,10 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
         private async Task UpdateAdlRanksAsync(CancellationToken token)
         {
             if (Status != ConnectionStatus.Connected) return;
-            List<Position> positions = GetOpenPositions();
+            List<Position> positions = GetFuturesPositionsSnapshot();
             if (positions.Count == 0) return;
             using CancellationTokenSource cts = CancellationTokenSource.CreateLinkedTokenSource(token);
-            BinanceAdlRank[]? adlRank = await RequestAdlRanksAsync(cts).ConfigureAwait(false);
+            BinanceAdlRank[]? adlRank = await LoadAdlQuantiles(cts).ConfigureAwait(false);
 
             // A null response means the request failed or was cancelled; ranks from the last
             // successful refresh stay as they are.
@@ -40,12 +42,12 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                 return;
             }
 
-            ApplyAdlRanks(adlRank, positions);
+            ApplyAdlUpdate(adlRank, positions);
         }
 
-        async Task<bool> IExchangeUserConnectionByType.BalanceChangeAsync(TradeApp.Models.TradingSystem.Symbol symbol, object leverage, CancellationTokenSource? cancellationTokenSource)
+        public virtual async Task<bool> SetLeverageAsync(TradeApp.Models.TradingSystem.Symbol symbol, object leverage, CancellationTokenSource? cancellationTokenSource = null)
         {
-            if (RestRequester?.IsDisposed ?? true)
+            if (_restService?.IsDisposed ?? true)
             {
                 ProgramCore.LogManager.Logging(AppNotification.RestServiceDisposed, "Binance.Futures.SetLeverage");
                 return false;
@@ -68,7 +70,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                 // The 15-second token is used only when the caller passes no token of its own.
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
 
-                var response = await RestRequester.SendSignedAsync<BinanceFuturesLeverageResponse>(
+                var response = await _restService.SendSignedAsync<BinanceFuturesLeverageResponse>(
                     "/fapi/v1/leverage", HttpMethod.Post, SyncDateTime, 45000, cancellationTokenSource?.Token ?? cts.Token, dict).ConfigureAwait(false);
 
                 // Every failure path removes the pending entry added above, so a failed change
@@ -99,11 +101,11 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
         /// Async void event handler, so every exception must be caught here or it would escape to
         /// the synchronisation context.
         /// </summary>
-        private async void OnSymbolListed(ListingEventArgs e)
+        private async void OnSymbolListed(object? sender, ListingEventArgs e)
         {
             // Reacts only to Binance futures listings while connected; spot or other-exchange
             // listings need no reload.
-            if (e.Symbol.Type != SymbolType.Future || BraroroUtilsExchangeTypeUtility.GetBaseExchangeType(e.Symbol.Exchange) != ExchangeType.Binance || Status != ConnectionStatus.Connected) return;
+            if (e.Symbol.Type != SymbolType.Future || ExchangeTypeUtility.GetBaseExchangeType(e.Symbol.Exchange) != ExchangeType.Binance || Status != ConnectionStatus.Connected) return;
             try
             {
                 // Risk tiers load before assets, so asset data is refreshed only once the new
@@ -121,25 +123,25 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
         {
             // Handlers are detached before disposal so no message or status event reaches this
             // object from a socket being torn down.
-            if (userSocket != null)
+            if (_futureUserHandler != null)
             {
-                userSocket.OnMessageReceived -= SocketOnMessageReceived;
-                userSocket.OnStatusChanged -= OnUserSocketStatusChanged;
-                userSocket.OnReconnected -= OnUserSocketReconnected;
-                await userSocket.DisposeAsync().ConfigureAwait(false);
-                userSocket = null;
+                _futureUserHandler.OnMessageReceived -= SocketOnMessageReceived;
+                _futureUserHandler.OnStatusChanged -= ProcessStreamConnection_ConnectionStateChanged;
+                _futureUserHandler.OnReconnected -= ProcessStreamConnection_OnReconnectionHappened;
+                await _futureUserHandler.DisposeAsync().ConfigureAwait(false);
+                _futureUserHandler = null;
             }
         }
 
         private async Task<bool> LoadAccountAsync()
         {
-            BinanceFuturesAccount? account = await RequestAccountAsync(null).ConfigureAwait(false);
+            BinanceFuturesAccount? account = await LoadAccountInformationAsync(null).ConfigureAwait(false);
             if (account == null)
             {
                 return false;
             }
 
-            Owner.Account.Append(account.Assets.Select(x => x.Convert()));
+            Owner.Account.Append(account.Assets.Select(x => x.ToAsset()));
 
             // Positions whose symbol is absent from storage are skipped, and so are positions
             // without a leverage value.
