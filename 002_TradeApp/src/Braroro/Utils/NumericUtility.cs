@@ -98,9 +98,6 @@ public static class NumericUtility
     public static long ToScaled(decimal value, int scale) => ParseLongFromDecimal(value, scale);
 
     /// <summary>The value as an integer of <paramref name="scale"/> decimals, rounded half away from zero.</summary>
-    public static long ToScaled(decimal value, int scale) => ParseLongFromDecimal(value, scale);
-
-    /// <summary>The value as an integer of <paramref name="scale"/> decimals, rounded half away from zero.</summary>
     public static long ParseLongFromDecimal(decimal value, int scale)
     {
         return decimal.ToInt64(Math.Round(value * Pow10Decimal(scale), MidpointRounding.AwayFromZero));
