@@ -18,6 +18,13 @@ sealed partial class Program
     [STAThread]
     public static void Main(string[] args)
     {
+        ReadArguments(args);
+        BuildAvaloniaApp()
+            .StartWithClassicDesktopLifetime(args);
+    }
+
+    internal static void ReadArguments(string[] args)
+    {
         // Read command flags
         // Usage: preloader.exe <parentPID> [pipeName]
         if (args.Length >= 1 && int.TryParse(args[0], out int pid))
@@ -26,8 +33,5 @@ sealed partial class Program
         // A blank or whitespace second argument keeps the default pipe name.
         if (args.Length >= 2 && !string.IsNullOrWhiteSpace(args[1]))
             PipeName = args[1];
-
-        BuildAvaloniaApp()
-            .StartWithClassicDesktopLifetime(args);
     }
 }

@@ -43,10 +43,10 @@ namespace TradeApp.Splash
                 // StartupCode holds a process id, with -1 meaning none; a missing or exited
                 // process causes the terminal to be started and its id stored.
                 if (OperatingSystem.IsWindows() &&
-                    Launcher.StartupCode != -1)
+                    Common.Launcher.StartupCode != -1)
                 {
                     Process? proc = null;
-                    try { proc = Process.GetProcessById(Launcher.StartupCode); }
+                    try { proc = Process.GetProcessById(Common.Launcher.StartupCode); }
                     catch { /* ignored */ }
 
                     if (proc == null || proc.HasExited)
@@ -56,7 +56,7 @@ namespace TradeApp.Splash
                         {
                             proc = new Process { StartInfo = new ProcessStartInfo { FileName = cmd, UseShellExecute = false } };
                             proc.Start();
-                            Launcher.StartupCode = proc.Id;
+                            Common.Launcher.StartupCode = proc.Id;
                         }
                     }
                 }
@@ -76,7 +76,7 @@ namespace TradeApp.Splash
             bool killThis = false;
             try
             {
-                stream = new(Launcher.GetPipeName(), PipeDirection.In);
+                stream = new(Common.Launcher.GetPipeName(), PipeDirection.In);
                 var waitFor = stream.WaitForConnectionAsync();
                 var timeout = Task.Delay(TimeSpan.FromSeconds(7));
 
@@ -106,6 +106,10 @@ namespace TradeApp.Splash
                             LogoPath.Fill = new SolidColorBrush(SpinnerColor(isSpinnerDark));
                         }
                     }
+
+                    // On Linux the pipe stays connected after the writer closes; disconnect so the
+                    // watcher above sees the end.
+                    stream.Disconnect();
                 }
                 else
                 {
