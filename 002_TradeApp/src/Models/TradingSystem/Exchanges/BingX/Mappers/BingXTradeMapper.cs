@@ -64,7 +64,7 @@ internal static class BingXTradeMapper
         if (symbol == null)
             return null;
 
-        return new Ticker(symbol, symbol.GetLongPrice(bingxTicker.LastPrice), turnover24h: bingxTicker.Turnover, priceChangePercent24h: bingxTicker.PriceChangePercent, bestBid: bingxTicker.BestBid, bestAsk: bingxTicker.BestAsk);
+        return new Ticker(symbol, symbol.GetLongPrice(bingxTicker.LastPrice), Turnover: bingxTicker.Turnover, TotalTrades: null, PriceChangePercent: bingxTicker.PriceChangePercent, BestBid: bingxTicker.BestBid, BestAsk: bingxTicker.BestAsk);
     }
     
     public static Ticker? ToTicker(this BingXSpotTickerMessage bingxTicker, IExchange exchange, SymbolType type)
@@ -73,6 +73,6 @@ internal static class BingXTradeMapper
         if (symbol == null)
             return null;
 
-        return new Ticker(symbol, symbol.GetLongPrice(bingxTicker.LastPrice), turnover24h: bingxTicker.Turnover, priceChangePercent24h: bingxTicker.PriceChangePercentage, bestBid: bingxTicker.BestBid, bestAsk: bingxTicker.BestAsk);
+        return new Ticker(symbol, symbol.GetLongPrice(bingxTicker.LastPrice), Turnover: bingxTicker.Turnover, TotalTrades: null, PriceChangePercent: bingxTicker.PriceChangePercentage, BestBid: bingxTicker.BestBid, BestAsk: bingxTicker.BestAsk);
     }
 }

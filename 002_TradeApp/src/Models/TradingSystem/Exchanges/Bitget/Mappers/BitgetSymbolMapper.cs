@@ -77,7 +77,7 @@ internal static class BitgetSymbolMapper
             MinQuantity = bitgetSymbol.MinOrderQuantity,
         };
 
-        symbol.ContractType = bitgetSymbol.ContractType == BitgetContractType.perpetual ? ContractType.Perpetual : ContractType.Delivery;
+        symbol.ContractType = bitgetSymbol.ContractType == BitgetContractType.perpetual ? ContractType.Perpetual : ContractType.Timed;
         symbol.Status = tradeStatus;
         // A missing leverage bound is stored as -1.
         symbol.MinLeverage = bitgetSymbol.MinLeverage ?? -1m;

@@ -192,7 +192,7 @@ internal static class BitgetTradeMapper
             priceChangePercent24H,
             bitgetTicker.BestBidPrice,
             bitgetTicker.BestAskPrice,
-            monitoringPrice: bitgetTicker.MarkPrice.HasValue ? symbol.GetLongPrice(bitgetTicker.MarkPrice.Value) : null);
+            MarkPrice: bitgetTicker.MarkPrice.HasValue ? symbol.GetLongPrice(bitgetTicker.MarkPrice.Value) : null);
 
         return ticker;
     }

@@ -64,7 +64,7 @@ static class BybitOrderMapper
 
         // The order is built first and dropped afterwards, so unsupported types return null with a
         // log entry.
-        if (data.Type == OrderType.None)
+        if (data.Type == OrderType.Invalid)
         {
             LogManager.Logging(AppNotification.ExchangeOrderNotSupportedType, [exchange.Type, bybitOrder]);
             return null;

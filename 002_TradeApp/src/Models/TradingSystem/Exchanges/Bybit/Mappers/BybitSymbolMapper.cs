@@ -82,7 +82,7 @@ internal static class BybitSymbolMapper
         // perpetual even when it has one.
         var contractType = bybitSymbol.DeliveryTime.HasValue
                            && !string.Equals(bybitSymbol.Name, "UXLINKUSDT", StringComparison.Ordinal)
-            ? ContractType.Delivery
+            ? ContractType.Timed
             : ContractType.Perpetual;
 
         var symbol = new Symbol(bybitSymbol.Name, exchange.Type, SymbolType.Future)

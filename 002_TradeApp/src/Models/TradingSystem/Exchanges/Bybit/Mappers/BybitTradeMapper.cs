@@ -108,16 +108,14 @@ internal static class BybitTradeMapper
         const int pricePercentage24hFracPart = 100;
         return new Ticker(
             symbol,
-            lastPrice: bybitTicker.LastPrice.HasValue ? symbol.GetLongPrice(bybitTicker.LastPrice.Value) : null,
-            dailyVolumeQuote: bybitTicker.Turnover24h,
-            dailyVolumeBase: null,
-            pricePercentage24h: bybitTicker.PricePercentage24h * pricePercentage24hFracPart,
-            bidPrice: null,
-            askPrice: null,
-            updateType: topicType == BybitTopicType.delta ? UpdateType.Delta : UpdateType.Snapshot,
-            indexPrice: null,
-            markPrice: null,
-            nextHashingTime: null
+            LastPrice: bybitTicker.LastPrice.HasValue ? symbol.GetLongPrice(bybitTicker.LastPrice.Value) : null,
+            Turnover: bybitTicker.Turnover24h,
+            TotalTrades: null,
+            PriceChangePercent: bybitTicker.PricePercentage24h * pricePercentage24hFracPart,
+            BestBid: null,
+            BestAsk: null,
+            UpdateType: topicType == BybitTopicType.delta ? UpdateType.Delta : UpdateType.Snapshot,
+            MarkPrice: null
         );
     }
 
@@ -126,16 +124,14 @@ internal static class BybitTradeMapper
         const int pricePercentage24hFracPart = 100;
         return new Ticker(
             symbol,
-            lastPrice: bybitTicker.LastPrice.HasValue ? symbol.GetLongPrice(bybitTicker.LastPrice.Value) : null,
-            dailyVolumeQuote: bybitTicker.Turnover24h,
-            dailyVolumeBase: null,
-            pricePercentage24h: bybitTicker.PricePercentage24h * pricePercentage24hFracPart,
-            bidPrice: bybitTicker.BestBidPrice,
-            askPrice: bybitTicker.BestAskPrice,
-            updateType: topicType == BybitTopicType.snapshot ? UpdateType.Snapshot : UpdateType.Delta,
-            indexPrice: null,
-            markPrice: bybitTicker.MarkPrice.HasValue ? symbol.GetLongPrice(bybitTicker.MarkPrice.Value) : null,
-            nextHashingTime: null
+            LastPrice: bybitTicker.LastPrice.HasValue ? symbol.GetLongPrice(bybitTicker.LastPrice.Value) : null,
+            Turnover: bybitTicker.Turnover24h,
+            TotalTrades: null,
+            PriceChangePercent: bybitTicker.PricePercentage24h * pricePercentage24hFracPart,
+            BestBid: bybitTicker.BestBidPrice,
+            BestAsk: bybitTicker.BestAskPrice,
+            UpdateType: topicType == BybitTopicType.snapshot ? UpdateType.Snapshot : UpdateType.Delta,
+            MarkPrice: bybitTicker.MarkPrice.HasValue ? symbol.GetLongPrice(bybitTicker.MarkPrice.Value) : null
         );
     }
 }

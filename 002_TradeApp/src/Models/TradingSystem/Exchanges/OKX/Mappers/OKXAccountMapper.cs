@@ -24,7 +24,7 @@ internal static class OKXAccountMapper
         return new Asset(
             name: okxAsset.Asset,
             type: AssetType.Unified,
-            balance: (okxAsset.AvailableBalance + okxAsset.FrozenBalance).GetValueOrDefault(),
+            totalBalance: (okxAsset.AvailableBalance + okxAsset.FrozenBalance).GetValueOrDefault(),
             availableBalance: okxAsset.AvailableBalance.GetValueOrDefault());
     }
 }

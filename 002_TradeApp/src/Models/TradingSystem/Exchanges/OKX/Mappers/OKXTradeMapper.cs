@@ -56,7 +56,7 @@ internal static class OKXTradeMapper
 		return new Ticker(symbol, symbol.GetLongPrice(lastPrice), volume,
 		null, okxTicker.OpenPrice == 0 ? decimal.Zero :
 		(lastPrice * 100m / okxTicker.OpenPrice) - 100m, okxTicker.BestBidPrice,
-		okxTicker.BestAskPrice, UpdateType.LastPrice, null);
+		okxTicker.BestAskPrice, UpdateType.Snapshot, null);
 	}
 
 	/// <summary>
