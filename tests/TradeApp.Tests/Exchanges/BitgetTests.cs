@@ -1,5 +1,8 @@
 using System.Text;
+using Braroro.Enums;
+using TradeApp.Models.TradingSystem.Exchanges.Bitget.Mappers;
 using TradeApp.Models.TradingSystem.Exchanges.Bitget.Socket;
+using TradeApp.Models.TradingSystem.Exchanges.Bitget.Socket.Spot;
 
 namespace TradeApp.Tests.Exchanges;
 
@@ -26,5 +29,19 @@ public class BitgetTests
         Assert.Equal(30001, reply.Code);
         Assert.Equal("BTC-USDT", reply.Args!.InstrumentId);
         Assert.StartsWith("instType:SPOT", reply.Message);
+    }
+
+    [Fact]
+    public void SpotAccountPush_BecomesAssetsWithFrozenCountedInTheTotal()
+    {
+        var push = SpanJson.JsonSerializer.Generic.Utf8.Deserialize<BitgetSocketMessage<BitgetSpotAccountMessage[]>>(Encoding.UTF8.GetBytes(
+            """{"action":"snapshot","arg":{"instType":"SPOT","channel":"account","coin":"default"},"data":[{"coin":"USDT","available":"100.5","frozen":"20","locked":"0","limitAvailable":"0","uTime":"1695717225146"}],"ts":1695717225146}"""));
+
+        var asset = push.Data![0].ToAsset();
+
+        Assert.Equal("USDT", asset.Name);
+        Assert.Equal(AssetType.Spot, asset.Type);
+        Assert.Equal(120.5m, asset.TotalBalance);
+        Assert.Equal(100.5m, asset.AvailableBalance);
     }
 }

@@ -1,6 +1,8 @@
 using System.Text;
 using System.Text.Json;
+using Braroro.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.OKX.Enums;
+using TradeApp.Models.TradingSystem.Exchanges.OKX.Mappers;
 using TradeApp.Models.TradingSystem.Exchanges.OKX.REST;
 using TradeApp.Models.TradingSystem.Exchanges.OKX.Socket;
 
@@ -57,5 +59,19 @@ public class OKXTests
         Assert.Equal(12698348.04828491m, candles[0].VolumeCurrencyQuote);
         Assert.False(candles[0].Confirm);
         Assert.True(candles[1].Confirm);
+    }
+
+    [Fact]
+    public void BalanceDetail_BecomesUnifiedAssetOfAvailablePlusFrozen()
+    {
+        var detail = SpanJson.JsonSerializer.Generic.Utf8.Deserialize<OKXAccountBalanceDetail>(Encoding.UTF8.GetBytes(
+            """{"ccy":"USDT","availBal":"120.5","frozenBal":"30","eq":"150.5","cashBal":"150.5","uTime":"1705474164160"}"""));
+
+        var asset = detail.ToAsset();
+
+        Assert.Equal("USDT", asset.Name);
+        Assert.Equal(AssetType.Unified, asset.Type);
+        Assert.Equal(150.5m, asset.TotalBalance);
+        Assert.Equal(120.5m, asset.AvailableBalance);
     }
 }
