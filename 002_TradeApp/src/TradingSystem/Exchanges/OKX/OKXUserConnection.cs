@@ -6,6 +6,7 @@ using System.Net.Http;
 using TradeApp.Core;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.OKX;
+using TradeApp.TradingSystem.Exchanges.OKX.Trading;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Interfaces.Data;
 using TradeApp.TradingSystem.Messages;

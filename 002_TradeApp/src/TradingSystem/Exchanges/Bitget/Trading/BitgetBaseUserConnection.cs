@@ -809,7 +809,7 @@ internal abstract class BitgetBaseUserConnection(
                                                                                            SyncDateTime,
                                                                                            45000,
                                                                                            linkedTokenSource.Token,
-                                                                                           jsonPayload: jsonPayload)
+                                                                                           content: jsonPayload)
                                         .ConfigureAwait(false);
 
             stopwatch.Stop();
@@ -935,7 +935,7 @@ internal abstract class BitgetBaseUserConnection(
                                                                                                 SyncDateTime,
                                                                                                 45000,
                                                                                                 linkedTokenSource.Token,
-                                                                                                jsonPayload: jsonPayload)
+                                                                                                content: jsonPayload)
                                         .ConfigureAwait(false);
 
             stopwatch.Stop();
@@ -1057,7 +1057,7 @@ internal abstract class BitgetBaseUserConnection(
                                                                       SyncDateTime,
                                                                       45000,
                                                                       linkedTokenSource.Token,
-                                                                      jsonPayload: jsonPayload)
+                                                                      content: jsonPayload)
                                         .ConfigureAwait(false);
 
             // Success is recognised only by the message "success", compared case-insensitively.
@@ -1116,7 +1116,7 @@ internal abstract class BitgetBaseUserConnection(
                                                                                                 SyncDateTime,
                                                                                                 45000,
                                                                                                 linkedTokenSource.Token,
-                                                                                                jsonPayload: jsonPayload)
+                                                                                                content: jsonPayload)
                                         .ConfigureAwait(false);
 
             stopwatch.Stop();

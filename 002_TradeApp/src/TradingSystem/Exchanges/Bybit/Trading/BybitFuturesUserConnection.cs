@@ -171,7 +171,7 @@ internal class BybitFuturesUserConnection : BybitBaseUserConnection
             var requestBody = JsonConvert.SerializeObject(parameters);
             var result = await RestService!.SendSignedAsync<BybitRestResponse<BybitFuturesLeverageResponse>>(
                     "/v5/position/set-leverage", HttpMethod.Post,
-                    SyncDateTime, 45000, token, body: requestBody)
+                    SyncDateTime, 45000, token, content: requestBody)
                 .ConfigureAwait(false);
 
             if (result is { ReturnCode: 0, Result: not null })
@@ -499,7 +499,7 @@ internal class BybitFuturesUserConnection : BybitBaseUserConnection
                 cancellationToken.CancelAfter(TimeSpan.FromSeconds(120));
                 var result = await RestService.SendSignedAsync<BybitRestResponse<BybitRestMaxtrixResponse<BybitUserTrade>>>(
                         "/v5/execution/list", HttpMethod.Get,
-                        SyncDateTime, 45_000, cancellationToken.Token, parameters: parameters)
+                        SyncDateTime, 45_000, cancellationToken.Token, query: parameters)
                     .ConfigureAwait(false);
 
                 return result.Result;
@@ -619,7 +619,7 @@ internal class BybitFuturesUserConnection : BybitBaseUserConnection
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
             var result = await RestService.SendSignedAsync<BybitRestResponse<BybitOrderResult>>(
                 "/v5/order/amend", HttpMethod.Post, SyncDateTime,
-                45000, cts.Token, body: requestBody).ConfigureAwait(false);
+                45000, cts.Token, content: requestBody).ConfigureAwait(false);
 
             sw.Stop();
 
@@ -745,7 +745,7 @@ internal class BybitFuturesUserConnection : BybitBaseUserConnection
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
             var result = await RestService.SendSignedAsync<BybitRestResponse<BybitList<BybitFuturesBatchOrderResult>,
                 BybitList<BybitFuturesBatchResult>>>("/v5/order/amend-batch", HttpMethod.Post, SyncDateTime,
-                 45000, cts.Token, body: requestBody).ConfigureAwait(false);
+                 45000, cts.Token, content: requestBody).ConfigureAwait(false);
 
             sw.Stop();
 
@@ -906,7 +906,7 @@ internal class BybitFuturesUserConnection : BybitBaseUserConnection
             var cancellationToken = cancellationTokenSource?.Token ?? cts.Token;
             return await RestService!.SendPublicAsync<BybitRestResponse<BybitRestMaxtrixResponse<BybitFuturesRiskTier>>>(
                     "/v5/market/risk-limit", HttpMethod.Get,
-                    cancellationToken: cancellationToken, parameters: parameters)
+                    token: cancellationToken, query: parameters)
                 .ConfigureAwait(false);
         }
         catch (DefaultRestException ex)

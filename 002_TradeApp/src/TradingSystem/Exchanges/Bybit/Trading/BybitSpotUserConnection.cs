@@ -102,7 +102,7 @@ namespace TradeApp.TradingSystem.Exchanges.Bybit.Trading
             // Triggered sell orders of these types send qty as quantity times the trigger price,
             // so it replaces any qty set above. For example, 2 units with a real trigger price of
             // 30 sends "60". This is set even when quantity did not change.
-            if (modifiedOrder is not null && modifiedOrder.Side == Side.SELL && modifiedOrder.Type is OrderType.StopMarket or OrderType.StopLoss or OrderType.TakeProfit)
+            if (modifiedOrder is not null && modifiedOrder.Side == OrderSide.Sell && modifiedOrder.Type is OrderType.StopMarket or OrderType.StopLoss or OrderType.TakeProfit)
             {
                 var price = modifiedOrder.Symbol.GetRealPrice(modifiedOrder.StopPrice!.Value);
                 body["qty"] = (modifiedOrder.Quantity * price).ToString(Exchange.NumberFormatInfo);
@@ -135,7 +135,7 @@ namespace TradeApp.TradingSystem.Exchanges.Bybit.Trading
                 // This 15-second token limits the wait for the amend reply on its own. No caller
                 // token is linked here, so the request cannot be cancelled from outside.
                 using var receiveTimeoutCts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
-                var response = await RestService.SendSignedAsync<BybitRestResponse<BybitOrderResult>>("/v5/order/amend", HttpMethod.Post, SyncDateTime, 45000, receiveTimeoutCts.Token, body: jsonBody).ConfigureAwait(false);
+                var response = await RestService.SendSignedAsync<BybitRestResponse<BybitOrderResult>>("/v5/order/amend", HttpMethod.Post, SyncDateTime, 45000, receiveTimeoutCts.Token, content: jsonBody).ConfigureAwait(false);
 
                 stopwatch.Stop();
                 // Ping and ModifyingStatus are set the same way on success and on both failure
@@ -308,7 +308,7 @@ namespace TradeApp.TradingSystem.Exchanges.Bybit.Trading
                     SyncDateTime, 
                     45000, 
                     receiveTimeoutCts.Token, 
-                    params2: body
+                    query: body
                 ).ConfigureAwait(false);
             }
             catch (DefaultRestException ex)
@@ -363,7 +363,7 @@ namespace TradeApp.TradingSystem.Exchanges.Bybit.Trading
                     SyncDateTime, 
                     45000, 
                     receiveTimeoutCts.Token, 
-                    params2: body
+                    query: body
                 ).ConfigureAwait(false);
 
                 return response.Result;
