@@ -24,7 +24,7 @@ internal static class BitgetOrderMapper
 
         if (symbol is null)
         {
-            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderMissingSymbol, new object[] { exchange.Type, bitgetOrder });
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderMissingSymbol, exchange.Type, bitgetOrder);
             return null;
         }
 
@@ -74,7 +74,7 @@ internal static class BitgetOrderMapper
         // order and is logged instead.
         if (order.Type == OrderType.Invalid)
         {
-            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderNotSupportedType, new object[] { exchange.Type, bitgetOrder });
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderNotSupportedType, exchange.Type, bitgetOrder);
             return null;
         }
 
@@ -91,7 +91,7 @@ internal static class BitgetOrderMapper
 
         if (symbol is null)
         {
-            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderMissingSymbol, new object[] { exchange.Type, bitgetOrder });
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderMissingSymbol, exchange.Type, bitgetOrder);
             return null;
         }
 
@@ -130,7 +130,7 @@ internal static class BitgetOrderMapper
 
         if (order.Type == OrderType.Invalid)
         {
-            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderNotSupportedType, new object[] { exchange.Type, bitgetOrder });
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderNotSupportedType, exchange.Type, bitgetOrder);
             return null;
         }
 
@@ -146,7 +146,7 @@ internal static class BitgetOrderMapper
 
         if (symbol is null)
         {
-            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderMissingSymbol, new object[] { exchange.Type, bitgetOrder });
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderMissingSymbol, exchange.Type, bitgetOrder);
             return null;
         }
 
@@ -187,7 +187,7 @@ internal static class BitgetOrderMapper
 
         if (order.Type == OrderType.Invalid)
         {
-            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderNotSupportedType, new object[] { exchange.Type, bitgetOrder });
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderNotSupportedType, exchange.Type, bitgetOrder);
             return null;
         }
 
@@ -203,7 +203,7 @@ internal static class BitgetOrderMapper
 
         if (symbol is null)
         {
-            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderMissingSymbol, new object[] { exchange.Type, bitgetOrder });
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderMissingSymbol, exchange.Type, bitgetOrder);
             return null;
         }
 
@@ -256,7 +256,7 @@ internal static class BitgetOrderMapper
 
         if (order.Type == OrderType.Invalid)
         {
-            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderNotSupportedType, new object[] { exchange.Type, bitgetOrder });
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderNotSupportedType, exchange.Type, bitgetOrder);
             return null;
         }
 

@@ -27,7 +27,7 @@ internal static class BitgetTradeMapper
 
         if (symbol is null)
         {
-            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderMissingSymbol, new object[] { exchange.Type, bitgetTrade });
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderMissingSymbol, exchange.Type, bitgetTrade);
             return null;
         }
 
@@ -66,7 +66,7 @@ internal static class BitgetTradeMapper
 
         if (symbol is null)
         {
-            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderMissingSymbol, new object[] { exchange.Type, bitgetTrade });
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderMissingSymbol, exchange.Type, bitgetTrade);
             return null;
         }
 
@@ -98,7 +98,7 @@ internal static class BitgetTradeMapper
 
         if (symbol is null)
         {
-            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderMissingSymbol, new object[] { exchange.Type, bitgetTrade });
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderMissingSymbol, exchange.Type, bitgetTrade);
             return null;
         }
 
