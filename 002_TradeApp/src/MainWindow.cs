@@ -12,6 +12,7 @@ using Avalonia.Platform;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Dock.Avalonia.Controls;
+using Dock.Controls.ProportionalStackPanel;
 using Dock.Model.Controls;
 using Dock.Model.Core;
 using System;
@@ -23,6 +24,7 @@ using TradeApp.Controls.MainWindow;
 using TradeApp.Controls.Render;
 using TradeApp.Core;
 using TradeApp.Core.Docking;
+using TradeApp.Core.Enums;
 using TradeApp.Core.HotKeys;
 using TradeApp.Core.Interfaces;
 using TradeApp.Core.Product;
@@ -268,7 +270,7 @@ sealed partial class MainWindow : TradeAppBaseHostWindow<MainWindowViewModel>, I
 
         var iconUri = new Uri(ProductContext.Current.IconAssetUri);
 
-        Icon = new WindowIcon(AvaloniaLocator.Current.GetService<IAssetLoader>()!.Open(iconUri));
+        Icon = new WindowIcon(AssetLoader.Open(iconUri));
     }
 
     private void PanelOnPointerReleased(object? sender, PointerReleasedEventArgs e)
@@ -340,7 +342,7 @@ sealed partial class MainWindow : TradeAppBaseHostWindow<MainWindowViewModel>, I
         // through.
         if (_isClosing || IsClosingByDocking
             || ProgramCore.IsEmergencyClosing || ProgramCore.IsAuthorization 
-            || ProgramCore.IsRestarting || ProgramCore.UpdateManager.UpdatingState != Updates.UpdatingState.None)
+            || ProgramCore.IsRestarting || ProgramCore.UpdateManager.UpdatingState != AppUpdatingState.None)
         {
             e.Cancel = false;
             return;

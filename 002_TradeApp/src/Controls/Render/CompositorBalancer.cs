@@ -11,6 +11,8 @@ using TradeApp.Models.Notification;
 
 namespace TradeApp.Controls.Render;
 
+using MainWindow = TradeApp.MainWindow;
+
 /// <summary>
 /// Spreads the main windows over the render compositors by their measured load.
 /// It splits a busy compositor, merges two idle compositors on the same adapter, and

@@ -23,7 +23,7 @@ namespace TradeApp.Windows.ChartNew.Commands
             // Tooltip key is built from the command name plus the base class hint suffix, so
             // renaming Name changes the lookup key.
             ToolTipKey = $"{Name}{HintKey}";
-            DefaultValue = new HotKey(Key.OemPlus);
+            DefaultValue = new HotKey(Key.OemPlus, Avalonia.Input.KeyModifiers.None);
             VisualOrder = 0;
             Type = HotkeyType.ChartNew;
             Group = HotkeyGroup.Timeframe;

@@ -27,7 +27,7 @@ namespace TradeApp.Windows.ChartNew.Commands
             Name = "VShowFullScreenWindowCommand";
             TitleKey = "ShowFullScreenWindowCommand";
             ToolTipKey = $"{Name}{HintKey}";
-            DefaultValue = new HotKey(ProgramCore.IsMacOS ? Key.F : Key.F11);
+            DefaultValue = new HotKey(ProgramCore.IsMacOS ? Key.F : Key.F11, Avalonia.Input.KeyModifiers.None);
             VisualOrder = 11;
             Type = HotkeyType.ChartNew;
             Group = HotkeyGroup.Action;

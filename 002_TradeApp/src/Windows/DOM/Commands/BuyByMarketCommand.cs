@@ -15,7 +15,7 @@ namespace TradeApp.Windows.DOM.Commands
         {
             Name = TitleKey = nameof(BuyByMarketCommand);
             ToolTipKey = Name + HintKey;
-            DefaultValue = new HotKey(Avalonia.Input.Key.Up);
+            DefaultValue = new HotKey(Avalonia.Input.Key.Up, Avalonia.Input.KeyModifiers.None);
             VisualOrder = 0;
 
             Type = HotkeyType.DOM;

@@ -20,7 +20,7 @@ namespace TradeApp.Windows.DOM.Commands
         {
             Name = TitleKey = nameof(CancelAllOrdersCommand);
             ToolTipKey = Name + HintKey;
-            DefaultValue = new HotKey(Key.Space);
+            DefaultValue = new HotKey(Key.Space, Avalonia.Input.KeyModifiers.None);
             VisualOrder = 10;
 
             Type = HotkeyType.DOM;

@@ -20,7 +20,7 @@ namespace TradeApp.Windows.DOM.Commands
         {
             Name = TitleKey = NameKey;
             ToolTipKey = Name + HintKey;
-            DefaultValue = new HotKey(Key.Enter);
+            DefaultValue = new HotKey(Key.Enter, Avalonia.Input.KeyModifiers.None);
             VisualOrder = 1;
 
             Type = HotkeyType.DOM;

@@ -40,9 +40,9 @@ internal sealed class ChangeAveragePriceCommand : HotkeyCommand
 
         // Toggles between the two modes: AverageFixed becomes AverageByDecrease, and any other
         // value becomes AverageFixed.
-        Core.ProgramCore.ConfigManager.Trade.CalculateAveragePrice = Core.ProgramCore.ConfigManager.Trade.CalculateAveragePrice is TradeApp.Models.Configuration.App.CalculateAveragePriceType.AverageFixed
-            ? TradeApp.Models.Configuration.App.CalculateAveragePriceType.AverageByDecrease
-            : TradeApp.Models.Configuration.App.CalculateAveragePriceType.AverageFixed;
+        Core.ProgramCore.ConfigManager.Trade.CalculateAveragePrice = Core.ProgramCore.ConfigManager.Trade.CalculateAveragePrice is TradeApp.Models.Configuration.App.Enums.CalculateAveragePriceType.AverageFixed
+            ? TradeApp.Models.Configuration.App.Enums.CalculateAveragePriceType.AverageByDecrease
+            : TradeApp.Models.Configuration.App.Enums.CalculateAveragePriceType.AverageFixed;
 
         // Open order-book windows are notified after the setting is changed, so they read the new
         // mode.

@@ -16,7 +16,7 @@ namespace TradeApp.Windows.DOM.Commands
         {
             Name = TitleKey = nameof(ClosePositionCommand);
             ToolTipKey = Name + HintKey;
-            DefaultValue = new HotKey(Key.LeftCtrl);
+            DefaultValue = new HotKey(Key.LeftCtrl, Avalonia.Input.KeyModifiers.None);
             VisualOrder = 6;
 
             Type = HotkeyType.DOM;

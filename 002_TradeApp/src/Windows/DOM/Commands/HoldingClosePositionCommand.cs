@@ -16,7 +16,7 @@ namespace TradeApp.Windows.DOM.Commands
         {
             Name = TitleKey = nameof(HoldingClosePositionCommand);
             ToolTipKey = Name + HintKey;
-            DefaultValue = new HotKey(Key.LeftAlt);
+            DefaultValue = new HotKey(Key.LeftAlt, Avalonia.Input.KeyModifiers.None);
             IsHold = true;
             IsGlobal = true;
             VisualOrder = 10;

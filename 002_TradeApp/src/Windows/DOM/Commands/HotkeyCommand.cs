@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using TradeApp.Core;
 using TradeApp.Core.Enums.HotKeys;
 using TradeApp.Core.HotKeys;
+using TradeApp.Models.Configuration.App.Enums;
 using TradeApp.TradingSystem;
 using TradeApp.ViewModels.Docking.Documents;
 using TradeApp.Windows.DOM.Indicators;
@@ -19,7 +20,7 @@ namespace TradeApp.Windows.DOM.Commands
         {
             Name = TitleKey = nameof(SetSLTPCommand);
             ToolTipKey = Name + HintKey;
-            DefaultValue = new HotKey(Avalonia.Input.Key.S);
+            DefaultValue = new HotKey(Avalonia.Input.Key.S, Avalonia.Input.KeyModifiers.None);
             VisualOrder = 1;
 
             Type = HotkeyType.DOM;
@@ -37,7 +38,7 @@ namespace TradeApp.Windows.DOM.Commands
             var state = DomViewModel.TradingIndicator;
             // Works on the shared DomViewModel state rather than args.Window, so the mode applies
             // whichever ladder has focus.
-            DomViewModel.TradingIndicator = args.IsKeyUp ? IndicatorState.None : IndicatorState.SLTP;
+            DomViewModel.TradingIndicator = args.IsKeyUp ? IndicatorState.None : IndicatorState.SlTp;
             if (state != DomViewModel.TradingIndicator)
                 DomViewModel.UpdateCursor();
         }
@@ -111,7 +112,7 @@ namespace TradeApp.Windows.DOM.Commands
         {
             Name = TitleKey = nameof(SetVolume1Command);
             ToolTipKey = Name + HintKey;
-            DefaultValue = new HotKey(Avalonia.Input.Key.D1);
+            DefaultValue = new HotKey(Avalonia.Input.Key.D1, Avalonia.Input.KeyModifiers.None);
             VisualOrder = 11;
 
             Type = HotkeyType.DOM;
@@ -139,7 +140,7 @@ namespace TradeApp.Windows.DOM.Commands
         {
             Name = TitleKey = nameof(SetVolume2Command);
             ToolTipKey = Name + HintKey;
-            DefaultValue = new HotKey(Avalonia.Input.Key.D2);
+            DefaultValue = new HotKey(Avalonia.Input.Key.D2, Avalonia.Input.KeyModifiers.None);
             VisualOrder = 12;
 
             Type = HotkeyType.DOM;
@@ -165,7 +166,7 @@ namespace TradeApp.Windows.DOM.Commands
         {
             Name = TitleKey = nameof(SetVolume3Command);
             ToolTipKey = Name + HintKey;
-            DefaultValue = new HotKey(Avalonia.Input.Key.D3);
+            DefaultValue = new HotKey(Avalonia.Input.Key.D3, Avalonia.Input.KeyModifiers.None);
             VisualOrder = 13;
 
             Type = HotkeyType.DOM;
@@ -191,7 +192,7 @@ namespace TradeApp.Windows.DOM.Commands
         {
             Name = TitleKey = nameof(SetVolume4Command);
             ToolTipKey = Name + HintKey;
-            DefaultValue = new HotKey(Avalonia.Input.Key.D4);
+            DefaultValue = new HotKey(Avalonia.Input.Key.D4, Avalonia.Input.KeyModifiers.None);
             VisualOrder = 14;
 
             Type = HotkeyType.DOM;
@@ -217,7 +218,7 @@ namespace TradeApp.Windows.DOM.Commands
         {
             Name = TitleKey = nameof(SetVolume5Command);
             ToolTipKey = Name + HintKey;
-            DefaultValue = new HotKey(Avalonia.Input.Key.D5);
+            DefaultValue = new HotKey(Avalonia.Input.Key.D5, Avalonia.Input.KeyModifiers.None);
             VisualOrder = 15;
 
             Type = HotkeyType.DOM;
@@ -282,7 +283,7 @@ namespace TradeApp.Windows.DOM.Commands
         {
             Name = TitleKey = nameof(ShowDOMFullScreenWindowCommand);
             ToolTipKey = Name + HintKey;
-            DefaultValue = new HotKey(ProgramCore.IsMacOS ? Avalonia.Input.Key.F : Avalonia.Input.Key.F11);
+            DefaultValue = new HotKey(ProgramCore.IsMacOS ? Avalonia.Input.Key.F : Avalonia.Input.Key.F11, Avalonia.Input.KeyModifiers.None);
             VisualOrder = 18;
 
             Type = HotkeyType.DOM;
@@ -382,7 +383,7 @@ namespace TradeApp.Windows.DOM.Commands
             if (args.Window is not DomViewModel dom)
                 return;
 
-            if (dom.UserSettings.ScalesViewMode == UserSettings.ScalesViewModes.Points)
+            if (dom.UserSettings.ScalesViewMode == DOMScalesViewMode.Price)
             {
                 // The zoom step is clamped to at least 1, which prevents division by zero when the
                 // configured step is 0 or negative.
@@ -425,7 +426,7 @@ namespace TradeApp.Windows.DOM.Commands
             if (args.Window is not DomViewModel dom)
                 return;
 
-            if (dom.UserSettings.ScalesViewMode == UserSettings.ScalesViewModes.Points)
+            if (dom.UserSettings.ScalesViewMode == DOMScalesViewMode.Price)
             {
                 int scale = Math.Max(1, ProgramCore.ConfigManager.DOM.ZoomStep);
                 int currentScale = dom.UserSettings.ScalePrice;

@@ -24,5 +24,5 @@ internal sealed class MouseWheelAdjustVolumesModeCommand : HotkeyCommand
 	/// <summary>
 	/// The flag is static on DomViewModel, so it affects every DOM; key-up clears it.
 	/// </summary>
-	protected override void CommandExecute(in HotkeyCommandArgs args) => DomViewModel.AdjustVolumesByMouseWheelMode = !args.IsKeyUp;
+	protected override void CommandExecute(HotkeyCommandArgs args) => DomViewModel.AdjustVolumesByMouseWheelMode = !args.IsKeyUp;
 }

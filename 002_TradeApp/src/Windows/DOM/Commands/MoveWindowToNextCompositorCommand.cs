@@ -27,7 +27,7 @@ internal sealed class MoveWindowToNextCompositorCommand : HotkeyCommand
 		HandledList.Add(typeof(DomViewModel));
 	}
 
-	protected override void CommandExecute(in HotkeyCommandArgs args)
+	protected override void CommandExecute(HotkeyCommandArgs args)
 	{
 		// Silently does nothing unless the DOM has an owner window that is already attached to a
 		// top level.

@@ -13,7 +13,7 @@ internal sealed class OpenChartForDOMCommand : HotkeyCommand
 {
 	public OpenChartForDOMCommand() { }
 
-	protected override void CommandExecute(in HotkeyCommandArgs args)
+	protected override void CommandExecute(HotkeyCommandArgs args)
 	{
 		if (ProgramCore.DockingManager.ActiveWindow is not { } mainViewModel)
 		{

@@ -28,7 +28,7 @@ internal sealed class OpenDOMSettingsCommand : HotkeyCommand
 		HandledList.Add(typeof(DomViewModel));
 	}
 
-	protected override void CommandExecute(in HotkeyCommandArgs args)
+	protected override void CommandExecute(HotkeyCommandArgs args)
 	{
 		if (args.Window is not DomViewModel dom)
 		{
@@ -42,7 +42,7 @@ internal sealed class OpenDOMSettingsCommand : HotkeyCommand
 			return;
 		}
 
-		if (ProgramCore.DockingManager.ActiveWindow?.Host is not MainWindow hostWindow)
+		if (ProgramCore.DockingManager.ActiveWindow?.Host is not global::TradeApp.MainWindow hostWindow)
 		{
 			return;
 		}

@@ -1,6 +1,6 @@
 using TradeApp.Core.Enums.HotKeys;
 using TradeApp.Core.HotKeys;
-using static TradeApp.TradingSystem.TradingCore;
+using TradeApp.TradingSystem;
 using TradeApp.ViewModels.Docking.Documents;
 
 namespace TradeApp.Windows.DOM.Commands;
@@ -20,7 +20,7 @@ internal sealed class PriceVolumeTeamAlertCommand : HotkeyCommand
 		HandledList.Add(typeof(DomViewModel));
 	}
 
-	protected override void CommandExecute(in HotkeyCommandArgs args)
+	protected override void CommandExecute(HotkeyCommandArgs args)
 	{
 		if (!TradingCore.BraroroLK.BraroroTeams.SendAlertsAvailable || args.Window is not DomViewModel dom)
 		{
@@ -30,6 +30,6 @@ internal sealed class PriceVolumeTeamAlertCommand : HotkeyCommand
 		// Range ruler mode is turned off first, so the popup does not open while that mode is
 		// still active.
 		dom.IsRangeRulerModeEnabled = false;
-		dom.ChangeTeamAlertPopupVisibility(true, executeTeamAlertCreating: true);
+		dom.ChangeTeamAlertPopupVisibility(true, usePriceVolume: true);
 	}
 }

@@ -23,7 +23,7 @@ internal sealed class ProcessClearSignalLevelsCommand : HotkeyCommand
 		HandledList.Add(typeof(DomViewModel));
 	}
 
-	protected override void CommandExecute(in HotkeyCommandArgs args)
+	protected override void CommandExecute(HotkeyCommandArgs args)
 	{
 		// Throws on a non-DOM argument instead of ignoring it, because the command is registered
 		// only for DomViewModel.

@@ -24,5 +24,5 @@ internal sealed class ProcessLevelCommand : HotkeyCommand
 	/// <summary>
 	/// A static flag shared by all DOMs; key-up always clears it.
 	/// </summary>
-	protected override void CommandExecute(in HotkeyCommandArgs args) => DomViewModel.IsLevelsProcessing = !args.IsKeyUp;
+	protected override void CommandExecute(HotkeyCommandArgs args) => DomViewModel.IsLevelsProcessing = !args.IsKeyUp;
 }

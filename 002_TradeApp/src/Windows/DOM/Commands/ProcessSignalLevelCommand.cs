@@ -24,5 +24,5 @@ internal sealed class ProcessSignalLevelCommand : HotkeyCommand
 	/// <summary>
 	/// A static flag shared by all DOMs; key-up always clears it.
 	/// </summary>
-	protected override void CommandExecute(in HotkeyCommandArgs args) => DomViewModel.IsSignalLevelsProcessing = !args.IsKeyUp;
+	protected override void CommandExecute(HotkeyCommandArgs args) => DomViewModel.IsSignalLevelsProcessing = !args.IsKeyUp;
 }

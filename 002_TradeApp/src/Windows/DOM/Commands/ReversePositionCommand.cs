@@ -21,7 +21,7 @@ internal sealed class ReversePositionCommand : HotkeyCommand
 		HandledList.Add(typeof(DomViewModel));
 	}
 
-	protected override void CommandExecute(in HotkeyCommandArgs args)
+	protected override void CommandExecute(HotkeyCommandArgs args)
 	{
 		// Trading hotkeys skip silently during the auction block instead of throwing.
 		if (args.Window is not DomViewModel dom || dom.IsHotkeyTradingBlockedByAuction())

@@ -21,7 +21,7 @@ internal sealed class SellByLimitCommand : HotkeyCommand
 		HandledList.Add(typeof(DomViewModel));
 	}
 
-	protected override void CommandExecute(in HotkeyCommandArgs args)
+	protected override void CommandExecute(HotkeyCommandArgs args)
 	{
 		if (args.Window is not DomViewModel dom || dom.IsHotkeyTradingBlockedByAuction())
 		{

@@ -23,7 +23,7 @@ internal sealed class SellByMarketCommand : HotkeyCommand
 		HandledList.Add(typeof(DomViewModel));
 	}
 
-	protected override void CommandExecute(in HotkeyCommandArgs args)
+	protected override void CommandExecute(HotkeyCommandArgs args)
 	{
 		// An auction block or a non-DOM argument makes the key press do nothing.
 		if (args.Window is not DomViewModel dom || dom.IsHotkeyTradingBlockedByAuction())

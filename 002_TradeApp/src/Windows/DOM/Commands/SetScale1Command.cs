@@ -1,3 +1,4 @@
+using TradeApp.Models.Configuration.App.Enums;
 using Avalonia.Input;
 
 using TradeApp.Core;
@@ -25,7 +26,7 @@ internal sealed class SetScale1Command : HotkeyCommand
 		HandledList.Add(typeof(DomViewModel));
 	}
 
-	protected override void CommandExecute(in HotkeyCommandArgs args)
+	protected override void CommandExecute(HotkeyCommandArgs args)
 	{
 		if (args.Window is not DomViewModel dom)
 		{
@@ -34,7 +35,7 @@ internal sealed class SetScale1Command : HotkeyCommand
 
 		// Index 0 of the configured list; both lists must hold at least five entries for the five
 		// scale commands.
-		decimal scale = dom.UserSettings.ScalesViewMode == DomScalesViewModeEnum.Price
+		decimal scale = dom.UserSettings.ScalesViewMode == DOMScalesViewMode.Price
 			? (decimal)ProgramCore.ConfigManager.DOM.ScalesPrice[0]
 			: ProgramCore.ConfigManager.DOM.ScalesPercent[0];
 		dom.ChangeScalePrice(scale, true, true, false);

@@ -1,3 +1,4 @@
+using TradeApp.Models.Configuration.App.Enums;
 using Avalonia.Input;
 
 using TradeApp.Core;
@@ -25,7 +26,7 @@ internal sealed class SetScale2Command : HotkeyCommand
 		HandledList.Add(typeof(DomViewModel));
 	}
 
-	protected override void CommandExecute(in HotkeyCommandArgs args)
+	protected override void CommandExecute(HotkeyCommandArgs args)
 	{
 		if (args.Window is not DomViewModel dom)
 		{
@@ -34,7 +35,7 @@ internal sealed class SetScale2Command : HotkeyCommand
 
 		// Index 1 of the configured list; price values are converted to decimal, while percent
 		// values are used as they are.
-		decimal scale = dom.UserSettings.ScalesViewMode == DomScalesViewModeEnum.Price
+		decimal scale = dom.UserSettings.ScalesViewMode == DOMScalesViewMode.Price
 			? (decimal)ProgramCore.ConfigManager.DOM.ScalesPrice[1]
 			: ProgramCore.ConfigManager.DOM.ScalesPercent[1];
 		dom.ChangeScalePrice(scale, true, true, false);

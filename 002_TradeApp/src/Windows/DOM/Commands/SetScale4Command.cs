@@ -1,3 +1,4 @@
+using TradeApp.Models.Configuration.App.Enums;
 using Avalonia.Input;
 
 using TradeApp.Core;
@@ -25,7 +26,7 @@ internal sealed class SetScale4Command : HotkeyCommand
 		HandledList.Add(typeof(DomViewModel));
 	}
 
-	protected override void CommandExecute(in HotkeyCommandArgs args)
+	protected override void CommandExecute(HotkeyCommandArgs args)
 	{
 		if (args.Window is not DomViewModel dom)
 		{
@@ -33,7 +34,7 @@ internal sealed class SetScale4Command : HotkeyCommand
 		}
 
 		// Index 3 of the configured list; an index beyond the end of a list throws.
-		decimal scale = dom.UserSettings.ScalesViewMode == DomScalesViewModeEnum.Price
+		decimal scale = dom.UserSettings.ScalesViewMode == DOMScalesViewMode.Price
 			? (decimal)ProgramCore.ConfigManager.DOM.ScalesPrice[3]
 			: ProgramCore.ConfigManager.DOM.ScalesPercent[3];
 		dom.ChangeScalePrice(scale, true, true, false);

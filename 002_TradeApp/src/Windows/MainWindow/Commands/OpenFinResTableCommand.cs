@@ -31,7 +31,7 @@ internal sealed class OpenFinResTableCommand : HotkeyCommand
       protected override void CommandExecute(HotkeyCommandArgs args)
       {
          // The table type is read again on every run and always follows the current prop flag.
-         var tableType = ProductContext.Current.IsProp ? TableType.Accounts : TableType.FinancialResult;
+         var tableType = ProductContext.Current.IsProp ? TableType.Accounts : TableType.FinResults;
          HotkeyCommandArgs hotkeyArgs = new HotkeyCommandArgs(args.Window, true)
          {
             Args = [tableType]
