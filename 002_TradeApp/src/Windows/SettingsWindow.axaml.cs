@@ -186,15 +186,15 @@ public partial class SettingsWindow : BaseWindow, INotifiable
         lock (ConfigurationFile.SaveLocker)
         {
             ProgramCore.MeasureCryptoSave("settings/global-and-tables",
-                static () => ProgramCore.ConfigManager.SaveToDB(onlyGlobalSetting: false, executeSync: true));
+                static () => ProgramCore.ConfigManager.SaveToDB());
             ProgramCore.MeasureCryptoSave("settings/proxies",
-                static () => ProgramCore.ConfigManager.SaveProxiesToDB(executeSync: true));
+                static () => ProgramCore.ConfigManager.SaveProxiesToDB());
             ProgramCore.MeasureCryptoSave("settings/credentials",
-                () => SavingManager.SaveCredentials(saveWithoutSecrets: true, fillMissingValues: !forAccountSwitch));
+                static () => SavingManager.SaveCredentials());
             ProgramCore.MeasureCryptoSave("settings/connections",
-                static () => ExchangeStorage.SaveConnectionsToDB(executeSync: true));
+                static () => ExchangeStorage.SaveConnectionsToDB());
             ProgramCore.MeasureCryptoSave("settings/hotkeys",
-                static () => ProgramCore.HotKeysManager.SaveToDB(onlyGlobalSettings: false, executeSync: true));
+                static () => ProgramCore.HotKeysManager.SaveToDB());
         }
     }
 

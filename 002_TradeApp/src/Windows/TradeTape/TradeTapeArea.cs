@@ -6,6 +6,7 @@ using Avalonia;
 using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Threading;
+using Braroro.Enums;
 using SkiaSharp;
 using TradeApp.Core;
 using TradeApp.Core.Utils;
@@ -602,6 +603,22 @@ internal sealed partial class TradeTapeArea
         _isNewTradesBadgeVisible = true;
     }
 
+    /// <summary>
+    /// With no trade to show (none yet, or none passing the filter), a centred note fills the
+    /// rows' area.
+    /// </summary>
+    private static void DrawEmptyState(SKCanvas canvas, SKRect bounds, float headerHeight, float contentHeight,
+                                       TradeTapeUserConfig settings, ResourceHolder rh)
+    {
+        SKPaint text = rh.SubText;
+        string label = ProgramCore.Localizer["TradeTapeNoTrades"];
+        float textWidth = text.MeasureText(label);
+        float textX = bounds.Left + Math.Max(0, (bounds.Width - textWidth)/2);
+        float textY = headerHeight + contentHeight/2 + text.TextSize/2.8f;
+
+        canvas.DrawText(label, textX, textY, text);
+    }
+
     private static string FormatNewTradesBadgeLabel(long count)
     {
         // Counts above 99 show as "99+", and the plural form is picked for 99 so the suffix
@@ -807,8 +824,8 @@ internal sealed partial class TradeTapeArea
         // Aggregated trades and the trade side pick one of four colours. Any side other than Sell
         // is drawn with the buy paints.
         SKPaint background = item.Aggregated
-            ? item.Side is TradeTapeSide.Sell ? rh.RowTradeSellAggregated : rh.RowTradeBuyAggregated
-            : item.Side is TradeTapeSide.Sell ? rh.RowTradeSell : rh.RowTradeBuy;
+            ? item.Side is OrderSide.Sell ? rh.RowTradeSellAggregated : rh.RowTradeBuyAggregated
+            : item.Side is OrderSide.Sell ? rh.RowTradeSell : rh.RowTradeBuy;
 
         float rowTextY = DrawTextSmallVertical(rowTop, RowHeightPx, RowHeightPx, background);
 

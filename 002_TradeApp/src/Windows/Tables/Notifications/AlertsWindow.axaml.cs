@@ -54,6 +54,21 @@ internal sealed partial class AlertsWindow : UserControl, IWindow, IDisposable
         base.OnDataContextChanged(e);
     }
 
+    public void Dispose()
+    {
+        // As in the other table windows: only the owner unlinks the view model, then the tables
+        // let go of theirs.
+        if (ViewModel != null && Equals(ViewModel.OwnerControl, this))
+        {
+            ViewModel.OwnerControl = null;
+            ViewModel = null;
+        }
+        ActiveAlertsTable.Dispose();
+        ExecutedAlertsTable.Dispose();
+        TeamAlertsTable.Dispose();
+        GC.SuppressFinalize(this);
+    }
+
     protected override void OnDetachedFromVisualTree(VisualTreeAttachmentEventArgs e)
     {
         // Leaving the visual tree disposes this control.

@@ -102,7 +102,7 @@ internal sealed partial class ListingsWindow : UserControl, IWindow, IDisposable
                 
             // Set after showing, so the menu sits 5 units below the button's left edge rather than
             // where the manager placed it.
-            _filtersMenu.Position = PointToScreen(new Point(
+            _filtersMenu.Position = this.PointToScreen(new Point(
                 FiltersBtn.Bounds.Left,
                 FiltersBtn.Bounds.Bottom + 5));
         }
@@ -112,7 +112,7 @@ internal sealed partial class ListingsWindow : UserControl, IWindow, IDisposable
     {
         var anchor = new Point(NotificationSettingsBtn.Bounds.Right, NotificationSettingsBtn.Bounds.Bottom + 2);
         // Stored so the later placement uses the screen point taken before the popup was shown.
-        _settingsPopupAnchorScreen = PointToScreen(anchor);
+        _settingsPopupAnchorScreen = this.PointToScreen(anchor);
         var popup = ContextMenuManager.ShowContextMenu(BuildListingsNotificationSettingsMenu, this, anchor, "WatchlistTable");
         if (popup is null)
             return;
@@ -138,7 +138,7 @@ internal sealed partial class ListingsWindow : UserControl, IWindow, IDisposable
             UserControlUtility.AdjustWindowPosition(rough, scaling, workArea, null, popup);
         }
 
-        DockingManager.ClearFocus(this);
+        Core.Docking.DockingManager.ClearFocus(this);
     }
     
     private ContextMenuWindow? BuildListingsNotificationSettingsMenu(string menuName)

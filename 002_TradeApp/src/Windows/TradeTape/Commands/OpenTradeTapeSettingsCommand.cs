@@ -30,7 +30,7 @@ internal sealed class OpenTradeTapeSettingsCommand : HotkeyCommand
         if (tradeTapeViewModel.OwnerWindow is not { } ownerWindow)
             return;
 
-        if (ProgramCore.DockingManager.ActiveWindow?.Host is not MainWindow mainWindow)
+        if (ProgramCore.DockingManager.ActiveWindow?.Host is not global::TradeApp.MainWindow mainWindow)
             return;
 
         // Centers on the main window: screen position plus half its size. Example: position 100
