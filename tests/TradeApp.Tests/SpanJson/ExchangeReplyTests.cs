@@ -1,6 +1,8 @@
 using System.Text;
 using SpanJson;
 using TradeApp.Models.TradingSystem.Exchanges.Coinbase.Socket;
+using TradeApp.Models.TradingSystem.Exchanges.Kucoin.REST;
+using TradeApp.Models.TradingSystem.Exchanges.Kucoin.REST.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.OKX.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.OKX.REST;
 
@@ -57,5 +59,24 @@ public class ExchangeReplyTests
 
         request.Symbols = ["BTC-USD", "ETH-USD"];
         Assert.Equal("""{"type":"subscribe","product_ids":["BTC-USD","ETH-USD"],"channel":"heartbeats"}""", request.RequestStr);
+    }
+
+    [Fact]
+    public void KucoinOrderBookSnapshotLevelsGoThroughTheirTypesFormatter()
+    {
+        // GET /api/v1/level2/snapshot: each level is a [price, size] array that KucoinFullOrderBookEntry
+        // reads through the formatter its [JsonCustomSerializer] names; a null level stays null.
+        var reply = Encoding.UTF8.GetBytes("""
+            {"code":"200000","data":{"symbol":"XBTUSDTM","sequence":1697895963339,
+             "asks":[[34250.5,1200],[34251,3]],"bids":[[34249.9, 15 ],null],"ts":1697895963339000000}}
+            """);
+
+        var response = JsonSerializer.Generic.Utf8.Deserialize<KucoinRestResponse<KucoinFuturesOrderBookResponse>>(reply);
+
+        Assert.Equal(200000, response.Code);
+        Assert.Equal(1697895963339, response.Data!.Sequence);
+        Assert.Equal([new KucoinFullOrderBookEntry(34250.5m, 1200m), new KucoinFullOrderBookEntry(34251m, 3m)], response.Data.Asks);
+        Assert.Equal(new KucoinFullOrderBookEntry(34249.9m, 15m), response.Data.Bids[0]);
+        Assert.Null(response.Data.Bids[1]);
     }
 }
