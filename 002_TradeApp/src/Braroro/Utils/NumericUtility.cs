@@ -94,7 +94,7 @@ public static class NumericUtility
         return quotient;
     }
 
-    /// <summary>The value as an integer of <paramref name="scale"/> decimals, rounded half away from zero.</summary>
+    /// <summary>As <see cref="ParseLongFromDecimal(decimal, int)"/>.</summary>
     public static long ToScaled(decimal value, int scale) => ParseLongFromDecimal(value, scale);
 
     /// <summary>The value as an integer of <paramref name="scale"/> decimals, rounded half away from zero.</summary>
