@@ -342,39 +342,6 @@ internal partial class AsterFuturesUserConnection :
         return true;
     }
 
-    private async Task<bool> LoadSymbolLeveragesAsync(CancellationTokenSource? cancellationTokenSource = null)
-    {
-        var account = await GetUserAccountDataAsync(cancellationTokenSource);
-
-        if (account is null)
-            return false;
-
-        foreach (var position in account.Positions)
-        {
-            if (position.Leverage is null)
-                continue;
-
-            var symbol = Exchange.SymbolStorage[position.Symbol, SymbolType.Future];
-
-            if (symbol is null)
-                continue;
-
-            var leverageTypeFromDatabase = Owner.Account.GetLeverageType(symbol);
-            // A pending leverage entry is consumed here even though the loop stores nothing, so a
-            // later socket update for this symbol is no longer force-replaced.
-            var forceReplace = WaitedLeverages.TryGetValue(symbol, out var leverageType);
-
-            if (forceReplace)
-                WaitedLeverages.Remove(symbol);
-
-            if (leverageTypeFromDatabase.HasValue && forceReplace &&
-                leverageTypeFromDatabase.Value == leverageType)
-                continue;
-        }
-
-        return true;
-    }
-
     #endregion
 
     #region Socket Regions
@@ -407,7 +374,7 @@ internal partial class AsterFuturesUserConnection :
                 this.YPTR60sPGaU = this.WdUR61hYG4G;
 
                 var update = JsonSerializer.Generic.Utf8.Deserialize<AsterFuturesOrderMessage>(ref data);
-                this.InvokeMessageBusToOrderAccountChanges(update);
+                this.CB_AuthorizedEventHandler(update);
             }
             else if (eventType.StartsWith(AsterConsts.ListenKeyExpiredEventBytes) || eventType.StartsWith(AsterConsts.LISTENKEYEXPIREDEventBytes))
             {

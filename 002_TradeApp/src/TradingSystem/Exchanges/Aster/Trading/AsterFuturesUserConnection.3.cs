@@ -37,7 +37,7 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
                 // Balances are refreshed only when the update carried a trade, since a plain order
                 // state change does not move assets.
                 if (orderUpdate.Value.Trade != null)
-                    UpdateAccountAssetsIfNeededAsync();
+                    _ = UpdateAssetsAsync();
             }
         }
 
@@ -66,69 +66,6 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
             // never flip or enlarge it.
             order.ReduceOnly = true;
             PlaceNewOrderAsync(order, senderID);
-        }
-
-        private async Task LoadOrdersAsync(List<Order> orders, string senderID)
-        {
-            try
-            {
-                using var cancellationTokenSource = new CancellationTokenSource(ConnectionSetting.RequestTimeoutBetweenAccountInitializationCallTime);
-
-                var update = await Exchange.OrderDataProvider.GetOpenOrdersAsync(cancellationTokenSource);
-
-                // The timeout source is cancelled once the call has returned, so its timer does
-                // not keep running.
-                await cancellationTokenSource.CancelAsync();
-
-                if (update == null)
-                {
-                    ProgramCore.LogManager.Logging(
-                        notification: AppNotification.UpdateLoadRequestNullResponse,
-                        messageParameters: [Exchange.Type, SymbolType]);
-
-                    return;
-                }
-
-                // Only exchange orders whose client id matches one of the requested orders are
-                // kept. Orders placed elsewhere are ignored.
-                bool IsValid(AsterFuturesOrder order) =>
-                    orders.Select(x => x.ClientID).Contains(order.ClientOrderId);
-
-                var apiOrders = update.Where(IsValid).ToList();
-                var mappedOrders = LINQExtensions.Select(apiOrders, x => AsterOrderMapper.ToOrder(x, Exchange));
-                // Orders that fail to map, or are no longer Placed, are dropped from the load
-                // result.
-                var acmOrders = mappedOrders.Where(o => o != null && o.Status == OrderStatus.Placed).Select(o => o!).ToList();
-
-                ProgramCore.BusService.SendMessage(this, TradingCore.TradingSystem, new OrdersLoadResult(acmOrders, true), senderID);
-            }
-            catch (Exception ex)
-            {
-                ProgramCore.LogManager.Logging(
-                    notification: AppNotification.UnhandledException,
-                    arguments: ex);
-            }
-        }
-
-        private async Task<AsterInitializationResult> InitializeAsync(CancellationTokenSource? cancellationTokenSource = null)
-        {
-            cancellationTokenSource ??= new CancellationTokenSource(ConnectionSetting.RequestTimeoutBetweenAccountInitializationCallTime);
-
-            var account = await Exchange.AccountDataProvider.GetAccountInfoAsync(cancellationTokenSource);
-
-            if (account == null)
-                return AsterInitializationResult.FromFailed(AsterInitializationFailureType.NetworkError);
-
-            // After the open orders load, a pending restart is checked so that stale data is not
-            // applied.
-            var openOrders = await LoadWithRestartCheckAsync(cts => Exchange.OrderDataProvider.GetOpenOrdersAsync(cts), cancellationTokenSource);
-
-            if (openOrders == null)
-                return AsterInitializationResult.FromFailed(AsterInitializationFailureType.NetworkError);
-
-            await InitializeAccountSettingsSafeAsync(account, openOrders, cancellationTokenSource);
-
-            return AsterInitializationResult.FromSuccess(openOrders.Length);
         }
 
         private async Task InitializeAccountSettingsSafeAsync(AsterFuturesAccount account, AsterFuturesOrder[] openOrders, CancellationTokenSource? cancellationTokenSource = null)
@@ -174,7 +111,7 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
             if (assetSymbols != null)
                 lock (operationLock)
                 {
-                    UpdateRiskTier(assetSymbols);
+                    RefreshAdlRankCache(assetSymbols);
 
                     foreach (var position in positions)
                         if (position != null)

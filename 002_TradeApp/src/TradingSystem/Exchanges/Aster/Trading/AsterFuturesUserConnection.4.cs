@@ -1,4 +1,5 @@
 #nullable enable
+using System.Globalization;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -100,7 +101,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
             swatch.Stop();
             order.Ping = (uint)swatch.ElapsedMilliseconds;
 
-            __OrderCancelled?.Invoke(this, new OrderCancelledEventArgs(response.OrderID, response.ClientOrderID));
+            __OrderCancelled?.Invoke(this, new OrderCancelledEventArgs(response.OrderID.ToString(CultureInfo.InvariantCulture), response.ClientOrderID));
             await UpdateAssetsAsync().ConfigureAwait(false);
         }
         catch (DefaultRestException ex)
@@ -154,7 +155,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
         Symbol symbol = orders.First().Symbol;
         // The symbol comes from the first order and is sent for the whole batch, so all orders are
         // expected to share one symbol.
-        Order[] buildOrders = [.. orders.Where(o => o.Status.IsOrderWorking())];
+        Order[] buildOrders = [.. orders.Where(o => o.Status == OrderStatus.Open)];
 
         if (buildOrders.Length == 0) return;
         // Batches above 10 are split into chunks of 10, e.g. 23 working orders become calls of 10,
@@ -201,7 +202,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
                         ApiException = new AsterAPIException(item.Message, item.Code)
                     }.ProcessException(ExchangeType, SymbolType.Future, this, senderID, orderResult.Symbol, orderResult, payload);
                 }
-                else __OrderCancelled?.Invoke(this, new OrderCancelledEventArgs(item.Id, item.ClientOrderId));
+                else __OrderCancelled?.Invoke(this, new OrderCancelledEventArgs(item.Id.ToString(CultureInfo.InvariantCulture), item.ClientOrderId));
             }
         }
         catch (DefaultRestException ex)

@@ -151,7 +151,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
 
             baseService?.Dispose();
 
-            HttpClient client = HttpUtility.Create(Uri, Exchange.Proxy);
+            HttpClient client = HttpUtility.Create(_handler, Exchange.Proxy);
             ISignatureService? service = null;
 
             service = new AsterPublicWalletSignatureService(Owner.Settings.Credential.APISecret);
@@ -159,15 +159,15 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
             baseService = new AsterWalletRestService(
                 client,
                 Owner.Settings.Credential.PublicWallet,
-                apiKey: Owner.Settings.Credential.APIKey,
+                Owner.Settings.Credential.APIKey,
                 SymbolType.Future,
                 service,
-                Exchange.Proxy is not null || Uri != null);
+                Exchange.Proxy is not null || _handler != null);
 
-			// With a custom Uri the connection returns true right after the REST client is built.
+			// With a test handler the connection returns true right after the REST client is built.
 			// Server time, account, risk tiers, sockets and account data are skipped, and Status
 			// stays Connecting.
-			if (Uri != null)
+			if (_handler != null)
 			{
 				return true;
 			}
@@ -176,7 +176,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
             // after each step can then stop the sequence before the next request is sent.
             bool success = !(await GetServerTimeAsync(cancellationTokenSource).ConfigureAwait(false)).IsEmpty();
             BaseRootUserConnection.ThrowIfCancellationRequested(ct, success);
-            success &= await LoadAccountAsync(cancellationTokenSource).ConfigureAwait(false);
+            success &= await LoadAccountAsync(cancellationTokenSource).ConfigureAwait(false) is not null;
 
             BaseRootUserConnection.ThrowIfCancellationRequested(ct, success);
 

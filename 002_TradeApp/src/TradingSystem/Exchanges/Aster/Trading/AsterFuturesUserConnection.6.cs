@@ -199,7 +199,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
             AsterServerTime asterServerTime = await baseService!.SendPublicAsync<AsterServerTime>("/fapi/v3/time", HttpMethod.Get, cancellationTokenSource2.Token).ConfigureAwait(continueOnCapturedContext: false);
             // Pairs the exchange's reported time with the local UTC time read right after the
             // reply, so signed requests can use the offset between the two clocks.
-            SyncDateTime = new SyncDateTime(asterServerTime.ServerTime, DateTime.UtcNow);
+            SyncDateTime = new SyncDateTime(asterServerTime.ServerTime, DateTime.UtcNow, 0);
             return SyncDateTime;
         }
         catch (DefaultRestException ex)
@@ -296,7 +296,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
             {
                 Exchange.Type,
                 SymbolType,
-                (Exchange.Settings != null) ? Exchange.Settings.Title : null
+                Owner.Settings.Title
             }, e);
         }
         return null;

@@ -1,3 +1,4 @@
+using System.Globalization;
 using EnumsNET;
 using Newtonsoft.Json;
 using System;
@@ -27,56 +28,6 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
 {
     internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByType, IRestProvider, IAsyncDisposable, IAuthorizable, IBusSender
     {
-        public async Task CancellAllOpenOrdersAsync(List<Order> modifiedOrders, string senderID)
-        {
-            var ordersDistinctBySymbol = new List<Order>(5);
-
-            foreach (var order in modifiedOrders)
-            {
-                // Only Limit, StopLimit and StopMarket orders are collected; orders of any other
-                // type are skipped and never cancelled here.
-                switch (order.Type)
-                {
-                    case OrderType.Limit:
-                    case OrderType.StopLimit:
-                    case OrderType.StopMarket:
-                        // Orders are sent in batches of at most five: the sixth cancellable order
-                        // flushes the current five before it is added, so ten orders go out as two
-                        // batches of five.
-                        if (ordersDistinctBySymbol.Count == 5)
-                        {
-                            await CancelOrdersAsync(ordersDistinctBySymbol, senderID).ConfigureAwait(false);
-
-                            // Removal runs without being awaited, so the next batch can start
-                            // before the local list reflects the previous one.
-                            _ = RemoveCanceledOrdersAsync(ordersDistinctBySymbol, senderID).ConfigureAwait(false);
-
-                            // A 100 ms pause between full batches spaces out the cancel requests,
-                            // so twenty orders add about 300 ms of waiting.
-                            await Task.Delay(100).ConfigureAwait(false);
-
-                            // A fresh list is needed because the removal started above may still
-                            // be reading the old one.
-                            ordersDistinctBySymbol = new List<Order>(5);
-                        }
-
-                        ordersDistinctBySymbol.Add(order);
-                        break;
-                }
-            }
-
-            // Sends the last partial batch; with an empty input or no cancellable orders nothing
-            // is sent.
-            if (ordersDistinctBySymbol.Count > 0)
-            {
-                await CancelOrdersAsync(ordersDistinctBySymbol, senderID).ConfigureAwait(false);
-                _ = RemoveCanceledOrdersAsync(ordersDistinctBySymbol, senderID).ConfigureAwait(false);
-            }
-
-            // Assets are refreshed even when no order was cancelled, and the call is not awaited.
-            _ = UpdateAssetsAsync().ConfigureAwait(false);
-        }
-
         public async Task<long?> PingAsync(bool isLoggable)
         {
             if (baseService == null || baseService.IsDisposed)
@@ -160,7 +111,7 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
                 // when that reconnect was started.
                 if (await AuthorizeAsync().ConfigureAwait(false))
                 {
-                    if (socket is ExchangeWebSocket wsPrivate && listenKey?.Key is string newListenKey)
+                    if (socket is ExchangeWebSocket wsPrivate && this.listenKey?.Key is string newListenKey)
                     {
                         await wsPrivate.ReconnectAsync(ConnectionIssueReason.ListenKeyExpired, $"wss://fstream.asterdex.com/ws/{newListenKey}").ConfigureAwait(false);
                         return true;
@@ -199,7 +150,7 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
 
                 order.Ping = (uint?)sw.ElapsedMilliseconds;
 
-                __OrderPlaced?.Invoke(this, new OrderPlacedEventArgs(response.OrderID, response.ClientOrderID));
+                __OrderPlaced?.Invoke(this, new OrderPlacedEventArgs(response.OrderID.ToString(CultureInfo.InvariantCulture), response.ClientOrderID));
 
                 await UpdateAssetsAsync().ConfigureAwait(false);
             }
@@ -216,7 +167,7 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
                     exc.ProcessException(ExchangeType, SymbolType, this, senderID, order.Symbol, order, query, out _);
 
                     // Reduce the number of requests
-                    _ = ScheduleRestRequest(order, senderID);
+                    SendReduceRequest(order, senderID);
 
                     return;
                 }
@@ -255,95 +206,5 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
             }
         }
 
-        public async Task PlaceModifyOrdersAsync(List<Order> orders, string senderID)
-        {
-            if (baseService == null || baseService.IsDisposed)
-            {
-                LogManager.Logging(AppNotification.RestServiceDisposed, "Aster.Futures.ModifyOrders");
-                return;
-            }
-
-            if (orders.Count == 0)
-            {
-                return;
-            }
-
-            Stopwatch? sw = null;
-            Dictionary<string, object>? query = null;
-
-            try
-            {
-                sw = Stopwatch.StartNew();
-
-                // The copy is serialized instead of the caller's list, so a change to the list
-                // during the request does not alter the payload.
-                var ordersArray = new Order[orders.Count];
-                orders.CopyTo(ordersArray, 0);
-
-                query = new Dictionary<string, object>(3, StringComparer.Ordinal)
-                {
-                    { "orders", JsonConvert.SerializeObject(ordersArray.Select(o =>
-                        {
-                            var od = new AsterFuturesModifyOrder
-                            {
-                                Symbol = o.Symbol.Title,
-                                Quantity = o.Symbol.GetRoundVolume(Math.Abs(o.Quantity)),
-                                Price = o.Symbol.GetRoundPrice(o.PriceTarget!.Value),
-                                Side = o.Side,
-                            };
-
-                            // Retail connections identify each order by its client ID, and every
-                            // other connection type uses the exchange order ID.
-                            if (Owner.Settings.ConnectionType == UserConnectionType.Retail)
-                            {
-                                od.ClientOrderID = o.ClientID!;
-                            }
-                            else
-                            {
-                                od.OrderID = o.ExchangeOrderID;
-                            }
-
-                            return od;
-                        }
-                    ).ToArray())}
-                };
-
-                using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
-
-                var response = await baseService
-                    .SendSignedAsync<AsterFuturesModifyOrder[]>("/fapi/v3/batchOrders", HttpMethod.Put, SyncDateTime, 45000, cts.Token, query)
-                    .ConfigureAwait(false);
-
-                sw.Stop();
-            }
-            catch (DefaultRestException exc)
-            {
-                sw?.Stop();
-
-                // A failed batch is handled order by order: orders that need fewer requests are
-                // rescheduled, and the rest are logged individually.
-                foreach (var o in orders)
-                {
-                    if (CheckIfNeedReduceRequest(o, Owner.Account, exc.ApiException?.Code ?? -1))
-                    {
-                        ScheduleRestRequest(o, senderID);
-                    }
-                    else
-                    {
-                        ProgramCore.LogManager.Logging(AppNotification.ExchangeModifyOrders, new object[] { ExchangeType, SymbolType, o }, exc);
-                    }
-                }
-
-                exc.ProcessException(ExchangeType, SymbolType, this, senderID, null, null, query, out _);
-            }
-            catch (Exception exc)
-            {
-                sw?.Stop();
-
-                // The general failure is logged against the first order only, which is safe
-                // because an empty list returned earlier.
-                ProgramCore.LogManager.Logging(AppNotification.ExchangeModifyOrders, new object[] { ExchangeType, SymbolType, orders.First() }, exc);
-            }
-        }
     }
 }

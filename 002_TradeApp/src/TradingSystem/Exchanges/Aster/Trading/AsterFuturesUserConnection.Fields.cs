@@ -30,4 +30,14 @@ internal partial class AsterFuturesUserConnection
     private Dictionary<Symbol, SortedDictionary<decimal, AsterFuturesRiskTier>> lvflzzd4AFG => riskTiersBySymbol;
     private bool YPTR60sPGaU { get => _restartInitialization; set => _restartInitialization = value; }
     private bool WdUR61hYG4G => _isInitializing;
+
+    /// <summary>
+    /// Sends again, reduce-only, an order the exchange refused because it would have grown the
+    /// position it opposes (see <see cref="CheckIfNeedReduceRequest"/>).
+    /// </summary>
+    private void SendReduceRequest(Order order, string? senderID)
+    {
+        order.ReduceOnly = true;
+        _ = PlaceNewOrderAsync(order, senderID);
+    }
 }

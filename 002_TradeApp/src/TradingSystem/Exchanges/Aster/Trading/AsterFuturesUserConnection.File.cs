@@ -82,7 +82,7 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
                                 ApiException = new AsterAPIException(result.Message, result.Code)
                             };
                             exception.ProcessException(this.ExchangeType, SymbolType.Future, this, senderID, order.Symbol, order, parameters);
-                            this.SendReduceRequest(order, senderID);
+                            SendReduceRequest(order, senderID);
                         }
                         else
                         {
@@ -100,7 +100,7 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
                     {
                         // Ping is the round trip of the whole batch, not of this single order.
                         order.Ping = (uint)stopwatch.ElapsedMilliseconds;
-                        OnOrderPlaced?.Invoke(this, new OrderPlacedEventArgs(result.Id, result.ClientOrderId));
+                        __OrderPlaced?.Invoke(this, new OrderPlacedEventArgs(result.Id.ToString(CultureInfo.InvariantCulture), result.ClientOrderId));
                     }
                 }
             }
@@ -113,7 +113,7 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
                     if (CheckIfNeedReduceRequest(order, Owner.Account, exception.ApiException?.Code ?? -1))
                     {
                         exception.ProcessException(this.ExchangeType, SymbolType.Future, this, senderID, order.Symbol, order, parameters, out _);
-                        this.SendReduceRequest(order, senderID);
+                        SendReduceRequest(order, senderID);
                     }
                     else
                     {
@@ -145,45 +145,6 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
 
                 foreach (var o in orders)
                     o.Ping = (uint)(stopwatch is null ? 0 : stopwatch.ElapsedMilliseconds);
-            }
-        }
-
-        public async Task Connect()
-        {
-            CancellationTokenSource linkedCts;
-            lock (_connectLock)
-            {
-                // A new connect cancels any attempt still running, so only the latest call keeps
-                // retrying.
-                _connectCts?.Cancel();
-                _connectCts?.Dispose();
-                _connectCts = new CancellationTokenSource();
-                linkedCts = CancellationTokenSource.CreateLinkedTokenSource(_connectCts.Token);
-            }
-
-            try
-            {
-                var token = linkedCts.Token;
-                // InitializeConnections is retried by the pipeline until it succeeds, the retries
-                // run out or the token is cancelled.
-                var result = await PollyPolicies.ReInitializeAccountPipeline.ExecuteAsync(_ => InitializeConnections(), token).ConfigureAwait(false);
-                if (result)
-                {
-                    // Status stays unchanged when initialization returns false.
-                    Status = ConnectionStatus.Connected;
-                }
-            }
-            catch (OperationCanceledException)
-            {
-                // ignore
-            }
-            catch (Exception ex)
-            {
-                ProgramCore.LogManager.Logging(AppNotification.UnhandledException, ex);
-            }
-            finally
-            {
-                linkedCts.Dispose();
             }
         }
 
@@ -270,7 +231,7 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
             return true;
         }
 
-        public async Task<bool> SetLeverage(Braroro.Enums.SymbolType symbolType, Symbol symbol, object? leverage, CancellationTokenSource? cancellationTokenSource = null)
+        public async Task<bool> SetLeverage(global::Braroro.Enums.SymbolType symbolType, Symbol symbol, object? leverage, CancellationTokenSource? cancellationTokenSource = null)
         {
             if (baseService?.IsDisposed ?? true)
             {
@@ -336,39 +297,5 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
             this.socket = null;
         }
 
-        public async Task UpdateADLRanks(CancellationToken token = default)
-        {
-            // Ranks are requested only while connected and only when there are open positions to
-            // update.
-            if (this.Status != ConnectionStatus.Connected)
-                return;
-
-            var symbols = this.WaitedPositions();
-            if (symbols.Count == 0)
-                return;
-
-            using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(token);
-            var response = await this.LoadAdlQuantiles(linkedCts).ConfigureAwait(false);
-
-            if (response == null)
-                return;
-
-            this.ProcessingTasks.TryApply(() =>
-            {
-                foreach (var adl in response)
-                {
-                    if (symbols.TryGetValue(adl.Symbol, out var position))
-                    {
-                        // A long quantile gives a positive rank and a short one a negative rank;
-                        // with neither the rank is 0.
-                        position.AdlRank = adl.AdlQuantile.Long.HasValue
-                            ? CalculateAdlValue(adl.AdlQuantile.Long.Value)
-                            : adl.AdlQuantile.Short.HasValue
-                                ? -CalculateAdlValue(adl.AdlQuantile.Short.Value)
-                                : 0;
-                    }
-                }
-            }, token);
-        }
     }
 }

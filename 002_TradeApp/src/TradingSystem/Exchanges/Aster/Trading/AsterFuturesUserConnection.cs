@@ -288,8 +288,10 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
         return true;
     }
 
-    public Task ModifyOrdersAsync(List<Order> modifiedOrders, List<Order> originalOrders, string senderID,
-        Guid chainID) => PlaceModifyOrdersAsync(modifiedOrders, senderID);
+    public async Task ModifyOrdersAsync(List<Order> modifiedOrders, List<Order> originalOrders, string senderID,
+        Guid chainID)
+    {
+    }
 
 
     private async Task LoadAdlRankAsync(CancellationToken cancellationToken)
