@@ -2,9 +2,10 @@ using System.Buffers;
 using System.Buffers.Binary;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using LibDeflate;
+using System.IO.Compression;
 using Microsoft.Extensions.ObjectPool;
 using TradeApp.Core.Configuration.Contexts;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Core.Utils;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
@@ -45,8 +46,6 @@ internal class BingXBaseMarketDataProviderByType(
     private readonly Lock _syncObject = new();
 
     private readonly HttpMessageHandler? _handler = handler;
-    private readonly ObjectPool<GzipDecompressor> _gzipDecompressors
-        = new DefaultObjectPool<GzipDecompressor>(new DefaultPooledObjectPolicy<GzipDecompressor>());
 
     private ConnectionStatus _status = ConnectionStatus.Disconnected;
     private CancellationTokenSource? _pingCancellationTokenSource;
@@ -840,15 +839,14 @@ internal class BingXBaseMarketDataProviderByType(
         if (estimateDecompressedSize < 0 || estimateDecompressedSize > (long)zippedData.Length * MaxDeflateRatio)
             return;
 
-        var decompressor = _gzipDecompressors.Get();
         // The pooled array may be longer than requested, so only the first decompressedBytes bytes
         // are treated as payload. A frame whose real output exceeds the trailer size fails to
         // decompress and is silently skipped.
         var buffer = System.Buffers.ArrayPool<byte>.Shared.Rent(estimateDecompressedSize);
         
         try {
-            var result = decompressor.Decompress(zippedData, buffer, out var decompressedBytes);
-            if (result == OperationStatus.Done) {
+            var decompressedBytes = Gunzip(zippedData, buffer.AsSpan(0, estimateDecompressedSize));
+            if (decompressedBytes >= 0) {
                 var data = buffer.AsSpan(0, decompressedBytes);
 
                 // The server's keep-alive arrives compressed like any other message and must be
@@ -863,7 +861,21 @@ internal class BingXBaseMarketDataProviderByType(
             }
         } finally {
             System.Buffers.ArrayPool<byte>.Shared.Return(buffer);
-            _gzipDecompressors.Return(decompressor);
+        }
+    }
+
+    /// <summary>
+    /// Inflates one gzip frame into output (System.IO.Compression); -1 when it is not valid gzip.
+    /// </summary>
+    private static unsafe int Gunzip(ReadOnlySpan<byte> zippedData, Span<byte> output) {
+        fixed (byte* source = zippedData) {
+            using var stream = new UnmanagedMemoryStream(source, zippedData.Length);
+            using var gzip = new GZipStream(stream, CompressionMode.Decompress);
+            try {
+                return gzip.ReadAtLeast(output, output.Length, throwOnEndOfStream: false);
+            } catch (InvalidDataException) {
+                return -1;
+            }
         }
     }
 
@@ -968,7 +980,7 @@ internal class BingXBaseMarketDataProviderByType(
             var client = HttpUtility.Create(_handler, Proxy);
             // The HTTP client is disposed with the service only when it was built for a proxy or a
             // custom handler.
-            return new BingXRestService(client, DefaultBaseRESTUrl, isDisposeClient: Proxy != null || _handler != null);
+            return new BingXRestService(client, DefaultBaseRESTUrl, useProxy: Proxy != null || _handler != null);
         } catch (Exception) {
             throw;
         }
