@@ -42,7 +42,7 @@ public static class NumericUtility
     }
 
     /// <summary>Invariant text, exponent allowed; empty or unparsable text gives 0.</summary>
-    public static decimal ParseDecimal(string? value)
+    public static decimal ParseDecimal(this string? value)
     {
         return decimal.TryParse(value, NumberStyles.Float, InvariantCultureInfo, out var result) ? result : 0m;
     }
@@ -76,7 +76,7 @@ public static class NumericUtility
     }
 
     /// <summary>The raw value as an integer of <paramref name="scale"/> decimals, rounded half away from zero.</summary>
-    public static long ToScaled(in RawDecimal value, int scale)
+    public static long ToScaled(this in RawDecimal value, int scale)
     {
         var delta = scale - value.Decimals;
         if (delta >= 0)
@@ -105,6 +105,12 @@ public static class NumericUtility
 
     /// <summary>As <see cref="ParseLongFromDecimal(decimal, int)"/>, for invariant text.</summary>
     public static long ParseLongFromDecimal(string? value, int scale) => ParseLongFromDecimal(ParseDecimal(value), scale);
+
+    /// <summary>
+    /// Null or empty text gives null; otherwise as <see cref="ParseLongFromDecimal(string?, int)"/>.
+    /// </summary>
+    public static long? ParseNullableLongFromDecimal(this string? value, int scale) =>
+        string.IsNullOrEmpty(value) ? null : ParseLongFromDecimal(value, scale);
 
     /// <summary>The same value without trailing zeros: 1.500 gives 1.5.</summary>
     public static decimal Normalize(this decimal value)

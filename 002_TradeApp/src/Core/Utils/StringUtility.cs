@@ -119,6 +119,14 @@ internal static class StringUtility
         return name;
     }
 
+    internal static bool HasDigit(this string text) => text.Any(char.IsAsciiDigit);
+
+    /// <summary>
+    /// Drops digits and dashes, so "1000PEPE" becomes "PEPE".
+    /// </summary>
+    internal static string ClearDigitsAndDash(this string text) =>
+        string.Concat(text.Where(static c => !char.IsAsciiDigit(c) && c != '-'));
+
     internal static string RemoveWhitespaces(this string text)
     {
         // A null separator array splits on all whitespace, so every whitespace run is removed, not

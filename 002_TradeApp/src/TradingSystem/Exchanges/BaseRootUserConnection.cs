@@ -216,7 +216,7 @@ internal abstract class BaseRootUserConnection : IExchangeUserConnection, IBusLi
     private void SendInvalidAuthNotification(AppNotification notification, string? message)
     {
         var messageText = message ??
-            ProgramCore.Notifier.GetNotificationMessage(AppNotificationInfoAttribute.GetAttribute(notification), []);
+            NotificationService.GetNotificationMessage(AppNotificationInfoAttribute.GetAttribute(notification));
 
         var history = Little();
         history.Append(": ");
