@@ -1,0 +1,101 @@
+using System.Text;
+using Braroro.Enums;
+using Braroro.Utils;
+using TradeApp.Models.TradingSystem.Exchanges.Aster.Mappers;
+using TradeApp.Models.TradingSystem.Exchanges.Aster.Socket.Futures;
+using TradeApp.Models.TradingSystem.Exchanges.Binance.Mappers;
+using TradeApp.Models.TradingSystem.Exchanges.Binance.REST;
+using TradeApp.Models.TradingSystem.Exchanges.Binance.REST.Spot;
+
+namespace TradeApp.Tests.Exchanges;
+
+/// <summary>
+/// Replies of the Binance and Aster connectors, read the way their REST service and sockets read
+/// them (SpanJson over UTF-8), into the exchange models and on into the program's models.
+/// </summary>
+public sealed class BinanceAsterReplyTests
+{
+    private static T Read<T>(string json) => SpanJson.JsonSerializer.Generic.Utf8.Deserialize<T>(Encoding.UTF8.GetBytes(json));
+
+    [Fact]
+    public void BinanceKlines_ReadInTheExchangeFieldOrder()
+    {
+        // /api/v3/klines rows: open time, open, high, low, close, volume, close time, quote volume,
+        // trades, taker base volume, taker quote volume, ignore.
+        var klines = Read<BinanceKlineData>("""
+            [[1499040000000,"0.01634790","0.80000000","0.01575800","0.01577100","148976.11427815",1499644799999,"2434.19055334",308,"1756.87402397","28.46694368","0"],
+             [1499644800000,"0.01577100","0.01600000","0.01500000","0.01590000","1000.5",1499731199999,"15.9",12,"500","7.9","0"]]
+            """);
+
+        Assert.Equal(2, klines.KlineData.Count);
+        var first = klines.KlineData[0];
+        Assert.Equal(1499040000000L, first.OpenTime);
+        Assert.Equal(0.01634790m, first.Open);
+        Assert.Equal(0.8m, first.High);
+        Assert.Equal(0.015758m, first.Low);
+        Assert.Equal(0.015771m, first.Close);
+        Assert.Equal(1499644799999L, first.CloseTime);
+        Assert.Equal(308, first.NumberOfTrades);
+        Assert.Equal(148976.11427815m, first.Volume);
+        Assert.Equal(0.0159m, klines.KlineData[1].Close);
+    }
+
+    [Fact]
+    public void BinanceKlines_TruncatedReplyKeepsTheRowsReadBeforeTheBreak()
+    {
+        var klines = Read<BinanceKlineData>("""
+            [[1499040000000,"1","2","0.5","1.5","10",1499644799999,"15",3,"5","7","0"],
+             [1499644800000,"1.5","
+            """);
+
+        var row = Assert.Single(klines.KlineData);
+        Assert.Equal(1.5m, row.Close);
+    }
+
+    [Fact]
+    public void BinanceOrderBookSnapshot_KeepsPriceAndQuantityOfEachLevel()
+    {
+        var book = Read<BinanceSpotOrderBook>("""
+            {"lastUpdateId":1027024,"bids":[["4.00000000","431.00000000"],["3.99","12.5"]],"asks":[["4.00000200","12.00000000"]]}
+            """);
+
+        Assert.Equal(1027024L, book.LastUpdateId);
+        Assert.Equal(2, book.Bids.Count);
+        // Scaled to the symbol's tick and step counts the way the order book stores levels.
+        Assert.Equal(400L, book.Bids[0].Price.ToScaled(2));
+        Assert.Equal(431000L, book.Bids[0].Quantity.ToScaled(3));
+        Assert.Equal(399L, book.Bids[1].Price.ToScaled(2));
+        Assert.Equal(12500L, book.Bids[1].Quantity.ToScaled(3));
+        Assert.Equal(400000200L, Assert.Single(book.Asks).Price.ToScaled(8));
+    }
+
+    [Fact]
+    public void BinanceSpotAccount_BalancesBecomeAssetsHoldingFreePlusLocked()
+    {
+        var account = Read<BinanceSpotAccount>("""
+            {"makerCommission":15,"canTrade":true,"balances":[{"asset":"BTC","free":"4723846.89208129","locked":"0.00000000"},{"asset":"LTC","free":"4763368.68006011","locked":"1.5"}]}
+            """);
+
+        Assert.True(account.CanTrade);
+        var assets = account.Assets.Select(a => a.ToAsset()).ToList();
+        Assert.Equal(["BTC", "LTC"], assets.Select(a => a.Name));
+        Assert.All(assets, a => Assert.Equal(AssetType.Spot, a.Type));
+        Assert.Equal(4763370.18006011m, assets[1].TotalBalance);
+        Assert.Equal(4763368.68006011m, assets[1].AvailableBalance);
+    }
+
+    [Fact]
+    public void AsterFuturesAccountUpdate_WalletBalancesBecomeAssetUpdates()
+    {
+        // ACCOUNT_UPDATE event of the futures user stream: balances under a.B, wallet balance "wb".
+        var message = Read<AsterFuturesAccountMessage>("""
+            {"e":"ACCOUNT_UPDATE","E":1564745798939,"T":1564745798938,"a":{"m":"ORDER","B":[{"a":"USDT","wb":"122624.12345678","cw":"100.12345678","bc":"50.12345678"},{"a":"BUSD","wb":"1.5","cw":"1","bc":"0"}],"P":[]}}
+            """);
+
+        var updates = message.UpdateData.Balances.Select(b => b.ToAssetUpdate()).ToList();
+        Assert.Equal(["USDT", "BUSD"], updates.Select(u => u.Name));
+        Assert.All(updates, u => Assert.Equal(AssetType.Future, u.Type));
+        Assert.Equal(122624.12345678m, updates[0].NewTotalBalance);
+        Assert.Equal(1.5m, updates[1].NewTotalBalance);
+    }
+}
