@@ -6,6 +6,7 @@ using TradeApp.Models.TradingSystem.Exchanges.Aster.Socket.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.Mappers;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.REST;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.REST.Spot;
+using TradeApp.Models.TradingSystem.Exchanges.BinanceAlpha.REST;
 
 namespace TradeApp.Tests.Exchanges;
 
@@ -50,6 +51,22 @@ public sealed class BinanceAsterReplyTests
 
         var row = Assert.Single(klines.KlineData);
         Assert.Equal(1.5m, row.Close);
+    }
+
+    [Fact]
+    public void BinanceAlphaKlines_ComeWrappedInDataWithEveryFieldAsText()
+    {
+        var reply = Read<BinanceAlphaRestResponse<BinanceAlphaKlineData>>("""
+            {"code":"000000","message":null,"data":[["1746748800000","0.00281","0.00301","0.00270","0.00290","123456.7","1746835199999","350.1","812","60000","170.2","0"]],"success":true}
+            """);
+
+        var row = Assert.Single(reply.Data!.KlineData);
+        Assert.Equal(1746748800000L, row.OpenTime);
+        Assert.Equal(0.00281m, row.Open);
+        Assert.Equal(0.0029m, row.Close);
+        Assert.Equal(1746835199999L, row.CloseTime);
+        Assert.Equal(812, row.NumberOfTrades);
+        Assert.Equal(123456.7m, row.Volume);
     }
 
     [Fact]
