@@ -151,9 +151,9 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
         /// Lets tests inject the REST service and a starting status without running the normal
         /// connect sequence.
         /// </summary>
-        internal void InitializeForTesting(BinanceRestService restService, ConnectionStatus status)
+        internal void InitializeForTesting(BinanceRestService _binanceRestService, ConnectionStatus status)
         {
-            this.eO9lYmo3DfL = restService;
+            this.eO9lYmo3DfL = _binanceRestService;
             this.Q7llYyEL4Po = status;
         }
 
@@ -463,7 +463,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
             LastConnectionIssue = socket.LastConnectionIssue;
         }
 
-        private void OnStatusChanged(object? sender, EventArgs args)
+        private void SocketStatusChanged(object? sender, EventArgs args)
         {
             if (sender is not ExchangeWebSocket webSocket)
                 return;

@@ -96,12 +96,12 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
 
     private bool CheckSubscription(BinanceSubscriptionInfo x)
     {
-        return x.SubscriptionID == _currentSubscriptionId;
+        return x.SubscriptionID == xqYlYGaUQAl;
     }
 
     private void ThrowRestartInitializeExceptionIfReloaded()
     {
-        if (_reloaded)
+        if (_needUpdate)
         {
             throw new RestartInitializeException();
         }

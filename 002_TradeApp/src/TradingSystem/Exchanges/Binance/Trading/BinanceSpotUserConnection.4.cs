@@ -75,11 +75,11 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
 
 			// Any service left over from an earlier connect is released before a new one is built
 			// with the current credentials and proxy.
-			restService?.Dispose(); // на всякий случай
-			signatureService = new BinanceSignatureService(Owner.Settings.Credential.APISecret);
+			_binanceRestService?.Dispose(); // на всякий случай
+			_binanceSignatureService = new BinanceSignatureService(Owner.Settings.Credential.APISecret);
 			var httpClient = HttpUtility.Create(Handler, Exchange.Proxy);
-			restService = new BinanceRestService(httpClient, Owner.Settings.Credential.APIKey, SymbolType.Spot,
-				(TradeApp.TradingSystem.Interfaces.ISignatureService)signatureService,
+			_binanceRestService = new BinanceRestService(httpClient, Owner.Settings.Credential.APIKey, SymbolType.Spot,
+				(TradeApp.TradingSystem.Interfaces.ISignatureService)_binanceSignatureService,
 				Exchange.Proxy != null || Handler != null);
 
 			// NOTE: handler для тестирования не стал бы создаваться, можно отдалить от основной функции
@@ -94,16 +94,16 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
 			#region Permissions check
 			// Permissions are fetched only while still unknown; a value already stored on the
 			// account is reused across reconnects.
-			if (Owner.Account.Permissions == TradingPermissionType.None)
+			if (Owner.Account.Permissions == TradingPermissionType.Unknown)
 			{
 				var acc = Owner.Account;
-				var permission = await GetAccountRestrictionsAsync(cancellationTokenSource).ConfigureAwait(false);
+				var permission = await LoadAccountPermissionsAsync(cancellationTokenSource).ConfigureAwait(false);
 				acc.Permissions = permission;
 			}
 
 			// An account whose permissions are still None after the query counts as a failed
 			// connect.
-			result &= (Owner.Account.Permissions != TradingPermissionType.None);
+			result &= (Owner.Account.Permissions != TradingPermissionType.Unknown);
 			BaseRootUserConnection.ThrowIfCancellationRequested(token, result);
 
 			// don't even bother if the user doesn't have permission to trade
@@ -197,7 +197,7 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
 	/// <returns>Successful</returns>
 	public async Task<bool> InitializeAccountAsync(CancellationTokenSource? cancellationTokenSource = null)
 	{
-		var result = await FillupSpotAccountAsync(cancellationTokenSource).ConfigureAwait(false);
+		var result = await InitializeAsync(cancellationTokenSource).ConfigureAwait(false);
 
 		if (!result.Result) return false;
 
@@ -218,7 +218,7 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
 				Owner.Settings.Title);
 		}
 
-		needsAccountReinitialization = false;
+		_needUpdate = false;
 		if (AccountCanTrade)
 		{
 			ProgramCore.LogManager.CriticalErrorResolved(AppNotification.UserConnectionByTypeAccountCantTrade);
@@ -249,9 +249,9 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
 			// service is disposed.
 			Exchange.Lifecycle.Detach(this);
 
-			await StopMonitoringWalletConnectionAsync().ConfigureAwait(false);
+			await CloseAndDisposeAsync().ConfigureAwait(false);
 
-			restService?.Dispose();
+			_binanceRestService?.Dispose();
 
 			Status = ConnectionStatus.Disconnected;
 
@@ -264,7 +264,7 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
 			Status = ConnectionStatus.Disconnected;
 		}
 
-		await StopMonitoringWalletConnectionAsync().ConfigureAwait(false);
+		await CloseAndDisposeAsync().ConfigureAwait(false);
 	}
 
 	#endregion
@@ -278,7 +278,7 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
 	{
 		// With no live REST service (not yet connected, or already disposed) the last stored sync
 		// value is returned without a request.
-		if (restService?.IsDisposed ?? true) return SyncDateTime;
+		if (_binanceRestService?.IsDisposed ?? true) return SyncDateTime;
 
 		try
 		{
@@ -293,7 +293,7 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
 			// token; linking keeps caller cancellation working too.
 			innerCancellationTokenSource.CancelAfter(TimeSpan.FromSeconds(120));
 
-			var serverTime = await restService.SendPublicAsync<BinanceServerTime>(request, method, innerCancellationTokenSource.Token).ConfigureAwait(false);
+			var serverTime = await _binanceRestService.SendPublicAsync<BinanceServerTime>(request, method, innerCancellationTokenSource.Token).ConfigureAwait(false);
 
 			// The sync point pairs the exchange clock with local UTC at the moment the reply
 			// arrived; the 15000 is passed through unchanged and signed requests are meant to rely

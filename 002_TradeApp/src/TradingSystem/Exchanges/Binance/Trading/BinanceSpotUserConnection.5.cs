@@ -34,7 +34,7 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
 
         try
         {
-            IsInitialization = true;
+            _isUpdatingAssetsDuringStartup = true;
 
             // The whole load repeats while IsUsedListenKey is set during a pass. The flag is
             // cleared and the account is emptied first, so each pass rebuilds the state from
@@ -72,48 +72,48 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
         {
             // The flag is reset on every exit path, including an InitializeException, so callers
             // never see initialization stuck as running.
-            IsInitialization = false;
+            _isUpdatingAssetsDuringStartup = false;
         }
 
         return new BinanceInitializationResult(true, allowTrading);
     }
 
-    private async Task<bool> WebSocketAsync(CancellationTokenSource cancellationTokenSource)
+    private async Task<bool> WebSocketAsync(CancellationTokenSource? cancellationTokenSource)
     {
         // An existing stream is kept; this method only creates one when none exists.
-        if (PrivateStream != null)
+        if (_userWebSocket != null)
         {
             return true;
         }
 
-        // Each address in StreamUrlList is tried at most once, starting from the last address that
+        // Each address in _urlPool is tried at most once, starting from the last address that
         // worked and wrapping at the end. For example, with 3 addresses and a saved index of 2,
         // the order is 2, 0, 1.
-        var requestCountByExchange = StreamUrlList.Length;
+        var requestCountByExchange = _urlPool.Length;
         var urlIndex = BinanceLifecycle.StreamUrlIndex;
         do
         {
-            var exchangeUrl = StreamUrlList[urlIndex] ?? "";
-            PrivateStream = new ExchangeWebSocket(
-                SocketOwner,
+            var exchangeUrl = _urlPool[urlIndex] ?? "";
+            _userWebSocket = new ExchangeWebSocket(
+                _DEFAULT_EVENT_RESPONSE_TIMEOUT,
                 Exchange.Proxy,
                 exchangeUrl);
-            if (PrivateStream is null)
+            if (_userWebSocket is null)
             {
                 return false;
             }
 
-            PrivateStream.OnMessageReceived += SocketUserStreamOnMessageReceived;
-            PrivateStream.OnStatusChanged += SocketStatusChanged;
-            PrivateStream.OnReconnected += OnReconnectedAsync;
-            PrivateStream.AttachSubscriptionArgs(StartUserDataStreamSubscriptionFlow,
+            _userWebSocket.OnMessageReceived += SocketUserStreamOnMessageReceived;
+            _userWebSocket.OnStatusChanged += SocketStatusChanged;
+            _userWebSocket.OnReconnected += OnSocketUserStreamSubscriptionError;
+            _userWebSocket.AttachSubscriptionArgs(StartUserDataStreamSubscriptionFlow,
                 PrivateStreamSubscriptionArgs());
 
             // The keep-alive timer is created stopped, with infinite due time and period, and
             // receives the stream as its state.
-            PrivateStreamState = new WebSocketState(PrivateStreamTimeout) { ConfirmationTimer = new Timer(WebSocketKeepAlive, PrivateStream, Timeout.Infinite, Timeout.Infinite) };
+            _webSocketState = new WebSocketState(PrivateStreamTimeout) { ConfirmationTimer = new Timer(WebSocketKeepAlive, _userWebSocket, Timeout.Infinite, Timeout.Infinite) };
 
-            var connectResult = await PrivateStream.ConnectAsync(cancellationTokenSource).ConfigureAwait(false);
+            var connectResult = await _userWebSocket.ConnectAsync(cancellationTokenSource).ConfigureAwait(false);
             if (connectResult)
             {
                 // Remembering the working index makes the next connect start from the address that
@@ -123,7 +123,7 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
             }
 
             _ = ++urlIndex;
-            if (urlIndex >= StreamUrlList.Length)
+            if (urlIndex >= _urlPool.Length)
             {
                 urlIndex = 0;
             }
@@ -132,7 +132,7 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
 
             // The failed socket is torn down before the next address is tried. The attempt is
             // logged only after that teardown.
-            await CancelSocketAsync().ConfigureAwait(false);
+            await CloseAndDisposeAsync().ConfigureAwait(false);
             LogManager.Logging(AppNotification.UserConnectionByTypeUserStreamConnectionFailed, [SymbolType, Owner.Type, null]);
         }
         while (requestCountByExchange > 0);
@@ -197,7 +197,7 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
 
     private async Task SyncServerTimeAsync()
     {
-        using var restService = new BinanceRestService(
+        using var _binanceRestService = new BinanceRestService(
             HttpUtility.Create(Handler, Exchange.Proxy),
             Encoding.ASCII.GetString(Encoding.ASCII.GetBytes(Owner.Settings.Credential.APIKey)),
             SymbolType.Spot,
@@ -208,7 +208,7 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
         // It seeds SyncDateTime, which every later signed call on this connection uses.
         using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(120)))
         {
-            var serverTime = await restService.SendPublicAsync<BinanceServerTime>("/api/v3/time",
+            var serverTime = await _binanceRestService.SendPublicAsync<BinanceServerTime>("/api/v3/time",
                 HttpMethod.Get, cts.Token).ConfigureAwait(false);
             SyncDateTime = new SyncDateTime(serverTime.ServerTime, DateTime.UtcNow, 15000);
         }
@@ -224,7 +224,7 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
             {
                 using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(120)))
                 {
-                    _ = await restService.SendSignedAsync<BinanceSpotAccountStatus>("/sapi/v1/account/status",
+                    _ = await _binanceRestService.SendSignedAsync<BinanceSpotAccountStatus>("/sapi/v1/account/status",
                         HttpMethod.Get, SyncDateTime, 45000, cts.Token).ConfigureAwait(false);
                 }
 
@@ -244,7 +244,7 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
 
     private async Task<BinanceSpotAccount?> GetRestAccountInformationAsync(CancellationTokenSource? cancellationTokenSource)
     {
-        if (RestClient is null || RestClient.IsDisposed)
+        if (_binanceRestService is null || _binanceRestService.IsDisposed)
         {
             return null;
         }
@@ -258,7 +258,7 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
                 : CancellationTokenSource.CreateLinkedTokenSource(cancellationTokenSource.Token);
             cts.CancelAfter(TimeSpan.FromSeconds(120));
 
-            return await RestClient.SendSignedAsync<BinanceSpotAccount>("/api/v3/account",
+            return await _binanceRestService.SendSignedAsync<BinanceSpotAccount>("/api/v3/account",
                 HttpMethod.Get, SyncDateTime, 45000, cts.Token).ConfigureAwait(false);
         }
         catch (DefaultRestException restException)

@@ -32,13 +32,13 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
     public async Task<BinanceSpotOrder[]?> LoadOpenOrdersAsync(CancellationTokenSource? cancellationTokenSource) {
         // The "!= false" test also catches a null client, so a missing or disposed REST client
         // returns null without sending a request.
-        if (WebRestApi?.IsDisposed != false) return null;
+        if (_binanceRestService?.IsDisposed != false) return null;
         try {
             // With no caller token a fresh source is used; otherwise the linked source cancels
             // when either the caller cancels or the 120-second limit below expires.
             using var localCts = cancellationTokenSource == null ? new CancellationTokenSource() : CancellationTokenSource.CreateLinkedTokenSource(cancellationTokenSource.Token);
             localCts.CancelAfter(TimeSpan.FromSeconds(120));
-            return await WebRestApi.SendSignedAsync<BinanceSpotOrder[]>("/api/v3/openOrders", HttpMethod.Get, SyncDateTime, cancellationToken: localCts.Token).ConfigureAwait(false);
+            return await _binanceRestService.SendSignedAsync<BinanceSpotOrder[]>("/api/v3/openOrders", HttpMethod.Get, SyncDateTime, cancellationToken: localCts.Token).ConfigureAwait(false);
         }
         catch (DefaultRestException e) { e.ProcessException(ExchangeType, SymbolType, this); }
         catch (Exception e) { ProgramCore.LogManager.Logging(AppNotification.ExchangeLoadOpenOrdersFailed, [Owner.Type, SymbolType, Owner.Settings.Title], e); }
@@ -59,11 +59,11 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
     /// callers must treat Unknown as "not loaded" rather than as no rights.
     /// </summary>
     public async Task<TradingPermissionType> LoadAccountPermissionsAsync(CancellationTokenSource? cancellationTokenSource) {
-        if (WebRestApi?.IsDisposed != false) return TradingPermissionType.Unknown;
+        if (_binanceRestService?.IsDisposed != false) return TradingPermissionType.Unknown;
         try {
             using var localCts = cancellationTokenSource == null ? new CancellationTokenSource() : CancellationTokenSource.CreateLinkedTokenSource(cancellationTokenSource.Token);
             localCts.CancelAfter(TimeSpan.FromSeconds(120));
-            var restSource = await WebRestApi.SendSignedAsync<BinanceAPIKeyPermissions>("/sapi/v1/account/apiRestrictions", HttpMethod.Get, SyncDateTime, cancellationToken: localCts.Token).ConfigureAwait(false);
+            var restSource = await _binanceRestService.SendSignedAsync<BinanceAPIKeyPermissions>("/sapi/v1/account/apiRestrictions", HttpMethod.Get, SyncDateTime, cancellationToken: localCts.Token).ConfigureAwait(false);
             // Spot and futures flags from the key restrictions are folded into a single permission
             // value.
             return TradingPermissionExtension.GetPermissions(restSource.EnableSpotAndMarginTrading, restSource.EnableFutures);
@@ -84,12 +84,12 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
     public async Task<BinanceSpotUserTrade[]?> LoadMyTradesAsync(Symbol symbol) {
         // Same null-or-disposed guard as the other loaders; a null result here makes the trade
         // update below do nothing.
-        if (WebRestApi?.IsDisposed != false) return null;
+        if (_binanceRestService?.IsDisposed != false) return null;
         try {
             var query = new Dictionary<string, object>(StringComparer.Ordinal) { { "symbol", symbol.Name } };
             // This call takes no caller token, so only the 120-second timeout can cancel it.
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(120));
-            return await WebRestApi.SendSignedAsync<BinanceSpotUserTrade[]>("/api/v3/myTrades", HttpMethod.Get, SyncDateTime, query: query, cancellationToken: cts.Token).ConfigureAwait(false);
+            return await _binanceRestService.SendSignedAsync<BinanceSpotUserTrade[]>("/api/v3/myTrades", HttpMethod.Get, SyncDateTime, query: query, cancellationToken: cts.Token).ConfigureAwait(false);
         }
         catch (DefaultRestException e) { e.ProcessException(ExchangeType, SymbolType, this); }
         catch (Exception e) { ProgramCore.LogManager.Logging(AppNotification.ExchangeLoadTradesFailed, [symbol.Name, Owner.Type, SymbolType, Owner.Settings.Title], e); }

@@ -30,7 +30,7 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
 {
    private async Task ModifyOrder(Order modifiedOrder, List<Order> originalOrders, string? senderID, Guid chainID)
    {
-      if (restService?.IsDisposed ?? true)
+      if (_binanceRestService?.IsDisposed ?? true)
       {
          ProgramCore.LogManager.Logging(
             AppNotification.RestServiceDisposed, $"Binance.{SymbolType}.ModifyOrder", null);
@@ -68,7 +68,7 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
          // ID is cancelOrigClientOrderId, then places createOrder. STOP_ON_FAILURE means a failed
          // cancel skips the new order, so a success for both or a cancel failure is the only
          // outcome that leaves one live order.
-         BinanceSpotReplaceOrderResult? response = await restService
+         BinanceSpotReplaceOrderResult? response = await _binanceRestService
                                                          .SendSignedAsync<BinanceSpotReplaceOrderResult>(
                                                             "/api/v3/order/cancelReplace", HttpMethod.Post, SyncDateTime,
                                                             45000, tokenSource.Token,
@@ -198,7 +198,7 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
    }
    public async Task PlaceNewOrderAsync(Order order, string? senderID = null)
    {
-      if (restService?.IsDisposed ?? true)
+      if (_binanceRestService?.IsDisposed ?? true)
       {
          ProgramCore.LogManager.Logging(
             AppNotification.RestServiceDisposed, "Binance.Spot.PlaceNewOrder", null);
@@ -214,7 +214,7 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
          stopwatch = Stopwatch.StartNew();
          using var tokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(15));
 
-         BinanceOrder response = await restService
+         BinanceOrder response = await _binanceRestService
                                        .SendSignedAsync<BinanceOrder>(
                                           "/api/v3/order", HttpMethod.Post, SyncDateTime,
                                           45000, tokenSource.Token,
@@ -250,14 +250,14 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
    }
    public async Task<long?> PingRESTServerAsync(bool isLoggable = true)
    {
-      if (restService?.IsDisposed ?? true)
+      if (_binanceRestService?.IsDisposed ?? true)
          return null;
 
       try
       {
          using CancellationTokenSource tokenSource = new(TimeSpan.FromSeconds(15));
          var stopwatch = Stopwatch.StartNew();
-         await restService.SendPublicAsync<object>(
+         await _binanceRestService.SendPublicAsync<object>(
             "/api/v3/ping", HttpMethod.Get,
             tokenSource.Token
          ).ConfigureAwait(false);
@@ -309,7 +309,7 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
    /// </summary>
    private async void ResendSocketRequests(object? state)
    {
-      WebSocketState? webSocketState = socketState;
+      WebSocketState? webSocketState = _webSocketState;
       if (state is ExchangeWebSocket && webSocketState != null)
       {
          switch (Status)

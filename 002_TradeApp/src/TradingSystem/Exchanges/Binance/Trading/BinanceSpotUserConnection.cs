@@ -17,23 +17,17 @@ using TradeApp.Models.TradingSystem;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem;
 using Braroro.Enums;
+using Braroro.Utils;
+using System.Globalization;
+using TradeApp.Models.Notification;
+using TradeApp.Models.TradingSystem.Exchanges.Binance.REST;
+using TradeApp.Models.TradingSystem.Exchanges.Binance.REST.Spot;
 using Symbol = TradeApp.Models.TradingSystem.Symbol;
 
 namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
 {
     internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType, IRestProvider, IAsyncDisposable, ISecureConnection, IBusSender
     {
-        private static readonly List<string> IgnoredErrors =
-        [
-            Errors.Binance.ISLATEST,
-            Errors.Trading.ORDER_IS_ALREADY_CANCELLED,
-            Errors.Trading.UNKNOWN_ORDER_SENT,
-            Errors.Binance.SYSTEM_IS_BUSY,
-            Errors.Binance.RATE_LIMIT_EXCEEDS,
-            Errors.Binance.INTERVAL_ERROR,
-            Errors.Trading.INVALID_WORKING_HEIGHT
-        ];
-
         private readonly TimeSpan? _DEFAULT_EVENT_RESPONSE_TIMEOUT = TimeSpan.FromSeconds(20);
 
         private readonly string[] _urlPool =
@@ -164,21 +158,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
         /// <summary>
         /// Измеряет задержку до сервера.
         /// </summary>
-        public async Task<long?> PingAsync(bool isLoggable)
-        {
-            try
-            {
-                var time = Stopwatch.GetTimestamp();
-                // Latency is measured in Stopwatch ticks around the ping request. A failed ping or
-                // any exception gives null, never a throw.
-                return await _binanceRestService.HttpGetPingAsync(isLoggable)
-                    ? Stopwatch.GetElapsedTime(time).Ticks : null;
-            }
-            catch (Exception)
-            {
-                return null;
-            }
-        }
+        public Task<long?> PingAsync(bool isLoggable) => PingRESTServerAsync(isLoggable);
 
 
         public string BaseURL => "https://api.binance.com";
@@ -263,95 +243,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
             Handler = handler;
         }
 
-        public async Task<bool> InitializeSocketAsync(CancellationTokenSource cancellationTokenSource = null)
-        {
-            // The counter counts passes, not failures. Waiting out an active listen key or a null
-            // socket uses one, and a failed reconnect uses one too.
-            for (var attemptCount = 0; attemptCount < 30; attemptCount++)
-            {
-                try
-                {
-                    var lifecycle = BinanceLifecycle.CurrentExchangeTokenManager;
-                    _streamUrlIndex = lifecycle?.AttemptsToConnectUserStream ?? -1;
-
-                    InitializeSocketHandlers(out var initHandler, out var requestUpdateAccountHandler);
-
-                    //Если уже есть подключение пользовательского сокета, ждем продолжительности жизни листенкей.
-                    var listenKeyManger = lifecycle?.ListenKeyManager;
-
-                    var listenKey = listenKeyManger?.ListenKey;
-                    var cref = listenKeyManger?.LifecycleCancellationTokenSource;
-                    // When a listen key and its lifetime source already exist, this waits for the
-                    // provided lifetime and tries again. If that source is cancelled, Task.Delay
-                    // throws and the catch ends the loop.
-                    if (listenKey is not null && cref is not null)
-                    {
-                        await Task.Delay(listenKeyManger.ProvidedMilliseconds, cref.Token);
-                        continue;
-                    }
-
-                    #region Инициализация сокета
-                    _userWebSocket = new ExchangeWebSocket(
-                        Owner.Exchange.MarketDataProvider[Owner.Exchange.Type, SymbolType.Spot],
-                        ProgramCore.BusService, this, SendRequestEventHandler, CloseConnectionEventHandler,
-                        CurrentExchangeTokenManager.ExchangeToken.Httproxy,
-                        cancellationTokenSource, Handler
-                    );
-                    if (_userWebSocket is null) continue;
-            
-                    // A failed connect, a failed init handler or a failed account status request
-                    // stops further attempts instead of retrying.
-                    if (!await _binanceRestService.WebSocketConnectAsync(_userWebSocket)) break;
-                    
-                    _userWebSocket.OnClientMessageData += MessageHandler;
-                    #endregion
-
-                    if (!await initHandler) break;
-
-                    #region задача "не зависло ли у нас соединение"
-                    // The watchdog runs detached. If the socket is not marked Connected after 10
-                    // seconds, it is flagged Drinking. It reads _userWebSocket at that later
-                    // moment, so it may touch a socket created by a later pass.
-                    new Task(async () =>
-                    {
-                        await Task.Delay(10000);
-                        if (_webSocketState != WebSocketState.Connected)
-                        {
-                            Log.Warning("Status of User WS was set to Drinking while connecting.");
-                            _userWebSocket.Status = ConnectionStatus.Drinking;
-                        }
-                    }).Start();
-                    #endregion
-
-                    if (!await RequestAccountStatus()) break;
-            
-                    if (await requestUpdateAccountHandler)
-                    {
-                        //Тут ждем момента, когда будет все собрано
-                        await UpdateAccountStatusAsync();
-                    }
-    
-                    // A connection that is still not confirmed is reconnected once. If that fails,
-                    // the outer loop starts over with a new socket.
-                    if (_webSocketState is not WebSocketState.Connected)
-                    {
-                        //Если не дождались подключения, переконнект
-                        if (!await _userWebSocket.ReconnectAsync(true)) continue;
-                    }
-                    else _isFirstConnection = false;
-            
-                    return true;
-                }
-                catch (Exception e)
-                {
-                    LogRecords.AddError(e);
-                    Console.WriteLine(e.StackTrace);
-                    break;
-                }
-            }
-            
-            return false;
-        }
+        public Task<bool> InitializeSocketAsync(CancellationTokenSource cancellationTokenSource = null) => WebSocketAsync(cancellationTokenSource);
 
         public bool IsSupportOrder(Order order) => true;
 
@@ -361,9 +253,37 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
         public async Task CancelOrderAsync(Order order, string senderID)
         {
             // Orders already in a final state are skipped, so they never reach the cancel request.
-            if (order is null || order.BaseInformation.State is OrderState.Expired or OrderState.Filled or OrderState.Cancelled or OrderState.PartiallyCancelled) return;
+            if (order is null || order.Status is OrderStatus.Filled or OrderStatus.Cancelled) return;
 
-            await CancelOrdersAsync([order], senderID);
+            if (_binanceRestService?.IsDisposed ?? true)
+            {
+                ProgramCore.LogManager.Logging(AppNotification.RestServiceDisposed, "Binance.Spot.CancelOrder");
+                return;
+            }
+
+            var query = new Dictionary<string, object>(StringComparer.Ordinal)
+            {
+                ["symbol"] = order.Symbol.Name,
+                ["origClientOrderId"] = order.ClientID
+            };
+
+            try
+            {
+                using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+                var response = await _binanceRestService.SendSignedAsync<BinanceOrder>("/api/v3/order", HttpMethod.Delete, SyncDateTime,
+                    BinanceRestService.DefaultRecvWindow, cts.Token, query).ConfigureAwait(false);
+                OnOrderCancelled?.Invoke(this, new OrderCancelledEventArgs(response.OrderID.ToString(CultureInfo.InvariantCulture), response.ClientOrderID));
+            }
+            catch (DefaultRestException exception)
+            {
+                OnOrderCancelledError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+                exception.ProcessException(ExchangeType, SymbolType, this, senderID, order.Symbol, order, query);
+            }
+            catch (Exception exception)
+            {
+                OnOrderCancelledError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+                ProgramCore.LogManager.Logging(AppNotification.ExchangeCancelOrderFailed, new object[] { order, Owner.Type, SymbolType, Owner.Settings.Title }, exception);
+            }
         }
 
         /// <summary>
@@ -371,124 +291,46 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
         /// </summary>
         public async Task CancelOrdersAsync(List<Order> orders, string senderID)
         {
-            for (var count = 0; count < 30; count++)
-            {
-                // Only the first order's symbol and id go into the request. The whole list is
-                // locked as Cancelling anyway. Each failed send simply retries with no delay.
-                if (_userWebSocket is null || !_userWebSocket.TrySendMessage(
-                        JsonConvert.SerializeObject(new BinanceWebsocketAPIRequest()
-                        {
-                            id = GuidUtility.GenerateOrderID().ToString(),
-                            method = "orderCancel",
-                            @params = new Dictionary<string, string>()
-                            {
-                                { "symbol", orders.First().Contract.ExchangeName },
-                                { "origClientOrderId", orders.First().GetCommonOrderID() },
-                                { "apiKey", _binanceSignatureService.ApiKey },
-                                { "timestamp", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString() },
-                            }
-                        }),
-                        out var messageData)) continue;
-
-                await Owner.Account.LockOrdersAsync(orders, OrderState.Cancelling, true);
-
-                var idInfo = (CommonOrderIdInfo)messageData.CoreData;
-                _ = Owner.Account.SenderOrdersQueue.UpdateOrInsertAsync(idInfo, [(ulong)idInfo.CommonOrderID.GetHashCode()], senderID);
-
-                return;
-            }
-
-            //Если ордер уже закрыт или биржа не ответила, пусть ТС разбирается и сбрасывает
-            OnOrdersCancelled?.Invoke(this, new OrdersCancelledEventArgs
-            {
-                Orders = orders,
-                SenderID = senderID
-            });
+            // The spot API cancels one order a request, so each order goes out on its own.
+            foreach (var order in orders)
+                await CancelOrderAsync(order, senderID).ConfigureAwait(false);
         }
 
-        public async  Task<bool> CancelAllOrdersAsync(Symbol symbol, string senderID)
+        public async Task<bool> CancelAllOrdersAsync(Symbol symbol, string senderID)
         {
-            for (var count = 0; count < 30; count++)
+            if (_binanceRestService?.IsDisposed ?? true)
             {
-                try
-                {
-                    var requestParameters = new Dictionary<string, string>
-                    {
-                        { "symbol", symbol.ExchangeName },
-                    };
-
-                    var idInfo = new DefaultOrderIdInfo();
-                    var hashIds = DefaultTradingOperationScope.GenerateScope(Owner.Account, idInfo, 3000, senderID);
-                    _ = Owner.Account.SenderOrdersQueue.UpdateOrInsertAsync(idInfo, [(ulong)idInfo.GetHashCode()], senderID);
-
-                    if (!await RequestCancelAllOrdersAsync(requestParameters)) continue;
-
-                    // This waits 10 seconds for socket replies and then cancels the scope. It then
-                    // waits on the semaphore until the response handler releases it.
-                    await Task.Delay(10000);
-                    Owner.Account.SenderOrdersQueue.Cancel(hashIds);
-                    await idInfo.Semaphore.WaitAsync();
-
-                    var newTask =() => OnOrdersCancelled?.Invoke(this,
-                        new OrdersCancelledEventArgs { SenderID = senderID, Orders = [] });
-
-                    // Listeners are notified when no reply came at all, or when the reply reports
-                    // success. A reply reporting failure is not notified.
-                    if (idInfo.IsResponseDataReceived)
-                    {
-                        if (idInfo.IsCancelAllSuccessful) newTask();
-                    }
-                    else newTask();
-
-                    return true;
-                }
-                catch (Exception e)
-                {
-                    LogRecords.AddError(e);
-                    Console.WriteLine(e.StackTrace);
-                }
+                ProgramCore.LogManager.Logging(AppNotification.RestServiceDisposed, "Binance.Spot.CancelAllOrders");
+                return false;
             }
-            
+
+            var query = new Dictionary<string, object>(StringComparer.Ordinal) { ["symbol"] = symbol.Name };
+            try
+            {
+                using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+                var cancelled = await _binanceRestService.SendSignedAsync<BinanceOrder[]>("/api/v3/openOrders", HttpMethod.Delete, SyncDateTime,
+                    BinanceRestService.DefaultRecvWindow, cts.Token, query).ConfigureAwait(false);
+                OnOrdersCancelled?.Invoke(this, new OrdersCancelledEventArgs(symbol,
+                    cancelled.Select(o => new OrderCancelledEventArgs(o.OrderID.ToString(CultureInfo.InvariantCulture), o.ClientOrderID))));
+                return true;
+            }
+            catch (DefaultRestException exception)
+            {
+                exception.ProcessException(ExchangeType, SymbolType, this, senderID, symbol, null, query);
+            }
+            catch (Exception exception)
+            {
+                ProgramCore.LogManager.Logging(AppNotification.ExchangeCancelOrderFailed, new object[] { symbol.Name, Owner.Type, SymbolType, Owner.Settings.Title }, exception);
+            }
+
             return false;
         }
 
         /// <summary>
         /// Перезапускает ордера в том случае, если они уже неактуальны.
         /// </summary>
-        public async Task ModifyOrdersAsync(List<Order> modifiedOrders,
-            List<Order> originalOrders, string senderID, Guid chainID)
-        {
-            for (var count = 0; count < 30; count++)
-            {
-                try
-                {
-                    // All originals are cancelled before any replacement is placed, so old and new
-                    // orders are never both open. First throws when no original matches, which
-                    // triggers a retry.
-                    foreach (var mo in modifiedOrders)
-                    {
-                        await CancelOrderAsync(originalOrders.First(o => Equals(mo, o)), senderID);
-                    }
-
-                    foreach (var mo in modifiedOrders)
-                    {
-                        await PlaceNewOrderAsync(mo, senderID);
-                    }
-                    return;
-                }
-                catch (Exception e)
-                {
-                    LogRecords.AddError(e);
-                    Console.WriteLine(e.StackTrace);
-                }
-            }
-
-            // This is reached only after 30 failed passes. The orders are then placed as new
-            // without cancelling the originals.
-            Log.Warning("Binance sent null orders during modifying so the application is placing orders as new!!!");
-            foreach (var mo in modifiedOrders)
-                await PlaceNewOrderAsync(mo, senderID);
-        }
+        public Task ModifyOrdersAsync(List<Order> modifiedOrders,
+            List<Order> originalOrders, string senderID, Guid chainID) => ModifyOrders(modifiedOrders, originalOrders, senderID, chainID);
 
         public Task<bool> SetLeverageAsync(Symbol symbol, object leverage, CancellationTokenSource cancellationTokenSource = null)
         {
@@ -523,53 +365,27 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
         {
             // This uses a separate REST service built from the given credential, so checking it
             // never touches this connection's own session.
-            var restService = new BinanceRestService(credential);
+            using var restService = new BinanceRestService(HttpUtility.Create(Handler, Exchange.Proxy), credential.APIKey, SymbolType.Spot,
+                new BinanceSignatureService(credential.APISecret), Exchange.Proxy != null || Handler != null);
             try
             {
-                if (await restService.HttpGetAccountInformationAsync(DefaultBinanceSettings.LoggingHTTPMessages) is null)
-                    return new(false, Errors.Message.UNAVAILABLE_CREDENTIALS);
-                return new(true);
+                var serverTime = await restService.SendPublicAsync<BinanceServerTime>("/api/v3/time", HttpMethod.Get, cancellationToken.Token).ConfigureAwait(false);
+                await restService.SendSignedAsync<BinanceSpotAccount>("/api/v3/account", HttpMethod.Get, new SyncDateTime(serverTime.ServerTime, DateTime.UtcNow, 0),
+                    BinanceRestService.DefaultRecvWindow, cancellationToken.Token).ConfigureAwait(false);
+                return new CredentialValidationResult(ExchangeCredentialValidationStatus.Valid);
+            }
+            catch (DefaultRestException e)
+            {
+                return ProcessRestConnectionException(e);
             }
             catch (Exception e)
             {
-                LogRecords.AddError(e);
-                Console.WriteLine(e.StackTrace);
-                return new(false, Errors.Message.UNAVAILABLE_CREDENTIALS);
+                ProgramCore.LogManager.Logging(AppNotification.AppAuthNoResponse, e);
+                return new CredentialValidationResult(ExchangeCredentialValidationStatus.NoResponseReceived, AppNotification.AppAuthNoResponse);
             }
         }
 
-        public async Task LoadTradesAsync(Symbol symbol)
-        {
-            try
-            {
-                // Only the last 1000 trades are requested. A null response skips mapping without
-                // logging anything.
-                if (await _binanceRestService.HttpGetTradeListAsync(new Dictionary<string, string>()
-                {
-                    { "symbol", symbol.ExchangeName },
-                    { "limit", "1000" },
-                }, DefaultBinanceSettings.LoggingHTTPMessages) is var tradeResponse && tradeResponse is null) return; 
-                
-                var preloadKey = new ComponentKey
-                {
-                    ExchangeName = null,
-                    ExchangeType = ExchangeType.Binance,
-                    SymbolType = symbol.InnerData.Type,
-                    SymbolName = symbol.Parameters.Service[SymbolParameterNames.Symbol]
-                };
-
-                var separator = ExchangeCollectionSeparator.Create(preloadKey, Owner);
-                var tradeIndicatorData =
-                    HttpResponseMapperBinance.MapBinanceTradeIndicatorData(separator, tradeResponse);
-
-                Exchange.AddPreloadingIndicatorData(tradeIndicatorData);
-            }
-            catch (Exception e)
-            {
-                LogRecords.AddError(e);
-                Console.WriteLine(e.StackTrace);
-            }
-        }
+        public Task LoadTradesAsync(Symbol symbol) => LoadTradesFromRestApiAsync(symbol);
 
         public string GenerateClientOrderID()
         {

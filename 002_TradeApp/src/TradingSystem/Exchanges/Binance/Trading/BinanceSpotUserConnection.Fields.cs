@@ -1,0 +1,59 @@
+using System.Threading;
+using TradeApp.Core;
+using TradeApp.Core.Net;
+using TradeApp.Models.Notification;
+using Braroro.Enums;
+
+namespace TradeApp.TradingSystem.Exchanges.Binance.Trading;
+
+/// <summary>
+/// State the pieces of this class share under other names: each name used by a piece points at
+/// the one field that holds that role.
+/// </summary>
+internal partial class BinanceSpotUserConnection
+{
+    private readonly Lock monitoringLock = new();
+    private CancellationTokenSource? monitoringCancellationTokenSource;
+    private bool isDisposed;
+
+    /// <summary>
+    /// Id of the user-data subscription the exchange confirmed; -1 while none is confirmed.
+    /// </summary>
+    private int xqYlYGaUQAl = -1;
+
+    private BinanceRestService eO9lYmo3DfL { get => _binanceRestService; set => _binanceRestService = value; }
+    private BinanceSignatureService EP5lYkX9rwU { get => _binanceSignatureService; set => _binanceSignatureService = value; }
+    private ExchangeWebSocket XF8lYCCpNyZ { get => _userWebSocket; set => _userWebSocket = value; }
+    private WebSocketState TtvlYw9ydcy { get => _webSocketState; set => _webSocketState = value; }
+    private bool F7ylYUq6M1D { get => _needUpdate; set => _needUpdate = value; }
+    private bool IXZlYjBtaR4 => _isUpdatingAssetsDuringStartup;
+
+    /// <summary>
+    /// Marks the connection Connected once every connect step has passed.
+    /// </summary>
+    private void OnConnected()
+    {
+        LastConnectionIssue = null;
+        Status = ConnectionStatus.Connected;
+        ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeConnected, [SymbolType, Owner.Settings.Title, Owner.Type]);
+    }
+
+    /// <summary>
+    /// Reads the account; a readable account is a usable one, and its trade flag becomes
+    /// <see cref="AccountCanTrade"/>.
+    /// </summary>
+    private async Task<bool> CheckAccountStatusAsync(CancellationTokenSource? cancellationTokenSource)
+    {
+        var account = await GetRestAccountInformationAsync(cancellationTokenSource).ConfigureAwait(false);
+        if (account is null)
+            return false;
+
+        AccountCanTrade = account.CanTrade;
+        return true;
+    }
+
+    /// <summary>
+    /// After a reconnect the account is read again, since events may have been missed meanwhile.
+    /// </summary>
+    private Task StatusChangedAsync() => InitializeAccountAsync(null);
+}
