@@ -959,6 +959,9 @@ public enum AppNotification
     [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.Network, "{providerName} market data provider not connected: {message}")]
     MarketDataNotConnected,
 
+    [AppNotificationInfo(AppNotificationType.Error, AppNotificationGroupType.Network, "Failed to load the start data of {Exchange}{separator}")]
+    ExchangeLoadStartFailed,
+
     [AppNotificationInfo(AppNotificationType.Info, AppNotificationGroupType.Network, "Binance websocket message: {message}")]
     BinanceWebsocketMessage,
 

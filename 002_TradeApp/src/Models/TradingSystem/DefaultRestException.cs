@@ -37,6 +37,11 @@ internal class DefaultRestException : Exception
 
     public int StatusCode { get; set; }
 
+    /// <summary>
+    /// When the failure was raised (UTC); close rate-limit failures are counted by it.
+    /// </summary>
+    public DateTime ExceptionDateTime { get; } = DateTime.UtcNow;
+
     public Dictionary<string, IEnumerable<string>> Headers { get; set; }
 
     public IExchangeException? ApiException { get; set; }

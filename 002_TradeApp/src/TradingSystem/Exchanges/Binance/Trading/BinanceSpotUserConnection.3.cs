@@ -61,7 +61,7 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
                 // only once the retry count has reached eight.
                 if (ex.ApiException != null && (ex.ApiException.Code == -1021 || count >= 8))
                 {
-                    SyncDateTime = await Exchange.GetSyncDateTimeAsync();
+                    SyncDateTime = await GetServerTimeAsync().ConfigureAwait(false);
                 }
 
                 // Rate-limit errors are recognised either by code -1003 or by the message text,
@@ -83,12 +83,12 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
 
                 // Any other REST error is handled here and the method returns default, so callers
                 // must accept a null or default result.
-                ex.ProcessException(Exchange.Type, SymbolType, Exchange);
+                ex.ProcessException(Exchange.Type, SymbolType, this);
                 return default;
             }
             catch (Exception ex)
             {
-                LogManager.Logging(AppNotification.ExchangeLoadStartFailed, ex, Exchange.Type, '\n'); // '\n' для разделения на две строки
+                ProgramCore.LogManager.Logging(AppNotification.ExchangeLoadStartFailed, new object[] { Exchange.Type, '\n' }, ex); // '\n' для разделения на две строки
                 return default;
             }
         }

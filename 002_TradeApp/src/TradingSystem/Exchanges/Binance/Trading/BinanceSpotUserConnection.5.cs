@@ -15,6 +15,7 @@ using TradeApp.Models;
 using TradeApp.Models.Exceptions;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
+using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.REST;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.REST.Spot;
 using TradeApp.TradingSystem.Exchanges.Binance;
@@ -26,7 +27,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading;
 internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType, IRestProvider, IAsyncDisposable, ISecureConnection, IBusSender
 {
     private async Task<BinanceInitializationResult> InitializeAsync(
-        CancellationTokenSource cancellationTokenSource)
+        CancellationTokenSource? cancellationTokenSource)
     {
         // This value is reported only after a pass completes. It stays false if the last pass was
         // aborted by a restart.
@@ -36,33 +37,33 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
         {
             _isUpdatingAssetsDuringStartup = true;
 
-            // The whole load repeats while IsUsedListenKey is set during a pass. The flag is
+            // The whole load repeats while _needUpdate is set during a pass. The flag is
             // cleared and the account is emptied first, so each pass rebuilds the state from
             // scratch instead of adding to stale data.
             do
             {
-                IsUsedListenKey = false;
+                _needUpdate = false;
                 Owner.Account.ClearAccount(SymbolType);
                 // A RestartInitializeException only ends the current pass. Whether another pass
-                // runs depends on IsUsedListenKey, so an exception that leaves the flag false ends
+                // runs depends on _needUpdate, so an exception that leaves the flag false ends
                 // initialization as a success with trading disallowed.
                 try
                 {
-                    var accountInformation = await TaskRun<BinanceSpotAccount>(GetAccountInformationAsync,
+                    var accountInformation = await LoadFromCacheAndApiAsync<BinanceSpotAccount?>(GetRestAccountInformationAsync,
                             cancellationTokenSource).ConfigureAwait(false);
 
-                    var openOrders = await TaskRun<BinanceSpotOrder[]>(GetOpenOrdersAsync,
+                    var openOrders = await LoadFromCacheAndApiAsync<BinanceSpotOrder[]?>(LoadOpenOrdersAsync,
                         cancellationTokenSource).ConfigureAwait(false);
 
-                    DefaultInitializationMarkets(accountInformation, openOrders);
-                    allowTrading = accountInformation.CanTrade;
+                    LoadAccount(accountInformation!, openOrders!);
+                    allowTrading = accountInformation!.CanTrade;
                 }
                 catch (RestartInitializeException)
                 {
                     // ignored
                 }
             }
-            while (IsUsedListenKey);
+            while (_needUpdate);
         }
         catch (InitializeException)
         {
@@ -106,12 +107,12 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
             _userWebSocket.OnMessageReceived += SocketUserStreamOnMessageReceived;
             _userWebSocket.OnStatusChanged += SocketStatusChanged;
             _userWebSocket.OnReconnected += OnSocketUserStreamSubscriptionError;
-            _userWebSocket.AttachSubscriptionArgs(StartUserDataStreamSubscriptionFlow,
-                PrivateStreamSubscriptionArgs());
+            _userWebSocket.AttachSubscriptionArgs(GetAuthSocketSubscriptionMessage,
+                GetAuthSocketSubscriptionArgs());
 
             // The keep-alive timer is created stopped, with infinite due time and period, and
             // receives the stream as its state.
-            _webSocketState = new WebSocketState(PrivateStreamTimeout) { ConfirmationTimer = new Timer(WebSocketKeepAlive, _userWebSocket, Timeout.Infinite, Timeout.Infinite) };
+            _webSocketState = new WebSocketState(PrivateStreamTimeout) { ConfirmationTimer = new Timer(ResendSocketRequests, _userWebSocket, Timeout.Infinite, Timeout.Infinite) };
 
             var connectResult = await _userWebSocket.ConnectAsync(cancellationTokenSource).ConfigureAwait(false);
             if (connectResult)
@@ -146,7 +147,7 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
         {
             // The key-ownership check runs only while the settings are unvalidated or ownership is
             // still undetermined. After that, only the exchange key check remains.
-            if (!Owner.Settings.IsValidated || Owner.Settings.IsKeyBelongsToAuthUser == TriStateCheckboxState.Indeterminate)
+            if (!Owner.Settings.IsValidated || Owner.Settings.IsKeyBelongsToAuthUser == KeyBelongsToAuthUserEnum.Unknown)
             {
                 var validationResult = await BaseRootUserConnection.ValidateBraroroKeyAsync(Owner, cancellationToken).ConfigureAwait(false);
                 // A non-null result means the ownership check did not pass. Non-Braroro owners get
@@ -197,7 +198,7 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
 
     private async Task SyncServerTimeAsync()
     {
-        using var _binanceRestService = new BinanceRestService(
+        using var restService = new BinanceRestService(
             HttpUtility.Create(Handler, Exchange.Proxy),
             Encoding.ASCII.GetString(Encoding.ASCII.GetBytes(Owner.Settings.Credential.APIKey)),
             SymbolType.Spot,
@@ -208,7 +209,7 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
         // It seeds SyncDateTime, which every later signed call on this connection uses.
         using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(120)))
         {
-            var serverTime = await _binanceRestService.SendPublicAsync<BinanceServerTime>("/api/v3/time",
+            var serverTime = await restService.SendPublicAsync<BinanceServerTime>("/api/v3/time",
                 HttpMethod.Get, cts.Token).ConfigureAwait(false);
             SyncDateTime = new SyncDateTime(serverTime.ServerTime, DateTime.UtcNow, 15000);
         }
@@ -224,7 +225,7 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
             {
                 using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(120)))
                 {
-                    _ = await _binanceRestService.SendSignedAsync<BinanceSpotAccountStatus>("/sapi/v1/account/status",
+                    _ = await restService.SendSignedAsync<BinanceSpotAccountStatus>("/sapi/v1/account/status",
                         HttpMethod.Get, SyncDateTime, 45000, cts.Token).ConfigureAwait(false);
                 }
 

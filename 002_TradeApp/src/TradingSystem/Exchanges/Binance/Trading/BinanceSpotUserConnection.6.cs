@@ -38,7 +38,7 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
             // when either the caller cancels or the 120-second limit below expires.
             using var localCts = cancellationTokenSource == null ? new CancellationTokenSource() : CancellationTokenSource.CreateLinkedTokenSource(cancellationTokenSource.Token);
             localCts.CancelAfter(TimeSpan.FromSeconds(120));
-            return await _binanceRestService.SendSignedAsync<BinanceSpotOrder[]>("/api/v3/openOrders", HttpMethod.Get, SyncDateTime, cancellationToken: localCts.Token).ConfigureAwait(false);
+            return await _binanceRestService.SendSignedAsync<BinanceSpotOrder[]>("/api/v3/openOrders", HttpMethod.Get, SyncDateTime, BinanceRestService.DefaultRecvWindow, localCts.Token).ConfigureAwait(false);
         }
         catch (DefaultRestException e) { e.ProcessException(ExchangeType, SymbolType, this); }
         catch (Exception e) { ProgramCore.LogManager.Logging(AppNotification.ExchangeLoadOpenOrdersFailed, [Owner.Type, SymbolType, Owner.Settings.Title], e); }
@@ -47,7 +47,7 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
         return null;
     }
     protected async Task<bool> LoadAccountAsync(CancellationTokenSource? cancellationTokenSource) {
-        var source = await LoadAccountFromRestAsync(cancellationTokenSource).ConfigureAwait(false);
+        var source = await GetRestAccountInformationAsync(cancellationTokenSource).ConfigureAwait(false);
         if (source == null) return false;
         // Trading is allowed only when the exchange account can trade and the owner's stored
         // permissions also cover this symbol type.
@@ -63,7 +63,7 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
         try {
             using var localCts = cancellationTokenSource == null ? new CancellationTokenSource() : CancellationTokenSource.CreateLinkedTokenSource(cancellationTokenSource.Token);
             localCts.CancelAfter(TimeSpan.FromSeconds(120));
-            var restSource = await _binanceRestService.SendSignedAsync<BinanceAPIKeyPermissions>("/sapi/v1/account/apiRestrictions", HttpMethod.Get, SyncDateTime, cancellationToken: localCts.Token).ConfigureAwait(false);
+            var restSource = await _binanceRestService.SendSignedAsync<BinanceAPIKeyPermissions>("/sapi/v1/account/apiRestrictions", HttpMethod.Get, SyncDateTime, BinanceRestService.DefaultRecvWindow, localCts.Token).ConfigureAwait(false);
             // Spot and futures flags from the key restrictions are folded into a single permission
             // value.
             return TradingPermissionExtension.GetPermissions(restSource.EnableSpotAndMarginTrading, restSource.EnableFutures);
@@ -78,7 +78,7 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
     /// </summary>
     private async Task<T> LoadFromCacheAndApiAsync<T>(Func<CancellationTokenSource?, Task<T>> loadFunc, CancellationTokenSource? cancellationTokenSource) {
         var item = await loadFunc(cancellationTokenSource).ConfigureAwait(false) ?? throw new InitializeException();
-        CheckIsConnected();
+        ThrowRestartInitializeExceptionIfReloaded();
         return item;
     }
     public async Task<BinanceSpotUserTrade[]?> LoadMyTradesAsync(Symbol symbol) {
@@ -89,7 +89,7 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
             var query = new Dictionary<string, object>(StringComparer.Ordinal) { { "symbol", symbol.Name } };
             // This call takes no caller token, so only the 120-second timeout can cancel it.
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(120));
-            return await _binanceRestService.SendSignedAsync<BinanceSpotUserTrade[]>("/api/v3/myTrades", HttpMethod.Get, SyncDateTime, query: query, cancellationToken: cts.Token).ConfigureAwait(false);
+            return await _binanceRestService.SendSignedAsync<BinanceSpotUserTrade[]>("/api/v3/myTrades", HttpMethod.Get, SyncDateTime, BinanceRestService.DefaultRecvWindow, cts.Token, query).ConfigureAwait(false);
         }
         catch (DefaultRestException e) { e.ProcessException(ExchangeType, SymbolType, this); }
         catch (Exception e) { ProgramCore.LogManager.Logging(AppNotification.ExchangeLoadTradesFailed, [symbol.Name, Owner.Type, SymbolType, Owner.Settings.Title], e); }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Avalonia.Media;
 using MessagePack;
 using System;
@@ -81,11 +82,11 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
 
          if (response != null && response.CancelResult == BinanceOrderOperationResult.SUCCESS)
          {
-            OrderModified?.Invoke(this, new OrderCancelledEventArgs(response.CancelResponse.OrderID,
+            OnOrderCancelled?.Invoke(this, new OrderCancelledEventArgs(response.CancelResponse.OrderID.ToString(CultureInfo.InvariantCulture),
                                                                     response.CancelResponse.ClientOrderID));
             if (response.NewOrderResult == BinanceOrderOperationResult.SUCCESS)
             {
-               OrderPlaced?.Invoke(this, new OrderPlacedEventArgs(response.NewOrderResponse.OrderID,
+               OnOrderPlaced?.Invoke(this, new OrderPlacedEventArgs(response.NewOrderResponse.OrderID.ToString(CultureInfo.InvariantCulture),
                                                                   response.NewOrderResponse.ClientOrderID));
             }
             else
@@ -93,7 +94,7 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
                // The cancel succeeded but the new order was rejected. Only createOrder is reported
                // as fully cancelled, and modifiedOrder has already been reported through
                // OrderModified.
-               OrderFullyCanceled?.Invoke(this, new OrderIdInfo(createOrder.ExchangeOrderID, createOrder.ClientID));
+               OnOrderPlacedError?.Invoke(this, new OrderIdInfo(createOrder.ExchangeOrderID, createOrder.ClientID));
                string msg = response.NewOrderResponse?.Message ?? string.Empty;
                new DefaultRestException(msg)
                {
@@ -109,7 +110,7 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
             // This branch runs on a null response or a failed cancel. With STOP_ON_FAILURE nothing
             // new was placed, and the exchange error code falls back to -1 when no cancel response
             // is present.
-            OrderCanceled?.Invoke(this, new OrderIdInfo(modifiedOrder.ExchangeOrderID, modifiedOrder.ClientID));
+            OnOrderCancelledError?.Invoke(this, new OrderIdInfo(modifiedOrder.ExchangeOrderID, modifiedOrder.ClientID));
             var msg = response?.CancelResponse?.Message ?? string.Empty;
             new DefaultRestException(msg)
             {
@@ -135,8 +136,8 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
          if (modifiedOrder.Position != null)
             modifiedOrder.Position.IsClosing = false;
          modifiedOrder.Ping = createOrder.Ping = (uint) (stopwatch?.ElapsedMilliseconds ?? 0);
-         OrderCanceled?.Invoke(this, new OrderIdInfo(modifiedOrder.ExchangeOrderID, modifiedOrder.ClientID));
-         OrderFullyCanceled?.Invoke(this, new OrderIdInfo(createOrder.ExchangeOrderID, createOrder.ClientID));
+         OnOrderCancelledError?.Invoke(this, new OrderIdInfo(modifiedOrder.ExchangeOrderID, modifiedOrder.ClientID));
+         OnOrderPlacedError?.Invoke(this, new OrderIdInfo(createOrder.ExchangeOrderID, createOrder.ClientID));
          ex.ProcessException(ExchangeType, SymbolType.Spot, this, senderID, modifiedOrder.Symbol, modifiedOrder,
                              query);
       }
@@ -146,8 +147,8 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
          modifiedOrder.Ping = createOrder.Ping = (uint) (stopwatch?.ElapsedMilliseconds ?? 0);
          if (modifiedOrder.Position != null)
             modifiedOrder.Position.IsClosing = false;
-         OrderCanceled?.Invoke(this, new OrderIdInfo(modifiedOrder.ExchangeOrderID, modifiedOrder.ClientID));
-         OrderFullyCanceled?.Invoke(this, new OrderIdInfo(createOrder.ExchangeOrderID, createOrder.ClientID));
+         OnOrderCancelledError?.Invoke(this, new OrderIdInfo(modifiedOrder.ExchangeOrderID, modifiedOrder.ClientID));
+         OnOrderPlacedError?.Invoke(this, new OrderIdInfo(createOrder.ExchangeOrderID, createOrder.ClientID));
          ProgramCore.LogManager.Logging(AppNotification.ExchangeModifyOrderFailed,
                                         [modifiedOrder, Owner.Type, SymbolType, Owner.Settings.Title], ex);
       }
@@ -165,7 +166,7 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
       // A market order cannot go through cancel-replace in this flow. Only the first market order
       // found is given a cancel-then-place with a fresh client ID; any other market orders go
       // through ModifyOrder.
-      Order? first = modifiedOrders.Find(o => o.Type == OrderType.MARKET);
+      Order? first = modifiedOrders.Find(o => o.Type == OrderType.Market);
       Order? createOrder = null;
       if (first != null)
       {
@@ -224,7 +225,7 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
          order.Ping = (uint) stopwatch.ElapsedMilliseconds;
          // A non-null response is assumed here. Any failure surfaces as an exception, and the
          // catch blocks below handle it.
-         OrderPlaced?.Invoke(this, new OrderPlacedEventArgs(response.OrderID, response.ClientOrderID));
+         OnOrderPlaced?.Invoke(this, new OrderPlacedEventArgs(response.OrderID.ToString(CultureInfo.InvariantCulture), response.ClientOrderID));
       }
       catch (DefaultRestException ex)
       {
@@ -234,7 +235,7 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
             order.Position.IsClosing = false;
          // A failed placement is reported as fully cancelled, so that waiters on this client ID
          // finish.
-         OrderFullyCanceled?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+         OnOrderPlacedError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
          ex.ProcessException(ExchangeType, SymbolType, this, senderID, order.Symbol, order, query);
       }
       catch (Exception ex)
@@ -243,7 +244,7 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
          order.Ping = (uint) (stopwatch?.ElapsedMilliseconds ?? 0);
          if (order.Position != null)
             order.Position.IsClosing = false;
-         OrderFullyCanceled?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+         OnOrderPlacedError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
          ProgramCore.LogManager.Logging(AppNotification.ExchangePlaceOrderFailed,
                                         [Exchange.Type, Owner.Settings.Title, order], ex);
       }
@@ -324,17 +325,17 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
                   if (webSocketState.ReconnectionCount <= 3)
                   {
                      int reconnectionCount = ++webSocketState.ReconnectionCount;
-                     if (await ReconnectSocketAsync(reconnectionCount).ConfigureAwait(false))
+                     if (await ReInitializeSocketAsync(reconnectionCount).ConfigureAwait(false))
                         ProgramCore.LogManager.Logging(AppNotification.SocketSubscriptionResend,
                                                        [ExchangeType, reconnectionCount], null);
-                     else FailedConnection(webSocketState);
+                     else HandleReconnectFailure(webSocketState);
                   }
                   else
                   {
                      // The async failure handling finishes before the state-specific handling
                      // runs.
-                     await FailedConnectionAsync().ConfigureAwait(false);
-                     FailedConnection(webSocketState);
+                     await CloseAndDisposeAsync().ConfigureAwait(false);
+                     HandleReconnectFailure(webSocketState);
                   }
                }
                break;

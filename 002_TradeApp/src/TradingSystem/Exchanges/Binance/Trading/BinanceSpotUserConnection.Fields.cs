@@ -17,6 +17,11 @@ internal partial class BinanceSpotUserConnection
     private bool isDisposed;
 
     /// <summary>
+    /// The channels the private stream must confirm before it counts as ready.
+    /// </summary>
+    private static readonly List<string> PrivateStreamTimeout = ["userDataStream"];
+
+    /// <summary>
     /// Id of the user-data subscription the exchange confirmed; -1 while none is confirmed.
     /// </summary>
     private int xqYlYGaUQAl = -1;
