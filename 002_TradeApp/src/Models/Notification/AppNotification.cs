@@ -1275,6 +1275,9 @@ public enum AppNotification
     [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.Exchange, "Connection to the exchange forbidden")]
     ExchangeConnectionForbidden,
 
+    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.Exchange, "The exchange did not accept the API key: {message}")]
+    ExchangeUnattendedConnectionATemtApiNotValid,
+
     /// <summary>
     /// This is an Error, while SubscriptionNotExist and SubscriptionUrlNotSet below are only Debug.
     /// </summary>

@@ -42,12 +42,12 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
         /// </summary>
         static internal Dictionary<string, object> GeneratePlaceOrderQuery(Order order)
         {
-            BinanceSpotOrderType orderType = order.Type.ConvertOrderTypeToSpot();
+            BinanceSpotOrderType orderType = BinanceEnumConverters.ConvertOrderTypeToSpot(order.Type);
 
             var query = new Dictionary<string, object>(StringComparer.Ordinal)
             {
                 ["symbol"] = order.Symbol.Name,
-                ["side"] = order.Side == OrderSide.BUY ? BinanceOrderSide.BUY : BinanceOrderSide.SELL,
+                ["side"] = order.Side == OrderSide.Buy ? BinanceOrderSide.BUY : BinanceOrderSide.SELL,
                 ["type"] = orderType,
                 ["newClientOrderId"] = order.ClientID
             };
@@ -174,7 +174,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                         // channel is absent while the socket still counts as authenticated, the
                         // subscription was silently dropped, so the id is cleared, the socket
                         // state reset and the resubscription path started.
-                        if (!subscriptionStatus.Subscriptions.Any(s => s.Channel == "userDataStream"))
+                        if (!subscriptionStatus.Subscriptions.Any(CheckSubscription))
                         {
                             // -1 marks "no confirmed subscription", so the next subscribe
                             // confirmation with any real id is accepted as new.
@@ -285,13 +285,11 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
         {
             try
             {
-                Dictionary<string, object> query = new(StringComparer.Ordinal)
-                {
-                    ["apiKey"] = Owner.Settings.Credential.APIKey,
-                    ["timestamp"] = SyncDateTime.GetTimestamp()
-                };
-
-                await eO9lYmo3DfL.ApiRequestSigned(Exchange.UserConnection.Settings.Credential, BinanceConsts.ApiPathSpot + "/v3/account/status", HttpMethod.Get, query);
+                // The signed request carries the key in its header and the timestamp in its
+                // query, so the key is checked as the exchange sees it.
+                using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+                await eO9lYmo3DfL.SendSignedAsync<BinanceSpotAccountStatus>("/sapi/v1/account/status", HttpMethod.Get, SyncDateTime,
+                    BinanceRestService.DefaultRecvWindow, cts.Token).ConfigureAwait(false);
             }
             catch (DefaultRestException exception)
             {
@@ -366,43 +364,6 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
         }
 
         #region DataUpdate
-
-        async private Task<BinanceSpotAccount> RequestAccountInfo(CancellationTokenSource? cancellationTokenSource = null)
-        {
-            Dictionary<string, object> query = new(StringComparer.Ordinal)
-            {
-                ["timestamp"] = SyncDateTime.GetTimestamp()
-            };
-
-            BinanceSpotAccount account = await eO9lYmo3DfL.ApiRequestSigned<BinanceSpotAccount>(BinanceConsts.AccountPath, HttpMethod.Get, query, cancellationTokenSource?.Token ?? CancellationToken.None);
-
-            return account;
-        }
-
-        async private Task<BinanceSpotOrder[]> RequestOrders(CancellationTokenSource? cancellationTokenSource = null)
-        {
-            Dictionary<string, object> query = new(StringComparer.Ordinal)
-            {
-                ["timestamp"] = SyncDateTime.GetTimestamp()
-            };
-
-            BinanceSpotOrder[] orders = await eO9lYmo3DfL.ApiRequestSigned<BinanceSpotOrder[]>(BinanceConsts.OrderPath, HttpMethod.Get, query, cancellationTokenSource?.Token ?? CancellationToken.None);
-
-            return orders;
-        }
-
-        async private Task<BinanceSpotUserTrade[]> RequestTrades(Symbol symbol)
-        {
-            Dictionary<string, object> query = new(StringComparer.Ordinal)
-            {
-                ["symbol"] = symbol.Name,
-                ["timestamp"] = SyncDateTime.GetTimestamp()
-            };
-
-            BinanceSpotUserTrade[] trades = await eO9lYmo3DfL.ApiRequestSigned<BinanceSpotUserTrade[]>(BinanceConsts.TradePath, HttpMethod.Get, query);
-
-            return trades;
-        }
 
         private void UpdateAccountInfo(BinanceSpotAccountMessage message)
         {
@@ -490,348 +451,6 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
             LastConnectionIssue = webSocket.LastConnectionIssue;
         }
 
-        /// <summary>
-        /// Applies one order change to the matching live orders in three passes: by account type of
-        /// the endpoints, then by client id, then by approximate equality. Each pass stops once an
-        /// order on the opposite endpoint's account type exists, treating it as a mirror that needs
-        /// no further change. All failures are logged, never thrown.
-        /// </summary>
-        async private Task ProcessOrderMutationAsync(Order modifiedOrder, List<Order> originalOrders, string? senderID, Guid chainID)
-        {
-            try
-            {
-                string traceID = Guid.NewGuid().ToString();
-
-                if (traceID == null || modifiedOrder == null)
-                {
-                    ProgramCore.LogManager.Logging(AppNotification.ExchangeNullParameterProvided, nameof(traceID) + "/" + nameof(modifiedOrder));
-
-                    var pairs = new Dictionary<string, string?>()
-                    {
-                        [traceID] = modifiedOrder?.ClientID
-                    };
-
-                    ProgramCore.LogManager.AddLog(AppNotification.OrderAttemptModifyFail, pairs, Exchange.UserConnection.Type);
-
-                    var notification = new ImmutableNotification(
-                        AppNotificationMapper.Map(AppNotification.OrderAttemptModifyFail),
-                        AppNotification.OrderAttemptModifyFail,
-                        new Dictionary<string, string?>()
-                        {
-                            [traceID] = modifiedOrder?.ClientID
-                        })
-                        .WithRelatedUserConnection(Owner.Type)
-                        .WithRelatedUserConnection(Owner.Settings.Credential.AccountType)
-                        .WithRelatedSymbol(modifiedOrder.Symbol);
-
-                    _ = ProgramCore.NotificationApiService.SendNotificationToActiveViewsAsync(notification);
-
-                    return;
-                }
-
-                (BinanceEndpoint isolatedEndpoint, BinanceEndpoint crossEndpoint, BinanceEndpoint oppositeEndpoint) = modifiedOrder.ConvertOrderToBinanceEndpoints();
-
-                Dictionary<string, object> modifyQuery = ApplyOrderMutaion(modifiedOrder, isolatedEndpoint);
-
-                ProgramCore.LogsManager.AddOrderChangeLog(
-                    traceID,
-                    senderID ?? "-",
-                    chainID,
-                    $"Orders:\n{string.Join(Environment.NewLine + "--------------------------" + Environment.NewLine, originalOrders.Select(order =>
-                    {
-                        var formatted = order.BuildStatusDictionary()
-                            .Select(pair => $"{pair.Key}: {pair.Value}");
-
-                        return string.Join(Environment.NewLine, formatted);
-                    }))}");
-
-                // The isolated account type is preferred; cross is tried only when no isolated
-                // order is present.
-                Order? matchingOrder = originalOrders.FirstOrDefault(o => o.Exchange.AccountType == isolatedEndpoint.AccountType);
-
-                matchingOrder ??= originalOrders.FirstOrDefault(o => o.Exchange.AccountType == crossEndpoint.AccountType);
-
-                if (matchingOrder != null)
-                {
-                    ProgramCore.LogsManager.AddOrderChangeLog(
-                        traceID,
-                        senderID ?? "-",
-                        chainID,
-                        $"Order selected for modification:\n{modifiedOrder.BuildChangedStatusDictionary(matchingOrder).ToLogString()}");
-
-                    try
-                    {
-                        // Orders on the cross account use the cross endpoint; every other account
-                        // type goes through the isolated endpoint.
-                        await SendModifyOrderRequestAsync(
-                            modifiedOrder,
-                            matchingOrder.Exchange.AccountType == CrossExchange.AccountType ? crossEndpoint : isolatedEndpoint,
-                            modifyQuery,
-                            modifiedOrder.Type,
-                            traceID,
-                            senderID,
-                            chainID);
-                    }
-                    catch (Exception exception)
-                    {
-                        ProgramCore.LogsManager.AddOrderChangeLog(
-                            traceID,
-                            senderID ?? "-",
-                            chainID,
-                            $"An exception occurred while processing order {matchingOrder.BuildStatusDictionary().ToSerializedString()}\n{exception.Message}\n\n{exception.StackTrace}");
-                    }
-
-                    if (originalOrders.Any(o => o.Exchange.AccountType == oppositeEndpoint.AccountType))
-                    {
-                        ProgramCore.LogsManager.AddOrderChangeLog(traceID, senderID ?? "-", chainID, "Mirror order exists. No further action taken.");
-                        return;
-                    }
-                }
-
-                if (matchingOrder == null)
-                {
-                    List<Order> clientIdMatch = originalOrders.Where(o => o.ClientID == modifiedOrder.ClientID).ToList();
-
-                    matchingOrder = clientIdMatch.FirstOrDefault();
-
-                    while (matchingOrder != null)
-                    {
-                        ProgramCore.LogsManager.AddOrderChangeLog(
-                            traceID,
-                            senderID ?? "-",
-                            chainID,
-                            $"Order selected for modification:\n{modifiedOrder.BuildChangedStatusDictionary(matchingOrder).ToLogString()}");
-
-                        try
-                        {
-                            await SendModifyOrderRequestAsync(
-                                modifiedOrder,
-                                matchingOrder.Exchange.AccountType == CrossExchange.AccountType ? crossEndpoint : isolatedEndpoint,
-                                modifyQuery,
-                                modifiedOrder.Type,
-                                traceID,
-                                senderID,
-                                chainID);
-                        }
-                        catch (Exception exception)
-                        {
-                            ProgramCore.LogsManager.AddOrderChangeLog(
-                                traceID,
-                                senderID ?? "-",
-                                chainID,
-                                $"An exception occurred while processing order {matchingOrder.BuildStatusDictionary().ToSerializedString()}\n{exception.Message}\n\n{exception.StackTrace}");
-                        }
-
-                        if (originalOrders.Any(o => o.Exchange.AccountType == oppositeEndpoint.AccountType))
-                        {
-                            ProgramCore.LogsManager.AddOrderChangeLog(traceID, senderID ?? "-", chainID, "Mirror order found. No further action taken.");
-                            break;
-                        }
-
-                        // Removes only the order just processed (same id and client id), so each
-                        // client id match is sent once and the loop ends when the list is empty.
-                        clientIdMatch = clientIdMatch.Where(o => (o.Id != matchingOrder.Id) || (o.ClientID != matchingOrder.ClientID)).ToList();
-
-                        matchingOrder = clientIdMatch.FirstOrDefault();
-                    }
-
-                    // Reached with a non-null order only after the loop broke on a mirror order,
-                    // so the approximate pass is skipped.
-                    if (matchingOrder != null)
-                    {
-                        ProgramCore.LogsManager.AddOrderChangeLog(traceID, senderID ?? "-", chainID, "Mirror order existance check complete. Stopping process.");
-                        return;
-                    }
-                }
-
-                List<Order> approximateOrders = originalOrders.FindAll(order => order.IsApproximatelyEqual(modifiedOrder));
-
-                // With no approximate matches the user is notified, and the foreach below does
-                // nothing.
-                if (approximateOrders.Count == 0)
-                {
-                    ProgramCore.LogManager.Logging(AppNotification.ExchangeTargetOrderModifyFail, modifiedOrder.ClientID);
-
-                    ProgramCore.LogsManager.AddOrderChangeLog(traceID, senderID ?? "-", chainID, $"No approximate orders found. Stopping process.");
-
-                    var pairs = new Dictionary<string, string?>()
-                    {
-                        [traceID] = modifiedOrder?.ClientID
-                    };
-
-                    ProgramCore.LogManager.AddLog(AppNotification.ExchangeTargetOrderModifyFail, pairs, Exchange.UserConnection.Type);
-
-                    var notification = new ImmutableNotification(
-                        AppNotificationMapper.Map(AppNotification.ExchangeTargetOrderModifyFail),
-                        AppNotification.ExchangeTargetOrderModifyFail,
-                        new Dictionary<string, string?>()
-                        {
-                            [traceID] = modifiedOrder?.ClientID
-                        })
-                        .WithRelatedUserConnection(Owner.Type)
-                        .WithRelatedUserConnection(Owner.Settings.Credential.AccountType)
-                        .WithRelatedSymbol(modifiedOrder.Symbol);
-
-                    _ = ProgramCore.NotificationApiService.SendNotificationToActiveViewsAsync(notification);
-                }
-
-                foreach (Order order in approximateOrders)
-                {
-                    ProgramCore.LogsManager.AddOrderChangeLog(
-                        traceID,
-                        senderID ?? "-",
-                        chainID,
-                        $"Order selected for approximate modification:\n{modifiedOrder.BuildChangedStatusDictionary(order).ToLogString()}");
-
-                    try
-                    {
-                        await SendModifyOrderRequestAsync(
-                            modifiedOrder,
-                            order.Exchange.AccountType == CrossExchange.AccountType ? crossEndpoint : isolatedEndpoint,
-                            modifyQuery,
-                            modifiedOrder.Type,
-                            traceID,
-                            senderID,
-                            chainID);
-                    }
-                    catch (Exception exception)
-                    {
-                        ProgramCore.LogsManager.AddOrderChangeLog(
-                            traceID,
-                            senderID ?? "-",
-                            chainID,
-                            $"An exception occurred while processing order {order.BuildStatusDictionary().ToSerializedString()}\n{exception.Message}\n\n{exception.StackTrace}");
-                    }
-
-                    if (originalOrders.Any(o => o.Exchange.AccountType == oppositeEndpoint.AccountType))
-                    {
-                        ProgramCore.LogsManager.AddOrderChangeLog(traceID, senderID ?? "-", chainID, "Mirror order found. No further action taken.");
-                        break;
-                    }
-                }
-            }
-            catch (Exception ex)
-            {
-                ProgramCore.LogManager.Logging(AppNotification.ExchangeAsyncProcessErrorWhileModify, ex);
-            }
-        }
-
-        /// <summary>
-        /// If the permission request returns null, Spot is assumed and the permission level is
-        /// marked unconfirmed instead of failing initialization.
-        /// </summary>
-        async private Task<TradingPermissionType> RequestUserAPIPermissionType(CancellationTokenSource? cancellationTokenSource = null)
-        {
-            Dictionary<string, object> query = new(StringComparer.Ordinal)
-            {
-                ["timestamp"] = SyncDateTime.GetTimestamp()
-            };
-
-            BinanceUserAPIPermission? userApiPermissions = await eO9lYmo3DfL.ApiRequestSigned<BinanceUserAPIPermission>(BinanceConsts.UserAPIPermissons, HttpMethod.Get, query, cancellationTokenSource?.Token ?? CancellationToken.None);
-
-            if (userApiPermissions == null)
-            {
-                ProgramCore.LogManager.Logging(AppNotification.ExchangeUnableGetDataByPage, [Owner.Type, Owner.Settings.Title, BinanceConsts.UserAPIPermissons]);
-                Owner.IsPermissionLevelConfirmed = false;
-                return TradingPermissionType.Spot;
-            }
-            
-            return userApiPermissions.EnableFutures ? TradingPermissionType.Futures : TradingPermissionType.Spot;
-        }
-
-        /// <summary>
-        /// Loads only open orders (NEW or PARTIALLY_FILLED) and their trades. Trades are requested
-        /// one symbol per order, so several orders on a symbol repeat the same request. A null
-        /// trade list skips just that order's trades; a null order list makes the whole step return
-        /// false.
-        /// </summary>
-        async private Task<bool> Init_RequestOrdersAndTrades(CancellationTokenSource? cancellationTokenSource = null)
-        {
-            BinanceSpotOrder[] orders = await RequestOrders(cancellationTokenSource);
-
-            if (orders == null)
-                return false;
-
-            foreach (BinanceSpotOrder order in orders.Where(order => order != null && (order.Status == "NEW" || order.Status == "PARTIALLY_FILLED")))
-            {
-                var classicOrder = order.ToOrder(Exchange);
-
-                if (classicOrder != null)
-                {
-                    var symbol = Owner.Symbols.GetSymbol(order.Symbol, AccountType.NotApplicable);
-
-                    classicOrder.Symbol = symbol;
-
-                    Owner.Orders.Add(classicOrder);
-
-                    BinanceSpotUserTrade[] trades = await RequestTrades(symbol);
-
-                    if (trades == null)
-                        continue;
-
-                    // Trades are matched to an order by comparing the trade's OrderID with the
-                    // order's ClientOrderId.
-                    foreach (BinanceSpotUserTrade trade in trades.Where(trade => trade != null && trade.OrderID == order.ClientOrderId))
-                    {
-                        Trade? classicTrade = trade.ToTrade(Exchange, classicOrder);
-                        
-                        if (classicTrade != null)
-                            Owner.Orders.Add(classicOrder, classicTrade);
-                    }
-                }
-            }
-
-            return true;
-        }
-
-        async private Task Init_EstablishSpotWebsocketChannel()
-        {
-            ConnectionStatus status = await InitSocketAsync();
-
-            // A connected socket needs nothing further; any other result is copied to Status
-            // before the failure is reported.
-            if (status == ConnectionStatus.Connected)
-                return;
-
-            Status = status;
-
-            switch (status)
-            {
-                case ConnectionStatus.Disconnected:
-                    {
-                        ProgramCore.LogManager.Logging(AppNotification.ExchangeConnectionByTypeCouldNotCreateSocketService, [ExchangeType, SymbolType]);
-                        break;
-                    }
-                case ConnectionStatus.Error:
-                    {
-                        NotificationSettings settings = new NotificationSettings(NotificationType.Toast).WithExchange(Exchange.UserConnection.Type);
-                        ProgramCore.Notifier.Publish(AppNotification.SocketStateMissing, settings);
-                        ProgramCore.LogManager.Logging(AppNotification.SocketStateMissing);
-                        break;
-                    }
-            }
-
-            // This log runs for every non-connected result, so a Disconnected status logs the same
-            // message twice.
-            ProgramCore.LogManager.Logging(AppNotification.ExchangeConnectionByTypeCouldNotCreateSocketService, [ExchangeType, SymbolType]);
-        }
-
-        async private Task Init_InitializeSignatureServiceAsync()
-        {
-            try
-            {
-                // Credentials are decrypted in place before the signer is built from the secret
-                // key; any failure is wrapped as a security exception naming the exchange.
-                Owner.Settings.Credential = await ProgramCore.CredentialService.DecryptCredentialAsync(Owner.Settings.Credential);
-
-                EP5lYkX9rwU = new BinanceSignatureService(Owner.Settings.Credential.SecretKey);
-            }
-            catch (Exception ex)
-            {
-                throw new ExchangeSecurityException(AppNotification.ExchangeCanNotCreateSignatureService, ex, Owner.Type, Exchange.UserConnection.Type);
-            }
-        }
-
         private void HandleSocketConfirmation()
         {
             // Confirmation only counts when the socket state is valid. On success the retry
@@ -885,46 +504,20 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
         {
             try
             {
-                var subscriptionArgs = GetAuthSocketSubscriptionArgs();
-
-                if (subscriptionArgs is null)
-                {
-                    ProgramCore.LogManager.Logging(AppNotification.ExchangeConnectionByTypeCouldNotCreateSubscriptionArgs, [SymbolType, Exchange.UserConnection.Title]);
-
-                    TtvlYw9ydcy?.ReconnectionCount = 0;
-
-                    Owner.ReconnectAsync();
-
-                    return;
-                }
-
                 var currentState = TtvlYw9ydcy;
 
                 if (currentState == null)
                     return;
 
                 // Once the retry limit is reached the counter resets and the whole owner
-                // connection reconnects instead of this socket.
-                if (!await Reconnect(currentState.ReconnectionCount))
+                // connection reconnects instead of this socket; otherwise the socket is rebuilt and
+                // keeps the incremented retry count, so a later rejection counts against the same
+                // limit.
+                if (currentState.ReconnectionCount >= WebSocketState.MaxReconnectionAmount
+                    || !await ReInitializeSocketAsync(currentState.ReconnectionCount + 1).ConfigureAwait(false))
                 {
                     HandleReconnectFailure(currentState);
-                    
-                    return;
                 }
-
-                if (XF8lYCCpNyZ != null)
-                    await XF8lYCCpNyZ.UpdateSubscription(subscriptionArgs);
-                else
-                    XF8lYCCpNyZ = await eO9lYmo3DfL.WebSocketRequestPeriodic(new StreamConfig() { Role = StreamRole.UserStream, Credential = Owner.Settings.Credential }, subscriptionArgs);
-
-                // The socket creates a new state after reconnecting, so the incremented retry
-                // count is copied onto it; a later rejection then counts against the same limit.
-                var socketState = XF8lYCCpNyZ?.GetState<WebSocketState>();
-
-                if (socketState is not null)
-                    socketState.ReconnectionCount = currentState.ReconnectionCount + 1;
-
-                TtvlYw9ydcy = socketState;
             }
             catch (Exception ex)
             {
@@ -939,85 +532,6 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
             state.ReconnectionCount = 0;
 
             Owner.ReconnectAsync();
-        }
-
-        async private Task<bool> Reconnect(int reconnectionCount)
-        {
-            if (Owner == null)
-                return false;
-
-            // Example: with ReconnectionAttempts = 3, counts 0, 1 and 2 reconnect the socket and
-            // count 3 gives up.
-            if (reconnectionCount >= WebSocket.ReconnectionAttempts)
-            {
-                ProgramCore.LogManager.Logging(AppNotification.ExchangeUnattendedConnectionReconnectionAttemptsExhausted, Owner.Type);
-                return false;
-            }
-
-            System.Diagnostics.Debug.WriteLine($"Холодный вызов реконнекта {Exchange.UserConnection.Type}. Текущая попытка: {reconnectionCount}.");
-
-            if (XF8lYCCpNyZ == null)
-                return false;
-
-            await XF8lYCCpNyZ.Reconnect();
-
-            return true;
-        }
-
-        /// <summary>
-        /// Loads starting balances. On a REST error with an API code, the user is notified for key
-        /// problems, resources are released and null is returned so initialization stops.
-        /// ApiException is read without a null check here.
-        /// </summary>
-        async private Task<BinanceInitializationResult?> Init_RequestAccountInfo(CancellationTokenSource? cancellationTokenSource = null)
-        {
-            try
-            {
-                BinanceSpotAccount account = await RequestAccountInfo(cancellationTokenSource);
-
-                Owner.Account.Update(account.ToAsset());
-
-                return new BinanceInitializationResult
-                {
-                    IsEA = false,
-                    IsPermissionLevelConfirmed = false
-                };
-            }
-            catch (DefaultRestException exception)
-            {
-                NotificationSettings settings = new NotificationSettings(NotificationType.Toast).WithExchange(Exchange.UserConnection.Type);
-
-                switch (exception.ApiException.Code)
-                {
-                    case -2015:
-                        {
-                            ProgramCore.Notifier.Publish(AppNotification.ExchangeInvalidAPIKey, settings);
-                            ProgramCore.LogManager.Logging(AppNotification.ExchangeInvalidAPIKey, StringUtility.MaskApiKey(Owner.Settings.Credential.APIKey));
-                            await ReleaseResources();
-                            return null;
-                        }
-                    case -2008:
-                        {
-                            ProgramCore.Notifier.Publish(AppNotification.ExchangeAPIKeyInvalidFormat, settings);
-                            ProgramCore.LogManager.Logging(AppNotification.ExchangeAPIKeyInvalidFormat, StringUtility.MaskApiKey(Owner.Settings.Credential.APIKey));
-                            await ReleaseResources();
-                            return null;
-                        }
-                    case -1022:
-                        {
-                            ProgramCore.Notifier.Publish(AppNotification.ExchangeAPIKeyInvalidFormat, settings);
-                            ProgramCore.LogManager.Logging(AppNotification.ExchangeAPIKeyInvalidFormat, StringUtility.MaskApiKey(Owner.Settings.Credential.APIKey));
-                            await ReleaseResources();
-                            return null;
-                        }
-                    default:
-                        {
-                            ProgramCore.LogManager.Logging(AppNotification.ExchangeUnspecifiedError, exception.ApiException.Code, exception);
-                            await ReleaseResources();
-                            return null;
-                        }
-                }
-            }
         }
 
         #endregion

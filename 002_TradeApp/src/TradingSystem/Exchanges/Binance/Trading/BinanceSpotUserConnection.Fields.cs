@@ -32,6 +32,7 @@ internal partial class BinanceSpotUserConnection
     private WebSocketState TtvlYw9ydcy { get => _webSocketState; set => _webSocketState = value; }
     private bool F7ylYUq6M1D { get => _needUpdate; set => _needUpdate = value; }
     private bool IXZlYjBtaR4 => _isUpdatingAssetsDuringStartup;
+    private ConnectionStatus Q7llYyEL4Po { get => _status; set => _status = value; }
 
     /// <summary>
     /// Marks the connection Connected once every connect step has passed.
