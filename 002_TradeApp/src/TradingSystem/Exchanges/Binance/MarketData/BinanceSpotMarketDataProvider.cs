@@ -32,6 +32,7 @@ using TradeApp.TradingSystem.Exchanges;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Trading;
 using RestSpotOrderBook = TradeApp.Models.TradingSystem.Exchanges.Binance.REST.Spot.BinanceSpotOrderBook;
+using Symbol = TradeApp.Models.TradingSystem.Symbol;
 
 namespace TradeApp.TradingSystem.Exchanges.Binance.MarketData;
 
