@@ -5,6 +5,7 @@ using TradeApp.Models.TradingSystem.Exchanges.Aster.Mappers;
 using TradeApp.Models.TradingSystem.Exchanges.Aster.Socket.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.Mappers;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.REST;
+using TradeApp.Models.TradingSystem.Exchanges.Binance.REST.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.REST.Spot;
 using TradeApp.Models.TradingSystem.Exchanges.BinanceAlpha.REST;
 
@@ -114,5 +115,51 @@ public sealed class BinanceAsterReplyTests
         Assert.All(updates, u => Assert.Equal(AssetType.Future, u.Type));
         Assert.Equal(122624.12345678m, updates[0].NewTotalBalance);
         Assert.Equal(1.5m, updates[1].NewTotalBalance);
+    }
+
+    [Fact]
+    public void BinanceFuturesAccount_PositionsKeepSignedSizeEntryAndLeverage()
+    {
+        // /fapi/v2/account: the leverage comes as text, a short position as a negative amount.
+        var account = Read<BinanceFuturesAccount>("""
+            {"canTrade":true,"assets":[{"asset":"USDT","walletBalance":"23.72469206","unrealizedProfit":"0.00000000","availableBalance":"23.72469206"}],
+             "positions":[{"symbol":"BTCUSDT","leverage":"20","entryPrice":"67000.5","unrealizedProfit":"-1.25","positionAmt":"-0.010"}]}
+            """);
+
+        var position = Assert.Single(account.Positions);
+        Assert.Equal("BTCUSDT", position.Symbol);
+        Assert.Equal(-0.01m, position.Quantity);
+        Assert.Equal(67000.5m, position.EntryPrice);
+        Assert.Equal(20, position.Leverage);
+        var asset = Assert.Single(account.Assets).ToAsset();
+        Assert.Equal(AssetType.Future, asset.Type);
+        Assert.Equal(23.72469206m, asset.AvailableBalance);
+    }
+
+    [Fact]
+    public void BinanceOrderReply_CarriesTheIdsTheOrderEventsUse()
+    {
+        var order = Read<BinanceOrder>("""
+            {"symbol":"LTCBTC","origClientOrderId":"myOrder1","orderId":4,"orderListId":-1,"clientOrderId":"cancelMyOrder1","price":"2.00000000","status":"CANCELED"}
+            """);
+
+        Assert.Equal(4L, order.OrderID);
+        Assert.Equal("cancelMyOrder1", order.ClientOrderID);
+        Assert.Equal("myOrder1", order.OrigClientOrderID);
+    }
+
+    [Fact]
+    public void AsterFuturesDepthUpdate_KeepsTheUpdateIdsAndLevels()
+    {
+        var update = Read<AsterFuturesOrderBookMessage>("""
+            {"e":"depthUpdate","E":1571889248277,"T":1571889248276,"s":"BTCUSDT","U":390497796,"u":390497878,"pu":390497794,"b":[["7403.89","0.002"],["7403.90","3.906"]],"a":[["7405.96","3.340"]]}
+            """);
+
+        Assert.Equal(390497796L, update.FirstUpdateId);
+        Assert.Equal(390497878L, update.LastUpdateId);
+        Assert.Equal(2, update.Bids.Count);
+        Assert.Equal(740390L, update.Bids[1].Price.ToScaled(2));
+        Assert.Equal(3906L, update.Bids[1].Quantity.ToScaled(3));
+        Assert.Equal(740596L, Assert.Single(update.Asks).Price.ToScaled(2));
     }
 }
