@@ -162,4 +162,12 @@ public sealed class BinanceAsterReplyTests
         Assert.Equal(3906L, update.Bids[1].Quantity.ToScaled(3));
         Assert.Equal(740596L, Assert.Single(update.Asks).Price.ToScaled(2));
     }
+
+    [Fact]
+    public void AsterFuturesDepthUpdate_TruncatedFrameIsRefused()
+    {
+        Assert.ThrowsAny<Exception>(() => Read<AsterFuturesOrderBookMessage>("""
+            {"e":"depthUpdate","E":1571889248277,"s":"BTCUSDT","U":1,"u":2,"pu":0,"b":[["7403.89","0.002"],["74
+            """));
+    }
 }
