@@ -959,6 +959,9 @@ public enum AppNotification
     [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.Network, "{providerName} market data provider not connected: {message}")]
     MarketDataNotConnected,
 
+    [AppNotificationInfo(AppNotificationType.Error, AppNotificationGroupType.Network, "Failed to load the start data of {Exchange}{separator}")]
+    ExchangeLoadStartFailed,
+
     [AppNotificationInfo(AppNotificationType.Info, AppNotificationGroupType.Network, "Binance websocket message: {message}")]
     BinanceWebsocketMessage,
 
@@ -1271,6 +1274,9 @@ public enum AppNotification
 
     [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.Exchange, "Connection to the exchange forbidden")]
     ExchangeConnectionForbidden,
+
+    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.Exchange, "The exchange did not accept the API key: {message}")]
+    ExchangeUnattendedConnectionATemtApiNotValid,
 
     /// <summary>
     /// This is an Error, while SubscriptionNotExist and SubscriptionUrlNotSet below are only Debug.
