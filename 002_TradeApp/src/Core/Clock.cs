@@ -162,7 +162,7 @@ internal sealed class Clock : INotifyPropertyChanged
                         }
                         catch (Exception exception)
                         {
-                            _ = ProgramCore.LogManager.Logging(AppNotification.UnknownConnectionException, exception);
+                            ProgramCore.LogManager.Logging(AppNotification.UnknownConnectionException, exception);
                         }
                     }, cancellationToken);
                 }
@@ -177,14 +177,14 @@ internal sealed class Clock : INotifyPropertyChanged
                 }
                 catch (Exception exception)
                 {
-                    _ = ProgramCore.LogManager.Logging(AppNotification.UnhandledException, exception);
+                    ProgramCore.LogManager.Logging(AppNotification.UnhandledException, exception);
                 }
             }
         }
         catch (OperationCanceledException) { }
         catch (Exception exception)
         {
-            _ = ProgramCore.LogManager.Logging(AppNotification.UnhandledException, exception);
+            ProgramCore.LogManager.Logging(AppNotification.UnhandledException, exception);
         }
     }
 

@@ -480,7 +480,7 @@ internal static class ProgramCore
             {
                 IsAuthorization = true;
                 ConfigManager.General.AutoLogin = true;
-                GeneralConfig.Language = Localizer.DetectLocale();
+                Models.Configuration.App.GeneralConfig.Language = Localizer.DetectLocale();
                 long authorizationStarted = Stopwatch.GetTimestamp();
                 TraceCryptoStartup("bootstrap/credentials.begin");
                 SavingManager.LoadCredentials();
@@ -547,8 +547,11 @@ internal static class ProgramCore
     /// means no start point and logs -1. Tracing is on for crypto unless the environment variable
     /// is exactly "0".
     /// </summary>
-    internal static void TraceCryptoStartup(string stage, string? detail = null, long started = 0)
+    internal static void TraceCryptoStartup(string stage, string? detail = null, long started = 0,
+        long startTimestamp = 0, long startedTicks = 0, long elapsedSince = 0)
     {
+        // Callers name the start under several names; at most one is given.
+        started += startTimestamp + startedTicks + elapsedSince;
         if (!IsCryptoStartupTraceEnabled)
             return;
 
@@ -655,9 +658,9 @@ internal static class ProgramCore
         // database save is in progress, so it never writes alongside ConfigManager or the hotkeys
         // store.
         _configurationAutosave = new(SavingManager.SettingsPath, ConfigurationFile.Extension,
-            canSave: () => ConfigManager.Settings.IsAutosaveEnabled && CanBeSavedToDB && !IsDataBaseSaving,
-            saveToTempPath: path => ConfigurationFile.SaveConfiguration(path, true),
-            onError: ex => LogManager.Logging(AppNotification.SaveLoadDialogException, ex));
+            enabled: () => ConfigManager.Settings.IsAutosaveEnabled && CanBeSavedToDB && !IsDataBaseSaving,
+            save: path => ConfigurationFile.SaveConfiguration(path, true),
+            logError: ex => LogManager.Logging(AppNotification.SaveLoadDialogException, ex));
         _configurationAutosave.Start();
 
         OnInitialized?.Invoke(null, EventArgs.Empty);
@@ -963,10 +966,10 @@ internal static class ProgramCore
     /// </summary>
     private static void ProceedDBMigration()
     {
-        if (string.Equals(GeneralConfig.LastVersion, Version, StringComparison.Ordinal))
+        if (string.Equals(Models.Configuration.App.GeneralConfig.LastVersion, Version, StringComparison.Ordinal))
             return;
 
-        if (!IsVersion(GeneralConfig.LastVersion, 7, 0, 0))
+        if (!IsVersion(Models.Configuration.App.GeneralConfig.LastVersion, 7, 0, 0))
             return;
 
         string settingsPath = SavingManager.SettingsPath;

@@ -159,6 +159,16 @@ namespace TradeApp.Core
             StopPlayback();
         }
 
+        internal void StopPreviewPlayback()
+        {
+            if (_disposed)
+                return;
+
+            // Stops normal playback and also the Windows player's limited-duration playback.
+            Stop();
+            (_soundPlayer as WindowsPlayer)?.StopSpecialPlayback();
+        }
+
         public void Delete(string name)
         {
             // Only user sounds are deletable. System names fall through here, and so do unknown
@@ -205,7 +215,7 @@ namespace TradeApp.Core
             // uploads.
             if (!_soundPlayer.TryValidateSoundFileForPlayback(filePath, out var playbackValidationError))
             {
-                ProgramCore.LogManager.Logging(AppNotification.SoundProviderFileNotFound,
+                ProgramCore.LogManager.Logging(AppNotification.SoundProviderIssue,
                     playbackValidationError?.Message ?? "Sound file playback validation failed.",
                     playbackValidationError);
 

@@ -18,7 +18,7 @@ internal sealed class UpdateManager
     public string UpdateSetupFile { get; private set; } = string.Empty;
     public string UpdateFile { get; private set; } = string.Empty;
     public bool UpdateRequired { get; private set; } = false;
-    internal AppUpdatingState UpdatingState { get; set; } = AppUpdatingState.Complete;
+    internal AppUpdatingState UpdatingState { get; set; } = AppUpdatingState.None;
 
     public void SetUpdateInformation(UpdateInformation updateInformation)
     {
@@ -53,13 +53,13 @@ internal sealed class UpdateManager
 
             switch (ProgramCore.CurrentOS)
             {
-                case OperatingSystem.Windows:
+                case Enums.OperatingSystem.Windows:
                 {
                     _ = Process.Start(UpdateFile, ["/modify", AppContext.BaseDirectory]);
                     break;
                 }
-                case OperatingSystem.MacOSx64:
-                case OperatingSystem.MacOSarm64:
+                case Enums.OperatingSystem.MacOSx64:
+                case Enums.OperatingSystem.MacOSarm64:
                 {
                     using var process = new Process();
                     process.StartInfo = new ProcessStartInfo

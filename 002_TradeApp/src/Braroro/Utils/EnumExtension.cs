@@ -49,7 +49,7 @@ internal static class EnumExtension
     /// <summary>
     /// Matching is case-insensitive. Failure returns defaultValue.
     /// </summary>
-    public static T FromString<T>(string value, T defaultValue)
+    public static T FromString<T>(this string value, T defaultValue)
     {
         return Enums.TryParse(typeof(T), value, true, out var result) && result != null ? (T)result : defaultValue;
     }

@@ -23,6 +23,13 @@ namespace TradeApp.Core.Configuration
         internal ExchangeProxy Proxy { get; }
         public void Dispose() => Proxy?.Dispose();
 
+        /// <summary>
+        /// The startup operation is applied only after sign-in, so sign-in uses the stored settings
+        /// of the prepared profile (null when it has none).
+        /// </summary>
+        internal static CryptoAuthorizationSettings ReadForStartup(string sourceRoot, bool? bootstrapAutoLogin, CryptoProfileOperation operation)
+            => Read(sourceRoot, bootstrapAutoLogin);
+
         internal static CryptoAuthorizationSettings Read(string sourceRoot, bool? bootstrapAutoLogin = null)
         {
             // With no source root or no database, auto-login falls back to the bootstrap value, or

@@ -8,6 +8,9 @@ namespace TradeApp.Core.Configuration
         Import,
         Reset,
         TradingView,
-        Recovery
+        Recovery,
+        // Outcomes that BraroroAuthorizer reads to choose its message.
+        InitializationFailed,
+        RootMigrationFailed
     }
 }

@@ -299,7 +299,7 @@ namespace TradeApp.Core.Docking
 
         public void OpenGroupTab(IDockWindow window, string? groupName = null, bool replaceActiveTab = false)
         {
-            _ = _dockFactory.AddNewTabGroup(window, groupName, replaceActiveTab);
+            _dockFactory.AddNewTabGroup(window, groupName, replaceActiveTab);
         }
 
         public TradeTapeViewModel? OpenTradeTape(IDockWindow window)

@@ -18,6 +18,7 @@ using TradeApp.Models.Configuration.App.Enums;
 using TradeApp.Models.Notification;
 using TradeApp.ViewModels.Docking.Documents;
 using TradeApp.Windows.DOM.Messages;
+using TradeApp.Core.Bus.GeneralMessages;
 using Orientation = Avalonia.Layout.Orientation;
 using DockOrientation = Dock.Model.Core.Orientation;
 
@@ -163,7 +164,7 @@ internal static class SplitterSync
                 ? dock.Proportion
                 : 1.0 / columnsCount;
 
-            visual.SetCurrentValue(ProportionalStackPanelSplitter.ProportionProperty, proportion);
+            visual.SetCurrentValue(ProportionalStackPanel.ProportionProperty, proportion);
         }
 
         panel.InvalidateMeasure();

@@ -11,6 +11,7 @@ using static TradeApp.Core.ProgramCore;
 using System;
 using System.Linq;
 using TradeApp.Core.Interfaces;
+using TradeApp.Core.Bus.GeneralMessages;
 using TradeApp.Models.Configuration.App;
 using TradeApp.Models.Configuration.App.Enums;
 using TradeApp.Models.Notification;
@@ -97,12 +98,12 @@ namespace TradeApp.Core.Docking
 
                         // Only one scale restore is sent per splitter, and the top DOM wins if
                         // both neighbours show one.
-                        if (otherTop.DataContext is Dock.Model.ReactiveUI.Controls.DocumentDock topDock
+                        if (otherTop.DataContext is Dock.Model.Avalonia.Controls.DocumentDock topDock
                             && topDock.ActiveDockable is DomViewModel topDom)
                         {
                             BusService.SendMessage(topDom, topDom, new RestoreScaleMessage());
                         }
-                        else if (otherBottom.DataContext is Dock.Model.ReactiveUI.Controls.DocumentDock bottomDock
+                        else if (otherBottom.DataContext is Dock.Model.Avalonia.Controls.DocumentDock bottomDock
                             && bottomDock.ActiveDockable is DomViewModel bottomDom)
                         {
                             BusService.SendMessage(bottomDom, bottomDom, new RestoreScaleMessage());

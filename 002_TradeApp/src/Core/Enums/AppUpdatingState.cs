@@ -7,6 +7,6 @@ namespace TradeApp.Core.Enums
     {
         None,
         OnStartup,
-        DuringWork
+        OnWork
     }
 }

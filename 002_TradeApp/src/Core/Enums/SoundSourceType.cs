@@ -18,6 +18,8 @@ namespace TradeApp.Core.Enums
         CancelOrder,
         PlaceOrder,
         VolumeRemoved,
-        ExchangeLostConnection
+        ExchangeLostConnection,
+        // Named by other player and provider versions; no caller passes them.
+        FiveMillion, FiftyThousand, BuiltIn, External
     }
 }

@@ -494,7 +494,7 @@ namespace TradeApp.Core.HotKeys
 
                 // A failed save is logged and rolled back, and it is rethrown only when the caller
                 // asks.
-                _ = DBUtility.Rollback(transaction, DBUtility.RollbackType.HotkeysManager);
+                DBUtility.Rollback(transaction, DBUtility.RollbackType.HotkeysManager);
 
                 if (throwOnError)
                     throw;

@@ -14,7 +14,7 @@ using Braroro.Utils;
 
 namespace TradeApp.Core.Logger;
 
-internal sealed class SerilogManager : ILogger
+internal sealed class SerilogManager : TradeApp.Core.Interfaces.ILogger
 {
 	public event Action<AppException>? OnCriticalError;
 	public event Action<AppNotification>? OnCriticalErrorResolved;

@@ -35,14 +35,24 @@ internal sealed class NotificationService
             _notifier.Notify(notification, messageParameters, settings.Host);
     }
 
-    internal void Publish(AppNotificationGroupType groupType, AvaloniaNotificationType type, string notificationText, NotificationSettings settings)
+    /// <summary>
+    /// A caption, when given, is the toast's title in place of the group's name.
+    /// </summary>
+    internal void Publish(AppNotificationGroupType groupType, AvaloniaNotificationType type, string notificationText, NotificationSettings settings, string? caption = null)
     {
         if (settings.Type.HasFlag(NotificationType.Table))
             TableNotifier.Notify(settings, notificationText);
 
-        if (settings.Type.HasFlag(NotificationType.Toast))
+        if (!settings.Type.HasFlag(NotificationType.Toast))
+            return;
+
+        if (caption is null)
             _notifier.Notify(groupType, type, notificationText, settings.ErrorCode, settings.KBAnchor, settings.Exchange, settings.Host);
+        else
+            _notifier.Notify(new UserNotification(caption, notificationText, type, settings.ErrorCode, settings.KBAnchor, settings.Exchange), settings.Host);
     }
+
+    internal void PublishToast(UserNotification notification) => _notifier.Notify(notification, null);
 
     internal void PublishToast(AppNotification notification, params object[] messageParameters)
         => Publish(notification, new NotificationSettings(NotificationType.Toast), messageParameters);

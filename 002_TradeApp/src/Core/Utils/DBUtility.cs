@@ -1,4 +1,7 @@
 using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore.Storage;
 using System.Data;
 using TradeApp.Models.Notification;
@@ -7,6 +10,29 @@ namespace TradeApp.Core.Utils;
 
 internal static class DBUtility
 {
+    /// <summary>
+    /// A database that has tables is migrated. A new one (on a new machine) is made from the
+    /// current model, and every migration is recorded as applied: the first migrations of these
+    /// databases are not part of the program, the later ones start from their schema.
+    /// </summary>
+    internal static void CreateOrMigrate(this DatabaseFacade database)
+    {
+        var creator = database.GetService<IRelationalDatabaseCreator>();
+        if (creator.Exists() && creator.HasTables())
+        {
+            database.Migrate();
+            return;
+        }
+
+        if (!creator.Exists())
+            creator.Create();
+        creator.CreateTables();
+        var history = database.GetService<IHistoryRepository>();
+        database.ExecuteSqlRaw(history.GetCreateIfNotExistsScript());
+        foreach (var migration in database.GetMigrations())
+            database.ExecuteSqlRaw(history.GetInsertScript(new HistoryRow(migration, ProductInfo.GetVersion())));
+    }
+
     /// <summary>
     /// Возвращает все изменения, выполненные для базы данных в транзакции
     /// </summary>

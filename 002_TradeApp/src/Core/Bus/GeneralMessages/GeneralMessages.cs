@@ -34,7 +34,7 @@ internal sealed record ShowConnectionSettingsMessage(Window? parent, int order, 
     {
       try
       {
-        _ = SettingsWindow.ShowInstance(null, parent, order, exchangeType!);
+        SettingsWindow.ShowInstance(null, parent, order, exchangeType!);
       }
       catch (Exception exception)
       {

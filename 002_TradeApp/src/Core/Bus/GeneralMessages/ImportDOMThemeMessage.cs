@@ -86,7 +86,7 @@ internal sealed record ImportDOMThemeMessage(SettingsWindow parent, FilePickerOp
                     else
                     {
                         var notifier = ProgramCore.Notifier;
-                        var notification = isMultiple ? Models.Notification.AppNotification.DOMThemeListImported : Models.Notification.AppNotification.DOMThemeImported;
+                        var notification = isMultiple ? Models.Notification.AppNotification.DOMThemesImported : Models.Notification.AppNotification.DOMThemeImported;
 
                         ProgramCore.LogManager.Logging(notification, null);
                         var settings = new Models.Notification.NotificationSettings(Core.Enums.NotificationType.Toast).WithHost(SettingsWindow.Instance);

@@ -76,7 +76,7 @@ internal sealed record ImportVChartThemeMessage(SettingsWindow parent, FilePicke
                     }
                     else
                     {
-                        var notification = isMultiple ? Models.Notification.AppNotification.VChartThemeListImported : Models.Notification.AppNotification.VChartThemeImported;
+                        var notification = isMultiple ? Models.Notification.AppNotification.VChartThemesImported : Models.Notification.AppNotification.VChartThemeImported;
 
                         ProgramCore.LogManager.Logging(notification, null);
                         ProgramCore.Notifier.PublishToast(notification, [SettingsWindow.Instance]);

@@ -1,3 +1,4 @@
+using TradeApp.Core.Utils;
 using System.IO;
 using Microsoft.EntityFrameworkCore;
 using TradeApp.Core.DB;
@@ -23,7 +24,7 @@ namespace TradeApp.Core.Configuration.Contexts
 
             // Runs in the constructor, so a failing migration throws while the context is being
             // created.
-            Database.Migrate();
+            Database.CreateOrMigrate();
         }
 
         public static string DefaultFilePath => Path.Combine(ProgramCore.SavingManager.SettingsPath, DBFileName);

@@ -37,11 +37,11 @@ namespace TradeApp.Core.Configuration.Contexts
 
         public ExchangeDBContext(string filePath = null)
         {
-            this.filePath = filePath ?? Path.Combine(SavingManager.SettingsPath, DBFileName);
+            this.filePath = filePath ?? Path.Combine(ProgramCore.SavingManager.SettingsPath, DBFileName);
 
             using (var migrationContext = new ExchangeMigrationContext(this.filePath))
             {
-                Database.Migrate();
+                Database.CreateOrMigrate();
             }
         }
 
@@ -137,7 +137,7 @@ namespace TradeApp.Core.Configuration.Contexts
             );
 
             modelBuilder.Entity<T>().Property(e => e.Credential).HasConversion(
-                v => v.EncryptedPrivateKey,
+                v => v.SaveToString(),
                 v => ExchangeCredential.LoadFromString(v, allowPassPhrase, allowPublicWallet)
             );
         }

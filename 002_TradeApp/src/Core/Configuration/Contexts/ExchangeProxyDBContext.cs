@@ -25,9 +25,9 @@ namespace TradeApp.Core.Configuration.Contexts
 
         public ExchangeProxyDBContext(string filePath = null)
         {
-            this.filePath = filePath ?? Path.Combine(SavingManager.SettingsPath, "proxies.db");
+            this.filePath = filePath ?? Path.Combine(ProgramCore.SavingManager.SettingsPath, "proxies.db");
 
-            Database.Migrate();
+            Database.CreateOrMigrate();
         }
 
         #region DB SETS

@@ -1,3 +1,4 @@
+using TradeApp.Core.Utils;
 using TradeApp.Core.Configuration;
 using TradeApp.Core.DB;
 using TradeApp.Models.Configuration;
@@ -13,14 +14,14 @@ namespace TradeApp.Core.Configuration.Contexts
     {
         internal const string DBFileName = "hotkeys.db";
 
-        public static string DefaultFilePath => Path.Combine(SavingManager.SettingsPath, DBFileName);
+        public static string DefaultFilePath => Path.Combine(ProgramCore.SavingManager.SettingsPath, DBFileName);
 
         private readonly string filePath;
 
         public HotkeysDBContext(string filePath = null)
         {
             this.filePath = filePath ?? DefaultFilePath;
-            Database.Migrate();
+            Database.CreateOrMigrate();
         }
 
         #region DB SETS

@@ -1,3 +1,4 @@
+using TradeApp.Core.Utils;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -30,7 +31,7 @@ internal sealed class LayoutDBContext : DbContext
         // factories pass their own path.
         _filePath = filePath ?? DefaultFilePath;
         // Migrating here means every new context creates or upgrades the schema before first use.
-        Database.Migrate();
+        Database.CreateOrMigrate();
     }
 
     public static string DefaultFilePath => Path.Combine(ProgramCore.SavingManager.SettingsPath, DBFileName);
@@ -121,7 +122,7 @@ public sealed class TradingSystemDBContext : DbContext
     {
         // Default file is trading.db in the settings folder.
         _filePath = filePath ?? Path.Combine(ProgramCore.SavingManager.SettingsPath, "trading.db");
-        Database.Migrate();
+        Database.CreateOrMigrate();
     }
 
     public DbSet<DBOrder> Orders { get; set; }

@@ -1,0 +1,6 @@
+namespace TradeApp.Core.Bus.Messages.Notifications;
+
+/// <summary>
+/// Stops the sound or voice preview that is playing; it carries no data.
+/// </summary>
+internal readonly struct StopPreviewNotificationMessage;

@@ -1,0 +1,104 @@
+using Microsoft.Data.Sqlite;
+using System;
+using System.IO;
+using System.IO.Compression;
+using TradeApp.Core.Utils;
+
+namespace TradeApp.Core.Configuration;
+
+/// <summary>
+/// File work on the signed-in Crypto profile's Settings folder: exporting the settings archive
+/// (layout, general config, hot keys) and applying the configuration operation the command line
+/// asked for, before any service opens the databases.
+/// </summary>
+internal sealed class CryptoProfileFileOperations
+{
+    private static readonly string[] ArchiveFiles = ["layout.db", "general_config.db", "hotkeys.db"];
+
+    private readonly CryptoProfileContext _profile;
+    private readonly Action<string, Exception?> _diagnostic;
+
+    internal CryptoProfileFileOperations(CryptoProfileContext profile, Action<string, Exception?> diagnostic)
+    {
+        _profile = profile;
+        _diagnostic = diagnostic;
+    }
+
+    /// <summary>
+    /// The folder of a profile root (a published profile or a prepared legacy snapshot) that holds
+    /// general_config.db and proxies.db.
+    /// </summary>
+    internal static string GetAuthorizationSettingsPath(string profileRoot) => Path.Combine(profileRoot, "Settings");
+
+    internal void ExportConfiguration(string path)
+    {
+        var settingsPath = _profile.Current.SettingsPath;
+        using (var fileStream = new FileStream(path, FileMode.Create))
+        using (var archive = new ZipArchive(fileStream, ZipArchiveMode.Update))
+        {
+            foreach (var file in ArchiveFiles)
+                FilesUtility.AddToArchive(archive, Path.Combine(settingsPath, file), file, true);
+        }
+
+        _diagnostic($"Account={_profile.Current.AccountKey}; stage=exported; path={path}", null);
+    }
+
+    /// <summary>
+    /// Import replaces the archive's databases, Reset removes the layout so a new one is made,
+    /// TradingView takes the TradingView layout as the layout. Other kinds change no file.
+    /// </summary>
+    internal void ApplyStartupOperation(CryptoProfileOperation operation)
+    {
+        var settingsPath = _profile.Current.SettingsPath;
+        Directory.CreateDirectory(settingsPath);
+        // Pooled connections would hold the files that are replaced.
+        SqliteConnection.ClearAllPools();
+        try
+        {
+            switch (operation.Kind)
+            {
+                case CryptoProfileOperationKind.Import:
+                    using (var archive = ZipFile.OpenRead(operation.Path!))
+                    {
+                        foreach (var file in ArchiveFiles)
+                        {
+                            var entry = archive.GetEntry(file);
+                            if (entry is null)
+                                continue;
+                            var temporary = Path.Combine(settingsPath, file + ".importing");
+                            entry.ExtractToFile(temporary, true);
+                            Replace(temporary, Path.Combine(settingsPath, file));
+                        }
+                    }
+                    break;
+                case CryptoProfileOperationKind.Reset:
+                    DeleteDatabase(Path.Combine(settingsPath, "layout.db"));
+                    break;
+                case CryptoProfileOperationKind.TradingView:
+                    var copy = Path.Combine(settingsPath, "layout.db.importing");
+                    File.Copy(operation.Path!, copy, true);
+                    Replace(copy, Path.Combine(settingsPath, "layout.db"));
+                    break;
+            }
+
+            _diagnostic($"Account={_profile.Current.AccountKey}; stage=applied; operation={operation.Kind}; id={operation.Id}", null);
+        }
+        catch (Exception exception)
+        {
+            _diagnostic($"Account={_profile.Current.AccountKey}; stage=apply-failed; operation={operation.Kind}; id={operation.Id}", exception);
+            throw;
+        }
+    }
+
+    private static void Replace(string source, string database)
+    {
+        DeleteDatabase(database);
+        File.Move(source, database);
+    }
+
+    private static void DeleteDatabase(string database)
+    {
+        foreach (var suffix in new[] { "", "-wal", "-shm", "-journal" })
+            File.Delete(database + suffix);
+    }
+}
