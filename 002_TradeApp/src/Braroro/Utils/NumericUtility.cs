@@ -11,7 +11,7 @@ namespace Braroro.Utils;
 /// '.' as the decimal separator, and scaled integers (a value times 10^scale) for prices and
 /// quantities.
 /// </summary>
-internal static class NumericUtility
+public static class NumericUtility
 {
     public static readonly CultureInfo InvariantCultureInfo = CultureInfo.InvariantCulture;
 
@@ -102,6 +102,9 @@ internal static class NumericUtility
     {
         return decimal.ToInt64(Math.Round(value * Pow10Decimal(scale), MidpointRounding.AwayFromZero));
     }
+
+    /// <summary>As <see cref="ParseLongFromDecimal(decimal, int)"/>, for invariant text.</summary>
+    public static long ParseLongFromDecimal(string? value, int scale) => ParseLongFromDecimal(ParseDecimal(value), scale);
 
     /// <summary>The same value without trailing zeros: 1.500 gives 1.5.</summary>
     public static decimal Normalize(this decimal value)

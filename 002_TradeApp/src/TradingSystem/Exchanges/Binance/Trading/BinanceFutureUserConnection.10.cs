@@ -1,3 +1,4 @@
+using System.Globalization;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -22,14 +23,14 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
     {
         public async Task<bool> SendPingListenKeyAsync(string listenKey)
         {
-            if (restClient == null || restClient.IsDisposed)
+            if (_restService == null || _restService.IsDisposed)
                 return false;
             try
             {
                 using CancellationTokenSource cts = new(TimeSpan.FromSeconds(15));
                 // The listen key travels as a query parameter on an unsigned request. Only the API
                 // key identifies the account.
-                await restClient.SendPublicAsync<object>("/fapi/v1/listenKey", HttpMethod.Put, cts.Token, new Dictionary<string, object>(StringComparer.Ordinal)
+                await _restService.SendPublicAsync<object>("/fapi/v1/listenKey", HttpMethod.Put, cts.Token, new Dictionary<string, object>(StringComparer.Ordinal)
                 {
                     { "listenKey", listenKey }
                 }).ConfigureAwait(false);
@@ -44,7 +45,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                 // that key's URL.
                 if (await AuthorizeAsync().ConfigureAwait(false))
                 {
-                    if (userWebSocket is { } webSocket && listenKeyResponse?.Key is { } newListenKey)
+                    if (_futureUserHandler is { } webSocket && _listenKey?.Key is { } newListenKey)
                     {
                         await webSocket.ReconnectAsync(ConnectionIssueReason.ListenKeyExpired, $"wss://fstream.binance.com/private/ws/{newListenKey}").ConfigureAwait(false);
                         // True here means the stream was recovered, not that the ping itself
@@ -65,7 +66,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
 
         private async Task<long?> PingOrderAPIAsync(bool isLoggable)
         {
-            if (restClient == null || restClient.IsDisposed)
+            if (_restService == null || _restService.IsDisposed)
                 return null;
             try
             {
@@ -73,7 +74,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                 using (CancellationTokenSource cts = new(TimeSpan.FromSeconds(15)))
                 {
                     Stopwatch sw = Stopwatch.StartNew();
-                    await restClient.SendPublicAsync<object>("/fapi/v1/ping", HttpMethod.Get, cts.Token).ConfigureAwait(false);
+                    await _restService.SendPublicAsync<object>("/fapi/v1/ping", HttpMethod.Get, cts.Token).ConfigureAwait(false);
                     sw.Stop();
                     pingMs = sw.ElapsedMilliseconds;
                 }
@@ -119,7 +120,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
         #region Common REST-methods
         public async Task PlaceNewOrderAsync(Order order, string senderID)
         {
-            if (restClient == null || restClient.IsDisposed)
+            if (_restService == null || _restService.IsDisposed)
             {
                 ProgramCore.LogManager.Logging(AppNotification.RestServiceDisposed, "Binance.Futures.PlaceNewOrder");
                 return;
@@ -132,19 +133,19 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                 query = GeneratePlaceOrderQuery(order, Owner.Settings.Credential.APIKey, false);
                 sw = Stopwatch.StartNew();
                 using CancellationTokenSource cts = new(TimeSpan.FromSeconds(15));
-                // StopLimit, TakeProfitLimit and LimitGTD go to the regular order endpoint. Every
+                // StopLimit and LimitGTD go to the regular order endpoint. Every
                 // other type goes to the algo order endpoint. The cast gives both arms a common
                 // result type.
                 var createdOrder = order.Type switch
                 {
-                    OrderType.StopLimit or OrderType.TakeProfitLimit or OrderType.LimitGTD => (BinanceBaseOrder)await restClient.SendSignedAsync<BinanceOrder>("/fapi/v1/order", HttpMethod.Post, SyncDateTime, 45000, cts.Token, query).ConfigureAwait(false),
-                    _ => await restClient.SendSignedAsync<BinanceAlgoOrder>("/fapi/v1/algoOrder", HttpMethod.Post, SyncDateTime, 45000, cts.Token, query).ConfigureAwait(false),
+                    OrderType.StopLimit or OrderType.LimitGTD => (BinanceBaseOrder)await _restService.SendSignedAsync<BinanceOrder>("/fapi/v1/order", HttpMethod.Post, SyncDateTime, 45000, cts.Token, query).ConfigureAwait(false),
+                    _ => await _restService.SendSignedAsync<BinanceAlgoOrder>("/fapi/v1/algoOrder", HttpMethod.Post, SyncDateTime, 45000, cts.Token, query).ConfigureAwait(false),
                 };
                 sw.Stop();
                 // Ping covers only the round trip of the send. Query generation and the asset
                 // refresh are excluded.
                 order.Ping = (uint)sw.ElapsedMilliseconds;
-                OrderPlaced?.Invoke(this, new OrderPlacedEventArgs(createdOrder.OrderID, createdOrder.ClientOrderID));
+                OnOrderPlaced?.Invoke(this, new OrderPlacedEventArgs(createdOrder.OrderID.ToString(CultureInfo.InvariantCulture), createdOrder.ClientOrderID));
                 await UpdateAssetsAsync().ConfigureAwait(false);
             }
             catch (Models.TradingSystem.DefaultRestException e)
@@ -157,14 +158,14 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                     // On this path no OrderCanceled is raised and the position's closing flag is
                     // kept, because the order is expected to be resent.
                     e.ProcessException(ExchangeType, SymbolType, this, senderID, order.Symbol, order, query, out DateTime? _);
-                    ReduceMaxOrdersPerSecond(order, senderID);
+                    SendReduceRequest(order, senderID);
                     return;
                 }
                 // Any other rejection counts as final. The position can be closed again, and
                 // listeners are told the order is gone.
                 if (order.Position != null)
                     order.Position.IsClosing = false;
-                OrderCanceled?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+                OnOrderPlacedError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
                 e.ProcessException(ExchangeType, SymbolType, this, senderID, order.Symbol, order, query, out _);
             }
             catch (Exception e)
@@ -173,7 +174,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                 order.Ping = sw == null ? 0U : (uint)sw.ElapsedMilliseconds;
                 if (order.Position != null)
                     order.Position.IsClosing = false;
-                OrderCanceled?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+                OnOrderPlacedError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
                 ProgramCore.LogManager.Logging(AppNotification.ExchangePlaceOrderFailed, [Owner.Type, Owner.Settings.Title, order], e);
             }
             finally
@@ -190,7 +191,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
         /// </summary>
         private async Task SendGetAllUserTradesAsync(Symbol symbol)
         {
-            var userTrades = await SendGetUserTradesAsync(symbol, null, null).ConfigureAwait(false);
+            var userTrades = await LoadTrades(symbol, null, null).ConfigureAwait(false);
             // A null response leaves the stored trades untouched. An empty array still overwrites
             // them with an empty list.
             if (userTrades != null)

@@ -13,6 +13,7 @@ using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Binance;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.Enums;
+using TradeApp.Models.TradingSystem.Exchanges.Binance.Mappers;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.REST;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.REST.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.Socket;
@@ -27,108 +28,6 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
     internal partial class BinanceFutureUserConnection : IExchangeUserConnectionByType, IRestProvider,
         IAsyncDisposable, IAuthorizable, IBusSender
     {
-        public Task ModifyOrdersAsync(List<Order> modifiedOrders, List<Order> originalOrders, string senderID,
-            Guid chainID)
-        {
-            var countOrders = 0;
-            var countStopOrders = 0;
-            var orders = new List<Order>(5);
-            var stopOrders = new List<Order>(5);
-            foreach (var order in modifiedOrders)
-                switch (order.Type)
-                {
-                    // Every combined flag value and every app-side or plain stop-loss/take-profit
-                    // type is skipped, so only the two groups below ever reach the exchange from
-                    // here.
-                    case OrderType.Invalid:
-                    case OrderType.Market:
-                    case OrderType.Market | OrderType.Limit:
-                    case OrderType.Market | OrderType.StopLimit:
-                    case OrderType.Limit | OrderType.StopLimit:
-                    case OrderType.Market | OrderType.Limit | OrderType.StopLimit:
-                    case OrderType.StopLoss:
-                    case OrderType.TakeProfit:
-                    case OrderType.AppStopLoss:
-                    case OrderType.AppTakeProfit:
-                        continue;
-                    case OrderType.Limit:
-                    case OrderType.LimitGTD:
-                        // Each group is sent in chunks of at most five orders. When a sixth order
-                        // arrives, the five collected so far are sent and a fresh list starts. For
-                        // example, 12 limit orders go out as 5, 5 and then 2.
-                        if (countOrders == 5)
-                        {
-                            // This call is not awaited, so chunks are sent concurrently and their
-                            // order of completion is not fixed. A new list is allocated afterwards
-                            // rather than cleared, because the running call still holds the old
-                            // one.
-                            ModifyLimitOrdersAsync(orders, originalOrders, senderID, chainID);
-                            countOrders = 0;
-                            orders = new List<Order>(5);
-                        }
-
-                        orders.Add(order);
-                        countOrders += 1;
-                        break;
-                    case OrderType.StopLimit:
-                    case OrderType.StopMarket:
-                        if (countStopOrders == 5)
-                        {
-                            ModifyStopOrdersAsync(stopOrders, senderID, chainID);
-                            countStopOrders = 0;
-                            stopOrders = new List<Order>(5);
-                        }
-
-                        stopOrders.Add(order);
-                        countStopOrders += 1;
-                        break;
-                }
-
-            // Sends the remainder that did not fill a full chunk. An input with no eligible orders
-            // sends nothing.
-            if (orders.Count > 0)
-                ModifyLimitOrdersAsync(orders, originalOrders, senderID, chainID);
-            if (stopOrders.Count > 0)
-                ModifyStopOrdersAsync(stopOrders, senderID, chainID);
-
-            // The asset refresh runs fire-and-forget. The method returns before any modification
-            // or refresh has finished, so the returned task says nothing about their outcome.
-            _ = UpdateAssetsAsync().ConfigureAwait(false);
-
-            return Task.CompletedTask;
-        }
-
-        public virtual async Task<bool> SetLeverageAsync(Symbol symbol, object leverage,
-            CancellationTokenSource cancellationTokenSource = null)
-        {
-            if (!s11lvJ7WlSA)
-                return false;
-
-            var query = new Dictionary<string, object>
-            {
-                ["symbol"] = symbol.Name,
-                ["leverage"] = leverage,
-                ["apiKey"] = Owner.ApiKey
-            };
-            var response =
-                await oW9lvPDbA00.PerformApiActionAsync(RequestType.ChangeInitialLeverage, QueryType.Futures, query,
-                    executeSource: cancellationTokenSource);
-            if (response.Success)
-            {
-                // Success is only logged. Failure raises a toast carrying the exchange error code,
-                // or 0 when the response has no error.
-                ProgramCore.LogManager.Logging(AppNotification.ExchangeLeverageChanged,
-                    new object[] { symbol.Name, leverage });
-                return true;
-            }
-
-            var notification = new NotificationSettings(NotificationType.Toast)
-                .WithExchange(ExchangeType);
-            ProgramCore.Notifier.Publish(AppNotification.ExchangeLeverageChangingError, notification,
-                response.Error?.Code ?? 0);
-            return false;
-        }
-
         public virtual decimal? GetMaxPositionByLeverage(Symbol symbol, decimal targetLeverage)
         {
             // A missing futures asset counts as a zero balance rather than null.
@@ -136,7 +35,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                 Owner.Account.GetAsset(symbol.QuoteAsset, AssetType.Future)?.AvailableBalance ?? decimal.Zero;
             // Available balance and the user's dollar setting are used here. GetMaxPurchasingPower
             // uses the total balance and always dollars.
-            return ComputeMaxPosition(symbol, targetLeverage, availableBalance,
+            return NormalizeVolume(symbol, targetLeverage, availableBalance,
                 ProgramCore.ConfigManager.DOM.OrdersInDollars);
         }
 
@@ -148,7 +47,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
 
             var totalBalance =
                 Owner.Account.GetAsset(symbol.QuoteAsset, AssetType.Future)?.TotalBalance ?? decimal.Zero;
-            return ComputeMaxPosition(symbol, leverage.Value, totalBalance, true);
+            return NormalizeVolume(symbol, leverage.Value, totalBalance, true);
         }
 
         public virtual Task<bool> LoadRiskTiersAsync(Symbol symbol,
@@ -160,14 +59,6 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
         public Task<bool> LoadCurrentLeverageAsync(Symbol symbol, CancellationTokenSource cancellationTokenSource = null)
         {
             return Task.FromResult(true);
-        }
-
-        public async ValueTask DisposeAsync()
-        {
-            // Jobs are stopped before the source is disposed. StopAdlMarginRatioJobs has already
-            // cleared the field by then, so this dispose only acts on a value set later.
-            StopAdlMarginRatioJobs();
-            lBLlvueUX4E?.Dispose();
         }
 
         public bool IsSupportType(SymbolType type)
@@ -330,7 +221,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                     isKlhRY7qN3 = lLilhl8ZrGb;
                     var update = SpanJson.JsonSerializer.Generic.Utf8.Deserialize<BinanceFuturesAccountMessage>(
                         message);
-                    OnAccountUpdateMessage(update);
+                    ProcessOrderWs_OnBinanceAccountUpdate(update);
                     return;
                 }
 
@@ -341,7 +232,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                         SpanJson.JsonSerializer.Generic.Utf8.Deserialize<BinanceAccountConfigMessage>(
                             message);
                     // A config update is wrapped in a one-item list, and the leverage may be null.
-                    OnAccountConfigUpdateMessage(new List<(string, int?)>
+                    UpdateLeverages(new List<(string, int?)>
                         { (update.AccountConfig.Symbol, update.AccountConfig.Leverage) });
                     return;
                 }
@@ -352,7 +243,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                     var update =
                         SpanJson.JsonSerializer.Generic.Utf8
                             .Deserialize<BinanceFuturesOrderMessage<BinanceFuturesOrderDataMessage>>(message);
-                    OnOrderUpdateMessage(update.UpdateData);
+                    ProcessOrderWs_OnOrderUpdateMessage(update.UpdateData);
                     return;
                 }
 
@@ -362,7 +253,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                     var update =
                         SpanJson.JsonSerializer.Generic.Utf8
                             .Deserialize<BinanceFuturesOrderMessage<BinanceFuturesAlgoOrderDataMessage>>(message);
-                    OnAlgoOrderUpdateMessage(update.UpdateData);
+                    ProcessOrderWs_OnAlgoOrderUpdateMessage(update.UpdateData);
                     return;
                 }
 
@@ -434,24 +325,16 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
             // this method.
             var watchdogSource = cancellationTokenSource ?? new CancellationTokenSource(TimeSpan.FromSeconds(5));
             var needDisposeSource = cancellationTokenSource is null;
-            var query = new Dictionary<string, object>
-            {
-                ["apiKey"] = Owner.ApiKey
-            };
-            var response =
-                await oW9lvPDbA00.PerformApiActionAsync<BinanceAdlRank[]>(RequestType.CheckAdlStatus,
-                    QueryType.Futures,
-                    query,
-                    executeSource: watchdogSource);
+            var adlRanks = await LoadAdlQuantiles(watchdogSource).ConfigureAwait(false);
 
-            if (!(response?.Success ?? false))
+            if (adlRanks is null)
             {
                 if (needDisposeSource)
                     watchdogSource.Cancel();
                 return false;
             }
 
-            ApplyAdlUpdate(response.Data, GetFuturesPositionsSnapshot());
+            ApplyAdlUpdate(adlRanks, GetFuturesPositionsSnapshot());
             return true;
         }
 
@@ -610,21 +493,12 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
             using var watchdogSource = CancellationTokenSource.CreateLinkedTokenSource(token);
             watchdogSource.CancelAfter(TimeSpan.FromSeconds(BinanceConsts.AdlRequestTimeoutSeconds));
 
-            var query = new Dictionary<string, object>
-            {
-                ["apiKey"] = Owner.ApiKey
-            };
-
-            var response =
-                await oW9lvPDbA00.PerformApiActionAsync<BinanceAdlRank[]>(RequestType.CheckAdlStatus,
-                    QueryType.Futures,
-                    query,
-                    executeSource: watchdogSource);
+            var adlRanks = await LoadAdlQuantiles(watchdogSource).ConfigureAwait(false);
             // A failed or null response leaves cached levels and positions unchanged.
-            if (!(response?.Success ?? false))
+            if (adlRanks is null)
                 return;
 
-            ApplyAdlUpdate(response.Data, GetFuturesPositionsSnapshot());
+            ApplyAdlUpdate(adlRanks, GetFuturesPositionsSnapshot());
         }
 
         private async Task RefreshPositionsFromAccountAsync(CancellationToken token)
@@ -635,24 +509,13 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
             using var watchdogSource = CancellationTokenSource.CreateLinkedTokenSource(token);
             watchdogSource.CancelAfter(TimeSpan.FromSeconds(BinanceConsts.AdlRequestTimeoutSeconds));
 
-            var query = new Dictionary<string, object>
-            {
-                ["apiKey"] = Owner.ApiKey
-            };
-
-            var response =
-                await oW9lvPDbA00.PerformApiActionAsync<ExchangeAccountUpdateData>(RequestType.ExchangeCommonInfo,
-                    QueryType.Futures,
-                    query,
-                    executeSource: watchdogSource);
-            if (!(response?.Success ?? false))
+            var account = await LoadAccountInformationAsync(watchdogSource).ConfigureAwait(false);
+            if (account is null)
                 return;
 
-            var account = ExchangeAccountUpdateData.ToExchangeAccount(response.Data, ExchangeType,
-                Owner.Account, null);
             // Leverage is passed per symbol from the raw response next to the converted positions.
-            ApplyPositionsFromRest(account.Positions.Values.ToList(),
-                response.Data.Positions.Select(x => (x.Symbol, x.Leverage)).ToList());
+            ApplyPositionsFromRest(account.Positions.Select(x => x.ToPosition(Exchange)).OfType<Position>().ToList(),
+                account.Positions.Select(x => (x.Symbol, x.Leverage)).ToList());
         }
 
         private void ApplyAdlUpdate(BinanceAdlRank[] adlRanks, IReadOnlyCollection<Position> positions)

@@ -34,7 +34,6 @@ using TradeApp.TradingSystem.Trading;
 using Braroro.Enums;
 using Braroro.Utils;
 using static Avalonia.Controls.Grid;
-using static WsProto.WebSocket;
 #endregion
 
 namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
@@ -48,7 +47,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
         public async Task<SyncDateTime> RequestPingAsync(CancellationTokenSource? cancellationTokenSource = null)
         {
             // A missing or disposed REST client gives a default SyncDateTime instead of throwing.
-            if(_restClient?.IsDisposed ?? true)
+            if(_restService?.IsDisposed ?? true)
             {
                 return default;
             }
@@ -62,7 +61,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                 try
                 {
                     timeoutCts.CancelAfter(TimeSpan.FromSeconds(120));
-                    BinanceServerTime serverTime = await _restClient.SendPublicAsync<BinanceServerTime>("/fapi/v1/time", HttpMethod.Get, timeoutCts.Token).ConfigureAwait(false);
+                    BinanceServerTime serverTime = await _restService.SendPublicAsync<BinanceServerTime>("/fapi/v1/time", HttpMethod.Get, timeoutCts.Token).ConfigureAwait(false);
                     // The server time is paired with the local UTC time at the moment the reply
                     // arrives. Later signed requests use this pair.
                     SyncDateTime = new SyncDateTime(serverTime.ServerTime, DateTime.UtcNow, 15000);
@@ -123,7 +122,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
         public async Task ModifyOrdersAsync(List<Order> modifiedOrders, List<Order> originalOrders, string senderID, Guid chainID = default)
         {
             // Without a usable REST client nothing is sent, and no order is registered or changed.
-            if(_restClient?.IsDisposed ?? true)
+            if(_restService?.IsDisposed ?? true)
             {
                 ProgramCore.LogManager.Logging(AppNotification.RestServiceDisposed, "Binance.Futures.ModifyLimitOrders");
                 return;
@@ -162,7 +161,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                 // The whole batch request, including the reply, must finish within 15 seconds.
                 using (CancellationTokenSource timeoutCts = new CancellationTokenSource(TimeSpan.FromSeconds(15)))
                 {
-                    BinanceFuturesModifyOrder[] modifiedOrdersResult = await _restClient.SendSignedAsync<BinanceFuturesModifyOrder[]>("/fapi/v1/batchOrders", HttpMethod.Put, SyncDateTime, 45000, timeoutCts.Token, requestParameters).ConfigureAwait(false);
+                    BinanceFuturesModifyOrder[] modifiedOrdersResult = await _restService.SendSignedAsync<BinanceFuturesModifyOrder[]>("/fapi/v1/batchOrders", HttpMethod.Put, SyncDateTime, 45000, timeoutCts.Token, requestParameters).ConfigureAwait(false);
                     stopwatch.Stop();
 
                     // Each result is paired with the order at the same position in modifiedOrders.
@@ -181,7 +180,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                                 order.Price = originalOrder.Price;
                                 order.StopPrice = originalOrder.StopPrice;
                             }
-                            OrderCanceled?.Invoke(this, new OrderIdInfo(modifiedOrder.Id.ToString(CultureInfo.InvariantCulture), modifiedOrder.ClientOrderId));
+                            OnOrderPlacedError?.Invoke(this, new OrderIdInfo(modifiedOrder.Id.ToString(CultureInfo.InvariantCulture), modifiedOrder.ClientOrderId));
 
                             new DefaultRestException(modifiedOrder.Message)
                             {
@@ -191,7 +190,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                         else
                         {
                             order.Ping = (uint)stopwatch.ElapsedMilliseconds;
-                            OrderPlaced?.Invoke(this, new OrderPlacedEventArgs(modifiedOrder.Id, modifiedOrder.ClientOrderId));
+                            OnOrderPlaced?.Invoke(this, new OrderPlacedEventArgs(modifiedOrder.Id.ToString(CultureInfo.InvariantCulture), modifiedOrder.ClientOrderId));
                         }
                         order.ModifyingStatus = OrderModifyingStatus.None;
                     }
@@ -208,7 +207,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                     if(CheckIfNeedReduceRequest(order, Owner.Account, exception.ApiException?.Code ?? -1))
                     {
                         exception.ProcessException(ExchangeType, SymbolType.Future, this, senderID, order.Symbol, order, requestParameters, out DateTime? unbanDate);
-                        RequestSuccessfully(order, senderID);
+                        SendReduceRequest(order, senderID);
                     }
                     else
                     {
@@ -218,7 +217,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                         {
                             order.Position.IsClosing = false;
                         }
-                        OrderCanceled?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+                        OnOrderPlacedError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
 
                         exception.ProcessException(ExchangeType, SymbolType.Future, this, senderID, order.Symbol, order, requestParameters, out DateTime? unbanDate);
                     }
@@ -234,7 +233,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                     {
                         order.Position.IsClosing = false;
                     }
-                    OrderCanceled?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+                    OnOrderPlacedError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
 
                     ProgramCore.LogManager.Logging(AppNotification.ExchangeModifyOrderFailed,
                     [
@@ -258,7 +257,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
 
         public async Task<bool> CheckPermissionsAsync(CancellationTokenSource? cancellationTokenSource = default)
         {
-            BinanceInitializationResult BinanceFuturesModifyOrder = await InitializeConnectionAsync(cancellationTokenSource).ConfigureAwait(false);
+            BinanceInitializationResult BinanceFuturesModifyOrder = await InitializeAsync(cancellationTokenSource).ConfigureAwait(false);
             // A failed initialization returns false before the account is sent or restored.
             if(!BinanceFuturesModifyOrder.Result)
             {
