@@ -64,7 +64,8 @@ public partial class App : Application
             ProgramCore.IsAuthorization = true;
             ProgramCore.LogManager.Logging(AppNotification.RenderVideoMode,
                 Program.VideoMode,
-                AvaloniaLocator.Current.GetService<IPlatformGraphics>()?.GetType().Name ?? "software");
+                // Avalonia 12 no longer hands out its graphics service; the Linux modes asked for stand in.
+                string.Join(",", Controls.Render.RenderTuning.X11RenderingModes));
 
             desktop.Exit += (_, _) =>
             {

@@ -1851,7 +1851,7 @@ internal sealed class DockFactory : Factory, IDisposable
             return null;
         }
 
-        // Any location other than Bottom or Right leaves the array entries null.
+        // Any location other than Bottom or Top leaves the array entries null.
         IDockable[] visibleDockables = new IDockable[3];
 
         dom.Proportion = TabGroupConfig.DefaultDomPanelPropotions;
@@ -1863,7 +1863,7 @@ internal sealed class DockFactory : Factory, IDisposable
             visibleDockables[1] = new ProportionalDockSplitter();
             visibleDockables[2] = chart;
         }
-        else if (chartLocation == GroupChartLocation.Right)
+        else if (chartLocation == GroupChartLocation.Top)
         {
             visibleDockables[0] = chart;
             visibleDockables[1] = new ProportionalDockSplitter();
@@ -2568,7 +2568,7 @@ internal sealed class DockFactory : Factory, IDisposable
 
                 if (record.ConnectionId is not null)
                 {
-                    connection = TradingCore.ExchangeUserConnectionStorage[(int)record.ConnectionId];
+                    connection = TradingCore.ExchangeUserConnectionStorage[record.ConnectionId.Value];
 
                     if (connection is null)
                         continue;
@@ -2706,7 +2706,7 @@ internal sealed class DockFactory : Factory, IDisposable
 
                 if (record.ConnectionId is not null)
                 {
-                    connection = TradingCore.ExchangeUserConnectionStorage[(int)record.ConnectionId];
+                    connection = TradingCore.ExchangeUserConnectionStorage[record.ConnectionId.Value];
 
                     if (connection is null)
                         continue;

@@ -511,7 +511,7 @@ namespace TradeApp.Core.Docking
 
                 // A symbol that has no DOM (or chart) open anywhere always notifies, without
                 // looking at tabs.
-                if (type == PriceLevelSourceType.Dom && !symbolsFromDoms.Contains(symbol))
+                if (type == PriceLevelSourceType.DOM && !symbolsFromDoms.Contains(symbol))
                 {
                     flag = true;
                     return;
@@ -533,7 +533,7 @@ namespace TradeApp.Core.Docking
                     {
                         var documents = DockFactory.FindAllWindowDocuments(dock).ToArray();
 
-                        if (type == PriceLevelSourceType.Dom)
+                        if (type == PriceLevelSourceType.DOM)
                         {
                             if (documents.Any(x => x is DomViewModel { Symbol: { } tmpSymbol } && symbol.Equals(tmpSymbol)))
                             {

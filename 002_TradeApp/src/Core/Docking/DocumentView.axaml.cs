@@ -6,7 +6,6 @@ using Avalonia.Metadata;
 using Dock.Model.Core;
 using Dock.Model.Avalonia.Controls;
 using Dock.Model.Avalonia.Core;
-using NLog;
 using static TradeApp.Core.ProgramCore;
 using TradeApp.Controls.Docking.Tabs;
 using TradeApp.Core.Interfaces;

@@ -82,7 +82,7 @@ internal sealed class WindowTitleController : IDisposable
         window.ScalingChanged -= OnTopLevelChanged;
         window.PropertyChanged -= OnWindowPropertyChanged;
 
-        if (viewModel is not null) viewModel.PropertyChanged -= OnViewModelPropertyChanged;
+        if (viewModel is not null) ((INotifyPropertyChanged)viewModel).PropertyChanged -= OnViewModelPropertyChanged;
         if (observedSource is not null) observedSource.PropertyChanged -= OnSourcePropertyChanged;
 
         // Only a plain window had its title overwritten, so only a plain window gets the original
@@ -182,9 +182,9 @@ internal sealed class WindowTitleController : IDisposable
 
         if (!ReferenceEquals(viewModel, vm))
         {
-            if (viewModel is not null) viewModel.PropertyChanged -= OnViewModelPropertyChanged;
+            if (viewModel is not null) ((INotifyPropertyChanged)viewModel).PropertyChanged -= OnViewModelPropertyChanged;
             viewModel = vm;
-            if (viewModel is not null) viewModel.PropertyChanged += OnViewModelPropertyChanged;
+            if (viewModel is not null) ((INotifyPropertyChanged)viewModel).PropertyChanged += OnViewModelPropertyChanged;
         }
 
         var documentTab = DockFactory.FindActiveDockable<ITabDocument>(vm?.Layout);

@@ -1,5 +1,4 @@
 using TradeApp.Core.Interfaces;
-using TradeApp.Protos;
 
 namespace TradeApp.Core.Mocks;
 

@@ -22,7 +22,7 @@ using Braroro.Enums;
 
 namespace TradeApp.Core.Net
 {
-	sealed class ExternalApiServer : ILinkSender
+	sealed class ExternalApiServer : ILinkSender, IBusSender
 	{
 		private readonly ConcurrentDictionary<string, Tuple<IWalletAuthService, TaskCompletionSource<string>>> _publicAuthSessions = new ConcurrentDictionary<string, Tuple<IWalletAuthService, TaskCompletionSource<string>>>(StringComparer.Ordinal);
 		private static readonly Regex _publicOpenRegex = new Regex("^/api/open/([^/]+)/([^/]+)/([^/]+)/([^/]+)$", RegexOptions.Compiled);

@@ -100,6 +100,23 @@ internal static partial class GraphicsExtensions
     public static SKColor GetSkColor(Color color) => new(color.R, color.G, color.B, color.A);
 
     /// <summary>
+    /// An open path through the points in order: a move to the first, lines to the rest.
+    /// </summary>
+    public static SKPath ToSKPath(this Span<Point> points)
+    {
+        var path = new SKPath();
+        for (var i = 0; i < points.Length; i++)
+        {
+            if (i == 0)
+                path.MoveTo((float)points[i].X, (float)points[i].Y);
+            else
+                path.LineTo((float)points[i].X, (float)points[i].Y);
+        }
+
+        return path;
+    }
+
+    /// <summary>
     /// Draws an open path through the specified points using the given paint style.
     /// </summary>
     /// <param name="canvas">The <see cref="SKCanvas"/> on which to draw the path.</param>

@@ -64,7 +64,7 @@ internal sealed class LargeVolumeNotificationTracker : IDisposable
         {
             // Leaving the range forgets the level, so a later return notifies again. A level never
             // notified yields None instead of a reset.
-            if (rangeState is LargeVolumeRangeState.Below or LargeVolumeRangeState.Above)
+            if (rangeState is LargeVolumeRangeState.BelowMinimum or LargeVolumeRangeState.AboveMaximum)
             {
                 if (!state.LastNotifiedVolumeByLevel.ContainsKey(key)) return LargeVolumeNotificationDecision.None;
                 if (commit) state.LastNotifiedVolumeByLevel.Remove(key);
@@ -73,7 +73,7 @@ internal sealed class LargeVolumeNotificationTracker : IDisposable
 
             if (!state.LastNotifiedVolumeByLevel.TryGetValue(key, out var previousNotifiedVolume))
             {
-                if (rangeState != LargeVolumeRangeState.AtOrAvgLessMax) return LargeVolumeNotificationDecision.None;
+                if (rangeState != LargeVolumeRangeState.InRange) return LargeVolumeNotificationDecision.None;
                 // With commit false the decision is computed without touching state, so the same
                 // call can be used as a dry run.
                 if (commit) state.LastNotifiedVolumeByLevel[key] = currentVolume;
@@ -98,7 +98,7 @@ internal sealed class LargeVolumeNotificationTracker : IDisposable
             // A rise only re-notifies once the volume has at least doubled since the last
             // notification. For example, with a previous value of 100, a current value of 199
             // stays silent and 200 alerts.
-            if (rangeState != LargeVolumeRangeState.AtOrAvgLessMax
+            if (rangeState != LargeVolumeRangeState.InRange
                 || currentVolume / 2 < previousNotifiedVolume)
                 return LargeVolumeNotificationDecision.None;
 

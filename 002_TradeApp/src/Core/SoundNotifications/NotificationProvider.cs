@@ -10,7 +10,6 @@ using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.Models.TradingSystem.PriceLevels;
 using TradeApp.Models.TradingSystem.BraroroLK.Teams;
 using static TradeApp.TradingSystem.TradingCore;
-using TradeApp.TradingSystem.TradingCore.BraroroLK;
 using TradeApp.Windows.DOM.Elements.Deals;
 using TradeApp.ViewModels.Docking.Documents;
 
@@ -45,7 +44,7 @@ internal sealed class NotificationProvider : IBusSender, IDisposable
         _processor = new NotificationsProcessor();
 
         ProgramCore.Clock.SecondTick += OnNewChartKlineNotification;
-        BraroroTeams.OnAlertReceived += OnTeamAlertReceived;
+        TradeApp.TradingSystem.TradingCore.BraroroLK.BraroroTeams.OnAlertReceived += OnTeamAlertReceived;
     }
 
     /// <summary>
@@ -65,7 +64,7 @@ internal sealed class NotificationProvider : IBusSender, IDisposable
     public void Dispose()
     {
         ProgramCore.Clock.SecondTick -= OnNewChartKlineNotification;
-        BraroroTeams.OnAlertReceived -= OnTeamAlertReceived;
+        TradeApp.TradingSystem.TradingCore.BraroroLK.BraroroTeams.OnAlertReceived -= OnTeamAlertReceived;
         _processor?.Dispose();
         _processor = null;
     }

@@ -72,6 +72,7 @@ namespace TradeApp.Core.UserNotifications
 
             // A missing error code becomes an empty string rather than null.
             var exceptionRecordDescription = new NotificationRecord(
+                DateTime.Now,
                 settings.Exchange.Value, 
                 settings.ErrorCode?.ToString() ?? string.Empty,
                 message,

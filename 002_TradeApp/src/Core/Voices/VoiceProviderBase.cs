@@ -227,7 +227,7 @@ namespace TradeApp.Core.Voices
         protected string ResolveSelectedVoice(string selectedVoice)
         {
             if (string.IsNullOrEmpty(selectedVoice))
-                return GetVoices().FirstOrDefault()?.Name;
+                return GetVoices().Select(voice => voice.Name).FirstOrDefault();
 
             return selectedVoice;
         }

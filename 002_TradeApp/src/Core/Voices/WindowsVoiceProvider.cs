@@ -60,8 +60,8 @@ namespace TradeApp.Core.Voices
                 if (!TrySelectVoice(_speechSynthesizer, resolvedVoiceName))
                 {
                     string fallbackVoiceName = GetVoices()
-                        .FirstOrDefault(v => v.Name.StartsWith(resolvedVoiceName, StringComparison.InvariantCultureIgnoreCase))?
-                        .Name;
+                        .Select(v => v.Name)
+                        .FirstOrDefault(name => name.StartsWith(resolvedVoiceName, StringComparison.InvariantCultureIgnoreCase));
 
                     // When no prefix match exists, speech proceeds with whatever voice is
                     // currently selected.

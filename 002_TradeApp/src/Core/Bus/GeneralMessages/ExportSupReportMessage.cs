@@ -28,7 +28,7 @@ internal sealed record ExportSupReportMessage(MainWindow parent, FilePickerSaveO
                 // exported.
                 string? filePath = result?.Path.LocalPath;
 
-                if (string.IsNullOrWhiteSpace(filePath).IsFalse())
+                if (!string.IsNullOrWhiteSpace(filePath))
                 {
                     ProgramCore.ExportSupportReport(filePath);
                 }

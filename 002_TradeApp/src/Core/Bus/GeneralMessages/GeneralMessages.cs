@@ -108,7 +108,7 @@ internal sealed record ShowDOMSettingsMessage(Window window, Window parent, DomV
         // A missing symbol falls back to key -1, so every order book without a symbol shares one
         // settings entry.
         int hashCode = domViewModel.Symbol?.GetHashCode() ?? -1;
-        DOMUserConfig.AddOrUpdateSettings(hashCode, settings: domViewModel.UserSettings.Clone(hashCode.ToString(CultureInfo.InvariantCulture)), forceSaveToFile: true);
+        DOMUserConfig.AddOrUpdateSettings(hashCode, config: domViewModel.UserSettings.Clone(hashCode.ToString(CultureInfo.InvariantCulture)), needSave: true);
       }
       catch (Exception exception)
       {

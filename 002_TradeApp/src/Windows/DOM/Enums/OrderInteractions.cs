@@ -10,6 +10,11 @@ internal enum OrderInteractions{
 	Area,
 
 	/// <summary>
+	///     An element inside an area that yields the hover to deeper elements.
+	/// </summary>
+	Inside = 1,
+
+	/// <summary>
 	///     The order interaction border.
 	/// </summary>
 	Border = 2,
