@@ -346,7 +346,7 @@ namespace TradeApp.Core
         {
             // Unlike the Default copy, these file names are not unescaped, so an escaped asset
             // name is written to disk as it stands.
-            var assets = AssetLoader.GetAssets(new Uri(@"avares://Braroro.terminal/Assets/SystemSound"), null);
+            var assets = AssetLoader.GetAssets(new Uri(@"avares://TradeApp/Assets/SystemSound"), null);
 
             int copied = 0;
             int skipped = 0;
@@ -384,7 +384,7 @@ namespace TradeApp.Core
 
         private static int CopyDefaultSoundsFromAssets(string targetPath)
         {
-            var assets = AssetLoader.GetAssets(new Uri(@"avares://Braroro.terminal/Assets/Sound"), null);
+            var assets = AssetLoader.GetAssets(new Uri(@"avares://TradeApp/Assets/Sound"), null);
 
             int copied = 0;
 

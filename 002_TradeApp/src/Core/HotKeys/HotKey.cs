@@ -42,6 +42,13 @@ namespace TradeApp.Core.HotKeys
             return key;
         }
 
+        /// <summary>
+        /// A modifier held alone (for example Shift while the mouse wheel scales).
+        /// </summary>
+        public HotKey(KeyModifiers modifier) : this(Key.None, modifier)
+        {
+        }
+
         public Key Key => _key;
         public KeyModifiers Modifiers => _modifiers;
 

@@ -13,7 +13,7 @@ namespace TradeApp.Core.HotKeys
     /// <summary>
     /// Describes one bindable shortcut action; subclasses override CommandExecute to do the work.
     /// </summary>
-    internal class HotkeyCommand : AvaloniaObject, ICommandSource
+    internal partial class HotkeyCommand : AvaloniaObject, ICommandSource
     {
         protected const string HintKey = "Hint";
         private bool _isVisibleInMenu = true;

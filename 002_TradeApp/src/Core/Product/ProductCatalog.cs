@@ -16,7 +16,7 @@ internal static class ProductCatalog
         "Braroro.terminal",
         5005,
         "Braroro.TradeApp.Crypto",
-        "avares://Braroro.terminal/Assets/PropTrader.ico");
+        "avares://TradeApp/Assets/PropTrader.ico");
 
     private static readonly ProductProfile PropProfile = new(
         ProductMode.Prop,
@@ -27,7 +27,7 @@ internal static class ProductCatalog
         "Braroro.Prop",
         5006,
         "Braroro.TradeApp.Prop",
-        "avares://Braroro.Prop/Assets/Braroro.Prop.ico");
+        "avares://TradeApp/Assets/Braroro.Prop.ico");
 
     /// <summary>
     /// Match is case-insensitive, so "Prop" selects the Prop profile. Any other id, including null,

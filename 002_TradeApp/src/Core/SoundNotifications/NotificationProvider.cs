@@ -202,7 +202,7 @@ internal sealed class NotificationProvider : IBusSender, IDisposable
     /// The returned task is always already complete; completion is only signalled through the
     /// callback.
     /// </summary>
-    public Task TriggerPreviewVoiceNotification(string activeField, string voiceText, ExchangeType? exchangeType, Action finishedCallback, string selectedVoiceOverride = null)
+    public Task TriggerPreviewVoiceNotification(string activeField, string voiceText, ExchangeType? exchangeType = null, Action finishedCallback = null, string selectedVoiceOverride = null)
     {
         // A null text still runs the callback, so a caller waiting on it is never left hanging; an
         // empty string is still sent.

@@ -24,7 +24,7 @@ public class EnumToIconConverter : IValueConverter
 
         // The icon file name is the lower-cased value text, so an enum member Binance loads
         // binance.svg; a new exchange needs an SVG with that exact lower-case name.
-        string iconUri = $"avares://Braroro.terminal/Assets/Icons/SVG/Exchanges/{valueString.ToLowerInvariant()}.svg";
+        string iconUri = $"avares://TradeApp/Assets/Icons/SVG/Exchanges/{valueString.ToLowerInvariant()}.svg";
         try
         { 
             return new SvgImage
