@@ -6,7 +6,7 @@ namespace TradeApp.Core.Utils;
 
 internal static class SpanJsonUtility
 {
-    public static void WriteSection<TSymbol>(ref JsonWriter<TSymbol> writer, string name, string value,
+    public static void WriteSection<TSymbol>(this ref JsonWriter<TSymbol> writer, string name, string value,
         bool isLast = false)
         where TSymbol : struct
     {
@@ -19,7 +19,7 @@ internal static class SpanJsonUtility
         writer.WriteNewLine();
     }
     
-    public static void WriteListObjects<T>(ref JsonWriter<char> writer, string name, List<T> valueList, ICustomJsonFormatter<T> formatter,
+    public static void WriteListObjects<T>(this ref JsonWriter<char> writer, string name, List<T> valueList, ICustomJsonFormatter<T> formatter,
         bool isLast = false)
     {
         writer.WriteIndentation(2);
@@ -46,7 +46,7 @@ internal static class SpanJsonUtility
         writer.WriteNewLine();
     }
     
-    public static void WriteObject<T>(ref JsonWriter<char> writer, string name, T value, ICustomJsonFormatter<T> formatter,
+    public static void WriteObject<T>(this ref JsonWriter<char> writer, string name, T value, ICustomJsonFormatter<T> formatter,
         bool isLast = false)
     {
         writer.WriteIndentation(2);
@@ -57,18 +57,18 @@ internal static class SpanJsonUtility
         writer.WriteNewLine();
     }
     
-    public static string ReadSection<TSymbol>(ref JsonReader<TSymbol> reader, bool isFirst = false)
+    public static string ReadSection<TSymbol>(this ref JsonReader<TSymbol> reader, bool firstValue = false)
         where TSymbol : struct
     {
         // Each read after the first skips the preceding separator, then reads the name and skips
         // the colon before the value.
-        if (!isFirst) reader.SkipNextSegment();
+        if (!firstValue) reader.SkipNextSegment();
         reader.ReadString();
         reader.SkipNextSegment();
         return reader.ReadString();
     }
     
-    public static List<T> ReadListObject<T>(ref JsonReader<char> reader, ICustomJsonFormatter<T> formatter,
+    public static List<T> ReadListObject<T>(this ref JsonReader<char> reader, ICustomJsonFormatter<T> formatter,
         bool isFirst = false)
     {
         List<T> valueList = [];
@@ -89,7 +89,7 @@ internal static class SpanJsonUtility
         return valueList;
     }
 
-    public static T? ReadObject<T>(ref JsonReader<char> reader, ICustomJsonFormatter<T> formatter,
+    public static T? ReadObject<T>(this ref JsonReader<char> reader, ICustomJsonFormatter<T> formatter,
         bool isFirst = false)
     {
         if (!isFirst) reader.SkipNextSegment();

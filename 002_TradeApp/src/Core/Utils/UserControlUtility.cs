@@ -16,7 +16,7 @@ internal static class UserControlUtility
     /// <summary>
     /// A context-menu click: the right button, or Ctrl with the left button on macOS.
     /// </summary>
-    internal static bool IsRightButtonClicked(PointerPoint point, KeyModifiers modifiers)
+    internal static bool IsRightButtonClicked(this PointerPoint point, KeyModifiers modifiers)
         => point.Properties.IsRightButtonPressed
            || (OperatingSystem.IsMacOS() && point.Properties.IsLeftButtonPressed && modifiers.HasFlag(KeyModifiers.Control));
 

@@ -11,6 +11,8 @@ using Dock.Avalonia.Controls;
 using TradeApp.ViewModels.Docking;
 using TradeApp.ViewModels.Tables.Notifications;
 using static TradeApp.Core.ProgramCore;
+using static TradeApp.Core.ContextMenuManager;
+using static TradeApp.Core.Utils.UserControlUtility;
 using static TradeApp.ViewModels.Docking.Documents.DomViewModel;
 
 namespace TradeApp.Controls.Docking.Tabs;
