@@ -243,6 +243,11 @@ internal abstract class WindowDocument
   private readonly long _documentTraceStarted;
 
   /// <summary>
+  /// The document draws its own close button (the factory sets it on every document it makes).
+  /// </summary>
+  public bool HasOwnCloseButton { get; set; }
+
+  /// <summary>
   /// Initialises the <see cref="WindowDocument"/> class.
   /// </summary>
   static WindowDocument( )

@@ -38,6 +38,11 @@ namespace TradeApp.ViewModels.Docking.Documents
             HasOwnCloseButton = true;
         }
 
+        /// <summary>
+        /// The tab draws its own close button.
+        /// </summary>
+        public bool HasOwnCloseButton { get; set; }
+
         public ReactiveCommand<IDockable, Unit> CloseAllCommand { get; set; }
         public ReactiveCommand<IDockable, Unit> CloneCommand { get; set; }
         public ReactiveCommand<Unit, Unit> RenameCommand { get; set; }
