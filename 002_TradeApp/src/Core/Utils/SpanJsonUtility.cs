@@ -57,12 +57,12 @@ internal static class SpanJsonUtility
         writer.WriteNewLine();
     }
     
-    public static string ReadSection<TSymbol>(this ref JsonReader<TSymbol> reader, bool firstValue = false)
+    public static string ReadSection<TSymbol>(this ref JsonReader<TSymbol> reader, bool isFirst = false)
         where TSymbol : struct
     {
         // Each read after the first skips the preceding separator, then reads the name and skips
         // the colon before the value.
-        if (!firstValue) reader.SkipNextSegment();
+        if (!isFirst) reader.SkipNextSegment();
         reader.ReadString();
         reader.SkipNextSegment();
         return reader.ReadString();
