@@ -7,7 +7,8 @@ namespace TradeApp.TCL;
 /// <summary>
 /// Reads the arguments the terminal gives itself on restart (ProgramCore.RestartApplication,
 /// ConfigurationFile, the settings controls): "/restart:::pid", and the configuration operation
-/// ("/layout_path:::path", "/layout_reset", "/tv_layout_path:::path" with the profile binding),
+/// ("/layout_path:::path", "/layout_reset" with the sign-in it keeps, "/tv_layout_path:::path" with
+/// the profile binding),
 /// which waits in Program until the profile is loaded; then starts the terminal as Main does
 /// without arguments.
 /// </summary>
@@ -41,6 +42,17 @@ internal static class Interpreter
                     break;
                 case "/tv_layout_path":
                     Program.UseTradingViewChartsAfterRestart = true;
+                    break;
+                case "/layout_reset":
+                    // The settings control keeps the sign-in across the reset:
+                    // "/layout_reset:::autoLogin:::login:::encryptedPassword".
+                    var signIn = argument.Split(":::");
+                    if (signIn.Length == 4)
+                    {
+                        Program.RestoredIsAutologin = bool.TryParse(signIn[1], out var autoLogin) ? autoLogin : null;
+                        Program.RestoredLogin = signIn[2];
+                        Program.RestoredPassword = signIn[3];
+                    }
                     break;
             }
         }
