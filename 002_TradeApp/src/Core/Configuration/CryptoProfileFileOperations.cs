@@ -2,7 +2,6 @@ using Microsoft.Data.Sqlite;
 using System;
 using System.IO;
 using System.IO.Compression;
-using TradeApp.Core.Utils;
 
 namespace TradeApp.Core.Configuration;
 
@@ -37,7 +36,12 @@ internal sealed class CryptoProfileFileOperations
         using (var archive = new ZipArchive(fileStream, ZipArchiveMode.Update))
         {
             foreach (var file in ArchiveFiles)
-                FilesUtility.AddToArchive(archive, Path.Combine(settingsPath, file), file, true);
+            {
+                // Read through shared access, as the databases may still be held open.
+                using var source = new FileStream(Path.Combine(settingsPath, file), FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+                using var entry = archive.CreateEntry(file).Open();
+                source.CopyTo(entry);
+            }
         }
 
         _diagnostic($"Account={_profile.Current.AccountKey}; stage=exported; path={path}", null);
