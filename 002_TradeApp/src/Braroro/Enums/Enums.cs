@@ -36,6 +36,8 @@ namespace Braroro.Enums
         PostTrading = 2,
         [System.ComponentModel.Description("CloseOnly")]
         CloseOnly = 3,
+        [System.ComponentModel.Description("Unknown")]
+        Unknown = 4,
     }
 
     /// <summary>
@@ -255,6 +257,7 @@ namespace Braroro.Enums
         Snapshot = 0,
         AddSingle = 1,
         Modify = 2,
+        Batch = 3,
     }
 
     /// <summary>
@@ -337,7 +340,10 @@ namespace Braroro.Enums
         [System.ComponentModel.Description(nameof(DescriptionHelper.PriceLevelSourceDOM))]
         DOM = 0,
         [System.ComponentModel.Description(nameof(DescriptionHelper.PriceLevelSourceChart))]
-        Chart = 1
+        Chart = 1,
+        // Levels from the cloud config: drawn by the user elsewhere, or horizontal rays of the screener.
+        User = 2,
+        HorrayScreener = 3
     }
 
     internal enum PriceLevelType
@@ -346,6 +352,9 @@ namespace Braroro.Enums
         Simple = 1,
         Signal = 2,
         ServerAlert = 3,
+        Auto = 4,
+        // Another name of Simple (a level that is not a signal), as the signal toggle names it.
+        Regular = Simple,
     }
 
     /// <summary>

@@ -70,7 +70,7 @@ internal static class DateTimeUtility
     /// Adds the enum's integer value as whole hours, so each TimeZoneType member's number is its
     /// hour offset.
     /// </summary>
-    public static DateTime ConvertToUTCTimeZone(DateTime dateTime, TimeZoneType timeZone)
+    public static DateTime ConvertToUTCTimeZone(this DateTime dateTime, TimeZoneType timeZone)
     {
         int intValue = (int)timeZone;
         return dateTime.AddHours(intValue);

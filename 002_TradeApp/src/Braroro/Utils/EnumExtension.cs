@@ -28,7 +28,7 @@ internal static class EnumExtension
     /// Null or empty input gives null. A description that does not match also gives null, because
     /// ParseDescription's default is null.
     /// </summary>
-    public static T? FromDescription<T>(string? description) where T : struct, IConvertible
+    public static T? FromDescription<T>(this string? description) where T : struct, IConvertible
     {
         return string.IsNullOrEmpty(description)
             ? null
@@ -49,7 +49,7 @@ internal static class EnumExtension
     /// <summary>
     /// Matching is case-insensitive. Failure returns defaultValue.
     /// </summary>
-    public static T FromString<T>(string value, T defaultValue)
+    public static T FromString<T>(this string value, T defaultValue)
     {
         return Enums.TryParse(typeof(T), value, true, out var result) && result != null ? (T)result : defaultValue;
     }

@@ -42,7 +42,7 @@ internal static class NumericUtility
     }
 
     /// <summary>Invariant text, exponent allowed; empty or unparsable text gives 0.</summary>
-    public static decimal ParseDecimal(string? value)
+    public static decimal ParseDecimal(this string? value)
     {
         return decimal.TryParse(value, NumberStyles.Float, InvariantCultureInfo, out var result) ? result : 0m;
     }

@@ -238,12 +238,12 @@ internal static class ColorsUtility
         return new SolidColorBrush(Color.FromArgb((byte)(alpha * 255), color.R, color.G, color.B)).ToImmutable();
     } // CreateTransparentBrush
 
-    internal static SKColor ToSKColor(Color color)
+    internal static SKColor ToSKColor(this Color color)
     {
         return new SKColor(color.R, color.G, color.B, color.A);
     } // ToSKColor
 
-    internal static Color ToColor(SKColor color)
+    internal static Color ToColor(this SKColor color)
     {
         return new Color(color.Alpha, color.Red, color.Green, color.Blue);
     } // ToColor

@@ -6,7 +6,7 @@ namespace TradeApp.Core.Utils;
 
 internal static class SpanJsonUtility
 {
-    public static void WriteSection<TSymbol>(ref JsonWriter<TSymbol> writer, string name, string value,
+    public static void WriteSection<TSymbol>(this ref JsonWriter<TSymbol> writer, string name, string value,
         bool isLast = false)
         where TSymbol : struct
     {
@@ -57,7 +57,7 @@ internal static class SpanJsonUtility
         writer.WriteNewLine();
     }
     
-    public static string ReadSection<TSymbol>(ref JsonReader<TSymbol> reader, bool isFirst = false)
+    public static string ReadSection<TSymbol>(this ref JsonReader<TSymbol> reader, bool isFirst = false)
         where TSymbol : struct
     {
         // Each read after the first skips the preceding separator, then reads the name and skips

@@ -15,6 +15,20 @@ namespace TradeApp.Models.Configuration
 
         }
 
+        /// <summary>
+        /// The row of a chart drawing, for the owner whose hash code is given (ChartDrawingsStorage
+        /// saves each drawing of a symbol this way); GetSource reads it back.
+        /// </summary>
+        public DBDrawingObject( Int32 ownerId, DrawingObject drawing )
+            : base( drawing.ID, drawing.Price, drawing.Color, drawing.Thick, drawing.TickSize, drawing.DashStyle, new List<DrawingPoint>(), drawing.PropertiesJSON, drawing.ToolName )
+        {
+            ID = drawing.ID.ToString();
+            OwnerID = ownerId;
+            DrawingPointsStr = String.Join( ';', drawing.Points );
+            IsActivated = drawing.IsActivated;
+            Timestamp = drawing.Timestamp;
+        }
+
         [Key]
         public String ID { get; init; } = String.Empty;
 

@@ -10,10 +10,24 @@ namespace TradeApp.Models.Configuration;
 internal sealed class DBVDrawingObject : VDrawingObject
 {
     /// <summary>
-    /// The Line type and the 0 are placeholders; the stored columns are filled in after
+    /// The Line type and the zeros are placeholders; the stored columns are filled in after
     /// construction.
     /// </summary>
-    public DBVDrawingObject() : base(VDrawingObjectType.Line, 0) { }
+    public DBVDrawingObject() : base(Guid.Empty, VDrawingObjectType.Line, default, 0, 0, default) { }
+
+    /// <summary>
+    /// The row of a chart drawing, for the owner whose hash code is given (VChartDrawingsStorage
+    /// saves each drawing of a symbol this way).
+    /// </summary>
+    public DBVDrawingObject(int ownerId, VDrawingObject drawing)
+        : base(drawing.ID, drawing.Type, drawing.Color, drawing.Thick, drawing.TickSize, drawing.DashStyle)
+    {
+        ID = drawing.ID.ToString();
+        OwnerID = ownerId;
+        DrawingPointsJson = drawing.Points.Count == 0
+            ? string.Empty
+            : JsonSerializer.Generic.Utf16.Serialize(drawing.Points);
+    }
 
     [Key]
     public string ID

@@ -2294,8 +2294,34 @@ public enum AppNotification
 
     /// <summary>
     /// {callerCancelled} and {domainCancelled} separate a cancellation by the caller from one
-    /// raised elsewhere. This is the last member, so an entry appended after it needs a comma here.
+    /// raised elsewhere.
     /// </summary>
     [AppNotificationInfo(AppNotificationType.Info, AppNotificationGroupType.Network, "Cloud transport: {method} {endpoint}, host {host}, status {statusCode}, elapsed {elapsedMs} ms, callerCancelled {callerCancelled}, domainCancelled {domainCancelled}, detail {detail}")]
-    CloudTransportFailureDiagnostic
+    CloudTransportFailureDiagnostic,
+
+    /// <summary>
+    /// Toasts of an order the exchange rejected (ExchangeAccount): the stop-order forms are also
+    /// logged with {orderID} and {symbol}; the toast itself shows only the notice, and the reason
+    /// where the exchange gave one.
+    /// </summary>
+    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.Trading, "Order rejected: insufficient balance", "OrderRejectedInsufficientBalanceNotification", "")]
+    OrderRejectedInsufficientBalanceToast,
+
+    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.Trading, "Insufficient funds to place stop order {orderID} for {symbolName}", "OrderRejectedInsufficientBalanceForStopNotification", "")]
+    ExtendedOrderRejectedInsufficientBalanceForStopToast,
+
+    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.Trading, "Order rejected", "OrderRejectedNotification", "")]
+    OrderRejectedToast,
+
+    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.Trading, "Stop-order {orderID} for {symbol} rejected", "OrderRejectedForStopNotification", "")]
+    ExtendedOrderRejectedToast,
+
+    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.Trading, "Order rejected: {reason}", "OrderRejectedWithReasonNotification", "")]
+    OrderRejectedWithReasonToast,
+
+    /// <summary>
+    /// This is the last member, so an entry appended after it needs a comma here.
+    /// </summary>
+    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.Trading, "Stop-order {orderID} for {symbol} rejected: {reason}", "OrderRejectedForStopWithReasonNotification", "")]
+    ExtendedOrderRejectedWithReasonToast
 }

@@ -407,7 +407,7 @@ class ExchangeAccount(IExchangeUserConnection owner) : IBusSender
 		// restart. Each call saves the most recent trade.
 		if (position.Symbol.Type == SymbolType.Spot && !position.IsClosed)
 		{
-			_ = AccountCache.SaveTrade(Owner, position.Trades[^1]);
+			AccountCache.SaveTrade(Owner, position.Trades[^1]);
 		}
 
 		// The position is added only after AddTrade, so the first message already carries the
@@ -585,7 +585,7 @@ class ExchangeAccount(IExchangeUserConnection owner) : IBusSender
 	public void ClearFinancialResults()
 	{
 		_financialResults.Clear();
-		_ = AccountCache.RemoveFinancialResults(Owner);
+		AccountCache.RemoveFinancialResults(Owner);
 	}
 
 	#endregion
@@ -597,7 +597,7 @@ class ExchangeAccount(IExchangeUserConnection owner) : IBusSender
 	public void LoadFromDB(IExchangeUserConnection connection)
 	{
 		// Old deals are removed from the cache before the deals are read.
-		_ = AccountCache.RemoveOldDeals(connection);
+		AccountCache.RemoveOldDeals(connection);
 
 		var tradesFromDB = AccountCache.GetTrades(connection);
 		var DBFinancialResults = AccountCache.GetFinancialResults(connection);
@@ -649,7 +649,7 @@ class ExchangeAccount(IExchangeUserConnection owner) : IBusSender
 		// reconnect.
 		RemovePositions(positions, false);
 
-		var assets = _assets.Values.Where(item => Braroro.Shared.Utils.SymbolUtility.AssetTypeEqual(symbolType, item.Type));
+		var assets = _assets.Values.Where(item => SymbolUtility.AssetTypeEqual(symbolType, item.Type));
 
 		RemoveAssets(assets);
 
@@ -678,7 +678,7 @@ class ExchangeAccount(IExchangeUserConnection owner) : IBusSender
 				(_, _) => bag);
 
 		// An empty TradeMessage tells listeners to reload the whole list.
-		ProgramCore.BusService.SendMessage(this, typeof(ITradeListener), new TradeMessage(), symbol.GetHashCode());
+		ProgramCore.BusService.SendMessage(this, typeof(ITradeListener), new TradeMessage(null!), symbol.GetHashCode());
 	}
 
 	/// <summary>
@@ -731,7 +731,7 @@ class ExchangeAccount(IExchangeUserConnection owner) : IBusSender
 
 			if (symbol.Type == SymbolType.Spot && removeFromDB)
 			{
-				_ = AccountCache.RemoveTrades(Owner, position.Symbol.GetHashCode());
+				AccountCache.RemoveTrades(Owner, position.Symbol.GetHashCode());
 				ProgramCore.LogManager.Logging(AppNotification.SpotPositionRemoved, symbol);
 			}
 		}
@@ -946,7 +946,7 @@ class ExchangeAccount(IExchangeUserConnection owner) : IBusSender
 		// now been saved as a deal.
 		if (position.Symbol.Type == SymbolType.Spot)
 		{
-			_ = AccountCache.RemoveTrades(Owner, position.Symbol.GetHashCode());
+			AccountCache.RemoveTrades(Owner, position.Symbol.GetHashCode());
 		}
 	}
 
@@ -968,7 +968,7 @@ class ExchangeAccount(IExchangeUserConnection owner) : IBusSender
 		{
 			position.OnPositionClosed -= HandlePositionClosed;
 		}
-		_ = AccountCache.SaveDeal(Owner, deal, financialResult);
+		AccountCache.SaveDeal(Owner, deal, financialResult);
 	}
 
 	private void CancelOrders(Position position)

@@ -26,7 +26,6 @@ using TradingCore = TradeApp.TradingSystem.TradingCore;
 using TradeApp.Windows.Chart;
 using TradeApp.Windows.Chart.Drawings;
 using Braroro.Enums;
-using Braroro.Proto.Adapters.RPC.Shared.PriceLevel;
 using Braroro.Utils;
 using Decimal = System.Decimal;
 
@@ -1065,7 +1064,7 @@ namespace TradeApp.Models.TradingSystem
                 try
                 {
                     PriceLevels.ChangePrice(linked, args.NewValue.PriceLong);
-                    linked.Update(color: args.NewValue.Color, dashStyle: args.NewValue.DashStyle, thick: args.NewValue.Thick);
+                    linked.Update(color: args.NewValue.Color, style: args.NewValue.DashStyle, thick: args.NewValue.Thick);
 
                     if (string.Equals(args.NewValue.ToolName, "horizontal_ray", StringComparison.Ordinal)
                         && args.NewValue.Points.Count > 0)

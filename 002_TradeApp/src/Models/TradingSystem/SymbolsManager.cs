@@ -1117,7 +1117,7 @@ internal sealed class SymbolsManager : IAsyncDisposable
 		{
 			// The connections are not awaited, so the state becomes Initialized before they
 			// complete.
-			_ = exchange.ConnectMarketDataAsync();
+			_ = exchange.ConnectMarketDataAsync(null!);
 		}
 
 		this.MarketDataProvidersInitState = MarketDataProvidersInitState.Initialized;

@@ -32,9 +32,9 @@ internal abstract class BaseDOMExchangeConfig : IDBSettings, IDBData
     protected BaseDOMExchangeConfig(ExchangeType exchangeType)
     {
         _exchangeType = exchangeType;
-        // Only stock and futures exchanges support the experimental order book; this is fixed at
-        // construction and never loaded or saved.
-        IsSupportExperimentalDom = (_exchangeType == ExchangeType.Stock || _exchangeType == ExchangeType.Future);
+        // Only the Binance exchanges (own keys and the Braroro link) support the experimental order
+        // book, which the Binance market data reads; this is fixed at construction and never loaded or saved.
+        IsSupportExperimentalDom = (_exchangeType == ExchangeType.Binance || _exchangeType == ExchangeType.BinanceBraroro);
     }
 
     public virtual string GetPropertyID(params object[] keys)

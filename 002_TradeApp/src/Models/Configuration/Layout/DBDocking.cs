@@ -1,5 +1,5 @@
 using Dock.Model.Core;
-using Dock.Serializer;
+using Dock.Serializer.SystemTextJson;
 using System.ComponentModel.DataAnnotations;
 using System.Collections.ObjectModel;
 

@@ -127,7 +127,7 @@ internal sealed class IndicatorSettingsCustomSerializer : ICustomJsonFormatter<I
         // Sections are read strictly in the order Serialize writes them, with no name lookup, so
         // inserting, removing or reordering a section in either method shifts every later field
         // and must be mirrored in both.
-        var type = reader.ReadSection(firstValue: true);
+        var type = reader.ReadSection(isFirst: true);
         // The version is parsed but not used to branch, so records of any version are read with
         // the current layout; an unparsable version falls back to 0.
         if (!double.TryParse(reader.ReadSection(), NumberStyles.Any, CultureInfoUtility.DefaultCultureInfo, out var version))

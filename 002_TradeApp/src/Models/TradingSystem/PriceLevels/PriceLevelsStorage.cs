@@ -47,6 +47,9 @@ internal sealed class PriceLevelsStorage : IEnumerable<PriceLevel>, IDBData, IDi
     private volatile bool _isSnapshotDirty = true;
     private long _lastTickPrice;
     private bool _isSubscribedToTrades;
+    // Set while a change that the symbol mirrors from its chart drawings is applied: the
+    // collection handler then neither saves it nor sends it to the cloud.
+    private bool _skipDatabase;
 
     static PriceLevelsStorage()
     {
@@ -171,7 +174,7 @@ internal sealed class PriceLevelsStorage : IEnumerable<PriceLevel>, IDBData, IDi
 
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
-    public void Add(PriceLevel newLevel, bool isLoading = false, bool limitsValidated = false)
+    public void Add(PriceLevel newLevel, bool isLoading = false, bool limitsValidated = false, bool notifyDatabase = true, bool broadcast = true)
     {
         if (newLevel is null)
             return;
@@ -203,13 +206,18 @@ internal sealed class PriceLevelsStorage : IEnumerable<PriceLevel>, IDBData, IDi
                     return;
                 }
 
-                _priceLevelsStorage.Add(newLevel);
+                _skipDatabase = !notifyDatabase;
+                try { _priceLevelsStorage.Add(newLevel); }
+                finally { _skipDatabase = false; }
             }
 
             // During loading the subscription is left to the caller. LoadFromDB subscribes once
             // after the whole batch.
             if (!isLoading && (newLevel.Type is PriceLevelType.Signal or PriceLevelType.ServerAlert))
                 Subscribe();
+
+            if (!broadcast)
+                return;
 
             OnLevelAdded?.Invoke(this, new(_symbol, newLevel));
             ProgramCore.BusService.SendMessage(this, typeof(IPriceLevelListener), new PriceLevelMessage(PriceLevelActionType.Add, _symbol, newLevel) { IsLoading = isLoading });
@@ -220,7 +228,7 @@ internal sealed class PriceLevelsStorage : IEnumerable<PriceLevel>, IDBData, IDi
         }
     }
 
-    public void Remove(IEnumerable<PriceLevel> levelsToRemove, bool isShadowRemove = false)
+    public void Remove(IEnumerable<PriceLevel> levelsToRemove, bool isShadowRemove = false, bool notifyDatabase = true)
     {
         try
         {
@@ -250,7 +258,7 @@ internal sealed class PriceLevelsStorage : IEnumerable<PriceLevel>, IDBData, IDi
                 if (listOfLevels.Count > 0)
                 {
                     List<IPriceLevel>? cloudUpdates = null;
-                    if (cloudConfig is not null && !cloudConfig.IsLoading)
+                    if (cloudConfig is not null && !cloudConfig.IsLoading && notifyDatabase)
                     {
                         cloudUpdates = new(listOfLevels.Count);
                         foreach (var level in listOfLevels)
@@ -267,10 +275,15 @@ internal sealed class PriceLevelsStorage : IEnumerable<PriceLevel>, IDBData, IDi
 
                     // The removal is wrapped so that the cloud layer can tell this local change
                     // apart from one it applied itself.
-                    if (cloudConfig is null)
-                        _priceLevelsStorage.RemoveAll(listOfLevels);
-                    else
-                        cloudConfig.ApplyLocalLevelChange(() => _priceLevelsStorage.RemoveAll(listOfLevels));
+                    _skipDatabase = !notifyDatabase;
+                    try
+                    {
+                        if (cloudConfig is null)
+                            _priceLevelsStorage.RemoveAll(listOfLevels);
+                        else
+                            cloudConfig.ApplyLocalLevelChange(() => _priceLevelsStorage.RemoveAll(listOfLevels));
+                    }
+                    finally { _skipDatabase = false; }
 
                     if (cloudConfig is not null && cloudUpdates is { Count: > 0 })
                         cloudConfig.SendLevelUpdatesAsync(_symbol, cloudUpdates, Models.TradingSystem.Enums.BraroroCloudConfigAction.DELETE).ConfigureAwait(false);
@@ -749,9 +762,9 @@ internal sealed class PriceLevelsStorage : IEnumerable<PriceLevel>, IDBData, IDi
 
     internal void Subscribe()
     {
-        // A trade subscription is opened only when an active level exists and the owner has no
-        // status. The flag stops a second subscribe request.
-        if (_isSubscribedToTrades || !HasActiveLevels() || _symbol.Owner.ShortStatus is not Owner.Status.NoStatus)
+        // A trade subscription is opened only when an active level exists and the owner is
+        // connected. The flag stops a second subscribe request.
+        if (_isSubscribedToTrades || !HasActiveLevels() || _symbol.Owner.ShortStatus is not ExchangeStatus.Connected)
             return;
 
         _isSubscribedToTrades = true;
@@ -764,9 +777,9 @@ internal sealed class PriceLevelsStorage : IEnumerable<PriceLevel>, IDBData, IDi
             return;
 
         _isSubscribedToTrades = false;
-        // The flag is cleared even when the owner has a status. In that case no unsubscribe
+        // The flag is cleared even when the owner is not connected. In that case no unsubscribe
         // request is sent.
-        if (_symbol.Owner.ShortStatus is Owner.Status.NoStatus)
+        if (_symbol.Owner.ShortStatus is ExchangeStatus.Connected)
             _ = _symbol.CombinedUnsubscribeAsync(new(SubscriptionType.Trades));
     }
 
@@ -984,7 +997,7 @@ internal sealed class PriceLevelsStorage : IEnumerable<PriceLevel>, IDBData, IDi
 
         if (e.Action is NotifyCollectionChangedAction.Add && e.NewItems is not null)
         {
-            var isLoaded = IsLoaded && !TradeApp.TradingSystem.TradingCore.BraroroLK.CloudConfig.IsLoading;
+            var isLoaded = IsLoaded && !_skipDatabase && !TradeApp.TradingSystem.TradingCore.BraroroLK.CloudConfig.IsLoading;
             foreach (PriceLevel item in e.NewItems)
             {
                 item.PropertyChanged += PriceLevel_PropertyChanged;
@@ -997,7 +1010,7 @@ internal sealed class PriceLevelsStorage : IEnumerable<PriceLevel>, IDBData, IDi
                     TradeApp.TradingSystem.TradingCore.BraroroLK.CloudConfig.SendLevelUpdateAsync(_symbol, item, Models.TradingSystem.Enums.BraroroCloudConfigAction.CREATE).ConfigureAwait(false);
             }
 
-            if (IsLoaded)
+            if (IsLoaded && !_skipDatabase)
                 TradeApp.TradingSystem.TradingCore.ExchangeStorage.SaveLevelsToDB(_symbol);
         }
         else if (e.Action is NotifyCollectionChangedAction.Remove && e.OldItems is not null)
@@ -1008,7 +1021,7 @@ internal sealed class PriceLevelsStorage : IEnumerable<PriceLevel>, IDBData, IDi
                 item.PropertyChanged -= PriceLevel_PropertyChanged;
                 item.PriceChanged -= PriceLevel_PriceChanged;
                 var isPendingCreation = _pendingCreationIds.Remove(item.ID);
-                if (IsLoaded && !TradeApp.TradingSystem.TradingCore.BraroroLK.CloudConfig.IsLoading && !isPendingCreation)
+                if (IsLoaded && !_skipDatabase && !TradeApp.TradingSystem.TradingCore.BraroroLK.CloudConfig.IsLoading && !isPendingCreation)
                 {
                     item.Timestamp = DateTime.Now;
                     (deletedCloudLevels ??= []).Add(item);
@@ -1018,7 +1031,7 @@ internal sealed class PriceLevelsStorage : IEnumerable<PriceLevel>, IDBData, IDi
             if (deletedCloudLevels is not null)
                 TradeApp.TradingSystem.TradingCore.BraroroLK.CloudConfig.SendLevelUpdatesAsync(_symbol, deletedCloudLevels, Models.TradingSystem.Enums.BraroroCloudConfigAction.DELETE).ConfigureAwait(false);
 
-            if (IsLoaded)
+            if (IsLoaded && !_skipDatabase)
                 TradeApp.TradingSystem.TradingCore.ExchangeStorage.SaveLevelsToDB(_symbol);
         }
         else if (e.Action is NotifyCollectionChangedAction.Reset && IsLoaded)

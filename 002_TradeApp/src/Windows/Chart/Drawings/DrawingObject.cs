@@ -13,6 +13,7 @@ using TradeApp.Models.TradingSystem.PriceLevels;
 using TradeApp.Models.TradingSystem;
 using TradeApp.ViewModels;
 using Braroro.Enums;
+using DashStyle = TradeApp.Core.Enums.DashStyle;
 
 namespace TradeApp.Windows.Chart.Drawings;
 
@@ -41,6 +42,17 @@ internal class DrawingObject : ViewModelBase, IPriceLevel
 
         ThickInternal = PriceLevelsStorage.DefaultThick;
         TickSize = tickSize;
+    }
+
+    /// <summary>
+    /// The horizontal line that shows a price level on the chart (as Symbol mirrors its levels),
+    /// its JSON properties written from the given ones.
+    /// </summary>
+    public DrawingObject(decimal price, Color color, int thick, byte tickSize, DashStyle dashStyle,
+        List<DrawingPoint> points, Dictionary<string, object> properties)
+        : this(price, color, thick, tickSize, dashStyle, points, properties, "horizontal_line",
+            JsonSerializer.Generic.Utf16.Serialize(properties))
+    {
     }
 
     public DrawingObject(
