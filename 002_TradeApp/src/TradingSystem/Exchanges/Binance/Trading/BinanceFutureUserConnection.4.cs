@@ -71,13 +71,13 @@ internal partial class BinanceFutureUserConnection : IExchangeUserConnectionByTy
         // without positions save the call.
         var currentAdlRank = futurePositionSymbols.Count == 0
             ? null
-            : await GetFuturesCurrentAdlRankAsync(cancellationTokenSource).ConfigureAwait(false);
+            : await LoadAdlQuantiles(cancellationTokenSource).ConfigureAwait(false);
         if (currentAdlRank != null)
         {
             // ADL ranks are stored and applied to the positions under _adlRankLock, so other
             // readers of _adlRanks never see a half-written list.
             using var adlLockScope = _adlRankLock.EnterScope();
-            SetAdlRankList(currentAdlRank);
+            ReplaceAdlCaches(currentAdlRank);
             foreach (var trackPosition in futurePositionSymbols)
             {
                 if (trackPosition == null)
@@ -122,19 +122,19 @@ internal partial class BinanceFutureUserConnection : IExchangeUserConnectionByTy
 
         // Any earlier listen key is removed before a new one is requested, so a second
         // authorization replaces the first rather than adding to it.
-        if (ListenKeyData != null)
+        if (_listenKey != null)
             Exchange.Authorizer.RemoveListenKey(this);
         
-        ListenKeyData = await Exchange.Authorizer.AuthorizeAsync(this).ConfigureAwait(false);
+        _listenKey = await Exchange.Authorizer.AuthorizeAsync(this).ConfigureAwait(false);
 
-        if (ListenKeyData == null)
+        if (_listenKey == null)
         {
             LogManager.Logging(AppNotification.ListenKeyAuthorizationFailed, new object[] { Exchange.Type, SymbolType }, null);
             return false;
         }
         
         // The expiry handler is attached only to a key that was actually granted.
-        ListenKeyData.OnExpired += OnExpired;
+        _listenKey.OnExpired += ListenKey_OnExpired;
         LogManager.Logging(AppNotification.ListenKeyAuthorizationAuthorized, new object[] { Exchange.Type, SymbolType }, null);
         return true;
     }
@@ -147,10 +147,10 @@ internal partial class BinanceFutureUserConnection : IExchangeUserConnectionByTy
         var tasks = new List<Task<bool>>(2);
         var orders = Owner.Account.GetOrders();
         // Any regular order in the local book, in any status, triggers the regular cancel request,
-        // but only algo orders still in status New trigger the algo request. Both checks look at
+        // but only algo orders still open trigger the algo request. Both checks look at
         // the whole account, not just this symbol.
-        var hasRegular = orders.Exists(static x => !x.IsAlgoOrder);
-        var hasAlgo = orders.Exists(static x => x.Status == OrderStatus.New && x.IsAlgoOrder);
+        var hasRegular = orders.Exists(static x => x.Type is OrderType.Limit or OrderType.Market or OrderType.LimitGTD);
+        var hasAlgo = orders.Exists(static x => x.Status == OrderStatus.Open && x.Type is not (OrderType.Limit or OrderType.Market or OrderType.LimitGTD));
         
         if (hasRegular) tasks.Add(CancelOpenOrders(symbol, "/fapi/v1/allOpenOrders", senderID));
         if (hasAlgo) tasks.Add(CancelOpenOrders(symbol, "/fapi/v1/algoOpenOrders", senderID));
@@ -166,7 +166,7 @@ internal partial class BinanceFutureUserConnection : IExchangeUserConnectionByTy
     private async Task<bool> CancelOpenOrders(Symbol symbol, string url, string senderID)
     {
         var hasChanges = false;
-        if (_restClient is not { IsDisposed: false })
+        if (_restService is not { IsDisposed: false })
         {
             LogManager.Logging(AppNotification.RestServiceDisposed, "Binance.Futures.CancelAllOrders", null);
             return false;
@@ -182,7 +182,7 @@ internal partial class BinanceFutureUserConnection : IExchangeUserConnectionByTy
             // The 15-second token bounds the whole request, separate from the 45000 value passed
             // to the client.
             using var cancellationTokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(15));
-            var response = await _restClient.SendSignedAsync<BinanceAPIException>(
+            var response = await _restService.SendSignedAsync<BinanceAPIException>(
                                              url, HttpMethod.Delete, SyncDateTime,
                                              45000,
                                              cancellationTokenSource.Token, parameters, null)
@@ -193,7 +193,7 @@ internal partial class BinanceFutureUserConnection : IExchangeUserConnectionByTy
             {
                 // The event carries an empty list because this endpoint cancels every order on the
                 // symbol without listing them one by one.
-                AllOrdersCancelled?.Invoke(this, new OrdersCancelledEventArgs(symbol, new List<OrderCancelledEventArgs>()));
+                OnOrdersCancelled?.Invoke(this, new OrdersCancelledEventArgs(symbol, new List<OrderCancelledEventArgs>()));
                 UpdateAssetsAsync();
             }
             else throw new DefaultRestException(response.Message) { ApiException = response };
