@@ -2319,9 +2319,67 @@ public enum AppNotification
     [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.Trading, "Order rejected: {reason}", "OrderRejectedWithReasonNotification", "")]
     OrderRejectedWithReasonToast,
 
-    /// <summary>
-    /// This is the last member, so an entry appended after it needs a comma here.
-    /// </summary>
     [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.Trading, "Stop-order {orderID} for {symbol} rejected: {reason}", "OrderRejectedForStopWithReasonNotification", "")]
-    ExtendedOrderRejectedWithReasonToast
+    ExtendedOrderRejectedWithReasonToast,
+
+    /// <summary>
+    /// A theme import where some file failed: the toast says the themes may be imported only in
+    /// part.
+    /// </summary>
+    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.System, "DOM theme may not be imported", "DOMThemeMaybeImportedNotification", "")]
+    DOMThemeMaybeImported,
+
+    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.System, "Some DOM themes may not be imported", "DOMThemeListMaybeImportedNotification", "")]
+    DOMThemeListMaybeImported,
+
+    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.System, "VChart theme may not be imported", "VChartThemeMaybeImportedNotification", "")]
+    VChartThemeMaybeImported,
+
+    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.System, "Some VChart themes may not be imported", "VChartThemeListMaybeImportedNotification", "")]
+    VChartThemeListMaybeImported,
+
+    [AppNotificationInfo(AppNotificationType.Info, AppNotificationGroupType.System, "App {version} initializing on {os}")]
+    AppInitializing,
+
+    [AppNotificationInfo(AppNotificationType.Info, AppNotificationGroupType.System, "App {version} initializing after a restart on {os}")]
+    AppInitializationRestarting,
+
+    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.System, "Sound upload rejected: {reason}")]
+    SoundUploadValidationFailed,
+
+    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.System, "Sound file cannot be played: {reason}")]
+    SoundProviderFileNotFound,
+
+    [AppNotificationInfo(AppNotificationType.Error, AppNotificationGroupType.Auth, "App auth through proxy ({proxy}) failed")]
+    AppAuthProxyException,
+
+    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.Network, "Team alert was not sent: {reason}", "BraroroTeamSendAlertNotification", "")]
+    BraroroTeamSendAlert,
+
+    [AppNotificationInfo(AppNotificationType.Error, AppNotificationGroupType.Network, "Cloud config error {type}: {body}; waiting for {requests}")]
+    BraroroCloudConfigError,
+
+    [AppNotificationInfo(AppNotificationType.Debug, AppNotificationGroupType.Network, "Account socket message {type}")]
+    BraroroSocketMessageLog,
+
+    [AppNotificationInfo(AppNotificationType.Error, AppNotificationGroupType.Network, "Connection exception")]
+    ConnectionException,
+
+    [AppNotificationInfo(AppNotificationType.Info, AppNotificationGroupType.Trading, "Cancelling the orders of {symbol} on {connection}")]
+    SendingOrderSymbolCancellation,
+
+    /// <summary>
+    /// This is the last member with a value of its own, so an entry appended after it needs a
+    /// comma here; the names below are other names of members above.
+    /// </summary>
+    [AppNotificationInfo(AppNotificationType.Debug, AppNotificationGroupType.System, "Price levels editor {phase}: {elapsedMs} ms, {levels} levels, {shown} shown")]
+    PriceLevelsShowTiming,
+
+    DOMThemeListImported = DOMThemesImported,
+    VChartThemeListImported = VChartThemesImported,
+    PassphraseCyrillic = IncorrectCredentialCharsWithPassphrase,
+    CredentialRequestForbidden = IncorrectCredentialChars,
+    AccountRMSBlocked = RMSBlockedUntil,
+    BraroroApplyDebug = CloudRestOutcomeDiagnostic,
+    BraroroCloudConfigApiFailure = CloudTransportFailureDiagnostic
 }

@@ -32,6 +32,12 @@ namespace TradeApp.Models.TradingSystem.BraroroLK
         [DataMember(Name = "level_server_crossed_created")]
         public int CrossingsCreated { get; set; }
 
+        /// <summary>
+        /// A copy that the cloud config may change (counts of created levels) without touching
+        /// the limits it was read from.
+        /// </summary>
+        internal BraroroUserLimits Clone() => this with { };
+
         internal bool Allows(BraroroPriceLevelConfig? current, BraroroPriceLevelConfig updated)
         {
             return GetExceededLimit(current, updated) is null;

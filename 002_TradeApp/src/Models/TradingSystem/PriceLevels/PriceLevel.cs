@@ -119,6 +119,12 @@ internal class PriceLevel : ViewModelBase, IPriceLevel
     public PriceLevelSourceType Source { get; set; }
 
     /// <summary>
+    /// ID of the cloud level this level was made from; null for a level that never came from the
+    /// server (the cloud sync removes only levels with an ID the server no longer holds).
+    /// </summary>
+    public Guid? SourceId { get; set; }
+
+    /// <summary>
     /// Gets or sets the monitored price.
     /// </summary>
     public decimal Price
@@ -474,6 +480,7 @@ internal class PriceLevel : ViewModelBase, IPriceLevel
         TimePoint = source.TimePoint;
         TimeFrame = source.TimeFrame;
         HasCloudDrawingType |= source.HasCloudDrawingType;
+        SourceId ??= source.SourceId;
 
         // Tick size is updated before Price so the incoming price is converted with the source's
         // tick size. If the decimal price does not change, UpdateTickSize still recalculates the

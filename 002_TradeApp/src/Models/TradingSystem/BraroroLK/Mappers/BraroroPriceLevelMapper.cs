@@ -46,7 +46,8 @@ internal static class BraroroPriceLevelMapper
         {
             Source = braroroLevel.DrawingType == BraroroDrawingType.HORRAY ? PriceLevelSourceType.HorrayScreener : PriceLevelSourceType.User,
             TimePoint = timePoint,
-            HasCloudDrawingType = braroroLevel.DrawingType.HasValue
+            HasCloudDrawingType = braroroLevel.DrawingType.HasValue,
+            SourceId = braroroLevel.Id
         };
     }
 }
