@@ -86,4 +86,27 @@ public sealed class TradingExchangeConfigTests : IDisposable
         Assert.Equal((0m, 1.25m, 4m, SlippageMode.Percent),
             (loaded.FuturesSettings.StopSlippage, loaded.FuturesSettings.TriggerSlippage, loaded.FuturesSettings.AutoStop, loaded.FuturesSettings.StopSlippageMode));
     }
+
+    [Fact]
+#pragma warning disable CS0618 // the old auto take/stop settings are read only to move them into the new config
+    public void OldAutoTakeStopRowsMoveIntoTheTradingConfigOnlyWhenSet()
+    {
+        var untouched = new TradingExchangeConfig(ExchangeType.Kucoin);
+        using (var context = new SettingsContext(_connection))
+            Assert.False(new GlobalAutoTakeStop(ExchangeType.Kucoin).OldLoadFromDB(context, untouched));
+        Assert.Equal((0m, AutoTakeStopMode.Percent), (untouched.SpotSettings.AutoTake, untouched.SpotSettings.AutoTakeMode));
+
+        Store(context => context.AddRange(
+            new DBSettingItem("GlobalAutoTakeStop.Kucoin.Future.AutoTake", "3"),
+            new DBSettingItem("GlobalAutoTakeStop.Kucoin.Future.AutoTakeMode", "Ticks"),
+            new DBSettingItem("GlobalAutoTakeStop.Kucoin.AutoStop", "1.5")));
+
+        var migrated = new TradingExchangeConfig(ExchangeType.Kucoin);
+        using (var context = new SettingsContext(_connection))
+            Assert.True(new GlobalAutoTakeStop(ExchangeType.Kucoin).OldLoadFromDB(context, migrated));
+
+        Assert.Equal((3m, AutoTakeStopMode.Ticks, 1.5m), (migrated.FuturesSettings.AutoTake, migrated.FuturesSettings.AutoTakeMode, migrated.FuturesSettings.AutoStop));
+        Assert.Equal((0m, 1.5m), (migrated.SpotSettings.AutoTake, migrated.SpotSettings.AutoStop));
+    }
+#pragma warning restore CS0618
 }
