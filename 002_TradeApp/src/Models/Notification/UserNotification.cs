@@ -71,7 +71,7 @@ internal sealed class UserNotification : NotificationBase
 		NotificationType type = NotificationType.Information,
 		object? messageCode = null,
 		string? knowledgeBaseLink = null,
-		ExchangeType? exchangeType = null,
+		ExchangeType? exchange = null,
 		TimeSpan? expiration = null,
 		Action? onClick = null,
 		Action? onClose = null)
@@ -80,9 +80,9 @@ internal sealed class UserNotification : NotificationBase
 		// BitgetBraroro is shown with the Bitget identity, so the icon and Braroro flag are looked
 		// up for Bitget.
 		_exchange =
-			exchangeType == ExchangeType.BitgetBraroro ?
+			exchange == ExchangeType.BitgetBraroro ?
 				ExchangeType.Bitget :
-				exchangeType;
+				exchange;
 
 		MessageCode = messageCode;
 		KnowledgeBaseLink = knowledgeBaseLink;

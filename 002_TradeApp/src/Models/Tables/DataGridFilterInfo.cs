@@ -10,7 +10,7 @@ namespace TradeApp.Models.Tables;
 /// </summary>
 internal sealed class DataGridFilterInfo
 {
-    public DataGridFilterInfo(string filterText, DataGridColumnNumericFilterType numericFilterType)
+    public DataGridFilterInfo(string filterText, DataGridColumnNumericFilterType numericFilterType = DataGridColumnNumericFilterType.Equal)
     {
         FilterText = filterText ?? string.Empty;
         NumericFilterType = numericFilterType;

@@ -150,6 +150,12 @@ internal class ExchangeCredential
 	}
 
 	/// <summary>
+	/// The stored form of the credential (SaveToString, secrets encrypted), as the exchange
+	/// database column holds it.
+	/// </summary>
+	public string EncryptedPrivateKey => SaveToString();
+
+	/// <summary>
 	/// The browser user token is not written, so LoadFromString never restores it.
 	/// </summary>
 	public virtual string SaveToString() =>

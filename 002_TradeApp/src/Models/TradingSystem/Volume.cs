@@ -75,6 +75,16 @@ namespace TradeApp.Models.TradingSystem
 			set { RaiseAndSetIfChanged(ref isLocked, value); }
 		}
 
+		/// <summary>
+		/// The preset as the DOM's volume editor sets it: the amount and whether it is in USD.
+		/// <paramref name="symbol"/> names the DOM's symbol, whose own settings hold the preset.
+		/// </summary>
+		public void UpdateVolumeValue(decimal value, bool isUSD, string symbol)
+		{
+			IsUSD = isUSD;
+			Value = value;
+		}
+
 		public object Clone()
 		{
 			// The precision fields are copied by hand because the constructor does not take them.

@@ -205,7 +205,7 @@ internal sealed class TradingConfig : IDBSettings
     /// then Percent. Example: [Percent, Usdt] returns Usdt|Percent and the list becomes [Usdt,
     /// Percent].
     /// </summary>
-    internal static SlTpPnLDisplayMode NormalizeSlTpPnlSelection(IList<SlTpPnLDisplayMode> selected, SlTpPnLDisplayMode? added)
+    internal static SlTpPnLDisplayMode NormalizeSlTpPnlSelection(IList<SlTpPnLDisplayMode> selected, SlTpPnLDisplayMode? added = null)
     {
         SlTpPnLDisplayMode value = SlTpPnLDisplayMode.None;
         foreach (SlTpPnLDisplayMode item in selected)

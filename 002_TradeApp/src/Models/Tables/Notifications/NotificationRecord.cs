@@ -28,6 +28,14 @@ internal class NotificationRecord : ViewModelBase
 	/// <param name="message">Exception message.</param>
 	/// <param name="link">Link to notification (if any)</param>
 	/// <param name="showLinkButton">Represents whether the notification have a clickable link to external resource</param>
+	/// <summary>
+	/// A record raised now, in local time (the table loads the records of the local day).
+	/// </summary>
+	public NotificationRecord(ExchangeType exchangeType, string id, string message, string link, bool showLinkButton)
+		: this(DateTime.Now, exchangeType, id, message, link, showLinkButton)
+	{
+	}
+
 	public NotificationRecord(
 		DateTime date,
 		ExchangeType exchangeType,

@@ -32,12 +32,6 @@ namespace TradeApp.Models.TradingSystem.BraroroLK
         [DataMember(Name = "level_server_crossed_created")]
         public int CrossingsCreated { get; set; }
 
-        /// <summary>
-        /// A copy that the cloud config may change (counts of created levels) without touching
-        /// the limits it was read from.
-        /// </summary>
-        internal BraroroUserLimits Clone() => this with { };
-
         internal bool Allows(BraroroPriceLevelConfig? current, BraroroPriceLevelConfig updated)
         {
             return GetExceededLimit(current, updated) is null;
@@ -99,5 +93,14 @@ namespace TradeApp.Models.TradingSystem.BraroroLK
                     && previous?.LevelType != updated?.LevelType)
                 || IsTracked(previous) != IsTracked(updated);
         }
+    }
+
+    internal static class BraroroUserLimitsExtensions
+    {
+        /// <summary>
+        /// A copy that the cloud config may change (counts of created levels) without touching
+        /// the limits it was read from. (A record may not declare a member named Clone.)
+        /// </summary>
+        internal static BraroroUserLimits Clone(this BraroroUserLimits limits) => limits with { };
     }
 }

@@ -38,4 +38,18 @@ internal sealed record BraroroTeamAlertOptions
         VolumeUsd = volumeUsd;
         Timeframe = timeframe;
     }
+
+    /// <summary>
+    /// An alert without a timeframe, in the argument names the DOM's team alert passes.
+    /// </summary>
+    public BraroroTeamAlertOptions(
+        BraroroTeamAlertTemplate AlertTemplate,
+        string? TeamUid,
+        Symbol Symbol,
+        decimal Price,
+        decimal Volume,
+        bool IsDollars)
+        : this(AlertTemplate, TeamUid!, Symbol, Price, Volume, IsDollars, null)
+    {
+    }
 }
