@@ -2368,12 +2368,15 @@ public enum AppNotification
     [AppNotificationInfo(AppNotificationType.Info, AppNotificationGroupType.Trading, "Cancelling the orders of {symbol} on {connection}")]
     SendingOrderSymbolCancellation,
 
+    [AppNotificationInfo(AppNotificationType.Debug, AppNotificationGroupType.System, "Price levels editor {phase}: {elapsedMs} ms, {levels} levels, {shown} shown")]
+    PriceLevelsShowTiming,
+
     /// <summary>
     /// This is the last member with a value of its own, so an entry appended after it needs a
     /// comma here; the names below are other names of members above.
     /// </summary>
-    [AppNotificationInfo(AppNotificationType.Debug, AppNotificationGroupType.System, "Price levels editor {phase}: {elapsedMs} ms, {levels} levels, {shown} shown")]
-    PriceLevelsShowTiming,
+    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.Network, "Market data {provider}: {message}")]
+    MarketDataReconnecting,
 
     DOMThemeListImported = DOMThemesImported,
     VChartThemeListImported = VChartThemesImported,
@@ -2381,5 +2384,10 @@ public enum AppNotification
     CredentialRequestForbidden = IncorrectCredentialChars,
     AccountRMSBlocked = RMSBlockedUntil,
     BraroroApplyDebug = CloudRestOutcomeDiagnostic,
-    BraroroCloudConfigApiFailure = CloudTransportFailureDiagnostic
+    BraroroCloudConfigApiFailure = CloudTransportFailureDiagnostic,
+    // A socket message that could not be read, as the market data providers log it (its type and text).
+    CannotDeserializeIncomingPacket = DeserializationIssue,
+    EmptyVariable = DeserializationIssue,
+    MarketDataProviderMessageError = DeserializationIssue,
+    UnknownSocketMessage = DeserializationIssue
 }

@@ -10,7 +10,7 @@ namespace TradeApp.Models.TradingSystem;
 /// <param name="appNotification">внутреннее уведомление приложения</param>
 /// <param name="exchangeId">Id экземпляра биржи</param>
 /// <param name="outputType">Тип вывода уведомления</param>
-sealed class AppRestExceptionInfo(AppNotification appNotification, object exchangeId, NotificationOutputType outputType)
+sealed class AppRestExceptionInfo(AppNotification appNotification, object exchangeId = null, NotificationOutputType outputType = NotificationOutputType.Global)
 {
     public AppNotification AppNotification { get; init; } = appNotification;
     /// <summary>
