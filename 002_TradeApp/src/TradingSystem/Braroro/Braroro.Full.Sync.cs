@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using Avalonia.Logging;
 using SpanJson;
 using TradeApp.Core;
@@ -16,7 +17,7 @@ namespace TradeApp.TradingSystem.Braroro;
 
 internal sealed partial class BraroroCloudConfig
 {
-    internal async Task UploadPriceLevelToCloudConfigAsync(BraroroCloudConfigAction action, IPriceLevel level, Symbol symbol)
+    internal async Task SendLevelUpdateAsync(Symbol symbol, IPriceLevel level, BraroroCloudConfigAction action)
     {
         // Skip when shut down, loading or without an API key; a non-delete with a zero or negative
         // price is ignored, while deletes pass at any price.
@@ -24,8 +25,8 @@ internal sealed partial class BraroroCloudConfig
             || (action != BraroroCloudConfigAction.DELETE && level.Price <= 0m)) return;
         // Capture the attachment epoch and scope before any await, so later checks can tell
         // whether the account attachment changed meanwhile.
-        int localEpoch = _attachmentEpoch;
-        string attachmentScopeHash = GetAttachmentScopeHash();
+        int localEpoch = _operationGeneration;
+        string attachmentScopeHash = CurrentNetworkScope();
         try
         {
             BraroroPriceLevelConfig historyConfig = new(level);
@@ -33,7 +34,7 @@ internal sealed partial class BraroroCloudConfig
             // sent.
             bool queueSync = !CanSyncLevels;
 
-            PriceLevelSyncJournal local = GetLevelJournal(attachmentScopeHash);
+            PriceLevelSyncJournal local = GetJournal(attachmentScopeHash);
             // DELETE-дельта передаётся при удалении, а также при замене серверного алерта обычным уровнем.
             BraroroPriceLevelConfig? synthesizedDelete =
                 action == BraroroCloudConfigAction.DELETE ? historyConfig : null;
@@ -48,10 +49,10 @@ internal sealed partial class BraroroCloudConfig
             // refresh does not wait for the journal write.
             Task<PriceLevelSyncJournalEntry> recordTask = local.RecordAsync(
                 historyConfig,
-                forceHistoryDelete: action == BraroroCloudConfigAction.DELETE,
-                queueHistorySync: queueSync || !IsAttachmentCurrent(localEpoch, attachmentScopeHash),
-                historyCreateOnce: action == BraroroCloudConfigAction.CREATE,
-                emitHistoryDelta: (action == BraroroCloudConfigAction.DELETE && !IsLevelSyncRequested) ? true : null,
+                deleted: action == BraroroCloudConfigAction.DELETE,
+                isOffline: queueSync || !IsCurrentSession(localEpoch, attachmentScopeHash),
+                isNew: action == BraroroCloudConfigAction.CREATE,
+                disableSynchronization: (action == BraroroCloudConfigAction.DELETE && !IsLevelSyncRequested) ? true : null,
                 synthesizedDelete);
             RefreshLevelLimit();
             await recordTask.ConfigureAwait(false);
@@ -68,7 +69,7 @@ internal sealed partial class BraroroCloudConfig
             }
             // Do not push pending changes into an attachment other than the one this change was
             // recorded for.
-            if (_disposed || TradingCore.IsDisposing || !IsAttachmentCurrent(localEpoch, attachmentScopeHash))
+            if (_disposed || TradingCore.IsDisposing || !IsCurrentSession(localEpoch, attachmentScopeHash))
                 return;
 
             if (CanSyncLevels)
@@ -81,20 +82,20 @@ internal sealed partial class BraroroCloudConfig
         {
             // The error is shown to the user only if the scope is still the same; it is always
             // logged.
-            if (string.Equals(attachmentScopeHash, GetAttachmentScopeHash(), StringComparison.Ordinal))
-                ShowSyncError(ex.Message);
-            LogManager.Logging(AppNotification.CloudConfigException, ex);
+            if (string.Equals(attachmentScopeHash, CurrentNetworkScope(), StringComparison.Ordinal))
+                SetSynchronizationError(ex.Message);
+            ProgramCore.LogManager.Logging(AppNotification.CloudConfigException, ex);
         }
     }
 
-    internal async Task UploadPriceLevelDeletesBatchToCloudConfigAsync(
-        BraroroCloudConfigAction action,
+    internal async Task SendLevelUpdatesAsync(
+        Symbol symbol,
         IReadOnlyCollection<IPriceLevel> levels,
-        Symbol symbol)
+        BraroroCloudConfigAction action)
     {
         if (_disposed || TradingCore.IsDisposing || IsLoading || string.IsNullOrEmpty(ApiKey)) return;
-        int localEpoch = _attachmentEpoch;
-        string attachmentScopeHash = GetAttachmentScopeHash();
+        int localEpoch = _operationGeneration;
+        string attachmentScopeHash = CurrentNetworkScope();
         try
         {
             // Deletes keep every level; other actions drop levels with a non-positive price. An
@@ -104,13 +105,13 @@ internal sealed partial class BraroroCloudConfig
                                                             .ToArray();
             if (historyConfigs.Length == 0) return;
             bool queueSync = !CanSyncLevels;
-            PriceLevelSyncJournal local = GetLevelJournal(attachmentScopeHash);
+            PriceLevelSyncJournal local = GetJournal(attachmentScopeHash);
             Task recordTask = local.RecordBatchAsync(
                 historyConfigs,
-                forceHistoryDelete: action == BraroroCloudConfigAction.DELETE,
-                queueHistorySync: queueSync || !IsAttachmentCurrent(localEpoch, attachmentScopeHash),
-                historyCreateOnce: action == BraroroCloudConfigAction.CREATE,
-                emitHistoryDelta: (action == BraroroCloudConfigAction.DELETE && !IsLevelSyncRequested) ? true : null);
+                deleted: action == BraroroCloudConfigAction.DELETE,
+                isOffline: queueSync || !IsCurrentSession(localEpoch, attachmentScopeHash),
+                isNew: action == BraroroCloudConfigAction.CREATE,
+                disableSynchronization: (action == BraroroCloudConfigAction.DELETE && !IsLevelSyncRequested) ? true : null);
             RefreshLevelLimit();
             await recordTask.ConfigureAwait(false);
 
@@ -118,11 +119,11 @@ internal sealed partial class BraroroCloudConfig
             // the levels.
             if (!_disposed && !TradingCore.IsDisposing
                 && action == BraroroCloudConfigAction.DELETE
-                && historyConfigs.Any(config => local.Find(config.Key)?.ServerDeleteAcceptedUtc != null))
+                && historyConfigs.Any(config => local.Find(config.Id)?.ServerDeleteAcceptedUtc != null))
                 TradingCore.ExchangeStorage.SaveLevelsToDB(symbol);
             // Do not push pending changes into an attachment other than the one this batch was
             // recorded for.
-            if (_disposed || TradingCore.IsDisposing || !IsAttachmentCurrent(localEpoch, attachmentScopeHash))
+            if (_disposed || TradingCore.IsDisposing || !IsCurrentSession(localEpoch, attachmentScopeHash))
                 return;
 
             if (CanSyncLevels)
@@ -135,18 +136,18 @@ internal sealed partial class BraroroCloudConfig
         {
             // The error is shown to the user only if the scope is still the same; it is always
             // logged.
-            if (string.Equals(attachmentScopeHash, GetAttachmentScopeHash(), StringComparison.Ordinal))
-                ShowSyncError(ex.Message);
-            LogManager.Logging(AppNotification.CloudConfigException, ex);
+            if (string.Equals(attachmentScopeHash, CurrentNetworkScope(), StringComparison.Ordinal))
+                SetSynchronizationError(ex.Message);
+            ProgramCore.LogManager.Logging(AppNotification.CloudConfigException, ex);
         }
     }
 
-    private async Task<bool> UploadCloudConfigSnapshotOfTypeAsync(List<BraroroPriceLevelConfig>? levels, SnapshotUploadScope upload, CancellationTokenSource cancellationToken)
+    private async Task<bool> UploadCloudConfigSnapshotOfTypeAsync(List<BraroroPriceLevelConfig>? levels, SnapshotUpload upload, CancellationTokenSource cancellationToken)
     {
-        var localEpoch = upload.GetEpoch();
-        var attachmentScopeHash = upload.GetAttachmentScopeHash();
+        var localEpoch = upload.Generation;
+        var attachmentScopeHash = upload.Account;
         string apiKey = ApiKey;
-        string deviceId = GetDeviceId();
+        string deviceId = CurrentNetworkScope();
         var requestedSections = new List<BraroroCloudConfigFullSyncSectionRequest>();
         if (levels != null)
         {
@@ -169,59 +170,30 @@ internal sealed partial class BraroroCloudConfig
         // One request id for all attempts keeps the idempotency seed identical across retries, so
         // a repeated PUT is not applied twice.
         var requestId = Guid.NewGuid();
-        var attempt = 0;
-        async ValueTask<bool> executeAsync(CancellationToken retryCancellationToken)
-        {
-            // The fingerprint binds the seed to the key, device, section list and exact serialized
-            // payload.
-            string fingerprint = $"{apiKey}|{deviceId}|8|{string.Join(",", requestedSections.Select(section => section.Section))}|{JsonSerializer.Generic.Utf16.Serialize(queryParameters)}";
-            using var log = new BusyLog(AppMessages.LoadingDataFromCloud);
-            var response = await PutAsync(
-                ApiUrl.POST_SESSION_CONFIGS,
-                queryParameters,
-                endpointHostOverride: HttpEnviroment.Cloud.SERVER_VT_ADDRESS,
-                enableLegacyEndpointFallback: ensureLegacyFallback,
-                cancellationToken: retryCancellationToken,
-                enableIdempotencyKey: true,
-                idempotencySeed: $"POST_SESSION_CONFIGS|{requestId:D}|{localEpoch}|{attachmentScopeHash}|{fingerprint}").ConfigureAwait(false);
-            // Stop without reporting once shutdown has started.
-            if (_disposed || TradingCore.IsDisposing)
-                return false;
-            // A result that arrives after the attachment changed is discarded.
-            if (localEpoch != _attachmentEpoch || !IsAttachmentCurrent(localEpoch, attachmentScopeHash))
-                return false;
-            // The first two failures (attempt 0 and 1) return false quietly; the third failure is
-            // logged and returned.
-            if (response.Result != BraroroResult.Success && attempt < 2)
-            {
-                attempt++;
-                return false;
-            }
-            bool success = response.Result == BraroroResult.Success;
-            if (!success)
-                LogManager.Logging(AppNotification.CloudConfigException, new InvalidOperationException($"Cloud config full sync push failed, result={response.Result}"));
-            return success;
-        }
+        var attempt = new StrongBox<int>();
+        var rejected = new StrongBox<bool>();
+        ValueTask<bool> executeAsync(CancellationToken retryCancellationToken)
+            => TrySendSnapshotAsync(localEpoch, attachmentScopeHash, levels, apiKey, SecretKey, queryParameters, requestId, attempt, rejected, retryCancellationToken);
 
         try
         {
-            bool result = await PollyPolicies.CloudConfigRestFallbackPipeline.ExecuteAsync(executeAsync, cancellationToken.Token).ConfigureAwait(false) & !ensureLegacyFallback;
+            bool result = await PollyPolicies.CloudConfigRestFallbackPipeline.ExecuteAsync(executeAsync, cancellationToken.Token).ConfigureAwait(false) & !ensureLegacyFallback & !rejected.Value;
             if (!result && !ensureLegacyFallback)
-                LogManager.Logging(AppNotification.CloudConfigException, new InvalidOperationException("Cloud config full snapshot push exhausted retries"));
+                ProgramCore.LogManager.Logging(AppNotification.CloudConfigException, new InvalidOperationException("Cloud config full snapshot push exhausted retries"));
             return result;
         }
-        catch (OperationCanceledException) when (!IsAttachmentCurrent(localEpoch, attachmentScopeHash) || (levels != null && !IsDeviceSyncEnabled))
+        catch (OperationCanceledException) when (!IsCurrentSession(localEpoch, attachmentScopeHash) || (levels != null && !IsDeviceSyncEnabled))
         {
             return false;
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
-            LogManager.Logging(AppNotification.CloudConfigException, new TimeoutException("Cloud config snapshot push timed out"));
+            ProgramCore.LogManager.Logging(AppNotification.CloudConfigException, new TimeoutException("Cloud config snapshot push timed out"));
             return false;
         }
         catch (Exception ex)
         {
-            LogManager.Logging(AppNotification.CloudConfigException, ex);
+            ProgramCore.LogManager.Logging(AppNotification.CloudConfigException, ex);
             return false;
         }
     }

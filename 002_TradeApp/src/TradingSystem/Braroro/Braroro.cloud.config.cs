@@ -58,7 +58,7 @@ internal sealed partial class BraroroCloudConfig
 			// retries of one page share an id but carry different attempt numbers.
 			int attempt = this.attempt + 1;
 			this.attempt = attempt;
-			response = await BraroroCloudConfig.xc490uRi5bt(this.context.client, "/v1/terminal/cloud_config/", this.queryParamsStr, this.context.apiKey, this.context.secretKey, HttpMethod.Get, null, false, BraroroSignatureVersion.V2, ct, this.requestId, attempt, "SyncSectionFromServer").ConfigureAwait(continueOnCapturedContext: false);
+			response = await BraroroCloudConfig.xc490uRi5bt(this.context.client, "/v1/terminal/cloud_config/", this.queryParamsStr, this.context.apiKey, this.context.secretKey, HttpMethod.Get, null, false, BraroroSignatureVersion.V2, ct, this.requestId, attempt, "FetchSectionAsync").ConfigureAwait(continueOnCapturedContext: false);
 			try
 			{
 				// A null response still yields an empty body, so the status checks below run the
@@ -72,7 +72,7 @@ internal sealed partial class BraroroCloudConfig
 				// of throwing; any other failure throws, giving the page number and status.
 				if (response != null && (response.StatusCode == HttpStatusCode.BadRequest || response.StatusCode == HttpStatusCode.Forbidden))
 				{
-					context.braroroCloudConfig.ResetGenerationSnapshot(response, data, context.generation, context.account, false);
+					context.braroroCloudConfig.ReportFailedResponse(response, data, context.generation, context.account, false);
 					return null;
 				}
 				throw new HttpRequestException(string.Format("Cloud config page {0} fetch failed, status {1}", currentPage, (int?)response?.StatusCode));
@@ -127,7 +127,7 @@ internal sealed partial class BraroroCloudConfig
 		}
 	}
 
-	private async Task ApplyServerLevelUpdateAsync(BraroroCloudConfigServerUpdateResponse<BraroroPriceLevelConfig> update, CancellationToken cancellationToken)
+	internal async Task ApplyServerLevelUpdateAsync(BraroroCloudConfigServerUpdateResponse<BraroroPriceLevelConfig> update, CancellationToken cancellationToken)
 	{
 		if (!IsDeviceSyncEnabled || !AreLevelsEnabled)
 		{
@@ -135,21 +135,21 @@ internal sealed partial class BraroroCloudConfig
 		}
 		// Generation, account and revision are captured before the lock is awaited; isB90ngHn9Y
 		// later compares them to spot a switch made in the meantime.
-		int generation = GenerationCounter;
-		string account = GetAccount();
+		int generation = _operationGeneration;
+		string account = CurrentNetworkScope();
 		long revision = LevelsRevision;
-		using CancellationTokenSource linkedCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, migrationCts.Token);
+		using CancellationTokenSource linkedCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _periodicSyncCancellation.Token);
 		bool lockTaken = false;
 		try
 		{
-			await levelsUpdateLock.WaitAsync(linkedCts.Token).ConfigureAwait(continueOnCapturedContext: false);
+			await _fullLoadGate.WaitAsync(linkedCts.Token).ConfigureAwait(continueOnCapturedContext: false);
 			lockTaken = true;
 			if (!IsDeviceSyncEnabled || !isB90ngHn9Y(generation, account))
 			{
 				return;
 			}
 			bool needsRecovery;
-			lock (levelsLock)
+			lock (_synchronizationGate)
 			{
 				// Drops an update whose target version equals the version already held, so a
 				// replayed or duplicate push is not applied twice.
@@ -179,7 +179,7 @@ internal sealed partial class BraroroCloudConfig
 						// not overwrite an edit that has not been acknowledged yet.
 						if (!IsOwnPendingLevelChange(updateEntry.SettingsData.Id))
 						{
-							BraroroPriceLevelConfig existingLevel = Dd393RiZEPh.Levels.Find((BraroroPriceLevelConfig level) => LevelsAreEquivalent(level, updateEntry.SettingsData));
+							BraroroPriceLevelConfig existingLevel = Dd393RiZEPh.Levels.Find((BraroroPriceLevelConfig level) => IsSameLevel(level, updateEntry.SettingsData));
 							ApplyLevel(updateEntry.Action, null, existingLevel ?? updateEntry.SettingsData, true);
 						}
 					}
@@ -224,11 +224,11 @@ internal sealed partial class BraroroCloudConfig
 					InvalidateLevelsSnapshot("ApplyServerLevelUpdateAsync");
 				}
 			}
-			// The snapshot reload runs outside levelsLock, so the lock is not held while awaiting
-			// the server; levelsUpdateLock still keeps other updates out.
+			// The snapshot reload runs outside _synchronizationGate, so the lock is not held while awaiting
+			// the server; _fullLoadGate still keeps other updates out.
 			if (needsRecovery)
 			{
-				BraroroCloudConfigFullSyncResult result = await LoadSnapshotFromServerAsync(BraroroCloudConfigSectionType.LEVELS, "ApplyServerLevelUpdateAsync:server_event_recovery").WaitAsync(linkedCts.Token).ConfigureAwait(continueOnCapturedContext: false);
+				BraroroCloudConfigFullSyncResult result = await FullSyncWaitedAsync(BraroroCloudConfigSectionType.LEVELS, "ApplyServerLevelUpdateAsync:server_event_recovery").WaitAsync(linkedCts.Token).ConfigureAwait(continueOnCapturedContext: false);
 				if (result?.Levels != null && isB90ngHn9Y(generation, account) && IsDeviceSyncEnabled)
 				{
 					ApplyLevelsSnapshot();
@@ -252,12 +252,12 @@ internal sealed partial class BraroroCloudConfig
 		{
 			if (lockTaken)
 			{
-				levelsUpdateLock.Release();
+				_fullLoadGate.Release();
 			}
 		}
 	}
 
-	private async Task ApplyServerSettingsAsync(bool enabled, CancellationToken cancellationToken)
+	internal async Task ApplyServerSettingsAsync(bool enabled, CancellationToken cancellationToken)
 	{
 		if (cancellationToken.IsCancellationRequested)
 		{
@@ -268,16 +268,16 @@ internal sealed partial class BraroroCloudConfig
 		if (!enabled)
 		{
 			AreLevelsEnabled = false;
-			lastLevelsAccount = GetAccount();
+			_settingsScope = CurrentNetworkScope();
 			await SetDeviceLevelSyncEnabledAsync(enabled: false).ConfigureAwait(continueOnCapturedContext: false);
 			ApplyLevelsSnapshot();
 			return;
 		}
-		using CancellationTokenSource linkedCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, migrationCts.Token);
-		// Enabling is bounded by MigrationTimeout and ends early if migrationCts is cancelled.
+		using CancellationTokenSource linkedCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _periodicSyncCancellation.Token);
+		// Enabling is bounded by MigrationTimeout and ends early if _periodicSyncCancellation is cancelled.
 		linkedCts.CancelAfter(MigrationTimeout);
-		int generation = GenerationCounter;
-		string account = GetAccount();
+		int generation = _operationGeneration;
+		string account = CurrentNetworkScope();
 		try
 		{
 			BraroroCloudConfigSettingsResponse settings = await GetSettingsAsync(GetApiClient(), linkedCts, "ApplyServerSettingsAsync").ConfigureAwait(continueOnCapturedContext: false);
@@ -289,7 +289,7 @@ internal sealed partial class BraroroCloudConfig
 			}
 			if (settings == null)
 			{
-				OnSyncFailed(SynchronizationError ?? ProgramCore.Localizer["PublicWalletConnectionFailed"]);
+				SetSynchronizationError(SynchronizationError ?? ProgramCore.Localizer["PublicWalletConnectionFailed"]);
 				return;
 			}
 			// AreLevelsEnabled can be cleared while the settings request is in flight; device sync
@@ -305,7 +305,7 @@ internal sealed partial class BraroroCloudConfig
 			ProgramCore.LogManager.Logging(AppNotification.CloudConfigException, exception);
 			if (isB90ngHn9Y(generation, account))
 			{
-				OnSyncFailed(ProgramCore.Localizer["PublicWalletConnectionFailed"]);
+				SetSynchronizationError(ProgramCore.Localizer["PublicWalletConnectionFailed"]);
 			}
 		}
 	}

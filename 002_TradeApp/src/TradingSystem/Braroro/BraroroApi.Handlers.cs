@@ -22,23 +22,23 @@ internal sealed partial class BraroroCloudConfig
 {
 	public async Task<bool> KeepLocalLevelAfterQuotaAsync(PriceLevelSyncJournal journal, PriceLevelSyncJournalEntry entry, int limit)
 	{
-		var deviceId = this.GetCurrentDeviceId();
+		var deviceId = this.CurrentNetworkScope();
 
 		if (!await journal.KeepLocalAfterQuotaAsync(entry).ConfigureAwait(false))
 			return false;
 
 		var showLimit = false;
-		using (this._mainLock.EnterScope())
+		using (this._synchronizationGate.EnterScope())
 		{
 			// The device is read again under the lock so that a device switch during the journal
 			// await cancels the local fallback; the push owner entry is removed only when it still
 			// belongs to this device.
-			if (string.Equals(deviceId, this.GetCurrentDeviceId(), StringComparison.Ordinal)
-				&& this._levelPushOwners.Remove(entry.Level.Id, out var owner)
+			if (string.Equals(deviceId, this.CurrentNetworkScope(), StringComparison.Ordinal)
+				&& this._locallyCreatedLevels.Remove(entry.Level.Id, out var owner)
 				&& string.Equals(owner, deviceId, StringComparison.Ordinal))
 			{
 				// The limit notice is shown only on a non-primary device.
-				showLimit = !string.Equals(this._primaryDeviceId, deviceId, StringComparison.Ordinal);
+				showLimit = !string.Equals(this._newLevelsDecisionScope, deviceId, StringComparison.Ordinal);
 				PriceLevelsStorage.DefaultHasPush = false;
 				this.UseLocalLevelsAfterQuota();
 			}
@@ -53,18 +53,18 @@ internal sealed partial class BraroroCloudConfig
 		return true;
 	}
 
-	private async Task<SectionSnapshot<BraroroPriceLevelConfig>> FetchLevelsAsync()
+	private async Task<SectionSnapshot<BraroroPriceLevelConfig>?> FetchLevelsAsync()
 	{
-		using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(this._lifetimeCts.Token);
+		using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(this._periodicSyncCancellation.Token);
 		cancellation.CancelAfter(SectionRequestTimeout);
-		return await this.SyncSectionFromServer<BraroroPriceLevelConfig>(BraroroCloudConfigSectionType.LEVELS, cancellation).ConfigureAwait(false);
+		return await this.FetchSectionAsync<BraroroPriceLevelConfig>(BraroroCloudConfigSectionType.LEVELS, cancellation).ConfigureAwait(false);
 	}
 
-	public async Task<BraroroCloudConfigFullSyncResult?> WaitRemoteDataArrivedAsync(FullSyncRequest load, string caller)
+	private async Task<BraroroCloudConfigFullSyncResult?> WaitRemoteDataArrivedAsync(SnapshotLoad load, string caller)
 	{
-		var serverId = load.GetServerId();
-		var deviceId = load.GetDeviceId();
-		var sections = load.GetSections();
+		var serverId = load.Generation;
+		var deviceId = load.Account;
+		var sections = load.Sections;
 		var loadLevels = this.IsDeviceSyncEnabled && sections.HasFlag(BraroroCloudConfigSectionType.LEVELS);
 
 		// At most three fetch and apply rounds; after that null is returned.
@@ -72,32 +72,32 @@ internal sealed partial class BraroroCloudConfig
 		{
 			long? observedRevision;
 
-			using (this._mainLock.EnterScope())
+			using (this._synchronizationGate.EnterScope())
 			{
 				// Device sync can be turned off while the fetch runs, so the terminal and sync
 				// state are checked before the fetch, after it and again under the lock.
-				if (!this.IsTriggerMatchesCurrentTerminal(serverId, deviceId) || (loadLevels && !this.IsDeviceSyncEnabled))
+				if (!this.IsCurrentSession(serverId, deviceId) || (loadLevels && !this.IsDeviceSyncEnabled))
 					return null;
 
 				// Remembered so a rejected snapshot can tell whether another writer advanced the
 				// revision in the meantime.
-				observedRevision = this._levelsSnapshotRevision;
+				observedRevision = this._levelsRevision;
 			}
 
 			var levelsResponse = loadLevels
 				? await this.FetchLevelsAsync().ConfigureAwait(false)
 				: null;
 
-			if (!this.IsTriggerMatchesCurrentTerminal(serverId, deviceId) || (loadLevels && levelsResponse == null))
+			if (!this.IsCurrentSession(serverId, deviceId) || (loadLevels && levelsResponse == null))
 				return null;
 
-			using (this._mainLock.EnterScope())
+			using (this._synchronizationGate.EnterScope())
 			{
-				if (!this.IsTriggerMatchesCurrentTerminal(serverId, deviceId) || (loadLevels && !this.IsDeviceSyncEnabled))
+				if (!this.IsCurrentSession(serverId, deviceId) || (loadLevels && !this.IsDeviceSyncEnabled))
 					return null;
 
 				if (levelsResponse != null
-					&& !this.TryApplyLevelsSnapshot(levelsResponse.Items, levelsResponse.Version, levelsResponse.GetObservedRevision()))
+					&& !this.TryApplyLevelsSnapshot(levelsResponse.Items, levelsResponse.Version, levelsResponse.LevelsRevision))
 				{
 					ProgramCore.LogManager.Logging(
 						AppNotification.CloudSyncStageDiagnostic,
@@ -105,67 +105,67 @@ internal sealed partial class BraroroCloudConfig
 						{
 							serverId,
 							"snapshot-rejected",
-							$"caller={caller}; attempt={applyAttempt + 1}; serverVersion={levelsResponse.Version}; localVersion={this.LevelsVersion}; observedRevision={levelsResponse.GetObservedRevision()}; currentRevision={this.LevelsRevision}"
+							$"caller={caller}; attempt={applyAttempt + 1}; serverVersion={levelsResponse.Version}; localVersion={this.LevelsVersion}; observedRevision={levelsResponse.LevelsRevision}; currentRevision={this.LevelsRevision}"
 						},
 						null);
 
 					// A rejected snapshot is retried only when the local levels revision has not
 					// moved since the fetch began, or when no levels result can be built yet;
 					// otherwise the newer local state is returned as is.
-					if (this._levelsSnapshotRevision == observedRevision || this.BuildLevelsResult(out _) == null)
+					if (this._levelsRevision == observedRevision || this.CreateLevelsUpload(out _) == null)
 						continue;
 				}
 
-				this.LastReceivedOrWaitedData ??= new BraroroCloudConfigFullSyncResult();
+				this._fullSyncResult ??= new BraroroCloudConfigFullSyncResult();
 				// A copy of the levels list is returned, so callers never share the stored list.
-				return new BraroroCloudConfigFullSyncResult { Levels = this.LastReceivedOrWaitedData.Levels?.ToList() };
+				return new BraroroCloudConfigFullSyncResult { Levels = this._fullSyncResult.Levels?.ToList() };
 			}
 		}
 
 		return null;
 	}
 
-	public async Task<BraroroCloudConfigFullSyncResult?> FullSyncWaitedAsync(BraroroCloudConfigSectionType sectionsToLoad, string caller)
+	public async Task<BraroroCloudConfigFullSyncResult?> FullSyncWaitedAsync(BraroroCloudConfigSectionType sectionsToLoad, [System.Runtime.CompilerServices.CallerMemberName] string caller = "")
 	{
 		if (sectionsToLoad.HasFlag(BraroroCloudConfigSectionType.LEVELS) && !this.IsDeviceSyncEnabled)
 			return null;
 
-		var serverId = this._trackedServerId;
-		var deviceId = this.GetCurrentDeviceId();
+		var serverId = this._operationGeneration;
+		var deviceId = this.CurrentNetworkScope();
 
 		for (var applyAttempt = 0; applyAttempt < 3; applyAttempt++)
 		{
-			FullSyncRequest request;
+			SnapshotLoad request;
 			var created = false;
 
-			using (this._mainLock.EnterScope())
+			using (this._synchronizationGate.EnterScope())
 			{
-				if (!this.IsTriggerMatchesCurrentTerminal(serverId, deviceId))
+				if (!this.IsCurrentSession(serverId, deviceId))
 					return null;
 
 				// An in-flight request is joined only when the server, device and section set all
 				// match; any difference replaces it with a new request.
-				created = this._pendingFullSync == null
-					|| this._pendingFullSync.GetServerId() != serverId
-					|| !string.Equals(this._pendingFullSync.GetDeviceId(), deviceId, StringComparison.Ordinal)
-					|| this._pendingFullSync.GetSections() != sectionsToLoad;
+				created = this._pendingFullSyncLoad == null
+					|| this._pendingFullSyncLoad.Generation != serverId
+					|| !string.Equals(this._pendingFullSyncLoad.Account, deviceId, StringComparison.Ordinal)
+					|| this._pendingFullSyncLoad.Sections != sectionsToLoad;
 
 				request = created
-					? new FullSyncRequest(serverId, deviceId, sectionsToLoad)
-					: this._pendingFullSync!;
+					? new SnapshotLoad(serverId, deviceId, sectionsToLoad)
+					: this._pendingFullSyncLoad!;
 				if (created)
-					this._pendingFullSync = request;
+					this._pendingFullSyncLoad = request;
 			}
 
 			// Started outside the lock, and only by the caller that created the request; the
 			// others just await its completion.
 			if (created)
-				this.StartFullSyncRequest(request, caller);
+				this.RunFullSyncLoadAsync(request, caller);
 
-			var result = await request.Completion.Task.ConfigureAwait(false);
-			using (this._mainLock.EnterScope())
+			var result = await request.SnapshotLoadedTask.Task.ConfigureAwait(false);
+			using (this._synchronizationGate.EnterScope())
 			{
-				if (result == null || !this.IsTriggerMatchesCurrentTerminal(serverId, deviceId))
+				if (result == null || !this.IsCurrentSession(serverId, deviceId))
 					return null;
 
 				if (sectionsToLoad.HasFlag(BraroroCloudConfigSectionType.LEVELS))
@@ -173,7 +173,7 @@ internal sealed partial class BraroroCloudConfig
 					if (!this.IsDeviceSyncEnabled)
 						return null;
 
-					var levels = this.BuildLevelsResult(out var profileRevision);
+					var levels = this.CreateLevelsUpload(out var profileRevision);
 					// Levels not yet buildable means the applied data is incomplete, so another
 					// round is made.
 					if (levels == null)

@@ -22,12 +22,12 @@ namespace TradeApp.TradingSystem.Braroro;
 
 internal sealed partial class BraroroCloudConfig
 {
-    private async Task<bool> TryUploadPriceLevelSnapshotAsync(CloudConfigUpload upload)
+    private async Task<bool> TryUploadPriceLevelSnapshotAsync(SnapshotUpload upload)
     {
-        if (!IsSyncContextCurrent(upload.Generation, upload.Account))
+        if (!IsCurrentSession(upload.Generation, upload.Account))
             return false;
 
-        var section = upload.SectionType;
+        var section = upload.Sections;
         List<BraroroPriceLevelConfig>? payload = null;
 
         if (section.HasFlag(BraroroCloudConfigSectionType.LEVELS))
@@ -37,35 +37,26 @@ internal sealed partial class BraroroCloudConfig
             if (!IsDeviceSyncEnabled)
                 return true;
 
-            var pendingUpload = await GetPriceLevelSyncJournalAsync(upload.Generation, upload.Account).ConfigureAwait(false);
-            if (pendingUpload == null || !IsSyncContextCurrent(upload.Generation, upload.Account))
+            var pendingUpload = await GetSyncJournalAsync(upload.Account, upload.Generation).ConfigureAwait(false);
+            if (pendingUpload == null || !IsCurrentSession(upload.Generation, upload.Account))
                 return false;
 
-            var limits = await PersonalAccount.UserLimits.GetForValidationAsync().ConfigureAwait(false);
-            if (!IsSyncContextCurrent(upload.Generation, upload.Account))
+            var limits = await _LK.UserLimits.GetForValidationAsync().ConfigureAwait(false);
+            if (!IsCurrentSession(upload.Generation, upload.Account))
                 return false;
 
             while (true)
             {
                 // Checked on every pass because each retry awaits again, and the context or
                 // preference can change in the meantime.
-                if (!IsSyncContextCurrent(upload.Generation, upload.Account) || !IsDeviceSyncEnabled)
+                if (!IsCurrentSession(upload.Generation, upload.Account) || !IsDeviceSyncEnabled)
                     return false;
 
                 var snapshot = await pendingUpload.SnapshotForUploadAsync().ConfigureAwait(false);
                 // Levels without a GlobalId are excluded from both the payload and the marked
                 // candidates, so they stay pending for a later upload.
-                var candidates = snapshot.Where(x => !string.IsNullOrWhiteSpace(x.GlobalId)).ToArray();
-                payload = candidates.Select(static x => new BraroroPriceLevelConfig
-                {
-                    GlobalId = x.GlobalId,
-                    Instrument = x.Instrument,
-                    Price = x.Price,
-                    State = x.State,
-                    ComponentComment = x.ComponentComment,
-                    PackComment = x.PackComment,
-                    Base = x.Base
-                }).ToList();
+                var candidates = snapshot.Where(x => !x.Deleted && x.Level.Id != Guid.Empty).ToArray();
+                payload = candidates.Select(static x => x.Level).ToList();
 
                 // Nothing to send and nothing in device scope means there is no work, which counts
                 // as success rather than failure.
@@ -76,20 +67,20 @@ internal sealed partial class BraroroCloudConfig
                 // the whole upload; nothing is truncated.
                 if (limits.SignalLimit >= 0 && payload.Count > limits.SignalLimit)
                 {
-                    using (SyncRejectionLock.EnterScope())
+                    using (_synchronizationGate.EnterScope())
                     {
                         // Re-checked under the lock so a stale generation or account cannot
                         // overwrite rejection details recorded for the current one.
-                        if (!IsSyncContextCurrent(upload.Generation, upload.Account))
+                        if (!IsCurrentSession(upload.Generation, upload.Account))
                             return false;
 
-                        SyncRejectionAccount = upload.Account;
-                        SyncRejectionLevelCount = payload.Count;
-                        SyncRejectionSignalLimit = limits.SignalLimit;
+                        _levelLimitScope = upload.Account;
+                        _levelUsage = payload.Count;
+                        _levelLimit = limits.SignalLimit;
                         IsInitializationRejected = true;
                     }
 
-                    SyncErrorMessage(LevelLimitError);
+                    SetSynchronizationError(LevelLimitError);
                     return false;
                 }
 
@@ -110,9 +101,9 @@ internal sealed partial class BraroroCloudConfig
 
             // Linked to the component lifetime so shutdown cancels the upload, with UploadTimeout
             // as an upper bound.
-            using var linked = CancellationTokenSource.CreateLinkedTokenSource(LifetimeCts.Token);
+            using var linked = CancellationTokenSource.CreateLinkedTokenSource(_periodicSyncCancellation.Token);
             linked.CancelAfter(UploadTimeout);
-            return await SendSnapshotAsync(payload, linked, upload).ConfigureAwait(false);
+            return await UploadCloudConfigSnapshotOfTypeAsync(payload, linked, upload).ConfigureAwait(false);
         }
 
         return true;
@@ -130,41 +121,41 @@ internal sealed partial class BraroroCloudConfig
         }
     }
 
-    public async Task<bool> SetDeviceLevelSyncPreferenceAsync(bool enabled)
+    public async Task<bool> SetDeviceLevelSyncEnabledAsync(bool enabled)
     {
         var preferenceKey = DeviceLevelSyncPreferenceKey;
         // Periodic sync is stopped and the stored preference set to off before any
         // re-initialisation, so no tick runs against a half-changed state.
         StopPeriodicSync(false);
-        if (!ProgramCore.ConfigManager.UpdateDeviceLevelSyncPreference(preferenceKey, false, false)) { SyncErrorMessage(ProgramCore.Localizer["PublicWalletConnectionFailed"]); return false; }
+        if (!ProgramCore.ConfigManager.UpdateDeviceLevelSyncPreference(preferenceKey, false, false)) { SetSynchronizationError(ProgramCore.Localizer["PublicWalletConnectionFailed"]); return false; }
         // The generation is captured so the pending marker is tied to this sync context; -1 means
         // nothing is pending.
-        PendingLevelSyncGeneration = enabled ? SyncGeneration : -1;
+        _levelSyncEnablingGeneration = enabled ? _operationGeneration : -1;
         ProgramCore.ConfigManager.General.UpdateLevelSyncState();
         if (!enabled) return true;
         using var cts = new CancellationTokenSource(InitializationTimeout);
-        var generation = SyncGeneration;
-        var account = GetSyncAccount();
+        var generation = _operationGeneration;
+        var account = CurrentNetworkScope();
         // Success also needs the context to be unchanged and cloud sync still on, because
         // InitializeAsync can finish after an account switch.
-        try { return await InitializeAsync(cts).ConfigureAwait(false) && IsSyncContextCurrent(generation, account) && ProgramCore.ConfigManager.General.UseCloudSync; }
-        catch (Exception ex) { ProgramCore.LogManager.Logging(AppNotification.CloudConfigException, ex); if (IsSyncContextCurrent(generation, account)) SyncErrorMessage(ProgramCore.Localizer["PublicWalletConnectionFailed"]); return false; }
-        finally { if (IsSyncContextCurrent(generation, account)) { PendingLevelSyncGeneration = -1; ProgramCore.ConfigManager.General.UpdateLevelSyncState(); } }
+        try { return await InitializeAsync(cts).ConfigureAwait(false) && IsCurrentSession(generation, account) && ProgramCore.ConfigManager.General.UseCloudSync; }
+        catch (Exception ex) { ProgramCore.LogManager.Logging(AppNotification.CloudConfigException, ex); if (IsCurrentSession(generation, account)) SetSynchronizationError(ProgramCore.Localizer["PublicWalletConnectionFailed"]); return false; }
+        finally { if (IsCurrentSession(generation, account)) { _levelSyncEnablingGeneration = -1; ProgramCore.ConfigManager.General.UpdateLevelSyncState(); } }
     }
 
     public async Task<bool> StartPeriodicTimerAsync(CancellationTokenSource? cancellationToken = null)
     {
-        lock (PeriodicTimerLock)
+        lock (_periodicSyncGate)
         {
             // Replacing the timer under the lock keeps concurrent callers from leaving two timers
             // running.
-            PeriodicTimer?.Dispose();
-            PeriodicTimer = new Timer(OnPeriodicTimerTick, null, PeriodicSyncInterval, PeriodicSyncInterval);
+            _periodicSyncTimer?.Dispose();
+            _periodicSyncTimer = new Timer(OnLevelsRefreshTimer, null, SynchronizationInterval, SynchronizationInterval);
         }
         return await SyncServerTimeAsync(cancellationToken).ConfigureAwait(false);
     }
 
-    private async Task<CloudSectionPullResult<T>?> FetchSectionAsync<T>(
+    private async Task<SectionSnapshot<T>?> FetchSectionAsync<T>(
         BraroroCloudConfigSectionType section,
         CancellationTokenSource cancellationToken)
     {
@@ -172,10 +163,10 @@ internal sealed partial class BraroroCloudConfig
         // Snapshot values are taken once so every page is fetched with the same credentials and
         // context, and the caller can compare the starting revision.
         var revisionBefore = LevelsRevision;
-        var generation = SyncGeneration;
-        var account = GetSyncAccount();
+        var generation = _operationGeneration;
+        var account = CurrentNetworkScope();
         var apiKey = ApiKey;
-        var secretKey = GetSecretKey();
+        var secretKey = SecretKey;
 
         try
         {
@@ -186,7 +177,7 @@ internal sealed partial class BraroroCloudConfig
 
             while (currentPage <= pagesTotal)
             {
-                if (!IsSyncContextCurrent(generation, account))
+                if (!IsCurrentSession(generation, account))
                     return null;
 
                 var queryParamsStr = $"section={section}&page={currentPage}";
@@ -196,10 +187,10 @@ internal sealed partial class BraroroCloudConfig
                 var requestId = Guid.NewGuid();
                 var attempt = 0;
 
-                var response = await CloudConfigReadPipeline.ExecuteAsync<BraroroCloudConfigResponse<T>>(async token =>
+                var response = await PollyPolicies.CloudConfigReadPipeline.ExecuteAsync<BraroroCloudConfigResponse<T>>(async token =>
                 {
                     attempt++;
-                    if (!IsSyncContextCurrent(generation, account))
+                    if (!IsCurrentSession(generation, account))
                         return null;
 
                     var requestUri = BuildAuthenticatedUri(
@@ -278,10 +269,10 @@ internal sealed partial class BraroroCloudConfig
                 currentPage++;
             }
 
-            if (!IsSyncContextCurrent(generation, account))
+            if (!IsCurrentSession(generation, account))
                 return null;
 
-            return new CloudSectionPullResult<T>(result, previousPage?.SectionVersion, revisionBefore);
+            return new SectionSnapshot<T>(result, previousPage?.SectionVersion, revisionBefore);
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {

@@ -17,10 +17,10 @@ internal sealed partial class BraroroCloudConfig
         if (!IsLevelSyncRequested)
             return false;
 
-        var generation = _syncGeneration;
-        var endpoint = HttpApiBaseUrl();
+        var generation = _operationGeneration;
+        var endpoint = CurrentNetworkScope();
         using var cancellationSource = CancellationTokenSource
-            .CreateLinkedTokenSource(cancellationToken.Token, _cancellationToken.Token);
+            .CreateLinkedTokenSource(cancellationToken.Token, _periodicSyncCancellation.Token);
 
         try
         {
@@ -32,7 +32,7 @@ internal sealed partial class BraroroCloudConfig
                     "/v1/terminal/cloud_config/time/",
                     null,
                     ApiKey,
-                    ApiSecret(),
+                    SecretKey,
                     HttpMethod.Get,
                     null,
                     false,
@@ -61,7 +61,7 @@ internal sealed partial class BraroroCloudConfig
                 // The generation and endpoint were captured before the await. If a newer sync
                 // started or the endpoint changed meanwhile, this result is dropped so it cannot
                 // overwrite the newer state.
-                if (!IsSyncCurrent(generation, endpoint))
+                if (!IsCurrentSession(generation, endpoint))
                     return false;
 
                 var offset = serverTime - localTime;
@@ -74,7 +74,7 @@ internal sealed partial class BraroroCloudConfig
 
                 // A rejected offset clears the stored value instead of keeping the previous one,
                 // so later code never works from a skew that failed the check.
-                _serverTimeOffset = accepted ? offset : null;
+                _synchronizedOffset = accepted ? offset : null;
 
                 if (!accepted)
                     SetSynchronizationError(ProgramCore.Localizer["PublicWalletConnectionFailed"]);
@@ -82,13 +82,13 @@ internal sealed partial class BraroroCloudConfig
                 return accepted;
             }
 
-            // Only 400 and 403 bodies go to HandleErrorResponse. Other failures, including a null
+            // Only 400 and 403 bodies go to ReportFailedResponse. Other failures, including a null
             // response, just return false.
             if (response != null && (int)response.StatusCode is 400 or 403)
             {
                 var content = await response.Content.ReadAsByteArrayAsync(cancellationSource.Token)
                     .ConfigureAwait(false);
-                HandleErrorResponse(response, content, generation, endpoint, false);
+                ReportFailedResponse(response, content, generation, endpoint, false);
             }
 
             return false;
@@ -113,19 +113,19 @@ internal sealed partial class BraroroCloudConfig
             return true;
 
         IsInitializationRejected = false;
-        var generation = _syncGeneration;
-        var endpoint = HttpApiBaseUrl();
-        var deviceToken = DeviceToken();
+        var generation = _operationGeneration;
+        var endpoint = CurrentNetworkScope();
+        var deviceToken = GetReadyBootstrapGate();
 
         try
         {
-            EnsureConfiguredDeviceToken();
+            EnsureJournal();
 
             var api = GetApiClient();
             var settings = await GetSettingsAsync(api, cancellationToken, caller)
                 .ConfigureAwait(false);
 
-            if (!IsSyncCurrent(generation, endpoint))
+            if (!IsCurrentSession(generation, endpoint))
                 return false;
 
             if (settings == null)
@@ -157,7 +157,7 @@ internal sealed partial class BraroroCloudConfig
                 {
                     Version: not null
                 }
-                && !await ApplyVersionedSnapshotAsync(
+                && !await CreatePriceLevelUploadTask(
                         BraroroCloudConfigSectionType.LEVELS,
                         generation,
                         endpoint,
@@ -169,7 +169,7 @@ internal sealed partial class BraroroCloudConfig
                 throw new InvalidOperationException(SynchronizationError ?? ProgramCore.Localizer["PublicWalletConnectionFailed"]);
             }
 
-            var levels = await LoadSnapshotFromServerAsync(
+            var levels = await FullSyncWaitedAsync(
                     BraroroCloudConfigSectionType.LEVELS, "SynchronizeLevelsAsync")
                 .ConfigureAwait(false);
 
@@ -189,7 +189,7 @@ internal sealed partial class BraroroCloudConfig
         {
             // The error is recorded only when this run is still current, so a stale failure cannot
             // overwrite the status of a newer sync.
-            if (IsSyncCurrent(generation, endpoint))
+            if (IsCurrentSession(generation, endpoint))
                 SetSynchronizationError(ex.Message);
 
             return false;
@@ -200,8 +200,8 @@ internal sealed partial class BraroroCloudConfig
         BraroroCloudConfigSettingsRequest settings,
         CancellationTokenSource cancellationToken)
     {
-        var generation = _syncGeneration;
-        var endpoint = HttpApiBaseUrl();
+        var generation = _operationGeneration;
+        var endpoint = CurrentNetworkScope();
 
         try
         {
@@ -217,7 +217,7 @@ internal sealed partial class BraroroCloudConfig
                     "/v1/terminal/cloud_config/settings/",
                     null,
                     ApiKey,
-                    ApiSecret(),
+                    SecretKey,
                     HttpMethod.Post,
                     body,
                     false,
@@ -240,7 +240,7 @@ internal sealed partial class BraroroCloudConfig
             {
                 var content = await response.Content.ReadAsByteArrayAsync(cancellationToken.Token)
                     .ConfigureAwait(false);
-                HandleErrorResponse(response, content, generation, endpoint, false);
+                ReportFailedResponse(response, content, generation, endpoint, false);
             }
 
             return false;
@@ -266,9 +266,9 @@ internal sealed partial class BraroroCloudConfig
         // Journal entries apply only to the endpoint they were recorded against. A level with sync
         // disabled and not deleted is treated as new, so it counts fully against the limits.
         if (current is not null && string.Equals(
-                _journalEndpoint, HttpApiBaseUrl(), StringComparison.Ordinal))
+                _journalScope, CurrentNetworkScope(), StringComparison.Ordinal))
         {
-            var journal = _priceLevelJournal?.Find(current.Id);
+            var journal = _journal?.Find(current.Id);
 
             if (journal is { IsSynchronizationDisabled: true, Deleted: false })
                 current = null;
@@ -285,7 +285,7 @@ internal sealed partial class BraroroCloudConfig
 
         // Changing levels needs a usable server time. This is checked again after the limits
         // request, because the offset may be cleared during that await.
-        if (!EnsureMutationServerTime(initializing))
+        if (!AllowLevelSync(initializing))
         {
             SetSynchronizationError(ProgramCore.Localizer["PublicWalletConnectionFailed"]);
             return false;
@@ -300,14 +300,14 @@ internal sealed partial class BraroroCloudConfig
             return true;
         }
 
-        var generation = _syncGeneration;
-        var endpoint = HttpApiBaseUrl();
+        var generation = _operationGeneration;
+        var endpoint = CurrentNetworkScope();
 
         try
         {
-            var remote = await _session.UserLimits.GetForValidationAsync().ConfigureAwait(false);
+            var remote = await _LK.UserLimits.GetForValidationAsync().ConfigureAwait(false);
 
-            if (!IsSyncCurrent(generation, endpoint) || !EnsureMutationServerTime(initializing))
+            if (!IsCurrentSession(generation, endpoint) || !AllowLevelSync(initializing))
                 return false;
 
             // Crossings not yet sent are added to the server's counts for everything except this
@@ -324,7 +324,7 @@ internal sealed partial class BraroroCloudConfig
         }
         catch (Exception ex)
         {
-            if (IsSyncCurrent(generation, endpoint))
+            if (IsCurrentSession(generation, endpoint))
                 SetSynchronizationError(ex.Message);
         }
 

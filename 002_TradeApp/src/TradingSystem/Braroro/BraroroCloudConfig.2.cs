@@ -22,7 +22,7 @@ namespace TradeApp.TradingSystem.Braroro
         /// </summary>
         internal Action? PrepareLocalLevelDeletions(Symbol symbol)
         {
-            var currentAccount = GetCurrentAccount();
+            var currentAccount = CurrentNetworkScope();
             PriceLevelSyncJournal? journal;
             lock (WyN9Hwi48Qd)
             {
@@ -44,7 +44,7 @@ namespace TradeApp.TradingSystem.Braroro
                 .Where(entry =>
                     !entry.Deleted &&
                     !entry.IsSynchronizationDisabled &&
-                    entry.Level.Symbol == symbol &&
+                    entry.Level.Symbol == symbol.Name &&
                     entry.Level.BaseVersion != Guid.Empty)
                 .ToArray();
             if (removed.Length > 0)
@@ -72,38 +72,8 @@ namespace TradeApp.TradingSystem.Braroro
                       Dd393RiZEPh?.Levels != null))
                     return true;
                 return bvg93HYawIs.TryGetValue(levelId, out var publisher) &&
-                       string.Equals(publisher, GetCurrentAccount(), StringComparison.Ordinal);
+                       string.Equals(publisher, CurrentNetworkScope(), StringComparison.Ordinal);
             }
-        }
-
-        internal Task<bool> ValidateSignalAsync(
-            BraroroPriceLevelConfig current,
-            BraroroPriceLevelConfig updated,
-            Action<int>? onLimitReached = null
-        ) => ValidateSignalAsync(current, updated, onLimitReached, false);
-
-        private async Task<bool> ValidateSignalAsync(
-            BraroroPriceLevelConfig? current,
-            BraroroPriceLevelConfig updated,
-            Action<int>? onLimitReached,
-            bool initializing
-        )
-        {
-            var updateLimit = BraroroUserLimitService.IsInfrastructureKind(updated.Type);
-            if (!updateLimit && updated.Type != global::Braroro.Enums.PriceLevelType.Graphic)
-                return true;
-            // Limits are refreshed only when there is no proxy and none are known. If they are
-            // still unknown afterwards, validation passes rather than blocking the user.
-            if (v0A9H4ZUrd3.Proxy == null && v0A9H4ZUrd3.UserLimits.Limits == null)
-                await v0A9H4ZUrd3.UserLimits.RefreshAsync();
-            if (v0A9H4ZUrd3.Proxy == null && v0A9H4ZUrd3.UserLimits.Limits == null)
-                return true;
-            var exceeded = BraroroUserLimitService.GetExceededLimit(
-                IncludePendingCrossings(v0A9H4ZUrd3.UserLimits.Limits!, updated.Id), current, updated);
-            if (exceeded is not { } limit)
-                return true;
-            onLimitReached?.Invoke(limit);
-            return false;
         }
 
         internal int? GetKnownCreationLimit(
@@ -117,7 +87,7 @@ namespace TradeApp.TradingSystem.Braroro
 
             var journal = string.Equals(
                 lea9Hb6dpHC,
-                GetCurrentAccount(),
+                CurrentNetworkScope(),
                 StringComparison.Ordinal
             )
                 ? BXE9HFV63oA
@@ -167,7 +137,7 @@ namespace TradeApp.TradingSystem.Braroro
             if (BXE9HFV63oA == null ||
                 !string.Equals(
                     lea9Hb6dpHC,
-                    GetCurrentAccount(),
+                    CurrentNetworkScope(),
                     StringComparison.Ordinal
                 ))
                 return limits;
@@ -227,14 +197,14 @@ namespace TradeApp.TradingSystem.Braroro
             );
             previous.Cancel();
             previous.Dispose();
-            Publish(null);
+            SetSynchronizationError(null);
         }
 
         internal void RefreshLevelLimit()
         {
             lock (WyN9Hwi48Qd)
             {
-                if (!string.Equals(UKW93sSADys, GetCurrentAccount(), StringComparison.Ordinal))
+                if (!string.Equals(UKW93sSADys, CurrentNetworkScope(), StringComparison.Ordinal))
                     return;
                 // The count is refreshed only from the journal of the same account that was
                 // rejected.
@@ -252,117 +222,12 @@ namespace TradeApp.TradingSystem.Braroro
                     IsInitializationRejected = false;
                 }
             }
-            Publish(LevelLimitError);
+            SetSynchronizationError(LevelLimitError);
         }
 
         internal Task<bool> FlushPendingLevelsAsync()
         {
-            return FlushPendingLevelsCoreAsync(ye19HMuN7I4, GetCurrentAccount(), false);
-        }
-
-        private async Task<bool> FlushPendingLevelsCoreAsync(
-            int generation,
-            string account,
-            bool initializing
-        )
-        {
-            if (v0A9H4ZUrd3.Proxy == null)
-                return false;
-
-            var load = await LoadPriceLevelSyncStateAsync(account, initializing);
-            // Generation and account are checked again after the await. A device-sync change or
-            // account switch during the load makes this flush obsolete.
-            if (generation != ye19HMuN7I4 ||
-                !string.Equals(account, GetCurrentAccount(), StringComparison.Ordinal))
-                return false;
-            if (load == null)
-                return false;
-            return await UploadPriceLevelsAsync(load, initializing);
-        }
-
-        internal async Task ApplyServerLevelUpdateAsync(
-            BraroroCloudConfigServerUpdateResponse<BraroroPriceLevelConfig> update,
-            CancellationToken cancellationToken = default
-        )
-        {
-            if (!CanApplyRestrictedServerPatch(update, update.PrevVersion))
-                return;
-
-            var generation = ye19HMuN7I4;
-            var account = GetCurrentAccount();
-            BraroroCloudConfigFullSyncResult? snapshot;
-            long baseRevision;
-            lock (WyN9Hwi48Qd)
-            {
-                if (Dd393RiZEPh == null ||
-                    !string.Equals(lea9Hb6dpHC, account, StringComparison.Ordinal) ||
-                    BXE9HFV63oA == null)
-                    return;
-                snapshot = CloneSnapshot(Dd393RiZEPh);
-                baseRevision = xBG93lZRwoh;
-            }
-
-            // This runs outside the lock because it awaits. Everything read before it is rechecked
-            // under the lock below.
-            var load = await LoadPriceLevelSyncStateAsync(account, false);
-            if (load == null || generation != ye19HMuN7I4 ||
-                cancellationToken.IsCancellationRequested)
-                return;
-            var (journal, _, _, _) = load;
-
-            lock (WyN9Hwi48Qd)
-            {
-                if (!string.Equals(lea9Hb6dpHC, account, StringComparison.Ordinal) ||
-                    journal != BXE9HFV63oA)
-                    return;
-
-                if (xBG93lZRwoh != baseRevision || !ReferenceEquals(
-                        Dd393RiZEPh,
-                        snapshot
-                    ))
-                    return;
-
-                var levels = new List<BraroroPriceLevelConfig>(
-                    snapshot.Levels ?? []
-                );
-                var pending = new PriceLevelUploadBatch();
-                // All patch items are merged through the journal batch so that conflicting local
-                // entries are resolved per level id.
-                foreach (var item in update.Data!)
-                {
-                    pending.TrackSection(journal);
-                    pending.Add(journal, item.SettingsData);
-                }
-                var serverIds = levels.Select(x => x.Id).ToHashSet();
-                // Only levels missing from the server snapshot are added. Existing ones were
-                // already verified identical by the patch check.
-                foreach (var group in pending.Levels.Where(
-                    group => !serverIds.Contains(group.Key)))
-                {
-                    var local = BraroroPriceLevelSettingsValidator.ResolveWinner(
-                        group.Value
-                    );
-                    if (local == null)
-                        continue;
-                    // A deletion is represented by an id-only placeholder in the snapshot list.
-                    var deleted = local.Action == BraroroCloudConfigAction.DELETE;
-                    levels.Add(
-                        deleted ? new BraroroPriceLevelConfig { Id = local.Id } : local
-                    );
-                    // The level is recorded as published by this account so that
-                    // IsOwnPendingLevelChange recognises it.
-                    if (local.Id != Guid.Empty)
-                        bvg93HYawIs[local.Id] = account;
-                }
-                snapshot.Levels = levels;
-                // Without a version from the batch, the last acknowledged version is kept.
-                snapshot.Version = pending.NewVersion ?? LevelsVersion;
-                NormalizeLevelLimitViolation();
-                PublishLocalStateChanged();
-                // The flush is started on the thread pool so that nothing is awaited while the
-                // lock is held.
-                _ = Task.Run(Task () => FlushAsync(generation, account, false));
-            }
+            return FlushPendingLevelsCoreAsync(ye19HMuN7I4, CurrentNetworkScope(), false);
         }
 
         private bool CanApplyRestrictedServerPatch(
@@ -399,7 +264,7 @@ namespace TradeApp.TradingSystem.Braroro
                     if (snapshotItem != null)
                         return false;
                 }
-                else if (item.Action is not (BraroroCloudConfigAction.ADD or BraroroCloudConfigAction.UPDATE) ||
+                else if (item.Action is not (BraroroCloudConfigAction.CREATE or BraroroCloudConfigAction.UPDATE) ||
                          snapshotItem == null ||
                          !IsSameLevel(settings, snapshotItem))
                     return false;
@@ -469,7 +334,7 @@ namespace TradeApp.TradingSystem.Braroro
                         invalidate = true;
                     else if (Dd393RiZEPh?.Levels?.Find(
                              x => x.Id == item.SettingsData.Id) == null &&
-                             item.Action != BraroroCloudConfigAction.ADD)
+                             item.Action != BraroroCloudConfigAction.CREATE)
                         invalidate = true;
                 }
             }
@@ -500,7 +365,7 @@ namespace TradeApp.TradingSystem.Braroro
         internal BraroroMultiEndpointApiClient GetApiClient()
         {
             using var _ = qgM9HpN64t9.EnterScope();
-            var account = GetCurrentAccount();
+            var account = CurrentNetworkScope();
             var proxy = v0A9H4ZUrd3.Proxy;
             (string Host, int Port, string Login, string PasswordEncrypted)? proxySnapshot = proxy == null
                 ? null
@@ -549,13 +414,13 @@ namespace TradeApp.TradingSystem.Braroro
                 Dd393RiZEPh ??= new BraroroCloudConfigFullSyncResult();
                 Dd393RiZEPh.Levels = levels;
                 XNR9H2mnFip = version;
-                cVx9HDdMltp = GetCurrentAccount();
+                cVx9HDdMltp = CurrentNetworkScope();
                 // The patch is dropped if the revision moved or the snapshot object was replaced
                 // while the journal loaded. Merging onto a stale base would resurrect or lose
                 // levels.
                 fhQ9HWmGmUy = ye19HMuN7I4;
                 ApplyLevelTrackedCount();
-                PublishLocalStateChanged();
+                SignalLevelsChanged();
                 return true;
             }
         }
@@ -568,14 +433,14 @@ namespace TradeApp.TradingSystem.Braroro
                 // is applied.
                 XNR9H2mnFip = null;
                 xBG93lZRwoh++;
-                PublishLocalStateChanged();
+                SignalLevelsChanged();
             }
         }
 
-        private BraroroCloudConfigReadyGate? GetReadyBootstrapGate()
+        private SnapshotUpload? GetReadyBootstrapGate()
         {
             lock (WyN9Hwi48Qd)
-                return ztF9HuYFhJn?.Completion.Task.IsCompleted == true
+                return ztF9HuYFhJn?.SnapshotUploadedTask.Task.IsCompleted == true
                     ? ztF9HuYFhJn
                     : null;
         }
@@ -584,7 +449,7 @@ namespace TradeApp.TradingSystem.Braroro
             BraroroCloudConfigSectionType sections,
             int generation,
             string account,
-            BraroroCloudConfigReadyGate? completedUpload,
+            SnapshotUpload? completedUpload,
             string caller,
             bool allowDisabledDeviceSync = false
         )
@@ -595,11 +460,11 @@ namespace TradeApp.TradingSystem.Braroro
             if (sections == 0)
                 return Task.FromResult(true);
 
-            BraroroCloudConfigReadyGate gate;
+            SnapshotUpload gate;
             bool isOwner;
             lock (WyN9Hwi48Qd)
             {
-                if (!IsCurrent(generation, account))
+                if (!IsCurrentSession(generation, account))
                     return Task.FromResult(false);
                 // A running gate for the same generation, account and sections is shared. A new
                 // one is created when the caller passes that gate in as already completed.
@@ -609,7 +474,7 @@ namespace TradeApp.TradingSystem.Braroro
                           ztF9HuYFhJn.Sections != sections ||
                           ReferenceEquals(ztF9HuYFhJn, completedUpload);
                 gate = isOwner
-                    ? new BraroroCloudConfigReadyGate(
+                    ? new SnapshotUpload(
                         generation,
                         account,
                         sections,
@@ -623,14 +488,14 @@ namespace TradeApp.TradingSystem.Braroro
             // Only the creator of the gate publishes to it. Callers sharing it just await its
             // completion.
             if (isOwner)
-                _ = PublishOwnerReadyAsync(gate, caller);
-            return gate.Completion.Task;
+                _ = RunUploadAsync(gate, caller);
+            return gate.SnapshotUploadedTask.Task;
         }
 
         private bool CanUseRestrictedPriceLevelReply() =>
             XNR9H2mnFip.HasValue &&
             Dd393RiZEPh?.Levels != null &&
-            IsCurrent(fhQ9HWmGmUy, cVx9HDdMltp);
+            IsCurrentSession(fhQ9HWmGmUy, cVx9HDdMltp!);
 
         private void ApplyLevelTrackedCount()
         {

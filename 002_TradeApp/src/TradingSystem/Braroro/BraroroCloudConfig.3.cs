@@ -150,7 +150,7 @@ namespace TradeApp.TradingSystem.Braroro
             var errorMessage = BraroroCloudConfigParser.ParseErrorMessage(resultBody);
             SetSynchronizationError(string.IsNullOrWhiteSpace(errorMessage) ? ProgramCore.Localizer["PublicWalletConnectionFailed"] : errorMessage);
         }
-        private void SetSynchronizationError(string message)
+        private void SetSynchronizationError(string? message)
         {
             SynchronizationError = message;
             YrW937v4mSp?.Invoke(this, EventArgs.Empty);

@@ -32,7 +32,7 @@ namespace TradeApp.TradingSystem.Braroro
 		{
 			// A null levels list skips the device-sync check, so only a real snapshot depends on
 			// that setting.
-			if (!IsSessionCurrent(baseUrlIndex, apiKey) || levels != null && !IsDeviceSyncEnabled)
+			if (!IsCurrentSession(baseUrlIndex, apiKey) || levels != null && !IsDeviceSyncEnabled)
 				throw new OperationCanceledException(ct);
 
 			var api = GetApiClient();
@@ -41,7 +41,7 @@ namespace TradeApp.TradingSystem.Braroro
 			byte[] data = [];
 
 			// The counter is incremented before the send, so the first attempt is numbered 1.
-			HttpResponseMessage? responseMessage = await SendSignedRequestAsync(
+			HttpResponseMessage? responseMessage = await SendRequestAsync(
 					api,
 					urlPath,
 					null,
@@ -54,7 +54,7 @@ namespace TradeApp.TradingSystem.Braroro
 					ct,
 					requestId,
 					++attempt.Value,
-					"SendSnapshotAsync").ConfigureAwait(false);
+					"UploadCloudConfigSnapshotOfTypeAsync").ConfigureAwait(false);
 			try
 			{
 				if (responseMessage != null)
@@ -62,17 +62,17 @@ namespace TradeApp.TradingSystem.Braroro
 
 				// The session can change while the body is read; a response for an old session or
 				// key is dropped.
-				if (!IsSessionCurrent(baseUrlIndex, apiKey))
+				if (!IsCurrentSession(baseUrlIndex, apiKey))
 					throw new OperationCanceledException(ct);
 
 				if (responseMessage?.IsSuccessStatusCode == true)
 				{
 					ct.ThrowIfCancellationRequested();
-					if (!IsSessionCurrent(baseUrlIndex, apiKey))
+					if (!IsCurrentSession(baseUrlIndex, apiKey))
 						throw new OperationCanceledException(ct);
 
 					var settingsResponse = SpanJson.JsonSerializer.Generic.Utf8.Deserialize<BraroroCloudConfigSettingsResponse>(data);
-					ApplySettingsResponse(BraroroCloudConfigSectionType.LEVELS, settingsResponse);
+					ApplyLevelsVersion(BraroroCloudConfigSectionType.LEVELS, settingsResponse);
 
 					return true;
 				}
@@ -85,7 +85,7 @@ namespace TradeApp.TradingSystem.Braroro
 					if (statusCode >= 400 && statusCode < 500 && responseMessage.StatusCode != HttpStatusCode.TooManyRequests)
 					{
 						rejected.Value = true;
-						HandleRejectedResponse(responseMessage, data, baseUrlIndex, apiKey, true);
+						ReportFailedResponse(responseMessage, data, baseUrlIndex, apiKey, true);
 						return true;
 					}
 				}
@@ -99,7 +99,7 @@ namespace TradeApp.TradingSystem.Braroro
 		}
 		/// <summary>
 		/// One PUT attempt of individual section changes, with the same true/false retry contract
-		/// as the snapshot send. Force is passed to IsSyncAllowed at both checks.
+		/// as the snapshot send. Force is passed to AllowLevelSync at both checks.
 		/// </summary>
 		private async ValueTask<bool> TrySendCloudConfigUpdatesAsync(
 	int baseUrlIndex,
@@ -114,7 +114,7 @@ namespace TradeApp.TradingSystem.Braroro
 		{
 			ct.ThrowIfCancellationRequested();
 
-			if (!IsSessionCurrent(baseUrlIndex, apiKey) || !IsSyncAllowed(force))
+			if (!IsCurrentSession(baseUrlIndex, apiKey) || !AllowLevelSync(force))
 				throw new OperationCanceledException(ct);
 
 			var api = GetApiClient();
@@ -122,7 +122,7 @@ namespace TradeApp.TradingSystem.Braroro
 
 			byte[] data = [];
 
-			HttpResponseMessage? responseMessage = await SendSignedRequestAsync(
+			HttpResponseMessage? responseMessage = await SendRequestAsync(
 					api,
 					urlPath,
 					null,
@@ -139,7 +139,7 @@ namespace TradeApp.TradingSystem.Braroro
 			try
 			{
 				ct.ThrowIfCancellationRequested();
-				if (!IsSessionCurrent(baseUrlIndex, apiKey) || !IsSyncAllowed(force))
+				if (!IsCurrentSession(baseUrlIndex, apiKey) || !AllowLevelSync(force))
 					throw new OperationCanceledException(ct);
 
 				if (responseMessage != null)
@@ -148,7 +148,7 @@ namespace TradeApp.TradingSystem.Braroro
 				if (responseMessage?.IsSuccessStatusCode == true)
 				{
 					ct.ThrowIfCancellationRequested();
-					if (!IsSessionCurrent(baseUrlIndex, apiKey))
+					if (!IsCurrentSession(baseUrlIndex, apiKey))
 						throw new OperationCanceledException(ct);
 
 					var responses = SpanJson.JsonSerializer.Generic.Utf8.Deserialize<BraroroCloudConfigClientUpdateResponse[]>(data);
@@ -166,11 +166,11 @@ namespace TradeApp.TradingSystem.Braroro
 					{
 						// Set before the session check, so a rejection is recorded even when the
 						// session has moved on and the handler is skipped.
-						_restUpdatesRejected = true;
-						if (!IsSessionCurrent(baseUrlIndex, apiKey))
+						updateRejected = true;
+						if (!IsCurrentSession(baseUrlIndex, apiKey))
 							throw new OperationCanceledException(ct);
 
-						HandleRejectedResponse(responseMessage, data, baseUrlIndex, apiKey, true);
+						ReportFailedResponse(responseMessage, data, baseUrlIndex, apiKey, true);
 						return true;
 					}
 				}

@@ -18,40 +18,35 @@ sealed partial class BraroroCloudConfig
     private async Task<PriceLevelSyncJournal> GetSyncJournalAsync(string account, int generation)
     {
         // Journal file IO runs off the calling thread.
-        var task = Task.Run(() =>
-        {
-            var userDirectory = ExistProjectFiles.BinPath.CreateSubdirectory(account);
-            return PriceLevelSyncJournal
-                .LoadOrCreate(userDirectory.GetFile("PriceLevelSyncJournal.json"));
-        }).ConfigureAwait(false);
+        var task = Task.Run(() => GetJournal(account)).ConfigureAwait(false);
 
         var syncJournal = await task;
 
         // Retry until the journal accepts a snapshot taken at an unchanged revision. Stop once the
         // generation or account is no longer current.
-        while (IsCurrentGeneration(generation, account))
+        while (IsCurrentSession(generation, account))
         {
             var revision = syncJournal.Revision;
-            var missingLevels = GetLevelsSnapshot()
-                .Where(static level => !level.IsServerAlert)
+            var missingLevels = CollectLocalLevels()
+                .Where(static level => level.LevelType != BraroroPriceLevelType.SERVER_ALERT)
                 .ToArray();
 
             // Recheck after the await, because the account may have switched while recording. A
             // journal for a stale account is never returned.
             if (await syncJournal.TryRecordMissingAsync(missingLevels, revision).ConfigureAwait(false))
-                return IsCurrentGeneration(generation, account) ? syncJournal : null;
+                return IsCurrentSession(generation, account) ? syncJournal : null;
         }
 
         return null;
     }
 
-    private async Task RunFullSyncLoadAsync(FullSyncLoad load, string caller)
+    private async Task RunFullSyncLoadAsync(SnapshotLoad load, string caller)
     {
         try
         {
-            var result = await LoadFullSyncAsync(load, caller).ConfigureAwait(false);
+            var result = await WaitRemoteDataArrivedAsync(load, caller).ConfigureAwait(false);
 
-            lock (_syncLock)
+            lock (_synchronizationGate)
             {
                 // Clear the slot only if it still holds this load, because a newer load may
                 // already have replaced it.
@@ -59,48 +54,48 @@ sealed partial class BraroroCloudConfig
                     _pendingFullSyncLoad = null;
 
                 // Completing under the lock lets waiters see the pending slot already cleared.
-                load.Completion.TrySetResult(result);
+                load.SnapshotLoadedTask.TrySetResult(result);
             }
         }
         catch (Exception ex)
         {
-            lock (_syncLock)
+            lock (_synchronizationGate)
             {
                 if (ReferenceEquals(_pendingFullSyncLoad, load))
                     _pendingFullSyncLoad = null;
 
-                load.Completion.TrySetException(ex);
+                load.SnapshotLoadedTask.TrySetException(ex);
             }
         }
     }
 
-    private async Task RunUploadAsync(LevelsUpload upload, string caller)
+    private async Task RunUploadAsync(SnapshotUpload upload, string caller)
     {
         try
         {
-            var result = await UploadLevelsAsync(upload, caller).ConfigureAwait(false);
+            var result = await TryUploadPriceLevelSnapshotAsync(upload).ConfigureAwait(false);
 
-            lock (_syncLock)
-                upload.GetCompletion().TrySetResult(result);
+            lock (_synchronizationGate)
+                upload.SnapshotUploadedTask.TrySetResult(result);
         }
         catch (Exception ex)
         {
-            lock (_syncLock)
-                upload.GetCompletion().TrySetException(ex);
+            lock (_synchronizationGate)
+                upload.SnapshotUploadedTask.TrySetException(ex);
         }
     }
 
-    public async Task<bool> AddServerAlertAsync(PriceLevel level, Action<int> onLimitReached)
+    public async Task<bool> EnableLevelPushAsync(PriceLevel level, Action<int> onLimitReached)
     {
         if (!CanSyncLevels || string.IsNullOrEmpty(ApiKey))
             return false;
 
         // Capture generation and account before any await, so later checks can tell when the
         // account was switched.
-        var generation = _generation;
-        var account = GetAccount();
-        var syncJournal = GetSyncJournal(account);
-        var cancellationToken = _lifetimeCts.Token;
+        var generation = _operationGeneration;
+        var account = CurrentNetworkScope();
+        var syncJournal = GetJournal(account);
+        var cancellationToken = _periodicSyncCancellation.Token;
         PriceLevelSyncJournalEntry entry = null;
         var confirmed = false;
 
@@ -115,7 +110,7 @@ sealed partial class BraroroCloudConfig
                 serverLevel,
                 false,
                 false,
-                GetServerSnapshot(out _)?.Levels?.Any(config => config.ID == level.ID) != true,
+                CreateLevelsUpload(out _)?.Levels?.Any(config => config.Id == level.ID) != true,
                 false,
                 previousLevel);
 
@@ -127,28 +122,28 @@ sealed partial class BraroroCloudConfig
 
             entry = await recordTask.ConfigureAwait(false);
 
-            if (!IsCurrentGeneration(generation, account) || !CanSyncLevels)
+            if (!IsCurrentSession(generation, account) || !CanSyncLevels)
                 return false;
 
             // A flush that exceeds FlushTimeout, or a cancelled lifetime, ends up in the catch
             // block.
             await FlushPendingLevelsAsync().WaitAsync(FlushTimeout, cancellationToken).ConfigureAwait(false);
 
-            lock (_syncLock)
+            lock (_synchronizationGate)
             {
-                var currentLevel = _currentConfig?.Levels?.Find(config => config.ID == level.ID);
+                var currentLevel = _fullSyncResult?.Levels?.Find(config => config.Id == level.ID);
                 // Confirmed only when the flush has cleared the level from the journal and the
                 // current config matches the recorded entry.
-                confirmed = IsCurrentGeneration(generation, account)
+                confirmed = IsCurrentSession(generation, account)
                     && syncJournal.Find(level.ID) == null
                     && entry != null
                     && PriceLevelSyncJournal.IsConfirmed(entry, currentLevel);
             }
 
-            var existingLevel = GetServerSnapshot(out _)?.Levels?.Find(config => config.ID == level.ID);
+            var existingLevel = CreateLevelsUpload(out _)?.Levels?.Find(config => config.Id == level.ID);
             if (!confirmed)
             {
-                var limits = _personalAccount.UserLimits.Limits;
+                var limits = _LK.UserLimits.Limits;
                 if (limits != null)
                 {
                     // Limits count pending crossings and are reported only when the alert was not
@@ -163,20 +158,20 @@ sealed partial class BraroroCloudConfig
         }
         catch (Exception ex)
         {
-            lock (_syncLock)
+            lock (_synchronizationGate)
             {
                 // A failure after the flush may still have landed the change, so confirmation is
                 // checked again before anything is rolled back.
-                confirmed = IsCurrentGeneration(generation, account)
+                confirmed = IsCurrentSession(generation, account)
                     && syncJournal.Find(level.ID) == null
                     && entry != null
-                    && PriceLevelSyncJournal.IsConfirmed(entry, _currentConfig?.Levels?.Find(config => config.ID == level.ID));
+                    && PriceLevelSyncJournal.IsConfirmed(entry, _fullSyncResult?.Levels?.Find(config => config.Id == level.ID));
             }
 
-            if (!confirmed && IsCurrentGeneration(generation, account))
+            if (!confirmed && IsCurrentSession(generation, account))
             {
-                ReportError(ex.Message);
-                LogManager.Logging(AppNotification.CloudConfigException, ex);
+                SetSynchronizationError(ex.Message);
+                ProgramCore.LogManager.Logging(AppNotification.CloudConfigException, ex);
             }
 
             return confirmed;
@@ -190,7 +185,7 @@ sealed partial class BraroroCloudConfig
 
             // The snapshot is reapplied to undo the local change, but only while this account and
             // generation are still current.
-            if (!confirmed && IsCurrentGeneration(generation, account))
+            if (!confirmed && IsCurrentSession(generation, account))
                 ApplyLevelsSnapshot();
         }
     }

@@ -21,12 +21,12 @@ internal sealed partial class BraroroCloudConfig
 	/// <summary>
 	/// Returns true only after the journal has no entries left under the attempt limit; every
 	/// session or permission change returns false so a newer session can take over. Flushes run one
-	/// at a time under levelsFlushLock.
+	/// at a time under _pushWriteGate.
 	/// </summary>
-	private async Task<bool> FlushPendingLevelsCoreAsync(bool initializing, uint generation, string? account)
+	private async Task<bool> FlushPendingLevelsCoreAsync(int generation, string account, bool initializing)
 	{
-		if (!IsCurrentSession(generation, account) || !CanSynchronize(initializing)) return false;
-		await levelsFlushLock.WaitAsync().ConfigureAwait(false);
+		if (!IsCurrentSession(generation, account) || !AllowLevelSync(initializing)) return false;
+		await _pushWriteGate.WaitAsync().ConfigureAwait(false);
 		string stage = "journal";
 		int pending = 0;
 		int batch = 0;
@@ -34,15 +34,15 @@ internal sealed partial class BraroroCloudConfig
 		bool restBatch = false;
 		try
 		{
-			PrepareLevelsJournal();
-			var journal = levelsJournal;
+			EnsureJournal();
+			var journal = _journal;
 			BraroroCloudConfigFullSyncResult? baseline = null;
 			var baselineRevision = LevelsRevision;
 			bool restBatchFlush = false;
 			Guid? pendingConfirmationId = null;
 			// Each pass rereads the journal, so entries added or edited while uploading are
 			// included.
-			while (!isDisposed && !TradingCore.IsDisposing && CanSynchronize(initializing) && IsCurrentSession(generation, account))
+			while (!_disposed && !TradingCore.IsDisposing && AllowLevelSync(initializing) && IsCurrentSession(generation, account))
 			{
 				PriceLevelSyncJournalEntry[] queued = (await journal.SnapshotForUploadAsync().ConfigureAwait(false))
 					.Where(static item => item.AttemptCount < PriceLevelSyncJournal.MaxSyncAttempts).ToArray();
@@ -55,21 +55,21 @@ internal sealed partial class BraroroCloudConfig
 				// Once a pass falls back to REST batching while disconnected it stays batched for
 				// later passes; a single queued change with a live connection is sent on its own.
 				restBatchFlush = initializing || queued[0].IsOffline
-					|| (connectionStatusProvider!() != ConnectionStatus.Connected && (restBatchFlush || queued.Length > 1));
+					|| (_socketStatus!() != ConnectionStatus.Connected && (restBatchFlush || queued.Length > 1));
 				restBatch = restBatchFlush;
 				stage = "load-baseline";
 				if (baseline is null || baselineRevision != LevelsRevision)
 				{
-					baseline = (!restBatchFlush && connectionStatusProvider!() == ConnectionStatus.Connected)
-						? BraroroCloudSnapshotCache(out baselineRevision) : null;
+					baseline = (!restBatchFlush && _socketStatus!() == ConnectionStatus.Connected)
+						? CreateLevelsUpload(out baselineRevision) : null;
 					if (baseline is null)
 					{
-						baseline = await LoadSnapshotFromServerAsync(BraroroCloudConfigSectionType.LEVELS,
+						baseline = await FullSyncWaitedAsync(BraroroCloudConfigSectionType.LEVELS,
 							restBatchFlush ? "FlushPendingLevelsAsync:rest_batch_baseline" : "FlushPendingLevelsAsync:missing_current_cache").ConfigureAwait(false);
 						baselineRevision = LevelsRevision;
 					}
 				}
-				if (!IsCurrentSession(generation, account) || !CanSynchronize(initializing)) return false;
+				if (!IsCurrentSession(generation, account) || !AllowLevelSync(initializing)) return false;
 				if (baseline?.Levels is null)
 					throw new InvalidOperationException(ProgramCore.Localizer["PublicWalletConnectionFailed"]);
 				List<(PriceLevelSyncJournalEntry Entry, BraroroPriceLevelConfig? Expected, BraroroCloudConfigUpdateItem Update)> batchUpdates = [];
@@ -82,13 +82,13 @@ internal sealed partial class BraroroCloudConfig
 					BraroroPriceLevelConfig? expected = baseline.Levels.Find(cached => cached.Id == level.Level.Id);
 					PriceLevelSyncJournalEntry mergedLevel = PriceLevelSyncJournal.MergeWithServer(level, expected);
 					BraroroCloudConfigAction? action = (initializing && !mergedLevel.Deleted)
-						? ((expected is null) ? BraroroCloudConfigAction.ADD : BraroroCloudConfigAction.UPDATE)
+						? ((expected is null) ? BraroroCloudConfigAction.CREATE : BraroroCloudConfigAction.UPDATE)
 						: PriceLevelSyncJournal.GetAction(mergedLevel, expected);
 					if (action is null)
 					{
 						journal.Complete(mergedLevel);
-						using (pendingLevelsLock.EnterScope())
-							this.pendingLevelUpdates.Remove(mergedLevel.Level.Id);
+						using (_synchronizationGate.EnterScope())
+							this._locallyCreatedLevels.Remove(mergedLevel.Level.Id);
 						continue;
 					}
 					// During initialization a server copy newer than the local one is pushed back
@@ -106,26 +106,26 @@ internal sealed partial class BraroroCloudConfig
 					// Deletions and entries the server already holds in a newer form skip the
 					// tracked-alert limit check.
 					bool rejected = !mergedLevel.Deleted && !hadNewerServerLevel
-						&& !await TryApplyTrackedAlertUpdateAsync(expected, mergedLevel.Level,
-							count => trackedAlertConsumed = count, initializing).ConfigureAwait(false);
+						&& !await TryReplaceSettingsWithValidationAsync(expected, mergedLevel.Level,
+							initializing, count => trackedAlertConsumed = count).ConfigureAwait(false);
 					if (rejected)
 					{
 						// A creation refused for the tracked-alert limit may be kept as a
 						// local-only level; the baseline is then reloaded, since the journal
 						// changed.
 						if (trackedAlertConsumed is not null && expected is null
-							&& IsCurrentSession(generation, account) && CanSynchronize(initializing)
-							&& await KeepRejectedCreationLocalAsync(
+							&& IsCurrentSession(generation, account) && AllowLevelSync(initializing)
+							&& await KeepLocalLevelAfterQuotaAsync(
 								journal, mergedLevel, trackedAlertConsumed.Value).ConfigureAwait(false))
 						{
 							baseline = null;
 							break;
 						}
-						if (!restBatchFlush && IsCurrentSession(generation, account) && CanSynchronize(initializing))
-							PublishPendingUpdate(journal, mergedLevel, trackedAlertConsumed is null);
+						if (!restBatchFlush && IsCurrentSession(generation, account) && AllowLevelSync(initializing))
+							RejectJournalEntry(journal, mergedLevel, trackedAlertConsumed is null);
 						return false;
 					}
-					if (!IsCurrentSession(generation, account) || !CanSynchronize(initializing))
+					if (!IsCurrentSession(generation, account) || !AllowLevelSync(initializing))
 						return false;
 					if (journal.Find(mergedLevel.Level.Id)?.Revision != mergedLevel.Revision) continue;
 					object settingsData;
@@ -164,12 +164,12 @@ internal sealed partial class BraroroCloudConfig
 					SetSynchronizationError(null);
 					continue;
 				}
-				if (!IsCurrentSession(generation, account) || !CanSynchronize(initializing)) return false;
+				if (!IsCurrentSession(generation, account) || !AllowLevelSync(initializing)) return false;
 				stage = "persist-upload";
 				// When marking fails, nothing is sent and the loop rereads the journal.
 				if (!await journal.TryMarkForUploadAsync(batchUpdates.Select(static item => item.Entry).ToArray()).ConfigureAwait(false))
 					continue;
-				if (!IsCurrentSession(generation, account) || !CanSynchronize(initializing)) return false;
+				if (!IsCurrentSession(generation, account) || !AllowLevelSync(initializing)) return false;
 				if (baselineRevision != LevelsRevision)
 				{
 					baseline = null;
@@ -188,31 +188,31 @@ internal sealed partial class BraroroCloudConfig
 				// the bulk endpoint; otherwise only the first queued change is sent on its own and
 				// the rest wait for later passes.
 				bool sent = (restBatchFlush || pendingConfirmationId == entry.Entry.Level.Id)
-					? await UpdateCloudConfigAsync(batchUpdates.Select(static item => item.Update).ToList(), initializing).ConfigureAwait(false)
+					? await SendLevelUpdatesViaRestAsync(batchUpdates.Select(static item => item.Update).ToList(), initializing).ConfigureAwait(false)
 					: await SendCloudConfigUpdate(LevelsVersion!.Value, BraroroCloudConfigSectionType.LEVELS, update.Action, update.SettingsData, entry.Entry).ConfigureAwait(false);
 				if (!sent)
 				{
-					if (!restBatchFlush && lastUpdateRejected && IsCurrentSession(generation, account))
-						PublishPendingUpdate(journal, entry.Entry, true);
+					if (!restBatchFlush && updateRejected && IsCurrentSession(generation, account))
+						RejectJournalEntry(journal, entry.Entry, true);
 					throw new InvalidOperationException(SynchronizationError ?? ProgramCore.Localizer["PublicWalletConnectionFailed"]);
 				}
-				if (!IsCurrentSession(generation, account) || !CanSynchronize(initializing)) return false;
+				if (!IsCurrentSession(generation, account) || !AllowLevelSync(initializing)) return false;
 				stage = "reload-after-write";
 				// The cached snapshot is trusted only when an echo has updated it and no write
 				// awaits reconciling; otherwise the server is queried again.
-				baseline = !restBatchFlush && cacheChangedAfterEcho && !writeAwaitingReconcile ? BraroroCloudSnapshotCache(out baselineRevision) : null;
+				baseline = !restBatchFlush && updateAcked && !updateUnconfirmed ? CreateLevelsUpload(out baselineRevision) : null;
 				if (baseline is null)
 				{
-					baseline = await LoadSnapshotFromServerAsync(BraroroCloudConfigSectionType.LEVELS,
-						writeAwaitingReconcile ? "FlushPendingLevelsAsync:unconfirmed_write" : (cacheChangedAfterEcho ? "FlushPendingLevelsAsync:cache_changed_after_echo" : "FlushPendingLevelsAsync:rest_write")).ConfigureAwait(false);
+					baseline = await FullSyncWaitedAsync(BraroroCloudConfigSectionType.LEVELS,
+						updateUnconfirmed ? "FlushPendingLevelsAsync:unconfirmed_write" : (updateAcked ? "FlushPendingLevelsAsync:cache_changed_after_echo" : "FlushPendingLevelsAsync:rest_write")).ConfigureAwait(false);
 					baselineRevision = LevelsRevision;
 				}
-				if (!IsCurrentSession(generation, account) || !CanSynchronize(initializing)) return false;
+				if (!IsCurrentSession(generation, account) || !AllowLevelSync(initializing)) return false;
 				if (baseline?.Levels is null)
 					throw new InvalidOperationException(ProgramCore.Localizer["PublicWalletConnectionFailed"]);
 				// An unconfirmed write is not judged yet; its id is remembered so the next attempt
 				// for it uses the bulk endpoint.
-				if (writeAwaitingReconcile)
+				if (updateUnconfirmed)
 				{
 					ApplyLevelsSnapshot();
 					pendingConfirmationId = entry.Entry.Level.Id;
@@ -227,8 +227,8 @@ internal sealed partial class BraroroCloudConfig
 					if (PriceLevelSyncJournal.IsConfirmed(item.Entry, confirmedLevel))
 					{
 						journal.Complete(item.Entry);
-						using (pendingLevelsLock.EnterScope())
-							this.pendingLevelUpdates.Remove(item.Entry.Level.Id);
+						using (_synchronizationGate.EnterScope())
+							this._locallyCreatedLevels.Remove(item.Entry.Level.Id);
 						continue;
 					}
 					// A missing server level, or one no newer than the local change, counts as
@@ -237,12 +237,12 @@ internal sealed partial class BraroroCloudConfig
 					if (confirmedLevel is null || confirmedLevel.Timestamp <= item.Entry.Level.Timestamp)
 					{
 						completedBatch = false;
-						if (!restBatchFlush) PublishPendingUpdate(journal, item.Entry, true);
+						if (!restBatchFlush) RejectJournalEntry(journal, item.Entry, true);
 						continue;
 					}
 					journal.Complete(item.Entry);
-					using (pendingLevelsLock.EnterScope())
-						this.pendingLevelUpdates.Remove(item.Entry.Level.Id);
+					using (_synchronizationGate.EnterScope())
+						this._locallyCreatedLevels.Remove(item.Entry.Level.Id);
 				}
 				ApplyLevelsSnapshot();
 				if (!completedBatch)
@@ -274,11 +274,11 @@ internal sealed partial class BraroroCloudConfig
 			try
 			{
 				if (!completed)
-					diagnostic = $"stage={stage}; initializing={initializing}; pending={pending}; batch={batch}; restBatch={restBatch}; version={LevelsVersion}; revision={LevelsRevision}; rejected={lastUpdateRejected}; reconcile={writeAwaitingReconcile}; current={IsCurrentSession(generation, account)}";
+					diagnostic = $"stage={stage}; initializing={initializing}; pending={pending}; batch={batch}; restBatch={restBatch}; version={LevelsVersion}; revision={LevelsRevision}; rejected={updateRejected}; reconcile={updateUnconfirmed}; current={IsCurrentSession(generation, account)}";
 			}
 			finally
 			{
-				levelsFlushLock.Release();
+				_pushWriteGate.Release();
 			}
 			if (diagnostic is not null)
 				ProgramCore.LogManager.Logging(AppNotification.CloudSyncStageDiagnostic, [generation, "flush-incomplete", diagnostic]);

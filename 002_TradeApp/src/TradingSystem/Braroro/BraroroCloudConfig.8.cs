@@ -13,12 +13,12 @@ internal sealed partial class BraroroCloudConfig
 {
     public async Task<bool> InitializeAsync(CancellationTokenSource cancellationToken)
     {
-        var startVersion = AccountVersion;
-        var startAccountHash = GetAccountHash();
+        var startVersion = _operationGeneration;
+        var startAccountHash = CurrentNetworkScope();
         var deviceLevelSyncPreferenceKey = DeviceLevelSyncPreferenceKey;
-        using var internalToken = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken.Token, _shutdownToken.Token);
+        using var internalToken = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken.Token, _periodicSyncCancellation.Token);
 
-        var initializationContext = CreateInitializationContext();
+        var initializationContext = GetReadyBootstrapGate();
         var initialized = false;
         var stage = "settings";
         var startTimestamp = Stopwatch.GetTimestamp();
@@ -56,21 +56,21 @@ internal sealed partial class BraroroCloudConfig
             stage = "clock";
             // The periodic sync has to be running before local levels are captured or uploaded,
             // and if it fails to start, initialization stops.
-            if (!await StartPeriodicSync(internalToken).ConfigureAwait(false)) return false;
+            if (!await StartPeriodicTimerAsync(internalToken).ConfigureAwait(false)) return false;
 
             // Local levels are captured only when this device asked for sync in this session or
             // the server holds no levels version yet; otherwise the server copy wins and nothing
             // local is uploaded.
-            var captureLocalLevels = _levelSyncRequestVersion == startVersion || settings.Levels?.Version is null;
+            var captureLocalLevels = _levelSyncEnablingGeneration == startVersion || settings.Levels?.Version is null;
             stage = "capture-local-levels";
             if (captureLocalLevels &&
-                (await CaptureLocalLevelsAsync(startVersion, startAccountHash).ConfigureAwait(false)) is null)
+                (await GetSyncJournalAsync(startAccountHash, startVersion).ConfigureAwait(false)) is null)
                 return false;
             if (!IsCurrentSession(startVersion, startAccountHash)) return false;
 
             // This marks the account version as mid-initialization; the finally block resets it to
             // -1, but only while the session is still current.
-            _initializingAccountVersion = startVersion;
+            _runtimeGeneration = startVersion;
             var uploadSections = BraroroCloudConfigSectionType.None;
             var loadSections = BraroroCloudConfigSectionType.None;
             if (settings.Enabled)
@@ -85,7 +85,7 @@ internal sealed partial class BraroroCloudConfig
                 var hasServerLevels = settings.Levels?.Version is not null;
                 stage = hasServerLevels ? "merge-local-levels" : "upload-initial-snapshot";
                 if (uploadSections != BraroroCloudConfigSectionType.None &&
-                    !await UploadLocalSnapshotAsync(uploadSections, startVersion, startAccountHash,
+                    !await CreatePriceLevelUploadTask(uploadSections, startVersion, startAccountHash,
                         initializationContext, nameof(InitializeAsync), hasServerLevels).ConfigureAwait(false))
                     return false;
 
@@ -96,9 +96,9 @@ internal sealed partial class BraroroCloudConfig
                     // a second round trip; a direct upload or a plain load still reads the
                     // snapshot from the server.
                     var snapshot = uploadSections != BraroroCloudConfigSectionType.None && hasServerLevels
-                        ? GetMergedSnapshot(out _)
+                        ? CreateLevelsUpload(out _)
                         : null;
-                    snapshot ??= await LoadSnapshotFromServerAsync(loadSections, nameof(InitializeAsync))
+                    snapshot ??= await FullSyncWaitedAsync(loadSections, nameof(InitializeAsync))
                         .ConfigureAwait(false);
                     // A load that asked for levels but got no levels section counts as a failure,
                     // so initialization never finishes with levels half loaded.
@@ -118,7 +118,7 @@ internal sealed partial class BraroroCloudConfig
             ApplyLevelsSnapshot();
             // The device preference is saved only when this session made the sync request; a
             // failed save counts as a failed initialization.
-            if (_levelSyncRequestVersion == startVersion &&
+            if (_levelSyncEnablingGeneration == startVersion &&
                 !ProgramCore.ConfigManager.UpdateDeviceLevelSyncPreference(deviceLevelSyncPreferenceKey, true, false))
             {
                 SetSynchronizationError(ProgramCore.Localizer["PublicWalletConnectionFailed"]);
@@ -148,7 +148,7 @@ internal sealed partial class BraroroCloudConfig
             // state is never reset or marked with an error by a stale run.
             if (IsCurrentSession(startVersion, startAccountHash))
             {
-                _initializingAccountVersion = -1;
+                _runtimeGeneration = -1;
                 if (!initialized)
                 {
                     // An error already set by an earlier stage is kept; the generic message is
@@ -167,18 +167,18 @@ internal sealed partial class BraroroCloudConfig
         CancellationTokenSource cancellationToken,
         string caller)
     {
-        var version = AccountVersion;
-        var accountHash = GetAccountHash();
+        var version = _operationGeneration;
+        var accountHash = CurrentNetworkScope();
         using var internalToken = CancellationTokenSource.CreateLinkedTokenSource(
             cancellationToken.Token,
-            _shutdownToken.Token);
+            _periodicSyncCancellation.Token);
         var deviceLevelSyncPreferenceKey = DeviceLevelSyncPreferenceKey;
 
         try
         {
             // The session journal is loaded on a worker thread, and the session is checked again
             // afterwards because the account may change during the wait.
-            await Task.Run(() => GetSessionJournal(accountHash), internalToken.Token).ConfigureAwait(false);
+            await Task.Run(() => GetJournal(accountHash), internalToken.Token).ConfigureAwait(false);
             if (!IsCurrentSession(version, accountHash)) return null;
 
             using var response = await SendRequestAsync(
@@ -186,7 +186,7 @@ internal sealed partial class BraroroCloudConfig
                 "/v1/terminal/cloud_config/settings/",
                 null,
                 ApiKey,
-                GetPublicKey(),
+                SecretKey,
                 HttpMethod.Get,
                 null,
                 false,
@@ -215,7 +215,7 @@ internal sealed partial class BraroroCloudConfig
                     !IsCurrentSession(version, accountHash))
                     return null;
                 AreLevelsEnabled = levelsEnabled;
-                _settingsAccountHash = accountHash;
+                _settingsScope = accountHash;
                 ProgramCore.ConfigManager.General.UpdateLevelSyncState();
                 return settings;
             }
@@ -223,7 +223,7 @@ internal sealed partial class BraroroCloudConfig
             // Only 400 and 403 responses have a body worth handling; other failures just return
             // null.
             if (response?.StatusCode is HttpStatusCode.BadRequest or HttpStatusCode.Forbidden)
-                HandleSettingsError(response,
+                ReportFailedResponse(response,
                     await response.Content.ReadAsByteArrayAsync(internalToken.Token).ConfigureAwait(false),
                     version, accountHash, false);
         }

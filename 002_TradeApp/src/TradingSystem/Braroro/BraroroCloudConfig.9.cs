@@ -23,10 +23,10 @@ internal sealed partial class BraroroCloudConfig
         object settingsData,
         PriceLevelSyncJournalEntry? entry = null)
         {
-            var generation = this.sessionGeneration;
-            var account = this.GetAccountKey();
+            var generation = this._operationGeneration;
+            var account = this.CurrentNetworkScope();
             using var cts =
-                CancellationTokenSource.CreateLinkedTokenSource(this.lifetimeCts.Token);
+                CancellationTokenSource.CreateLinkedTokenSource(this._periodicSyncCancellation.Token);
 
             // This one deadline covers the socket send, the ack wait and the REST fallback with
             // its retries.
@@ -39,7 +39,7 @@ internal sealed partial class BraroroCloudConfig
 
             try
             {
-                var status = this.getConnectionStatus();
+                var status = this._socketStatus();
 
                 if (!this.CanSyncLevels)
                     return false;
@@ -56,7 +56,7 @@ internal sealed partial class BraroroCloudConfig
 
                     var request = new BraroroSocketRequest("cloud_config.client_update", payload);
 
-                    var wsAck = await this.sendSocketUpdateAsync(section, request, cts.Token)
+                    var wsAck = await this._sendSocketUpdate(section, request, cts.Token)
                         .ConfigureAwait(false);
 
                     cts.Token.ThrowIfCancellationRequested();
@@ -95,9 +95,9 @@ internal sealed partial class BraroroCloudConfig
                                 // under one lock. Without it an apply landing between the check
                                 // and the await would complete a task that is never awaited, and
                                 // the loop would wait out the whole ack timeout.
-                                using (this.stateLock.EnterScope())
+                                using (this._synchronizationGate.EnterScope())
                                 {
-                                    if (this.IsEntryApplied(entry))
+                                    if (entry != null && this.IsConfirmedByServer(entry))
                                         return true;
 
                                     wait =
@@ -116,7 +116,7 @@ internal sealed partial class BraroroCloudConfig
                             // counts as sent. Only the applied-entry check tells a confirmed
                             // update apart from one flagged unconfirmed, and the snapshot is
                             // dropped so the next read refetches.
-                            if (this.IsEntryApplied(entry))
+                            if (entry != null && this.IsConfirmedByServer(entry))
                                 return true;
 
                             this.updateUnconfirmed = true;
@@ -127,7 +127,7 @@ internal sealed partial class BraroroCloudConfig
 
                     // No socket ack came back, yet the entry may already have come through the
                     // applied path. If not, the update is reported as sent but marked unconfirmed.
-                    if (this.IsEntryApplied(entry))
+                    if (entry != null && this.IsConfirmedByServer(entry))
                     {
                         this.updateAcked = true;
                         return true;
@@ -155,9 +155,9 @@ internal sealed partial class BraroroCloudConfig
                     this.InvalidateLevelsSnapshot();
 
                     if (vccRx.IsLimitExceeded)
-                        this.accountService.UserLimits.Invalidate();
+                        this._LK.UserLimits.Invalidate();
 
-                    this.PublishWalletErrorToast(ProgramCore.Localizer[nameof(Locale.Locale.PublicWalletConnectionFailed)]);
+                    this.SetSynchronizationError(ProgramCore.Localizer[nameof(Locale.Locale.PublicWalletConnectionFailed)]);
                     ProgramCore.LogManager.Logging(Models.Notification.AppNotification.CloudConfigException, vccRx);
                 }
                 return false;
@@ -203,7 +203,7 @@ internal sealed partial class BraroroCloudConfig
         CancellationToken cancellationToken,
         bool initializing = false)
         {
-            var payload = new Dictionary<string, object?>(StringComparer.Ordinal)
+            var payload = new Dictionary<string, object>(StringComparer.Ordinal)
             {
                 ["configs"] = new List<BraroroCloudConfigClientUpdateRequest>
                 {
@@ -217,25 +217,23 @@ internal sealed partial class BraroroCloudConfig
             };
 
             var apiKey = this.ApiKey;
-            var secretKey = this.GetSecretKey();
+            var secretKey = this.SecretKey;
             var requestId = Guid.NewGuid();
 
             // The same requestId is reused on every retry, so all attempts of one update share one
             // id in the diagnostics log.
+            var attempt = new StrongBox<int>();
             var response = await PollyPolicies.CloudConfigRestFallbackPipeline.ExecuteAsync(async ct =>
-                await this.SendClientRequestAsync("api/nova/client-update",
-                    apiKey, secretKey, payload, false,
-                    failOn400x: true, requestId: requestId,
-                    signatureVersion: BraroroSignatureVersion.V1, initializing: initializing, account: account, originGeneration: generation,
-                    cancellationToken: ct).ConfigureAwait(false), cancellationToken).ConfigureAwait(false);
+                await this.TrySendCloudConfigUpdatesAsync(generation, account, initializing,
+                    apiKey, secretKey, payload, requestId, attempt, ct).ConfigureAwait(false), cancellationToken).ConfigureAwait(false);
             // A request can succeed at the transport level while a rejection handler sets
             // updateRejected, so both have to hold for true.
             return response && !this.updateRejected;
         }
 
-        private async Task<HttpResponseMessage?> SendSignedWithDiagnosticsAsync(BraroroMultiEndpointApiClient client,
+        private static async Task<HttpResponseMessage?> SendSignedWithDiagnosticsAsync(BraroroMultiEndpointApiClient client,
         string endpoint, string query, string apiKey, string secretKey,
-        HttpMethod method, Dictionary<string, object?>? content, bool failOn400x,
+        HttpMethod method, Dictionary<string, object>? content, bool failOn400x,
         BraroroSignatureVersion signatureVersion, CancellationToken cancellationToken,
         [CallerMemberName] string? caller = null, int attempt = 0, Guid? requestId = null)
         {
@@ -293,16 +291,16 @@ internal sealed partial class BraroroCloudConfig
             var levelsVersion = this.LevelsVersion;
 
             // A null LevelsVersion means no server version to build on, so nothing is sent.
-            if (!this.CanSendLevels(initializing) || levelsVersion == null)
+            if (!this.AllowLevelSync(initializing) || levelsVersion == null)
                 return false;
 
             // Generation and account are captured before the await so that responses arriving
             // after a session change can be recognised.
-            var startGeneration = this.sessionGeneration;
-            var startAccount = this.GetAccountKey();
+            var startGeneration = this._operationGeneration;
+            var startAccount = this.CurrentNetworkScope();
 
             using var cts =
-                CancellationTokenSource.CreateLinkedTokenSource(this.lifetimeCts.Token);
+                CancellationTokenSource.CreateLinkedTokenSource(this._periodicSyncCancellation.Token);
 
             cts.CancelAfter(UpdateTimeout);
             this.updateRejected = false;

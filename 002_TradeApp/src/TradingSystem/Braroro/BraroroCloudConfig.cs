@@ -26,9 +26,9 @@ namespace TradeApp.TradingSystem.Braroro
 {
     internal sealed partial class BraroroCloudConfig
     {
-        internal static readonly TimeSpan MaximumClockDifference;
+        internal static readonly TimeSpan MaximumClockDifference = TimeSpan.FromSeconds(30);
 
-        private static readonly TimeSpan SynchronizationInterval;
+        private static readonly TimeSpan SynchronizationInterval = TimeSpan.FromMinutes(5);
         private static readonly TimeSpan FullLoadCooldown;
         private static readonly TimeSpan SkippedFullSyncRetry;
         private static readonly TimeSpan SocketRecoveryAttemptInterval;
@@ -66,8 +66,6 @@ namespace TradeApp.TradingSystem.Braroro
         private long _levelsEpoch;
         private string? _synchronizationScope;
         private int _settingsMutationGate;
-        private SkippedFullSyncState _skippedFullSyncState;
-        private SocketRecoveryState _socketRecoveryState;
         private TaskCompletionSource<bool> _periodicSyncCompletion = new(TaskCreationOptions.RunContinuationsAsynchronously);
         private Timer? _periodicSyncTimer;
         private TimeSpan? _synchronizedOffset;
@@ -82,6 +80,25 @@ namespace TradeApp.TradingSystem.Braroro
         private string? _newLevelsDecisionScope;
         private readonly Dictionary<Guid, string> _locallyCreatedLevels = [];
         private long? _levelsVersion;
+        private SnapshotLoad? _pendingFullSyncLoad;
+        private bool updateRejected;
+        private bool updateAcked;
+        private bool updateUnconfirmed;
+        private TaskCompletionSource<bool> appliedSignal = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+        private static readonly TimeSpan UpdateTimeout = TimeSpan.FromSeconds(30);
+        private static readonly TimeSpan AckWaitTimeout = TimeSpan.FromSeconds(5);
+        private static readonly TimeSpan InitializationTimeout = TimeSpan.FromSeconds(60);
+        private static readonly TimeSpan UploadTimeout = TimeSpan.FromSeconds(60);
+        private static readonly TimeSpan FlushTimeout = TimeSpan.FromSeconds(30);
+        private static readonly TimeSpan MigrationTimeout = TimeSpan.FromSeconds(30);
+        private static readonly TimeSpan SectionRequestTimeout = TimeSpan.FromSeconds(30);
+
+        internal BraroroCloudConfig(BraroroLK lk)
+            : this(lk, () => new BraroroMultiEndpointApiClient(), () => lk.BraroroSocket.SocketStatus,
+                (section, request, token) => lk.BraroroSocket.SendCloudConfigUpdateAndAwaitAck(section, request, Drq9HXLVfNO, token))
+        {
+        }
 
         internal BraroroCloudConfig(
             BraroroLK lk,
@@ -89,8 +106,6 @@ namespace TradeApp.TradingSystem.Braroro
             Func<ConnectionStatus> socketStatus,
             Func<BraroroCloudConfigSectionType, BraroroSocketRequest, CancellationToken, Task<BraroroCloudConfigClientUpdateMessage?>> sendSocketUpdate)
         {
-            ContextLoader.SetValues();
-
             _LK = lk;
             _createClient = createClient;
             _socketStatus = socketStatus;
@@ -172,7 +187,7 @@ namespace TradeApp.TradingSystem.Braroro
         {
             // Binds the journal to the scope that is current and records the level as kept local
             // on this device.
-            return UseJournalForScope(CurrentNetworkScope())
+            return GetJournal(CurrentNetworkScope())
                 .RecordAsync(new BraroroPriceLevelConfig(level), false, true, true, true, null);
         }
 
@@ -218,11 +233,14 @@ namespace TradeApp.TradingSystem.Braroro
 
         internal bool IsLoading => _pushWriteReentry.Value != 0;
 
+        private void CompleteInitializationAttempt()
+            => Interlocked.Exchange(ref _periodicSyncCompletion, new(TaskCreationOptions.RunContinuationsAsynchronously)).TrySetResult(false);
+
         private string ApiKey => _LK.ApiKey;
         private string SecretKey => _LK.SecretKey;
         private string CurrentNetworkScope() => $"{_LK.ServerType}:{ApiKey}";
 
-        internal static bool IsSupportServerAlerts(ExchangeType exchange) => exchange is ExchangeType.BINANCE or ExchangeType.BYBIT;
+        internal static bool IsSupportServerAlerts(ExchangeType exchange) => exchange is ExchangeType.Binance or ExchangeType.Bybit;
 
         internal static bool IsClockDifferenceAllowed(TimeSpan offset)
             => offset >= -MaximumClockDifference && offset <= MaximumClockDifference;
@@ -233,14 +251,14 @@ namespace TradeApp.TradingSystem.Braroro
         /// </summary>
         internal void ApplyLocalLevelChange(Action change)
         {
-            AcquirePushWriteScope();
+            EnterApplyScope();
             try
             {
                 change();
             }
             finally
             {
-                ReleasePushWriteScope();
+                ExitApplyScope();
             }
         }
 
@@ -321,11 +339,11 @@ namespace TradeApp.TradingSystem.Braroro
 
         internal Task<bool> SendSnapshotToServerAsync(BraroroCloudConfigSectionType sectionsToSend, [CallerMemberName] string caller = "")
         {
-            return SendSnapshotToServerExclusivelyAsync(
+            return CreatePriceLevelUploadTask(
                 sectionsToSend,
                 _operationGeneration,
                 CurrentNetworkScope(),
-                CurrentScopeCancellation(),
+                GetReadyBootstrapGate(),
                 caller,
                 false);
         }
@@ -333,7 +351,7 @@ namespace TradeApp.TradingSystem.Braroro
         internal void ApplyLevelsSnapshot()
         {
             foreach (var exchange in TradingCore.ExchangeStorage)
-                SetLevels(exchange.Type);
+                ReloadExchangeLevels(exchange.Type);
         }
 
         internal void ApplyLevel(BraroroCloudConfigAction action, ExchangeType? exchangeType, BraroroPriceLevelConfig braroroLevel, bool isSnapshot = false)
@@ -350,7 +368,7 @@ namespace TradeApp.TradingSystem.Braroro
         {
             // Applying cloud levels runs inside the push-write scope, so IsLoading is true while
             // it runs and the level changes it makes can be told apart from user edits.
-            AcquirePushWriteScope();
+            EnterApplyScope();
             try
             {
             var exchange = ExchangeTypeUtility.FromCloudLK(braroroLevel.Exchange);
@@ -408,11 +426,11 @@ namespace TradeApp.TradingSystem.Braroro
             }
             finally
             {
-                ReleasePushWriteScope();
+                ExitApplyScope();
             }
         }
 
-        internal void ApplyLevelsSnapshot(ExchangeType exchangeType) => SetLevels(exchangeType);
+        internal void ApplyLevelsSnapshot(ExchangeType exchangeType) => ReloadExchangeLevels(exchangeType);
 
         internal void CompletePendingJournalWrites()
         {
