@@ -119,7 +119,7 @@ internal sealed partial class BraroroCloudConfig
             // the levels.
             if (!_disposed && !TradingCore.IsDisposing
                 && action == BraroroCloudConfigAction.DELETE
-                && historyConfigs.Any(config => local.Find(config.Id)?.ServerDeleteAcceptedUtc != null))
+                && historyConfigs.Any(config => local.Find(config.Id) is { } deleted && (deleted.IsLocalOnly || deleted.IsSynchronizationDisabled)))
                 TradingCore.ExchangeStorage.SaveLevelsToDB(symbol);
             // Do not push pending changes into an attachment other than the one this batch was
             // recorded for.

@@ -17,7 +17,6 @@ using TradeApp.Models.TradingSystem.BraroroLK;
 using TradeApp.Models.TradingSystem.BraroroLK.CloudConfig;
 using TradeApp.Models.TradingSystem.BraroroLK.CloudConfig.REST;
 using TradeApp.Models.TradingSystem.BraroroLK.CloudConfig.Socket;
-using TradeApp.Protos.CloudConfig;
 using Braroro.Enums;
 
 namespace TradeApp.TradingSystem.Braroro;

@@ -8,7 +8,6 @@ using Models.TradingSystem.Enums;
 using Models.TradingSystem.PriceLevels;
 using Core;
 using Models.Notification;
-using Models.TradingSystem.Braroro.Proto;
 using Models.TradingSystem.BraroroLK.CloudConfig;
 using Models.TradingSystem.BraroroLK.CloudConfig.Socket;
 using Newtonsoft.Json;

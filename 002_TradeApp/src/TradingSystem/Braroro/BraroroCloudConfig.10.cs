@@ -60,7 +60,7 @@ internal sealed partial class BraroroCloudConfig
 
                 // Nothing to send and nothing in device scope means there is no work, which counts
                 // as success rather than failure.
-                if (payload.Count == 0 && upload.IsDeviceScopeEmpty)
+                if (payload.Count == 0 && upload.MergeLevels)
                     return true;
 
                 // A negative SignalLimit means no limit. Example: limit 50 with 51 levels rejects
@@ -96,14 +96,14 @@ internal sealed partial class BraroroCloudConfig
         {
             // With an empty device scope the pending levels are flushed instead of a snapshot
             // being sent.
-            if (upload.IsDeviceScopeEmpty)
+            if (upload.MergeLevels)
                 return await FlushPendingLevelsCoreAsync(upload.Generation, upload.Account, true).ConfigureAwait(false);
 
             // Linked to the component lifetime so shutdown cancels the upload, with UploadTimeout
             // as an upper bound.
             using var linked = CancellationTokenSource.CreateLinkedTokenSource(_periodicSyncCancellation.Token);
             linked.CancelAfter(UploadTimeout);
-            return await UploadCloudConfigSnapshotOfTypeAsync(payload, linked, upload).ConfigureAwait(false);
+            return await UploadCloudConfigSnapshotOfTypeAsync(payload, upload, linked).ConfigureAwait(false);
         }
 
         return true;
@@ -185,49 +185,15 @@ internal sealed partial class BraroroCloudConfig
                 // One request ID is shared by all retry attempts for a page, so server logs can
                 // group them.
                 var requestId = Guid.NewGuid();
-                var attempt = 0;
-
-                var response = await PollyPolicies.CloudConfigReadPipeline.ExecuteAsync<BraroroCloudConfigResponse<T>>(async token =>
+                var page = new ru<T>
                 {
-                    attempt++;
-                    if (!IsCurrentSession(generation, account))
-                        return null;
+                    queryParamsStr = queryParamsStr,
+                    requestId = requestId,
+                    currentPage = requestedPage,
+                    context = new rt<T> { apiKey = apiKey, secretKey = secretKey, braroroCloudConfig = this, generation = generation, account = account, client = client }
+                };
 
-                    var requestUri = BuildAuthenticatedUri(
-                        CloudHost,
-                        CloudBasePath,
-                        "/api/braroro/v1/cloud-config",
-                        queryParamsStr,
-                        apiKey,
-                        secretKey);
-
-                    using var req = new HttpRequestMessage(HttpMethod.Get, requestUri);
-                    req.Headers.Add("X-Request-ID", requestId.ToString());
-
-                    try
-                    {
-                        // Headers only, so the body read below gets its own BodyReadTimeout within
-                        // the retry token.
-                        using var res = await client.SendAsync(
-                            req,
-                            HttpCompletionOption.ResponseHeadersRead,
-                            token).ConfigureAwait(false);
-                        using var bodyTimeout = CancellationTokenSource.CreateLinkedTokenSource(token);
-                        bodyTimeout.CancelAfter(BodyReadTimeout);
-                        var body = await res.Content.ReadAsByteArrayAsync(bodyTimeout.Token).ConfigureAwait(false);
-                        return DeserializeResponse<T>((res.IsSuccessStatusCode, body), out _);
-                    }
-                    catch (Exception ex) when (token.IsCancellationRequested)
-                    {
-                        ProgramCore.LogManager.Debug(ex, AppNotification.CloudConfigException, $"Cloud config request {requestId} (page {requestedPage}, attempt {attempt}) timed out");
-                        return null;
-                    }
-                    catch (Exception ex)
-                    {
-                        ProgramCore.LogManager.Debug(ex, AppNotification.CloudConfigException, $"Cloud config request {requestId} (page {requestedPage}, attempt {attempt}) failed");
-                        return null;
-                    }
-                }, cancellationToken.Token).ConfigureAwait(false);
+                var response = await PollyPolicies.CloudConfigReadPipeline.ExecuteAsync(page.FetchPageAsync, cancellationToken.Token).ConfigureAwait(false);
 
                 if (response == null)
                     return null;

@@ -1,4 +1,5 @@
 using SpanJson;
+using TradeApp.Core;
 using static TradeApp.Core.ProgramCore;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem.Enums;

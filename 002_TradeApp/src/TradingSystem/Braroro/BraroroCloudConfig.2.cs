@@ -45,13 +45,13 @@ namespace TradeApp.TradingSystem.Braroro
                     !entry.Deleted &&
                     !entry.IsSynchronizationDisabled &&
                     entry.Level.Symbol == symbol.Name &&
-                    entry.Level.BaseVersion != Guid.Empty)
+                    !entry.IsLocalOnly)
                 .ToArray();
             if (removed.Length > 0)
                 return () =>
                 {
                     foreach (var item in removed)
-                        journal.Restore(item.Level.Id);
+                        journal.Reject(item);
                 };
 
             return null;
@@ -110,7 +110,7 @@ namespace TradeApp.TradingSystem.Braroro
                 }
             }
 
-            var counted = limits.Clone();
+            var counted = limits with { };
             // Max keeps local counts from lowering server-reported ones. If the server says 5
             // signals and 3 are counted here, 5 is used.
             counted.SignalsCreated = Math.Max(limits.SignalsCreated, signals);
@@ -129,7 +129,7 @@ namespace TradeApp.TradingSystem.Braroro
             // Current limits take precedence over the argument, which is only a fallback.
             limits = v0A9H4ZUrd3.UserLimits.Limits ?? limits;
             var server = Dd393RiZEPh?.Levels?.Count ?? 0;
-            var pending = limits.Clone();
+            var pending = limits with { };
             // The server list size is a floor for created signals. With 7 levels on the server and
             // a limit reporting 4, 7 is used.
             pending.SignalsCreated = Math.Max(limits.SignalsCreated, server);
@@ -168,7 +168,7 @@ namespace TradeApp.TradingSystem.Braroro
                         crossings++;
             }
 
-            var result = limits.Clone();
+            var result = limits with { };
             // Without a server list, pending counts are added to the limits. With one, the larger
             // of the limits and the server-plus-pending count wins. For example, limits 4, 3
             // tracked on the server and 2 pending gives max(4, 5) = 5.
@@ -403,7 +403,7 @@ namespace TradeApp.TradingSystem.Braroro
                 // tracked level whose symbol is not allowed.
                 if (observedRevision != xBG93lZRwoh || version is null ||
                     levels.Exists(level => BraroroUserLimits.IsTracked(level) &&
-                                           !SignalOptionsService.IsAllowedSymbol(level.SymbolType, level.Symbol)))
+                                           !IsSupportServerAlerts(ExchangeTypeUtility.FromCloudLK(level.Exchange))))
                     return false;
 
                 LevelsVersion = version;

@@ -6,6 +6,7 @@ using TradeApp.Core.Interfaces;
 using System.Runtime.CompilerServices;
 using static TradeApp.Core.ProgramCore;
 using TradeApp.Models.Notification;
+using TradeApp.Models.TradingSystem.Enums;
 using Braroro.Enums;
 using TradeApp.Models.TradingSystem.PriceLevels;
 using TradeApp.Models.TradingSystem.BraroroLK.CloudConfig;

@@ -9,7 +9,6 @@ using TradeApp.Models.TradingSystem.PriceLevels;
 using TradeApp.Models.TradingSystem.BraroroLK;
 using TradeApp.Models.TradingSystem.BraroroLK.CloudConfig.REST;
 using TradeApp.Models.TradingSystem.BraroroLK.CloudConfig.Socket;
-using Xilium.CefGlue.Common.Events;
 using BraroroCloudConfigAction = TradeApp.Models.TradingSystem.Enums.BraroroCloudConfigAction;
 
 namespace TradeApp.TradingSystem.Braroro;
@@ -157,7 +156,7 @@ internal sealed partial class BraroroCloudConfig
                     if (vccRx.IsLimitExceeded)
                         this._LK.UserLimits.Invalidate();
 
-                    this.SetSynchronizationError(ProgramCore.Localizer[nameof(Locale.Locale.PublicWalletConnectionFailed)]);
+                    this.SetSynchronizationError(ProgramCore.Localizer["PublicWalletConnectionFailed"]);
                     ProgramCore.LogManager.Logging(Models.Notification.AppNotification.CloudConfigException, vccRx);
                 }
                 return false;
@@ -257,7 +256,7 @@ internal sealed partial class BraroroCloudConfig
                         var responseBody = await response.Content.ReadAsByteArrayAsync(
                             cancellationToken).ConfigureAwait(false);
                         resultSummary = BraroroCloudDiagnostics.DescribeResponse(
-                            responseBody, apiKey, secretKey, hasPayload: false);
+                            responseBody, apiKey, secretKey, includeErrorText: false);
                     }
                 }
                 return response;
@@ -274,7 +273,7 @@ internal sealed partial class BraroroCloudConfig
             finally
             {
                 ProgramCore.LogManager.Logging(
-                    Models.Notification.AppNotification.BraroroApplyDebug, [
+                    Models.Notification.AppNotification.CloudRestOutcomeDiagnostic, [
                         diagnosticRequestId, caller, method.Method,
                         string.IsNullOrEmpty(query)
                             ? endpoint

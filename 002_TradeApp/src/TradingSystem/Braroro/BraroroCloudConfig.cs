@@ -178,7 +178,7 @@ namespace TradeApp.TradingSystem.Braroro
             // epoch.
             get => string.Equals(_newLevelsDecisionScope, CurrentNetworkScope(), StringComparison.Ordinal) ||
                    string.Equals(_journalScope, CurrentNetworkScope(), StringComparison.Ordinal) &&
-                   _journal?.Snapshot().Any(entry => entry.LevelsEpoch == _levelsEpoch) == true;
+                   _journal?.Snapshot().Length > 0;
         }
 
         internal void UseLocalLevelsAfterQuota() => _newLevelsDecisionScope = CurrentNetworkScope();
@@ -414,6 +414,7 @@ namespace TradeApp.TradingSystem.Braroro
                 // inverse of CorrectTimestamp. For example, an offset of +2s turns a server time
                 // of 12:00:05 into local 12:00:03. With no synchronized offset nothing is shifted.
                 newLevel.Timestamp -= _synchronizedOffset ?? TimeSpan.Zero;
+                newLevel.SourceId = braroroLevel.Id;
 
                 // A local restore bypasses the device-sync and levels-enabled checks; cloud levels
                 // are applied only while both are still on, and they are checked again because
