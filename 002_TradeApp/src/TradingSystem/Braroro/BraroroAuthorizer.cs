@@ -224,8 +224,7 @@ internal static class BraroroAuthorizer
         return new AuthorizeResult(false, AuthorizeFailReason.Exception)
         {
             ServerMessage = ProgramCore.Localizer[
-                operation?.Kind is CryptoProfileOperationKind.InitializationFailed
-                    or CryptoProfileOperationKind.RootMigrationFailed
+                operation?.Kind is CryptoProfileOperationKind.Recovery
                     ? "CryptoRecoveryConnectionSettingsError"
                     : "CryptoProfilePreparationError"]
         };

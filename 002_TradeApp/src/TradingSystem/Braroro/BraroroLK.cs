@@ -312,7 +312,7 @@ internal sealed class BraroroLK : IAsyncDisposable
 
     internal async Task<BraroroCloudConfigFullSyncResult?> LoadCloudConfigSnapshotFromServerAsync(BraroroCloudConfigSectionType sectionsToLoad)
     {
-        var result = await CloudConfig.LoadSnapshotFromServerAsync(sectionsToLoad).ConfigureAwait(false);
+        var result = await CloudConfig.FullSyncWaitedAsync(sectionsToLoad).ConfigureAwait(false);
         return result;
     }
 

@@ -107,7 +107,7 @@ internal static class BraroroRMS
     public static void ReleaseTrading(IExchangeUserConnection conn)
     {
         // Clears only the risk-control flag, leaving other permissions as they are.
-        conn.Account.Permissions &= ~TradingPermissionType.RMSblocking;
+        conn.Account.Permissions &= ~TradingPermissionType.DisabledByRMS;
         conn.Account.RMSBlockedUntil = null!;
         // The reconnect is started but not awaited, so the removal notice is published before it
         // completes.

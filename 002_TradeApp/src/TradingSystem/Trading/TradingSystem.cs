@@ -1029,7 +1029,7 @@ internal sealed class TradingSystem : ITradingSystem, IBusSender, IBusListener, 
 
     private async Task SendCloseOrderAfterLeverageIfNeededAsync(Position position, string? sourceID)
     {
-        var order = position.GetCloseOrder(reverse: true);
+        var order = position.GetCloseOrder(isReduceOnly: true);
         if (order is null)
             return;
 
