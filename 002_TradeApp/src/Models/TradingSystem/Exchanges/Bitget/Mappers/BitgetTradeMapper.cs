@@ -27,7 +27,7 @@ internal static class BitgetTradeMapper
 
         if (symbol is null)
         {
-            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderMissingSymbol, new object[] { exchange.Type, bitgetTrade });
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderMissingSymbol, exchange.Type, bitgetTrade);
             return null;
         }
 
@@ -66,7 +66,7 @@ internal static class BitgetTradeMapper
 
         if (symbol is null)
         {
-            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderMissingSymbol, new object[] { exchange.Type, bitgetTrade });
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderMissingSymbol, exchange.Type, bitgetTrade);
             return null;
         }
 
@@ -98,7 +98,7 @@ internal static class BitgetTradeMapper
 
         if (symbol is null)
         {
-            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderMissingSymbol, new object[] { exchange.Type, bitgetTrade });
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderMissingSymbol, exchange.Type, bitgetTrade);
             return null;
         }
 
@@ -192,7 +192,7 @@ internal static class BitgetTradeMapper
             priceChangePercent24H,
             bitgetTicker.BestBidPrice,
             bitgetTicker.BestAskPrice,
-            monitoringPrice: bitgetTicker.MarkPrice.HasValue ? symbol.GetLongPrice(bitgetTicker.MarkPrice.Value) : null);
+            MarkPrice: bitgetTicker.MarkPrice.HasValue ? symbol.GetLongPrice(bitgetTicker.MarkPrice.Value) : null);
 
         return ticker;
     }
