@@ -205,7 +205,7 @@ internal static class StringUtility
         return count == 1 ? ProgramCore.Localizer[oneKey] : ProgramCore.Localizer[manyKey];
     }
 
-    internal static string WordWrap(string text, int maxLength = 100)
+    internal static string WordWrap(this string text, int maxLength = 100)
     {
         if (string.IsNullOrEmpty(text))
             return text;

@@ -159,7 +159,7 @@ internal sealed partial class BraroroCloudConfig
 			// Started outside the lock, and only by the caller that created the request; the
 			// others just await its completion.
 			if (created)
-				this.RunFullSyncLoadAsync(request, caller);
+				_ = this.RunFullSyncLoadAsync(request, caller);
 
 			var result = await request.SnapshotLoadedTask.Task.ConfigureAwait(false);
 			using (this._synchronizationGate.EnterScope())

@@ -95,8 +95,8 @@ namespace TradeApp.TradingSystem.Braroro
         private static readonly TimeSpan SectionRequestTimeout = TimeSpan.FromSeconds(30);
 
         internal BraroroCloudConfig(BraroroLK lk)
-            : this(lk, () => new BraroroMultiEndpointApiClient(), () => lk.BraroroSocket.SocketStatus,
-                (section, request, token) => lk.BraroroSocket.SendCloudConfigUpdateAndAwaitAck(section, request, Drq9HXLVfNO, token))
+            : this(lk, () => new BraroroMultiEndpointApiClient(), new rv { BraroroLK = lk }.GetSocketStatus,
+                new rv { BraroroLK = lk }.SendUpdateAndAwaitAckAsync)
         {
         }
 

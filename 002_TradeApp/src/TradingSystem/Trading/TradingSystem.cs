@@ -534,7 +534,7 @@ internal sealed class TradingSystem : ITradingSystem, IBusSender, IBusListener, 
                 break;
 
             case OutputCancelModifyOrder cancelModifyOrder:
-                if (message.Sender is IExchangeUserConnection) _pingHandler.SendOrderPing(message, cancelModifyOrder.Order.Ping ?? 0, addConnectionLifeFix: true);
+                if (message.Sender is IExchangeUserConnection) _pingHandler.SendOrderPing(message, cancelModifyOrder.Order.Ping ?? 0, isPartial: true);
                 break;
             case OutputModifyOrder modifyOrder:
                 if (message.Sender is IExchangeUserConnection)
