@@ -110,7 +110,7 @@ namespace TradeApp.TradingSystem.Braroro
                 }
             }
 
-            var counted = limits with { };
+            var counted = limits.Clone();
             // Max keeps local counts from lowering server-reported ones. If the server says 5
             // signals and 3 are counted here, 5 is used.
             counted.SignalsCreated = Math.Max(limits.SignalsCreated, signals);
@@ -129,7 +129,7 @@ namespace TradeApp.TradingSystem.Braroro
             // Current limits take precedence over the argument, which is only a fallback.
             limits = v0A9H4ZUrd3.UserLimits.Limits ?? limits;
             var server = Dd393RiZEPh?.Levels?.Count ?? 0;
-            var pending = limits with { };
+            var pending = limits.Clone();
             // The server list size is a floor for created signals. With 7 levels on the server and
             // a limit reporting 4, 7 is used.
             pending.SignalsCreated = Math.Max(limits.SignalsCreated, server);
@@ -168,7 +168,7 @@ namespace TradeApp.TradingSystem.Braroro
                         crossings++;
             }
 
-            var result = limits with { };
+            var result = limits.Clone();
             // Without a server list, pending counts are added to the limits. With one, the larger
             // of the limits and the server-plus-pending count wins. For example, limits 4, 3
             // tracked on the server and 2 pending gives max(4, 5) = 5.

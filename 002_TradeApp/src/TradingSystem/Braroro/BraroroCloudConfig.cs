@@ -414,7 +414,6 @@ namespace TradeApp.TradingSystem.Braroro
                 // inverse of CorrectTimestamp. For example, an offset of +2s turns a server time
                 // of 12:00:05 into local 12:00:03. With no synchronized offset nothing is shifted.
                 newLevel.Timestamp -= _synchronizedOffset ?? TimeSpan.Zero;
-                newLevel.SourceId = braroroLevel.Id;
 
                 // A local restore bypasses the device-sync and levels-enabled checks; cloud levels
                 // are applied only while both are still on, and they are checked again because

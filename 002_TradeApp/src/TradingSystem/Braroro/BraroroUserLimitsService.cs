@@ -250,7 +250,7 @@ internal sealed class BraroroUserLimitsService : INotifyPropertyChanged
         // Returns the same instance when nothing is tracked; otherwise it clones so the caller's
         // object stays unchanged.
         if (!trackedCrossingCount.HasValue && !trackedSignalCount.HasValue) return source;
-        var limits = source with { };
+        var limits = source.Clone();
         limits.CrossingsCreated = trackedCrossingCount ?? source.CrossingsCreated;
         limits.SignalsCreated = trackedSignalCount ?? source.SignalsCreated;
         return limits;

@@ -119,11 +119,6 @@ internal class PriceLevel : ViewModelBase, IPriceLevel
     public PriceLevelSourceType Source { get; set; }
 
     /// <summary>
-    /// The cloud level this level was applied from; null for a level that never came from the server.
-    /// </summary>
-    public Guid? SourceId { get; set; }
-
-    /// <summary>
     /// Gets or sets the monitored price.
     /// </summary>
     public decimal Price
