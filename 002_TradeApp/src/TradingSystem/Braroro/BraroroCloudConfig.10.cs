@@ -22,12 +22,12 @@ namespace TradeApp.TradingSystem.Braroro;
 
 internal sealed partial class BraroroCloudConfig
 {
-    private async Task<bool> TryUploadPriceLevelSnapshotAsync(CloudConfigUpload upload)
+    private async Task<bool> TryUploadPriceLevelSnapshotAsync(SnapshotUpload upload)
     {
-        if (!IsSyncContextCurrent(upload.Generation, upload.Account))
+        if (!IsCurrentSession(upload.Generation, upload.Account))
             return false;
 
-        var section = upload.SectionType;
+        var section = upload.Sections;
         List<BraroroPriceLevelConfig>? payload = null;
 
         if (section.HasFlag(BraroroCloudConfigSectionType.LEVELS))
@@ -37,59 +37,50 @@ internal sealed partial class BraroroCloudConfig
             if (!IsDeviceSyncEnabled)
                 return true;
 
-            var pendingUpload = await GetPriceLevelSyncJournalAsync(upload.Generation, upload.Account).ConfigureAwait(false);
-            if (pendingUpload == null || !IsSyncContextCurrent(upload.Generation, upload.Account))
+            var pendingUpload = await GetSyncJournalAsync(upload.Account, upload.Generation).ConfigureAwait(false);
+            if (pendingUpload == null || !IsCurrentSession(upload.Generation, upload.Account))
                 return false;
 
-            var limits = await PersonalAccount.UserLimits.GetForValidationAsync().ConfigureAwait(false);
-            if (!IsSyncContextCurrent(upload.Generation, upload.Account))
+            var limits = await _LK.UserLimits.GetForValidationAsync().ConfigureAwait(false);
+            if (!IsCurrentSession(upload.Generation, upload.Account))
                 return false;
 
             while (true)
             {
                 // Checked on every pass because each retry awaits again, and the context or
                 // preference can change in the meantime.
-                if (!IsSyncContextCurrent(upload.Generation, upload.Account) || !IsDeviceSyncEnabled)
+                if (!IsCurrentSession(upload.Generation, upload.Account) || !IsDeviceSyncEnabled)
                     return false;
 
                 var snapshot = await pendingUpload.SnapshotForUploadAsync().ConfigureAwait(false);
                 // Levels without a GlobalId are excluded from both the payload and the marked
                 // candidates, so they stay pending for a later upload.
-                var candidates = snapshot.Where(x => !string.IsNullOrWhiteSpace(x.GlobalId)).ToArray();
-                payload = candidates.Select(static x => new BraroroPriceLevelConfig
-                {
-                    GlobalId = x.GlobalId,
-                    Instrument = x.Instrument,
-                    Price = x.Price,
-                    State = x.State,
-                    ComponentComment = x.ComponentComment,
-                    PackComment = x.PackComment,
-                    Base = x.Base
-                }).ToList();
+                var candidates = snapshot.Where(x => !x.Deleted && x.Level.Id != Guid.Empty).ToArray();
+                payload = candidates.Select(static x => x.Level).ToList();
 
                 // Nothing to send and nothing in device scope means there is no work, which counts
                 // as success rather than failure.
-                if (payload.Count == 0 && upload.IsDeviceScopeEmpty)
+                if (payload.Count == 0 && upload.MergeLevels)
                     return true;
 
                 // A negative SignalLimit means no limit. Example: limit 50 with 51 levels rejects
                 // the whole upload; nothing is truncated.
                 if (limits.SignalLimit >= 0 && payload.Count > limits.SignalLimit)
                 {
-                    using (SyncRejectionLock.EnterScope())
+                    using (_synchronizationGate.EnterScope())
                     {
                         // Re-checked under the lock so a stale generation or account cannot
                         // overwrite rejection details recorded for the current one.
-                        if (!IsSyncContextCurrent(upload.Generation, upload.Account))
+                        if (!IsCurrentSession(upload.Generation, upload.Account))
                             return false;
 
-                        SyncRejectionAccount = upload.Account;
-                        SyncRejectionLevelCount = payload.Count;
-                        SyncRejectionSignalLimit = limits.SignalLimit;
+                        _levelLimitScope = upload.Account;
+                        _levelUsage = payload.Count;
+                        _levelLimit = limits.SignalLimit;
                         IsInitializationRejected = true;
                     }
 
-                    SyncErrorMessage(LevelLimitError);
+                    SetSynchronizationError(LevelLimitError);
                     return false;
                 }
 
@@ -105,14 +96,14 @@ internal sealed partial class BraroroCloudConfig
         {
             // With an empty device scope the pending levels are flushed instead of a snapshot
             // being sent.
-            if (upload.IsDeviceScopeEmpty)
+            if (upload.MergeLevels)
                 return await FlushPendingLevelsCoreAsync(upload.Generation, upload.Account, true).ConfigureAwait(false);
 
             // Linked to the component lifetime so shutdown cancels the upload, with UploadTimeout
             // as an upper bound.
-            using var linked = CancellationTokenSource.CreateLinkedTokenSource(LifetimeCts.Token);
+            using var linked = CancellationTokenSource.CreateLinkedTokenSource(_periodicSyncCancellation.Token);
             linked.CancelAfter(UploadTimeout);
-            return await SendSnapshotAsync(payload, linked, upload).ConfigureAwait(false);
+            return await UploadCloudConfigSnapshotOfTypeAsync(payload, upload, linked).ConfigureAwait(false);
         }
 
         return true;
@@ -130,41 +121,41 @@ internal sealed partial class BraroroCloudConfig
         }
     }
 
-    public async Task<bool> SetDeviceLevelSyncPreferenceAsync(bool enabled)
+    public async Task<bool> SetDeviceLevelSyncEnabledAsync(bool enabled)
     {
         var preferenceKey = DeviceLevelSyncPreferenceKey;
         // Periodic sync is stopped and the stored preference set to off before any
         // re-initialisation, so no tick runs against a half-changed state.
         StopPeriodicSync(false);
-        if (!ProgramCore.ConfigManager.UpdateDeviceLevelSyncPreference(preferenceKey, false, false)) { SyncErrorMessage(ProgramCore.Localizer["PublicWalletConnectionFailed"]); return false; }
+        if (!ProgramCore.ConfigManager.UpdateDeviceLevelSyncPreference(preferenceKey, false, false)) { SetSynchronizationError(ProgramCore.Localizer["PublicWalletConnectionFailed"]); return false; }
         // The generation is captured so the pending marker is tied to this sync context; -1 means
         // nothing is pending.
-        PendingLevelSyncGeneration = enabled ? SyncGeneration : -1;
+        _levelSyncEnablingGeneration = enabled ? _operationGeneration : -1;
         ProgramCore.ConfigManager.General.UpdateLevelSyncState();
         if (!enabled) return true;
         using var cts = new CancellationTokenSource(InitializationTimeout);
-        var generation = SyncGeneration;
-        var account = GetSyncAccount();
+        var generation = _operationGeneration;
+        var account = CurrentNetworkScope();
         // Success also needs the context to be unchanged and cloud sync still on, because
         // InitializeAsync can finish after an account switch.
-        try { return await InitializeAsync(cts).ConfigureAwait(false) && IsSyncContextCurrent(generation, account) && ProgramCore.ConfigManager.General.UseCloudSync; }
-        catch (Exception ex) { ProgramCore.LogManager.Logging(AppNotification.CloudConfigException, ex); if (IsSyncContextCurrent(generation, account)) SyncErrorMessage(ProgramCore.Localizer["PublicWalletConnectionFailed"]); return false; }
-        finally { if (IsSyncContextCurrent(generation, account)) { PendingLevelSyncGeneration = -1; ProgramCore.ConfigManager.General.UpdateLevelSyncState(); } }
+        try { return await InitializeAsync(cts).ConfigureAwait(false) && IsCurrentSession(generation, account) && ProgramCore.ConfigManager.General.UseCloudSync; }
+        catch (Exception ex) { ProgramCore.LogManager.Logging(AppNotification.CloudConfigException, ex); if (IsCurrentSession(generation, account)) SetSynchronizationError(ProgramCore.Localizer["PublicWalletConnectionFailed"]); return false; }
+        finally { if (IsCurrentSession(generation, account)) { _levelSyncEnablingGeneration = -1; ProgramCore.ConfigManager.General.UpdateLevelSyncState(); } }
     }
 
     public async Task<bool> StartPeriodicTimerAsync(CancellationTokenSource? cancellationToken = null)
     {
-        lock (PeriodicTimerLock)
+        lock (_periodicSyncGate)
         {
             // Replacing the timer under the lock keeps concurrent callers from leaving two timers
             // running.
-            PeriodicTimer?.Dispose();
-            PeriodicTimer = new Timer(OnPeriodicTimerTick, null, PeriodicSyncInterval, PeriodicSyncInterval);
+            _periodicSyncTimer?.Dispose();
+            _periodicSyncTimer = new Timer(OnLevelsRefreshTimer, null, SynchronizationInterval, SynchronizationInterval);
         }
         return await SyncServerTimeAsync(cancellationToken).ConfigureAwait(false);
     }
 
-    private async Task<CloudSectionPullResult<T>?> FetchSectionAsync<T>(
+    private async Task<SectionSnapshot<T>?> FetchSectionAsync<T>(
         BraroroCloudConfigSectionType section,
         CancellationTokenSource cancellationToken)
     {
@@ -172,10 +163,10 @@ internal sealed partial class BraroroCloudConfig
         // Snapshot values are taken once so every page is fetched with the same credentials and
         // context, and the caller can compare the starting revision.
         var revisionBefore = LevelsRevision;
-        var generation = SyncGeneration;
-        var account = GetSyncAccount();
+        var generation = _operationGeneration;
+        var account = CurrentNetworkScope();
         var apiKey = ApiKey;
-        var secretKey = GetSecretKey();
+        var secretKey = SecretKey;
 
         try
         {
@@ -186,7 +177,7 @@ internal sealed partial class BraroroCloudConfig
 
             while (currentPage <= pagesTotal)
             {
-                if (!IsSyncContextCurrent(generation, account))
+                if (!IsCurrentSession(generation, account))
                     return null;
 
                 var queryParamsStr = $"section={section}&page={currentPage}";
@@ -194,49 +185,15 @@ internal sealed partial class BraroroCloudConfig
                 // One request ID is shared by all retry attempts for a page, so server logs can
                 // group them.
                 var requestId = Guid.NewGuid();
-                var attempt = 0;
-
-                var response = await CloudConfigReadPipeline.ExecuteAsync<BraroroCloudConfigResponse<T>>(async token =>
+                var page = new ru<T>
                 {
-                    attempt++;
-                    if (!IsSyncContextCurrent(generation, account))
-                        return null;
+                    queryParamsStr = queryParamsStr,
+                    requestId = requestId,
+                    currentPage = requestedPage,
+                    context = new rt<T> { apiKey = apiKey, secretKey = secretKey, braroroCloudConfig = this, generation = generation, account = account, client = client }
+                };
 
-                    var requestUri = BuildAuthenticatedUri(
-                        CloudHost,
-                        CloudBasePath,
-                        "/api/braroro/v1/cloud-config",
-                        queryParamsStr,
-                        apiKey,
-                        secretKey);
-
-                    using var req = new HttpRequestMessage(HttpMethod.Get, requestUri);
-                    req.Headers.Add("X-Request-ID", requestId.ToString());
-
-                    try
-                    {
-                        // Headers only, so the body read below gets its own BodyReadTimeout within
-                        // the retry token.
-                        using var res = await client.SendAsync(
-                            req,
-                            HttpCompletionOption.ResponseHeadersRead,
-                            token).ConfigureAwait(false);
-                        using var bodyTimeout = CancellationTokenSource.CreateLinkedTokenSource(token);
-                        bodyTimeout.CancelAfter(BodyReadTimeout);
-                        var body = await res.Content.ReadAsByteArrayAsync(bodyTimeout.Token).ConfigureAwait(false);
-                        return DeserializeResponse<T>((res.IsSuccessStatusCode, body), out _);
-                    }
-                    catch (Exception ex) when (token.IsCancellationRequested)
-                    {
-                        ProgramCore.LogManager.Debug(ex, AppNotification.CloudConfigException, $"Cloud config request {requestId} (page {requestedPage}, attempt {attempt}) timed out");
-                        return null;
-                    }
-                    catch (Exception ex)
-                    {
-                        ProgramCore.LogManager.Debug(ex, AppNotification.CloudConfigException, $"Cloud config request {requestId} (page {requestedPage}, attempt {attempt}) failed");
-                        return null;
-                    }
-                }, cancellationToken.Token).ConfigureAwait(false);
+                var response = await PollyPolicies.CloudConfigReadPipeline.ExecuteAsync(page.FetchPageAsync, cancellationToken.Token).ConfigureAwait(false);
 
                 if (response == null)
                     return null;
@@ -278,10 +235,10 @@ internal sealed partial class BraroroCloudConfig
                 currentPage++;
             }
 
-            if (!IsSyncContextCurrent(generation, account))
+            if (!IsCurrentSession(generation, account))
                 return null;
 
-            return new CloudSectionPullResult<T>(result, previousPage?.SectionVersion, revisionBefore);
+            return new SectionSnapshot<T>(result, previousPage?.SectionVersion, revisionBefore);
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
