@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel.DataAnnotations;
-using System.Reactive;
 using JetBrains.Annotations;
 using ReactiveUI;
 using TradeApp.Core;

@@ -24,7 +24,7 @@ internal sealed class AuthorizationWindowViewModel : AuthorizationWindowViewMode
 	/// <summary>
 	/// The server type tag is shown for every environment except Production.
 	/// </summary>
-	public override bool ShowServerTypeTitle => TradingSystem.TradingCore.BraroroLK.ServerType != EnvironmentType.Production;
+	public override bool ShowServerTypeTitle => TradingSystem.TradingCore.BraroroLK.ServerType != AppAuthorizationServerType.Prod;
 
 	public override string ServerTypeTitle => $"[{TradingSystem.TradingCore.BraroroLK.ServerType}]";
 

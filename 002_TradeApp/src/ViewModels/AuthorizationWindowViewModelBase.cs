@@ -3,7 +3,6 @@ using ReactiveUI;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
-using System.Reactive;
 using System.Threading.Tasks;
 using TradeApp.Core;
 using TradeApp.Core.Enums;

@@ -1,5 +1,4 @@
 using ReactiveUI;
-using System.Reactive;
 using TradeApp.Core;
 using TradeApp.ViewModels.Controls.DOM.Settings;
 using TradeApp.Windows.DOM;

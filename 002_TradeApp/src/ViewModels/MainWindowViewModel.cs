@@ -8,10 +8,10 @@ using Dock.Model.Core;
 using Dock.Model.Avalonia.Core;
 using EnumsNET;
 using ReactiveUI;
+using ReactiveUI.Primitives;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
-using System.Reactive;
 using System.Reactive.Disposables;
 using System.Reactive.Disposables.Fluent;
 using TradeApp.Core;
@@ -38,8 +38,29 @@ using Braroro.Utils;
 
 namespace TradeApp.ViewModels
 {
-    internal sealed class MainWindowViewModel : DockWindow, IBusSender, IActivatableViewModel, IWindow
+    internal sealed class MainWindowViewModel : DockWindow, IBusSender, IActivatableViewModel, IWindow, IReactiveObject
     {
+
+        /// <summary>
+        /// Name-based change notices (ReactiveUI's RaisePropertyChanged and RaiseAndSetIfChanged):
+        /// the Avalonia base notifies only its own styled properties.
+        /// </summary>
+        private System.ComponentModel.PropertyChangedEventHandler? _propertyChanged;
+
+        event System.ComponentModel.PropertyChangedEventHandler? System.ComponentModel.INotifyPropertyChanged.PropertyChanged
+        {
+            add => _propertyChanged += value;
+            remove => _propertyChanged -= value;
+        }
+
+        public event System.ComponentModel.PropertyChangingEventHandler? PropertyChanging;
+
+        void IReactiveObject.RaisePropertyChanging(System.ComponentModel.PropertyChangingEventArgs args) => PropertyChanging?.Invoke(this, args);
+
+        void IReactiveObject.RaisePropertyChanged(System.ComponentModel.PropertyChangedEventArgs args) => _propertyChanged?.Invoke(this, args);
+
+        private void RaisePropertyChanged(string propertyName) => _propertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));
+
         private SolidColorBrush? positiveResultBrush;
 
         private SolidColorBrush? negativeResultBrush;
@@ -640,7 +661,7 @@ namespace TradeApp.ViewModels
             HeaderViewModel = new HeaderPanelViewModel();
             // Activation handling is registered before the exchange subscriptions; it runs later,
             // when the view activates.
-            this.WhenActivated((Action<CompositeDisposable>)onActivated);
+            this.WhenActivated((Action<ReactiveUI.Primitives.Disposables.MultipleDisposable>)onActivated);
             ActiveWindow = this;
             LastPosition = default;
             WindowState = WindowState.Normal;
@@ -1324,7 +1345,7 @@ namespace TradeApp.ViewModels
         /// financial result, then ties the result brush to the DisplayFinResults setting. Both
         /// subscriptions end with the activation scope.
         /// </summary>
-        private void onActivated(CompositeDisposable disposables)
+        private void onActivated(ReactiveUI.Primitives.Disposables.MultipleDisposable disposables)
         {
             if (ProductContext.Current.IsCrypto)
             {

@@ -3,7 +3,6 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Net.Http;
-using System.Reactive;
 using System.Security.Authentication;
 using System.Threading;
 using System.Threading.Tasks;

@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using ReactiveUI;
 using System;
 using System.Linq;
-using System.Reactive;
 using TradeApp.Core;
 using TradeApp.Core.Enums;
 using TradeApp.Core.HotKeys;

@@ -44,6 +44,7 @@ using TradeApp.Windows;
 using TradeApp.Windows.Chart.Drawings;
 using TradeApp.Windows.MainWindow.Commands;
 using Braroro.Enums;
+using TradeApp.ViewModels.Tables.Watchlist;
 
 namespace TradeApp.Core.Docking;
 

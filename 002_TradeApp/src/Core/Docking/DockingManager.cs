@@ -29,6 +29,7 @@ using TradeApp.ViewModels;
 using TradeApp.ViewModels.Docking.Documents;
 using TradeApp.ViewModels.Tables.Notifications;
 using TradeApp.ViewModels.Tables.TradingTables;
+using TradeApp.ViewModels.Tables.Watchlist;
 
 namespace TradeApp.Core.Docking
 {

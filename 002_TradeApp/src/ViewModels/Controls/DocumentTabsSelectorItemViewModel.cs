@@ -4,7 +4,6 @@ using Avalonia.Media;
 using Dock.Model.Core;
 using Dock.Model.Avalonia.Core;
 using ReactiveUI;
-using System.Reactive;
 using TradeApp.Core;
 using TradeApp.Core.Interfaces;
 using TradeApp.ViewModels.Docking.Documents;

@@ -8,6 +8,7 @@ using TradeApp.Controls.SymbolsSelector;
 using TradeApp.Core;
 using TradeApp.Core.Docking;
 using TradeApp.Core.Utils;
+using TradeApp.ViewModels.Tables.Watchlist;
 
 namespace TradeApp.Controls.Tables.Watchlist
 {

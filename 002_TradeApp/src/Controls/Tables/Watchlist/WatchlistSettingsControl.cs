@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Input;
+using TradeApp.ViewModels.Tables.Watchlist;
 
 namespace TradeApp.Controls.Tables.Watchlist
 {

@@ -18,6 +18,7 @@ using TradeApp.Core.Enums;
 using TradeApp.Core.Localization;
 using TradeApp.Core.Utils;
 using TradeApp.Models.Tables.Watchlist;
+using TradeApp.ViewModels.Tables.Watchlist;
 using Path = Avalonia.Controls.Shapes.Path;
 
 namespace TradeApp.Controls.Tables.Watchlist;

@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using System.Reactive;
 using Avalonia;
 using Avalonia.Collections;
 using Avalonia.Media;

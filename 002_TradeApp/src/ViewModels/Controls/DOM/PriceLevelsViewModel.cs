@@ -1,6 +1,6 @@
-using System.Reactive;
 using System.Reactive.Disposables;
 using ReactiveUI;
+using ReactiveUI.Primitives;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.PriceLevels;
 using Braroro.Enums;
@@ -70,7 +70,7 @@ namespace TradeApp.ViewModels.Controls.DOM
             }
         }
 
-        private void OnActivated(CompositeDisposable disposables)
+        private void OnActivated(ReactiveUI.Primitives.Disposables.MultipleDisposable disposables)
         {
             LevelsViewModel.WhenActivated(disposables);
         }

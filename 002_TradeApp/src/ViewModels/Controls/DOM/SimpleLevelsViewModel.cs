@@ -5,6 +5,7 @@ using System.Reactive.Disposables.Fluent;
 using Avalonia.Collections;
 using Avalonia.Media;
 using ReactiveUI;
+using ReactiveUI.Primitives;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.PriceLevels;
 using TradeApp.ViewModels.Docking.Documents;
@@ -229,7 +230,7 @@ namespace TradeApp.ViewModels.Controls.DOM
         /// <summary>
         /// Handles view activation and schedules cleanup on deactivation.
         /// </summary>
-        internal void WhenActivated(System.Reactive.Disposables.CompositeDisposable disposables)
+        internal void WhenActivated(ReactiveUI.Primitives.Disposables.MultipleDisposable disposables)
         {
             // The symbol is cleared on deactivation, which unsubscribes from its level events.
             System.Reactive.Disposables.Disposable.Create(() =>

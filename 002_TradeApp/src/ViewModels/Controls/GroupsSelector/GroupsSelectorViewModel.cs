@@ -10,6 +10,7 @@ using Avalonia.Collections;
 using Avalonia.Threading;
 using CommunityToolkit.HighPerformance.Enumerables;
 using ReactiveUI;
+using ReactiveUI.Primitives;
 using TradeApp.Core;
 using TradeApp.Models.Configuration.App;
 using TradeApp.Models.Configuration.App.Enums;
@@ -703,7 +704,7 @@ internal sealed class GroupsSelectorViewModel : ViewModelBase, IActivatableViewM
         _focusedGroup = null;
     }
 
-    private void WhenActivated(CompositeDisposable disposables)
+    private void WhenActivated(ReactiveUI.Primitives.Disposables.MultipleDisposable disposables)
     {
         BeginInternalInit();
 

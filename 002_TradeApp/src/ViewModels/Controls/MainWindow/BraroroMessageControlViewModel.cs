@@ -1,5 +1,4 @@
 using ReactiveUI;
-using System.Reactive;
 using TradeApp.Controls.MainWindow.BraroroMessages;
 using TradeApp.Models.Tables.Notifications;
 using TradeApp.TradingSystem;

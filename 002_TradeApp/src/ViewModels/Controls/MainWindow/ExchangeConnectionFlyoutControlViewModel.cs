@@ -1,8 +1,8 @@
 using Avalonia.Media;
 using Avalonia.Threading;
 using ReactiveUI;
+using ReactiveUI.Primitives;
 using SkiaSharp;
-using System.Reactive;
 using System.Timers;
 using TradeApp.Core.Utils;
 using TradeApp.Models.TradingSystem;
@@ -161,7 +161,7 @@ internal sealed class ExchangeConnectionFlyoutControlViewModel : ViewModelBase
         }
     }
 
-    internal void WhenActivate(System.Reactive.Disposables.CompositeDisposable disposables)
+    internal void WhenActivate(ReactiveUI.Primitives.Disposables.MultipleDisposable disposables)
     {
         Connection.OnStatusChanged += OnStatusConnectionChangedEvent;
 

@@ -1,5 +1,6 @@
 using Avalonia.Collections;
 using ReactiveUI;
+using ReactiveUI.Primitives;
 using System.Reactive.Disposables;
 using TradeApp.TradingSystem;
 using TradeApp.TradingSystem.Exchanges;
@@ -61,7 +62,7 @@ internal sealed class ExchangeConnectionsFlyoutControlViewModel : ViewModelBase,
         Connections.AddRange(sortedList.Values);
     }
 
-    private void OnWhenActivated(CompositeDisposable disposables)
+    private void OnWhenActivated(ReactiveUI.Primitives.Disposables.MultipleDisposable disposables)
     {
         foreach (ExchangeConnectionFlyoutControlViewModel connection in Connections)
         {

@@ -4,6 +4,7 @@ using System.Reactive;
 using Avalonia.Collections;
 using EnumsNET;
 using ReactiveUI;
+using ReactiveUI.Primitives;
 using TradeApp.Core;
 using TradeApp.Core.Utils;
 using TradeApp.TradingSystem;
@@ -442,7 +443,7 @@ internal sealed class ConnectionSettingsViewModel : ViewModelBase, IActivatableV
         }
     }
 
-    private void WhenActivatedHandler(System.Reactive.Disposables.CompositeDisposable disposables)
+    private void WhenActivatedHandler(ReactiveUI.Primitives.Disposables.MultipleDisposable disposables)
     {
         RaisePropertyChanged(nameof(HasConnections));
 

@@ -1,4 +1,3 @@
-using System.Reactive;
 using ReactiveUI;
 using TradeApp.TradingSystem.Interfaces;
 using Braroro.Enums;

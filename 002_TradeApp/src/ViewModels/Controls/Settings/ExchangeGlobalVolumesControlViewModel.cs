@@ -9,7 +9,6 @@ using Braroro.Enums;
 using Braroro.Utils;
 using Avalonia.Collections;
 using System;
-using System.Reactive;
 
 namespace TradeApp.ViewModels.Controls.Settings;
 

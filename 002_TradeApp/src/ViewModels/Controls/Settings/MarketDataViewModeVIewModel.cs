@@ -1,7 +1,6 @@
 using Avalonia.Svg.Skia;
 using ReactiveUI;
 using System;
-using System.Reactive;
 using TradeApp.TradingSystem;
 using Braroro.Enums;
 

@@ -1,6 +1,5 @@
 using Avalonia.Svg.Skia;
 using ReactiveUI;
-using System.Reactive;
 using TradeApp.TradingSystem.Interfaces;
 using Braroro.Enums;
 

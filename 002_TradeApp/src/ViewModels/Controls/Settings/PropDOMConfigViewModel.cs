@@ -10,7 +10,6 @@ namespace TradeApp.ViewModels.Controls.Settings
     using System.Globalization;
     using System.Diagnostics.CodeAnalysis;
     using System.Linq;
-    using System.Reactive;
     using TradeApp.Controls.Settings.DOM;
     using TradeApp.Core;
     using TradeApp.Core.Enums;

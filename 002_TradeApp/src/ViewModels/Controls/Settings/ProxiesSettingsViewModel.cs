@@ -2,7 +2,6 @@
 
 #region Using Directives
 
-using System.Reactive;
 
 using Avalonia.Collections;
 

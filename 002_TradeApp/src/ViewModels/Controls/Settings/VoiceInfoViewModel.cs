@@ -1,6 +1,5 @@
 namespace TradeApp.ViewModels.Controls.Settings;
 
-using System.Reactive;
 using System.Windows.Input;
 using ReactiveUI;
 

@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Reactive;
 using System.Reactive.Linq;
 using Avalonia.Svg.Skia;
 using EnumsNET;

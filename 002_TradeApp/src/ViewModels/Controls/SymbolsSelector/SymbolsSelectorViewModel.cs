@@ -1,4 +1,5 @@
 using ReactiveUI;
+using ReactiveUI.Primitives;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -152,7 +153,7 @@ internal sealed class SymbolsSelectorViewModel : ViewModelBase, IActivatableView
     /// <summary>
     /// Command invoked by the refresh button to fetch fresh symbol data.
     /// </summary>
-    public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> RefreshCommand { get; set; }
+    public ReactiveCommand<Unit, Unit> RefreshCommand { get; set; }
 
     /// <summary>
     /// Parent view-model that owns the selected symbol and filter state.
@@ -930,7 +931,7 @@ internal sealed class SymbolsSelectorViewModel : ViewModelBase, IActivatableView
         }
     }
 
-    private void OnActivation(CompositeDisposable disposables)
+    private void OnActivation(ReactiveUI.Primitives.Disposables.MultipleDisposable disposables)
     {
         BeginInternalInit();
         try

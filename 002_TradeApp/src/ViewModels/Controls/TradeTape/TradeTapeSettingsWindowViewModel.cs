@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using System.Reactive;
 using Avalonia.Media;
 using Avalonia.Threading;
 using ReactiveUI;

@@ -225,8 +225,29 @@ internal sealed class VisibleQuotes : Dictionary<long, QuoteRenderElement>
 internal abstract class WindowDocument
   :
     Document,
-    IWindow
+    IWindow,
+    IReactiveObject
   {
+  /// <summary>
+  /// Name-based change notices of the view models (ReactiveUI's RaisePropertyChanged and
+  /// RaiseAndSetIfChanged): the Avalonia base notifies only its own styled properties.
+  /// </summary>
+  private System.ComponentModel.PropertyChangedEventHandler? m_propertyChanged;
+
+  event System.ComponentModel.PropertyChangedEventHandler? System.ComponentModel.INotifyPropertyChanged.PropertyChanged
+    {
+    add => m_propertyChanged += value;
+    remove => m_propertyChanged -= value;
+    }
+
+  public event System.ComponentModel.PropertyChangingEventHandler? PropertyChanging;
+
+  void IReactiveObject.RaisePropertyChanging( System.ComponentModel.PropertyChangingEventArgs args ) => PropertyChanging?.Invoke( this, args );
+
+  void IReactiveObject.RaisePropertyChanged( System.ComponentModel.PropertyChangedEventArgs args ) => m_propertyChanged?.Invoke( this, args );
+
+  protected void RaisePropertyChanged( string propertyName ) => m_propertyChanged?.Invoke( this, new System.ComponentModel.PropertyChangedEventArgs( propertyName ) );
+
   /// <summary>
   /// Cursor for dragging a tab in DOM and Chart windows
   /// </summary>

@@ -34,6 +34,7 @@ using TradeApp.Windows.DOM.Elements;
 using TradeApp.Windows.DOM.Elements.Deals;
 using TradeApp.Windows.DOM.Messages;
 using Braroro.Enums;
+using TradeApp.ViewModels.Tables.Watchlist;
 
 namespace TradeApp.ViewModels.Docking.Documents;
 

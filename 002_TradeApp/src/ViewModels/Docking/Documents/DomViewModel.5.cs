@@ -22,6 +22,7 @@ using TradeApp.TradingSystem.Interfaces;
 using static TradeApp.TradingSystem.TradingCore;
 using TradeApp.Windows.DOM.Elements;
 using Braroro.Utils;
+using TradeApp.ViewModels.Tables.Watchlist;
 using static TradeApp.Core.ProgramCore;
 using ContextMenuItem = TradeApp.Controls.ContextMenuItem;
 using ContextMenuRoot = TradeApp.Controls.ContextMenuRoot;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Reactive;
 using System.Threading;
 using System.Threading.Channels;
 using Avalonia.Collections;

@@ -7,7 +7,6 @@ using Dock.Model.Avalonia.Controls;
 using ReactiveUI;
 using System;
 using System.Linq;
-using System.Reactive;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 using TradeApp.Controls.Docking;
@@ -19,8 +18,27 @@ using TradeApp.Windows;
 
 namespace TradeApp.ViewModels.Docking.Documents
 {
-    internal class TabDocumentViewModel : DockDock, ITabDocument, IRenameViewModel
+    internal class TabDocumentViewModel : DockDock, ITabDocument, IRenameViewModel, IReactiveObject
     {
+
+        /// <summary>
+        /// Name-based change notices (ReactiveUI's RaisePropertyChanged and RaiseAndSetIfChanged):
+        /// the Avalonia base notifies only its own styled properties.
+        /// </summary>
+        private System.ComponentModel.PropertyChangedEventHandler? _propertyChanged;
+
+        event System.ComponentModel.PropertyChangedEventHandler? System.ComponentModel.INotifyPropertyChanged.PropertyChanged
+        {
+            add => _propertyChanged += value;
+            remove => _propertyChanged -= value;
+        }
+
+        public event System.ComponentModel.PropertyChangingEventHandler? PropertyChanging;
+
+        void IReactiveObject.RaisePropertyChanging(System.ComponentModel.PropertyChangingEventArgs args) => PropertyChanging?.Invoke(this, args);
+
+        void IReactiveObject.RaisePropertyChanged(System.ComponentModel.PropertyChangedEventArgs args) => _propertyChanged?.Invoke(this, args);
+
         private static readonly Cursor _dragHandCursor = new(
             BitmapAssetValueConverter.LoadFromAsset($"avares://{Program.DefaultAppName}/Assets/Cursors/osx_drag_hand.png"),
             PixelPoint.Origin);

@@ -5,7 +5,6 @@ using Avalonia.Media;
 using Avalonia.Svg.Skia;
 using ReactiveUI;
 using System;
-using System.Reactive;
 using System.Threading.Channels;
 using TradeApp.Controls;
 using TradeApp.Core;

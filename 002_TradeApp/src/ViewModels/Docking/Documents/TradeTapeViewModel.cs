@@ -109,7 +109,7 @@ namespace TradeApp.ViewModels.Docking.Documents
 
         private SymbolsSelectorViewModel _symbolsSelectorViewModel = null;
 
-        private ReactiveCommand<string, System.Reactive.Unit> _addLinkSenderIDCommand = null;
+        private ReactiveCommand<string, Unit> _addLinkSenderIDCommand = null;
 
         private bool _isHotkeysBlocked = false;
 

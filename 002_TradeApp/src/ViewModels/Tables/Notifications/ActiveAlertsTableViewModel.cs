@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
-using System.Reactive;
 using Avalonia.Collections;
 using Avalonia.Media;
 using Avalonia.Threading;

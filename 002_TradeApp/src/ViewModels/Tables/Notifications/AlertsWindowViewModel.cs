@@ -1,7 +1,6 @@
 using Avalonia.Collections;
 using Avalonia.Controls;
 using ReactiveUI;
-using System.Reactive;
 using Braroro.Enums;
 using Braroro.Utils;
 using TradeApp.Controls.Docking.Tabs;

@@ -5,7 +5,6 @@ using ReactiveUI;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
-using System.Reactive;
 using Braroro.Utils;
 using TradeApp.Controls;
 using TradeApp.Controls.DataGrid;

@@ -1,6 +1,5 @@
 using System;
 using ReactiveUI;
-using System.Reactive;
 using TradeApp.Core;
 using Braroro.Enums;
 

@@ -11,7 +11,6 @@ using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.Linq;
-using System.Reactive;
 using System.Threading;
 using TradeApp.Controls.DataGrid;
 using TradeApp.Controls.Docking.Tabs.Tables.Notifications;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
-using System.Reactive;
 using Avalonia.Collections;
 using Avalonia.Controls;
 using Avalonia.Threading;

@@ -1,6 +1,5 @@
 using ReactiveUI;
 using System.IO;
-using System.Reactive;
 using TradeApp.Core.Enums;
 using TradeApp.Core.Utils;
 using Braroro.Enums;

@@ -18,7 +18,6 @@ using TradeApp.TradingSystem;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.Models.TradingSystem;
 using System.Linq;
-using System.Reactive;
 using System.Threading;
 using Avalonia.Threading;
 using TradeApp.Controls.Tables;

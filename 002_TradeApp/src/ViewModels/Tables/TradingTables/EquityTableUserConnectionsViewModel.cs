@@ -1,6 +1,5 @@
 using ReactiveUI;
 using System.Linq;
-using System.Reactive;
 using System.Reactive.Linq;
 
 using TradeApp.TradingSystem;

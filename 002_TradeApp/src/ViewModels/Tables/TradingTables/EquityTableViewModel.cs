@@ -19,7 +19,6 @@ using System.Collections.ObjectModel;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.IO;
-using System.Reactive;
 using TradeApp.Core;
 using TradeApp.Core.Bus;
 using TradeApp.Core.Configuration.Contexts;

@@ -21,7 +21,6 @@ using Models.Tables;
 using Models.Tables.TradingTables;
 using Models.TradingSystem;
 using ReactiveUI;
-using System.Reactive;
 using TradingSystem;
 using TradingSystem.Interfaces;
 using Braroro.Utils;

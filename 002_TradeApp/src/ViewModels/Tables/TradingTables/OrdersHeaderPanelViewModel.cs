@@ -1,6 +1,5 @@
 using Avalonia.Media;
 using ReactiveUI;
-using System.Reactive;
 using TradeApp.Core.Utils;
 using TradeApp.Models.Tables;
 

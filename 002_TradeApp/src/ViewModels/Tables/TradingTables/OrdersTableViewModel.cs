@@ -8,7 +8,6 @@ using ReactiveUI;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Reactive;
 using System.Threading;
 using TradeApp;
 using TradeApp.Controls.Tables;

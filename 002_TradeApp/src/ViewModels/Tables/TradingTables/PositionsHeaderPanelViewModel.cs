@@ -3,7 +3,6 @@ using ReactiveUI;
 using Braroro.Enums;
 using TradeApp.Core.Utils;
 using System;
-using System.Reactive;
 
 namespace TradeApp.ViewModels.Tables.TradingTables;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Reactive;
 using System.Threading;
 using Avalonia.Collections;
 using Avalonia.Threading;

@@ -7,6 +7,7 @@ using TradeApp.Core.Enums.HotKeys;
 using TradeApp.Core.Interfaces;
 using TradeApp.Core.Utils;
 using TradeApp.ViewModels;
+using TradeApp.ViewModels.Tables.Watchlist;
 
 namespace TradeApp.Windows.Tables.Watchlist
 {

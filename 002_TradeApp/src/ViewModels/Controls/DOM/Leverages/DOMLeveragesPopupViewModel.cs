@@ -1,6 +1,5 @@
 using Avalonia.Media;
 using System;
-using System.Reactive;
 using Avalonia.Collections;
 using ReactiveUI;
 using TradeApp.Core;

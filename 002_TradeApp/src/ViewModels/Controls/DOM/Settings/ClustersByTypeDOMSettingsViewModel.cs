@@ -1,5 +1,4 @@
 using System;
-using System.Reactive;
 using Avalonia.Threading;
 using ReactiveUI;
 using TradeApp.Core.Enums;

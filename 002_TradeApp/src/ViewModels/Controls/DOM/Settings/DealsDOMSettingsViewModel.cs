@@ -1,4 +1,3 @@
-using System.Reactive;
 using ReactiveUI;
 using TradeApp.Core.Product;
 using TradeApp.Models.Configuration.DOM;

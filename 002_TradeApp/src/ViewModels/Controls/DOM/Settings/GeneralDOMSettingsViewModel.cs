@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using System.Reactive;
 using ReactiveUI;
 using Avalonia.Controls;
 using static TradeApp.Core.ProgramCore;

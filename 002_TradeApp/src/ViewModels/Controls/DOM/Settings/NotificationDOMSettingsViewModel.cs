@@ -4,7 +4,6 @@ using System;
 using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Linq;
-using System.Reactive;
 using System.Threading.Tasks;
 using TradeApp.Core;
 using TradeApp.Core.Enums;

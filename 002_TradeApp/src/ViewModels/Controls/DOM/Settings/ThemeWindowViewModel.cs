@@ -5,7 +5,6 @@ using ReactiveUI;
 using System;
 using System.Globalization;
 using System.IO;
-using System.Reactive;
 using System.Text;
 using TradeApp.Core;
 using TradeApp.Core.Configuration;

@@ -1,8 +1,8 @@
 using System.Globalization;
 using System.Reactive.Disposables.Fluent;
-using System.Reactive;
 using System.Reactive.Linq;
 using ReactiveUI;
+using ReactiveUI.Primitives;
 using TradeApp.Core;
 using TradeApp.Core.Product;
 using TradeApp.Core.Utils;

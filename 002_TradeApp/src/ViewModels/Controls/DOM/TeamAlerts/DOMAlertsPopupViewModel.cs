@@ -4,7 +4,6 @@ using Avalonia.Styling;
 using ReactiveUI;
 using System;
 using System.Linq;
-using System.Reactive;
 using TradeApp.Core;
 using TradeApp.Models.TradingSystem.BraroroLK.Teams;
 using TradeApp.TradingSystem.Braroro;

@@ -2,11 +2,11 @@ namespace TradeApp.ViewModels.Controls.Settings.Hotkeys;
 
 using System;
 using System.ComponentModel;
-using System.Reactive;
 using System.Reactive.Disposables;
 using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using ReactiveUI;
+using ReactiveUI.Primitives;
 using TradeApp.Core;
 using TradeApp.Core.Enums.HotKeys;
 using TradeApp.Core.Interfaces;

@@ -1,9 +1,9 @@
 using System;
-using System.Reactive;
 using System.Reactive.Disposables;
 using System.Reactive.Disposables.Fluent;
 using Avalonia.Collections;
 using ReactiveUI;
+using ReactiveUI.Primitives;
 using TradeApp.Core;
 using TradeApp.Core.Enums.HotKeys;
 using TradeApp.Core.HotKeys;
@@ -157,7 +157,7 @@ namespace TradeApp.ViewModels.Controls.Settings.Hotkeys
             }
         }
 
-        private void OnActivated(CompositeDisposable disposable)
+        private void OnActivated(ReactiveUI.Primitives.Disposables.MultipleDisposable disposable)
         {
             foreach (HotkeyCommandViewModel viewModel in ActionItems)
             {

@@ -1,7 +1,7 @@
 using Avalonia.Collections;
 using ReactiveUI;
+using ReactiveUI.Primitives;
 using System.Collections.Generic;
-using System.Reactive;
 using System.Reactive.Disposables;
 using System.Reactive.Disposables.Fluent;
 using TradeApp.Core;

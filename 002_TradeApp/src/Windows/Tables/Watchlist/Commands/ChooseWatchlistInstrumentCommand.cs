@@ -1,5 +1,6 @@
 using TradeApp.Core.Enums.HotKeys;
 using TradeApp.Core.HotKeys;
+using TradeApp.ViewModels.Tables.Watchlist;
 
 namespace TradeApp.Windows.Tables.Watchlist.Commands
 {

@@ -1,6 +1,7 @@
 using System.Security;
 using TradeApp.Core;
 using TradeApp.Core.HotKeys;
+using TradeApp.ViewModels.Tables.Watchlist;
 
 namespace TradeApp.Windows.Tables.Watchlist.Commands
 {

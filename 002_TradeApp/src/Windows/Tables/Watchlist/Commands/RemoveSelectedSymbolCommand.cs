@@ -1,6 +1,7 @@
 using Avalonia.Input;
 using TradeApp.Core.Enums.HotKeys;
 using TradeApp.Core.HotKeys;
+using TradeApp.ViewModels.Tables.Watchlist;
 
 namespace TradeApp.Windows.Tables.Watchlist.Commands
 {
