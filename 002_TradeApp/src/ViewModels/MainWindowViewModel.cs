@@ -8,7 +8,6 @@ using Dock.Model.Core;
 using Dock.Model.Avalonia.Core;
 using EnumsNET;
 using ReactiveUI;
-using ReactiveUI.Primitives;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;

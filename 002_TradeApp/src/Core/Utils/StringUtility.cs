@@ -138,7 +138,7 @@ internal static class StringUtility
         return sb.ToString();
     }
 
-    internal static string TrimInvisible(string input)
+    internal static string TrimInvisible(this string input)
     {
         if (string.IsNullOrEmpty(input))
             return string.Empty;
@@ -205,7 +205,7 @@ internal static class StringUtility
         return count == 1 ? ProgramCore.Localizer[oneKey] : ProgramCore.Localizer[manyKey];
     }
 
-    internal static string WordWrap(string text, int maxLength = 100)
+    internal static string WordWrap(this string text, int maxLength = 100)
     {
         if (string.IsNullOrEmpty(text))
             return text;

@@ -1,6 +1,5 @@
 using System.Reactive.Disposables;
 using ReactiveUI;
-using ReactiveUI.Primitives;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.PriceLevels;
 using Braroro.Enums;

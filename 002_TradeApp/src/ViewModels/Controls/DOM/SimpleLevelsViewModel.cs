@@ -5,7 +5,6 @@ using System.Reactive.Disposables.Fluent;
 using Avalonia.Collections;
 using Avalonia.Media;
 using ReactiveUI;
-using ReactiveUI.Primitives;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.PriceLevels;
 using TradeApp.ViewModels.Docking.Documents;

@@ -10,7 +10,6 @@ using Avalonia.Collections;
 using Avalonia.Threading;
 using CommunityToolkit.HighPerformance.Enumerables;
 using ReactiveUI;
-using ReactiveUI.Primitives;
 using TradeApp.Core;
 using TradeApp.Models.Configuration.App;
 using TradeApp.Models.Configuration.App.Enums;

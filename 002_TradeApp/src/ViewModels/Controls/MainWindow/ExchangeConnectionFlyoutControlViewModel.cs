@@ -1,7 +1,6 @@
 using Avalonia.Media;
 using Avalonia.Threading;
 using ReactiveUI;
-using ReactiveUI.Primitives;
 using SkiaSharp;
 using System.Timers;
 using TradeApp.Core.Utils;
@@ -173,7 +172,7 @@ internal sealed class ExchangeConnectionFlyoutControlViewModel : ViewModelBase
 
         // The status handler is attached per activation and removed when that activation ends, so
         // events reach this model only while it is shown.
-        System.Reactive.Disposables.Fluent.DisposableExtensions.DisposeWith(System.Reactive.Disposables.Disposable.Create(delegate
+        ActivationDisposables.DisposeWith(System.Reactive.Disposables.Disposable.Create(delegate
         {
             Connection.OnStatusChanged -= OnStatusConnectionChangedEvent;
         }), disposables);

@@ -1,6 +1,5 @@
 using Avalonia.Collections;
 using ReactiveUI;
-using ReactiveUI.Primitives;
 using System.Reactive.Disposables;
 using TradeApp.TradingSystem;
 using TradeApp.TradingSystem.Exchanges;

@@ -4,7 +4,6 @@ using System.Reactive;
 using Avalonia.Collections;
 using EnumsNET;
 using ReactiveUI;
-using ReactiveUI.Primitives;
 using TradeApp.Core;
 using TradeApp.Core.Utils;
 using TradeApp.TradingSystem;

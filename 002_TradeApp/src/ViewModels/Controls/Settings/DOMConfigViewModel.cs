@@ -13,6 +13,7 @@ using TradeApp.Core.Enums;
 using TradeApp.Models.Configuration.App;
 using TradeApp.Models.Configuration.App.Enums;
 using TradeApp.Models.Configuration.DOM;
+using GeneralConfig = TradeApp.Models.Configuration.DOM.GeneralConfig;
 using TradeApp.TradingSystem;
 using TradeApp.TradingSystem.AutoPopulate;
 using TradeApp.TradingSystem.Interfaces;
@@ -203,15 +204,15 @@ internal sealed class DOMConfigViewModel : ViewModelBase, IDisposable
                     continue;
                 }
 
-                // Local helpers are called with isEdited false so the change is not recorded as a
+                // Local helpers are called as non-local calls so the change is not recorded as a
                 // user edit of that window.
                 if (value)
                 {
-                    AutoPopulateSettingsHelper.EnableLocalAutoPopulateVolumes(dom, initialPopulate: true, isEdited: false);
+                    AutoPopulateSettingsHelper.EnableLocalAutoPopulateVolumes(dom, force: true);
                 }
                 else
                 {
-                    AutoPopulateSettingsHelper.DisableLocalAutoPopulateVolumes(dom, isEdited: false);
+                    AutoPopulateSettingsHelper.DisableLocalAutoPopulateVolumes(dom);
                 }
             }
 

@@ -34,6 +34,13 @@ internal sealed class MarketDataProxyViewModel : ViewModelBase
     }
 
     /// <summary>
+    /// One exchange's row, named by the exchange's title.
+    /// </summary>
+    public MarketDataProxyViewModel(ProxySettingsViewModel ownerViewModel, ExchangeType exchange, bool? isChecked, bool isThreeState)
+        : this(ownerViewModel, TradingCore.ExchangeStorage[exchange].Title, isChecked, isThreeState)
+        => Exchange = exchange;
+
+    /// <summary>
     /// Команда выбранного состояния на противоположное
     /// </summary>
     public ReactiveCommand<Unit, Unit> ToggleCheckCommand => toggleChecked;

@@ -15,7 +15,6 @@ using TradeApp.Core.Product;
 using TradeApp.Models.Configuration;
 using TradeApp.Models.Configuration.App;
 using static TradeApp.TradingSystem.TradingCore;
-using TradeApp.TradingSystem.TradingCore.BraroroLK;
 using TradeApp.ViewModels;
 using TradeApp.Windows;
 using Braroro.Enums;
@@ -1262,6 +1261,6 @@ internal sealed class NotificationsSettingsViewModel : ViewModelBase
 		// Sounds already exists. During the first LoadSounds, ExchangeSettings is still null and
 		// its refresh is skipped.
 		InitializeExchanges();
-		IsTeamAlertsItemsVisible = ProductContext.Current.IsCrypto && BraroroTeams.BraroroTeamsAvailable;
+		IsTeamAlertsItemsVisible = ProductContext.Current.IsCrypto && TradeApp.TradingSystem.TradingCore.BraroroLK.BraroroTeams.BraroroTeamsAvailable;
 	}
 }

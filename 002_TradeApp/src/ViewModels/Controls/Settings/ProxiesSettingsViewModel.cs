@@ -8,7 +8,7 @@ using Avalonia.Collections;
 using ReactiveUI;
 
 using TradeApp.Core;
-using TradeApp.TradingSystem.Exchanges;
+using ExchangeProxy = TradeApp.TradingSystem.Exchanges.ExchangeProxy;
 using TradeApp.TradingSystem.Interfaces;
 using static TradeApp.TradingSystem.TradingCore;
 
@@ -91,8 +91,8 @@ internal sealed class ProxiesSettingsViewModel : ViewModelBase
 		{
 			BraroroLK.Proxy = null;
 			_ = BraroroLK.ReInitializeLnConnecitonAsync();
-			_ = DensityLifetimeClient.ReInitializeClient();
-			_ = HistoryClient.ReInitializeClient();
+			DensityLifetimeClient.ReInitializeClient();
+			HistoryClient.ReInitializeClient();
 		}
 
 		// The index is taken before removal. The item before it gets selected, or the first item

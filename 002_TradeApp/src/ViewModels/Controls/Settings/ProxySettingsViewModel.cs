@@ -9,7 +9,7 @@ using ReactiveUI;
 using TradeApp.Core;
 using TradeApp.Core.Enums;
 using TradeApp.Core.Localization;
-using TradeApp.TradingSystem.Exchanges;
+using ExchangeProxy = TradeApp.TradingSystem.Exchanges.ExchangeProxy;
 using TradeApp.TradingSystem.Interfaces;
 using static TradeApp.TradingSystem.TradingCore;
 
@@ -56,11 +56,11 @@ internal sealed class ProxySettingsViewModel : ViewModelBase
 				return Source.Title;
 			}
 
-			return ProgramCore.Localizer[nameof(Resources.EmptyProxyTitle)];
+			return ProgramCore.Localizer["EmptyProxyTitle"];
 		}
 	}
 
-	[RequiredLocalized(ErrorMessage = nameof(Resources.ProxyTitleRequired))]
+	[RequiredLocalized(ErrorMessage = "ProxyTitleRequired")]
 	public string? Title
 	{
 		get => Source.Title;
@@ -77,7 +77,7 @@ internal sealed class ProxySettingsViewModel : ViewModelBase
 			{
 				if (exchangeProxy.Title.Equals(value, StringComparison.Ordinal))
 				{
-					throw new DataValidationException(ProgramCore.Localizer[nameof(Resources.ProxyDuplicatesHint)]);
+					throw new DataValidationException(ProgramCore.Localizer["ProxyDuplicatesHint"]);
 				}
 			}
 
@@ -88,7 +88,7 @@ internal sealed class ProxySettingsViewModel : ViewModelBase
 		}
 	}
 
-	[RequiredLocalized(ErrorMessage = nameof(Resources.ProxyHostRequired))]
+	[RequiredLocalized(ErrorMessage = "ProxyHostRequired")]
 	public string? Host
 	{
 		get => Source.Host;
@@ -268,7 +268,7 @@ internal sealed class ProxySettingsViewModel : ViewModelBase
 		var ischecked = _marketData[0].IsChecked;
 		if (ischecked is true)
 		{
-			MarketDataProxyTitle = ProgramCore.Localizer[nameof(Resources.AllUserConnectionsTitle)];
+			MarketDataProxyTitle = ProgramCore.Localizer["AllUserConnectionsTitle"];
 			return;
 		}
 
@@ -301,7 +301,7 @@ internal sealed class ProxySettingsViewModel : ViewModelBase
 		}
 
 		MarketDataProxyTitle = list.Count == 0 ?
-			ProgramCore.Localizer[nameof(Resources.MarketDataEmpty)] :
+			ProgramCore.Localizer["MarketDataEmpty"] :
 			string.Join(", ", list);
 	}
 
@@ -341,7 +341,7 @@ internal sealed class ProxySettingsViewModel : ViewModelBase
 	internal void InitMarketData()
 	{
 		MarketData.Clear();
-		MarketData.Insert(0, new MarketDataProxyViewModel(this, ProgramCore.Localizer[nameof(Resources.AllQuotes)], false, true));
+		MarketData.Insert(0, new MarketDataProxyViewModel(this, ProgramCore.Localizer["AllQuotes"], false, true));
 		foreach (var exchangeType in Enums.GetValues<ExchangeType>())
 		{
 			if (!ExchangeStorage.Contains(exchangeType))

@@ -1,5 +1,4 @@
 using ReactiveUI;
-using ReactiveUI.Primitives;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -46,7 +46,7 @@ internal sealed class TradeTapeSettingsWindowViewModel : ViewModelBase
         _owner = tapeOwner.ViewModel;
         _filterUserConfig = filterConfig;
 
-        _headerViewModel = new(true);
+        _headerViewModel = new(true, false, false);
 
         // This subscription lasts until Detach is called. Without Detach the config manager keeps
         // this view model referenced.

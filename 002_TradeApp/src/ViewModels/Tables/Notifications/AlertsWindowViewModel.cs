@@ -19,7 +19,6 @@ using TradeApp.Models.TradingSystem.PriceLevels;
 using TradeApp.Models.TradingSystem.BraroroLK.Teams;
 using TradeApp.TradingSystem.Interfaces;
 using static TradeApp.TradingSystem.TradingCore;
-using TradeApp.TradingSystem.TradingCore.BraroroLK;
 using TradeApp.ViewModels.Docking;
 using TradeApp.ViewModels.Docking.Documents;
 using TradeApp.Windows;
@@ -196,8 +195,8 @@ internal sealed class AlertsWindowViewModel : WindowDocument, IWindowViewModel, 
         ExchangeStorage.OnHistoryPriceLevelRemoved -= ExchangeStorage_OnHistoryPriceLevelRemoved;
         ExchangeStorage.OnPriceLevelsClear -= ExchangeStorage_OnPriceLevelsClear;
         ExchangeStorage.OnPriceLevelResetAlert -= ExchangeStorage_OnPriceLevelResetAlert;
-        BraroroTeams.OnAlertReceived -= BraroroTeams_OnAlertReceived;
-        BraroroTeams.OnBraroroTeamsInitialized -= BraroroTeams_OnBraroroTeamsInitialized;
+        TradeApp.TradingSystem.TradingCore.BraroroLK.BraroroTeams.OnAlertReceived -= BraroroTeams_OnAlertReceived;
+        TradeApp.TradingSystem.TradingCore.BraroroLK.BraroroTeams.OnBraroroTeamsInitialized -= BraroroTeams_OnBraroroTeamsInitialized;
         SymbolsManager.OnSymbolsLoaded -= SymbolsManager_OnSymbolsLoaded;
     }
 
@@ -370,8 +369,8 @@ internal sealed class AlertsWindowViewModel : WindowDocument, IWindowViewModel, 
         ExchangeStorage.OnHistoryPriceLevelRemoved += ExchangeStorage_OnHistoryPriceLevelRemoved;
         ExchangeStorage.OnPriceLevelsClear += ExchangeStorage_OnPriceLevelsClear;
         ExchangeStorage.OnPriceLevelResetAlert += ExchangeStorage_OnPriceLevelResetAlert;
-        BraroroTeams.OnAlertReceived += BraroroTeams_OnAlertReceived;
-        BraroroTeams.OnBraroroTeamsInitialized += BraroroTeams_OnBraroroTeamsInitialized;
+        TradeApp.TradingSystem.TradingCore.BraroroLK.BraroroTeams.OnAlertReceived += BraroroTeams_OnAlertReceived;
+        TradeApp.TradingSystem.TradingCore.BraroroLK.BraroroTeams.OnBraroroTeamsInitialized += BraroroTeams_OnBraroroTeamsInitialized;
         SymbolsManager.OnSymbolsLoaded += SymbolsManager_OnSymbolsLoaded;
         // Team data is loaded here and reloaded whenever the team service initializes or symbols
         // finish loading, because either can finish after this panel is built.

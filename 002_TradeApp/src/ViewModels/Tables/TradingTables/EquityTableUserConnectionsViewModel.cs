@@ -22,7 +22,7 @@ namespace TradeApp.ViewModels.Tables.TradingTables
         /// </summary>
         public EquityTableUserConnectionsViewModel(EquityTableViewModel ownerViewModel, IExchangeUserConnection conn,
             bool? isChecked, bool isThreeState) :
-            this(ownerViewModel, null!, isChecked, isThreeState)
+            this(ownerViewModel, (string)null!, isChecked, isThreeState)
                 => UserConnection = conn;
         public EquityTableUserConnectionsViewModel(EquityTableViewModel ownerViewModel, string name,
             bool? isChecked, bool isThreeState)

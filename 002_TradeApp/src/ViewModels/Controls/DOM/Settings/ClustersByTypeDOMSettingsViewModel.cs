@@ -8,7 +8,7 @@ using TradeApp.Models.Configuration.DOM;
 using TradeApp.Models.TradingSystem;
 using TradeApp.TradingSystem.AutoPopulate;
 using TradeApp.ViewModels.Docking.Documents;
-using TradingCore = TradeApp.TradingSystem.TradingCore.ExchangeStorage;
+using TradingCore = TradeApp.TradingSystem.TradingCore;
 
 namespace TradeApp.ViewModels.Controls.DOM.Settings;
 
@@ -44,7 +44,7 @@ internal sealed class ClustersByTypeDOMSettingsViewModel : ViewModelBase
         _source = source;
         // Read once, so a later exchange change to lots mode is not seen until a new editor is
         // built.
-        _valuesInLots = TradingCore.GetDOMConfig(_symbol.Exchange).GetSymbolTypeSettings(_symbol).ValuesInLots;
+        _valuesInLots = TradingCore.ExchangeStorage.GetDOMConfig(_symbol.Exchange).GetSymbolTypeSettings(_symbol).ValuesInLots;
 
         ResetFullScaleVolumeCommand = ReactiveCommand.Create(ResetFullScaleVolume);
         ResetIsDeltaColorizingCommand = ReactiveCommand.Create(ResetIsDeltaColorizing);
@@ -192,7 +192,7 @@ internal sealed class ClustersByTypeDOMSettingsViewModel : ViewModelBase
     internal void InitializeDefault() // reinit specific default settings
     {
         // Despite the name, this holds the exchange's symbol-type settings, not a flag.
-        var valuesInLots = TradingCore.GetDOMConfig(_symbol.Exchange).GetSymbolTypeSettings(_symbol);
+        var valuesInLots = TradingCore.ExchangeStorage.GetDOMConfig(_symbol.Exchange).GetSymbolTypeSettings(_symbol);
 
         _source.FullScaleVolume = 0;
         _source.IsFullScaleVolumeSetLocally = _source.IsFullScaleVolumeInUSDSetLocally = false;
@@ -292,7 +292,7 @@ internal sealed class ClustersByTypeDOMSettingsViewModel : ViewModelBase
 
     private void ResetFullScaleVolume()
     {
-        var globalSettings = TradingCore.GetDOMConfig(_symbol.Exchange).GetSymbolTypeSettings(_symbol);
+        var globalSettings = TradingCore.ExchangeStorage.GetDOMConfig(_symbol.Exchange).GetSymbolTypeSettings(_symbol);
 
         // Stays 0 for a cluster type not listed below.
         decimal value = default;
@@ -333,7 +333,7 @@ internal sealed class ClustersByTypeDOMSettingsViewModel : ViewModelBase
     /// </summary>
     private void ResetIsDeltaColorizing()
     {
-        var exDomConfig = TradingCore.GetDOMConfig(_symbol.Exchange);
+        var exDomConfig = TradingCore.ExchangeStorage.GetDOMConfig(_symbol.Exchange);
 
         _source.IsDeltaColorizing = exDomConfig.IsDeltaColorizing;
         _source.IsDeltaColorizingSetLocally = false;

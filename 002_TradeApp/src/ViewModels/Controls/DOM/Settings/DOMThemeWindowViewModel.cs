@@ -1375,13 +1375,13 @@ internal sealed class DOMThemeWindowViewModel : ViewModelBase
 	public DOMThemeWindowViewModel(VisualSettings source, bool isNewTheme)
 	{
 		canBeSaved = true;
-		HeaderViewModel = new HeaderPanelViewModel(isSettings: true);
+		HeaderViewModel = new HeaderPanelViewModel(true, false, false);
 		if (isNewTheme)
 		{
 			newSettings = source.Clone() as VisualSettings;
 			// The new theme gets a title that differs from every existing user theme title, so the
 			// window opens with CanBeSaved true and a title that passes the duplicate check.
-			newSettings.Title = StringUtility.GenerateUniqueTitle(ProgramCore.Localizer["DefaultThemeTitle"], uniqueIndex: false, forAllDocuments: true, DomViewModel.UserThemes.Select((VisualSettings x) => x.Title));
+			newSettings.Title = StringUtility.GenerateUniqueTitle(ProgramCore.Localizer["DefaultThemeTitle"], false, true, DomViewModel.UserThemes.Select((VisualSettings x) => x.Title));
 			newSettings.CreationDate = DateTime.Now;
 			// ADL colours are reset to defaults instead of being inherited from the source theme.
 			newSettings.SetDefaultAdlColors();

@@ -7,6 +7,7 @@ using TradeApp.Core.Product;
 using TradeApp.Models.Configuration;
 using TradeApp.Models.Configuration.App;
 using TradeApp.Models.Configuration.DOM;
+using GeneralConfig = TradeApp.Models.Configuration.DOM.GeneralConfig;
 using TradeApp.Models.TradingSystem;
 using TradeApp.TradingSystem.AutoPopulate;
 using static TradeApp.TradingSystem.TradingCore;
@@ -101,7 +102,7 @@ internal sealed class GeneralDOMSettingsViewModel : ViewModelBase
             if (!_isDuringUpdate)
             {
                 // Disable the override so the calculation below doesn't trigger it
-                AutoPopulateSettingsHelper.DisableLocalAutoPopulateVolumes(_dom, updateGlobal: true);
+                AutoPopulateSettingsHelper.DisableLocalAutoPopulateVolumes(_dom, isLocalCall: true);
 
                 // Set the expected value again since it doesn't go through the setter logic once AutoPopulateVolumes is set
                 _generalConfig.FullScaleVolume = value.Value;
@@ -160,7 +161,7 @@ internal sealed class GeneralDOMSettingsViewModel : ViewModelBase
             if (!_isDuringUpdate)
             {
                 // Disable the override so the calculation below doesn't trigger it
-                AutoPopulateSettingsHelper.DisableLocalAutoPopulateVolumes(_dom, updateGlobal: true);
+                AutoPopulateSettingsHelper.DisableLocalAutoPopulateVolumes(_dom, isLocalCall: true);
 
                 // Set the expected value again since it doesn't go through the setter logic once AutoPopulateVolumes is set
                 _generalConfig.FullScaleVolumeInUSD = value.Value;
@@ -225,7 +226,7 @@ internal sealed class GeneralDOMSettingsViewModel : ViewModelBase
             if (!_isDuringUpdate)
             {
                 // Disable the override so the calculation below doesn't trigger it
-                AutoPopulateSettingsHelper.DisableLocalAutoPopulateVolumes(_dom, updateGlobal: true);
+                AutoPopulateSettingsHelper.DisableLocalAutoPopulateVolumes(_dom, isLocalCall: true);
 
                 // Set the expected value again since it doesn't go through the setter logic once AutoPopulateVolumes is set
                 _generalConfig.BigVolume1 = value.Value;
@@ -328,7 +329,7 @@ internal sealed class GeneralDOMSettingsViewModel : ViewModelBase
             if (!_isDuringUpdate)
             {
                 // Disable the override so the calculation below doesn't trigger it
-                AutoPopulateSettingsHelper.DisableLocalAutoPopulateVolumes(_dom, updateGlobal: true);
+                AutoPopulateSettingsHelper.DisableLocalAutoPopulateVolumes(_dom, isLocalCall: true);
 
                 // Set the expected value again since it doesn't go through the setter logic once AutoPopulateVolumes is set
                 _generalConfig.BigVolume1InUSD = value.Value;
@@ -377,7 +378,7 @@ internal sealed class GeneralDOMSettingsViewModel : ViewModelBase
             if (!_isDuringUpdate)
             {
                 // Disable the override so the calculation below doesn't trigger it
-                AutoPopulateSettingsHelper.DisableLocalAutoPopulateVolumes(_dom, updateGlobal: true);
+                AutoPopulateSettingsHelper.DisableLocalAutoPopulateVolumes(_dom, isLocalCall: true);
 
                 // Set the expected value again since it doesn't go through the setter logic once AutoPopulateVolumes is set
                 _generalConfig.BigVolume2 = value.Value;
@@ -466,7 +467,7 @@ internal sealed class GeneralDOMSettingsViewModel : ViewModelBase
             if (!_isDuringUpdate)
             {
                 // Disable the override so the calculation below doesn't trigger it
-                AutoPopulateSettingsHelper.DisableLocalAutoPopulateVolumes(_dom, updateGlobal: true);
+                AutoPopulateSettingsHelper.DisableLocalAutoPopulateVolumes(_dom, isLocalCall: true);
 
                 // Set the expected value again since it doesn't go through the setter logic once AutoPopulateVolumes is set
                 _generalConfig.BigVolume2InUSD = value.Value;
@@ -618,11 +619,11 @@ internal sealed class GeneralDOMSettingsViewModel : ViewModelBase
             {
                 // The helper changes the volumes themselves, so every volume property is raised
                 // afterwards.
-                AutoPopulateSettingsHelper.EnableLocalAutoPopulateVolumes(_dom, updateLocal: true, updateGlobal: true);
+                AutoPopulateSettingsHelper.EnableLocalAutoPopulateVolumes(_dom, isLocalCall: true);
             }
             else
             {
-                AutoPopulateSettingsHelper.DisableLocalAutoPopulateVolumes(_dom, updateGlobal: true);
+                AutoPopulateSettingsHelper.DisableLocalAutoPopulateVolumes(_dom, isLocalCall: true);
             }
 
             RaiseAllVolumeProperties();

@@ -697,7 +697,7 @@ internal sealed class NotificationDOMSettingsViewModel : ViewModelBase
         if (viewModel.IsVoice)
         {
             var customVoiceText = GetCustomVoice();
-            ProgramCore.NotificationProvider.TriggerPreviewVoiceNotification(ActiveField, customVoiceText, _parentViewModel.Symbol.Exchange);
+            ProgramCore.NotificationProvider.TriggerPreviewVoiceNotification(ActiveField, customVoiceText, _parentViewModel.Symbol.Exchange, null);
         }
         else
         {

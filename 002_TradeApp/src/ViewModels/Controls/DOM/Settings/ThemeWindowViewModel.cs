@@ -33,7 +33,7 @@ internal sealed class ThemeWindowViewModel
     public ThemeWindowViewModel()
     {
         // The header shows neither the "all" button nor the "more" button on this screen.
-        _headerViewModel = new HeaderPanelViewModel(true, isShowAllButton: false, isShowMoreButton: false);
+        _headerViewModel = new HeaderPanelViewModel(true, false, false);
 
         // The commands wrap async void methods, so each command completes as soon as the method
         // reaches its first await. Exceptions from file access are not seen by the command.

@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using ReactiveUI;
-using ReactiveUI.Primitives;
 using TradeApp.Core;
 using TradeApp.Core.Product;
 using TradeApp.Core.Utils;
@@ -11,6 +10,7 @@ using TradeApp.Models.Configuration.DOM;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using static TradeApp.TradingSystem.TradingCore;
+using Braroro.Enums;
 
 namespace TradeApp.ViewModels.Controls.DOM.Settings;
 

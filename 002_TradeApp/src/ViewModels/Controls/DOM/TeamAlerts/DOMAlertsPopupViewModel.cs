@@ -124,7 +124,7 @@ namespace TradeApp.ViewModels.Controls.DOM.TeamAlerts
                     this.AlertsTemplates.Clear();
                     if (this.mSelectedTeam != null)
                     {
-                        var templates = BraroroLK.BraroroTeams.AlertsTemplates[this.mSelectedTeam.TeamUuid];
+                        var templates = TradeApp.TradingSystem.TradingCore.BraroroLK.BraroroTeams.AlertsTemplates[this.mSelectedTeam.TeamUuid];
                         foreach (var template in templates)
                         {
                             this.AlertsTemplates.Add(template);
@@ -147,7 +147,7 @@ namespace TradeApp.ViewModels.Controls.DOM.TeamAlerts
         /// </summary>
         private void InitTeamSelector()
         {
-            var availableTeams = BraroroLK.BraroroTeams.AvailableTeamsToSend;
+            var availableTeams = TradeApp.TradingSystem.TradingCore.BraroroLK.BraroroTeams.AvailableTeamsToSend;
             // The selector is shown only with more than one team; the default team is then put
             // first in the list.
             if (availableTeams.Count > 1)

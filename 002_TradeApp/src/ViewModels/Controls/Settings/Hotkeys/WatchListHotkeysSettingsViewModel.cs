@@ -1,6 +1,5 @@
 using Avalonia.Collections;
 using ReactiveUI;
-using ReactiveUI.Primitives;
 using System.Collections.Generic;
 using System.Reactive.Disposables;
 using System.Reactive.Disposables.Fluent;

@@ -103,7 +103,7 @@ internal sealed class VChartThemeWindowViewModel : ViewModelBase
 
     public VChartThemeWindowViewModel(ThemeSettings source, bool isNewTheme)
     {
-        _headerViewModel = new HeaderPanelViewModel(buttonsPanel: true, hideBellButtons: false, false);
+        _headerViewModel = new HeaderPanelViewModel(true, false, false);
 
         // A new theme works on a clone so the source preset is never mutated; an existing theme is
         // edited in place and a clone is kept for rollback.

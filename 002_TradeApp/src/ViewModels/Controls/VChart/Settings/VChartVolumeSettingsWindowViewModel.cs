@@ -23,7 +23,7 @@ internal sealed class VChartVolumeSettingsWindowViewModel
     {
         _indicator = indicator;
         _settings = indicator.Settings;
-        HeaderViewModel = new(true);
+        HeaderViewModel = new(true, false, false);
 
         // The colours are cached as Avalonia colours so the setters can compare against them and
         // skip redundant redraws.
