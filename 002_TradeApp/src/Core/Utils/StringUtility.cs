@@ -146,7 +146,7 @@ internal static class StringUtility
         return sb.ToString();
     }
 
-    internal static string TrimInvisible(string input)
+    internal static string TrimInvisible(this string input)
     {
         if (string.IsNullOrEmpty(input))
             return string.Empty;

@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using System.Reactive;
 using Avalonia.Media;
 using Avalonia.Threading;
 using ReactiveUI;
@@ -47,7 +46,7 @@ internal sealed class TradeTapeSettingsWindowViewModel : ViewModelBase
         _owner = tapeOwner.ViewModel;
         _filterUserConfig = filterConfig;
 
-        _headerViewModel = new(true);
+        _headerViewModel = new(true, false, false);
 
         // This subscription lasts until Detach is called. Without Detach the config manager keeps
         // this view model referenced.

@@ -1,6 +1,5 @@
 using ReactiveUI;
 using System.Linq;
-using System.Reactive;
 using System.Reactive.Linq;
 
 using TradeApp.TradingSystem;
@@ -23,7 +22,7 @@ namespace TradeApp.ViewModels.Tables.TradingTables
         /// </summary>
         public EquityTableUserConnectionsViewModel(EquityTableViewModel ownerViewModel, IExchangeUserConnection conn,
             bool? isChecked, bool isThreeState) :
-            this(ownerViewModel, null!, isChecked, isThreeState)
+            this(ownerViewModel, (string)null!, isChecked, isThreeState)
                 => UserConnection = conn;
         public EquityTableUserConnectionsViewModel(EquityTableViewModel ownerViewModel, string name,
             bool? isChecked, bool isThreeState)

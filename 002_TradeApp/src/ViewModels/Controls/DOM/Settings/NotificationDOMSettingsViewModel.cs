@@ -4,7 +4,6 @@ using System;
 using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Linq;
-using System.Reactive;
 using System.Threading.Tasks;
 using TradeApp.Core;
 using TradeApp.Core.Enums;
@@ -698,7 +697,7 @@ internal sealed class NotificationDOMSettingsViewModel : ViewModelBase
         if (viewModel.IsVoice)
         {
             var customVoiceText = GetCustomVoice();
-            ProgramCore.NotificationProvider.TriggerPreviewVoiceNotification(ActiveField, customVoiceText, _parentViewModel.Symbol.Exchange);
+            ProgramCore.NotificationProvider.TriggerPreviewVoiceNotification(ActiveField, customVoiceText, _parentViewModel.Symbol.Exchange, null);
         }
         else
         {

@@ -1,5 +1,4 @@
 using System;
-using System.Reactive;
 using System.Reactive.Disposables;
 using System.Reactive.Disposables.Fluent;
 using Avalonia.Collections;
@@ -256,7 +255,7 @@ namespace TradeApp.ViewModels.Controls.Settings.Hotkeys
             }
         }
 
-        private void OnActivated(CompositeDisposable disposable)
+        private void OnActivated(ReactiveUI.Primitives.Disposables.MultipleDisposable disposable)
         {
             foreach (HotkeyCommandViewModel viewModel in TradingItems)
             {
