@@ -12,6 +12,7 @@ using System.Diagnostics.CodeAnalysis;
 using TradeApp.Core.Docking;
 using static TradeApp.Core.ProgramCore;
 using TradeApp.Core.Utils;
+using Path = Avalonia.Controls.Shapes.Path;
 
 
 namespace TradeApp.Controls;
@@ -134,7 +135,7 @@ public partial class HeaderWinButtonPanel : UserControl
     /// The parameters are unused. They are kept so the shape matches the click handlers that call
     /// this.
     /// </summary>
-    private void ClearFocus(object? sender, RoutedEventArgs e) => DockingManager.ClearFocus(this);
+    private void ClearFocus(object? sender, RoutedEventArgs e) => ProgramCore.DockingManager.ClearFocus(this);
 
     private void ThemesManager_OnAppThemeChanged(object? sender, EventArgs e)
     {

@@ -76,7 +76,7 @@ internal sealed partial class DOMScalePopup : UserControl
             _scaleEditValueChanged = true;
             _contextDomViewModel.ScalePriceTemp = dataContext;
         }
-        ContextMenuManager.CloseContextMenu(_contextDomViewModel.ScaleMenuId);
+        ProgramCore.ContextMenuManager.CloseContextMenu(_contextDomViewModel.ScaleMenuId);
     }
     
     private void ScaleNumeric_OnKeyDown(object? sender, KeyEventArgs e)
@@ -90,7 +90,7 @@ internal sealed partial class DOMScalePopup : UserControl
         if (e.Key == Key.Enter)
         {
             EndEditing(_contextDomViewModel);
-            ContextMenuManager.CloseContextMenu(_contextDomViewModel.ScaleMenuId);
+            ProgramCore.ContextMenuManager.CloseContextMenu(_contextDomViewModel.ScaleMenuId);
             e.Handled = true;
         }
         else if (e.Key == Key.Escape)

@@ -14,6 +14,7 @@ using Avalonia.Media;
 using Avalonia.Styling;
 using TradeApp.Core.Localization;
 using AvaloniaGridLength = Avalonia.Controls.GridLength;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace TradeApp.Controls.DOM;
 

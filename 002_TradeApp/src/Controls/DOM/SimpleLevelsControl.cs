@@ -10,6 +10,7 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using TradeApp.Models;
 using TradeApp.ViewModels.Controls.DOM;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace TradeApp.Controls.DOM;
 

@@ -8,7 +8,7 @@ public partial class HeaderPanel : UserControl
     private async Task ShowBraroroMessageWhenVisibleAsync(TradeApp.MainWindow owner)
     {
         // No pending message means nothing to show.
-        if (_lastBraroroMessage == null)
+        if (_currentMessage == null)
             return;
 
         if (owner.WindowState == WindowState.Minimized)
@@ -20,6 +20,6 @@ public partial class HeaderPanel : UserControl
         // Delay lets the window finish its state change before showing; ConfigureAwait(true)
         // resumes on the UI thread for the control update.
         await Task.Delay(80).ConfigureAwait(true);
-        ShowBraroroMessage(_lastBraroroMessage);
+        ShowBraroroMessage(_currentMessage);
     }
 }

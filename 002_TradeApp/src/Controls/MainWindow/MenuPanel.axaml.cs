@@ -48,7 +48,7 @@ public partial class MenuPanel : UserControl
 	/// </summary>
 	private void ClearFocusRedirect(object sender, RoutedEventArgs a)
 	{
-		DockingManager.ClearFocus(this);
+		ProgramCore.DockingManager.ClearFocus(this);
 	}
 
 	private void TablesButtonClick(object sender, RoutedEventArgs a)
@@ -58,7 +58,7 @@ public partial class MenuPanel : UserControl
 			return;
 
 		// Показ и расположение контекстного меню
-		var menu = ContextMenuManager.ShowContextMenu(CreateTablesMenu, this, TablesButton.Bounds.TopLeft,
+		var menu = ProgramCore.ContextMenuManager.ShowContextMenu(CreateTablesMenu, this, TablesButton.Bounds.TopLeft,
 			"TablesContextMenu");
 
 		// The menu manager can return null, in which case there is nothing to position.

@@ -10,6 +10,7 @@ using TradeApp.Core.Interfaces;
 using TradeApp.Models.Notification;
 
 namespace TradeApp.Controls.Render;
+using MainWindow = TradeApp.MainWindow;
 
 /// <summary>
 /// Spreads the main windows over the render compositors by their measured load.

@@ -11,6 +11,7 @@ using Avalonia.VisualTree;
 using TradeApp.Controls.Render.Recording;
 
 namespace TradeApp.Controls.Render;
+using MainWindow = TradeApp.MainWindow;
 
 /// <summary>
 /// Bridge to Avalonia's internal multi-compositor pool.

@@ -12,6 +12,7 @@ using Avalonia.Media;
 using TradeApp.Controls.Settings.Connections;
 using TradeApp.Core.Localization;
 using TradeApp.ViewModels.Controls.Settings;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace TradeApp.Controls.Settings.Connections;
 

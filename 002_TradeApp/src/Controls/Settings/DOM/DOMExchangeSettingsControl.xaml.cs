@@ -21,6 +21,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Runtime.Versioning;
 using TradeApp.Core.Localization;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace TradeApp.Controls.Settings.DOM;
 

@@ -13,6 +13,7 @@ using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 using TradeApp.Core.Localization;
 using TradeApp.ViewModels.Controls.Settings;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace TradeApp.Controls.Settings.DOM
 {

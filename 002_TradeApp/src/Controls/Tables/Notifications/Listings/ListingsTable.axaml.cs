@@ -212,7 +212,7 @@ internal sealed partial class ListingsTable : BaseTable
 
     // Marks that a context menu is open, consumed by the next left press on a cell.
     _isCopying = true;
-    ContextMenuManager.ShowContextMenu(contextMenu, this, point.Position);
+    ProgramCore.ContextMenuManager.ShowContextMenu(contextMenu, this, point.Position);
   }
 
   private ContextMenuWindow? GetContextMenu(ListingRecord? listing = null)
