@@ -516,6 +516,11 @@ internal sealed partial class ContextMenuWindow : Window
             CloseMenuWindow();
     }
 
+    /// <summary>
+    /// Hides the menu without closing it, for items that do not close the menu on click.
+    /// </summary>
+    public void HideMenu() => HideWindow();
+
     /// <remarks>
     /// Window closing methods.
     /// <c>HideWindow()</c> - visibility corrector.

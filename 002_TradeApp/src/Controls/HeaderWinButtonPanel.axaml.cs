@@ -13,6 +13,7 @@ using TradeApp.Core.Docking;
 using static TradeApp.Core.ProgramCore;
 using TradeApp.Core.Utils;
 using Path = Avalonia.Controls.Shapes.Path;
+using Avalonia.LogicalTree;
 
 
 namespace TradeApp.Controls;
@@ -135,7 +136,7 @@ public partial class HeaderWinButtonPanel : UserControl
     /// The parameters are unused. They are kept so the shape matches the click handlers that call
     /// this.
     /// </summary>
-    private void ClearFocus(object? sender, RoutedEventArgs e) => ProgramCore.DockingManager.ClearFocus(this);
+    private void ClearFocus(object? sender, RoutedEventArgs e) => Core.Docking.DockingManager.ClearFocus(this);
 
     private void ThemesManager_OnAppThemeChanged(object? sender, EventArgs e)
     {

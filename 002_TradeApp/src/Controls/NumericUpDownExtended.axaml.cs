@@ -61,7 +61,7 @@ public partial class NumericUpDownExtended : NumericUpDown
     {
         this.InitializeComponent();
 
-        NumberFormat = NumericUtility.InvariantCultureInfo;
+        NumberFormat = NumericUtility.InvariantCultureInfo.NumberFormat;
 
         // Отслеживание ввода текста.
         AddHandler(TextInputEvent, OnTextInput, RoutingStrategies.Tunnel);
@@ -219,7 +219,7 @@ public partial class NumericUpDownExtended : NumericUpDown
         // Tunnel routing lets the input be rewritten before the inner TextBox inserts it. Pasted
         // "1,2.3" becomes "1.23", and an all-letter input becomes empty and inserts nothing.
         var sb = new StringBuilder(a.Text.Length);
-        var containsDecimalSeparator = Text?.Contains(NumericUtility.InvariantCultureInfo.NumberDecimalSeparator, StringComparison.Ordinal) ?? false;
+        var containsDecimalSeparator = Text?.Contains(NumericUtility.InvariantCultureInfo.NumberFormat.NumberDecimalSeparator, StringComparison.Ordinal) ?? false;
         var containsNegativeSeparator = Text?.Contains('-', StringComparison.Ordinal) ?? false;
         var isDecimalPointAllowed = ParsingNumberStyle.HasAnyFlags(NumberStyles.AllowDecimalPoint);
 
@@ -239,7 +239,7 @@ public partial class NumericUpDownExtended : NumericUpDown
                 if (!containsDecimalSeparator)
                 {
                     containsDecimalSeparator = true;
-                    sb.Append(NumericUtility.InvariantCultureInfo.NumberDecimalSeparator);
+                    sb.Append(NumericUtility.InvariantCultureInfo.NumberFormat.NumberDecimalSeparator);
                 }
                 continue;
             }
@@ -345,7 +345,7 @@ public partial class NumericUpDownExtended : NumericUpDown
 
         // This holds the separator's position, not a caret. Formatting runs only while the caret
         // sits in the integer part, so typing fraction digits is not reformatted under the caret.
-        var caretIndex = Text?.IndexOf(NumericUtility.InvariantCultureInfo.NumberDecimalSeparator, StringComparison.Ordinal) ?? -1;
+        var caretIndex = Text?.IndexOf(NumericUtility.InvariantCultureInfo.NumberFormat.NumberDecimalSeparator, StringComparison.Ordinal) ?? -1;
         if (caretIndex != -1)
         {
             if (TextBox != null! && Text != null && TextBox.CaretIndex <= caretIndex)
@@ -528,6 +528,15 @@ public partial class NumericUpDownExtended : NumericUpDown
 #endregion
 
 #region	Private methods
+
+    /// <summary>
+    /// Finds the template's text box (there once the template is applied) and puts the suffix in it.
+    /// </summary>
+    private void GetTextBox()
+    {
+        _textBox = Avalonia.VisualTree.VisualExtensions.FindDescendantOfType<TextBox>(this);
+        UpdateSuffix();
+    }
 
     private void UpdateSuffix()
     {

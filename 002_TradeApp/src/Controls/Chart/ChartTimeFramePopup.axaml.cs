@@ -13,6 +13,7 @@ public partial class ChartTimeFramePopup : UserControl
 {
     private IChartViewModel? _viewModel;
     private bool _isUpdating;
+    private readonly ToggleButton[] _toggleButtons;
     
     public ChartTimeFramePopup()
     {

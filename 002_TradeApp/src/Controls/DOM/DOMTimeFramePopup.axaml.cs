@@ -60,7 +60,7 @@ public partial class DOMTimeFramePopup : UserControl
             return;
         }
 
-        var timeFrame = toggle.Tag!.ToString()!.FromString(TimeFrame.FiveSeconds);
+        var timeFrame = EnumExtension.FromString(toggle.Tag!.ToString()!, TimeFrame.FiveSeconds);
         viewModel.ChangeTimeFrame(timeFrame);
     }
 
@@ -89,7 +89,7 @@ public partial class DOMTimeFramePopup : UserControl
 
             // Exactly one button ends up checked, the one whose Tag parses to the current
             // timeframe.
-            button.IsChecked = button.Tag.ToString()!.FromString(TimeFrame.FiveSeconds) == currentTimeFrame;
+            button.IsChecked = EnumExtension.FromString(button.Tag.ToString()!, TimeFrame.FiveSeconds) == currentTimeFrame;
         }
 
         _isUpdating = false;

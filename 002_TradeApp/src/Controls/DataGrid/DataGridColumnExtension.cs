@@ -90,13 +90,13 @@ internal sealed class DataGridColumnExtension
 
         // OwningGrid is read through reflection; before the column is added to a grid it is null
         // and no reader is set.
-        var owner = col.GetPropertyValue<Avalonia.Controls.DataGrid>("OwningGrid");
+        var owner = ReflectionUtility.GetPropertyValue<Avalonia.Controls.DataGrid>(col, "OwningGrid");
         if (owner == null)
             return;
 
         // With no known row type there is nothing to resolve the name against, so any reader
         // already set is left in place.
-        var dataType = owner.GetRowDataType();
+        var dataType = DataGridExtension.GetRowDataType(owner);
         if (dataType == null)
             return;
 
@@ -111,7 +111,7 @@ internal sealed class DataGridColumnExtension
             getter = (obj) =>
             {
                 var type = obj.GetType();
-                var valueGetter = type.GetGenericArguments()[1].GetGetterByType(propertyName);
+                var valueGetter = ReflectionUtility.GetGetterByType(type.GetGenericArguments()[1], propertyName);
                 var value = type.GetProperty("Value").GetValue(obj);
 
                 return valueGetter(value);
@@ -131,6 +131,6 @@ internal sealed class DataGridColumnExtension
     /// </summary>
     public static Avalonia.Controls.DataGridColumnHeader GetColumnHeader(Avalonia.Controls.DataGridColumn col)
     {
-        return col.GetPropertyValue<Avalonia.Controls.DataGridColumnHeader>("HeaderCell");
+        return ReflectionUtility.GetPropertyValue<Avalonia.Controls.DataGridColumnHeader>(col, "HeaderCell");
     }
 }

@@ -37,11 +37,11 @@ internal static class DataGridColumnHeaderExtension
 
     #region Column property
 
-    public static DataGridColumn GetColumn(DataGridColumnHeader obj)
+    public static DataGridColumn GetColumn(this DataGridColumnHeader obj)
     {
         return obj.GetValue(ColumnProperty);
     }
-    public static void SetColumn(DataGridColumnHeader obj, DataGridColumn value)
+    public static void SetColumn(this DataGridColumnHeader obj, DataGridColumn value)
     {
         obj.SetValue(ColumnProperty, value);
     }
@@ -50,7 +50,7 @@ internal static class DataGridColumnHeaderExtension
 
     #region ColumnFilterText property
 
-    public static string GetColumnFilterText(DataGridColumnHeader obj)
+    public static string GetColumnFilterText(this DataGridColumnHeader obj)
     {
         return obj.GetValue(ColumnFilterTextProperty);
     }
@@ -77,7 +77,7 @@ internal static class DataGridColumnHeaderExtension
     {
         return obj.GetValue(IsNegativeFilterValueProperty);
     }
-    public static void SetIsNegativeFilterValue(DataGridColumnHeader obj, bool value)
+    public static void SetIsNegativeFilterValue(this DataGridColumnHeader obj, bool value)
     {
         // Null headers are ignored here, unlike the other setters, which would throw on a null
         // header.
@@ -95,7 +95,7 @@ internal static class DataGridColumnHeaderExtension
     #endregion MinFilterValue property
 
     #region ColumnNumberFilterType
-    public static DataGridColumnNumericFilterType GetColumnNumberFilterType(DataGridColumnHeader obj)
+    public static DataGridColumnNumericFilterType GetColumnNumberFilterType(this DataGridColumnHeader obj)
     {
         return obj.GetValue(ColumnNumberFilterTypeProperty);
     }
@@ -106,7 +106,7 @@ internal static class DataGridColumnHeaderExtension
 
     #endregion ColumnNumberFilterType property
 
-    internal static void ApplyTextFilter(Avalonia.Controls.DataGrid dataGrid, DataGridColumnHeader columnHeader, string filter, bool needTransliterate)
+    internal static void ApplyTextFilter(this Avalonia.Controls.DataGrid dataGrid, DataGridColumnHeader columnHeader, string filter, bool needTransliterate)
     {
         if (needTransliterate)
         {
@@ -117,10 +117,10 @@ internal static class DataGridColumnHeaderExtension
 
         // The filter is rebuilt at once, so a text posted above may not be applied yet when this
         // runs.
-        dataGrid.CreateFilter();
+        DataGridExtension.CreateFilter(dataGrid);
     }
 
-    internal static int GetColumnIndex(Avalonia.Controls.DataGrid dataGrid, DataGridColumnHeader columnHeader)
+    internal static int GetColumnIndex(this Avalonia.Controls.DataGrid dataGrid, DataGridColumnHeader columnHeader)
     {
         // Returns -1 when the header has no linked column or that column is not in this grid.
         return dataGrid.Columns.IndexOf(GetColumn(columnHeader));

@@ -65,7 +65,7 @@ internal sealed class DataGridExtension
             var sender = (Avalonia.Controls.DataGrid)args.Sender;
             foreach (var column in sender.Columns)
             {
-                var columnHeader = column.GetColumnHeader();
+                var columnHeader = DataGridColumnExtension.GetColumnHeader(column);
                 // Stores the column on its header so the header's change handlers can find the
                 // column again later.
                 columnHeader.SetColumn(column);
@@ -98,10 +98,10 @@ internal sealed class DataGridExtension
             {
                 if (args.NewItems != null)
                     foreach (var col in args.NewItems.Cast<DataGridColumn>())
-                        col.SetColumnValue(col.GetFilterDataSource());
+                        DataGridColumnExtension.SetColumnValue(col, DataGridColumnExtension.GetFilterDataSource(col));
             };
             foreach (var col in sender.Columns)
-                col.SetColumnValue(col.GetFilterDataSource());
+                DataGridColumnExtension.SetColumnValue(col, DataGridColumnExtension.GetFilterDataSource(col));
         });
 
         // подписка на событие изменение значения
@@ -155,13 +155,13 @@ internal sealed class DataGridExtension
         foreach (var column in dataGrid.Columns)
         {
             // Columns without a value getter can't be filtered and are skipped.
-            var val = column.GetColumnValue();
+            var val = DataGridColumnExtension.GetColumnValue(column);
 
             if (val == null)
                 continue;
 
             // получаем заголовок
-            var columnHeader = column.GetColumnHeader();
+            var columnHeader = DataGridColumnExtension.GetColumnHeader(column);
 
             // получаем значение фильтра
             var filterText = columnHeader.GetColumnFilterText();
@@ -175,7 +175,7 @@ internal sealed class DataGridExtension
 
                 Func<object, bool>? func = null;
 
-                var filterDataType = column.GetFilterType();
+                var filterDataType = DataGridColumnExtension.GetFilterType(column);
                 switch (filterDataType)
                 {
                     case DataGridColumnFilterType.String:
@@ -318,7 +318,7 @@ internal sealed class DataGridExtension
         // same delegate instances to detach them, and columns added later are not covered.
         foreach (var column in dataGrid.Columns)
         {
-            column.GetColumnHeader()
+            DataGridColumnExtension.GetColumnHeader(column)
                 .PropertyChanged += columnHeaderChangedEventHandler;
             column.PropertyChanged += columnChangedEventHandler;
         }
@@ -339,7 +339,7 @@ internal sealed class DataGridExtension
 
         foreach (var column in dataGrid.Columns)
         {
-            column.GetColumnHeader()
+            DataGridColumnExtension.GetColumnHeader(column)
                 .PropertyChanged -= columnHeaderChangedEventHandler;
             column.PropertyChanged -= columnChangedEventHandler;
         }
@@ -366,9 +366,9 @@ internal sealed class DataGridExtension
             var filter = args.NewValue as string ?? string.Empty;
 
             // проверяем нужна ли транслитерация
-            var needTransliterate = filter.NeedTransliterate();
+            var needTransliterate = TransliterationUtility.NeedTransliterate(filter);
             if (needTransliterate)
-                filter = filter.CyrillicToLatin();
+                filter = TransliterationUtility.CyrillicToLatin(filter);
 
             // получаем колонку из заголовка и проверяем сортировку
             var column = columnHeader.GetColumn();

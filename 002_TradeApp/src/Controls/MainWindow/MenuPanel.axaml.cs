@@ -48,7 +48,7 @@ public partial class MenuPanel : UserControl
 	/// </summary>
 	private void ClearFocusRedirect(object sender, RoutedEventArgs a)
 	{
-		ProgramCore.DockingManager.ClearFocus(this);
+		Core.Docking.DockingManager.ClearFocus(this);
 	}
 
 	private void TablesButtonClick(object sender, RoutedEventArgs a)

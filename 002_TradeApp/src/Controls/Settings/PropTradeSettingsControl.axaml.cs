@@ -27,21 +27,9 @@ namespace TradeApp.Controls.Settings {
     /// <summary>
     /// PropTradeSettingsControl
     /// </summary>
-    public class PropTradeSettingsControl : global::Avalonia.Controls.UserControl {
+    public partial class PropTradeSettingsControl : global::Avalonia.Controls.UserControl {
         
         private bool _isConfigChanged;
-        
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-        internal NumericUpDownExtended AutoStopNud;
-        
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-        internal NumericUpDownExtended AutoTakeNud;
-        
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-        internal NumericUpDownExtended TriggerSlippageNud;
-        
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-        internal NumericUpDownExtended StopSlippageNud;
         
         public PropTradeSettingsControl() {
             this.InitializeComponent();
@@ -121,17 +109,5 @@ namespace TradeApp.Controls.Settings {
             }
         }
 
-        [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage()]
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-        public void InitializeComponent(bool loadXaml = true) {
-            if (loadXaml) {
-                global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-            }
-            INameScope nameScope = this.FindNameScope();
-            this.AutoStopNud = nameScope?.Find<TradeApp.Controls.Settings.NumericUpDownExtended>("AutoStopNud");
-            this.AutoTakeNud = nameScope?.Find<TradeApp.Controls.Settings.NumericUpDownExtended>("AutoTakeNud");
-            this.TriggerSlippageNud = nameScope?.Find<TradeApp.Controls.Settings.NumericUpDownExtended>("TriggerSlippageNud");
-            this.StopSlippageNud = nameScope?.Find<TradeApp.Controls.Settings.NumericUpDownExtended>("StopSlippageNud");
-        }
     }
 }

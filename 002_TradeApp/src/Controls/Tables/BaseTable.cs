@@ -112,7 +112,7 @@ internal abstract partial class BaseTable : UserControl, IDisposable
         // classes are swapped so exactly one applies.
         Dispatcher.UIThread.Post(() =>
         {
-            grid.SetHasFilters(isFilterable);
+            DataGridExtension.SetHasFilters(grid, isFilterable);
             if (isFilterable)
             {
                 grid.Classes.Remove("IsNonFilterable");
@@ -152,7 +152,7 @@ internal abstract partial class BaseTable : UserControl, IDisposable
             return;
         }
 
-        var header = LastSortingColumn.GetColumnHeader();
+        var header = DataGridColumnExtension.GetColumnHeader(LastSortingColumn);
         // A header not yet in the visual tree cannot sort, so the restore waits until it is
         // attached and runs again then.
         if (header != null && !header.IsAttachedToVisualTree())
@@ -279,7 +279,7 @@ internal abstract partial class BaseTable : UserControl, IDisposable
     {
         // Detaching the data source and the Initialized handler keeps the grid from holding the
         // table's items and this instance alive.
-        DataGrid.SetDataSource(null);
+        DataGridExtension.SetDataSource(DataGrid, null);
         dataGrid.Initialized -= OnDataGridInitializedEvent;
 
         base.OnDetachedFromLogicalTree(e);

@@ -17,6 +17,7 @@ public partial class VChartDrawingsPopup
 {
     private ChartViewModelNew? _dataContext;
     private bool _updatingFromConfig;
+    private readonly ToggleButton[] _toggleBtns;
 
     public VChartDrawingsPopup()
     {
@@ -58,7 +59,7 @@ public partial class VChartDrawingsPopup
                 return;
 
             // A missing or unparsable Tag falls back to Line.
-            var toolType = (btn.Tag?.ToString() ?? string.Empty).FromString(VDrawingObjectType.Line);
+            var toolType = EnumExtension.FromString((btn.Tag?.ToString() ?? string.Empty), VDrawingObjectType.Line);
             dc.ChangeDrawingType(toolType);
         }
     }
@@ -77,7 +78,7 @@ public partial class VChartDrawingsPopup
         foreach (var t in _toggleBtns)
         {
             if (t is not null)
-                t.IsChecked = (t.Tag?.ToString() ?? string.Empty).FromString(VDrawingObjectType.Line) == type;
+                t.IsChecked = EnumExtension.FromString(t.Tag?.ToString() ?? string.Empty, VDrawingObjectType.Line) == type;
         }
 
         _updatingFromConfig = false;

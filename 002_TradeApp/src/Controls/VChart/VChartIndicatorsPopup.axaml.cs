@@ -49,8 +49,8 @@ public partial class VChartIndicatorsPopup : UserControl
     if (sender is not ToggleButton tb) return;
 
     // A missing or unrecognised Tag falls back to Volume.
-    var type = (tb.Tag?.ToString() ?? string.Empty)
-      .FromString(IndicatorType.Volume);
+    var type = EnumExtension.FromString(tb.Tag?.ToString() ?? string.Empty,
+      IndicatorType.Volume);
 
     vm.ChangeIndicators(type);
   }

@@ -8,7 +8,7 @@ using TradeApp.Windows.DOM;
 
 namespace TradeApp.Controls.DOM.Settings;
 
-public class DealsDOMSettingsControl : UserControl
+public partial class DealsDOMSettingsControl : UserControl
 {
     private DOMWindow _owner;
     internal DOMWindow Owner
@@ -33,12 +33,4 @@ public class DealsDOMSettingsControl : UserControl
         InitializeComponent();
     }
 
-    [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml) {
-            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-        }
-    }
 }

@@ -12,24 +12,9 @@ using TradeApp.ViewModels.Controls.DOM.Settings;
 
 namespace TradeApp.Controls.DOM.Settings;
 
-internal sealed class TradingDOMSettingsControl : TradeAppReactiveUserControl<TradingDOMSettingsViewModel>
+internal sealed partial class TradingDOMSettingsControl : TradeAppReactiveUserControl<TradingDOMSettingsViewModel>
 {
     private DOMWindow owner = null!;
-
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-    internal Grid AutoStopSettings;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-    internal NumericUpDownExtended AutoStopNud;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-    internal Grid AutoTakeSettings;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-    internal NumericUpDownExtended AutoTakeNud;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-    internal NumericUpDownExtended TriggerOrderSlippageNud;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-    internal NumericUpDownHintable LimitOrderRangeNud;
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-    internal NumericUpDownExtended StopOrderSlippageNud;
 
     public TradingDOMSettingsControl()
     {
@@ -95,21 +80,4 @@ internal sealed class TradingDOMSettingsControl : TradeAppReactiveUserControl<Tr
         }
     }
 
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-    [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    public void InitializeComponent([global::System.Diagnostics.CodeAnalysis.UnconditionalSuppressMessage("Trimming", "IL2026:Members annotated with 'RequiresUnreferencedCodeAttribute' require dynamic access otherwise can break functionality when trimming application code", Justification = "Anything that is urooted by ResourceInclude is by definition unrooted since it's a markup markup file.")]global::System.Boolean loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-        var nameScope = Avalonia.Controls.NameScopeExtensions.FindNameScope(this);
-        AutoStopSettings = nameScope?.Find<Avalonia.Controls.Grid>("AutoStopSettings");
-        AutoStopNud = nameScope?.Find<NumericUpDownExtended>("AutoStopNud");
-        AutoTakeSettings = nameScope?.Find<Avalonia.Controls.Grid>("AutoTakeSettings");
-        AutoTakeNud = nameScope?.Find<NumericUpDownExtended>("AutoTakeNud");
-        TriggerOrderSlippageNud = nameScope?.Find<NumericUpDownExtended>("TriggerOrderSlippageNud");
-        LimitOrderRangeNud = nameScope?.Find<NumericUpDownHintable>("LimitOrderRangeNud");
-        StopOrderSlippageNud = nameScope?.Find<NumericUpDownExtended>("StopOrderSlippageNud");
-    }
 }

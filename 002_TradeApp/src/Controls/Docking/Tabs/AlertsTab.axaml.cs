@@ -12,6 +12,8 @@ using TradeApp.ViewModels.Docking;
 using TradeApp.ViewModels.Tables.Notifications;
 using static TradeApp.Core.ProgramCore;
 using static TradeApp.ViewModels.Docking.Documents.DomViewModel;
+using static TradeApp.Core.ContextMenuManager;
+using static TradeApp.Core.Utils.UserControlUtility;
 
 namespace TradeApp.Controls.Docking.Tabs;
 

@@ -82,7 +82,7 @@ internal sealed partial class WatchlistTable : BaseTable
 
         // Column events are subscribed here rather than in the constructor so they hook the
         // columns once the grid is initialized.
-        DataGrid.SubscribeColumnsEvents(OnColumnHeaderPropertyChanged, OnColumnPropertyChanged);
+        DataGridExtension.SubscribeColumnsEvents(DataGrid, OnColumnHeaderPropertyChanged, OnColumnPropertyChanged);
     }
 
     public override void Dispose()
@@ -96,7 +96,7 @@ internal sealed partial class WatchlistTable : BaseTable
             DataGrid.LoadingRow -= OnLoadingRow;
             DataGrid.CopyingRowClipboardContent -= OnCopyingRowClipboardContent;
 
-            DataGrid.UnsubscribeColumnsEvents(OnColumnHeaderPropertyChanged, OnColumnPropertyChanged);
+            DataGridExtension.UnsubscribeColumnsEvents(DataGrid, OnColumnHeaderPropertyChanged, OnColumnPropertyChanged);
         }
 
         // Only the table currently owning the view model may unlink its rows, so disposing a stale
@@ -340,7 +340,7 @@ internal sealed partial class WatchlistTable : BaseTable
 
     private void OnColumnHeaderPropertyChanged(object? sender, AvaloniaPropertyChangedEventArgs e)
     {
-        DataGrid.OnColumnHeaderPropertyChanged(sender as DataGridColumnHeader, ViewModel, e);
+        DataGridExtension.OnColumnHeaderPropertyChanged(DataGrid, sender as DataGridColumnHeader, ViewModel, e);
 
         // A change to a column filter text also refreshes the filter toggle state.
         if (e.Property == DataGridColumnHeaderExtension.ColumnFilterTextProperty)

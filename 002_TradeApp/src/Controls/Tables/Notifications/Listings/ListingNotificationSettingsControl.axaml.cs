@@ -13,9 +13,7 @@ public partial class ListingNotificationSettingsControl : UserControl
     /// </summary>
     public ListingNotificationSettingsControl()
     {
-        // Subscribes before InitializeComponent, so language changes re-localize this control's
-        // texts.
-        LocalizationManager.Instance.LanguageChanged += (_, __) => LocalizationManager.Localize(this);
+        // The texts are Localize bindings on the localizer, so they follow language changes.
         InitializeComponent();
     }
     

@@ -57,7 +57,7 @@ internal sealed partial class ListingsTable : BaseTable
     // The view model is told the grid is ready before column events are hooked, so column changes
     // made while it loads are not reported back.
     ViewModel?.OnLoaded();
-    DataGrid.SubscribeColumnsEvents(Column_CreateInstance, Column_OnPropertyChanged);
+    DataGridExtension.SubscribeColumnsEvents(DataGrid, Column_CreateInstance, Column_OnPropertyChanged);
   }
 
   #region Overrides
@@ -76,7 +76,7 @@ internal sealed partial class ListingsTable : BaseTable
       DataGrid.LoadingRow -= OnDataGridLoadingRow;
       DataGrid.CopyingRowClipboardContent -= OnDataGridCopyingRowToClipboard;
       DataGrid.CellPointerPressed -= OnDataGridCellPointerPressed;
-      DataGrid.UnsubscribeColumnsEvents(Column_CreateInstance, Column_OnPropertyChanged);
+      DataGridExtension.UnsubscribeColumnsEvents(DataGrid, Column_CreateInstance, Column_OnPropertyChanged);
     }
 
     // Only the control that owns the view model unlinks the record rows, so a table sharing the

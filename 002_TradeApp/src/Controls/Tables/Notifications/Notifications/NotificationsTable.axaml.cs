@@ -76,7 +76,7 @@ internal sealed partial class NotificationsTable : BaseTable
 		// A null view model skips OnLoaded, but column events are still subscribed.
 		ViewModel?.OnLoaded();
 
-		DataGrid.SubscribeColumnsEvents(IgnoreColumnPropertyChanged, ColOnPropertyChanged);
+		DataGridExtension.SubscribeColumnsEvents(DataGrid, IgnoreColumnPropertyChanged, ColOnPropertyChanged);
 	}
 
 	/// <inheritdoc cref="BaseTable.Dispose"/>
@@ -87,7 +87,7 @@ internal sealed partial class NotificationsTable : BaseTable
 			DataGrid.Sorting -= OnDataGridSorting;
 			// This must be the same handler pair passed to SubscribeColumnsEvents in
 			// OnDataGridInitialized.
-			DataGrid.UnsubscribeColumnsEvents(IgnoreColumnPropertyChanged, ColOnPropertyChanged);
+			DataGridExtension.UnsubscribeColumnsEvents(DataGrid, IgnoreColumnPropertyChanged, ColOnPropertyChanged);
 		}
 
 		// Ownership is cleared only when this table is the owner, so a claim held by another
@@ -154,7 +154,7 @@ internal sealed partial class NotificationsTable : BaseTable
 	private void OnPointerPressed(object? sender, PointerPressedEventArgs e)
 	{
 		var point = e.GetCurrentPoint(NotificationsDataGrid);
-		if (point.IsRightButtonClicked(e.KeyModifiers))
+		if (UserControlUtility.IsRightButtonClicked(point, e.KeyModifiers))
 		{
 			ShowContextMenu(point);
 		}
@@ -179,7 +179,7 @@ internal sealed partial class NotificationsTable : BaseTable
 				return;
 			}
 		}
-		else if (point.IsRightButtonClicked(e.PointerPressedEventArgs.KeyModifiers))
+		else if (UserControlUtility.IsRightButtonClicked(point, e.PointerPressedEventArgs.KeyModifiers))
 		{
 			ShowContextMenu(point);
 		}
@@ -302,7 +302,7 @@ internal sealed partial class NotificationsTable : BaseTable
 	/// <param name="e">аргументы события</param>
 	private void ColOnPropertyChanged(object? sender, AvaloniaPropertyChangedEventArgs e)
 	{
-		(sender as DataGridColumn).OnColumnPropertyChangedd(ViewModel, e.Property);
+		DataGridExtension.OnColumnPropertyChangedd((sender as DataGridColumn), ViewModel, e.Property);
 	}
 
 	/// <summary>

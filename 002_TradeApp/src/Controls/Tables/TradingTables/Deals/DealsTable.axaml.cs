@@ -44,7 +44,7 @@ internal sealed partial class DealsTable : BaseTable
 	public override void OnDataGridInitialized()
 	{
 		ViewModel?.OnLoaded();
-		DataGrid.SubscribeColumnsEvents(OnColumnHeaderChanged, OnColumnPropertyChanged);
+		DataGridExtension.SubscribeColumnsEvents(DataGrid, OnColumnHeaderChanged, OnColumnPropertyChanged);
 	}
 
 	public override void Dispose()
@@ -54,7 +54,7 @@ internal sealed partial class DealsTable : BaseTable
 			DataGrid.Sorting -= OnTableSorting;
 			DataGrid.LoadingRow -= OnRowLoad;
 			DataGrid.CopyingRowClipboardContent -= OnDataGridCellCopying;
-			DataGrid.UnsubscribeColumnsEvents(OnColumnHeaderChanged, OnColumnPropertyChanged);
+			DataGridExtension.UnsubscribeColumnsEvents(DataGrid, OnColumnHeaderChanged, OnColumnPropertyChanged);
 		}
 		if (ViewModel is { } vm)
 		{
@@ -82,7 +82,7 @@ internal sealed partial class DealsTable : BaseTable
 	{
 		// Columns[10] is the eleventh column in the XAML, FinRes; adding, removing or reordering
 		// columns above it moves this flag onto a different column.
-		DataGridColumnHeaderExtension.SetIsNegativeFilterValue(DataGrid.Columns[10].GetColumnHeader(), true);
+		DataGridColumnHeaderExtension.SetIsNegativeFilterValue(DataGridColumnExtension.GetColumnHeader(DataGrid.Columns[10]), true);
 		base.OnAttachedToVisualTree(e);
 	}
 
@@ -181,14 +181,14 @@ internal sealed partial class DealsTable : BaseTable
 				IsCopyingAnimationInProgress = true;
 				// record.Row is set in OnRowLoad, so this relies on the selected record's row
 				// having been loaded.
-				await record.Row.AnimateRowCopying().ConfigureAwait(true);
+				await DataGridExtension.AnimateRowCopying(record.Row).ConfigureAwait(true);
 				IsCopyingAnimationInProgress = false;
 			}
 		}
 	}
 	private void OnColumnHeaderChanged(object? sender, AvaloniaPropertyChangedEventArgs e)
 	{
-		DataGrid.OnColumnHeaderPropertyChanged(sender as DataGridColumnHeader, ViewModel, e);
+		DataGridExtension.OnColumnHeaderPropertyChanged(DataGrid, sender as DataGridColumnHeader, ViewModel, e);
 		if (e.Property == DataGridColumnHeaderExtension.ColumnFilterTextProperty)
 			ViewModel?.PanelViewModel?.UpdateFilteredState();
 	}

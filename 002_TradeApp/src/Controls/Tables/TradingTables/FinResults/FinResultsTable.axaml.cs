@@ -47,7 +47,7 @@ internal sealed partial class FinResultsTable : BaseTable
 	public override void OnDataGridInitialized()
 	{
 		ViewModel?.OnLoaded();
-		DataGrid.SubscribeColumnsEvents(OnColumnHeaderPropertyChanged, OnColumnPropertyChanged);
+		DataGridExtension.SubscribeColumnsEvents(DataGrid, OnColumnHeaderPropertyChanged, OnColumnPropertyChanged);
 	}
 	
 	public override void Dispose()
@@ -56,7 +56,7 @@ internal sealed partial class FinResultsTable : BaseTable
 		{
 			DataGrid.Sorting -= OnSortingChanged;
 			DataGrid.CopyingRowClipboardContent -= OnDatagridCopyingRowClipboardContent;
-			DataGrid.UnsubscribeColumnsEvents(OnColumnHeaderPropertyChanged, OnColumnPropertyChanged);
+			DataGridExtension.UnsubscribeColumnsEvents(DataGrid, OnColumnHeaderPropertyChanged, OnColumnPropertyChanged);
 		}
 
 		var viewModel = ViewModel;
@@ -89,7 +89,7 @@ internal sealed partial class FinResultsTable : BaseTable
 		// Columns[6] is the FinRes column in the XAML order, the only column whose values can be
 		// negative, so its header filter accepts negative numbers. Reordering columns shifts this
 		// index.
-		DataGrid.Columns[6].GetColumnHeader().SetIsNegativeFilterValue(true);
+		DataGridColumnExtension.GetColumnHeader(DataGrid.Columns[6]).SetIsNegativeFilterValue(true);
 		base.OnAttachedToVisualTree(e);
 	}
 
@@ -200,7 +200,7 @@ internal sealed partial class FinResultsTable : BaseTable
 
 	private void OnColumnHeaderPropertyChanged(object? sender, AvaloniaPropertyChangedEventArgs a)
 	{
-		DataGrid.OnColumnHeaderPropertyChanged(sender as DataGridColumnHeader, ViewModel, a);
+		DataGridExtension.OnColumnHeaderPropertyChanged(DataGrid, sender as DataGridColumnHeader, ViewModel, a);
 
 		if (a.Property == DataGridColumnHeaderExtension.ColumnFilterTextProperty)
 		{

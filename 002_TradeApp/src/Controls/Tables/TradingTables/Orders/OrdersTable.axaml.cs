@@ -58,7 +58,7 @@ internal sealed partial class OrdersTable : BaseTable
     {
         ViewModel?.OnLoaded();
 
-        DataGrid.SubscribeColumnsEvents(OnColumnHeaderPropertyChanged, OnColumnPropertyChanged);
+        DataGridExtension.SubscribeColumnsEvents(DataGrid, OnColumnHeaderPropertyChanged, OnColumnPropertyChanged);
     }
 
     public override void Dispose()
@@ -67,7 +67,7 @@ internal sealed partial class OrdersTable : BaseTable
         {
             DataGrid.Sorting -= OnDataGridSorting;
             DataGrid.CopyingRowClipboardContent -= OnCopyingRowClipboardContent;
-            DataGrid.UnsubscribeColumnsEvents(OnColumnHeaderPropertyChanged, OnColumnPropertyChanged);
+            DataGridExtension.UnsubscribeColumnsEvents(DataGrid, OnColumnHeaderPropertyChanged, OnColumnPropertyChanged);
         }
 
         if (ViewModel is OrdersTableViewModel ordersvm)
@@ -125,7 +125,7 @@ internal sealed partial class OrdersTable : BaseTable
     {
         PointerPoint point = e.GetCurrentPoint(OrdersDataGrid);
 
-        if (point.IsRightButtonClicked(e.KeyModifiers))
+        if (UserControlUtility.IsRightButtonClicked(point, e.KeyModifiers))
         {
             if (OrdersDataGrid.InputHitTest(point.Position) is not StyledElement element) return;
 
@@ -210,7 +210,7 @@ internal sealed partial class OrdersTable : BaseTable
 
     private void OnColumnHeaderPropertyChanged(object? sender, AvaloniaPropertyChangedEventArgs e)
     {
-        DataGrid.OnColumnHeaderPropertyChanged(sender as DataGridColumnHeader, ViewModel, e);
+        DataGridExtension.OnColumnHeaderPropertyChanged(DataGrid, sender as DataGridColumnHeader, ViewModel, e);
 
         // A change to a header's filter text also refreshes the panel's filtered state.
         if (e.Property == DataGridColumnHeaderExtension.ColumnFilterTextProperty)
@@ -219,6 +219,6 @@ internal sealed partial class OrdersTable : BaseTable
 
     private void OnColumnPropertyChanged(object? sender, AvaloniaPropertyChangedEventArgs e)
     {
-        (sender as DataGridColumn).OnColumnPropertyChangedd(ViewModel, e.Property);
+        DataGridExtension.OnColumnPropertyChangedd((sender as DataGridColumn), ViewModel, e.Property);
     }
 }

@@ -202,7 +202,7 @@ internal sealed partial class PositionsTable : BaseTable
                     if (!_isPositionsCopied)
                     {
                         _isPositionsCopied = true;
-                        await position.Row.AnimateRowCopying().ConfigureAwait(true);
+                        await DataGridExtension.AnimateRowCopying(position.Row).ConfigureAwait(true);
                         _isPositionsCopied = false;
                     }
                 }

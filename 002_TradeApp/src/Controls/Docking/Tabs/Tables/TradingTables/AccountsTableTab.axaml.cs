@@ -64,7 +64,7 @@ namespace TradeApp.Controls.Docking.Tabs.Tables.TradingTables
             // The position is taken relative to this control, not the tab strip item, because the
             // menu is shown with this control as its anchor.
             var point = a.GetCurrentPoint(this);
-            if (point.IsRightButtonClicked(a.KeyModifiers))
+            if (UserControlUtility.IsRightButtonClicked(point, a.KeyModifiers))
             {
                 ProgramCore.ContextMenuManager.ShowContextMenu(GetContextMenu(), this, point.Position);
             }
