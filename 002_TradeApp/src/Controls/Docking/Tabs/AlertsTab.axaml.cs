@@ -14,6 +14,8 @@ using static TradeApp.Core.ProgramCore;
 using static TradeApp.Core.ContextMenuManager;
 using static TradeApp.Core.Utils.UserControlUtility;
 using static TradeApp.ViewModels.Docking.Documents.DomViewModel;
+using static TradeApp.Core.ContextMenuManager;
+using static TradeApp.Core.Utils.UserControlUtility;
 
 namespace TradeApp.Controls.Docking.Tabs;
 
