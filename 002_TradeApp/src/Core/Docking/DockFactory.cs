@@ -16,7 +16,6 @@ using Dock.Model.Core;
 using Dock.Model.Avalonia;
 using Dock.Model.Avalonia.Controls;
 using Dock.Model.Avalonia.Core;
-using Dock.Serializer;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
@@ -44,6 +43,7 @@ using TradeApp.Windows;
 using TradeApp.Windows.Chart.Drawings;
 using TradeApp.Windows.MainWindow.Commands;
 using Braroro.Enums;
+using TradeApp.ViewModels.Tables.Watchlist;
 
 namespace TradeApp.Core.Docking;
 
@@ -1852,7 +1852,7 @@ internal sealed class DockFactory : Factory, IDisposable
             return null;
         }
 
-        // Any location other than Bottom or Right leaves the array entries null.
+        // Any location other than Bottom or Top leaves the array entries null.
         IDockable[] visibleDockables = new IDockable[3];
 
         dom.Proportion = TabGroupConfig.DefaultDomPanelPropotions;
@@ -1864,7 +1864,7 @@ internal sealed class DockFactory : Factory, IDisposable
             visibleDockables[1] = new ProportionalDockSplitter();
             visibleDockables[2] = chart;
         }
-        else if (chartLocation == GroupChartLocation.Right)
+        else if (chartLocation == GroupChartLocation.Top)
         {
             visibleDockables[0] = chart;
             visibleDockables[1] = new ProportionalDockSplitter();
@@ -2569,7 +2569,7 @@ internal sealed class DockFactory : Factory, IDisposable
 
                 if (record.ConnectionId is not null)
                 {
-                    connection = TradingCore.ExchangeUserConnectionStorage[(int)record.ConnectionId];
+                    connection = TradingCore.ExchangeUserConnectionStorage[record.ConnectionId.Value];
 
                     if (connection is null)
                         continue;
@@ -2707,7 +2707,7 @@ internal sealed class DockFactory : Factory, IDisposable
 
                 if (record.ConnectionId is not null)
                 {
-                    connection = TradingCore.ExchangeUserConnectionStorage[(int)record.ConnectionId];
+                    connection = TradingCore.ExchangeUserConnectionStorage[record.ConnectionId.Value];
 
                     if (connection is null)
                         continue;

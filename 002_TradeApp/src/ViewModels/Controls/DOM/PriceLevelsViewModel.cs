@@ -1,4 +1,3 @@
-using System.Reactive;
 using System.Reactive.Disposables;
 using ReactiveUI;
 using TradeApp.Models.TradingSystem;
@@ -70,7 +69,7 @@ namespace TradeApp.ViewModels.Controls.DOM
             }
         }
 
-        private void OnActivated(CompositeDisposable disposables)
+        private void OnActivated(ReactiveUI.Primitives.Disposables.MultipleDisposable disposables)
         {
             LevelsViewModel.WhenActivated(disposables);
         }

@@ -61,7 +61,7 @@ internal sealed class ExchangeConnectionsFlyoutControlViewModel : ViewModelBase,
         Connections.AddRange(sortedList.Values);
     }
 
-    private void OnWhenActivated(CompositeDisposable disposables)
+    private void OnWhenActivated(ReactiveUI.Primitives.Disposables.MultipleDisposable disposables)
     {
         foreach (ExchangeConnectionFlyoutControlViewModel connection in Connections)
         {

@@ -1,7 +1,6 @@
 using Avalonia.Svg.Skia;
 using ReactiveUI;
 using System;
-using System.Reactive;
 using TradeApp.TradingSystem;
 using Braroro.Enums;
 
@@ -33,6 +32,13 @@ internal sealed class MarketDataProxyViewModel : ViewModelBase
 
         toggleChecked = ReactiveCommand.Create(ToggleChecked);
     }
+
+    /// <summary>
+    /// One exchange's row, named by the exchange's title.
+    /// </summary>
+    public MarketDataProxyViewModel(ProxySettingsViewModel ownerViewModel, ExchangeType exchange, bool? isChecked, bool isThreeState)
+        : this(ownerViewModel, TradingCore.ExchangeStorage[exchange].Title, isChecked, isThreeState)
+        => Exchange = exchange;
 
     /// <summary>
     /// Команда выбранного состояния на противоположное

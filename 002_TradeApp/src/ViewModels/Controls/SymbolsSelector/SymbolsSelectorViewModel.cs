@@ -152,7 +152,7 @@ internal sealed class SymbolsSelectorViewModel : ViewModelBase, IActivatableView
     /// <summary>
     /// Command invoked by the refresh button to fetch fresh symbol data.
     /// </summary>
-    public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> RefreshCommand { get; set; }
+    public ReactiveCommand<Unit, Unit> RefreshCommand { get; set; }
 
     /// <summary>
     /// Parent view-model that owns the selected symbol and filter state.
@@ -930,7 +930,7 @@ internal sealed class SymbolsSelectorViewModel : ViewModelBase, IActivatableView
         }
     }
 
-    private void OnActivation(CompositeDisposable disposables)
+    private void OnActivation(ReactiveUI.Primitives.Disposables.MultipleDisposable disposables)
     {
         BeginInternalInit();
         try

@@ -225,8 +225,29 @@ internal sealed class VisibleQuotes : Dictionary<long, QuoteRenderElement>
 internal abstract class WindowDocument
   :
     Document,
-    IWindow
+    IWindow,
+    IReactiveObject
   {
+  /// <summary>
+  /// Name-based change notices of the view models (ReactiveUI's RaisePropertyChanged and
+  /// RaiseAndSetIfChanged): the Avalonia base notifies only its own styled properties.
+  /// </summary>
+  private System.ComponentModel.PropertyChangedEventHandler? m_propertyChanged;
+
+  event System.ComponentModel.PropertyChangedEventHandler? System.ComponentModel.INotifyPropertyChanged.PropertyChanged
+    {
+    add => m_propertyChanged += value;
+    remove => m_propertyChanged -= value;
+    }
+
+  public event System.ComponentModel.PropertyChangingEventHandler? PropertyChanging;
+
+  void IReactiveObject.RaisePropertyChanging( System.ComponentModel.PropertyChangingEventArgs args ) => PropertyChanging?.Invoke( this, args );
+
+  void IReactiveObject.RaisePropertyChanged( System.ComponentModel.PropertyChangedEventArgs args ) => m_propertyChanged?.Invoke( this, args );
+
+  protected void RaisePropertyChanged( string propertyName ) => m_propertyChanged?.Invoke( this, new System.ComponentModel.PropertyChangedEventArgs( propertyName ) );
+
   /// <summary>
   /// Cursor for dragging a tab in DOM and Chart windows
   /// </summary>
@@ -241,6 +262,11 @@ internal abstract class WindowDocument
   /// Timestamp of the creation start for the crypto startup trace
   /// </summary>
   private readonly long _documentTraceStarted;
+
+  /// <summary>
+  /// The document draws its own close button (the factory sets it on every document it makes).
+  /// </summary>
+  public bool HasOwnCloseButton { get; set; }
 
   /// <summary>
   /// Initialises the <see cref="WindowDocument"/> class.

@@ -1,7 +1,6 @@
 using Avalonia.Collections;
 using ReactiveUI;
 using System.Collections.Generic;
-using System.Reactive;
 using System.Reactive.Disposables;
 using System.Reactive.Disposables.Fluent;
 using TradeApp.Core;
