@@ -66,12 +66,6 @@ public enum AppNotification
     [AppNotificationInfo(AppNotificationType.Info, AppNotificationGroupType.System, "DOM theme imported", "DOMThemeImportedNotification", "")]
     DOMThemeImported,
 
-    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.System, "DOM theme may not be imported", "DOMThemeMaybeImportedNotification", "")]
-    DOMThemeMaybeImported,
-
-    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.System, "Some DOM themes may not be imported", "DOMThemeListMaybeImportedNotification", "")]
-    DOMThemeListMaybeImported,
-
     /// <summary>
     /// The lifecycle entries are Debug severity and appear only when debug output is enabled.
     /// Starting, disposing and disposed are logged as three separate steps.
@@ -360,12 +354,6 @@ public enum AppNotification
 
     [AppNotificationInfo(AppNotificationType.Info, AppNotificationGroupType.System, "App initializing")]
     AppInitialization,
-
-    [AppNotificationInfo(AppNotificationType.Info, AppNotificationGroupType.System, "App {version} initializing on {os}")]
-    AppInitializing,
-
-    [AppNotificationInfo(AppNotificationType.Info, AppNotificationGroupType.System, "App {version} initializing on {os} after a restart")]
-    AppInitializationRestarting,
 
     [AppNotificationInfo(AppNotificationType.Info, AppNotificationGroupType.System, "App initialized")]
     AppInitialized,
@@ -1926,12 +1914,6 @@ public enum AppNotification
 
     [AppNotificationInfo(AppNotificationType.Info, AppNotificationGroupType.System, "VChart theme imported", "VChartThemeImportedNotification", "")]
     VChartThemeImported,
-
-    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.System, "VChart theme may not be imported", "VChartThemeMaybeImportedNotification", "")]
-    VChartThemeMaybeImported,
-
-    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.System, "Some VChart themes may not be imported", "VChartThemeListMaybeImportedNotification", "")]
-    VChartThemeListMaybeImported,
 
     [AppNotificationInfo(AppNotificationType.Info, AppNotificationGroupType.System, "", "VChartThemeExportExceptionNotification", "")]
     VChartThemeExportException,
