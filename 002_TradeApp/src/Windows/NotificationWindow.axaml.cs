@@ -75,6 +75,15 @@ public partial class NotificationWindow : Window
         get => _symbol;
         private set => _symbol = value;
     }
+
+    /// <summary>
+    /// A notification about a symbol lets that symbol be dragged from it into a window.
+    /// </summary>
+    private void SetSymbol(Symbol? symbol)
+    {
+        Symbol = symbol;
+        _symbolDragDropProcessor = symbol is null ? null : new SymbolDragDropProcessor(this);
+    }
     #endregion
 
     #region property KnowledgeBaseLink

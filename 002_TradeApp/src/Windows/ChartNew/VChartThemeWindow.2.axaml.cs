@@ -13,17 +13,12 @@ namespace TradeApp.Windows.ChartNew;
 
 internal sealed partial class VChartThemeWindow : Window
 {
-    public VChartThemeWindow()
-    {
-        InitializeComponent();
-    }
-
     private void InitializeComponent()
     {
         var nameScope = new NameScope();
 
         SetMarkupValue(this, TitleProperty, new LocalizeExtension("DOMThemeWindowCaption").ProvideValue(null!));
-        Icon = new WindowIcon(AssetLoader.Open(new Uri("avares://Braroro.terminal/Assets/VelraRen.ico")));
+        Icon = new WindowIcon(AssetLoader.Open(new Uri("avares://TradeApp/Assets/VelraRen.ico")));
         Width = 365;
         WindowDecorations = WindowDecorations.None;
         this.Bind(HeightProperty, new Binding("WindowHeight"));
@@ -53,7 +48,7 @@ internal sealed partial class VChartThemeWindow : Window
         macButtonPanel.Bind(IsVisibleProperty, new Binding("IsMacOs"));
         macButtonPanel.Bind(HeaderMacButtonPanel.BackgroundProperty, macButtonPanel.GetResourceObservable("main_bg_brush"));
         macButtonPanel.Bind(DataContextProperty, new Binding("HeaderViewModel"));
-        macButtonPanel.PointerPressed += OnHeaderPointerPressed;
+        macButtonPanel.PointerPressed += Window_OnPointerPressed;
         rootPanel.Children.Add(macButtonPanel);
 
         var headerGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
@@ -65,7 +60,7 @@ internal sealed partial class VChartThemeWindow : Window
             HorizontalAlignment = HorizontalAlignment.Stretch
         };
         Grid.SetColumn(captionPanel, 0);
-        captionPanel.PointerPressed += OnHeaderPointerPressed;
+        captionPanel.PointerPressed += Window_OnPointerPressed;
         headerGrid.Children.Add(captionPanel);
 
         var captionText = new TextBlock
@@ -260,7 +255,7 @@ internal sealed partial class VChartThemeWindow : Window
         saveBtn.Bind(IsEnabledProperty, new Binding("CanSave"));
         saveBtn.Classes.Add("Primary");
         SetMarkupValue(saveBtn, ContentControl.ContentProperty, new LocalizeExtension("Save").ProvideValue(null!));
-        saveBtn.Click += SaveBtn_Click;
+        saveBtn.Click += SaveBtn_OnClick;
         buttonPanel.Children.Add(saveBtn);
 
         var cancelBtn = new Button
@@ -275,7 +270,7 @@ internal sealed partial class VChartThemeWindow : Window
         };
         nameScope.Register("CancelBtn", cancelBtn);
         SetMarkupValue(cancelBtn, ContentControl.ContentProperty, new LocalizeExtension("Cancel").ProvideValue(null!));
-        cancelBtn.Click += CancelBtn_Click;
+        cancelBtn.Click += CancelBtn_OnClick;
         buttonPanel.Children.Add(cancelBtn);
 
         NameScope.SetNameScope(this, nameScope);

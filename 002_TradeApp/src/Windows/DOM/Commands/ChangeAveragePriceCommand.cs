@@ -38,10 +38,10 @@ internal sealed class ChangeAveragePriceCommand : HotkeyCommand
         if (args.Window is not MainWindowViewModel model)
             return;
 
-        // Toggles between the two modes: AverageFixed becomes AverageByDecrease, and any other
+        // Toggles between the two modes: AverageFixed becomes Dynamic, and any other
         // value becomes AverageFixed.
         Core.ProgramCore.ConfigManager.Trade.CalculateAveragePrice = Core.ProgramCore.ConfigManager.Trade.CalculateAveragePrice is TradeApp.Models.Configuration.App.Enums.CalculateAveragePriceType.AverageFixed
-            ? TradeApp.Models.Configuration.App.Enums.CalculateAveragePriceType.AverageByDecrease
+            ? TradeApp.Models.Configuration.App.Enums.CalculateAveragePriceType.Dynamic
             : TradeApp.Models.Configuration.App.Enums.CalculateAveragePriceType.AverageFixed;
 
         // Open order-book windows are notified after the setting is changed, so they read the new

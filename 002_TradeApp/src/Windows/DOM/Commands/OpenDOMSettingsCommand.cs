@@ -54,7 +54,7 @@ internal sealed class OpenDOMSettingsCommand : HotkeyCommand
 			return;
 		}
 
-		Window ownerWindow = dom.FullScreenWindowOwner ?? hostWindow;
+		Window ownerWindow = (Window?)dom.FullScreenWindowOwner ?? hostWindow;
 		// Screen position plus half the size, truncated to whole pixels; example: position (100,
 		// 50) and size 800×600 give (500, 350).
 		PixelPoint pointWindowCenter = new((int)(ownerWindow.Position.X + (ownerWindow.Bounds.Width / 2)),

@@ -10,6 +10,6 @@ internal sealed class OpenChartCommand : HotkeyCommand
 
     protected override void CommandExecute(HotkeyCommandArgs args)
     {
-        ((global::TradeApp.MainWindow)args.Window).ViewModel?.OpenChart();
+        ((ViewModels.MainWindowViewModel)args.Window).OpenChart();
     }
 }

@@ -10,6 +10,6 @@ internal sealed class OpenDOMCommand : HotkeyCommand
 
     protected override void CommandExecute(HotkeyCommandArgs args)
     {
-        ((global::TradeApp.MainWindow)args.Window).ViewModel?.OpenDom();
+        ((ViewModels.MainWindowViewModel)args.Window).OpenDom();
     }
 }

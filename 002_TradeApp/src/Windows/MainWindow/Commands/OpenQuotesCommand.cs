@@ -10,6 +10,6 @@ internal sealed class OpenQuotesCommand : HotkeyCommand
 
     protected override void CommandExecute(HotkeyCommandArgs args)
     {
-        ((global::TradeApp.MainWindow)args.Window).ViewModel?.OpenQuotes();
+        ((ViewModels.MainWindowViewModel)args.Window).OpenQuotes();
     }
 }

@@ -587,7 +587,7 @@ namespace TradeApp.Windows.DOM.Elements.General
                 if (PositionsCellRects[0].Contains((float)pos.Position.X, (float)pos.Position.Y))
                 {
                     ProgramCore.ConfigManager.Trade.CalculateAveragePrice = ProgramCore.ConfigManager.Trade.CalculateAveragePrice == CalculateAveragePriceType.AverageFixed
-                        ? CalculateAveragePriceType.AverageFloat
+                        ? CalculateAveragePriceType.Dynamic
                         : CalculateAveragePriceType.AverageFixed;
                     ProgramCore.BusService.SendMessage(domViewModel, typeof(DomViewModel), new Messages.ChangeAveragePriceMessage());
                     DomViewModel.SaveGlobalExecutor.Execute(ProgramCore.ConfigManager.SaveGlobalSettingsToDB);
