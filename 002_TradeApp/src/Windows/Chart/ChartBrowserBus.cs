@@ -579,7 +579,7 @@ namespace TradeApp.Windows.Chart
                     }
                 };
 
-                list.AddRange(Enum.GetValues<SymbolType>().Where(symbolType => symbolType is SymbolType.Eqt or SymbolType.Fut or SymbolType.Spot).Select(symbolType => new TradingViewConfiguration.SymbolInfo
+                list.AddRange(Enum.GetValues<SymbolType>().Where(symbolType => symbolType is SymbolType.Stock or SymbolType.Future or SymbolType.Spot).Select(symbolType => new TradingViewConfiguration.SymbolInfo
                 {
                     value = symbolType.GetDescription(),
                     name = symbolType.GetDescription()
@@ -1616,7 +1616,7 @@ namespace TradeApp.Windows.Chart
 
             try
             {
-                Kline[] klines = symbol.Klines.GetKlines(interval, from, to).Result;
+                Kline[] klines = symbol.Klines.GetKlines(interval, from, to, null, null).Result;
                 List<BarItem> result = new(klines.Length);
                 foreach (Kline kline in klines.OrderBy(x => x.StartTime))
                 {
@@ -1857,7 +1857,7 @@ namespace TradeApp.Windows.Chart
                 _isFirstTimeTakeScreen = true;
 
                 Task<object> task = _voewModel.ChartBrowser?.EvaluateJavaScript<object>("window.updateTrades();");
-                if (task != null && OperatingSystem.IsWindows())
+                if (task != null && System.OperatingSystem.IsWindows())
                 {
                     task.Wait();
                 }

@@ -80,7 +80,7 @@ internal sealed class ChartOpenInterestBridge : IOpenInterestListener, IDisposab
         if (!TryParseOpenInterestTicker(ticker, out _, out _, out var hasUsdtInterest))
             return null;
 
-        var symbol = new TradingViewSymbol
+        var symbol = new TradingViewSymbol(null)
         {
             name = "Open Interest",
             full_name = ticker,

@@ -7,7 +7,8 @@ using TradeApp.Core.Utils;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.PriceLevels;
-using TradeApp.TradingSystem.TradingCore.BraroroLK;
+using TradeApp.TradingSystem;
+using DashStyle = TradeApp.Core.Enums.DashStyle;
 using TradeApp.Windows.Chart.Drawings;
 using Braroro.Enums;
 using static TradeApp.Core.ProgramCore;
@@ -185,7 +186,7 @@ internal static class TradingViewSignalLevels
         }
 
         var migrated = FromDrawing(symbol, drawing);
-        CloudConfig.ApplyLocalLevelChange(() => symbol.PriceLevels.Add(migrated, false, true));
+        TradingCore.BraroroLK.CloudConfig.ApplyLocalLevelChange(() => symbol.PriceLevels.Add(migrated, false, true));
         // Add may keep an existing level under the same ID; if the stored entry is not this new
         // object, the drawing is left in place and no type change is made.
         if (!ReferenceEquals(symbol.PriceLevels[migrated.ID], migrated))

@@ -91,7 +91,7 @@ public sealed class TradingViewSymbol
 
         // pricescale is 10 to the power of the tick's decimal count and minmov the tick in those
         // units: tick 0.01 gives count 2, pricescale 100, minmov 1.
-        pricescale = symbol.TickSizeCount.Pow10Decimal();
+        pricescale = NumericUtility.Pow10Decimal(symbol.TickSizeCount);
         minmov     = pricescale * symbol.TickSize;
 
         lock (SyncObject)
@@ -121,7 +121,7 @@ public sealed class TradingViewSymbol
     /// </summary>
     internal void UpdateBySymbol(Symbol? symbol)
     {
-        pricescale = symbol.TickSizeCount.Pow10Decimal();
+        pricescale = NumericUtility.Pow10Decimal(symbol.TickSizeCount);
         minmov     = pricescale * symbol.TickSize;
 
         var multipliers = TradingCore.ExchangeStorage[symbol.Exchange].GetChartTimeframeMultipliers();

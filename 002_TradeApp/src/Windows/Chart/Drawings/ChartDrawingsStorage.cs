@@ -451,7 +451,7 @@ internal sealed class ChartDrawingsStorage : IEnumerable<DrawingObject>, IDBData
 				}
 				// The whole list is gone, so the unsubscribe needs only the earlier pending state
 				// and no check afterwards.
-				if (flag && _owner.Owner.ShortStatus == ExchangeShortStatus.Active)
+				if (flag && _owner.Owner.ShortStatus == ExchangeStatus.Connected)
 				{
 					Unsubscribe();
 				}
@@ -483,7 +483,7 @@ internal sealed class ChartDrawingsStorage : IEnumerable<DrawingObject>, IDBData
 						}
 					}
 				}
-				if (flag && !HasPendingSignalLevels() && _owner.Owner.ShortStatus == ExchangeShortStatus.Active)
+				if (flag && !HasPendingSignalLevels() && _owner.Owner.ShortStatus == ExchangeStatus.Connected)
 				{
 					Unsubscribe();
 				}
@@ -514,7 +514,7 @@ internal sealed class ChartDrawingsStorage : IEnumerable<DrawingObject>, IDBData
 						}
 					}
 				}
-				if (flag && !HasPendingSignalLevels() && _owner.Owner.ShortStatus == ExchangeShortStatus.Active)
+				if (flag && !HasPendingSignalLevels() && _owner.Owner.ShortStatus == ExchangeStatus.Connected)
 				{
 					Unsubscribe();
 				}
@@ -663,7 +663,7 @@ internal sealed class ChartDrawingsStorage : IEnumerable<DrawingObject>, IDBData
 	{
 		// _isSubscribed keeps the trade subscription at one per storage. No subscription is made
 		// while nothing is pending or while the exchange is not active.
-		if (_isSubscribed || !HasPendingSignalLevels() || _owner.Owner.ShortStatus != ExchangeShortStatus.Active)
+		if (_isSubscribed || !HasPendingSignalLevels() || _owner.Owner.ShortStatus != ExchangeStatus.Connected)
 		{
 			return;
 		}
@@ -678,7 +678,7 @@ internal sealed class ChartDrawingsStorage : IEnumerable<DrawingObject>, IDBData
 			// The flag is cleared even when the exchange is not active, so a later Subscribe can
 			// subscribe again.
 			_isSubscribed = false;
-			if (_owner.Owner.ShortStatus == ExchangeShortStatus.Active)
+			if (_owner.Owner.ShortStatus == ExchangeStatus.Connected)
 			{
 				_owner.CombinedUnsubscribeAsync(new SubscriptionParams(SubscriptionType.Trades));
 			}
