@@ -621,7 +621,7 @@ internal sealed partial class ChartViewModelNew :
         set => PVRk1Ffb0t = value;
     }
 
-    internal ConcurrentDictionary<Guid, ValueAxisSettings> AxisSettings
+    internal ConcurrentDictionary<Guid, Windows.ChartNew.Elements.ValueAxisSettings> AxisSettings
     {
         get => ahjk0btUTa;
         set => ahjk0btUTa = value;

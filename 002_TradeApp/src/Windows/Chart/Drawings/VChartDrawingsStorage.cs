@@ -246,7 +246,7 @@ internal sealed class VChartDrawingsStorage : IEnumerable<VDrawingObject>, IDBDa
             }
             // Colours are merged into the existing dictionary, while styles and thicknesses below
             // replace theirs whole, which drops any entry missing from the stored data.
-            DefaultColors.AddOrUpdate(item.Key, (_, _) => color, (_, _, _) => color);
+            DefaultColors.AddOrUpdate(item.Key, _ => color, (_, _) => color);
         }
 
         var style = layoutContext.Find<DBSettingItem>(GetKey(nameof(DefaultStyles)));
@@ -263,15 +263,15 @@ internal sealed class VChartDrawingsStorage : IEnumerable<VDrawingObject>, IDBDa
     }
     internal static void SetDefaultStyle(VDrawingObjectType type, DashStyle value)
     {
-        DefaultStyles.AddOrUpdate(type, (_, _) => value, (_, _, _) => value);
+        DefaultStyles.AddOrUpdate(type, _ => value, (_, _) => value);
     }
     internal static void SetDefaultColor(VDrawingObjectType type, Color value)
     {
-        DefaultColors.AddOrUpdate(type, (_, _) => value, (_, _, _) => value);
+        DefaultColors.AddOrUpdate(type, _ => value, (_, _) => value);
     }
     internal static void SetDefaultThick(VDrawingObjectType type, int value)
     {
-        DefaultThicks.AddOrUpdate(type, (_, _) => value, (_, _, _) => value);
+        DefaultThicks.AddOrUpdate(type, _ => value, (_, _) => value);
     }
 
     /// <summary>

@@ -15,5 +15,13 @@ namespace TradeApp.Windows.Chart.Drawings {
 		HorRay,
 		[Description( "Rectangle" )]
 		Rectangle,
+		[Description( "HorisontalLevel" )]
+		HorisontalLevel,
+		[Description( "VerticalLevel" )]
+		VerticalLevel,
+		[Description( "PriceLevelSimpleUp" )]
+		PriceLevelSimpleUp,
+		[Description( "PriceLevelSimpleDown" )]
+		PriceLevelSimpleDown,
 	}
 }

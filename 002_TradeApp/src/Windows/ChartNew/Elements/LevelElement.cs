@@ -198,7 +198,7 @@ namespace TradeApp.Windows.ChartNew.Elements
             // half-pixel shift so the stroke lands on whole pixels. Example: with a scale of 2 and
             // thickness 1, a raw y of 50.3 logical becomes round(100.6)=101, plus 0.5, divided by
             // 2, which gives 50.75.
-            float y = (ChartDrawingObject.FastRound(layerScale * _parentPlot.ValueAxis.DataToRect(Source.Price, visible: true)) + (Source.Thick & 1) * 0.5f) * invScaleValue;
+            float y = (ChartDrawingObject.FastRound(layerScale * _parentPlot.ValueAxis.DataToRect(Source.Price, IndicatorScaleType.Price)) + (Source.Thick & 1) * 0.5f) * invScaleValue;
 
             var timeBar = (_parentPlot.Parent as ChartArea)?.TimeBar;
 
@@ -246,7 +246,7 @@ namespace TradeApp.Windows.ChartNew.Elements
                 }
             }
             
-            y = ChartDrawingObject.FastRound(scale * _parentPlot.ValueAxis.DataToRect(symbol.GetRealPrice(price), IndicatorScaleType.Price, visible: true)) * invScaleValue;
+            y = ChartDrawingObject.FastRound(scale * _parentPlot.ValueAxis.DataToRect(symbol.GetRealPrice(price), IndicatorScaleType.Price)) * invScaleValue;
             
             var           color = Avalonia.Media.Color.FromArgb(AlphaLevel, Source.Color.R, Source.Color.G, Source.Color.B);
             SKPaint fillPaint = RenderInfo.GetFillPaint(_parentPlot.Chart.ViewModel, Source.Color);
@@ -267,7 +267,7 @@ namespace TradeApp.Windows.ChartNew.Elements
             // Hits are accepted only between the plot's left edge and the value axis.
             if (cursorLocation.X > _parentPlot.ValueAxis.Rect.Left) return null;
             if (cursorLocation.X < _parentPlot.Rect.Left) return null;
-            var yHorizont = _parentPlot.ValueAxis.DataToRect(Source.Price);
+            var yHorizont = _parentPlot.ValueAxis.DataToRect(Source.Price, IndicatorScaleType.Price);
             if (Source.TimePoint > 0)
             {
                 var timeBar = (_parentPlot.Parent as ChartArea)?.TimeBar;
@@ -317,7 +317,7 @@ namespace TradeApp.Windows.ChartNew.Elements
                     var (item1, item2) = _parentPlot.GetNeatestPrice(timeFrom, timeTo, (int)posPosition.Y);
                     if (item2 > decimal.Zero)
                     {
-                        y               = _parentPlot.ValueAxis.DataToRect(item2);
+                        y               = _parentPlot.ValueAxis.DataToRect(item2, IndicatorScaleType.Price);
                         neatestPrice      = item2;
                         neatestPriceDate   = item1;
                     }
@@ -328,7 +328,7 @@ namespace TradeApp.Windows.ChartNew.Elements
                 var dt = Source.TimePoint > 0 ? timeBar.RectToData((int)posPosition.X) - dragOffsetBar : 0;
                 // Skips the axis conversion when the pointer has not moved vertically, so a pure
                 // horizontal drag leaves the price untouched.
-                var prc = dy == 0 ? 0 : symbol.GetLongPrice(_parentPlot.ValueAxis.ScalarToData((int)dy));
+                var prc = dy == 0 ? 0 : symbol.GetLongPrice(_parentPlot.ValueAxis.ScalarToData((int)dy, IndicatorScaleType.Price));
                 // When the magnet found a candle and the level is time-anchored, the new time is
                 // that candle's date. Otherwise the drag offset in bars is applied, and that
                 // offset is zero for a level without a time point.
@@ -373,7 +373,7 @@ namespace TradeApp.Windows.ChartNew.Elements
             // Stores the bar under the press point, so later moves can compute a bar delta rather
             // than an absolute position.
             dragOffsetBar      = timeBar.RectToData((int)mouseOffset.X);
-            var yHorizont = _parentPlot.ValueAxis.DataToRect(Source.Price);
+            var yHorizont = _parentPlot.ValueAxis.DataToRect(Source.Price, IndicatorScaleType.Price);
             // The drag is cancelled if the press was not within Eps pixels of the line vertically.
             if (Math.Abs(mouseOffset.Y - yHorizont) > Eps)
             {
@@ -412,7 +412,7 @@ namespace TradeApp.Windows.ChartNew.Elements
                 symbol.PriceLevels.ChangePrice(Source, _newPriceValue);
             }
             InInteraction = false;
-            var yHorizont = _parentPlot.ValueAxis.DataToRect(Source.Price);
+            var yHorizont = _parentPlot.ValueAxis.DataToRect(Source.Price, IndicatorScaleType.Price);
             // Reselects the level when the release lands on the line.
             if (Math.Abs(pos.Position.Y - yHorizont) <= Eps)
                 _parentPlot.SetSelectedDrawing(this);
@@ -459,7 +459,7 @@ namespace TradeApp.Windows.ChartNew.Elements
             var timeBar = (_parentPlot.Parent as ChartArea)?.TimeBar;
             if (timeBar == null) return;
             
-            var obj = new Point(timeBar.DataToRectCenter(Source.TimePoint), _parentPlot.ValueAxis.DataToRect(Source.Price));
+            var obj = new Point(timeBar.DataToRectCenter(Source.TimePoint), _parentPlot.ValueAxis.DataToRect(Source.Price, IndicatorScaleType.Price));
             var c = Source.Color;
             SKPaint pen = RenderInfo.GetFillPaint(_parentPlot.Chart.ViewModel, ThemeSettings.Instance.Global.BackColor);
             SKPaint pen2 = RenderInfo.GetDrawSkPaint(_parentPlot.Chart.ViewModel, c, 1.0f, 0.0f);
@@ -517,7 +517,7 @@ namespace TradeApp.Windows.ChartNew.Elements
                                                         point.Date <= 0 || Source.TimePoint <= 0
                                                             ? (timeBar.Rect.Left + timeBar.Rect.Right) / 2
                                                             : timeBar.DataToRectCenter(point.Date),
-                                                        _parentPlot.ValueAxis.DataToRect(symbol.GetRealPrice(point.Price))))
+                                                        _parentPlot.ValueAxis.DataToRect(symbol.GetRealPrice(point.Price), IndicatorScaleType.Price)))
                                     .ToArray();
             var c = Source.Color;
             var pointer = RenderInfo.GetFillPaint(_parentPlot.Chart.ViewModel, ThemeSettings.Instance.Global.BackColor);

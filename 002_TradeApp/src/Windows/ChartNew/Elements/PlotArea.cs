@@ -1364,7 +1364,7 @@ namespace TradeApp.Windows.ChartNew.Elements
         /// Only one drawing is selected at a time. Any other drawing that was selected is
         /// deselected first.
         /// </summary>
-        internal void SetSelectedDrawing(ISelectedObject selectedDrawing, bool isSelected)
+        internal void SetSelectedDrawing(ISelectedObject selectedDrawing, bool isSelected = true)
         {
             if (_chart.SelectedDrawing != selectedDrawing
                 && _chart.SelectedDrawing != null)

@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Input;
 using Avalonia.Media;
+using DashStyle = TradeApp.Core.Enums.DashStyle;
 using TradeApp.Core.Interfaces;
 using static TradeApp.Core.ProgramCore;
 using TradeApp.Core.Render.EngineElements;

@@ -3,6 +3,7 @@ using System.Linq;
 using Avalonia;
 using Avalonia.Input;
 using Avalonia.Media;
+using DashStyle = TradeApp.Core.Enums.DashStyle;
 using SkiaSharp;
 using TradeApp.Controls.Render.Commands;
 using TradeApp.Controls.Render;

@@ -729,7 +729,7 @@ namespace TradeApp.Windows.ChartNew.Elements
 			string text;
 			if (primaryIndicator.ScaleType == IndicatorScaleType.Price)
 			{
-				text = viewModel.PriceTextFormat(arg: value);
+				text = viewModel.PriceTextFormat(value);
 			}
 			else
 			{
@@ -737,7 +737,7 @@ namespace TradeApp.Windows.ChartNew.Elements
 				// format.
 				text = this.PlotArea.Indicators[0] is OpenInterestIndicator
 					? OpenInterestIndicator.FormatValue(value)
-					: viewModel.VolumeTextFormat(arg: value);
+					: viewModel.VolumeTextFormat(value);
 			}
 
 			skCanvas.DrawRect(rect: new SKRect(left: this.Rect.Left,
@@ -816,8 +816,8 @@ namespace TradeApp.Windows.ChartNew.Elements
 					? this.DataToRect(value: ChartRenderOptions.LastVisibleKline.ClosePrice, scaleType: primaryIndicator.ScaleType)
 					: this.DataToRect(value: ChartRenderOptions.LastVisibleKline.Volume, scaleType: primaryIndicator.ScaleType);
 				var text = primaryIndicator.ScaleType == IndicatorScaleType.Price
-					? viewModel.PriceTextFormat(arg: ChartRenderOptions.LastVisibleKline.ClosePrice)
-					: viewModel.VolumeTextFormat(arg: ChartRenderOptions.LastVisibleKline.Volume);
+					? viewModel.PriceTextFormat(ChartRenderOptions.LastVisibleKline.ClosePrice)
+					: viewModel.VolumeTextFormat(ChartRenderOptions.LastVisibleKline.Volume);
 				canvas.DrawRect(rect: new SKRect(left: this.Rect.Left,
 														top: y - awhalf - offset,
 														right: this.Rect.Right,
@@ -844,8 +844,8 @@ namespace TradeApp.Windows.ChartNew.Elements
 					? this.DataToRect(value: ChartRenderOptions.LastKline.ClosePrice, scaleType: primaryIndicator.ScaleType)
 					: this.DataToRect(value: ChartRenderOptions.LastKline.Volume, scaleType: primaryIndicator.ScaleType);
 				var text = primaryIndicator.ScaleType == IndicatorScaleType.Price
-					? viewModel.PriceTextFormat(arg: ChartRenderOptions.LastKline.ClosePrice)
-					: viewModel.VolumeTextFormat(arg: ChartRenderOptions.LastKline.Volume);
+					? viewModel.PriceTextFormat(ChartRenderOptions.LastKline.ClosePrice)
+					: viewModel.VolumeTextFormat(ChartRenderOptions.LastKline.Volume);
 
 				canvas.DrawRect(rect: new SKRect(left: this.Rect.Left,
 						top: y - awhalf - offset,
@@ -890,17 +890,17 @@ namespace TradeApp.Windows.ChartNew.Elements
 
 			var rectText = this.GetFullBounds();
 			var value = this.DataToRect(value: price, scaleType: IndicatorScaleType.Price);
-			var text = viewModel.PriceTextFormat(arg: price);
+			var text = viewModel.PriceTextFormat(price);
 			var awhalf = (int)Math.Ceiling(paint.FontMetrics.CapHeight) * 0.5f;
 			const int offset = 5;
 
 			var fillPaint = color is null
 				? this.CrossInfoFillPaint
 				: RenderInfo.GetFillPaint(model: this.ChartWindow.ViewModel, color: color.Value, skia: false);
-			DrawRectCommand.Add(commands: res,
+			DrawRectCommand.Add(res: res,
 				rect: new SKRect(left: this.Rect.Left, top: value - awhalf - offset, right: this.Rect.Right, bottom: value + awhalf + offset),
 				paint: fillPaint);
-			DrawTextCommand.Add(commands: res, text: text, x: rectText.Left + 2, y: value + awhalf, paint: paint, hasLargeText: false);
+			DrawTextCommand.Add(res: res, text: text, x: rectText.Left + 2, y: value + awhalf, paint: paint);
 		}
 
 		internal void RenderRange(ref List<IRenderCommand> res, int price1, int price2, SKPaint? paint = null)
@@ -919,7 +919,7 @@ namespace TradeApp.Windows.ChartNew.Elements
 						a: 50, r: this.CrossInfoFillPaint.Color.Red, g: this.CrossInfoFillPaint.Color.Green, b: this.CrossInfoFillPaint.Color.Blue), skia: false);
 			}
 
-			DrawRectCommand.Add(commands: res,
+			DrawRectCommand.Add(res: res,
 				rect: new SKRect(left: this.Rect.Left, top: price1, right: this.Rect.Right, bottom: price2), paint: paint);
 		}
 
@@ -956,24 +956,24 @@ namespace TradeApp.Windows.ChartNew.Elements
 
 			var rectText = this.GetFullBounds();
 			var value = this.DataToRect(value: price, scaleType: IndicatorScaleType.Price);
-			var strValue = viewModel.PriceTextFormat(arg: price);
+			var strValue = viewModel.PriceTextFormat(price);
 			var awhalf = (int)Math.Ceiling(paintText.FontMetrics.CapHeight) * 0.5f;
 			const int offset = 5;
 
 			paint ??= this.CrossInfoFillPaint;
 			text ??= paintText;
-			DrawRectCommand.Add(commands: res,
+			DrawRectCommand.Add(res: res,
 				rect: new SKRect(left: this.Rect.Left, top: value - awhalf - offset, right: this.Rect.Right, bottom: value + awhalf + offset),
 				paint: paint);
-			DrawTextCommand.Add(commands: res, text: strValue, x: rectText.Left + 2, y: value + awhalf, paint: text, hasLargeText: false);
+			DrawTextCommand.Add(res: res, text: strValue, x: rectText.Left + 2, y: value + awhalf, paint: text);
 			// The icon sits just left of the axis, centred on the label row, and is tinted with
 			// the label's fill colour.
 			if (showMobileNotification && paint is not null) {
 				var iconSize = this.NotificationIconSize;
 				MobileNotificationIcon.Add(
-					commands: res,
-					cx: this.Rect.Left - (iconSize / 2f) - 2,
-					cy: value,
+					res: res,
+					x: this.Rect.Left - (iconSize / 2f) - 2,
+					y: value,
 					size: iconSize,
 					paint: RenderInfo.GetBlendPaint(model: viewModel, color: paint.Color));
 			}
@@ -995,7 +995,7 @@ namespace TradeApp.Windows.ChartNew.Elements
 
 			var rectText = this.GetFullBounds();
 			var value = this.DataToRect(value: price, scaleType: IndicatorScaleType.Price);
-			var strValue = viewModel.PriceTextFormat(arg: price);
+			var strValue = viewModel.PriceTextFormat(price);
 			var awhalf = (int)Math.Ceiling(paintText.FontMetrics.CapHeight) * 0.5f;
 			const int offset = 5;
 
@@ -1342,12 +1342,12 @@ namespace TradeApp.Windows.ChartNew.Elements
 				return;
 			}
 
-			ClearRectCommand.Add(commands: res, rect: rectText, color: ThemeSettings.Instance.Axis.BackColor);
+			ClearRectCommand.Add(res: res, bounds: rectText, clearColor: ThemeSettings.Instance.Axis.BackColor);
 			var awhalf = (int)Math.Ceiling(this.CrossInfoPaintText.FontMetrics.CapHeight) * 0.5f;
 			foreach (KeyValuePair<int, string> pair in this.Labels)
 			{
-				DrawTextCommand.Add(commands: res, text: pair.Value, x: rectText.Left + 2, y: pair.Key + awhalf,
-					paint: this.CrossInfoPaintText, hasLargeText: false);
+				DrawTextCommand.Add(res: res, text: pair.Value, x: rectText.Left + 2, y: pair.Key + awhalf,
+					paint: this.CrossInfoPaintText);
 			}
 		}
 
@@ -1410,8 +1410,8 @@ namespace TradeApp.Windows.ChartNew.Elements
 		{
 			var iconSize = this.NotificationIconSize;
 			return MobileNotificationIcon.CreateCommand(
-				cx: this.Rect.Left - (iconSize / 2f) - 2,
-				cy: y,
+				x: this.Rect.Left - (iconSize / 2f) - 2,
+				y: y,
 				size: iconSize,
 				paint: RenderInfo.GetBlendPaint(model: model, color: color));
 		}
