@@ -50,8 +50,7 @@ public abstract class AuthorizationWindowBase : Window
         if (!ProductContext.IsInitialized)
             return;
 
-        var assetLoader = AvaloniaLocator.Current.GetService<IAssetLoader>();
-        var productIconAsset = assetLoader.Open(new Uri(ProductContext.Current.IconAssetUri));
+        var productIconAsset = AssetLoader.Open(new Uri(ProductContext.Current.IconAssetUri));
         Icon = new WindowIcon(productIconAsset);
     }
     

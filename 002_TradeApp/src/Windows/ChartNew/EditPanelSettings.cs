@@ -29,7 +29,7 @@ namespace TradeApp.Windows.ChartNew
     private PriceLevelViewModel signalLevel;
     private ChartViewModelNew parent;
     private ISelectedObject selected;
-    private ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> removeCommand;
+    private ReactiveCommand<Unit, Unit> removeCommand;
 
     /// <summary>
     /// One shared list of widths 1 to 4, so every panel binds to the same ThickViewModel instances.
@@ -196,7 +196,7 @@ namespace TradeApp.Windows.ChartNew
       }
     }
 
-    internal ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> RemoveCommand
+    internal ReactiveCommand<Unit, Unit> RemoveCommand
     {
       get => removeCommand;
       private set => removeCommand = value;

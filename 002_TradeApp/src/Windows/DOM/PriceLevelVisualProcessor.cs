@@ -26,8 +26,8 @@ namespace TradeApp.Windows.DOM
             if (symbol == null)
                 return false;
 
-            // Level mode places Simple levels; otherwise signal mode places Normal levels.
-            var type = DomViewModel.IsLevelsProcessing ? PriceLevelType.Simple : PriceLevelType.Normal;
+            // Level mode places Simple levels; otherwise signal mode places Signal levels.
+            var type = DomViewModel.IsLevelsProcessing ? PriceLevelType.Simple : PriceLevelType.Signal;
 
             #region PriceLevels processing
 
@@ -44,11 +44,11 @@ namespace TradeApp.Windows.DOM
                     // An ordinary remove happens when the clicked level belongs to the other mode,
                     // e.g. a Simple level clicked while signal levels are being placed.
                     var doRemoving = priceLevel.Type == PriceLevelType.Simple && DomViewModel.IsSignalLevelsProcessing
-                        || priceLevel.Type is PriceLevelType.Normal or PriceLevelType.SignalEnter && DomViewModel.IsLevelsProcessing;
+                        || priceLevel.Type is PriceLevelType.Signal or PriceLevelType.ServerAlert && DomViewModel.IsLevelsProcessing;
 
                     var doDirectRemoving = processDirectRemoving
                         && (priceLevel.Type == PriceLevelType.Simple && DomViewModel.IsLevelsProcessing
-                            || priceLevel.Type is PriceLevelType.Normal or PriceLevelType.SignalEnter && DomViewModel.IsSignalLevelsProcessing);
+                            || priceLevel.Type is PriceLevelType.Signal or PriceLevelType.ServerAlert && DomViewModel.IsSignalLevelsProcessing);
 
                     if (doRemoving || doDirectRemoving)
                     {
@@ -68,9 +68,9 @@ namespace TradeApp.Windows.DOM
                     }
                     else
                     {
-                        // A same-mode click on an activated Normal or SignalEnter level only
+                        // A same-mode click on an activated signal level (Signal or ServerAlert) only
                         // resets its active state and keeps the level.
-                        if (priceLevel.Type is PriceLevelType.Normal or PriceLevelType.SignalEnter && priceLevel.IsActivated)
+                        if (priceLevel.Type is PriceLevelType.Signal or PriceLevelType.ServerAlert && priceLevel.IsActivated)
                             symbol.PriceLevels.ResetActiveState(priceLevel);
                     }
                 }

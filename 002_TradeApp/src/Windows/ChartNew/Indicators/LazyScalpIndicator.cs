@@ -477,7 +477,7 @@ internal sealed class LazyScalpIndicator : IndicatorArea
 
     protected override bool InternalDouble(KeyModifiers modifiers, PointerPoint pos)
     {
-        if (ProgramCore.DockingManager.ActiveWindow?.Host is not MainWindow wnd)
+        if (ProgramCore.DockingManager.ActiveWindow?.Host is not global::TradeApp.MainWindow wnd)
         {
             return true;
         }

@@ -153,7 +153,7 @@ internal sealed class OpenInterestIndicator : IndicatorArea
         return true;
     }
 
-    internal override (decimal min, decimal max) CalculateMinMax() => (_minY, _maxY);
+    internal override (decimal Min, decimal Max) CalculateMinMax() => (_minY, _maxY);
 
     internal override void UpdateSettings()
     {
@@ -225,13 +225,13 @@ internal sealed class OpenInterestIndicator : IndicatorArea
         Volatile.Write(ref _labelRects, labelRects.ToArray());
     }
 
-    internal override (bool CandlesRedrawn, bool NeedStop) CalculateAdditionalData(ChartRenderOptions options) =>
+    internal override (bool needCalculateRange, bool needRedraw) CalculateAdditionalData(ChartRenderOptions options) =>
         base.CalculateAdditionalData(options);
 
     protected override bool InternalDouble(KeyModifiers modifiers, PointerPoint pos)
     {
         var rootWindow = ProgramCore.DockingManager.ActiveWindow?.Host;
-        if (rootWindow is not MainWindow mainWindow)
+        if (rootWindow is not global::TradeApp.MainWindow mainWindow)
         {
             return true;
         }

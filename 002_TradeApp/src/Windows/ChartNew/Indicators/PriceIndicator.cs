@@ -251,11 +251,11 @@ internal sealed class PriceIndicator : IndicatorArea
 		}
 		if (_upLines.Count > 0)
 		{
-			DrawLinesCommand.Add(res, _upLines.ToArray(), _upWickPaint);
+			DrawLinesCommand.Add(res, _upLines.ToArray(), _upWickPaint, true);
 		}
 		if (_downLines.Count > 0)
 		{
-			DrawLinesCommand.Add(res, _downLines.ToArray(), _downWickPaint);
+			DrawLinesCommand.Add(res, _downLines.ToArray(), _downWickPaint, true);
 		}
 		// Rectangles are drawn after the wicks so candle bodies cover the wick where they overlap.
 		foreach (var (rectangle, paint) in _rects)
@@ -266,11 +266,11 @@ internal sealed class PriceIndicator : IndicatorArea
 		{
 			if (_upLinesBars.Count > 0)
 			{
-				DrawLinesCommand.Add(res, _upLinesBars.ToArray(), _upWickPaint);
+				DrawLinesCommand.Add(res, _upLinesBars.ToArray(), _upWickPaint, true);
 			}
 			if (_downLinesBars.Count > 0)
 			{
-				DrawLinesCommand.Add(res, _downLinesBars.ToArray(), _downWickPaint);
+				DrawLinesCommand.Add(res, _downLinesBars.ToArray(), _downWickPaint, true);
 			}
 		}
 		if (hasLastCandle)

@@ -195,7 +195,7 @@ internal sealed class VolumeIndicator : IndicatorArea
 					// Thin columns are drawn as lines, but a two-pixel-wide hit rectangle is kept
 					// so they can still be hovered.
 					SKRect rect = new SKRect(timeBarRectF - 1f, currentRect, timeBarRectF + 1f, bottom);
-					DrawLineCommand.Add(res, new SKPoint(timeBarRectF, currentRect), new SKPoint(timeBarRectF, bottom), paint, isAntialiasing: true);
+					DrawLineCommand.Add(res, new SKPoint(timeBarRectF, currentRect), new SKPoint(timeBarRectF, bottom), paint, useSmooth: true);
 					_hitAreas[kline.StartTime] = rect;
 					continue;
 				}
@@ -222,7 +222,7 @@ internal sealed class VolumeIndicator : IndicatorArea
 
 	protected override bool InternalDouble(KeyModifiers modifiers, PointerPoint pos)
 	{
-		if (!(ProgramCore.DockingManager.ActiveWindow?.Host is MainWindow mainWindow))
+		if (!(ProgramCore.DockingManager.ActiveWindow?.Host is global::TradeApp.MainWindow mainWindow))
 		{
 			// Returns true even when no main window is active, so the double-click counts as
 			// handled.
