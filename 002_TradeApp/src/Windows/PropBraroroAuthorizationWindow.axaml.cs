@@ -1,3 +1,4 @@
+using TradeApp.Models.TradingSystem.Exchanges.PropBraroro.Login;
 using TradeApp.TradingSystem.Prop.Login;
 using TradeApp.ViewModels;
 
