@@ -113,9 +113,9 @@ internal sealed class ChartArea : VisualArea
         // otherwise a narrower value axis keeps the old width so the plots do not jitter as prices
         // update.
         var hash = HashCode.Combine(
-            val1: vm?.Symbol?.GetHashCode() ?? 0,
-            val2: vm?.TimeFrame,
-            val3: ConfigManager.General.AppFontSize);
+            vm?.Symbol?.GetHashCode() ?? 0,
+            vm?.TimeFrame,
+            ConfigManager.General.AppFontSize);
 #pragma warning restore CA1508
 
         if (maxWidth < CalcWidth && hash == last && subAreas == lastSubAreas)
@@ -202,9 +202,9 @@ internal sealed class ChartArea : VisualArea
         borderPaint = RenderInfo.GetDrawSkPaint(
             model: vm,
             ThemeSettings.Instance.Global.BorderColor,
-            width: 1.0f / Chart.Scale,
-            dashes: 0f,
-            stroke: true,
+            1.0f / Chart.Scale,
+            0f,
+            true,
             dashStyle: null);
     }
 
@@ -217,8 +217,8 @@ internal sealed class ChartArea : VisualArea
         {
             ClearRectCommand.Add(
                 res: res,
-                rect: new SkiaSharp.SKRect(Rect.Left, Rect.Top, Rect.Right, Rect.Bottom),
-                color: SkiaSharp.SKColors.Transparent);
+                bounds: new SkiaSharp.SKRect(Rect.Left, Rect.Top, Rect.Right, Rect.Bottom),
+                clearColor: SkiaSharp.SKColors.Transparent);
         }
 
         foreach (var plot in Plots)
@@ -238,8 +238,8 @@ internal sealed class ChartArea : VisualArea
 
         ClearRectCommand.Add(
             res: res,
-            rect: new SkiaSharp.SKRect(Rect.Left, Rect.Top, Rect.Right, Rect.Bottom),
-            color: SkiaSharp.SKColors.Transparent);
+            bounds: new SkiaSharp.SKRect(Rect.Left, Rect.Top, Rect.Right, Rect.Bottom),
+            clearColor: SkiaSharp.SKColors.Transparent);
 
         foreach (var plot in Plots)
         {
@@ -264,8 +264,8 @@ internal sealed class ChartArea : VisualArea
 
         ClearRectCommand.Add(
             res: res,
-            rect: new SkiaSharp.SKRect(Rect.Left, Rect.Top, Rect.Right, Rect.Bottom),
-            color: SkiaSharp.SKColors.Transparent);
+            bounds: new SkiaSharp.SKRect(Rect.Left, Rect.Top, Rect.Right, Rect.Bottom),
+            clearColor: SkiaSharp.SKColors.Transparent);
 
         var need = false;
         foreach (var plot in Plots)
@@ -290,8 +290,8 @@ internal sealed class ChartArea : VisualArea
     {
         ClearRectCommand.Add(
             res: res,
-            rect: new SkiaSharp.SKRect(Rect.Left, Rect.Top, Rect.Right, Rect.Bottom),
-            color: SkiaSharp.SKColors.Transparent);
+            bounds: new SkiaSharp.SKRect(Rect.Left, Rect.Top, Rect.Right, Rect.Bottom),
+            clearColor: SkiaSharp.SKColors.Transparent);
 
         foreach (var plot in Plots)
         {
@@ -310,8 +310,8 @@ internal sealed class ChartArea : VisualArea
     {
         ClearRectCommand.Add(
             res: res,
-            rect: new SkiaSharp.SKRect(Rect.Left, Rect.Top, Rect.Right, Rect.Bottom),
-            color: SkiaSharp.SKColors.Transparent);
+            bounds: new SkiaSharp.SKRect(Rect.Left, Rect.Top, Rect.Right, Rect.Bottom),
+            clearColor: SkiaSharp.SKColors.Transparent);
 
         foreach (var plot in Plots)
         {
@@ -491,10 +491,10 @@ internal sealed class ChartArea : VisualArea
 
                 DrawLineCommand.Add(
                     res: res,
-                    p1: new SkiaSharp.SKPoint(Rect.Left, top),
-                    p2: new SkiaSharp.SKPoint(Rect.Right, top),
+                    point1: new SkiaSharp.SKPoint(Rect.Left, top),
+                    point2: new SkiaSharp.SKPoint(Rect.Right, top),
                     paint: borderPaint,
-                    isDash: false);
+                    useSmooth: true);
             }
         }
     }

@@ -107,7 +107,7 @@ namespace TradeApp.Windows.ChartNew.Elements {
         public virtual void DrawHovered(ChartViewModelNew chartViewModel, SKCanvas frame) {
             // Hover highlight is skipped when the parent is not a MainPanelElement or that panel
             // is hidden, because the null-conditional result falls back to true.
-            if (!this.IsHovered || !(this._parentElement as MainPanelElement)?.GetVisible() ?? true)
+            if (!this.IsHovered || (!(this._parentElement as MainPanelElement)?.GetVisible() ?? true))
                 return;
 
             var theme = ThemeSettings.Instance.Global;

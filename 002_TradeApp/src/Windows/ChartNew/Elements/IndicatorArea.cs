@@ -79,7 +79,7 @@ internal class IndicatorArea : VisualArea
     /// </summary>
     internal static IndicatorArea Create(ChartWindowNew chart, PlotArea plotArea, ChartIndicator indicator)
     {
-        if (indicator is { ScaleType: IndicatorScaleType.Price, Type: IndicatorType.Sum })
+        if (indicator is { ScaleType: IndicatorScaleType.Price, Type: IndicatorType.Price })
         {
             return new PriceIndicator(chart, plotArea, indicator);
         }
@@ -89,7 +89,7 @@ internal class IndicatorArea : VisualArea
             return new VolumeIndicator(chart, plotArea, indicator);
         }
 
-        if (!ChartViewModelNew.IsPropMode && indicator is { ScaleType: IndicatorScaleType.Sum, Type: IndicatorType.LazyScalpBoard })
+        if (!ChartViewModelNew.IsPropMode && indicator is { ScaleType: IndicatorScaleType.None, Type: IndicatorType.LazyScalpBoard })
         {
             return new LazyScalpIndicator(chart, plotArea, indicator);
         }

@@ -6,6 +6,7 @@ using SkiaSharp;
 using TradeApp.Controls.Render;
 using TradeApp.Controls.Render.Commands;
 using TradeApp.Core.Interfaces;
+using TradeApp.Core;
 using static TradeApp.Core.ProgramCore;
 using TradeApp.Windows.ChartNew.Elements.Buttons;
 

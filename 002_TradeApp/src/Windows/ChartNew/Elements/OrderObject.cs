@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Input;
+using TradeApp.Core;
 using TradeApp.Core.Interfaces;
 using TradeApp.TradingSystem;
 using TradeApp.TradingSystem.Trading;

@@ -29,7 +29,7 @@ internal sealed class TopArea : VisualArea
             return;
         }
 
-        _backgroundPaint = _chart.ViewModel.GetFillPaint(SKColors.DarkOrange);
+        _backgroundPaint = RenderInfo.GetFillPaint(_chart.ViewModel, SKColors.DarkOrange);
     }
 
     /// <summary>

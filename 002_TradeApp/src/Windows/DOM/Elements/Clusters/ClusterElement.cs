@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
+using Braroro.Enums;
 using SkiaSharp;
 using TradeApp.Models.TradingSystem;
 

@@ -1913,6 +1913,31 @@ internal sealed partial class DealsArea : VisualArea
         _adlRisk2TextFont = null;
     }
 
+    private void DrawTradeStats(ref List<IRenderCommand> res, DomViewModel viewmodel, DomRenderOptions options, Dictionary<int, long> volumes)
+        => DrawTradeStatsRows(res, viewmodel, volumes.Select(x => (x.Key, viewmodel.Symbol.GetRealQuantity(x.Value))));
+
+    private void DrawTradeStats(ref List<IRenderCommand> res, DomViewModel viewmodel, DomRenderOptions options, Dictionary<int, decimal> volumes)
+        => DrawTradeStatsRows(res, viewmodel, volumes.Select(x => (x.Key, x.Value)));
+
+    /// <summary>
+    /// The position's net volume (sells negative) of each price row, right-aligned in the deals
+    /// area on the row's middle line; rows that net to zero show nothing.
+    /// </summary>
+    private void DrawTradeStatsRows(List<IRenderCommand> res, DomViewModel viewmodel, IEnumerable<(int MiddleY, decimal Volume)> rows)
+    {
+        var paint = RenderInfo.GetTextSkPaint(viewmodel, viewmodel.RenderSettings.DealsFontColor, viewmodel.QuoteVolumeFontMeasure.TextSize,
+            viewmodel.SemiBoldTypeFace, viewmodel.SemiBoldTypeFaceFamilyName);
+        foreach (var (middleY, volume) in rows)
+        {
+            if (volume == 0)
+                continue;
+
+            var text = volume.ToString("0.########", CultureInfo.InvariantCulture);
+            var width = paint.MeasureText(text);
+            DrawTextCommand.Add(res, text, Rect.Right - 3 - width, middleY + paint.TextSize / 2.8f, paint);
+        }
+    }
+
     private void UpdateTradeStats(ref List<IRenderCommand> res, DomRenderOptions options, DomViewModel viewmodel)
     {
         var position = viewmodel.Position;
@@ -2290,7 +2315,7 @@ internal sealed partial class DealsArea : VisualArea
             return;
 
         var hotKeyArgs = new HotkeyCommandArgs(vm, true);
-        HotKeysManager[typeof(OpenDOMSettingsCommand)].Command?.Execute(hotKeyArgs);
+        ProgramCore.HotKeysManager[typeof(OpenDOMSettingsCommand)].Command?.Execute(hotKeyArgs);
     }
 
     private void TapeRadar_OnClick(object sender, global::Avalonia.Interactivity.RoutedEventArgs e)

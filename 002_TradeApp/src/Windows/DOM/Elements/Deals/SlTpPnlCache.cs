@@ -29,7 +29,7 @@ internal sealed class SlTpPnlCache
         var isClosed = position?.IsClosed ?? true;
         // The average price is only asked for when it can be used; otherwise it is 0, which keeps
         // the signature stable.
-        long average = position is not null && !isClosed && quantity != 0L && mode != SlTpPnLDisplayMode.Off ?
+        long average = position is not null && !isClosed && quantity != 0L && mode != SlTpPnLDisplayMode.None ?
             position.GetAveragePrice(averageMode) : 0L;
         var signature = (
             quantity, average, target,
@@ -46,7 +46,7 @@ internal sealed class SlTpPnlCache
         // Both texts are cleared before any early return, so a failed calculation never leaves
         // stale values behind.
         MoneyText = PercentText = null;
-        if (mode == SlTpPnLDisplayMode.Off || symbol is null || isClosed ||
+        if (mode == SlTpPnLDisplayMode.None || symbol is null || isClosed ||
             !SlTpPnl.TryCalculate(symbol, quantity, average, target, out decimal money, out decimal percent))
             return false;
         // The display mode is a flag set; either text, or both, can be shown.

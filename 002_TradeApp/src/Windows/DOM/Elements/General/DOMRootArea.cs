@@ -540,7 +540,7 @@ namespace TradeApp.Windows.DOM.Elements.General
                 // Only an open order with no modification in progress is moved, so overlapping
                 // modify requests are not sent.
                 if (отправляемыйОрдер != null
-                  && отправляемыйОрдер.ModifyingStatus == ModifyingOrderStatus.None
+                  && отправляемыйОрдер.ModifyingStatus == Braroro.Enums.OrderModifyingStatus.None
                   && отправляемыйОрдер.Status == Braroro.Enums.OrderStatus.Open)
                 {
                     var oldPrice = отправляемыйОрдер.StopPrice ?? отправляемыйОрдер.Price;

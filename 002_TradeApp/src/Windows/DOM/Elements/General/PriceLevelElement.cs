@@ -440,7 +440,7 @@ namespace TradeApp.Windows.DOM.Elements.General
 			{
 				int iconSize = model.MobileNotificationIconSize;
 				MobileNotificationIcon.Add(res, mobileIconRight - (iconSize / 2.0f), y,
-					iconSize, RenderInfo.GetBlendPaint(model, drawingColor.GetSkColor()));
+					iconSize, RenderInfo.GetBlendPaint(model, drawingColor));
 			}
 
 			if (Source.Type is (PriceLevelType.ServerAlert or PriceLevelType.Simple)
@@ -455,7 +455,7 @@ namespace TradeApp.Windows.DOM.Elements.General
 				// Moves the icon path to the left of the toggle box and 6 px above the line.
 				path.Offset(fullBounds.Right - 18, y - 6);
 				DrawOvalCommand.Add(res, _activableArea.Value,
-					RenderInfo.GetFillPaint(model, drawingColor.GetSkColor()));
+					RenderInfo.GetFillPaint(model, drawingColor));
 				DrawPath2Command.Add(res, path,
 					RenderInfo.GetDrawSkPaint(model, Avalonia.Media.Colors.White, 0.5f));
 			}

@@ -40,7 +40,7 @@ internal static class DOMRulerCalculator
         => tickCount.ToString(CultureInfo.InvariantCulture);
 
     internal static string FormatPnl(decimal pnl, string moneyUnitCaption)
-        => TextUtility.ValueToText(pnl, "0.0", includeOffset: false) + " " + moneyUnitCaption;
+        => TextUtility.ValueToText(pnl, "0.0") + " " + moneyUnitCaption;
 
     /// <summary>
     /// Returns 0 for any non-positive price, step or step value, or zero quantity. Example: long

@@ -415,7 +415,7 @@ internal sealed class QuotesArea : VisualArea
             }
         }
 
-        if (pos.Properties.IsMiddleButtonPressed && ProgramCore.HotKeysManager.DomMouseWheelBtnCommand == IconName.None)
+        if (pos.Properties.IsMiddleButtonPressed && ProgramCore.HotKeysManager.DomMouseWheelBtnCommand == MouseWheelBtnCommandType.CloseOrder)
         {
             foreach (var order in orders)
             {
@@ -922,7 +922,7 @@ internal sealed class QuotesArea : VisualArea
             {
 
                 var textPaint = (majorGridLine &&
-                                 ConfigManager.DOM.GridPriceMode != DOMGridPriceMode.None)
+                                 ConfigManager.DOM.GridPriceMode != DOMGridPriceMode.Disabled)
                                 || (minorGridLine &&
                                     ConfigManager.DOM.GridPriceMode == DOMGridPriceMode.OnMinorLines)
                     ? _boldPriceTextPaint
@@ -1314,7 +1314,7 @@ internal sealed class QuotesArea : VisualArea
         _maxPriceText = TextUtility.ValueToText(_maxPrice, symbol.TickSizeCount, false,
             viewModel.RenderScaleAccuracy, true, ConfigManager.DOM.MinimalShortSymbolsCount);
         PriceWidth = viewModel.SimpleMeasureText(_maxPriceText, true,
-            ConfigManager.DOM.GridPriceMode != DOMGridPriceMode.None) + 6;
+            ConfigManager.DOM.GridPriceMode != DOMGridPriceMode.Disabled) + 6;
         _resetPaintCache = false;
         AdjustWidth(updateWidth);
     }
@@ -1764,7 +1764,7 @@ internal sealed class QuotesArea : VisualArea
         var bounds = GetPriceColumnRangeBounds(Rect.Left + VolumeWidth, PriceWidth, fromY, toY, 
             Math.Sign(fromY - toY) * halfHeight);
         int save = frame.Save();
-        frame.ClipRect(Rect, clipOperation: SKClipOperation.Intersect);
+        frame.ClipRect(Rect, SKClipOperation.Intersect);
         frame.DrawRect(bounds, paint);
         frame.RestoreToCount(save);
     }
@@ -1908,7 +1908,7 @@ internal sealed class QuotesArea : VisualArea
                 currentY + (int)vm.QuoteElementHeight - vm.QuoteElementHalfHeight);
 
             int save = canvas.Save();
-            canvas.ClipRect(Rect, clipOperation: SKClipOperation.Intersect);
+            canvas.ClipRect(Rect, SKClipOperation.Intersect);
 
             // Отрисовываем временный прямоугольник
             canvas.DrawRect(temporaryRect, paint);

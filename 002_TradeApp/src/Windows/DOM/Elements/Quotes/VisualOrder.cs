@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using SkiaSharp;
 using TradeApp.Models.TradingSystem;
-using TradeApp.TradingSystem.TradingCore.TradingSystem;
+using TradeApp.TradingSystem;
 using TradeApp.ViewModels.Docking.Documents;
 using Braroro.Enums;
 using Braroro.Utils;
@@ -85,9 +85,9 @@ namespace TradeApp.Windows.DOM.Elements.Quotes
             // Checks run in priority order and only the first match adds its flag, so an order
             // that is both a stop and GTD counts as Stop only. Flags from different orders
             // accumulate.
-            if(order.Type == OrderType.AppStopLoss || StrategicOrderHandler.IsOrderStopLoss(order.ClientID, true))
+            if(order.Type == OrderType.AppStopLoss || TradingCore.TradingSystem.StrategicOrderHandler.IsOrderStopLoss(order.ClientID, true))
                 this.Types |= VisualOrderType.StopLoss;
-            else if(order.Type == OrderType.AppTakeProfit || StrategicOrderHandler.IsOrderTakeProfit(order.ClientID, true))
+            else if(order.Type == OrderType.AppTakeProfit || TradingCore.TradingSystem.StrategicOrderHandler.IsOrderTakeProfit(order.ClientID, true))
                 this.Types |= VisualOrderType.TakeProfit;
             else if(order.Type is OrderType.StopLimit or OrderType.StopMarket)
                 this.Types |= VisualOrderType.Stop;

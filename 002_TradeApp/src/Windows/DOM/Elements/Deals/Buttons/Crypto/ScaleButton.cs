@@ -7,6 +7,7 @@ using System;
 using TradeApp.Controls.Render;
 using TradeApp.Controls.Render.Commands;
 using TradeApp.Core.Enums;
+using TradeApp.Models.Configuration.App.Enums;
 using TradeApp.Core.Interfaces;
 using TradeApp.Core.Utils;
 using TradeApp.ViewModels.Docking.Documents;
@@ -95,7 +96,7 @@ internal class ScaleButton : IMouseInteractionObject, IDisposable
         // Compared as int, so only the underlying numeric values of the two enums need to match.
         // Price mode shows "x" plus the scale text; otherwise the percent uses at most one decimal
         // with invariant culture, so 2.5 gives "2.5%" and 3 gives "3%".
-        var text = (int)domViewModel.UserSettings.ScalesViewMode == (int)ScalesMode.Price
+        var text = (int)domViewModel.UserSettings.ScalesViewMode == (int)DOMScalesViewMode.Price
             ? $"x{TextUtility.ScaleToText((decimal)domViewModel.UserSettings.ScalePrice)}"
             : $"{domViewModel.UserSettings.ScalePercent.ToString("0.#", NumericUtility.InvariantCultureInfo)}%";
         AddText(ref res, text, rectangle, color, domViewModel);

@@ -100,7 +100,7 @@ internal class SettingsButton(DealsArea parent) : IMouseInteractionObject, IDisp
         // The icon is drawn with the configured control button font colour from GetSettingsColor
         // and a stroke width of 0.5.
         DrawPath2Command.Add(res, settingsPath,
-            parentViewModel.GetDrawSkPaint(GetSettingsColor(), 0.5f));
+            RenderInfo.GetDrawSkPaint(parentViewModel, GetSettingsColor(), 0.5f));
     }
 
     public IMouseInteractionObject OnMouseHover(Point cursorLocation)
