@@ -102,5 +102,18 @@ public static class Program
             ProgramCore.SavingManager.ProfileFiles.ApplyStartupOperation(operation);
     }
 
+    /// <summary>
+    /// Runs the pending operation on the one settings folder of the other products, once, before
+    /// the settings are read.
+    /// </summary>
+    internal static void ApplyStartupOperation(string settingsPath)
+    {
+        var operation = _cryptoStartupOperation;
+        _cryptoStartupOperation = null;
+        if (operation is not null)
+            CryptoProfileFileOperations.ApplyStartupOperation(operation, settingsPath,
+                (state, exception) => ProgramCore.LogManager.Logging(AppNotification.CryptoSettingsFileOperation, state, exception));
+    }
+
     internal sealed record LoggerItem(AppNotification Notification, Exception? Exception = null, object[]? LoggingArgs = null);
 }

@@ -467,6 +467,11 @@ internal static class ProgramCore
             LogManager.Logging(appNotification, [Version, CurrentOS.GetDescription()]);
             LogManager.Logging(AppNotification.AppInitialization);
 
+            // The other products have one settings folder: the configuration operation the
+            // command line asked for (load, layout reset) is applied before the settings are read.
+            if (!ProductContext.Current.IsCrypto)
+                Program.ApplyStartupOperation(SavingManager.SettingsPath);
+
             long configurationStarted = Stopwatch.GetTimestamp();
             TraceCryptoStartup("manager/config.begin");
             if (ConfigManager is null)

@@ -52,8 +52,14 @@ internal sealed class CryptoProfileFileOperations
     /// TradingView takes the TradingView layout as the layout. Other kinds change no file.
     /// </summary>
     internal void ApplyStartupOperation(CryptoProfileOperation operation)
+        => ApplyStartupOperation(operation, _profile.Current.SettingsPath,
+            (state, exception) => _diagnostic($"Account={_profile.Current.AccountKey}; {state}", exception));
+
+    /// <summary>
+    /// The same on a settings folder of its own (the other products have one, not one a profile).
+    /// </summary>
+    internal static void ApplyStartupOperation(CryptoProfileOperation operation, string settingsPath, Action<string, Exception?> diagnostic)
     {
-        var settingsPath = _profile.Current.SettingsPath;
         Directory.CreateDirectory(settingsPath);
         // Pooled connections would hold the files that are replaced.
         SqliteConnection.ClearAllPools();
@@ -85,11 +91,11 @@ internal sealed class CryptoProfileFileOperations
                     break;
             }
 
-            _diagnostic($"Account={_profile.Current.AccountKey}; stage=applied; operation={operation.Kind}; id={operation.Id}", null);
+            diagnostic($"stage=applied; operation={operation.Kind}; id={operation.Id}", null);
         }
         catch (Exception exception)
         {
-            _diagnostic($"Account={_profile.Current.AccountKey}; stage=apply-failed; operation={operation.Kind}; id={operation.Id}", exception);
+            diagnostic($"stage=apply-failed; operation={operation.Kind}; id={operation.Id}", exception);
             throw;
         }
     }
