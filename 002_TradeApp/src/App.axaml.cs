@@ -60,6 +60,8 @@ public partial class App : Application
             });
 
             Dispatcher.UIThread.UnhandledException += OnAvaloniaException;
+            // Logs stalls of the UI thread from here on.
+            UiThreadWatchdog.EnsureStarted();
 
             ProgramCore.IsAuthorization = true;
             ProgramCore.LogManager.Logging(AppNotification.RenderVideoMode,

@@ -582,7 +582,8 @@ internal static class ProgramCore
         long userDataStarted = Stopwatch.GetTimestamp();
         TraceCryptoStartup("manager/sound-voice.begin");
         SoundsProvider = new();
-        VoiceProvider = new WindowsVoiceProvider();
+        // macOS speaks through its "say" command; elsewhere the Windows speech engine is tried.
+        VoiceProvider = IsMacOS ? new MacOSVoiceProvider() : new WindowsVoiceProvider();
         NotificationProvider = new();
         TraceCryptoStartup("manager/sound-voice.end", started: userDataStarted);
 
