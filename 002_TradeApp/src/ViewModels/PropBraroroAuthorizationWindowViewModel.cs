@@ -8,6 +8,8 @@ using TradeApp.Core;
 using TradeApp.Core.Enums;
 using TradeApp.Models.Authorization;
 using TradeApp.Models.TradingSystem.Exchanges.PropBraroro.Login;
+using PropBraroroLoginEndpoint = TradeApp.TradingSystem.Prop.Login.PropBraroroLoginEndpoint;
+using PropBraroroLoginEndpointCatalog = TradeApp.TradingSystem.Prop.Login.PropBraroroLoginEndpointCatalog;
 
 /// <summary>
 /// ViewModel окна входа Braroro PROP.

@@ -330,9 +330,9 @@ abstract internal class BaseTableViewModel : WindowDocument, ITableViewModel, IB
     }
 
 
-    protected void AttachColumnSettings(string name, byte visualOrder)
+    protected void AttachColumnSettings(string name, byte index)
     {
-        ColumnsInfo.TryAdd(name, new TableColumnInfo(name, visualOrder));
+        ColumnsInfo.TryAdd(name, new TableColumnInfo(name, index));
     }
 
 

@@ -135,7 +135,7 @@ internal sealed class BraroroTeamAlertControlViewModel : ViewModelBase
         // for example base BTC gives "BTC/". Other contract types show the full title with no
         // quote part.
         TabBaseAssetTitle = isPerp
-            ? $"{s.BaseAsset}{(s.Type is SymbolType.Futures ? "/" : string.Empty)}"
+            ? $"{s.BaseAsset}{(s.Type is SymbolType.Future ? "/" : string.Empty)}"
             : s.Title;
 
         TabQuoteAssetTitle = isPerp ? s.QuoteAsset : string.Empty;

@@ -414,7 +414,7 @@ internal sealed class ConnectionSettingsViewModel : ViewModelBase, IActivatableV
         {
             // The first active connection is preferred; failing that, the first connection is
             // used. An exchange with no connections stays unchanged.
-            if (conn.Status == UserConnectionStatus.Active)
+            if (conn.Status == ExchangeStatus.Connected)
             {
                 conn.Settings.IsFavorite = true;
                 foundFavorite = true;

@@ -34,11 +34,15 @@ internal sealed class MarketDataProxyViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// One exchange's row, named by the exchange's title.
+    /// One exchange's row, shown with the exchange's title and icon.
     /// </summary>
     public MarketDataProxyViewModel(ProxySettingsViewModel ownerViewModel, ExchangeType exchange, bool? isChecked, bool isThreeState)
         : this(ownerViewModel, TradingCore.ExchangeStorage[exchange].Title, isChecked, isThreeState)
-        => Exchange = exchange;
+    {
+        Exchange = exchange;
+        ExchangeIcon = TradingCore.ExchangeStorage[exchange].Icon;
+        IsBraroroConnection = TradingCore.ExchangeStorage[exchange].IsBraroro;
+    }
 
     /// <summary>
     /// Команда выбранного состояния на противоположное

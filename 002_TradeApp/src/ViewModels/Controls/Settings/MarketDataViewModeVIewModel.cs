@@ -42,6 +42,17 @@ namespace TradeApp.ViewModels.Controls.Settings
         }
 
         /// <summary>
+        /// One exchange's row, shown with the exchange's title and icon.
+        /// </summary>
+        public MarketDataViewModeVIewModel(ConnectionSettingsViewModel ownerViewModel, ExchangeType exchange, bool? isChecked, bool isThreeState)
+            : this(ownerViewModel, TradingCore.ExchangeStorage[exchange].Title, isChecked, isThreeState)
+        {
+            Exchange = exchange;
+            ExchangeIcon = TradingCore.ExchangeStorage[exchange].Icon;
+            IsBraroroConnection = TradingCore.ExchangeStorage[exchange].IsBraroro;
+        }
+
+        /// <summary>
         /// Команда выбранного состояния на противоположное
         /// </summary>
         public ReactiveCommand<Unit, Unit> ToggleCheckCommand => toggleChecked;

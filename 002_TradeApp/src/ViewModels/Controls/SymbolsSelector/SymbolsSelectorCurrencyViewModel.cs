@@ -19,7 +19,7 @@ internal sealed class SymbolsSelectorCurrencyViewModel : ViewModelBase
     private readonly string _name;
     private readonly bool _isThreeState;
 
-    public SymbolsSelectorCurrencyViewModel(SymbolsSelectorViewModel ownerViewModel, string name, bool? isChecked, bool isThreeState)
+    public SymbolsSelectorCurrencyViewModel(SymbolsSelectorViewModel ownerViewModel, string name, bool? isChecked, bool isThreeState = false)
     {
         _ownerViewModel = ownerViewModel;
         Name = name;

@@ -20,6 +20,17 @@ internal sealed class SymbolsSelectorExchangeViewModel : ViewModelBase
         ToggleCheckCommand = ReactiveCommand.Create(ExecuteToggleCheckCommand);
     }
 
+    /// <summary>
+    /// One exchange's entry, shown with the exchange's title and icon.
+    /// </summary>
+    public SymbolsSelectorExchangeViewModel(SymbolsSelectorViewModel ownerViewModel, ExchangeType exchangeType, bool? isChecked, bool isThreeState = false)
+        : this(ownerViewModel, TradeApp.TradingSystem.TradingCore.ExchangeStorage[exchangeType].Title, isChecked, isThreeState)
+    {
+        _exchangeType = exchangeType;
+        ExchangeIcon = TradeApp.TradingSystem.TradingCore.ExchangeStorage[exchangeType].Icon;
+        IsBraroroConnection = TradeApp.TradingSystem.TradingCore.ExchangeStorage[exchangeType].IsBraroro;
+    }
+
     public ReactiveCommand<Unit, Unit> ToggleCheckCommand { get; }
 
     public string Name { get; init; }

@@ -1039,7 +1039,7 @@ internal sealed class SymbolsSelectorViewModel : ViewModelBase, IActivatableView
 
         try
         {
-            if (!showPretrading && x.Status == TradingSystemStatus.Pretrading)
+            if (!showPretrading && x.Status == TradeStatus.PreTrading)
             {
                 return false;
             }

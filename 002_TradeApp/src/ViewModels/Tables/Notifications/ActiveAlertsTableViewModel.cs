@@ -350,7 +350,7 @@ namespace TradeApp.ViewModels.Tables.Notifications
         /// <summary>
         /// Очищает список.
         /// </summary>
-        public void ClearAlerts(ContextMenuWindow window)
+        public void ClearAlerts(ContextMenuWindow? window = null)
         {
             Dispatcher.UIThread.Invoke(() =>
             {
@@ -816,11 +816,11 @@ namespace TradeApp.ViewModels.Tables.Notifications
             // list of drawings; any other kind of level is left untouched.
             if (level is PriceLevel priceLevel)
             {
-                _ = symbol.PriceLevels.Remove([priceLevel]);
+                symbol.PriceLevels.Remove([priceLevel]);
             }
             else if (level is DrawingObject drawing)
             {
-                _ = symbol.Drawings.Remove(drawing);
+                symbol.Drawings.Remove(drawing);
             }
         }
 
@@ -865,11 +865,11 @@ namespace TradeApp.ViewModels.Tables.Notifications
             {
                 // Price levels are removed in one call per symbol, grouped in the map above,
                 // rather than one call per row.
-                _ = item.Key.PriceLevels.Remove([.. item.Value]);
+                item.Key.PriceLevels.Remove([.. item.Value]);
             }
             foreach (Tuple<Symbol, DrawingObject> item in drawingsMap)
             {
-                _ = item.Item1.Drawings.Remove(item.Item2);
+                item.Item1.Drawings.Remove(item.Item2);
             }
         }
 

@@ -197,7 +197,7 @@ internal sealed class AlertsWindowViewModel : WindowDocument, IWindowViewModel, 
         ExchangeStorage.OnPriceLevelResetAlert -= ExchangeStorage_OnPriceLevelResetAlert;
         TradeApp.TradingSystem.TradingCore.BraroroLK.BraroroTeams.OnAlertReceived -= BraroroTeams_OnAlertReceived;
         TradeApp.TradingSystem.TradingCore.BraroroLK.BraroroTeams.OnBraroroTeamsInitialized -= BraroroTeams_OnBraroroTeamsInitialized;
-        SymbolsManager.OnSymbolsLoaded -= SymbolsManager_OnSymbolsLoaded;
+        TradeApp.TradingSystem.TradingCore.SymbolsManager.OnSymbolsLoaded -= SymbolsManager_OnSymbolsLoaded;
     }
 
     #endregion
@@ -371,7 +371,7 @@ internal sealed class AlertsWindowViewModel : WindowDocument, IWindowViewModel, 
         ExchangeStorage.OnPriceLevelResetAlert += ExchangeStorage_OnPriceLevelResetAlert;
         TradeApp.TradingSystem.TradingCore.BraroroLK.BraroroTeams.OnAlertReceived += BraroroTeams_OnAlertReceived;
         TradeApp.TradingSystem.TradingCore.BraroroLK.BraroroTeams.OnBraroroTeamsInitialized += BraroroTeams_OnBraroroTeamsInitialized;
-        SymbolsManager.OnSymbolsLoaded += SymbolsManager_OnSymbolsLoaded;
+        TradeApp.TradingSystem.TradingCore.SymbolsManager.OnSymbolsLoaded += SymbolsManager_OnSymbolsLoaded;
         // Team data is loaded here and reloaded whenever the team service initializes or symbols
         // finish loading, because either can finish after this panel is built.
         TeamAlertsViewModel?.InitilizeData();

@@ -160,7 +160,7 @@ internal sealed class ExecutedAlertsTableViewModel : ViewModelBase, ITableViewMo
         ProgramCore.DockingManager.OpenGroupTab(activeWindow, record.Symbol.GroupName, false);
     }
 
-    public void ClearAlerts(ContextMenuWindow window)
+    public void ClearAlerts(ContextMenuWindow? window = null)
     {
         // Invoke runs the clear on the UI thread and waits, because AlertsDataSource is bound to
         // the grid.
@@ -324,9 +324,9 @@ internal sealed class ExecutedAlertsTableViewModel : ViewModelBase, ITableViewMo
         });
     }
 
-    internal void AddPriceLevel(ExecutedAlertRecord record, bool isHistoryItem) => AddPriceLevels([record], isHistoryItem);
+    internal void AddPriceLevel(ExecutedAlertRecord record, bool isHistoryItem = false) => AddPriceLevels([record], isHistoryItem);
 
-    internal void AddPriceLevels(List<ExecutedAlertRecord> records, bool isHistoryItems)
+    internal void AddPriceLevels(List<ExecutedAlertRecord> records, bool isHistoryItems = false)
     {
         if (records.Count == 0)
         {

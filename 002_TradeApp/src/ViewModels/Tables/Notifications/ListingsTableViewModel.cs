@@ -164,7 +164,7 @@ internal sealed class ListingsTableViewModel : WindowDocument, ITableViewModel, 
     /// <summary>
     ///     Initializes a new instance of the <see cref="ListingsTableViewModel" /> class.
     /// </summary>
-    public ListingsTableViewModel() : base(UniqueIdGenerator.GetNextId())
+    public ListingsTableViewModel()
     {
         HotkeyType = HotkeyType.ListingsTable;
 
@@ -1120,7 +1120,7 @@ internal sealed class ListingsTableViewModel : WindowDocument, ITableViewModel, 
     {
         // Only a time zone change matters: the title shows the zone and rows are rebuilt with the
         // new zone.
-        if (!String.Equals(e.PropertyName, nameof(GeneralSettings.TimeZone), StringComparison.Ordinal)) return;
+        if (!String.Equals(e.PropertyName, nameof(TradeApp.Models.Configuration.App.GeneralConfig.TimeZone), StringComparison.Ordinal)) return;
         
         SetDateColumnTitle();
         InitializeData();

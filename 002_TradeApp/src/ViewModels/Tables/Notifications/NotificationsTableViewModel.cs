@@ -61,7 +61,7 @@ internal sealed class NotificationsTableViewModel : WindowDocument, ITableViewMo
 
     public ReactiveCommand<ContextMenuWindow, Unit> ClearNotificationsCommand { get; }
 
-    public override Type WindowType => typeof(NotificationsWindow);
+    public Type WindowType => typeof(NotificationsWindow);
 
     public Control? OwnerControl { get; set; }
 

@@ -12,7 +12,6 @@ using TradeApp.Models.Configuration;
 using TradeApp.Models.TradingSystem.BraroroLK.Teams;
 using TradeApp.Models.Tables;
 using TradeApp.Models.Tables.Notifications;
-using TradeApp.TradingSystem.TradingCore.BraroroLK;
 using Braroro.Enums;
 using Braroro.Utils;
 
@@ -155,7 +154,7 @@ internal sealed class TeamAlertsTableViewModel : ViewModelBase, ITableViewModel
 
 	internal void InitilizeData()
 	{
-		var alerts = BraroroTeams.GetAlerts();
+		var alerts = TradeApp.TradingSystem.TradingCore.BraroroLK.BraroroTeams.GetAlerts();
 		// With no alerts the existing rows are left as they are rather than cleared.
 		if (alerts.Count == 0)
 			return;

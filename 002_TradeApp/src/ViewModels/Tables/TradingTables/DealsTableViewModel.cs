@@ -1,6 +1,7 @@
 using Avalonia.Collections;
 using System;
 using Avalonia.Controls;
+using Avalonia.Input.Platform;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Globalization;

@@ -21,7 +21,7 @@ namespace TradeApp.ViewModels.Tables.TradingTables
         /// Passes a null name so Name falls back to the connection title.
         /// </summary>
         public EquityTableUserConnectionsViewModel(EquityTableViewModel ownerViewModel, IExchangeUserConnection conn,
-            bool? isChecked, bool isThreeState) :
+            bool? isChecked, bool isThreeState = false) :
             this(ownerViewModel, (string)null!, isChecked, isThreeState)
                 => UserConnection = conn;
         public EquityTableUserConnectionsViewModel(EquityTableViewModel ownerViewModel, string name,

@@ -250,7 +250,7 @@ internal sealed class OrdersTableViewModel : BaseTableViewModel, IBusSender, IOr
         // nine-column layout.
         if (TableFilters.Count == 8)
         {
-            TableFilters.Insert(index: 1, new DataGridFilterInfo(null));
+            TableFilters.Insert(index: 1, new DataGridFilterInfo(null, DataGridColumnNumericFilterType.Equal));
         }
 
         DBSettingItem? isFilteredSetting = context.Find<DBSettingItem>(GetPropertyID(nameof(IsFiltered)));
