@@ -40,6 +40,7 @@ using TradeApp.TradingSystem.Extensions;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Interfaces.Data;
 using static TradeApp.TradingSystem.TradingCore;
+using TradingCore = TradeApp.TradingSystem.TradingCore;
 using TradeApp.TradingSystem.Trading;
 using TradeApp.ViewModels.Controls.SymbolsSelector;
 using TradeApp.Windows.Chart;
@@ -249,13 +250,13 @@ internal sealed class ChartViewModel : WindowDocument, IWindowViewModel, IDispos
                 _symbol.PriceLevels.OnLevelChanged += OnLevelChanged;
                 _symbol.PriceLevels.OnLevelsRemoved += OnLevelsRemoved;
 
-                var exchange = ExchangeStorage[_symbol.Exchange];
+                var exchange = TradingCore.ExchangeStorage[_symbol.Exchange];
                 exchange.UserConnections.OnCollectionChanged += UserConnections_OnCollectionChanged;
                 // For a non-Braroro exchange, the matching Braroro exchange's connection list is
                 // watched too, so the chart can move to it when a connection appears.
                 // UnsubscribeSymbolDrawings mirrors this pairing.
                 if (!exchange.IsBraroro)
-                    ExchangeStorage.GetBraroro(_symbol.Exchange).UserConnections.OnCollectionChanged += UserConnections_OnCollectionChanged;
+                    TradingCore.ExchangeStorage.GetBraroro(_symbol.Exchange).UserConnections.OnCollectionChanged += UserConnections_OnCollectionChanged;
 
                 // Symbol hash codes act as persistent identifiers here. They are saved to and
                 // parsed from layout settings and used as SymbolStorage keys.
@@ -510,7 +511,7 @@ internal sealed class ChartViewModel : WindowDocument, IWindowViewModel, IDispos
                             _ => (ExchangeType?)null
                         };
 
-                        var exchange = exchangeType.HasValue ? ExchangeStorage[exchangeType.Value] : null;
+                        var exchange = exchangeType.HasValue ? TradingCore.ExchangeStorage[exchangeType.Value] : null;
 
                         if (exchange is not null)
                         {
@@ -688,10 +689,10 @@ internal sealed class ChartViewModel : WindowDocument, IWindowViewModel, IDispos
         ProgramCore.Localizer.OnLanguageChanged += OnLanguageChanged;
         ProgramCore.ConfigManager.General.PropertyChanged += General_PropertyChanged;
         ProgramCore.ConfigManager.Chart.PropertyChanged += Chart_PropertyChanged;
-        ExchangeStorage.OnPriceLevelAlerted += OnPriceLevelAlerted;
-        ExchangeStorage.OnPriceLevelResetAlert += OnPriceLevelReset;
-        SymbolsManager.OnListing += SymbolsManager_OnListing;
-        SymbolsManager.OnSymbolSizesChanged += SymbolsManager_OnSymbolSizesChanged;
+        TradingCore.ExchangeStorage.OnPriceLevelAlerted += OnPriceLevelAlerted;
+        TradingCore.ExchangeStorage.OnPriceLevelResetAlert += OnPriceLevelReset;
+        TradingCore.SymbolsManager.OnListing += SymbolsManager_OnListing;
+        TradingCore.SymbolsManager.OnSymbolSizesChanged += SymbolsManager_OnSymbolSizesChanged;
 
         AddLinkSenderIDCommand = ReactiveCommand.Create<string>(AddLinkSenderIDTask);
 
@@ -726,8 +727,8 @@ internal sealed class ChartViewModel : WindowDocument, IWindowViewModel, IDispos
     public void UpdateTabTitle()
     {
         var exchangeType = Symbol?.Exchange;
-        IsBraroroConnection = exchangeType is not null && ExchangeStorage[exchangeType.Value].IsBraroro && ShowExchangeIconInTab;
-        ExchangeIcon = exchangeType is null ? null : ExchangeStorage[exchangeType.Value].Icon;
+        IsBraroroConnection = exchangeType is not null && TradingCore.ExchangeStorage[exchangeType.Value].IsBraroro && ShowExchangeIconInTab;
+        ExchangeIcon = exchangeType is null ? null : TradingCore.ExchangeStorage[exchangeType.Value].Icon;
 
         if (UsedSymbol is not null)
         {
@@ -824,10 +825,10 @@ internal sealed class ChartViewModel : WindowDocument, IWindowViewModel, IDispos
             ProgramCore.Localizer.OnLanguageChanged -= OnLanguageChanged;
             ProgramCore.ConfigManager.General.PropertyChanged -= General_PropertyChanged;
             ProgramCore.ConfigManager.Chart.PropertyChanged -= Chart_PropertyChanged;
-            ExchangeStorage.OnPriceLevelAlerted -= OnPriceLevelAlerted;
-            ExchangeStorage.OnPriceLevelResetAlert -= OnPriceLevelReset;
-            SymbolsManager.OnListing -= SymbolsManager_OnListing;
-            SymbolsManager.OnSymbolSizesChanged -= SymbolsManager_OnSymbolSizesChanged;
+            TradingCore.ExchangeStorage.OnPriceLevelAlerted -= OnPriceLevelAlerted;
+            TradingCore.ExchangeStorage.OnPriceLevelResetAlert -= OnPriceLevelReset;
+            TradingCore.SymbolsManager.OnListing -= SymbolsManager_OnListing;
+            TradingCore.SymbolsManager.OnSymbolSizesChanged -= SymbolsManager_OnSymbolSizesChanged;
             ProgramCore.BusService.UnSubscribe(this);
 
             SymbolsSelectorViewModel?.Dispose();
@@ -1104,7 +1105,7 @@ internal sealed class ChartViewModel : WindowDocument, IWindowViewModel, IDispos
             // versus its plain exchange. In that case the hash is recomputed for the related
             // exchange, and exchange prefixes in the layout are rewritten to match.
             var exchange = exchangeTypeDescripton.HasValue
-                ? ExchangeStorage.GetRelatedExchange(exchangeTypeDescripton.Value)
+                ? TradingCore.ExchangeStorage.GetRelatedExchange(exchangeTypeDescripton.Value)
                 : null;
             if (exchange is not null && exchange.Type != exchangeTypeDescripton)
             {
@@ -1149,7 +1150,7 @@ internal sealed class ChartViewModel : WindowDocument, IWindowViewModel, IDispos
         if (drawingsStorage != null && drawingsStorage.IsAnimated)
         {
             drawingsStorage.IsAnimated = false;
-            ExchangeStorage.RaiseSymbolAlertsReset(Symbol);
+            TradingCore.ExchangeStorage.RaiseSymbolAlertsReset(Symbol);
         }
 
         var priceLevels = Symbol?.PriceLevels;
@@ -1182,7 +1183,7 @@ internal sealed class ChartViewModel : WindowDocument, IWindowViewModel, IDispos
         else
             ActiveConnection = e.Connection ?? (_symbol.Exchange == ActiveConnection?.Type
                 ? ActiveConnection
-                : ExchangeStorage[_symbol.Exchange].DefaultExchangeUserConnection);
+                : TradingCore.ExchangeStorage[_symbol.Exchange].DefaultExchangeUserConnection);
     }
 
     internal void UpdateView()
@@ -1481,10 +1482,10 @@ internal sealed class ChartViewModel : WindowDocument, IWindowViewModel, IDispos
         var symbol = Symbol?.RelatedSymbol;
         if (symbol is null) return;
 
-        if (!ExchangeStorage[symbol.Exchange].IsConnectFutures && symbol.Type == SymbolType.Future)
+        if (!TradingCore.ExchangeStorage[symbol.Exchange].IsConnectFutures && symbol.Type == SymbolType.Future)
             return;
 
-        if (!ExchangeStorage[symbol.Exchange].IsConnectSpot && symbol.Type == SymbolType.Spot)
+        if (!TradingCore.ExchangeStorage[symbol.Exchange].IsConnectSpot && symbol.Type == SymbolType.Spot)
             return;
 
         UpdateSymbol(new SelectedSymbolArgs(ActiveConnection, symbol));
@@ -2004,7 +2005,7 @@ internal sealed class ChartViewModel : WindowDocument, IWindowViewModel, IDispos
             {
                 var exchangeType = _restoredSettings.Exchange.FromDescription<ExchangeType>();
                 var exchange = exchangeType.HasValue
-                    ? ExchangeStorage[exchangeType.Value]
+                    ? TradingCore.ExchangeStorage[exchangeType.Value]
                     : null;
 
                 if (exchange is { MarketDataProvider.Status: ConnectionStatus.Connected })
@@ -2021,7 +2022,7 @@ internal sealed class ChartViewModel : WindowDocument, IWindowViewModel, IDispos
                         // restore.
                         if (Symbol is not null &&
                             Symbol.Exchange == ExchangeType.BitgetBraroro)
-                            Symbol = ExchangeStorage[ExchangeType.Bitget].SymbolStorage[Symbol.Name, Symbol.Type];
+                            Symbol = TradingCore.ExchangeStorage[ExchangeType.Bitget].SymbolStorage[Symbol.Name, Symbol.Type];
 
                         _ = Guid.TryParse(_restoredSettings.ActiveConnection, out var id);
                         ActiveConnection = exchange.UserConnections.FirstOrDefault(x => x.ID == id) ??
@@ -2081,7 +2082,7 @@ internal sealed class ChartViewModel : WindowDocument, IWindowViewModel, IDispos
                 var provider = statusMessage.Provider;
                 var connectionStatus = statusMessage.ConnectionStatus;
                 var needUpdate = false;
-                var exchange = ExchangeStorage[provider.Exchange.Type];
+                var exchange = TradingCore.ExchangeStorage[provider.Exchange.Type];
                 if (_symbol is not null)
                 {
                     needUpdate = provider.Exchange.Type == _symbol.Exchange && exchange.SymbolStorage[_symbol.Name, _symbol.Type] != null;
@@ -2119,7 +2120,7 @@ internal sealed class ChartViewModel : WindowDocument, IWindowViewModel, IDispos
             {
                 var symbol = symbolLinkMessage.Symbol;
                 var connection = symbol != null
-                    ? symbolLinkMessage.ActiveConnection ?? ExchangeStorage[symbol.Exchange].DefaultExchangeUserConnection
+                    ? symbolLinkMessage.ActiveConnection ?? TradingCore.ExchangeStorage[symbol.Exchange].DefaultExchangeUserConnection
                     : null;
 
                 // Unlinking remembers the current layout. The next linked symbol restores it into
@@ -2393,10 +2394,10 @@ internal sealed class ChartViewModel : WindowDocument, IWindowViewModel, IDispos
         _symbol.PriceLevels.OnLevelChanged -= OnLevelChanged;
         _symbol.PriceLevels.OnLevelsRemoved -= OnLevelsRemoved;
 
-        var exchange = ExchangeStorage[_symbol.Exchange];
+        var exchange = TradingCore.ExchangeStorage[_symbol.Exchange];
         exchange.UserConnections.OnCollectionChanged -= UserConnections_OnCollectionChanged;
         if (!exchange.IsBraroro)
-            ExchangeStorage.GetBraroro(_symbol.Exchange).UserConnections.OnCollectionChanged -= UserConnections_OnCollectionChanged;
+            TradingCore.ExchangeStorage.GetBraroro(_symbol.Exchange).UserConnections.OnCollectionChanged -= UserConnections_OnCollectionChanged;
     }
 
     private void DrawingsOnOnAnimateResetRaised(object sender, EventArgs e)
@@ -2440,9 +2441,9 @@ internal sealed class ChartViewModel : WindowDocument, IWindowViewModel, IDispos
             ActiveConnection = e.Sender;
         else
         {
-            var exchange = ExchangeStorage[e.Sender.Type];
+            var exchange = TradingCore.ExchangeStorage[e.Sender.Type];
             if (exchange.IsBraroro && exchange.RootType == symbol.Exchange &&
-                ExchangeStorage[symbol.Exchange].UserConnections.HasConnections)
+                TradingCore.ExchangeStorage[symbol.Exchange].UserConnections.HasConnections)
                 Symbol = exchange.SymbolStorage[symbol.Name, symbol.Type];
         }
     }
@@ -2469,10 +2470,10 @@ internal sealed class ChartViewModel : WindowDocument, IWindowViewModel, IDispos
         if (ActiveConnection is not null && e.Sender != ActiveConnection)
             return;
 
-        exchange = ExchangeStorage[e.Sender.Type];
+        exchange = TradingCore.ExchangeStorage[e.Sender.Type];
         if (exchange.IsBraroro && !exchange.UserConnections.HasConnections)
         {
-            exchange = ExchangeStorage[exchange.RootType];
+            exchange = TradingCore.ExchangeStorage[exchange.RootType];
             Symbol = exchange.SymbolStorage[symbol.Name, symbol.Type];
             ActiveConnection = exchange.DefaultExchangeUserConnection;
         }
@@ -2489,7 +2490,7 @@ internal sealed class ChartViewModel : WindowDocument, IWindowViewModel, IDispos
         _supportedIntervalTypes.Clear();
 
         if (_symbol is not null)
-            _supportedIntervalTypes.AddRange(ExchangeStorage[_symbol.Exchange].GetSupportedTimeframe(_symbol.Type));
+            _supportedIntervalTypes.AddRange(TradingCore.ExchangeStorage[_symbol.Exchange].GetSupportedTimeframe(_symbol.Type));
     }
     #endregion
 }

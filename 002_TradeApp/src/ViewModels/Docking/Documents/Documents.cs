@@ -318,6 +318,11 @@ internal abstract class WindowDocument
   public HotkeyType HotkeyType { get; protected set; }
 
   /// <summary>
+  /// Set for documents whose tab strip item draws their own close button.
+  /// </summary>
+  public bool HasOwnCloseButton { get; set; }
+
+  /// <summary>
   /// Gets a value indicating whether the document can be renamed.
   /// </summary>
   /// <value>
@@ -365,7 +370,7 @@ internal abstract class WindowDocument
   /// <param name="x">The x-coordinate.</param>
   /// <param name="y">The y-coordinate.</param>
   /// <returns>Returns <c>true</c> to accept operation and start drag or <c>false</c> to cancel.</returns>
-  public override bool OnStartDragging( double x, double y )
+  public virtual bool OnStartDragging( double x, double y )
     {
     // Clears any chart left over from a previous drag, so the first UpdateDragging reports an
     // enter.
@@ -384,9 +389,6 @@ internal abstract class WindowDocument
       {
       return true;
       }
-
-    // The base call is made only once this document is known to be in the main window.
-    base.OnStartDragging( x, y );
 
     m_dockFactory = dockFactory;
     m_mainWindow = owningWindow;
@@ -424,14 +426,12 @@ internal abstract class WindowDocument
   /// </summary>
   /// <param name="x">The x-coordinate.</param>
   /// <param name="y">The y-coordinate.</param>
-  public override void OnDragging( double x, double y )
+  public virtual void OnDragging( double x, double y )
     {
     if( m_mainWindow is null )
       {
       return;
       }
-
-    base.OnDragging( x, y );
 
     UpdateDragging( x, y );
 
@@ -446,22 +446,18 @@ internal abstract class WindowDocument
   /// <summary>
   /// Called on end of drag operation.
   /// </summary>
-  public override void OnEndDrag( )
+  public virtual void OnEndDrag( )
     {
     // Both the end and cancel paths run the same cleanup, so charts never stay in the dragging
     // state.
-    base.OnEndDrag( );
-
     FinishDrag( );
     }
 
   /// <summary>
   /// Called on cancelled drag operation.
   /// </summary>
-  public override void OnDragCancelled( )
+  public virtual void OnDragCancelled( )
     {
-    base.OnDragCancelled( );
-
     FinishDrag( );
     }
 

@@ -12,6 +12,7 @@ using System.Threading.Tasks;
 using TradeApp.Controls.Docking;
 using TradeApp.Core.Converters.XAML;
 using TradeApp.Core.Interfaces;
+using TradeApp.Core;
 using static TradeApp.Core.ProgramCore;
 using TradeApp.Core.Docking;
 using TradeApp.Windows;
@@ -55,6 +56,11 @@ namespace TradeApp.ViewModels.Docking.Documents
             
             HasOwnCloseButton = true;
         }
+
+        /// <summary>
+        /// Set for tabs whose strip item draws their own close button.
+        /// </summary>
+        public bool HasOwnCloseButton { get; set; }
 
         public ReactiveCommand<IDockable, Unit> CloseAllCommand { get; set; }
         public ReactiveCommand<IDockable, Unit> CloneCommand { get; set; }
@@ -134,10 +140,8 @@ namespace TradeApp.ViewModels.Docking.Documents
         /// <summary>
         /// Always returns true so dragging proceeds even when no preview window can be shown.
         /// </summary>
-        public override bool OnStartDragging(double x, double y)
+        public virtual bool OnStartDragging(double x, double y)
         {
-            base.OnStartDragging(x, y);
-
             if (Owner is null)
                 return true;
 
@@ -169,10 +173,8 @@ namespace TradeApp.ViewModels.Docking.Documents
             return true;
         }
 
-        public override void OnDragging(double x, double y)
+        public virtual void OnDragging(double x, double y)
         {
-            base.OnDragging(x, y);
-
             // Assumes a successful start created the preview; a start that returned early leaves
             // these fields unset.
             var position = _currentMainWindow!.MainWindow.PointToScreen(new Point(x, y));
@@ -181,15 +183,13 @@ namespace TradeApp.ViewModels.Docking.Documents
             _dragDropWindow!.Position = position;
         }
 
-        public override void OnEndDrag()
+        public virtual void OnEndDrag()
         {
-            base.OnEndDrag();
             DisposeDragDropData();
         }
 
-        public override void OnDragCancelled()
+        public virtual void OnDragCancelled()
         {
-            base.OnDragCancelled();
             DisposeDragDropData();
         }
 

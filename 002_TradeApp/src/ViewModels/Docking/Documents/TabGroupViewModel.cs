@@ -124,8 +124,8 @@ namespace TradeApp.ViewModels.Docking.Documents
         {
             ContextMenuRoot result = new ContextMenuRoot
             {
-                Tag = nameof(BindingKeys.LinkToWindow),
-                RootText = { Text = ProgramCore.Localizer[nameof(BindingKeys.LinkToWindow)] }
+                Tag = "LinkToWindow",
+                RootText = { Text = ProgramCore.Localizer["LinkToWindow"] }
             };
 
             // classType defaults to empty and is added to every item, so all menu parts share the
@@ -134,7 +134,7 @@ namespace TradeApp.ViewModels.Docking.Documents
 
             ContextMenuItem noLinkingItem = new ContextMenuItem()
             {
-                ItemText = { Text = ProgramCore.Localizer[nameof(BindingKeys.NoLinking)] }
+                ItemText = { Text = ProgramCore.Localizer["NoLinking"] }
             };
 
             noLinkingItem.Classes.Add(classType);
@@ -147,7 +147,7 @@ namespace TradeApp.ViewModels.Docking.Documents
 
             ContextMenuItem linkToActiveWindowItem = new ContextMenuItem()
             {
-                ItemText = { Text = ProgramCore.Localizer[nameof(BindingKeys.LinkToActiveWindow)] }
+                ItemText = { Text = ProgramCore.Localizer["LinkToActiveWindow"] }
             };
 
             linkToActiveWindowItem.Classes.Add(classType);
@@ -394,14 +394,14 @@ namespace TradeApp.ViewModels.Docking.Documents
         {
             // Null is stored as an empty string, which LoadFromDB also uses when the key is
             // missing, so "no link" round-trips the same way.
-            context.Add(new DBSettingItem(GetAttachedPropertyKey(nameof(BindingKeys.LinkedSenderID)), LinkedSenderID ?? string.Empty));
+            context.Add(new DBSettingItem(GetAttachedPropertyKey("LinkedSenderID"), LinkedSenderID ?? string.Empty));
 
             Settings.SaveToDB(context);
         }
 
         internal void LoadFromDB(LayoutDBContext context)
         {
-            DBSettingItem linkedSenderIDSetting = context.Find<DBSettingItem>(GetAttachedPropertyKey(nameof(BindingKeys.LinkedSenderID)));
+            DBSettingItem linkedSenderIDSetting = context.Find<DBSettingItem>(GetAttachedPropertyKey("LinkedSenderID"));
 
             LinkedSenderID = linkedSenderIDSetting is not null ? linkedSenderIDSetting.Data : string.Empty;
 
@@ -504,7 +504,7 @@ namespace TradeApp.ViewModels.Docking.Documents
             GroupsSelectorViewModel.UpdateOwner(groupsSelector);
             groupsSelector.DataContext = GroupsSelectorViewModel;
 
-            ContextMenuWindow menuWindow = new ContextMenuWindow([groupsSelector], null, title)
+            ContextMenuWindow menuWindow = new ContextMenuWindow([groupsSelector], title)
             {
                 WindowStartupLocation = WindowStartupLocation.Manual,
                 AllowVerticalResizing = true,

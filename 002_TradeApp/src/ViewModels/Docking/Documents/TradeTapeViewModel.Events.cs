@@ -37,8 +37,8 @@ namespace TradeApp.ViewModels.Docking.Documents
             SymbolsSelectorControl control = new SymbolsSelectorControl() { DataContext = SymbolsSelectorViewModel };
             SymbolsSelectorViewModel.UpdateOwner(control);
 
-            ContextMenuWindow contextMenu = new ContextMenuWindow(controls: new[] { control },
-                parent: _tab, documentScope: this, name: name)
+            ContextMenuWindow contextMenu = new ContextMenuWindow(new[] { control },
+                _tab, this, name)
             {
                 WindowStartupLocation = WindowStartupLocation.Manual,
                 AllowVerticalResizing = true,

@@ -130,7 +130,7 @@ namespace TradeApp.ViewModels.Docking.Documents
         public TradeTapeViewModel()
         {
             _tabBaseAssetTitle = _tabQuoteAssetTitle = _symbolTypeTitle = string.Empty;
-            HotkeyType = HotKeys.HotkeyType.DOM;
+            HotkeyType = Core.Enums.HotKeys.HotkeyType.DOM;
             SymbolsSelectorViewModel = new SymbolsSelectorViewModel(this);
             UpdateTabTitle();
             Columns = ProgramCore.ConfigManager.TradeTape.Columns.Clone();

@@ -42,5 +42,25 @@ public enum QuoteType{
 	/// <summary>
 	///     Auction price
 	/// </summary>
-	AuctionBidAsk
+	AuctionBidAsk,
+
+	/// <summary>
+	/// Level whose volume is on the buy side.
+	/// </summary>
+	VolumeBid,
+
+	/// <summary>
+	/// Best bid whose volume is on the buy side.
+	/// </summary>
+	VolumeBestBid,
+
+	/// <summary>
+	/// Level whose volume is on the sell side.
+	/// </summary>
+	VolumeAsk,
+
+	/// <summary>
+	/// Best ask whose volume is on the sell side.
+	/// </summary>
+	VolumeBestAsk
 }
