@@ -159,6 +159,16 @@ namespace TradeApp.Core
             StopPlayback();
         }
 
+        internal void StopPreviewPlayback()
+        {
+            if (_disposed)
+                return;
+
+            // Stops normal playback and also the Windows player's limited-duration playback.
+            Stop();
+            (_soundPlayer as WindowsPlayer)?.StopSpecialPlayback();
+        }
+
         public void Delete(string name)
         {
             // Only user sounds are deletable. System names fall through here, and so do unknown
@@ -205,7 +215,7 @@ namespace TradeApp.Core
             // uploads.
             if (!_soundPlayer.TryValidateSoundFileForPlayback(filePath, out var playbackValidationError))
             {
-                ProgramCore.LogManager.Logging(AppNotification.SoundProviderFileNotFound,
+                ProgramCore.LogManager.Logging(AppNotification.SoundProviderIssue,
                     playbackValidationError?.Message ?? "Sound file playback validation failed.",
                     playbackValidationError);
 
@@ -336,7 +346,7 @@ namespace TradeApp.Core
         {
             // Unlike the Default copy, these file names are not unescaped, so an escaped asset
             // name is written to disk as it stands.
-            var assets = AssetLoader.GetAssets(new Uri(@"avares://Braroro.terminal/Assets/SystemSound"), null);
+            var assets = AssetLoader.GetAssets(new Uri(@"avares://TradeApp/Assets/SystemSound"), null);
 
             int copied = 0;
             int skipped = 0;
@@ -374,7 +384,7 @@ namespace TradeApp.Core
 
         private static int CopyDefaultSoundsFromAssets(string targetPath)
         {
-            var assets = AssetLoader.GetAssets(new Uri(@"avares://Braroro.terminal/Assets/Sound"), null);
+            var assets = AssetLoader.GetAssets(new Uri(@"avares://TradeApp/Assets/Sound"), null);
 
             int copied = 0;
 

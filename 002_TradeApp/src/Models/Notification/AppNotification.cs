@@ -959,6 +959,9 @@ public enum AppNotification
     [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.Network, "{providerName} market data provider not connected: {message}")]
     MarketDataNotConnected,
 
+    [AppNotificationInfo(AppNotificationType.Error, AppNotificationGroupType.Network, "Failed to load the start data of {Exchange}{separator}")]
+    ExchangeLoadStartFailed,
+
     [AppNotificationInfo(AppNotificationType.Info, AppNotificationGroupType.Network, "Binance websocket message: {message}")]
     BinanceWebsocketMessage,
 
@@ -1271,6 +1274,9 @@ public enum AppNotification
 
     [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.Exchange, "Connection to the exchange forbidden")]
     ExchangeConnectionForbidden,
+
+    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.Exchange, "The exchange did not accept the API key: {message}")]
+    ExchangeUnattendedConnectionATemtApiNotValid,
 
     /// <summary>
     /// This is an Error, while SubscriptionNotExist and SubscriptionUrlNotSet below are only Debug.
@@ -2294,8 +2300,100 @@ public enum AppNotification
 
     /// <summary>
     /// {callerCancelled} and {domainCancelled} separate a cancellation by the caller from one
-    /// raised elsewhere. This is the last member, so an entry appended after it needs a comma here.
+    /// raised elsewhere.
     /// </summary>
     [AppNotificationInfo(AppNotificationType.Info, AppNotificationGroupType.Network, "Cloud transport: {method} {endpoint}, host {host}, status {statusCode}, elapsed {elapsedMs} ms, callerCancelled {callerCancelled}, domainCancelled {domainCancelled}, detail {detail}")]
-    CloudTransportFailureDiagnostic
+    CloudTransportFailureDiagnostic,
+
+    /// <summary>
+    /// Toasts of an order the exchange rejected (ExchangeAccount): the stop-order forms are also
+    /// logged with {orderID} and {symbol}; the toast itself shows only the notice, and the reason
+    /// where the exchange gave one.
+    /// </summary>
+    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.Trading, "Order rejected: insufficient balance", "OrderRejectedInsufficientBalanceNotification", "")]
+    OrderRejectedInsufficientBalanceToast,
+
+    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.Trading, "Insufficient funds to place stop order {orderID} for {symbolName}", "OrderRejectedInsufficientBalanceForStopNotification", "")]
+    ExtendedOrderRejectedInsufficientBalanceForStopToast,
+
+    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.Trading, "Order rejected", "OrderRejectedNotification", "")]
+    OrderRejectedToast,
+
+    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.Trading, "Stop-order {orderID} for {symbol} rejected", "OrderRejectedForStopNotification", "")]
+    ExtendedOrderRejectedToast,
+
+    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.Trading, "Order rejected: {reason}", "OrderRejectedWithReasonNotification", "")]
+    OrderRejectedWithReasonToast,
+
+    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.Trading, "Stop-order {orderID} for {symbol} rejected: {reason}", "OrderRejectedForStopWithReasonNotification", "")]
+    ExtendedOrderRejectedWithReasonToast,
+
+    /// <summary>
+    /// A theme import where some file failed: the toast says the themes may be imported only in
+    /// part.
+    /// </summary>
+    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.System, "DOM theme may not be imported", "DOMThemeMaybeImportedNotification", "")]
+    DOMThemeMaybeImported,
+
+    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.System, "Some DOM themes may not be imported", "DOMThemeListMaybeImportedNotification", "")]
+    DOMThemeListMaybeImported,
+
+    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.System, "VChart theme may not be imported", "VChartThemeMaybeImportedNotification", "")]
+    VChartThemeMaybeImported,
+
+    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.System, "Some VChart themes may not be imported", "VChartThemeListMaybeImportedNotification", "")]
+    VChartThemeListMaybeImported,
+
+    [AppNotificationInfo(AppNotificationType.Info, AppNotificationGroupType.System, "App {version} initializing on {os}")]
+    AppInitializing,
+
+    [AppNotificationInfo(AppNotificationType.Info, AppNotificationGroupType.System, "App {version} initializing after a restart on {os}")]
+    AppInitializationRestarting,
+
+    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.System, "Sound upload rejected: {reason}")]
+    SoundUploadValidationFailed,
+
+    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.System, "Sound file cannot be played: {reason}")]
+    SoundProviderFileNotFound,
+
+    [AppNotificationInfo(AppNotificationType.Error, AppNotificationGroupType.Auth, "App auth through proxy ({proxy}) failed")]
+    AppAuthProxyException,
+
+    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.Network, "Team alert was not sent: {reason}", "BraroroTeamSendAlertNotification", "")]
+    BraroroTeamSendAlert,
+
+    [AppNotificationInfo(AppNotificationType.Error, AppNotificationGroupType.Network, "Cloud config error {type}: {body}; waiting for {requests}")]
+    BraroroCloudConfigError,
+
+    [AppNotificationInfo(AppNotificationType.Debug, AppNotificationGroupType.Network, "Account socket message {type}")]
+    BraroroSocketMessageLog,
+
+    [AppNotificationInfo(AppNotificationType.Error, AppNotificationGroupType.Network, "Connection exception")]
+    ConnectionException,
+
+    [AppNotificationInfo(AppNotificationType.Info, AppNotificationGroupType.Trading, "Cancelling the orders of {symbol} on {connection}")]
+    SendingOrderSymbolCancellation,
+
+    [AppNotificationInfo(AppNotificationType.Debug, AppNotificationGroupType.System, "Price levels editor {phase}: {elapsedMs} ms, {levels} levels, {shown} shown")]
+    PriceLevelsShowTiming,
+
+    /// <summary>
+    /// This is the last member with a value of its own, so an entry appended after it needs a
+    /// comma here; the names below are other names of members above.
+    /// </summary>
+    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.Network, "Market data {provider}: {message}")]
+    MarketDataReconnecting,
+
+    DOMThemeListImported = DOMThemesImported,
+    VChartThemeListImported = VChartThemesImported,
+    PassphraseCyrillic = IncorrectCredentialCharsWithPassphrase,
+    CredentialRequestForbidden = IncorrectCredentialChars,
+    AccountRMSBlocked = RMSBlockedUntil,
+    BraroroApplyDebug = CloudRestOutcomeDiagnostic,
+    BraroroCloudConfigApiFailure = CloudTransportFailureDiagnostic,
+    // A socket message that could not be read, as the market data providers log it (its type and text).
+    CannotDeserializeIncomingPacket = DeserializationIssue,
+    EmptyVariable = DeserializationIssue,
+    MarketDataProviderMessageError = DeserializationIssue,
+    UnknownSocketMessage = DeserializationIssue
 }

@@ -34,7 +34,7 @@ internal sealed record ShowConnectionSettingsMessage(Window? parent, int order, 
     {
       try
       {
-        _ = SettingsWindow.ShowInstance(null, parent, order, exchangeType!);
+        SettingsWindow.ShowInstance(null, parent, order, exchangeType!);
       }
       catch (Exception exception)
       {
@@ -108,7 +108,7 @@ internal sealed record ShowDOMSettingsMessage(Window window, Window parent, DomV
         // A missing symbol falls back to key -1, so every order book without a symbol shares one
         // settings entry.
         int hashCode = domViewModel.Symbol?.GetHashCode() ?? -1;
-        DOMUserConfig.AddOrUpdateSettings(hashCode, settings: domViewModel.UserSettings.Clone(hashCode.ToString(CultureInfo.InvariantCulture)), forceSaveToFile: true);
+        DOMUserConfig.AddOrUpdateSettings(hashCode, config: domViewModel.UserSettings.Clone(hashCode.ToString(CultureInfo.InvariantCulture)), needSave: true);
       }
       catch (Exception exception)
       {

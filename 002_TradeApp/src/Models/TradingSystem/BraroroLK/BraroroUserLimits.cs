@@ -94,4 +94,13 @@ namespace TradeApp.Models.TradingSystem.BraroroLK
                 || IsTracked(previous) != IsTracked(updated);
         }
     }
+
+    internal static class BraroroUserLimitsExtensions
+    {
+        /// <summary>
+        /// A copy that the cloud config may change (counts of created levels) without touching
+        /// the limits it was read from. (A record may not declare a member named Clone.)
+        /// </summary>
+        internal static BraroroUserLimits Clone(this BraroroUserLimits limits) => limits with { };
+    }
 }

@@ -264,6 +264,11 @@ internal abstract class WindowDocument
   private readonly long _documentTraceStarted;
 
   /// <summary>
+  /// The document draws its own close button (the factory sets it on every document it makes).
+  /// </summary>
+  public bool HasOwnCloseButton { get; set; }
+
+  /// <summary>
   /// Initialises the <see cref="WindowDocument"/> class.
   /// </summary>
   static WindowDocument( )
@@ -316,11 +321,6 @@ internal abstract class WindowDocument
   /// Название окна для горячих клавиш
   /// </summary>
   public HotkeyType HotkeyType { get; protected set; }
-
-  /// <summary>
-  /// Set for documents whose tab strip item draws their own close button.
-  /// </summary>
-  public bool HasOwnCloseButton { get; set; }
 
   /// <summary>
   /// Gets a value indicating whether the document can be renamed.

@@ -58,7 +58,7 @@ namespace TradeApp.ViewModels.Docking.Documents
         }
 
         /// <summary>
-        /// Set for tabs whose strip item draws their own close button.
+        /// The tab draws its own close button.
         /// </summary>
         public bool HasOwnCloseButton { get; set; }
 
