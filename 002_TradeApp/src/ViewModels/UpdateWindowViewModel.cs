@@ -269,7 +269,7 @@ namespace TradeApp.ViewModels
                 {
                     // Set before Update so the update manager knows whether the update came from
                     // startup or from a running session.
-                    ProgramCore.UpdateManager.UpdatingState = _isShowingOnStartup ? AppUpdatingState.OnStartup : AppUpdatingState.DuringWork;
+                    ProgramCore.UpdateManager.UpdatingState = _isShowingOnStartup ? AppUpdatingState.OnStartup : AppUpdatingState.OnWork;
                     if (ProgramCore.UpdateManager.Update())
                     {
                         ProgramCore.LogManager.Logging(AppNotification.UpdateDownloaded, ProgramCore.UpdateManager.UpdateVersion);

@@ -191,7 +191,7 @@ internal sealed class ExchangeConnectionFlyoutControlViewModel : ViewModelBase
                 IExchangeUserConnectionByType? userConnection = Connection.GetUserConnection(item);
                 if (userConnection is not null)
                 {
-                    SKColor sKBrushCaption = ConnectionStatusEx.GetBrushCaption(userConnection.Status);
+                    string sKBrushCaption = ConnectionStatusEx.GetBrushCaption(userConnection.Status);
                     SolidColorBrush brush = ColorsUtility.GetBrush(sKBrushCaption);
                     switch (item)
                     {

@@ -813,7 +813,7 @@ namespace TradeApp.ViewModels.Controls.Settings
                     var hash = dom.Symbol?.GetHashCode() ?? -1;
                     // A clone of the settings is passed, with the key written in invariant culture
                     // so the name does not depend on the regional format.
-                    DOMUserConfig.AddOrUpdateSettings(hash, dom.UserSettings.Clone(hash.ToString(CultureInfo.InvariantCulture)), save: true);
+                    DOMUserConfig.AddOrUpdateSettings(hash, dom.UserSettings.Clone(hash.ToString(CultureInfo.InvariantCulture)), needSave: true);
                 }
             });
         }

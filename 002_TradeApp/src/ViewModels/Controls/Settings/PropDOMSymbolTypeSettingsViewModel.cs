@@ -408,7 +408,7 @@ internal sealed class PropDOMSymbolTypeSettingsViewModel : ViewModelBase
             Models.Configuration.DOM.DOMUserConfig.AddOrUpdateSettings(
                 symbolHashCode,
                 dom.UserSettings.Clone(symbolHashCode.ToString(CultureInfo.InvariantCulture)),
-                saveToDisk: true);
+                needSave: true);
         }
     }
 

@@ -268,7 +268,7 @@ internal sealed class UserConnectionViewModel : ViewModelBase
             RaisePropertyChanged(nameof(IsAllowConnection));
         }
     }
-    public bool AllowApiPublicWallet => Connection.Settings.ConnectionType == UserConnectionType.Api && Connection.Settings.Credential.PublicWalletRequired;
+    public bool AllowApiPublicWallet => Connection.Settings.ConnectionType == UserConnectionType.ApiKey && Connection.Settings.Credential.PublicWalletRequired;
     [RequiredLocalized(ErrorMessage = "PublicWalletRequired")]
     public string PublicWallet
     {
@@ -421,7 +421,7 @@ internal sealed class UserConnectionViewModel : ViewModelBase
         {
             // Api connections need non-empty credentials; every other type only needs a public
             // wallet.
-            if (ConnectionType == UserConnectionType.Api)
+            if (ConnectionType == UserConnectionType.ApiKey)
                 return !Connection.Settings.Credential.IsEmpty;
             return !string.IsNullOrWhiteSpace(PublicWallet);
         }

@@ -787,7 +787,7 @@ namespace TradeApp.ViewModels.Tables.Notifications
         {
             // Key example: "ActiveAlertsTableViewModel.<windowID>.Active.TableSortingMode"; the
             // window ID keeps settings of different windows apart.
-            return String.Concat(GetType().Name, '.', windowID, '.', nameof(AlertsStateType.Active), '.', paramName);
+            return String.Concat(GetType().Name, '.', windowID, '.', nameof(AlertsTableType.Active), '.', paramName);
         }
 
         /// <summary>
@@ -878,7 +878,7 @@ namespace TradeApp.ViewModels.Tables.Notifications
         /// </summary>
         private void OnRecordPropertyChanged(object? sender, PropertyChangedEventArgs e)
         {
-            if (string.Equals(e.PropertyName, nameof(BaseLevelAlertRecord.HasPush), StringComparison.Ordinal))
+            if (string.Equals(e.PropertyName, nameof(ActiveAlertRecord.HasPush), StringComparison.Ordinal))
             {
                 // Posted rather than invoked, so the grid refresh runs after the current change
                 // has finished instead of re-entering it.

@@ -92,6 +92,17 @@ internal sealed class ListingsTableExchangeViewModel : ViewModelBase
 		ToggleCheckCommand = ReactiveCommand.Create((Action)ToggleCheckState, (IObservable<bool>)null);
 	}
 
+	/// <summary>
+	/// One exchange's entry, shown with the exchange's title and icon.
+	/// </summary>
+	public ListingsTableExchangeViewModel(ListingsTableViewModel ownerViewModel, ExchangeType exchange, bool? isChecked, bool isThreeState)
+		: this(ownerViewModel, TradeApp.TradingSystem.TradingCore.ExchangeStorage[exchange].Title, isChecked, isThreeState)
+	{
+		Exchange = exchange;
+		ExchangeIcon = TradeApp.TradingSystem.TradingCore.ExchangeStorage[exchange].Icon;
+		IsBraroroConnection = TradeApp.TradingSystem.TradingCore.ExchangeStorage[exchange].IsBraroro;
+	}
+
 	internal void UpdateThreeState(bool? value)
 	{
 		_isBlockThreeState = true;

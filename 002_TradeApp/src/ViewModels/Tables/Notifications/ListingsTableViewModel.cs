@@ -1213,8 +1213,8 @@ internal sealed class ListingsTableViewModel : WindowDocument, ITableViewModel, 
         // rebuilt; other change types leave them as they are.
         switch (e.ChangingType)
         {
-            case CollectionChangesType.ConnectionAdded:
-            case CollectionChangesType.ConnectionRemoved:
+            case CollectionChangesType.Added:
+            case CollectionChangesType.Removed:
                 InitializeData();
                 break;
         }

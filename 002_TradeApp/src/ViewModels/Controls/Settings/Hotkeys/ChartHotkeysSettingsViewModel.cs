@@ -166,8 +166,8 @@ internal sealed class ChartHotkeysSettingsViewModel : ViewModelBase, IHotkeyVali
     private void SetDefaults()
     {
         ProgramCore.HotKeysManager.SetDefaults(ProgramCore.ConfigManager.Chart.TradingViewCharts
-            ? HotkeyType.ChartTrading
-            : HotkeyType.TerminalChart);
+            ? HotkeyType.Chart
+            : HotkeyType.ChartNew);
 
         InitializeHotkeysMenuItems();
     }
@@ -176,8 +176,8 @@ internal sealed class ChartHotkeysSettingsViewModel : ViewModelBase, IHotkeyVali
     {
         ProgramCore.HotKeysManager.SetEmptyHotkeys(
             ProgramCore.ConfigManager.Chart.TradingViewCharts
-                ? HotkeyType.ChartTrading
-                : HotkeyType.TerminalChart
+                ? HotkeyType.Chart
+                : HotkeyType.ChartNew
         );
 
         InitializeHotkeysMenuItems();
@@ -195,8 +195,8 @@ internal sealed class ChartHotkeysSettingsViewModel : ViewModelBase, IHotkeyVali
 
         foreach (var item in ProgramCore.HotKeysManager[
             ProgramCore.ConfigManager.Chart.TradingViewCharts
-                ? HotkeyType.ChartTrading
-                : HotkeyType.TerminalChart
+                ? HotkeyType.Chart
+                : HotkeyType.ChartNew
         ])
         {
             // Hotkeys not shown in the current product menu are skipped before a view model is

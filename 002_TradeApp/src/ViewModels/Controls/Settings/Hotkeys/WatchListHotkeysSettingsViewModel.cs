@@ -100,7 +100,7 @@ internal sealed class WatchListHotkeysSettingsViewModel : ViewModelBase, IHotkey
         // Old items are dropped without being deactivated or unsubscribed.
         Items.Clear();
 
-        IReadOnlyList<HotkeyCommand> collection = ProgramCore.HotKeysManager[HotkeyType.Watchlist];
+        IReadOnlyList<HotkeyCommand> collection = [.. ProgramCore.HotKeysManager[HotkeyType.Watchlist]];
         for (int i = 0; i < collection.Count; i++)
         {
             HotkeyCommand command = collection[i];
