@@ -633,9 +633,8 @@ internal sealed class GroupsSelectorViewModel : ViewModelBase, IActivatableViewM
 
         var chartLocation = _tabGroupConfig.ChartLocation;
 
-        // Chart on the right puts its toggle in the first row. Bottom reverses the two. Other
-        // values leave the rows unchanged.
-        if (chartLocation is GroupChartLocation.Right)
+        // Chart above puts its toggle in the first row. Bottom reverses the two.
+        if (chartLocation is GroupChartLocation.Top)
         {
             ChartToggleButtonRow = 0;
             DomToggleButtonRow = 1;
@@ -760,7 +759,7 @@ internal sealed class GroupsSelectorViewModel : ViewModelBase, IActivatableViewM
     {
         using (_symbolsSnapshotLocker.EnterScope())
         {
-            _symbols = SymbolsManager.GetSymbols(isSort: true);
+            _symbols = SymbolsManager.GetSymbols();
         }
     }
 

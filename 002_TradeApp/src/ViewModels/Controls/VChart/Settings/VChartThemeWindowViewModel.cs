@@ -224,7 +224,7 @@ internal sealed class VChartThemeWindowViewModel : ViewModelBase
             }
             _backColor = value;
             _currentTheme.Global.BackColor = value.ToSKColor();
-            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, rerender: false);
+            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, false);
         }
     }
 
@@ -239,7 +239,7 @@ internal sealed class VChartThemeWindowViewModel : ViewModelBase
             }
             _backMenuColor = value;
             _currentTheme.Global.BackMenuColor = value.ToSKColor();
-            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, rerender: false);
+            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, false);
         }
     }
 
@@ -254,7 +254,7 @@ internal sealed class VChartThemeWindowViewModel : ViewModelBase
             }
             _borderColor = value;
             _currentTheme.Global.BorderColor = value.ToSKColor();
-            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, rerender: false);
+            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, false);
         }
     }
 
@@ -269,7 +269,7 @@ internal sealed class VChartThemeWindowViewModel : ViewModelBase
             }
             _upBackColor = value;
             _currentTheme.Axis.UpBackColor = value.ToSKColor();
-            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, rerender: false);
+            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, false);
         }
     }
 
@@ -284,7 +284,7 @@ internal sealed class VChartThemeWindowViewModel : ViewModelBase
             }
             _upTextColor = value;
             _currentTheme.Axis.UpTextColor = value.ToSKColor();
-            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, rerender: false);
+            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, false);
         }
     }
 
@@ -299,7 +299,7 @@ internal sealed class VChartThemeWindowViewModel : ViewModelBase
             }
             _downBackColor = value;
             _currentTheme.Axis.DownBackColor = value.ToSKColor();
-            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, rerender: false);
+            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, false);
         }
     }
 
@@ -314,7 +314,7 @@ internal sealed class VChartThemeWindowViewModel : ViewModelBase
             }
             _downTextColor = value;
             _currentTheme.Axis.DownTextColor = value.ToSKColor();
-            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, rerender: false);
+            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, false);
         }
     }
 
@@ -329,7 +329,7 @@ internal sealed class VChartThemeWindowViewModel : ViewModelBase
             }
             _iconsColor = value;
             _currentTheme.Global.IconColor = value.ToSKColor();
-            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, rerender: false);
+            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, false);
         }
     }
 
@@ -344,7 +344,7 @@ internal sealed class VChartThemeWindowViewModel : ViewModelBase
             }
             _iconsActiveColor = value;
             _currentTheme.Global.IconActiveColor = value.ToSKColor();
-            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, rerender: false);
+            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, false);
         }
     }
 
@@ -359,7 +359,7 @@ internal sealed class VChartThemeWindowViewModel : ViewModelBase
             }
             _axisBack = value;
             _currentTheme.Axis.BackColor = value.ToSKColor();
-            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, rerender: false);
+            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, false);
         }
     }
 
@@ -374,7 +374,7 @@ internal sealed class VChartThemeWindowViewModel : ViewModelBase
             }
             _axisText = value;
             _currentTheme.Axis.ForeColor = value.ToSKColor();
-            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, rerender: false);
+            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, false);
         }
     }
 
@@ -393,7 +393,7 @@ internal sealed class VChartThemeWindowViewModel : ViewModelBase
             // be updated together or the UI text and the chart drift apart.
             _currentTheme.Global.ForeBrush = new SolidColorBrush(value);
 
-            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, rerender: false);
+            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, false);
         }
     }
 
@@ -408,7 +408,7 @@ internal sealed class VChartThemeWindowViewModel : ViewModelBase
             }
             _gridColor = value;
             _currentTheme.Global.GridColor = value.ToSKColor();
-            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, rerender: false);
+            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, false);
         }
     }
 
@@ -428,7 +428,7 @@ internal sealed class VChartThemeWindowViewModel : ViewModelBase
             }
             _sessionStartLineColor = value;
             _currentTheme.Global.SessionStartLineColor = value.ToSKColor();
-            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, rerender: false);
+            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, false);
         }
     }
 
@@ -443,7 +443,7 @@ internal sealed class VChartThemeWindowViewModel : ViewModelBase
             }
             _scaleColor = value;
             _currentTheme.Axis.ScaleColor = value.ToSKColor();
-            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, rerender: false);
+            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, false);
 
         }
     }
@@ -459,7 +459,7 @@ internal sealed class VChartThemeWindowViewModel : ViewModelBase
             }
             _crossColor = value;
             _currentTheme.Axis.CrossColor = value.ToSKColor();
-            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, rerender: false);
+            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, false);
         }
     }
 
@@ -474,7 +474,7 @@ internal sealed class VChartThemeWindowViewModel : ViewModelBase
             }
             _crossTextColor = value;
             _currentTheme.Axis.CrossTextColor = value.ToSKColor();
-            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, rerender: false);
+            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, false);
         }
     }
 
@@ -489,7 +489,7 @@ internal sealed class VChartThemeWindowViewModel : ViewModelBase
             }
             _rulerColor = value;
             _currentTheme.Global.RulerColor = value.ToSKColor();
-            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, rerender: false);
+            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, false);
         }
     }
 
@@ -504,7 +504,7 @@ internal sealed class VChartThemeWindowViewModel : ViewModelBase
             }
             _rulerTextColor = value;
             _currentTheme.Global.RulerTextColor = value.ToSKColor();
-            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, rerender: false);
+            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, false);
         }
     }
 
@@ -519,7 +519,7 @@ internal sealed class VChartThemeWindowViewModel : ViewModelBase
             }
             _downFill = value;
             _currentTheme.Candles.DownFill = value.ToSKColor();
-            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, rerender: false);
+            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, false);
         }
     }
 
@@ -534,7 +534,7 @@ internal sealed class VChartThemeWindowViewModel : ViewModelBase
             }
             _downBorder = value;
             _currentTheme.Candles.DownBorder = value.ToSKColor();
-            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, rerender: false);
+            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, false);
         }
     }
 
@@ -549,7 +549,7 @@ internal sealed class VChartThemeWindowViewModel : ViewModelBase
             }
             _downWick = value;
             _currentTheme.Candles.DownWick = value.ToSKColor();
-            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, rerender: false);
+            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, false);
         }
     }
 
@@ -564,7 +564,7 @@ internal sealed class VChartThemeWindowViewModel : ViewModelBase
             }
             _upFill = value;
             _currentTheme.Candles.UpFill = value.ToSKColor();
-            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, rerender: false);
+            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, false);
         }
     }
 
@@ -579,7 +579,7 @@ internal sealed class VChartThemeWindowViewModel : ViewModelBase
             }
             _upBorder = value;
             _currentTheme.Candles.UpBorder = value.ToSKColor();
-            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, rerender: false);
+            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, false);
         }
     }
 
@@ -594,7 +594,7 @@ internal sealed class VChartThemeWindowViewModel : ViewModelBase
             }
             _upWick = value;
             _currentTheme.Candles.UpWick = value.ToSKColor();
-            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, rerender: false);
+            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, false);
         }
     }
 
@@ -609,7 +609,7 @@ internal sealed class VChartThemeWindowViewModel : ViewModelBase
             }
             _longOrderColor = value;
             _currentTheme.Bars.LongColor = value.ToSKColor();
-            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, rerender: false);
+            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, false);
         }
     }
 
@@ -624,7 +624,7 @@ internal sealed class VChartThemeWindowViewModel : ViewModelBase
             }
             _shortOrderColor = value;
             _currentTheme.Bars.ShortColor = value.ToSKColor();
-            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, rerender: false);
+            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, false);
         }
     }
 
@@ -639,7 +639,7 @@ internal sealed class VChartThemeWindowViewModel : ViewModelBase
             }
             _indicatorsBackColor = value;
             _currentTheme.Indicators.BackColor = value.ToSKColor();
-            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, rerender: false);
+            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, false);
         }
     }
 
@@ -654,7 +654,7 @@ internal sealed class VChartThemeWindowViewModel : ViewModelBase
             }
             _shortLimitOrderColor = value;
             _currentTheme.Trading.ShortLimitOrderColor = value.ToSKColor();
-            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, rerender: false);
+            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, false);
         }
     }
 
@@ -669,7 +669,7 @@ internal sealed class VChartThemeWindowViewModel : ViewModelBase
             }
             _longLimitOrderColor = value;
             _currentTheme.Trading.LongLimitOrderColor = value.ToSKColor();
-            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, rerender: false);
+            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, false);
         }
     }
 
@@ -684,7 +684,7 @@ internal sealed class VChartThemeWindowViewModel : ViewModelBase
             }
             _textStrategicOrderColor = value;
             _currentTheme.Trading.ForeStrategicColor = value.ToSKColor();
-            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, rerender: false);
+            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, false);
         }
     }
 
@@ -699,7 +699,7 @@ internal sealed class VChartThemeWindowViewModel : ViewModelBase
             }
             _textLimitOrderColor = value;
             _currentTheme.Trading.ForeLimitColor = value.ToSKColor();
-            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, rerender: false);
+            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, false);
         }
     }
 
@@ -714,7 +714,7 @@ internal sealed class VChartThemeWindowViewModel : ViewModelBase
             }
             _stopOrderColor = value;
             _currentTheme.Trading.StopOrderColor = value.ToSKColor();
-            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, rerender: false);
+            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, false);
         }
     }
 
@@ -729,7 +729,7 @@ internal sealed class VChartThemeWindowViewModel : ViewModelBase
             }
             _slOrderColor = value;
             _currentTheme.Trading.SLOrderColor = value.ToSKColor();
-            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, rerender: false);
+            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, false);
         }
     }
 
@@ -744,7 +744,7 @@ internal sealed class VChartThemeWindowViewModel : ViewModelBase
             }
             _positionPositiveBackColor = value;
             _currentTheme.Trading.BackPositionPositiveColor = value.ToSKColor();
-            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, rerender: false);
+            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, false);
         }
     }
 
@@ -759,7 +759,7 @@ internal sealed class VChartThemeWindowViewModel : ViewModelBase
             }
             _positionNegativeBackColor = value;
             _currentTheme.Trading.BackPositionNegativeColor = value.ToSKColor();
-            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, rerender: false);
+            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, false);
         }
     }
 
@@ -774,7 +774,7 @@ internal sealed class VChartThemeWindowViewModel : ViewModelBase
             }
             _pnlPositiveBackColor = value;
             _currentTheme.Trading.BackPnlPositiveColor = value.ToSKColor();
-            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, rerender: false);
+            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, false);
         }
     }
 
@@ -789,7 +789,7 @@ internal sealed class VChartThemeWindowViewModel : ViewModelBase
             }
             _pnlNegativeBackColor = value;
             _currentTheme.Trading.BackPnlNegativeColor = value.ToSKColor();
-            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, rerender: false);
+            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, false);
         }
     }
 
@@ -804,7 +804,7 @@ internal sealed class VChartThemeWindowViewModel : ViewModelBase
             }
             _positionTextColor = value;
             _currentTheme.Trading.ForePositionColor = value.ToSKColor();
-            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, rerender: false);
+            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, false);
         }
     }
 
@@ -820,7 +820,7 @@ internal sealed class VChartThemeWindowViewModel : ViewModelBase
             _dealTextColor = value;
             // The deal text colour is stored in the second position foreground slot.
             _currentTheme.Trading.ForePositionColor2 = value.ToSKColor();
-            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, rerender: false);
+            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, false);
         }
     }
 
@@ -835,7 +835,7 @@ internal sealed class VChartThemeWindowViewModel : ViewModelBase
             }
             _tpOrderColor = value;
             _currentTheme.Trading.TPOrderColor = value.ToSKColor();
-            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, rerender: false);
+            ProgramCore.ThemesManager.UpdateTheme(ThemesProviderType.Chart, false);
         }
     }
 
