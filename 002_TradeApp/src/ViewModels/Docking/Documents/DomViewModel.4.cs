@@ -14,6 +14,13 @@ using Avalonia.Threading;
 
 using ReactiveUI;
 using SkiaSharp;
+using Braroro.Enums;
+using TradeApp.Core.Enums;
+using TradeApp.Core.Logger;
+using TradeApp.Core;
+using TradeApp.Models.Configuration.DOM;
+using TradeApp.TradingSystem;
+using static TradeApp.Core.ProgramCore;
 
 #endregion
 
