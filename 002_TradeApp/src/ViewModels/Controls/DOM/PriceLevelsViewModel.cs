@@ -1,6 +1,7 @@
 using System.Reactive.Disposables;
 using ReactiveUI;
 using TradeApp.Models.TradingSystem;
+using TradeApp.ViewModels.Docking.Documents;
 using TradeApp.Models.TradingSystem.PriceLevels;
 using Braroro.Enums;
 
@@ -22,20 +23,32 @@ namespace TradeApp.ViewModels.Controls.DOM
         {
             _activator = new ViewModelActivator();
             // The header flags are fixed for this panel.
-            HeaderViewModel = new HeaderPanelViewModel(true, false, false);
+            Header = new HeaderPanelViewModel(true, false, false);
             _symbol = symbol;
             _levelsViewModel = new SimpleLevelsViewModel { Symbol = symbol };
             _addNewCommand = ReactiveCommand.Create(AddNewLevel);
             this.WhenActivated(OnActivated);
         }
 
+        /// <summary>
+        /// The DOM's levels editor: the owner's symbol, with the owner for the list's actions. The
+        /// list holds the symbol's own levels whichever kind the editor was opened for.
+        /// </summary>
+        internal PriceLevelsViewModel(DomViewModel owner, PriceLevelType selectedTab)
+            : this(owner.Symbol!)
+        {
+            _levelsViewModel.DOMViewModel = owner;
+        }
+
         public ViewModelActivator Activator => _activator;
 
-        public ReactiveCommand<Unit, Unit> AddNewCommand => _addNewCommand;
+        internal bool IsMacOs => TradeApp.Core.ProgramCore.IsMacOS;
+
+        public ReactiveCommand<Unit, Unit> AddLevelCommand => _addNewCommand;
 
         internal SimpleLevelsViewModel LevelsViewModel => _levelsViewModel;
 
-        internal HeaderPanelViewModel HeaderViewModel
+        internal HeaderPanelViewModel Header
         {
             get => _headerViewModel;
             private set => _headerViewModel = value;

@@ -23,6 +23,14 @@ internal sealed class PropInfrastructureStatusViewModel : ViewModelBase, IDispos
     private bool _isMarketDataServerConnected;
     private bool _isDisposed;
 
+    /// <summary>
+    /// The header's status control: status changes are applied on the UI thread.
+    /// </summary>
+    internal PropInfrastructureStatusViewModel(PropInfrastructureConnectionState state)
+        : this(state, action => Dispatcher.UIThread.Post(action))
+    {
+    }
+
     internal PropInfrastructureStatusViewModel(PropInfrastructureConnectionState state, Action<Action> dispatch)
     {
         _state = state ?? throw new ArgumentNullException(nameof(state));

@@ -778,7 +778,7 @@ internal sealed class SymbolsSelectorViewModel : ViewModelBase, IActivatableView
         RaisePropertyChanged(nameof(HasExchangeFilters));
     }
 
-    internal List<SymbolsSelectorCurrencyViewModel> GetQuotesItems(bool isFictiveCreation)
+    internal List<SymbolsSelectorCurrencyViewModel> GetQuotesItems(bool isFictiveCreation = false)
     {
         var items = new List<SymbolsSelectorCurrencyViewModel>();
         List<Symbol> localSymbols;

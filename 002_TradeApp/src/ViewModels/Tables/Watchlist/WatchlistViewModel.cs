@@ -334,6 +334,11 @@ internal sealed class WatchlistViewModel : WindowDocument, ITableViewModel, IWin
         return added.Count;
     }
 
+    /// <summary>
+    /// A symbol dropped on the table.
+    /// </summary>
+    internal void AddSymbol(Symbol symbol) => AddSymbols([symbol]);
+
     internal void RemoveRecords(IReadOnlyCollection<WatchlistRecord> records)
     {
         using (_lockRows.EnterScope())
