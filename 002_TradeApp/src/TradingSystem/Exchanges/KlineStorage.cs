@@ -43,8 +43,8 @@ internal sealed class KlineStorage
 	/// </summary>
 	public async Task<Kline[]> GetKlines(KlineIntervalType interval,
 		long start, long end,
-		CancellationToken? cancellationToken,
-		Action<Kline[], bool>? asyncUpdateKlines)
+		CancellationToken? cancellationToken = null,
+		Action<Kline[], bool>? asyncUpdateKlines = null)
 	{
 		// Requests ending before 1980-01-01 return empty, as do all requests while the core is
 		// disposing.
