@@ -15,12 +15,20 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 using System.Globalization;
+using TradeApp.Core.Converters.XAML;
 using TradeApp.Core.Localization;
 
 namespace TradeApp.Controls.Settings
 {
 	public partial class GeneralSettingsControl : UserControl
 	{
+		internal ComboBox InterfaceThemeComboBox, ChartThemeComboBox, FontComboBox, LanguageComboBox, TimeZoneComboBox;
+		internal Button SwitchAccountButton;
+		internal TextBlock DOMThemeTextBlock, VChartThemeTextBlock;
+		internal Popup DOMThemesPopup, VChartThemesPopup;
+		internal DOMThemeSelectorControl DOMThemesFlyout;
+		internal VChartThemeSelectorControl VChartThemesFlyout;
+
 		/// <summary>
 		/// Builds the settings page in code. Every control looked up by name is registered in one
 		/// NameScope, which is attached to this control and completed only after all controls,
@@ -30,7 +38,7 @@ namespace TradeApp.Controls.Settings
 		{
 			var nameScope = new NameScope();
 			var localizeConverter = new LocalizeConverter();
-			var enumConverter = new EnumConverter();
+			var enumConverter = new EnumDescriptionConverter();
 
 			Styles.Add(new Style(x => x.OfType<ToggleSwitchExtended>())
 			{
@@ -80,7 +88,7 @@ namespace TradeApp.Controls.Settings
 			themePanel.Children.Add(domThemePanel);
 			domThemePanel.Children.Add(CreateCaption("DOMThemeCaption"));
 			var domThemeButton = CreateThemeDropdown(nameScope, "DOMThemesBtn", "DOMThemeTextBlock", "toggle", "DOMThemeName", "IsDOMThemesOpen", localizeConverter);
-			domThemeButton.Click += DOMThemesBtn_Click;
+			domThemeButton.Click += DOMThemes_OnClick;
 			domThemePanel.Children.Add(domThemeButton);
 
 			var chartThemePanel = CreatePanel("VerticalPanel");
@@ -93,7 +101,7 @@ namespace TradeApp.Controls.Settings
 			chartThemePanel.Children.Add(chartComboBox);
 			var chartButton = CreateThemeDropdown(nameScope, "VChartThemesBtn", "VChartThemeTextBlock", "vChartToggle", "VChartThemeName", "IsVChartThemesOpen", localizeConverter);
 			chartButton.Bind(IsVisibleProperty, new ReflectionBinding("!IsTradingViewCharts"));
-			chartButton.Click += VChartThemesBtn_Click;
+			chartButton.Click += VChartThemes_OnClick;
 			chartThemePanel.Children.Add(chartButton);
 
 			contentPanel.Children.Add(CreateSeparator());
@@ -105,7 +113,7 @@ namespace TradeApp.Controls.Settings
 			fontPanel.Children.Add(fontNamePanel);
 			fontNamePanel.Children.Add(CreateCaption("FontNameCaption"));
 			var fontComboBox = Named(nameScope, new ComboBox { Width = 169, Height = 28 }, "FontComboBox");
-			fontComboBox.SelectionChanged += FontComboBox_SelectionChanged;
+			fontComboBox.SelectionChanged += OnFontChanged;
 			fontComboBox.ItemTemplate = CreateTextTemplate(null);
 			fontNamePanel.Children.Add(fontComboBox);
 
@@ -222,7 +230,7 @@ namespace TradeApp.Controls.Settings
 				Background = Brushes.Transparent,
 				TextDecorations = TextDecorations.Underline
 			};
-			enableInAccountText.PointerPressed += SyncPriceLevelsLink_PointerPressed;
+			enableInAccountText.PointerPressed += OnOpenTradingViewProfile_OnClick;
 			var prefixRun = new Run();
 			SetLocalized(prefixRun, Run.TextProperty, "SyncPriceLevelsEnableInAccountHintPrefix");
 			enableInAccountText.Inlines.Add(prefixRun);
@@ -282,19 +290,31 @@ namespace TradeApp.Controls.Settings
 			contentPanel.Children.Add(resetButton);
 
 			var domThemeFlyout = Named(nameScope, new DOMThemeSelectorControl { CornerRadius = new CornerRadius(6) }, "DOMThemesFlyout");
-			domThemeFlyout.OnClose += DOMThemesFlyout_OnClose;
+			domThemeFlyout.OnClose += OnRevertDOMTheme_OnClick;
 			var domThemePopup = CreateThemePopup(nameScope, "DOMThemesPopup", "IsDOMThemesOpen", domThemeButton, domThemeFlyout);
-			domThemePopup.Opened += DOMThemesPopup_Opened;
-			domThemePopup.Closed += DOMThemesPopup_Closed;
+			domThemePopup.Opened += Popup_OnOpened;
+			domThemePopup.Closed += DOMThemePopup_OnClosed;
 			contentPanel.Children.Add(domThemePopup);
 
 			var chartFlyout = Named(nameScope, new VChartThemeSelectorControl { CornerRadius = new CornerRadius(6) }, "VChartThemesFlyout");
-			chartFlyout.OnClose += VChartThemesFlyout_OnClose;
+			chartFlyout.OnClose += OnRevertVChartTheme_OnClick;
 			var chartPopup = CreateThemePopup(nameScope, "VChartThemesPopup", "IsVChartThemesOpen", chartButton, chartFlyout);
-			chartPopup.Opened += VChartThemesPopup_Opened;
-			chartPopup.Closed += VChartThemesPopup_Closed;
+			chartPopup.Opened += VChartPopup_OnOpened;
+			chartPopup.Closed += VChartThemePopup_OnClosed;
 			contentPanel.Children.Add(chartPopup);
 
+			InterfaceThemeComboBox = themeSignumComboBox;
+			ChartThemeComboBox = chartComboBox;
+			FontComboBox = fontComboBox;
+			LanguageComboBox = languageComboBox;
+			TimeZoneComboBox = timeZoneComboBox;
+			SwitchAccountButton = switchAccountButton;
+			DOMThemeTextBlock = nameScope.Find<TextBlock>("DOMThemeTextBlock")!;
+			VChartThemeTextBlock = nameScope.Find<TextBlock>("VChartThemeTextBlock")!;
+			DOMThemesPopup = domThemePopup;
+			DOMThemesFlyout = domThemeFlyout;
+			VChartThemesPopup = chartPopup;
+			VChartThemesFlyout = chartFlyout;
 			NameScope.SetNameScope(this, nameScope);
 			nameScope.Complete();
 		}

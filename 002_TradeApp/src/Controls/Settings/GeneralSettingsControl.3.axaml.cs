@@ -11,17 +11,12 @@ namespace TradeApp.Controls.Settings
 {
     public partial class GeneralSettingsControl : UserControl
     {
-        public GeneralSettingsControl()
-        {
-            InitializeComponent();
-        }
-        
         private async void SwitchAccountButton_Click(object sender, Avalonia.Interactivity.RoutedEventArgs e)
         {
             // Ignores clicks while a switch is already running, before user data loads, or when
             // not hosted in a Window.
             if (!ProductContext.Current.IsCrypto || !ProgramCore.IsUserDataLoaded ||
-                SwitchCryptoAccountFlow.IsInProgress ||
+                switchToRealOrDemo.IsInProgress ||
                 TopLevel.GetTopLevel(this) is not Window window)
             {
                 return;
@@ -34,7 +29,7 @@ namespace TradeApp.Controls.Settings
 
             try
             {
-                await SwitchCryptoAccountFlow.ExecuteAsync(
+                await switchToRealOrDemo.ExecuteAsync(
                     () => MessageBox.ShowDialog(window, ProgramCore.Localizer["SwitchCryptoAccountConfirmation"],
                         ProgramCore.Localizer["Confirmation"], MessageBox.ButtonsType.YesNo,
                         MessageBox.ConfirmationType.Message),
@@ -63,7 +58,7 @@ namespace TradeApp.Controls.Settings
                 // are cleared, else a save error.
                 await MessageBox.ShowDialog(window,
                     ProgramCore.Localizer[
-                        SwitchCryptoAccountFlow.CredentialsCleared
+                        switchToRealOrDemo.CredentialsCleared
                             ? "SwitchCryptoAccountRestartError"
                             : "SwitchCryptoAccountSaveError"],
                     ProgramCore.Localizer["Notification"],
@@ -75,7 +70,7 @@ namespace TradeApp.Controls.Settings
                 // Once credentials are cleared the app is restarting or the user must restart, so
                 // the window and button stay disabled; otherwise both are re-enabled, including
                 // after a declined confirmation.
-                if (!SwitchCryptoAccountFlow.CredentialsCleared)
+                if (!switchToRealOrDemo.CredentialsCleared)
                 {
                     window.IsEnabled = true;
                     SwitchAccountButton.IsEnabled = true;

@@ -189,9 +189,8 @@ public partial class GeneralSettingsControl : UserControl
     #endregion
     
     /// <summary>
-    /// async void is used for the event handler, so an exception from SwitchAccounts goes to the
-    /// dispatcher and does not return to the caller.
+    /// The account switch runs through the switch button's own click handler.
     /// </summary>
-    private async void SwitchAccount_OnClick(object? sender, RoutedEventArgs e)
-        => await GeneralConfig.SwitchAccounts();
+    private void SwitchAccount_OnClick(object? sender, RoutedEventArgs e)
+        => SwitchAccountButton_Click(sender!, e);
 }

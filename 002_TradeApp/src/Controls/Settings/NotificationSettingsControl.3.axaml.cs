@@ -30,11 +30,6 @@ public class OnExchangeSelectedEventArgs : EventArgs
 /// <summary>Элемент управления настройки уведомлении.</summary>
 public partial class NotificationSettingsControl : UserControl
 {
-    public NotificationSettingsControl()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>Панель размещения кнопок бирж в одну строку.</summary>
     private static UniformGrid BuildExchangesPanel()
     {

@@ -7,6 +7,7 @@ using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
+using Avalonia.Styling;
 using TradeApp.Core.Localization;
 using TradeApp.ViewModels.Controls.Settings;
 
@@ -14,6 +15,43 @@ namespace TradeApp.Controls.Settings;
 
 public partial class NotificationSettingsControl : UserControl
 {
+    internal NumericUpDownExtended NewChartKlineNotificationTimeoutUpDownExtended = null!;
+
+    /// <summary>
+    /// The view has no markup: it is built in code, with no service provider (the localized texts
+    /// bind to the localizer without one); the timeout box is then taken from the name scope.
+    /// </summary>
+    private void InitializeComponent()
+    {
+        PopulateLayout(null!, this);
+        NewChartKlineNotificationTimeoutUpDownExtended =
+            this.FindNameScope()!.Find<NumericUpDownExtended>("NewChartKlineNotificationTimeoutUpDownExtended")!;
+        Loaded += OnLoaded;
+    }
+
+    /// <summary>
+    /// The styles of the built view: sound lists show each sound's name.
+    /// </summary>
+    private static Styles CreateStyles(IServiceProvider serviceProvider) =>
+    [
+        new Style(x => x.OfType<ComboBox>().Class("NotificationComboBox"))
+        {
+            Setters =
+            {
+                new Setter(ItemsControl.ItemTemplateProperty, new FuncDataTemplate<SoundInfoViewModel>((_, _) =>
+                {
+                    var text = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+                    BindPath(text, TextBlock.TextProperty, "Name");
+                    return text;
+                }))
+            }
+        }
+    ];
+
+    /// <summary>
+    /// Leaving the timeout box brings the timeout back into its range, as loading does.
+    /// </summary>
+    private void OnNotificationTimeoutLostFocus(object? sender, RoutedEventArgs e) => OnLoaded(sender, e);
     /// <summary>
     /// Builds the whole settings view in code instead of markup. Everything binds by path against
     /// the inherited DataContext, so paths are only resolved at runtime and a misspelled name fails
@@ -46,8 +84,8 @@ public partial class NotificationSettingsControl : UserControl
         voiceSection.Children.Add(voiceHeader);
         var voiceComboBox = new ComboBox
         {
-            SelectionBoxItemTemplate = new FuncDataTemplate<VoiceInfoViewModel>((_, _) => BuildVoiceSelectionBoxItem(serviceProvider)),
-            ItemTemplate = new FuncDataTemplate<VoiceInfoViewModel>((_, _) => BuildVoiceItem(serviceProvider))
+            SelectionBoxItemTemplate = new FuncDataTemplate<VoiceInfoViewModel>((_, _) => BuildSelectedSoundView()),
+            ItemTemplate = new FuncDataTemplate<VoiceInfoViewModel>((_, _) => BuildSoundItemView())
         };
         BindPath(voiceComboBox, ItemsControl.ItemsSourceProperty, "Voices");
         BindPath(voiceComboBox, SelectingItemsControl.SelectedItemProperty, "SelectedVoice");
@@ -238,8 +276,8 @@ public partial class NotificationSettingsControl : UserControl
             Margin = new Thickness(0, 0, 8, 8),
             Padding = new Thickness(0),
             Height = 36,
-            ItemsPanel = new FuncTemplate<Panel?>(() => BuildExchangesPanel(serviceProvider)),
-            ItemTemplate = new FuncDataTemplate<NotificationConfigExchangeItem>((_, _) => BuildExchangeItem(serviceProvider))
+            ItemsPanel = new FuncTemplate<Panel?>(() => BuildExchangesPanel()),
+            ItemTemplate = new FuncDataTemplate<NotificationConfigExchangeItem>((_, _) => BuildExchangeToggle())
         };
         BindPath(exchanges, ItemsControl.ItemsSourceProperty, "Exchanges");
         BindPath(exchanges, Visual.IsVisibleProperty, "IsCryptoMode");
@@ -311,11 +349,11 @@ public partial class NotificationSettingsControl : UserControl
         // null because they have a show-notification toggle and no enable switch.
         if (enabledPath != null)
             BindPath(comboBox, InputElement.IsEnabledProperty, enabledPath);
-        comboBox.DropDownOpened += control.OnSoundComboBoxDropDownOpened;
-        comboBox.DropDownClosed += control.OnSoundComboBoxDropDownClosed;
+        comboBox.DropDownOpened += control.ComboBox_SelectionChanged;
+        comboBox.DropDownClosed += control.ComboBox_DropDownClosed;
         // GotFocus is hooked with Bubble as well as Direct, so focus landing on a child of the
         // combo box still reaches the control's handler.
-        comboBox.AddHandler(InputElement.GotFocusEvent, control.OnSoundComboBoxGotFocus, RoutingStrategies.Direct | RoutingStrategies.Bubble);
+        comboBox.AddHandler(InputElement.GotFocusEvent, control.ComboBox_LostFocus, RoutingStrategies.Direct | RoutingStrategies.Bubble);
         return comboBox;
     }
 

@@ -27,6 +27,28 @@ namespace TradeApp.Controls.Settings.DOM;
 
 public partial class DOMExchangeSettingsControl : UserControl
 {
+    internal Grid ExchangeSettingsGrid = null!;
+    internal NumericUpDown Multiplier1Numeric = null!, Multiplier2Numeric = null!;
+    internal NumericUpDown DensityLifetimeMinFullPriceSpotNumeric = null!, DensityLifetimeMinFullPriceFuturesNumeric = null!;
+
+    /// <summary>
+    /// The view has no markup: it is built in code (the depth lists with their item templates),
+    /// then the named parts the code-behind uses are taken from its name scope.
+    /// </summary>
+    private void InitializeComponent()
+    {
+        AddDepthConverterResources();
+        BuildLayout(null!, this);
+        var nameScope = this.FindNameScope()!;
+        nameScope.Find<ComboBox>("SpotDepthComboBox")!.ItemTemplate = SpotDepthItemTemplate;
+        nameScope.Find<ComboBox>("FuturesDepthComboBox")!.ItemTemplate = FuturesDepthItemTemplate;
+        ExchangeSettingsGrid = nameScope.Find<Grid>("ExchangeSettingsGrid")!;
+        Multiplier1Numeric = nameScope.Find<NumericUpDown>("Multiplier1Numeric")!;
+        Multiplier2Numeric = nameScope.Find<NumericUpDown>("Multiplier2Numeric")!;
+        DensityLifetimeMinFullPriceSpotNumeric = nameScope.Find<NumericUpDown>("DensityLifetimeMinFullPriceSpotNumeric")!;
+        DensityLifetimeMinFullPriceFuturesNumeric = nameScope.Find<NumericUpDown>("DensityLifetimeMinFullPriceFuturesNumeric")!;
+    }
+
     private static void BuildLayout(IServiceProvider serviceProvider, DOMExchangeSettingsControl control)
     {
         var nameScope = new NameScope();
@@ -92,13 +114,13 @@ public partial class DOMExchangeSettingsControl : UserControl
 
         grid.Children.Add(CreateCaption(serviceProvider, "BigVolume1Caption", "BigVolumeHint", 2, true));
         grid.Children.Add(CreateMultiplierInfo(serviceProvider, "VolumeMultiplier1Hint", 2));
-        grid.Children.Add(CreateMultiplierNumeric("Multiplier1Numeric", "BigVolume1Multiplier", 2, control.Multiplier1Numeric_LostFocus, nameScope));
+        grid.Children.Add(CreateMultiplierNumeric("Multiplier1Numeric", "BigVolume1Multiplier", 2, control.OnMultiplier1LostFocus, nameScope));
         grid.Children.Add(CreateUsdNumeric("BigVolume1Spot", CreateBinding("HasSpot"), "#,0.#", NumberStyles.None, 2, 3));
         grid.Children.Add(CreateUsdNumeric("BigVolume1Futures", CreateBinding("HasFutures"), "#,0.#", NumberStyles.None, 2, 4));
 
         grid.Children.Add(CreateCaption(serviceProvider, "BigVolume2Caption", "BigVolumeHint", 3, true));
         grid.Children.Add(CreateMultiplierInfo(serviceProvider, "VolumeMultiplier2Hint", 3));
-        grid.Children.Add(CreateMultiplierNumeric("Multiplier2Numeric", "BigVolume2Multiplier", 3, control.Multiplier2Numeric_LostFocus, nameScope));
+        grid.Children.Add(CreateMultiplierNumeric("Multiplier2Numeric", "BigVolume2Multiplier", 3, control.OnMultiplier2LostFocus, nameScope));
         grid.Children.Add(CreateUsdNumeric("BigVolume2Spot", CreateBinding("HasSpot"), "#,0.#", NumberStyles.None, 3, 3));
         grid.Children.Add(CreateUsdNumeric("BigVolume2Futures", CreateBinding("HasFutures"), "#,0.#", NumberStyles.None, 3, 4));
 
@@ -157,7 +179,7 @@ public partial class DOMExchangeSettingsControl : UserControl
         };
         nameScope.Register("DensityLifetimeMinFullPriceInfoIcon", infoIcon);
         BindResource(infoIcon, Border.BackgroundProperty, "main_bg_brush");
-        infoIcon.PointerEntered += control.DensityLifetimeMinFullPriceInfoIcon_PointerEntered;
+        infoIcon.PointerEntered += control.OnInfoIconPointerEntered;
 
         var hintText = new TextBlock
         {
@@ -175,7 +197,7 @@ public partial class DOMExchangeSettingsControl : UserControl
         knowledgeBaseLink.Classes.Add("Hyperlink");
         knowledgeBaseLink.Classes.Add("T3");
         SetLocalized(serviceProvider, knowledgeBaseLink, TextBlock.TextProperty, "DensityLifetimeMinFullPriceKnowledgeBaseLinkHint");
-        knowledgeBaseLink.PointerPressed += control.KnowledgeBaseLink_PointerPressed;
+        knowledgeBaseLink.PointerPressed += control.OnDensityLifetimeInfoPointerPressed;
 
         var flyoutPanel = new StackPanel
         {
@@ -301,8 +323,8 @@ public partial class DOMExchangeSettingsControl : UserControl
         Grid.SetColumn(depthCaption, 0);
         grid.Children.Add(depthCaption);
 
-        grid.Children.Add(CreateDepthComboBox("SpotDepthComboBox", "SpotDepthsSource", "SpotDepthUpdate", "IsSpotDepthUpdateVisible", 1, control.SpotDepthComboBox_SelectionChanged, nameScope));
-        grid.Children.Add(CreateDepthComboBox("FuturesDepthComboBox", "FuturesDepthsSource", "FuturesDepthUpdate", "IsFuturesDepthUpdateVisible", 2, control.FuturesDepthComboBox_SelectionChanged, nameScope));
+        grid.Children.Add(CreateDepthComboBox("SpotDepthComboBox", "SpotDepthsSource", "SpotDepthUpdate", "IsSpotDepthUpdateVisible", 1, control.OnSpotDepthSelectionChanged, nameScope));
+        grid.Children.Add(CreateDepthComboBox("FuturesDepthComboBox", "FuturesDepthsSource", "FuturesDepthUpdate", "IsFuturesDepthUpdateVisible", 2, control.OnFuturesDepthSelectionChanged, nameScope));
 
         var experimentalCaption = CreateCaption(serviceProvider, "ExperimentalMarketOrderBookCaption", "ExperimentalMarketOrderBookHint", 4, true);
         experimentalCaption.Height = 44;
@@ -548,7 +570,7 @@ public partial class DOMExchangeSettingsControl : UserControl
         numeric.BindClass("densityLifetimeInvalid", CreateBinding(invalidPath), null);
         numeric.Bind(NumericUpDown.ValueProperty, CreateBinding(valuePath));
         // Both density boxes share one LostFocus handler on the control.
-        numeric.AddHandler(InputElement.LostFocusEvent, new EventHandler<RoutedEventArgs>(control.DensityLifetimeMinFullPriceNumeric_LostFocus));
+        numeric.AddHandler(InputElement.LostFocusEvent, new EventHandler<RoutedEventArgs>(control.OnDensityLifetimeMinFullPriceLostFocus));
         host.Children.Add(numeric);
         return host;
     }

@@ -19,14 +19,33 @@ namespace TradeApp.Controls.Settings.DOM
 {
     public partial class DOMSettingsControl : UserControl
     {
+        internal ComboBox GridPriceModeComboBox = null!, ScaleModeComboBox = null!, TimeToFundingComboBox = null!;
+        internal MultiSelectCombobox RulerTypesComboBox = null!;
+        internal NumericUpDownExtended AutoCenteringDistancePercentUpDown = null!;
+        internal DOMExchangeSettingsControl ExchangeSettingsControl = null!;
+
+        /// <summary>
+        /// The view has no markup: it is built in code, then the named parts the code-behind uses
+        /// are taken from its name scope.
+        /// </summary>
+        private void InitializeComponent()
+        {
+            PopulateLayout(null!, this);
+            var nameScope = this.FindNameScope()!;
+            GridPriceModeComboBox = nameScope.Find<ComboBox>("GridPriceModeComboBox")!;
+            ScaleModeComboBox = nameScope.Find<ComboBox>("ScaleModeComboBox")!;
+            TimeToFundingComboBox = nameScope.Find<ComboBox>("TimeToFundingComboBox")!;
+            RulerTypesComboBox = nameScope.Find<MultiSelectCombobox>("RulerTypesComboBox")!;
+            AutoCenteringDistancePercentUpDown = nameScope.Find<NumericUpDownExtended>("AutoCenteringDistancePercentUpDown")!;
+            ExchangeSettingsControl = nameScope.Find<DOMExchangeSettingsControl>("ExchangeSettingsControl")!;
+        }
+
         private static void PopulateLayout(IServiceProvider serviceProvider, DOMSettingsControl control)
         {
             var nameScope = new NameScope();
 
-            control.Styles.Add((IStyle)CompiledAvaloniaXaml.dbg.ved(serviceProvider));
-            control.Styles.Add((IStyle)CompiledAvaloniaXaml.dbg.vef(serviceProvider));
-            control.Styles.Add((IStyle)CompiledAvaloniaXaml.dbg.vel(serviceProvider));
-            control.Resources.Add("enumConverter", XamlClosure_49.Build_1(serviceProvider));
+            // The shared settings styles come from the application's theme.
+            control.RegisterEnumConverter();
 
             var scrollViewer = Register(nameScope, new ScrollViewer(), "ScrollViewer");
             scrollViewer.Padding = new Thickness(0, 0, 6, 0);
@@ -91,7 +110,7 @@ namespace TradeApp.Controls.Settings.DOM
             gridPriceModeComboBox.Margin = new Thickness(0, 0, 15, 0);
             gridPriceModeComboBox.VerticalAlignment = VerticalAlignment.Center;
             BindPath(gridPriceModeComboBox, SelectingItemsControl.SelectedItemProperty, "GridPriceMode", serviceProvider);
-            gridPriceModeComboBox.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_49.Build_2(serviceProvider));
+            gridPriceModeComboBox.ItemTemplate = control.CreateEnumDescriptionTemplate();
             generalGrid.Children.Add(gridPriceModeComboBox);
 
             generalGrid.Children.Add(CreateCaptionPanel(serviceProvider, "ZoomStepCaption", "ZoomStepHint", 0, 3, VerticalAlignment.Center, new Thickness(4, 0, 0, 0)));
@@ -134,7 +153,7 @@ namespace TradeApp.Controls.Settings.DOM
             scaleModeComboBox.Margin = new Thickness(0, 0, 8, 0);
             scaleModeComboBox.VerticalAlignment = VerticalAlignment.Center;
             BindPath(scaleModeComboBox, SelectingItemsControl.SelectedItemProperty, "ScaleViewModeByDefault", serviceProvider);
-            scaleModeComboBox.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_49.Build_3(serviceProvider));
+            scaleModeComboBox.ItemTemplate = control.CreateEnumDescriptionTemplate();
             scaleGrid.Children.Add(scaleModeComboBox);
 
             var scaleValue = new NumericUpDownExtended();
@@ -168,7 +187,7 @@ namespace TradeApp.Controls.Settings.DOM
             timeToFundingComboBox.VerticalAlignment = VerticalAlignment.Center;
             BindPath(timeToFundingComboBox, SelectingItemsControl.SelectedItemProperty, "TimeToFunding", serviceProvider);
             Grid.SetColumn(timeToFundingComboBox, 0);
-            timeToFundingComboBox.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_49.Build_4(serviceProvider));
+            timeToFundingComboBox.ItemTemplate = control.CreateEnumDescriptionTemplate();
             fundingGrid.Children.Add(timeToFundingComboBox);
 
             var fundingPercent = Register(nameScope, new NumericUpDownExtended(), "FundingPercentComboBox");
@@ -276,8 +295,8 @@ namespace TradeApp.Controls.Settings.DOM
             exchangesList.Margin = new Thickness(0, 20, 8, 22);
             exchangesList.Padding = new Thickness(0);
             exchangesList.Height = 36;
-            exchangesList.ItemsPanel = new FuncTemplate<Panel>(() => (Panel)XamlClosure_49.Build_5(serviceProvider));
-            exchangesList.ItemTemplate = new FuncDataTemplate<DOMConfigExchangeItem>((_, _) => (Control)XamlClosure_49.Build_6(serviceProvider));
+            exchangesList.ItemsPanel = CreateExchangesPanelTemplate();
+            exchangesList.ItemTemplate = CreateExchangePillTemplate();
             contentPanel.Children.Add(exchangesList);
 
             var exchangeSettingsControl = Register(nameScope, new DOMExchangeSettingsControl(), "ExchangeSettingsControl");
