@@ -189,7 +189,7 @@ public partial class DOMVolumeEditPopup : UserControl, IContextMenuRoot
 
         // The menu opens one pixel right of the popup's right edge, five pixels above the top of
         // the sub-menu button.
-        PixelPoint point = PointToScreen(new Point(Bounds.Width + 1, SubMenuButton.Bounds.Y - 5));
+        PixelPoint point = this.PointToScreen(new Point(Bounds.Width + 1, SubMenuButton.Bounds.Y - 5));
 
         _contextMenuWindow.ShowWindow(point);
 

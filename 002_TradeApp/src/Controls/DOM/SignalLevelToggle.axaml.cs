@@ -25,6 +25,6 @@ public partial class SignalLevelToggle : UserControl
         // The click has already flipped IsChecked, so reset it to the level's current state; the
         // view model's IsSignal, not the click, decides what is shown.
         toggle.SetCurrentValue(ToggleButton.IsCheckedProperty, level.IsSignal);
-        await level.ChangeTypeAsync(level.IsSignal ? PriceLevelType.Signal : PriceLevelType.Regular);
+        await level.ChangeTypeAsync(level.IsSignal ? PriceLevelType.Signal : PriceLevelType.Simple);
     }
 }

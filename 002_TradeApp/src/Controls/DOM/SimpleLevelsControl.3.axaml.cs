@@ -112,7 +112,7 @@ public partial class SimpleLevelsControl : UserControl
 				.ChangeTypeAsync(
 					levelModel.IsSignal
 						? Braroro.Enums.PriceLevelType.Signal
-						: Braroro.Enums.PriceLevelType.Alert)
+						: Braroro.Enums.PriceLevelType.Simple)
 				.ConfigureAwait(true);
 		}
 	}

@@ -119,7 +119,7 @@ internal sealed class DataGridColumnExtension
         }
         else
         {
-            getter = dataType.GetGetterByType(propertyName);
+            getter = ReflectionUtility.GetGetterByType(dataType, propertyName);
         }
 
         SetColumnValue(col, getter);

@@ -79,7 +79,7 @@ public partial class SymbolsSelectorFilterControl : UserControl, IContextMenuRoo
 
         // The quote list is fetched again on every open, so the popup reflects the view model's
         // current quotes; null when DataContext is not a SymbolsSelectorViewModel.
-        Controls[0].DataContext = ViewModel?.GetQuotesItems();
+        Controls[0].DataContext = ViewModel?.GetQuotesItems(false);
         
         // The popup window is built once and reused; later opens only refresh the currency
         // control's DataContext and reposition it.

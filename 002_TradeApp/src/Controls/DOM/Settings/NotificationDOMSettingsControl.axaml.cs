@@ -74,7 +74,7 @@ public partial class NotificationDOMSettingsControl : UserControl
         // The item sources are reassigned so the converter re-renders the enum descriptions in the
         // new language.
         InitializeComboBoxes();
-        this.RefreshComboBoxes();
+        UserControlUtility.RefreshComboBoxes(this);
     }
 
     #region Instance Methods

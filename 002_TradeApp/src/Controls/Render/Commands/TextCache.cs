@@ -79,6 +79,40 @@ internal sealed partial class TextCache<TValue> where TValue : class
         Bytes += bytes;
     }
 
+    /// <summary>
+    /// Second-chance eviction: the hand passes over the slots, clearing the mark of each entry
+    /// used since it last passed, and evicts the first entry it finds unmarked. Called only while
+    /// the cache holds an entry, so one full pass at most clears every mark and an entry goes.
+    /// </summary>
+    private void EvictOne()
+    {
+        while (true)
+        {
+            if (hand >= lastIndex)
+            {
+                hand = 0;
+            }
+            var index = hand++;
+            ref var entry = ref entries[index];
+            if (entry.Value is null)
+            {
+                continue;
+            }
+            if (entry.Referenced)
+            {
+                entry.Referenced = false;
+                continue;
+            }
+            indexes.Remove(entry.Key);
+            Bytes -= entry.Bytes;
+            release(entry.Value);
+            entry = default;
+            freeList.Push(index);
+            evictions++;
+            return;
+        }
+    }
+
     internal void RecordUncached() => uncached++;
 
     internal void Clear()

@@ -13,11 +13,13 @@ using Avalonia.Threading;
 using System.Threading.Tasks;
 using Avalonia.Platform;
 using System.Threading;
-using LogManager = TradeApp.Core.ProgramCore.LogManager;
+using static TradeApp.Core.ProgramCore;
 
 internal sealed partial class FrameRecorder
 {
     internal const int FramesPerSecond = 30;
+
+    private const int JpegQuality = 80;
 
     private const long SizeLimitBytes = 1800L * 1024 * 1024;
 
@@ -304,6 +306,36 @@ internal sealed partial class FrameRecorder
         writtenVideoFrames = videoFrame;
 
         lastJpeg = encoded.Jpeg;
+    }
+
+    /// <summary>
+    /// One encoder: takes captured frames off the channel until it is completed, encodes each to
+    /// JPEG (a frame that fails to encode goes on as a dropped one), gives the pixel buffer back
+    /// to the pool and hands the result to CommitEncoded, which writes in capture order.
+    /// </summary>
+    private async Task EncodeAndWriteAsync()
+    {
+        await foreach (var frame in capturedFrames.Reader.ReadAllAsync().ConfigureAwait(false))
+        {
+            byte[]? jpeg = null;
+            try
+            {
+                using var image = SKImage.FromPixelCopy(frame.Info, frame.Buffer, frame.Info.RowBytes);
+                using var data = image?.Encode(SKEncodedImageFormat.Jpeg, JpegQuality);
+                jpeg = data?.ToArray();
+            }
+            catch (Exception e)
+            {
+                LogManager.Logging(AppNotification.RenderError, e);
+            }
+            finally
+            {
+                bytePool.Add(frame.Buffer);
+                Interlocked.Decrement(ref inFlight);
+            }
+
+            CommitEncoded(new(frame.Sequence, frame.Timestamp, frame.Info.Width, frame.Info.Height, jpeg));
+        }
     }
 
     private async Task DisposeAfterEncodeCompleteAsync(Task[] encoders)

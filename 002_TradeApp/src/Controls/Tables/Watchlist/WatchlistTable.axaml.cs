@@ -19,6 +19,7 @@ using TradeApp.Core.Localization;
 using TradeApp.Core.Utils;
 using TradeApp.Models.Tables.Watchlist;
 using Path = Avalonia.Controls.Shapes.Path;
+using Avalonia.Input.Platform;
 
 namespace TradeApp.Controls.Tables.Watchlist;
 

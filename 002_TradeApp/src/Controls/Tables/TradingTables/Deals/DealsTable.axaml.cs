@@ -14,6 +14,7 @@ using TradeApp.Core.Utils;
 using TradeApp.Models.Tables.TradingTables;
 using TradeApp.ViewModels.Tables;
 using TradeApp.ViewModels.Tables.TradingTables;
+using Avalonia.Input.Platform;
 
 namespace TradeApp.Controls.Tables.TradingTables.Deals;
 

@@ -5,6 +5,7 @@ using Avalonia.Interactivity;
 using Avalonia.VisualTree;
 using static TradeApp.Core.ProgramCore;
 using TradeApp.ViewModels.Tables.TradingTables;
+using Avalonia;
 
 namespace TradeApp.Controls.Tables.TradingTables.Equity;
 
@@ -69,7 +70,7 @@ public partial class EquityHeaderPanel : UserControl
             p.PointToScreen(new Avalonia.Point(FiltersBtn.Bounds.X - FiltersMenu.Bounds.Width / 2 + FiltersBtn.Bounds.Width / 2,
                 Bounds.Y + Bounds.Height));
             // Set after showing; places the popup at the button's left edge, 5 px below it.
-            FiltersMenu.Position = PointToScreen(new Avalonia.Point(FiltersBtn.Bounds.Left, FiltersBtn.Bounds.Bottom + 5));
+            FiltersMenu.Position = this.PointToScreen(new Avalonia.Point(FiltersBtn.Bounds.Left, FiltersBtn.Bounds.Bottom + 5));
         }
     }
 }
