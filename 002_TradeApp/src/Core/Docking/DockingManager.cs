@@ -29,6 +29,7 @@ using TradeApp.ViewModels;
 using TradeApp.ViewModels.Docking.Documents;
 using TradeApp.ViewModels.Tables.Notifications;
 using TradeApp.ViewModels.Tables.TradingTables;
+using TradeApp.ViewModels.Tables.Watchlist;
 
 namespace TradeApp.Core.Docking
 {
@@ -299,7 +300,7 @@ namespace TradeApp.Core.Docking
 
         public void OpenGroupTab(IDockWindow window, string? groupName = null, bool replaceActiveTab = false)
         {
-            _ = _dockFactory.AddNewTabGroup(window, groupName, replaceActiveTab);
+            _dockFactory.AddNewTabGroup(window, groupName, replaceActiveTab);
         }
 
         public TradeTapeViewModel? OpenTradeTape(IDockWindow window)
@@ -511,7 +512,7 @@ namespace TradeApp.Core.Docking
 
                 // A symbol that has no DOM (or chart) open anywhere always notifies, without
                 // looking at tabs.
-                if (type == PriceLevelSourceType.Dom && !symbolsFromDoms.Contains(symbol))
+                if (type == PriceLevelSourceType.DOM && !symbolsFromDoms.Contains(symbol))
                 {
                     flag = true;
                     return;
@@ -533,7 +534,7 @@ namespace TradeApp.Core.Docking
                     {
                         var documents = DockFactory.FindAllWindowDocuments(dock).ToArray();
 
-                        if (type == PriceLevelSourceType.Dom)
+                        if (type == PriceLevelSourceType.DOM)
                         {
                             if (documents.Any(x => x is DomViewModel { Symbol: { } tmpSymbol } && symbol.Equals(tmpSymbol)))
                             {

@@ -442,7 +442,7 @@ internal sealed class ConnectionSettingsViewModel : ViewModelBase, IActivatableV
         }
     }
 
-    private void WhenActivatedHandler(System.Reactive.Disposables.CompositeDisposable disposables)
+    private void WhenActivatedHandler(ReactiveUI.Primitives.Disposables.MultipleDisposable disposables)
     {
         RaisePropertyChanged(nameof(HasConnections));
 

@@ -15,6 +15,7 @@ using TradeApp.Models;
 using TradeApp.Models.Exceptions;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
+using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.REST;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.REST.Spot;
 using TradeApp.TradingSystem.Exchanges.Binance;
@@ -26,7 +27,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading;
 internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType, IRestProvider, IAsyncDisposable, ISecureConnection, IBusSender
 {
     private async Task<BinanceInitializationResult> InitializeAsync(
-        CancellationTokenSource cancellationTokenSource)
+        CancellationTokenSource? cancellationTokenSource)
     {
         // This value is reported only after a pass completes. It stays false if the last pass was
         // aborted by a restart.
@@ -34,35 +35,35 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
 
         try
         {
-            IsInitialization = true;
+            _isUpdatingAssetsDuringStartup = true;
 
-            // The whole load repeats while IsUsedListenKey is set during a pass. The flag is
+            // The whole load repeats while _needUpdate is set during a pass. The flag is
             // cleared and the account is emptied first, so each pass rebuilds the state from
             // scratch instead of adding to stale data.
             do
             {
-                IsUsedListenKey = false;
+                _needUpdate = false;
                 Owner.Account.ClearAccount(SymbolType);
                 // A RestartInitializeException only ends the current pass. Whether another pass
-                // runs depends on IsUsedListenKey, so an exception that leaves the flag false ends
+                // runs depends on _needUpdate, so an exception that leaves the flag false ends
                 // initialization as a success with trading disallowed.
                 try
                 {
-                    var accountInformation = await TaskRun<BinanceSpotAccount>(GetAccountInformationAsync,
+                    var accountInformation = await LoadFromCacheAndApiAsync<BinanceSpotAccount?>(GetRestAccountInformationAsync,
                             cancellationTokenSource).ConfigureAwait(false);
 
-                    var openOrders = await TaskRun<BinanceSpotOrder[]>(GetOpenOrdersAsync,
+                    var openOrders = await LoadFromCacheAndApiAsync<BinanceSpotOrder[]?>(LoadOpenOrdersAsync,
                         cancellationTokenSource).ConfigureAwait(false);
 
-                    DefaultInitializationMarkets(accountInformation, openOrders);
-                    allowTrading = accountInformation.CanTrade;
+                    LoadAccount(accountInformation!, openOrders!);
+                    allowTrading = accountInformation!.CanTrade;
                 }
                 catch (RestartInitializeException)
                 {
                     // ignored
                 }
             }
-            while (IsUsedListenKey);
+            while (_needUpdate);
         }
         catch (InitializeException)
         {
@@ -72,48 +73,48 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
         {
             // The flag is reset on every exit path, including an InitializeException, so callers
             // never see initialization stuck as running.
-            IsInitialization = false;
+            _isUpdatingAssetsDuringStartup = false;
         }
 
         return new BinanceInitializationResult(true, allowTrading);
     }
 
-    private async Task<bool> WebSocketAsync(CancellationTokenSource cancellationTokenSource)
+    private async Task<bool> WebSocketAsync(CancellationTokenSource? cancellationTokenSource)
     {
         // An existing stream is kept; this method only creates one when none exists.
-        if (PrivateStream != null)
+        if (_userWebSocket != null)
         {
             return true;
         }
 
-        // Each address in StreamUrlList is tried at most once, starting from the last address that
+        // Each address in _urlPool is tried at most once, starting from the last address that
         // worked and wrapping at the end. For example, with 3 addresses and a saved index of 2,
         // the order is 2, 0, 1.
-        var requestCountByExchange = StreamUrlList.Length;
+        var requestCountByExchange = _urlPool.Length;
         var urlIndex = BinanceLifecycle.StreamUrlIndex;
         do
         {
-            var exchangeUrl = StreamUrlList[urlIndex] ?? "";
-            PrivateStream = new ExchangeWebSocket(
-                SocketOwner,
+            var exchangeUrl = _urlPool[urlIndex] ?? "";
+            _userWebSocket = new ExchangeWebSocket(
+                _DEFAULT_EVENT_RESPONSE_TIMEOUT,
                 Exchange.Proxy,
                 exchangeUrl);
-            if (PrivateStream is null)
+            if (_userWebSocket is null)
             {
                 return false;
             }
 
-            PrivateStream.OnMessageReceived += SocketUserStreamOnMessageReceived;
-            PrivateStream.OnStatusChanged += SocketStatusChanged;
-            PrivateStream.OnReconnected += OnReconnectedAsync;
-            PrivateStream.AttachSubscriptionArgs(StartUserDataStreamSubscriptionFlow,
-                PrivateStreamSubscriptionArgs());
+            _userWebSocket.OnMessageReceived += SocketUserStreamOnMessageReceived;
+            _userWebSocket.OnStatusChanged += SocketStatusChanged;
+            _userWebSocket.OnReconnected += OnSocketUserStreamSubscriptionError;
+            _userWebSocket.AttachSubscriptionArgs(GetAuthSocketSubscriptionMessage,
+                GetAuthSocketSubscriptionArgs());
 
             // The keep-alive timer is created stopped, with infinite due time and period, and
             // receives the stream as its state.
-            PrivateStreamState = new WebSocketState(PrivateStreamTimeout) { ConfirmationTimer = new Timer(WebSocketKeepAlive, PrivateStream, Timeout.Infinite, Timeout.Infinite) };
+            _webSocketState = new WebSocketState(PrivateStreamTimeout) { ConfirmationTimer = new Timer(ResendSocketRequests, _userWebSocket, Timeout.Infinite, Timeout.Infinite) };
 
-            var connectResult = await PrivateStream.ConnectAsync(cancellationTokenSource).ConfigureAwait(false);
+            var connectResult = await _userWebSocket.ConnectAsync(cancellationTokenSource).ConfigureAwait(false);
             if (connectResult)
             {
                 // Remembering the working index makes the next connect start from the address that
@@ -123,7 +124,7 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
             }
 
             _ = ++urlIndex;
-            if (urlIndex >= StreamUrlList.Length)
+            if (urlIndex >= _urlPool.Length)
             {
                 urlIndex = 0;
             }
@@ -132,7 +133,7 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
 
             // The failed socket is torn down before the next address is tried. The attempt is
             // logged only after that teardown.
-            await CancelSocketAsync().ConfigureAwait(false);
+            await CloseAndDisposeAsync().ConfigureAwait(false);
             LogManager.Logging(AppNotification.UserConnectionByTypeUserStreamConnectionFailed, [SymbolType, Owner.Type, null]);
         }
         while (requestCountByExchange > 0);
@@ -146,7 +147,7 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
         {
             // The key-ownership check runs only while the settings are unvalidated or ownership is
             // still undetermined. After that, only the exchange key check remains.
-            if (!Owner.Settings.IsValidated || Owner.Settings.IsKeyBelongsToAuthUser == TriStateCheckboxState.Indeterminate)
+            if (!Owner.Settings.IsValidated || Owner.Settings.IsKeyBelongsToAuthUser == KeyBelongsToAuthUserEnum.Unknown)
             {
                 var validationResult = await BaseRootUserConnection.ValidateBraroroKeyAsync(Owner, cancellationToken).ConfigureAwait(false);
                 // A non-null result means the ownership check did not pass. Non-Braroro owners get
@@ -244,7 +245,7 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
 
     private async Task<BinanceSpotAccount?> GetRestAccountInformationAsync(CancellationTokenSource? cancellationTokenSource)
     {
-        if (RestClient is null || RestClient.IsDisposed)
+        if (_binanceRestService is null || _binanceRestService.IsDisposed)
         {
             return null;
         }
@@ -258,7 +259,7 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
                 : CancellationTokenSource.CreateLinkedTokenSource(cancellationTokenSource.Token);
             cts.CancelAfter(TimeSpan.FromSeconds(120));
 
-            return await RestClient.SendSignedAsync<BinanceSpotAccount>("/api/v3/account",
+            return await _binanceRestService.SendSignedAsync<BinanceSpotAccount>("/api/v3/account",
                 HttpMethod.Get, SyncDateTime, 45000, cts.Token).ConfigureAwait(false);
         }
         catch (DefaultRestException restException)

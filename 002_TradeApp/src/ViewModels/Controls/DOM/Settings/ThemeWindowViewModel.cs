@@ -5,7 +5,6 @@ using ReactiveUI;
 using System;
 using System.Globalization;
 using System.IO;
-using System.Reactive;
 using System.Text;
 using TradeApp.Core;
 using TradeApp.Core.Configuration;
@@ -34,7 +33,7 @@ internal sealed class ThemeWindowViewModel
     public ThemeWindowViewModel()
     {
         // The header shows neither the "all" button nor the "more" button on this screen.
-        _headerViewModel = new HeaderPanelViewModel(true, isShowAllButton: false, isShowMoreButton: false);
+        _headerViewModel = new HeaderPanelViewModel(true, false, false);
 
         // The commands wrap async void methods, so each command completes as soon as the method
         // reaches its first await. Exceptions from file access are not seen by the command.
