@@ -65,7 +65,7 @@ internal sealed partial class ExchangeConnectionsFlyoutControl :
 		(TopLevel.GetTopLevel(this) as Window)?.Close();
 		DockingManager.ClearFocus(this);
 
-		HotkeyCommandArgs commandArgs = new(this.MainWindow?.ViewModel, isLink: true);
+		HotkeyCommandArgs commandArgs = new(this.MainWindow?.ViewModel);
 		// The single argument 1 is passed through to OpenSettingsCommand unchanged.
 		commandArgs.Args.Add(1);
 		ProgramCore.HotKeysManager[typeof(OpenSettingsCommand)].Command.Execute(commandArgs);

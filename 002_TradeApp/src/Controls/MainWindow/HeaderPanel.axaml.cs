@@ -314,14 +314,16 @@ public partial class HeaderPanel : UserControl
 
     internal async Task RestoreBraroroMessageStateAsync(TradeApp.MainWindow owner)
     {
-        // A null message or one with the empty id means there is nothing to restore.
-        var currentMessage = await BraroroLK.GetCurrentMessage();
+        // The current message is the newest one not read yet (the list is kept newest first); a
+        // missing one or one with the empty id means there is nothing to restore.
+        MessageRecord? currentMessage;
+        using (BraroroLK.MessagesLocker.EnterScope())
+            currentMessage = BraroroLK.MessagesSource.Find(x => !x.IsSeen);
         //Включение отображения сообщения для текущего сообщения, если оно есть
-        if (currentMessage != null && currentMessage.Id != IdUtility.EmptyId)
+        if (currentMessage != null && currentMessage.ID != Guid.Empty)
         {
-            // The lookup is awaited off the UI thread, so showing the pop-up is dispatched back
-            // through the owner window.
-            owner.DispatcherInvoke(() => ShowBraroroMessage(currentMessage));
+            // Showing the pop-up is dispatched to the UI thread.
+            await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => ShowBraroroMessage(currentMessage));
         }
     }
     internal void ShowBraroroMessage(MessageRecord message)

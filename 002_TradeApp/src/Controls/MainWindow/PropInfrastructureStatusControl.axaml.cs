@@ -45,7 +45,7 @@ namespace TradeApp.Controls.MainWindow
       }
 
       // A fresh view model is created on every attach.
-      this._viewModel = new(connectionState, action => Dispatcher.UIThread.Post(action));
+      this._viewModel = new(connectionState, action => Avalonia.Threading.Dispatcher.UIThread.Post(action));
       this.DataContext = this._viewModel;
       this.IsVisible = true;
     }

@@ -38,7 +38,7 @@ internal sealed class BraroroLK : IAsyncDisposable
     private static readonly Lazy<BraroroSocketProcessor> BraroroSocketSource = new(() => new BraroroSocketProcessor());
     private static int RiskTiersLoadFailedNotified;
 
-    private readonly Lock MessagesLocker = new();
+    internal readonly Lock MessagesLocker = new();
     private readonly DeferredExecutor dbExecutor = new(1000);
     private readonly Lock initializationLocker = new();
     private readonly SemaphoreSlim periodicSyncLocker = new(1, 1);
