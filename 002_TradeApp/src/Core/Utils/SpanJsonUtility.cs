@@ -19,7 +19,7 @@ internal static class SpanJsonUtility
         writer.WriteNewLine();
     }
     
-    public static void WriteListObjects<T>(ref JsonWriter<char> writer, string name, List<T> valueList, ICustomJsonFormatter<T> formatter,
+    public static void WriteListObjects<T>(this ref JsonWriter<char> writer, string name, List<T> valueList, ICustomJsonFormatter<T> formatter,
         bool isLast = false)
     {
         writer.WriteIndentation(2);
@@ -46,7 +46,7 @@ internal static class SpanJsonUtility
         writer.WriteNewLine();
     }
     
-    public static void WriteObject<T>(ref JsonWriter<char> writer, string name, T value, ICustomJsonFormatter<T> formatter,
+    public static void WriteObject<T>(this ref JsonWriter<char> writer, string name, T value, ICustomJsonFormatter<T> formatter,
         bool isLast = false)
     {
         writer.WriteIndentation(2);
@@ -68,7 +68,7 @@ internal static class SpanJsonUtility
         return reader.ReadString();
     }
     
-    public static List<T> ReadListObject<T>(ref JsonReader<char> reader, ICustomJsonFormatter<T> formatter,
+    public static List<T> ReadListObject<T>(this ref JsonReader<char> reader, ICustomJsonFormatter<T> formatter,
         bool isFirst = false)
     {
         List<T> valueList = [];
@@ -89,7 +89,7 @@ internal static class SpanJsonUtility
         return valueList;
     }
 
-    public static T? ReadObject<T>(ref JsonReader<char> reader, ICustomJsonFormatter<T> formatter,
+    public static T? ReadObject<T>(this ref JsonReader<char> reader, ICustomJsonFormatter<T> formatter,
         bool isFirst = false)
     {
         if (!isFirst) reader.SkipNextSegment();

@@ -703,7 +703,7 @@ internal sealed class GroupsSelectorViewModel : ViewModelBase, IActivatableViewM
         _focusedGroup = null;
     }
 
-    private void WhenActivated(CompositeDisposable disposables)
+    private void WhenActivated(ReactiveUI.Primitives.Disposables.MultipleDisposable disposables)
     {
         BeginInternalInit();
 

@@ -2,14 +2,13 @@
 
 #region Using Directives
 
-using System.Reactive;
 
 using Avalonia.Collections;
 
 using ReactiveUI;
 
 using TradeApp.Core;
-using TradeApp.TradingSystem.Exchanges;
+using ExchangeProxy = TradeApp.TradingSystem.Exchanges.ExchangeProxy;
 using TradeApp.TradingSystem.Interfaces;
 using static TradeApp.TradingSystem.TradingCore;
 
@@ -92,8 +91,8 @@ internal sealed class ProxiesSettingsViewModel : ViewModelBase
 		{
 			BraroroLK.Proxy = null;
 			_ = BraroroLK.ReInitializeLnConnecitonAsync();
-			_ = DensityLifetimeClient.ReInitializeClient();
-			_ = HistoryClient.ReInitializeClient();
+			DensityLifetimeClient.ReInitializeClient();
+			HistoryClient.ReInitializeClient();
 		}
 
 		// The index is taken before removal. The item before it gets selected, or the first item

@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Reactive.Disposables.Fluent;
-using System.Reactive;
 using System.Reactive.Linq;
 using ReactiveUI;
 using TradeApp.Core;
@@ -11,6 +10,7 @@ using TradeApp.Models.Configuration.DOM;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using static TradeApp.TradingSystem.TradingCore;
+using Braroro.Enums;
 
 namespace TradeApp.ViewModels.Controls.DOM.Settings;
 
