@@ -67,3 +67,23 @@ public class OrderBookRecordFileTests
         Assert.Throws<InvalidDataException>(() => OrderBookRecordFile.Read(new MemoryStream(new byte[16])));
     }
 }
+
+// The auction simulation turns one book into a record: the bids shifted to cross the asks by
+// CrossedLevels ticks, indicative prices above the best ask, then the original book back.
+public class AuctionSimulationTests
+{
+    [Fact]
+    public void Create_CrossesTheBookThenRestoresIt()
+    {
+        OrderBookEntry[] bids = [new(100, 2), new(99, 4)], asks = [new(101, 3), new(103, 1)];
+
+        var record = AuctionSimulation.Create(ExchangeType.Binance, SymbolType.Spot, "BTCUSDT", 1, bids, asks)!;
+
+        var crossed = record.Entries[2];
+        Assert.Equal([new OrderBookEntry(105, 2), new OrderBookEntry(104, 4)], crossed.Bids);
+        Assert.Equal((long?)102, record.Entries[3].AuctionPrice);
+        Assert.Equal(bids, record.Entries[^3].Bids);
+        Assert.Null(record.Entries[^1].AuctionPrice);
+        Assert.Null(AuctionSimulation.Create(ExchangeType.Binance, SymbolType.Spot, "BTCUSDT", 1, bids, []));
+    }
+}
