@@ -44,7 +44,8 @@ internal sealed partial class BraroroCloudConfig
 			// included.
 			while (!_disposed && !TradingCore.IsDisposing && AllowLevelSync(initializing) && IsCurrentSession(generation, account))
 			{
-				PriceLevelSyncJournalEntry[] queued = (await journal.SnapshotForUploadAsync().ConfigureAwait(false)).ToArray();
+				PriceLevelSyncJournalEntry[] queued = (await journal.SnapshotForUploadAsync().ConfigureAwait(false))
+					.Where(static item => item.AttemptCount < PriceLevelSyncJournal.MaxSyncAttempts).ToArray();
 				pending = queued.Length;
 				if (queued.Length == 0)
 				{
@@ -150,7 +151,7 @@ internal sealed partial class BraroroCloudConfig
 				ApplyLevelsSnapshot();
 				// Entries that used up their attempts or were edited while validation awaited are
 				// dropped so stale data is never uploaded.
-				batchUpdates.RemoveAll(update => journal.Find(update.Entry.Level.Id)?.Revision != update.Entry.Revision);
+				batchUpdates.RemoveAll(update => update.Entry.AttemptCount >= PriceLevelSyncJournal.MaxSyncAttempts || journal.Find(update.Entry.Level.Id)?.Revision != update.Entry.Revision);
 				// A snapshot applied by another path makes the baseline stale; the pass restarts
 				// with a fresh one rather than diffing against old data.
 				if (baselineRevision != LevelsRevision)
@@ -176,7 +177,8 @@ internal sealed partial class BraroroCloudConfig
 				}
 				// Marking is awaited, so the revision and attempt checks are repeated before
 				// anything leaves the client.
-				batchUpdates.RemoveAll(update => journal.Find(update.Entry.Level.Id)?.Revision != update.Entry.Revision);
+				batchUpdates.RemoveAll(update => update.Entry.AttemptCount >= PriceLevelSyncJournal.MaxSyncAttempts
+					|| journal.Find(update.Entry.Level.Id)?.Revision != update.Entry.Revision);
 				if (batchUpdates.Count == 0) continue;
 				(PriceLevelSyncJournalEntry Entry, BraroroPriceLevelConfig? Expected, BraroroCloudConfigUpdateItem Update) entry = batchUpdates[0];
 				var update = entry.Update;

@@ -19,6 +19,11 @@ namespace TradeApp.Models.TradingSystem.PriceLevels;
 /// </summary>
 internal sealed class PriceLevelSyncJournal
 {
+    /// <summary>
+    /// An entry claimed for upload this many times without being confirmed is no longer sent.
+    /// </summary>
+    internal const Int32 MaxSyncAttempts = 5;
+
     private readonly String _path;
     private readonly Lock _transition = new();
     private readonly Lock _write = new();
@@ -295,11 +300,8 @@ internal sealed class PriceLevelSyncJournal
             foreach (PriceLevelSyncJournalEntry item in entries)
             {
                 PriceLevelSyncJournalEntry current = _entries[item.Level.Id];
-                if (current.IsLocalOnly)
-                {
-                    _entries[item.Level.Id] = current with { IsLocalOnly = false };
-                    changed = true;
-                }
+                _entries[item.Level.Id] = current with { IsLocalOnly = false, AttemptCount = current.AttemptCount + 1 };
+                changed = true;
             }
             if (changed)
             {

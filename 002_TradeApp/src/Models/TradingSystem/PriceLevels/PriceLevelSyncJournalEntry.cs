@@ -27,6 +27,11 @@ internal sealed record PriceLevelSyncJournalEntry
     public bool IsSynchronizationDisabled { get; set; }
 
     /// <summary>
+    /// How many times the entry was claimed for upload; a new operation on the level starts at 0.
+    /// </summary>
+    public int AttemptCount { get; set; }
+
+    /// <summary>
     /// The Previous* values are left unset by this type and stay null or false unless a caller
     /// fills them.
     /// </summary>
