@@ -10,7 +10,6 @@ using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.Models.TradingSystem.PriceLevels;
 using TradeApp.Models.TradingSystem.BraroroLK.Teams;
 using static TradeApp.TradingSystem.TradingCore;
-using TradeApp.TradingSystem.TradingCore.BraroroLK;
 using TradeApp.Windows.DOM.Elements.Deals;
 using TradeApp.ViewModels.Docking.Documents;
 
@@ -45,7 +44,7 @@ internal sealed class NotificationProvider : IBusSender, IDisposable
         _processor = new NotificationsProcessor();
 
         ProgramCore.Clock.SecondTick += OnNewChartKlineNotification;
-        BraroroTeams.OnAlertReceived += OnTeamAlertReceived;
+        TradeApp.TradingSystem.TradingCore.BraroroLK.BraroroTeams.OnAlertReceived += OnTeamAlertReceived;
     }
 
     /// <summary>
@@ -65,7 +64,7 @@ internal sealed class NotificationProvider : IBusSender, IDisposable
     public void Dispose()
     {
         ProgramCore.Clock.SecondTick -= OnNewChartKlineNotification;
-        BraroroTeams.OnAlertReceived -= OnTeamAlertReceived;
+        TradeApp.TradingSystem.TradingCore.BraroroLK.BraroroTeams.OnAlertReceived -= OnTeamAlertReceived;
         _processor?.Dispose();
         _processor = null;
     }
@@ -203,7 +202,7 @@ internal sealed class NotificationProvider : IBusSender, IDisposable
     /// The returned task is always already complete; completion is only signalled through the
     /// callback.
     /// </summary>
-    public Task TriggerPreviewVoiceNotification(string activeField, string voiceText, ExchangeType? exchangeType, Action finishedCallback, string selectedVoiceOverride = null)
+    public Task TriggerPreviewVoiceNotification(string activeField, string voiceText, ExchangeType? exchangeType = null, Action finishedCallback = null, string selectedVoiceOverride = null)
     {
         // A null text still runs the callback, so a caller waiting on it is never left hanging; an
         // empty string is still sent.

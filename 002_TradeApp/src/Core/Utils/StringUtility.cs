@@ -119,6 +119,14 @@ internal static class StringUtility
         return name;
     }
 
+    internal static bool HasDigit(this string text) => text.Any(char.IsAsciiDigit);
+
+    /// <summary>
+    /// Drops digits and dashes, so "1000PEPE" becomes "PEPE".
+    /// </summary>
+    internal static string ClearDigitsAndDash(this string text) =>
+        string.Concat(text.Where(static c => !char.IsAsciiDigit(c) && c != '-'));
+
     internal static string RemoveWhitespaces(this string text)
     {
         // A null separator array splits on all whitespace, so every whitespace run is removed, not
@@ -138,7 +146,7 @@ internal static class StringUtility
         return sb.ToString();
     }
 
-    internal static string TrimInvisible(string input)
+    internal static string TrimInvisible(this string input)
     {
         if (string.IsNullOrEmpty(input))
             return string.Empty;

@@ -2,7 +2,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using ReactiveUI;
 using SkiaSharp;
-using System.Reactive;
 using System.Timers;
 using TradeApp.Core.Utils;
 using TradeApp.Models.TradingSystem;
@@ -161,7 +160,7 @@ internal sealed class ExchangeConnectionFlyoutControlViewModel : ViewModelBase
         }
     }
 
-    internal void WhenActivate(System.Reactive.Disposables.CompositeDisposable disposables)
+    internal void WhenActivate(ReactiveUI.Primitives.Disposables.MultipleDisposable disposables)
     {
         Connection.OnStatusChanged += OnStatusConnectionChangedEvent;
 
@@ -173,7 +172,7 @@ internal sealed class ExchangeConnectionFlyoutControlViewModel : ViewModelBase
 
         // The status handler is attached per activation and removed when that activation ends, so
         // events reach this model only while it is shown.
-        System.Reactive.Disposables.Fluent.DisposableExtensions.DisposeWith(System.Reactive.Disposables.Disposable.Create(delegate
+        ActivationDisposables.DisposeWith(System.Reactive.Disposables.Disposable.Create(delegate
         {
             Connection.OnStatusChanged -= OnStatusConnectionChangedEvent;
         }), disposables);

@@ -2,7 +2,6 @@ namespace TradeApp.ViewModels.Controls.Settings.Hotkeys;
 
 using System;
 using System.ComponentModel;
-using System.Reactive;
 using System.Reactive.Disposables;
 using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
