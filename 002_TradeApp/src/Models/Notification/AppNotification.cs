@@ -956,15 +956,6 @@ public enum AppNotification
     [AppNotificationInfo(AppNotificationType.Error, AppNotificationGroupType.Network, "Failed to connect {providerName}.{symbolType} market data provider")]
     MarketDataProviderConnectionError,
 
-    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.Network, "{providerName} market data provider not connected: {message}")]
-    MarketDataNotConnected,
-
-    [AppNotificationInfo(AppNotificationType.Error, AppNotificationGroupType.Network, "Failed to load the start data of {Exchange}{separator}")]
-    ExchangeLoadStartFailed,
-
-    [AppNotificationInfo(AppNotificationType.Info, AppNotificationGroupType.Network, "Binance websocket message: {message}")]
-    BinanceWebsocketMessage,
-
     /// <summary>
     /// The Prop market-data entries are Debug severity except the rejected subscription, which is a
     /// Warning.
@@ -1268,15 +1259,6 @@ public enum AppNotification
 
     [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.Exchange, "Requests to the exchange not allowed – connection not found")]
     ConnectionNotFound,
-
-    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.Exchange, "Connection to the exchange failed")]
-    ExchangeConnectionFailed,
-
-    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.Exchange, "Connection to the exchange forbidden")]
-    ExchangeConnectionForbidden,
-
-    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.Exchange, "The exchange did not accept the API key: {message}")]
-    ExchangeUnattendedConnectionATemtApiNotValid,
 
     /// <summary>
     /// This is an Error, while SubscriptionNotExist and SubscriptionUrlNotSet below are only Debug.
@@ -2377,12 +2359,30 @@ public enum AppNotification
     [AppNotificationInfo(AppNotificationType.Debug, AppNotificationGroupType.System, "Price levels editor {phase}: {elapsedMs} ms, {levels} levels, {shown} shown")]
     PriceLevelsShowTiming,
 
+    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.Network, "Market data {provider}: {message}")]
+    MarketDataReconnecting,
+
+    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.Network, "{providerName} market data provider not connected: {message}")]
+    MarketDataNotConnected,
+
+    [AppNotificationInfo(AppNotificationType.Error, AppNotificationGroupType.Network, "Failed to load the start data of {Exchange}{separator}")]
+    ExchangeLoadStartFailed,
+
+    [AppNotificationInfo(AppNotificationType.Info, AppNotificationGroupType.Network, "Binance websocket message: {message}")]
+    BinanceWebsocketMessage,
+
+    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.Exchange, "Connection to the exchange failed")]
+    ExchangeConnectionFailed,
+
+    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.Exchange, "Connection to the exchange forbidden")]
+    ExchangeConnectionForbidden,
+
     /// <summary>
     /// This is the last member with a value of its own, so an entry appended after it needs a
     /// comma here; the names below are other names of members above.
     /// </summary>
-    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.Network, "Market data {provider}: {message}")]
-    MarketDataReconnecting,
+    [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.Exchange, "The exchange did not accept the API key: {message}")]
+    ExchangeUnattendedConnectionATemtApiNotValid,
 
     DOMThemeListImported = DOMThemesImported,
     VChartThemeListImported = VChartThemesImported,
