@@ -1,9 +1,8 @@
 using Braroro.Enums;
-using Braroro.Utils;
 
-namespace TradeApp.TradingSystem.Extensions;
+namespace Braroro.Utils;
 
-internal static class ExchangeTypeExtension
+internal static class ExchangeTypeUtility
 {
     internal static string GetDisplayName(this ExchangeType exchange)
         => exchange switch
@@ -15,7 +14,7 @@ internal static class ExchangeTypeExtension
     /// <summary>
     /// Maps each Braroro variant to its plain exchange; other values pass through unchanged.
     /// </summary>
-    internal static ExchangeType NormalizeBraroro(this ExchangeType exchangeType)
+    internal static ExchangeType GetBaseExchangeType(this ExchangeType exchangeType)
         => exchangeType switch
         {
             ExchangeType.BinanceBraroro => ExchangeType.Binance,
@@ -97,4 +96,29 @@ internal static class ExchangeTypeExtension
             "BITGET" => ExchangeType.BitgetBraroro,
             _ => ExchangeType.BinanceBraroro
         };
+
+    /// <summary>
+    /// The other half of a Binance, Bybit or Bitget pair (the exchange and its Braroro variant);
+    /// any other exchange is its own related exchange.
+    /// </summary>
+    internal static ExchangeType GetRelatedExchangeType(this ExchangeType exchangeType)
+        => exchangeType switch
+        {
+            ExchangeType.Binance => ExchangeType.BinanceBraroro,
+            ExchangeType.Bybit => ExchangeType.BybitBraroro,
+            ExchangeType.Bitget => ExchangeType.BitgetBraroro,
+            _ => exchangeType.GetBaseExchangeType()
+        };
+
+    /// <summary>
+    /// Exchanges sort in the order of the enum, each Braroro variant beside its exchange.
+    /// </summary>
+    internal static int GetPriority(this ExchangeType exchangeType) => (int)exchangeType;
+
+    /// <summary>
+    /// The cloud settings name exchanges by the same account keys as GetLK.
+    /// </summary>
+    internal static string GetCloudLK(ExchangeType exchangeType) => exchangeType.GetLK();
+
+    internal static ExchangeType FromCloudLK(string cloudExchange) => FromLK(cloudExchange);
 }
