@@ -9,7 +9,7 @@ namespace TradeApp.Windows.ChartNew.Elements;
 
 internal sealed class TradeObject : IMouseInteractionObject
 {
-    private readonly IMouseInteractionObject.HandledActions _supportActions = IMouseInteractionObject.HandledActions.MouseDown;
+    private readonly IMouseInteractionObject.HandledActions _supportActions = IMouseInteractionObject.HandledActions.Down;
     private readonly Cursor _hoveredCursor = Cursor.Default;
     private readonly Cursor _interactionCursor = Cursor.Default;
     private readonly bool _inInteraction = false;
