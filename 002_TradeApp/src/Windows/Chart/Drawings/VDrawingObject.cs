@@ -25,16 +25,6 @@ namespace TradeApp.Windows.Chart.Drawings
 
         private readonly System.Collections.Generic.List<TradeApp.Windows.ChartNew.Elements.ChartDrawingPoint> _tempPoints;
 
-		/// <summary>
-		/// A new drawing of the type, with no points yet, in the colour, thickness and style last
-		/// chosen for that type.
-		/// </summary>
-		public VDrawingObject(VDrawingObjectType type, byte tickSize)
-			: this(System.Guid.NewGuid(), type, VChartDrawingsStorage.GetDefaultColor(type), VChartDrawingsStorage.GetDefaultThick(type),
-				tickSize, VChartDrawingsStorage.GetDefaultStyle(type))
-		{
-		}
-
 		public VDrawingObject(System.Guid id, VDrawingObjectType type, Avalonia.Media.Color color, int thick, byte tickSize, TradeApp.Core.Enums.DashStyle dashStyle)
 		{
             // Capacity 2 matches two-point shapes; the lists grow if more points are added.

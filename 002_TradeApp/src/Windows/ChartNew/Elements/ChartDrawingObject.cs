@@ -223,9 +223,10 @@ namespace TradeApp.Windows.ChartNew.Elements
             Dispatcher.UIThread.Post(() => {
                 if (parentPlot.GetMode() is not ActiveMode.Draw || parentPlot.Chart.DrawObject != onlyType)
                     return;
-                // A fresh source with no points; the new element collects them through SetPoint as
-                // the user clicks.
-                var source = new VDrawingObject(onlyType, 0);
+                // A fresh source with no points, in the colour, thickness and style last chosen for
+                // the type; the new element collects its points through SetPoint as the user clicks.
+                var source = new VDrawingObject(Guid.NewGuid(), onlyType, VChartDrawingsStorage.GetDefaultColor(onlyType),
+                    VChartDrawingsStorage.GetDefaultThick(onlyType), 0, VChartDrawingsStorage.GetDefaultStyle(onlyType));
                 parentPlot.DrawElement = onlyType switch
                 {
                     VDrawingObjectType.Line => new LineElement(source, parentPlot),
