@@ -111,8 +111,9 @@ public partial class ChartFullScreenWindow : Window
 
         // The popup height comes from the saved setting, and MinHeight keeps a resized popup from
         // going below 66 px.
-        ContextMenuWindow window = new([symbolsSelector], ChartViewModel, id, false)
+        ContextMenuWindow window = new([symbolsSelector], this, ChartViewModel, id)
         {
+            HideOnDeactivating = false,
             WindowStartupLocation = WindowStartupLocation.Manual,
             AllowVerticalResizing = true,
             SizeToContent = SizeToContent.Width,

@@ -110,7 +110,7 @@ public partial class VChartFullScreenWindow : Window {
         // Clears any earlier filter so the selector opens showing all symbols.
         ChartViewModel.SymbolsSelectorViewModel.TitleFilter = null;
         ChartViewModel.SymbolsSelectorViewModel.UpdateOwner(symbolsSelector);
-        var window = new ContextMenuWindow(new[] { symbolsSelector }, ChartViewModel, id) {
+        var window = new ContextMenuWindow(new[] { symbolsSelector }, this, ChartViewModel, id) {
             WindowStartupLocation       = WindowStartupLocation.Manual,
             AllowVerticalResizing       = true,
             SizeToContent               = SizeToContent.Width,

@@ -280,10 +280,11 @@ public partial class DOMFullScreenWindow : Window, INotifiable
             DOMViewModel.SymbolsSelectorViewModel.UpdateOwner(control);
             var cm = new ContextMenuWindow(
                 [control],
+                this,
                 DOMViewModel,
-                id,
-                false)
+                id)
             {
+                HideOnDeactivating = false,
                 WindowStartupLocation = WindowStartupLocation.Manual,
                 AllowVerticalResizing = true,
                 SizeToContent = SizeToContent.Width,

@@ -1299,9 +1299,9 @@ internal sealed class ClustersArea : VisualArea
             }
         }
 
-        return new ContextMenuWindow(controls, DomParent.ViewModel, null,
-            hideOnLostFocus: false)
+        return new ContextMenuWindow(controls, null, DomParent.ViewModel)
         {
+            HideOnDeactivating = false,
             WindowStartupLocation = WindowStartupLocation.Manual
         };
     }
