@@ -38,6 +38,7 @@ using TradeApp.ViewModels.Docking;
 using TradeApp.ViewModels.Docking.Documents;
 using TradeApp.Windows.Tables.Watchlist;
 using Braroro.Enums;
+using Braroro.Utils;
 
 namespace TradeApp.ViewModels.Tables.Watchlist;
 
