@@ -10,7 +10,7 @@ namespace TradeApp.ViewModels.Controls.TradeTape;
 /// <summary>
 /// Строка колонки в списке видимости (title + чекбокс).
 /// </summary>
-public sealed class TradeTapeColumnVisibilityItem : ReactiveObject
+internal sealed class TradeTapeColumnVisibilityItem : ReactiveObject
 {
     private readonly TradeTapeControl _owner;
     private readonly TradeTapeColumn _column;
@@ -64,7 +64,7 @@ public sealed class TradeTapeColumnVisibilityItem : ReactiveObject
 /// <summary>
 /// VM для выпадающего списка видимости колонок.
 /// </summary>
-public sealed class TradeTapeColumnVisibilityViewModel
+internal sealed class TradeTapeColumnVisibilityViewModel
 {
     private readonly TradeTapeControl _owner;
 
