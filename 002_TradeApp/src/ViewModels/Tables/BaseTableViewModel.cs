@@ -211,15 +211,15 @@ abstract internal class BaseTableViewModel : WindowDocument, ITableViewModel, IB
 
         // Filter text and type are written while the grid is flagged as loading. The flag is
         // cleared only after every header has been updated.
-        dataGrid.SetIsFilterLoading(true);
+        DataGridExtension.SetIsFilterLoading(dataGrid, true);
         foreach (var column in filterCollection)
         {
             // Берёт header, а не всю тулбарку, за поиск которой отвечает DataTable.
-            var header = column.Key.GetColumnHeader();
-            header.SetColumnFilterText(column.Value.FilterText);
-            header.SetColumnNumberFilterType(column.Value.NumericFilterType);
+            var header = DataGridColumnExtension.GetColumnHeader(column.Key);
+            DataGridColumnHeaderExtension.SetColumnFilterText(header, column.Value.FilterText);
+            DataGridColumnHeaderExtension.SetColumnNumberFilterType(header, column.Value.NumericFilterType);
         }
-        dataGrid.SetIsFilterLoading(false);
+        DataGridExtension.SetIsFilterLoading(dataGrid, false);
     }
 
     /// <summary>
@@ -386,7 +386,7 @@ abstract internal class BaseTableViewModel : WindowDocument, ITableViewModel, IB
         IsFiltered = isFiltered;
         // The filter is rebuilt only after the header texts and IsFiltered are set, so it picks up
         // the loaded values.
-        _tableControl.DataGrid.CreateFilter();
+        DataGridExtension.CreateFilter(_tableControl.DataGrid);
     }
     #endregion
 }

@@ -699,7 +699,7 @@ namespace TradeApp.ViewModels.Tables.Notifications
                 return;
             }
             // The list from ToList is never null; an empty selection ends here.
-            List<ActiveAlertRecord> records = dataGrid.GetSelectedRecords<ActiveAlertRecord>().ToList();
+            List<ActiveAlertRecord> records = DataGridExtension.GetSelectedRecords<ActiveAlertRecord>(dataGrid).ToList();
             if (records == null ||
                 records.Count == 0)
             {

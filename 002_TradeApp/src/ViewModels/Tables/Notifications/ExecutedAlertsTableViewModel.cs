@@ -464,7 +464,7 @@ internal sealed class ExecutedAlertsTableViewModel : ViewModelBase, ITableViewMo
             return;
         }
 
-        List<ExecutedAlertRecord> records = [.. dataGrid.GetSelectedRecords<ExecutedAlertRecord>()];
+        List<ExecutedAlertRecord> records = [.. DataGridExtension.GetSelectedRecords<ExecutedAlertRecord>(dataGrid)];
 
         if (records is null || records.Count == 0)
         {

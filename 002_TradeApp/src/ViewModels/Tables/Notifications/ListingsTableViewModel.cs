@@ -715,7 +715,7 @@ internal sealed class ListingsTableViewModel : WindowDocument, ITableViewModel, 
 
         // GetSelectedRecords is materialized before posting so the selection captured now is
         // removed, even if it changes before the UI thread runs the action.
-        List<ListingRecord>? selected = dataGrid.GetSelectedRecords<ListingRecord>()
+        List<ListingRecord>? selected = DataGridExtension.GetSelectedRecords<ListingRecord>(dataGrid)
                                                 .ToList();
         if (selected is null || selected.Count == 0) return;
 

@@ -348,7 +348,7 @@ internal sealed class NotificationsTableViewModel : WindowDocument, ITableViewMo
 
         // The selection is copied to a list before the loop, since each removal can later change
         // the grid's records.
-        var selectedNotifications = dataGrid.GetSelectedRecords<NotificationRecord>().ToList();
+        var selectedNotifications = DataGridExtension.GetSelectedRecords<NotificationRecord>(dataGrid).ToList();
 
         if (selectedNotifications == null || selectedNotifications.Count == 0)
         {

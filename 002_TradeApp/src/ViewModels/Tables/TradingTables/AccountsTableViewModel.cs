@@ -17,6 +17,7 @@ using TradeApp.Core.Enums;
 using TradeApp.Core.Utils;
 using TradeApp.Models;
 using TradeApp.Models.Configuration;
+using TradeApp.Models.Configuration.App;
 using TradeApp.Models.TradingSystem.Exchanges.PropBraroro;
 using TradeApp.Models.TradingSystem.Exchanges.PropBraroro.Data;
 using TradeApp.TradingSystem;
@@ -119,14 +120,14 @@ internal sealed class AccountsTableViewModel : BaseTableViewModel, IPropBraroroP
         get
         {
             return _isWidget
-                ? App.TablesWidgetConfig.AccountsTableSortingColumnIndex
+                ? TablesWidgetConfig.AccountsTableSortingColumnIndex
                 : _tableSortColumn;
         }
         set
         {
             if (_isWidget)
             {
-                App.TablesWidgetConfig.AccountsTableSortingColumnIndex = value;
+                TablesWidgetConfig.AccountsTableSortingColumnIndex = value;
                 return;
             }
             _tableSortColumn = value;
@@ -138,14 +139,14 @@ internal sealed class AccountsTableViewModel : BaseTableViewModel, IPropBraroroP
         get
         {
             return _isWidget
-                ? App.TablesWidgetConfig.AccountsTableSortingMode
+                ? TablesWidgetConfig.AccountsTableSortingMode
                 : _sortingMode;
         }
         set
         {
             if (_isWidget)
             {
-                App.TablesWidgetConfig.AccountsTableSortingMode = value;
+                TablesWidgetConfig.AccountsTableSortingMode = value;
                 return;
             }
             _sortingMode = value;
