@@ -43,6 +43,7 @@ using TradeApp.Windows.DOM;
 using TradeApp.Windows.DOM.Elements;
 using TradeApp.Windows.DOM.Elements.Deals;
 using TradeApp.Windows.DOM.Elements.Quotes;
+using Symbol = TradeApp.Models.TradingSystem.Symbol;
 using Braroro;
 using Braroro.Enums;
 

@@ -337,7 +337,7 @@ namespace TradeApp.ViewModels.Docking.Documents
             yFYMBUv2ng = symbol.OrderBook.IsCombined ? new RF2Mbmhx9t71MrZt1rs() : null;
             
             OnDealElementsSettingsChanged(symbol.GetLongQuantity(symbol.StepSize), 1);
-            SetSizes(size: (int)(QuoteElementHeight * 1.5), 100);
+            SetSizes((int)(QuoteElementHeight * 1.5), 100);
 
 
             var depthInfo = symbol.Owner.GetDomDepthInfo(symbol);
@@ -633,7 +633,7 @@ namespace TradeApp.ViewModels.Docking.Documents
                 // Preview mode is on if market data is down, or if no user connection is
                 // connected. Prop is exempt from the second check.
                 IsConnectionPreviewMode = marketDataStatus != ConnectionStatus.Connected
-                                          || (Symbol.Exchange != ExchangeType.Prop && exchange.UserConnections.All(c => c.Status != ConnectionStatus.Connected))
+                                          || (Symbol.Exchange != ExchangeType.Prop && exchange.UserConnections.All(c => c.Status != ExchangeStatus.Connected))
                 ;
             }
 

@@ -398,7 +398,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 
         // The leverage is shown with no decimals and a leading x, for example 20 shows as "x20".
         CurrentLeverageStr = string.Create(CultureInfo.InvariantCulture, $"x{leverageValue:0}");
-        CurrentMaxPSStr = maxPositionSize.HasValue ? (ProgramCore.ConfigManager.DOM.OrdersInDollars ? "$" : string.Empty) + maxPositionSize.Value.ValueToText("0", true) : string.Empty;
+        CurrentMaxPSStr = maxPositionSize.HasValue ? (ProgramCore.ConfigManager.DOM.OrdersInDollars ? "$" : string.Empty) + TextUtility.ValueToText(maxPositionSize.Value, "0", true) : string.Empty;
     }
 
     /// <summary>

@@ -781,7 +781,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
                 // Risk tiers are requested only when the active connection belongs to this
                 // symbol's exchange and is connected. The call is not awaited, so the setter does
                 // not block on it.
-                if (ActiveConnection != null && ActiveConnection.Type == _symbol.Exchange && ActiveConnection.Status == ConnectionStatus.Connected)
+                if (ActiveConnection != null && ActiveConnection.Type == _symbol.Exchange && ActiveConnection.Status == ExchangeStatus.Connected)
                 {
                     ActiveConnection?.GetUserConnection(_symbol.Type)?.LoadRiskTiersAsync(_symbol).ConfigureAwait(continueOnCapturedContext: false);
                 }

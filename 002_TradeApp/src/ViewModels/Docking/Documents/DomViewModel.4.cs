@@ -15,11 +15,15 @@ using Avalonia.Threading;
 using ReactiveUI;
 using SkiaSharp;
 using Braroro.Enums;
+using Braroro.Utils;
 using TradeApp.Core.Enums;
 using TradeApp.Core.Logger;
 using TradeApp.Core;
 using TradeApp.Models.Configuration.DOM;
 using TradeApp.TradingSystem;
+using TradeApp.TradingSystem.Interfaces;
+using TradeApp.Models.Configuration;
+using TradeApp.Models.TradingSystem;
 using static TradeApp.Core.ProgramCore;
 
 #endregion

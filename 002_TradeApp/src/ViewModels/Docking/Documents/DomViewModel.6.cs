@@ -286,7 +286,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		IsTabAlerted = true;
 		gIEM1djZ8Z?.SetAlertedState(Symbol?.PriceLevels, () => IsTabAlerted = false);
-		this.FindOwner<TabDocumentViewModel>()?.SetAlertedState();
+		DockFactory.FindOwner<TabDocumentViewModel>(this)?.SetAlertedState();
 	}
 
 	internal void PlaceOrder(long? price, long? stopPrice, decimal quantity, OrderSide side, OrderType type, bool processStrategicByCurrentPrice = true)
