@@ -10,7 +10,6 @@ using TradeApp.Core.Interfaces;
 using TradeApp.Models.Notification;
 
 namespace TradeApp.Controls.Render;
-using MainWindow = TradeApp.MainWindow;
 
 using MainWindow = TradeApp.MainWindow;
 

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Threading;
+using TradeApp.Controls.Render.Commands;
 
 namespace TradeApp.Controls.Render
 {
@@ -295,7 +296,7 @@ namespace TradeApp.Controls.Render
             using var scope = _lock.EnterScope();
             // The copy time is recorded whether or not the copy succeeded; publication latency is
             // only recorded for successful copies that supply one.
-            _operations[(int)RenderTimingStage.FrameCopy].Add(elapsedTicks);
+            _operations[(int)RenderTimingStage.Copy].Add(elapsedTicks);
 
             if (success)
             {
@@ -303,7 +304,7 @@ namespace TradeApp.Controls.Render
 
                 if (publicationLatencyTicks.HasValue)
                 {
-                    _operations[(int)RenderTimingStage.PublicationLatency]
+                    _operations[(int)RenderTimingStage.PublicationToCopy]
                         .Add(publicationLatencyTicks.Value);
                 }
             }
@@ -458,7 +459,9 @@ namespace TradeApp.Controls.Render
                     FrameRateLimitDelaysPerSecond = _frameRateLimitDelays / windowSeconds,
                     DrawingDelaysPerSecond = _drawingDelays / windowSeconds,
                     CompositorWakesPerSecond = _compositorWakes / windowSeconds,
-                    Timings = timings
+                    Timings = timings,
+                    Text = TextBlobCache.TakeStatistics(),
+                    Layouts = DrawTextExtraGlyphCommand.TakeStatistics()
                 };
 
             // The next window starts at this call's timestamp and allocation figure, so no time or

@@ -30,10 +30,73 @@ namespace TradeApp.Controls.Settings.Connections;
 
 internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserControl<ConnectionSettingsViewModel>
 {
-	public ConnectionSettingsControl()
+	/// <summary>
+	/// The page is built in code: the connections list on the left (rows from
+	/// BuildConnectionItem) with the add button, its exchange popup and the market-data filters
+	/// button, and the selected connection's settings on the right (BuildConnectionSettingsView).
+	/// </summary>
+	private void InitializeComponent()
 	{
-		InitializeComponent();
+		var nameScope = new NameScope();
+		T Register<T>(T control, string name) where T : Control
+		{
+			control.Name = name;
+			nameScope.Register(name, control);
+			return control;
+		}
+
+		Resources["enumConverter"] = DescriptionConverter;
+		Resources["autoIdConverter"] = IdConverter;
+		Resources["ClearGlyphGeometry"] = CrossForwardGeometry;
+		Resources["ClearGlyphGeometryAlt"] = CrossBackwardGeometry;
+		Resources["ConnectedWalletCheckGeometry"] = CheckMarkGeometry;
+
+		var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("254,*"), RowDefinitions = new RowDefinitions("Auto,*,Auto") };
+
+		var addConnectionButton = Register(new Button { HorizontalAlignment = HorizontalAlignment.Stretch, Margin = new Thickness(8) }, "AddConnectionButton");
+		SetLocalized(addConnectionButton, ContentControl.ContentProperty, "AddConnectionCaption");
+		addConnectionButton.Click += AddConnectionButton_Click;
+		grid.Children.Add(addConnectionButton);
+
+		connectionsList = Register(new ListBox { ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildConnectionItem()) }, "connectionsList");
+		connectionsList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Connections"));
+		connectionsList.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedConnection"));
+		connectionsList.KeyUp += ConnectionsList_KeyUp;
+		grid.Children.Add(new ScrollViewer { Content = connectionsList, [Grid.RowProperty] = 1 });
+
+		MarketDataFiltersBtn = Register(new ToggleButton { HorizontalAlignment = HorizontalAlignment.Stretch, Margin = new Thickness(8) }, "MarketDataFiltersBtn");
+		MarketDataFiltersBtn.Bind(ContentControl.ContentProperty, new Binding("MarketDataFiltersTitle"));
+		MarketDataFiltersBtn.Click += MarketDataFiltersControl_Click;
+		Grid.SetRow(MarketDataFiltersBtn, 2);
+		grid.Children.Add(MarketDataFiltersBtn);
+
+		var details = BuildConnectionSettingsView(nameScope);
+		details.Bind(DataContextProperty, new Binding("SelectedConnection"));
+		details.Bind(IsVisibleProperty, new Binding("HasConnections"));
+		Grid.SetColumn(details, 1);
+		Grid.SetRowSpan(details, 3);
+		grid.Children.Add(details);
+
+		var addNewConnectionFlyout = Register(new AddNewConnectionControl(), "AddNewConnectionFlyout");
+		addNewConnectionFlyout.OnExchangeSelected += AddNewConnectionFlyout_ExchangeSelected;
+		AddNewConnectionPopup = Register(new Popup
+		{
+			PlacementTarget = addConnectionButton,
+			Placement = PlacementMode.Bottom,
+			IsLightDismissEnabled = true,
+			Child = new Border { Child = addNewConnectionFlyout }
+		}, "AddNewConnectionPopup");
+		grid.Children.Add(AddNewConnectionPopup);
+
+		Content = grid;
+		Unloaded += ConnectionSettingsControl_Unloaded;
+		NameScope.SetNameScope(this, nameScope);
+		nameScope.Complete();
 	}
+
+	internal ListBox connectionsList = null!;
+	internal Popup AddNewConnectionPopup = null!;
+	internal ToggleButton MarketDataFiltersBtn = null!;
 
 	/// <summary>
 	/// Builds the whole settings tree in code and returns it wrapped in a ScrollViewer. Controls
@@ -107,7 +170,7 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 			SetLocalized(checkBox, ContentControl.ContentProperty, captionKey);
 			// Every option checkbox shares this handler, so it fires for spot, futures,
 			// auto-connect and favourite alike.
-			checkBox.IsCheckedChanged += OnConnectionOptionCheckedChanged;
+			checkBox.IsCheckedChanged += ToggleButton_OnClick;
 			root.Children.Add(checkBox);
 			return checkBox;
 		}
@@ -195,7 +258,7 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 			Classes = { "SettingsField" },
 			HorizontalAlignment = HorizontalAlignment.Left,
 			ItemsSource = ProxyTypeSource,
-			ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildProxyModeItem())
+			ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildEnumValueItem())
 		}, "ProxyModeComboBox");
 		// Proxy mode has no meaning without a proxy, so it stays disabled while SelectedProxy is
 		// null.
@@ -214,7 +277,7 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 			Classes = { "SettingsField" },
 			HorizontalAlignment = HorizontalAlignment.Left,
 			ItemsSource = ServerTypeSource,
-			ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildServerTypeItem())
+			ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildEnumValueItem())
 		}, "ServerTypeComboBox");
 		serverTypeComboBox.Bind(Visual.IsVisibleProperty, new Binding("IsServerTypeVisible"));
 		serverTypeComboBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("ServerType"));
@@ -249,7 +312,7 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 		{
 			Height = 42,
 			HorizontalAlignment = HorizontalAlignment.Stretch,
-			ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildConnectionTypeItem())
+			ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildEnumValueItem())
 		}, "ConnectionTypeComboBox");
 		Grid.SetColumn(connectionTypeComboBox, 0);
 		// With a single connection type the combo box ignores pointer input and gets the
@@ -376,7 +439,7 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 		};
 		// The referral link travels in Tag, so the click handler can read it from the sender.
 		createAccountButton.Bind(Control.TagProperty, new Binding("ReferralLink"));
-		createAccountButton.Click += CreateAccountButton_Click;
+		createAccountButton.Click += RegisterBtn_Click;
 
 		var referralBorder = new Border
 		{
@@ -476,7 +539,7 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 		var browserTokenInfoIcon = Register(CreateInfoIcon(), "BrowserTokenInfoIcon");
 		// The flyout attached below is not opened by anything in this method. Showing it is left
 		// to this PointerEntered handler.
-		browserTokenInfoIcon.PointerEntered += BrowserTokenInfoIcon_PointerEntered;
+		browserTokenInfoIcon.PointerEntered += UIDInputsControl_OnPointerEntered;
 
 		var browserTokenHint = new TextBlock
 		{
@@ -490,7 +553,7 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 			TextWrapping = TextWrapping.Wrap
 		};
 		SetLocalized(browserTokenLink, TextBlock.TextProperty, "BrowserUserTokenLinkHint");
-		browserTokenLink.PointerPressed += BrowserTokenLink_PointerPressed;
+		browserTokenLink.PointerPressed += BtnOnPointerPressed;
 
 		// The flyout closes when the pointer moves away. It uses the "TooltipLike" presenter class
 		// so it looks like a tooltip, while still holding a clickable link that a real tooltip
@@ -527,7 +590,7 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 			Classes = { "SettingsField" },
 			HorizontalAlignment = HorizontalAlignment.Left,
 			ItemsSource = MarginModeSource,
-			ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildMarginModeItem())
+			ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildEnumValueItem())
 		}, "MarginTypeComboBox");
 		// Disabled while MarginMode is null, so the user cannot pick a mode before the view model
 		// supplies one.
@@ -561,7 +624,7 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 		historyTextBox.IsReadOnly = true;
 		historyTextBox.AcceptsReturn = true;
 		historyTextBox.TextWrapping = TextWrapping.Wrap;
-		historyTextBox.PropertyChanged += HistoryTextBox_PropertyChanged;
+		historyTextBox.PropertyChanged += TextBox_PropertyChanged;
 		historyPanel.Children.Add(historyTextBox);
 		root.Children.Add(historyPanel);
 
@@ -575,7 +638,7 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 		}, "RemoveSelectedButton");
 		SetLocalized(removeSelectedButton, ContentControl.ContentProperty, "RemoveConnectionCaption");
 		BindResource(removeSelectedButton, TemplatedControl.ForegroundProperty, "text_red_brush");
-		removeSelectedButton.Click += RemoveSelectedButton_Click;
+		removeSelectedButton.Click += RemoveConnectionButton_ClickAsync;
 		// The style targets the ContentPresenter of the hovered button and keeps the red text on
 		// pointer-over, where the "Ghost" class would otherwise apply its own hover colour.
 		var hoverStyle = new Style(x => x.OfType<Button>().Class(":pointerover").Template().OfType<ContentPresenter>());

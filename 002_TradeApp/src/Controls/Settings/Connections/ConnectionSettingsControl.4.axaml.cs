@@ -110,7 +110,7 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
         // The localize extension is called by hand, with no service provider. It may return a
         // binding that tracks language changes or a plain value, and both cases are handled below.
         var value = new LocalizeExtension(key).ProvideValue(null!);
-        if (value is IBinding binding)
+        if (value is BindingBase binding)
             textBlock.Bind(TextBlock.TextProperty, binding);
         else
             textBlock.Text = value?.ToString();

@@ -107,8 +107,8 @@ namespace TradeApp.Controls.Settings.Connections
 
             // The selection may be null, in which case the popup still closes but no connection is
             // added.
-            if (newConnectionArgs.SelectedExchangeType != null)
-                ViewModel.AddNewConnection((ExchangeType)newConnectionArgs.SelectedExchangeType);
+            if (newConnectionArgs.SelectedExchange != null)
+                ViewModel.AddNewConnection((ExchangeType)newConnectionArgs.SelectedExchange);
         }
 
 
@@ -156,7 +156,7 @@ namespace TradeApp.Controls.Settings.Connections
         {
             if (a.Key == Key.Delete)
             {
-                CheckboxChecking();
+                RemoveConnectionButton_ClickAsync(this, EventArgs.Empty);
             }
         }
 
@@ -251,7 +251,7 @@ namespace TradeApp.Controls.Settings.Connections
         {
             // The combo boxes are refreshed before the view model is told, so the lists show text
             // in the new language.
-            this.RefreshComboBoxes();
+            UserControlUtility.RefreshComboBoxes(this);
             (DataContext as ConnectionSettingsViewModel)?.OnLanguageChanged();
         }
     }
