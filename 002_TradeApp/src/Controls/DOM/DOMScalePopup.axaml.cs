@@ -98,7 +98,7 @@ internal sealed partial class DOMScalePopup : UserControl
             
             // Escape restores the saved step for the current view mode and leaves the committed
             // flag as it was.
-            viewModel.ScalePriceTemp = (decimal)(_contextDomViewModel.UserSettings.ScalesViewMode == DomTypes.ScaleViewMode.InPrice ? _contextDomViewModel.UserSettings.ScalePrice : _contextDomViewModel.UserSettings.ScalePercent);
+            viewModel.ScalePriceTemp = (decimal)(_contextDomViewModel.UserSettings.ScalesViewMode == Models.Configuration.App.Enums.DOMScalesViewMode.Price ? _contextDomViewModel.UserSettings.ScalePrice : _contextDomViewModel.UserSettings.ScalePercent);
             _contextDomViewModel.ChangeScalePopupVisibility(false);
             e.Handled = true;
         }
@@ -118,7 +118,7 @@ internal sealed partial class DOMScalePopup : UserControl
         // That keeps the initial fill from writing back into the list.
         if (e.OldValue == null || _viewModel == null)
             return;
-        var numeric = sender as TradeApp.Core.CustomControls.NumericUpDownExtended;
+        var numeric = sender as NumericUpDownExtended;
         var tag = numeric?.DataContext;
         // The editor's DataContext is its list item. Its index is found through the item's
         // container. The range check skips an item that is no longer in ScaleEditValues.

@@ -18,6 +18,7 @@ using TradeApp.Core.Utils;
 using TradeApp.ViewModels.Tables.Notifications;
 using TradeApp.Models.Tables.Notifications;
 using static TradeApp.Core.ProgramCore;
+using TradeApp.Controls.Tables.Notifications.Listings.Converters;
 
 namespace TradeApp.Controls.Tables.Notifications.Listings;
 

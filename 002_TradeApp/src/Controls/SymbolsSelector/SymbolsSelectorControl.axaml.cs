@@ -1,0 +1,32 @@
+using Avalonia.Controls;
+using Avalonia.Threading;
+using TradeApp.ViewModels.Controls.SymbolsSelector;
+
+namespace TradeApp.Controls.SymbolsSelector;
+
+/// <summary>
+/// The symbol picker shown in a menu: its view model filters the symbols and takes the choice.
+/// </summary>
+public partial class SymbolsSelectorControl : UserControl
+{
+    public SymbolsSelectorControl()
+    {
+        InitializeComponent();
+    }
+
+    private SymbolsSelectorViewModel? ViewModel => DataContext as SymbolsSelectorViewModel;
+
+    /// <summary>
+    /// Called when the menu holding the picker opens: the filters are read again from the
+    /// settings, the search box takes the focus and the chosen symbol is brought into view.
+    /// </summary>
+    internal void OnOpen()
+    {
+        ViewModel?.UpdateProperties();
+        InvokeFocusFilterTextBox();
+        if (SymbolsLb.SelectedItem is { } selected)
+            SymbolsLb.ScrollIntoView(selected);
+    }
+
+    internal void InvokeFocusFilterTextBox() => Dispatcher.UIThread.Post(() => FilterTextBox.Focus());
+}
