@@ -245,10 +245,9 @@ public sealed class DrawTextExtraGlyphCommand : IRenderCommand
 
     private static SKTypeface? LoadRobotoFallback()
     {
-        var assemblyName = typeof(FontsUtility).Assembly.GetName().Name;
-
+        // Roboto is not shipped with the program; Inter (Avalonia.Fonts.Inter) stands in for it.
         return SKTypeface.FromStream(
-            AssetLoader.Open(new Uri($"avares://{assemblyName}/Assets/Fonts/Roboto/Roboto-Regular.ttf")));
+            AssetLoader.Open(new Uri("avares://Avalonia.Fonts.Inter/Assets/Inter-Regular.ttf")));
     }
 
     private static SKTypeface GetFallbackTypeface(int codePoint)
