@@ -488,10 +488,11 @@ namespace TradeApp.Controls.Settings
 
 		private static void SetLocalized(AvaloniaObject target, AvaloniaProperty property, string key)
 		{
-			// ProvideValue is called with no service provider. Its result is bound when it is a
+			// ProvideValue is called outside XAML, with a minimal provider (Avalonia's extensions
+			// need one). Its result is bound when it is a
 			// binding, so the text follows language changes; any other result is set once as a
 			// fixed value.
-			var value = new LocalizeExtension(key).ProvideValue(null);
+			var value = new LocalizeExtension(key).ProvideValue(new Connections.ConnectionSettingsControl.LocalizationTarget(target, property));
 			if (value is BindingBase binding)
 				target.Bind(property, binding);
 			else

@@ -18,12 +18,12 @@ public partial class NotificationSettingsControl : UserControl
     internal NumericUpDownExtended NewChartKlineNotificationTimeoutUpDownExtended = null!;
 
     /// <summary>
-    /// The view has no markup: it is built in code, with no service provider (the localized texts
-    /// bind to the localizer without one); the timeout box is then taken from the name scope.
+    /// The view has no markup: it is built in code, the markup extensions it uses served by the
+    /// minimal provider the connections page has; the timeout box is then taken from the name scope.
     /// </summary>
     private void InitializeComponent()
     {
-        PopulateLayout(null!, this);
+        PopulateLayout(new Connections.ConnectionSettingsControl.LocalizationTarget(this, ContentProperty), this);
         NewChartKlineNotificationTimeoutUpDownExtended =
             this.FindNameScope()!.Find<NumericUpDownExtended>("NewChartKlineNotificationTimeoutUpDownExtended")!;
         Loaded += OnLoaded;

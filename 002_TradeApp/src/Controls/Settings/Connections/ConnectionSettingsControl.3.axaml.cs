@@ -720,7 +720,7 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 	/// A minimal service provider that lets LocalizeExtension.ProvideValue run outside XAML, with
 	/// the target object and property it expects.
 	/// </summary>
-	private sealed class LocalizationTarget : IServiceProvider, IProvideValueTarget
+	internal sealed class LocalizationTarget : IServiceProvider, IProvideValueTarget
 	{
 		public LocalizationTarget(object targetObject, object targetProperty)
 		{

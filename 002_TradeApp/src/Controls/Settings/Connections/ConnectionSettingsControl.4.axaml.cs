@@ -107,9 +107,9 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 
     private static void SetLocalizedText(TextBlock textBlock, string key)
     {
-        // The localize extension is called by hand, with no service provider. It may return a
+        // The localize extension is called by hand, with a minimal service provider. It may return a
         // binding that tracks language changes or a plain value, and both cases are handled below.
-        var value = new LocalizeExtension(key).ProvideValue(null!);
+        var value = new LocalizeExtension(key).ProvideValue(new LocalizationTarget(textBlock, TextBlock.TextProperty));
         if (value is BindingBase binding)
             textBlock.Bind(TextBlock.TextProperty, binding);
         else

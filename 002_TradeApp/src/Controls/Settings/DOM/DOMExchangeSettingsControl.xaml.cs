@@ -38,7 +38,7 @@ public partial class DOMExchangeSettingsControl : UserControl
     private void InitializeComponent()
     {
         AddDepthConverterResources();
-        BuildLayout(null!, this);
+        BuildLayout(new Connections.ConnectionSettingsControl.LocalizationTarget(this, ContentProperty), this);
         var nameScope = this.FindNameScope()!;
         nameScope.Find<ComboBox>("SpotDepthComboBox")!.ItemTemplate = SpotDepthItemTemplate;
         nameScope.Find<ComboBox>("FuturesDepthComboBox")!.ItemTemplate = FuturesDepthItemTemplate;

@@ -30,7 +30,7 @@ namespace TradeApp.Controls.Settings.DOM
         /// </summary>
         private void InitializeComponent()
         {
-            PopulateLayout(null!, this);
+            PopulateLayout(new Connections.ConnectionSettingsControl.LocalizationTarget(this, ContentProperty), this);
             var nameScope = this.FindNameScope()!;
             GridPriceModeComboBox = nameScope.Find<ComboBox>("GridPriceModeComboBox")!;
             ScaleModeComboBox = nameScope.Find<ComboBox>("ScaleModeComboBox")!;
@@ -339,7 +339,7 @@ namespace TradeApp.Controls.Settings.DOM
             panel.Children.Add(hintBorder);
 
             var icon = new Path { Margin = iconMargin };
-            ApplyValue(icon, Path.DataProperty, new StaticResourceExtension("info-circle").ProvideValue(serviceProvider));
+            icon.Bind(Path.DataProperty, icon.GetResourceObservable("info-circle"));
             icon.Bind(Shape.FillProperty, icon.GetResourceObservable("icon_2_brush"));
             hintBorder.Child = icon;
 
