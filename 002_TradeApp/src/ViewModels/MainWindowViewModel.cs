@@ -150,6 +150,11 @@ namespace TradeApp.ViewModels
 
         internal bool IsMacOS => ProgramCore.IsMacOS;
 
+        /// <summary>
+        /// True until the user's data has loaded; the menu's window buttons wait for it.
+        /// </summary>
+        public bool IsLoading => !ProgramCore.IsUserDataLoaded;
+
         internal HeaderPanelViewModel? HeaderViewModel
         {
             get => headerViewModel;

@@ -78,6 +78,12 @@ public partial class HeaderPanel : UserControl
     /// <summary>
     /// Нажатие на кнопку "Подключение"
     /// </summary>
+    /// <summary>
+    /// Runs on Click alongside the bound command of the header's action buttons, moving focus away
+    /// from docked panels.
+    /// </summary>
+    private void ActionButton_Click(object? sender, RoutedEventArgs a) => DockingManager.ClearFocus(this);
+
     private void ConnectionsButton_Click(object? sender, RoutedEventArgs a)
     {
         //Если мы окно подключения открыто - тогда закрываем его при нажатии на кнопку
