@@ -42,6 +42,11 @@ namespace TradeApp.Models.Configuration.DOM
             // means "no auto-stop mode" until MigrateAutoTakeStopModes rewrites it.
             set => AutoStopMode = value ? AutoTakeStopMode.Percent : AutoTakeStopMode.None;
         }
+        /// <summary>
+        /// The mode is what is saved: this flag is only read from settings saved before modes
+        /// existed. Written after the mode, it would turn a money or ticks mode into None on load.
+        /// </summary>
+        public bool ShouldSerializeAutoStopIsPercent() => false;
         // Special flag to indicate if displayed local changes aren't synchronized with global settings.
         // If `true` - don't apply global setting
         public bool IsAutoStopSetLocally { get; set; }
@@ -62,6 +67,7 @@ namespace TradeApp.Models.Configuration.DOM
             // later turns into a zero Percent take.
             set => AutoTakeMode = value ? AutoTakeStopMode.Percent : AutoTakeStopMode.None;
         }
+        public bool ShouldSerializeAutoTakeIsPercent() => false;
         // Special flag to indicate if displayed local changes aren't synchronized with global settings.
         // If `true` - don't apply global setting
         public bool IsAutoTakeSetLocally { get; set; }
