@@ -20,6 +20,7 @@ using TradeApp.Core.Utils;
 using TradeApp.Models.Tables.Watchlist;
 using TradeApp.ViewModels.Tables.Watchlist;
 using Path = Avalonia.Controls.Shapes.Path;
+using Avalonia.Input.Platform;
 
 namespace TradeApp.Controls.Tables.Watchlist;
 
