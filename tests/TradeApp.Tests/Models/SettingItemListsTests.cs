@@ -1,5 +1,7 @@
+using TradeApp.Core.Enums;
 using TradeApp.Models.Configuration;
 using TradeApp.Models.Configuration.App.Enums;
+using TradeApp.Models.Tables;
 
 namespace TradeApp.Tests.Models;
 
@@ -26,5 +28,18 @@ public sealed class SettingItemListsTests
         Assert.Equal([1.5m, 2m], new DBSettingItem("k", "1,5; x ;2").FromStringToValues(7m));
         Assert.Equal([7m, 8m], new DBSettingItem("k", "x;y").FromStringToValues(7m, 8m));
         Assert.Equal([ProfitDisplayType.Money], new DBSettingItem("k", string.Empty).FromStringToHashEnum(ProfitDisplayType.Money));
+    }
+
+    [Fact]
+    public void TableFiltersReadBackFromTheirRow()
+    {
+        DataGridFilterInfo[] filters =
+        [
+            new("BTC", DataGridColumnNumericFilterType.Equal),
+            new(string.Empty, DataGridColumnNumericFilterType.MoreOrEqual),
+            new("0.5", DataGridColumnNumericFilterType.LessOrEqual),
+        ];
+
+        Assert.Equal(filters, DataGridFilterInfo.FromListString(DBSettingItemBase.ToString(filters)));
     }
 }
