@@ -10,6 +10,7 @@ using TradeApp.Models.TradingSystem.PriceLevels;
 using TradeApp.Models.TradingSystem.BraroroLK;
 using TradeApp.Models.TradingSystem.BraroroLK.CloudConfig;
 using TradeApp.Models.TradingSystem.BraroroLK.CloudConfig.Socket;
+using Braroro.Utils;
 
 namespace TradeApp.TradingSystem.Braroro
 {
