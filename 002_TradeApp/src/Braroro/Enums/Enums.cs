@@ -38,6 +38,8 @@ namespace Braroro.Enums
         CloseOnly = 3,
         [System.ComponentModel.Description("Unknown")]
         Unknown = 4,
+        [System.ComponentModel.Description("Break")]
+        Break = 5,
     }
 
     /// <summary>

@@ -35,7 +35,7 @@ internal static class EnumExtension
             : (T?)ParseDescription(typeof(T), description, EnumFormat.Description);
     }
 
-    public static T FromEnumMember<T>(string? enumMemberValue)
+    public static T FromEnumMember<T>(this string? enumMemberValue)
     {
         return (T)ParseDescription(typeof(T), enumMemberValue, EnumFormat.EnumMemberValue);
     }

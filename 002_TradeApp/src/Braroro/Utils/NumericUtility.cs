@@ -34,7 +34,7 @@ public static class NumericUtility
     public static long Pow10(int power) => PowersOf10[power];
 
     /// <summary>10^power; a negative power gives the fraction (-2 gives 0.01).</summary>
-    public static decimal Pow10Decimal(int power)
+    public static decimal Pow10Decimal(this int power)
     {
         var result = 1m;
         for (var i = 0; i < Math.Abs(power); i++) result *= 10m;

@@ -170,7 +170,7 @@ namespace TradeApp.TradingSystem.Exchanges.GateIo
         public List<RelatedSymbolsException> RelatedSymbolsExceptions => _relatedSymbolsExceptions;
         public Dictionary<string, string> GroupSymbolsExceptions => _groupSymbolsExceptions;
 
-        public AppNotification HedgeModeNotification => AppNotification.ExchangeGateIoHedgeModeEnabled;
+        public AppNotification? HedgeModeNotification => AppNotification.ExchangeGateIoHedgeModeEnabled;
 
         public ExchangeProxy Proxy
         {

@@ -103,7 +103,7 @@ internal class KucoinExchange<T> : IExchange, IAsyncDisposable where T : class, 
     public string BaseKnowledgeBaseURL { get; set; } = "";
     public string RegistrationURL => "https://www.kucoin.com/r/broker/BROKER_CODE";
     public List<RelatedSymbolsException> RelatedSymbolsExceptions { get; } = [];
-    public AppNotification HedgeModeNotification => AppNotification.ExchangeHedgeModeEnabled;
+    public AppNotification? HedgeModeNotification => AppNotification.ExchangeHedgeModeEnabled;
     public ExchangeProxy? Proxy
     {
         get

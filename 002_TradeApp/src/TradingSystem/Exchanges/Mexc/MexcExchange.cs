@@ -259,7 +259,7 @@ namespace TradeApp.TradingSystem.Exchanges.Mexc
 
         public List<RelatedSymbolsException> RelatedSymbolsExceptions => relatedSymbolsExceptions;
 
-        public AppNotification HedgeModeNotification => AppNotification.ExchangeHedgeModeEnabled;
+        public AppNotification? HedgeModeNotification => AppNotification.ExchangeHedgeModeEnabled;
 
         public ExchangeProxy? Proxy
         {

@@ -1,13 +1,13 @@
 using TradeApp.Models.TradingSystem.Exchanges.Kucoin.Enums;
 using TradeApp.Models.TradingSystem.Enums;
-using TradeApp.TradingSystem.TradingCore.TradingSystem;
+using TradeApp.TradingSystem;
 using Braroro.Enums;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.Kucoin;
 
 internal static class KucoinEnumConverters
 {
-    internal static OrderSide ConvertOrderSide(KucoinOrderSide side)
+    internal static OrderSide ConvertOrderSide(this KucoinOrderSide side)
     {
         // Anything other than buy, including unexpected values, is read as sell.
         return side switch
@@ -114,9 +114,9 @@ internal static class KucoinEnumConverters
     {
         // The client ID tags from the strategic handler win over the exchange type, so strategy
         // stop losses and take profits keep their role.
-        if (StrategicOrderHandler.IsOrderStopLoss(order.ClientID, true))
+        if (TradingCore.TradingSystem.StrategicOrderHandler.IsOrderStopLoss(order.ClientID, true))
             return OrderType.StopLoss;
-        if (StrategicOrderHandler.IsOrderTakeProfit(order.ClientID, true))
+        if (TradingCore.TradingSystem.StrategicOrderHandler.IsOrderTakeProfit(order.ClientID, true))
             return OrderType.TakeProfit;
         
         return orderType switch

@@ -1,6 +1,6 @@
 using Braroro.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Mexc.Enums;
-using TradeApp.TradingSystem.TradingCore.TradingSystem;
+using TradeApp.TradingSystem;
 using SystemTimeInForce = TradeApp.Models.TradingSystem.Enums.TimeInForce;
 using SystemOrderType = Braroro.Enums.OrderType;
 using SystemOrderStatus = Braroro.Enums.OrderStatus;
@@ -92,7 +92,7 @@ internal static class MexcEnumConverters
             if (mexcType == MexcOrderType.LIMIT)
                 return SystemOrderType.StopLimit;
             else
-                return StrategicOrderHandler.IsOrderStopLoss(orderId, true)
+                return TradingCore.TradingSystem.StrategicOrderHandler.IsOrderStopLoss(orderId, true)
                                     ? SystemOrderType.StopLoss
                                     : SystemOrderType.StopMarket;
         }
@@ -100,7 +100,7 @@ internal static class MexcEnumConverters
         {
             // Plain limit orders are reported as take-profit only when the strategic order handler
             // claims the id.
-            return StrategicOrderHandler.IsOrderTakeProfit(orderId, true)
+            return TradingCore.TradingSystem.StrategicOrderHandler.IsOrderTakeProfit(orderId, true)
                                 ? SystemOrderType.TakeProfit
                                 : SystemOrderType.Limit;
         }

@@ -2,6 +2,7 @@ using SpanJson;
 using System;
 using TradeApp.Models.TradingSystem.Exchanges.GateIo.REST;
 using Braroro.JSON;
+using Braroro.Utils;
 
 namespace TradeApp.TradingSystem.Exchanges.GateIo.JsonFormatters;
 
@@ -20,13 +21,13 @@ internal sealed class GateIoOrderbookEntryFormatter : ICustomJsonFormatter<GateI
 		reader.ReadBeginArrayOrThrow();
 
 		ReadOnlySpan<byte> stringPriceSpan = reader.ReadStringSpan();
-		var price = SpanDecimalFromStringConverter.Parse(in stringPriceSpan);
+		var price = NumericUtility.ParseDecimal(ref stringPriceSpan);
 		// One element between price and quantity is skipped; removing this shifts the quantity
 		// read onto the wrong element.
 		reader.SkipNextSegment();
 
 		ReadOnlySpan<byte> stringQuantitySpan = reader.ReadStringSpan();
-		var quantity = SpanDecimalFromStringConverter.Parse(in stringQuantitySpan);
+		var quantity = NumericUtility.ParseDecimal(ref stringQuantitySpan);
 		// Throws if the array holds more elements than the ones consumed above, so a change in the
 		// array layout fails loudly.
 		reader.ReadEndArrayOrThrow();

@@ -3,6 +3,7 @@ using System;
 using System.Globalization;
 using TradeApp.Models.TradingSystem.Exchanges.GateIo.REST.Spot;
 using Braroro.JSON;
+using Braroro.Utils;
 
 namespace TradeApp.TradingSystem.Exchanges.GateIo.JsonFormatters;
 

@@ -62,6 +62,8 @@ public enum GateIoOrderFinishType
     _update,
     reduce_out,
     unknown,
+    ladv_unfill,
+    ladv_fill,
 }
 
 /// <summary>

@@ -15,8 +15,8 @@ internal static class GateOrderBookMapper
             FirstUpdateId = gateOrderbook.FirstUpdateId,
             LastUpdateId = gateOrderbook.LastUpdateId,
             IsSnapshot = gateOrderbook.IsSnapshot == true,
-            Bids = GateIo.REST.GateIoOrderBookEntry.ConvertOrderBookEntry(symbol, gateOrderbook.Bids),
-            Asks = GateIo.REST.GateIoOrderBookEntry.ConvertOrderBookEntry(symbol, gateOrderbook.Asks),
+            Bids = GateIo.REST.GateIoOrderBookEntry.ConvertOrderBookEntry(symbol, gateOrderbook.Bids, 1),
+            Asks = GateIo.REST.GateIoOrderBookEntry.ConvertOrderBookEntry(symbol, gateOrderbook.Asks, 1),
         };
     }
 

@@ -1,5 +1,5 @@
 using System.Globalization;
-using static TradeApp.Core.ProgramCore;
+using TradeApp.Core;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem.Exchanges.GateIo.Interfaces;
 using TradeApp.Models.TradingSystem.Exchanges.GateIo.REST.Futures;
@@ -41,7 +41,7 @@ internal static class GateOrderMapper
             TimeInForce = GateIoEnumConverters.ConvertTimeInForce(gateOrder.TimeInForce),
         };
 
-        if (order.Type == OrderType.Unknown)
+        if (order.Type == OrderType.Invalid)
         {
             ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderNotSupportedType,
                 [exchange.Type, gateOrder]);
@@ -77,7 +77,7 @@ internal static class GateOrderMapper
             IsTrigger = true
         };
         
-        if (order.Type == OrderType.Unknown)
+        if (order.Type == OrderType.Invalid)
         {
             ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderNotSupportedType,
                 [exchange.Type, gateOrder]);
@@ -113,7 +113,7 @@ internal static class GateOrderMapper
             IsTrigger = true
         };
         
-        if (order.Type == OrderType.Unknown)
+        if (order.Type == OrderType.Invalid)
         {
             ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderNotSupportedType,
                 [exchange.Type, gateOrder]);
@@ -171,7 +171,7 @@ internal static class GateOrderMapper
             IsTrigger = true
         };
         
-        if (order.Type == OrderType.Unknown)
+        if (order.Type == OrderType.Invalid)
         {
             ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderNotSupportedType,
                 [exchange.Type, gateOrder]);
@@ -211,7 +211,7 @@ internal static class GateOrderMapper
             order.Price = null;
         }
         
-        if (order.Type == OrderType.Unknown)
+        if (order.Type == OrderType.Invalid)
         {
             ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderNotSupportedType,
                 [exchange.Type, gateOrder]);
@@ -290,7 +290,7 @@ internal static class GateOrderMapper
             order.Price = orderPrice;
         }
 
-        if (order.Type == OrderType.Unknown)
+        if (order.Type == OrderType.Invalid)
         {
             ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderNotSupportedType,
                 [exchange.Type, gateOrder]);

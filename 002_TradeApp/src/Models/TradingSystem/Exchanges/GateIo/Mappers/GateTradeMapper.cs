@@ -96,9 +96,9 @@ internal static class GateTradeMapper
 
         // Futures tickers carry no best bid or ask, so those stay null; mark price is converted
         // only when present.
-        return new Ticker(symbol, LastPrice: symbol.GetLongPrice(gateTicker.LastPrice), QuoteVolume: gateTicker.QuoteVolume,
-            PriceChange: null, PriceChangePercent: gateTicker.ChangePercentage24h, BestBidPrice: null, BestAskPrice: null,
-            Type: UpdateType.Snapshot, MarkPrice: gateTicker.MarkPrice is null ? null : symbol.GetLongPrice(gateTicker.MarkPrice.Value));
+        return new Ticker(symbol, LastPrice: symbol.GetLongPrice(gateTicker.LastPrice), Turnover: gateTicker.QuoteVolume,
+            TotalTrades: null, PriceChangePercent: gateTicker.ChangePercentage24h, BestBid: null, BestAsk: null,
+            UpdateType: UpdateType.Snapshot, MarkPrice: gateTicker.MarkPrice is null ? null : symbol.GetLongPrice(gateTicker.MarkPrice.Value));
     }
 
     public static Ticker? ToTicker(this GateIoSpotTickerMessage gateTicker, IExchange exchange, SymbolType type)
@@ -110,10 +110,10 @@ internal static class GateTradeMapper
             return null;
         }
 
-        return new Ticker(symbol, LastPrice: symbol.GetLongPrice(gateTicker.LastPrice), QuoteVolume: gateTicker.QuoteVolume,
-            PriceChange: null, PriceChangePercent: gateTicker.ChangePercentage24h,
-            BestBidPrice: gateTicker.BestBidPrice, BestAskPrice: gateTicker.BestAskPrice,
-            Type: UpdateType.Snapshot, MarkPrice: null);
+        return new Ticker(symbol, LastPrice: symbol.GetLongPrice(gateTicker.LastPrice), Turnover: gateTicker.QuoteVolume,
+            TotalTrades: null, PriceChangePercent: gateTicker.ChangePercentage24h,
+            BestBid: gateTicker.BestBidPrice, BestAsk: gateTicker.BestAskPrice,
+            UpdateType: UpdateType.Snapshot, MarkPrice: null);
     }
 
     public static Tick ToTick(this GateIoFuturesTrade gateTicker, Symbol symbol)

@@ -40,7 +40,7 @@ internal static class KucoinOrderMapper
         OrderSide side = KucoinEnumConverters.ConvertOrderSide(kucoinOrder.Side);
         // The type starts as Invalid and is resolved after construction, because ConvertOrderType
         // receives the partly filled order.
-        var order = new Order(symbol, OrderType.Invalid, side, kucoinOrder.CreateTime)
+        var order = new Order(string.Empty, symbol, OrderType.Invalid, side, kucoinOrder.CreateTime)
         {
             ExchangeOrderID = kucoinOrder.OrderID,
             Price = kucoinOrder.Price == 0 ? null : symbol.GetLongPrice(kucoinOrder.Price),
@@ -86,7 +86,7 @@ internal static class KucoinOrderMapper
         // Map base fields
         OrderSide side = KucoinEnumConverters.ConvertOrderSide(kucoinOrder.Side.GetValueOrDefault());
         // A missing Side falls back to the enum default through GetValueOrDefault.
-        var order = new Order(symbol, OrderType.Invalid, side, kucoinOrder.CreateTime)
+        var order = new Order(string.Empty, symbol, OrderType.Invalid, side, kucoinOrder.CreateTime)
         {
             ExchangeOrderID = kucoinOrder.OrderID,
             Price = kucoinOrder.Price == 0 ? null : symbol.GetLongPrice(kucoinOrder.Price),
@@ -132,7 +132,7 @@ internal static class KucoinOrderMapper
             ExecutedQuantity = kucoinOrder.Quantity - kucoinOrder.RemainQuantity,
             Price = symbol.GetLongPrice(kucoinOrder.Price),
             Quantity = kucoinOrder.Quantity == 0 ? kucoinOrder.FundsQuantity / kucoinOrder.Price : kucoinOrder.Quantity,
-            Status = kucoinOrder.ActiveStatus ? OrderStatus.WaitingNewOrderResponse : OrderStatus.OrderCreated,
+            Status = kucoinOrder.ActiveStatus ? OrderStatus.Open : kucoinOrder.RemainQuantity == 0 ? OrderStatus.Filled : OrderStatus.Cancelled,
             UpdateTime = kucoinOrder.UpdateTime,
             TimeInForce = KucoinEnumConverters.ConvertTimeInForce(kucoinOrder.TimeInForce, kucoinOrder.IsPostOnly)
         };

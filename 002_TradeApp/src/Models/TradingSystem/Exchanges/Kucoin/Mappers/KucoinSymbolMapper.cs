@@ -88,7 +88,7 @@ internal static class KucoinSymbolMapper
             ContractValue = kucoinSymbol.Multiplier,
             MinQuantity = kucoinSymbol.LotSize * kucoinSymbol.Multiplier,
             MaxQuantity = kucoinSymbol.MaxOrderQuantity * kucoinSymbol.Multiplier,
-            ContractType = kucoinSymbol.ExpireDate == null ? ContractType.Perpetual : ContractType.Futures,
+            ContractType = kucoinSymbol.ExpireDate == null ? ContractType.Perpetual : ContractType.Timed,
             Status = status,
             ListingTime = kucoinSymbol.FirstOpenDate?.Ticks ?? long.MaxValue,
             FundingInterval = kucoinSymbol.FundingInterval ?? 28800000L, // 8h by default

@@ -122,18 +122,15 @@ internal static class KucoinTradeMapper
             return null;
         
         return new Ticker(
-            symbol: symbol,
-            lastPrice: symbol.GetLongPrice(kucoinTicker.Data.LastPrice),
-            volume24h: kucoinTicker.Data.MarketChange24h?.VolumeValue,
-            turnover24h: null,
-            priceChangePercentage24h: kucoinTicker.Data.MarketChange24h?.ChangeRate * percentModifier,
-            bestBidPrice: kucoinTicker.Data.BestBidPrice,
-            bestAskPrice: kucoinTicker.Data.BestAskPrice,
-            updateType: UpdateType.Snapshot,
-            markPrice: null,
-            indexPrice: null,
-            fundingRate: null,
-            openInterest: null
+            Symbol: symbol,
+            LastPrice: symbol.GetLongPrice(kucoinTicker.Data.LastPrice),
+            Turnover: kucoinTicker.Data.MarketChange24h?.VolumeValue,
+            TotalTrades: null,
+            PriceChangePercent: kucoinTicker.Data.MarketChange24h?.ChangeRate * percentModifier,
+            BestBid: kucoinTicker.Data.BestBidPrice,
+            BestAsk: kucoinTicker.Data.BestAskPrice,
+            UpdateType: UpdateType.Snapshot,
+            MarkPrice: null
             );
     }
 
@@ -149,20 +146,17 @@ internal static class KucoinTradeMapper
             return null;
 
         return new Ticker(
-            symbol: symbol,
-            lastPrice: symbol.GetLongPrice(kucoinTicker.LastPrice),
-            volume24h: kucoinTicker.Turnover,
-            turnover24h: null,
-            priceChangePercentage24h: kucoinTicker.Price24 > 0 ? 
+            Symbol: symbol,
+            LastPrice: symbol.GetLongPrice(kucoinTicker.LastPrice),
+            Turnover: kucoinTicker.Turnover,
+            TotalTrades: null,
+            PriceChangePercent: kucoinTicker.Price24 > 0 ? 
                     ((kucoinTicker.LastPrice / kucoinTicker.Price24) - 1) * 100 
                     : null,
-            bestBidPrice: null,
-            bestAskPrice: null,
-            updateType: UpdateType.Snapshot,
-            markPrice: null,
-            indexPrice: null,
-            fundingRate: null,
-            openInterest: null
+            BestBid: null,
+            BestAsk: null,
+            UpdateType: UpdateType.Snapshot,
+            MarkPrice: null
         );
     }
 }

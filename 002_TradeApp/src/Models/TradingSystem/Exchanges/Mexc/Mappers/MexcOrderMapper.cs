@@ -1,4 +1,5 @@
-using static TradeApp.Core.ProgramCore;
+using TradeApp.Core;
+using TradeApp.Models.TradingSystem.Exchanges.Mexc.Enums;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem.Exchanges.Mexc.REST.Spot;
 using TradeApp.TradingSystem.Interfaces;
@@ -23,7 +24,7 @@ internal static class MexcOrderMapper
         // Order type depends on client order id and stop price as well as the raw type.
         var type = MexcEnumConverters.ConvertOrderType(mexcOrder.OrderType, mexcOrder.ClientOrderId, mexcOrder.StopPrice);
         // Any side other than Buy becomes Sell.
-        var order = new Order(mexcOrder.ClientOrderId, symbol, type, mexcOrder.Side == MexcOrderSide.Buy ? OrderSide.Buy : OrderSide.Sell, mexcOrder.Timestamp)
+        var order = new Order(mexcOrder.ClientOrderId, symbol, type, mexcOrder.Side == MexcOrderSide.BUY ? OrderSide.Buy : OrderSide.Sell, mexcOrder.Timestamp)
         {
             ExchangeOrderID = mexcOrder.OrderId,
             ExecutedQuantity = mexcOrder.QuantityFilled,
@@ -35,7 +36,7 @@ internal static class MexcOrderMapper
         };
 
         // Unsupported types are built first, then logged and discarded rather than returned.
-        if (order.Type == OrderType.Unknown)
+        if (order.Type == OrderType.Invalid)
         {
             ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderNotSupportedType, [exchange.Type, mexcOrder]);
             return null;

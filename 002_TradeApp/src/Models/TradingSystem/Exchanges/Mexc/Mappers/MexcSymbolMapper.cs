@@ -57,7 +57,7 @@ internal static class MexcSymbolMapper
     
         var status = exchangeSymbolStatus switch
         {
-            MexcSymbolStatus.Disabled or MexcSymbolStatus.Offline => TradeStatus.PostTrading,
+            MexcSymbolStatus.Paused or MexcSymbolStatus.Offline => TradeStatus.PostTrading,
             _ => TradeStatus.Trading
         };
         

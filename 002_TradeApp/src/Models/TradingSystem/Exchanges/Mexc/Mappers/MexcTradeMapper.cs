@@ -52,7 +52,7 @@ internal static class MexcTradeMapper
         if (symbol is null)
         {
             ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderMissingSymbol,
-                [exchange.Type, mexcTrade], null);
+                [exchange.Type, mexcTrade]);
             return null;
         }
     
@@ -94,7 +94,7 @@ internal static class MexcTradeMapper
             mexcTicker.ChangePercentage24H * 100,
             mexcTicker.BestBidPrice,
             mexcTicker.BestAskPrice,
-            UpdateType.Update,
+            UpdateType.Delta,
             mexcTicker.FairPrice is not null ? symbol.GetLongPrice(mexcTicker.FairPrice.Value) : null);
     }
 }
