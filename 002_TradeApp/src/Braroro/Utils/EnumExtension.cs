@@ -93,7 +93,7 @@ internal static class EnumExtension
     /// skipped. The probe bit only ever grows, which relies on the members arriving in ascending
     /// value order.
     /// </summary>
-    public static IEnumerable<T> GetUniqueFlags<T>(T flags) where T : Enum
+    public static IEnumerable<T> GetUniqueFlags<T>(this T flags) where T : Enum
     {
         ulong flag = 1;
         foreach (var value in Enums.GetMembers(flags.GetType()))

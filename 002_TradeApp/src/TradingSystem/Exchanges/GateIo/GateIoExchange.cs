@@ -19,6 +19,7 @@ using TradeApp.Models.TradingSystem.Exchanges;
 using TradeApp.Models.TradingSystem.Exchanges.GateIo;
 using TradeApp.TradingSystem.Exchanges.GateIo.MarketData;
 using TradeApp.TradingSystem.Exchanges.GateIo.Trading;
+using TradeApp.TradingSystem.Extensions;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Interfaces.Data;
 using TradeApp.Windows.Chart.Settings;
@@ -96,7 +97,7 @@ namespace TradeApp.TradingSystem.Exchanges.GateIo
 
         public ExchangeType RootType => ExchangeType.GateIo;
 
-        public string Title => ExchangeTypeUtility.GetDisplayName(Type);
+        public string Title => Type.GetDisplayName();
 
         public IExchangeAuthorizer Authorizer => throw new NotSupportedException("Gate.io exchange doesn't support IExchangeAuthorizer");
 
@@ -360,7 +361,7 @@ namespace TradeApp.TradingSystem.Exchanges.GateIo
             await _userConnections.DisposeAsync().ConfigureAwait(false);
         }
 
-        public virtual string GetDefaultName() => _userConnections.GetDefaultName(ExchangeTypeUtility.GetDisplayName(Type));
+        public virtual string GetDefaultName() => _userConnections.GetDefaultName(Type.GetDisplayName());
 
         public void SaveUserConnectionsToDB(ExchangeDBContext dbContext) => SaveUserConnectionsToConfig(dbContext);
 

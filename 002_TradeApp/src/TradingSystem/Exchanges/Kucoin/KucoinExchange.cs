@@ -61,7 +61,7 @@ internal class KucoinExchange<T> : IExchange, IAsyncDisposable where T : class, 
     /// <summary>
     /// Created lazily on first read and then reused; this exchange is passed in as the owner.
     /// </summary>
-    public IMarketDataRootProvider MarketDataProvider => _marketDataProvider ??= new KucoinMarketDataProvider(MarketDataProviderType.Kucoin, this);
+    public IMarketDataRootProvider MarketDataProvider => _marketDataProvider ??= new KucoinMarketDataProvider(MarketDataProviderType.Kucoin, this, null, null);
     public ExchangeSymbolStorage SymbolStorage => _symbolStorage;
     public IExchangeExceptionConverter ErrorsConverter => _errorConverter;
     /// <summary>

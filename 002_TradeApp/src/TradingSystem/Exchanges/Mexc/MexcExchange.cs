@@ -11,6 +11,7 @@ namespace TradeApp.TradingSystem.Exchanges.Mexc
     using System.Threading.Tasks;
     using Avalonia.Svg.Skia;
     using TradeApp.Core;
+    using global::Braroro.Utils;
     using TradeApp.Core.Configuration.Contexts;
     using TradeApp.Models.Configuration;
     using TradeApp.Models.Configuration.App;
@@ -158,7 +159,7 @@ namespace TradeApp.TradingSystem.Exchanges.Mexc
         /// DisposeAsync, creates it if it does not yet exist.
         /// </summary>
         public IMarketDataRootProvider MarketDataProvider =>
-            marketDataProvider ?? (marketDataProvider = new MexcMarketDataProvider(MarketDataProviderType.Mexc, this));
+            marketDataProvider ?? (marketDataProvider = new MexcMarketDataProvider(MarketDataProviderType.Mexc, this, null, null));
 
         public ExchangeSymbolStorage SymbolStorage => symbolStorage;
 

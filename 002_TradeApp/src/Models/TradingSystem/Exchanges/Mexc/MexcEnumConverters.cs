@@ -13,7 +13,7 @@ internal static class MexcEnumConverters
     /// Every terminal interval maps to an exchange interval; anything unmapped falls back to one
     /// minute rather than failing.
     /// </summary>
-    internal static MexcKlineIntervalType ConvertToKlineIntervalType(KlineIntervalType intervalType) =>
+    internal static MexcKlineIntervalType ConvertToKlineIntervalType(this KlineIntervalType intervalType) =>
         intervalType switch
         {
             KlineIntervalType.OneMinute => MexcKlineIntervalType.OneMinute,
@@ -32,7 +32,7 @@ internal static class MexcEnumConverters
     /// <summary>
     /// Spot stream interval codes; an unknown value yields "1m". Note the hour is "60m", not "1h".
     /// </summary>
-    internal static string GetSpotKlineDescription(MexcKlineIntervalType intervalType) =>
+    internal static string GetSpotKlineDescription(this MexcKlineIntervalType intervalType) =>
         intervalType switch
         {
             MexcKlineIntervalType.OneMinute => "1m",

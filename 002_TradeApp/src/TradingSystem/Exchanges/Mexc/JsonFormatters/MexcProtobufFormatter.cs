@@ -24,17 +24,12 @@ internal static class MexcProtobufFormatter
         var lastPriceChangeRate = NumericUtility.ParseDecimal(protoTicker.Rate);
 
         return new Ticker(symbol,
-            price: symbol.GetLongPrice(lastPrice),
-            volume: NumericUtility.ParseDecimal(protoTicker.Volume),
-            r24HVolume: null,
-            r24HPriceChange: lastPriceChangeRate * 100,
-            r24HWinRate: null,
-            fundingRate: null,
-            updateType: UpdateType.Snapshot,
-            markPrice: null,
-            fundingPeriod: null,
-            liquidationsVolume: null,
-            lastUpdated: null);
+            LastPrice: symbol.GetLongPrice(lastPrice),
+            Turnover: NumericUtility.ParseDecimal(protoTicker.Volume),
+            TotalTrades: null,
+            PriceChangePercent: lastPriceChangeRate * 100,
+            UpdateType: UpdateType.Snapshot,
+            MarkPrice: null);
     }
 
     /// <summary>
@@ -63,10 +58,10 @@ internal static class MexcProtobufFormatter
             var qty = NumericUtility.ParseDecimal(protoTrade.Quantity);
             
             trades[i] = new Tick(symbol, 
-                price: symbol.GetLongPrice(price), 
-                quantity: symbol.GetLongQuantity(qty),
-                timestamp: DateTimeUtility.ConvertNixDateTime(protoTrade.Time),
-                side: protoTrade.TradeType == 1 ? OrderSide.Buy : OrderSide.Sell);
+                Price: symbol.GetLongPrice(price), 
+                Quantity: symbol.GetLongQuantity(qty),
+                TradeTime: DateTimeUtility.ConvertNixDateTime(protoTrade.Time),
+                OrderSide: protoTrade.TradeType == 1 ? OrderSide.Buy : OrderSide.Sell);
         }
 
         return trades;
@@ -110,8 +105,8 @@ internal static class MexcProtobufFormatter
         {
             var entry = entries[i];
             newArray[i] = new OrderBookEntry(
-                priceMatch: NumericUtility.ParseLongFromDecimal(entry.Price, symbol.TickSizeCount),
-                quantityMatch: NumericUtility.ParseLongFromDecimal(entry.Quantity, symbol.StepSizeCount));
+                price: NumericUtility.ParseLongFromDecimal(entry.Price, symbol.TickSizeCount),
+                quantity: NumericUtility.ParseLongFromDecimal(entry.Quantity, symbol.StepSizeCount));
         }
 
         return newArray;

@@ -3,6 +3,7 @@ using System.Text;
 using EnumsNET;
 using SpanJson;
 using TradeApp.Core.Configuration.Contexts;
+using TradeApp.Core;
 using TradeApp.Core.Utils;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
@@ -277,7 +278,7 @@ internal sealed class MexcFuturesMarketDataProvider : IMarketDataProvider, IAsyn
         }
         catch (Exception ex)
         {
-            TradingCore.TradingSystem.LogManager.Logging(
+            ProgramCore.LogManager.Logging(
                 AppNotification.MarketDataProviderConnectionError, Type, SymbolType, exception: ex);
             Status = ConnectionStatus.Disconnected;
             return false;
@@ -312,7 +313,7 @@ internal sealed class MexcFuturesMarketDataProvider : IMarketDataProvider, IAsyn
         }
         catch (Exception ex)
         {
-            TradingCore.TradingSystem.LogManager.Logging(
+            ProgramCore.LogManager.Logging(
                 AppNotification.MarketDataProviderDisconnectionError, SymbolType, Type, exception: ex);
             return false;
         }
@@ -365,7 +366,7 @@ internal sealed class MexcFuturesMarketDataProvider : IMarketDataProvider, IAsyn
     {
         if (Status != ConnectionStatus.Connected)
         {
-            TradingCore.TradingSystem.LogManager.Logging(
+            ProgramCore.LogManager.Logging(
                 AppNotification.SubscriptionNotPossible, subscriptionParams.Type, Type, SymbolType);
             return Task.FromResult(false);
         }
@@ -379,7 +380,7 @@ internal sealed class MexcFuturesMarketDataProvider : IMarketDataProvider, IAsyn
             var wrapper = _combinedWebSockets.Find(item => item.OwnerHash == symbol.GetHashCode());
             if (wrapper is null)
             {
-                wrapper = new CombinedWebSocketWrapper(symbol.GetHashCode(), pingInterval: CreatePingInterval());
+                wrapper = new CombinedWebSocketWrapper(symbol.GetHashCode(), periodicSubscription: CreatePingInterval());
                 wrapper.StatusChanged += WebSocketOnSocketStatusChanged;
                 isSocketCreated = true;
                 _combinedWebSockets.Add(wrapper);
@@ -418,7 +419,7 @@ internal sealed class MexcFuturesMarketDataProvider : IMarketDataProvider, IAsyn
             var wrapper = _combinedWebSockets.Find(item => item.OwnerHash == symbol.GetHashCode());
             if (wrapper is null)
             {
-                TradingCore.TradingSystem.LogManager.Logging(
+                ProgramCore.LogManager.Logging(
                     AppNotification.SubscriptionNotExist, symbol, subscriptionParams.Type);
                 return false;
             }
@@ -534,7 +535,7 @@ internal sealed class MexcFuturesMarketDataProvider : IMarketDataProvider, IAsyn
     {
         if (Status != ConnectionStatus.Connected)
         {
-            TradingCore.TradingSystem.LogManager.Logging(
+            ProgramCore.LogManager.Logging(
                 AppNotification.SubscriptionNotPossible, SubscriptionType.Tickers, Type, SymbolType);
             return;
         }
@@ -568,7 +569,7 @@ internal sealed class MexcFuturesMarketDataProvider : IMarketDataProvider, IAsyn
                             requests.Add(CreateSocketRequest($"sub.{ConvertSubscriptionToString(SubscriptionType.FundingRate)}", item.Args as Dictionary<string, string>));
                         }
 
-                        existing = new WatchlistWebSocketWrapper(pingInterval: CreatePingInterval());
+                        existing = new WatchlistWebSocketWrapper(periodicSubscription: CreatePingInterval());
                         _watchlistWebSockets.Add(existing);
                         existing.Connect("wss://contract.mexc.com/edge", requests,
                             argsList.Select(x => x.SymbolHash), Proxy, WebsocketOnMessageReceived, _maxRequestLines);
@@ -598,7 +599,7 @@ internal sealed class MexcFuturesMarketDataProvider : IMarketDataProvider, IAsyn
                 var socket = _watchlistWebSockets.Find(IsAllSocketsFilled);
                 if (socket is null)
                 {
-                    var ws = new WatchlistWebSocketWrapper(pingInterval: CreatePingInterval());
+                    var ws = new WatchlistWebSocketWrapper(periodicSubscription: CreatePingInterval());
                     _watchlistWebSockets.Add(ws);
                     ws.Connect("wss://contract.mexc.com/edge", requests,
                         argsList.Select(x => x.SymbolHash), Proxy, WebsocketOnMessageReceived, _maxRequestLines);
@@ -728,7 +729,7 @@ internal sealed class MexcFuturesMarketDataProvider : IMarketDataProvider, IAsyn
     {
         if (Status != ConnectionStatus.Connected)
         {
-            TradingCore.TradingSystem.LogManager.Logging(
+            ProgramCore.LogManager.Logging(
                 AppNotification.SubscriptionNotPossible, SubscriptionType.Trades, Type, SymbolType);
             return;
         }
@@ -759,7 +760,7 @@ internal sealed class MexcFuturesMarketDataProvider : IMarketDataProvider, IAsyn
                             requests.Add(req);
                         }
 
-                        existing = new ListingWebSocketWrapper(pingInterval: CreatePingInterval());
+                        existing = new ListingWebSocketWrapper(periodicSubscription: CreatePingInterval());
                         _listingWebSockets.Add(existing);
                         existing.Connect("wss://contract.mexc.com/edge", requests,
                             argsList.Select(x => x.SymbolHash), Proxy, (_, data, _) => HandleWebSocketListingUpdate(data), _maxRequestLines);
@@ -787,7 +788,7 @@ internal sealed class MexcFuturesMarketDataProvider : IMarketDataProvider, IAsyn
                 var socket = _listingWebSockets.Find(IsAllSocketsFilled);
                 if (socket is null)
                 {
-                    var ws = new ListingWebSocketWrapper(pingInterval: CreatePingInterval());
+                    var ws = new ListingWebSocketWrapper(periodicSubscription: CreatePingInterval());
                     _listingWebSockets.Add(ws);
                     ws.Connect("wss://contract.mexc.com/edge", requests,
                         argsList.Select(x => x.SymbolHash), Proxy, (_, data, _) => HandleWebSocketListingUpdate(data), _maxRequestLines);
@@ -1018,7 +1019,7 @@ internal sealed class MexcFuturesMarketDataProvider : IMarketDataProvider, IAsyn
         }
         catch (Exception ex)
         {
-            TradingCore.TradingSystem.LogManager.Logging(AppNotification.ExchangeLoadKlinesFailed, ex);
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeLoadKlinesFailed, ex);
         }
         finally
         {
@@ -1088,13 +1089,13 @@ internal sealed class MexcFuturesMarketDataProvider : IMarketDataProvider, IAsyn
         }
         catch (DefaultRestException ex)
         {
-            TradingCore.TradingSystem.LogManager
+            ProgramCore.LogManager
                        .Logging(AppNotification.ExchangeGetSymbolsFailed, Type, SymbolType, "MarketData", ex);
             ex.ProcessException(Exchange.Type, SymbolType);
         }
         catch (Exception ex)
         {
-            TradingCore.TradingSystem.LogManager
+            ProgramCore.LogManager
                        .Logging(AppNotification.ExchangeGetSymbolsFailed, Type, SymbolType, "MarketData", ex);
         }
 
@@ -1155,7 +1156,7 @@ internal sealed class MexcFuturesMarketDataProvider : IMarketDataProvider, IAsyn
         }
         catch (Exception ex)
         {
-            TradingCore.TradingSystem.LogManager.Logging(AppNotification.ExchangeLoadTicksFailed, Type, "MarketData", symbol.Type, ex);
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeLoadTicksFailed, Type, "MarketData", symbol.Type, ex);
         }
 
         return [];
@@ -1208,7 +1209,7 @@ internal sealed class MexcFuturesMarketDataProvider : IMarketDataProvider, IAsyn
         }
         catch (Exception ex)
         {
-            TradingCore.TradingSystem.LogManager
+            ProgramCore.LogManager
                        .Logging(AppNotification.ExchangeServerTimeFailed, Exchange.Type, SymbolType, "Market", ex);
         }
 
@@ -1348,7 +1349,7 @@ internal sealed class MexcFuturesMarketDataProvider : IMarketDataProvider, IAsyn
             // Any failure while handling a message is logged with the raw payload and never
             // reaches the socket loop.
             var msg = Encoding.UTF8.GetString(serialized);
-            TradingCore.TradingSystem.LogManager.Logging(AppNotification.BadSocketMessage, msg, ex);
+            ProgramCore.LogManager.Logging(AppNotification.BadSocketMessage, msg, ex);
         }
     }
 
@@ -1357,7 +1358,7 @@ internal sealed class MexcFuturesMarketDataProvider : IMarketDataProvider, IAsyn
         var response = JsonSerializer.Generic.Utf8.Deserialize<MexcSocketMessage<MexcFuturesOrderBookMessage>>(serialized);
         if (response is null)
         {
-            TradingCore.TradingSystem.LogManager.Logging(AppNotification.BadSocketMessage, "MexcFuturesOrderbookMessage", Encoding.UTF8.GetString(serialized));
+            ProgramCore.LogManager.Logging(AppNotification.BadSocketMessage, "MexcFuturesOrderbookMessage", Encoding.UTF8.GetString(serialized));
             return;
         }
 
@@ -1378,7 +1379,7 @@ internal sealed class MexcFuturesMarketDataProvider : IMarketDataProvider, IAsyn
 
             symbol.OnOrderBookUpdate(orderBookUpdate);
 
-            if (TradingCore.ConfigManager.DOM.ShowMarketDataPing)
+            if (ProgramCore.ConfigManager.DOM.ShowMarketDataPing)
             {
                 // Latency is the local receive time moved onto the server clock, minus the
                 // server's message timestamp. Values of zero or below are discarded as clock
@@ -1418,7 +1419,7 @@ internal sealed class MexcFuturesMarketDataProvider : IMarketDataProvider, IAsyn
         var response = JsonSerializer.Generic.Utf8.Deserialize<MexcSocketMessage<MexcFuturesTradeMessage[]>>(serialized);
         if (response is null)
         {
-            TradingCore.TradingSystem.LogManager.Logging(AppNotification.BadSocketMessage, "MexcFuturesTradeMessage", Encoding.UTF8.GetString(serialized));
+            ProgramCore.LogManager.Logging(AppNotification.BadSocketMessage, "MexcFuturesTradeMessage", Encoding.UTF8.GetString(serialized));
             return;
         }
 
@@ -1431,7 +1432,7 @@ internal sealed class MexcFuturesMarketDataProvider : IMarketDataProvider, IAsyn
         var symbol = Exchange.SymbolStorage[response.Symbol, SymbolType];
         if (symbol is null)
         {
-            TradingCore.TradingSystem.LogManager.Logging(AppNotification.ExchangeTradeMissingSymbol, Exchange.Type, response.Data.FirstOrDefault());
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeTradeMissingSymbol, Exchange.Type, response.Data.FirstOrDefault());
             return;
         }
 
@@ -1449,7 +1450,7 @@ internal sealed class MexcFuturesMarketDataProvider : IMarketDataProvider, IAsyn
         var response = JsonSerializer.Generic.Utf8.Deserialize<MexcSocketMessage<MexcFuturesTickerMessage>>(serialized);
         if (response is null)
         {
-            TradingCore.TradingSystem.LogManager.Logging(AppNotification.BadSocketMessage, "MexcFuturesTickerMessage", Encoding.UTF8.GetString(serialized));
+            ProgramCore.LogManager.Logging(AppNotification.BadSocketMessage, "MexcFuturesTickerMessage", Encoding.UTF8.GetString(serialized));
             return;
         }
 
@@ -1478,7 +1479,7 @@ internal sealed class MexcFuturesMarketDataProvider : IMarketDataProvider, IAsyn
         var response = JsonSerializer.Generic.Utf8.Deserialize<MexcSocketMessage<MexcFuturesFundingRateMessage>>(serialized);
         if (response is null)
         {
-            TradingCore.TradingSystem.LogManager.Logging(AppNotification.BadSocketMessage, "MexcFuturesFundingRateMessage", Encoding.UTF8.GetString(serialized));
+            ProgramCore.LogManager.Logging(AppNotification.BadSocketMessage, "MexcFuturesFundingRateMessage", Encoding.UTF8.GetString(serialized));
             return;
         }
 
@@ -1518,7 +1519,7 @@ internal sealed class MexcFuturesMarketDataProvider : IMarketDataProvider, IAsyn
             var response = JsonSerializer.Generic.Utf8.Deserialize<MexcSocketMessage<MexcFuturesTradeMessage[]>>(serialized);
             if (response is null)
             {
-                TradingCore.TradingSystem.LogManager.Logging(AppNotification.BadSocketMessage, "MexcFuturesTradeMessage", Encoding.UTF8.GetString(serialized));
+                ProgramCore.LogManager.Logging(AppNotification.BadSocketMessage, "MexcFuturesTradeMessage", Encoding.UTF8.GetString(serialized));
                 return;
             }
 
@@ -1540,7 +1541,7 @@ internal sealed class MexcFuturesMarketDataProvider : IMarketDataProvider, IAsyn
         catch (Exception ex)
         {
             var msg = Encoding.UTF8.GetString(serialized);
-            TradingCore.TradingSystem.LogManager.Logging(AppNotification.BadSocketMessage, msg, ex);
+            ProgramCore.LogManager.Logging(AppNotification.BadSocketMessage, msg, ex);
         }
     }
 
@@ -1606,7 +1607,7 @@ internal sealed class MexcFuturesMarketDataProvider : IMarketDataProvider, IAsyn
         }
         catch (Exception ex)
         {
-            TradingCore.TradingSystem.LogManager.Logging(AppNotification.ExchangeLoadKlinesFailed, intervalType, Type, SymbolType, "MarketData", ex);
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeLoadKlinesFailed, intervalType, Type, SymbolType, "MarketData", ex);
         }
 
         return null;
@@ -1637,7 +1638,7 @@ internal sealed class MexcFuturesMarketDataProvider : IMarketDataProvider, IAsyn
         }
         catch (Exception ex)
         {
-            TradingCore.TradingSystem.LogManager
+            ProgramCore.LogManager
                        .Logging(AppNotification.ExchangeLoadOrderBookFailed, Type, SymbolType, "MarketData", ex);
         }
 

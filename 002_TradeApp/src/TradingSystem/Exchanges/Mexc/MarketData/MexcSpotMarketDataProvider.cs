@@ -291,7 +291,7 @@ internal sealed class MexcSpotMarketDataProvider : IMarketDataProvider, IAsyncDi
                         var payload1 = new List<string>();
                         payload1.Add(uniqueArgs.Select(x => (string)x.Args));
                         var request1 = GetSocketRequest("SUBSCRIPTION", payload1);
-                        var webSocket1 = new WatchlistWebSocketWrapper(pingMessage: MexcConsts.GetPeriodicPingArgs());
+                        var webSocket1 = new WatchlistWebSocketWrapper(periodicSubscription: MexcConsts.GetPeriodicPingArgs());
                         _privateSubscriptions.Add(webSocket1);
                         webSocket1.Connect("wss://wbs-api.mexc.com/ws", [request1],
                             uniqueArgs.Select(x => x.SymbolHash),
@@ -315,7 +315,7 @@ internal sealed class MexcSpotMarketDataProvider : IMarketDataProvider, IAsyncDi
                     x.SubscriptionsCount + uniqueArgs.Count <= MaxSymbolSubscribedCount);
                 if (webSocket == null)
                 {
-                    webSocket = new WatchlistWebSocketWrapper(pingMessage: MexcConsts.GetPeriodicPingArgs());
+                    webSocket = new WatchlistWebSocketWrapper(periodicSubscription: MexcConsts.GetPeriodicPingArgs());
                     _privateSubscriptions.Add(webSocket);
                     webSocket.Connect("wss://wbs-api.mexc.com/ws", [request], uniqueArgs.Select(x => x.SymbolHash), Proxy,
                         (_, data, receivedAtMs) => ParseMarketUpdate(data, receivedAtMs),
@@ -456,7 +456,7 @@ internal sealed class MexcSpotMarketDataProvider : IMarketDataProvider, IAsyncDi
                         var payload1 = new List<string>();
                         payload1.Add(uniqueArgs.Select(x => (string)x.Args));
                         var request1 = GetSocketRequest("SUBSCRIPTION", payload1);
-                        var webSocket1 = new ListingWebSocketWrapper(pingMessage: MexcConsts.GetPeriodicPingArgs());
+                        var webSocket1 = new ListingWebSocketWrapper(periodicSubscription: MexcConsts.GetPeriodicPingArgs());
                         _listingWebSockets.Add(webSocket1);
                         webSocket1.Connect("wss://wbs-api.mexc.com/ws", [request1],
                             uniqueArgs.Select(x => x.SymbolHash),
@@ -478,7 +478,7 @@ internal sealed class MexcSpotMarketDataProvider : IMarketDataProvider, IAsyncDi
                     x.SubscriptionsCount + uniqueArgs.Count <= MaxSymbolSubscribedCount);
                 if (webSocket == null)
                 {
-                    webSocket = new ListingWebSocketWrapper(pingMessage: MexcConsts.GetPeriodicPingArgs());
+                    webSocket = new ListingWebSocketWrapper(periodicSubscription: MexcConsts.GetPeriodicPingArgs());
                     _listingWebSockets.Add(webSocket);
                     webSocket.Connect("wss://wbs-api.mexc.com/ws", [request], uniqueArgs.Select(x => x.SymbolHash), Proxy,
                         (_, data, _) => ParsePublicDealsUpdate(data),
@@ -1158,7 +1158,7 @@ internal sealed class MexcSpotMarketDataProvider : IMarketDataProvider, IAsyncDi
 
             if (webSocket == null)
             {
-                webSocket = new CombinedWebSocketWrapper(symbolHash, pingMessage: MexcConsts.GetPeriodicPingArgs());
+                webSocket = new CombinedWebSocketWrapper(symbolHash, periodicSubscription: MexcConsts.GetPeriodicPingArgs());
                 webSocket.StatusChanged += OnWebSocketStatusChanged;
                 isFirst = true;
                 _webSockets.Add(webSocket);
