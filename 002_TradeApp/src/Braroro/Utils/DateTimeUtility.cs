@@ -108,7 +108,7 @@ internal static class DateTimeUtility
     /// milliseconds, and values from 2e13 and 2e16 up as micro- and nanoseconds. -1 and 0 mean "no
     /// time" and give DateTime.MinValue. Other negatives are treated as seconds.
     /// </summary>
-    public static DateTime ConvertNixDateTime(long longValue)
+    public static DateTime ConvertNixDateTime(this long longValue)
     {
         DateTime dateTime;
         if (longValue is >= 19999999999999 and < 19999999999999999)

@@ -137,7 +137,7 @@ internal static class StringUtility
     /// <summary>
     /// Two uppercase hex digits per byte; { 0x0A, 0xFF } gives "0AFF".
     /// </summary>
-    internal static string ToHEXString(byte[] buff)
+    internal static string ToHEXString(this byte[] buff)
     {
         var sb = new System.Text.StringBuilder();
         foreach(var b in buff)

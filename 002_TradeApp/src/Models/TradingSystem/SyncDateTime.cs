@@ -6,7 +6,7 @@ internal readonly struct SyncDateTime
 {
     private readonly int _offsetMs;
 
-    public SyncDateTime(DateTime serverTime, DateTime localTime, int offsetMs)
+    public SyncDateTime(DateTime serverTime, DateTime localTime, int offsetMs = 0)
     {
         ServerTime = serverTime;
         LocalTime = localTime;

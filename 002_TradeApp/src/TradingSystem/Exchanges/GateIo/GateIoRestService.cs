@@ -79,7 +79,7 @@ internal sealed class GateIoRestService : IRestService, IDisposable
     {
         if (query is not null)
         {
-            var args = HttpUtility.BuildQueryString(query);
+            var args = HttpUtility.BuildQueryString(query, false);
 
             // An empty query dictionary adds no "?" to the URI.
             if (args.Length > 0)
@@ -108,10 +108,10 @@ internal sealed class GateIoRestService : IRestService, IDisposable
 
         if (query is not null)
         {
-            queryString = HttpUtility.BuildQueryString(query).ToString();
+            queryString = HttpUtility.BuildQueryString(query, false).ToString();
             // Two query forms are built: the URL-encoded one goes on the wire, the raw one is
             // hashed into the signature.
-            hashQueryString = HttpUtility.BuildQueryString(query, urlEncoded: false).ToString();
+            hashQueryString = HttpUtility.BuildQueryString(query, false, shouldEscapeString: false).ToString();
         }
 
         // The synced clock gives milliseconds, but the Timestamp header and signature use whole

@@ -361,7 +361,7 @@ internal class KucoinExchange<T> : IExchange, IAsyncDisposable where T : class, 
         {
             // Waits out any connect or disconnect in progress before reading the status, so only a
             // settled Disconnected state starts a new connect.
-            await MarketDataProvider.InProgressDelay().ConfigureAwait(false);
+            await BaseRootMarketDataProvider.InProgressDelay(MarketDataProvider).ConfigureAwait(false);
 
             switch (MarketDataProvider.ShortStatus)
             {

@@ -105,7 +105,7 @@ namespace TradeApp.TradingSystem.Exchanges.Mexc
             var sb = new StringBuilder();
             if (query != null)
             {
-                sb = HttpUtility.BuildQueryString(query, needEscape: true);
+                sb = HttpUtility.BuildQueryString(query, false, shouldEscapeString: true);
             }
 
             var queryString = sb.ToString();

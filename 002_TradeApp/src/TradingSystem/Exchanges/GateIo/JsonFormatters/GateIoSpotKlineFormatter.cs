@@ -32,27 +32,27 @@ internal sealed class GateIoSpotKlineFormatter : ICustomJsonFormatter<GateIoSpot
 		reader.SkipNextSegment();
 
 		var stringVolume = reader.ReadUtf8StringSpan();
-		var volume = SpanDecimalFromStringConverter.Parse(ref stringVolume);
+		var volume = NumericUtility.ParseDecimal(ref stringVolume);
 		reader.SkipNextSegment();
 
 		var stringClose = reader.ReadUtf8StringSpan();
-		var close = SpanDecimalFromStringConverter.Parse(ref stringClose);
+		var close = NumericUtility.ParseDecimal(ref stringClose);
 		reader.SkipNextSegment();
 
 		var stringHigh = reader.ReadUtf8StringSpan();
-		var high = SpanDecimalFromStringConverter.Parse(ref stringHigh);
+		var high = NumericUtility.ParseDecimal(ref stringHigh);
 		reader.SkipNextSegment();
 
 		var stringLow = reader.ReadUtf8StringSpan();
-		var low = SpanDecimalFromStringConverter.Parse(ref stringLow);
+		var low = NumericUtility.ParseDecimal(ref stringLow);
 		reader.SkipNextSegment();
 
 		var stringOpen = reader.ReadUtf8StringSpan();
-		var open = SpanDecimalFromStringConverter.Parse(ref stringOpen);
+		var open = NumericUtility.ParseDecimal(ref stringOpen);
 		reader.SkipNextSegment();
 
 		var stringAmount = reader.ReadUtf8StringSpan();
-		var amount = SpanDecimalFromStringConverter.Parse(ref stringAmount);
+		var amount = NumericUtility.ParseDecimal(ref stringAmount);
 		reader.SkipNextSegment();
 
 		var stringIsClosed = reader.ReadUtf8StringSpan();

@@ -367,7 +367,7 @@ namespace TradeApp.TradingSystem.Exchanges.GateIo.MarketData
                         // per symbol.
                         if (timestamp - symbol.LastPingUIUpdate >= 300)
                         {
-                            global::TradingCore.TradingSystem.PingHandler.SendMarketPing(symbol);
+                            TradingCore.TradingSystem.PingHandler.SendMarketPing(symbol);
                             symbol.LastPingUIUpdate = timestamp;
                         }
                     }

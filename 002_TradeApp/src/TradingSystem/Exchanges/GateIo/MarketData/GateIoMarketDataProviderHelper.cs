@@ -24,7 +24,7 @@ static class GateIoMarketDataProviderHelper
         var subs = Enums.GetValues<SubscriptionType>().Cast<SubscriptionType>();
         // Every non-spot symbol type, including any added later, maps to futures.
         var symbolType = type == SymbolType.Spot ? 
-            GateIoSymbolType.Spot : GateIoSymbolType.Futures;
+            GateIoSymbolType.spot : GateIoSymbolType.futures;
 
         foreach (var subscription in subs)
         {
@@ -51,7 +51,7 @@ static class GateIoMarketDataProviderHelper
     }
 
     /// <summary>
-    /// The prefix is the enum's name, e.g. spot trades becomes "Spot.trades".
+    /// The prefix is the enum's name, e.g. spot trades becomes "spot.trades".
     /// </summary>
     internal static string GetSubscriptionChannel(SubscriptionType subscriptionType, GateIoSymbolType symbolType)
     {
@@ -100,7 +100,7 @@ static class GateIoMarketDataProviderHelper
         return GetSocketUrl(serverType, symbolType, assetType.ToString());
     }
 
-    internal static string GetSocketUrl(ServerType serverType, SymbolType symbolType, string? quoteAsset)
+    internal static string GetSocketUrl(ServerType serverType, SymbolType symbolType, string? quoteAsset = null)
     {
         return serverType switch
         {

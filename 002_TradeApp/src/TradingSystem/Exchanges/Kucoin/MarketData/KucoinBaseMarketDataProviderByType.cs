@@ -368,7 +368,7 @@ internal class KucoinBaseMarketDataProviderByType : IMarketDataProvider, IAsyncD
 
                 var socketRequests = GetTickersSocketRequests("subscribe", newSymbolNames, newFundingRateSymbolNames);
 
-                current = new WatchlistWebSocketWrapper(pingMessageArgs: GetPingMessageArgs());
+                current = new WatchlistWebSocketWrapper(periodicSubscription: GetPingMessageArgs());
 
                 _watchlistWebSocketWrappers.Add(current);
 
@@ -394,7 +394,7 @@ internal class KucoinBaseMarketDataProviderByType : IMarketDataProvider, IAsyncD
 
                 if (current == null)
                 {
-                    current = new WatchlistWebSocketWrapper(pingMessageArgs: GetPingMessageArgs());
+                    current = new WatchlistWebSocketWrapper(periodicSubscription: GetPingMessageArgs());
 
                     _watchlistWebSocketWrappers.Add(current);
 
@@ -625,7 +625,7 @@ internal class KucoinBaseMarketDataProviderByType : IMarketDataProvider, IAsyncD
                         string.Join(',', newHashes.Select(x => x.Args)))
                 };
 
-                current = new ListingWebSocketWrapper(pingMessageArgs: GetPingMessageArgs());
+                current = new ListingWebSocketWrapper(periodicSubscription: GetPingMessageArgs());
 
                 _listingWebSocketWrappers.Add(current);
 
@@ -654,7 +654,7 @@ internal class KucoinBaseMarketDataProviderByType : IMarketDataProvider, IAsyncD
 
                 if (current == null)
                 {
-                    current = new ListingWebSocketWrapper(pingMessageArgs: GetPingMessageArgs());
+                    current = new ListingWebSocketWrapper(periodicSubscription: GetPingMessageArgs());
 
                     _listingWebSocketWrappers.Add(current);
 
@@ -1068,7 +1068,7 @@ internal class KucoinBaseMarketDataProviderByType : IMarketDataProvider, IAsyncD
 
             if (current == null)
             {
-                current = new CombinedWebSocketWrapper(hash, pingMessageArgs: GetPingMessageArgs());
+                current = new CombinedWebSocketWrapper(hash, periodicSubscription: GetPingMessageArgs());
                 current.StatusChanged += CurrentOnStatusChanged;
 
                 isConnect = true;

@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using Braroro.Enums;
 using SpanJson;
 using TradeApp.Core.Interfaces;
+using TradeApp.Core;
 using static TradeApp.Core.ProgramCore;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;

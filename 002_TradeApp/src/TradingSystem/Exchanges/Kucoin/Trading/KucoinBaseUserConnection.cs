@@ -458,7 +458,7 @@ internal abstract class KucoinBaseUserConnection : IExchangeUserConnectionByType
         }
         catch (DefaultRestException restException)
         {
-            restException.ProcessException(Exchange.Type, SymbolType, sender: null, null, null, null,
+            restException.ProcessException(Exchange.Type, SymbolType, busSender: null, null, null, null,
                 null, out _);
 
             // Failures return the default SyncDateTime, which callers treat as empty.
@@ -550,7 +550,7 @@ internal abstract class KucoinBaseUserConnection : IExchangeUserConnectionByType
         // The socket URL carries the listen key as its token and the owner ID as connectId.
         // ListenKeyOnOnExpired rebuilds it the same way.
         string url = $"{BaseSocketURL}?token={_listenKey.Key}&connectId={Owner.ID}";
-        _socket = new(_webSocketKeepAliveTime, Exchange.Proxy, url, autoConnect: true);
+        _socket = new(_webSocketKeepAliveTime, Exchange.Proxy, url);
 
         if (_socket == null) { return false; }
 
@@ -563,10 +563,10 @@ internal abstract class KucoinBaseUserConnection : IExchangeUserConnectionByType
 
         // A ping is sent every 15 seconds (see GeneratePeriodicPingRequest), alongside the
         // 20-second keep-alive.
-        _socket.AttachSubscriptionArgs(null, periodicSubscriptionArgs: pingSubscription);
+        _socket.AttachSubscriptionArgs(null, periodicSubscription: pingSubscription);
         foreach (var trade in trades)
         {
-            _ = _socket.Subscribe(trade);
+            _socket.Subscribe(trade);
         }
 
         bool isInitializeSucceed = await _socket.ConnectAsync(cancellationTokenSource).ConfigureAwait(false);
@@ -893,8 +893,8 @@ internal abstract class KucoinBaseUserConnection : IExchangeUserConnectionByType
     private static PeriodicSocketSubscriptionArgs GeneratePeriodicPingRequest()
     {
         KucoinSocketRequest socketRequest = new("ping");
-        string jsonRequest = JsonSerializer.Generic.Utf16.Serialize(socketRequest);
-        return new(jsonRequest, requestIntervalSeconds: 15);
+        string jsonRequest = SpanJson.JsonSerializer.Generic.Utf16.Serialize(socketRequest);
+        return new(jsonRequest, timeout: 15);
     }
 
     protected virtual void StartLeveragePolling() { }
@@ -982,7 +982,7 @@ internal abstract class KucoinBaseUserConnection : IExchangeUserConnectionByType
             using CancellationTokenSource cts = new(TimeSpan.FromSeconds(15));
 
             KucoinRestResponse<KucoinOrderResponse> response = await RestService.SendSignedAsync<KucoinRestResponse<KucoinOrderResponse>>(
-                PlaceOrderUri, HttpMethod.Post, SyncDateTime, 45000, cts.Token, jsonPayload: jsonPayload).ConfigureAwait(false);
+                PlaceOrderUri, HttpMethod.Post, SyncDateTime, 45000, cts.Token, content: jsonPayload).ConfigureAwait(false);
 
             // A response with no order data is turned into a DefaultRestException, so it goes
             // through the same error path as HTTP failures.
@@ -1048,7 +1048,7 @@ internal abstract class KucoinBaseUserConnection : IExchangeUserConnectionByType
             using CancellationTokenSource cts = new(TimeSpan.FromSeconds(15));
 
             KucoinRestResponse<KucoinOrderResponse> response = await RestService.SendSignedAsync<KucoinRestResponse<KucoinOrderResponse>>(
-                PlaceStopOrderUri, HttpMethod.Post, SyncDateTime, 45000, cts.Token, jsonPayload: jsonPayload).ConfigureAwait(false);
+                PlaceStopOrderUri, HttpMethod.Post, SyncDateTime, 45000, cts.Token, content: jsonPayload).ConfigureAwait(false);
 
             if (response.Data is null)
             {
@@ -1186,7 +1186,7 @@ internal abstract class KucoinBaseUserConnection : IExchangeUserConnectionByType
             {
                 throw new DefaultRestException(response.Message)
                 {
-                    ApiException = new(response.Message, response.Code)
+                    ApiException = new DefaultApiException(response.Message, response.Code)
                 };
             }
 

@@ -139,7 +139,7 @@ internal sealed class KucoinSpotUserConnection : KucoinBaseUserConnection
             // A stop above the reference price triggers on a rise (Entry); a stop at or below it
             // triggers on a fall (Loss). Example: stop 105 with last price 100 gives Entry, stop
             // 95 gives Loss.
-            KucoinSpotStopOrderSide stop = order.StopPrice > realPrice ? KucoinSpotStopOrderSide.Entry : KucoinSpotStopOrderSide.Loss;
+            KucoinSpotStopOrderSide stop = order.StopPrice > realPrice ? KucoinSpotStopOrderSide.entry : KucoinSpotStopOrderSide.loss;
             query.Add("stop", stop.ToString());
         }
 

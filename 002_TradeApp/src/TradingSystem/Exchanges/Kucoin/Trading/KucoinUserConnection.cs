@@ -30,7 +30,7 @@ namespace TradeApp.TradingSystem.Exchanges.Kucoin.Trading
         {
             // Price falls back to the limit price, then the stop price, then the book side
             // matching the order's side: best bid for buys, best ask for sells.
-            var price = order.Price ?? order.StopPrice ?? (order.Side == Side.Buy ? order.Symbol.OrderBook.BestBid : order.Symbol.OrderBook.BestAsk);
+            var price = order.Price ?? order.StopPrice ?? (order.Side == OrderSide.Buy ? order.Symbol.OrderBook.BestBid : order.Symbol.OrderBook.BestAsk);
             // With no price or no minimum quantity the USD minimum cannot be computed, so the base
             // notification is used and exceptionInfo is left to the base class.
             if (price == 0 || order.Symbol.MinQuantity == decimal.Zero)

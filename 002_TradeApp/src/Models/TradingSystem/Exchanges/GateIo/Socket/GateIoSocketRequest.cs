@@ -44,7 +44,7 @@ namespace TradeApp.Models.TradingSystem.Exchanges.GateIo.Socket
         /// <summary>
         /// Timestamp and Id are not set here. They stay 0 until the caller assigns them.
         /// </summary>
-        public GateIoSocketRequest(Func<ISocketRequest, string> authenticate, string channel, string @event, string[] payload)
+        public GateIoSocketRequest(Func<ISocketRequest, string> authenticate, string channel, string @event, string[] payload = null)
         {
             Channel = channel;
             Event = @event;

@@ -15,7 +15,7 @@ internal sealed class KucoinSocketRequest : ISocketRequest {
         Topic = string.Empty;
     }
 
-    public KucoinSocketRequest(string type, string topic, bool isPrivate) {
+    public KucoinSocketRequest(string type, string topic = null, bool isPrivate = false) {
         // Each request gets a fresh id, which need not be cryptographically strong.
         Id = GuidUtility.GenerateNotCryptoQualityGuid().ToString();
         Topic = topic;
