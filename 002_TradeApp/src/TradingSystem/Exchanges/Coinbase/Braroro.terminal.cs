@@ -127,7 +127,7 @@ internal sealed class CoinbaseExchange<T> : IExchange, IAsyncDisposable
     readonly List<RelatedSymbolsException> relatedSymbolsExceptions = [];
     public List<RelatedSymbolsException> RelatedSymbolsExceptions => relatedSymbolsExceptions;
 
-    public AppNotification HedgeModeNotification => AppNotification.ExchangeHedgeModeEnabled;
+    public AppNotification? HedgeModeNotification => AppNotification.ExchangeHedgeModeEnabled;
 
     public ExchangeProxy Proxy
     {

@@ -1,3 +1,4 @@
+using TradeApp.Models.TradingSystem.Exchanges.Hyperliquid.Enums;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.Runtime.Serialization;
@@ -188,7 +189,7 @@ internal sealed class HyperliquidExchange<T> : IExchange
     }
 
     public List<RelatedSymbolsException> RelatedSymbolsExceptions => _relatedSymbolsExceptions;
-    public AppNotification HedgeModeNotification => AppNotification.ExchangeHedgeModeEnabled;
+    public AppNotification? HedgeModeNotification => AppNotification.ExchangeHedgeModeEnabled;
 
     public ExchangeProxy Proxy
     {
@@ -294,7 +295,7 @@ internal sealed class HyperliquidExchange<T> : IExchange
     public bool IsSupportScaleSync => true;
     public bool IsSupportTrading => true;
 
-    public int DefaultDepthType => (int)eMultipleDepthType.Snapshot;
+    public int DefaultDepthType => (int)HyperliquidOrderBookDepthType.StandartDepth;
     public bool IsSupportedConnectionTypes => true;
     public List<UserConnectionType> SupportedConnectionTypes => _supportedConnectionTypes;
     public bool IsOnlyForReferral => true;
@@ -392,7 +393,7 @@ internal sealed class HyperliquidExchange<T> : IExchange
         // or disconnect still running, so ShortStatus is settled before the switch.
         if (MarketDataProvider.IsEnabled)
         {
-            await MarketDataProvider.InProgressDelay().ConfigureAwait(false);
+            await BaseRootMarketDataProvider.InProgressDelay(MarketDataProvider).ConfigureAwait(false);
             switch (MarketDataProvider.ShortStatus)
             {
                 case ExchangeStatus.Disconnected:
@@ -576,10 +577,10 @@ internal sealed class HyperliquidExchange<T> : IExchange
 
     public bool DepthValidation(int depthType)
     {
-        if (depthType == (int)eMultipleDepthType.Snapshot)
+        if (depthType == (int)HyperliquidOrderBookDepthType.StandartDepth)
             return true;
 
-        if (depthType == (int)eMultipleDepthType.GoldRush)
+        if (depthType == (int)HyperliquidOrderBookDepthType.GoldRushDepth)
         {
             // Without an API key the GoldRush depth type is never valid, whatever the connections
             // are.

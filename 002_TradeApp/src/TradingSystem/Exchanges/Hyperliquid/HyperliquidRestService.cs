@@ -87,7 +87,7 @@ internal sealed class HyperliquidRestService : IRestService, IDisposable
 		{
 			// The suffix is appended only when the builder produced text. An empty query
 			// dictionary leaves the URI without a trailing "?".
-			StringBuilder stringBuilder = global::Braroro.Utils.HttpUtility.BuildQueryString(query, appendSlashBeforeQueryString: false, true);
+			StringBuilder stringBuilder = global::Braroro.Utils.HttpUtility.BuildQueryString(query, isRequiredOrdered: false, true);
 			if (stringBuilder.Length > 0)
 			{
 				requestUri = requestUri + "?" + stringBuilder;

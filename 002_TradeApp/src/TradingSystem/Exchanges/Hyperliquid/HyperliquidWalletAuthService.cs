@@ -42,7 +42,7 @@ namespace TradeApp.TradingSystem.Exchanges.Hyperliquid
             var signature1 = parts[0];
             var signature2 = parts[1];
 
-            using var handler = Braroro.Utils.HttpUtility.Create(null, exchange.Proxy);
+            using var handler = global::Braroro.Utils.HttpUtility.Create(null, exchange.Proxy);
 
             var successful = true;
             
@@ -288,7 +288,7 @@ namespace TradeApp.TradingSystem.Exchanges.Hyperliquid
         private static async Task<long> GetServerTimeAsync()
         {
             var proxy = TradingCore.ExchangeStorage[ExchangeType.Hyperliquid].Proxy;
-            var handler = Braroro.Utils.HttpUtility.Create(null, proxy);
+            var handler = global::Braroro.Utils.HttpUtility.Create(null, proxy);
             using var rest = new HyperliquidRestService(handler, "https://api.Hyperliquid.xyz", proxy != null);
 
             // The return value is discarded.

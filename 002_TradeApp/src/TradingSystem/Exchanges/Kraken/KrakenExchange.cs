@@ -120,7 +120,7 @@ namespace TradeApp.TradingSystem.Exchanges.Kraken
         public string RegistrationURL { get; } = string.Empty;
         public List<RelatedSymbolsException> RelatedSymbolsExceptions { get; } = new();
 
-        public AppNotification HedgeModeNotification => AppNotification.ExchangeHedgeModeEnabled;
+        public AppNotification? HedgeModeNotification => AppNotification.ExchangeHedgeModeEnabled;
 
         public ExchangeProxy Proxy
         {
@@ -366,7 +366,7 @@ namespace TradeApp.TradingSystem.Exchanges.Kraken
             {
                 // Waits for any connect or disconnect in progress so that ShortStatus reflects a
                 // settled state before it is checked.
-                await MarketDataProvider.InProgressDelay().ConfigureAwait(false);
+                await BaseRootMarketDataProvider.InProgressDelay(MarketDataProvider).ConfigureAwait(false);
                 switch (MarketDataProvider.ShortStatus)
                 {
                     case ExchangeStatus.Disconnected:

@@ -290,7 +290,7 @@ internal sealed class UpBitExchange<T> : IExchange where T : class, IUserConnect
 
     public List<RelatedSymbolsException> RelatedSymbolsExceptions => _relatedSymbolsExceptions;
 
-    public AppNotification HedgeModeNotification => AppNotification.ExchangeHedgeModeEnabled;
+    public AppNotification? HedgeModeNotification => AppNotification.ExchangeHedgeModeEnabled;
 
     public ExchangeProxy? Proxy
     {

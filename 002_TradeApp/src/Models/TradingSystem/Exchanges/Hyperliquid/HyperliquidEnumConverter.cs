@@ -70,7 +70,7 @@ internal static class HyperliquidEnumConverter
     /// Groups the exchange's many terminal states into the terminal's few; unlisted states become
     /// None.
     /// </summary>
-    internal static OrderStatus ConvertOrderStatus(HyperliquidOrderStatus orderStatus)
+    internal static OrderStatus ConvertOrderStatus(this HyperliquidOrderStatus orderStatus)
     {
         return orderStatus switch
         {
@@ -117,7 +117,7 @@ internal static class HyperliquidEnumConverter
     /// <summary>
     /// Add-liquidity-only maps to GTX, meaning post-only; every other value becomes GTC.
     /// </summary>
-    internal static TimeInForce ConvertTimeInForce(HyperliquidTimeInforce exchangeTimeInForce)
+    internal static TimeInForce ConvertTimeInForce(this HyperliquidTimeInforce exchangeTimeInForce)
     {
         return exchangeTimeInForce switch
         {

@@ -6,6 +6,7 @@ using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Interfaces.Data;
 using static TradeApp.TradingSystem.TradingCore;
 using Braroro.Enums;
+using TradeApp.Models.TradingSystem.Enums;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.Hyperliquid;
 
@@ -19,8 +20,8 @@ internal sealed class HyperliquidUserConnectionSettings : ViewModels.ViewModelBa
 	/// </summary>
 	public HyperliquidUserConnectionSettings()
 	{
-		ConnectionType = Enums.UserConnectionType.Wallet;
-		Network = Enums.NetworkType.ARB;
+		ConnectionType = UserConnectionType.Wallet;
+		Network = NetworkType.ARB;
 		Type = ExchangeType.Hyperliquid;
 		AllowMarginModeChange = false;
 		VisualOrder = 0;
@@ -42,8 +43,8 @@ internal sealed class HyperliquidUserConnectionSettings : ViewModels.ViewModelBa
 	public Guid ID { get; set; }
 
 	public ExchangeType Type { get; set; }
-	public Enums.UserConnectionType ConnectionType { get; set; }
-	public Enums.NetworkType Network { get; set; }
+	public UserConnectionType ConnectionType { get; set; }
+	public NetworkType Network { get; set; }
 	public string Title { get; set; } = string.Empty;
 	public int VisualOrder { get; set; }
 
@@ -60,8 +61,8 @@ internal sealed class HyperliquidUserConnectionSettings : ViewModels.ViewModelBa
 	public bool AutoConnect { get; set; }
 	public bool IsFavorite { get; set; }
 	public bool IsValidated { get; set; }
-	public Enums.UserReferralStatus IsReferralUser { get; set; }
-	public Enums.KeyBelongsToAuthUserEnum IsKeyBelongsToAuthUser { get; set; }
+	public UserReferralStatus IsReferralUser { get; set; }
+	public KeyBelongsToAuthUserEnum IsKeyBelongsToAuthUser { get; set; }
 	public ExchangeCredential Credential { get; set; }
 	public string? ProxyID { get; set; }
 	public MarginMode MarginMode { get; set; }

@@ -33,7 +33,7 @@ namespace TradeApp.TradingSystem.Exchanges.Coinbase.MarketData
     /// </summary>
     internal sealed class CoinbaseMarketDataProvider : BaseRootMarketDataProvider
     {
-        public CoinbaseMarketDataProvider(MarketDataProviderType type, IExchange exchange, ExchangeCredential credential, HttpMessageHandler handler = null) : base(type, exchange, credential, handler)
+        public CoinbaseMarketDataProvider(MarketDataProviderType type, IExchange exchange, ExchangeCredential credential = null, HttpMessageHandler handler = null) : base(type, exchange, credential, handler)
         {
         }
 

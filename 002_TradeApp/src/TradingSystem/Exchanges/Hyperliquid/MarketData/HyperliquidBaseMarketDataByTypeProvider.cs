@@ -1,3 +1,4 @@
+using EnumsNET;
 using System.Diagnostics.CodeAnalysis;
 using System.Net.Http;
 using System.Text;
@@ -342,7 +343,7 @@ internal abstract class HyperliquidBaseMarketDataByTypeProvider : IMarketDataPro
                 "/info",
                 HttpMethod.Post,
                 cts.Token,
-                body: HyperliquidConsts.ExchangeStatusQuery
+                content: HyperliquidConsts.ExchangeStatusQuery
             ).ConfigureAwait(false);
 
             long t3 = TradingCore.GetFastUnixTimeMs();
@@ -655,7 +656,7 @@ internal abstract class HyperliquidBaseMarketDataByTypeProvider : IMarketDataPro
         try
         {
             var klines = await RestService.SendPublicAsync<HyperliquidKline[]>("/info",
-                HttpMethod.Post, linked.Token, body: Newtonsoft.Json.JsonConvert.SerializeObject(query)).ConfigureAwait(false);
+                HttpMethod.Post, linked.Token, content: Newtonsoft.Json.JsonConvert.SerializeObject(query)).ConfigureAwait(false);
             var klinesArray = klines.ToArray();
             var klinesList = new List<Kline>(klinesArray.Length);
             // The loop goes backwards, but the result is sorted by StartTime further down, so the
@@ -1028,7 +1029,7 @@ internal abstract class HyperliquidBaseMarketDataByTypeProvider : IMarketDataPro
 
             // The book is stopped and cleared before the unsubscribe, because after the reconnect
             // the data must rebuild it from a new snapshot.
-            pair.Key.OrderBook.StopProcess(isNeedCloseOrderBook: true);
+            pair.Key.OrderBook.StopProcess(needClear: true);
             socket.Unsubscribe(unsub);
 
             // The socket is reconnected to the URL chosen for the new depth, since a different
@@ -1075,7 +1076,7 @@ internal abstract class HyperliquidBaseMarketDataByTypeProvider : IMarketDataPro
             if (sub.Equals(unsub))
                 return Task.FromResult(false);
 
-            symbol.OrderBook.StopProcess(isNeedCloseOrderBook: true);
+            symbol.OrderBook.StopProcess(needClear: true);
             obSocket.ReSubscribe(unsub, sub);
             symbol.OrderBook.StartProcess();
         }
@@ -1180,7 +1181,7 @@ internal abstract class HyperliquidBaseMarketDataByTypeProvider : IMarketDataPro
         using (_syncRoot.EnterScope())
         {
             int hashcode = symbol.GetHashCode();
-            IEnumerable<SubscriptionType> subscriptionTypes = subscription.Type.GetUniqueFlags();
+            IEnumerable<SubscriptionType> subscriptionTypes = subscription.Type.GetFlags();
 
             CombinedWebSocketWrapper? socket = null;
             // Each flag in the subscription gets its own lookup. A new socket connects with its
@@ -1195,7 +1196,7 @@ internal abstract class HyperliquidBaseMarketDataByTypeProvider : IMarketDataPro
                 {
                     socket = new CombinedWebSocketWrapper(
                         hashcode,
-                        periodicArgs: HyperliquidMarketDataProviderHelper.GetPeriodicPingArgs(subscriptionParams)
+                        periodicSubscription: HyperliquidMarketDataProviderHelper.GetPeriodicPingArgs(subscriptionParams)
                     );
                     // Only combined sockets get the status handler here. It is removed in
                     // UnsubscribeSymbol and in DisconnectWebSocket.
@@ -1234,7 +1235,7 @@ internal abstract class HyperliquidBaseMarketDataByTypeProvider : IMarketDataPro
         using (_syncRoot.EnterScope())
         {
             int hashcode = symbol.GetHashCode();
-            IEnumerable<SubscriptionType> subscriptionTypes = subscription.Type.GetUniqueFlags();
+            IEnumerable<SubscriptionType> subscriptionTypes = subscription.Type.GetFlags();
             foreach (SubscriptionType subscriptionType in subscriptionTypes)
             {
                 var subscriptionParams = new SubscriptionParams(subscriptionType, subscription);

@@ -18,7 +18,7 @@ namespace TradeApp.TradingSystem.Exchanges.Hyperliquid.MarketData;
         public HyperliquidMarketDataProvider(
             MarketDataProviderType type,
             IExchange exchange,
-            ExchangeCredential credential,
+            ExchangeCredential credential = null,
             HttpMessageHandler handler = null) : base(type, exchange, credential, handler)
         {
         }
@@ -53,6 +53,8 @@ namespace TradeApp.TradingSystem.Exchanges.Hyperliquid.MarketData;
 
     internal static class HyperliquidMarketDataProviderHelper
     {
+        internal const string DexNameKey = "dex";
+
         internal static HyperliquidSocketSubscriptionParams GetSubscriptionArgs(Symbol symbol, SubscriptionParams subscriptionParams)
         {
             var channel = GetChannelName(subscriptionParams);
@@ -171,7 +173,7 @@ namespace TradeApp.TradingSystem.Exchanges.Hyperliquid.MarketData;
             if (domDepth == null)
                 return "wss://api.Hyperliquid.xyz/ws";
 
-            return domDepth.DepthType == OrderBookDepthType.GoldRush
+            return domDepth.DepthType == (int)HyperliquidOrderBookDepthType.GoldRushDepth
                 ? HyperliquidConsts.WebSocketGoldRushUrl
                 : "wss://api.Hyperliquid.xyz/ws";
         }
@@ -191,7 +193,7 @@ namespace TradeApp.TradingSystem.Exchanges.Hyperliquid.MarketData;
             if (domDepth == null)
                 return defaultArgs;
 
-            return domDepth.DepthType == OrderBookDepthType.GoldRush
+            return domDepth.DepthType == (int)HyperliquidOrderBookDepthType.GoldRushDepth
                 ? null
                 : defaultArgs;
         }
@@ -222,10 +224,10 @@ namespace TradeApp.TradingSystem.Exchanges.Hyperliquid.MarketData;
         internal static HyperliquidOrderBookDepthInnerType? GetInnerDepthType(Symbol symbol)
         {
             var domDepth = symbol.Owner.GetDomDepthInfo(symbol);
-            if (domDepth.DepthType == OrderBookDepthType.GoldRush)
+            if (domDepth.DepthType == (int)HyperliquidOrderBookDepthType.GoldRushDepth)
                 return HyperliquidOrderBookDepthInnerType.GoldRushDepth;
 
-            if (domDepth.DepthType == OrderBookDepthType.Standard)
+            if (domDepth.DepthType == (int)HyperliquidOrderBookDepthType.StandartDepth)
             {
                 var domSettings = DOMUserConfig.GetSettings(symbol);
                 var step = domSettings.ScalePrice;
@@ -255,7 +257,7 @@ namespace TradeApp.TradingSystem.Exchanges.Hyperliquid.MarketData;
                 case SubscriptionType.OrderBook:
                     return subscriptionParams.DepthInfo == null
                         ? "l2Book"
-                        : subscriptionParams.DepthInfo.DepthType == OrderBookDepthType.GoldRush
+                        : subscriptionParams.DepthInfo.DepthType == (int)HyperliquidOrderBookDepthType.GoldRushDepth
                             ? "l2BookDiff"
                             : "l2Book";
                 case SubscriptionType.Trades:

@@ -11,6 +11,7 @@ using SpanJsonResolvers = SpanJson.Resolvers;
 using TradeApp.Core.Enums;
 using TradeApp.Core.Interfaces;
 using TradeApp.Core.Net;
+using TradeApp.Core;
 using static TradeApp.Core.ProgramCore;
 using TradeApp.Core.Utils;
 using TradeApp.Models.Exceptions;
@@ -76,6 +77,8 @@ internal abstract class HyperliquidBaseUserConnection(
     {
         { "type", "referral" }
     };
+
+    private static readonly Dictionary<string, object> OpenOrdersParameters = new(StringComparer.Ordinal) { { "type", "frontendOpenOrders" } };
 
     private static readonly Dictionary<string, object> UserStreamSubscriptionParameters = new(StringComparer.OrdinalIgnoreCase)
     {
@@ -666,7 +669,7 @@ internal abstract class HyperliquidBaseUserConnection(
 
             // The offset is stored as 0, so the exchange time and local UTC captured here are the
             // only sync reference for signed requests.
-            SyncDateTime = new global::TradeApp.Models.TradingSystem.SyncDateTime(result.ServerTime.ConvertNixDateTime(), DateTime.UtcNow, 0);
+            SyncDateTime = new global::TradeApp.Models.TradingSystem.SyncDateTime(DateTimeUtility.ConvertNixDateTime(result.ServerTime), DateTime.UtcNow, 0);
         }
         catch (DefaultRestException e)
         {
@@ -873,7 +876,7 @@ internal abstract class HyperliquidBaseUserConnection(
 
                 if (orderResult != null)
                     OnOrderPlaced?.Invoke(this,
-                        new OrderPlacedEventArgs(orderResult.OrderId, orderResult.ClientOrderId));
+                        new OrderPlacedEventArgs(orderResult.OrderId.ToString(CultureInfo.InvariantCulture), orderResult.ClientOrderId));
             }
         }
         catch (DefaultRestException ex)
@@ -992,7 +995,7 @@ internal abstract class HyperliquidBaseUserConnection(
 
                 if (orderResult != null)
                     OnOrderPlaced?.Invoke(this,
-                        new OrderPlacedEventArgs(orderResult.OrderId, orderResult.ClientOrderId));
+                        new OrderPlacedEventArgs(orderResult.OrderId.ToString(CultureInfo.InvariantCulture), orderResult.ClientOrderId));
             }
         }
         catch (DefaultRestException ex)
@@ -1588,7 +1591,7 @@ internal abstract class HyperliquidBaseUserConnection(
             var serverTime = await RestService!.SendPublicAsync<HyperliquidServerTime>("/info", HttpMethod.Post, serverTimeLifetime.Token, null, HyperliquidConsts.ExchangeStatusQuery)
                 .ConfigureAwait(false);
 
-            SyncDateTime = new global::TradeApp.Models.TradingSystem.SyncDateTime(serverTime.ServerTime.ConvertNixDateTime(), DateTime.UtcNow, 0);
+            SyncDateTime = new global::TradeApp.Models.TradingSystem.SyncDateTime(DateTimeUtility.ConvertNixDateTime(serverTime.ServerTime), DateTime.UtcNow, 0);
         }
 
         using var roleLifetime = cancellationTokenSource == null ? new CancellationTokenSource() : CancellationTokenSource.CreateLinkedTokenSource(cancellationTokenSource.Token);
@@ -1612,7 +1615,7 @@ internal abstract class HyperliquidBaseUserConnection(
             var serverTime = await RestService!.SendPublicAsync<HyperliquidServerTime>("/info", HttpMethod.Post, serverTimeLifetime.Token, null, HyperliquidConsts.ExchangeStatusQuery)
                 .ConfigureAwait(false);
 
-            SyncDateTime = new global::TradeApp.Models.TradingSystem.SyncDateTime(serverTime.ServerTime.ConvertNixDateTime(), DateTime.UtcNow, 0);
+            SyncDateTime = new global::TradeApp.Models.TradingSystem.SyncDateTime(DateTimeUtility.ConvertNixDateTime(serverTime.ServerTime), DateTime.UtcNow, 0);
         }
 
         using var referralLifetime = cancellationTokenSource == null ? new CancellationTokenSource() : CancellationTokenSource.CreateLinkedTokenSource(cancellationTokenSource.Token);
@@ -1698,8 +1701,8 @@ internal abstract class HyperliquidBaseUserConnection(
                 {
                     using var cancelLifetime = cancellationTokenSource == null ? new CancellationTokenSource() : CancellationTokenSource.CreateLinkedTokenSource(cancellationTokenSource.Token);
                     var orders =
-                        await RestService!.SendAddressedAsync<HyperliquidOrder[]>("/info", HttpMethod.Post, SyncDateTime, DEFAULT_SIGNED_RECEIVE_WINDOW_MS, cancelLifetime.Token,
-                            OpenOrdersParameters.UpdateParameters(HyperliquidMarketDataProviderHelper.DexNameKey, dexName)).ConfigureAwait(false);
+                        await RestService!.SendAddressedAsync<HyperliquidOrder[]>("/info", HttpMethod.Post, SyncDateTime, HyperliquidRestService.DefaultRecvWindow, cancelLifetime.Token,
+                            new Dictionary<string, object>(OpenOrdersParameters, StringComparer.Ordinal) { [HyperliquidMarketDataProviderHelper.DexNameKey] = dexName }).ConfigureAwait(false);
                     return orders;
                 }
                 catch (DefaultRestException e)

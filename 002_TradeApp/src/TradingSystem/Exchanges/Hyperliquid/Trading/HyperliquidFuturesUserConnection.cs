@@ -72,11 +72,11 @@ internal sealed class HyperliquidFuturesUserConnection : HyperliquidBaseUserConn
             var result = WaitedLeverages.Remove(symbol);
             var message = response.Message?.ToString();
             if (string.Equals(response.Status, "ok", StringComparison.Ordinal)) {
-                Owner.Account.AddOrUpdateLeverage(symbol, leverage: value, isWait: result);
+                Owner.Account.AddOrUpdateLeverage(symbol, null, null, value, result, LeverageSetupType.User);
             } else {
                 // A non-"ok" status is thrown as a DefaultRestException, so it takes the same
                 // handling path as a transport-level REST error.
-                throw new DefaultRestException(message) { ApiException = new(message!, -1) };
+                throw new DefaultRestException(message) { ApiException = new DefaultApiException(message!, -1) };
             }
             return true;
         } catch (DefaultRestException ex) {
@@ -188,7 +188,7 @@ internal sealed class HyperliquidFuturesUserConnection : HyperliquidBaseUserConn
                 if (sym == null) {
                     continue;
                 }
-                Owner.Account.AddOrUpdateLeverage(sym, leverage: item.PositionData.Leverage.CurrentLeverage);
+                Owner.Account.AddOrUpdateLeverage(sym, null, null, item.PositionData.Leverage.CurrentLeverage, false, LeverageSetupType.User);
             }
             var pos = HyperliquidOrderMapper.ToPosition(item.PositionData, Exchange);
             if (pos != null) {
@@ -281,10 +281,9 @@ internal sealed class HyperliquidFuturesUserConnection : HyperliquidBaseUserConn
         try {
             var request = new Dictionary<string, object?> {
                 ["type"] = "clearinghouseState",
-                ["user"] = SyncDateTime.ApiKey!,
                 ["dex"] = string.IsNullOrWhiteSpace(dexName) ? null : dexName,
             };
-            return await RestService.PostAsync<HyperliquidAccountInfo>("/info", SyncDateTime, 45_000, cancellationTokenSource?.Token ?? default, request!).ConfigureAwait(false);
+            return await RestService.SendAddressedAsync<HyperliquidAccountInfo>("/info", HttpMethod.Post, SyncDateTime, 45_000, cancellationTokenSource?.Token ?? default, request!).ConfigureAwait(false);
         } catch (DefaultRestException ex) {
             ex.ProcessException(ExchangeType, SymbolType, this);
         } catch (Exception ex) {

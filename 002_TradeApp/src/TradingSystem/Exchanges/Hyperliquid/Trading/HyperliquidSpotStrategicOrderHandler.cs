@@ -65,7 +65,7 @@ namespace TradeApp.TradingSystem.Exchanges.Hyperliquid.Trading
             // A long auto order closes a short position, so its stop price moves above the average
             // entry; a short order closes a long and moves below it, because Offset is signed by
             // side.
-            decimal offset = (stopLossOrder.Side == OrderSide.Long ? 1 : -1) * autoOrderParams.Offset;
+            decimal offset = (stopLossOrder.Side == OrderSide.Buy ? 1 : -1) * autoOrderParams.Offset;
             stopLossOrder.StopPrice = StrategicOrderHandler.UseOffsetStopOrders(openPrice, offset, autoOrderParams.OffsetMode, autoOrderParams.Symbol);
             return stopLossOrder;
         }
@@ -94,7 +94,7 @@ namespace TradeApp.TradingSystem.Exchanges.Hyperliquid.Trading
             long? openPrice = position.GetAveragePrice(CalculateAveragePriceType.Dynamic);
             // Take-profit uses the opposite sign to stop-loss, putting the trigger on the profit
             // side of the average entry for the same closing side.
-            decimal offset = (takeProfitOrder.Side == OrderSide.Long ? -1 : 1) * autoOrderParams.Offset;
+            decimal offset = (takeProfitOrder.Side == OrderSide.Buy ? -1 : 1) * autoOrderParams.Offset;
             takeProfitOrder.StopPrice = StrategicOrderHandler.UseOffsetStopOrders(openPrice, offset, autoOrderParams.OffsetMode, autoOrderParams.Symbol);
             return takeProfitOrder;
         }
@@ -146,7 +146,7 @@ namespace TradeApp.TradingSystem.Exchanges.Hyperliquid.Trading
         {
             // The side is the opposite of the position: Short when quantity is positive, otherwise
             // Long, which also covers a zero quantity.
-            Order stopLossOrder = new Order(clientID, autoOrderParams.Symbol, autoOrderParams.OrderType, position.Quantity > 0 ? OrderSide.Short : OrderSide.Long, DateTime.Now)
+            Order stopLossOrder = new Order(clientID, autoOrderParams.Symbol, autoOrderParams.OrderType, position.Quantity > 0 ? OrderSide.Sell : OrderSide.Buy, DateTime.Now)
             {
                 ExchangeConnectionID = autoOrderParams.ExchangeConnectionID,
                 IsPositionClose = true,

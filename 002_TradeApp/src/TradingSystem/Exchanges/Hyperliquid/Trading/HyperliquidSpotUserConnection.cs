@@ -134,9 +134,9 @@ internal sealed class HyperliquidSpotUserConnection : HyperliquidBaseUserConnect
                     "/info",
                     HttpMethod.Post,
                     SyncDateTime,
-                    bodyContentData: SpotClearinghouseStateBody,
-                    timeout: 45000,
-                    cancellationToken: linked.Token)
+                    45000,
+                    linked.Token,
+                    SpotClearinghouseStateBody)
                 .ConfigureAwait(false);
         }
         catch (DefaultRestException requestException)
@@ -214,9 +214,9 @@ internal sealed class HyperliquidSpotUserConnection : HyperliquidBaseUserConnect
                     "/info",
                     HttpMethod.Post,
                     SyncDateTime,
-                    bodyContentData: AllMidsBody,
-                    timeout: 45000,
-                    cancellationToken: linked.Token)
+                    45000,
+                    linked.Token,
+                    AllMidsBody)
                 .ConfigureAwait(false);
         }
         catch (DefaultRestException requestException)

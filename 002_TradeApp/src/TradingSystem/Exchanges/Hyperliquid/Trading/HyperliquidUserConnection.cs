@@ -86,6 +86,6 @@ internal sealed class HyperliquidUserConnection : BaseRootUserConnection
         const decimal minBalance = 100;
         // Qualifies only while connected with at least 100 in total USD balance, e.g. 99.99 fails
         // and 100 passes.
-        return Status == ConnectionStatus.Connected && Account.TotalUsdBalance >= minBalance;
+        return Status == ExchangeStatus.Connected && Account.TotalUsdBalance >= minBalance;
     }
 }

@@ -5,6 +5,10 @@ using TradeApp.Core.Utils;
 using TradeApp.Core.Configuration.Contexts;
 using Braroro.Enums;
 using System.Security.Cryptography;
+using System.Text;
+using TradeApp.Core;
+using TradeApp.Models.Notification;
+using Braroro.Utils;
 
 namespace TradeApp.TradingSystem.Exchanges.Kraken.MarketData;
 

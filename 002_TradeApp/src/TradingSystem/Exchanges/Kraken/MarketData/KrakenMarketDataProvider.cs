@@ -8,7 +8,7 @@ namespace TradeApp.TradingSystem.Exchanges.Kraken.MarketData;
 internal sealed class KrakenMarketDataProvider(
     MarketDataProviderType type,
     IExchange exchange,
-    ExchangeCredential credential,
+    ExchangeCredential credential = null,
     HttpMessageHandler? handler = null) : BaseRootMarketDataProvider(type, exchange, credential, handler)
 {
     /// <summary>

@@ -1251,7 +1251,7 @@ internal sealed class KrakenSpotMarketDataProvider(MarketDataProviderType type, 
 
             // Each flag in the subscription type becomes its own subscribe request. Flags already
             // subscribed on the socket are skipped.
-            var spotSubsArgs = subscriptionParams.Type.GetUniqueFlags();
+            var spotSubsArgs = subscriptionParams.Type.GetFlags();
 
             foreach (var spotSubs in spotSubsArgs)
                 if (!anyWebSocket.IsSubscribed(spotSubs))
@@ -1284,7 +1284,7 @@ internal sealed class KrakenSpotMarketDataProvider(MarketDataProviderType type, 
                 return false;
             }
 
-            var spotSubsArgs = subscriptionParams.Type.GetUniqueFlags();
+            var spotSubsArgs = subscriptionParams.Type.GetFlags();
 
             foreach (var spotSubs in spotSubsArgs)
                 if (anyWebSocket.IsUnsubscribed(spotSubs))

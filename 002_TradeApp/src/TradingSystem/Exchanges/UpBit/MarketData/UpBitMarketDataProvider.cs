@@ -11,7 +11,7 @@ namespace TradeApp.TradingSystem.Exchanges.UpBit.MarketData
 	/// <inheritdoc />
 	internal sealed class UpBitMarketDataProvider : BaseRootMarketDataProvider
 	{
-		public UpBitMarketDataProvider(MarketDataProviderType type, IExchange exchange, ExchangeCredential credential,
+		public UpBitMarketDataProvider(MarketDataProviderType type, IExchange exchange, ExchangeCredential credential = null,
 			HttpMessageHandler handler = null)
 			: base(type, exchange, credential, handler)
 		{

@@ -8,6 +8,7 @@ using EnumsNET;
 using SpanJson;
 using TradeApp.Core.Configuration.Contexts;
 using TradeApp.Core.Interfaces;
+using TradeApp.Core;
 using static TradeApp.Core.ProgramCore;
 using TradeApp.Core.Utils;
 using TradeApp.Models.Notification;
@@ -192,7 +193,7 @@ internal sealed class UpBitSpotMarketDataProvider(
         }
         catch (Exception ex)
         {
-            TradingCore.LogManager.Logging(AppNotification.MarketDataProviderConnectionError, [Type, SymbolType], ex);
+            ProgramCore.LogManager.Logging(AppNotification.MarketDataProviderConnectionError, [Type, SymbolType], ex);
             Status = ConnectionStatus.Disconnected;
             return false;
         }
@@ -227,7 +228,7 @@ internal sealed class UpBitSpotMarketDataProvider(
         }
         catch (Exception ex)
         {
-            TradingCore.LogManager.Logging(AppNotification.MarketDataProviderDisconnectionError, [SymbolType, Type], ex);
+            ProgramCore.LogManager.Logging(AppNotification.MarketDataProviderDisconnectionError, [SymbolType, Type], ex);
             return false;
         }
 
@@ -341,7 +342,7 @@ internal sealed class UpBitSpotMarketDataProvider(
     {
         if (Status != ConnectionStatus.Connected)
         {
-            TradingCore.LogManager.Logging(AppNotification.SubscriptionNotPossible, [subscriptionParams.Type, Type, SymbolType]);
+            ProgramCore.LogManager.Logging(AppNotification.SubscriptionNotPossible, [subscriptionParams.Type, Type, SymbolType]);
             return Task.FromResult(false);
         }
 
@@ -350,7 +351,7 @@ internal sealed class UpBitSpotMarketDataProvider(
             var symbolHash = symbol.GetHashCode();
             // Each flag gets its own socket keyed by (symbol hash, flag). Subscribing to a flag
             // that already exists only records it on the existing wrapper.
-            foreach (var currentType in subscriptionParams.Type.GetUniqueFlags())
+            foreach (var currentType in subscriptionParams.Type.GetFlags())
             {
                 if (_combinedWebSocketWrappers.TryGetValue((symbolHash, currentType),
                         out var existingWrapper))
@@ -359,7 +360,7 @@ internal sealed class UpBitSpotMarketDataProvider(
                     continue;
                 }
 
-                var combinedWebSocketWrapper = new CombinedWebSocketWrapper(symbolHash, periodicArgs: UpBitConsts.GetPeriodicPingArgs());
+                var combinedWebSocketWrapper = new CombinedWebSocketWrapper(symbolHash, periodicSubscription: UpBitConsts.GetPeriodicPingArgs());
                 combinedWebSocketWrapper.IsSubscribed(currentType);
                 combinedWebSocketWrapper.StatusChanged += OnWebsocketStatusChanged;
                 _combinedWebSocketWrappers.Add((symbolHash, currentType), combinedWebSocketWrapper);
@@ -395,7 +396,7 @@ internal sealed class UpBitSpotMarketDataProvider(
         lock (_wrapperLock)
         {
             var symbolHash = symbol.GetHashCode();
-            foreach (var currentType in subscriptionParams.Type.GetUniqueFlags())
+            foreach (var currentType in subscriptionParams.Type.GetFlags())
             {
                 if (!_combinedWebSocketWrappers.TryGetValue((symbolHash, currentType),
                         out var existingWrapper))
@@ -520,13 +521,13 @@ internal sealed class UpBitSpotMarketDataProvider(
         }
         catch (DefaultRestException ex)
         {
-            TradingCore.LogManager.Logging(AppNotification.ExchangeGetSymbolsFailed, [Type, SymbolType, "MarketData"], ex);
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeGetSymbolsFailed, [Type, SymbolType, "MarketData"], ex);
             ex.ProcessException(Exchange.Type, SymbolType);
         }
         catch (Exception ex)
         {
             //DefaultRestException should process required exceptions
-            TradingCore.LogManager.Logging(AppNotification.ExchangeGetSymbolsFailed, [Type, SymbolType, "MarketData"], ex);
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeGetSymbolsFailed, [Type, SymbolType, "MarketData"], ex);
         }
 
         return null;
@@ -655,7 +656,7 @@ internal sealed class UpBitSpotMarketDataProvider(
         catch (OperationCanceledException) { }
         catch (Exception ex)
         {
-            TradingCore.LogManager.Logging(AppNotification.ExchangeLoadKlinesFailed, ex);
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeLoadKlinesFailed, ex);
         }
         finally
         {
@@ -735,7 +736,7 @@ internal sealed class UpBitSpotMarketDataProvider(
         }
         catch (Exception ex)
         {
-            TradingCore.LogManager.Logging(AppNotification.ExchangeLoadKlinesFailed, [intervalType, Type, SymbolType, "MarketData"], ex);
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeLoadKlinesFailed, [intervalType, Type, SymbolType, "MarketData"], ex);
         }
 
         return null;
@@ -785,7 +786,7 @@ internal sealed class UpBitSpotMarketDataProvider(
         }
         catch (Exception ex)
         {
-            TradingCore.LogManager.Logging(AppNotification.ExchangeLoadTicksFailed, [Type, "MarketData", symbol.Type], ex);
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeLoadTicksFailed, [Type, "MarketData", symbol.Type], ex);
         }
 
         return [];
@@ -846,7 +847,7 @@ internal sealed class UpBitSpotMarketDataProvider(
     {
         if (Status != ConnectionStatus.Connected)
         {
-            TradingCore.LogManager.Logging(AppNotification.SubscriptionNotPossible, [SubscriptionType.Tickers, Type, SymbolType]);
+            ProgramCore.LogManager.Logging(AppNotification.SubscriptionNotPossible, [SubscriptionType.Tickers, Type, SymbolType]);
             return;
         }
 
@@ -939,7 +940,7 @@ internal sealed class UpBitSpotMarketDataProvider(
                         socketsSubscriptionsArgs.Select(x => (string)x.Args))
                 };
 
-            wrapper = new WatchlistWebSocketWrapper(periodicArgs: UpBitConsts.GetPeriodicPingArgs());
+            wrapper = new WatchlistWebSocketWrapper(periodicSubscription: UpBitConsts.GetPeriodicPingArgs());
 
             lock (_wrapperLock)
             {
@@ -973,7 +974,7 @@ internal sealed class UpBitSpotMarketDataProvider(
 
                 if (wrapper is null)
                 {
-                    wrapper = new WatchlistWebSocketWrapper(periodicArgs: UpBitConsts.GetPeriodicPingArgs());
+                    wrapper = new WatchlistWebSocketWrapper(periodicSubscription: UpBitConsts.GetPeriodicPingArgs());
                     _watchlistWrappers.Add(wrapper);
                     wrapper.Connect(WebSocketUrl, requests,
                         socketsSubscriptionsArgs.Select(x => x.SymbolHash), Proxy, OnTickerMessageReceived);
@@ -994,7 +995,7 @@ internal sealed class UpBitSpotMarketDataProvider(
     {
         if (Status != ConnectionStatus.Connected)
         {
-            TradingCore.LogManager.Logging(AppNotification.SubscriptionNotPossible, [SubscriptionType.Trades, Type, SymbolType]);
+            ProgramCore.LogManager.Logging(AppNotification.SubscriptionNotPossible, [SubscriptionType.Trades, Type, SymbolType]);
             return;
         }
 
@@ -1024,7 +1025,7 @@ internal sealed class UpBitSpotMarketDataProvider(
                                 socketsSubscriptionsArgs.Select(x => (string)x.Args))
                         };
 
-                    wrapper = new ListingWebSocketWrapper(periodicArgs: UpBitConsts.GetPeriodicPingArgs());
+                    wrapper = new ListingWebSocketWrapper(periodicSubscription: UpBitConsts.GetPeriodicPingArgs());
                     _listingWrappers.Add(wrapper);
                     // When a listing socket sees a trade, the symbol is treated as having started
                     // trading.
@@ -1049,7 +1050,7 @@ internal sealed class UpBitSpotMarketDataProvider(
 
                 if (wrapper is null)
                 {
-                    wrapper = new ListingWebSocketWrapper(periodicArgs: UpBitConsts.GetPeriodicPingArgs());
+                    wrapper = new ListingWebSocketWrapper(periodicSubscription: UpBitConsts.GetPeriodicPingArgs());
                     _listingWrappers.Add(wrapper);
                     wrapper.Connect(WebSocketUrl, requests,
                         socketsSubscriptionsArgs.Select(x => x.SymbolHash), Proxy, (_, data, _) => HandleListing(data));
@@ -1145,7 +1146,7 @@ internal sealed class UpBitSpotMarketDataProvider(
         }
         catch (Exception ex)
         {
-            TradingCore.LogManager.Logging(AppNotification.ExchangeLoadOrderBookFailed, [Type, SymbolType, "MarketData"],
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeLoadOrderBookFailed, [Type, SymbolType, "MarketData"],
                 ex);
         }
 
@@ -1199,12 +1200,12 @@ internal sealed class UpBitSpotMarketDataProvider(
         }
         catch (DefaultRestException ex)
         {
-            TradingCore.LogManager.Logging(AppNotification.ExchangeGetSymbolsFailed, [Type, SymbolType, "MarketData"], ex);
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeGetSymbolsFailed, [Type, SymbolType, "MarketData"], ex);
             ex.ProcessException(Exchange.Type, SymbolType);
         }
         catch (Exception ex)
         {
-            TradingCore.LogManager.Logging(AppNotification.ExchangeServerTimeFailed, [Exchange.Type, SymbolType.Future, "Market"], ex);
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeServerTimeFailed, [Exchange.Type, SymbolType.Future, "Market"], ex);
         }
 
         return null;
@@ -1238,7 +1239,7 @@ internal sealed class UpBitSpotMarketDataProvider(
 
             if (response is null)
             {
-                TradingCore.LogManager.Logging(AppNotification.CannotDeserializeIncomingPacket,
+                ProgramCore.LogManager.Logging(AppNotification.CannotDeserializeIncomingPacket,
                     ["UpBitSpotTradeMessage", Encoding.UTF8.GetString(data)]);
                 return;
             }
@@ -1262,7 +1263,7 @@ internal sealed class UpBitSpotMarketDataProvider(
         }
         catch (Exception ex)
         {
-            TradingCore.LogManager.Logging(AppNotification.BadSocketMessage, Encoding.UTF8.GetString(data), ex);
+            ProgramCore.LogManager.Logging(AppNotification.BadSocketMessage, Encoding.UTF8.GetString(data), ex);
         }
     }
 
@@ -1277,7 +1278,7 @@ internal sealed class UpBitSpotMarketDataProvider(
             var trades = JsonSerializer.Generic.Utf8.Deserialize<UpBitSpotTradeMessage[]>(ref incomeData);
             if (trades is null)
             {
-                TradingCore.LogManager.Logging(AppNotification.CannotDeserializeIncomingPacket,
+                ProgramCore.LogManager.Logging(AppNotification.CannotDeserializeIncomingPacket,
                     ["UpBitSpotTradeMessage", Encoding.UTF8.GetString(incomeData)]);
                 return;
             }
@@ -1287,7 +1288,7 @@ internal sealed class UpBitSpotMarketDataProvider(
                 var symbol = Exchange.SymbolStorage[trade.Symbol, SymbolType];
                 if (symbol is null)
                 {
-                    TradingCore.LogManager.Logging(AppNotification.ExchangeTradeMissingSymbol, [Exchange.Type, trade]);
+                    ProgramCore.LogManager.Logging(AppNotification.ExchangeTradeMissingSymbol, [Exchange.Type, trade]);
                     // An unknown symbol stops processing of the rest of the batch, not just this
                     // trade.
                     return;
@@ -1299,7 +1300,7 @@ internal sealed class UpBitSpotMarketDataProvider(
         }
         catch (Exception ex)
         {
-            TradingCore.LogManager.Logging(AppNotification.BadSocketMessage, Encoding.UTF8.GetString(incomeData), ex);
+            ProgramCore.LogManager.Logging(AppNotification.BadSocketMessage, Encoding.UTF8.GetString(incomeData), ex);
         }
     }
 
@@ -1314,7 +1315,7 @@ internal sealed class UpBitSpotMarketDataProvider(
             var tickers = (JsonSerializer.Generic.Utf8.Deserialize<UpBitSpotTickerMessage[]>(ref incomeData));
             if (tickers is null)
             {
-                TradingCore.LogManager.Logging(AppNotification.CannotDeserializeIncomingPacket,
+                ProgramCore.LogManager.Logging(AppNotification.CannotDeserializeIncomingPacket,
                     ["UpBitSpotTickerMessage", Encoding.UTF8.GetString(incomeData)]);
                 return;
             }
@@ -1332,7 +1333,7 @@ internal sealed class UpBitSpotMarketDataProvider(
         }
         catch (Exception ex)
         {
-            TradingCore.LogManager.Logging(AppNotification.BadSocketMessage, Encoding.UTF8.GetString(incomeData), ex);
+            ProgramCore.LogManager.Logging(AppNotification.BadSocketMessage, Encoding.UTF8.GetString(incomeData), ex);
         }
     }
 
@@ -1349,7 +1350,7 @@ internal sealed class UpBitSpotMarketDataProvider(
 
             if (orderbook is null)
             {
-                TradingCore.LogManager.Logging(AppNotification.CannotDeserializeIncomingPacket,
+                ProgramCore.LogManager.Logging(AppNotification.CannotDeserializeIncomingPacket,
                     ["UpBitSpotOrderBookMessage", Encoding.UTF8.GetString(incomeData)]);
                 return;
             }
@@ -1365,7 +1366,7 @@ internal sealed class UpBitSpotMarketDataProvider(
 
             symbol.OnOrderBookUpdate(update);
 
-            if (TradingCore.ConfigManager.DOM.ShowMarketDataPing)
+            if (ProgramCore.ConfigManager.DOM.ShowMarketDataPing)
             {
                 // Latency is the local receive time shifted onto the server clock, minus the
                 // server timestamp. Values of zero or less come from clock error and are
@@ -1398,7 +1399,7 @@ internal sealed class UpBitSpotMarketDataProvider(
         }
         catch (Exception ex)
         {
-            TradingCore.LogManager.Logging(AppNotification.BadSocketMessage, Encoding.UTF8.GetString(incomeData), ex);
+            ProgramCore.LogManager.Logging(AppNotification.BadSocketMessage, Encoding.UTF8.GetString(incomeData), ex);
         }
     }
 

@@ -1,3 +1,4 @@
+using Braroro.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Coinbase.REST;
 using TradeApp.Models.TradingSystem.Exchanges.Coinbase.Socket;
 
@@ -38,18 +39,13 @@ internal static class CoinabseTradeMapper
         return new Ticker(
             Symbol: symbol,
             LastPrice: coinbaseTicker.LastPrice.HasValue ? symbol.GetLongPrice(coinbaseTicker.LastPrice.Value) : null,
-            Volume24H: coinbaseTicker.Volume24H.HasValue && coinbaseTicker.LastPrice.HasValue
+            Turnover: coinbaseTicker.Volume24H.HasValue && coinbaseTicker.LastPrice.HasValue
                 ? coinbaseTicker.Volume24H.Value * coinbaseTicker.LastPrice.Value
                 : null,
-            OpenInterest: null,
-            PercentChange24h: coinbaseTicker.PricePercentChange24H,
-            BidPrice: coinbaseTicker.BestBidPrice,
-            AskPrice: coinbaseTicker.BestAskPrice,
-            UpdateType: UpdateType.Partial,
-            UpdateTimestamp: null,
-            MarkPrice: null,
-            IndexPrice: null,
-            FundingTime: null
+            PriceChangePercent: coinbaseTicker.PricePercentChange24H,
+            BestBid: coinbaseTicker.BestBidPrice,
+            BestAsk: coinbaseTicker.BestAskPrice,
+            UpdateType: UpdateType.Delta
         );
     }
 }

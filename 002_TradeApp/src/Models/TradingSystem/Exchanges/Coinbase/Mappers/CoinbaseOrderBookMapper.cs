@@ -81,8 +81,8 @@ internal static class CoinbaseOrderBookMapper
             var coinbaseEntry = coinbaseEntries[i];
 
             entries[i] = new OrderBookEntry(
-            price: coinbaseEntry.Price.ToScaled(tickSize: symbol.TickSizeCount),
-            quantity: coinbaseEntry.Quantity.ToScaled(tickSize: symbol.StepSizeCount));
+            price: coinbaseEntry.Price.ToScaled(scale: symbol.TickSizeCount),
+            quantity: coinbaseEntry.Quantity.ToScaled(scale: symbol.StepSizeCount));
         }
 
         return entries;

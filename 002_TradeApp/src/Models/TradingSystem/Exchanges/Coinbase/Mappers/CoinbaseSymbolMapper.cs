@@ -26,7 +26,7 @@ internal static class CoinbaseSymbolMapper
             WebSocketName = coinbaseSymbol.Alias,
             StepSize = coinbaseSymbol.StepSize,
             TickSize = coinbaseSymbol.TickSize,
-            Status = coinbaseSymbol.SymbolStatus == CoinbaseSymbolStatus.PRE_LAUNCH ? TradeStatus.Disable : TradeStatus.Enable,
+            Status = coinbaseSymbol.SymbolStatus == CoinbaseSymbolStatus.PRE_LAUNCH ? TradeStatus.PreTrading : TradeStatus.Trading,
             ListingTime = long.MaxValue,
             AllowedOrderTypes = SymbolsManager.DefaultAllowedOrderTypesMask
         };

@@ -19,10 +19,10 @@ internal static class HyperliquidTradeMapper
             : OrderSide.Buy;
 
         return new Tick(
-            symbol: symbol,
+            symbol,
             symbol.GetLongPrice(hyperliquidTrade.Price),
             symbol.GetLongQuantity(hyperliquidTrade.Quantity),
-            timestamp: hyperliquidTrade.Timestamp, side);
+            hyperliquidTrade.Timestamp, side);
     }
 
     public static Ticker? ToTicker(

@@ -10,7 +10,7 @@ internal static class UpBitTradeMapper
     public static Tick ToTick(this UpBitSpotTrade upbitTrade, Symbol symbol)
     {
         // Ask is the taker-sell side, so it maps to Sell; every other value becomes Buy.
-        var orderSide = upbitTrade.Side == UpBit.Enums.UpBitOrderSide.Ask ? OrderSide.Sell : OrderSide.Buy;
+        var orderSide = upbitTrade.Side == UpBit.Enums.UpBitOrderSide.ASK ? OrderSide.Sell : OrderSide.Buy;
         return new Tick(symbol, symbol.GetLongPrice(upbitTrade.Price * symbol.ConversionRate),
             symbol.GetLongQuantity(upbitTrade.Quantity),
             DateTimeUtility.ConvertFromMilliseconds(upbitTrade.Timestamp), orderSide);
@@ -37,7 +37,7 @@ internal static class UpBitTradeMapper
 
     public static Tick ToTick(this UpBitSpotTradeMessage upbitTrade, Symbol symbol)
     {
-        var orderSide = upbitTrade.Side == UpBit.Enums.UpBitOrderSide.Ask ? OrderSide.Sell : OrderSide.Buy;
+        var orderSide = upbitTrade.Side == UpBit.Enums.UpBitOrderSide.ASK ? OrderSide.Sell : OrderSide.Buy;
         return new Tick(symbol, symbol.GetLongPrice(upbitTrade.Price * symbol.ConversionRate),
             symbol.GetLongQuantity(upbitTrade.Quantity),
             DateTimeUtility.ConvertFromMilliseconds(upbitTrade.Timestamp), orderSide);
@@ -57,14 +57,10 @@ internal static class UpBitTradeMapper
         // A missing last price becomes 0. The change rate is a fraction, so 0.025 becomes 2.5
         // percent.
         return new Ticker(
-            symbol: symbol,
-            lastPrice: symbol.GetLongPrice(upbitTicker.LastPrice.GetValueOrDefault() * symbol.ConversionRate),
-            quoteVolume: upbitTicker.Volume24h * symbol.ConversionRate,
-            priceChange24h: null,
-            priceChangePercent24h: upbitTicker.ChangeRate * 100m,
-            weightedAveragePrice: null,
-            bestAskPrice: null,
-            updateType: Braroro.Enums.UpdateType.Snapshot,
-            updateId: null);
+            symbol,
+            symbol.GetLongPrice(upbitTicker.LastPrice.GetValueOrDefault() * symbol.ConversionRate),
+            Turnover: upbitTicker.Volume24h * symbol.ConversionRate,
+            PriceChangePercent: upbitTicker.ChangeRate * 100m,
+            UpdateType: Braroro.Enums.UpdateType.Snapshot);
     }
 }
