@@ -14,6 +14,7 @@ using TradeApp.TradingSystem.Trading;
 using TradeApp.ViewModels.Docking.Documents;
 using Braroro.Enums;
 using Braroro.Utils;
+using Braroro.Shared.Utils;
 
 namespace TradeApp.Models.TradingSystem;
 

@@ -27,6 +27,7 @@ using TradeApp.Windows.Chart;
 using TradeApp.Windows.Chart.Drawings;
 using Braroro.Enums;
 using Braroro.Utils;
+using Braroro.Shared.Utils;
 using Decimal = System.Decimal;
 
 namespace TradeApp.Models.TradingSystem

@@ -5,6 +5,7 @@ using TradeApp.Models.TradingSystem.Exchanges.BingX.Socket.Spot;
 using TradeApp.TradingSystem.Interfaces;
 using Braroro.Enums;
 using Braroro.Utils;
+using Braroro.Shared.Utils;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.BingX.Mappers;
 

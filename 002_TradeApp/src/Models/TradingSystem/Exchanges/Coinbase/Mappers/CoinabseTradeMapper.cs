@@ -1,6 +1,7 @@
 using Braroro.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Coinbase.REST;
 using TradeApp.Models.TradingSystem.Exchanges.Coinbase.Socket;
+using Braroro.Shared.Utils;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.Coinbase.Mappers;
 

@@ -12,6 +12,7 @@ using TradeApp.TradingSystem;
 using KrakenEnumConverters = TradeApp.Models.TradingSystem.Exchanges.Kraken.KrakenEnumConverters;
 using Symbol = TradeApp.Models.TradingSystem.Symbol;
 using TradeApp.Models.Notification;
+using Braroro.Shared.Utils;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.Kraken.Rest;
 

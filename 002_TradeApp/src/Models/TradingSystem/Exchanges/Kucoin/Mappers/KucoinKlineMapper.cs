@@ -2,6 +2,7 @@ using System.Runtime.CompilerServices;
 using TradeApp.Models.TradingSystem.Exchanges.Kucoin.REST.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.Kucoin.REST.Spot;
 using Braroro.Enums;
+using Braroro.Shared.Utils;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.Kucoin.Mappers;
 

@@ -1,6 +1,7 @@
 using TradeApp.Models.TradingSystem.Exchanges.Mexc.REST.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.Mexc.REST.Spot;
 using Braroro.Enums;
+using Braroro.Shared.Utils;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.Mexc.Mappers;
 

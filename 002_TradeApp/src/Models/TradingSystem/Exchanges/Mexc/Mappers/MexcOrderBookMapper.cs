@@ -2,6 +2,7 @@ using TradeApp.Models.TradingSystem.Exchanges.Mexc.REST.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.Mexc.REST.Spot;
 using TradeApp.Models.TradingSystem.Exchanges.Mexc.Socket.Futures;
 using Braroro.Utils;
+using Braroro.Shared.Utils;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.Mexc.Mappers;
 

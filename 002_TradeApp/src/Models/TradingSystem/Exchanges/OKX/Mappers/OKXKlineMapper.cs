@@ -3,6 +3,7 @@
 using Braroro.Enums;
 
 using TradeApp.Models.TradingSystem.Exchanges.OKX.REST;
+using Braroro.Shared.Utils;
 
 #endregion
 
