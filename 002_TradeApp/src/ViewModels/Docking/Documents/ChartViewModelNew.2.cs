@@ -247,19 +247,21 @@ internal void UpdatePercentSubscription()
 	var newSymbol = _percentSymbol;
 	// _percentSymbol is the symbol that was last subscribed. It is dropped only when the chart has
 	// no symbol and a subscription is currently active.
-	if (_symbol == null && newSymbol != null && _isPercentSubscribed)
+	if (Symbol == null && newSymbol != null && _isPercentSubscribed)
 	{
 		newSymbol.Owner?.UnsubscribeWatchlist([newSymbol]);
 		_isPercentSubscribed = false;
+		_percentSymbol = null;
 		this.RaisePropertyChanged(nameof(ShowPriceChangesInTab));
 	}
-	else if (!Equals(_symbol, newSymbol) || !_isPercentSubscribed)
+	else if (!Equals(Symbol, newSymbol) || !_isPercentSubscribed)
 	{
 		// The previous watchlist subscription is released before the current symbol is subscribed.
 		if (newSymbol != null && _isPercentSubscribed)
 			newSymbol.Owner?.UnsubscribeWatchlist([newSymbol]);
-		_symbol?.Owner?.SubscribeWatchlist([_symbol]);
+		Symbol?.Owner?.SubscribeWatchlist([Symbol]);
 		_isPercentSubscribed = true;
+		_percentSymbol = Symbol;
 		this.RaisePropertyChanged(nameof(ShowPriceChangesInTab));
 	}
 }
@@ -306,14 +308,14 @@ internal void OpenInstrumentSelector()
 /// Метод отвечает за очистку определенного типа уровней на графике
 /// </summary>
 internal void ClearSignalLevels() 
-	=> _symbol?.PriceLevels.Clear(PriceLevelType.Signal);
+	=> Symbol?.PriceLevels.Clear(PriceLevelType.Signal);
 
 /// <summary>
 /// Метод отвечает за очистку всех объектов рисования
 /// </summary>
 internal void ClearAllDrawings()
 {
-	var symbol = _symbol;
+	var symbol = Symbol;
 	symbol?.VDrawings.Clear();
 	symbol?.PriceLevels.Clear(PriceLevelType.Simple);
 }

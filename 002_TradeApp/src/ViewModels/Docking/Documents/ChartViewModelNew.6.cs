@@ -36,7 +36,7 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
     {
         // Pasting is ignored without a symbol selector, or for a grouped chart that has a
         // full-screen owner.
-        if (symbolsSelector == null || FullScreenWindowOwner != null && IsGroup)
+        if (_tab == null || FullScreenWindowOwner != null && IsGroup)
             return;
         
         //Получаем сервис для работы с буфером обмена
@@ -56,7 +56,7 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
             if (string.IsNullOrWhiteSpace(text))
                 return;
             
-            await Dispatcher.UIThread.InvokeAsync(() => symbolsSelector.OpenSymbolsSelector(text));
+            await Dispatcher.UIThread.InvokeAsync(() => _tab.OpenSymbolsSelector(text));
         }
         catch (Exception e)
         {
@@ -74,7 +74,7 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
             {
                 // Once disposal has begun, no further requests are processed, even if some are
                 // still queued.
-                if (Volatile.Read(ref disposedFlag) != 0)
+                if (Volatile.Read(ref disposeState) != 0)
                     break;
                 
                 // Everything already queued is drained into one batch, so a burst of requests is

@@ -46,7 +46,7 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
 					// than draining the whole queue.
 					while (TickMessages.Reader.TryRead(out var tick) && ticksProcessTokenSource != null && !ticksProcessTokenSource.IsCancellationRequested)
 					{
-						if ((currentSymbol != null) && chartTokenSource?.IsCancellationRequested == false)
+						if ((Symbol != null) && chartTokenSource?.IsCancellationRequested == false)
 						{
 							var tickLocal = tick;
 							var symbolLocal = tick.Symbol;
@@ -68,26 +68,26 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
 									}
 								}
 
-								if (symbolLocal.Equals(currentSymbol))
+								if (symbolLocal.Equals(Symbol))
 								{
 									// Interval enum value is seconds, so this is the candle length
 									// in milliseconds, e.g. a value of 60 gives 60000.
-									var ticksGroupMs = (int)currentInterval * 1000L;
+									var ticksGroupMs = (int)TimeFrame * 1000L;
 									// Monthly candles start on the first day of the tick's month,
 									// so the time is truncated before conversion.
 									var tickTimeMs = DateTimeUtility.ConvertToSeconds(
-										currentInterval == KlineIntervalType.OneMonth
+										TimeFrame == KlineIntervalType.OneMonth
 											? new DateTime(tickLocal.TradeTime.Year, tickLocal.TradeTime.Month, 1)
 											: tickLocal.TradeTime)!.Value;
 									var tickKlineStartTimeMs = tickTimeMs;
-									if (currentInterval == KlineIntervalType.OneWeek)
-										tickKlineStartTimeMs = DateTimeUtility.GetStartOfWeekSeconds(tickKlineStartTimeMs, currentSymbol.Owner.StartWeekTimeframe(currentSymbol));
-									else if (currentInterval == KlineIntervalType.OneDay)
-										tickKlineStartTimeMs = DateTimeUtility.GetStartOfDaySeconds(tickKlineStartTimeMs, currentSymbol.Owner.StartDayTimeframe(currentSymbol));
-									else if (currentInterval != KlineIntervalType.OneMonth)
+									if (TimeFrame == KlineIntervalType.OneWeek)
+										tickKlineStartTimeMs = DateTimeUtility.GetStartOfWeekSeconds(tickKlineStartTimeMs, Symbol.Owner.StartWeekTimeframe(Symbol));
+									else if (TimeFrame == KlineIntervalType.OneDay)
+										tickKlineStartTimeMs = DateTimeUtility.GetStartOfDaySeconds(tickKlineStartTimeMs, Symbol.Owner.StartDayTimeframe(Symbol));
+									else if (TimeFrame != KlineIntervalType.OneMonth)
 									{
-										tickKlineStartTimeMs /= (int)currentInterval;
-										tickKlineStartTimeMs *= (int)currentInterval;
+										tickKlineStartTimeMs /= (int)TimeFrame;
+										tickKlineStartTimeMs *= (int)TimeFrame;
 									}
 									tickKlineStartTimeMs *= 1_000;
 
@@ -95,16 +95,16 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
 									// between the last stored candle and this tick and requests
 									// the missing candles once; the flag is reset before loading
 									// so only one request is made.
-									if (SocketStateChanged && Klines.HistotyLoaded && currentInterval >= KlineIntervalType.OneMinute)
+									if (SocketStateChanged && Klines.HistotyLoaded && TimeFrame >= KlineIntervalType.OneMinute)
 									{
 										SocketStateChanged = false;
 										var lastKline = Klines.GetLast();
 										if (lastKline != null)
 										{
-											var nextKlineStartTime = KlineIntervalTypeUtility.ShiftTime(currentInterval, lastKline.StartTime, 1);
+											var nextKlineStartTime = KlineIntervalTypeUtility.ShiftTime(TimeFrame, lastKline.StartTime, 1);
 											if (nextKlineStartTime < tickKlineStartTimeMs)
 											{
-												this.LoadMissingKlines(this.currentInterval, symbolLocal, nextKlineStartTime, tickKlineStartTimeMs);
+												this.LoadMissingKlines(this.TimeFrame, symbolLocal, nextKlineStartTime, tickKlineStartTimeMs);
 											}
 										}
 									}
@@ -117,7 +117,7 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
 										// bar considers current, which can differ from the
 										// computed start when the time bar shifts times
 										// differently.
-										if (IsPropMode && currentInterval != KlineIntervalType.OneMonth)
+										if (IsPropMode && TimeFrame != KlineIntervalType.OneMonth)
 										{
 											var timebarArea = OwnerWindow?.RootArea.ChartArea.TimeBar;
 											if (timebarArea != null)
@@ -137,7 +137,7 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
 										if (lastKlineX == null)
 										{
 											var openPriceT2 = symbolLocal.GetRealPrice(tickLocal.Price);
-											lastKlineX = new Kline { OpenPrice = openPriceT2, LowPrice = openPriceT2, HighPrice = openPriceT2, ClosePrice = openPriceT2, StartTime = tickKlineStartTimeMs, IntervalType = currentInterval, IsClosed = false };
+											lastKlineX = new Kline { OpenPrice = openPriceT2, LowPrice = openPriceT2, HighPrice = openPriceT2, ClosePrice = openPriceT2, StartTime = tickKlineStartTimeMs, IntervalType = TimeFrame, IsClosed = false };
 											Klines.Add(lastKlineX);
 										}
 										// A tick older than the last candle trims candles after
@@ -149,7 +149,7 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
 										if (lastKlineX == null)
 										{
 											var openPriceT2 = symbolLocal.GetRealPrice(tickLocal.Price);
-											lastKlineX = new Kline { OpenPrice = openPriceT2, LowPrice = openPriceT2, HighPrice = openPriceT2, ClosePrice = openPriceT2, StartTime = tickKlineStartTimeMs, IntervalType = currentInterval, IsClosed = false };
+											lastKlineX = new Kline { OpenPrice = openPriceT2, LowPrice = openPriceT2, HighPrice = openPriceT2, ClosePrice = openPriceT2, StartTime = tickKlineStartTimeMs, IntervalType = TimeFrame, IsClosed = false };
 											Klines.Add(lastKlineX);
 										}
 
@@ -159,13 +159,13 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
 										// previous close instead of the tick price.
 										if (lastKlineX.StartTime != tickKlineStartTimeMs)
 										{
-											var nextKline = currentInterval != KlineIntervalType.OneMonth && !(OwnerWindow?.RootArea.ChartArea.TimeBar.IsTimeCompressed ?? false)
+											var nextKline = TimeFrame != KlineIntervalType.OneMonth && !(OwnerWindow?.RootArea.ChartArea.TimeBar.IsTimeCompressed ?? false)
 												? (lastKlineX.StartTime + ticksGroupMs)
 												: tickKlineStartTimeMs;
 											var newKlineStartTime = nextKline;
 											var openPriceT = symbolLocal.GetRealPrice(tickLocal.Price);
 											lastKlineX.IsClosed = true;
-											lastKlineX = new Kline { OpenPrice = newKlineStartTime == tickKlineStartTimeMs ? openPriceT : lastKlineX.ClosePrice, LowPrice = newKlineStartTime == tickKlineStartTimeMs ? openPriceT : lastKlineX.ClosePrice, HighPrice = newKlineStartTime == tickKlineStartTimeMs ? openPriceT : lastKlineX.ClosePrice, ClosePrice = newKlineStartTime == tickKlineStartTimeMs ? openPriceT : lastKlineX.ClosePrice, StartTime = newKlineStartTime, IntervalType = currentInterval, IsClosed = false };
+											lastKlineX = new Kline { OpenPrice = newKlineStartTime == tickKlineStartTimeMs ? openPriceT : lastKlineX.ClosePrice, LowPrice = newKlineStartTime == tickKlineStartTimeMs ? openPriceT : lastKlineX.ClosePrice, HighPrice = newKlineStartTime == tickKlineStartTimeMs ? openPriceT : lastKlineX.ClosePrice, ClosePrice = newKlineStartTime == tickKlineStartTimeMs ? openPriceT : lastKlineX.ClosePrice, StartTime = newKlineStartTime, IntervalType = TimeFrame, IsClosed = false };
 											Klines.Add(lastKlineX);
 										}
 										// The tick then updates the open candle; for a flat gap

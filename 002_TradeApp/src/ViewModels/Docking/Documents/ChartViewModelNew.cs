@@ -78,8 +78,8 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
 
         // -1 marks that no symbol id was restored. In that case, or when the id has no entry in
         // the old titles, the localized default chart title is used.
-        if (true_symbol_id == -1
-            || !ProgramCore.OldSymbolTitles.TryGetValue(true_symbol_id, out var widnow_title))
+        if (_symbolHash == -1
+            || !ProgramCore.OldSymbolTitles.TryGetValue(_symbolHash, out var widnow_title))
         {
             TabTitle = TabBaseAssetTitle = ProgramCore.Localizer["ChartButtonTitle"];
             return;
@@ -382,16 +382,16 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
         // unchanged, so a chart whose symbol never resolved does not lose its saved identity.
         if (currentSymbol is null)
         {
-            context.WindowConfig.Add(new DBSettingItem(GetPropertyID("Symbol"), true_symbol_id.ToString(CultureInfo.InvariantCulture)));
-            context.WindowConfig.Add(new DBSettingItem(GetPropertyID("Title"), window_title));
-            context.WindowConfig.Add(new DBSettingItem(GetPropertyID("Exchange"), type.GetDescription()));
+            context.WindowConfig.Add(new DBSettingItem(GetPropertyID("Symbol"), _symbolHash.ToString(CultureInfo.InvariantCulture)));
+            context.WindowConfig.Add(new DBSettingItem(GetPropertyID("Title"), Title));
+            context.WindowConfig.Add(new DBSettingItem(GetPropertyID("Exchange"), _symbolExchange.GetDescription()));
             return;
         }
 
         context.WindowConfig.Add(new DBSettingItem(GetPropertyID("Title"), currentSymbol.Title));
         context.WindowConfig.Add(new DBSettingItem(GetPropertyID("Exchange"), currentSymbol.Exchange.GetDescription()));
         // The symbol is stored by hash code. LoadFromDB parses it back with int.Parse into
-        // true_symbol_id, so this value has to remain a plain invariant-culture integer.
+        // _symbolHash, so this value has to remain a plain invariant-culture integer.
         context.WindowConfig.Add(new DBSettingItem(GetPropertyID("Symbol"), currentSymbol.GetHashCode().ToString(CultureInfo.InvariantCulture)));
     }
 
@@ -455,7 +455,7 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
 
         // int.Parse throws on data that is not numeric. A missing record or null data gives -1,
         // which UpdateTabTitle treats as having no saved symbol.
-        true_symbol_id = symbolItem is { Data: not null } ? int.Parse(symbolItem.Data, CultureInfo.InvariantCulture) : -1;
+        _symbolHash = symbolItem is { Data: not null } ? int.Parse(symbolItem.Data, CultureInfo.InvariantCulture) : -1;
         
         // A missing exchange record falls back to Binance. A description that does not parse is
         // tried against the legacy display names below, and if none of them matches, the result is
@@ -473,8 +473,8 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
             };
         }
 
-        type = exchange ?? default;
-        _savedConnectionId = connection is null ? string.Empty : connection.Data;
+        _symbolExchange = exchange ?? default;
+        _connectionId = connection is null ? string.Empty : connection.Data;
     }
 
     /// <summary>
@@ -545,7 +545,7 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
     /// </summary>
     public void UpdateOISubscribes()
     {
-        var current = oi_keys;
+        var current = _openInterestSnapshot;
         var newKeys = new Dictionary<Symbol, List<KlineIntervalType>>();
 
         foreach (var plot in Layout.Plots)
@@ -607,7 +607,7 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
 
         // The new set becomes the baseline for the next diff. A later call with identical
         // indicators sends no requests and only raises the flag again.
-        oi_keys = newKeys;
+        _openInterestSnapshot = newKeys;
         OIReconnectPending = true;
     }
 
