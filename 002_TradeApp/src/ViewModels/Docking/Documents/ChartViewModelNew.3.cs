@@ -10,6 +10,7 @@ using TradeApp.Controls.Render;
 using TradeApp.Core;
 using TradeApp.Core.Interfaces;
 using TradeApp.Core.Utils;
+using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.TradingSystem;
 using TradeApp.TradingSystem.Exchanges;
@@ -664,5 +665,85 @@ internal sealed partial class ChartViewModelNew
                    && P7KFKceXbt.TryGetValue(request.Symbol, out var visibleCount)
                    && visibleCount.ContainsKey(request.SourceTimeFrame);
         }
+    }
+
+    private sealed record ViewportDataRangeRequest(Symbol Symbol, KlineIntervalType TimeFrame, long RequestedFrom, long RequestedTo, int ConnectionGeneration);
+
+    private sealed record ViewportCachePrefetchRequest(Symbol Symbol, KlineIntervalType SourceTimeFrame, long RequestedFrom, long RequestedTo,
+        List<Kline> TargetCacheReference, int ConnectionGeneration, CancellationToken CancellationToken);
+
+    /// <summary>
+    /// Loads the range of the current symbol and time frame; each chunk goes to the series while the
+    /// load is still current, the last one marks the history as loaded.
+    /// </summary>
+    private async void LoadRangeAsync(KlineIntervalType timeFrame, Symbol symbol, long from, long to)
+    {
+        var request = new ViewportDataRangeRequest(symbol, timeFrame, from, to, Volatile.Read(ref DSBF4HERkr));
+        try
+        {
+            var klines = await symbol.Klines.GetKlines(timeFrame, from, to, n40GdrySYq?.Token ?? CancellationToken.None,
+                (chunk, _) => { if (IsCurrentViewportDataRangeRequest(request)) ApplyCurrentDataRangeLoadResult(chunk, false); }).ConfigureAwait(false);
+            if (IsCurrentViewportDataRangeRequest(request))
+                ApplyCurrentDataRangeLoadResult(klines, true);
+        }
+        catch (OperationCanceledException) { }
+        catch (Exception ex) { ProgramCore.LogManager.Logging(AppNotification.ChartError, ex); }
+        NeedUpdateData = true;
+    }
+
+    private async void RunViewportDataRangeRequestLoop()
+    {
+        try
+        {
+            while (await acmGoXOcx6.Reader.WaitToReadAsync().ConfigureAwait(false))
+            {
+                if (!acmGoXOcx6.Reader.TryRead(out var first))
+                    continue;
+                foreach (var request in TakeViewportRequests(first))
+                {
+                    if (!IsCurrentViewportDataRangeRequest(request))
+                        break;
+                    var klines = await request.Symbol.Klines.GetKlines(request.TimeFrame, request.RequestedFrom, request.RequestedTo,
+                        n40GdrySYq?.Token ?? CancellationToken.None).ConfigureAwait(false);
+                    if (!IsCurrentViewportDataRangeRequest(request))
+                        break;
+                    ApplyCurrentDataRangeLoadResult(klines, klines.Length == 0);
+                    NeedUpdateData = true;
+                }
+            }
+        }
+        catch (OperationCanceledException) { }
+        catch (Exception ex) { ProgramCore.LogManager.Logging(AppNotification.ChartError, ex); }
+    }
+
+    private async void RunViewportCachePrefetchLoop()
+    {
+        try
+        {
+            while (await asGGaFKPQk.Reader.WaitToReadAsync().ConfigureAwait(false))
+            {
+                while (asGGaFKPQk.Reader.TryRead(out var request))
+                {
+                    if (!IsViewportCachePrefetchSlotWantedNow(request))
+                        continue;
+                    Kline[] klines;
+                    try
+                    {
+                        klines = await request.Symbol.Klines.GetKlines(request.SourceTimeFrame, request.RequestedFrom, request.RequestedTo,
+                            request.CancellationToken).ConfigureAwait(false);
+                    }
+                    catch (OperationCanceledException) { continue; }
+                    lock (XI9GCqwyVo)
+                    {
+                        if (!IsViewportCachePrefetchSlotWantedNow(request))
+                            continue;
+                        request.TargetCacheReference.Clear();
+                        request.TargetCacheReference.AddRange(klines);
+                    }
+                    NeedUpdateData = true;
+                }
+            }
+        }
+        catch (Exception ex) { ProgramCore.LogManager.Logging(AppNotification.ChartError, ex); }
     }
 }

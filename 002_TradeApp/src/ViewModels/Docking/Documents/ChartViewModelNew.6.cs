@@ -109,7 +109,7 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
             if (!IsRequestActive(request))
                 return;
             
-            Kline[]? klines = await request.Symbol.Klines.GetKlines(request.GetStart(), request.GetEnd(), request.GetInterval(),
+            Kline[]? klines = await request.Symbol.Klines.GetKlines(request.GetInterval(), request.GetStart(), request.GetEnd(),
                 request.GetCancellationToken()).ConfigureAwait(false);
             // A null result or a request that stopped being current while loading leaves the
             // target list unchanged.
@@ -140,5 +140,37 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
         {
             LogManager.Logging(AppNotification.ChartRequestsCancellationError, e);
         }
+    }
+
+    /// <summary>
+    /// A load of one symbol and interval over a time range into a target list of klines.
+    /// </summary>
+    private sealed class KlinesRequest(Symbol symbol, KlineIntervalType interval, long start, long end,
+        List<Kline> targetKlines, CancellationToken cancellationToken)
+    {
+        internal Symbol Symbol { get; } = symbol;
+        internal KlineIntervalType GetInterval() => interval;
+        internal long GetStart() => start;
+        internal long GetEnd() => end;
+        internal long GetStartTime() => start;
+        internal long GetEndTime() => end;
+        internal List<Kline> GetTargetKlines() => targetKlines;
+        internal CancellationToken GetCancellationToken() => cancellationToken;
+    }
+
+    /// <summary>
+    /// A request is active while it is not cancelled, the document is not disposed, and it is either
+    /// for the shown symbol and time frame or its target list is still the one kept for that slot.
+    /// </summary>
+    private bool IsRequestActive(KlinesRequest request)
+    {
+        if (request.GetCancellationToken().IsCancellationRequested || Volatile.Read(ref disposeState) != 0)
+            return false;
+        if (ReferenceEquals(request.Symbol, Symbol) && request.GetInterval() == TimeFrame)
+            return true;
+        lock (_subscribedKlinesLock)
+            return _subscribedKlines.TryGetValue(request.Symbol, out var byTimeFrame)
+                   && byTimeFrame.TryGetValue(request.GetInterval(), out var klines)
+                   && ReferenceEquals(klines, request.GetTargetKlines());
     }
 }

@@ -13,7 +13,6 @@ using TradeApp.Core;
 using TradeApp.Core.Bus.Messages;
 using TradeApp.Core.Interfaces;
 using static TradeApp.Core.ProgramCore;
-using TradeApp.Core.ProgramCore.Config;
 using TradeApp.Core.Utils;
 using TradeApp.Database;
 using TradeApp.Models;
@@ -24,9 +23,6 @@ using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Braroro.OpenInterest;
 using TradeApp.Windows.ChartNew;
 using Braroro.Enums;
-using Braroro.Proto.Trade;
-using Braroro.Proto.Trading;
-using Braroro.Proto.Types;
 namespace TradeApp.ViewModels.Docking.Documents;
 
 internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectModel, ISymbolsSelector, IHasConnection, IBusSender, IBusListener, ILinkListener, IDockTabProvider, ITickListener, IBannedStatusListener, ITradeListener, IBatchTickersListener, IChartViewModel, IOrderListener, IOpenInterestListener
@@ -45,7 +41,7 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
                     break;
 
                 // Pending requests are gathered into a batch, but only the request that is still
-                // active gets loaded; IsActiveRequest skips superseded ones.
+                // active gets loaded; IsRequestActive skips superseded ones.
                 List<ChartSymbolTimeframeLoadRequest> requests = CollectPendingRequests(pending);
 
                 foreach (ChartSymbolTimeframeLoadRequest request in requests)
@@ -53,7 +49,7 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
                     if (Volatile.Read(ref _cachedRender) != 0)
                         return;
 
-                    if (!IsActiveRequest(request))
+                    if (!IsRequestActive(request))
                         continue;
 
                     // Take a local copy so the checks and the delay use the same source even if
@@ -95,7 +91,7 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
 
                     // Check again after the wait, because a newer request may have arrived during
                     // the delay.
-                    if (!IsActiveRequest(request) || loadCts.IsCancellationRequested)
+                    if (!IsRequestActive(request) || loadCts.IsCancellationRequested)
                         continue;
 
                     // The start time is stamped only when a load really starts, so skipped
@@ -115,9 +111,9 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
                         bool isFirstBatch = false;
                         
                         await request.Symbol.Klines.GetKlines(
+                            request.GetInterval(),
                             request.GetStart(),
                             request.GetEnd(),
-                            request.GetInterval(),
                             loadCts.Token,
                             (klines, isPriceChanged) =>
                             {
@@ -130,7 +126,7 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
 
                         // Open interest is loaded only when no batch reported a price change and
                         // this request is still current and not cancelled.
-                        if (!isFirstBatch && !loadCts.IsCancellationRequested && IsActiveRequest(request))
+                        if (!isFirstBatch && !loadCts.IsCancellationRequested && IsRequestActive(request))
                         {
                             await LoadOiDataAsync(request, firstRequestedDate, loadCts.Token).ConfigureAwait(false);
                         }
@@ -147,7 +143,7 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
                     {
                         // Only the active request clears IsLoading, so a stale load finishing late
                         // cannot hide the indicator of the newer one.
-                        if (IsActiveRequest(request))
+                        if (IsRequestActive(request))
                         {
                             Klines.IsLoading = false;
                         }
@@ -180,7 +176,7 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
 
                 try
                 {
-                    DrainChartRequestChannel();
+                    ProcessMessages();
                 }
                 catch (Exception ex)
                 {
@@ -242,5 +238,47 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
         }
         catch (OperationCanceledException) { }
         catch (Exception ex) { LogManager.Logging(AppNotification.ChartError, ex); }
+    }
+
+    /// <summary>
+    /// A history load of the shown symbol and time frame over a time range.
+    /// </summary>
+    private sealed class ChartSymbolTimeframeLoadRequest(Symbol symbol, KlineIntervalType interval, long start, long end)
+    {
+        internal Symbol Symbol { get; } = symbol;
+        internal KlineIntervalType GetInterval() => interval;
+        internal long GetStart() => start;
+        internal long GetEnd() => end;
+    }
+
+    /// <summary>
+    /// A load request is active while it is for the shown symbol and time frame.
+    /// </summary>
+    private bool IsRequestActive(ChartSymbolTimeframeLoadRequest request)
+        => ReferenceEquals(request.Symbol, Symbol) && request.GetInterval() == TimeFrame;
+
+    /// <summary>
+    /// The first request and every request already queued behind it, in order.
+    /// </summary>
+    private List<ChartSymbolTimeframeLoadRequest> CollectPendingRequests(ChartSymbolTimeframeLoadRequest pending)
+    {
+        var requests = new List<ChartSymbolTimeframeLoadRequest> { pending };
+        while (_klinesLoadRequests.Reader.TryRead(out var next))
+            requests.Add(next);
+        return requests;
+    }
+
+    /// <summary>
+    /// Asks for the open-interest history of every subscribed time frame of the request's symbol,
+    /// from the request's start up to the first date that was loaded before it.
+    /// </summary>
+    private Task LoadOiDataAsync(ChartSymbolTimeframeLoadRequest request, long firstRequestedDate, CancellationToken token)
+    {
+        if (token.IsCancellationRequested || !_openInterestSnapshot.TryGetValue(request.Symbol, out var timeFrames))
+            return Task.CompletedTask;
+        var end = firstRequestedDate > 0 ? firstRequestedDate : request.GetEnd();
+        foreach (var timeFrame in timeFrames)
+            ProgramCore.OpenInterestManager.RequestAdditionalHistory(request.Symbol, timeFrame, request.GetStart(), end);
+        return Task.CompletedTask;
     }
 }

@@ -230,7 +230,7 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
 					long nowClosedKlineStart = Math.Max(0, request.GetEndTime() - (hours * 3600 * 1_000L));
 					var hourKlines = await request.Symbol.Klines.GetKlines(KlineIntervalType.OneHour, nowClosedKlineStart, request.GetEndTime(), token).ConfigureAwait(false);
 					// A newer request replaces this one, so stale results are discarded.
-					if (!IsActualRequest(request))
+					if (!IsRequestActive(request))
 						return;
 					if (KlinesPages.GetLastHour(hourKlines, request.GetEndTime()) is { } validHour)
 					{
@@ -245,5 +245,38 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
 			}
 			this.LoadMissingKlines(request.GetInterval(), request.Symbol, emptyHistoryStart, request.GetEndTime());
 		}
+	}
+
+	/// <summary>
+	/// Requests the klines missing between two times; only the shown symbol and time frame are
+	/// loaded, through the viewport range queue.
+	/// </summary>
+	private void LoadMissingKlines(KlineIntervalType interval, Symbol symbol, long from, long to)
+	{
+		if (!ReferenceEquals(symbol, Symbol) || interval != TimeFrame)
+			return;
+		RequestSocketDataRange(interval, symbol, from, to);
+	}
+
+	/// <summary>
+	/// Puts a tick into the last kline of an alert page: it extends the kline when the tick falls
+	/// in it and opens a new one when the tick starts the next interval.
+	/// </summary>
+	private static void OwnerVM_OnTickFired(List<Kline> pages, Tick tick, KlineIntervalType interval, Symbol symbol)
+	{
+		var price = symbol.GetRealPrice(tick.Price);
+		var tickTime = DateTimeUtility.ConvertToSeconds(tick.TradeTime)!.Value * 1_000;
+		var startTime = KlineIntervalTypeUtility.FloorTime(interval, tickTime);
+		var last = pages[^1];
+		if (startTime > last.StartTime)
+		{
+			pages.Add(new Kline { OpenPrice = price, LowPrice = price, HighPrice = price, ClosePrice = price, StartTime = startTime, IntervalType = interval });
+			return;
+		}
+		if (startTime < last.StartTime)
+			return;
+		last.ClosePrice = price;
+		if (price > last.HighPrice) last.HighPrice = price;
+		if (price < last.LowPrice) last.LowPrice = price;
 	}
 }
