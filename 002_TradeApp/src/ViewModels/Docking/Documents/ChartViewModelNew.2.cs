@@ -25,6 +25,7 @@ using TradeApp.Models.Configuration.App.Enums;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.PriceLevels;
 using TradeApp.TradingSystem;
+using TradeApp.TradingSystem.Trading;
 using TradeApp.Windows.Chart.Drawings;
 using TradeApp.Windows.ChartNew;
 using TradeApp.Windows.ChartNew.Elements;
@@ -55,7 +56,7 @@ public void UpdateAdditionalSubscribes()
 	// they were.
 	if (IsPropMode) return;
 	var oldAdditionalSubscribers = _additionalSubscribers;
-	var newAdditionalSubscribers = CollectAdditionalSubscribers(oldAdditionalSubscribers);
+	var newAdditionalSubscribers = EnsureRequiredSubscribes(oldAdditionalSubscribers);
 	foreach (var item in newAdditionalSubscribers)
 	{
 		// Only symbols missing from the previous map get a Trades subscription, and only while
@@ -66,7 +67,7 @@ public void UpdateAdditionalSubscribes()
 			item.Key.CombinedSubscribeAsync(new SubscriptionParams(SubscriptionType.Trades), OwnerWindow == null);
 			// The status handler is attached once per newly added symbol, on the same condition as
 			// the subscribe call above.
-			item.Key.Owner.OnSocketStatusChanged += OnAdditionalSocketStatusChanged;
+			item.Key.Owner.OnSocketStatusChanged += OnSocketStatusChanged;
 		}
 	}
     
@@ -79,7 +80,7 @@ public void UpdateAdditionalSubscribes()
 		foreach (var item in newAdditionalSubscribers)
 		{
 			// Если старый интервал тот же, пропускаем итерацию
-			if (oldAdditionalSubscribers.TryGetValue(item.Key, out var a) && AreIntervalsEqual(a, item.Value)) continue;
+			if (oldAdditionalSubscribers.TryGetValue(item.Key, out var a) && TimeFrameCountsEqual(a, item.Value)) continue;
 			// Если нет - выставляем флаг и выходим из цикла 
 			needUpdatekeyFrame = true;
 			break;
@@ -101,12 +102,12 @@ public void UpdateAdditionalSubscribes()
 		_forceSubscriptionUpdate = false;
 	}
 	
-	// The map has to be replaced before ResubscribeAdditionalSymbols runs, because that method
+	// The map has to be replaced before QueueViewportCachePrefetchRequests runs, because that method
 	// works on _additionalSubscribers.
 	_additionalSubscribers = newAdditionalSubscribers;
 	
 	if (needUpdateSubscription)
-		ResubscribeAdditionalSymbols();
+		QueueViewportCachePrefetchRequests();
     
 	// Проверяем главный тикер на изменение условий обновления свечей
 	foreach (var symbol in _additionalSubscribers)
@@ -156,10 +157,10 @@ internal static void UpdateDefaultTheme(VChartThemeType theme)
 		case VChartThemeType.BlackAndWhite:
 		case VChartThemeType.BlackWhiteOrangeAndGreen:
 			var av = ConfigManager.GetAvaloniaTheme(theme);
-			// The TryGetValue result is not checked, so SetTheme can receive a null dictionary
+			// The TryGetValue result is not checked, so ApplyThemeSettings can receive a null dictionary
 			// when the theme key is missing.
 			Application.Current!.Resources.ThemeDictionaries.TryGetValue(av, out var avi);
-			SetTheme(theme, av, avi);
+			ApplyThemeSettings(theme, av, avi);
 			break;
 	}
 }
@@ -397,7 +398,7 @@ internal void CalcAxisBounds(int visibleCount)
 /// </summary>
 internal void TogglePriceView()
 {
-	ProgramCore.ConfigManager.Chart.RenderPrice = ProgramCore.ConfigManager.Chart.RenderPrice is RenderType.Bar ? RenderType.Line : RenderType.Bar;
+	ProgramCore.ConfigManager.Chart.RenderPrice = ProgramCore.ConfigManager.Chart.RenderPrice is RenderType.Bar ? RenderType.Candle : RenderType.Bar;
 }
 
 /// <summary>
@@ -440,7 +441,7 @@ internal string VolumeTextFormat(decimal value)
 /// <param name="force"></param>
 internal ChartRenderOptions? GetRenderOptions(bool force = false)
 {
-	(var dataChanged, Kline[] klines, var lastKline) = GetVisibleKlines();
+	(var dataChanged, Kline[] klines, var lastKline) = CalculateVisibleDataStats();
 	// Each cached "_last" field is compared first and then overwritten below. Any difference turns
 	// this frame into a key frame.
 	var needUpdateData = klines.Length != _lastKlinesLength || ActualLastVisibleTime != _lastActualVisibleTime
@@ -537,7 +538,7 @@ internal ChartRenderOptions? GetRenderOptions(bool force = false)
 	
 	// _lastOrders is updated only inside this branch. When nothing changed, the comparison keeps
 	// using the older list.
-	if ((needUpdateData || HasOrdersChanged(newOrders, _lastOrders)) || toUpdateLevels)
+	if ((needUpdateData || ContentEqual(newOrders, _lastOrders)) || toUpdateLevels)
 	{
 		OwnerWindow?.Apply(static w => w.NeedUpdateLevels = true);
 		_lastOrders = newOrders;
@@ -786,13 +787,13 @@ internal bool ChangeDrawingButtonsPopupVisibility(bool isVisible, Point point)
 	if (isVisible)
 	{
 		// A null result from ShowContextMenu means no menu was shown, and false is reported.
-		if (ProgramCore.ContextMenuManager.ShowContextMenu(CreateDrawingButtonsMenu, w, point,
-			    GetDrawingButtonsMenuId()) is null)
+		if (ProgramCore.ContextMenuManager.ShowContextMenu(CreateDrawingsMenu, w, point,
+			    GetVChartDrawingButtonsId()) is null)
 			return false;
 	}
 	else
 	{
-		ProgramCore.ContextMenuManager.CloseContextMenu(GetDrawingButtonsMenuId());
+		ProgramCore.ContextMenuManager.CloseContextMenu(GetVChartDrawingButtonsId());
 		// Closing always reports false, meaning the popup is not visible.
 		return false;
 	}
@@ -821,13 +822,13 @@ internal bool ChangeIndicatorsButtonsPopupVisibility(bool isVisible, Point point
 
 	if (isVisible)
 	{
-		if (ProgramCore.ContextMenuManager.ShowContextMenu(CreateIndicatorButtonsMenu, w, point,
-			    GetIndicatorButtonsMenuId()) is null)
+		if (ProgramCore.ContextMenuManager.ShowContextMenu(CreateIndicatorsMenu, w, point,
+			    GetVChartIndicatorsButtonsId()) is null)
 			return false;
 	}
 	else
 	{
-		ProgramCore.ContextMenuManager.CloseContextMenu(GetIndicatorButtonsMenuId());
+		ProgramCore.ContextMenuManager.CloseContextMenu(GetVChartIndicatorsButtonsId());
 		return false;
 	}
 
@@ -845,7 +846,7 @@ internal void ChangeDrawingType(VDrawingObjectType drawingType)
 	w.DrawObject = drawingType;
 	w.StartDraw(drawingType);
 	
-	ProgramCore.ContextMenuManager.CloseContextMenu(GetDrawingButtonsMenuId());
+	ProgramCore.ContextMenuManager.CloseContextMenu(GetVChartDrawingButtonsId());
 }
 /// <summary>
 /// Метод добавляет индикатор выбранного типа
@@ -859,17 +860,17 @@ internal void ChangeIndicators(IndicatorType indicatorType)
 	switch (indicatorType)
 	{
 		case IndicatorType.Volume:
-			AddVolumeIndicator();
+			ToggleVolumeOnCurrent();
 			break;
 		case IndicatorType.LazyScalpBoard:
-			AddLazyScalpBoardIndicator();
+			ToggleLazyScalpBoardOnCurrent();
 			break;
 		case IndicatorType.OpenInterest:
-			AddOpenInterestIndicator();
+			AddOpenInterestPlot();
 			break;
 	}
 	
-	ProgramCore.ContextMenuManager.CloseContextMenu(GetIndicatorButtonsMenuId());
+	ProgramCore.ContextMenuManager.CloseContextMenu(GetVChartIndicatorsButtonsId());
 }
 
 /// <summary>
@@ -881,4 +882,12 @@ internal void ClearInstrument()
 	// with no connection.
 	if (!IsGroup) UpdateSymbol(new SelectedSymbolArgs(null, null));
 }
+}
+
+/// <summary>
+/// Runs an action on the chart window, for the null-conditional calls on an owner window.
+/// </summary>
+internal static class ChartWindowNewExtensions
+{
+	internal static void Apply(this ChartWindowNew window, Action<ChartWindowNew> action) => action(window);
 }

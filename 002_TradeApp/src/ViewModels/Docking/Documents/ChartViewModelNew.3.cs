@@ -140,8 +140,8 @@ internal sealed partial class ChartViewModelNew
         }
 
         // Equal bounds would give a zero-height range, so they are widened before use.
-        AdjustEqualBounds(ref minPrice, ref maxPrice);
-        AdjustEqualBounds(ref minVolume, ref maxVolume);
+        ExpandRange(ref minPrice, ref maxPrice);
+        ExpandRange(ref minVolume, ref maxVolume);
 
         // A volume axis never starts below zero, even after the bounds are widened.
         if (minVolume < 0)
@@ -177,8 +177,8 @@ internal sealed partial class ChartViewModelNew
             return;
 
         ProgramCore.DockingManager.GetLinkSenders()
-            .Find(sender => sender.WhereID == serverID)
-            ?.SendLinkMessage(raiseEvent: false, forceSend: false);
+            .Find(sender => sender.SenderID == serverID)
+            ?.SendLinkMessage(raisedByActiveWindow: false, isTriggeredByLink: false);
     }
 
     private void OnSocketStatusChanged(object? sender, ConnectionStatus additional)
@@ -310,7 +310,7 @@ internal sealed partial class ChartViewModelNew
 
         if (string.Equals(e.PropertyName, "Font", StringComparison.OrdinalIgnoreCase))
         {
-            UpdateFontFamily();
+            UpdateFontFromSettings();
             window.RootArea.UpdateSettings();
             window.NeedUpdateSize = true;
             return;

@@ -153,7 +153,7 @@ namespace TradeApp.ViewModels.Docking.Documents {
 
                                     // Falls back to the exchange default connection when the
                                     // stored ID does not parse or matches no user connection.
-                                    ActiveConnection = loadedExchange.UserConnections.FirstOrDefault(m => m.ConnectionID == connectionId) ?? loadedExchange.DefaultExchangeUserConnection;
+                                    ActiveConnection = loadedExchange.UserConnections.FirstOrDefault(m => m.ID == connectionId) ?? loadedExchange.DefaultExchangeUserConnection;
                                     vIkFAPofcM = -1;
                                     LinkedSenderID = senderId;
                                 }
@@ -166,7 +166,7 @@ namespace TradeApp.ViewModels.Docking.Documents {
                             // rebuilt only if the chart area no longer matches it.
                             if (!message.Sender.Equals(this)) {
                                 if (SyncOpenChartsLayout && message.Sender is ChartViewModelNew) {
-                                    ApplyLayoutUpdated(layout);
+                                    ApplyLayout(layout);
                                 }
                             }
                             else {
@@ -331,7 +331,7 @@ namespace TradeApp.ViewModels.Docking.Documents {
                                             // IsConnected to false before resubscribing.
                                             IsConnected = connectionStatus == ConnectionStatus.Connected;
 
-                                            SubscribeData(true);
+                                            SubscribeKlines(true);
                                             break;
                                         }
 
@@ -365,8 +365,8 @@ namespace TradeApp.ViewModels.Docking.Documents {
                                 // re-applies its own state through CopyFrom.
                                 if (!bannedMessage.IsBanned && currentSymbol != null && currentSymbol.Exchange == connectionByType.ExchangeType && currentSymbol.Type == connectionByType.SymbolType) {
                                     if (!Klines.HistotyLoaded) {
-                                        RequestHistory();
-                                        SubscribeUpdates();
+                                        LoadSymbolData();
+                                        RecalculateTradeSubscription(false);
                                     }
                                     else CopyFrom(this);
                                 }

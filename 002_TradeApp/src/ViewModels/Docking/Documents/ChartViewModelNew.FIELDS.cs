@@ -68,19 +68,19 @@ internal sealed partial class ChartViewModelNew :
                 JQbG8QFVii.PriceLevels.OnLevelChanged -= PriceLevels_OnLevelChanged;
             }
 
-            ReleaseSymbol();
+            UnsubscribeFromSymbol();
             UnsubscribeKlines();
             UnsubscribeAdditional();
 
             // State is saved only when switching from one symbol to another, not on the first
             // assignment or when clearing to null.
             if (JQbG8QFVii != null && value != null)
-                SaveSymbolState();
+                SaveTabGroupIndicators();
 
             // The new symbol is stored before the refresh and subscribe calls below, because they
             // read it.
             JQbG8QFVii = value;
-            UpdateSymbolInfo();
+            UpdateTabTitle();
             RefreshTimeFrameState();
 
             // An absolute time from the previous view would be meaningless for the new data, so it
@@ -213,8 +213,8 @@ internal sealed partial class ChartViewModelNew :
             
             if (VChGGL8nTn != null)
             {
-                VChGGL8nTn.Settings.PropertyChanged -= UserConnection_OnPropertyChanged;
-                VChGGL8nTn.OnStatusChanged -= UserConnectionOnOnStatusChanged;
+                VChGGL8nTn.Settings.PropertyChanged -= OnConnectionSettingsPropertyChanged;
+                VChGGL8nTn.OnStatusChanged -= OnStatusChanged;
             }
             
             VChGGL8nTn = value;
@@ -222,8 +222,8 @@ internal sealed partial class ChartViewModelNew :
 
             if (VChGGL8nTn != null)
             {
-                VChGGL8nTn.Settings.PropertyChanged += UserConnection_OnPropertyChanged;
-                VChGGL8nTn.OnStatusChanged += UserConnectionOnOnStatusChanged;
+                VChGGL8nTn.Settings.PropertyChanged += OnConnectionSettingsPropertyChanged;
+                VChGGL8nTn.OnStatusChanged += OnStatusChanged;
                 // Trades are loaded only if the connection is already up and matches the symbol's
                 // exchange.
                 if (VChGGL8nTn.Status == ExchangeStatus.Connected && JQbG8QFVii != null &&
@@ -494,7 +494,7 @@ internal sealed partial class ChartViewModelNew :
                 this.RaisePropertyChanged(nameof(ChangePercent));
             
             if (!ChangePercentUtility.IsSignEqual(prev, value))
-                UpdateChangePercentBrush();
+                ChangePercentUpdate();
         }
     }
     

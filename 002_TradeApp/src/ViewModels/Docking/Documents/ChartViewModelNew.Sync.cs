@@ -14,6 +14,7 @@ using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Args;
 using TradeApp.Models.TradingSystem.PriceLevels;
 using TradeApp.TradingSystem;
+using TradeApp.TradingSystem.Trading;
 using TradeApp.TradingSystem.Exchanges;
 using TradeApp.Windows.Chart.Drawings;
 using TradeApp.Windows.ChartNew.Settings;
@@ -231,9 +232,9 @@ internal sealed partial class ChartViewModelNew
 
         foreach (var first in a)
         {
-            var second = b.Find(x => x.Exchange == first.Exchange
+            var second = b.Find(x => x.Symbol.Exchange == first.Symbol.Exchange
                 && x.Symbol == first.Symbol
-                && x.ExchangeId == first.ExchangeId);
+                && x.ExchangeOrderID == first.ExchangeOrderID);
 
             if (second is null)
                 return true;
@@ -571,5 +572,108 @@ internal sealed partial class ChartViewModelNew
         }
 
         ActiveConnection = exchange.DefaultExchangeUserConnection;
+    }
+
+    private static readonly SelectedSymbolArgs _emptySymbolArgs = new(null, null);
+
+    /// <summary>
+    /// Set when the open-interest subscriptions changed, so the indicators reconnect to them.
+    /// </summary>
+    private bool OIReconnectPending;
+
+    /// <summary>
+    /// The connection colour, as a packed ARGB value, behind the tab's connection brush.
+    /// </summary>
+    internal uint BackgroundColor
+    {
+        get => mlqGFllncV?.Color.ToUInt32() ?? 0;
+        set
+        {
+            mlqGFllncV = new SolidColorBrush(Color.FromUInt32(value));
+            this.RaisePropertyChanged(nameof(ConnectionColor));
+        }
+    }
+
+    /// <summary>
+    /// Starts the shown symbol's data: the range load is reset, the history window is loaded and
+    /// the trade subscription follows the symbol. A new symbol or socket also clears the change
+    /// percent.
+    /// </summary>
+    private void SubscribeKlines(bool socketChanged)
+    {
+        CancelAndResetRangeLoad();
+        LoadSymbolData();
+        RecalculateTradeSubscription(socketChanged);
+    }
+
+    /// <summary>
+    /// Stops the shown symbol's range loads and drops its trade subscription.
+    /// </summary>
+    private void UnsubscribeKlines()
+    {
+        CancelAndResetRangeLoad();
+        if (aSNGv3cMqm is { } subscribed)
+        {
+            subscribed.Owner.OnSocketStatusChanged -= OnSocketStatusChanged;
+            _ = subscribed.CombinedUnsubscribeAsync(new SubscriptionParams(SubscriptionType.Trades));
+        }
+        aSNGv3cMqm = null;
+    }
+
+    /// <summary>
+    /// Drops the trade subscriptions of the additional symbols and their cached klines.
+    /// </summary>
+    private void UnsubscribeAdditional()
+    {
+        foreach (var symbol in _additionalSubscribers.Keys)
+        {
+            symbol.Owner.OnSocketStatusChanged -= OnSocketStatusChanged;
+            _ = symbol.CombinedUnsubscribeAsync(new SubscriptionParams(SubscriptionType.Trades));
+        }
+        _additionalSubscribers = new();
+        DrainViewportCachePrefetchQueue();
+    }
+
+    private void RefreshTimeFrameState()
+    {
+        UpdateSupportedIntervalTypes();
+        AssureIntervalTypeConsistent();
+    }
+
+    /// <summary>
+    /// Forgets what was shown, so the next frame rescales to the new data.
+    /// </summary>
+    private void ResetVisibleState()
+    {
+        HasData = false;
+        NeedResetScale = true;
+        NeedUpdateData = true;
+    }
+
+    private void LevelVisibilityChanged()
+    {
+        if (OwnerWindow is { } window)
+            window.NeedUpdateLevels = true;
+    }
+
+    private void OnAppThemeChanged(object? sender, EventArgs e)
+    {
+        if (OwnerWindow is { } window)
+            window.NeedKeyFrame = true;
+    }
+
+    private void OnLanguageChanged(object? sender, string e) => UpdateTabTitle();
+
+    /// <summary>
+    /// Releases what the symbol held beyond itself: the additional trade subscriptions and the
+    /// open-interest subscriptions.
+    /// </summary>
+    private void OnSymbolUnsubscribed(SelectedSymbolArgs e)
+    {
+        UnsubscribeAdditional();
+        foreach (var (symbol, timeFrames) in _openInterestSnapshot)
+            foreach (var timeFrame in timeFrames)
+                ProgramCore.OpenInterestManager.UnsubscribeAsync(this, symbol, timeFrame);
+        _openInterestSnapshot = new();
     }
 }

@@ -23,7 +23,6 @@ using TradeApp.Core.Configuration.Contexts;
 using TradeApp.Core.Docking;
 using TradeApp.Core.Interfaces;
 using TradeApp.Core.Utils;
-using TradeApp.Core.Utils.SharpHook;
 using TradeApp.Models.Configuration;
 using TradeApp.Models.Configuration.App;
 using TradeApp.Models.Notification;
@@ -112,7 +111,7 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
                 // and both sit under one catch, so an ObjectDisposedException from the debouncer
                 // also skips the channel completion.
                 _candlesDebouncer?.Cancel();
-                _chartChannel?.Writer.TryComplete();
+                Messages?.Writer.TryComplete();
             }
             catch (ObjectDisposedException) { }
             try
@@ -139,10 +138,10 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
             ProgramCore.ThemesManager.OnChartThemeChanged -= OnChartThemeChanged;
             ProgramCore.ThemesManager.OnAppThemeChanged -= OnAppThemeChanged;
             ProgramCore.Localizer.OnLanguageChanged -= OnLanguageChanged;
-            ProgramCore.ConfigManager.General.PropertyChanged -= OnGeneralConfigPropertyChanged;
-            ProgramCore.ConfigManager.Chart.PropertyChanged -= OnChartConfigPropertyChanged;
-            TradingCore.ExchangeStorage.OnPriceLevelAlerted -= OnPriceLevelAlerted;
-            TradingCore.ExchangeStorage.OnPriceLevelResetAlert -= OnPriceLevelReset;
+            ProgramCore.ConfigManager.General.PropertyChanged -= OnAppearanceSettingsChanged;
+            ProgramCore.ConfigManager.Chart.PropertyChanged -= OnChartSettingsChanged;
+            TradingCore.ExchangeStorage.OnPriceLevelAlerted -= GlobalPriceLevels_OnLevelAdded;
+            TradingCore.ExchangeStorage.OnPriceLevelResetAlert -= GlobalPriceLevels_OnCollectionChanged;
             TradingCore.SymbolsManager.OnListing -= OnListingReceived;
 
             ProgramCore.BusService.UnSubscribe(this);
@@ -275,11 +274,11 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
                     menuItem = chartMenuItem;
                 }
 
-                menuItem.PointerEntered += MarkLinkForSenderPointerEntered;
-                menuItem.PointerExited += MarkLinkForSenderPointerExited;
+                menuItem.PointerEntered += OnLinkMenuItemPointerEntered;
+                menuItem.PointerExited += OnLinkMenuItemPointerExited;
                 // The link highlight is released when the item leaves the visual tree, so closing
                 // the menu while the pointer is still over an item does not leave a sender marked.
-                menuItem.DetachedFromVisualTree += OnDetachedOnReleaseMarkedSenders;
+                menuItem.DetachedFromVisualTree += OnLinkMenuItemDetached;
 
                 // Single-item senders are listed straight under the root after all the type
                 // groups. Every other sender is collected under a submenu for its runtime type,
