@@ -773,6 +773,7 @@ internal sealed partial class ChartViewModelNew :
     private ref string _connectionId => ref JKyFT9V4kS;
     private ref bool _isAlerted => ref KJIGxDBnAX;
     private ref bool _hotKeysSuspended => ref OZyF5XJjah;
+    private ref int disposeState => ref puvGM7xIKQ;
 
     private readonly AdditionalKlinesCache<Symbol> _subscribedKlinesSnapshot = new();
     private Symbol? _percentSymbol;
@@ -793,7 +794,6 @@ internal sealed partial class ChartViewModelNew :
     private bool _lastPositionLong;
     private List<Order> _lastOrders = [];
     private ChartLayout? _pendingSyncedLayout;
-    private int disposeState;
     private int _cachedRender;
     private CancellationTokenSource? _browserCts;
     private CancellationTokenSource _lifetimeCts = new();

@@ -21,6 +21,8 @@ using TradeApp.Controls.Render;
 using TradeApp.Core;
 using TradeApp.Core.Configuration.Contexts;
 using TradeApp.Core.Docking;
+using TradeApp.Core.Enums.HotKeys;
+using TradeApp.ViewModels.Controls.SymbolsSelector;
 using TradeApp.Core.Interfaces;
 using TradeApp.Core.Utils;
 using TradeApp.Models.Configuration;
@@ -43,6 +45,43 @@ namespace TradeApp.ViewModels.Docking.Documents;
 
 internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectModel, IWindowViewModel, IDisposable, ISymbolsSelector, IHasConnection, IBusSender, IBusListener, ILinkListener, IDockTabProvider, ITickListener, IBannedStatusListener, ITradeListener, IBatchTickersListener, IChartViewModel, IOrderListener, IOpenInterestListener
 {
+    /// <summary>
+    /// Joins the chart to the program: its data pages, panels, the handlers that Dispose detaches,
+    /// the bus, and the readers of bus messages, ticks, open interest and viewport ranges.
+    /// </summary>
+    public ChartViewModelNew()
+    {
+        HotkeyType = HotkeyType.Chart;
+        Klines = new KlinesPages(this);
+        EditPanelSettings = new EditPanelSettings(this);
+        SymbolsSelectorViewModel = new SymbolsSelectorViewModel(this, true);
+        Layout = ProgramCore.ConfigManager.Chart.DefaultLayout.Clone();
+
+        ProgramCore.ThemesManager.OnChartThemeChanged += OnChartThemeChanged;
+        ProgramCore.ThemesManager.OnAppThemeChanged += OnAppThemeChanged;
+        ProgramCore.Localizer.OnLanguageChanged += OnLanguageChanged;
+        ProgramCore.ConfigManager.General.PropertyChanged += OnAppearanceSettingsChanged;
+        ProgramCore.ConfigManager.Chart.PropertyChanged += OnChartSettingsChanged;
+        TradingCore.ExchangeStorage.OnPriceLevelAlerted += GlobalPriceLevels_OnLevelAdded;
+        TradingCore.ExchangeStorage.OnPriceLevelResetAlert += GlobalPriceLevels_OnCollectionChanged;
+        TradingCore.SymbolsManager.OnListing += OnListingReceived;
+
+        AddLinkSenderIDCommand = ReactiveCommand.Create<string>(UpdateLinkedID);
+
+        ((IBusListener)this).InitListener();
+        ProgramCore.BusService.Subscribe(this);
+
+        _browserCts = new CancellationTokenSource();
+        BrowserRequestsLoop();
+        ticksProcessTokenSource = new CancellationTokenSource();
+        ProcessTicksAsync();
+        _ = QuickLoadOi();
+        StartViewportDataRangeLoops();
+
+        UpdateFontFromSettings();
+        UpdateTabTitle();
+    }
+
     /// <summary>
     /// Обновляет отображаемый заголовок вкладки на основе текущего символа или сохраненного заголовка.
     /// </summary>
@@ -103,6 +142,14 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
             // Each worker is cancelled in its own try so that one that is already disposed does
             // not stop the rest of the teardown.
             try { _updateCurrentDataWorker?.Cancel(); } catch (ObjectDisposedException) { }
+            // The readers started by the constructor end when their channels complete or their
+            // tokens are cancelled.
+            _browserCts?.Cancel();
+            ticksProcessTokenSource?.Cancel();
+            _oiLoadCts?.Cancel();
+            TickMessages?.Writer.TryComplete();
+            acmGoXOcx6.Writer.TryComplete();
+            asGGaFKPQk.Writer.TryComplete();
             try { _updateSettingsWorker?.Cancel(); } catch (ObjectDisposedException) { }
             try { _widgetDataDebouncer?.Cancel(); } catch (ObjectDisposedException) { }
             try
