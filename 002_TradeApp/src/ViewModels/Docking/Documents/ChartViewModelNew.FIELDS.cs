@@ -776,6 +776,16 @@ internal sealed partial class ChartViewModelNew :
     private ref int disposeState => ref puvGM7xIKQ;
 
     private readonly AdditionalKlinesCache<Symbol> _subscribedKlinesSnapshot = new();
+    /// <summary>
+    /// The symbols whose data this chart holds; Dispose empties it on the UI thread.
+    /// </summary>
+    private ChartData? Data = new();
+
+    private sealed class ChartData
+    {
+        internal List<Symbol> Symbols { get; } = [];
+    }
+
     private Symbol? _percentSymbol;
     private bool _isPercentSubscribed;
     private bool _forceKeyFrame;
