@@ -54,17 +54,17 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
 							// the chart.
 							if (tickLocal.Price > 0)
 							{
-								if (alertIntervalsBySymbol.TryGetValue(symbolLocal, out var alertIntervals))
+								if (_additionalSubscribers.TryGetValue(symbolLocal, out var alertIntervals))
 								{
 									// Alert pages are read under the lock because the page
 									// dictionaries can be changed elsewhere while ticks are being
 									// processed.
-									using (alertPagesLock.EnterScope())
+									using (_subscribedKlinesLock.EnterScope())
 									{
-										if (alertPagesBySymbol.TryGetValue(symbolLocal, out var allPagesByInterval))
+										if (_subscribedKlines.TryGetValue(symbolLocal, out var allPagesByInterval))
 											foreach (var (interval, _) in alertIntervals)
 												if (allPagesByInterval.TryGetValue(interval, out var pages) && pages.Count > 0)
-													OwnerVM_OnTickFired(pages, tickLocal, interval, symbolLocal);
+													UpdateKlinesFromTick(pages, tickLocal, interval, symbolLocal);
 									}
 								}
 
@@ -256,27 +256,5 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
 		if (!ReferenceEquals(symbol, Symbol) || interval != TimeFrame)
 			return;
 		RequestSocketDataRange(interval, symbol, from, to);
-	}
-
-	/// <summary>
-	/// Puts a tick into the last kline of an alert page: it extends the kline when the tick falls
-	/// in it and opens a new one when the tick starts the next interval.
-	/// </summary>
-	private static void OwnerVM_OnTickFired(List<Kline> pages, Tick tick, KlineIntervalType interval, Symbol symbol)
-	{
-		var price = symbol.GetRealPrice(tick.Price);
-		var tickTime = DateTimeUtility.ConvertToSeconds(tick.TradeTime)!.Value * 1_000;
-		var startTime = KlineIntervalTypeUtility.FloorTime(interval, tickTime);
-		var last = pages[^1];
-		if (startTime > last.StartTime)
-		{
-			pages.Add(new Kline { OpenPrice = price, LowPrice = price, HighPrice = price, ClosePrice = price, StartTime = startTime, IntervalType = interval });
-			return;
-		}
-		if (startTime < last.StartTime)
-			return;
-		last.ClosePrice = price;
-		if (price > last.HighPrice) last.HighPrice = price;
-		if (price < last.LowPrice) last.LowPrice = price;
 	}
 }

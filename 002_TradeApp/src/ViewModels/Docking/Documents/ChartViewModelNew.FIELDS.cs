@@ -749,7 +749,7 @@ internal sealed partial class ChartViewModelNew :
     private bool sUoFQvuY65;
     private long xcVFftsTOn;
     private CancellationTokenSource? n40GdrySYq;
-    private readonly object XI9GCqwyVo = new();
+    private readonly Lock XI9GCqwyVo = new();
     private Symbol? aSNGv3cMqm;
     private EventHandler<Symbol?>? vBWFC7qAdi;
     private Dictionary<Symbol, Dictionary<KlineIntervalType, int>> P7KFKceXbt = new();
@@ -763,7 +763,7 @@ internal sealed partial class ChartViewModelNew :
     // Readable names of the pieces that use them, over the one stored value.
     private ref Dictionary<Symbol, Dictionary<KlineIntervalType, int>> _additionalSubscribers => ref P7KFKceXbt;
     private Dictionary<Symbol, Dictionary<KlineIntervalType, List<Kline>>> _subscribedKlines => RFkG5kIdSG;
-    private object _subscribedKlinesLock => XI9GCqwyVo;
+    private Lock _subscribedKlinesLock => XI9GCqwyVo;
     private ref int _subscriptionGeneration => ref eyqFahg3Xo;
     private ref bool _forceSubscriptionUpdate => ref sUoFQvuY65;
     private Channel<ViewportCachePrefetchRequest> _klineUpdatesChannel => asGGaFKPQk;
@@ -774,6 +774,7 @@ internal sealed partial class ChartViewModelNew :
     private ref bool _isAlerted => ref KJIGxDBnAX;
     private ref bool _hotKeysSuspended => ref OZyF5XJjah;
     private ref int disposeState => ref puvGM7xIKQ;
+    private CancellationTokenSource? chartTokenSource => n40GdrySYq;
 
     private readonly AdditionalKlinesCache<Symbol> _subscribedKlinesSnapshot = new();
     /// <summary>
@@ -825,10 +826,6 @@ internal sealed partial class ChartViewModelNew :
     private readonly Channel<KlinesRequest> requestsChannel = Channel.CreateUnbounded<KlinesRequest>();
     private readonly CancellationTokenSource requestsCts = new();
     private CancellationTokenSource? ticksProcessTokenSource;
-    private CancellationTokenSource? chartTokenSource;
-    private readonly Dictionary<Symbol, Dictionary<KlineIntervalType, int>> alertIntervalsBySymbol = new();
-    private readonly Dictionary<Symbol, Dictionary<KlineIntervalType, List<Kline>>> alertPagesBySymbol = new();
-    private readonly Lock alertPagesLock = new();
     private long LastRequestedHistoryDate;
     private string _tabTitle = string.Empty;
     private string? _tabBaseAssetTitle;
