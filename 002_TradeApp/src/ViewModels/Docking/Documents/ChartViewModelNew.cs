@@ -208,6 +208,9 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
                 Data?.Symbols.Clear();
                 Data = null;
             });
+
+            // The window and the paint caches are freed a second later, once drawing has stopped.
+            DataLoader();
         }
         catch (Exception ex)
         {
