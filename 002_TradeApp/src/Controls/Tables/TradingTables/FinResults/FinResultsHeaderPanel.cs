@@ -10,7 +10,7 @@ namespace TradeApp.Controls.Tables.TradingTables.FinResults
     {
         /// <summary>
         /// All header behaviour lives in the markup; the DataContext is assumed to be a
-        /// FinResultsViewModel, as the compiled bindings require.
+        /// FinResultsHeaderPanelViewModel, as the compiled bindings require.
         /// </summary>
         public FinResultsHeaderPanel()
         {
