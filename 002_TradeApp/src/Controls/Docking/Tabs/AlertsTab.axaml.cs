@@ -14,8 +14,6 @@ using static TradeApp.Core.ProgramCore;
 using static TradeApp.Core.ContextMenuManager;
 using static TradeApp.Core.Utils.UserControlUtility;
 using static TradeApp.ViewModels.Docking.Documents.DomViewModel;
-using static TradeApp.Core.ContextMenuManager;
-using static TradeApp.Core.Utils.UserControlUtility;
 
 namespace TradeApp.Controls.Docking.Tabs;
 
@@ -126,7 +124,7 @@ public partial class AlertsTab : UserControl
         PointerPoint p = a.GetCurrentPoint(this);
         // Left clicks fall through here, so tab selection and dragging by the dock are left
         // untouched.
-        if (!IsRightButtonClicked(p, a.KeyModifiers))
+        if (!p.IsRightButtonClicked(a.KeyModifiers))
             return;
 
         // показать контекстное меню
