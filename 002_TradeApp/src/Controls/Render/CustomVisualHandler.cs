@@ -53,6 +53,12 @@ internal sealed class CustomVisualHandler : CompositionCustomVisualHandler
 
     internal CompositionCustomVisual? Visual { get; set; }
 
+    /// <summary>
+    /// Sends a message (Start, Stop, Release, Wake) to this handler through its visual, on the
+    /// compositor's thread; nothing is sent before the visual is set.
+    /// </summary>
+    internal void SendHandlerMessage(object message) => Visual?.SendHandlerMessage(message);
+
     internal bool IsSleeping => Sleep.IsSleeping;
 
     public override void OnRender(ImmediateDrawingContext drawingContext)

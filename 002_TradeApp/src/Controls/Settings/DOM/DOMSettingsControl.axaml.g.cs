@@ -23,6 +23,7 @@ namespace TradeApp.Controls.Settings.DOM
         internal MultiSelectCombobox RulerTypesComboBox = null!;
         internal NumericUpDownExtended AutoCenteringDistancePercentUpDown = null!;
         internal DOMExchangeSettingsControl ExchangeSettingsControl = null!;
+        internal ScrollViewer ScrollViewer = null!;
 
         /// <summary>
         /// The view has no markup: it is built in code, then the named parts the code-behind uses
@@ -38,6 +39,7 @@ namespace TradeApp.Controls.Settings.DOM
             RulerTypesComboBox = nameScope.Find<MultiSelectCombobox>("RulerTypesComboBox")!;
             AutoCenteringDistancePercentUpDown = nameScope.Find<NumericUpDownExtended>("AutoCenteringDistancePercentUpDown")!;
             ExchangeSettingsControl = nameScope.Find<DOMExchangeSettingsControl>("ExchangeSettingsControl")!;
+            ScrollViewer = nameScope.Find<ScrollViewer>("ScrollViewer")!;
         }
 
         private static void PopulateLayout(IServiceProvider serviceProvider, DOMSettingsControl control)
