@@ -162,7 +162,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
         DealElements = new DealsFeed(this);
         _showGrid = ProgramCore.ConfigManager.DOM.ShowGrid;
         _gridPriceMode = ProgramCore.ConfigManager.DOM.GridPriceMode;
-        _ordersSum = ProgramCore.ConfigManager.DOM.OrdersSum;
+        _ordersSumType = ProgramCore.ConfigManager.DOM.OrdersSum;
         _messagesCancellation = new CancellationTokenSource();
         _renderCancellation = new CancellationTokenSource();
         // The message loop starts last, once every field it may read has been initialised. It

@@ -54,7 +54,6 @@ internal sealed partial class DomViewModel
     private bool _isProcessingTick;
     private bool _isSetMarker;
     private bool _isTabAlerted;
-    private LargePrintNotificationScheduler _largePrintScheduler;
     private int _maxClusterElementWidth;
     private CancellationTokenSource _messagesCancellation;
     private int _middleY;
@@ -62,10 +61,8 @@ internal sealed partial class DomViewModel
     private bool _needsRedraw;
     private bool _newAuctionInfoCalculated;
     private VisibleQuotes _nextVisibleQuotes;
-    private RingBuffer<OrderBookUpdate> _orderBookUpdates;
     private Control _ownerControl;
     private Lock _ownerLock;
-    private List<SKPoint> _points;
     private Lock _pointsLock;
     private SKPaint _quoteBoldPriceFontMeasure;
     private int _quoteElementHalfHeight;
@@ -167,6 +164,51 @@ internal sealed partial class DomViewModel
     private int wvlvoIdMeE;
     private int y0VhsRbKlQ;
     private string? ypQvGZHFYO;
+
+
+    // State whose type its uses give.
+    private string _accountBalanceText;
+    private string _fundingText;
+    private string _markPriceText;
+    private string _marketPingText;
+    private string _orderPingText;
+    private string _positionPnlText;
+    private string _positionPriceText;
+    private string _positionSizeText;
+    private string _statusText;
+    private string _tickerChangeText;
+    private string _tickerText;
+    private string _tickerTradesText;
+    private string _tickerVolumeText;
+    private string _currentFont;
+    private Guid _blockedPositionClosingGuid;
+    private Guid _lastMessageId;
+    private CancellationTokenSource? _clustersLoadCancellation;
+    private CancellationTokenSource? _tickProcessingCts;
+    private CancellationTokenSource _tickProcessingStoppedCts;
+    private CancellationTokenSource? cancellationTokenSource;
+    private long _clustersLoadGeneration;
+    private readonly Lock _clustersLoadLock = new();
+    private readonly Lock _dataGridProcessMessageLocker = new();
+    private readonly Lock _objectModelLock = new();
+    private decimal _densityThreshold;
+    private ConcurrentDictionary<(SKColor, float, bool), SKPaint> _fillPaintCache;
+    private ConcurrentDictionary<(SKColor, float, float, bool, int), SKPaint> _strokePaintCache;
+    private ConcurrentDictionary<(SKColor, float, string, int, SKFontStyleSlant), SKPaint> _textPaintCache;
+    private bool _isSubscribed;
+    private bool _oldConnectionStatus;
+    private bool _symbolVolumesSetUp;
+    private bool _ticksSuspended;
+    private decimal _lastFundingRate;
+    private decimal _lastMarkPrice;
+    private long _nextFundingTime;
+    private long _middlePrice;
+    private long _scalePrice;
+    private uint _pingUpdateInterval;
+    private double _renderScaling;
+    private SolidColorBrush _pnlBrush;
+    private bool _showGrid;
+    private Symbol? _symbolChangeInProgress;
 
     // Obfuscated names of state a readable field already holds.
     private ref DealsSettings Ujav7bNkx9 => ref _dealsSettings;

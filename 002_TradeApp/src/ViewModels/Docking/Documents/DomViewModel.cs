@@ -87,7 +87,7 @@ internal sealed partial class DomViewModel :
 
     private readonly Dictionary<AppNotification, int> _notificationCounters;
 
-    private readonly RingBuffer<OrderBookUpdate> _orderBookHistory;
+    private readonly RingBuffer<OrderBookUpdate> _orderBookUpdates;
 
     private readonly double _scaleStep;
 
@@ -99,13 +99,13 @@ internal sealed partial class DomViewModel :
 
     private readonly Lock _ordersLock;
 
-    private readonly List<SKPoint> _pathPoints;
+    private readonly List<SKPoint> _points;
 
     private readonly Lock _priceWidthOffsetLock = new();
 
     private readonly Lock _timestampLock = new();
 
-    private readonly LargePrintNotificationScheduler _largePrintNotificationScheduler;
+    private readonly LargePrintNotificationScheduler _largePrintScheduler;
 
     private SKPoint[] _pathPointsBuffer;
 
@@ -228,7 +228,7 @@ internal sealed partial class DomViewModel :
 
     private long _pendingSymbolTimestamp;
 
-    private VisibleQuotes[] _visibleQuotesBuffers;
+    private VisibleQuotes[] _visibleQuotesPool;
 
     private int _visibleQuotesBufferIndex;
 
