@@ -53,8 +53,8 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener
     internal uint LastOrderPing { get; private set; }
     internal bool HasOrderPingData { get; private set; }
 
-    internal long? PropLongBuyingPowerLots => this.CalculatePropBuyingPowerLots(this.VhP8ennv5X, this.GetPropInstrumentPrice());
-    internal long? PropShortBuyingPowerLots => this.CalculatePropBuyingPowerLots(this.VhP8ennv5X, this.GetPropInstrumentPrice());
+    internal long? PropLongBuyingPowerLots => CalculatePropBuyingPowerLots(this.VhP8ennv5X, this.GetPropInstrumentPrice());
+    internal long? PropShortBuyingPowerLots => CalculatePropBuyingPowerLots(this.VhP8ennv5X, this.GetPropInstrumentPrice());
 
     internal uint LastMarketPing { get; private set; }
 

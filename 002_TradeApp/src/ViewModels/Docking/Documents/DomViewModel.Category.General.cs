@@ -124,7 +124,7 @@ internal sealed partial class DomViewModel
 
             if (linesPoints.Count > 0)
             {
-                DrawLinesCommand.Add(res, linesPoints, ref q2g8ipstZc, paint);
+                DrawLinesCommand.Add(res, linesPoints, ref q2g8ipstZc, paint, false);
             }
         }
     }

@@ -8,6 +8,8 @@ using SkiaSharp;
 using TradeApp.Core.Data;
 using TradeApp.Core.Enums;
 using TradeApp.Models.Configuration.DOM;
+using TradeApp.Models.Configuration;
+using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.ViewModels.Controls.SymbolsSelector;
@@ -210,7 +212,70 @@ internal sealed partial class DomViewModel
     private bool _showGrid;
     private Symbol? _symbolChangeInProgress;
 
+
+    // The obfuscated pieces' state whose type its uses give.
+    private bool A3hM7cGLhh;
+    private bool H2Q8clkDOv;
+    private bool HAt8aiMxju;
+    private bool Irj8AQQIlJ;
+    private bool LClM0KSJHa;
+    private bool MFn8oJknsW;
+    private bool NSd848v4mC;
+    private bool S7ZM6gRgxa;
+    private bool dLBMIT2O3p;
+    private bool g708UwwfdF;
+    private bool jPq8HC1MEZ;
+    private bool jd98SVNvwP;
+    private bool jp78qQnxW4;
+    private bool uo08B9PC0L;
+    private readonly object Bne87uQWAd = new();
+    private readonly object S8M8RXLWG9 = new();
+    private readonly object T2Sh71MjeY = new();
+    private readonly Lock Ebu8sUZNuB = new();
+    private readonly Lock f5N8ZEiBew = new();
+    private CancellationTokenSource? FOn81EfuvH;
+    private CancellationTokenSource? MN580rfBI6;
+    private CancellationTokenSource? MfXMe4KvTx;
+    private CancellationTokenSource? ROuM3AG2KZ;
+    private SolidColorBrush? EJ3hcGbpBH;
+    private SolidColorBrush wMOMz23ceO;
+    private string? GYh8XdIqfc;
+    private long I5H8TJGWeU;
+    private long fvs82cqPAk;
+    private long XCf8NmolIC;
+    private long zkg8JcMEBv;
+    private long yv585Xngfw;
+    private long h5V8gn5QfB;
+    private long K8HMXvMUa3;
+    private int L2Y8QU0NlU;
+    private int ObqM9hHPtb;
+    private int kQHMsq75TC;
+    private int mW6MRbDrFa;
+    private int vE4MKN5aHQ;
+    private int z3LMlcQky7;
+    private int YQN8nv3LZT;
+    private int RCF8zagTxV;
+    private VisibleQuotes NTS8PwqAI3 = new();
+    private VisibleQuotes? SEq8DpWQOw;
+    private Symbol? TeO8Wv4OpF;
+    private Symbol? w7483uAC8x;
+    private decimal? VhP8ennv5X;
+    private decimal? yu4MN5ovet;
+    private Guid xrJ8O0s4N0;
+    private long _lastUpdateTicks;
+    private decimal? _purchasingPower;
+    private decimal? sb4McQnRF6;
+
     // Obfuscated names of state a readable field already holds.
     private ref DealsSettings Ujav7bNkx9 => ref _dealsSettings;
     private ref bool gGNhRKWbCk => ref _isScaleChanged;
-    private ref long cY7hihDw8n => ref _bestAsk;}
+    private ref long cY7hihDw8n => ref _bestAsk;    private LargePrintNotificationScheduler LPN8IPUjm9 => _largePrintScheduler;
+    private Dictionary<AppNotification, int> XqL86uTsqk => _notificationCounters;
+    private ConcurrentDictionary<(SKColor, float, bool), SKPaint> kkLvcnv9GB => _fillPaintCache;
+    private ConcurrentDictionary<(SKColor, float, string, int, SKFontStyleSlant), SKPaint> vrfvSNbNUk => _textPaintCache;
+    private ConcurrentDictionary<long, SKPaint> f5yvBC5TVm => _colorPaintCache;
+    private List<SKPoint> mYZ8KnhbGO => _points;
+    private ref SKPoint[] q2g8ipstZc => ref _pathPointsBuffer;
+    private ref SymbolLayout vBF8tgj1UD => ref _lastSymbolLayout;
+    private ref DOMTab gIEM1djZ8Z => ref _owner;
+}

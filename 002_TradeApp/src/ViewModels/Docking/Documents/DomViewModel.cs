@@ -85,7 +85,7 @@ internal sealed partial class DomViewModel :
     /// </summary>
     private static readonly VisibleQuotes EmptyVisibleQuotes = new();
 
-    private readonly Dictionary<AppNotification, int> _notificationCounters;
+    private readonly Dictionary<AppNotification, int> _notificationCounters = new();
 
     private readonly RingBuffer<OrderBookUpdate> _orderBookUpdates;
 
@@ -252,7 +252,7 @@ internal sealed partial class DomViewModel :
 
     private bool _isFocused;
 
-    private DOMTab _domTab;
+    private DOMTab _owner;
 
     private bool _isClosed;
 
