@@ -6,7 +6,10 @@ using Avalonia.Collections;
 using Avalonia.Media;
 using Avalonia.Svg.Skia;
 using Avalonia.Threading;
+using System.Threading.Channels;
+using Avalonia.Controls;
 using ReactiveUI;
+using TradeApp.Core.Bus;
 using SkiaSharp;
 using TradeApp.Controls.Render;
 using TradeApp.Core.Enums;
@@ -100,4 +103,40 @@ internal sealed partial class ChartViewModelNew
 
     // Obfuscated names of state a readable field already holds.
     private ref Symbol? JQbG8QFVii => ref _symbol;
+
+    private string _tabTitle = string.Empty;
+    private string _tabBaseAssetTitle = string.Empty;
+    private string _tabQuoteAssetTitle = string.Empty;
+
+    // The tab's titles, as the tab strip and the document selector show them.
+    public string TabTitle
+    {
+        get => _tabTitle;
+        set => this.RaiseAndSetIfChanged(ref _tabTitle, value);
+    }
+
+    public string TabBaseAssetTitle
+    {
+        get => _tabBaseAssetTitle;
+        set => this.RaiseAndSetIfChanged(ref _tabBaseAssetTitle, value);
+    }
+
+    public string TabQuoteAssetTitle
+    {
+        get => _tabQuoteAssetTitle;
+        set => this.RaiseAndSetIfChanged(ref _tabQuoteAssetTitle, value);
+    }
+
+    public Control? OwnerControl { get; set; }
+
+    // The bus listener's channels and conditions.
+    public Channel<BusMessage>? Messages { get; set; }
+
+    public Channel<Ticker>? TickerMessages { get; set; }
+
+    public Channel<Tick>? TickMessages { get; set; }
+
+    public long ConditionHash { get; set; }
+
+    public long AdditionalConditionHash { get; set; } = long.MaxValue;
 }
