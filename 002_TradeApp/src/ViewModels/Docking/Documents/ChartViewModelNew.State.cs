@@ -9,6 +9,7 @@ using Avalonia.Threading;
 using System.Threading.Channels;
 using Avalonia.Controls;
 using ReactiveUI;
+using Braroro.Enums;
 using TradeApp.Core.Bus;
 using SkiaSharp;
 using TradeApp.Controls.Render;
@@ -100,6 +101,59 @@ internal sealed partial class ChartViewModelNew
     private string? xV4kEX2h32;
     private static UpdateAllVolumesMessage? zKnFxfLEoW;
     private long zrFFOpJVBo;
+
+
+    // State whose type its uses give.
+    private bool _hadPosition;
+    private bool _lastShowButtons;
+    private bool lnZFlxTJLK;
+    private CancellationTokenSource? _browserCts;
+    private CancellationTokenSource? _candlesDebouncer;
+    private CancellationTokenSource _klinesLoadCts;
+    private CancellationTokenSource _lifetimeCts;
+    private CancellationTokenSource? _oiLoadCts;
+    private CancellationTokenSource _ordersCts;
+    private CancellationTokenSource _tradesCts;
+    private CancellationTokenSource? _updateCurrentDataWorker;
+    private CancellationTokenSource? _updateSettingsWorker;
+    private CancellationTokenSource? _widgetDataDebouncer;
+    private CancellationTokenSource? chartTokenSource;
+    private CancellationTokenSource requestsCts;
+    private CancellationTokenSource? ticksProcessTokenSource;
+    private int _cachedRender;
+    private int disposeState;
+    private int disposedFlag;
+    private int puvGM7xIKQ;
+    private int _lastKlinesLength;
+    private int _lastSpacingIndex;
+    private int _lastTimeBarWidth;
+    private int _symbolHash;
+    private int vIkFAPofcM = -1;
+    private int true_symbol_id = -1;
+    private long _lastTimeScaleRevision;
+    private long _lastKlinesLoadStartTicks;
+    private long _lastKlineTime;
+    private long _lastActualVisibleTime;
+    private long xcVFftsTOn;
+    private decimal _lastPositionAveragePrice;
+    private decimal _lastPositionPnl;
+    private decimal _lastPositionQuantity;
+    private bool _lastPositionLong;
+    private SKRect _lastFullBounds;
+    private ExchangeType _symbolExchange;
+    private ExchangeType iLHFEpFJXu;
+    private string _connectionId = string.Empty;
+    private string _savedConnectionId = string.Empty;
+    private string JKyFT9V4kS = string.Empty;
+    private string window_title = string.Empty;
+    private Symbol? _percentSymbol;
+    private Symbol? currentSymbol;
+    private Symbol? aSNGv3cMqm;
+    private KlineIntervalType currentInterval;
+    private readonly object XI9GCqwyVo = new();
+    private readonly object klinesLock = new();
+    private readonly object _subscribedKlinesLock = new();
+    private readonly Lock alertPagesLock = new();
 
     // Obfuscated names of state a readable field already holds.
     private ref Symbol? JQbG8QFVii => ref _symbol;
