@@ -3,6 +3,7 @@ using System.Threading.Channels;
 using Avalonia.Collections;
 using Avalonia.Controls;
 using Avalonia.Media;
+using Avalonia.Svg.Skia;
 using ReactiveUI;
 using SkiaSharp;
 using TradeApp.Core.Data;
@@ -265,6 +266,13 @@ internal sealed partial class DomViewModel
     private long _lastUpdateTicks;
     private decimal? _purchasingPower;
     private decimal? sb4McQnRF6;
+
+    private string WA1hmXyjSG = string.Empty;
+    private bool NUshwAM7QH;
+    private string GEQhrmbGKe = string.Empty;
+    private bool zwJhBlcUES;
+    private SvgImage? GfchqMej66;
+    private double RAZ8lTSh5t = 1d;
 
     // Obfuscated names of state a readable field already holds.
     private ref DealsSettings Ujav7bNkx9 => ref _dealsSettings;
