@@ -155,7 +155,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
         DensityLifetimeFetchResult result;
         try
         {
-            result = await DensityLifetimeClient
+            result = await TradeApp.TradingSystem.TradingCore.DensityLifetimeClient
                 .GetSnapshotAsync(symbol, priceAbove, cancellationToken)
                 .ConfigureAwait(false);
         }

@@ -22,6 +22,7 @@ using TradeApp.Core;
 using TradeApp.Models.Configuration.DOM;
 using TradeApp.TradingSystem;
 using TradeApp.TradingSystem.Interfaces;
+using TradeApp.TradingSystem.Extensions;
 using TradeApp.Models.Configuration;
 using TradeApp.Models.TradingSystem;
 using static TradeApp.Core.ProgramCore;
@@ -44,7 +45,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener
         set => this.RaiseAndSetIfChanged(ref this.GfchqMej66, value);
     }
 
-    internal Avalonia.Styling.ThemeVariant DOMTheme => ConfigManager.GetAvaloniaTheme(DefaultSettings!.InterfaceTheme);
+    internal Avalonia.Styling.ThemeVariant DOMTheme => TradeApp.Core.Configuration.ConfigManager.GetAvaloniaTheme(DefaultSettings!.InterfaceTheme);
 
     internal object ScalePriceTemp { get; set; }
 

@@ -148,7 +148,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
         // The settings are loaded first so they exist before the exchange is remapped below.
         if (vBF8tgj1UD != null)
         {
-            var exchange = ExchangeStorage.GetRelatedExchange(vBF8tgj1UD.Exchange);
+            var exchange = TradeApp.TradingSystem.TradingCore.ExchangeStorage.GetRelatedExchange(vBF8tgj1UD.Exchange);
             // When the saved exchange maps to a different related exchange, the layout is switched
             // to it. Its hash then changes, so a clone of the current settings is stored under the
             // new hash. Without this, the next load would not find them.
