@@ -73,7 +73,7 @@ namespace TradeApp.ViewModels.Docking.Documents
             bool isBuySide = limitPrice < BestAsk;
             basisPrice = VisibleQuotes.GetRowPrice(limitPrice, BestAsk, scalePrice);
 
-            if (!visibleQuotes.TryGetValue(basisPrice, out QuoteRenderElement? quote) || quote.Volume <= 0)
+            if (!visibleQuotes.TryGetValue(basisPrice, out QuoteRenderElement quote) || quote.Volume <= 0)
                 return false;
 
             return isBuySide
@@ -350,7 +350,7 @@ namespace TradeApp.ViewModels.Docking.Documents
                 return;
 
             ProgramCore.DockingManager.GetLinkSenders()
-                .Find(s => string.Equals(s.LinkSenderID, senderId, StringComparison.Ordinal))?
+                .Find(s => string.Equals(s.SenderID, senderId, StringComparison.Ordinal))?
                 .SendLinkMessage(false, false);
         }
 
