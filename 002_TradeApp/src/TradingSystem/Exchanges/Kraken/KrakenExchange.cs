@@ -167,7 +167,7 @@ namespace TradeApp.TradingSystem.Exchanges.Kraken
             }
         }
 
-        public ServerType ServerType { get; set; } = ServerType.None;
+        public ServerType ServerType { get; set; } = ServerType.Default;
 
         public bool IsConnectSpot
         {

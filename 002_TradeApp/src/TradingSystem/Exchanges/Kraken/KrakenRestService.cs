@@ -6,7 +6,6 @@ using TradeApp.Core;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.Kraken.REST.Spot;
 using TradeApp.TradingSystem.Interfaces;
-using TradeApp.Models.TradingSystem.SpanJsonFormatters;
 using Braroro.Utils;
 
 namespace TradeApp.TradingSystem.Exchanges.Kraken;
@@ -31,7 +30,7 @@ internal sealed class KrakenRestService(HttpClient httpClient, string baseUrl, b
         {
             // Appended only when non-empty, so an empty query never leaves a trailing "?" on the
             // URI.
-            var queryString = query.BuildQueryString(false, true);
+            var queryString = global::Braroro.Utils.HttpUtility.BuildQueryString(query, false, true);
             if (queryString.Length > 0)
                 requestUri += "?" + queryString;
         }
@@ -44,7 +43,7 @@ internal sealed class KrakenRestService(HttpClient httpClient, string baseUrl, b
     {
         if (query != null)
         {
-            var queryString = query.BuildQueryString(false, true);
+            var queryString = global::Braroro.Utils.HttpUtility.BuildQueryString(query, false, true);
             if (queryString.Length > 0)
                 requestUri += "?" + queryString;
         }

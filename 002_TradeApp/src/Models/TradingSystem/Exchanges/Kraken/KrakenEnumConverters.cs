@@ -49,7 +49,7 @@ internal static class KrakenEnumConverters
     /// Futures candles take a text interval code instead of the spot enum, while the set of
     /// supported intervals stays the same.
     /// </summary>
-    internal static string ConvertToKrakenFuturesKlineIntervalType(KlineIntervalType intervalType)
+    internal static string ConvertToKrakenFuturesKlineIntervalType(this KlineIntervalType intervalType)
     {
         return intervalType switch
         {
@@ -70,7 +70,7 @@ internal static class KrakenEnumConverters
     /// Post-only and limit-only markets still count as trading; reduce-only and cancel-only allow
     /// closing only; maintenance and delisted both map to PostTrading.
     /// </summary>
-    internal static TradeStatus ConvertToTradeStatus(KrakenSpotSymbolStatus status)
+    internal static TradeStatus ConvertToTradeStatus(this KrakenSpotSymbolStatus status)
     {
         return status switch
         {

@@ -813,7 +813,7 @@ internal partial class CoinbaseBaseMarketDataProviderByType : IMarketDataProvide
         var retryCount = 10;
 
         //  Need load from end to start
-        if (intervalType >= KlineIntervalType.P1D)
+        if (intervalType >= KlineIntervalType.OneDay)
         {
             // Daily and longer intervals go one request at a time, walking backwards from end, and
             // stop at the first empty page.

@@ -96,8 +96,8 @@ internal sealed class KrakenSpotTradesFormatter : ICustomJsonFormatter<KrakenSpo
             // Only an exact "b" maps to Buy; any other value, including an empty string, maps to
             // Sell.
             var side = sideSpan.SequenceEqual("b"u8)
-                ? KrakenOrderSide.Buy
-                : KrakenOrderSide.Sell;
+                ? KrakenOrderSide.buy
+                : KrakenOrderSide.sell;
 
             // order type + misc
             reader.SkipNextSegment();

@@ -1,3 +1,8 @@
+using EnumsNET;
+using TradeApp.Models.TradingSystem.Exchanges.Kraken;
+using TradeApp.Models.TradingSystem.Exchanges.Kraken.Mappers;
+using TradeApp.Models.TradingSystem.Exchanges.Kraken.REST.Futures;
+using TradeApp.Models.TradingSystem.Exchanges.Kraken.Socket.Futures;
 using TradeApp.TradingSystem.Trading;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.Models.TradingSystem;

@@ -16,6 +16,7 @@ using TradeApp.Models.TradingSystem.Exchanges.Kraken;
 using TradeApp.Models.TradingSystem.Exchanges.Kraken.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Kraken.REST;
 using TradeApp.Models.TradingSystem.Exchanges.Kraken.REST.Spot;
+using TradeApp.Models.TradingSystem.Exchanges.Kraken.Mappers;
 using TradeApp.Models.TradingSystem.Exchanges.Kraken.Socket.Spot;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Trading;

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Net.Http;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.Kraken;
+using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Interfaces.Data;
 
 namespace TradeApp.TradingSystem.Exchanges.Kraken.Trading;
@@ -34,7 +35,7 @@ internal sealed class KrakenUserConnection : BaseRootUserConnection
     {
         // Leaves the map empty, so no per-symbol-type connection exists; handler and needSubscribe
         // have no effect.
-        Connections = new Dictionary<Braroro.Enums.SymbolType, IExchangeUserConnectionByType>();
+        Connections = new Dictionary<global::Braroro.Enums.SymbolType, IExchangeUserConnectionByType>();
     }
 
     internal override void InitAccount()

@@ -837,7 +837,7 @@ internal sealed class UpBitSpotMarketDataProvider(
 
         Storage.AddRange(symbols, symbolType, insertMode);
 
-        if (insertMode != SymbolsStorageInsertMode.Add)
+        if (insertMode != SymbolsStorageInsertMode.AddSingle)
             ((UpBitSymbolStorage)Storage).UpdateSymbolsSizes(symbols);
     }
 
@@ -1127,7 +1127,7 @@ internal sealed class UpBitSpotMarketDataProvider(
 
         try
         {
-            IReadOnlyDictionary<string, object> parameters = new Dictionary<string, object>(StringComparer.Ordinal)
+            Dictionary<string, object> parameters = new Dictionary<string, object>(StringComparer.Ordinal)
             {
                 {"markets", symbol.Name},
                 {"count", 1000}
@@ -1382,7 +1382,7 @@ internal sealed class UpBitSpotMarketDataProvider(
                 {
                     if (receivedAtMs - symbol.LastPingUIUpdate >= 300)
                     {
-                        global::TradingCore.TradingSystem.PingHandler.SendMarketPing(symbol);
+                        TradingCore.TradingSystem.PingHandler.SendMarketPing(symbol);
                         symbol.LastPingUIUpdate = receivedAtMs;
                     }
                 }

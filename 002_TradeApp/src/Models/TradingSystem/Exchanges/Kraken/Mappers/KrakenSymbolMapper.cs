@@ -18,9 +18,9 @@ internal static class KrakenSymbolMapper
     {
         var status = krakenSymbol.Status.ConvertToTradeStatus();
 
-        // Preview and offline markets are dropped; every other status is kept and copied onto the
-        // symbol.
-        if (status is TradeStatus.Preview or TradeStatus.Offline)
+        // Preview (work in progress: PreTrading) and offline (maintenance, delisted: PostTrading)
+        // markets are dropped; every other status is kept and copied onto the symbol.
+        if (status is TradeStatus.PreTrading or TradeStatus.PostTrading)
             return null;
 
         var delimiter = krakenSymbol.WebsocketName.IndexOf('/', StringComparison.OrdinalIgnoreCase);

@@ -2,6 +2,7 @@ using TradeApp.Models.TradingSystem.Exchanges.Kraken.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Kraken.REST.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.Kraken.REST.Spot;
 using TradeApp.Models.TradingSystem.Exchanges.Kraken.Socket.Spot;
+using TradeApp.Models.TradingSystem.Exchanges.Kraken.Socket.Futures;
 using Braroro.Enums;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.Kraken.Mappers;
@@ -15,11 +16,11 @@ internal static class KrakenTradeMapper
 	public static Tick ToTick(this KrakenSpotTrade kraken, Symbol symbol)
 	{
 		return new Tick(
-				symbol: symbol,
-				longPrice: symbol.GetLongPrice(kraken.Price),
-				longQuantity: symbol.GetLongQuantity(kraken.Quantity),
-				date: kraken.Timestamp,
-				side: kraken.Side == KrakenTradeSide.Buy ? OrderSide.Buy : OrderSide.Sell
+				symbol,
+				symbol.GetLongPrice(kraken.Price),
+				symbol.GetLongQuantity(kraken.Quantity),
+				kraken.Timestamp,
+				kraken.Side == KrakenOrderSide.buy ? OrderSide.Buy : OrderSide.Sell
 		);
 	}
 	
@@ -31,33 +32,33 @@ internal static class KrakenTradeMapper
 		if (!kraken.Timestamp.HasValue || !kraken.Quantity.HasValue) return null;
 		
 		return new Tick(
-			symbol: symbol,
-			longPrice: symbol.GetLongPrice(kraken.Price),
-			longQuantity: symbol.GetLongQuantity(kraken.Quantity.Value),
-			date: kraken.Timestamp.Value,
-			side: kraken.Side == KrakenTradeSide.Buy ? OrderSide.Buy : OrderSide.Sell
+			symbol,
+			symbol.GetLongPrice(kraken.Price),
+			symbol.GetLongQuantity(kraken.Quantity.Value),
+			kraken.Timestamp.Value,
+			kraken.Side == KrakenOrderSide.buy ? OrderSide.Buy : OrderSide.Sell
 		);
 	}
 	
 	public static Tick ToTick(this KrakenSpotTradeMessage kraken, Symbol symbol)
 	{
 		return new Tick(
-			symbol: symbol,
-			longPrice: symbol.GetLongPrice(kraken.Price),
-			longQuantity: symbol.GetLongQuantity(kraken.Quantity),
-			date: kraken.Timestamp,
-			side: kraken.Side == KrakenTradeSide.Buy ? OrderSide.Buy : OrderSide.Sell
+			symbol,
+			symbol.GetLongPrice(kraken.Price),
+			symbol.GetLongQuantity(kraken.Quantity),
+			kraken.Timestamp,
+			kraken.Side == KrakenOrderSide.buy ? OrderSide.Buy : OrderSide.Sell
 		);
 	}
 	
 	public static Tick ToTick(this KrakenFuturesTradeMessage kraken, Symbol symbol)
 	{
 		return new Tick(
-			symbol: symbol,
-			longPrice: symbol.GetLongPrice(kraken.Price),
-			longQuantity: symbol.GetLongQuantity(kraken.Quantity),
-			date: kraken.Timestamp,
-			side: kraken.Side == KrakenTradeSide.Buy ? OrderSide.Buy : OrderSide.Sell
+			symbol,
+			symbol.GetLongPrice(kraken.Price),
+			symbol.GetLongQuantity(kraken.Quantity),
+			kraken.Timestamp,
+			kraken.Side == KrakenOrderSide.buy ? OrderSide.Buy : OrderSide.Sell
 		);
 	}
 
@@ -65,12 +66,12 @@ internal static class KrakenTradeMapper
 	{
 		return new Ticker(
 				symbol,
-				lastPrice: symbol.GetLongPrice(krakenTicker.LastPrice),
-				turnover: krakenTicker.Volume * krakenTicker.LastPrice,
-				priceChangePercentage: krakenTicker.PriceChangePercentage,
-				bestBidPrice: krakenTicker.BestBidPrice,
-				bestAskPrice: krakenTicker.BestAskPrice,
-				updateType: UpdateType.Snapshot
+				symbol.GetLongPrice(krakenTicker.LastPrice),
+				Turnover: krakenTicker.Volume * krakenTicker.LastPrice,
+				PriceChangePercent: krakenTicker.PriceChangePercentage,
+				BestBid: krakenTicker.BestBidPrice,
+				BestAsk: krakenTicker.BestAskPrice,
+				UpdateType: UpdateType.Snapshot
 		);
 	}
 
@@ -78,12 +79,12 @@ internal static class KrakenTradeMapper
 	{
 		return new Ticker(
 			symbol,
-			lastPrice: symbol.GetLongPrice(krakenTicker.LastPrice),
-			turnover: krakenTicker.VolumeQuote,
-			priceChangePercentage: krakenTicker.ChangePercentage24h,
-			bestBidPrice: krakenTicker.BestBidPrice,
-			bestAskPrice: krakenTicker.BestAskPrice,
-			updateType: UpdateType.Snapshot
+			symbol.GetLongPrice(krakenTicker.LastPrice),
+			Turnover: krakenTicker.VolumeQuote,
+			PriceChangePercent: krakenTicker.ChangePercentage24h,
+			BestBid: krakenTicker.BestBidPrice,
+			BestAsk: krakenTicker.BestAskPrice,
+			UpdateType: UpdateType.Snapshot
 		);
 	}
 }
