@@ -61,7 +61,7 @@ internal class KucoinExchange<T> : IExchange, IAsyncDisposable where T : class, 
     /// <summary>
     /// Created lazily on first read and then reused; this exchange is passed in as the owner.
     /// </summary>
-    public IMarketDataRootProvider MarketDataProvider => _marketDataProvider ??= new KucoinMarketDataProvider(MarketDataProviderType.Kucoin, this);
+    public IMarketDataRootProvider MarketDataProvider => _marketDataProvider ??= new KucoinMarketDataProvider(MarketDataProviderType.Kucoin, this, null, null);
     public ExchangeSymbolStorage SymbolStorage => _symbolStorage;
     public IExchangeExceptionConverter ErrorsConverter => _errorConverter;
     /// <summary>
@@ -103,7 +103,7 @@ internal class KucoinExchange<T> : IExchange, IAsyncDisposable where T : class, 
     public string BaseKnowledgeBaseURL { get; set; } = "";
     public string RegistrationURL => "https://www.kucoin.com/r/broker/BROKER_CODE";
     public List<RelatedSymbolsException> RelatedSymbolsExceptions { get; } = [];
-    public AppNotification HedgeModeNotification => AppNotification.ExchangeHedgeModeEnabled;
+    public AppNotification? HedgeModeNotification => AppNotification.ExchangeHedgeModeEnabled;
     public ExchangeProxy? Proxy
     {
         get
@@ -361,7 +361,7 @@ internal class KucoinExchange<T> : IExchange, IAsyncDisposable where T : class, 
         {
             // Waits out any connect or disconnect in progress before reading the status, so only a
             // settled Disconnected state starts a new connect.
-            await MarketDataProvider.InProgressDelay().ConfigureAwait(false);
+            await BaseRootMarketDataProvider.InProgressDelay(MarketDataProvider).ConfigureAwait(false);
 
             switch (MarketDataProvider.ShortStatus)
             {
