@@ -1,8 +1,9 @@
+using System.Buffers;
 using System.Buffers.Binary;
+using System.Collections;
 using System.Globalization;
 using System.Text;
 using MessagePack;
-using MessagePack.Resolvers;
 using Nethereum.Hex.HexConvertors.Extensions;
 using Nethereum.Signer;
 using Nethereum.Signer.EIP712;
@@ -50,15 +51,58 @@ internal sealed class HyperliquidSignatureService : ISignatureService
 
     internal static byte[] GetActionHash(object action, long nonce, string? vaultAddress)
     {
-        var packed = MessagePackSerializer.Serialize(action, ContractlessStandardResolver.Options);
+        var buffer = new ArrayBufferWriter<byte>();
+        var writer = new MessagePackWriter(buffer);
+        Pack(ref writer, action);
+        writer.Flush();
+        var packed = buffer.WrittenSpan;
         var vault = vaultAddress is null ? [] : vaultAddress.HexToByteArray();
         var data = new byte[packed.Length + 8 + 1 + vault.Length];
-        packed.CopyTo(data, 0);
+        packed.CopyTo(data);
         BinaryPrimitives.WriteUInt64BigEndian(data.AsSpan(packed.Length), (ulong)nonce);
         data[packed.Length + 8] = vaultAddress is null ? (byte)0 : (byte)1;
         vault.CopyTo(data, packed.Length + 9);
 
         return Sha3Keccack.Current.CalculateHash(data);
+    }
+
+    /// <summary>
+    /// Packs as the exchange does: maps in insertion order, integers in their shortest form,
+    /// other numbers as 64-bit floats.
+    /// </summary>
+    private static void Pack(ref MessagePackWriter writer, object? value)
+    {
+        switch (value)
+        {
+            case null:
+                writer.WriteNil();
+                break;
+            case string text:
+                writer.Write(text);
+                break;
+            case bool flag:
+                writer.Write(flag);
+                break;
+            case IDictionary map:
+                writer.WriteMapHeader(map.Count);
+                foreach (DictionaryEntry pair in map)
+                {
+                    writer.Write((string)pair.Key);
+                    Pack(ref writer, pair.Value);
+                }
+                break;
+            case IList list:
+                writer.WriteArrayHeader(list.Count);
+                foreach (var item in list)
+                    Pack(ref writer, item);
+                break;
+            case float or double or decimal:
+                writer.Write(Convert.ToDouble(value, CultureInfo.InvariantCulture));
+                break;
+            default:
+                writer.Write(Convert.ToInt64(value, CultureInfo.InvariantCulture));
+                break;
+        }
     }
 
     private string SignAgent(byte[] connectionId)
