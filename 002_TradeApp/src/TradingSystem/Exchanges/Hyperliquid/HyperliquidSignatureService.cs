@@ -10,7 +10,6 @@ using Nethereum.Signer.EIP712;
 using Nethereum.Util;
 using Newtonsoft.Json;
 using TradeApp.TradingSystem.Interfaces;
-using Braroro.Enums;
 
 namespace TradeApp.TradingSystem.Exchanges.Hyperliquid;
 
@@ -26,12 +25,16 @@ internal sealed class HyperliquidSignatureService : ISignatureService
 
     private readonly EthECKey _key;
 
-    public HyperliquidSignatureService(string secret)
+    public HyperliquidSignatureService(string secret, string referer)
     {
         _key = new EthECKey(secret);
+        Referer = referer;
     }
 
-    public string Referer => TradingCore.ExchangeStorage[ExchangeType.Hyperliquid].Referer;
+    /// <summary>
+    /// The exchange's builder address, which placed orders name.
+    /// </summary>
+    public string Referer { get; }
 
     /// <summary>
     /// Adds "signature" to a payload that holds "action" and "nonce" (and "vaultAddress" when the

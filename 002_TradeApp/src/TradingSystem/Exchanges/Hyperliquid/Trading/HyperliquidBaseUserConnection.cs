@@ -500,7 +500,7 @@ internal abstract class HyperliquidBaseUserConnection(
             var client = HttpUtility.Create(handler, Exchange.Proxy, null);
 
             RestService =
-                new HyperliquidRestService(client, BaseURL, Owner.Settings.Credential.PublicWallet, new HyperliquidSignatureService(Owner.Settings.Credential.APISecret),
+                new HyperliquidRestService(client, BaseURL, Owner.Settings.Credential.PublicWallet, new HyperliquidSignatureService(Owner.Settings.Credential.APISecret, Exchange.Referer),
                     Exchange.Proxy != null || handler != null);
 
             // A supplied message handler stops the connect after the REST service is built: no
@@ -1577,7 +1577,7 @@ internal abstract class HyperliquidBaseUserConnection(
             : new HttpClient(Handler, true);
 
         return new HyperliquidRestService(client, BaseURL, Owner.Settings.Credential.PublicWallet,
-            new HyperliquidSignatureService(Owner.Settings.Credential.APISecret), Exchange.Proxy != null || handler != null);
+            new HyperliquidSignatureService(Owner.Settings.Credential.APISecret, Exchange.Referer), Exchange.Proxy != null || handler != null);
     }
 
     private async Task ValidateApiKeyAsync(CancellationTokenSource? cancellationTokenSource = null)
