@@ -84,7 +84,7 @@ sealed partial class MainWindow : TradeAppBaseHostWindow<MainWindowViewModel>, I
     }
 
     internal HeaderPanel? HeaderPanel => this.FindDescendantOfType<HeaderPanel>();
-    internal IDockable? DragInstance { get; set; }
+    internal IDragInstance? DragInstance { get; set; }
 
     internal RenderThreadPool? DOMRenderThreads { get; private set; }
     internal RenderThreadPool? ChartRenderThreads { get; private set; }

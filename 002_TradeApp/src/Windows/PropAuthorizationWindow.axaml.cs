@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia;
 using Avalonia.Media;
+using TradeApp.TradingSystem.Prop.Login;
 using TradeApp.ViewModels;
 
 namespace TradeApp.Windows;
@@ -15,6 +16,6 @@ public partial class PropAuthorizationWindow : AuthorizationWindowBase
     public PropAuthorizationWindow()
     {
         InitializeComponent();
-        DataContext = new PropAuthorizationWindowViewModel();
+        DataContext = new PropAuthorizationWindowViewModel(new PropAuthorizer(new PropLoginService(new PropLoginTcpTransport(TimeSpan.FromSeconds(30)))));
     }
 }

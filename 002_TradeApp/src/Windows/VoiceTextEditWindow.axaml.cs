@@ -65,7 +65,7 @@ public partial class VoiceTextEditWindow : BaseWindow
             return;
 
         Core.ProgramCore.NotificationProvider
-            .TriggerPreviewVoiceNotification(null, text);
+            .TriggerPreviewVoiceNotification(null, text, null, null);
     }
 
     private void Header_PointerPressed(object sender, Avalonia.Input.PointerPressedEventArgs e)

@@ -357,6 +357,12 @@ namespace Braroro.Enums
         Auto = 4,
         // Another name of Simple (a level that is not a signal), as the signal toggle names it.
         Regular = Simple,
+        // One-shot levels set by order book (L2) events and changes, drawn in the DOM until activated.
+        DomL2Event = 5,
+        DomL2ChangeEvent = 6,
+        // Levels of the speed breakout and ratio screeners, hoverable on the chart once activated.
+        SpeedBreakout = 7,
+        Ratio = 8,
     }
 
     /// <summary>

@@ -226,6 +226,7 @@ internal abstract class WindowDocument
   :
     Document,
     IWindow,
+    IDragInstance,
     IReactiveObject
   {
   /// <summary>

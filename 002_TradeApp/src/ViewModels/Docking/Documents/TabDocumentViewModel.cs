@@ -19,7 +19,7 @@ using TradeApp.Windows;
 
 namespace TradeApp.ViewModels.Docking.Documents
 {
-    internal class TabDocumentViewModel : DockDock, ITabDocument, IRenameViewModel, IReactiveObject
+    internal class TabDocumentViewModel : DockDock, ITabDocument, IDragInstance, IRenameViewModel, IReactiveObject
     {
 
         /// <summary>

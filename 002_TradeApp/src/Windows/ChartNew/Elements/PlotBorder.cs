@@ -1,3 +1,4 @@
+using TradeApp.Core.Attributes;
 using Avalonia;
 using Avalonia.Input;
 using Avalonia.Media;

@@ -1,3 +1,4 @@
+using TradeApp.Core.Attributes;
 using System.Collections.Generic;
 using System.Linq;
 using Avalonia;

@@ -307,8 +307,8 @@ internal sealed class ClustersArea : VisualArea
         sumPaint = RenderInfo.GetFillPaint(viewModel,
             viewModel.RenderSettings.ClustersSumColor);
 
-        var colors = BuildGradientColors(viewModel.RenderSettings.ClusterBidBackColor.ToSKColor(),
-            viewModel.RenderSettings.ClusterAskBackColor.ToSKColor());
+        var colors = BuildGradientColors(ColorsUtility.ToSKColor(viewModel.RenderSettings.ClusterBidBackColor),
+            ColorsUtility.ToSKColor(viewModel.RenderSettings.ClusterAskBackColor));
 
         gradientPaints = colors.Select(x =>
             RenderInfo.GetFillPaint(viewModel, x)).ToArray();
@@ -364,9 +364,9 @@ internal sealed class ClustersArea : VisualArea
 
         // A click that closes one of these popups is consumed by that and does not start a drag or
         // menu.
-        if (viewModel.ChangeTimeFramePopupVisibility() ||
-            viewModel.ChangeScalePopupVisibility() ||
-            viewModel.ChangeLeveragesPopupVisibility())
+        if (viewModel.ChangeTimeFramePopupVisibility(false) ||
+            viewModel.ChangeScalePopupVisibility(false) ||
+            viewModel.ChangeLeveragesPopupVisibility(false))
         {
             return false;
         }

@@ -1297,7 +1297,7 @@ internal sealed partial class DealsArea : VisualArea
         // Draw static data on bottom layer
         DomParent.ClusterDealsArea?.DrawGrid(ref res, domOptions, bounds);
         DomParent.ClusterDealsArea?.DrawLevels(ref res, domOptions, DomParent.ClusterDealsArea.GetFullBounds(),
-            renderBackground: false, renderText: true);
+            inInteraction: false, drawIcon: true);
 
         // Prints below this volume have their text hidden. The higher of the two configured limits
         // applies, in dollars or in quantity.
@@ -1582,7 +1582,7 @@ internal sealed partial class DealsArea : VisualArea
             DomParent.HasPosition = DomParent.Options?.HasPosition == true;
 
             General.ClusterDealsArea.DrawCreatingSubLevel(ref res, domOptions, domViewModel, fullBounds);
-            DomParent.ClusterDealsArea.DrawLevels(ref res, domOptions, fullBounds, renderBackground: true, renderText: true);
+            DomParent.ClusterDealsArea.DrawLevels(ref res, domOptions, fullBounds, inInteraction: true, drawIcon: true);
 
             base.InternalBuildMiddle(ref res, domOptions);
         }

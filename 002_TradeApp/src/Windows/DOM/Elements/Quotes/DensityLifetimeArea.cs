@@ -89,8 +89,7 @@ internal sealed class DensityLifetimeArea : VisualArea
             var rowRect = new SKRect(Rect.Left, y - viewModel.QuoteElementHalfHeight, Rect.Right, y + viewModel.QuoteElementHalfHeight);
             var textWidth = TextBlobCache.MeasureText(text, _textPen);
             // Text is right-aligned with a 3 px margin, but never starts left of 3 px from the
-            // row's left edge; wider text overflows right and is clipped by
-            // allowHorizontalOverflow false.
+            // row's left edge; wider text overflows right.
             var x = System.Math.Max(rowRect.Left + 3, rowRect.Right - textWidth - 3);
 
             DrawTextCommand.Add(
@@ -98,8 +97,7 @@ internal sealed class DensityLifetimeArea : VisualArea
                 text,
                 x,
                 rowRect.Bottom - _rowPadding,
-                _textPen,
-                allowHorizontalOverflow: false);
+                _textPen);
         }
     }
 

@@ -684,7 +684,7 @@ internal sealed class QuotesArea : VisualArea
                 }
                 else if (minorGridLine)
                 {
-                    viewModel.DrawGridLine(ref res, domRenderOptions, rectR, keyValue);
+                    viewModel.DrawGridLine(ref res, domRenderOptions, rectR, keyValue, false);
                 }
             }
 
@@ -816,7 +816,7 @@ internal sealed class QuotesArea : VisualArea
                 else if (minorGridLine)
                 {
                     viewModel.DrawGridLine(ref res, domRenderOptions,
-                        new SKRect(Rect.Left, Rect.Top, Rect.Left + VolumeWidth + PriceWidth, Rect.Bottom), keyValue);
+                        new SKRect(Rect.Left, Rect.Top, Rect.Left + VolumeWidth + PriceWidth, Rect.Bottom), keyValue, false);
                 }
             }
 
