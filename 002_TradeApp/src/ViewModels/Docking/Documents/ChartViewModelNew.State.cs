@@ -25,144 +25,186 @@ using TradeApp.Windows.ChartNew.Elements;
 using TradeApp.Windows.ChartNew.Settings;
 using Braroro.Utils;
 using System.Threading;
+using TradeApp.TradingSystem.Braroro.OpenInterest;
 
 namespace TradeApp.ViewModels.Docking.Documents;
 
 /// <summary>
 /// State the pieces of the chart view model read and write that none of them declares: the backing
 /// fields of their properties and the fields their methods share. The obfuscated pieces keep their
-/// names; where a readable field already holds the same value, the obfuscated name refers to it.
+/// names; where a readable piece names the same value otherwise, that name refers to the one field.
 /// </summary>
 internal sealed partial class ChartViewModelNew
 {
-    // Readable pieces' state.
-    private Symbol? _symbol;
-    private bool _forceKeyFrame;
-    private bool _forceSubscriptionUpdate;
-    private bool _hotKeysSuspended;
-    private bool _isAlerted;
-    private bool _isPercentSubscribed;
-
-    // The obfuscated pieces' state, under the names they use.
-    private decimal CHGk6AeUX3;
-    private KlinesPages DU9k7CHCdx;
-    private int EsfksO0Lcd;
-    private static UpdateAllOpenInterestMessage? FfcFPKPv1b;
+    private Symbol? JQbG8QFVii;
     private List<Trade>? H67FG54SwJ;
-    private static Dictionary<int, List<int[]>> HguGtyaDxE;
     private SymbolFilterType IGfFFMOjpa;
-    private bool JKiFje21wK;
-    private bool KJIGxDBnAX;
-    private SkiaSharp.SKTypeface KUHGu3FFgj;
-    private Braroro.Enums.KlineIntervalType LvBF9CVLdI;
-    private decimal M9jk91hS2W;
-    private int Nk1kRTvEpy;
-    private bool OIReconnectPending;
-    private bool OZyF5XJjah;
-    private SkiaSharp.SKTypeface OswGgP12qB;
-    private long PVRk1Ffb0t;
-    private bool PiJGhiRq4N;
-    private decimal Q3uFu0GaVD;
-    private string? QudFbO4V5d;
-    private ConcurrentDictionary<long, SKPaint> SEPFMP6bQx;
-    private string SHgkI0QwOJ;
-    private Deal? TLiFNXtjb8;
-    private TradeApp.TradingSystem.Interfaces.IExchangeUserConnection? VChGGL8nTn;
-    private static AvaloniaList<ThemeSettings>? VvmF2Z5pej;
-    private decimal Y4MFgwUI9n;
-    private static List<int>? YhDFJtuOeh;
-    private ChartLayout a9LkA0YrgJ;
-    private decimal aASk3fljaA;
-    private int aJFFDpaCXD;
-    private ConcurrentDictionary<Guid, Windows.ChartNew.Elements.ValueAxisSettings> ahjk0btUTa;
-    private List<Braroro.Enums.KlineIntervalType> b2dF8OkxGF;
-    private bool dT4kKwqmQs;
-    private bool dZjFi7AoJo;
-    private SolidColorBrush? eXKF7slR08;
-    private decimal? fPUFsbiDCQ;
-    private string? gK5FdkgXw4;
-    private decimal hJokHnwjNg;
-    private VChartFullScreenWindow? i4mkZIpQVd;
-    private bool jMPFn3ZJ0Z;
-    private bool jfxFUVxyGX;
-    private string mIxkiHOES4;
-    private SolidColorBrush mlqGFllncV;
-    private CancellationTokenSource n40GdrySYq;
-    private EditPanelSettings nMIFWHTeOO;
-    private bool q9BFzEwWaM;
     private string? rNpGbbulmF;
-    private SvgImage? s7GF0mJiMw;
-    private long sP3klfdk5B;
-    private bool sUoFQvuY65;
-    private bool tAWF1OCwCR;
-    private bool uB4GVb3wWD;
+    private Braroro.Enums.KlineIntervalType LvBF9CVLdI = Braroro.Enums.KlineIntervalType.OneMinute;
+    private SolidColorBrush? mlqGFllncV;
+    private TradeApp.TradingSystem.Interfaces.IExchangeUserConnection? VChGGL8nTn;
     private SymbolsSelectorViewModel? v75FkOqjID;
-    private bool vQMFIFugYF;
-    private string? xV4kEX2h32;
+    private bool JKiFje21wK;
+    private bool jfxFUVxyGX;
+    private bool PiJGhiRq4N;
+    private string? QudFbO4V5d;
+    private string? gK5FdkgXw4;
+    private readonly List<Braroro.Enums.KlineIntervalType> b2dF8OkxGF = new();
+    private readonly ConcurrentDictionary<long, SKPaint> SEPFMP6bQx = new();
+    private readonly ConcurrentDictionary<(SkiaSharp.SKColor, float, float,
+        bool, int), SKPaint> kjOFvcOAMv = new();
+    private readonly ConcurrentDictionary<(SkiaSharp.SKColor, float, string,
+        int, SkiaSharp.SKFontStyleSlant), SKPaint> pUBFhEstjo = new();
+    private readonly ConcurrentDictionary<(SkiaSharp.SKColor, float, bool),
+        SKPaint> nCLFYDPxEI = new();
     private static UpdateAllVolumesMessage? zKnFxfLEoW;
-    private long zrFFOpJVBo;
-
-
-    // State whose type its uses give.
-    private bool _hadPosition;
-    private bool _lastShowButtons;
+    private static UpdateAllOpenInterestMessage? FfcFPKPv1b;
+    private static Dictionary<int, List<int[]>>? HguGtyaDxE;
+    private static List<int>? YhDFJtuOeh;
+    private static AvaloniaList<ThemeSettings>? VvmF2Z5pej;
+    private bool jMPFn3ZJ0Z;
+    private int aJFFDpaCXD;
+    private bool V30FtdUgXB;
+    private EditPanelSettings nMIFWHTeOO;
+    private decimal Y4MFgwUI9n;
+    private decimal Q3uFu0GaVD;
+    private bool q9BFzEwWaM;
+    private decimal CHGk6AeUX3;
+    private decimal M9jk91hS2W;
+    private long zrFFOpJVBo = -10;
+    private long sP3klfdk5B;
+    private int Nk1kRTvEpy;
+    private int EsfksO0Lcd;
+    private bool dZjFi7AoJo;
+    private decimal? fPUFsbiDCQ;
+    private SolidColorBrush? eXKF7slR08;
+    private bool dZOFRdS6Y9 = true;
+    private bool dT4kKwqmQs;
+    private VChartFullScreenWindow? i4mkZIpQVd;
+    private bool vQMFIFugYF;
+    private bool tAWF1OCwCR;
+    private SvgImage? s7GF0mJiMw;
+    private KlinesPages DU9k7CHCdx;
+    private SkiaSharp.SKTypeface? OswGgP12qB;
+    private SkiaSharp.SKTypeface? KUHGu3FFgj;
+    private string SHgkI0QwOJ = string.Empty;
+    private string mIxkiHOES4 = string.Empty;
+    private bool uB4GVb3wWD;
+    private ChartViewModelNew? bVUF3Hfuby;
+    private long PVRk1Ffb0t;
+    private ConcurrentDictionary<Guid, Windows.ChartNew.Elements.ValueAxisSettings> ahjk0btUTa = new();
+    private decimal hJokHnwjNg;
+    private decimal aASk3fljaA;
+    private ChartLayout a9LkA0YrgJ = ChartLayout.GetDefaultChartLayout();
+    private Deal? TLiFNXtjb8;
+    private string? xV4kEX2h32;
+    private bool KJIGxDBnAX;
+    private ChartTabNew? qXjGYGGhHM;
+    private int vIkFAPofcM = -1;
+    private ExchangeType iLHFEpFJXu;
+    private string JKyFT9V4kS = string.Empty;
+    private bool OZyF5XJjah;
     private bool lnZFlxTJLK;
+    private long BwYFoe3328;
+    private int DSBF4HERkr;
+    private int eyqFahg3Xo;
+    private int puvGM7xIKQ;
+    private bool sUoFQvuY65;
+    private long xcVFftsTOn;
+    private CancellationTokenSource? n40GdrySYq;
+    private readonly Lock XI9GCqwyVo = new();
+    private Symbol? aSNGv3cMqm;
+    private EventHandler<Symbol?>? vBWFC7qAdi;
+    private Dictionary<Symbol, Dictionary<KlineIntervalType, int>> P7KFKceXbt = new();
+    private readonly Dictionary<Symbol, Dictionary<KlineIntervalType, List<Kline>>> RFkG5kIdSG = new();
+    private readonly Channel<ViewportDataRangeRequest> acmGoXOcx6 = Channel.CreateUnbounded<ViewportDataRangeRequest>();
+    private readonly Channel<ViewportCachePrefetchRequest> asGGaFKPQk = Channel.CreateUnbounded<ViewportCachePrefetchRequest>();
+    private static readonly string[] aw7GqEDXs3 = ["янв", "фев", "мар", "апр", "май", "июн", "июл", "авг", "сен", "окт", "ноя", "дек"];
+    private static readonly string[] tttGXvLUXM = ["січ", "лют", "бер", "кві", "тра", "чер", "лип", "сер", "вер", "жов", "лис", "гру"];
+    private static readonly string[] rtMGOQZITc = ["ene", "feb", "mar", "abr", "may", "jun", "jul", "ago", "sep", "oct", "nov", "dic"];
+
+    // Readable names of the pieces that use them, over the one stored value.
+    private ref Dictionary<Symbol, Dictionary<KlineIntervalType, int>> _additionalSubscribers => ref P7KFKceXbt;
+    private Dictionary<Symbol, Dictionary<KlineIntervalType, List<Kline>>> _subscribedKlines => RFkG5kIdSG;
+    private Lock _subscribedKlinesLock => XI9GCqwyVo;
+    private ref int _subscriptionGeneration => ref eyqFahg3Xo;
+    private ref bool _forceSubscriptionUpdate => ref sUoFQvuY65;
+    private Channel<ViewportCachePrefetchRequest> _klineUpdatesChannel => asGGaFKPQk;
+    private ref ChartTabNew? _tab => ref qXjGYGGhHM;
+    private ref int _symbolHash => ref vIkFAPofcM;
+    private ref ExchangeType _symbolExchange => ref iLHFEpFJXu;
+    private ref string _connectionId => ref JKyFT9V4kS;
+    private ref bool _isAlerted => ref KJIGxDBnAX;
+    private ref bool _hotKeysSuspended => ref OZyF5XJjah;
+    private ref int disposeState => ref puvGM7xIKQ;
+    private CancellationTokenSource? chartTokenSource => n40GdrySYq;
+
+    private readonly AdditionalKlinesCache<Symbol> _subscribedKlinesSnapshot = new();
+    /// <summary>
+    /// The symbols whose data this chart holds; Dispose empties it on the UI thread.
+    /// </summary>
+    private ChartData? Data = new();
+
+    private sealed class ChartData
+    {
+        internal List<Symbol> Symbols { get; } = [];
+    }
+
+    private Symbol? _percentSymbol;
+    private bool _isPercentSubscribed;
+    private bool _forceKeyFrame;
+    private int _lastKlinesLength;
+    private long _lastActualVisibleTime;
+    private long _lastTimeScaleRevision;
+    private int _lastTimeBarWidth;
+    private long _lastKlineTime;
+    private int _lastSpacingIndex;
+    private bool _lastShowButtons;
+    private SKRect _lastFullBounds;
+    private bool _hadPosition;
+    private decimal _lastPositionQuantity;
+    private decimal _lastPositionAveragePrice;
+    private decimal _lastPositionPnl;
+    private bool _lastPositionLong;
+    private List<Order> _lastOrders = [];
+    private ChartLayout? _pendingSyncedLayout;
+    private int _cachedRender;
     private CancellationTokenSource? _browserCts;
+    private CancellationTokenSource _lifetimeCts = new();
+    private CancellationTokenSource? _klinesLoadCts = new();
+    private readonly Channel<ChartSymbolTimeframeLoadRequest> _klinesLoadRequests = Channel.CreateUnbounded<ChartSymbolTimeframeLoadRequest>();
+    private long _lastKlinesLoadStartTicks;
+    private CancellationTokenSource? _oiLoadCts = new();
+    private readonly Channel<OiDataReadyNotification> _oiLoadQueue = Channel.CreateUnbounded<OiDataReadyNotification>();
+    private Dictionary<Symbol, List<KlineIntervalType>> _openInterestSnapshot = new();
     private CancellationTokenSource? _candlesDebouncer;
-    private CancellationTokenSource _klinesLoadCts;
-    private CancellationTokenSource _lifetimeCts;
-    private CancellationTokenSource? _oiLoadCts;
-    private CancellationTokenSource _ordersCts;
-    private CancellationTokenSource _tradesCts;
     private CancellationTokenSource? _updateCurrentDataWorker;
     private CancellationTokenSource? _updateSettingsWorker;
     private CancellationTokenSource? _widgetDataDebouncer;
-    private CancellationTokenSource? chartTokenSource;
-    private CancellationTokenSource requestsCts;
-    private CancellationTokenSource? ticksProcessTokenSource;
-    private int _cachedRender;
-    private int disposeState;
-    private int disposedFlag;
-    private int puvGM7xIKQ;
-    private int _lastKlinesLength;
-    private int _lastSpacingIndex;
-    private int _lastTimeBarWidth;
-    private int _symbolHash;
-    private int vIkFAPofcM = -1;
-    private int true_symbol_id = -1;
-    private long _lastTimeScaleRevision;
-    private long _lastKlinesLoadStartTicks;
-    private long _lastKlineTime;
-    private long _lastActualVisibleTime;
-    private long xcVFftsTOn;
-    private decimal _lastPositionAveragePrice;
-    private decimal _lastPositionPnl;
-    private decimal _lastPositionQuantity;
-    private bool _lastPositionLong;
-    private SKRect _lastFullBounds;
-    private ExchangeType _symbolExchange;
-    private ExchangeType iLHFEpFJXu;
-    private string _connectionId = string.Empty;
-    private string _savedConnectionId = string.Empty;
-    private string JKyFT9V4kS = string.Empty;
-    private string window_title = string.Empty;
-    private Symbol? _percentSymbol;
-    private Symbol? currentSymbol;
-    private Symbol? aSNGv3cMqm;
-    private KlineIntervalType currentInterval;
-    private readonly object XI9GCqwyVo = new();
+    private readonly Channel<Trade> _tradesChannel = Channel.CreateUnbounded<Trade>();
+    private readonly CancellationTokenSource _tradesCts = new();
+    private readonly Channel<Order> _ordersChannel = Channel.CreateUnbounded<Order>();
+    private readonly CancellationTokenSource _ordersCts = new();
     private readonly object klinesLock = new();
-    private readonly object _subscribedKlinesLock = new();
-    private readonly Lock alertPagesLock = new();
-
-    // Obfuscated names of state a readable field already holds.
-    private ref Symbol? JQbG8QFVii => ref _symbol;
-
+    private readonly Channel<KlinesRequest> requestsChannel = Channel.CreateUnbounded<KlinesRequest>();
+    private readonly CancellationTokenSource requestsCts = new();
+    private CancellationTokenSource? ticksProcessTokenSource;
+    private long LastRequestedHistoryDate;
     private string _tabTitle = string.Empty;
     private string _tabBaseAssetTitle = string.Empty;
     private string _tabQuoteAssetTitle = string.Empty;
 
-    // The tab's titles, as the tab strip and the document selector show them.
+
+    public long ConditionHash { get; set; }
+    public long AdditionalConditionHash { get; set; } = long.MaxValue;
+    public Channel<BusMessage>? Messages { get; set; }
+    public Channel<Ticker>? TickerMessages { get; set; }
+    public Channel<Tick>? TickMessages { get; set; }
+    public ReactiveCommand<string, Unit> AddLinkSenderIDCommand { get; set; } = null!;
+    public ChannelWriter<OiDataReadyNotification> OiWriter => _oiLoadQueue.Writer;
+    public Type WindowType => typeof(ChartWindowNew);
+    public Control? OwnerControl { get; set; }
+
     public string TabTitle
     {
         get => _tabTitle;
@@ -180,17 +222,4 @@ internal sealed partial class ChartViewModelNew
         get => _tabQuoteAssetTitle;
         set => this.RaiseAndSetIfChanged(ref _tabQuoteAssetTitle, value);
     }
-
-    public Control? OwnerControl { get; set; }
-
-    // The bus listener's channels and conditions.
-    public Channel<BusMessage>? Messages { get; set; }
-
-    public Channel<Ticker>? TickerMessages { get; set; }
-
-    public Channel<Tick>? TickMessages { get; set; }
-
-    public long ConditionHash { get; set; }
-
-    public long AdditionalConditionHash { get; set; } = long.MaxValue;
 }
