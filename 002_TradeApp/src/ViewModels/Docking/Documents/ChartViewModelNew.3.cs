@@ -673,18 +673,17 @@ internal sealed partial class ChartViewModelNew
         List<Kline> TargetCacheReference, int ConnectionGeneration, CancellationToken CancellationToken);
 
     /// <summary>
-    /// Loads the range of the current symbol and time frame; each chunk goes to the series while the
-    /// load is still current, the last one marks the history as loaded.
+    /// Loads the range of the current symbol and time frame into the series while the load is still
+    /// current; an empty answer means there is no history before it.
     /// </summary>
     private async void LoadRangeAsync(KlineIntervalType timeFrame, Symbol symbol, long from, long to)
     {
         var request = new ViewportDataRangeRequest(symbol, timeFrame, from, to, Volatile.Read(ref DSBF4HERkr));
         try
         {
-            var klines = await symbol.Klines.GetKlines(timeFrame, from, to, n40GdrySYq?.Token ?? CancellationToken.None,
-                (chunk, _) => { if (IsCurrentViewportDataRangeRequest(request)) ApplyCurrentDataRangeLoadResult(chunk, false); }).ConfigureAwait(false);
+            var klines = await symbol.Klines.GetKlines(timeFrame, from, to, n40GdrySYq?.Token ?? CancellationToken.None).ConfigureAwait(false);
             if (IsCurrentViewportDataRangeRequest(request))
-                ApplyCurrentDataRangeLoadResult(klines, true);
+                ApplyCurrentDataRangeLoadResult(klines, klines.Length == 0);
         }
         catch (OperationCanceledException) { }
         catch (Exception ex) { ProgramCore.LogManager.Logging(AppNotification.ChartError, ex); }

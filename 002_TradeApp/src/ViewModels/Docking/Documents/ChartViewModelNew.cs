@@ -261,7 +261,7 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
         noLinkingMenuItem.Classes.Add(classType);
         // A check mark goes on the "no linking" entry when the link id is null, empty or
         // whitespace.
-        noLinkingMenuItem.IconPath.Data = string.IsNullOrWhiteSpace(LinkedSenderID) ? PathsProvider.GetPath("check") : null;
+        noLinkingMenuItem.IconPath.Data = string.IsNullOrWhiteSpace(LinkedSenderID) ? PathsProvider.GetPath("check") as Geometry : null;
         noLinkingMenuItem.Command = AddLinkSenderIDCommand;
         noLinkingMenuItem.CommandParameter = string.Empty;
         linkMenuItem.Controls.Add(noLinkingMenuItem);
@@ -269,7 +269,7 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
         var windowLinkingMenuItem = new ContextMenuItem { ItemText = { Text = ProgramCore.Localizer["LinkToActiveWindow"] } };
         windowLinkingMenuItem.Classes.Add(classType);
         windowLinkingMenuItem.IconPath.Data = string.Equals(LinkedSenderID, LinkUtility.ActiveWindowID, StringComparison.Ordinal)
-            ? PathsProvider.GetPath("check")
+            ? PathsProvider.GetPath("check") as Geometry
             : null;
         windowLinkingMenuItem.Command = AddLinkSenderIDCommand;
         windowLinkingMenuItem.CommandParameter = LinkUtility.ActiveWindowID;
@@ -298,7 +298,7 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
 
                     domMenuItem.Classes.Add(classType);
                     domMenuItem.IconPath.Data = string.Equals(sender.SenderID, LinkedSenderID, StringComparison.Ordinal)
-                        ? PathsProvider.GetPath("check")
+                        ? PathsProvider.GetPath("check") as Geometry
                         : null;
                     domMenuItem.Command = AddLinkSenderIDCommand;
                     domMenuItem.CommandParameter = sender.SenderID;
@@ -315,7 +315,7 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
 
                     chartMenuItem.Classes.Add(classType);
                     chartMenuItem.IconPath.Data = string.Equals(sender.SenderID, LinkedSenderID, StringComparison.Ordinal)
-                        ? PathsProvider.GetPath("check")
+                        ? PathsProvider.GetPath("check") as Geometry
                         : null;
                     chartMenuItem.Command = AddLinkSenderIDCommand;
                     chartMenuItem.CommandParameter = sender.SenderID;
