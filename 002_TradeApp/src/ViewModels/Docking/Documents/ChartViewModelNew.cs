@@ -51,7 +51,7 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
     /// </summary>
     public ChartViewModelNew()
     {
-        HotkeyType = HotkeyType.Chart;
+        HotkeyType = HotkeyType.ChartNew;
         Klines = new KlinesPages(this);
         EditPanelSettings = new EditPanelSettings(this);
         SymbolsSelectorViewModel = new SymbolsSelectorViewModel(this, true);
