@@ -1,14 +1,17 @@
 #!/usr/bin/env bash
 # Whole-source error check of the terminal: compiles every source of 002_TradeApp/src (in the build or
-# not, see OutOfBuild.props) with the stand-ins' sources, binds every method body, and prints the
-# errors of the files whose path matches REGEX. csc stops at declaration errors; this does not, so
-# it shows what still stands between a cycle of files and the build. RC_EXCLUDE=REGEX leaves files out.
+# not, see OutOfBuild.props) with the stand-ins' sources, runs Avalonia's name generator and the SDK's
+# generators, binds every method body, and prints the errors of the files whose path matches REGEX.
+# csc stops at declaration errors; this does not, so it shows what still stands between a cycle of
+# files and the build. RC_EXCLUDE=REGEX leaves files out; RC_TOP=DIR checks another checkout.
 # usage: tools/rc.sh 'REGEX'   (build 002 once first: it reads its global usings from obj/)
 set -euo pipefail
-top=$(cd "$(dirname "$0")/.." && pwd)
-out=${TMPDIR:-/tmp}/tradeapp-rc
-mkdir -p "$out"
-dotnet build "$top/tools/rc/rc.csproj" -o "$out/bin" -v:q -nologo >/dev/null
+here=$(cd "$(dirname "$0")" && pwd)
+top=${RC_TOP:-$(cd "$here/.." && pwd)}
+bin=${TMPDIR:-/tmp}/tradeapp-rc-bin
+out=${TMPDIR:-/tmp}/tradeapp-rc-$(echo "$top" | md5sum | cut -c1-8)
+mkdir -p "$out" "$bin"
+flock "$bin.lock" dotnet build "$here/rc/rc.csproj" -o "$bin" -v:q -nologo >/dev/null
 (cd "$top/002_TradeApp" && dotnet msbuild -nologo -t:ResolveAssemblyReferences -getItem:ReferencePath) |
   python3 -c 'import json,sys; print("\n".join(i["FullPath"] for i in json.load(sys.stdin)["Items"]["ReferencePath"]))' > "$out/refs.txt"
-dotnet "$out/bin/rc.dll" "$top" "$1" "$out/refs.txt" "$top/002_TradeApp/obj/Debug/net10.0/TradeApp.GlobalUsings.g.cs"
+dotnet "$bin/rc.dll" "$top" "$1" "$out/refs.txt" "$top/002_TradeApp/obj/Debug/net10.0/TradeApp.GlobalUsings.g.cs"

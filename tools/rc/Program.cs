@@ -23,9 +23,59 @@ if (Directory.Exists(obj))
 var opts = new CSharpParseOptions(LanguageVersion.Preview);
 var trees = files.AsParallel().Select(f => CSharpSyntaxTree.ParseText(File.ReadAllText(f), opts, f)).ToList();
 trees.Add(CSharpSyntaxTree.ParseText(File.ReadAllText(args[3]), opts, "globals.cs"));
-var comp = CSharpCompilation.Create("TradeApp", trees, refs, new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary, allowUnsafe: true, nullableContextOptions: NullableContextOptions.Disable));
+Compilation comp = CSharpCompilation.Create("TradeApp", trees, refs, new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary, allowUnsafe: true, nullableContextOptions: NullableContextOptions.Disable));
+// Avalonia's name generator (InitializeComponent and the named controls of each .axaml), as the real build runs it
+var avaloniaRef = File.ReadAllLines(args[2]).FirstOrDefault(l => l.EndsWith("/Avalonia.Base.dll"));
+var generatorPath = avaloniaRef is null ? null : Path.GetFullPath(Path.Combine(Path.GetDirectoryName(avaloniaRef)!, "../../analyzers/dotnet/cs/Avalonia.Generators.dll"));
+if (generatorPath is not null && File.Exists(generatorPath))
+{
+    var generators = new Microsoft.CodeAnalysis.Diagnostics.AnalyzerFileReference(generatorPath, new Loader()).GetGeneratorsForAllLanguages().ToList();
+    // and the SDK's generators ([LibraryImport], [GeneratedRegex], System.Text.Json)
+    var sdkAnalyzers = Path.Combine(Path.GetDirectoryName(typeof(object).Assembly.Location)!, "../../../packs/Microsoft.NETCore.App.Ref");
+    if (Directory.Exists(sdkAnalyzers))
+        foreach (var dll in Directory.GetFiles(Directory.GetDirectories(sdkAnalyzers).Max()! + "/analyzers/dotnet/cs", "*.dll")
+                     .Where(f => f.Contains("LibraryImport") || f.Contains("RegularExpressions") || f.Contains("Json.SourceGeneration")))
+            generators.AddRange(new Microsoft.CodeAnalysis.Diagnostics.AnalyzerFileReference(dll, new Loader()).GetGeneratorsForAllLanguages());
+    var xamls = Directory.GetFiles(root, "*.axaml", SearchOption.AllDirectories).Where(Ok)
+        .Select(f => (AdditionalText)new XamlText(f)).ToList();
+    var driver = CSharpGeneratorDriver.Create(generators, xamls, opts, new Options());
+    driver.RunGeneratorsAndUpdateCompilation(comp, out comp, out _);
+}
 var sel = trees.Where(t => filter.IsMatch(t.FilePath)).ToList();
 var diags = sel.AsParallel().SelectMany(t => comp.GetSemanticModel(t).GetDiagnostics()).Where(d => d.Severity == DiagnosticSeverity.Error).ToList();
 foreach (var d in diags.OrderBy(d => d.Location.SourceTree?.FilePath).ThenBy(d => d.Location.SourceSpan.Start))
 { var p = d.Location.GetLineSpan(); Console.WriteLine($"{p.Path.Replace(wt + "/", "")}({p.StartLinePosition.Line + 1}): {d.Id}: {d.GetMessage()}"); }
 Console.Error.WriteLine($"{diags.Count} errors in {sel.Count} files");
+
+sealed class Loader : Microsoft.CodeAnalysis.IAnalyzerAssemblyLoader
+{
+    public void AddDependencyLocation(string fullPath) { }
+    public System.Reflection.Assembly LoadFromPath(string fullPath) => System.Reflection.Assembly.LoadFrom(fullPath);
+}
+sealed class XamlText(string path) : AdditionalText
+{
+    public override string Path => path;
+    public override Microsoft.CodeAnalysis.Text.SourceText GetText(CancellationToken cancellationToken = default) => Microsoft.CodeAnalysis.Text.SourceText.From(File.ReadAllText(path));
+}
+sealed class Options : Microsoft.CodeAnalysis.Diagnostics.AnalyzerConfigOptionsProvider
+{
+    static readonly Dictionary<string, string> Global = new()
+    {
+        ["build_property.AvaloniaNameGeneratorIsEnabled"] = "true",
+        ["build_property.AvaloniaNameGeneratorBehavior"] = "InitializeComponent",
+        ["build_property.AvaloniaNameGeneratorDefaultFieldModifier"] = "internal",
+        ["build_property.AvaloniaNameGeneratorFilterByPath"] = "*",
+        ["build_property.AvaloniaNameGeneratorFilterByNamespace"] = "*",
+        ["build_property.AvaloniaNameGeneratorViewFileNamingStrategy"] = "NamespaceAndClassName",
+        ["build_property.AvaloniaNameGeneratorAttachDevTools"] = "false",
+        ["build_property.AvaloniaUseCompiledBindingsByDefault"] = "false",
+    };
+    sealed class Opts(Dictionary<string, string> values) : Microsoft.CodeAnalysis.Diagnostics.AnalyzerConfigOptions
+    {
+        public override bool TryGetValue(string key, out string value) => values.TryGetValue(key, out value!);
+    }
+    public override Microsoft.CodeAnalysis.Diagnostics.AnalyzerConfigOptions GlobalOptions => new Opts(Global);
+    public override Microsoft.CodeAnalysis.Diagnostics.AnalyzerConfigOptions GetOptions(SyntaxTree tree) => new Opts(new());
+    public override Microsoft.CodeAnalysis.Diagnostics.AnalyzerConfigOptions GetOptions(AdditionalText text)
+        => new Opts(new(Global) { ["build_metadata.AdditionalFiles.SourceItemGroup"] = "AvaloniaXaml" });
+}
