@@ -31,7 +31,12 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
         KlineIntervalType IntervalType,
         long Start,
         long End,
-        long Generation);
+        long Generation)
+    {
+        internal KlineIntervalType GetInterval() => IntervalType;
+        internal long GetStart() => Start;
+        internal long GetEnd() => End;
+    }
 
     private readonly record struct AdditionalHistoryLoadRequest(
         Symbol Symbol,
@@ -40,7 +45,16 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
         long End,
         List<Kline> Target,
         long Generation,
-        CancellationToken Token);
+        CancellationToken Token)
+    {
+        internal KlineIntervalType GetInterval() => IntervalType;
+        internal long GetStart() => Start;
+        internal long GetEnd() => End;
+        internal long GetStartTime() => Start;
+        internal long GetEndTime() => End;
+        internal List<Kline> GetTargetKlines() => Target;
+        internal CancellationToken GetCancellationToken() => Token;
+    }
 
     private void ToggleLazyScalpBoardOnCurrent()
     {

@@ -69,7 +69,7 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
     {
         try
         {
-            await foreach (KlinesRequest request in requestsChannel.Reader
+            await foreach (AdditionalHistoryLoadRequest request in requestsChannel.Reader
                 .ReadAllAsync(requestsCts.Token).ConfigureAwait(false))
             {
                 // Once disposal has begun, no further requests are processed, even if some are
@@ -79,8 +79,8 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
                 
                 // Everything already queued is drained into one batch, so a burst of requests is
                 // loaded concurrently instead of one at a time.
-                var requests = new List<KlinesRequest> { request };
-                while (requestsChannel.Reader.TryRead(out KlinesRequest? nextRequest))
+                var requests = new List<AdditionalHistoryLoadRequest> { request };
+                while (requestsChannel.Reader.TryRead(out AdditionalHistoryLoadRequest nextRequest))
                     requests.Add(nextRequest);
                 
                 // Inactive requests are dropped before loading; if none remain, nothing is awaited
@@ -102,7 +102,7 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
         }
     }
     
-    private async Task ProcessRequestAsync(KlinesRequest request)
+    private async Task ProcessRequestAsync(AdditionalHistoryLoadRequest request)
     {
         try
         {
@@ -143,26 +143,10 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
     }
 
     /// <summary>
-    /// A load of one symbol and interval over a time range into a target list of klines.
-    /// </summary>
-    private sealed class KlinesRequest(Symbol symbol, KlineIntervalType interval, long start, long end,
-        List<Kline> targetKlines, CancellationToken cancellationToken)
-    {
-        internal Symbol Symbol { get; } = symbol;
-        internal KlineIntervalType GetInterval() => interval;
-        internal long GetStart() => start;
-        internal long GetEnd() => end;
-        internal long GetStartTime() => start;
-        internal long GetEndTime() => end;
-        internal List<Kline> GetTargetKlines() => targetKlines;
-        internal CancellationToken GetCancellationToken() => cancellationToken;
-    }
-
-    /// <summary>
     /// A request is active while it is not cancelled, the document is not disposed, and it is either
     /// for the shown symbol and time frame or its target list is still the one kept for that slot.
     /// </summary>
-    private bool IsRequestActive(KlinesRequest request)
+    private bool IsRequestActive(AdditionalHistoryLoadRequest request)
     {
         if (request.GetCancellationToken().IsCancellationRequested || Volatile.Read(ref disposeState) != 0)
             return false;

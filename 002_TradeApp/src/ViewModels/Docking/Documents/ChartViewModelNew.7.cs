@@ -35,16 +35,16 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
     {
         try
         {
-            await foreach (ChartSymbolTimeframeLoadRequest pending in _klinesLoadRequests.Reader.ReadAllAsync(_lifetimeCts.Token).ConfigureAwait(false))
+            await foreach (HistoryLoadRequest pending in _klinesLoadRequests.Reader.ReadAllAsync(_lifetimeCts.Token).ConfigureAwait(false))
             {
                 if (Volatile.Read(ref _cachedRender) != 0)
                     break;
 
                 // Pending requests are gathered into a batch, but only the request that is still
                 // active gets loaded; IsRequestActive skips superseded ones.
-                List<ChartSymbolTimeframeLoadRequest> requests = CollectPendingRequests(pending);
+                List<HistoryLoadRequest> requests = CollectPendingRequests(pending);
 
-                foreach (ChartSymbolTimeframeLoadRequest request in requests)
+                foreach (HistoryLoadRequest request in requests)
                 {
                     if (Volatile.Read(ref _cachedRender) != 0)
                         return;
@@ -241,28 +241,17 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
     }
 
     /// <summary>
-    /// A history load of the shown symbol and time frame over a time range.
-    /// </summary>
-    private sealed class ChartSymbolTimeframeLoadRequest(Symbol symbol, KlineIntervalType interval, long start, long end)
-    {
-        internal Symbol Symbol { get; } = symbol;
-        internal KlineIntervalType GetInterval() => interval;
-        internal long GetStart() => start;
-        internal long GetEnd() => end;
-    }
-
-    /// <summary>
     /// A load request is active while it is for the shown symbol and time frame.
     /// </summary>
-    private bool IsRequestActive(ChartSymbolTimeframeLoadRequest request)
+    private bool IsRequestActive(HistoryLoadRequest request)
         => ReferenceEquals(request.Symbol, Symbol) && request.GetInterval() == TimeFrame;
 
     /// <summary>
     /// The first request and every request already queued behind it, in order.
     /// </summary>
-    private List<ChartSymbolTimeframeLoadRequest> CollectPendingRequests(ChartSymbolTimeframeLoadRequest pending)
+    private List<HistoryLoadRequest> CollectPendingRequests(HistoryLoadRequest pending)
     {
-        var requests = new List<ChartSymbolTimeframeLoadRequest> { pending };
+        var requests = new List<HistoryLoadRequest> { pending };
         while (_klinesLoadRequests.Reader.TryRead(out var next))
             requests.Add(next);
         return requests;
@@ -272,7 +261,7 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
     /// Asks for the open-interest history of every subscribed time frame of the request's symbol,
     /// from the request's start up to the first date that was loaded before it.
     /// </summary>
-    private Task LoadOiDataAsync(ChartSymbolTimeframeLoadRequest request, long firstRequestedDate, CancellationToken token)
+    private Task LoadOiDataAsync(HistoryLoadRequest request, long firstRequestedDate, CancellationToken token)
     {
         if (token.IsCancellationRequested || !_openInterestSnapshot.TryGetValue(request.Symbol, out var timeFrames))
             return Task.CompletedTask;

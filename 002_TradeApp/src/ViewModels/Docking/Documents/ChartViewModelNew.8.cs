@@ -215,7 +215,7 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
 	/// With collapsed gaps and incomplete history, finds where real history begins before loading
 	/// missing candles from there.
 	/// </summary>
-	private async Task LoadKlinesHistoryForFirstPageAsync(KlinesRequest request, long previousFirst, CancellationToken token)
+	private async Task LoadKlinesHistoryForFirstPageAsync(AdditionalHistoryLoadRequest request, long previousFirst, CancellationToken token)
 	{
 		if (OwnerWindow?.RootArea.ChartArea.TimeBar is { CollapseAllGaps: true } timebar && !Klines.AllLoaded && KlinesPages.GetEmptyHistoryStart(request.GetEndTime(), request.GetStartTime(), previousFirst) is { } emptyHistoryStart)
 		{

@@ -172,7 +172,7 @@ internal sealed partial class ChartViewModelNew
     private CancellationTokenSource? _browserCts;
     private CancellationTokenSource _lifetimeCts = new();
     private CancellationTokenSource? _klinesLoadCts = new();
-    private readonly Channel<ChartSymbolTimeframeLoadRequest> _klinesLoadRequests = Channel.CreateUnbounded<ChartSymbolTimeframeLoadRequest>();
+    private readonly Channel<HistoryLoadRequest> _klinesLoadRequests = Channel.CreateUnbounded<HistoryLoadRequest>();
     private long _lastKlinesLoadStartTicks;
     private CancellationTokenSource? _oiLoadCts = new();
     private readonly Channel<OiDataReadyNotification> _oiLoadQueue = Channel.CreateUnbounded<OiDataReadyNotification>();
@@ -186,7 +186,7 @@ internal sealed partial class ChartViewModelNew
     private readonly Channel<Order> _ordersChannel = Channel.CreateUnbounded<Order>();
     private readonly CancellationTokenSource _ordersCts = new();
     private readonly object klinesLock = new();
-    private readonly Channel<KlinesRequest> requestsChannel = Channel.CreateUnbounded<KlinesRequest>();
+    private readonly Channel<AdditionalHistoryLoadRequest> requestsChannel = Channel.CreateUnbounded<AdditionalHistoryLoadRequest>();
     private readonly CancellationTokenSource requestsCts = new();
     private CancellationTokenSource? ticksProcessTokenSource;
     private long LastRequestedHistoryDate;
