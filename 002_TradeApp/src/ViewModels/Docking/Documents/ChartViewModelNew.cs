@@ -585,6 +585,8 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
         else
             Layout.CopySizesFrom(syncedLayout);
 
+        // The accepted layout becomes the one new charts start from.
+        UpdateDefaultLayout(Layout);
         return true;
     }
 
