@@ -326,7 +326,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
     /// </summary>
     private void ConfigurationPropertyChanged(object? sender, PropertyChangedEventArgs a)
     {
-        if (a.PropertyName == nameof(TerminalUserConfiguration.MinimalShortSymbolsCount))
+        if (a.PropertyName == nameof(TradeApp.Models.Configuration.App.DOMConfig.MinimalShortSymbolsCount))
         {
             ProgramCore.BusService.SendMessage(this, this, new RefreshQuotesMessage());
             NeedUpdateDealsElements = true;
@@ -335,7 +335,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
             return;
         }
 
-        if (a.PropertyName == nameof(TerminalUserConfiguration.VolumeInDollars))
+        if (a.PropertyName == nameof(TradeApp.Models.Configuration.App.DOMConfig.VolumeInDollars))
         {
             ProgramCore.BusService.SendMessage(this, this, new RefreshQuotesMessage());
             NeedUpdateDealsElements = true;
@@ -344,8 +344,8 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
         }
 
         if (a.PropertyName is
-            nameof(TerminalUserConfiguration.GridPriceMode) or
-            nameof(TerminalUserConfiguration.ShowGrid))
+            nameof(TradeApp.Models.Configuration.App.DOMConfig.GridPriceMode) or
+            nameof(TradeApp.Models.Configuration.App.DOMConfig.ShowGrid))
         {
             // The quote menu is rebuilt under the same lock that guards it elsewhere.
             lock (S8M8RXLWG9)
@@ -354,21 +354,21 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
             return;
         }
 
-        if (a.PropertyName is nameof(TerminalUserConfiguration.ShowPriceChangesInTab) or nameof(TerminalUserConfiguration.TimeToFunding)
-            or nameof(TerminalUserConfiguration.ShowMarkPriceDelta))
+        if (a.PropertyName is nameof(TradeApp.Models.Configuration.App.DOMConfig.ShowPriceChangesInTab) or nameof(TradeApp.Models.Configuration.App.DOMConfig.TimeToFunding)
+            or nameof(TradeApp.Models.Configuration.App.DOMConfig.ShowMarkPriceDelta))
         {
-            if (a.PropertyName is nameof(TerminalUserConfiguration.ShowPriceChangesInTab))
+            if (a.PropertyName is nameof(TradeApp.Models.Configuration.App.DOMConfig.ShowPriceChangesInTab))
                 this.RaisePropertyChanged(nameof(ShowPriceChangesInTab));
 
             // The second argument is true only when the mark-price delta toggle changed.
-            Task_UpdatePingInfo(Symbol, a.PropertyName is nameof(TerminalUserConfiguration.ShowMarkPriceDelta));
+            Task_UpdatePingInfo(Symbol, a.PropertyName is nameof(TradeApp.Models.Configuration.App.DOMConfig.ShowMarkPriceDelta));
             OwnerWindow?.UpdateBackground();
             return;
         }
 
         // Row padding changes the row height, so quotes, deals buttons and cluster rows are all
         // resized before redrawing.
-        if (a.PropertyName == nameof(TerminalUserConfiguration.RowPadding))
+        if (a.PropertyName == nameof(TradeApp.Models.Configuration.App.DOMConfig.RowPadding))
         {
             UpdateQuoteElementHeight();
             ProgramCore.BusService.SendMessage(this, this, new RefreshQuotesMessage());
@@ -383,26 +383,26 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
             return;
         }
 
-        if (a.PropertyName == nameof(TerminalUserConfiguration.ShowExchangeIconInTab))
+        if (a.PropertyName == nameof(TradeApp.Models.Configuration.App.DOMConfig.ShowExchangeIconInTab))
         {
             this.RaisePropertyChanged(nameof(ShowExchangeIconInTab));
             UpdateTabTitle();
             return;
         }
 
-        if (a.PropertyName == nameof(TerminalUserConfiguration.OrdersInDollars))
+        if (a.PropertyName == nameof(TradeApp.Models.Configuration.App.DOMConfig.OrdersInDollars))
         {
             UpdateQuotes();
             return;
         }
 
-        if (a.PropertyName == nameof(TerminalUserConfiguration.ShowLeverages))
+        if (a.PropertyName == nameof(TradeApp.Models.Configuration.App.DOMConfig.ShowLeverages))
         {
             UpdateMiddle();
             return;
         }
 
-        if (a.PropertyName == nameof(TerminalUserConfiguration.ShowMarketDataPing))
+        if (a.PropertyName == nameof(TradeApp.Models.Configuration.App.DOMConfig.ShowMarketDataPing))
         {
             OwnerWindow?.DealsArea?.UpdateControlButtons();
             OwnerWindow?.UpdateForeground(false);
@@ -410,7 +410,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
         }
 
         // The ADL indicator exists only for futures, so other symbol types skip the update.
-        if (a.PropertyName == nameof(TerminalUserConfiguration.ShowAdlIndicator) && Symbol?.Type == SymbolType.Future)
+        if (a.PropertyName == nameof(TradeApp.Models.Configuration.App.DOMConfig.ShowAdlIndicator) && Symbol?.Type == SymbolType.Future)
         {
             UpdateMiddle();
             return;

@@ -274,6 +274,16 @@ internal sealed partial class DomViewModel
     private SvgImage? GfchqMej66;
     private double RAZ8lTSh5t = 1d;
 
+
+    // The settings last applied to the view; a difference triggers a rebuild once.
+    private byte PrevAccuracy;
+    private bool PrevShowGrid;
+    private DOMGridPriceMode PrevGridPriceMode;
+    private bool PrevOrdersInDollars;
+    private bool PrevVolumeInDollars;
+    private OrdersSumType PrevOrdersSum;
+    private bool PrevMinimizeVolume;
+
     // Obfuscated names of state a readable field already holds.
     private ref DealsSettings Ujav7bNkx9 => ref _dealsSettings;
     private ref bool gGNhRKWbCk => ref _isScaleChanged;
