@@ -325,19 +325,19 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener
         ProgramCore.LogManager.OnCriticalError -= LogManager_OnCriticalError;
         ProgramCore.LogManager.OnCriticalErrorResolved -= LogManager_OnCriticalErrorResolved;
 
-        ProgramCore.ThemesManager.OnAppThemeChanged -= ThemesManager_OnThemeChanged;
+        ProgramCore.ThemesManager.OnAppThemeChanged -= ThemesManager_OnAppThemeChanged;
         ProgramCore.ThemesManager.OnDOMThemeChanged -= ThemesManager_OnDOMThemeChanged;
-        ProgramCore.ConfigManager.DOM.OnPropertyChanged -= DOMWindowSettingChanged;
+        ProgramCore.ConfigManager.DOM.OnPropertyChanged -= DomConfig_OnPropertyChanged;
         ProgramCore.DockingManager.ActiveWindowChanged -= OnActiveWindowChanged;
 
         ProgramCore.Localizer.OnLanguageChanged -= Localizer_OnLanguageChanged;
 
-        TradingCore.ExchangeStorage.OnPriceLevelAlerted -= BinanceStorage_OnAlarmManagerPriceLevelAlerted;
-        TradingCore.ExchangeStorage.OnPriceLevelResetAlert -= BinanceStorage_OnAlarmManagerPriceLevelResetAlert;
-        TradingCore.SymbolsManager.OnListing -= SymbolsUpdater_OnListing;
-        TradingCore.SymbolsManager.OnSymbolsLoaded -= SymbolsUpdater_OnSymbolsLoaded;
-        TradingCore.SymbolsManager.OnSymbolSizesChanged -= SymbolsUpdater_OnSymbolSizesChanged;
-        ProgramCore.Clock.SecondTick -= ClockOnSecondTick;
+        TradingCore.ExchangeStorage.OnPriceLevelAlerted -= ExchangeStorage_OnPriceLevelAlerted;
+        TradingCore.ExchangeStorage.OnPriceLevelResetAlert -= ExchangeStorage_OnPriceLevelResetAlert;
+        TradingCore.SymbolsManager.OnListing -= SymbolsManager_OnListing;
+        TradingCore.SymbolsManager.OnSymbolsLoaded -= SymbolsManager_OnSymbolsLoaded;
+        TradingCore.SymbolsManager.OnSymbolSizesChanged -= SymbolsManager_OnSymbolSizesChanged;
+        ProgramCore.Clock.SecondTick -= Clock_SecondTick;
 
         UnSubscribeToBorrowStatus();
         ClearLegacyPropFastOrdersSubscriptions();
