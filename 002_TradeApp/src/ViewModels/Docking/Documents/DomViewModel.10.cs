@@ -34,7 +34,7 @@ namespace TradeApp.ViewModels.Docking.Documents
             using (Ebu8sUZNuB.EnterScope())
             {
                 var priceCount = Symbol != null &&
-                                 (ProgramCore.ConfigManager.DOM.ShowGrid || ProgramCore.ConfigManager.DOM.GridPriceMode != GridPriceMode.None)
+                                 (ProgramCore.ConfigManager.DOM.ShowGrid || ProgramCore.ConfigManager.DOM.GridPriceMode != DOMGridPriceMode.Disabled)
                     ? OwnerWindow?.QuotesArea?.PriceCount ?? 0
                     : 0;
 
@@ -889,7 +889,7 @@ namespace TradeApp.ViewModels.Docking.Documents
 
             // Percent mode takes a share of the price, truncated. For example, 0.5% of 20000 gives
             // 100. Tick mode multiplies the tick size by the setting.
-            if (UserSettings.TradingConfig.StopOrderSlippageMode == StopOrderSlippageMode.Percent)
+            if (UserSettings.TradingConfig.StopOrderSlippageMode == SlippageMode.Percent)
             {
                 offset *= (decimal) priceCentSize.Value / 100;
                 offsetLong = (long) offset;

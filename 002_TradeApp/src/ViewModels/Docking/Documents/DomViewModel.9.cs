@@ -35,7 +35,7 @@ namespace TradeApp.ViewModels.Docking.Documents
     {
         private static bool FundingInfoVisibility(Symbol? symbol)
         {
-            return symbol?.Type == SymbolType.Future && ProgramCore.ConfigManager.DOM.TimeToFunding != FundingInfoVisiable.None;
+            return symbol?.Type == SymbolType.Future && ProgramCore.ConfigManager.DOM.TimeToFunding != TimeToFundingMode.NotSet;
         }
 
         private static bool IsEform(Symbol? symbol)

@@ -209,7 +209,7 @@ internal sealed partial class DomViewModel
             Point point = new(left, top);
 
             ContextMenuWindow? menu = ProgramCore.ContextMenuManager.ShowContextMenu(
-                s => new TimeFrameContextMenu(this, s), dom, point, GetTimeFrameMenuId());
+                s => new TimeFrameContextMenu(this, s), dom, point, timeFrameId);
 
             if (menu == null)
             {
@@ -218,7 +218,7 @@ internal sealed partial class DomViewModel
         }
         else
         {
-            ProgramCore.ContextMenuManager.CloseContextMenu(GetTimeFrameMenuId());
+            ProgramCore.ContextMenuManager.CloseContextMenu(timeFrameId);
             return false;
         }
 
@@ -292,7 +292,7 @@ internal sealed partial class DomViewModel
         // Any other open context menu is closed first so that only the volume menu remains.
         ProgramCore.ContextMenuManager.CloseContextMenu(null);
 
-        var volumeEditMenuId = GetVolumeEditMenuId();
+        var volumeEditMenuId = volumeEntryId;
 
         if (ProgramCore.ContextMenuManager.ContextMenuVisible(volumeEditMenuId) == isVisible)
         {

@@ -284,6 +284,16 @@ internal sealed partial class DomViewModel
     private OrdersSumType PrevOrdersSum;
     private bool PrevMinimizeVolume;
 
+    private int _clusterElementWidth;
+    private bool BigVolumeNeedToUpdate;
+    private bool WasScalePercentScrolled;
+
+    // The dispose flag under its readable name.
+    private bool IsDisposed => HAt8aiMxju;
+
+    // A connection that is up, for picking the active one.
+    private static bool IsConnected(IExchangeUserConnection connection) => connection.Status == Braroro.Enums.ExchangeStatus.Connected;
+
     // Obfuscated names of state a readable field already holds.
     private ref DealsSettings Ujav7bNkx9 => ref _dealsSettings;
     private ref bool gGNhRKWbCk => ref _isScaleChanged;
