@@ -880,7 +880,7 @@ internal sealed class ChartViewModel : WindowDocument, IWindowViewModel, IDispos
         noLinking.Classes.Add(classType);
 
         noLinking.IconPath.Data = string.IsNullOrWhiteSpace(LinkedSenderID)
-            ? PathsProvider.GetPath("check")
+            ? (Geometry)PathsProvider.GetPath("check")
             : null;
         noLinking.Command = AddLinkSenderIDCommand;
         noLinking.CommandParameter = String.Empty;
@@ -893,7 +893,7 @@ internal sealed class ChartViewModel : WindowDocument, IWindowViewModel, IDispos
         linkToActiveWindow.Classes.Add(classType);
 
         linkToActiveWindow.IconPath.Data = string.Equals(LinkedSenderID, LinkUtility.ActiveWindowID, StringComparison.Ordinal)
-            ? PathsProvider.GetPath("check")
+            ? (Geometry)PathsProvider.GetPath("check")
             : null;
         linkToActiveWindow.Command = AddLinkSenderIDCommand;
         linkToActiveWindow.CommandParameter = LinkUtility.ActiveWindowID;
@@ -938,7 +938,7 @@ internal sealed class ChartViewModel : WindowDocument, IWindowViewModel, IDispos
                     domItem.Classes.Add(classType);
 
                     domItem.IconPath.Data = string.Equals(linkSender.SenderID, LinkedSenderID, StringComparison.Ordinal)
-                        ? PathsProvider.GetPath("check")
+                        ? (Geometry)PathsProvider.GetPath("check")
                         : null;
                     domItem.Command = AddLinkSenderIDCommand;
                     domItem.CommandParameter = linkSender.SenderID;
@@ -951,7 +951,7 @@ internal sealed class ChartViewModel : WindowDocument, IWindowViewModel, IDispos
                     var item = new ContextMenuItem { ItemText = { Text = linkSender.SenderName } };
                     item.Classes.Add(classType);
                     item.IconPath.Data = string.Equals(linkSender.SenderID, LinkedSenderID, StringComparison.Ordinal)
-                        ? PathsProvider.GetPath("check")
+                        ? (Geometry)PathsProvider.GetPath("check")
                         : null;
                     item.Command = AddLinkSenderIDCommand;
                     item.CommandParameter = linkSender.SenderID;

@@ -138,7 +138,7 @@ namespace TradeApp.ViewModels.Docking.Documents
             };
 
             noLinkingItem.Classes.Add(classType);
-            noLinkingItem.IconPath.Data = string.IsNullOrWhiteSpace(LinkedSenderID) ? PathsProvider.GetPath(@"check") : null;
+            noLinkingItem.IconPath.Data = string.IsNullOrWhiteSpace(LinkedSenderID) ? (Geometry)PathsProvider.GetPath(@"check") : null;
 
             noLinkingItem.Command = AddLinkSenderIDCommand;
             noLinkingItem.CommandParameter = string.Empty;
@@ -151,7 +151,7 @@ namespace TradeApp.ViewModels.Docking.Documents
             };
 
             linkToActiveWindowItem.Classes.Add(classType);
-            linkToActiveWindowItem.IconPath.Data = string.Equals(LinkedSenderID, LinkUtility.ActiveWindowID, StringComparison.Ordinal) ? PathsProvider.GetPath(@"check") : null;
+            linkToActiveWindowItem.IconPath.Data = string.Equals(LinkedSenderID, LinkUtility.ActiveWindowID, StringComparison.Ordinal) ? (Geometry)PathsProvider.GetPath(@"check") : null;
 
             linkToActiveWindowItem.Command = AddLinkSenderIDCommand!;
             linkToActiveWindowItem.CommandParameter = LinkUtility.ActiveWindowID;
@@ -187,7 +187,7 @@ namespace TradeApp.ViewModels.Docking.Documents
                         };
 
                         domLinkerItem.Classes.Add(classType);
-                        domLinkerItem.IconPath.Data = string.Equals(sender.SenderID, LinkedSenderID, StringComparison.Ordinal) ? PathsProvider.GetPath(@"check") : null;
+                        domLinkerItem.IconPath.Data = string.Equals(sender.SenderID, LinkedSenderID, StringComparison.Ordinal) ? (Geometry)PathsProvider.GetPath(@"check") : null;
 
                         domLinkerItem.Command = AddLinkSenderIDCommand!;
                         domLinkerItem.CommandParameter = sender.SenderID;
@@ -205,7 +205,7 @@ namespace TradeApp.ViewModels.Docking.Documents
                         };
 
                         standardItem.Classes.Add(classType);
-                        standardItem.IconPath.Data = string.Equals(sender.SenderID, LinkedSenderID, StringComparison.Ordinal) ? PathsProvider.GetPath(@"check") : null;
+                        standardItem.IconPath.Data = string.Equals(sender.SenderID, LinkedSenderID, StringComparison.Ordinal) ? (Geometry)PathsProvider.GetPath(@"check") : null;
 
                         standardItem.Command = AddLinkSenderIDCommand!;
                         standardItem.CommandParameter = sender.SenderID;
