@@ -6,8 +6,9 @@ namespace TradeApp.Controls.Render;
 /// <summary>
 /// Paint source of the DOM and chart render objects: each paint is made once and kept in the
 /// caches of the view model (IRenderObjectModel), keyed by every property that shapes it.
+/// An instance is one view's frame (RenderInfo.Frame.cs).
 /// </summary>
-internal sealed class RenderInfo
+public sealed partial class RenderInfo
 {
     internal static SKPaint GetFillPaint(IRenderObjectModel model, SKColor color, bool skia = false)
         => GetFillPaint(model, color, 0f, skia);
