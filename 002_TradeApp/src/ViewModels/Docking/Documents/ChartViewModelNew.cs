@@ -21,9 +21,10 @@ using TradeApp.Controls.Render;
 using TradeApp.Core;
 using TradeApp.Core.Configuration.Contexts;
 using TradeApp.Core.Docking;
+using TradeApp.Core.Enums.HotKeys;
+using TradeApp.ViewModels.Controls.SymbolsSelector;
 using TradeApp.Core.Interfaces;
 using TradeApp.Core.Utils;
-using TradeApp.Core.Utils.SharpHook;
 using TradeApp.Models.Configuration;
 using TradeApp.Models.Configuration.App;
 using TradeApp.Models.Notification;
@@ -44,6 +45,43 @@ namespace TradeApp.ViewModels.Docking.Documents;
 
 internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectModel, IWindowViewModel, IDisposable, ISymbolsSelector, IHasConnection, IBusSender, IBusListener, ILinkListener, IDockTabProvider, ITickListener, IBannedStatusListener, ITradeListener, IBatchTickersListener, IChartViewModel, IOrderListener, IOpenInterestListener
 {
+    /// <summary>
+    /// Joins the chart to the program: its data pages, panels, the handlers that Dispose detaches,
+    /// the bus, and the readers of bus messages, ticks, open interest and viewport ranges.
+    /// </summary>
+    public ChartViewModelNew()
+    {
+        HotkeyType = HotkeyType.Chart;
+        Klines = new KlinesPages(this);
+        EditPanelSettings = new EditPanelSettings(this);
+        SymbolsSelectorViewModel = new SymbolsSelectorViewModel(this, true);
+        Layout = ProgramCore.ConfigManager.Chart.DefaultLayout.Clone();
+
+        ProgramCore.ThemesManager.OnChartThemeChanged += OnChartThemeChanged;
+        ProgramCore.ThemesManager.OnAppThemeChanged += OnAppThemeChanged;
+        ProgramCore.Localizer.OnLanguageChanged += OnLanguageChanged;
+        ProgramCore.ConfigManager.General.PropertyChanged += OnAppearanceSettingsChanged;
+        ProgramCore.ConfigManager.Chart.PropertyChanged += OnChartSettingsChanged;
+        TradingCore.ExchangeStorage.OnPriceLevelAlerted += GlobalPriceLevels_OnLevelAdded;
+        TradingCore.ExchangeStorage.OnPriceLevelResetAlert += GlobalPriceLevels_OnCollectionChanged;
+        TradingCore.SymbolsManager.OnListing += OnListingReceived;
+
+        AddLinkSenderIDCommand = ReactiveCommand.Create<string>(UpdateLinkedID);
+
+        ((IBusListener)this).InitListener();
+        ProgramCore.BusService.Subscribe(this);
+
+        _browserCts = new CancellationTokenSource();
+        BrowserRequestsLoop();
+        ticksProcessTokenSource = new CancellationTokenSource();
+        ProcessTicksAsync();
+        _ = QuickLoadOi();
+        StartViewportDataRangeLoops();
+
+        UpdateFontFromSettings();
+        UpdateTabTitle();
+    }
+
     /// <summary>
     /// Обновляет отображаемый заголовок вкладки на основе текущего символа или сохраненного заголовка.
     /// </summary>
@@ -78,8 +116,8 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
 
         // -1 marks that no symbol id was restored. In that case, or when the id has no entry in
         // the old titles, the localized default chart title is used.
-        if (true_symbol_id == -1
-            || !ProgramCore.OldSymbolTitles.TryGetValue(true_symbol_id, out var widnow_title))
+        if (_symbolHash == -1
+            || !ProgramCore.OldSymbolTitles.TryGetValue(_symbolHash, out var widnow_title))
         {
             TabTitle = TabBaseAssetTitle = ProgramCore.Localizer["ChartButtonTitle"];
             return;
@@ -104,6 +142,14 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
             // Each worker is cancelled in its own try so that one that is already disposed does
             // not stop the rest of the teardown.
             try { _updateCurrentDataWorker?.Cancel(); } catch (ObjectDisposedException) { }
+            // The readers started by the constructor end when their channels complete or their
+            // tokens are cancelled.
+            _browserCts?.Cancel();
+            ticksProcessTokenSource?.Cancel();
+            _oiLoadCts?.Cancel();
+            TickMessages?.Writer.TryComplete();
+            acmGoXOcx6.Writer.TryComplete();
+            asGGaFKPQk.Writer.TryComplete();
             try { _updateSettingsWorker?.Cancel(); } catch (ObjectDisposedException) { }
             try { _widgetDataDebouncer?.Cancel(); } catch (ObjectDisposedException) { }
             try
@@ -112,7 +158,7 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
                 // and both sit under one catch, so an ObjectDisposedException from the debouncer
                 // also skips the channel completion.
                 _candlesDebouncer?.Cancel();
-                _chartChannel?.Writer.TryComplete();
+                Messages?.Writer.TryComplete();
             }
             catch (ObjectDisposedException) { }
             try
@@ -139,10 +185,10 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
             ProgramCore.ThemesManager.OnChartThemeChanged -= OnChartThemeChanged;
             ProgramCore.ThemesManager.OnAppThemeChanged -= OnAppThemeChanged;
             ProgramCore.Localizer.OnLanguageChanged -= OnLanguageChanged;
-            ProgramCore.ConfigManager.General.PropertyChanged -= OnGeneralConfigPropertyChanged;
-            ProgramCore.ConfigManager.Chart.PropertyChanged -= OnChartConfigPropertyChanged;
-            TradingCore.ExchangeStorage.OnPriceLevelAlerted -= OnPriceLevelAlerted;
-            TradingCore.ExchangeStorage.OnPriceLevelResetAlert -= OnPriceLevelReset;
+            ProgramCore.ConfigManager.General.PropertyChanged -= OnAppearanceSettingsChanged;
+            ProgramCore.ConfigManager.Chart.PropertyChanged -= OnChartSettingsChanged;
+            TradingCore.ExchangeStorage.OnPriceLevelAlerted -= GlobalPriceLevels_OnLevelAdded;
+            TradingCore.ExchangeStorage.OnPriceLevelResetAlert -= GlobalPriceLevels_OnCollectionChanged;
             TradingCore.SymbolsManager.OnListing -= OnListingReceived;
 
             ProgramCore.BusService.UnSubscribe(this);
@@ -275,11 +321,11 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
                     menuItem = chartMenuItem;
                 }
 
-                menuItem.PointerEntered += MarkLinkForSenderPointerEntered;
-                menuItem.PointerExited += MarkLinkForSenderPointerExited;
+                menuItem.PointerEntered += OnLinkMenuItemPointerEntered;
+                menuItem.PointerExited += OnLinkMenuItemPointerExited;
                 // The link highlight is released when the item leaves the visual tree, so closing
                 // the menu while the pointer is still over an item does not leave a sender marked.
-                menuItem.DetachedFromVisualTree += OnDetachedOnReleaseMarkedSenders;
+                menuItem.DetachedFromVisualTree += OnLinkMenuItemDetached;
 
                 // Single-item senders are listed straight under the root after all the type
                 // groups. Every other sender is collected under a submenu for its runtime type,
@@ -382,16 +428,16 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
         // unchanged, so a chart whose symbol never resolved does not lose its saved identity.
         if (currentSymbol is null)
         {
-            context.WindowConfig.Add(new DBSettingItem(GetPropertyID("Symbol"), true_symbol_id.ToString(CultureInfo.InvariantCulture)));
-            context.WindowConfig.Add(new DBSettingItem(GetPropertyID("Title"), window_title));
-            context.WindowConfig.Add(new DBSettingItem(GetPropertyID("Exchange"), type.GetDescription()));
+            context.WindowConfig.Add(new DBSettingItem(GetPropertyID("Symbol"), _symbolHash.ToString(CultureInfo.InvariantCulture)));
+            context.WindowConfig.Add(new DBSettingItem(GetPropertyID("Title"), Title));
+            context.WindowConfig.Add(new DBSettingItem(GetPropertyID("Exchange"), _symbolExchange.GetDescription()));
             return;
         }
 
         context.WindowConfig.Add(new DBSettingItem(GetPropertyID("Title"), currentSymbol.Title));
         context.WindowConfig.Add(new DBSettingItem(GetPropertyID("Exchange"), currentSymbol.Exchange.GetDescription()));
         // The symbol is stored by hash code. LoadFromDB parses it back with int.Parse into
-        // true_symbol_id, so this value has to remain a plain invariant-culture integer.
+        // _symbolHash, so this value has to remain a plain invariant-culture integer.
         context.WindowConfig.Add(new DBSettingItem(GetPropertyID("Symbol"), currentSymbol.GetHashCode().ToString(CultureInfo.InvariantCulture)));
     }
 
@@ -455,7 +501,7 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
 
         // int.Parse throws on data that is not numeric. A missing record or null data gives -1,
         // which UpdateTabTitle treats as having no saved symbol.
-        true_symbol_id = symbolItem is { Data: not null } ? int.Parse(symbolItem.Data, CultureInfo.InvariantCulture) : -1;
+        _symbolHash = symbolItem is { Data: not null } ? int.Parse(symbolItem.Data, CultureInfo.InvariantCulture) : -1;
         
         // A missing exchange record falls back to Binance. A description that does not parse is
         // tried against the legacy display names below, and if none of them matches, the result is
@@ -473,8 +519,8 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
             };
         }
 
-        type = exchange ?? default;
-        _savedConnectionId = connection is null ? string.Empty : connection.Data;
+        _symbolExchange = exchange ?? default;
+        _connectionId = connection is null ? string.Empty : connection.Data;
     }
 
     /// <summary>
@@ -545,7 +591,7 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
     /// </summary>
     public void UpdateOISubscribes()
     {
-        var current = oi_keys;
+        var current = _openInterestSnapshot;
         var newKeys = new Dictionary<Symbol, List<KlineIntervalType>>();
 
         foreach (var plot in Layout.Plots)
@@ -607,7 +653,7 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
 
         // The new set becomes the baseline for the next diff. A later call with identical
         // indicators sends no requests and only raises the flag again.
-        oi_keys = newKeys;
+        _openInterestSnapshot = newKeys;
         OIReconnectPending = true;
     }
 
