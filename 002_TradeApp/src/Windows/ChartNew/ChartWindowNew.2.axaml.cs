@@ -191,7 +191,7 @@ public partial class ChartWindowNew : IRenderObject
     }
     #endregion
 
-    private void UpdateCursor()
+    private void ApplyCursor()
     {
         try
         {

@@ -291,7 +291,7 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
 
         foreach (var data in pathData)
         {
-            var path = new Path { Data = Geometry.Parse(data) };
+            var path = new Avalonia.Controls.Shapes.Path { Data = Geometry.Parse(data) };
             BindResource(path, Shape.FillProperty, fillKey);
             iconCanvas.Children.Add(path);
         }

@@ -798,7 +798,7 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
         else
             UpdateRenderVisibility(true);
 
-        CompositorBalancer.NotifyRedrawMoment(hostWindow as MainWindow);
+        CompositorBalancer.NotifyRedrawMoment(hostWindow as TradeApp.MainWindow);
     }
 
 
@@ -843,7 +843,7 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
             if (RulerState && !plot.Rect.Contains((float)LastCursorPoint.X, (float)LastCursorPoint.Y))
                 continue;
 
-            if (RulerState && plot.GetMode() == ActiveMode.Zoom)
+            if (RulerState && plot.GetMode() == ActiveMode.Cross)
                 plot.ActivateRuler(LastCursorPoint);
             else if (!RulerState && plot.GetMode() == ActiveMode.Ruler)
                 plot.ResetDragStates();

@@ -101,7 +101,7 @@ namespace TradeApp.Windows.ChartNew
         private decimal lastCrossPrice;
         private decimal lastCrossVolume;
         private PointerPressedEventArgs lastPressedArgs;
-        private MainWindow mainWindow;
+        private TradeApp.MainWindow mainWindow;
         private bool isDragging;
         private bool isPointerPressed;
         private bool showCross;
