@@ -1,5 +1,6 @@
 using System.Text;
 using Braroro.Utils;
+using TradeApp.Models.TradingSystem.Exchanges.Hyperliquid.REST;
 using TradeApp.Models.TradingSystem.Exchanges.Hyperliquid.REST.Spot;
 using TradeApp.Models.TradingSystem.Exchanges.Hyperliquid.Socket;
 
@@ -37,5 +38,15 @@ public class HyperliquidTests
         Assert.Equal(0, pair.QuoteAssetIndex);
         Assert.Equal("Unit Pump Fun", info.Assets[pair.BaseAssetIndex].FullName);
         Assert.Equal(8, info.Assets[pair.QuoteAssetIndex].QuantityDecimals);
+    }
+
+    [Fact]
+    public void ExchangeErrorReply_IsNotOk_AndKeepsTheReason()
+    {
+        // /exchange answers a refused action with status "err" and the reason as text.
+        var reply = Read<HyperliquidRestResponse<object>>("""{"status":"err","response":"Order must have minimum value of $10."}""");
+
+        Assert.NotEqual("ok", reply.Status);
+        Assert.Equal("Order must have minimum value of $10.", reply.Message?.ToString());
     }
 }
