@@ -305,7 +305,7 @@ where T : class, IUserConnectionSettings
     {
       // Waits out any in-progress connect or disconnect first, so the status switch below sees a
       // settled state.
-      await MarketDataProvider.InProgressDelay().ConfigureAwait(false);
+      await BaseRootMarketDataProvider.InProgressDelay(MarketDataProvider).ConfigureAwait(false);
       switch (MarketDataProvider.ShortStatus)
       {
         // Only a disconnected provider is connected; any other state leaves the credential

@@ -309,7 +309,7 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget
             {
                 // Waits out any connect or disconnect in progress so the status switch below sees
                 // a settled state.
-                await MarketDataProvider.InProgressDelay().ConfigureAwait(false);
+                await BaseRootMarketDataProvider.InProgressDelay(MarketDataProvider).ConfigureAwait(false);
                 switch (MarketDataProvider.ShortStatus)
                 {
                     case ExchangeStatus.Disconnected:

@@ -33,7 +33,7 @@ internal sealed class BybitDOMExchangeBySymbolTypeConfig : DOMExchangeBySymbolTy
 		{
 			IsBybitResetTo1000 = true;
 
-			if (DepthUpdateInfo?.DepthType == DepthType.D_0)
+			if (DepthUpdateInfo?.DepthType == 0)
 				DepthUpdateInfo = new DomDepthInfo(TradingCore.ExchangeStorage[ExchangeType.Bybit].DefaultDepthType);
 		}
 	}

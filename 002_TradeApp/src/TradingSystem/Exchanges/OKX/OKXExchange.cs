@@ -543,7 +543,7 @@ internal class OKXExchange<T> : IExchange where T : class, IUserConnectionSettin
         {
             // Waits until any connect or disconnect already in progress has finished, so the
             // status checked below is settled.
-            await MarketDataProvider.InProgressDelay().ConfigureAwait(false);
+            await BaseRootMarketDataProvider.InProgressDelay(MarketDataProvider).ConfigureAwait(false);
 
             switch (MarketDataProvider.ShortStatus)
             {

@@ -40,7 +40,7 @@ internal sealed class OKXRestService : IRestService, IDisposable
     {
         if (query != null)
         {
-            var queryBuilder = HttpUtility.BuildQueryString(query, lowerCaseUri: false, pathSeperator: true);
+            var queryBuilder = HttpUtility.BuildQueryString(query, false, true);
 
             if (queryBuilder.Length > 0)
                 requestUri += "?" + queryBuilder;
@@ -60,7 +60,7 @@ internal sealed class OKXRestService : IRestService, IDisposable
         var timestamp = timestampProvider.GetTimestampDateTime();
         var queryString = query == null
             ? string.Empty
-            : HttpUtility.BuildQueryString(query, lowerCaseUri: false, pathSeperator: true).ToString();
+            : HttpUtility.BuildQueryString(query, false, true).ToString();
 
         // The query is added to requestUri before signing because the signed path has to match the
         // path that is sent.
@@ -96,7 +96,7 @@ internal sealed class OKXRestService : IRestService, IDisposable
     {
         if (query != null)
         {
-            var queryBuilder = HttpUtility.BuildQueryString(query, lowerCaseUri: false, pathSeperator: true);
+            var queryBuilder = HttpUtility.BuildQueryString(query, false, true);
 
             if (queryBuilder.Length > 0)
                 requestUri += "?" + queryBuilder;

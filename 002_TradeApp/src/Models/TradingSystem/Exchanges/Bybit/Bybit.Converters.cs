@@ -64,7 +64,7 @@ internal static class BybitEnumConverters
             BybitOrderStatus.Rejected => OrderStatus.Rejected,
             BybitOrderStatus.Deactivated => OrderStatus.Cancelled,
             BybitOrderStatus.Cancelled => OrderStatus.Cancelled,
-            BybitOrderStatus.PartiallyFilledCanceled => orderType == OrderType.Market || orderType == OrderType.StopMarket ? OrderStatus.PartialFill : OrderStatus.Cancelled,
+            BybitOrderStatus.PartiallyFilledCanceled => orderType == OrderType.Market || orderType == OrderType.StopMarket ? OrderStatus.Filled : OrderStatus.Cancelled,
             _ => OrderStatus.None,
         };
     }

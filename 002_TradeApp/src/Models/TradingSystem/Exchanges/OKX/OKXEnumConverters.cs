@@ -79,7 +79,7 @@ internal static class OKXEnumConverters
         {
             // A known stop-loss id wins over the trigger fields; an empty or blank id skips this
             // lookup.
-            if (!string.IsNullOrWhiteSpace(orderId) && soh.IsOrderStopLoss(orderId, isId: true))
+            if (!string.IsNullOrWhiteSpace(orderId) && soh.IsOrderStopLoss(orderId, true))
                 return OrderType.StopLoss;
             
             // With a stop-loss trigger, a missing order price means a market stop and a price
@@ -99,7 +99,7 @@ internal static class OKXEnumConverters
         {
             // Take-profit only applies to limit orders from the SL/TP source whose id the handler
             // knows.
-            if (!string.IsNullOrWhiteSpace(orderId) && orderSource == OKXOrderSource.SLTPOrder && soh.IsOrderTakeProfit(orderId, isId: true))
+            if (!string.IsNullOrWhiteSpace(orderId) && orderSource == OKXOrderSource.SLTPOrder && soh.IsOrderTakeProfit(orderId, true))
                 return OrderType.TakeProfit;
             
             return OrderType.Limit;
@@ -129,7 +129,7 @@ internal static class OKXEnumConverters
         {
             OKXAlgoOrderType.trigger or OKXAlgoOrderType.conditional => 
                 // Find stop loss order type
-                !string.IsNullOrWhiteSpace(orderId) && soh.IsOrderStopLoss(orderId, isId: true) ? OrderType.StopLoss :
+                !string.IsNullOrWhiteSpace(orderId) && soh.IsOrderStopLoss(orderId, true) ? OrderType.StopLoss :
                 slTrigger.HasValue ?
                     !slOrderPrice.HasValue || slOrderPrice == (-1) 
                         ? OrderType.StopMarket 

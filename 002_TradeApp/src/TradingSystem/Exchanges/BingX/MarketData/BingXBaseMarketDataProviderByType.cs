@@ -210,7 +210,7 @@ internal class BingXBaseMarketDataProviderByType(
             await StartPingAsync().ConfigureAwait(false);
             
             OnConnect?.Invoke(this, EventArgs.Empty);
-            SubscribeListing(Storage.GetSymbols(SymbolType, filterOutTradeStatuses: TradeStatus.PreTrading, includeSearchSymbols: true));
+            SubscribeListing(Storage.GetSymbols(SymbolType, TradeStatus.PreTrading, true));
             
             // If the shared symbols manager is still not connected, the result of its reload
             // decides the return value, even though this provider stays connected.

@@ -193,7 +193,7 @@ internal sealed class BingXFuturesMarketDataProvider : BingXBaseMarketDataProvid
         }
         catch (Exception ex)
         {
-            ProgramCore.LogManager.Logging(AppNotification.BadSocketMessage, data: Encoding.UTF8.GetString(data), exception: ex);
+            ProgramCore.LogManager.Logging(AppNotification.BadSocketMessage, Encoding.UTF8.GetString(data), ex);
         }
     }
     /// <summary>

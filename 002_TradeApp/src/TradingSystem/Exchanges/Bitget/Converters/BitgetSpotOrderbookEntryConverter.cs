@@ -35,7 +35,7 @@ internal sealed class BitgetSpotOrderbookEntryConverter : ICustomJsonFormatter<B
 
         var price = src[0];
         var quantity = src[1];
-        return new BitgetOrderBookSocketEntry(price, quantity);
+        return new BitgetOrderBookSocketEntry(global::Braroro.JSON.SpanRawDecimalConverter.Parse(System.Text.Encoding.UTF8.GetBytes(price)), global::Braroro.JSON.SpanRawDecimalConverter.Parse(System.Text.Encoding.UTF8.GetBytes(quantity)));
     }
     
     static BitgetSpotOrderbookEntryConverter() => Default = new BitgetSpotOrderbookEntryConverter();

@@ -38,32 +38,32 @@ internal sealed class BitgetFuturesKlineFormatter : ICustomJsonFormatter<BitgetF
         }
         {// Open
             var value = reader.ReadUtf8StringSpan();
-            open = value.ParseDecimal();
+            open = NumericUtility.ParseDecimal(ref value);
             reader.SkipNextSegment();
         }
         {// Close
             var value = reader.ReadUtf8StringSpan();
-            close = value.ParseDecimal();
+            close = NumericUtility.ParseDecimal(ref value);
             reader.SkipNextSegment();
         }
         {// High
             var value = reader.ReadUtf8StringSpan();
-            high = value.ParseDecimal();
+            high = NumericUtility.ParseDecimal(ref value);
             reader.SkipNextSegment();
         }
         {// Low
             var value = reader.ReadUtf8StringSpan();
-            low = value.ParseDecimal();
+            low = NumericUtility.ParseDecimal(ref value);
             reader.SkipNextSegment();
         }
         {// Volume
             var value = reader.ReadUtf8StringSpan();
-            volumeBase = value.ParseDecimal();
+            volumeBase = NumericUtility.ParseDecimal(ref value);
             reader.SkipNextSegment();
         }
         {// volumeQuote, usdtVolume
             var value = reader.ReadUtf8StringSpan();
-            volumeQuote = value.ParseDecimal();
+            volumeQuote = NumericUtility.ParseDecimal(ref value);
         }
         // Throws if the array has more than seven elements, so an extra column breaks parsing
         // rather than being ignored.

@@ -34,32 +34,32 @@ internal sealed class BitgetSpotKlineFormatter : ICustomJsonFormatter<BitgetSpot
         }
         {// Open
             var value = reader.ReadUtf8StringSpan();
-            open = value.ParseDecimal();
+            open = NumericUtility.ParseDecimal(ref value);
             reader.SkipNextSegment();
         }
         {// High
             var value = reader.ReadUtf8StringSpan();
-            high = value.ParseDecimal();
+            high = NumericUtility.ParseDecimal(ref value);
             reader.SkipNextSegment();
         }
         {// Low
             var value = reader.ReadUtf8StringSpan();
-            low = value.ParseDecimal();
+            low = NumericUtility.ParseDecimal(ref value);
             reader.SkipNextSegment();
         }
         {// Close
             var value = reader.ReadUtf8StringSpan();
-            close = value.ParseDecimal();
+            close = NumericUtility.ParseDecimal(ref value);
             reader.SkipNextSegment();
         }
         {// Volume
             var value = reader.ReadUtf8StringSpan();
-            volume = value.ParseDecimal();
+            volume = NumericUtility.ParseDecimal(ref value);
             reader.SkipNextSegment();
         }
         {// volumeQuote
             var value = reader.ReadUtf8StringSpan();
-            volumeQuote = value.ParseDecimal();
+            volumeQuote = NumericUtility.ParseDecimal(ref value);
             reader.SkipNextSegment();
         }
         {// usdtVolume

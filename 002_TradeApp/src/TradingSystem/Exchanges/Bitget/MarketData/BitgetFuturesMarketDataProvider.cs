@@ -242,7 +242,7 @@ internal sealed class BitgetFuturesMarketDataProvider : IMarketDataProvider, IAs
             Status = ConnectionStatus.Connected;
             await StartServerTimePingAsync().ConfigureAwait(false);
             OnConnect?.Invoke(this, EventArgs.Empty);
-            SubscribeListing(Storage.GetSymbols(SymbolType, TradeStatus.PreTrading, followingExists: true));
+            SubscribeListing(Storage.GetSymbols(SymbolType, TradeStatus.PreTrading, true));
 
             if (TradingCore.SymbolsManager.State != ConnectionStatus.Connected)
                 return await TradingCore.SymbolsManager.GetSymbolsByExchangesAsync(this).ConfigureAwait(false);
@@ -368,8 +368,7 @@ internal sealed class BitgetFuturesMarketDataProvider : IMarketDataProvider, IAs
                     
                     watchlistSocket.Connect("wss://ws.bitget.com/v2/ws/public", [combinedSubscriptionRequest], subList.Select(x => x.SymbolHash),
                         proxy: Proxy,
-                        action: (socket, data, receivedAtMs) => WatchlistSocketOnMessage(data, receivedAtMs),
-                        reconnectSecondsDelay: _reconnectDelaySeconds);
+                        action: (socket, data, receivedAtMs) => WatchlistSocketOnMessage(data, receivedAtMs));
                     
                     subList.Clear();
                 }
@@ -390,8 +389,7 @@ internal sealed class BitgetFuturesMarketDataProvider : IMarketDataProvider, IAs
                     
                     webSocket.Connect("wss://ws.bitget.com/v2/ws/public", [combinedSubscriptionRequest], subList.Select(x => x.SymbolHash),
                         proxy: Proxy,
-                        action: (socket, data, receivedAtMs) => WatchlistSocketOnMessage(data, receivedAtMs),
-                        reconnectSecondsDelay: _reconnectDelaySeconds);
+                        action: (socket, data, receivedAtMs) => WatchlistSocketOnMessage(data, receivedAtMs));
                 }
                 else
                 {
@@ -521,8 +519,7 @@ internal sealed class BitgetFuturesMarketDataProvider : IMarketDataProvider, IAs
                     
                     watchlistSocket.Connect("wss://ws.bitget.com/v2/ws/public", [combinedSubscriptionRequest], subList.Select(x => x.SymbolHash),
                         proxy: Proxy,
-                        action: (socket, data, receivedAtMs) => ListingSocketOnMessage(data),
-                        reconnectSecondsDelay: _reconnectDelaySeconds);
+                        action: (socket, data, receivedAtMs) => ListingSocketOnMessage(data));
 
                     subList.Clear();
                 }
@@ -543,8 +540,7 @@ internal sealed class BitgetFuturesMarketDataProvider : IMarketDataProvider, IAs
                     
                     webSocket.Connect("wss://ws.bitget.com/v2/ws/public", [combinedSubscriptionRequest], subList.Select(x => x.SymbolHash),
                         proxy: Proxy,
-                        action: (socket, data, receivedAtMs) => ListingSocketOnMessage(data),
-                        reconnectSecondsDelay: _reconnectDelaySeconds);
+                        action: (socket, data, receivedAtMs) => ListingSocketOnMessage(data));
                 }
                 else
                 {
@@ -1000,7 +996,7 @@ internal sealed class BitgetFuturesMarketDataProvider : IMarketDataProvider, IAs
 
             if (actionSpan.StartsWith(BitgetConsts.SnapshotActionBytes))
             {
-                symbol.OrderBook.RestartProcess(resetQueue: false);
+                symbol.OrderBook.RestartProcess();
                 
                 orderBookUpdate.IsSnapshot = true;
                 symbol.OnForceOrderBookUpdate(orderBookUpdate);
@@ -1319,7 +1315,7 @@ internal sealed class BitgetFuturesMarketDataProvider : IMarketDataProvider, IAs
             }
 
             if (reconnect)
-                webSocket.Connect("wss://ws.bitget.com/v2/ws/public", subscribeRequestList, proxy: Proxy, action: eventHandler, reconnectSecondsDelay: 0);
+                webSocket.Connect("wss://ws.bitget.com/v2/ws/public", subscribeRequestList, proxy: Proxy, action: eventHandler);
             else
                 webSocket.Subscribe(subscribeRequestList);
         }

@@ -170,7 +170,7 @@ internal class BitgetSpotStrategicOrderHandler : ExchangeStrategicOrderHandler
     /// <inheritdoc />
     public override void ActualizeOrder(Order order)
     {
-        ActualizeOrder(order, useLock: true);
+        ActualizeOrder(order, true);
     }
 
     /// <summary>

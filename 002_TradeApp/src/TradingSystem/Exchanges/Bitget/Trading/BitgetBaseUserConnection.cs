@@ -1341,7 +1341,7 @@ internal abstract class BitgetBaseUserConnection(
 
                 ProgramCore.Notifier.Publish(AppNotification.ExchangeInvalidPassPhrase, passphraseSettings);
                 ProgramCore.LogManager.Logging(AppNotification.ExchangeInvalidPassPhrase,
-                                               Owner.Settings.Credential.APIKey.MaskApiKey(), null);
+                                               StringUtility.MaskApiKey(Owner.Settings.Credential.APIKey), null);
                 return new CredentialValidationResult
                 (
                     ExchangeCredentialValidationStatus.PassPhraseInvalid,
@@ -1354,7 +1354,7 @@ internal abstract class BitgetBaseUserConnection(
 
                 ProgramCore.Notifier.Publish(AppNotification.ExchangeAPIKeyInvalidFormat, apiKeySettings);
                 ProgramCore.LogManager.Logging(AppNotification.ExchangeAPIKeyInvalidFormat,
-                                               Owner.Settings.Credential.APIKey.MaskApiKey(), null);
+                                               StringUtility.MaskApiKey(Owner.Settings.Credential.APIKey), null);
                 return new CredentialValidationResult
                 (
                     ExchangeCredentialValidationStatus.APIKeyInvalid,
@@ -1367,7 +1367,7 @@ internal abstract class BitgetBaseUserConnection(
 
                 ProgramCore.Notifier.Publish(AppNotification.ExchangeAPIKeyInvalidFormat, apiKeySettings);
                 ProgramCore.LogManager.Logging(AppNotification.ExchangeAPIKeyInvalidFormat,
-                                               Owner.Settings.Credential.APIKey.MaskApiKey(), null);
+                                               StringUtility.MaskApiKey(Owner.Settings.Credential.APIKey), null);
                 return new CredentialValidationResult
                 (
                     ExchangeCredentialValidationStatus.APISecretInvalid,
@@ -1433,7 +1433,7 @@ internal abstract class BitgetBaseUserConnection(
             // non-null result is always reported as an invalid connection type, after the key has
             // been probed on the exchange.
             if (!Owner.Settings.IsValidated || Owner.Settings.IsKeyBelongsToAuthUser ==
-                                            ExchangeKeyAuthUserBelonging.Unknown)
+                                            KeyBelongsToAuthUserEnum.Unknown)
             {
                 var validationStatus = await BaseRootUserConnection.ValidateBraroroKeyAsync(Owner, cancellationToken)
                                                                    .ConfigureAwait(false);

@@ -841,12 +841,12 @@ internal class BitgetSpotUserConnection : BitgetBaseUserConnection
 
     private void CancelAndPlaceOrder(Order order, Order cancelOrder, string senderID)
     {
-        ProgramCore.BusService.SendMessage(this, Owner, new InputCancelOrder(cancelOrder));
+        ProgramCore.BusService.SendMessage(this, TradingCore.TradingSystem, new InputCancelOrder(cancelOrder));
 
         // The replacement needs a new ClientID, because the cancelled order keeps the old one.
         order.ClientID = GuidUtility.GenerateOrderID();
         // The cancel and the place are only sent on the bus. Nothing here waits for the cancel to
         // complete before the place is sent.
-        ProgramCore.BusService.SendMessage(this, Owner, new InputPlaceOrder(order));
+        ProgramCore.BusService.SendMessage(this, TradingCore.TradingSystem, new InputPlaceOrder(order));
     }
 }

@@ -29,15 +29,14 @@ internal sealed class BybitBraroroFuturesUserConnection : BybitFuturesUserConnec
 	private readonly Lock _cancelLock = new();
 	private int _tiersLoadRunning;
 	private CancellationTokenSource? _tiersRetryCts;
-	private RiskTiersLoadStatus _riskTiersLoadStatus = RiskTiersLoadStatus.None;
+	private RiskTiersLoadStatus _riskTiersLoadStatus = RiskTiersLoadStatus.Loaded;
 
 	public BybitBraroroFuturesUserConnection(IExchangeUserConnection owner,
 		HttpMessageHandler? handler = null) : base(owner, handler) {
-		// Any retry in progress stops once the connection is disconnected, errored or disabled.
+		// Any retry in progress stops once the connection is disconnected or disabled.
 		OnStatusChanged += (_, _) => {
 			switch (Status) {
 				case ConnectionStatus.Disconnected:
-				case ConnectionStatus.Error:
 				case ConnectionStatus.Disabled:
 					CancelTiersRetryLoop();
 					break;

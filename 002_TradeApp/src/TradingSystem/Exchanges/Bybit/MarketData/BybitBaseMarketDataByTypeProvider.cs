@@ -1242,7 +1242,7 @@ internal abstract class BybitBaseMarketDataByTypeProvider : IMarketDataProvider,
 
         try
         {
-            long nowTicks = DateTime.UtcNow.ConvertToMilliseconds() ?? 0L;
+            long nowTicks = DateTimeUtility.ConvertToMilliseconds(DateTime.UtcNow) ?? 0L;
             long intervalMs = (int)intervalType * 1000L;
             var args = new Dictionary<string, object?>(StringComparer.Ordinal)
             {

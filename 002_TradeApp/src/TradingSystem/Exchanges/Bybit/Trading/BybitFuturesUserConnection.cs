@@ -152,7 +152,7 @@ internal class BybitFuturesUserConnection : BybitBaseUserConnection
         {
             // The symbol is marked as awaiting a leverage change before the request. Every failure
             // path below removes the mark, and only success leaves it in place.
-            bybitAccount.WaitedLeverages.TryAdd(symbol, leverage as LeverageSetupType? ?? LeverageSetupType.Local);
+            bybitAccount.WaitedLeverages.TryAdd(symbol, leverage as LeverageSetupType? ?? LeverageSetupType.User);
             // The explicit cast requires leverage to be a boxed decimal; any other type throws
             // InvalidCastException, which the general catch turns into a logged false.
             var leverageValue = (decimal)leverage;
@@ -192,7 +192,7 @@ internal class BybitFuturesUserConnection : BybitBaseUserConnection
                 ex.ApiException!.Code = -110012;
             }
 
-            ex.ProcessException(Owner.Exchange.Type, SymbolType.Future);
+            ex.ProcessException(Owner.Type, SymbolType.Future);
             return false;
         }
         catch (Exception ex)
@@ -916,7 +916,7 @@ internal class BybitFuturesUserConnection : BybitBaseUserConnection
                 return null;
             }
 
-            ex.ProcessException(Owner.Exchange.Type, SymbolType);
+            ex.ProcessException(Owner.Type, SymbolType);
         }
         catch (Exception ex)
         {

@@ -19,7 +19,7 @@ internal sealed class OKXRestOrderBookEntryConverter : ICustomJsonFormatter<OKXO
     {
         reader.ReadBeginArrayOrThrow();
         var priceSpan = reader.ReadStringSpan();
-        var price = NumericUtility.ParseDecimal(ref priceSpan);
+        var price = global::Braroro.JSON.SpanRawDecimalConverter.Parse(in priceSpan);
         // Skips the comma between values before the next string is read.
         reader.SkipNextSegment();
         var quantitySpan = reader.ReadStringSpan();

@@ -19,7 +19,7 @@ internal sealed class OKXSocketOrderBookEntryConverter : ICustomJsonFormatter<OK
     {
         reader.ReadBeginArrayOrThrow();
         var priceSpan = reader.ReadStringSpan();
-        var price = NumericUtility.ParseDecimal(ref priceSpan);
+        var price = global::Braroro.JSON.SpanRawDecimalConverter.Parse(in priceSpan);
         reader.SkipNextSegment();
         var quantitySpan = reader.ReadStringSpan();
         var quantity = NumericUtility.ParseDecimal(ref quantitySpan);
