@@ -19,7 +19,7 @@ internal static class SymbolUtility
     /// <summary>
     /// A quantity in contracts as a quantity of the base asset; without a contract value it stays as it is.
     /// </summary>
-    public static decimal ApplyContractValue(decimal quantity, decimal? contractValue)
+    public static decimal ApplyContractValue(this decimal quantity, decimal? contractValue)
         => contractValue is > 0 ? quantity * contractValue.Value : quantity;
 
     /// <summary>

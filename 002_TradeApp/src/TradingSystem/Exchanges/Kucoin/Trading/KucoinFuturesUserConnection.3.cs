@@ -24,67 +24,7 @@ namespace TradeApp.TradingSystem.Exchanges.Kucoin.Trading
     internal sealed partial class KucoinFuturesUserConnection : KucoinBaseUserConnection
     {
         
-        /// <summary>
-        /// Returns false only when an InitializeException escapes; cancellation and other
-        /// exceptions are not caught here and reach the caller.
-        /// </summary>
-        private async Task<bool> UpdateAsync(CancellationTokenSource cancellationTokenSource)
-        {
-            // The flag stays set for the whole reload, including restarts, and the finally block
-            // always resets it, even when InitializeException ends the update.
-            _inUpdateSnapshotUser = true;
-            try
-            {
-                while (true)
-                {
-                    NeedRestartInitialize = false;
-                    // The account is cleared on every pass, so a restarted pass never merges with
-                    // data from an aborted one.
-                    Owner.Account.ClearAccount(SymbolType);
-
-                    try
-                    {
-                        // The margin mode is updated before the account, positions and orders are
-                        // fetched, and all four lists are loaded before UpdateUserAsync applies
-                        // any of them.
-                        await LoadSafeAsync(UpdateMarginMode, cancellationTokenSource).ConfigureAwait(false);
-
-                        List<KucoinFuturesAccount> accounts =
-                            await LoadSafeAsync(GetUserAsync, cancellationTokenSource).ConfigureAwait(false);
-
-                        List<KucoinFuturesPosition> positions =
-                            await LoadSafeAsync(GetPositionsAsync, cancellationTokenSource).ConfigureAwait(false);
-
-                        List<KucoinFuturesOrder> activeOrders =
-                            await LoadSafeAsync(GetActiveOrdersAsync, cancellationTokenSource).ConfigureAwait(false);
-
-                        List<KucoinFuturesOrder> stoppedOrders =
-                            await LoadSafeAsync(GetActiveStopOrdersAsync, cancellationTokenSource).ConfigureAwait(false);
-
-                        await UpdateUserAsync(accounts, positions, activeOrders, stoppedOrders, cancellationTokenSource)
-                            .ConfigureAwait(false);
-                    }
-                    catch (RestartInitializeException) { /*ignore*/ }
-
-                    // A RestartInitializeException is swallowed above, so this flag alone decides
-                    // whether the whole snapshot is cleared and reloaded from the start.
-                    if (NeedRestartInitialize)
-                        continue;
-
-                    break;
-                }
-            }
-            catch (InitializeException)
-            { return false; }
-            finally
-            {
-                _inUpdateSnapshotUser = false;
-            }
-
-            return true;
-        }
-
-        public override async Task GetUserLeverage(CancellationToken token)
+        private async Task LeveragePollingLoopAsync(CancellationToken token)
         {
             while (!token.IsCancellationRequested)
             {
@@ -92,7 +32,7 @@ namespace TradeApp.TradingSystem.Exchanges.Kucoin.Trading
                 {
                     // The keys are copied to a list, so positions added or removed during the
                     // round take effect only in the next round.
-                    var symbols = _currentPositions.Keys.ToList();
+                    var symbols = Owner.Account.GetPositions().Select(position => position.Symbol).ToList();
                     if (symbols.Count == 0)
                     {
                         await Task.Delay(5000, token).ConfigureAwait(false);
@@ -101,7 +41,7 @@ namespace TradeApp.TradingSystem.Exchanges.Kucoin.Trading
 
                     foreach (var symbol in symbols)
                     {
-                        var positionResponse = await GetCrossModeLeverageAsync(symbol, token).ConfigureAwait(false);
+                        var positionResponse = await LoadCrossLeverageAsync(symbol, token).ConfigureAwait(false);
                         // A leverage of -1 is skipped, so it never overwrites the stored value.
                         if (positionResponse != null && positionResponse!=null && positionResponse.Leverage!=-1)
                         {
@@ -135,7 +75,7 @@ namespace TradeApp.TradingSystem.Exchanges.Kucoin.Trading
             }
         }
 
-        public override async Task CancelOrdersAsync(List<Order> orders, string senderID)
+        private async Task CancelOrdersBatchAsync(List<Order> orders, string? senderID)
         {
             // With no rest service, or one already disposed, the cancel is only logged and no
             // cancel event is raised for any order.
@@ -162,8 +102,8 @@ namespace TradeApp.TradingSystem.Exchanges.Kucoin.Trading
                 var response = await RestService.SendSignedAsync<KucoinRestResponse<KucoinFuturesBatchCanelOrderResponse[]>>(
                    "/api/v1/orders/multi-cancel", 
                    HttpMethod.Delete, 
-                   SyncDateTime, recvWindow: 45000, source: cts.Token,
-                   body: json)
+                   SyncDateTime, 45000, cts.Token,
+                   content: json)
                .ConfigureAwait(false);
                 // A response without data means the whole batch failed, so it is turned into a
                 // DefaultRestException and every order is handled in the catch below.

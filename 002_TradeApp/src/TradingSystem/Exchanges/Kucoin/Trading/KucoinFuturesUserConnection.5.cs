@@ -241,19 +241,19 @@ internal sealed partial class KucoinFuturesUserConnection : KucoinBaseUserConnec
     /// Refreshes the risk tiers and maximum leverage for a symbol. Returns false only when the
     /// tiers could not be fetched.
     /// </summary>
-    public override async Task<bool> RequestSymbolData(Symbol symbol, CancellationTokenSource? cancellationTokenSource)
+    private async Task<bool> RequestSymbolData(Symbol symbol, CancellationTokenSource? cancellationTokenSource)
     {
         // A cached tier set is reused for 5 minutes (300,000 ms) after its last refresh. Only a
         // fresh, unexpired entry skips the request.
-        if (KucoinRiskLimitCache.TryGetValue(symbol, out var item) && !item.IsExpired((long)TimeSpan.FromMinutes(5).TotalMilliseconds))
+        if (s_riskLimitCache.TryGetValue(symbol, out var item) && !item.IsExpired((long)TimeSpan.FromMinutes(5).TotalMilliseconds))
         {
             return true;
         }
 
         // The stale entry is dropped before fetching, so the tiers below go into a new item and
         // never mix with tiers from an earlier load.
-        KucoinRiskLimitCache.TryRemove(symbol, out _);
-        var response = await GetPerpetualRiskLevel(symbol, null, cancellationTokenSource).ConfigureAwait(false);
+        s_riskLimitCache.TryRemove(symbol, out _);
+        var response = await LoadRiskTierAsync(symbol, cancellationTokenSource!).ConfigureAwait(false);
 
         // On a failed fetch the symbol is left with no cache entry, so the next call fetches
         // again.
@@ -262,10 +262,10 @@ internal sealed partial class KucoinFuturesUserConnection : KucoinBaseUserConnec
             return false;
         }
 
-        if (!KucoinRiskLimitCache.TryGetValue(symbol, out var cacheItem))
+        if (!s_riskLimitCache.TryGetValue(symbol, out var cacheItem))
         {
             cacheItem = new KucoinRiskLimitCacheItem();
-            KucoinRiskLimitCache.TryAdd(symbol, cacheItem);
+            s_riskLimitCache.TryAdd(symbol, cacheItem);
         }
 
         cacheItem.LastUpdatedMs = TradingCore.GetFastUnixTimeMs();
@@ -292,71 +292,11 @@ internal sealed partial class KucoinFuturesUserConnection : KucoinBaseUserConnec
         }
 
         // The current leverage is kept when known and otherwise set to 1.
-        Owner.Account.AddOrUpdateLeverage(symbol, null, maxLeverage, Owner.Account.GetCurrentLeverage(symbol) ?? 1m, leverageSetupType: LeverageSetupType.User);
+        Owner.Account.AddOrUpdateLeverage(symbol, null, maxLeverage, Owner.Account.GetCurrentLeverage(symbol) ?? 1m, true, LeverageSetupType.User);
         // The symbol's hash code is passed with the message to the order-book view model once
         // tiers are cached.
         ProgramCore.BusService.SendMessage(this, typeof(DomViewModel), new RiskTiersLoadedMessage(symbol, Owner), symbol.GetHashCode());
 
         return true;
-    }
-
-    /// <summary>
-    /// Fetches one page of fills for the symbol, covering buys and sells of the trade, liquidation
-    /// and adl types.
-    /// </summary>
-    private async Task<KucoinRestDataList<KucoinFuturesUserTrade>?> LoadUserTrades(Symbol symbol,
-                                                                     int? currentPage,
-                                                                     CancellationTokenSource? cancellationTokenSource)
-    {
-        if (RestService is null or { IsDisposed: true })
-        {
-            ProgramCore.LogManager.Logging(AppNotification.RestServiceDisposed, "Kucoin.Futures.LoadUserTrades");
-            return null;
-        }
-
-        try
-        {
-            const long timeout = 120_000L;
-            // The indexer throws for a symbol that is not cached. The general catch below logs
-            // that case, and the method returns null.
-            var symbolCache = SymbolCache[symbol];
-
-            var requestParameters = new Dictionary<string, object>(StringComparer.Ordinal)
-            {
-                { "pageSize", pageSize },
-                { "currentPage", currentPage ?? -1 },
-                { "startAt", 0 },
-                { "endAt", 0 },
-                { "symbol", symbolCache.Data.Name },
-                { "side", "buy,sell" },
-                { "type", "trade,liquidation,adl" }
-            };
-            
-            using var linkedOrderCT = cancellationTokenSource is null
-                ? new CancellationTokenSource()
-                : CancellationTokenSource.CreateLinkedTokenSource(cancellationTokenSource.Token);
-            linkedOrderCT.CancelAfter(TimeSpan.FromSeconds(timeout / 1000));
-
-            // Unlike the other loaders, this one passes the full 120,000 timeout value to the
-            // request as well as to the token.
-            var result = await RestService.SendSignedAsync<KucoinRestResponse<KucoinRestDataList<KucoinFuturesUserTrade>>>("/api/v1/fills",
-                HttpMethod.Get,
-                SyncDateTime,
-                timeout,
-                linkedOrderCT.Token,
-                requestParameters).ConfigureAwait(false);
-
-            return result.Data;
-        }
-        catch (DefaultRestException ex)
-        {
-            ex.ProcessException(ExchangeType, SymbolType, this);
-        }
-        catch (Exception e)
-        {
-            ProgramCore.LogManager.Logging(AppNotification.ExchangeLoadUserTradesFailed, symbol, [Owner.Type, SymbolType, Owner.Settings.Title], e);
-        }
-
-        return null;
     }
 }

@@ -77,7 +77,7 @@ internal sealed partial class KucoinFuturesUserConnection : KucoinBaseUserConnec
         Owner.Account.UpdateDailyTrades(symbol, trades);
     }
 
-    public override async Task ModifyOrders(string? senderID, Order? originalOrder, Order modifiedOrder)
+    private async Task ModifyOrders(string? senderID, Order? originalOrder, Order modifiedOrder)
     {
         if (RestService?.IsDisposed ?? true)
         {
@@ -89,58 +89,6 @@ internal sealed partial class KucoinFuturesUserConnection : KucoinBaseUserConnec
         modifiedOrder.ClientID = GuidUtility.GenerateOrderID();
         await CancelOrderAsync(originalOrder!, senderID).ConfigureAwait(false);
         await PlaceNewOrderAsync(modifiedOrder, senderID).ConfigureAwait(false);
-    }
-
-    protected override async Task Ping(CancellationToken token)
-    {
-        while (!token.IsCancellationRequested)
-        {
-            try
-            {
-                // The delay comes before each ping, so the first ping is sent one interval after
-                // start. Cancellation during the delay leaves the loop.
-                await Task.Delay(PingInterval, token).ConfigureAwait(false);
-                await SendPingAsync(token).ConfigureAwait(false);
-            }
-            catch (OperationCanceledException)
-            {
-                break;
-            }
-            catch (Exception e)
-            {
-                // Other failures are logged, and pinging goes on at the next interval.
-                ProgramCore.LogManager.Logging(AppNotification.UnhandledException, e);
-            }
-        }
-    }
-
-    private async Task KeepAliveAsync(CancellationToken token)
-    {
-        try
-        {
-            // Each pass consumes the ping-response flag. The loop continues only if a response
-            // arrived since the previous ping, so one missed response ends the loop.
-            while (!token.IsCancellationRequested && Interlocked.Exchange(ref pingResponseReceived, 0) == 1)
-            {
-                await Task.Delay(KeepAliveInterval, token).ConfigureAwait(false);
-                await SendPingAsync(token).ConfigureAwait(false);
-            }
-        }
-        catch (OperationCanceledException) when (token.IsCancellationRequested) { }
-        catch (Exception e)
-        {
-            ProgramCore.LogManager.Logging(AppNotification.UnhandledException, e);
-        }
-        finally
-        {
-            // Clears the running flag before any reconnect so that a new keep-alive loop can be
-            // started.
-            Interlocked.Exchange(ref keepAliveRunning, 0);
-            // Reconnects only when the loop ended without cancellation and the response flag is
-            // set.
-            if (!token.IsCancellationRequested && Volatile.Read(in pingResponseReceived) == 1)
-                Reconnect();
-        }
     }
 
     /// <summary>
@@ -172,7 +120,7 @@ internal sealed partial class KucoinFuturesUserConnection : KucoinBaseUserConnec
                     // Buys add to the position and sells reduce it, so each fill is subtracted
                     // with its side's sign. For example, quantity 5 after a buy of 3 and a buy of
                     // 2 becomes 5-3-2 = 0.
-                    int multiplier = trade.Side == Braroro.Enums.OrderSide.Sell ? -1 : 1;
+                    int multiplier = trade.Side == global::Braroro.Enums.OrderSide.Sell ? -1 : 1;
                     tradedPositionQuantity -= trade.Quantity * multiplier;
                     if (tradedPositionQuantity == 0)
                         break;
@@ -205,50 +153,5 @@ internal sealed partial class KucoinFuturesUserConnection : KucoinBaseUserConnec
             ProgramCore.LogManager.Logging(AppNotification.RestorePositionTradeFailed, new object[] { symbol.Name }, null);
         }
         return true;
-    }
-
-    public override async Task<bool> SetLeverage(Symbol symbol, dynamic leverage, CancellationTokenSource? cancellationTokenSource = null)
-    {
-        // In isolated mode the leverage is only recorded locally and no request is sent.
-        if (Owner.Settings.MarginMode == Braroro.Enums.MarginMode.Isolated)
-        {
-            Owner.Account!.AddOrUpdateLeverage(symbol, null, null, (decimal) leverage, true, LeverageSetupType.User);
-            return true;
-        }
-        try
-        {
-            string content = JsonConvert.SerializeObject(new Dictionary<string, object>(StringComparer.Ordinal) 
-            { 
-                [nameof(symbol)] = symbol.Name,
-                ["leverage"] = ((decimal) leverage).ToString("F0", CultureInfo.InvariantCulture) 
-            });
-            using var timeoutTokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(15));
-            // A caller-supplied token replaces the 15-second timeout rather than being combined
-            // with it.
-            CancellationToken token = cancellationTokenSource?.Token ?? timeoutTokenSource.Token;
-            var response = await RestService!.SendSignedAsync<KucoinRestResponse<bool>>("/api/v2/changeCrossUserLeverage", HttpMethod.Post, SyncDateTime, 45000, token, content: content).ConfigureAwait(false);
-            // Success requires both the exchange code 200000 and a true result. Any other non-null
-            // response is raised as an API error carrying the exchange message and code.
-            if (response is { Code: 200000, Data: true})
-            {
-                Owner.Account!.AddOrUpdateLeverage(symbol, null, null, (decimal) leverage, true, LeverageSetupType.User);
-                return true;
-            }
-            else if (response is not null)
-            {
-                throw new DefaultRestException(response.Message){ ApiException = new DefaultApiException(response.Message, response.Code) };
-            }
-            return false;
-        }
-        catch (DefaultRestException e)
-        {
-            e.ProcessException(Exchange.Type, Braroro.Enums.SymbolType.Future);
-            return false;
-        }
-        catch (Exception e)
-        {
-            ProgramCore.LogManager.Logging(AppNotification.ExchangeLeverageException, [Owner.Type, e], e);
-            return false;
-        }
     }
 }

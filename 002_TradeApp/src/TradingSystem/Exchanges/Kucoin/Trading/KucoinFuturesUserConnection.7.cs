@@ -19,89 +19,6 @@ using Braroro.Enums;
   internal sealed partial class KucoinFuturesUserConnection
     : KucoinBaseUserConnection
   {
-    private async Task StopUserStreamAsync()
-    {
-      CancellationTokenSource? cts;
-      Task? previousTask;
-
-      // Swap the fields out under the lock so a concurrent start or stop sees null at once and
-      // only one caller cancels and disposes this source.
-      lock (userStreamLock)
-      {
-        cts = userStreamCts;
-        previousTask = userStreamTask;
-
-        userStreamCts = null;
-        userStreamTask = null;
-      }
-
-      // Nothing running, or another caller already took ownership of the stream.
-      if (cts == null)
-        return;
-
-      // Cancel before awaiting, otherwise the await would wait for the stream task to end on its
-      // own.
-      await cts.CancelAsync().ConfigureAwait(false);
-
-      try
-      {
-        if (previousTask != null)
-          await previousTask.ConfigureAwait(false);
-      }
-      catch (OperationCanceledException) { }
-      finally { cts.Dispose(); }
-    }
-
-    public override async Task DisconnectAsync()
-    {
-      // The user stream is stopped before the position sync, and each step finishes before the
-      // next starts.
-      await StopUserStreamAsync().ConfigureAwait(false);
-
-      CancellationTokenSource? cts;
-      Task? previousTask;
-
-      // Same take-and-clear pattern as the user stream, so only one caller cancels and disposes
-      // the sync source.
-      lock (positionsSyncLock)
-      {
-        cts = positionsSyncCts;
-        previousTask = positionsSyncTask;
-
-        positionsSyncCts = null;
-        positionsSyncTask = null;
-      }
-
-      if (cts == null)
-        return;
-
-      await cts.CancelAsync().ConfigureAwait(false);
-
-      try
-      {
-        if (previousTask != null)
-          await previousTask.ConfigureAwait(false);
-      }
-      catch (OperationCanceledException) { }
-      finally { cts.Dispose(); }
-    }
-
-    private async Task SyncPositionsLoopAsync(CancellationToken token)
-    {
-      // A single pass, not a loop; it does nothing unless connected and at least one position is
-      // open.
-      if (Status != ConnectionStatus.Connected) return;
-
-      List<Position> contracts = GetOpenPositions();
-      if (contracts.Count == 0) return;
-
-      using var cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(token);
-
-      var result = await LoadPositionsAsync(cancellationTokenSource).ConfigureAwait(false);
-      if (result != null)
-        UpdatePositions(result, contracts);
-    }
-
     internal async Task<bool> SwitchMarginMode(CancellationTokenSource? cancellationTokenSource = null)
     {
       if (RestService?.IsDisposed ?? true)
@@ -110,13 +27,10 @@ using Braroro.Enums;
         return false;
       }
 
-      // The cache is cleared before the request, so it stays empty even if the call below fails.
-      MarginModeCache.Clear();
-
       // One batch request covers every futures symbol returned by storage, all set to the
       // account's configured mode.
       List<Symbol> symbols = Exchange.SymbolStorage.GetSymbols(SymbolType.Future, true);
-      KucoinMarginMode marginMode = Owner.Settings.MarginMode.ConvertMarginMode();
+      KucoinMarginMode marginMode = KucoinEnumConverters.ConvertMarginMode(Owner.Settings.MarginMode);
 
       int symbolsCount = symbols.Count;
       var symbolNames = new List<string>(symbolsCount);

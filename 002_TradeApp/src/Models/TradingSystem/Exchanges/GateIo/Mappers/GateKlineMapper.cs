@@ -1,3 +1,4 @@
+using Braroro.Shared.Utils;
 using TradeApp.Models.TradingSystem.Exchanges.GateIo.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.GateIo.REST.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.GateIo.REST.Spot;

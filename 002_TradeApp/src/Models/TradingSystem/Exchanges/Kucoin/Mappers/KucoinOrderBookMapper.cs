@@ -1,3 +1,4 @@
+using Braroro.Shared.Utils;
 using System;
 using System.Collections.Generic;
 using Braroro.Utils;

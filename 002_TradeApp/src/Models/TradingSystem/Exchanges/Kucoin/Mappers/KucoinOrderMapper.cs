@@ -1,3 +1,4 @@
+using Braroro.Shared.Utils;
 using TradeApp.Models.TradingSystem.Exchanges.Kucoin.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Kucoin.REST.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.Kucoin.REST.Spot;
@@ -90,7 +91,7 @@ internal static class KucoinOrderMapper
         {
             ExchangeOrderID = kucoinOrder.OrderID,
             Price = kucoinOrder.Price == 0 ? null : symbol.GetLongPrice(kucoinOrder.Price),
-            Quantity = kucoinOrder.Quantity.ApplyContractValue(symbol.ContractValue),
+            Quantity = ((decimal)kucoinOrder.Quantity).ApplyContractValue(symbol.ContractValue),
             Status = KucoinEnumConverters.ConvertStopOrderStatus(kucoinOrder.ExecutionType, null),
             StopPrice = symbol.GetLongPrice(kucoinOrder.StopPrice),
             IsTrigger = true
@@ -170,9 +171,9 @@ internal static class KucoinOrderMapper
         var order = new Order(kucoinOrder.ClientOrderId, symbol, OrderType.Invalid, KucoinEnumConverters.ConvertOrderSide(kucoinOrder.Side.Value), kucoinOrder.CreateTime)
         {
             ExchangeOrderID = kucoinOrder.Id,
-            ExecutedQuantity = kucoinOrder.ExecutedContractQuantity.ApplyContractValue(symbol.ContractValue),
+            ExecutedQuantity = ((decimal)kucoinOrder.ExecutedContractQuantity).ApplyContractValue(symbol.ContractValue),
             Price = symbol.GetLongPrice(kucoinOrder.Price),
-            Quantity = kucoinOrder.ContractQuantity.ApplyContractValue(symbol.ContractValue),
+            Quantity = ((decimal)kucoinOrder.ContractQuantity).ApplyContractValue(symbol.ContractValue),
             Status = KucoinEnumConverters.ConvertOrderStatus(kucoinOrder.Status),
             UpdateTime = kucoinOrder.UpdateTime,
             TimeInForce = KucoinEnumConverters.ConvertTimeInForce(kucoinOrder.TimeInForce, kucoinOrder.IsPostOnly)
@@ -391,7 +392,7 @@ internal static class KucoinOrderMapper
         return new Position(symbol)
         {
             EntryPrice = symbol.GetLongPrice(kucoinPosition.EntryPrice),
-            Quantity = symbol.GetLongQuantity(kucoinPosition.ContractQuantity.ApplyContractValue(symbol.ContractValue)),
+            Quantity = symbol.GetLongQuantity(((decimal)kucoinPosition.ContractQuantity).ApplyContractValue(symbol.ContractValue)),
             UnrealizedPnl = kucoinPosition.UnrealizedPnl,
             AdlRiskLevel = ToAdlRiskLevel(kucoinPosition.AdlPercentage)
         };

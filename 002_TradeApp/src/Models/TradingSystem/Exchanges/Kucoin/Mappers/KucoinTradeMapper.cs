@@ -1,3 +1,4 @@
+using Braroro.Shared.Utils;
 using TradeApp.Models.TradingSystem.Exchanges.Kucoin.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Kucoin.REST.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.Kucoin.REST.Spot;

@@ -16,6 +16,12 @@ internal class KucoinRestResponse
 
     [DataMember(Name = "msg")]
     public string? Message { get; set; }
+
+    /// <summary>
+    /// KuCoin answers "200000" on success.
+    /// </summary>
+    [IgnoreDataMember]
+    public bool IsSuccessfully => Code == 200000;
 }
 
 [DataContract]

@@ -1,3 +1,4 @@
+using Braroro.Shared.Utils;
 using Braroro.Enums;
 using TradeApp.Core;
 using Braroro.Utils;
