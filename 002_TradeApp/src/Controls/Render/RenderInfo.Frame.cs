@@ -13,6 +13,7 @@ public sealed partial class RenderInfo : IDisposable
     private readonly List<IFramePresenter> previousPresenters = [];
     private readonly AutoResetEvent frameShown = new(false);
     private long cost;
+    private GRContext? surfaceContext;
 
     /// <summary>Held while the surfaces are drawn or recreated.</summary>
     internal Lock RenderLock { get; } = new();
@@ -48,6 +49,30 @@ public sealed partial class RenderInfo : IDisposable
             gpu?.AddOwner(this);
         }
 
+        Resize(rect, dpi, clear);
+        if (gpu != null && Info is { } info)
+        {
+            if (Presenter != null) previousPresenters.Add(Presenter);
+            if (OverlayPresenter != null) previousPresenters.Add(OverlayPresenter);
+            Presenter = gpu.CreatePresenter(info.Width, info.Height, null);
+            OverlayPresenter = gpu.CreatePresenter(info.Width, info.Height, null, false);
+        }
+    }
+
+    /// <summary>
+    /// The same without a render thread's GPU: the surfaces are made on the compositor's context
+    /// (null for raster surfaces) and drawn straight in the view's frame.
+    /// </summary>
+    internal void UpdateSize(GRContext? context, Rectangle rect, int dpi, bool clear)
+    {
+        if (Gpu != null)
+            ReleaseGpu();
+        surfaceContext = context;
+        Resize(rect, dpi, clear);
+    }
+
+    private void Resize(Rectangle rect, int dpi, bool clear)
+    {
         float scale = dpi / 96f;
         var info = new SKImageInfo(Math.Max(1, (int)Math.Ceiling(rect.Width * scale)),
             Math.Max(1, (int)Math.Ceiling(rect.Height * scale)), SKColorType.Rgba8888, SKAlphaType.Premul);
@@ -59,14 +84,6 @@ public sealed partial class RenderInfo : IDisposable
         MiddleSurface = CreateSurface(info);
         foreach (var key in SpecialSurfaces.Keys.ToArray())
             CreateSpecialSurface(key);
-
-        if (gpu != null)
-        {
-            if (Presenter != null) previousPresenters.Add(Presenter);
-            if (OverlayPresenter != null) previousPresenters.Add(OverlayPresenter);
-            Presenter = gpu.CreatePresenter(info.Width, info.Height, null);
-            OverlayPresenter = gpu.CreatePresenter(info.Width, info.Height, null, false);
-        }
 
         if (clear)
         {
@@ -136,7 +153,7 @@ public sealed partial class RenderInfo : IDisposable
     }
 
     private SKSurface? CreateSurface(SKImageInfo info)
-        => Gpu != null ? SKSurface.Create(Gpu.GrContext, false, info) : SKSurface.Create(info);
+        => (Gpu?.GrContext ?? surfaceContext) is { } context ? SKSurface.Create(context, false, info) : SKSurface.Create(info);
 
     // Resources of a GPU context go back to it, to be freed on its render thread.
     private void Release(IDisposable? resource)

@@ -120,7 +120,7 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
             return false;
         }
 
-        if (viewModel.NeedUpdateData || middleUpdateRequest.IsPending || NeedUpdateSize || NeedKeyFrame || Options == null)
+        if (viewModel.NeedUpdateData || middleRequest.IsPending || NeedUpdateSize || NeedKeyFrame || Options == null)
         {
             // Any data, size or key-frame change makes every cached command list stale before the
             // new options are built.
@@ -160,7 +160,7 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
 
     public List<IRenderCommand> RenderBackgound(Rectangle rectangleRender)
     {
-        var oldBackList = GetCommandsList(Info?.BackSurface, false, ref backgroundCommandsCache);
+        var oldBackList = GetCommandsList(Info?.BackSurface, false, ref backgroundCommandList);
         if (ViewModel == null)
             return oldBackList;
 
@@ -182,13 +182,13 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
             RootArea.BuildBackground(ref oldBackList, options);
         }
 
-        backgroundUpdateRequest.Complete();
+        backgroundRequest.Complete();
         return oldBackList;
     }
 
     public List<IRenderCommand> RenderMiddle(Rectangle rectangleRender)
     {
-        var middleList = GetCommandsList(Info?.MiddleSurface, false, ref middleCommandsCache);
+        var middleList = GetCommandsList(Info?.MiddleSurface, false, ref middleCommandList);
         if (ViewModel == null)
             return middleList;
 
@@ -206,7 +206,7 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
             RootArea.BuildMiddle(ref middleList, options);
         }
 
-        middleUpdateRequest.Complete();
+        middleRequest.Complete();
         return middleList;
     }
 
@@ -249,7 +249,7 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
         if (commands is CanvasCommandList)
         {
             IsWaitUpdate = true;
-            middleUpdateRequest.Complete();
+            middleRequest.Complete();
             return;
         }
 
@@ -260,11 +260,11 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
         IsWaitUpdate = true;
         // A forced update replaces the queued middle commands instead of appending to them.
         if (force)
-            RenderMiddleList.Clear();
+            middleCommands.Clear();
 
-        middleUpdateRequest.Complete();
+        middleRequest.Complete();
 
-        RenderMiddleList.AddRange(commands);
+        middleCommands.AddRange(commands);
         MiddleAdd.Exit();
     }
 
@@ -350,18 +350,18 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
         if (!renderOnGpu)
         {
             {
-                if (lastKnownContext == null)
+                if (grContext == null)
                 {
-                    lastKnownContext = lease.GrContext;
+                    grContext = lease.GrContext;
                 }
                 // A changed GrContext means the device was recreated: rebuild the surfaces.
-                if (lastKnownContext != lease.GrContext)
+                if (grContext != lease.GrContext)
                 {
                     NeedUpdateSize = true;
-                    lastKnownContext = lease.GrContext;
+                    grContext = lease.GrContext;
                 }
 
-                RenderThread.TryPurge(lastKnownContext);
+                RenderThread.TryPurge(grContext);
             }
         }
 
@@ -385,7 +385,7 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
 
         if (viewModel.Symbol == null)
         {
-            canvas.Clear(emptyChartBackColor);
+            canvas.Clear(backgroundColor);
             return;
         }
 
@@ -418,13 +418,13 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
                 BackAdd.Exit();
 
                 MiddleAdd.Enter();
-                RenderMiddleList.Clear();
+                middleCommands.Clear();
                 MiddleAdd.Exit();
 
-                hasSpecialCommandsLock.Enter();
-                gpuCanvasSpecialCommands.Clear();
+                specialCommandsLock.Enter();
+                specialCommands.Clear();
                 hasSpecialCommands = false;
-                hasSpecialCommandsLock.Exit();
+                specialCommandsLock.Exit();
             }
 
             // Loading spinner
@@ -478,7 +478,7 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
                     try
                     {
                         info.RenderLock.Enter();
-                        info.UpdateSize(lastKnownContext, RenderRect = new Rectangle(0, 0,
+                        info.UpdateSize(grContext, RenderRect = new Rectangle(0, 0,
                             (int)RenderWidth, (int)RenderHeight), RenderDPI, true);
 
                         RootArea.UpdateBounds();
@@ -595,7 +595,7 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
         return (int)(1000 - ms % 1000) + 1;
     }
 
-    public void WakeCompositor() => compositor?.RequestWake();
+    public void WakeCompositor() => customVisualHandler?.RequestWake();
     public void OnCompositorChanged() => OnCompositorChangedHandler();
 
     /// <summary>
@@ -711,23 +711,23 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
 
     internal void ExecuteSpecialCommands(RenderInfo renderInfo)
     {
-        hasSpecialCommandsLock.Enter();
+        specialCommandsLock.Enter();
 
         Dictionary<byte, List<IRenderCommand>> directRender;
         try
         {
             // Returning inside the try still runs the finally, so the lock is always released.
-            if (!gpuCanvasSpecialCommands.Any())
+            if (!specialCommands.Any())
                 return;
             // The dictionary is swapped under the lock and run outside it, so producers are not
             // blocked while the commands execute.
-            directRender = gpuCanvasSpecialCommands;
-            gpuCanvasSpecialCommands = new Dictionary<byte, List<IRenderCommand>>();
+            directRender = specialCommands;
+            specialCommands = new Dictionary<byte, List<IRenderCommand>>();
             hasSpecialCommands = false;
         }
         finally
         {
-            hasSpecialCommandsLock.Exit();
+            specialCommandsLock.Exit();
         }
 
         foreach (var item in directRender)
@@ -743,12 +743,12 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
             return false;
         exitStatus = true;
 
-        if (hostWindow is VChartFullScreenWindow fullScreen)
+        if (topLevel is VChartFullScreenWindow fullScreen)
         {
             fullScreen.RevertSettings();
         }
 
-        renderHost?.ChartRenderThreads.RemoveFromRender(this);
+        mainWindow?.ChartRenderThreads.RemoveFromRender(this);
         viewModel.OwnerControl = SourceChartWindow;
         SetDragCursor(viewModel);
         SourceChartWindow.WakeCompositor();
@@ -793,12 +793,12 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
         NeedKeyFrame = true;
 
         // A tab shown inside a minimized window still stays stopped.
-        if (hostWindow is Window { WindowState: WindowState.Minimized })
+        if (topLevel is Window { WindowState: WindowState.Minimized })
             UpdateRenderVisibility(false);
         else
             UpdateRenderVisibility(true);
 
-        CompositorBalancer.NotifyRedrawMoment(hostWindow as TradeApp.MainWindow);
+        CompositorBalancer.NotifyRedrawMoment(topLevel as TradeApp.MainWindow);
     }
 
 

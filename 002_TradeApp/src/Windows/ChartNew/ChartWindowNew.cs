@@ -677,7 +677,7 @@ namespace TradeApp.Windows.ChartNew
             // untaken.
             if (IsDisposing)
                 return false;
-            return TakeMiddleRequest() || NeedUpdateSize;
+            return middleRequest.Take() || NeedUpdateSize;
         }
 
         /// <summary>
