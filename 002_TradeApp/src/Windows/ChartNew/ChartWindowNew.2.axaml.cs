@@ -47,7 +47,7 @@ public partial class ChartWindowNew : IRenderObject
         // Layer key 3 is passed as a special flag to the list builder. The list slot is created on
         // first use, so each key keeps one reused list.
         List<IRenderCommand> commandList = GetSpecialList(preparedSurface, layerKey == 3,
-            ref CollectionsMarshal.GetValueRefOrAddDefault(vhGZ1j0r0PI, layerKey, out bool exists));
+            ref CollectionsMarshal.GetValueRefOrAddDefault(layerCommandLists, layerKey, out bool exists));
 
         // Dictionary.Add throws if the key is already present, so each layer key must be prepared
         // at most once per commands dictionary.
@@ -67,7 +67,7 @@ public partial class ChartWindowNew : IRenderObject
         if (RenderDPI != 96)
         {
             RenderSaveState saveState = SaveCommand.Add(commandList);
-            ScaleCommand.Add(commandList, (float)oXyZ0KcyfUF);
+            ScaleCommand.Add(commandList, (float)DPIScale);
             // On key frames the root rect is cleared to transparent after scaling, so the clear
             // covers the same scaled area as the layer drawing.
             if (options.IsKeyFrame)
@@ -90,14 +90,14 @@ public partial class ChartWindowNew : IRenderObject
         var height = info.Info?.Height ?? 1;
         // The no-draw canvas is recreated only when the size changes; the old one is disposed
         // first.
-        if (eHMZ18gL2VU == null || VvsZ1MMDDIW != width || NsIZ1vB4f1P != height)
+        if (noDrawCanvas == null || renderPixelWidth != width || renderPixelHeight != height)
         {
-            eHMZ18gL2VU?.Dispose();
-            eHMZ18gL2VU = new SKNoDrawCanvas(width, height);
-            VvsZ1MMDDIW = width;
-            NsIZ1vB4f1P = height;
+            noDrawCanvas?.Dispose();
+            noDrawCanvas = new SKNoDrawCanvas(width, height);
+            renderPixelWidth = width;
+            renderPixelHeight = height;
         }
-        return eHMZ18gL2VU;
+        return noDrawCanvas;
     }
 
     private void ChartWindowNew_ThemeChanged(object? sender, ChartThemeChangedEventArgs e)
@@ -112,13 +112,13 @@ public partial class ChartWindowNew : IRenderObject
 
     void OnFloatingPanelDragPressed(object? sender, PointerPressedEventArgs e)
     {
-        if (ojWZ0QVwPrV is null) return;
+        if (floatingPanel is null) return;
 
-        nxaZ0oMTLlt = true;
-        wa2Z0CZOv6s = e.GetPosition(this);
+        isDragging = true;
+        dragStartPoint = e.GetPosition(this);
         // The panel's starting Canvas offset is stored so each move sets the position as start
         // plus pointer delta, not as accumulated increments.
-        eUpZ0a6R5am = new Point(Canvas.GetLeft(ojWZ0QVwPrV), Canvas.GetTop(ojWZ0QVwPrV));
+        floatingPanelOffset = new Point(Canvas.GetLeft(floatingPanel), Canvas.GetTop(floatingPanel));
 
         // Capturing to the drag handle keeps move events coming while the pointer is outside the
         // panel.
@@ -128,17 +128,17 @@ public partial class ChartWindowNew : IRenderObject
 
     void OnFloatingPanelDragMoved(object? sender, PointerEventArgs e)
     {
-        if (!nxaZ0oMTLlt || ojWZ0QVwPrV is null) return;
+        if (!isDragging || floatingPanel is null) return;
 
-        var deltaPos = e.GetPosition(this) - wa2Z0CZOv6s;
-        ProgramCore.ConfigManager.Chart.LastEditX = (int)(eUpZ0a6R5am.X + deltaPos.X);
-        ProgramCore.ConfigManager.Chart.LastEditY = (int)(eUpZ0a6R5am.Y + deltaPos.Y);
+        var deltaPos = e.GetPosition(this) - dragStartPoint;
+        ProgramCore.ConfigManager.Chart.LastEditX = (int)(floatingPanelOffset.X + deltaPos.X);
+        ProgramCore.ConfigManager.Chart.LastEditY = (int)(floatingPanelOffset.Y + deltaPos.Y);
 
         // The settings save is passed through this executor on every move; the panel position
         // itself updates immediately.
-        zphZ1Va2bTi.Execute(ProgramCore.ConfigManager.SaveGlobalSettingsToDB);
-        Canvas.SetLeft(ojWZ0QVwPrV, eUpZ0a6R5am.X + deltaPos.X);
-        Canvas.SetTop(ojWZ0QVwPrV, eUpZ0a6R5am.Y + deltaPos.Y);
+        deferredExecutor.Execute(ProgramCore.ConfigManager.SaveGlobalSettingsToDB);
+        Canvas.SetLeft(floatingPanel, floatingPanelOffset.X + deltaPos.X);
+        Canvas.SetTop(floatingPanel, floatingPanelOffset.Y + deltaPos.Y);
 
         e.Handled = true;
     }
@@ -146,7 +146,7 @@ public partial class ChartWindowNew : IRenderObject
     void OnFloatingPanelDragReleased(object? sender, PointerReleasedEventArgs e)
     {
         e.Pointer.Capture(null);
-        nxaZ0oMTLlt = false;
+        isDragging = false;
 
         if (ViewModel is { } vm)
         {
@@ -177,17 +177,17 @@ public partial class ChartWindowNew : IRenderObject
     private void SceneControl_SceneVisibilityChanged(bool e)
     {
         if (!e) return;
-        JustifyFloatingPanelPosition(ojWZ0QVwPrV);
+        JustifyFloatingPanelPosition(floatingPanel);
     }
 
     private void RootArea_AreaResized(Rect obj)
     {
-        JustifyFloatingPanelPosition(ojWZ0QVwPrV);
+        JustifyFloatingPanelPosition(floatingPanel);
     }
 
     private void RootArea_AreaFirstResized(Rect obj)
     {
-        JustifyFloatingPanelPosition(ojWZ0QVwPrV);
+        JustifyFloatingPanelPosition(floatingPanel);
     }
     #endregion
 
@@ -198,7 +198,7 @@ public partial class ChartWindowNew : IRenderObject
             Cursor = LastHovered switch
             {
                 null => Cursor.Default,
-                _ => S84Z0tu5j4j is null ? LastHovered.HoveredCursor : LastHovered.InteractionCursor
+                _ => LastPressed is null ? LastHovered.HoveredCursor : LastHovered.InteractionCursor
             };
 
             Cursor ??= Cursor.Default;
@@ -237,9 +237,9 @@ public partial class ChartWindowNew : IRenderObject
         // left alone.
         if (ReferenceEquals(ViewModel?.OwnerControl, this)) ViewModel!.OwnerControl = null;
         Info?.Dispose();
-        eHMZ18gL2VU?.Dispose();
-        eHMZ18gL2VU = null;
-        nNCZ0Ifi2P3?.SendHandlerMessage(CustomVisualHandler.ReleaseMessage);
+        noDrawCanvas?.Dispose();
+        noDrawCanvas = null;
+        customVisualHandler?.SendHandlerMessage(CustomVisualHandler.ReleaseMessage);
         RenderThread.NeedPurge(_renderMax);
     }
 }

@@ -39,6 +39,29 @@ namespace TradeApp.Windows.ChartNew;
 
 public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
 {
+    // The queued background and middle commands, each under its lock.
+    private readonly Lock BackAdd = new();
+    private readonly Lock MiddleAdd = new();
+    private readonly List<IRenderCommand> VTopSurface = new();
+    // Records a special layer on the no-draw canvas before a GPU surface is made for it.
+    private CanvasCommandList? T7wZ1dGvbj5;
+    private bool needForceUpdate;
+    private bool renderStackReleasePending;
+    private bool presenterDirty;
+    private bool overlayPresenterDirty;
+    private bool hasRenderedData;
+    private bool isTabHidden;
+    private bool exitStatus;
+    private DateTime lastRun;
+    // The whole seconds to the next bar and the text last written for them.
+    private long time;
+    private string? lastTimeRounded;
+    // The loading spinner's clock and angle.
+    private float timer;
+    private float spinnerAngle;
+
+    private double DPIScale => RenderDPI / 96.0;
+
     public bool BeforeRender(bool needBack, bool needMiddle)
     {
         var viewModel = ViewModel;
