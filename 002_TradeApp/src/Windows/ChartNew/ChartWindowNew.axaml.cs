@@ -245,19 +245,19 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
 
         // Keys 0 to 4 are indexes into the special surfaces. Key 3 is the buttons and labels layer
         // that the overlay draws on top.
-        AddCommands(3, NeedUpdateLabels || NeedUpdateButtons, ref specialLists, options,
+        PrepareSpecialContent(3, NeedUpdateLabels || NeedUpdateButtons, ref specialLists, options,
             RootArea.BuildButtonsLayer);
 
-        AddCommands(4, NeedUpdateIndicators, ref specialLists, options,
+        PrepareSpecialContent(4, NeedUpdateIndicators, ref specialLists, options,
             RootArea.BuildIndicatorsLayer);
 
-        AddCommands(0, NeedUpdateLevels, ref specialLists, options,
+        PrepareSpecialContent(0, NeedUpdateLevels, ref specialLists, options,
             RootArea.BuildLevelsLayer);
 
-        AddCommands(1, NeedUpdateTrades, ref specialLists, options,
+        PrepareSpecialContent(1, NeedUpdateTrades, ref specialLists, options,
             RootArea.BuildTradesLayer);
 
-        AddCommands(2, NeedUpdateDrawings, ref specialLists, options,
+        PrepareSpecialContent(2, NeedUpdateDrawings, ref specialLists, options,
             RootArea.BuildDrawingsLayer);
 
         return specialLists;
@@ -731,6 +731,84 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
         }
         return results;
     }
+
+    /// <summary>
+    /// A layer's command list: on a surface the commands draw straight onto its canvas (the cached
+    /// list is reused), without one they are queued in a new list.
+    /// </summary>
+    private static List<IRenderCommand> GetCommandsList(SKSurface? surface, bool clear, ref CanvasCommandList? cache)
+    {
+        if (surface == null)
+            return new List<IRenderCommand>();
+        if (clear)
+            surface.Canvas.Clear(SKColors.Transparent);
+        return CanvasCommandList.Reuse(ref cache, surface.Canvas);
+    }
+
+    private static List<IRenderCommand> GetSpecialList(SKSurface? surface, bool clear, ref CanvasCommandList? cache)
+        => GetCommandsList(surface, clear, ref cache);
+
+    /// <summary>Background, middle and the special layers under the overlay (3), in that order.</summary>
+    private void DrawChartLayers(SKCanvas canvas, RenderInfo info, ChartViewModelNew viewModel)
+    {
+        if (info.BackSurface is { } back)
+            canvas.DrawSurface(back, 0f, 0f);
+        if (info.MiddleSurface is { } middle)
+            canvas.DrawSurface(middle, 0f, 0f);
+        foreach (byte layer in new byte[] { 4, 0, 1, 2 })
+            DrawSpecialLayer(canvas, info, layer);
+    }
+
+    private static void DrawSpecialLayer(SKCanvas canvas, RenderInfo info, byte layer)
+    {
+        if (info.SpecialSurfaces.TryGetValue(layer, out var surface))
+            canvas.DrawSurface(surface, 0f, 0f);
+    }
+
+    /// <summary>Runs the queued background, middle and special commands on their surfaces.</summary>
+    private void ApplyPendingCommands(RenderInfo info)
+    {
+        BackAdd.Enter();
+        try
+        {
+            if (info.BackSurface is { } back)
+                foreach (var command in VTopSurface)
+                    command.Execute(back.Canvas);
+            VTopSurface.Clear();
+        }
+        finally
+        {
+            BackAdd.Exit();
+        }
+
+        MiddleAdd.Enter();
+        try
+        {
+            if (info.MiddleSurface is { } middle)
+                foreach (var command in middleCommands)
+                    command.Execute(middle.Canvas);
+            middleCommands.Clear();
+        }
+        finally
+        {
+            MiddleAdd.Exit();
+        }
+
+        ExecuteSpecialCommands(info);
+        IsWaitUpdate = false;
+    }
+
+    /// <summary>Drops the surfaces and presenters and the lists drawn on them; the next frame makes them again.</summary>
+    private void DisposeRenderStack(RenderInfo? info)
+    {
+        info?.ReleaseGpu();
+        backgroundCommandList = null!;
+        middleCommandList = null!;
+        layerCommandLists.Clear();
+        NeedUpdateSize = true;
+    }
+
+    private bool CanUpdateSurfaces() => !IsDisposing && RenderWidth > 0 && RenderHeight > 0;
 
     internal void ExecuteSpecialCommands(RenderInfo renderInfo)
     {
