@@ -334,7 +334,7 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
         RenderRecording.StopObject(this);
         customVisualHandler?.SendHandlerMessage(CustomVisualHandler.StopMessage);
         ProgramCore.ThemesManager.OnAppThemeChanged -= OnAppThemeChanged;
-        ProgramCore.ThemesManager.OnChartThemeChanged -= OnChartThemeChanged;
+        ProgramCore.ThemesManager.OnChartThemeChanged -= ChartWindowNew_ThemeChanged;
 
         // Only a view model still owned by this control is detached. A chart that took it over, as
         // in ReturnToSourceWindow, keeps it.
@@ -342,7 +342,7 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
             ViewModel!.OwnerControl = null;
         // Cleanup runs off the calling thread. IsDisposing is already set, so render callbacks
         // return early in the meantime.
-        Task.Run(CleanUp);
+        Task.Run(Cleanup);
     }
 
     public void RenderCustom(ImmediateDrawingContext drawingContext, Avalonia.Vector effectiveSize)
@@ -809,6 +809,59 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
     }
 
     private bool CanUpdateSurfaces() => !IsDisposing && RenderWidth > 0 && RenderHeight > 0;
+
+    /// <summary>The colors of the app theme and the chart theme, read again on a theme change.</summary>
+    private void LoadResources()
+    {
+        backgroundColor = ThemeSettings.Instance.Global.BackColor;
+        // The constructor loads the theme before the root area exists.
+        RootArea?.UpdateSettings();
+    }
+
+    private void OnAppThemeChanged(object? sender, EventArgs? e)
+    {
+        LoadResources();
+        UpdateBackground();
+    }
+
+    /// <summary>Keeps the floating edit panel inside its parent.</summary>
+    private static void JustifyFloatingPanelPosition(Border? panel)
+    {
+        if (panel?.Parent is not Visual parent)
+            return;
+
+        double left = Canvas.GetLeft(panel), top = Canvas.GetTop(panel);
+        double maxLeft = Math.Max(0, parent.Bounds.Width - panel.Bounds.Width);
+        double maxTop = Math.Max(0, parent.Bounds.Height - panel.Bounds.Height);
+        Canvas.SetLeft(panel, double.IsNaN(left) ? 0 : Math.Clamp(left, 0, maxLeft));
+        Canvas.SetTop(panel, double.IsNaN(top) ? 0 : Math.Clamp(top, 0, maxTop));
+    }
+
+    /// <summary>A shown panel goes back where it was last dragged to.</summary>
+    private void OnFloatingPanelVisibilityChanged(bool isVisible)
+    {
+        if (!isVisible || floatingPanel is null)
+            return;
+        Canvas.SetLeft(floatingPanel, ProgramCore.ConfigManager.Chart.LastEditX);
+        Canvas.SetTop(floatingPanel, ProgramCore.ConfigManager.Chart.LastEditY);
+        JustifyFloatingPanelPosition(floatingPanel);
+    }
+
+    private void OnFloatingPanelBoundsChanged(Rect bounds) => JustifyFloatingPanelPosition(floatingPanel);
+    private void OnFloatingPanelParentBoundsChanged(Rect bounds) => JustifyFloatingPanelPosition(floatingPanel);
+
+    /// <summary>The special layers' lists are made again for the new options.</summary>
+    private void ClearCaches() => layerCommandLists.Clear();
+
+    /// <summary>A view moved to another compositor makes its surfaces again there.</summary>
+    private void OnCompositorChangedHandler()
+    {
+        NeedUpdateSize = true;
+        UpdateBackground();
+    }
+
+    /// <summary>Special surfaces are made on the GPU when the frame is shown by presenters.</summary>
+    private bool IsGpuSpecialSurfaceSupported() => Info?.Presenter != null;
 
     internal void ExecuteSpecialCommands(RenderInfo renderInfo)
     {

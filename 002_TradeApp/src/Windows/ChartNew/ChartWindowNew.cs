@@ -160,7 +160,7 @@ namespace TradeApp.Windows.ChartNew
             // These static-event subscriptions keep the control reachable from ThemesManager until
             // they are removed.
             ProgramCore.ThemesManager.OnAppThemeChanged += OnAppThemeChanged;
-            ProgramCore.ThemesManager.OnChartThemeChanged += OnChartThemeChanged;
+            ProgramCore.ThemesManager.OnChartThemeChanged += ChartWindowNew_ThemeChanged;
 
             floatingPanel = this.FindControl<Border>("FloatingPanel");
             // Without the floating panel the bounds subscriptions below are skipped, so panel
