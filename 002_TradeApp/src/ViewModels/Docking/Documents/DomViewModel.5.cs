@@ -50,7 +50,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
                     break;
                 }
 
-                var avaloniaTheme = ConfigManager.GetAvaloniaTheme(theme);
+                var avaloniaTheme = TradeApp.Core.Configuration.ConfigManager.GetAvaloniaTheme(theme);
                 // If the dictionary has no entry for this theme, rootResource is null and is
                 // passed on as null.
                 Application.Current!.Resources.ThemeDictionaries.TryGetValue(avaloniaTheme, out var rootResource);
@@ -203,7 +203,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
             IsRenderOnUpdateSettingsRequested = false;
         }
 
-        var showDealsLine = Symbol != null && ExchangeStorage.GetDOMConfig(Symbol.Exchange).ShowDealsLine;
+        var showDealsLine = Symbol != null && TradeApp.TradingSystem.TradingCore.ExchangeStorage.GetDOMConfig(Symbol.Exchange).ShowDealsLine;
 
         // A partial frame skips order reloading, the key frame checks and the quotes snapshot. It
         // is built with null quotes, is never a key frame, and never reports a middle price
@@ -393,7 +393,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
             }
         };
         contextMenuItem.Classes.Add(classType);
-        contextMenuItem.IconPath.Data = string.IsNullOrWhiteSpace(LinkedSenderID) ? PathsProvider.GetPath("check") : null;
+        contextMenuItem.IconPath.Data = string.IsNullOrWhiteSpace(LinkedSenderID) ? (Avalonia.Media.Geometry)PathsProvider.GetPath("check") : null;
         contextMenuItem.Command = AddLinkSenderIDCommand;
         contextMenuItem.CommandParameter = string.Empty;
         var noLinkingMenuItem = contextMenuItem;
@@ -446,7 +446,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
                     }
                 };
                 linkerContextMenuItem.Classes.Add(classType);
-                linkerContextMenuItem.IconPath.Data = string.Equals(sender.SenderID, LinkedSenderID, StringComparison.Ordinal) ? PathsProvider.GetPath("check") : null;
+                linkerContextMenuItem.IconPath.Data = string.Equals(sender.SenderID, LinkedSenderID, StringComparison.Ordinal) ? (Avalonia.Media.Geometry)PathsProvider.GetPath("check") : null;
                 linkerContextMenuItem.Command = AddLinkSenderIDCommand;
                 linkerContextMenuItem.CommandParameter = sender.SenderID;
                 linkerContextMenuItem.Tag = sender;
@@ -462,7 +462,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
                     }
                 };
                 contextMenuItem2.Classes.Add(classType);
-                contextMenuItem2.IconPath.Data = string.Equals(sender.SenderID, LinkedSenderID, StringComparison.Ordinal) ? PathsProvider.GetPath("check") : null;
+                contextMenuItem2.IconPath.Data = string.Equals(sender.SenderID, LinkedSenderID, StringComparison.Ordinal) ? (Avalonia.Media.Geometry)PathsProvider.GetPath("check") : null;
                 contextMenuItem2.Command = AddLinkSenderIDCommand;
                 contextMenuItem2.CommandParameter = sender.SenderID;
                 contextMenuItem2.Tag = sender;
@@ -500,7 +500,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
                         }
                     };
                     contextMenuItem3.Classes.Add(classType);
-                    contextMenuItem3.IconPath.Data = string.Equals(LinkedSenderID, LinkUtility.ActiveWindowID, StringComparison.Ordinal) ? PathsProvider.GetPath("check") : null;
+                    contextMenuItem3.IconPath.Data = string.Equals(LinkedSenderID, LinkUtility.ActiveWindowID, StringComparison.Ordinal) ? (Avalonia.Media.Geometry)PathsProvider.GetPath("check") : null;
                     contextMenuItem3.Command = AddLinkSenderIDCommand;
                     contextMenuItem3.CommandParameter = LinkUtility.ActiveWindowID;
                     value.Add(contextMenuItem3);
