@@ -10,11 +10,8 @@ using TradeApp.ViewModels.Controls.DOM.Settings;
 
 namespace TradeApp;
 
-public class ThemeWindow : Window
+public partial class ThemeWindow : Window
 {
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-    internal Grid DOMSettings;
-
     public ThemeWindow()
     {
         InitializeComponent();
@@ -25,14 +22,5 @@ public class ThemeWindow : Window
     private void OnBorderDOMSettingsPointerPressed(object? sender, PointerPressedEventArgs e)
     {
         BeginMoveDrag(e);
-    }
-    [ExcludeFromCodeCoverage]
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-            AvaloniaXamlLoader.Load(this);
-        var nameScope = this.FindNameScope();
-        DOMSettings = nameScope?.Find<Grid>("DOMSettings");
     }
 }

@@ -13,7 +13,7 @@ using TradeApp.Windows;
 
 namespace TradeApp.Windows.DOM;
 
-public class PriceLevelsEditor : BaseWindow
+public partial class PriceLevelsEditor : BaseWindow
 {
     /// <summary>
     /// Stopwatch timestamp taken when the object is built; every logged phase reports milliseconds
@@ -21,15 +21,6 @@ public class PriceLevelsEditor : BaseWindow
     /// </summary>
     private readonly long _showStartedAtTicks;
 
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-    internal global::Avalonia.Controls.Window levelsEditor;
-
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-    internal global::Avalonia.Controls.Button LevelsCloseButton;
-
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-    internal global::TradeApp.Controls.DOM.SimpleLevelsControl LevelsControl;
-    
     public PriceLevelsEditor()
     {
         _showStartedAtTicks = System.Diagnostics.Stopwatch.GetTimestamp();
@@ -131,17 +122,5 @@ public class PriceLevelsEditor : BaseWindow
         }
 
         ViewModel.RemoveAllLevels();
-    }
-    
-    [ExcludeFromCodeCoverage]
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-    public void InitializeComponent(bool loadXaml = true) {
-        if (loadXaml) {
-            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-        }
-        var nameScope = global::Avalonia.Controls.NameScopeExtensions.FindNameScope(this);
-        levelsEditor = nameScope?.Find<global::Avalonia.Controls.Window>("levelsEditor");
-        LevelsCloseButton = nameScope?.Find<global::Avalonia.Controls.Button>("LevelsCloseButton");
-        LevelsControl = nameScope?.Find<global::TradeApp.Controls.DOM.SimpleLevelsControl>("LevelsControl");
     }
 }

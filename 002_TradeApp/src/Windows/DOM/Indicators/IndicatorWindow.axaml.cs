@@ -8,7 +8,7 @@ using TradeApp.ViewModels.Docking.Documents;
 
 namespace TradeApp.Windows.DOM.Indicators;
 
-public class IndicatorWindow : BaseWindow
+public partial class IndicatorWindow : BaseWindow
 {
     private DOMWindow? _owner;
 
@@ -67,15 +67,5 @@ public class IndicatorWindow : BaseWindow
     private void ChangeTheme(object? sender, System.EventArgs a)
     {
         Background = Avalonia.Media.Brushes.Transparent;
-    }
-
-    [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-    [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-        }
     }
 }
