@@ -19,7 +19,7 @@ namespace TradeApp.Controls.Docking;
 /// Tab header for a docked document: shows the title or a rename box, a close button, a right-click
 /// menu, and the highlight and alerted-flash states drawn on AlertBorder.
 /// </summary>
-public class TabDocumentStripItemControl : UserControl, IHighlghtedTab
+public partial class TabDocumentStripItemControl : UserControl, IHighlghtedTab
 {
     private readonly TabAlertedAnimationProcessor _tabAlertedAnimationProcessor;
 

@@ -53,7 +53,7 @@ public partial class TradeSettingsControl : UserControl
         // localized "not displayed" text shows instead.
         SlTpPnlComboBox.ExclusiveItem = SlTpPnLDisplayMode.None;
         SlTpPnlComboBox.EmptySelectionText = ProgramCore.Localizer["SlTpPnlNotDisplayed"];
-        SlTpPnlComboBox.Items = [SlTpPnLDisplayMode.Usdt, SlTpPnLDisplayMode.Percent];
+        SlTpPnlComboBox.Items = new[] { SlTpPnLDisplayMode.Usdt, SlTpPnLDisplayMode.Percent };
         SlTpPnlComboBox.SelectedItems = ViewModel.SlTpPnlModes;
     }
 

@@ -64,8 +64,7 @@ public partial class EquityHeaderPanel : UserControl
 
         if (Parent is Avalonia.Visual p)
         {
-            TradeApp.Core.ProgramCore.ContextMenuManager.ShowContextMenu(FiltersMenu, this, FiltersBtn.Bounds.TopLeft,
-                this.FindAncestorOfType<Window>());
+            TradeApp.Core.ProgramCore.ContextMenuManager.ShowContextMenu(FiltersMenu, this, FiltersBtn.Bounds.TopLeft);
 
             p.PointToScreen(new Avalonia.Point(FiltersBtn.Bounds.X - FiltersMenu.Bounds.Width / 2 + FiltersBtn.Bounds.Width / 2,
                 Bounds.Y + Bounds.Height));
