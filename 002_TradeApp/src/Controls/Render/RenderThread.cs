@@ -151,6 +151,7 @@ public sealed class RenderThread : IDisposable
             var exclusive = ExclusiveRender;
             foreach (var renderObject in exclusive != null ? [exclusive] : Render)
             {
+                var passStart = Stopwatch.GetTimestamp();
                 try
                 {
                     RenderOne(renderObject);
@@ -159,6 +160,8 @@ public sealed class RenderThread : IDisposable
                 {
                     Debug.WriteLine(e);
                 }
+                // The pool's balancer moves objects between threads by these costs.
+                renderObject.Info?.AddCost(Stopwatch.GetTimestamp() - passStart);
 
                 var delay = renderObject.GetTimedRenderDelay();
                 if (delay >= 0)
