@@ -1433,7 +1433,7 @@ internal abstract class BitgetBaseUserConnection(
             // non-null result is always reported as an invalid connection type, after the key has
             // been probed on the exchange.
             if (!Owner.Settings.IsValidated || Owner.Settings.IsKeyBelongsToAuthUser ==
-                                            KeyBelongsToAuthUserEnum.Unknown)
+                                            TradeApp.Models.TradingSystem.Enums.KeyBelongsToAuthUserEnum.Unknown)
             {
                 var validationStatus = await BaseRootUserConnection.ValidateBraroroKeyAsync(Owner, cancellationToken)
                                                                    .ConfigureAwait(false);

@@ -56,7 +56,7 @@ internal sealed partial class BitgetFutureUserConnection : BitgetBaseUserConnect
                 using var cts = cancellationTokenSource is null ? new CancellationTokenSource() : CancellationTokenSource.CreateLinkedTokenSource(cancellationTokenSource.Token);
                 cts.CancelAfter(TimeSpan.FromSeconds(120));
 
-                var result = await RestService.SendSignedAsync<BitgetRestResponse<BitgetPosition[]>>("/api/v2/mix/position/all-position", HttpMethod.Get, SyncDateTime, receiveWindowMs: 45000, cancelToken: cts.Token, queryString: queryString).ConfigureAwait(false);
+                var result = await RestService.SendSignedAsync<BitgetRestResponse<BitgetPosition[]>>("/api/v2/mix/position/all-position", HttpMethod.Get, SyncDateTime, 45000, cts.Token, query: queryString).ConfigureAwait(false);
                 return result.Data;
             }
             catch (DefaultRestException e)
@@ -153,7 +153,7 @@ internal sealed partial class BitgetFutureUserConnection : BitgetBaseUserConnect
                 using var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
                 cts.CancelAfter(TimeSpan.FromSeconds(120));
 
-                var result = await RestService.SendSignedAsync<BitgetRestResponse<BitgetFuturesAccountBySymbol>>("/api/v2/mix/account/account", HttpMethod.Get, SyncDateTime, receiveWindowMs: 45000, cancelToken: cts.Token, queryString: queryString).ConfigureAwait(false);
+                var result = await RestService.SendSignedAsync<BitgetRestResponse<BitgetFuturesAccountBySymbol>>("/api/v2/mix/account/account", HttpMethod.Get, SyncDateTime, 45000, cts.Token, query: queryString).ConfigureAwait(false);
                 return result.Data;
             }
             catch (DefaultRestException e)
@@ -202,7 +202,7 @@ internal sealed partial class BitgetFutureUserConnection : BitgetBaseUserConnect
                 using var cts = cancellationTokenSource is null ? new CancellationTokenSource() : CancellationTokenSource.CreateLinkedTokenSource(cancellationTokenSource.Token);
                 cts.CancelAfter(TimeSpan.FromSeconds(120));
 
-                var result = await RestService.SendSignedAsync<BitgetRestResponse<BitgetFuturesFillHistory>>("/api/v2/mix/order/fills", HttpMethod.Get, SyncDateTime, receiveWindowMs: 45000, cancelToken: cts.Token, queryString: queryString).ConfigureAwait(false);
+                var result = await RestService.SendSignedAsync<BitgetRestResponse<BitgetFuturesFillHistory>>("/api/v2/mix/order/fills", HttpMethod.Get, SyncDateTime, 45000, cts.Token, query: queryString).ConfigureAwait(false);
                 return result.Data?.FillList;
             }
             catch (DefaultRestException e)
@@ -261,7 +261,7 @@ internal sealed partial class BitgetFutureUserConnection : BitgetBaseUserConnect
         using var cts = cancellationTokenSource is null ? new CancellationTokenSource() : CancellationTokenSource.CreateLinkedTokenSource(cancellationTokenSource.Token);
         cts.CancelAfter(TimeSpan.FromSeconds(120));
 
-        var result = await RestService.SendSignedAsync<BitgetRestResponse<BitgetOrderResponse>>("/api/v2/mix/order/modify-order", HttpMethod.Post, SyncDateTime, receiveWindowMs: 45000, cancelToken: cts.Token, queryString: queryString).ConfigureAwait(false);
+        var result = await RestService.SendSignedAsync<BitgetRestResponse<BitgetOrderResponse>>("/api/v2/mix/order/modify-order", HttpMethod.Post, SyncDateTime, 45000, cts.Token, query: queryString).ConfigureAwait(false);
 
         // Timing statistics and the new identifiers are recorded only when the exchange returns
         // order data; otherwise the order keeps its previous OriginId and ClientId.

@@ -13,6 +13,7 @@ using TradeApp.Core.Utils;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Args;
 using TradeApp.Models.TradingSystem.Exchanges.Bitget;
+using TradeApp.Models.TradingSystem.Exchanges.Bitget.Mappers;
 using TradeApp.Models.TradingSystem.Exchanges.Bitget.REST;
 using TradeApp.Models.TradingSystem.Exchanges.Bitget.REST.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.Bitget.Socket;
@@ -26,6 +27,8 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading
     internal sealed partial class BitgetFutureUserConnection : BitgetBaseUserConnection
     {
         #region Fields
+
+        private const Int32 bitgetMaxBatchSize = 50;
 
         private static readonly ConcurrentDictionary<Symbol, BitgetRiskLimitCacheItem> RiskLimitBySymbol;
         private static readonly TimeSpan RiskLimitCacheTtl;
@@ -96,7 +99,7 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading
             }
             else
             {
-                throw new TradingSystemCommonException(TradingSystemCommonExceptionReasons.NotSupported, $"Exchange {Owner.Exchange.Name} does not support the modifyOrder method");
+                throw new NotSupportedException($"Exchange {Owner.Type} does not support the modifyOrder method");
             }
         }
 
@@ -125,13 +128,13 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading
 
         public async override Task<Boolean> SetLeverageAsync(Symbol symbol, Object leverage, CancellationTokenSource cancellationTokenSource = null)
         {
-            await Owner.ExecuteSignedRequestAsync("/api/v2/mix/account/set-leverage", HttpMethod.Post, new Dictionary<String, Object>(3)
+            await RestService.SendSignedAsync<BitgetRestResponse>("/api/v2/mix/account/set-leverage", HttpMethod.Post, SyncDateTime, 45000, cancellationTokenSource?.Token ?? CancellationToken.None, content: Newtonsoft.Json.JsonConvert.SerializeObject(new Dictionary<String, Object>(3)
                 {
                     { "symbol", symbol.Name },
                     { "productType", BitgetEnumConverters.ConvertToSymbolTypeString(symbol.Type, symbol.QuoteAsset) },
                     { "marginCoin", BitgetEnumConverters.ConvertToMarginCoin(symbol.Type, symbol.QuoteAsset) },
                     { "leverage", leverage.ToString() }
-                });
+                }));
 
             return true;
         }
@@ -186,7 +189,7 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading
                 return true;
             }
 
-            String request = $"{new Uri(Owner.Exchange.UrlREST).AbsolutePath}/api/v2/mix/market/query-position-lever";
+            String request = $"{new Uri(BaseURL).AbsolutePath}/api/v2/mix/market/query-position-lever";
             Dictionary<String, Object> queryParams = new(2, StringComparer.Ordinal)
             {
                 { "symbol", symbol.Name },
@@ -242,136 +245,7 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading
             return Task.FromResult(false);
         }
 
-        public override async Task LoadTradesAsync(Symbol symbol)
-        {
-            Boolean shouldGetNewTrades = true;
-            Int64? currentTimestamp = null;
-
-            while (shouldGetNewTrades)
-            {
-                Dictionary<String, Object> queryParams = new(5)
-                    {
-                        { "symbol", symbol.Name },
-                        { "productType",BitgetEnumConverters.ConvertToSymbolTypeString(symbol.Type, symbol.QuoteAsset)},
-                        { "marginCoin",BitgetEnumConverters.ConvertToMarginCoin(symbol.Type, symbol.QuoteAsset)},
-                        { "limit", "100" }
-                    };
-
-                if (currentTimestamp is not null)
-                {
-                    queryParams.Add("idLessThan", currentTimestamp.Value.ToString());
-                }
-
-                String body = await Owner.ExecuteSignedRequestAsync("/api/v2/mix/order/fill-history", HttpMethod.Get, queryParams, retryOnAnyError: false, useClassicSync: false);
-
-                if (String.IsNullOrEmpty(body))
-                {
-                    break;
-                }
-
-                BitgetSocketMessage<BitgetFuturesFillHistoryResult> result = JsonSerializer.Deserialize<BitgetSocketMessage<BitgetFuturesFillHistoryResult>>(body);
-
-                if (result?.Data?.FillList is null)
-                {
-                    break;
-                }
-
-                BitgetOrderFill[] fills = result.Data
-                    .FillList
-                    .Where(o => o.OrderType == "limit"
-                    && (symbol.LastTradeTimestamp is null || o.CTime > symbol.LastTradeTimestamp)
-                    && (o.OrderId is not null))
-                    .ToArray();
-
-                var orderIDs = fills.Select(o => o.OrderId).ToArray();
-
-                var states = await GetOrderStatesBatch(orderIDs, symbol);
-
-                Int64? _lastTradeTimestamp = symbol.LastTradeTimestamp;
-
-                foreach (BitgetFuturesFill fill in fills)
-                {
-                    Side side = fill.Side == "buy" ? Side.Buy : Side.Sell;
-                    Decimal price = symbol.GetRealPrice(fill.Profit);
-
-                    InsertTrade(new Trade()
-                    {
-                        Side = side,
-                        Symbol = symbol,
-                        OpenPrice = side == Side.Buy ? price - symbol.Tick : price,
-                        ClosePrice = side == Side.Buy ? price : price - symbol.Tick,
-                        Timestamp = fill.Timestamp,
-                        CTime = (Int64)fill.CTime,
-                        IsClosedTrade = false
-                    });
-                }
-
-                foreach (BitgetFuturesFill fill in fills)
-                {
-                    if ((fill.TotalProfits is not null && fill.TotalProfits.Value != 0M || IsClosedOrdersPosition(states, fill.OrderId)) &&
-                        fill.Profit is not null &&
-                        fill.Profit.Value != 0M)
-                    {
-                        Side side = fill.Side == "buy" ? Side.Sell : Side.Buy;
-                        Decimal price = symbol.GetRealPrice(fill.Profit.Value);
-
-                        InsertTrade(new Trade()
-                        {
-                            Side = side,
-                            Symbol = symbol,
-                            OpenPrice = side == Side.Buy ? price - symbol.Tick : price,
-                            ClosePrice = side == Side.Buy ? price : price - symbol.Tick,
-                            Timestamp = fill.Timestamp,
-                            CTime = (Int64)fill.CTime,
-                            IsClosedTrade = true
-                        });
-                    }
-
-                    currentTimestamp = Math.Min(currentTimestamp ?? Int64.MaxValue, fill.CTime);
-                }
-
-                // ЗАЩИТА ОТ НУЛЕВЫХ СДЕЛОК
-                if (symbol is not null)
-                {
-                    InsertTrade(new Trade()
-                    {
-#if DEBUG
-                        IsDebugTrade = true,
-#endif
-                        Symbol = symbol,
-                        OpenPrice = decimal.Zero,
-                        ClosePrice = decimal.Zero,
-                        Timestamp = result.Timestamp,
-                        CTime = currentTimestamp is not null ? currentTimestamp.Value : DateTime.UtcNow.ToUnixTimeMilliseconds(),
-                        IsClosedTrade = true
-                    });
-                }
-
-                if (_lastTradeTimestamp is not null)
-                {
-                    shouldGetNewTrades = false;
-                }
-                else
-                {
-                    ARefCount currentAccessToken = Owner.IncreaseAccessToken();
-                    try
-                    {
-                        if (Orders.Any(o => o.Status == OrderStatus.PartiallyFilled))
-                        {
-                            await Task.Delay(500);
-                        }
-                        else
-                        {
-                            await Task.Delay(2000);
-                        }
-                    }
-                    finally
-                    {
-                        currentAccessToken.Release();
-                    }
-                }
-            }
-        }
+        public override Task LoadTradesAsync(Symbol symbol) => LoadDailyTradeAsync(symbol);
 
         #endregion
 
@@ -792,9 +666,16 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading
 
         #region Private methods
 
+        private void UpdateAssetsBySocket(BitgetFuturesAccountMessage[] values)
+        {
+            Owner.Account.Append(values.Select(x => BitgetAccountMapper.ToAsset(x)));
+
+            ProgramCore.BusService.SendMessage(this, TradingCore.TradingSystem, Owner.Account, GuidUtility.GenerateNotCryptoQualityGuid());
+        }
+
         private static Dictionary<String, BitgetPositionAdlRank> GetAdlRanksByPosition(IEnumerable<BitgetPositionAdlRank> adlRanks)
         {
-            return adlRanks?.ToDictionary(static rank => rank.PositionId, StringComparer.OrdinalIgnoreCase);
+            return adlRanks?.ToDictionary(static rank => $"{rank.Symbol}:{rank.PositionSide}", StringComparer.OrdinalIgnoreCase);
         }
 
         #endregion

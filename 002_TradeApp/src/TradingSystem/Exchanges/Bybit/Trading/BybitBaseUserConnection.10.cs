@@ -152,7 +152,7 @@ internal abstract partial class BybitBaseUserConnection(ExchangeType exchangeTyp
             // Each request is limited to 15 seconds. A timeout lands in the general catch and is
             // reported as a failed placement.
             using var cancelation = new CancellationTokenSource(TimeSpan.FromSeconds(15));
-            await RestService.SendSignedAsync<BybitRestResponse<object>>("/v5/position/trading-stop", HttpMethod.Post, SyncDateTime, queryContent: query, cancellationToken: cancelation.Token).ConfigureAwait(false);
+            await RestService.SendSignedAsync<BybitRestResponse<object>>("/v5/position/trading-stop", HttpMethod.Post, SyncDateTime, 45000, cancelation.Token, content: query).ConfigureAwait(false);
             stopWatch.Stop();
 
             // Ping records the round-trip time of the request, whether it succeeded or failed.
@@ -311,7 +311,7 @@ internal abstract partial class BybitBaseUserConnection(ExchangeType exchangeTyp
         {
             string query = JsonConvert.SerializeObject(queryParams);
             using var cancelation = new CancellationTokenSource(TimeSpan.FromSeconds(15));
-            BybitRestResponse<BybitOrderResult> response = await RestService.SendSignedAsync<BybitRestResponse<BybitOrderResult>>("/v5/order/create", HttpMethod.Post, SyncDateTime, queryContent: query, cancellationToken: cancelation.Token).ConfigureAwait(false);
+            BybitRestResponse<BybitOrderResult> response = await RestService.SendSignedAsync<BybitRestResponse<BybitOrderResult>>("/v5/order/create", HttpMethod.Post, SyncDateTime, 45000, cancelation.Token, content: query).ConfigureAwait(false);
             stopWatch.Stop();
 
             order.Ping = (uint)(int)stopWatch.ElapsedMilliseconds;

@@ -445,7 +445,7 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
 				var settings = new NotificationSettings(NotificationType.Toast);
 				settings	 = settings.WithExchange(Owner.Type);
 				ProgramCore.Notifier.Publish(AppNotification.ExchangeAPIKeyInvalidFormat, settings);
-				ProgramCore.LogManager.Logging(AppNotification.ExchangeAPIKeyInvalidFormat, Owner.Settings.Credential.APIKey.MaskApiKey());
+				ProgramCore.LogManager.Logging(AppNotification.ExchangeAPIKeyInvalidFormat, StringUtility.MaskApiKey(Owner.Settings.Credential.APIKey));
 				return new CredentialValidationResult(ExchangeCredentialValidationStatus.APIKeyInvalid, AppNotification.ExchangeAPIKeyInvalidFormat);
 			}
 			// An invalid signature maps to APISecretInvalid but publishes the same notification as
@@ -455,7 +455,7 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
 				var settings = new NotificationSettings(NotificationType.Toast);
 				settings	 = settings.WithExchange(Owner.Type);
 				ProgramCore.Notifier.Publish(AppNotification.ExchangeAPIKeyInvalidFormat, settings);
-				ProgramCore.LogManager.Logging(AppNotification.ExchangeAPIKeyInvalidFormat, Owner.Settings.Credential.APIKey.MaskApiKey());
+				ProgramCore.LogManager.Logging(AppNotification.ExchangeAPIKeyInvalidFormat, StringUtility.MaskApiKey(Owner.Settings.Credential.APIKey));
 				return new CredentialValidationResult(ExchangeCredentialValidationStatus.APISecretInvalid, AppNotification.ExchangeAPIKeyInvalidFormat);
 			}
 			// The unmatched IP case notifies through both channels with a help anchor, and always

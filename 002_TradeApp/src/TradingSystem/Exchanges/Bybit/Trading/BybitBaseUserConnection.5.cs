@@ -66,7 +66,7 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
             // through the general catch as a cancel failure.
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
             await RestService
-                .SendSignedAsync<BybitRestResponse<BybitOrderResult>>("/v5/order/cancel", HttpMethod.Post, SyncDateTime, content: json, cancellationToken: cts.Token)
+                .SendSignedAsync<BybitRestResponse<BybitOrderResult>>("/v5/order/cancel", HttpMethod.Post, SyncDateTime, 45000, cts.Token, content: json)
                 .ConfigureAwait(false);
 
             sw.Stop();
@@ -165,7 +165,7 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(120));
                 
                 await restService
-                    .SendSignedAsync<BybitRestResponse<BybitAccountInfo>>("/v5/account/info", HttpMethod.Get, SyncDateTime, cancellationToken: cts.Token)
+                    .SendSignedAsync<BybitRestResponse<BybitAccountInfo>>("/v5/account/info", HttpMethod.Get, SyncDateTime, 45000, cts.Token)
                     .ConfigureAwait(false);
 
                 // A successful check on this zone is also applied to the Future connection, so

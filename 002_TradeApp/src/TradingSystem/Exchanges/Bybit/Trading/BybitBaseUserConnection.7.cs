@@ -42,7 +42,7 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
 
             // The signature is built from the synchronized server clock with a 45000 ms time
             // shift, so a small client clock drift does not reject the request.
-            var feeRateRes = await RestService.SendSignedAsync<BybitRestResponse<BybitRestMaxtrixResponse<BybitFeeRate>>>("/v5/account/fee-rate", HttpMethod.Get, SyncDateTime, signatureTimeShift: 45000, cancelTokenSource.Token, parameters: parameters).ConfigureAwait(false);
+            var feeRateRes = await RestService.SendSignedAsync<BybitRestResponse<BybitRestMaxtrixResponse<BybitFeeRate>>>("/v5/account/fee-rate", HttpMethod.Get, SyncDateTime, 45000, cancelTokenSource.Token, query: parameters).ConfigureAwait(false);
             return (feeRateRes.Result ?? throw new DefaultRestException("Bybit response is missing its result.")).List;
         }
         catch (DefaultRestException e)
