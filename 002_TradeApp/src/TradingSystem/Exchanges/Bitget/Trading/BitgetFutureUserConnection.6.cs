@@ -80,12 +80,12 @@ internal sealed partial class BitgetFutureUserConnection : BitgetBaseUserConnect
     {
         // Cached tiers count as fresh for 300000 ms (five minutes), so repeated calls for the same
         // symbol within that window skip the REST request and report success.
-        if (RiskLimitCache.TryGetValue(symbol, out var cachedItem) && !cachedItem.IsExpired(300000))
+        if (RiskLimitBySymbol.TryGetValue(symbol, out var cachedItem) && !cachedItem.IsExpired(300000))
             return true;
 
         // An expired entry is dropped before reloading, so a failed load leaves no stale tiers
         // behind and later callers retry the request.
-        RiskLimitCache.TryRemove(symbol, out _);
+        RiskLimitBySymbol.TryRemove(symbol, out _);
 
         var tiers = await LoadRiskTiers(symbol, null, cancellationTokenSource).ConfigureAwait(false);
         if (tiers == null)
@@ -93,10 +93,10 @@ internal sealed partial class BitgetFutureUserConnection : BitgetBaseUserConnect
 
         // The entry is looked up again after the await, because another caller may have added one
         // for the same symbol in the meantime; TryAdd keeps the first one stored.
-        if (!RiskLimitCache.TryGetValue(symbol, out var riskLimit))
+        if (!RiskLimitBySymbol.TryGetValue(symbol, out var riskLimit))
         {
             riskLimit = new BitgetRiskLimitCacheItem();
-            RiskLimitCache.TryAdd(symbol, riskLimit);
+            RiskLimitBySymbol.TryAdd(symbol, riskLimit);
         }
 
         riskLimit.LastUpdatedMs = TradingCore.GetFastUnixTimeMs();

@@ -20,6 +20,9 @@ using TradeApp.Models.TradingSystem.Exchanges.Bitget.Socket;
 using TradeApp.Models.TradingSystem.Exchanges.Bitget.Socket.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.Bybit.Socket.Futures;
 using TradeApp.TradingSystem.Interfaces;
+using TradeApp.ViewModels.Docking.Documents;
+using TradeApp.TradingSystem.Messages;
+using TradeApp.Models.Notification;
 using Braroro.Enums;
 
 namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading
@@ -30,8 +33,9 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading
 
         private const Int32 bitgetMaxBatchSize = 50;
 
-        private static readonly ConcurrentDictionary<Symbol, BitgetRiskLimitCacheItem> RiskLimitBySymbol;
-        private static readonly TimeSpan RiskLimitCacheTtl;
+        private static readonly ConcurrentDictionary<Symbol, BitgetRiskLimitCacheItem> RiskLimitBySymbol = new();
+        private static readonly TimeSpan RiskLimitCacheTtl = TimeSpan.FromMinutes(5);
+        private static readonly TimeSpan RetryDelay = TimeSpan.FromSeconds(2);
         private static readonly TimeSpan LowPriorityLeveragePollingPeriod;
         private static readonly TimeSpan UserInvisibleLeveragePollingPeriod;
 
@@ -182,14 +186,12 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading
                 return false;
             }
 
-            if (TryGetCachedRiskLimits(symbol, out List<RiskTier> cachedRiskTiers))
+            if (RiskLimitBySymbol.TryGetValue(symbol, out BitgetRiskLimitCacheItem cachedRiskTiers) && !cachedRiskTiers.IsExpired((Int64)RiskLimitCacheTtl.TotalMilliseconds))
             {
-                symbol.UpdateRiskTiers(cachedRiskTiers);
-
                 return true;
             }
 
-            String request = $"{new Uri(BaseURL).AbsolutePath}/api/v2/mix/market/query-position-lever";
+            String request = "/api/v2/mix/market/query-position-lever";
             Dictionary<String, Object> queryParams = new(2, StringComparer.Ordinal)
             {
                 { "symbol", symbol.Name },
@@ -203,19 +205,18 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading
                     return false;
                 }
 
-                String body = await BuildServerTimeSignedRequestBodyAsync(request, HttpMethod.Get, queryParams, cancellationTokenSource);
-
-                if (String.IsNullOrWhiteSpace(body))
+                BitgetRestResponse<BitgetFuturesRiskTier[]> leverageMessage = null;
+                try
                 {
-                    await AsyncUtility.DelayAsync(RetryDelay, cancellationTokenSource.Token);
-
-                    continue;
+                    leverageMessage = await RestService.SendPublicAsync<BitgetRestResponse<BitgetFuturesRiskTier[]>>(request, HttpMethod.Get, cancellationTokenSource.Token, queryParams);
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    ProgramCore.LogManager.Logging(AppNotification.UnhandledException, ex);
                 }
 
-                BitgetSocketMessage<BitgetFuturesCurrentPositionLeverage[]> leverageMessage = JsonSerializer.Deserialize<BitgetSocketMessage<BitgetFuturesCurrentPositionLeverage[]>>(body, serializationOptions);
-
                 if (leverageMessage is not null
-                    && leverageMessage.Code == "00000"
+                    && leverageMessage.Code == 0
                     && leverageMessage.Data is not null
                     && leverageMessage.Data.Length > 0
                     && TryUpdateCachedRiskLimits(symbol, leverageMessage.Data))
@@ -223,7 +224,7 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading
                     return true;
                 }
 
-                await AsyncUtility.DelayAsync(RetryDelay, cancellationTokenSource.Token);
+                await Task.Delay(RetryDelay, cancellationTokenSource.Token);
             }
         }
 
@@ -665,6 +666,19 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading
         #endregion
 
         #region Private methods
+
+        private Boolean TryUpdateCachedRiskLimits(Symbol symbol, BitgetFuturesRiskTier[] tiers)
+        {
+            BitgetRiskLimitCacheItem riskLimit = RiskLimitBySymbol.GetOrAdd(symbol, static _ => new BitgetRiskLimitCacheItem());
+            riskLimit.LastUpdatedMs = TradingCore.GetFastUnixTimeMs();
+            foreach (BitgetFuturesRiskTier tier in tiers)
+            {
+                riskLimit.Tiers[tier.MaxLeverage] = tier;
+            }
+
+            ProgramCore.BusService.SendMessage(this, typeof(DomViewModel), new RiskTiersLoadedMessage(symbol, Owner), symbol.GetHashCode());
+            return true;
+        }
 
         private void UpdateAssetsBySocket(BitgetFuturesAccountMessage[] values)
         {
