@@ -155,7 +155,7 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading
                 return null;
             }
 
-            return GetMaxPositionByLeverage(symbol, targetLeverage, availableBalance.Value, ProgramCore.ConfigManager.DOM.OrdersInDollars);
+            return GetMaxMarketOrderSizeCore(symbol, targetLeverage, availableBalance.Value, ProgramCore.ConfigManager.DOM.OrdersInDollars);
         }
 
         public override Decimal? GetMaxPurchasingPower(Symbol symbol, Decimal? leverage)
@@ -175,7 +175,7 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading
                 return null;
             }
 
-            return GetMaxPositionByLeverage(symbol, leverage.Value, totalBalance.Value, true);
+            return GetMaxMarketOrderSizeCore(symbol, leverage.Value, totalBalance.Value, true);
         }
 
         public async override Task<Boolean> LoadRiskTiersAsync(Symbol symbol, CancellationTokenSource cancellationTokenSource = null)
@@ -678,6 +678,23 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading
 
             ProgramCore.BusService.SendMessage(this, typeof(DomViewModel), new RiskTiersLoadedMessage(symbol, Owner), symbol.GetHashCode());
             return true;
+        }
+
+        private void UpdatePositionBySocket(BitgetFuturesPositionMessage[] positionMessages)
+        {
+            foreach (BitgetFuturesPositionMessage positionMessage in positionMessages)
+            {
+                if (positionMessage.Leverage is null)
+                {
+                    continue;
+                }
+
+                Symbol symbol = Exchange.SymbolStorage[positionMessage.Symbol, SymbolType.Future];
+                if (symbol is not null)
+                {
+                    Owner.Account.AddOrUpdateLeverage(symbol, null, null, positionMessage.Leverage.Value, false, TradeApp.Models.TradingSystem.Enums.LeverageSetupType.User);
+                }
+            }
         }
 
         private void UpdateAssetsBySocket(BitgetFuturesAccountMessage[] values)
