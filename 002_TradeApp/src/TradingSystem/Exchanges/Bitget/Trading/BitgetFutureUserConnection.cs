@@ -13,12 +13,16 @@ using TradeApp.Core.Utils;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Args;
 using TradeApp.Models.TradingSystem.Exchanges.Bitget;
+using TradeApp.Models.TradingSystem.Exchanges.Bitget.Mappers;
 using TradeApp.Models.TradingSystem.Exchanges.Bitget.REST;
 using TradeApp.Models.TradingSystem.Exchanges.Bitget.REST.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.Bitget.Socket;
 using TradeApp.Models.TradingSystem.Exchanges.Bitget.Socket.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.Bybit.Socket.Futures;
 using TradeApp.TradingSystem.Interfaces;
+using TradeApp.ViewModels.Docking.Documents;
+using TradeApp.TradingSystem.Messages;
+using TradeApp.Models.Notification;
 using Braroro.Enums;
 
 namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading
@@ -27,8 +31,11 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading
     {
         #region Fields
 
-        private static readonly ConcurrentDictionary<Symbol, BitgetRiskLimitCacheItem> RiskLimitBySymbol;
-        private static readonly TimeSpan RiskLimitCacheTtl;
+        private const Int32 bitgetMaxBatchSize = 50;
+
+        private static readonly ConcurrentDictionary<Symbol, BitgetRiskLimitCacheItem> RiskLimitBySymbol = new();
+        private static readonly TimeSpan RiskLimitCacheTtl = TimeSpan.FromMinutes(5);
+        private static readonly TimeSpan RetryDelay = TimeSpan.FromSeconds(2);
         private static readonly TimeSpan LowPriorityLeveragePollingPeriod;
         private static readonly TimeSpan UserInvisibleLeveragePollingPeriod;
 
@@ -96,7 +103,7 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading
             }
             else
             {
-                throw new TradingSystemCommonException(TradingSystemCommonExceptionReasons.NotSupported, $"Exchange {Owner.Exchange.Name} does not support the modifyOrder method");
+                throw new NotSupportedException($"Exchange {Owner.Type} does not support the modifyOrder method");
             }
         }
 
@@ -125,13 +132,13 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading
 
         public async override Task<Boolean> SetLeverageAsync(Symbol symbol, Object leverage, CancellationTokenSource cancellationTokenSource = null)
         {
-            await Owner.ExecuteSignedRequestAsync("/api/v2/mix/account/set-leverage", HttpMethod.Post, new Dictionary<String, Object>(3)
+            await RestService.SendSignedAsync<BitgetRestResponse>("/api/v2/mix/account/set-leverage", HttpMethod.Post, SyncDateTime, 45000, cancellationTokenSource?.Token ?? CancellationToken.None, content: Newtonsoft.Json.JsonConvert.SerializeObject(new Dictionary<String, Object>(3)
                 {
                     { "symbol", symbol.Name },
                     { "productType", BitgetEnumConverters.ConvertToSymbolTypeString(symbol.Type, symbol.QuoteAsset) },
                     { "marginCoin", BitgetEnumConverters.ConvertToMarginCoin(symbol.Type, symbol.QuoteAsset) },
                     { "leverage", leverage.ToString() }
-                });
+                }));
 
             return true;
         }
@@ -148,7 +155,7 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading
                 return null;
             }
 
-            return GetMaxPositionByLeverage(symbol, targetLeverage, availableBalance.Value, ProgramCore.ConfigManager.DOM.OrdersInDollars);
+            return GetMaxMarketOrderSizeCore(symbol, targetLeverage, availableBalance.Value, ProgramCore.ConfigManager.DOM.OrdersInDollars);
         }
 
         public override Decimal? GetMaxPurchasingPower(Symbol symbol, Decimal? leverage)
@@ -168,7 +175,7 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading
                 return null;
             }
 
-            return GetMaxPositionByLeverage(symbol, leverage.Value, totalBalance.Value, true);
+            return GetMaxMarketOrderSizeCore(symbol, leverage.Value, totalBalance.Value, true);
         }
 
         public async override Task<Boolean> LoadRiskTiersAsync(Symbol symbol, CancellationTokenSource cancellationTokenSource = null)
@@ -179,14 +186,12 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading
                 return false;
             }
 
-            if (TryGetCachedRiskLimits(symbol, out List<RiskTier> cachedRiskTiers))
+            if (RiskLimitBySymbol.TryGetValue(symbol, out BitgetRiskLimitCacheItem cachedRiskTiers) && !cachedRiskTiers.IsExpired((Int64)RiskLimitCacheTtl.TotalMilliseconds))
             {
-                symbol.UpdateRiskTiers(cachedRiskTiers);
-
                 return true;
             }
 
-            String request = $"{new Uri(Owner.Exchange.UrlREST).AbsolutePath}/api/v2/mix/market/query-position-lever";
+            String request = "/api/v2/mix/market/query-position-lever";
             Dictionary<String, Object> queryParams = new(2, StringComparer.Ordinal)
             {
                 { "symbol", symbol.Name },
@@ -200,19 +205,18 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading
                     return false;
                 }
 
-                String body = await BuildServerTimeSignedRequestBodyAsync(request, HttpMethod.Get, queryParams, cancellationTokenSource);
-
-                if (String.IsNullOrWhiteSpace(body))
+                BitgetRestResponse<BitgetFuturesRiskTier[]> leverageMessage = null;
+                try
                 {
-                    await AsyncUtility.DelayAsync(RetryDelay, cancellationTokenSource.Token);
-
-                    continue;
+                    leverageMessage = await RestService.SendPublicAsync<BitgetRestResponse<BitgetFuturesRiskTier[]>>(request, HttpMethod.Get, cancellationTokenSource.Token, queryParams);
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    ProgramCore.LogManager.Logging(AppNotification.UnhandledException, ex);
                 }
 
-                BitgetSocketMessage<BitgetFuturesCurrentPositionLeverage[]> leverageMessage = JsonSerializer.Deserialize<BitgetSocketMessage<BitgetFuturesCurrentPositionLeverage[]>>(body, serializationOptions);
-
                 if (leverageMessage is not null
-                    && leverageMessage.Code == "00000"
+                    && leverageMessage.Code == 0
                     && leverageMessage.Data is not null
                     && leverageMessage.Data.Length > 0
                     && TryUpdateCachedRiskLimits(symbol, leverageMessage.Data))
@@ -220,7 +224,7 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading
                     return true;
                 }
 
-                await AsyncUtility.DelayAsync(RetryDelay, cancellationTokenSource.Token);
+                await Task.Delay(RetryDelay, cancellationTokenSource.Token);
             }
         }
 
@@ -242,136 +246,7 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading
             return Task.FromResult(false);
         }
 
-        public override async Task LoadTradesAsync(Symbol symbol)
-        {
-            Boolean shouldGetNewTrades = true;
-            Int64? currentTimestamp = null;
-
-            while (shouldGetNewTrades)
-            {
-                Dictionary<String, Object> queryParams = new(5)
-                    {
-                        { "symbol", symbol.Name },
-                        { "productType",BitgetEnumConverters.ConvertToSymbolTypeString(symbol.Type, symbol.QuoteAsset)},
-                        { "marginCoin",BitgetEnumConverters.ConvertToMarginCoin(symbol.Type, symbol.QuoteAsset)},
-                        { "limit", "100" }
-                    };
-
-                if (currentTimestamp is not null)
-                {
-                    queryParams.Add("idLessThan", currentTimestamp.Value.ToString());
-                }
-
-                String body = await Owner.ExecuteSignedRequestAsync("/api/v2/mix/order/fill-history", HttpMethod.Get, queryParams, retryOnAnyError: false, useClassicSync: false);
-
-                if (String.IsNullOrEmpty(body))
-                {
-                    break;
-                }
-
-                BitgetSocketMessage<BitgetFuturesFillHistoryResult> result = JsonSerializer.Deserialize<BitgetSocketMessage<BitgetFuturesFillHistoryResult>>(body);
-
-                if (result?.Data?.FillList is null)
-                {
-                    break;
-                }
-
-                BitgetOrderFill[] fills = result.Data
-                    .FillList
-                    .Where(o => o.OrderType == "limit"
-                    && (symbol.LastTradeTimestamp is null || o.CTime > symbol.LastTradeTimestamp)
-                    && (o.OrderId is not null))
-                    .ToArray();
-
-                var orderIDs = fills.Select(o => o.OrderId).ToArray();
-
-                var states = await GetOrderStatesBatch(orderIDs, symbol);
-
-                Int64? _lastTradeTimestamp = symbol.LastTradeTimestamp;
-
-                foreach (BitgetFuturesFill fill in fills)
-                {
-                    Side side = fill.Side == "buy" ? Side.Buy : Side.Sell;
-                    Decimal price = symbol.GetRealPrice(fill.Profit);
-
-                    InsertTrade(new Trade()
-                    {
-                        Side = side,
-                        Symbol = symbol,
-                        OpenPrice = side == Side.Buy ? price - symbol.Tick : price,
-                        ClosePrice = side == Side.Buy ? price : price - symbol.Tick,
-                        Timestamp = fill.Timestamp,
-                        CTime = (Int64)fill.CTime,
-                        IsClosedTrade = false
-                    });
-                }
-
-                foreach (BitgetFuturesFill fill in fills)
-                {
-                    if ((fill.TotalProfits is not null && fill.TotalProfits.Value != 0M || IsClosedOrdersPosition(states, fill.OrderId)) &&
-                        fill.Profit is not null &&
-                        fill.Profit.Value != 0M)
-                    {
-                        Side side = fill.Side == "buy" ? Side.Sell : Side.Buy;
-                        Decimal price = symbol.GetRealPrice(fill.Profit.Value);
-
-                        InsertTrade(new Trade()
-                        {
-                            Side = side,
-                            Symbol = symbol,
-                            OpenPrice = side == Side.Buy ? price - symbol.Tick : price,
-                            ClosePrice = side == Side.Buy ? price : price - symbol.Tick,
-                            Timestamp = fill.Timestamp,
-                            CTime = (Int64)fill.CTime,
-                            IsClosedTrade = true
-                        });
-                    }
-
-                    currentTimestamp = Math.Min(currentTimestamp ?? Int64.MaxValue, fill.CTime);
-                }
-
-                // ЗАЩИТА ОТ НУЛЕВЫХ СДЕЛОК
-                if (symbol is not null)
-                {
-                    InsertTrade(new Trade()
-                    {
-#if DEBUG
-                        IsDebugTrade = true,
-#endif
-                        Symbol = symbol,
-                        OpenPrice = decimal.Zero,
-                        ClosePrice = decimal.Zero,
-                        Timestamp = result.Timestamp,
-                        CTime = currentTimestamp is not null ? currentTimestamp.Value : DateTime.UtcNow.ToUnixTimeMilliseconds(),
-                        IsClosedTrade = true
-                    });
-                }
-
-                if (_lastTradeTimestamp is not null)
-                {
-                    shouldGetNewTrades = false;
-                }
-                else
-                {
-                    ARefCount currentAccessToken = Owner.IncreaseAccessToken();
-                    try
-                    {
-                        if (Orders.Any(o => o.Status == OrderStatus.PartiallyFilled))
-                        {
-                            await Task.Delay(500);
-                        }
-                        else
-                        {
-                            await Task.Delay(2000);
-                        }
-                    }
-                    finally
-                    {
-                        currentAccessToken.Release();
-                    }
-                }
-            }
-        }
+        public override Task LoadTradesAsync(Symbol symbol) => LoadDailyTradeAsync(symbol);
 
         #endregion
 
@@ -792,9 +667,46 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading
 
         #region Private methods
 
+        private Boolean TryUpdateCachedRiskLimits(Symbol symbol, BitgetFuturesRiskTier[] tiers)
+        {
+            BitgetRiskLimitCacheItem riskLimit = RiskLimitBySymbol.GetOrAdd(symbol, static _ => new BitgetRiskLimitCacheItem());
+            riskLimit.LastUpdatedMs = TradingCore.GetFastUnixTimeMs();
+            foreach (BitgetFuturesRiskTier tier in tiers)
+            {
+                riskLimit.Tiers[tier.MaxLeverage] = tier;
+            }
+
+            ProgramCore.BusService.SendMessage(this, typeof(DomViewModel), new RiskTiersLoadedMessage(symbol, Owner), symbol.GetHashCode());
+            return true;
+        }
+
+        private void UpdatePositionBySocket(BitgetFuturesPositionMessage[] positionMessages)
+        {
+            foreach (BitgetFuturesPositionMessage positionMessage in positionMessages)
+            {
+                if (positionMessage.Leverage is null)
+                {
+                    continue;
+                }
+
+                Symbol symbol = Exchange.SymbolStorage[positionMessage.Symbol, SymbolType.Future];
+                if (symbol is not null)
+                {
+                    Owner.Account.AddOrUpdateLeverage(symbol, null, null, positionMessage.Leverage.Value, false, TradeApp.Models.TradingSystem.Enums.LeverageSetupType.User);
+                }
+            }
+        }
+
+        private void UpdateAssetsBySocket(BitgetFuturesAccountMessage[] values)
+        {
+            Owner.Account.Append(values.Select(x => BitgetAccountMapper.ToAsset(x)));
+
+            ProgramCore.BusService.SendMessage(this, TradingCore.TradingSystem, Owner.Account, GuidUtility.GenerateNotCryptoQualityGuid());
+        }
+
         private static Dictionary<String, BitgetPositionAdlRank> GetAdlRanksByPosition(IEnumerable<BitgetPositionAdlRank> adlRanks)
         {
-            return adlRanks?.ToDictionary(static rank => rank.PositionId, StringComparer.OrdinalIgnoreCase);
+            return adlRanks?.ToDictionary(static rank => $"{rank.Symbol}:{rank.PositionSide}", StringComparer.OrdinalIgnoreCase);
         }
 
         #endregion
