@@ -252,7 +252,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 
         var price = CurrentPrice;
         // A click inside the spread places nothing, because the side cannot be told from that row.
-        var quoteType = GetMouseActionQuoteType(symbol, price);
+        var quoteType = GetQuoteType(symbol, price);
         if (quoteType == QuoteType.Spread)
         {
             SetOperationResult("ClickInsideSpread");

@@ -862,7 +862,7 @@ namespace TradeApp.ViewModels.Docking.Documents
             if (TradingIndicator.HasAnyFlags(IndicatorState.Trigger))
             {
                 slPriceLong = finalSnapPrice;
-                tpPriceLong = CalculateTriggerOrderPrice(finalSide, slPriceLong, ref orderType);
+                tpPriceLong = GetPriceWithSlippage(finalSide, slPriceLong, ref orderType);
             }
         }
 

@@ -148,8 +148,8 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
         ProgramCore.LogManager.OnCriticalErrorResolved += LogManager_OnCriticalErrorResolved;
         ProgramCore.ThemesManager.OnAppThemeChanged += ThemesManager_OnAppThemeChanged;
         ProgramCore.ThemesManager.OnDOMThemeChanged += ThemesManager_OnDOMThemeChanged;
-        ProgramCore.ConfigManager.DOM.OnPropertyChanged += DomConfig_OnPropertyChanged;
-        ProgramCore.DockingManager.ActiveWindowChanged += DockingManager_ActiveWindowChanged;
+        ProgramCore.ConfigManager.DOM.OnPropertyChanged += ConfigurationPropertyChanged;
+        ProgramCore.DockingManager.ActiveWindowChanged += OnActiveWindowChanged;
         ProgramCore.Localizer.OnLanguageChanged += Localizer_OnLanguageChanged;
         TradingCore.ExchangeStorage.OnPriceLevelAlerted += ExchangeStorage_OnPriceLevelAlerted;
         TradingCore.ExchangeStorage.OnPriceLevelResetAlert += ExchangeStorage_OnPriceLevelResetAlert;
@@ -769,9 +769,9 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
                 SymbolScalePrice = (int)_symbol.GetLongPrice(_symbol.TickSize);
                 _symbolCancellation = new CancellationTokenSource();
                 _symbolDataCancellation = new CancellationTokenSource();
-                _symbol.PriceLevels.OnLevelAdded += OnLevelAdded;
-                _symbol.PriceLevels.OnLevelsRemoved += OnLevelsRemoved;
-                _symbol.PriceLevels.OnLevelChanged += OnLevelChanged;
+                _symbol.PriceLevels.OnLevelAdded += OnPriceLevelRemoved;
+                _symbol.PriceLevels.OnLevelsRemoved += OnPriceLevelsRemoved;
+                _symbol.PriceLevels.OnLevelChanged += OnPriceLevelChanged;
                 // A connection is chosen from the exchange default only when none is set, so a
                 // user-picked connection survives symbol changes.
                 if (ActiveConnection == null)

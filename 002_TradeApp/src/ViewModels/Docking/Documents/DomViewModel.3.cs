@@ -48,7 +48,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 			}
 			// Handlers on the previous connection are dropped before the field is replaced;
 			// otherwise the old connection would keep calling into this window.
-			UnsubscribeFromConnection();
+			UnsubscribeConnectionEvents();
 			JccMugottg = value;
 			// Stays transparent when the connection is cleared, so the posted brush below always
 			// has a value.
@@ -56,7 +56,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 			if (JccMugottg != null)
 			{
 				JccMugottg.Settings.PropertyChanged += OnConnectionSettingsChanged;
-				JccMugottg.OnStatusChanged += OnConnectionStatusChanged;
+				JccMugottg.OnStatusChanged += OnUserConnectionStatusChanged;
 				color = new Color(JccMugottg.Settings.Color.A, JccMugottg.Settings.Color.R, JccMugottg.Settings.Color.G, JccMugottg.Settings.Color.B);
 				Symbol symbol = Symbol;
 				// Risk tiers are requested only when the connection's exchange matches the

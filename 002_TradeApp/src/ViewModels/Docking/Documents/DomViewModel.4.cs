@@ -327,7 +327,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener
 
         ProgramCore.ThemesManager.OnAppThemeChanged -= ThemesManager_OnAppThemeChanged;
         ProgramCore.ThemesManager.OnDOMThemeChanged -= ThemesManager_OnDOMThemeChanged;
-        ProgramCore.ConfigManager.DOM.OnPropertyChanged -= DomConfig_OnPropertyChanged;
+        ProgramCore.ConfigManager.DOM.OnPropertyChanged -= ConfigurationPropertyChanged;
         ProgramCore.DockingManager.ActiveWindowChanged -= OnActiveWindowChanged;
 
         ProgramCore.Localizer.OnLanguageChanged -= Localizer_OnLanguageChanged;

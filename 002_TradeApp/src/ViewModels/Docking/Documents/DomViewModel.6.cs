@@ -482,15 +482,15 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 		var type = OrderType.Limit;
 		long? placePrice = price + offset;
 		long? stopPrice = null;
-		// forceStop turns the base price into a stop price and lets MakeBuyPrice choose the limit
+		// forceStop turns the base price into a stop price and lets CalculateOffsetStopPrice choose the limit
 		// price and order type.
 		if (forceStop)
 		{
 			stopPrice = price;
-			placePrice = MakeBuyPrice(OrderSide.Buy, stopPrice, ref type);
+			placePrice = CalculateOffsetStopPrice(OrderSide.Buy, stopPrice, ref type);
 		}
 		else
-			MakeBuyPrice(OrderSide.Buy, price, ref placePrice, ref stopPrice, ref type);
+			HandleTradingIndicatorUpdate(OrderSide.Buy, price, ref placePrice, ref stopPrice, ref type);
 
 		// Volume is sized from the stop price when one exists, otherwise from the limit price.
 		var buyPrice = stopPrice ?? placePrice;
@@ -523,8 +523,8 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 		// ask, so the stop sits beyond the current trade price. Example: ask 100 with last tick
 		// 100 gives a stop at 101.
 		var stopPrice = lastTick >= nearestOffer ? lastTick + 1 : nearestOffer;
-		var price = MakeBuyPrice(OrderSide.Buy, stopPrice, ref type);
-		// This check runs after MakeBuyPrice, so MakeBuyPrice also receives a stop price of zero
+		var price = CalculateOffsetStopPrice(OrderSide.Buy, stopPrice, ref type);
+		// This check runs after CalculateOffsetStopPrice, so CalculateOffsetStopPrice also receives a stop price of zero
 		// or below before the order is rejected.
 		if (stopPrice <= 0)
 		{

@@ -64,9 +64,9 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 		// trade; otherwise it sits at the best bid. Example: bid 100, last 98 gives a stop of 97;
 		// bid 100, last 103 gives a stop of 100.
 		long stopPrice = referencePrice <= bestBid ? referencePrice - 1 : bestBid;
-		long? price = FixPrice(OrderSide.Sell, stopPrice, ref type);
+		long? price = CalculateOffsetStopPrice(OrderSide.Sell, stopPrice, ref type);
 
-		// The check comes after FixPrice, so FixPrice can run with a zero or negative stop price.
+		// The check comes after CalculateOffsetStopPrice, so CalculateOffsetStopPrice can run with a zero or negative stop price.
 		// When there is no symbol, both prices fall back to 0 and the order is blocked here.
 		if (stopPrice <= 0)
 		{
@@ -176,7 +176,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 		OrderType type = OrderType.Market;
 		long? price = CurrentPrice;
 		long? stopPrice = null;
-		FixPrices(OrderSide.Buy, CurrentPrice, ref price, ref stopPrice, ref type);
+		HandleTradingIndicatorUpdate(OrderSide.Buy, CurrentPrice, ref price, ref stopPrice, ref type);
 		// Buy volume is sized at the best ask, which is the price a market buy is expected to fill
 		// against.
 		PlaceOrder(price, stopPrice, GetActiveVolume(BestAsk), OrderSide.Buy, type);
@@ -286,11 +286,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 		if (forceStop)
 		{
 			stopPrice = bestPrice;
-			price = FixPrice(OrderSide.Sell, stopPrice, ref type);
+			price = CalculateOffsetStopPrice(OrderSide.Sell, stopPrice, ref type);
 		}
 		else
 		{
-			FixPrices(OrderSide.Sell, bestPrice, ref price, ref stopPrice, ref type);
+			HandleTradingIndicatorUpdate(OrderSide.Sell, bestPrice, ref price, ref stopPrice, ref type);
 		}
 
 		// Volume is sized at the stop price when there is one, and otherwise at the limit price.
@@ -322,7 +322,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 		OrderType type = OrderType.Market;
 		long? price = CurrentPrice;
 		long? stopPrice = null;
-		FixPrices(OrderSide.Sell, CurrentPrice, ref price, ref stopPrice, ref type);
+		HandleTradingIndicatorUpdate(OrderSide.Sell, CurrentPrice, ref price, ref stopPrice, ref type);
 		// Sell volume is sized at the best bid, which is the price a market sell is expected to
 		// fill against.
 		PlaceOrder(price, stopPrice, GetActiveVolume(BestBid), OrderSide.Sell, type);

@@ -814,7 +814,7 @@ internal sealed partial class DomViewModel
 
         long longValue = symbol.GetLongPrice(usdtValue);
         decimal lotValue = ConvertPriceInLots(longValue, price);
-        decimal percentValue = GetPurchasingPowerPercent(usdtValue);
+        decimal percentValue = CalculateVolumePercent(usdtValue);
 
         return (lotValue, percentValue);
     }
@@ -836,7 +836,7 @@ internal sealed partial class DomViewModel
 
         // Lots times the real ask price gives USDT, e.g. 0.5 lots at 60000 gives 30000.
         decimal usdtValue = lotValue * symbol.GetRealPrice(price);
-        decimal percentValue = GetPurchasingPowerPercent(usdtValue);
+        decimal percentValue = CalculateVolumePercent(usdtValue);
 
         return (decimal.Round(usdtValue, 2, MidpointRounding.ToEven), percentValue);
     }
