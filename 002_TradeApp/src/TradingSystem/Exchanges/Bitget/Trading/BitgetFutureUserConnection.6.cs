@@ -56,7 +56,7 @@ internal sealed partial class BitgetFutureUserConnection : BitgetBaseUserConnect
                 using var cts = cancellationTokenSource is null ? new CancellationTokenSource() : CancellationTokenSource.CreateLinkedTokenSource(cancellationTokenSource.Token);
                 cts.CancelAfter(TimeSpan.FromSeconds(120));
 
-                var result = await RestService.SendSignedAsync<BitgetRestResponse<BitgetPosition[]>>("/api/v2/mix/position/all-position", HttpMethod.Get, SyncDateTime, receiveWindowMs: 45000, cancelToken: cts.Token, queryString: queryString).ConfigureAwait(false);
+                var result = await RestService.SendSignedAsync<BitgetRestResponse<BitgetPosition[]>>("/api/v2/mix/position/all-position", HttpMethod.Get, SyncDateTime, 45000, cts.Token, query: queryString).ConfigureAwait(false);
                 return result.Data;
             }
             catch (DefaultRestException e)
@@ -80,12 +80,12 @@ internal sealed partial class BitgetFutureUserConnection : BitgetBaseUserConnect
     {
         // Cached tiers count as fresh for 300000 ms (five minutes), so repeated calls for the same
         // symbol within that window skip the REST request and report success.
-        if (RiskLimitCache.TryGetValue(symbol, out var cachedItem) && !cachedItem.IsExpired(300000))
+        if (RiskLimitBySymbol.TryGetValue(symbol, out var cachedItem) && !cachedItem.IsExpired(300000))
             return true;
 
         // An expired entry is dropped before reloading, so a failed load leaves no stale tiers
         // behind and later callers retry the request.
-        RiskLimitCache.TryRemove(symbol, out _);
+        RiskLimitBySymbol.TryRemove(symbol, out _);
 
         var tiers = await LoadRiskTiers(symbol, null, cancellationTokenSource).ConfigureAwait(false);
         if (tiers == null)
@@ -93,10 +93,10 @@ internal sealed partial class BitgetFutureUserConnection : BitgetBaseUserConnect
 
         // The entry is looked up again after the await, because another caller may have added one
         // for the same symbol in the meantime; TryAdd keeps the first one stored.
-        if (!RiskLimitCache.TryGetValue(symbol, out var riskLimit))
+        if (!RiskLimitBySymbol.TryGetValue(symbol, out var riskLimit))
         {
             riskLimit = new BitgetRiskLimitCacheItem();
-            RiskLimitCache.TryAdd(symbol, riskLimit);
+            RiskLimitBySymbol.TryAdd(symbol, riskLimit);
         }
 
         riskLimit.LastUpdatedMs = TradingCore.GetFastUnixTimeMs();
@@ -153,7 +153,7 @@ internal sealed partial class BitgetFutureUserConnection : BitgetBaseUserConnect
                 using var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
                 cts.CancelAfter(TimeSpan.FromSeconds(120));
 
-                var result = await RestService.SendSignedAsync<BitgetRestResponse<BitgetFuturesAccountBySymbol>>("/api/v2/mix/account/account", HttpMethod.Get, SyncDateTime, receiveWindowMs: 45000, cancelToken: cts.Token, queryString: queryString).ConfigureAwait(false);
+                var result = await RestService.SendSignedAsync<BitgetRestResponse<BitgetFuturesAccountBySymbol>>("/api/v2/mix/account/account", HttpMethod.Get, SyncDateTime, 45000, cts.Token, query: queryString).ConfigureAwait(false);
                 return result.Data;
             }
             catch (DefaultRestException e)
@@ -202,7 +202,7 @@ internal sealed partial class BitgetFutureUserConnection : BitgetBaseUserConnect
                 using var cts = cancellationTokenSource is null ? new CancellationTokenSource() : CancellationTokenSource.CreateLinkedTokenSource(cancellationTokenSource.Token);
                 cts.CancelAfter(TimeSpan.FromSeconds(120));
 
-                var result = await RestService.SendSignedAsync<BitgetRestResponse<BitgetFuturesFillHistory>>("/api/v2/mix/order/fills", HttpMethod.Get, SyncDateTime, receiveWindowMs: 45000, cancelToken: cts.Token, queryString: queryString).ConfigureAwait(false);
+                var result = await RestService.SendSignedAsync<BitgetRestResponse<BitgetFuturesFillHistory>>("/api/v2/mix/order/fills", HttpMethod.Get, SyncDateTime, 45000, cts.Token, query: queryString).ConfigureAwait(false);
                 return result.Data?.FillList;
             }
             catch (DefaultRestException e)
@@ -261,7 +261,7 @@ internal sealed partial class BitgetFutureUserConnection : BitgetBaseUserConnect
         using var cts = cancellationTokenSource is null ? new CancellationTokenSource() : CancellationTokenSource.CreateLinkedTokenSource(cancellationTokenSource.Token);
         cts.CancelAfter(TimeSpan.FromSeconds(120));
 
-        var result = await RestService.SendSignedAsync<BitgetRestResponse<BitgetOrderResponse>>("/api/v2/mix/order/modify-order", HttpMethod.Post, SyncDateTime, receiveWindowMs: 45000, cancelToken: cts.Token, queryString: queryString).ConfigureAwait(false);
+        var result = await RestService.SendSignedAsync<BitgetRestResponse<BitgetOrderResponse>>("/api/v2/mix/order/modify-order", HttpMethod.Post, SyncDateTime, 45000, cts.Token, query: queryString).ConfigureAwait(false);
 
         // Timing statistics and the new identifiers are recorded only when the exchange returns
         // order data; otherwise the order keeps its previous OriginId and ClientId.
