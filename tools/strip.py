@@ -29,7 +29,7 @@ for t in tries:
     ax = {f for f in ax if not re.search(t, f)}
 write(cs, ax)
 for it in range(300):
-    r = subprocess.run(["dotnet", "build", "-v:q", "-nologo", "-clp:NoSummary"], cwd=proj, capture_output=True, text=True)
+    r = subprocess.run(["dotnet", "build", "--no-incremental", "-v:q", "-nologo", "-clp:NoSummary"], cwd=proj, capture_output=True, text=True)
     out = r.stdout + r.stderr
     bad_cs, bad_ax = set(), set()
     for m in re.finditer(r'^(/\S+?\.(cs|axaml))(\(\d+,\d+\))?\s*: (?:Avalonia |XamlX )?error', out, re.M):

@@ -5,7 +5,9 @@ var wt = args[0]; var root = Path.Combine(wt, "002_TradeApp/src");
 var refs = File.ReadAllLines(args[2]).Where(l => l.Length > 0 && File.Exists(l) && !l.Contains("/stubs/")).Select(p => (MetadataReference)MetadataReference.CreateFromFile(p)).ToList();
 var filter = new System.Text.RegularExpressions.Regex(args[1]);
 var exclude = Environment.GetEnvironmentVariable("RC_EXCLUDE") is { Length: > 0 } ex ? new System.Text.RegularExpressions.Regex(ex) : null;
-bool Ok(string f) => !f.Contains("/obj/") && !f.Contains("/bin/") && (exclude == null || !exclude.IsMatch(f));
+var excludeFiles = Environment.GetEnvironmentVariable("RC_EXCLUDE_FILE") is { Length: > 0 } exf && File.Exists(exf)
+    ? File.ReadAllLines(exf).Where(l => l.Length > 0).Select(l => Path.GetFullPath(Path.Combine(wt, "002_TradeApp", l))).ToHashSet() : [];
+bool Ok(string f) => !f.Contains("/obj/") && !f.Contains("/bin/") && (exclude == null || !exclude.IsMatch(f)) && !excludeFiles.Contains(Path.GetFullPath(f));
 var files = Directory.GetFiles(root, "*.cs", SearchOption.AllDirectories).Where(Ok).ToList();
 var stubs = Path.Combine(wt, "stubs");
 if (Directory.Exists(stubs))
