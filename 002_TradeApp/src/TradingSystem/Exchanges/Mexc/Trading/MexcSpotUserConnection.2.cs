@@ -220,7 +220,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
         // The reconnection counter restarts at zero before the whole exchange connection
         // reconnects.
         state.ReconnectionCount = 0;
-        GetExchangeUserConnection().ReconnectAsync();
+        _actuator.ReconnectAsync();
     }
 
     private async Task<bool> TryToReconnectAsync(int reconnectionCount)
@@ -373,7 +373,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
         if (status == ConnectionStatus.Connecting || status == ConnectionStatus.Reconnecting)
         {
             TryToConfirmAccountManagement();
-            ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeConnected, new object[] { SymbolType.GetDescription(), GetExchangeUserConnection().Settings.Title, GetExchangeUserConnection().Type }, null);
+            ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeConnected, new object[] { SymbolType.GetDescription(), _actuator.Settings.Title, _actuator.Type }, null);
         }
     }
 
@@ -386,7 +386,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
             return;
         }
 
-        if (TradingPermissionExtension.HasPermission(GetExchangeUserConnection().Account.Permissions, SymbolType))
+        if (TradingPermissionExtension.HasPermission(_actuator.Account.Permissions, SymbolType))
         {
             AccountCanTrade = true;
             // The status becomes Connected either way; only AccountCanTrade depends on the spot
@@ -504,7 +504,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
     /// </summary>
     private async Task<T> ExceptionCatchingTask<T>(Func<CancellationTokenSource, Task<T>> loadFunc, CancellationTokenSource? cancellationTokenSource = default)
     {
-        var exchangeUserConnection = GetExchangeUserConnection();
+        var exchangeUserConnection = _actuator;
         if (cancellationTokenSource == null)
         {
             cancellationTokenSource = new CancellationTokenSource(ProgramConst.TimeForLoadingExchangeUserConnection);
@@ -550,28 +550,28 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
         // response.
         if (accountInfo.Permissions.Contains("SPOT", StringComparer.OrdinalIgnoreCase))
         {
-            GetExchangeUserConnection().Account.Permissions |= TradingPermissionType.Spot;
+            _actuator.Account.Permissions |= TradingPermissionType.Spot;
         }
         else
         {
-            GetExchangeUserConnection().Account.Permissions &= ~TradingPermissionType.Spot;
+            _actuator.Account.Permissions &= ~TradingPermissionType.Spot;
         }
 
-        GetExchangeUserConnection().Account.Append(MexcAccountMapper.ToAsset(accountInfo, Exchange, AssetType.Spot));
+        _actuator.Account.Append(MexcAccountMapper.ToAsset(accountInfo, Exchange, AssetType.Spot));
 
         foreach (var order in openOrders)
         {
             var convertedOrder = MexcOrderMapper.ToOrder(order, Exchange);
             if (convertedOrder != null)
             {
-                convertedOrder.ExchangeConnectionID = GetExchangeUserConnection().ID;
+                convertedOrder.ExchangeConnectionID = _actuator.ID;
                 // Stop-limit and take-profit orders from the snapshot start in the Loading
                 // modifying status.
                 if (convertedOrder.Type == OrderType.StopLimit || convertedOrder.Type == OrderType.TakeProfit)
                 {
                     convertedOrder.ModifyingStatus = OrderModifyingStatus.Loading;
                 }
-                GetExchangeUserConnection().Account.Append(convertedOrder);
+                _actuator.Account.Append(convertedOrder);
             }
         }
         // Runs after the snapshot is applied; if socket data has already arrived it throws
@@ -594,7 +594,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
                 return;
             }
 
-            var order = GetExchangeUserConnection().Account.GetOrder(pushMessage.PrivateDeals.OrderId);
+            var order = _actuator.Account.GetOrder(pushMessage.PrivateDeals.OrderId);
 
             // An order might already be filled when its status comes in the orders push message.
             // We don't want to update networth when the trade comes in and order is already filled.
@@ -616,8 +616,8 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
             else
             {
                 // The order is already filled or it is a market order
-                GetExchangeUserConnection().Account.Append(trade, pushMessage.PrivateDeals.OrderId, pushMessage.PrivateDeals.ClientOrderId);
-                ProgramCore.BusService.SendMessage(this, TradingCore.TradingSystem, GetExchangeUserConnection().Account, GuidUtility.GenerateNotCryptoQualityGuid());
+                _actuator.Account.Append(trade, pushMessage.PrivateDeals.OrderId, pushMessage.PrivateDeals.ClientOrderId);
+                ProgramCore.BusService.SendMessage(this, TradingCore.TradingSystem, _actuator.Account, GuidUtility.GenerateNotCryptoQualityGuid());
             }
         }
         catch (NotSupportedException) { }
@@ -633,7 +633,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
                 return;
             }
 
-            GetExchangeUserConnection().Account.Append(order);
+            _actuator.Account.Append(order);
 
             // Removing the held trades here drops them from the pending map, so a later orders
             // push for the same order will not append them a second time.
@@ -642,11 +642,11 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
                 // Dump all stored trades to Account to avoid networth desync
                 foreach (var trade in trades)
                 {
-                    GetExchangeUserConnection().Account.Append(trade, order.ExchangeOrderID, order.ClientID);
+                    _actuator.Account.Append(trade, order.ExchangeOrderID, order.ClientID);
                 }
             }
 
-            ProgramCore.BusService.SendMessage(this, TradingCore.TradingSystem, GetExchangeUserConnection().Account, GuidUtility.GenerateNotCryptoQualityGuid());
+            ProgramCore.BusService.SendMessage(this, TradingCore.TradingSystem, _actuator.Account, GuidUtility.GenerateNotCryptoQualityGuid());
         }
         catch (NotSupportedException) { }
     }
@@ -658,7 +658,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
         // frozen give 7.5 free.
         var freeQuantity = quantity - NumericUtility.ParseDecimal(privateAccount.FrozenAmount);
         var asset = new Asset(privateAccount.VcoinName, AssetType.Spot, quantity, freeQuantity);
-        GetExchangeUserConnection().Account.Append(new[] { asset });
+        _actuator.Account.Append(new[] { asset });
     }
 
     private Order? GetSpotOrder(PushDataV3ApiWrapper pushMessage)
@@ -673,7 +673,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
         var data = pushMessage.PrivateOrders;
         var orderType = MexcEnumConverters.ConvertOrderProtoType(data.OrderType);
 
-        var position = GetExchangeUserConnection().Account.GetPosition(symbol);
+        var position = _actuator.Account.GetPosition(symbol);
         // A non-limit order with proto status 4 and cumulative quantity "0" while its position is
         // closing ends the close: the flag is cleared, listeners get the order ids and the order
         // itself is not added.

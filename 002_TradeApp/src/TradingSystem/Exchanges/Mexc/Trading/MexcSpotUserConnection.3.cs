@@ -27,7 +27,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
     /// </summary>
     private async Task PlaceOrdersAsync(List<Models.TradingSystem.Order> newOrders, string senderID)
     {
-        if (m_restService?.IsDisposed ?? true)
+        if (_restService?.IsDisposed ?? true)
         {
             LogManager.Logging(AppNotification.RestServiceDisposed, $"Mexc.{SymbolType}.ModifyOrders");
             return;
@@ -57,7 +57,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
             // The two waits differ: the token cancels after 15 seconds, while 45_000 is handed to
             // the signed request as a separate value, so whichever limit the service applies first
             // ends the call.
-            MexcSpotBatchResult[] results = await m_restService.SendSignedAsync<MexcSpotBatchResult[]>(
+            MexcSpotBatchResult[] results = await _restService.SendSignedAsync<MexcSpotBatchResult[]>(
                 "/api/v3/batchOrders", HttpMethod.Post, SyncDateTime, 45_000, cts.Token, param).ConfigureAwait(false);
 
             sw.Stop();
@@ -73,19 +73,19 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
                 // order does not stop the others from being reported as placed.
                 if (result.ErrorCode.HasValue)
                 {
-                    m_PendingOrderAddressDisposed?.Invoke(this, new(result.OrderId, result.ClientOrderId));
+                    OnOrderPlacedError?.Invoke(this, new(result.OrderId, result.ClientOrderId));
                     var ex = new DefaultRestException(result.ErrorMessage)
                     {
                         ApiException = new MexcAPIException(result.ErrorMessage, result.ErrorCode.Value)
                     };
-                    _ = HandleOrderError(ex, senderID, order.Symbol, order, batchOrderParams);
+                    OnWebSocketException(ex, senderID, order.Symbol, order, batchOrderParams);
                     continue;
                 }
 
                 // Every order in the batch gets the same round-trip time, because it was measured
                 // once for the whole request.
                 order.Ping = (uint)sw.ElapsedMilliseconds;
-                m_OrderPlaced?.Invoke(this, new(result.OrderId, result.ClientOrderId));
+                OnOrderPlaced?.Invoke(this, new(result.OrderId, result.ClientOrderId));
             }
         }
         catch (DefaultRestException ex)
@@ -95,8 +95,8 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
             sw.Stop();
             foreach (var order in newOrders)
             {
-                m_PendingOrderAddressDisposed?.Invoke(this, new(order.ExchangeOrderID, order.ClientID));
-                _ = HandleOrderError(ex, senderID, order.Symbol, order, batchOrderParams);
+                OnOrderPlacedError?.Invoke(this, new(order.ExchangeOrderID, order.ClientID));
+                OnWebSocketException(ex, senderID, order.Symbol, order, batchOrderParams);
             }
         }
         catch (Exception ex)
@@ -104,8 +104,8 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
             sw.Stop();
             foreach (var order in newOrders)
             {
-                m_PendingOrderAddressDisposed?.Invoke(this, new(order.ExchangeOrderID, order.ClientID));
-                LogManager.Logging(AppNotification.ExchangeModifyOrderFailed, order.ClientID, GetExchange().Type, SymbolType, GetExchange().Settings.Title, ex: ex);
+                OnOrderPlacedError?.Invoke(this, new(order.ExchangeOrderID, order.ClientID));
+                LogManager.Logging(AppNotification.ExchangeModifyOrderFailed, order.ClientID, _actuator.Type, SymbolType, _actuator.Settings.Title, ex: ex);
             }
         }
     }
@@ -116,28 +116,28 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
 
         // Any earlier key is released first, so this connection never stays registered under two
         // keys at once.
-        if (m_listenKey != null)
+        if (_listenKey != null)
         {
             Exchange.Authorizer.RemoveListenKey(this);
         }
 
-        m_listenKey = await Exchange.Authorizer.AuthorizeAsync(this).ConfigureAwait(false);
-        if (m_listenKey == null)
+        _listenKey = await Exchange.Authorizer.AuthorizeAsync(this).ConfigureAwait(false);
+        if (_listenKey == null)
         {
             LogManager.Logging(AppNotification.ListenKeyAuthorizationFailed, Exchange.Type, SymbolType);
             return false;
         }
 
         // The expiry handler is attached only after authorization succeeds; a null key leaves
-        // m_listenKey null and returns false.
-        m_listenKey.OnExpired += OnListenKeyExpired;
+        // _listenKey null and returns false.
+        _listenKey.OnExpired += OnListenKeyExpired;
         LogManager.Logging(AppNotification.ListenKeyAuthorizationAuthorized, Exchange.Type, SymbolType);
         return true;
     }
 
     public async Task CancelOrder(Models.TradingSystem.Order order, string senderID)
     {
-        if (m_restService?.IsDisposed ?? true)
+        if (_restService?.IsDisposed ?? true)
         {
             LogManager.Logging(AppNotification.RestServiceDisposed, $"Mexc.{SymbolType}.CancelOrder");
             return;
@@ -157,12 +157,12 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
         try
         {
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
-            MexcSpotOrder response = await m_restService.SendSignedAsync<MexcSpotOrder>(
+            MexcSpotOrder response = await _restService.SendSignedAsync<MexcSpotOrder>(
                 "/api/v3/order", HttpMethod.Delete, SyncDateTime, 45_000, cts.Token, param).ConfigureAwait(false);
 
             sw.Stop();
             order.Ping = (uint)sw.ElapsedMilliseconds;
-            m_OrderCancelled?.Invoke(this, new(response.OrderId, order.ClientID));
+            OnOrderCancelled?.Invoke(this, new(response.OrderId, order.ClientID));
         }
         catch (DefaultRestException ex)
         {
@@ -170,21 +170,21 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
             // Ping is set on failure too, so the time spent on a rejected cancel is still
             // recorded.
             order.Ping = (uint)sw.ElapsedMilliseconds;
-            m_PendingCancelAddressDisposed?.Invoke(this, new(order.ExchangeOrderID, order.ClientID));
-            _ = HandleOrderError(ex, senderID, order.Symbol, order, param);
+            OnOrderCancelledError?.Invoke(this, new(order.ExchangeOrderID, order.ClientID));
+            OnWebSocketException(ex, senderID, order.Symbol, order, param);
         }
         catch (Exception ex)
         {
             sw.Stop();
             order.Ping = (uint)sw.ElapsedMilliseconds;
-            LogManager.Logging(AppNotification.ExchangeCancelOrderFailed, order, Exchange.Type, SymbolType, GetExchange().Settings.Title, ex: ex);
-            m_PendingCancelAddressDisposed?.Invoke(this, new(order.ExchangeOrderID, order.ClientID));
+            LogManager.Logging(AppNotification.ExchangeCancelOrderFailed, order, Exchange.Type, SymbolType, _actuator.Settings.Title, ex: ex);
+            OnOrderCancelledError?.Invoke(this, new(order.ExchangeOrderID, order.ClientID));
         }
     }
 
     public async Task<bool> CancelAllOrders(Symbol symbol, string senderID)
     {
-        if (m_restService?.IsDisposed ?? true)
+        if (_restService?.IsDisposed ?? true)
         {
             LogManager.Logging(AppNotification.RestServiceDisposed, $"Mexc.{SymbolType}.CancelOrder");
             return false;
@@ -200,23 +200,23 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
         try
         {
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
-            MexcSpotOrder[] response = await m_restService.SendSignedAsync<MexcSpotOrder[]>(
+            MexcSpotOrder[] response = await _restService.SendSignedAsync<MexcSpotOrder[]>(
                 "/api/v3/openOrders", HttpMethod.Delete, SyncDateTime, 45_000, cts.Token, param).ConfigureAwait(false);
             
             // The event lists every order the exchange returned as cancelled; an empty array still
             // raises it and the method returns true.
-            m_AllOrdersCancelled?.Invoke(this, new(symbol, response.Select(x => new OrderCancelledEventArgs(x.OrderId, x.ClientOrderId!))));
+            OnOrdersCancelled?.Invoke(this, new(symbol, response.Select(x => new OrderCancelledEventArgs(x.OrderId, x.ClientOrderId!))));
             return true;
         }
         catch (DefaultRestException ex)
         {
             // No single order is involved here, so null is passed in its place; false is returned
             // after either kind of failure.
-            _ = HandleOrderError(ex, senderID, symbol, null, param);
+            OnWebSocketException(ex, senderID, symbol, null, param);
         }
         catch (Exception ex)
         {
-            LogManager.Logging(AppNotification.ExchangeCancelAllOrdersFailed, Exchange.Type, GetExchange().Settings.Title, symbol.Title, ex: ex);
+            LogManager.Logging(AppNotification.ExchangeCancelAllOrdersFailed, Exchange.Type, _actuator.Settings.Title, symbol.Title, ex: ex);
         }
         return false;
     }

@@ -31,7 +31,7 @@ namespace TradeApp.TradingSystem.Exchanges.Mexc.Trading
 
             // Spot being switched off for this exchange is not a failure: the status becomes None
             // and the call returns true.
-            if (!TradingCore.ExchangeStorage[GetExchangeUser().Type].IsConnectSpot)
+            if (!TradingCore.ExchangeStorage[_actuator.Type].IsConnectSpot)
             {
                 this.Status = ConnectionStatus.None;
                 return true;
@@ -41,41 +41,41 @@ namespace TradeApp.TradingSystem.Exchanges.Mexc.Trading
             {
                 var cancellationToken = cancellationTokenSource?.Token;
                 this.Status = ConnectionStatus.Connecting;
-                ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeConnecting, [SymbolType, GetExchangeUser().Settings.Title, GetExchangeUser().Type]);
+                ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeConnecting, [SymbolType, _actuator.Settings.Title, _actuator.Type]);
                 // Old services are disposed before new ones are built, so a reconnect never leaves
                 // two clients alive for one account.
-                restService?.Dispose();
-                browserRestService?.Dispose();
-                var httpClient = HttpUtility.Create(sharedHttpHandler, Exchange.Proxy, null);
-                restService = new MexcRestService(httpClient,
+                _restService?.Dispose();
+                _restBrowserService?.Dispose();
+                var httpClient = HttpUtility.Create(_handler, Exchange.Proxy, null);
+                _restService = new MexcRestService(httpClient,
                                                     "https://api.mexc.com",
-                                                    GetExchangeUser().Settings.Credential.APIKey,
-                                                    new MexcSignatureService(GetExchangeUser().Settings.Credential.APISecret),
-                        Exchange.Proxy != null || sharedHttpHandler != null);
+                                                    _actuator.Settings.Credential.APIKey,
+                                                    new MexcSignatureService(_actuator.Settings.Credential.APISecret),
+                        Exchange.Proxy != null || _handler != null);
 
                 // The browser-session client is built only when a token is set; otherwise
-                // browserRestService keeps whatever it held, which was already disposed just
+                // _restBrowserService keeps whatever it held, which was already disposed just
                 // above.
-                if (string.IsNullOrWhiteSpace(GetExchangeUser().Settings.Credential.BrowserUserToken) == false)
+                if (string.IsNullOrWhiteSpace(_actuator.Settings.Credential.BrowserUserToken) == false)
                 {
                     var cookieContainer = new CookieContainer();
                     var baseUrl = new Uri("https://www.mexc.com");
                     // The same token is sent as both cookies for the site origin, and is also
                     // handed to the browser signature service.
-                    cookieContainer.Add(baseUrl, new Cookie("u_id", GetExchangeUser().Settings.Credential.BrowserUserToken));
-                    cookieContainer.Add(baseUrl, new Cookie("uc_token", GetExchangeUser().Settings.Credential.BrowserUserToken));
+                    cookieContainer.Add(baseUrl, new Cookie("u_id", _actuator.Settings.Credential.BrowserUserToken));
+                    cookieContainer.Add(baseUrl, new Cookie("uc_token", _actuator.Settings.Credential.BrowserUserToken));
 
-                    var httpClient1 = HttpUtility.Create(sharedHttpHandler, Exchange.Proxy, cookieContainer);
-                    browserRestService = new MexcRestBrowserService(httpClient1,
+                    var httpClient1 = HttpUtility.Create(_handler, Exchange.Proxy, cookieContainer);
+                    _restBrowserService = new MexcRestBrowserService(httpClient1,
                                                         "https://www.mexc.com",
-                                                        new MexcBrowserSignatureService(GetExchangeUser().Settings.Credential.BrowserUserToken),
-                                                        Exchange.Proxy != null || sharedHttpHandler != null);
+                                                        new MexcBrowserSignatureService(_actuator.Settings.Credential.BrowserUserToken),
+                                                        Exchange.Proxy != null || _handler != null);
                 }
 
                 // With a shared handler the connection stops here: no server time, socket, account
                 // load or lifecycle attach, and isInitialized stays false, yet the call reports
                 // success.
-                if (sharedHttpHandler != null)
+                if (_handler != null)
                     return true;
 
                 var response = await GetServerTimeAsync(cancellationTokenSource).ConfigureAwait(false);
@@ -90,10 +90,10 @@ namespace TradeApp.TradingSystem.Exchanges.Mexc.Trading
                 isOnline &= await InitializeAccountAsync(cancellationTokenSource).ConfigureAwait(false);
                 BaseRootUserConnection.ThrowIfCancellationRequested(cancellationToken, isOnline);
 
-                if (isOnline && !GetExchangeUser().Account.Permissions.HasPermission(SymbolType))
+                if (isOnline && !_actuator.Account.Permissions.HasPermission(SymbolType))
                 {
                     AccountCanTrade = false;
-                    ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeAccountCantTrade, [SymbolType, GetExchangeUser().Type, GetExchangeUser().Settings.Title]);
+                    ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeAccountCantTrade, [SymbolType, _actuator.Type, _actuator.Settings.Title]);
                 }
 
                 if (isOnline)
@@ -121,7 +121,7 @@ namespace TradeApp.TradingSystem.Exchanges.Mexc.Trading
                 LastConnectionIssue = ConnectionIssueReason.ConnectionLost;
                 Status = ConnectionStatus.Disconnecting;
                 Status = ConnectionStatus.Disconnected;
-                ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeCantConnect, [GetExchangeUser().Type, SymbolType, GetExchangeUser().Settings.Title]);
+                ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeCantConnect, [_actuator.Type, SymbolType, _actuator.Settings.Title]);
                 return false;
             }
             catch (Exception ex)
@@ -129,12 +129,12 @@ namespace TradeApp.TradingSystem.Exchanges.Mexc.Trading
                 LastConnectionIssue = ConnectionIssueReason.AppIssue;
                 Status = ConnectionStatus.Disconnecting;
                 Status = ConnectionStatus.Disconnected;
-                ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeCantConnect, [GetExchangeUser().Type, SymbolType, GetExchangeUser().Settings.Title], ex);
+                ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeCantConnect, [_actuator.Type, SymbolType, _actuator.Settings.Title], ex);
                 return false;
             }
         }
 
-        async Task IExchangeUserConnectionByType.DisconnectAsync()
+        public async Task DisconnectAsync()
         {
             if (isDisposed)
                 return;
@@ -151,28 +151,28 @@ namespace TradeApp.TradingSystem.Exchanges.Mexc.Trading
                     // from an earlier attempt does not linger.
                     if (Status == ConnectionStatus.Disabled)
                         Status = ConnectionStatus.Disconnected;
-                    await CloseSocketAsync().ConfigureAwait(false);
+                    await CloseSubscription().ConfigureAwait(false);
                     return;
             }
             LastConnectionIssue = ConnectionIssueReason.User;
             Status = ConnectionStatus.Disconnecting;
-            ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeDisconnecting, [SymbolType, GetExchangeUser().Settings.Title, GetExchangeUser().Type]);
+            ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeDisconnecting, [SymbolType, _actuator.Settings.Title, _actuator.Type]);
 
             // Detach runs before the socket closes and the REST services are disposed, so the
             // lifecycle stops driving this connection before its resources go away.
             Exchange.Lifecycle.Detach(this);
-            await CloseSocketAsync().ConfigureAwait(false);
-            restService?.Dispose();
-            browserRestService?.Dispose();
+            await CloseSubscription().ConfigureAwait(false);
+            _restService?.Dispose();
+            _restBrowserService?.Dispose();
             Status = ConnectionStatus.Disconnected;
-            ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeDisconnected, [SymbolType, GetExchangeUser().Settings.Title, GetExchangeUser().Type]);
+            ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeDisconnected, [SymbolType, _actuator.Settings.Title, _actuator.Type]);
         }
 
-        async Task<string?> IExchangeUserConnectionByType.CreateListenKeyAsync()
+        async Task<string?> IAuthorizable.CreateListenKeyAsync()
         {
             // A missing or disposed service yields null rather than an exception, so callers must
             // treat null as "no key".
-            if (restService?.IsDisposed ?? true)
+            if (_restService?.IsDisposed ?? true)
                 return null;
 
             try
@@ -181,7 +181,7 @@ namespace TradeApp.TradingSystem.Exchanges.Mexc.Trading
                 // to the signed request, so it rides with the signature rather than acting as the
                 // local timeout.
                 using var cancellation = new CancellationTokenSource(TimeSpan.FromSeconds(120));
-                MexcListenKey response = await restService.SendSignedAsync<MexcListenKey>("/api/v3/userDataStream", HttpMethod.Post, SyncDateTime, 45000, cancellation.Token).ConfigureAwait(false);
+                MexcListenKey response = await _restService.SendSignedAsync<MexcListenKey>("/api/v3/userDataStream", HttpMethod.Post, SyncDateTime, 45000, cancellation.Token).ConfigureAwait(false);
                 return response.ListenKey;
             }
             catch (DefaultRestException ex)
@@ -190,21 +190,21 @@ namespace TradeApp.TradingSystem.Exchanges.Mexc.Trading
             }
             catch (Exception e)
             {
-                ProgramCore.LogManager.Logging(AppNotification.ExchangeCreateListenKeyFailed, [GetExchangeUser().Type, SymbolType, GetExchangeUser().Settings.Title], e);
+                ProgramCore.LogManager.Logging(AppNotification.ExchangeCreateListenKeyFailed, [_actuator.Type, SymbolType, _actuator.Settings.Title], e);
             }
 
             return null;
         }
 
-        private async Task<bool> InitializeAccountAsync(CancellationTokenSource? cancellationTokenSource)
+        public async Task<bool> InitializeAccountAsync(CancellationTokenSource? cancellationTokenSource = null)
         {
-            if (!await HasAccountData(cancellationTokenSource).ConfigureAwait(false))
+            if (!await OnInitializeAsync(cancellationTokenSource).ConfigureAwait(false))
                 return false;
 
             // The account is published on the bus before its data is restored, and the trade flag
             // and its reported-state are reset, so a later permission check starts clean.
-            ProgramCore.BusService.SendMessage(this, TradingCore.TradingSystem, GetExchangeUser().Account, GuidUtility.GenerateNotCryptoQualityGuid());
-            GetExchangeUser().Account.RestoreAccountData(GetExchangeUser(), SymbolType);
+            ProgramCore.BusService.SendMessage(this, TradingCore.TradingSystem, _actuator.Account, GuidUtility.GenerateNotCryptoQualityGuid());
+            _actuator.Account.RestoreAccountData(_actuator, SymbolType);
             AccountCanTrade = true;
             accountCantTradeReported = false;
             ProgramCore.LogManager.CriticalErrorResolved(AppNotification.UserConnectionByTypeAccountCantTrade);
@@ -212,30 +212,30 @@ namespace TradeApp.TradingSystem.Exchanges.Mexc.Trading
             return true;
         }
 
-        private async Task<SyncDateTime> GetServerTimeAsync(CancellationTokenSource? cancellationTokenSource)
+        public async Task<SyncDateTime> GetServerTimeAsync(CancellationTokenSource? cancellationTokenSource = null)
         {
-            if (restService?.IsDisposed ?? true)
+            if (_restService?.IsDisposed ?? true)
                 return SyncDateTime;
 
             try
             {
                 using CancellationTokenSource cancellationSource = cancellationTokenSource == null ? new CancellationTokenSource() : CancellationTokenSource.CreateLinkedTokenSource(cancellationTokenSource.Token);
                 cancellationSource.CancelAfter(TimeSpan.FromSeconds(120));
-                MexcServerTime response = await restService.SendPublicAsync<MexcServerTime>("/api/v3/time", HttpMethod.Get, cancellationSource.Token).ConfigureAwait(false);
+                MexcServerTime response = await _restService.SendPublicAsync<MexcServerTime>("/api/v3/time", HttpMethod.Get, cancellationSource.Token).ConfigureAwait(false);
                 // Server time is paired with the local UTC clock taken at reply, so signed calls
                 // can correct for clock skew.
                 SyncDateTime = new SyncDateTime(DateTimeUtility.ConvertNixDateTime(response.ServerTime), DateTime.UtcNow);
             }
             catch (DefaultRestException ex)
             {
-                ProcessException(ex, null, null, null, null);
+                ex.ProcessException(ExchangeType, SymbolType, this);
                 // On failure default is returned rather than the last SyncDateTime, so
                 // ConnectAsync sees an empty value and treats the sync as failed.
                 return default;
             }
             catch (Exception e)
             {
-                ProgramCore.LogManager.Logging(AppNotification.ExchangeServerTimeFailed, [GetExchangeUser().Type, SymbolType, GetExchangeUser().Settings.Title], e);
+                ProgramCore.LogManager.Logging(AppNotification.ExchangeServerTimeFailed, [_actuator.Type, SymbolType, _actuator.Settings.Title], e);
                 return default;
             }
 
@@ -250,11 +250,11 @@ namespace TradeApp.TradingSystem.Exchanges.Mexc.Trading
             // Disconnect runs before the service token is cancelled under the lock; isDisposed is
             // set last, so a second call during disposal still passes the check above.
             await DisconnectAsync().ConfigureAwait(false);
-            using (syncLock.EnterScope())
+            using (_socketSyncRoot.EnterScope())
             {
-                serviceCancellation?.Cancel();
-                serviceCancellation?.Dispose();
-                serviceCancellation = null;
+                _reconnectingCancellationTokenSource?.Cancel();
+                _reconnectingCancellationTokenSource?.Dispose();
+                _reconnectingCancellationTokenSource = null;
             }
             GC.SuppressFinalize(this);
             isDisposed = true;

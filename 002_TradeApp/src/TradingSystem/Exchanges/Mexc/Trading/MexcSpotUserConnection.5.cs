@@ -41,10 +41,10 @@ internal sealed partial class MexcSpotUserConnection
             if (exception.ApiException?.Code == 10072)
             {
                 var notificationSettings = new NotificationSettings(NotificationType.Toast)
-                    .WithExchange(GetConnection().Type);
+                    .WithExchange(_actuator.Type);
                 ProgramCore.Notifier.Publish(AppNotification.ExchangeAPIKeyInvalidFormat, notificationSettings);
                 ProgramCore.LogManager.Logging(AppNotification.ExchangeAPIKeyInvalidFormat,
-                    GetConnection().Settings.Credential.APIKey.MaskApiKey(), null);
+                    _actuator.Settings.Credential.APIKey.MaskApiKey(), null);
 
                 return new
                     CredentialValidationResult(ExchangeCredentialValidationStatus.APIKeyInvalid,
@@ -70,7 +70,7 @@ internal sealed partial class MexcSpotUserConnection
         catch (Exception exception)
         {
             ProgramCore.LogManager.Logging(AppNotification.ExchangeServerTimeFailed,
-                new object?[] { GetConnection().Type, SymbolType, GetConnection().Settings.Title }, exception);
+                new object?[] { _actuator.Type, SymbolType, _actuator.Settings.Title }, exception);
             return new CredentialValidationResult(ExchangeCredentialValidationStatus.Invalid,
                 AppNotification.UnknownConnectionException, exception.Message);
         }
@@ -82,7 +82,7 @@ internal sealed partial class MexcSpotUserConnection
         {
             // A missing or disposed private REST service yields null instead of an exception, just
             // like a failed request.
-            if (_privateRestService?.IsDisposed ?? true)
+            if (_restService?.IsDisposed ?? true)
                 return null;
 
             // Without a caller token a standalone source is used, so the 120 second limit still
@@ -94,7 +94,7 @@ internal sealed partial class MexcSpotUserConnection
             linkedCts.CancelAfter(TimeSpan.FromSeconds(120));
             // The 45000 value passed with the time sync is forwarded to the signed request
             // together with the 120 second token.
-            return await _privateRestService.SendSignedAsync<MexcAccountInfo>("/api/v3/account",
+            return await _restService.SendSignedAsync<MexcAccountInfo>("/api/v3/account",
                 HttpMethod.Get, SyncDateTime, 45000, linkedCts.Token).ConfigureAwait(false);
         }
         catch (DefaultRestException restException)
@@ -104,12 +104,12 @@ internal sealed partial class MexcSpotUserConnection
             if (restException.ApiException?.Code == 700006)
                 _isAccountRequestRejected = true;
 
-            HandleRestException(restException);
+            restException.ProcessException(ExchangeType, SymbolType, this);
         }
         catch (Exception exception)
         {
             ProgramCore.LogManager.Logging(AppNotification.ExchangeLoadAccountFailed,
-                new object?[] { GetConnection().Type, SymbolType, GetConnection().Settings.Title }, exception);
+                new object?[] { _actuator.Type, SymbolType, _actuator.Settings.Title }, exception);
         }
 
         // Every failure path ends here with null; callers cannot tell a failure from an absent
@@ -129,7 +129,7 @@ internal sealed partial class MexcSpotUserConnection
                 _restartInitialization = false;
                 // Account state is cleared before every pass so a restarted load never merges with
                 // balances or orders from an earlier one.
-                GetConnection().Account.ClearAccount(SymbolType);
+                _actuator.Account.ClearAccount(SymbolType);
 
                 try
                 {
@@ -171,44 +171,44 @@ internal sealed partial class MexcSpotUserConnection
 
         // Marked InProgress before the socket is built so concurrent callers return early.
         _privateSocketStatus = PrivateSocketStatus.InProgress;
-        _privateWebSocket = new ExchangeWebSocket(_privateSocketUrl, Exchange.Proxy, GetListenKeyService(),
+        _exchangeWebSocket = new ExchangeWebSocket(_privateSocketUrl, Exchange.Proxy, GetListenKeyService(),
             true);
 
-        if (_privateWebSocket == null)
+        if (_exchangeWebSocket == null)
         {
             _privateSocketStatus = PrivateSocketStatus.Disconnected;
             return false;
         }
 
-        _privateWebSocket.OnMessageReceived += OnPrivateMessageReceived;
-        _privateWebSocket.OnReconnected += OnPrivateSocketReconnected;
-        _privateWebSocket.OnStatusChanged += OnPrivateSocketStatusChanged;
+        _exchangeWebSocket.OnMessageReceived += OnPrivateMessageReceived;
+        _exchangeWebSocket.OnReconnected += OnPrivateSocketReconnected;
+        _exchangeWebSocket.OnStatusChanged += OnPrivateSocketStatusChanged;
 
         var periodicThread = CreatePeriodicSubscriptionArgs();
         var socketSubscriptions = CreateSocketSubscriptions();
 
         // Periodic arguments and subscriptions are attached before ConnectAsync so they go out
         // once the socket opens.
-        _privateWebSocket.AttachSubscriptionArgs(null, periodicThread);
+        _exchangeWebSocket.AttachSubscriptionArgs(null, periodicThread);
         foreach (var socketRequest in socketSubscriptions)
-            _privateWebSocket.Subscribe(socketRequest);
+            _exchangeWebSocket.Subscribe(socketRequest);
 
         // The confirmation timer is created stopped (Infinite due time and period) and gets the
         // socket as its state.
         _privateSocketState = new WebSocketState(_privateSocketSettings)
         {
             IsAuthenticated = true,
-            ConfirmationTimer = new Timer(OnConfirmationTimerElapsed, _privateWebSocket,
+            ConfirmationTimer = new Timer(OnConfirmationTimerElapsed, _exchangeWebSocket,
                 Timeout.Infinite, Timeout.Infinite)
         };
 
-        if (!await _privateWebSocket.ConnectAsync(cancellationTokenSource).ConfigureAwait(false))
+        if (!await _exchangeWebSocket.ConnectAsync(cancellationTokenSource).ConfigureAwait(false))
         {
             // A failed connect tears the socket down so that a later call can start again from the
             // Disconnected state.
             await DisconnectPrivateSocketAsync().ConfigureAwait(false);
             ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeUserStreamConnectionFailed,
-                new object?[] { SymbolType, GetConnection().Type, null }, null);
+                new object?[] { SymbolType, _actuator.Type, null }, null);
             return false;
         }
 
@@ -218,15 +218,15 @@ internal sealed partial class MexcSpotUserConnection
     private async Task SyncServerTimeAsync()
     {
         // 1. sync time
-        var httpClient = _httpMessageHandler == null
+        var httpClient = _handler == null
             ? HttpUtility.SetupSecurityProtocol(Exchange.Proxy?.ConvertToHTTPProxy())
-            : new HttpClient(_httpMessageHandler, true);
+            : new HttpClient(_handler, true);
 
         // The client is disposed with this service, so a fresh HTTP client is built on each call;
         // with a custom handler, passing true hands the handler over to be disposed as well.
         using var restService = new MexcRestService(httpClient,
-            "https://api.mexc.com", Encoding.ASCII.GetString(Encoding.ASCII.GetBytes(GetConnection().Settings.Credential.APIKey)),
-            new MexcSignatureService(GetConnection().Settings.Credential.APISecret), Exchange.Proxy != null);
+            "https://api.mexc.com", Encoding.ASCII.GetString(Encoding.ASCII.GetBytes(_actuator.Settings.Credential.APIKey)),
+            new MexcSignatureService(_actuator.Settings.Credential.APISecret), Exchange.Proxy != null);
 
         using var timeEndLinkedCts = new CancellationTokenSource(TimeSpan.FromSeconds(120));
         var mexcTime = await restService.SendPublicAsync<MexcServerTime>("/api/v3/time",

@@ -24,16 +24,16 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
 	public async Task ReInitializeConnection()
 	{
 		CancellationToken reinitializeToken;
-		using (_reinitializeLock.EnterScope())
+		using (_socketSyncRoot.EnterScope())
 		{
 			// Cancel any reinitialization still running before starting a new one, so only the
 			// latest call keeps a live token.
-			_reinitializeCancellation?.Cancel();
-			_reinitializeCancellation?.Dispose();
-			_reinitializeCancellation = new CancellationTokenSource();
+			_reconnectingCancellationTokenSource?.Cancel();
+			_reconnectingCancellationTokenSource?.Dispose();
+			_reconnectingCancellationTokenSource = new CancellationTokenSource();
 			// Read the token inside the lock, because a concurrent call can replace the source as
 			// soon as the lock is released.
-			reinitializeToken = _reinitializeCancellation.Token;
+			reinitializeToken = _reconnectingCancellationTokenSource.Token;
 		}
 		using CancellationTokenSource linkedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(reinitializeToken);
 		var cancellationToken = linkedTokenSource.Token;
@@ -49,9 +49,9 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
 			flag = false;
 			// A newer call cancelled this one; the status is reset only if a reinitialization was
 			// still flagged as in progress.
-			if (_isReinitializing)
+			if (_isReconnecting)
 			{
-				_isReinitializing = false;
+				_isReconnecting = false;
 				Status = ConnectionStatus.Disconnected;
 			}
 		}
@@ -83,15 +83,15 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
 
 	public async Task CloseSubscription()
 	{
-		if (_webSocket != null)
+		if (_exchangeWebSocket != null)
 		{
 			// Handlers are detached before disposal so events raised while the socket closes do
 			// not reach this connection.
-			_webSocket.OnMessageReceived -= OnSocketMessageReceived;
-			_webSocket.OnStatusChanged -= OnSocketStatusChanged;
-			_webSocket.OnReconnected -= OnSocketReconnected;
-			await _webSocket.DisposeAsync().ConfigureAwait(continueOnCapturedContext: false);
-			_webSocket = null;
+			_exchangeWebSocket.OnMessageReceived -= OnSocketMessageReceived;
+			_exchangeWebSocket.OnStatusChanged -= OnSocketStatusChanged;
+			_exchangeWebSocket.OnReconnected -= OnSocketReconnected;
+			await _exchangeWebSocket.DisposeAsync().ConfigureAwait(continueOnCapturedContext: false);
+			_exchangeWebSocket = null;
 		}
 		// The socket manager state is reset and disposed even when no socket exists, and the
 		// private status always ends as Disconnected.

@@ -24,7 +24,7 @@ internal sealed partial class MexcSpotUserConnection
     /// </summary>
     public async Task<MexcSpotOrder[]?> LoadOpenOrders(CancellationTokenSource? cancellationTokenSource = default)
     {
-        if (RestClient?.IsDisposed != false)
+        if (_restService?.IsDisposed != false)
         {
             return default;
         }
@@ -41,7 +41,7 @@ internal sealed partial class MexcSpotUserConnection
 
             // The 45_000 argument is passed alongside the 120-second token, so whichever of the
             // two limits the request first applies.
-            return await RestClient.SendSignedAsync<MexcSpotOrder[]>(
+            return await _restService.SendSignedAsync<MexcSpotOrder[]>(
                     "/api/v3/openOrders",
                     HttpMethod.Get,
                     SyncDateTime,
@@ -57,7 +57,7 @@ internal sealed partial class MexcSpotUserConnection
         {
             LogManager.Logging(
                 AppNotification.ExchangeLoadOpenOrdersFailed,
-                new object[] { GetExchange().Type, SymbolType, GetExchange().Settings.Title },
+                new object[] { _actuator.Type, SymbolType, _actuator.Settings.Title },
                 exception);
         }
 
@@ -83,7 +83,7 @@ internal sealed partial class MexcSpotUserConnection
 
     public async Task<MexcSpotUserTrade[]?> LoadOrderTrades(Symbol symbol)
     {
-        if (RestClient?.IsDisposed != false)
+        if (_restService?.IsDisposed != false)
         {
             return default;
         }
@@ -101,7 +101,7 @@ internal sealed partial class MexcSpotUserConnection
             // cancellation.
             using var linkedTokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(120));
 
-            return await RestClient.SendSignedAsync<MexcSpotUserTrade[]>(
+            return await _restService.SendSignedAsync<MexcSpotUserTrade[]>(
                     "/api/v3/myTrades",
                     HttpMethod.Get,
                     SyncDateTime,
@@ -112,13 +112,13 @@ internal sealed partial class MexcSpotUserConnection
         }
         catch (RestException restException)
         {
-            HandleRestException(restException);
+            restException.ProcessException(ExchangeType, SymbolType, this);
         }
         catch (Exception exception)
         {
             LogManager.Logging(
                 AppNotification.ExchangeLoadTradesFailed,
-                new object[] { symbol.Name, GetExchange().Type, SymbolType, GetExchange().Settings.Title },
+                new object[] { symbol.Name, _actuator.Type, SymbolType, _actuator.Settings.Title },
                 exception);
         }
 
@@ -147,7 +147,7 @@ internal sealed partial class MexcSpotUserConnection
             }
         }
 
-        GetExchange().Account.UpdateDailyTrades(symbol, symbolTrades);
+        _actuator.Account.UpdateDailyTrades(symbol, symbolTrades);
     }
 
     public async Task ExecuteUpdateOrdersAsync(List<Order> modifiedOrders, List<Order> originalOrders, string senderID)
@@ -249,7 +249,7 @@ internal sealed partial class MexcSpotUserConnection
 
         // The browser path is taken only when the symbol is browser-only and a non-blank browser
         // token is set; otherwise the REST cancel-replace path is used.
-        if (symbol.IsBrowserOnly && !string.IsNullOrWhiteSpace(GetExchange().Settings.Credential.BrowserUserToken))
+        if (symbol.IsBrowserOnly && !string.IsNullOrWhiteSpace(_actuator.Settings.Credential.BrowserUserToken))
         {
             await UpdateBrowserOrdersAsync(modifiedOrders, originalOrders, senderID, chainID).ConfigureAwait(false);
         }

@@ -75,7 +75,7 @@ internal sealed partial class MexcSpotUserConnection
         return !sync.IsEmpty() ? (long)(DateTime.UtcNow - start).TotalMilliseconds : null;
     }
 
-    async Task<bool> PingListenKeyAsync(
+    public async Task<bool> PingListenKeyAsync(
         string listenKey)
     {
         // Treats a null service and a disposed service the same. The keep-alive then reports
