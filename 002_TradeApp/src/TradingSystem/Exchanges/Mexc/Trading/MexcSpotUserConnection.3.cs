@@ -3,6 +3,7 @@ using static TradeApp.Core.ProgramCore;
 using TradeApp.Core.Utils;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
+using TradeApp.Models.TradingSystem.Exchanges.Mexc.REST;
 using TradeApp.Models.TradingSystem.Exchanges.Mexc.REST.Spot;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Interfaces.Data;
@@ -40,7 +41,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
             // A new client ID is assigned before sending, so the catch blocks below can still
             // identify each order by ClientID even when no exchange ID came back.
             order.ClientID = GenerateClientOrderID() ?? GuidUtility.GenerateOrderID();
-            var p = ConstructOrderParameters(order, true);
+            var p = GetOrderArguments(order, true);
             batchOrderParams.Add(p);
         }
 
@@ -105,7 +106,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
             foreach (var order in newOrders)
             {
                 OnOrderPlacedError?.Invoke(this, new(order.ExchangeOrderID, order.ClientID));
-                LogManager.Logging(AppNotification.ExchangeModifyOrderFailed, order.ClientID, _actuator.Type, SymbolType, _actuator.Settings.Title, ex: ex);
+                LogManager.Logging(AppNotification.ExchangeModifyOrderFailed, order.ClientID, _actuator.Type, SymbolType, _actuator.Settings.Title, exception: ex);
             }
         }
     }
@@ -177,7 +178,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
         {
             sw.Stop();
             order.Ping = (uint)sw.ElapsedMilliseconds;
-            LogManager.Logging(AppNotification.ExchangeCancelOrderFailed, order, Exchange.Type, SymbolType, _actuator.Settings.Title, ex: ex);
+            LogManager.Logging(AppNotification.ExchangeCancelOrderFailed, order, Exchange.Type, SymbolType, _actuator.Settings.Title, exception: ex);
             OnOrderCancelledError?.Invoke(this, new(order.ExchangeOrderID, order.ClientID));
         }
     }
@@ -216,7 +217,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
         }
         catch (Exception ex)
         {
-            LogManager.Logging(AppNotification.ExchangeCancelAllOrdersFailed, Exchange.Type, _actuator.Settings.Title, symbol.Title, ex: ex);
+            LogManager.Logging(AppNotification.ExchangeCancelAllOrdersFailed, Exchange.Type, _actuator.Settings.Title, symbol.Title, exception: ex);
         }
         return false;
     }

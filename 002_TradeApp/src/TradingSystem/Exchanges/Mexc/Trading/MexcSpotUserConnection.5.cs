@@ -44,7 +44,7 @@ internal sealed partial class MexcSpotUserConnection
                     .WithExchange(_actuator.Type);
                 ProgramCore.Notifier.Publish(AppNotification.ExchangeAPIKeyInvalidFormat, notificationSettings);
                 ProgramCore.LogManager.Logging(AppNotification.ExchangeAPIKeyInvalidFormat,
-                    _actuator.Settings.Credential.APIKey.MaskApiKey(), null);
+                    StringUtility.MaskApiKey(_actuator.Settings.Credential.APIKey), null);
 
                 return new
                     CredentialValidationResult(ExchangeCredentialValidationStatus.APIKeyInvalid,
@@ -133,9 +133,9 @@ internal sealed partial class MexcSpotUserConnection
 
                 try
                 {
-                    var account = await RunInitializeStepAsync<MexcAccountInfo>(LoadAccountInfoAsync, cancellationTokenSource).ConfigureAwait(false);
-                    var orders = await RunInitializeStepAsync<MexcSpotOrder[]>(LoadOrdersAsync, cancellationTokenSource).ConfigureAwait(false);
-                    ApplyInitialState(account, orders);
+                    var account = await LoadEntities<MexcAccountInfo>(LoadAccountInfoAsync, cancellationTokenSource).ConfigureAwait(false);
+                    var orders = await LoadEntities<MexcSpotOrder[]>(LoadOpenOrders, cancellationTokenSource).ConfigureAwait(false);
+                    SetAccountInfo(account, orders);
                 }
                 catch (RestartInitializeException)
                 {
@@ -171,8 +171,7 @@ internal sealed partial class MexcSpotUserConnection
 
         // Marked InProgress before the socket is built so concurrent callers return early.
         _privateSocketStatus = PrivateSocketStatus.InProgress;
-        _exchangeWebSocket = new ExchangeWebSocket(_privateSocketUrl, Exchange.Proxy, GetListenKeyService(),
-            true);
+        _exchangeWebSocket = new ExchangeWebSocket(_authTimeout, Exchange.Proxy, GetSocketUrl(), true);
 
         if (_exchangeWebSocket == null)
         {
@@ -180,12 +179,12 @@ internal sealed partial class MexcSpotUserConnection
             return false;
         }
 
-        _exchangeWebSocket.OnMessageReceived += OnPrivateMessageReceived;
-        _exchangeWebSocket.OnReconnected += OnPrivateSocketReconnected;
-        _exchangeWebSocket.OnStatusChanged += OnPrivateSocketStatusChanged;
+        _exchangeWebSocket.OnMessageReceived += OnMessageReceived;
+        _exchangeWebSocket.OnReconnected += OnWebSocketDisconnected;
+        _exchangeWebSocket.OnStatusChanged += OnWebSocketConnectionStatusChanged;
 
-        var periodicThread = CreatePeriodicSubscriptionArgs();
-        var socketSubscriptions = CreateSocketSubscriptions();
+        var periodicThread = PingArgs();
+        var socketSubscriptions = GetSubscriptionMessages();
 
         // Periodic arguments and subscriptions are attached before ConnectAsync so they go out
         // once the socket opens.
@@ -195,10 +194,10 @@ internal sealed partial class MexcSpotUserConnection
 
         // The confirmation timer is created stopped (Infinite due time and period) and gets the
         // socket as its state.
-        _privateSocketState = new WebSocketState(_privateSocketSettings)
+        _websocketState = new TradeApp.Core.Net.WebSocketState(_privateChannels)
         {
             IsAuthenticated = true,
-            ConfirmationTimer = new Timer(OnConfirmationTimerElapsed, _exchangeWebSocket,
+            ConfirmationTimer = new Timer(ResubscribeIfIncomplete, _exchangeWebSocket,
                 Timeout.Infinite, Timeout.Infinite)
         };
 
@@ -206,7 +205,7 @@ internal sealed partial class MexcSpotUserConnection
         {
             // A failed connect tears the socket down so that a later call can start again from the
             // Disconnected state.
-            await DisconnectPrivateSocketAsync().ConfigureAwait(false);
+            await CloseSubscription().ConfigureAwait(false);
             ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeUserStreamConnectionFailed,
                 new object?[] { SymbolType, _actuator.Type, null }, null);
             return false;

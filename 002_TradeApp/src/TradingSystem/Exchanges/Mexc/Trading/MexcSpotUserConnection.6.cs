@@ -70,12 +70,12 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
 
 	private async Task<bool> ReconnectSocketAsync(int reconnectionCount)
 	{
-		await ResetSocketAsync().ConfigureAwait(continueOnCapturedContext: false);
+		await CloseSubscription().ConfigureAwait(continueOnCapturedContext: false);
 		// The reconnect count is restored only when a fresh socket manager exists; otherwise the
 		// caller gets false and the count is lost.
-		if (await InitializeSocketAsync(null).ConfigureAwait(continueOnCapturedContext: false) && _socketManager != null)
+		if (await InitializeSocketAsync(null).ConfigureAwait(continueOnCapturedContext: false) && _websocketState != null)
 		{
-			_socketManager.ReconnectionCount = reconnectionCount;
+			_websocketState.ReconnectionCount = reconnectionCount;
 			return true;
 		}
 		return false;
@@ -87,16 +87,16 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
 		{
 			// Handlers are detached before disposal so events raised while the socket closes do
 			// not reach this connection.
-			_exchangeWebSocket.OnMessageReceived -= OnSocketMessageReceived;
-			_exchangeWebSocket.OnStatusChanged -= OnSocketStatusChanged;
-			_exchangeWebSocket.OnReconnected -= OnSocketReconnected;
+			_exchangeWebSocket.OnMessageReceived -= OnMessageReceived;
+			_exchangeWebSocket.OnStatusChanged -= OnWebSocketConnectionStatusChanged;
+			_exchangeWebSocket.OnReconnected -= OnWebSocketDisconnected;
 			await _exchangeWebSocket.DisposeAsync().ConfigureAwait(continueOnCapturedContext: false);
 			_exchangeWebSocket = null;
 		}
 		// The socket manager state is reset and disposed even when no socket exists, and the
 		// private status always ends as Disconnected.
-		_socketManager?.ResetSocketState();
-		_socketManager?.Dispose();
+		_websocketState?.ResetSocketState();
+		_websocketState?.Dispose();
 		_privateSocketStatus = PrivateSocketStatus.Disconnected;
 	}
 }

@@ -9,6 +9,7 @@ using static TradeApp.Core.ProgramCore;
 using TradeApp.Models.Exceptions;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
+using TradeApp.Models.TradingSystem.Exchanges.Mexc.Mappers;
 using TradeApp.Models.TradingSystem.Exchanges.Mexc.REST.Spot;
 using TradeApp.TradingSystem.Interfaces;
 using RestException = TradeApp.Models.TradingSystem.DefaultRestException;
@@ -107,7 +108,7 @@ internal sealed partial class MexcSpotUserConnection
                     SyncDateTime,
                     45_000,
                     linkedTokenSource.Token,
-                    parameters: parameters)
+                    query: parameters)
                 .ConfigureAwait(false);
         }
         catch (RestException restException)
@@ -190,7 +191,7 @@ internal sealed partial class MexcSpotUserConnection
         // Placement starts only after every cancel batch has been awaited.
         foreach (var order in modifiedOrders)
         {
-            PlaceOrder(order, senderID);
+            _ = PlaceNewOrder(order, senderID);
         }
     }
 
@@ -215,7 +216,7 @@ internal sealed partial class MexcSpotUserConnection
             if (batchCount == batchSize)
             {
                 await CancelOrdersAsync(cancelOrders, senderID).ConfigureAwait(false);
-                PlaceOrders(cancelReplaceOrders, senderID, chainID);
+                _ = PlaceOrdersAsync(cancelReplaceOrders, senderID);
 
                 batchCount = 0;
                 cancelReplaceOrders = new List<Order>(batchSize);
@@ -232,7 +233,7 @@ internal sealed partial class MexcSpotUserConnection
         if (cancelReplaceOrders.Count > 0)
         {
             await CancelOrdersAsync(cancelOrders, senderID).ConfigureAwait(false);
-            PlaceOrders(cancelReplaceOrders, senderID, chainID);
+            _ = PlaceOrdersAsync(cancelReplaceOrders, senderID);
         }
     }
 

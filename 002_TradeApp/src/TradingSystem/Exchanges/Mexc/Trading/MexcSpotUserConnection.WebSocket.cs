@@ -11,11 +11,30 @@ using TradeApp.Models.TradingSystem.Exchanges.Mexc.REST;
 using TradeApp.Models.TradingSystem.Exchanges.Mexc.REST.Spot;
 using Braroro.Enums;
 using ProgramCore = TradeApp.Core.ProgramCore;
+using TradeApp.Models.Exceptions;
+using TradeApp.TradingSystem.Interfaces;
+using State = TradeApp.Core.Net.WebSocketState;
 
 namespace TradeApp.TradingSystem.Exchanges.Mexc.Trading;
 
 internal sealed partial class MexcSpotUserConnection
 {
+    IExchangeUserConnection Gwl9gg14c63() => _actuator;
+    MexcRestService? y0F9u79VGuU => _restService;
+    MexcRestBrowserService? GKi9uIObDIM => _restBrowserService;
+    ExchangeWebSocket? uTN9uZyM9oH => _exchangeWebSocket;
+    State Gma9uAUTpuB => _websocketState;
+    EventHandler<OrderPlacedEventArgs>? MYC9uqLUEuO => OnOrderPlaced;
+    EventHandler<OrderIdInfo>? R0c9uONe8dY => OnOrderPlacedError;
+    void eBx9gXrhhcG(DefaultRestException exception, string? senderID, Symbol? symbol, Order? order, object? data) =>
+        OnWebSocketException(exception, senderID, symbol, order, data);
+    Dictionary<string, object> uyA9gfV5QQm(Order order, bool socketAPIEnabled) => GetOrderArguments(order, socketAPIEnabled);
+    Dictionary<string, object>? ibw9gaUSP8M(Order order) => GetOrderArgumentsFromBrowserSymbolInformation(order);
+    string zpM9gbr6S4x() => GetSocketUrl();
+    Task<bool> tkF9goTAuFj(int reconnectionCount) => TryToReconnectAsync(reconnectionCount);
+    Task UyU9gOhFKG2() => ReInitializeConnection();
+    bool Fm39uNqnd1X => _restartInitialization;
+
     /// <summary>
     /// Timer-style callback that re-sends socket subscriptions while the connection is still coming
     /// up. It is async void, so an exception thrown here is not observed by any caller.

@@ -61,6 +61,9 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
    bool isDisposed;
    bool isInitialized;
    bool accountCantTradeReported;
+   bool _isInitializing;
+   bool _restartInitialization;
+   bool _isAccountRequestRejected;
 
    public MexcSpotUserConnection(IExchangeUserConnection owner, HttpMessageHandler? handler = null)
    {
@@ -227,24 +230,8 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
       return (long)sw.Elapsed.TotalMilliseconds;
    }
 
-   public async Task<bool> InitializeSocketAsync(CancellationTokenSource? cancellationTokenSource = null!)
-   {
-      // Сначала запускаем публичные стримы (торговля)
-      await this._actuator.PublicSocketConnectorStart();
-
-      // Account loading runs only if the provider has not loaded yet. Otherwise a completed task
-      // stands in so the await has the same shape.
-      await ((this._actuator.AccountProvider.IsLoaded == false)
-         ? this.InitializeAccountAsync()
-         : Task.FromResult(true));
-
-      // Polls every 100 ms until another path sets Status to Connected. The method does not return
-      // true before then.
-      while (Status != ConnectionStatus.Connected)
-         await Task.Delay(100).ConfigureAwait(false); // ждём Status -> Connected
-
-      return true;
-   }
+   public Task<bool> InitializeSocketAsync(CancellationTokenSource? cancellationTokenSource = null!) =>
+      ConnectUserStreamAsync(cancellationTokenSource ?? new CancellationTokenSource());
 
    public Task PlaceNewOrderAsync(Order order, string senderID) => PlaceNewOrder(order, senderID);
 
