@@ -48,69 +48,6 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
 
     #region ListenKey
 
-    public async Task<string> CreateListenKeyAsync()
-    {
-        using var source = new CancellationTokenSource(ProgramConst.TimeForLoadingExchangeUserConnection);
-
-        return await ProgramCore.RestService.GetAsync<MexcListenKeyResponse>(ProgramConst.MexcListenKeyURI, method: HttpMethodTypeEx.POST, signed: true, cancellationToken: source.Token).ConfigureAwait(false);
-    }
-
-    public async Task<bool> AuthorizeAsync()
-    {
-        // While reconnecting, the attempt budget comes from AttemptTimeForLoadConnection,
-        // otherwise from AttemptCount. With a count of 3, i is 2, 1 and 0 inside the loop, so the
-        // last failure rethrows.
-        for (var i = Status == ConnectionStatus.Reconnecting ? ProgramCore.Settings.System.AttemptTimeForLoadConnection : ProgramCore.Settings.System.AttemptCount; i-- > 0;)
-        {
-            using var source = new CancellationTokenSource(ProgramConst.TimeForLoadingExchangeUserConnection);
-            try
-            {
-                var exchangeConnection = ExchangeUserConnectionByType;
-                if (exchangeConnection != null)
-                {
-                    using var timeoutCts = new CancellationTokenSource(ProgramConst.MinimalLoadingDataSeconds * 1000);
-                    using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(source.Token, timeoutCts.Token);
-
-                    var account = await ProgramCore.RestService.GetAsync<MexcAccountInfo>(ProgramConst.MexcAccountURI, null, true, false, cancellationToken: linkedCts.Token).ConfigureAwait(false);
-                    var openOrders = await ProgramCore.RestService.GetAsync<MexcSpotOrder[]>(ProgramConst.MexcSpotOpenOrdersURI, null, true, cancellationToken: linkedCts.Token).ConfigureAwait(false);
-                    // If the connection became Reserved during the REST calls, the snapshot is
-                    // dropped: false when the program is closing, otherwise a restart of
-                    // initialization.
-                    if (exchangeConnection.Status == ConnectionStatus.Reserved)
-                    {
-                        //there are no security issues with being closed
-                        if (ProgramCore.IsClosed)
-                        {
-                            return false;
-                        }
-                        throw new RestartInitializeException();
-                    }
-                    SetAccountInfo(account, openOrders);
-                }
-                // With no connection by type, nothing is loaded and this still counts as success.
-                return true;
-            }
-            catch (RestartInitializeException)
-            {
-                //there are no security issues with being closed
-                if (ProgramCore.IsClosed)
-                {
-                    return false;
-                }
-                throw;
-            }
-            catch (Exception)
-            {
-                if (i == 0)
-                {
-                    throw;
-                }
-                await Task.Delay(ProgramConst.AccountConnectionAttemptInterval).ConfigureAwait(false);
-            }
-        }
-        return false;
-    }
-
     private void OnListenKeyExpired(IListenKey expiredKey, IListenKey newKey)
     {
         // The handler moves to the new key before reconnecting, so the expired key raises no more
@@ -143,17 +80,6 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
         // The ping is sent every 15 units of the periodic sender's interval; the pong reply is
         // ignored in OnMessageReceived.
         return new PeriodicSocketSubscriptionArgs(SpanJson.JsonSerializer.Generic.Utf16.Serialize(new MexcSpotSocketRequest("ping", null)), 15);
-    }
-
-    private async Task? LoadExchangeUserConnectionByTypeAsync()
-    {
-        var cancellationTokenSource = new CancellationTokenSource(ProgramConst.TimeForLoadingExchangeUserConnectionByType);
-
-        var account = Account;
-        if (account.BrowserSymbols.Count == 0)
-        {
-            account.BrowserSymbols = await (ExchangeUserConnectionByType?.GetBrowserSymbolsAsync(cancellationTokenSource, false, false) ?? MexcSpotUserConnection.GetBrowserSymbolsAsync(cancellationTokenSource, false, false)).ConfigureAwait(false);
-        }
     }
 
     private void OnWebSocketDisconnected(ExchangeWebSocket socket)
@@ -198,19 +124,6 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
     #endregion Connection
 
     #region Account
-
-    private async Task? SetAccountInfoAsync()
-    {
-        using var cancellationTokenSource = new CancellationTokenSource(ProgramConst.TimeForLoadingExchangeUserConnection);
-
-        var accountInfoTask = GetAccountInfo(cancellationTokenSource);
-        var openOrdersTask = GetOpenOrders(cancellationTokenSource);
-
-        var account = await accountInfoTask.ConfigureAwait(false);
-        var openOrders = await openOrdersTask.ConfigureAwait(false);
-
-        SetAccountInfo(account, openOrders);
-    }
 
     private async void OnSocketClosed(object? state) => await TryToReconnectAsync((int)(state ?? 0));
 
@@ -403,36 +316,6 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
 
     #region REST
 
-    private async Task<bool> Confirm(CancellationTokenSource? cancellationTokenSource = default)
-    {
-        // The REST flag is cleared first so that a push arriving during these calls leaves the
-        // socket-data flag false.
-        Iy99uTQJuMX = false;
-
-        cancellationTokenSource = new CancellationTokenSource(ProgramConst.TimeForLoadingExchangeUserConnection);
-        try
-        {
-            using var timeoutCts = new CancellationTokenSource(ProgramConst.MinimalLoadingDataSeconds * 1000);
-            using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationTokenSource.Token, timeoutCts.Token);
-
-            var account = await ProgramCore.RestService.GetAsync<MexcAccountInfo>(ProgramConst.MexcAccountURI, null, true, false, cancellationToken: linkedCts.Token).ConfigureAwait(false);
-            var openOrders = await ProgramCore.RestService.GetAsync<MexcSpotOrder[]>(ProgramConst.MexcSpotOpenOrdersURI, null, true, cancellationToken: linkedCts.Token).ConfigureAwait(false);
-            // Both calls must succeed before the REST flag is set and the snapshot applied; a null
-            // on either leaves the flag false and returns false.
-            if (account is not null && openOrders is not null) //null only when the task is cancelled (with other status code and error data with code 408)
-            {
-                Iy99uTQJuMX = true;
-                SetAccountInfo(account, openOrders);
-                // Returns whether socket data has arrived; a snapshot that loaded but had no push
-                // yet still yields false.
-                return Fm39uNqnd1X;
-            }
-        }
-        catch { }
-
-        return false;
-    }
-
     #endregion REST
 
     #region Parsers
@@ -490,13 +373,6 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
         dic.Add("tradeType", order.Side == OrderSide.Buy ? "BUY" : "SELL");
         dic.Add("marketCurrencyId", browserSymbol.MarketCurrencyID);
         return dic;
-    }
-
-    private async Task<MexcSpotUserTrade[]> GetSymbolTransactions(Symbol symbol)
-    {
-        using var cancelSource = new CancellationTokenSource(ProgramConst.TimeForLoadingExchangeUserConnection);
-        // A null response becomes an empty array, so callers never see null.
-        return await ProgramCore.RestService.GetAsync<MexcSpotUserTrade[]>(ProgramConst.MexcTransactionLogURI, new Dictionary<string, object>(StringComparer.Ordinal) { { "symbol", symbol.Name } }, true, cancellationToken: cancelSource.Token) ?? EmptyArray<MexcSpotUserTrade>.Value;
     }
 
     /// <summary>

@@ -111,7 +111,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
         }
     }
 
-    private async Task<bool> AuthorizeListenKeyAsync()
+    public async Task<bool> AuthorizeAsync()
     {
         LogManager.Logging(AppNotification.ListenKeyAuthorizationStarted, Exchange.Type, SymbolType);
 

@@ -13,6 +13,7 @@ using Braroro.Enums;
 using ProgramCore = TradeApp.Core.ProgramCore;
 using TradeApp.Models.Exceptions;
 using TradeApp.TradingSystem.Interfaces;
+using TradeApp.TradingSystem.Interfaces.Data;
 using State = TradeApp.Core.Net.WebSocketState;
 
 namespace TradeApp.TradingSystem.Exchanges.Mexc.Trading;
@@ -33,7 +34,11 @@ internal sealed partial class MexcSpotUserConnection
     string zpM9gbr6S4x() => GetSocketUrl();
     Task<bool> tkF9goTAuFj(int reconnectionCount) => TryToReconnectAsync(reconnectionCount);
     Task UyU9gOhFKG2() => ReInitializeConnection();
-    bool Fm39uNqnd1X => _restartInitialization;
+    IListenKey? NuH9ucGlVmd { get => _listenKey; set => _listenKey = value; }
+    PrivateSocketStatus kbL9uSxs5ip { get => _privateSocketStatus; set => _privateSocketStatus = value; }
+    System.Collections.Concurrent.ConcurrentDictionary<string, List<Trade>> yAg9uKvoK70 => _tradesBySymbol;
+    bool Iy99uTQJuMX { get => _isInitializing; set => _isInitializing = value; }
+    bool Fm39uNqnd1X { get => _restartInitialization; set => _restartInitialization = value; }
 
     /// <summary>
     /// Timer-style callback that re-sends socket subscriptions while the connection is still coming
