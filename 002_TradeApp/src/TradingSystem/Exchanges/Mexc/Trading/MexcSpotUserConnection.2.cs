@@ -125,51 +125,6 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
 
     #region Account
 
-    private async void OnSocketClosed(object? state) => await TryToReconnectAsync((int)(state ?? 0));
-
-    private void OnSocketSubscriptionFailed(WebSocketState state)
-    {
-        ProgramCore.LogManager.Logging(AppNotification.SocketSubscriptionFailed, new object[] { ExchangeType, SymbolType }, null);
-        // The reconnection counter restarts at zero before the whole exchange connection
-        // reconnects.
-        state.ReconnectionCount = 0;
-        _actuator.ReconnectAsync();
-    }
-
-    private async Task<bool> TryToReconnectAsync(int reconnectionCount)
-    {
-        // Another initialization is pending, so nothing is started here.
-        if (ConnectionInitializationStatus == ConnectionInitializationStatus.Pending) return false;
-
-        var status = Status;
-
-        if (status == ConnectionStatus.Connected)
-        {
-            return false;
-        }
-        // Consider the Reconnecting status.
-        else if (status == ConnectionStatus.Reconnecting || status == ConnectionStatus.FailureConnection || status == ConnectionStatus.Connecting || status == ConnectionStatus.Disconnecting || status == ConnectionStatus.AuthenticationFailure)
-        {
-            return false;
-        }
-        if (status == ConnectionStatus.Reserved)
-        {
-            // A Reserved connection does not reconnect now; it marks initialization as pending.
-            ConnectionInitializationStatus = ConnectionInitializationStatus.Pending;
-            return false;
-        }
-
-        // No reconnect when this symbol type has no active exchange connection.
-        var connectionSettings = ExchangeUserConnectionSettings[SymbolType];
-        if (connectionSettings.ActiveExchangeConnectionID == null)
-        {
-            return false;
-        }
-
-        await ReconnectSocketAsync().ConfigureAwait(false);
-        return true;
-    }
-
     #endregion Account
 
     #region Subscribe
@@ -375,36 +330,6 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
         return dic;
     }
 
-    /// <summary>
-    /// Converts an asynchronous action into a task, runs it, and catches exceptions.
-    /// </summary>
-    private async Task<T> ExceptionCatchingTask<T>(Func<CancellationTokenSource, Task<T>> loadFunc, CancellationTokenSource? cancellationTokenSource = default)
-    {
-        var exchangeUserConnection = _actuator;
-        if (cancellationTokenSource == null)
-        {
-            cancellationTokenSource = new CancellationTokenSource(ProgramConst.TimeForLoadingExchangeUserConnection);
-        }
-        try
-        {
-            return await loadFunc(cancellationTokenSource).ConfigureAwait(false);
-        }
-        catch (RestartInitializeException)
-        {
-            // Restart signals pass through unchanged and leave the connection status as it is.
-            throw;
-        }
-        catch (BraroroException)
-        {
-            // The handler is removed while the status is set to Reserved and then added back, so
-            // this change does not run OnUserConnectionCredentialsChanging.
-            exchangeUserConnection.Settings.PropertyChanging -= OnUserConnectionCredentialsChanging;
-            exchangeUserConnection.Status = ConnectionStatus.Reserved;
-            exchangeUserConnection.Settings.PropertyChanging += OnUserConnectionCredentialsChanging;
-            throw;
-        }
-    }
-
     private void ProcessRestartInitialize()
     {
         if (Fm39uNqnd1X)
@@ -579,7 +504,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
             UpdateTime = DateTimeUtility.ConvertFromMilliseconds(pushMessage.SendTime)
         };
         // Order types the mapper does not recognise are logged and skipped.
-        if (convertedOrder.Type == OrderType.Unknown)
+        if (convertedOrder.Type == OrderType.Invalid)
         {
             ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderNotSupportedType, new object[] { Exchange.Type, this }, null);
             return null;

@@ -13,7 +13,6 @@ using static TradeApp.Core.ProgramCore;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.Mexc;
-using TradeApp.Models.TradingSystem.Exchanges.Mexc.ProtobufMessages;
 using TradeApp.TradingSystem.Interfaces;
 using Braroro.Enums;
 
@@ -98,5 +97,12 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
 		_websocketState?.ResetSocketState();
 		_websocketState?.Dispose();
 		_privateSocketStatus = PrivateSocketStatus.Disconnected;
+	}
+
+	private async ValueTask<bool> ReInitializeAccountAsync(CancellationToken cancellationToken)
+	{
+		cancellationToken.ThrowIfCancellationRequested();
+		using var linkedSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+		return await InitializeAccountAsync(linkedSource).ConfigureAwait(continueOnCapturedContext: false);
 	}
 }

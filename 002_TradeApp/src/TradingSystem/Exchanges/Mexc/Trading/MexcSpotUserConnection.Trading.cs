@@ -78,7 +78,7 @@ internal sealed partial class MexcSpotUserConnection
             throw new InitializeException();
         }
 
-        BuildSpotWsClient();
+        await ConnectUserStreamAsync(cancellationTokenSource ?? new CancellationTokenSource()).ConfigureAwait(false);
         return entities;
     }
 
@@ -252,7 +252,7 @@ internal sealed partial class MexcSpotUserConnection
         // token is set; otherwise the REST cancel-replace path is used.
         if (symbol.IsBrowserOnly && !string.IsNullOrWhiteSpace(_actuator.Settings.Credential.BrowserUserToken))
         {
-            await UpdateBrowserOrdersAsync(modifiedOrders, originalOrders, senderID, chainID).ConfigureAwait(false);
+            await CancelReplaceOrdersAsync(modifiedOrders, originalOrders, senderID, chainID).ConfigureAwait(false);
         }
         else
         {

@@ -32,12 +32,23 @@ internal sealed partial class MexcSpotUserConnection
     Dictionary<string, object> uyA9gfV5QQm(Order order, bool socketAPIEnabled) => GetOrderArguments(order, socketAPIEnabled);
     Dictionary<string, object>? ibw9gaUSP8M(Order order) => GetOrderArgumentsFromBrowserSymbolInformation(order);
     string zpM9gbr6S4x() => GetSocketUrl();
-    Task<bool> tkF9goTAuFj(int reconnectionCount) => TryToReconnectAsync(reconnectionCount);
+    Task<bool> tkF9goTAuFj(int reconnectionCount) => ReconnectSocketAsync(reconnectionCount);
     Task UyU9gOhFKG2() => ReInitializeConnection();
     IListenKey? NuH9ucGlVmd { get => _listenKey; set => _listenKey = value; }
     PrivateSocketStatus kbL9uSxs5ip { get => _privateSocketStatus; set => _privateSocketStatus = value; }
     System.Collections.Concurrent.ConcurrentDictionary<string, List<Trade>> yAg9uKvoK70 => _tradesBySymbol;
     bool Iy99uTQJuMX { get => _isInitializing; set => _isInitializing = value; }
+    bool QGo9ueXq6Ye => _isConnected;
+
+    /// <summary>
+    /// The REST side is up: the account is confirmed once the private socket is connected too.
+    /// </summary>
+    void OnConnected()
+    {
+        _isConnected = true;
+        TryToConfirmAccountManagement();
+    }
+
     bool Fm39uNqnd1X { get => _restartInitialization; set => _restartInitialization = value; }
 
     /// <summary>
