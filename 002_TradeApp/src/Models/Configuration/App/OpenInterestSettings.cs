@@ -129,6 +129,8 @@ internal sealed class OpenInterestSettings : IIndicatorSettings, INotifyProperty
 
     internal static bool ShowAreaOnTradingView => false;
 
+    internal bool SeparateExchanges => false;
+
     internal static SKColor DefaultUpFillColor { get; set; }
 
     internal static SKColor DefaultDownBorderColor { get; set; }
