@@ -106,7 +106,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 		{
 			LocalVolumeModeType.Lot =>
 				volumesConfig.Volumes[LocalVolumeModeType.Lot][volumesConfig.ActiveVolumeIndex],
-			LocalVolumeModeType.USDT or LocalVolumeModeType.Percent or LocalVolumeModeType.FixedVolume =>
+			LocalVolumeModeType.USDT or LocalVolumeModeType.PercentFromPurchasingPower or LocalVolumeModeType.Leverage =>
 				ConvertPriceInLots(
 					Symbol.GetLongPrice(volumesConfig.Volumes[LocalVolumeModeType.USDT][volumesConfig.ActiveVolumeIndex]),
 					price),
@@ -195,7 +195,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 
 		// Only the first non-conditional order is used for the notification. The cancel message
 		// itself covers the whole symbol on this connection.
-		OrderModel? firstOrder = Orders?.Find(x => x.Type != OrderType.Conditional);
+		OrderModel? firstOrder = Orders?.Find(x => !x.IsTrigger);
 		if (firstOrder != null)
 		{
 			ProgramCore.NotificationProvider.TriggerCancelOrderNotification(firstOrder);

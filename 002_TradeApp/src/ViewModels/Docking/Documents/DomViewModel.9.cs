@@ -214,7 +214,7 @@ namespace TradeApp.ViewModels.Docking.Documents
             // The popup edits temporary copies of the scale settings. The temporary value is taken
             // from the tick scale or the percent scale, depending on the current mode.
             ScalesViewModeTemp = UserSettings.ScalesViewMode;
-            ScalePriceTemp = ScalesViewModeTemp == DOMScalesViewMode.Ticks ? UserSettings.ScalePrice : UserSettings.ScalePercent;
+            ScalePriceTemp = ScalesViewModeTemp == DOMScalesViewMode.Price ? UserSettings.ScalePrice : UserSettings.ScalePercent;
 
             DOMScalePopup popup = new(this);
 
