@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Concurrent;
 using System.Globalization;
+using Braroro.Enums;
 using TradeApp.Core.Bus;
 using TradeApp.Core.Enums;
 using TradeApp.Core.Interfaces;
 using TradeApp.Models.TradingSystem;
+using TradeApp.TradingSystem;
 using TradeApp.TradingSystem.Trading;
 using TradeApp.ViewModels.Docking.Documents;
 
@@ -108,5 +110,18 @@ internal sealed class PingHandler : IBusSender
         var symbolHash = symbol.GetHashCode();
         ProgramCore.BusService.SendMessage(this, typeof(DomViewModel), 
             new PingMessage(PingMessage.PingType.MarketData, symbol.SmoothedLatencyPing, symbolHash), symbolHash);
+    }
+
+    /// <summary>
+    /// A provider's periodic test connect: the market ping of each active symbol it serves (of the
+    /// given exchange and symbol type) that has latency samples is sent again.
+    /// </summary>
+    internal void SendTestConnect(ExchangeType exchange, MarketDataProviderType providerType, SymbolType symbolType)
+    {
+        foreach (var storage in TradingCore.ExchangeStorage.GetAll())
+            if (storage.Type == exchange)
+                foreach (var symbol in storage.SymbolStorage.GetSymbols(symbolType))
+                    if (symbol.Owner.Type == providerType && symbol.SmoothedLatencyPing > 0)
+                        SendMarketPing(symbol);
     }
 }
