@@ -123,13 +123,6 @@ internal sealed class KlineStorage
 		}
 	}
 	/// <summary>
-	/// Flush point the kline cache calls for every symbol. This storage keeps no candles between
-	/// requests (each GetKlines asks the provider or the history server), so it has none to write.
-	/// </summary>
-	public void SaveToCache()
-	{
-	}
-	/// <summary>
 	/// Fetch klines from history server by time window.
 	/// </summary>
 	private static async Task<(bool IsCompleted, Kline[] Klines)> FetchHistoryKlines(Symbol symbol, KlineIntervalType intervalType,
