@@ -32,7 +32,7 @@ for it in range(300):
     r = subprocess.run(["dotnet", "build", "--no-incremental", "-v:q", "-nologo", "-clp:NoSummary"], cwd=proj, capture_output=True, text=True)
     out = r.stdout + r.stderr
     bad_cs, bad_ax = set(), set()
-    for m in re.finditer(r'^(/\S+?\.(cs|axaml))(\(\d+,\d+\))?\s*: (?:Avalonia |XamlX )?error', out, re.M):
+    for m in re.finditer(r'^(/\S+?\.(cs|axaml))(\(\d+(?:,\d+)*\))?\s*: (?:Avalonia |XamlX )?error', out, re.M):
         p = os.path.relpath(m.group(1), proj)
         if p.endswith('.axaml'): bad_ax.add(p)
         elif p.startswith('src/'): bad_cs.add(p)
