@@ -19,7 +19,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
     public async Task<bool> CancelOrdersAsync(string senderID, Symbol symbol) {
         // A null client is treated the same as a disposed one: log and report failure without
         // sending anything.
-        if (_restClient?.IsDisposed ?? true) {
+        if (_currentTraderService?.IsDisposed ?? true) {
             #region FixTooltipMessage
             const AppNotification appNotification = AppNotification.RestServiceDisposed;
             string logMessage = $"GateIO.{SymbolType}.CancelAllTriggerOrders";
@@ -38,7 +38,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
 
             // recvWindow is 45000 ms, the tolerance the signed request allows between SyncDateTime
             // and the exchange clock.
-            GateIoSpotTriggerOrder[] response = await _restClient
+            GateIoSpotTriggerOrder[] response = await _currentTraderService
                                                .SendSignedAsync<GateIoSpotTriggerOrder[]>(path: "/api/v4/spot/price_orders",
                                                                                           method: HttpMethod.Delete,
                                                                                           syncTime: SyncDateTime,
@@ -89,7 +89,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
 
         // A null or disposed client ends the call after logging; no cancel events are raised, and
         // Ping is left untouched.
-        if (_restClient?.IsDisposed ?? true) {
+        if (_currentTraderService?.IsDisposed ?? true) {
             #region FixTooltipMessage
             const AppNotification appNotification = AppNotification.RestServiceDisposed;
             string logMessage = $"GateIO.{SymbolType}.CancelOrder";
@@ -112,7 +112,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
         try {
             using CancellationTokenSource cts = new(TimeSpan.FromSeconds(15));
 
-            GateIoSpotOrder response = await _restClient
+            GateIoSpotOrder response = await _currentTraderService
                                             .SendSignedAsync<GateIoSpotOrder>(path:
                                                                               $"/api/v4/spot/orders/{order.ExchangeOrderID}",
                                                                               method: HttpMethod.Delete,
@@ -172,7 +172,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
     // Cancel multiple orders
     public async Task CancelOrdersAsync(List<Order> orders, string senderID) {
         // With no usable client, nothing is sent and no order receives a Ping or event.
-        if (_restClient?.IsDisposed ?? true) {
+        if (_currentTraderService?.IsDisposed ?? true) {
             #region FixTooltipMessage
             const AppNotification appNotification = AppNotification.RestServiceDisposed;
             string logMessage = $"GateIO.{SymbolType}.CancelOrders";
@@ -210,7 +210,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
         try {
             using CancellationTokenSource cts = new(TimeSpan.FromSeconds(15));
 
-            GateIoSpotCancelOrderResult[] result = await _restClient
+            GateIoSpotCancelOrderResult[] result = await _currentTraderService
                                                         .SendSignedAsync<GateIoSpotCancelOrderResult[]>(path:
                                                                                                         "/api/v4/spot/cancel_batch_orders",
                                                                                                         method: HttpMethod
@@ -310,7 +310,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
 
     // Cancel trigger order
     private async Task CancelTriggerOrder(Order order, string senderID) {
-        if (_restClient?.IsDisposed ?? true) {
+        if (_currentTraderService?.IsDisposed ?? true) {
             #region FixTooltipMessage
             const AppNotification appNotification = AppNotification.RestServiceDisposed;
             string logMessage = $"GateIO.{SymbolType}.CancelTriggerOrder";
@@ -336,7 +336,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
             try {
                 using CancellationTokenSource cts = new(TimeSpan.FromSeconds(15));
 
-                GateIoBaseTriggerOrder response = await _restClient
+                GateIoBaseTriggerOrder response = await _currentTraderService
                                                        .SendSignedAsync<GateIoBaseTriggerOrder>(path:
                                                                                                 $"/api/v4/spot/price_orders/{order.ExchangeOrderID}",
                                                                                                 method:

@@ -29,7 +29,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
     async Task<bool> StartInternalAsync(CancellationTokenSource cancellationTokenSource)
     {
         var success = false;
-        if (_disposed) return false;
+        if (_isDisposing) return false;
         // Spot trading switched off for this exchange counts as a successful start with status
         // None, so callers don't treat it as a failure.
         if (TradingCore.ExchangeStorage[Owner.Type].IsConnectSpot == false)
@@ -48,11 +48,11 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
 
             // A restart replaces the previous REST client, so the old one is disposed before the
             // new client and signer are built from the current credentials.
-            _restService?.Dispose();
+            _currentTraderService?.Dispose();
             _signatureService = new GateIoSignatureService(Owner.Settings.Credential.APISecret);
 
             var client = HttpUtility.Create(Handler, Exchange.Proxy);
-            _restService = new(client, GateIoMarketDataProviderHelper.GetRestUrl(Exchange.ServerType),
+            _currentTraderService = new(client, GateIoMarketDataProviderHelper.GetRestUrl(Exchange.ServerType),
                 Owner.Settings.Credential.APIKey,
                 _signatureService,
                 Exchange.Proxy != null || Handler != null);
@@ -127,7 +127,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
 
     async Task StopInternalAsync()
     {
-        if (_disposed) return;
+        if (_isDisposing) return;
         // Outside Connected, Reconnecting or Connecting there is no live session to tear down, but
         // CloseConnectionAsync still runs; Disabled is moved to Disconnected first.
         if (Status is not (ConnectionStatus.Connected or ConnectionStatus.Reconnecting or ConnectionStatus.Connecting))
@@ -148,14 +148,14 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
         Exchange.Lifecycle.Detach(this);
         await CloseConnectionAsync().ConfigureAwait(false);
 
-        _restService?.Dispose();
+        _currentTraderService?.Dispose();
         Status = ConnectionStatus.Disconnected;
         ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeDisconnected, [SymbolType, Owner.Settings.Title, Owner.Type]);
     }
 
     public async ValueTask DisposeAsync()
     {
-        if (_disposed) return;
+        if (_isDisposing) return;
         // Disconnect runs before the token source is cancelled and disposed, so shutdown can
         // finish before its token is torn down.
         await DisconnectAsync().ConfigureAwait(false);
@@ -169,18 +169,18 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
 
         GC.SuppressFinalize(this);
         _disposables.Dispose();
-        _disposed = true;
+        _isDisposing = true;
     }
 
     #endregion
 
     #region Get SyncDateTime
 
-    async Task<SyncDateTime> GetServerTimeAsync(CancellationTokenSource cancellationTokenSource)
+    public async Task<SyncDateTime> GetServerTimeAsync(CancellationTokenSource? cancellationTokenSource = null)
     {
         // With no REST client, or a disposed one, the last stored SyncDateTime is returned
         // unchanged.
-        if (_restService?.IsDisposed ?? true) return SyncDateTime;
+        if (_currentTraderService?.IsDisposed ?? true) return SyncDateTime;
         try
         {
             using var linkedCts = cancellationTokenSource is null
@@ -191,7 +191,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
             // caller's token is cancelled.
             linkedCts.CancelAfter(TimeSpan.FromSeconds(120));
 
-            var response = await _restService.SendPublicAsync<GateIoServerTime>(GateIoConsts.GetServerTimeUri, HttpMethod.Get, linkedCts.Token).ConfigureAwait(false);
+            var response = await _currentTraderService.SendPublicAsync<GateIoServerTime>(GateIoConsts.GetServerTimeUri, HttpMethod.Get, linkedCts.Token).ConfigureAwait(false);
             // Each value pairs the server time with local UtcNow taken after the response arrives,
             // so the offset includes the round-trip delay.
             SyncDateTime = new(DateTimeUtility.ConvertNixDateTime(response.ServerTimeMs), DateTime.UtcNow);
@@ -217,7 +217,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
 
     #region Initialize methods
 
-    async Task<bool> InitializeAccountAsync(CancellationTokenSource cancellationTokenSource)
+    public async Task<bool> InitializeAccountAsync(CancellationTokenSource? cancellationTokenSource = null)
     {
         var trading = await CheckTradingPermissionAsync(cancellationTokenSource).ConfigureAwait(false);
 

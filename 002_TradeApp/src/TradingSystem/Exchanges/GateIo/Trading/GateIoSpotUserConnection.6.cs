@@ -84,30 +84,30 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
 		}
 		_privateSocketStatus = PrivateSocketStatus.InProgress;
 		string socketUrl = GateIoMarketDataProviderHelper.GetSocketUrl(Exchange.ServerType, SymbolType.Spot);
-		_userSocket = new ExchangeWebSocket(_socketName, Exchange.Proxy, socketUrl);
-		if (_userSocket == null)
+		_currentSocket = new ExchangeWebSocket(_socketName, Exchange.Proxy, socketUrl);
+		if (_currentSocket == null)
 		{
 			_privateSocketStatus = PrivateSocketStatus.Disconnected;
 			return false;
 		}
-		_userSocket.OnMessageReceived += OnUserSocketMessageReceived;
-		_userSocket.OnReconnected += OnUserSocketReconnected;
-		_userSocket.OnStatusChanged += OnUserSocketStatusChanged;
+		_currentSocket.OnMessageReceived += OnUserSocketMessageReceived;
+		_currentSocket.OnReconnected += OnUserSocketReconnected;
+		_currentSocket.OnStatusChanged += OnUserSocketStatusChanged;
 		PeriodicSocketSubscriptionArgs args = CreatePeriodicSubscriptionArgs();
 		List<ISocketRequest> list = CreateSubscriptionRequests();
 		// Subscriptions and handlers are attached before ConnectAsync so the first frames after
 		// the handshake are not missed.
-		_userSocket.AttachSubscriptionArgs(null, args);
+		_currentSocket.AttachSubscriptionArgs(null, args);
 		foreach (ISocketRequest item in list)
 		{
-			_userSocket.Subscribe(item);
+			_currentSocket.Subscribe(item);
 		}
 		_webSocketState = new WebSocketState(_connectionId)
 		{
 			IsAuthenticated = true,
-			ConfirmationTimer = new Timer(OnConfirmationTimeout, _userSocket, -1, -1)
+			ConfirmationTimer = new Timer(OnConfirmationTimeout, _currentSocket, -1, -1)
 		};
-		bool connected = await _userSocket.ConnectAsync(cancellationTokenSource).ConfigureAwait(continueOnCapturedContext: false);
+		bool connected = await _currentSocket.ConnectAsync(cancellationTokenSource).ConfigureAwait(continueOnCapturedContext: false);
 		if (connected)
 		{
 			return connected;

@@ -49,7 +49,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
 	{
 		// Returns null both when the client is missing and when it has been disposed, because a
 		// null client makes the comparison null, which is not false.
-		if (_restClient?.IsDisposed != false)
+		if (_currentTraderService?.IsDisposed != false)
 		{
 			return null;
 		}
@@ -65,7 +65,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
 			{
 				// The token caps the whole request at 120 seconds, no matter what the 45000
 				// argument allows.
-				result = await _restClient.SendSignedAsync<GateIoSpotUserTrade[]>("/api/v4/spot/my_trades", HttpMethod.Get, SyncDateTime, 45000, cts.Token, urlParams).ConfigureAwait(continueOnCapturedContext: false);
+				result = await _currentTraderService.SendSignedAsync<GateIoSpotUserTrade[]>("/api/v4/spot/my_trades", HttpMethod.Get, SyncDateTime, 45000, cts.Token, urlParams).ConfigureAwait(continueOnCapturedContext: false);
 			}
 			return result;
 		}
@@ -82,7 +82,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
 
 	public async Task ModifyOrders(List<Order> modifiedOrders, List<Order> originalOrders, Guid chainID, string senderID)
 	{
-		if (_restClient?.IsDisposed != false)
+		if (_currentTraderService?.IsDisposed != false)
 		{
 			ProgramCore.LogManager.Logging(AppNotification.RestServiceDisposed, $"GateIO.{SymbolType}.ModifyOrders");
 			return;
@@ -138,7 +138,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
 		try
 		{
 			using CancellationTokenSource cts = new CancellationTokenSource(TimeSpan.FromSeconds(15.0));
-			GateIoSpotOrderResult[] items = await _restClient.SendSignedAsync<GateIoSpotOrderResult[]>("/api/v4/spot/amend_batch_orders", HttpMethod.Post, SyncDateTime, 45000, cts.Token, null, batch).ConfigureAwait(continueOnCapturedContext: false);
+			GateIoSpotOrderResult[] items = await _currentTraderService.SendSignedAsync<GateIoSpotOrderResult[]>("/api/v4/spot/amend_batch_orders", HttpMethod.Post, SyncDateTime, 45000, cts.Token, null, batch).ConfigureAwait(continueOnCapturedContext: false);
 			watch.Stop();
 			// Results are paired with modifiedOrders by position. The response must keep the batch
 			// order and length.
@@ -448,7 +448,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
 			try
 			{
 				using CancellationTokenSource cts = new CancellationTokenSource(TimeSpan.FromSeconds(15.0));
-				GateIoSpotOrder gateIoSpotOrder = await _restClient.SendSignedAsync<GateIoSpotOrder>("/api/v4/spot/orders", HttpMethod.Post, SyncDateTime, 45000, cts.Token, urlParams).ConfigureAwait(continueOnCapturedContext: false);
+				GateIoSpotOrder gateIoSpotOrder = await _currentTraderService.SendSignedAsync<GateIoSpotOrder>("/api/v4/spot/orders", HttpMethod.Post, SyncDateTime, 45000, cts.Token, urlParams).ConfigureAwait(continueOnCapturedContext: false);
 				// The open timestamp is taken right after the response, before the other
 				// bookkeeping.
 				long ts = Stopwatch.GetTimestamp();

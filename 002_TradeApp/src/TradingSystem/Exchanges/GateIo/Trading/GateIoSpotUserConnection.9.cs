@@ -213,13 +213,13 @@ namespace TradeApp.TradingSystem.Exchanges.GateIo.Trading
         /// </summary>
         public async Task CloseAsync()
         {
-            if (_ExchangeSocket != null)
+            if (_currentSocket != null)
             {
-                _ExchangeSocket.OnMessageReceived -= _ExchangeSocket_OnMessageReceived;
-                _ExchangeSocket.OnStatusChanged -= ExchangeSocket_OnStatusChanged;
-                _ExchangeSocket.OnReconnected -= _ExchangeSocket_OnReconnected;
-                await _ExchangeSocket.DisposeAsync().ConfigureAwait(false);
-                _ExchangeSocket = null;
+                _currentSocket.OnMessageReceived -= _ExchangeSocket_OnMessageReceived;
+                _currentSocket.OnStatusChanged -= ExchangeSocket_OnStatusChanged;
+                _currentSocket.OnReconnected -= _ExchangeSocket_OnReconnected;
+                await _currentSocket.DisposeAsync().ConfigureAwait(false);
+                _currentSocket = null;
             }
             WebSocket?.ResetSocketState();
             WebSocket?.Dispose();
