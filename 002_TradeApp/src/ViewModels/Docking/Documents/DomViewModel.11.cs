@@ -517,12 +517,12 @@ namespace TradeApp.ViewModels.Docking.Documents
             Symbol.PriceLevels.OnLevelChanged -= OnPriceLevelChanged;
 
             var exchange = TradingCore.ExchangeStorage[Symbol.Exchange];
-            exchange.UserConnections.OnCollectionChanged -= OnUserConnectionsChanged;
+            exchange.UserConnections.OnCollectionChanged -= ExchangeOnUserConnectionsUpdated;
 
             // A non-Braroro exchange also listens to its Braroro counterpart's connections, so
             // both must be detached.
             if (!exchange.IsBraroro)
-                TradingCore.ExchangeStorage.GetBraroro(Symbol.Exchange).UserConnections.OnCollectionChanged -= OnUserConnectionsChanged;
+                TradingCore.ExchangeStorage.GetBraroro(Symbol.Exchange).UserConnections.OnCollectionChanged -= ExchangeOnUserConnectionsUpdated;
 
             if (f6kMHGvcWM != null)
             {

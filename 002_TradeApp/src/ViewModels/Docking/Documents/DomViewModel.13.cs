@@ -56,7 +56,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
         // Handlers are detached on close so reopening the menu does not stack duplicate
         // subscriptions.
         contextMenu.OnHide -= MenuScale_MenuClosed;
-        contextMenu.Opened -= MenuScale_MenuOpened;
+        contextMenu.Opened -= OnScaleContextMenuOpened;
 
         decimal currentScaleValue = UserSettings.ScalesViewMode == DOMScalesViewMode.Percent ? UserSettings.ScalePercent : UserSettings.ScalePrice;
         // The stored value is parsed with the invariant culture and the edited value with the

@@ -144,19 +144,19 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
         // The long-lived managers below hold references to this instance through these
         // subscriptions for as long as the handlers stay attached.
         ProgramCore.BusService.Subscribe(this);
-        ProgramCore.LogManager.OnCriticalError += LogManager_OnCriticalError;
-        ProgramCore.LogManager.OnCriticalErrorResolved += LogManager_OnCriticalErrorResolved;
-        ProgramCore.ThemesManager.OnAppThemeChanged += ThemesManager_OnAppThemeChanged;
-        ProgramCore.ThemesManager.OnDOMThemeChanged += ThemesManager_OnDOMThemeChanged;
+        ProgramCore.LogManager.OnCriticalError += AddIgnoreNotification;
+        ProgramCore.LogManager.OnCriticalErrorResolved += RemoveIgnoredNotification;
+        ProgramCore.ThemesManager.OnAppThemeChanged += OnChangeTheme;
+        ProgramCore.ThemesManager.OnDOMThemeChanged += OnDOMThemeChanged;
         ProgramCore.ConfigManager.DOM.OnPropertyChanged += ConfigurationPropertyChanged;
         ProgramCore.DockingManager.ActiveWindowChanged += OnActiveWindowChanged;
         ProgramCore.Localizer.OnLanguageChanged += Localizer_OnLanguageChanged;
-        TradingCore.ExchangeStorage.OnPriceLevelAlerted += ExchangeStorage_OnPriceLevelAlerted;
+        TradingCore.ExchangeStorage.OnPriceLevelAlerted += OnTabAlertedChanged;
         TradingCore.ExchangeStorage.OnPriceLevelResetAlert += ExchangeStorage_OnPriceLevelResetAlert;
-        TradingCore.SymbolsManager.OnListing += SymbolsManager_OnListing;
-        TradingCore.SymbolsManager.OnSymbolsLoaded += SymbolsManager_OnSymbolsLoaded;
-        TradingCore.SymbolsManager.OnSymbolSizesChanged += SymbolsManager_OnSymbolSizesChanged;
-        ProgramCore.Clock.SecondTick += Clock_SecondTick;
+        TradingCore.SymbolsManager.OnListing += NotificationManager_ListingStatusChanged;
+        TradingCore.SymbolsManager.OnSymbolsLoaded += NotificationManager_SymbolLoaded;
+        TradingCore.SymbolsManager.OnSymbolSizesChanged += Exchange_SymbolSizesChanged;
+        ProgramCore.Clock.SecondTick += UpdateMiddleIfFunding;
         AddLinkSenderIDCommand = ReactiveCommand.Create<string>(AddLinkSenderID);
         ClustersElements = new AllClusters(this);
         DealElements = new DealsFeed(this);
@@ -785,12 +785,12 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
                 {
                     ActiveConnection?.GetUserConnection(_symbol.Type)?.LoadRiskTiersAsync(_symbol).ConfigureAwait(continueOnCapturedContext: false);
                 }
-                exchange2.UserConnections.OnCollectionChanged += OnUserConnectionsChanged;
+                exchange2.UserConnections.OnCollectionChanged += ExchangeOnUserConnectionsUpdated;
                 // For an exchange that is not itself Braroro, connection changes on the matching
                 // Braroro exchange are also followed.
                 if (!exchange2.IsBraroro)
                 {
-                    TradingCore.ExchangeStorage.GetBraroro(_symbol.Exchange).UserConnections.OnCollectionChanged += OnUserConnectionsChanged;
+                    TradingCore.ExchangeStorage.GetBraroro(_symbol.Exchange).UserConnections.OnCollectionChanged += ExchangeOnUserConnectionsUpdated;
                 }
                 // Captured here and used further down, so quotes are refreshed only if market data
                 // was connected when the symbol was set.

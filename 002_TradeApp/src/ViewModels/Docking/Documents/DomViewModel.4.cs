@@ -322,22 +322,22 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener
             HandleUnsubscribeFromSymbolData(Vtt8ERmKD0);
 
 
-        ProgramCore.LogManager.OnCriticalError -= LogManager_OnCriticalError;
-        ProgramCore.LogManager.OnCriticalErrorResolved -= LogManager_OnCriticalErrorResolved;
+        ProgramCore.LogManager.OnCriticalError -= AddIgnoreNotification;
+        ProgramCore.LogManager.OnCriticalErrorResolved -= RemoveIgnoredNotification;
 
-        ProgramCore.ThemesManager.OnAppThemeChanged -= ThemesManager_OnAppThemeChanged;
-        ProgramCore.ThemesManager.OnDOMThemeChanged -= ThemesManager_OnDOMThemeChanged;
+        ProgramCore.ThemesManager.OnAppThemeChanged -= OnChangeTheme;
+        ProgramCore.ThemesManager.OnDOMThemeChanged -= OnDOMThemeChanged;
         ProgramCore.ConfigManager.DOM.OnPropertyChanged -= ConfigurationPropertyChanged;
         ProgramCore.DockingManager.ActiveWindowChanged -= OnActiveWindowChanged;
 
         ProgramCore.Localizer.OnLanguageChanged -= Localizer_OnLanguageChanged;
 
-        TradingCore.ExchangeStorage.OnPriceLevelAlerted -= ExchangeStorage_OnPriceLevelAlerted;
+        TradingCore.ExchangeStorage.OnPriceLevelAlerted -= OnTabAlertedChanged;
         TradingCore.ExchangeStorage.OnPriceLevelResetAlert -= ExchangeStorage_OnPriceLevelResetAlert;
-        TradingCore.SymbolsManager.OnListing -= SymbolsManager_OnListing;
-        TradingCore.SymbolsManager.OnSymbolsLoaded -= SymbolsManager_OnSymbolsLoaded;
-        TradingCore.SymbolsManager.OnSymbolSizesChanged -= SymbolsManager_OnSymbolSizesChanged;
-        ProgramCore.Clock.SecondTick -= Clock_SecondTick;
+        TradingCore.SymbolsManager.OnListing -= NotificationManager_ListingStatusChanged;
+        TradingCore.SymbolsManager.OnSymbolsLoaded -= NotificationManager_SymbolLoaded;
+        TradingCore.SymbolsManager.OnSymbolSizesChanged -= Exchange_SymbolSizesChanged;
+        ProgramCore.Clock.SecondTick -= UpdateMiddleIfFunding;
 
         UnSubscribeToBorrowStatus();
         ClearLegacyPropFastOrdersSubscriptions();

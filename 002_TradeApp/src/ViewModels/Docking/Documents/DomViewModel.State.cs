@@ -223,6 +223,12 @@ internal sealed partial class DomViewModel
     private bool MFn8oJknsW;
     private bool NSd848v4mC;
     private bool S7ZM6gRgxa;
+    private bool RYIvhgxSqP;
+    private long IFuMOBbYdL;
+    private Guid eMe8fbcDaX;
+    private Symbol? Vtt8ERmKD0;
+    private CancellationTokenSource? f6kMHGvcWM;
+    private readonly HashSet<long> QYLMq4npwV = new();
     private bool dLBMIT2O3p;
     private bool g708UwwfdF;
     private bool jPq8HC1MEZ;
