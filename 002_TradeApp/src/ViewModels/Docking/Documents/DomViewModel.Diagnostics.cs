@@ -78,10 +78,11 @@ internal sealed partial class DomViewModel
 
     private void LogTradeAction(AppNotification notification, string reason) => TraceDomDecision(notification, reason);
 
-    private void LogEvent(AppNotification notification, string details) =>
-        LogManager.Logging(notification, Describe(this, null, null, details));
+    /// <summary>Static: the trading indicator it logs is shared by all DOMs.</summary>
+    private static void LogEvent(AppNotification notification, string details) =>
+        LogManager.Logging(notification, details);
 
     /// <summary>A state change the view shows no toast for: it is only written to the log, off the caller's thread.</summary>
     private Task LogIgnoredNotificationAsync(AppNotification notification, string details) =>
-        Task.Run(() => LogEvent(notification, details));
+        Task.Run(() => LogEvent(notification, Describe(this, null, null, details)));
 }
