@@ -320,7 +320,7 @@ namespace TradeApp.ViewModels.Docking.Documents
                     });
         }
 
-        private void OnSymbolChanged(Symbol? symbol)
+        private void SubscribeMarketData(Symbol? symbol)
         {
             // The flag guards against subscribing twice. It is cleared only in OnSymbolRemoved, so
             // a new symbol needs a remove first.
@@ -345,6 +345,7 @@ namespace TradeApp.ViewModels.Docking.Documents
             // SubscribeToWatchlist, which subscribes only when it sees no active watchlist.
             symbol.CombinedSubscribeAsync(new SubscriptionParams(SubscriptionType.OrderBook | SubscriptionType.Trades, depthInfo), OwnerWindow == null );
             jd98SVNvwP = true;
+            Vtt8ERmKD0 = symbol;
             H2Q8clkDOv = false;
             uo08B9PC0L = false;
             jp78qQnxW4 = false;
@@ -425,7 +426,7 @@ namespace TradeApp.ViewModels.Docking.Documents
             // This is cleared before the guard, so it is reset even when nothing was subscribed.
             Vtt8ERmKD0 = null;
             
-            // Unsubscribing is skipped unless OnSymbolChanged completed its subscription, which
+            // Unsubscribing is skipped unless SubscribeMarketData completed its subscription, which
             // keeps subscribe and unsubscribe calls paired.
             if (!jd98SVNvwP)
                 return;

@@ -93,7 +93,7 @@ internal sealed partial class DomViewModel
                     // from Symbol, the old symbol's market data is reset before anything else runs
                     // for this message.
                     if (_symbolChangeInProgress != null && !Equals(_symbolChangeInProgress, Symbol))
-                        ResetMarketData(_symbolChangeInProgress);
+                        OnSymbolRemoved(_symbolChangeInProgress);
 
                     // Subscribes only once per symbol while the feed is connected. Setting
                     // _symbolChangeInProgress to the new symbol stops a resubscribe on every later
@@ -121,7 +121,7 @@ internal sealed partial class DomViewModel
                             _bestAsk = 0;
                             _ = Task.Run(() =>
                             {
-                                ResetMarketData(currentSymbol);
+                                OnSymbolRemoved(currentSymbol);
                                 currentSymbol.ResetBuffers();
                                 SubscribeMarketData(currentSymbol);
                             });
@@ -640,7 +640,7 @@ internal sealed partial class DomViewModel
                                                     _dontContinueProcessing = false;
                                                     // Disconnecting drops the market data so stale
                                                     // prices are not shown while the feed is down.
-                                                    ResetMarketData(Symbol);
+                                                    OnSymbolRemoved(Symbol);
                                                     break;
                                                 }
                                         }

@@ -319,7 +319,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener
         // Symbol data is unsubscribed only while the program is still running. During shutdown
         // this is skipped.
         if (Vtt8ERmKD0 is not null && !ProgramCore.IsShutdown)
-            HandleUnsubscribeFromSymbolData(Vtt8ERmKD0);
+            OnSymbolRemoved(Vtt8ERmKD0);
 
 
         ProgramCore.LogManager.OnCriticalError -= AddIgnoreNotification;
