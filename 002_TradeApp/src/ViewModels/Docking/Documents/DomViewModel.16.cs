@@ -508,7 +508,7 @@ internal sealed partial class DomViewModel
                                         var maxValue = leverageChangedMessage.UserConnection.GetUserConnection(symbol.Type).GetMaxPositionByLeverage(symbol, leverageChangedMessage.CurrentLeverage);
 
                                         AlertOnCurrentLeverageIfPosition();
-                                        SetCurrentLeverageAndMaxPosition(leverageChangedMessage.CurrentLeverage, maxValue is 0 ? null : maxValue);
+                                        SetLeveragePair(leverageChangedMessage.CurrentLeverage, maxValue is 0 ? null : maxValue);
 
                                         if (maxValue == null)
                                             break;
@@ -525,7 +525,7 @@ internal sealed partial class DomViewModel
 
                                     if (message.Value is List<Asset> or Asset)
                                     {
-                                        UpdateLeverageLimits();
+                                        UpdateLeveragesButtonState();
                                         var symbol = Symbol;
                                         if (symbol == null)
                                             break;
@@ -586,14 +586,14 @@ internal sealed partial class DomViewModel
                                     }
 
                                     if (message.Value is RiskTiersLoadedMessage)
-                                        UpdateLeverageLimits();
+                                        UpdateLeveragesButtonState();
 
                                     break;
                                 }
                             case IExchangeUserConnection userConnection:
                                 {
                                     if (userConnection.Type == ActiveConnection?.Type && message.Value is MarginModeChangedMessage)
-                                        UpdateLeverageLimits();
+                                        UpdateLeveragesButtonState();
 
                                     break;
                                 }

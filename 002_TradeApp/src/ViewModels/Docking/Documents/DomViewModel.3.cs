@@ -70,7 +70,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 			// These refreshes read the new connection, so they must run after the field is
 			// assigned.
 			DefinePreTradingMode();
-			RefreshLeverageState();
+			UpdateLeveragesButtonState();
 			RefreshConnectionState();
 			RefreshPropBuyingPower();
 			// The brush is built on the UI thread because this setter may be called from another
