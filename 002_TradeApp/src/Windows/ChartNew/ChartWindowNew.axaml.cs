@@ -39,6 +39,29 @@ namespace TradeApp.Windows.ChartNew;
 
 public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
 {
+    // The queued background and middle commands, each under its lock.
+    private readonly Lock BackAdd = new();
+    private readonly Lock MiddleAdd = new();
+    private readonly List<IRenderCommand> VTopSurface = new();
+    // Records a special layer on the no-draw canvas before a GPU surface is made for it.
+    private CanvasCommandList? T7wZ1dGvbj5;
+    private bool needForceUpdate;
+    private bool renderStackReleasePending;
+    private bool presenterDirty;
+    private bool overlayPresenterDirty;
+    private bool hasRenderedData;
+    private bool isTabHidden;
+    private bool exitStatus;
+    private DateTime lastRun;
+    // The whole seconds to the next bar and the text last written for them.
+    private long time;
+    private string? lastTimeRounded;
+    // The loading spinner's clock and angle.
+    private float timer;
+    private float spinnerAngle;
+
+    private double DPIScale => RenderDPI / 96.0;
+
     public bool BeforeRender(bool needBack, bool needMiddle)
     {
         var viewModel = ViewModel;
@@ -120,7 +143,7 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
             return false;
         }
 
-        if (viewModel.NeedUpdateData || middleUpdateRequest.IsPending || NeedUpdateSize || NeedKeyFrame || Options == null)
+        if (viewModel.NeedUpdateData || middleRequest.IsPending || NeedUpdateSize || NeedKeyFrame || Options == null)
         {
             // Any data, size or key-frame change makes every cached command list stale before the
             // new options are built.
@@ -160,7 +183,7 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
 
     public List<IRenderCommand> RenderBackgound(Rectangle rectangleRender)
     {
-        var oldBackList = GetCommandsList(Info?.BackSurface, false, ref backgroundCommandsCache);
+        var oldBackList = GetCommandsList(Info?.BackSurface, false, ref backgroundCommandList);
         if (ViewModel == null)
             return oldBackList;
 
@@ -182,13 +205,13 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
             RootArea.BuildBackground(ref oldBackList, options);
         }
 
-        backgroundUpdateRequest.Complete();
+        backgroundRequest.Complete();
         return oldBackList;
     }
 
     public List<IRenderCommand> RenderMiddle(Rectangle rectangleRender)
     {
-        var middleList = GetCommandsList(Info?.MiddleSurface, false, ref middleCommandsCache);
+        var middleList = GetCommandsList(Info?.MiddleSurface, false, ref middleCommandList);
         if (ViewModel == null)
             return middleList;
 
@@ -206,7 +229,7 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
             RootArea.BuildMiddle(ref middleList, options);
         }
 
-        middleUpdateRequest.Complete();
+        middleRequest.Complete();
         return middleList;
     }
 
@@ -222,19 +245,19 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
 
         // Keys 0 to 4 are indexes into the special surfaces. Key 3 is the buttons and labels layer
         // that the overlay draws on top.
-        AddCommands(3, NeedUpdateLabels || NeedUpdateButtons, ref specialLists, options,
+        PrepareSpecialContent(3, NeedUpdateLabels || NeedUpdateButtons, ref specialLists, options,
             RootArea.BuildButtonsLayer);
 
-        AddCommands(4, NeedUpdateIndicators, ref specialLists, options,
+        PrepareSpecialContent(4, NeedUpdateIndicators, ref specialLists, options,
             RootArea.BuildIndicatorsLayer);
 
-        AddCommands(0, NeedUpdateLevels, ref specialLists, options,
+        PrepareSpecialContent(0, NeedUpdateLevels, ref specialLists, options,
             RootArea.BuildLevelsLayer);
 
-        AddCommands(1, NeedUpdateTrades, ref specialLists, options,
+        PrepareSpecialContent(1, NeedUpdateTrades, ref specialLists, options,
             RootArea.BuildTradesLayer);
 
-        AddCommands(2, NeedUpdateDrawings, ref specialLists, options,
+        PrepareSpecialContent(2, NeedUpdateDrawings, ref specialLists, options,
             RootArea.BuildDrawingsLayer);
 
         return specialLists;
@@ -249,7 +272,7 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
         if (commands is CanvasCommandList)
         {
             IsWaitUpdate = true;
-            middleUpdateRequest.Complete();
+            middleRequest.Complete();
             return;
         }
 
@@ -260,11 +283,11 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
         IsWaitUpdate = true;
         // A forced update replaces the queued middle commands instead of appending to them.
         if (force)
-            RenderMiddleList.Clear();
+            middleCommands.Clear();
 
-        middleUpdateRequest.Complete();
+        middleRequest.Complete();
 
-        RenderMiddleList.AddRange(commands);
+        middleCommands.AddRange(commands);
         MiddleAdd.Exit();
     }
 
@@ -311,7 +334,7 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
         RenderRecording.StopObject(this);
         customVisualHandler?.SendHandlerMessage(CustomVisualHandler.StopMessage);
         ProgramCore.ThemesManager.OnAppThemeChanged -= OnAppThemeChanged;
-        ProgramCore.ThemesManager.OnChartThemeChanged -= OnChartThemeChanged;
+        ProgramCore.ThemesManager.OnChartThemeChanged -= ChartWindowNew_ThemeChanged;
 
         // Only a view model still owned by this control is detached. A chart that took it over, as
         // in ReturnToSourceWindow, keeps it.
@@ -319,7 +342,7 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
             ViewModel!.OwnerControl = null;
         // Cleanup runs off the calling thread. IsDisposing is already set, so render callbacks
         // return early in the meantime.
-        Task.Run(CleanUp);
+        Task.Run(Cleanup);
     }
 
     public void RenderCustom(ImmediateDrawingContext drawingContext, Avalonia.Vector effectiveSize)
@@ -350,18 +373,18 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
         if (!renderOnGpu)
         {
             {
-                if (lastKnownContext == null)
+                if (grContext == null)
                 {
-                    lastKnownContext = lease.GrContext;
+                    grContext = lease.GrContext;
                 }
                 // A changed GrContext means the device was recreated: rebuild the surfaces.
-                if (lastKnownContext != lease.GrContext)
+                if (grContext != lease.GrContext)
                 {
                     NeedUpdateSize = true;
-                    lastKnownContext = lease.GrContext;
+                    grContext = lease.GrContext;
                 }
 
-                RenderThread.TryPurge(lastKnownContext);
+                RenderThread.TryPurge(grContext);
             }
         }
 
@@ -385,7 +408,7 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
 
         if (viewModel.Symbol == null)
         {
-            canvas.Clear(emptyChartBackColor);
+            canvas.Clear(backgroundColor);
             return;
         }
 
@@ -418,13 +441,13 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
                 BackAdd.Exit();
 
                 MiddleAdd.Enter();
-                RenderMiddleList.Clear();
+                middleCommands.Clear();
                 MiddleAdd.Exit();
 
-                hasSpecialCommandsLock.Enter();
-                gpuCanvasSpecialCommands.Clear();
+                specialCommandsLock.Enter();
+                specialCommands.Clear();
                 hasSpecialCommands = false;
-                hasSpecialCommandsLock.Exit();
+                specialCommandsLock.Exit();
             }
 
             // Loading spinner
@@ -478,7 +501,7 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
                     try
                     {
                         info.RenderLock.Enter();
-                        info.UpdateSize(lastKnownContext, RenderRect = new Rectangle(0, 0,
+                        info.UpdateSize(grContext, RenderRect = new Rectangle(0, 0,
                             (int)RenderWidth, (int)RenderHeight), RenderDPI, true);
 
                         RootArea.UpdateBounds();
@@ -595,7 +618,7 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
         return (int)(1000 - ms % 1000) + 1;
     }
 
-    public void WakeCompositor() => compositor?.RequestWake();
+    public void WakeCompositor() => customVisualHandler?.RequestWake();
     public void OnCompositorChanged() => OnCompositorChangedHandler();
 
     /// <summary>
@@ -709,25 +732,156 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
         return results;
     }
 
+    /// <summary>
+    /// A layer's command list: on a surface the commands draw straight onto its canvas (the cached
+    /// list is reused), without one they are queued in a new list.
+    /// </summary>
+    private static List<IRenderCommand> GetCommandsList(SKSurface? surface, bool clear, ref CanvasCommandList? cache)
+    {
+        if (surface == null)
+            return new List<IRenderCommand>();
+        if (clear)
+            surface.Canvas.Clear(SKColors.Transparent);
+        return CanvasCommandList.Reuse(ref cache, surface.Canvas);
+    }
+
+    private static List<IRenderCommand> GetSpecialList(SKSurface? surface, bool clear, ref CanvasCommandList? cache)
+        => GetCommandsList(surface, clear, ref cache);
+
+    /// <summary>Background, middle and the special layers under the overlay (3), in that order.</summary>
+    private void DrawChartLayers(SKCanvas canvas, RenderInfo info, ChartViewModelNew viewModel)
+    {
+        if (info.BackSurface is { } back)
+            canvas.DrawSurface(back, 0f, 0f);
+        if (info.MiddleSurface is { } middle)
+            canvas.DrawSurface(middle, 0f, 0f);
+        foreach (byte layer in new byte[] { 4, 0, 1, 2 })
+            DrawSpecialLayer(canvas, info, layer);
+    }
+
+    private static void DrawSpecialLayer(SKCanvas canvas, RenderInfo info, byte layer)
+    {
+        if (info.SpecialSurfaces.TryGetValue(layer, out var surface))
+            canvas.DrawSurface(surface, 0f, 0f);
+    }
+
+    /// <summary>Runs the queued background, middle and special commands on their surfaces.</summary>
+    private void ApplyPendingCommands(RenderInfo info)
+    {
+        BackAdd.Enter();
+        try
+        {
+            if (info.BackSurface is { } back)
+                foreach (var command in VTopSurface)
+                    command.Execute(back.Canvas);
+            VTopSurface.Clear();
+        }
+        finally
+        {
+            BackAdd.Exit();
+        }
+
+        MiddleAdd.Enter();
+        try
+        {
+            if (info.MiddleSurface is { } middle)
+                foreach (var command in middleCommands)
+                    command.Execute(middle.Canvas);
+            middleCommands.Clear();
+        }
+        finally
+        {
+            MiddleAdd.Exit();
+        }
+
+        ExecuteSpecialCommands(info);
+        IsWaitUpdate = false;
+    }
+
+    /// <summary>Drops the surfaces and presenters and the lists drawn on them; the next frame makes them again.</summary>
+    private void DisposeRenderStack(RenderInfo? info)
+    {
+        info?.ReleaseGpu();
+        backgroundCommandList = null!;
+        middleCommandList = null!;
+        layerCommandLists.Clear();
+        NeedUpdateSize = true;
+    }
+
+    private bool CanUpdateSurfaces() => !IsDisposing && RenderWidth > 0 && RenderHeight > 0;
+
+    /// <summary>The colors of the app theme and the chart theme, read again on a theme change.</summary>
+    private void LoadResources()
+    {
+        backgroundColor = ThemeSettings.Instance.Global.BackColor;
+        // The constructor loads the theme before the root area exists.
+        RootArea?.UpdateSettings();
+    }
+
+    private void OnAppThemeChanged(object? sender, EventArgs? e)
+    {
+        LoadResources();
+        UpdateBackground();
+    }
+
+    /// <summary>Keeps the floating edit panel inside its parent.</summary>
+    private static void JustifyFloatingPanelPosition(Border? panel)
+    {
+        if (panel?.Parent is not Visual parent)
+            return;
+
+        double left = Canvas.GetLeft(panel), top = Canvas.GetTop(panel);
+        double maxLeft = Math.Max(0, parent.Bounds.Width - panel.Bounds.Width);
+        double maxTop = Math.Max(0, parent.Bounds.Height - panel.Bounds.Height);
+        Canvas.SetLeft(panel, double.IsNaN(left) ? 0 : Math.Clamp(left, 0, maxLeft));
+        Canvas.SetTop(panel, double.IsNaN(top) ? 0 : Math.Clamp(top, 0, maxTop));
+    }
+
+    /// <summary>A shown panel goes back where it was last dragged to.</summary>
+    private void OnFloatingPanelVisibilityChanged(bool isVisible)
+    {
+        if (!isVisible || floatingPanel is null)
+            return;
+        Canvas.SetLeft(floatingPanel, ProgramCore.ConfigManager.Chart.LastEditX);
+        Canvas.SetTop(floatingPanel, ProgramCore.ConfigManager.Chart.LastEditY);
+        JustifyFloatingPanelPosition(floatingPanel);
+    }
+
+    private void OnFloatingPanelBoundsChanged(Rect bounds) => JustifyFloatingPanelPosition(floatingPanel);
+    private void OnFloatingPanelParentBoundsChanged(Rect bounds) => JustifyFloatingPanelPosition(floatingPanel);
+
+    /// <summary>The special layers' lists are made again for the new options.</summary>
+    private void ClearCaches() => layerCommandLists.Clear();
+
+    /// <summary>A view moved to another compositor makes its surfaces again there.</summary>
+    private void OnCompositorChangedHandler()
+    {
+        NeedUpdateSize = true;
+        UpdateBackground();
+    }
+
+    /// <summary>Special surfaces are made on the GPU when the frame is shown by presenters.</summary>
+    private bool IsGpuSpecialSurfaceSupported() => Info?.Presenter != null;
+
     internal void ExecuteSpecialCommands(RenderInfo renderInfo)
     {
-        hasSpecialCommandsLock.Enter();
+        specialCommandsLock.Enter();
 
         Dictionary<byte, List<IRenderCommand>> directRender;
         try
         {
             // Returning inside the try still runs the finally, so the lock is always released.
-            if (!gpuCanvasSpecialCommands.Any())
+            if (!specialCommands.Any())
                 return;
             // The dictionary is swapped under the lock and run outside it, so producers are not
             // blocked while the commands execute.
-            directRender = gpuCanvasSpecialCommands;
-            gpuCanvasSpecialCommands = new Dictionary<byte, List<IRenderCommand>>();
+            directRender = specialCommands;
+            specialCommands = new Dictionary<byte, List<IRenderCommand>>();
             hasSpecialCommands = false;
         }
         finally
         {
-            hasSpecialCommandsLock.Exit();
+            specialCommandsLock.Exit();
         }
 
         foreach (var item in directRender)
@@ -743,12 +897,12 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
             return false;
         exitStatus = true;
 
-        if (hostWindow is VChartFullScreenWindow fullScreen)
+        if (topLevel is VChartFullScreenWindow fullScreen)
         {
             fullScreen.RevertSettings();
         }
 
-        renderHost?.ChartRenderThreads.RemoveFromRender(this);
+        mainWindow?.ChartRenderThreads.RemoveFromRender(this);
         viewModel.OwnerControl = SourceChartWindow;
         SetDragCursor(viewModel);
         SourceChartWindow.WakeCompositor();
@@ -793,12 +947,12 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
         NeedKeyFrame = true;
 
         // A tab shown inside a minimized window still stays stopped.
-        if (hostWindow is Window { WindowState: WindowState.Minimized })
+        if (topLevel is Window { WindowState: WindowState.Minimized })
             UpdateRenderVisibility(false);
         else
             UpdateRenderVisibility(true);
 
-        CompositorBalancer.NotifyRedrawMoment(hostWindow as TradeApp.MainWindow);
+        CompositorBalancer.NotifyRedrawMoment(topLevel as TradeApp.MainWindow);
     }
 
 
