@@ -301,7 +301,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 				TraceOrderRejected("NoSymbol");
 				return;
 			}
-			if (IsOrderBookPlaybackSafetyBlocked(symbol))
+			if (IsEform(symbol))
 			{
 				TraceOrderRejected("OrderBookPlayback");
 				return;
@@ -323,7 +323,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 					"side={0} quantity={1} indicator={2}", side, quantity, indicatorState));
 				return;
 			}
-			if (IsAuctionTradingModeBlocked())
+			if (IsHotkeyTradingBlockedByAuction())
 			{
 				TraceOrderRejected("AuctionTradingMode", FormattableStringFactory.Create(
 					"indicator={0}", indicatorState));

@@ -339,7 +339,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	internal void ModifyOrders(HashSet<OrderModel> relatedMovedOrders, long priceDistance)
 	{
 		Symbol? symbol = Symbol;
-		if (symbol != null && IsOrderModificationBlocked(symbol))
+		if (symbol != null && IsEform(symbol))
 		{
 			return;
 		}
@@ -375,7 +375,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 
 	internal void ModifyOrderWithMovingAll(long priceDistance)
 	{
-		if (Symbol == null || Orders.Count == 0 || CurrentPrice == 0 || IsOrderModificationBlocked(Symbol))
+		if (Symbol == null || Orders.Count == 0 || CurrentPrice == 0 || IsEform(Symbol))
 		{
 			return;
 		}
