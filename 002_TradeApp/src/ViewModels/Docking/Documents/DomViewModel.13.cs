@@ -331,7 +331,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
     private void Exchange_SymbolSizesChanged(object a, SymbolSizesChangedEventArgs b) {
         var currentSymbol = Symbol;
         if (currentSymbol != null && b.Symbol.Equals(currentSymbol)) {
-            SetMaxSizes();
+            SetSizes((int)(QuoteElementHeight * 1.5), 100);
             // Symbol size changes alter row widths, so the next render redraws everything.
             NeedFullRefresh = true;
         }
