@@ -23,12 +23,24 @@ using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Trading;
 using Braroro.Enums;
 using MessagePack;
+using TradeApp.Models.Notification;
+using TradeApp.Models.TradingSystem.Exchanges.Bitget.REST;
+using TradeApp.Models.TradingSystem.Exchanges.Bitget.Mappers;
+using Braroro.Utils;
 using static TradeApp.Core.ProgramCore;
 
 namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading;
 
 internal sealed partial class BitgetFutureUserConnection : BitgetBaseUserConnection
 {
+    private readonly Lock NlylpH7muFP = new();
+    private Task dN0lpBip3Lw;
+    private CancellationTokenSource CBPlpSeyq89;
+    private bool iUNlpTbIwed;
+    private int me0lpqLcIow;
+    private int OgRlpX6oUCW;
+    private CancellationTokenSource JB5lpcxE657;
+
     private static byte? GetAdlRiskLevelOrNull(Dictionary<string, BitgetPositionAdlRank> adlRanksByPosition, Position position)
     {
         if (adlRanksByPosition == null)
@@ -38,8 +50,8 @@ internal sealed partial class BitgetFutureUserConnection : BitgetBaseUserConnect
 
         // A zero quantity counts as long, matching the long rank key.
         var positionSide = position.Quantity < 0
-            ? BitgetPositionSide.Short
-            : BitgetPositionSide.Long;
+            ? BitgetPositionSide.@short
+            : BitgetPositionSide.@long;
         var key = GetAdlRankKey(position.Symbol.Name, positionSide);
         // A missing entry and an entry without a rank both yield null, which the caller treats as
         // data still to be loaded.
@@ -86,7 +98,7 @@ internal sealed partial class BitgetFutureUserConnection : BitgetBaseUserConnect
 
         // When risk tiers are cached, the result is also capped by the tier's risk limit; without
         // tiers only the balance bound applies.
-        if (E6xlp74UEOh.TryGetValue(symbol, out var cacheItem) && cacheItem.Tiers.Values.Count > 0)
+        if (RiskLimitBySymbol.TryGetValue(symbol, out var cacheItem) && cacheItem.Tiers.Values.Count > 0)
         {
             // Takes the first tier whose maximum leverage covers the requested leverage; if none
             // does, the last tier is used.
@@ -123,8 +135,8 @@ internal sealed partial class BitgetFutureUserConnection : BitgetBaseUserConnect
         return await LoadDataAsync(async cts =>
         {
             // No-symbol all-position reads across BOTH USDT and USDC margin accounts.
-            var usdtPositions = await GetPositions(BitgetSymbolType.USDTFutures, cts);
-            var usdcPositions = await GetPositions(BitgetSymbolType.USDCFutures, cts);
+            var usdtPositions = await GetPositions(BitgetSymbolType.USDT_FUTURES, cts);
+            var usdcPositions = await GetPositions(BitgetSymbolType.USDC_FUTURES, cts);
             var positions = new List<BitgetPosition>(usdtPositions.Length + usdcPositions.Length);
             positions.AddRange(usdtPositions);
             positions.AddRange(usdcPositions);
@@ -140,10 +152,10 @@ internal sealed partial class BitgetFutureUserConnection : BitgetBaseUserConnect
         {
             var query = new Dictionary<string, object>
             {
-                { "productType", productType.GetDescription() },
-                { "marginCoin", productType.GetMarginCoin() }
+                { "productType", productType.GetEnumMemberValue() },
+                { "marginCoin", productType == BitgetSymbolType.USDC_FUTURES ? "USDC" : "USDT" }
             };
-            return await RestRequester.Execute($"{Url}/api/v2/mix/position/all-position", query, HttpMethod.Get, cts);
+            return (await RestService.SendSignedAsync<BitgetRestResponse<BitgetPosition[]>>("/api/v2/mix/position/all-position", HttpMethod.Get, SyncDateTime, 45000, cts?.Token ?? CancellationToken.None, query: query)).Data;
         }, cancellationTokenSource);
 
         // A null response becomes an empty array so the combined list can be sized and filled
@@ -155,8 +167,8 @@ internal sealed partial class BitgetFutureUserConnection : BitgetBaseUserConnect
     {
         return await LoadDataAsync(async cts =>
         {
-            var usdtRanks = await GetAdlRanks(BitgetSymbolType.USDTFutures, cts);
-            var usdcRanks = await GetAdlRanks(BitgetSymbolType.USDCFutures, cts);
+            var usdtRanks = await GetAdlRanks(BitgetSymbolType.USDT_FUTURES, cts);
+            var usdcRanks = await GetAdlRanks(BitgetSymbolType.USDC_FUTURES, cts);
             var ranks = new List<BitgetPositionAdlRank>(usdtRanks.Length + usdcRanks.Length);
             ranks.AddRange(usdtRanks);
             ranks.AddRange(usdcRanks);
@@ -172,9 +184,9 @@ internal sealed partial class BitgetFutureUserConnection : BitgetBaseUserConnect
         {
             var query = new Dictionary<string, object>
             {
-                { "productType", productType.GetDescription() }
+                { "productType", productType.GetEnumMemberValue() }
             };
-            return await RestRequester.Execute($"{Url}/api/v2/mix/position/adlRank", query, HttpMethod.Get, cts);
+            return (await RestService.SendSignedAsync<BitgetRestResponse<BitgetPositionAdlRank[]>>("/api/v2/mix/position/adlRank", HttpMethod.Get, SyncDateTime, 45000, cts?.Token ?? CancellationToken.None, query: query)).Data;
         }, cancellationTokenSource);
 
         return ranks ?? Array.Empty<BitgetPositionAdlRank>();
@@ -187,8 +199,8 @@ internal sealed partial class BitgetFutureUserConnection : BitgetBaseUserConnect
             // Bitget has separate margin accounts: USDT-FUTURES settles in USDT,
             // USDC-FUTURES settles in USDC. GET /api/v2/mix/account/accounts is
             // per-productType, so query both margin accounts.
-            var usdtAccounts = await GetAccounts(BitgetSymbolType.USDTFutures, cts);
-            var usdcAccounts = await GetAccounts(BitgetSymbolType.USDCFutures, cts);
+            var usdtAccounts = await GetAccounts(BitgetSymbolType.USDT_FUTURES, cts);
+            var usdcAccounts = await GetAccounts(BitgetSymbolType.USDC_FUTURES, cts);
             var accounts = new List<BitgetFuturesAccount>(usdtAccounts.Length + usdcAccounts.Length);
             accounts.AddRange(usdtAccounts);
             accounts.AddRange(usdcAccounts);
@@ -204,9 +216,9 @@ internal sealed partial class BitgetFutureUserConnection : BitgetBaseUserConnect
         {
             var query = new Dictionary<string, object>
             {
-                { "productType", productType.GetDescription() }
+                { "productType", productType.GetEnumMemberValue() }
             };
-            return await RestRequester.Execute($"{Url}/api/v2/mix/account/accounts", query, HttpMethod.Get, cts);
+            return (await RestService.SendSignedAsync<BitgetRestResponse<BitgetFuturesAccount[]>>("/api/v2/mix/account/accounts", HttpMethod.Get, SyncDateTime, 45000, cts?.Token ?? CancellationToken.None, query: query)).Data;
         }, cancellationTokenSource);
 
         return accounts ?? Array.Empty<BitgetFuturesAccount>();
@@ -216,20 +228,20 @@ internal sealed partial class BitgetFutureUserConnection : BitgetBaseUserConnect
     {
         var parameters = new Dictionary<string, object>
         {
-            { "productType", SymbolType.ToProductType() },
+            { "productType", BitgetEnumConverters.ConvertToSymbolTypeString(symbol.Type, symbol.QuoteAsset) },
             { "symbol", symbol.Name },
-            { "marginCoin", symbol.GetMarginCoin() }
+            { "marginCoin", BitgetEnumConverters.ConvertToMarginCoin(symbol.Type, symbol.QuoteAsset) }
         };
 
-        return await LoadDataAsync(_ => RestRequester.Execute($"{Url}/api/v2/mix/account/account", parameters, HttpMethod.Get, cancellationToken));
+        return (await RestService.SendSignedAsync<BitgetRestResponse<BitgetFuturesAccountBySymbol>>("/api/v2/mix/account/account", HttpMethod.Get, SyncDateTime, 45000, cancellationToken, query: parameters)).Data;
     }
 
     private async Task<List<BitgetFuturesOrder>> GetOpenOrders(CancellationTokenSource cancellationTokenSource = null)
     {
         return await LoadDataAsync(async cts =>
         {
-            var usdtOrders = await GetOrders(BitgetSymbolType.USDTFutures, cts);
-            var usdcOrders = await GetOrders(BitgetSymbolType.USDCFutures, cts);
+            var usdtOrders = await GetOrders(BitgetSymbolType.USDT_FUTURES, cts);
+            var usdcOrders = await GetOrders(BitgetSymbolType.USDC_FUTURES, cts);
             var orders = new List<BitgetFuturesOrder>(usdtOrders.Count + usdcOrders.Count);
             orders.AddRange(usdtOrders);
             orders.AddRange(usdcOrders);
@@ -245,21 +257,37 @@ internal sealed partial class BitgetFutureUserConnection : BitgetBaseUserConnect
         {
             var query = new Dictionary<string, object>
             {
-                { "productType", productType.GetDescription() },
-                { "marginCoin", productType.GetMarginCoin() }
+                { "productType", productType.GetEnumMemberValue() },
+                { "marginCoin", productType == BitgetSymbolType.USDC_FUTURES ? "USDC" : "USDT" }
             };
-            return await RestRequester.Execute($"{Url}/api/v2/mix/order/orders-pending", query, HttpMethod.Get, cts);
+            return (await RestService.SendSignedAsync<BitgetRestResponse<List<BitgetFuturesOrder>>>("/api/v2/mix/order/orders-pending", HttpMethod.Get, SyncDateTime, 45000, cts?.Token ?? CancellationToken.None, query: query)).Data;
         }, cancellationTokenSource);
 
-        // Pending orders are filtered by symbol suffix so each margin account contributes only its
-        // own product's orders.
-        return orders?.Where(o => o.Symbol.EndsWith(productType.GetSuffix())).ToList() ?? new List<BitgetFuturesOrder>();
+        // Each product type's request returns only that margin account's pending orders.
+        return orders ?? new List<BitgetFuturesOrder>();
     }
 
     private async Task<List<BitgetFuturesOrder>> GetHistoryOrders(string url, Dictionary<string, object> query, CancellationTokenSource cancellationTokenSource = null)
     {
-        return await LoadDataAsync(_ => RestRequester.Execute(url, query, HttpMethod.Post,
-            cancellationTokenSource));
+        return await LoadDataAsync(async _ => (await RestService.SendSignedAsync<BitgetRestResponse<List<BitgetFuturesOrder>>>(url, HttpMethod.Post, SyncDateTime, 45000,
+            cancellationTokenSource?.Token ?? CancellationToken.None, content: Newtonsoft.Json.JsonConvert.SerializeObject(query))).Data);
+    }
+
+    private async Task LoadDataTask(CancellationToken token)
+    {
+        using var cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(token);
+        var positions = await GetPositions(cancellationTokenSource);
+        var list = new List<Position>(positions.Count);
+        foreach (var item in positions)
+        {
+            // Positions on symbols not in the future symbol storage are skipped.
+            var symbol = Exchange.SymbolStorage[item.Symbol, SymbolType.Future];
+            var position = symbol is null ? null : BitgetOrderMapper.ToPosition(item, symbol);
+            if (position is not null)
+                list.Add(position);
+        }
+
+        Owner.Account.Append(list);
     }
 
     private async Task<T> LoadDataAsync<T>(Func<CancellationTokenSource, Task<T>> loadFunc, CancellationTokenSource cancellationTokenSource = null)
@@ -352,7 +380,7 @@ internal sealed partial class BitgetFutureUserConnection : BitgetBaseUserConnect
         }
         catch (Exception ex) when (ex.Message.Contains("try after"))
         {
-            LogService.AddError("Error while loading balance for Bitget", ex);
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeLoadAccountFailed, new object[] { Owner.Type, SymbolType, Owner.Settings.Title }, ex);
         }
         finally
         {
@@ -370,11 +398,11 @@ internal sealed partial class BitgetFutureUserConnection : BitgetBaseUserConnect
         // unchanged.
         if (accounts == null)
         {
-            LogService.AddError("Cannot load balance for Bitget (null)");
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeLoadAccountFailed, new object[] { Owner.Type, SymbolType, Owner.Settings.Title });
             return false;
         }
 
-        Owner.Account.Update(accounts.Select(item => BitgetConverter.CreateAssetFromFutures(item)));
+        Owner.Account.Append(accounts.Select(item => BitgetAccountMapper.ToAsset(item)));
         return true;
     }
 
@@ -419,18 +447,17 @@ internal sealed partial class BitgetFutureUserConnection : BitgetBaseUserConnect
         var query = new Dictionary<string, object>
         {
             {"symbol", symbol.Name},
-            {"productType", symbol.SymbolType.ToProductType()}
+            {"productType", BitgetEnumConverters.ConvertToSymbolTypeString(symbol.Type, symbol.QuoteAsset)}
         };
 
-        var tiers = await RestRequester.Execute($"{Url}/api/v2/mix/market/query-position-lever", query, HttpMethod.Get, cancellationTokenSource?.Token ?? CancellationToken.None);
+        var tiers = (await RestService.SendPublicAsync<BitgetRestResponse<BitgetFuturesRiskTier[]>>("/api/v2/mix/market/query-position-lever", HttpMethod.Get, cancellationTokenSource?.Token ?? CancellationToken.None, query)).Data;
         return tiers ?? Array.Empty<BitgetFuturesRiskTier>();
     }
 
     private void HandleFuturesBalance(BitgetFuturesAccountMessage[] accountMessages)
     {
-        // Append merges the pushed balances into the account, unlike the full Update used by the
-        // REST snapshot.
-        Owner.Account.Append(accountMessages.Select(message => BitgetConverter.CreateAssetFromFutures(message)));
+        // Append merges the pushed balances into the account, as the REST snapshot does.
+        Owner.Account.Append(accountMessages.Select(message => BitgetAccountMapper.ToAsset(message)));
         BusService.SendMessage(this, TradingCore.TradingSystem, Owner.Account, GuidUtility.GenerateNotCryptoQualityGuid());
     }
 
@@ -438,6 +465,6 @@ internal sealed partial class BitgetFutureUserConnection : BitgetBaseUserConnect
     {
         // Dropping the entry for a relisted or changed symbol makes the next request reload its
         // data.
-        KS1lpOslshK.TryRemove(args.Symbol, out _);
+        _leveragesUpdateTargetSymbols.TryRemove(args.Symbol, out _);
     }
 }

@@ -18,7 +18,7 @@ using TradeApp.ViewModels.Docking.Documents;
 
 namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading;
 
-internal sealed partial class BitgetFutureUserConnection(ExchangeAccount owner) : BitgetBaseUserConnection(owner, SymbolType.Future)
+internal sealed partial class BitgetFutureUserConnection : BitgetBaseUserConnection
 {
     #region RestRequests
 
@@ -30,13 +30,13 @@ internal sealed partial class BitgetFutureUserConnection(ExchangeAccount owner) 
             {
                 // Snapshot the keys so changes to the dictionary during the awaits below do not
                 // disturb the iteration.
-                List<Symbol> symbols = [.. KS1lpOslshK.Keys];
+                List<Symbol> symbols = [.. _leveragesUpdateTargetSymbols.Keys];
                 if (symbols.Count > 0)
                 {
                     foreach (Symbol symbol in symbols)
                     {
                         BitgetFuturesAccountBySymbol? accounts =
-                            await Db1lVbcprcl(symbol, token).ConfigureAwait(false);
+                            await GetAccount(symbol, token).ConfigureAwait(false);
                         if (accounts is not null)
                         {
                             // In isolated mode a missing side becomes -1, so Math.Min yields -1
@@ -45,7 +45,7 @@ internal sealed partial class BitgetFutureUserConnection(ExchangeAccount owner) 
                             // it may be null.
                             var leverage = Owner.Settings.MarginMode switch
                             {
-                                AccountMarginSetting.Crossed => accounts.Leverage,
+                                MarginMode.Cross => accounts.Leverage,
                                 _ => Math.Min(accounts.IsolatedLongLeverage ?? -1,
                                     accounts.IsolatedShortLeverage ?? -1)
                             };
@@ -67,7 +67,7 @@ internal sealed partial class BitgetFutureUserConnection(ExchangeAccount owner) 
                                 // Fire-and-forget, keyed by the symbol's hash, to DomViewModel
                                 // instances. The message carries the exchange value, not the
                                 // clamped one.
-                                _ = ProgramCore.BusService.SendMessage(this, typeof(DomViewModel),
+                                ProgramCore.BusService.SendMessage(this, typeof(DomViewModel),
                                     new LeverageChangedMessage(symbol, Owner, leverage.Value), symbol.GetHashCode());
                             }
                         }
@@ -104,10 +104,10 @@ internal sealed partial class BitgetFutureUserConnection(ExchangeAccount owner) 
         var futuresTasks = new List<Task<List<BitgetFuturesOrder>?>>(2)
         {
             ////USDT
-            gnylV845wd4(BitgetSymbolType.USDT_FUTURES, cancellationTokenSource),
+            LoadOpenOrders(BitgetSymbolType.USDT_FUTURES, cancellationTokenSource),
 
             ////USDC
-            gnylV845wd4(BitgetSymbolType.USDC_FUTURES, cancellationTokenSource)
+            LoadOpenOrders(BitgetSymbolType.USDC_FUTURES, cancellationTokenSource)
         };
 
 
@@ -166,7 +166,7 @@ internal sealed partial class BitgetFutureUserConnection(ExchangeAccount owner) 
         if (RestService?.IsDisposed ?? true)
         {
             ProgramCore.LogManager.Logging(AppNotification.RestServiceDisposed,
-                $"{nameof(Bitget)}.Futures.{nameof(LoadAccount)}");
+                $"{nameof(Bitget)}.Futures.LoadAccount");
             return null;
         }
 
@@ -193,9 +193,9 @@ internal sealed partial class BitgetFutureUserConnection(ExchangeAccount owner) 
                         "/api/v2/mix/account/accounts",
                         HttpMethod.Get,
                         SyncDateTime,
-                        privateRequestTimeout: 45000,
-                        cancellationToken: linkedCts.Token,
-                        optionalParams: parameters).ConfigureAwait(false);
+                        45000,
+                        linkedCts.Token,
+                        query: parameters).ConfigureAwait(false);
 
                 return response.Data;
             }
@@ -208,7 +208,7 @@ internal sealed partial class BitgetFutureUserConnection(ExchangeAccount owner) 
         {
             // REST errors go through the shared handler. Any other failure is logged with the
             // account details. Both paths return null.
-            ex.ProcessException(ExchangeType, SymbolType, sender: this);
+            ex.ProcessException(ExchangeType, SymbolType, this);
         }
         catch (Exception ex)
         {

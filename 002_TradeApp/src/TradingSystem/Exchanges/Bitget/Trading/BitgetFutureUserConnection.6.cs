@@ -87,7 +87,7 @@ internal sealed partial class BitgetFutureUserConnection : BitgetBaseUserConnect
         // behind and later callers retry the request.
         RiskLimitBySymbol.TryRemove(symbol, out _);
 
-        var tiers = await LoadRiskTiers(symbol, null, cancellationTokenSource).ConfigureAwait(false);
+        var tiers = await LoadRiskTiers(symbol, cancellationTokenSource).ConfigureAwait(false);
         if (tiers == null)
             return false;
 
@@ -114,7 +114,7 @@ internal sealed partial class BitgetFutureUserConnection : BitgetBaseUserConnect
 
     /// <summary>
     /// Treats a null result from a required loader as an initialization failure;
-    /// OnRequiredDataLoaded runs only after a non-null result.
+    /// CheckRestartInitialization runs only after a non-null result.
     /// </summary>
     private async Task<T> LoadRequiredAsync<T>(Func<CancellationTokenSource, Task<T>> loadFunc, CancellationTokenSource cancellationTokenSource)
     {
@@ -122,7 +122,7 @@ internal sealed partial class BitgetFutureUserConnection : BitgetBaseUserConnect
         if (result is null)
             throw new InitializeException();
 
-        OnRequiredDataLoaded();
+        CheckRestartInitialization();
         return result;
     }
 
@@ -239,18 +239,18 @@ internal sealed partial class BitgetFutureUserConnection : BitgetBaseUserConnect
         }
     }
 
-    public async Task ModifyOpenOrderAsync(string senderID, Order originalOrder, Order modifiedOrder, ITerminalSettings terminalSettings, CancellationTokenSource? cancellationTokenSource)
+    public async Task ModifyOpenOrderAsync(string senderID, Order originalOrder, Order modifiedOrder, CancellationTokenSource? cancellationTokenSource)
     {
-        // The instrument string of the modified order decides the symbol, product type and quote
-        // asset sent to the exchange.
-        InstrumentBase instrument = InstrumentBase.Parse(modifiedOrder.Instrument);
+        // The modified order's symbol decides the symbol, product type and quote asset sent to the
+        // exchange.
+        Symbol instrument = modifiedOrder.Symbol;
 
         var queryString = new Dictionary<string, object?>(StringComparer.Ordinal)
         {
             { "symbol", instrument.Name },
             { "productType", BitgetEnumConverters.ConvertToSymbolTypeString(instrument.Type, instrument.QuoteAsset) },
-            { "orderId", modifiedOrder.OriginId },
-            { "newPrice", originalOrder.Price.ToString(CultureInfo.InvariantCulture) },
+            { "orderId", modifiedOrder.ExchangeOrderID },
+            { "newPrice", originalOrder.Symbol.GetRealPrice(originalOrder.Price.Value).ToString(CultureInfo.InvariantCulture) },
             { "newQuantity", originalOrder.Quantity.ToString(CultureInfo.InvariantCulture) }
         };
 
@@ -268,22 +268,18 @@ internal sealed partial class BitgetFutureUserConnection : BitgetBaseUserConnect
         if (result.Data is not null)
         {
             sw.Stop();
-            // Elapsed milliseconds are converted to seconds, for example 1530 ms becomes 1.53.
-            var elapsedTime = sw.ElapsedMilliseconds / 1000.0;
-            Owner.Account.UpdateOrderStatisticsDelay(elapsedTime);
+            modifiedOrder.Ping = (uint)sw.ElapsedMilliseconds;
 
             // The exchange may return new identifiers for the modified order, so both are copied
             // onto it before the account state is updated.
-            modifiedOrder.OriginId = result.Data.OrderId;
-            modifiedOrder.ClientId = result.Data.ClientOrderId;
+            modifiedOrder.ExchangeOrderID = result.Data.OrderId;
+            modifiedOrder.ClientID = result.Data.ClientOrderId;
 
-            var account = (BitgetAccount)Owner.Account;
-            bool isSpot = SymbolType == SymbolType.Spot;
-            bool result2 = await account.ModifyOrderStateAsync(modifiedOrder, originalOrder, isSpot, Owner).ConfigureAwait(false);
+            RaiseOnOrderPlaced(this, new OrderPlacedEventArgs(result.Data.OrderId, result.Data.ClientOrderId));
         }
 
-        // The modify counter is decremented once per call, whether or not the exchange returned
-        // order data.
-        Owner.Account.ModifyOrderCommandCounter.Decrement();
+        // The modifying state is reset once per call, whether or not the exchange returned order
+        // data.
+        modifiedOrder.ModifyingStatus = global::Braroro.Enums.OrderModifyingStatus.None;
     }
 }

@@ -123,7 +123,7 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading
 
             // REST POLLING
 
-            RestPolling(cancellationToken);
+            _ = RunBalanceSnapshot(cancellationToken);
 
             // REST POLLING
 
@@ -537,7 +537,7 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading
 
                 BitgetSocketMessage<BitgetFuturesAccountMessage[]> result = SpanJson.JsonSerializer.Generic.Utf8.Deserialize<BitgetSocketMessage<BitgetFuturesAccountMessage[]>>(message);
 
-                UpdateAssetsBySocket(result.Data);
+                HandleFuturesBalance(result.Data);
             }
             else if (channel.SequenceEqual(BitgetConsts.PositionsChannelNameBytes))
             {
@@ -545,7 +545,7 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading
 
                 BitgetSocketMessage<BitgetFuturesPositionMessage[]> result = SpanJson.JsonSerializer.Generic.Utf8.Deserialize<BitgetSocketMessage<BitgetFuturesPositionMessage[]>>(message);
 
-                UpdatePositionBySocket(result.Data);
+                LoadLeveragesFromPositions(result.Data);
             }
         }
 
@@ -601,7 +601,7 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading
 
         protected override void StartLeveragePolling()
         {
-            TradingCore.SymbolsManager.OnDelisting += OnSymbolDelisting;
+            TradingCore.SymbolsManager.OnDelisting += OnSymbolListUpdated;
 
             using (_leveragePollingStateLocker.EnterScope())
             {
@@ -612,7 +612,7 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading
 
                 _leveragePollingCancellationTokenSource?.Dispose();
                 _leveragePollingCancellationTokenSource = new CancellationTokenSource();
-                _leveragePollingProcess = TimeoutedLeveragePolling(_leveragePollingCancellationTokenSource.Token);
+                _leveragePollingProcess = LoadLeverage(_leveragePollingCancellationTokenSource.Token);
             }
 
             StartAdlRankUpdatingLoop();
@@ -649,23 +649,79 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading
 
             Task[] initializerTask =
             [
-                LoadPositionsAsync(cancellationTokenSource),
-                GetCurrentLeverage(cancellationTokenSource.Token),
-                LoadAccountAsync(cancellationTokenSource.Token)
+                LoadDataTask(cancellationTokenSource?.Token ?? CancellationToken.None),
+                TryLoadBalanceSnapshot(cancellationTokenSource?.Token ?? CancellationToken.None)
             ];
 
             await Task.WhenAll(initializerTask);
 
-            Task publishDataTask = PublishExchangeDataAsync(cancellationTokenSource.Token);
+            Task publishDataTask = PublishExchangeDataAsync(cancellationTokenSource?.Token ?? CancellationToken.None);
 
             await publishDataTask;
 
-            return false;
+            return true;
         }
 
         #endregion
 
         #region Private methods
+
+        private Boolean IsConnected => Status != ConnectionStatus.Disconnected;
+
+        private Boolean IsAuthenticated => SignatureService is not null;
+
+        private async Task PublishExchangeDataAsync(CancellationToken cancellationToken)
+        {
+            using CancellationTokenSource cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            List<BitgetFuturesOrder> openOrders = await LoadOpenOrders(cancellationTokenSource);
+            foreach (BitgetFuturesOrder item in openOrders ?? [])
+            {
+                Order order = BitgetOrderMapper.ToOrder(item, Exchange);
+                if (order is null)
+                {
+                    continue;
+                }
+
+                order.ExchangeConnectionID = Owner.ID;
+                Owner.Account.Append(order);
+            }
+        }
+
+        private void TryStartAdlRankUpdatingLoop()
+        {
+            _updateADLRanks = true;
+            StartAdlRankUpdatingLoop();
+        }
+
+        private void StartAdlRankUpdatingLoop()
+        {
+            using (_adlRankUpdatingStateLocker.EnterScope())
+            {
+                if (_adlRankUpdatingProcess is not null && !_adlRankUpdatingProcess.IsCompleted)
+                {
+                    return;
+                }
+
+                _adlRankUpdatingCancellationTokenSource?.Dispose();
+                _adlRankUpdatingCancellationTokenSource = new CancellationTokenSource();
+                _adlRankUpdatingProcess = UpdateAdlRanksAsync(_adlRankUpdatingCancellationTokenSource);
+            }
+        }
+
+        private async Task UpdateAdlRanksAsync(CancellationTokenSource cancellationTokenSource)
+        {
+            // Runs while a fill asks for new ranks or a position still has none.
+            while (_updateADLRanks && !cancellationTokenSource.IsCancellationRequested)
+            {
+                _updateADLRanks = false;
+                List<BitgetPositionAdlRank> adlRanks = await LoadPositionAdlRanks(cancellationTokenSource);
+                if (adlRanks is null || !UpdateAdlRiskLevelAndReportResult(adlRanks, Owner.Account.GetPositions()))
+                {
+                    _updateADLRanks = true;
+                    await Task.Delay(5000);
+                }
+            }
+        }
 
         private Boolean TryUpdateCachedRiskLimits(Symbol symbol, BitgetFuturesRiskTier[] tiers)
         {
@@ -678,30 +734,6 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading
 
             ProgramCore.BusService.SendMessage(this, typeof(DomViewModel), new RiskTiersLoadedMessage(symbol, Owner), symbol.GetHashCode());
             return true;
-        }
-
-        private void UpdatePositionBySocket(BitgetFuturesPositionMessage[] positionMessages)
-        {
-            foreach (BitgetFuturesPositionMessage positionMessage in positionMessages)
-            {
-                if (positionMessage.Leverage is null)
-                {
-                    continue;
-                }
-
-                Symbol symbol = Exchange.SymbolStorage[positionMessage.Symbol, SymbolType.Future];
-                if (symbol is not null)
-                {
-                    Owner.Account.AddOrUpdateLeverage(symbol, null, null, positionMessage.Leverage.Value, false, TradeApp.Models.TradingSystem.Enums.LeverageSetupType.User);
-                }
-            }
-        }
-
-        private void UpdateAssetsBySocket(BitgetFuturesAccountMessage[] values)
-        {
-            Owner.Account.Append(values.Select(x => BitgetAccountMapper.ToAsset(x)));
-
-            ProgramCore.BusService.SendMessage(this, TradingCore.TradingSystem, Owner.Account, GuidUtility.GenerateNotCryptoQualityGuid());
         }
 
         private static Dictionary<String, BitgetPositionAdlRank> GetAdlRanksByPosition(IEnumerable<BitgetPositionAdlRank> adlRanks)
