@@ -80,8 +80,8 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.Trading
         // Системное время сервера биржи
         private DateTime serverTime = DateTime.MinValue;
 
-        // Location zone for OKX REST api (GLOBAL, US, EU)
-        private OKXLocationZone locationZone = OKXLocationZone.GLOBAL;
+        // Location zone for OKX REST api (Worldwide, EEA)
+        private OKXLocationZone locationZone = OKXLocationZone.Worldwide;
 
         // Токен на отмену связанных с сетью действий при отмене подключения
         private CancellationTokenSource? connectionCancellation = null;
