@@ -21,6 +21,7 @@ using TradeApp.Models;
 using TradeApp.Models.Exceptions;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
+using TradeApp.Models.TradingSystem.Exchanges.Bybit;
 using TradeApp.Models.TradingSystem.Exchanges.Bybit.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Bybit.REST;
 using TradeApp.Models.TradingSystem.Exchanges.Bybit.Socket;
@@ -265,7 +266,7 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
 
 
 	#region Methods
-	internal void UpdateLocationZone(BybitLocationZone zone) => TovlCML4UrI = zone;
+	internal void UpdateLocationZone(BybitLocationZone zone) => _locationZone = zone;
 
 	internal void SocketUserStreamOnMessageReceived(ExchangeWebSocket socket, ReadOnlySpan<byte> message, long receivedAtMs)
 	{
@@ -283,9 +284,9 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
 
 				// Authentication only counts when the reply succeeds and the socket state exists.
 				// Subscriptions are sent only after that.
-				if (response.IsSuccess && gDClCkHg8pj != null)
+				if (response.IsSuccess && _socketState != null)
 				{
-					gDClCkHg8pj.IsAuthenticated = true;
+					_socketState.IsAuthenticated = true;
 					socket.SendSubscriptionRequests();
 				}
 				else
@@ -293,7 +294,7 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
 					ProgramCore.LogManager.Logging(AppNotification.SocketAuthRejected, new object[] { ExchangeType, Encoding.UTF8.GetString(message) }, null);
 					// Resetting the state and the stream makes the socket retry. Both the auth and
 					// subscribe failure paths do this.
-					gDClCkHg8pj?.ResetSocketState();	// this will make socket retry
+					_socketState?.ResetSocketState();	// this will make socket retry
 					ResetSocketUserStream(SocketUserStream);
 				}
 				return;
@@ -308,13 +309,13 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
 					// Each successful subscribe reply adds a random entry, so ConfirmedChannels
 					// counts confirmations rather than naming channels. Two equal random values
 					// would count once if the collection drops duplicates.
-					gDClCkHg8pj?.ConfirmedChannels.Add(new Random().Next().ToString(CultureInfo.InvariantCulture));
+					_socketState?.ConfirmedChannels.Add(new Random().Next().ToString(CultureInfo.InvariantCulture));
 					UpdateOwnerConnectionStatus();
 				}
 				else
 				{
 					ProgramCore.LogManager.Logging(AppNotification.SocketSubscriptionRejected, new object[] { ExchangeType, Encoding.UTF8.GetString(message) }, null);
-					gDClCkHg8pj?.ResetSocketState();	// this will make socket retry
+					_socketState?.ResetSocketState();	// this will make socket retry
 					ResetSocketUserStream(SocketUserStream);
 				}
 				return;
@@ -363,7 +364,7 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
 	internal void InitializeForTesting(BybitRestService restService, ConnectionStatus status)
 	{
 		RestService = restService;
-		Ew8lCUJF9SQ = status;
+		_status = status;
 	}
 	#endregion
 
@@ -391,33 +392,34 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
 	
 	protected void RaiseOnOrderPlaced(object owner, OrderPlacedEventArgs args)
 	{
-		qoolCxIMD8L?.Invoke(this, args);
+		OnOrderPlaced?.Invoke(this, args);
 	}
 
 	protected void RaiseOnOrderCancelled(object owner, OrderCancelledEventArgs args)
 	{
-		aO9lC2PO6CW?.Invoke(this, args);
+		OnOrderCancelled?.Invoke(this, args);
 	}
 
 	protected void RaiseOnOrderPlacedError(object owner, string clientOrderID)
 	{
-		uvmlCJI0cje?.Invoke(owner, new(null, clientOrderID));
+		OnOrderPlacedError?.Invoke(owner, new(null, clientOrderID));
 	}
 
 	protected void RaiseOnOrderCancelledError(object owner, string clientOrderID)
 	{
-		BljlCnWgtFp?.Invoke(owner, new(null, clientOrderID));
+		OnOrderCancelledError?.Invoke(owner, new(null, clientOrderID));
 	}
 	
 	protected void ProcessStopLossOrder(ref Order order)
 	{
 		Order? strategicOrder;
+		var exchangeOrderID = order.ExchangeOrderID;
 		// Cancelled or filled stop losses are matched to an account order by exchange ID. Live
 		// ones take the first strategic order on the symbol that is not cancelled.
 		if(order.Status is OrderStatus.Cancelled or OrderStatus.Filled)	// when canceling stop loss, the exchange returns either Deactivated or even Rejected
-			strategicOrder = Owner.Account.GetOrders().Find(x => x.ExchangeOrderID == order.ExchangeOrderID);		// for cancels, we must find connected stop loss by exchange id
+			strategicOrder = Owner.Account.GetOrders().Find(x => x.ExchangeOrderID == exchangeOrderID);		// for cancels, we must find connected stop loss by exchange id
 		else
-			strategicOrder = StrategicOrderHandler.GetStrategicOrders(Owner, order.Symbol).Find(x => x.Status != OrderStatus.Cancelled);
+			strategicOrder = TradingCore.TradingSystem.StrategicOrderHandler.GetStrategicOrders(Owner, order.Symbol).Find(x => x.Status != OrderStatus.Cancelled);
 
 		// If no match is found, the order keeps its own ClientID.
 		if (strategicOrder != null) // strategic order is not added till the rest response is processed

@@ -670,16 +670,16 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
 
     private bool onStateChanged(ExchangeWebSocket socket)
     {
-        if (gDClCkHg8pj == null)
+        if (_socketState == null)
         {
             return internalOnStateChanged(socket);
         }
 
         if (socket.Status == ConnectionStatus.Connected)
         {
-            if (gDClCkHg8pj != null && !gDClCkHg8pj.IsDisposed)
+            if (_socketState != null && !_socketState.IsDisposed)
             {
-                gDClCkHg8pj?.ConfirmationTimer?.Change(TimeSpan.FromSeconds(20), Timeout.InfiniteTimeSpan);
+                _socketState?.ConfirmationTimer?.Change(TimeSpan.FromSeconds(20), Timeout.InfiniteTimeSpan);
             }
 
             return true;
@@ -702,9 +702,9 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
             return false;
         }
 
-        if (isResetSocketStarted && gDClCkHg8pj != null)
+        if (isResetSocketStarted && _socketState != null)
         {
-            gDClCkHg8pj.ResetSocketState();
+            _socketState.ResetSocketState();
         }
 
         Status = socket.Status;
@@ -788,7 +788,7 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
 
     private async Task<bool> internalReconnectAsync(int reconnectionCount)
     {
-        if (gDClCkHg8pj == null || gDClCkHg8pj.State is WebSocketState.ConnectionPingState)
+        if (_socketState == null || _socketState.State is WebSocketState.ConnectionPingState)
         {
             return await internalReconnectAsync(this, reconnectionCount, Owner.Settings)
                 .ConfigureAwait(false);
@@ -799,13 +799,13 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
 
     private void onPrivateSocketAuthenticationConfirmed()
     {
-        if (gDClCkHg8pj == null || !gDClCkHg8pj.IsSocketStateValid())
+        if (_socketState == null || !_socketState.IsSocketStateValid())
         {
             return;
         }
 
-        gDClCkHg8pj.ReconnectionCount = 0;
-        gDClCkHg8pj.ConfirmationTimer?.Change(-1, -1);
+        _socketState.ReconnectionCount = 0;
+        _socketState.ConfirmationTimer?.Change(-1, -1);
         ((BybitUserConnection)Owner).PrivateSocketStatus = PrivateSocketStatus.Connected;
 
         if (Status is ConnectionStatus.Connecting or
@@ -891,12 +891,12 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
         ((BybitUserConnection)Owner).IsPrivateConnectionEnabled = true;
         SocketUserStream.ConnectionRestored += exchangeWebSocket_ConnectionRestored;
 
-        if (gDClCkHg8pj == null)
+        if (_socketState == null)
         {
             ApplyEnvironmentSettings(withOutSynchronizeBetweenLocalandUTC: false);
 
-            gDClCkHg8pj = new WebSocketState(Owner.Settings.Connection);
-            gDClCkHg8pj.State = WebSocketState.ConnectionPingState;
+            _socketState = new WebSocketState(Owner.Settings.Connection);
+            _socketState.State = WebSocketState.ConnectionPingState;
 
             SvcHost.OnIdleAction += idle ?? (idle = state =>
             {
@@ -925,7 +925,7 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
             afterDisconnect: true);
 
         AccountCanTrade = false;
-        await ConfirmConnectionLostAsync(gDClCkHg8pj);
+        await ConfirmConnectionLostAsync(_socketState);
     }
 
     #endregion
@@ -1238,7 +1238,7 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
 
         #region must be after checkpoint start/update trading
 
-        if (gDClCkHg8pj != null)
+        if (_socketState != null)
         {
             SocketUserStream.DoSocketConnection();
         }
