@@ -328,7 +328,7 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
 				UpdateSocketLatency();
 
 				var response = JsonSerializer.Generic.Utf8.Deserialize<BybitSocketMessage<BybitPosition[]>>(message);
-				UpdateMarginPositions(response.Data!);
+				updateAccountInformation(response.Data!);
 			}
 
 			else if (topic.SequenceEqual(BybitConsts.ExecutionTopicBytes))
@@ -336,21 +336,21 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
 				UpdateSocketLatency();
 
 				var response = JsonSerializer.Generic.Utf8.Deserialize<BybitSocketMessage<BybitUserTradeMessage[]>>(message);
-				UpdateUserTrade(response.Data!);
+				onUserTradeMessageReceived(response.Data!);
 			}
 			else if (topic.SequenceEqual(BybitConsts.OrderTopicBytes))
 			{
 				UpdateSocketLatency();
 
 				var response = JsonSerializer.Generic.Utf8.Deserialize<BybitSocketMessage<BybitOrderMessage[]>>(message);
-				UpdateExchangeOrder(response.Data!);
+				onOrderMessageReceived(response.Data!);
 			}
 			else if (topic.SequenceEqual(BybitConsts.WalletTopicBytes))
 			{
 				UpdateSocketLatency();
 
 				var response = JsonSerializer.Generic.Utf8.Deserialize<BybitSocketMessage<BybitBalanceMessage[]>>(message);
-				UpdateAsset(response.Data!);
+				onBalanceMessageReceived(response.Data!);
 			}
 		}
 		catch (Exception ex)
