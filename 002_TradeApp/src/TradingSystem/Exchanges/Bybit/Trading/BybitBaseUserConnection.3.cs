@@ -41,14 +41,10 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
 
         if (!positionLeverage.ReadCheckedResult(out string errorMessage, out var positions))
         {
-            await ProgramCore.LogManager
-                .LoggingAsync(
-                    AppNotification.AuthorizationFailed,
+            ProgramCore.LogManager.Logging(AppNotification.AuthorizationFailed,
                     errorMessage,
                     ExchangeType,
-                    SymbolType,
-                    LogType.Warning)
-                .ConfigureAwait(false);
+                    SymbolType);
             return false;
         }
 
@@ -96,14 +92,10 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
             locationZoneValidationRequestResult.ValidateRequestException(out var result);
         if (validateRequestException.Length > 0)
         {
-            await ProgramCore.LogManager
-                .LoggingAsync(
-                    AppNotification.AuthorizationFailed,
+            ProgramCore.LogManager.Logging(AppNotification.AuthorizationFailed,
                     validateRequestException,
                     ExchangeType,
-                    SymbolType,
-                    LogType.Warning)
-                .ConfigureAwait(false);
+                    SymbolType);
             return TradingPermissionType.Undefined;
         }
 
@@ -144,21 +136,13 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
                 var futureSymbols = Exchange.SymbolStorage[SymbolType.Future];
                 if (futureSymbols is { Count: > 0 })
                 {
-                    await ProgramCore.LogManager
-                        .LoggingAsync(
-                            AppNotification.ClassicAccountTypeExchange,
-                            ExchangeType,
-                            LogType.Warning)
-                        .ConfigureAwait(false);
+                    ProgramCore.LogManager.Logging(AppNotification.ClassicAccountTypeExchange,
+                            ExchangeType);
                 }
                 else
                 {
-                    await ProgramCore.LogManager
-                        .LoggingAsync(
-                            AppNotification.ClassicAccountTypeSpot,
-                            ExchangeType,
-                            LogType.Information)
-                        .ConfigureAwait(false);
+                    ProgramCore.LogManager.Logging(AppNotification.ClassicAccountTypeSpot,
+                            ExchangeType);
                 }
 
                 break;
@@ -175,14 +159,10 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
                     futureSymbolsRequest.ValidateRequestException(out var bybitFutures);
                 if (futureValidationException.Length > 0)
                 {
-                    await ProgramCore.LogManager
-                        .LoggingAsync(
-                            AppNotification.AuthorizationFailed,
+                    ProgramCore.LogManager.Logging(AppNotification.AuthorizationFailed,
                             futureValidationException,
                             ExchangeType,
-                            SymbolType,
-                            LogType.Warning)
-                        .ConfigureAwait(false);
+                            SymbolType);
                 }
                 else if (bybitFutures.ReadInstrumentInfo.Length == 0)
                 {
@@ -191,21 +171,13 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
 
                 if (bybitFutures is { ReadInstrumentInfo.Length: 0 })
                 {
-                    await ProgramCore.LogManager
-                        .LoggingAsync(
-                            AppNotification.UnifiedAccountTypeSpot,
-                            ExchangeType,
-                            LogType.Information)
-                        .ConfigureAwait(false);
+                    ProgramCore.LogManager.Logging(AppNotification.UnifiedAccountTypeSpot,
+                            ExchangeType);
                 }
                 else
                 {
-                    await ProgramCore.LogManager
-                        .LoggingAsync(
-                            AppNotification.UnifiedAccountTypeFutures,
-                            ExchangeType,
-                            LogType.Information)
-                        .ConfigureAwait(false);
+                    ProgramCore.LogManager.Logging(AppNotification.UnifiedAccountTypeFutures,
+                            ExchangeType);
                 }
 
                 break;
@@ -238,14 +210,10 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
                 var validateRequestException = accountType.ValidateRequestException(out var result);
                 if (validateRequestException.Length > 0)
                 {
-                    await ProgramCore.LogManager
-                        .LoggingAsync(
-                            AppNotification.AuthorizationFailed,
+                    ProgramCore.LogManager.Logging(AppNotification.AuthorizationFailed,
                             validateRequestException,
                             ExchangeType,
-                            SymbolType,
-                            LogType.Warning)
-                        .ConfigureAwait(false);
+                            SymbolType);
 
                     return null;
                 }
@@ -277,14 +245,10 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
                 balanceRequestAll.ValidateRequestException(out var walletInfo);
             if (balanceRequestAllValidateRequestException.Length > 0)
             {
-                await ProgramCore.LogManager
-                    .LoggingAsync(
-                        AppNotification.AuthorizationFailed,
+                ProgramCore.LogManager.Logging(AppNotification.AuthorizationFailed,
                         balanceRequestAllValidateRequestException,
                         ExchangeType,
-                        SymbolType,
-                        LogType.Warning)
-                    .ConfigureAwait(false);
+                        SymbolType);
             }
 
             return walletInfo;
@@ -306,14 +270,10 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
                         balanceRequestAll.ValidateRequestException(out var walletInfo);
                     if (balanceRequestAllValidateRequestException.Length > 0)
                     {
-                        await ProgramCore.LogManager
-                            .LoggingAsync(
-                                AppNotification.AuthorizationFailed,
+                        ProgramCore.LogManager.Logging(AppNotification.AuthorizationFailed,
                                 balanceRequestAllValidateRequestException,
                                 ExchangeType,
-                                SymbolType,
-                                LogType.Warning)
-                            .ConfigureAwait(false);
+                                SymbolType);
                     }
 
                     return walletInfo;
@@ -353,14 +313,10 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
             var validateRequestException2 = feeRateResult.ValidateRequestException(out var result);
             if (validateRequestException2.Length > 0)
             {
-                await ProgramCore.LogManager
-                    .LoggingAsync(
-                        AppNotification.AuthorizationFailed,
+                ProgramCore.LogManager.Logging(AppNotification.AuthorizationFailed,
                         validateRequestException2,
                         ExchangeType,
-                        SymbolType,
-                        LogType.Warning)
-                    .ConfigureAwait(false);
+                        SymbolType);
             }
 
             return result;
@@ -380,14 +336,10 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
                 var validateRequestException = balanceRequest.ValidateRequestException(out var accountWalletInfo);
                 if (validateRequestException.Length > 0)
                 {
-                    await ProgramCore.LogManager
-                        .LoggingAsync(
-                            AppNotification.AuthorizationFailed,
+                    ProgramCore.LogManager.Logging(AppNotification.AuthorizationFailed,
                             validateRequestException,
                             ExchangeType,
-                            SymbolType,
-                            LogType.Warning)
-                        .ConfigureAwait(false);
+                            SymbolType);
                 }
 
                 return accountWalletInfo;
@@ -734,39 +686,27 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
     {
         if (CancelReconnectionTokenSource is { IsCancellationRequested: true })
         {
-            await ProgramCore.LogManager
-                .LoggingAsync(
-                    AppNotification.UserConnectionByTypeWasNotDisconnected,
+            ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeWasNotDisconnected,
                     SymbolType.GetDescription(),
                     Owner.Settings.Title,
-                    Owner.Type,
-                    LogType.Error)
-                .ConfigureAwait(false);
+                    Owner.Type);
 
             return;
         }
 
         if (!SocketUserStream.IsConnected)
         {
-            await ProgramCore.LogManager
-                .LoggingAsync(
-                    AppNotification.UserConnectionByTypeWasNotDisconnected,
+            ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeWasNotDisconnected,
                     SymbolType.GetDescription(),
                     Owner.Settings.Title,
-                    Owner.Type,
-                    LogType.Error)
-                .ConfigureAwait(false);
+                    Owner.Type);
             return;
         }
 
-        await ProgramCore.LogManager
-            .LoggingAsync(
-                AppNotification.SocketPrivateConnection,
+        ProgramCore.LogManager.Logging(AppNotification.SocketPrivateConnection,
                 SymbolType.GetDescription(),
                 Owner.Settings.Title,
-                Owner.Type,
-                LogType.Information)
-            .ConfigureAwait(false);
+                Owner.Type);
         Status = ConnectionStatus.Reconnected;
 
         await SubscribeUserConnectionAsync().ConfigureAwait(false);
@@ -1098,9 +1038,7 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
 
                 if (awaitingIntervalModerationEnabled)
                 {
-                    await ProgramCore.LogManager
-                        .LoggingAsync(
-                            AppNotification.ExchangeConditionsExist,
+                    ProgramCore.LogManager.Logging(AppNotification.ExchangeConditionsExist,
                             $"{nameof(Exchange.SymbolStorage)}/{SymbolType.Future}/" +
                             $"{nameof(Symbol.LeverageBracket)}," +
                             $"{nameof(Symbol.LotSize)}.{nameof(LotSizeFilter.MaxOrderQuantity)}," +
@@ -1114,25 +1052,15 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
                             $"{nameof(Symbol.FeeCurrency)}," +
                             $"{nameof(Symbol.BaseFee)}," +
                             $"{nameof(Symbol.QuoteFee)}," +
-                            $"{nameof(Symbol.EnabledSymbol)}",
-                            LogType.Information)
-                        .ConfigureAwait(false);
+                            $"{nameof(Symbol.EnabledSymbol)}");
 
                     foreach (var hasntSpecialConditionsSymbol in hasntSpecialConditionsSymbols)
                     {
-                        await ProgramCore.LogManager
-                            .LoggingAsync(
-                                AppNotification.ExchangeConditionsNotExist,
-                                $"future {ExchangeType}",
-                                LogType.Information)
-                            .ConfigureAwait(false);
+                        ProgramCore.LogManager.Logging(AppNotification.ExchangeConditionsNotExist,
+                                $"future {ExchangeType}");
 
-                        await ProgramCore.LogManager
-                            .LoggingAsync(
-                                AppNotification.ExcludeExchangeConditionsNotExist,
-                                $"future {hasntSpecialConditionsSymbol.Name} {ExchangeType}",
-                                LogType.Information)
-                            .ConfigureAwait(false);
+                        ProgramCore.LogManager.Logging(AppNotification.ExcludeExchangeConditionsNotExist,
+                                $"future {hasntSpecialConditionsSymbol.Name} {ExchangeType}");
                     }
                 }
             }
@@ -1193,9 +1121,7 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
 
             if (awaitingIntervalModerationEnabled)
             {
-                await ProgramCore.LogManager
-                    .LoggingAsync(
-                        AppNotification.ExchangeConditionsExist,
+                ProgramCore.LogManager.Logging(AppNotification.ExchangeConditionsExist,
                         $"{nameof(Exchange.SymbolStorage)}/{SymbolType.Spot}/" +
                         $"{nameof(Symbol.LeverageBracket)}," +
                         $"{nameof(Symbol.LotSize)}.{nameof(LotSizeFilter.MaxOrderQuantity)}," +
@@ -1209,25 +1135,15 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
                         $"{nameof(Symbol.FeeCurrency)}," +
                         $"{nameof(Symbol.BaseFee)}," +
                         $"{nameof(Symbol.QuoteFee)}," +
-                        $"{nameof(Symbol.EnabledSymbol)}",
-                        LogType.Information)
-                    .ConfigureAwait(false);
+                        $"{nameof(Symbol.EnabledSymbol)}");
 
                 foreach (var hasntSpecialConditionsSymbol in hasntSpecialConditionsSymbols)
                 {
-                    await ProgramCore.LogManager
-                        .LoggingAsync(
-                            AppNotification.ExchangeConditionsNotExist,
-                            $"spot {ExchangeType}",
-                            LogType.Information)
-                        .ConfigureAwait(false);
+                    ProgramCore.LogManager.Logging(AppNotification.ExchangeConditionsNotExist,
+                            $"spot {ExchangeType}");
 
-                    await ProgramCore.LogManager
-                        .LoggingAsync(
-                            AppNotification.ExcludeExchangeConditionsNotExist,
-                            $"spot {hasntSpecialConditionsSymbol.Name} {ExchangeType}",
-                            LogType.Information)
-                        .ConfigureAwait(false);
+                    ProgramCore.LogManager.Logging(AppNotification.ExcludeExchangeConditionsNotExist,
+                            $"spot {hasntSpecialConditionsSymbol.Name} {ExchangeType}");
                 }
             }
 
@@ -1275,14 +1191,10 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
             locationZoneValidationRequestResult.ValidateRequestException(out var result);
         if (validateRequestException.Length > 0)
         {
-            await ProgramCore.LogManager
-                .LoggingAsync(
-                    AppNotification.AuthorizationFailed,
+            ProgramCore.LogManager.Logging(AppNotification.AuthorizationFailed,
                     validateRequestException,
                     ExchangeType,
-                    SymbolType,
-                    LogType.Warning)
-                .ConfigureAwait(false);
+                    SymbolType);
         }
         else
         {
