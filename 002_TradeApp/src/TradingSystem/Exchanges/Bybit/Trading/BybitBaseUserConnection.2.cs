@@ -386,10 +386,6 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
 		UnsubscribeSocketUserStream();
 	}
 
-	protected async Task IsValidAPIKeyByExchange()
-	{
-	}
-	
 	protected void RaiseOnOrderPlaced(object owner, OrderPlacedEventArgs args)
 	{
 		OnOrderPlaced?.Invoke(this, args);

@@ -71,7 +71,7 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
     /// <summary>
     /// Returns time relation (different of client-server in milliseconds).
     /// </summary>
-    internal async Task<SyncDateTime> GetServerTimeAsync(CancellationTokenSource? cancellationTokenSource)
+    public async Task<SyncDateTime> GetServerTimeAsync(CancellationTokenSource? cancellationTokenSource)
     {
         // The service is copied into a local so the disposal check and the request use the same
         // instance.

@@ -25,7 +25,7 @@ internal abstract partial class BybitBaseUserConnection
     /// </summary>
     public async Task IsValidAPIKeyByExchange()
     {
-        var status = await ValidateCredentialsAsync(BybitLocationZone.Worldwide)
+        var status = await ValidateApiKeyAsync(BybitLocationZone.Worldwide)
             .ConfigureAwait(false);
 
         if (status == ApiKeyValidationStatus.Valid)
@@ -37,7 +37,7 @@ internal abstract partial class BybitBaseUserConnection
         // parallel.
         var tasks = Enum.GetValues<BybitLocationZone>()
             .Where(zone => zone != BybitLocationZone.Worldwide)
-            .Select(ValidateCredentialsAsync)
+            .Select(ValidateApiKeyAsync)
             .ToList();
 
         while (tasks.Count > 0)
@@ -81,7 +81,7 @@ internal abstract partial class BybitBaseUserConnection
     {
         try
         {
-            if (!Owner.Settings.IsValidated || Owner.Settings.IsKeyBelongsToAuthUser != true)
+            if (!Owner.Settings.IsValidated || Owner.Settings.IsKeyBelongsToAuthUser == TradeApp.Models.TradingSystem.Enums.KeyBelongsToAuthUserEnum.Unknown)
             {
                 var braroroValidation = await BaseRootUserConnection
                     .ValidateBraroroKeyAsync(Owner, cancellationToken)
@@ -259,10 +259,10 @@ internal abstract partial class BybitBaseUserConnection
         CancellationTokenSource? cancellationTokenSource
     )
     {
-        var httpResponse = await RESTClient
-            .GetJsonAsync<BybitRestResponse<BybitRestMaxtrixResponse<BybitAccountWalletInfo>>>(
-                $"{RestUrl}/v5/account/wallet-balance?accountType={accountType}",
-                cancellationTokenSource?.Token
+        var httpResponse = await RestService
+            .SendSignedAsync<BybitRestResponse<BybitRestMaxtrixResponse<BybitAccountWalletInfo>>>(
+                $"/v5/account/wallet-balance?accountType={accountType}", HttpMethod.Get, SyncDateTime, 45000,
+                cancellationTokenSource?.Token ?? CancellationToken.None
             )
             .ConfigureAwait(false);
 

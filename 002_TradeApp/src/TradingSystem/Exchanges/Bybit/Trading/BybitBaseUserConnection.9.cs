@@ -48,7 +48,7 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
             var account = resp.Result ?? throw new DefaultRestException("Bybit response is missing its result.");
             // The response may list several account types; only the requested one is returned, or
             // null if it is absent.
-            return account.List.FirstOrDefault(x => x.accountType == accountType);
+            return account.List.FirstOrDefault(x => x.AccountType == accountType);
         }
         catch (DefaultRestException rex)
         {
@@ -84,7 +84,7 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
         if (feeData == null) return false;
         // Symbols are keyed by ordinal comparison; a duplicate symbol in the fee data makes
         // ToDictionary throw.
-        FeeRates = feeData.ToDictionary(x => x.symbol, StringComparer.Ordinal);
+        FeeRates = feeData.ToDictionary(x => x.Symbol, StringComparer.Ordinal);
         return true;
     }
 
@@ -158,7 +158,7 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
     /// </summary>
     async void FeeRateUpdater(object? state)
     {
-        var ws = webSocketState;
+        var ws = _socketState;
         // Only a tick whose state is a socket, while a socket state exists, checks subscriptions.
         if (state is ExchangeWebSocket && ws != null)
         {
