@@ -84,14 +84,14 @@ namespace TradeApp.TradingSystem.Exchanges.Bybit.Trading
                     locked = true;
 
                     // Permissions already set skip both the permission and member-type requests,
-                    // so the account type is only refreshed while permissions are None.
-                    if (Owner.Account.Permissions == TradingPermissionType.None)
+                    // so the account type is only refreshed while permissions are Unknown.
+                    if (Owner.Account.Permissions == TradingPermissionType.Unknown)
                     {
                         var account = Owner.Account;
 
-                        account.Permissions = await GetTradingPermissionTypeAsync(cancellationTokenSource).ConfigureAwait(false);
+                        account.Permissions = await CheckPermissions(cancellationTokenSource).ConfigureAwait(false);
 
-                        if (Owner.Account.Permissions != TradingPermissionType.None)
+                        if (Owner.Account.Permissions != TradingPermissionType.Unknown)
                         {
                             var accountTypeInfo = await GetBalanceAccountTypeAsync(cancellationTokenSource).ConfigureAwait(false);
 
@@ -128,7 +128,7 @@ namespace TradeApp.TradingSystem.Exchanges.Bybit.Trading
 
                 // An account with no permissions after the probe cannot connect, even if the
                 // server answered.
-                isConnected &= Owner.Account.Permissions != TradingPermissionType.None;
+                isConnected &= Owner.Account.Permissions != TradingPermissionType.Unknown;
 
                 if (!isConnected)
                 {

@@ -101,7 +101,7 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
             // trading permission.
             if (info.ReadOnly == 1)
             {
-                ProgramCore.LogManager.Logging(AppNotification.ExchangeWithoutTradingPermissions, BybitConsts.PermissionsMessageParameters);
+                ProgramCore.LogManager.Logging(AppNotification.ExchangeNoTradingPermissions, BybitConsts.PermissionsMessageParameters);
                 return TradingPermissionType.Disabled;
             }
             return TradingPermissionType.All;
