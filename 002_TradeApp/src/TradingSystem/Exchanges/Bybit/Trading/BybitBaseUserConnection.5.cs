@@ -10,6 +10,7 @@ using Newtonsoft.Json;
 using TradeApp.Core;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
+using TradeApp.Models.TradingSystem.Exchanges.Bybit;
 using TradeApp.Models.TradingSystem.Exchanges.Bybit.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Bybit.REST;
 using TradeApp.TradingSystem.Interfaces;
@@ -39,7 +40,7 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
         data.Add("orderId", order.ExchangeOrderID);
 
         // Only unified accounts trading spot get an orderFilter; other order types send no filter.
-        if (Owner.Account.AccountType is AccountType.UNIFIED
+        if (((BybitExchangeAccount)Owner.Account).AccountType is BybitExchangeAccountType.Unified
             && order.Symbol.Type == SymbolType.Spot)
         {
             switch (order.Type)
@@ -72,7 +73,7 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
             sw.Stop();
             order.Ping = (uint)sw.ElapsedMilliseconds;
 
-            OrderCancelled?.Invoke(this, new OrderCancelledEventArgs(order.ExchangeOrderID, order.ClientID));
+            OnOrderCancelled?.Invoke(this, new OrderCancelledEventArgs(order.ExchangeOrderID, order.ClientID));
         }
         catch (DefaultRestException e)
         {
@@ -85,11 +86,11 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
             if (e.ApiException?.Code is 110001 or 170213)
             {
                 order.Status = OrderStatus.Cancelled;
-                OrderCancelled?.Invoke(this, new OrderCancelledEventArgs(order.ExchangeOrderID, order.ClientID) { OrderNotExist = true });
+                OnOrderCancelled?.Invoke(this, new OrderCancelledEventArgs(order.ExchangeOrderID, order.ClientID) { OrderNotExist = true });
             }
             else
             {
-                OrderCancelFailed?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+                OnOrderCancelledError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
             }
 
             // A restricted-location error is handled by its own converter, and only other errors
@@ -111,7 +112,7 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
                 Owner.Settings.Title
             ], e);
 
-            OrderCancelFailed?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+            OnOrderCancelledError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
         }
         finally
         {

@@ -55,7 +55,7 @@ namespace TradeApp.TradingSystem.Exchanges.Bybit.Trading
                 RestService = new BybitRestService(httpClient, DefaultBaseUrl, Owner.Settings.Credential.APIKey,
                     SignatureService, Exchange.Proxy is not null)
                 {
-                    IsArgentina = Location == BybitLocationZone.Argentina
+                    IsArgentina = _locationZone == BybitLocationZone.Argentina
                 };
 
                 if (Handler is not null)
@@ -106,12 +106,12 @@ namespace TradeApp.TradingSystem.Exchanges.Bybit.Trading
                             else
                             {
                                 // Any UNIFIED entry in the member-type list marks the whole
-                                // account Unified; otherwise it is Standard.
-                                var unifiedAccountEnabled = accountTypeInfo.Accounts.Any(a => a.Type == BybitAccountType.UNIFIED);
+                                // account Unified; otherwise it is Classic.
+                                var unifiedAccountEnabled = accountTypeInfo.Accounts.Any(a => a.AccountTypes.Contains(BybitAccountType.UNIFIED.ToString()));
 
                                 ((BybitExchangeAccount)Owner.Account).AccountType = unifiedAccountEnabled
                                     ? BybitExchangeAccountType.Unified
-                                    : BybitExchangeAccountType.Standard;
+                                    : BybitExchangeAccountType.Classic;
                             }
                         }
                     }
@@ -265,11 +265,11 @@ namespace TradeApp.TradingSystem.Exchanges.Bybit.Trading
 
             // The token source is cancelled and cleared under the lock so code holding the lock
             // never sees a disposed source.
-            using (_lock.EnterScope())
+            using (_syncLock.EnterScope())
             {
-                _cancellationTokenSource?.Cancel();
-                _cancellationTokenSource?.Dispose();
-                _cancellationTokenSource = null;
+                _reconnectCancellation?.Cancel();
+                _reconnectCancellation?.Dispose();
+                _reconnectCancellation = null;
             }
 
             _semaphore?.Dispose();
@@ -334,17 +334,17 @@ namespace TradeApp.TradingSystem.Exchanges.Bybit.Trading
                         : new CancellationTokenSource();
             linkedCts.CancelAfter(TimeSpan.FromSeconds(120));
             var result = await RestService!.SendSignedAsync<BybitRestResponse<BybitRestMaxtrixResponse<BybitFeeRate>>>(
-                TradeApp.TradingSystem.Exchanges.Bybit.WS.BybitUrlEndpoints.GetFeeRates,
+                "/v5/account/fee-rate",
                 HttpMethod.Get,
                 SyncDateTime,
-                Models.Settings.ExchangeGeneralSettings.Instance.Bybit.APIConnectionTimeout, linkedCts.Token, new Dictionary<string, object?>
+                45000, linkedCts.Token, new Dictionary<string, object?>
                 {
                     ["category"] = category.ToString().ToLowerInvariant(),
                 },
                 string.Empty
             ).ConfigureAwait(false);
 
-            return result is { Code: 0, Result.List.Length: > 0 }
+            return result is { ReturnCode: 0, Result.List.Length: > 0 }
                 ? result.Result.List
                 : null;
         }

@@ -61,6 +61,8 @@ internal abstract partial class BybitBaseUserConnection
 
     private bool _isInitialized;
 
+    private bool _isDisposed;
+
     private ISignatureService _signatureService;
 
     private BybitLocationZone _locationZone;
