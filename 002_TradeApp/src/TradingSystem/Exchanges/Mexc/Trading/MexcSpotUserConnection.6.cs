@@ -13,7 +13,6 @@ using static TradeApp.Core.ProgramCore;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.Mexc;
-using TradeApp.Models.TradingSystem.Exchanges.Mexc.ProtobufMessages;
 using TradeApp.TradingSystem.Interfaces;
 using Braroro.Enums;
 
@@ -24,16 +23,16 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
 	public async Task ReInitializeConnection()
 	{
 		CancellationToken reinitializeToken;
-		using (_reinitializeLock.EnterScope())
+		using (_socketSyncRoot.EnterScope())
 		{
 			// Cancel any reinitialization still running before starting a new one, so only the
 			// latest call keeps a live token.
-			_reinitializeCancellation?.Cancel();
-			_reinitializeCancellation?.Dispose();
-			_reinitializeCancellation = new CancellationTokenSource();
+			_reconnectingCancellationTokenSource?.Cancel();
+			_reconnectingCancellationTokenSource?.Dispose();
+			_reconnectingCancellationTokenSource = new CancellationTokenSource();
 			// Read the token inside the lock, because a concurrent call can replace the source as
 			// soon as the lock is released.
-			reinitializeToken = _reinitializeCancellation.Token;
+			reinitializeToken = _reconnectingCancellationTokenSource.Token;
 		}
 		using CancellationTokenSource linkedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(reinitializeToken);
 		var cancellationToken = linkedTokenSource.Token;
@@ -49,9 +48,9 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
 			flag = false;
 			// A newer call cancelled this one; the status is reset only if a reinitialization was
 			// still flagged as in progress.
-			if (_isReinitializing)
+			if (_isReconnecting)
 			{
-				_isReinitializing = false;
+				_isReconnecting = false;
 				Status = ConnectionStatus.Disconnected;
 			}
 		}
@@ -70,12 +69,12 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
 
 	private async Task<bool> ReconnectSocketAsync(int reconnectionCount)
 	{
-		await ResetSocketAsync().ConfigureAwait(continueOnCapturedContext: false);
+		await CloseSubscription().ConfigureAwait(continueOnCapturedContext: false);
 		// The reconnect count is restored only when a fresh socket manager exists; otherwise the
 		// caller gets false and the count is lost.
-		if (await InitializeSocketAsync(null).ConfigureAwait(continueOnCapturedContext: false) && _socketManager != null)
+		if (await InitializeSocketAsync(null).ConfigureAwait(continueOnCapturedContext: false) && _websocketState != null)
 		{
-			_socketManager.ReconnectionCount = reconnectionCount;
+			_websocketState.ReconnectionCount = reconnectionCount;
 			return true;
 		}
 		return false;
@@ -83,20 +82,27 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
 
 	public async Task CloseSubscription()
 	{
-		if (_webSocket != null)
+		if (_exchangeWebSocket != null)
 		{
 			// Handlers are detached before disposal so events raised while the socket closes do
 			// not reach this connection.
-			_webSocket.OnMessageReceived -= OnSocketMessageReceived;
-			_webSocket.OnStatusChanged -= OnSocketStatusChanged;
-			_webSocket.OnReconnected -= OnSocketReconnected;
-			await _webSocket.DisposeAsync().ConfigureAwait(continueOnCapturedContext: false);
-			_webSocket = null;
+			_exchangeWebSocket.OnMessageReceived -= OnMessageReceived;
+			_exchangeWebSocket.OnStatusChanged -= OnWebSocketConnectionStatusChanged;
+			_exchangeWebSocket.OnReconnected -= OnWebSocketDisconnected;
+			await _exchangeWebSocket.DisposeAsync().ConfigureAwait(continueOnCapturedContext: false);
+			_exchangeWebSocket = null;
 		}
 		// The socket manager state is reset and disposed even when no socket exists, and the
 		// private status always ends as Disconnected.
-		_socketManager?.ResetSocketState();
-		_socketManager?.Dispose();
+		_websocketState?.ResetSocketState();
+		_websocketState?.Dispose();
 		_privateSocketStatus = PrivateSocketStatus.Disconnected;
+	}
+
+	private async ValueTask<bool> ReInitializeAccountAsync(CancellationToken cancellationToken)
+	{
+		cancellationToken.ThrowIfCancellationRequested();
+		using var linkedSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+		return await InitializeAccountAsync(linkedSource).ConfigureAwait(continueOnCapturedContext: false);
 	}
 }

@@ -9,6 +9,7 @@ using static TradeApp.Core.ProgramCore;
 using TradeApp.Models.Exceptions;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
+using TradeApp.Models.TradingSystem.Exchanges.Mexc.Mappers;
 using TradeApp.Models.TradingSystem.Exchanges.Mexc.REST.Spot;
 using TradeApp.TradingSystem.Interfaces;
 using RestException = TradeApp.Models.TradingSystem.DefaultRestException;
@@ -24,7 +25,7 @@ internal sealed partial class MexcSpotUserConnection
     /// </summary>
     public async Task<MexcSpotOrder[]?> LoadOpenOrders(CancellationTokenSource? cancellationTokenSource = default)
     {
-        if (RestClient?.IsDisposed != false)
+        if (_restService?.IsDisposed != false)
         {
             return default;
         }
@@ -41,7 +42,7 @@ internal sealed partial class MexcSpotUserConnection
 
             // The 45_000 argument is passed alongside the 120-second token, so whichever of the
             // two limits the request first applies.
-            return await RestClient.SendSignedAsync<MexcSpotOrder[]>(
+            return await _restService.SendSignedAsync<MexcSpotOrder[]>(
                     "/api/v3/openOrders",
                     HttpMethod.Get,
                     SyncDateTime,
@@ -57,7 +58,7 @@ internal sealed partial class MexcSpotUserConnection
         {
             LogManager.Logging(
                 AppNotification.ExchangeLoadOpenOrdersFailed,
-                new object[] { GetExchange().Type, SymbolType, GetExchange().Settings.Title },
+                new object[] { _actuator.Type, SymbolType, _actuator.Settings.Title },
                 exception);
         }
 
@@ -77,13 +78,13 @@ internal sealed partial class MexcSpotUserConnection
             throw new InitializeException();
         }
 
-        BuildSpotWsClient();
+        await ConnectUserStreamAsync(cancellationTokenSource ?? new CancellationTokenSource()).ConfigureAwait(false);
         return entities;
     }
 
     public async Task<MexcSpotUserTrade[]?> LoadOrderTrades(Symbol symbol)
     {
-        if (RestClient?.IsDisposed != false)
+        if (_restService?.IsDisposed != false)
         {
             return default;
         }
@@ -101,24 +102,24 @@ internal sealed partial class MexcSpotUserConnection
             // cancellation.
             using var linkedTokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(120));
 
-            return await RestClient.SendSignedAsync<MexcSpotUserTrade[]>(
+            return await _restService.SendSignedAsync<MexcSpotUserTrade[]>(
                     "/api/v3/myTrades",
                     HttpMethod.Get,
                     SyncDateTime,
                     45_000,
                     linkedTokenSource.Token,
-                    parameters: parameters)
+                    query: parameters)
                 .ConfigureAwait(false);
         }
         catch (RestException restException)
         {
-            HandleRestException(restException);
+            restException.ProcessException(ExchangeType, SymbolType, this);
         }
         catch (Exception exception)
         {
             LogManager.Logging(
                 AppNotification.ExchangeLoadTradesFailed,
-                new object[] { symbol.Name, GetExchange().Type, SymbolType, GetExchange().Settings.Title },
+                new object[] { symbol.Name, _actuator.Type, SymbolType, _actuator.Settings.Title },
                 exception);
         }
 
@@ -147,7 +148,7 @@ internal sealed partial class MexcSpotUserConnection
             }
         }
 
-        GetExchange().Account.UpdateDailyTrades(symbol, symbolTrades);
+        _actuator.Account.UpdateDailyTrades(symbol, symbolTrades);
     }
 
     public async Task ExecuteUpdateOrdersAsync(List<Order> modifiedOrders, List<Order> originalOrders, string senderID)
@@ -190,7 +191,7 @@ internal sealed partial class MexcSpotUserConnection
         // Placement starts only after every cancel batch has been awaited.
         foreach (var order in modifiedOrders)
         {
-            PlaceOrder(order, senderID);
+            _ = PlaceNewOrder(order, senderID);
         }
     }
 
@@ -215,7 +216,7 @@ internal sealed partial class MexcSpotUserConnection
             if (batchCount == batchSize)
             {
                 await CancelOrdersAsync(cancelOrders, senderID).ConfigureAwait(false);
-                PlaceOrders(cancelReplaceOrders, senderID, chainID);
+                _ = PlaceOrdersAsync(cancelReplaceOrders, senderID);
 
                 batchCount = 0;
                 cancelReplaceOrders = new List<Order>(batchSize);
@@ -232,7 +233,7 @@ internal sealed partial class MexcSpotUserConnection
         if (cancelReplaceOrders.Count > 0)
         {
             await CancelOrdersAsync(cancelOrders, senderID).ConfigureAwait(false);
-            PlaceOrders(cancelReplaceOrders, senderID, chainID);
+            _ = PlaceOrdersAsync(cancelReplaceOrders, senderID);
         }
     }
 
@@ -249,9 +250,9 @@ internal sealed partial class MexcSpotUserConnection
 
         // The browser path is taken only when the symbol is browser-only and a non-blank browser
         // token is set; otherwise the REST cancel-replace path is used.
-        if (symbol.IsBrowserOnly && !string.IsNullOrWhiteSpace(GetExchange().Settings.Credential.BrowserUserToken))
+        if (symbol.IsBrowserOnly && !string.IsNullOrWhiteSpace(_actuator.Settings.Credential.BrowserUserToken))
         {
-            await UpdateBrowserOrdersAsync(modifiedOrders, originalOrders, senderID, chainID).ConfigureAwait(false);
+            await CancelReplaceOrdersAsync(modifiedOrders, originalOrders, senderID, chainID).ConfigureAwait(false);
         }
         else
         {

@@ -11,11 +11,46 @@ using TradeApp.Models.TradingSystem.Exchanges.Mexc.REST;
 using TradeApp.Models.TradingSystem.Exchanges.Mexc.REST.Spot;
 using Braroro.Enums;
 using ProgramCore = TradeApp.Core.ProgramCore;
+using TradeApp.Models.Exceptions;
+using TradeApp.TradingSystem.Interfaces;
+using TradeApp.TradingSystem.Interfaces.Data;
+using State = TradeApp.Core.Net.WebSocketState;
 
 namespace TradeApp.TradingSystem.Exchanges.Mexc.Trading;
 
 internal sealed partial class MexcSpotUserConnection
 {
+    IExchangeUserConnection Gwl9gg14c63() => _actuator;
+    MexcRestService? y0F9u79VGuU => _restService;
+    MexcRestBrowserService? GKi9uIObDIM => _restBrowserService;
+    ExchangeWebSocket? uTN9uZyM9oH => _exchangeWebSocket;
+    State Gma9uAUTpuB => _websocketState;
+    EventHandler<OrderPlacedEventArgs>? MYC9uqLUEuO => OnOrderPlaced;
+    EventHandler<OrderIdInfo>? R0c9uONe8dY => OnOrderPlacedError;
+    void eBx9gXrhhcG(DefaultRestException exception, string? senderID, Symbol? symbol, Order? order, object? data) =>
+        OnWebSocketException(exception, senderID, symbol, order, data);
+    Dictionary<string, object> uyA9gfV5QQm(Order order, bool socketAPIEnabled) => GetOrderArguments(order, socketAPIEnabled);
+    Dictionary<string, object>? ibw9gaUSP8M(Order order) => GetOrderArgumentsFromBrowserSymbolInformation(order);
+    string zpM9gbr6S4x() => GetSocketUrl();
+    Task<bool> tkF9goTAuFj(int reconnectionCount) => ReconnectSocketAsync(reconnectionCount);
+    Task UyU9gOhFKG2() => ReInitializeConnection();
+    IListenKey? NuH9ucGlVmd { get => _listenKey; set => _listenKey = value; }
+    PrivateSocketStatus kbL9uSxs5ip { get => _privateSocketStatus; set => _privateSocketStatus = value; }
+    System.Collections.Concurrent.ConcurrentDictionary<string, List<Trade>> yAg9uKvoK70 => _tradesBySymbol;
+    bool Iy99uTQJuMX { get => _isInitializing; set => _isInitializing = value; }
+    bool QGo9ueXq6Ye => _isConnected;
+
+    /// <summary>
+    /// The REST side is up: the account is confirmed once the private socket is connected too.
+    /// </summary>
+    void OnConnected()
+    {
+        _isConnected = true;
+        TryToConfirmAccountManagement();
+    }
+
+    bool Fm39uNqnd1X { get => _restartInitialization; set => _restartInitialization = value; }
+
     /// <summary>
     /// Timer-style callback that re-sends socket subscriptions while the connection is still coming
     /// up. It is async void, so an exception thrown here is not observed by any caller.
@@ -75,7 +110,7 @@ internal sealed partial class MexcSpotUserConnection
         return !sync.IsEmpty() ? (long)(DateTime.UtcNow - start).TotalMilliseconds : null;
     }
 
-    async Task<bool> PingListenKeyAsync(
+    public async Task<bool> PingListenKeyAsync(
         string listenKey)
     {
         // Treats a null service and a disposed service the same. The keep-alive then reports
