@@ -30,6 +30,9 @@ namespace TradeApp.TradingSystem.Exchanges.GateIo.Trading;
 
 internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnectionByType, IRestProvider, IAsyncDisposable, ISecureConnection, IBusSender
 {
+    private WebSocketState T56lq7FURAG => _socketStatus;
+    private PrivateSocketStatus oTolqHfuRrH { get => _privateSocketStatus; set => _privateSocketStatus = value; }
+
     public Task LoadTradesAsync(Symbol symbol)
     {
         Pagination pagination = new()

@@ -162,9 +162,9 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
 
         lock (_syncRoot)
         {
-            _cancellationTokenSource?.Cancel();
-            _cancellationTokenSource?.Dispose();
-            _cancellationTokenSource = null;
+            _subscribeCancellationTokenSource?.Cancel();
+            _subscribeCancellationTokenSource?.Dispose();
+            _subscribeCancellationTokenSource = null;
         }
 
         GC.SuppressFinalize(this);
@@ -199,7 +199,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
         catch (DefaultRestException restException)
         {
             // send error
-            HandleRestException(restException);
+            restException.ProcessException(ExchangeType, SymbolType, this);
             // On failure the default value is returned and SyncDateTime keeps its previous value,
             // so the caller sees an empty result.
             return default;

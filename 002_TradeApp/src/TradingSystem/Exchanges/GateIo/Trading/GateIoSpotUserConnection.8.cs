@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Net.Http;
 using Newtonsoft.Json.Linq;
 using ReactiveUI;
+using TradeApp.Core;
 using TradeApp.Core.Bus;
 using TradeApp.Core.Interfaces;
 using TradeApp.Core.Net;
@@ -71,7 +72,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
 		}
 		catch (DefaultRestException ex)
 		{
-			HandleRestException(ex);
+			ex.ProcessException(ExchangeType, SymbolType, this);
 		}
 		catch (Exception arg)
 		{
@@ -167,7 +168,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
 					{
 						ApiException = new GateIoApiException(gateIoSpotOrderResult.ErrorMessage, result)
 					};
-					HandleRestException(ex, senderID, order.Symbol, order, batch);
+					ex.ProcessException(ExchangeType, SymbolType, this, senderID, order.Symbol, order, batch);
 				}
 				else
 				{
@@ -194,7 +195,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
 					item.Position.IsClosing = false;
 				}
 				this.OrderRejected?.Invoke(this, new OrderIdInfo(item.ExchangeOrderID, item.ClientID));
-				HandleRestException(ex2, senderID, item.Symbol, item, batch);
+				ex2.ProcessException(ExchangeType, SymbolType, this, senderID, item.Symbol, item, batch);
 				q++;
 			}
 		}
@@ -467,7 +468,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
 				// The exchange ID is sent as null when blank, so the rejection is matched by
 				// client ID.
 				this.OrderRejected?.Invoke(this, new OrderIdInfo((!string.IsNullOrWhiteSpace(order.ExchangeOrderID)) ? order.ExchangeOrderID : null, order.ClientID, PositionIdType.Common));
-				HandleRestException(ex, senderID, order.Symbol, order, urlParams);
+				ex.ProcessException(ExchangeType, SymbolType, this, senderID, order.Symbol, order, urlParams);
 				Account.Exchange.StopwatchPool.Return(watch);
 			}
 			catch (Exception arg2)

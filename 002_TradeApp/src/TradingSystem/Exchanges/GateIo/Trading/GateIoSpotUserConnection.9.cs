@@ -165,10 +165,10 @@ namespace TradeApp.TradingSystem.Exchanges.GateIo.Trading
             // uncancelled when several calls overlap.
             lock (_connectionLock)
             {
-                _connectionCancellationTokenSource?.Cancel();
-                _connectionCancellationTokenSource?.Dispose();
-                _connectionCancellationTokenSource = new CancellationTokenSource();
-                connectionToken = _connectionCancellationTokenSource.Token;
+                _subscribeCancellationTokenSource?.Cancel();
+                _subscribeCancellationTokenSource?.Dispose();
+                _subscribeCancellationTokenSource = new CancellationTokenSource();
+                connectionToken = _subscribeCancellationTokenSource.Token;
             }
             bool isConnected = false;
             using CancellationTokenSource linkedSource = CancellationTokenSource.CreateLinkedTokenSource(connectionToken);
