@@ -143,7 +143,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
                                                                                OrderNotExist = true
                                                                            });
             } else {
-                OnOrderIdExists?.Invoke(this, new OrderIdInfo(ExchangeID: order.ExchangeOrderID, ClientID: order.ClientID));
+                OnOrderCancelledError?.Invoke(this, new OrderIdInfo(ExchangeID: order.ExchangeOrderID, ClientID: order.ClientID));
             }
 
             // Back-off handling runs for every API error, including ORDER_NOT_FOUND, after the
@@ -165,7 +165,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
                                            innerException: exc);
             #endregion
             // After an unexpected failure the order is assumed to still exist on the exchange.
-            OnOrderIdExists?.Invoke(this, new OrderIdInfo(ExchangeID: order.ExchangeOrderID, ClientID: order.ClientID));
+            OnOrderCancelledError?.Invoke(this, new OrderIdInfo(ExchangeID: order.ExchangeOrderID, ClientID: order.ClientID));
         }
     }
 
@@ -237,7 +237,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
                 order.Ping = (uint)sw.ElapsedMilliseconds;
 
                 if (!item.Succeeded) {
-                    OnOrderIdExists?.Invoke(this,
+                    OnOrderCancelledError?.Invoke(this,
                                             new OrderIdInfo(ExchangeID: order.ExchangeOrderID,
                                                             ClientID: order.ClientID));
 
@@ -274,7 +274,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
                     order.Position.IsClosing = false;
                 }
 
-                OnOrderIdExists?.Invoke(this,
+                OnOrderCancelledError?.Invoke(this,
                                         new OrderIdInfo(ExchangeID: order.ExchangeOrderID, ClientID: order.ClientID));
 
                 HandleExceptionAsBackOffIfNeed(exception: exc,
@@ -294,7 +294,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
                     order.Position.IsClosing = false;
                 }
 
-                OnOrderIdExists?.Invoke(this,
+                OnOrderCancelledError?.Invoke(this,
                                         new OrderIdInfo(ExchangeID: order.ExchangeOrderID, ClientID: order.ClientID));
 
                 #region FixTooltipMessage
@@ -383,7 +383,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
                                                                                OrderNotExist = true
                                                                            });
             } else {
-                OnOrderIdExists?.Invoke(this, new OrderIdInfo(ExchangeID: order.ExchangeOrderID, ClientID: order.ClientID));
+                OnOrderCancelledError?.Invoke(this, new OrderIdInfo(ExchangeID: order.ExchangeOrderID, ClientID: order.ClientID));
             }
 
             // No query was sent to this endpoint, so an empty string is passed as the input
@@ -406,7 +406,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
             #endregion
             // As with regular orders, an unexpected failure leaves the trigger order reported as
             // still existing.
-            OnOrderIdExists?.Invoke(this, new OrderIdInfo(ExchangeID: order.ExchangeOrderID, ClientID: order.ClientID));
+            OnOrderCancelledError?.Invoke(this, new OrderIdInfo(ExchangeID: order.ExchangeOrderID, ClientID: order.ClientID));
         }
     }
 }
