@@ -31,6 +31,8 @@ namespace TradeApp.TradingSystem.Exchanges.GateIo.Trading;
 internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnectionByType, IRestProvider, IAsyncDisposable, ISecureConnection, IBusSender
 {
     private WebSocketState T56lq7FURAG => _socketStatus;
+    private bool sa7lq1dSgDZ { get => _restartInitializeRequested; set => _restartInitializeRequested = value; }
+    private bool g5xlqiIrOGq => _isInitializing;
     private PrivateSocketStatus oTolqHfuRrH { get => _privateSocketStatus; set => _privateSocketStatus = value; }
 
     public Task LoadTradesAsync(Symbol symbol)

@@ -77,7 +77,7 @@ namespace TradeApp.TradingSystem.Exchanges.GateIo.Trading
                 // Clears the closing flag so the position can be closed again after a failed
                 // attempt.
                 if (order.Position != null) order.Position.IsClosing = false;
-                OnOrderFailed?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+                OnOrderPlacedError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
                 HandleOrderError(rex, senderID, order.Symbol, order, parameters);
             }
             catch (Exception ex)
@@ -85,7 +85,7 @@ namespace TradeApp.TradingSystem.Exchanges.GateIo.Trading
                 stopwatch?.Stop();
                 order.Ping = (uint?)stopwatch?.ElapsedMilliseconds ?? 0;
                 if (order.Position != null) order.Position.IsClosing = false;
-                OnOrderFailed?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+                OnOrderPlacedError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
                 ProgramCore.LogManager.Logging(AppNotification.ExchangePlaceOrderFailed, Exchange.Type,
                     Owner.Settings.Title, order, ex);
             }
@@ -140,7 +140,7 @@ namespace TradeApp.TradingSystem.Exchanges.GateIo.Trading
                 stopwatch?.Stop();
                 order.Ping = (uint?)stopwatch?.ElapsedMilliseconds ?? 0;
                 if (order.Position != null) order.Position.IsClosing = false;
-                OnOrderFailed?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+                OnOrderPlacedError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
                 HandleOrderError(rex, senderID, order.Symbol, order, parameters);
             }
             catch (Exception ex)
@@ -148,7 +148,7 @@ namespace TradeApp.TradingSystem.Exchanges.GateIo.Trading
                 stopwatch?.Stop();
                 order.Ping = (uint?)stopwatch?.ElapsedMilliseconds ?? 0;
                 if (order.Position != null) order.Position.IsClosing = false;
-                OnOrderFailed?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+                OnOrderPlacedError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
                 ProgramCore.LogManager.Logging(AppNotification.ExchangePlaceOrderFailed, Exchange.Type,
                     Owner.Settings.Title, order, ex);
             }

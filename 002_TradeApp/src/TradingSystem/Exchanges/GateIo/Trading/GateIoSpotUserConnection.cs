@@ -46,6 +46,8 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
     private SyncDateTime? _syncDateTime;
     private bool? tradeEnabled;
     private DateTime? _bannedUntil;
+    private bool _isInitializing;
+    private bool _restartInitializeRequested;
 
     public GateIoSpotUserConnection(IExchangeUserConnection owner, HttpMessageHandler? handler = null)
     {
