@@ -267,6 +267,16 @@ internal abstract partial class BybitBaseUserConnection
         return type == SymbolType;
     }
 
+    public Task LoadTradesAsync(Symbol symbol) => UpdateDailyTradesAsync(symbol);
+
+    public Task<bool> CancelAllOrdersAsync(Symbol symbol, string senderID) => CancelAllOrdersAsync(symbol, CancellationToken.None, senderID);
+
+    public Task<long?> PingAsync(bool isLoggable) => GetLatencyAsync();
+
+    public Task<bool> InitializeAccountAsync(CancellationTokenSource? cancellationTokenSource = null) => GetAccountInfoAndCheckAsync(cancellationTokenSource);
+
+    public Task<bool> InitializeSocketAsync(CancellationTokenSource? cancellationTokenSource = null) => InitializeUserStreamConnectionAsync(cancellationTokenSource);
+
     /// <summary>
     /// Always reports success without loading anything; assets come through other paths.
     /// </summary>
