@@ -52,7 +52,7 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
 			// Each account adds its available USD balance, or its wallet balance if that is
 			// absent, or zero if both are. Two accounts at 100 and (null, 40) give 140.
 			totalAvailableUsdBalance += account.TotalAvaiableUsdBalance ?? account.TotalWalletBalance ?? 0;
-			assets.AddRange(account.Assets.Select(x => x.ToAsset(Exchange, account.AccountType.ConvertToAssetType())));
+			assets.AddRange(account.Assets.Select(x => x.ToAsset(Exchange, BybitEnumConverters.ConvertToAssetType(account.AccountType))));
 		}
 		Owner.Account.TotalAvailableUsdBalance = totalAvailableUsdBalance;
 		Owner.Account.Append(assets);
@@ -113,7 +113,7 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
                 cancelledOrders.AddRange((result.Result ?? throw new DefaultRestException("Bybit response is missing its result.")).List);
             }
             // The event fires once, with the orders from both calls together.
-            OnOrdersCancelled?.Invoke(this, new OrdersCancelledEventArgs(symbol, cancelledOrders.Select(o => o.ToOrderCanceled())));
+            OnOrdersCancelled?.Invoke(this, new OrdersCancelledEventArgs(symbol, cancelledOrders.Select(o => new OrderCancelledEventArgs(o.OrderId, o.ClientOrderId))));
             cancelled = true;
         }
         catch (DefaultRestException ex)
