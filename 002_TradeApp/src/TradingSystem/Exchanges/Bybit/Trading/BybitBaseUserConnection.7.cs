@@ -95,7 +95,7 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
         catch (DefaultRestException e)
         {
             if (!BybitExceptionConverter.ProcessRestrictedLocationException(Exchange, e))
-                e.ProcessException(ExchangeType, SymbolType, this, out _);
+                e.ProcessException(ExchangeType, SymbolType, this);
         }
         catch (Exception e)
         {
@@ -112,14 +112,14 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
     {
         // The bus message, the account restore and the flag changes happen only after the account
         // info has loaded successfully.
-        if (!await GetAccountInfoAsync(cancellationTokenSource).ConfigureAwait(false)) 
+        if (!await LoadStatesAndCheckAsync(cancellationTokenSource).ConfigureAwait(false)) 
             return false;
         
         ProgramCore.BusService.SendMessage(this, TradingCore.TradingSystem, Owner.Account, GuidUtility.GenerateNotCryptoQualityGuid());
         
         Owner.Account.RestoreAccountData(Owner, SymbolType);
 
-        TradingAccountNotEnabled = false;
+        AccountCanTrade = true;
         Authorized = true;
         
         // Clears any earlier "account can't trade" critical error, now that authorization has
@@ -136,7 +136,7 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
     {
         try
         {
-            UpdatingData = true;
+            _isSynchronizing = true;
 
             // Loading repeats from a cleared account while ResetLoadStates is set during a pass. A
             // RestartInitializeException abandons the current pass without ending the loop.
@@ -149,11 +149,11 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
                 {
                     // Balances, positions and orders are loaded one after another, and all three
                     // are handed to the account together.
-                    var wallets = await ExecuteRequestAsync(a => LoadCurrencyBalancesAsync(a), cancellationTokenSource).ConfigureAwait(false);
+                    var wallets = await ExecuteRequestAsync(a => RequestAccountAsync(a), cancellationTokenSource).ConfigureAwait(false);
                     var positions = await ExecuteRequestAsync(a => LoadPositionsAsync(a), cancellationTokenSource).ConfigureAwait(false);
                     var orders = await ExecuteRequestAsync(a => LoadOpenOrdersAsync(a), cancellationTokenSource).ConfigureAwait(false);
 
-                    await OnAccountBalanceChanged(wallets, positions, orders, cancellationTokenSource).ConfigureAwait(false);
+                    await ApplyAccountDataAsync(positions, cancellationTokenSource, wallets, orders).ConfigureAwait(false);
                 }
                 catch (RestartInitializeException)
                 {
@@ -168,7 +168,7 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
         }
         finally
         {
-            UpdatingData = false;
+            _isSynchronizing = false;
         }
 
         return true;

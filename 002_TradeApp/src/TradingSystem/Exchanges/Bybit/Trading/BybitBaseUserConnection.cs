@@ -277,6 +277,21 @@ internal abstract partial class BybitBaseUserConnection
 
     public Task<bool> InitializeSocketAsync(CancellationTokenSource? cancellationTokenSource = null) => InitializeUserStreamConnectionAsync(cancellationTokenSource);
 
+    private bool ResetLoadStates { get; set; }
+
+    /// <summary>
+    /// A missing result fails the load; a reset asked for meanwhile starts the load over.
+    /// </summary>
+    private async Task<T> ExecuteRequestAsync<T>(Func<CancellationTokenSource?, Task<T?>> request, CancellationTokenSource? cancellationTokenSource)
+        where T : class
+    {
+        var result = await request(cancellationTokenSource).ConfigureAwait(false) ?? throw new InitializeException();
+        if (ResetLoadStates)
+            throw new RestartInitializeException();
+
+        return result;
+    }
+
     /// <summary>
     /// Always reports success without loading anything; assets come through other paths.
     /// </summary>
