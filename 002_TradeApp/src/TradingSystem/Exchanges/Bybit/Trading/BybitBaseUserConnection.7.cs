@@ -217,8 +217,8 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
             SocketUserStream.OnReconnected += SocketUserStreamOnReconnected;
             SocketUserStream.OnStatusChanged += SocketUserStreamOnStatusChanged;
 
-            var subscriptionArgs = GetPeriodicSocketSubscriptionArgs();
-            var initialRequests = GetInitialSocketRequests();
+            var subscriptionArgs = ExchangeSocketGetSubscriptionInfoForPing();
+            var initialRequests = ExchangeSocketGetSubscriptionInfoFordata();
             // Periodic subscriptions are attached together with the sign-in confirmation callback
             // before connecting, and the initial requests are queued before connecting too.
             SocketUserStream.AttachSubscriptionArgs(ConfirmationSignInAsync, subscriptionArgs);
@@ -227,7 +227,7 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
                 SocketUserStream.Subscribe(request);
 
             // The confirmation timer is created stopped, with infinite due time and period.
-            _socketConfirmationTimerState = new WebSocketState(SocketListener)
+            _socketState = new WebSocketState(SocketListener)
             {
                 ConfirmationTimer = new Timer(SocketConfirmationTimerCallback, SocketUserStream, Timeout.Infinite, Timeout.Infinite)
             };
