@@ -56,7 +56,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
         // Handlers are detached on close so reopening the menu does not stack duplicate
         // subscriptions.
         contextMenu.OnHide -= MenuScale_MenuClosed;
-        contextMenu.Opened -= MenuScale_MenuOpened;
+        contextMenu.Opened -= OnScaleContextMenuOpened;
 
         decimal currentScaleValue = UserSettings.ScalesViewMode == DOMScalesViewMode.Percent ? UserSettings.ScalePercent : UserSettings.ScalePrice;
         // The stored value is parsed with the invariant culture and the edited value with the
@@ -331,7 +331,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
     private void Exchange_SymbolSizesChanged(object a, SymbolSizesChangedEventArgs b) {
         var currentSymbol = Symbol;
         if (currentSymbol != null && b.Symbol.Equals(currentSymbol)) {
-            SetMaxSizes();
+            SetSizes((int)(QuoteElementHeight * 1.5), 100);
             // Symbol size changes alter row widths, so the next render redraws everything.
             NeedFullRefresh = true;
         }

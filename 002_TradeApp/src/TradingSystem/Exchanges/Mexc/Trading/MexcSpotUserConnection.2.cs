@@ -48,69 +48,6 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
 
     #region ListenKey
 
-    public async Task<string> CreateListenKeyAsync()
-    {
-        using var source = new CancellationTokenSource(ProgramConst.TimeForLoadingExchangeUserConnection);
-
-        return await ProgramCore.RestService.GetAsync<MexcListenKeyResponse>(ProgramConst.MexcListenKeyURI, method: HttpMethodTypeEx.POST, signed: true, cancellationToken: source.Token).ConfigureAwait(false);
-    }
-
-    public async Task<bool> AuthorizeAsync()
-    {
-        // While reconnecting, the attempt budget comes from AttemptTimeForLoadConnection,
-        // otherwise from AttemptCount. With a count of 3, i is 2, 1 and 0 inside the loop, so the
-        // last failure rethrows.
-        for (var i = Status == ConnectionStatus.Reconnecting ? ProgramCore.Settings.System.AttemptTimeForLoadConnection : ProgramCore.Settings.System.AttemptCount; i-- > 0;)
-        {
-            using var source = new CancellationTokenSource(ProgramConst.TimeForLoadingExchangeUserConnection);
-            try
-            {
-                var exchangeConnection = ExchangeUserConnectionByType;
-                if (exchangeConnection != null)
-                {
-                    using var timeoutCts = new CancellationTokenSource(ProgramConst.MinimalLoadingDataSeconds * 1000);
-                    using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(source.Token, timeoutCts.Token);
-
-                    var account = await ProgramCore.RestService.GetAsync<MexcAccountInfo>(ProgramConst.MexcAccountURI, null, true, false, cancellationToken: linkedCts.Token).ConfigureAwait(false);
-                    var openOrders = await ProgramCore.RestService.GetAsync<MexcSpotOrder[]>(ProgramConst.MexcSpotOpenOrdersURI, null, true, cancellationToken: linkedCts.Token).ConfigureAwait(false);
-                    // If the connection became Reserved during the REST calls, the snapshot is
-                    // dropped: false when the program is closing, otherwise a restart of
-                    // initialization.
-                    if (exchangeConnection.Status == ConnectionStatus.Reserved)
-                    {
-                        //there are no security issues with being closed
-                        if (ProgramCore.IsClosed)
-                        {
-                            return false;
-                        }
-                        throw new RestartInitializeException();
-                    }
-                    SetAccountInfo(account, openOrders);
-                }
-                // With no connection by type, nothing is loaded and this still counts as success.
-                return true;
-            }
-            catch (RestartInitializeException)
-            {
-                //there are no security issues with being closed
-                if (ProgramCore.IsClosed)
-                {
-                    return false;
-                }
-                throw;
-            }
-            catch (Exception)
-            {
-                if (i == 0)
-                {
-                    throw;
-                }
-                await Task.Delay(ProgramConst.AccountConnectionAttemptInterval).ConfigureAwait(false);
-            }
-        }
-        return false;
-    }
-
     private void OnListenKeyExpired(IListenKey expiredKey, IListenKey newKey)
     {
         // The handler moves to the new key before reconnecting, so the expired key raises no more
@@ -143,17 +80,6 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
         // The ping is sent every 15 units of the periodic sender's interval; the pong reply is
         // ignored in OnMessageReceived.
         return new PeriodicSocketSubscriptionArgs(SpanJson.JsonSerializer.Generic.Utf16.Serialize(new MexcSpotSocketRequest("ping", null)), 15);
-    }
-
-    private async Task? LoadExchangeUserConnectionByTypeAsync()
-    {
-        var cancellationTokenSource = new CancellationTokenSource(ProgramConst.TimeForLoadingExchangeUserConnectionByType);
-
-        var account = Account;
-        if (account.BrowserSymbols.Count == 0)
-        {
-            account.BrowserSymbols = await (ExchangeUserConnectionByType?.GetBrowserSymbolsAsync(cancellationTokenSource, false, false) ?? MexcSpotUserConnection.GetBrowserSymbolsAsync(cancellationTokenSource, false, false)).ConfigureAwait(false);
-        }
     }
 
     private void OnWebSocketDisconnected(ExchangeWebSocket socket)
@@ -198,64 +124,6 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
     #endregion Connection
 
     #region Account
-
-    private async Task? SetAccountInfoAsync()
-    {
-        using var cancellationTokenSource = new CancellationTokenSource(ProgramConst.TimeForLoadingExchangeUserConnection);
-
-        var accountInfoTask = GetAccountInfo(cancellationTokenSource);
-        var openOrdersTask = GetOpenOrders(cancellationTokenSource);
-
-        var account = await accountInfoTask.ConfigureAwait(false);
-        var openOrders = await openOrdersTask.ConfigureAwait(false);
-
-        SetAccountInfo(account, openOrders);
-    }
-
-    private async void OnSocketClosed(object? state) => await TryToReconnectAsync((int)(state ?? 0));
-
-    private void OnSocketSubscriptionFailed(WebSocketState state)
-    {
-        ProgramCore.LogManager.Logging(AppNotification.SocketSubscriptionFailed, new object[] { ExchangeType, SymbolType }, null);
-        // The reconnection counter restarts at zero before the whole exchange connection
-        // reconnects.
-        state.ReconnectionCount = 0;
-        GetExchangeUserConnection().ReconnectAsync();
-    }
-
-    private async Task<bool> TryToReconnectAsync(int reconnectionCount)
-    {
-        // Another initialization is pending, so nothing is started here.
-        if (ConnectionInitializationStatus == ConnectionInitializationStatus.Pending) return false;
-
-        var status = Status;
-
-        if (status == ConnectionStatus.Connected)
-        {
-            return false;
-        }
-        // Consider the Reconnecting status.
-        else if (status == ConnectionStatus.Reconnecting || status == ConnectionStatus.FailureConnection || status == ConnectionStatus.Connecting || status == ConnectionStatus.Disconnecting || status == ConnectionStatus.AuthenticationFailure)
-        {
-            return false;
-        }
-        if (status == ConnectionStatus.Reserved)
-        {
-            // A Reserved connection does not reconnect now; it marks initialization as pending.
-            ConnectionInitializationStatus = ConnectionInitializationStatus.Pending;
-            return false;
-        }
-
-        // No reconnect when this symbol type has no active exchange connection.
-        var connectionSettings = ExchangeUserConnectionSettings[SymbolType];
-        if (connectionSettings.ActiveExchangeConnectionID == null)
-        {
-            return false;
-        }
-
-        await ReconnectSocketAsync().ConfigureAwait(false);
-        return true;
-    }
 
     #endregion Account
 
@@ -373,7 +241,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
         if (status == ConnectionStatus.Connecting || status == ConnectionStatus.Reconnecting)
         {
             TryToConfirmAccountManagement();
-            ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeConnected, new object[] { SymbolType.GetDescription(), GetExchangeUserConnection().Settings.Title, GetExchangeUserConnection().Type }, null);
+            ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeConnected, new object[] { SymbolType.GetDescription(), _actuator.Settings.Title, _actuator.Type }, null);
         }
     }
 
@@ -386,7 +254,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
             return;
         }
 
-        if (TradingPermissionExtension.HasPermission(GetExchangeUserConnection().Account.Permissions, SymbolType))
+        if (TradingPermissionExtension.HasPermission(_actuator.Account.Permissions, SymbolType))
         {
             AccountCanTrade = true;
             // The status becomes Connected either way; only AccountCanTrade depends on the spot
@@ -402,36 +270,6 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
     #endregion Socket
 
     #region REST
-
-    private async Task<bool> Confirm(CancellationTokenSource? cancellationTokenSource = default)
-    {
-        // The REST flag is cleared first so that a push arriving during these calls leaves the
-        // socket-data flag false.
-        Iy99uTQJuMX = false;
-
-        cancellationTokenSource = new CancellationTokenSource(ProgramConst.TimeForLoadingExchangeUserConnection);
-        try
-        {
-            using var timeoutCts = new CancellationTokenSource(ProgramConst.MinimalLoadingDataSeconds * 1000);
-            using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationTokenSource.Token, timeoutCts.Token);
-
-            var account = await ProgramCore.RestService.GetAsync<MexcAccountInfo>(ProgramConst.MexcAccountURI, null, true, false, cancellationToken: linkedCts.Token).ConfigureAwait(false);
-            var openOrders = await ProgramCore.RestService.GetAsync<MexcSpotOrder[]>(ProgramConst.MexcSpotOpenOrdersURI, null, true, cancellationToken: linkedCts.Token).ConfigureAwait(false);
-            // Both calls must succeed before the REST flag is set and the snapshot applied; a null
-            // on either leaves the flag false and returns false.
-            if (account is not null && openOrders is not null) //null only when the task is cancelled (with other status code and error data with code 408)
-            {
-                Iy99uTQJuMX = true;
-                SetAccountInfo(account, openOrders);
-                // Returns whether socket data has arrived; a snapshot that loaded but had no push
-                // yet still yields false.
-                return Fm39uNqnd1X;
-            }
-        }
-        catch { }
-
-        return false;
-    }
 
     #endregion REST
 
@@ -492,43 +330,6 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
         return dic;
     }
 
-    private async Task<MexcSpotUserTrade[]> GetSymbolTransactions(Symbol symbol)
-    {
-        using var cancelSource = new CancellationTokenSource(ProgramConst.TimeForLoadingExchangeUserConnection);
-        // A null response becomes an empty array, so callers never see null.
-        return await ProgramCore.RestService.GetAsync<MexcSpotUserTrade[]>(ProgramConst.MexcTransactionLogURI, new Dictionary<string, object>(StringComparer.Ordinal) { { "symbol", symbol.Name } }, true, cancellationToken: cancelSource.Token) ?? EmptyArray<MexcSpotUserTrade>.Value;
-    }
-
-    /// <summary>
-    /// Converts an asynchronous action into a task, runs it, and catches exceptions.
-    /// </summary>
-    private async Task<T> ExceptionCatchingTask<T>(Func<CancellationTokenSource, Task<T>> loadFunc, CancellationTokenSource? cancellationTokenSource = default)
-    {
-        var exchangeUserConnection = GetExchangeUserConnection();
-        if (cancellationTokenSource == null)
-        {
-            cancellationTokenSource = new CancellationTokenSource(ProgramConst.TimeForLoadingExchangeUserConnection);
-        }
-        try
-        {
-            return await loadFunc(cancellationTokenSource).ConfigureAwait(false);
-        }
-        catch (RestartInitializeException)
-        {
-            // Restart signals pass through unchanged and leave the connection status as it is.
-            throw;
-        }
-        catch (BraroroException)
-        {
-            // The handler is removed while the status is set to Reserved and then added back, so
-            // this change does not run OnUserConnectionCredentialsChanging.
-            exchangeUserConnection.Settings.PropertyChanging -= OnUserConnectionCredentialsChanging;
-            exchangeUserConnection.Status = ConnectionStatus.Reserved;
-            exchangeUserConnection.Settings.PropertyChanging += OnUserConnectionCredentialsChanging;
-            throw;
-        }
-    }
-
     private void ProcessRestartInitialize()
     {
         if (Fm39uNqnd1X)
@@ -550,28 +351,28 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
         // response.
         if (accountInfo.Permissions.Contains("SPOT", StringComparer.OrdinalIgnoreCase))
         {
-            GetExchangeUserConnection().Account.Permissions |= TradingPermissionType.Spot;
+            _actuator.Account.Permissions |= TradingPermissionType.Spot;
         }
         else
         {
-            GetExchangeUserConnection().Account.Permissions &= ~TradingPermissionType.Spot;
+            _actuator.Account.Permissions &= ~TradingPermissionType.Spot;
         }
 
-        GetExchangeUserConnection().Account.Append(MexcAccountMapper.ToAsset(accountInfo, Exchange, AssetType.Spot));
+        _actuator.Account.Append(MexcAccountMapper.ToAsset(accountInfo, Exchange, AssetType.Spot));
 
         foreach (var order in openOrders)
         {
             var convertedOrder = MexcOrderMapper.ToOrder(order, Exchange);
             if (convertedOrder != null)
             {
-                convertedOrder.ExchangeConnectionID = GetExchangeUserConnection().ID;
+                convertedOrder.ExchangeConnectionID = _actuator.ID;
                 // Stop-limit and take-profit orders from the snapshot start in the Loading
                 // modifying status.
                 if (convertedOrder.Type == OrderType.StopLimit || convertedOrder.Type == OrderType.TakeProfit)
                 {
                     convertedOrder.ModifyingStatus = OrderModifyingStatus.Loading;
                 }
-                GetExchangeUserConnection().Account.Append(convertedOrder);
+                _actuator.Account.Append(convertedOrder);
             }
         }
         // Runs after the snapshot is applied; if socket data has already arrived it throws
@@ -594,7 +395,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
                 return;
             }
 
-            var order = GetExchangeUserConnection().Account.GetOrder(pushMessage.PrivateDeals.OrderId);
+            var order = _actuator.Account.GetOrder(pushMessage.PrivateDeals.OrderId);
 
             // An order might already be filled when its status comes in the orders push message.
             // We don't want to update networth when the trade comes in and order is already filled.
@@ -616,8 +417,8 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
             else
             {
                 // The order is already filled or it is a market order
-                GetExchangeUserConnection().Account.Append(trade, pushMessage.PrivateDeals.OrderId, pushMessage.PrivateDeals.ClientOrderId);
-                ProgramCore.BusService.SendMessage(this, TradingCore.TradingSystem, GetExchangeUserConnection().Account, GuidUtility.GenerateNotCryptoQualityGuid());
+                _actuator.Account.Append(trade, pushMessage.PrivateDeals.OrderId, pushMessage.PrivateDeals.ClientOrderId);
+                ProgramCore.BusService.SendMessage(this, TradingCore.TradingSystem, _actuator.Account, GuidUtility.GenerateNotCryptoQualityGuid());
             }
         }
         catch (NotSupportedException) { }
@@ -633,7 +434,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
                 return;
             }
 
-            GetExchangeUserConnection().Account.Append(order);
+            _actuator.Account.Append(order);
 
             // Removing the held trades here drops them from the pending map, so a later orders
             // push for the same order will not append them a second time.
@@ -642,11 +443,11 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
                 // Dump all stored trades to Account to avoid networth desync
                 foreach (var trade in trades)
                 {
-                    GetExchangeUserConnection().Account.Append(trade, order.ExchangeOrderID, order.ClientID);
+                    _actuator.Account.Append(trade, order.ExchangeOrderID, order.ClientID);
                 }
             }
 
-            ProgramCore.BusService.SendMessage(this, TradingCore.TradingSystem, GetExchangeUserConnection().Account, GuidUtility.GenerateNotCryptoQualityGuid());
+            ProgramCore.BusService.SendMessage(this, TradingCore.TradingSystem, _actuator.Account, GuidUtility.GenerateNotCryptoQualityGuid());
         }
         catch (NotSupportedException) { }
     }
@@ -658,7 +459,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
         // frozen give 7.5 free.
         var freeQuantity = quantity - NumericUtility.ParseDecimal(privateAccount.FrozenAmount);
         var asset = new Asset(privateAccount.VcoinName, AssetType.Spot, quantity, freeQuantity);
-        GetExchangeUserConnection().Account.Append(new[] { asset });
+        _actuator.Account.Append(new[] { asset });
     }
 
     private Order? GetSpotOrder(PushDataV3ApiWrapper pushMessage)
@@ -673,7 +474,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
         var data = pushMessage.PrivateOrders;
         var orderType = MexcEnumConverters.ConvertOrderProtoType(data.OrderType);
 
-        var position = GetExchangeUserConnection().Account.GetPosition(symbol);
+        var position = _actuator.Account.GetPosition(symbol);
         // A non-limit order with proto status 4 and cumulative quantity "0" while its position is
         // closing ends the close: the flag is cleared, listeners get the order ids and the order
         // itself is not added.
@@ -703,7 +504,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
             UpdateTime = DateTimeUtility.ConvertFromMilliseconds(pushMessage.SendTime)
         };
         // Order types the mapper does not recognise are logged and skipped.
-        if (convertedOrder.Type == OrderType.Unknown)
+        if (convertedOrder.Type == OrderType.Invalid)
         {
             ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderNotSupportedType, new object[] { Exchange.Type, this }, null);
             return null;
