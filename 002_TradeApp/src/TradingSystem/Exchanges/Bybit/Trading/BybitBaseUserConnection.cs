@@ -267,6 +267,31 @@ internal abstract partial class BybitBaseUserConnection
         return type == SymbolType;
     }
 
+    public Task LoadTradesAsync(Symbol symbol) => UpdateDailyTradesAsync(symbol);
+
+    public Task<bool> CancelAllOrdersAsync(Symbol symbol, string senderID) => CancelAllOrdersAsync(symbol, CancellationToken.None, senderID);
+
+    public Task<long?> PingAsync(bool isLoggable) => GetLatencyAsync();
+
+    public Task<bool> InitializeAccountAsync(CancellationTokenSource? cancellationTokenSource = null) => GetAccountInfoAndCheckAsync(cancellationTokenSource);
+
+    public Task<bool> InitializeSocketAsync(CancellationTokenSource? cancellationTokenSource = null) => InitializeUserStreamConnectionAsync(cancellationTokenSource);
+
+    private bool ResetLoadStates { get; set; }
+
+    /// <summary>
+    /// A missing result fails the load; a reset asked for meanwhile starts the load over.
+    /// </summary>
+    private async Task<T> ExecuteRequestAsync<T>(Func<CancellationTokenSource?, Task<T?>> request, CancellationTokenSource? cancellationTokenSource)
+        where T : class
+    {
+        var result = await request(cancellationTokenSource).ConfigureAwait(false) ?? throw new InitializeException();
+        if (ResetLoadStates)
+            throw new RestartInitializeException();
+
+        return result;
+    }
+
     /// <summary>
     /// Always reports success without loading anything; assets come through other paths.
     /// </summary>
