@@ -104,7 +104,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
                 // Stop-limit and take-profit orders go to the trigger-order path of the same
                 // endpoint.
                 string[] method = order.Type is OrderType.StopLimit or OrderType.TakeProfit ? ["triggers"] : [];
-                var result = await API.SendSignedAsync<GateIoSpotOrderResult>(
+                var result = await _currentTraderService.SendSignedAsync<GateIoSpotOrderResult>(
                     "/api/v4/spot/orders", HttpMethod.Patch, SyncDateTime, 10000, null, null, content, method
                 )
                 .ConfigureAwait(false);
@@ -154,7 +154,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
         try
         {
             string[] method = order.Type is OrderType.StopLimit or OrderType.TakeProfit ? ["triggers"] : [];
-            var result = await API.SendSignedAsync<GateIoSpotOrderResult>(
+            var result = await _currentTraderService.SendSignedAsync<GateIoSpotOrderResult>(
                 "/api/v4/spot/orders", HttpMethod.Post, SyncDateTime, 10000, null, null, content, method
             )
             .ConfigureAwait(false);
@@ -209,7 +209,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
         try
         {
             string[] method = order.Type is OrderType.StopLimit or OrderType.TakeProfit ? ["triggers"] : [];
-            var result = await API.SendSignedAsync<GateIoSpotOrderResult>(
+            var result = await _currentTraderService.SendSignedAsync<GateIoSpotOrderResult>(
                 "/api/v4/spot/orders", HttpMethod.Delete, SyncDateTime, 10000, null, null, content, method
             )
             .ConfigureAwait(false);
@@ -237,7 +237,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
     private async Task<bool> OnCancelAllOrdersAsync(Symbol symbol, string senderID)
     {
         // With no usable REST service, the request is never sent.
-        if (API is null || API.IsDisposed)
+        if (_currentTraderService is null || _currentTraderService.IsDisposed)
         {
             LogManager.Logging(AppNotification.RestServiceDisposed, $"GateIO.{SymbolType}.CancelAllOrders");
             return false;
@@ -254,7 +254,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
             // This token cancels after 15 seconds. The 45000 passed to the call is a separate
             // value.
             using var cancellationTokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(15));
-            var response = await API.SendSignedAsync<GateIoSpotOrderResult[]>(
+            var response = await _currentTraderService.SendSignedAsync<GateIoSpotOrderResult[]>(
                 "/api/v4/spot/orders", HttpMethod.Delete, SyncDateTime, 45000,
                 cancellationTokenSource.Token,
                 parameters, null
