@@ -7,6 +7,11 @@ var filter = new System.Text.RegularExpressions.Regex(args[1]);
 var exclude = Environment.GetEnvironmentVariable("RC_EXCLUDE") is { Length: > 0 } ex ? new System.Text.RegularExpressions.Regex(ex) : null;
 var excludeFiles = Environment.GetEnvironmentVariable("RC_EXCLUDE_FILE") is { Length: > 0 } exf && File.Exists(exf)
     ? File.ReadAllLines(exf).Where(l => l.Length > 0).Select(l => Path.GetFullPath(Path.Combine(wt, "002_TradeApp", l))).ToHashSet() : [];
+// the repeats that stay out on purpose (002_TradeApp/LeftOut.props) are left out here too
+var leftOut = Path.Combine(wt, "002_TradeApp/LeftOut.props");
+if (File.Exists(leftOut))
+    foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(leftOut), "Remove=\"([^\"]+)\""))
+        excludeFiles.Add(Path.GetFullPath(Path.Combine(wt, "002_TradeApp", m.Groups[1].Value)));
 bool Ok(string f) => !f.Contains("/obj/") && !f.Contains("/bin/") && (exclude == null || !exclude.IsMatch(f)) && !excludeFiles.Contains(Path.GetFullPath(f));
 var files = Directory.GetFiles(root, "*.cs", SearchOption.AllDirectories).Where(Ok).ToList();
 var stubs = Path.Combine(wt, "stubs");
