@@ -9,7 +9,7 @@ namespace TradeApp.Models.TradingSystem.Exchanges.GateIo.Socket.Futures;
 /// <summary>
 /// Futures order as the futures.orders channel pushes it.
 /// </summary>
-internal sealed record GateIoFuturesOrderMessage : IGateIoFuturesOrder
+internal record GateIoFuturesOrderMessage : IGateIoFuturesOrder
 {
     [DataMember(Name = "id")]
     public long Id { get; set; }
