@@ -221,7 +221,7 @@ public partial class ChartWindowNew : IRenderObject
         // The previous owner is disconnected without awaiting, and a short delay follows before
         // this control takes ownership. The view model is checked again because it can change
         // during the delay.
-        _ = ViewModel.OwnerControl?.Disconnect();
+        _ = ViewModel.OwnerWindow?.Disconnect();
 
         await Task.Delay(50);
 

@@ -503,6 +503,7 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
                         info.RenderLock.Enter();
                         info.UpdateSize(grContext, RenderRect = new Rectangle(0, 0,
                             (int)RenderWidth, (int)RenderHeight), RenderDPI, true);
+                _renderMax = Math.Max(_renderMax, (long)(RenderWidth * DPIScale) * (long)(RenderHeight * DPIScale) * 4 * (2 + SpecialLayers.Length));
 
                         RootArea.UpdateBounds();
                         BeforeRender(true, true);
@@ -651,6 +652,7 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
 
                 info.UpdateSize(gpu, RenderRect = new Rectangle(0, 0,
                     (int)RenderWidth, (int)RenderHeight), RenderDPI, true);
+                _renderMax = Math.Max(_renderMax, (long)(RenderWidth * DPIScale) * (long)(RenderHeight * DPIScale) * 4 * (2 + SpecialLayers.Length));
                 RootArea.UpdateBounds();
                 BeforeRender(true, true);
                 BackUpdate(0, RenderBackgound(RenderRect), true);

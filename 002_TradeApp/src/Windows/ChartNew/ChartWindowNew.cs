@@ -30,8 +30,7 @@ namespace TradeApp.Windows.ChartNew
         /// Shared by every chart instance because it is static; each queued action waits at least
         /// two seconds before it runs.
         /// </summary>
-        private static readonly DeferredExecutor deferredExecutor = new DeferredExecutor(
-            DeferredExecutor.Options.WithMinDelayAndDefaultLimit(TimeSpan.FromSeconds(2)));
+        private static readonly DeferredExecutor deferredExecutor = new DeferredExecutor(2000);
 
         /// <summary>
         /// The object's work is split across several locks so each can be taken without the others:

@@ -140,6 +140,17 @@ public void SetUpdate()
 }
     
 /// <summary>
+/// Starts drawing on the control that now owns the chart: the data is taken again and a key frame
+/// is asked for.
+/// </summary>
+internal void Start()
+{
+	NeedUpdateData = true;
+	if (OwnerWindow is { } w)
+		w.NeedKeyFrame = true;
+}
+
+/// <summary>
 /// Метод отвечает за обновление темы по умолчанию
 /// </summary>
 /// <param name="theme"></param>
