@@ -5,12 +5,19 @@ using TradeApp.Core;
 using TradeApp.Core.Interfaces;
 using TradeApp.Core.Net;
 using TradeApp.Core.Utils;
+using TradeApp.Models.Exceptions;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Bybit.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Bybit.REST;
 using TradeApp.TradingSystem.Interfaces;
 using Braroro.Enums;
+using Braroro.Utils;
+using TradeApp.Models.TradingSystem.Exchanges.Bybit;
+using TradeApp.Models.TradingSystem.Exchanges.Bybit.Mappers;
+using TradeApp.Models.TradingSystem.Exchanges.Bybit.Socket;
+using TradeApp.TradingSystem.Extensions;
+using TradeApp.TradingSystem.Trading;
 
 namespace TradeApp.TradingSystem.Exchanges.Bybit.Trading;
 
@@ -336,4 +343,231 @@ internal abstract partial class BybitBaseUserConnection
     protected abstract Task<List<BybitOrder>> LoadOpenOrdersAsync(CancellationTokenSource cancellationTokenSource = null);
 
     protected abstract Task<BybitRestMaxtrixResponse<BybitUserTrade>> LoadSymbolTradesAsync(Symbol symbol, string cursor = null, CancellationTokenSource cancellationTokenSource = null);
+
+    private void onUserTradeMessageReceived(BybitUserTradeMessage[] tradesUpdate)
+    {
+        if (tradesUpdate == null)
+        {
+            return;
+        }
+
+        var isClassicAccount =
+            ((BybitExchangeAccount)Owner.Account).AccountType == BybitExchangeAccountType.Classic;
+
+        foreach (var trade in tradesUpdate)
+        {
+            if (!trade.CanBeAddedToPosition())
+            {
+                continue;
+            }
+
+            try
+            {
+                #region CorrectFee
+
+                if (isClassicAccount && trade.Category == BybitCategory.spot)
+                {
+                    if (FeeRates.TryGetValue(trade.Symbol, out var rate))
+                    {
+                        if (trade.Side == BybitOrderSide.Sell)
+                        {
+                            trade.Fee = trade.Price * trade.Quantity *
+                                        (trade.IsMaker ? rate.MakerFeeRate : rate.TakerFeeRate);
+                        }
+                        else
+                        {
+                            trade.Quantity -= trade.Quantity *
+                                              (trade.IsMaker ? rate.MakerFeeRate : rate.TakerFeeRate);
+                        }
+                    }
+                }
+
+                #endregion
+
+                var symbolType = BybitEnumConverters.ConvertCategory(trade.Category);
+                if (BybitTradeMapper.ToTrade(trade, Exchange, symbolType) is not { } newTrade)
+                {
+                    continue;
+                }
+
+                var order = Owner.Account.GetOrder(trade.OrderId);
+                if (order is { Status: not OrderStatus.Filled } &&
+                    order.ExecutedQuantity == decimal.Zero &&
+                    order.Type != OrderType.Market)
+                {
+                    var orderId = trade.OrderId;
+                    if (_tradesBySymbol.TryGetValue(orderId, out var existingTrades))
+                    {
+                        existingTrades.Add(newTrade);
+                    }
+                    else
+                    {
+                        _tradesBySymbol.TryAdd(orderId, [newTrade]);
+                    }
+                }
+                else
+                {
+                    Owner.Account.Append(newTrade, trade.OrderId, trade.ClientOrderId);
+                    // Сообщение отправляется для обновления информации об аккаунте
+                    ProgramCore.BusService.SendMessage(
+                        this,
+                        TradingCore.TradingSystem,
+                        Owner.Account,
+                        GuidUtility.GenerateNotCryptoQualityGuid());
+                }
+            }
+            catch (NotSupportedException)
+            {
+            }
+        }
+    }
+
+    private void onOrderMessageReceived(BybitOrderMessage[] ordersUpdate)
+    {
+        if (ordersUpdate == null)
+        {
+            return;
+        }
+
+        foreach (var orderSource in ordersUpdate)
+        {
+            try
+            {
+                var symbolType = BybitEnumConverters.ConvertCategory(orderSource.Category);
+                var order = orderSource.ToOrder(Exchange, symbolType);
+
+                if (order == null)
+                {
+                    continue;
+                }
+
+                if (order.Type is OrderType.StopLoss && symbolType == SymbolType.Future)
+                {
+                    ProcessStopLossOrder(ref order);
+                }
+
+                Owner.Account.Append(order);
+
+                if (_tradesBySymbol.TryRemove(order.ExchangeOrderID, out var trades))
+                {
+                    foreach (var trade in trades)
+                    {
+                        Owner.Account.Append(trade, order.ExchangeOrderID, order.ClientID);
+                    }
+                }
+
+                // Сообщение отправляется для обновления информации об аккаунте
+                ProgramCore.BusService.SendMessage(
+                    this,
+                    TradingCore.TradingSystem,
+                    Owner.Account,
+                    GuidUtility.GenerateNotCryptoQualityGuid());
+            }
+            catch (NotSupportedException)
+            {
+            }
+        }
+    }
+
+    private void onBalanceMessageReceived(BybitBalanceMessage[] balanceUpdate)
+    {
+        if (balanceUpdate == null)
+        {
+            return;
+        }
+
+        var totalBalanceUsd = 0m;
+        var assets = new List<Asset>();
+        foreach (var balanceMessage in balanceUpdate)
+        {
+            var assetType = BybitEnumConverters.ConvertToAssetType(balanceMessage.AccountType);
+            totalBalanceUsd +=
+                balanceMessage.TotalAvaiableUsdBalance ?? balanceMessage.TotalWalletBalance ?? decimal.Zero;
+
+            foreach (var balance in balanceMessage.Assets)
+            {
+                var asset = balance.ToAsset(Exchange, assetType);
+                assets.Add(asset);
+            }
+        }
+
+        Owner.Account.TotalAvailableUsdBalance = totalBalanceUsd;
+        Owner.Account.Append(assets);
+        // Сообщение отправляется для обновления информации об аккаунте
+        ProgramCore.BusService.SendMessage(
+            this,
+            TradingCore.TradingSystem,
+            Owner.Account,
+            GuidUtility.GenerateNotCryptoQualityGuid());
+    }
+
+    private void updateAccountInformation(BybitPosition[] positionInformation)
+    {
+        var connection = (BybitUserConnection)Owner;
+
+        foreach (var posInfo in positionInformation)
+        {
+            if (posInfo is not { Leverage: not null }
+                and not { AdlRankIndicator: not null })
+            {
+                continue;
+            }
+
+            var symbol = Exchange.SymbolStorage[posInfo.Symbol, SymbolType.Future];
+
+            if (symbol == null)
+            {
+                continue;
+            }
+
+            onAdlLevelMessageReceived(symbol, posInfo);
+            if (posInfo is { Leverage: not null })
+            {
+                bool isAcknowledge = false;
+                var source = LeverageSetupType.User;
+                if (connection.WaitedLeverages.TryGetValue(symbol,
+                        out var leverageType))
+                {
+                    isAcknowledge = true;
+                    source = leverageType;
+                    connection.WaitedLeverages.Remove(symbol);
+                }
+
+                Owner.Account.AddOrUpdateLeverage(
+                    symbol,
+                    null,
+                    null,
+                    posInfo.Leverage.Value,
+                    isAcknowledge,
+                    source);
+            }
+        }
+    }
+
+    private void onAdlLevelMessageReceived(Symbol symbol, BybitPosition positionInformation)
+    {
+        if (positionInformation.AdlRankIndicator is null)
+        {
+            return;
+        }
+
+        var position = Owner.Account.GetPosition(symbol);
+        if (position is null)
+        {
+            return;
+        }
+
+        var adlLevelInformation = positionInformation.ToAdlRiskLevel();
+        if (position.AdlRiskLevel == adlLevelInformation)
+        {
+            return;
+        }
+
+        position.AdlRiskLevel = adlLevelInformation;
+        ProgramCore.BusService.SendMessage(
+            this,
+            typeof(IPositionListener),
+            new PositionChangedMessage(position),
+            symbol.GetHashCode());
+    }
 }
