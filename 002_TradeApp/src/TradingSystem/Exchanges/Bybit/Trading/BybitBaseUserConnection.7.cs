@@ -227,9 +227,9 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
                 SocketUserStream.Subscribe(request);
 
             // The confirmation timer is created stopped, with infinite due time and period.
-            _socketState = new WebSocketState(SocketListener)
+            _socketState = new WebSocketState(_userStreamTopics)
             {
-                ConfirmationTimer = new Timer(SocketConfirmationTimerCallback, SocketUserStream, Timeout.Infinite, Timeout.Infinite)
+                ConfirmationTimer = new Timer(FeeRateUpdater, SocketUserStream, Timeout.Infinite, Timeout.Infinite)
             };
 
             if (!await SocketUserStream.ConnectAsync(cancellationTokenSource).ConfigureAwait(false))

@@ -1,4 +1,7 @@
 using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Globalization;
+using SpanJson;
 using System.Net.Http;
 using System.Runtime.Serialization;
 using TradeApp.Core;
@@ -6,6 +9,7 @@ using TradeApp.Core.Interfaces;
 using TradeApp.Core.Net;
 using TradeApp.Core.Utils;
 using TradeApp.Models.Exceptions;
+using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Bybit.Enums;
@@ -16,6 +20,7 @@ using Braroro.Utils;
 using TradeApp.Models.TradingSystem.Exchanges.Bybit;
 using TradeApp.Models.TradingSystem.Exchanges.Bybit.Mappers;
 using TradeApp.Models.TradingSystem.Exchanges.Bybit.Socket;
+using TradeApp.Models.TradingSystem.Exchanges.Bybit.Socket.Futures;
 using TradeApp.TradingSystem.Extensions;
 using TradeApp.TradingSystem.Trading;
 
@@ -570,4 +575,381 @@ internal abstract partial class BybitBaseUserConnection
             new PositionChangedMessage(position),
             symbol.GetHashCode());
     }
+
+    #region Socket login, status and reset
+
+    public bool Authorized { get; private set; }
+
+    private Task<string> ConfirmationSignInAsync()
+    {
+        // The login is always sent, so the socket counts as ready only once it is accepted.
+        if (_socketState != null)
+            _socketState.NeedAuthentication = true;
+
+        var expires = new DateTimeOffset(SyncDateTime.GetTimestampDateTime().AddSeconds(30)).ToUnixTimeMilliseconds().ToString(CultureInfo.InvariantCulture);
+        var signMessage = SignatureService.Sign("GET" + "/realtime" + expires);
+
+        object[] @params =
+        [
+            Owner.Settings.Credential.APIKey,
+            expires,
+            signMessage
+        ];
+
+        return Task.FromResult(JsonSerializer.Generic.Utf16.Serialize(new BybitSocketRequest("auth", @params)));
+    }
+
+    /// <summary>
+    /// A topic message while the account is loading restarts the load, so the snapshot never
+    /// misses a change; any message shows the link is alive.
+    /// </summary>
+    private void UpdateSocketLatency()
+    {
+        if (_isSynchronizing)
+            ResetLoadStates = true;
+
+        IsRotten = false;
+    }
+
+    /// <summary>
+    /// Connected only once the login and every topic are confirmed.
+    /// </summary>
+    private bool IsAvailableStatus()
+    {
+        if (_socketState == null || !_socketState.IsSocketStateValid())
+            return false;
+
+        _socketState.ReconnectionCount = 0;
+        _socketState.ConfirmationTimer?.Change(Timeout.Infinite, Timeout.Infinite);
+        ((BybitUserConnection)Owner).PrivateSocketStatus = PrivateSocketStatus.Connected;
+        Status = ConnectionStatus.Connected;
+        return true;
+    }
+
+    /// <summary>
+    /// A confirmation completes the connection only after the account has loaded, or when the
+    /// socket comes back after a drop.
+    /// </summary>
+    private void UpdateOwnerConnectionStatus()
+    {
+        if (Authorized || Status == ConnectionStatus.Reconnecting)
+            IsAvailableStatus();
+    }
+
+    /// <summary>
+    /// The confirmation timer checks every 10 seconds that the subscriptions were confirmed.
+    /// </summary>
+    private void StartKeepAlive()
+    {
+        _socketState?.ConfirmationTimer?.Change(TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(10));
+    }
+
+    private void SocketUserStreamOnReconnected(ExchangeWebSocket socket)
+    {
+        // The stream logs in and subscribes again by itself; the confirmations are counted anew.
+        _socketState?.ResetSocketState();
+        StartKeepAlive();
+    }
+
+    private void SocketUserStreamOnStatusChanged(object? sender, EventArgs e)
+    {
+        if (sender is not ExchangeWebSocket socket)
+            return;
+
+        LastConnectionIssue = socket.LastConnectionIssue;
+        if (socket.Status != ConnectionStatus.Connected)
+        {
+            if (socket.Status is ConnectionStatus.Disconnected or ConnectionStatus.Reconnecting)
+                ((BybitUserConnection)Owner).PrivateSocketStatus = PrivateSocketStatus.Disconnected;
+            Status = socket.Status;
+        }
+        else
+        {
+            UpdateOwnerConnectionStatus();
+        }
+    }
+
+    private void ResetSocketUserStream(ExchangeWebSocket socket)
+    {
+        if (socket?.Url != null)
+            _ = socket.ReconnectAsync(ConnectionIssueReason.ConnectionLost, socket.Url);
+    }
+
+    private void ResetWebSocket(TradeApp.Core.Net.WebSocketState state)
+    {
+        state.ResetSocketState();
+        ResetSocketUserStream(SocketUserStream);
+    }
+
+    private Task<bool> ResendSubscribeSocketAsync(int reconnectionCount)
+    {
+        if (SocketUserStream is not { IsOpen: true } socket)
+            return Task.FromResult(false);
+
+        _socketState?.ConfirmedChannels.Clear();
+        socket.SendSubscriptionRequests();
+        return Task.FromResult(true);
+    }
+
+    private void UnsubscribeSocketUserStream()
+    {
+        var socket = SocketUserStream;
+        SocketUserStream = null;
+        _socketState?.Dispose();
+        _socketState = null;
+        ((BybitUserConnection)Owner).PrivateSocketStatus = PrivateSocketStatus.Disconnected;
+        if (socket == null)
+            return;
+
+        socket.OnMessageReceived -= SocketUserStreamOnMessageReceived;
+        socket.OnReconnected -= SocketUserStreamOnReconnected;
+        socket.OnStatusChanged -= SocketUserStreamOnStatusChanged;
+        socket.Disconnect(null);
+        _ = socket.DisposeAsync();
+    }
+
+    private void InitializeSocket()
+    {
+        _ = InitializeSocketAsync();
+    }
+
+    private void PublishExchangeAPIKeyExpired(NotificationSettings settings)
+    {
+        ProgramCore.Notifier.Publish(AppNotification.ExchangeAPIKeyExpired, settings);
+    }
+
+    /// <summary>
+    /// After a drop the account is loaded again; only a load that was not cancelled meanwhile
+    /// publishes Connected.
+    /// </summary>
+    private async Task RestoreAfterReconnectAsync()
+    {
+        CancellationTokenSource cancellation;
+        using (_syncLock.EnterScope())
+        {
+            _reconnectCancellation?.Cancel();
+            _reconnectCancellation?.Dispose();
+            cancellation = _reconnectCancellation = new CancellationTokenSource();
+        }
+
+        try
+        {
+            if (!await GetAccountInfoAndCheckAsync(cancellation).ConfigureAwait(false) || cancellation.IsCancellationRequested)
+                return;
+
+            _wasConnected = false;
+            Status = ConnectionStatus.Connected;
+        }
+        catch (Exception ex)
+        {
+            ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeUserStreamConnectionFailed, new object?[] { SymbolType, Owner.Type, null }, ex);
+        }
+    }
+
+    #endregion
+
+    #region Account
+
+    private Task<bool> UpdateLeverageAsync(Position position, CancellationTokenSource cancellationTokenSource)
+    {
+        return LoadCurrentLeverageAsync(position.Symbol, cancellationTokenSource);
+    }
+
+    /// <summary>
+    /// Trades held back for orders the account did not know yet are added once the snapshot has
+    /// brought those orders.
+    /// </summary>
+    private void SubscribeChanges()
+    {
+        foreach (var orderId in _tradesBySymbol.Keys)
+        {
+            if (Owner.Account.GetOrder(orderId) is not { } order || !_tradesBySymbol.TryRemove(orderId, out var trades))
+                continue;
+
+            foreach (var trade in trades)
+                Owner.Account.Append(trade, order.ExchangeOrderID, order.ClientID);
+        }
+    }
+
+    private async Task<bool> LoadTickersAsync(CancellationTokenSource? cancellationTokenSource = null)
+    {
+        var query = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase) { { "category", BybitCategory } };
+        var response = await RestService.SendPublicAsync<BybitRestResponse<BybitRestMaxtrixResponse<BybitFuturesTickerMessage>>>("/v5/market/tickers", HttpMethod.Get, cancellationTokenSource?.Token ?? CancellationToken.None, query).ConfigureAwait(false);
+        if (response?.Result?.List is not { } tickers)
+            return false;
+
+        foreach (var item in tickers)
+        {
+            if (Exchange.SymbolStorage[item.Symbol, SymbolType] is { } symbol && item.ToTicker(symbol, BybitTopicType.snapshot) is { } ticker)
+                symbol.OnTickersUpdate(ticker);
+        }
+
+        return true;
+    }
+
+    #endregion
+
+    #region PlaceOrder
+
+    public async Task PlaceNewOrderAsync(Order order, string senderID)
+    {
+        // Only futures stop-losses take the trading-stop route. Every other order goes through
+        // order creation.
+        if (OrderType.StopLoss == order.Type && order.Symbol.Type == SymbolType.Future)
+        {
+            await PlaceStopLossOrder(order, senderID).ConfigureAwait(false);
+            return;
+        }
+
+        if (RestService?.IsDisposed ?? true)
+        {
+            ProgramCore.LogManager.Logging(AppNotification.RestServiceDisposed, $"Bybit.{SymbolType}.PlaceNewOrder", null);
+            return;
+        }
+
+        Dictionary<string, object?> queryParams = GeneratePlaceOrderQuery(order, BybitCategory, ((BybitExchangeAccount)Owner.Account).AccountType, order.Symbol.LastTick);
+
+        var stopWatch = Stopwatch.StartNew();
+
+        try
+        {
+            string query = Newtonsoft.Json.JsonConvert.SerializeObject(queryParams);
+            using var cancelation = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+            BybitRestResponse<BybitOrderResult> response = await RestService.SendSignedAsync<BybitRestResponse<BybitOrderResult>>("/v5/order/create", HttpMethod.Post, SyncDateTime, 45000, cancelation.Token, content: query).ConfigureAwait(false);
+            stopWatch.Stop();
+
+            order.Ping = (uint)(int)stopWatch.ElapsedMilliseconds;
+
+            // A response without a result is treated as a REST error, so the failure path runs.
+            BybitOrderResult result = response.Result ?? throw new DefaultRestException("Bybit response is missing its result.");
+
+            OnOrderPlaced?.Invoke(this, new OrderPlacedEventArgs(result.OrderId, result.ClientOrderId));
+        }
+        catch (DefaultRestException ex)
+        {
+            stopWatch.Stop();
+            order.Ping = (uint)(int)stopWatch.ElapsedMilliseconds;
+            if (order.Position != null)
+            {
+                order.Position.IsClosing = false;
+            }
+
+            OnOrderPlacedError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+            if (!BybitExceptionConverter.ProcessRestrictedLocationException(Exchange, ex))
+            {
+                ex.ProcessException(ExchangeType, SymbolType, this, senderID, order.Symbol, order, queryParams, out _);
+            }
+        }
+        catch (Exception ex)
+        {
+            stopWatch.Stop();
+            order.Ping = (uint)(int)stopWatch.ElapsedMilliseconds;
+            if (order.Position != null)
+            {
+                order.Position.IsClosing = false;
+            }
+
+            OnOrderPlacedError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+            ProgramCore.LogManager.Logging(AppNotification.ExchangePlaceOrderFailed, [Exchange.Type, Owner.Settings.Title, order], ex);
+        }
+        finally
+        {
+            if (stopWatch.IsRunning)
+            {
+                stopWatch.Stop();
+                order.Ping = (uint)(int)stopWatch.ElapsedMilliseconds;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Futures stop-losses are set as a position-level trading stop in Full mode instead of a
+    /// separate order. Only OrderType.StopLoss is accepted here.
+    /// </summary>
+    private async Task PlaceStopLossOrder(Order order, string senderID)
+    {
+        if (RestService?.IsDisposed ?? true)
+        {
+            ProgramCore.LogManager.Logging(AppNotification.RestServiceDisposed, $"Bybit.{SymbolType}.PlaceStopLossOrder", null);
+            return;
+        }
+
+        var queryParams = new Dictionary<string, object>(StringComparer.Ordinal)
+            {
+                { "category", EnumsNET.Enums.AsString(BybitCategory)! },
+                { "symbol", order.Symbol.Name },
+                { "tpslMode", "Full" },
+                { "positionIdx", 0 }
+            };
+
+        switch (order.Type)
+        {
+            case OrderType.StopLoss:
+                // The stop price is converted to the real price and formatted with the exchange's
+                // number format, so the decimal separator matches what the API expects.
+                queryParams.Add("stopLoss", order.Symbol.GetRealPrice(order.StopPrice!.Value).ToString(Exchange.NumberFormatInfo));
+                break;
+            default:
+                throw new AppException(AppNotification.ExchangeOrderNotSupportedType, Owner.Type, order);
+        }
+
+        var stopWatch = Stopwatch.StartNew();
+
+        try
+        {
+            var query = Newtonsoft.Json.JsonConvert.SerializeObject(queryParams);
+            // Each request is limited to 15 seconds. A timeout lands in the general catch and is
+            // reported as a failed placement.
+            using var cancelation = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+            await RestService.SendSignedAsync<BybitRestResponse<object>>("/v5/position/trading-stop", HttpMethod.Post, SyncDateTime, 45000, cancelation.Token, content: query).ConfigureAwait(false);
+            stopWatch.Stop();
+
+            // Ping records the round-trip time of the request, whether it succeeded or failed.
+            order.Ping = (uint)(int)stopWatch.ElapsedMilliseconds;
+
+            OnOrderPlaced?.Invoke(this, new OrderPlacedEventArgs(order.ExchangeOrderID, order.ClientID));
+        }
+        catch (DefaultRestException ex)
+        {
+            stopWatch.Stop();
+            order.Ping = (uint)(int)stopWatch.ElapsedMilliseconds;
+            // On failure the closing flag is cleared, so the position can be closed again.
+            if (order.Position != null)
+            {
+                order.Position.IsClosing = false;
+            }
+
+            OnOrderPlacedError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+            // Restricted-location errors are handled separately. All other REST errors go through
+            // the generic processing.
+            if (!BybitExceptionConverter.ProcessRestrictedLocationException(Exchange, ex))
+            {
+                ex.ProcessException(ExchangeType, SymbolType, this, senderID, order.Symbol, order, queryParams, out _);
+            }
+        }
+        catch (Exception ex)
+        {
+            stopWatch.Stop();
+            order.Ping = (uint)(int)stopWatch.ElapsedMilliseconds;
+            if (order.Position != null)
+            {
+                order.Position.IsClosing = false;
+            }
+
+            OnOrderPlacedError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+            ProgramCore.LogManager.Logging(AppNotification.ExchangePlaceOrderFailed, [Exchange.Type, Owner.Settings.Title, order], ex);
+        }
+        finally
+        {
+            // This is a fallback for paths that leave without stopping the timer, so Ping is
+            // always filled.
+            if (stopWatch.IsRunning)
+            {
+                stopWatch.Stop();
+                order.Ping = (uint)(int)stopWatch.ElapsedMilliseconds;
+            }
+        }
+    }
+
+    #endregion
 }
