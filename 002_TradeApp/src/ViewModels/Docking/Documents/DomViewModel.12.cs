@@ -392,7 +392,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 
         if (a.PropertyName == nameof(TradeApp.Models.Configuration.App.DOMConfig.OrdersInDollars))
         {
-            UpdateQuotes();
+            ProgramCore.BusService.SendMessage(this, this, new RefreshQuotesMessage());
             return;
         }
 

@@ -1,0 +1,98 @@
+using TradeApp.Models.TradingSystem;
+
+namespace TradeApp.ViewModels.Docking.Documents;
+
+/// <summary>The order book's updates as the tick loop hands them in: sequencing, catch-up and resync.</summary>
+internal sealed partial class DomViewModel
+{
+    /// <summary>Increments that came before the symbol's book was ready, applied after its first snapshot.</summary>
+    private readonly Queue<OrderBookUpdate> qn989eNDsQ = new();
+
+    /// <summary>True once a snapshot has been merged (the last applied update id is set).</summary>
+    private bool OrderBookInitialized => yv585Xngfw != 0;
+
+    /// <summary>
+    /// Merges one update of the symbol's book. Before the first snapshot, increments wait until the
+    /// symbol's book is ready and the DOM starts from its current snapshot. After that, increments
+    /// that are already covered are dropped, chained ones are merged, and a gap resyncs from the
+    /// symbol's current book once it has reached the update.
+    /// </summary>
+    private void OrderBookUpdated(OrderBookUpdate update)
+    {
+        var symbol = Symbol;
+        if (symbol == null)
+            return;
+
+        if (update.IsSnapshot)
+        {
+            qn989eNDsQ.Clear();
+            UpdateOrderBookBySnapshot(update);
+            return;
+        }
+
+        if (!OrderBookInitialized)
+        {
+            if (!update.IsExtraUpdate)
+                qn989eNDsQ.Enqueue(update);
+
+            if (!symbol.OrderBook.IsReady || !ApplyCurrentOrderBookSnapshot())
+                return;
+
+            // The snapshot already holds what the queued increments up to its id changed.
+            var first = true;
+            while (qn989eNDsQ.TryDequeue(out var pending))
+            {
+                if (pending.LastUpdateId <= yv585Xngfw)
+                    continue;
+
+                if (first ? pending.IsFirstProcessedIncrementUpdateValid(yv585Xngfw) : pending.IsIncrementUpdateValid(yv585Xngfw))
+                {
+                    first = false;
+                    UpdateOrderBookBySnapshot(pending);
+                }
+            }
+
+            return;
+        }
+
+        if (update.IsExtraUpdate)
+        {
+            UpdateOrderBookBySnapshot(update);
+            return;
+        }
+
+        if (update.ShouldBeDroppedByDOM(yv585Xngfw))
+            return;
+
+        if (update.IsIncrementUpdateValid(yv585Xngfw))
+        {
+            UpdateOrderBookBySnapshot(update.WithoutAppliedChanges(yv585Xngfw));
+            return;
+        }
+
+        // A gap: the symbol's own book is the source of truth. Until it has reached this update,
+        // the DOM waits as before its first snapshot.
+        var snapshot = symbol.OrderBook.GetCurrentSnapshot();
+        if (snapshot.LastUpdateId >= update.LastUpdateId)
+        {
+            UpdateOrderBookBySnapshot(snapshot);
+        }
+        else
+        {
+            yv585Xngfw = 0;
+            qn989eNDsQ.Enqueue(update);
+        }
+    }
+
+    /// <summary>
+    /// Catches up on the updates skipped while no control was attached: the book is rebuilt from the
+    /// symbol's current snapshot, which raises the big-volume notifications of its levels again.
+    /// </summary>
+    private void RefreshBigVolumes()
+    {
+        BigVolumeNeedToUpdate = false;
+        qn989eNDsQ.Clear();
+        yv585Xngfw = 0;
+        ApplyCurrentOrderBookSnapshot();
+    }
+}
