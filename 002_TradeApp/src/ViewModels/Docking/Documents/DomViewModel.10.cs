@@ -187,7 +187,7 @@ namespace TradeApp.ViewModels.Docking.Documents
             if (volume == 0)
             {
                 return new QuoteRenderElement(price, priceText, 0, string.Empty, QuoteType.None,
-                    UserSettings.GeneralConfig.EffectiveVolumeInDollars);
+                    UserSettings.GeneralConfig.EffectiveVolumeInDollars, 0, string.Empty, 0, string.Empty);
             }
 
             var sizeCount = UserSettings.GeneralConfig.EffectiveVolumeInDollars ? Symbol.MoneySizeCount : Symbol.StepSizeCount;
@@ -199,7 +199,7 @@ namespace TradeApp.ViewModels.Docking.Documents
             if (!Symbol.OrderBook.IsAuctionSupported)
             {
                 return new QuoteRenderElement(price, priceText, volume, volumeText, QuoteType.None,
-                    UserSettings.GeneralConfig.EffectiveVolumeInDollars);
+                    UserSettings.GeneralConfig.EffectiveVolumeInDollars, 0, string.Empty, 0, string.Empty);
             }
 
             Int128 bidVolume = 0;

@@ -509,7 +509,7 @@ namespace TradeApp.ViewModels.Docking.Documents
 
                 // A duplicate price can only come from a non-positive scale. It is logged with the
                 // inputs rather than thrown.
-                if (!visibleQuotes.TryAdd(price, CreateEmptyDomElement(price, isHaveData: true, isAllowCrossed: Symbol.OrderBook.IsAllowCrossed)))
+                if (!visibleQuotes.TryAdd(price, GetQuoteRenderElement(price, false, Symbol.OrderBook.IsAllowCrossed)))
                 {
                     string message = string.Create(CultureInfo.InvariantCulture, $"MiddlePrice:{middlePrice}; ScalePrice:{scalePrice}; Count:{count}; index:{i}; price:{price}");
                     ProgramCore.LogManager.Logging(AppNotification.DOMInitQuotesError, message, null);
@@ -519,7 +519,7 @@ namespace TradeApp.ViewModels.Docking.Documents
             visibleQuotes.BestAsk = BestAsk;
             visibleQuotes.BestBid = BestBid;
             visibleQuotes.AuctionMode = AuctionMode;
-            visibleQuotes.AuctionPrice = CalculateAuctionPrice(scalePrice);
+            visibleQuotes.AuctionPrice = GetAuctionPrice(scalePrice);
             visibleQuotes.Symbol = TeO8Wv4OpF;
             visibleQuotes.RenderScalePrice = I5H8TJGWeU;
             visibleQuotes.OrderBookGeneration = Volatile.Read(ref h5V8gn5QfB);

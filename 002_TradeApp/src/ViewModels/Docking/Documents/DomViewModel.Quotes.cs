@@ -1,0 +1,102 @@
+using TradeApp.Windows.DOM.Elements.Quotes;
+
+namespace TradeApp.ViewModels.Docking.Documents;
+
+/// <summary>The ladder's visible rows: the window around the middle price, and the read copies the renderer takes.</summary>
+internal sealed partial class DomViewModel
+{
+    /// <summary>The published read model while nothing has been built for the current symbol.</summary>
+    private static readonly VisibleQuotes PAZdzkwHWB = new();
+
+    /// <summary>Rotating read copies; the one the renderer holds is never overwritten by the next publish.</summary>
+    private readonly VisibleQuotes?[] sL28uGaeID = new VisibleQuotes?[3];
+
+    /// <summary>The working rows of another symbol are dropped, so the not-ready screen shows none of them.</summary>
+    private void SyncReadySnapshotState()
+    {
+        using (f5N8ZEiBew.EnterScope())
+        {
+            if (NTS8PwqAI3.Symbol != null && !ReferenceEquals(NTS8PwqAI3.Symbol, Symbol))
+            {
+                NTS8PwqAI3.Clear();
+                NTS8PwqAI3.Symbol = null;
+                S7ZM6gRgxa = true;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Keeps the middle price on a row of the current scale; with none set yet, it starts between the
+    /// symbol's best ask and best bid.
+    /// </summary>
+    private void RecalculateMiddlePrice()
+    {
+        var middlePrice = MiddlePrice;
+        var symbol = Symbol;
+
+        if (middlePrice <= 0 && symbol != null && symbol.OrderBook.IsReady)
+            middlePrice = (symbol.OrderBook.BestAsk + symbol.OrderBook.BestBid) / 2;
+
+        if (middlePrice > 0)
+            MiddlePrice = VisibleQuotes.GetRowPrice(middlePrice, BestAsk, RenderScalePrice);
+    }
+
+    /// <summary>Lays the rows out again around the middle price: from the book once it has a snapshot, empty before.</summary>
+    private void UpdateQuotesOffset()
+    {
+        if (OrderBookInitialized)
+            EnsureSynchronizedVisibleQuotesCapacity();
+        else
+            InitNotReadyScreenSnapshot();
+    }
+
+    /// <summary>
+    /// Fills the working rows with the window the quotes area shows (as many rows above the middle
+    /// price as below it, one scale step apart), read from the merged book.
+    /// </summary>
+    private void EnsureSynchronizedVisibleQuotesCapacity()
+    {
+        var symbol = Symbol;
+        if (symbol == null)
+            return;
+
+        var count = OwnerWindow?.QuotesArea?.PriceCount ?? 0;
+        var middlePrice = MiddlePrice;
+        var scalePrice = RenderScalePrice;
+
+        zkg8JcMEBv = middlePrice;
+        fvs82cqPAk = scalePrice;
+        YQN8nv3LZT = count;
+
+        var visibleQuotes = new VisibleQuotes(count * 2);
+        lock (OrderBookSyncRoot)
+        {
+            for (var i = -count; i < count; i++)
+            {
+                var price = middlePrice + i * scalePrice;
+                if (price < 0)
+                    continue;
+
+                visibleQuotes.TryAdd(price, GetQuoteRenderElement(price, false, symbol.OrderBook.IsAllowCrossed));
+            }
+
+            visibleQuotes.BestAsk = BestAsk;
+            visibleQuotes.BestBid = BestBid;
+        }
+
+        visibleQuotes.AuctionMode = AuctionMode;
+        visibleQuotes.AuctionPrice = GetAuctionPrice(scalePrice);
+        visibleQuotes.Symbol = TeO8Wv4OpF;
+        visibleQuotes.RenderScalePrice = I5H8TJGWeU;
+        visibleQuotes.OrderBookGeneration = Volatile.Read(ref h5V8gn5QfB);
+
+        using (f5N8ZEiBew.EnterScope())
+        {
+            NTS8PwqAI3 = visibleQuotes;
+            S7ZM6gRgxa = true;
+        }
+    }
+
+    /// <summary>The rows for this frame: the last published copy of the working rows.</summary>
+    private VisibleQuotes GetVisibleQuotes() => GetReadySnapshot() ?? PAZdzkwHWB;
+}
