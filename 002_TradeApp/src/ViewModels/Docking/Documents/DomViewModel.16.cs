@@ -277,7 +277,7 @@ internal sealed partial class DomViewModel
                     if (_lastUpdateTicks > 0 && _ordersProcessed.Count > 0 && RenderScalePrice != _scalePrice)
                     {
                         RecalculateScale();
-                        RebuildPriceLevels();
+                        OnPriceLevelChanged();
                         NeedUpdateDealsElementsTooltips();
                         _dontContinueProcessing = false;
                         MakeRangeDeal(true);

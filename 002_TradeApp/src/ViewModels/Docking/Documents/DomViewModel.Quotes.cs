@@ -54,7 +54,8 @@ internal sealed partial class DomViewModel
     /// Fills the working rows with the window the quotes area shows (as many rows above the middle
     /// price as below it, one scale step apart), read from the merged book.
     /// </summary>
-    private void EnsureSynchronizedVisibleQuotesCapacity()
+    /// <param name="refreshPriceText">If true, the cached price texts are rebuilt (accuracy or font changed).</param>
+    private void EnsureSynchronizedVisibleQuotesCapacity(bool refreshPriceText = false)
     {
         var symbol = Symbol;
         if (symbol == null)
@@ -77,7 +78,7 @@ internal sealed partial class DomViewModel
                 if (price < 0)
                     continue;
 
-                visibleQuotes.TryAdd(price, GetQuoteRenderElement(price, false, symbol.OrderBook.IsAllowCrossed));
+                visibleQuotes.TryAdd(price, GetQuoteRenderElement(price, refreshPriceText, symbol.OrderBook.IsAllowCrossed));
             }
 
             visibleQuotes.BestAsk = BestAsk;
@@ -95,6 +96,21 @@ internal sealed partial class DomViewModel
             NTS8PwqAI3 = visibleQuotes;
             S7ZM6gRgxa = true;
         }
+    }
+
+    /// <summary>
+    /// After a display setting of the quotes changed (volumes or orders in dollars, accuracy, grid):
+    /// the rows are formatted again from the book, price texts included.
+    /// </summary>
+    private void UpdateRenderObjectModel()
+    {
+        UpdateRenderScaleAccuracy();
+        UpdateMinorAndMajorGridPrices();
+
+        if (OrderBookInitialized)
+            EnsureSynchronizedVisibleQuotesCapacity(true);
+        else
+            InitNotReadyScreenSnapshot();
     }
 
     /// <summary>The rows for this frame: the last published copy of the working rows.</summary>

@@ -61,4 +61,22 @@ internal sealed partial class DomViewModel
         percent > 0 && GetScaleReferencePrice() != null;
 
     private static bool HasWholePercent(decimal percent) => percent == decimal.Truncate(percent);
+
+    /// <summary>
+    /// Brings the tick loop's model to the scale the ladder now renders at: the price accuracy, the
+    /// book's rows, the grid and the window around the middle price; clusters rebuild at the new scale.
+    /// </summary>
+    private void RecalculateScale()
+    {
+        _scalePrice = RenderScalePrice;
+        UpdateRenderScaleAccuracy();
+
+        if (OrderBookInitialized)
+            UpdateOrderBookByRenderScalePrice();
+
+        UpdateMinorAndMajorGridPrices();
+        RecalculateMiddlePrice();
+        UpdateQuotesOffset();
+        NeedRebuildClustes = true;
+    }
 }
