@@ -327,22 +327,22 @@ namespace TradeApp.ViewModels.Docking.Documents
                     // move them.
                     snapshot = symbol.OrderBook.PrepareExtraUpdateForDOM(
                         snapshot,
-                        freqContext.GetVisibleBestAsk(),
-                        freqContext.GetVisibleBestBid());
+                        freqContext.LowestBid,
+                        freqContext.HighestAsk);
                 }
                 else
                 {
                     // The visible best prices are read before and after applying the snapshot.
                     // Both pairs are passed on so the update can be prepared against the change.
-                    var snapshotVisibleBestBid = freqContext.GetVisibleBestBid();
-                    var snapshotVisibleBestAsk = freqContext.GetVisibleBestAsk();
-                    freqContext.UpdateVisibleBestFromSnapshot(snapshot);
+                    var snapshotVisibleBestBid = freqContext.LowestBid;
+                    var snapshotVisibleBestAsk = freqContext.HighestAsk;
+                    freqContext.Apply(snapshot);
                     snapshot = symbol.OrderBook.PrepareUpdateForDOM(
                         snapshot,
-                        freqContext.GetVisibleBestAsk(),
-                        freqContext.GetVisibleBestBid(),
-                        snapshotVisibleBestAsk,
-                        snapshotVisibleBestBid);
+                        freqContext.LowestBid,
+                        freqContext.HighestAsk,
+                        snapshotVisibleBestBid,
+                        snapshotVisibleBestAsk);
                 }
             }
 
@@ -619,7 +619,7 @@ namespace TradeApp.ViewModels.Docking.Documents
             // A combined order book gets fresh visible-best tracking. Other books have none. With
             // no symbol, the previous tracking is kept.
             if (Symbol != null)
-                yFYMBUv2ng = Symbol.OrderBook.IsCombined ? new RF2Mbmhx9t71MrZt1rs() : null;
+                yFYMBUv2ng = Symbol.OrderBook.IsCombined ? new OrderBookPriceSet() : null;
 
             lock (OrderBookSyncRoot)
             {

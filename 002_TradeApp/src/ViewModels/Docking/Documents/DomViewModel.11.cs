@@ -334,7 +334,7 @@ namespace TradeApp.ViewModels.Docking.Documents
             PriceStepValue = null;
             
             // A combined order book gets its own helper instance, and any other book gets none.
-            yFYMBUv2ng = symbol.OrderBook.IsCombined ? new RF2Mbmhx9t71MrZt1rs() : null;
+            yFYMBUv2ng = symbol.OrderBook.IsCombined ? new OrderBookPriceSet() : null;
             
             OnDealElementsSettingsChanged(symbol.GetLongQuantity(symbol.StepSize), 1);
             SetSizes((int)(QuoteElementHeight * 1.5), 100);

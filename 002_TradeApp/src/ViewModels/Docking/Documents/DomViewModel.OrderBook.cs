@@ -8,6 +8,12 @@ internal sealed partial class DomViewModel
     /// <summary>Increments that came before the symbol's book was ready, applied after its first snapshot.</summary>
     private readonly Queue<OrderBookUpdate> qn989eNDsQ = new();
 
+    /// <summary>
+    /// On a combined book, the edges of its regular part (deepest bid and ask) that the deeper extra
+    /// levels are cut against; null on other books.
+    /// </summary>
+    private OrderBookPriceSet? yFYMBUv2ng;
+
     /// <summary>True once a snapshot has been merged (the last applied update id is set).</summary>
     private bool OrderBookInitialized => yv585Xngfw != 0;
 
