@@ -203,8 +203,8 @@ namespace TradeApp.ViewModels.Docking.Documents
                 Foreground = RenderSettings.Text02Brush,
             };
 
-            ContextMenuWindow.OnHide += TimeframesMenu_OnHide;
-            ContextMenuWindow.Opened += TimeframesPopup_OnOpened;
+            ContextMenuWindow.OnHide += OnTfContextMenuOnClosing;
+            ContextMenuWindow.Opened += OnTfContextMenuOpened;
 
             return ContextMenuWindow;
         }
@@ -229,8 +229,8 @@ namespace TradeApp.ViewModels.Docking.Documents
                 },
             };
 
-            window.OnHide += ScalesMenu_OnHide;
-            window.Opened += ScalesPopup_OnOpened;
+            window.OnHide += MenuScale_MenuClosed;
+            window.Opened += OnScaleContextMenuOpened;
 
             return window;
         }
@@ -247,8 +247,8 @@ namespace TradeApp.ViewModels.Docking.Documents
                 Foreground = RenderSettings.Text02Brush,
             };
 
-            window.OnHide += LeveragesMenu_OnHide;
-            window.Opened += LeveragesPopup_OnOpened;
+            window.OnHide += MenuLeverages_MenuClosed;
+            window.Opened += MenuLeverages_MenuOpened;
 
             return window;
         }
@@ -265,10 +265,10 @@ namespace TradeApp.ViewModels.Docking.Documents
                 Foreground = RenderSettings.Text02Brush,
             };
 
-            window.OnHide += AlertsMenu_OnHide;
+            window.OnHide += MenuTeamAlerts_MenuClosed;
 
-            window.PropertyChanged += AlertsMenuWindow_OnPropertyChanged;
-            window.Opened += AlertsMenuWindow_OnOpened;
+            window.PropertyChanged += MenuTeamAlerts_PropertyChanged;
+            window.Opened += MenuTeamAlerts_MenuOpened;
 
             return window;
         }
@@ -286,8 +286,8 @@ namespace TradeApp.ViewModels.Docking.Documents
                 Foreground = RenderSettings.Text02Brush,
             };
 
-            window.Opened += VolumePopup_OnOpened;
-            window.OnHide += VolumeMenu_OnHide;
+            window.Opened += MenuVolumeEdit_MenuOpened;
+            window.OnHide += MenuVolumeEdit_MenuClosed;
 
             return window;
         }
