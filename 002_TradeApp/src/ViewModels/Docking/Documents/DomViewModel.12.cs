@@ -347,9 +347,9 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
             nameof(TradeApp.Models.Configuration.App.DOMConfig.GridPriceMode) or
             nameof(TradeApp.Models.Configuration.App.DOMConfig.ShowGrid))
         {
-            // The quote menu is rebuilt under the same lock that guards it elsewhere.
+            // The grid prices are rebuilt under the lock the visible quotes are read under.
             lock (S8M8RXLWG9)
-                UpdateQuoteMenu();
+                UpdateMinorAndMajorGridPrices();
             OwnerWindow?.UpdateBackground();
             return;
         }

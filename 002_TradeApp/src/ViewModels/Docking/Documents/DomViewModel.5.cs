@@ -470,9 +470,9 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
             }
 
             // Every item gets hover handlers, plus a detach handler on DetachedFromVisualTree.
-            linkerControl.PointerEntered += OnLinkerPointerEntered;
-            linkerControl.PointerExited += OnLinkerPointerExited;
-            linkerControl.DetachedFromVisualTree += OnLinkerDetachedFromVisualTree;
+            linkerControl.PointerEntered += LinkControlButton_PointerEntered;
+            linkerControl.PointerExited += LinkControlButton_PointerExited;
+            linkerControl.DetachedFromVisualTree += LinkControlButton_WhenAnyValue;
             
             // Single-item senders go to the top level, not into a per-type group.
             if (sender.IsSingleItem)
