@@ -431,16 +431,15 @@ internal sealed partial class DomViewModel
                                     }
                                 case AuctionInfo:
                                     {
-                                        // The auction fields are written under
-                                        // _dataGridProcessMessageLocker, and
-                                        // _newAuctionInfoCalculated flags the new values for the
-                                        // reader under the same lock.
-                                        using (_dataGridProcessMessageLocker.EnterScope())
+                                        // The auction fields of the visible rows are written
+                                        // under their lock, and S7ZM6gRgxa flags the new values
+                                        // for the next copy the renderer reads.
+                                        using (f5N8ZEiBew.EnterScope())
                                         {
-                                            _renderAuction.AuctionMode = AuctionMode;
-                                            _renderAuction.AuctionPrice = GetPriceToRenderObjectModel(_scalePrice);
+                                            NTS8PwqAI3.AuctionMode = AuctionMode;
+                                            NTS8PwqAI3.AuctionPrice = GetAuctionPrice(_scalePrice);
 
-                                            _newAuctionInfoCalculated = true;
+                                            S7ZM6gRgxa = true;
                                         }
 
                                         OwnerWindow?.UpdateBackground();

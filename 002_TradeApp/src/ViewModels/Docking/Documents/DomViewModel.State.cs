@@ -62,7 +62,6 @@ internal sealed partial class DomViewModel
     private int _middleY;
     private int _minClusterElementWidth;
     private bool _needsRedraw;
-    private bool _newAuctionInfoCalculated;
     private VisibleQuotes _nextVisibleQuotes;
     private Control _ownerControl;
     private Lock _ownerLock;
@@ -192,7 +191,6 @@ internal sealed partial class DomViewModel
     private CancellationTokenSource? cancellationTokenSource;
     private long _clustersLoadGeneration;
     private readonly Lock _clustersLoadLock = new();
-    private readonly Lock _dataGridProcessMessageLocker = new();
     private readonly Lock _objectModelLock = new();
     private decimal _densityThreshold;
     private ConcurrentDictionary<(SKColor, float, bool), SKPaint> _fillPaintCache;
