@@ -684,7 +684,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 			return;
 		}
 
-		ProgramCore.ContextMenuManager.CloseContextMenu(GetOrderBook());
+		ProgramCore.ContextMenuManager.CloseContextMenu(timeFrameId);
 	}
 
 	internal void ChangeViewMode(ClustersType viewMode)

@@ -209,7 +209,7 @@ internal sealed partial class DomViewModel
             Point point = new(left, top);
 
             ContextMenuWindow? menu = ProgramCore.ContextMenuManager.ShowContextMenu(
-                s => new TimeFrameContextMenu(this, s), dom, point, timeFrameId);
+                CreateTimeframesMenuWindow, dom, point, timeFrameId);
 
             if (menu == null)
             {
@@ -260,7 +260,7 @@ internal sealed partial class DomViewModel
             Point point = new(left, top);
 
             ContextMenuWindow? menu =
-                ProgramCore.ContextMenuManager.ShowContextMenu(s => new ScaleContextMenu(this, s), dom, point, ScaleMenuId);
+                ProgramCore.ContextMenuManager.ShowContextMenu(CreateScalesMenuWindow, dom, point, ScaleMenuId);
 
             if (menu == null)
             {
@@ -315,7 +315,7 @@ internal sealed partial class DomViewModel
 
             // Отображаем контекстное меню
             ContextMenuWindow? menu = ProgramCore.ContextMenuManager.ShowContextMenu(
-                s => new VolumeContextMenu(this, s, volumeEditMenuId), dom, point, volumeEditMenuId);
+                CreateVolumeMenuWindow, dom, point, volumeEditMenuId);
 
             if (menu == null)
             {
@@ -359,7 +359,7 @@ internal sealed partial class DomViewModel
             Point point = new(left, top);
 
             ContextMenuWindow? menu = ProgramCore.ContextMenuManager
-                .ShowContextMenu(s => new LeveragesContextMenu(this, s), dom, point, LeveragesMenuId);
+                .ShowContextMenu(CreateLeveragesMenuWindow, dom, point, LeveragesMenuId);
 
             if (menu == null)
             {
@@ -409,8 +409,7 @@ internal sealed partial class DomViewModel
 
             var menu = ProgramCore.ContextMenuManager
                 .ShowContextMenu(
-                    s => new TeamAlertContextMenu(
-                        this, s, usePriceVolume), dom, teamAlertButton.Bounds.TopLeft, TeamAlertsMenuId);
+                    CreateAlertsMenuWindow, dom, teamAlertButton.Bounds.TopLeft, TeamAlertsMenuId);
 
             if (menu == null)
             {
@@ -494,7 +493,7 @@ internal sealed partial class DomViewModel
         }
 
         ProgramCore.ContextMenuManager.ShowContextMenu(
-            s => new SymbolsSelectorContextMenu(this, s), gIEM1djZ8Z, point, SymbolsSelectorId);
+            CreateSymbolsMenuWindow, gIEM1djZ8Z, point, SymbolsSelectorId);
     }
 
     internal async void PasteTickerFromClipboard()
