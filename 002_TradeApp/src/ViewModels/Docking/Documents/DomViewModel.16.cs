@@ -163,7 +163,7 @@ internal sealed partial class DomViewModel
                     {
                         FontSize = ProgramCore.ConfigManager.General.AppFontSize!.Value;
                         _currentFont = ProgramCore.ConfigManager.General.Font!;
-                        UpdateFontMetrics();
+                        UpdateFont();
                     }
 
                     if (NeedRebuildDeals)
