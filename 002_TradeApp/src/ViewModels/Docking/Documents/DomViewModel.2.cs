@@ -157,7 +157,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
         TradingCore.SymbolsManager.OnSymbolsLoaded += NotificationManager_SymbolLoaded;
         TradingCore.SymbolsManager.OnSymbolSizesChanged += Exchange_SymbolSizesChanged;
         ProgramCore.Clock.SecondTick += UpdateMiddleIfFunding;
-        AddLinkSenderIDCommand = ReactiveCommand.Create<string>(AddLinkSenderID);
+        AddLinkSenderIDCommand = ReactiveCommand.Create<string>(UpdateLinkedSender);
         ClustersElements = new AllClusters(this);
         DealElements = new DealsFeed(this);
         _showGrid = ProgramCore.ConfigManager.DOM.ShowGrid;
