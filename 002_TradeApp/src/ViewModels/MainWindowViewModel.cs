@@ -32,6 +32,7 @@ using TradeApp.ViewModels.Docking;
 using TradeApp.ViewModels.Docking.Documents;
 using TradeApp.Windows.MainWindow;
 using TradeApp.Windows.MainWindow.Commands;
+using TradeApp.Windows.MainWindow.Message;
 using Braroro.Enums;
 using Braroro.Utils;
 

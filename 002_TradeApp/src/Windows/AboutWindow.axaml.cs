@@ -13,21 +13,12 @@ using System.Diagnostics.CodeAnalysis;
 
 namespace TradeApp.Windows
 {
-    public class AboutWindow : Window
+    public partial class AboutWindow : Window
     {
         public AboutWindow()
         {
             InitializeComponent();
             DataContext = new AboutWindowViewModel();
-        }
-
-        [ExcludeFromCodeCoverage]
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-            {
-                AvaloniaXamlLoader.Load(this);
-            }
         }
 
         private static bool PointInClickableTvWord(TextBlock tb, PointerEventArgs e)

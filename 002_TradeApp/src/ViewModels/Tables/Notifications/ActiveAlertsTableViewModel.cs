@@ -801,7 +801,7 @@ namespace TradeApp.ViewModels.Tables.Notifications
                 // The level must be the same instance that the symbol currently holds under its
                 // ID; a copy or a replaced level is not listed.
                 return symbol.PriceLevels[priceLevel.ID] == priceLevel &&
-                    (priceLevel.Type == PriceLevelType.GlobalLevel || priceLevel.Type == PriceLevelType.CustomLevel) &&
+                    (priceLevel.Type == PriceLevelType.Signal || priceLevel.Type == PriceLevelType.ServerAlert) &&
                     (!priceLevel.IsActivated || priceLevel.IsRepeatable);
             }
             return true;

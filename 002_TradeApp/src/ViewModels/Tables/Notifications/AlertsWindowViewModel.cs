@@ -316,9 +316,9 @@ internal sealed class AlertsWindowViewModel : WindowDocument, IWindowViewModel, 
             foreach (Symbol symbol in exchange.SymbolStorage.GetSymbols(true))
             {
                 AvaloniaList<IPriceLevel> symbolLevels = symbol.PriceLevels[PriceLevelType.Signal];
-                // Drawings of type Common or Alert are also treated as alerts. When any exist they
+                // Drawings of type Signal or ServerAlert are also treated as alerts. When any exist they
                 // are merged with the Signal levels and re-sorted by PriceLong, highest first.
-                IPriceLevel[] legacyLevels = symbol.Drawings.Where(x => x.Type is PriceLevelType.Common or PriceLevelType.Alert).Select(x => (IPriceLevel)x).ToArray();
+                IPriceLevel[] legacyLevels = symbol.Drawings.Where(x => x.Type is PriceLevelType.Signal or PriceLevelType.ServerAlert).Select(x => (IPriceLevel)x).ToArray();
 
                 if (legacyLevels.Length > 0)
                 {
@@ -415,7 +415,7 @@ internal sealed class AlertsWindowViewModel : WindowDocument, IWindowViewModel, 
 
     private void ExchangeStorage_OnPriceLevelAdded(object? sender, PriceLevelEventArgs e)
     {
-        if (e.Level.Type is not (PriceLevelType.Alert or PriceLevelType.Common))
+        if (e.Level.Type is not (PriceLevelType.ServerAlert or PriceLevelType.Signal))
         {
             return;
         }
@@ -436,9 +436,9 @@ internal sealed class AlertsWindowViewModel : WindowDocument, IWindowViewModel, 
 
     private void ExchangeStorage_OnPriceLevelEdited(object? sender, PriceLevelEventArgs e)
     {
-        // A level whose type is no longer Alert or Common is removed from the active table,
+        // A level whose type is no longer Signal or ServerAlert is removed from the active table,
         // because an edit may have changed its type.
-        if (e.Level.Type is not (PriceLevelType.Alert or PriceLevelType.Common))
+        if (e.Level.Type is not (PriceLevelType.ServerAlert or PriceLevelType.Signal))
         {
             ActiveAlertsViewModel?.RemovePriceLevel(e.Symbol, e.Level);
             return;
@@ -452,7 +452,7 @@ internal sealed class AlertsWindowViewModel : WindowDocument, IWindowViewModel, 
 
     private void ExchengeStorage_OnPriceLevelAlerted(object? sender, PriceLevelEventArgs e)
     {
-        if (e.Level.Type is not (PriceLevelType.Alert or PriceLevelType.Common))
+        if (e.Level.Type is not (PriceLevelType.ServerAlert or PriceLevelType.Signal))
         {
             return;
         }
@@ -496,7 +496,7 @@ internal sealed class AlertsWindowViewModel : WindowDocument, IWindowViewModel, 
 
     private void ExchangeStorage_OnPriceLevelResetAlertedState(object? sender, PriceLevelEventArgs e)
     {
-        if (e.Level.Type is not (PriceLevelType.Alert or PriceLevelType.Common))
+        if (e.Level.Type is not (PriceLevelType.ServerAlert or PriceLevelType.Signal))
         {
             return;
         }
@@ -521,7 +521,7 @@ internal sealed class AlertsWindowViewModel : WindowDocument, IWindowViewModel, 
         {
             // Only levels that would be sitting in the triggered table are passed to it. The whole
             // list goes to the active table, which is left to ignore levels it doesn't hold.
-            if (level.Type is PriceLevelType.Alert or PriceLevelType.Common && level.IsActivated && !level.IsRepeatable)
+            if (level.Type is PriceLevelType.ServerAlert or PriceLevelType.Signal && level.IsActivated && !level.IsRepeatable)
             {
                 executedLevels.Add(level);
             }

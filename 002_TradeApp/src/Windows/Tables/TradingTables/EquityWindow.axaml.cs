@@ -50,29 +50,4 @@ internal sealed partial class EquityWindow : UserControl, IWindow
 
         base.OnDataContextChanged(e);
     }
-
-    #region Generated Members
-
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-    internal EquityHeaderPanel HeaderPanel;
-
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-    internal EquityTable EquityTable;
-
-    [MemberNotNull(nameof(HeaderPanel))]
-    [MemberNotNull(nameof(EquityTable))]
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.3.0")]
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-
-        HeaderPanel = this.FindNameScope()?.Find<EquityHeaderPanel>("HeaderPanel")!;
-        EquityTable = this.FindNameScope()?.Find<EquityTable>("EquityTable")!;
-    }
-
-    #endregion
 }
