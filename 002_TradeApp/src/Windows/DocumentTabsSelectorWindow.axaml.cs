@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Dock.Avalonia.Controls;
 using Dock.Model.Avalonia.Controls;
+using TradeApp.Core.Utils;
 using TradeApp.ViewModels;
 
 namespace TradeApp.Windows;
@@ -19,9 +20,12 @@ internal sealed partial class DocumentTabsSelectorWindow : Window
         InitializeComponent();
     }
 
-    public DocumentTabsSelectorWindow(DocumentDock documentDock, DocumentTabStrip documentTabStrip, PixelPoint position) : this()
+    /// <param name="anchor">The arrow button's bottom-right corner in screen pixels, where the list opens.</param>
+    public DocumentTabsSelectorWindow(DocumentDock documentDock, DocumentTabStrip documentTabStrip, PixelPoint anchor) : this()
     {
-        Position = position;
+        // The list is kept within the working area below the button.
+        if (UserControlUtility.GetScreen(this, anchor) is { } screen)
+            MaxHeight = Math.Max(100, (screen.WorkingArea.Bottom - anchor.Y) / screen.Scaling);
         DataContext = new DocumentTabsSelectorWindowViewModel(this, documentDock, documentTabStrip);
     }
 
