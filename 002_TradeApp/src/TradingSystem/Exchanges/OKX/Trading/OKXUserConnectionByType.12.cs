@@ -29,16 +29,16 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
     {
         // Handlers are detached first so no reconnect, status or message callback reaches this
         // connection while the socket is being disposed.
-        socket.OnReconnected -= OnSocketReconnected;
-        socket.OnStatusChanged -= OnSocketStatusChanged;
+        socket.OnReconnected -= OnWebSocketReconnected;
+        socket.OnStatusChanged -= OnWebSocketStatusChanged;
         if (isUserSocket)
         {
-            socket.OnMessageReceived -= OnPrivateMessageReceived;
+            socket.OnMessageReceived -= OnWebSocketMessageReceived;
             SocketUserStream = null;
         }
         else
         {
-            socket.OnMessageReceived -= OnPublicMessageReceived;
+            socket.OnMessageReceived -= ProcessMessageReceived;
             SocketBusinessStream = null;
         }
 
@@ -80,7 +80,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
             var response = await RestService!.SendSignedAsync<OKXRestResponse<OKXLeverageResponse[]>>(
                     "/api/v5/account/set-leverage",
                     HttpMethod.Post, SyncDateTime, 45000, linkedTokenSource.Token,
-                    body: jsonPayload)
+                    content: jsonPayload)
                 .ConfigureAwait(false);
             if (response.ErrorCode > 0)
             {
@@ -116,7 +116,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
         return false;
     }
 
-    public async ValueTask DisposeAsync()
+    private async ValueTask StopSocketCheckAsync()
     {
         CancellationTokenSource? cancelationToClose;
         Task? checkerTaskToClose;
@@ -124,9 +124,9 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
         // token or task that this call is about to cancel and dispose.
         using (socketSemaphore.EnterScope())
         {
-            cancelationToClose = CancellationToken;
+            cancelationToClose = socketCheckCancellation;
             checkerTaskToClose = CheckerTaskToken;
-            CancellationToken = null;
+            socketCheckCancellation = null;
             CheckerTaskToken = null;
         }
 

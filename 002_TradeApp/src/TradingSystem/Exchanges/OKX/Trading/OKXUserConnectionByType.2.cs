@@ -129,72 +129,9 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
     }
 
     /// <inheritdoc/>
-    public async ValueTask DisposeAsync()
-    {
-        // Spot has no positions to restore, and the socket is left connected.
-        if (SymbolType == SymbolType.Spot)
-        {
-            return;
-        }
-
-        foreach (var symbol in Owner.SymbolMap.GetSymbols(type: SymbolType))
-        {
-            try
-            {
-                if (symbol.Position is null)
-                {
-                    continue;
-                }
-
-                var positionSize = symbol.Position.Size;
-
-                // The size is read before the reset and applied again afterwards, so only the
-                // current size is kept and the other position state is cleared. A failure on one
-                // symbol is ignored so the rest are still handled.
-                symbol.ResetPositions();
-
-                symbol.Position.ApplyPositionSize(positionSize);
-            }
-            catch
-            {
-            }
-        }
-
-        await DisconnectAsync();
-    }
-
-    /// <inheritdoc/>
-    public virtual async Task<CredentialValidationResult> IsValidAsync(ExchangeCredential credential, CancellationTokenSource cancellationToken)
-    {
-        try
-        {
-            await IsValidAPIKeyByExchange();
-
-            return new CredentialValidationResult(true);
-        }
-        catch (OperationCanceledException)
-        {
-        }
-        catch (AppException e)
-        {
-            // An exchange refusal of the connection is reported as an IP problem, so the user is
-            // shown the IP whitelist as the cause.
-            return new CredentialValidationResult(false, e) { At = e.Notification.AppNotificationType == AppNotification.ExchangeRejectedConnection ? CredentialValidationAt.Ip : CredentialValidationAt.None };
-        }
-        catch (Exception e)
-        {
-            return new CredentialValidationResult(false, e);
-        }
-
-        // Reached only after a cancellation; the key is then reported as not valid, with no error
-        // attached.
-        return new CredentialValidationResult(false);
-    }
-
-    /// <inheritdoc/>
     public bool IsSupportType(SymbolType type)
     {
-        return type is SymbolType.Spot or SymbolType.Future or SymbolType.Perpetual;
+        return type is SymbolType.Spot or SymbolType.Future or SymbolType.Unified;
     }
 
     /// <summary>
@@ -213,7 +150,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
             { "tdMode", tradeMode.ToString() },
             { "clOrdId", order.ClientID },
             { "tag", referer },
-            { "side", order.Side == Side.Buy ? "buy" : "sell" },
+            { "side", order.Side == OrderSide.Buy ? "buy" : "sell" },
         };
 
         // reduceOnly is sent only for futures orders that are not stop-loss or take-profit; on
@@ -248,7 +185,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
 
                 break;
             case OrderType.Limit:
-                var orderType = order.TimeInForce.ConvertTimeInForce();
+                var orderType = OKXEnumConverters.ConvertTimeInForce(order.TimeInForce);
 
                 queryPairs.Add("ordType", orderType.ToString());
                 // Price is required for limit orders; a null Price throws here instead of sending
@@ -290,7 +227,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
             { "tdMode", tradeMode.ToString() },
             { "algoClOrdId", order.ClientID },
             { "tag", referer },
-            { "side", order.Side == Side.Buy ? "buy" : "sell" },
+            { "side", order.Side == OrderSide.Buy ? "buy" : "sell" },
         };
 
         if (order.Symbol.Type == SymbolType.Future)
@@ -317,7 +254,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
         {
             queryPairs.Add("sz", order.Quantity.ToString(CultureInfo.InvariantCulture));
 
-            if (order.Side == Side.Buy)
+            if (order.Side == OrderSide.Buy)
             {
                 // Spot buys are sized in the base currency, so sz means base units for both sides.
                 queryPairs.Add("tgtCcy", "base_ccy");
@@ -356,16 +293,6 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
         }
 
         return queryPairs;
-    }
-
-    /// <summary>
-    /// Validates API key on the exchange.
-    /// </summary>
-    protected async Task IsValidAPIKeyByExchange()
-    {
-        // Validity is checked by loading the balance; any rejected key shows up as an exception
-        // from the request.
-        await GetAccount(null);
     }
 
     /// <summary>
@@ -450,81 +377,6 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
     }
 
     /// <summary>
-    /// Retrieves the account balance information from OKX.
-    /// </summary>
-    /// <param name="cancellationTokenSource">Optional cancellation token (request, task or token).</param>
-    /// <returns>Account balance.</returns>
-    /// <exception cref="AppException">Account is not loaded.</exception>
-    private async Task<OKXAccountBalance> GetAccount(CancellationTokenSource? cancellationTokenSource = null)
-    {
-        var parameters = new Dictionary<string, object>
-        {
-            { "ccy", "USDT" }, // Split by comma
-        };
-
-        // Only the first balance entry is used; an empty response array throws here.
-        return (await GetAsync<OKXAccountBalance[]>("/api/v5/account/balance", parameters, cancellationToken: cancellationTokenSource?.Token)).First();
-    }
-
-    /// <summary>
-    /// Retrieves all spot open orders.
-    /// </summary>
-    /// <param name="cancellationTokenSource">Optional cancellation token (request, task or token).</param>
-    /// <returns>An array of spot open orders.</returns>
-    /// <exception cref="AppException">Can't load orders.</exception>
-    private async Task<OKXOrder[]> GetOpenSpotOrders(CancellationTokenSource? cancellationTokenSource = null)
-    {
-        var parameters = new Dictionary<string, object>
-        {
-            { "instType", OKXInstrumentType.SPOT },
-            { "instFamily", string.Empty },
-            { "state", "live" },
-            { "limit", 100 }
-        };
-
-        // At most 100 live spot orders come back in one request.
-        return await GetAsync<OKXOrder[]>("/api/v5/trade/orders-pending", parameters, cancellationToken: cancellationTokenSource?.Token);
-    }
-
-    /// <summary>
-    /// Retrieves all algo open orders.
-    /// </summary>
-    /// <param name="cancellationTokenSource">Optional cancellation token (request, task or token).</param>
-    /// <returns>An array of algo orders.</returns>
-    /// <exception cref="AppException">Can't load orders.</exception>
-    private async Task<OKXOrder[]> GetAlgoOpenOrders(CancellationTokenSource? cancellationTokenSource = null)
-    {
-        var parameters = new Dictionary<string, object>
-        {
-            { "instType", OKXInstrumentType.ANY },
-            { "state", OKXAlgoListType.live },
-            { "algoId", string.Empty },
-            { "limit", 100 },
-        };
-
-        var response = await GetAsync<OKXOrder[]>("/api/v5/trade/orders-algo-pending", parameters, false, cancellationTokenSource?.Token);
-
-        return response;
-    }
-
-    /// <summary>
-    /// Retrieves all open positions.
-    /// </summary>
-    /// <param name="cancellationTokenSource">Optional cancellation token (request, task or token).</param>
-    /// <returns>An array of positions.</returns>
-    /// <exception cref="AppException">Can't load positions.</exception>
-    private async Task<OKXPosition[]> GetSwapOpenPositions(CancellationTokenSource? cancellationTokenSource = null)
-    {
-        var parameters = new Dictionary<string, object>
-        {
-            { "instType", OKXInstrumentType.SWAP },
-            { "instFamily", string.Empty },
-        };
-
-        return await GetAsync<OKXPosition[]>("/api/v5/account/positions", parameters, false, cancellationTokenSource?.Token);
-    }
-
-    /// <summary>
     /// Stores the last connection issue of a disconnected socket.
     /// </summary>
     /// <param name="socket">Disconnected socket.</param>
@@ -581,7 +433,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
         var timestamp = new DateTimeOffset(SyncDateTime.GetTimestampDateTime()).ToUnixTimeSeconds().ToString(CultureInfo.InvariantCulture);
         // The signed text is timestamp + "GET" + "/users/self/verify", the fixed prehash string
         // for a websocket login.
-        var signature = OKXRest.Sign($"{timestamp}GET/users/self/verify");
+        var signature = SignatureService.Sign($"{timestamp}GET/users/self/verify");
         var args = new OKXSocketAuthArgs
         {
             ApiKey = Owner.Settings.Credential.APIKey,
@@ -631,7 +483,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
                 // fallback text is used for the log alone.
                 if (!string.IsNullOrWhiteSpace(errored.Message))
                 {
-                    var settings = NotificationSettings.Empty.WithExchange(ExchangeType).WithErrorCode(errored.Code);
+                    var settings = new NotificationSettings(TradeApp.Core.Enums.NotificationType.Both).WithExchange(ExchangeType).WithErrorCode(errored.Code);
 
                     ProgramCore.Notifier.Publish(AppNotificationGroupType.Network, NotificationType.Error, error, settings);
                 }

@@ -124,8 +124,8 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
                 HttpMethod.Post,
                 SyncDateTime,
                 45000,
-                cancellationToken: cts.Token,
-                body: body).ConfigureAwait(false);
+                token: cts.Token,
+                content: body).ConfigureAwait(false);
 
             stopwatch.Stop();
 
@@ -267,7 +267,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
                 var timeRequest = await client.SendPublicAsync<OKXRestResponse<OKXServerTime[]>>(
                     "/api/v5/public/time",
                     HttpMethod.Get,
-                    cancellationToken: cts.Token).ConfigureAwait(false);
+                    token: cts.Token).ConfigureAwait(false);
 
                 // Only the first time entry is read. An empty Data array throws, and the catch
                 // below turns that into ConnectionIssue.
@@ -300,7 +300,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
                         HttpMethod.Get,
                         SyncDateTime,
                         45000,
-                        cancellationToken: cts.Token).ConfigureAwait(false);
+                        token: cts.Token).ConfigureAwait(false);
                     if (response.ErrorCode > 0)
                     {
                         string message = response.ErrorMessage ?? string.Empty;

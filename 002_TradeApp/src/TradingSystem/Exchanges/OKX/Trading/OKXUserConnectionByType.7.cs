@@ -12,7 +12,6 @@ using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.OKX;
 using TradeApp.Models.TradingSystem.Exchanges.OKX.REST;
-using TradeApp.Models.TradingSystem.Order.Logic.Price;
 using TradeApp.TradingSystem.Interfaces;
 using Braroro.Enums;
 using System.Threading;
@@ -36,7 +35,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType
             // the request; without a caller source only the timeout applies.
             using var linkedSource = cancellationTokenSource == null ? new CancellationTokenSource() : CancellationTokenSource.CreateLinkedTokenSource(cancellationTokenSource.Token);
             linkedSource.CancelAfter(TimeSpan.FromSeconds(120));
-            var serverTimeResponse = await RestService.SendPublicAsync<OKXRestResponse<OKXServerTime[]>>("/api/v5/public/time", HttpMethod.Get, cancellationToken: linkedSource.Token).ConfigureAwait(false);
+            var serverTimeResponse = await RestService.SendPublicAsync<OKXRestResponse<OKXServerTime[]>>("/api/v5/public/time", HttpMethod.Get, token: linkedSource.Token).ConfigureAwait(false);
             if (serverTimeResponse?.Data == null || serverTimeResponse.Data.Length == 0)
                 throw new InvalidOperationException("Exchange returned an empty response.");
 
@@ -90,25 +89,25 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType
     {
         // The Timeout.Infinite timer created below stays idle until it is armed elsewhere, and
         // OnConfirmationTimeout receives this socket as its state.
-        SocketBusinessStream = new ExchangeWebSocket(SocketUserStreamResponseTimeout, Exchange.Proxy, OKXConsts.GetBusinessSocketUrl(IsDemo));
+        SocketBusinessStream = new ExchangeWebSocket(SocketUserStreamResponseTimeout, Exchange.Proxy, OKXConsts.GetBusinessSocketUrl(locationZone));
         if (SocketBusinessStream == null)
             return false;
 
-        SocketBusinessStream.OnMessageReceived += OnMessageReceived;
-        SocketBusinessStream.OnReconnected += OnReconnected;
-        SocketBusinessStream.OnStatusChanged += OnStatusChanged;
+        SocketBusinessStream.OnMessageReceived += ProcessMessageReceived;
+        SocketBusinessStream.OnReconnected += OnWebSocketReconnected;
+        SocketBusinessStream.OnStatusChanged += OnWebSocketStatusChanged;
 
         var liveSubscribeArgs = OKXLifecycle.GetPeriodicPingArgs();
-        var requests = GetSocketCommonRequests();
+        var requests = GeneratePrivateAlgoWebSocketRequests();
         // The authentication request and periodic ping arguments are attached before subscribing,
         // so the stream can resend them on reconnect.
-        SocketBusinessStream.AttachSubscriptionArgs(AuthenticateRequest, liveSubscribeArgs);
+        SocketBusinessStream.AttachSubscriptionArgs(GetAuthenticationMessage, liveSubscribeArgs);
 
         foreach (var request in requests)
             SocketBusinessStream.Subscribe(request);
-        _connectionState.Add(SocketBusinessStream, new WebSocketState(AuthenticationConfirmTimeout)
+        socketStates.Add(SocketBusinessStream, new WebSocketState(businessStreamChannels)
         {
-            ConfirmationTimer = new Timer(OnConfirmationTimeout, SocketBusinessStream, Timeout.Infinite, Timeout.Infinite)
+            ConfirmationTimer = new Timer(OnConfirmationTimerElapsed, SocketBusinessStream, Timeout.Infinite, Timeout.Infinite)
         });
         return await SocketBusinessStream.ConnectAsync(cancellationTokenSource).ConfigureAwait(false);
     }

@@ -134,7 +134,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
         foreach (var zone in zones)
         {
             var result = await LoadFeeRate(zone).ConfigureAwait(false);
-            if (result == ApiKeyValidationStatus.Success)
+            if (result == ApiKeyValidationStatus.Valid)
                 return;
 
             // The flag is sticky: one zone answering KeyDoesNotExist is enough to report a missing
@@ -213,20 +213,20 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
     /// </summary>
     private async Task<bool> ConnectUserSocketAsync(CancellationTokenSource cancellationTokenSource)
     {
-        SocketUserStream = new ExchangeWebSocket(SocketUserStreamResponseTimeout, Exchange.Proxy, OKXConsts.GetUserSocketUrl(locationZone), isPrivate: true);
+        SocketUserStream = new ExchangeWebSocket(SocketUserStreamResponseTimeout, Exchange.Proxy, OKXConsts.GetUserSocketUrl(locationZone), isUserStream: true);
         if (SocketUserStream == null)
             return false;
 
-        SocketUserStream.OnMessageReceived += OnUserSocketMessageReceived;
+        SocketUserStream.OnMessageReceived += OnWebSocketMessageReceived;
 
-        SocketUserStream.OnReconnected += OnUserSocketReconnected;
-        SocketUserStream.OnStatusChanged += OnUserSocketStatusChanged;
+        SocketUserStream.OnReconnected += OnWebSocketReconnected;
+        SocketUserStream.OnStatusChanged += OnWebSocketStatusChanged;
 
         var periodicArgs = OKXLifecycle.GetPeriodicPingArgs();
 
-        var subscriptionRequests = CreateUserSubscriptionRequests();
+        var subscriptionRequests = GeneratePrivateWebSocketRequests();
 
-        SocketUserStream.AttachSubscriptionArgs(CreateLoginMessageAsync, periodicArgs);
+        SocketUserStream.AttachSubscriptionArgs(GetAuthenticationMessage, periodicArgs);
 
         foreach (var request in subscriptionRequests)
         {
@@ -235,7 +235,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
 
         // A second call with the same socket instance would throw on Add. The confirmation timer
         // is created stopped and receives the socket as its state.
-        socketStates.Add(SocketUserStream, new WebSocketState(confirmationTimeout) { ConfirmationTimer = new Timer(OnConfirmationTimerElapsed, SocketUserStream, Timeout.Infinite, Timeout.Infinite) });
+        socketStates.Add(SocketUserStream, new WebSocketState(userStreamChannels) { ConfirmationTimer = new Timer(OnConfirmationTimerElapsed, SocketUserStream, Timeout.Infinite, Timeout.Infinite) });
 
         return await SocketUserStream.ConnectAsync(cancellationTokenSource).ConfigureAwait(false);
     }

@@ -13,7 +13,6 @@ using TradeApp.Models.TradingSystem.Exchanges.OKX.REST;
 using TradeApp.Models.TradingSystem.Exchanges.OKX.Socket;
 using TradeApp.TradingSystem.Extensions;
 using Braroro.Enums;
-using static TradeApp.Core.ProgramCore.FrontendCoreService;
 
 namespace TradeApp.TradingSystem.Exchanges.OKX.Trading;
 

@@ -19,7 +19,7 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.Trading
 {
     internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, IRestProvider, IAsyncDisposable, ISecureConnection, IBusSender
     {
-        private static readonly Dictionary<string, object> registeredFunctions;
+        private static Dictionary<string, object> registeredFunctions;
 
         #region Поля 
 
