@@ -114,8 +114,10 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
     private void TrySetSocketConnectionStatusConnected()
     {
         // Connected is declared only once every tracked socket state reports confirmed; a null
-        // state counts as unconfirmed, so one missing entry holds the whole connection back.
-        if (!AqY9JfxtkMl.Values.All(static state => state?.IsSocketStateValid() == true))
+        // state counts as unconfirmed, so one missing entry holds the whole connection back. Both
+        // the user and the business socket must be tracked, or the user socket alone would
+        // count as the whole private connection before the business socket is opened.
+        if (SocketUserStream is null || SocketBusinessStream is null || !AqY9JfxtkMl.Values.All(static state => state?.IsSocketStateValid() == true))
             return;
 
         foreach (var socketState in AqY9JfxtkMl.Values)

@@ -40,7 +40,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
 
             foreach (var order in orders)
             {
-                if (order.Type is OrderType.StopLimit or OrderType.StopMarket)
+                if (IsAlgoOrder(order))
                 {
 
                     // Conditional orders go out in batches of ten, awaited one at a time with an

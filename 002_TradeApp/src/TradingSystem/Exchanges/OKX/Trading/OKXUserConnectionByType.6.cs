@@ -159,6 +159,8 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.Trading
 
           Exchange.Lifecycle.Attach(this);
           isInitialized = true;
+          // The sockets may have confirmed first; then this side flips the status.
+          SetStatusConnected();
 
           StartCachedDataUpdater();
         }

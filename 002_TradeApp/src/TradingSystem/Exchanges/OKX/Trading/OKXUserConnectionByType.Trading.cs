@@ -283,6 +283,7 @@ internal partial class OKXUserConnectionByType
 
                 order.Ping = (uint)sw.ElapsedMilliseconds;
                 order.ModifyingStatus = OrderModifyingStatus.None;
+                originalOrders[i].ModifyingStatus = OrderModifyingStatus.None;
 
                 if (IsSuccessCode(amended.Code))
                 {
@@ -301,6 +302,7 @@ internal partial class OKXUserConnectionByType
             for (int i = 0; i < modifiedOrders.Count; i++)
             {
                 modifiedOrders[i].Ping = (uint)sw.ElapsedMilliseconds;
+                modifiedOrders[i].ModifyingStatus = OrderModifyingStatus.None;
                 originalOrders[i].ModifyingStatus = OrderModifyingStatus.None;
                 OnOrderPlacedError?.Invoke(this, new OrderIdInfo(modifiedOrders[i].ExchangeOrderID, modifiedOrders[i].ClientID));
             }
@@ -311,9 +313,12 @@ internal partial class OKXUserConnectionByType
         {
             sw.Stop();
 
-            foreach (var order in modifiedOrders)
+            for (int i = 0; i < modifiedOrders.Count; i++)
             {
+                var order = modifiedOrders[i];
                 order.Ping = (uint)sw.ElapsedMilliseconds;
+                order.ModifyingStatus = OrderModifyingStatus.None;
+                originalOrders[i].ModifyingStatus = OrderModifyingStatus.None;
                 OnOrderPlacedError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
                 ProgramCore.LogManager.Logging(AppNotification.ExchangeModifyOrderFailed, new object[] { order.ClientID, Owner.Type, SymbolType, Owner.Settings.Title }, ex);
             }

@@ -99,8 +99,9 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.Trading
         private PrivateSocketStatus privateSocketStatus = PrivateSocketStatus.Disconnected;// статус приватного Websocket
 
         /// <summary>
-        /// Per-symbol order counters, kept in a concurrent dictionary because orders can be placed
-        /// from several threads at once.
+        /// Symbols whose leverage is polled, each with the number of open requests for it
+        /// (LoadCurrentLeverageAsync), kept in a concurrent dictionary because requests come from
+        /// several threads at once.
         /// </summary>
         private ConcurrentDictionary<Symbol, int> symbolOrderCounters = new ConcurrentDictionary<Symbol, int>();
 
