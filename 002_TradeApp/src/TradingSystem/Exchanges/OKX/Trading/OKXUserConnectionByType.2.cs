@@ -242,8 +242,8 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
             {
                 queryPairs.Add("sz", (order.Quantity / (order.Symbol.ContractValue ?? 1)).ToString(CultureInfo.InvariantCulture));
 
-                // Because of the "and"/"or" precedence this reads as (ReduceOnly and StopLimit) or
-                // StopMarket, so every StopMarket on futures gets reduceOnly.
+                // The "or" pattern binds to Type alone, so this reads as ReduceOnly and (StopLimit
+                // or StopMarket).
                 if (order.ReduceOnly && order.Type is OrderType.StopLimit or OrderType.StopMarket)
                 {
                     queryPairs.Add("reduceOnly", true);

@@ -359,8 +359,6 @@ internal partial class OKXUserConnectionByType
                 Owner.Account.Append(order);
         }
 
-        ThrowIfRestartRequested();
-
         return Task.CompletedTask;
     }
 
