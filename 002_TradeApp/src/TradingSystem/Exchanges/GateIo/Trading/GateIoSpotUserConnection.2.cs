@@ -34,16 +34,18 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
     private bool sa7lq1dSgDZ { get => _restartInitializeRequested; set => _restartInitializeRequested = value; }
     private bool g5xlqiIrOGq => _isInitializing;
     private PrivateSocketStatus oTolqHfuRrH { get => _privateSocketStatus; set => _privateSocketStatus = value; }
+    private static readonly string[] NJvlBJhCugB;
+    private GateIoSignatureService d15lqZhi0Ap => _signatureService;
+    private ConcurrentDictionary<string, List<Trade>> JEqlBnoLEZw => _currentOrderTrades;
+    private SemaphoreSlim JdHlBWTAfhx => _listIdSemaphoreSlim;
+    private Dictionary<string, string> h6blBDGB868 => _listIds;
+    private ExchangeWebSocket? Oa9lBzG0mKs => _currentSocket;
+    private bool Bfnlq0160Yv { get => _isInitialized; set => _isInitialized = value; }
 
     public Task LoadTradesAsync(Symbol symbol)
     {
-        Pagination pagination = new()
-        {
-            Page = 1,
-            Limit = 1000,
-            From = ((DateTimeOffset)DateTime.UtcNow.AddMonths(-TimeWindow.Month6.ToResolveWindowOrZero())).ToUnixTimeSeconds()
-        };
-        return Task.CompletedTask;
+        // The day's trades of the symbol are read over REST and handed to the account.
+        return UpdateDailyTradesAsync(symbol);
     }
 
     public string GenerateClientOrderID() => $"t-{GuidUtility.GenerateOrderID()}";
@@ -109,10 +111,6 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
         return query;
     }
 
-    internal Task IsValidAPIKeyByExchange()
-    {
-        return Task.CompletedTask;
-    }
 
     /// <summary>
     /// Пинг на недопущение падения сокета по таймауту работы запроса
@@ -169,10 +167,10 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
     /// </summary>
     private void MoveCanceledOrderReceivedByWebSocket(Order forward, Order backward, string senderID)
     {
-        _ = ProgramCore.BusService.SendMessage(this, (IBusListener)Owner, new InputCancelOrder(backward));
+        ProgramCore.BusService.SendMessage(this, (IBusListener)Owner, new InputCancelOrder(backward));
         forward.ClientID = GenerateClientOrderID();
 
-        _ = ProgramCore.BusService.SendMessage(this, (IBusListener)Owner, new InputPlaceOrder(forward));
+        ProgramCore.BusService.SendMessage(this, (IBusListener)Owner, new InputPlaceOrder(forward));
     }
 
     private List<ISocketRequest> GenerateSocketSubscribeOrderList()
@@ -180,129 +178,20 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
         // The list is given a capacity of 3 but receives four requests, so it grows once.
         List<ISocketRequest> array = new(3);
         {
-            GateIoSocketAuthRequest request = new(static r => r.ToAuthString(), "spot.usertrades", "subscribe", NJvlBJhCugB);
+            GateIoSocketAuthRequest request = new(OnPreOpenWebSocket, "spot.usertrades", "subscribe", NJvlBJhCugB);
             array.Add(request);
-            request = new GateIoSocketAuthRequest(static r => r.ToAuthString(), "spot.orders", "subscribe", NJvlBJhCugB);
+            request = new GateIoSocketAuthRequest(OnPreOpenWebSocket, "spot.orders", "subscribe", NJvlBJhCugB);
             array.Add(request);
             // The balances channel subscribes without the extra argument that the other three
             // channels pass.
-            request = new GateIoSocketAuthRequest(static r => r.ToAuthString(), "spot.balances", "subscribe", null);
+            request = new GateIoSocketAuthRequest(OnPreOpenWebSocket, "spot.balances", "subscribe", null);
             array.Add(request);
-            request = new GateIoSocketAuthRequest(static r => r.ToAuthString(), "spot.priceorders", "subscribe", NJvlBJhCugB);
+            request = new GateIoSocketAuthRequest(OnPreOpenWebSocket, "spot.priceorders", "subscribe", NJvlBJhCugB);
             array.Add(request);
         }
         return array;
     }
 
-    /// <summary>
-    /// Races a one-shot balances subscription against a 15-second delay. The call returns null on
-    /// timeout or on a non-completed state, and an empty array on an exception.
-    /// </summary>
-    private async Task<GateIoSpotBalance[]?>
-    GetSpotBalanceByWebSocket(CancellationTokenSource? cancellationTokenSource = null)
-    {
-        // When the caller passes no source, the 15-second source also cancels the delay and the
-        // continuation, so a timeout ends as a cancelled task.
-        cancellationTokenSource ??= new(TimeSpan.FromSeconds(15));
-        Task<GateIoSpotBalance[]?> op = Task.Delay(TimeSpan.FromSeconds(15), cancellationTokenSource.Token).ContinueWith(static _ => default(GateIoSpotBalance[]), cancellationTokenSource.Token);
-        List<ISocketRequest> l =
-        [
-            new GateIoSocketAuthRequest(static r => r.ToAuthString(), "spot.balances", "subscribe", null)
-        ];
-        try
-        {
-            Task<GateIoSpotBalance[]?> oA = (await Owner.SendPrivateWebSocketMessage<GateIoSpotBalance[]?>([.. l])).ContinueWith(o => o.Result?.State == GateIoConsts.CompletedResult ? o.Result.Result : null);
-            Task<GateIoSpotBalance[]?> oB = await Task.WhenAny(oA, op);
-            // Cancels the losing delay so it does not keep running after the reply arrives.
-            _ = cancellationTokenSource?.CancelAsync();
-            return await oB;
-        }
-        catch (Exception ex)
-        {
-            _ = cancellationTokenSource!.CancelAsync();
-            ProgramCore.LogManager.Logging(AppNotification.BadRestApiFromConnection, "Expectation 200 result code. Result for state: " + string.Concat(l.ConvertAll(r => '(' + r.ToJson() + $") for id={r.Id}.\n")), ex);
-            return [];
-        }
-    }
-
-    private async Task<GateIoSpotSymbolOrders[]?>
-    GetSpotOrderByRestAPI(int page, CancellationTokenSource? cancellationTokenSource = null)
-    {
-        SpanJsonRestApiQuery req = new(RestApiRequestFormat.JSON, method: GateIoConsts.Get);
-        req.Add(nameof(page), page);
-        return null;
-    }
-
-    private async Task<GateIoSpotTriggerOrder[]?>
- GetTriggerOrderByRestAPI(int offset, CancellationTokenSource? cancellationTokenSource = null)
-    {
-        SpanJsonRestApiQuery req = new(RestApiRequestFormat.JSON, method: GateIoConsts.Get);
-        req.Add(nameof(offset), offset);
-        if (offset != 0)
-        {
-            PaginationForOffsetMode pagination = new()
-            {
-                Page = 1,
-                Limit = 100,
-                offset = offset
-            };
-            req.Add("request", pagination.ToSpanHelperSpanEncoded());
-        }
-        return null;
-    }
-
-    private async Task<GateIoSpotUserTrade[]?>
- RequestSpotOrderHistory(Symbol symbol)
-    {
-        Pagination pagination = new()
-        {
-            Page = 1,
-            Limit = 100,
-            From = DateTime.UtcNow - GateSpotUnit.H8 * 16,
-        };
-        SpanJsonRestApiQuery req = new(RestApiRequestFormat.JSON)
-        {
-            Method = GateIoConsts.Get,
-            Querys = [
-                new("currency_pair", symbol.Name),
-                new("request", pagination.ToSpanHelperSpanEncoded())
-            ]
-        };
-        return null;
-    }
-
-    /// <summary>
-    /// Этот метод предназначен при переходе нового подключения к подтверждению входа в сокет из этого следует что новые сообщения приватные сообщения с сервера должны откладываться
-    /// </summary>
-    private async Task<bool> ConfirmPrivateWebSocketSubscribe(CancellationTokenSource? cancellationTokenSource = null)
-    {
-        cancellationTokenSource ??= new(TimeSpan.FromSeconds(15));
-        int current = 0;
-        while (!sa7lq1dSgDZ && Owner.IsSessionOwner && current++ < 30)
-        {
-            try
-            {
-                await Task.Delay(250, cancellationTokenSource.Token);
-            }
-            catch (OperationCanceledException)
-            {
-                if (sa7lq1dSgDZ)
-                {
-                    ProgramCore.LogManager.Logging(AppNotification.WebSocketSubscribedByTimeLimit, TimeSpan.FromSeconds(15));
-                }
-                else
-                {
-                    // The post-decrement passes the step count minus one into the logged wait time
-                    // and then lowers current.
-                    ProgramCore.LogManager.Logging(AppNotification.WebSocketSubscribedByTimeLimit, TimeSpan.FromSeconds(15).Add(TimeSpan.FromMilliseconds(250 * current--)));
-                }
-                break;
-            }
-            AppNotification.WebSocketHasNotReceivedData.Log(current, 30);
-        }
-
-        return sa7lq1dSgDZ;
-    }
 
     /// <summary>
     /// Reads only the channel and event keys before deserializing, so pongs and subscribe
@@ -322,13 +211,13 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
             if (BinaryPrimitivesUtility.ExtractKeyValueString(GateIoConsts.EventKey, message).SequenceEqual(GateIoConsts.EventSubscribeValue))
             {
                 T56lq7FURAG?.ConfirmedChannels.Add(Encoding.UTF8.GetString(channel) ?? "");
-                TryToLoadOrders();
+                OnConnected();
                 return;
             }
             else if (channel.SequenceEqual(GateIoConsts.SpotUserTradesChannelNameBytes))
             {
-                // Any data message on a private channel copies g5xlqiIrOGq into the flag that
-                // ConfirmPrivateWebSocketSubscribe polls.
+                // Any data message on a private channel during an initialization asks it to load
+                // its snapshot again, so no update is lost under it.
                 sa7lq1dSgDZ = g5xlqiIrOGq;
                 GateIoSocketMessage<GateIoSpotUserTradeMessage[]> t = SpanJson.JsonSerializer.Generic.Utf8.Deserialize<GateIoSocketMessage<GateIoSpotUserTradeMessage[]>>(message);
                 SpotUserTrades(t.Result);
@@ -445,7 +334,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
     {
         // A null array is not checked here, so Select would throw. That exception is caught and
         // logged by ParseMessage.
-        Owner.Account.Append(items.Select(static item => item.ToAsset()));
+        Owner.Account.Append(items.Select(ParseAsset));
     }
 
     private void SpotUserTrades(GateIoSpotUserTradeMessage[]? item)
@@ -459,9 +348,9 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
                 if (o == null) { continue; }
 
                 Order? order = Owner.Account.GetOrder(mes.OrderId);
-                // Falls back to matching on exchange ID, algo ID, client ID or algo client ID,
-                // because a trade can name the trigger or client ID instead of the order ID.
-                order ??= Owner.Account.GetOrders().Find(t => (t.ExchangeOrderID == mes.OrderId) || (t.AlgoOrderID == mes.OrderId) || (t.ClientID == mes.Text) || (t.ClientAlgoID == mes.Text));
+                // Falls back to matching on exchange ID or client ID, because a trade can name the
+                // client ID instead of the order ID.
+                order ??= Owner.Account.GetOrders().Find(t => (t.ExchangeOrderID == mes.OrderId) || (t.ClientID == mes.Text));
                 // Trades for an order not yet marked as executed (non-market, not filled, executed
                 // quantity 0) are buffered until the order update arrives. This keeps fills from
                 // applying to a stale order state.

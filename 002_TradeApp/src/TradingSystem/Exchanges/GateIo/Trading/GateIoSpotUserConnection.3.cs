@@ -76,217 +76,9 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
         return JsonSerializer.Generic.Utf16.Serialize(authRequest);
     }
 
-    private async Task OnUpdateOrdersAsync(List<Order> orders, string senderID)
-    {
-        foreach (var order in orders)
-        {
-            order.CanTrade = false;
-            // The loop stops at the first order that is neither confirmed nor modifying. Later
-            // orders in the list are not sent, although this order's CanTrade is already false.
-            if (order.Status is not (OrderStatus.Confirmed or OrderStatus.Modifying))
-            {
-                break;
-            }
-
-            var content = order.ParseToObject<GateIoSpotPriceOrder>(Exchange);
-            if (content is null)
-            {
-                continue;
-            }
-
-            content.ExchangeConnectionID = Owner.ID;
-            // Only a stop-limit order with a last-price or unknown trigger is flagged as
-            // stop-limit for the exchange.
-            content.IsStopLimit = order is { Type: OrderType.StopLimit, TriggerPriceType: TriggerPriceType.Last or TriggerPriceType.Unknown };
-
-            try
-            {
-                // Stop-limit and take-profit orders go to the trigger-order path of the same
-                // endpoint.
-                string[] method = order.Type is OrderType.StopLimit or OrderType.TakeProfit ? ["triggers"] : [];
-                var result = await _currentTraderService.SendSignedAsync<GateIoSpotOrderResult>(
-                    "/api/v4/spot/orders", HttpMethod.Patch, SyncDateTime, 10000, null, null, content, method
-                )
-                .ConfigureAwait(false);
-
-                OnOrderTransferredEvent?.Invoke(this, result.Id, order);
-            }
-            catch (DefaultRestException exception)
-            {
-                exception.ProcessException(ExchangeType, SymbolType, this, senderID, order.Symbol, order);
-                // A REST error ends the whole batch. Any other error only fails this order, and
-                // the loop goes on.
-                break;
-            }
-            catch (Exception exception)
-            {
-                LogManager.Logging(
-                    AppNotification.ExchangeUpdateOrderFailed,
-                    [Exchange.Type, Owner.Settings.Title, SymbolType, order.Symbol.Title],
-                    exception
-                );
-
-                // The modification is marked completed on failure so that the order does not stay
-                // in the modifying state.
-                order.ModifyingStatus = OrderModifyingStatus.Completed;
-                OnOrderModifyingFailedEvent?.Invoke(this, order.ExchangeOrderID, order.ClientOrderID);
-            }
-        }
-    }
-
-    private async Task OnCreateOrderAsync(Order order, string senderID)
-    {
-        // Trading on the order is blocked before any check, including when the order is not sent.
-        order.CanTrade = false;
-        if (order.Status != OrderStatus.Confirmed)
-        {
-            return;
-        }
-
-        var content = order.ParseToObject<GateIoSpotPriceOrder>(Exchange);
-        if (content is null)
-        {
-            return;
-        }
-
-        content.ExchangeConnectionID = Owner.ID;
-
-        try
-        {
-            string[] method = order.Type is OrderType.StopLimit or OrderType.TakeProfit ? ["triggers"] : [];
-            var result = await _currentTraderService.SendSignedAsync<GateIoSpotOrderResult>(
-                "/api/v4/spot/orders", HttpMethod.Post, SyncDateTime, 10000, null, null, content, method
-            )
-            .ConfigureAwait(false);
-
-            OnOrderCreatedEvent?.Invoke(this,
-                result.Id,
-                order.Symbol.Name,
-                result.Text,
-                Math.Abs(result.Price),
-                result.CreateTime,
-                result.UpdateTime,
-                null,
-                Math.Abs(result.FilledTotal),
-                result.AvgDealPrice,
-                result.Side,
-                result.Type,
-                result.Status,
-                result.FillPolicy);
-        }
-        catch (DefaultRestException exception)
-        {
-            exception.ProcessException(ExchangeType, SymbolType, this, senderID, order.Symbol, order, content);
-        }
-        catch (Exception exception)
-        {
-            LogManager.Logging(
-                AppNotification.ExchangeCreateOrderFailed,
-                [Exchange.Type, Owner.Settings.Title, SymbolType, order.Symbol.Title],
-                exception
-            );
-
-            OnOrderCreatedFailedEvent?.Invoke(this, senderID, order.Symbol, order);
-        }
-    }
-
-    private async Task OnCancelOrderAsync(Order order, string senderID)
-    {
-        order.CanTrade = false;
-        if (order.Status != OrderStatus.Confirmed)
-        {
-            return;
-        }
-
-        var content = order.ParseToObject<GateIoSpotCancelOrder>(Exchange);
-        if (content is null)
-        {
-            return;
-        }
-
-        content.ExchangeConnectionID = Owner.ID;
-
-        try
-        {
-            string[] method = order.Type is OrderType.StopLimit or OrderType.TakeProfit ? ["triggers"] : [];
-            var result = await _currentTraderService.SendSignedAsync<GateIoSpotOrderResult>(
-                "/api/v4/spot/orders", HttpMethod.Delete, SyncDateTime, 10000, null, null, content, method
-            )
-            .ConfigureAwait(false);
-
-            OnOrderCancelledEvent?.Invoke(this, result.Id, result.Text);
-        }
-        catch (DefaultRestException exception)
-        {
-            exception.ProcessException(
-                ExchangeType, SymbolType, this, senderID, order.Symbol, order, content
-            );
-        }
-        catch (Exception exception)
-        {
-            LogManager.Logging(
-                AppNotification.ExchangeCancelOrderFailed,
-                [Exchange.Type, Owner.Settings.Title, SymbolType, order.Symbol.Title],
-                exception
-            );
-
-            OnOrderCancellingFailedEvent?.Invoke(this, senderID, order.ExchangeOrderID, order.ClientOrderID, order.Symbol);
-        }
-    }
-
-    private async Task<bool> OnCancelAllOrdersAsync(Symbol symbol, string senderID)
-    {
-        // With no usable REST service, the request is never sent.
-        if (_currentTraderService is null || _currentTraderService.IsDisposed)
-        {
-            LogManager.Logging(AppNotification.RestServiceDisposed, $"GateIO.{SymbolType}.CancelAllOrders");
-            return false;
-        }
-
-        var parameters = new Dictionary<string, object>(StringComparer.Ordinal)
-        {
-            ["currency_pair"] = symbol.Name
-        };
-
-        bool requestSucceeded = false;
-        try
-        {
-            // This token cancels after 15 seconds. The 45000 passed to the call is a separate
-            // value.
-            using var cancellationTokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(15));
-            var response = await _currentTraderService.SendSignedAsync<GateIoSpotOrderResult[]>(
-                "/api/v4/spot/orders", HttpMethod.Delete, SyncDateTime, 45000,
-                cancellationTokenSource.Token,
-                parameters, null
-            )
-            .ConfigureAwait(false);
-
-            OnOrdersCancelledEvent?.Invoke(this,
-                new OrdersCancelledEventArgs(symbol, response.Select(x => new OrderCancelledEventArgs(x.Id, x.Text)))
-            );
-
-            // The result is true only when the exchange answered and the cancelled orders were
-            // reported. Every failure path returns false.
-            requestSucceeded = true;
-        }
-        catch (DefaultRestException exception)
-        {
-            ProcessDefaultRestException(exception, senderID, symbol, null, parameters);
-        }
-        catch (Exception exception)
-        {
-            LogManager.Logging(
-                AppNotification.ExchangeCancelAllOrdersFailed,
-                [Exchange.Type, Owner.Settings.Title, symbol.Title],
-                exception
-            );
-        }
-
-        return requestSucceeded;
-    }
 
     private void ProcessDefaultRestException(
-        DefaultRestException exception, string? senderID, Symbol transaction, Order? currentOrder, object? request)
+        DefaultRestException exception, string? senderID, Symbol? symbol, Order? order = null, object? request = null)
     {
         // A missing spot permission narrows the account's permissions instead of going through the
         // shared exception handling. An account with both scopes falls back to futures only. Any
@@ -309,64 +101,12 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
         }
 
         exception.ProcessException(
-            ExchangeType, SymbolType, this, senderID, transaction, currentOrder, request
+            ExchangeType, SymbolType, this, senderID, symbol, order, request
         );
     }
 
     #region Websocket
 
-#pragma warning disable VSTHRD100 // Avoid async void methods
-    /// <summary>
-    /// This is an async void callback, so every exception has to be caught here. An escaping
-    /// exception would not reach any caller.
-    /// </summary>
-    private async void OnPreCloseWebSocket(object? state)
-    {
-        try
-        {
-            if (this.T56lq7FURAG is null)
-            {
-                return;
-            }
-
-            // Once the close-and-unsubscribe cycle has run the allowed number of times, a full
-            // reconnect replaces another unsubscribe.
-            if (this.T56lq7FURAG.ReconnectionCount >= PrivateWebSocketState.CY5lq0iukyi)
-            {
-                await TryReconnectSocketAsync(this.T56lq7FURAG.ReconnectionCount)
-                .ConfigureAwait(false);
-
-                return;
-            }
-
-            // Confirmed channels are cleared before unsubscribing. OnConnected then reports
-            // connected only after every required channel has been confirmed again.
-            this.T56lq7FURAG.ConfirmedChannels.Clear();
-
-            _ = await this.T56lq7FURAG.Socket.SendAsync(new GateIoSocketAuthRequest(
-                "spot.unsubscribe",
-                NJvlBJhCugB
-            ))
-            .ConfigureAwait(false);
-
-            // The counter grows only after the unsubscribe was sent. A failed send is logged and
-            // leaves it unchanged.
-            ++this.T56lq7FURAG.ReconnectionCount;
-        }
-        catch (Exception exception)
-        {
-            LogManager.Logging(AppNotification.SocketReconnectionFailed,
-            [
-                this.ExchangeType,
-                this.SymbolType,
-                this.T56lq7FURAG!.ReconnectionCount,
-                this.T56lq7FURAG!.Endpoint.EndpointName
-            ],
-            exception
-            );
-        }
-    }
-#pragma warning restore VSTHRD100 // Avoid async void methods
 
     private void OnWebSocketCloseFailed(WebSocketState state)
     {
@@ -376,40 +116,6 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
         // set of unsubscribe attempts.
         state.ReconnectionCount = 0;
         Owner.ReconnectAsync();
-    }
-
-    private async Task<bool> TryReconnectSocketAsync(int reconnectionCount)
-    {
-        // If the connection is neither up nor coming up, the socket state is dropped and account
-        // loading is cancelled. The socket is then opened from scratch.
-        if (Status is not (ConnectionStatus.Connected or ConnectionStatus.Connecting))
-        {
-            this.T56lq7FURAG = null;
-            Bfnlq0160Yv = false;
-            if (Tasks.TryRemove(nameof(InitializeAccountAsync), out var task))
-            {
-                task.Cancel();
-            }
-
-            Status = ConnectionStatus.Connecting;
-            await this.ConnectWebSocketAsync()
-            .ConfigureAwait(false);
-
-            return true;
-        }
-
-        // After many attempts, a random 125 to 349 ms pause spreads out repeated restarts.
-        if (reconnectionCount >= PublicWebSocketState.ReconnectCount)
-        {
-            await Task.Delay(Random.Shared.Next(125, 350))
-            .ConfigureAwait(false);
-        }
-
-        Bfnlq0160Yv = false;
-        await this.RestartInitializeAccountAsync()
-        .ConfigureAwait(false);
-
-        return true;
     }
 
     private void OnConnected()
@@ -466,41 +172,6 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
 
     #region Account
 
-    private async Task<bool> InitializeAsync(CancellationTokenSource? cancellationTokenSource = null)
-    {
-        // This flag guards against overlapping runs, and a second call returns false straight
-        // away. The finally block clears the flag even when loading throws.
-        if (sa7lq1dSgDZ)
-        {
-            return false;
-        }
-
-        sa7lq1dSgDZ = true;
-        try
-        {
-            cancellationTokenSource?.Token.ThrowIfCancellationRequested();
-            if (!await this.InitializeAccountAsync(cancellationTokenSource)
-            .ConfigureAwait(false))
-            {
-                return false;
-            }
-
-            if (!await this.InitializeDataAsync(cancellationTokenSource)
-            .ConfigureAwait(false))
-            {
-                return false;
-            }
-
-            // Account data counts as loaded only after both steps succeed. A false result from
-            // either step leaves it unset.
-            Bfnlq0160Yv = true;
-            return true;
-        }
-        finally
-        {
-            sa7lq1dSgDZ = false;
-        }
-    }
 
     private void BuildOrders(
         GateIoSpotBalance[] balances,

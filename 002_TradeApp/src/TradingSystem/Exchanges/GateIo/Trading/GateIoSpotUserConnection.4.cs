@@ -23,7 +23,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
             #region FixTooltipMessage
             const AppNotification appNotification = AppNotification.RestServiceDisposed;
             string logMessage = $"GateIO.{SymbolType}.CancelAllTriggerOrders";
-            ProgramCore.LogManager.Logging(appNotification: appNotification, log: logMessage, innerException: null);
+            ProgramCore.LogManager.Logging(notification: appNotification, messageParameter: logMessage, exception: null);
             #endregion
 
             return false;
@@ -39,38 +39,39 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
             // recvWindow is 45000 ms, the tolerance the signed request allows between SyncDateTime
             // and the exchange clock.
             GateIoSpotTriggerOrder[] response = await _currentTraderService
-                                               .SendSignedAsync<GateIoSpotTriggerOrder[]>(path: "/api/v4/spot/price_orders",
-                                                                                          method: HttpMethod.Delete,
-                                                                                          syncTime: SyncDateTime,
+                                               .SendSignedAsync<GateIoSpotTriggerOrder[]>(requestUri: "/api/v4/spot/price_orders",
+                                                                                          httpMethod: HttpMethod.Delete,
+                                                                                          syncDateTime: SyncDateTime,
                                                                                           recvWindow: 45000,
-                                                                                          ct: cts.Token,
+                                                                                          token: cts.Token,
                                                                                           query: parameters,
-                                                                                          body: null)
+                                                                                          content: null)
                                                .ConfigureAwait(continueOnCapturedContext: false);
 
             // Every trigger order the exchange returns is reported in one event. An empty array
             // still counts as success and yields an empty list.
-            OnOrdersCancelled?.Invoke(this, new OrdersCancelledEventArgs(TriggerSymbol: symbol,
-                                                                         Cancelled: response.Select(selector: x =>
+            OnOrdersCancelled?.Invoke(this, new OrdersCancelledEventArgs(symbol: symbol,
+                                                                         cancelledOrders: response.Select(selector: x =>
                                                                                                 new OrderCancelledEventArgs(
-                                                                                                 OrderID: x.Id.ToString(
-                                                                                                     provider: NumberFormatInfo.CurrentInfo))
+                                                                                                 exchangeOrderID: x.Id.ToString(
+                                                                                                     provider: NumberFormatInfo.CurrentInfo),
+                                                                                                 clientOrderID: x.Order?.Text!)
                                                                                            )));
 
             // True means only that the request succeeded, not that any order was cancelled.
             return true;
         } catch (DefaultRestException exc) {
-            HandleExceptionAsBackOffIfNeed(exception: exc,
+            ProcessDefaultRestException(exception: exc,
                                            senderID: senderID,
                                            symbol: symbol,
-                                           inputParams: parameters);
+                                           request: parameters);
         } catch (Exception exc) {
             #region FixTooltipMessage
             const AppNotification appNotification = AppNotification.ExchangeCancelAllOrdersFailed;
             object[] messageParameters = { Exchange.Type, Owner.Settings.Title, symbol.Title };
-            ProgramCore.LogManager.Logging(appNotification: appNotification,
+            ProgramCore.LogManager.Logging(notification: appNotification,
                                            messageParameters: messageParameters,
-                                           innerException: exc); // let's see log
+                                           exception: exc); // let's see log
             #endregion
         }
 
@@ -93,7 +94,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
             #region FixTooltipMessage
             const AppNotification appNotification = AppNotification.RestServiceDisposed;
             string logMessage = $"GateIO.{SymbolType}.CancelOrder";
-            ProgramCore.LogManager.Logging(appNotification: appNotification, log: logMessage, innerException: null);
+            ProgramCore.LogManager.Logging(notification: appNotification, messageParameter: logMessage, exception: null);
             #endregion
 
             return;
@@ -113,14 +114,14 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
             using CancellationTokenSource cts = new(TimeSpan.FromSeconds(15));
 
             GateIoSpotOrder response = await _currentTraderService
-                                            .SendSignedAsync<GateIoSpotOrder>(path:
+                                            .SendSignedAsync<GateIoSpotOrder>(requestUri:
                                                                               $"/api/v4/spot/orders/{order.ExchangeOrderID}",
-                                                                              method: HttpMethod.Delete,
-                                                                              syncTime: SyncDateTime,
+                                                                              httpMethod: HttpMethod.Delete,
+                                                                              syncDateTime: SyncDateTime,
                                                                               recvWindow: 45000,
-                                                                              ct: cts.Token,
+                                                                              token: cts.Token,
                                                                               query: parameters,
-                                                                              body: null)
+                                                                              content: null)
                                             .ConfigureAwait(continueOnCapturedContext: false);
 
             sw.Stop();
@@ -128,7 +129,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
             // value far below that.
             order.Ping = (uint)sw.ElapsedMilliseconds;
 
-            OnOrderCancelled?.Invoke(this, new OrderCancelledEventArgs(OrderID: response.Id, Text: response.Text));
+            OnOrderCancelled?.Invoke(this, new OrderCancelledEventArgs(exchangeOrderID: response.Id.ToString(CultureInfo.InvariantCulture), clientOrderID: response.Text!));
         } catch (DefaultRestException exc) {
             // Ping is set on the error path too, so the UI shows how long the failed call took.
             sw.Stop();
@@ -143,16 +144,16 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
                                                                                OrderNotExist = true
                                                                            });
             } else {
-                OnOrderCancelledError?.Invoke(this, new OrderIdInfo(ExchangeID: order.ExchangeOrderID, ClientID: order.ClientID));
+                OnOrderCancelledError?.Invoke(this, new OrderIdInfo(exchangeId: order.ExchangeOrderID, clientOrderId: order.ClientID));
             }
 
             // Back-off handling runs for every API error, including ORDER_NOT_FOUND, after the
             // order state has been reported.
-            HandleExceptionAsBackOffIfNeed(exception: exc,
+            ProcessDefaultRestException(exception: exc,
                                            senderID: senderID,
                                            symbol: order.Symbol,
                                            order: order,
-                                           inputParams: parameters);
+                                           request: parameters);
         } catch (Exception exc) {
             sw.Stop();
             order.Ping = (uint)sw.ElapsedMilliseconds;
@@ -160,12 +161,12 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
             #region FixTooltipMessage
             const AppNotification appNotification = AppNotification.ExchangeCancelOrderFailed;
             object[] messageParameters = { order, Exchange.Type, SymbolType, Owner.Settings.Title };
-            ProgramCore.LogManager.Logging(appNotification: appNotification,
+            ProgramCore.LogManager.Logging(notification: appNotification,
                                            messageParameters: messageParameters,
-                                           innerException: exc);
+                                           exception: exc);
             #endregion
             // After an unexpected failure the order is assumed to still exist on the exchange.
-            OnOrderCancelledError?.Invoke(this, new OrderIdInfo(ExchangeID: order.ExchangeOrderID, ClientID: order.ClientID));
+            OnOrderCancelledError?.Invoke(this, new OrderIdInfo(exchangeId: order.ExchangeOrderID, clientOrderId: order.ClientID));
         }
     }
 
@@ -176,7 +177,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
             #region FixTooltipMessage
             const AppNotification appNotification = AppNotification.RestServiceDisposed;
             string logMessage = $"GateIO.{SymbolType}.CancelOrders";
-            ProgramCore.LogManager.Logging(appNotification: appNotification, log: logMessage, innerException: null);
+            ProgramCore.LogManager.Logging(notification: appNotification, messageParameter: logMessage, exception: null);
             #endregion
 
             return;
@@ -211,17 +212,17 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
             using CancellationTokenSource cts = new(TimeSpan.FromSeconds(15));
 
             GateIoSpotCancelOrderResult[] result = await _currentTraderService
-                                                        .SendSignedAsync<GateIoSpotCancelOrderResult[]>(path:
+                                                        .SendSignedAsync<GateIoSpotCancelOrderResult[]>(requestUri:
                                                                                                         "/api/v4/spot/cancel_batch_orders",
-                                                                                                        method: HttpMethod
+                                                                                                        httpMethod: HttpMethod
                                                                                                            .Post,
-                                                                                                        syncTime:
+                                                                                                        syncDateTime:
                                                                                                         SyncDateTime,
                                                                                                         recvWindow:
                                                                                                         45000,
-                                                                                                        ct: cts.Token,
+                                                                                                        token: cts.Token,
                                                                                                         query: null,
-                                                                                                        body: parameters)
+                                                                                                        content: parameters)
                                                         .ConfigureAwait(continueOnCapturedContext: false);
 
             // The clock stops before the results are processed, so event handlers do not count
@@ -238,27 +239,27 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
 
                 if (!item.Succeeded) {
                     OnOrderCancelledError?.Invoke(this,
-                                            new OrderIdInfo(ExchangeID: order.ExchangeOrderID,
-                                                            ClientID: order.ClientID));
+                                            new OrderIdInfo(exchangeId: order.ExchangeOrderID,
+                                                            clientOrderId: order.ClientID));
 
                     // fake exception
-                    DefaultRestException exc = new(exceptionMessage: item.ErrorMessage) {
+                    DefaultRestException exc = new(message: item.ErrorMessage ?? string.Empty) {
                                                                                              ApiException = new
                                                                                                  GateIoApiException(
                                                                                                   item.ErrorMessage,
                                                                                                   0)
                                                                                          };
-                    HandleExceptionAsBackOffIfNeed(exception: exc,
+                    ProcessDefaultRestException(exception: exc,
                                                    senderID: senderID,
                                                    symbol: order.Symbol,
                                                    order: order,
-                                                   inputParams: parameters);
+                                                   request: parameters);
                 } else {
                     // A successful item is reported with the local exchange and client IDs, not
                     // values from the result.
                     OnOrderCancelled?.Invoke(this,
-                                             new OrderCancelledEventArgs(OrderID: order.ExchangeOrderID,
-                                                                         Text: order.ClientID));
+                                             new OrderCancelledEventArgs(exchangeOrderID: order.ExchangeOrderID,
+                                                                         clientOrderID: order.ClientID));
                 }
             }
         } catch (DefaultRestException exc) {
@@ -275,13 +276,13 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
                 }
 
                 OnOrderCancelledError?.Invoke(this,
-                                        new OrderIdInfo(ExchangeID: order.ExchangeOrderID, ClientID: order.ClientID));
+                                        new OrderIdInfo(exchangeId: order.ExchangeOrderID, clientOrderId: order.ClientID));
 
-                HandleExceptionAsBackOffIfNeed(exception: exc,
+                ProcessDefaultRestException(exception: exc,
                                                senderID: senderID,
                                                symbol: order.Symbol,
                                                order: order,
-                                               inputParams: parameters);
+                                               request: parameters);
             }
         } catch (Exception exc) {
             // Each order is logged separately, so a batch of N orders produces N log entries for
@@ -295,14 +296,14 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
                 }
 
                 OnOrderCancelledError?.Invoke(this,
-                                        new OrderIdInfo(ExchangeID: order.ExchangeOrderID, ClientID: order.ClientID));
+                                        new OrderIdInfo(exchangeId: order.ExchangeOrderID, clientOrderId: order.ClientID));
 
                 #region FixTooltipMessage
                 const AppNotification appNotification = AppNotification.ExchangeModifyOrderFailed;
                 object[] messageParameters = { order.ClientID, Owner.Type, SymbolType, Owner.Settings.Title };
-                ProgramCore.LogManager.Logging(appNotification: appNotification,
+                ProgramCore.LogManager.Logging(notification: appNotification,
                                                messageParameters: messageParameters,
-                                               innerException: exc);
+                                               exception: exc);
                 #endregion
             }
         }
@@ -314,7 +315,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
             #region FixTooltipMessage
             const AppNotification appNotification = AppNotification.RestServiceDisposed;
             string logMessage = $"GateIO.{SymbolType}.CancelTriggerOrder";
-            ProgramCore.LogManager.Logging(appNotification: appNotification, log: logMessage, innerException: null);
+            ProgramCore.LogManager.Logging(notification: appNotification, messageParameter: logMessage, exception: null);
             #endregion
 
             return;
@@ -329,7 +330,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
             // The lock serialises trigger-order cancellations around _cancelledTriggerOrderIds. It
             // is taken before the request, so only one trigger cancel is in flight at a time from
             // this connection.
-            await _triggerOrdersLock.WaitAsync().ConfigureAwait(continueOnCapturedContext: false);
+            await _listIdSemaphoreSlim.WaitAsync().ConfigureAwait(continueOnCapturedContext: false);
 
             long cancelledTriggerOrderID;
 
@@ -337,22 +338,22 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
                 using CancellationTokenSource cts = new(TimeSpan.FromSeconds(15));
 
                 GateIoBaseTriggerOrder response = await _currentTraderService
-                                                       .SendSignedAsync<GateIoBaseTriggerOrder>(path:
+                                                       .SendSignedAsync<GateIoBaseTriggerOrder>(requestUri:
                                                                                                 $"/api/v4/spot/price_orders/{order.ExchangeOrderID}",
-                                                                                                method:
+                                                                                                httpMethod:
                                                                                                 HttpMethod.Delete,
-                                                                                                syncTime: SyncDateTime,
+                                                                                                syncDateTime: SyncDateTime,
                                                                                                 recvWindow: 45000,
-                                                                                                ct: cts.Token,
+                                                                                                token: cts.Token,
                                                                                                 query: null,
-                                                                                                body: null)
+                                                                                                content: null)
                                                        .ConfigureAwait(continueOnCapturedContext: false);
 
                 // Dictionary.Add throws if this ID is already recorded. That exception is caught
                 // by the general handler below, which reports a failed cancel even though the
                 // exchange accepted it. The key uses invariant culture so it matches IDs formatted
                 // elsewhere the same way.
-                _cancelledTriggerOrderIds.Add(key: response.Id.ToString(provider: CultureInfo.InvariantCulture),
+                _listIds.Add(key: response.Id.ToString(provider: CultureInfo.InvariantCulture),
                                               value: order.ClientID);
                 // The ID is copied out so the event can be raised after the lock is released.
                 // Subscribers then never run while the lock is held.
@@ -360,15 +361,15 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
             } finally {
                 // Released in finally so a failed or timed-out request does not leave the lock
                 // held and block every later trigger cancel.
-                _triggerOrdersLock.Release();
+                _listIdSemaphoreSlim.Release();
             }
 
             sw.Stop();
             order.Ping = (uint)sw.ElapsedMilliseconds;
 
             OnOrderCancelled?.Invoke(this,
-                                     new OrderCancelledEventArgs(OrderID: cancelledTriggerOrderID,
-                                                                 Text: order.ClientID));
+                                     new OrderCancelledEventArgs(exchangeOrderID: cancelledTriggerOrderID.ToString(CultureInfo.InvariantCulture),
+                                                                 clientOrderID: order.ClientID));
         } catch (DefaultRestException exc) {
             // Ping is set before the order is reported, so handlers see the final timing.
             sw.Stop();
@@ -383,16 +384,16 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
                                                                                OrderNotExist = true
                                                                            });
             } else {
-                OnOrderCancelledError?.Invoke(this, new OrderIdInfo(ExchangeID: order.ExchangeOrderID, ClientID: order.ClientID));
+                OnOrderCancelledError?.Invoke(this, new OrderIdInfo(exchangeId: order.ExchangeOrderID, clientOrderId: order.ClientID));
             }
 
             // No query was sent to this endpoint, so an empty string is passed as the input
             // parameters.
-            HandleExceptionAsBackOffIfNeed(exception: exc,
+            ProcessDefaultRestException(exception: exc,
                                            senderID: senderID,
                                            symbol: order.Symbol,
                                            order: order,
-                                           inputParams: string.Empty);
+                                           request: string.Empty);
         } catch (Exception exc) {
             sw.Stop();
             order.Ping = (uint)sw.ElapsedMilliseconds;
@@ -400,13 +401,13 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
             #region FixTooltipMessage
             const AppNotification appNotification = AppNotification.ExchangeCancelOrderFailed;
             object[] messageParameters = { order, Exchange.Type, SymbolType, Owner.Settings.Title };
-            ProgramCore.LogManager.Logging(appNotification: appNotification,
+            ProgramCore.LogManager.Logging(notification: appNotification,
                                            messageParameters: messageParameters,
-                                           innerException: exc);
+                                           exception: exc);
             #endregion
             // As with regular orders, an unexpected failure leaves the trigger order reported as
             // still existing.
-            OnOrderCancelledError?.Invoke(this, new OrderIdInfo(ExchangeID: order.ExchangeOrderID, ClientID: order.ClientID));
+            OnOrderCancelledError?.Invoke(this, new OrderIdInfo(exchangeId: order.ExchangeOrderID, clientOrderId: order.ClientID));
         }
     }
 }

@@ -68,7 +68,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
             // run but the start is already marked as failed.
             success = !syncDateTime.IsEmpty();
 
-            success &= await PrepareConnectionAsync(cancellationTokenSource).ConfigureAwait(false);
+            success &= await TryLoadBalancesAsync(cancellationTokenSource).ConfigureAwait(false);
             // Each step folds into success with &=, so a failed earlier step still lets later
             // steps run; this check then stops the sequence on cancellation, and a plain failure
             // ends in ConnectionLostException.
@@ -93,7 +93,9 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
                 Exchange.Lifecycle.Attach(this);
                 _isInitialized = true;
 
-                ClearListenKeyTask();
+                // The account data is in; the status turns Connected once the private channels
+                // have confirmed too.
+                CheckAccountPermissionsAndSetConnectionStatus();
             }
             else throw new ConnectionLostException();
         }
@@ -134,7 +136,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
         {
             if (Status == ConnectionStatus.Disabled)
                 Status = ConnectionStatus.Disconnected;
-            await CloseConnectionAsync().ConfigureAwait(false);
+            await CloseAsync().ConfigureAwait(false);
             return;
         }
 
@@ -146,7 +148,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
         // Detach from the exchange lifecycle before closing, which reverses the Attach done at the
         // end of a successful start.
         Exchange.Lifecycle.Detach(this);
-        await CloseConnectionAsync().ConfigureAwait(false);
+        await CloseAsync().ConfigureAwait(false);
 
         _currentTraderService?.Dispose();
         Status = ConnectionStatus.Disconnected;
@@ -160,7 +162,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
         // finish before its token is torn down.
         await DisconnectAsync().ConfigureAwait(false);
 
-        lock (_syncRoot)
+        lock (_socketLock)
         {
             _subscribeCancellationTokenSource?.Cancel();
             _subscribeCancellationTokenSource?.Dispose();
@@ -168,7 +170,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
         }
 
         GC.SuppressFinalize(this);
-        _disposables.Dispose();
+        _listIdSemaphoreSlim.Dispose();
         _isDisposing = true;
     }
 
@@ -219,7 +221,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
 
     public async Task<bool> InitializeAccountAsync(CancellationTokenSource? cancellationTokenSource = null)
     {
-        var trading = await CheckTradingPermissionAsync(cancellationTokenSource).ConfigureAwait(false);
+        var trading = await InitializeAsync(cancellationTokenSource).ConfigureAwait(false);
 
         if (trading)
         {
@@ -230,7 +232,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
             Owner.Account.RestoreAccountData(Owner, SymbolType);
 
             AccountCanTrade = true;
-            _critical = false;
+            _resetAccount = false;
             ProgramCore.LogManager.CriticalErrorResolved(AppNotification.UserConnectionByTypeAccountCantTrade);
             return true;
         }

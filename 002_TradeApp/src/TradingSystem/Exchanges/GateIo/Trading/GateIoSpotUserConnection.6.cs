@@ -28,7 +28,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
 	/// escapes, true otherwise, including when the open-order call yields no value and nothing is
 	/// applied.
 	/// </summary>
-	public async Task<bool> InitializeAsync(CancellationTokenSource cancellationTokenSource)
+	public async Task<bool> InitializeAsync(CancellationTokenSource? cancellationTokenSource)
 	{
 		_isInitializing = true;
 		try
@@ -43,15 +43,15 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
 					Owner.Account.ClearAccount(SymbolType);
 					try
 					{
-						GateIoSpotBalance[] spotBalances = await ExecuteRestAsync<GateIoSpotBalance[]>(GetSpotBalancesAsync, cancellationTokenSource).ConfigureAwait(continueOnCapturedContext: false);
-						(List<GateIoSpotOrder>, List<GateIoSpotTriggerOrder>)? value = await ExecuteRestAsync<(List<GateIoSpotOrder>, List<GateIoSpotTriggerOrder>)?>(GetOpenOrdersAsync, cancellationTokenSource).ConfigureAwait(continueOnCapturedContext: false);
+						GateIoSpotBalance[] spotBalances = await LoadOrThrowAsync<GateIoSpotBalance[]>(GetSpotBalancesWithoutCacheAsync, cancellationTokenSource).ConfigureAwait(continueOnCapturedContext: false);
+						(List<GateIoSpotOrder>, List<GateIoSpotTriggerOrder>)? value = await LoadOrThrowAsync<(List<GateIoSpotOrder>, List<GateIoSpotTriggerOrder>)?>(GetSpotAllOpenOrdersWithoutCacheAsync, cancellationTokenSource).ConfigureAwait(continueOnCapturedContext: false);
 						// A null result means open orders could not be read; the account then
 						// stays cleared for this pass.
 						if (value.HasValue)
 						{
 							List<GateIoSpotOrder> orders = value.Value.Item1;
 							List<GateIoSpotTriggerOrder> triggerOrders = value.Value.Item2;
-							ApplyInitialState(spotBalances, orders, triggerOrders);
+							BuildOrders(spotBalances, orders, triggerOrders);
 						}
 					}
 					catch (RestartInitializeException)
@@ -84,17 +84,17 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
 		}
 		_privateSocketStatus = PrivateSocketStatus.InProgress;
 		string socketUrl = GateIoMarketDataProviderHelper.GetSocketUrl(Exchange.ServerType, SymbolType.Spot);
-		_currentSocket = new ExchangeWebSocket(_socketName, Exchange.Proxy, socketUrl);
+		_currentSocket = new ExchangeWebSocket(_accountUpdateInterval, Exchange.Proxy, socketUrl);
 		if (_currentSocket == null)
 		{
 			_privateSocketStatus = PrivateSocketStatus.Disconnected;
 			return false;
 		}
-		_currentSocket.OnMessageReceived += OnUserSocketMessageReceived;
-		_currentSocket.OnReconnected += OnUserSocketReconnected;
-		_currentSocket.OnStatusChanged += OnUserSocketStatusChanged;
-		PeriodicSocketSubscriptionArgs args = CreatePeriodicSubscriptionArgs();
-		List<ISocketRequest> list = CreateSubscriptionRequests();
+		_currentSocket.OnMessageReceived += ParseMessage;
+		_currentSocket.OnReconnected += Socket_Opening;
+		_currentSocket.OnStatusChanged += Socket_StateChanged;
+		PeriodicSocketSubscriptionArgs args = Ping();
+		List<ISocketRequest> list = GenerateSocketSubscribeOrderList();
 		// Subscriptions and handlers are attached before ConnectAsync so the first frames after
 		// the handshake are not missed.
 		_currentSocket.AttachSubscriptionArgs(null, args);
@@ -102,10 +102,10 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
 		{
 			_currentSocket.Subscribe(item);
 		}
-		_webSocketState = new WebSocketState(_connectionId)
+		_socketStatus = new WebSocketState(SubscribeChannels)
 		{
 			IsAuthenticated = true,
-			ConfirmationTimer = new Timer(OnConfirmationTimeout, _currentSocket, -1, -1)
+			ConfirmationTimer = new Timer(DoHeartbeat, _currentSocket, -1, -1)
 		};
 		bool connected = await _currentSocket.ConnectAsync(cancellationTokenSource).ConfigureAwait(continueOnCapturedContext: false);
 		if (connected)
@@ -114,7 +114,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
 		}
 		// A failed connect tears the socket down so the status can return to Disconnected and a
 		// later call may retry.
-		await DisconnectUserSocketAsync().ConfigureAwait(continueOnCapturedContext: false);
+		await CloseAsync().ConfigureAwait(continueOnCapturedContext: false);
 		LogManager.Logging(AppNotification.UserConnectionByTypeUserStreamConnectionFailed, new object[3] { SymbolType, Owner.Type, null }, null);
 		return false;
 	}

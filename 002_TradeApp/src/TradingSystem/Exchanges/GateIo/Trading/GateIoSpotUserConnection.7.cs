@@ -20,7 +20,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
     {
         // The null-conditional pattern is true both when the requester is missing and when it is
         // disposed, so no request is made in either case; callers receive null, as on failure.
-        if (_cspResponseRequester?.IsDisposed is not false)
+        if (_currentTraderService?.IsDisposed is not false)
             return null;
 
         try
@@ -33,11 +33,11 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
 
             linkedCancellationTokenSource.CancelAfter(TimeSpan.FromSeconds(120));
 
-            return await _cspResponseRequester.SendSignedAsync<GateIoSpotBalance[]>("/api/v4/spot/accounts", HttpMethod.Get, SyncDateTime, 45_000, linkedCancellationTokenSource.Token).ConfigureAwait(false);
+            return await _currentTraderService.SendSignedAsync<GateIoSpotBalance[]>("/api/v4/spot/accounts", HttpMethod.Get, SyncDateTime, 45_000, linkedCancellationTokenSource.Token).ConfigureAwait(false);
         }
         catch (DefaultRestException ex)
         {
-            DefaultRestExceptionHandler(ex);
+            ProcessDefaultRestException(ex, null, null);
         }
         catch (Exception ex)
         {
@@ -49,7 +49,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
 
     private async Task<GateIoSpotSymbolOrders[]?> GetSpotOrderGroupList(int page, CancellationTokenSource? cancellationTokenSource)
     {
-        if (_cspResponseRequester?.IsDisposed is not false)
+        if (_currentTraderService?.IsDisposed is not false)
             return null;
 
         try
@@ -63,11 +63,11 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
            
             linkedCancellationTokenSource.CancelAfter(TimeSpan.FromSeconds(120));
 
-            return await _cspResponseRequester.SendSignedAsync<GateIoSpotSymbolOrders[]>("/api/v4/spot/open_orders", HttpMethod.Get, SyncDateTime, 45_000, linkedCancellationTokenSource.Token, queryParams).ConfigureAwait(false);
+            return await _currentTraderService.SendSignedAsync<GateIoSpotSymbolOrders[]>("/api/v4/spot/open_orders", HttpMethod.Get, SyncDateTime, 45_000, linkedCancellationTokenSource.Token, queryParams).ConfigureAwait(false);
         }
         catch (DefaultRestException ex)
         {
-            DefaultRestExceptionHandler(ex);
+            ProcessDefaultRestException(ex, null, null);
         }
         catch (Exception ex)
         {
@@ -81,7 +81,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
     /// </summary>
     private async Task<GateIoSpotTriggerOrder[]?> GetTriggerOrdersList(int offset, CancellationTokenSource? cancellationTokenSource)
     {
-        if (_cspResponseRequester?.IsDisposed is not false)
+        if (_currentTraderService?.IsDisposed is not false)
             return null;
 
         try
@@ -96,11 +96,11 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
 
             linkedCancellationTokenSource.CancelAfter(TimeSpan.FromSeconds(120));
 
-            return await _cspResponseRequester.SendSignedAsync<GateIoSpotTriggerOrder[]>("/api/v4/spot/price_orders", HttpMethod.Get, SyncDateTime, 45_000, linkedCancellationTokenSource.Token, queryParams).ConfigureAwait(false);
+            return await _currentTraderService.SendSignedAsync<GateIoSpotTriggerOrder[]>("/api/v4/spot/price_orders", HttpMethod.Get, SyncDateTime, 45_000, linkedCancellationTokenSource.Token, queryParams).ConfigureAwait(false);
         }
         catch (DefaultRestException ex)
         {
-            DefaultRestExceptionHandler(ex);
+            ProcessDefaultRestException(ex, null, null);
         }
         catch (Exception ex)
         {
@@ -189,43 +189,9 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
         if (result is null)
             throw new InitializeException();
 
-        ReportLoadStep();
+        RestartInitializeSyncCheck();
 
         return result;
     }
 
-    /// <summary>
-    /// Check GateIoSpotUserTrade at documentation about batchSize
-    /// </summary>
-    public async Task<GateIoSpotUserTrade[]?> GetSymbolMyTradesAsync(Symbol symbol)
-    {
-        if (_cspResponseRequester?.IsDisposed is not false)
-            return null;
-
-        try
-        {
-            $"{Owner.Type} {SymbolType} {Owner.Settings.Title} GetSpotSymbolMyTrades".LogInformation();
-
-            // Gate.io expects the pair as base and quote joined by an underscore, e.g. BTC and
-            // USDT become "BTC_USDT".
-            var queryParams = new Dictionary<string, object>(StringComparer.Ordinal) { { "currency_pair", $"{symbol.BaseAsset}_{symbol.QuoteAsset}" } };
-
-            // This public call has no caller token, so only the 120-second timeout can cancel it.
-            using var cancellationTokenSource = new CancellationTokenSource();
-
-            cancellationTokenSource.CancelAfter(TimeSpan.FromSeconds(120));
-
-            return await _cspResponseRequester.SendSignedAsync<GateIoSpotUserTrade[]>("/api/v4/spot/my_trades", HttpMethod.Get, SyncDateTime, 45_000, cancellationTokenSource.Token, queryParams).ConfigureAwait(false);
-        }
-        catch (DefaultRestException ex)
-        {
-            DefaultRestExceptionHandler(ex);
-        }
-        catch (Exception ex)
-        {
-            LogManager.Logging(AppNotification.ExchangeLoadOpenOrdersFailed, [Owner.Type, SymbolType, Owner.Settings.Title], ex);
-        }
-
-        return null;
-    }
 }

@@ -157,7 +157,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
 					// the original values.
 					order.Price = originalOrders[index].Price;
 					order.StopPrice = originalOrders[index].StopPrice;
-					this.OrderRejected?.Invoke(this, new OrderIdInfo(gateIoSpotOrderResult.Id.ToString(CultureInfo.InvariantCulture), gateIoSpotOrderResult.Text));
+					this.OnOrderPlacedError?.Invoke(this, new OrderIdInfo(gateIoSpotOrderResult.Id.ToString(CultureInfo.InvariantCulture), gateIoSpotOrderResult.Text));
 					int result = -1;
 					// A non-numeric or missing error code is reported as -1.
 					if (int.TryParse(gateIoSpotOrderResult.ErrorCode, NumberStyles.Integer, CultureInfo.InvariantCulture, out var result2))
@@ -172,7 +172,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
 				}
 				else
 				{
-					this.OrderPlaced?.Invoke(this, new OrderPlacedEventArgs(gateIoSpotOrderResult.Id, gateIoSpotOrderResult.Text));
+					this.OnOrderPlaced?.Invoke(this, new OrderPlacedEventArgs(gateIoSpotOrderResult.Id.ToString(CultureInfo.InvariantCulture), gateIoSpotOrderResult.Text));
 				}
 				index++;
 			}
@@ -194,7 +194,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
 				{
 					item.Position.IsClosing = false;
 				}
-				this.OrderRejected?.Invoke(this, new OrderIdInfo(item.ExchangeOrderID, item.ClientID));
+				this.OnOrderPlacedError?.Invoke(this, new OrderIdInfo(item.ExchangeOrderID, item.ClientID));
 				ex2.ProcessException(ExchangeType, SymbolType, this, senderID, item.Symbol, item, batch);
 				q++;
 			}
@@ -216,7 +216,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
 				{
 					item2.Position.IsClosing = false;
 				}
-				this.OrderRejected?.Invoke(this, new OrderIdInfo(item2.ExchangeOrderID, item2.ClientID));
+				this.OnOrderPlacedError?.Invoke(this, new OrderIdInfo(item2.ExchangeOrderID, item2.ClientID));
 				ProgramCore.LogManager.Logging(AppNotification.ExchangeModifyOrderFailed, new object[] { item2.ClientID, Owner.Type, SymbolType, Owner.Settings.Title }, arg);
 				num++;
 			}
@@ -229,7 +229,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
 	/// </summary>
 	private async void DoHeartbeat(object state)
 	{
-		WebSocketState socketState = _socketState;
+		WebSocketState socketState = _socketStatus;
 		if (!(state is ExchangeWebSocket) || socketState == null)
 		{
 			return;
@@ -253,16 +253,30 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
 				}
 				else
 				{
-					RestartSocket(socketState);
+					OnWebSocketCloseFailed(socketState);
 				}
 			}
 			else
 			{
-				await CloseSocketAsync().ConfigureAwait(continueOnCapturedContext: false);
-				RestartSocket(socketState);
+				await CloseAsync().ConfigureAwait(continueOnCapturedContext: false);
+				OnWebSocketCloseFailed(socketState);
 			}
 			break;
 		}
+	}
+
+	/// <summary>
+	/// Sends the socket's subscriptions again, so the channels not yet confirmed can answer; false
+	/// when the socket is not open.
+	/// </summary>
+	private Task<bool> ResendSubscriptionsAsync(int reconnectionCount)
+	{
+		if (_currentSocket is not { IsOpen: true })
+		{
+			return Task.FromResult(false);
+		}
+		_currentSocket.SendSubscriptionRequests();
+		return Task.FromResult(true);
 	}
 
 	public async Task<long?> GetPingAsync()
@@ -278,215 +292,4 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
 		return null;
 	}
 
-	public async Task OpenOrderAsync(Order order, string senderID)
-	{
-		try
-		{
-			// The stopwatch is rented from a shared pool and must be returned on every path that
-			// reaches the request.
-			Stopwatch watch = Account.Exchange.StopwatchPool.Rent();
-			Dictionary<string, object> urlParams = new Dictionary<string, object>(StringComparer.Ordinal)
-			{
-				{ "currency_pair", order.Symbol.Name },
-				{ "account", GateIoSpotAccountType.spot }
-			};
-			if (order.IsReduceOnly)
-			{
-				urlParams.Add("4_eOy8FsEP", true);
-			}
-			if (!string.IsNullOrWhiteSpace(order.ClientID) && order.ClientID.StartsWith(AppSettings.OrderClientIdPrefix))
-			{
-				urlParams.Add("text", order.ClientID);
-			}
-			decimal price;
-			switch (order.Type)
-			{
-			case OrderType.Limit:
-				urlParams.Add("type", GateIoSpotOrderSide.limit);
-				// Prices are in ticks. A sell is lowered by the symbol's negative offset and
-				// floored, and a buy is raised by the positive offset and ceiled. For example,
-				// 10050 minus 3 gives 10047 ticks.
-				if (order.Side == OrderSide.Sell && order.Symbol.Negative.Price != null)
-				{
-					price = order.Symbol.GetRealPrice(Math.Floor(order.Price.Value - order.Symbol.Negative.Price.Value));
-				}
-				else if (order.Side == OrderSide.Buy && order.Symbol.Positive.Price != null)
-				{
-					price = order.Symbol.GetRealPrice(Math.Ceiling(order.Price.Value + order.Symbol.Positive.Price.Value));
-				}
-				else
-				{
-					price = order.Symbol.GetRealPrice(order.Price.Value);
-				}
-				urlParams.Add("price", price.ToString(CultureInfoUtility.DefaultCultureInfo));
-				break;
-			case OrderType.Market:
-				// Market orders go out as limit orders at an offset price, paired below with
-				// immediate-or-cancel, so they never rest on the book.
-				urlParams.Add("type", GateIoSpotOrderSide.limit);
-				if (order.Symbol.Negative.Price != null)
-				{
-					price = order.Symbol.GetRealPrice(Math.Floor(order.Price.Value - order.Symbol.Negative.Price.Value));
-				}
-				else
-				{
-					price = order.Symbol.GetRealPrice(order.Price.Value);
-				}
-				urlParams.Add("price", price.ToString(CultureInfoUtility.DefaultCultureInfo));
-				break;
-			default:
-				throw new AppException(AppNotification.ExchangeOrderNotSupportedType, Owner.Type, order);
-			}
-			// A reduce-only spot order takes precedence over the market and user time-in-force
-			// choices.
-			if (order.IsReduceOnly && order.Symbol.Type == SymbolType.Spot)
-			{
-				urlParams.Add("time_in_force", GateIoSpotTimeInForce.PendingOrCancelled);
-			}
-			else if (order.Type == OrderType.Market)
-			{
-				urlParams.Add("time_in_force", GateIoSpotTimeInForce.ImmediateOrCancelled);
-			}
-			else
-			{
-				switch (order.TimeInForce)
-				{
-				case OrderTimeInForce.FillOrKill:
-					urlParams.Add("time_in_force", GateIoSpotTimeInForce.FillOrKill);
-					break;
-				case OrderTimeInForce.ImmediateCancel:
-					urlParams.Add("time_in_force", GateIoSpotTimeInForce.ImmediateOrCancelled);
-					break;
-				case OrderTimeInForce.GoodTillCancel:
-					urlParams.Add("time_in_force", GateIoSpotTimeInForce.GoodTillCancelled);
-					break;
-				default:
-					throw new AppException(AppNotification.ExchangeOrderNotSupportedTimeInForce, Owner.Type, order);
-				}
-			}
-			// Quantity offsets mirror the price offsets. For example, selling 10.4 with an offset
-			// of 0.5 sends floor(9.9), which is 9.
-			if (order.Side == OrderSide.Sell && order.Symbol.Negative.Quantity != null)
-			{
-				decimal value = Math.Floor(order.Quantity - order.Symbol.Negative.Quantity.Value);
-				urlParams.Add("amount", value.ToString(CultureInfoUtility.DefaultCultureInfo));
-			}
-			else if (order.Side == OrderSide.Buy && order.Symbol.Positive.Quantity != null)
-			{
-				decimal value2 = Math.Ceiling(order.Quantity + order.Symbol.Positive.Quantity.Value);
-				urlParams.Add("amount", value2.ToString(CultureInfoUtility.DefaultCultureInfo));
-			}
-			else
-			{
-				urlParams.Add("amount", order.Quantity.ToString(CultureInfoUtility.DefaultCultureInfo));
-			}
-			// The exchange expects the side as a lowercase enum name, "buy" or "sell".
-			urlParams.Add("side", order.Side.ToString().ToLower());
-			switch (Account.Settings.MarginType)
-			{
-			case MarginModeType.Isolated:
-				// The indexer is used because "account" was already added above, and Add would
-				// throw on the duplicate key.
-				urlParams["account"] = "margin";
-				if (!order.IsReduceOnly)
-				{
-					// Opening orders borrow automatically, while reduce-only orders repay
-					// automatically.
-					urlParams.Add("auto_borrow", true);
-				}
-				else
-				{
-					urlParams.Add("auto_repay", true);
-				}
-				break;
-			case MarginModeType.Cross:
-				urlParams["account"] = "cross_margin";
-				if (!order.IsReduceOnly)
-				{
-					urlParams.Add("auto_borrow", true);
-				}
-				else
-				{
-					urlParams.Add("auto_repay", true);
-				}
-				break;
-			case MarginModeType.Custom:
-			{
-				string customMarginType = order.Symbol.CustomMarginType;
-				string text = customMarginType;
-				// Custom mode reads the per-symbol setting. Only "isolated" and "cross" are
-				// accepted, and anything else, including null, throws.
-				if (!(text == "isolated"))
-				{
-					if (!(text == "cross"))
-					{
-						throw new AppException(AppNotification.ExchangeInvalidCustomSymbolMarginMode, Owner.Type, SymbolType, Account.Settings.Title, order.Symbol.ToString());
-					}
-					urlParams["account"] = "cross_margin";
-				}
-				else
-				{
-					urlParams["account"] = "margin";
-				}
-				if (!order.IsReduceOnly)
-				{
-					urlParams.Add("auto_borrow", true);
-				}
-				else
-				{
-					urlParams.Add("auto_repay", true);
-				}
-				break;
-			}
-			default:
-				throw new AppException(AppNotification.ExchangeInvalidSymbolMarginMode, Owner.Type, order.Symbol.MarginMode);
-			}
-			// The order is marked as opening and registered before sending, so a socket update
-			// that beats the REST reply still finds it.
-			order.ModifyingStatus = OrderModifyingStatus.Opening;
-			order.Status = OrderStatus.New;
-			Owner.AddWaitedMessage(order.ClientID, new BusMessage(this, new OutputOpenOrder(order), Guid.Empty));
-			try
-			{
-				using CancellationTokenSource cts = new CancellationTokenSource(TimeSpan.FromSeconds(15.0));
-				GateIoSpotOrder gateIoSpotOrder = await _currentTraderService.SendSignedAsync<GateIoSpotOrder>("/api/v4/spot/orders", HttpMethod.Post, SyncDateTime, 45000, cts.Token, urlParams).ConfigureAwait(continueOnCapturedContext: false);
-				// The open timestamp is taken right after the response, before the other
-				// bookkeeping.
-				long ts = Stopwatch.GetTimestamp();
-				watch.Stop();
-				order.OpenedTimestamp = ts;
-				order.Ping = (uint)watch.ElapsedMilliseconds;
-				this.OrderPlaced?.Invoke(this, new OrderPlacedEventArgs(gateIoSpotOrder.Id, gateIoSpotOrder.Text));
-				Account.Exchange.StopwatchPool.Return(watch);
-			}
-			catch (DefaultRestException ex)
-			{
-				watch.Stop();
-				order.ModifyingStatus = OrderModifyingStatus.None;
-				order.Status = OrderStatus.Cancelled;
-				order.Ping = (uint)watch.ElapsedMilliseconds;
-				// The exchange ID is sent as null when blank, so the rejection is matched by
-				// client ID.
-				this.OrderRejected?.Invoke(this, new OrderIdInfo((!string.IsNullOrWhiteSpace(order.ExchangeOrderID)) ? order.ExchangeOrderID : null, order.ClientID, PositionIdType.Common));
-				ex.ProcessException(ExchangeType, SymbolType, this, senderID, order.Symbol, order, urlParams);
-				Account.Exchange.StopwatchPool.Return(watch);
-			}
-			catch (Exception arg2)
-			{
-				watch.Stop();
-				Account.Exchange.StopwatchPool.Return(watch);
-				ProgramCore.LogManager.Logging(AppNotification.ExchangeOpenOrderFailed, new object[] { order.Symbol, Owner.Type, SymbolType, Owner.Settings.Title }, arg2);
-				order.ModifyingStatus = OrderModifyingStatus.None;
-				order.Status = OrderStatus.Cancelled;
-				order.Ping = (uint)watch.ElapsedMilliseconds;
-				this.OrderRejected?.Invoke(this, new OrderIdInfo((!string.IsNullOrWhiteSpace(order.ExchangeOrderID)) ? order.ExchangeOrderID : null, order.ClientID, PositionIdType.Common));
-			}
-		}
-		catch (Exception ex2)
-		{
-			// This catches failures while building the request, such as an unsupported type,
-			// time-in-force or margin mode. The order state is left unchanged.
-			ProgramCore.LogManager.Logging(ex2);
-		}
-	}
 }

@@ -36,12 +36,12 @@ namespace TradeApp.TradingSystem.Exchanges.GateIo.Trading
             // disposed check and before any round-trip time is recorded.
             if (order.Type is OrderType.StopLimit)
             {
-                PlaceStopLimitOrder(order, senderID);
+                await PlaceNewTriggerOrderAsync(order, senderID).ConfigureAwait(false);
                 return;
             }
             // A null Rest counts the same as a disposed one. Either way the order is only logged,
             // and neither OnOrderPlaced nor OnOrderFailed is raised.
-            if (Rest?.IsDisposed != false)
+            if (_currentTraderService?.IsDisposed != false)
             {
                 ProgramCore.LogManager.Logging(AppNotification.RestServiceDisposed, $"GateIO.{SymbolType}.PlaceNewOrder");
                 return;
@@ -60,13 +60,13 @@ namespace TradeApp.TradingSystem.Exchanges.GateIo.Trading
                 using CancellationTokenSource cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
                 // The 15-second token can cancel the call before the 45,000 value passed alongside
                 // it. A cancellation lands in the general catch as a failed order.
-                GateIoSpotOrder result = await Rest.SendSignedAsync<GateIoSpotOrder>("/api/v4/spot/orders", HttpMethod.Post,
-                    SyncDateTime, 45_000, cts.Token, parameters: parameters).ConfigureAwait(false);
+                GateIoSpotOrder result = await _currentTraderService.SendSignedAsync<GateIoSpotOrder>("/api/v4/spot/orders", HttpMethod.Post,
+                    SyncDateTime, 45_000, cts.Token, content: parameters).ConfigureAwait(false);
                 stopwatch.Stop();
                 // The cast keeps only the low 32 bits of the elapsed milliseconds. That stays
                 // exact below about 49 days.
                 order.Ping = (uint)stopwatch.ElapsedMilliseconds;
-                OnOrderPlaced?.Invoke(this, new OrderPlacedEventArgs(result.Id, result.Text));
+                OnOrderPlaced?.Invoke(this, new OrderPlacedEventArgs(result.Id.ToString(System.Globalization.CultureInfo.InvariantCulture), result.Text));
             }
             catch (DefaultRestException rex)
             {
@@ -78,7 +78,7 @@ namespace TradeApp.TradingSystem.Exchanges.GateIo.Trading
                 // attempt.
                 if (order.Position != null) order.Position.IsClosing = false;
                 OnOrderPlacedError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
-                HandleOrderError(rex, senderID, order.Symbol, order, parameters);
+                ProcessDefaultRestException(rex, senderID, order.Symbol, order, parameters);
             }
             catch (Exception ex)
             {
@@ -97,7 +97,7 @@ namespace TradeApp.TradingSystem.Exchanges.GateIo.Trading
         /// </summary>
         public async Task PlaceNewTriggerOrderAsync(Order order, string senderID)
         {
-            if (Rest?.IsDisposed != false)
+            if (_currentTraderService?.IsDisposed != false)
             {
                 ProgramCore.LogManager.Logging(AppNotification.RestServiceDisposed, $"GateIO.{SymbolType}.PlaceNewTriggerOrder");
                 return;
@@ -106,34 +106,34 @@ namespace TradeApp.TradingSystem.Exchanges.GateIo.Trading
             Stopwatch? stopwatch = null;
             try
             {
-                parameters = CreateTriggerOrderParameters(order);
+                parameters = ToTriggerPlaceOrderQuery(order);
                 stopwatch = Stopwatch.StartNew();
                 // Serializes trigger placements so that each returned id is added to _orders one
                 // at a time. Ping includes any time spent waiting here.
-                await _SemaphoreSlim.WaitAsync().ConfigureAwait(false);
+                await _listIdSemaphoreSlim.WaitAsync().ConfigureAwait(false);
                 long id;
                 try
                 {
                     using CancellationTokenSource cts1 = new CancellationTokenSource(TimeSpan.FromSeconds(15));
-                    GateIoBaseTriggerOrder result = await Rest.SendSignedAsync<GateIoBaseTriggerOrder>("/api/v4/spot/price_orders", HttpMethod.Post,
-                        SyncDateTime, 45_000, cts1.Token, parameters: parameters).ConfigureAwait(false);
+                    GateIoBaseTriggerOrder result = await _currentTraderService.SendSignedAsync<GateIoBaseTriggerOrder>("/api/v4/spot/price_orders", HttpMethod.Post,
+                        SyncDateTime, 45_000, cts1.Token, content: parameters).ConfigureAwait(false);
                     // Maps the exchange id, written in invariant text form, to the client id. Add
                     // on a Dictionary throws if the key already exists, and that would surface as
                     // a failed order after it was already placed.
-                    _orders.Add(result.Id.ToString(System.Globalization.CultureInfo.InvariantCulture), order.ClientID);
+                    _listIds.Add(result.Id.ToString(System.Globalization.CultureInfo.InvariantCulture), order.ClientID);
                     id = result.Id;
                 }
                 finally
                 {
                     // Released in finally so that a failed request does not leave later trigger
                     // placements blocked.
-                    _SemaphoreSlim.Release();
+                    _listIdSemaphoreSlim.Release();
                 }
                 stopwatch.Stop();
                 order.Ping = (uint)stopwatch.ElapsedMilliseconds;
                 // Unlike a regular order, the event carries the client id rather than text
                 // returned by the exchange.
-                OnOrderPlaced?.Invoke(this, new OrderPlacedEventArgs(id, order.ClientID));
+                OnOrderPlaced?.Invoke(this, new OrderPlacedEventArgs(id.ToString(System.Globalization.CultureInfo.InvariantCulture), order.ClientID));
             }
             catch (DefaultRestException rex)
             {
@@ -141,7 +141,7 @@ namespace TradeApp.TradingSystem.Exchanges.GateIo.Trading
                 order.Ping = (uint?)stopwatch?.ElapsedMilliseconds ?? 0;
                 if (order.Position != null) order.Position.IsClosing = false;
                 OnOrderPlacedError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
-                HandleOrderError(rex, senderID, order.Symbol, order, parameters);
+                ProcessDefaultRestException(rex, senderID, order.Symbol, order, parameters);
             }
             catch (Exception ex)
             {
@@ -163,7 +163,7 @@ namespace TradeApp.TradingSystem.Exchanges.GateIo.Trading
             CancellationToken connectionToken;
             // Swapping the token source under the lock means only the latest attempt stays
             // uncancelled when several calls overlap.
-            lock (_connectionLock)
+            lock (_socketLock)
             {
                 _subscribeCancellationTokenSource?.Cancel();
                 _subscribeCancellationTokenSource?.Dispose();
@@ -195,13 +195,13 @@ namespace TradeApp.TradingSystem.Exchanges.GateIo.Trading
         public async Task<bool> InitPrivateSocketAsync(int reconnectionCount)
         {
             // Closes any old socket first so that a retry never leaves two private sockets open.
-            await EnsureSocketClosedAsync().ConfigureAwait(false);
+            await CloseAsync().ConfigureAwait(false);
             bool result = await InitializeSocketAsync(null).ConfigureAwait(false);
             // Records the reconnection count only when a socket object is present. The result is
             // returned either way.
-            if (result && WebSocket != null)
+            if (result && _socketStatus != null)
             {
-                WebSocket.ReconnectionCount = reconnectionCount;
+                _socketStatus.ReconnectionCount = reconnectionCount;
                 return true;
             }
             return result;
@@ -215,15 +215,15 @@ namespace TradeApp.TradingSystem.Exchanges.GateIo.Trading
         {
             if (_currentSocket != null)
             {
-                _currentSocket.OnMessageReceived -= _ExchangeSocket_OnMessageReceived;
-                _currentSocket.OnStatusChanged -= ExchangeSocket_OnStatusChanged;
-                _currentSocket.OnReconnected -= _ExchangeSocket_OnReconnected;
+                _currentSocket.OnMessageReceived -= ParseMessage;
+                _currentSocket.OnStatusChanged -= Socket_StateChanged;
+                _currentSocket.OnReconnected -= Socket_Opening;
                 await _currentSocket.DisposeAsync().ConfigureAwait(false);
                 _currentSocket = null;
             }
-            WebSocket?.ResetSocketState();
-            WebSocket?.Dispose();
-            PrivateSocketStatus = PrivateSocketStatus.Disconnected;
+            _socketStatus?.ResetSocketState();
+            _socketStatus?.Dispose();
+            _privateSocketStatus = PrivateSocketStatus.Disconnected;
         }
     }
 }

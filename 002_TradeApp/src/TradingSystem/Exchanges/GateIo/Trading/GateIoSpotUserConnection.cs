@@ -11,6 +11,7 @@ using TradeApp.Core;
 using TradeApp.Core.Interfaces;
 using TradeApp.Core.Net;
 using TradeApp.Core.Utils;
+using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.TradingSystem;
 using TradeApp.TradingSystem.Exchanges.GateIo.MarketData;
@@ -47,6 +48,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
     private bool? tradeEnabled;
     private DateTime? _bannedUntil;
     private bool _isInitializing;
+    private bool _isInitialized;
     private bool _restartInitializeRequested;
 
     public GateIoSpotUserConnection(IExchangeUserConnection owner, HttpMessageHandler? handler = null)
@@ -140,9 +142,8 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
 
     public SyncDateTime SyncDateTime
     {
-        // This returns the stored value without a null check. The field is never assigned in this
-        // class, so callers get null unless it is set elsewhere.
-        get => _syncDateTime!;
+        // Empty until GetServerTimeAsync has stored the first server time.
+        get => _syncDateTime ?? default;
         private set => _syncDateTime = value;
     }
 
@@ -209,17 +210,9 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
     public bool IsSupportType(SymbolType type) => type == SymbolType;
 
     /// <summary>
-    /// This uses a fixed 3-second timeout and the account's first symbol, so it throws if the
-    /// account has no symbols. It returns null when the request is not valid.
+    /// The round trip of a server-time request; null when it gets no answer.
     /// </summary>
-    public async Task<long?> PingAsync(bool isLoggable)
-    {
-        using var rest = new GateIoRestService(this);
-        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(3));
-        var (valid, response) = await rest.GetAsync<bool>(Owner.Account.Symbols[0], "", cts, false).ConfigureAwait(false);
-
-        return valid is false ? null : response!.Item2;
-    }
+    public Task<long?> PingAsync(bool isLoggable) => GetPingAsync();
 
     public async Task<bool> InitializeSocketAsync(CancellationTokenSource? cancellationTokenSource = null)
     {
@@ -233,29 +226,17 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
             item.Value.Clear();
         }
 
-        if (_currentSocket is not null)
-        {
-            await _currentSocket.DisposeAsync();
-        }
+        await CloseAsync().ConfigureAwait(false);
 
-        if (ApiKey is null || BaseURL is null)
+        if (Owner.Settings.Credential.APIKey is null || BaseURL is null)
         {
-            LastConnectionIssue = ConnectionIssueReason.ConfigurationInvalid;
+            LastConnectionIssue = ConnectionIssueReason.AppIssue;
             return false;
         }
 
-        {
-            // All handlers are attached before the socket is published and initialized, so no
-            // early status or message event is missed.
-            var tempSocket = new ExchangeWebSocket(this);
-            tempSocket.OnStatusChanged += SocketOnStatusChanged;
-            tempSocket.OnReceived += SocketOnOnReceived;
-            tempSocket.OnClosed += SocketOnOnClosed;
-            tempSocket.OnError += SocketOnOnError;
-            _currentSocket = tempSocket;
-        }
-
-        return await _currentSocket.InitializeAsync(true, cancellationTokenSource ?? new CancellationTokenSource()).ConfigureAwait(false);
+        // The user stream attaches all handlers and subscriptions before it connects, so no
+        // early status or message event is missed.
+        return await ConnectUserStreamAsync(cancellationTokenSource ?? new CancellationTokenSource()).ConfigureAwait(false);
     }
 
     public async Task<bool> ConnectAsync(CancellationTokenSource? cancellationTokenSource = null)
@@ -268,10 +249,10 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
             LastConnectionIssue = null;
         }
 
-        // The socket is started only after the account check succeeds. The dispose flag is checked
-        // again so a connection started during disposal does not reconnect.
-        if (_isDisposing is false && await InitializeAccountAsync(cancellationTokenSource)
-         && await InitializeSocketAsync(cancellationTokenSource))
+        // StartInternalAsync builds the REST client, syncs the clock and opens the socket and the
+        // account. The dispose flag is checked again so a connection started during disposal does
+        // not reconnect.
+        if (_isDisposing is false && await StartInternalAsync(cancellationTokenSource ?? new CancellationTokenSource()))
         {
             AccountCanTrade = true;
             LastConnectionIssue = null;
@@ -294,11 +275,9 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
         // before the socket is disposed, so any pending subscribe work stops first.
         _resetSocket = true;
         _subscribeCancellationTokenSource?.Cancel();
-        if (_currentSocket is not null)
-        {
-            await _currentSocket.DisposeAsync();
-            _currentSocket = null;
-        }
+        // The stop detaches from the exchange lifecycle, closes the socket and disposes the REST
+        // client.
+        await StopInternalAsync().ConfigureAwait(false);
 
         Status = ConnectionStatus.Disconnected;
     }
@@ -323,7 +302,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
             // Stop-limit and stop-market orders are each replaced on their own. All other orders
             // go in groups of five, as in CancelOrdersAsync. Both lists are indexed together and
             // must be the same length.
-            if (modifiedOrders[i].Type is Braroro.Enums.OrderType.StopLimit or Braroro.Enums.OrderType.StopMarket)
+            if (modifiedOrders[i].Type is OrderType.StopLimit or OrderType.StopMarket)
             {
                 _ = ModifySingleOrderAsync(modifiedOrders[i], originalOrders[i], senderID);
             }
@@ -358,19 +337,19 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
                 // Cancel current order and place a replacement order.
                 await CancelOrderAsync(originalOrder, tempSenderID).ConfigureAwait(false);
 
-                var replacementOrder = modifiedOrder.CloneOrder();
-                // The clone's ID and creation time are cleared and its update time set to now, so
-                // it is placed as a new order rather than tracked as the old one.
-                replacementOrder.ID = null;
-                replacementOrder.Time = default;
-                replacementOrder.UpdatedTime = TimeManager.DateTimeNow;
-                replacementOrder.ModifiedFromNetwork = false;
+                // The clone takes a new client ID and creation time; its exchange ID is cleared and
+                // its update time set to now, so it is placed as a new order rather than tracked
+                // as the old one.
+                var replacementOrder = modifiedOrder.Clone(this, true);
+                replacementOrder.ExchangeOrderID = null;
+                replacementOrder.UpdateTime = DateTime.UtcNow;
+                replacementOrder.ModifyingStatus = OrderModifyingStatus.None;
 
                 await PlaceNewOrderAsync(replacementOrder, tempSenderID).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
-                ProgramCore.LogService.Log(this, nameof(ModifySingleOrderAsync), ex);
+                ProgramCore.LogManager.Logging(AppNotification.ExchangeModifyOrderFailed, [modifiedOrder.ClientID, Owner.Type, SymbolType, Owner.Settings.Title], ex);
             }
         }
 
@@ -382,17 +361,16 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
                 {
                     await CancelOrderAsync(tempOriginalOrders[index], tempSenderID).ConfigureAwait(false);
 
-                    var replacementOrder = tempModifiedOrders[index].CloneOrder();
-                    replacementOrder.ID = null;
-                    replacementOrder.Time = default;
-                    replacementOrder.UpdatedTime = TimeManager.DateTimeNow;
-                    replacementOrder.ModifiedFromNetwork = false;
+                    var replacementOrder = tempModifiedOrders[index].Clone(this, true);
+                    replacementOrder.ExchangeOrderID = null;
+                    replacementOrder.UpdateTime = DateTime.UtcNow;
+                    replacementOrder.ModifyingStatus = OrderModifyingStatus.None;
 
                     await PlaceNewOrderAsync(replacementOrder, tempSenderID).ConfigureAwait(false);
                 }
                 catch (Exception ex)
                 {
-                    ProgramCore.LogService.Log(this, nameof(ModifyTwentyOrdersAsync), ex);
+                    ProgramCore.LogManager.Logging(AppNotification.ExchangeModifyOrderFailed, [tempModifiedOrders[index].ClientID, Owner.Type, SymbolType, Owner.Settings.Title], ex);
                 }
             }
         }
@@ -435,29 +413,10 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
         return Task.FromResult(true);
     }
 
-    public async Task<CredentialValidationResult> IsValidAsync(ExchangeCredential credential, CancellationTokenSource cancellationToken)
-    {
-        // A throwaway connection is built for the credential check. Network use is blocked through
-        // an empty handler when the options forbid network access.
-        var userConn = new GateIoSpotUserConnection(new ForeignExchangeUserConnection(new SyncFileExchange(ExchangeType), handler: TradingCore.Options.ForbidNetwork ? new EmptyHttpMessageHandler() : null));
-        try
-        {
-            await userConn.ConnectAsync().ConfigureAwait(false);
-        }
-        catch (Exception ex)
-        {
-            ProgramCore.LogService.Log(this, nameof(IsValidAsync), ex);
-            return new CredentialValidationResult(false, ValidationFailureReason.NetworkError, userConn.LastConnectionIssue);
-        }
-        finally
-        {
-            // The probe connection is always disposed. The result comes from AccountCanTrade,
-            // which ConnectAsync sets only when both the account and socket setup succeeded.
-            await userConn.DisposeAsync();
-        }
-
-        return userConn.AccountCanTrade
-            ? new CredentialValidationResult(true, null, null)
-            : new CredentialValidationResult(false, ValidationFailureReason.InvalidCredentials, userConn.LastConnectionIssue);
-    }
+    /// <summary>
+    /// The credential check runs on a throwaway REST client with this connection's key; see
+    /// ValidateCredentialsAsync.
+    /// </summary>
+    public Task<CredentialValidationResult> IsValidAsync(ExchangeCredential credential, CancellationTokenSource cancellationToken)
+        => ValidateCredentialsAsync();
 }
