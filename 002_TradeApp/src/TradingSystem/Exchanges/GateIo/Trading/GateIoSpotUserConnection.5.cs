@@ -41,6 +41,8 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
         try
         {
             Status = ConnectionStatus.Connecting;
+            // The account data of an earlier session no longer counts.
+            _isInitialized = false;
 
             var cancellationToken = cancellationTokenSource?.Token;
 

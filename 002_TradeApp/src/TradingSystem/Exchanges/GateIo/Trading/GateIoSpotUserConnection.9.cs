@@ -155,8 +155,8 @@ namespace TradeApp.TradingSystem.Exchanges.GateIo.Trading
         }
 
         /// <summary>
-        /// Starts a new connection attempt and cancels any attempt still in progress. Exceptions
-        /// are absorbed, and Status only changes on success.
+        /// Loads the account again after a reconnect and cancels any load still in progress.
+        /// Exceptions are absorbed, and Status only changes on success.
         /// </summary>
         public async Task ConnectAsync()
         {
@@ -177,7 +177,7 @@ namespace TradeApp.TradingSystem.Exchanges.GateIo.Trading
                 // The delegate ignores the token the pipeline passes in, so cancelling only takes
                 // effect between retries.
                 isConnected = await PollyPolicies.ReInitializeAccountPipeline.ExecuteAsync(
-                    async token => await InitPrivateSocketAsync(0).ConfigureAwait(false),
+                    async token => await InitializeAccountAsync(linkedSource).ConfigureAwait(false),
                     linkedSource.Token).ConfigureAwait(false);
             }
             catch (OperationCanceledException)

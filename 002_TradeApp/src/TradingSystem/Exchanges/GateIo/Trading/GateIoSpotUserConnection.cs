@@ -103,12 +103,13 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
                     _isRestStatusBanned = false;
                 }
 
-                // On a return to Connected after a reset, the assets are refreshed and the method
-                // returns early. In that case no bus message is sent, _localStatus stays as it was
-                // and OnStatusChanged is not raised.
+                // On a return to Connected after a reset, the account is loaded again (ConnectAsync
+                // of .9) and the method returns early. In that case no bus message is sent,
+                // _localStatus stays as it was and OnStatusChanged is not raised; the load sets
+                // Connected once it succeeds.
                 if (value == ConnectionStatus.Connected)
                 {
-                    _ = UpdateAssetsAsync();
+                    _ = ConnectAsync();
                     return;
                 }
             }
