@@ -12,7 +12,6 @@ using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
-using TradeApp.Views;
 
 namespace TradeApp;
 

@@ -22,7 +22,6 @@ using TradeApp.Models.TradingSystem.Messages;
 using TradeApp.Models.TradingSystem.PriceLevels;
 using TradeApp.TradingSystem;
 using TradeApp.ViewModels.Docking.Documents;
-using TradeApp.Views;
 using Braroro.Enums;
 using Braroro.Utils;
 using NotificationType = TradeApp.Core.Enums.NotificationType;

@@ -66,7 +66,7 @@ internal sealed class PropExchange : IExchange, IAsyncDisposable
 
         _iconImage = new SvgImage
         {
-            Source = SvgSource.Load("avares://Braroro.terminal/Assets/PropTrader.svg")
+            Source = SvgSource.Load("avares://TradeApp/Assets/PropTrader.svg")
         };
 
         // The provider receives this exchange before construction finishes; every field it might

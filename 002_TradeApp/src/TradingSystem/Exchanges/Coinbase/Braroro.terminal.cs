@@ -274,7 +274,7 @@ internal sealed class CoinbaseExchange<T> : IExchange, IAsyncDisposable
     {
         Icon = new SvgImage
         {
-            Source = SvgSource.Load("avares://Braroro.terminal/Assets/Icons/SVG/Exchanges/coinbase.svg")
+            Source = SvgSource.Load("avares://TradeApp/Assets/Icons/SVG/Exchanges/coinbase.svg")
         };
     }
 

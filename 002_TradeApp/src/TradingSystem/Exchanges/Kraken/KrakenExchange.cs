@@ -263,7 +263,7 @@ namespace TradeApp.TradingSystem.Exchanges.Kraken
             GlobalTradingConfig = new TradingExchangeConfig(Type);
             Icon = new SvgImage
             {
-                Source = Avalonia.Svg.Skia.SvgSource.Load("avares://Braroro.terminal/Assets/Icons/SVG/Exchanges/kraken.svg", null),
+                Source = Avalonia.Svg.Skia.SvgSource.Load("avares://TradeApp/Assets/Icons/SVG/Exchanges/kraken.svg", null),
             };
         }
 

@@ -23,7 +23,6 @@ using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.Models.Configuration.App;
-using TradeApp.Views;
 using Braroro.Enums;
 
 namespace TradeApp.ViewModels.Docking.Documents;

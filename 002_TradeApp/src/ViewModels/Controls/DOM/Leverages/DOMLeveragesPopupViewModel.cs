@@ -9,7 +9,6 @@ using TradeApp.Models.TradingSystem.Leverages;
 using TradeApp.TradingSystem;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.ViewModels.Docking.Documents;
-using TradeApp.Views;
 
 namespace TradeApp.ViewModels.Controls.DOM.Leverages;
 
