@@ -230,6 +230,12 @@ internal class VolumeButton : IMouseInteractionObject, IDisposable
         if (viewModel != null)
             viewModel.OnSymbolChanged -= OnSymbolChanged;
     }
+    /// <summary>
+    /// Where the volume's edit panel stands over this button, in the order book's pixels, moved
+    /// down by offsetY.
+    /// </summary>
+    internal Avalonia.Rect GetPanelBounds(int offsetY) =>
+        new(Shift.X + Bounds.X, Shift.Y + Bounds.Y + offsetY, Bounds.Width, Bounds.Height);
     internal void UpdateVolume()
     {
         parent.UpdateBounds();
