@@ -68,7 +68,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
         CancellationTokenSource? cancellationTokenSource)
     {
         // Null or disposed client is reported as failure (null), not as an empty result.
-        if (_restClient?.IsDisposed != false)
+        if (_restService?.IsDisposed != false)
         {
             return null;
         }
@@ -89,7 +89,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 
         try
         {
-            return await _restClient.SendSignedAsync<GateIoFuturesPosition[]>(
+            return await _restService.SendSignedAsync<GateIoFuturesPosition[]>(
                     string.Format(CultureInfoUtility.DefaultCultureInfo, GateIoConsts.GetFuturesUserPositions,
                         settlementAsset),
                     HttpMethod.Get, SyncDateTime, 45000, source.Token, parameters)
@@ -97,9 +97,9 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
         }
         catch (DefaultRestException exception)
         {
-            // Messages listed in _ignoredErrorMessages are treated as "nothing to report" and
+            // Messages listed in _notFoundErrorLabels are treated as "nothing to report" and
             // yield an empty page instead of null, so the outer loop keeps going.
-            if (_ignoredErrorMessages.Any(x => exception.Message.Contains(x)))
+            if (_notFoundErrorLabels.Any(x => exception.Message.Contains(x)))
             {
                 return [];
             }
@@ -109,7 +109,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
         catch (Exception exception)
         {
             ProgramCore.LogManager.Logging(AppNotification.ExchangeLoadAccountFailed,
-                new object[] { GetExchangeInfo().Type, SymbolType, GetExchangeInfo().Settings.Title }, exception);
+                new object[] { Owner.Type, SymbolType, Owner.Settings.Title }, exception);
         }
 
         // Reached only after a handled or logged failure; null tells the caller the page could not
@@ -120,7 +120,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
     private async Task<GateIoFuturesRiskTier[]?> LoadRiskTiersPageAsync(
         GateIoFuturesSettleAssetType settlementAsset, int offset, CancellationTokenSource? cancellationTokenSource)
     {
-        if (_restClient?.IsDisposed != false)
+        if (_restService?.IsDisposed != false)
         {
             return null;
         }
@@ -137,14 +137,14 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 
         try
         {
-            return await _restClient.SendSignedAsync<GateIoFuturesRiskTier[]>(
+            return await _restService.SendSignedAsync<GateIoFuturesRiskTier[]>(
                     string.Format(CultureInfoUtility.DefaultCultureInfo, GateIoConsts.GetRiskTiers, settlementAsset),
                     HttpMethod.Get, SyncDateTime, 45000, source.Token, parameters)
                 .ConfigureAwait(false);
         }
         catch (DefaultRestException exception)
         {
-            if (_ignoredErrorMessages.Any(x => exception.Message.Contains(x)))
+            if (_notFoundErrorLabels.Any(x => exception.Message.Contains(x)))
             {
                 return [];
             }
@@ -154,7 +154,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
         catch (Exception exception)
         {
             ProgramCore.LogManager.Logging(AppNotification.ExchangeLoadAccountFailed,
-                new object[] { GetExchangeInfo().Type, SymbolType, GetExchangeInfo().Settings.Title }, exception);
+                new object[] { Owner.Type, SymbolType, Owner.Settings.Title }, exception);
         }
 
         return null;
@@ -248,7 +248,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
     private async Task<GateIoFuturesUserTrade[]?> LoadUserTradesAsync(
         Symbol symbol, string? lastTradeId, CancellationTokenSource? cancellationTokenSource)
     {
-        if (_restClient?.IsDisposed != false)
+        if (_restService?.IsDisposed != false)
         {
             return null;
         }
@@ -277,7 +277,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
                 : CancellationTokenSource.CreateLinkedTokenSource(cancellationTokenSource.Token);
             source.CancelAfter(TimeSpan.FromSeconds(120));
 
-            return await _restClient.SendSignedAsync<GateIoFuturesUserTrade[]>(
+            return await _restService.SendSignedAsync<GateIoFuturesUserTrade[]>(
                     string.Format(CultureInfoUtility.DefaultCultureInfo, GateIoConsts.GetFuturesUserTradesUrl,
                         settlementAsset),
                     HttpMethod.Get, SyncDateTime, 45000, source.Token, parameters)
@@ -290,7 +290,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
         catch (Exception exception)
         {
             ProgramCore.LogManager.Logging(AppNotification.ExchangeLoadTradesFailed,
-                new object[] { symbol.Name, GetExchangeInfo().Type, SymbolType, GetExchangeInfo().Settings.Title },
+                new object[] { symbol.Name, Owner.Type, SymbolType, Owner.Settings.Title },
                 exception);
         }
 

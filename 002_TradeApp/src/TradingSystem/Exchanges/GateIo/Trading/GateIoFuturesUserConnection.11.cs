@@ -34,7 +34,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
     /// <returns>A task representing the asynchronous operation.</returns>
     private async Task UpdateDailyTradesAsync(Symbol symbol)
     {
-        var trades = await GetUserTradesAsync(symbol, null, null).ConfigureAwait(false);
+        var trades = await LoadUserTradesAsync(symbol, null, null).ConfigureAwait(false);
         if (trades != null)
         {
             var tradeList = new List<Trade>(trades.Length);
@@ -48,7 +48,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
             
             // Called even with an empty list, which lets the account clear the day's fills; a null
             // response leaves the account unchanged.
-            GetExchangeConnection().Account.UpdateDailyTrades(symbol, tradeList);
+            Owner.Account.UpdateDailyTrades(symbol, tradeList);
         }
     }
 
@@ -64,13 +64,13 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
     {
         if (_restService == null || _restService.IsDisposed)
         {
-            ProgramCore.LogManager.Logging(AppNotification.RestServiceUnavailable, $"GateIO.{SymbolType}.ModifyOrder", null);
+            ProgramCore.LogManager.Logging(AppNotification.RestServiceDisposed, $"GateIO.{SymbolType}.ModifyOrder", null);
             return;
         }
 
         // Registered before the request so that a stream update arriving ahead of the REST reply
         // can be matched to this amend by its client ID.
-        GetExchangeConnection().AddWaitedMessage(modifiedOrder.ClientID, new BusMessage(this, new OutputModifyOrder(modifiedOrder), chainID));
+        Owner.AddWaitedMessage(modifiedOrder.ClientID, new BusMessage(this, new OutputModifyOrder(modifiedOrder), chainID));
 
         var parameters = new Dictionary<string, object>(StringComparer.Ordinal)
         {
@@ -109,7 +109,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
                 // Ping holds the full round trip of the amend in milliseconds and is set on both
                 // success and failure.
                 modifiedOrder.Ping = (uint)stopwatch.ElapsedMilliseconds;
-                OrderPlaced?.Invoke(this, new OrderPlacedEventArgs(modifiedOrder.ExchangeOrderID, modifiedOrder.ClientID));
+                _onOrderPlaced?.Invoke(this, new OrderPlacedEventArgs(modifiedOrder.ExchangeOrderID, modifiedOrder.ClientID));
             }
         }
         catch (DefaultRestException ex)
@@ -122,7 +122,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
             modifiedOrder.Price = modifiedOrder.Price;
             modifiedOrder.StopPrice = modifiedOrder.StopPrice;
             if (modifiedOrder.Position != null) modifiedOrder.Position.IsClosing = false;
-            OrderModifyFailed?.Invoke(this, new OrderIdInfo(modifiedOrder.ExchangeOrderID, modifiedOrder.ClientID));
+            _onOrderPlacedError?.Invoke(this, new OrderIdInfo(modifiedOrder.ExchangeOrderID, modifiedOrder.ClientID));
             HandleRestException(ex, senderID, modifiedOrder.Symbol, modifiedOrder, parameters);
         }
         catch (Exception ex)
@@ -133,9 +133,9 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
             modifiedOrder.Price = modifiedOrder.Price;
             modifiedOrder.StopPrice = modifiedOrder.StopPrice;
             if (modifiedOrder.Position != null) modifiedOrder.Position.IsClosing = false;
-            OrderModifyFailed?.Invoke(this, new OrderIdInfo(modifiedOrder.ExchangeOrderID, modifiedOrder.ClientID));
-            var connection = GetExchangeConnection();
-            ProgramCore.LogManager.Logging(AppNotification.ModifyOrderError, new object[] { modifiedOrder.ClientID, connection.Type, SymbolType, connection.Settings.Title }, ex);
+            _onOrderPlacedError?.Invoke(this, new OrderIdInfo(modifiedOrder.ExchangeOrderID, modifiedOrder.ClientID));
+            var connection = Owner;
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeModifyOrderFailed, new object[] { modifiedOrder.ClientID, connection.Type, SymbolType, connection.Settings.Title }, ex);
         }
     }
 
@@ -147,7 +147,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
     /// <param name="senderID">The unique identifier of the message initiator.</param>
     /// <param name="chainID">The identifier of the message chain.</param>
     /// <returns>A task representing the asynchronous operation.</returns>
-    private async Task ModifyOrdersAsync(List<Order> modifiedOrders, List<Order> originalOrders, string senderID, Guid chainID)
+    public async Task ModifyOrdersAsync(List<Order> modifiedOrders, List<Order> originalOrders, string senderID, Guid chainID)
     {
         // At most 8 amends run at once, with a 200 ms pause after each full batch to pace requests
         // to the exchange.

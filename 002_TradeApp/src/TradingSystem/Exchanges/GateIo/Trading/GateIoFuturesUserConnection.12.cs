@@ -19,7 +19,7 @@ namespace TradeApp.TradingSystem.Exchanges.GateIo.Trading;
 
 internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnectionByType, IRestProvider, IAsyncDisposable, IBusSender
 {
-    private async Task PlaceNewOrderAsync(Order order, string senderID)
+    private async Task SendNewOrderAsync(Order order, string senderID)
     {
         // Stop-type orders go to the trigger endpoint instead. The returned task is not awaited,
         // so failures there are handled only by that method's own catch blocks.
@@ -58,7 +58,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
             order.Ping = (uint)_orderPingMeasure.ElapsedMilliseconds;
             // The order id and text both come from the exchange response, while the trigger path
             // reports the client id instead.
-            OrderPlaced?.Invoke(this, new OrderPlacedEventArgs(_futureOrder.Id, _futureOrder.Text));
+            _onOrderPlaced?.Invoke(this, new OrderPlacedEventArgs(_futureOrder.Id, _futureOrder.Text));
         }
         catch (DefaultRestException ex)
         {
@@ -69,16 +69,16 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
             order.Position?.IsClosing = false;
             // The failure event carries the order's own ids because the exchange returned no id on
             // this path.
-            OrderPlacementFailed?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
-            HandleOrderRestException(ex, senderID, order.Symbol, order, _body);
+            _onOrderPlacedError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+            HandleRestException(ex, senderID, order.Symbol, order, _body);
         }
         catch (Exception ex2)
         {
             _orderPingMeasure?.Stop();
             order.Ping = (uint)(_orderPingMeasure?.ElapsedMilliseconds ?? 0);
             order.Position?.IsClosing = false;
-            OrderPlacementFailed?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
-            ProgramCore.LogManager.Logging(AppNotification.TradeConnectionOrderRequestError, [Exchange.Type, GetAccountConnection().Settings.Title, order], ex2);
+            _onOrderPlacedError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+            ProgramCore.LogManager.Logging(AppNotification.TradeConnectionOrderRequestError, [Exchange.Type, Owner.Settings.Title, order], ex2);
         }
     }
     
@@ -108,23 +108,23 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
                 
             _orderPingMeasure.Stop();
             order.Ping = (uint)_orderPingMeasure.ElapsedMilliseconds;
-            OrderPlaced?.Invoke(this, new OrderPlacedEventArgs(_triggerOrder.Id, order.ClientID));
+            _onOrderPlaced?.Invoke(this, new OrderPlacedEventArgs(_triggerOrder.Id, order.ClientID));
         }
         catch (DefaultRestException ex)
         {
             _orderPingMeasure?.Stop();
             order.Ping = (uint)(_orderPingMeasure?.ElapsedMilliseconds ?? 0);
             order.Position?.IsClosing = false;
-            OrderPlacementFailed?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
-            HandleOrderRestException(ex, senderID, order.Symbol, order, _body);
+            _onOrderPlacedError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+            HandleRestException(ex, senderID, order.Symbol, order, _body);
         }
         catch (Exception ex2)
         {
             _orderPingMeasure?.Stop();
             order.Ping = (uint)(_orderPingMeasure?.ElapsedMilliseconds ?? 0);
             order.Position?.IsClosing = false;
-            OrderPlacementFailed?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
-            ProgramCore.LogManager.Logging(AppNotification.TradeConnectionOrderRequestError, [Exchange.Type, GetAccountConnection().Settings.Title, order], ex2);
+            _onOrderPlacedError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+            ProgramCore.LogManager.Logging(AppNotification.TradeConnectionOrderRequestError, [Exchange.Type, Owner.Settings.Title, order], ex2);
         }
     }
     
@@ -229,14 +229,14 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
         // Sockets are stopped before the account reconnect begins so that old and new connections
         // do not run side by side.
         await StopSocketsAsync().ConfigureAwait(false);
-        GetAccountConnection().ReconnectAsync();
+        Owner.ReconnectAsync();
     }
 
     private async Task<bool> ReconnectSocketAsync(ExchangeWebSocket socket, int reconnectionCount)
     {
         // The settle asset is found by socket reference; a socket no longer in the map is not
         // reconnected and reports false.
-        var _socketBySettleAsset = _sockets.FirstOrDefault(s => s.Value == socket);
+        var _socketBySettleAsset = _webSockets.FirstOrDefault(s => s.Value == socket);
         if (_socketBySettleAsset.Value is null)
             return false;
 
@@ -247,10 +247,10 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
         // The map is read again after subscribing because the entry may have been replaced or
         // removed meanwhile; in that case the subscribe result is returned without restoring the
         // counter.
-        if (!_subscribed || !_sockets.TryGetValue(_settleAssetType, out var _socketRef) || _socketRef == null)
+        if (!_subscribed || !_webSockets.TryGetValue(_settleAssetType, out var _socketRef) || _socketRef == null)
             return _subscribed;
 
-        if (_socketStates.TryGetValue(_socketRef, out var _socketState))
+        if (_webSocketStates.TryGetValue(_socketRef, out var _socketState))
             _socketState.ReconnectionCount = reconnectionCount;
 
         return true;

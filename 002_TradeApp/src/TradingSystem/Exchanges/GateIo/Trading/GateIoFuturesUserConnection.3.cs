@@ -49,7 +49,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 			{
 				// The channel is marked as confirmed only after the subscribe event arrives for
 				// it.
-				O6xlS8oRr95[socket].ConfirmedChannels.Add(Encoding.UTF8.GetString(channelSpan)!);
+				_webSocketStates[socket].ConfirmedChannels.Add(Encoding.UTF8.GetString(channelSpan)!);
 				SetLastUpdateToUnknownPosition();
 				return;
 			}
@@ -120,31 +120,31 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 				if (message.IsLiquidation)
 				{
 					ProgramCore.LogManager.Logging(AppNotification.PositionLiquidated,
-						[mappedOrder.Symbol.Name, GetConnectionModule().Settings.Title]);
+						[mappedOrder.Symbol.Name, Owner.Settings.Title]);
 					var notificationSettings = new NotificationSettings(NotificationType.Both)
-						.WithExchange(GetConnectionModule().Type);
+						.WithExchange(Owner.Type);
 					ProgramCore.Notifier.Publish(AppNotification.PositionLiquidated, notificationSettings,
 						mappedOrder.Symbol.Name);
 				}
 				else if (message.FinishedAs == GateIoOrderFinishType.auto_deleveraged)
 				{
 					var notificationSettings = new NotificationSettings(NotificationType.Toast)
-						.WithExchange(GetConnectionModule().Type);
+						.WithExchange(Owner.Type);
 					ProgramCore.Notifier.Publish(AppNotification.PositionIsADL, notificationSettings, mappedOrder.Symbol.Name);
-					ProgramCore.LogManager.Logging(AppNotification.PositionIsADL, [mappedOrder.Symbol.Name, GetConnectionModule().Settings.Title]);
+					ProgramCore.LogManager.Logging(AppNotification.PositionIsADL, [mappedOrder.Symbol.Name, Owner.Settings.Title]);
 
 				}
-				GetConnectionModule().Account.Append(mappedOrder);
+				Owner.Account.Append(mappedOrder);
 				// Trades that arrived before this order are removed and applied now, after the
 				// order itself, with the exchange order ID and client ID of the mapped order.
-				if (pKOlSU1tY35.TryRemove(mappedOrder.ExchangeOrderID, out var trades))
+				if (_recentTrades.TryRemove(mappedOrder.ExchangeOrderID, out var trades))
 				{
 					foreach (var trade in trades)
 					{
-						GetConnectionModule().Account.Append(trade, mappedOrder.ExchangeOrderID, mappedOrder.ClientID);
+						Owner.Account.Append(trade, mappedOrder.ExchangeOrderID, mappedOrder.ClientID);
 					}
 				}
-				ProgramCore.BusService.SendMessage(this, TradingCore.TradingSystem, GetConnectionModule().Account, GuidUtility.GenerateNotCryptoQualityGuid());
+				ProgramCore.BusService.SendMessage(this, TradingCore.TradingSystem, Owner.Account, GuidUtility.GenerateNotCryptoQualityGuid());
 			}
 			catch (NotSupportedException)
 			{
@@ -172,24 +172,24 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 				//As a solution to such behavior, we set the client ID to the client ID the strategic order.
 				if (mappedOrder.Type is OrderType.StopLoss)
 				{
-					var strategicOrder = TradingCore.TradingSystem.StrategicOrderHandler.GetStrategicOrders(GetConnectionModule(), mappedOrder.Symbol).Find(p => p.ClientID == mappedOrder.ClientID);
+					var strategicOrder = TradingCore.TradingSystem.StrategicOrderHandler.GetStrategicOrders(Owner, mappedOrder.Symbol).Find(p => p.ClientID == mappedOrder.ClientID);
 					if (strategicOrder is not null)
 					{
 						mappedOrder.ClientID = strategicOrder.ClientID;
 					}
 				}
 #pragma warning restore CA1859
-				GetConnectionModule().Account.Append(mappedOrder);
+				Owner.Account.Append(mappedOrder);
 				// Same draining of early trades as in ProcessOrders, but it runs after the client
 				// ID has possibly been taken from the strategic order.
-				if (pKOlSU1tY35.TryRemove(mappedOrder.ExchangeOrderID, out var trades))
+				if (_recentTrades.TryRemove(mappedOrder.ExchangeOrderID, out var trades))
 				{
 					foreach (var trade in trades)
 					{
-						GetConnectionModule().Account.Append(trade, mappedOrder.ExchangeOrderID, mappedOrder.ClientID);
+						Owner.Account.Append(trade, mappedOrder.ExchangeOrderID, mappedOrder.ClientID);
 					}
 				}
-				ProgramCore.BusService.SendMessage(this, TradingCore.TradingSystem, GetConnectionModule().Account, GuidUtility.GenerateNotCryptoQualityGuid());
+				ProgramCore.BusService.SendMessage(this, TradingCore.TradingSystem, Owner.Account, GuidUtility.GenerateNotCryptoQualityGuid());
 			}
 			catch (NotSupportedException)
 			{
@@ -203,7 +203,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 		// array throws and is logged by the caller.
 		foreach (var item in messages!)
 		{
-			var asset = GetConnectionModule().Account.GetAsset(item.Asset, AssetType.Future);
+			var asset = Owner.Account.GetAsset(item.Asset, AssetType.Future);
 			if (asset is not null)
 			{
 				// Item.Change is a delta and is added to both total and available balance; balance
@@ -213,7 +213,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 				changedAssets.Add(asset);
 			}
 		}
-		GetConnectionModule().Account.Append(changedAssets);
+		Owner.Account.Append(changedAssets);
 	}
 
 	private void ProcessUserTrades(GateIoFuturesUserTradeMessage[] messages)
@@ -236,26 +236,26 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 				// it may receive an crossing order trade earlier than an order.
 				// Account recalculates a position value after receiving every object, and if an order update doesn't have a corresponding trade it throws an exception,
 				// so we need to save these trades to apply a crossing order trade only when the client places this order.
-				var existingOrder = GetConnectionModule().Account.GetOrder(message.OrderId.ToString(CultureInfo.InvariantCulture)) ??
-                                    GetConnectionModule().Account.GetOrders().Find(x => x.ClientID == message.Text);
+				var existingOrder = Owner.Account.GetOrder(message.OrderId.ToString(CultureInfo.InvariantCulture)) ??
+                                    Owner.Account.GetOrders().Find(x => x.ClientID == message.Text);
 				// Market orders, filled orders and orders that already have executed quantity take
 				// the trade straight away; only a fresh non-market order defers it.
 				if (existingOrder is not null && existingOrder.Status is not OrderStatus.Filled && existingOrder.ExecutedQuantity is 0 && existingOrder.Type is not OrderType.Market)
 				{
-					if (pKOlSU1tY35.TryGetValue(existingOrder.ExchangeOrderID, out var trades))
+					if (_recentTrades.TryGetValue(existingOrder.ExchangeOrderID, out var trades))
 					{
 						trades.Add(mappedTrade);
 
 					}
 					else
 					{
-						pKOlSU1tY35.TryAdd(existingOrder.ExchangeOrderID, [mappedTrade]);
+						_recentTrades.TryAdd(existingOrder.ExchangeOrderID, [mappedTrade]);
 					}
 				}
 				else
 				{
-					GetConnectionModule().Account.Append(mappedTrade, message.OrderId.ToString(CultureInfo.InvariantCulture), message.Text);
-					ProgramCore.BusService.SendMessage(this, TradingCore.TradingSystem, GetConnectionModule().Account, GuidUtility.GenerateNotCryptoQualityGuid());
+					Owner.Account.Append(mappedTrade, message.OrderId.ToString(CultureInfo.InvariantCulture), message.Text);
+					ProgramCore.BusService.SendMessage(this, TradingCore.TradingSystem, Owner.Account, GuidUtility.GenerateNotCryptoQualityGuid());
 				}
 				ScheduleFetchPositions();
 			}
@@ -283,7 +283,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 				// answers a pending subscription; only the first update for that symbol reports
 				// true.
 				var wasSubscribed = GxdlcslNhUk.Remove(symbol);
-				GetConnectionModule().Account.AddOrUpdateLeverage(symbol, maxLeverage: message.MaxLeverage, leverage: leverage, wasSubscribed: wasSubscribed);
+				Owner.Account.AddOrUpdateLeverage(symbol, maxLeverage: message.MaxLeverage, leverage: leverage, wasSubscribed: wasSubscribed);
 			}
 		}
 	}
@@ -294,7 +294,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 		{
 			return;
 		}
-		var position = GetConnectionModule().Account.GetPosition(symbol);
+		var position = Owner.Account.GetPosition(symbol);
 		if (position is null)
 		{
 			return;
@@ -393,7 +393,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 	private List<Position> GetOpenedPositions()
 	{
 		var positions = new List<Position>();
-		foreach (var position in GetConnectionModule().Account.GetPositions())
+		foreach (var position in Owner.Account.GetPositions())
 		{
 			if (position.Symbol.Type is SymbolType.Future && !position.IsClosed && position.Quantity != 0)
 			{
@@ -412,7 +412,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 			StoreFetchedPositions(positions);
 			foreach (var position in openedPositions)
 			{
-				if (tVylSheKyPO.TryGetValue(position.Symbol, out var fetchedPosition))
+				if (_positions.TryGetValue(position.Symbol, out var fetchedPosition))
 				{
 					var adlRiskLevel = GateOrderMapper.ToAdlRiskLevel(fetchedPosition);
 					if (position.AdlRiskLevel != adlRiskLevel)
@@ -437,13 +437,13 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 	{
 		// Each fetch fully replaces the previous snapshot, so contracts missing from the response
 		// drop out.
-		tVylSheKyPO.Clear();
+		_positions.Clear();
 		foreach (var fetchedPosition in positions)
 		{
 			var symbol = Exchange.SymbolStorage[fetchedPosition.Contract, SymbolType.Future];
 			if (symbol is not null)
 			{
-				tVylSheKyPO[symbol] = fetchedPosition;
+				_positions[symbol] = fetchedPosition;
 			}
 		}
 	}
@@ -463,7 +463,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 		{
 			// A connected socket restarts a single 20 second confirmation timer instead of
 			// changing the connection status.
-			_ = O6xlS8oRr95[exchangeSocket].ConfirmationTimer?.Change(TimeSpan.FromSeconds(20), Timeout.InfiniteTimeSpan);
+			_ = _webSocketStates[exchangeSocket].ConfirmationTimer?.Change(TimeSpan.FromSeconds(20), Timeout.InfiniteTimeSpan);
 			return;
 		}
 
@@ -475,7 +475,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 		}
 
 		Status = exchangeSocket.Status;
-		O6xlS8oRr95[exchangeSocket].ResetSocketState();
+		_webSocketStates[exchangeSocket].ResetSocketState();
 		LastConnectionIssue = exchangeSocket.LastConnectionIssue;
 	}
 	private async Task ResendOrderAsync(Order modifiedOrder, Order originalOrder, string senderID, Guid chainID)
@@ -493,7 +493,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 			insertOrder.Order.ClientID = clientID;
 		}
 
-		var callsResult = await ProgramCore.BusService.SendMessageAsync(this, GetConnectionModule(), cancellationOrder, insertOrder, chainID);
+		var callsResult = await ProgramCore.BusService.SendMessageAsync(this, Owner, cancellationOrder, insertOrder, chainID);
 		foreach (var call in callsResult)
 		{
 			// Only failed calls are inspected; the loop stops at the first failed call that is
@@ -516,14 +516,14 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 			{
 				SchedulePlaceOrder(modifiedOrder, senderID);
 				ProgramCore.LogManager.Logging(AppNotification.Error, [
-                    $"{GetConnectionModule().Settings.Title} {modifiedOrder.Symbol.Name} {modifiedOrder.Type}", "Schedule placing order", originalOrder.ClientID, modifiedOrder.ClientID
+                    $"{Owner.Settings.Title} {modifiedOrder.Symbol.Name} {modifiedOrder.Type}", "Schedule placing order", originalOrder.ClientID, modifiedOrder.ClientID
 				]);
 				break;
 			}
 			//Cancel the order only if it's successfully placed.
 			//This is necessary because each request flow must receive only one response;
 			//handling potential errors isn't practical, as this flow runs on a separate thread in the user's module.
-			ProgramCore.BusService.SendMessage(this, GetConnectionModule(), cancellationOrder, chainID);
+			ProgramCore.BusService.SendMessage(this, Owner, cancellationOrder, chainID);
 			break;
 		}
 	}
@@ -531,10 +531,10 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 	{
 		//Create a new ClientOrderID to distinguish between forthcoming modified and original orders.
 
-		ProgramCore.BusService.SendMessage(this, GetConnectionModule(), new InputCancelOrder(originalOrder));
+		ProgramCore.BusService.SendMessage(this, Owner, new InputCancelOrder(originalOrder));
 
 		modifiedOrder.ClientID = GenerateClientOrderID();
-		ProgramCore.BusService.SendMessage(this, GetConnectionModule(), new InputPlaceOrder(modifiedOrder));
+		ProgramCore.BusService.SendMessage(this, Owner, new InputPlaceOrder(modifiedOrder));
 	}
 	private string? SendAuthentication(ISocketRequest requestObject)
 	{
@@ -547,11 +547,11 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 		// The signature covers channel, event and the timestamp in seconds, so the timestamp is
 		// set before signing.
 		authRequest.Timestamp = DateTime.UtcNow.ConvertToSeconds().GetValueOrDefault();
-		var signature = UqElSn00Evs?.Sign($"channel={authRequest.Channel}&event={authRequest.Event}&time={authRequest.Timestamp}") ?? string.Empty;
+		var signature = _signatureService?.Sign($"channel={authRequest.Channel}&event={authRequest.Event}&time={authRequest.Timestamp}") ?? string.Empty;
 
 		authRequest.Auth = new GateIoSocketAuthInfo
 		{
-			Key = GetConnectionModule().Settings.Credential.APIKey,
+			Key = Owner.Settings.Credential.APIKey,
 			Sign = signature,
 			Method = "api_key",
 		};
@@ -625,14 +625,14 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 			item.CancellationReason = cancellationReason;
 			item.CancellationTime = ConverterUtility.ToUnixTimeMs(DateTime.UtcNow);
 		}
-		GetConnectionModule().Account.Append(orders.Cast<Order>());
+		Owner.Account.Append(orders.Cast<Order>());
 	}
 	private async Task<bool> AbortTriggeredOrdersAsync(GateIoFuturesSettleAssetType settlementAsset, CancellationTokenSource? cancellationTokenSource = null)
 	{
 		var apiUrl = string.Format(null, GateIoConsts.AbortExistingTriggerOrdersUrl, settlementAsset);
 		// Without a caller's source, a token source linked to the module's base token is created
 		// for the rate limiter wait.
-		await RateLimit.CancelOrder.UseAsync(cancellationTokenSource ?? CancellationTokenSource.CreateLinkedTokenSource(GetConnectionModule().BaseToken));
+		await RateLimit.CancelOrder.UseAsync(cancellationTokenSource ?? CancellationTokenSource.CreateLinkedTokenSource(Owner.BaseToken));
 		var ex = await ProgramCore.CommunicationService.CallAPIAsync(HttpMethod.Delete, apiUrl);
 		return ex is null;
 	}

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.Text;
 using CommunityToolkit.HighPerformance.Buffers;
 using TradeApp.Core;
@@ -20,13 +21,7 @@ using Position = TradeApp.Models.TradingSystem.Position;
 
 namespace TradeApp.TradingSystem.Exchanges.GateIo.Trading;
 
-internal sealed partial class GateIoFuturesUserConnection(
-    ExchangeConnection exchange,
-    StateController stateController,
-    Wallet wallet,
-    IArchiveFile archiveFile,
-    bool dustMode)
-    : IExchangeUserConnectionByType, IRestProvider, IAsyncDisposable, IBusSender
+internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnectionByType, IRestProvider, IAsyncDisposable, IBusSender
 {
     /// <summary>
     /// Выполнить полную инициализацию состояния аккаунта для Futures:
@@ -44,7 +39,7 @@ internal sealed partial class GateIoFuturesUserConnection(
         List<Position> loadedPositions = new List<Position>();
 
         // Очищать перед загрузкой, чтобы не накапливать устаревшие плечи при каждом новом вызове.
-        GetConnection().Account.ClearLeveragesInfo();
+        Owner.Account.ClearLeveragesInfo();
 
         foreach (GateIoFuturesPosition position in positions)
         {
@@ -60,7 +55,7 @@ internal sealed partial class GateIoFuturesUserConnection(
 
             // Leverage is recorded before the zero-quantity check, so contracts with no open
             // position still get their leverage and max leverage cached.
-            GetConnection().Account.AddOrUpdateLeverage(symbol, null, position.MaxLeverage, leverage);
+            Owner.Account.AddOrUpdateLeverage(symbol, null, position.MaxLeverage, leverage, false, LeverageSetupType.User);
 
             if (position.Quantity == 0) continue;
 
@@ -79,24 +74,24 @@ internal sealed partial class GateIoFuturesUserConnection(
 
         // Positions are appended once, after the loop, so the account receives the full set in one
         // batch.
-        GetConnection().Account.Append(loadedPositions);
-        // Only balances whose settle asset matches the connection's default settle asset are
-        // added; the others are dropped.
-        GetConnection().Account.Append(accounts.Where(x => x.Settle == exchange.DefaultSettleAsset).Select(ConvertToAsset));
+        Owner.Account.Append(loadedPositions);
+        // Only balances that name an asset are added; the empty accounts that stand for an ignored
+        // settle asset error are dropped.
+        Owner.Account.Append(accounts.Where(x => !string.IsNullOrWhiteSpace(x.Asset)).Select(MapAccountToAsset));
 
         foreach (var order in openOrders)
         {
             Order? item = order.ToOrder(Exchange);
             if (item is not null)
             {
-                item.ExchangeConnectionID = GetConnection().ID;
+                item.ExchangeConnectionID = Owner.ID;
 
                 // Stop-limit and take-profit orders start in Loading, so they are marked as not
                 // yet ready to modify when they first appear.
                 if (item.Type is OrderType.StopLimit or OrderType.TakeProfit)
                     item.ModifyingStatus = OrderModifyingStatus.Loading;
 
-                GetConnection().Account.Append(item);
+                Owner.Account.Append(item);
             }
         }
 
@@ -105,11 +100,11 @@ internal sealed partial class GateIoFuturesUserConnection(
             Order? item = order.ToOrder(Exchange);
             if (item is not null)
             {
-                item.ExchangeConnectionID = GetConnection().ID;
+                item.ExchangeConnectionID = Owner.ID;
                 if (item.Type is OrderType.StopLimit or OrderType.TakeProfit)
                     item.ModifyingStatus = OrderModifyingStatus.Loading;
 
-                GetConnection().Account.Append(item);
+                Owner.Account.Append(item);
             }
         }
 
@@ -123,8 +118,8 @@ internal sealed partial class GateIoFuturesUserConnection(
     public async Task<bool> CancelOrderAsync(Symbol symbol, string senderID = null)
     {
         var staticTasks = new List<Task<bool>>(2);
-        var hasOrders = GetConnection().Account.GetOrders().Exists(x => x.Status == OrderStatus.New);
-        var hasStopOrders = GetConnection().Account.GetOrders().Exists(x => x.Status == OrderStatus.Untriggered);
+        var hasOrders = Owner.Account.GetOrders().Exists(x => x.Status == OrderStatus.Open && !x.IsTrigger);
+        var hasStopOrders = Owner.Account.GetOrders().Exists(x => x.Status == OrderStatus.Open && x.IsTrigger);
 
         if (hasOrders)
             staticTasks.Add(CancelAllOrdersAsync(symbol, GateIoConsts.ProcessFuturesOrderUrl, senderID));
@@ -143,7 +138,7 @@ internal sealed partial class GateIoFuturesUserConnection(
     private async Task<bool> CancelAllOrdersAsync(Symbol symbol, CompositeFormat url, string senderID = null)
     {
         // A missing or disposed REST service counts as failure and nothing is sent.
-        if (RestService?.IsDisposed ?? true)
+        if (_restService?.IsDisposed ?? true)
         {
             LogManager.Logging(AppNotification.RestServiceDisposed, $"GateIO.{SymbolType}.CancelAllOrders");
             return false;
@@ -164,39 +159,39 @@ internal sealed partial class GateIoFuturesUserConnection(
             using var cancellationTokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(15));
             // The URL template takes the settle asset as its only argument; contract and settle go
             // in the signed parameters.
-            var orders = await RestService.SendSignedAsync<GateIoFuturesOrder[]>(string.Format(CultureInfoUtility.DefaultCultureInfo, url, settle), HttpMethod.Delete, SyncDateTime, 45000,
+            var orders = await _restService.SendSignedAsync<GateIoFuturesOrder[]>(string.Format(CultureInfoUtility.DefaultCultureInfo, url, settle), HttpMethod.Delete, SyncDateTime, 45000,
 					cancellationTokenSource.Token, parameters).ConfigureAwait(false);
 
             // The exchange returns the orders it cancelled, and each one is reported in a single
             // batch event.
-            OrdersCancelled?.Invoke(this, new OrdersCancelledEventArgs(symbol, orders.Select(x => new OrderCancelledEventArgs(x))));
+            _onOrdersCancelled?.Invoke(this, new OrdersCancelledEventArgs(symbol, orders.Select(x => new OrderCancelledEventArgs(x.Id.ToString(CultureInfo.InvariantCulture), x.Text))));
             result = true;
         }
         catch (DefaultRestException ex)
         {
             // REST errors are passed to the shared handler with the request parameters; the method
             // still returns false.
-            HandleRestException(ex, senderID, symbol, rest: parameters);
+            HandleRestException(ex, senderID, symbol, data: parameters);
         }
         catch (Exception e)
         {
-            LogManager.Logging(AppNotification.ExchangeCancelAllOrdersFailed, new object[] { Exchange.Type, GetConnection().Settings.Title, symbol.Title }, e);
+            LogManager.Logging(AppNotification.ExchangeCancelAllOrdersFailed, new object[] { Exchange.Type, Owner.Settings.Title, symbol.Title }, e);
         }
 
         return result;
     }
 
-    public async Task CancelOrderAsync(Order order, string senderID = null)
+    private async Task SendCancelOrderAsync(Order order, string senderID = null)
     {
         switch (order.Type)
         {
             // Stop-type orders go through the trigger-order endpoint. That call is not awaited, so
             // this method returns before that cancel has finished.
             case OrderType.StopLimit or OrderType.StopMarket or OrderType.StopLoss:
-                CancelTriggerOrder(order, senderID);
+                _ = CancelTriggerOrder(order, senderID);
                 return;
             default:
-                if (RestService?.IsDisposed ?? true)
+                if (_restService?.IsDisposed ?? true)
                 {
                     LogManager.Logging(AppNotification.RestServiceDisposed, $"GateIO.{SymbolType}.CancelOrder");
                     return;
@@ -220,14 +215,14 @@ internal sealed partial class GateIoFuturesUserConnection(
                     var url = string.Concat(string.Format(CultureInfoUtility.DefaultCultureInfo, GateIoConsts.ProcessFuturesOrderUrl, settle), "/", order.ExchangeOrderID);
 
                     using var cancellationTokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(15));
-                    var o = await RestService.SendSignedAsync<GateIoFuturesOrder>(url, HttpMethod.Delete, SyncDateTime, 45000,
+                    var o = await _restService.SendSignedAsync<GateIoFuturesOrder>(url, HttpMethod.Delete, SyncDateTime, 45000,
 						cancellationTokenSource.Token, parameters).ConfigureAwait(false);
 
                     stopwatch.Stop();
                     // The round trip is recorded on every exit path (success, REST error, other
                     // error) so Ping always shows the last attempt.
                     order.Ping = (uint)stopwatch.ElapsedMilliseconds;
-                    OrderCancelled?.Invoke(this, new OrderCancelledEventArgs(o.Id, o.Text));
+                    _onOrderCancelled?.Invoke(this, new OrderCancelledEventArgs(o.Id.ToString(CultureInfo.InvariantCulture), o.Text));
                 }
                 catch (DefaultRestException e)
                 {
@@ -239,11 +234,11 @@ internal sealed partial class GateIoFuturesUserConnection(
                     if (e.ApiException?.Label != null && e.ApiException.Label.Contains("ORDER_NOT_FOUND", StringComparison.Ordinal))
                     {
                         order.Status = OrderStatus.Cancelled;
-                        OrderCancelled?.Invoke(this, new OrderCancelledEventArgs(order.ExchangeOrderID, order.ClientID) { OrderNotExist = true });
+                        _onOrderCancelled?.Invoke(this, new OrderCancelledEventArgs(order.ExchangeOrderID, order.ClientID) { OrderNotExist = true });
                     }
                     else
                     {
-                        OrderCancelFailed?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+                        _onOrderCancelledError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
                     }
 
                     // The shared handler runs even after ORDER_NOT_FOUND has been handled as a
@@ -254,8 +249,8 @@ internal sealed partial class GateIoFuturesUserConnection(
                 {
                     stopwatch.Stop();
                     order.Ping = (uint)stopwatch.ElapsedMilliseconds;
-                    LogManager.Logging(AppNotification.ExchangeCancelOrderFailed, new object[] { order, Exchange.Type, SymbolType, GetConnection().Settings.Title }, e);
-                    OrderCancelFailed?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+                    LogManager.Logging(AppNotification.ExchangeCancelOrderFailed, new object[] { order, Exchange.Type, SymbolType, Owner.Settings.Title }, e);
+                    _onOrderCancelledError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
                 }
 
                 break;

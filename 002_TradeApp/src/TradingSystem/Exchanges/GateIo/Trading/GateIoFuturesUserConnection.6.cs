@@ -12,6 +12,7 @@ using TradeApp.TradingSystem.Exchanges.GateIo.MarketData;
 using TradeApp.TradingSystem.Interfaces;
 using Braroro.Utils;
 using System.Diagnostics;
+using System.Globalization;
 using TradeApp.TradingSystem.Extensions;
 
 #nullable enable
@@ -27,7 +28,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 
         // With futures turned off for this exchange, the connection counts as done, with status
         // None, and true is returned so callers do not treat it as a failure.
-        if (!TradingCore.ExchangeStorage[this.GetRootConnection().Type].IsConnectFutures)
+        if (!TradingCore.ExchangeStorage[this.Owner.Type].IsConnectFutures)
         {
             this.Status = ConnectionStatus.None;
 
@@ -41,22 +42,22 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
             this.Status = ConnectionStatus.Connecting;
 
             ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeConnecting, [
-                this.SymbolType, this.GetRootConnection().Settings.Title, this.GetRootConnection().Type]);
+                this.SymbolType, this.Owner.Settings.Title, this.Owner.Type]);
 
             // Any earlier REST service is disposed before a new one is built, so a reconnect does
             // not leave the old client open.
             this._restService?.Dispose();
 
-            this._signatureService = new GateIoSignatureService(this.GetRootConnection().Settings.Credential.APISecret);
+            this._signatureService = new GateIoSignatureService(this.Owner.Settings.Credential.APISecret);
 
-            HttpClient httpClient = HttpUtility.Create(this._httpHandler, this.Exchange.Proxy);
+            HttpClient httpClient = HttpUtility.Create(this._handler, this.Exchange.Proxy);
             this._restService = new GateIoRestService(httpClient, GateIoMarketDataProviderHelper.GetRestUrl(this.Exchange.ServerType),
-                this.GetRootConnection().Settings.Credential.APIKey, this._signatureService, this.Exchange.Proxy != null || this._httpHandler != null);
+                this.Owner.Settings.Credential.APIKey, this._signatureService, this.Exchange.Proxy != null || this._handler != null);
 
             // When a custom HTTP handler is supplied, the method returns right after building the
             // REST service and skips the time, account and socket steps. Status stays Connecting
             // and OnConnected is not raised.
-            if (this._httpHandler != null)
+            if (this._handler != null)
                 return true;
 
             SyncDateTime syncDateTime = await this.GetServerTimeAsync(cancellationTokenSource).ConfigureAwait(false);
@@ -64,24 +65,24 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
             // Results are combined with &=, so one failed step makes the whole attempt fail.
             bool successfulConnect = !syncDateTime.IsEmpty();
 
-            successfulConnect &= await this.LoadAccountPermissionsAsync(cancellationTokenSource).ConfigureAwait(false);
+            successfulConnect &= await this.HasOnlyHedgeModeAsync(cancellationTokenSource).ConfigureAwait(false);
 
             BaseRootUserConnection.ThrowIfCancellationRequested(ct, successfulConnect);
 
             // Missing trade permission for this symbol type is not fatal. The connection goes on
             // with AccountCanTrade set to false.
-            if (successfulConnect && !this.GetRootConnection().Account.Permissions.HasPermission(this.SymbolType))
+            if (successfulConnect && !this.Owner.Account.Permissions.HasPermission(this.SymbolType))
             {
                 this.AccountCanTrade = false;
                 ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeAccountCantTrade, [
-                    this.SymbolType, this.GetRootConnection().Type, this.GetRootConnection().Settings.Title]);
+                    this.SymbolType, this.Owner.Type, this.Owner.Settings.Title]);
             }
 
-            successfulConnect &= await this.LoadAccountSettingsAsync(cancellationTokenSource).ConfigureAwait(false);
+            successfulConnect &= await this.RefreshFeeRatesAsync(cancellationTokenSource).ConfigureAwait(false);
 
             BaseRootUserConnection.ThrowIfCancellationRequested(ct, successfulConnect);
 
-            successfulConnect &= await this.LoadSymbolSettingsAsync(cancellationTokenSource).ConfigureAwait(false);
+            successfulConnect &= await this.LoadRiskTiersAsync(cancellationTokenSource).ConfigureAwait(false);
 
             BaseRootUserConnection.ThrowIfCancellationRequested(ct, successfulConnect);
 
@@ -96,7 +97,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
             if (successfulConnect)
             {
                 this.Exchange.Lifecycle.Attach(this);
-                this._isConnected = true;
+                this._isStarted = true;
                 this.OnConnected();
             }
             else throw new ConnectionLostException();
@@ -120,7 +121,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
             this.Status = ConnectionStatus.Disconnected;
 
             ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeCantConnect, [
-                this.GetRootConnection().Type, this.SymbolType, this.GetRootConnection().Settings.Title]);
+                this.Owner.Type, this.SymbolType, this.Owner.Settings.Title]);
 
             return false;
         }
@@ -131,7 +132,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
             this.Status = ConnectionStatus.Disconnected;
 
             ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeCantConnect, [
-                this.GetRootConnection().Type, this.SymbolType, this.GetRootConnection().Settings.Title], exception);
+                this.Owner.Type, this.SymbolType, this.Owner.Settings.Title], exception);
 
             return false;
         }
@@ -158,8 +159,8 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
             GateIoFuturesCancelOrderResult[] results = await this._restService
                 .SendSignedAsync<GateIoFuturesCancelOrderResult[]>(
                     string.Format(CultureInfoUtility.DefaultCultureInfo, GateIoConsts.CancelFuturesOrdersUri, settle),
-                    HttpMethod.Post, this.SyncDateTime, timeout: 45000, cancellationToken: cts.Token,
-                    body: orderIDs)
+                    HttpMethod.Post, this.SyncDateTime, 45000, cts.Token,
+                    content: orderIDs)
                 .ConfigureAwait(false);
 
             sw.Stop();
@@ -177,7 +178,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 
                 if (!result.Succeeded)
                 {
-                    this.OrderCancelFailed?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+                    _onOrderCancelledError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
 
                     // The per-item failure is wrapped as a REST exception with code 0 so it goes
                     // through the same HandleRestException path as a failed request.
@@ -188,7 +189,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 
                     this.HandleRestException(exception, senderID, order.Symbol, order, orderIDs);
                 }
-                else this.OrderCancelled?.Invoke(this, new OrderCancelledEventArgs(order.ExchangeOrderID, order.ClientID));
+                else _onOrderCancelled?.Invoke(this, new OrderCancelledEventArgs(order.ExchangeOrderID, order.ClientID));
 
                 resultIndex++;
             }
@@ -204,7 +205,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
                 order.Ping = (uint)sw.ElapsedMilliseconds;
                 if (order.Position != null)
                     order.Position.IsClosing = false;
-                this.OrderCancelFailed?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+                _onOrderCancelledError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
 
                 this.HandleRestException(exception, senderID, order.Symbol, order, orderIDs);
             }
@@ -218,11 +219,11 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
                 order.Ping = (uint)sw.ElapsedMilliseconds;
                 if (order.Position != null)
                     order.Position.IsClosing = false;
-                this.OrderCancelFailed?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+                _onOrderCancelledError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
 
                 ProgramCore.LogManager.Logging(
                     AppNotification.ExchangeCancelOrderFailed,
-                    [order.ClientID, this.GetRootConnection().Type, this.SymbolType, this.GetRootConnection().Settings.Title],
+                    [order.ClientID, this.Owner.Type, this.SymbolType, this.Owner.Settings.Title],
                     exception);
             }
         }
@@ -233,7 +234,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
         }
     }
 
-    public async Task CancelTriggerOrder(Order order, string senderID)
+    private async Task CancelTriggerOrder(Order order, string senderID)
     {
         if (this._restService?.IsDisposed ?? true)
         {
@@ -250,18 +251,18 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
         {
             using CancellationTokenSource cts = new(TimeSpan.FromSeconds(15));
 
-            string resourcePath = $"{string.Format(CultureInfoUtility.DefaultCultureInfo, GateIoConsts.ProcessFuturesTriggerOrdersUrl, order.Symbol.QuoteAsset.ConvertToSettleAssetType())}/{order.ExchangeOrderID}";
+            string resourcePath = $"{string.Format(CultureInfoUtility.DefaultCultureInfo, GateIoConsts.ProcessFuturesTriggerOrdersUrl, GateIoEnumConverters.ConvertToSettleAssetType(order.Symbol.QuoteAsset))}/{order.ExchangeOrderID}";
 
             GateIoFuturesTriggerOrder<GateIoFuturesTriggerOrderInitialRest> response = await this._restService
                 .SendSignedAsync<GateIoFuturesTriggerOrder<GateIoFuturesTriggerOrderInitialRest>>(resourcePath,
-                    HttpMethod.Delete, this.SyncDateTime, timeout: 45000, cancellationToken: cts.Token)
+                    HttpMethod.Delete, this.SyncDateTime, 45000, cts.Token)
                 .ConfigureAwait(false);
 
             sw.Stop();
             order.Ping = (uint)sw.ElapsedMilliseconds;
 
             // The ID reported is the one returned by the exchange, not order.ExchangeOrderID.
-            this.OrderCancelled?.Invoke(this, new OrderCancelledEventArgs(response.Id!, order.ClientID));
+            _onOrderCancelled?.Invoke(this, new OrderCancelledEventArgs(response.Id.ToString(CultureInfo.InvariantCulture), order.ClientID));
         }
         catch (DefaultRestException exception)
         {
@@ -274,10 +275,10 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
             if (exception.ApiException?.Label != null && exception.ApiException.Label.Contains("AUTO_ORDER_NOT_FOUND", StringComparison.Ordinal))
             {
                 order.Status = OrderStatus.Cancelled;
-                this.OrderCancelled?.Invoke(this, new OrderCancelledEventArgs(order.ExchangeOrderID, order.ClientID)
+                _onOrderCancelled?.Invoke(this, new OrderCancelledEventArgs(order.ExchangeOrderID, order.ClientID)
                     {OrderNotExist = true});
             }
-            else this.OrderCancelFailed?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+            else _onOrderCancelledError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
 
             this.HandleRestException(exception, senderID, order.Symbol, order, string.Empty);
         }
@@ -287,10 +288,10 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
             order.Ping = (uint)sw.ElapsedMilliseconds;
             ProgramCore.LogManager.Logging(
                 AppNotification.ExchangeCancelOrderFailed,
-                [order, this.Exchange.Type, this.SymbolType, this.GetRootConnection().Settings.Title],
+                [order, this.Exchange.Type, this.SymbolType, this.Owner.Settings.Title],
                 exception);
 
-            this.OrderCancelFailed?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+            _onOrderCancelledError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
         }
     }
 }

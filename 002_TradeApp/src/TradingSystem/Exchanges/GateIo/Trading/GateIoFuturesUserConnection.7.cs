@@ -6,6 +6,7 @@ using TradeApp.Core.Data;
 using TradeApp.Core.Extensions;
 using TradeApp.Core.Interfaces;
 using static TradeApp.Core.ProgramCore;
+using TradeApp.Core;
 using TradeApp.Core.Utils;
 using TradeApp.Models.Exceptions;
 using TradeApp.Models.Notification;
@@ -22,11 +23,11 @@ namespace TradeApp.TradingSystem.Exchanges.GateIo.Trading;
 internal sealed partial class GateIoFuturesUserConnection :
     IExchangeUserConnectionByType, IRestProvider, IAsyncDisposable, IBusSender
 {
-    public async Task<SyncDateTime?> GetServerTime(CancellationTokenSource? cancellationTokenSource)
+    public async Task<SyncDateTime> GetServerTimeAsync(CancellationTokenSource? cancellationTokenSource = null)
     {
-        // With no usable client, the last synced value is returned unchanged, which is null if no
+        // With no usable client, the last synced value is returned unchanged, which is empty if no
         // sync has succeeded yet.
-        if (_restClient?.IsDisposed ?? true)
+        if (_restService?.IsDisposed ?? true)
             return SyncDateTime;
         try
         {
@@ -37,7 +38,7 @@ internal sealed partial class GateIoFuturesUserConnection :
                 : CancellationTokenSource.CreateLinkedTokenSource(cancellationTokenSource.Token);
             // The request is abandoned after 120 seconds even if the caller never cancels.
             timeoutTokenSource.CancelAfter(TimeSpan.FromSeconds(120));
-            var res = await _restClient.SendPublicAsync<GateIoServerTime>(GateIoConsts.GetServerTimeUri,
+            var res = await _restService.SendPublicAsync<GateIoServerTime>(GateIoConsts.GetServerTimeUri,
                     HttpMethod.Get, timeoutTokenSource.Token).ConfigureAwait(false);
             // Pairs the server time with the local UTC time at receipt, so the offset between the
             // two clocks can be derived later.
@@ -46,13 +47,13 @@ internal sealed partial class GateIoFuturesUserConnection :
         catch (DefaultRestException ex)
         {
             HandleRestException(ex);
-            // On failure null is returned, but the earlier SyncDateTime is kept.
-            return null;
+            // On failure an empty time is returned, but the earlier SyncDateTime is kept.
+            return default;
         }
         catch (Exception ex)
         {
-            ProgramCore.LogManager.Logging(AppNotification.ExchangeServerTimeFailed, [GetExchangeUser().Type, SymbolType, GetExchangeUser().Settings.Title], ex);
-            return null;
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeServerTimeFailed, [Owner.Type, SymbolType, Owner.Settings.Title], ex);
+            return default;
         }
 
         return SyncDateTime;
@@ -72,20 +73,20 @@ internal sealed partial class GateIoFuturesUserConnection :
                     _reloadRequested = false;
                     // The account is cleared at the start of every pass, so a retried pass never
                     // stacks a new snapshot on top of stale balances, positions or orders.
-                    GetExchangeUser().Account.ClearAccount(SymbolType);
-                    List<GateIoFuturesAccount> accounts = await ExecuteRequestWithRetries(RequestFuturesAccounts,
+                    Owner.Account.ClearAccount(SymbolType);
+                    List<GateIoFuturesAccount> accounts = await LoadRequiredAsync(GetAccountByAllSettlementAssetsAsync,
                             cancellationTokenSource)
                         .ConfigureAwait(false);
-                    var positions = await ExecuteRequestWithRetries(RequestFuturesPositions,
+                    var positions = await LoadRequiredAsync(LoadPositionsAsync,
                         cancellationTokenSource).ConfigureAwait(false);
-                    var netOrdersResult = await ExecuteRequestWithRetries(RequestOpenOrders,
+                    var netOrdersResult = await LoadRequiredAsync(GetCurrentOrdersByTypeAsync,
                         cancellationTokenSource).ConfigureAwait(false);
                     // A null order result means no snapshot is applied, leaving the account
                     // cleared even though accounts and positions were fetched.
                     if (netOrdersResult != null)
                     {
                         var (orders, triggerOrders) = netOrdersResult.Value;
-                        await ApplyAccountSnapshot(accounts, positions, orders, triggerOrders, cancellationTokenSource)
+                        await InitAccountAsync(positions, cancellationTokenSource, accounts, orders!, triggerOrders!)
                             .ConfigureAwait(false);
                     }
                 }
@@ -117,14 +118,14 @@ internal sealed partial class GateIoFuturesUserConnection :
     public async Task<bool> RefreshAccount(CancellationTokenSource? cancellationTokenSource)
     {
         // A failed reload leaves AccountCanTrade and the reported-state flags untouched.
-        if (!await ReloadAccountAsync(cancellationTokenSource).ConfigureAwait(false))
+        if (!await LoadAccountInfo(cancellationTokenSource).ConfigureAwait(false))
             return false;
 
         ProgramCore.BusService.SendMessage(this,
             TradingCore.TradingSystem,
-            GetExchangeUser().Account, GuidUtility.GenerateNotCryptoQualityGuid());
+            Owner.Account, GuidUtility.GenerateNotCryptoQualityGuid());
         // The account is restored after the bus message carrying it has been sent.
-        GetExchangeUser().Account.RestoreAccountData(GetExchangeUser(), SymbolType.Future);
+        Owner.Account.RestoreAccountData(Owner, SymbolType.Future);
         AccountCanTrade = true;
         // Reset so that a later inability to trade is reported again.
         _accountCantTradeReported = false;
@@ -133,7 +134,7 @@ internal sealed partial class GateIoFuturesUserConnection :
         return true;
     }
 
-    public async Task Disconnect()
+    public async Task DisconnectAsync()
     {
         if (_isDisposed)
             return;
@@ -146,16 +147,16 @@ internal sealed partial class GateIoFuturesUserConnection :
             LastConnectionIssue = ConnectionIssueReason.User;
             Status = ConnectionStatus.Disconnecting;
             ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeDisconnecting, [SymbolType,
-                GetExchangeUser().Settings.Title, GetExchangeUser().Type]);
+                Owner.Settings.Title, Owner.Type]);
             // Detached before work is stopped and streams are closed.
             Exchange.Lifecycle.Detach(this);
 
             StopPendingWork();
             await CloseStreamsAsync().ConfigureAwait(false);
-            _restClient?.Dispose();
+            _restService?.Dispose();
             Status = ConnectionStatus.Disconnected;
             ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeDisconnected, [SymbolType,
-                GetExchangeUser().Settings.Title, GetExchangeUser().Type]);
+                Owner.Settings.Title, Owner.Type]);
             return;
         }
 
@@ -173,11 +174,11 @@ internal sealed partial class GateIoFuturesUserConnection :
 
         // The disconnect runs before the cancellation source is cancelled and disposed.
         await DisconnectAsync().ConfigureAwait(false);
-        lock (_cancellationLock)
+        lock (_connectionCtsLock)
         {
-            _cancellationTokenSource?.Cancel();
-            _cancellationTokenSource?.Dispose();
-            _cancellationTokenSource = null;
+            _connectionCts?.Cancel();
+            _connectionCts?.Dispose();
+            _connectionCts = null;
         }
 
         StopPendingWork();

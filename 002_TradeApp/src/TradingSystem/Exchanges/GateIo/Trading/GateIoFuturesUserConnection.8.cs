@@ -39,16 +39,16 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 {
     #region Methods
 
-    public async Task<bool> ConnectUserStreamAsync(CancellationTokenSource cancellationTokenSource)
+    public async Task<bool> ConnectUserStreamAsync(CancellationTokenSource? cancellationTokenSource)
     {
         // Any state other than Disconnected, including InProgress, counts as success so a second
         // call never opens duplicate sockets.
-        if (PrivateSocketStatus.Disconnected != PrivateSocketStatus)
+        if (PrivateSocketStatus.Disconnected != _openOrderSubscriptionStatus)
         {
             return true;
         }
 
-        PrivateSocketStatus = PrivateSocketStatus.InProgress;
+        _openOrderSubscriptionStatus = PrivateSocketStatus.InProgress;
         var allSuccessful = true;
 
         foreach (var assetType in Enums.GetValues<GateIoFuturesSettleAssetType>())
@@ -70,7 +70,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
         {
             // A partial connect is torn down completely, so sockets that did connect for other
             // assets are not left running while the status reports failure.
-            await DisconnectUserStreamAsync().ConfigureAwait(false);
+            await CloseStreamsAsync().ConfigureAwait(false);
             return false;
         }
         
@@ -78,26 +78,26 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
     }
 
     private async Task<bool> ConnectUserStreamByAssetTypeAsync(GateIoFuturesSettleAssetType settlementAsset,
-        CancellationTokenSource cancellationTokenSource)
+        CancellationTokenSource? cancellationTokenSource)
     {
         // A socket already registered for this asset is reused; because the entry is added before
         // ConnectAsync, a socket whose connect failed also returns true here until it is removed.
-        if (_privateWebsocket.TryGetValue(settlementAsset, out _))
+        if (_webSockets.TryGetValue(settlementAsset, out _))
         {
             return true;
         }
 
         var url = GateIoMarketDataProviderHelper.GetSocketUrl(Exchange.ServerType, SymbolType.Future, settlementAsset);
-        var websocket = new ExchangeWebSocket(_webSocketOwner, Exchange.Proxy, url, true,
-            requestHeaders: GateIoRestService.RequsetHeaders);
-        websocket.OnMessageReceived += Websocket_DataReceived;
+        var websocket = new ExchangeWebSocket(_requestTimeout, Exchange.Proxy, url, true,
+            headers: GateIoRestService.RequsetHeaders);
+        websocket.OnMessageReceived += SocketMessageReceived;
         websocket.OnReconnected += Websocket_Reconnected;
-        websocket.OnStatusChanged += WebsocketOnOnStatusChanged;
+        websocket.OnStatusChanged += SetStates;
 
-        var requests = GetInitSubscribeRequests();
+        var requests = CreateUserSubscriptionRequests();
         // Periodic subscription args are attached before any Subscribe call and before connecting,
         // so they are in place when the socket first opens.
-        websocket.AttachSubscriptionArgs(null, GetPeriodicSocketSubscriptionArgs());
+        websocket.AttachSubscriptionArgs(null, CreatePingSubscriptionArgs());
 
         foreach (var request in requests)
         {
@@ -106,15 +106,15 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 
         // The socket and its state must be registered before ConnectAsync, because the event
         // handlers wired above can fire during the connect and look the socket up.
-        _privateWebsocket.Add(settlementAsset, websocket);
-        WebsocketStates.Add(websocket,
-            new WebSocketState(_socketUserProvider)
-                { IsAuthenticated = true, ConfirmationTimer = new Timer(CheckConfirmationState, websocket, -1, -1) });
+        _webSockets.Add(settlementAsset, websocket);
+        _webSocketStates.Add(websocket,
+            new WebSocketState(_privateChannels)
+                { IsAuthenticated = true, ConfirmationTimer = new Timer(CheckSubscriptionsCallback, websocket, -1, -1) });
 
         if (!await websocket.ConnectAsync(cancellationTokenSource).ConfigureAwait(false))
         {
-            LogManager.Logging(AppNotification.UserConnectionByTypeUserStreamConnectionFailed,
-                [this.SymbolType, this.GetUnspecifiedExchangeType().Type, null]);
+            ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeUserStreamConnectionFailed,
+                [this.SymbolType, this.Owner.Type, null]);
             return false;
         }
 
@@ -125,7 +125,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
     {
         // Rates are rebuilt from scratch on each refresh, and any failing asset clears them again
         // so callers never see a partial mix of old and new rates.
-        ExchangeFeeRates.Clear();
+        _feeRates.Clear();
         
         foreach (var settlementAsset in Enums.GetValues<GateIoFuturesSettleAssetType>())
         {
@@ -133,7 +133,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
         
             if (settlementAccount == null)
             {
-                ExchangeFeeRates.Clear();
+                _feeRates.Clear();
                 return false;
             }
             
@@ -144,7 +144,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
                 {
                     // Later settlement assets overwrite earlier ones if the same symbol appears
                     // under more than one.
-                    ExchangeFeeRates[symbol] = kv.Value;
+                    _feeRates[symbol] = kv.Value;
                 }
             }
         }
@@ -181,18 +181,18 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
         }
         catch (DefaultRestException e)
         {
-            // Error messages listed in WithoutWarningsCodes are treated as "nothing to report" and
+            // Error messages listed in _notFoundErrorLabels are treated as "nothing to report" and
             // give an empty ordinal dictionary instead of null, so the refresh carries on.
-            if (WithoutWarningsCodes.Any(i => i.Equals(e.Message, StringComparison.OrdinalIgnoreCase)))
+            if (_notFoundErrorLabels.Any(i => i.Equals(e.Message, StringComparison.OrdinalIgnoreCase)))
             {
                 return new Dictionary<string, GateIoFuturesFeeRate>(StringComparer.Ordinal);
             }
             
-            ManageDefaultErrorMessage(e, null, null, null, null);
+            HandleRestException(e);
         }
         catch (Exception e)
         {
-            LogManager.Logging(AppNotification.ExchangeLoadFeeRatesFailed, [this.GetUnspecifiedExchangeType().Type, this.SymbolType, this.GetUnspecifiedExchangeType().Settings.Title], e);
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeLoadFeeRatesFailed, [this.Owner.Type, this.SymbolType, this.Owner.Settings.Title], e);
         }
 
         return null;
@@ -218,22 +218,22 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
             
             return await _restService.SendSignedAsync<GateIoFuturesAccount>(
                 string.Format(CultureInfoUtility.DefaultCultureInfo, GateIoConsts.GetFuturesAccountUrl, settlementAsset),
-                HttpMethod.Get, SyncDateTime, timeoutMilliseconds: 45000, linkedCancellationTokenSource.Token).ConfigureAwait(false);
+                HttpMethod.Get, SyncDateTime, 45000, linkedCancellationTokenSource.Token).ConfigureAwait(false);
         }
         catch (DefaultRestException e)
         {
-            if (WithoutWarningsCodes.Any(i => i.Equals(e.Message, StringComparison.OrdinalIgnoreCase)))
+            if (_notFoundErrorLabels.Any(i => i.Equals(e.Message, StringComparison.OrdinalIgnoreCase)))
             {
                 // A listed error gives an empty account rather than null, so the loop over all
                 // assets does not abort because of it.
                 return new GateIoFuturesAccount();
             }
             
-            ManageDefaultErrorMessage(e, null, null, null, null);
+            HandleRestException(e);
         }
         catch (Exception e)
         {
-            LogManager.Logging(AppNotification.ExchangeLoadAccountFailed, [this.GetUnspecifiedExchangeType().Type, this.SymbolType, this.GetUnspecifiedExchangeType().Settings.Title], e);
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeLoadAccountFailed, [this.Owner.Type, this.SymbolType, this.Owner.Settings.Title], e);
         }
 
         return null;
@@ -243,7 +243,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
         CancellationTokenSource? cancellationTokenSource = null)
     {
         var result = new List<GateIoFuturesAccount>();
-        ((GateIoExchangeAccount)this.GetUnspecifiedExchangeType().Account).HedgeModeAssets.Clear();
+        ((GateIoExchangeAccount)this.Owner.Account).HedgeModeAssets.Clear();
 
         foreach (var settlementAsset in Enums.GetValues<GateIoFuturesSettleAssetType>())
         {
@@ -258,7 +258,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 
             if (settlementAccount.IsHedgeMode)
             {
-                ((GateIoExchangeAccount)this.GetUnspecifiedExchangeType().Account).HedgeModeAssets.Add(settlementAsset);
+                ((GateIoExchangeAccount)this.Owner.Account).HedgeModeAssets.Add(settlementAsset);
             }
             
             result.Add(settlementAccount);

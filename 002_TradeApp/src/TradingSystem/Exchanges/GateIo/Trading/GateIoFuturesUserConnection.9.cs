@@ -19,7 +19,6 @@ using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.GateIo.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.GateIo.REST.Futures;
-using TradeApp.TradingSystem.Exchanges.GateIo.Converters;
 using TradeApp.TradingSystem.Extensions;
 using TradeApp.TradingSystem.Interfaces;
 
@@ -30,7 +29,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 {
     public async Task<bool> HasOnlyHedgeModeAsync(CancellationTokenSource? cancellationTokenSource = null)
     {
-        GateIoFuturesAccount? account = await GetAccountAsync(
+        GateIoFuturesAccount? account = await GetAccountBySettlementAssetAsync(
             GateIoFuturesSettleAssetType.usdt, cancellationTokenSource).ConfigureAwait(false);
 
         // Returns true when the USDT account loads, or when it does not load and the account lacks
@@ -38,7 +37,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
         // permission.
         return account is not null ||
                account is null &&
-               !GetExchange().Account.Permissions
+               !Owner.Account.Permissions
                    .HasPermission(SymbolType);
     }
 
@@ -100,7 +99,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
         CancellationTokenSource? cancellationTokenSource = null)
     {
         // A missing or disposed client is reported as failure (null), not as an empty order list.
-        if (_restClient?.IsDisposed ?? true)
+        if (_restService?.IsDisposed ?? true)
         {
             return null;
         }
@@ -115,12 +114,12 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 
         try
         {
-            return await _restClient.SendSignedAsync<GateIoFuturesOrder[]>(
+            return await _restService.SendSignedAsync<GateIoFuturesOrder[]>(
                     string.Format(CultureInfoUtility.DefaultCultureInfo, GateIoConsts.ProcessFuturesOrderUrl,
                         settlementAsset),
-                    HttpMethod.Get, SyncDateTime, receiveWindow: 45000,
-                    cancellationToken: linkedCts
-                        .Token, parameters: OpenOrdersParameters)
+                    HttpMethod.Get, SyncDateTime, 45000,
+                     linkedCts
+                        .Token, OpenOrdersParameters)
                 .ConfigureAwait(false);
         }
         catch (DefaultRestException e)
@@ -128,7 +127,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
             // The match is a substring test on the error code text, so a configured entry also
             // matches any code it contains. Matching errors count as "no orders" and yield an
             // empty array rather than null.
-            if (_ignoredErrorCodes.Any(c => c.Contains(e.ErrorCode.ToString())))
+            if (_notFoundErrorLabels.Any(c => c.Contains(e.ApiException?.Label ?? "\0", StringComparison.Ordinal)))
             {
                 return [];
             }
@@ -140,7 +139,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
         {
             ProgramCore.LogManager.Logging(
                 AppNotification.ExchangeLoadOpenOrdersFailed,
-                [GetExchange().Type, SymbolType, GetExchange().Settings.Title], e);
+                [Owner.Type, SymbolType, Owner.Settings.Title], e);
         }
 
         // Null signals failure to the caller, which then abandons the whole load instead of
@@ -153,7 +152,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
             GateIoFuturesSettleAssetType settlementAsset,
             int offset, CancellationTokenSource? cancellationTokenSource = null)
     {
-        if (_restClient?.IsDisposed ?? true)
+        if (_restService?.IsDisposed ?? true)
         {
             return null;
         }
@@ -175,15 +174,15 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 
         try
         {
-            return await _restClient.SendSignedAsync<GateIoFuturesTriggerOrder<GateIoFuturesTriggerOrderInitialRest>[]>(
+            return await _restService.SendSignedAsync<GateIoFuturesTriggerOrder<GateIoFuturesTriggerOrderInitialRest>[]>(
                     string.Format(CultureInfoUtility.DefaultCultureInfo, GateIoConsts.ProcessFuturesTriggerOrdersUrl,
                         settlementAsset),
-                    HttpMethod.Get, SyncDateTime, receiveWindow: 45000,
-                    cancellationToken: linkedCts.Token, parameters: queryParams).ConfigureAwait(false);
+                    HttpMethod.Get, SyncDateTime, 45000,
+                     linkedCts.Token, queryParams).ConfigureAwait(false);
         }
         catch (DefaultRestException e)
         {
-            if (_ignoredErrorCodes.Any(c => c.Contains(e.ErrorCode.ToString())))
+            if (_notFoundErrorLabels.Any(c => c.Contains(e.ApiException?.Label ?? "\0", StringComparison.Ordinal)))
             {
                 return [];
             }
@@ -194,7 +193,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
         {
             ProgramCore.LogManager.Logging(
                 AppNotification.ExchangeLoadOpenOrdersFailed,
-                [GetExchange().Type, SymbolType, GetExchange().Settings.Title], e);
+                [Owner.Type, SymbolType, Owner.Settings.Title], e);
         }
 
         return null;

@@ -3,6 +3,7 @@ using System.Collections.Frozen;
 using System.Diagnostics;
 using System.Net.Http;
 using System.Runtime.Serialization;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Avalonia.Threading;
@@ -18,8 +19,11 @@ using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.GateIo;
 using TradeApp.Models.TradingSystem.Exchanges.GateIo.Enums;
+using TradeApp.Models.TradingSystem.Exchanges.GateIo.Mappers;
 using TradeApp.Models.TradingSystem.Exchanges.GateIo.REST.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.GateIo.REST.Spot;
+using TradeApp.Models.Exceptions;
+using TradeApp.Models.Notification;
 using TradeApp.TradingSystem.Exchanges.GateIo.MarketData;
 using TradeApp.TradingSystem.Interfaces;
 using Braroro.Enums;
@@ -34,6 +38,8 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
     // Configuration
     private static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(20);
     private static readonly Dictionary<string, object> DefaultParameters = new();
+    private static readonly Dictionary<string, object> OpenOrdersParameters = new(StringComparer.Ordinal) { { "status", GateIoOrderStatus.open } };
+    private static readonly CompositeFormat SetDualModeUri = CompositeFormat.Parse("/api/v4/futures/{0}/dual_mode");
     private readonly TimeSpan? _requestTimeout = TimeSpan.FromSeconds(20);
     private readonly HttpMessageHandler _handler;
     private readonly ConcurrentDictionary<string, List<Trade>> _recentTrades = new(StringComparer.Ordinal); // Recent trades by symbol (ASSET_SIDE key)
@@ -53,6 +59,10 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 
     // Connection management
     private bool _isStarted = false;
+    private bool _isDisposed;
+    private bool _isLoadingAccount;
+    private bool _reloadRequested;
+    private bool _accountCantTradeReported;
     private bool _wasConnected = false;
     private GateIoSignatureService _signatureService;
     private CancellationTokenSource _connectionCts;
@@ -453,6 +463,10 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 
     public bool IsSupportType(SymbolType type) => type == SymbolType;
 
+    public Task LoadTradesAsync(Symbol symbol) => UpdateDailyTradesAsync(symbol);
+
+    public Task<bool> CancelAllOrdersAsync(Symbol symbol, string senderID) => CancelOrderAsync(symbol, senderID);
+
     /// <summary>
     /// Sends ping request to exchange to measure connection latency.
     /// </summary>
@@ -460,138 +474,9 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
     /// <returns>Round-trip time in milliseconds, or null if failed.</returns>
     public async Task<long?> PingAsync(bool isLoggable)
     {
-        long? ping = await _restService.RestApiService.PingAsync();
-
-        if (isLoggable && ping != null)
-        {
-            Exchange.Logger.WriteLine(LogMessageType.System, LogLevelType.Info, $"Ping: {ping}", Owner);
-        }
-
-        // Update ping for MonitoringInfo
-        if (ping is long p)
-        {
-            ProgramCore.BusService.SendMessage(Owner.MonitoringInfo, Owner, p);
-        }
+        long? ping = await GetPingAsync().ConfigureAwait(false);
 
         return ping;
-    }
-
-    /// <summary>
-    /// Synchronizes local time with server time using multiple samples.
-    /// </summary>
-    /// <param name="cancellationTokenSource">Token to cancel operation.</param>
-    /// <returns>Synchronized time information.</returns>
-    public async Task<SyncDateTime> GetServerTimeAsync(CancellationTokenSource? cancellationTokenSource = null)
-    {
-        // The REST service is created in InitializeAccountAsync, so this check fails if time sync
-        // runs before it.
-        if (_restService == null)
-        {
-            throw new Exception("GetServerTimeAsync: CreateAccountFuturesAsync must be executed first");
-        }
-
-        var iterationsCount = 15;
-
-        List<long> serverTimes = [];
-        var localDateTimes = new List<DateTime>();
-        var delays = new List<long>();
-        for (var i = 0; i < iterationsCount; i++)
-        {
-            if (cancellationTokenSource != null && cancellationTokenSource.IsCancellationRequested)
-            {
-                return SyncDateTime.GetEmpty();
-            }
-
-            var localDateTime = DateTime.UtcNow;
-
-            // The per-request timeout is rounded up to whole seconds. Example: 20 s stays 20, and
-            // 20.3 s would become 21.
-            var requestTimeOuts = (int)Math.Ceiling(_requestTimeout!.Value.TotalSeconds);
-
-            using var httpClient = new HttpClient
-            {
-                Timeout = new TimeSpan(TimeSpan.TicksPerSecond * requestTimeOuts)
-            };
-
-            Stopwatch sw = Stopwatch.StartNew();
-
-            var isSuccess = false;
-            try
-            {
-                using var response = await httpClient.GetAsync($"{BaseURL}/api/v4/futures/{(int)Exchange.ServerType}/time");
-
-                var content = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-
-                if (response.StatusCode != System.Net.HttpStatusCode.OK)
-                {
-                    // A non-OK reply or an empty body still uses up one of the fifteen attempts.
-                    // Only successful samples are counted in delays and localDateTimes.
-                    continue;
-                }
-
-                var timeResponse = System.Text.Json.JsonSerializer.Deserialize<JsonGateIoSpotTimeResponse>(content);
-
-                if (timeResponse == null)
-                {
-                    continue;
-                }
-
-                var serverDateTime = (long)timeResponse.TimeMs;
-
-                isSuccess = true;
-                AddServerTime(serverDateTime);
-
-                // Technological stop
-                Task.Delay(342, default).Wait();
-            }
-            catch (Exception ex)
-            {
-               
-            }
-            finally
-            {
-                sw.Stop();
-
-                if (isSuccess)
-                {
-                    // The stopwatch time includes the 342 ms wait done before the finally block
-                    // runs, so each stored delay is at least that long.
-                    delays.Add(sw.ElapsedMilliseconds);
-                    localDateTimes.Add(localDateTime);
-                }
-            }
-        }
-
-        int iterationDelay = 100;
-
-        // Calculate the offsets of the local time from the server ones at the time of synchronization.
-
-        var offsets = new List<TimeSpan>();
-        for (var i = 0; i < serverTimes.Count; i++)
-        {
-            // Each offset compares only time of day, shifted by the fixed 100 ms delay. The lists
-            // line up by index, so serverTimes and localDateTimes must hold the same number of
-            // entries.
-            offsets.Add(localDateTimes[i].AddMilliseconds(iterationDelay).TimeOfDay - new DateTime(serverTimes[i]).TimeOfDay);
-        }
-
-        // Find the average offset of the local time from the server time.
-
-        var startDateTime = DateTime.UtcNow;
-
-        // Each offset gets the current ticks added before averaging and subtracted after, which
-        // keeps the average near a real date. Example: offsets of +10 ms and +30 ms give +20 ms.
-        // With no samples the offset is zero.
-        TimeSpan averageUtcOffset = offsets.Count != 0 ? TimeSpan.FromTicks((long)offsets.Average(o => o.Ticks + startDateTime.Ticks) - startDateTime.Ticks) : TimeSpan.Zero;
-
-        //DateTime = SourceSyncTime + error = (SourceTime + (DateTime.Now - SourceSyncTime)) <--- error ---- (SourceTime + (DateTime.Now - SourceSyncTime) + rtt / 2)
-        SyncDateTime = new SyncDateTime(averageUtcOffset, DateTime.UtcNow,
-                                          Owner, new TimeSpan(((long)(TimeSpan.TicksPerMillisecond * iterationDelay) + TimeSpan.TicksPerMillisecond / 2) / 2),
-                                          iterationsCount);
-
-        ProgramCore.BusService.SendMessage(this, typeof(SyncDateTimeListener), new SyncDateTimeMessage(SyncDateTime));
-
-        return SyncDateTime;
     }
 
     /// <summary>
@@ -599,224 +484,14 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
     /// </summary>
     /// <param name="cancellationTokenSource">Token to cancel operation.</param>
     /// <returns>True if initialization succeeded, false otherwise.</returns>
-    public async Task<bool> InitializeAccountAsync(CancellationTokenSource? cancellationTokenSource = null)
-    {
-        Exchange.Logger.WriteLine(LogMessageType.Connection, LogLevelType.Info, $"[GateIo FuturesUserConnection] InitializeAccountAsync: start", Owner);
-
-        // Step 1: Create API service instances
-        _restService = new GateIoRestService(HttpHandler, Exchange, [Owner.APIKey, Owner.SecretKey, Owner.Passphrase], BaseURL, Owner);
-
-        Exchange.Logger.WriteLine(LogMessageType.Connection, LogLevelType.Info, $"[GateIo FuturesUserConnection] InitializeAccountAsync: after CreateAccountFuturesAsync [RestService: {_restService.RestApiService == null}]", Owner);
-
-        // Step 2: Set API key permission flags.
-        _accountCanTrade = Owner.APIKey.IsTradesAllowed == true;
-
-        Exchange.Logger.WriteLine(LogMessageType.Connection, LogLevelType.Info, $"[GateIo FuturesUserConnection] InitializeAccountAsync: after AccountCanTrade", Owner);
-
-        // Step 3: Synchronize local time with server
-        SyncDateTime = await GetServerTimeAsync();
-
-        Exchange.Logger.WriteLine(LogMessageType.Connection, LogLevelType.Info, $"[GateIo FuturesUserConnection] InitializeAccountAsync: after GetServerTimeAsync", Owner);
-
-        // Step 4: Get account information
-
-        var (isSuccess, balance) = await _restService.SendQueryBalance();
-
-        if (isSuccess == false)
-        {
-            return false;
-        }
-
-        Exchange.Logger.WriteLine(LogMessageType.Connection, LogLevelType.Info, $"[GateIo FuturesUserConnection] InitializeAccountAsync: after GetAccountInfoAsync", Owner);
-
-        Exchange.Logger.WriteLine(LogMessageType.Connection, LogLevelType.Info, $"[GateIo FuturesUserConnection] InitializeAccountAsync: start UpdateBalances", Owner);
-
-        // The account for this symbol type is cleared before the fresh balance is written, so no
-        // entries are left over from a previous session.
-        Owner.Account.ClearAccount(SymbolType);
-
-        Owner.Account.UpdateBalances(
-            [new Balance
-            {
-                Asset = balance.Asset,
-                FreeBalance = balance.Free,
-                BlockBalance = balance.Used
-            }],
-            [], SymbolType);
-        Exchange.Logger.WriteLine(LogMessageType.Connection, LogLevelType.Info, $"[GateIo FuturesUserConnection] InitializeAccountAsync: end UpdateBalances", Owner);
-
-        var (isSuccessFuturesOpenOrderResponse, futuresOpenOrderResponse) = await _restService.SendQueryFuturesOpenOrders();
-
-        if (isSuccessFuturesOpenOrderResponse == false)
-        {
-            return false;
-        }
-
-        // Orders are keyed by Id, so two open orders with the same Id would throw here.
-        Owner.Account.UpdateOpenedOrders(futuresOpenOrderResponse!.Select(z => z.MapToOrder(GetOrderMappingInfo())).ToDictionary(x => x.Id), SymbolType);
-        Exchange.Logger.WriteLine(LogMessageType.Connection, LogLevelType.Info, $"[GateIo FuturesUserConnection] InitializeAccountAsync: after GetFuturesOpenOrdersAsync", Owner);
-
-        Exchange.Logger.WriteLine(LogMessageType.Connection, LogLevelType.Info, $"[GateIo FuturesUserConnection] InitializeAccountAsync: after UpdateOpenedOrders", Owner);
-
-        var (isSuccessCurrentPositionsResponse, currentPositionsResponse) = await _restService.SendQueryAccountPositions();
-
-        if (isSuccessCurrentPositionsResponse == false)
-        {
-            return false;
-        }
-
-        _positions.Clear();
-        foreach (var pos in currentPositionsResponse)
-        {
-            // An unknown contract aborts the whole initialization with an exception instead of
-            // skipping that position.
-            Symbol symbol = Symbols.GetSymbolBase(SymbolKind.Future, pos.Contract)
-                ?? throw new ArgumentException($"Symbol {pos.Contract} not found [GateIo]");
-
-            _positions[symbol] = pos;
-        }
-
-        Owner.Account.UpdateFuturePositions(_positions.Values.Select(position => new FuturesPosition
-        {
-            Symbol = Symbols.GetSymbolBase(SymbolKind.Future, position.Contract)
-                ?? throw new ArgumentException($"Symbol {position.Contract} not found [GateIo]"),
-            Type = PositionSide.Long,
-            LeverageType = position.Mode switch
-            {
-                GateIoFuturesPositionMode.DualLong => PositionMarginMode.Hedged,
-                GateIoFuturesPositionMode.DualShort => PositionMarginMode.Hedged,
-                GateIoFuturesPositionMode.Single => position.Leverage == "0" ? PositionMarginMode.Cross : PositionMarginMode.Isolated,
-                _ => throw new Exception($"Unknown PositionMode {position.Mode} [{Exchange.Type}]"),
-            },
-            PositionStopLoss = null, // Not used for GateIo
-            PositionTakeProfit = null, // Not used for GateIo
-            TrailingDelta = null, // Not used for GateIo
-            TrailingTakeProfitPrice = null, // Not used for GateIo
-            Leverage = position.Leverage == "0" ? int.Parse(position.CrossLeverageLimit) : int.Parse(position.Leverage),
-            Quantity = Math.Abs(position.Size),
-            EntryPrice = position.EntryPrice,
-            BreakEvenPrice = position.EntryPrice,
-            MarkPrice = position.MarkPrice,
-            TimestampUnsigned = DateTimeOffset.FromUnixTimeSeconds(position.UpdatedAt).ToUnixTimeMilliseconds(),
-            QuoteProfit = position.RealisedPnl,
-        }).ToList());
-
-        Exchange.Logger.WriteLine(LogMessageType.Connection, LogLevelType.Info, $"[GateIo FuturesUserConnection] InitializeAccountAsync: after UpdateFuturePositions", Owner);
-
-        var contracts = await _restService.GetFuturesContractsAsync();
-        Exchange.Logger.WriteLine(LogMessageType.Connection, LogLevelType.Info, $"[GateIo FuturesUserConnection] InitializeAccountAsync: retrieved {contracts.Count} contracts", Owner);
-
-        // 1. Build presentSymbols
-        var presentSymbols = contracts
-            .Where(z => z.InDelisting != true)
-            .Select(z => Symbols.GetSymbolFromExchange(SymbolKind.Future, z.Name, Exchange.Type))
-            .ToHashSet();
-
-        Exchange.Logger.WriteLine(LogMessageType.Connection, LogLevelType.Info, $"[GateIo FuturesUserConnection] InitializeAccountAsync: built presentSymbols [{presentSymbols.Count}]", Owner);
-
-        // 2. Rebuild risk tiers, fee rates and multiplier symbols
-        _riskTiers = contracts
-            .Where(z => z.InDelisting != true)
-            .Select(c => new
-            {
-                Symbol = Symbols.GetSymbolFromExchange(SymbolKind.Future, c.Name, Exchange.Type),
-                RiskLimitTable = new SortedDictionary<decimal, GateIoFuturesRiskTier>
-                {
-                    { 0, new GateIoFuturesRiskTier {
-                        Tier = 1,
-                        LeverageMax = (int)c.LeverageMax,
-                        Maintenance = 0m,
-                        MaintenanceUpperBound = c.OrderSizeMax ?? int.MaxValue,
-                        MaintenanceLowerBound = 0
-                    }}
-                }
-            })
-            .ToDictionary(z => z.Symbol, z => z.RiskLimitTable);
-
-        Exchange.Logger.WriteLine(LogMessageType.Connection, LogLevelType.Info, $"[GateIo FuturesUserConnection] Loaded {_riskTiers.Count} multiplier contracts", Owner);
-
-        _feeRates = contracts
-            .Where(z => z.InDelisting != true)
-            .Select(c => new
-            {
-                Symbol = Symbols.GetSymbolFromExchange(SymbolKind.Future, c.Name, Exchange.Type),
-                Rate = new GateIoFuturesFeeRate
-                {
-                    Maker = c.MarkerFeeRate ?? 0,
-                    Taker = c.TakerFeeRate ?? 0
-                }
-            })
-            .ToDictionary(z => z.Symbol, z => z.Rate);
-
-        Exchange.Logger.WriteLine(LogMessageType.Connection, LogLevelType.Info, $"[GateIo FuturesUserConnection] Loaded {_feeRates.Count} multiplier contracts", Owner);
-
-        _multiplierSymbols = contracts
-            .Where(z => z.InDelisting != true)
-            .Where(c => c.OrderMultiplier != 1)
-            .Select(c => Symbols.GetSymbolFromExchange(SymbolKind.Future, c.Name, Exchange.Type))
-            .ToHashSet(new SymbolEqualityComparer());
-
-        Exchange.Logger.WriteLine(LogMessageType.Connection, LogLevelType.Info, $"[GateIo FuturesUserConnection] Loaded {_multiplierSymbols.Count} multiplier contracts", Owner);
-
-        // Process orders that may have been filled while disconnected
-        await ProcessDisconnectedOrdersAsync(ProcessDisconnectedContext.FromReconnect);
-
-        Exchange.Logger.WriteLine(LogMessageType.Connection, LogLevelType.Info, $"[GateIo FuturesUserConnection] InitializeAccountAsync: end ProcessDisconnectedOrdersAsync", Owner);
-
-        return true;
-    }
+    public Task<bool> InitializeAccountAsync(CancellationTokenSource? cancellationTokenSource = null) => RefreshAccount(cancellationTokenSource);
 
     /// <summary>
     /// Initializes WebSocket connections for real-time updates.
     /// </summary>
     /// <param name="cancellationTokenSource">Token to cancel operation.</param>
     /// <returns>True if initialization succeeded, false otherwise.</returns>
-    public async Task<bool> InitializeSocketAsync(CancellationTokenSource? cancellationTokenSource = null)
-    {
-        if (_restService == null)
-        {
-            throw new Exception("InitializeSocketAsync: CreateAccountFuturesAsync must be executed first");
-        }
-
-        var settles = Enum.GetValues<GateIoFuturesSettleAssetType>();
-        Dictionary<GateIoFuturesSettleAssetType, GateIoWebSocketParameters> webSocketParametersBySettle = [];
-
-        foreach (var settle in settles)
-        {
-            // One set of socket parameters is built for every settle asset, so every settle asset
-            // gets its own socket.
-            GateIoWebSocketParameters parameters = new GateIoFuturesWebSocketParametersFactory().Create(Exchange, Owner, settle);
-
-            webSocketParametersBySettle[settle] = parameters;
-        }
-
-        using (_webSocketsLock.EnterScope())
-        {
-            _webSockets = webSocketParametersBySettle.ToDictionary(
-                kvp => kvp.Key,
-                kvp => new ExchangeWebSocket(Exchange, kvp.Value, Owner.Type)
-            );
-        }
-
-        foreach (var socket in _webSockets.Values)
-        {
-            // The handler is removed before it is added, so calling this again never attaches the
-            // same handler twice.
-            socket.StatusChanged -= OnWebSocketStatusChanged;
-            socket.StatusChanged += OnWebSocketStatusChanged;
-
-            using (_webSocketStatesLock.EnterScope())
-            {
-                // Every new socket starts out recorded as Closed until its status events arrive.
-                _webSocketStates[socket] = WebSocketState.Closed;
-            }
-
-            socket.OnReceiveMessage -= OnWebSocketMessage;
-            socket.OnReceiveMessage += OnWebSocketMessage;
-        }
-
-        return true;
-    }
+    public Task<bool> InitializeSocketAsync(CancellationTokenSource? cancellationTokenSource = null) => ConnectUserStreamAsync(cancellationTokenSource);
 
     /// <summary>
     /// Establishes connection, initializes account, and sets up WebSocket streams.
@@ -841,12 +516,11 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
         {
             // Dual position mode is requested on every connect. If that fails, the connection goes
             // ahead in the current mode.
-            await _restService.SendUpdateDualModeAsync(true);
+            await UpdateDualModeAsync(true);
         }
         catch (Exception ex)
         {
-            Exchange.Logger.WriteLine(LogMessageType.Connection, LogLevelType.Error, $"[GateIo FuturesUserConnection] Failed to change position mode: {ex.Message}",
-                Owner);
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeHedgeModeError, [Owner.Type, SymbolType, Owner.Settings.Title], ex);
 
             // We don't interrupt the connection because it can work and in one position mode
         }
@@ -859,42 +533,46 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
             return true;
         }
 
-        var isSuccess = await StartAsync(cancellationTokenSource);
+        var isSuccess = await TryConnectAsync(cancellationTokenSource);
 
         return isSuccess;
     }
 
     /// <summary>
-    /// Disconnects from exchange and cleans up WebSocket and timer resources.
-    /// Safe to call multiple times. Waits for graceful WebSocket closure.
+    /// Closes the private sockets and cleans up their states. Called by DisconnectAsync.
+    /// Safe to call multiple times.
     /// </summary>
-    public async Task DisconnectAsync()
+    private async Task CloseStreamsAsync()
     {
         // Check whether any socket was started before closing them, because that decides below
         // whether the account is cleared.
-        bool wasConnected = _webSockets.Values.Any(x => x.IsStarted);
+        bool wasConnected = _webSockets.Values.Any(x => x.IsOpen);
 
-        _restService.RestApiService.Client.Dispose();
+        List<ExchangeWebSocket> sockets;
+        using (_webSocketsLock.EnterScope())
+        {
+            sockets = _webSockets.Values.ToList();
+            _webSockets.Clear();
+        }
 
-        foreach (var socket in _webSockets.Values)
+        foreach (var socket in sockets)
         {
             lock (_webSocketStatesLock)
             {
-                // The state is set to Closing before the socket closes, so status events fired
-                // during the close can see that it was requested.
-                _webSocketStates[socket] = WebSocketState.Closing;
+                // The state is dropped before the socket closes, so status events fired during the
+                // close find no state to act on.
+                if (_webSocketStates.Remove(socket, out var state))
+                    state.Dispose();
             }
-            await socket.CloseAsync();
 
-            socket.StatusChanged -= OnWebSocketStatusChanged;
-            socket.OnReceiveMessage -= OnWebSocketMessage;
+            socket.OnStatusChanged -= SetStates;
+            socket.OnMessageReceived -= SocketMessageReceived;
+            await socket.DisposeAsync();
         }
 
         // The open-order subscription is reset before the status change, so status listeners never
         // see Disconnected next to a live subscription.
-        OpenOrderSubscriptionStatus = Braroro.Enums.PrivateSocketStatus.Disconnected;
-
-        Status = ConnectionStatus.Disconnected;
+        _openOrderSubscriptionStatus = PrivateSocketStatus.Disconnected;
 
         if (wasConnected)
         {
@@ -904,29 +582,133 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
     }
 
     /// <summary>
-    /// Disposes resources and cancels all pending operations.
+    /// Cancels the work tied to the current connection: the connect token and the leverage refresh.
     /// </summary>
-    public async ValueTask DisposeAsync()
+    private void StopPendingWork()
     {
-        GC.SuppressFinalize(this);
-
-        _restService.RestApiService.Dispose();
-
-        List<ExchangeWebSocket> sockets;
-        using (_webSocketsLock.EnterScope())
-        {
-            sockets = _webSockets.Values.ToList();
-        }
-
-        foreach (var socket in sockets)
-        {
-            await socket.DisposeAsync();
-        }
-
-        // The connection token is cancelled after the sockets are disposed, so work still tied to
-        // it stops last.
         using (_connectionCtsLock.EnterScope())
             _connectionCts?.Cancel();
+
+        ResetLeverageState();
+    }
+
+    /// <summary>
+    /// Runs once every connect step has succeeded: the account counts as initialized, and the
+    /// connection becomes Connected as soon as the private channels are confirmed too.
+    /// </summary>
+    private void OnConnected()
+    {
+        _isAccountInitialized = true;
+        UpdateAccountCanTradeAndConnectionStatus();
+    }
+
+    /// <summary>
+    /// Called after each required account request has returned data: a reload asked for while the
+    /// account was loading restarts the load from a cleared account.
+    /// </summary>
+    private void OnDataLoaded()
+    {
+        if (_reloadRequested)
+            throw new RestartInitializeException();
+    }
+
+    /// <summary>
+    /// Sends the account state to the trading system after positions, balances or orders were
+    /// added.
+    /// </summary>
+    private void UpdateAccountState()
+    {
+        ProgramCore.BusService.SendMessage(this, TradingCore.TradingSystem, Owner.Account, GuidUtility.GenerateNotCryptoQualityGuid());
+    }
+
+    /// <summary>
+    /// Loads the fills of an open position's contract, so the position is shown with its trades.
+    /// Returns false when the trades cannot be loaded.
+    /// </summary>
+    private async Task<bool> InitPositionAsync(Position position, CancellationTokenSource? cancellationTokenSource)
+    {
+        var trades = await LoadUserTradesAsync(position.Symbol, null, cancellationTokenSource).ConfigureAwait(false);
+        if (trades is null)
+            return false;
+
+        Owner.Account.UpdateDailyTrades(position.Symbol, trades.Select(x => x.ToTrade(Exchange)).OfType<Trade>().ToList());
+        return true;
+    }
+
+    /// <summary>
+    /// A stop order is modified by cancelling it and placing the modified order anew, as trigger
+    /// orders cannot be amended in place.
+    /// </summary>
+    private async Task ModifyNewStopOrderAsync(Order modifiedOrder, Order originalOrder, string senderID)
+    {
+        await CancelTriggerOrder(originalOrder, senderID).ConfigureAwait(false);
+        await SendNewOrderAsync(modifiedOrder, senderID).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Sends the stored subscriptions of the socket again. Returns false when the socket is not
+    /// open.
+    /// </summary>
+    private Task<bool> ResendSubscriptionsAsync(ExchangeWebSocket socket, int attempt)
+    {
+        if (!socket.IsOpen)
+            return Task.FromResult(false);
+
+        socket.SendSubscriptionRequests();
+        return Task.FromResult(true);
+    }
+
+    /// <summary>
+    /// Reconnects the socket whose subscriptions were not confirmed; the confirmations are
+    /// counted anew.
+    /// </summary>
+    private async Task RestartWebSocketAsync(WebSocketState socketState)
+    {
+        ExchangeWebSocket? socket;
+        lock (_webSocketStatesLock)
+            socket = _webSocketStates.FirstOrDefault(x => x.Value == socketState).Key;
+
+        if (socket?.Url is null)
+            return;
+
+        socketState.ResetSocketState();
+        await socket.ReconnectAsync(ConnectionIssueReason.ConnectionLost, socket.Url).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// The socket logs in and subscribes again by itself; the confirmations are counted anew and
+    /// the confirmation timer is restarted.
+    /// </summary>
+    private void Websocket_Reconnected(ExchangeWebSocket socket)
+    {
+        if (_webSocketStates.TryGetValue(socket, out var state))
+        {
+            state.ResetSocketState();
+            state.ConfirmationTimer?.Change(TimeSpan.FromSeconds(20), Timeout.InfiniteTimeSpan);
+        }
+    }
+
+    /// <summary>
+    /// A return to Connected after an earlier connection reloads the account, so fills and
+    /// cancels missed while the sockets were down are picked up.
+    /// </summary>
+    private Task<bool> ResyncAfterReconnectAsync() => RefreshAccount(null);
+
+    /// <summary>
+    /// Switches every settle asset to dual (hedge) position mode, or back to single mode.
+    /// </summary>
+    private async Task UpdateDualModeAsync(bool dualMode)
+    {
+        if (_restService is null or { IsDisposed: true })
+            return;
+
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+        foreach (var settle in Enum.GetValues<GateIoFuturesSettleAssetType>())
+        {
+            var query = new Dictionary<string, object>(StringComparer.Ordinal) { { "dual_mode", dualMode } };
+            await _restService.SendSignedAsync<string>(string.Format(CultureInfoUtility.DefaultCultureInfo, SetDualModeUri, settle),
+                HttpMethod.Post, SyncDateTime, GateIoRestService.DefaultRecvWindow, cts.Token, query).ConfigureAwait(false);
+        }
     }
 
     #region Trading
@@ -936,50 +718,15 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
     /// </summary>
     /// <param name="order">Order to place.</param>
     /// <param name="senderID">Sender identifier for tracking.</param>
-    /// <exception cref="BadNetworkTransportException">Thrown when account trading is disabled.</exception>
+    /// <exception cref="AppException">Thrown when account trading is disabled.</exception>
     public async Task PlaceNewOrderAsync(Order order, string senderID)
     {
         if (!AccountCanTrade)
-            throw new BadNetworkTransportException(TradeApp.Core.Cef.Handlers.LanguageProvider.Current["message_no_permission_to_place_orders"]);
+            throw new AppException(AppNotification.UserConnectionByTypeAccountCantTrade, SymbolType, Owner.Type, Owner.Settings.Title);
 
-        // Register order before placement to track its lifecycle
-        bool alreadyExists = Owner.Account.OpenedOrders.ContainsKey(order.Id);
-        if (alreadyExists)
-            throw new ArgumentException($"[GateIoFutures] Order {order.Id} is already tracked");
-        // The order is registered before the request is sent, so a socket confirmation that
-        // arrives first can still find it.
-        Owner.Account.AddOpenedOrder(order);
-        StoreOrderMetadata(order, 0);
-
-        var internalSettle = GateIoEnumConverters.ConvertToSettleAssetType(order.Symbol.QuoteAsset);
-
-        bool isSuccess = false;
-
-        try
-        {
-            isSuccess = await _webSockets[internalSettle].RestApiService.PlaceOrderAsync(order);
-
-            // DO NOT call OnOrderPlaced here! It will be raised when WebSocket confirms the order.
-            // Calling it here causes double-raising when WebSocket also sends confirmation.
-        }
-        catch (GateIoApiException apx)
-        {
-            Exchange.Logger.WriteLine(LogMessageType.Connection, LogLevelType.Error, apx.Message, Owner);
-        }
-        catch (Exception ex)
-        {
-            Exchange.Logger.WriteLine(LogMessageType.Connection, LogLevelType.Error, ex.Message, Owner);
-        }
-
-        // On failure the placed-error event fires, the cooldown is reset, and both the tracked
-        // order and its metadata are removed. Removal from the account is started but not awaited.
-        if (!isSuccess)
-        {
-            _onOrderPlacedError?.Invoke(this, new OrderIdInfo(order.Id, senderID));
-            _webSockets[internalSettle].RestApiService.ResetCooldown();
-            _ = Owner.Account.RemoveOpenedOrdersAsync([order]);
-            GetAndRemoveOrderMetadata(order.Id);
-        }
+        // The request goes out through the REST order endpoint, which reports the result through
+        // OnOrderPlaced or OnOrderPlacedError.
+        await SendNewOrderAsync(order, senderID).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -987,7 +734,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
     /// </summary>
     /// <param name="order">The order to check. Can be null (e.g., when checking connection capabilities before order creation).</param>
     /// <returns>True if the order type is supported, false otherwise.</returns>
-    public bool IsSupportOrder(Models.TradingSystem.Order? order)
+    public bool IsSupportOrder(Order? order)
     {
         return true;
     }
@@ -997,31 +744,14 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
     /// </summary>
     /// <param name="order">Order to cancel.</param>
     /// <param name="senderID">Sender identifier for tracking.</param>
-    /// <exception cref="BadNetworkTransportException">Thrown when account trading is disabled.</exception>
+    /// <exception cref="AppException">Thrown when account trading is disabled.</exception>
     public async Task CancelOrderAsync(Order order, string senderID)
     {
         if (!AccountCanTrade)
-            throw new BadNetworkTransportException(TradeApp.Core.Cef.Handlers.LanguageProvider.Current["message_no_permission_to_place_orders"]);
+            throw new AppException(AppNotification.UserConnectionByTypeAccountCantTrade, SymbolType, Owner.Type, Owner.Settings.Title);
 
-        // The order status is deliberately set, otherwise, if the messages from the socket and the request from the Rest API about the cancellation of the order arrive quickly, it may happen that 
-        // when receiving a message from the socket, the order will not be in the order manager's dictionary and the event will not be raised. After which the application waits for the event from the Rest API
-
-        order.Status = global::Braroro.Enums.OrderStatus.CancellingT;
-
-        var internalSettle = GateIoEnumConverters.ConvertToSettleAssetType(order.Symbol.QuoteAsset);
-
-        var isSuccess = await SendCancelOrderAsync(order);
-
-        if (isSuccess == false)
-        {
-            _onOrderCancelledError?.Invoke(this, new OrderIdInfo(order.Id, senderID));
-
-            // Only a failed cancel resets the cooldown of that settle asset's socket service.
-            _webSockets[internalSettle].RestApiService.ResetCooldown();
-            return;
-        }
-
-        // DO NOT call OnOrderCancelled here! It will be raised when WebSocket confirms the cancellation.
+        // The cancel reports its result through OnOrderCancelled or OnOrderCancelledError.
+        await SendCancelOrderAsync(order, senderID).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -1036,11 +766,11 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 
         foreach (var order in orders)
         {
-            // Stop orders never join a batch. Each one goes through CancelStopOrder on its own,
+            // Stop orders never join a batch. Each one goes through CancelTriggerOrder on its own,
             // whatever its settle asset.
             if (order.Type is OrderType.StopLimit or OrderType.StopMarket)
             {
-                CancelStopOrder(order, senderID);
+                _ = CancelTriggerOrder(order, senderID);
 
                 continue;
             }
@@ -1058,9 +788,9 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
             // of 20, 20 and 5.
             if (ordersBySettleValue.Count == 20)
             {
-                CancelOrdersBatch(ordersBySettleValue, internalSettle, senderID);
+                _ = CancelOrdersAsync(ordersBySettleValue, internalSettle, senderID);
                 // Swap in a fresh list rather than clearing the flushed one, because
-                // CancelOrdersBatch still holds a reference to the list it was given.
+                // the batch cancel still holds a reference to the list it was given.
                 ordersBySettle[internalSettle] = new List<Order>(20);
             }
 
@@ -1074,7 +804,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
             // order list produces no request at all.
             if (ordersBySettle[settle].Count > 0)
             {
-                CancelOrdersBatch(ordersBySettle[settle], settle, senderID);
+                _ = CancelOrdersAsync(ordersBySettle[settle], settle, senderID);
             }
         }
 
