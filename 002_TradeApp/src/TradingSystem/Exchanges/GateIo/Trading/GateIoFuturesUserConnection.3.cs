@@ -31,9 +31,21 @@ using SpanJson;
 using SpanJson.Resolvers;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Trading;
+using global::Braroro.Enums;
+using global::Braroro.Utils;
 
 internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnectionByType
 {
+	private readonly HashSet<Symbol> GxdlcslNhUk = [];
+	private readonly Lock kHPlSMrX9sS = new();
+	private readonly Lock gI0lSv4E8rI = new();
+	private CancellationTokenSource? DIPlSzvBKU6;
+	private int vU6lc6fC98H;
+	private int H5tlc9dqw8d;
+	private DateTime OealSgpJ6Dj;
+
+	private static DateTime G0LlSWqh4ob => DateTime.UtcNow;
+
 	#region Socket Events
 	private void SocketMessageReceived(ExchangeWebSocket socket, ReadOnlySpan<byte> bytes, long timestamp)
 	{
@@ -50,7 +62,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 				// The channel is marked as confirmed only after the subscribe event arrives for
 				// it.
 				_webSocketStates[socket].ConfirmedChannels.Add(Encoding.UTF8.GetString(channelSpan)!);
-				SetLastUpdateToUnknownPosition();
+				SetSubscribedIfAllRequiredChannelsConfirmed();
 				return;
 			}
 			// Any user data message means the connection is alive, so the last update time is
@@ -283,7 +295,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 				// answers a pending subscription; only the first update for that symbol reports
 				// true.
 				var wasSubscribed = GxdlcslNhUk.Remove(symbol);
-				Owner.Account.AddOrUpdateLeverage(symbol, maxLeverage: message.MaxLeverage, leverage: leverage, wasSubscribed: wasSubscribed);
+				Owner.Account.AddOrUpdateLeverage(symbol, null, message.MaxLeverage, leverage, wasSubscribed, LeverageSetupType.User);
 			}
 		}
 	}
@@ -310,7 +322,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 	}
 	private void ScheduleFetchPositions()
 	{
-		if (qGilSJ4B7Ag)
+		if (_isStopping)
 		{
 			return;
 		}
@@ -364,10 +376,11 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 			// the flag again and is picked up by the next pass.
 			if (Interlocked.Exchange(ref vU6lc6fC98H, 0) == 1)
 			{
-				var response = await GetPositionsAsync(token);
-				if (response.Succeeded && response.Result is not null)
+				using var source = CancellationTokenSource.CreateLinkedTokenSource(token);
+				var response = await LoadPositionsAsync(source);
+				if (response is not null)
 				{
-					UpdatePositionsLeverageFromFetchedMetadata(response.Result, GetOpenedPositions());
+					UpdatePositionsLeverageFromFetchedMetadata(response, GetOpenedPositions());
 				}
 			}
 			// The running marker is cleared before the pending flag is rechecked, so a request
@@ -478,64 +491,6 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 		_webSocketStates[exchangeSocket].ResetSocketState();
 		LastConnectionIssue = exchangeSocket.LastConnectionIssue;
 	}
-	private async Task ResendOrderAsync(Order modifiedOrder, Order originalOrder, string senderID, Guid chainID)
-	{
-		//Create a new ClientOrderID to distinguish between forthcoming modified and original orders.
-		var cancellationOrder = new InputCancelOrder(originalOrder);
-		var insertOrder = new InputPlaceOrder(modifiedOrder);
-
-		var clientID = GenerateClientOrderID();
-		if (clientID is not null)
-		{
-			// The cancellation gets its own one-off client ID so that its response is not matched
-			// to the new order.
-			cancellationOrder.Order.ClientID = $"t-dontcallingback-{Guid.CreateVersion7()}";
-			insertOrder.Order.ClientID = clientID;
-		}
-
-		var callsResult = await ProgramCore.BusService.SendMessageAsync(this, Owner, cancellationOrder, insertOrder, chainID);
-		foreach (var call in callsResult)
-		{
-			// Only failed calls are inspected; the loop stops at the first failed call that is
-			// classified as an error.
-			if (call is null || call.Status is ResultCodes.Succeed)
-			{
-				continue;
-			}
-
-			var result = call.Cast<InputPlaceOrder, OrderTransitionSnapshot>();
-			if (!result.Status.IsError())
-			{
-				continue;
-			}
-
-			var errorCut = result.Status.Cut();
-			// Rate limit, timeout and invalid request failures schedule the modified order to be
-			// placed again instead of sending the cancellation.
-			if (errorCut is ResultCodes.TooManyRequest or ResultCodes.RateLimit or ResultCodes.Timeout or ResultCodes.InvalidRequest)
-			{
-				SchedulePlaceOrder(modifiedOrder, senderID);
-				ProgramCore.LogManager.Logging(AppNotification.Error, [
-                    $"{Owner.Settings.Title} {modifiedOrder.Symbol.Name} {modifiedOrder.Type}", "Schedule placing order", originalOrder.ClientID, modifiedOrder.ClientID
-				]);
-				break;
-			}
-			//Cancel the order only if it's successfully placed.
-			//This is necessary because each request flow must receive only one response;
-			//handling potential errors isn't practical, as this flow runs on a separate thread in the user's module.
-			ProgramCore.BusService.SendMessage(this, Owner, cancellationOrder, chainID);
-			break;
-		}
-	}
-	private void ResendOrder(Order modifiedOrder, Order originalOrder, string senderID)
-	{
-		//Create a new ClientOrderID to distinguish between forthcoming modified and original orders.
-
-		ProgramCore.BusService.SendMessage(this, Owner, new InputCancelOrder(originalOrder));
-
-		modifiedOrder.ClientID = GenerateClientOrderID();
-		ProgramCore.BusService.SendMessage(this, Owner, new InputPlaceOrder(modifiedOrder));
-	}
 	private string? SendAuthentication(ISocketRequest requestObject)
 	{
 		if (requestObject is not GateIoSocketAuthRequest authRequest)
@@ -546,7 +501,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 
 		// The signature covers channel, event and the timestamp in seconds, so the timestamp is
 		// set before signing.
-		authRequest.Timestamp = DateTime.UtcNow.ConvertToSeconds().GetValueOrDefault();
+		authRequest.Timestamp = DateTimeUtility.ConvertToSeconds(DateTime.UtcNow).GetValueOrDefault();
 		var signature = _signatureService?.Sign($"channel={authRequest.Channel}&event={authRequest.Event}&time={authRequest.Timestamp}") ?? string.Empty;
 
 		authRequest.Auth = new GateIoSocketAuthInfo
@@ -557,186 +512,4 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 		};
 		return JsonSerializer.Generic.Utf16.Serialize(authRequest);
 	}
-	#region Cancel orders
-	private async Task AbortOrdersAsync(List<Order> orders, GateIoFuturesSettleAssetType settle, string senderID)
-	{
-		if (orders is null || orders.Count == 0)
-		{
-			return;
-		}
-
-		await RateLimit.CancelOrder.UseAsync();
-
-		OrderCancellationReason cancellationReason;
-
-		string url;
-		// A single order is cancelled through its client ID, and the cancellation counts as the
-		// user's; several orders go through the batch endpoints and count as system cancellations.
-		if (orders.Count is 1)
-		{
-			cancellationReason = OrderCancellationReason.User;
-			var order = orders[0];
-			url = OrderType.Conditional == order.Type ? string.Format(null, GateIoConsts.AbortTriggeredOrderUrl,
-				settle, order.ClientID) : string.Format(null, GateIoConsts.AbortOrderWithClientIDUrl, settle, order.ClientID);
-		}
-		else
-		{
-			cancellationReason = OrderCancellationReason.System;
-			(var availableOrders, var unavailableOrders) = orders.Filter();
-			var tasks = new List<Task>();
-			if (availableOrders.Count > 0)
-			{
-				// The batch calls use only the first order's symbol from each group.
-				tasks.Add(MergePositionApiAsync(availableOrders[0].Symbol, CompositeFormat.Parse(GateIoConsts.AbortMultipleOpenOrdersUrl), senderID));
-			}
-			if (unavailableOrders.Count > 0)
-			{
-				tasks.Add(MergePositionApiAsync(unavailableOrders[0].Symbol, CompositeFormat.Parse(GateIoConsts.AbortMultipleTriggeredOrdersUrl), senderID));
-			}
-			await Task.WhenAll(tasks);
-			// The batch path returns here, so the rejection marking below applies only to a single
-			// order.
-			return;
-		}
-
-		var ex = OrderType.Conditional == orders[0].Type
-			? await ProgramCore.CommunicationService.CallAPIAsync(HttpMethod.Delete, url, string.Empty, GateIoConsts.KeyNotFoundMessage, GateIoFuturesOrderCancellationResponseJson.Default.GateIoFuturesOrderCancellationResponse, senderID)
-			: await ProgramCore.CommunicationService.CallAPIAsync(HttpMethod.Delete, url, string.Empty, GateIoConsts.KeyNotFoundMessage, GateIoFuturesOrderResponseJson.Default.GateIoFuturesOrderResponse, senderID);
-		var code = ex switch
-		{
-			FuturesOrderCancellationException { ResponseCode: HttpStatusCode.NotFound, ResponseMessage: GateIoConsts.KeyNotFoundMessage } => ClassifyOrderNotFoundANDKeyNotFoundCodes(orders[0].ExchangeOrderID),
-			OpenExchangeRequestException => ResultCodes.FailedRetrieveResponse,
-			{ } => ResultCodes.IncorrectRetrievedData,
-			_ => ResultCodes.Succeed
-		};
-
-		if (code.IsSucceed())
-		{
-			return;
-		}
-
-		// When a cancel fails, the orders are marked as rejected with an exchange error and sent
-		// back to Account.
-		foreach (var item in orders)
-		{
-			item.Status = OrderStatus.Rejected;
-			item.LastTradeTime = DateTime.UtcNow;
-			item.RejectionReason = OrderRejectionReason.ExchangeError;
-			item.CancellationReason = cancellationReason;
-			item.CancellationTime = ConverterUtility.ToUnixTimeMs(DateTime.UtcNow);
-		}
-		Owner.Account.Append(orders.Cast<Order>());
-	}
-	private async Task<bool> AbortTriggeredOrdersAsync(GateIoFuturesSettleAssetType settlementAsset, CancellationTokenSource? cancellationTokenSource = null)
-	{
-		var apiUrl = string.Format(null, GateIoConsts.AbortExistingTriggerOrdersUrl, settlementAsset);
-		// Without a caller's source, a token source linked to the module's base token is created
-		// for the rate limiter wait.
-		await RateLimit.CancelOrder.UseAsync(cancellationTokenSource ?? CancellationTokenSource.CreateLinkedTokenSource(Owner.BaseToken));
-		var ex = await ProgramCore.CommunicationService.CallAPIAsync(HttpMethod.Delete, apiUrl);
-		return ex is null;
-	}
-	#endregion
-
-	#region Place orders
-
-	private async Task PlaceOrderAsync(Order order, string senderID)
-	{
-		switch (order.Type)
-		{
-			case OrderType.Market:
-				// The market size is clamped only when the symbol defines a maximum; the minimum
-				// is then assumed to exist too.
-				if (order.Symbol.MaximumMarketOrderQuantity is not null)
-				{
-					if (order.Quantity > order.Symbol.MaximumMarketOrderQuantity)
-					{
-						order.Quantity = order.Symbol.MaximumMarketOrderQuantity.Value;
-					}
-					else if (order.Quantity < order.Symbol.MinimumMarketOrderQuantity!)
-					{
-						order.Quantity = order.Symbol.MinimumMarketOrderQuantity!.Value;
-					}
-				}
-
-				await SendOrderWithLimitAsync(order, senderID);
-				break;
-
-			case OrderType.Conditional:
-				await InsertConditionalOrderAsync(order, senderID);
-				break;
-
-			case OrderType.TrailingStop:
-				await InsertTrailingStopOrderAsync(order, senderID);
-				break;
-
-			default:
-				await InsertLimitOrderAsync(order, senderID);
-				break;
-		}
-	}
-	/// <summary>
-	/// Gate.io futures order can be canceled between its acceptance and market fill even after confirmation until we have only one order,
-	/// because order cancelation confirmation of a client does not mean that it has already stored in database and will be filled.If we check the order's confirmation using "x-gate-exptime" header after cancelation confirmation, this unique request will receive a rate limit of order cancelation.
-	/// However, we don't know how long order stays flying before the market match. Therefore, if we want to adjust parameters of a market or place and cancel reduce-only orders not simultaneously but one after another with defined delay,
-	/// and also have more than one reduce-only orders, order cancelations by client confirmation don't give us necessary guaranty results to continue to adjust parameters in this way.
-	/// Form this moment, we make it only for one order. The responses from such requests receive the e-mail from gate.io.
-	/// Unless we decide to continuous cancelation confirmation request it's the best reason not to make request flow for them as it is for order placement,
-	/// because we otherwise will get too many unnecessary answers and too quick rate limit consumption for this action.
-	/// We can periodically check using, which orders are left on the market (in chunks because of a limitation of Gate.io API design) and to cancel remnant orders when all are adjusted.
-	/// It's automated in WatchWindow dialog. At the same time this solution will be not optimum because it gives us last defined list of reduce-only orders.
-	/// It will be extremely good if we know orders in flight are already present in rest responses, which isn't true.
-	/// </summary>
-	private async Task InsertLimitOrderAsync(Order order, string senderID)
-	{
-		await RateLimit.PlaceOrder.UseAsync();
-		var postData = new JsonObject();
-		// A new client ID is set on each placement, which replaces any ID the order already had;
-		// when none is generated, the "text" field is left out.
-		order.ClientID = GenerateClientOrderID();
-		if (order.ClientID is not null)
-		{
-			postData.Add("text", JsonValue.Create(order.ClientID));
-		}
-		postData.Add("contract", JsonValue.Create(order.Symbol.Name));
-		postData.Add("tif", JsonValue.Create(order.TimeInForce.ToShortString()));
-		if (order.TimeInForce is TimeInForce.PostOnly)
-		{
-			postData.Add("price", JsonValue.Create(order.LimitPrice!.Value.Round(order.Symbol.DecimalPrice)));
-		}
-		else
-		{
-			// Outside post-only, the rounded price is also truncated to 12 decimals, e.g.
-			// 0.1234567890123456 becomes 0.123456789012.
-			postData.Add("price", JsonValue.Create(Math.Truncate(order.LimitPrice!.Value.Round(order.Symbol.DecimalPrice) * 1000000000000m) / 1000000000000m));//Gate.io has rounding error https://github.com/gateio/rest-v4/blob/master/go/README.md#price-or-size-is-automatically-modified
-		}
-		postData.Add("iceberg", JsonValue.Create(order.DisplayQuantity));
-		// Gate.io takes the side from the sign of size: a buy of 5 is sent as 5, a sell of 5 as
-		// -5.
-		postData.Add("size", JsonValue.Create(order.Side is OrderSide.Buy ? order.Quantity : -order.Quantity));
-		if (order.StopLoss is not null)
-		{
-			// The sign of StopLoss picks the field: a positive value is sent as stop_loss_price, a
-			// negative one as stop_profit_price, and the price type field follows the side.
-			postData.Add(order is { Side: OrderSide.Buy, StopLoss: > 0 } || order is { Side: OrderSide.Sell, StopLoss: < 0 } ? "stop_loss_price_type" : "stop_profit_price_type", JsonValue.Create(0));
-			postData.Add(order.StopLoss.Value > 0 ? "stop_loss_price" : "stop_profit_price", JsonValue.Create(order.StopLoss.Value.Round(order.Symbol.DecimalPrice)));
-		}
-		if (order.TakeProfit is not null)
-		{
-			postData.Add(order is { Side: OrderSide.Buy, TakeProfit: > 0 } || order is { Side: OrderSide.Sell, TakeProfit: < 0 } ? "stop_profit_price_type" : "stop_loss_price_type", JsonValue.Create(0));
-			postData.Add(order.TakeProfit.Value > 0 ? "stop_profit_price" : "stop_loss_price", JsonValue.Create(order.TakeProfit.Value.Round(order.Symbol.DecimalPrice)));
-		}
-		postData.Add("reduce_only", JsonValue.Create(order.ReduceOnly));
-		// Limit orders are always posted under the usdt settle path.
-		await ProgramCore.CommunicationService.CallAPIAsync(HttpMethod.Post, string.Format(null, GateIoConsts.InsertLimitOrderUrl, GateIoFuturesSettleAssetType.usdt), postData.ToJsonString(), null, GateIoFuturesOrderResponseJson.Default.GateIoFuturesOrderResponse, senderID);
-	}
-	#endregion
-
-	#region Request fetched positions
-
-	private async Task<bool> MergePositionApiAsync(Symbol symbol, CompositeFormat url, string senderID)
-	{
-		return true;
-	}
-	#endregion
 }
