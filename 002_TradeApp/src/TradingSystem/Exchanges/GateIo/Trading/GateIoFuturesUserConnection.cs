@@ -3,7 +3,6 @@ using System.Collections.Frozen;
 using System.Diagnostics;
 using System.Net.Http;
 using System.Runtime.Serialization;
-using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Avalonia.Threading;
@@ -39,7 +38,6 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
     private static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(20);
     private static readonly Dictionary<string, object> DefaultParameters = new();
     private static readonly Dictionary<string, object> OpenOrdersParameters = new(StringComparer.Ordinal) { { "status", GateIoOrderStatus.open } };
-    private static readonly CompositeFormat SetDualModeUri = CompositeFormat.Parse("/api/v4/futures/{0}/dual_mode");
     private readonly TimeSpan? _requestTimeout = TimeSpan.FromSeconds(20);
     private readonly HttpMessageHandler _handler;
     private readonly ConcurrentDictionary<string, List<Trade>> _recentTrades = new(StringComparer.Ordinal); // Recent trades by symbol (ASSET_SIDE key)
@@ -512,19 +510,6 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
             _connectionCts = new CancellationTokenSource();
         }
 
-        try
-        {
-            // Dual position mode is requested on every connect. If that fails, the connection goes
-            // ahead in the current mode.
-            await UpdateDualModeAsync(true);
-        }
-        catch (Exception ex)
-        {
-            ProgramCore.LogManager.Logging(AppNotification.ExchangeHedgeModeError, [Owner.Type, SymbolType, Owner.Settings.Title], ex);
-
-            // We don't interrupt the connection because it can work and in one position mode
-        }
-
         // If there is trading on the account, then we connect to the private WebSocket
         if (IsSupportOrder(null) == false)
         {
@@ -690,25 +675,18 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 
     /// <summary>
     /// A return to Connected after an earlier connection reloads the account, so fills and
-    /// cancels missed while the sockets were down are picked up.
+    /// cancels missed while the sockets were down are picked up. While a load is running, the
+    /// load is asked to start over instead of a second one being started.
     /// </summary>
-    private Task<bool> ResyncAfterReconnectAsync() => RefreshAccount(null);
-
-    /// <summary>
-    /// Switches every settle asset to dual (hedge) position mode, or back to single mode.
-    /// </summary>
-    private async Task UpdateDualModeAsync(bool dualMode)
+    private Task<bool> ResyncAfterReconnectAsync()
     {
-        if (_restService is null or { IsDisposed: true })
-            return;
-
-        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
-        foreach (var settle in Enum.GetValues<GateIoFuturesSettleAssetType>())
+        if (_isLoadingAccount)
         {
-            var query = new Dictionary<string, object>(StringComparer.Ordinal) { { "dual_mode", dualMode } };
-            await _restService.SendSignedAsync<string>(string.Format(CultureInfoUtility.DefaultCultureInfo, SetDualModeUri, settle),
-                HttpMethod.Post, SyncDateTime, GateIoRestService.DefaultRecvWindow, cts.Token, query).ConfigureAwait(false);
+            _reloadRequested = true;
+            return Task.FromResult(true);
         }
+
+        return RefreshAccount(null);
     }
 
     #region Trading
