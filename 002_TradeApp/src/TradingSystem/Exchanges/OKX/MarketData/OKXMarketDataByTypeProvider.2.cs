@@ -20,6 +20,7 @@ using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Trading;
 using TradeApp.Models.TradingSystem.Exchanges.OKX.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.OKX.REST;
+using TradeApp.Models.TradingSystem.Exchanges.OKX.Mappers;
 using System.Threading.Channels;
 using System.ComponentModel.Design;
 
@@ -48,14 +49,14 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.MarketData
             // The same lock object guards the listing list here and the combined socket list
             // elsewhere, so listing and per-symbol subscriptions never change their connection
             // lists at the same time.
-            lock (this.YNl9n7ZDNvh)
+            lock (this._lockObj)
             {
                 foreach (var symbol in symbols)
                 {
                     // Symbols are tracked on the connections by hash code, so two Symbol instances
                     // with equal hashes count as the same subscription.
                     int symbolHash = symbol.GetHashCode();
-                    var connection = this.qDy9nKIfjWJ.Find(s => s.Contains(symbolHash));
+                    var connection = this._listings.Find(s => s.Contains(symbolHash));
 
                     // A symbol whose connection already reports it as subscribed is skipped, so
                     // the same symbol is not sent twice.
@@ -73,11 +74,11 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.MarketData
                     // are left for the step below.
                     if (socketSubscriptionArgs.Count == 512)
                     {
-                        var request = CreateSocketRequest("subscribe", socketSubscriptionArgs.Select(f => f.SocketArgs).ToArray());
+                        var request = CreateSocketRequest("subscribe", socketSubscriptionArgs.Select(f => (OKXSocketArgs)f.Args).ToArray());
                         connection = new ListingWebSocketWrapper();
 
-                        this.qDy9nKIfjWJ.Add(connection);
-                        connection.Connect(this.BaseSocketURL, [request], socketSubscriptionArgs.Select(f => f.SymbolHash), this.Proxy, handler, this.B9m9niKkfXb);
+                        this._listings.Add(connection);
+                        connection.Connect(this.BaseSocketURL, [request], socketSubscriptionArgs.Select(f => f.SymbolHash), this.Proxy, handler, this._updateInterval);
 
                         // The buffer is reused for the next batch, so it has to be empty before
                         // more symbols are added.
@@ -89,14 +90,14 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.MarketData
                 // connection is opened only when every existing one is full.
                 if (socketSubscriptionArgs.Count > 0)
                 {
-                    var request = CreateSocketRequest("subscribe", socketSubscriptionArgs.Select(f => f.SocketArgs).ToArray());
-                    var connection = this.qDy9nKIfjWJ.Find(connection => connection.SubscriptionsCount < 512);
+                    var request = CreateSocketRequest("subscribe", socketSubscriptionArgs.Select(f => (OKXSocketArgs)f.Args).ToArray());
+                    var connection = this._listings.Find(connection => connection.SubscriptionsCount < 512);
 
                     if (connection == null)
                     {
                         connection = new ListingWebSocketWrapper();
-                        this.qDy9nKIfjWJ.Add(connection);
-                        connection.Connect(this.BaseSocketURL, [request], socketSubscriptionArgs.Select(f => f.SymbolHash), this.Proxy, handler, this.B9m9niKkfXb);
+                        this._listings.Add(connection);
+                        connection.Connect(this.BaseSocketURL, [request], socketSubscriptionArgs.Select(f => f.SymbolHash), this.Proxy, handler, this._updateInterval);
                     }
                     else
                     {
@@ -113,15 +114,15 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.MarketData
 
         public void UnsubscribeListing(Symbol symbol)
         {
-            lock (this.YNl9n7ZDNvh)
+            lock (this._lockObj)
             {
                 var globalParams = new SubscriptionParams(SubscriptionType.Trades);
                 // Unsubscribe arguments are grouped per connection so that each connection gets a
                 // single unsubscribe request.
-                Dictionary<ListingWebSocketWrapper, List<OKXSocketArgs>> unsubscribeSymbols = new(this.qDy9nKIfjWJ.Count);
+                Dictionary<ListingWebSocketWrapper, List<OKXSocketArgs>> unsubscribeSymbols = new(this._listings.Count);
                 int symbolHash = symbol.GetHashCode();
 
-                foreach (var connection in this.qDy9nKIfjWJ)
+                foreach (var connection in this._listings)
                 {
                     if (connection.Contains(symbolHash))
                     {
@@ -152,7 +153,7 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.MarketData
                     if (connection.Key.SubscriptionsCount == 0)
                     {
                         connection.Key.Disconnect();
-                        _ = qDy9nKIfjWJ.Remove(connection.Key);
+                        _ = _listings.Remove(connection.Key);
                         connection.Key.Dispose();
                     }
                 }
@@ -167,53 +168,15 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.MarketData
             return true;
         }
 
-        /// <summary>
-        /// Both the combined per-symbol sockets and the listing sockets are cleaned up under the
-        /// shared lock. UnsubscribeAllAsync relies on this to drop every subscription.
-        /// </summary>
-        public async ValueTask DisposeAsync()
-        {
-            await BaseRootMarketDataProvider.CleanupConnections(this.PkO9nsnmPV4, this.YNl9n7ZDNvh);
-            await BaseRootMarketDataProvider.CleanupConnections(this.qDy9nKIfjWJ, this.YNl9n7ZDNvh);
-        }
-
         public async Task<KlineData> RequestKlines(Symbol symbol, KlineIntervalType intervalType, long start, long end, CancellationToken? cancellationToken, Action<Kline[], bool>? asyncUpdateKlines)
         {
-            if (intervalType < KlineIntervalType.Min1 || intervalType >= KlineIntervalType.Min5)
-            {
-                return new KlineData(intervalType, symbol.Name);
-            }
-            // The end time goes into the 'after' parameter and the start time into 'before'.
-            string startTime = start.ToString();
-            // An end of zero means no upper bound. The parameter is sent empty, and the same
-            // condition is passed on as a flag to the kline loader.
-            string endTime = end == 0 ? string.Empty : end.ToString();
-            var url = $"{this.Proxy.BaseURL}{OKXConsts.GetKlinesRequest}{symbol.Name}&bar={intervalType.GetDescription()}&after={endTime}&before={startTime}";
-
-            Kline[] allKlines = await MarketDataRequestHelper.GetKlines(this.RestClient, url, this.RestJsonOptions, end == 0, async (klines, isFinal) =>
-            {
-                if (asyncUpdateKlines != null)
-                {
-                    // The spread makes a new array, so the caller never holds the loader's own
-                    // buffer.
-                    asyncUpdateKlines([.. klines], isFinal);
-                }
-            }, cancellationToken);
-
-            // Klines arrive page by page and are ordered by open time ascending before they are
-            // returned.
-            return new KlineData(intervalType, symbol.Name, allKlines, klines => klines.OrderBy(item => item.OpenTime));
+            // Loaded in segments of the per-request limit over this version's REST service.
+            return await GetKlines(symbol, intervalType, cancellationToken, end, start, asyncUpdateKlines).ConfigureAwait(false);
         }
 
         public async Task<Tick[]> RequestTicks(Symbol symbol, CancellationToken? cancellationToken)
         {
-            string url = $"{this.Proxy.BaseURL}{OKXConsts.GetTickerRequest}{symbol.Name}";
-
-            Tick? tick = await MarketDataRequestHelper.GetTicker(this.RestClient, url, this.RestJsonOptions, cancellationToken);
-
-            // A missing ticker gives an empty array, not null, so callers can always iterate the
-            // result.
-            return tick == null ? [] : [tick];
+            return await GetTicks(symbol, cancellationToken).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -227,11 +190,11 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.MarketData
 
             // EnterScope on the shared lock object holds it until the using block ends, including
             // the early return.
-            using (this.YNl9n7ZDNvh.EnterScope())
+            using (this._lockObj.EnterScope())
             {
                 // A snapshot can only be refreshed on a socket that already carries an order book
                 // subscription for this symbol.
-                socket = BaseRootMarketDataProvider.GetSocketBySubscription(this.PkO9nsnmPV4, symbol.GetHashCode(), new SubscriptionParams(SubscriptionType.OrderBook));
+                socket = BaseRootMarketDataProvider.GetSocketBySubscription(this._combinedUpdates, symbol.GetHashCode(), new SubscriptionParams(SubscriptionType.OrderBook));
 
                 if (socket == null)
                 {
@@ -249,10 +212,8 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.MarketData
 
         public async Task<bool> ResubscribeOrderBookAsync(SymbolType type)
         {
-            var provider = ProgramCore.ConnectionManager.OKX.GetMarketDataProvider(type);
-            var symbol = ProgramCore.ConnectionManager.OKX.TradingSystem.GetSymbol(type) ?? throw new Exception($"Unable to retrieve symbol {type} in RequestOrderBookSnapshot()");
-
-            return await provider.ResubscribeOrderBookAsync(symbol);
+            // Every order book socket of this provider restarts its feed.
+            return await ResubscribeOrderBooksAsync().ConfigureAwait(false);
         }
 
         public Task<bool> ResubscribeOrderBookAsync(Symbol symbol)
@@ -366,13 +327,6 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.MarketData
             this.Storage.AddRange(symbols, this.SymbolType, insertMode);
         }
 
-        public async Task<long?> GetServerTimeAsync()
-        {
-            string url = $"{this.Proxy.BaseURL}{OKXConsts.GetTimeRequest}";
-
-            return await MarketDataRequestHelper.GetTime(this.RestClient, url, this.RestJsonOptions);
-        }
-
         public OrderBook CreateOrderBook(Symbol symbol)
         {
             return new OKXOrderBook(symbol);
@@ -380,10 +334,15 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.MarketData
 
         internal async Task<OKXOrderBook?> GetOrderBookAsync(Symbol symbol, CancellationTokenSource? cancellationTokenSource = null)
         {
-            // The snapshot request asks for a depth of 5000 levels.
-            string url = $"{this.Proxy.BaseURL}{OKXConsts.OrderBookSnapshotRequest}{symbol.Name}&sz=5000";
+            // The REST snapshot (5000 levels) is kept in the book as an extra update, applied
+            // before the next socket update of the same book.
+            var snapshot = await GetOrderBooksAsync(symbol, cancellationTokenSource).ConfigureAwait(false);
 
-            return await MarketDataRequestHelper.GetOrderBook(this.RestClient, url, this.RestJsonOptions, symbol, cancellationTokenSource);
+            if (snapshot is null || symbol.OrderBook is not OKXOrderBook book)
+                return null;
+
+            book.SetExtraUpdate(snapshot.ToOrderBookUpdate(symbol));
+            return book;
         }
 
         private static OKXSocketRequest CreateSocketRequest(string op, OKXSocketArgs[] socketArgs)
@@ -472,10 +431,10 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.MarketData
             // One combined socket per symbol hash holds all of that symbol's data types. The
             // lookup and the creation happen under the lock so two callers cannot create two
             // sockets for the same symbol.
-            using (this.YNl9n7ZDNvh.EnterScope())
+            using (this._lockObj.EnterScope())
             {
                 int symbolHash = symbol.GetHashCode();
-                var socket = this.PkO9nsnmPV4.Find(w => w.Contains(symbolHash));
+                var socket = this._combinedUpdates.Find(w => w.OwnerHash == symbolHash);
 
                 // Если сокет для данного символа еще не зарегистрирован в global list
                 // то создадим новый и добавим его в список
@@ -487,7 +446,7 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.MarketData
                     socket.StatusChanged += this.HandleConnectionStatusChanged;
 
                     hasNewSocket = true;
-                    this.PkO9nsnmPV4.Add(socket);
+                    this._combinedUpdates.Add(socket);
                 }
 
                 // Each flag of the requested type becomes its own subscribe request. Types the
@@ -524,10 +483,10 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.MarketData
 
         private bool UnsubscribeOneConnection(Symbol symbol, SubscriptionParams globalParams)
         {
-            using (this.YNl9n7ZDNvh.EnterScope())
+            using (this._lockObj.EnterScope())
             {
                 int hash = symbol.GetHashCode();
-                var socket = this.PkO9nsnmPV4.Find(w => w.Contains(hash));
+                var socket = this._combinedUpdates.Find(w => w.OwnerHash == hash);
 
                 if (socket == null)
                 {
@@ -557,7 +516,7 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.MarketData
                     socket.Disconnect();
                     socket.Dispose();
 
-                    _ = this.PkO9nsnmPV4.Remove(socket);
+                    _ = this._combinedUpdates.Remove(socket);
                 }
 
                 return true;
@@ -578,23 +537,23 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.MarketData
             // prefixes are dropped.
             if (channel.StartsWith(OKXConsts.OrderBookChannelBytes))
             {
-                ProcessWatchlistOrderBook(symbol, data, reqId);
+                HandleOrderBookMessage(symbol, data, reqId);
             }
             else if (channel.StartsWith(OKXConsts.TradeChannelBytes))
             {
-                ProcessWatchlistTrade(data);
+                HandleTradesMessage(data);
             }
             else if (channel.StartsWith(OKXConsts.TickerChannelBytes))
             {
-                ProcessWatchlistTick(data);
+                HandleTickerMessage(data);
             }
             else if (channel.StartsWith(OKXConsts.FundingRateChannelBytes))
             {
-                ProcessWatchlistFundingRate(data);
+                HandleFundingInfoMessage(data);
             }
             else if (channel.StartsWith(OKXConsts.MarkPriceChannelBytes))
             {
-                ProcessWatchlistMarkPrice(data);
+                HandleMarkPriceMessage(data);
             }
         }
     }

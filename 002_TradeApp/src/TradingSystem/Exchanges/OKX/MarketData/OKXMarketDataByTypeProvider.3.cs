@@ -31,7 +31,7 @@ internal sealed partial class OKXMarketDataByTypeProvider : IMarketDataProvider,
 
 		if (result is null)
 		{
-			ProgramCore.LogManager.Logging(AppNotification.Debug, $"OKX{SymbolType}FundingRateMessage", Encoding.UTF8.GetString(data));
+			ProgramCore.LogManager.Logging(AppNotification.DeserializationIssue, [$"OKX{SymbolType}FundingRateMessage", Encoding.UTF8.GetString(data)]);
 
 			return;
 		}
@@ -61,7 +61,7 @@ internal sealed partial class OKXMarketDataByTypeProvider : IMarketDataProvider,
 
 		if (result is null)
 		{
-			ProgramCore.LogManager.Logging(AppNotification.Debug, $"OKX{SymbolType}MarkPriceMessage", Encoding.UTF8.GetString(data));
+			ProgramCore.LogManager.Logging(AppNotification.DeserializationIssue, [$"OKX{SymbolType}MarkPriceMessage", Encoding.UTF8.GetString(data)]);
 
 			return;
 		}
@@ -100,7 +100,7 @@ internal sealed partial class OKXMarketDataByTypeProvider : IMarketDataProvider,
 
 		if (result is null)
 		{
-			ProgramCore.LogManager.Logging(AppNotification.Debug, $"OKX{SymbolType}TradeMessage", Encoding.UTF8.GetString(data));
+			ProgramCore.LogManager.Logging(AppNotification.DeserializationIssue, [$"OKX{SymbolType}TradeMessage", Encoding.UTF8.GetString(data)]);
 
 			return;
 		}
@@ -160,7 +160,7 @@ internal sealed partial class OKXMarketDataByTypeProvider : IMarketDataProvider,
 
 		if (result is null)
 		{
-			ProgramCore.LogManager.Logging(AppNotification.Debug, $"OKX{SymbolType}OrderBookMessage", Encoding.UTF8.GetString(data));
+			ProgramCore.LogManager.Logging(AppNotification.DeserializationIssue, [$"OKX{SymbolType}OrderBookMessage", Encoding.UTF8.GetString(data)]);
 
 			return;
 		}
@@ -256,7 +256,7 @@ internal sealed partial class OKXMarketDataByTypeProvider : IMarketDataProvider,
 
 		if (result is null)
 		{
-			ProgramCore.LogManager.Logging(AppNotification.Debug, $"OKX{SymbolType}TradeMessage", Encoding.UTF8.GetString(data));
+			ProgramCore.LogManager.Logging(AppNotification.DeserializationIssue, [$"OKX{SymbolType}TradeMessage", Encoding.UTF8.GetString(data)]);
 
 			return;
 		}
@@ -279,7 +279,10 @@ internal sealed partial class OKXMarketDataByTypeProvider : IMarketDataProvider,
 
 		foreach (OKXTrade message in result.Data)
 		{
-			symbol.OnTickUpdate(OKXTradeMapper.ToTick(message, symbol));
+			if (OKXTradeMapper.ToTick(message, symbol) is { } tick)
+			{
+				symbol.OnTickUpdate(tick);
+			}
 		}
 	}
 
@@ -290,7 +293,7 @@ internal sealed partial class OKXMarketDataByTypeProvider : IMarketDataProvider,
 
 		if (result is null)
 		{
-			ProgramCore.LogManager.Logging(AppNotification.Debug, $"OKX{SymbolType}TickerMessage", Encoding.UTF8.GetString(data));
+			ProgramCore.LogManager.Logging(AppNotification.DeserializationIssue, [$"OKX{SymbolType}TickerMessage", Encoding.UTF8.GetString(data)]);
 
 			return;
 		}
@@ -315,21 +318,21 @@ internal sealed partial class OKXMarketDataByTypeProvider : IMarketDataProvider,
 	{
 		Status = ConnectionStatus.Connected;
 
-		LbN9neiIjxq?.Invoke(this, EventArgs.Empty);
+		OnConnect?.Invoke(this, EventArgs.Empty);
 	}
 
 	private void HandleClose()
 	{
 		Status = ConnectionStatus.Disconnected;
 
-		YQe9nSklFJu?.Invoke(this, EventArgs.Empty);
+		OnDisconnect?.Invoke(this, EventArgs.Empty);
 	}
 
 	#endregion
 
-	private void OnStatusChanged(object? sender, ConnectionStatus e)
+	private void HandleConnectionStatusChanged(object? sender, ConnectionStatus e)
 	{
-		h0p9nB8Gexw?.Invoke(sender, e);
+		OnSocketStatusChanged?.Invoke(sender, e);
 	}
 
 	private OKXRestService CreateRestService()
@@ -338,8 +341,8 @@ internal sealed partial class OKXMarketDataByTypeProvider : IMarketDataProvider,
 		{
 			// A preset handler is owned by the new client and disposed with it; without one, the
 			// client is built from the proxy settings.
-			HttpClient httpClient = dPw9nIG10Hd is not null
-				? new HttpClient(dPw9nIG10Hd, disposeHandler: true)
+			HttpClient httpClient = _restHandler is not null
+				? new HttpClient(_restHandler, disposeHandler: true)
 				: HttpUtility.SetupSecurityProtocol(Proxy?.ConvertToHTTPProxy(), null);
 
 			// The last argument tells the REST service whether a proxy is in use.
@@ -355,11 +358,11 @@ internal sealed partial class OKXMarketDataByTypeProvider : IMarketDataProvider,
 	{
 		// The scope guards the socket list while order book sockets are collected and
 		// resubscribed.
-		using (YNl9n7ZDNvh.EnterScope())
+		using (_lockObj.EnterScope())
 		{
 			Dictionary<Symbol, CombinedWebSocketWrapper> orderBookSockets = new Dictionary<Symbol, CombinedWebSocketWrapper>();
 
-			foreach (CombinedWebSocketWrapper webSocket in PkO9nsnmPV4)
+			foreach (CombinedWebSocketWrapper webSocket in _combinedUpdates)
 			{
 				if (webSocket.Contains(SubscriptionType.OrderBook))
 				{
@@ -395,16 +398,16 @@ internal sealed partial class OKXMarketDataByTypeProvider : IMarketDataProvider,
 	private Task OnWebSocketClosedAsync(BaseWebSocketWrapper webSocket)
 	{
 		// Only a normal close passes true to the disconnect; errors and timeouts pass false.
-		return DisconnectWebSocketAsync(webSocket, true);
+		return DisconnectSocket(webSocket, true);
 	}
 
 	private Task OnWebSocketErrorAsync(BaseWebSocketWrapper webSocket)
 	{
-		return DisconnectWebSocketAsync(webSocket, false);
+		return DisconnectSocket(webSocket, false);
 	}
 
 	private Task OnWebSocketTimeoutAsync(BaseWebSocketWrapper webSocket)
 	{
-		return DisconnectWebSocketAsync(webSocket, false);
+		return DisconnectSocket(webSocket, false);
 	}
 }

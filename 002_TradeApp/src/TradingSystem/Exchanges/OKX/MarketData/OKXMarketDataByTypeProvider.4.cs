@@ -20,7 +20,7 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.MarketData
     {
       // Callers pass false when the status handler must stay attached to the socket.
       if (unsubscribeStatusChanged)
-        webSocket.StatusChanged -= WebSocketStatusChanged;
+        webSocket.StatusChanged -= HandleConnectionStatusChanged;
       await webSocket.DisconnectWebsocketAsync().ConfigureAwait(false);
       webSocket.Dispose();
     }
@@ -28,15 +28,15 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.MarketData
     private async Task<bool> LoadAccountLocationAsync()
     {
       // The probe is created once under the lock, so concurrent connects share a single instance.
-      using (this.locker.EnterScope())
-        this.okxRegionProbe ??= new OKXRegionProbe(
-          onTestRequest: new Func<OKXLocationZone, Task>(OnTestRequestAsync),
-          logManager: ProgramCore.LogManager);
-      OKXLocationZone? okxLocationZone = await this.okxRegionProbe.FindZoneAsync(this.SymbolType, this.Exchange.ProxyType, this.Proxy != null)
+      using (this._lockObj.EnterScope())
+        this._regionProbe ??= new OKXRegionProbe(
+          probeAsync: new Func<OKXLocationZone, Task>(OnTestRequestAsync),
+          logger: ProgramCore.LogManager);
+      OKXLocationZone? okxLocationZone = await this._regionProbe.FindZoneAsync(this.SymbolType, this.Exchange.ProxyType, this.Proxy != null)
         .ConfigureAwait(false);
       if (!okxLocationZone.HasValue)
         return false;
-      this.AccountZone = okxLocationZone.Value;
+      this._locationZone = okxLocationZone.Value;
       return true;
     }
 
@@ -46,9 +46,9 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.MarketData
     /// </summary>
     private async Task OnTestRequestAsync(OKXLocationZone zone)
     {
-      using OKXRestService restService = new((this.httpClient == null
+      using OKXRestService restService = new((this._restHandler == null
           ? HttpUtility.SetupSecurityProtocol(this.Proxy?.ConvertToHTTPProxy(), null)
-          : new HttpClient(this.httpClient, true)), OKXConsts.GetRestUrl(zone), this.Proxy != null);
+          : new HttpClient(this._restHandler, true)), OKXConsts.GetRestUrl(zone), this.Proxy != null);
       using CancellationTokenSource cancellation = new(TimeSpan.FromSeconds(120.0));
       await restService.SendPublicAsync<OKXRestResponse>("/api/v5/public/time", HttpMethod.Get,
           cancellation.Token, null, null)
@@ -64,13 +64,13 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.MarketData
       {
         // Requests are spaced per class: isLatest and default calls keep separate timestamps, so
         // one class never delays the other. Example: delay 200, last call 50 ms ago, wait 150 ms.
-        TimeSpan timeSpan = DateTime.UtcNow - (isLatest ? this.latestRequestTime : this.defaultRequestTime);
+        TimeSpan timeSpan = DateTime.UtcNow - (isLatest ? this._latestRequestTime : this._defaultRequestTime);
         if (timeSpan.TotalMilliseconds < delay)
           await Task.Delay(delay - (int)timeSpan.TotalMilliseconds).ConfigureAwait(false);
         if (isLatest)
-          this.latestRequestTime = DateTime.UtcNow;
+          this._latestRequestTime = DateTime.UtcNow;
         else
-          this.defaultRequestTime = DateTime.UtcNow;
+          this._defaultRequestTime = DateTime.UtcNow;
       }
       finally
       {
@@ -85,17 +85,17 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.MarketData
       this.Status = ConnectionStatus.Connecting;
       try
       {
-        // The old private client is released before the zone is probed, because GetPrivateClient
-        // below builds a new one for the found AccountZone.
-        this.privateClient?.Dispose();
+        // The old REST service is released before the zone is probed, because CreateRestService
+        // below builds a new one for the found zone.
+        this.RestService?.Dispose();
         if (!await this.LoadAccountLocationAsync().ConfigureAwait(false))
         {
           this.Status = ConnectionStatus.Disconnected;
           return false;
         }
 
-        this.privateClient = this.GetPrivateClient();
-        if (!TradingCore.SymbolsManager.IsSymbolsLoadedFromGrpc && !this._markIsLoadedSymbolFromGrpc)
+        this.RestService = this.CreateRestService();
+        if (!TradingCore.SymbolsManager.IsSymbolsLoadedFromGrpc && !this._symbolsLoaded)
         {
           if (!await TradingCore.SymbolsManager
                 .GetSymbolsByExchangesAsync((IMarketDataProvider)this, cancellationTokenSource).ConfigureAwait(false))
@@ -106,7 +106,7 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.MarketData
 
           // This flag stops symbols from being requested again on a later reconnect of this
           // provider.
-          this._markIsLoadedSymbolFromGrpc = true;
+          this._symbolsLoaded = true;
         }
       }
       catch (DefaultRestException ex)
@@ -132,8 +132,8 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.MarketData
         return false;
       }
 
-      this.SubscribeAccount();
-      await this.ConnectMarketDataSocketAsync().ConfigureAwait(false);
+      this.HandleOpen();
+      this.StartStatusTask();
       this.SubscribeListing(this.Storage.GetSymbols(this.SymbolType,
         TradeStatus.PreTrading, true));
       // Symbols are loaded again at the end only when the symbols manager is not already

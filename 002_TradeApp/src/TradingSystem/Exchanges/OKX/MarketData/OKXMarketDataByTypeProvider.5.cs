@@ -15,6 +15,8 @@ using TradeApp.TradingSystem.Interfaces;
 using Braroro.Enums;
 using Braroro.Utils;
 using StringComparer = System.StringComparer;
+using OKXRestOrderBook = TradeApp.Models.TradingSystem.Exchanges.OKX.REST.OKXOrderBook;
+using TradeApp.Models.TradingSystem.Exchanges.OKX.Mappers;
 
 namespace TradeApp.TradingSystem.Exchanges.OKX.MarketData;
 
@@ -44,7 +46,7 @@ internal sealed partial class OKXMarketDataByTypeProvider : IMarketDataProvider,
     {
         // A null or disposed client both make this condition true, so the method returns null
         // before building any request.
-        if (ajP9n6YcvEJ?.IsDisposed != false) return null;
+        if (RestService?.IsDisposed != false) return null;
 
         #region Build request
 
@@ -85,7 +87,7 @@ internal sealed partial class OKXMarketDataByTypeProvider : IMarketDataProvider,
             var parameters = new Dictionary<string, object>(StringComparer.Ordinal)
             {
                 { "instId", symbol.Name },
-                { "bar", intervalType.ConvertToKlineIntervalType().GetDescription() },
+                { "bar", OKXEnumConverters.ConvertToKlineIntervalType(intervalType).GetDescription() },
                 { "limit", KlinesCountLimit(intervalType).ToString(CultureInfo.InvariantCulture) },
                 { "after", (endTime + 1).ToString(CultureInfo.InvariantCulture) }
             };
@@ -94,20 +96,20 @@ internal sealed partial class OKXMarketDataByTypeProvider : IMarketDataProvider,
 
             #region Request candles
 
-            await MRV92bmSUo3(limit, server).ConfigureAwait(false);
+            await WaitForActionAsync(server, limit).ConfigureAwait(false);
 
             // The 15 s timeout is linked with the caller's token, so either one cancels the
             // request.
             using var timeoutCts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
             using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(ct, timeoutCts.Token);
-            var response = await ajP9n6YcvEJ.SendPublicAsync<OKXRestResponse<OKXCandlestick[]>>(
+            var response = await RestService.SendPublicAsync<OKXRestResponse<OKXCandlestick[]>>(
                 path, HttpMethod.Get, linkedCts.Token, parameters).ConfigureAwait(false);
 
             #endregion
 
             #region Save to list
 
-            klines.AddRange(response.Data.Select(Kl29nbQ2c9e));
+            klines.AddRange(response.Data.Select(candle => candle.ToKline(symbol.ContractValue, intervalType)));
             // The exchange lists candles newest first; reversing gives callers oldest-first order.
             klines.Reverse();
 
@@ -130,9 +132,9 @@ internal sealed partial class OKXMarketDataByTypeProvider : IMarketDataProvider,
         return null;
     }
 
-    public async Task<OKXOrderBook> GetOrderBooksAsync(Symbol symbol, CancellationTokenSource cancellationTokenSource = null)
+    public async Task<OKXRestOrderBook> GetOrderBooksAsync(Symbol symbol, CancellationTokenSource cancellationTokenSource = null)
     {
-        if (ajP9n6YcvEJ?.IsDisposed != false) return null;
+        if (RestService?.IsDisposed != false) return null;
 
         try
         {
@@ -151,7 +153,7 @@ internal sealed partial class OKXMarketDataByTypeProvider : IMarketDataProvider,
 
             cts.CancelAfter(TimeSpan.FromSeconds(15));
 
-            var response = await ajP9n6YcvEJ.SendPublicPooledAsync<OKXRestResponse<OKXOrderBook[]>>(
+            var response = await RestService.SendPublicPooledAsync<OKXRestResponse<OKXRestOrderBook[]>>(
                 "/api/v5/market/books-full", cts.Token, parameters).ConfigureAwait(false);
 
             // Cleared only once a response arrives without throwing.
@@ -176,7 +178,7 @@ internal sealed partial class OKXMarketDataByTypeProvider : IMarketDataProvider,
 
     public async Task<long?> GetServerTimeAsync()
     {
-        if (ajP9n6YcvEJ?.IsDisposed != false) return null;
+        if (RestService?.IsDisposed != false) return null;
 
         try
         {
@@ -185,7 +187,7 @@ internal sealed partial class OKXMarketDataByTypeProvider : IMarketDataProvider,
 
             long t0 = TradingCore.GetFastUnixTimeMs(); // 测蒸?起点
 
-            var response = await ajP9n6YcvEJ
+            var response = await RestService
                 .SendPublicAsync<OKXRestResponse<OKXServerTime[]>>("/api/v5/public/time", HttpMethod.Get, cts.Token)
                 .ConfigureAwait(false);
             long t1 = TradingCore.GetFastUnixTimeMs(); // acknowledgement
@@ -248,53 +250,8 @@ internal sealed partial class OKXMarketDataByTypeProvider : IMarketDataProvider,
         await DisconnectAsync().ConfigureAwait(false);
 
         // 2. 同步?源
-        a659nZVk5Gf.Dispose();
+        _subscribeSemaphore.Dispose();
     }
-
-    #region Exchange data
-
-    /// <summary>
-    /// ?本地?EO端守站?睿ㄍ?街?
-    /// </summary>
-    public async Task<bool> DisconnectAsync()
-    {
-        // Repeated calls after a full disconnect return false and do no work. The status is set to
-        // Disconnecting before any await, so it shows the transition while teardown runs.
-        if (Status == ConnectionStatus.Disconnected) return false;
-        Status = ConnectionStatus.Disconnecting;
-
-        try
-        {
-            await y7792h0UWKY().ConfigureAwait(false);
-            await UnsubscribeAllAsync().ConfigureAwait(false);
-
-            // 清?⒓?
-            using (YNl9n7ZDNvh.EnterScope())
-            {
-                // The three collections are cleared together under one lock so no reader sees a
-                // partly cleared state.
-                PkO9nsnmPV4.Clear();
-                DNs9nRfqwHx.Clear();
-                qDy9nKIfjWJ.Clear();
-            }
-
-            ajP9n6YcvEJ?.Dispose();
-        }
-        catch (Exception e)
-        {
-            ProgramCore.LogManager.Logging(AppNotification.MarketDataProviderDisconnectionError,
-                new object[] { SymbolType, Type }, e);
-            // On any failure the method returns early, so the final step below runs only after a
-            // complete teardown.
-            return false;
-        }
-
-        // Reached only when unsubscribe, clearing and client disposal have all succeeded.
-        qYO92jxQPI4();
-        return true;
-    }
-
-    #endregion
 
     #endregion
 }

@@ -14,6 +14,7 @@ using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.OKX;
 using TradeApp.Models.TradingSystem.Exchanges.OKX.Mappers;
 using TradeApp.Models.TradingSystem.Exchanges.OKX.REST;
+using TradeApp.Models.TradingSystem.Exchanges.OKX.Socket;
 using TradeApp.TradingSystem.Interfaces;
 using Braroro.Enums;
 
@@ -24,14 +25,14 @@ internal sealed partial class OKXMarketDataByTypeProvider
 {
     public async Task<List<Symbol>?> GetSymbols(SymbolType symbolType, ContractType contractType, CancellationTokenSource? cancellationTokenSource = null)
     {
-        var service = restService;
+        var service = RestService;
 
         if (service is null || service.IsDisposed)
             return new List<Symbol>();
 
         // The check uses the provider's own SymbolType property, not the parameter; currency
         // symbols have no dated contracts, so only the perpetual list is requested.
-        if (SymbolType == SymbolType.Currency)
+        if (SymbolType == SymbolType.Spot)
         {
             var currency = await GetSymbols(service, SymbolType, ContractType.Perpetual, cancellationTokenSource).ConfigureAwait(false);
 
@@ -173,7 +174,7 @@ internal sealed partial class OKXMarketDataByTypeProvider
                 {
                     cancelToken.ThrowIfCancellationRequested();
 
-                    var keline = await GetKlines(symbol, intervalType, startTime, endTime, cancelToken).ConfigureAwait(false);
+                    var keline = await GetHistoricalKlinesAsync(symbol, intervalType, startTime, endTime, cancelToken).ConfigureAwait(false);
 
                     tasks[index].TrySetResult(keline);
                 }
@@ -217,7 +218,7 @@ internal sealed partial class OKXMarketDataByTypeProvider
                     var startTime = start + length * i;
                     var endTime = Math.Min(end, startTime + length);
 
-                    var resp = await GetKlines(symbol, intervalType, startTime, endTime, cancelToken).ConfigureAwait(false);
+                    var resp = await GetHistoricalKlinesAsync(symbol, intervalType, startTime, endTime, cancelToken).ConfigureAwait(false);
                     if (resp != null)
                     {
                         result = resp;
@@ -263,7 +264,7 @@ internal sealed partial class OKXMarketDataByTypeProvider
 
     public async Task<Tick[]> GetTicks(Symbol symbol, CancellationToken? cancellationToken = null)
     {
-        if (restService is null || restService.IsDisposed)
+        if (RestService is null || RestService.IsDisposed)
             return [];
 
         try
@@ -280,7 +281,7 @@ internal sealed partial class OKXMarketDataByTypeProvider
             using var timeoutCts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
             using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancelToken, timeoutCts.Token);
 
-            var res = await restService.SendPublicAsync<OKXRestResponse<OKXTrade[]>>(
+            var res = await RestService.SendPublicAsync<OKXRestResponse<OKXTrade[]>>(
                 "/api/v5/market/trades",
                 HttpMethod.Get,
                 linked.Token,
@@ -292,7 +293,7 @@ internal sealed partial class OKXMarketDataByTypeProvider
 
             for (int i = 0; i < res.Data.Length; i++)
             {
-                ticks[i] = OKXTradeMapper.ToTick(res.Data[i], symbol);
+                ticks[i] = OKXTradeMapper.ToTick(res.Data[i], symbol).Value;
             }
 
             return ticks;
@@ -308,5 +309,43 @@ internal sealed partial class OKXMarketDataByTypeProvider
     public async Task<bool> GetFundingRates()
     {
         return await RequestFundingRates().ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Loads the current funding rate of every swap over REST, as the funding-rate channel sends
+    /// them; only futures have funding.
+    /// </summary>
+    private async Task<bool> RequestFundingRates()
+    {
+        if (SymbolType != SymbolType.Future || RestService is null || RestService.IsDisposed)
+            return false;
+
+        try
+        {
+            using var timeoutCts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+
+            var res = await RestService.SendPublicAsync<OKXRestResponse<OKXFundingRateMessage[]>>(
+                "/api/v5/public/funding-rate",
+                HttpMethod.Get,
+                timeoutCts.Token,
+                new Dictionary<string, object?> { ["instId"] = "ANY" }).ConfigureAwait(false);
+
+            if (res?.Data is null)
+                return false;
+
+            foreach (var message in res.Data)
+            {
+                if (message.FundingRate.HasValue && message.NextFundingTime.HasValue)
+                    Storage[message.IntrumentId, SymbolType]?.OnFundingInfoUpdate(message.FundingRate.Value, message.NextFundingTime.Value + TimeSyncer.OffsetMs);
+            }
+
+            return true;
+        }
+        catch (Exception e)
+        {
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeGetSymbolsFailed, [Type, SymbolType, "MarketData"], e);
+        }
+
+        return false;
     }
 }

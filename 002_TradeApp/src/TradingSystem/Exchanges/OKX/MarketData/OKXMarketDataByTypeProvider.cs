@@ -34,6 +34,10 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.MarketData {
 		private bool _listingConnected;
 		private OKXLocationZone _locationZone;
 		private OKXRegionProbe _regionProbe;
+		private readonly SemaphoreSlim _concurrencySemaphore = new(1, 1);
+		private DateTime _latestRequestTime = DateTime.MinValue;
+		private DateTime _defaultRequestTime = DateTime.MinValue;
+		private bool _symbolsLoaded;
 
 		public event EventHandler OnConnect;
 		public event EventHandler OnDisconnect;
@@ -134,31 +138,12 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.MarketData {
 		/// </summary>
 		public long StartWeekTimeframe(Symbol symbol) => 345600L;
 		/// <summary>
-		/// Подключается к рыночным данным биржы
-		/// </summary>
-		public async Task<bool> ConnectAsync(CancellationTokenSource cancellationTokenSource = null) {
-			// A token source passed in is kept only on the first connect; later calls keep the
-			// stored one. The probe token is linked to both, so either source can cancel the
-			// probe.
-			_cancellationTokenSource ??= cancellationTokenSource ?? new();
-			var probeCts = cancellationTokenSource is null
-				? CancellationTokenSource.CreateLinkedTokenSource(_cancellationTokenSource.Token)
-				: CancellationTokenSource.CreateLinkedTokenSource(_cancellationTokenSource.Token, cancellationTokenSource.Token);
-			// A timeout of -1 ms means wait without limit; only the token can stop the region
-			// probe. The status task starts only after the probe completes.
-			await _regionProbe.EnsureProbedAsync(TimeSpan.FromMilliseconds(-1), probeCts.Token);
-			BaseRootMarketDataProvider.StartStatusTask(this, ref _statusTask, MonitorStatusAsync);
-			return true;
-		}
-
-
-		/// <summary>
 		/// Отключается от рыночных данных биржы
 		/// </summary>
 		public async Task<bool> DisconnectAsync() {
 			// The status monitor is stopped first so it cannot react to the sockets being torn
 			// down below.
-			BaseRootMarketDataProvider.StopTaskIfRunning(_cancellationTokenSource, ref _statusTask);
+			await StopStatusTaskAsync().ConfigureAwait(false);
 
 			// Each list is copied before it is walked, so removals during Disconnect or Dispose do
 			// not break the loop.
@@ -183,9 +168,10 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.MarketData {
 
 			_listings.Clear();
 
-			// The region probe is disposed here but never recreated in this class, so a later
-			// ConnectAsync depends on it being valid again.
-			_regionProbe.Dispose();
+			// The REST service is released last; a later ConnectAsync builds a new one for the zone
+			// the region probe finds again.
+			RestService?.Dispose();
+			HandleClose();
 
 			return true;
 		}
@@ -195,19 +181,8 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.MarketData {
 		/// Получает информацию по всем торгуемым парам биржи
 		/// </summary>
 		public async Task<List<Symbol>> GetSymbolsInfoAsync(CancellationTokenSource cancellationTokenSource = null) {
-			var symbols = await RestService.GetSymbolsAsync(cancellationTokenSource);
-			var ordersLimit = await RestService.GetOrdersLimitAsync();
-
-			// The storage is updated only when both REST calls return data. On failure the symbols
-			// already stored are still returned.
-			if (symbols is not null && ordersLimit is not null) {
-				await Storage.AddOrUpdateAsync(symbols, ordersLimit);
-			}
-
-			symbols = await Storage.GetAsync(this);
-			// The region catalog is built from the stored symbols, not the raw REST result.
-			await _regionProbe.UpdateCatalogFromSymbolsAsync(symbols);
-			return symbols;
+			// Perpetual and dated contracts are loaded together; a failed request gives an empty list.
+			return await GetSymbols(SymbolType, ContractType.Perpetual, cancellationTokenSource).ConfigureAwait(false);
 		}
 
 
@@ -255,8 +230,8 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.MarketData {
 			using (_lockObj.EnterScope()) {
 				foreach (var symbol in symbols) {
 					var hashcode = symbol.GetHashCode();
-					var frHashcode = GetSubscriptionTopicHash(symbol, SubscriptionType.FundingRate);
-					var mpHash = GetMarkPriceTopicHash(symbol);
+					var frHashcode = GetSymbolHashCode(symbol, SubscriptionType.FundingRate);
+					var mpHash = GetMarkPriceHashCode(symbol);
 					// A symbol goes to the first watchlist that already holds any of its topics,
 					// so its ticker, funding-rate and mark-price feeds stay on one socket instead
 					// of spreading across connections.
@@ -280,7 +255,7 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.MarketData {
 
 						// Subscribe runs even when every topic is already on this socket, and then
 						// it gets empty requests.
-						watchlist.Subscribe(CreateRequests("subscribe", args.ToArray(), mpSyms));
+						watchlist.Subscribe(CreateSocketRequests("subscribe", args.ToArray(), mpSyms));
 						continue;
 					}
 
@@ -302,8 +277,9 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.MarketData {
 					// example, 510 topics plus a symbol with funding rate and mark price gives
 					// 513.
 					if (socketTopics.Count >= 512) {
-						var requests = CreateRequests("subscribe", subscriptionArgs.ToArray(), mpSymbols ?? Enumerable.Empty<Symbol>());
+						var requests = CreateSocketRequests("subscribe", subscriptionArgs.ToArray(), mpSymbols ?? Enumerable.Empty<Symbol>());
 						watchlist = new WatchlistWebSocketWrapper();
+						watchlist.StatusChanged += HandleConnectionStatusChanged;
 						_watchlists.Add(watchlist);
 						watchlist.Connect(
 							BaseSocketURL,
@@ -323,14 +299,15 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.MarketData {
 				}
 
 				if (subscriptionArgs.Count > 0) {
-					var requests = CreateRequests("subscribe", subscriptionArgs.ToArray(), mpSymbols ?? Enumerable.Empty<Symbol>());
-					// The leftover batch may only join a socket whose reconnect is still enabled
+					var requests = CreateSocketRequests("subscribe", subscriptionArgs.ToArray(), mpSymbols ?? Enumerable.Empty<Symbol>());
+					// The leftover batch may only join a socket that is connected or connecting
 					// and whose topic count stays strictly under 512 after the join. Otherwise it
 					// gets its own socket.
-					var watchlist = _watchlists.Find(wl => wl.ReconnectEnabled && wl.SubscriptionsCount + socketTopics.Count < 512);
+					var watchlist = _watchlists.Find(wl => wl.WebSocket is { Status: ConnectionStatus.Connected or ConnectionStatus.Connecting } && wl.SubscriptionsCount + socketTopics.Count < 512);
 
 					if (watchlist is null) {
 						watchlist = new WatchlistWebSocketWrapper();
+						watchlist.StatusChanged += HandleConnectionStatusChanged;
 						_watchlists.Add(watchlist);
 						watchlist.Connect(
 							BaseSocketURL,
@@ -372,8 +349,8 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.MarketData {
 
 				foreach (var symbol in symbols) {
 					var hashcode = symbol.GetHashCode();
-					var frHashcode = GetSubscriptionTopicHash(symbol, SubscriptionType.FundingRate);
-					var mpHash = GetMarkPriceTopicHash(symbol);
+					var frHashcode = GetSymbolHashCode(symbol, SubscriptionType.FundingRate);
+					var mpHash = GetMarkPriceHashCode(symbol);
 
 					foreach (var watchlist in _watchlists) {
 						// A topic is unsubscribed from a socket only if that socket holds it and
@@ -384,15 +361,15 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.MarketData {
 						var hasMP = includeMP && watchlist.Contains(mpHash) && watchlist.IsUnsubscribed(mpHash);
 
 						if (hasTicker) {
-							AddUnsubscribeItem(unsubArgsBySocket, watchlist, OKXMarketDataProviderHelper.GetSocketSubscriptionArgs(symbol, new SubscriptionParams(SubscriptionType.Tickers)));
+							ListingConnectionMessageCallback(unsubArgsBySocket, watchlist, OKXMarketDataProviderHelper.GetSocketSubscriptionArgs(symbol, new SubscriptionParams(SubscriptionType.Tickers)));
 						}
 
 						if (hasFR) {
-							AddUnsubscribeItem(unsubArgsBySocket, watchlist, OKXMarketDataProviderHelper.GetSocketSubscriptionArgs(symbol, new SubscriptionParams(SubscriptionType.FundingRate)));
+							ListingConnectionMessageCallback(unsubArgsBySocket, watchlist, OKXMarketDataProviderHelper.GetSocketSubscriptionArgs(symbol, new SubscriptionParams(SubscriptionType.FundingRate)));
 						}
 
 						if (hasMP) {
-							AddUnsubscribeItem(unsubMarkPriceBySocket, watchlist, symbol);
+							GetDictionaryItems(unsubMarkPriceBySocket, watchlist, symbol);
 						}
 					}
 				}
@@ -407,13 +384,14 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.MarketData {
 						? symList
 						: Enumerable.Empty<Symbol>();
 
-					foreach (var request in CreateRequests("unsubscribe", args, markPriceSymbols)) {
+					foreach (var request in CreateSocketRequests("unsubscribe", args, markPriceSymbols)) {
 						watchlist.Unsubscribe(request);
 					}
 
 					// A socket with no remaining subscriptions is disconnected, removed from the
 					// list and disposed, so it stops counting toward the 512 limit.
 					if (watchlist.SubscriptionsCount == 0) {
+						watchlist.StatusChanged -= HandleConnectionStatusChanged;
 						watchlist.Disconnect();
 						_watchlists.Remove(watchlist);
 						watchlist.Dispose();
@@ -427,21 +405,9 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.MarketData {
 		/// </summary>
 		/// <param name="symbol">Торгуемая пара биржи</param>
 		public async Task<bool> SubscribeToCombinedUpdateAsync(Symbol symbol, SubscriptionParams subscriptionParams) {
-			var args = OKXSocketArgs.Create(MarketType.Spot, subscriptionParams, symbol.CodeCurrency);
-			var request = CreateSubscriptionRequest(JsonEncodedText.Encode("subscribe"), args);
-			// Server time is synced before the combined socket is built.
-			await TimeSyncer.EnsureSyncedAsync(Proxy, Exchange.DisplayNameKey, TimeSyncer.TimestampSource);
-			var wrapper = new CombinedWebSocketWrapper(default, request);
-			wrapper.Initialize();
-			// The wrapper is added before Connect, so DisconnectAsync can reach it even if the
-			// connection is still in progress.
-			_combinedUpdates.Add(wrapper);
-			wrapper.Connect(BaseSocketURL, Proxy, (s, m) => this.MessageReceived(s, m, subscriptionParams), symbol, subscriptionParams.Type);
-			// Every combined subscription requests the spot listing feed.
-			SubscribeListing(MarketType.Spot);
-			// The result reflects the connection state right after Connect returns, not whether
-			// the subscription was acknowledged.
-			return wrapper.IsConnected;
+			// Every stream of the symbol shares one combined socket; its messages are routed by channel.
+			return await SubscribeOneConnection(symbol, subscriptionParams,
+				(socket, data, receivedAtMs) => ProcessWatchlistChannelAsync(symbol, data, receivedAtMs)).ConfigureAwait(false);
 		}
 
 		/// <summary>
@@ -451,13 +417,62 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.MarketData {
 		public Task<bool> UnsubscribeFromCombinedUpdateAsync(Symbol symbol, SubscriptionParams subscriptionParams) {
 			// The listing unsubscribe runs outside the lock; only the order book removal is
 			// serialised.
-			bool result = UnsubscribeListing(symbol, subscriptionParams);
+			bool result = UnsubscribeOneConnection(symbol, subscriptionParams);
 
 			using (_lockObj.EnterScope()) {
 				BaseRootMarketDataProvider.StopOrderbook(_combinedUpdates, symbol, subscriptionParams.Type);
 			}
 
 			return Task.FromResult(result);
+		}
+
+		/// <summary>
+		/// Routes a watchlist socket message by its channel; watchlists carry no order books, so no
+		/// symbol is bound to them.
+		/// </summary>
+		private void MessageReceived(ExchangeWebSocket socket, ReadOnlySpan<byte> data, long receivedAtMs) {
+			ProcessWatchlistChannelAsync(null, data, receivedAtMs);
+		}
+
+		private void ListingConnectionMessageHandler(ExchangeWebSocket socket, ReadOnlySpan<byte> data, long receivedAtMs) {
+			HandleStatusMessage(data);
+		}
+
+		/// <summary>
+		/// Keeps the server time offset fresh while connected: one sample every
+		/// <see cref="IMarketDataProvider.TimeSyncIntervalSeconds"/> seconds.
+		/// </summary>
+		private async Task MonitorStatusAsync(CancellationToken token) {
+			while (!token.IsCancellationRequested) {
+				try {
+					await Task.Delay(TimeSpan.FromSeconds(IMarketDataProvider.TimeSyncIntervalSeconds), token).ConfigureAwait(false);
+				}
+				catch (OperationCanceledException) {
+					break;
+				}
+
+				await GetServerTimeAsync().ConfigureAwait(false);
+			}
+		}
+
+		private void StartStatusTask() {
+			_cancellationTokenSource ??= new();
+			var token = _cancellationTokenSource.Token;
+			_statusTask = Task.Run(() => MonitorStatusAsync(token));
+		}
+
+		private async Task StopStatusTaskAsync() {
+			if (_cancellationTokenSource is not null) {
+				await _cancellationTokenSource.CancelAsync().ConfigureAwait(false);
+				_cancellationTokenSource.Dispose();
+				_cancellationTokenSource = null;
+			}
+
+			if (_statusTask is not null) {
+				// At most one second is waited, so a hung time request cannot stall the disconnect.
+				await Task.WhenAny(_statusTask, Task.Delay(1000)).ConfigureAwait(false);
+				_statusTask = null;
+			}
 		}
 	}
 }

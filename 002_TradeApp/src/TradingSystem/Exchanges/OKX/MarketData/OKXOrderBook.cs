@@ -14,6 +14,25 @@ internal sealed class OKXOrderBook(Symbol symbol) : OrderBook(symbol)
     /// </summary>
     public bool IsExtraSnapshotSet { get; set; }
 
+    private OKXOrderBookUpdate? _extraUpdate;
+
+    /// <summary>
+    /// Keeps a REST snapshot (mapped to an extra update) until the next socket update of the book.
+    /// </summary>
+    public void SetExtraUpdate(OKXOrderBookUpdate update) => Interlocked.Exchange(ref _extraUpdate, update);
+
+    /// <summary>
+    /// Hands out the kept extra update once, for the socket update with the given sequence id;
+    /// an update taken later than that sequence (a newer snapshot) waits for a later message.
+    /// </summary>
+    public OKXOrderBookUpdate? TakeExtraUpdate(long sequenceId)
+    {
+        var update = Volatile.Read(ref _extraUpdate);
+        if (update is null || update.LastUpdateId > sequenceId)
+            return null;
+        return Interlocked.CompareExchange(ref _extraUpdate, null, update) == update ? update : null;
+    }
+
     public override OrderBookUpdate GetCurrentSnapshot() => new OKXOrderBookUpdate()
     {
         LastUpdateId = LastSequenceNumber,
