@@ -1,6 +1,7 @@
 using SpanJson;
 using SpanJson.Serialization;
 using Braroro.JSON;
+using Braroro.Options;
 
 #pragma warning disable CS8618
 
