@@ -21,6 +21,7 @@ using TradeApp.Models.TradingSystem.Exchanges.PropBraroro.Login.Data;
 using TradeApp.TradingSystem.Exchanges.PropBraroro.MarketData;
 using TradeApp.TradingSystem.Exchanges.PropBraroro.Trading;
 using TradeApp.TradingSystem.Interfaces;
+using TradeApp.TradingSystem.Prop.Login;
 using TradeApp.TradingSystem.Interfaces.Data;
 using TradeApp.Windows.Chart;
 using TradeApp.Windows.Chart.Settings;
@@ -250,7 +251,7 @@ namespace TradeApp.TradingSystem.Exchanges.PropBraroro
 
         public Dictionary<string, string?> GroupSymbolsExceptions => _groupSymbolsExceptions;
 
-        public AppNotification HedgeModeNotification => AppNotification.ExchangeHedgeModeEnabled;
+        public AppNotification? HedgeModeNotification => AppNotification.ExchangeHedgeModeEnabled;
 
         public ExchangeProxy Proxy
         {

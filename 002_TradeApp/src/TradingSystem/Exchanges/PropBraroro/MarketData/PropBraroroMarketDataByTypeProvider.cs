@@ -8,6 +8,7 @@ using EnumsNET;
 using global::Braroro.Enums;
 using global::Braroro.Utils;
 using TradeApp.Core;
+using static TradeApp.Core.ProgramCore;
 using TradeApp.Core.Configuration.Contexts;
 using TradeApp.Core.Enums;
 using TradeApp.Core.Utils;
@@ -932,9 +933,9 @@ internal sealed class PropBraroroMarketDataByTypeProvider : IMarketDataProvider,
             bid,
             ask,
             UpdateType.Snapshot,
-            minPrice: symbol.GetLongPrice(result.PriceMin * symbol.TickSize),
-            maxPrice: symbol.GetLongPrice(result.PriceMax * symbol.TickSize),
-            priceStep: result.PriceStepValue / 10000m);
+            PriceMin: symbol.GetLongPrice(result.PriceMin * symbol.TickSize),
+            PriceMax: symbol.GetLongPrice(result.PriceMax * symbol.TickSize),
+            PriceStepValue: result.PriceStepValue / 10000m);
 
         symbol.OnTickersUpdate(ticker);
         symbol.OnAuctionPriceUpdate(result.AuctionPrice != 0 ? (long?)symbol.GetLongPrice(result.AuctionPrice * symbol.TickSize) : null);

@@ -11,7 +11,7 @@ namespace TradeApp.TradingSystem.Exchanges.PropBraroro.Trading;
 
 internal sealed class PropBraroroStrategicOrderHandler : ExchangeStrategicOrderHandler
 {
-	public PropBraroroStrategicOrderHandler(StrategicOrderHandler mainHandler) : base(mainHandler, Braroro.Enums.ExchangeType.Prop, Braroro.Enums.SymbolType.Unified)
+	public PropBraroroStrategicOrderHandler(StrategicOrderHandler mainHandler) : base(mainHandler, global::Braroro.Enums.ExchangeType.Prop, global::Braroro.Enums.SymbolType.Unified)
 	{
 	}
 
@@ -52,7 +52,7 @@ internal sealed class PropBraroroStrategicOrderHandler : ExchangeStrategicOrderH
 		long? entryPrice = autoOrderParams.EntryPrice;
 		// Sign flips the offset by side. A Buy close covers a short, so its stop sits above entry
 		// (+Offset). A Sell close sits below. Entry 100, offset 5: Buy gives 105, Sell gives 95.
-		obj.StopPrice = StrategicOrderHandler.UseOffsetStopOrders(entryPrice ?? position.GetAveragePrice(CalculateAveragePriceType.Dynamic), (decimal)((order.Side == Braroro.Enums.OrderSide.Buy) ? 1 : (-1)) * autoOrderParams.Offset, autoOrderParams.OffsetMode, autoOrderParams.Symbol);
+		obj.StopPrice = StrategicOrderHandler.UseOffsetStopOrders(entryPrice ?? position.GetAveragePrice(CalculateAveragePriceType.Dynamic), (decimal)((order.Side == global::Braroro.Enums.OrderSide.Buy) ? 1 : (-1)) * autoOrderParams.Offset, autoOrderParams.OffsetMode, autoOrderParams.Symbol);
 		return order;
 	}
 
@@ -74,7 +74,7 @@ internal sealed class PropBraroroStrategicOrderHandler : ExchangeStrategicOrderH
 		long? entryPrice = autoOrderParams.EntryPrice;
 		// The sign is the opposite of the stop-loss, so the target is on the profit side. Entry
 		// 100, offset 5: Buy gives 95, Sell gives 105.
-		obj.StopPrice = StrategicOrderHandler.UseOffsetStopOrders(entryPrice ?? position.GetAveragePrice(CalculateAveragePriceType.Dynamic), (decimal)((order.Side == Braroro.Enums.OrderSide.Buy) ? (-1) : 1) * autoOrderParams.Offset, autoOrderParams.OffsetMode, autoOrderParams.Symbol);
+		obj.StopPrice = StrategicOrderHandler.UseOffsetStopOrders(entryPrice ?? position.GetAveragePrice(CalculateAveragePriceType.Dynamic), (decimal)((order.Side == global::Braroro.Enums.OrderSide.Buy) ? (-1) : 1) * autoOrderParams.Offset, autoOrderParams.OffsetMode, autoOrderParams.Symbol);
 		// In the prop product a take-profit without a computed trigger price is dropped rather
 		// than returned.
 		if (TradeApp.Core.Product.ProductContext.Current.IsProp && !order.StopPrice.HasValue)
@@ -113,7 +113,7 @@ internal sealed class PropBraroroStrategicOrderHandler : ExchangeStrategicOrderH
 	{
 		// The close side is opposite to the position. A zero quantity counts as short and yields
 		// Buy.
-		return new Order(clientID, autoOrderParams.Symbol, autoOrderParams.OrderType, (position.Quantity > 0) ? Braroro.Enums.OrderSide.Sell : Braroro.Enums.OrderSide.Buy, DateTime.Now)
+		return new Order(clientID, autoOrderParams.Symbol, autoOrderParams.OrderType, (position.Quantity > 0) ? global::Braroro.Enums.OrderSide.Sell : global::Braroro.Enums.OrderSide.Buy, DateTime.Now)
 		{
 			ExchangeConnectionID = autoOrderParams.ExchangeConnectionID,
 			IsPositionClose = true

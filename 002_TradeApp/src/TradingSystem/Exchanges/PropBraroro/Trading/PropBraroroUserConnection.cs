@@ -29,11 +29,11 @@ internal sealed class PropBraroroUserConnection : BaseRootUserConnection
 	{
 		// A second call while one is in progress returns true at once without waiting for that
 		// attempt.
-		if (Status == Braroro.Enums.ExchangeStatus.InProgress)
+		if (Status == global::Braroro.Enums.ExchangeStatus.InProgress)
 		{
 			return true;
 		}
-		Status = Braroro.Enums.ExchangeStatus.InProgress;
+		Status = global::Braroro.Enums.ExchangeStatus.InProgress;
 		IExchange exchange = TradingCore.ExchangeStorage[Type];
 		CancellationTokenSource cts = new();
 		// Stored so that outside code can cancel this attempt. The finally block cancels and
@@ -42,20 +42,20 @@ internal sealed class PropBraroroUserConnection : BaseRootUserConnection
 		var cancellationToken = cts.Token;
 		try
 		{
-			LogExchangeConnectionStatus(Braroro.Enums.ConnectionStatus.Connecting);
+			LogExchangeConnectionStatus(global::Braroro.Enums.ConnectionStatus.Connecting);
 			while (true)
 			{
 				int connectionAttempts;
 				connectionAttempts = ConnectAttemptCount + 1;
 				ConnectAttemptCount = connectionAttempts;
 				var apiConnected = true;
-				var userConnectionConnect = GetUserConnection(Braroro.Enums.SymbolType.Unified);
+				var userConnectionConnect = GetUserConnection(global::Braroro.Enums.SymbolType.Unified);
 				if (userConnectionConnect != null)
 				{
 					var connected = await Task.Run(async () =>
 					{
-						var userConnection = GetUserConnection(Braroro.Enums.SymbolType.Unified);
-						if (userConnection.Status == Braroro.Enums.ConnectionStatus.Connected)
+						var userConnection = GetUserConnection(global::Braroro.Enums.SymbolType.Unified);
+						if (userConnection.Status == global::Braroro.Enums.ConnectionStatus.Connected)
 						{
 							return true;
 						}
@@ -65,10 +65,10 @@ internal sealed class PropBraroroUserConnection : BaseRootUserConnection
 					apiConnected = apiConnected && connected;
 				}
 				cancellationToken.ThrowIfCancellationRequested();
-				while (exchange.MarketDataProvider.Status != Braroro.Enums.ConnectionStatus.Connected)
+				while (exchange.MarketDataProvider.Status != global::Braroro.Enums.ConnectionStatus.Connected)
 				{
 					cancellationToken.ThrowIfCancellationRequested();
-					if (exchange.MarketDataProvider.Status == Braroro.Enums.ConnectionStatus.Disconnected)
+					if (exchange.MarketDataProvider.Status == global::Braroro.Enums.ConnectionStatus.Disconnected)
 					{
 						try
 						{
@@ -76,7 +76,7 @@ internal sealed class PropBraroroUserConnection : BaseRootUserConnection
 							{
 								try
 								{
-									return await exchange.ConnectMarketDataAsync().ConfigureAwait(false);
+									return await exchange.ConnectMarketDataAsync(null!).ConfigureAwait(false);
 								}
 								catch (Exception ex)
 								{
@@ -107,7 +107,7 @@ internal sealed class PropBraroroUserConnection : BaseRootUserConnection
 				// Every retry after the first waits 5 s before the API result is checked again.
 				if (ConnectAttemptCount > 1)
 				{
-					LogExchangeConnectionStatus(Braroro.Enums.ConnectionStatus.Connecting);
+					LogExchangeConnectionStatus(global::Braroro.Enums.ConnectionStatus.Connecting);
 					await Task.Delay(5000, cts.Token).ConfigureAwait(false);
 					cancellationToken.ThrowIfCancellationRequested();
 				}
@@ -121,14 +121,14 @@ internal sealed class PropBraroroUserConnection : BaseRootUserConnection
 			// Account restore is queued only after both the API and market data are connected.
 			BusMessage startMessageHR = new(this, new RestoreLoadedAccountMessage(this));
 			Messages.Writer.TryWrite(startMessageHR);
-			LogExchangeConnectionStatus(Braroro.Enums.ConnectionStatus.Connected);
+			LogExchangeConnectionStatus(global::Braroro.Enums.ConnectionStatus.Connected);
 			return true;
 		}
 		catch (OperationCanceledException)
 		{
 			// Cancellation tears the connection down unless it is already disconnected, and
 			// reports failure instead of throwing.
-			if (Status != Braroro.Enums.ExchangeStatus.Disconnected)
+			if (Status != global::Braroro.Enums.ExchangeStatus.Disconnected)
 			{
 				await DisconnectAsync().ConfigureAwait(false);
 			}
@@ -149,18 +149,18 @@ internal sealed class PropBraroroUserConnection : BaseRootUserConnection
 		return string.Empty;
 	}
 
-	public override IExchangeUserConnectionByType GetUserConnection(Braroro.Enums.SymbolType type)
+	public override IExchangeUserConnectionByType GetUserConnection(global::Braroro.Enums.SymbolType type)
 	{
 		// Every symbol type maps to the single Unified connection created in
 		// CreateUserConnections.
-		return Connections[Braroro.Enums.SymbolType.Unified];
+		return Connections[global::Braroro.Enums.SymbolType.Unified];
 	}
 
 	public override void CreateUserConnections(HttpMessageHandler? handler = null, bool needSubscribe = false)
 	{
-		Connections = new Dictionary<Braroro.Enums.SymbolType, IExchangeUserConnectionByType>
+		Connections = new Dictionary<global::Braroro.Enums.SymbolType, IExchangeUserConnectionByType>
 		{
-			[Braroro.Enums.SymbolType.Unified] = new PropBraroroUserConnectionByType(this, handler)
+			[global::Braroro.Enums.SymbolType.Unified] = new PropBraroroUserConnectionByType(this, handler)
 		};
 	}
 

@@ -64,7 +64,7 @@ internal sealed class PropBraroroUserConnectionByType : IExchangeUserConnectionB
     private Dictionary<int, List<Trade>> _pendingConfirmation = new();
 
     private ConnectionIssueReason? _lastConnectionIssue;
-    private SyncDateTime _syncDateTime = null!;
+    private SyncDateTime _syncDateTime = default;
     private DateTime? _bannedUntil;
 
     /// <summary>
@@ -684,7 +684,7 @@ internal sealed class PropBraroroUserConnectionByType : IExchangeUserConnectionB
         OrderStatus orderStatus = PropBraroroEnumConverter.ConvertOrderStatus(status);
         OrderSide orderSide = PropBraroroEnumConverter.ConvertOrderSide(side);
 
-        Order order = new(orderSymbol, orderType, orderSide,
+        Order order = new(resolvedClientOrderId ?? string.Empty, orderSymbol, orderType, orderSide,
             PropServerTimeConverter.ToUtc(tradeDate)) {
             ExchangeOrderID = orderId, // Keep exchange order number.
             ClientID = resolvedClientOrderId ?? string.Empty, // Link Propvataga client transaction id to OrderStorage.
@@ -1263,7 +1263,7 @@ internal sealed class PropBraroroUserConnectionByType : IExchangeUserConnectionB
         Stopwatch stopwatch = Stopwatch.StartNew();
         try {
             PropBraroroTransQuery payload = new(
-                PropBraroroTansCommandType.Send,
+                PropBraroroTansCommandType.PlaceOrder,
                 order.ClientID,
                 string.Empty,
                 account.Id,
@@ -1314,7 +1314,7 @@ internal sealed class PropBraroroUserConnectionByType : IExchangeUserConnectionB
 
         Stopwatch stopwatch = Stopwatch.StartNew();
         PropBraroroTransQuery payload = new(
-            PropBraroroTansCommandType.Delete, /* Class mirrors the cancel command. */
+            PropBraroroTansCommandType.CancelOrder, /* Class mirrors the cancel command. */
             order.ClientID,
             order.ExchangeOrderID, /* Address the exact order. */
             account.Id, symbol.Id, symbol.Board,
@@ -1382,9 +1382,9 @@ internal sealed class PropBraroroUserConnectionByType : IExchangeUserConnectionB
 
             // Waited bus messages are registered before the requests are sent, so replies that
             // arrive quickly can be matched.
-            _ = Owner.AddWaitedMessage(orderOrigin.ClientID,
+            Owner.AddWaitedMessage(orderOrigin.ClientID,
                 new BusMessage(this, new OutputCancelOrder() { CancelOrder = orderOrigin }, chainID));
-            _ = Owner.AddWaitedMessage(order.ClientID, new BusMessage(this, new OutputPlaceOrder(order), chainID));
+            Owner.AddWaitedMessage(order.ClientID, new BusMessage(this, new OutputPlaceOrder(order), chainID));
 
             await CancelOrderAsync(orderOrigin, senderID).ConfigureAwait(false);
             // The placement is not awaited. The fixed delay below is the only spacing between this
@@ -1418,10 +1418,11 @@ internal sealed class PropBraroroUserConnectionByType : IExchangeUserConnectionB
     }
 
     /// <summary>
-    /// Traditional, crypto and unified symbol types are all reported as supported, but this
-    /// connection only works with the unified type.
+    /// The traditional instrument types (index, future, option, stock, forex), spot and unified
+    /// symbol types are all reported as supported, but this connection only works with the unified
+    /// type.
     /// </summary>
-    public bool IsSupportType(SymbolType type) => type is SymbolType.Traditional or SymbolType.Crypto or SymbolType.Unified;
+    public bool IsSupportType(SymbolType type) => type is SymbolType.Index or SymbolType.Future or SymbolType.Option or SymbolType.Stock or SymbolType.Forex or SymbolType.Spot or SymbolType.Unified;
 
     /// <summary>
     /// Sends a single transaction to the Propvataga TCP stream and waits for its result.

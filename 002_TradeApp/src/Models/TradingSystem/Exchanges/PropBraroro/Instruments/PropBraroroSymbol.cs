@@ -37,6 +37,40 @@ internal sealed partial class PropBraroroSymbol : Symbol
     internal decimal PriceStepValue => LastTicker?.PriceStepValue ?? 0;
 
     /// <summary>
+    /// The symbol is named by its server name, or by its code when the server sends none.
+    /// </summary>
+    internal PropBraroroSymbol(
+        int id,
+        int boardId,
+        string code,
+        string classCode,
+        string serverName,
+        string description,
+        string board,
+        Braroro.Enums.SymbolType type,
+        decimal tickSize,
+        decimal pointValue,
+        decimal faceValue,
+        int lotSize,
+        bool shortAllowed)
+        : base(ResolveSymbolName(serverName, code), Braroro.Enums.ExchangeType.Prop, type)
+    {
+        Id = id;
+        BoardId = boardId;
+        Code = code;
+        ClassCode = classCode;
+        ServerName = serverName;
+        Description = description;
+        Board = board;
+        PropSymbolType = type;
+        TickSize = tickSize;
+        PointValue = pointValue;
+        FaceValue = faceValue;
+        LotSize = lotSize;
+        ShortAllowed = shortAllowed;
+    }
+
+    /// <summary>
     /// ServerName and PropSymbolType are not copied here, so a mapped target keeps its own values
     /// for them.
     /// </summary>
