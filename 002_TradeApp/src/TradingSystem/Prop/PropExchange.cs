@@ -120,7 +120,7 @@ internal sealed class PropExchange : IExchange, IAsyncDisposable
         set => _defaultExchangeConnection = value;
     }
 
-    public DOMExchangeConfig GlobalDOMConfig => _globalDomConfig;
+    public BaseDOMExchangeConfig GlobalDOMConfig => _globalDomConfig;
     public NotificationExchangeConfig GlobalNotificationConfig => _globalNotificationConfig;
     public TradingExchangeConfig GlobalTradingConfig => _globalTradingConfig;
     public GlobalVolumes GlobalVolumes => _globalVolumes;
@@ -231,7 +231,7 @@ internal sealed class PropExchange : IExchange, IAsyncDisposable
     /// </summary>
     public bool IsValidAPIKeyByLength(string apiKey) => false;
     public TimeframeMultipliers GetChartTimeframeMultipliers() => TradingViewSymbol.GetDefaultMultipliers();
-    public global::Braroro.Enums.KlineIntervalType[] GetSupportedTimeframe() => TradingViewSymbol.GetDefaultTimeframes();
+    public global::Braroro.Enums.KlineIntervalType[] GetSupportedTimeframe(global::Braroro.Enums.SymbolType type) => TradingViewSymbol.GetDefaultTimeframes();
     public IWalletAuthService? GetWalletAuthService(NetworkType network) => null;
 
     public string GetDexQuotesAsset(Symbol symbol)

@@ -54,6 +54,28 @@ internal sealed class PropBraroroSymbol : Symbol
 	}
 
 	/// <summary>
+	/// Same order as the instrument model's constructor; the symbol is named by its name, or by its
+	/// code when the server sends none. The lot size is the smallest tradable quantity.
+	/// </summary>
+	internal PropBraroroSymbol(int id, int boardId, string code, string classCode, string name, string description,
+		string board, global::Braroro.Enums.SymbolType type, decimal tickSize, decimal pointValue, decimal faceValue, int lotSize,
+		bool shortAllowed)
+		: base(RequireInstrument(name, code), global::Braroro.Enums.ExchangeType.Prop, type)
+	{
+		_id = id;
+		_boardId = boardId;
+		_code = code;
+		_classCode = classCode;
+		_board = board;
+		_pointValue = pointValue;
+		_faceValue = faceValue;
+		_shortAllowed = shortAllowed;
+		Description = description;
+		TickSize = tickSize;
+		MinQuantity = lotSize;
+	}
+
+	/// <summary>
 	/// Falls back to the code when the value is null, empty or whitespace, e.g. ("", "ABC") gives
 	/// "ABC". The code itself must be non-blank or this throws.
 	/// </summary>

@@ -2,7 +2,7 @@ using System;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
-using TradeApp.TradingSystem.Prop.Transport;
+using TradeApp.Models.TradingSystem.Exchanges.PropBraroro.Transport;
 
 namespace TradeApp.TradingSystem.Prop.Login
 {
@@ -37,7 +37,7 @@ namespace TradeApp.TradingSystem.Prop.Login
             CancellationToken token = cancellationSource.Token;
 
             // A connection is created directly here, not through the connection factory.
-            PropTcpConnection connection = new();
+            PropBraroroTcpConnection connection = new(Exchanges.PropBraroro.PropBraroroConsts.PingInterval);
             byte[]? response = null;
             Exception? caughtException = null;
 

@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using TradeApp.Models.TradingSystem;
-using TradeApp.Models.TradingSystem.Order.DepthMarket;
 using TradeApp.TradingSystem.Prop.Infrastructure.Protocol;
 using TradeApp.TradingSystem.Prop.Instruments;
 using Braroro.Enums;

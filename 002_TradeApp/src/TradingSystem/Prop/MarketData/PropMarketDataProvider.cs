@@ -8,7 +8,8 @@ using TradeApp.TradingSystem.Prop.History;
 using TradeApp.TradingSystem.Prop.Infrastructure;
 using TradeApp.TradingSystem.Trading;
 using Braroro.Enums;
-using AppLogManager = TradeApp.Core.ProgramCore.LogManager;
+using TradeApp.Core;
+using TradeApp.Core.Utils;
 
 namespace TradeApp.TradingSystem.Prop.MarketData;
 
@@ -76,6 +77,7 @@ internal sealed class PropMarketDataProvider : IMarketDataRootProvider
     public ExchangeProxy? Proxy => null;
     public ExchangeCredential? Credential { get; set; }
     public long ServerTimeOffsetMs => 0;
+    public ServerTimeSyncer TimeSyncer { get; } = new();
     public IExchange Exchange { get; }
     public ExchangeSymbolStorage Storage => Exchange.SymbolStorage;
     public MarketDataProviderType Type => MarketDataProviderType.Prop;
@@ -92,7 +94,7 @@ internal sealed class PropMarketDataProvider : IMarketDataRootProvider
         _ => ExchangeStatus.Disconnected
     };
     public int MaxSymbolSubscribedCount => int.MaxValue;
-    public int KlinesCountLimit => 500;
+    public int KlinesCountLimit(KlineIntervalType interval) => 500;
     public bool IsBanned
     {
         get => isDisabledByBan;
@@ -123,8 +125,8 @@ internal sealed class PropMarketDataProvider : IMarketDataRootProvider
     public string DefaultAsset => string.Empty;
     public bool HasCombinedDepth => false;
     public bool HasServerTypes => false;
-    public int StartDayTimeframe => 0;
-    public long StartWeekTimeframe => 0;
+    public int StartDayTimeframe(Symbol symbol) => 0;
+    public long StartWeekTimeframe(Symbol symbol) => 0;
     public List<SymbolType> SupportedSymbolType => supportedSymbolTypes;
     /// <summary>
     /// Every symbol type resolves to this same provider.
@@ -301,7 +303,7 @@ internal sealed class PropMarketDataProvider : IMarketDataRootProvider
         }
         catch (Exception exception)
         {
-            AppLogManager.Logging(AppNotification.ExchangeLoadKlinesFailed, new object[] { intervalType, Exchange.Type, symbol.Type, symbol.Title }, exception);
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeLoadKlinesFailed, new object[] { intervalType, Exchange.Type, symbol.Type, symbol.Title }, exception);
             throw;
         }
 

@@ -32,7 +32,7 @@ internal sealed class PropTickDecoder
         var header = PropMarketDataProtocol.ReadHeader(payload);
         ValidateHeader(header);
 
-        var isSnapshot = header.DataType == PropMarketDataDataTypes.TickSnapshot;
+        var isSnapshot = header.DataType == PropMarketDataProtocol.TickSnapshotDataType;
         // A delta only has meaning relative to a snapshot, so deltas are dropped until one has
         // been applied.
         if (!isSnapshot && !_isInitialized)
@@ -170,7 +170,7 @@ internal sealed class PropTickDecoder
                 $"Tick decoder for symbol '{_symbolId}' cannot process symbol '{header.SymbolId}'."));
         }
 
-        if (header.DataType is not (PropMarketDataDataTypes.TickSnapshot or PropMarketDataDataTypes.TickDelta))
+        if (header.DataType is not (PropMarketDataProtocol.TickSnapshotDataType or PropMarketDataProtocol.TickDataType))
         {
             throw new InvalidDataException("Unexpected Prop tick data type '"
                 + header.DataType.ToString(CultureInfo.InvariantCulture) + "'.");

@@ -1,3 +1,5 @@
+using TradeApp.Models.TradingSystem.Exchanges.PropBraroro.Transport;
+
 namespace TradeApp.TradingSystem.Prop.Transport;
 
 /// <summary>
@@ -8,5 +10,5 @@ internal sealed class PropBraroroTcpConnectionFactory : IPropBraroroTcpConnectio
     /// <summary>
     /// Each call returns a new connection, so connections are never shared between callers.
     /// </summary>
-    public IPropBraroroTcpConnection Create() => new PropBraroroTcpConnection();
+    public IPropBraroroTcpConnection Create() => new PropBraroroTcpConnection(Exchanges.PropBraroro.PropBraroroConsts.PingInterval);
 }

@@ -1,4 +1,4 @@
-using TradeApp.TradingSystem.Prop.Transport;
+using TradeApp.Models.TradingSystem.Exchanges.PropBraroro.Transport;
 
 namespace TradeApp.TradingSystem.Prop.Transport
 {
@@ -10,7 +10,7 @@ namespace TradeApp.TradingSystem.Prop.Transport
     {
         public IPropTcpConnection Create()
         {
-            return new PropTcpConnection();
+            return new PropBraroroTcpConnection(Exchanges.PropBraroro.PropBraroroConsts.PingInterval);
         }
     }
 }

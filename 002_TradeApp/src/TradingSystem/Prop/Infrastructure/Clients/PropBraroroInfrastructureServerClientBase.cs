@@ -15,6 +15,14 @@ internal abstract class PropBraroroInfrastructureServerClientBase : IPropBraroro
     private int isDisposed;
     private readonly PropBraroroServerKind serverKind;
 
+    /// <summary>
+    /// A new TCP connection from the default factory, with the default 30 s authentication timeout.
+    /// </summary>
+    protected PropBraroroInfrastructureServerClientBase(PropBraroroServerKind serverKind)
+        : this(serverKind, new PropBraroroTcpConnectionFactory(), defaultAuthenticationTimeout)
+    {
+    }
+
     protected PropBraroroInfrastructureServerClientBase(PropBraroroServerKind serverKind, IPropBraroroTcpConnectionFactory connectionFactory, TimeSpan authenticationTimeout)
     { ArgumentNullException.ThrowIfNull(connectionFactory); if (authenticationTimeout <= TimeSpan.Zero) { throw new ArgumentOutOfRangeException(nameof(authenticationTimeout), authenticationTimeout, "Authentication timeout must be positive."); } this.serverKind = serverKind; this.connectionFactory = connectionFactory; this.authenticationTimeout = authenticationTimeout; }
     public PropBraroroServerKind ServerKind => serverKind;

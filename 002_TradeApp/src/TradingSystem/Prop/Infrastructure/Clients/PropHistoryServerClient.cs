@@ -7,15 +7,15 @@ namespace TradeApp.TradingSystem.Prop.Infrastructure.Clients;
 /// Client for the history server; the parameterless form uses the base class defaults for the
 /// connection factory and timeout.
 /// </summary>
-internal sealed class PropHistoryServerClient : PropInfrastructureServerClientBase
+internal sealed class PropHistoryServerClient : PropBraroroInfrastructureServerClientBase
 {
     internal PropHistoryServerClient()
-        : base(PropServerKind.History)
+        : base(PropBraroroServerKind.History)
     {
     }
 
-    internal PropHistoryServerClient(IPropTcpConnectionFactory connectionFactory, TimeSpan authenticationTimeout)
-        : base(PropServerKind.History, connectionFactory, authenticationTimeout)
+    internal PropHistoryServerClient(IPropBraroroTcpConnectionFactory connectionFactory, TimeSpan authenticationTimeout)
+        : base(PropBraroroServerKind.History, connectionFactory, authenticationTimeout)
     {
     }
 }

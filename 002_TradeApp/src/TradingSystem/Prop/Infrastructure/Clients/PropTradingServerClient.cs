@@ -9,15 +9,15 @@ namespace TradeApp.TradingSystem.Prop.Infrastructure.Clients;
 /// <summary>
 /// Клиент торгового сервера Prop-платформы.
 /// </summary>
-internal sealed class PropTradingServerClient : PropInfrastructureServerClientBase
+internal sealed class PropTradingServerClient : PropBraroroInfrastructureServerClientBase
 {
     internal PropTradingServerClient()
-        : base(PropServerKind.Trading)
+        : base(PropBraroroServerKind.Trading)
     {
     }
 
-    internal PropTradingServerClient(IPropTcpConnectionFactory connectionFactory, TimeSpan authenticationTimeout)
-        : base(PropServerKind.Trading, connectionFactory, authenticationTimeout)
+    internal PropTradingServerClient(IPropBraroroTcpConnectionFactory connectionFactory, TimeSpan authenticationTimeout)
+        : base(PropBraroroServerKind.Trading, connectionFactory, authenticationTimeout)
     {
     }
 
@@ -26,7 +26,7 @@ internal sealed class PropTradingServerClient : PropInfrastructureServerClientBa
     /// о завершении передачи данных.
     /// </summary>
     protected override async Task InitializeAuthenticatedConnectionAsync(
-        IPropTcpConnection connection,
+        IPropBraroroTcpConnection connection,
         CancellationToken cancellationToken)
     {
         // The request is sent once; every reply up to and including the one flagged as finished is

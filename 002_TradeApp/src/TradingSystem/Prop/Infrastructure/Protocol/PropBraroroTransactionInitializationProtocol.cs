@@ -4,6 +4,7 @@ using System.IO;
 using System.Text;
 using TradeApp.TradingSystem.Prop.Accounts;
 using TradeApp.TradingSystem.Prop.Instruments;
+using static TradeApp.Models.TradingSystem.Exchanges.PropBraroro.Instruments.PropBraroroSymbolTypeExtensions;
 
 namespace TradeApp.TradingSystem.Prop.Infrastructure.Protocol;
 
@@ -157,7 +158,7 @@ internal static class PropBraroroTransactionInitializationProtocol
         var symbolId = checked((int)PropSignedLeb128.Read(reader));
         var boardId = checked((int)PropSignedLeb128.Read(reader));
         // The byte is cast without a range check, and mapping is left to ToSymbolType.
-        var symbolType = (PropBraroroSymbolType)reader.ReadByte();
+        var symbolType = (Models.TradingSystem.Exchanges.PropBraroro.Instruments.PropBraroroSymbolType)reader.ReadByte();
         var shortName = reader.ReadString();
         var name = reader.ReadString();
         var isin = reader.ReadString();

@@ -4,7 +4,7 @@ using System.Threading.Channels;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.PropBraroro.Transport;
 
-internal sealed class PropBraroroTcpConnection : IPropBraroroTcpConnection, IAsyncDisposable {
+internal sealed class PropBraroroTcpConnection : IPropBraroroTcpConnection, TradeApp.TradingSystem.Prop.Transport.IPropBraroroTcpConnection, TradeApp.TradingSystem.Prop.Transport.IPropTcpConnection, IAsyncDisposable {
     private static readonly byte[] HeartbeatPayload = [1];
     private static readonly byte[] HeartbeatResponsePayload = [2];
     private static readonly TimeSpan ConnectTimeout = TimeSpan.FromSeconds(1);
