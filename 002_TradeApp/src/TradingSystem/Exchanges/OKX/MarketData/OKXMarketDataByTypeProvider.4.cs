@@ -42,13 +42,14 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.MarketData
 
     /// <summary>
     /// Each probe builds its own REST service for the zone's URL and asks for server time; a
-    /// failure or the 120-second timeout surfaces as an exception to the probe.
+    /// failure or the 120-second timeout surfaces as an exception to the probe. A preset handler
+    /// stays open after the probe, for the REST service that CreateRestService builds on it.
     /// </summary>
     private async Task OnTestRequestAsync(OKXLocationZone zone)
     {
       using OKXRestService restService = new((this._restHandler == null
           ? HttpUtility.SetupSecurityProtocol(this.Proxy?.ConvertToHTTPProxy(), null)
-          : new HttpClient(this._restHandler, true)), OKXConsts.GetRestUrl(zone), this.Proxy != null);
+          : new HttpClient(this._restHandler, false)), OKXConsts.GetRestUrl(zone), this.Proxy != null);
       using CancellationTokenSource cancellation = new(TimeSpan.FromSeconds(120.0));
       await restService.SendPublicAsync<OKXRestResponse>("/api/v5/public/time", HttpMethod.Get,
           cancellation.Token, null, null)
