@@ -57,7 +57,7 @@ internal sealed class PropBraroroSymbol : Symbol
 	/// Same order as the instrument model's constructor; the symbol is named by its name, or by its
 	/// code when the server sends none. The lot size is the smallest tradable quantity.
 	/// </summary>
-	internal PropBraroroSymbol(int id, int boardId, string code, string classCode, string name, string description,
+	internal PropBraroroSymbol(int id, int boardId, string code, string name, string description, string classCode,
 		string board, global::Braroro.Enums.SymbolType type, decimal tickSize, decimal pointValue, decimal faceValue, int lotSize,
 		bool shortAllowed)
 		: base(RequireInstrument(name, code), global::Braroro.Enums.ExchangeType.Prop, type)

@@ -37,15 +37,16 @@ internal sealed partial class PropBraroroSymbol : Symbol
     internal decimal PriceStepValue => LastTicker?.PriceStepValue ?? 0;
 
     /// <summary>
-    /// The symbol is named by its server name, or by its code when the server sends none.
+    /// The strings come in the order the instrument message sends them (code, name, description,
+    /// class); the symbol is named by its server name, or by its code when the server sends none.
     /// </summary>
     internal PropBraroroSymbol(
         int id,
         int boardId,
         string code,
-        string classCode,
         string serverName,
         string description,
+        string classCode,
         string board,
         Braroro.Enums.SymbolType type,
         decimal tickSize,
@@ -116,9 +117,9 @@ internal sealed partial class PropBraroroSymbol : Symbol
             Id,
             BoardId,
             Code,
-            ClassCode,
-            Name,
+            ServerName,
             Description,
+            ClassCode,
             Board,
             Type,
             TickSize,
