@@ -37,6 +37,41 @@ internal sealed partial class PropBraroroSymbol : Symbol
     internal decimal PriceStepValue => LastTicker?.PriceStepValue ?? 0;
 
     /// <summary>
+    /// The strings come in the order the instrument message sends them (code, name, description,
+    /// class); the symbol is named by its server name, or by its code when the server sends none.
+    /// </summary>
+    internal PropBraroroSymbol(
+        int id,
+        int boardId,
+        string code,
+        string serverName,
+        string description,
+        string classCode,
+        string board,
+        Braroro.Enums.SymbolType type,
+        decimal tickSize,
+        decimal pointValue,
+        decimal faceValue,
+        int lotSize,
+        bool shortAllowed)
+        : base(ResolveSymbolName(serverName, code), Braroro.Enums.ExchangeType.Prop, type)
+    {
+        Id = id;
+        BoardId = boardId;
+        Code = code;
+        ClassCode = classCode;
+        ServerName = serverName;
+        Description = description;
+        Board = board;
+        PropSymbolType = type;
+        TickSize = tickSize;
+        PointValue = pointValue;
+        FaceValue = faceValue;
+        LotSize = lotSize;
+        ShortAllowed = shortAllowed;
+    }
+
+    /// <summary>
     /// ServerName and PropSymbolType are not copied here, so a mapped target keeps its own values
     /// for them.
     /// </summary>
@@ -82,9 +117,9 @@ internal sealed partial class PropBraroroSymbol : Symbol
             Id,
             BoardId,
             Code,
-            ClassCode,
-            Name,
+            ServerName,
             Description,
+            ClassCode,
             Board,
             Type,
             TickSize,
