@@ -1,7 +1,6 @@
 using System;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Input;
 using Dock.Avalonia.Controls;
 using Dock.Model.Avalonia.Controls;
 using TradeApp.Core.Utils;
@@ -10,44 +9,28 @@ using TradeApp.ViewModels;
 namespace TradeApp.Windows;
 
 /// <summary>
-/// The drop-down list of a document dock's tabs, opened by DocumentTabsSelectorControl: picking an
-/// item activates its tab and closes the list, as does leaving the window or Escape.
+/// The list of all tabs of one document dock, opened below its tab-strip button; choosing a tab
+/// activates it and closes the list, and so does leaving the list.
 /// </summary>
 internal sealed partial class DocumentTabsSelectorWindow : Window
 {
-    public DocumentTabsSelectorWindow()
+    internal DocumentTabsSelectorWindow(DocumentDock documentDock, DocumentTabStrip documentTabStrip, PixelPoint buttonScreenPosition)
     {
         InitializeComponent();
-    }
 
-    /// <param name="anchor">The arrow button's bottom-right corner in screen pixels, where the list opens.</param>
-    public DocumentTabsSelectorWindow(DocumentDock documentDock, DocumentTabStrip documentTabStrip, PixelPoint anchor) : this()
-    {
-        // The list is kept within the working area below the button.
-        if (UserControlUtility.GetScreen(this, anchor) is { } screen)
-            MaxHeight = Math.Max(100, (screen.WorkingArea.Bottom - anchor.Y) / screen.Scaling);
+        // The list is no taller than 80 % of the screen the button is on.
+        if (UserControlUtility.GetScreen(this, buttonScreenPosition) is { } screen)
+            MaxHeight = Math.Min(MaxHeight, screen.WorkingArea.Height * 0.8 / screen.Scaling);
+
         DataContext = new DocumentTabsSelectorWindowViewModel(this, documentDock, documentTabStrip);
     }
 
     internal void CloseWindow() => Close();
 
-    protected override void OnClosed(EventArgs e)
-    {
-        Deactivated -= OnDeactivated;
-        base.OnClosed(e);
-    }
-
     protected override void OnOpened(EventArgs e)
     {
         base.OnOpened(e);
-        Deactivated += OnDeactivated;
-    }
-
-    private void OnDeactivated(object? sender, EventArgs e) => Close();
-
-    private void OnKeyDown(object? sender, KeyEventArgs e)
-    {
-        if (e.Key == Key.Escape)
-            Close();
+        // A click outside the list deactivates it, which closes it like a menu.
+        Deactivated += (_, _) => CloseWindow();
     }
 }

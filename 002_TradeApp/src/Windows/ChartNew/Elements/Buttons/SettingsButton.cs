@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using Avalonia.Threading;
 using SkiaSharp;
 using Svg.Skia;
 using TradeApp.Controls.Render;
@@ -13,26 +14,30 @@ using TradeApp.ViewModels.Docking.Documents;
 namespace TradeApp.Windows.ChartNew.Elements.Buttons;
 
 /// <summary>
-/// The last button of the chart's toolbar: opens the settings window on its chart page.
+/// The last button of the chart's main panel: opens the settings window on its chart page.
 /// </summary>
 internal sealed class SettingsButton : ChartButtonBase
 {
     /// <summary>
-    /// Index of the chart page (ChartTabItem) among the settings window's tabs.
+    /// The place of the chart page (ChartTabItem) among the settings window's tabs.
     /// </summary>
-    private const Int32 ChartSettingsTabIndex = 6;
+    private const int ChartSettingsTabIndex = 6;
 
     private readonly MainPanelElement _islandsElement;
 
+    /// <summary>
+    /// The icon (a placeholder: a ring around a dot) is parsed once for all instances.
+    /// </summary>
     private static readonly SKSvg Svg = new();
 
     static SettingsButton()
     {
         const String svg = """
                            <svg width="16" height="16" viewBox="0 0 16 16" fill="none" xmlns="http://www.w3.org/2000/svg">
+                           <circle cx="8" cy="8" r="6.25" stroke="#C8CCD8" stroke-width="1.5"/>
                            <circle cx="8" cy="8" r="2.25" stroke="#C8CCD8" stroke-width="1.5"/>
-                           <circle cx="8" cy="8" r="6.25" stroke="#C8CCD8" stroke-width="1.5" stroke-dasharray="3 1.9"/>
                            </svg>
+
                            """;
 
         using MemoryStream stream = new(Encoding.UTF8.GetBytes(svg));
@@ -77,11 +82,14 @@ internal sealed class SettingsButton : ChartButtonBase
 
     protected override Boolean CustomMouseDown(ChartViewModelNew chartViewModel)
     {
-        // Like the other settings dialogs, it opens over the active main window through the bus.
-        if (ProgramCore.DockingManager.ActiveWindow?.Host is global::TradeApp.MainWindow mainWindow)
-            ProgramCore.BusService.SendMessage(chartViewModel, ProgramCore.DockingManager,
-                new ShowConnectionSettingsMessage(mainWindow, ChartSettingsTabIndex));
-
+        // The window is asked for over the bus on the UI thread, as the other settings windows
+        // of the chart are; with no active main window the click is only consumed.
+        Dispatcher.UIThread.Post(() =>
+        {
+            if (ProgramCore.DockingManager.ActiveWindow?.Host is global::TradeApp.MainWindow mainWindow)
+                ProgramCore.BusService.SendMessage(chartViewModel, ProgramCore.DockingManager,
+                    new ShowConnectionSettingsMessage(mainWindow, ChartSettingsTabIndex));
+        });
         return true;
     }
 }
