@@ -366,7 +366,9 @@ namespace TradeApp.ViewModels.Controls.DOM
             if (PanelEditVolumeVisibleIndex != 0 && ownerWindow.DealsArea != null)
             {
                 PanelVisible = true;
-                Rect rect = ownerWindow.DealsArea.VolumeButtons[PanelEditVolumeVisibleIndex - 1].GetPanelBounds(0);
+                // The button's bounds in the window: its bounds moved by the deals area's shift.
+                var volumeButton = ownerWindow.DealsArea.VolumeButtons[PanelEditVolumeVisibleIndex - 1];
+                Rect rect = volumeButton.Bounds.Translate(volumeButton.Shift);
                 EditorWidth = (int)rect.Width;
                 EditorHeight = (int)rect.Height;
                 PanelShiftX = (int)rect.Left;

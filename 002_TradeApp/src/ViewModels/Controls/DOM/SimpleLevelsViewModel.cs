@@ -168,12 +168,12 @@ namespace TradeApp.ViewModels.Controls.DOM
             {
                 foreach (PriceLevel level in symbol.PriceLevels)
                 {
-                    // Simple levels are always listed; conditional and support levels only while
+                    // Simple levels are always listed; signal and server-alert levels only while
                     // they are not yet activated or can fire again.
                     bool isConditionalCandidate =
                         level.Type == Braroro.Enums.PriceLevelType.Simple
-                        || ((level.Type == Braroro.Enums.PriceLevelType.Conditional
-                            || level.Type == Braroro.Enums.PriceLevelType.Support)
+                        || ((level.Type == Braroro.Enums.PriceLevelType.Signal
+                            || level.Type == Braroro.Enums.PriceLevelType.ServerAlert)
                             && (!level.IsActivated || level.IsRepeatable));
 
                     if (isConditionalCandidate)
@@ -258,6 +258,15 @@ namespace TradeApp.ViewModels.Controls.DOM
             }
 
             this.Symbol?.Drawings.Remove(this.SelectedLevel.Source as DrawingObject, null);
+        }
+
+        /// <summary>
+        /// Selects the level and keeps the push limit that blocked it, which its limit button shows.
+        /// </summary>
+        internal void ShowPushLimitForLevel(PriceLevelViewModel level, int? limit)
+        {
+            this.SelectedLevel = level;
+            level.PushLimit = limit;
         }
 
         /// <summary>

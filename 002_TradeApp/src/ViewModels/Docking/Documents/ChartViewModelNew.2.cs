@@ -163,10 +163,10 @@ internal static void UpdateDefaultTheme(VChartThemeType theme)
 		case VChartThemeType.Custom:
 			InitUserTheme(ThemeSettings.Instance);
 			break;
-		case VChartThemeType.Dark:
-		case VChartThemeType.Classic:
-		case VChartThemeType.BlackAndWhite:
-		case VChartThemeType.BlackWhiteOrangeAndGreen:
+		case VChartThemeType.Light:
+		case VChartThemeType.Asphalt:
+		case VChartThemeType.Obsidian:
+		case VChartThemeType.Graphite:
 			var av = ConfigManager.GetAvaloniaTheme(theme);
 			// The TryGetValue result is not checked, so ApplyThemeSettings can receive a null dictionary
 			// when the theme key is missing.

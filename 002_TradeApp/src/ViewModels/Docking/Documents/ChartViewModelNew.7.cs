@@ -14,7 +14,6 @@ using TradeApp.Core.Bus.Messages;
 using TradeApp.Core.Interfaces;
 using static TradeApp.Core.ProgramCore;
 using TradeApp.Core.Utils;
-using TradeApp.Database;
 using TradeApp.Models;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;

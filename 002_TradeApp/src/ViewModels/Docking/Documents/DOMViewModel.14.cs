@@ -444,7 +444,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
   private void ClusteringLoad()
   {
     Interlocked.Exchange(ref L2Y8QU0NlU, 0);
-    LoadClusterData();
+    NeedRebuildClustes = true;
   }
 
   private bool NotBondExchange(IExchangeUserConnection item)

@@ -148,14 +148,14 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
         CurrentVolumeAlert = -1L;
         // The send runs on the thread pool and is not awaited, so the caller returns at once and
         // any fault in the send is not seen here.
-        Task.Run(() => TradingCore.BraroroTeamAlert_Send(alertOptions)).ConfigureAwait(false);
+        Task.Run(() => TradingCore.BraroroLK.BraroroTeams.Send(alertOptions)).ConfigureAwait(false);
     }
 
     internal void SetDensityLifetimeHotkeyState(bool isPressed)
     {
         if (!isPressed)
         {
-            ClearDensityLifetimeOverlay();
+            ClearInactiveDensityLifetimeMarkers();
             return;
         }
 
@@ -165,7 +165,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
             return;
 
         IsDensityLifetimeVisible = true;
-        ReDrawQuotesRequest();
+        IncrementDensityLifetimeRenderVersion();
         // Cancelling the previous token stops an earlier hide timer from clearing the overlay
         // early after the hotkey is pressed again; the old source is disposed before being
         // replaced so it is not leaked.

@@ -138,7 +138,7 @@ namespace TradeApp.ViewModels.Docking.Documents
         private void UpdateOrderBookBySnapshot()
         {
             // Posted rather than run inline, so the snapshot work happens on the UI thread.
-            Avalonia.Threading.Dispatcher.UIThread.Post(CreateOrderBookSnapshotAsync);
+            Avalonia.Threading.Dispatcher.UIThread.Post(RestartOrderBook);
         }
 
         /// <summary>
@@ -240,8 +240,8 @@ namespace TradeApp.ViewModels.Docking.Documents
             yv585Xngfw = 0;
             ApplyCurrentOrderBookSnapshot();
             NSd848v4mC = false;
-            kPNbNa3FFa();
-            Lt7bJgepcM(false);
+            RecalculateMiddlePrice();
+            EnsureSynchronizedVisibleQuotesCapacity(false);
         }
 
         /// <summary>
@@ -818,12 +818,10 @@ namespace TradeApp.ViewModels.Docking.Documents
             if (DealsSettings.MaxQuantity < tick.Quantity && WorstAsk > 0 && WorstAsk != long.MinValue)
             {
                 var cVolum = Math.Min(Symbol.MinNotional / WorstAsk, Symbol.GetLongQuantity(Symbol.MinQuantity));
-                UpdateMarkers(cVolum, tick.Quantity);
+                OnDealElementsSettingsChanged(cVolum, tick.Quantity);
             }
 
             // Process Clusters
-            RenderClusterFilters(tick);
-            // Process Trades
             AddClusterTick(tick);
             UpdateBackground();
         }

@@ -222,7 +222,7 @@ namespace TradeApp.ViewModels.Docking.Documents
             {
                 // The timer lets the aggregated element be finalised after the range expires even
                 // if no further tick arrives.
-                LPN8IPUjm9.Update(deal, Symbol, timerEnabled: true,UserSettings.DealsConfig.AggregateDealsRangeInTicks);
+                LPN8IPUjm9.Update(deal, Symbol, aggregate: true,UserSettings.DealsConfig.AggregateDealsRangeInTicks);
             }
         }
         private void OnDealElementsSettingsChanged(long minQuantity, long maxQuantity)
@@ -460,7 +460,7 @@ namespace TradeApp.ViewModels.Docking.Documents
             PriceStepValue = null;
             yFYMBUv2ng = null;
             this.RaisePropertyChanged(nameof(ShowPriceChangesInTab));
-            BackgroundUpdate();
+            UpdatePriceChangesTabColor();
             UpdateBackground();
         }
 
@@ -565,7 +565,6 @@ namespace TradeApp.ViewModels.Docking.Documents
 
             UpdateConnectionPreviewMode();
 
-            UpdateDepthLevelMenuVisibility();
 
             OwnerWindow?.DealsArea?.UpdateVolumeButtons();
         }
@@ -672,7 +671,6 @@ namespace TradeApp.ViewModels.Docking.Documents
             
             UpdatePreviewMode();
             UpdateConnectionPreviewMode();
-            UpdateDepthLevelMenuVisibility();
         }
 
         private void AddIgnoreNotification(AppException appException)
@@ -683,7 +681,6 @@ namespace TradeApp.ViewModels.Docking.Documents
             
             UpdatePreviewMode();
             UpdateConnectionPreviewMode();
-            UpdateDepthLevelMenuVisibility();
         }
     }
 }

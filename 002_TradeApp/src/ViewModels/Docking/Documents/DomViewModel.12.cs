@@ -297,12 +297,12 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
     }
 
     /// <summary>
-    /// The theme variant is resolved first so that SetDOMTheme copies from the matching defaults.
+    /// The default theme is resolved before this runs (by ThemesManager, or by OnChangeTheme), so
+    /// SetDOMTheme copies from the matching defaults.
     /// Clearing AlertsTabBackground drops the brush cached from the old theme.
     /// </summary>
     private void OnDOMThemeChanged(object? sender, DOMThemeChangedEventArgs a)
     {
-        UpdateDOMThemeVariant();
         SetDOMTheme();
         this.RaisePropertyChanged(nameof(DOMTheme));
         RequestRenderOnUpdateSettings();
@@ -361,7 +361,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
                 this.RaisePropertyChanged(nameof(ShowPriceChangesInTab));
 
             // The second argument is true only when the mark-price delta toggle changed.
-            Task_UpdatePingInfo(Symbol, a.PropertyName is nameof(TradeApp.Models.Configuration.App.DOMConfig.ShowMarkPriceDelta));
+            SubscribeToWatchlist(Symbol, a.PropertyName is nameof(TradeApp.Models.Configuration.App.DOMConfig.ShowMarkPriceDelta));
             OwnerWindow?.UpdateBackground();
             return;
         }

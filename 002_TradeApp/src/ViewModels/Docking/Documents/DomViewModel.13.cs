@@ -67,10 +67,8 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
             // ScalePriceTemp is already non-null inside this branch, so this fallback never
             // changes it here.
             ScalePriceTemp ??= UserSettings.ScalePrice;
-            ChangeScalePrice(value: ScalePriceTemp,
-                             recalculateMiddlePrices: true,
-                             forcedUpdate: true,
-                             recalculateScaleValue: ScalesViewModeTemp != UserSettings.ScalesViewMode);
+            UserSettings.ScalesViewMode = ScalesViewModeTemp;
+            ChangeScalePrice(ScalePriceTemp, forceSaving: true);
             // After a scale change the ladder is re-centred so the current price stays in view.
             ProgramCore.BusService.SendMessage(this, this, default(DomCenteringMessage));
         }
@@ -277,7 +275,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
         }
 
         var exchange = TradingCore.ExchangeStorage[vBF8tgj1UD.Exchange];
-        UpdatePirces(exchange);
+        ApplyExchange(exchange);
     }
 
     #endregion

@@ -13,7 +13,6 @@ using TradeApp.Core.Render;
 using TradeApp.Core.Utils;
 using TradeApp.Core.Enums;
 using TradeApp.Core.Interfaces;
-using TradeApp.Core.ProgramCore.SettingsManaging;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.History;
@@ -21,8 +20,6 @@ using TradeApp.Models.TradingSystem.VolumeDensity;
 using TradeApp.TradingSystem.Exchanges;
 using TradeApp.TradingSystem.Interfaces;
 using static TradeApp.TradingSystem.TradingCore;
-using TradeApp.TradingSystem.TradingCore.Notifications;
-using TradeApp.TradingSystem.TradingCore.Notifications.Base;
 using Braroro.Enums;
 using Braroro.HistoryService.Protos;
 using Braroro.Utils;
@@ -127,16 +124,18 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
                     for (int i = 0; i < size; i++)
                     {
                         var c = clusters[i];
-                        // The Rounded conversions are used here, unlike the decimal conversions in
-                        // the other source.
-                        var price = symbol.GetLongPriceRounded(c.Price);
-                        var time = Braroro.Utils.DateTimeUtility.ConvertFromMilliseconds(c.TimeMs);
-                        var buy = symbol.GetLongQuantityRounded(c.BuyVolume);
-                        var sell = symbol.GetLongQuantityRounded(c.SellVolume);
-                        // Unlike the other source, both sides are always added, including zero
-                        // volumes, so each cluster yields exactly two entries.
-                        list.Add((time, price, buy, OrderSide.Buy));
-                        list.Add((time, price, sell, OrderSide.Sell));
+                        // Prices arrive as integer steps of the cluster's step, in server time; the
+                        // volume traded at the ask was bought, at the bid sold.
+                        var time = TradeApp.Models.TradingSystem.Exchanges.PropBraroro.Infrastructure.Protocol.PropServerTimeConverter.ToUtc(c.Time);
+                        var priceStep = Convert.ToDecimal(c.Step, System.Globalization.CultureInfo.InvariantCulture);
+                        foreach (var level in c.Items.Values)
+                        {
+                            var price = symbol.GetLongPrice(level.Price * priceStep);
+                            // Unlike the other source, both sides are always added, including zero
+                            // volumes, so each level yields exactly two entries.
+                            list.Add((time, price, symbol.GetLongQuantity(level.Ask), OrderSide.Buy));
+                            list.Add((time, price, symbol.GetLongQuantity(level.Bid), OrderSide.Sell));
+                        }
                     }
                     token.ThrowIfCancellationRequested();
                     if (loadGeneration == Volatile.Read(ref _clustersLoadGeneration)) ClustersElements.AddHistoryTicks(list);
@@ -151,7 +150,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
         // Symbol is read once so the whole load works on one instrument even if the property
         // changes during the await.
         if (symbol == null) return;
-        var priceAbove = ComputeDensityLifetimePriceAbove(symbol);
+        var priceAbove = GetDensityLifetimeMinFullPriceInUsdFromSymbolType(symbol);
         DensityLifetimeFetchResult result;
         try
         {
@@ -171,7 +170,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
             result.Snapshot == null)
             return;
 
-        var items = new List<DomDensityLifetimeItem>();
+        var items = new List<DensityLifetimeItem>();
         foreach (var level in result.Snapshot.Levels)
         {
             // When a threshold is set, levels below it are skipped; levels with a non-positive
@@ -183,10 +182,10 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
             // Age is measured against the server's snapshot time, not the local clock. For
             // example, ServerTime 10000 and CreatedTime 4000 give 6000.
             var ageMs = result.Snapshot.ServerTime - level.CreatedTime;
-            items.Add(new DomDensityLifetimeItem(longPrice, level.CreatedTime, DensityLifetimeFormatAge(ageMs)));
+            items.Add(new DensityLifetimeItem(longPrice, level.CreatedTime, FormatDensityLifetimeTimeLeft(ageMs), level.FullPrice));
         }
         UpdateDensityLifetimeItems(items);
-        UpdateDensityLifetimeData();
+        IncrementDensityLifetimeRenderVersion();
         // The background is redrawn on the UI thread, since this method continues after
         // ConfigureAwait(false).
         Dispatcher.UIThread.Post(UpdateBackground);

@@ -16,7 +16,6 @@ using TradeApp.Core.Interfaces;
 using TradeApp.Core.Logger;
 using TradeApp.Core.Render;
 using TradeApp.Core.Utils;
-using TradeApp.Database;
 using TradeApp.Models.Configuration;
 using TradeApp.Models.Configuration.DOM;
 using TradeApp.Models.Notification;
@@ -66,7 +65,7 @@ internal sealed partial class DomViewModel
       IPropBraroroPortfolioListener,
       ITickListener
 {
-    private async Task StartProcessingDOMOldAsync()
+    private async Task ProcessMessagesLoop()
     {
         try
         {
@@ -122,7 +121,7 @@ internal sealed partial class DomViewModel
                             _ = Task.Run(() =>
                             {
                                 OnSymbolRemoved(currentSymbol);
-                                currentSymbol.ResetBuffers();
+                                currentSymbol.OrderBook.RestartProcess(true);
                                 SubscribeMarketData(currentSymbol);
                             });
 
@@ -185,7 +184,7 @@ internal sealed partial class DomViewModel
                                 {
                                     NeedRebuildClustes = false;
                                     GetClusters(symbol, TimeFrame, _scalePrice, UserSettings.GeneralConfig.EffectiveVolumeInDollars);
-                                    RebuildDeals();
+                                    ResetDealFeed();
                                 }
                             }
 
@@ -195,7 +194,7 @@ internal sealed partial class DomViewModel
                         else
                         if (!NeedRebuildClustes)
                         {
-                            RebuildDeals();
+                            ResetDealFeed();
                             NeedRebuildDeals = false;
                         }
                     }
@@ -216,7 +215,7 @@ internal sealed partial class DomViewModel
                     {
                         // Setting every deal element's UpdateTimer to 1000 makes them all count as
                         // due for an update.
-                        DealElements.DoActionAll(x => x.UpdateTimer = 1000);
+                        DealElements.DoActionAll(x => x.NeedUpdate = true);
                         NeedUpdateDealsElements = false;
                         NeedUpdateDealsElementsTooltips();
                     }
@@ -264,7 +263,7 @@ internal sealed partial class DomViewModel
                         NeedUpdateVolumes();
                         if (DealElements.Length > 0)
                         {
-                            DealElements.DoActionAll(x => x.CollapseVolume());
+                            DealElements.DoActionAll(x => x.NeedUpdate = true);
                             PrevMinimizeVolume = UserSettings.GeneralConfig.MinimizeVolume;
                         }
                         NeedUpdateDealsElementsTooltips();
@@ -506,7 +505,6 @@ internal sealed partial class DomViewModel
                                         // known.
                                         var maxValue = leverageChangedMessage.UserConnection.GetUserConnection(symbol.Type).GetMaxPositionByLeverage(symbol, leverageChangedMessage.CurrentLeverage);
 
-                                        AlertOnCurrentLeverageIfPosition();
                                         SetLeveragePair(leverageChangedMessage.CurrentLeverage, maxValue is 0 ? null : maxValue);
 
                                         if (maxValue == null)
@@ -549,7 +547,7 @@ internal sealed partial class DomViewModel
                                     }
 
                                     if (message.Value is RMSBlockChangedMessage)
-                                        UpdateRiskMultipliersToolTip();
+                                        UpdatePreviewMode();
 
                                     break;
                                 }
@@ -683,7 +681,7 @@ internal sealed partial class DomViewModel
                                 if (message is { Sender: PingHandler or IStrategicOrderBusSender, Value: PingMessage ping } &&
                                     ping.SymbolHashCode == Symbol?.GetHashCode())
                                 {
-                                    if (ping.Type == PingType.Order)
+                                    if (ping.Type == PingMessage.PingType.Order)
                                     {
                                         LastOrderPing = ping.Ping;
                                         HasOrderPingData = LastOrderPing != 0;

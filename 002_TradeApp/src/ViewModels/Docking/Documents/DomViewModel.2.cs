@@ -115,7 +115,6 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
         _isPingVisible = true;
         _marketPingText = string.Empty;
         _orderPingText = string.Empty;
-        _levelMarkers = Array.Empty<LevelMarker>();
         _largePrintScheduler = new LargePrintNotificationScheduler(ShowLargePrintNotification, CanShowLargePrintNotification, null);
         _renderScaling = 1d;
         HotkeyType = HotkeyType.DOM;
@@ -135,7 +134,6 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
         // below are subscribed, so a handler never sees them unset.
         UpdateSettings();
         UpdateTabTitle();
-        InitializeRenderResources();
         DealsSettings = new DealsSettings();
         MaxClustersCount = 10000;
         MaxDealsCount = 500;
@@ -438,7 +436,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
             // on the new RenderScalePrice.
             UpdateSettings();
             OwnerWindow?.ClustersArea?.ResetPosition();
-            UpdatePriceFeedData();
+            RecalculateScale();
         }
     }
 
@@ -742,8 +740,8 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
             }
             // The order book is detached and alerts are removed before _symbol is replaced,
             // because both still act on the outgoing symbol.
-            UnattachOrderBook();
-            RemoveAllPriceLevelAlerts();
+            UnsubscribeSymbolEvents();
+            ClearDockTabAlertNotification();
             // Cancelling pending large-print notifications and swapping the symbol under the
             // scheduler's SyncRoot means the scheduler never sees the new symbol while it still
             // holds notifications for the old one.
@@ -757,7 +755,6 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
             ConditionHash = _symbol?.GetHashCode() ?? long.MaxValue;
             LastMarketPing = 0u;
             HasOrderPingData = false;
-            UpdateHotkeyBlockInfo();
             _symbolReset = true;
             _hasInitialOrderBook = false;
             _hasInitialTicker = false;
@@ -803,11 +800,10 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
             }
             RefreshPropBuyingPower();
             OwnerWindow?.ClusterDealsArea?.RefreshLevels();
-            UpdateAccountBalance();
-            Clusters_UpdateClusters();
-            DealElements_UpdateClusters();
+            ClustersElements?.Clear();
+            ResetDealFeed();
             UpdateTabTitle();
-            UpdatePriceFeedData();
+            RecalculateScale();
             if (_oldConnectionStatus)
             {
                 ProgramCore.BusService.SendMessage(this, this, new RefreshQuotesMessage());

@@ -1145,7 +1145,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 			// from -0.5 to 0.3.
 			if (!ChangePercentUtility.IsSignEqual(obj, value))
 			{
-				UpdateChangePercentBrush();
+				UpdatePriceChangesTabColor();
 			}
 		}
 	}

@@ -128,12 +128,6 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener
 
     internal DateTime LastSettingsClosingTime { get; set; } = DateTime.MinValue;
 
-    private IReadOnlyList<IDomRenderer> Renderers
-    {
-        get => this.aDjhG5mWu0;
-        set => this.aDjhG5mWu0 = value;
-    }
-
     public static void PriceLevelsChanged()
     {
         foreach (DomViewModel dom in ProgramCore.DockingManager.GetDOMs())
@@ -248,7 +242,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener
         nameof(RobotoBoldTypeFace))]
     public void UpdateSettings()
     {
-        UserSettings = DOMUserConfig.GetSettings();
+        UserSettings = DOMUserConfig.GetSettings(Symbol, this);
         // Every pixel metric is the default value scaled by the same factor and floored. Example:
         // a factor of 1.5 with a padding of 5 gives 7.
         RenderSettings = new VisualSettings
@@ -275,8 +269,6 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener
             AreaPaddingY = (int)Math.Floor(this.RAZ8lTSh5t * DefaultSettings.AreaPaddingY)
         };
 
-        UpdateRenderers();
-
         UpdateFont();
 
         if (OwnerWindow != null && OwnerWindow.ClustersArea != null)
@@ -288,7 +280,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener
         MinClusterElementWidth = (int)Math.Ceiling(10 * this.RAZ8lTSh5t);
         MaxClusterElementWidth = (int)Math.Ceiling(400 * this.RAZ8lTSh5t);
 
-        UpdateTheme();
+        SetDOMTheme();
     }
 
     public override void Dispose()
@@ -339,17 +331,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener
         TradingCore.SymbolsManager.OnSymbolSizesChanged -= Exchange_SymbolSizesChanged;
         ProgramCore.Clock.SecondTick -= UpdateMiddleIfFunding;
 
-        UnSubscribeToBorrowStatus();
-        ClearLegacyPropFastOrdersSubscriptions();
-
         ProgramCore.BusService.UnSubscribe(this);
-
-        // Renderers are disposed on the UI thread after the view model itself is disposed. Render
-        // code that runs in the meantime may still reach them.
-        Dispatcher.UIThread.Post(() =>
-        {
-            Renderers.ForEach(x => x.Dispose());
-        });
 
         base.Dispose();
     }

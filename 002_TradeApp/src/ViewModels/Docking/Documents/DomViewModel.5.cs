@@ -54,7 +54,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
                 // If the dictionary has no entry for this theme, rootResource is null and is
                 // passed on as null.
                 Application.Current!.Resources.ThemeDictionaries.TryGetValue(avaloniaTheme, out var rootResource);
-                InitDefaultTheme(theme, avaloniaTheme, rootResource);
+                ApplyThemeSpecificDefaults(theme, avaloniaTheme, rootResource);
                 break;
         }
     }

@@ -158,7 +158,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	}
 
 	internal static DomRange SelectQuoteRange(BidRange bid, AskRange ask, bool isOrderbookCrossed) =>
-		DomRange.SelectQuoteRange(bid, ask, isOrderbookCrossed, isReplayLevelMapping: false);
+		DomRange.SelectQuoteRange(bid, ask, isOrderbookCrossed, preferLargerVisibleVolume: false);
 
 	internal long GetCenterPrice(bool hasAsks, bool hasBids)
 	{
@@ -457,10 +457,10 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 			TraceOrderRejected("ConnectionPreviewMode");
 			return;
 		}
-		// In preview mode the hotkey cancels instead of placing an order.
+		// In preview mode the hotkey places nothing and the user is told why.
 		if (IsPreviewMode)
 		{
-			CancelOrder();
+			ShowPreviewMessage();
 			return;
 		}
 		// With useOffset the order is priced from the best bid; otherwise from the cursor price.
@@ -513,7 +513,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 		}
 		if (IsPreviewMode)
 		{
-			CancelOrder();
+			ShowPreviewMessage();
 			return;
 		}
 		var nearestOffer = Symbol?.OrderBook.BestAsk ?? 0L;

@@ -617,7 +617,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 			_isSetMarker = false;
 		}
 
-		UpdateScaleSettingsToLayouts();
+		DomScalePrice = UserSettings.ScalePrice;
 
 		DOMWindow? window = OwnerWindow;
 		if (window != null && !window.NeedScroll)

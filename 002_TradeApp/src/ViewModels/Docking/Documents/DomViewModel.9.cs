@@ -119,13 +119,13 @@ namespace TradeApp.ViewModels.Docking.Documents
             MfXMe4KvTx?.Dispose();
             MfXMe4KvTx = null;
 
-            if (!IsDensityLifetimeVisible && GetDensityLifetimeMarkers().Count == 0)
+            if (!IsDensityLifetimeVisible && GetDensityLifetimeItems().Count == 0)
                 return;
 
             IsDensityLifetimeVisible = false;
             // The render version is bumped after publishing the empty set so the renderer sees a
             // change and drops the cached markers.
-            PublishDensityLifetimeMarkers([]);
+            UpdateDensityLifetimeItems([]);
             IncrementDensityLifetimeRenderVersion();
             UpdateBackground();
         }
@@ -180,7 +180,7 @@ namespace TradeApp.ViewModels.Docking.Documents
                 priceLevels.IsAnimated = false;
 
                 if (Symbol is { } symbolForAlerts)
-                    ExchangeStorage.RaiseSymbolAlertsReset(symbolForAlerts);
+                    TradeApp.TradingSystem.TradingCore.ExchangeStorage.RaiseSymbolAlertsReset(symbolForAlerts);
             }
 
             gIEM1djZ8Z?.ResetAlertedState();
@@ -456,8 +456,8 @@ namespace TradeApp.ViewModels.Docking.Documents
 
         private void PreflightReset()
         {
-            OrderBookReset();
-            PositionReset();
+            RestartOrderBook();
+            NeedUpdatePosition = true;
         }
 
         /// <summary>

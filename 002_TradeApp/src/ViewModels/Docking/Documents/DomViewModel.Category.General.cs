@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Input.Platform;
 using SkiaSharp;
 using TradeApp.Controls;
 using TradeApp.Controls.Render;
@@ -500,17 +501,17 @@ internal sealed partial class DomViewModel
     {
         // A paste is ignored while focus is inside the window's own controls, so normal text
         // pasting there still works.
-        if (Avalonia.Controls.Window.ContainsFocusInHierarchy(gIEM1djZ8Z))
+        if (gIEM1djZ8Z is { IsKeyboardFocusWithin: true })
         {
             return;
         }
 
-        if (Application.Current?.Clipboard is not { } clipboard)
+        if (TopLevel.GetTopLevel(OwnerWindow)?.Clipboard is not { } clipboard)
         {
             return;
         }
 
-        var clipboardText = await clipboard.GetTextAsync();
+        var clipboardText = await clipboard.TryGetTextAsync();
 
         var selectedSymbol = gIEM1djZ8Z?.CmbSymbolSelector.SelectedSymbol;
         var ticker = clipboardText?.Trim();
@@ -520,11 +521,11 @@ internal sealed partial class DomViewModel
             // The ticker is matched ignoring case, within the exchange of the symbol currently
             // selected.
             Symbol? symbol = TradingCore.ExchangeStorage[selectedSymbol.Exchange]
-                .SymbolStorage.FirstOrDefault(s => string.Equals(s.Ticker, ticker, StringComparison.OrdinalIgnoreCase));
+                .SymbolStorage.GetSymbols().FirstOrDefault(s => string.Equals(s.Title, ticker, StringComparison.OrdinalIgnoreCase));
 
             if (symbol != null)
             {
-                ActiveConnection ??= ExchangeUtility.GetConnection(selectedSymbol.Exchange);
+                ActiveConnection ??= TradingCore.ExchangeStorage[selectedSymbol.Exchange].DefaultExchangeUserConnection;
                 UpdateSymbol(new SelectedSymbolArgs(ActiveConnection, symbol), false);
                 UpdateVolumes();
                 return;
@@ -534,11 +535,12 @@ internal sealed partial class DomViewModel
         // Any failure, whether empty clipboard text or an unknown ticker, ends with an error
         // message that names the ticker when there is one.
         var bodyMessage = string.IsNullOrEmpty(ticker)
-            ? AppNotification.NoValue
-            : string.Format(AppNotification.FormatSymbol, ticker);
+            ? ProgramCore.Localizer["NoValue"]
+            : string.Format(ProgramCore.Localizer["FormatSymbol"], ticker);
 
-        ProgramCore.Windows.ShowMessageAsync(AppNotification.MsgDomInstrumentError,
-            bodyMessage + AppNotification.ErrorInstrumentDom, MessageBoxButtons.OK);
+        ProgramCore.Notifier.Publish(AppNotificationGroupType.Trading, Avalonia.Controls.Notifications.NotificationType.Error,
+            ProgramCore.Localizer["MsgDomInstrumentError"] + ": " + bodyMessage + ProgramCore.Localizer["ErrorInstrumentDom"],
+            new NotificationSettings(NotificationType.Toast));
     }
 
     internal void SwitchInstrumentType()
@@ -656,7 +658,7 @@ internal sealed partial class DomViewModel
 
         Order? order = TradingCore.TradingSystem.StrategicOrderHandler
             .GetStrategicOrders(ActiveConnection!, symbol)
-            .Find(s => s.PositionSide == position.Side);
+            .Find(s => s.Side == (position.Quantity > 0 ? Braroro.Enums.OrderSide.Sell : Braroro.Enums.OrderSide.Buy));
 
         long averagePrice = position.GetAveragePrice(
             ProgramCore.ConfigManager.Trade.CalculateAveragePrice);
@@ -717,7 +719,7 @@ internal sealed partial class DomViewModel
             // USDT is shown rounded to cents with banker's rounding, but the unrounded value is
             // used for the other modes.
             usdt[i] = decimal.Round(usdtValue, 2, MidpointRounding.ToEven);
-            CalculateVolumeMode(volumesConfig, i, purchasingPower, usdtValue);
+            SaveVolumeValue(volumesConfig, i, purchasingPower, usdtValue);
         }
     }
 
@@ -739,7 +741,7 @@ internal sealed partial class DomViewModel
             decimal usdtValue = usdt[i];
             long longValue = symbol.GetLongPrice(usdtValue);
             lots[i] = ConvertPriceInLots(longValue, price);
-            CalculateVolumeMode(volumesConfig, i, purchasingPower, usdtValue);
+            SaveVolumeValue(volumesConfig, i, purchasingPower, usdtValue);
         }
     }
 

@@ -1,3 +1,4 @@
+using TradeApp.Core.Enums;
 using TradeApp.Models.TradingSystem;
 
 namespace TradeApp.ViewModels.Docking.Documents;
@@ -22,4 +23,20 @@ internal sealed partial class DomViewModel
         if (symbol != null)
             _ = symbol.Owner.ResubscribeOrderBookAsync(symbol);
     }
+    /// <summary>
+    /// The clusters are built again for the symbol: a load still running is cancelled and the
+    /// history reloaded. The clusters keep the raw trades; the time frame, scale and volume mode are
+    /// applied when the areas acquire them, so those need no reload of their own.
+    /// </summary>
+    private void GetClusters(Symbol symbol, TimeFrame timeFrame, long scalePrice, bool volumeInDollars)
+    {
+        _clustersLoadCancellation?.Cancel();
+        _clustersLoadCancellation?.Dispose();
+        _clustersLoadCancellation = new CancellationTokenSource();
+        _ = LoadClustersHistoryAsync(symbol);
+    }
+
+    /// <summary>The trades part of the watchlist feed (24h trades and change) is needed while the tab or the bottom stats show them.</summary>
+    private static bool AreTradesNeeded(Symbol symbol) =>
+        TradeApp.Core.ProgramCore.ConfigManager.DOM.ShowPriceChangesInTab || TradeApp.Core.ProgramCore.ConfigManager.DOM.DisplayBottomTradeStats;
 }

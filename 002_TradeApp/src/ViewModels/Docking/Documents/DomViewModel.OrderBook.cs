@@ -101,4 +101,25 @@ internal sealed partial class DomViewModel
         yv585Xngfw = 0;
         ApplyCurrentOrderBookSnapshot();
     }
+    /// <summary>
+    /// The best and worst prices are read again from the merged book's rows (after a snapshot or an
+    /// update that may have emptied a side); an empty side gets its sentinels.
+    /// </summary>
+    private void SetBestPrice()
+    {
+        lock (OrderBookSyncRoot)
+        {
+            BestBid = Bids.Count > 0 ? Bids.Keys.Max() : long.MinValue;
+            WorstBid = Bids.Count > 0 ? Bids.Keys.Min() : long.MaxValue;
+            BestAsk = Asks.Count > 0 ? Asks.Keys.Min() : long.MaxValue;
+            WorstAsk = Asks.Count > 0 ? Asks.Keys.Max() : long.MinValue;
+        }
+    }
+
+    /// <summary>
+    /// The centre of the book on rows of the given scale (the best prices' midpoint, or the one side
+    /// present); null when the book is crossed or empty.
+    /// </summary>
+    private long? ToOptionalPrice(long scalePrice) =>
+        DomAutoCentering.TryGetCenterPrice(BestBid, BestAsk, scalePrice, out var price) ? price : null;
 }

@@ -58,7 +58,7 @@ internal sealed partial class DomViewModel
     private bool _isSetMarker;
     private bool _isTabAlerted;
     private int _maxClusterElementWidth;
-    private CancellationTokenSource _messagesCancellation;
+    private CancellationTokenSource? _messagesCancellation;
     private int _middleY;
     private int _minClusterElementWidth;
     private bool _needsRedraw;
@@ -78,6 +78,7 @@ internal sealed partial class DomViewModel
     private VisualSettings _renderSettings;
     private static bool _scaleByMouseWheelMode;
     private bool _showTicker;
+    private List<Order> _orders;
     private long _startRangeRulerPrice;
     private CancellationTokenSource _symbolCancellation;
     private CancellationTokenSource _symbolDataCancellation;
@@ -140,7 +141,6 @@ internal sealed partial class DomViewModel
     private bool XPdv2HkybJ;
     private long XpZvgMKXLC;
     private SKTypeface Y6JvyLmBCw;
-    private Dictionary<int, VisualOrder>? YMZv8vXYJ1;
     private bool ajvvYvGPqO;
     private bool b65heqDH1C;
     private static bool bZ8v52Eb1W;
@@ -188,7 +188,6 @@ internal sealed partial class DomViewModel
     private CancellationTokenSource? _clustersLoadCancellation;
     private CancellationTokenSource? _tickProcessingCts;
     private CancellationTokenSource _tickProcessingStoppedCts;
-    private CancellationTokenSource? cancellationTokenSource;
     private long _clustersLoadGeneration;
     private readonly Lock _clustersLoadLock = new();
     private readonly Lock _objectModelLock = new();
@@ -290,6 +289,13 @@ internal sealed partial class DomViewModel
 
     private int _clusterElementWidth;
     private bool BigVolumeNeedToUpdate;
+    private decimal? _lastPrice;
+    private int _volumeStep;
+    private object? _pasteTarget;
+    private string BackgroundString { get; set; } = string.Empty;
+    private Order? _blockedPositionClosingOrder;
+    private bool OfsMiMDyUZ;
+    private long HRRMAduOJl;
     private bool WasScalePercentScrolled;
 
     // The dispose flag under its readable name.
@@ -299,6 +305,11 @@ internal sealed partial class DomViewModel
     private static bool IsConnected(IExchangeUserConnection connection) => connection.Status == Braroro.Enums.ExchangeStatus.Connected;
 
     // Obfuscated names of state a readable field already holds.
+    private ref CancellationTokenSource? cancellationTokenSource => ref _messagesCancellation;
+    private ref Dictionary<int, VisualOrder> YMZv8vXYJ1 => ref _visualOrders;
+    private ConcurrentDictionary<(SKColor, float, float, bool, int), SKPaint> KcgveGSMjr => _strokePaintCache;
+    private ref bool PositionChanged => ref _positionsChanged;
+    private List<Order> _ordersProcessed => _orders;
     private ref DealsSettings Ujav7bNkx9 => ref _dealsSettings;
     private ref bool gGNhRKWbCk => ref _isScaleChanged;
     private ref long cY7hihDw8n => ref _bestAsk;    private LargePrintNotificationScheduler LPN8IPUjm9 => _largePrintScheduler;

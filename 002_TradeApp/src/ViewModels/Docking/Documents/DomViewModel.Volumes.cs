@@ -1,3 +1,5 @@
+using TradeApp.Models.Configuration.DOM;
+using System.Globalization;
 namespace TradeApp.ViewModels.Docking.Documents;
 
 internal sealed partial class DomViewModel
@@ -11,5 +13,21 @@ internal sealed partial class DomViewModel
     {
         UpdateTotalPurchasingPower();
         _purchasingPower = sb4McQnRF6;
+    }
+    /// <summary>
+    /// The USDT a leverage volume stands for: that multiple of the purchasing power (the inverse of
+    /// SaveVolumeValue); none without a symbol.
+    /// </summary>
+    private decimal? CalculateMarginRequirement(decimal leverage) =>
+        Symbol == null ? null : GetPurchasingPower() * leverage;
+
+    /// <summary>
+    /// The settings are shared per symbol: the changed copy is stored under the symbol's hash, where
+    /// the other DOM windows of the symbol read it.
+    /// </summary>
+    private void PropagateSettingsToChildren()
+    {
+        int symbolHash = Symbol?.GetHashCode() ?? -1;
+        DOMUserConfig.AddOrUpdateSettings(symbolHash, UserSettings.Clone(symbolHash.ToString(CultureInfo.InvariantCulture)));
     }
 }

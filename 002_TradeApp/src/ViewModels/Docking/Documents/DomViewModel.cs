@@ -274,8 +274,6 @@ internal sealed partial class DomViewModel :
 
     private decimal? _hoverPrice;
 
-    private PendingPriceChange? _pendingPriceChange;
-
     private HashSet<long> _highlightedIds;
 
     private long _lastHighlightTimestamp;
@@ -437,8 +435,6 @@ internal sealed partial class DomViewModel :
 
     private bool _volumesDisplayed = true;
 
-    private int _barVolumesLastDisplayed = DefaultBarVolumesLastDisplayed;
-
     private bool _showBarsVolumes = true;
 
     private bool _showVolumesColoredBars = true;
@@ -474,7 +470,7 @@ internal sealed partial class DomViewModel :
     /// <summary>
     ///     Active <see cref="VisualOrder" /> orders.
     /// </summary>
-    private Dictionary<int, VisualOrder> _orders = new(CT.DefaultOrdersCapacity_100);
+    private Dictionary<int, VisualOrder> _visualOrders = new(100);
 
     private bool _alertChecked;
 
@@ -590,9 +586,7 @@ internal sealed partial class DomViewModel :
 
     private DomRenderOptions _renderOptions;
 
-    private DateTime _lastProcessingTime = TimeUtils.Now;
-
-    private IReadOnlyList<BackgroundDrawingElements> _layersSorted;
+    private DateTime _lastProcessingTime = DateTime.Now;
 
     static DomViewModel()
     {
@@ -600,7 +594,7 @@ internal sealed partial class DomViewModel :
         var resources = ThemesManager.GetResources(ThemeType.Obsidian);
         // Registered in the static constructor, so the default theme is available before the first
         // instance is created.
-        RegisterTheme(DOMThemeType.Obsidian, ThemeVariants.Obsidian, resources);
+        ApplyThemeSpecificDefaults(DOMThemeType.Obsidian, ThemeVariants.Obsidian, resources);
 
         // Created here so the window already exists before any instance runs. Manual startup
         // location means its position comes from code, and ShowActivated set to false keeps
