@@ -65,6 +65,9 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
         }
     }
 
+    /// <summary>The paste-ticker hot key does what the menu's paste does.</summary>
+    internal void PasteTickerFromClipboard() => Menu_PastePair(this, EventArgs.Empty);
+
     private async Task ProcessRequestsLoopAsync()
     {
         try

@@ -565,7 +565,6 @@ namespace TradeApp.ViewModels.Docking.Documents
 
             UpdateConnectionPreviewMode();
 
-
             OwnerWindow?.DealsArea?.UpdateVolumeButtons();
         }
 
