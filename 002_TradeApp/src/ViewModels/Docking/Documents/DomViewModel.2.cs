@@ -166,6 +166,10 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
         // The message loop starts last, once every field it may read has been initialised. It
         // stops through _messagesCancellation.
         Task.Run(ProcessMessagesLoop, _messagesCancellation.Token);
+        // The tick loop drains the trades until _tickProcessingCts is cancelled.
+        _tickProcessingCts = new CancellationTokenSource();
+        _tickProcessingStoppedCts = new CancellationTokenSource();
+        ProcessLastData();
     }
 
     public event EventHandler<Symbol?> OnSymbolChanged;

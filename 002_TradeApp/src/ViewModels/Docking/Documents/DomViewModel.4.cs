@@ -303,6 +303,9 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener
         if (this.LClM0KSJHa)
             ProgramCore.HotKeysManager.SetState(true, "DOM.Disposing");
 
+        // The message and tick loops stop; each disposes its own token source once it has ended.
+        _messagesCancellation?.Cancel();
+        _tickProcessingCts?.Cancel();
         FOn81EfuvH?.Cancel();
         MN580rfBI6?.Cancel();
         MfXMe4KvTx?.Cancel();

@@ -19,14 +19,11 @@ internal sealed partial class DomViewModel
         DrawMarkPriceDelta(options, symbol);
     }
 
-    /// <summary>The orders are laid on the frame's rows; a changed set of order visuals makes the deals area rebuild them.</summary>
+    /// <summary>The orders are laid on the frame's rows.</summary>
     private void ApplyOrderRenderOptions(DomRenderOptions options, Symbol? symbol)
     {
-        if (symbol == null)
-            return;
-
-        PrepareVisualOrders(options, symbol);
-        options.IsVisualOrdersChanged = LastRenderOptions?.VisualOrdersSignature != options.VisualOrdersSignature;
+        if (symbol != null)
+            PrepareVisualOrders(options, symbol);
     }
 
     /// <summary>A frame without a symbol has no position to draw.</summary>
