@@ -617,8 +617,6 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 			_isSetMarker = false;
 		}
 
-		DomScalePrice = UserSettings.ScalePrice;
-
 		DOMWindow? window = OwnerWindow;
 		if (window != null && !window.NeedScroll)
 		{
