@@ -32,6 +32,7 @@ using TradeApp.Windows.DOM;
 using TradeApp.Windows.DOM.Elements;
 using TradeApp.Windows.DOM.Elements.Deals;
 using TradeApp.Windows.DOM.Messages;
+using TradeApp.Windows.MainWindow.Message;
 using Braroro.Enums;
 using TradeApp.ViewModels.Tables.Watchlist;
 
