@@ -33,7 +33,6 @@ namespace TradeApp.ViewModels.Controls.DOM
         private readonly IPriceLevel _source;
         private bool _isChangingType;
         private Color _color;
-        private int? _pushLimit;
 
         public PriceLevelViewModel(Symbol symbol, IPriceLevel source)
         {
@@ -74,15 +73,6 @@ namespace TradeApp.ViewModels.Controls.DOM
         public string PriceText => Source.Price.ToString("#,0.################", NumericUtility.InvariantCultureInfo);
 
         public IPriceLevel Source => _source;
-
-        /// <summary>
-        /// The push limit that blocked this level's push, or null while none did.
-        /// </summary>
-        public int? PushLimit
-        {
-            get => _pushLimit;
-            set => this.RaiseAndSetIfChanged(ref _pushLimit, value, nameof(PushLimit));
-        }
 
         public BraroroUserLimitsViewModel LimitsViewModel =>
             _limitsViewModel ??= new BraroroUserLimitsViewModel(TradingCore.BraroroLK.UserLimits);
@@ -263,29 +253,6 @@ namespace TradeApp.ViewModels.Controls.DOM
             }
             // Switches between a local Signal and a server-side ServerAlert.
             return ChangeTypeAsync(IsServerAlert ? PriceLevelType.Signal : PriceLevelType.ServerAlert);
-        }
-
-        /// <summary>
-        /// Turns the push on when it is off, and returns the push limit that blocked it, or null.
-        /// </summary>
-        internal async Task<int?> EnsurePushLimitAsync()
-        {
-            if (IsServerAlert || !IsPushAvailable)
-            {
-                return null;
-            }
-            int? limit = null;
-            EventHandler<int> handler = (_, reached) => limit = reached;
-            PushLimitReached += handler;
-            try
-            {
-                await ChangeTypeAsync(PriceLevelType.ServerAlert).ConfigureAwait(true);
-            }
-            finally
-            {
-                PushLimitReached -= handler;
-            }
-            return limit;
         }
 
         internal async Task ChangeTypeAsync(PriceLevelType type)

@@ -261,15 +261,6 @@ namespace TradeApp.ViewModels.Controls.DOM
         }
 
         /// <summary>
-        /// Selects the level and keeps the push limit that blocked it, which its limit button shows.
-        /// </summary>
-        internal void ShowPushLimitForLevel(PriceLevelViewModel level, int? limit)
-        {
-            this.SelectedLevel = level;
-            level.PushLimit = limit;
-        }
-
-        /// <summary>
         /// Updates levels from the UI thread.
         /// </summary>
         private void OnPropertyChanged()

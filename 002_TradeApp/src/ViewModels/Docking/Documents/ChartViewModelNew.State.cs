@@ -12,6 +12,7 @@ using ReactiveUI;
 using Braroro.Enums;
 using TradeApp.Core.Bus;
 using SkiaSharp;
+using TradeApp.Controls.Docking.Tabs;
 using TradeApp.Controls.Render;
 using TradeApp.Core.Enums;
 using TradeApp.Core.Interfaces;

@@ -6,6 +6,7 @@ using Avalonia.Media;
 using Avalonia.Svg.Skia;
 using ReactiveUI;
 using SkiaSharp;
+using TradeApp.Controls.Docking.Tabs;
 using TradeApp.Core.Data;
 using TradeApp.Core.Enums;
 using TradeApp.Models.Configuration.DOM;

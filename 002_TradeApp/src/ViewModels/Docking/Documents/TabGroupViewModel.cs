@@ -16,6 +16,7 @@ using System.Threading.Tasks;
 using TradeApp.Controls;
 using TradeApp.Controls.Docking;
 using TradeApp.Controls.DOM;
+using TradeApp.Controls.GroupsSelector;
 using TradeApp.Core;
 using TradeApp.Core.Bus;
 using TradeApp.Core.Bus.GeneralMessages;
