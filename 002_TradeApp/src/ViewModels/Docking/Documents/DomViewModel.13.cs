@@ -275,7 +275,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
         }
 
         var exchange = TradingCore.ExchangeStorage[vBF8tgj1UD.Exchange];
-        ApplyExchange(exchange);
+        OnExchangeCollectionChanged(exchange);
     }
 
     #endregion

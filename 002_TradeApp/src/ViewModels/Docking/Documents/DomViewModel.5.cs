@@ -165,7 +165,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
                 // The exchange is applied whenever a related one is found, even if no remap took
                 // place. Notification settings need the symbol this sets, so they are applied only
                 // when it resolved.
-                ApplyExchange(exchange);
+                OnExchangeCollectionChanged(exchange);
 
                 if (Symbol != null)
                 {

@@ -1,6 +1,5 @@
 using TradeApp.Models.TradingSystem;
 using TradeApp.TradingSystem;
-using TradeApp.TradingSystem.Interfaces;
 using Braroro.Enums;
 
 namespace TradeApp.ViewModels.Docking.Documents;
@@ -25,21 +24,6 @@ internal sealed partial class DomViewModel
 
     /// <summary>A symbol listed but not yet trading puts the DOM in pre-trading mode; its first deal ends it.</summary>
     private void DefinePreTradingMode() => IsPreTradingMode = Symbol?.Status == TradeStatus.PreTrading;
-    /// <summary>
-    /// The saved layout's symbol is taken from the exchange with the saved connection (or the
-    /// exchange's default). Before the exchange has loaded its symbols nothing is found; the
-    /// symbols-loaded event applies it then.
-    /// </summary>
-    private void ApplyExchange(IExchange exchange)
-    {
-        var layout = vBF8tgj1UD;
-        if (layout == null || exchange.SymbolStorage[layout.Name, layout.Type] is not { } symbol)
-            return;
-
-        var connection = exchange.UserConnections.FirstOrDefault(c => IsSelectedConnection(c)) ?? exchange.DefaultExchangeUserConnection;
-        UpdateSymbol(new SelectedSymbolArgs(connection, symbol), false);
-    }
-
     /// <summary>
     /// A symbol linked from a DOM of another exchange is matched on this DOM's exchange by its assets
     /// and type; without a match (or on the same exchange) it is taken as it is.
