@@ -475,7 +475,7 @@ namespace TradeApp.ViewModels.Docking.Documents
             if (symbol == null || !jd98SVNvwP)
                 return;
 
-            var shouldUseTradesWatchlist = AreTradesNeeded(symbol);
+            var shouldUseTradesWatchlist = FundingInfoVisibility(symbol);
             var shouldUsePremiumWatchlist = IsFundingRateNotZero(symbol);
             var shouldBeActive = AreChangePercentAvailable(symbol);
 

@@ -115,7 +115,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
         _isPingVisible = true;
         _marketPingText = string.Empty;
         _orderPingText = string.Empty;
-        _largePrintScheduler = new LargePrintNotificationScheduler(ShowLargePrintNotification, CanShowLargePrintNotification, null);
+        _largePrintScheduler = new LargePrintNotificationScheduler(TriggerNotificationIfSymbolMatches, CheckHasOrderBookUpdates, null);
         _renderScaling = 1d;
         HotkeyType = HotkeyType.DOM;
         VisualOrders = new Dictionary<int, VisualOrder>();

@@ -35,8 +35,4 @@ internal sealed partial class DomViewModel
         _clustersLoadCancellation = new CancellationTokenSource();
         _ = LoadClustersHistoryAsync(symbol);
     }
-
-    /// <summary>The trades part of the watchlist feed (24h trades and change) is needed while the tab or the bottom stats show them.</summary>
-    private static bool AreTradesNeeded(Symbol symbol) =>
-        TradeApp.Core.ProgramCore.ConfigManager.DOM.ShowPriceChangesInTab || TradeApp.Core.ProgramCore.ConfigManager.DOM.DisplayBottomTradeStats;
 }

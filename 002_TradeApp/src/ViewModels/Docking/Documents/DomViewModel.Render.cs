@@ -1,6 +1,5 @@
 using TradeApp.Models.TradingSystem;
 using TradeApp.Windows.DOM.Elements;
-using TradeApp.Windows.DOM.Elements.Deals;
 
 namespace TradeApp.ViewModels.Docking.Documents;
 
@@ -46,11 +45,4 @@ internal sealed partial class DomViewModel
             DealElements.DoActionAll(x => x.NeedUpdate = true);
         UpdateBackground();
     }
-
-    /// <summary>A deferred large print (aggregation over) is notified now.</summary>
-    private void ShowLargePrintNotification(DealElement deal, Symbol symbol) =>
-        TradeApp.Core.ProgramCore.NotificationProvider.TriggerLargePrintNotification(deal, symbol, this);
-
-    /// <summary>While ticks are still queued or being drawn, a large print may still grow, so its notice waits.</summary>
-    private bool CanShowLargePrintNotification() => _isProcessingTick || TickMessages.Reader.TryPeek(out _);
 }
