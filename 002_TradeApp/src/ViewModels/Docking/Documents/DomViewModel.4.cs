@@ -303,9 +303,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener
         if (this.LClM0KSJHa)
             ProgramCore.HotKeysManager.SetState(true, "DOM.Disposing");
 
-        // The message and tick loops stop; each disposes its own token source once it has ended.
+        // The message and tick loops stop (each disposes its own token source once it has ended),
+        // and so does a cluster history load still running.
         _messagesCancellation?.Cancel();
         _tickProcessingCts?.Cancel();
+        _clustersLoadCancellation?.Cancel();
         FOn81EfuvH?.Cancel();
         MN580rfBI6?.Cancel();
         MfXMe4KvTx?.Cancel();
