@@ -64,10 +64,16 @@ internal static class RenderTuning
     internal static bool UseAtlas { get; } = Environment.GetEnvironmentVariable(AtlasVariable) is not ("0" or "false");
 
     /// <summary>
-    /// An unset or unparsable value enables direct output; a parsed value enables it only when it
-    /// is On.
+    /// An unset or unparsable value enables direct output; a parsed value ("On"/"Off", "1"/"0")
+    /// enables it only when it is On.
     /// </summary>
     internal static bool UseDirectGpuRendering { get; } = !Enum.TryParse(Environment.GetEnvironmentVariable(DirectVariable), out DirectRenderingMode mode) || mode == DirectRenderingMode.On;
+
+    internal enum DirectRenderingMode
+    {
+        Off,
+        On
+    }
 
     internal static int DirectMinWidth { get; } = Read(DirectMinWidthVariable, 0, 0, 16384);
 
@@ -125,20 +131,25 @@ internal static class RenderTuning
     }
 
     /// <summary>
-    /// Any value other than the three listed, including unset, yields null.
+    /// Any value other than the three listed, including unset, yields null. Avalonia 12 has no
+    /// separate software mode on a render thread, so "rt" is plain Software.
     /// </summary>
     internal static Win32RenderingMode? VideoMode { get; } = Environment.GetEnvironmentVariable(VideoModeVariable) switch
     {
         "legacy" => Win32RenderingMode.Software,
-        "rt" => Win32RenderingMode.SoftwareRt,
+        "rt" => Win32RenderingMode.Software,
         "gpu" => Win32RenderingMode.AngleEgl,
         _ => null
     };
 
+    /// <summary>
+    /// Avalonia 12 has no framebuffer-input composition modes: "input" takes the window's
+    /// redirection surface (framebuffer output), "visufb" DirectComposition (its own visual tree).
+    /// </summary>
     internal static Win32CompositionMode? CompositionMode { get; } = Environment.GetEnvironmentVariable(CompositionVariable) switch
     {
-        "input" => Win32CompositionMode.CompositionWithFramebufferInput,
-        "visufb" => Win32CompositionMode.CompositionWithSeparateFramebufferKeepVisualOrder,
+        "input" => Win32CompositionMode.RedirectionSurface,
+        "visufb" => Win32CompositionMode.DirectComposition,
         _ => null
     };
 
@@ -165,9 +176,9 @@ internal static class RenderTuning
     internal static int SwapChainBuffers { get; } = Read(BuffersVariable, 0, 2, 3);
 
     /// <summary>
-    /// Capped by FrameCounter.FrameThreadsCount even when the variable allows up to 20.
+    /// Capped by the processor count even when the variable allows up to 20.
     /// </summary>
-    internal static int ThreadsPerPool { get; } = Math.Min(FrameCounter.FrameThreadsCount, Read(ThreadsPerPoolVariable, 20, 1, 20));
+    internal static int ThreadsPerPool { get; } = Math.Min(Environment.ProcessorCount, Read(ThreadsPerPoolVariable, 20, 1, 20));
 
     /// <summary>Тактовая частота в ms единицах.</summary>
     internal static int FramePeriodMs { get; } = Read(FramePeriodVariable, 5, 1, MaxFramePeriodMs);
@@ -180,9 +191,9 @@ internal static class RenderTuning
     }
 
     /// <summary>
-    /// Parsing ignores case; an unset or unknown value falls back to Interval.
+    /// Parsing ignores case; an unset or unknown value falls back to Timer (a fixed interval).
     /// </summary>
-    internal static RenderPacing Pacing { get; } = Enum.TryParse(Environment.GetEnvironmentVariable(PacingVariable), ignoreCase: true, out RenderPacing pacing) ? pacing : RenderPacing.Interval;
+    internal static RenderPacing Pacing { get; } = Enum.TryParse(Environment.GetEnvironmentVariable(PacingVariable), ignoreCase: true, out RenderPacing pacing) ? pacing : RenderPacing.Timer;
 
     /// <summary>
     /// Integer division: 100 fps gives 10 ms, 240 gives 4 ms (4.17 truncated). With no limit the

@@ -33,7 +33,93 @@ internal sealed unsafe class VulkanImages
 
   private readonly List<(VulkanImage, long)> pending = new();
 
+  private readonly delegate* unmanaged<nint, VkImageCreateInfo*, nint, ulong*, int> createImage;
+
+  private readonly delegate* unmanaged<nint, ulong, nint, void> destroyImage;
+
+  private readonly delegate* unmanaged<nint, ulong, VkMemoryRequirements*, void> imageRequirements;
+
+  private readonly delegate* unmanaged<nint, VkMemoryAllocateInfo*, nint, ulong*, int> allocateMemory;
+
+  private readonly delegate* unmanaged<nint, ulong, nint, void> freeMemory;
+
+  private readonly delegate* unmanaged<nint, ulong, ulong, ulong, int> bindImageMemory;
+
+  internal VulkanImages(IVulkanDevice device)
+  {
+    this.device = device;
+    createImage = (delegate* unmanaged<nint, VkImageCreateInfo*, nint, ulong*, int>)Resolve("vkCreateImage");
+    destroyImage = (delegate* unmanaged<nint, ulong, nint, void>)Resolve("vkDestroyImage");
+    imageRequirements = (delegate* unmanaged<nint, ulong, VkMemoryRequirements*, void>)Resolve("vkGetImageMemoryRequirements");
+    allocateMemory = (delegate* unmanaged<nint, VkMemoryAllocateInfo*, nint, ulong*, int>)Resolve("vkAllocateMemory");
+    freeMemory = (delegate* unmanaged<nint, ulong, nint, void>)Resolve("vkFreeMemory");
+    bindImageMemory = (delegate* unmanaged<nint, ulong, ulong, ulong, int>)Resolve("vkBindImageMemory");
+    // The memory properties are asked of the instance, since they belong to the physical device.
+    nint properties = device.Instance.GetInstanceProcAddress(device.Instance.Handle, "vkGetPhysicalDeviceMemoryProperties");
+    if (properties == 0) throw new InvalidOperationException("vkGetPhysicalDeviceMemoryProperties is not available");
+    VkMemoryProperties value;
+    ((delegate* unmanaged<nint, VkMemoryProperties*, void>)properties)(device.PhysicalDeviceHandle, &value);
+    memory = value;
+  }
+
   internal int ReleasedCount => pending.Count;
+
+  /// <summary>
+  /// Creates a 2D RGBA8 image in device local memory, in the undefined layout.
+  /// </summary>
+  internal VulkanImage Create(int width, int height)
+  {
+    var info = new VkImageCreateInfo
+    {
+      sType = 14,
+      imageType = 1,
+      format = Format,
+      width = (uint)width,
+      height = (uint)height,
+      depth = 1,
+      mipLevels = 1,
+      arrayLayers = 1,
+      samples = 1,
+      tiling = Tiling,
+      usage = Usage,
+      initialLayout = LayoutUndefined
+    };
+    ulong image;
+    Check(createImage(device.Handle, &info, 0, &image), "vkCreateImage");
+    ulong allocated = 0;
+    try
+    {
+      VkMemoryRequirements requirements;
+      imageRequirements(device.Handle, image, &requirements);
+      var allocation = new VkMemoryAllocateInfo { sType = 5, allocationSize = requirements.size, memoryTypeIndex = Memory(requirements.memoryTypeBits) };
+      Check(allocateMemory(device.Handle, &allocation, 0, &allocated), "vkAllocateMemory");
+      Check(bindImageMemory(device.Handle, image, allocated, 0), "vkBindImageMemory");
+      return new VulkanImage(image, allocated, requirements.size, width, height);
+    }
+    catch
+    {
+      destroyImage(device.Handle, image, 0);
+      if (allocated != 0) freeMemory(device.Handle, allocated, 0);
+      throw;
+    }
+  }
+
+  /// <summary>
+  /// Destroys the images released at least a second ago, when the GPU no longer reads them, or
+  /// every released image when all is set.
+  /// </summary>
+  internal void DestroyReleased(bool all = false)
+  {
+    long now = Stopwatch.GetTimestamp();
+    for (int i = pending.Count - 1; i >= 0; i--)
+    {
+      var (image, releasedAt) = pending[i];
+      if (!all && now - releasedAt < TimestampFrequency) continue;
+      destroyImage(device.Handle, image.Image, 0);
+      freeMemory(device.Handle, image.Memory, 0);
+      pending.RemoveAt(i);
+    }
+  }
 
   /// <summary>
   /// Records the release time in Stopwatch ticks so a later check can tell how long an image has
