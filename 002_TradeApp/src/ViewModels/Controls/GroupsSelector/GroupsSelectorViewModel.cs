@@ -10,6 +10,7 @@ using Avalonia.Collections;
 using Avalonia.Threading;
 using CommunityToolkit.HighPerformance.Enumerables;
 using ReactiveUI;
+using TradeApp.Controls.GroupsSelector;
 using TradeApp.Core;
 using TradeApp.Models.Configuration.App;
 using TradeApp.Models.Configuration.App.Enums;
