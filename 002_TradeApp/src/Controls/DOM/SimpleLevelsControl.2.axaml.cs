@@ -34,14 +34,15 @@ namespace TradeApp.Controls.DOM
         /// </summary>
         private void InitializeComponent()
         {
-            Resources.AddDeferred("LevelActionButtonTheme", _ => CreateLevelActionButtonTheme());
-            Resources.AddDeferred("LevelActionToggleTheme", _ => CreateLevelActionToggleTheme());
-            Resources.AddDeferred("LevelPricePreview", _ => CreateLevelPricePreview());
-            Resources.AddDeferred("LevelPriceEditor", _ => CreateLevelPriceEditor());
-            Resources.AddDeferred("LevelThickPreview", _ => CreateLevelThickPreview());
-            Resources.AddDeferred("LevelThickEditor", _ => CreateLevelThickEditor());
-            Resources.AddDeferred("LevelDashPreview", _ => CreateLevelDashPreview());
-            Resources.AddDeferred("LevelDashEditor", _ => CreateLevelDashEditor());
+            var resources = (ResourceDictionary)Resources;
+            resources.AddDeferred("LevelActionButtonTheme", _ => CreateLevelActionButtonTheme());
+            resources.AddDeferred("LevelActionToggleTheme", _ => CreateLevelTypeToggleButtonTheme(CreateLevelActionButtonTheme()));
+            resources.AddDeferred("LevelPricePreview", _ => CreateLevelPricePreview());
+            resources.AddDeferred("LevelPriceEditor", _ => CreateLevelPriceEditor());
+            resources.AddDeferred("LevelThickPreview", _ => CreateLevelThickPreview());
+            resources.AddDeferred("LevelThickEditor", _ => CreateLevelThickEditor());
+            resources.AddDeferred("LevelDashPreview", _ => CreateLevelDashPreview());
+            resources.AddDeferred("LevelDashEditor", _ => CreateLevelDashEditor());
 
             Styles.Add(CreateLevelStyles());
 
@@ -68,7 +69,7 @@ namespace TradeApp.Controls.DOM
                 PlacementConstraintAdjustment = PopupPositionerConstraintAdjustment.SlideX | PopupPositionerConstraintAdjustment.FlipY,
                 IsLightDismissEnabled = false
             };
-            PushLimitPopup.Closed += OnPushLimitPopupClosed;
+            PushLimitPopup.Closed += OnPushLimitPopupCloseRequested;
 
             Content = new Panel
             {

@@ -22,14 +22,6 @@ namespace TradeApp.Controls.DOM;
 public partial class SimpleLevelsControl : UserControl
 {
 	/// <summary>
-	/// Initializes a new instance of the <see cref="SimpleLevelsControl"/> class.
-	/// </summary>
-	public SimpleLevelsControl()
-	{
-		AvaloniaXamlLoader.Load(this);
-	}
-
-	/// <summary>
 	/// Performs the TogglePushButton_OnClick operation.
 	/// </summary>
 	private async void TogglePushButton_OnClick(
@@ -84,7 +76,7 @@ public partial class SimpleLevelsControl : UserControl
 				return;
 			}
 
-			ShowSignalPushLimitPopup(
+			ShowPushLimitPopup(
 				button,
 				SignalPushLimitViewModel.Create(
 					limit,

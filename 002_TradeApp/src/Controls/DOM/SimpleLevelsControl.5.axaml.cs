@@ -12,6 +12,7 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Styling;
+using TradeApp.Core;
 using TradeApp.Core.Localization;
 using AvaloniaGridLength = Avalonia.Controls.GridLength;
 using Path = Avalonia.Controls.Shapes.Path;
@@ -50,20 +51,20 @@ public partial class SimpleLevelsControl : UserControl
             VerticalContentAlignment = VerticalAlignment.Stretch,
             Focusable = false,
             IsTabStop = false,
-            [!Button.TagProperty] = new Avalonia.Data.Binding("Level"),
+            [!Button.TagProperty] = new Avalonia.Data.Binding("Self"),
             Content = new Border
             {
                 CornerRadius = new Avalonia.CornerRadius(1),
                 Background = new SolidColorBrush
                 {
-                    [!SolidColorBrush.ColorProperty] = new Avalonia.Data.Binding("ColorHex")
+                    [!SolidColorBrush.ColorProperty] = new Avalonia.Data.Binding("Color")
                 }
             }
         };
         // The handler is added with handledEventsToo set to false, so it runs only while Click is
         // unhandled. Tag is bound to "Level", so the handler can tell which level was clicked
         // without walking up to the row's data context.
-        colorPreviewButton.AddHandler(Button.ClickEvent, ColorPreviewButton_Click, RoutingStrategies.Direct | RoutingStrategies.Bubble, false);
+        colorPreviewButton.AddHandler(Button.ClickEvent, OpenLevelColorPicker, RoutingStrategies.Direct | RoutingStrategies.Bubble, false);
         // The name is registered by hand because controls built in code do not enter a name scope
         // on their own. This makes the button findable by name from the row root once the scope is
         // attached at the end.
@@ -81,16 +82,16 @@ public partial class SimpleLevelsControl : UserControl
             MinWidth = 0,
             MinHeight = 0,
             Focusable = false,
-            [!Avalonia.Visual.IsVisibleProperty] = new Avalonia.Data.Binding("SignalsAvailable") { FallbackValue = false },
-            [!InputElement.IsHitTestVisibleProperty] = new Avalonia.Data.Binding("!IsBusy"),
-            [!ToggleButton.IsCheckedProperty] = new Avalonia.Data.Binding("SignalEnabled") { Mode = BindingMode.OneWay },
+            [!Avalonia.Visual.IsVisibleProperty] = new Avalonia.Data.Binding("CanChangeType") { FallbackValue = false },
+            [!InputElement.IsHitTestVisibleProperty] = new Avalonia.Data.Binding("!IsChangingType"),
+            [!ToggleButton.IsCheckedProperty] = new Avalonia.Data.Binding("IsSignal") { Mode = BindingMode.OneWay },
             Classes = { "LevelSignalAction" },
-            [Avalonia.Controls.ToolTip.TipProperty] = Loc.Get("MakeLevelSignal"),
+            [Avalonia.Controls.ToolTip.TipProperty] = ProgramCore.Localizer["MakeLevelSignal"],
             [Avalonia.Controls.ToolTip.PlacementProperty] = PlacementMode.Bottom,
             [Avalonia.Controls.ToolTip.VerticalOffsetProperty] = 6.0,
             [Avalonia.Controls.ToolTip.ShouldUseOverlayLayerProperty] = true,
             [AutomationProperties.AutomationIdProperty] = "SignalLevel",
-            [Avalonia.Automation.AutomationProperties.NameProperty] = Loc.Get("MakeLevelSignal"),
+            [Avalonia.Automation.AutomationProperties.NameProperty] = ProgramCore.Localizer["MakeLevelSignal"],
             Content = new Viewbox
             {
                 Width = 18,
@@ -119,15 +120,16 @@ public partial class SimpleLevelsControl : UserControl
         // IsChecked is bound one way, so clicking the toggle never writes SignalEnabled back; the
         // click handler decides the new state. The "Active" class follows the same property, so
         // styles track the bound value, not the local check state the click leaves behind.
-        signalButton.BindClass("Active", new Avalonia.Data.Binding("SignalEnabled"), null);
+        signalButton.BindClass("Active", new Avalonia.Data.Binding("IsSignal"), null);
         // This handler is also registered with handledEventsToo false. While IsBusy is true, the
         // "!IsBusy" hit-test binding keeps the click from arriving at all.
-        signalButton.AddHandler(Button.ClickEvent, LevelSignalButton_Click, RoutingStrategies.Direct | RoutingStrategies.Bubble, false);
+        signalButton.AddHandler(Button.ClickEvent, LevelType_OnClick, RoutingStrategies.Direct | RoutingStrategies.Bubble, false);
 
-        // The button is visible when SignalsAvailable is true and either IsBinance is false or
-        // Account.IsPushPurchased is true. It is enabled only when IsBinance is true. For example,
-        // a non-Binance level with signals shows a disabled button, so its tooltip can explain
-        // why. A Binance level without the purchase hides the button.
+        // The button is visible when the level can change type and either its exchange has no
+        // server alerts (IsPushSupported false) or pushes are on in the settings (IsPushAvailable).
+        // It is enabled only when IsPushSupported is true. For example, a level on an exchange
+        // without server alerts shows a disabled button, so its tooltip can explain why; on a
+        // supported exchange with pushes off in the settings the button is hidden.
         var pushButton = new Button
         {
             [Grid.ColumnProperty] = 6,
@@ -140,28 +142,28 @@ public partial class SimpleLevelsControl : UserControl
             MinWidth = 0,
             MinHeight = 0,
             Focusable = false,
-            [!InputElement.IsEnabledProperty] = new Avalonia.Data.Binding("IsBinance") { FallbackValue = false },
-            [!InputElement.IsHitTestVisibleProperty] = new Avalonia.Data.Binding("!IsBusy"),
+            [!InputElement.IsEnabledProperty] = new Avalonia.Data.Binding("IsPushSupported") { FallbackValue = false },
+            [!InputElement.IsHitTestVisibleProperty] = new Avalonia.Data.Binding("!IsChangingType"),
             Classes = { "LevelPushAction" },
             [Avalonia.Controls.ToolTip.PlacementProperty] = PlacementMode.Right,
             [Avalonia.Controls.ToolTip.VerticalOffsetProperty] = 0.0,
             [Avalonia.Controls.ToolTip.ShouldUseOverlayLayerProperty] = true,
             [Avalonia.Controls.ToolTip.ShowOnDisabledProperty] = true,
             [AutomationProperties.AutomationIdProperty] = "SignalMobileNotification",
-            [Avalonia.Automation.AutomationProperties.NameProperty] = Loc.Get("SignalMobileNotification"),
+            [Avalonia.Automation.AutomationProperties.NameProperty] = ProgramCore.Localizer["SignalMobileNotification"],
             [!Avalonia.Visual.IsVisibleProperty] = new MultiBinding
             {
                 Converter = BoolConverters.And,
                 Bindings =
                 {
-                    new Avalonia.Data.Binding("SignalsAvailable") { FallbackValue = false },
+                    new Avalonia.Data.Binding("CanChangeType") { FallbackValue = false },
                     new MultiBinding
                     {
                         Converter = BoolConverters.Or,
                         Bindings =
                         {
-                            new Avalonia.Data.Binding("!IsBinance") { FallbackValue = false },
-                            new Avalonia.Data.Binding("Account.IsPushPurchased") { FallbackValue = false }
+                            new Avalonia.Data.Binding("!IsPushSupported") { FallbackValue = false },
+                            new Avalonia.Data.Binding("IsPushAvailable") { FallbackValue = false }
                         }
                     }
                 }
@@ -173,33 +175,30 @@ public partial class SimpleLevelsControl : UserControl
                 {
                     new Avalonia.Controls.Panel
                     {
-                        // The tooltip holds two branches, and the bound IsBinance value picks
-                        // which one shows. When it is true, one of the Enable/Disable texts
-                        // appears, depending on PushEnabled. When it is false, the fixed
-                        // Binance-only notice appears. ShowOnDisabled above is what lets this
-                        // notice appear while the button is disabled.
-                        [!Avalonia.Visual.IsVisibleProperty] = new Avalonia.Data.Binding("IsBinance"),
+                        // The tooltip holds two branches, and the bound IsPushSupported value
+                        // picks which one shows. When it is true, one of the Enable/Disable texts
+                        // appears, depending on IsServerAlert (a push level). When it is false,
+                        // the fixed notice appears. ShowOnDisabled above is what lets this notice
+                        // appear while the button is disabled.
+                        [!Avalonia.Visual.IsVisibleProperty] = new Avalonia.Data.Binding("IsPushSupported"),
                         Children =
                         {
                             new TextBlock
                             {
-                                // These texts are bound to PushButtonTooltip on the row's data
-                                // context, so the wording can change at run time instead of being
-                                // fixed at build time like the Binance-only notice.
-                                [!TextBlock.TextProperty] = new Avalonia.Data.Binding("PushButtonTooltip.Enable"),
-                                [!Avalonia.Visual.IsVisibleProperty] = new Avalonia.Data.Binding("!PushEnabled")
+                                Text = ProgramCore.Localizer["EnableSignalMobileNotification"],
+                                [!Avalonia.Visual.IsVisibleProperty] = new Avalonia.Data.Binding("!IsServerAlert")
                             },
                             new TextBlock
                             {
-                                [!TextBlock.TextProperty] = new Avalonia.Data.Binding("PushButtonTooltip.Disable"),
-                                [!Avalonia.Visual.IsVisibleProperty] = new Avalonia.Data.Binding("PushEnabled")
+                                Text = ProgramCore.Localizer["DisableSignalMobileNotification"],
+                                [!Avalonia.Visual.IsVisibleProperty] = new Avalonia.Data.Binding("IsServerAlert")
                             }
                         }
                     },
                     new TextBlock
                     {
-                        Text = Loc.Get("SignalMobileNotificationBinanceOnly"),
-                        [!Avalonia.Visual.IsVisibleProperty] = new Avalonia.Data.Binding("!IsBinance")
+                        Text = ProgramCore.Localizer["SignalMobileNotificationBinanceOnly"],
+                        [!Avalonia.Visual.IsVisibleProperty] = new Avalonia.Data.Binding("!IsPushSupported")
                     }
                 }
             },
@@ -226,8 +225,8 @@ public partial class SimpleLevelsControl : UserControl
         };
         // As with the signal toggle, "Active" mirrors PushEnabled, so the highlight reflects the
         // bound state, not the press.
-        pushButton.BindClass("Active", new Avalonia.Data.Binding("PushEnabled"), null);
-        pushButton.AddHandler(Button.ClickEvent, LevelPushButton_Click, RoutingStrategies.Direct | RoutingStrategies.Bubble, false);
+        pushButton.BindClass("Active", new Avalonia.Data.Binding("IsServerAlert"), null);
+        pushButton.AddHandler(Button.ClickEvent, TogglePushButton_OnClick, RoutingStrategies.Direct | RoutingStrategies.Bubble, false);
         nameScope.Register("LevelPushButton", pushButton);
 
         var deleteButton = new Button
@@ -238,7 +237,7 @@ public partial class SimpleLevelsControl : UserControl
             Width = 28,
             Height = 28,
             VerticalAlignment = VerticalAlignment.Center,
-            [!Button.TagProperty] = new Avalonia.Data.Binding("Level"),
+            [!Button.TagProperty] = new Avalonia.Data.Binding("Self"),
             Padding = new Avalonia.Thickness(0),
             Focusable = false,
             Content = new Path
@@ -252,7 +251,7 @@ public partial class SimpleLevelsControl : UserControl
         };
         // The delete button carries the level in Tag, the same way the colour button does, so the
         // handler gets the level straight from the sender.
-        deleteButton.AddHandler(Button.ClickEvent, DeleteButton_Click, RoutingStrategies.Direct | RoutingStrategies.Bubble, false);
+        deleteButton.AddHandler(Button.ClickEvent, OnDeleteLevelClick, RoutingStrategies.Direct | RoutingStrategies.Bubble, false);
 
         var root = new StackPanel
         {
@@ -290,7 +289,7 @@ public partial class SimpleLevelsControl : UserControl
                             Width = 100,
                             Height = 28,
                             Cursor = new Cursor(StandardCursorType.Ibeam),
-                            [!ContentPresenter.ContentProperty] = new Avalonia.Data.Binding("Level"),
+                            [!ContentPresenter.ContentProperty] = new Avalonia.Data.Binding("Self"),
                             ContentTemplate = this.FindResource("LevelPricePreview") as Avalonia.Controls.Templates.IDataTemplate,
                             EditorTemplate = this.FindResource("LevelPriceEditor") as Avalonia.Controls.Templates.IDataTemplate
                         },
@@ -310,7 +309,7 @@ public partial class SimpleLevelsControl : UserControl
                             Width = 68,
                             Height = 28,
                             Margin = new Avalonia.Thickness(8, 0, 0, 0),
-                            [!ContentPresenter.ContentProperty] = new Avalonia.Data.Binding("Level"),
+                            [!ContentPresenter.ContentProperty] = new Avalonia.Data.Binding("Self"),
                             ContentTemplate = this.FindResource("LevelThickPreview") as Avalonia.Controls.Templates.IDataTemplate,
                             EditorTemplate = this.FindResource("LevelThickEditor") as Avalonia.Controls.Templates.IDataTemplate
                         },
@@ -320,7 +319,7 @@ public partial class SimpleLevelsControl : UserControl
                             Width = 76,
                             Height = 28,
                             Margin = new Avalonia.Thickness(8, 0, 0, 0),
-                            [!ContentPresenter.ContentProperty] = new Avalonia.Data.Binding("Level"),
+                            [!ContentPresenter.ContentProperty] = new Avalonia.Data.Binding("Self"),
                             ContentTemplate = this.FindResource("LevelDashPreview") as Avalonia.Controls.Templates.IDataTemplate,
                             EditorTemplate = this.FindResource("LevelDashEditor") as Avalonia.Controls.Templates.IDataTemplate
                         },
@@ -335,7 +334,7 @@ public partial class SimpleLevelsControl : UserControl
                             Padding = new Avalonia.Thickness(0),
                             CornerRadius = new Avalonia.CornerRadius(6),
                             BorderThickness = new Avalonia.Thickness(0),
-                            [!ToggleButton.IsCheckedProperty] = new Avalonia.Data.Binding("Repeat"),
+                            [!ToggleButton.IsCheckedProperty] = new Avalonia.Data.Binding("IsRepeatable"),
                             Content = new Path
                             {
                                 Width = 16,

@@ -76,25 +76,6 @@ public partial class SimpleLevelsControl : UserControl
         vm.RemoveSelectedLevel();
     }
 
-    private async void OnSetLimitClick(object? sender, RoutedEventArgs e)
-    {
-        if (sender is not Button { Tag: PriceLevelViewModel level } || TopLevel.GetTopLevel(this) is not Window)
-            return;
-
-        var limit = await level.EnsurePushLimitAsync();
-        ViewModel?.ShowPushLimitForLevel(level, limit);
-    }
-
-    private void OnPushLimitClick(object? sender, RoutedEventArgs e)
-    {
-        // Only levels that already have a push limit open the popup; a null PushLimit is silently
-        // ignored.
-        if (sender is not Button { Tag: PriceLevelViewModel { PushLimit: { } pushLimit } level } button)
-            return;
-
-        ShowPushLimitPopup(button, new SignalPushLimitViewModel(pushLimit, level));
-    }
-
     private void ShowPushLimitPopup(Button anchor, SignalPushLimitViewModel limit)
     {
         // The popup is closed and the previous anchor's handlers removed before re-anchoring, so a

@@ -8,6 +8,9 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
+using System.Globalization;
+using Avalonia.Markup.Xaml.MarkupExtensions;
+using Avalonia.Styling;
 using TradeApp.Models;
 using TradeApp.ViewModels.Controls.DOM;
 using Path = Avalonia.Controls.Shapes.Path;
@@ -58,6 +61,70 @@ public partial class SimpleLevelsControl : UserControl
         grid.Children.Add(arrow);
 
         return border;
+    }
+
+    // The preview and editor templates of a level row's cells (see DeferredLevelEditor): the
+    // preview shows the value, a click swaps in the editor.
+    private static IDataTemplate CreateLevelPricePreview() =>
+        new FuncDataTemplate<PriceLevelViewModel>((_, _) => BuildValuePreview("PriceText"));
+
+    private static IDataTemplate CreateLevelPriceEditor() =>
+        new FuncDataTemplate<PriceLevelViewModel>((_, _) => BuildValueEditor("Price", 100, 0, null, 0.1m, "#,0.################", NumberStyles.AllowDecimalPoint));
+
+    private static IDataTemplate CreateLevelThickPreview() =>
+        new FuncDataTemplate<PriceLevelViewModel>((_, _) => BuildValuePreview("Thick"));
+
+    private static IDataTemplate CreateLevelThickEditor() =>
+        new FuncDataTemplate<PriceLevelViewModel>((_, _) => BuildValueEditor("Thick", 68, 1, 4, 1m, "N0", NumberStyles.Integer));
+
+    private static IDataTemplate CreateLevelDashPreview() =>
+        new FuncDataTemplate<PriceLevelViewModel>((_, _) => BuildLevelValuePreview());
+
+    private static IDataTemplate CreateLevelDashEditor() => CreatePriceLevelTemplate();
+
+    private static Panel CreateLevelsItemsPanel() => (Panel)LevelsPanelTemplate.Build(null!);
+
+    private Control CreateLevelItem(PriceLevelViewModel level, INameScope scope) => BuildLevelRow();
+
+    /// <summary>
+    /// The value boxes of the rows take the input background and round corners.
+    /// </summary>
+    private static Styles CreateLevelStyles()
+    {
+        var style = new Style(x => x.OfType<Border>().Class("LevelValuePreview"));
+        style.Setters.Add(new Setter(Border.CornerRadiusProperty, new CornerRadius(6)));
+        style.Setters.Add(new Setter(Border.BackgroundProperty, new DynamicResourceExtension("input_bg_brush")));
+        return new Styles { style };
+    }
+
+    private static Control BuildValuePreview(string path)
+    {
+        var text = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+        text.Bind(TextBlock.TextProperty, new Binding(path));
+        BindResource(text, TextBlock.ForegroundProperty, "text_01");
+        var border = new Border { Padding = new Thickness(8, 0, 8, 0), ClipToBounds = true, Child = text };
+        border.Classes.Add("LevelValuePreview");
+        return border;
+    }
+
+    private static Control BuildValueEditor(string path, double width, decimal minimum, decimal? maximum, decimal increment, string format, NumberStyles parsing)
+    {
+        var editor = new NumericUpDownExtended
+        {
+            Width = width,
+            Height = 28,
+            CornerRadius = new CornerRadius(6),
+            VerticalContentAlignment = VerticalAlignment.Center,
+            Minimum = minimum,
+            Maximum = maximum ?? decimal.MaxValue,
+            ClipValueToMinMax = true,
+            Increment = increment,
+            ShowButtonSpinner = false,
+            FormatString = format,
+            ParsingNumberStyle = parsing
+        };
+        editor.Bind(NumericUpDown.ValueProperty, new Binding(path) { Mode = BindingMode.TwoWay });
+        return editor;
     }
 
     private static IDataTemplate CreatePriceLevelTemplate()
