@@ -222,7 +222,7 @@ namespace TradeApp.ViewModels.Docking.Documents
             {
                 // The timer lets the aggregated element be finalised after the range expires even
                 // if no further tick arrives.
-                LPN8IPUjm9.Update(deal, Symbol, timerEnabled: true,UserSettings.DealsConfig.AggregateDealsRangeInTicks);
+                LPN8IPUjm9.Update(deal, Symbol, aggregate: true,UserSettings.DealsConfig.AggregateDealsRangeInTicks);
             }
         }
         private void OnDealElementsSettingsChanged(long minQuantity, long maxQuantity)
@@ -460,7 +460,7 @@ namespace TradeApp.ViewModels.Docking.Documents
             PriceStepValue = null;
             yFYMBUv2ng = null;
             this.RaisePropertyChanged(nameof(ShowPriceChangesInTab));
-            BackgroundUpdate();
+            UpdatePriceChangesTabColor();
             UpdateBackground();
         }
 
@@ -475,7 +475,7 @@ namespace TradeApp.ViewModels.Docking.Documents
             if (symbol == null || !jd98SVNvwP)
                 return;
 
-            var shouldUseTradesWatchlist = AreTradesNeeded(symbol);
+            var shouldUseTradesWatchlist = FundingInfoVisibility(symbol);
             var shouldUsePremiumWatchlist = IsFundingRateNotZero(symbol);
             var shouldBeActive = AreChangePercentAvailable(symbol);
 
@@ -564,8 +564,6 @@ namespace TradeApp.ViewModels.Docking.Documents
             UpdatePreviewMode();
 
             UpdateConnectionPreviewMode();
-
-            UpdateDepthLevelMenuVisibility();
 
             OwnerWindow?.DealsArea?.UpdateVolumeButtons();
         }
@@ -672,7 +670,6 @@ namespace TradeApp.ViewModels.Docking.Documents
             
             UpdatePreviewMode();
             UpdateConnectionPreviewMode();
-            UpdateDepthLevelMenuVisibility();
         }
 
         private void AddIgnoreNotification(AppException appException)
@@ -683,7 +680,6 @@ namespace TradeApp.ViewModels.Docking.Documents
             
             UpdatePreviewMode();
             UpdateConnectionPreviewMode();
-            UpdateDepthLevelMenuVisibility();
         }
     }
 }
