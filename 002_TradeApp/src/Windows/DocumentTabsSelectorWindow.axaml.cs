@@ -14,6 +14,11 @@ namespace TradeApp.Windows;
 /// </summary>
 internal sealed partial class DocumentTabsSelectorWindow : Window
 {
+    /// <summary>
+    /// The markup compiler asks for a public parameterless constructor.
+    /// </summary>
+    public DocumentTabsSelectorWindow() => InitializeComponent();
+
     internal DocumentTabsSelectorWindow(DocumentDock documentDock, DocumentTabStrip documentTabStrip, PixelPoint buttonScreenPosition)
     {
         InitializeComponent();

@@ -1,3 +1,4 @@
+using System.Globalization;
 using TradeApp.Models.Configuration.App.Enums;
 using TradeApp.ViewModels;
 using TradeApp.ViewModels.Docking.Documents;
@@ -29,6 +30,16 @@ namespace TradeApp.Windows.DOM.Messages
 
             ScalePrice = scalePrice;
             ScaleMode = scaleMode;
+        }
+
+        /// <summary>
+        /// Addressed to the views of one symbol: receivers compare the hash with their settings'
+        /// OwnerIdentifier, which holds it as invariant text.
+        /// </summary>
+        public DOMSetScaleMessage(object scalePrice, DOMScalesViewMode scaleMode, int symbolHash)
+            : this(scalePrice, scaleMode)
+        {
+            SymbolHash = symbolHash.ToString(CultureInfo.InvariantCulture);
         }
 
         #endregion
