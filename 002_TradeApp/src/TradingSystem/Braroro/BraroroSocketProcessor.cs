@@ -111,8 +111,9 @@ internal sealed class BraroroSocketProcessor
         var websocketKey = string.Format(CultureInfoUtility.DefaultCultureInfo, _socketConnectFormat, response, ProgramCore.Localizer.LKLanguage);
 
         // The host comes from the last endpoint that answered, so the socket goes to the same
-        // server that issued the key.
-        return $"wss://{BraroroMultiEndpointApiClient.LastWorkingUri?.Authority}/{websocketKey}";
+        // server that issued the key, unencrypted only when that server is (TRADEAPP_ACCOUNT_SERVER).
+        var lastWorkingUri = BraroroMultiEndpointApiClient.LastWorkingUri;
+        return $"{(lastWorkingUri?.Scheme == Uri.UriSchemeHttp ? "ws" : "wss")}://{lastWorkingUri?.Authority}/{websocketKey}";
     }
 
     private static async Task<string?> GetWebsocketKey(string servicePublicKey, string serviceSecretKey, CancellationTokenSource? cancellationTokenSource = null)

@@ -8,6 +8,12 @@ namespace TradeApp.TradingSystem.Exchanges.Binance;
 /// </summary>
 internal static class BinanceConsts
 {
+    /// <summary>
+    /// TRADEAPP_BINANCE_ENDPOINT (a base URL such as http://127.0.0.1:5090) points the spot and
+    /// futures REST and websocket addresses at that one server in place of the exchange's hosts.
+    /// </summary>
+    private static readonly Uri? EndpointOverride =
+        Uri.TryCreate(Environment.GetEnvironmentVariable("TRADEAPP_BINANCE_ENDPOINT"), UriKind.Absolute, out var endpoint) ? endpoint : null;
     internal const int SocketConfirmationTimeout = 20;
     /// <summary>
     /// ADL quantiles refresh on the exchange every 30 s; the scheduler rebuilds at that pace and
@@ -16,7 +22,7 @@ internal static class BinanceConsts
     internal const int AdlRebuildIntervalMs = 30000;
     internal const int SchedulerIdleMs = 1000;
     internal const int AdlRequestTimeoutSeconds = 15;
-    internal const string SocketSpotUrl = "wss://ws-api.binance.com:443/ws-api/v3";
+    internal static readonly string SocketSpotUrl = Endpoint("wss://ws-api.binance.com:443/ws-api/v3");
     /// <summary>
     /// Byte prefixes searched for in raw socket frames; each ends where the value begins, so a
     /// match is followed directly by the value bytes.
@@ -69,7 +75,7 @@ internal static class BinanceConsts
     internal const string ExperimentalFuturesTradeUrl = "@trade";
     internal const string ExperimentalFuturesOrderBookUrl = "@depth@0ms";
 
-    internal const string SocketFuturesUrl = "wss://fstream.binance.com";
+    internal static readonly string SocketFuturesUrl = Endpoint("wss://fstream.binance.com");
 
     internal const string GetFuturesExchangeInformationUri = "/fapi/v1/exchangeInfo";
     internal const string GetFuturesOrderBookUri = "/fapi/v1/depth";
@@ -89,7 +95,7 @@ internal static class BinanceConsts
 
     internal const string UnSubscribeRequest = "UNSUBSCRIBE";
 
-    internal const string FuturesDefaultUserStreamUrl = "wss://fstream.binance.com/private/ws/";
+    internal static readonly string FuturesDefaultUserStreamUrl = Endpoint("wss://fstream.binance.com/private/ws/");
 
     internal const string ListenKeyUri = "/fapi/v1/listenKey";
 
@@ -126,7 +132,8 @@ internal static class BinanceConsts
     internal const string PingFuturesMethod = "GET_PROPERTY";
 
     internal const string PingSpotMethod = "session.subscriptions";
-    internal const string DefaultSpotBaseUrl = "https://api.binance.com";
+    internal static readonly string DefaultSpotBaseUrl = Endpoint("https://api.binance.com");
+    internal static readonly string DefaultFuturesBaseUrl = Endpoint("https://fapi.binance.com");
     internal const string PingSpotUri = "/api/v3/ping";
     internal const string GetSpotAccountUrl = "/api/v3/account";
     internal const string GetSpotOpenOrdersUrl = "/api/v3/openOrders";
@@ -136,4 +143,18 @@ internal static class BinanceConsts
     internal const string CancelReplaceSpotOrderUrl = "/api/v3/order/cancelReplace";
     internal const string ProcessSpotOpenOrdersUrl = "/api/v3/openOrders";
     internal const string RefererSpot = "<SPOT_REFERER_ID>";
+
+    /// <summary>
+    /// The address as it stands, or, with TRADEAPP_BINANCE_ENDPOINT set, the same path on that
+    /// server (ws:// for a websocket on an http server).
+    /// </summary>
+    internal static string Endpoint(string url)
+    {
+        if (EndpointOverride is null)
+            return url;
+        var slash = url.IndexOf('/', url.IndexOf("://", StringComparison.Ordinal) + 3);
+        var scheme = !url.StartsWith("ws", StringComparison.Ordinal) ? EndpointOverride.Scheme
+            : EndpointOverride.Scheme == Uri.UriSchemeHttps ? "wss" : "ws";
+        return $"{scheme}://{EndpointOverride.Authority}{(slash < 0 ? string.Empty : url[slash..])}";
+    }
 }

@@ -40,14 +40,14 @@ internal sealed partial class BinanceRestService : IRestService, IDisposable
     /// <remarks>
     /// For Spot API requests, <see cref="DefaultBaseSpotUrl"/> is used instead.
     /// </remarks>
-    internal const string DefaultBaseFuturesUrl = "https://fapi.binance.com";
+    internal static readonly string DefaultBaseFuturesUrl = BinanceConsts.DefaultFuturesBaseUrl;
     /// <summary>
     /// Represents the default base URL for Binance Spot API requests.
     /// </summary>
     /// <remarks>
     /// For Futures API requests, <see cref="DefaultBaseFuturesUrl"/> is used instead.
     /// </remarks>
-    internal const string DefaultBaseSpotUrl = "https://api.binance.com";
+    internal static readonly string DefaultBaseSpotUrl = BinanceConsts.DefaultSpotBaseUrl;
     /// <summary>
     /// Gets a value indicating whether the API service should use a proxy for sending requests.
     /// </summary>

@@ -489,7 +489,7 @@ internal sealed class BinanceFutureMarketDataProvider : IMarketDataProvider, IAs
 
         // используем только тиковую информацию для оптимизации параметров
         var endpointUrl = BinanceMarketDataProviderHelper.GetEndpointBySubscription(SubscriptionType.Tickers, false);
-        var baseUrl = BinanceMarketDataProviderHelper.FormatSubscriptionEndPointUrl("wss://fstream.binance.com" + endpointUrl);
+        var baseUrl = BinanceMarketDataProviderHelper.FormatSubscriptionEndPointUrl(BinanceConsts.SocketFuturesUrl + endpointUrl);
         var tickerStreamName = BinanceMarketDataProviderHelper.GetSubscriptionStreamName(
             new SubscriptionParams(SubscriptionType.Tickers), false);
 
@@ -719,7 +719,7 @@ internal sealed class BinanceFutureMarketDataProvider : IMarketDataProvider, IAs
             foreach (var value in symbols)
             {
                 var endpointUrl = BinanceMarketDataProviderHelper.GetEndpointBySubscription(SubscriptionType.Trades, experimentalDom);
-                var url = BinanceMarketDataProviderHelper.FormatRawEndPointUrl("wss://fstream.binance.com" + endpointUrl, value.Name.ToLower(CultureInfo.CurrentCulture), streamName);
+                var url = BinanceMarketDataProviderHelper.FormatRawEndPointUrl(BinanceConsts.SocketFuturesUrl + endpointUrl, value.Name.ToLower(CultureInfo.CurrentCulture), streamName);
                 var symbolHashCode = value.GetHashCode();
                 var wrapper = this.listingSockets.Find(x => x.Contains(symbolHashCode));
                 // A symbol that is already subscribed is skipped. Otherwise it gets its own socket
@@ -1792,7 +1792,7 @@ internal sealed class BinanceFutureMarketDataProvider : IMarketDataProvider, IAs
                     var request = CreateSocketRequest("SUBSCRIBE", symbol.Name.ToLower(CultureInfo.CurrentCulture) + streamName);
                     if (isSubscribed)
                     {
-                        wrapper.Connect(BinanceMarketDataProviderHelper.FormatSubscriptionEndPointUrl("wss://fstream.binance.com" + endpointUrl),
+                        wrapper.Connect(BinanceMarketDataProviderHelper.FormatSubscriptionEndPointUrl(BinanceConsts.SocketFuturesUrl + endpointUrl),
                             [request],
                             this.Proxy,
                             handler);

@@ -48,7 +48,7 @@ internal sealed class BinanceSpotMarketDataProvider : IMarketDataProvider, IAsyn
     private readonly HttpMessageHandler handler;
 
     private readonly string[] endpoints =
-        ["wss://stream.binance.com:443", "wss://stream.binance.com:9443"];
+        [BinanceConsts.Endpoint("wss://stream.binance.com:443"), BinanceConsts.Endpoint("wss://stream.binance.com:9443")];
 
     private const int MarketDataThresholdTimeMs = 250;
 

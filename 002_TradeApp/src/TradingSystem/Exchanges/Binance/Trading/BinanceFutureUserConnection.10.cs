@@ -47,7 +47,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                 {
                     if (_futureUserHandler is { } webSocket && _listenKey?.Key is { } newListenKey)
                     {
-                        await webSocket.ReconnectAsync(ConnectionIssueReason.ListenKeyExpired, $"wss://fstream.binance.com/private/ws/{newListenKey}").ConfigureAwait(false);
+                        await webSocket.ReconnectAsync(ConnectionIssueReason.ListenKeyExpired, BinanceConsts.FuturesDefaultUserStreamUrl + newListenKey).ConfigureAwait(false);
                         // True here means the stream was recovered, not that the ping itself
                         // succeeded.
                         return true;

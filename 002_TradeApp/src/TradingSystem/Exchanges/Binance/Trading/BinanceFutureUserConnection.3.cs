@@ -83,7 +83,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
 
             // Blocks until the private stream reconnects on the new key; if there is no stream,
             // only the key is swapped.
-            INHlvxvxO4Y?.ReconnectAsync(ConnectionIssueReason.ListenKeyExpired, "wss://fstream.binance.com/private/ws/" + L12lvYuHHL0.Key).Wait();
+            INHlvxvxO4Y?.ReconnectAsync(ConnectionIssueReason.ListenKeyExpired, BinanceConsts.FuturesDefaultUserStreamUrl + L12lvYuHHL0.Key).Wait();
         }
 
         private void ProcessOrderWs_OnBinanceAccountUpdate(BinanceFuturesAccountMessage message)

@@ -97,7 +97,7 @@ partial class BinanceFutureUserConnection : IExchangeUserConnectionByType, IRest
             return false;
         }
 
-        string url = $"wss://fstream.binance.com/private/ws/{_listenKey.Key}";
+        string url = BinanceConsts.FuturesDefaultUserStreamUrl + _listenKey.Key;
 
         _futureUserHandler = new ExchangeWebSocket(Timeout, Exchange.Proxy, url, true, 0);
         if (_futureUserHandler == null)

@@ -160,7 +160,7 @@ internal partial class BinanceFutureUserConnection : IExchangeUserConnectionByTy
 
     public virtual RiskTiersLoadStatus RiskTiersLoadStatus { get; protected set; }
     public SyncDateTime SyncDateTime { get; private set; }
-    public string BaseURL => "https://fapi.binance.com";
+    public string BaseURL => BinanceConsts.DefaultFuturesBaseUrl;
 
     [IgnoreDataMember]
     public ExchangeType ExchangeType => Owner.Type;

@@ -32,8 +32,8 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
 
         private readonly string[] _urlPool =
         [
-            "wss://ws-api.binance.com:443/ws-api/v3",
-            "wss://ws-api.binance.com:9443/ws-api/v3",
+            BinanceConsts.Endpoint("wss://ws-api.binance.com:443/ws-api/v3"),
+            BinanceConsts.Endpoint("wss://ws-api.binance.com:9443/ws-api/v3"),
         ];
 
         private readonly Lock _lock = new();
@@ -161,7 +161,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
         public Task<long?> PingAsync(bool isLoggable) => PingRESTServerAsync(isLoggable);
 
 
-        public string BaseURL => "https://api.binance.com";
+        public string BaseURL => BinanceConsts.DefaultSpotBaseUrl;
 
 
         [IgnoreDataMember]

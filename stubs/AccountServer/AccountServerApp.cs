@@ -1,0 +1,258 @@
+// Stand-in for the terminal's account server (sign-in and the account services), which cannot be
+// had here: a sign-in service, so a plain stand-in. It answers the calls the terminal makes
+// (BraroroAuthorizer, BraroroLK and its services) from its own state: one account, given at start,
+// whose sign-in issues the service key pair that every signed call must carry; messages, teams,
+// limits, risk settings, cloud config sections and leverages held in memory; and the account
+// websocket (/ws/connect/) that pings its clients. Replies have the shapes the terminal's reply
+// models read.
+using System.Collections.Concurrent;
+using System.Net.WebSockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace TradeApp.Stubs.AccountServer;
+
+public sealed class AccountServerOptions
+{
+    public required string Login { get; init; }
+    public required string Password { get; init; }
+    /// <summary>The address to listen on; port 0 takes a free port.</summary>
+    public string Url { get; init; } = "http://127.0.0.1:5080";
+    public TimeSpan PingPeriod { get; init; } = TimeSpan.FromSeconds(30);
+}
+
+public static class AccountServerApp
+{
+    public static WebApplication Build(AccountServerOptions options)
+    {
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.WebHost.UseUrls(options.Url);
+        builder.Logging.SetMinimumLevel(LogLevel.Warning);
+        var app = builder.Build();
+        app.UseWebSockets();
+        var state = new AccountState(options);
+
+        app.MapPost("/v1/terminal/login", state.SignInAsync);
+        app.MapGet("/v1/ws/key/", (HttpRequest r) => state.Signed(r, () => new { key = state.NewSocketKey() }));
+        app.Map("/ws/connect/", state.SocketAsync);
+        app.MapGet("/v2/messages/", (HttpRequest r) => state.Signed(r, () => new { messages = state.Messages.OrderBy(m => m.Created).Select(m => m.ToReply()) }));
+        app.MapPost("/v2/messages/read", (HttpRequest r) => state.Signed(r, () => state.ReadAllMessages()));
+        app.MapGet("/v1/teams/", (HttpRequest r) => state.Signed(r, () => Array.Empty<object>()));
+        app.MapGet("/v1/teams/alert_presets/", (HttpRequest r) => state.Signed(r, () => Array.Empty<object>()));
+        app.MapGet("/v1/teams/alerts/history/", (HttpRequest r) => state.Signed(r, () => Array.Empty<object>()));
+        app.MapGet("/v1/users/limits/", (HttpRequest r) => state.Signed(r, () => state.Limits));
+        app.MapGet("/v1/rms/settings/", (HttpRequest r) => state.Signed(r, () => new[] { new { block_until = (string?)null } }));
+        app.MapGet("/v1/terminal/cloud_config/time/", (HttpRequest r) => state.Signed(r, () => new { time = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() }));
+        app.MapGet("/v1/terminal/cloud_config/settings/", (HttpRequest r) => state.Signed(r, () => state.CloudSettings));
+        app.MapPost("/v1/terminal/cloud_config/settings/", state.UpdateCloudSettingsAsync);
+        app.MapGet("/v1/terminal/cloud_config/", (HttpRequest r) => state.Signed(r, () => state.CloudSectionPage(r.Query["section"], r.Query["page"])));
+        app.MapPost("/v1/terminal/cloud_config/", (HttpRequest r) => state.UpdateCloudSectionAsync(r, replace: true));
+        app.MapPut("/v1/terminal/cloud_config/", (HttpRequest r) => state.UpdateCloudSectionAsync(r, replace: false));
+        app.MapGet("/v1/crypto_params/leverages/", (HttpRequest r) => state.Signed(r, () => new { leverages = state.Leverages.Values }));
+        app.MapPut("/v1/crypto_params/leverages/", state.SetLeverageAsync);
+        // The exchange key arrives encrypted for the real server's private key, which this
+        // stand-in does not hold: it cannot tell whose key it is, so it reports it as unknown.
+        app.MapPost("/v2/terminal/validatekey", (HttpRequest r) => state.Signed(r, () => Results.NotFound()));
+        // No wallet is referred by this stand-in.
+        app.MapPost("/v1/terminal/validateasterref", (HttpRequest r) => state.Signed(r, () => Results.StatusCode(403)));
+        return app;
+    }
+}
+
+internal sealed class AccountState(AccountServerOptions options)
+{
+    private readonly ConcurrentDictionary<string, byte> _socketKeys = new();
+    private readonly Lock _sync = new();
+    private readonly Dictionary<string, (long Version, List<JsonNode?> Data)> _cloudSections = new(StringComparer.OrdinalIgnoreCase);
+    private string _apiKey = string.Empty;
+    private string _secretKey = string.Empty;
+
+    internal List<Message> Messages { get; } = [new("Welcome: this account is served by the local stand-in.", DateTime.UtcNow)];
+    internal object Limits { get; } = new { title = "Stand-in", level_signal_limit = 100, level_signal_created = 0, level_server_crossed_limit = 20, level_server_crossed_created = 0 };
+    internal JsonNode CloudSettings { get; private set; } = new JsonObject { ["enabled"] = false, ["levels"] = null };
+    internal ConcurrentDictionary<string, JsonNode> Leverages { get; } = new(StringComparer.OrdinalIgnoreCase);
+
+    internal async Task<IResult> SignInAsync(HttpRequest request)
+    {
+        var body = await JsonNode.ParseAsync(request.Body).ConfigureAwait(false);
+        var login = body?["login"]?.GetValue<string>();
+        var password = body?["password"]?.GetValue<string>();
+        // Any other account is refused with 401 and no message: the terminal's own "wrong login or
+        // password" then shows.
+        if (!string.Equals(login, options.Login, StringComparison.OrdinalIgnoreCase) || password != options.Password)
+            return Results.Json(new { IsValid = false, Message = Array.Empty<object>() }, statusCode: 401);
+
+        lock (_sync)
+        {
+            _apiKey = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16));
+            _secretKey = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32));
+        }
+
+        // The listing, density-lifetime, open-interest and history services are not run by this
+        // stand-in, so their address lists stay empty. No update is offered (UpdateInfo null).
+        return Results.Json(new Dictionary<string, object?>
+        {
+            ["IsValid"] = true, ["Message"] = Array.Empty<object>(), ["UpdateInfo"] = null,
+            ["uid"] = "standin-" + options.Login, ["knowledgebase"] = new { root = Array.Empty<object>() },
+            ["qServerAddress"] = Array.Empty<string>(), ["VolumesTtlServerAddress"] = Array.Empty<string>(),
+            ["OpenInterestServerAddress"] = Array.Empty<string>(), ["HistoryServerAddress"] = Array.Empty<string>(),
+            ["qTimestamp"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString(), ["qApiKey"] = string.Empty,
+            ["ApiKey"] = _apiKey, ["SecretKey"] = _secretKey, ["GoldKey"] = string.Empty,
+        });
+    }
+
+    /// <summary>
+    /// Answers a signed call: the key must be the one the last sign-in issued, and a V2 signature
+    /// (X-Timestamp present) or a V1 signature over a call without body must match.
+    /// </summary>
+    internal IResult Signed(HttpRequest request, Func<object> reply, string body = "")
+    {
+        if (!IsSigned(request, body))
+            return Results.Json(new { detail = "Invalid signature or key." }, statusCode: 401);
+        var result = reply();
+        return result as IResult ?? Results.Json(result);
+    }
+
+    private bool IsSigned(HttpRequest request, string body)
+    {
+        string apiKey, secretKey;
+        lock (_sync) (apiKey, secretKey) = (_apiKey, _secretKey);
+        if (apiKey.Length == 0 || request.Headers["X-Vat-Api-Key"] != apiKey)
+            return false;
+        var signature = request.Headers["Signature"].ToString();
+        var query = request.QueryString.HasValue ? request.QueryString.Value![1..] : string.Empty;
+        if (request.Headers["X-Timestamp"] is { Count: 1 } timestamp)
+        {
+            var payload = Encoding.UTF8.GetBytes(string.Join('\n', request.Method, request.Path.Value, query, body, timestamp.ToString()));
+            return signature == Convert.ToHexStringLower(HMACSHA256.HashData(Encoding.UTF8.GetBytes(secretKey), payload));
+        }
+
+        // A V1 signature over a body signs the body's query-string form; that is taken as it comes.
+        return body.Length > 0
+               || signature == Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(request.Path.Value + query + secretKey)));
+    }
+
+    internal string NewSocketKey()
+    {
+        var key = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16));
+        _socketKeys[key] = 0;
+        return key;
+    }
+
+    internal async Task SocketAsync(HttpContext context)
+    {
+        if (!context.WebSockets.IsWebSocketRequest || !_socketKeys.TryRemove(context.Request.Query["key"].ToString(), out _))
+        {
+            context.Response.StatusCode = 403;
+            return;
+        }
+
+        using var socket = await context.WebSockets.AcceptWebSocketAsync().ConfigureAwait(false);
+        using var pinger = new PeriodicTimer(options.PingPeriod);
+        var ping = Encoding.UTF8.GetBytes("{\"type\":\"ping\"}");
+        var pings = Task.Run(async () =>
+        {
+            while (await pinger.WaitForNextTickAsync().ConfigureAwait(false) && socket.State == WebSocketState.Open)
+                await socket.SendAsync(ping, WebSocketMessageType.Text, true, context.RequestAborted).ConfigureAwait(false);
+        });
+        var buffer = new byte[16 * 1024];
+        try
+        {
+            // Client messages (pong, team alerts, cloud config updates) are read and dropped: no
+            // team exists here and the cloud config is taken over REST.
+            while (socket.State == WebSocketState.Open)
+            {
+                var received = await socket.ReceiveAsync(buffer, context.RequestAborted).ConfigureAwait(false);
+                if (received.MessageType == WebSocketMessageType.Close)
+                    await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None).ConfigureAwait(false);
+            }
+        }
+        catch (Exception e) when (e is WebSocketException or OperationCanceledException)
+        {
+        }
+
+        pinger.Dispose();
+        await pings.ConfigureAwait(false);
+    }
+
+    internal object ReadAllMessages()
+    {
+        foreach (var message in Messages)
+            message.Seen = true;
+        return new { };
+    }
+
+    internal async Task<IResult> UpdateCloudSettingsAsync(HttpRequest request)
+    {
+        var body = await ReadBodyAsync(request).ConfigureAwait(false);
+        return Signed(request, () =>
+        {
+            CloudSettings = JsonNode.Parse(body) ?? CloudSettings;
+            return CloudSettings;
+        }, body);
+    }
+
+    internal object CloudSectionPage(string? section, string? page)
+    {
+        const int pageSize = 500;
+        lock (_sync)
+        {
+            var (version, data) = _cloudSections.GetValueOrDefault(section ?? string.Empty, (0L, []));
+            var number = Math.Max(1, int.TryParse(page, out var p) ? p : 1);
+            return new
+            {
+                page = number, page_size = pageSize, pages_total = Math.Max(1, (data.Count + pageSize - 1) / pageSize),
+                section_version = version, data = data.Skip((number - 1) * pageSize).Take(pageSize).ToArray(),
+            };
+        }
+    }
+
+    /// <summary>
+    /// A POST replaces a section with the snapshot sent; a PUT adds the changes sent to it. Either
+    /// gives the section a new version, acknowledged as the terminal reads it.
+    /// </summary>
+    internal async Task<IResult> UpdateCloudSectionAsync(HttpRequest request, bool replace)
+    {
+        var body = await ReadBodyAsync(request).ConfigureAwait(false);
+        return Signed(request, () =>
+        {
+            var node = JsonNode.Parse(body);
+            var section = node?["section"]?.ToString() ?? string.Empty;
+            var items = node?["data"] is JsonArray array ? array.Select(x => x?.DeepClone()).ToList() : [];
+            lock (_sync)
+            {
+                var (version, data) = _cloudSections.GetValueOrDefault(section, (0L, []));
+                _cloudSections[section] = (version + 1, replace ? items : [.. data, .. items]);
+                return new[] { new { section, prev_version = version, new_version = version + 1 } };
+            }
+        }, body);
+    }
+
+    internal async Task<IResult> SetLeverageAsync(HttpRequest request)
+    {
+        var body = await ReadBodyAsync(request).ConfigureAwait(false);
+        return Signed(request, () =>
+        {
+            if (JsonNode.Parse(body) is JsonObject leverage && leverage["symbol"]?.ToString() is { } symbol)
+                Leverages[symbol] = leverage;
+            return new { };
+        }, body);
+    }
+
+    private static async Task<string> ReadBodyAsync(HttpRequest request)
+    {
+        using var reader = new StreamReader(request.Body, Encoding.UTF8);
+        return await reader.ReadToEndAsync().ConfigureAwait(false);
+    }
+
+    internal sealed class Message(string content, DateTime created)
+    {
+        public Guid Id { get; } = Guid.NewGuid();
+        public DateTime Created { get; } = created;
+        public bool Seen { get; set; }
+
+        public object ToReply() => new { id = Id, record_created = Created.ToString("O"), content, level = "INFO" };
+    }
+}
