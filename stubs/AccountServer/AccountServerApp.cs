@@ -82,7 +82,7 @@ internal sealed class AccountState(AccountServerOptions options)
         // Any other account is refused with 401 and no message: the terminal's own "wrong login or
         // password" then shows.
         if (!string.Equals(login, options.Login, StringComparison.OrdinalIgnoreCase) || password != options.Password)
-            return Results.Json(new { IsValid = false, Message = Array.Empty<object>() }, statusCode: 401);
+            return Results.Json(new Dictionary<string, object> { ["IsValid"] = false, ["Message"] = Array.Empty<object>() }, statusCode: 401);
 
         lock (_sync)
         {

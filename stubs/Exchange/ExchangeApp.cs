@@ -347,9 +347,11 @@ internal sealed class Market
                     JsonArray Levels((decimal, decimal)[] levels) => new(levels.Select(x => (JsonNode)new JsonArray(D(x.Item1), D(x.Item2))).ToArray());
                     var depth = new JsonObject
                     {
-                        ["e"] = "depthUpdate", ["E"] = Clock.Now, ["T"] = Clock.Now, ["s"] = book.Symbol, ["U"] = first, ["u"] = last,
+                        ["e"] = "depthUpdate", ["E"] = Clock.Now, ["T"] = Clock.Now, ["s"] = book.Symbol, ["U"] = _futures ? previous : first, ["u"] = last,
                         ["b"] = Levels(bids), ["a"] = Levels(asks),
                     };
+                    // Futures events start at the last one's end ("pu"), so that a snapshot taken
+                    // between two events lies within the next one (U <= lastUpdateId <= u).
                     if (_futures)
                         depth["pu"] = previous;
                     Broadcast([name + "@depth@100ms", name + "@depth@0ms", name + "@depth@500ms", name + "@depth"], depth);

@@ -21,7 +21,12 @@ namespace TradeApp.Core.Converters.JSON
             
             if (reader.TokenType == JsonTokenType.StartArray)
             {
-                return JsonSerializer.Deserialize<List<LocalizedMessage>>(ref reader, options);
+                // Read item by item: a list read through options that hold this converter (as
+                // BraroroAuthorizer's do) would come back here without end.
+                var messages = new List<LocalizedMessage>();
+                while (reader.Read() && reader.TokenType != JsonTokenType.EndArray)
+                    messages.Add(JsonSerializer.Deserialize<LocalizedMessage>(ref reader, options)!);
+                return messages;
             }
 
             // Any other token gives an empty list, so callers never get null for a non-array
