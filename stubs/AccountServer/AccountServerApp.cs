@@ -44,13 +44,16 @@ public static class AccountServerApp
         app.MapGet("/v1/teams/alerts/history/", (HttpRequest r) => state.Signed(r, () => Array.Empty<object>()));
         app.MapGet("/v1/users/limits/", (HttpRequest r) => state.Signed(r, () => state.Limits));
         app.MapGet("/v1/rms/settings/", (HttpRequest r) => state.Signed(r, () => new[] { new { block_until = (string?)null } }));
-        app.MapGet("/v1/terminal/cloud_config/time/", (HttpRequest r) => state.Signed(r, () => new { time = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() }));
-        app.MapGet("/v1/terminal/cloud_config/settings/", (HttpRequest r) => state.Signed(r, () => state.CloudSettings));
+        app.MapGet("/v1/terminal/cloud_config/time/", (HttpRequest r) => state.Signed(r, () => new { time = DateTimeOffset.UtcNow.ToUnixTimeSeconds() }));
+        app.MapGet("/v1/terminal/cloud_config/settings/", (HttpRequest r) => state.Signed(r, state.CloudSettings));
         app.MapPost("/v1/terminal/cloud_config/settings/", state.UpdateCloudSettingsAsync);
         app.MapGet("/v1/terminal/cloud_config/", (HttpRequest r) => state.Signed(r, () => state.CloudSectionPage(r.Query["section"], r.Query["page"])));
         app.MapPost("/v1/terminal/cloud_config/", (HttpRequest r) => state.UpdateCloudSectionAsync(r, replace: true));
         app.MapPut("/v1/terminal/cloud_config/", (HttpRequest r) => state.UpdateCloudSectionAsync(r, replace: false));
-        app.MapGet("/v1/crypto_params/leverages/", (HttpRequest r) => state.Signed(r, () => new { leverages = state.Leverages.Values }));
+        app.MapGet("/v1/crypto_params/leverages/", (HttpRequest r) => state.Signed(r, () => new
+        {
+            leverages = state.Leverages.Where(x => x.Key.StartsWith(r.Query["exchange"] + "|", StringComparison.Ordinal)).Select(x => x.Value),
+        }));
         app.MapPut("/v1/crypto_params/leverages/", state.SetLeverageAsync);
         // The exchange key arrives encrypted for the real server's private key, which this
         // stand-in does not hold: it cannot tell whose key it is, so it reports it as unknown.
@@ -71,7 +74,7 @@ internal sealed class AccountState(AccountServerOptions options)
 
     internal List<Message> Messages { get; } = [new("Welcome: this account is served by the local stand-in.", DateTime.UtcNow)];
     internal object Limits { get; } = new { title = "Stand-in", level_signal_limit = 100, level_signal_created = 0, level_server_crossed_limit = 20, level_server_crossed_created = 0 };
-    internal JsonNode CloudSettings { get; private set; } = new JsonObject { ["enabled"] = false, ["levels"] = null };
+    private (bool Enabled, bool Levels) _cloudSwitches;
     internal ConcurrentDictionary<string, JsonNode> Leverages { get; } = new(StringComparer.OrdinalIgnoreCase);
 
     internal async Task<IResult> SignInAsync(HttpRequest request)
@@ -189,9 +192,22 @@ internal sealed class AccountState(AccountServerOptions options)
         var body = await ReadBodyAsync(request).ConfigureAwait(false);
         return Signed(request, () =>
         {
-            CloudSettings = JsonNode.Parse(body) ?? CloudSettings;
-            return CloudSettings;
+            var node = JsonNode.Parse(body);
+            lock (_sync)
+                _cloudSwitches = (node?["enabled"]?.GetValue<bool>() ?? false, node?["levels"]?.GetValue<bool>() ?? false);
+            return CloudSettings();
         }, body);
+    }
+
+    /// <summary>The switches the terminal last set, with the version of its levels section.</summary>
+    internal object CloudSettings()
+    {
+        lock (_sync)
+            return new
+            {
+                enabled = _cloudSwitches.Enabled,
+                levels = new { enabled = _cloudSwitches.Levels, version = _cloudSections.GetValueOrDefault("LEVELS").Version },
+            };
     }
 
     internal object CloudSectionPage(string? section, string? page)
@@ -235,8 +251,15 @@ internal sealed class AccountState(AccountServerOptions options)
         var body = await ReadBodyAsync(request).ConfigureAwait(false);
         return Signed(request, () =>
         {
-            if (JsonNode.Parse(body) is JsonObject leverage && leverage["symbol"]?.ToString() is { } symbol)
-                Leverages[symbol] = leverage;
+            // The leverage the terminal sets for a symbol, within the one tier this stand-in has.
+            if (JsonNode.Parse(body) is not JsonObject request || request["symbol"]?.ToString() is not { } symbol
+                || !int.TryParse(request["leverage"]?.ToString(), out var leverage) || leverage is < 1 or > 125)
+                return Results.BadRequest(new { detail = "A symbol and a leverage from 1 to 125 are needed." });
+            Leverages[$"{request["exchange"]}|{symbol}"] = new JsonObject
+            {
+                ["symbol"] = symbol, ["leverage"] = leverage, ["min_leverage"] = 1, ["max_leverage"] = 125, ["marginType"] = "cross",
+                ["brackets"] = new JsonArray(new JsonObject { ["leverage"] = 125, ["max_position"] = 1_000_000 }), ["locked"] = false,
+            };
             return new { };
         }, body);
     }
