@@ -142,9 +142,33 @@ internal sealed class Market
                     }).ToArray()));
                 case ("POST", "/order") when book is not null: return PlaceOrder(book, query);
                 case ("DELETE", "/order"):
-                    return long.TryParse(query.GetValueOrDefault("orderId"), out var id) && _orders.TryGetValue(id, out var order) && Cancel(order)
+                    return Find(query.GetValueOrDefault("orderId"), query.GetValueOrDefault("origClientOrderId")) is { } order && Cancel(order)
                         ? (200, OrderReply(order))
                         : Error(400, -2011, "Unknown order sent.");
+                case ("POST", "/order/cancelReplace") when book is not null:
+                    // STOP_ON_FAILURE: a failed cancel places nothing.
+                    if (Find(query.GetValueOrDefault("cancelOrderId"), query.GetValueOrDefault("cancelOrigClientOrderId")) is not { } replaced || !Cancel(replaced))
+                        return Error(400, -2022, "Order cancel-replace failed.");
+                    var (status, placed) = PlaceOrder(book, query);
+                    return (status, new JsonObject
+                    {
+                        ["cancelResult"] = "SUCCESS", ["newOrderResult"] = status == 200 ? "SUCCESS" : "FAILURE",
+                        ["cancelResponse"] = OrderReply(replaced), ["newOrderResponse"] = placed,
+                    });
+                case ("PUT", "/batchOrders"):
+                    // Each order keeps its id and client id, at its new price and quantity.
+                    return (200, new JsonArray(JsonNode.Parse(query.GetValueOrDefault("batchOrders") ?? "[]")!.AsArray().Select(x =>
+                        Find(x!["orderId"]?.ToString(), x["origClientOrderId"]?.ToString()) is { } old && Cancel(old)
+                            ? PlaceOrder(_books[old.Symbol].Book, new Dictionary<string, string>
+                            {
+                                ["side"] = old.Buy ? "BUY" : "SELL", ["type"] = "LIMIT", ["timeInForce"] = old.TimeInForce, ["newClientOrderId"] = old.ClientId,
+                                ["quantity"] = x["quantity"]?.ToString() ?? D(old.Quantity), ["price"] = x["price"]?.ToString() ?? D(old.Price),
+                            }, old.Id).Item2
+                            : Error(400, -2011, "Unknown order sent.").Item2).ToArray()));
+                case ("DELETE", "/batchOrders"):
+                    var ids = JsonNode.Parse(query.GetValueOrDefault("orderIdList") ?? "[]")!.AsArray().Select(x => (x!.ToString(), (string?)null))
+                        .Concat(JsonNode.Parse(query.GetValueOrDefault("origClientOrderIdList") ?? "[]")!.AsArray().Select(x => ((string?)null, x!.ToString())));
+                    return (200, new JsonArray(ids.Select(x => Find(x.Item1, x.Item2) is { } o && Cancel(o) ? OrderReply(o) : Error(400, -2011, "Unknown order sent.").Item2).ToArray()));
                 case ("DELETE", "/openOrders" or "/allOpenOrders"):
                     var cancelled = _orders.Values.Where(o => o.Symbol == symbol && Cancel(o)).ToList();
                     return (200, _futures ? new JsonObject { ["code"] = 200, ["msg"] = "The operation of cancel all open order is done." } : new JsonArray(cancelled.Select(OrderReply).ToArray()));
@@ -180,7 +204,10 @@ internal sealed class Market
 
     private static string D(decimal value) => value.ToString("0.########", CultureInfo.InvariantCulture);
 
-    private (int, JsonNode) PlaceOrder(OrderBook book, Dictionary<string, string> query)
+    private Order? Find(string? orderId, string? clientId) =>
+        long.TryParse(orderId, out var id) ? _orders.GetValueOrDefault(id) : _orders.Values.LastOrDefault(o => o.ClientId == clientId);
+
+    private (int, JsonNode) PlaceOrder(OrderBook book, Dictionary<string, string> query, long? orderId = null)
     {
         var type = query.GetValueOrDefault("type") ?? string.Empty;
         if (type is not ("LIMIT" or "MARKET"))
@@ -192,7 +219,7 @@ internal sealed class Market
         var buy = query.GetValueOrDefault("side") == "BUY";
         var order = new Order
         {
-            Id = _nextOrderId++, ClientId = query.GetValueOrDefault("newClientOrderId") ?? Guid.NewGuid().ToString("N"), Symbol = book.Symbol,
+            Id = orderId ?? _nextOrderId++, ClientId = query.GetValueOrDefault("newClientOrderId") ?? Guid.NewGuid().ToString("N"), Symbol = book.Symbol,
             Buy = buy, Type = type, TimeInForce = query.GetValueOrDefault("timeInForce") ?? (type == "LIMIT" ? "GTC" : "IOC"),
             Price = price, Quantity = quantity, ReduceOnly = query.GetValueOrDefault("reduceOnly") == "true", IsAccount = true,
         };
@@ -390,7 +417,11 @@ internal sealed class Market
     {
         foreach (var client in _clients.Keys)
             foreach (var stream in streams.Where(client.Streams.Contains))
-                client.Send(client.Combined ? new JsonObject { ["stream"] = stream, ["data"] = data.DeepClone() } : stream == "!ticker@arr" ? new JsonArray(data.DeepClone()) : data);
+            {
+                // The all-symbols ticker stream carries arrays of tickers.
+                var payload = stream == "!ticker@arr" ? new JsonArray(data.DeepClone()) : data.DeepClone();
+                client.Send(client.Combined ? new JsonObject { ["stream"] = stream, ["data"] = payload } : payload);
+            }
     }
 
     /// <summary>Sends the account's order change (and, on a fill, its balances or position) to its user streams.</summary>
