@@ -69,7 +69,7 @@ internal sealed class Market
     private readonly Dictionary<string, decimal> _balances = new() { ["USDT"] = 100_000m, ["BTC"] = 1m, ["ETH"] = 10m };
     private readonly Dictionary<string, (decimal Amount, decimal Entry, int Leverage)> _positions = new();
     private readonly Dictionary<long, Order> _orders = new();
-    private readonly List<(Fill Fill, string Symbol)> _accountFills = [];
+    private readonly List<(long Id, Order Order, Fill Fill, long Time)> _accountFills = [];
     private readonly HashSet<string> _listenKeys = [];
     private long _nextOrderId = 1;
     private int _ticks;
@@ -101,7 +101,7 @@ internal sealed class Market
         {
             switch (request.Method, path)
             {
-                case ("GET", "/ping"): return (200, new JsonObject());
+                case ("GET" or "HEAD", "/ping"): return (200, new JsonObject());
                 case ("GET", "/time"): return (200, new JsonObject { ["serverTime"] = Clock.Now });
                 case ("GET", "/exchangeInfo"): return (200, ExchangeInfo());
                 case ("GET", "/depth" or "/klines" or "/aggTrades" or "/openInterest") when book is null:
@@ -134,11 +134,11 @@ internal sealed class Market
                 case ("GET", "/openOrders"): return (200, new JsonArray(_orders.Values.Where(o => o.Status is "NEW" or "PARTIALLY_FILLED" && (symbol is null || o.Symbol == symbol)).Select(OrderReply).ToArray()));
                 case ("GET", "/openAlgoOrders" or "/adlQuantile"): return (200, EmptyArray.DeepClone());
                 case ("GET", "/myTrades" or "/userTrades"):
-                    return (200, new JsonArray(_accountFills.Where(f => f.Symbol == symbol).Select(f => (JsonNode)new JsonObject
+                    return (200, new JsonArray(_accountFills.Where(f => f.Order.Symbol == symbol).Select(f => (JsonNode)new JsonObject
                     {
-                        ["symbol"] = f.Symbol, ["id"] = f.Fill.Maker.Id ^ f.Fill.Taker.Id, ["orderId"] = (f.Fill.Taker.IsAccount ? f.Fill.Taker : f.Fill.Maker).Id,
-                        ["price"] = D(f.Fill.Price), ["qty"] = D(f.Fill.Quantity), ["time"] = Clock.Now, ["isBuyer"] = (f.Fill.Taker.IsAccount ? f.Fill.Taker : f.Fill.Maker).Buy,
-                        ["isMaker"] = !f.Fill.Taker.IsAccount, ["commission"] = "0", ["commissionAsset"] = "USDT",
+                        ["symbol"] = f.Order.Symbol, ["id"] = f.Id, ["orderId"] = f.Order.Id, ["price"] = D(f.Fill.Price), ["qty"] = D(f.Fill.Quantity),
+                        ["time"] = f.Time, ["isBuyer"] = f.Order.Buy, ["side"] = f.Order.Buy ? "BUY" : "SELL", ["isMaker"] = f.Fill.Maker == f.Order,
+                        ["commission"] = "0", ["commissionAsset"] = "USDT",
                     }).ToArray()));
                 case ("POST", "/order") when book is not null: return PlaceOrder(book, query);
                 case ("DELETE", "/order"):
@@ -273,7 +273,7 @@ internal sealed class Market
                     _balances["USDT"] -= signed * fill.Price;
                 }
 
-                _accountFills.Add((fill, order.Symbol));
+                _accountFills.Add((_accountFills.Count + 1, order, fill, Clock.Now));
                 Publish(order, "TRADE", fill);
             }
         }

@@ -232,7 +232,7 @@ internal sealed class ExchangeProxy : IEquatable<ExchangeProxy>, IDisposable
             // as unavailable.
             httpClient.Timeout = TimeSpan.FromSeconds(3);
             // HEAD avoids downloading a body; only the status code decides the result.
-            using var request = new HttpRequestMessage(HttpMethod.Head, "https://api.binance.com/api/v3/ping");
+            using var request = new HttpRequestMessage(HttpMethod.Head, Binance.BinanceConsts.Endpoint("https://api.binance.com/api/v3/ping"));
             using var response = await httpClient.SendAsync(request, t).ConfigureAwait(false);
 
             // Non-success HTTP statuses are cached as unavailable but are neither logged nor shown
