@@ -316,7 +316,7 @@ namespace TradeApp.ViewModels.Docking.Documents
             Dispatcher.UIThread.Post(()
                     =>
                     {
-                        _=OwnerWindow.DealsArea.AvaloniaConnectionControl.DrawBackground(this, background).ConfigureAwait(false);
+                        ConnectionColor = new SolidColorBrush(background);
                     });
         }
 

@@ -31,6 +31,13 @@ namespace TradeApp.Windows.DOM.Messages
             ScaleMode = scaleMode;
         }
 
+        public DOMSetScaleMessage(object scalePrice, DOMScalesViewMode scaleMode, int symbolHash)
+            : this(scalePrice, scaleMode)
+        {
+            // Matched against DOMUserConfig.OwnerIdentifier, which is the symbol's hash code as text.
+            SymbolHash = symbolHash.ToString();
+        }
+
         #endregion
     }
 }
