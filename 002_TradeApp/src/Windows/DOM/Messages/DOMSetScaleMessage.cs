@@ -32,13 +32,11 @@ namespace TradeApp.Windows.DOM.Messages
             ScaleMode = scaleMode;
         }
 
-        /// <summary>
-        /// Addressed to the views of one symbol: receivers compare the hash with their settings'
-        /// OwnerIdentifier, which holds it as invariant text.
-        /// </summary>
         public DOMSetScaleMessage(object scalePrice, DOMScalesViewMode scaleMode, int symbolHash)
             : this(scalePrice, scaleMode)
         {
+            // Matched against DOMUserConfig.OwnerIdentifier, which is the symbol's hash code as
+            // invariant text.
             SymbolHash = symbolHash.ToString(CultureInfo.InvariantCulture);
         }
 
