@@ -4,14 +4,14 @@ using ReactiveUI.Avalonia;
 using TradeApp.Controls.Render;
 using TradeApp.Core;
 using TradeApp.Core.Product;
-using TradeApp.TradingSystem;
 
 namespace TradeApp;
 
 /// <summary>
-/// Starts the terminal: the product mode, the trading core and the splash, then the Avalonia
-/// application (App) with the classic desktop lifetime, whose OnFrameworkInitializationCompleted
-/// signs in and opens the workspace.
+/// Starts the terminal: the product mode and the splash, then the Avalonia application (App) with
+/// the classic desktop lifetime, whose OnFrameworkInitializationCompleted signs in and opens the
+/// workspace. The trading core starts on first use (its static constructor), once Avalonia's
+/// services, which its exchanges' icons load through, exist.
 /// </summary>
 internal static class AppGlobal
 {
@@ -19,7 +19,6 @@ internal static class AppGlobal
     internal static void StartWithShowLoginWindow(string profileName)
     {
         ProductContext.Initialize();
-        TradingCore.Initialize();
         SplashProcessor.LaunchSplash();
 
         // App switches to OnLastWindowClose once the main window exists, so closing the sign-in

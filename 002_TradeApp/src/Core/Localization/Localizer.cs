@@ -154,18 +154,19 @@ namespace TradeApp.Core.Localization
                     Data = LoadData(languageCode);
                     Language = languageCode;
                     Culture = CultureInfo.GetCultureInfo(languageCode);
-                    // Runs after Data is replaced so the title comes from the new language.
-                    DealsArea.MDTitle = this["MDTitle"];
-                    UpdateKnowledgebaseLink();
 
                     // Only the first successful switch sets the default; later switches never
-                    // replace the fallback set.
+                    // replace the fallback set. It is set before the lookups below, which read it.
                     if (string.IsNullOrWhiteSpace(DefaultLanguage))
                     {
                         DefaultLanguage = Language;
                         // A separate copy, so it does not share Data's dictionary.
                         _defaultData = new Dictionary<string, string>(Data, StringComparer.Ordinal);
                     }
+
+                    // Runs after Data is replaced so the title comes from the new language.
+                    DealsArea.MDTitle = this["MDTitle"];
+                    UpdateKnowledgebaseLink();
 
                 }
                 // Raised outside the lock so handlers that read the indexer or switch again do not
