@@ -9,9 +9,9 @@ using TradeApp.TradingSystem;
 namespace TradeApp;
 
 /// <summary>
-/// Starts the terminal: the product mode, the trading core and the splash, then the Avalonia
+/// Starts the terminal: the product mode and the splash, then the Avalonia
 /// application (App) with the classic desktop lifetime, whose OnFrameworkInitializationCompleted
-/// signs in and opens the workspace.
+/// signs in and opens the workspace (TradingCore starts itself, from its static constructor, on first use).
 /// </summary>
 internal static class AppGlobal
 {
@@ -19,7 +19,6 @@ internal static class AppGlobal
     internal static void StartWithShowLoginWindow(string profileName)
     {
         ProductContext.Initialize();
-        TradingCore.Initialize();
         SplashProcessor.LaunchSplash();
 
         // App switches to OnLastWindowClose once the main window exists, so closing the sign-in

@@ -117,7 +117,7 @@ namespace TradeApp.Core.Localization
                 // When the current language is the default one, the second lookup would search the
                 // same entries, so it is skipped.
                 if (!DefaultLanguage.Equals(Language) &&
-                    _defaultData.TryGetValue(key, out value))
+                    _defaultData?.TryGetValue(key, out value) == true)
                     return value;
 
                 return key;
