@@ -508,6 +508,11 @@ internal sealed partial class ChartViewModelNew :
 
     internal bool ShowExchangeIconInTab => TradeApp.Core.ProgramCore.ConfigManager.Chart.ShowExchangeIconInTab;
 
+    /// <summary>
+    /// Theme variant of the chart's popups, taken from the chart theme setting.
+    /// </summary>
+    internal Avalonia.Styling.ThemeVariant ChartThemeTheme => TradeApp.Core.Configuration.ConfigManager.GetAvaloniaTheme(TradeApp.Core.ProgramCore.ConfigManager.General.VChartTheme ?? TradeApp.Models.Configuration.App.GeneralConfig.DefaultVChartTheme);
+
     internal bool NeedResetScale
     {
         get => dT4kKwqmQs;

@@ -476,7 +476,7 @@ namespace TradeApp.ViewModels.Tables.TradingTables
             });
         }
 
-        private readonly AvaloniaList<PositionRecord> Positions = new();
+        private AvaloniaList<PositionRecord> Positions { get; } = new();
 
         
         private void UpdatePositionsOnChange(ExchangeAccount account, Position position)
