@@ -23,8 +23,10 @@ public partial class SignalLevelToggle : UserControl
             return;
 
         // The click has already flipped IsChecked, so reset it to the level's current state; the
-        // view model's IsSignal, not the click, decides what is shown.
+        // view model's IsSignal, not the click, decides what is shown. The level is asked for the
+        // other type (a signal becomes simple, any other a signal); asking for its own type
+        // would change nothing.
         toggle.SetCurrentValue(ToggleButton.IsCheckedProperty, level.IsSignal);
-        await level.ChangeTypeAsync(level.IsSignal ? PriceLevelType.Signal : PriceLevelType.Simple);
+        await level.ChangeTypeAsync(level.IsSignal ? PriceLevelType.Simple : PriceLevelType.Signal);
     }
 }

@@ -95,7 +95,7 @@ public partial class SimpleLevelsControl : UserControl
 		{
 			// Resets the toggle's checked state to the model's current IsSignal before the async
 			// change, so the visual state follows the model rather than the click; the requested
-			// type is chosen from that same IsSignal value.
+			// type is the other one (a signal becomes simple, any other a signal).
 			button.SetCurrentValue(
 				ToggleButton.IsCheckedProperty,
 				levelModel.IsSignal);
@@ -103,8 +103,8 @@ public partial class SimpleLevelsControl : UserControl
 			await levelModel
 				.ChangeTypeAsync(
 					levelModel.IsSignal
-						? Braroro.Enums.PriceLevelType.Signal
-						: Braroro.Enums.PriceLevelType.Simple)
+						? Braroro.Enums.PriceLevelType.Simple
+						: Braroro.Enums.PriceLevelType.Signal)
 				.ConfigureAwait(true);
 		}
 	}
