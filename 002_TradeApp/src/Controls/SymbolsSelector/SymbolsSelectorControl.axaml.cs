@@ -6,8 +6,9 @@ namespace TradeApp.Controls.SymbolsSelector;
 
 /// <summary>
 /// The symbol picker shown in a menu: its view model filters the symbols and takes the choice.
+/// As a reactive view it activates its view model while it is shown, which builds the list.
 /// </summary>
-public partial class SymbolsSelectorControl : UserControl
+internal sealed partial class SymbolsSelectorControl : TradeAppReactiveUserControl<SymbolsSelectorViewModel>
 {
     public SymbolsSelectorControl()
     {
