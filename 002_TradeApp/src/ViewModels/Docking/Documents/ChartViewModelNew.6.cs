@@ -23,7 +23,6 @@ using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.Models.Configuration.App;
-using TradeApp.Views;
 using Braroro.Enums;
 
 namespace TradeApp.ViewModels.Docking.Documents;
@@ -64,6 +63,9 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
             LogManager.Logging(AppNotification.AvaloniaException, e);
         }
     }
+
+    /// <summary>The paste-ticker hot key does what the menu's paste does.</summary>
+    internal void PasteTickerFromClipboard() => Menu_PastePair(this, EventArgs.Empty);
 
     private async Task ProcessRequestsLoopAsync()
     {
