@@ -105,8 +105,10 @@ internal static class BraroroAuthorizer
                     if (!ProductContext.Current.IsCrypto)
                         authorizeResponse.UpdateQuotesServerInfo();
                     TradingCore.BraroroLK.SetServiceCredentials(authorizeResponse.ApiKey, authorizeResponse.SecretKey);
-                    HyperliquidConsts.GoldRushApiKey =
-                        ProgramCore.CryptoProvider.Decrypt(authorizeResponse.GoldKey, CryptoDataType.Pass);
+                    // A reply without the key (GoldKey defaults to empty) leaves it empty.
+                    HyperliquidConsts.GoldRushApiKey = string.IsNullOrEmpty(authorizeResponse.GoldKey)
+                        ? string.Empty
+                        : ProgramCore.CryptoProvider.Decrypt(authorizeResponse.GoldKey, CryptoDataType.Pass);
                     if (ProductContext.Current.IsCrypto)
                     {
                         ProgramCore.ConfigManager.General.Login = credential.UserName;
