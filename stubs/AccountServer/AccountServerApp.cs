@@ -94,7 +94,8 @@ internal sealed class AccountState(AccountServerOptions options)
         }
 
         // The listing, density-lifetime, open-interest and history services are not run by this
-        // stand-in, so their address lists stay empty. No update is offered (UpdateInfo null).
+        // stand-in, so their address lists stay empty. No update is offered (UpdateInfo null), and
+        // no GoldRush key is held: the GoldKey carries an empty one.
         return Results.Json(new Dictionary<string, object?>
         {
             ["IsValid"] = true, ["Message"] = Array.Empty<object>(), ["UpdateInfo"] = null,
@@ -102,8 +103,26 @@ internal sealed class AccountState(AccountServerOptions options)
             ["qServerAddress"] = Array.Empty<string>(), ["VolumesTtlServerAddress"] = Array.Empty<string>(),
             ["OpenInterestServerAddress"] = Array.Empty<string>(), ["HistoryServerAddress"] = Array.Empty<string>(),
             ["qTimestamp"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString(), ["qApiKey"] = string.Empty,
-            ["ApiKey"] = _apiKey, ["SecretKey"] = _secretKey, ["GoldKey"] = string.Empty,
+            ["ApiKey"] = _apiKey, ["SecretKey"] = _secretKey, ["GoldKey"] = EncryptForProgram(string.Empty),
         });
+    }
+
+    /// <summary>
+    /// A value as the terminal's CryptoProvider reads it: AES-GCM under the program's key for
+    /// passwords (HKDF-SHA256 of the key the program ships, info "Pass"); nonce, tag and cipher
+    /// text, in Base64.
+    /// </summary>
+    private static string EncryptForProgram(string value)
+    {
+        using var stream = typeof(AccountState).Assembly.GetManifestResourceStream("BraroroPublicKey.pem")!;
+        using var shipped = new MemoryStream();
+        stream.CopyTo(shipped);
+        var plain = Encoding.UTF8.GetBytes(value);
+        var result = new byte[12 + 16 + plain.Length];
+        RandomNumberGenerator.Fill(result.AsSpan(0, 12));
+        using var aes = new AesGcm(HKDF.DeriveKey(HashAlgorithmName.SHA256, shipped.ToArray(), 32, info: "Pass"u8.ToArray()), 16);
+        aes.Encrypt(result.AsSpan(0, 12), plain, result.AsSpan(28), result.AsSpan(12, 16));
+        return Convert.ToBase64String(result);
     }
 
     /// <summary>

@@ -7,32 +7,17 @@ namespace TradeApp.Core;
 
 /// <summary>
 /// Encrypts the saved password, exchange secrets, proxy passwords and credentials files with
-/// AES-GCM. The key is a random 256-bit key kept in a file of the program's data folder, made on
-/// first use; each data type gets its own key derived from it, so a value written as one type does
-/// not read as another. Every failure throws CryptographicException.
+/// AES-GCM, and reads values the account server encrypts for the program (the sign-in reply's
+/// GoldKey). The key is the program's own, shared by every copy of it and by its server: it is
+/// derived from the key that ships with the program (Assets/BraroroPublicKey.pem); each data type
+/// gets its own key derived from it, so a value written as one type does not read as another.
+/// Every failure throws CryptographicException.
 /// </summary>
 internal sealed class CryptoProvider : ICryptoProvider
 {
-    private const string KeyFileName = "crypto.key";
     private const int KeySize = 32;
     private const int NonceSize = 12;
     private const int TagSize = 16;
-
-    private static readonly Lock _keyLock = new();
-
-    private readonly string _keyPath;
-    private byte[]? _key;
-
-    internal CryptoProvider()
-        : this(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TradeApp"))
-    {
-    }
-
-    /// <param name="keyFolder"> Folder that holds the key file. </param>
-    internal CryptoProvider(string keyFolder)
-    {
-        _keyPath = Path.Combine(keyFolder, KeyFileName);
-    }
 
     public string Encrypt(string stringValue, CryptoDataType dataType)
     {
@@ -49,6 +34,10 @@ internal sealed class CryptoProvider : ICryptoProvider
 
     public string Decrypt(string encryptedValue, CryptoDataType dataType)
     {
+        // The program keeps a password it does not have as an empty value (GeneralConfig.LoadFromDB).
+        if (string.IsNullOrEmpty(encryptedValue))
+            return string.Empty;
+
         byte[] data;
         try
         {
@@ -84,51 +73,6 @@ internal sealed class CryptoProvider : ICryptoProvider
         return memory.ToArray();
     }
 
-    private byte[] GetKey(CryptoDataType dataType)
-    {
-        var master = _key ?? LoadOrCreateKey();
-
-        return HKDF.DeriveKey(HashAlgorithmName.SHA256, master, KeySize, info: Encoding.UTF8.GetBytes(dataType.ToString()));
-    }
-
-    private byte[] LoadOrCreateKey()
-    {
-        using (_keyLock.EnterScope())
-        {
-            if (_key is not null)
-                return _key;
-
-            try
-            {
-                if (File.Exists(_keyPath))
-                {
-                    var stored = File.ReadAllBytes(_keyPath);
-                    if (stored.Length != KeySize)
-                        throw new CryptographicException("The key file is damaged.");
-
-                    return _key = stored;
-                }
-
-                var key = RandomNumberGenerator.GetBytes(KeySize);
-                Directory.CreateDirectory(Path.GetDirectoryName(_keyPath)!);
-                using (var file = System.OperatingSystem.IsWindows()
-                    ? new FileStream(_keyPath, FileMode.CreateNew, FileAccess.Write)
-                    : new FileStream(_keyPath, new FileStreamOptions
-                    {
-                        Mode = FileMode.CreateNew,
-                        Access = FileAccess.Write,
-                        UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite,
-                    }))
-                {
-                    file.Write(key);
-                }
-
-                return _key = key;
-            }
-            catch (IOException exception)
-            {
-                throw new CryptographicException("The key file cannot be read or written.", exception);
-            }
-        }
-    }
+    private static byte[] GetKey(CryptoDataType dataType) =>
+        HKDF.DeriveKey(HashAlgorithmName.SHA256, ImportFromAsset("BraroroPublicKey"), KeySize, info: Encoding.UTF8.GetBytes(dataType.ToString()));
 }

@@ -5,35 +5,30 @@ using TradeApp.Core.Enums;
 
 namespace TradeApp.Tests.Core;
 
-public sealed class CryptoProviderTests : IDisposable
+public sealed class CryptoProviderTests
 {
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), "tradeapp-crypto-" + Guid.NewGuid().ToString("N"));
-
-    public void Dispose()
-    {
-        if (Directory.Exists(_folder))
-            Directory.Delete(_folder, true);
-    }
-
     [Fact]
-    public void ValueRoundTripsThroughTheKeyFileAndIsNotStoredPlain()
+    public void ValueRoundTripsAndIsNotStoredPlain()
     {
-        var encrypted = new CryptoProvider(_folder).Encrypt("s3cret пароль", CryptoDataType.Pass);
+        var encrypted = new CryptoProvider().Encrypt("s3cret пароль", CryptoDataType.Pass);
 
         Assert.DoesNotContain("s3cret", encrypted);
-        // A second provider reads the same key file, as the program does after a restart.
-        Assert.Equal("s3cret пароль", new CryptoProvider(_folder).Decrypt(encrypted, CryptoDataType.Pass));
+        // Another provider reads it, as the program does after a restart.
+        Assert.Equal("s3cret пароль", new CryptoProvider().Decrypt(encrypted, CryptoDataType.Pass));
+        // No saved password is kept as an empty value, and reads as none.
+        Assert.Equal(string.Empty, new CryptoProvider().Decrypt(string.Empty, CryptoDataType.Pass));
     }
 
     [Fact]
-    public void WrongKeyWrongTypeOrDamagedValueIsRefused()
+    public void WrongTypeOrDamagedValueIsRefused()
     {
-        var encrypted = new CryptoProvider(_folder).Encrypt("secret", CryptoDataType.File);
-        var otherKey = new CryptoProvider(Path.Combine(_folder, "other"));
+        var encrypted = new CryptoProvider().Encrypt("secret", CryptoDataType.File);
+        var damaged = Convert.FromBase64String(encrypted);
+        damaged[^1] ^= 1;
 
-        Assert.ThrowsAny<CryptographicException>(() => otherKey.Decrypt(encrypted, CryptoDataType.File));
-        Assert.ThrowsAny<CryptographicException>(() => new CryptoProvider(_folder).Decrypt(encrypted, CryptoDataType.Pass));
-        Assert.ThrowsAny<CryptographicException>(() => new CryptoProvider(_folder).Decrypt("not base64!", CryptoDataType.File));
+        Assert.ThrowsAny<CryptographicException>(() => new CryptoProvider().Decrypt(encrypted, CryptoDataType.Pass));
+        Assert.ThrowsAny<CryptographicException>(() => new CryptoProvider().Decrypt(Convert.ToBase64String(damaged), CryptoDataType.File));
+        Assert.ThrowsAny<CryptographicException>(() => new CryptoProvider().Decrypt("not base64!", CryptoDataType.File));
     }
 
     [Fact]
