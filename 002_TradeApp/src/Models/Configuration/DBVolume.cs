@@ -5,6 +5,9 @@ namespace TradeApp.Models.Configuration
 {
     internal sealed class DBVolume
     {
+        // For EF Core, which sets the stored fields ("symbolOwnerHash" below names no property).
+        private DBVolume() { }
+
         public DBVolume(string symbolOwnerHash, int order, bool isUSD, decimal value, bool isActive, bool isLocked = false)
         {
             OwnerID = symbolOwnerHash;

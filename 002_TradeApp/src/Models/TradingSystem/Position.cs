@@ -295,7 +295,11 @@ internal sealed class Position : IMappable<Position>
 				if (Trades.Count == 0 || Trades[0].Side == trade.Side)
 					averagePrice.Value.NewTrade(new Trade(trade.Symbol, trade.Price, trade.Quantity, trade.CreateTime, trade.Side), false);
 				else
+				{
+					// As ApplyTrade does: the fixed average rebuilds its sum from the price so far.
+					averagePrice.Value.UpdatePrice();
 					averagePrice.Value.DecreaseQuantity(trade.Quantity, 1, trade.Price);
+				}
 			}
 
 			averagePrice.Value.UpdatePrice();

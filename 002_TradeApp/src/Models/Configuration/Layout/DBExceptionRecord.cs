@@ -16,11 +16,12 @@ namespace TradeApp.Models.Configuration.Layout
             ID = Guid.NewGuid().ToString();
         }
 
-        // EF Core binds these parameters to the properties of the same names.
-        private DBExceptionRecord(string id, DateTime date, ExchangeType exchange, string exceptionID, string exceptionMessage, string link, bool showLinkButton)
+        // EF Core binds these parameters to the properties of the same names (a parameter "id"
+        // would look for "Id", not "ID") and sets ID afterwards.
+        private DBExceptionRecord(DateTime date, ExchangeType exchange, string exceptionID, string exceptionMessage, string link, bool showLinkButton)
             : base(date, exchange, exceptionID, exceptionMessage, link, showLinkButton)
         {
-            ID = id;
+            ID = string.Empty;
         }
 
         [Key]

@@ -13,9 +13,10 @@ namespace TradeApp.Models.Configuration.Layout
         {
         }
 
-        // EF Core binds these parameters to the properties of the same names.
-        private DBMessageRecord(Guid id, DateTime createDate, string message, string link, string linkButtonCaption, bool isSeen)
-            : base(id, createDate, message, link, linkButtonCaption, isSeen)
+        // EF Core binds these parameters to the properties of the same names (a parameter "id"
+        // would look for "Id", not "ID") and sets ID afterwards.
+        private DBMessageRecord(DateTime createDate, string message, string link, string linkButtonCaption, bool isSeen)
+            : base(Guid.Empty, createDate, message, link, linkButtonCaption, isSeen)
         {
         }
 

@@ -1,0 +1,69 @@
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+using TradeApp.Core.Configuration.Contexts;
+using TradeApp.Models.Configuration;
+
+namespace TradeApp.Tests.Core;
+
+/// <summary>
+/// The settings databases under the program's data folder: made on a new machine, opened again,
+/// and migrated when a database of an older version is opened.
+/// </summary>
+public sealed class LocalDatabasesTests : IDisposable
+{
+    private readonly string _folder = Directory.CreateTempSubdirectory("core-db-").FullName;
+
+    public void Dispose()
+    {
+        SqliteConnection.ClearAllPools();
+        Directory.Delete(_folder, true);
+    }
+
+    private string PathOf(string file) => Path.Combine(_folder, file);
+
+    private static List<string> AppliedMigrations(DbContext context) => context.Database.GetAppliedMigrations().ToList();
+
+    [Fact]
+    public void ANewMachineGetsEveryDatabaseAndKeepsWhatIsSavedInIt()
+    {
+        using (var general = new AppConfigDBContext(PathOf(AppConfigDBContext.DBFileName)))
+        {
+            general.GlobalConfig.Add(new DBSettingItem("General.Language", "ru"));
+            general.SaveChanges();
+            Assert.Equal(["20261109120000_RemoveDuplicateVChartThemes"], AppliedMigrations(general));
+        }
+
+        using (var exchanges = new ExchangeDBContext(PathOf(ExchangeDBContext.DBFileName)))
+            Assert.Equal(2, AppliedMigrations(exchanges).Count);
+        using (new LayoutDBContext(PathOf(LayoutDBContext.DBFileName)))
+        using (new HotkeysDBContext(PathOf(HotkeysDBContext.DBFileName)))
+        using (new TradingSystemDBContext(PathOf("trading.db")))
+        {
+        }
+
+        foreach (var file in new[] { "general_config.db", "exchanges.db", "layout.db", "hotkeys.db", "trading.db" })
+            Assert.True(File.Exists(PathOf(file)), file);
+
+        // The next start opens the database that is there.
+        using var reopened = new AppConfigDBContext(PathOf(AppConfigDBContext.DBFileName));
+        Assert.Equal("ru", reopened.GlobalConfig.Find("General.Language")!.Data);
+    }
+
+    [Fact]
+    public void AnOlderGeneralDatabaseIsMigratedKeepingTheFirstOfEachTheme()
+    {
+        var path = PathOf(AppConfigDBContext.DBFileName);
+        using (var older = new AppConfigDBContext(path))
+        {
+            older.VChartThemes.AddRange(new DBUserVChartTheme("a", "Dark"), new DBUserVChartTheme("b", "Light"), new DBUserVChartTheme("c", "Dark"));
+            older.SaveChanges();
+            // As a version before the migration left it.
+            older.Database.ExecuteSqlRaw("DELETE FROM __EFMigrationsHistory");
+        }
+
+        using var migrated = new AppConfigDBContext(path);
+
+        Assert.Equal(["a", "b"], migrated.VChartThemes.Select(t => t.ID).OrderBy(id => id).ToList());
+        Assert.Single(AppliedMigrations(migrated));
+    }
+}
