@@ -1,0 +1,63 @@
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using Braroro.Enums;
+using TradeApp.Core.Product;
+using TradeApp.Models.TradingSystem;
+using TradeApp.TradingSystem;
+
+namespace TradeApp.Tests.Exchanges;
+
+/// <summary>
+/// Shared pieces of the connector tests: the exchanges registered as the program registers them
+/// (signature services read their referer from there), an HTTP handler that answers one canned
+/// reply and keeps the request it got, and the exchange-side HMAC the signatures are checked with.
+/// </summary>
+internal static class ExchangeTestKit
+{
+    private static readonly Lock Gate = new();
+
+    /// <summary>Runs TradingCore's start (AddInitialExchanges) once, in the crypto product; needs the UI thread's platform.</summary>
+    public static void EnsureExchanges()
+    {
+        lock (Gate)
+        {
+            if (!ProductContext.IsInitialized)
+                ProductContext.InitializeForTests(ProductCatalog.GetProfile(ProductCatalog.CryptoProductId));
+            _ = TradingCore.ExchangeStorage.Count;
+        }
+    }
+
+    /// <summary>Registers a trading symbol with the exchange as its symbol list would, and returns it.</summary>
+    public static Symbol AddSymbol(ExchangeType exchangeType, string name, SymbolType type, decimal tickSize, decimal stepSize)
+    {
+        EnsureExchanges();
+        var symbol = new Symbol(name, exchangeType, type) { TickSize = tickSize, StepSize = stepSize, Status = TradeStatus.Trading };
+        symbol.Initialize(TradingCore.ExchangeStorage[exchangeType].MarketDataProvider);
+        TradingCore.ExchangeStorage[exchangeType].SymbolStorage.AddRange([symbol], type, SymbolsStorageInsertMode.AddSingle);
+        return symbol;
+    }
+
+    public static T Read<T>(string json) => SpanJson.JsonSerializer.Generic.Utf8.Deserialize<T>(Encoding.UTF8.GetBytes(json));
+
+    public static string HmacHex(string secret, string text) => Convert.ToHexStringLower(HMACSHA256.HashData(Encoding.UTF8.GetBytes(secret), Encoding.UTF8.GetBytes(text)));
+
+    public static string HmacBase64(string secret, string text) => Convert.ToBase64String(HMACSHA256.HashData(Encoding.UTF8.GetBytes(secret), Encoding.UTF8.GetBytes(text)));
+
+    public static string Header(HttpRequestMessage request, string name) => string.Join(",", request.Headers.GetValues(name));
+}
+
+/// <summary>Answers every request with one status and body; keeps the last request and its body text.</summary>
+internal sealed class CannedReplyHandler(HttpStatusCode status, string body) : HttpMessageHandler
+{
+    public HttpRequestMessage? Request { get; private set; }
+
+    public string? RequestBody { get; private set; }
+
+    protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+    {
+        Request = request;
+        RequestBody = request.Content is null ? null : await request.Content.ReadAsStringAsync(cancellationToken);
+        return new HttpResponseMessage(status) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
+    }
+}
