@@ -1,0 +1,80 @@
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using Avalonia.Headless.XUnit;
+using Braroro.Enums;
+using TradeApp.Models.Notification;
+using TradeApp.Models.TradingSystem;
+using TradeApp.Models.TradingSystem.Exchanges.GateIo;
+using TradeApp.Models.TradingSystem.Exchanges.GateIo.REST;
+using TradeApp.TradingSystem.Exchanges.GateIo;
+
+namespace TradeApp.Tests.Exchanges.GateIo;
+
+public class GateIoConnectorTests
+{
+    private const string Secret = "gate-secret";
+
+    private static GateIoRestService Service(CannedReplyHandler handler)
+    {
+        ExchangeTestKit.EnsureExchanges();
+        return new GateIoRestService(new HttpClient(handler), "http://127.0.0.1:9", "gate-key", new GateIoSignatureService(Secret), false);
+    }
+
+    [AvaloniaFact]
+    public async Task SignedGet_SignsMethodPathRawQueryBodyHashAndSeconds_WithHmacSha512()
+    {
+        var handler = new CannedReplyHandler(HttpStatusCode.OK, "[]");
+
+        await Service(handler).SendSignedAsync<string>("/api/v4/spot/orders", HttpMethod.Get, new SyncDateTime(), 5000, CancellationToken.None,
+            new Dictionary<string, object> { { "currency_pair", "BTC_USDT" }, { "status", "open" } });
+
+        var request = handler.Request!;
+        var seconds = ExchangeTestKit.Header(request, "Timestamp");
+        var emptyBodyHash = Convert.ToHexStringLower(SHA512.HashData([]));
+        var expected = Convert.ToHexStringLower(HMACSHA512.HashData(Encoding.UTF8.GetBytes(Secret),
+            Encoding.UTF8.GetBytes($"GET\n/api/v4/spot/orders\ncurrency_pair=BTC_USDT&status=open\n{emptyBodyHash}\n{seconds}")));
+
+        Assert.Equal(10, seconds.Length);
+        Assert.Equal("/api/v4/spot/orders?currency_pair=BTC_USDT&status=open", request.RequestUri!.PathAndQuery);
+        Assert.Equal("gate-key", ExchangeTestKit.Header(request, "KEY"));
+        Assert.Equal(expected, ExchangeTestKit.Header(request, "SIGN"));
+    }
+
+    [AvaloniaFact]
+    public async Task ErrorReply_CarriesTheLabel_AndMapsToItsNotification()
+    {
+        var handler = new CannedReplyHandler(HttpStatusCode.BadRequest, """{"label":"BALANCE_NOT_ENOUGH","message":"Not enough balance"}""");
+
+        var error = await Assert.ThrowsAsync<DefaultRestException>(() => Service(handler).SendSignedAsync<object>(
+            "/api/v4/spot/orders", HttpMethod.Post, new SyncDateTime(), 5000, CancellationToken.None));
+
+        Assert.Equal("BALANCE_NOT_ENOUGH", error.ApiException!.Label);
+        Assert.Equal(AppNotification.ExchangeBalanceNotSufficient, new GateIoExceptionConverter().Convert(SymbolType.Spot, error.ApiException).AppNotification);
+        Assert.Equal(AppNotification.ExchangeUnspecifiedError, new GateIoExceptionConverter().Convert(SymbolType.Spot, new GateIoApiException("new", "SOMETHING_NEW")).AppNotification);
+    }
+
+    [Theory]
+    [InlineData(0L, 500L, 600L, true)]
+    [InlineData(100L, 95L, 105L, true)]
+    [InlineData(100L, 102L, 110L, false)]
+    [InlineData(100L, 90L, 100L, false)]
+    public void FirstIncrement_MustCoverTheIdAfterTheSnapshot(long snapshot, long first, long last, bool valid)
+    {
+        Assert.Equal(valid, new GateIoOrderBookUpdate { FirstUpdateId = first, LastUpdateId = last }.IsFirstProcessedIncrementUpdateValid(snapshot));
+    }
+
+    [Fact]
+    public void LaterIncrements_MayOverlapButNotSkip_TheDomNeedsThemContiguous()
+    {
+        var contiguous = new GateIoOrderBookUpdate { FirstUpdateId = 101, LastUpdateId = 105 };
+        var overlapping = new GateIoOrderBookUpdate { FirstUpdateId = 98, LastUpdateId = 105 };
+        var gap = new GateIoOrderBookUpdate { FirstUpdateId = 103, LastUpdateId = 105 };
+
+        Assert.True(contiguous.IsIncrementUpdateValid(100) && overlapping.IsIncrementUpdateValid(100));
+        Assert.False(gap.IsIncrementUpdateValid(100));
+        Assert.False(contiguous.ShouldBeDroppedByDOM(100));
+        Assert.True(overlapping.ShouldBeDroppedByDOM(100));
+        Assert.True(contiguous.ShouldBeDropped(105));
+    }
+}

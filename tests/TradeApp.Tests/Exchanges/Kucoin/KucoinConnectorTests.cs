@@ -1,0 +1,81 @@
+using System.Net;
+using Avalonia.Headless.XUnit;
+using Braroro.Enums;
+using TradeApp.Models.Notification;
+using TradeApp.Models.TradingSystem;
+using TradeApp.Models.TradingSystem.Exchanges.Kucoin.REST;
+using TradeApp.Models.TradingSystem.Exchanges.Kucoin.Socket.Futures;
+using TradeApp.Models.TradingSystem.Exchanges.Kucoin.Socket.Spot;
+using TradeApp.TradingSystem.Exchanges.Kucoin;
+
+namespace TradeApp.Tests.Exchanges.Kucoin;
+
+public class KucoinConnectorTests
+{
+    private const string Secret = "kucoin-secret";
+
+    private static KucoinRestService Service(CannedReplyHandler handler)
+    {
+        ExchangeTestKit.EnsureExchanges();
+        return new KucoinRestService(new HttpClient(handler), "kucoin-key", "kucoin-pass", "http://127.0.0.1:9", SymbolType.Spot, new KucoinSignatureService(Secret), false);
+    }
+
+    [AvaloniaFact]
+    public async Task SignedPost_SignsTimestampMethodPathAndBody_AndSendsThePassphraseSigned()
+    {
+        var handler = new CannedReplyHandler(HttpStatusCode.OK, """{"code":"200000","data":{}}""");
+        const string body = """{"clientOid":"1","side":"buy","symbol":"BTC-USDT","type":"limit","price":"100","size":"1"}""";
+
+        await Service(handler).SendSignedAsync<string>("/api/v1/orders", HttpMethod.Post, new SyncDateTime(), 5000, CancellationToken.None, content: body);
+
+        var request = handler.Request!;
+        var timestamp = ExchangeTestKit.Header(request, "KC-API-TIMESTAMP");
+        Assert.Equal("kucoin-key", ExchangeTestKit.Header(request, "KC-API-KEY"));
+        Assert.Equal("3", ExchangeTestKit.Header(request, "KC-API-KEY-VERSION"));
+        Assert.Equal(ExchangeTestKit.HmacBase64(Secret, "kucoin-pass"), ExchangeTestKit.Header(request, "KC-API-PASSPHRASE"));
+        Assert.Equal(ExchangeTestKit.HmacBase64(Secret, timestamp + "POST/api/v1/orders" + body), ExchangeTestKit.Header(request, "KC-API-SIGN"));
+    }
+
+    [AvaloniaFact]
+    public async Task ErrorReply_CarriesTheCodeGivenAsText_AndMapsToItsNotification()
+    {
+        var handler = new CannedReplyHandler(HttpStatusCode.BadRequest, """{"code":"200004","msg":"Balance insufficient!"}""");
+
+        var error = await Assert.ThrowsAsync<DefaultRestException>(() => Service(handler).SendSignedAsync<KucoinRestResponse<object>>(
+            "/api/v1/orders", HttpMethod.Post, new SyncDateTime(), 5000, CancellationToken.None, content: "{}"));
+
+        Assert.Equal(200004, error.ApiException!.Code);
+        Assert.Equal(AppNotification.ExchangeMarginNotSufficient, new KucoinExceptionConverter().Convert(SymbolType.Spot, error.ApiException).AppNotification);
+    }
+
+    [Fact]
+    public void SpotIncrementOverlappingTheBook_KeepsOnlyTheChangesAfterIt()
+    {
+        var update = new KucoinSpotOrderBookUpdate
+        {
+            FirstUpdateID = 5, LastUpdateId = 9,
+            Asks = [new(101, 1), new(102, 2), new(103, 3)], AskSequences = [5, 7, 9],
+            Bids = [new(99, 1)], BidSequences = [6],
+        };
+
+        Assert.True(update.IsFirstProcessedIncrementUpdateValid(7));
+        var rest = (KucoinSpotOrderBookUpdate)update.WithoutAppliedChanges(7);
+
+        Assert.Equal(8, rest.FirstUpdateID);
+        Assert.Equal([new OrderBookEntry(103, 3)], rest.Asks);
+        Assert.Empty(rest.Bids);
+        Assert.Same(update, update.WithoutAppliedChanges(4));
+    }
+
+    [Theory]
+    [InlineData(101L, true, false)]
+    [InlineData(102L, false, false)]
+    [InlineData(100L, false, true)]
+    public void FuturesIncrements_MustBeExactlyTheNextSequence(long sequence, bool valid, bool dropped)
+    {
+        var update = new KucoinFuturesOrderBookUpdate { LastUpdateId = sequence };
+
+        Assert.Equal(valid, update.IsIncrementUpdateValid(100));
+        Assert.Equal(dropped, update.ShouldBeDropped(100));
+    }
+}
