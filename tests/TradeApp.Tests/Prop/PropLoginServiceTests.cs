@@ -5,10 +5,12 @@ using TradeApp.TradingSystem.Prop.Login;
 
 namespace TradeApp.Tests.Prop;
 
+// The login address setting is process-wide: the tests that set it run one at a time.
+[Collection(nameof(PropLoginServiceTests))]
 public class PropLoginServiceTests
 {
     /// <summary>A login server on loopback: accepts trader/secret, refuses anything else.</summary>
-    private static PropLoopbackServer StartLoginServer() => new(async stream =>
+    internal static PropLoopbackServer StartLoginServer() => new(async stream =>
     {
         var request = await PropLoopbackServer.ReadFrameAsync(stream);
         using var reader = new BinaryReader(new MemoryStream(request), Encoding.UTF8);

@@ -1,0 +1,58 @@
+using System.Reactive.Linq;
+using Avalonia.Headless.XUnit;
+using TradeApp.Core;
+using TradeApp.Core.Enums;
+using TradeApp.TradingSystem.Prop.Login;
+using TradeApp.ViewModels;
+using TradeApp.Windows;
+
+namespace TradeApp.Tests.Prop;
+
+// Prop sign-in as App starts it: the sign-in window with the chosen server, its view model, the
+// prop authorizer and the login service over TCP to a loopback login server.
+[Collection(nameof(PropLoginServiceTests))]
+public class PropSignInWindowTests
+{
+    [AvaloniaFact]
+    public async Task SignIn_OnTheChosenServer_ClosesTheWindowAndKeepsTheSession()
+    {
+        await using var server = PropLoginServiceTests.StartLoginServer();
+        Environment.SetEnvironmentVariable(PropBraroroLoginEndpointCatalog.EndpointOverrideVariable, $"127.0.0.1:{server.Port}");
+        try
+        {
+            var window = new PropBraroroAuthorizationWindow(new PropBraroroAuthorizer(new PropBraroroLoginService(new PropBraroroLoginTcpTransport(TimeSpan.FromSeconds(5)))));
+            var viewModel = Assert.IsType<PropBraroroAuthorizationWindowViewModel>(window.DataContext);
+            viewModel.SelectedEnvironment = PropBraroroLoginEnvironment.Backup;
+            viewModel.Login = "trader";
+            viewModel.Password = "secret";
+            var shown = window.ShowAndWaitAsync();
+
+            await viewModel.AuthorizeCommand.Execute(window);
+
+            Assert.True(await shown.WaitAsync(TimeSpan.FromSeconds(5)));
+            Assert.Equal("t-1", PropBraroroLoginSession.Current!.Token);
+            Assert.Equal(PropBraroroLoginEnvironment.Backup, ProgramCore.ConfigManager.PropLogin.SelectedEnvironment);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(PropBraroroLoginEndpointCatalog.EndpointOverrideVariable, null);
+        }
+    }
+
+    // Each server keeps the login typed for it: a server with none shows an empty form (no
+    // password to decrypt), and coming back restores the first one's.
+    [AvaloniaFact]
+    public void ChoosingAnotherServer_ShowsThatServersOwnCredentials()
+    {
+        var viewModel = new PropBraroroAuthorizationWindowViewModel(new PropBraroroAuthorizer(new PropBraroroLoginService(new PropBraroroLoginTcpTransport())));
+        viewModel.SelectedEnvironment = PropBraroroLoginEnvironment.Test;
+        viewModel.Login = "tester";
+        viewModel.Password = "pw";
+
+        viewModel.SelectedEnvironment = PropBraroroLoginEnvironment.Primary;
+        Assert.Equal(("", "", false), (viewModel.Login, viewModel.Password, viewModel.IsValid));
+
+        viewModel.SelectedEnvironment = PropBraroroLoginEnvironment.Test;
+        Assert.Equal(("tester", "pw"), (viewModel.Login, viewModel.Password));
+    }
+}
