@@ -1,0 +1,147 @@
+using System.Reflection;
+using Braroro.Utils;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Media;
+using Avalonia.Styling;
+using TradeApp.Controls.Docking;
+using TradeApp.Core;
+using TradeApp.Core.Bus;
+using TradeApp.Core.Configuration;
+using TradeApp.Core.Logger;
+using TradeApp.Core.Mocks;
+using TradeApp.Core.Product;
+using TradeApp.Core.UserNotifications;
+using TradeApp.Core.Utils;
+using TradeApp.Models.Configuration.App.Enums;
+using TradeApp.ViewModels.Controls.DOM.Settings;
+using TradeApp.ViewModels.Docking.Documents;
+using TradeApp.Windows.ChartNew.Settings;
+
+namespace TradeApp.Tests.Windows;
+
+/// <summary>
+/// The application, DOM and chart themes (job 27): App.axaml's theme dictionaries as ThemesManager,
+/// ColorsUtility, the DOM and chart themes, ThemeWindow and the views read them.
+/// </summary>
+public sealed class ThemesTests
+{
+    [AvaloniaFact]
+    public void Each_app_theme_loads_its_colours_and_a_view_finds_its_brush()
+    {
+        using var app = AppMarkup.Lend();
+        var view = new EmptyDocumentControl();
+        var window = new Window { Content = view };
+        window.Show();
+
+        foreach (var theme in Enum.GetValues<ThemeType>())
+        {
+            ProgramCore.ConfigManager.General.Theme = theme;
+
+            var variant = ConfigManager.GetAvaloniaTheme(theme);
+            var resources = ThemesManager.GetResources(theme)!;
+            Assert.Equal(variant, Application.Current!.ActualThemeVariant);
+            Assert.True(resources.TryGetResource("text_green_brush", variant, out var green));
+            Assert.Same(green, ColorsUtility.PositiveValueBrush);
+            Assert.Equal((Color)resources.TryGetResourceOrNull("main_header_bg", variant)!, ColorsUtility.GetColor("main_header_bg"));
+
+            Assert.True(resources.TryGetResource("text_03_brush", variant, out var text03));
+            Assert.Same(text03, view.FindControl<Button>("OpenDomButton")!.Foreground);
+        }
+
+        Assert.NotEqual(ThemesManager.GetResources(ThemeType.Light)!.TryGetResourceOrNull("main_bg", ThemeVariant.Light),
+            ThemesManager.GetResources(ThemeType.Asphalt)!.TryGetResourceOrNull("main_bg", ThemeVariants.Asphalt));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void The_dom_and_chart_themes_find_every_colour_they_cast()
+    {
+        using var app = AppMarkup.Lend();
+
+        foreach (var theme in Enum.GetValues<DOMThemeType>().Where(theme => theme != DOMThemeType.Custom))
+        {
+            ProgramCore.ConfigManager.General.DOMTheme = theme;
+            Assert.Equal(theme, DomViewModel.DefaultSettings.InterfaceTheme);
+        }
+
+        ProgramCore.ConfigManager.Chart.TradingViewCharts = false;
+        foreach (var theme in Enum.GetValues<VChartThemeType>().Where(theme => theme != VChartThemeType.Custom))
+        {
+            ProgramCore.ConfigManager.General.VChartTheme = theme;
+            Assert.Equal(theme.GetDescription(), ThemeSettings.Instance.Title);
+        }
+    }
+
+    [AvaloniaFact]
+    public void The_theme_window_reads_and_writes_every_colour_it_exports_by_its_own_name()
+    {
+        using var app = AppMarkup.Lend();
+        var viewModel = new ThemeWindowViewModel();
+        var colours = typeof(ThemeWindowViewModel).GetProperties(BindingFlags.Public | BindingFlags.Instance)
+            .Where(property => property.PropertyType == typeof(Color)).ToList();
+
+        // A colour the theme lacks reads black (and exports black).
+        Assert.Equal(31, colours.Count);
+        Assert.All(colours, property => Assert.NotEqual(Colors.Black, (Color)property.GetValue(viewModel)!));
+
+        // An imported colour lands in the Obsidian theme, where the views' brushes find it.
+        viewModel.primary = Colors.Orange;
+        Assert.Equal(Colors.Orange, ThemesManager.GetResources(ThemeType.Obsidian)!.TryGetResourceOrNull("primary", ThemeVariants.Obsidian));
+    }
+}
+
+/// <summary>
+/// App.axaml loaded into an App object, whose resources, styles and data templates the headless
+/// application (HeadlessSetup) borrows for one test; ProgramCore runs in its test mode.
+/// </summary>
+internal sealed class AppMarkup : IDisposable
+{
+    private readonly IResourceDictionary _ownResources;
+    private readonly List<IStyle> _styles;
+    private readonly List<Avalonia.Controls.Templates.IDataTemplate> _templates;
+
+    private AppMarkup(App app)
+    {
+        var current = Application.Current!;
+        _ownResources = current.Resources;
+        var resources = app.Resources;
+        app.Resources = new ResourceDictionary();
+        current.Resources = resources;
+        _styles = app.Styles.ToList();
+        app.Styles.Clear();
+        current.Styles.AddRange(_styles);
+        _templates = app.DataTemplates.ToList();
+        current.DataTemplates.AddRange(_templates);
+    }
+
+    internal static AppMarkup Lend()
+    {
+        ProgramCoreTestSwitch.IsTestMode = true;
+        if (!ProductContext.IsInitialized)
+            ProductContext.Initialize();
+        if (ProgramCore.ConfigManager is null)
+            ProgramCore.ConfigureForTesting(new SerilogManager(), new BusService(), new NotificationService(), new ConfigManager());
+
+        var app = new App();
+        app.Initialize();
+        return new AppMarkup(app);
+    }
+
+    public void Dispose()
+    {
+        var current = Application.Current!;
+        foreach (var style in _styles)
+            current.Styles.Remove(style);
+        foreach (var template in _templates)
+            current.DataTemplates.Remove(template);
+        current.Resources = _ownResources;
+    }
+}
+
+internal static class ResourceExtensions
+{
+    internal static object? TryGetResourceOrNull(this IThemeVariantProvider provider, string key, ThemeVariant variant)
+        => provider.TryGetResource(key, variant, out var value) ? value : null;
+}
