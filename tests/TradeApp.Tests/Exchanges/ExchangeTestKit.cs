@@ -24,7 +24,9 @@ internal static class ExchangeTestKit
         {
             if (!ProductContext.IsInitialized)
                 ProductContext.InitializeForTests(ProductCatalog.GetProfile(ProductCatalog.CryptoProductId));
-            _ = TradingCore.ExchangeStorage.Count;
+            // The test mode (TestModeSetup) keeps TradingCore's static constructor from starting it.
+            if (TradingCore.ExchangeStorage.Count == 0)
+                TradingCore.Initialize();
         }
     }
 
