@@ -29,7 +29,7 @@ namespace TradeApp.TradingSystem.Exchanges.BinanceAlpha;
 
 internal sealed class BinanceAlphaExchange<T> : IExchange where T : class, IUserConnectionSettings
 {
-    internal static readonly string BinanceAlphaIconUri = $"avares://{TradeApp.Program.DefaultAppName}/Assets/Icons/SVG/Exchanges/binancealpha.svg";
+    internal static readonly string BinanceAlphaIconUri = $"avares://{TradeApp.Program.DefaultAppName}/Assets/Icons/SVG/Exchanges/binanceAlpha.svg";
 
     private BinanceAlphaMarketDataProvider? _MarketDataProvider;
 
