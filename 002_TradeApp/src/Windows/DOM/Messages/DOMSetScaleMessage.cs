@@ -1,3 +1,4 @@
+using System.Globalization;
 using TradeApp.Models.Configuration.App.Enums;
 using TradeApp.ViewModels;
 using TradeApp.ViewModels.Docking.Documents;
@@ -34,8 +35,9 @@ namespace TradeApp.Windows.DOM.Messages
         public DOMSetScaleMessage(object scalePrice, DOMScalesViewMode scaleMode, int symbolHash)
             : this(scalePrice, scaleMode)
         {
-            // Matched against DOMUserConfig.OwnerIdentifier, which is the symbol's hash code as text.
-            SymbolHash = symbolHash.ToString();
+            // Matched against DOMUserConfig.OwnerIdentifier, which is the symbol's hash code as
+            // invariant text.
+            SymbolHash = symbolHash.ToString(CultureInfo.InvariantCulture);
         }
 
         #endregion
