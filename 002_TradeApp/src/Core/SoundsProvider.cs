@@ -344,8 +344,6 @@ namespace TradeApp.Core
 
         private static (int Copied, int Skipped) CopySystemSoundsFromAssets(string systemPath)
         {
-            // Unlike the Default copy, these file names are not unescaped, so an escaped asset
-            // name is written to disk as it stands.
             var assets = AssetLoader.GetAssets(new Uri(@"avares://TradeApp/Assets/SystemSound"), null);
 
             int copied = 0;
@@ -359,6 +357,9 @@ namespace TradeApp.Core
                 {
                     continue;
                 }
+
+                // Asset URIs hold escaped characters (e.g. %20): the sound is known by its real name.
+                fileName = Uri.UnescapeDataString(fileName);
 
                 using var fromStream = AssetLoader.Open(asset);
 
