@@ -61,3 +61,17 @@ internal sealed class CannedReplyHandler(HttpStatusCode status, string body) : H
         return new HttpResponseMessage(status) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
     }
 }
+
+/// <summary>Runs an order book's own processing loop and waits (at most a second) for what it should reach.</summary>
+internal static class BookDriver
+{
+    public static async Task<bool> PushAsync(TradeApp.TradingSystem.Exchanges.OrderBook book, Func<bool> reached, params TradeApp.Models.TradingSystem.OrderBookUpdate[] updates)
+    {
+        book.StartProcess();
+        foreach (var update in updates)
+            book.Update(update);
+        for (var waited = 0; waited < 1000 && !reached(); waited += 10)
+            await Task.Delay(10);
+        return reached();
+    }
+}
