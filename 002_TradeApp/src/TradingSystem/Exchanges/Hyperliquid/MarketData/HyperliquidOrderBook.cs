@@ -54,6 +54,14 @@ namespace TradeApp.TradingSystem.Exchanges.Hyperliquid.MarketData;
             orderBookUpdate.Asks = GetOrderBookIncrementsByQuantity(orderBookUpdate.Asks, _askLevels);
         }
 
+        protected override void SnapshotProcess(OrderBookUpdate snapshotData)
+        {
+            base.SnapshotProcess(snapshotData);
+            // The levels take the snapshot's, so the next full book removes the ones it lacks.
+            GetOrderBookIncrementsByQuantity(snapshotData.Bids, _bidLevels);
+            GetOrderBookIncrementsByQuantity(snapshotData.Asks, _askLevels);
+        }
+
         protected override void Clear(bool isForced = false)
         {
             _askLevels.Clear();

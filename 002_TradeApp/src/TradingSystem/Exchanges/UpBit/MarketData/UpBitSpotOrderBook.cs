@@ -56,6 +56,14 @@ internal sealed class UpBitSpotOrderBook : OrderBook
 
     /************************************************************************************************************************/
 
+    protected override void SnapshotProcess(OrderBookUpdate snapshotData)
+    {
+        base.SnapshotProcess(snapshotData);
+        // The caches take the snapshot's levels, so the next full book removes the ones it lacks.
+        OptimizeArray(snapshotData.Bids, _bidCache);
+        OptimizeArray(snapshotData.Asks, _askCache);
+    }
+
     protected override void Clear(bool isForced = false)
     {
         // Without this, the first snapshot after a clear would be diffed against stale levels.
