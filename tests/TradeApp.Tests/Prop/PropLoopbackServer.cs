@@ -39,6 +39,8 @@ internal sealed class PropLoopbackServer : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         _listener.Stop();
-        await _serve.WaitAsync(TimeSpan.FromSeconds(5));
+        // A server nobody reached ends with the stopped accept; that must not hide the test's own failure.
+        try { await _serve.WaitAsync(TimeSpan.FromSeconds(5)); }
+        catch (SocketException) { }
     }
 }

@@ -1,8 +1,10 @@
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using TradeApp.Core;
 using TradeApp.Core.Configuration;
 using TradeApp.Core.Mocks;
 using TradeApp.Core.Product;
+using TradeApp.Core.SoundNotifications;
 
 namespace TradeApp.Tests.TradingSystem;
 
@@ -21,5 +23,23 @@ internal static class TestModeSetup
         if (!ProductContext.IsInitialized)
             ProductContext.Initialize();
         ProgramCore.ConfigureForTesting(ProgramCore.LogManager, ProgramCore.BusService, ProgramCore.Notifier, new ConfigManager());
+    }
+
+    /// <summary>
+    /// The clock and the notification provider that ProgramCore's services start makes, for tests
+    /// of connections (on the UI thread: the clock ticks on a dispatcher timer).
+    /// </summary>
+    internal static void StartUserServices()
+    {
+        const BindingFlags flags = BindingFlags.Static | BindingFlags.NonPublic;
+        lock (typeof(TestModeSetup))
+        {
+            if (ProgramCore.Clock is null)
+                Set(nameof(ProgramCore.Clock), new Clock());
+            if (ProgramCore.NotificationProvider is null)
+                Set(nameof(ProgramCore.NotificationProvider), new NotificationProvider());
+        }
+
+        static void Set(string name, object value) => typeof(ProgramCore).GetProperty(name, flags)!.SetValue(null, value);
     }
 }

@@ -863,7 +863,10 @@ internal sealed class PropBraroroUserConnectionByType : IExchangeUserConnectionB
         }
 
         PropBraroroSymbol symbol = new(id, boardId, code, name, description, currency, boardCode,
-            symbolType.ToSymbolType(), priceStep, priceStepCost, lotSize, decimals, isTradable);
+            symbolType.ToSymbolType(), priceStep, priceStepCost, lotSize, decimals, isTradable) {
+            // Orders, trades and positions name their instrument by this id.
+            WebSocketName = id.ToString(System.Globalization.CultureInfo.InvariantCulture)
+        };
         Exchange.MarketDataProvider[symbol.Type].AddSymbols(new List<Symbol>() { symbol }, SymbolType.Unified, SymbolsStorageInsertMode.AddSingle);
     }
 
