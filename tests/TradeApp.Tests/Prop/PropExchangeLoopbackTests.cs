@@ -8,6 +8,7 @@ using TradeApp.Models.TradingSystem.Exchanges.PropBraroro.Infrastructure.Protoco
 using TradeApp.Models.TradingSystem.Exchanges.PropBraroro.Login.Data;
 using TradeApp.Models.TradingSystem;
 using TradeApp.TradingSystem;
+using TradeApp.TradingSystem.Exchanges;
 using TradeApp.TradingSystem.Exchanges.PropBraroro;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Trading;
@@ -18,8 +19,8 @@ namespace TradeApp.Tests.Prop;
 
 // Prop trading as TradingCore sets it up in Prop mode: the prop exchange with its one user
 // connection, signed in to the trading server the login reply names (a loopback server here),
-// which sends the user data snapshot (board, account, instrument, an open order); then quotes of
-// that instrument from the market data server.
+// which sends the user data snapshot (board, account, instrument, an open order) and confirms a
+// cancel of that order; then quotes of the instrument from the market data server.
 [Collection(nameof(PropLoginServiceTests))]
 public class PropExchangeLoopbackTests
 {
@@ -42,8 +43,9 @@ public class PropExchangeLoopbackTests
     }
 
     [AvaloniaFact]
-    public async Task Exchange_LoadsInstrumentsAndOrdersFromTradingServer_ThenQuotesFromMarketData()
+    public async Task Exchange_LoadsInstrumentsAndOrdersFromTradingServer_CancelsAnOrder_ThenQuotesFromMarketData()
     {
+        var cancel = new TaskCompletionSource<byte[]>(TaskCreationOptions.RunContinuationsAsynchronously);
         var loginToken = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         await using var trading = new PropLoopbackServer(async stream =>
         {
@@ -82,7 +84,20 @@ public class PropExchangeLoopbackTests
                 w.Write((byte)PropBraroroOrderStatus.Active);
             }));
             await PropLoopbackServer.WriteFrameAsync(stream, [101]);
-            try { while (true) await PropLoopbackServer.ReadFrameAsync(stream); }
+            try
+            {
+                while (true)
+                {
+                    var request = await PropLoopbackServer.ReadFrameAsync(stream);
+                    if (request[0] != 103)
+                        continue;
+                    cancel.SetResult(request);
+                    using var reader = new BinaryReader(new MemoryStream(request));
+                    reader.ReadBytes(2);
+                    var transactionId = reader.ReadString();
+                    await PropLoopbackServer.WriteFrameAsync(stream, Frame(103, w => { w.Write(transactionId); w.Write(reader.ReadString()); w.Write(false); w.Write(""); }));
+                }
+            }
             catch (Exception) { }
         });
         var subscription = new TaskCompletionSource<byte[]>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -125,6 +140,20 @@ public class PropExchangeLoopbackTests
             Assert.NotNull(symbol);
             var order = Assert.Single(account.GetOrders());
             Assert.Equal(("o-1", symbol, OrderSide.Buy, OrderStatus.Open), (order.ExchangeOrderID, order.Symbol, order.Side, order.Status));
+
+            // Cancelling the order is a transaction the server confirms by its id.
+            var orders = connection.GetUserConnection(SymbolType.Unified);
+            var cancelled = new TaskCompletionSource<OrderCancelledEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
+            orders.OnOrderCancelled += (_, args) => cancelled.TrySetResult(args);
+            await orders.CancelOrderAsync(order, "test");
+            Assert.Equal(("o-1", "c-1"), ((await cancelled.Task.WaitAsync(TimeSpan.FromSeconds(5))).ExchangeOrderID, (await cancelled.Task).ClientOrderID));
+            using (var request = new BinaryReader(new MemoryStream(await cancel.Task)))
+            {
+                request.ReadByte();
+                Assert.Equal(PropBraroroTansCommandType.CancelOrder, (PropBraroroTansCommandType)request.ReadByte());
+                Assert.Equal(("c-1", "o-1", 11L, 7L, "TQBR"), (request.ReadString(), request.ReadString(), PropSignedLeb128.Read(request), PropSignedLeb128.Read(request), request.ReadString()));
+                Assert.Equal(250.5m, request.ReadDecimal());
+            }
 
             // Quotes: the market data server the login reply names, signed in with the same token.
             var quotes = exchange.MarketDataProvider[SymbolType.Unified];
