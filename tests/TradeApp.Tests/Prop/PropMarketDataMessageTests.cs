@@ -56,6 +56,66 @@ public class PropMarketDataMessageTests
         Assert.Throws<InvalidDataException>(() => new PropTickersDecoder(7).Decode(frame));
     }
 
+    /// <summary>A market data message 101 of instrument 7: header, then the fields the body writes.</summary>
+    private static byte[] Message(byte dataType, long sequence, Action<BinaryWriter> body) => Write(w =>
+    {
+        w.Write((byte)101);
+        w.Write(dataType);
+        PropSignedLeb128.Write(w, 7);
+        PropSignedLeb128.Write(w, sequence);
+        body(w);
+    });
+
+    /// <summary>One side of a depth message: the count, then price delta and size per level.</summary>
+    private static void Side(BinaryWriter w, params (long PriceDelta, long Size)[] levels)
+    {
+        PropSignedLeb128.Write(w, levels.Length);
+        foreach (var (priceDelta, size) in levels)
+        {
+            PropSignedLeb128.Write(w, priceDelta);
+            PropSignedLeb128.Write(w, size);
+        }
+    }
+
+    [Fact]
+    public void OrderBook_SnapshotReplacesTheBook_IncrementsChangeAndRemoveLevels_AGapWaitsForASnapshot()
+    {
+        var decoder = new PropOrderBookDecoder(7);
+        Assert.Equal(PropMarketDepthDecodeStatus.WaitingForSnapshot, decoder.Decode(Message(2, 1, w => { Side(w); Side(w); })).Status);
+
+        // Prices run on per side as deltas: bids 100 and 98, asks 101 and 103.
+        var snapshot = decoder.Decode(Message(5, 10, w => { Side(w, (98, 4), (2, 5)); Side(w, (103, 1), (-2, 2)); }));
+        Assert.Equal([(100L, 5L), (98L, 4L)], snapshot.Bids.Select(l => (l.RawPrice, l.Size)));
+        Assert.Equal([(101L, 2L), (103L, 1L)], snapshot.Asks.Select(l => (l.RawPrice, l.Size)));
+
+        // The running ask price goes on from 101: 101 is removed, 102 is added.
+        var increment = decoder.Decode(Message(2, 11, w => { Side(w); Side(w, (0, 0), (1, 6)); }));
+        Assert.Equal([(101L, 0L), (102L, 6L)], increment.Asks.Select(l => (l.RawPrice, l.Size)));
+        Assert.Empty(increment.Bids);
+
+        Assert.Throws<InvalidDataException>(() => decoder.Decode(Message(2, 12, w => { Side(w, (1, -1)); Side(w); })));
+        Assert.True(decoder.Decode(Message(2, 13, w => { Side(w); Side(w); })).RequiresResynchronization);
+        var again = decoder.Decode(Message(5, 20, w => { Side(w, (99, 1)); Side(w); }));
+        Assert.Equal([(99L, 1L)], again.Bids.Select(l => (l.RawPrice, l.Size)));
+        Assert.Empty(again.Asks);
+    }
+
+    [Fact]
+    public void Trades_SnapshotThenDeltas_PriceAndIdAccumulate_SizeIsAbsolute()
+    {
+        var decoder = new PropTradeDecoder(7);
+        // Presence mask: bit 0 buy, then time, price, size and trade id (bits 1 to 4).
+        var first = decoder.Decode(Message(6, 5, w => { w.Write((byte)0b11111); foreach (var v in new long[] { 1000, 25050, 3, 70 }) PropSignedLeb128.Write(w, v); }));
+        Assert.Equal((true, 1000L, 25050L, 3L, true), (first.IsSnapshot, first.Time.Ticks, first.RawPrice, first.Size, first.IsBuy));
+
+        var next = decoder.Decode(Message(3, 6, w => { w.Write((byte)0b01110); foreach (var v in new long[] { 10, -2, 4 }) PropSignedLeb128.Write(w, v); }));
+        Assert.Equal((1010L, 25048L, 4L, false), (next.Time.Ticks, next.RawPrice, next.Size, next.IsBuy));
+
+        Assert.Throws<InvalidDataException>(() => decoder.Decode(Message(3, 7, w => { w.Write((byte)0b00100); PropSignedLeb128.Write(w, 1); w.Write((byte)0); })));
+        Assert.Equal(PropTickDecodeStatus.SequenceGap, decoder.Decode(Message(3, 9, w => w.Write((byte)0))).Status);
+        Assert.Equal(PropTickDecodeStatus.WaitingForSnapshot, decoder.Decode(Message(3, 10, w => w.Write((byte)0))).Status);
+    }
+
     [Fact]
     public void History_GzippedBarsResult_IsUnpackedAndReadAsDeltas()
     {
