@@ -6,6 +6,9 @@ using TradeApp.Core.Enums;
 using TradeApp.Core.Product;
 
 [assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(TradeApp.Tests.Windows.HeadlessSetup))]
+// The program keeps its state in static cores (ProgramCore, TradingCore, their configuration), which
+// tests of different classes set up: they run one after another.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace TradeApp.Tests.Windows;
 
