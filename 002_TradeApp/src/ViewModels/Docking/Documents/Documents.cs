@@ -254,6 +254,8 @@ internal abstract class WindowDocument
   /// </summary>
   private static readonly Cursor sg_dragTabbedCursor;
 
+  private static readonly DocumentViewLocator sg_viewLocator = new( );
+
   /// <summary>
   /// Identifier of the instance for the crypto startup trace
   /// </summary>
@@ -287,6 +289,9 @@ internal abstract class WindowDocument
     // Each new document gets a fresh Id. GetPropertyID builds setting keys from this Id, so the
     // keys are tied to this instance.
     Id = GuidUtility.GenerateNotCryptoQualityGuid( ).ToString( );
+    // The dock shows a document through its Content: the view that DocumentViewLocator builds from
+    // the view model's WindowType, anew each time the dock asks.
+    Content = new Func<IServiceProvider, object>( _ => sg_viewLocator.Build( this )! );
 
     // The start timestamp is recorded only when tracing is enabled. OnDeserializedTrace uses a
     // zero value to mean tracing was off.

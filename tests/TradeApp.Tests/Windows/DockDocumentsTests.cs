@@ -1,0 +1,52 @@
+using System.Reflection;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using TradeApp.Controls.Docking;
+using TradeApp.Controls.Docking.Tabs;
+using TradeApp.Core;
+using TradeApp.Core.Docking;
+using TradeApp.ViewModels.Docking.Documents;
+
+namespace TradeApp.Tests.Windows;
+
+/// <summary>
+/// The workspace's documents (job 4): a document put into a window's dock shows its own tab header
+/// and its view.
+/// </summary>
+public sealed class DockDocumentsTests
+{
+    [AvaloniaFact]
+    public void A_dom_put_into_the_dock_shows_its_tab_header_and_its_view()
+    {
+        using var app = AppMarkup.Lend();
+        // The settings of a first start, and the services a DOM uses once the user has signed in
+        // (ProgramCore.StartUserServices).
+        ProgramCore.ConfigManager.General.InitializeDefault();
+        typeof(ProgramCore).GetProperty(nameof(ProgramCore.Clock), BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, new Clock());
+        var factory = new DockFactory();
+        // A fresh workspace, as DockingManager.CreateStartWindow makes one without a saved layout.
+        var window = factory.CreateWindow(true);
+        factory.AddWindow(factory.MainLayout!, window);
+        factory.OnFocusedDockableChanged(DockFactory.FindActiveDockable<ITabDocument>(window.Layout!));
+        window.Present(false);
+
+        var dom = (DomViewModel)factory.CreateWindowDocument<DomViewModel>(window)!;
+        var host = (MainWindow)window.Host!;
+        for (int frame = 0; frame < 3; frame++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+            host.UpdateLayout();
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        var tree = host.GetVisualDescendants().ToList();
+        Assert.Same(dom, tree.OfType<DOMTab>().Single().DataContext);
+        Assert.Contains(tree, control => control.GetType() == dom.WindowType && ReferenceEquals(control, dom.OwnerControl));
+        Assert.Single(tree.OfType<TabDocumentStripItemControl>());
+        factory.RemoveWindow(window);
+        Assert.False(host.IsVisible);
+    }
+}
