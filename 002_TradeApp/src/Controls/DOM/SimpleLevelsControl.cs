@@ -27,7 +27,7 @@ public partial class SimpleLevelsControl : UserControl
             Padding = new Thickness(4, 4, 4, 4)
         };
         border.Classes.Add("LevelValuePreview");
-        BindResource(border, Border.BackgroundProperty, "alpha_1");
+        BindResource(border, Border.BackgroundProperty, "alpha_1_brush");
 
         var grid = new Grid
         {
@@ -101,7 +101,7 @@ public partial class SimpleLevelsControl : UserControl
     {
         var text = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         text.Bind(TextBlock.TextProperty, new Binding(path));
-        BindResource(text, TextBlock.ForegroundProperty, "text_01");
+        BindResource(text, TextBlock.ForegroundProperty, "text_01_brush");
         var border = new Border { Padding = new Thickness(8, 0, 8, 0), ClipToBounds = true, Child = text };
         border.Classes.Add("LevelValuePreview");
         return border;

@@ -61,7 +61,7 @@ public partial class NotificationSettingsControl : UserControl
         toggle.Bind(Button.CommandProperty, new ReflectionBinding("ToggleCommand"));
         // This resource observable follows changes to alpha_1, for example a theme switch, instead
         // of reading it once.
-        toggle.Bind(TemplatedControl.BackgroundProperty, toggle.GetResourceObservable("alpha_1"));
+        toggle.Bind(TemplatedControl.BackgroundProperty, toggle.GetResourceObservable("alpha_1_brush"));
 
         // Hover and checked share the alpha_3 background, so a checked button looks the same
         // whether or not the pointer is over it.

@@ -75,8 +75,8 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
             BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(4)
         };
-        BindResource(panelBorder, Border.BackgroundProperty, "main_bg");
-        BindResource(panelBorder, Border.BorderBrushProperty, "divider_border");
+        BindResource(panelBorder, Border.BackgroundProperty, "main_bg_brush");
+        BindResource(panelBorder, Border.BorderBrushProperty, "divider_border_brush");
         floatingPanel.Child = panelBorder;
 
         var toolbar = new StackPanel
@@ -104,7 +104,7 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
         nameScope.Register("DragHandle", dragHandle);
 
         // Six dots in two columns on the 20x20 icon grid, scaled to 24.
-        dragHandle.Children.Add(CreateIcon(24, "text_03",
+        dragHandle.Children.Add(CreateIcon(24, "text_03_brush",
             "M7.29183 11.4635C8.09724 11.4635 8.75016 10.8106 8.75016 10.0052C8.75016 9.19979 8.09724 8.54688 7.29183 8.54688C6.48641 8.54688 5.8335 9.19979 5.8335 10.0052C5.8335 10.8106 6.48641 11.4635 7.29183 11.4635Z",
             "M7.29183 5.6276C8.09724 5.6276 8.75016 4.97469 8.75016 4.16927C8.75016 3.36386 8.09724 2.71094 7.29183 2.71094C6.48641 2.71094 5.8335 3.36386 5.8335 4.16927C5.8335 4.97469 6.48641 5.6276 7.29183 5.6276Z",
             "M7.29183 17.2917C8.09724 17.2917 8.75016 16.6387 8.75016 15.8333C8.75016 15.0279 8.09724 14.375 7.29183 14.375C6.48641 14.375 5.8335 15.0279 5.8335 15.8333C5.8335 16.6387 6.48641 17.2917 7.29183 17.2917Z",
@@ -120,7 +120,7 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
             CornerRadius = new CornerRadius(4)
         };
         colorPickerBorder.Classes.Add("ColorPickerStyled");
-        BindResource(colorPickerBorder, Border.BackgroundProperty, "alpha_1");
+        BindResource(colorPickerBorder, Border.BackgroundProperty, "alpha_1_brush");
         toolbar.Children.Add(colorPickerBorder);
 
         var colorPicker = new ColorPicker
@@ -231,7 +231,7 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
             VerticalContentAlignment = VerticalAlignment.Center
         };
         toolbar.Children.Add(angleNumericUpDown);
-        BindResource(angleNumericUpDown, TemplatedControl.BackgroundProperty, "main_bg");
+        BindResource(angleNumericUpDown, TemplatedControl.BackgroundProperty, "main_bg_brush");
         // Set after construction, so this caps the 24 Height and MinHeight given in the
         // initializer: the rendered height is 20.
         angleNumericUpDown.MaxHeight = 20;

@@ -353,7 +353,7 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 			FontWeight = FontWeight.Normal,
 			TextWrapping = TextWrapping.Wrap
 		};
-		BindResource(walletFailedText, TextBlock.ForegroundProperty, "red");
+		BindResource(walletFailedText, TextBlock.ForegroundProperty, "red_brush");
 		walletFailedText.Bind(Visual.IsVisibleProperty, new Binding("IsPublicWalletConnectionFailed"));
 		SetLocalized(walletFailedText, TextBlock.TextProperty, "PublicWalletConnectionFailed");
 		root.Children.Add(walletFailedText);
@@ -361,7 +361,7 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 		var connectingPanel = new StackPanel { Orientation = Orientation.Horizontal };
 		connectingPanel.Bind(Visual.IsVisibleProperty, new Binding("IsConnectingWallet"));
 		var loadingIndicator = new LoadingIndicator();
-		BindResource(loadingIndicator, TemplatedControl.ForegroundProperty, "primary");
+		BindResource(loadingIndicator, TemplatedControl.ForegroundProperty, "primary_brush");
 		connectingPanel.Children.Add(loadingIndicator);
 		var cancelText = new TextBlock
 		{

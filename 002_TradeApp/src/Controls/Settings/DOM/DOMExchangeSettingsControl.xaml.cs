@@ -240,7 +240,7 @@ public partial class DOMExchangeSettingsControl : UserControl
             Height = 16,
             Stretch = Stretch.Uniform
         };
-        BindResource(warningPath, Shape.FillProperty, "red");
+        BindResource(warningPath, Shape.FillProperty, "red_brush");
         BindResource(warningPath, Path.DataProperty, "info-circle");
 
         // The negative left margin of 22 px pulls the 16 px icon out of the spot column into the

@@ -12,6 +12,8 @@ internal sealed partial class AlertsWindow : UserControl, IWindow, IDisposable
 {
     public HotkeyType HotkeyType => HotkeyType.AlertsTable;
 
+    public AlertsWindow() => InitializeComponent();
+
     private AlertsWindowViewModel? ViewModel
     {
         get;

@@ -13,7 +13,7 @@ namespace TradeApp.Controls.Tables.Notifications.Listings.Converters;
 internal sealed class NewListingStatusConverter : IValueConverter
 {
     public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
-        => value is true ? ColorsUtility.GetBrush("alpha_1") : Brushes.Transparent;
+        => value is true ? ColorsUtility.GetBrush("alpha_1_brush") : Brushes.Transparent;
 
     public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
         => throw new NotSupportedException();
