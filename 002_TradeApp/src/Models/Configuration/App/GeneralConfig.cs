@@ -265,7 +265,7 @@ internal sealed class GeneralConfig : ViewModelBase, IDBSettings, IDBData, IAppl
     [IgnoreDataMember]
     public string Password
     {
-        get => PasswordEncrypted is not null ? ProgramCore.CryptoProvider.Decrypt(PasswordEncrypted, CryptoDataType.Pass) : string.Empty;
+        get => !string.IsNullOrEmpty(PasswordEncrypted) ? ProgramCore.CryptoProvider.Decrypt(PasswordEncrypted, CryptoDataType.Pass) : string.Empty;
         set
         {
             // Compares the plain value against the encrypted text, so this early return fires only
