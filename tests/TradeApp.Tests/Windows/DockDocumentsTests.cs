@@ -1,4 +1,3 @@
-using System.Reflection;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
@@ -6,6 +5,8 @@ using Avalonia.VisualTree;
 using TradeApp.Controls.Docking;
 using TradeApp.Controls.Docking.Tabs;
 using TradeApp.Core;
+using TradeApp.Tests.Exchanges;
+using TradeApp.Tests.TradingSystem;
 using TradeApp.Core.Docking;
 using TradeApp.ViewModels.Docking.Documents;
 
@@ -20,11 +21,10 @@ public sealed class DockDocumentsTests
     [AvaloniaFact]
     public void A_dom_put_into_the_dock_shows_its_tab_header_and_its_view()
     {
-        using var app = AppMarkup.Lend();
-        // The settings of a first start, and the services a DOM uses once the user has signed in
-        // (ProgramCore.StartUserServices).
+        // The settings of a first start, and the services a DOM uses once the user has signed in.
         ProgramCore.ConfigManager.General.InitializeDefault();
-        typeof(ProgramCore).GetProperty(nameof(ProgramCore.Clock), BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, new Clock());
+        TestModeSetup.StartUserServices();
+        ExchangeTestKit.EnsureExchanges();
         var factory = new DockFactory();
         // A fresh workspace, as DockingManager.CreateStartWindow makes one without a saved layout.
         var window = factory.CreateWindow(true);
