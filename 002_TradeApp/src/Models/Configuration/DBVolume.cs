@@ -5,6 +5,14 @@ namespace TradeApp.Models.Configuration
 {
     internal sealed class DBVolume
     {
+        /// <summary>
+        /// For the database context, which sets the properties after making the row (the other
+        /// constructor's symbolOwnerHash names no property, so it cannot bind it).
+        /// </summary>
+        private DBVolume()
+        {
+        }
+
         public DBVolume(string symbolOwnerHash, int order, bool isUSD, decimal value, bool isActive, bool isLocked = false)
         {
             OwnerID = symbolOwnerHash;

@@ -29,6 +29,17 @@ internal sealed class ExchangeProxy : IEquatable<ExchangeProxy>, IDisposable
     private DateTime lastProxyHealthCheckTime = DateTime.MinValue;
 
     /// <summary>
+    /// For the database context, which sets the properties after making the proxy: the other
+    /// constructors' parameters (id, encryptedPassword) do not name its properties (ID,
+    /// PasswordEncrypted), so it cannot bind them.
+    /// </summary>
+    private ExchangeProxy()
+    {
+        Title = string.Empty;
+        Host = string.Empty;
+    }
+
+    /// <summary>
     /// Creates a proxy without authentication data.
     /// </summary>
     /// <param name="id">The proxy identifier.</param>

@@ -16,11 +16,12 @@ namespace TradeApp.Models.Configuration.Layout
             ID = Guid.NewGuid().ToString();
         }
 
-        // EF Core binds these parameters to the properties of the same names.
-        private DBExceptionRecord(string id, DateTime date, ExchangeType exchange, string exceptionID, string exceptionMessage, string link, bool showLinkButton)
+        // EF Core binds these parameters to the properties of the same names, with the first
+        // letter upper-cased (so iD binds ID).
+        private DBExceptionRecord(string iD, DateTime date, ExchangeType exchange, string exceptionID, string exceptionMessage, string link, bool showLinkButton)
             : base(date, exchange, exceptionID, exceptionMessage, link, showLinkButton)
         {
-            ID = id;
+            ID = iD;
         }
 
         [Key]

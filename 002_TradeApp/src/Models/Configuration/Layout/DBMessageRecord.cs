@@ -13,9 +13,10 @@ namespace TradeApp.Models.Configuration.Layout
         {
         }
 
-        // EF Core binds these parameters to the properties of the same names.
-        private DBMessageRecord(Guid id, DateTime createDate, string message, string link, string linkButtonCaption, bool isSeen)
-            : base(id, createDate, message, link, linkButtonCaption, isSeen)
+        // EF Core binds these parameters to the properties of the same names, with the first
+        // letter upper-cased (so iD binds ID).
+        private DBMessageRecord(Guid iD, DateTime createDate, string message, string link, string linkButtonCaption, bool isSeen)
+            : base(iD, createDate, message, link, linkButtonCaption, isSeen)
         {
         }
 
