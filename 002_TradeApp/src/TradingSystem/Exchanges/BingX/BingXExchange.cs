@@ -78,7 +78,7 @@ where T : class, IUserConnectionSettings
   /// <summary>
   /// Created lazily on first access, so DisposeAsync creates a provider if none existed yet.
   /// </summary>
-  public IMarketDataRootProvider MarketDataProvider => mMarketDataProvider ??= new BingXMarketDataProvider(MarketDataProviderType.BingX, this, null, null);
+  public IMarketDataRootProvider MarketDataProvider => mMarketDataProvider ??= new BingXMarketDataProvider(MarketDataProviderType.BingX, this, ExchangeCredential.CreateEmpty(), null);
   public ExchangeSymbolStorage SymbolStorage { get; }
   public IExchangeExceptionConverter ErrorsConverter => mErrorsConverter;
   public ExchangeStatus Status { get => mStatus; set { mStatus = value; OnStatusChanged?.Invoke(this, EventArgs.Empty); } }
