@@ -1,6 +1,8 @@
 using Avalonia.Headless.XUnit;
 using Braroro.Enums;
 using TradeApp.Models.TradingSystem;
+using TradeApp.Models.TradingSystem.Enums;
+using TradeApp.Models.TradingSystem.Exchanges.Binance;
 using TradeApp.TradingSystem;
 using TradeApp.TradingSystem.Trading;
 
@@ -23,14 +25,40 @@ public sealed class BinanceConnectorTests
     {
         await StandInExchange.StartAsync();
         var exchange = TradingCore.ExchangeStorage[ExchangeType.Binance];
-        exchange.IsConnectSpot = exchange.IsConnectFutures = exchange.MarketDataProvider.IsUserEnabled = true;
         Assert.True(await exchange.ConnectMarketDataAsync(null!, new CancellationTokenSource(TimeSpan.FromSeconds(15))));
-        TestContext.Current.SendDiagnosticMessage($"status {exchange.MarketDataProvider.Status} enabled {exchange.MarketDataProvider.IsEnabled} {exchange.SymbolStorage.GetSymbols(false).Length} {string.Join(",", exchange.SymbolStorage.GetSymbols(false).Select(s => s.Name + s.Type))}");
         var symbol = exchange.SymbolStorage.GetSymbols(SymbolType.Future).Single(s => s.Name == "BTCUSDT");
         Assert.True(await symbol.CombinedSubscribeAsync(new SubscriptionParams(SubscriptionType.OrderBook | SubscriptionType.Trades, exchange.MarketDataProvider.GetDomDepthInfo(symbol)!)));
         await WaitForAsync(() => symbol.OrderBook.IsReady);
         var (bid, ask) = (symbol.OrderBook.BestBid, symbol.OrderBook.BestAsk);
         Assert.True(bid < ask);
         await WaitForAsync(() => symbol.OrderBook.BestBid != bid || symbol.OrderBook.BestAsk != ask);
+    }
+
+    [AvaloniaFact]
+    public async Task UserConnection_LimitOrderRestsAndIsCancelled_CrossingOrderFillsIntoAPosition()
+    {
+        await StandInExchange.StartAsync();
+        var exchange = TradingCore.ExchangeStorage[ExchangeType.Binance];
+        var connection = exchange.AddUserConnection(new BinanceUserConnectionSettings(Guid.NewGuid(), "stand-in", 0, default, false, true,
+            new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey)));
+        Assert.True(await connection.ConnectAsync());
+        Assert.Equal(ExchangeStatus.Connected, connection.Status);
+        var futures = connection.GetUserConnection(SymbolType.Future)!;
+        var symbol = exchange.SymbolStorage.GetSymbols(SymbolType.Future).Single(s => s.Name == "BTCUSDT");
+        await WaitForAsync(() => connection.Account.GetAsset("USDT", AssetType.Future) is not null);
+
+        var resting = new Order(string.Empty, symbol, OrderType.Limit, OrderSide.Buy, DateTime.UtcNow)
+        {
+            Price = symbol.GetLongPrice(50_000m), Quantity = 0.01m, TimeInForce = TimeInForce.GTC,
+        };
+        Order? Own(Order order) => connection.Account.GetOrders().FirstOrDefault(o => o.ClientID == order.ClientID);
+        await futures.PlaceNewOrderAsync(resting, "test");
+        await WaitForAsync(() => Own(resting)?.Status == OrderStatus.Open);
+        await futures.CancelOrderAsync(Own(resting)!, "test");
+        await WaitForAsync(() => Own(resting) is null or { Status: OrderStatus.Cancelled });
+
+        var crossing = new Order(string.Empty, symbol, OrderType.Market, OrderSide.Buy, DateTime.UtcNow) { Quantity = 0.02m };
+        await futures.PlaceNewOrderAsync(crossing, "test");
+        await WaitForAsync(() => connection.Account.GetPosition(symbol)?.Quantity == symbol.GetLongQuantity(0.02m));
     }
 }

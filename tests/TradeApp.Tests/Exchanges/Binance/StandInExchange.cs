@@ -2,7 +2,13 @@ using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using Microsoft.AspNetCore.Builder;
-using TradeApp.Core.Product;
+using System.Reflection;
+using Braroro.Enums;
+using TradeApp.Core;
+using TradeApp.Core.SoundNotifications;
+using TradeApp.Core.Configuration.Contexts;
+using TradeApp.TradingSystem;
+using TradeApp.Tests.Windows;
 using TradeApp.Stubs.Exchange;
 
 namespace TradeApp.Tests.Exchanges.Binance;
@@ -17,6 +23,7 @@ internal static class StandInExchange
     internal static readonly string SecretKey = new('b', 64);
     private static readonly string Url;
     private static readonly Lazy<Task<WebApplication>> Server;
+    private static bool _started;
 
     static StandInExchange()
     {
@@ -35,12 +42,35 @@ internal static class StandInExchange
     [ModuleInitializer]
     internal static void PointTheConnectorHere() => Environment.SetEnvironmentVariable("TRADEAPP_BINANCE_ENDPOINT", Url);
 
-    /// <summary>Starts the stand-in, and the product mode as the program's start sets it (AppGlobal).</summary>
+    /// <summary>
+    /// Starts the stand-in, and once what the program's start gives the connector (the tests run
+    /// ProgramCore and TradingCore in their test mode, which starts neither): the account's data
+    /// folder as sign-in selects it; TradingCore's exchanges (TradingCore.Initialize) and the
+    /// exchanges database, with Binance's market data on for both markets (its settings' defaults);
+    /// then ProgramCore's notification provider (InitializeServices) and clock (StartUserServices,
+    /// after TradingCore's fast clock), which the connections and the DOM use.
+    /// </summary>
     internal static Task StartAsync()
     {
         lock (Server)
-            if (!ProductContext.IsInitialized)
-                ProductContext.Initialize();
+        {
+            if (!_started)
+            {
+                HeadlessSetup.SignIn();
+                if (!TradingCore.ExchangeStorage.Contains(ExchangeType.Binance))
+                    TradingCore.Initialize();
+                new ExchangeDBContext().Dispose();
+                var exchange = TradingCore.ExchangeStorage[ExchangeType.Binance];
+                exchange.IsConnectSpot = exchange.IsConnectFutures = exchange.MarketDataProvider.IsUserEnabled = true;
+                Set(nameof(ProgramCore.NotificationProvider), ProgramCore.NotificationProvider ?? new NotificationProvider());
+                Set(nameof(ProgramCore.Clock), ProgramCore.Clock ?? new Clock());
+                _started = true;
+            }
+        }
+
         return Server.Value;
     }
+
+    private static void Set(string property, object value) =>
+        typeof(ProgramCore).GetProperty(property, BindingFlags.Static | BindingFlags.NonPublic)!.SetValue(null, value);
 }

@@ -133,12 +133,12 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                 query = GeneratePlaceOrderQuery(order, Owner.Settings.Credential.APIKey, false);
                 sw = Stopwatch.StartNew();
                 using CancellationTokenSource cts = new(TimeSpan.FromSeconds(15));
-                // StopLimit and LimitGTD go to the regular order endpoint. Every
-                // other type goes to the algo order endpoint. The cast gives both arms a common
+                // Limit, Market and LimitGTD go to the regular order endpoint (their query names
+                // newClientOrderId). Every other type goes to the algo order endpoint. The cast gives both arms a common
                 // result type.
                 var createdOrder = order.Type switch
                 {
-                    OrderType.StopLimit or OrderType.LimitGTD => (BinanceBaseOrder)await _restService.SendSignedAsync<BinanceOrder>("/fapi/v1/order", HttpMethod.Post, SyncDateTime, 45000, cts.Token, query).ConfigureAwait(false),
+                    OrderType.Limit or OrderType.Market or OrderType.LimitGTD => (BinanceBaseOrder)await _restService.SendSignedAsync<BinanceOrder>("/fapi/v1/order", HttpMethod.Post, SyncDateTime, 45000, cts.Token, query).ConfigureAwait(false),
                     _ => await _restService.SendSignedAsync<BinanceAlgoOrder>("/fapi/v1/algoOrder", HttpMethod.Post, SyncDateTime, 45000, cts.Token, query).ConfigureAwait(false),
                 };
                 sw.Stop();
