@@ -96,7 +96,7 @@ internal sealed partial class DomViewModel
     // The obfuscated pieces' state, under the names they use.
     private string? Ak0vpRkYVB;
     private string AkgvExBknh;
-    private List<long> AwPh3xep1A;
+    private List<long> AwPh3xep1A = [];
     private SKTypeface CK5vLlbRla;
     private decimal? Cm1hTEasbZ;
     private long DHdhIYDwlP;
@@ -152,7 +152,7 @@ internal sealed partial class DomViewModel
     private decimal gwvvuUIw1T;
     private int jedvRFOtLc;
     private bool jjYvf2EaHo;
-    private List<long> mS0hAFnL9W;
+    private List<long> mS0hAFnL9W = [];
     private SolidColorBrush? pYVhS6qW7F;
     private bool puZvZU2GFx;
     private bool qMXvPN9KFJ;
