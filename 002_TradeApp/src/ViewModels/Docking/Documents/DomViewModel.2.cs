@@ -794,8 +794,9 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
                     TradingCore.ExchangeStorage.GetBraroro(_symbol.Exchange).UserConnections.OnCollectionChanged += ExchangeOnUserConnectionsUpdated;
                 }
                 // Captured here and used further down, so quotes are refreshed only if market data
-                // was connected when the symbol was set.
-                _oldConnectionStatus = exchange2.MarketDataProvider.Status == ConnectionStatus.Connected;
+                // was connected when the symbol was set; a feed already connected also lets the
+                // message loop subscribe, as its Connected status message would.
+                _isConnected = _oldConnectionStatus = exchange2.MarketDataProvider.Status == ConnectionStatus.Connected;
                 IsPreTradingMode = _symbol.Status == TradeStatus.PreTrading;
             }
             else

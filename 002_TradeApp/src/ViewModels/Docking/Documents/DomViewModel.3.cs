@@ -971,11 +971,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return VN7hKtWUUw;
+			return _bidRanges;
 		}
 		private set
 		{
-			VN7hKtWUUw = value;
+			_bidRanges = value;
 		}
 	}
 
@@ -983,11 +983,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return beIhZ92Kab;
+			return _askRanges;
 		}
 		private set
 		{
-			beIhZ92Kab = value;
+			_askRanges = value;
 		}
 	}
 

@@ -133,7 +133,6 @@ internal sealed partial class DomViewModel
     private bool UJCvJbynZl;
     private TimeFrame UOlv6Vh5DG;
     private bool VCfvss5Jnk;
-    private Dictionary<long, BidRange>? VN7hKtWUUw;
     private decimal VvSvW2ukWQ;
     private bool Vvsvbb3BRb;
     private bool W4svQLCyaO;
@@ -145,7 +144,6 @@ internal sealed partial class DomViewModel
     private bool ajvvYvGPqO;
     private bool b65heqDH1C;
     private static bool bZ8v52Eb1W;
-    private Dictionary<long, AskRange>? beIhZ92Kab;
     private SKTypeface cw4vrK2UIy;
     private bool e2GvUBel8Q;
     private static AvaloniaList<VisualSettings> ftHv4VXHkC;
@@ -196,7 +194,7 @@ internal sealed partial class DomViewModel
     private ConcurrentDictionary<(SKColor, float, bool), SKPaint> _fillPaintCache;
     private ConcurrentDictionary<(SKColor, float, float, bool, int), SKPaint> _strokePaintCache;
     private ConcurrentDictionary<(SKColor, float, string, int, SKFontStyleSlant), SKPaint> _textPaintCache;
-    private bool _isSubscribed;
+    private bool _isSubscribed => jd98SVNvwP;
     private bool _oldConnectionStatus;
     private bool _symbolVolumesSetUp;
     private bool _ticksSuspended;
