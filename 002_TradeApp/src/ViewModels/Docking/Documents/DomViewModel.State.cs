@@ -96,7 +96,7 @@ internal sealed partial class DomViewModel
     // The obfuscated pieces' state, under the names they use.
     private string? Ak0vpRkYVB;
     private string AkgvExBknh;
-    private List<long> AwPh3xep1A;
+    private List<long> AwPh3xep1A = [];
     private SKTypeface CK5vLlbRla;
     private decimal? Cm1hTEasbZ;
     private long DHdhIYDwlP;
@@ -133,7 +133,6 @@ internal sealed partial class DomViewModel
     private bool UJCvJbynZl;
     private TimeFrame UOlv6Vh5DG;
     private bool VCfvss5Jnk;
-    private Dictionary<long, BidRange>? VN7hKtWUUw;
     private decimal VvSvW2ukWQ;
     private bool Vvsvbb3BRb;
     private bool W4svQLCyaO;
@@ -145,14 +144,13 @@ internal sealed partial class DomViewModel
     private bool ajvvYvGPqO;
     private bool b65heqDH1C;
     private static bool bZ8v52Eb1W;
-    private Dictionary<long, AskRange>? beIhZ92Kab;
     private SKTypeface cw4vrK2UIy;
     private bool e2GvUBel8Q;
     private static AvaloniaList<VisualSettings> ftHv4VXHkC = [];
     private decimal gwvvuUIw1T;
     private int jedvRFOtLc;
     private bool jjYvf2EaHo;
-    private List<long> mS0hAFnL9W;
+    private List<long> mS0hAFnL9W = [];
     private SolidColorBrush? pYVhS6qW7F;
     private bool puZvZU2GFx;
     private bool qMXvPN9KFJ;
@@ -196,7 +194,7 @@ internal sealed partial class DomViewModel
     private ConcurrentDictionary<(SKColor, float, bool), SKPaint> _fillPaintCache;
     private ConcurrentDictionary<(SKColor, float, float, bool, int), SKPaint> _strokePaintCache;
     private ConcurrentDictionary<(SKColor, float, string, int, SKFontStyleSlant), SKPaint> _textPaintCache;
-    private bool _isSubscribed;
+    private bool _isSubscribed => jd98SVNvwP;
     private bool _oldConnectionStatus;
     private bool _symbolVolumesSetUp;
     private bool _ticksSuspended;
