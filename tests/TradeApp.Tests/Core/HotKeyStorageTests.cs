@@ -1,6 +1,4 @@
 using Avalonia.Input;
-using TradeApp.Core;
-using TradeApp.Core.Enums;
 using TradeApp.Core.Enums.HotKeys;
 using TradeApp.Core.HotKeys;
 using TradeApp.Windows.Tables.Watchlist.Commands;
@@ -16,7 +14,6 @@ public sealed class HotKeyStorageTests
     [Fact]
     public void ABoundKeyIsSavedAndFoundAfterTheNextStart()
     {
-        ProgramCore.SavingManager.CryptoProfile.Select("hotkeys@example.com", AppAuthorizationServerType.Prod);
         var manager = new HotKeysManager();
         var ctrlF = new HotKey(Key.F, KeyModifiers.Control);
 

@@ -1,4 +1,6 @@
 using System.Runtime.CompilerServices;
+using TradeApp.Core;
+using TradeApp.Core.Enums;
 using TradeApp.Core.Mocks;
 using TradeApp.Core.Product;
 
@@ -8,7 +10,8 @@ namespace TradeApp.Tests.Core;
 /// Set before any test runs: ProgramCore's own test switch, so a test that reaches ProgramCore
 /// (its logger, for one) does not start the terminal; the product the build names (its
 /// product.manifest.json), as the start loads it; and a data folder of the tests' own
-/// (XDG_DATA_HOME), so the program's data folder (SavingManager) is never the user's.
+/// (XDG_DATA_HOME), so the program's data folder (SavingManager) is never the user's, with a
+/// Crypto account signed in there.
 /// </summary>
 internal static class TestMode
 {
@@ -26,6 +29,7 @@ internal static class TestMode
             try { Directory.Delete(data, true); }
             catch (IOException) { }
         };
+        ProgramCore.SavingManager.CryptoProfile.Select("tests@example.com", AppAuthorizationServerType.Prod);
     }
 #pragma warning restore CA2255
 }
