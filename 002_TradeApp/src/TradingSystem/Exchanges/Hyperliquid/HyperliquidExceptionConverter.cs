@@ -104,8 +104,8 @@ internal sealed class HyperliquidExceptionConverter : IExchangeExceptionConverte
         notificationList.Add(new ExceptionInfo { Message = "order must have minimum value of", Notification = AppNotification.ExchangeMinLotFilter, KnowledgeBaseAddress = "KBVolume10" });
         notificationList.Add(new ExceptionInfo { Message = "order has zero size", Notification = AppNotification.ExchangeMinLotFilter });
         notificationList.Add(new ExceptionInfo { Message = "insufficient spot balance", Notification = AppNotification.ExchangeBalanceNotSufficient });
-        // Matches before the longer leverage-decrease entry only if its casing differs; both begin
-        // with this text ignoring case, so the later entry is never reached.
+        // The leverage-decrease text starts with the broader margin text, so it is listed first.
+        notificationList.Add(new ExceptionInfo { Message = "Cross position does not have sufficient margin available to decrease leverage", Notification = AppNotification.ExchangeLeverageBelowAllowance, KnowledgeBaseAddress = "KBLeverageBelowAllowance" });
         notificationList.Add(new ExceptionInfo { Message = "cross position does not have sufficient margin", Notification = AppNotification.ExchangeMinLeverageRatio, OutputType = NotificationOutputType.Global });
 
         notificationList.Add(new ExceptionInfo { Message = "insufficient margin to place", Notification = AppNotification.ExchangeMarginNotSufficient, OutputType = NotificationOutputType.Global, KnowledgeBaseAddress = "KBNotEnoughMargeForOrder" });
@@ -118,7 +118,6 @@ internal sealed class HyperliquidExceptionConverter : IExchangeExceptionConverte
         notificationList.Add(new ExceptionInfo { Message = "Order would cause position to exceed margin tier limit at current leverage", Notification = AppNotification.ExchangeMaxLeverageRatioShort, KnowledgeBaseAddress = "KBPositionLeverageExceeded" });
         notificationList.Add(new ExceptionInfo { Message = "Order was never placed, already canceled, or filled", Notification = AppNotification.ExchangeNotSuchOrder, KnowledgeBaseAddress = "KBNotSuchOrder" });
         notificationList.Add(new ExceptionInfo { Message = "Order could not immediately match against any resting orders", Notification = AppNotification.ExchangeNoMatchingOrders, KnowledgeBaseAddress = "KBNoMatchingOrders" });
-        notificationList.Add(new ExceptionInfo { Message = "Cross position does not have sufficient margin available to decrease leverage", Notification = AppNotification.ExchangeLeverageBelowAllowance, KnowledgeBaseAddress = "KBLeverageBelowAllowance" });
         // Prefix match against the start of the text, so wording before this phrase prevents a
         // match.
         notificationList.Add(new ExceptionInfo { Message = "User or API Wallet", Notification = AppNotification.HyperliquidAgentMissingError, OutputType = NotificationOutputType.Global });

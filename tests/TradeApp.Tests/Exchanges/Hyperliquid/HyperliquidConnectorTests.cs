@@ -1,0 +1,56 @@
+using Avalonia.Headless.XUnit;
+using Braroro.Enums;
+using TradeApp.Models.Notification;
+using TradeApp.Models.TradingSystem;
+using TradeApp.Models.TradingSystem.Exchanges.Hyperliquid.Mappers;
+using TradeApp.Models.TradingSystem.Exchanges.Hyperliquid.Socket;
+using TradeApp.Models.TradingSystem.Exchanges.Hyperliquid.Socket.Futures;
+using TradeApp.TradingSystem;
+using TradeApp.TradingSystem.Exchanges.Hyperliquid;
+
+namespace TradeApp.Tests.Exchanges.Hyperliquid;
+
+public class HyperliquidConnectorTests
+{
+    [AvaloniaFact]
+    public void OrderUpdate_GivesSideFilledPartAndTheStreamedStatus()
+    {
+        ExchangeTestKit.AddSymbol(ExchangeType.Hyperliquid, "HLTEST", SymbolType.Future, 0.5m, 0.0001m);
+        var exchange = TradingCore.ExchangeStorage[ExchangeType.Hyperliquid];
+        var update = ExchangeTestKit.Read<HyperliquidOrderMessage[]>(
+            """[{"order":{"coin":"HLTEST","side":"A","limitPx":"64000.5","sz":"0.5","oid":123,"timestamp":1700000000000,"origSz":"2","cloid":"0x1"},"status":"canceled","statusTimestamp":1700000000100}]""");
+
+        var order = update[0].ToOrder(exchange, SymbolType.Future)!;
+
+        Assert.Equal(OrderSide.Sell, order.Side);
+        Assert.Equal("123", order.ExchangeOrderID);
+        Assert.Equal(2m, order.Quantity);
+        Assert.Equal(1.5m, order.ExecutedQuantity);
+        Assert.Equal(OrderStatus.Cancelled, order.Status);
+        Assert.Equal(OrderType.Limit, order.Type);
+        Assert.Null(new HyperliquidOrderMessage { Order = new() { Symbol = "NOSUCH" } }.ToOrder(exchange, SymbolType.Future));
+    }
+
+    [AvaloniaFact]
+    public void Position_KeepsTheSignedSize_EmptyOneIsNone()
+    {
+        ExchangeTestKit.AddSymbol(ExchangeType.Hyperliquid, "HLPOS", SymbolType.Future, 0.5m, 0.0001m);
+        var exchange = TradingCore.ExchangeStorage[ExchangeType.Hyperliquid];
+
+        var position = new HyperliuqidPositionData { Symbol = "HLPOS", EntryPrice = 64000.5m, Quantity = -0.25m, UnrealizedPnl = -1.5m }.ToPosition(exchange)!;
+
+        Assert.Equal(-2500L, position.Quantity);
+        Assert.Equal(-1.5m, position.UnrealizedPnl);
+        Assert.Null(new HyperliuqidPositionData { Symbol = "HLPOS" }.ToPosition(exchange));
+    }
+
+    [Theory]
+    [InlineData("Order must have minimum value of $10.", AppNotification.ExchangeMinLotFilter)]
+    [InlineData("Cross position does not have sufficient margin available to decrease leverage. asset=0", AppNotification.ExchangeLeverageBelowAllowance)]
+    [InlineData("Cross position does not have sufficient margin.", AppNotification.ExchangeMinLeverageRatio)]
+    [InlineData("Something new", AppNotification.ExchangeUnspecifiedError)]
+    public void RefusalTexts_MapByTheirMostSpecificPrefix(string message, AppNotification expected)
+    {
+        Assert.Equal(expected, new HyperliquidExceptionConverter().Convert(SymbolType.Future, new DefaultApiException(message, 0)).AppNotification);
+    }
+}
