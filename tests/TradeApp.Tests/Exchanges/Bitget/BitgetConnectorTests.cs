@@ -7,6 +7,8 @@ using TradeApp.Models.TradingSystem.Exchanges.Bitget;
 using TradeApp.Models.TradingSystem.Exchanges.Bitget.REST;
 using TradeApp.TradingSystem.Exchanges.Bitget;
 
+using TradeApp.Models.TradingSystem.Exchanges.Bitget.Mappers;
+using TradeApp.Models.TradingSystem.Exchanges.Bitget.REST.Futures;
 namespace TradeApp.Tests.Exchanges.Bitget;
 
 public class BitgetConnectorTests
@@ -66,5 +68,17 @@ public class BitgetConnectorTests
         Assert.True(update.IsFirstProcessedIncrementUpdateValid(applied));
         Assert.Equal(valid, update.IsIncrementUpdateValid(applied));
         Assert.Equal(dropped, update.ShouldBeDropped(applied));
+    }
+
+    [Fact]
+    public void ShortPosition_HasANegativeQuantity()
+    {
+        var symbol = new Symbol("BTCUSDT", ExchangeType.Bitget, SymbolType.Future) { TickSize = 0.1m, StepSize = 0.0001m };
+        var reply = ExchangeTestKit.Read<BitgetPosition>("""{"symbol":"BTCUSDT","openPriceAvg":"43000.5","unrealizedPL":"-1.2","total":"0.25","holdSide":"short","leverage":"10"}""");
+
+        var position = reply.ToPosition(symbol)!;
+
+        Assert.Equal(-2500L, position.Quantity);
+        Assert.Equal(430005L, position.EntryPrice);
     }
 }

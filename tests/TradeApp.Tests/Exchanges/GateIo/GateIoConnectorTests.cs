@@ -9,6 +9,8 @@ using TradeApp.Models.TradingSystem.Exchanges.GateIo;
 using TradeApp.Models.TradingSystem.Exchanges.GateIo.REST;
 using TradeApp.TradingSystem.Exchanges.GateIo;
 
+using TradeApp.Models.TradingSystem.Exchanges.GateIo.Mappers;
+using TradeApp.Models.TradingSystem.Exchanges.GateIo.REST.Futures;
 namespace TradeApp.Tests.Exchanges.GateIo;
 
 public class GateIoConnectorTests
@@ -76,5 +78,19 @@ public class GateIoConnectorTests
         Assert.False(contiguous.ShouldBeDroppedByDOM(100));
         Assert.True(overlapping.ShouldBeDroppedByDOM(100));
         Assert.True(contiguous.ShouldBeDropped(105));
+    }
+
+    [Fact]
+    public void FuturesPosition_ContractsAreCountedInCoins_KeepingTheShortSign()
+    {
+        var symbol = new Symbol("BTC_USDT", ExchangeType.GateIo, SymbolType.Future) { TickSize = 0.1m, StepSize = 0.0001m, ContractValue = 0.0001m };
+        var reply = ExchangeTestKit.Read<GateIoFuturesPosition>("""{"contract":"BTC_USDT","size":-30,"entry_price":"43000.5","unrealised_pnl":"-1.2","adl_ranking":2,"leverage":"10"}""");
+
+        var position = reply.ToPosition(symbol)!;
+
+        Assert.Equal(-30L, position.Quantity);
+        Assert.Equal(430005L, position.EntryPrice);
+        Assert.Equal(-1.2m, position.UnrealizedPnl);
+        Assert.Null(new GateIoFuturesPosition().ToPosition(symbol));
     }
 }

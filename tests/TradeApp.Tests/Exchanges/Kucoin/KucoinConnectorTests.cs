@@ -8,6 +8,8 @@ using TradeApp.Models.TradingSystem.Exchanges.Kucoin.Socket.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.Kucoin.Socket.Spot;
 using TradeApp.TradingSystem.Exchanges.Kucoin;
 
+using TradeApp.Models.TradingSystem.Exchanges.Kucoin.Mappers;
+using TradeApp.Models.TradingSystem.Exchanges.Kucoin.REST.Futures;
 namespace TradeApp.Tests.Exchanges.Kucoin;
 
 public class KucoinConnectorTests
@@ -77,5 +79,18 @@ public class KucoinConnectorTests
 
         Assert.Equal(valid, update.IsIncrementUpdateValid(100));
         Assert.Equal(dropped, update.ShouldBeDropped(100));
+    }
+
+    [Fact]
+    public void FuturesPosition_ContractsAreCountedInCoins_AdlShareBecomesALevelUpToFive()
+    {
+        var symbol = new Symbol("XBTUSDTM", ExchangeType.Kucoin, SymbolType.Future) { TickSize = 0.1m, StepSize = 0.001m, ContractValue = 0.001m };
+
+        var position = new KucoinFuturesPosition { Symbol = "XBTUSDTM", EntryPrice = 43000.5m, ContractQuantity = -5, AdlPercentage = 0.41 }.ToPoisition(symbol)!;
+
+        Assert.Equal(-5L, position.Quantity);
+        Assert.Equal((byte)3, position.AdlRiskLevel);
+        Assert.Equal((byte)5, KucoinOrderMapper.ToAdlRiskLevel(1.7));
+        Assert.Null(KucoinOrderMapper.ToAdlRiskLevel("n/a"));
     }
 }
