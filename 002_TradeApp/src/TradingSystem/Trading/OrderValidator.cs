@@ -272,6 +272,8 @@ internal sealed class OrderValidator
             ProgramCore.Notifier.Publish(AppNotification.OrderQuantityCorrected, settings, origQty, order.Quantity);
         }
 
+        // The order itself is the first valid order: the splitter adds its other parts after it.
+        result.AddValidOrder(order);
         if (order.Type is OrderType.Market)
         {
             QuantitySplitter(userConnection, symbol, symbol.MarketMaxQuantity, ref order, ref result);
@@ -283,7 +285,6 @@ internal sealed class OrderValidator
         #endregion
 
         result.IsValid = true;
-        result.AddValidOrder(order);
 
         return result;
     }
