@@ -55,4 +55,39 @@ public class PropSignInWindowTests
         viewModel.SelectedEnvironment = PropBraroroLoginEnvironment.Test;
         Assert.Equal(("tester", "pw"), (viewModel.Login, viewModel.Password));
     }
+
+    // A refusal shows the server's own message; a login server that cannot be reached shows the
+    // terminal's text for it (the localization is empty, so its key); either way the window stays
+    // and the form can be sent again.
+    [AvaloniaFact]
+    public async Task SignIn_RefusedOrServerDown_ShowsWhyAndKeepsTheFormOpen()
+    {
+        var authorizer = new PropBraroroAuthorizer(new PropBraroroLoginService(new PropBraroroLoginTcpTransport(TimeSpan.FromSeconds(5))));
+        var viewModel = new PropBraroroAuthorizationWindowViewModel(authorizer);
+        viewModel.Login = "trader";
+        viewModel.Password = "wrong";
+        var messages = new List<string>();
+        var authorized = false;
+        Task SignInAsync() => viewModel.AuthorizeAsync(
+            () => authorizer.AuthorizeAsync(viewModel.Login, viewModel.Password, viewModel.SelectedEnvironment),
+            () => authorized = true,
+            message => { messages.Add(message); return Task.CompletedTask; });
+
+        int closedPort;
+        await using (var server = PropLoginServiceTests.StartLoginServer())
+        {
+            closedPort = server.Port;
+            Environment.SetEnvironmentVariable(PropBraroroLoginEndpointCatalog.EndpointOverrideVariable, $"127.0.0.1:{server.Port}");
+            try { await SignInAsync(); }
+            finally { Environment.SetEnvironmentVariable(PropBraroroLoginEndpointCatalog.EndpointOverrideVariable, null); }
+        }
+        Environment.SetEnvironmentVariable(PropBraroroLoginEndpointCatalog.EndpointOverrideVariable, $"127.0.0.1:{closedPort}");
+        try { await SignInAsync(); }
+        finally { Environment.SetEnvironmentVariable(PropBraroroLoginEndpointCatalog.EndpointOverrideVariable, null); }
+
+        Assert.Equal(["Wrong login or password", "AuthServerTimeoutText"], messages);
+        Assert.False(authorized);
+        Assert.True(viewModel.CanAuthorize);
+        Assert.Null(PropBraroroLoginSession.Current);
+    }
 }
