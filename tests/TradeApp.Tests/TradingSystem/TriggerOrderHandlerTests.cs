@@ -1,8 +1,11 @@
 using Avalonia.Headless.XUnit;
 using Braroro.Enums;
+using TradeApp.Core;
 using TradeApp.Core.Bus;
+using TradeApp.Core.Interfaces;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.PropBraroro.Instruments;
+using TradeApp.TradingSystem;
 using TradeApp.TradingSystem.Trading;
 
 namespace TradeApp.Tests.TradingSystem;
@@ -31,6 +34,27 @@ public class TriggerOrderHandlerTests
         await WaitUntil(() => handler.GetTriggerOrderByID("trigger-1") is null);
         Assert.Equal(OrderStatus.Cancelled, order.Status);
         Assert.Same(lower, handler.GetTriggerOrderByID("trigger-2"));
+    }
+
+    private sealed class CancelAllButton : IBusSender;
+
+    // Cancel all (header, DOM, orders table): the trading system passes it on to the trigger
+    // orders too, so a waiting trigger order is cancelled with the exchange orders.
+    [AvaloniaFact]
+    public async Task CancelAll_ThroughTheTradingSystem_CancelsWaitingTriggerOrders()
+    {
+        TestModeSetup.StartUserServices();
+        var symbol = new PropBraroroSymbol(8, 3, "GAZP", "Gazprom", "", "RUB", "TQBR", SymbolType.Stock, 0.01m, 0.1m, 10m, 1, true);
+        var order = new Order("trigger-all", symbol, OrderType.TriggerMarket, OrderSide.Buy, DateTime.Now) { TriggerSide = OrderSide.Buy, StopPrice = 200, Quantity = 1 };
+        var tradingSystem = (TradeApp.TradingSystem.Trading.TradingSystem)TradingCore.TradingSystem;
+        var button = new CancelAllButton();
+
+        ProgramCore.BusService.SendMessage(button, TradingCore.TradingSystem, new InputPlaceOrder(order));
+        await WaitUntil(() => tradingSystem.TriggerOrderHandler.GetTriggerOrderByID("trigger-all") is not null);
+
+        ProgramCore.BusService.SendMessage(button, TradingCore.TradingSystem, new InputCancelAllOrders());
+        await WaitUntil(() => tradingSystem.TriggerOrderHandler.GetTriggerOrderByID("trigger-all") is null);
+        Assert.Equal(OrderStatus.Cancelled, order.Status);
     }
 
     private static async Task WaitUntil(Func<bool> condition)
