@@ -265,6 +265,8 @@ internal sealed class GeneralConfig : ViewModelBase, IDBSettings, IDBData, IAppl
     [IgnoreDataMember]
     public string Password
     {
+        // No password is stored as empty (the field's default and what the credentials loader
+        // writes) or null; neither is decrypted.
         get => !string.IsNullOrEmpty(PasswordEncrypted) ? ProgramCore.CryptoProvider.Decrypt(PasswordEncrypted, CryptoDataType.Pass) : string.Empty;
         set
         {
