@@ -1,9 +1,12 @@
+using System.Net;
 using Avalonia;
 using Avalonia.Headless;
 using ReactiveUI.Avalonia;
 using TradeApp.Core;
-using TradeApp.Core.Enums;
 using TradeApp.Core.Product;
+using TradeApp.Stubs.AccountServer;
+using TradeApp.TradingSystem;
+using TradeApp.TradingSystem.Braroro;
 
 [assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(TradeApp.Tests.Windows.HeadlessSetup))]
 
@@ -16,6 +19,9 @@ namespace TradeApp.Tests.Windows;
 /// </summary>
 public static class HeadlessSetup
 {
+    private const string Login = "tests@example.invalid", Password = "pw";
+    private static Task? signedIn;
+
     public static AppBuilder BuildAvaloniaApp()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("tradeapp-tests").FullName);
@@ -24,7 +30,27 @@ public static class HeadlessSetup
         return AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions()).UseReactiveUI(_ => { });
     }
 
-    /// <summary>The account's own data folder, as sign-in selects it before any window opens.</summary>
-    internal static void SignIn() =>
-        ProgramCore.SavingManager.CryptoProfile.Select("tests@example.invalid", AppAuthorizationServerType.Prod);
+    /// <summary>
+    /// The start App makes before its windows open, once a process: sign-in (against the account
+    /// server stand-in on a free port) and the account's data and services (LoadCryptoUserData).
+    /// </summary>
+    internal static Task SignInAsync() => signedIn ??= SignInOnceAsync();
+
+    private static async Task SignInOnceAsync()
+    {
+        if (ProgramCore.IsUserDataLoaded)
+            return;
+        // The tests run ProgramCore and TradingCore in their test mode; the program starts both here.
+        ProgramCore.Initialize();
+        if (TradingCore.ExchangeStorage.Count == 0)
+            TradingCore.Initialize();
+        var server = AccountServerApp.Build(new AccountServerOptions { Login = Login, Password = Password, Url = "http://127.0.0.1:0" });
+        await server.StartAsync();
+        Environment.SetEnvironmentVariable("TRADEAPP_ACCOUNT_SERVER", server.Urls.First());
+        var result = await BraroroAuthorizer.AuthorizeAsync(new NetworkCredential(Login, Password));
+        Assert.True(result.IsSuccess, $"{result.FailReason} {result.ServerMessage}");
+        ProgramCore.LoadCryptoUserData();
+        // The sign-in windows other tests open start from an empty form, not this session's login.
+        ProgramCore.ConfigManager.General.Login = ProgramCore.ConfigManager.General.Password = string.Empty;
+    }
 }

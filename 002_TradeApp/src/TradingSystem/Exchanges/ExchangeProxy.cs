@@ -28,6 +28,9 @@ internal sealed class ExchangeProxy : IEquatable<ExchangeProxy>, IDisposable
     private bool lastProxyStatus;
     private DateTime lastProxyHealthCheckTime = DateTime.MinValue;
 
+    // For EF Core, which sets the stored properties (a parameter "id" would look for "Id", not "ID").
+    private ExchangeProxy() { }
+
     /// <summary>
     /// Creates a proxy without authentication data.
     /// </summary>

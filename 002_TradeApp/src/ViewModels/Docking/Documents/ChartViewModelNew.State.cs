@@ -62,7 +62,7 @@ internal sealed partial class ChartViewModelNew
     private static UpdateAllOpenInterestMessage? FfcFPKPv1b;
     private static Dictionary<int, List<int[]>>? HguGtyaDxE;
     private static List<int>? YhDFJtuOeh;
-    private static AvaloniaList<ThemeSettings>? VvmF2Z5pej;
+    private static AvaloniaList<ThemeSettings>? VvmF2Z5pej = [];
     private bool jMPFn3ZJ0Z;
     private int aJFFDpaCXD;
     private bool V30FtdUgXB;

@@ -148,7 +148,7 @@ internal sealed partial class DomViewModel
     private Dictionary<long, AskRange>? beIhZ92Kab;
     private SKTypeface cw4vrK2UIy;
     private bool e2GvUBel8Q;
-    private static AvaloniaList<VisualSettings> ftHv4VXHkC;
+    private static AvaloniaList<VisualSettings> ftHv4VXHkC = [];
     private decimal gwvvuUIw1T;
     private int jedvRFOtLc;
     private bool jjYvf2EaHo;

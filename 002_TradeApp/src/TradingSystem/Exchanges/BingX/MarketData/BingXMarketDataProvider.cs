@@ -17,7 +17,6 @@ internal sealed class BingXMarketDataProvider : BaseRootMarketDataProvider
     public BingXMarketDataProvider(MarketDataProviderType type, IExchange exchange, ExchangeCredential credential, HttpMessageHandler? handler = null) : base(type, exchange, credential, handler)
     {
         ArgumentNullException.ThrowIfNull(exchange);
-        ArgumentNullException.ThrowIfNull(credential);
     }
 
     /// <summary>
