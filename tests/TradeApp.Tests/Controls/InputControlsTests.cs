@@ -27,6 +27,6 @@ public sealed class InputControlsTests
         Assert.Contains(toggle.GetVisualDescendants().OfType<TextBlock>(), x => x.Text == "Sound");
         Assert.Contains(number.GetVisualDescendants().OfType<NumericUpDown>(), x => x.Value == 5m && x.Maximum == 10m);
         window.Close();
-        Assert.Empty(log.Entries);
+        log.AssertNone();
     }
 }

@@ -41,5 +41,8 @@ internal sealed class ViewLog : ILogSink, IDisposable
             entries.Add($"[{area}] {source?.GetType().Name}: {text}");
     }
 
+    /// <summary>Fails with every distinct entry when the view logged any.</summary>
+    public void AssertNone() => Assert.True(Entries.Count == 0, string.Join(Environment.NewLine, Entries.Distinct()));
+
     public void Dispose() => Logger.Sink = previous;
 }

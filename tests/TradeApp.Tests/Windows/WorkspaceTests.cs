@@ -28,7 +28,7 @@ public sealed class WorkspaceTests
 
         Assert.Equal(3, tabs.VisibleDockables!.Count);
         Assert.IsType<TabGroupViewModel>(tabs.VisibleDockables[2]);
-        Assert.Empty(log.Entries);
+        log.AssertNone();
         (window.Host as Window)?.Close();
     }
 }

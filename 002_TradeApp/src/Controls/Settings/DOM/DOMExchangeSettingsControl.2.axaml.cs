@@ -42,9 +42,9 @@ public partial class DOMExchangeSettingsControl : UserControl
 
         var hint = new MultiBinding { Converter = hintConverter };
         hint.Bindings.Add(new ReflectionBinding { Path = "Hint", Converter = localizeConverter });
-        // The element-name binding reads validation errors from the owning combo box, not the
+        // The binding reads validation errors from the owning combo box (found by its name), not the
         // item, so the tooltip shows the box's errors alongside each item's hint.
-        hint.Bindings.Add(new ReflectionBinding { Path = "(DataValidationErrors.Errors)", ElementName = depthComboBoxName });
+        hint.Bindings.Add(new ReflectionBinding { Path = "(DataValidationErrors.Errors)", Source = this.FindControl<Control>(depthComboBoxName), TypeResolver = (_, _) => typeof(DataValidationErrors) });
         toolTip.Bind(ContentControl.ContentProperty, hint);
 
         return titleText;
