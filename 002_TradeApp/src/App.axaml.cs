@@ -35,7 +35,6 @@ public partial class App : Application
         WinBorderlessWindows.Register();
 
         AvaloniaXamlLoader.Load(this);
-        ThemePalettes.Register(Resources);
 
         // Crypto mode starts with the Asphalt theme until user data is loaded, which can then
         // apply the user's own theme.

@@ -28,9 +28,6 @@ internal sealed class ExchangeProxy : IEquatable<ExchangeProxy>, IDisposable
     private bool lastProxyStatus;
     private DateTime lastProxyHealthCheckTime = DateTime.MinValue;
 
-    // For EF Core, which sets the stored properties (a parameter "id" would look for "Id", not "ID").
-    private ExchangeProxy() { }
-
     /// <summary>
     /// For the database context, which sets the properties after making the proxy: the other
     /// constructors' parameters (id, encryptedPassword) do not name its properties (ID,
