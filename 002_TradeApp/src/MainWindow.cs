@@ -46,6 +46,8 @@ namespace TradeApp;
 /// </summary>
 sealed partial class MainWindow : TradeAppBaseHostWindow<MainWindowViewModel>, INotifiable
 {
+    public MainWindow() => InitializeComponent();
+
     public UserNotificationsManager NotificationManager
     {
         // Throws until OnOpened has created the manager.

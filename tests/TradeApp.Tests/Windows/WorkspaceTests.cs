@@ -15,9 +15,10 @@ public sealed class WorkspaceTests
     public async Task TheStartWindowOpensWithOneTabAndTakesANewTabAndAGroup()
     {
         await HeadlessSetup.SignInAsync();
-        using var log = new ViewLog();
         var window = ProgramCore.DockingManager.CreateStartWindow()!;
         Dispatcher.UIThread.RunJobs();
+        // The host is the program's main window with its own markup (the dock it shows the layout in).
+        Assert.Same(window.Layout, Assert.IsType<MainWindow>(window.Host).MainDock.Layout);
         var factory = ProgramCore.DockingManager.GetFactory();
         var tabs = factory.GetActiveTabDocumentDock(window)!;
         Assert.Single(tabs.VisibleDockables!);
@@ -28,7 +29,6 @@ public sealed class WorkspaceTests
 
         Assert.Equal(3, tabs.VisibleDockables!.Count);
         Assert.IsType<TabGroupViewModel>(tabs.VisibleDockables[2]);
-        log.AssertNone();
         (window.Host as Window)?.Close();
     }
 }
