@@ -5,7 +5,6 @@ using ReactiveUI.Avalonia;
 using TradeApp.Core;
 using TradeApp.Core.Product;
 using TradeApp.Stubs.AccountServer;
-using TradeApp.TradingSystem;
 using TradeApp.TradingSystem.Braroro;
 
 [assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(TradeApp.Tests.Windows.HeadlessSetup))]
@@ -42,8 +41,7 @@ public static class HeadlessSetup
             return;
         // The tests run ProgramCore and TradingCore in their test mode; the program starts both here.
         ProgramCore.Initialize();
-        if (TradingCore.ExchangeStorage.Count == 0)
-            TradingCore.Initialize();
+        Exchanges.ExchangeTestKit.EnsureExchanges();
         var server = AccountServerApp.Build(new AccountServerOptions { Login = Login, Password = Password, Url = "http://127.0.0.1:0" });
         await server.StartAsync();
         Environment.SetEnvironmentVariable("TRADEAPP_ACCOUNT_SERVER", server.Urls.First());
