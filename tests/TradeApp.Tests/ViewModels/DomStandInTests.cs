@@ -1,6 +1,8 @@
 using System.Globalization;
 using System.Text.Json;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using TradeApp.Core.Docking;
 using Braroro.Enums;
 using TradeApp.Core;
 using TradeApp.Models.Configuration.App;
@@ -12,13 +14,14 @@ using TradeApp.ViewModels.Docking.Documents;
 namespace TradeApp.Tests.ViewModels;
 
 /// <summary>
-/// A DOM (job 6) opened on the stand-in exchange's symbol, as the menu's DOM (DockFactory) makes it
-/// and the symbol selector hands it the symbol: it shows the stand-in's order book.
+/// A DOM (job 6) opened on the stand-in exchange's symbol, as the menu's DOM (DockFactory) makes it,
+/// its view built as the dock builds it and the symbol handed to it as the symbol selector does: it
+/// subscribes and starts its order book from the stand-in's book.
 /// </summary>
 public sealed class DomStandInTests
 {
     [AvaloniaFact]
-    public async Task Dom_ShowsTheStandInExchangesOrderBook()
+    public async Task Dom_OnTheStandInsSymbol_StartsItsOrderBookFromTheStandInsBook()
     {
         await StandInExchange.StartAsync();
         var exchange = TradingCore.ExchangeStorage[ExchangeType.Binance];
@@ -28,10 +31,21 @@ public sealed class DomStandInTests
         // The DOM's font as the account's settings load it when none is stored (ConfigManager.LoadFromDB).
         ProgramCore.ConfigManager.General.Font = GeneralConfig.DefaultFont;
         var dom = new DomViewModel { Title = "DOM", CanFloat = false, HasOwnCloseButton = true };
+        // Its view as the dock builds a document's view (DocumentViewLocator), in a window.
+        var view = new DocumentViewLocator().Build(dom)!;
+        var window = new Window { Width = 800, Height = 600, Content = view, DataContext = dom };
+        window.Show();
         dom.UpdateSymbol(new SelectedSymbolArgs(null!, symbol));
-        for (var end = DateTime.UtcNow.AddSeconds(15); !(dom.BestBid > 0 && dom.BestAsk > dom.BestBid); await Task.Delay(50))
-            Assert.True(DateTime.UtcNow < end, $"the DOM shows no book: {dom.BestBid} {dom.BestAsk}");
-        TestContext.Current.SendDiagnosticMessage($"dom {dom.BestBid} {dom.BestAsk} book {symbol.OrderBook.BestBid} {symbol.OrderBook.BestAsk}");
+        for (var end = DateTime.UtcNow.AddSeconds(15); !dom.IsOrderbookStarted; await Task.Delay(50))
+            Assert.True(DateTime.UtcNow < end, "the DOM did not start its order book");
+
+        // Its middle price comes from the stand-in's book (which walks a few ticks at a time).
+        using var http = new HttpClient();
+        using var depth = JsonDocument.Parse(await http.GetStringAsync(
+            Environment.GetEnvironmentVariable("TRADEAPP_BINANCE_ENDPOINT") + "/fapi/v1/depth?symbol=ETHUSDT&limit=1", TestContext.Current.CancellationToken));
+        long Best(string side) => symbol.GetLongPrice(decimal.Parse(depth.RootElement.GetProperty(side)[0][0].GetString()!, CultureInfo.InvariantCulture));
+        Assert.InRange(dom.MiddlePrice, Best("bids") - 100, Best("asks") + 100);
+        window.Close();
         dom.Dispose();
     }
 }

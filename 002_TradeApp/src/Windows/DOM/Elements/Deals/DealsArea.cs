@@ -668,6 +668,9 @@ internal sealed partial class DealsArea : VisualArea
     {
         if (DomParent.ViewModel is not { } domViewModel)
             return;
+        // A view made before its view model was set (the dock's view locator) makes its buttons now.
+        if (VolumeButtons.Count == 0)
+            InitVolumeButtons(true);
 
         var dealsFull = GetFullBounds();
 
