@@ -16,12 +16,12 @@ namespace TradeApp.Tests.ViewModels;
 /// <summary>
 /// A DOM (job 6) opened on the stand-in exchange's symbol, as the menu's DOM (DockFactory) makes it,
 /// its view built as the dock builds it and the symbol handed to it as the symbol selector does: it
-/// subscribes and starts its order book from the stand-in's book.
+/// shows the stand-in's order book.
 /// </summary>
 public sealed class DomStandInTests
 {
     [AvaloniaFact]
-    public async Task Dom_OnTheStandInsSymbol_StartsItsOrderBookFromTheStandInsBook()
+    public async Task Dom_OnTheStandInsSymbol_ShowsTheStandInsOrderBook()
     {
         await StandInExchange.StartAsync();
         var exchange = TradingCore.ExchangeStorage[ExchangeType.Binance];
@@ -36,14 +36,17 @@ public sealed class DomStandInTests
         var window = new Window { Width = 800, Height = 600, Content = view, DataContext = dom };
         window.Show();
         dom.UpdateSymbol(new SelectedSymbolArgs(null!, symbol));
-        for (var end = DateTime.UtcNow.AddSeconds(15); !dom.IsOrderbookStarted; await Task.Delay(50))
-            Assert.True(DateTime.UtcNow < end, "the DOM did not start its order book");
+        for (var end = DateTime.UtcNow.AddSeconds(15); !(dom.IsOrderbookStarted && dom.BestBid > 0 && dom.BestAsk > dom.BestBid); await Task.Delay(50))
+            Assert.True(DateTime.UtcNow < end, "the DOM shows no order book");
 
-        // Its middle price comes from the stand-in's book (which walks a few ticks at a time).
+        // Its best bid and ask (and middle price) come from the stand-in's book, which walks a few
+        // ticks at a time.
         using var http = new HttpClient();
         using var depth = JsonDocument.Parse(await http.GetStringAsync(
             Environment.GetEnvironmentVariable("TRADEAPP_BINANCE_ENDPOINT") + "/fapi/v1/depth?symbol=ETHUSDT&limit=1", TestContext.Current.CancellationToken));
         long Best(string side) => symbol.GetLongPrice(decimal.Parse(depth.RootElement.GetProperty(side)[0][0].GetString()!, CultureInfo.InvariantCulture));
+        Assert.InRange(dom.BestBid, Best("bids") - 100, Best("bids") + 100);
+        Assert.InRange(dom.BestAsk, Best("asks") - 100, Best("asks") + 100);
         Assert.InRange(dom.MiddlePrice, Best("bids") - 100, Best("asks") + 100);
         window.Close();
         dom.Dispose();

@@ -108,7 +108,7 @@ internal sealed partial class DomViewModel
     private bool FffvC0RDdX;
     private DOMUserConfig FotvHtYb57;
     private bool GTSvjoOUB8;
-    private List<int>? GhJvntJvbw;
+    private List<int>? GhJvntJvbw = [];
     private bool IFfvwm2iaT;
     private decimal IZ0vzDvInQ;
     private IExchangeUserConnection? JccMugottg;
@@ -155,7 +155,7 @@ internal sealed partial class DomViewModel
     private bool puZvZU2GFx;
     private bool qMXvPN9KFJ;
     private string r8lvT14sQ3;
-    private List<int>? rjPvDfuiQW;
+    private List<int>? rjPvDfuiQW = [];
     private long ryth0SWSBV;
     private decimal? sjuhNPAR3d;
     private int srGh6FfxhJ;
