@@ -24,7 +24,9 @@ internal static class ExchangeTestKit
         {
             if (!ProductContext.IsInitialized)
                 ProductContext.InitializeForTests(ProductCatalog.GetProfile(ProductCatalog.CryptoProductId));
-            _ = TradingCore.ExchangeStorage.Count;
+            // The test mode (TestModeSetup) keeps TradingCore's static constructor from starting it.
+            if (TradingCore.ExchangeStorage.Count == 0)
+                TradingCore.Initialize();
         }
     }
 
@@ -59,5 +61,19 @@ internal sealed class CannedReplyHandler(HttpStatusCode status, string body) : H
         Request = request;
         RequestBody = request.Content is null ? null : await request.Content.ReadAsStringAsync(cancellationToken);
         return new HttpResponseMessage(status) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
+    }
+}
+
+/// <summary>Runs an order book's own processing loop and waits (at most a second) for what it should reach.</summary>
+internal static class BookDriver
+{
+    public static async Task<bool> PushAsync(TradeApp.TradingSystem.Exchanges.OrderBook book, Func<bool> reached, params TradeApp.Models.TradingSystem.OrderBookUpdate[] updates)
+    {
+        book.StartProcess();
+        foreach (var update in updates)
+            book.Update(update);
+        for (var waited = 0; waited < 1000 && !reached(); waited += 10)
+            await Task.Delay(10);
+        return reached();
     }
 }

@@ -146,7 +146,7 @@ internal sealed partial class DomViewModel
     private static bool bZ8v52Eb1W;
     private SKTypeface cw4vrK2UIy;
     private bool e2GvUBel8Q;
-    private static AvaloniaList<VisualSettings> ftHv4VXHkC;
+    private static AvaloniaList<VisualSettings> ftHv4VXHkC = [];
     private decimal gwvvuUIw1T;
     private int jedvRFOtLc;
     private bool jjYvf2EaHo;
