@@ -56,10 +56,11 @@ namespace TradeApp.TradingSystem.Exchanges.Hyperliquid.MarketData;
 
         protected override void SnapshotProcess(OrderBookUpdate snapshotData)
         {
-            base.SnapshotProcess(snapshotData);
-            // The levels take the snapshot's, so the next full book removes the ones it lacks.
+            // The levels take the snapshot's (before SnapshotSet shows), so the next full book
+            // removes the ones it lacks.
             GetOrderBookIncrementsByQuantity(snapshotData.Bids, _bidLevels);
             GetOrderBookIncrementsByQuantity(snapshotData.Asks, _askLevels);
+            base.SnapshotProcess(snapshotData);
         }
 
         protected override void Clear(bool isForced = false)

@@ -58,10 +58,10 @@ internal sealed class UpBitSpotOrderBook : OrderBook
 
     protected override void SnapshotProcess(OrderBookUpdate snapshotData)
     {
-        base.SnapshotProcess(snapshotData);
         // The caches take the snapshot's levels, so the next full book removes the ones it lacks.
         OptimizeArray(snapshotData.Bids, _bidCache);
         OptimizeArray(snapshotData.Asks, _askCache);
+        base.SnapshotProcess(snapshotData);
     }
 
     protected override void Clear(bool isForced = false)
