@@ -15,32 +15,19 @@ using Braroro.Utils;
 namespace TradeApp.Tests.Servers;
 
 /// <summary>
-/// The account stand-in on a free port, which TRADEAPP_ACCOUNT_SERVER points the terminal at (read
-/// once a process), with the terminal's data folder in a temporary one.
+/// The test process's account stand-in (HeadlessSetup), which TRADEAPP_ACCOUNT_SERVER points the
+/// terminal at (read once a process).
 /// </summary>
 public sealed class AccountStandIn : IAsyncLifetime
 {
-    internal WebApplication Server { get; } = AccountServerApp.Build(new AccountServerOptions
-    {
-        Login = "trader", Password = "pa55", Url = "http://127.0.0.1:0",
-    });
-
-    private readonly DirectoryInfo _dataFolder = Directory.CreateTempSubdirectory("tradeapp-signin-");
-
     public async ValueTask InitializeAsync()
     {
-        await Server.StartAsync();
-        Environment.SetEnvironmentVariable("TRADEAPP_ACCOUNT_SERVER", Server.Urls.First());
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataFolder.FullName);
+        await Windows.HeadlessSetup.StartAccountServerAsync();
         if (!ProductContext.IsInitialized)
             ProductContext.InitializeForTests(ProductCatalog.GetProfile("crypto"));
     }
 
-    public async ValueTask DisposeAsync()
-    {
-        await Server.DisposeAsync();
-        _dataFolder.Delete(true);
-    }
+    public ValueTask DisposeAsync() => ValueTask.CompletedTask;
 }
 
 /// <summary>
@@ -51,12 +38,11 @@ public sealed class CryptoSignInTests(AccountStandIn standIn) : IClassFixture<Ac
 {
     private AuthorizationWindowViewModel SignInWindow(out AuthorizationWindow window, string password)
     {
-        Assert.NotEmpty(standIn.Server.Urls);
         if (ProgramCore.ConfigManager is null)
             ProgramCore.Initialize();
         window = new AuthorizationWindow();
         var viewModel = (AuthorizationWindowViewModel)window.DataContext!;
-        viewModel.Login = "trader";
+        viewModel.Login = Windows.HeadlessSetup.Login;
         viewModel.Password = password;
         return viewModel;
     }
@@ -64,7 +50,7 @@ public sealed class CryptoSignInTests(AccountStandIn standIn) : IClassFixture<Ac
     [AvaloniaFact]
     public async Task SignIn_StartedAccount_ClosesTheWindowAndAuthorizesItsProfileForTheUserData()
     {
-        var viewModel = SignInWindow(out var window, "pa55");
+        var viewModel = SignInWindow(out var window, Windows.HeadlessSetup.Password);
         var shown = window.ShowAndWaitAsync();
 
         await viewModel.AuthorizeAsync(window);

@@ -21,7 +21,8 @@ namespace TradeApp.Tests.Windows;
 /// </summary>
 public static class HeadlessSetup
 {
-    private const string Login = "tests@example.invalid", Password = "pw";
+    internal const string Login = "tests@example.invalid", Password = "pw";
+    private static Task? accountServer;
     private static Task? signedIn;
 
     public static AppBuilder BuildAvaloniaApp()
@@ -38,6 +39,19 @@ public static class HeadlessSetup
     /// </summary>
     internal static Task SignInAsync() => signedIn ??= SignInOnceAsync();
 
+    /// <summary>
+    /// The account server stand-in of the whole test process, on a free port: the terminal reads
+    /// TRADEAPP_ACCOUNT_SERVER once a process, so every test that signs in talks to this one.
+    /// </summary>
+    internal static Task StartAccountServerAsync() => accountServer ??= StartAccountServerOnceAsync();
+
+    private static async Task StartAccountServerOnceAsync()
+    {
+        var server = AccountServerApp.Build(new AccountServerOptions { Login = Login, Password = Password, Url = "http://127.0.0.1:0" });
+        await server.StartAsync();
+        Environment.SetEnvironmentVariable("TRADEAPP_ACCOUNT_SERVER", server.Urls.First());
+    }
+
     private static async Task SignInOnceAsync()
     {
         if (ProgramCore.IsUserDataLoaded)
@@ -45,9 +59,7 @@ public static class HeadlessSetup
         // The tests run ProgramCore and TradingCore in their test mode; the program starts both here.
         ProgramCore.Initialize();
         Exchanges.ExchangeTestKit.EnsureExchanges();
-        var server = AccountServerApp.Build(new AccountServerOptions { Login = Login, Password = Password, Url = "http://127.0.0.1:0" });
-        await server.StartAsync();
-        Environment.SetEnvironmentVariable("TRADEAPP_ACCOUNT_SERVER", server.Urls.First());
+        await StartAccountServerAsync();
         var result = await BraroroAuthorizer.AuthorizeAsync(new NetworkCredential(Login, Password));
         Assert.True(result.IsSuccess, $"{result.FailReason} {result.ServerMessage}");
         ProgramCore.LoadCryptoUserData();

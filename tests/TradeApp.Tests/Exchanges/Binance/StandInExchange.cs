@@ -50,13 +50,13 @@ internal static class StandInExchange
     /// then ProgramCore's notification provider (InitializeServices) and clock (StartUserServices,
     /// after TradingCore's fast clock), which the connections and the DOM use.
     /// </summary>
-    internal static Task StartAsync()
+    internal static async Task StartAsync()
     {
+        await HeadlessSetup.SignInAsync();
         lock (Server)
         {
             if (!_started)
             {
-                HeadlessSetup.SignIn();
                 if (!TradingCore.ExchangeStorage.Contains(ExchangeType.Binance))
                     TradingCore.Initialize();
                 new ExchangeDBContext().Dispose();
@@ -68,7 +68,7 @@ internal static class StandInExchange
             }
         }
 
-        return Server.Value;
+        await Server.Value;
     }
 
     private static void Set(string property, object value) =>
