@@ -1,13 +1,14 @@
 using System.Reflection;
 using Avalonia.Headless.XUnit;
-using Microsoft.AspNetCore.Builder;
 using TradeApp.Core;
 using TradeApp.Core.Enums;
-using TradeApp.Core.Product;
 using TradeApp.Core.Utils;
 using TradeApp.Models.Authorization;
-using TradeApp.Stubs.AccountServer;
 using TradeApp.TradingSystem.Braroro;
+using Microsoft.AspNetCore.Builder;
+using TradeApp.Stubs.AccountServer;
+using TradeApp.Tests.Exchanges;
+using TradeApp.Tests.Windows;
 using TradeApp.ViewModels;
 using TradeApp.Windows;
 using Braroro.Utils;
@@ -15,79 +16,78 @@ using Braroro.Utils;
 namespace TradeApp.Tests.Servers;
 
 /// <summary>
-/// The account stand-in on a free port, which TRADEAPP_ACCOUNT_SERVER points the terminal at (read
-/// once a process), with the terminal's data folder in a temporary one.
+/// The account stand-in on a free port with the tests' account, which TRADEAPP_ACCOUNT_SERVER
+/// points the terminal at (read once a process: HeadlessSetup's stand-in, when it came first, holds
+/// the same account).
 /// </summary>
 public sealed class AccountStandIn : IAsyncLifetime
 {
-    internal WebApplication Server { get; } = AccountServerApp.Build(new AccountServerOptions
+    private readonly WebApplication _server = AccountServerApp.Build(new AccountServerOptions
     {
-        Login = "trader", Password = "pa55", Url = "http://127.0.0.1:0",
+        Login = HeadlessSetup.Login, Password = HeadlessSetup.Password, Url = "http://127.0.0.1:0",
     });
-
-    private readonly DirectoryInfo _dataFolder = Directory.CreateTempSubdirectory("tradeapp-signin-");
 
     public async ValueTask InitializeAsync()
     {
-        await Server.StartAsync();
-        Environment.SetEnvironmentVariable("TRADEAPP_ACCOUNT_SERVER", Server.Urls.First());
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataFolder.FullName);
-        if (!ProductContext.IsInitialized)
-            ProductContext.InitializeForTests(ProductCatalog.GetProfile("crypto"));
+        await _server.StartAsync();
+        if (Environment.GetEnvironmentVariable("TRADEAPP_ACCOUNT_SERVER") is null)
+            Environment.SetEnvironmentVariable("TRADEAPP_ACCOUNT_SERVER", _server.Urls.First());
     }
 
-    public async ValueTask DisposeAsync()
-    {
-        await Server.DisposeAsync();
-        _dataFolder.Delete(true);
-    }
+    public ValueTask DisposeAsync() => _server.DisposeAsync();
 }
 
 /// <summary>
 /// Crypto sign-in as the sign-in window runs it: its view model sends the typed login and password
 /// through BraroroAuthorizer to the account stand-in.
 /// </summary>
-public sealed class CryptoSignInTests(AccountStandIn standIn) : IClassFixture<AccountStandIn>
+public sealed class CryptoSignInTests : IClassFixture<AccountStandIn>
 {
-    private AuthorizationWindowViewModel SignInWindow(out AuthorizationWindow window, string password)
+    private static Task<(AuthorizationWindow Window, AuthorizationWindowViewModel ViewModel)> SignInWindowAsync(string password)
     {
-        Assert.NotEmpty(standIn.Server.Urls);
-        if (ProgramCore.ConfigManager is null)
-            ProgramCore.Initialize();
-        window = new AuthorizationWindow();
+        // The exchanges sign-in hands their help links to, registered as the program starts them.
+        ExchangeTestKit.EnsureExchanges();
+        var window = new AuthorizationWindow();
         var viewModel = (AuthorizationWindowViewModel)window.DataContext!;
-        viewModel.Login = "trader";
+        viewModel.Login = HeadlessSetup.Login;
         viewModel.Password = password;
-        return viewModel;
+        return Task.FromResult((window, viewModel));
     }
+
+    /// <summary>The view model's own sign-in call (the window's command runs it, and shows a failure in a dialog).</summary>
+    private static Func<Task<AuthorizeResult>> Core(AuthorizationWindowViewModel viewModel) =>
+        typeof(AuthorizationWindowViewModel).GetMethod("AuthorizeCoreAsync", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .CreateDelegate<Func<Task<AuthorizeResult>>>(viewModel);
 
     [AvaloniaFact]
     public async Task SignIn_StartedAccount_ClosesTheWindowAndAuthorizesItsProfileForTheUserData()
     {
-        var viewModel = SignInWindow(out var window, "pa55");
+        var (window, viewModel) = await SignInWindowAsync(HeadlessSetup.Password);
         var shown = window.ShowAndWaitAsync();
+        string? error = null;
 
-        await viewModel.AuthorizeAsync(window);
+        await viewModel.AuthorizeAsync(Core(viewModel), () => window.HideWithResult(true), message => Task.FromResult(error = message));
 
+        Assert.Null(error);
         Assert.True(await shown);
         // What ProgramCore.LoadCryptoUserData checks before it loads the account's data.
         BraroroAuthorizer.EnsureCryptoAuthorization(ProgramCore.SavingManager.CryptoProfile.Current);
+        ProgramCore.ConfigManager.General.Login = ProgramCore.ConfigManager.General.Password = string.Empty;
     }
 
     [AvaloniaFact]
     public async Task SignIn_WrongPassword_ShowsTheTerminalsRefusalAndAuthorizesNothing()
     {
-        var viewModel = SignInWindow(out _, "wrong");
-        var authorize = typeof(AuthorizationWindowViewModel).GetMethod("AuthorizeCoreAsync", BindingFlags.Instance | BindingFlags.NonPublic)!
-            .CreateDelegate<Func<Task<AuthorizeResult>>>(viewModel);
+        var (_, viewModel) = await SignInWindowAsync("wrong");
         var authorized = false;
         string? shown = null;
 
-        await viewModel.AuthorizeAsync(authorize, () => authorized = true, message => Task.FromResult(shown = message));
+        await viewModel.AuthorizeAsync(Core(viewModel), () => authorized = true, message => Task.FromResult(shown = message));
 
         Assert.False(authorized);
         Assert.Equal(ProgramCore.Localizer[AuthorizeFailReason.WrongUsernamePassword.GetDescription()].WordWrap(40), shown);
         Assert.Throws<InvalidOperationException>(() =>
             BraroroAuthorizer.EnsureCryptoAuthorization(ProgramCore.SavingManager.CryptoProfile.Current));
+        ProgramCore.ConfigManager.General.Login = ProgramCore.ConfigManager.General.Password = string.Empty;
     }
 }

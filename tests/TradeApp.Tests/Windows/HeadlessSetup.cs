@@ -21,7 +21,7 @@ namespace TradeApp.Tests.Windows;
 /// </summary>
 public static class HeadlessSetup
 {
-    private const string Login = "tests@example.invalid", Password = "pw";
+    internal const string Login = "tests@example.invalid", Password = "pw";
     private static Task? signedIn;
 
     public static AppBuilder BuildAvaloniaApp()

@@ -56,7 +56,7 @@ internal static class StandInExchange
         {
             if (!_started)
             {
-                HeadlessSetup.SignIn();
+                ProgramCore.SavingManager.CryptoProfile.Select("tests@example.invalid", TradeApp.Core.Enums.AppAuthorizationServerType.Prod);
                 if (!TradingCore.ExchangeStorage.Contains(ExchangeType.Binance))
                     TradingCore.Initialize();
                 new ExchangeDBContext().Dispose();
