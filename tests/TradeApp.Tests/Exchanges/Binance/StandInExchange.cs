@@ -8,7 +8,6 @@ using TradeApp.Core;
 using TradeApp.Core.SoundNotifications;
 using TradeApp.Core.Configuration.Contexts;
 using TradeApp.TradingSystem;
-using TradeApp.Tests.Windows;
 using TradeApp.Stubs.Exchange;
 
 namespace TradeApp.Tests.Exchanges.Binance;
@@ -44,8 +43,7 @@ internal static class StandInExchange
 
     /// <summary>
     /// Starts the stand-in, and once what the program's start gives the connector (the tests run
-    /// ProgramCore and TradingCore in their test mode, which starts neither): the account's data
-    /// folder as sign-in selects it; TradingCore's exchanges (TradingCore.Initialize) and the
+    /// ProgramCore and TradingCore in their test mode, which starts neither): TradingCore's exchanges (TradingCore.Initialize) and the
     /// exchanges database, with Binance's market data on for both markets (its settings' defaults);
     /// then ProgramCore's notification provider (InitializeServices) and clock (StartUserServices,
     /// after TradingCore's fast clock), which the connections and the DOM use.
@@ -56,7 +54,6 @@ internal static class StandInExchange
         {
             if (!_started)
             {
-                HeadlessSetup.SignIn();
                 if (!TradingCore.ExchangeStorage.Contains(ExchangeType.Binance))
                     TradingCore.Initialize();
                 new ExchangeDBContext().Dispose();
