@@ -24,7 +24,8 @@ public class OrderBookBaseTests
     {
         var book = SnapshotBook(out _);
 
-        Assert.True(await BookDriver.PushAsync(book, () => book.LastSequenceNumber == 101,
+        // The sequence number moves before the levels do, so the wait is on the last side written.
+        Assert.True(await BookDriver.PushAsync(book, () => book.BestBid == 100,
             new BitgetOrderBookUpdate { PreviousUpdateID = 100, LastUpdateId = 101, Asks = [new(101, 0), new(103, 1)], Bids = [new(100, 2)] }));
 
         Assert.Equal([new OrderBookEntry(102, 6), new OrderBookEntry(103, 1)], book.Asks);
@@ -39,7 +40,7 @@ public class OrderBookBaseTests
     {
         var book = SnapshotBook(out _);
 
-        Assert.True(await BookDriver.PushAsync(book, () => book.LastSequenceNumber == 101,
+        Assert.True(await BookDriver.PushAsync(book, () => book.BestBid == 100,
             new BitgetOrderBookUpdate { PreviousUpdateID = 90, LastUpdateId = 95, Asks = [new(101, 0)] },
             new BitgetOrderBookUpdate { PreviousUpdateID = 100, LastUpdateId = 101, Bids = [new(100, 1)] }));
 

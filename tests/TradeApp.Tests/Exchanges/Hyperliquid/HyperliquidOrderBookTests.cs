@@ -25,7 +25,7 @@ public class HyperliquidOrderBookTests
         Assert.False(next.IsSnapshot);
         Assert.Equal([new OrderBookEntry(99, 3), new OrderBookEntry(100, 0)], next.Bids);
         Assert.Empty(next.Asks);
-        Assert.True(await BookDriver.PushAsync(book, () => book.LastSequenceNumber == 2, next));
+        Assert.True(await BookDriver.PushAsync(book, () => book.BidCount == 1, next));
         Assert.Equal([new OrderBookEntry(99, 3)], book.Bids);
         book.StopProcess();
     }
@@ -43,7 +43,7 @@ public class HyperliquidOrderBookTests
         var next = new HyperliquidOrderBookUpdate { IsSnapshot = true, LastUpdateId = 2, Bids = [new(99, 2)], Asks = [new(101, 1)] };
         book.ConvertToIncrement(ref next);
 
-        Assert.True(await BookDriver.PushAsync(book, () => book.LastSequenceNumber == 2, next));
+        Assert.True(await BookDriver.PushAsync(book, () => book.BidCount == 1, next));
         Assert.Equal([new OrderBookEntry(99, 2)], book.Bids);
         book.StopProcess();
     }

@@ -56,7 +56,7 @@ public class KrakenOrderBookTests
     {
         var book = SnapshotBook(2);
 
-        Assert.True(await BookDriver.PushAsync(book, () => book.LastSequenceNumber == 1,
+        Assert.True(await BookDriver.PushAsync(book, () => book.BestBid == 452840 && book.BidCount == 2,
             new KrakenSpotOrderBookUpdate { LastUpdateId = 1, Asks = [new(452850, 1)], Bids = [new(452840, 1)] }));
 
         Assert.Equal([new OrderBookEntry(452850, 1), new OrderBookEntry(452852, 100000)], book.Asks);

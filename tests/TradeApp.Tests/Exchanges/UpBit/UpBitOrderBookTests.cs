@@ -29,7 +29,7 @@ public class UpBitOrderBookTests
         Assert.False(full.IsSnapshot);
         Assert.Equal([new OrderBookEntry(98, 1), new OrderBookEntry(100, 0)], full.Bids);
         Assert.Equal([new OrderBookEntry(101, 3)], full.Asks);
-        Assert.True(await BookDriver.PushAsync(book, () => book.LastSequenceNumber == 2, full));
+        Assert.True(await BookDriver.PushAsync(book, () => book.BestBid == 99 && book.BidCount == 2, full));
         Assert.Equal([new OrderBookEntry(99, 2), new OrderBookEntry(98, 1)], book.Bids);
         Assert.Equal(99, book.BestBid);
         book.StopProcess();
