@@ -114,8 +114,6 @@ sealed partial class MainWindow : TradeAppBaseHostWindow<MainWindowViewModel>, I
         set => _tablesWidget = value;
     }
 
-    public MainWindow() => InitializeComponent();
-
     #region Event handlers
 
     protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs change)

@@ -1,6 +1,8 @@
+using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using TradeApp.Core.Enums.HotKeys;
 using TradeApp.Core.HotKeys;
+using TradeApp.Tests.Windows;
 using TradeApp.Windows.Tables.Watchlist.Commands;
 
 namespace TradeApp.Tests.Core;
@@ -11,9 +13,10 @@ namespace TradeApp.Tests.Core;
 /// </summary>
 public sealed class HotKeyStorageTests
 {
-    [Fact]
-    public void ABoundKeyIsSavedAndFoundAfterTheNextStart()
+    [AvaloniaFact]
+    public async Task ABoundKeyIsSavedAndFoundAfterTheNextStart()
     {
+        await HeadlessSetup.SignInAsync();
         var manager = new HotKeysManager();
         var ctrlF = new HotKey(Key.F, KeyModifiers.Control);
 

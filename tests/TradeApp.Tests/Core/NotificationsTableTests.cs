@@ -5,6 +5,7 @@ using TradeApp.Core.Configuration.Contexts;
 using TradeApp.Core.Enums;
 using TradeApp.Core.UserNotifications;
 using TradeApp.Models.Notification;
+using TradeApp.Tests.Exchanges;
 
 namespace TradeApp.Tests.Core;
 
@@ -25,6 +26,7 @@ public sealed class NotificationsTableTests : IDisposable
     [AvaloniaFact]
     public void AnExchangesNoticeOfTodayIsShownAgainAfterARestart()
     {
+        ExchangeTestKit.EnsureExchanges();
         var path = Path.Combine(_folder, ExchangeDBContext.DBFileName);
         var notices = new TableNotifier();
         notices.Notify(new NotificationSettings(NotificationType.Table).WithExchange(ExchangeType.Bybit).WithErrorCode(10006).WithKBAnchor("rate-limits"), "Too many visits");

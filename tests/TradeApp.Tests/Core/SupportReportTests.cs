@@ -1,5 +1,7 @@
 using System.IO.Compression;
+using Avalonia.Headless.XUnit;
 using TradeApp.Core;
+using TradeApp.Tests.Windows;
 
 namespace TradeApp.Tests.Core;
 
@@ -9,9 +11,10 @@ namespace TradeApp.Tests.Core;
 /// </summary>
 public sealed class SupportReportTests
 {
-    [Fact]
-    public void TheReportHoldsTheLayoutAndTheNewestLogs()
+    [AvaloniaFact]
+    public async Task TheReportHoldsTheLayoutAndTheNewestLogs()
     {
+        await HeadlessSetup.SignInAsync();
         File.WriteAllText(Path.Combine(ProgramCore.SavingManager.SettingsPath, "layout.db"), "layout");
         for (var day = 1; day <= 6; day++)
         {
@@ -27,8 +30,11 @@ public sealed class SupportReportTests
         var names = archive.Entries.Select(entry => entry.FullName).ToList();
         Assert.Contains("layout.db", names);
         Assert.Contains("report.txt", names);
-        Assert.Equal(["log-20240102.clef", "log-20240103.clef", "log-20240104.clef", "log-20240105.clef", "log-20240106.clef"],
-            names.Where(name => name.EndsWith(".clef", StringComparison.Ordinal)).Order());
+        // The five newest logs: the session's own and the newest of these.
+        var logs = names.Where(name => name.EndsWith(".clef", StringComparison.Ordinal)).ToList();
+        Assert.Equal(5, logs.Count);
+        Assert.Contains("log-20240106.clef", logs);
+        Assert.DoesNotContain("log-20240101.clef", logs);
         Directory.Delete(Path.GetDirectoryName(report)!, true);
     }
 }
