@@ -37,11 +37,12 @@ public sealed class LocalDatabasesTests : IDisposable
             Assert.Equal(2, AppliedMigrations(exchanges).Count);
         using (new LayoutDBContext(PathOf(LayoutDBContext.DBFileName)))
         using (new HotkeysDBContext(PathOf(HotkeysDBContext.DBFileName)))
+        using (new ExchangeProxyDBContext(PathOf("proxies.db")))
         using (new TradingSystemDBContext(PathOf("trading.db")))
         {
         }
 
-        foreach (var file in new[] { "general_config.db", "exchanges.db", "layout.db", "hotkeys.db", "trading.db" })
+        foreach (var file in new[] { "general_config.db", "exchanges.db", "layout.db", "hotkeys.db", "proxies.db", "trading.db" })
             Assert.True(File.Exists(PathOf(file)), file);
 
         // The next start opens the database that is there.
