@@ -91,7 +91,7 @@ public class PropExchangeLoopbackTests
                     var request = await PropLoopbackServer.ReadFrameAsync(stream);
                     if (request[0] != 103)
                         continue;
-                    cancel.SetResult(request);
+                    cancel.TrySetResult(request);
                     using var reader = new BinaryReader(new MemoryStream(request));
                     reader.ReadBytes(2);
                     var transactionId = reader.ReadString();

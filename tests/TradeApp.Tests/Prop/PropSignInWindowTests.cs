@@ -45,6 +45,9 @@ public class PropSignInWindowTests
     public void ChoosingAnotherServer_ShowsThatServersOwnCredentials()
     {
         var viewModel = new PropBraroroAuthorizationWindowViewModel(new PropBraroroAuthorizer(new PropBraroroLoginService(new PropBraroroLoginTcpTransport())));
+        // The configuration is the process's own: start from an empty form and no saved servers.
+        viewModel.Login = viewModel.Password = "";
+        ProgramCore.ConfigManager.PropLogin.LoadCredentials([]);
         viewModel.SelectedEnvironment = PropBraroroLoginEnvironment.Test;
         viewModel.Login = "tester";
         viewModel.Password = "pw";
