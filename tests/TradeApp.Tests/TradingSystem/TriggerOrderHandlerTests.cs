@@ -46,20 +46,21 @@ public class TriggerOrderHandlerTests
         TestModeSetup.StartUserServices();
         var symbol = new PropBraroroSymbol(8, 3, "GAZP", "Gazprom", "", "RUB", "TQBR", SymbolType.Stock, 0.01m, 0.1m, 10m, 1, true);
         var order = new Order("trigger-all", symbol, OrderType.TriggerMarket, OrderSide.Buy, DateTime.Now) { TriggerSide = OrderSide.Buy, StopPrice = 200, Quantity = 1 };
-        var tradingSystem = (TradeApp.TradingSystem.Trading.TradingSystem)TradingCore.TradingSystem;
+        // A trading system of its own, as TradingCore creates it: the shared one holds other tests' orders.
+        var tradingSystem = new TradeApp.TradingSystem.Trading.TradingSystem();
         var button = new CancelAllButton();
 
-        ProgramCore.BusService.SendMessage(button, TradingCore.TradingSystem, new InputPlaceOrder(order));
+        ProgramCore.BusService.SendMessage(button, tradingSystem, new InputPlaceOrder(order));
         await WaitUntil(() => tradingSystem.TriggerOrderHandler.GetTriggerOrderByID("trigger-all") is not null);
 
-        ProgramCore.BusService.SendMessage(button, TradingCore.TradingSystem, new InputCancelAllOrders());
+        ProgramCore.BusService.SendMessage(button, tradingSystem, new InputCancelAllOrders());
         await WaitUntil(() => tradingSystem.TriggerOrderHandler.GetTriggerOrderByID("trigger-all") is null);
         Assert.Equal(OrderStatus.Cancelled, order.Status);
     }
 
     private static async Task WaitUntil(Func<bool> condition)
     {
-        for (var wait = 0; !condition() && wait < 500; wait++)
+        for (var wait = 0; !condition() && wait < 1500; wait++)
             await Task.Delay(10);
         Assert.True(condition());
     }

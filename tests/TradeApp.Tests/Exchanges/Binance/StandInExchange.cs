@@ -50,7 +50,7 @@ internal static class StandInExchange
     /// </summary>
     internal static async Task StartAsync()
     {
-        await HeadlessSetup.SignInAsync();
+        await Windows.HeadlessSetup.SignInAsync();
         lock (Server)
         {
             if (!_started)
