@@ -13,8 +13,16 @@ namespace TradeApp.Tests.TradingSystem;
 // A trigger order waits in the terminal: it is open until a trade of its symbol reaches its stop
 // price (at or below it for a sell trigger), then it leaves the trigger book and its exchange
 // order goes to the trading system.
-public class TriggerOrderHandlerTests
+public class TriggerOrderHandlerTests : IDisposable
 {
+    // The symbols here belong to no exchange, so the placement notice the trading system raises for
+    // a placed trigger order (it reads the symbol's exchange order book) is off in these tests.
+    private readonly bool _placementNotice = ProgramCore.ConfigManager.Notifications.IsOrderPlacementNotificationEnabled;
+
+    public TriggerOrderHandlerTests() => ProgramCore.ConfigManager.Notifications.IsOrderPlacementNotificationEnabled = false;
+
+    public void Dispose() => ProgramCore.ConfigManager.Notifications.IsOrderPlacementNotificationEnabled = _placementNotice;
+
     [AvaloniaFact]
     public async Task SellTrigger_FiresOnATradeAtItsStopPrice_ALowerOneWaits()
     {
