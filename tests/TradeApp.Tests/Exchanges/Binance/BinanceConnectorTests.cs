@@ -39,6 +39,9 @@ public sealed class BinanceConnectorTests
     {
         await StandInExchange.StartAsync();
         var exchange = TradingCore.ExchangeStorage[ExchangeType.Binance];
+        // The program connects the exchange's market data (its symbols) before any account.
+        if (!exchange.SymbolStorage.GetSymbols(SymbolType.Future).Any(s => s.Name == "BTCUSDT"))
+            Assert.True(await exchange.ConnectMarketDataAsync(null!, new CancellationTokenSource(TimeSpan.FromSeconds(15))));
         var connection = exchange.AddUserConnection(new BinanceUserConnectionSettings(Guid.NewGuid(), "stand-in", 0, default, false, true,
             new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey)));
         Assert.True(await connection.ConnectAsync());
