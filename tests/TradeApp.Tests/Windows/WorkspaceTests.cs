@@ -1,6 +1,8 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
+using TradeApp.Controls.MainWindow;
 using Dock.Model.Core;
 using TradeApp.Core;
 using TradeApp.Core.Docking;
@@ -18,7 +20,11 @@ public sealed class WorkspaceTests
         var window = ProgramCore.DockingManager.CreateStartWindow()!;
         Dispatcher.UIThread.RunJobs();
         // The host is the program's main window with its own markup (the dock it shows the layout in).
-        Assert.Same(window.Layout, Assert.IsType<MainWindow>(window.Host).MainDock.Layout);
+        var host = Assert.IsType<MainWindow>(window.Host);
+        Assert.Same(window.Layout, host.MainDock.Layout);
+        // Its tab strip carries the window's menu and header panels.
+        Assert.Single(host.GetVisualDescendants().OfType<MenuPanel>());
+        Assert.Single(host.GetVisualDescendants().OfType<HeaderPanel>());
         var factory = ProgramCore.DockingManager.GetFactory();
         var tabs = factory.GetActiveTabDocumentDock(window)!;
         Assert.Single(tabs.VisibleDockables!);
