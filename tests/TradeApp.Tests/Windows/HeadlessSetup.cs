@@ -1,6 +1,10 @@
 using System.Net;
 using Avalonia;
+using Avalonia.Automation.Peers;
+using Avalonia.Automation.Provider;
+using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.Threading;
 using ReactiveUI.Avalonia;
 using TradeApp.Core;
 using TradeApp.Core.Product;
@@ -44,6 +48,25 @@ public static class HeadlessSetup
     /// TRADEAPP_ACCOUNT_SERVER once a process, so every test that signs in talks to this one.
     /// </summary>
     internal static Task StartAccountServerAsync() => accountServer ??= StartAccountServerOnceAsync();
+
+    /// <summary>A click as a user's: refused while the button is disabled, then Click and the bound command.</summary>
+    internal static void Click(Button button)
+    {
+        ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(button)).Invoke();
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>Runs the UI thread's jobs until the condition holds (what the program posts from its message loops).</summary>
+    internal static async Task<T> UntilAsync<T>(Func<T?> value) where T : class
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(5); ; await Task.Delay(20))
+        {
+            Dispatcher.UIThread.RunJobs();
+            if (value() is { } result)
+                return result;
+            Assert.True(DateTime.UtcNow < end, "timed out");
+        }
+    }
 
     private static async Task StartAccountServerOnceAsync()
     {

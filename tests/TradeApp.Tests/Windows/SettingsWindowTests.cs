@@ -1,23 +1,27 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
+using TradeApp.Controls.MainWindow;
+using TradeApp.Core;
 using TradeApp.Windows;
 
 namespace TradeApp.Tests.Windows;
 
-/// <summary>The settings window (job 18) as the header's gear opens it, page by page.</summary>
+/// <summary>The settings window (job 18) as the main window header's gear opens it, page by page.</summary>
 public sealed class SettingsWindowTests
 {
     [AvaloniaFact]
     public async Task TheGearOpensOneSettingsWindowWhosePagesAllLoad()
     {
         await HeadlessSetup.SignInAsync();
-        var owner = new Window();
-        owner.Show();
+        var host = (MainWindow)ProgramCore.DockingManager.CreateStartWindow()!.Host!;
+        Dispatcher.UIThread.RunJobs();
+        var header = host.GetVisualDescendants().OfType<HeaderPanel>().Single();
 
-        SettingsWindow.ShowInstance(null, owner, 0);
+        HeadlessSetup.Click(header.SettingsButton);
         var window = Assert.IsType<SettingsWindow>(SettingsWindow.Instance);
-        SettingsWindow.ShowInstance(null, owner, 1);
+        HeadlessSetup.Click(header.SettingsButton);
         Assert.Same(window, SettingsWindow.Instance);
 
         var tabs = window.TabSettings;
@@ -30,6 +34,6 @@ public sealed class SettingsWindowTests
         window.Close();
         Dispatcher.UIThread.RunJobs();
         Assert.Null(SettingsWindow.Instance);
-        owner.Close();
+        host.Close();
     }
 }

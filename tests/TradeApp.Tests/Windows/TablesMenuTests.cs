@@ -1,8 +1,10 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
+using TradeApp.Controls;
+using TradeApp.Controls.MainWindow;
 using TradeApp.Core;
-using TradeApp.Core.Docking;
 using TradeApp.ViewModels.Docking.Documents;
 using TradeApp.ViewModels.Tables.Notifications;
 using TradeApp.ViewModels.Tables.TradingTables;
@@ -11,36 +13,39 @@ using TradeApp.ViewModels.Tables.Watchlist;
 namespace TradeApp.Tests.Windows;
 
 /// <summary>
-/// The main window's Quotes and Tables menu items (jobs 9, 10, 11, 13, 14): each opens its document
-/// into the active tab of the main window, in the order opened.
+/// The main window's menu panel (jobs 4, 9, 10, 11, 13, 14): its DOM, chart and quotes buttons and each
+/// item of the tables menu its tables button opens put their document into the active tab, in the
+/// order clicked.
 /// </summary>
 public sealed class TablesMenuTests
 {
     [AvaloniaFact]
-    public async Task EachTableOpensIntoTheActiveTabOfTheMainWindow()
+    public async Task TheMenuPanelsButtonsAndTablesMenuOpenTheirDocumentsIntoTheActiveTab()
     {
         await HeadlessSetup.SignInAsync();
-        var manager = ProgramCore.DockingManager;
-        var window = manager.CreateStartWindow()!;
+        var window = ProgramCore.DockingManager.CreateStartWindow()!;
         Dispatcher.UIThread.RunJobs();
+        var host = (MainWindow)window.Host!;
+        var menu = host.GetVisualDescendants().OfType<MenuPanel>().Single();
 
-        Assert.IsType<WatchlistViewModel>(manager.OpenQuotes(window));
-        Assert.IsType<TradeTapeViewModel>(manager.OpenTradeTape(window));
-        manager.OpenPositionsTable(window);
-        manager.OpenOrdersTable(window);
-        manager.OpenDealsTable(window);
-        manager.OpenEquityTable(window);
-        manager.OpenFinResultsTable(window);
-        manager.OpenAlertsTable(window);
-        manager.OpenNotificationsTable(window);
-        Dispatcher.UIThread.RunJobs();
+        HeadlessSetup.Click(menu.DOMButton);
+        HeadlessSetup.Click(menu.ChartButton);
+        HeadlessSetup.Click(menu.QuotesButton);
+        string[] items = ["FinResultsMenuItem", "PositionsMenuItem", "OrdersMenuItem", "DealsMenuItem", "EquityMenuItem",
+            "ListingsMenuItem", "PriceLevelAlertsMenuItem", "ExceptionsMenuItem", "TradeTapeCaption"];
+        foreach (var name in items)
+        {
+            HeadlessSetup.Click(menu.TablesButton);
+            var tables = host.OwnedWindows.OfType<ContextMenuWindow>().Single(x => x.Status == ContextMenuWindow.ContextMenuStatus.Open);
+            HeadlessSetup.Click(tables.GetVisualDescendants().OfType<ContextMenuItem>().Single(x => x.Name == name).MainBtn);
+        }
 
-        var documents = manager.GetFactory().FindAllWindowDocuments(window.Layout);
+        var documents = ProgramCore.DockingManager.GetFactory().FindAllWindowDocuments(window.Layout);
         Assert.Equal(
-            [typeof(WatchlistViewModel), typeof(TradeTapeViewModel), typeof(PositionsTableViewModel), typeof(OrdersTableViewModel),
-             typeof(DealsTableViewModel), typeof(EquityTableViewModel), typeof(FinResultsTableViewModel), typeof(AlertsWindowViewModel),
-             typeof(NotificationsTableViewModel)],
+            [typeof(DomViewModel), typeof(ChartViewModelNew), typeof(WatchlistViewModel), typeof(FinResultsTableViewModel),
+             typeof(PositionsTableViewModel), typeof(OrdersTableViewModel), typeof(DealsTableViewModel), typeof(EquityTableViewModel),
+             typeof(ListingsTableViewModel), typeof(AlertsWindowViewModel), typeof(NotificationsTableViewModel), typeof(TradeTapeViewModel)],
             documents.Select(x => x.GetType()));
-        (window.Host as Window)?.Close();
+        host.Close();
     }
 }

@@ -28,6 +28,7 @@ public sealed class ThemesTests
     {
         // A signed-in user's choice (before the user's data loads, the crypto start keeps Asphalt).
         var userDataLoaded = typeof(ProgramCore).GetProperty(nameof(ProgramCore.IsUserDataLoaded), BindingFlags.NonPublic | BindingFlags.Static)!;
+        var wasLoaded = ProgramCore.IsUserDataLoaded;
         userDataLoaded.SetValue(null, true);
         var view = new EmptyDocumentControl();
         var window = new Window { Content = view };
@@ -53,7 +54,8 @@ public sealed class ThemesTests
         Assert.NotEqual(ThemesManager.GetResources(ThemeType.Light)!.TryGetResourceOrNull("main_bg", ThemeVariant.Light),
             ThemesManager.GetResources(ThemeType.Asphalt)!.TryGetResourceOrNull("main_bg", ThemeVariants.Asphalt));
         window.Close();
-        userDataLoaded.SetValue(null, false);
+        // An earlier test's sign-in stays (the later tests' main windows enable their menus by it).
+        userDataLoaded.SetValue(null, wasLoaded);
     }
 
     [AvaloniaFact]
