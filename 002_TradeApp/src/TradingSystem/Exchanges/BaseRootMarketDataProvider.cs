@@ -285,13 +285,15 @@ internal abstract class BaseRootMarketDataProvider : IMarketDataRootProvider, IM
 			}
 
 			ConnectionStatus status = Status;
-			if (status is ConnectionStatus.Connected or ConnectionStatus.Disabled)
+			if (status is ConnectionStatus.Connected or ConnectionStatus.Disabled or ConnectionStatus.Connecting)
 			{
 				return false;
 			}
 
-			// Connected and Disabled return false before this point, so a second call while
-			// connected never restarts the feeds.
+			// Connected, Disabled and Connecting return false before this point, so a second call
+			// while connected never restarts the feeds, and a second attempt (another caller's, or a
+			// retry of an earlier call) never runs beside one in progress: its feeds would answer
+			// "already connected", fail it, and its disconnect would drop the first one's feeds.
 			Status = ConnectionStatus.Connecting;
 			SymbolType[] failedTypes = [];
 			try

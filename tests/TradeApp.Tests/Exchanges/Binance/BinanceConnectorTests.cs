@@ -66,4 +66,25 @@ public sealed class BinanceConnectorTests
         await futures.PlaceNewOrderAsync(crossing, "test");
         await WaitForAsync(() => connection.Account.GetPosition(symbol)?.Quantity == symbol.GetLongQuantity(0.02m));
     }
+
+    /// <summary>
+    /// A second connect of the market data while one is in progress (the settings window's, a user
+    /// connection's or a retry of an earlier connect) leaves it alone: it would otherwise find the
+    /// feeds already connected, fail, and its disconnect would drop them.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task ASecondMarketDataConnectBesideOneInProgressLeavesItsFeedsConnected()
+    {
+        await StandInExchange.StartAsync();
+        var exchange = TradingCore.ExchangeStorage[ExchangeType.Binance];
+        await exchange.DisconnectMarketDataAsync();
+
+        var first = exchange.MarketDataProvider.ConnectAsync();
+        var second = exchange.MarketDataProvider.ConnectAsync();
+
+        Assert.False(await second);
+        Assert.True(await first);
+        Assert.Equal(ConnectionStatus.Connected, exchange.MarketDataProvider.Status);
+        Assert.Contains(exchange.SymbolStorage.GetSymbols(SymbolType.Future), s => s.Name == "BTCUSDT");
+    }
 }
