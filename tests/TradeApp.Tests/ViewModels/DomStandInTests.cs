@@ -48,6 +48,24 @@ public sealed class DomStandInTests
         Assert.InRange(dom.BestBid, Best("bids") - 100, Best("bids") + 100);
         Assert.InRange(dom.BestAsk, Best("asks") - 100, Best("asks") + 100);
         Assert.InRange(dom.MiddlePrice, Best("bids") - 100, Best("asks") + 100);
+
+        // A frame of its view (as the render thread prepares one) lays the rows out around the middle
+        // price: the book inside the view, price rows from its top to its bottom.
+        var domView = dom.OwnerWindow;
+        Assert.True(domView.BeforeRender(true, true));
+        var rows = domView.QuotesArea.PriceCount * dom.RenderScalePrice;
+        Assert.InRange(dom.PriceToY(dom.BestAsk), 0, (int)domView.Bounds.Height);
+        Assert.InRange(dom.PriceToY(dom.BestBid), 0, (int)domView.Bounds.Height);
+        Assert.True(dom.PriceToY(dom.MiddlePrice + rows) <= 0 && dom.PriceToY(dom.MiddlePrice - rows) >= domView.Bounds.Height);
+
+        // Once the book strays towards the view's edge (here the view was scrolled up by its half), the
+        // frames scroll the middle price back to it (auto-centering is on by default).
+        dom.MiddlePrice += rows;
+        for (var frame = 0; Math.Abs(dom.MiddlePrice - dom.GetCenterPrice(true, true)) > rows / 2; frame++)
+        {
+            Assert.True(frame < 100, "the DOM does not follow its book");
+            domView.BeforeRender(false, false);
+        }
         window.Close();
         dom.Dispose();
     }
