@@ -50,6 +50,9 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 		Resources["ClearGlyphGeometry"] = CrossForwardGeometry;
 		Resources["ClearGlyphGeometryAlt"] = CrossBackwardGeometry;
 		Resources["ConnectedWalletCheckGeometry"] = CheckMarkGeometry;
+		// Text boxes and combo boxes marked SettingsField share one 28 by 282 box.
+		foreach (var fieldType in new[] { typeof(TextBox), typeof(ComboBox) })
+			Styles.Add(new Style(x => x.OfType(fieldType).Class("SettingsField")) { Setters = { new Setter(HeightProperty, 28d), new Setter(WidthProperty, 282d), new Setter(MarginProperty, new Thickness(0, 4, 0, 0)) } });
 
 		var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("254,*"), RowDefinitions = new RowDefinitions("Auto,*,Auto") };
 
@@ -58,7 +61,7 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 		addConnectionButton.Click += AddConnectionButton_Click;
 		grid.Children.Add(addConnectionButton);
 
-		connectionsList = Register(new ListBox { ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildConnectionItem()) }, "connectionsList");
+		connectionsList = Register(new ListBox { ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildConnectionRow()) }, "connectionsList");
 		connectionsList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Connections"));
 		connectionsList.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedConnection"));
 		connectionsList.KeyUp += ConnectionsList_KeyUp;
@@ -180,21 +183,21 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 		// is not editable it still shows its bound state, but neither a click nor the keyboard can
 		// toggle it.
 		spotCheckBox.Focusable = false;
-		spotCheckBox.Bind(InputElement.IsHitTestVisibleProperty, new Binding("IsSpotEditable"));
+		spotCheckBox.Bind(InputElement.IsHitTestVisibleProperty, new Binding("IsConnectSpotEnabled"));
 		spotCheckBox.Bind(ToggleButton.IsCheckedProperty, new Binding("IsConnectSpot"));
-		spotCheckBox.Bind(Visual.IsVisibleProperty, new Binding("HasMarketTypeChoice"));
+		spotCheckBox.Bind(Visual.IsVisibleProperty, new Binding("CanSeparateSF"));
 		AutomationProperties.SetAutomationId(spotCheckBox, "SettingsWindow_ConnectionsControl_CheckBox_ConnectionSpot");
 
 		var futuresCheckBox = Register(CreateOptionCheckBox("Futures"), "cbIsConnectFutures");
 		futuresCheckBox.Focusable = false;
-		futuresCheckBox.Bind(InputElement.IsHitTestVisibleProperty, new Binding("IsFuturesEditable"));
+		futuresCheckBox.Bind(InputElement.IsHitTestVisibleProperty, new Binding("IsConnectFuturesEnabled"));
 		futuresCheckBox.Bind(ToggleButton.IsCheckedProperty, new Binding("IsConnectFutures"));
-		futuresCheckBox.Bind(Visual.IsVisibleProperty, new Binding("HasMarketTypeChoice"));
+		futuresCheckBox.Bind(Visual.IsVisibleProperty, new Binding("CanSeparateSF"));
 		AutomationProperties.SetAutomationId(futuresCheckBox, "SettingsWindow_ConnectionsControl_CheckBox_ConnectionFutures");
 
 		var autoConnectCheckBox = CreateOptionCheckBox("AutoConnection");
 		autoConnectCheckBox.Focusable = false;
-		autoConnectCheckBox.Bind(ToggleButton.IsCheckedProperty, new Binding("IsAutoConnect"));
+		autoConnectCheckBox.Bind(ToggleButton.IsCheckedProperty, new Binding("Autoconnection"));
 		AutomationProperties.SetAutomationId(autoConnectCheckBox, "SettingsWindow_ConnectionsControl_CheckBox_Autoconnection");
 
 		var favoriteCheckBox = Register(CreateOptionCheckBox("IsFavoriteConnection"), "CheckBoxIsFavorite");
@@ -203,7 +206,7 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 		favoriteCheckBox.Bind(InputElement.IsEnabledProperty, new Binding("!IsFavorite"));
 		SetLocalized(favoriteCheckBox, ToolTip.TipProperty, "IsFavoriteConnectionHint");
 		favoriteCheckBox.Bind(ToggleButton.IsCheckedProperty, new Binding("IsFavorite"));
-		favoriteCheckBox.Bind(Visual.IsVisibleProperty, new Binding("CanBeFavorite"));
+		favoriteCheckBox.Bind(Visual.IsVisibleProperty, new Binding("IsFavoriteVisible"));
 
 		// Proxy
 		var proxyPanel = new StackPanel { Classes = { "propertyPanel" } };
@@ -221,9 +224,9 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 			Width = 282,
 			HorizontalAlignment = HorizontalAlignment.Left
 		}, "ProxyComboBox");
-		proxyComboBox.Bind(InputElement.IsEnabledProperty, new Binding("HasProxies"));
+		proxyComboBox.Bind(InputElement.IsEnabledProperty, new Binding("IsProxyEnabled"));
 		proxyComboBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("Proxies"));
-		proxyComboBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedProxy"));
+		proxyComboBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Proxy"));
 		proxyHost.Children.Add(proxyComboBox);
 
 		var clearGlyph = CreateClearGlyph("ClearGlyphGeometry");
@@ -246,8 +249,8 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 		}, "ClearProxyButton");
 		// Shown only while a proxy is selected, so ClearProxyCommand is reachable only when there
 		// is something to clear.
-		clearProxyButton.Bind(Visual.IsVisibleProperty, new Binding("SelectedProxy") { Converter = ObjectConverters.IsNotNull });
-		clearProxyButton.Bind(Button.CommandProperty, new Binding("ClearProxyCommand") { Mode = BindingMode.OneWay });
+		clearProxyButton.Bind(Visual.IsVisibleProperty, new Binding("Proxy") { Converter = ObjectConverters.IsNotNull });
+		clearProxyButton.Bind(Button.CommandProperty, new Binding("ClearSelectedProxy") { Mode = BindingMode.OneWay });
 		proxyHost.Children.Add(clearProxyButton);
 		proxyPanel.Children.Add(proxyHost);
 		root.Children.Add(proxyPanel);
@@ -262,14 +265,14 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 		}, "ProxyModeComboBox");
 		// Proxy mode has no meaning without a proxy, so it stays disabled while SelectedProxy is
 		// null.
-		proxyModeComboBox.Bind(InputElement.IsEnabledProperty, new Binding("SelectedProxy") { Converter = ObjectConverters.IsNotNull });
-		proxyModeComboBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("ProxyMode"));
+		proxyModeComboBox.Bind(InputElement.IsEnabledProperty, new Binding("Proxy") { Converter = ObjectConverters.IsNotNull });
+		proxyModeComboBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("ProxyType"));
 		root.Children.Add(proxyModeComboBox);
 
 		// Server
 		var serverCaption = CreateCaption("ConnectionServer");
 		serverCaption.Margin = new Thickness(0, 12, 0, 0);
-		serverCaption.Bind(Visual.IsVisibleProperty, new Binding("IsServerTypeVisible"));
+		serverCaption.Bind(Visual.IsVisibleProperty, new Binding("HasServerTypes"));
 		root.Children.Add(serverCaption);
 
 		var serverTypeComboBox = Register(new ComboBox
@@ -279,7 +282,7 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 			ItemsSource = ServerTypeSource,
 			ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildEnumValueItem())
 		}, "ServerTypeComboBox");
-		serverTypeComboBox.Bind(Visual.IsVisibleProperty, new Binding("IsServerTypeVisible"));
+		serverTypeComboBox.Bind(Visual.IsVisibleProperty, new Binding("HasServerTypes"));
 		serverTypeComboBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("ServerType"));
 		root.Children.Add(serverTypeComboBox);
 
@@ -290,7 +293,7 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 			Orientation = Orientation.Horizontal,
 			VerticalAlignment = VerticalAlignment.Center
 		};
-		connectionTypeHeader.Bind(Visual.IsVisibleProperty, new Binding("IsConnectionTypeVisible"));
+		connectionTypeHeader.Bind(Visual.IsVisibleProperty, new Binding("IsSupportedConnectionTypes"));
 		var connectionTypeCaption = CreateCaption("ConnectionType");
 		connectionTypeCaption.LineHeight = 16;
 		connectionTypeHeader.Children.Add(connectionTypeCaption);
@@ -306,24 +309,24 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 			HorizontalAlignment = HorizontalAlignment.Left,
 			ColumnDefinitions = new ColumnDefinitions("*,Auto")
 		};
-		connectionTypeGrid.Bind(Visual.IsVisibleProperty, new Binding("IsConnectionTypeVisible"));
+		connectionTypeGrid.Bind(Visual.IsVisibleProperty, new Binding("IsSupportedConnectionTypes"));
 
 		var connectionTypeComboBox = Register(new ComboBox
 		{
 			Height = 42,
 			HorizontalAlignment = HorizontalAlignment.Stretch,
-			ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildEnumValueItem())
+			ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildConnectionItem())
 		}, "ConnectionTypeComboBox");
 		Grid.SetColumn(connectionTypeComboBox, 0);
 		// With a single connection type the combo box ignores pointer input and gets the
 		// "SingleItem" class, so it reads as a fixed value rather than a choice.
-		connectionTypeComboBox.Bind(InputElement.IsHitTestVisibleProperty, new Binding("HasSingleConnectionType") { Converter = BoolConverters.Not });
-		connectionTypeComboBox.BindClass("SingleItem", new Binding("HasSingleConnectionType"), null!);
-		connectionTypeComboBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("ConnectionTypes"));
+		connectionTypeComboBox.Bind(InputElement.IsHitTestVisibleProperty, new Binding("IsSingleConnectionType") { Converter = BoolConverters.Not });
+		connectionTypeComboBox.BindClass("SingleItem", new Binding("IsSingleConnectionType"), null!);
+		connectionTypeComboBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("SupportedConnectionTypes"));
 		// Disabled while nothing is selected. The combo box therefore cannot be used until the
 		// view model has chosen a type.
-		connectionTypeComboBox.Bind(InputElement.IsEnabledProperty, new Binding("SelectedConnectionType") { Converter = ObjectConverters.IsNotNull });
-		connectionTypeComboBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedConnectionType"));
+		connectionTypeComboBox.Bind(InputElement.IsEnabledProperty, new Binding("ConnectionType") { Converter = ObjectConverters.IsNotNull });
+		connectionTypeComboBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("ConnectionType"));
 		connectionTypeGrid.Children.Add(connectionTypeComboBox);
 
 		var apiVersionComboBox = new ComboBox
@@ -341,7 +344,7 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 			Mode = BindingMode.TwoWay,
 			UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged
 		});
-		apiVersionComboBox.Bind(Visual.IsVisibleProperty, new Binding("HasApiVersions"));
+		apiVersionComboBox.Bind(Visual.IsVisibleProperty, new Binding("HasApiVersions") { FallbackValue = false });
 		connectionTypeGrid.Children.Add(apiVersionComboBox);
 		root.Children.Add(connectionTypeGrid);
 
@@ -354,12 +357,12 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 			TextWrapping = TextWrapping.Wrap
 		};
 		BindResource(walletFailedText, TextBlock.ForegroundProperty, "red_brush");
-		walletFailedText.Bind(Visual.IsVisibleProperty, new Binding("IsPublicWalletConnectionFailed"));
+		walletFailedText.Bind(Visual.IsVisibleProperty, new Binding("IsWalletConectionFailed"));
 		SetLocalized(walletFailedText, TextBlock.TextProperty, "PublicWalletConnectionFailed");
 		root.Children.Add(walletFailedText);
 
 		var connectingPanel = new StackPanel { Orientation = Orientation.Horizontal };
-		connectingPanel.Bind(Visual.IsVisibleProperty, new Binding("IsConnectingWallet"));
+		connectingPanel.Bind(Visual.IsVisibleProperty, new Binding("IsPublicWalletConnecting"));
 		var loadingIndicator = new LoadingIndicator();
 		BindResource(loadingIndicator, TemplatedControl.ForegroundProperty, "primary_brush");
 		connectingPanel.Children.Add(loadingIndicator);
@@ -374,11 +377,11 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 		connectingPanel.Children.Add(cancelText);
 
 		var connectWalletText = CreateCaption("ConnectWallet");
-		connectWalletText.Bind(Visual.IsVisibleProperty, new Binding("CanConnectWallet"));
+		connectWalletText.Bind(Visual.IsVisibleProperty, new Binding("IsPublicWalletNewConnect"));
 
 		var changeWalletText = CreateCaption("ChangePublicWalletState");
 		changeWalletText.Margin = new Thickness(2, 0, 0, 0);
-		changeWalletText.Bind(Visual.IsVisibleProperty, new Binding("IsWalletConnected"));
+		changeWalletText.Bind(Visual.IsVisibleProperty, new Binding("IsPublicWalletConnected"));
 
 		// Holds three overlapping states in one Panel: connecting with the cancel text, the
 		// connect caption, and the change caption. Which one shows depends on IsConnectingWallet,
@@ -394,14 +397,14 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 			Focusable = false,
 			Content = new Panel { Children = { connectingPanel, connectWalletText, changeWalletText } }
 		};
-		connectWalletButton.Bind(Visual.IsVisibleProperty, new Binding("IsPublicWallet"));
+		connectWalletButton.Bind(Visual.IsVisibleProperty, new Binding("IsWalletConnection"));
 		SetLocalized(connectWalletButton, ToolTip.TipProperty, "ConnectPublicWalletToolTip");
 		connectWalletButton.Bind(Button.CommandProperty, new Binding("ConnectPublicWalletCommand"));
 		root.Children.Add(connectWalletButton);
 
 		var walletCaption = CreateCaption("PublicWallet");
 		walletCaption.Margin = new Thickness(0, 12, 0, 0);
-		walletCaption.Bind(Visual.IsVisibleProperty, new Binding("IsWalletConnected"));
+		walletCaption.Bind(Visual.IsVisibleProperty, new Binding("IsPublicWalletConnected"));
 		root.Children.Add(walletCaption);
 
 		// This field shows PublicWallet read-only, since it is never enabled. Further down,
@@ -410,7 +413,7 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 		var walletTextBox = CreateSettingsField();
 		walletTextBox.IsEnabled = false;
 		walletTextBox.Bind(TextBox.TextProperty, new Binding("PublicWallet"));
-		walletTextBox.Bind(Visual.IsVisibleProperty, new Binding("IsWalletConnected"));
+		walletTextBox.Bind(Visual.IsVisibleProperty, new Binding("IsPublicWalletConnected"));
 		AutomationProperties.SetAutomationId(walletTextBox, "SettingsWindow_ConnectionsControl_TextBox_PublicWalle");
 		root.Children.Add(walletTextBox);
 
@@ -438,7 +441,7 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 			Content = createAccountText
 		};
 		// The referral link travels in Tag, so the click handler can read it from the sender.
-		createAccountButton.Bind(Control.TagProperty, new Binding("ReferralLink"));
+		createAccountButton.Bind(Control.TagProperty, new Binding("ExchangeType"));
 		createAccountButton.Click += RegisterBtn_Click;
 
 		var referralBorder = new Border
@@ -454,53 +457,53 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 			}
 		};
 		BindResource(referralBorder, Border.BackgroundProperty, "inline_notification_bg");
-		referralBorder.Bind(Visual.IsVisibleProperty, new Binding("IsApiForReferralOnly"));
+		referralBorder.Bind(Visual.IsVisibleProperty, new Binding("IsRefferalPanelVisible"));
 		root.Children.Add(referralBorder);
 
 		// API credentials
 		var apiCaption = CreateCaption("API");
 		apiCaption.Margin = new Thickness(0, 12, 0, 0);
 		// The API caption, key and secret are hidden for public-wallet connections.
-		apiCaption.Bind(Visual.IsVisibleProperty, new Binding("!IsPublicWallet"));
+		apiCaption.Bind(Visual.IsVisibleProperty, new Binding("!IsWalletConnection"));
 		root.Children.Add(apiCaption);
 
 		var apiKeyTextBox = CreateSettingsField();
-		apiKeyTextBox.Bind(TextBox.TextProperty, new Binding("ApiKey"));
+		apiKeyTextBox.Bind(TextBox.TextProperty, new Binding("APIKey"));
 		// The key, secret, wallet, passphrase and browser token fields are locked while
 		// IsConnected is true, so the credentials cannot change under a live connection.
 		apiKeyTextBox.Bind(InputElement.IsEnabledProperty, new Binding("!IsConnected"));
-		apiKeyTextBox.Bind(Visual.IsVisibleProperty, new Binding("!IsPublicWallet"));
+		apiKeyTextBox.Bind(Visual.IsVisibleProperty, new Binding("!IsWalletConnection"));
 		AutomationProperties.SetAutomationId(apiKeyTextBox, "SettingsWindow_ConnectionsControl_TextBox_APIKey");
 		root.Children.Add(apiKeyTextBox);
 
 		var apiSecretCaption = CreateCaption("APISecret");
 		apiSecretCaption.Margin = new Thickness(0, 12, 0, 0);
-		apiSecretCaption.Bind(Visual.IsVisibleProperty, new Binding("!IsPublicWallet"));
+		apiSecretCaption.Bind(Visual.IsVisibleProperty, new Binding("!IsWalletConnection"));
 		root.Children.Add(apiSecretCaption);
 
 		var apiSecretTextBox = CreateSettingsField();
-		apiSecretTextBox.Bind(TextBox.TextProperty, new Binding("ApiSecret"));
+		apiSecretTextBox.Bind(TextBox.TextProperty, new Binding("APISecret"));
 		apiSecretTextBox.Bind(InputElement.IsEnabledProperty, new Binding("!IsConnected"));
 		apiSecretTextBox.PasswordChar = '*';
-		apiSecretTextBox.Bind(Visual.IsVisibleProperty, new Binding("!IsPublicWallet"));
+		apiSecretTextBox.Bind(Visual.IsVisibleProperty, new Binding("!IsWalletConnection"));
 		AutomationProperties.SetAutomationId(apiSecretTextBox, "SettingsWindow_ConnectionsControl_TextBox_APISecret");
 		root.Children.Add(apiSecretTextBox);
 
 		var apiWalletCaption = CreateCaption("PublicWallet");
 		apiWalletCaption.Margin = new Thickness(0, 12, 0, 0);
-		apiWalletCaption.Bind(Visual.IsVisibleProperty, new Binding("IsPublicWalletRequired"));
+		apiWalletCaption.Bind(Visual.IsVisibleProperty, new Binding("AllowApiPublicWallet"));
 		root.Children.Add(apiWalletCaption);
 
 		var apiWalletTextBox = CreateSettingsField();
 		apiWalletTextBox.Bind(TextBox.TextProperty, new Binding("PublicWallet"));
 		apiWalletTextBox.Bind(InputElement.IsEnabledProperty, new Binding("!IsConnected"));
-		apiWalletTextBox.Bind(Visual.IsVisibleProperty, new Binding("IsPublicWalletRequired"));
+		apiWalletTextBox.Bind(Visual.IsVisibleProperty, new Binding("AllowApiPublicWallet"));
 		AutomationProperties.SetAutomationId(apiWalletTextBox, "SettingsWindow_ConnectionsControl_TextBox_APIPublcWallet");
 		root.Children.Add(apiWalletTextBox);
 
 		// Passphrase
 		var passPhrasePanel = new StackPanel { Margin = new Thickness(0, 12, 0, 0) };
-		passPhrasePanel.Bind(Visual.IsVisibleProperty, new Binding("IsPassPhraseRequired"));
+		passPhrasePanel.Bind(Visual.IsVisibleProperty, new Binding("AllowPassPhrase"));
 		var passPhraseHeader = new StackPanel
 		{
 			Orientation = Orientation.Horizontal,
@@ -510,7 +513,7 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 		passPhraseCaption.LineHeight = 16;
 		passPhraseHeader.Children.Add(passPhraseCaption);
 		var passPhraseInfoIcon = Register(CreateInfoIcon(), "PassPhraseInfoIcon");
-		passPhraseInfoIcon.Bind(Visual.IsVisibleProperty, new Binding("HasPassPhraseHint"));
+		passPhraseInfoIcon.Bind(Visual.IsVisibleProperty, new Binding("EnablePassPhraseHint"));
 		passPhraseInfoIcon.Bind(ToolTip.TipProperty, new Binding("PassPhraseHint"));
 		passPhraseHeader.Children.Add(passPhraseInfoIcon);
 		passPhrasePanel.Children.Add(passPhraseHeader);
@@ -583,7 +586,7 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 
 		// Margin mode
 		var marginModePanel = new StackPanel { Margin = new Thickness(0, 12, 0, 0) };
-		marginModePanel.Bind(Visual.IsVisibleProperty, new Binding("IsMarginModeAvailable"));
+		marginModePanel.Bind(Visual.IsVisibleProperty, new Binding("AllowMarginModeChange"));
 		marginModePanel.Children.Add(CreateCaption("MarginModeTitle"));
 		var marginTypeComboBox = Register(new ComboBox
 		{

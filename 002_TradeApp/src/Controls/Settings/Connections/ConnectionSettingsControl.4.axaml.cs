@@ -2,6 +2,7 @@ using System;
 using System.Linq.Expressions;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
@@ -103,6 +104,25 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
         root.Children.Add(selectionBoxPanel);
 
         return root;
+    }
+
+    /// <summary>
+    /// One row of the connections list, as ConnectionSettingsControl.axaml lays it out: the
+    /// connection's colour strip, exchange icon with its status dot, name, and the switch that
+    /// connects or disconnects it.
+    /// </summary>
+    private static Control BuildConnectionRow()
+    {
+        var icon = new Panel { Children = { new Image { Width = 28, [!Image.SourceProperty] = new Binding("Icon") },
+            new Ellipse { Width = 8.57, Height = 8.57, Margin = new Thickness(18.5, 16, 0, 0), [!Shape.FillProperty] = new Binding("StatusBrush") } } };
+        var name = new TextBlock { Classes = { "T2" }, Width = 118, Margin = new Thickness(6, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center,
+            TextTrimming = TextTrimming.CharacterEllipsis, [!TextBlock.TextProperty] = new Binding("Name") };
+        var toggle = new ToggleSwitch { Classes = { "Switch" }, HorizontalAlignment = HorizontalAlignment.Right, [Grid.ColumnProperty] = 1,
+            [!ToggleButton.IsCheckedProperty] = new Binding("IsConnected") };
+        var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,40"), Margin = new Thickness(4, 0, 0, 0),
+            Children = { new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, Children = { icon, name } }, toggle } };
+        return new Panel { Height = 26, Children = { new Border { Width = 4, Height = 20, Margin = new Thickness(-4, 0, 0, 0), HorizontalAlignment = HorizontalAlignment.Left,
+            VerticalAlignment = VerticalAlignment.Center, [!Border.BackgroundProperty] = new Binding("ColorBrush") }, grid } };
     }
 
     private static void SetLocalizedText(TextBlock textBlock, string key)
