@@ -124,6 +124,10 @@ sealed partial class MainWindow : TradeAppBaseHostWindow<MainWindowViewModel>, I
         if (change.Property == WindowStateProperty)
         {
             updatedWindowState = true;
+            // The view model's own WindowState (a binding by that name reaches the dock window's
+            // DockWindowState property of its base) follows the window's.
+            if (ViewModel is not null)
+                ViewModel.WindowState = WindowState;
 
             // выключим и включим рендер всех графиков и стаканов (это нужно при минимизации)
             List<DomViewModel> doms = ProgramCore.DockingManager.GetDOMs(ViewModel?.Layout);
@@ -166,6 +170,7 @@ sealed partial class MainWindow : TradeAppBaseHostWindow<MainWindowViewModel>, I
 
         if (change.Property == ViewModelProperty && ViewModel is not null)
         {
+            WindowState = ViewModel.WindowState;
             // The global-hook toast is shown once, only by the main window, and the flag is
             // cleared so later windows skip it.
             if (ProgramCore.NeedNotifyAboutGlobalHook && ViewModel.IsMain)

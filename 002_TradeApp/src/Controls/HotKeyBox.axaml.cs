@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Input;
+using ReactiveUI;
 using System;
 using System.Windows.Input;
 using TradeApp.Controls;
@@ -11,6 +12,13 @@ namespace TradeApp.Controls
     public partial class HotKeyBox : TextBoxPreviewKey
     {
         public ICommand ClearHotkeyCommand { get; }
+
+        public HotKeyBox()
+        {
+            InitializeComponent();
+            KeyUp += OnKeyUp;
+            ClearHotkeyCommand = ReactiveCommand.Create(ClearHotkey);
+        }
 
         private HotkeyCommandViewModel? ViewModel => DataContext as HotkeyCommandViewModel;
 

@@ -1,6 +1,13 @@
+using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
+using TradeApp.Controls;
+using TradeApp.Core;
+using TradeApp.Core.Enums.HotKeys;
+using TradeApp.Core.HotKeys;
 using TradeApp.Windows;
 
 namespace TradeApp.Tests.Windows;
@@ -14,6 +21,7 @@ public sealed class SettingsWindowTests
         await HeadlessSetup.SignInAsync();
         var owner = new Window();
         owner.Show();
+        using var log = new ViewLog();
 
         SettingsWindow.ShowInstance(null, owner, 0);
         var window = Assert.IsType<SettingsWindow>(SettingsWindow.Instance);
@@ -27,9 +35,54 @@ public sealed class SettingsWindowTests
             Dispatcher.UIThread.RunJobs();
             Assert.NotNull(((TabItem)tabs.Items[i]!).Content);
         }
+        // The pages bind their view models' own names. Left: DebugView and the API versions exist
+        // nowhere; the ruler combo box's RulerTypes binding meets the combo box's own view model (the
+        // page sets its items in code); the connections list's rows use the connection-type item.
+        log.AssertNone("'DebugView'", "ApiVersion", "'RulerTypes'", "IsPublicWalletConnected", "[ComboBoxItem]");
         window.Close();
         Dispatcher.UIThread.RunJobs();
         Assert.Null(SettingsWindow.Instance);
         owner.Close();
+    }
+
+    /// <summary>Job 19: a key pressed in a row of the hot-keys page becomes that row's command's key,
+    /// and a key another command holds is refused (the row is cleared).</summary>
+    [AvaloniaFact]
+    public async Task AKeyPressedInAHotKeyRowBecomesItsCommandsKeyUnlessAnotherHoldsIt()
+    {
+        await HeadlessSetup.SignInAsync();
+        var owner = new Window();
+        owner.Show();
+        SettingsWindow.ShowInstance(null, owner, 0);
+        var window = SettingsWindow.Instance!;
+        window.TabSettings.SelectedItem = window.HotkeysTabItem;
+        Dispatcher.UIThread.RunJobs();
+
+        var boxes = window.GetVisualDescendants().OfType<HotKeyBox>().Take(2).ToList();
+        var commands = boxes.Select(box => Enum.GetValues<HotkeyType>().SelectMany(type => ProgramCore.HotKeysManager[type])
+            .First(command => command.Name == AutomationProperties.GetAutomationId(box))).ToList();
+        var previous = commands.Select(command => command.Value).ToList();
+        try
+        {
+            boxes[0].RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyUpEvent, Key = Key.F7, KeyModifiers = KeyModifiers.Control | KeyModifiers.Shift });
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal(Key.F7, commands[0].Value?.Key);
+            Assert.Same(commands[0], ProgramCore.HotKeysManager[commands[0].Type, commands[0].Value!]);
+            Assert.Equal(commands[0].Value!.ToString(), boxes[0].Text);
+
+            ProgramCore.HotKeysManager.SetKey(new HotKey(Key.F8, KeyModifiers.Control), commands[1]);
+            boxes[0].RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyUpEvent, Key = Key.F8, KeyModifiers = KeyModifiers.Control });
+            Dispatcher.UIThread.RunJobs();
+            Assert.Null(commands[0].Value);
+            Assert.Equal(string.Empty, boxes[0].Text);
+            Assert.Equal(Key.F8, commands[1].Value?.Key);
+        }
+        finally
+        {
+            for (int i = commands.Count - 1; i >= 0; i--)
+                ProgramCore.HotKeysManager.SetKey(previous[i], commands[i]);
+            window.Close();
+            owner.Close();
+        }
     }
 }

@@ -41,8 +41,15 @@ internal sealed class ViewLog : ILogSink, IDisposable
             entries.Add($"[{area}] {source?.GetType().Name}: {text}");
     }
 
-    /// <summary>Fails with every distinct entry when the view logged any.</summary>
-    public void AssertNone() => Assert.True(Entries.Count == 0, string.Join(Environment.NewLine, Entries.Distinct()));
+    /// <summary>
+    /// Fails with every distinct entry when the view logged any, less those that name one of
+    /// <paramref name="leftOut"/> (bindings to members the project has nowhere, left as they are).
+    /// </summary>
+    public void AssertNone(params string[] leftOut)
+    {
+        var entries = Entries.Where(entry => !leftOut.Any(entry.Contains)).Distinct().ToList();
+        Assert.True(entries.Count == 0, string.Join(Environment.NewLine, entries));
+    }
 
     public void Dispose() => Logger.Sink = previous;
 }

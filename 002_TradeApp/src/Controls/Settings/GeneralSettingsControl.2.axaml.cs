@@ -87,7 +87,7 @@ namespace TradeApp.Controls.Settings
 			var domThemePanel = CreatePanel("VerticalPanel");
 			themePanel.Children.Add(domThemePanel);
 			domThemePanel.Children.Add(CreateCaption("DOMThemeCaption"));
-			var domThemeButton = CreateThemeDropdown(nameScope, "DOMThemesBtn", "DOMThemeTextBlock", "toggle", "DOMThemeName", "IsDOMThemesOpen", localizeConverter);
+			var domThemeButton = CreateThemeDropdown(nameScope, "DOMThemesBtn", "DOMThemeTextBlock", "toggle", "DOMThemeTitle", "IsDOMThemesOpened", localizeConverter);
 			domThemeButton.Click += DOMThemes_OnClick;
 			domThemePanel.Children.Add(domThemeButton);
 
@@ -99,7 +99,7 @@ namespace TradeApp.Controls.Settings
 			chartComboBox.Bind(SelectingItemsControl.SelectedItemProperty, new ReflectionBinding("ChartTheme"));
 			chartComboBox.ItemTemplate = CreateTextTemplate(enumConverter);
 			chartThemePanel.Children.Add(chartComboBox);
-			var chartButton = CreateThemeDropdown(nameScope, "VChartThemesBtn", "VChartThemeTextBlock", "vChartToggle", "VChartThemeName", "IsVChartThemesOpen", localizeConverter);
+			var chartButton = CreateThemeDropdown(nameScope, "VChartThemesBtn", "VChartThemeTextBlock", "vChartToggle", "VChartThemeTitle", "IsVChartThemesOpened", localizeConverter);
 			chartButton.Bind(IsVisibleProperty, new ReflectionBinding("!IsTradingViewCharts"));
 			chartButton.Click += VChartThemes_OnClick;
 			chartThemePanel.Children.Add(chartButton);
@@ -124,7 +124,7 @@ namespace TradeApp.Controls.Settings
 			var fontSizeNumericUpDown = Named(nameScope, new NumericUpDownExtended(), "FontSizeNumericUpDown");
 			fontSizeNumericUpDown.Classes.Add("FontSize");
 			fontSizeNumericUpDown.Height = 28;
-			fontSizeNumericUpDown.Bind(NumericUpDown.ValueProperty, new ReflectionBinding("FontSize"));
+			fontSizeNumericUpDown.Bind(NumericUpDown.ValueProperty, new ReflectionBinding("AppFontSize"));
 			fontSizeNumericUpDown.FormatString = "N0";
 			fontSizeNumericUpDown.ParsingNumberStyle = NumberStyles.Integer;
 			fontSizeNumericUpDown.Width = 83;
@@ -176,7 +176,7 @@ namespace TradeApp.Controls.Settings
 
 			var switchAccountButton = Named(nameScope, new Button(), "SwitchAccountButton");
 			DockPanel.SetDock(switchAccountButton, Avalonia.Controls.Dock.Right);
-			switchAccountButton.Bind(IsVisibleProperty, new ReflectionBinding("IsCryptoAccount"));
+			switchAccountButton.Bind(IsVisibleProperty, new ReflectionBinding("IsCryptoMode"));
 			SetLocalized(switchAccountButton, ContentControl.ContentProperty, "SwitchCryptoAccount");
 			switchAccountButton.Margin = new Thickness(8, 0, 0, 0);
 			switchAccountButton.Height = 28;
@@ -184,7 +184,7 @@ namespace TradeApp.Controls.Settings
 			loginPanel.Children.Add(switchAccountButton);
 
 			var loginTextBox = Named(nameScope, new TextBox(), "LoginTextBox");
-			loginTextBox.Bind(TextBox.IsReadOnlyProperty, new ReflectionBinding("IsCryptoAccount"));
+			loginTextBox.Bind(TextBox.IsReadOnlyProperty, new ReflectionBinding("IsCryptoMode"));
 			loginTextBox.Bind(TextBox.TextProperty, new ReflectionBinding("Login"));
 			loginPanel.Children.Add(loginTextBox);
 
@@ -216,12 +216,12 @@ namespace TradeApp.Controls.Settings
 			contentPanel.Children.Add(CreateToggleSwitch("DispalyOnTopCaption", "DispalyOnTopHint", "DisplayOnTop"));
 
 			var syncPanel = new StackPanel { Margin = new Thickness(0, 0, 6, 16) };
-			syncPanel.Bind(IsVisibleProperty, new ReflectionBinding("IsCryptoAccount"));
+			syncPanel.Bind(IsVisibleProperty, new ReflectionBinding("IsCryptoMode"));
 			contentPanel.Children.Add(syncPanel);
 
 			var syncToggle = CreateToggleSwitch("SyncPriceLevelsCaption", "SyncPriceLevelsHint", "SyncPriceLevels");
 			syncToggle.Margin = new Thickness(0);
-			syncToggle.Bind(ToggleSwitchExtended.IsToggleEnabledProperty, new ReflectionBinding("CanSyncPriceLevels"));
+			syncToggle.Bind(ToggleSwitchExtended.IsToggleEnabledProperty, new ReflectionBinding("IsLevelSyncToggleEnabled"));
 			syncPanel.Children.Add(syncToggle);
 
 			var enableInAccountText = new TextBlock
@@ -238,23 +238,23 @@ namespace TradeApp.Controls.Settings
 			SetLocalized(linkRun, Run.TextProperty, "SyncPriceLevelsEnableInAccountLink");
 			enableInAccountText.Inlines.Add(linkRun);
 			enableInAccountText.Inlines.Add(new Run { Text = "." });
-			syncPanel.Children.Add(CreateNotice("IsSyncPriceLevelsDisabledInAccount", enableInAccountText));
+			syncPanel.Children.Add(CreateNotice("IsLevelSyncDisabledOnServer", enableInAccountText));
 
 			var unknownText = new TextBlock();
 			SetLocalized(unknownText, TextBlock.TextProperty, "SyncPriceLevelsUnknownHint");
-			syncPanel.Children.Add(CreateNotice("IsSyncPriceLevelsUnknown", unknownText));
+			syncPanel.Children.Add(CreateNotice("IsLevelSyncStateUnknown", unknownText));
 
 			var errorText = new TextBlock();
-			errorText.Bind(TextBlock.TextProperty, new ReflectionBinding("SyncPriceLevelsError"));
-			syncPanel.Children.Add(CreateNotice("HasSyncPriceLevelsError", errorText));
+			errorText.Bind(TextBlock.TextProperty, new ReflectionBinding("LevelSyncError"));
+			syncPanel.Children.Add(CreateNotice("HasLevelSyncError", errorText));
 
 			var warningText = new TextBlock();
-			warningText.Bind(TextBlock.TextProperty, new ReflectionBinding("SyncPriceLevelsWarning"));
-			syncPanel.Children.Add(CreateNotice("HasSyncPriceLevelsWarning", warningText));
+			warningText.Bind(TextBlock.TextProperty, new ReflectionBinding("LevelSyncLimitWarning"));
+			syncPanel.Children.Add(CreateNotice("HasLevelSyncLimitWarning", warningText));
 
-			var externalLinkingToggle = CreateToggleSwitch("AllowExternaLinkingCaption", "AllowExternaLinkingHint", "AllowExternalLinking");
+			var externalLinkingToggle = CreateToggleSwitch("AllowExternaLinkingCaption", "AllowExternaLinkingHint", "AllowExternaLinking");
 			externalLinkingToggle.Margin = new Thickness(0, 0, 6, 16);
-			externalLinkingToggle.Bind(IsVisibleProperty, new ReflectionBinding("IsCryptoAccount"));
+			externalLinkingToggle.Bind(IsVisibleProperty, new ReflectionBinding("IsCryptoMode"));
 			contentPanel.Children.Add(externalLinkingToggle);
 
 			var tabClosingToggle = CreateToggleSwitch("TabClosingConfirmationCaption", "TabClosingConfirmationHint", "TabClosingConfirmation");
@@ -286,19 +286,19 @@ namespace TradeApp.Controls.Settings
 			}, "ResetToDefaultsBtn");
 			resetButton.Classes.Add("resetToDefaults");
 			SetLocalized(resetButton, ContentControl.ContentProperty, "ResetSettingsToDefault");
-			resetButton.Bind(Button.CommandProperty, new ReflectionBinding("ResetToDefaultsCommand") { Mode = BindingMode.OneWay });
+			resetButton.Bind(Button.CommandProperty, new ReflectionBinding("InitializeDefaultCommand") { Mode = BindingMode.OneWay });
 			contentPanel.Children.Add(resetButton);
 
 			var domThemeFlyout = Named(nameScope, new DOMThemeSelectorControl { CornerRadius = new CornerRadius(6) }, "DOMThemesFlyout");
 			domThemeFlyout.OnClose += OnRevertDOMTheme_OnClick;
-			var domThemePopup = CreateThemePopup(nameScope, "DOMThemesPopup", "IsDOMThemesOpen", domThemeButton, domThemeFlyout);
+			var domThemePopup = CreateThemePopup(nameScope, "DOMThemesPopup", "IsDOMThemesOpened", domThemeButton, domThemeFlyout);
 			domThemePopup.Opened += Popup_OnOpened;
 			domThemePopup.Closed += DOMThemePopup_OnClosed;
 			contentPanel.Children.Add(domThemePopup);
 
 			var chartFlyout = Named(nameScope, new VChartThemeSelectorControl { CornerRadius = new CornerRadius(6) }, "VChartThemesFlyout");
 			chartFlyout.OnClose += OnRevertVChartTheme_OnClick;
-			var chartPopup = CreateThemePopup(nameScope, "VChartThemesPopup", "IsVChartThemesOpen", chartButton, chartFlyout);
+			var chartPopup = CreateThemePopup(nameScope, "VChartThemesPopup", "IsVChartThemesOpened", chartButton, chartFlyout);
 			chartPopup.Opened += VChartPopup_OnOpened;
 			chartPopup.Closed += VChartThemePopup_OnClosed;
 			contentPanel.Children.Add(chartPopup);

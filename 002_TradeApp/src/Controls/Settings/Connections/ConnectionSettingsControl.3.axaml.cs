@@ -72,7 +72,7 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 
 		var details = BuildConnectionSettingsView(nameScope);
 		details.Bind(DataContextProperty, new Binding("SelectedConnection"));
-		details.Bind(IsVisibleProperty, new Binding("HasConnections"));
+		details.Bind(IsVisibleProperty, new Binding("DataContext.HasConnections") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ConnectionSettingsControl) } });
 		Grid.SetColumn(details, 1);
 		Grid.SetRowSpan(details, 3);
 		grid.Children.Add(details);
@@ -176,25 +176,25 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 		}
 
 		var spotCheckBox = Register(CreateOptionCheckBox("Spot"), "cbIsConnectSpot");
-		// The checkbox is not focusable, and hit testing follows IsSpotEditable. When the option
+		// The checkbox is not focusable, and hit testing follows IsConnectSpotEnabled. When the option
 		// is not editable it still shows its bound state, but neither a click nor the keyboard can
 		// toggle it.
 		spotCheckBox.Focusable = false;
-		spotCheckBox.Bind(InputElement.IsHitTestVisibleProperty, new Binding("IsSpotEditable"));
+		spotCheckBox.Bind(InputElement.IsHitTestVisibleProperty, new Binding("IsConnectSpotEnabled"));
 		spotCheckBox.Bind(ToggleButton.IsCheckedProperty, new Binding("IsConnectSpot"));
-		spotCheckBox.Bind(Visual.IsVisibleProperty, new Binding("HasMarketTypeChoice"));
+		spotCheckBox.Bind(Visual.IsVisibleProperty, new Binding("CanSeparateSF"));
 		AutomationProperties.SetAutomationId(spotCheckBox, "SettingsWindow_ConnectionsControl_CheckBox_ConnectionSpot");
 
 		var futuresCheckBox = Register(CreateOptionCheckBox("Futures"), "cbIsConnectFutures");
 		futuresCheckBox.Focusable = false;
-		futuresCheckBox.Bind(InputElement.IsHitTestVisibleProperty, new Binding("IsFuturesEditable"));
+		futuresCheckBox.Bind(InputElement.IsHitTestVisibleProperty, new Binding("IsConnectFuturesEnabled"));
 		futuresCheckBox.Bind(ToggleButton.IsCheckedProperty, new Binding("IsConnectFutures"));
-		futuresCheckBox.Bind(Visual.IsVisibleProperty, new Binding("HasMarketTypeChoice"));
+		futuresCheckBox.Bind(Visual.IsVisibleProperty, new Binding("CanSeparateSF"));
 		AutomationProperties.SetAutomationId(futuresCheckBox, "SettingsWindow_ConnectionsControl_CheckBox_ConnectionFutures");
 
 		var autoConnectCheckBox = CreateOptionCheckBox("AutoConnection");
 		autoConnectCheckBox.Focusable = false;
-		autoConnectCheckBox.Bind(ToggleButton.IsCheckedProperty, new Binding("IsAutoConnect"));
+		autoConnectCheckBox.Bind(ToggleButton.IsCheckedProperty, new Binding("Autoconnection"));
 		AutomationProperties.SetAutomationId(autoConnectCheckBox, "SettingsWindow_ConnectionsControl_CheckBox_Autoconnection");
 
 		var favoriteCheckBox = Register(CreateOptionCheckBox("IsFavoriteConnection"), "CheckBoxIsFavorite");
@@ -203,7 +203,7 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 		favoriteCheckBox.Bind(InputElement.IsEnabledProperty, new Binding("!IsFavorite"));
 		SetLocalized(favoriteCheckBox, ToolTip.TipProperty, "IsFavoriteConnectionHint");
 		favoriteCheckBox.Bind(ToggleButton.IsCheckedProperty, new Binding("IsFavorite"));
-		favoriteCheckBox.Bind(Visual.IsVisibleProperty, new Binding("CanBeFavorite"));
+		favoriteCheckBox.Bind(Visual.IsVisibleProperty, new Binding("IsFavoriteVisible"));
 
 		// Proxy
 		var proxyPanel = new StackPanel { Classes = { "propertyPanel" } };
@@ -221,9 +221,9 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 			Width = 282,
 			HorizontalAlignment = HorizontalAlignment.Left
 		}, "ProxyComboBox");
-		proxyComboBox.Bind(InputElement.IsEnabledProperty, new Binding("HasProxies"));
+		proxyComboBox.Bind(InputElement.IsEnabledProperty, new Binding("IsProxyEnabled"));
 		proxyComboBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("Proxies"));
-		proxyComboBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedProxy"));
+		proxyComboBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Proxy"));
 		proxyHost.Children.Add(proxyComboBox);
 
 		var clearGlyph = CreateClearGlyph("ClearGlyphGeometry");
@@ -244,10 +244,10 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 			Focusable = false,
 			Content = new Panel { Children = { clearGlyph, dropDownGlyph } }
 		}, "ClearProxyButton");
-		// Shown only while a proxy is selected, so ClearProxyCommand is reachable only when there
+		// Shown only while a proxy is selected, so ClearSelectedProxy is reachable only when there
 		// is something to clear.
-		clearProxyButton.Bind(Visual.IsVisibleProperty, new Binding("SelectedProxy") { Converter = ObjectConverters.IsNotNull });
-		clearProxyButton.Bind(Button.CommandProperty, new Binding("ClearProxyCommand") { Mode = BindingMode.OneWay });
+		clearProxyButton.Bind(Visual.IsVisibleProperty, new Binding("Proxy") { Converter = ObjectConverters.IsNotNull });
+		clearProxyButton.Bind(Button.CommandProperty, new Binding("ClearSelectedProxy") { Mode = BindingMode.OneWay });
 		proxyHost.Children.Add(clearProxyButton);
 		proxyPanel.Children.Add(proxyHost);
 		root.Children.Add(proxyPanel);
@@ -260,16 +260,16 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 			ItemsSource = ProxyTypeSource,
 			ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildEnumValueItem())
 		}, "ProxyModeComboBox");
-		// Proxy mode has no meaning without a proxy, so it stays disabled while SelectedProxy is
+		// Proxy mode has no meaning without a proxy, so it stays disabled while Proxy is
 		// null.
-		proxyModeComboBox.Bind(InputElement.IsEnabledProperty, new Binding("SelectedProxy") { Converter = ObjectConverters.IsNotNull });
-		proxyModeComboBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("ProxyMode"));
+		proxyModeComboBox.Bind(InputElement.IsEnabledProperty, new Binding("Proxy") { Converter = ObjectConverters.IsNotNull });
+		proxyModeComboBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("ProxyType"));
 		root.Children.Add(proxyModeComboBox);
 
 		// Server
 		var serverCaption = CreateCaption("ConnectionServer");
 		serverCaption.Margin = new Thickness(0, 12, 0, 0);
-		serverCaption.Bind(Visual.IsVisibleProperty, new Binding("IsServerTypeVisible"));
+		serverCaption.Bind(Visual.IsVisibleProperty, new Binding("HasServerTypes"));
 		root.Children.Add(serverCaption);
 
 		var serverTypeComboBox = Register(new ComboBox
@@ -279,7 +279,7 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 			ItemsSource = ServerTypeSource,
 			ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildEnumValueItem())
 		}, "ServerTypeComboBox");
-		serverTypeComboBox.Bind(Visual.IsVisibleProperty, new Binding("IsServerTypeVisible"));
+		serverTypeComboBox.Bind(Visual.IsVisibleProperty, new Binding("HasServerTypes"));
 		serverTypeComboBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("ServerType"));
 		root.Children.Add(serverTypeComboBox);
 
@@ -290,7 +290,7 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 			Orientation = Orientation.Horizontal,
 			VerticalAlignment = VerticalAlignment.Center
 		};
-		connectionTypeHeader.Bind(Visual.IsVisibleProperty, new Binding("IsConnectionTypeVisible"));
+		connectionTypeHeader.Bind(Visual.IsVisibleProperty, new Binding("IsSupportedConnectionTypes"));
 		var connectionTypeCaption = CreateCaption("ConnectionType");
 		connectionTypeCaption.LineHeight = 16;
 		connectionTypeHeader.Children.Add(connectionTypeCaption);
@@ -306,7 +306,7 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 			HorizontalAlignment = HorizontalAlignment.Left,
 			ColumnDefinitions = new ColumnDefinitions("*,Auto")
 		};
-		connectionTypeGrid.Bind(Visual.IsVisibleProperty, new Binding("IsConnectionTypeVisible"));
+		connectionTypeGrid.Bind(Visual.IsVisibleProperty, new Binding("IsSupportedConnectionTypes"));
 
 		var connectionTypeComboBox = Register(new ComboBox
 		{
@@ -317,13 +317,13 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 		Grid.SetColumn(connectionTypeComboBox, 0);
 		// With a single connection type the combo box ignores pointer input and gets the
 		// "SingleItem" class, so it reads as a fixed value rather than a choice.
-		connectionTypeComboBox.Bind(InputElement.IsHitTestVisibleProperty, new Binding("HasSingleConnectionType") { Converter = BoolConverters.Not });
-		connectionTypeComboBox.BindClass("SingleItem", new Binding("HasSingleConnectionType"), null!);
-		connectionTypeComboBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("ConnectionTypes"));
+		connectionTypeComboBox.Bind(InputElement.IsHitTestVisibleProperty, new Binding("IsSingleConnectionType") { Converter = BoolConverters.Not });
+		connectionTypeComboBox.BindClass("SingleItem", new Binding("IsSingleConnectionType"), null!);
+		connectionTypeComboBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("SupportedConnectionTypes"));
 		// Disabled while nothing is selected. The combo box therefore cannot be used until the
 		// view model has chosen a type.
-		connectionTypeComboBox.Bind(InputElement.IsEnabledProperty, new Binding("SelectedConnectionType") { Converter = ObjectConverters.IsNotNull });
-		connectionTypeComboBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedConnectionType"));
+		connectionTypeComboBox.Bind(InputElement.IsEnabledProperty, new Binding("ConnectionType") { Converter = ObjectConverters.IsNotNull });
+		connectionTypeComboBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("ConnectionType"));
 		connectionTypeGrid.Children.Add(connectionTypeComboBox);
 
 		var apiVersionComboBox = new ComboBox
@@ -354,12 +354,12 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 			TextWrapping = TextWrapping.Wrap
 		};
 		BindResource(walletFailedText, TextBlock.ForegroundProperty, "red_brush");
-		walletFailedText.Bind(Visual.IsVisibleProperty, new Binding("IsPublicWalletConnectionFailed"));
+		walletFailedText.Bind(Visual.IsVisibleProperty, new Binding("IsWalletConectionFailed"));
 		SetLocalized(walletFailedText, TextBlock.TextProperty, "PublicWalletConnectionFailed");
 		root.Children.Add(walletFailedText);
 
 		var connectingPanel = new StackPanel { Orientation = Orientation.Horizontal };
-		connectingPanel.Bind(Visual.IsVisibleProperty, new Binding("IsConnectingWallet"));
+		connectingPanel.Bind(Visual.IsVisibleProperty, new Binding("IsPublicWalletConnecting"));
 		var loadingIndicator = new LoadingIndicator();
 		BindResource(loadingIndicator, TemplatedControl.ForegroundProperty, "primary_brush");
 		connectingPanel.Children.Add(loadingIndicator);
@@ -374,15 +374,15 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 		connectingPanel.Children.Add(cancelText);
 
 		var connectWalletText = CreateCaption("ConnectWallet");
-		connectWalletText.Bind(Visual.IsVisibleProperty, new Binding("CanConnectWallet"));
+		connectWalletText.Bind(Visual.IsVisibleProperty, new Binding("IsPublicWalletNewConnect"));
 
 		var changeWalletText = CreateCaption("ChangePublicWalletState");
 		changeWalletText.Margin = new Thickness(2, 0, 0, 0);
-		changeWalletText.Bind(Visual.IsVisibleProperty, new Binding("IsWalletConnected"));
+		changeWalletText.Bind(Visual.IsVisibleProperty, new Binding("IsPublicWalletConnected"));
 
 		// Holds three overlapping states in one Panel: connecting with the cancel text, the
-		// connect caption, and the change caption. Which one shows depends on IsConnectingWallet,
-		// CanConnectWallet and IsWalletConnected.
+		// connect caption, and the change caption. Which one shows depends on IsPublicWalletConnecting,
+		// IsPublicWalletNewConnect and IsPublicWalletConnected.
 		var connectWalletButton = new Button
 		{
 			Height = 32,
@@ -394,14 +394,14 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 			Focusable = false,
 			Content = new Panel { Children = { connectingPanel, connectWalletText, changeWalletText } }
 		};
-		connectWalletButton.Bind(Visual.IsVisibleProperty, new Binding("IsPublicWallet"));
+		connectWalletButton.Bind(Visual.IsVisibleProperty, new Binding("IsWalletConnection"));
 		SetLocalized(connectWalletButton, ToolTip.TipProperty, "ConnectPublicWalletToolTip");
 		connectWalletButton.Bind(Button.CommandProperty, new Binding("ConnectPublicWalletCommand"));
 		root.Children.Add(connectWalletButton);
 
 		var walletCaption = CreateCaption("PublicWallet");
 		walletCaption.Margin = new Thickness(0, 12, 0, 0);
-		walletCaption.Bind(Visual.IsVisibleProperty, new Binding("IsWalletConnected"));
+		walletCaption.Bind(Visual.IsVisibleProperty, new Binding("IsPublicWalletConnected"));
 		root.Children.Add(walletCaption);
 
 		// This field shows PublicWallet read-only, since it is never enabled. Further down,
@@ -410,7 +410,7 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 		var walletTextBox = CreateSettingsField();
 		walletTextBox.IsEnabled = false;
 		walletTextBox.Bind(TextBox.TextProperty, new Binding("PublicWallet"));
-		walletTextBox.Bind(Visual.IsVisibleProperty, new Binding("IsWalletConnected"));
+		walletTextBox.Bind(Visual.IsVisibleProperty, new Binding("IsPublicWalletConnected"));
 		AutomationProperties.SetAutomationId(walletTextBox, "SettingsWindow_ConnectionsControl_TextBox_PublicWalle");
 		root.Children.Add(walletTextBox);
 
@@ -438,7 +438,7 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 			Content = createAccountText
 		};
 		// The referral link travels in Tag, so the click handler can read it from the sender.
-		createAccountButton.Bind(Control.TagProperty, new Binding("ReferralLink"));
+		createAccountButton.Bind(Control.TagProperty, new Binding("ExchangeType"));
 		createAccountButton.Click += RegisterBtn_Click;
 
 		var referralBorder = new Border
@@ -454,53 +454,53 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 			}
 		};
 		BindResource(referralBorder, Border.BackgroundProperty, "inline_notification_bg");
-		referralBorder.Bind(Visual.IsVisibleProperty, new Binding("IsApiForReferralOnly"));
+		referralBorder.Bind(Visual.IsVisibleProperty, new Binding("IsRefferalPanelVisible"));
 		root.Children.Add(referralBorder);
 
 		// API credentials
 		var apiCaption = CreateCaption("API");
 		apiCaption.Margin = new Thickness(0, 12, 0, 0);
 		// The API caption, key and secret are hidden for public-wallet connections.
-		apiCaption.Bind(Visual.IsVisibleProperty, new Binding("!IsPublicWallet"));
+		apiCaption.Bind(Visual.IsVisibleProperty, new Binding("!IsWalletConnection"));
 		root.Children.Add(apiCaption);
 
 		var apiKeyTextBox = CreateSettingsField();
-		apiKeyTextBox.Bind(TextBox.TextProperty, new Binding("ApiKey"));
+		apiKeyTextBox.Bind(TextBox.TextProperty, new Binding("APIKey"));
 		// The key, secret, wallet, passphrase and browser token fields are locked while
 		// IsConnected is true, so the credentials cannot change under a live connection.
 		apiKeyTextBox.Bind(InputElement.IsEnabledProperty, new Binding("!IsConnected"));
-		apiKeyTextBox.Bind(Visual.IsVisibleProperty, new Binding("!IsPublicWallet"));
+		apiKeyTextBox.Bind(Visual.IsVisibleProperty, new Binding("!IsWalletConnection"));
 		AutomationProperties.SetAutomationId(apiKeyTextBox, "SettingsWindow_ConnectionsControl_TextBox_APIKey");
 		root.Children.Add(apiKeyTextBox);
 
 		var apiSecretCaption = CreateCaption("APISecret");
 		apiSecretCaption.Margin = new Thickness(0, 12, 0, 0);
-		apiSecretCaption.Bind(Visual.IsVisibleProperty, new Binding("!IsPublicWallet"));
+		apiSecretCaption.Bind(Visual.IsVisibleProperty, new Binding("!IsWalletConnection"));
 		root.Children.Add(apiSecretCaption);
 
 		var apiSecretTextBox = CreateSettingsField();
-		apiSecretTextBox.Bind(TextBox.TextProperty, new Binding("ApiSecret"));
+		apiSecretTextBox.Bind(TextBox.TextProperty, new Binding("APISecret"));
 		apiSecretTextBox.Bind(InputElement.IsEnabledProperty, new Binding("!IsConnected"));
 		apiSecretTextBox.PasswordChar = '*';
-		apiSecretTextBox.Bind(Visual.IsVisibleProperty, new Binding("!IsPublicWallet"));
+		apiSecretTextBox.Bind(Visual.IsVisibleProperty, new Binding("!IsWalletConnection"));
 		AutomationProperties.SetAutomationId(apiSecretTextBox, "SettingsWindow_ConnectionsControl_TextBox_APISecret");
 		root.Children.Add(apiSecretTextBox);
 
 		var apiWalletCaption = CreateCaption("PublicWallet");
 		apiWalletCaption.Margin = new Thickness(0, 12, 0, 0);
-		apiWalletCaption.Bind(Visual.IsVisibleProperty, new Binding("IsPublicWalletRequired"));
+		apiWalletCaption.Bind(Visual.IsVisibleProperty, new Binding("AllowApiPublicWallet"));
 		root.Children.Add(apiWalletCaption);
 
 		var apiWalletTextBox = CreateSettingsField();
 		apiWalletTextBox.Bind(TextBox.TextProperty, new Binding("PublicWallet"));
 		apiWalletTextBox.Bind(InputElement.IsEnabledProperty, new Binding("!IsConnected"));
-		apiWalletTextBox.Bind(Visual.IsVisibleProperty, new Binding("IsPublicWalletRequired"));
+		apiWalletTextBox.Bind(Visual.IsVisibleProperty, new Binding("AllowApiPublicWallet"));
 		AutomationProperties.SetAutomationId(apiWalletTextBox, "SettingsWindow_ConnectionsControl_TextBox_APIPublcWallet");
 		root.Children.Add(apiWalletTextBox);
 
 		// Passphrase
 		var passPhrasePanel = new StackPanel { Margin = new Thickness(0, 12, 0, 0) };
-		passPhrasePanel.Bind(Visual.IsVisibleProperty, new Binding("IsPassPhraseRequired"));
+		passPhrasePanel.Bind(Visual.IsVisibleProperty, new Binding("AllowPassPhrase"));
 		var passPhraseHeader = new StackPanel
 		{
 			Orientation = Orientation.Horizontal,
@@ -510,7 +510,7 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 		passPhraseCaption.LineHeight = 16;
 		passPhraseHeader.Children.Add(passPhraseCaption);
 		var passPhraseInfoIcon = Register(CreateInfoIcon(), "PassPhraseInfoIcon");
-		passPhraseInfoIcon.Bind(Visual.IsVisibleProperty, new Binding("HasPassPhraseHint"));
+		passPhraseInfoIcon.Bind(Visual.IsVisibleProperty, new Binding("EnablePassPhraseHint"));
 		passPhraseInfoIcon.Bind(ToolTip.TipProperty, new Binding("PassPhraseHint"));
 		passPhraseHeader.Children.Add(passPhraseInfoIcon);
 		passPhrasePanel.Children.Add(passPhraseHeader);
@@ -583,7 +583,7 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 
 		// Margin mode
 		var marginModePanel = new StackPanel { Margin = new Thickness(0, 12, 0, 0) };
-		marginModePanel.Bind(Visual.IsVisibleProperty, new Binding("IsMarginModeAvailable"));
+		marginModePanel.Bind(Visual.IsVisibleProperty, new Binding("AllowMarginModeChange"));
 		marginModePanel.Children.Add(CreateCaption("MarginModeTitle"));
 		var marginTypeComboBox = Register(new ComboBox
 		{

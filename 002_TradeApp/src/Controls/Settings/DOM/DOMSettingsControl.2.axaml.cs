@@ -52,11 +52,11 @@ namespace TradeApp.Controls.Settings.DOM
         private static FuncDataTemplate<object> CreateExchangePillTemplate() =>
             new FuncDataTemplate<object>((_, _) =>
             {
-                // IsChecked follows the item's IsSelected while clicks also run ToggleCommand; the
+                // IsChecked follows the item's IsChecked while clicks also run ToggleCommand; the
                 // item must expose both.
                 var toggle = new ToggleButton
                 {
-                    [!ToggleButton.IsCheckedProperty] = new Binding("IsSelected"),
+                    [!ToggleButton.IsCheckedProperty] = new Binding("IsChecked"),
                     [!Button.CommandProperty] = new Binding("ToggleCommand"),
                     Content = new Border
                     {
@@ -67,7 +67,7 @@ namespace TradeApp.Controls.Settings.DOM
                         CornerRadius = new CornerRadius(10),
                         Child = new Image
                         {
-                            [!Image.SourceProperty] = new Binding("Icon"),
+                            [!Image.SourceProperty] = new Binding("IconPath"),
                             Width = 20,
                             Height = 20
                         }

@@ -65,18 +65,18 @@ namespace TradeApp.Controls.Settings.DOM
             BindPath(ordersInDollars, ToggleSwitchExtended.IsToggleEnabledProperty, "VolumeInDollars", serviceProvider, BindingMode.OneWay);
             contentPanel.Children.Add(ordersInDollars);
 
-            contentPanel.Children.Add(CreateToggle(serviceProvider, "AdvancedLinkingCaption", "AdvancedLinkingHint", "IsMultyCenter", new Thickness(0, 24, 6, 0)));
+            contentPanel.Children.Add(CreateToggle(serviceProvider, "AdvancedLinkingCaption", "AdvancedLinkingHint", "IsAdvancedLinkingEnabled", new Thickness(0, 24, 6, 0)));
 
             var displayBottomTradeStats = CreateToggle(serviceProvider, "DisplayBottomTradeStatsCaption", "DisplayBottomTradeStatsHint", "DisplayBottomTradeStats", new Thickness(0, 24, 6, 0));
             Register(nameScope, displayBottomTradeStats, "DisplayBottomTradeStatsToggle");
             contentPanel.Children.Add(displayBottomTradeStats);
 
-            contentPanel.Children.Add(CreateToggle(serviceProvider, "SizeByVolumeDealsFeedCaption", "SizeByVolumeDealsFeedHint", "ChartSizeByVolume", new Thickness(0, 24, 6, 0)));
-            contentPanel.Children.Add(CreateToggle(serviceProvider, "ShowOvalPrintsCaption", "ShowOvalPrintsHint", "ChartShowOvalPrints", new Thickness(0, 24, 6, 0)));
-            contentPanel.Children.Add(CreateToggle(serviceProvider, "ShowPriceChangesCommand", "ShowPriceChangesCommandHint", "ShowPriceChangesCommand", new Thickness(0, 24, 6, 0)));
-            contentPanel.Children.Add(CreateToggle(serviceProvider, "ShowExchangeIconInTab", "ShowExchangeIconInTabHint", "ExchangeIconInTab", new Thickness(0, 24, 6, 0)));
-            contentPanel.Children.Add(CreateToggle(serviceProvider, "EnableDoubleClickClustersHideCaption", "EnableDoubleClickClustersHideHint", "ChartDoubleClickEvent", new Thickness(0, 24, 6, 0)));
-            contentPanel.Children.Add(CreateToggle(serviceProvider, "ShowGridCaption", "ShowGridHint", "ChartShowGrid", new Thickness(0, 24, 6, 0)));
+            contentPanel.Children.Add(CreateToggle(serviceProvider, "SizeByVolumeDealsFeedCaption", "SizeByVolumeDealsFeedHint", "SizeByVolumeDealsFeed", new Thickness(0, 24, 6, 0)));
+            contentPanel.Children.Add(CreateToggle(serviceProvider, "ShowOvalPrintsCaption", "ShowOvalPrintsHint", "ShowOvalPrints", new Thickness(0, 24, 6, 0)));
+            contentPanel.Children.Add(CreateToggle(serviceProvider, "ShowPriceChangesCommand", "ShowPriceChangesCommandHint", "ShowPriceChangesInTab", new Thickness(0, 24, 6, 0)));
+            contentPanel.Children.Add(CreateToggle(serviceProvider, "ShowExchangeIconInTab", "ShowExchangeIconInTabHint", "ShowExchangeIconInTab", new Thickness(0, 24, 6, 0)));
+            contentPanel.Children.Add(CreateToggle(serviceProvider, "EnableDoubleClickClustersHideCaption", "EnableDoubleClickClustersHideHint", "EnableDoubleClickClustersHide", new Thickness(0, 24, 6, 0)));
+            contentPanel.Children.Add(CreateToggle(serviceProvider, "ShowGridCaption", "ShowGridHint", "ShowGrid", new Thickness(0, 24, 6, 0)));
 
             var generalGrid = Register(nameScope, new Grid(), "GeneralDOMSettingsGrid");
             generalGrid.RowDefinitions = new RowDefinitions("16,30,16,16,30,16,16,30,16,16,36,30,36");
@@ -125,7 +125,7 @@ namespace TradeApp.Controls.Settings.DOM
             generalGrid.Children.Add(CreateStepUpDown(serviceProvider, nameScope, "OrderSpaceWidthComboBox", "OrderSpaceWidth", 7, 0, 50m, false));
 
             generalGrid.Children.Add(CreateCaptionPanel(serviceProvider, "DomPaddingCaption", "DomPaddingHint", 1, 6, VerticalAlignment.Center, new Thickness(4, 0, 0, 0)));
-            generalGrid.Children.Add(CreateStepUpDown(serviceProvider, nameScope, "DomRowHeightComboBox", "DomPadding", 7, 1, 8m, true));
+            generalGrid.Children.Add(CreateStepUpDown(serviceProvider, nameScope, "DomRowHeightComboBox", "RowPadding", 7, 1, 8m, true));
 
             generalGrid.Children.Add(CreateCaptionPanel(serviceProvider, "RouletteDisplayCaption", "RouletteDisplayHint", 0, 9, VerticalAlignment.Center, new Thickness(4, 0, 0, 0)));
 
@@ -165,12 +165,12 @@ namespace TradeApp.Controls.Settings.DOM
             scaleValue.Width = 50;
             scaleValue.HorizontalAlignment = HorizontalAlignment.Stretch;
             scaleValue.ShowButtonSpinner = false;
-            BindPath(scaleValue, NumericUpDown.ParsingNumberStyleProperty, "ScaleParsingNumberStyle", serviceProvider);
-            BindPath(scaleValue, NumericUpDown.IncrementProperty, "ScaleIncrement", serviceProvider);
-            BindPath(scaleValue, NumericUpDown.FormatStringProperty, "ScaleFormatString", serviceProvider);
-            BindPath(scaleValue, NumericUpDown.MinimumProperty, "ScaleMinimum", serviceProvider);
-            BindPath(scaleValue, NumericUpDown.MaximumProperty, "ScaleMaximum", serviceProvider);
-            BindPath(scaleValue, NumericUpDown.ValueProperty, "ScaleValue", serviceProvider);
+            BindPath(scaleValue, NumericUpDown.ParsingNumberStyleProperty, "ScaleByDefaultParsingNumberStyle", serviceProvider);
+            BindPath(scaleValue, NumericUpDown.IncrementProperty, "ScaleByDefaultIncrement", serviceProvider);
+            BindPath(scaleValue, NumericUpDown.FormatStringProperty, "ScaleByDefaultFormatString", serviceProvider);
+            BindPath(scaleValue, NumericUpDown.MinimumProperty, "ScaleByDefaultMinValue", serviceProvider);
+            BindPath(scaleValue, NumericUpDown.MaximumProperty, "ScaleByDefaultMaxValue", serviceProvider);
+            BindPath(scaleValue, NumericUpDown.ValueProperty, "ScaleByDefault", serviceProvider);
             scaleGrid.Children.Add(scaleValue);
 
             generalGrid.Children.Add(CreateCaptionPanel(serviceProvider, "FundingCaption", "FundingHint", 0, 11, VerticalAlignment.Bottom, new Thickness(4, 0, 0, 0)));
@@ -224,7 +224,7 @@ namespace TradeApp.Controls.Settings.DOM
             Grid.SetColumn(autoCenteringDistance, 0);
             autoCenteringDistance.Margin = new Thickness(0, 0, 8, 0);
             BindPath(autoCenteringDistance, NumericUpDown.ValueProperty, "AutoCenteringDistancePercent", serviceProvider);
-            BindPath(autoCenteringDistance, InputElement.IsEnabledProperty, "AutoCenteringEnabled", serviceProvider);
+            BindPath(autoCenteringDistance, InputElement.IsEnabledProperty, "IsAutoCenteringEnabled", serviceProvider);
             autoCenteringDistance.Minimum = 50m;
             autoCenteringDistance.Maximum = 100m;
             autoCenteringDistance.Increment = 5m;
@@ -255,7 +255,7 @@ namespace TradeApp.Controls.Settings.DOM
             autoCenteringSwitch.Padding = new Thickness(0);
             autoCenteringSwitch.OffContent = "";
             autoCenteringSwitch.OnContent = "";
-            BindPath(autoCenteringSwitch, ToggleButton.IsCheckedProperty, "AutoCenteringEnabled", serviceProvider);
+            BindPath(autoCenteringSwitch, ToggleButton.IsCheckedProperty, "IsAutoCenteringEnabled", serviceProvider);
             autocenteringGrid.Children.Add(autoCenteringSwitch);
 
             var settingsSeparator = new Separator();
@@ -267,12 +267,12 @@ namespace TradeApp.Controls.Settings.DOM
             BindPath(experimentalTitle, Visual.IsVisibleProperty, "DebugView", serviceProvider);
             contentPanel.Children.Add(experimentalTitle);
 
-            var limitFps = CreateToggle(serviceProvider, "LimitFPSTitle", "LimitFPSHint", "LimitFPSNetCompatibility", new Thickness(0, 24, 6, 0));
+            var limitFps = CreateToggle(serviceProvider, "LimitFPSTitle", "LimitFPSHint", "UseFrameRateLimit", new Thickness(0, 24, 6, 0));
             BindPath(limitFps, Visual.IsVisibleProperty, "DebugView", serviceProvider);
             limitFps.IsEnabled = true;
             contentPanel.Children.Add(limitFps);
 
-            var useRetinaScaling = CreateToggle(serviceProvider, "UseRetinaScalingTitle", "UseRetinaScalingHint", "ChartUseRetinaDisplay", new Thickness(0, 24, 6, 0));
+            var useRetinaScaling = CreateToggle(serviceProvider, "UseRetinaScalingTitle", "UseRetinaScalingHint", "UseRetinaScaling", new Thickness(0, 24, 6, 0));
             BindPath(useRetinaScaling, Visual.IsVisibleProperty, "DebugView", serviceProvider);
             useRetinaScaling.IsEnabled = true;
             contentPanel.Children.Add(useRetinaScaling);
