@@ -20,4 +20,7 @@ internal sealed class FontInfoViewModel
     public string Title { get; set; }
     public string DirName { get; set; }
     public FontFamily FontFamily { get; set; }
+
+    /// <summary>The general page's font list shows each item as it is, so by its title.</summary>
+    public override string ToString() => Title;
 }
