@@ -660,6 +660,9 @@ namespace TradeApp.ViewModels
 
         public MainWindowViewModel()
         {
+            // ReactiveUI raises a hand-written IReactiveObject's PropertyChanged (RaiseAndSetIfChanged)
+            // only once this is called, as ReactiveObject's constructor does.
+            this.SubscribePropertyChangedEvents();
             title = string.Empty;
             financialResultStr = "0";
             activator = new ViewModelActivator();

@@ -60,7 +60,7 @@ internal class BinanceUserConnectionSettings : ViewModelBase, IUserConnectionSet
 
 	public ExchangeCredential Credential { get; set; }
 
-	public string ProxyID { get; set; }
+	public string? ProxyID { get; set; }
 
 	public MarginMode MarginMode { get; set; }
 

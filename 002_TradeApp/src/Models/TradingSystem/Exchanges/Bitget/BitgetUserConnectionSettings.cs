@@ -41,7 +41,7 @@ namespace TradeApp.Models.TradingSystem.Exchanges.Bitget
         public UserReferralStatus IsReferralUser { get; set; }
         public ExchangeCredential Credential { get; set; }
         public KeyBelongsToAuthUserEnum IsKeyBelongsToAuthUser { get; set; }
-        public string ProxyID { get; set; }
+        public string? ProxyID { get; set; }
         public MarginMode MarginMode { get; set; }
         public bool AllowMarginModeChange { get; set; }
         /// <summary>

@@ -68,7 +68,7 @@ namespace TradeApp.Models.TradingSystem.Exchanges.Kucoin
         public KeyBelongsToAuthUserEnum IsKeyBelongsToAuthUser { get; set; }
 
         /// <inheritdoc/>
-        public string ProxyID { get; set; }
+        public string? ProxyID { get; set; }
 
         /// <inheritdoc/>
         public MarginMode MarginMode { get => marginMode; set => this.RaiseAndSetIfChanged(ref marginMode, value); }

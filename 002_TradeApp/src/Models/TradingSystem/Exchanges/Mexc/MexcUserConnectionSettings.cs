@@ -155,7 +155,7 @@ internal sealed class MexcUserConnectionSettings : ViewModelBase, IUserConnectio
         set => credential = value;
     }
 
-    public string ProxyID
+    public string? ProxyID
     {
         get => proxyId;
         set => proxyId = value;
