@@ -75,7 +75,7 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 
 		var details = BuildConnectionSettingsView(nameScope);
 		details.Bind(DataContextProperty, new Binding("SelectedConnection"));
-		details.Bind(IsVisibleProperty, new Binding("HasConnections"));
+		details.Bind(IsVisibleProperty, new Binding("DataContext.HasConnections") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ConnectionSettingsControl) } });
 		Grid.SetColumn(details, 1);
 		Grid.SetRowSpan(details, 3);
 		grid.Children.Add(details);
@@ -179,7 +179,7 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 		}
 
 		var spotCheckBox = Register(CreateOptionCheckBox("Spot"), "cbIsConnectSpot");
-		// The checkbox is not focusable, and hit testing follows IsSpotEditable. When the option
+		// The checkbox is not focusable, and hit testing follows IsConnectSpotEnabled. When the option
 		// is not editable it still shows its bound state, but neither a click nor the keyboard can
 		// toggle it.
 		spotCheckBox.Focusable = false;
@@ -247,7 +247,7 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 			Focusable = false,
 			Content = new Panel { Children = { clearGlyph, dropDownGlyph } }
 		}, "ClearProxyButton");
-		// Shown only while a proxy is selected, so ClearProxyCommand is reachable only when there
+		// Shown only while a proxy is selected, so ClearSelectedProxy is reachable only when there
 		// is something to clear.
 		clearProxyButton.Bind(Visual.IsVisibleProperty, new Binding("Proxy") { Converter = ObjectConverters.IsNotNull });
 		clearProxyButton.Bind(Button.CommandProperty, new Binding("ClearSelectedProxy") { Mode = BindingMode.OneWay });
@@ -263,7 +263,7 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 			ItemsSource = ProxyTypeSource,
 			ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildEnumValueItem())
 		}, "ProxyModeComboBox");
-		// Proxy mode has no meaning without a proxy, so it stays disabled while SelectedProxy is
+		// Proxy mode has no meaning without a proxy, so it stays disabled while Proxy is
 		// null.
 		proxyModeComboBox.Bind(InputElement.IsEnabledProperty, new Binding("Proxy") { Converter = ObjectConverters.IsNotNull });
 		proxyModeComboBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("ProxyType"));
@@ -384,8 +384,8 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 		changeWalletText.Bind(Visual.IsVisibleProperty, new Binding("IsPublicWalletConnected"));
 
 		// Holds three overlapping states in one Panel: connecting with the cancel text, the
-		// connect caption, and the change caption. Which one shows depends on IsConnectingWallet,
-		// CanConnectWallet and IsWalletConnected.
+		// connect caption, and the change caption. Which one shows depends on IsPublicWalletConnecting,
+		// IsPublicWalletNewConnect and IsPublicWalletConnected.
 		var connectWalletButton = new Button
 		{
 			Height = 32,
