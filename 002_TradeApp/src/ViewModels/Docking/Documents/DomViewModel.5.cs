@@ -194,6 +194,8 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 
     public DomRenderOptions PrepareDomRenderOptions(bool full, bool force)
     {
+        // The price under the cursor, which the frame shows and the mouse trades at.
+        UpdateCurrentPrice();
         // A pending settings change upgrades this call to a full, forced frame, and the request is
         // consumed. For example, GetRenderOptions(false, false) after a settings update still
         // returns a key frame, and the next call is partial again.
