@@ -288,6 +288,9 @@ internal abstract class WindowDocument
     {
     // Each new document gets a fresh Id. GetPropertyID builds setting keys from this Id, so the
     // keys are tied to this instance.
+    // ReactiveUI raises this IReactiveObject's PropertyChanged (RaiseAndSetIfChanged) only once
+    // this is called, as ReactiveObject's constructor does.
+    this.SubscribePropertyChangedEvents( );
     Id = GuidUtility.GenerateNotCryptoQualityGuid( ).ToString( );
     // The dock shows a document through its Content: the view that DocumentViewLocator builds from
     // the view model's WindowType, anew each time the dock asks.

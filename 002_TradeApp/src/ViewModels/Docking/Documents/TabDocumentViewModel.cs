@@ -50,6 +50,8 @@ namespace TradeApp.ViewModels.Docking.Documents
 
         public TabDocumentViewModel()
         {
+            // ReactiveUI raises this IReactiveObject's PropertyChanged only once this is called.
+            this.SubscribePropertyChangedEvents();
             CloseAllCommand = ReactiveCommand.Create<IDockable>(OnCloseAllCommand);
             CloneCommand = ReactiveCommand.Create<IDockable>(OnCloneCommand);
             RenameCommand = ReactiveCommand.Create(OnRenameCommand);
