@@ -1,4 +1,6 @@
 using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
 using TradeApp.ViewModels.Controls.SymbolsSelector;
 
@@ -13,6 +15,12 @@ internal sealed partial class SymbolsSelectorControl : TradeAppReactiveUserContr
     public SymbolsSelectorControl()
     {
         InitializeComponent();
+        // Enter takes the highlighted symbol (the best hit while a search text is typed).
+        AddHandler(KeyDownEvent, (_, e) =>
+        {
+            if (e.Key == Key.Enter && SymbolsLb.SelectedItem is SymbolViewModel symbol)
+                ViewModel?.UpdateSymbol(symbol);
+        }, RoutingStrategies.Bubble, true);
     }
 
     private SymbolsSelectorViewModel? ViewModel => DataContext as SymbolsSelectorViewModel;

@@ -42,7 +42,7 @@ namespace TradeApp.Controls.Tables.Watchlist
                 {
                     WindowStartupLocation = WindowStartupLocation.Manual,
                     AllowVerticalResizing = true,
-                    SizeToContent = SizeToContent.Height,
+                    SizeToContent = SizeToContent.Width,
                     MinHeight = 66,
                     Height = ProgramCore.ConfigManager.General.SymbolsSelectorHeight,
                 };
