@@ -53,7 +53,9 @@ internal sealed class TradeTapeControl : UserControl
         _area?.Dispose();
         ViewModel = viewModel;
         _area = viewModel is null ? null : new TradeTapeArea(viewModel) { RequestColumnVisibilityMenu = ShowColumnVisibilityMenu };
-        Invalidate();
+        // The area draws nothing until its theme colours and paints are built.
+        _area?.LoadColors();
+        EnsureFontsBuilt();
     }
 
     protected override void OnDetachedFromVisualTree(VisualTreeAttachmentEventArgs e)
