@@ -46,7 +46,13 @@ namespace TradeApp;
 /// </summary>
 sealed partial class MainWindow : TradeAppBaseHostWindow<MainWindowViewModel>, INotifiable
 {
-    public MainWindow() => InitializeComponent();
+    public MainWindow()
+    {
+        InitializeComponent();
+        // The window's charts (ChartWindowNew) build their layers on these threads while shown in it.
+        ChartRenderThreads = new(1);
+        Closed += (_, _) => ChartRenderThreads.Dispose();
+    }
 
     public UserNotificationsManager NotificationManager
     {

@@ -25,6 +25,8 @@ public sealed partial class RenderInfo : IDisposable
     internal Dictionary<byte, SKSurface> SpecialSurfaces { get; } = [];
     internal IFramePresenter? Presenter { get; private set; }
     internal IFramePresenter? OverlayPresenter { get; private set; }
+    /// <summary>The special layers of the view (IRenderObject.SpecialLayers), whose surfaces the view's frame draws.</summary>
+    internal int[] SpecialLayerKeys { get; init; } = [];
     /// <summary>When the view last moved to another render thread (Stopwatch ticks).</summary>
     internal long MovedAt { get; set; }
     internal bool HasNewFrame => Presenter?.HasNewFrame == true || OverlayPresenter?.HasNewFrame == true;
@@ -69,6 +71,9 @@ public sealed partial class RenderInfo : IDisposable
             ReleaseGpu();
         surfaceContext = context;
         Resize(rect, dpi, clear);
+        foreach (var key in SpecialLayerKeys)
+            if (!SpecialSurfaces.ContainsKey((byte)key))
+                CreateSpecialSurface((byte)key);
     }
 
     private void Resize(Rectangle rect, int dpi, bool clear)

@@ -35,6 +35,8 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
         control.DataContextChanged += (_, _) =>
         {
             control.ViewModel = control.DataContext as ChartViewModelNew;
+            // The panes are built from the view model's layout before the next frame.
+            control.NeedRefreshPlots();
             if (control.ViewModel is { } vm)
                 control.OnViewModelDataContextChanged(vm);
         };

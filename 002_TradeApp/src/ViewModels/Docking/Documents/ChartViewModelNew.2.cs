@@ -557,7 +557,7 @@ internal ChartRenderOptions? GetRenderOptions(bool force = false)
 
 	// A visible kline with StartTime -1 means the data is not ready yet. Returning null skips the
 	// frame entirely, even though the cached fields were already updated.
-	if (klines.Length > 0 && klines.Any(k => k.StartTime == -1))
+	if (klines.Length > 0 && klines.Any(k => k?.StartTime == -1))
 	{
 		return null;
 	}

@@ -74,7 +74,8 @@ internal sealed partial class ChartViewModelNew
     private decimal M9jk91hS2W;
     private long zrFFOpJVBo = -10;
     private long sP3klfdk5B;
-    private int Nk1kRTvEpy;
+    // A new chart starts at the width that a double click on the time bar resets to (TimeBarArea).
+    private int Nk1kRTvEpy = 7;
     private int EsfksO0Lcd;
     private bool dZjFi7AoJo;
     private decimal? fPUFsbiDCQ;
@@ -205,6 +206,18 @@ internal sealed partial class ChartViewModelNew
     public ChannelWriter<OiDataReadyNotification> OiWriter => _oiLoadQueue.Writer;
     public Type WindowType => typeof(ChartWindowNew);
     public Control? OwnerControl { get; set; }
+
+    /// <summary>
+    /// The candle widths and the spacing patterns of each (the gaps after successive candles), read
+    /// once from Assets/Settings/chartspacing.json; the spacing editor replaces them.
+    /// </summary>
+    private static void LoadSpacing()
+    {
+        if (HguGtyaDxE != null)
+            return;
+        using var reader = new System.IO.StreamReader(Avalonia.Platform.AssetLoader.Open(new Uri("avares://" + Program.DefaultAppName + "/Assets/Settings/chartspacing.json")));
+        SpacingDict = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<int, List<int[]>>>(reader.ReadToEnd())!;
+    }
 
     public string TabTitle
     {

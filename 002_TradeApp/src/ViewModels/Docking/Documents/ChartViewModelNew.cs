@@ -52,6 +52,7 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
     public ChartViewModelNew()
     {
         HotkeyType = HotkeyType.ChartNew;
+        LoadSpacing();
         Klines = new KlinesPages(this);
         EditPanelSettings = new EditPanelSettings(this);
         SymbolsSelectorViewModel = new SymbolsSelectorViewModel(this, true);

@@ -292,6 +292,8 @@ internal abstract class WindowDocument
     // The dock shows a document through its Content: the view that DocumentViewLocator builds from
     // the view model's WindowType, anew each time the dock asks.
     Content = new Func<IServiceProvider, object>( _ => sg_viewLocator.Build( this )! );
+    // ReactiveUI raises a manual IReactiveObject's PropertyChanged (RaiseAndSetIfChanged) only once this is called.
+    this.SubscribePropertyChangedEvents( );
 
     // The start timestamp is recorded only when tracing is enabled. OnDeserializedTrace uses a
     // zero value to mean tracing was off.
