@@ -286,17 +286,15 @@ internal abstract class WindowDocument
   /// </summary>
   protected WindowDocument( )
     {
-    // Each new document gets a fresh Id. GetPropertyID builds setting keys from this Id, so the
-    // keys are tied to this instance.
     // ReactiveUI raises this IReactiveObject's PropertyChanged (RaiseAndSetIfChanged) only once
     // this is called, as ReactiveObject's constructor does.
     this.SubscribePropertyChangedEvents( );
+    // Each new document gets a fresh Id. GetPropertyID builds setting keys from this Id, so the
+    // keys are tied to this instance.
     Id = GuidUtility.GenerateNotCryptoQualityGuid( ).ToString( );
     // The dock shows a document through its Content: the view that DocumentViewLocator builds from
     // the view model's WindowType, anew each time the dock asks.
     Content = new Func<IServiceProvider, object>( _ => sg_viewLocator.Build( this )! );
-    // ReactiveUI's RaisePropertyChanged and RaiseAndSetIfChanged reach PropertyChanged only once subscribed.
-    this.SubscribePropertyChangedEvents( );
 
     // The start timestamp is recorded only when tracing is enabled. OnDeserializedTrace uses a
     // zero value to mean tracing was off.
