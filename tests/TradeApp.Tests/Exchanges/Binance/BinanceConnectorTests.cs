@@ -28,6 +28,8 @@ public sealed class BinanceConnectorTests
         // Connected once a process (the user-connection test may have connected it first).
         if (!exchange.SymbolStorage.GetSymbols(SymbolType.Future).Any(s => s.Name == "BTCUSDT"))
             Assert.True(await exchange.ConnectMarketDataAsync(null!, new CancellationTokenSource(TimeSpan.FromSeconds(15))));
+        // A connect beside one in progress (another test's, or a reconnect) returns at once: the symbols come with that one.
+        await WaitForAsync(() => exchange.SymbolStorage.GetSymbols(SymbolType.Future).Any(s => s.Name == "BTCUSDT"));
         var symbol = exchange.SymbolStorage.GetSymbols(SymbolType.Future).Single(s => s.Name == "BTCUSDT");
         Assert.True(await symbol.CombinedSubscribeAsync(new SubscriptionParams(SubscriptionType.OrderBook | SubscriptionType.Trades, exchange.MarketDataProvider.GetDomDepthInfo(symbol)!)));
         await WaitForAsync(() => symbol.OrderBook.IsReady);
@@ -49,6 +51,7 @@ public sealed class BinanceConnectorTests
         Assert.True(await connection.ConnectAsync());
         Assert.Equal(ExchangeStatus.Connected, connection.Status);
         var futures = connection.GetUserConnection(SymbolType.Future)!;
+        await WaitForAsync(() => exchange.SymbolStorage.GetSymbols(SymbolType.Future).Any(s => s.Name == "BTCUSDT"));
         var symbol = exchange.SymbolStorage.GetSymbols(SymbolType.Future).Single(s => s.Name == "BTCUSDT");
         await WaitForAsync(() => connection.Account.GetAsset("USDT", AssetType.Future) is not null);
 
