@@ -1,0 +1,55 @@
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Braroro.Enums;
+using TradeApp.Models.TradingSystem;
+using TradeApp.Controls.SymbolsSelector;
+using TradeApp.Core.Docking;
+using TradeApp.Tests.Exchanges.Binance;
+using TradeApp.Tests.Windows;
+using TradeApp.TradingSystem;
+using TradeApp.ViewModels.Tables.Watchlist;
+
+namespace TradeApp.Tests.ViewModels;
+
+/// <summary>
+/// Quotes (job 9): a symbol of the stand-in exchange chosen in the watchlist's symbol selector, by
+/// its search text and Enter, becomes a row of the watchlist's table.
+/// </summary>
+public sealed class WatchlistTests
+{
+    [AvaloniaFact]
+    public async Task SymbolChosenInTheSelector_BecomesARowOfTheWatchlist()
+    {
+        await HeadlessSetup.SignInAsync();
+        await StandInExchange.StartAsync();
+        var exchange = TradingCore.ExchangeStorage[ExchangeType.Binance];
+        // Connected once a process (as the Binance connector tests do).
+        if (!exchange.SymbolStorage.GetSymbols(SymbolType.Future).Any(s => s.Name == "ETHUSDT"))
+            Assert.True(await exchange.ConnectMarketDataAsync(null!, new CancellationTokenSource(TimeSpan.FromSeconds(15))));
+
+        // The watchlist's view as the dock builds it, and its selector as its header panel opens it.
+        var watchlist = new WatchlistViewModel();
+        var window = new Window { Width = 800, Height = 600, Content = new DocumentViewLocator().Build(watchlist), DataContext = watchlist };
+        window.Show();
+        var selector = new SymbolsSelectorControl { DataContext = watchlist.SymbolsSelectorViewModel };
+        watchlist.SymbolsSelectorViewModel.UpdateOwner(selector);
+        var popup = new Window { Content = selector };
+        popup.Show();
+        selector.OnOpen();
+        watchlist.SymbolsSelectorViewModel.TitleFilter = "ETHUSDT";
+        Dispatcher.UIThread.RunJobs();
+        popup.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal("ETHUSDT", Assert.Single(watchlist.Watchlist).Symbol.Name);
+        window.UpdateLayout();
+        Assert.Single(window.GetVisualDescendants().OfType<DataGridRow>());
+        popup.Close();
+        window.Close();
+        watchlist.Dispose();
+    }
+}
