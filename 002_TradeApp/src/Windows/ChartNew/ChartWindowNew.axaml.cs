@@ -735,19 +735,20 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
     }
 
     /// <summary>
-    /// A layer's command list: on a surface the commands draw straight onto its canvas (the cached
-    /// list is reused), without one they are queued in a new list.
+    /// A layer's command list: on a surface of the render thread's GPU the commands draw straight
+    /// onto its canvas (the cached list is reused); otherwise they are queued in a new list, which
+    /// the compositor runs on its own surfaces (ApplyPendingCommands), as it also recreates them.
     /// </summary>
-    private static List<IRenderCommand> GetCommandsList(SKSurface? surface, bool clear, ref CanvasCommandList? cache)
+    private List<IRenderCommand> GetCommandsList(SKSurface? surface, bool clear, ref CanvasCommandList? cache)
     {
-        if (surface == null)
+        if (surface == null || Info?.Gpu == null)
             return new List<IRenderCommand>();
         if (clear)
             surface.Canvas.Clear(SKColors.Transparent);
         return CanvasCommandList.Reuse(ref cache, surface.Canvas);
     }
 
-    private static List<IRenderCommand> GetSpecialList(SKSurface? surface, bool clear, ref CanvasCommandList? cache)
+    private List<IRenderCommand> GetSpecialList(SKSurface? surface, bool clear, ref CanvasCommandList? cache)
         => GetCommandsList(surface, clear, ref cache);
 
     /// <summary>Background, middle and the special layers under the overlay (3), in that order.</summary>
