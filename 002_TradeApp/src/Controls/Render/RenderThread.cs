@@ -190,6 +190,9 @@ public sealed class RenderThread : IDisposable
             return;
         }
 
+        // The layers are built under the frame's render lock, which the compositor holds while it
+        // recreates the surfaces and rebuilds every layer itself (a chart drawn without a GPU).
+        using var scope = (renderObject.Info?.RenderLock ?? new Lock()).EnterScope();
         var timestamp = Stopwatch.GetTimestamp();
         if (!renderObject.BeforeRender(needBack, needMiddle))
             return;

@@ -35,7 +35,9 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
         control.DataContextChanged += (_, _) =>
         {
             control.ViewModel = control.DataContext as ChartViewModelNew;
-            // The panes are built from the view model's layout before the next frame.
+            // The time bar and panel take the view model's paints, and the panes are built from
+            // its layout before the next frame.
+            control.LoadResources();
             control.NeedRefreshPlots();
             if (control.ViewModel is { } vm)
                 control.OnViewModelDataContextChanged(vm);
