@@ -49,12 +49,16 @@ public class TradeAppBaseHostWindow<TViewModel> : BaseWindow, IViewFor<TViewMode
 
     public void Present(bool isDialog)
     {
+        // A presented host is one of its factory's host windows (the docking manager finds the active window among them).
+        if (Window?.Factory is { } factory && !factory.HostWindows.Contains(this))
+            factory.HostWindows.Add(this);
         if (!IsVisible)
             Show();
     }
 
     public void Exit()
     {
+        Window?.Factory?.HostWindows.Remove(this);
         IsTracked = false;
         Close();
     }
