@@ -1,14 +1,20 @@
 using System.Globalization;
 using System.Text.Json;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
 using Avalonia.Headless.XUnit;
 using TradeApp.Core.Docking;
 using Braroro.Enums;
 using TradeApp.Core;
 using TradeApp.Models.Configuration.App;
 using TradeApp.Models.TradingSystem;
+using TradeApp.Models.TradingSystem.Enums;
+using TradeApp.Models.TradingSystem.Exchanges.Binance;
 using TradeApp.Tests.Exchanges.Binance;
 using TradeApp.TradingSystem;
+using TradeApp.TradingSystem.Interfaces;
 using TradeApp.ViewModels.Docking.Documents;
 
 namespace TradeApp.Tests.ViewModels;
@@ -16,28 +22,14 @@ namespace TradeApp.Tests.ViewModels;
 /// <summary>
 /// A DOM (job 6) opened on the stand-in exchange's symbol, as the menu's DOM (DockFactory) makes it,
 /// its view built as the dock builds it and the symbol handed to it as the symbol selector does: it
-/// shows the stand-in's order book.
+/// shows the stand-in's order book, and a click on it trades through the user's connection.
 /// </summary>
 public sealed class DomStandInTests
 {
     [AvaloniaFact]
     public async Task Dom_OnTheStandInsSymbol_ShowsTheStandInsOrderBook()
     {
-        await StandInExchange.StartAsync();
-        var exchange = TradingCore.ExchangeStorage[ExchangeType.Binance];
-        Assert.True(await exchange.ConnectMarketDataAsync(null!, new CancellationTokenSource(TimeSpan.FromSeconds(15))));
-        var symbol = exchange.SymbolStorage.GetSymbols(SymbolType.Future).Single(s => s.Name == "ETHUSDT");
-
-        // The DOM's font as the account's settings load it when none is stored (ConfigManager.LoadFromDB).
-        ProgramCore.ConfigManager.General.Font = GeneralConfig.DefaultFont;
-        var dom = new DomViewModel { Title = "DOM", CanFloat = false, HasOwnCloseButton = true };
-        // Its view as the dock builds a document's view (DocumentViewLocator), in a window.
-        var view = new DocumentViewLocator().Build(dom)!;
-        var window = new Window { Width = 800, Height = 600, Content = view, DataContext = dom };
-        window.Show();
-        dom.UpdateSymbol(new SelectedSymbolArgs(null!, symbol));
-        for (var end = DateTime.UtcNow.AddSeconds(15); !(dom.IsOrderbookStarted && dom.BestBid > 0 && dom.BestAsk > dom.BestBid); await Task.Delay(50))
-            Assert.True(DateTime.UtcNow < end, "the DOM shows no order book");
+        var (dom, window, symbol) = await OpenDomAsync(null);
 
         // Its best bid and ask (and middle price) come from the stand-in's book, which walks a few
         // ticks at a time.
@@ -68,5 +60,70 @@ public sealed class DomStandInTests
         }
         window.Close();
         dom.Dispose();
+    }
+
+    /// <summary>
+    /// Trading by mouse: a left click on a bid row below the spread, as the view hands it to the
+    /// quotes area under the cursor, buys by limit at that row's price through the DOM's connection.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task Dom_LeftClickOnABidRow_PlacesABuyLimitOrderAtThatRowsPrice()
+    {
+        await StandInExchange.StartAsync();
+        var exchange = TradingCore.ExchangeStorage[ExchangeType.Binance];
+        // The user's Binance connection, as the settings' Connections add and switch it on.
+        var connection = exchange.AddUserConnection(new BinanceUserConnectionSettings(Guid.NewGuid(), "stand-in", 0, default, false, true,
+            new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey)));
+        Assert.True(await connection.ConnectAsync());
+        var (dom, window, symbol) = await OpenDomAsync(connection);
+        var domView = dom.OwnerWindow;
+        // Frames as the render thread builds them: the first background sizes the quotes area to its price texts.
+        for (var frame = 0; domView.QuotesArea.Rect.Width <= 0 || domView.NeedScroll; frame++)
+        {
+            Assert.True(frame < 100, "the DOM lays out no quotes");
+            domView.BeforeRender(true, true);
+            domView.RenderBackgound(default);
+        }
+
+        // Ten rows below the best bid, in the quotes area's price column.
+        var price = dom.BestBid - 10 * dom.RenderScalePrice;
+        var row = new Point(domView.QuotesArea.Rect.Left + 10, dom.PriceToY(price));
+        window.MouseMove(row, RawInputModifiers.None);
+        domView.BeforeRender(false, false);
+        window.MouseDown(row, MouseButton.Left, RawInputModifiers.None);
+        window.MouseUp(row, MouseButton.Left, RawInputModifiers.None);
+
+        Order? placed = null;
+        for (var end = DateTime.UtcNow.AddSeconds(15); (placed = connection.Account.GetOrders().FirstOrDefault(o => o.Symbol == symbol && o.Status == OrderStatus.Open)) == null; await Task.Delay(50))
+            Assert.True(DateTime.UtcNow < end, "the click placed no order");
+        Assert.Equal((OrderType.Limit, OrderSide.Buy, price), (placed.Type, placed.Side, placed.Price));
+        await connection.GetUserConnection(SymbolType.Future)!.CancelOrderAsync(placed, "test");
+        window.Close();
+        dom.Dispose();
+    }
+
+    /// <summary>
+    /// A DOM as the menu's DOM (DockFactory) makes it, its view built as the dock builds it and the
+    /// stand-in's ETHUSDT future handed to it as the symbol selector does, once its book shows.
+    /// </summary>
+    private static async Task<(DomViewModel, Window, Symbol)> OpenDomAsync(IExchangeUserConnection? connection)
+    {
+        await StandInExchange.StartAsync();
+        var exchange = TradingCore.ExchangeStorage[ExchangeType.Binance];
+        if (!exchange.SymbolStorage.GetSymbols(SymbolType.Future).Any(s => s.Name == "ETHUSDT"))
+            Assert.True(await exchange.ConnectMarketDataAsync(null!, new CancellationTokenSource(TimeSpan.FromSeconds(15))));
+        var symbol = exchange.SymbolStorage.GetSymbols(SymbolType.Future).Single(s => s.Name == "ETHUSDT");
+
+        // The DOM's font as the account's settings load it when none is stored (ConfigManager.LoadFromDB).
+        ProgramCore.ConfigManager.General.Font = GeneralConfig.DefaultFont;
+        var dom = new DomViewModel { Title = "DOM", CanFloat = false, HasOwnCloseButton = true };
+        // Its view as the dock builds a document's view (DocumentViewLocator), in a window.
+        var view = new DocumentViewLocator().Build(dom)!;
+        var window = new Window { Width = 800, Height = 600, Content = view, DataContext = dom };
+        window.Show();
+        dom.UpdateSymbol(new SelectedSymbolArgs(connection!, symbol));
+        for (var end = DateTime.UtcNow.AddSeconds(15); !(dom.IsOrderbookStarted && dom.BestBid > 0 && dom.BestAsk > dom.BestBid); await Task.Delay(50))
+            Assert.True(DateTime.UtcNow < end, "the DOM shows no order book");
+        return (dom, window, symbol);
     }
 }
