@@ -270,7 +270,8 @@ internal sealed partial class DomViewModel
     private decimal? sb4McQnRF6;
 
     private string WA1hmXyjSG = string.Empty;
-    private bool NUshwAM7QH;
+    // VisibleLimitsOrders: limit orders show (and can be dragged) until VisibleOfLimitsCommand hides them.
+    private bool NUshwAM7QH = true;
     private string GEQhrmbGKe = string.Empty;
     private bool zwJhBlcUES;
     private SvgImage? GfchqMej66;
