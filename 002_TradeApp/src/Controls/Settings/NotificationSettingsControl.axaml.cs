@@ -42,7 +42,20 @@ public partial class NotificationSettingsControl : UserControl
                 {
                     var text = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
                     BindPath(text, TextBlock.TextProperty, "Name");
-                    return text;
+                    // The custom voice's edit (its phrase) and a sound's delete, as the entries offer them.
+                    var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto"), Children = { text } };
+                    foreach (var (column, icon, command, visible) in new[] { (1, "pencil", "EditCommand", "IsEditVisible"), (2, "delete", "DeleteCommand", "IsDeleteVisible") })
+                    {
+                        var path = new Avalonia.Controls.Shapes.Path { Width = 10, Height = 10, Stretch = Avalonia.Media.Stretch.Uniform };
+                        path.Bind(Avalonia.Controls.Shapes.Path.DataProperty, path.GetResourceObservable(icon));
+                        path.Bind(Avalonia.Controls.Shapes.Shape.FillProperty, path.GetResourceObservable("icon_2_brush"));
+                        var button = new Button { Name = command, Content = path, Padding = new Thickness(4, 2), Classes = { "IconButton" } };
+                        Grid.SetColumn(button, column);
+                        BindPath(button, Button.CommandProperty, command);
+                        BindPath(button, Visual.IsVisibleProperty, visible);
+                        row.Children.Add(button);
+                    }
+                    return row;
                 }))
             }
         }
