@@ -51,7 +51,8 @@ public sealed class CancelAllOrdersTests
 
         HeadlessSetup.Click(button);
         await HeadlessSetup.UntilAsync(() => Own() is null or { Status: OrderStatus.Cancelled } ? button : null);
-        await HeadlessSetup.UntilAsync(() => button.IsEffectivelyVisible ? null : button);
+        // The exchange's confirmation takes it out of the orders the header counts (other tests' may stay).
+        await HeadlessSetup.UntilAsync(() => TradingCore.TradingSystem.GetOrders(connection, symbol).Any(o => o.ClientID == order.ClientID) ? null : button);
         host.Close();
     }
 }

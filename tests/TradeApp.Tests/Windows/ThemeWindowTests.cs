@@ -1,0 +1,69 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Media;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using TradeApp.Core;
+using TradeApp.Models.Configuration.App.Enums;
+using TradeApp.ViewModels.Controls.DOM.Settings;
+using TradeApp.ViewModels.Docking.Documents;
+using TradeApp.Windows;
+using TradeApp.Windows.DOM;
+
+namespace TradeApp.Tests.Windows;
+
+/// <summary>
+/// The DOM theme window (job 27) as the settings' general page opens it from its DOM theme list:
+/// a new theme starts from the active theme's colours, edits show at once, closing keeps it in the
+/// list, and the list's remove asks first and removes it.
+/// </summary>
+public sealed class ThemeWindowTests
+{
+    [AvaloniaFact]
+    public async Task The_general_pages_new_dom_theme_opens_with_the_themes_colours_and_is_kept_then_removed()
+    {
+        await HeadlessSetup.SignInAsync();
+        var owner = new Window();
+        owner.Show();
+        var theme = ProgramCore.ConfigManager.General.DOMTheme;
+        try
+        {
+            SettingsWindow.ShowInstance(null, owner, 0);
+            var settings = SettingsWindow.Instance!;
+            settings.TabSettings.SelectedItem = settings.GeneralTabItem;
+            Dispatcher.UIThread.RunJobs();
+            var general = settings.GeneralSettingsControl;
+            var open = general.GetVisualDescendants().OfType<Button>().First(button => button.Name == "DOMThemesBtn");
+            HeadlessSetup.Click(open);
+            var themes = general.DOMThemesFlyout;
+            var active = DomViewModel.DefaultSettings;
+
+            HeadlessSetup.Click(themes.CreateNewBtn);
+            var window = await HeadlessSetup.UntilAsync(() => settings.OwnedWindows.OfType<DOMThemeWindow>().FirstOrDefault());
+            var editor = Assert.IsType<DOMThemeWindowViewModel>(window.DataContext);
+            Assert.Equal(active.AreaBackColor, editor.Background);
+            Assert.Equal(active.QuotesScaleBidBackColor, editor.Bids);
+            // The DOMs draw the theme being edited while the window is open.
+            Assert.Equal(DOMThemeType.Custom, ProgramCore.ConfigManager.General.DOMTheme);
+            editor.Background = Colors.Orange;
+            Assert.Equal(Colors.Orange, DomViewModel.DefaultSettings.AreaBackColor);
+
+            HeadlessSetup.Click(window.CancelBtn);
+            var created = Assert.Single(DomViewModel.UserThemes, saved => saved.Title == editor.Title);
+
+            HeadlessSetup.Click(open);
+            var remove = themes.UserThemesList.GetRealizedContainers().SelectMany(item => item.GetVisualDescendants()).OfType<Button>()
+                .First(button => button.Name == "RemoveBtn" && button.DataContext == created);
+            HeadlessSetup.Click(remove);
+            var confirmation = await HeadlessSetup.UntilAsync(() => settings.OwnedWindows.OfType<MessageBox>().FirstOrDefault());
+            HeadlessSetup.Click(confirmation.YesButton);
+            await HeadlessSetup.UntilAsync(() => DomViewModel.UserThemes.Contains(created) ? null : created);
+            settings.Close();
+        }
+        finally
+        {
+            ProgramCore.ConfigManager.General.DOMTheme = theme;
+            owner.Close();
+        }
+    }
+}
