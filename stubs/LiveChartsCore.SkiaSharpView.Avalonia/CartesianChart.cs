@@ -1,10 +1,9 @@
 // Stand-in for LiveChartsCore.SkiaSharpView.Avalonia's CartesianChart (the served release is built for
 // Avalonia 11): a control with only the members the terminal calls. LiveChartsCore.SkiaSharpView's
 // in-memory chart measures and draws the axes and series; each frame is recorded on the UI thread and
-// played on the control's Skia canvas. The pointer is handed on, so axis crosshairs follow it.
+// played on the control's Skia canvas. The pointer events are the control's own (Avalonia's).
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Platform;
 using Avalonia.Rendering.SceneGraph;
@@ -72,21 +71,6 @@ public class CartesianChart : Control
         using var recorder = new SKPictureRecorder();
         _chart.DrawOnCanvas(recorder.BeginRecording(new SKRect(0, 0, _chart.Width, _chart.Height)));
         context.Custom(new DrawOperation(bounds, recorder.EndRecording()));
-    }
-
-    protected override void OnPointerMoved(PointerEventArgs e)
-    {
-        base.OnPointerMoved(e);
-        var p = e.GetPosition(this);
-        _chart.CoreChart.InvokePointerMove(new LvcPoint((float)p.X, (float)p.Y));
-        InvalidateVisual();
-    }
-
-    protected override void OnPointerExited(PointerEventArgs e)
-    {
-        base.OnPointerExited(e);
-        _chart.CoreChart.InvokePointerLeft();
-        InvalidateVisual();
     }
 
     /// <summary>Plays one recorded frame on the Skia canvas of the compositor.</summary>
