@@ -315,15 +315,12 @@ internal sealed class Position : IMappable<Position>
 		{
 			var zeroTrade = new Trade(Symbol, EntryPrice, Math.Abs(this.Quantity),
 				DateTime.Now, this.Quantity > 0 ? Braroro.Enums.OrderSide.Buy : Braroro.Enums.OrderSide.Sell);
-			addTradeToFront(zeroTrade);
-			// addTradeToFront already added the quantity, so it is zeroed before the trades are
-			// applied again.
+			// The size is zeroed so that the trade, applied as any fill, stands for it once.
 			Quantity = 0;
 
 			ResetAveragePrice();
 
-			foreach (var trade in Trades.ToList())
-				ApplyTrade(trade, isReversal, null);
+			ApplyTrade(zeroTrade, isReversal, null);
 		}
 
 		ApplyTrade(incomingTrade, isReversal, fillClientOrderId);

@@ -90,4 +90,40 @@ public sealed class BinanceConnectorTests
         Assert.Equal(ConnectionStatus.Connected, exchange.MarketDataProvider.Status);
         Assert.Contains(exchange.SymbolStorage.GetSymbols(SymbolType.Future), s => s.Name == "BTCUSDT");
     }
+
+    /// <summary>
+    /// A round trip (three market buys, then one market sell of them all) closes the position into
+    /// one deal of its size whose result is what the prices give, not the cost of the buys: the
+    /// position read again over REST after each fill comes without trades, and the next fill must
+    /// count the trade that stands for it once.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task UserConnection_ThreeBuysClosedByOneSell_MakeOneDealWorthThePriceMove()
+    {
+        await StandInExchange.StartAsync();
+        var exchange = TradingCore.ExchangeStorage[ExchangeType.Binance];
+        if (!exchange.SymbolStorage.GetSymbols(SymbolType.Future).Any(s => s.Name == "ETHUSDT"))
+            Assert.True(await exchange.ConnectMarketDataAsync(null!, new CancellationTokenSource(TimeSpan.FromSeconds(15))));
+        var connection = exchange.AddUserConnection(new BinanceUserConnectionSettings(Guid.NewGuid(), "round-trip", 0, default, false, true,
+            new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey)));
+        Assert.True(await connection.ConnectAsync());
+        var futures = connection.GetUserConnection(SymbolType.Future)!;
+        await WaitForAsync(() => exchange.SymbolStorage.GetSymbols(SymbolType.Future).Any(s => s.Name == "ETHUSDT"));
+        var symbol = exchange.SymbolStorage.GetSymbols(SymbolType.Future).Single(s => s.Name == "ETHUSDT");
+
+        for (var i = 1; i <= 3; i++)
+        {
+            await futures.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.Market, OrderSide.Buy, DateTime.UtcNow) { Quantity = 0.001m }, "test");
+            // Until the positions read again after the fill are in: the exchange's size and entry, with no trades.
+            await WaitForAsync(() => connection.Account.GetPosition(symbol) is { Trades.Count: 0 } p && p.Quantity == symbol.GetLongQuantity(0.001m * i));
+        }
+
+        await futures.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.Market, OrderSide.Sell, DateTime.UtcNow) { Quantity = 0.003m }, "test");
+        await WaitForAsync(() => connection.Account.GetFinancialResults().Any(r => r.Symbol == symbol));
+
+        var deal = Assert.Single(connection.Account.GetDeals(), d => d.Symbol == symbol);
+        Assert.Equal(symbol.GetLongQuantity(0.003m), deal.MaxQuantity);
+        Assert.InRange(deal.Profit, -1m, 1m);
+        Assert.Equal(deal.Profit, Assert.Single(connection.Account.GetFinancialResults(), r => r.Symbol == symbol).FinRes);
+    }
 }
