@@ -30,9 +30,9 @@ public partial class NotificationSettingsControl : UserControl
     }
 
     /// <summary>
-    /// The styles of the built view: sound lists show each sound's name.
+    /// The styles of the built view (and of the DOM's notification page): sound lists show each sound's name.
     /// </summary>
-    private static Styles CreateStyles(IServiceProvider serviceProvider) =>
+    internal static Styles CreateStyles(IServiceProvider serviceProvider) =>
     [
         new Style(x => x.OfType<ComboBox>().Class("NotificationComboBox"))
         {

@@ -27,6 +27,7 @@ public partial class NotificationDOMSettingsControl : UserControl
     public NotificationDOMSettingsControl()
     {
         InitializeComponent();
+        Styles.Add(TradeApp.Controls.Settings.NotificationSettingsControl.CreateStyles(null!)); // its sound entries' edit/delete
         InitializeComboBoxes();
 
         ProgramCore.Localizer.OnLanguageChanged += OnLanguageChanged;
