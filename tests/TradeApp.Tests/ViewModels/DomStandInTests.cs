@@ -78,9 +78,9 @@ public sealed class DomStandInTests
         var (dom, window, symbol) = await OpenDomAsync(connection);
         var domView = dom.OwnerWindow;
         // Frames as the render thread builds them: the first background sizes the quotes area to its price texts.
-        for (var frame = 0; domView.QuotesArea.Rect.Width <= 0 || domView.NeedScroll; frame++)
+        for (var end = DateTime.UtcNow.AddSeconds(10); domView.QuotesArea.Rect.Width <= 0 || domView.NeedScroll; await Task.Delay(20))
         {
-            Assert.True(frame < 100, "the DOM lays out no quotes");
+            Assert.True(DateTime.UtcNow < end, "the DOM lays out no quotes");
             domView.BeforeRender(true, true);
             domView.RenderBackgound(default);
         }
