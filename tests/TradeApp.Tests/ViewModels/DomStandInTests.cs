@@ -80,7 +80,10 @@ public sealed class DomStandInTests
         // Frames as the render thread builds them: the first background sizes the quotes area to its price texts.
         for (var end = DateTime.UtcNow.AddSeconds(10); domView.QuotesArea.Rect.Width <= 0 || domView.NeedScroll; await Task.Delay(20))
         {
-            Assert.True(DateTime.UtcNow < end, "the DOM lays out no quotes");
+            Assert.True(DateTime.UtcNow < end, $"the DOM lays out no quotes: width {domView.QuotesArea.Rect.Width}, scroll to {domView.ScrollToPrice} from {dom.MiddlePrice}, view {domView.Bounds}");
+            // A scroll under way ends where it goes at once (its frames may be many from a far middle).
+            if (domView.NeedScroll)
+                dom.MiddlePrice = domView.ScrollToPrice;
             domView.BeforeRender(true, true);
             domView.RenderBackgound(default);
         }

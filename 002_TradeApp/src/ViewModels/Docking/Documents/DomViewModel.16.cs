@@ -133,12 +133,15 @@ internal sealed partial class DomViewModel
                         }
 
                         // Runs only once per start of the order book. For example, a best ask of
-                        // 101 and a best bid of 99 give a MiddlePrice of 100. RestoreScaleMessage
+                        // 101 and a best bid of 99 give a MiddlePrice of 100; a book ready with one
+                        // side only (IsReady) starts at that side's best price. RestoreScaleMessage
                         // is posted back into this same queue, so the scale is restored on a later
                         // iteration, after the prices are set.
                         if (!IsOrderbookStarted && Symbol.OrderBook.IsReady)
                         {
-                            MiddlePrice = (Symbol.OrderBook.BestAsk + Symbol.OrderBook.BestBid) / 2;
+                            MiddlePrice = Symbol.OrderBook.BestAsk > 0 && Symbol.OrderBook.BestBid > 0
+                                ? (Symbol.OrderBook.BestAsk + Symbol.OrderBook.BestBid) / 2
+                                : Math.Max(Symbol.OrderBook.BestAsk, Symbol.OrderBook.BestBid);
                             UserSettings.UpdateLotsAndUSDValues(Symbol);
                             SetBestPrice();
 
