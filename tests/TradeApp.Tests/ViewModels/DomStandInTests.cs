@@ -49,6 +49,8 @@ public sealed class DomStandInTests
         Assert.InRange(dom.PriceToY(dom.BestAsk), 0, (int)domView.Bounds.Height);
         Assert.InRange(dom.PriceToY(dom.BestBid), 0, (int)domView.Bounds.Height);
         Assert.True(dom.PriceToY(dom.MiddlePrice + rows) <= 0 && dom.PriceToY(dom.MiddlePrice - rows) >= domView.Bounds.Height);
+        // Its volume column shows the levels' fractions of a coin (the exchange's default accuracy, two digits).
+        Assert.Contains(domView.Options!.QuoteRenderElements!.Values, q => q.VolumeText.Contains('.'));
 
         // Once the book strays towards the view's edge (here the view was scrolled up by its half), the
         // frames scroll the middle price back to it (auto-centering is on by default).

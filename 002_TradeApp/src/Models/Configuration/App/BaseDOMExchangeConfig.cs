@@ -18,7 +18,7 @@ internal abstract class BaseDOMExchangeConfig : IDBSettings, IDBData
     internal ExchangeType ExchangeType => _exchangeType;
 
     internal bool MinimizeVolume { get; set; }
-    internal byte Accuracy { get; set; }
+    internal byte Accuracy { get; set; } = DOM.GeneralConfig.DefaultAccuracy;
     internal bool AggregateDeals { get; set; }
     internal int AggregateDealsRange { get; set; }
     internal bool ShowDealsLine { get; set; }
