@@ -111,6 +111,20 @@ public sealed class DomStandInTests
     /// A DOM as the menu's DOM (DockFactory) makes it, its view built as the dock builds it and the
     /// stand-in's ETHUSDT future handed to it as the symbol selector does, once its book shows.
     /// </summary>
+    [AvaloniaFact]
+    public async Task Dom_HoverOnTheDealsSettingsButton_HighlightsIt()
+    {
+        var (dom, window, _) = await OpenDomAsync(null);
+        var domView = dom.OwnerWindow;
+        Assert.True(domView.BeforeRender(true, true));
+        var button = domView.DealsArea.SettingsButton;
+        window.MouseMove(new Point(button.Shift.X + button.Bounds.Width / 2, button.Shift.Y + button.Bounds.Height / 2), RawInputModifiers.None);
+        Assert.Same(button, domView.LastHovered);
+        Assert.True(button.IsHovered);
+        window.Close();
+        dom.Dispose();
+    }
+
     private static async Task<(DomViewModel, Window, Symbol)> OpenDomAsync(IExchangeUserConnection? connection)
     {
         await StandInExchange.StartAsync();
