@@ -77,6 +77,9 @@ public sealed class DomStandInTests
         var connection = exchange.AddUserConnection(new BinanceUserConnectionSettings(Guid.NewGuid(), "stand-in", 0, default, false, true,
             new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey)));
         Assert.True(await connection.ConnectAsync());
+        // The DOM trades once the account's futures balance has come in.
+        for (var end = DateTime.UtcNow.AddSeconds(15); connection.Account.GetAsset("USDT", AssetType.Future) is null; await Task.Delay(50))
+            Assert.True(DateTime.UtcNow < end, "the account shows no balance");
         var (dom, window, symbol) = await OpenDomAsync(connection);
         var domView = dom.OwnerWindow;
         // Frames as the render thread builds them: the first background sizes the quotes area to its price texts.
@@ -99,10 +102,11 @@ public sealed class DomStandInTests
         window.MouseUp(row, MouseButton.Left, RawInputModifiers.None);
 
         Order? placed = null;
-        for (var end = DateTime.UtcNow.AddSeconds(15); (placed = connection.Account.GetOrders().FirstOrDefault(o => o.Symbol == symbol && o.Status == OrderStatus.Open)) == null; await Task.Delay(50))
+        for (var end = DateTime.UtcNow.AddSeconds(15); (placed = connection.Account.GetOrders().FirstOrDefault(o => o.Symbol == symbol && o.Status is OrderStatus.Open or OrderStatus.Filled)) == null; await Task.Delay(50))
             Assert.True(DateTime.UtcNow < end, "the click placed no order");
         Assert.Equal((OrderType.Limit, OrderSide.Buy, price), (placed.Type, placed.Side, placed.Price));
-        await connection.GetUserConnection(SymbolType.Future)!.CancelOrderAsync(placed, "test");
+        if (placed.Status == OrderStatus.Open)
+            await connection.GetUserConnection(SymbolType.Future)!.CancelOrderAsync(placed, "test");
         window.Close();
         dom.Dispose();
     }
