@@ -15,6 +15,13 @@ namespace TradeApp.Tests.Exchanges;
 /// </summary>
 internal static class ExchangeTestKit
 {
+    /// <summary>Polls the condition until it holds, failing with the message after the given seconds.</summary>
+    internal static async Task WaitForAsync(Func<bool> condition, string message = "timed out", int seconds = 15)
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(seconds); !condition(); await Task.Delay(50))
+            Assert.True(DateTime.UtcNow < end, message);
+    }
+
     private static readonly Lock Gate = new();
 
     /// <summary>Runs TradingCore's start (AddInitialExchanges) once, in the crypto product; needs the UI thread's platform.</summary>

@@ -12,6 +12,7 @@ using TradeApp.Models.Configuration.App;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Binance;
+using TradeApp.Tests.Exchanges;
 using TradeApp.Tests.Exchanges.Binance;
 using TradeApp.TradingSystem;
 using TradeApp.TradingSystem.Interfaces;
@@ -78,8 +79,7 @@ public sealed class DomStandInTests
             new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey)));
         Assert.True(await connection.ConnectAsync());
         // The DOM trades once the account's futures balance has come in.
-        for (var end = DateTime.UtcNow.AddSeconds(15); connection.Account.GetAsset("USDT", AssetType.Future) is null; await Task.Delay(50))
-            Assert.True(DateTime.UtcNow < end, "the account shows no balance");
+        await ExchangeTestKit.WaitForAsync(() => connection.Account.GetAsset("USDT", AssetType.Future) is not null, "the account shows no balance");
         var (dom, window, symbol) = await OpenDomAsync(connection);
         var domView = dom.OwnerWindow;
         // Frames as the render thread builds them: the first background sizes the quotes area to its price texts.
@@ -102,8 +102,7 @@ public sealed class DomStandInTests
         window.MouseUp(row, MouseButton.Left, RawInputModifiers.None);
 
         Order? placed = null;
-        for (var end = DateTime.UtcNow.AddSeconds(15); (placed = connection.Account.GetOrders().FirstOrDefault(o => o.Symbol == symbol && o.Status is OrderStatus.Open or OrderStatus.Filled)) == null; await Task.Delay(50))
-            Assert.True(DateTime.UtcNow < end, "the click placed no order");
+        await ExchangeTestKit.WaitForAsync(() => (placed = connection.Account.GetOrders().FirstOrDefault(o => o.Symbol == symbol && o.Status is OrderStatus.Open or OrderStatus.Filled)) != null, "the click placed no order");
         Assert.Equal((OrderType.Limit, OrderSide.Buy, price), (placed.Type, placed.Side, placed.Price));
         if (placed.Status == OrderStatus.Open)
             await connection.GetUserConnection(SymbolType.Future)!.CancelOrderAsync(placed, "test");
@@ -145,8 +144,7 @@ public sealed class DomStandInTests
         var window = new Window { Width = 800, Height = 600, Content = view, DataContext = dom };
         window.Show();
         dom.UpdateSymbol(new SelectedSymbolArgs(connection!, symbol));
-        for (var end = DateTime.UtcNow.AddSeconds(15); !(dom.IsOrderbookStarted && dom.BestBid > 0 && dom.BestAsk > dom.BestBid); await Task.Delay(50))
-            Assert.True(DateTime.UtcNow < end, "the DOM shows no order book");
+        await ExchangeTestKit.WaitForAsync(() => dom.IsOrderbookStarted && dom.BestBid > 0 && dom.BestAsk > dom.BestBid, "the DOM shows no order book");
         return (dom, window, symbol);
     }
 }

@@ -14,12 +14,6 @@ namespace TradeApp.Tests.Exchanges.Binance;
 /// </summary>
 public sealed class BinanceConnectorTests
 {
-    private static async Task WaitForAsync(Func<bool> condition, int seconds = 15)
-    {
-        for (var end = DateTime.UtcNow.AddSeconds(seconds); !condition(); await Task.Delay(50))
-            Assert.True(DateTime.UtcNow < end, "timed out");
-    }
-
     [AvaloniaFact]
     public async Task SymbolsLoadAndTheOrderBookFillsAndMoves()
     {
@@ -29,13 +23,13 @@ public sealed class BinanceConnectorTests
         if (!exchange.SymbolStorage.GetSymbols(SymbolType.Future).Any(s => s.Name == "BTCUSDT"))
             Assert.True(await exchange.ConnectMarketDataAsync(null!, new CancellationTokenSource(TimeSpan.FromSeconds(15))));
         // A connect beside one in progress (another test's, or a reconnect) returns at once: the symbols come with that one.
-        await WaitForAsync(() => exchange.SymbolStorage.GetSymbols(SymbolType.Future).Any(s => s.Name == "BTCUSDT"));
+        await ExchangeTestKit.WaitForAsync(() => exchange.SymbolStorage.GetSymbols(SymbolType.Future).Any(s => s.Name == "BTCUSDT"));
         var symbol = exchange.SymbolStorage.GetSymbols(SymbolType.Future).Single(s => s.Name == "BTCUSDT");
         Assert.True(await symbol.CombinedSubscribeAsync(new SubscriptionParams(SubscriptionType.OrderBook | SubscriptionType.Trades, exchange.MarketDataProvider.GetDomDepthInfo(symbol)!)));
-        await WaitForAsync(() => symbol.OrderBook.IsReady);
+        await ExchangeTestKit.WaitForAsync(() => symbol.OrderBook.IsReady);
         var (bid, ask) = (symbol.OrderBook.BestBid, symbol.OrderBook.BestAsk);
         Assert.True(bid < ask);
-        await WaitForAsync(() => symbol.OrderBook.BestBid != bid || symbol.OrderBook.BestAsk != ask);
+        await ExchangeTestKit.WaitForAsync(() => symbol.OrderBook.BestBid != bid || symbol.OrderBook.BestAsk != ask);
     }
 
     [AvaloniaFact]
@@ -51,9 +45,9 @@ public sealed class BinanceConnectorTests
         Assert.True(await connection.ConnectAsync());
         Assert.Equal(ExchangeStatus.Connected, connection.Status);
         var futures = connection.GetUserConnection(SymbolType.Future)!;
-        await WaitForAsync(() => exchange.SymbolStorage.GetSymbols(SymbolType.Future).Any(s => s.Name == "BTCUSDT"));
+        await ExchangeTestKit.WaitForAsync(() => exchange.SymbolStorage.GetSymbols(SymbolType.Future).Any(s => s.Name == "BTCUSDT"));
         var symbol = exchange.SymbolStorage.GetSymbols(SymbolType.Future).Single(s => s.Name == "BTCUSDT");
-        await WaitForAsync(() => connection.Account.GetAsset("USDT", AssetType.Future) is not null);
+        await ExchangeTestKit.WaitForAsync(() => connection.Account.GetAsset("USDT", AssetType.Future) is not null);
 
         var resting = new Order(string.Empty, symbol, OrderType.Limit, OrderSide.Buy, DateTime.UtcNow)
         {
@@ -61,13 +55,13 @@ public sealed class BinanceConnectorTests
         };
         Order? Own(Order order) => connection.Account.GetOrders().FirstOrDefault(o => o.ClientID == order.ClientID);
         await futures.PlaceNewOrderAsync(resting, "test");
-        await WaitForAsync(() => Own(resting)?.Status == OrderStatus.Open);
+        await ExchangeTestKit.WaitForAsync(() => Own(resting)?.Status == OrderStatus.Open);
         await futures.CancelOrderAsync(Own(resting)!, "test");
-        await WaitForAsync(() => Own(resting) is null or { Status: OrderStatus.Cancelled });
+        await ExchangeTestKit.WaitForAsync(() => Own(resting) is null or { Status: OrderStatus.Cancelled });
 
         var crossing = new Order(string.Empty, symbol, OrderType.Market, OrderSide.Buy, DateTime.UtcNow) { Quantity = 0.02m };
         await futures.PlaceNewOrderAsync(crossing, "test");
-        await WaitForAsync(() => connection.Account.GetPosition(symbol)?.Quantity == symbol.GetLongQuantity(0.02m));
+        await ExchangeTestKit.WaitForAsync(() => connection.Account.GetPosition(symbol)?.Quantity == symbol.GetLongQuantity(0.02m));
     }
 
     /// <summary>
@@ -108,18 +102,18 @@ public sealed class BinanceConnectorTests
             new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey)));
         Assert.True(await connection.ConnectAsync());
         var futures = connection.GetUserConnection(SymbolType.Future)!;
-        await WaitForAsync(() => exchange.SymbolStorage.GetSymbols(SymbolType.Future).Any(s => s.Name == "ETHUSDT"));
+        await ExchangeTestKit.WaitForAsync(() => exchange.SymbolStorage.GetSymbols(SymbolType.Future).Any(s => s.Name == "ETHUSDT"));
         var symbol = exchange.SymbolStorage.GetSymbols(SymbolType.Future).Single(s => s.Name == "ETHUSDT");
 
         for (var i = 1; i <= 3; i++)
         {
             await futures.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.Market, OrderSide.Buy, DateTime.UtcNow) { Quantity = 0.001m }, "test");
             // Until the positions read again after the fill are in: the exchange's size and entry, with no trades.
-            await WaitForAsync(() => connection.Account.GetPosition(symbol) is { Trades.Count: 0 } p && p.Quantity == symbol.GetLongQuantity(0.001m * i));
+            await ExchangeTestKit.WaitForAsync(() => connection.Account.GetPosition(symbol) is { Trades.Count: 0 } p && p.Quantity == symbol.GetLongQuantity(0.001m * i));
         }
 
         await futures.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.Market, OrderSide.Sell, DateTime.UtcNow) { Quantity = 0.003m }, "test");
-        await WaitForAsync(() => connection.Account.GetFinancialResults().Any(r => r.Symbol == symbol));
+        await ExchangeTestKit.WaitForAsync(() => connection.Account.GetFinancialResults().Any(r => r.Symbol == symbol));
 
         var deal = Assert.Single(connection.Account.GetDeals(), d => d.Symbol == symbol);
         Assert.Equal(symbol.GetLongQuantity(0.003m), deal.MaxQuantity);
