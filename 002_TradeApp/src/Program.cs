@@ -64,7 +64,7 @@ public static class Program
     private static CryptoProfileOperation? _cryptoStartupOperation;
 
     internal static string GetLocalAppDataFolder()
-        => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), DefaultAppName);
+        => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), DefaultAppName);
 
     internal static void ClearRestored()
     {

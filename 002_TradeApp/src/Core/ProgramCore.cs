@@ -60,7 +60,7 @@ internal static class ProgramCore
     internal const string CreateBraroroAccountURL = "https://app.braroro.example/register/";
     internal const string DownloadAppURL = "https://app.braroro.example/trading_app/";
 
-    internal const string DefaultKnowledgebaseURL = "https://docs.braroro.example/docs/terminal";
+    internal const string DefaultKnowledgebaseURL = "https://docs.braroro.example/docs/terminal/";
     internal const string DocumentationRelativeURL = "intro-terminal";
     internal const string ConditionsRelativeURL = "trading-bonuses";
     internal const string OrderBookSettingsRelativeURL = "terminal-window-orderbook/volume-lifetime#минимальные-значения-объемов-в-режиме-отображения-времени-жизни-плотности";

@@ -1,4 +1,14 @@
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Dock.Model.Core;
+using TradeApp.Controls;
+using TradeApp.Controls.MainWindow;
+using TradeApp.Controls.Tables.Notifications.Notifications;
+using TradeApp.Core;
+using TradeApp.Tests.Windows;
+using TradeApp.ViewModels.Tables.Notifications;
 using Braroro.Enums;
 using Microsoft.Data.Sqlite;
 using TradeApp.Core.Configuration.Contexts;
@@ -45,5 +55,38 @@ public sealed class NotificationsTableTests : IDisposable
         var row = Assert.Single(restarted.NotificationRecords);
         Assert.Equal((ExchangeType.Bybit, "10006", "Too many visits", "rate-limits", true),
             (row.Exchange, row.ExceptionID, row.ExceptionMessage, row.Link, row.ShowLinkButton));
+    }
+
+    /// <summary>Switching to another tab and back attaches the table again after its window let go
+    /// of the view model: the table keeps its column headers.</summary>
+    [AvaloniaFact]
+    public async Task TheTableKeepsItsColumnHeadersAfterAnotherTabWasShown()
+    {
+        await HeadlessSetup.SignInAsync();
+        var window = ProgramCore.DockingManager.CreateStartWindow()!;
+        Dispatcher.UIThread.RunJobs();
+        var host = (MainWindow)window.Host!;
+        var menu = host.GetVisualDescendants().OfType<MenuPanel>().Single();
+        foreach (var name in new[] { "ExceptionsMenuItem", "PositionsMenuItem" })
+        {
+            HeadlessSetup.Click(menu.TablesButton);
+            var tables = host.OwnedWindows.OfType<ContextMenuWindow>().Single(x => x.Status == ContextMenuWindow.ContextMenuStatus.Open);
+            HeadlessSetup.Click(tables.GetVisualDescendants().OfType<ContextMenuItem>().Single(x => x.Name == name).MainBtn);
+        }
+        var notifications = ProgramCore.DockingManager.GetFactory().FindAllWindowDocuments(window.Layout).OfType<NotificationsTableViewModel>().Single();
+        var dock = (IDock)notifications.Owner!;
+        var other = dock.ActiveDockable;
+
+        dock.ActiveDockable = notifications;
+        Dispatcher.UIThread.RunJobs();
+        dock.ActiveDockable = other;
+        Dispatcher.UIThread.RunJobs();
+        dock.ActiveDockable = notifications;
+        Dispatcher.UIThread.RunJobs();
+
+        var headers = host.GetVisualDescendants().OfType<NotificationsTable>().Single().GetVisualDescendants()
+            .OfType<ContentControl>().Where(x => x.GetType().Name == "DataGridColumnHeader").Select(x => (x.Content as TextBlock)?.Text);
+        Assert.Contains("NotificationColumnTitle", headers);
+        host.Close();
     }
 }

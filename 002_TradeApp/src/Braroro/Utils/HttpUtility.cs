@@ -65,7 +65,7 @@ internal static class HttpUtility
             }
             catch (Exception e)
             {
-                ProgramCore.LogManager.Logging(AppNotification.ArchiveFileException, e);
+                ProgramCore.LogManager.Logging(AppNotification.OpenUrlError, url, e);
             }
         }
     }

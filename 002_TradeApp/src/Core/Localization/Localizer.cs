@@ -223,7 +223,7 @@ namespace TradeApp.Core.Localization
             else if (us && !string.IsNullOrEmpty(linkUS))
                 ProgramCore.KnowledgeBaseURL = linkUS;
             else
-                ProgramCore.KnowledgeBaseURL = "https://knowledgebase.example/docs/terminal";
+                ProgramCore.KnowledgeBaseURL = "https://knowledgebase.example/docs/terminal/";
 
         }
 

@@ -2384,6 +2384,9 @@ public enum AppNotification
     [AppNotificationInfo(AppNotificationType.Warning, AppNotificationGroupType.Exchange, "The exchange did not accept the API key: {message}")]
     ExchangeUnattendedConnectionATemtApiNotValid,
 
+    [AppNotificationInfo(AppNotificationType.Error, AppNotificationGroupType.System, "Failed to open link {url}")]
+    OpenUrlError,
+
     DOMThemeListImported = DOMThemesImported,
     VChartThemeListImported = VChartThemesImported,
     PassphraseCyrillic = IncorrectCredentialCharsWithPassphrase,

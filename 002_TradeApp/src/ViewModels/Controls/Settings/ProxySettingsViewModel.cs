@@ -99,6 +99,13 @@ internal sealed class ProxySettingsViewModel : ViewModelBase
 				return;
 			}
 
+			// As the duplicate title above: the required-address message shows on the field, and
+			// the source keeps its address.
+			if (string.IsNullOrWhiteSpace(value))
+			{
+				throw new DataValidationException(ProgramCore.Localizer["ProxyHostRequired"]);
+			}
+
 			Source.Host = value;
 
 			RaisePropertyChanged(nameof(Host));

@@ -322,11 +322,17 @@ internal sealed class NotificationsTableViewModel : WindowDocument, ITableViewMo
 
     internal void OnAttachedToVisualTree()
     {
+        // A table attached again after its window let go of this view model has no window to restore.
+        if (Window is null)
+        {
+            return;
+        }
+
         // The flag makes the restore run once per attachment, so sorting and visibility are not
         // reapplied on later calls until the table is attached again.
         _isTableStateRestorePending = true;
 
-        var table = Window!.TableControl;
+        var table = Window.TableControl;
 
         var visibleColumnsInfo = ColumnsInfo.Values.ToList();
 
