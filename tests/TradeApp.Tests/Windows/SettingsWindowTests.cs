@@ -87,4 +87,36 @@ public sealed class SettingsWindowTests
             owner.Close();
         }
     }
+
+    /// <summary>Job 20: a sound list's "UploadSound" entry, as its drop-down shows it, runs its upload
+    /// (the file picker).</summary>
+    [AvaloniaFact]
+    public async Task ASoundListsUploadEntryRunsTheUploadInsteadOfBeingChosen()
+    {
+        await HeadlessSetup.SignInAsync();
+        var owner = new Window();
+        owner.Show();
+        SettingsWindow.ShowInstance(null, owner, 0);
+        var window = SettingsWindow.Instance!;
+        window.TabSettings.SelectedItem = window.NotificationsTabItem;
+        Dispatcher.UIThread.RunJobs();
+        var list = window.NotificationSettingsControl.GetVisualDescendants().OfType<ComboBox>()
+            .First(box => box.Classes.Contains("NotificationComboBox") && box.Tag is string);
+        var entry = list.Items.OfType<TradeApp.ViewModels.Controls.Settings.SoundInfoViewModel>().Single(sound => sound.IsUploadTrigger);
+        int uploads = 0;
+        entry.UploadSoundCommand = ReactiveUI.ReactiveCommand.Create(() => { uploads++; });
+
+        // The entry as the list's item template shows it in the drop-down.
+        var row = list.ItemTemplate!.Build(entry)!;
+        row.DataContext = entry;
+        var popup = new Window { Content = row };
+        popup.Show();
+        var upload = row.GetVisualDescendants().OfType<Button>().Single(button => button.Name == "UploadSoundCommand");
+        HeadlessSetup.Click(upload);
+
+        Assert.Equal(1, uploads);
+        popup.Close();
+        window.Close();
+        owner.Close();
+    }
 }

@@ -5,10 +5,15 @@ using Avalonia.VisualTree;
 using TradeApp.Controls;
 using TradeApp.Controls.MainWindow;
 using TradeApp.Core;
+using TradeApp.Core.Enums;
+using TradeApp.Core.HotKeys;
 using TradeApp.ViewModels.Docking.Documents;
 using TradeApp.ViewModels.Tables.Notifications;
 using TradeApp.ViewModels.Tables.TradingTables;
 using TradeApp.ViewModels.Tables.Watchlist;
+using TradeApp.ViewModels;
+using TradeApp.Windows.MainWindow.Commands;
+using TradeApp.Windows.Tables;
 
 namespace TradeApp.Tests.Windows;
 
@@ -47,5 +52,23 @@ public sealed class TablesMenuTests
              typeof(ListingsTableViewModel), typeof(AlertsWindowViewModel), typeof(NotificationsTableViewModel), typeof(TradeTapeViewModel)],
             documents.Select(x => x.GetType()));
         host.Close();
+    }
+
+    /// <summary>Job 11: the positions table's hot key opens the tables widget on the positions table.</summary>
+    [AvaloniaFact]
+    public async Task ThePositionsTablesHotKeyOpensTheTablesWidgetOnIt()
+    {
+        await HeadlessSetup.SignInAsync();
+        var window = ProgramCore.DockingManager.CreateStartWindow()!;
+        Dispatcher.UIThread.RunJobs();
+
+        ProgramCore.HotKeysManager[typeof(OpenPositionsTableCommand)].Command.Execute(new HotkeyCommandArgs((MainWindowViewModel)window, true));
+        Dispatcher.UIThread.RunJobs();
+
+        var widget = Assert.IsType<TradingTablesWindow>(TradeApp.MainWindow.TablesWidget);
+        Assert.True(widget.IsVisible);
+        Assert.Equal(TableType.Positions, widget.ViewModel!.SelectedTable);
+        widget.Close();
+        ((MainWindow)window.Host!).Close();
     }
 }

@@ -4,10 +4,12 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using TradeApp.Core;
+using TradeApp.Models.Configuration.DOM;
 using TradeApp.Models.Configuration.App.Enums;
 using TradeApp.ViewModels.Controls.DOM.Settings;
 using TradeApp.ViewModels.Docking.Documents;
 using TradeApp.Windows;
+using TradeApp.Windows.ChartNew;
 using TradeApp.Windows.DOM;
 
 namespace TradeApp.Tests.Windows;
@@ -62,6 +64,75 @@ public sealed class ThemeWindowTests
         }
         finally
         {
+            ProgramCore.ConfigManager.General.DOMTheme = theme;
+            owner.Close();
+        }
+    }
+
+    /// <summary>The chart theme list's "new" opens the chart theme window (its code-built markup
+    /// asks the localizer's and the configuration's extensions without a service provider).</summary>
+    [AvaloniaFact]
+    public async Task The_general_pages_new_chart_theme_opens_the_chart_theme_window()
+    {
+        await HeadlessSetup.SignInAsync();
+        var owner = new Window();
+        owner.Show();
+        try
+        {
+            SettingsWindow.ShowInstance(null, owner, 0);
+            var settings = SettingsWindow.Instance!;
+            settings.TabSettings.SelectedItem = settings.GeneralTabItem;
+            Dispatcher.UIThread.RunJobs();
+            var general = settings.GeneralSettingsControl;
+            HeadlessSetup.Click(general.GetVisualDescendants().OfType<Button>().First(button => button.Name == "VChartThemesBtn"));
+            HeadlessSetup.Click(general.VChartThemesFlyout.CreateNewBtn);
+
+            var window = await HeadlessSetup.UntilAsync(() => settings.OwnedWindows.OfType<VChartThemeWindow>().FirstOrDefault());
+            Assert.Equal("DOMThemeWindowCaption", window.Title);
+            window.Close();
+            settings.Close();
+        }
+        finally
+        {
+            owner.Close();
+        }
+    }
+
+    /// <summary>A DOM theme's export button sits inside the theme's own button: exporting leaves the
+    /// active theme alone.</summary>
+    [AvaloniaFact]
+    public async Task Exporting_a_dom_theme_does_not_apply_it()
+    {
+        await HeadlessSetup.SignInAsync();
+        var owner = new Window();
+        owner.Show();
+        var theme = ProgramCore.ConfigManager.General.DOMTheme;
+        var active = DomViewModel.DefaultSettings;
+        var other = (VisualSettings)active.Clone();
+        other.Title = "Exported";
+        DomViewModel.UserThemes.Add(other);
+        try
+        {
+            SettingsWindow.ShowInstance(null, owner, 0);
+            var settings = SettingsWindow.Instance!;
+            settings.TabSettings.SelectedItem = settings.GeneralTabItem;
+            Dispatcher.UIThread.RunJobs();
+            var general = settings.GeneralSettingsControl;
+            HeadlessSetup.Click(general.GetVisualDescendants().OfType<Button>().First(button => button.Name == "DOMThemesBtn"));
+            general.DOMThemesFlyout.OnOpen();
+            Dispatcher.UIThread.RunJobs();
+            var export = general.DOMThemesFlyout.UserThemesList.GetRealizedContainers().SelectMany(item => item.GetVisualDescendants()).OfType<Button>()
+                .First(button => button.Name == "ExportBtn" && button.DataContext == other);
+            HeadlessSetup.Click(export);
+
+            Assert.Same(active, DomViewModel.DefaultSettings);
+            Assert.Equal(theme, ProgramCore.ConfigManager.General.DOMTheme);
+            settings.Close();
+        }
+        finally
+        {
+            DomViewModel.UserThemes.Remove(other);
+            DomViewModel.DefaultSettings = active;
             ProgramCore.ConfigManager.General.DOMTheme = theme;
             owner.Close();
         }

@@ -55,6 +55,12 @@ public partial class NotificationSettingsControl : UserControl
                         BindPath(button, Visual.IsVisibleProperty, visible);
                         row.Children.Add(button);
                     }
+                    // Picking the upload entry opens the file picker (its command) instead of choosing it as a sound.
+                    var upload = new Button { Name = "UploadSoundCommand", Background = Avalonia.Media.Brushes.Transparent, HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Stretch };
+                    Grid.SetColumnSpan(upload, 3);
+                    BindPath(upload, Button.CommandProperty, "UploadSoundCommand");
+                    BindPath(upload, Visual.IsVisibleProperty, "IsUploadTrigger");
+                    row.Children.Add(upload);
                     return row;
                 }))
             }

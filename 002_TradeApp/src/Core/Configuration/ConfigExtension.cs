@@ -22,11 +22,13 @@ namespace TradeApp.Core.Configuration
             // config section to bind to.
             var source = typeof(ConfigManager).GetProperty(ConfigName)?.GetValue(ProgramCore.ConfigManager);
 
-            return new ReflectionBindingExtension(PropertyName ?? "")
+            var binding = new ReflectionBindingExtension(PropertyName ?? "")
             {
                 Source = source,
                 Mode = BindingMode.TwoWay
-            }.ProvideValue(serviceProvider);
+            };
+            // As LocalizeExtension: a window that builds its markup in code asks without a provider.
+            return serviceProvider is null ? binding : binding.ProvideValue(serviceProvider);
         }
     }
 }

@@ -48,6 +48,8 @@ internal sealed class LocalizeExtension : MarkupExtension
 			Source = ProgramCore.Localizer
 		};
 
-		return binding.ProvideValue(serviceProvider);
+		// Windows that build their markup in code ask without a provider: the binding names its
+		// source, so it needs no anchor from one.
+		return serviceProvider is null ? binding : binding.ProvideValue(serviceProvider);
 	}
 }

@@ -127,6 +127,8 @@ public partial class DOMThemeSelectorControl : UserControl
 
     private void ExportBtn_OnClick(object? sender, RoutedEventArgs e)
     {
+        // The button sits inside the theme's own button: its click is not also that theme's choice.
+        e.Handled = true;
         var settingWin = TradeApp.Windows.SettingsWindow.Instance;
         if (settingWin == null)
             return;
@@ -144,7 +146,7 @@ public partial class DOMThemeSelectorControl : UserControl
         {
             SuggestedFileName = settings.Title,
             Title = TradeApp.Core.ProgramCore.Localizer["ExportDOMThemeDialogTitle"],
-            DefaultExtension = "*.vtd",
+            DefaultExtension = "vtd",
             FileTypeChoices = new List<FilePickerFileType> { patterns }
         };
 
@@ -154,12 +156,16 @@ public partial class DOMThemeSelectorControl : UserControl
 
     private void EditBtn_OnClick(object? sender, RoutedEventArgs e)
     {
+        // The button sits inside the theme's own button: its click is not also that theme's choice.
+        e.Handled = true;
         var settings = (sender as Button)!.DataContext as TradeApp.Models.Configuration.DOM.VisualSettings;
         EditTheme(settings, isNewTheme: false); 
     }
 
     private void RemoveBtn_OnClick(object? sender, RoutedEventArgs e)
     {
+        // The button sits inside the theme's own button: its click is not also that theme's choice.
+        e.Handled = true;
         var settings = (sender as Button)!.DataContext as TradeApp.Models.Configuration.DOM.VisualSettings;
         if (settings == null)
             return;

@@ -115,6 +115,8 @@ public partial class VChartThemeSelectorControl : UserControl
 
     private void ExportBtn_OnClick(object? sender, RoutedEventArgs a)
     {
+        // The button sits inside the theme's own button: its click is not also that theme's choice.
+        a.Handled = true;
         var win = SettingsWindow.Instance;
         if (win == null)
         {
@@ -138,7 +140,7 @@ public partial class VChartThemeSelectorControl : UserControl
         {
             SuggestedFileName = theme.Title,
             Title = ProgramCore.Localizer["ExportVChartThemeDialogTitle"],
-            DefaultExtension = "*.vts",
+            DefaultExtension = "vts",
             FileTypeChoices = [fileType]
         };
 
@@ -149,12 +151,16 @@ public partial class VChartThemeSelectorControl : UserControl
 
     private void EditBtn_OnClick(object? sender, RoutedEventArgs a)
     {
+        // The button sits inside the theme's own button: its click is not also that theme's choice.
+        a.Handled = true;
         var theme = (sender as Button)?.DataContext as ThemeSettings;
         OpenVChartThemeWindow(theme, false);
     }
 
     private void RemoveBtn_OnClick(object? sender, RoutedEventArgs a)
     {
+        // The button sits inside the theme's own button: its click is not also that theme's choice.
+        a.Handled = true;
         var theme = (sender as Button)?.DataContext as ThemeSettings;
         if (theme == null)
         {

@@ -499,7 +499,6 @@ namespace TradeApp.TradingSystem.Exchanges.Aster
 			);
 
 			GlobalDOMConfig.SaveToDB(dbContext);
-			GlobalNotificationConfig.SaveToDB(dbContext);
 			MarketDataProvider.SaveToDB(dbContext);
 
 			ProgramCore.LogManager.Logging(AppNotification.ExchangeSaved, Type);
@@ -521,7 +520,6 @@ namespace TradeApp.TradingSystem.Exchanges.Aster
 
 			MarketDataProvider.LoadFromDB(dbContext);
 			GlobalDOMConfig.LoadFromDB(dbContext);
-			GlobalNotificationConfig.LoadFromDB(dbContext);
 
 			// This must come after the flags and provider settings are loaded, so connections are
 			// created against the loaded state.

@@ -359,7 +359,6 @@ internal class BinanceExchange<T> : IExchange, IAsyncDisposable, IBusSender
     );
 
     GlobalDOMConfig.SaveToDB(dbContext);
-    GlobalNotificationConfig.SaveToDB(dbContext);
     MarketDataProvider.SaveToDB(dbContext);
 
     ProgramCore.LogManager.Logging(AppNotification.ExchangeSaved, this.Type);
@@ -382,7 +381,6 @@ internal class BinanceExchange<T> : IExchange, IAsyncDisposable, IBusSender
 
     MarketDataProvider.LoadFromDB(dbContext);
     GlobalDOMConfig.LoadFromDB(dbContext);
-    GlobalNotificationConfig.LoadFromDB(dbContext);
 
     LoadUserConnectionsFromDB(dbContext);
 

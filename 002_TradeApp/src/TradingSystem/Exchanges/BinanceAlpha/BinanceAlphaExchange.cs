@@ -359,7 +359,6 @@ internal sealed class BinanceAlphaExchange<T> : IExchange where T : class, IUser
         );
 
         GlobalDOMConfig.SaveToDB(dbContext);
-        GlobalNotificationConfig.SaveToDB(dbContext);
 
         MarketDataProvider.SaveToDB(dbContext);
         ProgramCore.LogManager.Logging(AppNotification.ExchangeSaved, Type);
@@ -378,7 +377,6 @@ internal sealed class BinanceAlphaExchange<T> : IExchange where T : class, IUser
         MarketDataProvider.LoadFromDB(dbContext);
 
         GlobalDOMConfig.LoadFromDB(dbContext);
-        GlobalNotificationConfig.LoadFromDB(dbContext);
         ProgramCore.LogManager.Logging(AppNotification.ExchangeLoaded, Type);
     }
     #endregion

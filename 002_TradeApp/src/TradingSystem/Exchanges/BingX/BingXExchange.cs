@@ -273,7 +273,6 @@ where T : class, IUserConnectionSettings
         new DBSettingItem(GetDBConstant(nameof(IsConnectFutures)), IsConnectFutures.ToString()));
 
     GlobalDOMConfig.SaveToDB(dbContext);
-    GlobalNotificationConfig.SaveToDB(dbContext);
     MarketDataProvider.SaveToDB(dbContext);
     ProgramCore.LogManager.Logging(AppNotification.ExchangeSaved, Type);
   }
@@ -290,7 +289,6 @@ where T : class, IUserConnectionSettings
 
     MarketDataProvider.LoadFromDB(dbContext);
     GlobalDOMConfig.LoadFromDB(dbContext);
-    GlobalNotificationConfig.LoadFromDB(dbContext);
 
     ProgramCore.LogManager.Logging(AppNotification.ExchangeLoaded, Type);
   }

@@ -281,7 +281,6 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget
                 new DBSettingItem(GetPropertyID(nameof(IsConnectFutures)), IsConnectFutures.ToString())
                 );
             GlobalDOMConfig.SaveToDB(dbContext);
-            GlobalNotificationConfig.SaveToDB(dbContext);
             MarketDataProvider.SaveToDB(dbContext);
             ProgramCore.LogManager.Logging(AppNotification.ExchangeSaved, Type);
         }
@@ -296,7 +295,6 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget
             // the order the provider is set up in.
             MarketDataProvider.LoadFromDB(dbContext);
             GlobalDOMConfig.LoadFromDB(dbContext);
-            GlobalNotificationConfig.LoadFromDB(dbContext);
             LoadUserConnectionsFromDB(dbContext);
             ProgramCore.LogManager.Logging(AppNotification.ExchangeLoaded, Type);
         }

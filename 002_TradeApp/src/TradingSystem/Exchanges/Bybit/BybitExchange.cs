@@ -504,7 +504,6 @@ namespace TradeApp.TradingSystem.Exchanges.Bybit
                                new DBSettingItem(GetPropertyID(nameof(IsConnectFutures)), IsConnectFutures.ToString()));
 
             GlobalDOMConfig.SaveToDB(dbContext);
-            _notificationConfig.SaveToDB(dbContext);
             MarketDataProvider.SaveToDB(dbContext);
 
             ProgramCore.LogManager.Logging(AppNotification.ExchangeSaved, Type);
@@ -536,7 +535,6 @@ namespace TradeApp.TradingSystem.Exchanges.Bybit
             // connections are added.
             MarketDataProvider.LoadFromDB(dbContext);
             GlobalDOMConfig.LoadFromDB(dbContext);
-            GlobalNotificationConfig.LoadFromDB(dbContext);
 
             // Runs after the spot and futures flags are set, so their setters find no freshly
             // loaded connections to disconnect.

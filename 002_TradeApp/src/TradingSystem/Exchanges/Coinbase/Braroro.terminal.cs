@@ -376,7 +376,6 @@ internal sealed class CoinbaseExchange<T> : IExchange, IAsyncDisposable
                             new DBSettingItem(GetChannelKey([nameof(IsConnectFutures)]), IsConnectFutures.ToString())]);
 
         GlobalDOMConfig.SaveToDB(dbContext);
-        GlobalNotificationConfig.SaveToDB(dbContext);
         MarketDataProvider.SaveToDB(dbContext);
         ProgramCore.LogManager.Logging(AppNotification.ExchangeSaved, Type);
     }
@@ -399,7 +398,6 @@ internal sealed class CoinbaseExchange<T> : IExchange, IAsyncDisposable
 
         MarketDataProvider.LoadFromDB(dbContext);
         GlobalDOMConfig.LoadFromDB(dbContext);
-        GlobalNotificationConfig.LoadFromDB(dbContext);
 
         ProgramCore.LogManager.Logging(AppNotification.ExchangeLoaded, Type);
     }

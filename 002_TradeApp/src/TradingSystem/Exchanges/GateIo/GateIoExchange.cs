@@ -399,7 +399,6 @@ namespace TradeApp.TradingSystem.Exchanges.GateIo
                 new DBSettingItem(GetPropertyID(nameof(ServerType)), ((int)ServerType).ToString(CultureInfo.InvariantCulture)),
             ]);
             GlobalDOMConfig.SaveToDB(dbContext);
-            GlobalNotificationConfig.SaveToDB(dbContext);
             MarketDataProvider.SaveToDB(dbContext);
             ProgramCore.LogManager.Logging(AppNotification.ExchangeSaved, Type);
         }
@@ -419,7 +418,6 @@ namespace TradeApp.TradingSystem.Exchanges.GateIo
             ServerType = item2 != null && int.TryParse(item2.Data, CultureInfo.InvariantCulture, out int v2) ? (ServerType)v2 : default;
             MarketDataProvider.LoadFromDB(dbContext);
             GlobalDOMConfig.LoadFromDB(dbContext);
-            GlobalNotificationConfig.LoadFromDB(dbContext);
             // Connections are loaded last, after the exchange-wide options are set, so loading
             // them does not trigger disconnects from the flag setters.
             LoadUserConnectionsFromConfig(dbContext);

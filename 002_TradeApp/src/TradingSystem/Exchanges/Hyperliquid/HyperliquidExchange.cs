@@ -482,7 +482,6 @@ internal sealed class HyperliquidExchange<T> : IExchange
 
         {
             GlobalDOMConfig.LoadFromDB(dbContext);
-            _globalNotificationConfig.LoadFromDB(dbContext);
         }
 
         //user connections
@@ -536,7 +535,6 @@ internal sealed class HyperliquidExchange<T> : IExchange
         ]);
 
         GlobalDOMConfig.SaveToDB(dbContext);
-        _globalNotificationConfig.SaveToDB(dbContext);
         MarketDataProvider.SaveToDB(dbContext);
 
         ProgramCore.LogManager.Logging(AppNotification.ExchangeSaved, Type);

@@ -326,7 +326,6 @@ namespace TradeApp.TradingSystem.Exchanges.Kraken
                 new DBSettingItem(GeneratePath(nameof(IsConnectFutures)), IsConnectFutures.ToString()));
 
             GlobalDOMConfig.SaveToDB(dbContext);
-            GlobalNotificationConfig.SaveToDB(dbContext);
 
             MarketDataProvider.SaveToDB(dbContext);
 
@@ -350,7 +349,6 @@ namespace TradeApp.TradingSystem.Exchanges.Kraken
             MarketDataProvider.LoadFromDB(dbContext);
 
             GlobalDOMConfig.LoadFromDB(dbContext);
-            GlobalNotificationConfig.LoadFromDB(dbContext);
 
             ProgramCore.LogManager.Logging(AppNotification.ExchangeLoaded, Type);
         }

@@ -323,7 +323,6 @@ internal class KucoinExchange<T> : IExchange, IAsyncDisposable where T : class, 
         );
         
         GlobalDOMConfig.SaveToDB(dbContext);
-        GlobalNotificationConfig.SaveToDB(dbContext);
         MarketDataProvider.SaveToDB(dbContext);
         
         ProgramCore.LogManager.Logging(AppNotification.ExchangeSaved, Type, null);
@@ -347,7 +346,6 @@ internal class KucoinExchange<T> : IExchange, IAsyncDisposable where T : class, 
         
         MarketDataProvider.LoadFromDB(dbContext);
         GlobalDOMConfig.LoadFromDB(dbContext);
-        GlobalNotificationConfig.LoadFromDB(dbContext);
         LoadUserConnectionsFromDB(dbContext);
         ProgramCore.LogManager.Logging(AppNotification.ExchangeLoaded, Type, null);
     }

@@ -453,7 +453,6 @@ namespace TradeApp.TradingSystem.Exchanges.Mexc
                                new DBSettingItem($"{nameof(MexcExchange<>)}.{nameof(IsConnectFutures)}", IsConnectFutures.ToString()));
 
             GlobalDOMConfig.SaveToDB(dbContext);
-            GlobalNotificationConfig.SaveToDB(dbContext);
             MarketDataProvider.SaveToDB(dbContext);
 
             ProgramCore.LogManager.Logging(AppNotification.ExchangeSaved, Type);
@@ -475,7 +474,6 @@ namespace TradeApp.TradingSystem.Exchanges.Mexc
 
             MarketDataProvider.LoadFromDB(dbContext);
             GlobalDOMConfig.LoadFromDB(dbContext);
-            GlobalNotificationConfig.LoadFromDB(dbContext);
 
             // User connections are created after the spot and futures flags and the market-data
             // settings are loaded, so the flag setters above have no connections to disconnect.

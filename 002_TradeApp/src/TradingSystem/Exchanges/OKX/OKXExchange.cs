@@ -458,7 +458,6 @@ internal class OKXExchange<T> : IExchange where T : class, IUserConnectionSettin
         GlobalDOMConfig.SaveToDB(dbContext);
         // Notification settings are saved here and also in SaveGlobalSettings, each time to its
         // own context.
-        GlobalNotificationConfig.SaveToDB(dbContext);
 
         // Сохранение провайдера маркет данных
         MarketDataProvider.SaveToDB(dbContext);
@@ -505,7 +504,6 @@ internal class OKXExchange<T> : IExchange where T : class, IUserConnectionSettin
         MarketDataProvider.LoadFromDB(dbContext);
 
         GlobalDOMConfig.LoadFromDB(dbContext);
-        GlobalNotificationConfig.LoadFromDB(dbContext);
 
         LoadUserConnectionsFromConfig(dbContext);
 

@@ -382,7 +382,6 @@ namespace TradeApp.TradingSystem.Exchanges.PropBraroro
             ProgramCore.LogManager.Logging(AppNotification.ExchangeSaving, Type, null);
 
             GlobalDOMConfig.SaveToDB(dbContext);
-            GlobalNotificationConfig.SaveToDB(dbContext);
             MarketDataProvider.SaveToDB(dbContext);
 
             ProgramCore.LogManager.Logging(AppNotification.ExchangeSaved, Type, null);
@@ -396,7 +395,6 @@ namespace TradeApp.TradingSystem.Exchanges.PropBraroro
             // the order used when saving.
             MarketDataProvider.LoadFromDB(dbContext);
             GlobalDOMConfig.LoadFromDB(dbContext);
-            GlobalNotificationConfig.LoadFromDB(dbContext);
 
             ProgramCore.LogManager.Logging(AppNotification.ExchangeLoaded, Type, null);
         }

@@ -469,7 +469,6 @@ internal sealed class UpBitExchange<T> : IExchange where T : class, IUserConnect
         dbContext.AddRange(new DBSettingItem(BuildPropName(nameof(IsConnectSpot)), IsConnectSpot.ToString()));
 
         GlobalDOMConfig.SaveToDB(dbContext);
-        GlobalNotificationConfig.SaveToDB(dbContext);
 
         MarketDataProvider.SaveToDB(dbContext);
 
@@ -490,7 +489,6 @@ internal sealed class UpBitExchange<T> : IExchange where T : class, IUserConnect
         MarketDataProvider.LoadFromDB(dbContext);
 
         GlobalDOMConfig.LoadFromDB(dbContext);
-        GlobalNotificationConfig.LoadFromDB(dbContext);
 
         ProgramCore.LogManager.Logging(AppNotification.ExchangeLoaded, this.Type);
     }
