@@ -28,6 +28,8 @@ public sealed class PropServersOptions
     /// <summary>The login server's port (0 = any free one); the other three take the next ports (or free ones).</summary>
     public int Port { get; init; }
     public TimeSpan Tick { get; init; } = TimeSpan.FromMilliseconds(500);
+    /// <summary>Above 0: history data goes out gzipped, in parts of at most this many bytes (0 = plain, one part).</summary>
+    public int HistoryPartSize { get; init; }
 }
 
 public sealed class PropServersApp : IAsyncDisposable
@@ -630,13 +632,26 @@ public sealed class PropServersApp : IAsyncDisposable
             byte[]? data;
             lock (_market.Sync)
                 data = HistoryData(dataType, symbolId, cycleBase, cycleRepeat, date);
-            await connection.WriteAsync([Frame(101, w =>
+            var hash = data?.Length.ToString(CultureInfo.InvariantCulture) ?? "";
+            var parts = Split(data);
+            await connection.WriteAsync(parts.Select((part, index) => Frame(101, w =>
             {
                 w.Write(dataType); w.Write(requestId); w.Write(data == null); w.Write(data is { Length: 0 });
-                w.Write(1); w.Write(1); w.Write(false); w.Write(date); w.Write(data?.Length.ToString(CultureInfo.InvariantCulture) ?? "");
-                w.Write(data?.Length ?? 0); w.Write(data ?? []);
-            })]);
+                w.Write(parts.Count); w.Write(index + 1); w.Write(false); w.Write(date); w.Write(hash);
+                w.Write(part.Length); w.Write(part);
+            })));
         }
+    }
+
+    /// <summary>The data as it goes out: as is in one part, or gzipped and cut into parts of HistoryPartSize bytes.</summary>
+    private List<byte[]> Split(byte[]? data)
+    {
+        if (_options.HistoryPartSize <= 0 || data is not { Length: > 0 })
+            return [data ?? []];
+        using var packed = new MemoryStream();
+        using (var gzip = new System.IO.Compression.GZipStream(packed, System.IO.Compression.CompressionLevel.Fastest, leaveOpen: true))
+            gzip.Write(data);
+        return packed.ToArray().Chunk(_options.HistoryPartSize).ToList();
     }
 
     /// <summary>Null for an unknown instrument or request; the bytes of a date list (201, 101), bars (202) or clusters (102).</summary>
