@@ -387,8 +387,7 @@ internal sealed class PropBraroroUserConnectionByType : IExchangeUserConnectionB
             // declares the transport ready only once both are confirmed.
             _webSocketState = new WebSocketState(new List<string> { "LoginResult", "RequestDataFinish" })
             {
-                // The timer is created stopped. It drives OnSocketStateTimerElapsed only after
-                // something arms it with Change.
+                // The timer is created stopped and armed once the login is confirmed below.
                 ConfirmationTimer = new Timer(OnSocketStateTimerElapsed, null, Timeout.Infinite, Timeout.Infinite)
             };
 
@@ -403,6 +402,8 @@ internal sealed class PropBraroroUserConnectionByType : IExchangeUserConnectionB
             // from ConnectAsync stands for a completed login here.
             _webSocketState.ConfirmedChannels.Add("LoginResult");
             _webSocketState.IsAuthenticated = true;
+            // A snapshot that has not ended within 20 s resubscribes (CheckConnectionStatus disarms it).
+            _webSocketState.ConfirmationTimer?.Change(TimeSpan.FromSeconds(20), Timeout.InfiniteTimeSpan);
 
             return true;
         }
@@ -865,7 +866,9 @@ internal sealed class PropBraroroUserConnectionByType : IExchangeUserConnectionB
         PropBraroroSymbol symbol = new(id, boardId, code, name, description, currency, boardCode,
             symbolType.ToSymbolType(), priceStep, priceStepCost, lotSize, decimals, isTradable) {
             // Orders, trades and positions name their instrument by this id.
-            WebSocketName = id.ToString(System.Globalization.CultureInfo.InvariantCulture)
+            WebSocketName = id.ToString(System.Globalization.CultureInfo.InvariantCulture),
+            // An instrument the trading server lists is traded (KlineStorage serves bars only then).
+            Status = TradeStatus.Trading
         };
         Exchange.MarketDataProvider[symbol.Type].AddSymbols(new List<Symbol>() { symbol }, SymbolType.Unified, SymbolsStorageInsertMode.AddSingle);
     }
