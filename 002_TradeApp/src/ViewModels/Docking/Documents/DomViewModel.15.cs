@@ -124,9 +124,10 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
                     for (int i = 0; i < size; i++)
                     {
                         var c = clusters[i];
-                        // Prices arrive as integer steps of the cluster's step, in server time; the
-                        // volume traded at the ask was bought, at the bid sold.
-                        var time = TradeApp.Models.TradingSystem.Exchanges.PropBraroro.Infrastructure.Protocol.PropServerTimeConverter.ToUtc(c.Time);
+                        // Prices arrive as integer steps of the cluster's step, times already in UTC
+                        // (the cluster reader converts them); the volume traded at the ask was bought,
+                        // at the bid sold.
+                        var time = c.Time;
                         var priceStep = Convert.ToDecimal(c.Step, System.Globalization.CultureInfo.InvariantCulture);
                         foreach (var level in c.Items.Values)
                         {
