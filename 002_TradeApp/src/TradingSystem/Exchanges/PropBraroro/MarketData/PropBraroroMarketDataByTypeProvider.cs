@@ -1548,7 +1548,8 @@ internal sealed class PropBraroroMarketDataByTypeProvider : IMarketDataProvider,
                 return null;
 
             // The parts are joined in PartNum order through the sorted dictionary, and the header
-            // fields come from the lowest-numbered part. Parts with no data add nothing.
+            // fields come from the lowest-numbered part. Parts with no data add nothing. The joined
+            // block is unzipped as one (the readers read one step header).
             PropBraroroHistoryServerMsgGetDataResult first = Parts.Values.First();
             if (Parts.Count == 1)
                 return first;
@@ -1579,7 +1580,7 @@ internal sealed class PropBraroroMarketDataByTypeProvider : IMarketDataProvider,
                 Cache = first.Cache,
                 TotalParts = first.TotalParts,
                 PartNum = first.PartNum,
-                Data = data
+                Data = PropBraroroHistoryMsgReader.Unzip(data)
             };
         }
     }

@@ -30,7 +30,7 @@ namespace TradeApp.TradingSystem.Exchanges.PropBraroro.MarketData.History
                         };
 
                     case 101:
-                        return new PropBraroroHistoryServerMsgGetDataResult
+                        var result = new PropBraroroHistoryServerMsgGetDataResult
                         {
                             DataType = reader.ReadInt32(),
                             RequestID = reader.ReadString(),
@@ -40,9 +40,12 @@ namespace TradeApp.TradingSystem.Exchanges.PropBraroro.MarketData.History
                             PartNum = reader.ReadInt32(),
                             Cache = reader.ReadBoolean(),
                             Date = reader.ReadString(),
-                            Hash = reader.ReadString(),
-                            Data = ReadData(reader)
+                            Hash = reader.ReadString()
                         };
+                        // A part of several is a piece of the one (maybe gzipped) data block: it is
+                        // unzipped once the parts are joined (PendingGetDataRequest.CreateResult).
+                        result.Data = ReadData(reader, result.TotalParts <= 1);
+                        return result;
 
                     default:
                         return new PropBraroroHistoryServerMsgUnknown(type);
@@ -50,7 +53,7 @@ namespace TradeApp.TradingSystem.Exchanges.PropBraroro.MarketData.History
             }
         }
 
-        private static byte[] ReadData(BinaryReader reader)
+        private static byte[] ReadData(BinaryReader reader, bool unzip)
         {
             var len = reader.ReadInt32();
             if (len <= 0)
@@ -59,6 +62,11 @@ namespace TradeApp.TradingSystem.Exchanges.PropBraroro.MarketData.History
             }
 
             var data = reader.ReadBytes(len);
+            return unzip ? Unzip(data) : data;
+        }
+
+        internal static byte[] Unzip(byte[] data)
+        {
             return IsGZip(data) ? Decompress(data) : data;
         }
 
