@@ -868,7 +868,9 @@ internal sealed class PropBraroroUserConnectionByType : IExchangeUserConnectionB
             // Orders, trades and positions name their instrument by this id.
             WebSocketName = id.ToString(System.Globalization.CultureInfo.InvariantCulture),
             // An instrument the trading server lists is traded (KlineStorage serves bars only then).
-            Status = TradeStatus.Trading
+            Status = TradeStatus.Trading,
+            // Quantities are whole lots: a position whose lots sum to zero is closed (Position).
+            StepSize = 1m
         };
         Exchange.MarketDataProvider[symbol.Type].AddSymbols(new List<Symbol>() { symbol }, SymbolType.Unified, SymbolsStorageInsertMode.AddSingle);
     }
