@@ -100,10 +100,13 @@ public sealed class PropStandInTests
         await orders.CancelOrderAsync(Resting(), "test");
         await ExchangeTestKit.WaitForAsync(() => account.GetOrders().All(o => o.ClientID != limit.ClientID || o.Status == OrderStatus.Cancelled), "the order is not cancelled");
 
-        // A market buy fills at once: the fill opens a position of its size.
-        var market = new Order(Guid.NewGuid().ToString(), symbol, OrderType.Market, OrderSide.Buy, DateTime.UtcNow) { Quantity = 3 };
-        await orders.PlaceNewOrderAsync(market, "test");
+        // A market buy fills at once: the fill opens a position of its size; a market sell of it closes
+        // the position into one deal.
+        await orders.PlaceNewOrderAsync(new Order(Guid.NewGuid().ToString(), symbol, OrderType.Market, OrderSide.Buy, DateTime.UtcNow) { Quantity = 3 }, "test");
         await ExchangeTestKit.WaitForAsync(() => account.GetPosition(symbol)?.Quantity == 3, "the fill opens no position");
+        await orders.PlaceNewOrderAsync(new Order(Guid.NewGuid().ToString(), symbol, OrderType.Market, OrderSide.Sell, DateTime.UtcNow) { Quantity = 3 }, "test");
+        await ExchangeTestKit.WaitForAsync(() => account.GetPosition(symbol) is null, "the position does not close");
+        Assert.Equal((symbol, OrderSide.Buy), (Assert.Single(account.GetDeals()).Symbol, account.GetDeals()[0].Side));
     }
 
     [AvaloniaFact]
