@@ -255,9 +255,13 @@ internal sealed class Position : IMappable<Position>
 		// A null level on the source keeps the destination's existing value.
 		destination.AdlRiskLevel = AdlRiskLevel ?? destination.AdlRiskLevel;
 
-		// The trade list is shared by reference with the source, not copied.
-		destination.Trades.Clear();
-		destination.Trades.AddRange(Trades);
+		// The trades are copied from the source; an update without trades (a position read again
+		// over REST) keeps those the destination holds, which give its average price and opening.
+		if (Trades.Count > 0)
+		{
+			destination.Trades.Clear();
+			destination.Trades.AddRange(Trades);
+		}
 
 		destination.UpdateAveragePrice();
 	}

@@ -1,5 +1,6 @@
 using Avalonia.Headless.XUnit;
 using Braroro.Enums;
+using TradeApp.Models.Tables.TradingTables;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Binance;
@@ -87,12 +88,12 @@ public sealed class BinanceConnectorTests
 
     /// <summary>
     /// A round trip (three market buys, then one market sell of them all) closes the position into
-    /// one deal of its size whose result is what the prices give, not the cost of the buys: the
-    /// position read again over REST after each fill comes without trades, and the next fill must
-    /// count the trade that stands for it once.
+    /// one deal of its size whose result is what the prices give. The position read again over REST
+    /// after each fill (the exchange's size and entry, no trades) keeps the trades it holds: the
+    /// positions row shows their average price, and the deal opens at the first buy's time and price.
     /// </summary>
     [AvaloniaFact]
-    public async Task UserConnection_ThreeBuysClosedByOneSell_MakeOneDealWorthThePriceMove()
+    public async Task UserConnection_ThreeBuysClosedByOneSell_MakeOneDealOpenedAtTheFirstBuy()
     {
         await StandInExchange.StartAsync();
         var exchange = TradingCore.ExchangeStorage[ExchangeType.Binance];
@@ -105,11 +106,18 @@ public sealed class BinanceConnectorTests
         await ExchangeTestKit.WaitForAsync(() => exchange.SymbolStorage.GetSymbols(SymbolType.Future).Any(s => s.Name == "ETHUSDT"));
         var symbol = exchange.SymbolStorage.GetSymbols(SymbolType.Future).Single(s => s.Name == "ETHUSDT");
 
-        for (var i = 1; i <= 3; i++)
+        var first = new Order(string.Empty, symbol, OrderType.Market, OrderSide.Buy, DateTime.UtcNow) { Quantity = 0.001m };
+        await futures.PlaceNewOrderAsync(first, "test");
+        // Until the positions read again after the fill are in: the exchange's entry is the one fill's price.
+        await ExchangeTestKit.WaitForAsync(() => connection.Account.GetPosition(symbol) is { EntryPrice: > 0 } p && p.Quantity == symbol.GetLongQuantity(0.001m));
+        var position = connection.Account.GetPosition(symbol)!;
+        var (openPrice, openTime) = (position.EntryPrice, connection.Account.GetOrders().Single(o => o.ClientID == first.ClientID).UpdateTime);
+        Assert.Equal(symbol.GetRealPrice(openPrice), new PositionRecord(connection.Account, position, "round-trip").AveragePrice);
+
+        for (var i = 2; i <= 3; i++)
         {
             await futures.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.Market, OrderSide.Buy, DateTime.UtcNow) { Quantity = 0.001m }, "test");
-            // Until the positions read again after the fill are in: the exchange's size and entry, with no trades.
-            await ExchangeTestKit.WaitForAsync(() => connection.Account.GetPosition(symbol) is { Trades.Count: 0 } p && p.Quantity == symbol.GetLongQuantity(0.001m * i));
+            await ExchangeTestKit.WaitForAsync(() => connection.Account.GetPosition(symbol)?.Quantity == symbol.GetLongQuantity(0.001m * i));
         }
 
         await futures.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.Market, OrderSide.Sell, DateTime.UtcNow) { Quantity = 0.003m }, "test");
@@ -117,6 +125,7 @@ public sealed class BinanceConnectorTests
 
         var deal = Assert.Single(connection.Account.GetDeals(), d => d.Symbol == symbol);
         Assert.Equal(symbol.GetLongQuantity(0.003m), deal.MaxQuantity);
+        Assert.Equal((openTime, openPrice), (deal.OpenTime, deal.OpenPriceLong));
         Assert.InRange(deal.Profit, -1m, 1m);
         Assert.Equal(deal.Profit, Assert.Single(connection.Account.GetFinancialResults(), r => r.Symbol == symbol).FinRes);
     }
