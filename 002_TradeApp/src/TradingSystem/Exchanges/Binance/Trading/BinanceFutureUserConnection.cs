@@ -93,8 +93,9 @@ internal partial class BinanceFutureUserConnection : IExchangeUserConnectionByTy
                 return;
             }
 
-            // Once the marker is set here, nothing shown clears it. So every later Connected
-            // transition on this instance takes the disconnect branch below.
+            // The marker set on leaving Connected makes a Connected that comes back on its own
+            // (the stream reconnecting) take the disconnect branch below; reaching Disconnected
+            // clears it, so the next connect comes up Connected.
             if (_status == ConnectionStatus.Connected)
             {
                 _forceDisconectMarker = true;
@@ -107,6 +108,7 @@ internal partial class BinanceFutureUserConnection : IExchangeUserConnectionByTy
                     // elsewhere, so cancel is taken under it to avoid touching a disposed source.
                     using (_startLock.EnterScope()) _cancellationTokenSource?.Cancel();
                     Owner.Account.ClearAccount(SymbolType);
+                    _forceDisconectMarker = false;
                 }
 
                 if (value == ConnectionStatus.Connected)
