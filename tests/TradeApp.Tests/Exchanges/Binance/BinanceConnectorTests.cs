@@ -1,9 +1,12 @@
 using Avalonia.Headless.XUnit;
 using Braroro.Enums;
+using TradeApp.Core.UserNotifications;
+using TradeApp.Models.Notification;
 using TradeApp.Models.Tables.TradingTables;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Binance;
+using TradeApp.Models.TradingSystem.Exchanges.Binance.BraroroLink;
 using TradeApp.TradingSystem;
 using TradeApp.TradingSystem.Trading;
 
@@ -87,6 +90,27 @@ public sealed class BinanceConnectorTests
     }
 
     /// <summary>
+    /// A connection switched off and on again (renamed between, as the settings allow) comes up
+    /// Connected, futures and spot, as it did the first time: not left InProgress with its futures
+    /// part refused on its way back to Connected.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task UserConnection_DisconnectedRenamedAndConnectedAgain_IsConnected()
+    {
+        await StandInExchange.StartAsync();
+        var exchange = TradingCore.ExchangeStorage[ExchangeType.Binance];
+        var connection = exchange.AddUserConnection(new BinanceUserConnectionSettings(Guid.NewGuid(), "off-on", 0, default, false, true,
+            new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey)));
+        Assert.True(await connection.ConnectAsync());
+        await connection.DisconnectAsync();
+        connection.Settings.Title = "renamed";
+
+        Assert.True(await connection.ConnectAsync());
+        Assert.Equal(ExchangeStatus.Connected, connection.Status);
+        Assert.Equal(ConnectionStatus.Connected, connection.GetUserConnection(SymbolType.Future)!.Status);
+    }
+
+    /// <summary>
     /// A round trip (three market buys, then one market sell of them all) closes the position into
     /// one deal of its size whose result is what the prices give. The position read again over REST
     /// after each fill (the exchange's size and entry, no trades) keeps the trades it holds: the
@@ -128,5 +152,24 @@ public sealed class BinanceConnectorTests
         Assert.Equal((openTime, openPrice), (deal.OpenTime, deal.OpenPriceLong));
         Assert.InRange(deal.Profit, -1m, 1m);
         Assert.Equal(deal.Profit, Assert.Single(connection.Account.GetFinancialResults(), r => r.Symbol == symbol).FinRes);
+    }
+
+    /// <summary>
+    /// A Binance Link connection has its key checked with the account server before it connects:
+    /// the account stand-in cannot read the key (it comes encrypted for the real server) and
+    /// answers that it is unknown, so the Link connection is refused with the wrong-type message.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task ABinanceLinkConnectionWhoseKeyTheAccountServerDoesNotKnowIsRefused()
+    {
+        await StandInExchange.StartAsync();
+        var exchange = TradingCore.ExchangeStorage[ExchangeType.BinanceBraroro];
+        var connection = exchange.AddUserConnection(new BraroroUserConnectionSettings(Guid.NewGuid(), "link", 0, default, false, true,
+            new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey)));
+
+        Assert.False(await connection.ConnectAsync());
+        Assert.Equal(ExchangeStatus.Disconnected, connection.Status);
+        var message = NotificationService.GetNotificationMessage(AppNotificationInfoAttribute.GetAttribute(AppNotification.ExchangeInvalidExchangeConnectionType))!;
+        Assert.Contains(connection.History, line => line.EndsWith(message, StringComparison.Ordinal));
     }
 }

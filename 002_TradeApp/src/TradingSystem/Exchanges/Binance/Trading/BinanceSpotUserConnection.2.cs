@@ -285,11 +285,9 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
         {
             try
             {
-                // The signed request carries the key in its header and the timestamp in its
-                // query, so the key is checked as the exchange sees it.
-                using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
-                await eO9lYmo3DfL.SendSignedAsync<BinanceSpotAccountStatus>("/sapi/v1/account/status", HttpMethod.Get, SyncDateTime,
-                    BinanceRestService.DefaultRecvWindow, cts.Token).ConfigureAwait(false);
+                // The check runs before the session connects (from IsValidAsync), so it takes its
+                // own REST service and server time rather than the session's.
+                await SyncServerTimeAsync().ConfigureAwait(false);
             }
             catch (DefaultRestException exception)
             {

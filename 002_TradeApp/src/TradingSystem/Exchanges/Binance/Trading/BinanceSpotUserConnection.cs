@@ -372,7 +372,9 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                 var serverTime = await restService.SendPublicAsync<BinanceServerTime>("/api/v3/time", HttpMethod.Get, cancellationToken.Token).ConfigureAwait(false);
                 await restService.SendSignedAsync<BinanceSpotAccount>("/api/v3/account", HttpMethod.Get, new SyncDateTime(serverTime.ServerTime, DateTime.UtcNow, 0),
                     BinanceRestService.DefaultRecvWindow, cancellationToken.Token).ConfigureAwait(false);
-                return new CredentialValidationResult(ExchangeCredentialValidationStatus.Valid);
+                // A key the exchange takes goes on to the account server's check (its owner, and a
+                // Binance Link connection's key type), as Bybit's and Bitget's connections do.
+                return await ConnectionValidationAsync(cancellationToken).ConfigureAwait(false);
             }
             catch (DefaultRestException e)
             {
