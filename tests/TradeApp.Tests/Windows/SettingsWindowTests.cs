@@ -1,15 +1,20 @@
 using Avalonia.Automation;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using TradeApp.Controls;
 using TradeApp.Controls.MainWindow;
+using TradeApp.Controls.Settings.Connections;
+using Braroro.Enums;
 using TradeApp.Core;
 using TradeApp.Core.Enums.HotKeys;
 using TradeApp.Core.HotKeys;
 using TradeApp.Windows;
+using TradeApp.ViewModels.Controls.Settings;
 
 namespace TradeApp.Tests.Windows;
 
@@ -86,5 +91,90 @@ public sealed class SettingsWindowTests
             window.Close();
             owner.Close();
         }
+    }
+
+    /// <summary>Job 5: a connection whose secret is empty cannot be connected, and its switch in the
+    /// connections list stays off when clicked.</summary>
+    [AvaloniaFact]
+    public async Task AConnectionWithAnEmptySecretKeepsItsSwitchOff()
+    {
+        var (page, close) = await OpenConnectionsPageAsync();
+        var connection = page.ViewModel!.SelectedConnection;
+        try
+        {
+            connection.APIKey = "abc";
+            Dispatcher.UIThread.RunJobs();
+            var toggle = page.connectionsList.ContainerFromItem(connection)!.GetVisualDescendants().OfType<ToggleSwitch>().Single();
+            var window = TopLevel.GetTopLevel(toggle)!;
+            var centre = toggle.TranslatePoint(new Point(toggle.Bounds.Width / 2, toggle.Bounds.Height / 2), window)!.Value;
+            window.MouseDown(centre, MouseButton.Left);
+            window.MouseUp(centre, MouseButton.Left);
+            Dispatcher.UIThread.RunJobs();
+
+            Assert.False(toggle.IsChecked);
+            Assert.Equal(ExchangeStatus.Disconnected, connection.Connection.Status);
+        }
+        finally
+        {
+            close([connection]);
+        }
+    }
+
+    /// <summary>Job 5: a key typed into a connection that another connection already holds is refused
+    /// as a whole; none of its prefixes typed on the way is kept.</summary>
+    [AvaloniaFact]
+    public async Task AKeyTypedThatAnotherConnectionHoldsIsRefusedWhole()
+    {
+        var (page, close) = await OpenConnectionsPageAsync();
+        var holder = page.ViewModel!.SelectedConnection;
+        var key = new string('k', 63) + "z";
+        holder.APIKey = key;
+        page.ViewModel.AddNewConnection(ExchangeType.Binance);
+        var typed = page.ViewModel.SelectedConnection;
+        try
+        {
+            Dispatcher.UIThread.RunJobs();
+            var boxes = page.GetVisualDescendants().OfType<TextBox>().ToList();
+            var keyBox = boxes.Single(x => AutomationProperties.GetAutomationId(x) == "SettingsWindow_ConnectionsControl_TextBox_APIKey");
+            var window = TopLevel.GetTopLevel(keyBox)!;
+            keyBox.Focus();
+            foreach (var character in key)
+                window.KeyTextInput(character.ToString());
+            boxes.Single(x => AutomationProperties.GetAutomationId(x) == "SettingsWindow_ConnectionsControl_TextBox_APISecret").Focus();
+            Dispatcher.UIThread.RunJobs();
+
+            Assert.Equal(string.Empty, typed.APIKey);
+            Assert.True(DataValidationErrors.GetHasErrors(keyBox));
+        }
+        finally
+        {
+            close([typed, holder]);
+        }
+    }
+
+    /// <summary>Opens the settings window on its connections page with a new Binance connection
+    /// selected; the action handed back removes the given connections and closes the window.</summary>
+    private static async Task<(ConnectionSettingsControl Page, Action<UserConnectionViewModel[]> Close)> OpenConnectionsPageAsync()
+    {
+        await HeadlessSetup.SignInAsync();
+        var owner = new Window();
+        owner.Show();
+        SettingsWindow.ShowInstance(null, owner, 0);
+        var window = SettingsWindow.Instance!;
+        window.TabSettings.SelectedItem = window.ConnectionsTabItem;
+        Dispatcher.UIThread.RunJobs();
+        var page = window.GetVisualDescendants().OfType<ConnectionSettingsControl>().Single();
+        page.ViewModel!.AddNewConnection(ExchangeType.Binance);
+        Dispatcher.UIThread.RunJobs();
+        return (page, connections =>
+        {
+            foreach (var connection in connections)
+            {
+                page.ViewModel.SelectedConnection = connection;
+                page.ViewModel.RemoveSelectedConnection();
+            }
+            window.Close();
+            owner.Close();
+        });
     }
 }

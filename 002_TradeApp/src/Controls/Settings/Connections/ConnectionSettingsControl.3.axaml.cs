@@ -468,7 +468,9 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 		root.Children.Add(apiCaption);
 
 		var apiKeyTextBox = CreateSettingsField();
-		apiKeyTextBox.Bind(TextBox.TextProperty, new Binding("APIKey"));
+		// The key reaches the view model when the field is left, so its duplicate check takes the
+		// whole key, not each prefix typed on the way.
+		apiKeyTextBox.Bind(TextBox.TextProperty, new Binding("APIKey") { UpdateSourceTrigger = UpdateSourceTrigger.LostFocus });
 		// The key, secret, wallet, passphrase and browser token fields are locked while
 		// IsConnected is true, so the credentials cannot change under a live connection.
 		apiKeyTextBox.Bind(InputElement.IsEnabledProperty, new Binding("!IsConnected"));

@@ -117,8 +117,10 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
             new Ellipse { Width = 8.57, Height = 8.57, Margin = new Thickness(18.5, 16, 0, 0), [!Shape.FillProperty] = new Binding("StatusBrush") } } };
         var name = new TextBlock { Classes = { "T2" }, Width = 118, Margin = new Thickness(6, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center,
             TextTrimming = TextTrimming.CharacterEllipsis, [!TextBlock.TextProperty] = new Binding("Name") };
+        // The switch is off limits until the credentials allow a connection (the view model
+        // ignores it then), so it cannot slide on over empty keys.
         var toggle = new ToggleSwitch { Classes = { "Switch" }, HorizontalAlignment = HorizontalAlignment.Right, [Grid.ColumnProperty] = 1,
-            [!ToggleButton.IsCheckedProperty] = new Binding("IsConnected") };
+            [!ToggleButton.IsCheckedProperty] = new Binding("IsConnected"), [!Avalonia.Input.InputElement.IsEnabledProperty] = new Binding("IsAllowConnection") };
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,40"), Margin = new Thickness(4, 0, 0, 0),
             Children = { new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, Children = { icon, name } }, toggle } };
         return new Panel { Height = 26, Children = { new Border { Width = 4, Height = 20, Margin = new Thickness(-4, 0, 0, 0), HorizontalAlignment = HorizontalAlignment.Left,
