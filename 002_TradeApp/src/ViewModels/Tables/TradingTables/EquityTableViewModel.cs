@@ -731,7 +731,8 @@ internal sealed class EquityTableViewModel : WindowDocument, IWindowViewModel, I
 
     /// <summary>
     /// Форматирует значение P/L в денежную строку:
-    /// &lt; 10 — 2 знака после запятой;
+    /// &lt; 1 — до 8 знаков после запятой (шаги оси под 0.01 иначе все читаются как 0);
+    /// 1–10 — 2 знака после запятой;
     /// 10–100 — 1 знак;
     /// &gt; 100 — целое с разделителями тысяч.
     /// </summary>
@@ -743,6 +744,7 @@ internal sealed class EquityTableViewModel : WindowDocument, IWindowViewModel, I
         var absV = Math.Abs(v);
         // Uses the invariant culture, so the decimal point and thousands separator do not follow
         // the user's locale.
+        if (absV < 1)   return $"{v.ToString("0.########", NumericUtility.InvariantCultureInfo)}";
         if (absV < 10)  return $"{v.ToString("0.##", NumericUtility.InvariantCultureInfo)}";
         if (absV <= 100) return $"{v.ToString("0.#", NumericUtility.InvariantCultureInfo)}";
         return $"{v.ToString("#,##0", NumericUtility.InvariantCultureInfo)}";
