@@ -23,6 +23,8 @@ public sealed class ExchangeOptions
     public required string ApiKey { get; init; }
     public required string SecretKey { get; init; }
     public int Seed { get; init; } = Environment.TickCount;
+    /// <summary>Where the Bybit dialect (Bybit.cs) is served; none when null.</summary>
+    public string? BybitUrl { get; init; }
 }
 
 public static class ExchangeApp
@@ -30,7 +32,7 @@ public static class ExchangeApp
     public static WebApplication Build(ExchangeOptions options)
     {
         var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.UseUrls(options.Url);
+        builder.WebHost.UseUrls(new[] { options.Url, options.BybitUrl }.OfType<string>().ToArray());
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         var app = builder.Build();
         app.UseWebSockets();
@@ -53,13 +55,15 @@ public static class ExchangeApp
             context.Response.ContentType = "application/json";
             await context.Response.WriteAsync(reply.ToJsonString()).ConfigureAwait(false);
         });
+        if (options.BybitUrl is not null)
+            Bybit.Map(app, options.BybitUrl, markets["spot"], markets["futures"]);
         var timer = new Timer(_ => { foreach (var market in markets.Values) market.Tick(); }, null, 100, 100);
         app.Lifetime.ApplicationStopping.Register(() => timer.Dispose());
         return app;
     }
 }
 
-internal sealed class Market
+internal sealed partial class Market
 {
     private static readonly JsonNode EmptyArray = new JsonArray();
     private readonly bool _futures;
@@ -88,6 +92,9 @@ internal sealed class Market
             _books[symbol] = (book, maker, baseAsset);
         }
     }
+
+    /// <summary>Each change of the account's orders (with the fill, if one made it), for the other dialects' user streams.</summary>
+    public event Action<Order, Fill?>? AccountChanged;
 
     private Lock Sync => _books.Values.First().Book.Sync;
 
@@ -427,6 +434,7 @@ internal sealed class Market
     /// <summary>Sends the account's order change (and, on a fill, its balances or position) to its user streams.</summary>
     private void Publish(Order order, string execution, Fill? fill)
     {
+        AccountChanged?.Invoke(order, fill);
         var now = Clock.Now;
         var (lastQuantity, lastPrice) = fill is null ? (0m, 0m) : (fill.Quantity, fill.Price);
         var userClients = _clients.Keys.Where(c => c.UserStream).ToList();

@@ -20,26 +20,34 @@ internal static class StandInExchange
 {
     internal static readonly string ApiKey = new('a', 64);
     internal static readonly string SecretKey = new('b', 64);
-    private static readonly string Url;
+    private static readonly string Url = FreeUrl();
+    private static readonly string BybitUrl = FreeUrl();
     private static readonly Lazy<Task<WebApplication>> Server;
     private static bool _started;
 
     static StandInExchange()
     {
-        using var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
-        probe.Stop();
         Server = new(async () =>
         {
-            var app = ExchangeApp.Build(new ExchangeOptions { Url = Url, ApiKey = ApiKey, SecretKey = SecretKey, Seed = 11 });
+            var app = ExchangeApp.Build(new ExchangeOptions { Url = Url, BybitUrl = BybitUrl, ApiKey = ApiKey, SecretKey = SecretKey, Seed = 11 });
             await app.StartAsync();
             return app;
         });
     }
 
+    private static string FreeUrl()
+    {
+        using var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        return $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
+    }
+
     [ModuleInitializer]
-    internal static void PointTheConnectorHere() => Environment.SetEnvironmentVariable("TRADEAPP_BINANCE_ENDPOINT", Url);
+    internal static void PointTheConnectorHere()
+    {
+        Environment.SetEnvironmentVariable("TRADEAPP_BINANCE_ENDPOINT", Url);
+        Environment.SetEnvironmentVariable("TRADEAPP_BYBIT_ENDPOINT", BybitUrl);
+    }
 
     /// <summary>
     /// Starts the stand-in, and once what the program's start gives the connector (the tests run

@@ -10,30 +10,39 @@ namespace TradeApp.TradingSystem.Exchanges.Bybit
     /// </summary>
     internal static class BybitConsts
     {
+        /// <summary>
+        /// TRADEAPP_BYBIT_ENDPOINT (a base URL such as http://127.0.0.1:5091) points every REST and
+        /// websocket host below (all regions) at that one server, as BinanceConsts does for Binance.
+        /// </summary>
+        private static readonly Uri? EndpointOverride =
+            Uri.TryCreate(Environment.GetEnvironmentVariable("TRADEAPP_BYBIT_ENDPOINT"), UriKind.Absolute, out var endpoint) ? endpoint : null;
+
         // Bybit differs base url by different public api...
-        internal const string GlobalRestUrl = "https://api.bybit.com";
+        internal static readonly string GlobalRestUrl = Endpoint("https://api.bybit.com");
         /// <summary>
         /// Each regional REST host is chosen by GetRestUrl; adding a region needs both a constant
         /// and a switch arm.
         /// </summary>
-        internal const string NetherlandsRestUrl = "https://api.bybit.nl";
-        internal const string AreRestUrl = "https://api.bybit.ae";
-        internal const string TurkeyRestUrl = "https://api.bybit-tr.com";
-        internal const string KazakhstanRestUrl = "https://api.bybit.kz";
-        internal const string GeorgiaRestUrl = "https://api.bybitgeorgia.ge";
-        internal const string IndonesiaRestUrl = "https://api.bybit.id";
-        internal const string JapanRestUrl = "https://api.manepa.jp";
+        internal static readonly string NetherlandsRestUrl = Endpoint("https://api.bybit.nl");
+        internal static readonly string AreRestUrl = Endpoint("https://api.bybit.ae");
+        internal static readonly string TurkeyRestUrl = Endpoint("https://api.bybit-tr.com");
+        internal static readonly string KazakhstanRestUrl = Endpoint("https://api.bybit.kz");
+        internal static readonly string GeorgiaRestUrl = Endpoint("https://api.bybitgeorgia.ge");
+        internal static readonly string IndonesiaRestUrl = Endpoint("https://api.bybit.id");
+        internal static readonly string JapanRestUrl = Endpoint("https://api.manepa.jp");
 
         // Bybit differs user socket url by different public api...
-        internal const string GlobalUserSocketUrl = "wss://stream.bybit.com/v5/private";
+        internal static readonly string GlobalUserSocketUrl = Endpoint("wss://stream.bybit.com/v5/private");
+        internal static readonly string SpotSocketUrl = Endpoint("wss://stream.bybit.com/v5/public/spot");
+        internal static readonly string FuturesSocketUrl = Endpoint("wss://stream.bybit.com/v5/public/linear");
         /// <summary>
         /// Netherlands, Are and Japan have no own private socket host and fall back to the global
         /// one in GetUserSocketUrl.
         /// </summary>
-        internal const string TurkeyUserSocketUrl = "wss://stream.bybit-tr.com/v5/private";
-        internal const string KazakhstanUserSocketUrl = "wss://stream.bybit.kz/v5/private";
-        internal const string GeorgiaUserSocketUrl = "wss://stream.bybitgeorgia.ge/v5/private";
-        internal const string IndonesiaUserSocketUrl = "wss://stream.bybit.id/v5/private";
+        internal static readonly string TurkeyUserSocketUrl = Endpoint("wss://stream.bybit-tr.com/v5/private");
+        internal static readonly string KazakhstanUserSocketUrl = Endpoint("wss://stream.bybit.kz/v5/private");
+        internal static readonly string GeorgiaUserSocketUrl = Endpoint("wss://stream.bybitgeorgia.ge/v5/private");
+        internal static readonly string IndonesiaUserSocketUrl = Endpoint("wss://stream.bybit.id/v5/private");
 
         // Common
         internal const string TickerUrl = "tickers.";
@@ -132,5 +141,15 @@ namespace TradeApp.TradingSystem.Exchanges.Bybit
         /// Error codes that mark an API key as invalid rather than a transient failure.
         /// </summary>
         internal static readonly int[] InvalidApiKeyCodes = [10003, 10007, 10004, 33004];
+
+        internal static string Endpoint(string url)
+        {
+            if (EndpointOverride is null)
+                return url;
+            var slash = url.IndexOf('/', url.IndexOf("://", StringComparison.Ordinal) + 3);
+            var scheme = !url.StartsWith("ws", StringComparison.Ordinal) ? EndpointOverride.Scheme
+                : EndpointOverride.Scheme == Uri.UriSchemeHttps ? "wss" : "ws";
+            return $"{scheme}://{EndpointOverride.Authority}{(slash < 0 ? string.Empty : url[slash..])}";
+        }
     }
 }

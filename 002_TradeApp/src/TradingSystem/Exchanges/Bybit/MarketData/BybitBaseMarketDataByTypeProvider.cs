@@ -1190,7 +1190,7 @@ internal abstract class BybitBaseMarketDataByTypeProvider : IMarketDataProvider,
         var httpClient = HttpUtility.Create(_handler, Proxy);
         return new BybitRestService(
             httpClient,
-            "https://api.bybit.com",
+            BybitConsts.GlobalRestUrl,
             Proxy != null,
             CheckApiRateLimitReached);
     }

@@ -30,7 +30,7 @@ internal sealed class BybitFuturesMarketDataProvider : BybitBaseMarketDataByType
     /// </summary>
     public override int MaxSymbolSubscribedCount => 200;
     public override int MaxSubscriptionArgsCount => 300;
-    public override string SocketBaseUrl => "wss://stream.bybit.com/v5/public/linear";
+    public override string SocketBaseUrl => BybitConsts.FuturesSocketUrl;
     public override IMarketDataProvider this[SymbolType type] => Exchange.MarketDataProvider[type];
 
     public override OrderBook CreateOrderBook(Symbol symbol)

@@ -34,7 +34,7 @@ internal sealed class BybitSpotMarketDataProvider : BybitBaseMarketDataByTypePro
 
     public override int MaxSubscriptionArgsCount => 10;
 
-    public override string SocketBaseUrl => "wss://stream.bybit.com/v5/public/spot";
+    public override string SocketBaseUrl => BybitConsts.SpotSocketUrl;
 
     public override IMarketDataProvider this[SymbolType type] => Exchange.MarketDataProvider[type];
 

@@ -261,8 +261,10 @@ internal abstract partial class BybitBaseUserConnection
     {
         var httpResponse = await RestService
             .SendSignedAsync<BybitRestResponse<BybitRestMaxtrixResponse<BybitAccountWalletInfo>>>(
-                $"/v5/account/wallet-balance?accountType={accountType}", HttpMethod.Get, SyncDateTime, 45000,
-                cancellationTokenSource?.Token ?? CancellationToken.None
+                "/v5/account/wallet-balance", HttpMethod.Get, SyncDateTime, 45000,
+                cancellationTokenSource?.Token ?? CancellationToken.None,
+                // Signed GETs sign the query they are given; one written into the path went unsigned.
+                new Dictionary<string, object?> { ["accountType"] = accountType.ToString() }
             )
             .ConfigureAwait(false);
 
