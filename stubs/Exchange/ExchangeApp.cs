@@ -25,6 +25,10 @@ public sealed class ExchangeOptions
     public int Seed { get; init; } = Environment.TickCount;
     /// <summary>Where the Bybit dialect (Bybit.cs) is served; none when null.</summary>
     public string? BybitUrl { get; init; }
+    /// <summary>Where the OKX dialect (Okx.cs) is served; none when null.</summary>
+    public string? OkxUrl { get; init; }
+    /// <summary>The passphrase that goes with the key pair (OKX, Bitget).</summary>
+    public string Passphrase { get; init; } = "stand-in";
 }
 
 public static class ExchangeApp
@@ -32,7 +36,7 @@ public static class ExchangeApp
     public static WebApplication Build(ExchangeOptions options)
     {
         var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.UseUrls(new[] { options.Url, options.BybitUrl }.OfType<string>().ToArray());
+        builder.WebHost.UseUrls(new[] { options.Url, options.BybitUrl, options.OkxUrl }.OfType<string>().ToArray());
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         var app = builder.Build();
         app.UseWebSockets();
@@ -57,6 +61,8 @@ public static class ExchangeApp
         });
         if (options.BybitUrl is not null)
             Bybit.Map(app, options.BybitUrl, markets["spot"], markets["futures"]);
+        if (options.OkxUrl is not null)
+            Okx.Map(app, options.OkxUrl, markets["spot"], markets["futures"]);
         var timer = new Timer(_ => { foreach (var market in markets.Values) market.Tick(); }, null, 100, 100);
         app.Lifetime.ApplicationStopping.Register(() => timer.Dispose());
         return app;
@@ -569,6 +575,8 @@ internal sealed partial class Market
         public bool UserStream { get; set; }
 
         public void Send(JsonNode message) => _outgoing.Writer.TryWrite(message.ToJsonString());
+
+        public void SendText(string message) => _outgoing.Writer.TryWrite(message);
 
         public void Complete() => _outgoing.Writer.TryComplete();
 

@@ -1,6 +1,6 @@
 // Starts the stand-in exchange (see ExchangeApp.cs):
 //   dotnet run --project stubs/Exchange -- [--url http://127.0.0.1:5090] [--api-key K --secret-key S]
-//       [--bybit-url http://127.0.0.1:5091]   (each other exchange's dialect on its own port, when given)
+//       [--bybit-url http://127.0.0.1:5091] [--okx-url http://127.0.0.1:5092] [--passphrase P]   (each other exchange's dialect on its own port, when given)
 // Without a key pair it makes one and prints it; signed calls take only that pair.
 using System.Security.Cryptography;
 using TradeApp.Stubs.Exchange;
@@ -13,9 +13,11 @@ var options = new ExchangeOptions
     ApiKey = Arg("--api-key") ?? Convert.ToHexString(RandomNumberGenerator.GetBytes(32)),
     SecretKey = Arg("--secret-key") ?? Convert.ToHexString(RandomNumberGenerator.GetBytes(32)),
     BybitUrl = Arg("--bybit-url"),
+    OkxUrl = Arg("--okx-url"),
+    Passphrase = Arg("--passphrase") ?? "stand-in",
 };
 var app = ExchangeApp.Build(options);
 await app.StartAsync();
 Console.WriteLine($"Stand-in exchange (Binance spot and futures; other dialects as given) on {string.Join(", ", app.Urls)}");
-Console.WriteLine($"API key: {options.ApiKey}\nSecret key: {options.SecretKey}");
+Console.WriteLine($"API key: {options.ApiKey}\nSecret key: {options.SecretKey}\nPassphrase (OKX, Bitget): {options.Passphrase}");
 await app.WaitForShutdownAsync();

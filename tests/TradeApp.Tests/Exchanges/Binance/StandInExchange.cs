@@ -20,8 +20,10 @@ internal static class StandInExchange
 {
     internal static readonly string ApiKey = new('a', 64);
     internal static readonly string SecretKey = new('b', 64);
+    internal const string Passphrase = "stand-in";
     private static readonly string Url = FreeUrl();
     private static readonly string BybitUrl = FreeUrl();
+    private static readonly string OkxUrl = FreeUrl();
     private static readonly Lazy<Task<WebApplication>> Server;
     private static bool _started;
 
@@ -29,7 +31,7 @@ internal static class StandInExchange
     {
         Server = new(async () =>
         {
-            var app = ExchangeApp.Build(new ExchangeOptions { Url = Url, BybitUrl = BybitUrl, ApiKey = ApiKey, SecretKey = SecretKey, Seed = 11 });
+            var app = ExchangeApp.Build(new ExchangeOptions { Url = Url, BybitUrl = BybitUrl, OkxUrl = OkxUrl, ApiKey = ApiKey, SecretKey = SecretKey, Seed = 11 });
             await app.StartAsync();
             return app;
         });
@@ -47,6 +49,7 @@ internal static class StandInExchange
     {
         Environment.SetEnvironmentVariable("TRADEAPP_BINANCE_ENDPOINT", Url);
         Environment.SetEnvironmentVariable("TRADEAPP_BYBIT_ENDPOINT", BybitUrl);
+        Environment.SetEnvironmentVariable("TRADEAPP_OKX_ENDPOINT", OkxUrl);
     }
 
     /// <summary>

@@ -9,6 +9,13 @@ namespace TradeApp.TradingSystem.Exchanges.OKX
     /// </summary>
     internal static class OKXConsts
     {
+        /// <summary>
+        /// TRADEAPP_OKX_ENDPOINT (a base URL such as http://127.0.0.1:5092) points every REST and
+        /// websocket host below (both zones) at that one server, as BinanceConsts does for Binance.
+        /// </summary>
+        private static readonly Uri? EndpointOverride =
+            Uri.TryCreate(Environment.GetEnvironmentVariable("TRADEAPP_OKX_ENDPOINT"), UriKind.Absolute, out var endpoint) ? endpoint : null;
+
         internal const string GetAccountUrl = "/api/v5/account/balance";
 
         internal const string GetPositionsUrl = "/api/v5/account/positions";
@@ -77,24 +84,24 @@ namespace TradeApp.TradingSystem.Exchanges.OKX
         internal const int RestOrderbookPollingIntervalMs = 1000;
 
         // Global
-        internal const string GlobalRestUrl = "https://www.okx.com";
+        internal static readonly string GlobalRestUrl = Endpoint("https://www.okx.com");
         /// <summary>
         /// Socket addresses include the explicit port 443 and the v5 path; public, private and
         /// business feeds use separate connections.
         /// </summary>
-        internal const string GlobalPublicSocketUrl = "wss://ws.okx.com:443/ws/v5/public";
-        internal const string GlobalUserSocketUrl = "wss://ws.okx.com:443/ws/v5/private";
-        internal const string GlobalBusinessSocketUrl = "wss://ws.okx.com:443/ws/v5/business";
+        internal static readonly string GlobalPublicSocketUrl = Endpoint("wss://ws.okx.com:443/ws/v5/public");
+        internal static readonly string GlobalUserSocketUrl = Endpoint("wss://ws.okx.com:443/ws/v5/private");
+        internal static readonly string GlobalBusinessSocketUrl = Endpoint("wss://ws.okx.com:443/ws/v5/business");
 
         // Eu 
-        internal const string EuRestUrl = "https://eea.okx.com";
-        internal const string EuPublicSocketUrl = "wss://wseea.okx.com:443/ws/v5/public";
+        internal static readonly string EuRestUrl = Endpoint("https://eea.okx.com");
+        internal static readonly string EuPublicSocketUrl = Endpoint("wss://wseea.okx.com:443/ws/v5/public");
         /// <summary>
         /// The "Ea" prefixed names are the EEA counterparts of the Global user and business
         /// sockets, despite differing from the "Eu" prefix above.
         /// </summary>
-        internal const string EaUserSocketUrl = "wss://wseea.okx.com:443/ws/v5/private";
-        internal const string EaBusinessSocketUrl = "wss://wseea.okx.com:443/ws/v5/business";
+        internal static readonly string EaUserSocketUrl = Endpoint("wss://wseea.okx.com:443/ws/v5/private");
+        internal static readonly string EaBusinessSocketUrl = Endpoint("wss://wseea.okx.com:443/ws/v5/business");
 
         // Channels
         internal const string TickerChannel = "tickers";
@@ -186,5 +193,15 @@ namespace TradeApp.TradingSystem.Exchanges.OKX
         internal static string GetBusinessSocketUrl(OKXLocationZone locationZone) => locationZone == OKXLocationZone.EEA
             ? EaBusinessSocketUrl
             : GlobalBusinessSocketUrl;
+
+        internal static string Endpoint(string url)
+        {
+            if (EndpointOverride is null)
+                return url;
+            var slash = url.IndexOf('/', url.IndexOf("://", StringComparison.Ordinal) + 3);
+            var scheme = !url.StartsWith("ws", StringComparison.Ordinal) ? EndpointOverride.Scheme
+                : EndpointOverride.Scheme == Uri.UriSchemeHttps ? "wss" : "ws";
+            return $"{scheme}://{EndpointOverride.Authority}{(slash < 0 ? string.Empty : url[slash..])}";
+        }
     }
 }
