@@ -27,6 +27,8 @@ public sealed class ExchangeOptions
     public string? BybitUrl { get; init; }
     /// <summary>Where the OKX dialect (Okx.cs) is served; none when null.</summary>
     public string? OkxUrl { get; init; }
+    /// <summary>Where the Bitget dialect (Bitget.cs) is served; none when null.</summary>
+    public string? BitgetUrl { get; init; }
     /// <summary>The passphrase that goes with the key pair (OKX, Bitget).</summary>
     public string Passphrase { get; init; } = "stand-in";
 }
@@ -36,7 +38,7 @@ public static class ExchangeApp
     public static WebApplication Build(ExchangeOptions options)
     {
         var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.UseUrls(new[] { options.Url, options.BybitUrl, options.OkxUrl }.OfType<string>().ToArray());
+        builder.WebHost.UseUrls(new[] { options.Url, options.BybitUrl, options.OkxUrl, options.BitgetUrl }.OfType<string>().ToArray());
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         var app = builder.Build();
         app.UseWebSockets();
@@ -63,6 +65,8 @@ public static class ExchangeApp
             Bybit.Map(app, options.BybitUrl, markets["spot"], markets["futures"]);
         if (options.OkxUrl is not null)
             Okx.Map(app, options.OkxUrl, markets["spot"], markets["futures"]);
+        if (options.BitgetUrl is not null)
+            Bitget.Map(app, options.BitgetUrl, markets["spot"], markets["futures"]);
         var timer = new Timer(_ => { foreach (var market in markets.Values) market.Tick(); }, null, 100, 100);
         app.Lifetime.ApplicationStopping.Register(() => timer.Dispose());
         return app;

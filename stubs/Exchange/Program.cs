@@ -1,6 +1,8 @@
 // Starts the stand-in exchange (see ExchangeApp.cs):
 //   dotnet run --project stubs/Exchange -- [--url http://127.0.0.1:5090] [--api-key K --secret-key S]
-//       [--bybit-url http://127.0.0.1:5091] [--okx-url http://127.0.0.1:5092] [--passphrase P]   (each other exchange's dialect on its own port, when given)
+//       [--bybit-url http://127.0.0.1:5091] [--okx-url http://127.0.0.1:5092]
+//       [--bitget-url http://127.0.0.1:5093] [--passphrase P]
+//   (each other exchange's dialect is served on its own port only when its option is given)
 // Without a key pair it makes one and prints it; signed calls take only that pair.
 using System.Security.Cryptography;
 using TradeApp.Stubs.Exchange;
@@ -14,6 +16,7 @@ var options = new ExchangeOptions
     SecretKey = Arg("--secret-key") ?? Convert.ToHexString(RandomNumberGenerator.GetBytes(32)),
     BybitUrl = Arg("--bybit-url"),
     OkxUrl = Arg("--okx-url"),
+    BitgetUrl = Arg("--bitget-url"),
     Passphrase = Arg("--passphrase") ?? "stand-in",
 };
 var app = ExchangeApp.Build(options);

@@ -14,7 +14,8 @@ namespace TradeApp.Tests.Exchanges.Binance;
 
 /// <summary>
 /// The stand-in exchange (stubs/Exchange), started once in this process on a free port that
-/// TRADEAPP_BINANCE_ENDPOINT names before the connector first reads it (BinanceConsts reads it once).
+/// TRADEAPP_BINANCE_ENDPOINT names before the connector first reads it (BinanceConsts reads it once);
+/// likewise the Bybit, OKX and Bitget dialects, each on its own port (TRADEAPP_BYBIT_ENDPOINT, ...).
 /// </summary>
 internal static class StandInExchange
 {
@@ -24,6 +25,7 @@ internal static class StandInExchange
     private static readonly string Url = FreeUrl();
     private static readonly string BybitUrl = FreeUrl();
     private static readonly string OkxUrl = FreeUrl();
+    private static readonly string BitgetUrl = FreeUrl();
     private static readonly Lazy<Task<WebApplication>> Server;
     private static bool _started;
 
@@ -31,7 +33,12 @@ internal static class StandInExchange
     {
         Server = new(async () =>
         {
-            var app = ExchangeApp.Build(new ExchangeOptions { Url = Url, BybitUrl = BybitUrl, OkxUrl = OkxUrl, ApiKey = ApiKey, SecretKey = SecretKey, Seed = 11 });
+            // Each other exchange's dialect is served by a stand-in of its own, so that its test has its account to itself.
+            foreach (var dialect in new[] { new ExchangeOptions { Url = FreeUrl(), BybitUrl = BybitUrl, ApiKey = ApiKey, SecretKey = SecretKey },
+                         new ExchangeOptions { Url = FreeUrl(), OkxUrl = OkxUrl, ApiKey = ApiKey, SecretKey = SecretKey, Passphrase = Passphrase },
+                         new ExchangeOptions { Url = FreeUrl(), BitgetUrl = BitgetUrl, ApiKey = ApiKey, SecretKey = SecretKey, Passphrase = Passphrase } })
+                await ExchangeApp.Build(dialect).StartAsync();
+            var app = ExchangeApp.Build(new ExchangeOptions { Url = Url, ApiKey = ApiKey, SecretKey = SecretKey, Seed = 11 });
             await app.StartAsync();
             return app;
         });
@@ -50,6 +57,7 @@ internal static class StandInExchange
         Environment.SetEnvironmentVariable("TRADEAPP_BINANCE_ENDPOINT", Url);
         Environment.SetEnvironmentVariable("TRADEAPP_BYBIT_ENDPOINT", BybitUrl);
         Environment.SetEnvironmentVariable("TRADEAPP_OKX_ENDPOINT", OkxUrl);
+        Environment.SetEnvironmentVariable("TRADEAPP_BITGET_ENDPOINT", BitgetUrl);
     }
 
     /// <summary>

@@ -6,9 +6,16 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget
     internal static class BitgetConsts
     {
         /// <summary>
+        /// TRADEAPP_BITGET_ENDPOINT (a base URL such as http://127.0.0.1:5093) points the REST host and
+        /// both sockets below at that one server, as BinanceConsts does for Binance.
+        /// </summary>
+        private static readonly Uri? EndpointOverride =
+            Uri.TryCreate(Environment.GetEnvironmentVariable("TRADEAPP_BITGET_ENDPOINT"), UriKind.Absolute, out var endpoint) ? endpoint : null;
+
+        /// <summary>
         /// Host for every REST path below; each path is appended to it.
         /// </summary>
-        internal const string DefaultBaseRESTUrl = "https://api.bitget.com";
+        internal static readonly string DefaultBaseRESTUrl = Endpoint("https://api.bitget.com");
         internal const string GetFuturesOpenPositionsUrl = "/api/v2/mix/position/all-position";
         internal const string GetFuturesAccountUrl = "/api/v2/mix/account/accounts";
         internal const string GetFuturesSingleAccountUrl = "/api/v2/mix/account/account";
@@ -61,8 +68,8 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget
 
         internal const string GetPositionAdlRankUrl = "/api/v2/mix/position/adlRank";
 
-        internal const string SocketPublicUrl = "wss://ws.bitget.com/v2/ws/public";
-        internal const string SocketPrivateUrl = "wss://ws.bitget.com/v2/ws/private";
+        internal static readonly string SocketPublicUrl = Endpoint("wss://ws.bitget.com/v2/ws/public");
+        internal static readonly string SocketPrivateUrl = Endpoint("wss://ws.bitget.com/v2/ws/private");
 
         internal const string GetServerTimeUrl = "/api/v2/public/time";
         internal const string GetAccountInfoUrl = "/api/v2/spot/account/info";
@@ -138,5 +145,15 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget
         /// Sends "ping" on a timer; the second argument is the period.
         /// </summary>
         internal static PeriodicSocketSubscriptionArgs GetPeriodicPingArgs() => new PeriodicSocketSubscriptionArgs(PingSocketMessage, 5);
+
+        internal static string Endpoint(string url)
+        {
+            if (EndpointOverride is null)
+                return url;
+            var slash = url.IndexOf('/', url.IndexOf("://", StringComparison.Ordinal) + 3);
+            var scheme = !url.StartsWith("ws", StringComparison.Ordinal) ? EndpointOverride.Scheme
+                : EndpointOverride.Scheme == Uri.UriSchemeHttps ? "wss" : "ws";
+            return $"{scheme}://{EndpointOverride.Authority}{(slash < 0 ? string.Empty : url[slash..])}";
+        }
     }
 }

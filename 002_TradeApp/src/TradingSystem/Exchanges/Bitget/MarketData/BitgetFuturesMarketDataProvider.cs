@@ -366,7 +366,7 @@ internal sealed class BitgetFuturesMarketDataProvider : IMarketDataProvider, IAs
                     watchlistSocket = new WatchlistWebSocketWrapper(null, BitgetConsts.GetPeriodicPingArgs());
                     _watchlistWebSockets.Add(watchlistSocket);
                     
-                    watchlistSocket.Connect("wss://ws.bitget.com/v2/ws/public", [combinedSubscriptionRequest], subList.Select(x => x.SymbolHash),
+                    watchlistSocket.Connect(BitgetConsts.SocketPublicUrl, [combinedSubscriptionRequest], subList.Select(x => x.SymbolHash),
                         proxy: Proxy,
                         action: (socket, data, receivedAtMs) => WatchlistSocketOnMessage(data, receivedAtMs));
                     
@@ -387,7 +387,7 @@ internal sealed class BitgetFuturesMarketDataProvider : IMarketDataProvider, IAs
                     webSocket = new WatchlistWebSocketWrapper(null, BitgetConsts.GetPeriodicPingArgs());
                     _watchlistWebSockets.Add(webSocket);
                     
-                    webSocket.Connect("wss://ws.bitget.com/v2/ws/public", [combinedSubscriptionRequest], subList.Select(x => x.SymbolHash),
+                    webSocket.Connect(BitgetConsts.SocketPublicUrl, [combinedSubscriptionRequest], subList.Select(x => x.SymbolHash),
                         proxy: Proxy,
                         action: (socket, data, receivedAtMs) => WatchlistSocketOnMessage(data, receivedAtMs));
                 }
@@ -517,7 +517,7 @@ internal sealed class BitgetFuturesMarketDataProvider : IMarketDataProvider, IAs
                     watchlistSocket = new ListingWebSocketWrapper(null, BitgetConsts.GetPeriodicPingArgs());
                     _listWebSockets.Add(watchlistSocket);
                     
-                    watchlistSocket.Connect("wss://ws.bitget.com/v2/ws/public", [combinedSubscriptionRequest], subList.Select(x => x.SymbolHash),
+                    watchlistSocket.Connect(BitgetConsts.SocketPublicUrl, [combinedSubscriptionRequest], subList.Select(x => x.SymbolHash),
                         proxy: Proxy,
                         action: (socket, data, receivedAtMs) => ListingSocketOnMessage(data));
 
@@ -538,7 +538,7 @@ internal sealed class BitgetFuturesMarketDataProvider : IMarketDataProvider, IAs
                     webSocket = new ListingWebSocketWrapper(null, BitgetConsts.GetPeriodicPingArgs());
                     _listWebSockets.Add(webSocket);
                     
-                    webSocket.Connect("wss://ws.bitget.com/v2/ws/public", [combinedSubscriptionRequest], subList.Select(x => x.SymbolHash),
+                    webSocket.Connect(BitgetConsts.SocketPublicUrl, [combinedSubscriptionRequest], subList.Select(x => x.SymbolHash),
                         proxy: Proxy,
                         action: (socket, data, receivedAtMs) => ListingSocketOnMessage(data));
                 }
@@ -1230,7 +1230,7 @@ internal sealed class BitgetFuturesMarketDataProvider : IMarketDataProvider, IAs
     {
         try
         {
-            return new(HttpUtility.Create(_handler, Proxy), baseUrl: "https://api.bitget.com", useProxy: Proxy != null || _handler != null);
+            return new(HttpUtility.Create(_handler, Proxy), baseUrl: BitgetConsts.DefaultBaseRESTUrl, useProxy: Proxy != null || _handler != null);
         }
         catch (Exception)
         {
@@ -1315,7 +1315,7 @@ internal sealed class BitgetFuturesMarketDataProvider : IMarketDataProvider, IAs
             }
 
             if (reconnect)
-                webSocket.Connect("wss://ws.bitget.com/v2/ws/public", subscribeRequestList, proxy: Proxy, action: eventHandler);
+                webSocket.Connect(BitgetConsts.SocketPublicUrl, subscribeRequestList, proxy: Proxy, action: eventHandler);
             else
                 webSocket.Subscribe(subscribeRequestList);
         }

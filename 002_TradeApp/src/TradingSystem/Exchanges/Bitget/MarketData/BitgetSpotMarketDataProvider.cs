@@ -284,7 +284,7 @@ internal sealed class BitgetSpotMarketDataProvider : IMarketDataProvider, IAsync
                     var request = ToRequest("subscribe", args);
                     socket = new WatchlistWebSocketWrapper(null, BitgetConsts.GetPeriodicPingArgs());
                     _watchlistSockets.Add(socket);
-                    socket.Connect("wss://ws.bitget.com/v2/ws/public", [request], subscriptionArgs.Select(x => x.SymbolHash),
+                    socket.Connect(BitgetConsts.SocketPublicUrl, [request], subscriptionArgs.Select(x => x.SymbolHash),
                         Proxy, OnMessage, _watchlistSymbolBatchSize);
                     subscriptionArgs.Clear();
                 }
@@ -303,7 +303,7 @@ internal sealed class BitgetSpotMarketDataProvider : IMarketDataProvider, IAsync
                 {
                     socket = new WatchlistWebSocketWrapper(null, BitgetConsts.GetPeriodicPingArgs());
                     _watchlistSockets.Add(socket);
-                    socket.Connect("wss://ws.bitget.com/v2/ws/public", [request], subscriptionArgs.Select(x => x.SymbolHash),
+                    socket.Connect(BitgetConsts.SocketPublicUrl, [request], subscriptionArgs.Select(x => x.SymbolHash),
                         Proxy, OnMessage, _watchlistSymbolBatchSize);
                     return;
                 }
@@ -430,7 +430,7 @@ internal sealed class BitgetSpotMarketDataProvider : IMarketDataProvider, IAsync
                     var request = ToRequest("subscribe", args);
                     socket = new ListingWebSocketWrapper(null, BitgetConsts.GetPeriodicPingArgs());
                     _listingSockets.Add(socket);
-                    socket.Connect("wss://ws.bitget.com/v2/ws/public", [request], subscriptionArgs.Select(x => x.SymbolHash),
+                    socket.Connect(BitgetConsts.SocketPublicUrl, [request], subscriptionArgs.Select(x => x.SymbolHash),
                         Proxy, OnListingMessage, _watchlistSymbolBatchSize);
                     subscriptionArgs.Clear();
                 }
@@ -447,7 +447,7 @@ internal sealed class BitgetSpotMarketDataProvider : IMarketDataProvider, IAsync
                 {
                     socket = new ListingWebSocketWrapper(null, BitgetConsts.GetPeriodicPingArgs());
                     _listingSockets.Add(socket);
-                    socket.Connect("wss://ws.bitget.com/v2/ws/public", [request], subscriptionArgs.Select(x => x.SymbolHash),
+                    socket.Connect(BitgetConsts.SocketPublicUrl, [request], subscriptionArgs.Select(x => x.SymbolHash),
                         Proxy, OnListingMessage, _watchlistSymbolBatchSize);
                     return;
                 }
@@ -1394,7 +1394,7 @@ internal sealed class BitgetSpotMarketDataProvider : IMarketDataProvider, IAsync
 
             // A new socket sends its requests on connect; an existing one subscribes right away.
             if (isNewSocket)
-                socket.Connect("wss://ws.bitget.com/v2/ws/public", requests, Proxy, handler);
+                socket.Connect(BitgetConsts.SocketPublicUrl, requests, Proxy, handler);
             else
                 socket.Subscribe(requests);
         }
@@ -1450,7 +1450,7 @@ internal sealed class BitgetSpotMarketDataProvider : IMarketDataProvider, IAsync
         {
             // Proxy or a custom handler is passed as a flag to the REST service.
             return new(
-                HttpUtility.Create(_httpMessageHandler, Proxy, null), "https://api.bitget.com",
+                HttpUtility.Create(_httpMessageHandler, Proxy, null), BitgetConsts.DefaultBaseRESTUrl,
                 Proxy != null || _httpMessageHandler != null);
         }
         catch (Exception)

@@ -140,7 +140,7 @@ internal abstract class BitgetBaseUserConnection(
         }
     }
 
-    public string BaseURL => "https://api.bitget.com";
+    public string BaseURL => BitgetConsts.DefaultBaseRESTUrl;
 
     [IgnoreDataMember]
     protected abstract string PlaceOrderUrl { get; }
@@ -405,7 +405,7 @@ internal abstract class BitgetBaseUserConnection(
 
             owner.PrivateSocketStatus = PrivateSocketStatus.InProgress;
 
-            const string url = "wss://ws.bitget.com/v2/ws/private";
+            var url = BitgetConsts.SocketPrivateUrl;
 
             _socket = new ExchangeWebSocket(
                 _confirmationTimeout,

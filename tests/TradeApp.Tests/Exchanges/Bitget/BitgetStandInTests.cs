@@ -1,0 +1,54 @@
+using Avalonia.Headless.XUnit;
+using Braroro.Enums;
+using TradeApp.Models.TradingSystem;
+using TradeApp.Models.TradingSystem.Enums;
+using TradeApp.Models.TradingSystem.Exchanges.Bitget;
+using TradeApp.Tests.Exchanges.Binance;
+using TradeApp.TradingSystem;
+using TradeApp.TradingSystem.Trading;
+
+namespace TradeApp.Tests.Exchanges.Bitget;
+
+/// <summary>
+/// The Bitget connector as the program joins it, pointed by TRADEAPP_Bitget_ENDPOINT at the stand-in
+/// exchange's Bitget dialect: its symbols and moving book, a key check with the passphrase (a wrong one refused), and orders
+/// through its futures account connection.
+/// </summary>
+public sealed class BitgetStandInTests
+{
+    [AvaloniaFact]
+    public async Task SymbolsAndBookLoad_KeyConnects_LimitOrderRestsAndIsCancelled_MarketOrderFillsIntoAPosition()
+    {
+        await StandInExchange.StartAsync();
+        var exchange = TradingCore.ExchangeStorage[ExchangeType.Bitget];
+        exchange.IsConnectSpot = exchange.IsConnectFutures = exchange.MarketDataProvider.IsUserEnabled = true;
+        var wrong = exchange.AddUserConnection(new BitgetUserConnectionSettings(Guid.NewGuid(), "wrong", 0, default, false, true,
+            new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey, "wrong-passphrase")));
+        Assert.False(await wrong.ConnectAsync());
+
+        var connection = exchange.AddUserConnection(new BitgetUserConnectionSettings(Guid.NewGuid(), "stand-in", 0, default, false, true,
+            new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey, StandInExchange.Passphrase)));
+        Assert.True(await connection.ConnectAsync());
+        var symbol = exchange.SymbolStorage.GetSymbols(SymbolType.Future).Single(s => s.Name == "BTCUSDT");
+        Assert.Contains(exchange.SymbolStorage.GetSymbols(SymbolType.Spot), s => s.Name == "ETHUSDT");
+        Assert.True(await symbol.CombinedSubscribeAsync(new SubscriptionParams(SubscriptionType.OrderBook | SubscriptionType.Trades, exchange.MarketDataProvider.GetDomDepthInfo(symbol)!)));
+        await ExchangeTestKit.WaitForAsync(() => symbol.OrderBook.IsReady, "no book");
+        var (bid, ask) = (symbol.OrderBook.BestBid, symbol.OrderBook.BestAsk);
+        Assert.True(bid < ask);
+        await ExchangeTestKit.WaitForAsync(() => symbol.OrderBook.BestBid != bid || symbol.OrderBook.BestAsk != ask, "book still");
+
+        var account = connection.GetUserConnection(SymbolType.Future)!;
+        var resting = new Order(string.Empty, symbol, OrderType.Limit, OrderSide.Buy, DateTime.UtcNow)
+        {
+            Price = symbol.GetLongPrice(50_000m), Quantity = 0.01m, TimeInForce = TimeInForce.GTC,
+        };
+        Order? Own(Order order) => connection.Account.GetOrders().FirstOrDefault(o => o.ClientID == order.ClientID);
+        await account.PlaceNewOrderAsync(resting, "test");
+        await ExchangeTestKit.WaitForAsync(() => Own(resting)?.Status == OrderStatus.Open, "not open");
+        await account.CancelOrderAsync(Own(resting)!, "test");
+        await ExchangeTestKit.WaitForAsync(() => Own(resting) is null or { Status: OrderStatus.Cancelled }, "not cancelled");
+
+        await account.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.Market, OrderSide.Buy, DateTime.UtcNow) { Quantity = 0.02m }, "test");
+        await ExchangeTestKit.WaitForAsync(() => connection.Account.GetPosition(symbol)?.Quantity == symbol.GetLongQuantity(0.02m), "no position");
+    }
+}
