@@ -28,6 +28,8 @@ public sealed class BybitStandInTests
         var connection = exchange.AddUserConnection(new BybitUserConnectionSettings(Guid.NewGuid(), "stand-in", 0, default, false, true,
             new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey)));
         Assert.True(await connection.ConnectAsync());
+        // Spot connects after futures, on the private socket futures opened.
+        await ExchangeTestKit.WaitForAsync(() => connection.Status == ExchangeStatus.Connected, "spot not connected");
         var symbol = exchange.SymbolStorage.GetSymbols(SymbolType.Future).Single(s => s.Name == "BTCUSDT");
         Assert.Contains(exchange.SymbolStorage.GetSymbols(SymbolType.Spot), s => s.Name == "ETHUSDT");
         Assert.True(await symbol.CombinedSubscribeAsync(new SubscriptionParams(SubscriptionType.OrderBook | SubscriptionType.Trades, exchange.MarketDataProvider.GetDomDepthInfo(symbol)!)));

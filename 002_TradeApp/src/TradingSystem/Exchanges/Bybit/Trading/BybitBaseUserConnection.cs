@@ -616,6 +616,14 @@ internal abstract partial class BybitBaseUserConnection
     /// </summary>
     private bool IsAvailableStatus()
     {
+        // The private socket is shared: the connection that did not open it (spot, which connects
+        // after futures) has no socket state of its own and is available once the socket is.
+        if (_socketState == null && ((BybitUserConnection)Owner).PrivateSocketStatus == PrivateSocketStatus.Connected)
+        {
+            Status = ConnectionStatus.Connected;
+            return true;
+        }
+
         if (_socketState == null || !_socketState.IsSocketStateValid())
             return false;
 
