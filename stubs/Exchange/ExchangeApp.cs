@@ -6,6 +6,7 @@
 // and cancelled on its own books), listen keys and the user streams (futures /private/ws/<key>,
 // spot websocket API userDataStream.subscribe.signature). Paths under /fapi, /public, /market
 // and /private are the futures market; the others the spot market.
+// Other exchanges' dialects (Bybit.cs, Okx.cs, Bitget.cs) are served on ports of their own over these markets.
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Net.WebSockets;
