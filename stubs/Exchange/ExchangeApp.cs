@@ -6,6 +6,7 @@
 // and cancelled on its own books), listen keys and the user streams (futures /private/ws/<key>,
 // spot websocket API userDataStream.subscribe.signature). Paths under /fapi, /public, /market
 // and /private are the futures market; the others the spot market.
+// Other exchanges' dialects (Bybit.cs, Okx.cs, Bitget.cs) are served on ports of their own over these markets.
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Net.WebSockets;
@@ -23,6 +24,14 @@ public sealed class ExchangeOptions
     public required string ApiKey { get; init; }
     public required string SecretKey { get; init; }
     public int Seed { get; init; } = Environment.TickCount;
+    /// <summary>Where the Bybit dialect (Bybit.cs) is served; none when null.</summary>
+    public string? BybitUrl { get; init; }
+    /// <summary>Where the OKX dialect (Okx.cs) is served; none when null.</summary>
+    public string? OkxUrl { get; init; }
+    /// <summary>Where the Bitget dialect (Bitget.cs) is served; none when null.</summary>
+    public string? BitgetUrl { get; init; }
+    /// <summary>The passphrase that goes with the key pair (OKX, Bitget).</summary>
+    public string Passphrase { get; init; } = "stand-in";
 }
 
 public static class ExchangeApp
@@ -30,7 +39,7 @@ public static class ExchangeApp
     public static WebApplication Build(ExchangeOptions options)
     {
         var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.UseUrls(options.Url);
+        builder.WebHost.UseUrls(new[] { options.Url, options.BybitUrl, options.OkxUrl, options.BitgetUrl }.OfType<string>().ToArray());
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         var app = builder.Build();
         app.UseWebSockets();
@@ -53,13 +62,19 @@ public static class ExchangeApp
             context.Response.ContentType = "application/json";
             await context.Response.WriteAsync(reply.ToJsonString()).ConfigureAwait(false);
         });
+        if (options.BybitUrl is not null)
+            Bybit.Map(app, options.BybitUrl, markets["spot"], markets["futures"]);
+        if (options.OkxUrl is not null)
+            Okx.Map(app, options.OkxUrl, markets["spot"], markets["futures"]);
+        if (options.BitgetUrl is not null)
+            Bitget.Map(app, options.BitgetUrl, markets["spot"], markets["futures"]);
         var timer = new Timer(_ => { foreach (var market in markets.Values) market.Tick(); }, null, 100, 100);
         app.Lifetime.ApplicationStopping.Register(() => timer.Dispose());
         return app;
     }
 }
 
-internal sealed class Market
+internal sealed partial class Market
 {
     private static readonly JsonNode EmptyArray = new JsonArray();
     private readonly bool _futures;
@@ -88,6 +103,9 @@ internal sealed class Market
             _books[symbol] = (book, maker, baseAsset);
         }
     }
+
+    /// <summary>Each change of the account's orders (with the fill, if one made it), for the other dialects' user streams.</summary>
+    public event Action<Order, Fill?>? AccountChanged;
 
     private Lock Sync => _books.Values.First().Book.Sync;
 
@@ -427,6 +445,7 @@ internal sealed class Market
     /// <summary>Sends the account's order change (and, on a fill, its balances or position) to its user streams.</summary>
     private void Publish(Order order, string execution, Fill? fill)
     {
+        AccountChanged?.Invoke(order, fill);
         var now = Clock.Now;
         var (lastQuantity, lastPrice) = fill is null ? (0m, 0m) : (fill.Quantity, fill.Price);
         var userClients = _clients.Keys.Where(c => c.UserStream).ToList();
@@ -561,6 +580,8 @@ internal sealed class Market
         public bool UserStream { get; set; }
 
         public void Send(JsonNode message) => _outgoing.Writer.TryWrite(message.ToJsonString());
+
+        public void SendText(string message) => _outgoing.Writer.TryWrite(message);
 
         public void Complete() => _outgoing.Writer.TryComplete();
 
