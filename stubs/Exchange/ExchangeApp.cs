@@ -175,6 +175,9 @@ internal sealed class Market
                 case ("POST", "/leverage") when book is not null:
                     var leverage = int.Parse(query.GetValueOrDefault("leverage") ?? "20", CultureInfo.InvariantCulture);
                     _positions[book.Symbol] = _positions.GetValueOrDefault(book.Symbol) with { Leverage = leverage };
+                    // The user streams hear of it as Binance tells them (ACCOUNT_CONFIG_UPDATE).
+                    foreach (var client in _clients.Keys.Where(c => c.UserStream))
+                        client.Send(new JsonObject { ["e"] = "ACCOUNT_CONFIG_UPDATE", ["E"] = Clock.Now, ["T"] = Clock.Now, ["ac"] = new JsonObject { ["s"] = book.Symbol, ["l"] = leverage } });
                     return (200, new JsonObject { ["symbol"] = book.Symbol, ["leverage"] = leverage, ["maxNotionalValue"] = "1000000" });
                 case ("GET", "/leverageBracket"):
                     return (200, new JsonArray(_books.Keys.Select(s => (JsonNode)new JsonObject

@@ -17,6 +17,10 @@ using TradeApp.Tests.Exchanges.Binance;
 using TradeApp.TradingSystem;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.ViewModels.Docking.Documents;
+using TradeApp.Controls;
+using TradeApp.Controls.DOM;
+using TradeApp.Windows.DOM;
+using TradeApp.Controls.Render.Commands;
 
 namespace TradeApp.Tests.ViewModels;
 
@@ -34,13 +38,10 @@ public sealed class DomStandInTests
 
         // Its best bid and ask (and middle price) come from the stand-in's book, which walks a few
         // ticks at a time.
-        using var http = new HttpClient();
-        using var depth = JsonDocument.Parse(await http.GetStringAsync(
-            Environment.GetEnvironmentVariable("TRADEAPP_BINANCE_ENDPOINT") + "/fapi/v1/depth?symbol=ETHUSDT&limit=1", TestContext.Current.CancellationToken));
-        long Best(string side) => symbol.GetLongPrice(decimal.Parse(depth.RootElement.GetProperty(side)[0][0].GetString()!, CultureInfo.InvariantCulture));
-        Assert.InRange(dom.BestBid, Best("bids") - 100, Best("bids") + 100);
-        Assert.InRange(dom.BestAsk, Best("asks") - 100, Best("asks") + 100);
-        Assert.InRange(dom.MiddlePrice, Best("bids") - 100, Best("asks") + 100);
+        var (bid, ask) = await StandInBestAsync(symbol);
+        Assert.InRange(dom.BestBid, bid - 100, bid + 100);
+        Assert.InRange(dom.BestAsk, ask - 100, ask + 100);
+        Assert.InRange(dom.MiddlePrice, bid - 100, ask + 100);
 
         // A frame of its view (as the render thread prepares one) lays the rows out around the middle
         // price: the book inside the view, price rows from its top to its bottom.
@@ -72,14 +73,7 @@ public sealed class DomStandInTests
     [AvaloniaFact]
     public async Task Dom_LeftClickOnABidRow_PlacesABuyLimitOrderAtThatRowsPrice()
     {
-        await StandInExchange.StartAsync();
-        var exchange = TradingCore.ExchangeStorage[ExchangeType.Binance];
-        // The user's Binance connection, as the settings' Connections add and switch it on.
-        var connection = exchange.AddUserConnection(new BinanceUserConnectionSettings(Guid.NewGuid(), "stand-in", 0, default, false, true,
-            new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey)));
-        Assert.True(await connection.ConnectAsync());
-        // The DOM trades once the account's futures balance has come in.
-        await ExchangeTestKit.WaitForAsync(() => connection.Account.GetAsset("USDT", AssetType.Future) is not null, "the account shows no balance");
+        var connection = await ConnectAsync();
         var (dom, window, symbol) = await OpenDomAsync(connection);
         var domView = dom.OwnerWindow;
         // Frames as the render thread builds them: the first background sizes the quotes area to its price texts.
@@ -128,13 +122,120 @@ public sealed class DomStandInTests
         dom.Dispose();
     }
 
-    private static async Task<(DomViewModel, Window, Symbol)> OpenDomAsync(IExchangeUserConnection? connection)
+    /// <summary>
+    /// A change of symbol in an open DOM, as the symbol selector (or a link message) hands it over:
+    /// the old book is dropped and the new symbol's book is subscribed and shown.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task Dom_SymbolChangedInAnOpenDom_ShowsTheNewSymbolsBook()
+    {
+        var (dom, window, _) = await OpenDomAsync(null);
+        var btc = await StandInSymbolAsync("BTCUSDT");
+        dom.UpdateSymbol(new SelectedSymbolArgs(null!, btc));
+        var (bid, ask) = await StandInBestAsync(btc);
+        await ExchangeTestKit.WaitForAsync(() => Math.Abs(dom.BestBid - bid) <= 100 && Math.Abs(dom.BestAsk - ask) <= 100,
+            $"the DOM shows {dom.BestBid}/{dom.BestAsk}, the stand-in's book {bid}/{ask}");
+        window.Close();
+        dom.Dispose();
+    }
+
+    /// <summary>
+    /// A DOM given its symbol before its view is built (as a tab group makes it,
+    /// DockFactory.CreateTabGroupDOMDock): the first frame of the view the dock builds draws its
+    /// deals area's prints and their volumes.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task Dom_ViewBuiltAfterItsSymbol_DrawsItsPrintsInTheFirstFrame()
+    {
+        var symbol = await StandInSymbolAsync("ETHUSDT");
+        ProgramCore.ConfigManager.General.Font = GeneralConfig.DefaultFont;
+        var dom = new DomViewModel { Title = "DOM", CanFloat = false, HasOwnCloseButton = true };
+        dom.UpdateSymbol(new SelectedSymbolArgs(null!, symbol));
+        await ExchangeTestKit.WaitForAsync(() => dom.IsOrderbookStarted && dom.DealElements.Length > 0, "the DOM shows no trades");
+        var window = new Window { Width = 800, Height = 600, Content = new DocumentViewLocator().Build(dom), DataContext = dom };
+        window.Show();
+        Assert.True(dom.OwnerWindow.BeforeRender(true, true));
+        Assert.Contains(dom.OwnerWindow.RenderBackgound(default), c => c is DrawTextCommand);
+        window.Close();
+        dom.Dispose();
+    }
+
+    /// <summary>
+    /// F11 (ShowDOMFullScreenWindowCommand) moves the DOM into DOMFullScreenWindow, whose own view
+    /// takes its view model: that view's frames draw the DOM with its prints.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task Dom_InTheFullScreenWindow_DrawsItsFrames()
+    {
+        var (dom, window, _) = await OpenDomAsync(null);
+        await ExchangeTestKit.WaitForAsync(() => dom.DealElements.Length > 0, "the DOM shows no trades");
+        var fullScreen = new DOMFullScreenWindow(dom);
+        fullScreen.Show();
+        Assert.Same(fullScreen.DOMControl, dom.OwnerWindow);
+        Assert.True(fullScreen.DOMControl.BeforeRender(true, true));
+        Assert.Contains(fullScreen.DOMControl.RenderBackgound(default), c => c is DrawTextCommand);
+        window.Close();
+        dom.Dispose();
+    }
+
+    /// <summary>
+    /// The leverage popup that the deals area's leverage button opens (DOMLeveragesPopup): a
+    /// leverage typed in it and Enter is set on the exchange, and the button shows it.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task Dom_LeverageTypedInItsPopup_IsSetOnTheExchange()
+    {
+        var connection = await ConnectAsync();
+        var (dom, window, symbol) = await OpenDomAsync(connection);
+        var popup = new DOMLeveragesPopup(dom);
+        var popupWindow = new Window { Content = popup };
+        popupWindow.Show();
+        popup.FindControl<NumericUpDownExtended>("LeverageNumeric")!.Focus();
+        popupWindow.KeyPress(Key.A, RawInputModifiers.Control, PhysicalKey.A, "a");
+        popupWindow.KeyTextInput("10");
+        popupWindow.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        await ExchangeTestKit.WaitForAsync(() => connection.Account.GetCurrentLeverage(symbol) == 10, $"the account's leverage is {connection.Account.GetCurrentLeverage(symbol)}");
+        await ExchangeTestKit.WaitForAsync(() => dom.CurrentLeverageStr == "x10", $"the button shows {dom.CurrentLeverageStr}");
+        popupWindow.Close();
+        window.Close();
+        dom.Dispose();
+    }
+
+    /// <summary>The user's Binance connection on the stand-in, as the settings' Connections add and switch it on.</summary>
+    private static async Task<IExchangeUserConnection> ConnectAsync()
+    {
+        await StandInExchange.StartAsync();
+        var connection = TradingCore.ExchangeStorage[ExchangeType.Binance].AddUserConnection(new BinanceUserConnectionSettings(Guid.NewGuid(), "stand-in", 0, default, false, true,
+            new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey)));
+        Assert.True(await connection.ConnectAsync());
+        // The DOM trades once the account's futures balance has come in.
+        await ExchangeTestKit.WaitForAsync(() => connection.Account.GetAsset("USDT", AssetType.Future) is not null, "the account shows no balance");
+        return connection;
+    }
+
+    /// <summary>The stand-in's future of that name, once Binance's market data lists it.</summary>
+    private static async Task<Symbol> StandInSymbolAsync(string name)
     {
         await StandInExchange.StartAsync();
         var exchange = TradingCore.ExchangeStorage[ExchangeType.Binance];
-        if (!exchange.SymbolStorage.GetSymbols(SymbolType.Future).Any(s => s.Name == "ETHUSDT"))
+        if (!exchange.SymbolStorage.GetSymbols(SymbolType.Future).Any(s => s.Name == name))
             Assert.True(await exchange.ConnectMarketDataAsync(null!, new CancellationTokenSource(TimeSpan.FromSeconds(15))));
-        var symbol = exchange.SymbolStorage.GetSymbols(SymbolType.Future).Single(s => s.Name == "ETHUSDT");
+        return exchange.SymbolStorage.GetSymbols(SymbolType.Future).Single(s => s.Name == name);
+    }
+
+    /// <summary>The best bid and ask of the stand-in's book for the symbol now.</summary>
+    private static async Task<(long Bid, long Ask)> StandInBestAsync(Symbol symbol)
+    {
+        using var http = new HttpClient();
+        using var depth = JsonDocument.Parse(await http.GetStringAsync(
+            Environment.GetEnvironmentVariable("TRADEAPP_BINANCE_ENDPOINT") + $"/fapi/v1/depth?symbol={symbol.Name}&limit=1", TestContext.Current.CancellationToken));
+        long Best(string side) => symbol.GetLongPrice(decimal.Parse(depth.RootElement.GetProperty(side)[0][0].GetString()!, CultureInfo.InvariantCulture));
+        return (Best("bids"), Best("asks"));
+    }
+
+    private static async Task<(DomViewModel, Window, Symbol)> OpenDomAsync(IExchangeUserConnection? connection)
+    {
+        var symbol = await StandInSymbolAsync("ETHUSDT");
 
         // The DOM's font as the account's settings load it when none is stored (ConfigManager.LoadFromDB).
         ProgramCore.ConfigManager.General.Font = GeneralConfig.DefaultFont;

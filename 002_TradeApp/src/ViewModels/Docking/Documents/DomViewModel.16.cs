@@ -91,9 +91,12 @@ internal sealed partial class DomViewModel
                     DomScalePrice = UserSettings.ScalePrice;
                     // A symbol change is tracked through _symbolChangeInProgress. When it differs
                     // from Symbol, the old symbol's market data is reset before anything else runs
-                    // for this message.
+                    // for this message, and the new symbol is subscribed below.
                     if (_symbolChangeInProgress != null && !Equals(_symbolChangeInProgress, Symbol))
+                    {
                         OnSymbolRemoved(_symbolChangeInProgress);
+                        _symbolChangeInProgress = null;
+                    }
 
                     // Subscribes only once per symbol while the feed is connected. Setting
                     // _symbolChangeInProgress to the new symbol stops a resubscribe on every later

@@ -335,7 +335,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
             }
 
             ApplyAdlUpdate(adlRanks, GetFuturesPositionsSnapshot());
-            return true;
+            return await LoadLeverageBracket(cancellationTokenSource).ConfigureAwait(false);
         }
 
         private static PeriodicSocketSubscriptionArgs CreatePeriodicPingArgs()
