@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Globalization;
 using System.Text.Json;
 using Avalonia;
@@ -21,6 +22,9 @@ using TradeApp.Controls;
 using TradeApp.Controls.DOM;
 using TradeApp.Windows.DOM;
 using TradeApp.Controls.Render.Commands;
+using Serilog;
+using Serilog.Core;
+using Serilog.Events;
 
 namespace TradeApp.Tests.ViewModels;
 
@@ -154,8 +158,7 @@ public sealed class DomStandInTests
         await ExchangeTestKit.WaitForAsync(() => dom.IsOrderbookStarted && dom.DealElements.Length > 0, "the DOM shows no trades");
         var window = new Window { Width = 800, Height = 600, Content = new DocumentViewLocator().Build(dom), DataContext = dom };
         window.Show();
-        Assert.True(dom.OwnerWindow.BeforeRender(true, true));
-        Assert.Contains(dom.OwnerWindow.RenderBackgound(default), c => c is DrawTextCommand);
+        Assert.Contains(RenderBackground(dom.OwnerWindow), c => c is DrawTextCommand);
         window.Close();
         dom.Dispose();
     }
@@ -172,8 +175,8 @@ public sealed class DomStandInTests
         var fullScreen = new DOMFullScreenWindow(dom);
         fullScreen.Show();
         Assert.Same(fullScreen.DOMControl, dom.OwnerWindow);
-        Assert.True(fullScreen.DOMControl.BeforeRender(true, true));
-        Assert.Contains(fullScreen.DOMControl.RenderBackgound(default), c => c is DrawTextCommand);
+        Assert.Contains(RenderBackground(fullScreen.DOMControl), c => c is DrawTextCommand);
+        fullScreen.Close();
         window.Close();
         dom.Dispose();
     }
@@ -231,6 +234,39 @@ public sealed class DomStandInTests
             Environment.GetEnvironmentVariable("TRADEAPP_BINANCE_ENDPOINT") + $"/fapi/v1/depth?symbol={symbol.Name}&limit=1", TestContext.Current.CancellationToken));
         long Best(string side) => symbol.GetLongPrice(decimal.Parse(depth.RootElement.GetProperty(side)[0][0].GetString()!, CultureInfo.InvariantCulture));
         return (Best("bids"), Best("asks"));
+    }
+
+    /// <summary>
+    /// A background frame of the view as the render thread builds it; each area's failure is
+    /// logged there (VisualArea.BuildBackground, AppRenderError), not thrown, so the log is read.
+    /// </summary>
+    private static List<IRenderCommand> RenderBackground(DOMWindow view)
+    {
+        var errors = new RenderErrors();
+        var log = Log.Logger;
+        Log.Logger = new LoggerConfiguration().WriteTo.Sink(errors).CreateLogger();
+        try
+        {
+            Assert.True(view.BeforeRender(true, true));
+            var frame = view.RenderBackgound(default);
+            Assert.True(errors.Errors.IsEmpty, string.Join(Environment.NewLine, errors.Errors));
+            return frame;
+        }
+        finally
+        {
+            Log.Logger = log;
+        }
+    }
+
+    private sealed class RenderErrors : ILogEventSink
+    {
+        internal ConcurrentQueue<string> Errors { get; } = new();
+
+        public void Emit(LogEvent logEvent)
+        {
+            if (logEvent.MessageTemplate.Text == "AppRenderError")
+                Errors.Enqueue(logEvent.Exception?.ToString() ?? "");
+        }
     }
 
     private static async Task<(DomViewModel, Window, Symbol)> OpenDomAsync(IExchangeUserConnection? connection)
