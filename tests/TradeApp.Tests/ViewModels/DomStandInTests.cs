@@ -25,6 +25,7 @@ using TradeApp.Controls.Render.Commands;
 using Serilog;
 using Serilog.Core;
 using Serilog.Events;
+using SkiaSharp;
 
 namespace TradeApp.Tests.ViewModels;
 
@@ -145,11 +146,11 @@ public sealed class DomStandInTests
 
     /// <summary>
     /// A DOM given its symbol before its view is built (as a tab group makes it,
-    /// DockFactory.CreateTabGroupDOMDock): the first frame of the view the dock builds draws its
-    /// deals area's prints and their volumes.
+    /// DockFactory.CreateTabGroupDOMDock): the view the dock builds then draws its first frame, its
+    /// areas' texts and its prints with theirs.
     /// </summary>
     [AvaloniaFact]
-    public async Task Dom_ViewBuiltAfterItsSymbol_DrawsItsPrintsInTheFirstFrame()
+    public async Task Dom_ViewBuiltAfterItsSymbol_DrawsItsFirstFrame()
     {
         var symbol = await StandInSymbolAsync("ETHUSDT");
         ProgramCore.ConfigManager.General.Font = GeneralConfig.DefaultFont;
@@ -158,14 +159,14 @@ public sealed class DomStandInTests
         await ExchangeTestKit.WaitForAsync(() => dom.IsOrderbookStarted && dom.DealElements.Length > 0, "the DOM shows no trades");
         var window = new Window { Width = 800, Height = 600, Content = new DocumentViewLocator().Build(dom), DataContext = dom };
         window.Show();
-        Assert.Contains(RenderBackground(dom.OwnerWindow), c => c is DrawTextCommand);
+        Assert.Contains(RenderFrame(dom.OwnerWindow), c => c is DrawTextCommand);
         window.Close();
         dom.Dispose();
     }
 
     /// <summary>
     /// F11 (ShowDOMFullScreenWindowCommand) moves the DOM into DOMFullScreenWindow, whose own view
-    /// takes its view model: that view's frames draw the DOM with its prints.
+    /// takes its view model: that view draws its frames, the DOM's texts and its prints with theirs.
     /// </summary>
     [AvaloniaFact]
     public async Task Dom_InTheFullScreenWindow_DrawsItsFrames()
@@ -175,7 +176,7 @@ public sealed class DomStandInTests
         var fullScreen = new DOMFullScreenWindow(dom);
         fullScreen.Show();
         Assert.Same(fullScreen.DOMControl, dom.OwnerWindow);
-        Assert.Contains(RenderBackground(fullScreen.DOMControl), c => c is DrawTextCommand);
+        Assert.Contains(RenderFrame(fullScreen.DOMControl), c => c is DrawTextCommand);
         fullScreen.Close();
         window.Close();
         dom.Dispose();
@@ -237,10 +238,11 @@ public sealed class DomStandInTests
     }
 
     /// <summary>
-    /// A background frame of the view as the render thread builds it; each area's failure is
-    /// logged there (VisualArea.BuildBackground, AppRenderError), not thrown, so the log is read.
+    /// A frame of the view as DOMWindow.DrawLayers makes it: its background and middle layers built
+    /// (an area's failure there is logged, VisualArea.BuildBackground's AppRenderError, not thrown,
+    /// so the log is read) and drawn on a canvas.
     /// </summary>
-    private static List<IRenderCommand> RenderBackground(DOMWindow view)
+    private static List<IRenderCommand> RenderFrame(DOMWindow view)
     {
         var errors = new RenderErrors();
         var log = Log.Logger;
@@ -248,8 +250,11 @@ public sealed class DomStandInTests
         try
         {
             Assert.True(view.BeforeRender(true, true));
-            var frame = view.RenderBackgound(default);
+            var frame = view.RenderBackgound(default).Concat(view.RenderMiddle(default)).ToList();
             Assert.True(errors.Errors.IsEmpty, string.Join(Environment.NewLine, errors.Errors));
+            using var bitmap = new SKBitmap((int)view.Bounds.Width, (int)view.Bounds.Height);
+            using var canvas = new SKCanvas(bitmap);
+            frame.ForEach(command => command.Execute(canvas));
             return frame;
         }
         finally

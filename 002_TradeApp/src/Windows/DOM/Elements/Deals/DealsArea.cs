@@ -668,12 +668,10 @@ internal sealed partial class DealsArea : VisualArea
     {
         if (DomParent.ViewModel is not { } domViewModel)
             return;
-        // A view made before its view model was set (the dock's view locator, the full-screen
-        // window) makes its buttons and paints now; the control buttons made then hold no view
-        // model, so they are made again with it.
+        // A view made before its view model was set (the dock's view locator) makes its buttons now;
+        // the control buttons made then hold no view model, so they are made again with it.
         if (VolumeButtons.Count == 0)
         {
-            OnUpdateSettingsColors();
             InitVolumeButtons(true);
             InitControlButtons();
             InteractiveElements.Remove(OrderInteractions.Button);
