@@ -166,6 +166,8 @@ public partial class TradingTablesWindow : BaseWindow, IWindow
         AccountsTable.Dispose();
         DealsTable.Dispose();
         EquityTable.Dispose();
+        // The widget made its equity view model: it lets go of the connections' events with the widget.
+        (EquityTable.DataContext as EquityTableViewModel)?.Dispose();
 
         base.OnClosed(e);
     }

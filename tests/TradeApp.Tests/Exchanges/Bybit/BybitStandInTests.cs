@@ -51,5 +51,9 @@ public sealed class BybitStandInTests
 
         await futures.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.Market, OrderSide.Buy, DateTime.UtcNow) { Quantity = 0.02m }, "test");
         await ExchangeTestKit.WaitForAsync(() => connection.Account.GetPosition(symbol)?.Quantity == symbol.GetLongQuantity(0.02m), "no position");
+
+        // The other tests of this exchange register symbols of their own on its market data: it is left disconnected, as found.
+        await connection.DisconnectAsync();
+        await exchange.DisconnectMarketDataAsync();
     }
 }
