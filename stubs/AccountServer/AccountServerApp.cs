@@ -21,6 +21,8 @@ public sealed class AccountServerOptions
     /// <summary>The address to listen on; port 0 takes a free port.</summary>
     public string Url { get; init; } = "http://127.0.0.1:5080";
     public TimeSpan PingPeriod { get; init; } = TimeSpan.FromSeconds(30);
+    /// <summary>The market services' address (listing, history, open interest, density lifetime), or null for none.</summary>
+    public string? Services { get; init; }
 }
 
 public static class AccountServerApp
@@ -93,16 +95,18 @@ internal sealed class AccountState(AccountServerOptions options)
             _secretKey = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32));
         }
 
-        // The listing, density-lifetime, open-interest and history services are not run by this
-        // stand-in, so their address lists stay empty. No update is offered (UpdateInfo null), and
-        // no GoldRush key is held: the GoldKey carries an empty one.
+        // The listing, density-lifetime, open-interest and history services are named by the
+        // address this stand-in was given (none: empty lists), with a key for them. No update is
+        // offered (UpdateInfo null), and no GoldRush key is held: the GoldKey carries an empty one.
+        var services = options.Services is { } url ? new[] { url } : Array.Empty<string>();
         return Results.Json(new Dictionary<string, object?>
         {
             ["IsValid"] = true, ["Message"] = Array.Empty<object>(), ["UpdateInfo"] = null,
             ["uid"] = "standin-" + options.Login, ["knowledgebase"] = new { root = Array.Empty<object>() },
-            ["qServerAddress"] = Array.Empty<string>(), ["VolumesTtlServerAddress"] = Array.Empty<string>(),
-            ["OpenInterestServerAddress"] = Array.Empty<string>(), ["HistoryServerAddress"] = Array.Empty<string>(),
-            ["qTimestamp"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString(), ["qApiKey"] = string.Empty,
+            ["qServerAddress"] = services, ["VolumesTtlServerAddress"] = services,
+            ["OpenInterestServerAddress"] = services, ["HistoryServerAddress"] = services,
+            ["qTimestamp"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString(),
+            ["qApiKey"] = services.Length > 0 ? Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16)) : string.Empty,
             ["ApiKey"] = _apiKey, ["SecretKey"] = _secretKey, ["GoldKey"] = EncryptForProgram(string.Empty),
         });
     }

@@ -1,16 +1,17 @@
 // Starts the account server stand-in (see AccountServerApp.cs):
-//   dotnet run --project stubs/AccountServer -- --login L --password P [--url http://127.0.0.1:5080]
+//   dotnet run --project stubs/AccountServer -- --login L --password P [--url http://127.0.0.1:5080] [--services http://127.0.0.1:5070]
+// --services names the market services stand-in (stubs/MarketServices) in the sign-in reply.
 using TradeApp.Stubs.AccountServer;
 
 string? Arg(string name) => Array.IndexOf(args, name) is var i and >= 0 && i + 1 < args.Length ? args[i + 1] : null;
 
 if (Arg("--login") is not { } login || Arg("--password") is not { } password)
 {
-    Console.Error.WriteLine("usage: AccountServer --login L --password P [--url http://127.0.0.1:5080]");
+    Console.Error.WriteLine("usage: AccountServer --login L --password P [--url http://127.0.0.1:5080] [--services http://127.0.0.1:5070]");
     return 2;
 }
 
-var app = AccountServerApp.Build(new AccountServerOptions { Login = login, Password = password, Url = Arg("--url") ?? "http://127.0.0.1:5080" });
+var app = AccountServerApp.Build(new AccountServerOptions { Login = login, Password = password, Url = Arg("--url") ?? "http://127.0.0.1:5080", Services = Arg("--services") });
 await app.StartAsync();
 Console.WriteLine($"Account server stand-in for '{login}' on {string.Join(", ", app.Urls)}");
 await app.WaitForShutdownAsync();

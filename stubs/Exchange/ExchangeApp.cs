@@ -23,6 +23,9 @@ public sealed class ExchangeOptions
     public required string ApiKey { get; init; }
     public required string SecretKey { get; init; }
     public int Seed { get; init; } = Environment.TickCount;
+    /// <summary>A symbol (quoted in USDT) that both markets list once ListDelay has passed, as a new listing.</summary>
+    public string? ListLater { get; init; }
+    public TimeSpan ListDelay { get; init; } = TimeSpan.FromSeconds(60);
 }
 
 public static class ExchangeApp
@@ -55,6 +58,12 @@ public static class ExchangeApp
         });
         var timer = new Timer(_ => { foreach (var market in markets.Values) market.Tick(); }, null, 100, 100);
         app.Lifetime.ApplicationStopping.Register(() => timer.Dispose());
+        if (options.ListLater is { } later)
+            _ = Task.Delay(options.ListDelay, app.Lifetime.ApplicationStopping).ContinueWith(t =>
+            {
+                if (t.IsCompletedSuccessfully)
+                    foreach (var market in markets.Values) market.List(later, random);
+            }, TaskScheduler.Default);
         return app;
     }
 }
@@ -90,6 +99,19 @@ internal sealed class Market
     }
 
     private Lock Sync => _books.Values.First().Book.Sync;
+
+    /// <summary>Lists one more symbol, quoted by the house participant like the others (a new listing: no past trades).</summary>
+    public void List(string symbol, Random random)
+    {
+        lock (Sync)
+        {
+            var book = new OrderBook(symbol, 0.01m, 0.01m);
+            var maker = new MarketMaker(book, 100m, random);
+            maker.Step();
+            book.MarkPublished();
+            _books[symbol] = (book, maker, symbol[..^"USDT".Length]);
+        }
+    }
 
     public (int, JsonNode) Rest(HttpRequest request)
     {

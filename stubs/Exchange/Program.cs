@@ -1,6 +1,7 @@
 // Starts the stand-in exchange (see ExchangeApp.cs):
-//   dotnet run --project stubs/Exchange -- [--url http://127.0.0.1:5090] [--api-key K --secret-key S]
-// Without a key pair it makes one and prints it; signed calls take only that pair.
+//   dotnet run --project stubs/Exchange -- [--url http://127.0.0.1:5090] [--api-key K --secret-key S] [--list-later SYMBOLUSDT [--list-delay SECONDS]]
+// Without a key pair it makes one and prints it; signed calls take only that pair. --list-later
+// lists one more symbol on both markets after the delay (60 s unless given).
 using System.Security.Cryptography;
 using TradeApp.Stubs.Exchange;
 
@@ -11,6 +12,8 @@ var options = new ExchangeOptions
     Url = Arg("--url") ?? "http://127.0.0.1:5090",
     ApiKey = Arg("--api-key") ?? Convert.ToHexString(RandomNumberGenerator.GetBytes(32)),
     SecretKey = Arg("--secret-key") ?? Convert.ToHexString(RandomNumberGenerator.GetBytes(32)),
+    ListLater = Arg("--list-later"),
+    ListDelay = TimeSpan.FromSeconds(double.Parse(Arg("--list-delay") ?? "60", System.Globalization.CultureInfo.InvariantCulture)),
 };
 var app = ExchangeApp.Build(options);
 await app.StartAsync();
