@@ -23,7 +23,7 @@ public sealed class ExchangeOptions
     public required string ApiKey { get; init; }
     public required string SecretKey { get; init; }
     public int Seed { get; init; } = Environment.TickCount;
-    /// <summary>A symbol (quoted in USDT) that both markets list once ListDelay has passed, as a new listing.</summary>
+    /// <summary>A symbol (quoted in USDT) that both markets list once ListDelay has passed, as a new listing (shown as about to trade until then).</summary>
     public string? ListLater { get; init; }
     public TimeSpan ListDelay { get; init; } = TimeSpan.FromSeconds(60);
 }
@@ -81,12 +81,14 @@ internal sealed class Market
     private readonly List<(long Id, Order Order, Fill Fill, long Time)> _accountFills = [];
     private readonly HashSet<string> _listenKeys = [];
     private long _nextOrderId = 1;
+    private readonly long _listAt;
     private int _ticks;
 
     public Market(bool futures, ExchangeOptions options, Random random)
     {
         _futures = futures;
         _options = options;
+        _listAt = Clock.Now + (long)options.ListDelay.TotalMilliseconds;
         foreach (var (symbol, baseAsset, tick, step, middle) in new[] { ("BTCUSDT", "BTC", 0.1m, 0.001m, 60_000m), ("ETHUSDT", "ETH", 0.01m, 0.001m, 3_000m) })
         {
             var book = new OrderBook(symbol, tick, step);
@@ -341,19 +343,22 @@ internal sealed class Market
         ["reduceOnly"] = o.ReduceOnly, ["closePosition"] = false, ["positionSide"] = "BOTH", ["goodTillDate"] = 0,
     };
 
+    /// <summary>The symbol to be listed later shows until then as about to trade (spot PRE_TRADING, futures PENDING_TRADING, its listing time as onboard date).</summary>
     private JsonNode ExchangeInfo() => new JsonObject
     {
         ["timezone"] = "UTC", ["serverTime"] = Clock.Now, ["rateLimits"] = new JsonArray(),
-        ["symbols"] = new JsonArray(_books.Values.Select(b => (JsonNode)new JsonObject
+        ["symbols"] = new JsonArray(_books.Values.Select(b => (Symbol: b.Book.Symbol, b.Base, b.Book.Tick, b.Book.Step))
+            .Concat(_options.ListLater is { } later && !_books.ContainsKey(later) ? [(later, later[..^"USDT".Length], 0.01m, 0.01m)] : [])
+            .Select(b => (JsonNode)new JsonObject
         {
-            ["symbol"] = b.Book.Symbol, ["status"] = "TRADING", ["baseAsset"] = b.Base, ["quoteAsset"] = "USDT",
-            ["contractType"] = _futures ? "PERPETUAL" : null, ["onboardDate"] = _futures ? 1_569_398_400_000 : null,
+            ["symbol"] = b.Symbol, ["status"] = _books.ContainsKey(b.Symbol) ? "TRADING" : _futures ? "PENDING_TRADING" : "PRE_TRADING", ["baseAsset"] = b.Base, ["quoteAsset"] = "USDT",
+            ["contractType"] = _futures ? "PERPETUAL" : null, ["onboardDate"] = _futures ? (b.Symbol == _options.ListLater ? _listAt : 1_569_398_400_000) : null,
             ["orderTypes"] = new JsonArray("LIMIT", "MARKET"), ["timeInForce"] = new JsonArray("GTC", "IOC", "FOK", "GTX"),
             ["isSpotTradingAllowed"] = !_futures, ["baseAssetPrecision"] = 8, ["quotePrecision"] = 8,
             ["filters"] = new JsonArray(
-                new JsonObject { ["filterType"] = "PRICE_FILTER", ["minPrice"] = D(b.Book.Tick), ["maxPrice"] = "1000000", ["tickSize"] = D(b.Book.Tick) },
-                new JsonObject { ["filterType"] = "LOT_SIZE", ["minQty"] = D(b.Book.Step), ["maxQty"] = "1000", ["stepSize"] = D(b.Book.Step) },
-                new JsonObject { ["filterType"] = "MARKET_LOT_SIZE", ["minQty"] = D(b.Book.Step), ["maxQty"] = "100", ["stepSize"] = D(b.Book.Step) },
+                new JsonObject { ["filterType"] = "PRICE_FILTER", ["minPrice"] = D(b.Tick), ["maxPrice"] = "1000000", ["tickSize"] = D(b.Tick) },
+                new JsonObject { ["filterType"] = "LOT_SIZE", ["minQty"] = D(b.Step), ["maxQty"] = "1000", ["stepSize"] = D(b.Step) },
+                new JsonObject { ["filterType"] = "MARKET_LOT_SIZE", ["minQty"] = D(b.Step), ["maxQty"] = "100", ["stepSize"] = D(b.Step) },
                 new JsonObject { ["filterType"] = _futures ? "MIN_NOTIONAL" : "NOTIONAL", ["notional"] = "5", ["minNotional"] = "5" },
                 new JsonObject { ["filterType"] = "PERCENT_PRICE", ["multiplierUp"] = "1.05", ["multiplierDown"] = "0.95" }),
         }).ToArray()),

@@ -16,8 +16,10 @@ namespace TradeApp.Stubs.MarketServices;
 
 /// <summary>
 /// symbols.Messenger/ServerDataStream: a snapshot of the exchange's symbols (type 0, then 3), then
-/// a change message (type 1) carrying each symbol the exchange lists later as a new listing
-/// (modifyState 4, exchangeState 1 Trading), and an empty change message every 10 s between them.
+/// a change message (type 1, modifyState 4) for each symbol that the exchange adds or whose status
+/// changes later: one about to trade is announced as PreTrading (exchangeState 0) with its listing
+/// time, one that starts trading (exchangeState 1) is the new listing; and an empty change message
+/// every 10 s between them.
 /// </summary>
 internal sealed class ListingService(ExchangeFeed feed) : Messenger.MessengerBase
 {
@@ -73,9 +75,12 @@ internal sealed class ListingService(ExchangeFeed feed) : Messenger.MessengerBas
             MarketMaxQuantity = Number(Filter("MARKET_LOT_SIZE"), "maxQty"),
             MinNotional = Number(Filter(listed.Futures ? "MIN_NOTIONAL" : "NOTIONAL"), listed.Futures ? "notional" : "minNotional"),
             MultiplierUp = Number(percent, "multiplierUp"), MultiplierDown = Number(percent, "multiplierDown"),
-            ExchangeState = info["status"]!.GetValue<string>() == "TRADING" ? 1u : 0u, ModifyState = listing ? 4u : 0u,
-            // A symbol seen after the first read is listed when it was seen.
-            ListingTime = !listing && onboard is { } ms ? DateTimeOffset.FromUnixTimeMilliseconds(ms).UtcTicks : listed.Seen.Ticks,
+            // The terminal's TradeStatus: PreTrading 0, Trading 1, Unknown 4, Break 5.
+            ExchangeState = listed.Status switch { "TRADING" => 1u, "PRE_TRADING" or "PENDING_TRADING" => 0u, "BREAK" => 5u, _ => 4u },
+            ModifyState = listing ? 4u : 0u,
+            // The exchange's onboard date (futures); else a symbol that starts trading after the
+            // first read is listed when it was seen to, and the others have none (0).
+            ListingTime = onboard is { } ms ? DateTimeOffset.FromUnixTimeMilliseconds(ms).UtcTicks : listing && listed.Status == "TRADING" ? listed.Seen.Ticks : 0,
             MinLeverage = listed.Futures ? 1 : 0, MaxLeverage = listed.Futures ? 125 : 0, LeverageStep = listed.Futures ? 1 : 0,
             HashCode = StableHash((listed.Futures ? "futures:" : "spot:") + listed.Name),
         };

@@ -48,7 +48,10 @@ public static class MarketServicesApp
 }
 
 /// <summary>A symbol the exchange lists, as its exchange info gives it; Seen is when this stand-in first saw it.</summary>
-internal sealed record ListedSymbol(bool Futures, string Name, JsonObject Info, DateTime Seen);
+internal sealed record ListedSymbol(bool Futures, string Name, JsonObject Info, DateTime Seen)
+{
+    public string Status => Info["status"]!.GetValue<string>();
+}
 
 internal sealed record OiSample(long Time, double Coin, double Usdt);
 
@@ -64,7 +67,7 @@ internal sealed class ExchangeFeed(MarketServicesOptions options) : BackgroundSe
     private readonly ConcurrentDictionary<(bool, string), Book> _books = new();
     private readonly ConcurrentDictionary<string, List<OiSample>> _openInterest = new();
 
-    /// <summary>Raised for each symbol that appears after the first read.</summary>
+    /// <summary>Raised for each symbol that appears, or whose status changes, after the first read.</summary>
     public event Action<ListedSymbol>? Listed;
     public event Action<string, OiSample>? Sampled;
 
@@ -106,14 +109,14 @@ internal sealed class ExchangeFeed(MarketServicesOptions options) : BackgroundSe
 
                 if (now >= next.Books)
                 {
-                    foreach (var symbol in _symbols.Values)
+                    foreach (var symbol in _symbols.Values.Where(s => s.Status == "TRADING"))
                         await ReadBookAsync(symbol, stoppingToken).ConfigureAwait(false);
                     next.Books = now + options.BookPeriod;
                 }
 
                 if (now >= next.OpenInterest)
                 {
-                    foreach (var symbol in _symbols.Values.Where(s => s.Futures))
+                    foreach (var symbol in _symbols.Values.Where(s => s.Futures && s.Status == "TRADING"))
                         await SampleOpenInterestAsync(symbol.Name, stoppingToken).ConfigureAwait(false);
                     next.OpenInterest = now + options.OpenInterestPeriod;
                 }
@@ -136,7 +139,10 @@ internal sealed class ExchangeFeed(MarketServicesOptions options) : BackgroundSe
             foreach (var item in info["symbols"]!.AsArray().OfType<JsonObject>())
             {
                 var symbol = new ListedSymbol(futures, item["symbol"]!.GetValue<string>(), item, DateTime.UtcNow);
-                if (_symbols.TryAdd((futures, symbol.Name), symbol) && !first)
+                if (_symbols.TryGetValue((futures, symbol.Name), out var known) && known.Status == symbol.Status)
+                    continue;
+                _symbols[(futures, symbol.Name)] = symbol;
+                if (!first)
                     Listed?.Invoke(symbol);
             }
         }

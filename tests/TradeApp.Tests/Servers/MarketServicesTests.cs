@@ -77,7 +77,7 @@ public sealed class MarketServicesTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Listing_SnapshotThenTheSymbolTheExchangeListsLaterAsANewListing()
+    public async Task Listing_SnapshotWithTheUpcomingSymbolThenItsListingWhenTheExchangeListsIt()
     {
         var token = TestContext.Current.CancellationToken;
         var url = await StartAsync(listDelay: TimeSpan.FromSeconds(2));
@@ -88,8 +88,11 @@ public sealed class MarketServicesTests : IAsyncLifetime
 
         Assert.True(await stream.MoveNext(token));
         Assert.Equal(0, stream.Current.Response.Type);
-        Assert.Equal(["BTCUSDT 0", "BTCUSDT 1", "ETHUSDT 0", "ETHUSDT 1"], stream.Current.Response.Symbols.Select(x => $"{x.Name} {x.Type}").Order());
-        Assert.All(stream.Current.Response.Symbols, x => Assert.True(x.Exchange == 0 && x.ExchangeState == 1 && x.TickSize > 0 && x.StepSize == 0.001m && x.QuoteAsset == "USDT"));
+        var snapshot = stream.Current.Response.Symbols;
+        Assert.Equal(["BTCUSDT 0 1", "BTCUSDT 1 1", "ETHUSDT 0 1", "ETHUSDT 1 1", "NEWUSDT 0 0", "NEWUSDT 1 0"], snapshot.Select(x => $"{x.Name} {x.Type} {x.ExchangeState}").Order());
+        Assert.All(snapshot, x => Assert.True(x.Exchange == 0 && x.TickSize > 0 && x.StepSize > 0 && x.QuoteAsset == "USDT"));
+        // The upcoming futures listing carries its time (the terminal's Listings table shows it).
+        Assert.InRange(snapshot.Single(x => x.Name == "NEWUSDT" && x.Type == 1).ListingTime - DateTime.UtcNow.Ticks, 0, 3 * TimeSpan.TicksPerSecond);
         Assert.True(await stream.MoveNext(token));
         Assert.Equal(3, stream.Current.Response.Type);
         var listed = new List<Braroro.Symbol>();
@@ -102,7 +105,7 @@ public sealed class MarketServicesTests : IAsyncLifetime
 
         Assert.Equal(["NEWUSDT 0", "NEWUSDT 1"], listed.Select(x => $"{x.Name} {x.Type}").Order());
         Assert.All(listed, x => Assert.True(x.ModifyState == 4 && x.ExchangeState == 1 && x.BaseAsset == "NEW" && x.TickSize == 0.01m
-            && Math.Abs(x.ListingTime - DateTime.UtcNow.Ticks) < TimeSpan.TicksPerMinute));
+            && Math.Abs(x.ListingTime - DateTime.UtcNow.Ticks) < 10 * TimeSpan.TicksPerSecond));
     }
 
     [AvaloniaFact]
