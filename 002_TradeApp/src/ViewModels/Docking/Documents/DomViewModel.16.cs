@@ -204,14 +204,16 @@ internal sealed partial class DomViewModel
                     }
 
                     // Reached only when a cluster rebuild is pending without a deal rebuild. In
-                    // that case clusters are built without the object-model lock.
+                    // that case clusters are built without the object-model lock; as above, a
+                    // pending rebuild for a missing symbol is dropped.
                     if (NeedRebuildClustes)
                     {
                         if (OwnerWindow?.ClustersArea != null)
                             OwnerWindow.ClustersArea.ResetPosition();
 
-                        GetClusters(Symbol, TimeFrame, _scalePrice, 
-                                   UserSettings.GeneralConfig.EffectiveVolumeInDollars);
+                        if (Symbol is { } symbol)
+                            GetClusters(symbol, TimeFrame, _scalePrice,
+                                       UserSettings.GeneralConfig.EffectiveVolumeInDollars);
                         NeedRebuildClustes = false;
                     }
 
