@@ -68,13 +68,9 @@ public sealed class MarketServicesTests : IAsyncLifetime
             await _exchange.DisposeAsync();
     }
 
-    private static Symbol Btc(SymbolType type)
-    {
-        var symbol = ExchangeTestKit.AddSymbol(ExchangeType.Binance, "BTCUSDT", type, 0.1m, 0.001m);
-        symbol.BaseAsset = "BTC";
-        symbol.QuoteAsset = "USDT";
-        return symbol;
-    }
+    /// <summary>The exchange's BTCUSDT as its symbol list gives it (the clients read only these fields).</summary>
+    private static Symbol Btc(SymbolType type) =>
+        new("BTCUSDT", ExchangeType.Binance, type) { TickSize = 0.1m, StepSize = 0.001m, Status = TradeStatus.Trading, BaseAsset = "BTC", QuoteAsset = "USDT" };
 
     [Fact]
     public async Task Listing_SnapshotWithTheUpcomingSymbolThenItsListingWhenTheExchangeListsIt()
