@@ -47,7 +47,8 @@ public sealed class CancelAllOrdersTests
 
         var button = await HeadlessSetup.UntilAsync(() => host.GetVisualDescendants().OfType<HeaderPanel>().Single()
             .GetVisualDescendants().OfType<Button>().FirstOrDefault(b => b.Name == "CancelAllOrdersButton" && b.IsEffectivelyVisible));
-        Assert.Equal(OrderStatus.Open, Own()?.Status);
+        // The placement reaches the exchange after the message: the order rests once it confirms.
+        await Exchanges.ExchangeTestKit.WaitForAsync(() => Own()?.Status == OrderStatus.Open, "not open");
 
         HeadlessSetup.Click(button);
         await HeadlessSetup.UntilAsync(() => Own() is null or { Status: OrderStatus.Cancelled } ? button : null);
