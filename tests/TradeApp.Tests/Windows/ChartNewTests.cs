@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Globalization;
 using System.Text.Json;
 using Avalonia.Controls;
@@ -6,6 +7,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Braroro.Enums;
 using TradeApp.Controls.Docking.Tabs;
+using TradeApp.Controls.Render;
 using TradeApp.Core;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Tests.Exchanges.Binance;
@@ -24,26 +26,9 @@ public sealed class ChartNewTests
     [AvaloniaFact]
     public async Task Chart_OnTheStandInsSymbol_ShowsTheStandInsCandles()
     {
-        await StandInExchange.StartAsync();
-        var exchange = TradingCore.ExchangeStorage[ExchangeType.Binance];
-        Assert.True(await exchange.ConnectMarketDataAsync(null!, new CancellationTokenSource(TimeSpan.FromSeconds(15))));
-        var symbol = exchange.SymbolStorage.GetSymbols(SymbolType.Future).Single(s => s.Name == "BTCUSDT");
-
-        var manager = ProgramCore.DockingManager;
-        var window = manager.CreateStartWindow()!;
-        Dispatcher.UIThread.RunJobs();
-        var chart = manager.OpenChartNew(window)!;
-        Dispatcher.UIThread.RunJobs();
-        chart.SymbolsSelectorViewModel!.SelectedSymbol = new SymbolViewModel(symbol);
-        Dispatcher.UIThread.RunJobs();
-
+        var (window, chart, symbol) = await OpenChartAsync();
         var tab = ((Window)window.Host!).GetVisualDescendants().OfType<ChartTabNew>().Single();
         Assert.Contains(tab.GetVisualDescendants().OfType<TextBlock>(), x => x.Text == symbol.Title);
-        for (var end = DateTime.UtcNow.AddSeconds(15); chart.OwnerWindow?.Options == null; await Task.Delay(50))
-        {
-            Dispatcher.UIThread.RunJobs();
-            Assert.True(DateTime.UtcNow < end, "the chart builds no frame");
-        }
 
         // A closed candle ten minutes back is the stand-in's kline of that minute.
         var time = chart.Klines.GetLast()!.StartTime - 10 * 60_000;
@@ -56,5 +41,49 @@ public sealed class ChartNewTests
         Assert.Equal(decimal.Parse(standIn[1].GetString()!, CultureInfo.InvariantCulture), kline.OpenPrice);
         Assert.Equal(decimal.Parse(standIn[4].GetString()!, CultureInfo.InvariantCulture), kline.ClosePrice);
         ((Window)window.Host!).Close();
+    }
+
+    /// <summary>After its first frame the chart's render thread builds its candles (middle layer) again as the stand-in trades.</summary>
+    [AvaloniaFact]
+    public async Task Chart_AfterItsFirstFrame_RedrawsItsCandlesAsTheStandInTrades()
+    {
+        var (window, chart, _) = await OpenChartAsync();
+        var view = chart.OwnerWindow!;
+        var metrics = view.RenderThread.Metrics;
+        // The compositor has made the surfaces of the chart's size and drawn its first frame on
+        // them (RenderCustom, which the headless platform does not run).
+        view.NeedUpdateSize = false;
+        await Task.Delay(1100, TestContext.Current.CancellationToken);
+        metrics.TryComplete(Stopwatch.GetTimestamp(), 0);
+        var close = chart.Klines.GetLast()!.ClosePrice;
+        for (var end = DateTime.UtcNow.AddSeconds(20); chart.Klines.GetLast()!.ClosePrice == close; await Task.Delay(50))
+            Assert.True(DateTime.UtcNow < end, "the stand-in made no trade");
+        await Task.Delay(1100, TestContext.Current.CancellationToken);
+        var statistics = metrics.TryComplete(Stopwatch.GetTimestamp(), 0)!;
+        Assert.True(statistics.Timings[(int)RenderTimingStage.Middle].Samples > 0, "the candles were not drawn again");
+        ((Window)window.Host!).Close();
+    }
+
+    /// <summary>The main window's chart button opens a chart, and the symbol selector gives it the stand-in's BTCUSDT future; it waits for the first frame.</summary>
+    private static async Task<(Dock.Model.Core.IDockWindow Window, TradeApp.ViewModels.Docking.Documents.ChartViewModelNew Chart, Symbol Symbol)> OpenChartAsync()
+    {
+        await StandInExchange.StartAsync();
+        var exchange = TradingCore.ExchangeStorage[ExchangeType.Binance];
+        Assert.True(await exchange.ConnectMarketDataAsync(null!, new CancellationTokenSource(TimeSpan.FromSeconds(15))));
+        var symbol = exchange.SymbolStorage.GetSymbols(SymbolType.Future).Single(s => s.Name == "BTCUSDT");
+
+        var manager = ProgramCore.DockingManager;
+        var window = manager.CreateStartWindow()!;
+        Dispatcher.UIThread.RunJobs();
+        var chart = manager.OpenChartNew(window)!;
+        Dispatcher.UIThread.RunJobs();
+        chart.SymbolsSelectorViewModel!.SelectedSymbol = new SymbolViewModel(symbol);
+        Dispatcher.UIThread.RunJobs();
+        for (var end = DateTime.UtcNow.AddSeconds(15); chart.OwnerWindow?.Options == null; await Task.Delay(50))
+        {
+            Dispatcher.UIThread.RunJobs();
+            Assert.True(DateTime.UtcNow < end, "the chart builds no frame");
+        }
+        return (window, chart, symbol);
     }
 }

@@ -87,8 +87,8 @@ namespace TradeApp.Controls.Render
            void MiddleUpdate(int handledFrames, List<IRenderCommand> commands, bool force);
         void SpecialUpdate(Dictionary<byte, List<IRenderCommand>> commands, bool force);
         /// <summary>
-        /// Called before the layer builders with which layers are due; the returned flag tells the
-        /// caller whether to go on.
+        /// Called before the layer builders with which layers are due; true means new options, for
+        /// which the background and middle layers are built, false that only the special layers are.
         /// </summary>
         bool BeforeRender(bool needBack, bool needMiddle);
         void SetAdditionalInfo(int fps, int backTicks, int middleTicks, int specialTicks);

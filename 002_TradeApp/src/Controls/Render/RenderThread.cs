@@ -47,6 +47,8 @@ public sealed class RenderThread : IDisposable
 
     internal RenderStatisticsCollector Metrics { get; }
 
+    internal bool IsCurrentThread => Thread.CurrentThread == thread;
+
     /// <summary>Asks for a purge of Skia's unlocked resources down to the given bytes, done by the next TryPurge.</summary>
     internal static void NeedPurge(long bytes) => Interlocked.Exchange(ref purgeBytes, Math.Max(0, bytes));
 
@@ -194,8 +196,13 @@ public sealed class RenderThread : IDisposable
         // recreates the surfaces and rebuilds every layer itself (a chart drawn without a GPU).
         using var scope = (renderObject.Info?.RenderLock ?? new Lock()).EnterScope();
         var timestamp = Stopwatch.GetTimestamp();
-        if (!renderObject.BeforeRender(needBack, needMiddle))
-            return;
+        // New options (a key frame or new data) rebuild the background and middle layers; without
+        // them only the special layers that are due are built, and the compositor is woken for the
+        // foreground (the crosshair, a hovered button).
+        if (renderObject.BeforeRender(needBack, needMiddle))
+            needBack = needMiddle = true;
+        else
+            needBack = needMiddle = false;
         Metrics.Record(RenderTimingStage.BeforeRender, Stopwatch.GetTimestamp() - timestamp);
 
         var gpu = Gpu;

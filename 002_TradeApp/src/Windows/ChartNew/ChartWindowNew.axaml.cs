@@ -67,6 +67,10 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
         var viewModel = ViewModel;
         if (viewModel?.Symbol == null || viewModel?.Klines.HistotyLoaded != true)
             return false;
+        // Without a GPU the compositor showing the chart makes the surfaces of a new size and builds
+        // every layer on them itself (RenderCustom); until then the render thread builds none.
+        if (NeedUpdateSize && hasRenderedData && Info?.Gpu == null && RenderThread?.IsCurrentThread == true)
+            return false;
 
         // A layout shared with linked charts can change either the plot set or only the bounds. A
         // plot change covers the size update too.
@@ -146,7 +150,9 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
         if (viewModel.NeedUpdateData || middleRequest.IsPending || NeedUpdateSize || NeedKeyFrame || Options == null)
         {
             // Any data, size or key-frame change makes every cached command list stale before the
-            // new options are built.
+            // new options are built; the data flag is taken for these options.
+            var newData = viewModel.NeedUpdateData;
+            viewModel.NeedUpdateData = false;
             ClearCaches();
 
             var needForceUpdateBefore = needForceUpdate;
@@ -175,7 +181,7 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
                 lastRun = now;
             }
 
-            return Options.IsKeyFrame;
+            return Options.IsKeyFrame || newData;
         }
 
         return false;

@@ -676,7 +676,9 @@ namespace TradeApp.Windows.ChartNew
             // untaken.
             if (IsDisposing)
                 return false;
-            return middleRequest.Take() || NeedUpdateSize;
+            // New candle data (the view model's NeedUpdateData, consumed by BeforeRender) redraws
+            // the middle layer's tail.
+            return middleRequest.Take() || NeedUpdateSize || ViewModel?.NeedUpdateData == true;
         }
 
         /// <summary>
