@@ -115,6 +115,7 @@ internal abstract class BaseAlertRecord : ViewModelBase
         Exchange = exchangeType;
         ExchangeIconPath = exchange.Icon;
         IsBraroro = exchange.IsBraroro;
+        Symbol = exchange.SymbolStorage[symbolName, symbolType];
 
         SymbolName = symbolName;
         SymbolType = symbolType;
