@@ -17,6 +17,11 @@ using TradeApp.Tests.Exchanges.Binance;
 using TradeApp.TradingSystem;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.ViewModels.Docking.Documents;
+using Avalonia.Media;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using TradeApp.Models.TradingSystem.PriceLevels;
+using TradeApp.Windows.DOM;
 
 namespace TradeApp.Tests.ViewModels;
 
@@ -124,6 +129,24 @@ public sealed class DomStandInTests
         window.MouseMove(new Point(button.Shift.X + button.Bounds.Width / 2, button.Shift.Y + button.Bounds.Height / 2), RawInputModifiers.None);
         Assert.Same(button, domView.LastHovered);
         Assert.True(button.IsHovered);
+        window.Close();
+        dom.Dispose();
+    }
+
+    /// <summary>The price levels editor (the DOM's levels menu) lists the DOM's levels, a row each.</summary>
+    [AvaloniaFact]
+    public async Task LevelsEditor_ListsTheDomsLevels()
+    {
+        var (dom, window, symbol) = await OpenDomAsync(null);
+        var level = new PriceLevel(Guid.NewGuid(), symbol.Name, ExchangeType.Binance, SymbolType.Future, PriceLevelType.Simple, DateTime.UtcNow,
+            symbol.GetRealPrice(dom.BestBid), Colors.Red, 1, false, false, symbol.TickSizeCount, TradeApp.Core.Enums.DashStyle.Solid);
+        symbol.PriceLevels.Add(level);
+        var editor = new PriceLevelsEditor(dom, PriceLevelType.Simple);
+        editor.Show();
+        Dispatcher.UIThread.RunJobs();
+        Assert.Single(editor.GetVisualDescendants().OfType<Button>(), b => b.Name == "ColorPreviewButton");
+        editor.Close();
+        symbol.PriceLevels.Remove([level]);
         window.Close();
         dom.Dispose();
     }

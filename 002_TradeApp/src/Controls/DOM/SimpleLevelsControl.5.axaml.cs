@@ -55,10 +55,8 @@ public partial class SimpleLevelsControl : UserControl
             Content = new Border
             {
                 CornerRadius = new Avalonia.CornerRadius(1),
-                Background = new SolidColorBrush
-                {
-                    [!SolidColorBrush.ColorProperty] = new Avalonia.Data.Binding("Color")
-                }
+                // A brush has no data context of its own: the border takes the level's colour as a brush.
+                [!Border.BackgroundProperty] = new Avalonia.Data.Binding("Color") { Converter = new FuncValueConverter<Color, IBrush>(c => new SolidColorBrush(c)) }
             }
         };
         // The handler is added with handledEventsToo set to false, so it runs only while Click is
