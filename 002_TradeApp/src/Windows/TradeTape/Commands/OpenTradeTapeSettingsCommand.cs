@@ -2,6 +2,7 @@ using System.Security;
 using Avalonia;
 using Avalonia.Controls;
 using TradeApp.Core;
+using TradeApp.Core.Enums.HotKeys;
 using TradeApp.Core.Bus.GeneralMessages;
 using TradeApp.Core.HotKeys;
 using TradeApp.ViewModels;
@@ -16,6 +17,9 @@ internal sealed class OpenTradeTapeSettingsCommand : HotkeyCommand
         Name = TitleKey = "OpenTradeTapeSettingsCommand";
         ToolTipKey = Name + HintKey;
         DefaultValue = null;
+        // Listed on the DOM page, with the DOM's other commands that serve the trade tape.
+        Type = HotkeyType.DOM;
+        Group = HotkeyGroup.Action;
         // Registers the trade tape view model as the only window type this command handles.
         HandledList.Add(typeof(TradeTapeViewModel));
     }

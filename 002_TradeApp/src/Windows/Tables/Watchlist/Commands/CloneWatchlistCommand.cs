@@ -1,5 +1,6 @@
 using System.Security;
 using TradeApp.Core;
+using TradeApp.Core.Enums.HotKeys;
 using TradeApp.Core.HotKeys;
 using TradeApp.ViewModels.Tables.Watchlist;
 
@@ -12,6 +13,9 @@ namespace TradeApp.Windows.Tables.Watchlist.Commands
             Name = TitleKey = "CloneWatchlistCommand";
             ToolTipKey = Name + HintKey;
             DefaultValue = null;
+            Type = HotkeyType.Watchlist;
+            Group = HotkeyGroup.Action;
+            HandledList.Add(typeof(WatchlistViewModel));
         }
 
         protected override void CommandExecute(HotkeyCommandArgs args)
