@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -50,6 +51,35 @@ public sealed class WatchlistTests
         Assert.Single(window.GetVisualDescendants().OfType<DataGridRow>());
         popup.Close();
         window.Close();
+        watchlist.Dispose();
+    }
+
+    /// <summary>A click on the selector's row that is already highlighted (the best hit) takes it too.</summary>
+    [AvaloniaFact]
+    public async Task AClickOnTheHighlightedRow_BecomesARowOfTheWatchlist()
+    {
+        await HeadlessSetup.SignInAsync();
+        await StandInExchange.StartAsync();
+        var exchange = TradingCore.ExchangeStorage[ExchangeType.Binance];
+        if (!exchange.SymbolStorage.GetSymbols(SymbolType.Future).Any(s => s.Name == "ETHUSDT"))
+            Assert.True(await exchange.ConnectMarketDataAsync(null!, new CancellationTokenSource(TimeSpan.FromSeconds(15))));
+
+        var watchlist = new WatchlistViewModel();
+        var selector = new SymbolsSelectorControl { DataContext = watchlist.SymbolsSelectorViewModel };
+        watchlist.SymbolsSelectorViewModel.UpdateOwner(selector);
+        var popup = new Window { Width = 400, Height = 500, Content = selector };
+        popup.Show();
+        selector.OnOpen();
+        watchlist.SymbolsSelectorViewModel.TitleFilter = "ETHUSDT";
+        Dispatcher.UIThread.RunJobs();
+        var row = popup.GetVisualDescendants().OfType<ListBoxItem>().Single(x => x.IsSelected);
+        var point = row.TranslatePoint(new Point(row.Bounds.Width / 2, row.Bounds.Height / 2), popup)!.Value;
+        popup.MouseDown(point, MouseButton.Left);
+        popup.MouseUp(point, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal("ETHUSDT", Assert.Single(watchlist.Watchlist).Symbol.Name);
+        popup.Close();
         watchlist.Dispose();
     }
 }

@@ -1,7 +1,9 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using TradeApp.ViewModels.Controls.SymbolsSelector;
 
 namespace TradeApp.Controls.SymbolsSelector;
@@ -21,6 +23,13 @@ internal sealed partial class SymbolsSelectorControl : TradeAppReactiveUserContr
             if (e.Key == Key.Enter && SymbolsLb.SelectedItem is SymbolViewModel symbol)
                 ViewModel?.UpdateSymbol(symbol);
         }, RoutingStrategies.Bubble, true);
+        // A click on the row already highlighted takes it too: the list's selection (bound to the
+        // view model's choice) does not change then. Seen before the list handles the press.
+        SymbolsLb.AddHandler(PointerPressedEvent, (_, e) =>
+        {
+            if ((e.Source as Visual)?.FindAncestorOfType<ListBoxItem>(true)?.DataContext is SymbolViewModel symbol && ReferenceEquals(symbol, SymbolsLb.SelectedItem))
+                ViewModel?.UpdateSymbol(symbol);
+        }, RoutingStrategies.Tunnel);
     }
 
     private SymbolsSelectorViewModel? ViewModel => DataContext as SymbolsSelectorViewModel;
