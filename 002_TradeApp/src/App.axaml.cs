@@ -35,6 +35,8 @@ public partial class App : Application
         WinBorderlessWindows.Register();
 
         AvaloniaXamlLoader.Load(this);
+        // The browser engine of the browser chart starts with the program (its Shutdown ends it on exit).
+        CefRuntime.Initialize();
 
         // Crypto mode starts with the Asphalt theme until user data is loaded, which can then
         // apply the user's own theme.

@@ -2,7 +2,7 @@
 // Only the types and members the terminal names.
 namespace Xilium.CefGlue;
 
-/// <summary>The engine's process-wide state: started by the first browser, ended by Shutdown.</summary>
+/// <summary>The engine's process-wide state: started by the program (Initialize), ended by Shutdown.</summary>
 public static class CefRuntime
 {
     private static int _started;

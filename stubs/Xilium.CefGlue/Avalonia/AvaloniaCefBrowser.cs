@@ -1,7 +1,8 @@
 // Stand-in for the engine's Avalonia browser control (Xilium.CefGlue.Avalonia). The engine, a
 // renderer, is not rebuilt: this control shows an empty area, keeps the page address, the objects
-// registered for scripts and the scripts sent to the page (no script runs), and calls the life-span
-// handler when its browser is created (first attach to a window) and closed (Dispose).
+// registered for scripts and the scripts sent to the page (no script runs), and, once the engine is
+// started (CefRuntime.Initialize), makes its browser when first attached to a window: it calls the
+// life-span handler and raises Initialized then, and the life-span handler again when closed (Dispose).
 using Avalonia.Controls;
 using Avalonia.Media;
 using Xilium.CefGlue.Common.Events;
@@ -60,6 +61,9 @@ public class AvaloniaCefBrowser : Control, IDisposable
 
     public event EventHandler<AsyncUnhandledExceptionEventArgs>? UnhandledException;
 
+    /// <summary>Raised once the control's browser is made.</summary>
+    public new event EventHandler? Initialized;
+
     public void ExecuteJavaScript(string code)
     {
         ObjectDisposedException.ThrowIf(_disposed, this);
@@ -102,11 +106,11 @@ public class AvaloniaCefBrowser : Control, IDisposable
 
     private void CreateBrowser()
     {
-        if (_browser != null || _disposed)
+        if (_browser != null || _disposed || !CefRuntime.IsInitialized)
             return;
-        CefRuntime.Initialize();
         _browser = new CefBrowser();
         _browser.MainFrame.Url = _address;
         LifeSpanHandler?.AfterCreated(_browser);
+        Initialized?.Invoke(this, EventArgs.Empty);
     }
 }
