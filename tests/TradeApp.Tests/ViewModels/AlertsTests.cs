@@ -3,7 +3,7 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using Braroro.Enums;
 using TradeApp.Models.TradingSystem.PriceLevels;
-using TradeApp.Tests.Exchanges;
+using TradeApp.Tests.Exchanges.Binance;
 using TradeApp.Tests.Windows;
 using TradeApp.TradingSystem;
 using TradeApp.ViewModels.Tables.Notifications;
@@ -21,9 +21,13 @@ public sealed class AlertsTests
     public async Task ASignalLevel_IsListedActive_AndOnceFired_Triggered()
     {
         await HeadlessSetup.SignInAsync();
-        var symbol = ExchangeTestKit.AddSymbol(ExchangeType.Bybit, "ALERTUSDT", SymbolType.Future, 0.1m, 0.001m);
-        var level = new PriceLevel(Guid.NewGuid(), symbol.Name, ExchangeType.Bybit, SymbolType.Future, PriceLevelType.Signal, DateTime.UtcNow, 100.5m,
-            Colors.Red, 1, false, false, 1, DashStyle.Solid);
+        await StandInExchange.StartAsync();
+        var exchange = TradingCore.ExchangeStorage[ExchangeType.Binance];
+        if (!exchange.SymbolStorage.GetSymbols(SymbolType.Spot).Any(s => s.Name == "ETHUSDT"))
+            Assert.True(await exchange.ConnectMarketDataAsync(null!, new CancellationTokenSource(TimeSpan.FromSeconds(15))));
+        var symbol = exchange.SymbolStorage.GetSymbols(SymbolType.Spot).Single(s => s.Name == "ETHUSDT");
+        var level = new PriceLevel(Guid.NewGuid(), symbol.Name, ExchangeType.Binance, SymbolType.Spot, PriceLevelType.Signal, DateTime.UtcNow, 100.5m,
+            Colors.Red, 1, false, false, symbol.TickSizeCount, DashStyle.Solid);
         symbol.PriceLevels.Add(level);
         var alerts = new AlertsWindowViewModel();
         Dispatcher.UIThread.RunJobs();
@@ -34,6 +38,7 @@ public sealed class AlertsTests
         TradingCore.ExchangeStorage.RaisePriceLevelAlerted(symbol, level);
         Dispatcher.UIThread.RunJobs();
         Assert.True(alerts.ExecutedAlertsViewModel.HasRecords, "the fired level is not listed among the triggered alerts");
+        symbol.PriceLevels.Remove([level]);
         alerts.Dispose();
     }
 }
