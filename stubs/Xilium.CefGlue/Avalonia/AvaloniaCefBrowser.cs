@@ -47,6 +47,9 @@ public class AvaloniaCefBrowser : Control, IDisposable
 
     public bool IsBrowserInitialized => _browser != null;
 
+    /// <summary>The control counts as initialized once its browser is made (Initialized is raised then).</summary>
+    public new bool IsInitialized => _browser != null;
+
     public bool IsDeveloperToolsOpen { get; private set; }
 
     /// <summary>The scripts sent to the page, oldest first.</summary>

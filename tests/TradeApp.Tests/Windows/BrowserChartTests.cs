@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using TradeApp.ViewModels.Docking.Documents;
 using TradeApp.Windows.Chart;
 using Xilium.CefGlue.Avalonia;
 
@@ -26,5 +27,26 @@ public sealed class BrowserChartTests
         Assert.True(allClosed.IsCompleted);
         Assert.True(GlobalChartsTracker.WaitForAllBrowsersToCloseAsync().IsCompleted);
         window.Close();
+    }
+
+    /// <summary>
+    /// The browser chart's view makes its browser when shown (the engine started with the program),
+    /// and the browser's Initialized hands the chart's bus to the page as its script object.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task ChartView_Shown_RegistersItsBusWithTheBrowser()
+    {
+        await HeadlessSetup.SignInAsync();
+        var chart = new ChartViewModel();
+        var view = new ChartWindow { DataContext = chart };
+        // The page has reported itself loaded (its "DOCUMENT LOADED"; the page is not part of the code).
+        chart.IsLoaded = true;
+        var window = new Window { Content = view };
+        window.Show();
+
+        Assert.True(chart.ChartBrowser.IsBrowserInitialized);
+        Assert.Contains("chartBus", chart.ChartBrowser.JavascriptObjects.Keys);
+        window.Close();
+        chart.Dispose();
     }
 }
