@@ -26,6 +26,10 @@ using Serilog;
 using Serilog.Core;
 using Serilog.Events;
 using SkiaSharp;
+using Avalonia.Media;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using TradeApp.Models.TradingSystem.PriceLevels;
 
 namespace TradeApp.Tests.ViewModels;
 
@@ -140,6 +144,24 @@ public sealed class DomStandInTests
         var (bid, ask) = await StandInBestAsync(btc);
         await ExchangeTestKit.WaitForAsync(() => Math.Abs(dom.BestBid - bid) <= 100 && Math.Abs(dom.BestAsk - ask) <= 100,
             $"the DOM shows {dom.BestBid}/{dom.BestAsk}, the stand-in's book {bid}/{ask}");
+        window.Close();
+        dom.Dispose();
+    }
+
+    /// <summary>The price levels editor (the DOM's levels menu) lists the DOM's levels, a row each.</summary>
+    [AvaloniaFact]
+    public async Task LevelsEditor_ListsTheDomsLevels()
+    {
+        var (dom, window, symbol) = await OpenDomAsync(null);
+        var level = new PriceLevel(Guid.NewGuid(), symbol.Name, ExchangeType.Binance, SymbolType.Future, PriceLevelType.Simple, DateTime.UtcNow,
+            symbol.GetRealPrice(dom.BestBid), Colors.Red, 1, false, false, symbol.TickSizeCount, TradeApp.Core.Enums.DashStyle.Solid);
+        symbol.PriceLevels.Add(level);
+        var editor = new PriceLevelsEditor(dom, PriceLevelType.Simple);
+        editor.Show();
+        Dispatcher.UIThread.RunJobs();
+        Assert.Single(editor.GetVisualDescendants().OfType<Button>(), b => b.Name == "ColorPreviewButton");
+        editor.Close();
+        symbol.PriceLevels.Remove([level]);
         window.Close();
         dom.Dispose();
     }
