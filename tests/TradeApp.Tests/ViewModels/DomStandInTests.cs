@@ -82,16 +82,7 @@ public sealed class DomStandInTests
         await ExchangeTestKit.WaitForAsync(() => connection.Account.GetAsset("USDT", AssetType.Future) is not null, "the account shows no balance");
         var (dom, window, symbol) = await OpenDomAsync(connection);
         var domView = dom.OwnerWindow;
-        // Frames as the render thread builds them: the first background sizes the quotes area to its price texts.
-        for (var end = DateTime.UtcNow.AddSeconds(10); domView.QuotesArea.Rect.Width <= 0 || domView.NeedScroll; await Task.Delay(20))
-        {
-            Assert.True(DateTime.UtcNow < end, $"the DOM lays out no quotes: width {domView.QuotesArea.Rect.Width}, scroll to {domView.ScrollToPrice} from {dom.MiddlePrice}, view {domView.Bounds}");
-            // A scroll under way ends where it goes at once (its frames may be many from a far middle).
-            if (domView.NeedScroll)
-                dom.MiddlePrice = domView.ScrollToPrice;
-            domView.BeforeRender(true, true);
-            domView.RenderBackgound(default);
-        }
+        await LayOutAsync(dom);
 
         // Ten rows below the best bid, in the quotes area's price column.
         var price = dom.BestBid - 10 * dom.RenderScalePrice;
@@ -128,7 +119,25 @@ public sealed class DomStandInTests
         dom.Dispose();
     }
 
-    private static async Task<(DomViewModel, Window, Symbol)> OpenDomAsync(IExchangeUserConnection? connection)
+    /// <summary>
+    /// Frames as the render thread builds them, until the first background has sized the quotes area
+    /// to its price texts and no scroll is under way.
+    /// </summary>
+    internal static async Task LayOutAsync(DomViewModel dom)
+    {
+        var domView = dom.OwnerWindow;
+        for (var end = DateTime.UtcNow.AddSeconds(10); domView.QuotesArea.Rect.Width <= 0 || domView.NeedScroll; await Task.Delay(20))
+        {
+            Assert.True(DateTime.UtcNow < end, $"the DOM lays out no quotes: width {domView.QuotesArea.Rect.Width}, scroll to {domView.ScrollToPrice} from {dom.MiddlePrice}, view {domView.Bounds}");
+            // A scroll under way ends where it goes at once (its frames may be many from a far middle).
+            if (domView.NeedScroll)
+                dom.MiddlePrice = domView.ScrollToPrice;
+            domView.BeforeRender(true, true);
+            domView.RenderBackgound(default);
+        }
+    }
+
+    internal static async Task<(DomViewModel, Window, Symbol)> OpenDomAsync(IExchangeUserConnection? connection)
     {
         await StandInExchange.StartAsync();
         var exchange = TradingCore.ExchangeStorage[ExchangeType.Binance];

@@ -47,15 +47,10 @@ namespace TradeApp.Windows.DOM.Elements.General
             ClustersArea = new ClustersArea(_dom, this);
             DealsArea = new DealsArea(_dom, this);
 
+            // The panels take the pointer after the level elements (VisualArea.OnMouseHover visits
+            // the sub-areas last): the deals panel claims every point of its own.
             SubAreas.Add(ClustersArea);
             SubAreas.Add(DealsArea);
-
-            if (!InteractiveElements.TryGetValue(OrderInteractions.Area, out var areaInteractions))
-            {
-                areaInteractions = [];
-                InteractiveElements.Add(OrderInteractions.Area, areaInteractions);
-            }
-            areaInteractions.AddRange(SubAreas);
 
             _dom.ClusterDealsArea = this;
             _dom.DataContextChanged += DOMDataContextChanged;
@@ -368,21 +363,12 @@ namespace TradeApp.Windows.DOM.Elements.General
 
             _priceLevelsNumbers.Clear();
 
-            // Clearing removes the Area entry too, so it is added back below along with the
-            // subareas.
             InteractiveElements.Clear();
             if (!InteractiveElements.TryGetValue(OrderInteractions.Level, out var priceLevelsInteractiveElements))
             {
                 priceLevelsInteractiveElements = [];
                 InteractiveElements.Add(OrderInteractions.Level, priceLevelsInteractiveElements);
             }
-
-            if (!InteractiveElements.TryGetValue(OrderInteractions.Area, out var areaInteractions))
-            {
-                areaInteractions = [];
-                InteractiveElements.Add(OrderInteractions.Area, areaInteractions);
-            }
-            areaInteractions.AddRange(SubAreas);
 
             if (_viewModel is null || _viewModel.Symbol is null)
                 return;
