@@ -2,6 +2,8 @@ using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using TradeApp.Controls.Render.Commands;
+using TradeApp.Core;
 using TradeApp.Tests.Exchanges;
 using TradeApp.ViewModels.Docking.Documents;
 
@@ -54,6 +56,48 @@ public sealed class DomLevelsAndClustersTests
         {
             DomViewModel.IsLevelsProcessing = false;
             symbol.PriceLevels.Remove(symbol.PriceLevels.GetLevelsSnapshot());
+            window.Close();
+            dom.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// With EnableDoubleClickClustersHide on, a double click in the deals area opens the clusters
+    /// panel beside it, and its frames draw the stand-in's trades bucket by bucket.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task Dom_DoubleClickOpensTheClustersPanel_WhichDrawsTheTradesBuckets()
+    {
+        var (dom, window, _) = await DomStandInTests.OpenDomAsync(null);
+        var domView = dom.OwnerWindow;
+        await DomStandInTests.LayOutAsync(dom);
+        var setting = ProgramCore.ConfigManager.DOM.EnableDoubleClickClustersHide;
+        try
+        {
+            ProgramCore.ConfigManager.DOM.EnableDoubleClickClustersHide = true;
+            var at = new Point(domView.DealsArea.Rect.MidX, domView.DealsArea.Rect.MidY);
+            window.MouseMove(at, RawInputModifiers.None);
+            for (var click = 0; click < 2; click++)
+            {
+                window.MouseDown(at, MouseButton.Left, RawInputModifiers.None);
+                window.MouseUp(at, MouseButton.Left, RawInputModifiers.None);
+            }
+            Assert.True(domView.ClustersArea.Rect.Width > 0, "the double click opened no clusters panel");
+
+            await ExchangeTestKit.WaitForAsync(() =>
+            {
+                using var lease = dom.ClustersElements.AcquireClusters(dom.TimeFrame, dom.RenderScalePrice);
+                return lease.Snapshot.Count > 0;
+            }, "no trade reached the clusters");
+            domView.BeforeRender(true, true);
+            var frame = new List<IRenderCommand>();
+            domView.ClustersArea.BuildBackground(ref frame, domView.Options!);
+            // Each bucket drawn is clipped to its own column, inside the panel's own clip.
+            Assert.True(frame.OfType<ClipRectCommand>().Count() > 1, "the clusters panel draws no bucket");
+        }
+        finally
+        {
+            ProgramCore.ConfigManager.DOM.EnableDoubleClickClustersHide = setting;
             window.Close();
             dom.Dispose();
         }

@@ -466,11 +466,6 @@ internal sealed class ClustersArea : VisualArea
             return;
         }
 
-        if (clustersConfig == null)
-        {
-            return;
-        }
-
         if (options is not DomRenderOptions domRenderOptions)
         {
             return;
