@@ -371,8 +371,8 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 						StopPrice = orderPrice
 					};
 					// For a long position, a trigger at or below the best bid counts as
-					// take-profit and one above it as stop-loss.
-					type = orderPrice <= BestBid ? OrderType.AppTakeProfit : OrderType.AppStopLoss;
+					// stop-loss and one above it as take-profit.
+					type = orderPrice <= BestBid ? OrderType.AppStopLoss : OrderType.AppTakeProfit;
 				}
 				else
 				{
@@ -386,8 +386,8 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 						StopPrice = orderPrice
 					};
 					// For a short or no position, a trigger at or above the best ask counts as
-					// take-profit and one below it as stop-loss.
-					type = orderPrice >= BestAsk ? OrderType.AppTakeProfit : OrderType.AppStopLoss;
+					// stop-loss and one below it as take-profit.
+					type = orderPrice >= BestAsk ? OrderType.AppStopLoss : OrderType.AppTakeProfit;
 				}
 
 				if (type is OrderType.AppStopLoss or OrderType.AppTakeProfit)

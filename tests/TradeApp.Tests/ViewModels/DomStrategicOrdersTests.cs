@@ -1,0 +1,79 @@
+using Avalonia;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Braroro.Enums;
+using TradeApp.Models.TradingSystem;
+using TradeApp.Models.TradingSystem.Enums;
+using TradeApp.Models.TradingSystem.Exchanges.Binance;
+using TradeApp.Tests.Exchanges;
+using TradeApp.Tests.Exchanges.Binance;
+using TradeApp.TradingSystem;
+using TradeApp.ViewModels.Docking.Documents;
+using TradeApp.Windows.DOM.Indicators;
+
+namespace TradeApp.Tests.ViewModels;
+
+/// <summary>
+/// Stop-loss and take-profit from the DOM (job 6): with S held, a click on a row sets one for the
+/// position, which the terminal holds (AppStopLoss, AppTakeProfit) until a trade reaches its price.
+/// </summary>
+public sealed class DomStrategicOrdersTests
+{
+    /// <summary>
+    /// For a long position, an S-click four rows under the bid is its stop-loss, and it rests: it
+    /// does not close the position while the price stays over it.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task Dom_SClickUnderALongsPrice_SetsAStopLossThatRests()
+    {
+        await StandInExchange.StartAsync();
+        var exchange = TradingCore.ExchangeStorage[ExchangeType.Binance];
+        var connection = exchange.AddUserConnection(new BinanceUserConnectionSettings(Guid.NewGuid(), "stand-in", 0, default, false, true,
+            new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey)));
+        Assert.True(await connection.ConnectAsync());
+        await ExchangeTestKit.WaitForAsync(() => connection.Account.GetAsset("USDT", AssetType.Future) is not null, "the account shows no balance");
+        var (dom, window, symbol) = await DomStandInTests.OpenDomAsync(connection);
+        var futures = connection.GetUserConnection(SymbolType.Future)!;
+        var before = connection.Account.GetPosition(symbol)?.Quantity ?? 0;
+        var bought = before + symbol.GetLongQuantity(0.001m);
+        try
+        {
+            await futures.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.Market, OrderSide.Buy, DateTime.UtcNow) { Quantity = 0.001m }, "test");
+            await ExchangeTestKit.WaitForAsync(() => connection.Account.GetPosition(symbol)?.Quantity == bought, "the buy opened no long");
+            await DomStandInTests.LayOutAsync(dom);
+            var domView = dom.OwnerWindow;
+            var row = new Point(domView.QuotesArea.Rect.Left + 10, dom.PriceToY(dom.BestBid - 4 * dom.RenderScalePrice));
+            window.MouseMove(row, RawInputModifiers.None);
+            domView.BeforeRender(false, false);
+            DomViewModel.TradingIndicator = IndicatorState.SlTp;
+            window.MouseDown(row, MouseButton.Left, RawInputModifiers.None);
+            window.MouseUp(row, MouseButton.Left, RawInputModifiers.None);
+            DomViewModel.TradingIndicator = IndicatorState.None;
+
+            var handler = TradingCore.TradingSystem.StrategicOrderHandler;
+            await ExchangeTestKit.WaitForAsync(() => handler.GetAppSideOrders(connection, symbol).Count > 0, "the S-click set no order");
+            var stop = Assert.Single(handler.GetAppSideOrders(connection, symbol));
+            Assert.Equal((OrderType.AppStopLoss, OrderSide.Sell), (stop.Type, stop.Side));
+            // The stand-in's trades stay near the bid meanwhile: the stop rests and the long stays open.
+            await Task.Delay(1000);
+            Assert.Same(stop, Assert.Single(handler.GetAppSideOrders(connection, symbol)));
+            Assert.Equal(bought, connection.Account.GetPosition(symbol)?.Quantity);
+        }
+        finally
+        {
+            DomViewModel.TradingIndicator = IndicatorState.None;
+            TradingCore.TradingSystem.StrategicOrderHandler.CancelAppSideOrders(connection, symbol);
+            // The account is left as it was found (the stand-in's account serves every test).
+            var left = (connection.Account.GetPosition(symbol)?.Quantity ?? 0) - before;
+            if (left != 0)
+            {
+                await futures.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.Market, left > 0 ? OrderSide.Sell : OrderSide.Buy, DateTime.UtcNow)
+                    { Quantity = symbol.GetRealQuantity(Math.Abs(left)) }, "test");
+                await ExchangeTestKit.WaitForAsync(() => (connection.Account.GetPosition(symbol)?.Quantity ?? 0) == before, "the long was not closed");
+            }
+            window.Close();
+            dom.Dispose();
+        }
+    }
+}
