@@ -243,6 +243,9 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener
     public void UpdateSettings()
     {
         UserSettings = DOMUserConfig.GetSettings(Symbol, this);
+        // The settings' lot and dollar thresholds are scaled by the symbol's decimals (as OnSettingsChanged does).
+        if (Symbol is not null)
+            UserSettings.UpdateLongValue(Symbol);
         // Every pixel metric is the default value scaled by the same factor and floored. Example:
         // a factor of 1.5 with a padding of 5 gives 7.
         RenderSettings = new VisualSettings
