@@ -487,7 +487,7 @@ internal sealed partial class Market
                 ["e"] = "executionReport", ["E"] = now, ["s"] = order.Symbol, ["c"] = order.ClientId, ["C"] = "", ["S"] = order.Buy ? "BUY" : "SELL",
                 ["o"] = order.Type, ["f"] = order.TimeInForce, ["q"] = D(order.Quantity), ["p"] = D(order.Price), ["P"] = "0", ["x"] = execution,
                 ["X"] = order.Status, ["r"] = "NONE", ["i"] = order.Id, ["l"] = D(lastQuantity), ["z"] = D(order.Filled), ["L"] = D(lastPrice),
-                ["n"] = "0", ["N"] = null, ["T"] = now, ["t"] = fill is null ? -1 : now, ["m"] = fill is not null && fill.Maker == order,
+                ["n"] = "0", ["N"] = fill is null ? null : order.Buy ? _books[order.Symbol].Base : "USDT", ["T"] = now, ["t"] = fill is null ? -1 : now, ["m"] = fill is not null && fill.Maker == order,
                 ["O"] = order.Time, ["Z"] = D(order.QuoteFilled),
             };
             if (fill is not null)

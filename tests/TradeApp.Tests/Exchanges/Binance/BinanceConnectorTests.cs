@@ -172,4 +172,31 @@ public sealed class BinanceConnectorTests
         var message = NotificationService.GetNotificationMessage(AppNotificationInfoAttribute.GetAttribute(AppNotification.ExchangeInvalidExchangeConnectionType))!;
         Assert.Contains(connection.History, line => line.EndsWith(message, StringComparison.Ordinal));
     }
+
+    /// <summary>
+    /// Spot orders are filled through the user stream's executionReport, whose trade names the
+    /// commission's asset: a market buy and the sell back each leave the open orders as filled.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task SpotUserConnection_FilledOrdersLeaveTheOpenOrders()
+    {
+        await StandInExchange.StartAsync();
+        var exchange = TradingCore.ExchangeStorage[ExchangeType.Binance];
+        if (!exchange.SymbolStorage.GetSymbols(SymbolType.Spot).Any(s => s.Name == "BTCUSDT"))
+            Assert.True(await exchange.ConnectMarketDataAsync(null!, new CancellationTokenSource(TimeSpan.FromSeconds(15))));
+        var connection = exchange.AddUserConnection(new BinanceUserConnectionSettings(Guid.NewGuid(), "spot", 0, default, false, true,
+            new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey)));
+        Assert.True(await connection.ConnectAsync());
+        var spot = connection.GetUserConnection(SymbolType.Spot)!;
+        await ExchangeTestKit.WaitForAsync(() => exchange.SymbolStorage.GetSymbols(SymbolType.Spot).Any(s => s.Name == "BTCUSDT"));
+        var symbol = exchange.SymbolStorage.GetSymbols(SymbolType.Spot).Single(s => s.Name == "BTCUSDT");
+
+        foreach (var side in new[] { OrderSide.Buy, OrderSide.Sell })
+        {
+            var order = new Order(string.Empty, symbol, OrderType.Market, side, DateTime.UtcNow) { Quantity = 0.001m };
+            await spot.PlaceNewOrderAsync(order, "test");
+            await ExchangeTestKit.WaitForAsync(() => connection.Account.GetOrders().Any(o => o.ClientID == order.ClientID && o.Status == OrderStatus.Filled),
+                $"the {side} stays open: {connection.Account.GetOrders().FirstOrDefault(o => o.ClientID == order.ClientID)?.Status}");
+        }
+    }
 }
