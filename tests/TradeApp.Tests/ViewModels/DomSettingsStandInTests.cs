@@ -1,4 +1,8 @@
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using TradeApp.Core;
+using TradeApp.Tests.Exchanges.Binance;
+using TradeApp.ViewModels.Docking.Documents;
 using TradeApp.ViewModels.Controls.DOM.Settings;
 
 namespace TradeApp.Tests.ViewModels;
@@ -27,6 +31,39 @@ public sealed class DomSettingsStandInTests
             deals.ResetMinVolumeToHideDealsCommand.Execute().Subscribe();
             window.Close();
             dom.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// The auto-volume switch (P, AutoPopulateVolumesCommand) turned on fills the full scale from the
+    /// book, in dollars and in the symbol's lots at its price, and the values stay while it is on
+    /// (the view's next settings, as a scroll of the middle price takes them, keep them).
+    /// </summary>
+    [AvaloniaFact]
+    public async Task Dom_AutoVolumesOn_KeepTheirValuesInLotsAtTheSymbolsPrice()
+    {
+        await StandInExchange.StartAsync();
+        // A DOM of the workspace (the auto volumes fill every open DOM of the symbol).
+        var start = ProgramCore.DockingManager.CreateStartWindow()!;
+        var (dom, window, symbol) = await DomStandInTests.OpenDomAsync(null,
+            (DomViewModel)ProgramCore.DockingManager.GetFactory().CreateWindowDocument<DomViewModel>(start)!);
+        try
+        {
+            if (dom.UserSettings.GeneralConfig.AutoPopulateVolumes)
+                dom.ToggleAutoPopulateVolumes();
+            dom.ToggleAutoPopulateVolumes();
+            dom.MiddlePrice += 10 * dom.RenderScalePrice;
+
+            var general = dom.UserSettings.GeneralConfig;
+            Assert.True(general.AutoPopulateVolumes);
+            Assert.True(general.FullScaleVolumeInUSD > 0, "the switch reads on with no values");
+            Assert.InRange(general.FullScaleVolume - symbol.GetLotsFromUSD(general.FullScaleVolumeInUSD), -0.01m, 0.01m);
+        }
+        finally
+        {
+            window.Close();
+            dom.Dispose();
+            (start.Host as Window)?.Close();
         }
     }
 }

@@ -137,7 +137,7 @@ public sealed class DomStandInTests
         }
     }
 
-    internal static async Task<(DomViewModel, Window, Symbol)> OpenDomAsync(IExchangeUserConnection? connection)
+    internal static async Task<(DomViewModel, Window, Symbol)> OpenDomAsync(IExchangeUserConnection? connection, DomViewModel? dom = null)
     {
         await StandInExchange.StartAsync();
         var exchange = TradingCore.ExchangeStorage[ExchangeType.Binance];
@@ -147,7 +147,7 @@ public sealed class DomStandInTests
 
         // The DOM's font as the account's settings load it when none is stored (ConfigManager.LoadFromDB).
         ProgramCore.ConfigManager.General.Font = GeneralConfig.DefaultFont;
-        var dom = new DomViewModel { Title = "DOM", CanFloat = false, HasOwnCloseButton = true };
+        dom ??= new DomViewModel { Title = "DOM", CanFloat = false, HasOwnCloseButton = true };
         // Its view as the dock builds a document's view (DocumentViewLocator), in a window.
         var view = new DocumentViewLocator().Build(dom)!;
         var window = new Window { Width = 800, Height = 600, Content = view, DataContext = dom };

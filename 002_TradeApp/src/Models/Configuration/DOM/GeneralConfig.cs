@@ -882,8 +882,8 @@ internal sealed class GeneralConfig
 
     /// <summary>
     /// Each value is taken from global settings only while its local flag is false, so local
-    /// overrides survive. Full-scale and big volumes stay untouched if either the lots flag or the
-    /// USD flag is set. Otherwise only one unit gets the global value and the other is zeroed,
+    /// overrides survive. Full-scale and big volumes stay untouched while auto-populate is on (they
+    /// are its own) or if either the lots flag or the USD flag is set. Otherwise only one unit gets the global value and the other is zeroed,
     /// based on ValuesInLots.
     /// </summary>
     internal void ApplyGlobalSettings(BaseDOMExchangeConfig globalSettings, BaseDOMExchangeBySymbolTypeConfig configBySymbolType)
@@ -906,7 +906,10 @@ internal sealed class GeneralConfig
         if (!IsShowMarkPriceDeltaSetLocally)
             ShowMarkPriceDelta = ProgramCore.ConfigManager.DOM.ShowMarkPriceDelta;
 
-        if (!IsFullScaleVolumeSetLocally &&
+        if (!IsAutoPopulateVolumesSetLocally)
+            AutoPopulateVolumes = ProgramCore.ConfigManager.DOM.AutoPopulateVolumes;
+
+        if (!AutoPopulateVolumes && !IsFullScaleVolumeSetLocally &&
             !IsFullScaleVolumeInUSDSetLocally)
         {
             if (configBySymbolType.ValuesInLots)
@@ -921,7 +924,7 @@ internal sealed class GeneralConfig
             }
         }
 
-        if (!IsBigVolume1SetLocally && !IsBigVolume1InUSDSetLocally)
+        if (!AutoPopulateVolumes && !IsBigVolume1SetLocally && !IsBigVolume1InUSDSetLocally)
         {
             BigVolume1Multiplier = globalSettings.BigVolume1Multiplier;
 
@@ -937,7 +940,7 @@ internal sealed class GeneralConfig
             }
         }
 
-        if (!IsBigVolume2SetLocally && !IsBigVolume2InUSDSetLocally)
+        if (!AutoPopulateVolumes && !IsBigVolume2SetLocally && !IsBigVolume2InUSDSetLocally)
         {
             BigVolume2Multiplier = globalSettings.BigVolume2Multiplier;
 
@@ -952,9 +955,6 @@ internal sealed class GeneralConfig
                 BigVolume2InUSD = configBySymbolType.EffectiveBigVolume2;
             }
         }
-
-        if (!IsAutoPopulateVolumesSetLocally)
-            AutoPopulateVolumes = ProgramCore.ConfigManager.DOM.AutoPopulateVolumes;
 
         // The iceberg options have no global source here. When they are not set locally, they are
         // reset to these fixed values every time global settings are applied.
@@ -999,24 +999,25 @@ internal sealed class GeneralConfig
 
     /// <summary>
     /// This path is for crypto products, and the priority is the reverse of the non-crypto one.
-    /// Lots set locally drive dollars, and otherwise dollars drive lots. The results are rounded
-    /// up, and each assignment raises OnGlobalSettingsChanged if the value changed.
+    /// Lots set locally drive dollars, and otherwise dollars drive lots. Dollars are rounded up to
+    /// whole dollars and lots to the symbol's step, and each assignment raises
+    /// OnGlobalSettingsChanged if the value changed.
     /// </summary>
     private void UpdateCryptoValues(Symbol symbol)
     {
         if (IsFullScaleVolumeSetLocally)
             FullScaleVolumeInUSD = Math.Ceiling(FullScaleVolume * symbol.GetRealPrice(symbol.OrderBook.BestAsk));
         else
-            FullScaleVolume = Math.Ceiling(symbol.GetLotsFromUSD(FullScaleVolumeInUSD));
+            FullScaleVolume = symbol.GetLotsFromUSD(FullScaleVolumeInUSD);
 
         if (IsBigVolume1SetLocally)
             BigVolume1InUSD = Math.Ceiling(BigVolume1 * symbol.GetRealPrice(symbol.OrderBook.BestAsk));
         else
-            BigVolume1 = Math.Ceiling(symbol.GetLotsFromUSD(BigVolume1InUSD));
+            BigVolume1 = symbol.GetLotsFromUSD(BigVolume1InUSD);
 
         if (IsBigVolume2SetLocally)
             BigVolume2InUSD = Math.Ceiling(BigVolume2 * symbol.GetRealPrice(symbol.OrderBook.BestAsk));
         else
-            BigVolume2 = Math.Ceiling(symbol.GetLotsFromUSD(BigVolume2InUSD));
+            BigVolume2 = symbol.GetLotsFromUSD(BigVolume2InUSD);
     }
 }
