@@ -1,4 +1,3 @@
-using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using TradeApp.Core;
 using TradeApp.Tests.Exchanges.Binance;
@@ -63,7 +62,7 @@ public sealed class DomSettingsStandInTests
         {
             window.Close();
             dom.Dispose();
-            (start.Host as Window)?.Close();
+            ProgramCore.DockingManager.GetFactory().RemoveWindow(start);
         }
     }
 }
