@@ -85,16 +85,7 @@ public sealed class DomStandInTests
         var connection = await ConnectAsync();
         var (dom, window, symbol) = await OpenDomAsync(connection);
         var domView = dom.OwnerWindow;
-        // Frames as the render thread builds them: the first background sizes the quotes area to its price texts.
-        for (var end = DateTime.UtcNow.AddSeconds(10); domView.QuotesArea.Rect.Width <= 0 || domView.NeedScroll; await Task.Delay(20))
-        {
-            Assert.True(DateTime.UtcNow < end, $"the DOM lays out no quotes: width {domView.QuotesArea.Rect.Width}, scroll to {domView.ScrollToPrice} from {dom.MiddlePrice}, view {domView.Bounds}");
-            // A scroll under way ends where it goes at once (its frames may be many from a far middle).
-            if (domView.NeedScroll)
-                dom.MiddlePrice = domView.ScrollToPrice;
-            domView.BeforeRender(true, true);
-            domView.RenderBackgound(default);
-        }
+        await LayOutAsync(dom);
 
         // Ten rows below the best bid, in the quotes area's price column.
         var price = dom.BestBid - 10 * dom.RenderScalePrice;
@@ -296,13 +287,31 @@ public sealed class DomStandInTests
         }
     }
 
-    private static async Task<(DomViewModel, Window, Symbol)> OpenDomAsync(IExchangeUserConnection? connection)
+    /// <summary>
+    /// Frames as the render thread builds them, until the first background has sized the quotes area
+    /// to its price texts and no scroll is under way.
+    /// </summary>
+    internal static async Task LayOutAsync(DomViewModel dom)
+    {
+        var domView = dom.OwnerWindow;
+        for (var end = DateTime.UtcNow.AddSeconds(10); domView.QuotesArea.Rect.Width <= 0 || domView.NeedScroll; await Task.Delay(20))
+        {
+            Assert.True(DateTime.UtcNow < end, $"the DOM lays out no quotes: width {domView.QuotesArea.Rect.Width}, scroll to {domView.ScrollToPrice} from {dom.MiddlePrice}, view {domView.Bounds}");
+            // A scroll under way ends where it goes at once (its frames may be many from a far middle).
+            if (domView.NeedScroll)
+                dom.MiddlePrice = domView.ScrollToPrice;
+            domView.BeforeRender(true, true);
+            domView.RenderBackgound(default);
+        }
+    }
+
+    internal static async Task<(DomViewModel, Window, Symbol)> OpenDomAsync(IExchangeUserConnection? connection, DomViewModel? dom = null)
     {
         var symbol = await StandInSymbolAsync("ETHUSDT");
 
         // The DOM's font as the account's settings load it when none is stored (ConfigManager.LoadFromDB).
         ProgramCore.ConfigManager.General.Font = GeneralConfig.DefaultFont;
-        var dom = new DomViewModel { Title = "DOM", CanFloat = false, HasOwnCloseButton = true };
+        dom ??= new DomViewModel { Title = "DOM", CanFloat = false, HasOwnCloseButton = true };
         // Its view as the dock builds a document's view (DocumentViewLocator), in a window.
         var view = new DocumentViewLocator().Build(dom)!;
         var window = new Window { Width = 800, Height = 600, Content = view, DataContext = dom };

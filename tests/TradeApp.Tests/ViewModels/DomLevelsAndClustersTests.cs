@@ -1,0 +1,105 @@
+using Avalonia;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using TradeApp.Controls.Render.Commands;
+using TradeApp.Core;
+using TradeApp.Tests.Exchanges;
+using TradeApp.ViewModels.Docking.Documents;
+
+namespace TradeApp.Tests.ViewModels;
+
+/// <summary>
+/// The DOM's price levels and clusters panel (job 6) on the stand-in exchange's symbol, as the user
+/// works them with the mouse in the view.
+/// </summary>
+public sealed class DomLevelsAndClustersTests
+{
+    /// <summary>
+    /// A level made by an L-click in the deals area is dragged to another row by its line, and an
+    /// L-click on its row deletes it alone (the level's line takes the pointer, not the deals area
+    /// under it, which would add a second level or nothing).
+    /// </summary>
+    [AvaloniaFact]
+    public async Task Dom_ALevelIsDraggedByItsLineAndDeletedByAnLClickOnIt()
+    {
+        var (dom, window, symbol) = await DomStandInTests.OpenDomAsync(null);
+        var domView = dom.OwnerWindow;
+        await DomStandInTests.LayOutAsync(dom);
+        domView.BeforeRender(true, true);
+        long from = dom.BestBid - 5 * dom.RenderScalePrice, to = from - 3 * dom.RenderScalePrice;
+        // Each press 40 px beside the last (in the deals area), so that none counts as a double click.
+        Point At(int press, long price) => new(domView.DealsArea.Rect.MidX + 40 * (press - 1), dom.PriceToY(price));
+        void Drag(int press, long price, long toPrice)
+        {
+            window.MouseMove(At(press, price), RawInputModifiers.None);
+            window.MouseDown(At(press, price), MouseButton.Left, RawInputModifiers.None);
+            if (toPrice != price)
+                window.MouseMove(At(press, toPrice), RawInputModifiers.LeftMouseButton);
+            window.MouseUp(At(press, toPrice), MouseButton.Left, RawInputModifiers.None);
+        }
+        try
+        {
+            DomViewModel.IsLevelsProcessing = true;
+            Drag(0, from, from);
+            DomViewModel.IsLevelsProcessing = false;
+            await ExchangeTestKit.WaitForAsync(() => domView.ClusterDealsArea.HasLevel(from), "an L-click made no level");
+
+            Drag(1, from, to);
+            Assert.Equal([to], symbol.PriceLevels.GetLevelsSnapshot().Select(l => l.PriceLong));
+
+            DomViewModel.IsLevelsProcessing = true;
+            Drag(2, to, to);
+            Assert.Empty(symbol.PriceLevels.GetLevelsSnapshot());
+        }
+        finally
+        {
+            DomViewModel.IsLevelsProcessing = false;
+            symbol.PriceLevels.Remove(symbol.PriceLevels.GetLevelsSnapshot());
+            window.Close();
+            dom.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// With EnableDoubleClickClustersHide on, a double click in the deals area opens the clusters
+    /// panel beside it, and its frames draw the stand-in's trades bucket by bucket.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task Dom_DoubleClickOpensTheClustersPanel_WhichDrawsTheTradesBuckets()
+    {
+        var (dom, window, _) = await DomStandInTests.OpenDomAsync(null);
+        var domView = dom.OwnerWindow;
+        await DomStandInTests.LayOutAsync(dom);
+        var setting = ProgramCore.ConfigManager.DOM.EnableDoubleClickClustersHide;
+        try
+        {
+            ProgramCore.ConfigManager.DOM.EnableDoubleClickClustersHide = true;
+            var at = new Point(domView.DealsArea.Rect.MidX, domView.DealsArea.Rect.MidY);
+            window.MouseMove(at, RawInputModifiers.None);
+            for (var click = 0; click < 2; click++)
+            {
+                window.MouseDown(at, MouseButton.Left, RawInputModifiers.None);
+                window.MouseUp(at, MouseButton.Left, RawInputModifiers.None);
+            }
+            Assert.True(domView.ClustersArea.Rect.Width > 0, "the double click opened no clusters panel");
+
+            await ExchangeTestKit.WaitForAsync(() =>
+            {
+                using var lease = dom.ClustersElements.AcquireClusters(dom.TimeFrame, dom.RenderScalePrice);
+                return lease.Snapshot.Count > 0;
+            }, "no trade reached the clusters");
+            domView.BeforeRender(true, true);
+            var frame = new List<IRenderCommand>();
+            domView.ClustersArea.BuildBackground(ref frame, domView.Options!);
+            // Each bucket drawn is clipped to its own column, inside the panel's own clip.
+            Assert.True(frame.OfType<ClipRectCommand>().Count() > 1, "the clusters panel draws no bucket");
+        }
+        finally
+        {
+            ProgramCore.ConfigManager.DOM.EnableDoubleClickClustersHide = setting;
+            window.Close();
+            dom.Dispose();
+        }
+    }
+}

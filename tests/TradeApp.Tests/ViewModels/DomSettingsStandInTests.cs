@@ -1,0 +1,68 @@
+using Avalonia.Headless.XUnit;
+using TradeApp.Core;
+using TradeApp.Tests.Exchanges.Binance;
+using TradeApp.ViewModels.Docking.Documents;
+using TradeApp.ViewModels.Controls.DOM.Settings;
+
+namespace TradeApp.Tests.ViewModels;
+
+/// <summary>
+/// The DOM's own settings (job 6) on the stand-in exchange's symbol, as its settings window edits them.
+/// </summary>
+public sealed class DomSettingsStandInTests
+{
+    /// <summary>
+    /// Deals → MinVolumeToHideDeals 0.1 hides the trades under 0.1 of the symbol's lots (the
+    /// threshold in the symbol's decimals, not in DealsConfig's default 8).
+    /// </summary>
+    [AvaloniaFact]
+    public async Task Dom_MinVolumeToHideDeals_IsInTheSymbolsLots()
+    {
+        var (dom, window, symbol) = await DomStandInTests.OpenDomAsync(null);
+        var deals = new DealsDOMSettingsViewModel(dom.Symbol, dom.UserSettings.DealsConfig);
+        try
+        {
+            deals.MinVolumeToHideDeals = 0.1m;
+            Assert.Equal(symbol.GetLongQuantity(0.1m), dom.UserSettings.DealsConfig.MinVolumeToHideDealsLong);
+        }
+        finally
+        {
+            deals.ResetMinVolumeToHideDealsCommand.Execute().Subscribe();
+            window.Close();
+            dom.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// The auto-volume switch (P, AutoPopulateVolumesCommand) turned on fills the full scale from the
+    /// book, in dollars and in the symbol's lots at its price, and the values stay while it is on
+    /// (the view's next settings, as a scroll of the middle price takes them, keep them).
+    /// </summary>
+    [AvaloniaFact]
+    public async Task Dom_AutoVolumesOn_KeepTheirValuesInLotsAtTheSymbolsPrice()
+    {
+        await StandInExchange.StartAsync();
+        // A DOM of the workspace (the auto volumes fill every open DOM of the symbol).
+        var start = ProgramCore.DockingManager.CreateStartWindow()!;
+        var (dom, window, symbol) = await DomStandInTests.OpenDomAsync(null,
+            (DomViewModel)ProgramCore.DockingManager.GetFactory().CreateWindowDocument<DomViewModel>(start)!);
+        try
+        {
+            if (dom.UserSettings.GeneralConfig.AutoPopulateVolumes)
+                dom.ToggleAutoPopulateVolumes();
+            dom.ToggleAutoPopulateVolumes();
+            dom.MiddlePrice += 10 * dom.RenderScalePrice;
+
+            var general = dom.UserSettings.GeneralConfig;
+            Assert.True(general.AutoPopulateVolumes);
+            Assert.True(general.FullScaleVolumeInUSD > 0, "the switch reads on with no values");
+            Assert.InRange(general.FullScaleVolume - symbol.GetLotsFromUSD(general.FullScaleVolumeInUSD), -0.01m, 0.01m);
+        }
+        finally
+        {
+            window.Close();
+            dom.Dispose();
+            ProgramCore.DockingManager.GetFactory().RemoveWindow(start);
+        }
+    }
+}
