@@ -1,10 +1,10 @@
 // Stand-in for the terminal's account server (sign-in and the account services), which cannot be
 // had here: a sign-in service, so a plain stand-in. It answers the calls the terminal makes
 // (BraroroAuthorizer, BraroroLK and its services) from its own state: one account, given at start,
-// whose sign-in issues the service key pair that every signed call must carry; messages, teams,
-// limits, risk settings, cloud config sections and leverages held in memory; and the account
-// websocket (/ws/connect/) that pings its clients. Replies have the shapes the terminal's reply
-// models read.
+// whose sign-in issues the service key pair that every signed call must carry; messages, teams
+// (TeamAlerts.cs), limits, risk settings, cloud config sections and leverages held in memory; an
+// update offer (UpdateOffer.cs); and the account websocket (/ws/connect/) that pings its clients
+// and carries team alerts. Replies have the shapes the terminal's reply models read.
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
@@ -14,7 +14,7 @@ using System.Text.Json.Nodes;
 
 namespace TradeApp.Stubs.AccountServer;
 
-public sealed class AccountServerOptions
+public sealed partial class AccountServerOptions
 {
     public required string Login { get; init; }
     public required string Password { get; init; }
@@ -37,11 +37,12 @@ public static class AccountServerApp
         app.MapPost("/v1/terminal/login", state.SignInAsync);
         app.MapGet("/v1/ws/key/", (HttpRequest r) => state.Signed(r, () => new { key = state.NewSocketKey() }));
         app.Map("/ws/connect/", state.SocketAsync);
-        app.MapGet("/v2/messages/", (HttpRequest r) => state.Signed(r, () => new { messages = state.Messages.OrderBy(m => m.Created).Select(m => m.ToReply()) }));
+        // The terminal takes each message it is sent as unread, so a message once read is no longer sent.
+        app.MapGet("/v2/messages/", (HttpRequest r) => state.Signed(r, () => new { messages = state.Messages.Where(m => !m.Seen).OrderBy(m => m.Created).Select(m => m.ToReply()) }));
         app.MapPost("/v2/messages/read", (HttpRequest r) => state.Signed(r, () => state.ReadAllMessages()));
-        app.MapGet("/v1/teams/", (HttpRequest r) => state.Signed(r, () => Array.Empty<object>()));
-        app.MapGet("/v1/teams/alert_presets/", (HttpRequest r) => state.Signed(r, () => Array.Empty<object>()));
-        app.MapGet("/v1/teams/alerts/history/", (HttpRequest r) => state.Signed(r, () => Array.Empty<object>()));
+        app.MapGet("/v1/teams/", (HttpRequest r) => state.Signed(r, () => state.Teams.Teams));
+        app.MapGet("/v1/teams/alert_presets/", (HttpRequest r) => state.Signed(r, () => state.Teams.Presets));
+        app.MapGet("/v1/teams/alerts/history/", (HttpRequest r) => state.Signed(r, state.Teams.History));
         app.MapGet("/v1/users/limits/", (HttpRequest r) => state.Signed(r, () => state.Limits));
         app.MapGet("/v1/rms/settings/", (HttpRequest r) => state.Signed(r, () => new[] { new { block_until = (string?)null } }));
         app.MapGet("/v1/terminal/cloud_config/time/", (HttpRequest r) => state.Signed(r, () => new { time = DateTimeOffset.UtcNow.ToUnixTimeSeconds() }));
@@ -60,6 +61,7 @@ public static class AccountServerApp
         app.MapPost("/v2/terminal/validatekey", (HttpRequest r) => state.Signed(r, () => Results.NotFound()));
         // No wallet is referred by this stand-in.
         app.MapPost("/v1/terminal/validateasterref", (HttpRequest r) => state.Signed(r, () => Results.StatusCode(403)));
+        UpdateOffer.Map(app, options);
         return app;
     }
 }
@@ -74,7 +76,8 @@ internal sealed class AccountState(AccountServerOptions options)
 
     internal List<Message> Messages { get; } = [new("Welcome: this account is served by the local stand-in.", DateTime.UtcNow)];
     internal object Limits { get; } = new { title = "Stand-in", level_signal_limit = 100, level_signal_created = 0, level_server_crossed_limit = 20, level_server_crossed_created = 0 };
-    private (bool Enabled, bool Levels) _cloudSwitches;
+    private (bool Enabled, bool Levels) _cloudSwitches = (options.CloudSync, options.CloudSync);
+    internal TeamAlerts Teams { get; } = new(options);
     internal ConcurrentDictionary<string, JsonNode> Leverages { get; } = new(StringComparer.OrdinalIgnoreCase);
 
     internal async Task<IResult> SignInAsync(HttpRequest request)
@@ -94,11 +97,11 @@ internal sealed class AccountState(AccountServerOptions options)
         }
 
         // The listing, density-lifetime, open-interest and history services are not run by this
-        // stand-in, so their address lists stay empty. No update is offered (UpdateInfo null), and
-        // no GoldRush key is held: the GoldKey carries an empty one.
+        // stand-in, so their address lists stay empty. An update is offered only when the start names
+        // a version, and no GoldRush key is held: the GoldKey carries an empty one.
         return Results.Json(new Dictionary<string, object?>
         {
-            ["IsValid"] = true, ["Message"] = Array.Empty<object>(), ["UpdateInfo"] = null,
+            ["IsValid"] = true, ["Message"] = Array.Empty<object>(), ["UpdateInfo"] = UpdateOffer.Info(options, request),
             ["uid"] = "standin-" + options.Login, ["knowledgebase"] = new { root = Array.Empty<object>() },
             ["qServerAddress"] = Array.Empty<string>(), ["VolumesTtlServerAddress"] = Array.Empty<string>(),
             ["OpenInterestServerAddress"] = Array.Empty<string>(), ["HistoryServerAddress"] = Array.Empty<string>(),
@@ -172,29 +175,39 @@ internal sealed class AccountState(AccountServerOptions options)
         }
 
         using var socket = await context.WebSockets.AcceptWebSocketAsync().ConfigureAwait(false);
+        var client = Teams.Join(socket);
         using var pinger = new PeriodicTimer(options.PingPeriod);
         var ping = Encoding.UTF8.GetBytes("{\"type\":\"ping\"}");
         var pings = Task.Run(async () =>
         {
             while (await pinger.WaitForNextTickAsync().ConfigureAwait(false) && socket.State == WebSocketState.Open)
-                await socket.SendAsync(ping, WebSocketMessageType.Text, true, context.RequestAborted).ConfigureAwait(false);
+                await client.SendRawAsync(ping).ConfigureAwait(false);
         });
         var buffer = new byte[16 * 1024];
+        using var message = new MemoryStream();
         try
         {
-            // Client messages (pong, team alerts, cloud config updates) are read and dropped: no
-            // team exists here and the cloud config is taken over REST.
+            // Team alerts are handed to the teams; other client messages (pong, cloud config
+            // updates) are read and dropped: the cloud config is taken over REST.
             while (socket.State == WebSocketState.Open)
             {
                 var received = await socket.ReceiveAsync(buffer, context.RequestAborted).ConfigureAwait(false);
                 if (received.MessageType == WebSocketMessageType.Close)
                     await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None).ConfigureAwait(false);
+                message.Write(buffer, 0, received.Count);
+                if (!received.EndOfMessage || received.MessageType != WebSocketMessageType.Text)
+                    continue;
+                var node = JsonNode.Parse(message.ToArray());
+                message.SetLength(0);
+                if (node?["type"]?.ToString() == "alert.send" && node["data"] is JsonObject alert)
+                    await Teams.SendAsync(client, alert).ConfigureAwait(false);
             }
         }
-        catch (Exception e) when (e is WebSocketException or OperationCanceledException)
+        catch (Exception e) when (e is WebSocketException or OperationCanceledException or JsonException)
         {
         }
 
+        Teams.Leave(client);
         pinger.Dispose();
         await pings.ConfigureAwait(false);
     }
