@@ -71,8 +71,8 @@ internal sealed class AccountState(AccountServerOptions options)
     private readonly ConcurrentDictionary<string, byte> _socketKeys = new();
     private readonly Lock _sync = new();
     private readonly Dictionary<string, (long Version, List<JsonNode?> Data)> _cloudSections = new(StringComparer.OrdinalIgnoreCase);
-    private string _apiKey = string.Empty;
-    private string _secretKey = string.Empty;
+    // Every sign-in's key pair stays valid, so terminals signed in to the account side by side keep working.
+    private readonly ConcurrentDictionary<string, string> _keyPairs = new();
 
     internal List<Message> Messages { get; } = [new("Welcome: this account is served by the local stand-in.", DateTime.UtcNow)];
     internal object Limits { get; } = new { title = "Stand-in", level_signal_limit = 100, level_signal_created = 0, level_server_crossed_limit = 20, level_server_crossed_created = 0 };
@@ -90,11 +90,8 @@ internal sealed class AccountState(AccountServerOptions options)
         if (!string.Equals(login, options.Login, StringComparison.OrdinalIgnoreCase) || password != options.Password)
             return Results.Json(new Dictionary<string, object> { ["IsValid"] = false, ["Message"] = Array.Empty<object>() }, statusCode: 401);
 
-        lock (_sync)
-        {
-            _apiKey = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16));
-            _secretKey = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32));
-        }
+        var (apiKey, secretKey) = (Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16)), Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32)));
+        _keyPairs[apiKey] = secretKey;
 
         // The listing, density-lifetime, open-interest and history services are not run by this
         // stand-in, so their address lists stay empty. An update is offered only when the start names
@@ -106,7 +103,7 @@ internal sealed class AccountState(AccountServerOptions options)
             ["qServerAddress"] = Array.Empty<string>(), ["VolumesTtlServerAddress"] = Array.Empty<string>(),
             ["OpenInterestServerAddress"] = Array.Empty<string>(), ["HistoryServerAddress"] = Array.Empty<string>(),
             ["qTimestamp"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString(), ["qApiKey"] = string.Empty,
-            ["ApiKey"] = _apiKey, ["SecretKey"] = _secretKey, ["GoldKey"] = EncryptForProgram(string.Empty),
+            ["ApiKey"] = apiKey, ["SecretKey"] = secretKey, ["GoldKey"] = EncryptForProgram(string.Empty),
         });
     }
 
@@ -129,7 +126,7 @@ internal sealed class AccountState(AccountServerOptions options)
     }
 
     /// <summary>
-    /// Answers a signed call: the key must be the one the last sign-in issued, and a V2 signature
+    /// Answers a signed call: the key must be one a sign-in issued, and a V2 signature
     /// (X-Timestamp present) or a V1 signature over a call without body must match.
     /// </summary>
     internal IResult Signed(HttpRequest request, Func<object> reply, string body = "")
@@ -142,9 +139,7 @@ internal sealed class AccountState(AccountServerOptions options)
 
     private bool IsSigned(HttpRequest request, string body)
     {
-        string apiKey, secretKey;
-        lock (_sync) (apiKey, secretKey) = (_apiKey, _secretKey);
-        if (apiKey.Length == 0 || request.Headers["X-Vat-Api-Key"] != apiKey)
+        if (!_keyPairs.TryGetValue(request.Headers["X-Vat-Api-Key"].ToString(), out var secretKey))
             return false;
         var signature = request.Headers["Signature"].ToString();
         var query = request.QueryString.HasValue ? request.QueryString.Value![1..] : string.Empty;
