@@ -238,6 +238,9 @@ sealed partial class MainWindow : TradeAppBaseHostWindow<MainWindowViewModel>, I
         
         NotificationManager = new UserNotificationsManager(this);
         _titleController = new WindowTitleController(this, ProgramCore.DockingManager);
+        // Team alerts from the other members show in the window's team-alert control.
+        TradeApp.TradingSystem.TradingCore.BraroroLK.BraroroTeams.OnAlertReceived += OnBraroroAlertReceived;
+        Closed += (_, _) => TradeApp.TradingSystem.TradingCore.BraroroLK.BraroroTeams.OnAlertReceived -= OnBraroroAlertReceived;
     }
 
     #endregion
