@@ -182,8 +182,8 @@ internal sealed class AccountState(AccountServerOptions options)
         using var message = new MemoryStream();
         try
         {
-            // Team alerts are handed to the teams; other client messages (pong, cloud config
-            // updates) are read and dropped: the cloud config is taken over REST.
+            // Team alerts are handed to the teams and cloud config updates applied; other client
+            // messages (pong) are read and dropped.
             while (socket.State == WebSocketState.Open)
             {
                 var received = await socket.ReceiveAsync(buffer, context.RequestAborted).ConfigureAwait(false);
@@ -196,6 +196,8 @@ internal sealed class AccountState(AccountServerOptions options)
                 message.SetLength(0);
                 if (node?["type"]?.ToString() == "alert.send" && node["data"] is JsonObject alert)
                     await Teams.SendAsync(client, alert).ConfigureAwait(false);
+                else if (node?["type"]?.ToString() == "cloud_config.client_update" && node["data"] is JsonObject update)
+                    await CloudUpdateAsync(client, update).ConfigureAwait(false);
             }
         }
         catch (Exception e) when (e is WebSocketException or OperationCanceledException or JsonException)
@@ -205,6 +207,23 @@ internal sealed class AccountState(AccountServerOptions options)
         Teams.Leave(client);
         pinger.Dispose();
         await pings.ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// A cloud config change sent on the socket: acknowledged to the sender, and sent on to the
+    /// account's other sockets (its other devices) as a server update.
+    /// </summary>
+    private async Task CloudUpdateAsync(AccountSocket sender, JsonObject update)
+    {
+        var section = update["section"]?.ToString() ?? string.Empty;
+        var action = update["action"]?.ToString();
+        var (previous, version) = ApplyCloudChanges(section, [(action, update["body"])]);
+        await sender.SendAsync("cloud_config.client_update_ok", new JsonObject { ["section"] = section, ["prev_version"] = previous, ["new_version"] = version }).ConfigureAwait(false);
+        await Teams.BroadcastAsync(sender, "cloud_config.server_update", new JsonObject
+        {
+            ["section"] = section, ["prev_version"] = previous, ["new_version"] = version,
+            ["data"] = new JsonArray(new JsonObject { ["action"] = action, ["settings_data"] = update["body"]?.DeepClone() }),
+        }).ConfigureAwait(false);
     }
 
     internal object ReadAllMessages()
@@ -253,24 +272,55 @@ internal sealed class AccountState(AccountServerOptions options)
     }
 
     /// <summary>
-    /// A POST replaces a section with the snapshot sent; a PUT adds the changes sent to it. Either
-    /// gives the section a new version, acknowledged as the terminal reads it.
+    /// A POST replaces each section in "configs" with the snapshot sent ("data"); a PUT applies the
+    /// changes sent ("data": action and settings_data). Either gives the section a new version,
+    /// acknowledged as the terminal reads it.
     /// </summary>
     internal async Task<IResult> UpdateCloudSectionAsync(HttpRequest request, bool replace)
     {
         var body = await ReadBodyAsync(request).ConfigureAwait(false);
         return Signed(request, () =>
         {
-            var node = JsonNode.Parse(body);
-            var section = node?["section"]?.ToString() ?? string.Empty;
-            var items = node?["data"] is JsonArray array ? array.Select(x => x?.DeepClone()).ToList() : [];
-            lock (_sync)
+            var configs = JsonNode.Parse(body)?["configs"] as JsonArray ?? [];
+            return configs.Select(config =>
             {
-                var (version, data) = _cloudSections.GetValueOrDefault(section, (0L, []));
-                _cloudSections[section] = (version + 1, replace ? items : [.. data, .. items]);
-                return new[] { new { section, prev_version = version, new_version = version + 1 } };
-            }
+                var section = config?["section"]?.ToString() ?? string.Empty;
+                var items = config?["data"] is JsonArray array ? array : [];
+                var (previous, version) = replace
+                    ? ReplaceCloudSection(section, items)
+                    : ApplyCloudChanges(section, items.Select(x => (x?["action"]?.ToString(), x?["settings_data"])));
+                return new { section, prev_version = previous, new_version = version };
+            }).ToArray();
         }, body);
+    }
+
+    private (long Previous, long Version) ReplaceCloudSection(string section, JsonArray items)
+    {
+        lock (_sync)
+        {
+            var (version, _) = _cloudSections.GetValueOrDefault(section, (0L, []));
+            _cloudSections[section] = (version + 1, [.. items.Select(x => x?.DeepClone())]);
+            return (version, version + 1);
+        }
+    }
+
+    /// <summary>Creates, updates or deletes a section's records by their "id", as a REST PUT or the socket's "cloud_config.client_update" sends them.</summary>
+    internal (long Previous, long Version) ApplyCloudChanges(string section, IEnumerable<(string? Action, JsonNode? Data)> changes)
+    {
+        lock (_sync)
+        {
+            var (version, data) = _cloudSections.GetValueOrDefault(section, (0L, []));
+            foreach (var (action, item) in changes)
+            {
+                var id = item?["id"]?.ToString();
+                data.RemoveAll(x => x?["id"]?.ToString() == id);
+                if (action != "DELETE")
+                    data.Add(item?.DeepClone());
+            }
+
+            _cloudSections[section] = (version + 1, data);
+            return (version, version + 1);
+        }
     }
 
     internal async Task<IResult> SetLeverageAsync(HttpRequest request)

@@ -51,6 +51,13 @@ internal sealed class TeamAlerts
 
     internal void Leave(AccountSocket client) => _sockets.TryRemove(client, out _);
 
+    /// <summary>Sends a message to the account's open sockets but one.</summary>
+    internal async Task BroadcastAsync(AccountSocket except, string type, JsonObject data)
+    {
+        foreach (var client in _sockets.Keys.Where(x => x != except))
+            await client.SendAsync(type, data.DeepClone()).ConfigureAwait(false);
+    }
+
     internal async Task SendAsync(AccountSocket sender, JsonObject alert)
     {
         var uuid = alert["uuid"]?.ToString() ?? string.Empty;
