@@ -9,7 +9,10 @@ using TradeApp.Core.Converters.JSON;
 using TradeApp.Core.Extensions;
 using TradeApp.Models.Authorization;
 using TradeApp.Models.TradingSystem.BraroroLK;
+using TradeApp.Models.TradingSystem.BraroroLK.CloudConfig;
 using TradeApp.Models.TradingSystem.BraroroLK.CloudConfig.REST;
+using TradeApp.Models.TradingSystem.BraroroLK.CloudConfig.Socket;
+using TradeApp.Models.TradingSystem.BraroroLK.Mappers;
 using TradeApp.Models.TradingSystem.BraroroLK.Socket;
 using TradeApp.Models.TradingSystem.BraroroLK.Teams;
 using TradeApp.Models.TradingSystem.Enums;
@@ -149,6 +152,43 @@ public sealed class AccountServerJobsTests : IAsyncLifetime
 
         // BraroroCloudConfig.GetSettingsAsync: levels sync is on only when both switches are.
         Assert.True(settings.Enabled && settings.Levels is { Enabled: true });
+    }
+
+    private static async Task<byte[]> ReceiveAsync(ClientWebSocket socket)
+    {
+        var buffer = new byte[16 * 1024];
+        var received = await socket.ReceiveAsync(buffer, TestContext.Current.CancellationToken);
+        return buffer.AsSpan(0, received.Count).ToArray();
+    }
+
+    [Fact]
+    public async Task PriceLevel_SentOnTheAccountSocket_IsAckedKeptAndSentToTheAccountsOtherDevice()
+    {
+        using var device = await ConnectAsync();
+        using var other = await ConnectAsync();
+        var level = new BraroroPriceLevelConfig { Id = Guid.NewGuid(), Timestamp = 1_000, Symbol = "BTCUSDT" };
+
+        // What BraroroCloudConfig.SendCloudConfigUpdate sends while the socket is up.
+        var request = new BraroroSocketRequest("cloud_config.client_update", new Dictionary<string, object?>
+        {
+            ["version"] = 0L, ["section"] = BraroroCloudConfigSectionType.LEVELS, ["action"] = BraroroCloudConfigAction.CREATE, ["body"] = level,
+        });
+        await device.SendAsync(Encoding.UTF8.GetBytes(request.RequestStr), WebSocketMessageType.Text, true, TestContext.Current.CancellationToken);
+
+        var ack = SpanJson.JsonSerializer.Generic.Utf8.Deserialize<BraroroSocketMessage<BraroroCloudConfigClientUpdateMessage>>(await ReceiveAsync(device));
+        Assert.Equal(("cloud_config.client_update_ok", 1L), (ack.Type, ack.Data.NewVersion));
+        var update = Assert.Single(BraroroCloudConfigParser.ParseLevelUpdates(await ReceiveAsync(other)));
+        Assert.Equal(level.Id, Assert.Single(update.Data!).SettingsData!.Id);
+
+        // The section as a fresh data folder loads it (BraroroCloudConfig's FetchSectionAsync).
+        var timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString(CultureInfo.InvariantCulture);
+        using var fetch = new HttpRequestMessage(HttpMethod.Get, "/v1/terminal/cloud_config/?section=LEVELS&page=1");
+        fetch.Headers.Add("X-Vat-Api-Key", _signIn.ApiKey);
+        fetch.Headers.Add("X-Timestamp", timestamp);
+        fetch.Headers.Add("Signature", _signature.SignV2("GET", "/v1/terminal/cloud_config/", "section=LEVELS&page=1", [], timestamp, _signIn.SecretKey));
+        using var reply = await _http.SendAsync(fetch, TestContext.Current.CancellationToken);
+        var page = SpanJson.JsonSerializer.Generic.Utf8.Deserialize<BraroroCloudConfigResponse<BraroroPriceLevelConfig>>(await reply.Content.ReadAsByteArrayAsync(TestContext.Current.CancellationToken));
+        Assert.Equal(level.Id, Assert.Single(page.Data!).Id);
     }
 
     [Fact]
