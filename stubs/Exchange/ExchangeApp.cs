@@ -6,6 +6,7 @@
 // and cancelled on its own books), listen keys and the user streams (futures /private/ws/<key>,
 // spot websocket API userDataStream.subscribe.signature). Paths under /fapi, /public, /market
 // and /private are the futures market; the others the spot market.
+// Other exchanges' dialects (Bybit.cs, Okx.cs, Bitget.cs) are served on ports of their own over these markets.
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Net.WebSockets;
@@ -23,6 +24,17 @@ public sealed class ExchangeOptions
     public required string ApiKey { get; init; }
     public required string SecretKey { get; init; }
     public int Seed { get; init; } = Environment.TickCount;
+    /// <summary>Where the Bybit dialect (Bybit.cs) is served; none when null.</summary>
+    public string? BybitUrl { get; init; }
+    /// <summary>Where the OKX dialect (Okx.cs) is served; none when null.</summary>
+    public string? OkxUrl { get; init; }
+    /// <summary>Where the Bitget dialect (Bitget.cs) is served; none when null.</summary>
+    public string? BitgetUrl { get; init; }
+    /// <summary>The passphrase that goes with the key pair (OKX, Bitget).</summary>
+    public string Passphrase { get; init; } = "stand-in";
+    /// <summary>A symbol (quoted in USDT) that both markets list once ListDelay has passed, as a new listing (shown as about to trade until then).</summary>
+    public string? ListLater { get; init; }
+    public TimeSpan ListDelay { get; init; } = TimeSpan.FromSeconds(60);
 }
 
 public static class ExchangeApp
@@ -30,7 +42,7 @@ public static class ExchangeApp
     public static WebApplication Build(ExchangeOptions options)
     {
         var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.UseUrls(options.Url);
+        builder.WebHost.UseUrls(new[] { options.Url, options.BybitUrl, options.OkxUrl, options.BitgetUrl }.OfType<string>().ToArray());
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         var app = builder.Build();
         app.UseWebSockets();
@@ -53,13 +65,25 @@ public static class ExchangeApp
             context.Response.ContentType = "application/json";
             await context.Response.WriteAsync(reply.ToJsonString()).ConfigureAwait(false);
         });
+        if (options.BybitUrl is not null)
+            Bybit.Map(app, options.BybitUrl, markets["spot"], markets["futures"]);
+        if (options.OkxUrl is not null)
+            Okx.Map(app, options.OkxUrl, markets["spot"], markets["futures"]);
+        if (options.BitgetUrl is not null)
+            Bitget.Map(app, options.BitgetUrl, markets["spot"], markets["futures"]);
         var timer = new Timer(_ => { foreach (var market in markets.Values) market.Tick(); }, null, 100, 100);
         app.Lifetime.ApplicationStopping.Register(() => timer.Dispose());
+        if (options.ListLater is { } later)
+            _ = Task.Delay(options.ListDelay, app.Lifetime.ApplicationStopping).ContinueWith(t =>
+            {
+                if (t.IsCompletedSuccessfully)
+                    foreach (var market in markets.Values) market.List(later, random);
+            }, TaskScheduler.Default);
         return app;
     }
 }
 
-internal sealed class Market
+internal sealed partial class Market
 {
     private static readonly JsonNode EmptyArray = new JsonArray();
     private readonly bool _futures;
@@ -72,12 +96,14 @@ internal sealed class Market
     private readonly List<(long Id, Order Order, Fill Fill, long Time)> _accountFills = [];
     private readonly HashSet<string> _listenKeys = [];
     private long _nextOrderId = 1;
+    private readonly long _listAt;
     private int _ticks;
 
     public Market(bool futures, ExchangeOptions options, Random random)
     {
         _futures = futures;
         _options = options;
+        _listAt = Clock.Now + (long)options.ListDelay.TotalMilliseconds;
         foreach (var (symbol, baseAsset, tick, step, middle) in new[] { ("BTCUSDT", "BTC", 0.1m, 0.001m, 60_000m), ("ETHUSDT", "ETH", 0.01m, 0.001m, 3_000m) })
         {
             var book = new OrderBook(symbol, tick, step);
@@ -89,7 +115,23 @@ internal sealed class Market
         }
     }
 
+    /// <summary>Each change of the account's orders (with the fill, if one made it), for the other dialects' user streams.</summary>
+    public event Action<Order, Fill?>? AccountChanged;
+
     private Lock Sync => _books.Values.First().Book.Sync;
+
+    /// <summary>Lists one more symbol, quoted by the house participant like the others (a new listing: no past trades).</summary>
+    public void List(string symbol, Random random)
+    {
+        lock (Sync)
+        {
+            var book = new OrderBook(symbol, 0.01m, 0.01m);
+            var maker = new MarketMaker(book, 100m, random);
+            maker.Step();
+            book.MarkPublished();
+            _books[symbol] = (book, maker, symbol[..^"USDT".Length]);
+        }
+    }
 
     public (int, JsonNode) Rest(HttpRequest request)
     {
@@ -175,6 +217,9 @@ internal sealed class Market
                 case ("POST", "/leverage") when book is not null:
                     var leverage = int.Parse(query.GetValueOrDefault("leverage") ?? "20", CultureInfo.InvariantCulture);
                     _positions[book.Symbol] = _positions.GetValueOrDefault(book.Symbol) with { Leverage = leverage };
+                    // The user streams hear of it as Binance tells them (ACCOUNT_CONFIG_UPDATE).
+                    foreach (var client in _clients.Keys.Where(c => c.UserStream))
+                        client.Send(new JsonObject { ["e"] = "ACCOUNT_CONFIG_UPDATE", ["E"] = Clock.Now, ["T"] = Clock.Now, ["ac"] = new JsonObject { ["s"] = book.Symbol, ["l"] = leverage } });
                     return (200, new JsonObject { ["symbol"] = book.Symbol, ["leverage"] = leverage, ["maxNotionalValue"] = "1000000" });
                 case ("GET", "/leverageBracket"):
                     return (200, new JsonArray(_books.Keys.Select(s => (JsonNode)new JsonObject
@@ -319,19 +364,22 @@ internal sealed class Market
         ["reduceOnly"] = o.ReduceOnly, ["closePosition"] = false, ["positionSide"] = "BOTH", ["goodTillDate"] = 0,
     };
 
+    /// <summary>The symbol to be listed later shows until then as about to trade (spot PRE_TRADING, futures PENDING_TRADING, its listing time as onboard date).</summary>
     private JsonNode ExchangeInfo() => new JsonObject
     {
         ["timezone"] = "UTC", ["serverTime"] = Clock.Now, ["rateLimits"] = new JsonArray(),
-        ["symbols"] = new JsonArray(_books.Values.Select(b => (JsonNode)new JsonObject
+        ["symbols"] = new JsonArray(_books.Values.Select(b => (Symbol: b.Book.Symbol, b.Base, b.Book.Tick, b.Book.Step))
+            .Concat(_options.ListLater is { } later && !_books.ContainsKey(later) ? [(later, later[..^"USDT".Length], 0.01m, 0.01m)] : [])
+            .Select(b => (JsonNode)new JsonObject
         {
-            ["symbol"] = b.Book.Symbol, ["status"] = "TRADING", ["baseAsset"] = b.Base, ["quoteAsset"] = "USDT",
-            ["contractType"] = _futures ? "PERPETUAL" : null, ["onboardDate"] = _futures ? 1_569_398_400_000 : null,
+            ["symbol"] = b.Symbol, ["status"] = _books.ContainsKey(b.Symbol) ? "TRADING" : _futures ? "PENDING_TRADING" : "PRE_TRADING", ["baseAsset"] = b.Base, ["quoteAsset"] = "USDT",
+            ["contractType"] = _futures ? "PERPETUAL" : null, ["onboardDate"] = _futures ? (b.Symbol == _options.ListLater ? _listAt : 1_569_398_400_000) : null,
             ["orderTypes"] = new JsonArray("LIMIT", "MARKET"), ["timeInForce"] = new JsonArray("GTC", "IOC", "FOK", "GTX"),
             ["isSpotTradingAllowed"] = !_futures, ["baseAssetPrecision"] = 8, ["quotePrecision"] = 8,
             ["filters"] = new JsonArray(
-                new JsonObject { ["filterType"] = "PRICE_FILTER", ["minPrice"] = D(b.Book.Tick), ["maxPrice"] = "1000000", ["tickSize"] = D(b.Book.Tick) },
-                new JsonObject { ["filterType"] = "LOT_SIZE", ["minQty"] = D(b.Book.Step), ["maxQty"] = "1000", ["stepSize"] = D(b.Book.Step) },
-                new JsonObject { ["filterType"] = "MARKET_LOT_SIZE", ["minQty"] = D(b.Book.Step), ["maxQty"] = "100", ["stepSize"] = D(b.Book.Step) },
+                new JsonObject { ["filterType"] = "PRICE_FILTER", ["minPrice"] = D(b.Tick), ["maxPrice"] = "1000000", ["tickSize"] = D(b.Tick) },
+                new JsonObject { ["filterType"] = "LOT_SIZE", ["minQty"] = D(b.Step), ["maxQty"] = "1000", ["stepSize"] = D(b.Step) },
+                new JsonObject { ["filterType"] = "MARKET_LOT_SIZE", ["minQty"] = D(b.Step), ["maxQty"] = "100", ["stepSize"] = D(b.Step) },
                 new JsonObject { ["filterType"] = _futures ? "MIN_NOTIONAL" : "NOTIONAL", ["notional"] = "5", ["minNotional"] = "5" },
                 new JsonObject { ["filterType"] = "PERCENT_PRICE", ["multiplierUp"] = "1.05", ["multiplierDown"] = "0.95" }),
         }).ToArray()),
@@ -427,6 +475,7 @@ internal sealed class Market
     /// <summary>Sends the account's order change (and, on a fill, its balances or position) to its user streams.</summary>
     private void Publish(Order order, string execution, Fill? fill)
     {
+        AccountChanged?.Invoke(order, fill);
         var now = Clock.Now;
         var (lastQuantity, lastPrice) = fill is null ? (0m, 0m) : (fill.Quantity, fill.Price);
         var userClients = _clients.Keys.Where(c => c.UserStream).ToList();
@@ -561,6 +610,8 @@ internal sealed class Market
         public bool UserStream { get; set; }
 
         public void Send(JsonNode message) => _outgoing.Writer.TryWrite(message.ToJsonString());
+
+        public void SendText(string message) => _outgoing.Writer.TryWrite(message);
 
         public void Complete() => _outgoing.Writer.TryComplete();
 

@@ -1,6 +1,10 @@
 // Starts the stand-in exchange (see ExchangeApp.cs):
 //   dotnet run --project stubs/Exchange -- [--url http://127.0.0.1:5090] [--api-key K --secret-key S]
-// Without a key pair it makes one and prints it; signed calls take only that pair.
+//       [--bybit-url http://127.0.0.1:5091] [--okx-url http://127.0.0.1:5092]
+//       [--bitget-url http://127.0.0.1:5093] [--passphrase P] [--list-later SYMBOLUSDT [--list-delay SECONDS]]
+//   (each other exchange's dialect is served on its own port only when its option is given)
+// Without a key pair it makes one and prints it; signed calls take only that pair. --list-later
+// lists one more symbol on both markets after the delay (60 s unless given).
 using System.Security.Cryptography;
 using TradeApp.Stubs.Exchange;
 
@@ -11,9 +15,15 @@ var options = new ExchangeOptions
     Url = Arg("--url") ?? "http://127.0.0.1:5090",
     ApiKey = Arg("--api-key") ?? Convert.ToHexString(RandomNumberGenerator.GetBytes(32)),
     SecretKey = Arg("--secret-key") ?? Convert.ToHexString(RandomNumberGenerator.GetBytes(32)),
+    BybitUrl = Arg("--bybit-url"),
+    OkxUrl = Arg("--okx-url"),
+    BitgetUrl = Arg("--bitget-url"),
+    Passphrase = Arg("--passphrase") ?? "stand-in",
+    ListLater = Arg("--list-later"),
+    ListDelay = TimeSpan.FromSeconds(double.Parse(Arg("--list-delay") ?? "60", System.Globalization.CultureInfo.InvariantCulture)),
 };
 var app = ExchangeApp.Build(options);
 await app.StartAsync();
-Console.WriteLine($"Stand-in exchange (Binance spot and futures) on {string.Join(", ", app.Urls)}");
-Console.WriteLine($"API key: {options.ApiKey}\nSecret key: {options.SecretKey}");
+Console.WriteLine($"Stand-in exchange (Binance spot and futures; other dialects as given) on {string.Join(", ", app.Urls)}");
+Console.WriteLine($"API key: {options.ApiKey}\nSecret key: {options.SecretKey}\nPassphrase (OKX, Bitget): {options.Passphrase}");
 await app.WaitForShutdownAsync();

@@ -1,8 +1,12 @@
 using Avalonia.Headless.XUnit;
 using Braroro.Enums;
+using TradeApp.Core.UserNotifications;
+using TradeApp.Models.Notification;
+using TradeApp.Models.Tables.TradingTables;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Binance;
+using TradeApp.Models.TradingSystem.Exchanges.Binance.BraroroLink;
 using TradeApp.TradingSystem;
 using TradeApp.TradingSystem.Trading;
 
@@ -86,13 +90,34 @@ public sealed class BinanceConnectorTests
     }
 
     /// <summary>
-    /// A round trip (three market buys, then one market sell of them all) closes the position into
-    /// one deal of its size whose result is what the prices give, not the cost of the buys: the
-    /// position read again over REST after each fill comes without trades, and the next fill must
-    /// count the trade that stands for it once.
+    /// A connection switched off and on again (renamed between, as the settings allow) comes up
+    /// Connected, futures and spot, as it did the first time: not left InProgress with its futures
+    /// part refused on its way back to Connected.
     /// </summary>
     [AvaloniaFact]
-    public async Task UserConnection_ThreeBuysClosedByOneSell_MakeOneDealWorthThePriceMove()
+    public async Task UserConnection_DisconnectedRenamedAndConnectedAgain_IsConnected()
+    {
+        await StandInExchange.StartAsync();
+        var exchange = TradingCore.ExchangeStorage[ExchangeType.Binance];
+        var connection = exchange.AddUserConnection(new BinanceUserConnectionSettings(Guid.NewGuid(), "off-on", 0, default, false, true,
+            new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey)));
+        Assert.True(await connection.ConnectAsync());
+        await connection.DisconnectAsync();
+        connection.Settings.Title = "renamed";
+
+        Assert.True(await connection.ConnectAsync());
+        Assert.Equal(ExchangeStatus.Connected, connection.Status);
+        Assert.Equal(ConnectionStatus.Connected, connection.GetUserConnection(SymbolType.Future)!.Status);
+    }
+
+    /// <summary>
+    /// A round trip (three market buys, then one market sell of them all) closes the position into
+    /// one deal of its size whose result is what the prices give. The position read again over REST
+    /// after each fill (the exchange's size and entry, no trades) keeps the trades it holds: the
+    /// positions row shows their average price, and the deal opens at the first buy's time and price.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task UserConnection_ThreeBuysClosedByOneSell_MakeOneDealOpenedAtTheFirstBuy()
     {
         await StandInExchange.StartAsync();
         var exchange = TradingCore.ExchangeStorage[ExchangeType.Binance];
@@ -105,11 +130,18 @@ public sealed class BinanceConnectorTests
         await ExchangeTestKit.WaitForAsync(() => exchange.SymbolStorage.GetSymbols(SymbolType.Future).Any(s => s.Name == "ETHUSDT"));
         var symbol = exchange.SymbolStorage.GetSymbols(SymbolType.Future).Single(s => s.Name == "ETHUSDT");
 
-        for (var i = 1; i <= 3; i++)
+        var first = new Order(string.Empty, symbol, OrderType.Market, OrderSide.Buy, DateTime.UtcNow) { Quantity = 0.001m };
+        await futures.PlaceNewOrderAsync(first, "test");
+        // Until the positions read again after the fill are in: the exchange's entry is the one fill's price.
+        await ExchangeTestKit.WaitForAsync(() => connection.Account.GetPosition(symbol) is { EntryPrice: > 0 } p && p.Quantity == symbol.GetLongQuantity(0.001m));
+        var position = connection.Account.GetPosition(symbol)!;
+        var (openPrice, openTime) = (position.EntryPrice, connection.Account.GetOrders().Single(o => o.ClientID == first.ClientID).UpdateTime);
+        Assert.Equal(symbol.GetRealPrice(openPrice), new PositionRecord(connection.Account, position, "round-trip").AveragePrice);
+
+        for (var i = 2; i <= 3; i++)
         {
             await futures.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.Market, OrderSide.Buy, DateTime.UtcNow) { Quantity = 0.001m }, "test");
-            // Until the positions read again after the fill are in: the exchange's size and entry, with no trades.
-            await ExchangeTestKit.WaitForAsync(() => connection.Account.GetPosition(symbol) is { Trades.Count: 0 } p && p.Quantity == symbol.GetLongQuantity(0.001m * i));
+            await ExchangeTestKit.WaitForAsync(() => connection.Account.GetPosition(symbol)?.Quantity == symbol.GetLongQuantity(0.001m * i));
         }
 
         await futures.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.Market, OrderSide.Sell, DateTime.UtcNow) { Quantity = 0.003m }, "test");
@@ -117,7 +149,27 @@ public sealed class BinanceConnectorTests
 
         var deal = Assert.Single(connection.Account.GetDeals(), d => d.Symbol == symbol);
         Assert.Equal(symbol.GetLongQuantity(0.003m), deal.MaxQuantity);
+        Assert.Equal((openTime, openPrice), (deal.OpenTime, deal.OpenPriceLong));
         Assert.InRange(deal.Profit, -1m, 1m);
         Assert.Equal(deal.Profit, Assert.Single(connection.Account.GetFinancialResults(), r => r.Symbol == symbol).FinRes);
+    }
+
+    /// <summary>
+    /// A Binance Link connection has its key checked with the account server before it connects:
+    /// the account stand-in cannot read the key (it comes encrypted for the real server) and
+    /// answers that it is unknown, so the Link connection is refused with the wrong-type message.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task ABinanceLinkConnectionWhoseKeyTheAccountServerDoesNotKnowIsRefused()
+    {
+        await StandInExchange.StartAsync();
+        var exchange = TradingCore.ExchangeStorage[ExchangeType.BinanceBraroro];
+        var connection = exchange.AddUserConnection(new BraroroUserConnectionSettings(Guid.NewGuid(), "link", 0, default, false, true,
+            new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey)));
+
+        Assert.False(await connection.ConnectAsync());
+        Assert.Equal(ExchangeStatus.Disconnected, connection.Status);
+        var message = NotificationService.GetNotificationMessage(AppNotificationInfoAttribute.GetAttribute(AppNotification.ExchangeInvalidExchangeConnectionType))!;
+        Assert.Contains(connection.History, line => line.EndsWith(message, StringComparison.Ordinal));
     }
 }

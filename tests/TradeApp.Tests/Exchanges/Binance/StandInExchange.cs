@@ -14,32 +14,51 @@ namespace TradeApp.Tests.Exchanges.Binance;
 
 /// <summary>
 /// The stand-in exchange (stubs/Exchange), started once in this process on a free port that
-/// TRADEAPP_BINANCE_ENDPOINT names before the connector first reads it (BinanceConsts reads it once).
+/// TRADEAPP_BINANCE_ENDPOINT names before the connector first reads it (BinanceConsts reads it once);
+/// likewise the Bybit, OKX and Bitget dialects, each on its own port (TRADEAPP_BYBIT_ENDPOINT, ...).
 /// </summary>
 internal static class StandInExchange
 {
     internal static readonly string ApiKey = new('a', 64);
     internal static readonly string SecretKey = new('b', 64);
-    private static readonly string Url;
+    internal const string Passphrase = "stand-in";
+    private static readonly string Url = FreeUrl();
+    private static readonly string BybitUrl = FreeUrl();
+    private static readonly string OkxUrl = FreeUrl();
+    private static readonly string BitgetUrl = FreeUrl();
     private static readonly Lazy<Task<WebApplication>> Server;
     private static bool _started;
 
     static StandInExchange()
     {
-        using var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
-        probe.Stop();
         Server = new(async () =>
         {
+            // Each other exchange's dialect is served by a stand-in of its own, so that its test has its account to itself.
+            foreach (var dialect in new[] { new ExchangeOptions { Url = FreeUrl(), BybitUrl = BybitUrl, ApiKey = ApiKey, SecretKey = SecretKey },
+                         new ExchangeOptions { Url = FreeUrl(), OkxUrl = OkxUrl, ApiKey = ApiKey, SecretKey = SecretKey, Passphrase = Passphrase },
+                         new ExchangeOptions { Url = FreeUrl(), BitgetUrl = BitgetUrl, ApiKey = ApiKey, SecretKey = SecretKey, Passphrase = Passphrase } })
+                await ExchangeApp.Build(dialect).StartAsync();
             var app = ExchangeApp.Build(new ExchangeOptions { Url = Url, ApiKey = ApiKey, SecretKey = SecretKey, Seed = 11 });
             await app.StartAsync();
             return app;
         });
     }
 
+    private static string FreeUrl()
+    {
+        using var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        return $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
+    }
+
     [ModuleInitializer]
-    internal static void PointTheConnectorHere() => Environment.SetEnvironmentVariable("TRADEAPP_BINANCE_ENDPOINT", Url);
+    internal static void PointTheConnectorHere()
+    {
+        Environment.SetEnvironmentVariable("TRADEAPP_BINANCE_ENDPOINT", Url);
+        Environment.SetEnvironmentVariable("TRADEAPP_BYBIT_ENDPOINT", BybitUrl);
+        Environment.SetEnvironmentVariable("TRADEAPP_OKX_ENDPOINT", OkxUrl);
+        Environment.SetEnvironmentVariable("TRADEAPP_BITGET_ENDPOINT", BitgetUrl);
+    }
 
     /// <summary>
     /// Starts the stand-in, and once what the program's start gives the connector (the tests run

@@ -91,9 +91,12 @@ internal sealed partial class DomViewModel
                     DomScalePrice = UserSettings.ScalePrice;
                     // A symbol change is tracked through _symbolChangeInProgress. When it differs
                     // from Symbol, the old symbol's market data is reset before anything else runs
-                    // for this message.
+                    // for this message, and the new symbol is subscribed below.
                     if (_symbolChangeInProgress != null && !Equals(_symbolChangeInProgress, Symbol))
+                    {
                         OnSymbolRemoved(_symbolChangeInProgress);
+                        _symbolChangeInProgress = null;
+                    }
 
                     // Subscribes only once per symbol while the feed is connected. Setting
                     // _symbolChangeInProgress to the new symbol stops a resubscribe on every later
@@ -204,14 +207,16 @@ internal sealed partial class DomViewModel
                     }
 
                     // Reached only when a cluster rebuild is pending without a deal rebuild. In
-                    // that case clusters are built without the object-model lock.
+                    // that case clusters are built without the object-model lock; as above, a
+                    // pending rebuild for a missing symbol is dropped.
                     if (NeedRebuildClustes)
                     {
                         if (OwnerWindow?.ClustersArea != null)
                             OwnerWindow.ClustersArea.ResetPosition();
 
-                        GetClusters(Symbol, TimeFrame, _scalePrice, 
-                                   UserSettings.GeneralConfig.EffectiveVolumeInDollars);
+                        if (Symbol is { } symbol)
+                            GetClusters(symbol, TimeFrame, _scalePrice,
+                                       UserSettings.GeneralConfig.EffectiveVolumeInDollars);
                         NeedRebuildClustes = false;
                     }
 
