@@ -1,10 +1,10 @@
 // Stand-in for the terminal's account server (sign-in and the account services), which cannot be
 // had here: a sign-in service, so a plain stand-in. It answers the calls the terminal makes
 // (BraroroAuthorizer, BraroroLK and its services) from its own state: one account, given at start,
-// whose sign-in issues the service key pair that every signed call must carry; messages, teams,
-// limits, risk settings, cloud config sections and leverages held in memory; and the account
-// websocket (/ws/connect/) that pings its clients. Replies have the shapes the terminal's reply
-// models read.
+// whose sign-in issues the service key pair that every signed call must carry; messages, teams
+// (TeamAlerts.cs), limits, risk settings, cloud config sections and leverages held in memory; an
+// update offer (UpdateOffer.cs); and the account websocket (/ws/connect/) that pings its clients
+// and carries team alerts. Replies have the shapes the terminal's reply models read.
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
@@ -14,7 +14,7 @@ using System.Text.Json.Nodes;
 
 namespace TradeApp.Stubs.AccountServer;
 
-public sealed class AccountServerOptions
+public sealed partial class AccountServerOptions
 {
     public required string Login { get; init; }
     public required string Password { get; init; }
@@ -39,11 +39,12 @@ public static class AccountServerApp
         app.MapPost("/v1/terminal/login", state.SignInAsync);
         app.MapGet("/v1/ws/key/", (HttpRequest r) => state.Signed(r, () => new { key = state.NewSocketKey() }));
         app.Map("/ws/connect/", state.SocketAsync);
-        app.MapGet("/v2/messages/", (HttpRequest r) => state.Signed(r, () => new { messages = state.Messages.OrderBy(m => m.Created).Select(m => m.ToReply()) }));
+        // The terminal takes each message it is sent as unread, so a message once read is no longer sent.
+        app.MapGet("/v2/messages/", (HttpRequest r) => state.Signed(r, () => new { messages = state.Messages.Where(m => !m.Seen).OrderBy(m => m.Created).Select(m => m.ToReply()) }));
         app.MapPost("/v2/messages/read", (HttpRequest r) => state.Signed(r, () => state.ReadAllMessages()));
-        app.MapGet("/v1/teams/", (HttpRequest r) => state.Signed(r, () => Array.Empty<object>()));
-        app.MapGet("/v1/teams/alert_presets/", (HttpRequest r) => state.Signed(r, () => Array.Empty<object>()));
-        app.MapGet("/v1/teams/alerts/history/", (HttpRequest r) => state.Signed(r, () => Array.Empty<object>()));
+        app.MapGet("/v1/teams/", (HttpRequest r) => state.Signed(r, () => state.Teams.Teams));
+        app.MapGet("/v1/teams/alert_presets/", (HttpRequest r) => state.Signed(r, () => state.Teams.Presets));
+        app.MapGet("/v1/teams/alerts/history/", (HttpRequest r) => state.Signed(r, state.Teams.History));
         app.MapGet("/v1/users/limits/", (HttpRequest r) => state.Signed(r, () => state.Limits));
         app.MapGet("/v1/rms/settings/", (HttpRequest r) => state.Signed(r, () => new[] { new { block_until = (string?)null } }));
         app.MapGet("/v1/terminal/cloud_config/time/", (HttpRequest r) => state.Signed(r, () => new { time = DateTimeOffset.UtcNow.ToUnixTimeSeconds() }));
@@ -62,6 +63,7 @@ public static class AccountServerApp
         app.MapPost("/v2/terminal/validatekey", (HttpRequest r) => state.Signed(r, () => Results.NotFound()));
         // No wallet is referred by this stand-in.
         app.MapPost("/v1/terminal/validateasterref", (HttpRequest r) => state.Signed(r, () => Results.StatusCode(403)));
+        UpdateOffer.Map(app, options);
         return app;
     }
 }
@@ -71,12 +73,13 @@ internal sealed class AccountState(AccountServerOptions options)
     private readonly ConcurrentDictionary<string, byte> _socketKeys = new();
     private readonly Lock _sync = new();
     private readonly Dictionary<string, (long Version, List<JsonNode?> Data)> _cloudSections = new(StringComparer.OrdinalIgnoreCase);
-    private string _apiKey = string.Empty;
-    private string _secretKey = string.Empty;
+    // Every sign-in's key pair stays valid, so terminals signed in to the account side by side keep working.
+    private readonly ConcurrentDictionary<string, string> _keyPairs = new();
 
     internal List<Message> Messages { get; } = [new("Welcome: this account is served by the local stand-in.", DateTime.UtcNow)];
     internal object Limits { get; } = new { title = "Stand-in", level_signal_limit = 100, level_signal_created = 0, level_server_crossed_limit = 20, level_server_crossed_created = 0 };
-    private (bool Enabled, bool Levels) _cloudSwitches;
+    private (bool Enabled, bool Levels) _cloudSwitches = (options.CloudSync, options.CloudSync);
+    internal TeamAlerts Teams { get; } = new(options);
     internal ConcurrentDictionary<string, JsonNode> Leverages { get; } = new(StringComparer.OrdinalIgnoreCase);
 
     internal async Task<IResult> SignInAsync(HttpRequest request)
@@ -89,25 +92,23 @@ internal sealed class AccountState(AccountServerOptions options)
         if (!string.Equals(login, options.Login, StringComparison.OrdinalIgnoreCase) || password != options.Password)
             return Results.Json(new Dictionary<string, object> { ["IsValid"] = false, ["Message"] = Array.Empty<object>() }, statusCode: 401);
 
-        lock (_sync)
-        {
-            _apiKey = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16));
-            _secretKey = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32));
-        }
+        var (apiKey, secretKey) = (Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16)), Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32)));
+        _keyPairs[apiKey] = secretKey;
 
         // The listing, density-lifetime, open-interest and history services are named by the
-        // address this stand-in was given (none: empty lists), with a key for them. No update is
-        // offered (UpdateInfo null), and no GoldRush key is held: the GoldKey carries an empty one.
+        // address this stand-in was given (none: empty lists), with a key for them. An update is
+        // offered only when the start names a version, and no GoldRush key is held: the GoldKey
+        // carries an empty one.
         var services = options.Services is { } url ? new[] { url } : Array.Empty<string>();
         return Results.Json(new Dictionary<string, object?>
         {
-            ["IsValid"] = true, ["Message"] = Array.Empty<object>(), ["UpdateInfo"] = null,
+            ["IsValid"] = true, ["Message"] = Array.Empty<object>(), ["UpdateInfo"] = UpdateOffer.Info(options, request),
             ["uid"] = "standin-" + options.Login, ["knowledgebase"] = new { root = Array.Empty<object>() },
             ["qServerAddress"] = services, ["VolumesTtlServerAddress"] = services,
             ["OpenInterestServerAddress"] = services, ["HistoryServerAddress"] = services,
             ["qTimestamp"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString(),
             ["qApiKey"] = services.Length > 0 ? Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16)) : string.Empty,
-            ["ApiKey"] = _apiKey, ["SecretKey"] = _secretKey, ["GoldKey"] = EncryptForProgram(string.Empty),
+            ["ApiKey"] = apiKey, ["SecretKey"] = secretKey, ["GoldKey"] = EncryptForProgram(string.Empty),
         });
     }
 
@@ -130,7 +131,7 @@ internal sealed class AccountState(AccountServerOptions options)
     }
 
     /// <summary>
-    /// Answers a signed call: the key must be the one the last sign-in issued, and a V2 signature
+    /// Answers a signed call: the key must be one a sign-in issued, and a V2 signature
     /// (X-Timestamp present) or a V1 signature over a call without body must match.
     /// </summary>
     internal IResult Signed(HttpRequest request, Func<object> reply, string body = "")
@@ -143,9 +144,7 @@ internal sealed class AccountState(AccountServerOptions options)
 
     private bool IsSigned(HttpRequest request, string body)
     {
-        string apiKey, secretKey;
-        lock (_sync) (apiKey, secretKey) = (_apiKey, _secretKey);
-        if (apiKey.Length == 0 || request.Headers["X-Vat-Api-Key"] != apiKey)
+        if (!_keyPairs.TryGetValue(request.Headers["X-Vat-Api-Key"].ToString(), out var secretKey))
             return false;
         var signature = request.Headers["Signature"].ToString();
         var query = request.QueryString.HasValue ? request.QueryString.Value![1..] : string.Empty;
@@ -176,31 +175,60 @@ internal sealed class AccountState(AccountServerOptions options)
         }
 
         using var socket = await context.WebSockets.AcceptWebSocketAsync().ConfigureAwait(false);
+        var client = Teams.Join(socket);
         using var pinger = new PeriodicTimer(options.PingPeriod);
         var ping = Encoding.UTF8.GetBytes("{\"type\":\"ping\"}");
         var pings = Task.Run(async () =>
         {
             while (await pinger.WaitForNextTickAsync().ConfigureAwait(false) && socket.State == WebSocketState.Open)
-                await socket.SendAsync(ping, WebSocketMessageType.Text, true, context.RequestAborted).ConfigureAwait(false);
+                await client.SendRawAsync(ping).ConfigureAwait(false);
         });
         var buffer = new byte[16 * 1024];
+        using var message = new MemoryStream();
         try
         {
-            // Client messages (pong, team alerts, cloud config updates) are read and dropped: no
-            // team exists here and the cloud config is taken over REST.
+            // Team alerts are handed to the teams and cloud config updates applied; other client
+            // messages (pong) are read and dropped.
             while (socket.State == WebSocketState.Open)
             {
                 var received = await socket.ReceiveAsync(buffer, context.RequestAborted).ConfigureAwait(false);
                 if (received.MessageType == WebSocketMessageType.Close)
                     await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None).ConfigureAwait(false);
+                message.Write(buffer, 0, received.Count);
+                if (!received.EndOfMessage || received.MessageType != WebSocketMessageType.Text)
+                    continue;
+                var node = JsonNode.Parse(message.ToArray());
+                message.SetLength(0);
+                if (node?["type"]?.ToString() == "alert.send" && node["data"] is JsonObject alert)
+                    await Teams.SendAsync(client, alert).ConfigureAwait(false);
+                else if (node?["type"]?.ToString() == "cloud_config.client_update" && node["data"] is JsonObject update)
+                    await CloudUpdateAsync(client, update).ConfigureAwait(false);
             }
         }
-        catch (Exception e) when (e is WebSocketException or OperationCanceledException)
+        catch (Exception e) when (e is WebSocketException or OperationCanceledException or JsonException)
         {
         }
 
+        Teams.Leave(client);
         pinger.Dispose();
         await pings.ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// A cloud config change sent on the socket: acknowledged to the sender, and sent on to the
+    /// account's other sockets (its other devices) as a server update.
+    /// </summary>
+    private async Task CloudUpdateAsync(AccountSocket sender, JsonObject update)
+    {
+        var section = update["section"]?.ToString() ?? string.Empty;
+        var action = update["action"]?.ToString();
+        var (previous, version) = ApplyCloudChanges(section, [(action, update["body"])]);
+        await sender.SendAsync("cloud_config.client_update_ok", new JsonObject { ["section"] = section, ["prev_version"] = previous, ["new_version"] = version }).ConfigureAwait(false);
+        await Teams.BroadcastAsync(sender, "cloud_config.server_update", new JsonObject
+        {
+            ["section"] = section, ["prev_version"] = previous, ["new_version"] = version,
+            ["data"] = new JsonArray(new JsonObject { ["action"] = action, ["settings_data"] = update["body"]?.DeepClone() }),
+        }).ConfigureAwait(false);
     }
 
     internal object ReadAllMessages()
@@ -249,24 +277,55 @@ internal sealed class AccountState(AccountServerOptions options)
     }
 
     /// <summary>
-    /// A POST replaces a section with the snapshot sent; a PUT adds the changes sent to it. Either
-    /// gives the section a new version, acknowledged as the terminal reads it.
+    /// A POST replaces each section in "configs" with the snapshot sent ("data"); a PUT applies the
+    /// changes sent ("data": action and settings_data). Either gives the section a new version,
+    /// acknowledged as the terminal reads it.
     /// </summary>
     internal async Task<IResult> UpdateCloudSectionAsync(HttpRequest request, bool replace)
     {
         var body = await ReadBodyAsync(request).ConfigureAwait(false);
         return Signed(request, () =>
         {
-            var node = JsonNode.Parse(body);
-            var section = node?["section"]?.ToString() ?? string.Empty;
-            var items = node?["data"] is JsonArray array ? array.Select(x => x?.DeepClone()).ToList() : [];
-            lock (_sync)
+            var configs = JsonNode.Parse(body)?["configs"] as JsonArray ?? [];
+            return configs.Select(config =>
             {
-                var (version, data) = _cloudSections.GetValueOrDefault(section, (0L, []));
-                _cloudSections[section] = (version + 1, replace ? items : [.. data, .. items]);
-                return new[] { new { section, prev_version = version, new_version = version + 1 } };
-            }
+                var section = config?["section"]?.ToString() ?? string.Empty;
+                var items = config?["data"] is JsonArray array ? array : [];
+                var (previous, version) = replace
+                    ? ReplaceCloudSection(section, items)
+                    : ApplyCloudChanges(section, items.Select(x => (x?["action"]?.ToString(), x?["settings_data"])));
+                return new { section, prev_version = previous, new_version = version };
+            }).ToArray();
         }, body);
+    }
+
+    private (long Previous, long Version) ReplaceCloudSection(string section, JsonArray items)
+    {
+        lock (_sync)
+        {
+            var (version, _) = _cloudSections.GetValueOrDefault(section, (0L, []));
+            _cloudSections[section] = (version + 1, [.. items.Select(x => x?.DeepClone())]);
+            return (version, version + 1);
+        }
+    }
+
+    /// <summary>Creates, updates or deletes a section's records by their "id", as a REST PUT or the socket's "cloud_config.client_update" sends them.</summary>
+    internal (long Previous, long Version) ApplyCloudChanges(string section, IEnumerable<(string? Action, JsonNode? Data)> changes)
+    {
+        lock (_sync)
+        {
+            var (version, data) = _cloudSections.GetValueOrDefault(section, (0L, []));
+            foreach (var (action, item) in changes)
+            {
+                var id = item?["id"]?.ToString();
+                data.RemoveAll(x => x?["id"]?.ToString() == id);
+                if (action != "DELETE")
+                    data.Add(item?.DeepClone());
+            }
+
+            _cloudSections[section] = (version + 1, data);
+            return (version, version + 1);
+        }
     }
 
     internal async Task<IResult> SetLeverageAsync(HttpRequest request)
