@@ -37,4 +37,28 @@ public sealed class WorkspaceTests
         Assert.IsType<TabGroupViewModel>(tabs.VisibleDockables[2]);
         (window.Host as Window)?.Close();
     }
+
+    [AvaloniaFact]
+    public async Task ADomAndAChartSavedWithTheLayoutComeBackAtTheNextStart()
+    {
+        await HeadlessSetup.SignInAsync();
+        var manager = ProgramCore.DockingManager;
+        var window = manager.CreateStartWindow()!;
+        manager.OpenDom(window);
+        manager.OpenChartNew(window);
+        Dispatcher.UIThread.RunJobs();
+
+        // Closing the terminal saves the layout (MainWindow.CloseApp); the next start loads it.
+        manager.GetFactory().SaveToDB(false, true);
+        var restored = new DockFactory().LoadFromDB(null)!;
+
+        var documents = restored.Layout!.VisibleDockables!.OfType<IDock>().SelectMany(Flatten).ToList();
+        Assert.Single(documents.OfType<DomViewModel>());
+        Assert.Single(documents.OfType<ChartViewModelNew>());
+        (window.Host as Window)?.Close();
+        (restored.Host as Window)?.Close();
+    }
+
+    private static IEnumerable<IDockable> Flatten(IDockable dockable)
+        => dockable is IDock { VisibleDockables: { } children } ? children.SelectMany(Flatten).Prepend(dockable) : [dockable];
 }

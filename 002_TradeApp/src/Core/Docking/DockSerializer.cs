@@ -1,8 +1,10 @@
+using Dock.Model.Core;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.Serialization;
 
 namespace TradeApp.Core.Docking;
 
@@ -39,8 +41,11 @@ internal sealed class DockSerializer
                 ? base.ResolveContract(listType.MakeGenericType(type.GenericTypeArguments[0]))
                 : base.ResolveContract(type);
 
-        // Only settable properties make up a layout.
+        // Only the dock model's settable data members make up a layout. Owner is left out, so a
+        // dockable is written without walking up the dock tree (the loader sets it again).
         protected override IList<JsonProperty> CreateProperties(Type type, MemberSerialization memberSerialization)
-            => base.CreateProperties(type, memberSerialization).Where(property => property.Writable).ToList();
+            => base.CreateProperties(type, memberSerialization).Where(property => property.Writable
+                && property.PropertyName != nameof(IDockable.Owner)
+                && property.AttributeProvider?.GetAttributes(typeof(DataMemberAttribute), true).Count > 0).ToList();
     }
 }

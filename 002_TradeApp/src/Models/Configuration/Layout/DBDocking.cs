@@ -1,5 +1,5 @@
 using Dock.Model.Core;
-using Dock.Serializer.SystemTextJson;
+using TradeApp.Core.Docking;
 using System.ComponentModel.DataAnnotations;
 using System.Collections.ObjectModel;
 
