@@ -1,5 +1,9 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using TradeApp.Core;
 using TradeApp.Core.Configuration;
 using TradeApp.Core.Enums;
+using TradeApp.Tests.Windows;
 
 namespace TradeApp.Tests.Core;
 
@@ -48,5 +52,29 @@ public sealed class AccountSwitchTests : IDisposable
         Assert.Equal("trader@example.com", saving.CryptoCredentials.LoadBootstrap()!.Login);
         // Without Crypto profiles (the other products) there is no account to switch.
         Assert.Throws<InvalidOperationException>(new SavingManager(_root).ClearCryptoLoginForRestart);
+    }
+
+    [AvaloniaFact]
+    public async Task ASignedInSwitchSavesTheProfileAndRestarts()
+    {
+        await HeadlessSetup.SignInAsync();
+        var window = ProgramCore.DockingManager.CreateStartWindow()!;
+        var switcher = new CryptoAccountSwitch();
+        var restarts = 0;
+        // App clears the sign-in flag once the main window is up; the switch runs from there.
+        ProgramCore.IsAuthorization = false;
+        try
+        {
+            // As GeneralSettingsControl's button runs it, with the restart and the cleared sign-in counted.
+            Assert.True(await switcher.ExecuteAsync(() => Task.FromResult(true),
+                ProgramCore.SaveCryptoProfileForRestartAsync, () => { }, () => restarts++));
+        }
+        finally
+        {
+            ProgramCore.IsAuthorization = true;
+            ProgramCore.ResumeCryptoProfileSaves();
+            (window.Host as Window)?.Close();
+        }
+        Assert.Equal(1, restarts);
     }
 }
