@@ -59,6 +59,24 @@ public sealed class WorkspaceTests
         (restored.Host as Window)?.Close();
     }
 
+    [AvaloniaFact]
+    public async Task TheTabStripsPlusAddsATab()
+    {
+        await HeadlessSetup.SignInAsync();
+        var window = ProgramCore.DockingManager.CreateStartWindow()!;
+        var host = (MainWindow)window.Host!;
+        Dispatcher.UIThread.RunJobs();
+        var tabs = ProgramCore.DockingManager.GetFactory().GetActiveTabDocumentDock(window)!;
+        var count = tabs.VisibleDockables!.Count;
+
+        // The docking library's "+" beside the tabs runs the tab dock's CreateDocument.
+        HeadlessSetup.Click(host.GetVisualDescendants().OfType<Button>().Single(button => button.Command == tabs.CreateDocument));
+
+        Assert.Equal(count + 1, tabs.VisibleDockables.Count);
+        Assert.IsType<TabDocumentViewModel>(tabs.VisibleDockables[^1]);
+        host.Close();
+    }
+
     private static IEnumerable<IDockable> Flatten(IDockable dockable)
         => dockable is IDock { VisibleDockables: { } children } ? children.SelectMany(Flatten).Prepend(dockable) : [dockable];
 }

@@ -405,7 +405,13 @@ internal sealed class DockFactory : Factory, IDisposable
     /// Создать экземпляр TabDocumentDock
     /// </summary>
     /// <returns>Модель <see cref="TabDocumentDock"/></returns>
-    public ITabDocumentDock CreateTabDocumentDock() => new TabDocumentDock();
+    public ITabDocumentDock CreateTabDocumentDock()
+    {
+        TabDocumentDock dock = new();
+        // The tab strip's "+" (CanCreateDocument) runs CreateDocument: a new tab.
+        dock.CreateDocument = ReactiveUI.ReactiveCommand.Create(() => { AddNewTab(dock); });
+        return dock;
+    }
 
     /// <summary>
     /// Создать окно с документом.
