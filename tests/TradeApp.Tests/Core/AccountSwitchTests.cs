@@ -74,6 +74,7 @@ public sealed class AccountSwitchTests : IDisposable
             ProgramCore.IsAuthorization = true;
             ProgramCore.ResumeCryptoProfileSaves();
             (window.Host as Window)?.Close();
+            HeadlessSetup.ForgetSavedLayout();
         }
         Assert.Equal(1, restarts);
     }

@@ -5,8 +5,10 @@ using Avalonia.Automation.Provider;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Threading;
+using Microsoft.Data.Sqlite;
 using ReactiveUI.Avalonia;
 using TradeApp.Core;
+using TradeApp.Core.Configuration.Contexts;
 using TradeApp.Core.Product;
 using TradeApp.Stubs.AccountServer;
 using TradeApp.TradingSystem.Braroro;
@@ -66,6 +68,17 @@ public static class HeadlessSetup
                 return result;
             Assert.True(DateTime.UtcNow < end, "timed out");
         }
+    }
+
+    /// <summary>
+    /// Drops the layout a test saved (layout.db), so the next CreateStartWindow starts with a new
+    /// workspace as on a first start.
+    /// </summary>
+    internal static void ForgetSavedLayout()
+    {
+        SqliteConnection.ClearAllPools();
+        foreach (var suffix in new[] { "", "-wal", "-shm" })
+            File.Delete(LayoutDBContext.DefaultFilePath + suffix);
     }
 
     private static async Task StartAccountServerOnceAsync()

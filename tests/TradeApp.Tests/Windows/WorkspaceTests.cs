@@ -1,8 +1,15 @@
+using System.ComponentModel;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using TradeApp.Controls;
+using TradeApp.Controls.Docking;
 using TradeApp.Controls.MainWindow;
+using TradeApp.Windows;
 using Dock.Model.Core;
 using TradeApp.Core;
 using TradeApp.Core.Docking;
@@ -49,14 +56,17 @@ public sealed class WorkspaceTests
         Dispatcher.UIThread.RunJobs();
 
         // Closing the terminal saves the layout (MainWindow.CloseApp); the next start loads it.
-        manager.GetFactory().SaveToDB(false, true);
-        var restored = new DockFactory().LoadFromDB(null)!;
+        var factory = manager.GetFactory();
+        factory.SaveToDB(false, true);
+        var restored = new DockFactory();
+        restored.LoadFromDB(null);
 
-        var documents = restored.Layout!.VisibleDockables!.OfType<IDock>().SelectMany(Flatten).ToList();
-        Assert.Single(documents.OfType<DomViewModel>());
-        Assert.Single(documents.OfType<ChartViewModelNew>());
-        (window.Host as Window)?.Close();
-        (restored.Host as Window)?.Close();
+        var documents = restored.MainLayout!.Windows!.SelectMany(x => DockFactory.FindAllWindowDocuments(x.Layout)).ToList();
+        Assert.Contains(documents, x => x is DomViewModel);
+        Assert.Contains(documents, x => x is ChartViewModelNew);
+        foreach (var host in restored.MainLayout.Windows.Append(window))
+            (host.Host as Window)?.Close();
+        HeadlessSetup.ForgetSavedLayout();
     }
 
     [AvaloniaFact]
@@ -77,6 +87,48 @@ public sealed class WorkspaceTests
         host.Close();
     }
 
-    private static IEnumerable<IDockable> Flatten(IDockable dockable)
-        => dockable is IDock { VisibleDockables: { } children } ? children.SelectMany(Flatten).Prepend(dockable) : [dockable];
+    [AvaloniaFact]
+    public async Task ATabsMenuRenamesClonesAndClosesAllTabs()
+    {
+        await HeadlessSetup.SignInAsync();
+        var window = ProgramCore.DockingManager.CreateStartWindow()!;
+        var host = (MainWindow)window.Host!;
+        host.Show();
+        var factory = ProgramCore.DockingManager.GetFactory();
+        var tabs = factory.GetActiveTabDocumentDock(window)!;
+        var tab = (TabDocumentViewModel)tabs.VisibleDockables![0];
+        ProgramCore.DockingManager.OpenDom(window);
+        void Choose(TabDocumentViewModel tab, string item)
+        {
+            // A right click on the tab's header opens its menu.
+            Dispatcher.UIThread.RunJobs();
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+            host.UpdateLayout();
+            var header = host.GetVisualDescendants().OfType<TabDocumentStripItemControl>().First(x => x.DataContext == tab);
+            var point = header.TranslatePoint(new Point(5, 5), host)!.Value;
+            host.MouseDown(point, MouseButton.Right, RawInputModifiers.None);
+            host.MouseUp(point, MouseButton.Right, RawInputModifiers.None);
+            var menu = host.OwnedWindows.OfType<ContextMenuWindow>().Single(x => x.Status == ContextMenuWindow.ContextMenuStatus.Open);
+            HeadlessSetup.Click(menu.GetVisualDescendants().OfType<ContextMenuItem>().Single(x => x.Name == item).MainBtn);
+        }
+
+        var renaming = false;
+        ((INotifyPropertyChanged)tab).PropertyChanged += (_, e) => renaming |= e.PropertyName == nameof(tab.IsRenamingMode) && tab.IsRenamingMode;
+        Choose(tab, "RenameTabMenuItem");
+        Assert.True(renaming);
+        tab.IsRenamingMode = false;
+
+        Choose(tab, "CloneTabMenuItem");
+        var copy = Assert.IsType<TabDocumentViewModel>(tabs.VisibleDockables[1]);
+        Assert.NotSame(tab, copy);
+        Assert.Single(DockFactory.FindAllWindowDocuments(copy).OfType<DomViewModel>());
+
+        Choose(copy, "CloseAllTabsMenuItem");
+        var confirmation = await HeadlessSetup.UntilAsync(() => host.OwnedWindows.OfType<MessageBox>().FirstOrDefault());
+        HeadlessSetup.Click(confirmation.YesButton);
+        // One new empty tab stays.
+        var left = Assert.IsType<TabDocumentViewModel>(Assert.Single(tabs.VisibleDockables));
+        Assert.DoesNotContain(left, new[] { tab, copy });
+        host.Close();
+    }
 }

@@ -62,6 +62,8 @@ public partial class TabDocumentStripItemControl : UserControl, IHighlghtedTab
 
         if (tab != null)
         {
+            // This menu stands in for the docking library's, which would open over it.
+            tab.DocumentContextMenu = null;
             tab.PointerPressed += OnTabPointerPressed;
         }
     }
@@ -117,6 +119,13 @@ public partial class TabDocumentStripItemControl : UserControl, IHighlghtedTab
 
         var controls = new List<Control>();
         controls.AddRange(ContextMenuManager.InitializeBaseContextMenuItems(_tabDocumentModel));
+        // The tab's own commands: rename, clone and close all (each takes this tab).
+        controls.Add(new ContextMenuItem { Name = "RenameTabMenuItem", ItemText = { Text = ProgramCore.Localizer["RenameTabCommand"] },
+            Command = _tabDocumentModel.RenameCommand });
+        controls.Add(new ContextMenuItem { Name = "CloneTabMenuItem", ItemText = { Text = ProgramCore.Localizer["CloneTabCommand"] },
+            Command = _tabDocumentModel.CloneCommand, CommandParameter = _tabDocumentModel });
+        controls.Add(new ContextMenuItem { Name = "CloseAllTabsMenuItem", ItemText = { Text = ProgramCore.Localizer["CloseAllTabsCommand"] },
+            Command = _tabDocumentModel.CloseAllCommand, CommandParameter = _tabDocumentModel });
 
         var contextMenu = new ContextMenuWindow(controls) { WindowStartupLocation = WindowStartupLocation.Manual };
 

@@ -48,7 +48,7 @@ internal sealed partial class ChartViewModelNew
     private bool JKiFje21wK;
     private bool jfxFUVxyGX;
     private bool PiJGhiRq4N;
-    private string? QudFbO4V5d;
+    private string? QudFbO4V5d = string.Empty;
     private string? gK5FdkgXw4;
     private readonly List<Braroro.Enums.KlineIntervalType> b2dF8OkxGF = new();
     private readonly ConcurrentDictionary<long, SKPaint> SEPFMP6bQx = new();

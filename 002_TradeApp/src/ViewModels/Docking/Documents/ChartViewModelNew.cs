@@ -414,7 +414,7 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
         context.WindowConfig.Add(new DBSettingItem(GetPropertyID("TimeBarWidth"), CurrentIndexWidth.ToString(CultureInfo.InvariantCulture)));
         context.WindowConfig.Add(new DBSettingItem(GetPropertyID(nameof(SpacingIndex)), SpacingIndex.ToString(CultureInfo.InvariantCulture)));
         context.WindowConfig.Add(new DBSettingItem(GetPropertyID(nameof(LastVisibleTime)), LastVisibleTime.ToString(CultureInfo.InvariantCulture)));
-        context.WindowConfig.Add(new DBSettingItem(GetPropertyID(nameof(LinkedSenderID)), LinkedSenderID ?? string.Empty));
+        context.WindowConfig.Add(new DBSettingItem(GetPropertyID(nameof(LinkedSenderID)), LinkedSenderID));
 
         // A layout that came from bus sync but has not been applied yet takes priority over
         // Layout. Without this, closing before the next key frame would save the older layout.

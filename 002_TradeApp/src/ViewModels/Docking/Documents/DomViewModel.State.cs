@@ -126,7 +126,7 @@ internal sealed partial class DomViewModel
     private bool Q8RvxSa9tv;
     private int RZtvaVTCAu;
     private string SK1v9aMCKO;
-    private string? SKQvNNUGqr;
+    private string? SKQvNNUGqr = string.Empty;
     private static VisualSettings SRjvqHxYr8;
     private bool SW8v1ZuH8T;
     private long SwXh1haayK;
