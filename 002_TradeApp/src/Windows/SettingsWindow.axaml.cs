@@ -181,7 +181,7 @@ public partial class SettingsWindow : BaseWindow, INotifiable
 
     internal static void SaveCryptoSettingsToDB(bool forAccountSwitch)
     {
-        // All five writes run synchronously under SaveLocker, so other holders of that lock cannot
+        // All six writes run synchronously under SaveLocker, so other holders of that lock cannot
         // interleave with them. Each step is timed under its own label.
         lock (ConfigurationFile.SaveLocker)
         {
@@ -193,6 +193,8 @@ public partial class SettingsWindow : BaseWindow, INotifiable
                 static () => SavingManager.SaveCredentials());
             ProgramCore.MeasureCryptoSave("settings/connections",
                 static () => ExchangeStorage.SaveConnectionsToDB());
+            ProgramCore.MeasureCryptoSave("settings/exchanges",
+                static () => ExchangeStorage.SaveToDB());
             ProgramCore.MeasureCryptoSave("settings/hotkeys",
                 static () => ProgramCore.HotKeysManager.SaveToDB());
         }
@@ -271,6 +273,7 @@ public partial class SettingsWindow : BaseWindow, INotifiable
         {
             SavingManager.SaveCredentials();
             ExchangeStorage.SaveConnectionsToDB();
+            ExchangeStorage.SaveToDB();
         });
         Task.Run(() => ProgramCore.HotKeysManager.SaveToDB());
     }

@@ -4,11 +4,15 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using Braroro.Enums;
 using TradeApp.Controls;
 using TradeApp.Controls.MainWindow;
 using TradeApp.Core;
+using TradeApp.Core.Configuration.Contexts;
 using TradeApp.Core.Enums.HotKeys;
 using TradeApp.Core.HotKeys;
+using TradeApp.TradingSystem;
+using TradeApp.TradingSystem.Exchanges;
 using TradeApp.Windows;
 
 namespace TradeApp.Tests.Windows;
@@ -85,6 +89,31 @@ public sealed class SettingsWindowTests
                 ProgramCore.HotKeysManager.SetKey(previous[i], commands[i]);
             window.Close();
             owner.Close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task AProxyChosenForAConnectionIsSavedWithTheOtherSettings()
+    {
+        await HeadlessSetup.SignInAsync();
+        var binance = TradingCore.ExchangeStorage[ExchangeType.Binance];
+        var proxy = ExchangeProxy.CreateEmpty();
+        ProgramCore.ConfigManager.Proxies.Add(proxy);
+        try
+        {
+            binance.Proxy = proxy;
+            // Closing the settings window saves the settings; the next start reads them back.
+            SettingsWindow.SaveCryptoSettingsToDB();
+            binance.Proxy = null;
+            using (var context = new ExchangeDBContext())
+                binance.MarketDataProvider.LoadFromDB(context);
+
+            Assert.Same(proxy, binance.Proxy);
+        }
+        finally
+        {
+            binance.Proxy = null;
+            ProgramCore.ConfigManager.Proxies.Remove(proxy);
         }
     }
 }
