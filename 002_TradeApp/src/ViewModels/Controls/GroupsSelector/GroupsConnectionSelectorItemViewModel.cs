@@ -1,6 +1,7 @@
 using System;
 using Avalonia.Media;
 using Avalonia.Svg.Skia;
+using TradeApp.Core.Utils;
 using TradeApp.Models.TradingSystem;
 using TradeApp.TradingSystem;
 using TradeApp.TradingSystem.Extensions;
@@ -54,10 +55,10 @@ internal sealed class GroupsConnectionSelectorItemViewModel : ViewModelBase
 
     public SolidColorBrush Color
     {
-        // No connection or a disconnected one always yields a new empty brush; otherwise the
+        // No connection or a disconnected one shows the theme's text colour; otherwise the
         // connection colour is cached after the first read and not rebuilt when settings change.
         get => Connection == null || Connection.Status == ExchangeStatus.Disconnected
-            ? new SolidColorBrush()
+            ? ColorsUtility.GetBrush("text_01_brush")
             : _color ??= new SolidColorBrush(
                 new Color(
                     Connection.Settings.Color.A,
