@@ -11,8 +11,11 @@ using TradeApp.Controls.Docking;
 using TradeApp.Controls.MainWindow;
 using TradeApp.Windows;
 using Dock.Model.Core;
+using Microsoft.Data.Sqlite;
 using TradeApp.Core;
+using TradeApp.Core.Configuration.Contexts;
 using TradeApp.Core.Docking;
+using TradeApp.TCL;
 using TradeApp.ViewModels.Docking.Documents;
 
 namespace TradeApp.Tests.Windows;
@@ -67,6 +70,39 @@ public sealed class WorkspaceTests
         foreach (var host in restored.MainLayout.Windows.Append(window))
             (host.Host as Window)?.Close();
         HeadlessSetup.ForgetSavedLayout();
+    }
+
+    [AvaloniaFact]
+    public async Task TheCommandLinesLayoutPathOpensThatLayout()
+    {
+        await HeadlessSetup.SignInAsync();
+        var manager = ProgramCore.DockingManager;
+        var window = manager.CreateStartWindow()!;
+        manager.OpenDom(window);
+        Dispatcher.UIThread.RunJobs();
+        manager.GetFactory().SaveToDB(true, true);
+        (window.Host as Window)?.Close();
+        var path = Path.Combine(Directory.CreateTempSubdirectory("layout-").FullName, LayoutDBContext.DBFileName);
+        SqliteConnection.ClearAllPools();
+        File.Copy(LayoutDBContext.DefaultFilePath, path);
+        HeadlessSetup.ForgetSavedLayout();
+
+        var factory = manager.GetFactory();
+        var before = factory.MainLayout!.Windows!.ToList();
+        Interpreter.Apply(["/layout_path:::" + path]);
+        try
+        {
+            manager.CreateStartWindow();
+            var started = Assert.Single(factory.MainLayout.Windows!.Except(before));
+            Assert.Contains(DockFactory.FindAllWindowDocuments(started.Layout), x => x is DomViewModel);
+            (started.Host as Window)?.Close();
+        }
+        finally
+        {
+            // The start leaves no layout path and no configuration operation for the next tests.
+            Program.StartupLayoutPath = null;
+            Program.DeferCryptoStartupOperation(null!);
+        }
     }
 
     [AvaloniaFact]
