@@ -106,6 +106,31 @@ public sealed class WorkspaceTests
     }
 
     [AvaloniaFact]
+    public async Task ATabDraggedOutGetsAWindowWithMenuHeaderAndTabsThatOpensDocuments()
+    {
+        await HeadlessSetup.SignInAsync();
+        var window = ProgramCore.DockingManager.CreateStartWindow()!;
+        var factory = ProgramCore.DockingManager.GetFactory();
+        var tabs = factory.GetActiveTabDocumentDock(window)!;
+        factory.AddNewTab(tabs);
+        var tab = tabs.VisibleDockables![^1];
+
+        // Dock drops a tab outside its window through the factory's SplitToWindow.
+        factory.SplitToWindow(tabs, tab, 100, 100, 800, 600);
+        Dispatcher.UIThread.RunJobs();
+
+        var floating = factory.FindWindow(tab)!;
+        var host = Assert.IsType<MainWindow>(floating.Host);
+        Assert.Single(host.GetVisualDescendants().OfType<MenuPanel>());
+        Assert.Single(host.GetVisualDescendants().OfType<HeaderPanel>());
+        Assert.Same(tab, factory.GetActiveTabDocumentDock(floating)!.ActiveDockable);
+        ProgramCore.DockingManager.OpenGroupTab(floating);
+        Assert.IsType<TabGroupViewModel>(factory.GetActiveTabDocumentDock(floating)!.VisibleDockables![^1]);
+        host.Close();
+        (window.Host as Window)?.Close();
+    }
+
+    [AvaloniaFact]
     public async Task TheTabStripsPlusAddsATab()
     {
         await HeadlessSetup.SignInAsync();

@@ -575,10 +575,12 @@ internal sealed class DockFactory : Factory, IDisposable
         // floating out of its own window.
         this.RemoveDockable(dockable, true);
 
-        IDockWindow? window = CreateWindowFrom(dockable);
-
-        if (window is null)
-            return;
+        // A window of the program's own (its tab dock carries the menu and header), whose new tab
+        // gives way to the dragged one.
+        IDockWindow window = CreateWindow(false);
+        ITabDocumentDock tabs = (ITabDocumentDock)window.Layout!.ActiveDockable!;
+        tabs.VisibleDockables!.Clear();
+        this.AddDockable(tabs, dockable);
 
         dockable.CanClose = false;
         dockable.CanFloat = false;
@@ -590,6 +592,8 @@ internal sealed class DockFactory : Factory, IDisposable
         window.Height = height;
         window.Present(false);
         this.SetActiveDockable(dockable);
+        // The window's active tab is recorded, as for the start window.
+        OnFocusedDockableChanged(dockable);
     }
 
     /// <summary>
