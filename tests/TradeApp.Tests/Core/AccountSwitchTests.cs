@@ -58,6 +58,9 @@ public sealed class AccountSwitchTests : IDisposable
     public async Task ASignedInSwitchSavesTheProfileAndRestarts()
     {
         await HeadlessSetup.SignInAsync();
+        HeadlessSetup.ForgetSavedLayout();
+        // The switch saves the notices table too: other tests' notices name exchanges (Prop) this session has not.
+        ProgramCore.Notifier.TableNotifier.ClearNotificationRecords();
         var window = ProgramCore.DockingManager.CreateStartWindow()!;
         var switcher = new CryptoAccountSwitch();
         var restarts = 0;

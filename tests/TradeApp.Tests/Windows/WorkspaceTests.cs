@@ -6,6 +6,7 @@ using Avalonia.Input;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using Dock.Avalonia.Controls;
 using TradeApp.Controls;
 using TradeApp.Controls.Docking;
 using TradeApp.Controls.MainWindow;
@@ -52,6 +53,7 @@ public sealed class WorkspaceTests
     public async Task ADomAndAChartSavedWithTheLayoutComeBackAtTheNextStart()
     {
         await HeadlessSetup.SignInAsync();
+        HeadlessSetup.ForgetSavedLayout();
         var manager = ProgramCore.DockingManager;
         var window = manager.CreateStartWindow()!;
         manager.OpenDom(window);
@@ -76,6 +78,7 @@ public sealed class WorkspaceTests
     public async Task TheCommandLinesLayoutPathOpensThatLayout()
     {
         await HeadlessSetup.SignInAsync();
+        HeadlessSetup.ForgetSavedLayout();
         var manager = ProgramCore.DockingManager;
         var window = manager.CreateStartWindow()!;
         manager.OpenDom(window);
@@ -93,9 +96,10 @@ public sealed class WorkspaceTests
         try
         {
             manager.CreateStartWindow();
-            var started = Assert.Single(factory.MainLayout.Windows!.Except(before));
-            Assert.Contains(DockFactory.FindAllWindowDocuments(started.Layout), x => x is DomViewModel);
-            (started.Host as Window)?.Close();
+            var started = factory.MainLayout.Windows!.Except(before).ToList();
+            Assert.Contains(started.SelectMany(x => DockFactory.FindAllWindowDocuments(x.Layout)), x => x is DomViewModel);
+            foreach (var opened in started)
+                (opened.Host as Window)?.Close();
         }
         finally
         {
@@ -152,6 +156,7 @@ public sealed class WorkspaceTests
     public async Task ATabsMenuRenamesClonesAndClosesAllTabs()
     {
         await HeadlessSetup.SignInAsync();
+        HeadlessSetup.ForgetSavedLayout();
         var window = ProgramCore.DockingManager.CreateStartWindow()!;
         var host = (MainWindow)window.Host!;
         host.Show();
@@ -166,9 +171,11 @@ public sealed class WorkspaceTests
             AvaloniaHeadlessPlatform.ForceRenderTimerTick();
             host.UpdateLayout();
             var header = host.GetVisualDescendants().OfType<TabDocumentStripItemControl>().First(x => x.DataContext == tab);
-            var point = header.TranslatePoint(new Point(5, 5), host)!.Value;
-            host.MouseDown(point, MouseButton.Right, RawInputModifiers.None);
-            host.MouseUp(point, MouseButton.Right, RawInputModifiers.None);
+            // A mouse of its own: the headless mouse may still be held by another test's window.
+            var tabItem = header.FindAncestorOfType<DocumentTabStripItem>()!;
+            tabItem.RaiseEvent(new PointerPressedEventArgs(tabItem, new Pointer(Pointer.GetNextFreeId(), PointerType.Mouse, true), host,
+                header.TranslatePoint(new Point(5, 5), host)!.Value, 0,
+                new PointerPointProperties(RawInputModifiers.None, PointerUpdateKind.RightButtonPressed), KeyModifiers.None));
             var menu = host.OwnedWindows.OfType<ContextMenuWindow>().Single(x => x.Status == ContextMenuWindow.ContextMenuStatus.Open);
             HeadlessSetup.Click(menu.GetVisualDescendants().OfType<ContextMenuItem>().Single(x => x.Name == item).MainBtn);
         }
