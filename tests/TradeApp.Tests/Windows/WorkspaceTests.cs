@@ -119,8 +119,8 @@ public sealed class WorkspaceTests
         factory.AddNewTab(tabs);
         var tab = tabs.VisibleDockables![^1];
 
-        // Dock drops a tab outside its window through the factory's SplitToWindow.
-        factory.SplitToWindow(tabs, tab, 100, 100, 800, 600);
+        // Dock drops a tab outside its window through the factory's SplitToWindow (with its window options).
+        factory.SplitToWindow(tabs, tab, 100, 100, 800, 600, null);
         Dispatcher.UIThread.RunJobs();
 
         var floating = factory.FindWindow(tab)!;

@@ -597,6 +597,13 @@ internal sealed class DockFactory : Factory, IDisposable
     }
 
     /// <summary>
+    /// The docking library's drag out of the window takes this overload: the same window.
+    /// </summary>
+    public override void SplitToWindow(IDock dock, IDockable dockable, double x, double y, double width, double height,
+        DockWindowOptions? options)
+        => SplitToWindow(dock, dockable, x, y, width, height);
+
+    /// <summary>
     /// Создать окно.
     /// </summary>
     /// <returns>Окно терминала.</returns>
