@@ -1,11 +1,22 @@
+using System.ComponentModel;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using Dock.Avalonia.Controls;
+using TradeApp.Controls;
+using TradeApp.Controls.Docking;
 using TradeApp.Controls.MainWindow;
+using TradeApp.Windows;
 using Dock.Model.Core;
+using Microsoft.Data.Sqlite;
 using TradeApp.Core;
+using TradeApp.Core.Configuration.Contexts;
 using TradeApp.Core.Docking;
+using TradeApp.TCL;
 using TradeApp.ViewModels.Docking.Documents;
 
 namespace TradeApp.Tests.Windows;
@@ -36,5 +47,156 @@ public sealed class WorkspaceTests
         Assert.Equal(3, tabs.VisibleDockables!.Count);
         Assert.IsType<TabGroupViewModel>(tabs.VisibleDockables[2]);
         (window.Host as Window)?.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task ADomAndAChartSavedWithTheLayoutComeBackAtTheNextStart()
+    {
+        await HeadlessSetup.SignInAsync();
+        HeadlessSetup.ForgetSavedLayout();
+        var manager = ProgramCore.DockingManager;
+        var window = manager.CreateStartWindow()!;
+        manager.OpenDom(window);
+        manager.OpenChartNew(window);
+        Dispatcher.UIThread.RunJobs();
+
+        // Closing the terminal saves the layout (MainWindow.CloseApp); the next start loads it.
+        var factory = manager.GetFactory();
+        factory.SaveToDB(false, true);
+        var restored = new DockFactory();
+        restored.LoadFromDB(null);
+
+        var documents = restored.MainLayout!.Windows!.SelectMany(x => DockFactory.FindAllWindowDocuments(x.Layout)).ToList();
+        Assert.Contains(documents, x => x is DomViewModel);
+        Assert.Contains(documents, x => x is ChartViewModelNew);
+        foreach (var host in restored.MainLayout.Windows.Append(window))
+            (host.Host as Window)?.Close();
+        HeadlessSetup.ForgetSavedLayout();
+    }
+
+    [AvaloniaFact]
+    public async Task TheCommandLinesLayoutPathOpensThatLayout()
+    {
+        await HeadlessSetup.SignInAsync();
+        HeadlessSetup.ForgetSavedLayout();
+        var manager = ProgramCore.DockingManager;
+        var window = manager.CreateStartWindow()!;
+        manager.OpenDom(window);
+        Dispatcher.UIThread.RunJobs();
+        manager.GetFactory().SaveToDB(true, true);
+        (window.Host as Window)?.Close();
+        var path = Path.Combine(Directory.CreateTempSubdirectory("layout-").FullName, LayoutDBContext.DBFileName);
+        SqliteConnection.ClearAllPools();
+        File.Copy(LayoutDBContext.DefaultFilePath, path);
+        HeadlessSetup.ForgetSavedLayout();
+
+        var factory = manager.GetFactory();
+        var before = factory.MainLayout!.Windows!.ToList();
+        Interpreter.Apply(["/layout_path:::" + path]);
+        try
+        {
+            manager.CreateStartWindow();
+            var started = factory.MainLayout.Windows!.Except(before).ToList();
+            Assert.Contains(started.SelectMany(x => DockFactory.FindAllWindowDocuments(x.Layout)), x => x is DomViewModel);
+            foreach (var opened in started)
+                (opened.Host as Window)?.Close();
+        }
+        finally
+        {
+            // The start leaves no layout path and no configuration operation for the next tests.
+            Program.StartupLayoutPath = null;
+            Program.DeferCryptoStartupOperation(null!);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task ATabDraggedOutGetsAWindowWithMenuHeaderAndTabsThatOpensDocuments()
+    {
+        await HeadlessSetup.SignInAsync();
+        var window = ProgramCore.DockingManager.CreateStartWindow()!;
+        var factory = ProgramCore.DockingManager.GetFactory();
+        var tabs = factory.GetActiveTabDocumentDock(window)!;
+        factory.AddNewTab(tabs);
+        var tab = tabs.VisibleDockables![^1];
+
+        // Dock drops a tab outside its window through the factory's SplitToWindow (with its window options).
+        factory.SplitToWindow(tabs, tab, 100, 100, 800, 600, null);
+        Dispatcher.UIThread.RunJobs();
+
+        var floating = factory.FindWindow(tab)!;
+        var host = Assert.IsType<MainWindow>(floating.Host);
+        Assert.Single(host.GetVisualDescendants().OfType<MenuPanel>());
+        Assert.Single(host.GetVisualDescendants().OfType<HeaderPanel>());
+        Assert.Same(tab, factory.GetActiveTabDocumentDock(floating)!.ActiveDockable);
+        ProgramCore.DockingManager.OpenGroupTab(floating);
+        Assert.IsType<TabGroupViewModel>(factory.GetActiveTabDocumentDock(floating)!.VisibleDockables![^1]);
+        host.Close();
+        (window.Host as Window)?.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task TheTabStripsPlusAddsATab()
+    {
+        await HeadlessSetup.SignInAsync();
+        var window = ProgramCore.DockingManager.CreateStartWindow()!;
+        var host = (MainWindow)window.Host!;
+        Dispatcher.UIThread.RunJobs();
+        var tabs = ProgramCore.DockingManager.GetFactory().GetActiveTabDocumentDock(window)!;
+        var count = tabs.VisibleDockables!.Count;
+
+        // The docking library's "+" beside the tabs runs the tab dock's CreateDocument.
+        HeadlessSetup.Click(host.GetVisualDescendants().OfType<Button>().Single(button => button.Command == tabs.CreateDocument));
+
+        Assert.Equal(count + 1, tabs.VisibleDockables.Count);
+        Assert.IsType<TabDocumentViewModel>(tabs.VisibleDockables[^1]);
+        host.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task ATabsMenuRenamesClonesAndClosesAllTabs()
+    {
+        await HeadlessSetup.SignInAsync();
+        HeadlessSetup.ForgetSavedLayout();
+        var window = ProgramCore.DockingManager.CreateStartWindow()!;
+        var host = (MainWindow)window.Host!;
+        host.Show();
+        var factory = ProgramCore.DockingManager.GetFactory();
+        var tabs = factory.GetActiveTabDocumentDock(window)!;
+        var tab = (TabDocumentViewModel)tabs.VisibleDockables![0];
+        ProgramCore.DockingManager.OpenDom(window);
+        void Choose(TabDocumentViewModel tab, string item)
+        {
+            // A right click on the tab's header opens its menu.
+            Dispatcher.UIThread.RunJobs();
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+            host.UpdateLayout();
+            var header = host.GetVisualDescendants().OfType<TabDocumentStripItemControl>().First(x => x.DataContext == tab);
+            // A mouse of its own: the headless mouse may still be held by another test's window.
+            var tabItem = header.FindAncestorOfType<DocumentTabStripItem>()!;
+            tabItem.RaiseEvent(new PointerPressedEventArgs(tabItem, new Pointer(Pointer.GetNextFreeId(), PointerType.Mouse, true), host,
+                header.TranslatePoint(new Point(5, 5), host)!.Value, 0,
+                new PointerPointProperties(RawInputModifiers.None, PointerUpdateKind.RightButtonPressed), KeyModifiers.None));
+            var menu = host.OwnedWindows.OfType<ContextMenuWindow>().Single(x => x.Status == ContextMenuWindow.ContextMenuStatus.Open);
+            HeadlessSetup.Click(menu.GetVisualDescendants().OfType<ContextMenuItem>().Single(x => x.Name == item).MainBtn);
+        }
+
+        var renaming = false;
+        ((INotifyPropertyChanged)tab).PropertyChanged += (_, e) => renaming |= e.PropertyName == nameof(tab.IsRenamingMode) && tab.IsRenamingMode;
+        Choose(tab, "RenameTabMenuItem");
+        Assert.True(renaming);
+        tab.IsRenamingMode = false;
+
+        Choose(tab, "CloneTabMenuItem");
+        var copy = Assert.IsType<TabDocumentViewModel>(tabs.VisibleDockables[1]);
+        Assert.NotSame(tab, copy);
+        Assert.Single(DockFactory.FindAllWindowDocuments(copy).OfType<DomViewModel>());
+
+        Choose(copy, "CloseAllTabsMenuItem");
+        var confirmation = await HeadlessSetup.UntilAsync(() => host.OwnedWindows.OfType<MessageBox>().FirstOrDefault());
+        HeadlessSetup.Click(confirmation.YesButton);
+        // One new empty tab stays.
+        var left = Assert.IsType<TabDocumentViewModel>(Assert.Single(tabs.VisibleDockables));
+        Assert.DoesNotContain(left, new[] { tab, copy });
+        host.Close();
     }
 }

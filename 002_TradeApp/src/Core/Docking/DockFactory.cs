@@ -405,7 +405,13 @@ internal sealed class DockFactory : Factory, IDisposable
     /// Создать экземпляр TabDocumentDock
     /// </summary>
     /// <returns>Модель <see cref="TabDocumentDock"/></returns>
-    public ITabDocumentDock CreateTabDocumentDock() => new TabDocumentDock();
+    public ITabDocumentDock CreateTabDocumentDock()
+    {
+        TabDocumentDock dock = new();
+        // The tab strip's "+" (CanCreateDocument) runs CreateDocument: a new tab.
+        dock.CreateDocument = ReactiveUI.ReactiveCommand.Create(() => { AddNewTab(dock); });
+        return dock;
+    }
 
     /// <summary>
     /// Создать окно с документом.
@@ -569,10 +575,12 @@ internal sealed class DockFactory : Factory, IDisposable
         // floating out of its own window.
         this.RemoveDockable(dockable, true);
 
-        IDockWindow? window = CreateWindowFrom(dockable);
-
-        if (window is null)
-            return;
+        // A window of the program's own (its tab dock carries the menu and header), whose new tab
+        // gives way to the dragged one.
+        IDockWindow window = CreateWindow(false);
+        ITabDocumentDock tabs = (ITabDocumentDock)window.Layout!.ActiveDockable!;
+        tabs.VisibleDockables!.Clear();
+        this.AddDockable(tabs, dockable);
 
         dockable.CanClose = false;
         dockable.CanFloat = false;
@@ -584,7 +592,16 @@ internal sealed class DockFactory : Factory, IDisposable
         window.Height = height;
         window.Present(false);
         this.SetActiveDockable(dockable);
+        // The window's active tab is recorded, as for the start window.
+        OnFocusedDockableChanged(dockable);
     }
+
+    /// <summary>
+    /// The docking library's drag out of the window takes this overload: the same window.
+    /// </summary>
+    public override void SplitToWindow(IDock dock, IDockable dockable, double x, double y, double width, double height,
+        DockWindowOptions? options)
+        => SplitToWindow(dock, dockable, x, y, width, height);
 
     /// <summary>
     /// Создать окно.
