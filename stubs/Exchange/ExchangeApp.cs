@@ -6,7 +6,7 @@
 // and cancelled on its own books), listen keys and the user streams (futures /private/ws/<key>,
 // spot websocket API userDataStream.subscribe.signature). Paths under /fapi, /public, /market
 // and /private are the futures market; the others the spot market.
-// Other exchanges' dialects (Bybit.cs, Okx.cs, Bitget.cs) are served on ports of their own over these markets.
+// Other exchanges' dialects (Bybit.cs, Okx.cs, Bitget.cs, Mexc.cs) are served on ports of their own over these markets.
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Net.WebSockets;
@@ -30,6 +30,8 @@ public sealed class ExchangeOptions
     public string? OkxUrl { get; init; }
     /// <summary>Where the Bitget dialect (Bitget.cs) is served; none when null.</summary>
     public string? BitgetUrl { get; init; }
+    /// <summary>Where the MEXC dialect (Mexc.cs) is served; none when null.</summary>
+    public string? MexcUrl { get; init; }
     /// <summary>The passphrase that goes with the key pair (OKX, Bitget).</summary>
     public string Passphrase { get; init; } = "stand-in";
 }
@@ -39,7 +41,7 @@ public static class ExchangeApp
     public static WebApplication Build(ExchangeOptions options)
     {
         var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.UseUrls(new[] { options.Url, options.BybitUrl, options.OkxUrl, options.BitgetUrl }.OfType<string>().ToArray());
+        builder.WebHost.UseUrls(new[] { options.Url, options.BybitUrl, options.OkxUrl, options.BitgetUrl, options.MexcUrl }.OfType<string>().ToArray());
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         var app = builder.Build();
         app.UseWebSockets();
@@ -68,6 +70,8 @@ public static class ExchangeApp
             Okx.Map(app, options.OkxUrl, markets["spot"], markets["futures"]);
         if (options.BitgetUrl is not null)
             Bitget.Map(app, options.BitgetUrl, markets["spot"], markets["futures"]);
+        if (options.MexcUrl is not null)
+            Mexc.Map(app, options.MexcUrl, markets["spot"], markets["futures"]);
         var timer = new Timer(_ => { foreach (var market in markets.Values) market.Tick(); }, null, 100, 100);
         app.Lifetime.ApplicationStopping.Register(() => timer.Dispose());
         return app;

@@ -26,6 +26,7 @@ internal static class StandInExchange
     private static readonly string BybitUrl = FreeUrl();
     private static readonly string OkxUrl = FreeUrl();
     private static readonly string BitgetUrl = FreeUrl();
+    private static readonly string MexcUrl = FreeUrl();
     private static readonly Lazy<Task<WebApplication>> Server;
     private static bool _started;
 
@@ -36,7 +37,8 @@ internal static class StandInExchange
             // Each other exchange's dialect is served by a stand-in of its own, so that its test has its account to itself.
             foreach (var dialect in new[] { new ExchangeOptions { Url = FreeUrl(), BybitUrl = BybitUrl, ApiKey = ApiKey, SecretKey = SecretKey },
                          new ExchangeOptions { Url = FreeUrl(), OkxUrl = OkxUrl, ApiKey = ApiKey, SecretKey = SecretKey, Passphrase = Passphrase },
-                         new ExchangeOptions { Url = FreeUrl(), BitgetUrl = BitgetUrl, ApiKey = ApiKey, SecretKey = SecretKey, Passphrase = Passphrase } })
+                         new ExchangeOptions { Url = FreeUrl(), BitgetUrl = BitgetUrl, ApiKey = ApiKey, SecretKey = SecretKey, Passphrase = Passphrase },
+                         new ExchangeOptions { Url = FreeUrl(), MexcUrl = MexcUrl, ApiKey = ApiKey, SecretKey = SecretKey } })
                 await ExchangeApp.Build(dialect).StartAsync();
             var app = ExchangeApp.Build(new ExchangeOptions { Url = Url, ApiKey = ApiKey, SecretKey = SecretKey, Seed = 11 });
             await app.StartAsync();
@@ -58,6 +60,7 @@ internal static class StandInExchange
         Environment.SetEnvironmentVariable("TRADEAPP_BYBIT_ENDPOINT", BybitUrl);
         Environment.SetEnvironmentVariable("TRADEAPP_OKX_ENDPOINT", OkxUrl);
         Environment.SetEnvironmentVariable("TRADEAPP_BITGET_ENDPOINT", BitgetUrl);
+        Environment.SetEnvironmentVariable("TRADEAPP_MEXC_ENDPOINT", MexcUrl);
     }
 
     /// <summary>

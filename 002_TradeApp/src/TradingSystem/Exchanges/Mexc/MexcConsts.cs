@@ -11,6 +11,30 @@ namespace TradeApp.TradingSystem.Exchanges.Mexc;
 /// </summary>
 internal static class MexcConsts
 {
+    /// <summary>
+    /// TRADEAPP_MEXC_ENDPOINT (a base URL such as http://127.0.0.1:5094) points every REST and
+    /// websocket host below at that one server, as BinanceConsts does for Binance.
+    /// </summary>
+    private static readonly Uri? EndpointOverride =
+        Uri.TryCreate(Environment.GetEnvironmentVariable("TRADEAPP_MEXC_ENDPOINT"), UriKind.Absolute, out var endpoint) ? endpoint : null;
+
+    internal static readonly string ApiUrl = Endpoint("https://api.mexc.com");
+    internal static readonly string WebUrl = Endpoint("https://www.mexc.com");
+    internal static readonly string SpotSocketUrl = Endpoint("wss://wbs-api.mexc.com/ws");
+    internal static readonly string FuturesUrl = Endpoint("https://contract.mexc.com");
+    internal static readonly string FuturesSocketUrl = Endpoint("wss://contract.mexc.com/edge");
+
+    /// <summary>Keeps the path and swaps scheme and authority for the override's (ws/wss for socket URLs).</summary>
+    internal static string Endpoint(string url)
+    {
+        if (EndpointOverride is null)
+            return url;
+        var slash = url.IndexOf('/', url.IndexOf("://", StringComparison.Ordinal) + 3);
+        var scheme = !url.StartsWith("ws", StringComparison.Ordinal) ? EndpointOverride.Scheme
+            : EndpointOverride.Scheme == Uri.UriSchemeHttps ? "wss" : "ws";
+        return $"{scheme}://{EndpointOverride.Authority}{(slash < 0 ? string.Empty : url[slash..])}";
+    }
+
     #region Spot websocket
 
     /// <summary>

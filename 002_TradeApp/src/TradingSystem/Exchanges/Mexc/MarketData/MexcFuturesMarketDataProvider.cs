@@ -401,7 +401,7 @@ internal sealed class MexcFuturesMarketDataProvider : IMarketDataProvider, IAsyn
             {
                 // A new socket sends the queued requests when it connects. An existing socket
                 // sends them right away.
-                wrapper.Connect("wss://contract.mexc.com/edge", requests, Proxy, onMessageReceived);
+                wrapper.Connect(MexcConsts.FuturesSocketUrl, requests, Proxy, onMessageReceived);
             }
             else
             {
@@ -459,7 +459,7 @@ internal sealed class MexcFuturesMarketDataProvider : IMarketDataProvider, IAsyn
         {
             return new MexcRestService(
                 HttpUtility.Create(_handler, Proxy),
-                "https://contract.mexc.com",
+                MexcConsts.FuturesUrl,
                 Proxy != null || _handler != null);
         }
         catch (Exception)
@@ -571,7 +571,7 @@ internal sealed class MexcFuturesMarketDataProvider : IMarketDataProvider, IAsyn
 
                         existing = new WatchlistWebSocketWrapper(periodicSubscription: CreatePingInterval());
                         _watchlistWebSockets.Add(existing);
-                        existing.Connect("wss://contract.mexc.com/edge", requests,
+                        existing.Connect(MexcConsts.FuturesSocketUrl, requests,
                             argsList.Select(x => x.SymbolHash), Proxy, WebsocketOnMessageReceived, _maxRequestLines);
                         argsList.Clear();
                     }
@@ -601,7 +601,7 @@ internal sealed class MexcFuturesMarketDataProvider : IMarketDataProvider, IAsyn
                 {
                     var ws = new WatchlistWebSocketWrapper(periodicSubscription: CreatePingInterval());
                     _watchlistWebSockets.Add(ws);
-                    ws.Connect("wss://contract.mexc.com/edge", requests,
+                    ws.Connect(MexcConsts.FuturesSocketUrl, requests,
                         argsList.Select(x => x.SymbolHash), Proxy, WebsocketOnMessageReceived, _maxRequestLines);
                 }
                 else
@@ -762,7 +762,7 @@ internal sealed class MexcFuturesMarketDataProvider : IMarketDataProvider, IAsyn
 
                         existing = new ListingWebSocketWrapper(periodicSubscription: CreatePingInterval());
                         _listingWebSockets.Add(existing);
-                        existing.Connect("wss://contract.mexc.com/edge", requests,
+                        existing.Connect(MexcConsts.FuturesSocketUrl, requests,
                             argsList.Select(x => x.SymbolHash), Proxy, (_, data, _) => HandleWebSocketListingUpdate(data), _maxRequestLines);
                         argsList.Clear();
                     }
@@ -790,7 +790,7 @@ internal sealed class MexcFuturesMarketDataProvider : IMarketDataProvider, IAsyn
                 {
                     var ws = new ListingWebSocketWrapper(periodicSubscription: CreatePingInterval());
                     _listingWebSockets.Add(ws);
-                    ws.Connect("wss://contract.mexc.com/edge", requests,
+                    ws.Connect(MexcConsts.FuturesSocketUrl, requests,
                         argsList.Select(x => x.SymbolHash), Proxy, (_, data, _) => HandleWebSocketListingUpdate(data), _maxRequestLines);
                 }
                 else

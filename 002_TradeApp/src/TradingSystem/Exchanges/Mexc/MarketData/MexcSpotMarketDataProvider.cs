@@ -123,8 +123,8 @@ internal sealed class MexcSpotMarketDataProvider : IMarketDataProvider, IAsyncDi
             // clients are never reused.
             _apiRestClient?.Dispose();
             _webRestClient?.Dispose();
-            _apiRestClient = CreateRestClient("https://api.mexc.com");
-            _webRestClient = CreateRestClient("https://www.mexc.com");
+            _apiRestClient = CreateRestClient(MexcConsts.ApiUrl);
+            _webRestClient = CreateRestClient(MexcConsts.WebUrl);
 
             // Server time doubles as a reachability check and as the first clock-sync sample.
             // Failure aborts the connect.
@@ -293,7 +293,7 @@ internal sealed class MexcSpotMarketDataProvider : IMarketDataProvider, IAsyncDi
                         var request1 = GetSocketRequest("SUBSCRIPTION", payload1);
                         var webSocket1 = new WatchlistWebSocketWrapper(periodicSubscription: MexcConsts.GetPeriodicPingArgs());
                         _privateSubscriptions.Add(webSocket1);
-                        webSocket1.Connect("wss://wbs-api.mexc.com/ws", [request1],
+                        webSocket1.Connect(MexcConsts.SpotSocketUrl, [request1],
                             uniqueArgs.Select(x => x.SymbolHash),
                             Proxy,
                             (_, data, receivedAtMs) => ParseMarketUpdate(data, receivedAtMs),
@@ -317,7 +317,7 @@ internal sealed class MexcSpotMarketDataProvider : IMarketDataProvider, IAsyncDi
                 {
                     webSocket = new WatchlistWebSocketWrapper(periodicSubscription: MexcConsts.GetPeriodicPingArgs());
                     _privateSubscriptions.Add(webSocket);
-                    webSocket.Connect("wss://wbs-api.mexc.com/ws", [request], uniqueArgs.Select(x => x.SymbolHash), Proxy,
+                    webSocket.Connect(MexcConsts.SpotSocketUrl, [request], uniqueArgs.Select(x => x.SymbolHash), Proxy,
                         (_, data, receivedAtMs) => ParseMarketUpdate(data, receivedAtMs),
                         _maxSubscriptionChunk);
                 }
@@ -458,7 +458,7 @@ internal sealed class MexcSpotMarketDataProvider : IMarketDataProvider, IAsyncDi
                         var request1 = GetSocketRequest("SUBSCRIPTION", payload1);
                         var webSocket1 = new ListingWebSocketWrapper(periodicSubscription: MexcConsts.GetPeriodicPingArgs());
                         _listingWebSockets.Add(webSocket1);
-                        webSocket1.Connect("wss://wbs-api.mexc.com/ws", [request1],
+                        webSocket1.Connect(MexcConsts.SpotSocketUrl, [request1],
                             uniqueArgs.Select(x => x.SymbolHash),
                             Proxy,
                             (_, data, _) => ParsePublicDealsUpdate(data),
@@ -480,7 +480,7 @@ internal sealed class MexcSpotMarketDataProvider : IMarketDataProvider, IAsyncDi
                 {
                     webSocket = new ListingWebSocketWrapper(periodicSubscription: MexcConsts.GetPeriodicPingArgs());
                     _listingWebSockets.Add(webSocket);
-                    webSocket.Connect("wss://wbs-api.mexc.com/ws", [request], uniqueArgs.Select(x => x.SymbolHash), Proxy,
+                    webSocket.Connect(MexcConsts.SpotSocketUrl, [request], uniqueArgs.Select(x => x.SymbolHash), Proxy,
                         (_, data, _) => ParsePublicDealsUpdate(data),
                         _maxSubscriptionChunk);
                 }
@@ -1179,7 +1179,7 @@ internal sealed class MexcSpotMarketDataProvider : IMarketDataProvider, IAsyncDi
             {
                 // A new socket sends its initial requests as part of Connect. An existing socket
                 // gets them as live subscribe requests.
-                webSocket.Connect("wss://wbs-api.mexc.com/ws", requests, Proxy, messageReceivedEventHandler);
+                webSocket.Connect(MexcConsts.SpotSocketUrl, requests, Proxy, messageReceivedEventHandler);
                 return Task.FromResult(true);
             }
 

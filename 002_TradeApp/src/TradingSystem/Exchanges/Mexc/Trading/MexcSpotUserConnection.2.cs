@@ -66,9 +66,9 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
         {
             // Without a listen key the bare URL is used and the private channels get no
             // authentication.
-            return "wss://wbs-api.mexc.com/ws?listenKey=" + NuH9ucGlVmd.Key;
+            return MexcConsts.SpotSocketUrl + "?listenKey=" + NuH9ucGlVmd.Key;
         }
-        return "wss://wbs-api.mexc.com/ws";
+        return MexcConsts.SpotSocketUrl;
     }
 
     #endregion ListenKey

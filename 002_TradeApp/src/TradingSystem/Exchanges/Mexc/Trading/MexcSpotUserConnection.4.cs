@@ -48,7 +48,7 @@ namespace TradeApp.TradingSystem.Exchanges.Mexc.Trading
                 _restBrowserService?.Dispose();
                 var httpClient = HttpUtility.Create(_handler, Exchange.Proxy, null);
                 _restService = new MexcRestService(httpClient,
-                                                    "https://api.mexc.com",
+                                                    MexcConsts.ApiUrl,
                                                     _actuator.Settings.Credential.APIKey,
                                                     new MexcSignatureService(_actuator.Settings.Credential.APISecret),
                         Exchange.Proxy != null || _handler != null);
@@ -59,7 +59,7 @@ namespace TradeApp.TradingSystem.Exchanges.Mexc.Trading
                 if (string.IsNullOrWhiteSpace(_actuator.Settings.Credential.BrowserUserToken) == false)
                 {
                     var cookieContainer = new CookieContainer();
-                    var baseUrl = new Uri("https://www.mexc.com");
+                    var baseUrl = new Uri(MexcConsts.WebUrl);
                     // The same token is sent as both cookies for the site origin, and is also
                     // handed to the browser signature service.
                     cookieContainer.Add(baseUrl, new Cookie("u_id", _actuator.Settings.Credential.BrowserUserToken));
@@ -67,7 +67,7 @@ namespace TradeApp.TradingSystem.Exchanges.Mexc.Trading
 
                     var httpClient1 = HttpUtility.Create(_handler, Exchange.Proxy, cookieContainer);
                     _restBrowserService = new MexcRestBrowserService(httpClient1,
-                                                        "https://www.mexc.com",
+                                                        MexcConsts.WebUrl,
                                                         new MexcBrowserSignatureService(_actuator.Settings.Credential.BrowserUserToken),
                                                         Exchange.Proxy != null || _handler != null);
                 }

@@ -224,7 +224,7 @@ internal sealed partial class MexcSpotUserConnection
         // The client is disposed with this service, so a fresh HTTP client is built on each call;
         // with a custom handler, passing true hands the handler over to be disposed as well.
         using var restService = new MexcRestService(httpClient,
-            "https://api.mexc.com", Encoding.ASCII.GetString(Encoding.ASCII.GetBytes(_actuator.Settings.Credential.APIKey)),
+            MexcConsts.ApiUrl, Encoding.ASCII.GetString(Encoding.ASCII.GetBytes(_actuator.Settings.Credential.APIKey)),
             new MexcSignatureService(_actuator.Settings.Credential.APISecret), Exchange.Proxy != null);
 
         using var timeEndLinkedCts = new CancellationTokenSource(TimeSpan.FromSeconds(120));

@@ -141,7 +141,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
 
    public ConnectionIssueReason? LastConnectionIssue { get; private set; }
    public SyncDateTime SyncDateTime { get; private set; }
-   public string BaseURL => "https://api.mexc.com";
+   public string BaseURL => MexcConsts.ApiUrl;
 
    [IgnoreDataMember]
    public ExchangeType ExchangeType => this._actuator.Type;
