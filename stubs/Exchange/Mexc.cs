@@ -99,6 +99,8 @@ internal sealed partial class Market
         }
 
         var (status, reply) = Rest(request);
+        if (path == "/api/v3/account" && reply is JsonObject account)
+            account["permissions"] = new JsonArray("SPOT");
         // MEXC's order ids are strings, and an order that ends unfilled is cancelled.
         foreach (var order in reply is JsonArray array ? array.OfType<JsonObject>() : reply is JsonObject o ? [o] : [])
             if (order["orderId"] is { } id)

@@ -1,6 +1,7 @@
 using System.Text;
 using Google.Protobuf;
 using Mexc.Protobuf;
+using TradeApp.Models.TradingSystem.Exchanges.Mexc;
 using TradeApp.Models.TradingSystem.Exchanges.Mexc.REST.Spot;
 
 namespace TradeApp.Tests.Exchanges;
@@ -24,6 +25,18 @@ public class MexcTests
         Assert.Equal(12.5m, kline.Volume);
         Assert.Equal(1700000059999L, kline.CloseTime);
         Assert.Equal(1262.5m, kline.QuoteAssetVolume);
+    }
+
+    [Fact]
+    public void SpotIncrementCoveringTheSnapshot_IsNotDroppedByTheDom_OneItHoldsIs()
+    {
+        // The first update after a snapshot of version 101 covers it (101..105); the DOM that
+        // took that snapshot must not drop it, or every later update, one past it, is dropped too.
+        var update = new MexcSpotOrderBookUpdate { FromVersion = 101, ToVersion = 105, LastUpdateId = 105 };
+
+        Assert.True(update.IsFirstProcessedIncrementUpdateValid(101));
+        Assert.False(update.ShouldBeDroppedByDOM(101));
+        Assert.True(update.ShouldBeDroppedByDOM(105));
     }
 
     [Fact]

@@ -6,7 +6,10 @@ using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.Kucoin.REST;
 using TradeApp.Models.TradingSystem.Exchanges.Kucoin.Socket.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.Kucoin.Socket.Spot;
+using TradeApp.TradingSystem;
 using TradeApp.TradingSystem.Exchanges.Kucoin;
+using TradeApp.TradingSystem.Exchanges.Kucoin.Trading;
+using TradeApp.Models.TradingSystem.Exchanges.Kucoin;
 
 using TradeApp.Models.TradingSystem.Exchanges.Kucoin.Mappers;
 using TradeApp.Models.TradingSystem.Exchanges.Kucoin.REST.Futures;
@@ -48,6 +51,25 @@ public class KucoinConnectorTests
 
         Assert.Equal(200004, error.ApiException!.Code);
         Assert.Equal(AppNotification.ExchangeMarginNotSufficient, new KucoinExceptionConverter().Convert(SymbolType.Spot, error.ApiException).AppNotification);
+    }
+
+    [AvaloniaFact]
+    public async Task FuturesRiskTiers_AreRequestedForTheSymbol_AndSetItsMaximumLeverage()
+    {
+        var symbol = ExchangeTestKit.AddSymbol(ExchangeType.Kucoin, "RISKUSDTM", SymbolType.Future, 0.1m, 1m);
+        var handler = new CannedReplyHandler(HttpStatusCode.OK, """{"code":"200000","data":[{"symbol":"RISKUSDTM","maxOpenValue":100000,"leverage":75},{"symbol":"RISKUSDTM","maxOpenValue":500000,"leverage":50}]}""");
+        var settings = new KucoinUserConnectionSettings(Guid.NewGuid(), "risk", 0, default, false, true, new ExchangeCredential("kucoin-key", Secret, "kucoin-pass")) { MarginMode = MarginMode.Cross };
+        var connection = TradingCore.ExchangeStorage[ExchangeType.Kucoin].AddUserConnection(settings);
+        // The futures account connection with the REST service its connect builds, over the canned replies.
+        var futures = new KucoinFuturesUserConnection(connection);
+        typeof(KucoinBaseUserConnection).GetProperty("RestService", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
+            .SetValue(futures, new KucoinRestService(new HttpClient(handler), "kucoin-key", "kucoin-pass", "http://127.0.0.1:9", SymbolType.Future, new KucoinSignatureService(Secret), false));
+
+        var loaded = await futures.LoadRiskTiersAsync(symbol, new CancellationTokenSource());
+
+        Assert.Equal("/api/v2/batchGetCrossOrderLimit", handler.Request?.RequestUri?.AbsolutePath);
+        Assert.True(loaded);
+        Assert.Equal(75m, connection.Account.GetLeverageBounds(symbol).MaxLeverage);
     }
 
     [Fact]

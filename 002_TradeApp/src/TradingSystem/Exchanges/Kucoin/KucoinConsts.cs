@@ -18,8 +18,26 @@ internal static class KucoinConsts
     /// Futures and spot use separate hosts, so each path must be paired with the host of its
     /// market.
     /// </summary>
-    internal const string DefaultFuturesUrl = "https://api-futures.kucoin.com";
-    internal const string DefaultSpotUrl = "https://api.kucoin.com";
+    internal static readonly string DefaultFuturesUrl = Endpoint("https://api-futures.kucoin.com");
+    internal static readonly string DefaultSpotUrl = Endpoint("https://api.kucoin.com");
+
+    /// <summary>
+    /// TRADEAPP_KUCOIN_ENDPOINT (a base URL such as http://127.0.0.1:5095) points every REST and
+    /// websocket host here at that one server, as BinanceConsts does for Binance.
+    /// </summary>
+    private static readonly Uri? EndpointOverride =
+        Uri.TryCreate(Environment.GetEnvironmentVariable("TRADEAPP_KUCOIN_ENDPOINT"), UriKind.Absolute, out var endpoint) ? endpoint : null;
+
+    /// <summary>Keeps the path and swaps scheme and authority for the override's (ws/wss for socket URLs).</summary>
+    internal static string Endpoint(string url)
+    {
+        if (EndpointOverride is null)
+            return url;
+        var slash = url.IndexOf('/', url.IndexOf("://", StringComparison.Ordinal) + 3);
+        var scheme = !url.StartsWith("ws", StringComparison.Ordinal) ? EndpointOverride.Scheme
+            : EndpointOverride.Scheme == Uri.UriSchemeHttps ? "wss" : "ws";
+        return $"{scheme}://{EndpointOverride.Authority}{(slash < 0 ? string.Empty : url[slash..])}";
+    }
 
     #endregion
 
@@ -111,8 +129,8 @@ internal static class KucoinConsts
     /// <summary>
     /// Default private stream hosts, one per market.
     /// </summary>
-    internal const string DefaultFuturesUserStreamUrl = "wss://ws-api-futures.kucoin.com";
-    internal const string DefaultSpotUserStreamUrl = "wss://ws-api-spot.kucoin.com";
+    internal static readonly string DefaultFuturesUserStreamUrl = Endpoint("wss://ws-api-futures.kucoin.com");
+    internal static readonly string DefaultSpotUserStreamUrl = Endpoint("wss://ws-api-spot.kucoin.com");
 
     internal const string FuturesOrdersChannel = "/contractMarket/tradeOrders";
     internal const string SpotOrdersChannel = "/spotMarket/tradeOrdersV2";

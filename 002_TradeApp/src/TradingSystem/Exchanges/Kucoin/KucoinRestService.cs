@@ -133,7 +133,7 @@ internal sealed class KucoinRestService(HttpClient httpClient, string baseUrl, b
     {
         // The permission check always targets this fixed host, whatever base URL the service was
         // created with.
-        return await SendSignedAsync<KucoinRestResponse<KucoinApiKeyInfo>>("https://api.kucoin.com", "/api/v1/user/api-key", HttpMethod.Get, timestampProvider, recvWindow, token).ConfigureAwait(false);
+        return await SendSignedAsync<KucoinRestResponse<KucoinApiKeyInfo>>(KucoinConsts.DefaultSpotUrl, "/api/v1/user/api-key", HttpMethod.Get, timestampProvider, recvWindow, token).ConfigureAwait(false);
     }
 
     private async Task<T?> SendRequestAsync<T>(string baseUrl ,string requestUri, HttpMethod httpMethod, string? timestamp, CancellationToken token, string? signature = null, object? content = null)

@@ -22,8 +22,9 @@ internal sealed class MexcSpotOrderBookUpdate : OrderBookUpdate
         ToVersion < lastUpdateID;
 
     /// <summary>
-    /// The DOM drops any update that does not start exactly one past the applied version.
+    /// The DOM drops an update its applied version already holds; one that covers a snapshot's
+    /// version (as the first update after it must) goes on to the book's snapshot.
     /// </summary>
     public override bool ShouldBeDroppedByDOM(long lastUpdateID) =>
-        lastUpdateID + 1 != FromVersion;
+        ToVersion <= lastUpdateID;
 }

@@ -33,7 +33,7 @@ internal sealed class KucoinFuturesMarketDataProvider : KucoinBaseMarketDataProv
 
     protected override SymbolType SymbolType => SymbolType.Future;
 
-    protected override string DefaultBaseRESTUrl => "https://api-futures.kucoin.com";
+    protected override string DefaultBaseRESTUrl => KucoinConsts.DefaultFuturesUrl;
 
     /// <summary>
     /// One kline request returns at most 200 candles for every interval, so callers must page

@@ -30,7 +30,7 @@ internal sealed class KucoinSpotMarketDataProvider : KucoinBaseMarketDataProvide
 
     protected override SymbolType SymbolType => SymbolType.Spot;
 
-    protected override string DefaultBaseRESTUrl => "https://api.kucoin.com";
+    protected override string DefaultBaseRESTUrl => KucoinConsts.DefaultSpotUrl;
 
     public override int KlinesCountLimit(KlineIntervalType interval) => 1500;
 

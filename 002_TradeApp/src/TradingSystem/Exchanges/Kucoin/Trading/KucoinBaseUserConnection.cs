@@ -1272,7 +1272,7 @@ internal abstract class KucoinBaseUserConnection : IExchangeUserConnectionByType
             : new HttpClient(Handler, true);
 
         using KucoinRestService restService = new(client,
-            Owner.Settings.Credential.APIKey, Owner.Settings.Credential.PassPhrase, "https://api.kucoin.com", SymbolType,
+            Owner.Settings.Credential.APIKey, Owner.Settings.Credential.PassPhrase, KucoinConsts.DefaultSpotUrl, SymbolType,
             new KucoinSignatureService(Owner.Settings.Credential.APISecret), Exchange.Proxy is not null || _handler is not null);
 
         using (CancellationTokenSource cts = new(TimeSpan.FromSeconds(120)))

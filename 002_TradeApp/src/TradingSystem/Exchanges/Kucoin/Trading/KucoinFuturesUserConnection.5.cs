@@ -237,6 +237,9 @@ internal sealed partial class KucoinFuturesUserConnection : KucoinBaseUserConnec
         return positionList;
     }
 
+    public override Task<bool> LoadRiskTiersAsync(Symbol symbol, CancellationTokenSource? cancellationTokenSource = null)
+        => RequestSymbolData(symbol, cancellationTokenSource);
+
     /// <summary>
     /// Refreshes the risk tiers and maximum leverage for a symbol. Returns false only when the
     /// tiers could not be fetched.

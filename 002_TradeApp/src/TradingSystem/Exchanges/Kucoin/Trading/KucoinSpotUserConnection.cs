@@ -54,8 +54,8 @@ internal sealed class KucoinSpotUserConnection : KucoinBaseUserConnection
     #region Properties
 
     public override SymbolType SymbolType => SymbolType.Spot;
-    public override string BaseURL => "https://api.kucoin.com";
-    public override string BaseSocketURL => "wss://ws-api-spot.kucoin.com";
+    public override string BaseURL => KucoinConsts.DefaultSpotUrl;
+    public override string BaseSocketURL => KucoinConsts.DefaultSpotUserStreamUrl;
 
     protected override string PlaceOrderUri => "/api/v1/hf/orders";
     protected override string PlaceStopOrderUri => "/api/v1/stop-order";
