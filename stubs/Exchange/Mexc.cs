@@ -288,7 +288,8 @@ internal sealed partial class Market
                     }
 
                     var channels = (request["params"] as JsonArray ?? []).Select(x => x?.ToString() ?? string.Empty).ToList();
-                    if (method == "PING")
+                    // The market sockets ping as PING, the user stream as ping.
+                    if (method.Equals("PING", StringComparison.OrdinalIgnoreCase))
                         client.Send(new JsonObject { ["id"] = 0, ["code"] = 0, ["msg"] = "PONG" });
                     foreach (var channel in channels)
                     {
