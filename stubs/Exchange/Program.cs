@@ -2,6 +2,7 @@
 //   dotnet run --project stubs/Exchange -- [--url http://127.0.0.1:5090] [--api-key K --secret-key S]
 //       [--bybit-url http://127.0.0.1:5091] [--okx-url http://127.0.0.1:5092]
 //       [--bitget-url http://127.0.0.1:5093] [--passphrase P] [--list-later SYMBOLUSDT [--list-delay SECONDS]]
+//       [--mexc-url http://127.0.0.1:5094]
 //   (each other exchange's dialect is served on its own port only when its option is given)
 // Without a key pair it makes one and prints it; signed calls take only that pair. --list-later
 // lists one more symbol on both markets after the delay (60 s unless given).
@@ -18,6 +19,7 @@ var options = new ExchangeOptions
     BybitUrl = Arg("--bybit-url"),
     OkxUrl = Arg("--okx-url"),
     BitgetUrl = Arg("--bitget-url"),
+    MexcUrl = Arg("--mexc-url"),
     Passphrase = Arg("--passphrase") ?? "stand-in",
     ListLater = Arg("--list-later"),
     ListDelay = TimeSpan.FromSeconds(double.Parse(Arg("--list-delay") ?? "60", System.Globalization.CultureInfo.InvariantCulture)),
