@@ -52,6 +52,15 @@ public class KrakenTests
     }
 
     [Fact]
+    public void FuturesHeartbeatSubscription_NamesTheExchangesHeartbeatFeed()
+    {
+        var create = typeof(TradeApp.TradingSystem.Exchanges.Kraken.MarketData.KrakenFuturesMarketDataProvider)
+            .GetMethod("CreateFuturesHeartbeatRequest", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+
+        Assert.Equal("""{"event":"subscribe","feed":"heartbeat","product_ids":null}""", ((KrakenFuturesSocketRequest)create.Invoke(null, null)!).RequestStr);
+    }
+
+    [Fact]
     public void FuturesSubscribeRequest_HasTheFeedShape()
     {
         var request = new KrakenFuturesSocketRequest("subscribe", "book", ["PF_XBTUSD"]);

@@ -59,7 +59,7 @@ internal static class KrakenConsts
     /// This exact spelling is what futures heartbeat feeds are compared against; changing it breaks
     /// the match.
     /// </summary>
-    internal const string FuturesHeartbeatFeed = "heartbit";
+    internal const string FuturesHeartbeatFeed = "heartbeat";
     internal const string TickerChannel = "ticker";
     internal static readonly byte[] TickerNameBytes = Encoding.UTF8.GetBytes(TickerChannel);
 

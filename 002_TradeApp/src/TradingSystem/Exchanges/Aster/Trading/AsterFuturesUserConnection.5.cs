@@ -8,6 +8,7 @@ using TradeApp.Core.Interfaces;
 using TradeApp.Models.Exceptions;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
+using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Aster.REST;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Interfaces.Data;
@@ -154,15 +155,25 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
             HttpClient client = HttpUtility.Create(_handler, Exchange.Proxy);
             ISignatureService? service = null;
 
-            service = new AsterPublicWalletSignatureService(Owner.Settings.Credential.APISecret);
+            // A wallet connection signs as its agent (EIP-712); an API-key connection with its secret (HMAC).
+            if (Owner.Settings.ConnectionType == UserConnectionType.Wallet)
+            {
+                service = new AsterPublicWalletSignatureService(Owner.Settings.Credential.APISecret);
 
-            baseService = new AsterWalletRestService(
-                client,
-                Owner.Settings.Credential.PublicWallet,
-                Owner.Settings.Credential.APIKey,
-                SymbolType.Future,
-                service,
-                Exchange.Proxy is not null || _handler != null);
+                baseService = new AsterWalletRestService(
+                    client,
+                    Owner.Settings.Credential.PublicWallet,
+                    Owner.Settings.Credential.APIKey,
+                    SymbolType.Future,
+                    service,
+                    Exchange.Proxy is not null || _handler != null);
+            }
+            else
+            {
+                service = new AsterSignatureService(Owner.Settings.Credential.APISecret);
+                baseService = new AsterApiRestService(client, Owner.Settings.Credential.APIKey, SymbolType.Future, service,
+                    Exchange.Proxy is not null || _handler != null);
+            }
 
 			// With a test handler the connection returns true right after the REST client is built.
 			// Server time, account, risk tiers, sockets and account data are skipped, and Status

@@ -291,6 +291,8 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
     public async Task ModifyOrdersAsync(List<Order> modifiedOrders, List<Order> originalOrders, string senderID,
         Guid chainID)
     {
+        await CancelOrdersAsync(originalOrders, senderID).ConfigureAwait(false);
+        await PlaceOrders(modifiedOrders, senderID).ConfigureAwait(false);
     }
 
 

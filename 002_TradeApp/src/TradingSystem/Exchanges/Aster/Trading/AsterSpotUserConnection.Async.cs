@@ -226,10 +226,9 @@ internal partial class AsterSpotUserConnection
   protected async Task IsValidAPIKeyByExchange()
   {
     var httpClient = global::Braroro.Utils.HttpUtility.Create(Handler, Exchange.Proxy);
-    var signature = new AsterPublicWalletSignatureService(Owner.Settings.Credential.APISecret);
+    var signature = new AsterSignatureService(Owner.Settings.Credential.APISecret);
 
-    using var rest = new AsterWalletRestService(httpClient, Owner.Settings.Credential.PublicWallet,
-      Owner.Settings.Credential.APIKey, SymbolType.Spot, signature,
+    using var rest = new AsterApiRestService(httpClient, Owner.Settings.Credential.APIKey, SymbolType.Spot, signature,
       Exchange.Proxy != null || Handler != null);
 
     using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(120)))

@@ -536,13 +536,13 @@ internal partial class AsterSpotUserConnection : IExchangeUserConnectionByType, 
       _rest?.Dispose();
 
       var httpHandler = global::Braroro.Utils.HttpUtility.Create(Handler, Exchange.Proxy);
-      AsterPublicWalletSignatureService? signature = null;
-
-      signature = new AsterPublicWalletSignatureService(Owner.Settings.Credential.APISecret);
-
-      _rest = new AsterWalletRestService(httpHandler, Owner.Settings.Credential.PublicWallet,
-        Owner.Settings.Credential.APIKey, SymbolType.Spot, signature,
-        Exchange.Proxy != null || Handler != null);
+      // A wallet connection signs as its agent (EIP-712); an API-key connection with its secret (HMAC).
+      _rest = Owner.Settings.ConnectionType == UserConnectionType.Wallet
+        ? new AsterWalletRestService(httpHandler, Owner.Settings.Credential.PublicWallet,
+          Owner.Settings.Credential.APIKey, SymbolType.Spot, new AsterPublicWalletSignatureService(Owner.Settings.Credential.APISecret),
+          Exchange.Proxy != null || Handler != null)
+        : new AsterApiRestService(httpHandler, Owner.Settings.Credential.APIKey, SymbolType.Spot,
+          new AsterSignatureService(Owner.Settings.Credential.APISecret), Exchange.Proxy != null || Handler != null);
 
       // With an injected handler the method returns before any network step and leaves Status at
       // Connecting.

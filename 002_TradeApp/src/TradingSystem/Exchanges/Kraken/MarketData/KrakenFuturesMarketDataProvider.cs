@@ -1340,7 +1340,7 @@ sealed internal class KrakenFuturesMarketDataProvider : IMarketDataProvider, IAs
     /// </summary>
     static KrakenFuturesSocketRequest CreateFuturesHeartbeatRequest()
     {
-        return new KrakenFuturesSocketRequest("subscribe", "heartbit", null);
+        return new KrakenFuturesSocketRequest("subscribe", KrakenConsts.FuturesHeartbeatFeed, null);
     }
 
     KrakenFuturesSocketRequest CreateFuturesSocketRequest(string type, string subscriptionType, List<string>? symbols)
