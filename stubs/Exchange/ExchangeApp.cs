@@ -30,6 +30,8 @@ public sealed class ExchangeOptions
     public string? OkxUrl { get; init; }
     /// <summary>Where the Bitget dialect (Bitget.cs) is served; none when null.</summary>
     public string? BitgetUrl { get; init; }
+    /// <summary>Where the Hyperliquid dialect (Hyperliquid.cs) is served; none when null.</summary>
+    public string? HyperliquidUrl { get; init; }
     /// <summary>The passphrase that goes with the key pair (OKX, Bitget).</summary>
     public string Passphrase { get; init; } = "stand-in";
 }
@@ -39,7 +41,7 @@ public static class ExchangeApp
     public static WebApplication Build(ExchangeOptions options)
     {
         var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.UseUrls(new[] { options.Url, options.BybitUrl, options.OkxUrl, options.BitgetUrl }.OfType<string>().ToArray());
+        builder.WebHost.UseUrls(new[] { options.Url, options.BybitUrl, options.OkxUrl, options.BitgetUrl, options.HyperliquidUrl }.OfType<string>().ToArray());
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         var app = builder.Build();
         app.UseWebSockets();
@@ -68,6 +70,7 @@ public static class ExchangeApp
             Okx.Map(app, options.OkxUrl, markets["spot"], markets["futures"]);
         if (options.BitgetUrl is not null)
             Bitget.Map(app, options.BitgetUrl, markets["spot"], markets["futures"]);
+        if (options.HyperliquidUrl is not null) Hyperliquid.Map(app, options.HyperliquidUrl, markets["spot"], markets["futures"]);
         var timer = new Timer(_ => { foreach (var market in markets.Values) market.Tick(); }, null, 100, 100);
         app.Lifetime.ApplicationStopping.Register(() => timer.Dispose());
         return app;

@@ -2,6 +2,7 @@
 //   dotnet run --project stubs/Exchange -- [--url http://127.0.0.1:5090] [--api-key K --secret-key S]
 //       [--bybit-url http://127.0.0.1:5091] [--okx-url http://127.0.0.1:5092]
 //       [--bitget-url http://127.0.0.1:5093] [--passphrase P]
+//       [--hyperliquid-url http://127.0.0.1:5094]
 //   (each other exchange's dialect is served on its own port only when its option is given)
 // Without a key pair it makes one and prints it; signed calls take only that pair.
 using System.Security.Cryptography;
@@ -17,6 +18,7 @@ var options = new ExchangeOptions
     BybitUrl = Arg("--bybit-url"),
     OkxUrl = Arg("--okx-url"),
     BitgetUrl = Arg("--bitget-url"),
+    HyperliquidUrl = Arg("--hyperliquid-url"),
     Passphrase = Arg("--passphrase") ?? "stand-in",
 };
 var app = ExchangeApp.Build(options);

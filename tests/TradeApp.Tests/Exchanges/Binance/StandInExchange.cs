@@ -26,6 +26,7 @@ internal static class StandInExchange
     private static readonly string BybitUrl = FreeUrl();
     private static readonly string OkxUrl = FreeUrl();
     private static readonly string BitgetUrl = FreeUrl();
+    private static readonly string HyperliquidUrl = FreeUrl();
     private static readonly Lazy<Task<WebApplication>> Server;
     private static bool _started;
 
@@ -38,6 +39,7 @@ internal static class StandInExchange
                          new ExchangeOptions { Url = FreeUrl(), OkxUrl = OkxUrl, ApiKey = ApiKey, SecretKey = SecretKey, Passphrase = Passphrase },
                          new ExchangeOptions { Url = FreeUrl(), BitgetUrl = BitgetUrl, ApiKey = ApiKey, SecretKey = SecretKey, Passphrase = Passphrase } })
                 await ExchangeApp.Build(dialect).StartAsync();
+            await ExchangeApp.Build(new ExchangeOptions { Url = FreeUrl(), HyperliquidUrl = HyperliquidUrl, ApiKey = ApiKey, SecretKey = SecretKey }).StartAsync();
             var app = ExchangeApp.Build(new ExchangeOptions { Url = Url, ApiKey = ApiKey, SecretKey = SecretKey, Seed = 11 });
             await app.StartAsync();
             return app;
@@ -58,6 +60,7 @@ internal static class StandInExchange
         Environment.SetEnvironmentVariable("TRADEAPP_BYBIT_ENDPOINT", BybitUrl);
         Environment.SetEnvironmentVariable("TRADEAPP_OKX_ENDPOINT", OkxUrl);
         Environment.SetEnvironmentVariable("TRADEAPP_BITGET_ENDPOINT", BitgetUrl);
+        Environment.SetEnvironmentVariable("TRADEAPP_HYPERLIQUID_ENDPOINT", HyperliquidUrl);
     }
 
     /// <summary>

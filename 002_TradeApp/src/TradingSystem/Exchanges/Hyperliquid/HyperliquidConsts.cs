@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Text;
 using Newtonsoft.Json;
@@ -10,9 +11,16 @@ namespace TradeApp.TradingSystem.Exchanges.Hyperliquid;
 /// </summary>
 internal static class HyperliquidConsts
 {
-    internal const string DefaultBaseRESTUrl = "https://api.Hyperliquid.xyz";
-    internal const string WebSocketUrl = "wss://api.Hyperliquid.xyz/ws";
-    internal const string WebSocketGoldRushBaseUrl = "wss://hypercore.goldrushdata.com/ws?key=";
+    /// <summary>
+    /// TRADEAPP_HYPERLIQUID_ENDPOINT (a base URL such as http://127.0.0.1:5094) points every REST and
+    /// websocket host below (the GoldRush feed too) at that one server, as BinanceConsts does for Binance.
+    /// </summary>
+    private static readonly Uri? EndpointOverride =
+        Uri.TryCreate(Environment.GetEnvironmentVariable("TRADEAPP_HYPERLIQUID_ENDPOINT"), UriKind.Absolute, out var endpoint) ? endpoint : null;
+
+    internal static readonly string DefaultBaseRESTUrl = Endpoint("https://api.Hyperliquid.xyz");
+    internal static readonly string WebSocketUrl = Endpoint("wss://api.Hyperliquid.xyz/ws");
+    internal static readonly string WebSocketGoldRushBaseUrl = Endpoint("wss://hypercore.goldrushdata.com/ws?key=");
 
     /// <summary>
     /// Appended directly to the base URL with no escaping; it must be set before
@@ -110,4 +118,14 @@ internal static class HyperliquidConsts
     {
         {"type", "exchangeStatus"}
     });
+
+    internal static string Endpoint(string url)
+    {
+        if (EndpointOverride is null)
+            return url;
+        var slash = url.IndexOf('/', url.IndexOf("://", StringComparison.Ordinal) + 3);
+        var scheme = !url.StartsWith("ws", StringComparison.Ordinal) ? EndpointOverride.Scheme
+            : EndpointOverride.Scheme == Uri.UriSchemeHttps ? "wss" : "ws";
+        return $"{scheme}://{EndpointOverride.Authority}{(slash < 0 ? string.Empty : url[slash..])}";
+    }
 }

@@ -289,7 +289,7 @@ namespace TradeApp.TradingSystem.Exchanges.Hyperliquid
         {
             var proxy = TradingCore.ExchangeStorage[ExchangeType.Hyperliquid].Proxy;
             var handler = global::Braroro.Utils.HttpUtility.Create(null, proxy);
-            using var rest = new HyperliquidRestService(handler, "https://api.Hyperliquid.xyz", proxy != null);
+            using var rest = new HyperliquidRestService(handler, HyperliquidConsts.DefaultBaseRESTUrl, proxy != null);
 
             // The return value is discarded.
             TradingCore.GetFastUnixTimeMs();
@@ -320,7 +320,7 @@ namespace TradeApp.TradingSystem.Exchanges.Hyperliquid
         
         private static async Task<HttpResponseMessage> SendPrivate(HttpClient client, string paramsDictString)
         {
-            using var message = new HttpRequestMessage(HttpMethod.Post, "https://api.hyperliquid.xyz/exchange");
+            using var message = new HttpRequestMessage(HttpMethod.Post, HyperliquidConsts.DefaultBaseRESTUrl + HyperliquidConsts.ExchangeUri);
             message.Content = new StringContent(paramsDictString, System.Text.Encoding.UTF8, "application/json");
             message.Headers.Add("User-Agent", "NodeApp/1.0");
             return await client.SendAsync(message).ConfigureAwait(false);

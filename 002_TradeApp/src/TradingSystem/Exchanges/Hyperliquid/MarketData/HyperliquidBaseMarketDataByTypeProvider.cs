@@ -301,7 +301,7 @@ internal abstract class HyperliquidBaseMarketDataByTypeProvider : IMarketDataPro
             var client = HttpUtility.Create(_handler, Proxy);
             return new HyperliquidRestService(
                 client,
-                "https://api.Hyperliquid.xyz",
+                HyperliquidConsts.DefaultBaseRESTUrl,
                 Proxy != null || _handler != null
             );
         }
@@ -815,7 +815,7 @@ internal abstract class HyperliquidBaseMarketDataByTypeProvider : IMarketDataPro
                     socket = new WatchlistWebSocketWrapper();
                     _watchlistWebSockets.Add(socket);
                     socket.Connect(
-                        "wss://api.Hyperliquid.xyz/ws",
+                        HyperliquidConsts.WebSocketUrl,
                         currentList,
                         currentList.Select(x =>
                             (x.Args ?? throw new InvalidOperationException("A subscription requires arguments.")).SymbolHash),

@@ -167,15 +167,15 @@ namespace TradeApp.TradingSystem.Exchanges.Hyperliquid.MarketData;
         {
             // Everything except GoldRush order books shares the default endpoint.
             if (subscriptionParams.Type != SubscriptionType.OrderBook)
-                return "wss://api.Hyperliquid.xyz/ws";
+                return HyperliquidConsts.WebSocketUrl;
 
             var domDepth = subscriptionParams.DepthInfo;
             if (domDepth == null)
-                return "wss://api.Hyperliquid.xyz/ws";
+                return HyperliquidConsts.WebSocketUrl;
 
             return domDepth.DepthType == (int)HyperliquidOrderBookDepthType.GoldRushDepth
                 ? HyperliquidConsts.WebSocketGoldRushUrl
-                : "wss://api.Hyperliquid.xyz/ws";
+                : HyperliquidConsts.WebSocketUrl;
         }
 
         internal static PeriodicSocketSubscriptionArgs? GetPeriodicPingArgs(SubscriptionParams? subscriptionParams = null)

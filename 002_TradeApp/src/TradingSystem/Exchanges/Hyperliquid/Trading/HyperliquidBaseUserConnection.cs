@@ -212,7 +212,7 @@ internal abstract class HyperliquidBaseUserConnection(
     }
 
     [IgnoreDataMember]
-    public string BaseURL => "https://api.Hyperliquid.xyz";
+    public string BaseURL => HyperliquidConsts.DefaultBaseRESTUrl;
 
     [IgnoreDataMember]
     public DateTime? BannedUntil { get; set; }
@@ -729,7 +729,7 @@ internal abstract class HyperliquidBaseUserConnection(
             if (conn.PrivateSocketStatus != PrivateSocketStatus.Disconnected)
                 return await Task.FromResult(true);
 
-            SocketUserStream = new ExchangeWebSocket(SocketUserStreamResponseTimeout, Exchange.Proxy, "wss://api.Hyperliquid.xyz/ws", true);
+            SocketUserStream = new ExchangeWebSocket(SocketUserStreamResponseTimeout, Exchange.Proxy, HyperliquidConsts.WebSocketUrl, true);
 
             conn.PrivateSocketStatus = PrivateSocketStatus.InProgress;
             if (SocketUserStream == null)
@@ -1588,7 +1588,7 @@ internal abstract class HyperliquidBaseUserConnection(
         {
             // Server time still comes from the connection's RestService, which must have been
             // created before validation.
-            var serverTime = await RestService!.SendPublicAsync<HyperliquidServerTime>("/info", HttpMethod.Post, serverTimeLifetime.Token, null, HyperliquidConsts.ExchangeStatusQuery)
+            var serverTime = await restService.SendPublicAsync<HyperliquidServerTime>("/info", HttpMethod.Post, serverTimeLifetime.Token, null, HyperliquidConsts.ExchangeStatusQuery)
                 .ConfigureAwait(false);
 
             SyncDateTime = new global::TradeApp.Models.TradingSystem.SyncDateTime(DateTimeUtility.ConvertNixDateTime(serverTime.ServerTime), DateTime.UtcNow, 0);
@@ -1612,7 +1612,7 @@ internal abstract class HyperliquidBaseUserConnection(
 
         using (var serverTimeLifetime = cancellationTokenSource == null ? new CancellationTokenSource() : CancellationTokenSource.CreateLinkedTokenSource(cancellationTokenSource.Token))
         {
-            var serverTime = await RestService!.SendPublicAsync<HyperliquidServerTime>("/info", HttpMethod.Post, serverTimeLifetime.Token, null, HyperliquidConsts.ExchangeStatusQuery)
+            var serverTime = await restService.SendPublicAsync<HyperliquidServerTime>("/info", HttpMethod.Post, serverTimeLifetime.Token, null, HyperliquidConsts.ExchangeStatusQuery)
                 .ConfigureAwait(false);
 
             SyncDateTime = new global::TradeApp.Models.TradingSystem.SyncDateTime(DateTimeUtility.ConvertNixDateTime(serverTime.ServerTime), DateTime.UtcNow, 0);

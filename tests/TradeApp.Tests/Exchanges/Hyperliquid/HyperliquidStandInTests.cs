@@ -1,0 +1,40 @@
+using Avalonia.Headless.XUnit;
+using Braroro.Enums;
+using TradeApp.Models.TradingSystem;
+using TradeApp.Models.TradingSystem.Enums;
+using TradeApp.Models.TradingSystem.Exchanges.Hyperliquid;
+using TradeApp.Tests.Exchanges.Binance;
+using TradeApp.TradingSystem;
+using TradeApp.TradingSystem.Trading;
+
+namespace TradeApp.Tests.Exchanges.Hyperliquid;
+
+/// <summary>
+/// The Hyperliquid connector as the program joins it, pointed by TRADEAPP_HYPERLIQUID_ENDPOINT at the
+/// stand-in exchange's Hyperliquid dialect: its symbols and moving book, and an API-key connection
+/// refused by the exchange's referral check (the stand-in lists no referred wallet).
+/// </summary>
+public sealed class HyperliquidStandInTests
+{
+    [AvaloniaFact]
+    public async Task SymbolsAndBookLoad_AndAWalletNotReferredIsRefused()
+    {
+        await StandInExchange.StartAsync();
+        var exchange = TradingCore.ExchangeStorage[ExchangeType.Hyperliquid];
+        exchange.IsConnectSpot = exchange.IsConnectFutures = exchange.MarketDataProvider.IsUserEnabled = true;
+        var connection = exchange.AddUserConnection(new HyperliquidUserConnectionSettings(Guid.NewGuid(), "stand-in", 0, default, false, true,
+            new ExchangeCredential("0x00000000000000000000000000000000000000a1", new string('c', 64), string.Empty, "0x00000000000000000000000000000000000000b2"))
+        { ConnectionType = UserConnectionType.ApiKey });
+
+        Assert.False(await connection.ConnectAsync());
+        Assert.Equal(UserReferralStatus.NotReferral, connection.Settings.IsReferralUser);
+
+        var symbol = exchange.SymbolStorage.GetSymbols(SymbolType.Future).Single(s => s.Name == "BTC");
+        Assert.Contains(exchange.SymbolStorage.GetSymbols(SymbolType.Spot), s => s.Name == "ETH/USDC");
+        Assert.True(await symbol.CombinedSubscribeAsync(new SubscriptionParams(SubscriptionType.OrderBook | SubscriptionType.Trades, exchange.MarketDataProvider.GetDomDepthInfo(symbol)!)));
+        await ExchangeTestKit.WaitForAsync(() => symbol.OrderBook.IsReady, "no book");
+        var (bid, ask) = (symbol.OrderBook.BestBid, symbol.OrderBook.BestAsk);
+        Assert.True(bid < ask);
+        await ExchangeTestKit.WaitForAsync(() => symbol.OrderBook.BestBid != bid || symbol.OrderBook.BestAsk != ask, "book still");
+    }
+}
