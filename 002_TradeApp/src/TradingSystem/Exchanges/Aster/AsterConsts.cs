@@ -1,17 +1,25 @@
+using System;
 using System.Text;
 
 namespace TradeApp.TradingSystem.Exchanges.Aster;
 
 internal static class AsterConsts
 {
+    /// <summary>
+    /// TRADEAPP_ASTER_ENDPOINT (a base URL such as http://127.0.0.1:5099) points every REST and
+    /// websocket host below (and the agent approval's) at that one server, as BinanceConsts does for Binance.
+    /// </summary>
+    private static readonly Uri? EndpointOverride =
+        Uri.TryCreate(Environment.GetEnvironmentVariable("TRADEAPP_ASTER_ENDPOINT"), UriKind.Absolute, out var endpoint) ? endpoint : null;
+
     // REST URLs
-    internal const string DefaultFuturesRESTUrl = "https://fapi.asterdex.com";
-    internal const string DefaultSpotRESTUrl = "https://sapi.asterdex.com";
+    internal static readonly string DefaultFuturesRESTUrl = Endpoint("https://fapi.asterdex.com");
+    internal static readonly string DefaultSpotRESTUrl = Endpoint("https://sapi.asterdex.com");
     internal const string GetFuturesOpenInterestUri = "/fapi/v1/openInterest";
 
     // Socket URLs
-    internal const string DefaultFuturesSocketUrl = "wss://fstream.asterdex.com";
-    internal const string DefaultSpotSocketUrl = "wss://sstream.asterdex.com";
+    internal static readonly string DefaultFuturesSocketUrl = Endpoint("wss://fstream.asterdex.com");
+    internal static readonly string DefaultSpotSocketUrl = Endpoint("wss://sstream.asterdex.com");
 
     internal const string GetFuturesServerTimeUrl = "/fapi/v3/time";
     internal const string GetSpotServerTimeUrl = "/api/v3/time";
@@ -117,4 +125,14 @@ internal static class AsterConsts
     /// Property queried by the GET_PROPERTY ping request to keep the socket alive.
     /// </summary>
     internal static readonly string[] PingParams = ["combined"];
+
+    internal static string Endpoint(string url)
+    {
+        if (EndpointOverride is null)
+            return url;
+        var slash = url.IndexOf('/', url.IndexOf("://", StringComparison.Ordinal) + 3);
+        var scheme = !url.StartsWith("ws", StringComparison.Ordinal) ? EndpointOverride.Scheme
+            : EndpointOverride.Scheme == Uri.UriSchemeHttps ? "wss" : "ws";
+        return $"{scheme}://{EndpointOverride.Authority}{(slash < 0 ? string.Empty : url[slash..])}";
+    }
 }

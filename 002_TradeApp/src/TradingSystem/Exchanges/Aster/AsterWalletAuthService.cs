@@ -154,7 +154,7 @@ namespace TradeApp.TradingSystem.Exchanges.Aster
 		public async Task<bool> ApproveAgentOnExchangeAsync(IExchange exchange, IUserConnectionSettings settings, string walletSignature)
 		{
 			using HttpClient httpClient = HttpUtility.Create(null, exchange.Proxy);
-			using HttpRequestMessage request = new(HttpMethod.Post, $"https://fapi.asterdex.com/fapi/v3/approveAgent?" + string.Join('&', new Dictionary<string, object>(StringComparer.Ordinal)
+			using HttpRequestMessage request = new(HttpMethod.Post, AsterConsts.DefaultFuturesRESTUrl + "/fapi/v3/approveAgent?" + string.Join('&', new Dictionary<string, object>(StringComparer.Ordinal)
 			{
 				{ "agentName", this._agentCredentials.Name },
 				{ "agentAddress", this._agentCredentials.Address },

@@ -664,7 +664,7 @@ internal sealed class AsterFuturesMarketDataProvider : IMarketDataProvider, IAsy
             foreach (var symbol in symbols)
             {
                 var hash = symbol.GetHashCode();
-                var url = AsterMarketDataProviderHelper.FormatRawEndPointUrl("wss://fstream.asterdex.com", symbol.Name.ToLower(CultureInfo.CurrentCulture), subscriptionStreamName);
+                var url = AsterMarketDataProviderHelper.FormatRawEndPointUrl(AsterConsts.DefaultFuturesSocketUrl, symbol.Name.ToLower(CultureInfo.CurrentCulture), subscriptionStreamName);
 
                 var ws = _onListingWebsockets.Find(x => x.Contains(hash));
                 // A symbol is skipped when an existing listing socket already reports it as
@@ -736,7 +736,7 @@ internal sealed class AsterFuturesMarketDataProvider : IMarketDataProvider, IAsy
         var hashCodes = new List<int>(isFutures ? 2 * MaxSymbolSubscribedCount : MaxSymbolSubscribedCount);
         var channels = new List<string>(isFutures ? 2 * MaxSymbolSubscribedCount : MaxSymbolSubscribedCount);
 
-        var rootUrl = AsterMarketDataProviderHelper.FormatSubscriptionEndPointUrl("wss://fstream.asterdex.com");
+        var rootUrl = AsterMarketDataProviderHelper.FormatSubscriptionEndPointUrl(AsterConsts.DefaultFuturesSocketUrl);
         var tickerChannel = AsterMarketDataProviderHelper.GetSubscriptionStreamName(new SubscriptionParams(SubscriptionType.Tickers));
         var fundingRateChannel = AsterMarketDataProviderHelper.GetSubscriptionStreamName(new SubscriptionParams(SubscriptionType.FundingRate));
         
@@ -1525,7 +1525,7 @@ internal sealed class AsterFuturesMarketDataProvider : IMarketDataProvider, IAsy
             // SUBSCRIBE messages.
             if (createdNew)
             {
-                var url = AsterMarketDataProviderHelper.FormatSubscriptionEndPointUrl("wss://fstream.asterdex.com");
+                var url = AsterMarketDataProviderHelper.FormatSubscriptionEndPointUrl(AsterConsts.DefaultFuturesSocketUrl);
                 combinedWs.Connect(
                     url,
                     requestsToSend,

@@ -658,7 +658,7 @@ internal sealed class AsterSpotMarketDataProvider : IMarketDataProvider, IAsyncD
 		{
 			foreach (Symbol symbol in symbols)
 			{
-				string listingUrl = AsterMarketDataProviderHelper.FormatRawEndPointUrl("wss://sstream.asterdex.com", symbol.Name.ToLower(), streamName);
+				string listingUrl = AsterMarketDataProviderHelper.FormatRawEndPointUrl(AsterConsts.DefaultSpotSocketUrl, symbol.Name.ToLower(), streamName);
 				int symbolHash = symbol.GetHashCode();
 
 				// Each listing symbol gets its own socket on a raw per-symbol stream URL. Symbols
@@ -755,7 +755,7 @@ internal sealed class AsterSpotMarketDataProvider : IMarketDataProvider, IAsyncD
 		}
 
 		List<WatchlistSocketSubscriptionArgs> spotSocketSubscriptionArgs = new(MaxSymbolSubscribedCount);
-		string url = AsterMarketDataProviderHelper.FormatSubscriptionEndPointUrl("wss://sstream.asterdex.com");
+		string url = AsterMarketDataProviderHelper.FormatSubscriptionEndPointUrl(AsterConsts.DefaultSpotSocketUrl);
 
 		string subscriptionArgsStr = AsterMarketDataProviderHelper.GetSubscriptionStreamName(new SubscriptionParams(SubscriptionType.Tickers));
 
@@ -1047,7 +1047,7 @@ internal sealed class AsterSpotMarketDataProvider : IMarketDataProvider, IAsyncD
 			// SUBSCRIBE messages.
 			if (wasCreated)
 			{
-				socketWrapper.Connect(AsterMarketDataProviderHelper.FormatSubscriptionEndPointUrl("wss://sstream.asterdex.com"), newRequests, Proxy, handler, 0);
+				socketWrapper.Connect(AsterMarketDataProviderHelper.FormatSubscriptionEndPointUrl(AsterConsts.DefaultSpotSocketUrl), newRequests, Proxy, handler, 0);
 				return Task.FromResult(true);
 			}
 

@@ -326,7 +326,7 @@ internal partial class AsterFuturesUserConnection :
 
         // The reconnect is waited on synchronously, so this handler blocks until the socket has
         // reconnected to the new key's URL.
-        GfdR69pfmTf?.ReconnectAsync(ConnectionIssueReason.ListenKeyExpired, "wss://fstream.asterdex.com/ws/" + uqUR66jUuTV.Key).Wait();
+        GfdR69pfmTf?.ReconnectAsync(ConnectionIssueReason.ListenKeyExpired, AsterConsts.DefaultFuturesSocketUrl + "/ws/" + uqUR66jUuTV.Key).Wait();
     }
 
     private async Task<bool> LoadAdlRiskRankAsync(CancellationTokenSource? cancellationTokenSource)

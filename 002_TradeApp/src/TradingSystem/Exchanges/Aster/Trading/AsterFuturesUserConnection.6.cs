@@ -46,7 +46,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
             return false;
         }
 
-        string socketUrlAddress = "wss://fstream.asterdex.com/ws/" + listenKey.Key;
+        string socketUrlAddress = AsterConsts.DefaultFuturesSocketUrl + "/ws/" + listenKey.Key;
         this.socket = new ExchangeWebSocket(_timeOffset, Exchange.Proxy, socketUrlAddress);
         if (this.socket == null)
         {

@@ -113,7 +113,7 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
                 {
                     if (socket is ExchangeWebSocket wsPrivate && this.listenKey?.Key is string newListenKey)
                     {
-                        await wsPrivate.ReconnectAsync(ConnectionIssueReason.ListenKeyExpired, $"wss://fstream.asterdex.com/ws/{newListenKey}").ConfigureAwait(false);
+                        await wsPrivate.ReconnectAsync(ConnectionIssueReason.ListenKeyExpired, AsterConsts.DefaultFuturesSocketUrl + $"/ws/{newListenKey}").ConfigureAwait(false);
                         return true;
                     }
                 }

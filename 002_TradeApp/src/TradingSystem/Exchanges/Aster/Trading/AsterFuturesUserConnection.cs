@@ -177,7 +177,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
     /// Futures user-data stream host. The REST base address comes from GlobalSettings.Aster.BaseURL
     /// instead.
     /// </summary>
-    public string BaseURL => "wss://fstream.asterdex.com";
+    public string BaseURL => AsterConsts.DefaultFuturesSocketUrl;
 
     [IgnoreDataMember] public ExchangeType ExchangeType => Owner.Type;
 

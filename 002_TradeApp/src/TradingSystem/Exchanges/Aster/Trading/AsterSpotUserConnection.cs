@@ -293,7 +293,7 @@ internal partial class AsterSpotUserConnection : IExchangeUserConnectionByType, 
 
       // Must match the stream URL built in InitializeSocketAsync and OnListenKeyExpired.
       await socket.ReconnectAsync(ConnectionIssueReason.ListenKeyExpired,
-        "wss://sstream.asterdex.com/ws/" + key).ConfigureAwait(false);
+        AsterConsts.DefaultSpotSocketUrl + "/ws/" + key).ConfigureAwait(false);
 
       return true;
     }
@@ -305,7 +305,7 @@ internal partial class AsterSpotUserConnection : IExchangeUserConnectionByType, 
     }
   }
   
-  public string BaseURL => "https://sapi.asterdex.com";
+  public string BaseURL => AsterConsts.DefaultSpotRESTUrl;
 
   [IgnoreDataMember]
   public ExchangeType ExchangeType => Owner.Type;
@@ -413,7 +413,7 @@ internal partial class AsterSpotUserConnection : IExchangeUserConnectionByType, 
     _listenKey.OnExpired += OnListenKeyExpired;
     
     _accountSocket?.ReconnectAsync(ConnectionIssueReason.ListenKeyExpired, 
-      "wss://sstream.asterdex.com/ws/" + _listenKey.Key).Wait();
+      AsterConsts.DefaultSpotSocketUrl + "/ws/" + _listenKey.Key).Wait();
   }
 
   /// <summary>
@@ -476,7 +476,7 @@ internal partial class AsterSpotUserConnection : IExchangeUserConnectionByType, 
       return false;
     }
 
-    string url = "wss://sstream.asterdex.com/ws/" + _listenKey.Key;
+    string url = AsterConsts.DefaultSpotSocketUrl + "/ws/" + _listenKey.Key;
 
     _accountSocket = new ExchangeWebSocket(_pingTimeout, Exchange.Proxy, url,
       true);
