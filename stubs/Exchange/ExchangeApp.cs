@@ -32,6 +32,8 @@ public sealed class ExchangeOptions
     public string? BitgetUrl { get; init; }
     /// <summary>Where the Hyperliquid dialect (Hyperliquid.cs) is served; none when null.</summary>
     public string? HyperliquidUrl { get; init; }
+    /// <summary>Where Aster's market data (Aster.cs) is served; none when null.</summary>
+    public string? AsterUrl { get; init; }
     /// <summary>The passphrase that goes with the key pair (OKX, Bitget).</summary>
     public string Passphrase { get; init; } = "stand-in";
 }
@@ -41,7 +43,7 @@ public static class ExchangeApp
     public static WebApplication Build(ExchangeOptions options)
     {
         var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.UseUrls(new[] { options.Url, options.BybitUrl, options.OkxUrl, options.BitgetUrl, options.HyperliquidUrl }.OfType<string>().ToArray());
+        builder.WebHost.UseUrls(new[] { options.Url, options.BybitUrl, options.OkxUrl, options.BitgetUrl, options.HyperliquidUrl, options.AsterUrl }.OfType<string>().ToArray());
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         var app = builder.Build();
         app.UseWebSockets();
@@ -71,6 +73,7 @@ public static class ExchangeApp
         if (options.BitgetUrl is not null)
             Bitget.Map(app, options.BitgetUrl, markets["spot"], markets["futures"]);
         if (options.HyperliquidUrl is not null) Hyperliquid.Map(app, options.HyperliquidUrl, markets["spot"], markets["futures"]);
+        if (options.AsterUrl is not null) Aster.Map(app, options.AsterUrl, markets["futures"]);
         var timer = new Timer(_ => { foreach (var market in markets.Values) market.Tick(); }, null, 100, 100);
         app.Lifetime.ApplicationStopping.Register(() => timer.Dispose());
         return app;

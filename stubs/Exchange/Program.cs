@@ -2,7 +2,7 @@
 //   dotnet run --project stubs/Exchange -- [--url http://127.0.0.1:5090] [--api-key K --secret-key S]
 //       [--bybit-url http://127.0.0.1:5091] [--okx-url http://127.0.0.1:5092]
 //       [--bitget-url http://127.0.0.1:5093] [--passphrase P]
-//       [--hyperliquid-url http://127.0.0.1:5094]
+//       [--hyperliquid-url http://127.0.0.1:5094] [--aster-url http://127.0.0.1:5099]
 //   (each other exchange's dialect is served on its own port only when its option is given)
 // Without a key pair it makes one and prints it; signed calls take only that pair.
 using System.Security.Cryptography;
@@ -19,6 +19,7 @@ var options = new ExchangeOptions
     OkxUrl = Arg("--okx-url"),
     BitgetUrl = Arg("--bitget-url"),
     HyperliquidUrl = Arg("--hyperliquid-url"),
+    AsterUrl = Arg("--aster-url"),
     Passphrase = Arg("--passphrase") ?? "stand-in",
 };
 var app = ExchangeApp.Build(options);
