@@ -51,5 +51,7 @@ public sealed class BybitStandInTests
 
         await futures.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.Market, OrderSide.Buy, DateTime.UtcNow) { Quantity = 0.02m }, "test");
         await ExchangeTestKit.WaitForAsync(() => connection.Account.GetPosition(symbol)?.Quantity == symbol.GetLongQuantity(0.02m), "no position");
+        // Disconnected again, so the connector tests' symbols (ExchangeTestKit.AddSymbol) are not taken for listings.
+        await exchange.MarketDataProvider.DisconnectAsync();
     }
 }

@@ -36,5 +36,7 @@ public sealed class HyperliquidStandInTests
         var (bid, ask) = (symbol.OrderBook.BestBid, symbol.OrderBook.BestAsk);
         Assert.True(bid < ask);
         await ExchangeTestKit.WaitForAsync(() => symbol.OrderBook.BestBid != bid || symbol.OrderBook.BestAsk != ask, "book still");
+        // Disconnected again, so the connector tests' symbols (ExchangeTestKit.AddSymbol) are not taken for listings.
+        await exchange.MarketDataProvider.DisconnectAsync();
     }
 }
