@@ -27,6 +27,7 @@ internal static class StandInExchange
     private static readonly string OkxUrl = FreeUrl();
     private static readonly string BitgetUrl = FreeUrl();
     private static readonly string MexcUrl = FreeUrl();
+    private static readonly string HyperliquidUrl = FreeUrl();
     private static readonly Lazy<Task<WebApplication>> Server;
     private static bool _started;
 
@@ -40,6 +41,7 @@ internal static class StandInExchange
                          new ExchangeOptions { Url = FreeUrl(), BitgetUrl = BitgetUrl, ApiKey = ApiKey, SecretKey = SecretKey, Passphrase = Passphrase },
                          new ExchangeOptions { Url = FreeUrl(), MexcUrl = MexcUrl, ApiKey = ApiKey, SecretKey = SecretKey } })
                 await ExchangeApp.Build(dialect).StartAsync();
+            await ExchangeApp.Build(new ExchangeOptions { Url = FreeUrl(), HyperliquidUrl = HyperliquidUrl, ApiKey = ApiKey, SecretKey = SecretKey }).StartAsync();
             var app = ExchangeApp.Build(new ExchangeOptions { Url = Url, ApiKey = ApiKey, SecretKey = SecretKey, Seed = 11 });
             await app.StartAsync();
             return app;
@@ -61,6 +63,7 @@ internal static class StandInExchange
         Environment.SetEnvironmentVariable("TRADEAPP_OKX_ENDPOINT", OkxUrl);
         Environment.SetEnvironmentVariable("TRADEAPP_BITGET_ENDPOINT", BitgetUrl);
         Environment.SetEnvironmentVariable("TRADEAPP_MEXC_ENDPOINT", MexcUrl);
+        Environment.SetEnvironmentVariable("TRADEAPP_HYPERLIQUID_ENDPOINT", HyperliquidUrl);
     }
 
     /// <summary>

@@ -177,7 +177,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
     /// Futures user-data stream host. The REST base address comes from GlobalSettings.Aster.BaseURL
     /// instead.
     /// </summary>
-    public string BaseURL => "wss://fstream.asterdex.com";
+    public string BaseURL => AsterConsts.DefaultFuturesSocketUrl;
 
     [IgnoreDataMember] public ExchangeType ExchangeType => Owner.Type;
 
@@ -291,6 +291,8 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
     public async Task ModifyOrdersAsync(List<Order> modifiedOrders, List<Order> originalOrders, string senderID,
         Guid chainID)
     {
+        await CancelOrdersAsync(originalOrders, senderID).ConfigureAwait(false);
+        await PlaceOrders(modifiedOrders, senderID).ConfigureAwait(false);
     }
 
 

@@ -293,7 +293,7 @@ internal partial class AsterSpotUserConnection : IExchangeUserConnectionByType, 
 
       // Must match the stream URL built in InitializeSocketAsync and OnListenKeyExpired.
       await socket.ReconnectAsync(ConnectionIssueReason.ListenKeyExpired,
-        "wss://sstream.asterdex.com/ws/" + key).ConfigureAwait(false);
+        AsterConsts.DefaultSpotSocketUrl + "/ws/" + key).ConfigureAwait(false);
 
       return true;
     }
@@ -305,7 +305,7 @@ internal partial class AsterSpotUserConnection : IExchangeUserConnectionByType, 
     }
   }
   
-  public string BaseURL => "https://sapi.asterdex.com";
+  public string BaseURL => AsterConsts.DefaultSpotRESTUrl;
 
   [IgnoreDataMember]
   public ExchangeType ExchangeType => Owner.Type;
@@ -413,7 +413,7 @@ internal partial class AsterSpotUserConnection : IExchangeUserConnectionByType, 
     _listenKey.OnExpired += OnListenKeyExpired;
     
     _accountSocket?.ReconnectAsync(ConnectionIssueReason.ListenKeyExpired, 
-      "wss://sstream.asterdex.com/ws/" + _listenKey.Key).Wait();
+      AsterConsts.DefaultSpotSocketUrl + "/ws/" + _listenKey.Key).Wait();
   }
 
   /// <summary>
@@ -476,7 +476,7 @@ internal partial class AsterSpotUserConnection : IExchangeUserConnectionByType, 
       return false;
     }
 
-    string url = "wss://sstream.asterdex.com/ws/" + _listenKey.Key;
+    string url = AsterConsts.DefaultSpotSocketUrl + "/ws/" + _listenKey.Key;
 
     _accountSocket = new ExchangeWebSocket(_pingTimeout, Exchange.Proxy, url,
       true);
@@ -536,13 +536,13 @@ internal partial class AsterSpotUserConnection : IExchangeUserConnectionByType, 
       _rest?.Dispose();
 
       var httpHandler = global::Braroro.Utils.HttpUtility.Create(Handler, Exchange.Proxy);
-      AsterPublicWalletSignatureService? signature = null;
-
-      signature = new AsterPublicWalletSignatureService(Owner.Settings.Credential.APISecret);
-
-      _rest = new AsterWalletRestService(httpHandler, Owner.Settings.Credential.PublicWallet,
-        Owner.Settings.Credential.APIKey, SymbolType.Spot, signature,
-        Exchange.Proxy != null || Handler != null);
+      // A wallet connection signs as its agent (EIP-712); an API-key connection with its secret (HMAC).
+      _rest = Owner.Settings.ConnectionType == UserConnectionType.Wallet
+        ? new AsterWalletRestService(httpHandler, Owner.Settings.Credential.PublicWallet,
+          Owner.Settings.Credential.APIKey, SymbolType.Spot, new AsterPublicWalletSignatureService(Owner.Settings.Credential.APISecret),
+          Exchange.Proxy != null || Handler != null)
+        : new AsterApiRestService(httpHandler, Owner.Settings.Credential.APIKey, SymbolType.Spot,
+          new AsterSignatureService(Owner.Settings.Credential.APISecret), Exchange.Proxy != null || Handler != null);
 
       // With an injected handler the method returns before any network step and leaves Status at
       // Connecting.
