@@ -41,9 +41,11 @@ internal static class ExchangeTestKit
     public static Symbol AddSymbol(ExchangeType exchangeType, string name, SymbolType type, decimal tickSize, decimal stepSize)
     {
         EnsureExchanges();
-        var symbol = new Symbol(name, exchangeType, type) { TickSize = tickSize, StepSize = stepSize, Status = TradeStatus.Trading };
+        var symbol = new Symbol(name, exchangeType, type) { TickSize = tickSize, StepSize = stepSize };
         symbol.Initialize(TradingCore.ExchangeStorage[exchangeType].MarketDataProvider);
         TradingCore.ExchangeStorage[exchangeType].SymbolStorage.AddRange([symbol], type, SymbolsStorageInsertMode.AddSingle);
+        // Trading once registered: a symbol that trades when added to a connected market data is taken for a new listing.
+        symbol.Status = TradeStatus.Trading;
         return symbol;
     }
 

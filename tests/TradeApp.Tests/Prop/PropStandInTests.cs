@@ -106,6 +106,8 @@ public sealed class PropStandInTests
         await ExchangeTestKit.WaitForAsync(() => account.GetPosition(symbol)?.Quantity == 3, "the fill opens no position");
         await orders.PlaceNewOrderAsync(new Order(Guid.NewGuid().ToString(), symbol, OrderType.Market, OrderSide.Sell, DateTime.UtcNow) { Quantity = 3 }, "test");
         await ExchangeTestKit.WaitForAsync(() => account.GetPosition(symbol) is null, "the position does not close");
+        // The deal is recorded as the closing fill is applied, just after the position goes.
+        await ExchangeTestKit.WaitForAsync(() => account.GetDeals().Any(), "the closed position makes no deal");
         Assert.Equal((symbol, OrderSide.Buy), (Assert.Single(account.GetDeals()).Symbol, account.GetDeals()[0].Side));
     }
 

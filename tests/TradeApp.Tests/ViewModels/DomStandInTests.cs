@@ -312,9 +312,11 @@ public sealed class DomStandInTests
         // The DOM's font as the account's settings load it when none is stored (ConfigManager.LoadFromDB).
         ProgramCore.ConfigManager.General.Font = GeneralConfig.DefaultFont;
         dom ??= new DomViewModel { Title = "DOM", CanFloat = false, HasOwnCloseButton = true };
-        // Its view as the dock builds a document's view (DocumentViewLocator), in a window.
-        var view = new DocumentViewLocator().Build(dom)!;
-        var window = new Window { Width = 800, Height = 600, Content = view, DataContext = dom };
+        // Its view as the dock builds a document's view (DocumentViewLocator), in a window; a DOM of a
+        // workspace keeps the view its dock presents (a second build would dispose that one).
+        Dispatcher.UIThread.RunJobs();
+        var window = dom.OwnerWindow is { } built ? (Window)TopLevel.GetTopLevel(built)!
+            : new Window { Width = 800, Height = 600, Content = new DocumentViewLocator().Build(dom), DataContext = dom };
         window.Show();
         dom.UpdateSymbol(new SelectedSymbolArgs(connection!, symbol));
         await ExchangeTestKit.WaitForAsync(() => dom.IsOrderbookStarted && dom.BestBid > 0 && dom.BestAsk > dom.BestBid, "the DOM shows no order book");

@@ -46,7 +46,8 @@ public sealed class WatchlistTests
         popup.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
         Dispatcher.UIThread.RunJobs();
 
-        Assert.Equal("ETHUSDT", Assert.Single(watchlist.Watchlist).Symbol.Name);
+        // The selector's first ETH/USDT, of whichever connected exchange (some name it ETH_USDT).
+        Assert.Equal("ETHUSDT", Assert.Single(watchlist.Watchlist).Symbol.Name.Replace("_", ""));
         window.UpdateLayout();
         Assert.Single(window.GetVisualDescendants().OfType<DataGridRow>());
         popup.Close();
@@ -78,7 +79,8 @@ public sealed class WatchlistTests
         popup.MouseUp(point, MouseButton.Left);
         Dispatcher.UIThread.RunJobs();
 
-        Assert.Equal("ETHUSDT", Assert.Single(watchlist.Watchlist).Symbol.Name);
+        // The selector's first ETH/USDT, of whichever connected exchange (some name it ETH_USDT).
+        Assert.Equal("ETHUSDT", Assert.Single(watchlist.Watchlist).Symbol.Name.Replace("_", ""));
         popup.Close();
         watchlist.Dispose();
     }
