@@ -146,14 +146,6 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget
         /// </summary>
         internal static PeriodicSocketSubscriptionArgs GetPeriodicPingArgs() => new PeriodicSocketSubscriptionArgs(PingSocketMessage, 5);
 
-        internal static string Endpoint(string url)
-        {
-            if (EndpointOverride is null)
-                return url;
-            var slash = url.IndexOf('/', url.IndexOf("://", StringComparison.Ordinal) + 3);
-            var scheme = !url.StartsWith("ws", StringComparison.Ordinal) ? EndpointOverride.Scheme
-                : EndpointOverride.Scheme == Uri.UriSchemeHttps ? "wss" : "ws";
-            return $"{scheme}://{EndpointOverride.Authority}{(slash < 0 ? string.Empty : url[slash..])}";
-        }
+        internal static string Endpoint(string url) => ExchangeEndpoint.Wrap(url, EndpointOverride);
     }
 }

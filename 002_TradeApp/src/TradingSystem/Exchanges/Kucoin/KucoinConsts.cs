@@ -29,15 +29,7 @@ internal static class KucoinConsts
         Uri.TryCreate(Environment.GetEnvironmentVariable("TRADEAPP_KUCOIN_ENDPOINT"), UriKind.Absolute, out var endpoint) ? endpoint : null;
 
     /// <summary>Keeps the path and swaps scheme and authority for the override's (ws/wss for socket URLs).</summary>
-    internal static string Endpoint(string url)
-    {
-        if (EndpointOverride is null)
-            return url;
-        var slash = url.IndexOf('/', url.IndexOf("://", StringComparison.Ordinal) + 3);
-        var scheme = !url.StartsWith("ws", StringComparison.Ordinal) ? EndpointOverride.Scheme
-            : EndpointOverride.Scheme == Uri.UriSchemeHttps ? "wss" : "ws";
-        return $"{scheme}://{EndpointOverride.Authority}{(slash < 0 ? string.Empty : url[slash..])}";
-    }
+    internal static string Endpoint(string url) => ExchangeEndpoint.Wrap(url, EndpointOverride);
 
     #endregion
 
