@@ -4,7 +4,10 @@ using System.Text;
 using Braroro.Enums;
 using TradeApp.Core.Product;
 using TradeApp.Models.TradingSystem;
+using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.TradingSystem;
+using TradeApp.TradingSystem.Interfaces;
+using TradeApp.TradingSystem.Trading;
 
 namespace TradeApp.Tests.Exchanges;
 
@@ -15,6 +18,37 @@ namespace TradeApp.Tests.Exchanges;
 /// </summary>
 internal static class ExchangeTestKit
 {
+    /// <summary>
+    /// A connected stand-in exchange's symbol as a DOM takes it and trades it: its book is ready and
+    /// moves, a limit buy far under the market rests and is cancelled, a market buy fills into a
+    /// position of its size; the connection and the market data are then left disconnected, as the
+    /// exchange's other tests expect them.
+    /// </summary>
+    internal static async Task BookMovesAndOrdersTradeAsync(IExchange exchange, IExchangeUserConnection connection, IExchangeUserConnectionByType account, Symbol symbol)
+    {
+        Assert.True(await symbol.CombinedSubscribeAsync(new SubscriptionParams(SubscriptionType.OrderBook | SubscriptionType.Trades, exchange.MarketDataProvider.GetDomDepthInfo(symbol)!)));
+        await WaitForAsync(() => symbol.OrderBook.IsReady, "no book");
+        var (bid, ask) = (symbol.OrderBook.BestBid, symbol.OrderBook.BestAsk);
+        Assert.True(bid < ask);
+        await WaitForAsync(() => symbol.OrderBook.BestBid != bid || symbol.OrderBook.BestAsk != ask, "book still");
+
+        var resting = new Order(string.Empty, symbol, OrderType.Limit, OrderSide.Buy, DateTime.UtcNow)
+        {
+            Price = symbol.GetLongPrice(50_000m), Quantity = 0.01m, TimeInForce = TimeInForce.GTC,
+        };
+        Order? Own(Order order) => connection.Account.GetOrders().FirstOrDefault(o => o.ClientID == order.ClientID);
+        await account.PlaceNewOrderAsync(resting, "test");
+        await WaitForAsync(() => Own(resting)?.Status == OrderStatus.Open, "not open");
+        await account.CancelOrderAsync(Own(resting)!, "test");
+        await WaitForAsync(() => Own(resting) is null or { Status: OrderStatus.Cancelled }, "not cancelled");
+
+        await account.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.Market, OrderSide.Buy, DateTime.UtcNow) { Quantity = 0.02m }, "test");
+        await WaitForAsync(() => connection.Account.GetPosition(symbol)?.Quantity == symbol.GetLongQuantity(0.02m), "no position");
+
+        await connection.DisconnectAsync();
+        await exchange.DisconnectMarketDataAsync();
+    }
+
     /// <summary>Polls the condition until it holds, failing with the message after the given seconds.</summary>
     internal static async Task WaitForAsync(Func<bool> condition, string message = "timed out", int seconds = 15)
     {

@@ -31,28 +31,6 @@ public sealed class OKXStandInTests
         Assert.True(await connection.ConnectAsync());
         var symbol = exchange.SymbolStorage.GetSymbols(SymbolType.Future).Single(s => s.Name == "BTC-USDT-SWAP");
         Assert.Contains(exchange.SymbolStorage.GetSymbols(SymbolType.Spot), s => s.Name == "ETH-USDT");
-        Assert.True(await symbol.CombinedSubscribeAsync(new SubscriptionParams(SubscriptionType.OrderBook | SubscriptionType.Trades, exchange.MarketDataProvider.GetDomDepthInfo(symbol)!)));
-        await ExchangeTestKit.WaitForAsync(() => symbol.OrderBook.IsReady, "no book");
-        var (bid, ask) = (symbol.OrderBook.BestBid, symbol.OrderBook.BestAsk);
-        Assert.True(bid < ask);
-        await ExchangeTestKit.WaitForAsync(() => symbol.OrderBook.BestBid != bid || symbol.OrderBook.BestAsk != ask, "book still");
-
-        var account = connection.GetUserConnection(SymbolType.Unified)!;
-        var resting = new Order(string.Empty, symbol, OrderType.Limit, OrderSide.Buy, DateTime.UtcNow)
-        {
-            Price = symbol.GetLongPrice(50_000m), Quantity = 0.01m, TimeInForce = TimeInForce.GTC,
-        };
-        Order? Own(Order order) => connection.Account.GetOrders().FirstOrDefault(o => o.ClientID == order.ClientID);
-        await account.PlaceNewOrderAsync(resting, "test");
-        await ExchangeTestKit.WaitForAsync(() => Own(resting)?.Status == OrderStatus.Open, "not open");
-        await account.CancelOrderAsync(Own(resting)!, "test");
-        await ExchangeTestKit.WaitForAsync(() => Own(resting) is null or { Status: OrderStatus.Cancelled }, "not cancelled");
-
-        await account.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.Market, OrderSide.Buy, DateTime.UtcNow) { Quantity = 0.02m }, "test");
-        await ExchangeTestKit.WaitForAsync(() => connection.Account.GetPosition(symbol)?.Quantity == symbol.GetLongQuantity(0.02m), "no position");
-
-        // The other tests of this exchange register symbols of their own on its market data: it is left disconnected, as found.
-        await connection.DisconnectAsync();
-        await exchange.DisconnectMarketDataAsync();
+        await ExchangeTestKit.BookMovesAndOrdersTradeAsync(exchange, connection, connection.GetUserConnection(SymbolType.Unified)!, symbol);
     }
 }
