@@ -36,6 +36,8 @@ public sealed class ExchangeOptions
     public string? HyperliquidUrl { get; init; }
     /// <summary>Where Aster's market data (Aster.cs) is served; none when null.</summary>
     public string? AsterUrl { get; init; }
+    /// <summary>The wallet whose agent approvals Aster's dialect accepts (none accepted when null).</summary>
+    public string? AsterWallet { get; init; }
     /// <summary>The passphrase that goes with the key pair (OKX, Bitget).</summary>
     public string Passphrase { get; init; } = "stand-in";
     /// <summary>A symbol (quoted in USDT) that both markets list once ListDelay has passed, as a new listing (shown as about to trade until then).</summary>
@@ -80,7 +82,7 @@ public static class ExchangeApp
         if (options.MexcUrl is not null)
             Mexc.Map(app, options.MexcUrl, markets["spot"], markets["futures"]);
         if (options.HyperliquidUrl is not null) Hyperliquid.Map(app, options.HyperliquidUrl, markets["spot"], markets["futures"]);
-        if (options.AsterUrl is not null) Aster.Map(app, options.AsterUrl, markets["futures"]);
+        if (options.AsterUrl is not null) Aster.Map(app, options.AsterUrl, markets["spot"], markets["futures"], options.AsterWallet);
         var timer = new Timer(_ => { foreach (var market in markets.Values) market.Tick(); }, null, 100, 100);
         app.Lifetime.ApplicationStopping.Register(() => timer.Dispose());
         if (options.ListLater is { } later)
@@ -143,7 +145,8 @@ internal sealed partial class Market
         }
     }
 
-    public (int, JsonNode) Rest(HttpRequest request)
+    /// <summary>Answers a REST call; one whose signature the dialect checked itself (signed) skips the key pair's checks.</summary>
+    public (int, JsonNode) Rest(HttpRequest request, bool signed = false)
     {
         var path = request.Path.Value!.Replace("/fapi/v2/", "/fapi/v1/").Replace("/fapi/v1/", "/").Replace("/api/v3/", "/").Replace("/sapi/v1/", "/");
         var query = request.Query.ToDictionary(x => x.Key, x => x.Value.ToString());
@@ -165,7 +168,7 @@ internal sealed partial class Market
                         .Select(t => (JsonNode)new JsonObject { ["a"] = t.Id, ["p"] = D(t.Price), ["q"] = D(t.Quantity), ["f"] = t.Id, ["l"] = t.Id, ["T"] = t.Time, ["m"] = t.BuyerIsMaker }).ToArray()));
                 case ("GET", "/openInterest"): return (200, new JsonObject { ["symbol"] = book!.Symbol, ["openInterest"] = D(Math.Abs(_positions.GetValueOrDefault(book.Symbol).Amount)), ["time"] = Clock.Now });
                 case (_, "/listenKey"):
-                    if (request.Headers["X-MBX-APIKEY"] != _options.ApiKey)
+                    if (!signed && request.Headers["X-MBX-APIKEY"] != _options.ApiKey)
                         return Error(401, -2015, "Invalid API-key, IP, or permissions for action.");
                     if (request.Method != "POST")
                         return (200, new JsonObject());
@@ -174,7 +177,7 @@ internal sealed partial class Market
                     return (200, new JsonObject { ["listenKey"] = key });
             }
 
-            if (CheckSigned(request) is { } refused)
+            if (!signed && CheckSigned(request) is { } refused)
                 return refused;
             switch (request.Method, path)
             {

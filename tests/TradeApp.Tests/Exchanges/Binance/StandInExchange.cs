@@ -15,7 +15,7 @@ namespace TradeApp.Tests.Exchanges.Binance;
 /// <summary>
 /// The stand-in exchange (stubs/Exchange), started once in this process on a free port that
 /// TRADEAPP_BINANCE_ENDPOINT names before the connector first reads it (BinanceConsts reads it once);
-/// likewise the Bybit, OKX and Bitget dialects, each on its own port (TRADEAPP_BYBIT_ENDPOINT, ...).
+/// likewise the Bybit, OKX, Bitget, MEXC, Hyperliquid and Aster dialects, each on its own port (TRADEAPP_BYBIT_ENDPOINT, ...).
 /// </summary>
 internal static class StandInExchange
 {
@@ -28,6 +28,9 @@ internal static class StandInExchange
     private static readonly string BitgetUrl = FreeUrl();
     private static readonly string MexcUrl = FreeUrl();
     private static readonly string HyperliquidUrl = FreeUrl();
+    private static readonly string AsterUrl = FreeUrl();
+    /// <summary>The wallet whose agent approvals the Aster dialect accepts.</summary>
+    internal static readonly Nethereum.Signer.EthECKey AsterWallet = new(new string('1', 64));
     private static readonly Lazy<Task<WebApplication>> Server;
     private static bool _started;
 
@@ -42,6 +45,7 @@ internal static class StandInExchange
                          new ExchangeOptions { Url = FreeUrl(), MexcUrl = MexcUrl, ApiKey = ApiKey, SecretKey = SecretKey } })
                 await ExchangeApp.Build(dialect).StartAsync();
             await ExchangeApp.Build(new ExchangeOptions { Url = FreeUrl(), HyperliquidUrl = HyperliquidUrl, ApiKey = ApiKey, SecretKey = SecretKey }).StartAsync();
+            await ExchangeApp.Build(new ExchangeOptions { Url = FreeUrl(), AsterUrl = AsterUrl, AsterWallet = AsterWallet.GetPublicAddress(), ApiKey = ApiKey, SecretKey = SecretKey }).StartAsync();
             var app = ExchangeApp.Build(new ExchangeOptions { Url = Url, ApiKey = ApiKey, SecretKey = SecretKey, Seed = 11 });
             await app.StartAsync();
             return app;
@@ -64,6 +68,7 @@ internal static class StandInExchange
         Environment.SetEnvironmentVariable("TRADEAPP_BITGET_ENDPOINT", BitgetUrl);
         Environment.SetEnvironmentVariable("TRADEAPP_MEXC_ENDPOINT", MexcUrl);
         Environment.SetEnvironmentVariable("TRADEAPP_HYPERLIQUID_ENDPOINT", HyperliquidUrl);
+        Environment.SetEnvironmentVariable("TRADEAPP_ASTER_ENDPOINT", AsterUrl);
     }
 
     /// <summary>
