@@ -38,6 +38,8 @@ public sealed class ExchangeOptions
     public string? AsterUrl { get; init; }
     /// <summary>The wallet whose agent approvals Aster's dialect accepts (none accepted when null).</summary>
     public string? AsterWallet { get; init; }
+    /// <summary>Where Binance Alpha's market data (BinanceAlpha.cs) is served; none when null.</summary>
+    public string? BinanceAlphaUrl { get; init; }
     /// <summary>The passphrase that goes with the key pair (OKX, Bitget).</summary>
     public string Passphrase { get; init; } = "stand-in";
     /// <summary>A symbol (quoted in USDT) that both markets list once ListDelay has passed, as a new listing (shown as about to trade until then).</summary>
@@ -50,7 +52,7 @@ public static class ExchangeApp
     public static WebApplication Build(ExchangeOptions options)
     {
         var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.UseUrls(new[] { options.Url, options.BybitUrl, options.OkxUrl, options.BitgetUrl, options.MexcUrl, options.HyperliquidUrl, options.AsterUrl }.OfType<string>().ToArray());
+        builder.WebHost.UseUrls(new[] { options.Url, options.BybitUrl, options.OkxUrl, options.BitgetUrl, options.MexcUrl, options.HyperliquidUrl, options.AsterUrl, options.BinanceAlphaUrl }.OfType<string>().ToArray());
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         var app = builder.Build();
         app.UseWebSockets();
@@ -83,6 +85,7 @@ public static class ExchangeApp
             Mexc.Map(app, options.MexcUrl, markets["spot"], markets["futures"]);
         if (options.HyperliquidUrl is not null) Hyperliquid.Map(app, options.HyperliquidUrl, markets["spot"], markets["futures"]);
         if (options.AsterUrl is not null) Aster.Map(app, options.AsterUrl, markets["spot"], markets["futures"], options.AsterWallet);
+        if (options.BinanceAlphaUrl is not null) BinanceAlpha.Map(app, options.BinanceAlphaUrl, markets["spot"]);
         var timer = new Timer(_ => { foreach (var market in markets.Values) market.Tick(); }, null, 100, 100);
         app.Lifetime.ApplicationStopping.Register(() => timer.Dispose());
         if (options.ListLater is { } later)
@@ -442,7 +445,7 @@ internal sealed partial class Market
                     // between two events lies within the next one (U <= lastUpdateId <= u).
                     if (_futures)
                         depth["pu"] = previous;
-                    Broadcast([name + "@depth@100ms", name + "@depth@0ms", name + "@depth@500ms", name + "@depth"], depth);
+                    Broadcast([name + "@depth@100ms", name + "@depth@0ms", name + "@depth@500ms", name + "@depth", name + "@fulldepth@100ms"], depth);
                     Broadcast([name + "@bookTicker"], new JsonObject
                     {
                         ["e"] = "bookTicker", ["u"] = last, ["s"] = book.Symbol, ["b"] = D(book.BestBid ?? 0), ["B"] = D(book.Levels(true, 1).FirstOrDefault().Quantity),

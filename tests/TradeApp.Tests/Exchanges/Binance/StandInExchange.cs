@@ -15,7 +15,7 @@ namespace TradeApp.Tests.Exchanges.Binance;
 /// <summary>
 /// The stand-in exchange (stubs/Exchange), started once in this process on a free port that
 /// TRADEAPP_BINANCE_ENDPOINT names before the connector first reads it (BinanceConsts reads it once);
-/// likewise the Bybit, OKX, Bitget, MEXC, Hyperliquid and Aster dialects, each on its own port (TRADEAPP_BYBIT_ENDPOINT, ...).
+/// likewise the Bybit, OKX, Bitget, MEXC, Hyperliquid, Aster and Binance Alpha dialects, each on its own port (TRADEAPP_BYBIT_ENDPOINT, ...).
 /// </summary>
 internal static class StandInExchange
 {
@@ -29,6 +29,7 @@ internal static class StandInExchange
     private static readonly string MexcUrl = FreeUrl();
     private static readonly string HyperliquidUrl = FreeUrl();
     private static readonly string AsterUrl = FreeUrl();
+    private static readonly string BinanceAlphaUrl = FreeUrl();
     /// <summary>The wallet whose agent approvals the Aster dialect accepts.</summary>
     internal static readonly Nethereum.Signer.EthECKey AsterWallet = new(new string('1', 64));
     private static readonly Lazy<Task<WebApplication>> Server;
@@ -46,6 +47,7 @@ internal static class StandInExchange
                 await ExchangeApp.Build(dialect).StartAsync();
             await ExchangeApp.Build(new ExchangeOptions { Url = FreeUrl(), HyperliquidUrl = HyperliquidUrl, ApiKey = ApiKey, SecretKey = SecretKey }).StartAsync();
             await ExchangeApp.Build(new ExchangeOptions { Url = FreeUrl(), AsterUrl = AsterUrl, AsterWallet = AsterWallet.GetPublicAddress(), ApiKey = ApiKey, SecretKey = SecretKey }).StartAsync();
+            await ExchangeApp.Build(new ExchangeOptions { Url = FreeUrl(), BinanceAlphaUrl = BinanceAlphaUrl, ApiKey = ApiKey, SecretKey = SecretKey }).StartAsync();
             var app = ExchangeApp.Build(new ExchangeOptions { Url = Url, ApiKey = ApiKey, SecretKey = SecretKey, Seed = 11 });
             await app.StartAsync();
             return app;
@@ -69,6 +71,7 @@ internal static class StandInExchange
         Environment.SetEnvironmentVariable("TRADEAPP_MEXC_ENDPOINT", MexcUrl);
         Environment.SetEnvironmentVariable("TRADEAPP_HYPERLIQUID_ENDPOINT", HyperliquidUrl);
         Environment.SetEnvironmentVariable("TRADEAPP_ASTER_ENDPOINT", AsterUrl);
+        Environment.SetEnvironmentVariable("TRADEAPP_BINANCEALPHA_ENDPOINT", BinanceAlphaUrl);
     }
 
     /// <summary>

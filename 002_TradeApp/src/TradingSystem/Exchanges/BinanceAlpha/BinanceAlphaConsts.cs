@@ -1,9 +1,17 @@
+using System;
 using System.Text;
 
 namespace TradeApp.TradingSystem.Exchanges.BinanceAlpha;
 
 internal static class BinanceAlphaConsts
 {
+    /// <summary>
+    /// TRADEAPP_BINANCEALPHA_ENDPOINT (a base URL such as http://127.0.0.1:5100) points the REST host
+    /// and the socket below at that one server, as BinanceConsts does for Binance.
+    /// </summary>
+    private static readonly Uri? EndpointOverride =
+        Uri.TryCreate(Environment.GetEnvironmentVariable("TRADEAPP_BINANCEALPHA_ENDPOINT"), UriKind.Absolute, out var endpoint) ? endpoint : null;
+
     /// <summary>
     /// Byte pattern for locating the stream name in raw UTF-8 socket frames.
     /// </summary>
@@ -27,7 +35,8 @@ internal static class BinanceAlphaConsts
     internal static readonly byte[] TickerUrlBytes = Encoding.UTF8.GetBytes(TickerUrl);
     internal static readonly byte[] BookTickerUrlBytes = Encoding.UTF8.GetBytes(BookTickerUrl);
     
-    internal const string SocketBaseUrl = "wss://nbstream.binance.com/w3w/wsa/stream";
+    internal static readonly string SocketBaseUrl = Endpoint("wss://nbstream.binance.com/w3w/wsa/stream");
+    internal static readonly string RestBaseUrl = Endpoint("https://www.binance.com");
 
     /// <summary>
     ///  Информация о Exchange.
@@ -54,4 +63,6 @@ internal static class BinanceAlphaConsts
     internal static readonly byte[] SubscriptionMessage = "{\"result\":nul"u8.ToArray();
     
     internal const string UnSubscribeRequest = "UNSUBSCRIBE";
+
+    internal static string Endpoint(string url) => ExchangeEndpoint.Wrap(url, EndpointOverride);
 }

@@ -16,7 +16,7 @@ internal sealed class BinanceAlphaRestService : IRestService, IDisposable
     internal const int DefaultFastCancellationTimeoutS = 15;
 
     internal const int DefaultSlowCancellationTimeoutS = 120;
-    internal const string DefaultBaseSpotUrl = "https://www.binance.com";
+    internal static readonly string DefaultBaseSpotUrl = BinanceAlphaConsts.RestBaseUrl;
 
     private readonly string _baseSpotUrl;
     private readonly HttpClient _httpClient;

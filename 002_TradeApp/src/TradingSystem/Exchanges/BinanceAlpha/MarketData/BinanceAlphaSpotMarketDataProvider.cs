@@ -573,7 +573,7 @@ internal sealed class BinanceAlphaSpotMarketDataProvider : IMarketDataProvider, 
             foreach (var symbol in symbols)
             {
                 var endPointUrl = BinanceAlphaMarketDataProviderHelper.FormatRawEndPointUrl(
-                    "wss://nbstream.binance.com/w3w/wsa/stream",
+                    BinanceAlphaConsts.SocketBaseUrl,
                     symbol.Name.ToLower(CultureInfo.CurrentCulture), subscriptionStreamName);
                 var hashCode = symbol.GetHashCode();
 
@@ -629,7 +629,7 @@ internal sealed class BinanceAlphaSpotMarketDataProvider : IMarketDataProvider, 
             return;
         }
 
-        var endPointUrl = "wss://nbstream.binance.com/w3w/wsa/stream";
+        var endPointUrl = BinanceAlphaConsts.SocketBaseUrl;
 
         var subscriptionStreamName = BinanceAlphaMarketDataProviderHelper.GetSubscriptionStreamName(
             new SubscriptionParams(SubscriptionType.Tickers));
@@ -766,7 +766,7 @@ internal sealed class BinanceAlphaSpotMarketDataProvider : IMarketDataProvider, 
             return false;
         }
 
-        var endPointUrl = "wss://nbstream.binance.com/w3w/wsa/stream";
+        var endPointUrl = BinanceAlphaConsts.SocketBaseUrl;
 
         var subscriptionsAreUpdated = false;
         var toSubscribeList = new List<ISocketRequest>();
