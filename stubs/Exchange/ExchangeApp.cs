@@ -213,6 +213,11 @@ internal sealed partial class Market
                         ["cancelResult"] = "SUCCESS", ["newOrderResult"] = status == 200 ? "SUCCESS" : "FAILURE",
                         ["cancelResponse"] = OrderReply(replaced), ["newOrderResponse"] = placed,
                     });
+                case ("POST", "/batchOrders"):
+                    return (200, new JsonArray(JsonNode.Parse(query.GetValueOrDefault("batchOrders") ?? "[]")!.AsArray().Select(x =>
+                        x!.AsObject().ToDictionary(p => p.Key, p => p.Value?.ToString() ?? string.Empty) is var placed && _books.TryGetValue(placed.GetValueOrDefault("symbol") ?? string.Empty, out var target)
+                            ? PlaceOrder(target.Book, placed).Item2
+                            : Error(400, -1121, "Invalid symbol.").Item2).ToArray()));
                 case ("PUT", "/batchOrders"):
                     // Each order keeps its id and client id, at its new price and quantity.
                     return (200, new JsonArray(JsonNode.Parse(query.GetValueOrDefault("batchOrders") ?? "[]")!.AsArray().Select(x =>
