@@ -372,10 +372,10 @@ public partial class NumericUpDownExtended : NumericUpDown
 
     private void HandleValueChanged(object? sender, NumericUpDownValueChangedEventArgs a)
     {
-        // Text is re-read in invariant form so that a value typed in another culture's notation
-        // replaces the bound value. The placeholder is shown only when parsing fails and the new
-        // value is null.
-        if (decimal.TryParse(Text.ToCulteredNumberStr(),
+        // Text is re-read in invariant form (a comma typed as the separator is already a point,
+        // OnTextInput; a comma left in Text groups thousands, as the format writes "6,000"). The
+        // placeholder is shown only when parsing fails and the new value is null.
+        if (decimal.TryParse(Text,
                 NumberStyles.Any, CultureInfo.InvariantCulture,
                 out var newValue))
         {

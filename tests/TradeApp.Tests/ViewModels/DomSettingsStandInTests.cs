@@ -1,4 +1,10 @@
+using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using TradeApp.Controls;
+using TradeApp.Controls.DOM.Settings;
 using TradeApp.Core;
 using TradeApp.Tests.Exchanges.Binance;
 using TradeApp.ViewModels.Docking.Documents;
@@ -28,6 +34,37 @@ public sealed class DomSettingsStandInTests
         finally
         {
             deals.ResetMinVolumeToHideDealsCommand.Execute().Subscribe();
+            window.Close();
+            dom.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// 0.1 typed into the settings' MinVolumeToHideDeals (DealsDOMSettingsControl) stays 0.1 lots
+    /// and shows its dollar value at the symbol's price beside it.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task Dom_MinVolumeToHideDealsTypedInTheSettings_ShowsItsDollarValue()
+    {
+        var (dom, window, symbol) = await DomStandInTests.OpenDomAsync(null, name: "BTCUSDT");
+        var control = new DealsDOMSettingsControl { Owner = dom.OwnerWindow };
+        var settings = new Window { Content = control };
+        try
+        {
+            settings.Show();
+            var inputs = control.GetVisualDescendants().OfType<NumericUpDownExtended>().ToList();
+            inputs[0].Focus();
+            foreach (var c in "0.1")
+                settings.KeyTextInput(c.ToString());
+            Dispatcher.UIThread.RunJobs();
+            var price = symbol.GetRealPrice(symbol.OrderBook.BestAsk);
+            Assert.Equal(0.1m, inputs[0].Value);
+            Assert.InRange(inputs[1].Value ?? 0, 0.1m * price - 1, 0.1m * price + 1);
+        }
+        finally
+        {
+            ((DealsDOMSettingsViewModel)control.DataContext!).ResetMinVolumeToHideDealsCommand.Execute().Subscribe();
+            settings.Close();
             window.Close();
             dom.Dispose();
         }

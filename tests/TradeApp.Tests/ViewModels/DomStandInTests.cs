@@ -305,9 +305,9 @@ public sealed class DomStandInTests
         }
     }
 
-    internal static async Task<(DomViewModel, Window, Symbol)> OpenDomAsync(IExchangeUserConnection? connection, DomViewModel? dom = null)
+    internal static async Task<(DomViewModel, Window, Symbol)> OpenDomAsync(IExchangeUserConnection? connection, DomViewModel? dom = null, string name = "ETHUSDT")
     {
-        var symbol = await StandInSymbolAsync("ETHUSDT");
+        var symbol = await StandInSymbolAsync(name);
 
         // The DOM's font as the account's settings load it when none is stored (ConfigManager.LoadFromDB).
         ProgramCore.ConfigManager.General.Font = GeneralConfig.DefaultFont;
