@@ -2,6 +2,13 @@ using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.VisualTree;
+using Braroro.Enums;
+using TradeApp.Models.TradingSystem.PriceLevels;
+using TradeApp.Tests.Windows;
+using TradeApp.Windows.DOM;
 using TradeApp.Controls.Render.Commands;
 using TradeApp.Core;
 using TradeApp.Tests.Exchanges;
@@ -55,6 +62,34 @@ public sealed class DomLevelsAndClustersTests
         finally
         {
             DomViewModel.IsLevelsProcessing = false;
+            symbol.PriceLevels.Remove(symbol.PriceLevels.GetLevelsSnapshot());
+            window.Close();
+            dom.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// The levels editor (a double click on a level's line opens it): a click on a level's colour
+    /// swatch opens the colour picker's palette, where its colour is chosen.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task Dom_ALevelsColourSwatchInTheEditor_OpensTheColourPicker()
+    {
+        var (dom, window, symbol) = await DomStandInTests.OpenDomAsync(null);
+        await symbol.PriceLevels.AddNewLevelAsync(new PriceLevel(PriceLevelType.Simple, symbol.TickSizeCount)
+            { SymbolName = symbol.Name, ExchangeType = symbol.Exchange, SymbolType = symbol.Type, PriceLong = dom.BestBid });
+        var editor = new PriceLevelsEditor(dom, PriceLevelType.Simple);
+        try
+        {
+            editor.Show();
+            var swatch = await HeadlessSetup.UntilAsync(() => editor.GetVisualDescendants().OfType<Button>().FirstOrDefault(b => b.Name == "ColorPreviewButton"));
+            HeadlessSetup.Click(swatch);
+            var picker = await HeadlessSetup.UntilAsync(() => editor.GetVisualDescendants().OfType<ColorPicker>().FirstOrDefault());
+            Assert.True(picker.GetTemplateChildren().OfType<Button>().FirstOrDefault()?.Flyout?.IsOpen, "the swatch opened no colour palette");
+        }
+        finally
+        {
+            editor.Close();
             symbol.PriceLevels.Remove(symbol.PriceLevels.GetLevelsSnapshot());
             window.Close();
             dom.Dispose();
