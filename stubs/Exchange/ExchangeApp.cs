@@ -229,8 +229,9 @@ internal sealed partial class Market
                             }, old.Id).Item2
                             : Error(400, -2011, "Unknown order sent.").Item2).ToArray()));
                 case ("DELETE", "/batchOrders"):
-                    var ids = JsonNode.Parse(query.GetValueOrDefault("orderIdList") ?? "[]")!.AsArray().Select(x => (x!.ToString(), (string?)null))
-                        .Concat(JsonNode.Parse(query.GetValueOrDefault("origClientOrderIdList") ?? "[]")!.AsArray().Select(x => ((string?)null, x!.ToString())));
+                    // A list is sent bracketed and comma-joined, its ids quoted (["a","b"]) or not ([a,b], as the terminal sends them).
+                    string[] List(string key) => (query.GetValueOrDefault(key) ?? string.Empty).Trim('[', ']').Split(',', StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim('"')).ToArray();
+                    var ids = List("orderIdList").Select(x => (x, (string?)null)).Concat(List("origClientOrderIdList").Select(x => ((string?)null, x)));
                     return (200, new JsonArray(ids.Select(x => Find(x.Item1, x.Item2) is { } o && Cancel(o) ? OrderReply(o) : Error(400, -2011, "Unknown order sent.").Item2).ToArray()));
                 case ("DELETE", "/openOrders" or "/allOpenOrders"):
                     var cancelled = _orders.Values.Where(o => o.Symbol == symbol && Cancel(o)).ToList();
