@@ -28,6 +28,7 @@ internal static class StandInExchange
     private static readonly string BitgetUrl = FreeUrl();
     private static readonly string MexcUrl = FreeUrl();
     private static readonly string HyperliquidUrl = FreeUrl();
+    private static readonly string KucoinUrl = FreeUrl();
     private static readonly Lazy<Task<WebApplication>> Server;
     private static bool _started;
 
@@ -39,7 +40,8 @@ internal static class StandInExchange
             foreach (var dialect in new[] { new ExchangeOptions { Url = FreeUrl(), BybitUrl = BybitUrl, ApiKey = ApiKey, SecretKey = SecretKey },
                          new ExchangeOptions { Url = FreeUrl(), OkxUrl = OkxUrl, ApiKey = ApiKey, SecretKey = SecretKey, Passphrase = Passphrase },
                          new ExchangeOptions { Url = FreeUrl(), BitgetUrl = BitgetUrl, ApiKey = ApiKey, SecretKey = SecretKey, Passphrase = Passphrase },
-                         new ExchangeOptions { Url = FreeUrl(), MexcUrl = MexcUrl, ApiKey = ApiKey, SecretKey = SecretKey } })
+                         new ExchangeOptions { Url = FreeUrl(), MexcUrl = MexcUrl, ApiKey = ApiKey, SecretKey = SecretKey },
+                         new ExchangeOptions { Url = FreeUrl(), KucoinUrl = KucoinUrl, ApiKey = ApiKey, SecretKey = SecretKey, Passphrase = Passphrase } })
                 await ExchangeApp.Build(dialect).StartAsync();
             await ExchangeApp.Build(new ExchangeOptions { Url = FreeUrl(), HyperliquidUrl = HyperliquidUrl, ApiKey = ApiKey, SecretKey = SecretKey }).StartAsync();
             var app = ExchangeApp.Build(new ExchangeOptions { Url = Url, ApiKey = ApiKey, SecretKey = SecretKey, Seed = 11 });
@@ -64,6 +66,7 @@ internal static class StandInExchange
         Environment.SetEnvironmentVariable("TRADEAPP_BITGET_ENDPOINT", BitgetUrl);
         Environment.SetEnvironmentVariable("TRADEAPP_MEXC_ENDPOINT", MexcUrl);
         Environment.SetEnvironmentVariable("TRADEAPP_HYPERLIQUID_ENDPOINT", HyperliquidUrl);
+        Environment.SetEnvironmentVariable("TRADEAPP_KUCOIN_ENDPOINT", KucoinUrl);
     }
 
     /// <summary>

@@ -15,18 +15,19 @@ internal static class KucoinConsts
     internal const string GetServerTimeUrl = "/api/v1/timestamp";
 
     /// <summary>
+    /// TRADEAPP_KUCOIN_ENDPOINT (a base URL such as http://127.0.0.1:5095) points every REST and
+    /// websocket host here at that one server, as BinanceConsts does for Binance; it stands
+    /// before the hosts, which static initialisation reads in order.
+    /// </summary>
+    private static readonly Uri? EndpointOverride =
+        Uri.TryCreate(Environment.GetEnvironmentVariable("TRADEAPP_KUCOIN_ENDPOINT"), UriKind.Absolute, out var endpoint) ? endpoint : null;
+
+    /// <summary>
     /// Futures and spot use separate hosts, so each path must be paired with the host of its
     /// market.
     /// </summary>
     internal static readonly string DefaultFuturesUrl = Endpoint("https://api-futures.kucoin.com");
     internal static readonly string DefaultSpotUrl = Endpoint("https://api.kucoin.com");
-
-    /// <summary>
-    /// TRADEAPP_KUCOIN_ENDPOINT (a base URL such as http://127.0.0.1:5095) points every REST and
-    /// websocket host here at that one server, as BinanceConsts does for Binance.
-    /// </summary>
-    private static readonly Uri? EndpointOverride =
-        Uri.TryCreate(Environment.GetEnvironmentVariable("TRADEAPP_KUCOIN_ENDPOINT"), UriKind.Absolute, out var endpoint) ? endpoint : null;
 
     /// <summary>Keeps the path and swaps scheme and authority for the override's (ws/wss for socket URLs).</summary>
     internal static string Endpoint(string url) => ExchangeEndpoint.Wrap(url, EndpointOverride);
