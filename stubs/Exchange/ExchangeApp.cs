@@ -36,6 +36,10 @@ public sealed class ExchangeOptions
     public string? HyperliquidUrl { get; init; }
     /// <summary>Where Aster's market data (Aster.cs) is served; none when null.</summary>
     public string? AsterUrl { get; init; }
+    /// <summary>The wallet whose agent approvals Aster's dialect accepts (none accepted when null).</summary>
+    public string? AsterWallet { get; init; }
+    /// <summary>Where Binance Alpha's market data (BinanceAlpha.cs) is served; none when null.</summary>
+    public string? BinanceAlphaUrl { get; init; }
     /// <summary>Where the KuCoin dialect (Kucoin.cs, spot and futures on one port) is served; none when null.</summary>
     public string? KucoinUrl { get; init; }
     /// <summary>The passphrase that goes with the key pair (OKX, Bitget, KuCoin).</summary>
@@ -50,7 +54,7 @@ public static class ExchangeApp
     public static WebApplication Build(ExchangeOptions options)
     {
         var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.UseUrls(new[] { options.Url, options.BybitUrl, options.OkxUrl, options.BitgetUrl, options.MexcUrl, options.HyperliquidUrl, options.AsterUrl, options.KucoinUrl }.OfType<string>().ToArray());
+        builder.WebHost.UseUrls(new[] { options.Url, options.BybitUrl, options.OkxUrl, options.BitgetUrl, options.MexcUrl, options.HyperliquidUrl, options.AsterUrl, options.BinanceAlphaUrl, options.KucoinUrl }.OfType<string>().ToArray());
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         var app = builder.Build();
         app.UseWebSockets();
@@ -82,7 +86,8 @@ public static class ExchangeApp
         if (options.MexcUrl is not null)
             Mexc.Map(app, options.MexcUrl, markets["spot"], markets["futures"]);
         if (options.HyperliquidUrl is not null) Hyperliquid.Map(app, options.HyperliquidUrl, markets["spot"], markets["futures"]);
-        if (options.AsterUrl is not null) Aster.Map(app, options.AsterUrl, markets["futures"]);
+        if (options.AsterUrl is not null) Aster.Map(app, options.AsterUrl, markets["spot"], markets["futures"], options.AsterWallet);
+        if (options.BinanceAlphaUrl is not null) BinanceAlpha.Map(app, options.BinanceAlphaUrl, markets["spot"]);
         if (options.KucoinUrl is not null) Kucoin.Map(app, options.KucoinUrl, markets["spot"], markets["futures"]);
         var timer = new Timer(_ => { foreach (var market in markets.Values) market.Tick(); }, null, 100, 100);
         app.Lifetime.ApplicationStopping.Register(() => timer.Dispose());
@@ -146,7 +151,8 @@ internal sealed partial class Market
         }
     }
 
-    public (int, JsonNode) Rest(HttpRequest request)
+    /// <summary>Answers a REST call; one whose signature the dialect checked itself (signed) skips the key pair's checks.</summary>
+    public (int, JsonNode) Rest(HttpRequest request, bool signed = false)
     {
         var path = request.Path.Value!.Replace("/fapi/v2/", "/fapi/v1/").Replace("/fapi/v1/", "/").Replace("/api/v3/", "/").Replace("/sapi/v1/", "/");
         var query = request.Query.ToDictionary(x => x.Key, x => x.Value.ToString());
@@ -168,7 +174,7 @@ internal sealed partial class Market
                         .Select(t => (JsonNode)new JsonObject { ["a"] = t.Id, ["p"] = D(t.Price), ["q"] = D(t.Quantity), ["f"] = t.Id, ["l"] = t.Id, ["T"] = t.Time, ["m"] = t.BuyerIsMaker }).ToArray()));
                 case ("GET", "/openInterest"): return (200, new JsonObject { ["symbol"] = book!.Symbol, ["openInterest"] = D(Math.Abs(_positions.GetValueOrDefault(book.Symbol).Amount)), ["time"] = Clock.Now });
                 case (_, "/listenKey"):
-                    if (request.Headers["X-MBX-APIKEY"] != _options.ApiKey)
+                    if (!signed && request.Headers["X-MBX-APIKEY"] != _options.ApiKey)
                         return Error(401, -2015, "Invalid API-key, IP, or permissions for action.");
                     if (request.Method != "POST")
                         return (200, new JsonObject());
@@ -177,7 +183,7 @@ internal sealed partial class Market
                     return (200, new JsonObject { ["listenKey"] = key });
             }
 
-            if (CheckSigned(request) is { } refused)
+            if (!signed && CheckSigned(request) is { } refused)
                 return refused;
             switch (request.Method, path)
             {
@@ -210,6 +216,11 @@ internal sealed partial class Market
                         ["cancelResult"] = "SUCCESS", ["newOrderResult"] = status == 200 ? "SUCCESS" : "FAILURE",
                         ["cancelResponse"] = OrderReply(replaced), ["newOrderResponse"] = placed,
                     });
+                case ("POST", "/batchOrders"):
+                    return (200, new JsonArray(JsonNode.Parse(query.GetValueOrDefault("batchOrders") ?? "[]")!.AsArray().Select(x =>
+                        x!.AsObject().ToDictionary(p => p.Key, p => p.Value?.ToString() ?? string.Empty) is var placed && _books.TryGetValue(placed.GetValueOrDefault("symbol") ?? string.Empty, out var target)
+                            ? PlaceOrder(target.Book, placed).Item2
+                            : Error(400, -1121, "Invalid symbol.").Item2).ToArray()));
                 case ("PUT", "/batchOrders"):
                     // Each order keeps its id and client id, at its new price and quantity.
                     return (200, new JsonArray(JsonNode.Parse(query.GetValueOrDefault("batchOrders") ?? "[]")!.AsArray().Select(x =>
@@ -442,7 +453,7 @@ internal sealed partial class Market
                     // between two events lies within the next one (U <= lastUpdateId <= u).
                     if (_futures)
                         depth["pu"] = previous;
-                    Broadcast([name + "@depth@100ms", name + "@depth@0ms", name + "@depth@500ms", name + "@depth"], depth);
+                    Broadcast([name + "@depth@100ms", name + "@depth@0ms", name + "@depth@500ms", name + "@depth", name + "@fulldepth@100ms"], depth);
                     Broadcast([name + "@bookTicker"], new JsonObject
                     {
                         ["e"] = "bookTicker", ["u"] = last, ["s"] = book.Symbol, ["b"] = D(book.BestBid ?? 0), ["B"] = D(book.Levels(true, 1).FirstOrDefault().Quantity),

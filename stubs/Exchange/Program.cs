@@ -3,7 +3,8 @@
 //       [--bybit-url http://127.0.0.1:5091] [--okx-url http://127.0.0.1:5092]
 //       [--bitget-url http://127.0.0.1:5093] [--passphrase P] [--list-later SYMBOLUSDT [--list-delay SECONDS]]
 //       [--mexc-url http://127.0.0.1:5094]
-//       [--hyperliquid-url http://127.0.0.1:5096] [--aster-url http://127.0.0.1:5099]
+//       [--hyperliquid-url http://127.0.0.1:5096] [--aster-url http://127.0.0.1:5099 [--aster-wallet 0xADDRESS]]
+//       [--binancealpha-url http://127.0.0.1:5100]
 //       [--kucoin-url http://127.0.0.1:5101]
 //   (each other exchange's dialect is served on its own port only when its option is given)
 // Without a key pair it makes one and prints it; signed calls take only that pair. --list-later
@@ -24,6 +25,8 @@ var options = new ExchangeOptions
     MexcUrl = Arg("--mexc-url"),
     HyperliquidUrl = Arg("--hyperliquid-url"),
     AsterUrl = Arg("--aster-url"),
+    AsterWallet = Arg("--aster-wallet"),
+    BinanceAlphaUrl = Arg("--binancealpha-url"),
     KucoinUrl = Arg("--kucoin-url"),
     Passphrase = Arg("--passphrase") ?? "stand-in",
     ListLater = Arg("--list-later"),
