@@ -62,6 +62,10 @@ internal sealed partial class Market
     {
         var query = request.Query.ToDictionary(x => x.Key, x => x.Value.ToString());
         var args = body.Length > 0 ? JsonNode.Parse(body)! : new JsonObject();
+        // Some POSTs carry their parameters in the query (futures modify-order).
+        foreach (var (key, value) in query)
+            if (args is JsonObject fields && !fields.ContainsKey(key))
+                fields[key] = value;
         var symbol = query.GetValueOrDefault("symbol") ?? (args as JsonObject)?["symbol"]?.ToString();
         var book = symbol is not null && _books.TryGetValue(symbol, out var entry) ? entry.Book : null;
         var name = path.Replace("/api/v2/spot/", "/", StringComparison.Ordinal).Replace("/api/v2/mix/", "/", StringComparison.Ordinal);
@@ -227,7 +231,7 @@ internal sealed partial class Market
         {
             ["side"] = old.Buy ? "buy" : "sell", ["orderType"] = "limit", ["force"] = old.TimeInForce == "GTX" ? "post_only" : "gtc", ["reduceOnly"] = old.ReduceOnly ? "YES" : "NO",
             ["clientOid"] = args["newClientOid"]?.ToString() is { Length: > 0 } id ? id : old.ClientId,
-            ["size"] = (args["newSize"] ?? args["size"])?.ToString() ?? D(old.Quantity - old.Filled), ["price"] = (args["newPrice"] ?? args["price"])?.ToString() ?? D(old.Price),
+            ["size"] = (args["newSize"] ?? args["newQuantity"] ?? args["size"])?.ToString() ?? D(old.Quantity - old.Filled), ["price"] = (args["newPrice"] ?? args["price"])?.ToString() ?? D(old.Price),
         }, old.Id);
         return (order, order is not null);
     }
@@ -470,13 +474,18 @@ internal sealed partial class Market
                 });
         }
 
-        Send("orders", new JsonArray(BitgetOrder(order, fill)));
+        var update = BitgetOrder(order, fill);
+        // The spot socket gives a priced buy's size in the quote coin (the connector divides it by the price).
+        if (!_futures && order.Buy && order.Price != 0)
+            update["size"] = D(order.Quantity * order.Price);
+        Send("orders", new JsonArray(update));
         if (fill is null)
             return;
         Send("fill", new JsonArray(BitgetFill(_accountFills.Count, order, fill, Clock.Now)));
         if (_futures)
         {
-            Send("positions", new JsonArray(_positions.Where(p => p.Value.Amount != 0).Select(p => BitgetPosition(p.Key)).ToArray()));
+            // The socket's positions carry the leverage as a number (REST as text).
+            Send("positions", new JsonArray(_positions.Where(p => p.Value.Amount != 0).Select(p => BitgetPosition(p.Key)).Select(p => { p["leverage"] = int.Parse(p["leverage"]!.ToString(), CultureInfo.InvariantCulture); return p; }).ToArray()));
             Send("account", new JsonArray(BitgetFuturesAccount()));
         }
         else

@@ -20,7 +20,7 @@ internal static class ExchangeTestKit
 {
     /// <summary>
     /// A connected stand-in exchange's symbol as a DOM takes it and trades it: its book is ready and
-    /// moves, a limit buy far under the market rests and is cancelled, a market buy fills into a
+    /// moves, a limit buy far under the market rests, is moved and is cancelled, a market buy fills into a
     /// position of its size; the connection and the market data are then left disconnected, as the
     /// exchange's other tests expect them.
     /// </summary>
@@ -39,6 +39,11 @@ internal static class ExchangeTestKit
         Order? Own(Order order) => connection.Account.GetOrders().FirstOrDefault(o => o.ClientID == order.ClientID);
         await account.PlaceNewOrderAsync(resting, "test");
         await WaitForAsync(() => Own(resting)?.Status == OrderStatus.Open, "not open");
+        // Moved as a DOM drag moves it: a copy at the new price, with the order it changes.
+        var moved = Own(resting)!.Clone(account, false);
+        moved.Price = symbol.GetLongPrice(49_999m);
+        await account.ModifyOrdersAsync([moved], [Own(resting)!], "test", Guid.NewGuid());
+        await WaitForAsync(() => Own(resting) is { Status: OrderStatus.Open } o && o.Price == moved.Price, "not moved");
         await account.CancelOrderAsync(Own(resting)!, "test");
         await WaitForAsync(() => Own(resting) is null or { Status: OrderStatus.Cancelled }, "not cancelled");
 
@@ -75,11 +80,10 @@ internal static class ExchangeTestKit
     public static Symbol AddSymbol(ExchangeType exchangeType, string name, SymbolType type, decimal tickSize, decimal stepSize)
     {
         EnsureExchanges();
-        var symbol = new Symbol(name, exchangeType, type) { TickSize = tickSize, StepSize = stepSize };
+        // Trading when registered: a symbol about to trade, added to a connected market data, has its listing watched.
+        var symbol = new Symbol(name, exchangeType, type) { TickSize = tickSize, StepSize = stepSize, Status = TradeStatus.Trading };
         symbol.Initialize(TradingCore.ExchangeStorage[exchangeType].MarketDataProvider);
         TradingCore.ExchangeStorage[exchangeType].SymbolStorage.AddRange([symbol], type, SymbolsStorageInsertMode.AddSingle);
-        // Trading once registered: a symbol that trades when added to a connected market data is taken for a new listing.
-        symbol.Status = TradeStatus.Trading;
         return symbol;
     }
 

@@ -809,9 +809,9 @@ namespace TradeApp.TradingSystem.Exchanges
                 _storageSync.ExitUpgradeableReadLock();
             }
 
-            // Subscribing happens outside all locks, and only when the symbol trades and its owner
-            // connection is Connected.
-            if (symbol.Status == TradeStatus.Trading && symbol.Owner.Status == ConnectionStatus.Connected)
+            // Subscribing happens outside all locks, and only when the symbol is about to trade (the
+            // listing socket waits for its first trade) and its owner connection is Connected.
+            if (symbol.Status == TradeStatus.PreTrading && symbol.Owner.Status == ConnectionStatus.Connected)
             {
                 symbol.Owner.SubscribeListing(new List<Symbol> { symbol });
             }

@@ -5,6 +5,7 @@ using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.Bitget;
 using TradeApp.Models.TradingSystem.Exchanges.Bitget.REST;
+using TradeApp.TradingSystem;
 using TradeApp.TradingSystem.Exchanges.Bitget;
 
 using TradeApp.Models.TradingSystem.Exchanges.Bitget.Mappers;
@@ -80,5 +81,21 @@ public class BitgetConnectorTests
 
         Assert.Equal(-2500L, position.Quantity);
         Assert.Equal(430005L, position.EntryPrice);
+    }
+
+    [AvaloniaFact]
+    public void ListingSocketsFirstTrade_TheTradingCopyReplacesThePreTradingSymbol()
+    {
+        Tests.TradingSystem.TestModeSetup.StartUserServices();
+        var symbol = ExchangeTestKit.AddSymbol(ExchangeType.Bitget, "LISTUSDT", SymbolType.Spot, 0.01m, 0.01m);
+        symbol.Status = TradeStatus.PreTrading;
+        // As the listing sockets' handlers take a first trade: a copy, mapped and trading, added in Modify mode.
+        var copy = new Symbol(symbol.Name, symbol.Exchange, symbol.Type);
+        symbol.Map(copy);
+        copy.Status = TradeStatus.Trading;
+
+        TradingCore.ExchangeStorage[ExchangeType.Bitget].SymbolStorage.AddRange([copy], SymbolType.Spot, SymbolsStorageInsertMode.Modify);
+
+        Assert.Equal(TradeStatus.Trading, symbol.Status);
     }
 }

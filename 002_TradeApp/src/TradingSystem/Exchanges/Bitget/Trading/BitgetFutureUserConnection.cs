@@ -103,7 +103,9 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading
             }
             else
             {
-                throw new NotSupportedException($"Exchange {Owner.Type} does not support the modifyOrder method");
+                // ModifyOpenOrderAsync takes the order as asked for first, then the order it changes.
+                for (var i = 0; i < modifiedOrders.Count; i++)
+                    await ModifyOpenOrderAsync(senderID, modifiedOrders[i], originalOrders[i], null);
             }
         }
 
