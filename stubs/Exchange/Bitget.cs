@@ -481,7 +481,11 @@ internal sealed partial class Market
         Send("orders", new JsonArray(update));
         if (fill is null)
             return;
-        Send("fill", new JsonArray(BitgetFill(_accountFills.Count, order, fill, Clock.Now)));
+        var filled = BitgetFill(_accountFills.Count, order, fill, Clock.Now);
+        // The spot socket's fill carries its fee detail in an array (REST's, one object).
+        if (!_futures)
+            filled["feeDetail"] = new JsonArray(filled["feeDetail"]!.DeepClone());
+        Send("fill", new JsonArray(filled));
         if (_futures)
         {
             // The socket's positions carry the leverage as a number (REST as text).
