@@ -174,6 +174,10 @@ internal sealed partial class Market
                     return Find(args["orderId"]?.ToString(), args["clientOid"]?.ToString()) is { } order && Cancel(order)
                         ? BitgetReply(new JsonObject { ["orderId"] = Ms(order.Id), ["clientOid"] = order.ClientId })
                         : BitgetError(400, "43001", "The order does not exist");
+                case "/order/batch-cancel-orders" when args["orderList"] is null && args["orderIdList"] is null:
+                    // Without a list every order of the symbol is cancelled (the connector's cancel-all).
+                    return BitgetReply(BitgetBatch(_orders.Values.Where(o => (symbol is null || o.Symbol == symbol) && Cancel(o)).ToList()
+                        .Select(o => ((JsonNode)new JsonObject(), (Order?)o, true)).ToList()));
                 case "/trade/batch-cancel-order" or "/order/batch-cancel-orders":
                     var items = (args["orderList"] ?? args["orderIdList"]) as JsonArray ?? [];
                     var results = items.Select(x => (x!, Order: Find(x!["orderId"]?.ToString(), x["clientOid"]?.ToString()))).Select(x => (x.Item1, x.Order, Done: x.Order is not null && Cancel(x.Order))).ToList();

@@ -20,7 +20,7 @@ internal static class ExchangeTestKit
 {
     /// <summary>
     /// A connected stand-in exchange's symbol as a DOM takes it and trades it: its book is ready and
-    /// moves, a limit buy far under the market rests, is moved and is cancelled, a market buy fills into a
+    /// moves, a limit buy far under the market rests, is moved and is cancelled, another is cancelled by cancel-all, a market buy fills into a
     /// position of its size; the connection and the market data are then left disconnected, as the
     /// exchange's other tests expect them.
     /// </summary>
@@ -46,6 +46,11 @@ internal static class ExchangeTestKit
         await WaitForAsync(() => Own(resting) is { Status: OrderStatus.Open } o && o.Price == moved.Price, "not moved");
         await account.CancelOrderAsync(Own(resting)!, "test");
         await WaitForAsync(() => Own(resting) is null or { Status: OrderStatus.Cancelled }, "not cancelled");
+        var second = new Order(string.Empty, symbol, OrderType.Limit, OrderSide.Buy, DateTime.UtcNow) { Price = resting.Price, Quantity = 0.01m, TimeInForce = TimeInForce.GTC };
+        await account.PlaceNewOrderAsync(second, "test");
+        await WaitForAsync(() => Own(second)?.Status == OrderStatus.Open, "second not open");
+        await account.CancelAllOrdersAsync(symbol, "test");
+        await WaitForAsync(() => Own(second) is null or { Status: OrderStatus.Cancelled }, "not cancelled by cancel-all");
 
         await account.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.Market, OrderSide.Buy, DateTime.UtcNow) { Quantity = 0.02m }, "test");
         await WaitForAsync(() => connection.Account.GetPosition(symbol)?.Quantity == symbol.GetLongQuantity(0.02m), "no position");
