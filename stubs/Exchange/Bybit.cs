@@ -145,6 +145,9 @@ internal sealed partial class Market
                     var leverage = (int)decimal.Parse(args["buyLeverage"]?.ToString() ?? "20", CultureInfo.InvariantCulture);
                     _positions[book.Symbol] = _positions.GetValueOrDefault(book.Symbol) with { Leverage = leverage };
                     return BybitReply(new JsonObject { ["symbol"] = book.Symbol, ["leverage"] = leverage.ToString(CultureInfo.InvariantCulture) });
+                case "/v5/order/create" when args["triggerPrice"] is not null:
+                    // Conditional (stop) orders are not served: refused, not placed as plain orders.
+                    return BybitReply(null, 10001, "Conditional orders are not served by the stand-in exchange.");
                 case "/v5/order/create" when book is not null:
                     return BybitPlace(book, args, null);
                 case "/v5/order/amend":
