@@ -33,4 +33,22 @@ public sealed class BitgetStandInTests
         Assert.Contains(exchange.SymbolStorage.GetSymbols(SymbolType.Spot), s => s.Name == "ETHUSDT");
         await ExchangeTestKit.BookMovesAndOrdersTradeAsync(exchange, connection, connection.GetUserConnection(SymbolType.Future)!, symbol);
     }
+
+    [AvaloniaFact]
+    public async Task ASymbolAboutToList_IsNotListedByItsListingSubscriptionsReply()
+    {
+        await StandInExchange.StartAsync();
+        var exchange = TradingCore.ExchangeStorage[ExchangeType.Bitget];
+        exchange.IsConnectSpot = exchange.IsConnectFutures = exchange.MarketDataProvider.IsUserEnabled = true;
+        Assert.True(await exchange.ConnectMarketDataAsync(null!));
+        // Not yet on the exchange (the stand-in has no book for it): added while connected, its listing socket waits for a first trade.
+        var symbol = new Symbol("SOONUSDT", ExchangeType.Bitget, SymbolType.Spot) { TickSize = 0.01m, StepSize = 0.01m, BaseAsset = "SOON", QuoteAsset = "USDT" };
+        symbol.Initialize(exchange.MarketDataProvider[SymbolType.Spot]);
+        exchange.SymbolStorage.AddRange([symbol], SymbolType.Spot, SymbolsStorageInsertMode.Modify);
+
+        await Task.Delay(1500);
+
+        Assert.Equal(TradeStatus.PreTrading, symbol.Status);
+        await exchange.DisconnectMarketDataAsync();
+    }
 }

@@ -65,7 +65,8 @@ internal static class BitgetMarketDataProviderHelper
         if (data.SequenceEqual(BitgetConsts.PongMessage)) return null;
         try
         {
-            var action = ExtractActionValue(data);
+            // An acknowledgement names its subscription under "event" (pushes carry an "action").
+            var action = BinaryPrimitivesUtility.ExtractKeyValueString(BitgetConsts.EventKey, data);
             if (action.StartsWith(BitgetConsts.SubscribeActionBytes)) return null;
             var channel = ExtractChannelValue(data);
             if (channel.Length == 0) return null;
