@@ -20,7 +20,7 @@ internal static class ExchangeTestKit
 {
     /// <summary>
     /// A connected stand-in exchange's symbol as a DOM takes it and trades it: its book is ready and
-    /// moves, a limit buy far under the market rests and is cancelled, a market buy fills into a
+    /// moves, a limit buy far under the market rests, is moved and is cancelled, another is cancelled by cancel-all, a market buy fills into a
     /// position of its size; the connection and the market data are then left disconnected, as the
     /// exchange's other tests expect them.
     /// </summary>
@@ -39,8 +39,18 @@ internal static class ExchangeTestKit
         Order? Own(Order order) => connection.Account.GetOrders().FirstOrDefault(o => o.ClientID == order.ClientID);
         await account.PlaceNewOrderAsync(resting, "test");
         await WaitForAsync(() => Own(resting)?.Status == OrderStatus.Open, "not open");
+        // Moved as a DOM drag moves it: a copy at the new price, with the order it changes.
+        var moved = Own(resting)!.Clone(account, false);
+        moved.Price = symbol.GetLongPrice(49_999m);
+        await account.ModifyOrdersAsync([moved], [Own(resting)!], "test", Guid.NewGuid());
+        await WaitForAsync(() => Own(resting) is { Status: OrderStatus.Open } o && o.Price == moved.Price, "not moved");
         await account.CancelOrderAsync(Own(resting)!, "test");
         await WaitForAsync(() => Own(resting) is null or { Status: OrderStatus.Cancelled }, "not cancelled");
+        var second = new Order(string.Empty, symbol, OrderType.Limit, OrderSide.Buy, DateTime.UtcNow) { Price = resting.Price, Quantity = 0.01m, TimeInForce = TimeInForce.GTC };
+        await account.PlaceNewOrderAsync(second, "test");
+        await WaitForAsync(() => Own(second)?.Status == OrderStatus.Open, "second not open");
+        await account.CancelAllOrdersAsync(symbol, "test");
+        await WaitForAsync(() => Own(second) is null or { Status: OrderStatus.Cancelled }, "not cancelled by cancel-all");
 
         await account.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.Market, OrderSide.Buy, DateTime.UtcNow) { Quantity = 0.02m }, "test");
         await WaitForAsync(() => connection.Account.GetPosition(symbol)?.Quantity == symbol.GetLongQuantity(0.02m), "no position");
@@ -75,11 +85,10 @@ internal static class ExchangeTestKit
     public static Symbol AddSymbol(ExchangeType exchangeType, string name, SymbolType type, decimal tickSize, decimal stepSize)
     {
         EnsureExchanges();
-        var symbol = new Symbol(name, exchangeType, type) { TickSize = tickSize, StepSize = stepSize };
+        // Trading when registered: a symbol about to trade, added to a connected market data, has its listing watched.
+        var symbol = new Symbol(name, exchangeType, type) { TickSize = tickSize, StepSize = stepSize, Status = TradeStatus.Trading };
         symbol.Initialize(TradingCore.ExchangeStorage[exchangeType].MarketDataProvider);
         TradingCore.ExchangeStorage[exchangeType].SymbolStorage.AddRange([symbol], type, SymbolsStorageInsertMode.AddSingle);
-        // Trading once registered: a symbol that trades when added to a connected market data is taken for a new listing.
-        symbol.Status = TradeStatus.Trading;
         return symbol;
     }
 
