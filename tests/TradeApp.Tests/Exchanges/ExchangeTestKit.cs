@@ -43,9 +43,10 @@ internal static class ExchangeTestKit
         var moved = Own(resting)!.Clone(account, false);
         moved.Price = symbol.GetLongPrice(49_999m);
         await account.ModifyOrdersAsync([moved], [Own(resting)!], "test", Guid.NewGuid());
-        await WaitForAsync(() => Own(resting) is { Status: OrderStatus.Open } o && o.Price == moved.Price, "not moved");
-        await account.CancelOrderAsync(Own(resting)!, "test");
-        await WaitForAsync(() => Own(resting) is null or { Status: OrderStatus.Cancelled }, "not cancelled");
+        // (an exchange that moves by a new order gives the copy the new order's id)
+        await WaitForAsync(() => Own(moved) is { Status: OrderStatus.Open } o && o.Price == moved.Price, "not moved");
+        await account.CancelOrderAsync(Own(moved)!, "test");
+        await WaitForAsync(() => Own(moved) is null or { Status: OrderStatus.Cancelled }, "not cancelled");
         var second = new Order(string.Empty, symbol, OrderType.Limit, OrderSide.Buy, DateTime.UtcNow) { Price = resting.Price, Quantity = 0.01m, TimeInForce = TimeInForce.GTC };
         await account.PlaceNewOrderAsync(second, "test");
         await WaitForAsync(() => Own(second)?.Status == OrderStatus.Open, "second not open");
