@@ -36,6 +36,8 @@ public sealed class ExchangeOptions
     public string? HyperliquidUrl { get; init; }
     /// <summary>Where Aster's market data (Aster.cs) is served; none when null.</summary>
     public string? AsterUrl { get; init; }
+    /// <summary>Where the Gate.io dialect (GateIo.cs) is served; none when null.</summary>
+    public string? GateIoUrl { get; init; }
     /// <summary>The passphrase that goes with the key pair (OKX, Bitget).</summary>
     public string Passphrase { get; init; } = "stand-in";
     /// <summary>A symbol (quoted in USDT) that both markets list once ListDelay has passed, as a new listing (shown as about to trade until then).</summary>
@@ -48,7 +50,7 @@ public static class ExchangeApp
     public static WebApplication Build(ExchangeOptions options)
     {
         var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.UseUrls(new[] { options.Url, options.BybitUrl, options.OkxUrl, options.BitgetUrl, options.MexcUrl, options.HyperliquidUrl, options.AsterUrl }.OfType<string>().ToArray());
+        builder.WebHost.UseUrls(new[] { options.Url, options.BybitUrl, options.OkxUrl, options.BitgetUrl, options.MexcUrl, options.HyperliquidUrl, options.AsterUrl, options.GateIoUrl }.OfType<string>().ToArray());
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         var app = builder.Build();
         app.UseWebSockets();
@@ -81,6 +83,7 @@ public static class ExchangeApp
             Mexc.Map(app, options.MexcUrl, markets["spot"], markets["futures"]);
         if (options.HyperliquidUrl is not null) Hyperliquid.Map(app, options.HyperliquidUrl, markets["spot"], markets["futures"]);
         if (options.AsterUrl is not null) Aster.Map(app, options.AsterUrl, markets["futures"]);
+        if (options.GateIoUrl is not null) GateIo.Map(app, options.GateIoUrl, markets["spot"], markets["futures"]);
         var timer = new Timer(_ => { foreach (var market in markets.Values) market.Tick(); }, null, 100, 100);
         app.Lifetime.ApplicationStopping.Register(() => timer.Dispose());
         if (options.ListLater is { } later)

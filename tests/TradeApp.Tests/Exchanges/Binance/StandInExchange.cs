@@ -28,6 +28,7 @@ internal static class StandInExchange
     private static readonly string BitgetUrl = FreeUrl();
     private static readonly string MexcUrl = FreeUrl();
     private static readonly string HyperliquidUrl = FreeUrl();
+    private static readonly string GateIoUrl = FreeUrl();
     private static readonly Lazy<Task<WebApplication>> Server;
     private static bool _started;
 
@@ -42,6 +43,7 @@ internal static class StandInExchange
                          new ExchangeOptions { Url = FreeUrl(), MexcUrl = MexcUrl, ApiKey = ApiKey, SecretKey = SecretKey } })
                 await ExchangeApp.Build(dialect).StartAsync();
             await ExchangeApp.Build(new ExchangeOptions { Url = FreeUrl(), HyperliquidUrl = HyperliquidUrl, ApiKey = ApiKey, SecretKey = SecretKey }).StartAsync();
+            await ExchangeApp.Build(new ExchangeOptions { Url = FreeUrl(), GateIoUrl = GateIoUrl, ApiKey = ApiKey, SecretKey = SecretKey }).StartAsync();
             var app = ExchangeApp.Build(new ExchangeOptions { Url = Url, ApiKey = ApiKey, SecretKey = SecretKey, Seed = 11 });
             await app.StartAsync();
             return app;
@@ -64,6 +66,7 @@ internal static class StandInExchange
         Environment.SetEnvironmentVariable("TRADEAPP_BITGET_ENDPOINT", BitgetUrl);
         Environment.SetEnvironmentVariable("TRADEAPP_MEXC_ENDPOINT", MexcUrl);
         Environment.SetEnvironmentVariable("TRADEAPP_HYPERLIQUID_ENDPOINT", HyperliquidUrl);
+        Environment.SetEnvironmentVariable("TRADEAPP_GATEIO_ENDPOINT", GateIoUrl);
     }
 
     /// <summary>

@@ -4,21 +4,31 @@ namespace TradeApp.TradingSystem.Exchanges.GateIo;
 
 internal static class GateIoConsts
 {
-    internal const string DefaultBaseRESTUrl = "https://api.gateio.ws";
+    /// <summary>
+    /// TRADEAPP_GATEIO_ENDPOINT (a base URL such as http://127.0.0.1:5100) points every REST and
+    /// websocket host of Gate.io at that one server, as BinanceConsts does for Binance.
+    /// </summary>
+    private static readonly Uri? EndpointOverride =
+        Uri.TryCreate(Environment.GetEnvironmentVariable("TRADEAPP_GATEIO_ENDPOINT"), UriKind.Absolute, out var endpoint) ? endpoint : null;
 
-    internal const string SocketSpotUrl = "wss://api.gateio.ws/ws/v4/";
+    internal static readonly string DefaultBaseRESTUrl = Endpoint("https://api.gateio.ws");
 
-    internal const string SocketFuturesUrl = "wss://fx-ws.gateio.ws/v4/ws/";
+    internal static readonly string SocketSpotUrl = Endpoint("wss://api.gateio.ws/ws/v4/");
+
+    internal static readonly string SocketFuturesUrl = Endpoint("wss://fx-ws.gateio.ws/v4/ws/");
 
     /// <summary>
     /// The relay endpoints below keep the same path layout as the direct endpoints, so only the
     /// host changes between the two sets.
     /// </summary>
-    internal const string DefaultBraroroRESTUrl = "https://quotes-relay.example";
+    internal static readonly string DefaultBraroroRESTUrl = Endpoint("https://quotes-relay.example");
 
-    internal const string SocketBraroroSpotUrl = "wss://ws-quotes-relay.example/ws/v4/";
+    internal static readonly string SocketBraroroSpotUrl = Endpoint("wss://ws-quotes-relay.example/ws/v4/");
 
-    internal const string SocketBraroroFuturesUrl = "wss://ws-quotes-relay.example/v4/ws/";
+    internal static readonly string SocketBraroroFuturesUrl = Endpoint("wss://ws-quotes-relay.example/v4/ws/");
+
+    /// <summary>Keeps the path and swaps scheme and authority for the override's (ws/wss for socket URLs).</summary>
+    internal static string Endpoint(string url) => ExchangeEndpoint.Wrap(url, EndpointOverride);
 
     internal const string GetSpotExchangeInformationUri = "/api/v4/spot/currency_pairs";
 

@@ -88,8 +88,8 @@ static class GateIoMarketDataProviderHelper
     {
         return serverType switch
         {
-            ServerType.Alternative1 => "https://alt-gate.example",
-            _ => "https://api.gateio.ws",
+            ServerType.Alternative1 => GateIoConsts.Endpoint("https://alt-gate.example"),
+            _ => GateIoConsts.DefaultBaseRESTUrl,
         };
     }
 
@@ -106,8 +106,8 @@ static class GateIoMarketDataProviderHelper
         {
             ServerType.Alternative1 => symbolType switch
             {
-                SymbolType.Spot => "wss://ws-alt-gate.example/ws/v4/",
-                _ => $"wss://ws-alt-gate.example/v4/ws/{GetSocketQuoteAssetPath(quoteAsset)}",
+                SymbolType.Spot => GateIoConsts.Endpoint("wss://ws-alt-gate.example/ws/v4/"),
+                _ => GateIoConsts.Endpoint($"wss://ws-alt-gate.example/v4/ws/{GetSocketQuoteAssetPath(quoteAsset)}"),
             },
             _ => GetSocketUrl(symbolType, quoteAsset),
         };
@@ -131,7 +131,7 @@ static class GateIoMarketDataProviderHelper
     /// </summary>
     static string GetSocketUrl(SymbolType symbolType, string? quoteAsset) => symbolType switch
     {
-        SymbolType.Spot => "wss://api.gateio.ws/ws/v4/",
-        _ => $"wss://fx-ws.gateio.ws/v4/ws/{GetSocketQuoteAssetPath(quoteAsset)}",
+        SymbolType.Spot => GateIoConsts.SocketSpotUrl,
+        _ => GateIoConsts.SocketFuturesUrl + GetSocketQuoteAssetPath(quoteAsset),
     };
 }

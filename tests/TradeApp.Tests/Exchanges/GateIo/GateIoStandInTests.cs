@@ -1,0 +1,36 @@
+using Avalonia.Headless.XUnit;
+using Braroro.Enums;
+using TradeApp.Models.TradingSystem;
+using TradeApp.Models.TradingSystem.Enums;
+using TradeApp.Models.TradingSystem.Exchanges.GateIo;
+using TradeApp.Tests.Exchanges.Binance;
+using TradeApp.TradingSystem;
+using TradeApp.TradingSystem.Trading;
+
+namespace TradeApp.Tests.Exchanges.GateIo;
+
+/// <summary>
+/// The Gate.io connector as the program joins it, pointed by TRADEAPP_GATEIO_ENDPOINT at the stand-in
+/// exchange's Gate.io dialect: its symbols and moving book, a key check, and orders through the account.
+/// </summary>
+public sealed class GateIoStandInTests
+{
+    [AvaloniaFact]
+    public async Task SymbolsAndBookLoad_KeyConnects_LimitOrderRestsAndIsCancelled_MarketOrderFillsIntoAPosition()
+    {
+        await StandInExchange.StartAsync();
+        var exchange = TradingCore.ExchangeStorage[ExchangeType.GateIo];
+        exchange.IsConnectSpot = exchange.IsConnectFutures = exchange.MarketDataProvider.IsUserEnabled = true;
+        var wrong = exchange.AddUserConnection(new GateIoUserConnectionSettings(Guid.NewGuid(), "wrong", 0, default, false, true,
+            new ExchangeCredential(StandInExchange.ApiKey, "wrong-secret")));
+        Assert.False(await wrong.ConnectAsync());
+
+        var connection = exchange.AddUserConnection(new GateIoUserConnectionSettings(Guid.NewGuid(), "stand-in", 0, default, false, true,
+            new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey)));
+        Assert.True(await connection.ConnectAsync());
+        await ExchangeTestKit.WaitForAsync(() => connection.Status == ExchangeStatus.Connected, "not connected");
+        var symbol = exchange.SymbolStorage.GetSymbols(SymbolType.Future).Single(s => s.Name == "BTC_USDT");
+        Assert.Contains(exchange.SymbolStorage.GetSymbols(SymbolType.Spot), s => s.Name == "ETH_USDT");
+        await ExchangeTestKit.BookMovesAndOrdersTradeAsync(exchange, connection, connection.GetUserConnection(SymbolType.Future)!, symbol);
+    }
+}
