@@ -59,6 +59,12 @@ internal sealed partial class Market
     /// <summary>Contracts of a futures quantity (one contract is one step of the book); spot keeps base units.</summary>
     private decimal Size(string symbol, decimal quantity) => _futures ? quantity / _books[symbol].Book.Step : quantity;
 
+    /// <summary>Futures order ids are told apart from spot ones (each market counts from 1), as the exchange's ids never meet.</summary>
+    private long GateId(Order order) => order.Id + (_futures ? 1_000_000_000 : 0);
+
+    private Order? GateFind(string? id, string? clientId) =>
+        Find(long.TryParse(id, out var n) ? (n - (_futures ? 1_000_000_000 : 0)).ToString(CultureInfo.InvariantCulture) : null, clientId);
+
     private string HmacSha512(string text) => Convert.ToHexStringLower(HMACSHA512.HashData(Encoding.UTF8.GetBytes(_options.SecretKey), Encoding.UTF8.GetBytes(text)));
 
     public (int, JsonNode) GateIoRest(HttpRequest request, string path, string body)
@@ -159,7 +165,7 @@ internal sealed partial class Market
                     return GateIoPlace(args, null);
                 case ("PUT", _) when id is not null:
                     // An amendment keeps the order's id: the old one is taken off the book and placed anew at the new price and size.
-                    if (Find(id, null) is not { } amended || !Cancel(amended))
+                    if (GateFind(id, null) is not { } amended || !Cancel(amended))
                         return GateError(404, "ORDER_NOT_FOUND", "Order not found");
                     var price = args["price"]?.ToString() ?? D(amended.Price);
                     var size = args["size"]?.ToString() is { } s ? D(decimal.Parse(s, CultureInfo.InvariantCulture) * _books[amended.Symbol].Book.Step)
@@ -172,7 +178,7 @@ internal sealed partial class Market
                 case ("POST", "/amend_batch_orders"):
                     return (200, new JsonArray((args as JsonArray ?? []).Select(x =>
                     {
-                        if (Find(x!["order_id"]?.ToString(), null) is not { } old || !Cancel(old))
+                        if (GateFind(x!["order_id"]?.ToString(), null) is not { } old || !Cancel(old))
                             return (JsonNode)new JsonObject { ["succeeded"] = false, ["label"] = "ORDER_NOT_FOUND", ["message"] = "Order not found", ["id"] = x!["order_id"]?.ToString() };
                         var (status, placed) = GateIoPlace(new JsonObject
                         {
@@ -183,16 +189,16 @@ internal sealed partial class Market
                         return placed;
                     }).ToArray()));
                 case ("DELETE", _) when id is not null:
-                    return Find(id, null) is { } order && Cancel(order) ? (200, GateIoOrder(order)) : GateError(404, "ORDER_NOT_FOUND", "Order not found");
+                    return GateFind(id, null) is { } order && Cancel(order) ? (200, GateIoOrder(order)) : GateError(404, "ORDER_NOT_FOUND", "Order not found");
                 case ("DELETE", "/orders"):
                     return (200, new JsonArray(_orders.Values.Where(o => (book is null || o.Symbol == book.Symbol) && Cancel(o)).ToList().Select(o => GateIoOrder(o)).ToArray()));
                 case ("POST", "/cancel_batch_orders"):
-                    return (200, new JsonArray((args as JsonArray ?? []).Select(x => Find(x!["id"]?.ToString(), x["id"]?.ToString()) is { } o && Cancel(o)
-                        ? (JsonNode)new JsonObject { ["currency_pair"] = GateName(o.Symbol), ["id"] = o.Id.ToString(CultureInfo.InvariantCulture), ["text"] = o.ClientId, ["succeeded"] = true }
+                    return (200, new JsonArray((args as JsonArray ?? []).Select(x => GateFind(x!["id"]?.ToString(), x["id"]?.ToString()) is { } o && Cancel(o)
+                        ? (JsonNode)new JsonObject { ["currency_pair"] = GateName(o.Symbol), ["id"] = GateId(o).ToString(CultureInfo.InvariantCulture), ["text"] = o.ClientId, ["succeeded"] = true }
                         : new JsonObject { ["currency_pair"] = x!["currency_pair"]?.ToString(), ["id"] = x["id"]?.ToString(), ["succeeded"] = false, ["label"] = "ORDER_NOT_FOUND", ["message"] = "Order not found" }).ToArray()));
                 case ("POST", "/batch_cancel_orders"):
-                    return (200, new JsonArray((args as JsonArray ?? []).Select(x => Find(x!.ToString(), null) is { } o && Cancel(o)
-                        ? (JsonNode)new JsonObject { ["id"] = o.Id.ToString(CultureInfo.InvariantCulture), ["succeeded"] = true }
+                    return (200, new JsonArray((args as JsonArray ?? []).Select(x => GateFind(x!.ToString(), null) is { } o && Cancel(o)
+                        ? (JsonNode)new JsonObject { ["id"] = GateId(o).ToString(CultureInfo.InvariantCulture), ["succeeded"] = true }
                         : new JsonObject { ["id"] = x!.ToString(), ["succeeded"] = false, ["message"] = "ORDER_NOT_FOUND" }).ToArray()));
             }
 
@@ -249,12 +255,12 @@ internal sealed partial class Market
     private JsonObject GateIoOrder(Order o, string? spotEvent = null)
     {
         var open = o.Status is "NEW" or "PARTIALLY_FILLED";
-        var id = o.Id.ToString(CultureInfo.InvariantCulture);
+        var id = GateId(o).ToString(CultureInfo.InvariantCulture);
         if (_futures)
         {
             var order = new JsonObject
             {
-                ["id"] = o.Id, ["contract"] = GateName(o.Symbol), ["create_time"] = o.Time / 1000.0, ["update_time"] = o.UpdateTime / 1000.0,
+                ["id"] = GateId(o), ["contract"] = GateName(o.Symbol), ["create_time"] = o.Time / 1000.0, ["update_time"] = o.UpdateTime / 1000.0,
                 ["size"] = (long)Size(o.Symbol, o.Buy ? o.Quantity : -o.Quantity), ["left"] = (long)Size(o.Symbol, o.Buy ? o.Remaining : -o.Remaining),
                 ["price"] = D(o.Type == "MARKET" ? 0 : o.Price), ["fill_price"] = D(o.Filled == 0 ? 0 : o.QuoteFilled / o.Filled), ["tif"] = o.TimeInForce switch { "IOC" => "ioc", "FOK" => "fok", "GTX" => "poc", _ => "gtc" },
                 ["iceberg"] = 0, ["is_reduce_only"] = o.ReduceOnly, ["is_close"] = false, ["is_liq"] = false, ["text"] = o.ClientId, ["amend_text"] = "-",
@@ -301,12 +307,12 @@ internal sealed partial class Market
             return new JsonObject
             {
                 ["id"] = socket ? id.ToString(CultureInfo.InvariantCulture) : id, ["contract"] = GateName(order.Symbol), ["create_time"] = time,
-                ["order_id"] = order.Id.ToString(CultureInfo.InvariantCulture), ["size"] = (long)Size(order.Symbol, order.Buy ? fill.Quantity : -fill.Quantity), ["price"] = D(fill.Price),
+                ["order_id"] = GateId(order).ToString(CultureInfo.InvariantCulture), ["size"] = (long)Size(order.Symbol, order.Buy ? fill.Quantity : -fill.Quantity), ["price"] = D(fill.Price),
                 ["role"] = role, ["text"] = order.ClientId, ["fee"] = 0, ["point_fee"] = 0,
             };
         return new JsonObject
         {
-            ["id"] = id, ["order_id"] = order.Id.ToString(CultureInfo.InvariantCulture), ["text"] = order.ClientId, ["currency_pair"] = GateName(order.Symbol),
+            ["id"] = id, ["order_id"] = GateId(order).ToString(CultureInfo.InvariantCulture), ["text"] = order.ClientId, ["currency_pair"] = GateName(order.Symbol),
             ["create_time"] = time / 1000, ["create_time_ms"] = time.ToString(CultureInfo.InvariantCulture),
             ["side"] = order.Buy ? "buy" : "sell", ["role"] = role, ["amount"] = D(fill.Quantity), ["price"] = D(fill.Price), ["fee"] = "0", ["fee_currency"] = "USDT", ["point_fee"] = "0", ["gt_fee"] = "0",
         };
