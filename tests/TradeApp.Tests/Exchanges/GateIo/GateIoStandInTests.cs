@@ -11,12 +11,12 @@ namespace TradeApp.Tests.Exchanges.GateIo;
 
 /// <summary>
 /// The Gate.io connector as the program joins it, pointed by TRADEAPP_GATEIO_ENDPOINT at the stand-in
-/// exchange's Gate.io dialect: its symbols and moving book, a key check, and orders through the account.
+/// exchange's Gate.io dialect: its symbols and moving book, a key check, a spot cancel-all, and orders through the account.
 /// </summary>
 public sealed class GateIoStandInTests
 {
     [AvaloniaFact]
-    public async Task SymbolsAndBookLoad_KeyConnects_LimitOrderRestsAndIsCancelled_MarketOrderFillsIntoAPosition()
+    public async Task SymbolsAndBookLoad_KeyConnects_SpotCancelAllCancels_LimitOrderRestsAndIsCancelled_MarketOrderFillsIntoAPosition()
     {
         await StandInExchange.StartAsync();
         var exchange = TradingCore.ExchangeStorage[ExchangeType.GateIo];
@@ -30,7 +30,14 @@ public sealed class GateIoStandInTests
         Assert.True(await connection.ConnectAsync());
         await ExchangeTestKit.WaitForAsync(() => connection.Status == ExchangeStatus.Connected, "not connected");
         var symbol = exchange.SymbolStorage.GetSymbols(SymbolType.Future).Single(s => s.Name == "BTC_USDT");
-        Assert.Contains(exchange.SymbolStorage.GetSymbols(SymbolType.Spot), s => s.Name == "ETH_USDT");
+        // Cancel-all on spot takes the open orders, not only the trigger orders.
+        var spot = exchange.SymbolStorage.GetSymbols(SymbolType.Spot).Single(s => s.Name == "ETH_USDT");
+        var resting = new Order(string.Empty, spot, OrderType.Limit, OrderSide.Buy, DateTime.UtcNow) { Price = spot.GetLongPrice(1_000m), Quantity = 0.01m, TimeInForce = TimeInForce.GTC };
+        Order? Own() => connection.Account.GetOrders().FirstOrDefault(o => o.ClientID == resting.ClientID);
+        await connection.GetUserConnection(SymbolType.Spot)!.PlaceNewOrderAsync(resting, "test");
+        await ExchangeTestKit.WaitForAsync(() => Own()?.Status == OrderStatus.Open, "spot order not open");
+        Assert.True(await connection.GetUserConnection(SymbolType.Spot)!.CancelAllOrdersAsync(spot, "test"));
+        await ExchangeTestKit.WaitForAsync(() => Own() is null or { Status: OrderStatus.Cancelled }, "spot order left open");
         await ExchangeTestKit.BookMovesAndOrdersTradeAsync(exchange, connection, connection.GetUserConnection(SymbolType.Future)!, symbol);
     }
 }

@@ -15,6 +15,37 @@ namespace TradeApp.TradingSystem.Exchanges.GateIo.Trading;
 
 internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnectionByType, IRestProvider, IAsyncDisposable,
                                                          ISecureConnection, IBusSender {
+    /// <summary>Cancels the symbol's open (non-trigger) orders: DELETE /api/v4/spot/orders for its currency pair.</summary>
+    private async Task<bool> OnCancelAllOrdersAsync(Symbol symbol, string senderID)
+    {
+        // With no usable REST service, the request is never sent.
+        if (_currentTraderService is null || _currentTraderService.IsDisposed)
+        {
+            ProgramCore.LogManager.Logging(AppNotification.RestServiceDisposed, $"GateIO.{SymbolType}.CancelAllOrders");
+            return false;
+        }
+
+        var parameters = new Dictionary<string, object>(StringComparer.Ordinal) { ["currency_pair"] = symbol.Name };
+        try
+        {
+            using var cancellationTokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+            var response = await _currentTraderService.SendSignedAsync<GateIoSpotOrderResult[]>("/api/v4/spot/orders", HttpMethod.Delete, SyncDateTime, 45000,
+                cancellationTokenSource.Token, parameters).ConfigureAwait(false);
+            OnOrdersCancelled?.Invoke(this, new OrdersCancelledEventArgs(symbol, response.Select(x => new OrderCancelledEventArgs(x.Id.ToString(CultureInfo.InvariantCulture), x.Text))));
+            return true;
+        }
+        catch (DefaultRestException exception)
+        {
+            ProcessDefaultRestException(exception, senderID, symbol, null, parameters);
+        }
+        catch (Exception exception)
+        {
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeCancelAllOrdersFailed, [Exchange.Type, Owner.Settings.Title, symbol.Title], exception);
+        }
+
+        return false;
+    }
+
     // Cancel all trigger orders
     public async Task<bool> CancelOrdersAsync(string senderID, Symbol symbol) {
         // A null client is treated the same as a disposed one: log and report failure without

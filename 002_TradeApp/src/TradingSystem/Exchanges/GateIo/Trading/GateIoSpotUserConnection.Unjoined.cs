@@ -334,57 +334,6 @@ internal sealed partial class GateIoSpotUserConnection
         }
     }
 
-    private async Task<bool> OnCancelAllOrdersAsync(Symbol symbol, string senderID)
-    {
-        // With no usable REST service, the request is never sent.
-        if (_currentTraderService is null || _currentTraderService.IsDisposed)
-        {
-            LogManager.Logging(AppNotification.RestServiceDisposed, $"GateIO.{SymbolType}.CancelAllOrders");
-            return false;
-        }
-
-        var parameters = new Dictionary<string, object>(StringComparer.Ordinal)
-        {
-            ["currency_pair"] = symbol.Name
-        };
-
-        bool requestSucceeded = false;
-        try
-        {
-            // This token cancels after 15 seconds. The 45000 passed to the call is a separate
-            // value.
-            using var cancellationTokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(15));
-            var response = await _currentTraderService.SendSignedAsync<GateIoSpotOrderResult[]>(
-                "/api/v4/spot/orders", HttpMethod.Delete, SyncDateTime, 45000,
-                cancellationTokenSource.Token,
-                parameters, null
-            )
-            .ConfigureAwait(false);
-
-            OnOrdersCancelledEvent?.Invoke(this,
-                new OrdersCancelledEventArgs(symbol, response.Select(x => new OrderCancelledEventArgs(x.Id, x.Text)))
-            );
-
-            // The result is true only when the exchange answered and the cancelled orders were
-            // reported. Every failure path returns false.
-            requestSucceeded = true;
-        }
-        catch (DefaultRestException exception)
-        {
-            ProcessDefaultRestException(exception, senderID, symbol, null, parameters);
-        }
-        catch (Exception exception)
-        {
-            LogManager.Logging(
-                AppNotification.ExchangeCancelAllOrdersFailed,
-                [Exchange.Type, Owner.Settings.Title, symbol.Title],
-                exception
-            );
-        }
-
-        return requestSucceeded;
-    }
-
     // From GateIoSpotUserConnection.3.cs; the confirmation timer runs DoHeartbeat (.8), which resends the subscriptions and restarts the socket through OnWebSocketCloseFailed.
 #pragma warning disable VSTHRD100 // Avoid async void methods
     /// <summary>

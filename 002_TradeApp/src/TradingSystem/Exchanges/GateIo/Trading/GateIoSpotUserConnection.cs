@@ -291,7 +291,9 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
             : true;
     }
 
-    public Task<bool> CancelAllOrdersAsync(Symbol symbol, string senderID) => CancelOrdersAsync(senderID, symbol);
+    /// <summary>Cancels the symbol's open orders and its trigger orders; true when both requests succeeded.</summary>
+    public async Task<bool> CancelAllOrdersAsync(Symbol symbol, string senderID) =>
+        (await Task.WhenAll(OnCancelAllOrdersAsync(symbol, senderID), CancelOrdersAsync(senderID, symbol)).ConfigureAwait(false)).All(x => x);
 
     public Task ModifyOrdersAsync(List<Order> modifiedOrders, List<Order> originalOrders, string senderID, Guid chainID)
     {
