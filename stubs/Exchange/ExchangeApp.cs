@@ -42,7 +42,9 @@ public sealed class ExchangeOptions
     public string? BinanceAlphaUrl { get; init; }
     /// <summary>Where the Gate.io dialect (GateIo.cs) is served; none when null.</summary>
     public string? GateIoUrl { get; init; }
-    /// <summary>The passphrase that goes with the key pair (OKX, Bitget).</summary>
+    /// <summary>Where the KuCoin dialect (Kucoin.cs, spot and futures on one port) is served; none when null.</summary>
+    public string? KucoinUrl { get; init; }
+    /// <summary>The passphrase that goes with the key pair (OKX, Bitget, KuCoin).</summary>
     public string Passphrase { get; init; } = "stand-in";
     /// <summary>A symbol (quoted in USDT) that both markets list once ListDelay has passed, as a new listing (shown as about to trade until then).</summary>
     public string? ListLater { get; init; }
@@ -54,7 +56,7 @@ public static class ExchangeApp
     public static WebApplication Build(ExchangeOptions options)
     {
         var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.UseUrls(new[] { options.Url, options.BybitUrl, options.OkxUrl, options.BitgetUrl, options.MexcUrl, options.HyperliquidUrl, options.AsterUrl, options.BinanceAlphaUrl, options.GateIoUrl }.OfType<string>().ToArray());
+        builder.WebHost.UseUrls(new[] { options.Url, options.BybitUrl, options.OkxUrl, options.BitgetUrl, options.MexcUrl, options.HyperliquidUrl, options.AsterUrl, options.BinanceAlphaUrl, options.KucoinUrl, options.GateIoUrl }.OfType<string>().ToArray());
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         var app = builder.Build();
         app.UseWebSockets();
@@ -88,6 +90,7 @@ public static class ExchangeApp
         if (options.HyperliquidUrl is not null) Hyperliquid.Map(app, options.HyperliquidUrl, markets["spot"], markets["futures"]);
         if (options.AsterUrl is not null) Aster.Map(app, options.AsterUrl, markets["spot"], markets["futures"], options.AsterWallet);
         if (options.BinanceAlphaUrl is not null) BinanceAlpha.Map(app, options.BinanceAlphaUrl, markets["spot"]);
+        if (options.KucoinUrl is not null) Kucoin.Map(app, options.KucoinUrl, markets["spot"], markets["futures"]);
         if (options.GateIoUrl is not null) GateIo.Map(app, options.GateIoUrl, markets["spot"], markets["futures"]);
         var timer = new Timer(_ => { foreach (var market in markets.Values) market.Tick(); }, null, 100, 100);
         app.Lifetime.ApplicationStopping.Register(() => timer.Dispose());
@@ -232,8 +235,9 @@ internal sealed partial class Market
                             }, old.Id).Item2
                             : Error(400, -2011, "Unknown order sent.").Item2).ToArray()));
                 case ("DELETE", "/batchOrders"):
-                    var ids = JsonNode.Parse(query.GetValueOrDefault("orderIdList") ?? "[]")!.AsArray().Select(x => (x!.ToString(), (string?)null))
-                        .Concat(JsonNode.Parse(query.GetValueOrDefault("origClientOrderIdList") ?? "[]")!.AsArray().Select(x => ((string?)null, x!.ToString())));
+                    // A list is sent bracketed and comma-joined, its ids quoted (["a","b"]) or not ([a,b], as the terminal sends them).
+                    string[] List(string key) => (query.GetValueOrDefault(key) ?? string.Empty).Trim('[', ']').Split(',', StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim('"')).ToArray();
+                    var ids = List("orderIdList").Select(x => (x, (string?)null)).Concat(List("origClientOrderIdList").Select(x => ((string?)null, x)));
                     return (200, new JsonArray(ids.Select(x => Find(x.Item1, x.Item2) is { } o && Cancel(o) ? OrderReply(o) : Error(400, -2011, "Unknown order sent.").Item2).ToArray()));
                 case ("DELETE", "/openOrders" or "/allOpenOrders"):
                     var cancelled = _orders.Values.Where(o => o.Symbol == symbol && Cancel(o)).ToList();

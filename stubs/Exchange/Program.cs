@@ -5,6 +5,7 @@
 //       [--mexc-url http://127.0.0.1:5094]
 //       [--hyperliquid-url http://127.0.0.1:5096] [--aster-url http://127.0.0.1:5099 [--aster-wallet 0xADDRESS]]
 //       [--binancealpha-url http://127.0.0.1:5100]
+//       [--kucoin-url http://127.0.0.1:5101]
 //       [--gateio-url http://127.0.0.1:5100]
 //   (each other exchange's dialect is served on its own port only when its option is given)
 // Without a key pair it makes one and prints it; signed calls take only that pair. --list-later
@@ -27,6 +28,7 @@ var options = new ExchangeOptions
     AsterUrl = Arg("--aster-url"),
     AsterWallet = Arg("--aster-wallet"),
     BinanceAlphaUrl = Arg("--binancealpha-url"),
+    KucoinUrl = Arg("--kucoin-url"),
     GateIoUrl = Arg("--gateio-url"),
     Passphrase = Arg("--passphrase") ?? "stand-in",
     ListLater = Arg("--list-later"),
@@ -35,5 +37,5 @@ var options = new ExchangeOptions
 var app = ExchangeApp.Build(options);
 await app.StartAsync();
 Console.WriteLine($"Stand-in exchange (Binance spot and futures; other dialects as given) on {string.Join(", ", app.Urls)}");
-Console.WriteLine($"API key: {options.ApiKey}\nSecret key: {options.SecretKey}\nPassphrase (OKX, Bitget): {options.Passphrase}");
+Console.WriteLine($"API key: {options.ApiKey}\nSecret key: {options.SecretKey}\nPassphrase (OKX, Bitget, KuCoin): {options.Passphrase}");
 await app.WaitForShutdownAsync();

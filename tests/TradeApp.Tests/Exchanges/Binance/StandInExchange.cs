@@ -32,6 +32,7 @@ internal static class StandInExchange
     private static readonly string BinanceAlphaUrl = FreeUrl();
     /// <summary>The wallet whose agent approvals the Aster dialect accepts.</summary>
     internal static readonly Nethereum.Signer.EthECKey AsterWallet = new(new string('1', 64));
+    private static readonly string KucoinUrl = FreeUrl();
     private static readonly string GateIoUrl = FreeUrl();
     private static readonly Lazy<Task<WebApplication>> Server;
     private static bool _started;
@@ -44,7 +45,8 @@ internal static class StandInExchange
             foreach (var dialect in new[] { new ExchangeOptions { Url = FreeUrl(), BybitUrl = BybitUrl, ApiKey = ApiKey, SecretKey = SecretKey },
                          new ExchangeOptions { Url = FreeUrl(), OkxUrl = OkxUrl, ApiKey = ApiKey, SecretKey = SecretKey, Passphrase = Passphrase },
                          new ExchangeOptions { Url = FreeUrl(), BitgetUrl = BitgetUrl, ApiKey = ApiKey, SecretKey = SecretKey, Passphrase = Passphrase },
-                         new ExchangeOptions { Url = FreeUrl(), MexcUrl = MexcUrl, ApiKey = ApiKey, SecretKey = SecretKey } })
+                         new ExchangeOptions { Url = FreeUrl(), MexcUrl = MexcUrl, ApiKey = ApiKey, SecretKey = SecretKey },
+                         new ExchangeOptions { Url = FreeUrl(), KucoinUrl = KucoinUrl, ApiKey = ApiKey, SecretKey = SecretKey, Passphrase = Passphrase } })
                 await ExchangeApp.Build(dialect).StartAsync();
             await ExchangeApp.Build(new ExchangeOptions { Url = FreeUrl(), HyperliquidUrl = HyperliquidUrl, ApiKey = ApiKey, SecretKey = SecretKey }).StartAsync();
             await ExchangeApp.Build(new ExchangeOptions { Url = FreeUrl(), AsterUrl = AsterUrl, AsterWallet = AsterWallet.GetPublicAddress(), ApiKey = ApiKey, SecretKey = SecretKey }).StartAsync();
@@ -74,6 +76,7 @@ internal static class StandInExchange
         Environment.SetEnvironmentVariable("TRADEAPP_HYPERLIQUID_ENDPOINT", HyperliquidUrl);
         Environment.SetEnvironmentVariable("TRADEAPP_ASTER_ENDPOINT", AsterUrl);
         Environment.SetEnvironmentVariable("TRADEAPP_BINANCEALPHA_ENDPOINT", BinanceAlphaUrl);
+        Environment.SetEnvironmentVariable("TRADEAPP_KUCOIN_ENDPOINT", KucoinUrl);
         Environment.SetEnvironmentVariable("TRADEAPP_GATEIO_ENDPOINT", GateIoUrl);
     }
 
