@@ -40,6 +40,8 @@ public sealed class ExchangeOptions
     public string? AsterWallet { get; init; }
     /// <summary>Where Binance Alpha's market data (BinanceAlpha.cs) is served; none when null.</summary>
     public string? BinanceAlphaUrl { get; init; }
+    /// <summary>Where the Gate.io dialect (GateIo.cs) is served; none when null.</summary>
+    public string? GateIoUrl { get; init; }
     /// <summary>Where the KuCoin dialect (Kucoin.cs, spot and futures on one port) is served; none when null.</summary>
     public string? KucoinUrl { get; init; }
     /// <summary>The passphrase that goes with the key pair (OKX, Bitget, KuCoin).</summary>
@@ -54,7 +56,7 @@ public static class ExchangeApp
     public static WebApplication Build(ExchangeOptions options)
     {
         var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.UseUrls(new[] { options.Url, options.BybitUrl, options.OkxUrl, options.BitgetUrl, options.MexcUrl, options.HyperliquidUrl, options.AsterUrl, options.BinanceAlphaUrl, options.KucoinUrl }.OfType<string>().ToArray());
+        builder.WebHost.UseUrls(new[] { options.Url, options.BybitUrl, options.OkxUrl, options.BitgetUrl, options.MexcUrl, options.HyperliquidUrl, options.AsterUrl, options.BinanceAlphaUrl, options.KucoinUrl, options.GateIoUrl }.OfType<string>().ToArray());
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         var app = builder.Build();
         app.UseWebSockets();
@@ -89,6 +91,7 @@ public static class ExchangeApp
         if (options.AsterUrl is not null) Aster.Map(app, options.AsterUrl, markets["spot"], markets["futures"], options.AsterWallet);
         if (options.BinanceAlphaUrl is not null) BinanceAlpha.Map(app, options.BinanceAlphaUrl, markets["spot"]);
         if (options.KucoinUrl is not null) Kucoin.Map(app, options.KucoinUrl, markets["spot"], markets["futures"]);
+        if (options.GateIoUrl is not null) GateIo.Map(app, options.GateIoUrl, markets["spot"], markets["futures"]);
         var timer = new Timer(_ => { foreach (var market in markets.Values) market.Tick(); }, null, 100, 100);
         app.Lifetime.ApplicationStopping.Register(() => timer.Dispose());
         if (options.ListLater is { } later)

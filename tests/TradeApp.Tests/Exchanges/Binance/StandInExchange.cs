@@ -33,6 +33,7 @@ internal static class StandInExchange
     /// <summary>The wallet whose agent approvals the Aster dialect accepts.</summary>
     internal static readonly Nethereum.Signer.EthECKey AsterWallet = new(new string('1', 64));
     private static readonly string KucoinUrl = FreeUrl();
+    private static readonly string GateIoUrl = FreeUrl();
     private static readonly Lazy<Task<WebApplication>> Server;
     private static bool _started;
 
@@ -50,6 +51,7 @@ internal static class StandInExchange
             await ExchangeApp.Build(new ExchangeOptions { Url = FreeUrl(), HyperliquidUrl = HyperliquidUrl, ApiKey = ApiKey, SecretKey = SecretKey }).StartAsync();
             await ExchangeApp.Build(new ExchangeOptions { Url = FreeUrl(), AsterUrl = AsterUrl, AsterWallet = AsterWallet.GetPublicAddress(), ApiKey = ApiKey, SecretKey = SecretKey }).StartAsync();
             await ExchangeApp.Build(new ExchangeOptions { Url = FreeUrl(), BinanceAlphaUrl = BinanceAlphaUrl, ApiKey = ApiKey, SecretKey = SecretKey }).StartAsync();
+            await ExchangeApp.Build(new ExchangeOptions { Url = FreeUrl(), GateIoUrl = GateIoUrl, ApiKey = ApiKey, SecretKey = SecretKey }).StartAsync();
             var app = ExchangeApp.Build(new ExchangeOptions { Url = Url, ApiKey = ApiKey, SecretKey = SecretKey, Seed = 11 });
             await app.StartAsync();
             return app;
@@ -75,6 +77,7 @@ internal static class StandInExchange
         Environment.SetEnvironmentVariable("TRADEAPP_ASTER_ENDPOINT", AsterUrl);
         Environment.SetEnvironmentVariable("TRADEAPP_BINANCEALPHA_ENDPOINT", BinanceAlphaUrl);
         Environment.SetEnvironmentVariable("TRADEAPP_KUCOIN_ENDPOINT", KucoinUrl);
+        Environment.SetEnvironmentVariable("TRADEAPP_GATEIO_ENDPOINT", GateIoUrl);
     }
 
     /// <summary>
