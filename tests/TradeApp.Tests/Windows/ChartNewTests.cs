@@ -1,7 +1,10 @@
 using System.Diagnostics;
 using System.Globalization;
 using System.Text.Json;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -62,6 +65,20 @@ public sealed class ChartNewTests
         var statistics = metrics.TryComplete(Stopwatch.GetTimestamp(), 0)!;
         Assert.True(statistics.Timings[(int)RenderTimingStage.Middle].Samples > 0, "the candles were not drawn again");
         ((Window)window.Host!).Close();
+    }
+
+    /// <summary>A pointer move over the chart reaches its view, as the point its crosshair is drawn at (the view handles the pointer messages off the UI thread).</summary>
+    [AvaloniaFact]
+    public async Task Chart_PointerMove_PlacesTheCrosshair()
+    {
+        var (window, chart, _) = await OpenChartAsync();
+        var view = chart.OwnerWindow!;
+        var host = (Window)window.Host!;
+        var point = new Point(Math.Round(view.Bounds.Width / 2), Math.Round(view.Bounds.Height / 2));
+        host.MouseMove(view.TranslatePoint(point, host)!.Value, RawInputModifiers.None);
+        for (var end = DateTime.UtcNow.AddSeconds(5); view.LastPosition != point; await Task.Delay(20))
+            Assert.True(DateTime.UtcNow < end, "the pointer move never reached the crosshair");
+        host.Close();
     }
 
     /// <summary>The main window's chart button opens a chart, and the symbol selector gives it the stand-in's BTCUSDT future; it waits for the first frame.</summary>

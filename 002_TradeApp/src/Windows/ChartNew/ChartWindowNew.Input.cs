@@ -112,7 +112,7 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
     /// No cross while a menu is open or the pointer is over the floating panel.
     /// </summary>
     private bool ShouldHideCross(PointerPoint pos) =>
-        IsMenOpened || floatingPanel is { IsVisible: true } panel && panel.Bounds.Contains(pos.Position);
+        IsMenOpened || floatingPanelArea.Contains(pos.Position);
 
     /// <summary>
     /// The full-screen copy shares the view model with the chart it came from, so that chart's

@@ -849,6 +849,7 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
     /// <summary>A shown panel goes back where it was last dragged to.</summary>
     private void OnFloatingPanelVisibilityChanged(bool isVisible)
     {
+        floatingPanelArea = isVisible && floatingPanel is not null ? floatingPanel.Bounds : default;
         if (!isVisible || floatingPanel is null)
             return;
         Canvas.SetLeft(floatingPanel, ProgramCore.ConfigManager.Chart.LastEditX);
@@ -856,7 +857,11 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
         JustifyFloatingPanelPosition(floatingPanel);
     }
 
-    private void OnFloatingPanelBoundsChanged(Rect bounds) => JustifyFloatingPanelPosition(floatingPanel);
+    private void OnFloatingPanelBoundsChanged(Rect bounds)
+    {
+        floatingPanelArea = floatingPanel.IsVisible ? bounds : default;
+        JustifyFloatingPanelPosition(floatingPanel);
+    }
     private void OnFloatingPanelParentBoundsChanged(Rect bounds) => JustifyFloatingPanelPosition(floatingPanel);
 
     /// <summary>The special layers' lists are made again for the new options.</summary>

@@ -107,6 +107,8 @@ namespace TradeApp.Windows.ChartNew
         private Point dragStartPoint;
         private Border floatingPanel;
         private Point floatingPanelOffset;
+        /// <summary>The floating panel's bounds while it is shown, empty while hidden: the pointer messages are handled off the UI thread, which alone may read the panel.</summary>
+        private Rect floatingPanelArea;
         private bool inArea;
         private int[] additionalInfo = new int[4];
         private DateTime lastInfoUpdate;
