@@ -157,6 +157,38 @@ public sealed class DomStandInTests
         dom.Dispose();
     }
 
+    /// <summary>The levels editor's Add makes a level whose row takes the price a user types into it, key by key.</summary>
+    [AvaloniaFact]
+    public async Task LevelsEditor_Add_StoresThePriceTyped()
+    {
+        var (dom, window, symbol) = await OpenDomAsync(null);
+        var editor = new PriceLevelsEditor(dom, PriceLevelType.Simple);
+        editor.Show();
+        var levels = ((TradeApp.ViewModels.Controls.DOM.PriceLevelsViewModel)editor.DataContext!).LevelsViewModel.Levels;
+        ((System.Windows.Input.ICommand)((TradeApp.ViewModels.Controls.DOM.PriceLevelsViewModel)editor.DataContext!).AddLevelCommand).Execute(null);
+        var price = await TradeApp.Tests.Windows.HeadlessSetup.UntilAsync(() => editor.GetVisualDescendants().OfType<TradeApp.Controls.DOM.DeferredLevelEditor>().FirstOrDefault());
+        var at = price.TranslatePoint(new Point(5, 5), editor)!.Value;
+        editor.MouseDown(at, MouseButton.Left);
+        editor.MouseUp(at, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+        foreach (var c in "59983.5")
+        {
+            var key = c == '.' ? PhysicalKey.Period : PhysicalKey.Digit0 + (c - '0');
+            editor.KeyPressQwerty(key, RawInputModifiers.None);
+            editor.KeyTextInput(c.ToString());
+            editor.KeyReleaseQwerty(key, RawInputModifiers.None);
+            Dispatcher.UIThread.RunJobs();
+        }
+        editor.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        editor.KeyReleaseQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(59983.5m, Assert.Single(levels).Source.Price);
+        editor.Close();
+        dom.ClearLevels();
+        window.Close();
+        dom.Dispose();
+    }
+
     /// <summary>
     /// A DOM given its symbol before its view is built (as a tab group makes it,
     /// DockFactory.CreateTabGroupDOMDock): the view the dock builds then draws its first frame, its

@@ -113,12 +113,14 @@ internal static class UserControlUtility
 
     /// <summary>
     /// Groups the thousands of the integer part the user typed (the fraction stays as typed) and
-    /// keeps the caret at the same place among the digits. After a deletion the caret keeps its
+    /// keeps the caret at the same place among the digits, in a box that reads its text back with
+    /// thousands (its ParsingNumberStyle): another box could not read the grouped text. After a deletion the caret keeps its
     /// distance from the end of the text.
     /// </summary>
     internal static void FormatUserInputForNumericUpDown(NumericUpDown? numericUpDown, bool afterDeletion = false)
     {
-        if (numericUpDown?.Text is not { Length: > 0 } text || GetTextBox(numericUpDown) is not { } textBox)
+        if (numericUpDown?.Text is not { Length: > 0 } text || GetTextBox(numericUpDown) is not { } textBox
+            || !numericUpDown.ParsingNumberStyle.HasFlag(NumberStyles.AllowThousands))
             return;
 
         var format = numericUpDown.NumberFormat ?? NumberFormatInfo.InvariantInfo;
