@@ -9,14 +9,29 @@ namespace TradeApp.TradingSystem.Exchanges.BingX
         // Constants
 
         /// <summary>
+        /// TRADEAPP_BINGX_ENDPOINT (a base URL such as http://127.0.0.1:5102) points the REST and
+        /// websocket hosts below at that one server, as BinanceConsts does for Binance.
+        /// </summary>
+        private static readonly Uri? EndpointOverride =
+            Uri.TryCreate(Environment.GetEnvironmentVariable("TRADEAPP_BINGX_ENDPOINT"), UriKind.Absolute, out var endpoint) ? endpoint : null;
+
+        /// <summary>Keeps the path and swaps scheme and authority for the override's (ws/wss for socket URLs).</summary>
+        internal static string Endpoint(string url) => ExchangeEndpoint.Wrap(url, EndpointOverride);
+
+        /// <summary>
         /// Url сокета для публичных данных спота.
         /// </summary>
-        internal const string SpotSocketPublicUrl = "wss://open-api-ws.bingx.com/market";
+        internal static readonly string SpotSocketPublicUrl = Endpoint("wss://open-api-ws.bingx.com/market");
 
         /// <summary>
         /// Url сокета для публичных данных фьючерсов.
         /// </summary>
-        internal const string FuturesSocketPublicUrl = "wss://open-api-swap.bingx.com/swap-market";
+        internal static readonly string FuturesSocketPublicUrl = Endpoint("wss://open-api-swap.bingx.com/swap-market");
+
+        /// <summary>
+        /// REST host of spot and futures.
+        /// </summary>
+        internal static readonly string DefaultBaseRESTUrl = Endpoint("https://open-api.bingx.com");
 
         /// <summary>
         /// Суффикс названия канала, на который происходит подписка на сокет для получения данных о тикерах.

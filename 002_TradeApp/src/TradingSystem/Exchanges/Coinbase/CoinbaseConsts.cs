@@ -9,6 +9,19 @@ namespace TradeApp.TradingSystem.Exchanges.Coinbase
 	/// </summary>
 	internal static class CoinbaseConsts
 	{
+		/// <summary>
+		/// TRADEAPP_COINBASE_ENDPOINT (a base URL such as http://127.0.0.1:5104) points the REST and
+		/// websocket hosts below at that one server, as BinanceConsts does for Binance.
+		/// </summary>
+		private static readonly Uri? EndpointOverride =
+			Uri.TryCreate(Environment.GetEnvironmentVariable("TRADEAPP_COINBASE_ENDPOINT"), UriKind.Absolute, out var endpoint) ? endpoint : null;
+
+		internal static readonly string DefaultBaseRESTUrl = Endpoint("https://api.coinbase.com");
+		internal static readonly string SocketURL = Endpoint("wss://advanced-trade-ws.coinbase.com");
+
+		/// <summary>Keeps the path and swaps scheme and authority for the override's (ws/wss for socket URLs).</summary>
+		internal static string Endpoint(string url) => ExchangeEndpoint.Wrap(url, EndpointOverride);
+
 		internal static string TickersChannel { get; } = "ticker_batch";
 		internal static string TradesChannel { get; } = "market_trades";
 		internal static string OrderbookChannel { get; } = "level2";

@@ -8,10 +8,20 @@ namespace TradeApp.TradingSystem.Exchanges.Kraken;
 /// </summary>
 internal static class KrakenConsts
 {
-    internal const string DefaultSpotRESTUrl = "https://api.kraken.com/0";
-    internal const string DefaultFuturesRESTUrl = "https://futures.kraken.com";
-    internal const string SpotsMarketDataStreamUrl = "wss://ws.kraken.com/v2";
-    internal const string FuturesMarketDataStreamUrl = "wss://futures.kraken.com/ws/v1";
+    /// <summary>
+    /// TRADEAPP_KRAKEN_ENDPOINT (a base URL such as http://127.0.0.1:5105) points the REST and
+    /// websocket hosts below at that one server, as BinanceConsts does for Binance.
+    /// </summary>
+    private static readonly Uri? EndpointOverride =
+        Uri.TryCreate(Environment.GetEnvironmentVariable("TRADEAPP_KRAKEN_ENDPOINT"), UriKind.Absolute, out var endpoint) ? endpoint : null;
+
+    internal static readonly string DefaultSpotRESTUrl = Endpoint("https://api.kraken.com/0");
+    internal static readonly string DefaultFuturesRESTUrl = Endpoint("https://futures.kraken.com");
+    internal static readonly string SpotsMarketDataStreamUrl = Endpoint("wss://ws.kraken.com/v2");
+    internal static readonly string FuturesMarketDataStreamUrl = Endpoint("wss://futures.kraken.com/ws/v1");
+
+    /// <summary>Keeps the path and swaps scheme and authority for the override's (ws/wss for socket URLs).</summary>
+    internal static string Endpoint(string url) => ExchangeEndpoint.Wrap(url, EndpointOverride);
 
 
     internal const string GetSpotServerTimeUrl = "/public/Time";

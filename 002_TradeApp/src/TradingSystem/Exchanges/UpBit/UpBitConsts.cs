@@ -6,14 +6,24 @@ namespace TradeApp.TradingSystem.Exchanges.UpBit;
 
 internal static class UpBitConsts
 {
-    internal const string
+    /// <summary>
+    /// TRADEAPP_UPBIT_ENDPOINT (a base URL such as http://127.0.0.1:5103) points the REST and
+    /// websocket hosts below at that one server, as BinanceConsts does for Binance.
+    /// </summary>
+    private static readonly Uri? EndpointOverride =
+        Uri.TryCreate(Environment.GetEnvironmentVariable("TRADEAPP_UPBIT_ENDPOINT"), UriKind.Absolute, out var endpoint) ? endpoint : null;
+
+    /// <summary>Keeps the path and swaps scheme and authority for the override's (ws/wss for socket URLs).</summary>
+    internal static string Endpoint(string url) => ExchangeEndpoint.Wrap(url, EndpointOverride);
+
     #region AppData
-        DefaultBaseRESTUrl = "https://api.upbit.com";
+    internal static readonly string DefaultBaseRESTUrl = Endpoint("https://api.upbit.com");
     #endregion
     #region Socket
 
+    internal static readonly string SocketPublicUrl = Endpoint("wss://api.upbit.com/websocket/v1");
+
     internal const string
-        SocketPublicUrl = "wss://api.upbit.com/websocket/v1",
         SymbolInfoURI = "/v1/market/all",
         KlinesSecondsURI = "/v1/candles/seconds",
         KlinesDaysURI = "/v1/candles/days",

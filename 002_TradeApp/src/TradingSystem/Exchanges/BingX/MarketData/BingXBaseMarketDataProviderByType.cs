@@ -132,7 +132,7 @@ internal class BingXBaseMarketDataProviderByType(
     /// <summary>
     /// Default base REST URI
     /// </summary>
-    protected string DefaultBaseRESTUrl => "https://open-api.bingx.com";
+    protected string DefaultBaseRESTUrl => BingXConsts.DefaultBaseRESTUrl;
 
     /// <summary>
     /// Exchange socket server URI

@@ -33,7 +33,7 @@ internal sealed class BingXFuturesMarketDataProvider : BingXBaseMarketDataProvid
     public BingXFuturesMarketDataProvider(MarketDataProviderType type, IExchange exchange, HttpMessageHandler? handler = null) : base(type, exchange, handler) { }
 
     protected override SymbolType SymbolType => SymbolType.Future;
-    protected override string SocketURL => "wss://open-api-swap.bingx.com/swap-market";
+    protected override string SocketURL => BingXConsts.FuturesSocketPublicUrl;
 
     public override int KlinesCountLimit(KlineIntervalType interval) => 1000;
     public override async Task<List<Symbol>?> GetSymbolsInfoAsync(CancellationTokenSource? cancellationTokenSource = null)

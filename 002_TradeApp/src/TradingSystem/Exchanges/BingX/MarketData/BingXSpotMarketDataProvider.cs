@@ -30,7 +30,7 @@ namespace TradeApp.TradingSystem.Exchanges.BingX.MarketData
 
         #region Abstract
         protected override SymbolType SymbolType => SymbolType.Spot;
-        protected override string SocketURL => "wss://open-api-ws.bingx.com/market";
+        protected override string SocketURL => BingXConsts.SpotSocketPublicUrl;
         public override int KlinesCountLimit(KlineIntervalType interval) => 1000;
         public override async Task<List<BraroroSymbol>?> GetSymbolsInfoAsync(CancellationTokenSource? cancellationTokenSource = null)
         {

@@ -130,8 +130,8 @@ internal partial class CoinbaseBaseMarketDataProviderByType : IMarketDataProvide
     protected virtual SymbolType SymbolType { get; }
 
     protected CoinbaseRestService RestService { get; private set; } = null!;
-    protected string DefaultBaseRESTUrl => "https://api.coinbase.com";
-    protected virtual string SocketURL => "wss://advanced-trade-ws.coinbase.com";
+    protected string DefaultBaseRESTUrl => CoinbaseConsts.DefaultBaseRESTUrl;
+    protected virtual string SocketURL => CoinbaseConsts.SocketURL;
 
     public IMarketDataProvider this[SymbolType type] => Exchange.MarketDataProvider[type];
 

@@ -360,7 +360,7 @@ sealed internal class KrakenFuturesMarketDataProvider : IMarketDataProvider, IAs
                 var httpClient = HttpUtility.Create(_handler, Proxy);
                 // The last argument tells the service whether traffic goes through a proxy or a
                 // custom handler.
-                var service = new KrakenRestService(httpClient, "https://futures.kraken.com", Proxy != null || _handler != null);
+                var service = new KrakenRestService(httpClient, KrakenConsts.DefaultFuturesRESTUrl, Proxy != null || _handler != null);
                 return service;
             }
             catch (Exception)
@@ -555,7 +555,7 @@ sealed internal class KrakenFuturesMarketDataProvider : IMarketDataProvider, IAs
                 wrapper = new WatchlistWebSocketWrapper(null);
                 _watchlistWrapperList.Add(wrapper);
                 wrapper.Connect(
-                    "wss://futures.kraken.com/ws/v1",
+                    KrakenConsts.FuturesMarketDataStreamUrl,
                     [request, CreateFuturesHeartbeatRequest()],
                     symbolBuffer.Select((x) => x.SymbolHash),
                     Proxy,
@@ -585,7 +585,7 @@ sealed internal class KrakenFuturesMarketDataProvider : IMarketDataProvider, IAs
                     wrapper = new WatchlistWebSocketWrapper(null);
                     _watchlistWrapperList.Add(wrapper);
                     wrapper.Connect(
-                        "wss://futures.kraken.com/ws/v1",
+                        KrakenConsts.FuturesMarketDataStreamUrl,
                         [request, CreateFuturesHeartbeatRequest()],
                         symbolBuffer.Select((x) => x.SymbolHash),
                         Proxy,
@@ -747,7 +747,7 @@ sealed internal class KrakenFuturesMarketDataProvider : IMarketDataProvider, IAs
                 wrapper = new ListingWebSocketWrapper(null);
                 _listingWrapperList.Add(wrapper);
                 wrapper.Connect(
-                    "wss://futures.kraken.com/ws/v1",
+                    KrakenConsts.FuturesMarketDataStreamUrl,
                     [request, CreateFuturesHeartbeatRequest()],
                     symbolBuffer.Select((x) => x.SymbolHash),
                     Proxy,
@@ -774,7 +774,7 @@ sealed internal class KrakenFuturesMarketDataProvider : IMarketDataProvider, IAs
                     wrapper = new ListingWebSocketWrapper(null);
                     _listingWrapperList.Add(wrapper);
                     wrapper.Connect(
-                        "wss://futures.kraken.com/ws/v1",
+                        KrakenConsts.FuturesMarketDataStreamUrl,
                         [request, CreateFuturesHeartbeatRequest()],
                         symbolBuffer.Select((x) => x.SymbolHash),
                         Proxy,
@@ -1393,7 +1393,7 @@ sealed internal class KrakenFuturesMarketDataProvider : IMarketDataProvider, IAs
                 requests.Add(CreateFuturesHeartbeatRequest());
                 // A zero timeout is passed here, unlike the watchlist and listing sockets, which
                 // use connectTimeout.
-                wrapper.Connect("wss://futures.kraken.com/ws/v1", requests, Proxy, onMessageReceived, 0);
+                wrapper.Connect(KrakenConsts.FuturesMarketDataStreamUrl, requests, Proxy, onMessageReceived, 0);
             }
             else
             {

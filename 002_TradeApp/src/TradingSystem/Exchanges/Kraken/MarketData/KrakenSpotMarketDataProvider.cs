@@ -548,7 +548,7 @@ internal sealed class KrakenSpotMarketDataProvider(MarketDataProviderType type, 
                         _watchlistSockets.Add(anyWebSocket);
 
                         anyWebSocket.Connect(
-                            "wss://ws.kraken.com/v2", [request], subscriptionsBatch.Select(static x => x.SymbolHash),
+                            KrakenConsts.SpotsMarketDataStreamUrl, [request], subscriptionsBatch.Select(static x => x.SymbolHash),
                             Proxy, (socket, buffer, timestamp) => ProcessSocketData(buffer, timestamp), _messagesInBatch
                         );
 
@@ -572,7 +572,7 @@ internal sealed class KrakenSpotMarketDataProvider(MarketDataProviderType type, 
                     _watchlistSockets.Add(anyWebSocket);
 
                     anyWebSocket.Connect(
-                        "wss://ws.kraken.com/v2",
+                        KrakenConsts.SpotsMarketDataStreamUrl,
                         [request],
                         subscriptionsBatch.Select(static x => x.SymbolHash),
                         Proxy,
@@ -724,7 +724,7 @@ internal sealed class KrakenSpotMarketDataProvider(MarketDataProviderType type, 
                         _listingSockets.Add(anyWebSocket);
 
                         anyWebSocket.Connect(
-                            "wss://ws.kraken.com/v2",
+                            KrakenConsts.SpotsMarketDataStreamUrl,
                             [request],
                             subscriptionsBatch.Select(static x => x.SymbolHash),
                             Proxy,
@@ -751,7 +751,7 @@ internal sealed class KrakenSpotMarketDataProvider(MarketDataProviderType type, 
                     _listingSockets.Add(anyWebSocket);
 
                     anyWebSocket.Connect(
-                        "wss://ws.kraken.com/v2",
+                        KrakenConsts.SpotsMarketDataStreamUrl,
                         [request],
                         subscriptionsBatch.Select(static x => x.SymbolHash),
                         Proxy,
@@ -1262,7 +1262,7 @@ internal sealed class KrakenSpotMarketDataProvider(MarketDataProviderType type, 
                 }
 
             if (exist)
-                anyWebSocket.Connect("wss://ws.kraken.com/v2", channels, Proxy, messageReceivedHandler, 0);
+                anyWebSocket.Connect(KrakenConsts.SpotsMarketDataStreamUrl, channels, Proxy, messageReceivedHandler, 0);
             else
                 anyWebSocket.Subscribe(channels);
         }
@@ -1324,7 +1324,7 @@ internal sealed class KrakenSpotMarketDataProvider(MarketDataProviderType type, 
         {
             // A proxy or custom handler is passed to the REST service as a flag alongside the
             // client.
-            return new KrakenRestService(HttpUtility.Create(_handler, Proxy), "https://api.kraken.com/0", Proxy != null || _handler != null);
+            return new KrakenRestService(HttpUtility.Create(_handler, Proxy), KrakenConsts.DefaultSpotRESTUrl, Proxy != null || _handler != null);
         }
         catch (Exception)
         {

@@ -29,7 +29,7 @@ internal sealed class UpBitSpotMarketDataProvider(
     IExchange exchange,
     HttpMessageHandler? handler = null) : IMarketDataProvider, IAsyncDisposable
 {
-    private const string WebSocketUrl = "wss://api.upbit.com/websocket/v1";
+    private static readonly string WebSocketUrl = UpBitConsts.SocketPublicUrl;
 
     /// <summary>
     /// A list of web sockets for watchlist updates
@@ -1110,7 +1110,7 @@ internal sealed class UpBitSpotMarketDataProvider(
     private UpBitRestService CreateRestService()
     {
         // The last argument is true whenever a proxy or a custom handler is used.
-        return new UpBitRestService(HttpUtility.Create(_handler, Proxy, null), "https://api.upbit.com",
+        return new UpBitRestService(HttpUtility.Create(_handler, Proxy, null), UpBitConsts.DefaultBaseRESTUrl,
             Proxy != null || _handler != null);
     }
 
