@@ -36,6 +36,11 @@ public sealed class ExchangeOptions
     public string? HyperliquidUrl { get; init; }
     /// <summary>Where Aster's market data (Aster.cs) is served; none when null.</summary>
     public string? AsterUrl { get; init; }
+    /// <summary>Where BingX's, UpBit's, Coinbase's and Kraken's market data (BingX.cs, UpBit.cs, Coinbase.cs, Kraken.cs) are served; none when null.</summary>
+    public string? BingXUrl { get; init; }
+    public string? UpBitUrl { get; init; }
+    public string? CoinbaseUrl { get; init; }
+    public string? KrakenUrl { get; init; }
     /// <summary>The passphrase that goes with the key pair (OKX, Bitget).</summary>
     public string Passphrase { get; init; } = "stand-in";
     /// <summary>A symbol (quoted in USDT) that both markets list once ListDelay has passed, as a new listing (shown as about to trade until then).</summary>
@@ -48,7 +53,8 @@ public static class ExchangeApp
     public static WebApplication Build(ExchangeOptions options)
     {
         var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.UseUrls(new[] { options.Url, options.BybitUrl, options.OkxUrl, options.BitgetUrl, options.MexcUrl, options.HyperliquidUrl, options.AsterUrl }.OfType<string>().ToArray());
+        builder.WebHost.UseUrls(new[] { options.Url, options.BybitUrl, options.OkxUrl, options.BitgetUrl, options.MexcUrl, options.HyperliquidUrl, options.AsterUrl,
+            options.BingXUrl, options.UpBitUrl, options.CoinbaseUrl, options.KrakenUrl }.OfType<string>().ToArray());
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         var app = builder.Build();
         app.UseWebSockets();
@@ -81,6 +87,10 @@ public static class ExchangeApp
             Mexc.Map(app, options.MexcUrl, markets["spot"], markets["futures"]);
         if (options.HyperliquidUrl is not null) Hyperliquid.Map(app, options.HyperliquidUrl, markets["spot"], markets["futures"]);
         if (options.AsterUrl is not null) Aster.Map(app, options.AsterUrl, markets["futures"]);
+        if (options.BingXUrl is not null) BingX.Map(app, options.BingXUrl, markets["spot"], markets["futures"]);
+        if (options.UpBitUrl is not null) UpBit.Map(app, options.UpBitUrl, markets["spot"]);
+        if (options.CoinbaseUrl is not null) Coinbase.Map(app, options.CoinbaseUrl, markets["spot"]);
+        if (options.KrakenUrl is not null) Kraken.Map(app, options.KrakenUrl, markets["spot"], markets["futures"]);
         var timer = new Timer(_ => { foreach (var market in markets.Values) market.Tick(); }, null, 100, 100);
         app.Lifetime.ApplicationStopping.Register(() => timer.Dispose());
         if (options.ListLater is { } later)

@@ -4,6 +4,7 @@
 //       [--bitget-url http://127.0.0.1:5093] [--passphrase P] [--list-later SYMBOLUSDT [--list-delay SECONDS]]
 //       [--mexc-url http://127.0.0.1:5094]
 //       [--hyperliquid-url http://127.0.0.1:5096] [--aster-url http://127.0.0.1:5099]
+//       [--bingx-url http://127.0.0.1:5102] [--upbit-url http://127.0.0.1:5103] [--coinbase-url http://127.0.0.1:5104] [--kraken-url http://127.0.0.1:5105]
 //   (each other exchange's dialect is served on its own port only when its option is given)
 // Without a key pair it makes one and prints it; signed calls take only that pair. --list-later
 // lists one more symbol on both markets after the delay (60 s unless given).
@@ -23,6 +24,10 @@ var options = new ExchangeOptions
     MexcUrl = Arg("--mexc-url"),
     HyperliquidUrl = Arg("--hyperliquid-url"),
     AsterUrl = Arg("--aster-url"),
+    BingXUrl = Arg("--bingx-url"),
+    UpBitUrl = Arg("--upbit-url"),
+    CoinbaseUrl = Arg("--coinbase-url"),
+    KrakenUrl = Arg("--kraken-url"),
     Passphrase = Arg("--passphrase") ?? "stand-in",
     ListLater = Arg("--list-later"),
     ListDelay = TimeSpan.FromSeconds(double.Parse(Arg("--list-delay") ?? "60", System.Globalization.CultureInfo.InvariantCulture)),

@@ -28,6 +28,7 @@ internal static class StandInExchange
     private static readonly string BitgetUrl = FreeUrl();
     private static readonly string MexcUrl = FreeUrl();
     private static readonly string HyperliquidUrl = FreeUrl();
+    private static readonly (string BingX, string UpBit, string Coinbase, string Kraken) MarketDataUrls = (FreeUrl(), FreeUrl(), FreeUrl(), FreeUrl());
     private static readonly Lazy<Task<WebApplication>> Server;
     private static bool _started;
 
@@ -42,6 +43,11 @@ internal static class StandInExchange
                          new ExchangeOptions { Url = FreeUrl(), MexcUrl = MexcUrl, ApiKey = ApiKey, SecretKey = SecretKey } })
                 await ExchangeApp.Build(dialect).StartAsync();
             await ExchangeApp.Build(new ExchangeOptions { Url = FreeUrl(), HyperliquidUrl = HyperliquidUrl, ApiKey = ApiKey, SecretKey = SecretKey }).StartAsync();
+            await ExchangeApp.Build(new ExchangeOptions
+            {
+                Url = FreeUrl(), ApiKey = ApiKey, SecretKey = SecretKey,
+                BingXUrl = MarketDataUrls.BingX, UpBitUrl = MarketDataUrls.UpBit, CoinbaseUrl = MarketDataUrls.Coinbase, KrakenUrl = MarketDataUrls.Kraken,
+            }).StartAsync();
             var app = ExchangeApp.Build(new ExchangeOptions { Url = Url, ApiKey = ApiKey, SecretKey = SecretKey, Seed = 11 });
             await app.StartAsync();
             return app;
@@ -64,6 +70,10 @@ internal static class StandInExchange
         Environment.SetEnvironmentVariable("TRADEAPP_BITGET_ENDPOINT", BitgetUrl);
         Environment.SetEnvironmentVariable("TRADEAPP_MEXC_ENDPOINT", MexcUrl);
         Environment.SetEnvironmentVariable("TRADEAPP_HYPERLIQUID_ENDPOINT", HyperliquidUrl);
+        Environment.SetEnvironmentVariable("TRADEAPP_BINGX_ENDPOINT", MarketDataUrls.BingX);
+        Environment.SetEnvironmentVariable("TRADEAPP_UPBIT_ENDPOINT", MarketDataUrls.UpBit);
+        Environment.SetEnvironmentVariable("TRADEAPP_COINBASE_ENDPOINT", MarketDataUrls.Coinbase);
+        Environment.SetEnvironmentVariable("TRADEAPP_KRAKEN_ENDPOINT", MarketDataUrls.Kraken);
     }
 
     /// <summary>
