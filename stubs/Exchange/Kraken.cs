@@ -256,7 +256,8 @@ internal static class Kraken
                         });
                     }
                     else
-                        foreach (var (side, (price, quantity)) in bids.Select(l => ("buy", l)).Concat(asks.Select(l => ("sell", l))))
+                        // Levels gone first, so that the book never crosses between two messages.
+                        foreach (var (side, (price, quantity)) in bids.Select(l => ("buy", l)).Concat(asks.Select(l => ("sell", l))).OrderBy(l => l.Item2.Quantity != 0))
                             socket.Send(new JsonObject
                             {
                                 ["feed"] = "book", ["product_id"] = product, ["side"] = side, ["seq"] = sub.Sequence++, ["price"] = price, ["qty"] = quantity, ["timestamp"] = Clock.Now,
