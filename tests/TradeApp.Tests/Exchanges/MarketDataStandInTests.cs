@@ -1,7 +1,9 @@
 using Avalonia.Headless.XUnit;
 using Braroro.Enums;
+using TradeApp.Models.TradingSystem;
 using TradeApp.Tests.Exchanges.Binance;
 using TradeApp.TradingSystem;
+using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Trading;
 
 namespace TradeApp.Tests.Exchanges;
@@ -25,7 +27,34 @@ public sealed class MarketDataStandInTests
     [AvaloniaFact]
     public Task Kraken_SpotAndFuturesBooksMove() => BooksMoveAsync(ExchangeType.Kraken, (SymbolType.Spot, "XBTUSDT"), (SymbolType.Future, "PF_ETHUSD"));
 
-    private static async Task BooksMoveAsync(ExchangeType type, params (SymbolType Type, string Name)[] symbols)
+    /// <summary>BingX swap trades pushed on the socket take the side the exchange's trade history gives the same trades.</summary>
+    [AvaloniaFact]
+    public Task BingX_SwapSocketTrades_TakeTheirHistorysSide() => WithMarketDataAsync(ExchangeType.BingX, async exchange =>
+    {
+        var symbol = exchange.SymbolStorage.GetSymbols(SymbolType.Future).Single(s => s.Name == "BTC-USDT");
+        var since = DateTime.UtcNow;
+        Assert.True(await symbol.CombinedSubscribeAsync(new SubscriptionParams(SubscriptionType.Trades, exchange.MarketDataProvider.GetDomDepthInfo(symbol)!)));
+        var live = new HashSet<Tick>();
+        await ExchangeTestKit.WaitForAsync(() => symbol.LastTick is { } tick && tick.TradeTime > since && live.Add(tick) && live.Select(t => t.OrderSide).Distinct().Count() == 2, "no live trades of both sides");
+        var history = (await symbol.Owner.RequestTicks(symbol, null))!;
+        foreach (var tick in live)
+            Assert.Contains(history, h => h.TradeTime == tick.TradeTime && h.Price == tick.Price && h.Quantity == tick.Quantity && h.OrderSide == tick.OrderSide);
+    });
+
+    private static Task BooksMoveAsync(ExchangeType type, params (SymbolType Type, string Name)[] symbols) => WithMarketDataAsync(type, async exchange =>
+    {
+        foreach (var (symbolType, name) in symbols)
+        {
+            var symbol = exchange.SymbolStorage.GetSymbols(symbolType).Single(s => s.Name == name);
+            Assert.True(await symbol.CombinedSubscribeAsync(new SubscriptionParams(SubscriptionType.OrderBook | SubscriptionType.Trades, exchange.MarketDataProvider.GetDomDepthInfo(symbol)!)));
+            await ExchangeTestKit.WaitForAsync(() => symbol.OrderBook.IsReady, $"no {name} book");
+            var (bid, ask) = (symbol.OrderBook.BestBid, symbol.OrderBook.BestAsk);
+            Assert.True(bid < ask);
+            await ExchangeTestKit.WaitForAsync(() => symbol.OrderBook.BestBid != bid || symbol.OrderBook.BestAsk != ask, $"{name} book still");
+        }
+    });
+
+    private static async Task WithMarketDataAsync(ExchangeType type, Func<IExchange, Task> run)
     {
         await StandInExchange.StartAsync();
         var exchange = TradingCore.ExchangeStorage[type];
@@ -33,15 +62,7 @@ public sealed class MarketDataStandInTests
         try
         {
             Assert.True(await exchange.ConnectMarketDataAsync(null!).WaitAsync(TimeSpan.FromSeconds(20)));
-            foreach (var (symbolType, name) in symbols)
-            {
-                var symbol = exchange.SymbolStorage.GetSymbols(symbolType).Single(s => s.Name == name);
-                Assert.True(await symbol.CombinedSubscribeAsync(new SubscriptionParams(SubscriptionType.OrderBook | SubscriptionType.Trades, exchange.MarketDataProvider.GetDomDepthInfo(symbol)!)));
-                await ExchangeTestKit.WaitForAsync(() => symbol.OrderBook.IsReady, $"no {name} book");
-                var (bid, ask) = (symbol.OrderBook.BestBid, symbol.OrderBook.BestAsk);
-                Assert.True(bid < ask);
-                await ExchangeTestKit.WaitForAsync(() => symbol.OrderBook.BestBid != bid || symbol.OrderBook.BestAsk != ask, $"{name} book still");
-            }
+            await run(exchange);
         }
         finally
         {

@@ -51,9 +51,7 @@ internal static class BingXTradeMapper
         var price = bingxTrade.Price;
         var quantity = bingxTrade.Quantity;
 
-        // This side is the reverse of the other three trade mappings: a maker buyer gives Buy
-        // here.
-        var orderSite = bingxTrade.BuyerIsMaker ? OrderSide.Buy : OrderSide.Sell;
+        var orderSite = bingxTrade.BuyerIsMaker ? OrderSide.Sell : OrderSide.Buy;
 
         return new Tick(symbol, symbol.GetLongPrice(price), symbol.GetLongQuantity(SymbolUtility.ApplyContractValue(quantity, symbol.ContractValue)), bingxTrade.TradeTime, orderSite);
     }
