@@ -6,7 +6,8 @@
 //       [--hyperliquid-url http://127.0.0.1:5096] [--aster-url http://127.0.0.1:5099 [--aster-wallet 0xADDRESS]]
 //       [--binancealpha-url http://127.0.0.1:5100]
 //       [--kucoin-url http://127.0.0.1:5101]
-//       [--gateio-url http://127.0.0.1:5100]
+//       [--gateio-url http://127.0.0.1:5106]
+//       [--bingx-url http://127.0.0.1:5102] [--upbit-url http://127.0.0.1:5103] [--coinbase-url http://127.0.0.1:5104] [--kraken-url http://127.0.0.1:5105]
 //   (each other exchange's dialect is served on its own port only when its option is given)
 // Without a key pair it makes one and prints it; signed calls take only that pair. --list-later
 // lists one more symbol on both markets after the delay (60 s unless given).
@@ -30,6 +31,10 @@ var options = new ExchangeOptions
     BinanceAlphaUrl = Arg("--binancealpha-url"),
     KucoinUrl = Arg("--kucoin-url"),
     GateIoUrl = Arg("--gateio-url"),
+    BingXUrl = Arg("--bingx-url"),
+    UpBitUrl = Arg("--upbit-url"),
+    CoinbaseUrl = Arg("--coinbase-url"),
+    KrakenUrl = Arg("--kraken-url"),
     Passphrase = Arg("--passphrase") ?? "stand-in",
     ListLater = Arg("--list-later"),
     ListDelay = TimeSpan.FromSeconds(double.Parse(Arg("--list-delay") ?? "60", System.Globalization.CultureInfo.InvariantCulture)),

@@ -34,6 +34,7 @@ internal static class StandInExchange
     internal static readonly Nethereum.Signer.EthECKey AsterWallet = new(new string('1', 64));
     private static readonly string KucoinUrl = FreeUrl();
     private static readonly string GateIoUrl = FreeUrl();
+    private static readonly (string BingX, string UpBit, string Coinbase, string Kraken) MarketDataUrls = (FreeUrl(), FreeUrl(), FreeUrl(), FreeUrl());
     private static readonly Lazy<Task<WebApplication>> Server;
     private static bool _started;
 
@@ -52,6 +53,11 @@ internal static class StandInExchange
             await ExchangeApp.Build(new ExchangeOptions { Url = FreeUrl(), AsterUrl = AsterUrl, AsterWallet = AsterWallet.GetPublicAddress(), ApiKey = ApiKey, SecretKey = SecretKey }).StartAsync();
             await ExchangeApp.Build(new ExchangeOptions { Url = FreeUrl(), BinanceAlphaUrl = BinanceAlphaUrl, ApiKey = ApiKey, SecretKey = SecretKey }).StartAsync();
             await ExchangeApp.Build(new ExchangeOptions { Url = FreeUrl(), GateIoUrl = GateIoUrl, ApiKey = ApiKey, SecretKey = SecretKey }).StartAsync();
+            await ExchangeApp.Build(new ExchangeOptions
+            {
+                Url = FreeUrl(), ApiKey = ApiKey, SecretKey = SecretKey,
+                BingXUrl = MarketDataUrls.BingX, UpBitUrl = MarketDataUrls.UpBit, CoinbaseUrl = MarketDataUrls.Coinbase, KrakenUrl = MarketDataUrls.Kraken,
+            }).StartAsync();
             var app = ExchangeApp.Build(new ExchangeOptions { Url = Url, ApiKey = ApiKey, SecretKey = SecretKey, Seed = 11 });
             await app.StartAsync();
             return app;
@@ -78,6 +84,10 @@ internal static class StandInExchange
         Environment.SetEnvironmentVariable("TRADEAPP_BINANCEALPHA_ENDPOINT", BinanceAlphaUrl);
         Environment.SetEnvironmentVariable("TRADEAPP_KUCOIN_ENDPOINT", KucoinUrl);
         Environment.SetEnvironmentVariable("TRADEAPP_GATEIO_ENDPOINT", GateIoUrl);
+        Environment.SetEnvironmentVariable("TRADEAPP_BINGX_ENDPOINT", MarketDataUrls.BingX);
+        Environment.SetEnvironmentVariable("TRADEAPP_UPBIT_ENDPOINT", MarketDataUrls.UpBit);
+        Environment.SetEnvironmentVariable("TRADEAPP_COINBASE_ENDPOINT", MarketDataUrls.Coinbase);
+        Environment.SetEnvironmentVariable("TRADEAPP_KRAKEN_ENDPOINT", MarketDataUrls.Kraken);
     }
 
     /// <summary>
