@@ -5,7 +5,7 @@
 // it was started with: account, balances, positions, orders (limit and market, placed, matched
 // and cancelled on its own books), listen keys and the user streams (futures /private/ws/<key>,
 // spot websocket API userDataStream.subscribe.signature). Paths under /fapi, /public, /market
-// and /private are the futures market; the others the spot market.
+// and /private are the futures market; the others the spot market. Futures conditional orders: AlgoOrders.cs.
 // Other exchanges' dialects (Bybit.cs, Okx.cs, Bitget.cs, Mexc.cs) are served on ports of their own over these markets.
 using System.Collections.Concurrent;
 using System.Globalization;
@@ -190,7 +190,8 @@ internal sealed partial class Market
                 case ("GET", "/account/status"): return (200, new JsonObject { ["data"] = "Normal" });
                 case ("GET", "/account/apiRestrictions"): return (200, new JsonObject { ["enableReading"] = true, ["enableSpotAndMarginTrading"] = true, ["enableFutures"] = true, ["ipRestrict"] = false });
                 case ("GET", "/openOrders"): return (200, new JsonArray(_orders.Values.Where(o => o.Status is "NEW" or "PARTIALLY_FILLED" && (symbol is null || o.Symbol == symbol)).Select(OrderReply).ToArray()));
-                case ("GET", "/openAlgoOrders" or "/adlQuantile"): return (200, EmptyArray.DeepClone());
+                case ("GET", "/adlQuantile"): return (200, EmptyArray.DeepClone());
+                case ("GET", "/openAlgoOrders") or ("POST" or "DELETE", "/algoOrder") or ("DELETE", "/algoOpenOrders"): return AlgoOrders(request, path, book, symbol, query);
                 case ("GET", "/myTrades" or "/userTrades"):
                     return (200, new JsonArray(_accountFills.Where(f => f.Order.Symbol == symbol).Select(f => (JsonNode)new JsonObject
                     {
@@ -437,6 +438,7 @@ internal sealed partial class Market
                 var lastTrade = book.Trades.Count > 0 ? book.Trades[^1].Id : 0;
                 if (_ticks % 3 == 0)
                     Settle(maker.Step());
+                TriggerAlgoOrders(book, lastTrade);
                 var name = book.Symbol.ToLowerInvariant();
                 if (book.TakeChanges() is var (first, last, previous, bids, asks))
                 {

@@ -20,6 +20,9 @@ internal sealed class Order
     public long Time { get; init; } = Clock.Now;
     public long UpdateTime { get; set; } = Clock.Now;
     public bool ReduceOnly { get; init; }
+    /// <summary>A conditional (algo) order's trigger price, and whether it closes the whole position (AlgoOrders.cs).</summary>
+    public decimal StopPrice { get; init; }
+    public bool ClosePosition { get; init; }
     /// <summary>False for the house participant's orders.</summary>
     public bool IsAccount { get; init; }
     public decimal Remaining => Quantity - Filled;

@@ -155,6 +155,47 @@ public sealed class BinanceConnectorTests
     }
 
     /// <summary>
+    /// A stop that closes the position (as the DOM's AutoStop makes it) goes to the exchange as a
+    /// conditional order: it rests open, a connection made after it lists it among its open
+    /// orders, and it is cancelled.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task UserConnection_PositionStopRestsIsListedAndIsCancelled()
+    {
+        await StandInExchange.StartAsync();
+        var exchange = TradingCore.ExchangeStorage[ExchangeType.Binance];
+        if (!exchange.SymbolStorage.GetSymbols(SymbolType.Future).Any(s => s.Name == "BTCUSDT"))
+            Assert.True(await exchange.ConnectMarketDataAsync(null!, new CancellationTokenSource(TimeSpan.FromSeconds(15))));
+        BinanceUserConnectionSettings Settings(string title) => new(Guid.NewGuid(), title, 0, default, false, true, new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey));
+        var connection = exchange.AddUserConnection(Settings("stop"));
+        var listing = exchange.AddUserConnection(Settings("listing"));
+        try
+        {
+            Assert.True(await connection.ConnectAsync());
+            var futures = connection.GetUserConnection(SymbolType.Future)!;
+            await ExchangeTestKit.WaitForAsync(() => exchange.SymbolStorage.GetSymbols(SymbolType.Future).Any(s => s.Name == "BTCUSDT"));
+            var symbol = exchange.SymbolStorage.GetSymbols(SymbolType.Future).Single(s => s.Name == "BTCUSDT");
+            var stop = new Order(string.Empty, symbol, OrderType.StopLoss, OrderSide.Sell, DateTime.UtcNow)
+            {
+                StopPrice = symbol.GetLongPrice(50_000m), IsPositionClose = true, TimeInForce = TimeInForce.GTC,
+            };
+            Order? Own(TradeApp.TradingSystem.Interfaces.IExchangeUserConnection c) => c.Account.GetOrders().FirstOrDefault(o => o.ClientID == stop.ClientID);
+
+            await futures.PlaceNewOrderAsync(stop, "test");
+            await ExchangeTestKit.WaitForAsync(() => Own(connection)?.Status == OrderStatus.Open, "the stop does not rest");
+            Assert.True(await listing.ConnectAsync());
+            await ExchangeTestKit.WaitForAsync(() => Own(listing) is { Status: OrderStatus.Open, Type: OrderType.StopLoss } o && o.StopPrice == stop.StopPrice, "the stop is not listed");
+            await futures.CancelOrderAsync(Own(connection)!, "test");
+            await ExchangeTestKit.WaitForAsync(() => Own(connection)?.Status == OrderStatus.Cancelled, "the stop is not cancelled");
+        }
+        finally
+        {
+            await connection.DisconnectAsync();
+            await listing.DisconnectAsync();
+        }
+    }
+
+    /// <summary>
     /// A Binance Link connection has its key checked with the account server before it connects:
     /// the account stand-in cannot read the key (it comes encrypted for the real server) and
     /// answers that it is unknown, so the Link connection is refused with the wrong-type message.
