@@ -13,6 +13,8 @@ using TradeApp.Controls.Docking.Tabs;
 using TradeApp.Controls.Render;
 using TradeApp.Core;
 using TradeApp.Models.TradingSystem;
+using TradeApp.Models.TradingSystem.Exchanges.Binance;
+using TradeApp.Tests.Exchanges;
 using TradeApp.Tests.Exchanges.Binance;
 using TradeApp.TradingSystem;
 using TradeApp.ViewModels.Controls.SymbolsSelector;
@@ -79,6 +81,39 @@ public sealed class ChartNewTests
         for (var end = DateTime.UtcNow.AddSeconds(5); view.LastPosition != point; await Task.Delay(20))
             Assert.True(DateTime.UtcNow < end, "the pointer move never reached the crosshair");
         host.Close();
+    }
+
+    /// <summary>
+    /// A long held on the chart's future whose book no DOM keeps (the chart takes the trades only, #23):
+    /// its position label's PnL is not valued at an empty book's bid of 0 (minus the whole entry, "-60$").
+    /// </summary>
+    [AvaloniaFact]
+    public async Task Chart_PositionOnASymbolWithoutBook_ShowsNoLossOfTheWholeEntry()
+    {
+        var (window, chart, symbol) = await OpenChartAsync();
+        var connection = TradingCore.ExchangeStorage[ExchangeType.Binance].AddUserConnection(new BinanceUserConnectionSettings(Guid.NewGuid(), "stand-in", 0, default, false, true,
+            new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey)));
+        Assert.True(await connection.ConnectAsync());
+        var futures = connection.GetUserConnection(SymbolType.Future)!;
+        var before = connection.Account.GetPosition(symbol)?.Quantity ?? 0;
+        try
+        {
+            await futures.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.Market, OrderSide.Buy, DateTime.UtcNow) { Quantity = 0.001m }, "test");
+            await ExchangeTestKit.WaitForAsync(() => connection.Account.GetPosition(symbol)?.Quantity == before + symbol.GetLongQuantity(0.001m), "the buy opened no long");
+            chart.ActiveConnection = connection;
+            var options = chart.GetRenderOptions(true)!;
+            Assert.True(options.HasPosition);
+            Assert.True(Math.Abs(options.PositionPnl) < 1m, $"PnL {options.PositionPnl} on a 0.001 BTC long");
+        }
+        finally
+        {
+            var left = (connection.Account.GetPosition(symbol)?.Quantity ?? 0) - before;
+            if (left != 0)
+                await futures.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.Market, left > 0 ? OrderSide.Sell : OrderSide.Buy, DateTime.UtcNow)
+                    { Quantity = symbol.GetRealQuantity(Math.Abs(left)) }, "test");
+            await connection.DisconnectAsync();
+            ((Window)window.Host!).Close();
+        }
     }
 
     /// <summary>The main window's chart button opens a chart, and the symbol selector gives it the stand-in's BTCUSDT future; it waits for the first frame.</summary>

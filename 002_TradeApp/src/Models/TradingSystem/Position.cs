@@ -194,8 +194,8 @@ internal sealed class Position : IMappable<Position>
 	}
 
 	/// <summary>
-	/// Long positions are valued at the best bid, shorts at the best ask; a zero average price
-	/// yields 0.
+	/// Long positions are valued at the best bid, shorts at the best ask; a zero average price,
+	/// or no such price on the book yet (a book nobody keeps), yields 0.
 	/// </summary>
 	public decimal GetUnrealizedProfit(CalculateAveragePriceType mode, ProfitDisplayType type)
 	{
@@ -205,7 +205,7 @@ internal sealed class Position : IMappable<Position>
 		var averagePriceType = _average_prices[mode];
 		var priceLong = averagePriceType.Price;
 
-		if (Math.Abs((decimal)priceLong) <= 0)
+		if (Math.Abs((decimal)priceLong) <= 0 || (this.Quantity > 0 ? this.Symbol.OrderBook.BestBid : this.Symbol.OrderBook.BestAsk) <= 0)
 			return 0;
 
 		var rawPriceSpread = this.Quantity > 0
