@@ -18,23 +18,18 @@ internal static class Aster
 {
     public static void Map(WebApplication app, string url, Market spot, Market futures, string? wallet)
     {
-        var port = new Uri(url).Port;
         var agents = new ConcurrentDictionary<string, byte>(StringComparer.OrdinalIgnoreCase);
-        app.MapWhen(c => c.Connection.LocalPort == port, branch => branch.Run(async context =>
+        ExchangeApp.MapDialect(app, url, (context, path) =>
         {
-            var path = context.Request.Path.Value ?? string.Empty;
+            // A user stream is a listen key's: the market that issued the key serves it.
+            var key = path.StartsWith("/ws/", StringComparison.Ordinal) ? path[4..] : string.Empty;
+            var market = spot.HasListenKey(key) ? spot : futures;
+            if (market.HasListenKey(key))
+                context.Request.Path = "/private/ws/" + key;
+            return market.SocketAsync(context);
+        }, (context, path, _) =>
+        {
             var query = context.Request.Query;
-            if (context.WebSockets.IsWebSocketRequest)
-            {
-                // A user stream is a listen key's: the market that issued the key serves it.
-                var key = path.StartsWith("/ws/", StringComparison.Ordinal) ? path[4..] : string.Empty;
-                var market = spot.HasListenKey(key) ? spot : futures;
-                if (market.HasListenKey(key))
-                    context.Request.Path = "/private/ws/" + key;
-                await market.SocketAsync(context).ConfigureAwait(false);
-                return;
-            }
-
             var (status, reply) = (0, (JsonNode?)null);
             var signed = query.ContainsKey("signature");
             if (path == "/fapi/v3/approveAgent")
@@ -55,10 +50,8 @@ internal static class Aster
                     reply = new JsonObject { ["code"] = 200, ["msg"] = "The operation of cancel all open order is done." };
             }
 
-            context.Response.StatusCode = status;
-            context.Response.ContentType = "application/json";
-            await context.Response.WriteAsync(reply!.ToJsonString()).ConfigureAwait(false);
-        }));
+            return (status, reply!);
+        });
     }
 
     /// <summary>The typed data a signed call's query (up to its signature) is signed as.</summary>

@@ -10,18 +10,11 @@ namespace TradeApp.Stubs.Exchange;
 
 internal static class BinanceAlpha
 {
-    public static void Map(WebApplication app, string url, Market spot)
-    {
-        var port = new Uri(url).Port;
-        app.MapWhen(c => c.Connection.LocalPort == port, branch => branch.Run(async context =>
+    public static void Map(WebApplication app, string url, Market spot) => ExchangeApp.MapDialect(app, url,
+        (context, _) => spot.SocketAsync(context),
+        (context, path, _) =>
         {
-            if (context.WebSockets.IsWebSocketRequest)
-            {
-                await spot.SocketAsync(context).ConfigureAwait(false);
-                return;
-            }
-
-            var route = (context.Request.Path.Value ?? string.Empty).Replace("/bapi/defi/v1/public/", "/", StringComparison.Ordinal);
+            var route = path.Replace("/bapi/defi/v1/public/", "/", StringComparison.Ordinal);
             (int Status, JsonNode? Data) reply = route switch
             {
                 "/wallet-direct/buw/wallet/cex/alpha/all/token/list" => (200, spot.AlphaTokens()),
@@ -36,13 +29,11 @@ internal static class BinanceAlpha
                 _ => (404, null),
             };
             var (status, data) = reply;
-            context.Response.StatusCode = status;
-            context.Response.ContentType = "application/json";
-            await context.Response.WriteAsync(new JsonObject
+            return (status, new JsonObject
             {
                 ["code"] = status == 200 ? "000000" : status.ToString(System.Globalization.CultureInfo.InvariantCulture),
                 ["message"] = status == 200 ? null : "Invalid symbol.", ["data"] = data, ["success"] = status == 200,
-            }.ToJsonString()).ConfigureAwait(false);
+            });
 
             (int, JsonNode?) Spot(string path)
             {
@@ -50,8 +41,7 @@ internal static class BinanceAlpha
                 var (code, reply) = spot.Rest(context.Request);
                 return (code, code == 200 ? reply : null);
             }
-        }));
-    }
+        });
 }
 
 internal sealed partial class Market

@@ -16,18 +16,10 @@ namespace TradeApp.Stubs.Exchange;
 
 internal static class BingX
 {
-    public static void Map(WebApplication app, string url, Market spot, Market futures)
-    {
-        var port = new Uri(url).Port;
-        app.MapWhen(c => c.Connection.LocalPort == port, branch => branch.Run(async context =>
+    public static void Map(WebApplication app, string url, Market spot, Market futures) => ExchangeApp.MapDialect(app, url,
+        (context, path) => SocketAsync(context, path.StartsWith("/swap-market", StringComparison.Ordinal) ? futures : spot),
+        (context, path, _) =>
         {
-            var path = context.Request.Path.Value ?? string.Empty;
-            if (context.WebSockets.IsWebSocketRequest)
-            {
-                await SocketAsync(context, path.StartsWith("/swap-market", StringComparison.Ordinal) ? futures : spot).ConfigureAwait(false);
-                return;
-            }
-
             var query = context.Request.Query.ToDictionary(x => x.Key, x => x.Value.ToString());
             var market = path.StartsWith("/openApi/swap/", StringComparison.Ordinal) ? futures : spot;
             var book = market.BookOf(query.GetValueOrDefault("symbol")?.Replace("-", string.Empty, StringComparison.Ordinal));
@@ -66,12 +58,10 @@ internal static class BingX
                 }).ToArray()),
                 _ => null,
             };
-            context.Response.ContentType = "application/json";
-            await context.Response.WriteAsync((data is null
+            return (200, data is null
                 ? new JsonObject { ["code"] = 100400, ["msg"] = $"{path} is not served by the stand-in (or its symbol is unknown)" }
-                : new JsonObject { ["code"] = 0, ["msg"] = "", ["data"] = data }).ToJsonString()).ConfigureAwait(false);
-        }));
-    }
+                : new JsonObject { ["code"] = 0, ["msg"] = "", ["data"] = data });
+        });
 
     private static decimal Num(JsonNode? value) => decimal.Parse(value!.ToString(), CultureInfo.InvariantCulture);
 

@@ -15,29 +15,10 @@ namespace TradeApp.Stubs.Exchange;
 
 internal static class Bitget
 {
-    public static void Map(WebApplication app, string url, Market spot, Market futures)
-    {
-        var port = new Uri(url).Port;
-        app.MapWhen(c => c.Connection.LocalPort == port, branch => branch.Run(async context =>
-        {
-            var request = context.Request;
-            var path = request.Path.Value ?? string.Empty;
-            if (context.WebSockets.IsWebSocketRequest)
-            {
-                await Market.BitgetSocketAsync(context, spot, futures, path.EndsWith("/public", StringComparison.Ordinal)).ConfigureAwait(false);
-                return;
-            }
-
-            var body = await new StreamReader(request.Body).ReadToEndAsync().ConfigureAwait(false);
-            var market = path.Contains("/mix/", StringComparison.Ordinal) ? futures : spot;
-            var (status, reply) = market.BitgetRest(request, path, body, spot);
-            context.Response.StatusCode = status;
-            context.Response.ContentType = "application/json";
-            await context.Response.WriteAsync(reply.ToJsonString()).ConfigureAwait(false);
-        }));
-        var timer = new Timer(_ => { spot.BitgetTick(); futures.BitgetTick(); }, null, 100, 100);
-        app.Lifetime.ApplicationStopping.Register(() => timer.Dispose());
-    }
+    public static void Map(WebApplication app, string url, Market spot, Market futures) => ExchangeApp.MapDialect(app, url,
+        (context, path) => Market.BitgetSocketAsync(context, spot, futures, path.EndsWith("/public", StringComparison.Ordinal)),
+        (context, path, body) => (path.Contains("/mix/", StringComparison.Ordinal) ? futures : spot).BitgetRest(context.Request, path, body, spot),
+        () => { spot.BitgetTick(); futures.BitgetTick(); });
 }
 
 internal sealed partial class Market

@@ -16,32 +16,17 @@ namespace TradeApp.Stubs.Exchange;
 
 internal static class Bybit
 {
-    public static void Map(WebApplication app, string url, Market spot, Market futures)
-    {
-        var port = new Uri(url).Port;
-        app.MapWhen(c => c.Connection.LocalPort == port, branch => branch.Run(async context =>
+    public static void Map(WebApplication app, string url, Market spot, Market futures) => ExchangeApp.MapDialect(app, url,
+        (context, path) => (path.EndsWith("/spot", StringComparison.Ordinal) ? spot : futures).BybitSocketAsync(context, path.EndsWith("/private", StringComparison.Ordinal) ? spot : null, futures),
+        (context, path, body) =>
         {
-            var request = context.Request;
-            var path = request.Path.Value ?? string.Empty;
-            if (context.WebSockets.IsWebSocketRequest)
-            {
-                await (path.EndsWith("/spot", StringComparison.Ordinal) ? spot : futures).BybitSocketAsync(context, path.EndsWith("/private", StringComparison.Ordinal) ? spot : null, futures).ConfigureAwait(false);
-                return;
-            }
-
-            var body = await new StreamReader(request.Body).ReadToEndAsync().ConfigureAwait(false);
             var args = body.Length > 0 ? JsonNode.Parse(body)!.AsObject() : [];
-            foreach (var (key, value) in request.Query)
+            foreach (var (key, value) in context.Request.Query)
                 args[key] = value.ToString();
             // The unified wallet (no category) is read under the futures market's lock, from each market's last part.
             var market = args["category"]?.ToString() == "spot" ? spot : futures;
-            var reply = market.BybitRest(request, path, body, args, spot, futures);
-            context.Response.ContentType = "application/json";
-            await context.Response.WriteAsync(reply.ToJsonString()).ConfigureAwait(false);
-        }));
-        var timer = new Timer(_ => { spot.BybitTick(); futures.BybitTick(); }, null, 100, 100);
-        app.Lifetime.ApplicationStopping.Register(() => timer.Dispose());
-    }
+            return (200, market.BybitRest(context.Request, path, body, args, spot, futures));
+        }, () => { spot.BybitTick(); futures.BybitTick(); });
 }
 
 internal sealed partial class Market

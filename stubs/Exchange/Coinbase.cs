@@ -11,18 +11,10 @@ namespace TradeApp.Stubs.Exchange;
 
 internal static class Coinbase
 {
-    public static void Map(WebApplication app, string url, Market spot)
-    {
-        var port = new Uri(url).Port;
-        app.MapWhen(c => c.Connection.LocalPort == port, branch => branch.Run(async context =>
+    public static void Map(WebApplication app, string url, Market spot) => ExchangeApp.MapDialect(app, url,
+        (context, _) => SocketAsync(context, spot),
+        (context, path, _) =>
         {
-            if (context.WebSockets.IsWebSocketRequest)
-            {
-                await SocketAsync(context, spot).ConfigureAwait(false);
-                return;
-            }
-
-            var path = context.Request.Path.Value ?? string.Empty;
             var query = context.Request.Query.ToDictionary(x => x.Key, x => x.Value.ToString());
             const string products = "/api/v3/brokerage/market/products";
             var parts = path.StartsWith(products + "/", StringComparison.Ordinal) ? path[(products.Length + 1)..].Split('/') : [];
@@ -53,11 +45,8 @@ internal static class Coinbase
                 _ when book is not null && parts[1] == "candles" => new JsonObject { ["candles"] = Candles(spot, book, query) },
                 _ => null,
             };
-            context.Response.StatusCode = reply is null ? 404 : 200;
-            context.Response.ContentType = "application/json";
-            await context.Response.WriteAsync((reply ?? new JsonObject { ["error"] = "NOT_FOUND", ["message"] = $"{path} is not served by the stand-in" }).ToJsonString()).ConfigureAwait(false);
-        }));
-    }
+            return (reply is null ? 404 : 200, reply ?? new JsonObject { ["error"] = "NOT_FOUND", ["message"] = $"{path} is not served by the stand-in" });
+        });
 
     private static JsonObject Trade(string product, Trade t) => new()
     {

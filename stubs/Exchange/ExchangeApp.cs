@@ -112,6 +112,34 @@ public static class ExchangeApp
             }, TaskScheduler.Default);
         return app;
     }
+
+    /// <summary>
+    /// Serves a dialect on its own URL's port: a websocket request goes to socket (with the path), any other to rest
+    /// (with the path and the body's text), whose status and JSON reply are written back; tick, when given, runs every 100 ms.
+    /// </summary>
+    internal static void MapDialect(WebApplication app, string url, Func<HttpContext, string, Task> socket, Func<HttpContext, string, string, (int Status, JsonNode Reply)> rest, Action? tick = null)
+    {
+        var port = new Uri(url).Port;
+        app.MapWhen(c => c.Connection.LocalPort == port, branch => branch.Run(async context =>
+        {
+            var path = context.Request.Path.Value ?? string.Empty;
+            if (context.WebSockets.IsWebSocketRequest)
+            {
+                await socket(context, path).ConfigureAwait(false);
+                return;
+            }
+
+            var body = await new StreamReader(context.Request.Body).ReadToEndAsync().ConfigureAwait(false);
+            var (status, reply) = rest(context, path, body);
+            context.Response.StatusCode = status;
+            context.Response.ContentType = "application/json";
+            await context.Response.WriteAsync(reply.ToJsonString()).ConfigureAwait(false);
+        }));
+        if (tick is null)
+            return;
+        var timer = new Timer(_ => tick(), null, 100, 100);
+        app.Lifetime.ApplicationStopping.Register(() => timer.Dispose());
+    }
 }
 
 internal sealed partial class Market

@@ -19,30 +19,11 @@ namespace TradeApp.Stubs.Exchange;
 
 internal static class GateIo
 {
-    public static void Map(WebApplication app, string url, Market spot, Market futures)
-    {
-        var port = new Uri(url).Port;
-        app.MapWhen(c => c.Connection.LocalPort == port, branch => branch.Run(async context =>
-        {
-            var request = context.Request;
-            var path = request.Path.Value ?? string.Empty;
-            if (context.WebSockets.IsWebSocketRequest)
-            {
-                await Market.GateIoSocketAsync(context, spot, futures, path.StartsWith("/v4/ws/usdt", StringComparison.Ordinal) ? futures
-                    : path.StartsWith("/ws/v4", StringComparison.Ordinal) ? spot : null).ConfigureAwait(false);
-                return;
-            }
-
-            var body = await new StreamReader(request.Body).ReadToEndAsync().ConfigureAwait(false);
-            var market = path.StartsWith("/api/v4/futures/", StringComparison.Ordinal) ? futures : spot;
-            var (status, reply) = market.GateIoRest(request, path, body);
-            context.Response.StatusCode = status;
-            context.Response.ContentType = "application/json";
-            await context.Response.WriteAsync(reply.ToJsonString()).ConfigureAwait(false);
-        }));
-        var timer = new Timer(_ => { spot.GateIoTick(); futures.GateIoTick(); }, null, 100, 100);
-        app.Lifetime.ApplicationStopping.Register(() => timer.Dispose());
-    }
+    public static void Map(WebApplication app, string url, Market spot, Market futures) => ExchangeApp.MapDialect(app, url,
+        (context, path) => Market.GateIoSocketAsync(context, spot, futures, path.StartsWith("/v4/ws/usdt", StringComparison.Ordinal) ? futures
+            : path.StartsWith("/ws/v4", StringComparison.Ordinal) ? spot : null),
+        (context, path, body) => (path.StartsWith("/api/v4/futures/", StringComparison.Ordinal) ? futures : spot).GateIoRest(context.Request, path, body),
+        () => { spot.GateIoTick(); futures.GateIoTick(); });
 }
 
 internal sealed partial class Market

@@ -15,30 +15,14 @@ namespace TradeApp.Stubs.Exchange;
 
 internal static class Hyperliquid
 {
-    public static void Map(WebApplication app, string url, Market spot, Market futures)
-    {
-        var port = new Uri(url).Port;
-        app.MapWhen(c => c.Connection.LocalPort == port, branch => branch.Run(async context =>
+    public static void Map(WebApplication app, string url, Market spot, Market futures) => ExchangeApp.MapDialect(app, url,
+        (context, _) => SocketAsync(context, spot, futures),
+        (_, path, body) => (path, body.Length > 0 ? JsonNode.Parse(body) as JsonObject : null) switch
         {
-            if (context.WebSockets.IsWebSocketRequest)
-            {
-                await SocketAsync(context, spot, futures).ConfigureAwait(false);
-                return;
-            }
-
-            var body = await new StreamReader(context.Request.Body).ReadToEndAsync().ConfigureAwait(false);
-            var request = body.Length > 0 ? JsonNode.Parse(body) as JsonObject : null;
-            var (status, reply) = context.Request.Path.Value switch
-            {
-                "/info" when request is not null => Info(request, spot, futures),
-                "/exchange" => (200, (JsonNode)new JsonObject { ["status"] = "err", ["response"] = "User or API Wallet does not exist." }),
-                _ => (422, (JsonNode)JsonValue.Create("Failed to deserialize the JSON body into the target type")),
-            };
-            context.Response.StatusCode = status;
-            context.Response.ContentType = "application/json";
-            await context.Response.WriteAsync(reply.ToJsonString()).ConfigureAwait(false);
-        }));
-    }
+            ("/info", { } request) => Info(request, spot, futures),
+            ("/exchange", _) => (200, new JsonObject { ["status"] = "err", ["response"] = "User or API Wallet does not exist." }),
+            _ => (422, JsonValue.Create("Failed to deserialize the JSON body into the target type")),
+        });
 
     private static (int, JsonNode) Info(JsonObject request, Market spot, Market futures)
     {

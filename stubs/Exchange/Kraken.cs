@@ -14,25 +14,14 @@ namespace TradeApp.Stubs.Exchange;
 
 internal static class Kraken
 {
-    public static void Map(WebApplication app, string url, Market spot, Market futures)
-    {
-        var port = new Uri(url).Port;
-        app.MapWhen(c => c.Connection.LocalPort == port, branch => branch.Run(async context =>
+    public static void Map(WebApplication app, string url, Market spot, Market futures) => ExchangeApp.MapDialect(app, url,
+        (context, path) => path.StartsWith("/ws/v1", StringComparison.Ordinal) ? FuturesSocketAsync(context, futures) : SpotSocketAsync(context, spot),
+        (context, path, _) =>
         {
-            var path = context.Request.Path.Value ?? string.Empty;
-            if (context.WebSockets.IsWebSocketRequest)
-            {
-                await (path.StartsWith("/ws/v1", StringComparison.Ordinal) ? FuturesSocketAsync(context, futures) : SpotSocketAsync(context, spot)).ConfigureAwait(false);
-                return;
-            }
-
             var query = context.Request.Query.ToDictionary(x => x.Key, x => x.Value.ToString());
             var reply = path.StartsWith("/0/public/", StringComparison.Ordinal) ? SpotRest(spot, path[2..], query) : FuturesRest(futures, path, query);
-            context.Response.StatusCode = reply is null ? 404 : 200;
-            context.Response.ContentType = "application/json";
-            await context.Response.WriteAsync((reply ?? new JsonObject { ["result"] = "error", ["error"] = "Not found" }).ToJsonString()).ConfigureAwait(false);
-        }));
-    }
+            return (reply is null ? 404 : 200, reply ?? new JsonObject { ["result"] = "error", ["error"] = "Not found" });
+        });
 
     private static string Asset(string baseAsset) => baseAsset == "BTC" ? "XBT" : baseAsset;
 

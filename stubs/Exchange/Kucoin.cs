@@ -20,26 +20,9 @@ namespace TradeApp.Stubs.Exchange;
 
 internal static class Kucoin
 {
-    public static void Map(WebApplication app, string url, Market spot, Market futures)
-    {
-        var port = new Uri(url).Port;
-        app.MapWhen(c => c.Connection.LocalPort == port, branch => branch.Run(async context =>
-        {
-            if (context.WebSockets.IsWebSocketRequest)
-            {
-                await Market.KucoinSocketAsync(context, spot, futures).ConfigureAwait(false);
-                return;
-            }
-
-            var body = await new StreamReader(context.Request.Body).ReadToEndAsync().ConfigureAwait(false);
-            var (status, reply) = Market.KucoinRest(context.Request, body, spot, futures);
-            context.Response.StatusCode = status;
-            context.Response.ContentType = "application/json";
-            await context.Response.WriteAsync(reply.ToJsonString()).ConfigureAwait(false);
-        }));
-        var timer = new Timer(_ => { spot.KucoinTick(); futures.KucoinTick(); }, null, 100, 100);
-        app.Lifetime.ApplicationStopping.Register(() => timer.Dispose());
-    }
+    public static void Map(WebApplication app, string url, Market spot, Market futures) => ExchangeApp.MapDialect(app, url,
+        (context, _) => Market.KucoinSocketAsync(context, spot, futures), (context, _, body) => Market.KucoinRest(context.Request, body, spot, futures),
+        () => { spot.KucoinTick(); futures.KucoinTick(); });
 }
 
 internal sealed partial class Market

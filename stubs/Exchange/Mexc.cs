@@ -18,29 +18,12 @@ namespace TradeApp.Stubs.Exchange;
 
 internal static class Mexc
 {
-    public static void Map(WebApplication app, string url, Market spot, Market futures)
-    {
-        var port = new Uri(url).Port;
-        app.MapWhen(c => c.Connection.LocalPort == port, branch => branch.Run(async context =>
-        {
-            var request = context.Request;
-            var path = request.Path.Value ?? string.Empty;
-            if (context.WebSockets.IsWebSocketRequest)
-            {
-                await (path.StartsWith("/edge", StringComparison.Ordinal) ? futures : spot).MexcSocketAsync(context).ConfigureAwait(false);
-                return;
-            }
-
-            var (status, reply) = path.StartsWith("/api/v1/contract", StringComparison.Ordinal) ? futures.MexcFuturesRest(path, request)
-                : path.StartsWith("/api/platform/", StringComparison.Ordinal) ? (200, new JsonObject { ["code"] = 0, ["data"] = new JsonObject { ["symbols"] = new JsonObject() } })
-                : spot.MexcRest(request, path);
-            context.Response.StatusCode = status;
-            context.Response.ContentType = "application/json";
-            await context.Response.WriteAsync(reply.ToJsonString()).ConfigureAwait(false);
-        }));
-        var timer = new Timer(_ => { spot.MexcTick(); futures.MexcTick(); }, null, 100, 100);
-        app.Lifetime.ApplicationStopping.Register(() => timer.Dispose());
-    }
+    public static void Map(WebApplication app, string url, Market spot, Market futures) => ExchangeApp.MapDialect(app, url,
+        (context, path) => (path.StartsWith("/edge", StringComparison.Ordinal) ? futures : spot).MexcSocketAsync(context),
+        (context, path, _) => path.StartsWith("/api/v1/contract", StringComparison.Ordinal) ? futures.MexcFuturesRest(path, context.Request)
+            : path.StartsWith("/api/platform/", StringComparison.Ordinal) ? (200, new JsonObject { ["code"] = 0, ["data"] = new JsonObject { ["symbols"] = new JsonObject() } })
+            : spot.MexcRest(context.Request, path),
+        () => { spot.MexcTick(); futures.MexcTick(); });
 }
 
 internal sealed partial class Market

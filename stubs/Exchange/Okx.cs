@@ -16,28 +16,9 @@ namespace TradeApp.Stubs.Exchange;
 
 internal static class Okx
 {
-    public static void Map(WebApplication app, string url, Market spot, Market futures)
-    {
-        var port = new Uri(url).Port;
-        app.MapWhen(c => c.Connection.LocalPort == port, branch => branch.Run(async context =>
-        {
-            var request = context.Request;
-            var path = request.Path.Value ?? string.Empty;
-            if (context.WebSockets.IsWebSocketRequest)
-            {
-                await Market.OkxSocketAsync(context, spot, futures, path.EndsWith("/public", StringComparison.Ordinal)).ConfigureAwait(false);
-                return;
-            }
-
-            var body = await new StreamReader(request.Body).ReadToEndAsync().ConfigureAwait(false);
-            var (status, reply) = Market.OkxRest(request, path, body, spot, futures);
-            context.Response.StatusCode = status;
-            context.Response.ContentType = "application/json";
-            await context.Response.WriteAsync(reply.ToJsonString()).ConfigureAwait(false);
-        }));
-        var timer = new Timer(_ => { spot.OkxTick(); futures.OkxTick(); }, null, 100, 100);
-        app.Lifetime.ApplicationStopping.Register(() => timer.Dispose());
-    }
+    public static void Map(WebApplication app, string url, Market spot, Market futures) => ExchangeApp.MapDialect(app, url,
+        (context, path) => Market.OkxSocketAsync(context, spot, futures, path.EndsWith("/public", StringComparison.Ordinal)),
+        (context, path, body) => Market.OkxRest(context.Request, path, body, spot, futures), () => { spot.OkxTick(); futures.OkxTick(); });
 }
 
 internal sealed partial class Market

@@ -13,18 +13,10 @@ internal static class UpBit
 {
     private const int Depth = 30;
 
-    public static void Map(WebApplication app, string url, Market spot)
-    {
-        var port = new Uri(url).Port;
-        app.MapWhen(c => c.Connection.LocalPort == port, branch => branch.Run(async context =>
+    public static void Map(WebApplication app, string url, Market spot) => ExchangeApp.MapDialect(app, url,
+        (context, _) => SocketAsync(context, spot),
+        (context, path, _) =>
         {
-            if (context.WebSockets.IsWebSocketRequest)
-            {
-                await SocketAsync(context, spot).ConfigureAwait(false);
-                return;
-            }
-
-            var path = context.Request.Path.Value ?? string.Empty;
             var query = context.Request.Query.ToDictionary(x => x.Key, x => x.Value.ToString());
             OrderBook? Book(string? market) => market?.StartsWith("KRW-", StringComparison.Ordinal) == true ? spot.BookOf(market[4..] + "USDT") : null;
             var book = Book(query.GetValueOrDefault("market") ?? query.GetValueOrDefault("markets"));
@@ -43,11 +35,8 @@ internal static class UpBit
                 _ when path.StartsWith("/v1/candles/", StringComparison.Ordinal) && book is not null => Candles(spot, book, query, path["/v1/candles/".Length..]),
                 _ => null,
             };
-            context.Response.StatusCode = reply is null ? 404 : 200;
-            context.Response.ContentType = "application/json";
-            await context.Response.WriteAsync((reply ?? new JsonObject { ["error"] = new JsonObject { ["name"] = "404", ["message"] = "Code not found" } }).ToJsonString()).ConfigureAwait(false);
-        }));
-    }
+            return (reply is null ? 404 : 200, reply ?? new JsonObject { ["error"] = new JsonObject { ["name"] = "404", ["message"] = "Code not found" } });
+        });
 
     private static JsonObject Ticker(Market spot, string market, OrderBook book)
     {
