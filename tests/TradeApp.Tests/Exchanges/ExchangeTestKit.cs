@@ -5,8 +5,10 @@ using Braroro.Enums;
 using TradeApp.Core.Product;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Enums;
+using TradeApp.Tests.Exchanges.Binance;
 using TradeApp.TradingSystem;
 using TradeApp.TradingSystem.Interfaces;
+using TradeApp.TradingSystem.Interfaces.Data;
 using TradeApp.TradingSystem.Trading;
 
 namespace TradeApp.Tests.Exchanges;
@@ -26,12 +28,7 @@ internal static class ExchangeTestKit
     /// </summary>
     internal static async Task BookMovesAndOrdersTradeAsync(IExchange exchange, IExchangeUserConnection connection, IExchangeUserConnectionByType account, Symbol symbol)
     {
-        Assert.True(await symbol.CombinedSubscribeAsync(new SubscriptionParams(SubscriptionType.OrderBook | SubscriptionType.Trades, exchange.MarketDataProvider.GetDomDepthInfo(symbol)!)));
-        await WaitForAsync(() => symbol.OrderBook.IsReady, "no book");
-        var (bid, ask) = (symbol.OrderBook.BestBid, symbol.OrderBook.BestAsk);
-        Assert.True(bid < ask);
-        await WaitForAsync(() => symbol.OrderBook.BestBid != bid || symbol.OrderBook.BestAsk != ask, "book still");
-
+        await BookMovesAsync(exchange, symbol);
         var resting = new Order(string.Empty, symbol, OrderType.Limit, OrderSide.Buy, DateTime.UtcNow)
         {
             Price = symbol.GetLongPrice(50_000m), Quantity = 0.01m, TimeInForce = TimeInForce.GTC,
@@ -58,6 +55,40 @@ internal static class ExchangeTestKit
 
         await connection.DisconnectAsync();
         await exchange.DisconnectMarketDataAsync();
+    }
+
+    /// <summary>A DOM's subscription to the symbol: its book gets ready, with its best bid under its best ask, and then moves.</summary>
+    internal static async Task BookMovesAsync(IExchange exchange, Symbol symbol)
+    {
+        Assert.True(await symbol.CombinedSubscribeAsync(new SubscriptionParams(SubscriptionType.OrderBook | SubscriptionType.Trades, exchange.MarketDataProvider.GetDomDepthInfo(symbol)!)));
+        await WaitForAsync(() => symbol.OrderBook.IsReady, $"no {symbol.Name} book");
+        var (bid, ask) = (symbol.OrderBook.BestBid, symbol.OrderBook.BestAsk);
+        Assert.True(bid < ask);
+        await WaitForAsync(() => symbol.OrderBook.BestBid != bid || symbol.OrderBook.BestAsk != ask, $"{symbol.Name} book still");
+    }
+
+    /// <summary>Starts the stand-in exchange and switches the exchange's spot, futures and market data on.</summary>
+    internal static async Task<IExchange> StandInAsync(ExchangeType exchangeType)
+    {
+        await StandInExchange.StartAsync();
+        var exchange = TradingCore.ExchangeStorage[exchangeType];
+        exchange.IsConnectSpot = exchange.IsConnectFutures = exchange.MarketDataProvider.IsUserEnabled = true;
+        return exchange;
+    }
+
+    /// <summary>
+    /// Connects the exchange to the stand-in as its settings page does: a connection with the wrong credential is refused,
+    /// one with the right credential connects (spot too, which may follow futures), with the exchange's symbols loaded.
+    /// </summary>
+    internal static async Task<(IExchange Exchange, IExchangeUserConnection Connection)> ConnectStandInAsync(ExchangeType exchangeType,
+        Func<string, ExchangeCredential, IUserConnectionSettings> settingsFactory, ExchangeCredential wrong, ExchangeCredential right)
+    {
+        var exchange = await StandInAsync(exchangeType);
+        Assert.False(await exchange.AddUserConnection(settingsFactory("wrong", wrong)).ConnectAsync());
+        var connection = exchange.AddUserConnection(settingsFactory("stand-in", right));
+        Assert.True(await connection.ConnectAsync());
+        await WaitForAsync(() => connection.Status == ExchangeStatus.Connected, "not connected");
+        return (exchange, connection);
     }
 
     /// <summary>Polls the condition until it holds, failing with the message after the given seconds.</summary>

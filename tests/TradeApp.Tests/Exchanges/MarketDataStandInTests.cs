@@ -45,12 +45,7 @@ public sealed class MarketDataStandInTests
     {
         foreach (var (symbolType, name) in symbols)
         {
-            var symbol = exchange.SymbolStorage.GetSymbols(symbolType).Single(s => s.Name == name);
-            Assert.True(await symbol.CombinedSubscribeAsync(new SubscriptionParams(SubscriptionType.OrderBook | SubscriptionType.Trades, exchange.MarketDataProvider.GetDomDepthInfo(symbol)!)));
-            await ExchangeTestKit.WaitForAsync(() => symbol.OrderBook.IsReady, $"no {name} book");
-            var (bid, ask) = (symbol.OrderBook.BestBid, symbol.OrderBook.BestAsk);
-            Assert.True(bid < ask);
-            await ExchangeTestKit.WaitForAsync(() => symbol.OrderBook.BestBid != bid || symbol.OrderBook.BestAsk != ask, $"{name} book still");
+            await ExchangeTestKit.BookMovesAsync(exchange, exchange.SymbolStorage.GetSymbols(symbolType).Single(s => s.Name == name));
         }
     });
 

@@ -7,7 +7,6 @@ using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Aster;
 using TradeApp.Tests.Exchanges.Binance;
-using TradeApp.TradingSystem;
 
 namespace TradeApp.Tests.Exchanges.Aster;
 
@@ -21,9 +20,7 @@ public sealed class AsterStandInTests
     [AvaloniaFact]
     public async Task WalletApprovesTheAgent_WhichConnects_LimitOrderRestsAndIsCancelled_MarketOrderFillsIntoAPosition()
     {
-        await StandInExchange.StartAsync();
-        var exchange = TradingCore.ExchangeStorage[ExchangeType.Aster];
-        exchange.IsConnectSpot = exchange.IsConnectFutures = exchange.MarketDataProvider.IsUserEnabled = true;
+        var exchange = await ExchangeTestKit.StandInAsync(ExchangeType.Aster);
         var connection = exchange.AddUserConnection(new AsterUserConnectionSettings(Guid.NewGuid(), "stand-in", 0, default, false, true,
             new ExchangeCredential(string.Empty, string.Empty), UserConnectionType.Wallet));
         var auth = exchange.GetWalletAuthService(connection.Settings.Network)!;

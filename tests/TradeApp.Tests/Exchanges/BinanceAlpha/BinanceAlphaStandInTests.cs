@@ -3,7 +3,6 @@ using Braroro.Enums;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Tests.Exchanges.Binance;
 using TradeApp.TradingSystem;
-using TradeApp.TradingSystem.Trading;
 
 namespace TradeApp.Tests.Exchanges.BinanceAlpha;
 
@@ -24,11 +23,7 @@ public sealed class BinanceAlphaStandInTests
 
         var symbol = exchange.SymbolStorage.GetSymbols(SymbolType.Spot).Single(s => s.Name == "BTCUSDT");
         Assert.Equal("BTC/USDT", symbol.Title);
-        Assert.True(await symbol.CombinedSubscribeAsync(new SubscriptionParams(SubscriptionType.OrderBook | SubscriptionType.Trades, exchange.MarketDataProvider.GetDomDepthInfo(symbol)!)));
-        await ExchangeTestKit.WaitForAsync(() => symbol.OrderBook.IsReady, "no book");
-        var (bid, ask) = (symbol.OrderBook.BestBid, symbol.OrderBook.BestAsk);
-        Assert.True(bid < ask);
-        await ExchangeTestKit.WaitForAsync(() => symbol.OrderBook.BestBid != bid || symbol.OrderBook.BestAsk != ask, "book still");
+        await ExchangeTestKit.BookMovesAsync(exchange, symbol);
         await exchange.DisconnectMarketDataAsync();
     }
 }

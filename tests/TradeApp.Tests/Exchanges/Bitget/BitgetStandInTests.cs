@@ -4,8 +4,6 @@ using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Bitget;
 using TradeApp.Tests.Exchanges.Binance;
-using TradeApp.TradingSystem;
-using TradeApp.TradingSystem.Trading;
 
 namespace TradeApp.Tests.Exchanges.Bitget;
 
@@ -19,16 +17,8 @@ public sealed class BitgetStandInTests
     [AvaloniaFact]
     public async Task SymbolsAndBookLoad_KeyConnects_LimitOrderRestsAndIsCancelled_MarketOrderFillsIntoAPosition()
     {
-        await StandInExchange.StartAsync();
-        var exchange = TradingCore.ExchangeStorage[ExchangeType.Bitget];
-        exchange.IsConnectSpot = exchange.IsConnectFutures = exchange.MarketDataProvider.IsUserEnabled = true;
-        var wrong = exchange.AddUserConnection(new BitgetUserConnectionSettings(Guid.NewGuid(), "wrong", 0, default, false, true,
-            new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey, "wrong-passphrase")));
-        Assert.False(await wrong.ConnectAsync());
-
-        var connection = exchange.AddUserConnection(new BitgetUserConnectionSettings(Guid.NewGuid(), "stand-in", 0, default, false, true,
-            new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey, StandInExchange.Passphrase)));
-        Assert.True(await connection.ConnectAsync());
+        var (exchange, connection) = await ExchangeTestKit.ConnectStandInAsync(ExchangeType.Bitget, (name, credential) => new BitgetUserConnectionSettings(Guid.NewGuid(), name, 0, default, false, true, credential),
+            new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey, "wrong-passphrase"), new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey, StandInExchange.Passphrase));
         var symbol = exchange.SymbolStorage.GetSymbols(SymbolType.Future).Single(s => s.Name == "BTCUSDT");
         Assert.Contains(exchange.SymbolStorage.GetSymbols(SymbolType.Spot), s => s.Name == "ETHUSDT");
         await ExchangeTestKit.BookMovesAndOrdersTradeAsync(exchange, connection, connection.GetUserConnection(SymbolType.Future)!, symbol);
@@ -37,9 +27,7 @@ public sealed class BitgetStandInTests
     [AvaloniaFact]
     public async Task ASymbolAboutToList_IsNotListedByItsListingSubscriptionsReply()
     {
-        await StandInExchange.StartAsync();
-        var exchange = TradingCore.ExchangeStorage[ExchangeType.Bitget];
-        exchange.IsConnectSpot = exchange.IsConnectFutures = exchange.MarketDataProvider.IsUserEnabled = true;
+        var exchange = await ExchangeTestKit.StandInAsync(ExchangeType.Bitget);
         Assert.True(await exchange.ConnectMarketDataAsync(null!));
         // Not yet on the exchange (the stand-in has no book for it): added while connected, its listing socket waits for a first trade.
         var symbol = new Symbol("SOONUSDT", ExchangeType.Bitget, SymbolType.Spot) { TickSize = 0.01m, StepSize = 0.01m, BaseAsset = "SOON", QuoteAsset = "USDT" };

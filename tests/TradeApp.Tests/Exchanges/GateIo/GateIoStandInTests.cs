@@ -4,8 +4,6 @@ using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.GateIo;
 using TradeApp.Tests.Exchanges.Binance;
-using TradeApp.TradingSystem;
-using TradeApp.TradingSystem.Trading;
 
 namespace TradeApp.Tests.Exchanges.GateIo;
 
@@ -18,17 +16,8 @@ public sealed class GateIoStandInTests
     [AvaloniaFact]
     public async Task SymbolsAndBookLoad_KeyConnects_SpotCancelAllCancels_LimitOrderRestsAndIsCancelled_MarketOrderFillsIntoAPosition()
     {
-        await StandInExchange.StartAsync();
-        var exchange = TradingCore.ExchangeStorage[ExchangeType.GateIo];
-        exchange.IsConnectSpot = exchange.IsConnectFutures = exchange.MarketDataProvider.IsUserEnabled = true;
-        var wrong = exchange.AddUserConnection(new GateIoUserConnectionSettings(Guid.NewGuid(), "wrong", 0, default, false, true,
-            new ExchangeCredential(StandInExchange.ApiKey, "wrong-secret")));
-        Assert.False(await wrong.ConnectAsync());
-
-        var connection = exchange.AddUserConnection(new GateIoUserConnectionSettings(Guid.NewGuid(), "stand-in", 0, default, false, true,
-            new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey)));
-        Assert.True(await connection.ConnectAsync());
-        await ExchangeTestKit.WaitForAsync(() => connection.Status == ExchangeStatus.Connected, "not connected");
+        var (exchange, connection) = await ExchangeTestKit.ConnectStandInAsync(ExchangeType.GateIo, (name, credential) => new GateIoUserConnectionSettings(Guid.NewGuid(), name, 0, default, false, true, credential),
+            new ExchangeCredential(StandInExchange.ApiKey, "wrong-secret"), new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey));
         var symbol = exchange.SymbolStorage.GetSymbols(SymbolType.Future).Single(s => s.Name == "BTC_USDT");
         // Cancel-all on spot takes the open orders, not only the trigger orders.
         var spot = exchange.SymbolStorage.GetSymbols(SymbolType.Spot).Single(s => s.Name == "ETH_USDT");

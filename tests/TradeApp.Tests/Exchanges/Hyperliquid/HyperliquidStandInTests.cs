@@ -3,9 +3,6 @@ using Braroro.Enums;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Hyperliquid;
-using TradeApp.Tests.Exchanges.Binance;
-using TradeApp.TradingSystem;
-using TradeApp.TradingSystem.Trading;
 
 namespace TradeApp.Tests.Exchanges.Hyperliquid;
 
@@ -19,9 +16,7 @@ public sealed class HyperliquidStandInTests
     [AvaloniaFact]
     public async Task SymbolsAndBookLoad_AndAWalletNotReferredIsRefused()
     {
-        await StandInExchange.StartAsync();
-        var exchange = TradingCore.ExchangeStorage[ExchangeType.Hyperliquid];
-        exchange.IsConnectSpot = exchange.IsConnectFutures = exchange.MarketDataProvider.IsUserEnabled = true;
+        var exchange = await ExchangeTestKit.StandInAsync(ExchangeType.Hyperliquid);
         var connection = exchange.AddUserConnection(new HyperliquidUserConnectionSettings(Guid.NewGuid(), "stand-in", 0, default, false, true,
             new ExchangeCredential("0x00000000000000000000000000000000000000a1", new string('c', 64), string.Empty, "0x00000000000000000000000000000000000000b2"))
         { ConnectionType = UserConnectionType.ApiKey });
@@ -31,11 +26,7 @@ public sealed class HyperliquidStandInTests
 
         var symbol = exchange.SymbolStorage.GetSymbols(SymbolType.Future).Single(s => s.Name == "BTC");
         Assert.Contains(exchange.SymbolStorage.GetSymbols(SymbolType.Spot), s => s.Name == "ETH/USDC");
-        Assert.True(await symbol.CombinedSubscribeAsync(new SubscriptionParams(SubscriptionType.OrderBook | SubscriptionType.Trades, exchange.MarketDataProvider.GetDomDepthInfo(symbol)!)));
-        await ExchangeTestKit.WaitForAsync(() => symbol.OrderBook.IsReady, "no book");
-        var (bid, ask) = (symbol.OrderBook.BestBid, symbol.OrderBook.BestAsk);
-        Assert.True(bid < ask);
-        await ExchangeTestKit.WaitForAsync(() => symbol.OrderBook.BestBid != bid || symbol.OrderBook.BestAsk != ask, "book still");
+        await ExchangeTestKit.BookMovesAsync(exchange, symbol);
         // Disconnected again, so the connector tests' symbols (ExchangeTestKit.AddSymbol) are not taken for listings.
         await exchange.MarketDataProvider.DisconnectAsync();
     }

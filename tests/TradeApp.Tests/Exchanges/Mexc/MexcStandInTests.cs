@@ -4,8 +4,6 @@ using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Mexc;
 using TradeApp.Tests.Exchanges.Binance;
-using TradeApp.TradingSystem;
-using TradeApp.TradingSystem.Trading;
 
 namespace TradeApp.Tests.Exchanges.Mexc;
 
@@ -19,23 +17,11 @@ public sealed class MexcStandInTests
     [AvaloniaFact]
     public async Task SymbolsAndBookLoad_KeyConnects_LimitOrderRestsAndIsCancelled_MarketOrderFillsIntoTheBalance()
     {
-        await StandInExchange.StartAsync();
-        var exchange = TradingCore.ExchangeStorage[ExchangeType.Mexc];
-        exchange.IsConnectSpot = exchange.IsConnectFutures = exchange.MarketDataProvider.IsUserEnabled = true;
-        var wrong = exchange.AddUserConnection(new MexcUserConnectionSettings(Guid.NewGuid(), "wrong", 0, default, false, true,
-            new ExchangeCredential(StandInExchange.ApiKey, new string('c', 64))));
-        Assert.False(await wrong.ConnectAsync());
-
-        var connection = exchange.AddUserConnection(new MexcUserConnectionSettings(Guid.NewGuid(), "stand-in", 0, default, false, true,
-            new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey)));
-        Assert.True(await connection.ConnectAsync());
+        var (exchange, connection) = await ExchangeTestKit.ConnectStandInAsync(ExchangeType.Mexc, (name, credential) => new MexcUserConnectionSettings(Guid.NewGuid(), name, 0, default, false, true, credential),
+            new ExchangeCredential(StandInExchange.ApiKey, new string('c', 64)), new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey));
         Assert.Contains(exchange.SymbolStorage.GetSymbols(SymbolType.Future), s => s.Name == "ETH_USDT");
         var symbol = exchange.SymbolStorage.GetSymbols(SymbolType.Spot).Single(s => s.Name == "BTCUSDT");
-        Assert.True(await symbol.CombinedSubscribeAsync(new SubscriptionParams(SubscriptionType.OrderBook | SubscriptionType.Trades, exchange.MarketDataProvider.GetDomDepthInfo(symbol)!)));
-        await ExchangeTestKit.WaitForAsync(() => symbol.OrderBook.IsReady, "no book");
-        var (bid, ask) = (symbol.OrderBook.BestBid, symbol.OrderBook.BestAsk);
-        Assert.True(bid < ask);
-        await ExchangeTestKit.WaitForAsync(() => symbol.OrderBook.BestBid != bid || symbol.OrderBook.BestAsk != ask, "book still");
+        await ExchangeTestKit.BookMovesAsync(exchange, symbol);
 
         var account = connection.GetUserConnection(SymbolType.Spot)!;
         var resting = new Order(string.Empty, symbol, OrderType.Limit, OrderSide.Buy, DateTime.UtcNow)

@@ -4,8 +4,6 @@ using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.OKX;
 using TradeApp.Tests.Exchanges.Binance;
-using TradeApp.TradingSystem;
-using TradeApp.TradingSystem.Trading;
 
 namespace TradeApp.Tests.Exchanges.OKX;
 
@@ -19,16 +17,8 @@ public sealed class OKXStandInTests
     [AvaloniaFact]
     public async Task SymbolsAndBookLoad_KeyConnects_LimitOrderRestsAndIsCancelled_MarketOrderFillsIntoAPosition()
     {
-        await StandInExchange.StartAsync();
-        var exchange = TradingCore.ExchangeStorage[ExchangeType.OKX];
-        exchange.IsConnectSpot = exchange.IsConnectFutures = exchange.MarketDataProvider.IsUserEnabled = true;
-        var wrong = exchange.AddUserConnection(new OKXUserConnectionSettings(Guid.NewGuid(), "wrong", 0, default, false, true,
-            new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey, "wrong-passphrase")));
-        Assert.False(await wrong.ConnectAsync());
-
-        var connection = exchange.AddUserConnection(new OKXUserConnectionSettings(Guid.NewGuid(), "stand-in", 0, default, false, true,
-            new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey, StandInExchange.Passphrase)));
-        Assert.True(await connection.ConnectAsync());
+        var (exchange, connection) = await ExchangeTestKit.ConnectStandInAsync(ExchangeType.OKX, (name, credential) => new OKXUserConnectionSettings(Guid.NewGuid(), name, 0, default, false, true, credential),
+            new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey, "wrong-passphrase"), new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey, StandInExchange.Passphrase));
         var symbol = exchange.SymbolStorage.GetSymbols(SymbolType.Future).Single(s => s.Name == "BTC-USDT-SWAP");
         Assert.Contains(exchange.SymbolStorage.GetSymbols(SymbolType.Spot), s => s.Name == "ETH-USDT");
         await ExchangeTestKit.BookMovesAndOrdersTradeAsync(exchange, connection, connection.GetUserConnection(SymbolType.Unified)!, symbol);
