@@ -344,14 +344,8 @@ internal sealed partial class Market
         var authorised = false;
         try
         {
-            var buffer = new byte[64 * 1024];
-            while (socket.State == WebSocketState.Open)
+            await foreach (var request in socket.RequestsAsync(context.RequestAborted).ConfigureAwait(false))
             {
-                var received = await socket.ReceiveAsync(buffer, context.RequestAborted).ConfigureAwait(false);
-                if (received.MessageType == WebSocketMessageType.Close)
-                    break;
-                if (JsonNode.Parse(buffer.AsSpan(0, received.Count)) is not JsonObject request)
-                    continue;
                 var op = request["op"]?.ToString();
                 var topics = (request["args"] as JsonArray ?? []).Select(x => x?.ToString() ?? string.Empty).ToArray();
                 var reply = new JsonObject { ["success"] = true, ["ret_msg"] = "", ["conn_id"] = "stand-in", ["req_id"] = request["req_id"]?.DeepClone(), ["op"] = op };

@@ -113,6 +113,20 @@ public static class ExchangeApp
         return app;
     }
 
+    /// <summary>The JSON objects a socket's client sends (anything else skipped), until it closes.</summary>
+    internal static async IAsyncEnumerable<JsonObject> RequestsAsync(this WebSocket socket, [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellation)
+    {
+        var buffer = new byte[64 * 1024];
+        while (socket.State == WebSocketState.Open)
+        {
+            var received = await socket.ReceiveAsync(buffer, cancellation).ConfigureAwait(false);
+            if (received.MessageType == WebSocketMessageType.Close)
+                yield break;
+            if (JsonNode.Parse(buffer.AsSpan(0, received.Count)) is JsonObject request)
+                yield return request;
+        }
+    }
+
     /// <summary>
     /// Serves a dialect on its own URL's port: a websocket request goes to socket (with the path), any other to rest
     /// (with the path and the body's text), whose status and JSON reply are written back; tick, when given, runs every 100 ms.
@@ -619,16 +633,9 @@ internal sealed partial class Market
         var sending = client.RunAsync(context.RequestAborted);
         try
         {
-            var buffer = new byte[64 * 1024];
-            while (socket.State == WebSocketState.Open)
-            {
-                var received = await socket.ReceiveAsync(buffer, context.RequestAborted).ConfigureAwait(false);
-                if (received.MessageType == WebSocketMessageType.Close)
-                    break;
-                if (JsonNode.Parse(buffer.AsSpan(0, received.Count)) is JsonObject request)
-                    lock (Sync)
-                        client.Send(Answer(client, request));
-            }
+            await foreach (var request in socket.RequestsAsync(context.RequestAborted).ConfigureAwait(false))
+                lock (Sync)
+                    client.Send(Answer(client, request));
         }
         catch (Exception e) when (e is WebSocketException or OperationCanceledException or JsonException)
         {

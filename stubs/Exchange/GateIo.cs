@@ -422,14 +422,8 @@ internal sealed partial class Market
         var sending = client.RunAsync(context.RequestAborted);
         try
         {
-            var buffer = new byte[64 * 1024];
-            while (socket.State == WebSocketState.Open)
+            await foreach (var request in socket.RequestsAsync(context.RequestAborted).ConfigureAwait(false))
             {
-                var received = await socket.ReceiveAsync(buffer, context.RequestAborted).ConfigureAwait(false);
-                if (received.MessageType == WebSocketMessageType.Close)
-                    break;
-                if (JsonNode.Parse(buffer.AsSpan(0, received.Count)) is not JsonObject request)
-                    continue;
                 var channel = request["channel"]?.ToString() ?? string.Empty;
                 var @event = request["event"]?.ToString() ?? string.Empty;
                 var market = channel.StartsWith("futures.", StringComparison.Ordinal) ? futures : spot;

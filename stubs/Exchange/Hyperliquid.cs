@@ -94,14 +94,8 @@ internal static class Hyperliquid
         });
         try
         {
-            var buffer = new byte[64 * 1024];
-            while (socket.State == WebSocketState.Open)
+            await foreach (var request in socket.RequestsAsync(context.RequestAborted).ConfigureAwait(false))
             {
-                var received = await socket.ReceiveAsync(buffer, context.RequestAborted).ConfigureAwait(false);
-                if (received.MessageType == WebSocketMessageType.Close)
-                    break;
-                if (JsonNode.Parse(buffer.AsSpan(0, received.Count)) is not JsonObject request)
-                    continue;
                 var method = request["method"]?.ToString();
                 if (method == "ping")
                 {
