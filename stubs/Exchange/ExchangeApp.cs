@@ -112,6 +112,48 @@ public static class ExchangeApp
             }, TaskScheduler.Default);
         return app;
     }
+
+    /// <summary>The JSON objects a socket's client sends (anything else skipped), until it closes.</summary>
+    internal static async IAsyncEnumerable<JsonObject> RequestsAsync(this WebSocket socket, [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellation)
+    {
+        var buffer = new byte[64 * 1024];
+        while (socket.State == WebSocketState.Open)
+        {
+            var received = await socket.ReceiveAsync(buffer, cancellation).ConfigureAwait(false);
+            if (received.MessageType == WebSocketMessageType.Close)
+                yield break;
+            if (JsonNode.Parse(buffer.AsSpan(0, received.Count)) is JsonObject request)
+                yield return request;
+        }
+    }
+
+    /// <summary>
+    /// Serves a dialect on its own URL's port: a websocket request goes to socket (with the path), any other to rest
+    /// (with the path and the body's text), whose status and JSON reply are written back; tick, when given, runs every 100 ms.
+    /// </summary>
+    internal static void MapDialect(WebApplication app, string url, Func<HttpContext, string, Task> socket, Func<HttpContext, string, string, (int Status, JsonNode Reply)> rest, Action? tick = null)
+    {
+        var port = new Uri(url).Port;
+        app.MapWhen(c => c.Connection.LocalPort == port, branch => branch.Run(async context =>
+        {
+            var path = context.Request.Path.Value ?? string.Empty;
+            if (context.WebSockets.IsWebSocketRequest)
+            {
+                await socket(context, path).ConfigureAwait(false);
+                return;
+            }
+
+            var body = await new StreamReader(context.Request.Body).ReadToEndAsync().ConfigureAwait(false);
+            var (status, reply) = rest(context, path, body);
+            context.Response.StatusCode = status;
+            context.Response.ContentType = "application/json";
+            await context.Response.WriteAsync(reply.ToJsonString()).ConfigureAwait(false);
+        }));
+        if (tick is null)
+            return;
+        var timer = new Timer(_ => tick(), null, 100, 100);
+        app.Lifetime.ApplicationStopping.Register(() => timer.Dispose());
+    }
 }
 
 internal sealed partial class Market
@@ -593,16 +635,9 @@ internal sealed partial class Market
         var sending = client.RunAsync(context.RequestAborted);
         try
         {
-            var buffer = new byte[64 * 1024];
-            while (socket.State == WebSocketState.Open)
-            {
-                var received = await socket.ReceiveAsync(buffer, context.RequestAborted).ConfigureAwait(false);
-                if (received.MessageType == WebSocketMessageType.Close)
-                    break;
-                if (JsonNode.Parse(buffer.AsSpan(0, received.Count)) is JsonObject request)
-                    lock (Sync)
-                        client.Send(Answer(client, request));
-            }
+            await foreach (var request in socket.RequestsAsync(context.RequestAborted).ConfigureAwait(false))
+                lock (Sync)
+                    client.Send(Answer(client, request));
         }
         catch (Exception e) when (e is WebSocketException or OperationCanceledException or JsonException)
         {
