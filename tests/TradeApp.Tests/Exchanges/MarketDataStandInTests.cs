@@ -1,6 +1,11 @@
+using System.Collections.Concurrent;
 using Avalonia.Headless.XUnit;
 using Braroro.Enums;
+using Serilog;
+using Serilog.Core;
+using Serilog.Events;
 using TradeApp.Models.TradingSystem;
+using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.Tests.Exchanges.Binance;
 using TradeApp.TradingSystem;
 using TradeApp.TradingSystem.Interfaces;
@@ -40,6 +45,55 @@ public sealed class MarketDataStandInTests
         foreach (var tick in live)
             Assert.Contains(history, h => h.TradeTime == tick.TradeTime && h.Price == tick.Price && h.Quantity == tick.Quantity && h.OrderSide == tick.OrderSide);
     });
+
+    /// <summary>A swap symbol about to trade is listed by the first trades its listing socket gets (BingX pushes them as a list).</summary>
+    [AvaloniaFact]
+    public Task BingX_SwapAboutToTrade_IsListedByItsFirstTrades() => WithMarketDataAsync(ExchangeType.BingX, async exchange =>
+    {
+        var symbol = AboutToTrade(exchange, SymbolType.Future, "ETH-USDT");
+        await ExchangeTestKit.WaitForAsync(() => symbol.Status == TradeStatus.Trading, "still about to trade");
+    });
+
+    /// <summary>Kraken spot's listing socket takes its subscription's reply for no trade (it logged a bad message for it).</summary>
+    [AvaloniaFact]
+    public async Task Kraken_SpotAboutToTrade_IsListedWithoutABadMessage()
+    {
+        var caught = new Caught();
+        var previous = Log.Logger;
+        Log.Logger = new LoggerConfiguration().WriteTo.Sink(caught).CreateLogger();
+        try
+        {
+            await WithMarketDataAsync(ExchangeType.Kraken, async exchange =>
+            {
+                var symbol = AboutToTrade(exchange, SymbolType.Spot, "XBTUSDT");
+                await ExchangeTestKit.WaitForAsync(() => symbol.Status == TradeStatus.Trading, "still about to trade");
+            });
+        }
+        finally
+        {
+            Log.Logger = previous;
+        }
+        Assert.DoesNotContain(caught.Events, e => e.Exception?.StackTrace?.Contains("ProcessListing", StringComparison.Ordinal) == true);
+    }
+
+    /// <summary>Marks a stored symbol about to trade as the storage takes it (its listing socket subscribes); returns the stored one.</summary>
+    private static Symbol AboutToTrade(IExchange exchange, SymbolType type, string name)
+    {
+        var symbol = exchange.SymbolStorage.GetSymbols(type).Single(s => s.Name == name);
+        var pending = new Symbol(symbol.Name, symbol.Exchange, symbol.Type);
+        symbol.Map(pending);
+        pending.Initialize(exchange.MarketDataProvider[type]);
+        pending.Status = TradeStatus.PreTrading;
+        exchange.SymbolStorage.AddRange([pending], type, SymbolsStorageInsertMode.Modify);
+        Assert.Equal(TradeStatus.PreTrading, symbol.Status);
+        return symbol;
+    }
+
+    private sealed class Caught : ILogEventSink
+    {
+        public ConcurrentQueue<LogEvent> Events { get; } = new();
+        public void Emit(LogEvent logEvent) => Events.Enqueue(logEvent);
+    }
 
     private static Task BooksMoveAsync(ExchangeType type, params (SymbolType Type, string Name)[] symbols) => WithMarketDataAsync(type, async exchange =>
     {

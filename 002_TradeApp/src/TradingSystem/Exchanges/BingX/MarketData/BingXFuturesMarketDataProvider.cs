@@ -210,14 +210,15 @@ internal sealed class BingXFuturesMarketDataProvider : BingXBaseMarketDataProvid
             if (dataType.Length == 0)
                 return;
 
-            var ticker = JsonSerializer.Generic.Utf8.Deserialize<BingXSocketMessage<BingXFuturesTradeMessage>>(ref data);
+            // A swap trade push carries a list of trades, as HandleTicks reads it.
+            var ticker = JsonSerializer.Generic.Utf8.Deserialize<BingXSocketMessage<BingXFuturesTradeMessage[]>>(ref data);
             if (ticker is null)
             {
                 ProgramCore.LogManager.Logging(AppNotification.BadSocketMessage, "BingXFuturesTradeMessage", Encoding.UTF8.GetString(data));
                 return;
             }
 
-            var symbol = Exchange.SymbolStorage[ticker.Data.Symbol, SymbolType];
+            var symbol = Exchange.SymbolStorage[ticker.Data[0].Symbol, SymbolType];
             if(symbol != null)
             {
                 UnsubscribeListing(symbol);

@@ -469,7 +469,11 @@ internal sealed class KrakenSpotMarketDataProvider(MarketDataProviderType type, 
     {
         try
         {
-            if (KrakenMarketDataProviderHelper.ExtractChannelValue(data) == ReadOnlySpan<byte>.Empty)
+            // Heartbeats and the replies to subscribe and unsubscribe carry no trade: they are
+            // dropped as ProcessMessage drops them.
+            var channelValue = KrakenMarketDataProviderHelper.ExtractChannelValue(data);
+            if (channelValue == ReadOnlySpan<byte>.Empty || MemoryExtensions.StartsWith(channelValue, KrakenConsts.HeartbeatChannelNameBytes)
+                || !KrakenMarketDataProviderHelper.ExtractMethodValue(data).IsEmpty)
                 return;
 
             // For listing sockets the trade snapshot is skipped too. Otherwise the trade history
