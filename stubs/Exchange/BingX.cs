@@ -1,10 +1,10 @@
 // Stand-in for BingX's market data (its open-api REST and the two public sockets, whose frames are
 // gzip-compressed), served on its own port (--bingx-url) over the stand-in exchange's books
 // (ExchangeApp.cs): server time, spot symbols and swap contracts (BTC-USDT, ETH-USDT), trades,
-// candles and funding; the sockets' incrDepth (a full book, then its changes), trade and ticker
-// channels and the server's Ping, answered with Pong. BingX offers no trading here (the connector
-// has none). DialectSocket and the book helpers at the end serve the UpBit, Coinbase and Kraken
-// dialects too.
+// candles and funding (a contract listed later shows as about to trade until then); the sockets'
+// incrDepth (a full book, then its changes), trade and ticker channels and the server's Ping,
+// answered with Pong. BingX offers no trading here (the connector has none). DialectSocket and
+// the book helpers at the end serve the UpBit, Coinbase and Kraken dialects too.
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.IO.Compression;
@@ -38,11 +38,13 @@ internal static class BingX
                 {
                     ["symbol"] = b.Base + "-USDT", ["tickSize"] = b.Book.Tick, ["stepSize"] = b.Book.Step, ["status"] = 1,
                 }) },
-                "/openApi/swap/v2/quote/contracts" => futures.Each(b => new JsonObject
+                // The contract listed later (--list-later) shows until then as about to trade (status 5).
+                "/openApi/swap/v2/quote/contracts" => new JsonArray([.. futures.Each(b => new JsonObject
                 {
                     ["symbol"] = b.Base + "-USDT", ["asset"] = b.Base, ["currency"] = "USDT", ["size"] = "1", ["status"] = 1,
                     ["pricePrecision"] = Market.DecimalsOf(b.Book.Tick), ["quantityPrecision"] = Market.DecimalsOf(b.Book.Step),
-                }),
+                }).Select(x => x!.DeepClone()), .. futures.Pending is { } pending ? [new JsonObject { ["symbol"] = pending[..^4] + "-USDT", ["asset"] = pending[..^4],
+                    ["currency"] = "USDT", ["size"] = "1", ["status"] = 5, ["pricePrecision"] = 2, ["quantityPrecision"] = 2 }] : Array.Empty<JsonNode>()]),
                 "/openApi/swap/v2/quote/premiumIndex" => futures.Each(b => new JsonObject
                 {
                     ["symbol"] = b.Base + "-USDT", ["markPrice"] = Market.Text(b.Book.LastPrice), ["indexPrice"] = Market.Text(b.Book.LastPrice),
@@ -76,18 +78,27 @@ internal static class BingX
     private static decimal Num(JsonNode? value) => decimal.Parse(value!.ToString(), CultureInfo.InvariantCulture);
 
     /// <summary>Each frame is gzip-compressed; the server pings ("Ping") every 5 s and the client answers "Pong".</summary>
-    private static Task SocketAsync(HttpContext context, Market market) => DialectSocket.RunAsync(context, gzip: true, (socket, text) =>
+    private static Task SocketAsync(HttpContext context, Market market)
+    {
+    // Subscriptions to the symbol listed later wait for its book.
+    var waiting = new ConcurrentDictionary<string, byte>();
+    return DialectSocket.RunAsync(context, gzip: true, (socket, text) =>
     {
         if (text == "Pong" || System.Text.Json.Nodes.JsonNode.Parse(text) is not JsonObject request)
             return;
         var dataType = request["dataType"]?.ToString() ?? string.Empty;
         socket.Send(new JsonObject { ["id"] = request["id"]?.DeepClone(), ["code"] = 0, ["msg"] = "", ["dataType"] = "", ["data"] = null });
         if (request["reqType"]?.ToString() == "unsub")
-            socket.Subscriptions.TryRemove(dataType, out _);
+            _ = socket.Subscriptions.TryRemove(dataType, out _) | waiting.TryRemove(dataType, out _);
         else if (market.BookOf(dataType.Split('@')[0].Replace("-", string.Empty, StringComparison.Ordinal)) is { } book)
             socket.Subscriptions[dataType] = new DialectSocket.Subscription(book);
+        else if (dataType.Split('@')[0].Replace("-", string.Empty, StringComparison.Ordinal) == market.Pending)
+            waiting[dataType] = 0;
     }, socket =>
     {
+        foreach (var dataType in waiting.Keys)
+            if (market.BookOf(dataType.Split('@')[0].Replace("-", string.Empty, StringComparison.Ordinal)) is { } book && waiting.TryRemove(dataType, out _))
+                socket.Subscriptions[dataType] = new DialectSocket.Subscription(book);
         if (socket.Ticks % 25 == 0)
             socket.Send("Ping");
         foreach (var (dataType, sub) in socket.Subscriptions)
@@ -139,6 +150,7 @@ internal static class BingX
             sub.First = false;
         }
     });
+    }
 }
 
 /// <summary>
@@ -261,6 +273,16 @@ internal sealed partial class Market
     {
         lock (Sync)
             return symbol is not null && _books.TryGetValue(symbol, out var entry) ? entry.Book : null;
+    }
+
+    /// <summary>The symbol listed later (BASEUSDT) while it is not yet listed, or null.</summary>
+    public string? Pending
+    {
+        get
+        {
+            lock (Sync)
+                return _options.ListLater is { } later && !_books.ContainsKey(later) ? later : null;
+        }
     }
 
     /// <summary>One JSON node per listed book.</summary>
