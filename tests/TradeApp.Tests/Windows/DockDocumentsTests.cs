@@ -1,3 +1,4 @@
+using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
@@ -48,5 +49,25 @@ public sealed class DockDocumentsTests
         Assert.Single(tree.OfType<TabDocumentStripItemControl>());
         factory.RemoveWindow(window);
         Assert.False(host.IsVisible);
+    }
+
+    /// <summary>
+    /// A DOM the dock presents again (its tab moved to another dock): the view it builds then replaces
+    /// and disposes the first one, and takes the DOM's settings with the paints the DOM keeps for its views.
+    /// </summary>
+    [AvaloniaFact]
+    public void A_dom_presented_again_takes_its_paints_from_the_dom()
+    {
+        ProgramCore.ConfigManager.General.InitializeDefault();
+        TestModeSetup.StartUserServices();
+        ExchangeTestKit.EnsureExchanges();
+        var dom = new DomViewModel { Title = "DOM", CanFloat = false, HasOwnCloseButton = true };
+        var window = new Window { Width = 800, Height = 600, Content = new DocumentViewLocator().Build(dom), DataContext = dom };
+        window.Show();
+        window.Content = new DocumentViewLocator().Build(dom);
+        Dispatcher.UIThread.RunJobs();
+        Assert.All(dom.TextPaints.Values, paint => Assert.NotEqual(IntPtr.Zero, paint.Handle));
+        window.Close();
+        dom.Dispose();
     }
 }

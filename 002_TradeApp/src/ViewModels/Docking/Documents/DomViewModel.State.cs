@@ -299,7 +299,7 @@ internal sealed partial class DomViewModel
     private bool WasScalePercentScrolled;
 
     // The dispose flag under its readable name.
-    internal bool IsDisposed => HAt8aiMxju;
+    private bool IsDisposed => HAt8aiMxju;
 
     // A connection that is up, for picking the active one.
     private static bool IsConnected(IExchangeUserConnection connection) => connection.Status == Braroro.Enums.ExchangeStatus.Connected;

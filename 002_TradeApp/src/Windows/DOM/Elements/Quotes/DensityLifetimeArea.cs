@@ -15,11 +15,7 @@ namespace TradeApp.Windows.DOM.Elements.Quotes;
 internal sealed class DensityLifetimeArea : VisualArea
 {
     private readonly DOMWindow _dom;
-    /// <summary>
-    /// Replaced pens are kept here instead of disposed at once, since render commands already built
-    /// may still reference them; all are freed in Dispose.
-    /// </summary>
-    private readonly List<SKPaint> _disposablePaints = [];
+    /// <summary>The DOM's own text paint (its TextPaints, shared by its views and areas), freed by none of them.</summary>
     private SKPaint? _textPen;
     private float _rowPadding;
 
@@ -49,14 +45,6 @@ internal sealed class DensityLifetimeArea : VisualArea
         // must run after the quotes area has its bounds.
         SetRect(new SKRect(bounds.Left - width, 0, bounds.Left, Parent.Rect.Height));
         base.UpdateBounds();
-    }
-
-    public override void Dispose()
-    {
-        base.Dispose();
-        _textPen?.Dispose();
-        foreach (var paint in _disposablePaints)
-            paint.Dispose();
     }
 
     internal void OnUpdateSettingsColors()
@@ -110,9 +98,6 @@ internal sealed class DensityLifetimeArea : VisualArea
             fontSize,
             viewModel.NormalTypeFace,
             viewModel.NormalTypeFaceFamilyName);
-        // Updating font and colors each create a new pen, so each update retires the previous one.
-        if (_textPen != null)
-            _disposablePaints.Add(_textPen);
         _textPen = textPen;
     }
 }
