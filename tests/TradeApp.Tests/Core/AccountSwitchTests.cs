@@ -78,7 +78,7 @@ public sealed class AccountSwitchTests : IDisposable
         {
             ProgramCore.IsAuthorization = true;
             ProgramCore.ResumeCryptoProfileSaves();
-            (window.Host as Window)?.Close();
+            ProgramCore.DockingManager.GetFactory().RemoveWindow(window);
             HeadlessSetup.ForgetSavedLayout();
         }
         Assert.Equal(1, restarts);

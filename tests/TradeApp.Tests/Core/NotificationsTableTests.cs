@@ -87,6 +87,6 @@ public sealed class NotificationsTableTests : IDisposable
         var headers = host.GetVisualDescendants().OfType<NotificationsTable>().Single().GetVisualDescendants()
             .OfType<ContentControl>().Where(x => x.GetType().Name == "DataGridColumnHeader").Select(x => (x.Content as TextBlock)?.Text);
         Assert.Contains("NotificationColumnTitle", headers);
-        host.Close();
+        ProgramCore.DockingManager.GetFactory().RemoveWindow(window);
     }
 }

@@ -25,6 +25,8 @@ public sealed class SupportReportTests
 
         var report = Path.Combine(Directory.CreateTempSubdirectory("core-report-").FullName, "report.zip");
         ProgramCore.ExportSupportReport(report);
+        // The text stood in for the session's layout.db, which later saves of the layout must find a database.
+        HeadlessSetup.ForgetSavedLayout();
 
         using var archive = ZipFile.OpenRead(report);
         var names = archive.Entries.Select(entry => entry.FullName).ToList();

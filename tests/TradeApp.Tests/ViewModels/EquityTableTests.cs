@@ -29,7 +29,7 @@ public sealed class EquityTableTests
         Assert.Single(chart.YAxes);
         Assert.Equal([viewModel.NetPnLPoints, viewModel.GrossPnLPoints, viewModel.FeePoints],
             chart.Series.Select(x => x.Values));
-        host.Close();
+        ProgramCore.DockingManager.GetFactory().RemoveWindow(host.ViewModel!);
     }
 
     /// <summary>
@@ -65,7 +65,7 @@ public sealed class EquityTableTests
             .SelectMany(x => x.Values.Cast<LiveChartsCore.Kernel.Helpers.IVisualSeparator>())
             .Select(x => ((LiveChartsCore.Drawing.BaseLabelGeometry)x.Label!).Text).Where(x => x.Length > 0).ToList();
         Assert.True(labels.Count > 2 && labels.Distinct().Count() == labels.Count, string.Join(" | ", labels));
-        host.Close();
+        ProgramCore.DockingManager.GetFactory().RemoveWindow(host.ViewModel!);
     }
 
     /// <summary>Opens the equity table from the tables menu of a new main window, as a user does.</summary>

@@ -16,7 +16,8 @@ public sealed class AboutWindowTests
     public async Task TheHelpMenusAboutItemOpensTheAboutWindowWithTheProgramsVersion()
     {
         await HeadlessSetup.SignInAsync();
-        var host = (MainWindow)ProgramCore.DockingManager.CreateStartWindow()!.Host!;
+        var window = ProgramCore.DockingManager.CreateStartWindow()!;
+        var host = (MainWindow)window.Host!;
         Dispatcher.UIThread.RunJobs();
         var header = host.GetVisualDescendants().OfType<HeaderPanel>().Single();
         using var log = new ViewLog();
@@ -25,11 +26,11 @@ public sealed class AboutWindowTests
         var help = host.OwnedWindows.OfType<ContextMenuWindow>().Single(x => x.Status == ContextMenuWindow.ContextMenuStatus.Open);
         HeadlessSetup.Click(help.GetVisualDescendants().OfType<ContextMenuItem>().Single(x => x.Name == "AboutMenuItem").MainBtn);
         // The header sends the request through the docking manager's message loop, which posts the dialog.
-        var window = await HeadlessSetup.UntilAsync(() => host.OwnedWindows.OfType<AboutWindow>().FirstOrDefault());
+        var about = await HeadlessSetup.UntilAsync(() => host.OwnedWindows.OfType<AboutWindow>().FirstOrDefault());
 
-        Assert.Contains(window.GetVisualDescendants().OfType<TextBlock>(), x => x.Text == $"TradeApp {ProgramCore.Version}");
-        window.Close();
-        host.Close();
+        Assert.Contains(about.GetVisualDescendants().OfType<TextBlock>(), x => x.Text == $"TradeApp {ProgramCore.Version}");
+        about.Close();
         log.AssertNone();
+        ProgramCore.DockingManager.GetFactory().RemoveWindow(window);
     }
 }

@@ -54,6 +54,6 @@ public sealed class CancelAllOrdersTests
         await HeadlessSetup.UntilAsync(() => Own() is null or { Status: OrderStatus.Cancelled } ? button : null);
         // The exchange's confirmation takes it out of the orders the header counts (other tests' may stay).
         await HeadlessSetup.UntilAsync(() => TradingCore.TradingSystem.GetOrders(connection, symbol).Any(o => o.ClientID == order.ClientID) ? null : button);
-        host.Close();
+        ProgramCore.DockingManager.GetFactory().RemoveWindow(window);
     }
 }

@@ -40,7 +40,7 @@ public sealed class ChartNewTests
         Assert.Equal(time, standIn[0].GetInt64());
         Assert.Equal(decimal.Parse(standIn[1].GetString()!, CultureInfo.InvariantCulture), kline.OpenPrice);
         Assert.Equal(decimal.Parse(standIn[4].GetString()!, CultureInfo.InvariantCulture), kline.ClosePrice);
-        ((Window)window.Host!).Close();
+        ProgramCore.DockingManager.GetFactory().RemoveWindow(window);
     }
 
     /// <summary>After its first frame the chart's render thread builds its candles (middle layer) again as the stand-in trades.</summary>
@@ -61,7 +61,7 @@ public sealed class ChartNewTests
         await Task.Delay(1100, TestContext.Current.CancellationToken);
         var statistics = metrics.TryComplete(Stopwatch.GetTimestamp(), 0)!;
         Assert.True(statistics.Timings[(int)RenderTimingStage.Middle].Samples > 0, "the candles were not drawn again");
-        ((Window)window.Host!).Close();
+        ProgramCore.DockingManager.GetFactory().RemoveWindow(window);
     }
 
     /// <summary>The main window's chart button opens a chart, and the symbol selector gives it the stand-in's BTCUSDT future; it waits for the first frame.</summary>

@@ -58,6 +58,7 @@ public sealed class ClosingConfirmationTests
             HeadlessSetup.Click(workspace.CloseWorkspaceButton);
             Assert.False(floating.IsVisible);
             Assert.True(host.IsVisible);
+            factory.RemoveWindow(window);
         }
         finally
         {

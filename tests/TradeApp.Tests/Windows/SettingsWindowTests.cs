@@ -29,7 +29,8 @@ public sealed class SettingsWindowTests
     public async Task TheGearOpensOneSettingsWindowWhosePagesAllLoad()
     {
         await HeadlessSetup.SignInAsync();
-        var host = (MainWindow)ProgramCore.DockingManager.CreateStartWindow()!.Host!;
+        var start = ProgramCore.DockingManager.CreateStartWindow()!;
+        var host = (MainWindow)start.Host!;
         Dispatcher.UIThread.RunJobs();
         var header = host.GetVisualDescendants().OfType<HeaderPanel>().Single();
         using var log = new ViewLog();
@@ -53,7 +54,7 @@ public sealed class SettingsWindowTests
         window.Close();
         Dispatcher.UIThread.RunJobs();
         Assert.Null(SettingsWindow.Instance);
-        host.Close();
+        ProgramCore.DockingManager.GetFactory().RemoveWindow(start);
     }
 
     /// <summary>Job 19: a key pressed in a row of the hot-keys page becomes that row's command's key,

@@ -51,7 +51,7 @@ public sealed class TablesMenuTests
              typeof(PositionsTableViewModel), typeof(OrdersTableViewModel), typeof(DealsTableViewModel), typeof(EquityTableViewModel),
              typeof(ListingsTableViewModel), typeof(AlertsWindowViewModel), typeof(NotificationsTableViewModel), typeof(TradeTapeViewModel)],
             documents.Select(x => x.GetType()));
-        host.Close();
+        ProgramCore.DockingManager.GetFactory().RemoveWindow(window);
     }
 
     /// <summary>Job 11: the positions table's hot key opens the tables widget on the positions table.</summary>
@@ -69,6 +69,6 @@ public sealed class TablesMenuTests
         Assert.True(widget.IsVisible);
         Assert.Equal(TableType.Positions, widget.ViewModel!.SelectedTable);
         widget.Close();
-        ((MainWindow)window.Host!).Close();
+        ProgramCore.DockingManager.GetFactory().RemoveWindow(window);
     }
 }

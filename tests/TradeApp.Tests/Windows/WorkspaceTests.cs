@@ -46,7 +46,7 @@ public sealed class WorkspaceTests
 
         Assert.Equal(3, tabs.VisibleDockables!.Count);
         Assert.IsType<TabGroupViewModel>(tabs.VisibleDockables[2]);
-        (window.Host as Window)?.Close();
+        factory.RemoveWindow(window);
     }
 
     [AvaloniaFact]
@@ -69,8 +69,9 @@ public sealed class WorkspaceTests
         var documents = restored.MainLayout!.Windows!.SelectMany(x => DockFactory.FindAllWindowDocuments(x.Layout)).ToList();
         Assert.Contains(documents, x => x is DomViewModel);
         Assert.Contains(documents, x => x is ChartViewModelNew);
-        foreach (var host in restored.MainLayout.Windows.Append(window))
-            (host.Host as Window)?.Close();
+        foreach (var host in restored.MainLayout.Windows.ToList())
+            restored.RemoveWindow(host);
+        factory.RemoveWindow(window);
         HeadlessSetup.ForgetSavedLayout();
     }
 
@@ -84,10 +85,10 @@ public sealed class WorkspaceTests
         manager.OpenDom(window);
         Dispatcher.UIThread.RunJobs();
         manager.GetFactory().SaveToDB(true, true);
-        (window.Host as Window)?.Close();
         var path = Path.Combine(Directory.CreateTempSubdirectory("layout-").FullName, LayoutDBContext.DBFileName);
         SqliteConnection.ClearAllPools();
         File.Copy(LayoutDBContext.DefaultFilePath, path);
+        manager.GetFactory().RemoveWindow(window);
         HeadlessSetup.ForgetSavedLayout();
 
         var factory = manager.GetFactory();
@@ -99,7 +100,7 @@ public sealed class WorkspaceTests
             var started = factory.MainLayout.Windows!.Except(before).ToList();
             Assert.Contains(started.SelectMany(x => DockFactory.FindAllWindowDocuments(x.Layout)), x => x is DomViewModel);
             foreach (var opened in started)
-                (opened.Host as Window)?.Close();
+                factory.RemoveWindow(opened);
         }
         finally
         {
@@ -130,8 +131,8 @@ public sealed class WorkspaceTests
         Assert.Same(tab, factory.GetActiveTabDocumentDock(floating)!.ActiveDockable);
         ProgramCore.DockingManager.OpenGroupTab(floating);
         Assert.IsType<TabGroupViewModel>(factory.GetActiveTabDocumentDock(floating)!.VisibleDockables![^1]);
-        host.Close();
-        (window.Host as Window)?.Close();
+        factory.RemoveWindow(floating);
+        factory.RemoveWindow(window);
     }
 
     [AvaloniaFact]
@@ -149,7 +150,7 @@ public sealed class WorkspaceTests
 
         Assert.Equal(count + 1, tabs.VisibleDockables.Count);
         Assert.IsType<TabDocumentViewModel>(tabs.VisibleDockables[^1]);
-        host.Close();
+        ProgramCore.DockingManager.GetFactory().RemoveWindow(window);
     }
 
     [AvaloniaFact]
@@ -197,6 +198,6 @@ public sealed class WorkspaceTests
         // One new empty tab stays.
         var left = Assert.IsType<TabDocumentViewModel>(Assert.Single(tabs.VisibleDockables));
         Assert.DoesNotContain(left, new[] { tab, copy });
-        host.Close();
+        factory.RemoveWindow(window);
     }
 }

@@ -556,6 +556,8 @@ internal sealed class DockFactory : Factory, IDisposable
         // tree can still be walked.
         DisposeWindowDockables(window);
         base.RemoveWindow(window);
+        // Its view model lets go of the trading system's and managers' events (MainWindowViewModel.Dispose).
+        (window as MainWindowViewModel)?.Dispose();
         _ = TabActiveDocuments.Remove(window);
         _ = ActiveDocuments.Remove(window);
     }
@@ -2693,7 +2695,8 @@ internal sealed class DockFactory : Factory, IDisposable
                 await Task.Delay(Math.Min(500, Math.Max(300, 100 * instruments))).ConfigureAwait(true);
                 Dispatcher.UIThread.Post(() =>
                 {
-                    window.MainWindow.Activate();
+                    // A window closed meanwhile has no host to activate.
+                    window.MainWindow?.Activate();
 
                     if (hasConnections is false) groupViewModel.OpenGroupsSelector();
                 });
