@@ -74,6 +74,7 @@ public sealed class DomStrategicOrdersTests
             }
             window.Close();
             dom.Dispose();
+            await connection.DisconnectAsync();
         }
     }
 }
