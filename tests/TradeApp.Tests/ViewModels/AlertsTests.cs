@@ -25,7 +25,6 @@ public sealed class AlertsTests
         var exchange = TradingCore.ExchangeStorage[ExchangeType.Binance];
         if (!exchange.SymbolStorage.GetSymbols(SymbolType.Spot).Any(s => s.Name == "ETHUSDT"))
             Assert.True(await exchange.ConnectMarketDataAsync(null!, new CancellationTokenSource(TimeSpan.FromSeconds(15))));
-        Assert.True(exchange.SymbolStorage.GetSymbols(SymbolType.Spot).Any(s => s.Name == "ETHUSDT"), $"DIAG md={exchange.MarketDataProvider.Status} en={exchange.MarketDataProvider.IsEnabled} spot={exchange.IsConnectSpot} fut={exchange.IsConnectFutures} nspot={exchange.SymbolStorage.GetSymbols(SymbolType.Spot).Count()} nfut={exchange.SymbolStorage.GetSymbols(SymbolType.Future).Count()} spots={string.Join(",", exchange.SymbolStorage.GetSymbols(SymbolType.Spot).Select(s => s.Name).Take(10))}");
         var symbol = exchange.SymbolStorage.GetSymbols(SymbolType.Spot).Single(s => s.Name == "ETHUSDT");
         var level = new PriceLevel(Guid.NewGuid(), symbol.Name, ExchangeType.Binance, SymbolType.Spot, PriceLevelType.Signal, DateTime.UtcNow, 100.5m,
             Colors.Red, 1, false, false, symbol.TickSizeCount, DashStyle.Solid);
