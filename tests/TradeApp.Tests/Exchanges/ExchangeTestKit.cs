@@ -49,6 +49,17 @@ internal static class ExchangeTestKit
         await exchange.DisconnectMarketDataAsync();
     }
 
+    /// <summary>
+    /// Takes a test's connection off again as the connections page removes one
+    /// (ConnectionSettingsViewModel.RemoveSelectedConnection): later tests find their exchange's accounts as before it.
+    /// </summary>
+    internal static async Task RemoveConnectionAsync(IExchangeUserConnection connection)
+    {
+        await connection.DisconnectAsync();
+        TradingCore.ExchangeStorage[connection.Type].UserConnections.Remove(connection.ID);
+        TradingCore.ExchangeUserConnectionStorage.Remove(connection.ID);
+    }
+
     /// <summary>Polls the condition until it holds, failing with the message after the given seconds.</summary>
     internal static async Task WaitForAsync(Func<bool> condition, string message = "timed out", int seconds = 15)
     {

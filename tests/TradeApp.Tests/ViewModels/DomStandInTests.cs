@@ -102,7 +102,7 @@ public sealed class DomStandInTests
             await connection.GetUserConnection(SymbolType.Future)!.CancelOrderAsync(placed, "test");
         window.Close();
         dom.Dispose();
-        await connection.DisconnectAsync();
+        await ExchangeTestKit.RemoveConnectionAsync(connection);
     }
 
     /// <summary>
@@ -217,7 +217,7 @@ public sealed class DomStandInTests
         popupWindow.Close();
         window.Close();
         dom.Dispose();
-        await connection.DisconnectAsync();
+        await ExchangeTestKit.RemoveConnectionAsync(connection);
     }
 
     /// <summary>The user's Binance connection on the stand-in, as the settings' Connections add and switch it on.</summary>

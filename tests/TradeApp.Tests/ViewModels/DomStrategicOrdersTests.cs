@@ -74,7 +74,7 @@ public sealed class DomStrategicOrdersTests
             }
             window.Close();
             dom.Dispose();
-            await connection.DisconnectAsync();
+            await ExchangeTestKit.RemoveConnectionAsync(connection);
         }
     }
 }

@@ -55,6 +55,6 @@ public sealed class CancelAllOrdersTests
         // The exchange's confirmation takes it out of the orders the header counts (other tests' may stay).
         await HeadlessSetup.UntilAsync(() => TradingCore.TradingSystem.GetOrders(connection, symbol).Any(o => o.ClientID == order.ClientID) ? null : button);
         ProgramCore.DockingManager.GetFactory().RemoveWindow(window);
-        await connection.DisconnectAsync();
+        await Exchanges.ExchangeTestKit.RemoveConnectionAsync(connection);
     }
 }

@@ -66,7 +66,7 @@ public sealed class BinanceConnectorTests
         var crossing = new Order(string.Empty, symbol, OrderType.Market, OrderSide.Buy, DateTime.UtcNow) { Quantity = 0.02m };
         await futures.PlaceNewOrderAsync(crossing, "test");
         await ExchangeTestKit.WaitForAsync(() => connection.Account.GetPosition(symbol)?.Quantity == symbol.GetLongQuantity(0.02m));
-        await connection.DisconnectAsync();
+        await ExchangeTestKit.RemoveConnectionAsync(connection);
     }
 
     /// <summary>
@@ -109,7 +109,7 @@ public sealed class BinanceConnectorTests
         Assert.True(await connection.ConnectAsync());
         Assert.Equal(ExchangeStatus.Connected, connection.Status);
         Assert.Equal(ConnectionStatus.Connected, connection.GetUserConnection(SymbolType.Future)!.Status);
-        await connection.DisconnectAsync();
+        await ExchangeTestKit.RemoveConnectionAsync(connection);
     }
 
     /// <summary>
@@ -154,7 +154,7 @@ public sealed class BinanceConnectorTests
         Assert.Equal((openTime, openPrice), (deal.OpenTime, deal.OpenPriceLong));
         Assert.InRange(deal.Profit, -1m, 1m);
         Assert.Equal(deal.Profit, Assert.Single(connection.Account.GetFinancialResults(), r => r.Symbol == symbol).FinRes);
-        await connection.DisconnectAsync();
+        await ExchangeTestKit.RemoveConnectionAsync(connection);
     }
 
     /// <summary>
@@ -201,6 +201,6 @@ public sealed class BinanceConnectorTests
             await ExchangeTestKit.WaitForAsync(() => connection.Account.GetOrders().Any(o => o.ClientID == order.ClientID && o.Status == OrderStatus.Filled),
                 $"the {side} stays open: {connection.Account.GetOrders().FirstOrDefault(o => o.ClientID == order.ClientID)?.Status}");
         }
-        await connection.DisconnectAsync();
+        await ExchangeTestKit.RemoveConnectionAsync(connection);
     }
 }
