@@ -86,6 +86,8 @@ internal static class ExchangeTestKit
     public static Symbol AddSymbol(ExchangeType exchangeType, string name, SymbolType type, decimal tickSize, decimal stepSize)
     {
         EnsureExchanges();
+        // The storage tells SymbolsManager of it, which keeps to the clock of the user's services.
+        TradeApp.Tests.TradingSystem.TestModeSetup.StartUserServices();
         var symbol = new Symbol(name, exchangeType, type) { TickSize = tickSize, StepSize = stepSize };
         symbol.Initialize(TradingCore.ExchangeStorage[exchangeType].MarketDataProvider);
         TradingCore.ExchangeStorage[exchangeType].SymbolStorage.AddRange([symbol], type, SymbolsStorageInsertMode.AddSingle);
