@@ -61,8 +61,8 @@ public sealed class AccountSwitchTests : IDisposable
         HeadlessSetup.ForgetSavedLayout();
         // The switch saves the notices table too: other tests' notices name exchanges (Prop) this session has not.
         ProgramCore.Notifier.TableNotifier.ClearNotificationRecords();
-        // A scheduled save of those notices that failed before is theirs, not this switch's.
-        TradeApp.TradingSystem.TradingCore.ExchangeStorage.ResumePendingSaves();
+        // A scheduled save that failed before (those notices, another test's DOM whose layout.db a test dropped) is theirs, not this switch's.
+        ProgramCore.ResumeCryptoProfileSaves();
         var window = ProgramCore.DockingManager.CreateStartWindow()!;
         var switcher = new CryptoAccountSwitch();
         var restarts = 0;
