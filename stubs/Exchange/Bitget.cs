@@ -62,6 +62,10 @@ internal sealed partial class Market
     {
         var query = request.Query.ToDictionary(x => x.Key, x => x.Value.ToString());
         var args = body.Length > 0 ? JsonNode.Parse(body)! : new JsonObject();
+        // Some POSTs carry their parameters in the query (futures modify-order).
+        foreach (var (key, value) in query)
+            if (args is JsonObject fields && !fields.ContainsKey(key))
+                fields[key] = value;
         var symbol = query.GetValueOrDefault("symbol") ?? (args as JsonObject)?["symbol"]?.ToString();
         var book = symbol is not null && _books.TryGetValue(symbol, out var entry) ? entry.Book : null;
         var name = path.Replace("/api/v2/spot/", "/", StringComparison.Ordinal).Replace("/api/v2/mix/", "/", StringComparison.Ordinal);
@@ -170,6 +174,10 @@ internal sealed partial class Market
                     return Find(args["orderId"]?.ToString(), args["clientOid"]?.ToString()) is { } order && Cancel(order)
                         ? BitgetReply(new JsonObject { ["orderId"] = Ms(order.Id), ["clientOid"] = order.ClientId })
                         : BitgetError(400, "43001", "The order does not exist");
+                case "/order/batch-cancel-orders" when args["orderList"] is null && args["orderIdList"] is null:
+                    // Without a list every order of the symbol is cancelled (the connector's cancel-all).
+                    return BitgetReply(BitgetBatch(_orders.Values.Where(o => (symbol is null || o.Symbol == symbol) && Cancel(o)).ToList()
+                        .Select(o => ((JsonNode)new JsonObject(), (Order?)o, true)).ToList()));
                 case "/trade/batch-cancel-order" or "/order/batch-cancel-orders":
                     var items = (args["orderList"] ?? args["orderIdList"]) as JsonArray ?? [];
                     var results = items.Select(x => (x!, Order: Find(x!["orderId"]?.ToString(), x["clientOid"]?.ToString()))).Select(x => (x.Item1, x.Order, Done: x.Order is not null && Cancel(x.Order))).ToList();
@@ -227,7 +235,7 @@ internal sealed partial class Market
         {
             ["side"] = old.Buy ? "buy" : "sell", ["orderType"] = "limit", ["force"] = old.TimeInForce == "GTX" ? "post_only" : "gtc", ["reduceOnly"] = old.ReduceOnly ? "YES" : "NO",
             ["clientOid"] = args["newClientOid"]?.ToString() is { Length: > 0 } id ? id : old.ClientId,
-            ["size"] = (args["newSize"] ?? args["size"])?.ToString() ?? D(old.Quantity - old.Filled), ["price"] = (args["newPrice"] ?? args["price"])?.ToString() ?? D(old.Price),
+            ["size"] = (args["newSize"] ?? args["newQuantity"] ?? args["size"])?.ToString() ?? D(old.Quantity - old.Filled), ["price"] = (args["newPrice"] ?? args["price"])?.ToString() ?? D(old.Price),
         }, old.Id);
         return (order, order is not null);
     }
@@ -470,13 +478,22 @@ internal sealed partial class Market
                 });
         }
 
-        Send("orders", new JsonArray(BitgetOrder(order, fill)));
+        var update = BitgetOrder(order, fill);
+        // The spot socket gives a priced buy's size in the quote coin (the connector divides it by the price).
+        if (!_futures && order.Buy && order.Price != 0)
+            update["size"] = D(order.Quantity * order.Price);
+        Send("orders", new JsonArray(update));
         if (fill is null)
             return;
-        Send("fill", new JsonArray(BitgetFill(_accountFills.Count, order, fill, Clock.Now)));
+        var filled = BitgetFill(_accountFills.Count, order, fill, Clock.Now);
+        // The spot socket's fill carries its fee detail in an array (REST's, one object).
+        if (!_futures)
+            filled["feeDetail"] = new JsonArray(filled["feeDetail"]!.DeepClone());
+        Send("fill", new JsonArray(filled));
         if (_futures)
         {
-            Send("positions", new JsonArray(_positions.Where(p => p.Value.Amount != 0).Select(p => BitgetPosition(p.Key)).ToArray()));
+            // The socket's positions carry the leverage as a number (REST as text).
+            Send("positions", new JsonArray(_positions.Where(p => p.Value.Amount != 0).Select(p => BitgetPosition(p.Key)).Select(p => { p["leverage"] = int.Parse(p["leverage"]!.ToString(), CultureInfo.InvariantCulture); return p; }).ToArray()));
             Send("account", new JsonArray(BitgetFuturesAccount()));
         }
         else

@@ -5,7 +5,7 @@
 // it was started with: account, balances, positions, orders (limit and market, placed, matched
 // and cancelled on its own books), listen keys and the user streams (futures /private/ws/<key>,
 // spot websocket API userDataStream.subscribe.signature). Paths under /fapi, /public, /market
-// and /private are the futures market; the others the spot market.
+// and /private are the futures market; the others the spot market. Futures conditional orders: AlgoOrders.cs.
 // Other exchanges' dialects (Bybit.cs, Okx.cs, Bitget.cs, Mexc.cs) are served on ports of their own over these markets.
 using System.Collections.Concurrent;
 using System.Globalization;
@@ -36,7 +36,20 @@ public sealed class ExchangeOptions
     public string? HyperliquidUrl { get; init; }
     /// <summary>Where Aster's market data (Aster.cs) is served; none when null.</summary>
     public string? AsterUrl { get; init; }
-    /// <summary>The passphrase that goes with the key pair (OKX, Bitget).</summary>
+    /// <summary>The wallet whose agent approvals Aster's dialect accepts (none accepted when null).</summary>
+    public string? AsterWallet { get; init; }
+    /// <summary>Where Binance Alpha's market data (BinanceAlpha.cs) is served; none when null.</summary>
+    public string? BinanceAlphaUrl { get; init; }
+    /// <summary>Where the Gate.io dialect (GateIo.cs) is served; none when null.</summary>
+    public string? GateIoUrl { get; init; }
+    /// <summary>Where the KuCoin dialect (Kucoin.cs, spot and futures on one port) is served; none when null.</summary>
+    public string? KucoinUrl { get; init; }
+    /// <summary>Where BingX's, UpBit's, Coinbase's and Kraken's market data (BingX.cs, UpBit.cs, Coinbase.cs, Kraken.cs) are served; none when null.</summary>
+    public string? BingXUrl { get; init; }
+    public string? UpBitUrl { get; init; }
+    public string? CoinbaseUrl { get; init; }
+    public string? KrakenUrl { get; init; }
+    /// <summary>The passphrase that goes with the key pair (OKX, Bitget, KuCoin).</summary>
     public string Passphrase { get; init; } = "stand-in";
     /// <summary>A symbol (quoted in USDT) that both markets list once ListDelay has passed, as a new listing (shown as about to trade until then).</summary>
     public string? ListLater { get; init; }
@@ -48,7 +61,8 @@ public static class ExchangeApp
     public static WebApplication Build(ExchangeOptions options)
     {
         var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.UseUrls(new[] { options.Url, options.BybitUrl, options.OkxUrl, options.BitgetUrl, options.MexcUrl, options.HyperliquidUrl, options.AsterUrl }.OfType<string>().ToArray());
+        builder.WebHost.UseUrls(new[] { options.Url, options.BybitUrl, options.OkxUrl, options.BitgetUrl, options.MexcUrl, options.HyperliquidUrl, options.AsterUrl, options.BinanceAlphaUrl, options.KucoinUrl, options.GateIoUrl,
+            options.BingXUrl, options.UpBitUrl, options.CoinbaseUrl, options.KrakenUrl }.OfType<string>().ToArray());
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         var app = builder.Build();
         app.UseWebSockets();
@@ -80,7 +94,14 @@ public static class ExchangeApp
         if (options.MexcUrl is not null)
             Mexc.Map(app, options.MexcUrl, markets["spot"], markets["futures"]);
         if (options.HyperliquidUrl is not null) Hyperliquid.Map(app, options.HyperliquidUrl, markets["spot"], markets["futures"]);
-        if (options.AsterUrl is not null) Aster.Map(app, options.AsterUrl, markets["futures"]);
+        if (options.AsterUrl is not null) Aster.Map(app, options.AsterUrl, markets["spot"], markets["futures"], options.AsterWallet);
+        if (options.BinanceAlphaUrl is not null) BinanceAlpha.Map(app, options.BinanceAlphaUrl, markets["spot"]);
+        if (options.KucoinUrl is not null) Kucoin.Map(app, options.KucoinUrl, markets["spot"], markets["futures"]);
+        if (options.GateIoUrl is not null) GateIo.Map(app, options.GateIoUrl, markets["spot"], markets["futures"]);
+        if (options.BingXUrl is not null) BingX.Map(app, options.BingXUrl, markets["spot"], markets["futures"]);
+        if (options.UpBitUrl is not null) UpBit.Map(app, options.UpBitUrl, markets["spot"]);
+        if (options.CoinbaseUrl is not null) Coinbase.Map(app, options.CoinbaseUrl, markets["spot"]);
+        if (options.KrakenUrl is not null) Kraken.Map(app, options.KrakenUrl, markets["spot"], markets["futures"]);
         var timer = new Timer(_ => { foreach (var market in markets.Values) market.Tick(); }, null, 100, 100);
         app.Lifetime.ApplicationStopping.Register(() => timer.Dispose());
         if (options.ListLater is { } later)
@@ -143,7 +164,8 @@ internal sealed partial class Market
         }
     }
 
-    public (int, JsonNode) Rest(HttpRequest request)
+    /// <summary>Answers a REST call; one whose signature the dialect checked itself (signed) skips the key pair's checks.</summary>
+    public (int, JsonNode) Rest(HttpRequest request, bool signed = false)
     {
         var path = request.Path.Value!.Replace("/fapi/v2/", "/fapi/v1/").Replace("/fapi/v1/", "/").Replace("/api/v3/", "/").Replace("/sapi/v1/", "/");
         var query = request.Query.ToDictionary(x => x.Key, x => x.Value.ToString());
@@ -165,7 +187,7 @@ internal sealed partial class Market
                         .Select(t => (JsonNode)new JsonObject { ["a"] = t.Id, ["p"] = D(t.Price), ["q"] = D(t.Quantity), ["f"] = t.Id, ["l"] = t.Id, ["T"] = t.Time, ["m"] = t.BuyerIsMaker }).ToArray()));
                 case ("GET", "/openInterest"): return (200, new JsonObject { ["symbol"] = book!.Symbol, ["openInterest"] = D(Math.Abs(_positions.GetValueOrDefault(book.Symbol).Amount)), ["time"] = Clock.Now });
                 case (_, "/listenKey"):
-                    if (request.Headers["X-MBX-APIKEY"] != _options.ApiKey)
+                    if (!signed && request.Headers["X-MBX-APIKEY"] != _options.ApiKey)
                         return Error(401, -2015, "Invalid API-key, IP, or permissions for action.");
                     if (request.Method != "POST")
                         return (200, new JsonObject());
@@ -174,7 +196,7 @@ internal sealed partial class Market
                     return (200, new JsonObject { ["listenKey"] = key });
             }
 
-            if (CheckSigned(request) is { } refused)
+            if (!signed && CheckSigned(request) is { } refused)
                 return refused;
             switch (request.Method, path)
             {
@@ -184,7 +206,8 @@ internal sealed partial class Market
                 case ("GET", "/account/status"): return (200, new JsonObject { ["data"] = "Normal" });
                 case ("GET", "/account/apiRestrictions"): return (200, new JsonObject { ["enableReading"] = true, ["enableSpotAndMarginTrading"] = true, ["enableFutures"] = true, ["ipRestrict"] = false });
                 case ("GET", "/openOrders"): return (200, new JsonArray(_orders.Values.Where(o => o.Status is "NEW" or "PARTIALLY_FILLED" && (symbol is null || o.Symbol == symbol)).Select(OrderReply).ToArray()));
-                case ("GET", "/openAlgoOrders" or "/adlQuantile"): return (200, EmptyArray.DeepClone());
+                case ("GET", "/adlQuantile"): return (200, EmptyArray.DeepClone());
+                case ("GET", "/openAlgoOrders") or ("POST" or "DELETE", "/algoOrder") or ("DELETE", "/algoOpenOrders"): return AlgoOrders(request, path, book, symbol, query);
                 case ("GET", "/myTrades" or "/userTrades"):
                     return (200, new JsonArray(_accountFills.Where(f => f.Order.Symbol == symbol).Select(f => (JsonNode)new JsonObject
                     {
@@ -207,6 +230,11 @@ internal sealed partial class Market
                         ["cancelResult"] = "SUCCESS", ["newOrderResult"] = status == 200 ? "SUCCESS" : "FAILURE",
                         ["cancelResponse"] = OrderReply(replaced), ["newOrderResponse"] = placed,
                     });
+                case ("POST", "/batchOrders"):
+                    return (200, new JsonArray(JsonNode.Parse(query.GetValueOrDefault("batchOrders") ?? "[]")!.AsArray().Select(x =>
+                        x!.AsObject().ToDictionary(p => p.Key, p => p.Value?.ToString() ?? string.Empty) is var placed && _books.TryGetValue(placed.GetValueOrDefault("symbol") ?? string.Empty, out var target)
+                            ? PlaceOrder(target.Book, placed).Item2
+                            : Error(400, -1121, "Invalid symbol.").Item2).ToArray()));
                 case ("PUT", "/batchOrders"):
                     // Each order keeps its id and client id, at its new price and quantity.
                     return (200, new JsonArray(JsonNode.Parse(query.GetValueOrDefault("batchOrders") ?? "[]")!.AsArray().Select(x =>
@@ -218,8 +246,9 @@ internal sealed partial class Market
                             }, old.Id).Item2
                             : Error(400, -2011, "Unknown order sent.").Item2).ToArray()));
                 case ("DELETE", "/batchOrders"):
-                    var ids = JsonNode.Parse(query.GetValueOrDefault("orderIdList") ?? "[]")!.AsArray().Select(x => (x!.ToString(), (string?)null))
-                        .Concat(JsonNode.Parse(query.GetValueOrDefault("origClientOrderIdList") ?? "[]")!.AsArray().Select(x => ((string?)null, x!.ToString())));
+                    // A list is sent bracketed and comma-joined, its ids quoted (["a","b"]) or not ([a,b], as the terminal sends them).
+                    string[] List(string key) => (query.GetValueOrDefault(key) ?? string.Empty).Trim('[', ']').Split(',', StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim('"')).ToArray();
+                    var ids = List("orderIdList").Select(x => (x, (string?)null)).Concat(List("origClientOrderIdList").Select(x => ((string?)null, x)));
                     return (200, new JsonArray(ids.Select(x => Find(x.Item1, x.Item2) is { } o && Cancel(o) ? OrderReply(o) : Error(400, -2011, "Unknown order sent.").Item2).ToArray()));
                 case ("DELETE", "/openOrders" or "/allOpenOrders"):
                     var cancelled = _orders.Values.Where(o => o.Symbol == symbol && Cancel(o)).ToList();
@@ -426,6 +455,7 @@ internal sealed partial class Market
                 var lastTrade = book.Trades.Count > 0 ? book.Trades[^1].Id : 0;
                 if (_ticks % 3 == 0)
                     Settle(maker.Step());
+                TriggerAlgoOrders(book, lastTrade);
                 var name = book.Symbol.ToLowerInvariant();
                 if (book.TakeChanges() is var (first, last, previous, bids, asks))
                 {
@@ -439,7 +469,7 @@ internal sealed partial class Market
                     // between two events lies within the next one (U <= lastUpdateId <= u).
                     if (_futures)
                         depth["pu"] = previous;
-                    Broadcast([name + "@depth@100ms", name + "@depth@0ms", name + "@depth@500ms", name + "@depth"], depth);
+                    Broadcast([name + "@depth@100ms", name + "@depth@0ms", name + "@depth@500ms", name + "@depth", name + "@fulldepth@100ms"], depth);
                     Broadcast([name + "@bookTicker"], new JsonObject
                     {
                         ["e"] = "bookTicker", ["u"] = last, ["s"] = book.Symbol, ["b"] = D(book.BestBid ?? 0), ["B"] = D(book.Levels(true, 1).FirstOrDefault().Quantity),

@@ -3,7 +3,11 @@
 //       [--bybit-url http://127.0.0.1:5091] [--okx-url http://127.0.0.1:5092]
 //       [--bitget-url http://127.0.0.1:5093] [--passphrase P] [--list-later SYMBOLUSDT [--list-delay SECONDS]]
 //       [--mexc-url http://127.0.0.1:5094]
-//       [--hyperliquid-url http://127.0.0.1:5096] [--aster-url http://127.0.0.1:5099]
+//       [--hyperliquid-url http://127.0.0.1:5096] [--aster-url http://127.0.0.1:5099 [--aster-wallet 0xADDRESS]]
+//       [--binancealpha-url http://127.0.0.1:5100]
+//       [--kucoin-url http://127.0.0.1:5101]
+//       [--gateio-url http://127.0.0.1:5106]
+//       [--bingx-url http://127.0.0.1:5102] [--upbit-url http://127.0.0.1:5103] [--coinbase-url http://127.0.0.1:5104] [--kraken-url http://127.0.0.1:5105]
 //   (each other exchange's dialect is served on its own port only when its option is given)
 // Without a key pair it makes one and prints it; signed calls take only that pair. --list-later
 // lists one more symbol on both markets after the delay (60 s unless given).
@@ -23,6 +27,14 @@ var options = new ExchangeOptions
     MexcUrl = Arg("--mexc-url"),
     HyperliquidUrl = Arg("--hyperliquid-url"),
     AsterUrl = Arg("--aster-url"),
+    AsterWallet = Arg("--aster-wallet"),
+    BinanceAlphaUrl = Arg("--binancealpha-url"),
+    KucoinUrl = Arg("--kucoin-url"),
+    GateIoUrl = Arg("--gateio-url"),
+    BingXUrl = Arg("--bingx-url"),
+    UpBitUrl = Arg("--upbit-url"),
+    CoinbaseUrl = Arg("--coinbase-url"),
+    KrakenUrl = Arg("--kraken-url"),
     Passphrase = Arg("--passphrase") ?? "stand-in",
     ListLater = Arg("--list-later"),
     ListDelay = TimeSpan.FromSeconds(double.Parse(Arg("--list-delay") ?? "60", System.Globalization.CultureInfo.InvariantCulture)),
@@ -30,5 +42,5 @@ var options = new ExchangeOptions
 var app = ExchangeApp.Build(options);
 await app.StartAsync();
 Console.WriteLine($"Stand-in exchange (Binance spot and futures; other dialects as given) on {string.Join(", ", app.Urls)}");
-Console.WriteLine($"API key: {options.ApiKey}\nSecret key: {options.SecretKey}\nPassphrase (OKX, Bitget): {options.Passphrase}");
+Console.WriteLine($"API key: {options.ApiKey}\nSecret key: {options.SecretKey}\nPassphrase (OKX, Bitget, KuCoin): {options.Passphrase}");
 await app.WaitForShutdownAsync();

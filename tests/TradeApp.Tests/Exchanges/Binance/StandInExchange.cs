@@ -15,7 +15,7 @@ namespace TradeApp.Tests.Exchanges.Binance;
 /// <summary>
 /// The stand-in exchange (stubs/Exchange), started once in this process on a free port that
 /// TRADEAPP_BINANCE_ENDPOINT names before the connector first reads it (BinanceConsts reads it once);
-/// likewise the Bybit, OKX and Bitget dialects, each on its own port (TRADEAPP_BYBIT_ENDPOINT, ...).
+/// likewise the Bybit, OKX, Bitget, MEXC, Hyperliquid, Aster and Binance Alpha dialects, each on its own port (TRADEAPP_BYBIT_ENDPOINT, ...).
 /// </summary>
 internal static class StandInExchange
 {
@@ -28,6 +28,13 @@ internal static class StandInExchange
     private static readonly string BitgetUrl = FreeUrl();
     private static readonly string MexcUrl = FreeUrl();
     private static readonly string HyperliquidUrl = FreeUrl();
+    private static readonly string AsterUrl = FreeUrl();
+    private static readonly string BinanceAlphaUrl = FreeUrl();
+    /// <summary>The wallet whose agent approvals the Aster dialect accepts.</summary>
+    internal static readonly Nethereum.Signer.EthECKey AsterWallet = new(new string('1', 64));
+    private static readonly string KucoinUrl = FreeUrl();
+    private static readonly string GateIoUrl = FreeUrl();
+    private static readonly (string BingX, string UpBit, string Coinbase, string Kraken) MarketDataUrls = (FreeUrl(), FreeUrl(), FreeUrl(), FreeUrl());
     private static readonly Lazy<Task<WebApplication>> Server;
     private static bool _started;
 
@@ -39,9 +46,18 @@ internal static class StandInExchange
             foreach (var dialect in new[] { new ExchangeOptions { Url = FreeUrl(), BybitUrl = BybitUrl, ApiKey = ApiKey, SecretKey = SecretKey },
                          new ExchangeOptions { Url = FreeUrl(), OkxUrl = OkxUrl, ApiKey = ApiKey, SecretKey = SecretKey, Passphrase = Passphrase },
                          new ExchangeOptions { Url = FreeUrl(), BitgetUrl = BitgetUrl, ApiKey = ApiKey, SecretKey = SecretKey, Passphrase = Passphrase },
-                         new ExchangeOptions { Url = FreeUrl(), MexcUrl = MexcUrl, ApiKey = ApiKey, SecretKey = SecretKey } })
+                         new ExchangeOptions { Url = FreeUrl(), MexcUrl = MexcUrl, ApiKey = ApiKey, SecretKey = SecretKey },
+                         new ExchangeOptions { Url = FreeUrl(), KucoinUrl = KucoinUrl, ApiKey = ApiKey, SecretKey = SecretKey, Passphrase = Passphrase } })
                 await ExchangeApp.Build(dialect).StartAsync();
             await ExchangeApp.Build(new ExchangeOptions { Url = FreeUrl(), HyperliquidUrl = HyperliquidUrl, ApiKey = ApiKey, SecretKey = SecretKey }).StartAsync();
+            await ExchangeApp.Build(new ExchangeOptions { Url = FreeUrl(), AsterUrl = AsterUrl, AsterWallet = AsterWallet.GetPublicAddress(), ApiKey = ApiKey, SecretKey = SecretKey }).StartAsync();
+            await ExchangeApp.Build(new ExchangeOptions { Url = FreeUrl(), BinanceAlphaUrl = BinanceAlphaUrl, ApiKey = ApiKey, SecretKey = SecretKey }).StartAsync();
+            await ExchangeApp.Build(new ExchangeOptions { Url = FreeUrl(), GateIoUrl = GateIoUrl, ApiKey = ApiKey, SecretKey = SecretKey }).StartAsync();
+            await ExchangeApp.Build(new ExchangeOptions
+            {
+                Url = FreeUrl(), ApiKey = ApiKey, SecretKey = SecretKey,
+                BingXUrl = MarketDataUrls.BingX, UpBitUrl = MarketDataUrls.UpBit, CoinbaseUrl = MarketDataUrls.Coinbase, KrakenUrl = MarketDataUrls.Kraken,
+            }).StartAsync();
             var app = ExchangeApp.Build(new ExchangeOptions { Url = Url, ApiKey = ApiKey, SecretKey = SecretKey, Seed = 11 });
             await app.StartAsync();
             return app;
@@ -64,6 +80,14 @@ internal static class StandInExchange
         Environment.SetEnvironmentVariable("TRADEAPP_BITGET_ENDPOINT", BitgetUrl);
         Environment.SetEnvironmentVariable("TRADEAPP_MEXC_ENDPOINT", MexcUrl);
         Environment.SetEnvironmentVariable("TRADEAPP_HYPERLIQUID_ENDPOINT", HyperliquidUrl);
+        Environment.SetEnvironmentVariable("TRADEAPP_ASTER_ENDPOINT", AsterUrl);
+        Environment.SetEnvironmentVariable("TRADEAPP_BINANCEALPHA_ENDPOINT", BinanceAlphaUrl);
+        Environment.SetEnvironmentVariable("TRADEAPP_KUCOIN_ENDPOINT", KucoinUrl);
+        Environment.SetEnvironmentVariable("TRADEAPP_GATEIO_ENDPOINT", GateIoUrl);
+        Environment.SetEnvironmentVariable("TRADEAPP_BINGX_ENDPOINT", MarketDataUrls.BingX);
+        Environment.SetEnvironmentVariable("TRADEAPP_UPBIT_ENDPOINT", MarketDataUrls.UpBit);
+        Environment.SetEnvironmentVariable("TRADEAPP_COINBASE_ENDPOINT", MarketDataUrls.Coinbase);
+        Environment.SetEnvironmentVariable("TRADEAPP_KRAKEN_ENDPOINT", MarketDataUrls.Kraken);
     }
 
     /// <summary>
