@@ -78,7 +78,7 @@ public sealed class ChartNewTests
         host.MouseMove(view.TranslatePoint(point, host)!.Value, RawInputModifiers.None);
         for (var end = DateTime.UtcNow.AddSeconds(5); view.LastPosition != point; await Task.Delay(20))
             Assert.True(DateTime.UtcNow < end, "the pointer move never reached the crosshair");
-        host.Close();
+        ProgramCore.DockingManager.GetFactory().RemoveWindow(window);
     }
 
     /// <summary>The main window's chart button opens a chart, and the symbol selector gives it the stand-in's BTCUSDT future; it waits for the first frame.</summary>
