@@ -53,7 +53,7 @@ internal static class ExchangeTestKit
         await account.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.Market, OrderSide.Buy, DateTime.UtcNow) { Quantity = 0.02m }, "test");
         await WaitForAsync(() => connection.Account.GetPosition(symbol)?.Quantity == symbol.GetLongQuantity(0.02m), "no position");
 
-        await connection.DisconnectAsync();
+        await RemoveConnectionAsync(connection);
         await exchange.DisconnectMarketDataAsync();
     }
 
@@ -84,11 +84,24 @@ internal static class ExchangeTestKit
         Func<string, ExchangeCredential, IUserConnectionSettings> settingsFactory, ExchangeCredential wrong, ExchangeCredential right)
     {
         var exchange = await StandInAsync(exchangeType);
-        Assert.False(await exchange.AddUserConnection(settingsFactory("wrong", wrong)).ConnectAsync());
+        var refused = exchange.AddUserConnection(settingsFactory("wrong", wrong));
+        Assert.False(await refused.ConnectAsync());
+        await RemoveConnectionAsync(refused);
         var connection = exchange.AddUserConnection(settingsFactory("stand-in", right));
         Assert.True(await connection.ConnectAsync());
         await WaitForAsync(() => connection.Status == ExchangeStatus.Connected, "not connected");
         return (exchange, connection);
+    }
+
+    /// <summary>
+    /// Takes a test's connection off again as the connections page removes one
+    /// (ConnectionSettingsViewModel.RemoveSelectedConnection): later tests find their exchange's accounts as before it.
+    /// </summary>
+    internal static async Task RemoveConnectionAsync(IExchangeUserConnection connection)
+    {
+        await connection.DisconnectAsync();
+        TradingCore.ExchangeStorage[connection.Type].UserConnections.Remove(connection.ID);
+        TradingCore.ExchangeUserConnectionStorage.Remove(connection.ID);
     }
 
     /// <summary>Polls the condition until it holds, failing with the message after the given seconds.</summary>
@@ -117,6 +130,8 @@ internal static class ExchangeTestKit
     public static Symbol AddSymbol(ExchangeType exchangeType, string name, SymbolType type, decimal tickSize, decimal stepSize)
     {
         EnsureExchanges();
+        // The storage tells SymbolsManager of it, which keeps to the clock of the user's services.
+        TradeApp.Tests.TradingSystem.TestModeSetup.StartUserServices();
         // Trading when registered: a symbol about to trade, added to a connected market data, has its listing watched.
         var symbol = new Symbol(name, exchangeType, type) { TickSize = tickSize, StepSize = stepSize, Status = TradeStatus.Trading };
         symbol.Initialize(TradingCore.ExchangeStorage[exchangeType].MarketDataProvider);

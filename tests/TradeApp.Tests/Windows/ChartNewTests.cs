@@ -45,7 +45,7 @@ public sealed class ChartNewTests
         Assert.Equal(time, standIn[0].GetInt64());
         Assert.Equal(decimal.Parse(standIn[1].GetString()!, CultureInfo.InvariantCulture), kline.OpenPrice);
         Assert.Equal(decimal.Parse(standIn[4].GetString()!, CultureInfo.InvariantCulture), kline.ClosePrice);
-        ((Window)window.Host!).Close();
+        ProgramCore.DockingManager.GetFactory().RemoveWindow(window);
     }
 
     /// <summary>After its first frame the chart's render thread builds its candles (middle layer) again as the stand-in trades.</summary>
@@ -66,7 +66,7 @@ public sealed class ChartNewTests
         await Task.Delay(1100, TestContext.Current.CancellationToken);
         var statistics = metrics.TryComplete(Stopwatch.GetTimestamp(), 0)!;
         Assert.True(statistics.Timings[(int)RenderTimingStage.Middle].Samples > 0, "the candles were not drawn again");
-        ((Window)window.Host!).Close();
+        ProgramCore.DockingManager.GetFactory().RemoveWindow(window);
     }
 
     /// <summary>A pointer move over the chart reaches its view, as the point its crosshair is drawn at (the view handles the pointer messages off the UI thread).</summary>
@@ -80,7 +80,7 @@ public sealed class ChartNewTests
         host.MouseMove(view.TranslatePoint(point, host)!.Value, RawInputModifiers.None);
         for (var end = DateTime.UtcNow.AddSeconds(5); view.LastPosition != point; await Task.Delay(20))
             Assert.True(DateTime.UtcNow < end, "the pointer move never reached the crosshair");
-        host.Close();
+        ProgramCore.DockingManager.GetFactory().RemoveWindow(window);
     }
 
     /// <summary>
@@ -111,8 +111,8 @@ public sealed class ChartNewTests
             if (left != 0)
                 await futures.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.Market, left > 0 ? OrderSide.Sell : OrderSide.Buy, DateTime.UtcNow)
                     { Quantity = symbol.GetRealQuantity(Math.Abs(left)) }, "test");
-            await connection.DisconnectAsync();
-            ((Window)window.Host!).Close();
+            await ExchangeTestKit.RemoveConnectionAsync(connection);
+            ProgramCore.DockingManager.GetFactory().RemoveWindow(window);
         }
     }
 

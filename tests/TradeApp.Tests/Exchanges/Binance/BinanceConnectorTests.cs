@@ -66,6 +66,7 @@ public sealed class BinanceConnectorTests
         var crossing = new Order(string.Empty, symbol, OrderType.Market, OrderSide.Buy, DateTime.UtcNow) { Quantity = 0.02m };
         await futures.PlaceNewOrderAsync(crossing, "test");
         await ExchangeTestKit.WaitForAsync(() => connection.Account.GetPosition(symbol)?.Quantity == symbol.GetLongQuantity(0.02m));
+        await ExchangeTestKit.RemoveConnectionAsync(connection);
     }
 
     /// <summary>
@@ -108,6 +109,7 @@ public sealed class BinanceConnectorTests
         Assert.True(await connection.ConnectAsync());
         Assert.Equal(ExchangeStatus.Connected, connection.Status);
         Assert.Equal(ConnectionStatus.Connected, connection.GetUserConnection(SymbolType.Future)!.Status);
+        await ExchangeTestKit.RemoveConnectionAsync(connection);
     }
 
     /// <summary>
@@ -152,6 +154,7 @@ public sealed class BinanceConnectorTests
         Assert.Equal((openTime, openPrice), (deal.OpenTime, deal.OpenPriceLong));
         Assert.InRange(deal.Profit, -1m, 1m);
         Assert.Equal(deal.Profit, Assert.Single(connection.Account.GetFinancialResults(), r => r.Symbol == symbol).FinRes);
+        await ExchangeTestKit.RemoveConnectionAsync(connection);
     }
 
     /// <summary>
@@ -190,8 +193,8 @@ public sealed class BinanceConnectorTests
         }
         finally
         {
-            await connection.DisconnectAsync();
-            await listing.DisconnectAsync();
+            await ExchangeTestKit.RemoveConnectionAsync(connection);
+            await ExchangeTestKit.RemoveConnectionAsync(listing);
         }
     }
 
@@ -239,5 +242,6 @@ public sealed class BinanceConnectorTests
             await ExchangeTestKit.WaitForAsync(() => connection.Account.GetOrders().Any(o => o.ClientID == order.ClientID && o.Status == OrderStatus.Filled),
                 $"the {side} stays open: {connection.Account.GetOrders().FirstOrDefault(o => o.ClientID == order.ClientID)?.Status}");
         }
+        await ExchangeTestKit.RemoveConnectionAsync(connection);
     }
 }

@@ -64,11 +64,19 @@ internal static class StandInExchange
         });
     }
 
+    /// <summary>
+    /// A free port under the system's ephemeral range (from 32768): the stand-ins bind theirs only at the first
+    /// test that needs them, and a port the system handed out meanwhile to an outgoing connection could be taken.
+    /// </summary>
     private static string FreeUrl()
     {
-        using var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        return $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
+        while (true)
+        {
+            using var probe = new TcpListener(IPAddress.Loopback, Random.Shared.Next(20_000, 32_000));
+            try { probe.Start(); }
+            catch (SocketException) { continue; }
+            return $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
+        }
     }
 
     [ModuleInitializer]
