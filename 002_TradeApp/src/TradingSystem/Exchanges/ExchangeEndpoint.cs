@@ -6,6 +6,10 @@ namespace TradeApp.TradingSystem.Exchanges;
 /// </summary>
 internal static class ExchangeEndpoint
 {
+    /// <summary>The server the setting names (a base URL such as http://127.0.0.1:5090), or null when it names none.</summary>
+    internal static Uri? Server(string setting) =>
+        Uri.TryCreate(Environment.GetEnvironmentVariable(setting), UriKind.Absolute, out var server) ? server : null;
+
     /// <summary>
     /// The address as it stands, or, with a server set, the same path on that server (ws:// for a
     /// websocket on an http server).

@@ -9,8 +9,7 @@ internal static class AsterConsts
     /// TRADEAPP_ASTER_ENDPOINT (a base URL such as http://127.0.0.1:5099) points every REST and
     /// websocket host below (and the agent approval's) at that one server, as BinanceConsts does for Binance.
     /// </summary>
-    private static readonly Uri? EndpointOverride =
-        Uri.TryCreate(Environment.GetEnvironmentVariable("TRADEAPP_ASTER_ENDPOINT"), UriKind.Absolute, out var endpoint) ? endpoint : null;
+    private static readonly Uri? EndpointOverride = ExchangeEndpoint.Server("TRADEAPP_ASTER_ENDPOINT");
 
     // REST URLs
     internal static readonly string DefaultFuturesRESTUrl = Endpoint("https://fapi.asterdex.com");

@@ -12,8 +12,7 @@ internal static class BinanceConsts
     /// TRADEAPP_BINANCE_ENDPOINT (a base URL such as http://127.0.0.1:5090) points the spot and
     /// futures REST and websocket addresses at that one server in place of the exchange's hosts.
     /// </summary>
-    private static readonly Uri? EndpointOverride =
-        Uri.TryCreate(Environment.GetEnvironmentVariable("TRADEAPP_BINANCE_ENDPOINT"), UriKind.Absolute, out var endpoint) ? endpoint : null;
+    private static readonly Uri? EndpointOverride = ExchangeEndpoint.Server("TRADEAPP_BINANCE_ENDPOINT");
     internal const int SocketConfirmationTimeout = 20;
     /// <summary>
     /// ADL quantiles refresh on the exchange every 30 s; the scheduler rebuilds at that pace and

@@ -9,8 +9,7 @@ internal static class BinanceAlphaConsts
     /// TRADEAPP_BINANCEALPHA_ENDPOINT (a base URL such as http://127.0.0.1:5100) points the REST host
     /// and the socket below at that one server, as BinanceConsts does for Binance.
     /// </summary>
-    private static readonly Uri? EndpointOverride =
-        Uri.TryCreate(Environment.GetEnvironmentVariable("TRADEAPP_BINANCEALPHA_ENDPOINT"), UriKind.Absolute, out var endpoint) ? endpoint : null;
+    private static readonly Uri? EndpointOverride = ExchangeEndpoint.Server("TRADEAPP_BINANCEALPHA_ENDPOINT");
 
     /// <summary>
     /// Byte pattern for locating the stream name in raw UTF-8 socket frames.

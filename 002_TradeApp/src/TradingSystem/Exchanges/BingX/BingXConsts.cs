@@ -12,8 +12,7 @@ namespace TradeApp.TradingSystem.Exchanges.BingX
         /// TRADEAPP_BINGX_ENDPOINT (a base URL such as http://127.0.0.1:5102) points the REST and
         /// websocket hosts below at that one server, as BinanceConsts does for Binance.
         /// </summary>
-        private static readonly Uri? EndpointOverride =
-            Uri.TryCreate(Environment.GetEnvironmentVariable("TRADEAPP_BINGX_ENDPOINT"), UriKind.Absolute, out var endpoint) ? endpoint : null;
+        private static readonly Uri? EndpointOverride = ExchangeEndpoint.Server("TRADEAPP_BINGX_ENDPOINT");
 
         /// <summary>Keeps the path and swaps scheme and authority for the override's (ws/wss for socket URLs).</summary>
         internal static string Endpoint(string url) => ExchangeEndpoint.Wrap(url, EndpointOverride);

@@ -9,8 +9,7 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget
         /// TRADEAPP_BITGET_ENDPOINT (a base URL such as http://127.0.0.1:5093) points the REST host and
         /// both sockets below at that one server, as BinanceConsts does for Binance.
         /// </summary>
-        private static readonly Uri? EndpointOverride =
-            Uri.TryCreate(Environment.GetEnvironmentVariable("TRADEAPP_BITGET_ENDPOINT"), UriKind.Absolute, out var endpoint) ? endpoint : null;
+        private static readonly Uri? EndpointOverride = ExchangeEndpoint.Server("TRADEAPP_BITGET_ENDPOINT");
 
         /// <summary>
         /// Host for every REST path below; each path is appended to it.

@@ -14,8 +14,7 @@ namespace TradeApp.TradingSystem.Exchanges.Bybit
         /// TRADEAPP_BYBIT_ENDPOINT (a base URL such as http://127.0.0.1:5091) points every REST and
         /// websocket host below (all regions) at that one server, as BinanceConsts does for Binance.
         /// </summary>
-        private static readonly Uri? EndpointOverride =
-            Uri.TryCreate(Environment.GetEnvironmentVariable("TRADEAPP_BYBIT_ENDPOINT"), UriKind.Absolute, out var endpoint) ? endpoint : null;
+        private static readonly Uri? EndpointOverride = ExchangeEndpoint.Server("TRADEAPP_BYBIT_ENDPOINT");
 
         // Bybit differs base url by different public api...
         internal static readonly string GlobalRestUrl = Endpoint("https://api.bybit.com");

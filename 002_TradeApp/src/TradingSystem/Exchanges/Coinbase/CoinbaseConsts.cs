@@ -13,8 +13,7 @@ namespace TradeApp.TradingSystem.Exchanges.Coinbase
 		/// TRADEAPP_COINBASE_ENDPOINT (a base URL such as http://127.0.0.1:5104) points the REST and
 		/// websocket hosts below at that one server, as BinanceConsts does for Binance.
 		/// </summary>
-		private static readonly Uri? EndpointOverride =
-			Uri.TryCreate(Environment.GetEnvironmentVariable("TRADEAPP_COINBASE_ENDPOINT"), UriKind.Absolute, out var endpoint) ? endpoint : null;
+		private static readonly Uri? EndpointOverride = ExchangeEndpoint.Server("TRADEAPP_COINBASE_ENDPOINT");
 
 		internal static readonly string DefaultBaseRESTUrl = Endpoint("https://api.coinbase.com");
 		internal static readonly string SocketURL = Endpoint("wss://advanced-trade-ws.coinbase.com");

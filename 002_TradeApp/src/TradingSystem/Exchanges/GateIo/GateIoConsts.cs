@@ -8,8 +8,7 @@ internal static class GateIoConsts
     /// TRADEAPP_GATEIO_ENDPOINT (a base URL such as http://127.0.0.1:5100) points every REST and
     /// websocket host of Gate.io at that one server, as BinanceConsts does for Binance.
     /// </summary>
-    private static readonly Uri? EndpointOverride =
-        Uri.TryCreate(Environment.GetEnvironmentVariable("TRADEAPP_GATEIO_ENDPOINT"), UriKind.Absolute, out var endpoint) ? endpoint : null;
+    private static readonly Uri? EndpointOverride = ExchangeEndpoint.Server("TRADEAPP_GATEIO_ENDPOINT");
 
     internal static readonly string DefaultBaseRESTUrl = Endpoint("https://api.gateio.ws");
 

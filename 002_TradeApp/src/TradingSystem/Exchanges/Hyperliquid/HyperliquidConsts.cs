@@ -15,8 +15,7 @@ internal static class HyperliquidConsts
     /// TRADEAPP_HYPERLIQUID_ENDPOINT (a base URL such as http://127.0.0.1:5094) points every REST and
     /// websocket host below (the GoldRush feed too) at that one server, as BinanceConsts does for Binance.
     /// </summary>
-    private static readonly Uri? EndpointOverride =
-        Uri.TryCreate(Environment.GetEnvironmentVariable("TRADEAPP_HYPERLIQUID_ENDPOINT"), UriKind.Absolute, out var endpoint) ? endpoint : null;
+    private static readonly Uri? EndpointOverride = ExchangeEndpoint.Server("TRADEAPP_HYPERLIQUID_ENDPOINT");
 
     internal static readonly string DefaultBaseRESTUrl = Endpoint("https://api.Hyperliquid.xyz");
     internal static readonly string WebSocketUrl = Endpoint("wss://api.Hyperliquid.xyz/ws");

@@ -12,8 +12,7 @@ internal static class KrakenConsts
     /// TRADEAPP_KRAKEN_ENDPOINT (a base URL such as http://127.0.0.1:5105) points the REST and
     /// websocket hosts below at that one server, as BinanceConsts does for Binance.
     /// </summary>
-    private static readonly Uri? EndpointOverride =
-        Uri.TryCreate(Environment.GetEnvironmentVariable("TRADEAPP_KRAKEN_ENDPOINT"), UriKind.Absolute, out var endpoint) ? endpoint : null;
+    private static readonly Uri? EndpointOverride = ExchangeEndpoint.Server("TRADEAPP_KRAKEN_ENDPOINT");
 
     internal static readonly string DefaultSpotRESTUrl = Endpoint("https://api.kraken.com/0");
     internal static readonly string DefaultFuturesRESTUrl = Endpoint("https://futures.kraken.com");

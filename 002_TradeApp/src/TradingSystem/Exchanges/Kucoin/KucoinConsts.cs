@@ -19,8 +19,7 @@ internal static class KucoinConsts
     /// websocket host here at that one server, as BinanceConsts does for Binance; it stands
     /// before the hosts, which static initialisation reads in order.
     /// </summary>
-    private static readonly Uri? EndpointOverride =
-        Uri.TryCreate(Environment.GetEnvironmentVariable("TRADEAPP_KUCOIN_ENDPOINT"), UriKind.Absolute, out var endpoint) ? endpoint : null;
+    private static readonly Uri? EndpointOverride = ExchangeEndpoint.Server("TRADEAPP_KUCOIN_ENDPOINT");
 
     /// <summary>
     /// Futures and spot use separate hosts, so each path must be paired with the host of its

@@ -15,8 +15,7 @@ internal static class MexcConsts
     /// TRADEAPP_MEXC_ENDPOINT (a base URL such as http://127.0.0.1:5094) points every REST and
     /// websocket host below at that one server, as BinanceConsts does for Binance.
     /// </summary>
-    private static readonly Uri? EndpointOverride =
-        Uri.TryCreate(Environment.GetEnvironmentVariable("TRADEAPP_MEXC_ENDPOINT"), UriKind.Absolute, out var endpoint) ? endpoint : null;
+    private static readonly Uri? EndpointOverride = ExchangeEndpoint.Server("TRADEAPP_MEXC_ENDPOINT");
 
     internal static readonly string ApiUrl = Endpoint("https://api.mexc.com");
     internal static readonly string WebUrl = Endpoint("https://www.mexc.com");

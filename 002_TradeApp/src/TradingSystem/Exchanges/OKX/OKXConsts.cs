@@ -13,8 +13,7 @@ namespace TradeApp.TradingSystem.Exchanges.OKX
         /// TRADEAPP_OKX_ENDPOINT (a base URL such as http://127.0.0.1:5092) points every REST and
         /// websocket host below (both zones) at that one server, as BinanceConsts does for Binance.
         /// </summary>
-        private static readonly Uri? EndpointOverride =
-            Uri.TryCreate(Environment.GetEnvironmentVariable("TRADEAPP_OKX_ENDPOINT"), UriKind.Absolute, out var endpoint) ? endpoint : null;
+        private static readonly Uri? EndpointOverride = ExchangeEndpoint.Server("TRADEAPP_OKX_ENDPOINT");
 
         internal const string GetAccountUrl = "/api/v5/account/balance";
 

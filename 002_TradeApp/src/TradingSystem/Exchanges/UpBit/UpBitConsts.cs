@@ -10,8 +10,7 @@ internal static class UpBitConsts
     /// TRADEAPP_UPBIT_ENDPOINT (a base URL such as http://127.0.0.1:5103) points the REST and
     /// websocket hosts below at that one server, as BinanceConsts does for Binance.
     /// </summary>
-    private static readonly Uri? EndpointOverride =
-        Uri.TryCreate(Environment.GetEnvironmentVariable("TRADEAPP_UPBIT_ENDPOINT"), UriKind.Absolute, out var endpoint) ? endpoint : null;
+    private static readonly Uri? EndpointOverride = ExchangeEndpoint.Server("TRADEAPP_UPBIT_ENDPOINT");
 
     /// <summary>Keeps the path and swaps scheme and authority for the override's (ws/wss for socket URLs).</summary>
     internal static string Endpoint(string url) => ExchangeEndpoint.Wrap(url, EndpointOverride);
