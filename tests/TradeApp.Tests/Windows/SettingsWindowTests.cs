@@ -189,6 +189,31 @@ public sealed class SettingsWindowTests
         }
     }
 
+    /// <summary>Job 5: the connections page, left for another page of the same settings window and
+    /// returned to, lists its connections again with the one chosen still chosen.</summary>
+    [AvaloniaFact]
+    public async Task TheConnectionsPageListsItsConnectionsAgainWhenReturnedTo()
+    {
+        var (page, close) = await OpenConnectionsPageAsync();
+        var connection = page.ViewModel!.SelectedConnection;
+        var window = SettingsWindow.Instance!;
+        try
+        {
+            window.TabSettings.SelectedItem = window.GeneralTabItem;
+            Dispatcher.UIThread.RunJobs();
+            window.TabSettings.SelectedItem = window.ConnectionsTabItem;
+            Dispatcher.UIThread.RunJobs();
+
+            var shown = window.GetVisualDescendants().OfType<ConnectionSettingsControl>().Single();
+            Assert.NotNull(shown.connectionsList.ContainerFromItem(connection));
+            Assert.Same(connection, shown.connectionsList.SelectedItem);
+        }
+        finally
+        {
+            close([connection]);
+        }
+    }
+
     /// <summary>Opens the settings window on its connections page with a new Binance connection
     /// selected; the action handed back removes the given connections and closes the window.</summary>
     private static async Task<(ConnectionSettingsControl Page, Action<UserConnectionViewModel[]> Close)> OpenConnectionsPageAsync()

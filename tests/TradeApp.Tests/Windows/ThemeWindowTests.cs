@@ -3,6 +3,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using SkiaSharp;
 using TradeApp.Core;
 using TradeApp.Models.Configuration.DOM;
 using TradeApp.Models.Configuration.App.Enums;
@@ -10,6 +11,7 @@ using TradeApp.ViewModels.Controls.DOM.Settings;
 using TradeApp.ViewModels.Docking.Documents;
 using TradeApp.Windows;
 using TradeApp.Windows.ChartNew;
+using TradeApp.Windows.ChartNew.Settings;
 using TradeApp.Windows.DOM;
 
 namespace TradeApp.Tests.Windows;
@@ -70,7 +72,8 @@ public sealed class ThemeWindowTests
     }
 
     /// <summary>The chart theme list's "new" opens the chart theme window (its code-built markup
-    /// asks the localizer's and the configuration's extensions without a service provider).</summary>
+    /// asks the localizer's and the configuration's extensions without a service provider); its
+    /// colour pickers are drawn, and a colour chosen in one goes into the theme the charts draw.</summary>
     [AvaloniaFact]
     public async Task The_general_pages_new_chart_theme_opens_the_chart_theme_window()
     {
@@ -89,7 +92,13 @@ public sealed class ThemeWindowTests
 
             var window = await HeadlessSetup.UntilAsync(() => settings.OwnedWindows.OfType<VChartThemeWindow>().FirstOrDefault());
             Assert.Equal("DOMThemeWindowCaption", window.Title);
-            window.Close();
+            var background = window.GetVisualDescendants().OfType<ColorPicker>().First();
+            var dropDown = background.GetVisualDescendants().OfType<DropDownButton>().Single();
+            HeadlessSetup.Click(dropDown);
+            Assert.True(dropDown.Flyout!.IsOpen);
+            background.Color = Colors.Orange;
+            Assert.Equal(new SKColor(0xFF, 0xA5, 0x00), ThemeSettings.Instance.Global.BackColor);
+            HeadlessSetup.Click(window.GetVisualDescendants().OfType<Button>().Single(button => button.Name == "CancelBtn"));
             settings.Close();
         }
         finally

@@ -3,9 +3,11 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Layout;
+using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Media.Immutable;
 using Avalonia.Platform;
 using TradeApp.Controls;
+using TradeApp.Core;
 using TradeApp.Core.Configuration;
 using TradeApp.Core.Localization;
 
@@ -27,6 +29,8 @@ internal sealed partial class VChartThemeWindow : Window
         CanResize = false;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
         SetMarkupValue(this, TopmostProperty, new ConfigExtension("DisplayOnTop") { ConfigName = "General" }.ProvideValue(null!));
+        // The colour pickers' template, as the DOM theme window loads it: without it they draw nothing.
+        Styles.Add(new StyleInclude(new Uri("avares://TradeApp/")) { Source = new Uri("avares://TradeApp/Styles/ColorPickerStyled.axaml") });
 
         var outerBorder = new Border
         {
@@ -45,7 +49,7 @@ internal sealed partial class VChartThemeWindow : Window
 
         // Window header
         var macButtonPanel = new HeaderMacButtonPanel { Margin = new Thickness(0, 10, 0, 0) };
-        macButtonPanel.Bind(IsVisibleProperty, new Binding("IsMacOs"));
+        macButtonPanel.IsVisible = ProgramCore.IsMacOS;
         macButtonPanel.Bind(HeaderMacButtonPanel.BackgroundProperty, macButtonPanel.GetResourceObservable("main_bg_brush"));
         macButtonPanel.Bind(DataContextProperty, new Binding("HeaderViewModel"));
         macButtonPanel.PointerPressed += Window_OnPointerPressed;
@@ -76,7 +80,7 @@ internal sealed partial class VChartThemeWindow : Window
         Grid.SetColumn(winButtonPanel, 1);
         winButtonPanel.Bind(HeaderWinButtonPanel.BackgroundProperty, winButtonPanel.GetResourceObservable("main_bg_brush"));
         winButtonPanel.Bind(DataContextProperty, new Binding("HeaderViewModel"));
-        winButtonPanel.Bind(IsVisibleProperty, new Binding("!IsMacOs"));
+        winButtonPanel.IsVisible = !ProgramCore.IsMacOS;
         headerGrid.Children.Add(winButtonPanel);
 
         // Body
@@ -102,7 +106,7 @@ internal sealed partial class VChartThemeWindow : Window
             VerticalContentAlignment = VerticalAlignment.Center,
             Width = 328
         };
-        nameTextBox.Bind(TextBox.TextProperty, new Binding("ThemeName"));
+        nameTextBox.Bind(TextBox.TextProperty, new Binding("Title"));
         nameTextBox.Classes.Add("singleLine");
         nameTextBox.Classes.Add("clearButton");
         namePanel.Children.Add(nameTextBox);
@@ -119,12 +123,12 @@ internal sealed partial class VChartThemeWindow : Window
         var generalSettings = CreateSettingsGrid("GeneralSettings", "32,32,32,32,32,Auto,32", nameScope);
         generalSettings.Children.Add(CreateHeader("VChartThemeGeneralHeader"));
         generalSettings.Children.Add(CreateCaption(1, "VChartThemeGeneralBackCaption"));
-        generalSettings.Children.Add(CreateColorCell(4, 1, "BackgroundColor"));
+        generalSettings.Children.Add(CreateColorCell(4, 1, "BackColor"));
         generalSettings.Children.Add(CreateCaption(2, "VChartThemeGeneralInterfaceCaption"));
-        generalSettings.Children.Add(CreateColorCell(3, 2, "InterfaceBackColor"));
-        generalSettings.Children.Add(CreateColorCell(4, 2, "InterfaceForeColor"));
+        generalSettings.Children.Add(CreateColorCell(3, 2, "BackMenuColor"));
+        generalSettings.Children.Add(CreateColorCell(4, 2, "IconsColor"));
         generalSettings.Children.Add(CreateCaption(3, "VChartThemeGeneralForeCaption"));
-        generalSettings.Children.Add(CreateColorCell(2, 3, "ForeColor"));
+        generalSettings.Children.Add(CreateColorCell(2, 3, "Fore01Color"));
         generalSettings.Children.Add(CreateColorCell(3, 3, "ForeSecondaryColor"));
         generalSettings.Children.Add(CreateColorCell(4, 3, "ForeTertiaryColor"));
         generalSettings.Children.Add(CreateCaption(4, "VChartThemeGeneralGridCaption"));
@@ -157,8 +161,8 @@ internal sealed partial class VChartThemeWindow : Window
         sessionStartLineSettings.Children.Add(sessionStartLineCell);
 
         generalSettings.Children.Add(CreateCaption(6, "VChartThemeGeneralRulerCaption"));
-        generalSettings.Children.Add(CreateColorCell(3, 6, "RulerBackColor"));
-        generalSettings.Children.Add(CreateColorCell(4, 6, "RulerForeColor"));
+        generalSettings.Children.Add(CreateColorCell(3, 6, "RulerColor"));
+        generalSettings.Children.Add(CreateColorCell(4, 6, "RulerTextColor"));
         settingsPanel.Children.Add(generalSettings);
 
         settingsPanel.Children.Add(CreateSeparator(new Thickness(24, 12, 24, 4)));
@@ -167,18 +171,18 @@ internal sealed partial class VChartThemeWindow : Window
         var axisSettings = CreateSettingsGrid("AxisSettings", "32,32,32,32,32", nameScope);
         axisSettings.Children.Add(CreateHeader("VChartThemeAxisHeader"));
         axisSettings.Children.Add(CreateCaption(1, "VChartThemeAxisBackTextCaption"));
-        axisSettings.Children.Add(CreateColorCell(3, 1, "AxisBackColor"));
-        axisSettings.Children.Add(CreateColorCell(4, 1, "AxisTextColor"));
+        axisSettings.Children.Add(CreateColorCell(3, 1, "AxisBack"));
+        axisSettings.Children.Add(CreateColorCell(4, 1, "AxisText"));
         axisSettings.Children.Add(CreateCaption(2, "VChartThemeAxisUpBackTextCaption"));
-        axisSettings.Children.Add(CreateColorCell(3, 2, "AxisUpBackColor"));
-        axisSettings.Children.Add(CreateColorCell(4, 2, "AxisUpTextColor"));
+        axisSettings.Children.Add(CreateColorCell(3, 2, "UpBackColor"));
+        axisSettings.Children.Add(CreateColorCell(4, 2, "UpTextColor"));
         axisSettings.Children.Add(CreateCaption(3, "VChartThemeAxisDownBackTextCaption"));
-        axisSettings.Children.Add(CreateColorCell(3, 3, "AxisDownBackColor"));
-        axisSettings.Children.Add(CreateColorCell(4, 3, "AxisDownTextColor"));
+        axisSettings.Children.Add(CreateColorCell(3, 3, "DownBackColor"));
+        axisSettings.Children.Add(CreateColorCell(4, 3, "DownTextColor"));
         axisSettings.Children.Add(CreateCaption(4, "VChartThemeAxisCrossScaleTextCaption"));
         axisSettings.Children.Add(CreateColorCell(2, 4, "CrossColor"));
-        axisSettings.Children.Add(CreateColorCell(3, 4, "CrossScaleBackColor"));
-        axisSettings.Children.Add(CreateColorCell(4, 4, "CrossScaleTextColor"));
+        axisSettings.Children.Add(CreateColorCell(3, 4, "ScaleColor"));
+        axisSettings.Children.Add(CreateColorCell(4, 4, "CrossTextColor"));
         settingsPanel.Children.Add(axisSettings);
 
         settingsPanel.Children.Add(CreateSeparator(new Thickness(24, 12, 24, 4)));
@@ -187,13 +191,13 @@ internal sealed partial class VChartThemeWindow : Window
         var candleSettings = CreateSettingsGrid("CandleSettings", "32,32,32", nameScope);
         candleSettings.Children.Add(CreateHeader("VChartThemeCandleHeader"));
         candleSettings.Children.Add(CreateCaption(1, "VChartThemeCandleLongFillBorderCaption"));
-        candleSettings.Children.Add(CreateColorCell(2, 1, "CandleLongFillColor"));
-        candleSettings.Children.Add(CreateColorCell(3, 1, "CandleLongBorderColor"));
-        candleSettings.Children.Add(CreateColorCell(4, 1, "CandleLongWickColor"));
+        candleSettings.Children.Add(CreateColorCell(2, 1, "UpFill"));
+        candleSettings.Children.Add(CreateColorCell(3, 1, "UpBorder"));
+        candleSettings.Children.Add(CreateColorCell(4, 1, "UpWick"));
         candleSettings.Children.Add(CreateCaption(2, "VChartThemeCandleShortFillBorderCaption"));
-        candleSettings.Children.Add(CreateColorCell(2, 2, "CandleShortFillColor"));
-        candleSettings.Children.Add(CreateColorCell(3, 2, "CandleShortBorderColor"));
-        candleSettings.Children.Add(CreateColorCell(4, 2, "CandleShortWickColor"));
+        candleSettings.Children.Add(CreateColorCell(2, 2, "DownFill"));
+        candleSettings.Children.Add(CreateColorCell(3, 2, "DownBorder"));
+        candleSettings.Children.Add(CreateColorCell(4, 2, "DownWick"));
         settingsPanel.Children.Add(candleSettings);
 
         settingsPanel.Children.Add(CreateSeparator(new Thickness(24, 12, 24, 4)));
@@ -202,22 +206,22 @@ internal sealed partial class VChartThemeWindow : Window
         var tradingSettings = CreateSettingsGrid("TradingSettings", "32,32,32,32,32", nameScope);
         tradingSettings.Children.Add(CreateHeader("VChartThemeTradingHeader"));
         tradingSettings.Children.Add(CreateCaption(1, "VChartThemeLimitOrdersCaption"));
-        tradingSettings.Children.Add(CreateColorCell(2, 1, "LimitOrderBuyColor"));
-        tradingSettings.Children.Add(CreateColorCell(3, 1, "LimitOrderSellColor"));
-        tradingSettings.Children.Add(CreateColorCell(4, 1, "LimitOrderTextColor"));
+        tradingSettings.Children.Add(CreateColorCell(2, 1, "LongLimitOrderColor"));
+        tradingSettings.Children.Add(CreateColorCell(3, 1, "ShortLimitOrderColor"));
+        tradingSettings.Children.Add(CreateColorCell(4, 1, "TextLimitOrderColor"));
         tradingSettings.Children.Add(CreateCaption(2, "VChartThemeStrategicOrdersCaption"));
-        tradingSettings.Children.Add(CreateColorCell(1, 2, "StopLossColor"));
-        tradingSettings.Children.Add(CreateColorCell(2, 2, "TakeProfitColor"));
+        tradingSettings.Children.Add(CreateColorCell(1, 2, "SLOrderColor"));
+        tradingSettings.Children.Add(CreateColorCell(2, 2, "TPOrderColor"));
         tradingSettings.Children.Add(CreateColorCell(3, 2, "StopOrderColor"));
-        tradingSettings.Children.Add(CreateColorCell(4, 2, "StrategicOrderTextColor"));
+        tradingSettings.Children.Add(CreateColorCell(4, 2, "TextStrategicOrderColor"));
         tradingSettings.Children.Add(CreateCaption(3, "VChartThemePositionCaption"));
-        tradingSettings.Children.Add(CreateColorCell(2, 3, "PositionLongColor"));
-        tradingSettings.Children.Add(CreateColorCell(3, 3, "PositionShortColor"));
+        tradingSettings.Children.Add(CreateColorCell(2, 3, "PositionPositiveBackColor"));
+        tradingSettings.Children.Add(CreateColorCell(3, 3, "PositionNegativeBackColor"));
         tradingSettings.Children.Add(CreateColorCell(4, 3, "PositionTextColor"));
         tradingSettings.Children.Add(CreateCaption(4, "VChartThemePnlCaption"));
-        tradingSettings.Children.Add(CreateColorCell(2, 4, "PnlProfitColor"));
-        tradingSettings.Children.Add(CreateColorCell(3, 4, "PnlLossColor"));
-        tradingSettings.Children.Add(CreateColorCell(4, 4, "PnlTextColor"));
+        tradingSettings.Children.Add(CreateColorCell(2, 4, "PnlPositiveBackColor"));
+        tradingSettings.Children.Add(CreateColorCell(3, 4, "PnlNegativeBackColor"));
+        tradingSettings.Children.Add(CreateColorCell(4, 4, "DealTextColor"));
         settingsPanel.Children.Add(tradingSettings);
 
         settingsPanel.Children.Add(CreateSeparator(new Thickness(24, 12, 24, 4)));
@@ -252,7 +256,7 @@ internal sealed partial class VChartThemeWindow : Window
             Margin = new Thickness(0, 0, 12, 0)
         };
         nameScope.Register("SaveBtn", saveBtn);
-        saveBtn.Bind(IsEnabledProperty, new Binding("CanSave"));
+        saveBtn.Bind(IsEnabledProperty, new Binding("CanBeSaved"));
         saveBtn.Classes.Add("Primary");
         SetMarkupValue(saveBtn, ContentControl.ContentProperty, new LocalizeExtension("Save").ProvideValue(null!));
         saveBtn.Click += SaveBtn_OnClick;

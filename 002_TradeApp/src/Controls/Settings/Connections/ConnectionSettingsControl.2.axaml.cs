@@ -73,8 +73,17 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 		}
 
 		// Clearing the data context detaches the view model from this view once the feeds have
-		// been reconciled.
+		// been reconciled; Loaded hands it back when the page is shown again.
+		_unloadedViewModel = ViewModel;
 		DataContext = null;
+	}
+
+	/// <summary>The view model Unloaded took from the page, for Loaded to set again.</summary>
+	private ConnectionSettingsViewModel _unloadedViewModel;
+
+	private void ConnectionSettingsControl_Loaded(object sender, EventArgs e)
+	{
+		DataContext ??= _unloadedViewModel;
 	}
 
 	private async void RemoveConnectionButton_ClickAsync(object sender, EventArgs e)

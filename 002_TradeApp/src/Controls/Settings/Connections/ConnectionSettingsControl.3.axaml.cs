@@ -92,6 +92,7 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 		grid.Children.Add(AddNewConnectionPopup);
 
 		Content = grid;
+		Loaded += ConnectionSettingsControl_Loaded;
 		Unloaded += ConnectionSettingsControl_Unloaded;
 		NameScope.SetNameScope(this, nameScope);
 		nameScope.Complete();

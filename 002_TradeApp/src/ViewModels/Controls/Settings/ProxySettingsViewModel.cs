@@ -71,8 +71,13 @@ internal sealed class ProxySettingsViewModel : ViewModelBase
 				return;
 			}
 
-			// Throwing DataValidationException lets Avalonia show the duplicate-title message on
-			// the field, and the source title stays unchanged.
+			// Throwing DataValidationException lets Avalonia show the required and duplicate-title
+			// messages on the field, and the source title stays unchanged.
+			if (string.IsNullOrWhiteSpace(value))
+			{
+				throw new DataValidationException(ProgramCore.Localizer["ProxyTitleRequired"]);
+			}
+
 			foreach (var exchangeProxy in ProgramCore.ConfigManager.Proxies)
 			{
 				if (exchangeProxy.Title.Equals(value, StringComparison.Ordinal))

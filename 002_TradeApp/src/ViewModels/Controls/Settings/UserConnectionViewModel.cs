@@ -160,9 +160,10 @@ internal sealed class UserConnectionViewModel : ViewModelBase
             if (value == Connection.Settings.ConnectionType || IsLoading)
                 return;
             Connection.Settings.ConnectionType = value;
-            // A new connection type invalidates the keys and wallet. These go through the property
-            // setters, which also reset validation and disconnect.
-            APIKey = string.Empty;
+            // A new connection type invalidates the keys and wallet. The secret and wallet go
+            // through their setters, which also reset validation and disconnect; the key's setter
+            // refuses an empty key, so it is cleared on the credential.
+            Connection.Settings.Credential.APIKey = string.Empty;
             APISecret = string.Empty;
             PublicWallet = string.Empty;
             IsPublicWalletConnected = !string.IsNullOrEmpty(Connection.Settings.Credential.PublicWallet) &&
@@ -173,6 +174,7 @@ internal sealed class UserConnectionViewModel : ViewModelBase
             // not awaited and may still be running.
             Connection.CreateUserConnections(null, true);
 
+            RaisePropertyChanged(nameof(APIKey));
             RaisePropertyChanged(nameof(ConnectionType));
             RaisePropertyChanged(nameof(IsWalletConnection));
             RaisePropertyChanged(nameof(AllowApiPublicWallet));
@@ -195,7 +197,7 @@ internal sealed class UserConnectionViewModel : ViewModelBase
             if (value == Connection.Settings.Network || IsLoading)
                 return;
             Connection.Settings.Network = value;
-            APIKey = string.Empty;
+            Connection.Settings.Credential.APIKey = string.Empty;
             APISecret = string.Empty;
             PublicWallet = string.Empty;
             IsPublicWalletConnected = !string.IsNullOrEmpty(Connection.Settings.Credential.PublicWallet) &&
@@ -203,6 +205,7 @@ internal sealed class UserConnectionViewModel : ViewModelBase
             if (Connection.Status == ExchangeStatus.Connected)
                 Connection.DisconnectAsync().ConfigureAwait(false);
             Connection.CreateUserConnections(null, true);
+            RaisePropertyChanged(nameof(APIKey));
             RaisePropertyChanged(nameof(SelectedNetwork));
             RaisePropertyChanged(nameof(IsAllowConnection));
             RaisePropertyChanged(nameof(IsPublicWalletConnected));
@@ -221,16 +224,15 @@ internal sealed class UserConnectionViewModel : ViewModelBase
             value = StringUtility.TrimInvisible(value);
             if (Connection.Settings.Credential.APIKey.Equals(value, StringComparison.Ordinal))
                 return;
-            // An empty key is exempt from the uniqueness check so several connections may be
-            // cleared at once. A duplicate throws DataValidationException, which the binding shows
-            // as a validation error, and the value is not stored.
-            if (!string.IsNullOrEmpty(value))
+            // An empty or duplicate key throws DataValidationException, which the binding shows as
+            // a validation error, and the value is not stored (a new connection type or network
+            // clears the key on the credential itself).
+            if (string.IsNullOrEmpty(value))
+                throw new DataValidationException(ProgramCore.Localizer["APIKeyRequired"]);
+            foreach (IExchangeUserConnection connection in TradingCore.ExchangeUserConnectionStorage)
             {
-                foreach (IExchangeUserConnection connection in TradingCore.ExchangeUserConnectionStorage)
-                {
-                    if (connection.Settings.Credential.APIKey.Equals(value, StringComparison.Ordinal))
-                        throw new DataValidationException(ProgramCore.Localizer["APIKeyDuplicatesHint"]);
-                }
+                if (connection.Settings.Credential.APIKey.Equals(value, StringComparison.Ordinal))
+                    throw new DataValidationException(ProgramCore.Localizer["APIKeyDuplicatesHint"]);
             }
 
             Connection.Settings.Credential.APIKey = value;
