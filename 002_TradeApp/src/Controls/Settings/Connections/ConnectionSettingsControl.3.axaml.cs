@@ -469,6 +469,10 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 		root.Children.Add(apiCaption);
 
 		var apiKeyTextBox = CreateSettingsField();
+		// The field grows by the message shown under it (a required or duplicate key) rather than
+		// squashing the key into the fields' fixed 28 px.
+		apiKeyTextBox.Height = double.NaN;
+		apiKeyTextBox.MinHeight = 28;
 		// The key reaches the view model when the field is left, so its duplicate check takes the
 		// whole key, not each prefix typed on the way.
 		apiKeyTextBox.Bind(TextBox.TextProperty, new Binding("APIKey") { UpdateSourceTrigger = UpdateSourceTrigger.LostFocus });
