@@ -34,6 +34,8 @@ public sealed class ExchangeOptions
     public string? MexcUrl { get; init; }
     /// <summary>Where the Hyperliquid dialect (Hyperliquid.cs) is served; none when null.</summary>
     public string? HyperliquidUrl { get; init; }
+    /// <summary>The wallet whose agent approvals Hyperliquid's dialect accepts (none accepted when null).</summary>
+    public string? HyperliquidWallet { get; init; }
     /// <summary>Where Aster's market data (Aster.cs) is served; none when null.</summary>
     public string? AsterUrl { get; init; }
     /// <summary>The wallet whose agent approvals Aster's dialect accepts (none accepted when null).</summary>
@@ -93,7 +95,7 @@ public static class ExchangeApp
             Bitget.Map(app, options.BitgetUrl, markets["spot"], markets["futures"]);
         if (options.MexcUrl is not null)
             Mexc.Map(app, options.MexcUrl, markets["spot"], markets["futures"]);
-        if (options.HyperliquidUrl is not null) Hyperliquid.Map(app, options.HyperliquidUrl, markets["spot"], markets["futures"]);
+        if (options.HyperliquidUrl is not null) Hyperliquid.Map(app, options.HyperliquidUrl, markets["spot"], markets["futures"], options.HyperliquidWallet);
         if (options.AsterUrl is not null) Aster.Map(app, options.AsterUrl, markets["spot"], markets["futures"], options.AsterWallet);
         if (options.BinanceAlphaUrl is not null) BinanceAlpha.Map(app, options.BinanceAlphaUrl, markets["spot"]);
         if (options.KucoinUrl is not null) Kucoin.Map(app, options.KucoinUrl, markets["spot"], markets["futures"]);

@@ -3,7 +3,7 @@
 //       [--bybit-url http://127.0.0.1:5091] [--okx-url http://127.0.0.1:5092]
 //       [--bitget-url http://127.0.0.1:5093] [--passphrase P] [--list-later SYMBOLUSDT [--list-delay SECONDS]]
 //       [--mexc-url http://127.0.0.1:5094]
-//       [--hyperliquid-url http://127.0.0.1:5096] [--aster-url http://127.0.0.1:5099 [--aster-wallet 0xADDRESS]]
+//       [--hyperliquid-url http://127.0.0.1:5096 [--hyperliquid-wallet 0xADDRESS]] [--aster-url http://127.0.0.1:5099 [--aster-wallet 0xADDRESS]]
 //       [--binancealpha-url http://127.0.0.1:5100]
 //       [--kucoin-url http://127.0.0.1:5101]
 //       [--gateio-url http://127.0.0.1:5106]
@@ -26,6 +26,7 @@ var options = new ExchangeOptions
     BitgetUrl = Arg("--bitget-url"),
     MexcUrl = Arg("--mexc-url"),
     HyperliquidUrl = Arg("--hyperliquid-url"),
+    HyperliquidWallet = Arg("--hyperliquid-wallet"),
     AsterUrl = Arg("--aster-url"),
     AsterWallet = Arg("--aster-wallet"),
     BinanceAlphaUrl = Arg("--binancealpha-url"),

@@ -187,13 +187,14 @@ public sealed class TypeFormatters<TSymbol> where TSymbol : struct
     }
 
     /// <summary>Any JSON value as plain objects: Dictionary&lt;string, object&gt;, List&lt;object&gt;,
-    /// string, bool, long or decimal (double where decimal cannot hold it).</summary>
+    /// string, bool, long or decimal (double where decimal cannot hold it); an object's or array's
+    /// text (ToString) is its JSON, as SpanJson's dynamic values give it.</summary>
     private object? ReadAny(ref JsonReader<TSymbol> reader)
     {
         switch (reader.ReadNextToken())
         {
             case JsonToken.BeginObject:
-                var map = new Dictionary<string, object?>();
+                var map = new AnyObject();
                 reader.ReadBeginObjectOrThrow();
                 var members = 0;
                 while (!reader.TryReadIsEndObjectOrValueSeparator(ref members))
@@ -204,7 +205,7 @@ public sealed class TypeFormatters<TSymbol> where TSymbol : struct
 
                 return map;
             case JsonToken.BeginArray:
-                var list = new List<object?>();
+                var list = new AnyArray();
                 reader.ReadBeginArrayOrThrow();
                 var items = 0;
                 while (!reader.TryReadIsEndArrayOrValueSeparator(ref items)) list.Add(reader.ReadIsNull() ? null : ReadAny(ref reader));
@@ -239,6 +240,16 @@ public sealed class TypeFormatters<TSymbol> where TSymbol : struct
     }
 
     /// <summary>Arrays and anything else that enumerates its elements (lists, sets, queues).</summary>
+    private sealed class AnyObject : Dictionary<string, object?>
+    {
+        public override string ToString() => JsonSerializer.Generic.Utf16.Serialize<object>(this);
+    }
+
+    private sealed class AnyArray : List<object?>
+    {
+        public override string ToString() => JsonSerializer.Generic.Utf16.Serialize<object>(this);
+    }
+
     private sealed class Collection(TypeFormatters<TSymbol> set, Type type, Type elementType) : ValueFormatter
     {
         private ValueFormatter? _element;

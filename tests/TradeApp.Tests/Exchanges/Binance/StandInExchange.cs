@@ -32,6 +32,8 @@ internal static class StandInExchange
     private static readonly string BinanceAlphaUrl = FreeUrl();
     /// <summary>The wallet whose agent approvals the Aster dialect accepts.</summary>
     internal static readonly Nethereum.Signer.EthECKey AsterWallet = new(new string('1', 64));
+    /// <summary>The wallet whose agent approvals the Hyperliquid dialect accepts.</summary>
+    internal static readonly Nethereum.Signer.EthECKey HyperliquidWallet = new(new string('3', 64));
     private static readonly string KucoinUrl = FreeUrl();
     private static readonly string GateIoUrl = FreeUrl();
     private static readonly (string BingX, string UpBit, string Coinbase, string Kraken) MarketDataUrls = (FreeUrl(), FreeUrl(), FreeUrl(), FreeUrl());
@@ -49,7 +51,7 @@ internal static class StandInExchange
                          new ExchangeOptions { Url = FreeUrl(), MexcUrl = MexcUrl, ApiKey = ApiKey, SecretKey = SecretKey },
                          new ExchangeOptions { Url = FreeUrl(), KucoinUrl = KucoinUrl, ApiKey = ApiKey, SecretKey = SecretKey, Passphrase = Passphrase } })
                 await ExchangeApp.Build(dialect).StartAsync();
-            await ExchangeApp.Build(new ExchangeOptions { Url = FreeUrl(), HyperliquidUrl = HyperliquidUrl, ApiKey = ApiKey, SecretKey = SecretKey }).StartAsync();
+            await ExchangeApp.Build(new ExchangeOptions { Url = FreeUrl(), HyperliquidUrl = HyperliquidUrl, HyperliquidWallet = HyperliquidWallet.GetPublicAddress(), ApiKey = ApiKey, SecretKey = SecretKey }).StartAsync();
             await ExchangeApp.Build(new ExchangeOptions { Url = FreeUrl(), AsterUrl = AsterUrl, AsterWallet = AsterWallet.GetPublicAddress(), ApiKey = ApiKey, SecretKey = SecretKey }).StartAsync();
             await ExchangeApp.Build(new ExchangeOptions { Url = FreeUrl(), BinanceAlphaUrl = BinanceAlphaUrl, ApiKey = ApiKey, SecretKey = SecretKey }).StartAsync();
             await ExchangeApp.Build(new ExchangeOptions { Url = FreeUrl(), GateIoUrl = GateIoUrl, ApiKey = ApiKey, SecretKey = SecretKey }).StartAsync();
