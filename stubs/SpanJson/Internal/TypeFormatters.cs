@@ -239,7 +239,6 @@ public sealed class TypeFormatters<TSymbol> where TSymbol : struct
         }
     }
 
-    /// <summary>Arrays and anything else that enumerates its elements (lists, sets, queues).</summary>
     private sealed class AnyObject : Dictionary<string, object?>
     {
         public override string ToString() => JsonSerializer.Generic.Utf16.Serialize<object>(this);
@@ -250,6 +249,7 @@ public sealed class TypeFormatters<TSymbol> where TSymbol : struct
         public override string ToString() => JsonSerializer.Generic.Utf16.Serialize<object>(this);
     }
 
+    /// <summary>Arrays and anything else that enumerates its elements (lists, sets, queues).</summary>
     private sealed class Collection(TypeFormatters<TSymbol> set, Type type, Type elementType) : ValueFormatter
     {
         private ValueFormatter? _element;
