@@ -40,9 +40,6 @@ internal static class Interpreter
                     if (values.Length == 2 && int.TryParse(values[1], NumberStyles.None, CultureInfo.InvariantCulture, out var processId))
                         WaitForExit(processId);
                     break;
-                case "/layout_path":
-                    Program.StartupLayoutPath = values.Length == 2 ? values[1] : null;
-                    break;
                 case "/tv_layout_path":
                     Program.UseTradingViewChartsAfterRestart = true;
                     break;

@@ -1,6 +1,14 @@
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Media;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Dock.Model.Core;
+using TradeApp.Controls;
+using TradeApp.Controls.Tables;
+using TradeApp.Controls.MainWindow;
+using TradeApp.Controls.Tables.Notifications.Alerts;
+using TradeApp.Core;
 using Braroro.Enums;
 using TradeApp.Models.TradingSystem.PriceLevels;
 using TradeApp.Tests.Exchanges.Binance;
@@ -40,5 +48,45 @@ public sealed class AlertsTests
         Assert.True(alerts.ExecutedAlertsViewModel.HasRecords, "the fired level is not listed among the triggered alerts");
         symbol.PriceLevels.Remove([level]);
         alerts.Dispose();
+    }
+
+    /// <summary>Switching to another tab and back shows the alerts window again with the context it
+    /// lost on leaving: its tables list the alerts again, and one that fires later too.</summary>
+    [AvaloniaFact]
+    public async Task TheTablesListTheAlertsAfterAnotherTabWasShown()
+    {
+        await HeadlessSetup.SignInAsync();
+        await StandInExchange.StartAsync();
+        var exchange = TradingCore.ExchangeStorage[ExchangeType.Binance];
+        if (!exchange.SymbolStorage.GetSymbols(SymbolType.Spot).Any(s => s.Name == "ETHUSDT"))
+            Assert.True(await exchange.ConnectMarketDataAsync(null!, new CancellationTokenSource(TimeSpan.FromSeconds(15))));
+        var symbol = exchange.SymbolStorage.GetSymbols(SymbolType.Spot).Single(s => s.Name == "ETHUSDT");
+        var level = new PriceLevel(Guid.NewGuid(), symbol.Name, ExchangeType.Binance, SymbolType.Spot, PriceLevelType.Signal, DateTime.UtcNow, 100.5m,
+            Colors.Red, 1, false, false, symbol.TickSizeCount, DashStyle.Solid);
+        symbol.PriceLevels.Add(level);
+        var window = ProgramCore.DockingManager.CreateStartWindow()!;
+        Dispatcher.UIThread.RunJobs();
+        var host = (MainWindow)window.Host!;
+        var menu = host.GetVisualDescendants().OfType<MenuPanel>().Single();
+        // The alerts open in the active tab, then the positions take it.
+        foreach (var name in new[] { "PriceLevelAlertsMenuItem", "PositionsMenuItem" })
+        {
+            HeadlessSetup.Click(menu.TablesButton);
+            var tables = host.OwnedWindows.OfType<ContextMenuWindow>().Single(x => x.Status == ContextMenuWindow.ContextMenuStatus.Open);
+            HeadlessSetup.Click(tables.GetVisualDescendants().OfType<ContextMenuItem>().Single(x => x.Name == name).MainBtn);
+        }
+        var factory = ProgramCore.DockingManager.GetFactory();
+        var alerts = factory.FindAllWindowDocuments(window.Layout).OfType<AlertsWindowViewModel>().Single();
+        ((IDock)alerts.Owner!).ActiveDockable = alerts;
+        Dispatcher.UIThread.RunJobs();
+        int Listed<T>() where T : BaseTable => host.GetVisualDescendants().OfType<T>().Single().DataGrid.ItemsSource?.Cast<object>().Count() ?? 0;
+
+        Assert.Equal(1, Listed<ActiveAlertsTable>());
+        Assert.True(level.TryActivate(DateTime.UtcNow));
+        TradingCore.ExchangeStorage.RaisePriceLevelAlerted(symbol, level);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal((0, 1), (Listed<ActiveAlertsTable>(), Listed<ExecutedAlertsTable>()));
+        symbol.PriceLevels.Remove([level]);
+        factory.RemoveWindow(window);
     }
 }

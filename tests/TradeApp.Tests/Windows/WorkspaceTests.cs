@@ -12,9 +12,12 @@ using TradeApp.Controls.Docking;
 using TradeApp.Controls.MainWindow;
 using TradeApp.Windows;
 using Dock.Model.Core;
-using Microsoft.Data.Sqlite;
+using Avalonia.Platform;
+using Serilog;
+using Serilog.Events;
 using TradeApp.Core;
-using TradeApp.Core.Configuration.Contexts;
+using TradeApp.Core.Configuration;
+using TradeApp.Core.Product;
 using TradeApp.Core.Docking;
 using TradeApp.TCL;
 using TradeApp.ViewModels.Docking.Documents;
@@ -75,38 +78,89 @@ public sealed class WorkspaceTests
         HeadlessSetup.ForgetSavedLayout();
     }
 
+    /// <summary>The main window as the user resized it comes back at that size at the next start.</summary>
     [AvaloniaFact]
-    public async Task TheCommandLinesLayoutPathOpensThatLayout()
+    public async Task TheStartWindowsSizeComesBackAtTheNextStart()
     {
         await HeadlessSetup.SignInAsync();
         HeadlessSetup.ForgetSavedLayout();
         var manager = ProgramCore.DockingManager;
         var window = manager.CreateStartWindow()!;
-        manager.OpenDom(window);
         Dispatcher.UIThread.RunJobs();
-        manager.GetFactory().SaveToDB(true, true);
-        var path = Path.Combine(Directory.CreateTempSubdirectory("layout-").FullName, LayoutDBContext.DBFileName);
-        SqliteConnection.ClearAllPools();
-        File.Copy(LayoutDBContext.DefaultFilePath, path);
-        manager.GetFactory().RemoveWindow(window);
-        HeadlessSetup.ForgetSavedLayout();
+        // The user drags the window's edge: the platform reports the new size (IWindowImpl.Resize, internal to Avalonia).
+        var platform = ((Window)window.Host!).PlatformImpl!;
+        typeof(IWindowImpl).GetMethod("Resize")!.Invoke(platform, [new Size(1200, 700), WindowResizeReason.User]);
+        Dispatcher.UIThread.RunJobs();
 
         var factory = manager.GetFactory();
-        var before = factory.MainLayout!.Windows!.ToList();
-        Interpreter.Apply(["/layout_path:::" + path]);
+        factory.SaveToDB(false, true);
+        var restored = new DockFactory();
+        restored.LoadFromDB(null);
+
+        Assert.Contains(restored.MainLayout!.Windows!, x => (x.Width, x.Height) == (1200, 700));
+        foreach (var host in restored.MainLayout.Windows.ToList())
+            restored.RemoveWindow(host);
+        factory.RemoveWindow(window);
+        HeadlessSetup.ForgetSavedLayout();
+    }
+
+    /// <summary>A configuration loaded from the settings restarts with its archive as the layout
+    /// argument: the start imports it (Crypto after the sign-in, Prop before the settings are read)
+    /// and opens its layout, and logs no error.</summary>
+    [AvaloniaFact]
+    public async Task ALoadedConfigurationOpensItsLayoutWithoutAnError()
+    {
+        await HeadlessSetup.SignInAsync();
+        var manager = ProgramCore.DockingManager;
+        var factory = manager.GetFactory();
+        var product = ProductContext.Current;
+        var logger = Log.Logger;
+        List<string> errors = [];
+        Log.Logger = new LoggerConfiguration().Filter.ByIncludingOnly(x =>
+        {
+            if (x.Level >= LogEventLevel.Error)
+                errors.Add(x.MessageTemplate.Text);
+            return false;
+        }).CreateLogger();
         try
         {
-            manager.CreateStartWindow();
-            var started = factory.MainLayout.Windows!.Except(before).ToList();
-            Assert.Contains(started.SelectMany(x => DockFactory.FindAllWindowDocuments(x.Layout)), x => x is DomViewModel);
-            foreach (var opened in started)
-                factory.RemoveWindow(opened);
+            foreach (var id in new[] { ProductCatalog.CryptoProductId, ProductCatalog.PropProductId })
+            {
+                HeadlessSetup.ForgetSavedLayout();
+                var window = manager.CreateStartWindow()!;
+                manager.OpenDom(window);
+                Dispatcher.UIThread.RunJobs();
+                factory.SaveToDB(true, true);
+                factory.RemoveWindow(window);
+                // The product saves and imports its archive; the windows open in the Crypto product
+                // (the Prop one's need its exchange, which these tests do not start).
+                ProductContext.InitializeForTests(ProductCatalog.GetProfile(id));
+                var archive = Path.Combine(Directory.CreateTempSubdirectory("configuration-").FullName, "saved" + ConfigurationFile.Extension);
+                ConfigurationFile.SaveConfiguration(archive);
+                HeadlessSetup.ForgetSavedLayout();
+
+                Interpreter.Apply(["/layout_path:::" + archive]);
+                if (ProductContext.Current.IsCrypto)
+                    Program.ApplyCryptoStartupOperation();
+                else
+                    Program.ApplyStartupOperation(ProgramCore.SavingManager.SettingsPath);
+                ProductContext.InitializeForTests(product);
+                var before = factory.MainLayout!.Windows!.ToList();
+                manager.CreateStartWindow();
+                var started = factory.MainLayout.Windows!.Except(before).ToList();
+
+                Assert.Contains(started.SelectMany(x => DockFactory.FindAllWindowDocuments(x.Layout)), x => x is DomViewModel);
+                foreach (var opened in started)
+                    factory.RemoveWindow(opened);
+            }
+            Assert.Empty(errors);
         }
         finally
         {
-            // The start leaves no layout path and no configuration operation for the next tests.
+            Log.Logger = logger;
+            ProductContext.InitializeForTests(product);
             Program.StartupLayoutPath = null;
-            Program.DeferCryptoStartupOperation(null!);
+            HeadlessSetup.ForgetSavedLayout();
         }
     }
 

@@ -492,7 +492,7 @@ public partial class HeaderPanel : UserControl
             SuggestedFileName =
                 $"{ProgramCore.Localizer["SupReportReportName"]} {Program.DefaultAppName} ({DateTime.Now.ToString("dd-MM-yyyy", CultureInfo.InvariantCulture)})",
             Title = ProgramCore.Localizer["ExportSupReportDialogTitle"],
-            DefaultExtension = "*.zip",
+            DefaultExtension = "zip",
             FileTypeChoices = [fileType],
         };
 

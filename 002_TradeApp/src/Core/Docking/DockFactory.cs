@@ -2104,6 +2104,9 @@ internal sealed class DockFactory : Factory, IDisposable
             // The workspace gets a fresh id on every save. The tables were emptied earlier in the
             // same transaction, so old ids are not reused.
             rootDock.Id = GuidUtility.GenerateNotCryptoQualityGuid().ToString();
+            // The window's size and position as the user left them are read back from its host
+            // first (the start window's own size is never set).
+            rootDock.Window?.Save();
             DBWorkspace workspace = new(rootDock);
             context.Workspaces.Add(workspace);
 

@@ -778,7 +778,7 @@ namespace TradeApp.Windows.Chart
 
             FilePickerSaveOptions settings = new()
             {
-                DefaultExtension = "*.png",
+                DefaultExtension = "png",
                 FileTypeChoices = new List<FilePickerFileType> { filePickerFile }
             };
 

@@ -254,7 +254,8 @@ namespace TradeApp.Models.Configuration.App
                                 new DBSettingItem(GetPropertyID(nameof(ShowButtons)), ShowButtons.ToString()),
                                 new DBSettingItem(GetPropertyID(nameof(DefaultLayout)), DefaultLayout.Serialize()),
                                 new DBSettingItem(GetPropertyID(nameof(TradingViewCharts)), TradingViewCharts.ToString()),
-                                new DBSettingItem(GetPropertyID(nameof(ShowSessionStartLine)), ShowSessionStartLine.ToString()));
+                                new DBSettingItem(GetPropertyID(nameof(ShowSessionStartLine)), ShowSessionStartLine.ToString()),
+                                new DBSettingItem(GetPropertyID(nameof(MinimalShortSymbolsCount)), _minimalShortSymbolsCount.ToString(CultureInfo.InvariantCulture)));
 
         /// <summary>
         /// Every setting falls back to a default when its row is missing or cannot be parsed. Some
@@ -450,6 +451,9 @@ namespace TradeApp.Models.Configuration.App
 
                 item = context.Find<DBSettingItem>(GetPropertyID(nameof(ShowSessionStartLine)));
                 ShowSessionStartLine = item != null && bool.TryParse(item.Data, out value) ? value : false;
+
+                item = context.Find<DBSettingItem>(GetPropertyID(nameof(MinimalShortSymbolsCount)));
+                MinimalShortSymbolsCount = item != null && byte.TryParse(item.Data, CultureInfo.InvariantCulture, out var byteValue) ? byteValue : (byte)0;
             }
             catch (Exception ex)
             {

@@ -36,16 +36,17 @@ internal sealed partial class AlertsWindow : UserControl, IWindow, IDisposable
 
     protected override void OnDataContextChanged(EventArgs e)
     {
-        // A DataContext of another type leaves ViewModel null, and the tables keep their previous
-        // contexts.
+        // The tables follow the window's context, as the notifications table does: the view that
+        // leaves the screen loses it (its tables let go of their rows on Dispose), and the context
+        // it gets back on its return links them again.
         ViewModel = DataContext as AlertsWindowViewModel;
+
+        ActiveAlertsTable.DataContext = ViewModel?.ActiveAlertsViewModel;
+        ExecutedAlertsTable.DataContext = ViewModel?.ExecutedAlertsViewModel;
+        TeamAlertsTable.DataContext = ViewModel?.TeamAlertsViewModel;
 
         if (ViewModel != null)
         {
-            ActiveAlertsTable.DataContext = ViewModel.ActiveAlertsViewModel;
-            ExecutedAlertsTable.DataContext = ViewModel.ExecutedAlertsViewModel;
-            TeamAlertsTable.DataContext = ViewModel.TeamAlertsViewModel;
-
             // Each table gets its DataContext before InitControl. Null child view models are
             // skipped.
             ViewModel.ActiveAlertsViewModel?.InitControl(ActiveAlertsTable);

@@ -49,7 +49,7 @@ public partial class DealsHeaderPanel : UserControl
             var options = new FilePickerSaveOptions
             {
                 Title = ProgramCore.Localizer["SaveDealsTableDialogTitle"],
-                DefaultExtension = "*.csv",
+                DefaultExtension = "csv",
                 FileTypeChoices = [filter],
             };
 
