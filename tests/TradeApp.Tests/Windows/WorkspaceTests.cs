@@ -15,11 +15,17 @@ using Dock.Model.Core;
 using Avalonia.Platform;
 using Serilog;
 using Serilog.Events;
+using Braroro.Enums;
 using TradeApp.Core;
 using TradeApp.Core.Configuration;
 using TradeApp.Core.Product;
 using TradeApp.Core.Docking;
+using TradeApp.Models.TradingSystem;
+using TradeApp.Models.TradingSystem.Exchanges.Binance;
 using TradeApp.TCL;
+using TradeApp.Tests.Exchanges;
+using TradeApp.Tests.Exchanges.Binance;
+using TradeApp.TradingSystem;
 using TradeApp.ViewModels.Docking.Documents;
 
 namespace TradeApp.Tests.Windows;
@@ -161,6 +167,41 @@ public sealed class WorkspaceTests
             ProductContext.InitializeForTests(product);
             Program.StartupLayoutPath = null;
             HeadlessSetup.ForgetSavedLayout();
+        }
+    }
+
+    /// <summary>A connection added in the session takes its exchange's market data place in a tab
+    /// group's picker, which then lists that exchange's groups.</summary>
+    [AvaloniaFact]
+    public async Task ATabGroupsPickerTakesAConnectionAddedInTheSession()
+    {
+        await HeadlessSetup.SignInAsync();
+        await StandInExchange.StartAsync();
+        var manager = ProgramCore.DockingManager;
+        var window = manager.CreateStartWindow()!;
+        manager.OpenGroupTab(window);
+        Dispatcher.UIThread.RunJobs();
+        var group = (TabGroupViewModel)manager.GetFactory().GetActiveTabDocumentDock(window)!.VisibleDockables![^1];
+        var connection = TradingCore.ExchangeStorage[ExchangeType.Binance].AddUserConnection(new BinanceUserConnectionSettings(Guid.NewGuid(), "added", 0, default, false, true,
+            new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey)));
+        try
+        {
+            Assert.True(await connection.ConnectAsync());
+            await ExchangeTestKit.WaitForAsync(() => connection.Status == ExchangeStatus.Connected);
+
+            group.OpenGroupsSelector();
+            for (var end = DateTime.UtcNow.AddSeconds(2); DateTime.UtcNow < end; await Task.Delay(20))
+                Dispatcher.UIThread.RunJobs();
+
+            var picker = group.GroupsSelectorViewModel;
+            Assert.Contains(picker.SelectedConnections, x => x.Connection == connection);
+            Assert.NotEmpty(picker.ObservableGroups!);
+        }
+        finally
+        {
+            ProgramCore.ContextMenuManager.CloseContextMenu();
+            await ExchangeTestKit.RemoveConnectionAsync(connection);
+            manager.GetFactory().RemoveWindow(window);
         }
     }
 

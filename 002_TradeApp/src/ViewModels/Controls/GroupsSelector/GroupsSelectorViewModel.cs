@@ -370,6 +370,12 @@ internal sealed class GroupsSelectorViewModel : ViewModelBase, IActivatableViewM
                 {
                     var selectedConnection =
                         TabGroupConfig.Connections.Find(item => item.ConnectionId == exConn.ID && item.SymbolType == symbolType);
+                    // A connection the settings do not name yet (added after them) takes the place of
+                    // its exchange's selected market data, as the default connections take a user's
+                    // connection before the market data.
+                    if (selectedConnection is null && !isDisconnected && !alreadyProcessed.Contains(HashCode.Combine(exConn.Type.GetBaseExchangeType(), symbolType)))
+                        selectedConnection = TabGroupConfig.Connections.Find(item => item.IsEnabled && item.ConnectionId is null && item.SymbolType == symbolType &&
+                            item.ExchangeMarketDataProviderType?.GetBaseExchangeType() == exConn.Type.GetBaseExchangeType());
                 
                     // With no enabled record in the config, every connection found is treated as
                     // selected, so a fresh tab group starts with all exchanges on. Once any record
