@@ -3,8 +3,10 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Media;
 using Braroro.Enums;
 using TradeApp.Core;
+using TradeApp.Core.Configuration.Contexts;
 using TradeApp.Core.Enums;
 using TradeApp.Models.Authorization;
+using TradeApp.Models.Configuration;
 using TradeApp.Models.Configuration.App;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.PropBraroro;
@@ -14,6 +16,7 @@ using TradeApp.Tests.TradingSystem;
 using TradeApp.Tests.Windows;
 using TradeApp.TradingSystem;
 using TradeApp.TradingSystem.Exchanges.PropBraroro;
+using TradeApp.TradingSystem.Exchanges.PropBraroro.Trading;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Prop.Login;
 using TradeApp.TradingSystem.Trading;
@@ -106,9 +109,57 @@ public sealed class PropStandInTests
         await ExchangeTestKit.WaitForAsync(() => account.GetPosition(symbol)?.Quantity == 3, "the fill opens no position");
         await orders.PlaceNewOrderAsync(new Order(Guid.NewGuid().ToString(), symbol, OrderType.Market, OrderSide.Sell, DateTime.UtcNow) { Quantity = 3 }, "test");
         await ExchangeTestKit.WaitForAsync(() => account.GetPosition(symbol) is null, "the position does not close");
-        // The deal is recorded as the closing fill is applied, just after the position goes.
+        // The deal is recorded as the server's deal comes, with its result: the lot (10 shares) valued,
+        // as the portfolio (the Accounts table) realizes it.
         await ExchangeTestKit.WaitForAsync(() => account.GetDeals().Any(), "the closed position makes no deal");
-        Assert.Equal((symbol, OrderSide.Buy), (Assert.Single(account.GetDeals()).Symbol, account.GetDeals()[0].Side));
+        var deal = Assert.Single(account.GetDeals());
+        Assert.Equal((symbol, OrderSide.Buy), (deal.Symbol, deal.Side));
+        await ExchangeTestKit.WaitForAsync(() => account.GetPortfolios().Any(p => p.RealizedPnl == deal.Profit && p.RealizedPnl == (deal.ClosePrice - deal.OpenPrice) * 3 * 10),
+            $"the deal's profit {deal.Profit} is not the server's");
+    }
+
+    /// <summary>AutoStop and AutoTake of an open position close its whole size: they rest on the server.</summary>
+    [AvaloniaFact]
+    public async Task AutoStopAndTake_OfAPosition_RestOnTheServer()
+    {
+        await using var session = await ConnectAsync();
+        var (symbol, account) = (session.Symbol, session.Connection.Account);
+        var orders = session.Connection.GetUserConnection(SymbolType.Unified);
+        await orders.PlaceNewOrderAsync(new Order(Guid.NewGuid().ToString(), symbol, OrderType.Market, OrderSide.Buy, DateTime.UtcNow) { Quantity = 2 }, "test");
+        await ExchangeTestKit.WaitForAsync(() => account.GetPosition(symbol)?.Quantity == 2, "the fill opens no position");
+
+        var handler = new PropBraroroStrategicOrderHandler((StrategicOrderHandler)TradingCore.TradingSystem.StrategicOrderHandler);
+        AutoOrderParams Params(OrderType type) => new(symbol) { OrderType = type, Offset = 10, OffsetMode = AutoTakeStopMode.Ticks, ExchangeConnectionID = session.Connection.ID };
+        foreach (var order in new[] { handler.CreateStopLoss(Params(OrderType.StopLoss)), handler.CreateTakeProfit(Params(OrderType.TakeProfit)) })
+        {
+            await orders.PlaceNewOrderAsync(order, "test");
+            await ExchangeTestKit.WaitForAsync(() => account.GetOrders().Any(o => o.ClientID == order.ClientID && o.Status == OrderStatus.Open), $"the {order.Type} does not rest");
+            Assert.Equal((OrderSide.Sell, 2m), (order.Side, order.Quantity));
+        }
+    }
+
+    /// <summary>A DOM on a prop instrument saved with the layout is back on it at the next start.</summary>
+    [AvaloniaFact]
+    public async Task Dom_SavedOnAPropInstrument_ComesBackOnIt()
+    {
+        await using var session = await ConnectAsync();
+        using var context = new LayoutDBContext(Path.Combine(Directory.CreateTempSubdirectory("layout-").FullName, LayoutDBContext.DBFileName));
+        var dom = new DomViewModel { Title = "DOM" };
+        var restored = new DomViewModel { Title = "DOM" };
+        try
+        {
+            dom.UpdateSymbol(new SelectedSymbolArgs(session.Connection, session.Symbol));
+            dom.SaveToDB(context);
+            // The next start's document, under the saved one's id (DockFactory.LoadFromDB).
+            restored.Id = dom.Id;
+            restored.LoadFromDB(context);
+            Assert.Same(session.Symbol, restored.Symbol);
+        }
+        finally
+        {
+            dom.Dispose();
+            restored.Dispose();
+        }
     }
 
     [AvaloniaFact]

@@ -61,4 +61,17 @@ public class OrderValidatorTests : IAsyncLifetime
         Assert.True(new OrderValidator().Validate(market).IsValid);
         Assert.Null(market.Price);
     }
+
+    /// <summary>
+    /// A DOM stop's limit price when its slippage comes to nothing: 10 % beyond the price, less a
+    /// tick; a symbol with no maximum price (a prop instrument) gives no bound above.
+    /// </summary>
+    [AvaloniaFact]
+    public void GetOffsetPrice_IsInsideTheBandOrTenPercentOff()
+    {
+        Assert.Equal((999L, 451L), (OrderValidator.GetOffsetPrice(Symbol(), OrderSide.Buy, 1000), OrderValidator.GetOffsetPrice(Symbol(), OrderSide.Sell, 500)));
+        var unbounded = Symbol();
+        unbounded.MaxPrice = 0;
+        Assert.Equal(549L, OrderValidator.GetOffsetPrice(unbounded, OrderSide.Buy, 500));
+    }
 }

@@ -53,11 +53,12 @@ namespace TradeApp.Models.Configuration
 		}
 
 		/// <summary>
-		/// Equals is not overridden, so equal hashes do not make two layouts equal.
+		/// Equals is not overridden, so equal hashes do not make two layouts equal. A prop symbol
+		/// hashes with the unified type whatever its own (PropBraroroSymbol.GetHashCode).
 		/// </summary>
 		public override int GetHashCode()
 		{
-			return Symbol.GetHashCode(this.Name, this.Type, this.Exchange);
+			return Symbol.GetHashCode(this.Name, this.Exchange == ExchangeType.Prop ? SymbolType.Unified : this.Type, this.Exchange);
 		}
 	}
 }

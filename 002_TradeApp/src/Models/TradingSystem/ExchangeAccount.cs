@@ -917,8 +917,16 @@ class ExchangeAccount(IExchangeUserConnection owner) : IBusSender
 		CancelOrders(position);
 
 		// On a reversal the position keeps its close handler because it continues in the other
-		// direction. Only a full close removes it and the map entry.
-		AddDeal(deal, position, !args.IsRevers);
+		// direction. Only a full close removes it and the map entry. A prop deal is added when the
+		// trading server sends it with its result (PropBraroroExchangeAccount.Append), which values
+		// the lot; the position's own would count it twice.
+		if (this is Exchanges.PropBraroro.PropBraroroExchangeAccount)
+		{
+			if (!args.IsRevers)
+				position.OnPositionClosed -= HandlePositionClosed;
+		}
+		else
+			AddDeal(deal, position, !args.IsRevers);
 
 		if (position.IsClosed && !args.IsRevers)
 		{
@@ -951,7 +959,7 @@ class ExchangeAccount(IExchangeUserConnection owner) : IBusSender
 		}
 	}
 
-	private void AddDeal(Deal deal, Position position, bool remove)
+	private protected void AddDeal(Deal deal, Position? position, bool remove)
 	{
 		deal.ConnectionId = Owner.ID;
 
@@ -965,7 +973,7 @@ class ExchangeAccount(IExchangeUserConnection owner) : IBusSender
 
 		ProgramCore.BusService.SendMessage(this, typeof(IFinancialResultListener), financialResult, deal.Symbol.GetHashCode());
 
-		if (remove)
+		if (remove && position is not null)
 		{
 			position.OnPositionClosed -= HandlePositionClosed;
 		}

@@ -59,8 +59,8 @@ internal sealed class OrderValidator
         // multiplier 0.9 gives max(MinPrice, 900) + 1 = 901 when MinPrice is below 900.
         var lowerPrice = System.Math.Max(symbol.MinPrice, (long)(multiplierDown * price)) + 1;
         // With price 1000 and multiplier 1.1, this gives min(MaxPrice, 1100) - 1 = 1099 when
-        // MaxPrice is above 1100.
-        var upperPrice = System.Math.Min(symbol.MaxPrice, (long)(multiplierUp * price)) - 1;
+        // MaxPrice is above 1100 or 0 (no bound set, as Validate reads it).
+        var upperPrice = (symbol.MaxPrice is 0 ? (long)(multiplierUp * price) : System.Math.Min(symbol.MaxPrice, (long)(multiplierUp * price))) - 1;
 
         // Buy and any side other than Sell take the upper bound, and only Sell takes the lower
         // bound.

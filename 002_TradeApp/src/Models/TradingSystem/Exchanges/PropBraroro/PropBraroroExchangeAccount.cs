@@ -91,6 +91,11 @@ internal sealed class PropBraroroExchangeAccount : ExchangeAccount
     }
 
     /// <summary>
+    /// A deal the trading server closed, with the server's result, as the Deals table lists it.
+    /// </summary>
+    public void Append(Deal deal) => AddDeal(deal, null, false);
+
+    /// <summary>
     /// Clears all stored state for one symbol type.
     /// </summary>
     public override void ClearAccount(SymbolType symbolType)

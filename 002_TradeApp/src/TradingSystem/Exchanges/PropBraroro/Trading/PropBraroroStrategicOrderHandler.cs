@@ -112,11 +112,12 @@ internal sealed class PropBraroroStrategicOrderHandler : ExchangeStrategicOrderH
 	private static Order CreatePositionCloseOrder(string clientID, AutoOrderParams autoOrderParams, Position position)
 	{
 		// The close side is opposite to the position. A zero quantity counts as short and yields
-		// Buy.
+		// Buy. The order closes the whole position: its size in lots, which the server takes unsigned.
 		return new Order(clientID, autoOrderParams.Symbol, autoOrderParams.OrderType, (position.Quantity > 0) ? global::Braroro.Enums.OrderSide.Sell : global::Braroro.Enums.OrderSide.Buy, DateTime.Now)
 		{
 			ExchangeConnectionID = autoOrderParams.ExchangeConnectionID,
-			IsPositionClose = true
+			IsPositionClose = true,
+			Quantity = Math.Abs(position.Quantity)
 		};
 	}
 }

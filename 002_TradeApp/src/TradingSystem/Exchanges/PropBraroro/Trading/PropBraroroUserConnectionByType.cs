@@ -754,7 +754,7 @@ internal sealed class PropBraroroUserConnectionByType : IExchangeUserConnectionB
     }
 
     /// <summary>
-    /// Parses a Propvataga closed deal record.
+    /// Parses a Propvataga closed deal record and appends it, with the server's result, to the account's deals.
     /// </summary>
     /// <param name="message">Raw payload starting at the command byte.</param>
     private void HandleDeal(byte[] message)
@@ -786,6 +786,16 @@ internal sealed class PropBraroroUserConnectionByType : IExchangeUserConnectionB
             MaxQuanity = maxQuantity,
             TotalValue = totalValue
         };
+
+        Symbol? symbol = Exchange.SymbolStorage[symbolId.ToString(System.Globalization.CultureInfo.InvariantCulture), SymbolType.Unified];
+        if (symbol is null) {
+            ProgramCore.LogManager.Logging(AppNotification.ExchangeOrderMissingSymbol, [Exchange.Type, symbolId], null);
+            return;
+        }
+
+        ((PropBraroroExchangeAccount)Owner.Account).Append(new Deal(symbol, PropServerTimeConverter.ToUtc(new DateTime(deal.OpenTime)), PropServerTimeConverter.ToUtc(new DateTime(deal.CloseTime)),
+            symbol.GetLongPrice(deal.OpenPrice), symbol.GetLongPrice(deal.ClosePrice), symbol.TickSizeCount, PropBraroroEnumConverter.ConvertOrderSide((PropBraroroOrderSide)deal.Side),
+            deal.MaxQuanity, deal.TotalValue, 0m));
     }
 
     /// <summary>
@@ -870,7 +880,9 @@ internal sealed class PropBraroroUserConnectionByType : IExchangeUserConnectionB
             // An instrument the trading server lists is traded (KlineStorage serves bars only then).
             Status = TradeStatus.Trading,
             // Quantities are whole lots: a position whose lots sum to zero is closed (Position).
-            StepSize = 1m
+            StepSize = 1m,
+            // The trading server takes every order type the terminal sends (market, limit, stops).
+            AllowedOrderTypes = SymbolsManager.DefaultAllowedOrderTypesMask
         };
         Exchange.MarketDataProvider[symbol.Type].AddSymbols(new List<Symbol>() { symbol }, SymbolType.Unified, SymbolsStorageInsertMode.AddSingle);
     }
