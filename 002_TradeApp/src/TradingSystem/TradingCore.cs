@@ -103,11 +103,12 @@ internal static class TradingCore
 		// Base so that TickCount64 plus it gives Unix milliseconds; it is fixed at startup, so
 		// later wall-clock changes are not reflected in GetFastUnixTimeMs.
 		_fastClockBaseMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - Environment.TickCount64;
-		AddInitialExchanges();
-		// Crypto builds initialise the account cache later through InitializeProfileCache, after
-		// the crypto profile is available.
+		// The account cache opens before the prop connection is made: its constructor reads the
+		// cached deals and results. Crypto builds initialise it later through InitializeProfileCache,
+		// after the crypto profile is available.
 		if (!ProductContext.Current.IsCrypto)
 			InitializeAccountCache();
+		AddInitialExchanges();
 	}
 
 	//Конец работы торговой системы

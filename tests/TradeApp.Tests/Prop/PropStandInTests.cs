@@ -138,7 +138,7 @@ public sealed class PropStandInTests
         }
     }
 
-    /// <summary>A DOM on a prop instrument saved with the layout is back on it at the next start.</summary>
+    /// <summary>A DOM on a prop instrument saved with the layout is back on it at the next start, and trades.</summary>
     [AvaloniaFact]
     public async Task Dom_SavedOnAPropInstrument_ComesBackOnIt()
     {
@@ -154,6 +154,8 @@ public sealed class PropStandInTests
             restored.Id = dom.Id;
             restored.LoadFromDB(context);
             Assert.Same(session.Symbol, restored.Symbol);
+            // It trades on the connection: no preview mode.
+            Assert.False(restored.IsPreviewMode);
         }
         finally
         {

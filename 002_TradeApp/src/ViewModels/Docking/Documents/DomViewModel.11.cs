@@ -655,6 +655,9 @@ namespace TradeApp.ViewModels.Docking.Documents
                 var hash = (int)vBF8tgj1UD.GetHashCode();
                 Symbol = exchange.SymbolStorage[hash];
             }
+
+            // The connection came before the symbol: the preview modes are read again with both.
+            RefreshConnectionState();
         }
         
         private void RemoveIgnoredNotification(AppNotification notification)

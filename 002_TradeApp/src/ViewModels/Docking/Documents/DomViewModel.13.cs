@@ -275,7 +275,9 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
         }
 
         var exchange = TradingCore.ExchangeStorage[vBF8tgj1UD.Exchange];
-        OnExchangeCollectionChanged(exchange);
+        // Symbols load on the market data's thread; the symbol is set on the UI thread, where the
+        // DOM's view reads it.
+        Dispatcher.UIThread.Post(() => OnExchangeCollectionChanged(exchange));
     }
 
     #endregion

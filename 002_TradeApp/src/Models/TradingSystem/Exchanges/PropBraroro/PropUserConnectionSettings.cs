@@ -21,6 +21,8 @@ namespace TradeApp.Models.TradingSystem.Exchanges.PropBraroro;
 /// </summary>
 internal sealed class PropUserConnectionSettings : ViewModelBase, IUserConnectionSettings
 {
+    private static readonly Guid ConnectionID = new("d5c4eed5-f5f7-425e-9fad-1eecab046d7c");
+
     public PropUserConnectionSettings()
     {
         Title = string.Empty;
@@ -93,9 +95,9 @@ internal sealed class PropUserConnectionSettings : ViewModelBase, IUserConnectio
         // Generate a default display name for the new exchange instance.
         var defaultName = tradingSystem.GetDefaultName();
 
-        // A non-cryptographic Guid is enough here because the value only identifies the record and
-        // keys it.
-        var guid = GuidUtility.GenerateNotCryptoQualityGuid();
+        // The one prop connection is not saved, so its id is the same at every start: it keys the
+        // account's cached deals and results and the connection a DOM keeps.
+        var guid = ConnectionID;
         // Create a new instance with default settings.
         var ret = new PropUserConnectionSettings(
             guid,

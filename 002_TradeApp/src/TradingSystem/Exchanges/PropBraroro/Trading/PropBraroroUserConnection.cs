@@ -118,6 +118,10 @@ internal sealed class PropBraroroUserConnection : BaseRootUserConnection
 				}
 			}
 			cancellationToken.ThrowIfCancellationRequested();
+			// The cached deals and financial results come back once the instruments they name are
+			// known, as a crypto connection's RestoreLoaded does; prop instruments are of several types.
+			foreach (var symbolType in Enum.GetValues<global::Braroro.Enums.SymbolType>())
+				Account.RestoreLoaded(this, symbolType);
 			// Account restore is queued only after both the API and market data are connected.
 			BusMessage startMessageHR = new(this, new RestoreLoadedAccountMessage(this));
 			Messages.Writer.TryWrite(startMessageHR);
