@@ -197,9 +197,10 @@ internal sealed class Market
                     if (crossed)
                         trades.Add(FillOrder(order, order.Price, order.Remaining, now, events));
                 }
-                else if (order.Type != 1 && (order.Buy ? last >= order.StopPrice : last <= order.StopPrice))
+                else if (order.Type != 1 && ((order.Type == 5) != order.Buy ? last >= order.StopPrice : last <= order.StopPrice))
                 {
-                    // Stop and take-profit/stop-loss orders trigger on the last price: a stop-limit rests as a
+                    // Stop and take-profit/stop-loss orders trigger on the last price (a take-profit on the
+                    // other side: a sell when the price rises to it): a stop-limit rests as a
                     // limit order at its price, the others fill at the best price of the other side.
                     if (order.Type == 4)
                         order.Type = 2;
