@@ -138,7 +138,7 @@ public sealed class PropStandInTests
         }
     }
 
-    /// <summary>A DOM on a prop instrument saved with the layout is back on it at the next start, and trades.</summary>
+    /// <summary>A DOM on a prop instrument saved with the layout is back on it at the next start, and trades: its stop rests on the server.</summary>
     [AvaloniaFact]
     public async Task Dom_SavedOnAPropInstrument_ComesBackOnIt()
     {
@@ -154,8 +154,15 @@ public sealed class PropStandInTests
             restored.Id = dom.Id;
             restored.LoadFromDB(context);
             Assert.Same(session.Symbol, restored.Symbol);
-            // It trades on the connection: no preview mode.
+            // It trades on the connection: no preview mode, and a stop with the default settings (no
+            // slippage) goes out as a stop market that the server takes (500 in money: one lot).
             Assert.False(restored.IsPreviewMode);
+            Assert.True(await session.Exchange.MarketDataProvider[SymbolType.Unified].SubscribeToCombinedUpdateAsync(session.Symbol, new SubscriptionParams(SubscriptionType.OrderBook | SubscriptionType.Trades)));
+            await ExchangeTestKit.WaitForAsync(() => session.Symbol.OrderBook.BestAsk > 0 && session.Symbol.LastTick is not null, "no book or trade");
+            restored.UserSettings.VolumesConfig.ActiveVolumeIndex = 4;
+            restored.BuyByStop();
+            await ExchangeTestKit.WaitForAsync(() => session.Connection.Account.GetOrders().Any(o => o.Type == OrderType.StopMarket && o.Status is OrderStatus.Open or OrderStatus.Filled),
+                "the DOM's stop is not on the server");
         }
         finally
         {
