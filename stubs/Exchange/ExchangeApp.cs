@@ -168,7 +168,8 @@ internal sealed partial class Market
     private readonly Dictionary<long, Order> _orders = new();
     private readonly List<(long Id, Order Order, Fill Fill, long Time)> _accountFills = [];
     private readonly HashSet<string> _listenKeys = [];
-    private long _nextOrderId = 1;
+    /// <summary>One numbering for the orders of every book (spot and futures): an exchange reuses no order id across its markets.</summary>
+    private static long _nextOrderId = 1;
     private readonly long _listAt;
     private int _ticks;
 
@@ -511,7 +512,11 @@ internal sealed partial class Market
                     // between two events lies within the next one (U <= lastUpdateId <= u).
                     if (_futures)
                         depth["pu"] = previous;
-                    Broadcast([name + "@depth@100ms", name + "@depth@0ms", name + "@depth@500ms", name + "@depth", name + "@fulldepth@100ms"], depth);
+                    Broadcast([name + "@depth@100ms", name + "@depth@0ms", name + "@depth@500ms", name + "@depth"], depth);
+                    // Binance Alpha's full-depth stream (over the spot books too) is numbered as the futures' one.
+                    depth["U"] = previous;
+                    depth["pu"] = previous;
+                    Broadcast([name + "@fulldepth@100ms"], depth);
                     Broadcast([name + "@bookTicker"], new JsonObject
                     {
                         ["e"] = "bookTicker", ["u"] = last, ["s"] = book.Symbol, ["b"] = D(book.BestBid ?? 0), ["B"] = D(book.Levels(true, 1).FirstOrDefault().Quantity),

@@ -1,15 +1,20 @@
 using System.Collections.Concurrent;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Braroro.Enums;
 using Serilog;
 using Serilog.Core;
 using Serilog.Events;
+using TradeApp.Core;
+using TradeApp.Core.Docking;
+using TradeApp.Models.Configuration.App;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.Tests.Exchanges.Binance;
 using TradeApp.TradingSystem;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Trading;
+using TradeApp.ViewModels.Docking.Documents;
 
 namespace TradeApp.Tests.Exchanges;
 
@@ -31,6 +36,20 @@ public sealed class MarketDataStandInTests
 
     [AvaloniaFact]
     public Task Kraken_SpotAndFuturesBooksMove() => BooksMoveAsync(ExchangeType.Kraken, (SymbolType.Spot, "XBTUSDT"), (SymbolType.Future, "PF_ETHUSD"));
+
+    /// <summary>A DOM on Kraken spot shows the book (its updates came without an id, and a DOM takes such an update for no data).</summary>
+    [AvaloniaFact]
+    public Task Kraken_SpotDom_ShowsTheBook() => WithMarketDataAsync(ExchangeType.Kraken, async exchange =>
+    {
+        ProgramCore.ConfigManager.General.Font = GeneralConfig.DefaultFont;
+        var dom = new DomViewModel { Title = "DOM", CanFloat = false, HasOwnCloseButton = true };
+        var window = new Window { Width = 800, Height = 600, Content = new DocumentViewLocator().Build(dom), DataContext = dom };
+        window.Show();
+        dom.UpdateSymbol(new SelectedSymbolArgs(null!, exchange.SymbolStorage.GetSymbols(SymbolType.Spot).Single(s => s.Name == "XBTUSDT")));
+        await ExchangeTestKit.WaitForAsync(() => dom.IsOrderbookStarted && dom.BestBid > 0 && dom.BestAsk > dom.BestBid, "the DOM shows no order book");
+        window.Close();
+        dom.Dispose();
+    });
 
     /// <summary>BingX swap trades pushed on the socket take the side the exchange's trade history gives the same trades.</summary>
     [AvaloniaFact]

@@ -356,6 +356,10 @@ internal sealed class KrakenSpotMarketDataProvider(MarketDataProviderType type, 
                 if (orderBookUpdate == null)
                     return;
 
+                // Kraken's book messages carry no sequence: each is numbered by the time it came in,
+                // as a DOM takes an update without an id for no data.
+                orderBookUpdate.LastUpdateId = timestamp;
+
                 if (isSnapshot)
                 {
                     symbol.OrderBook.RestartProcess(false);
