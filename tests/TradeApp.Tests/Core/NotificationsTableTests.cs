@@ -13,9 +13,14 @@ using Braroro.Enums;
 using Microsoft.Data.Sqlite;
 using TradeApp.Core.Configuration.Contexts;
 using TradeApp.Core.Enums;
+using TradeApp.Core.SoundNotifications;
 using TradeApp.Core.UserNotifications;
 using TradeApp.Models.Notification;
 using TradeApp.Tests.Exchanges;
+using TradeApp.Tests.Exchanges.Binance;
+using TradeApp.Models.TradingSystem;
+using TradeApp.TradingSystem;
+using TradeApp.TradingSystem.Trading;
 
 namespace TradeApp.Tests.Core;
 
@@ -87,6 +92,41 @@ public sealed class NotificationsTableTests : IDisposable
         var headers = host.GetVisualDescendants().OfType<NotificationsTable>().Single().GetVisualDescendants()
             .OfType<ContentControl>().Where(x => x.GetType().Name == "DataGridColumnHeader").Select(x => (x.Content as TextBlock)?.Text);
         Assert.Contains("NotificationColumnTitle", headers);
+        ProgramCore.DockingManager.GetFactory().RemoveWindow(window);
+    }
+
+    /// <summary>
+    /// A symbol that lists on a first start is a row of the table: the tables' listing offsets (read
+    /// by the notice) take the notification settings' on-listing time frame when the layout holds none
+    /// (they took a five-minute offset alone, so no notice came at the listing).
+    /// </summary>
+    [AvaloniaFact]
+    public async Task ASymbolThatListsOnAFirstStartIsARow()
+    {
+        await StandInExchange.StartAsync();
+        HeadlessSetup.ForgetSavedLayout();
+        var window = ProgramCore.DockingManager.CreateStartWindow()!;
+        // The notices' processor, as the program's notification provider makes it when it starts (Initialize).
+        using var processor = new NotificationsProcessor();
+        var storage = TradingCore.ExchangeStorage[ExchangeType.Binance].SymbolStorage;
+        var pending = new Symbol("FIRSTLISTUSDT", ExchangeType.Binance, SymbolType.Future)
+        {
+            TickSize = 0.01m, StepSize = 0.01m, BaseAsset = "FIRSTLIST", QuoteAsset = "USDT", Status = TradeStatus.PreTrading, ListingTime = DateTime.UtcNow.Ticks,
+        };
+        pending.Initialize(TradingCore.ExchangeStorage[ExchangeType.Binance].MarketDataProvider[SymbolType.Future]);
+        storage.AddRange([pending], SymbolType.Future, SymbolsStorageInsertMode.AddSingle);
+        // Listed as the connector's listing socket lists it on its first trade.
+        var listed = new Symbol(pending.Name, pending.Exchange, pending.Type);
+        pending.Map(listed);
+        listed.Status = TradeStatus.Trading;
+        storage.AddRange([listed], SymbolType.Future, SymbolsStorageInsertMode.Modify);
+
+        // (its notice had no text, which a table row and a toast take for a notice that is not shown)
+        var notice = NotificationService.GetNotificationMessage(AppNotificationInfoAttribute.GetAttribute(AppNotification.SymbolListing), listed.Title);
+        Assert.NotNull(notice);
+        await ExchangeTestKit.WaitForAsync(() => ProgramCore.Notifier.TableNotifier.NotificationRecords.ToArray().Any(r => r.Exchange == ExchangeType.Binance && r.ExceptionMessage == notice),
+            "no listing notice");
+        storage.Remove(storage[pending.Name, SymbolType.Future]!);
         ProgramCore.DockingManager.GetFactory().RemoveWindow(window);
     }
 }

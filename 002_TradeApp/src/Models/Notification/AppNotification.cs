@@ -1686,8 +1686,8 @@ public enum AppNotification
     SymbolsManagerException,
 
     /// <summary>
-    /// The pretrading and listing entries pass their notice-style names as the message template,
-    /// with no placeholders.
+    /// The pretrading entries pass their notice-style names as the message template, with no
+    /// placeholders.
     /// </summary>
     [AppNotificationInfo(AppNotificationType.Info, AppNotificationGroupType.Trading, "SymbolPretradingNotification", "")]
     SymbolPretrading,
@@ -1698,16 +1698,16 @@ public enum AppNotification
     [AppNotificationInfo(AppNotificationType.Info, AppNotificationGroupType.Trading, "SymbolPretradingTimedNotTodayNotification", "")]
     SymbolPretradingTimedNotToday,
 
-    [AppNotificationInfo(AppNotificationType.Info, AppNotificationGroupType.Trading, "SymbolListingNotification", "")]
+    [AppNotificationInfo(AppNotificationType.Info, AppNotificationGroupType.Trading, "Symbol {symbol} listed", "SymbolListingNotification", "")]
     SymbolListing,
 
-    [AppNotificationInfo(AppNotificationType.Info, AppNotificationGroupType.Trading, "SymbolListing5Notification", "")]
+    [AppNotificationInfo(AppNotificationType.Info, AppNotificationGroupType.Trading, "Symbol {symbol} lists in 5 minutes", "SymbolListing5Notification", "")]
     SymbolListing5,
 
-    [AppNotificationInfo(AppNotificationType.Info, AppNotificationGroupType.Trading, "SymbolListing15Notification", "")]
+    [AppNotificationInfo(AppNotificationType.Info, AppNotificationGroupType.Trading, "Symbol {symbol} lists in 15 minutes", "SymbolListing15Notification", "")]
     SymbolListing15,
 
-    [AppNotificationInfo(AppNotificationType.Info, AppNotificationGroupType.Trading, "SymbolListing60Notification", "")]
+    [AppNotificationInfo(AppNotificationType.Info, AppNotificationGroupType.Trading, "Symbol {symbol} lists in 60 minutes", "SymbolListing60Notification", "")]
     SymbolListing60,
 
     [AppNotificationInfo(AppNotificationType.Info, AppNotificationGroupType.Trading, "SymbolLimitsChangedNotification", "")]

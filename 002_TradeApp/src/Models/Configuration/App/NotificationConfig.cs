@@ -879,25 +879,26 @@ internal sealed class NotificationConfig : IDBSettings, IDBData
 
         foreach (TimeToListingNotificationTimeFrame j in listingNotificationTimeFrames)
         {
-            // Maps each frame to the offset it matches; any value not listed falls back to
-            // Minutes60. SetListingNotificationTimeFrame holds the reverse mapping and must stay
-            // its inverse.
-            ListingNotificationOffset ListingNotificationOffset = j switch
-            {
-                TimeToListingNotificationTimeFrame.Hour => ListingNotificationOffset.Minutes60,
-                TimeToListingNotificationTimeFrame.FifteenMinutes => ListingNotificationOffset.Minutes15,
-                TimeToListingNotificationTimeFrame.FiveMinutes => ListingNotificationOffset.Minutes5,
-                TimeToListingNotificationTimeFrame.Listing => ListingNotificationOffset.OnListing,
-                _ => ListingNotificationOffset.Minutes60
-            };
-
-            ConfigManager.Tables.ListingNotificationOffset.Add(ListingNotificationOffset);
+            ConfigManager.Tables.ListingNotificationOffset.Add(ToListingNotificationOffset(j));
         }
 
         #endregion
 
         OnPropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ListingNotificationTimeFrames)));
     }
+
+    /// <summary>
+    /// Maps each frame to the offset it matches; any value not listed falls back to Minutes60.
+    /// SetListingNotificationTimeFrame holds the reverse mapping and must stay its inverse.
+    /// </summary>
+    internal static ListingNotificationOffset ToListingNotificationOffset(TimeToListingNotificationTimeFrame timeFrame) => timeFrame switch
+    {
+        TimeToListingNotificationTimeFrame.Hour => ListingNotificationOffset.Minutes60,
+        TimeToListingNotificationTimeFrame.FifteenMinutes => ListingNotificationOffset.Minutes15,
+        TimeToListingNotificationTimeFrame.FiveMinutes => ListingNotificationOffset.Minutes5,
+        TimeToListingNotificationTimeFrame.Listing => ListingNotificationOffset.OnListing,
+        _ => ListingNotificationOffset.Minutes60
+    };
 
     #endregion
 

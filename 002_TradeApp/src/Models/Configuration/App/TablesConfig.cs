@@ -94,8 +94,11 @@ internal sealed class TablesConfig
         // bool.Parse throw, which stops the rest of the load.
         IsNotifyAllListings = item == null || bool.Parse(item.Data);
         item = layoutContext.Find<DBSettingItem>(Key(nameof(ListingNotificationOffset)));
-        // With no saved entry, the default is a single five-minute offset.
-        ListingNotificationOffset = item == null ? [Enums.ListingNotificationOffset.Minutes5] : item.FromStringToHashEnum<ListingNotificationOffset>();
+        // With no saved entry, the offsets are the notification settings' listing time frames (on a
+        // first start: on listing), as their page shows them; each side's toggles keep the two alike.
+        ListingNotificationOffset = item == null
+            ? Core.ProgramCore.ConfigManager.Notifications.ListingNotificationTimeFrames.Select(NotificationConfig.ToListingNotificationOffset).ToHashSet()
+            : item.FromStringToHashEnum<ListingNotificationOffset>();
         item = layoutContext.Find<DBSettingItem>(Key(nameof(ListingInstrumentIds)));
 
         if (string.IsNullOrWhiteSpace(item?.Data))
