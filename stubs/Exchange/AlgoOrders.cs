@@ -1,64 +1,77 @@
-// The stand-in exchange's Binance futures conditional (algo) orders (see ExchangeApp.cs), as the
-// terminal's connector places them on POST /fapi/v1/algoOrder: STOP_MARKET and TAKE_PROFIT_MARKET
-// (with a quantity or closePosition) and STOP (with a limit price). They wait off the book until a
-// trade of the symbol reaches their trigger price (workingType CONTRACT_PRICE), then go to the book
-// as a market order (STOP: a limit order) through the same matching; closePosition closes what the
-// position holds against the order's side. GET openAlgoOrders lists them, DELETE algoOrder (by
-// algoId or clientAlgoId) and DELETE algoOpenOrders (a symbol's all) cancel them, and the futures
-// user streams hear of each change as ALGO_UPDATE.
+// The stand-in exchange's conditional (stop, take-profit) orders, written once for every dialect
+// (see ExchangeApp.cs). A conditional order waits off the book until a trade of its symbol reaches
+// its trigger price, then goes to the book as a market order (or, with a limit price, a limit
+// order) through the same matching as the others; closePosition closes what the position holds
+// against the order's side. The core holds, lists, finds, cancels and triggers them, and tells each
+// change to the Binance futures user streams (ALGO_UPDATE) and to AlgoChanged, which the other
+// dialects' user sockets hear. Its vocabulary is Binance's: Type STOP_MARKET / TAKE_PROFIT_MARKET
+// (market on trigger), STOP / TAKE_PROFIT (limit), status NEW, CANCELED, EXPIRED, TRIGGERED,
+// FINISHED; a dialect maps its calls onto PlaceAlgo, OpenAlgos, FindAlgo, CancelAlgo and CancelAlgos.
+// Binance futures' own calls: POST /fapi/v1/algoOrder (STOP_MARKET and TAKE_PROFIT_MARKET with a
+// quantity or closePosition, STOP with a limit price), GET openAlgoOrders, DELETE algoOrder (by
+// algoId or clientAlgoId) and DELETE algoOpenOrders (a symbol's all).
 using System.Globalization;
 using System.Text.Json.Nodes;
 
 namespace TradeApp.Stubs.Exchange;
 
+/// <summary>Why the core refuses a conditional order: a price or quantity off the symbol's filters, or a trigger the last price already reached.</summary>
+internal enum AlgoRefusal { Filter, WouldTrigger }
+
 internal sealed partial class Market
 {
     private readonly Dictionary<long, Order> _algoOrders = new();
 
-    private (int, JsonNode) AlgoOrders(HttpRequest request, string path, OrderBook? book, string? symbol, Dictionary<string, string> query)
+    /// <summary>Each change of a conditional order (with the id of the order its trigger placed, if any), for the other dialects' user sockets.</summary>
+    public event Action<Order, string?>? AlgoChanged;
+
+    /// <summary>The core's type of a conditional order: a stop buys once the price rises to its trigger and sells once it falls to it, a take-profit the other way.</summary>
+    internal static string AlgoType(bool buy, bool rises, bool limit) => (buy == rises ? "STOP" : "TAKE_PROFIT") + (limit ? string.Empty : "_MARKET");
+
+    /// <summary>Whether the order fires once the price rises to its trigger (else once it falls to it).</summary>
+    internal static bool AlgoRises(Order algo) => algo.Buy == algo.Type.StartsWith("STOP", StringComparison.Ordinal);
+
+    /// <summary>Whether the order goes to the book as a limit order at its price once triggered (else as a market order).</summary>
+    internal static bool AlgoIsLimit(Order algo) => algo.Type is "STOP" or "TAKE_PROFIT";
+
+    /// <summary>
+    /// Holds a conditional order (its id taken from _nextOrderId, its Type as AlgoType gives) off the book
+    /// and tells of it; null once held, else why it is refused.
+    /// </summary>
+    private AlgoRefusal? PlaceAlgo(OrderBook book, Order order)
     {
-        switch (request.Method, path)
-        {
-            case ("GET", "/openAlgoOrders"):
-                return (200, new JsonArray(_algoOrders.Values.Where(o => o.Status == "NEW" && (symbol is null || o.Symbol == symbol)).Select(AlgoReply).ToArray()));
-            case ("DELETE", "/algoOrder"):
-                var algo = long.TryParse(request.Query["algoId"], out var algoId) ? _algoOrders.GetValueOrDefault(algoId)
-                    : _algoOrders.Values.LastOrDefault(o => o.ClientId == request.Query["clientAlgoId"].ToString());
-                return algo is { Status: "NEW" } ? (200, CancelAlgo(algo)) : Error(400, -2011, "Unknown order sent.");
-            case ("DELETE", "/algoOpenOrders"):
-                foreach (var open in _algoOrders.Values.Where(o => o.Symbol == symbol && o.Status == "NEW").ToList())
-                    CancelAlgo(open);
-                return (200, new JsonObject { ["code"] = 200, ["msg"] = "The operation of cancel all open order is done." });
-            case ("POST", "/algoOrder") when book is not null:
-                var type = query.GetValueOrDefault("type") ?? string.Empty;
-                if (type is not ("STOP_MARKET" or "TAKE_PROFIT_MARKET" or "STOP"))
-                    return Error(400, -1116, "Invalid orderType.");
-                decimal.TryParse(query.GetValueOrDefault("quantity"), CultureInfo.InvariantCulture, out var quantity);
-                decimal.TryParse(query.GetValueOrDefault("price"), CultureInfo.InvariantCulture, out var price);
-                decimal.TryParse(query.GetValueOrDefault("triggerPrice"), CultureInfo.InvariantCulture, out var trigger);
-                var closePosition = query.GetValueOrDefault("closePosition") == "true";
-                if (trigger <= 0 || trigger % book.Tick != 0 || (closePosition ? quantity != 0 : quantity <= 0 || quantity % book.Step != 0)
-                    || (type == "STOP" && (price <= 0 || price % book.Tick != 0)))
-                    return Error(400, -1013, "Filter failure: PRICE_FILTER or LOT_SIZE.");
-                var order = new Order
-                {
-                    Id = _nextOrderId++, ClientId = query.GetValueOrDefault("clientAlgoId") ?? Guid.NewGuid().ToString("N"), Symbol = book.Symbol,
-                    Buy = query.GetValueOrDefault("side") == "BUY", Type = type, TimeInForce = query.GetValueOrDefault("timeInForce") ?? "GTC", Price = price,
-                    Quantity = quantity, StopPrice = trigger, ClosePosition = closePosition, ReduceOnly = query.GetValueOrDefault("reduceOnly") == "true", IsAccount = true,
-                };
-                if (Reached(order, book.LastPrice))
-                    return Error(400, -2021, "Order would immediately trigger.");
-                _algoOrders[order.Id] = order;
-                PublishAlgo(order);
-                return (200, AlgoReply(order));
-            default:
-                return Error(400, -1121, "Invalid symbol.");
-        }
+        if (order.StopPrice <= 0 || order.StopPrice % book.Tick != 0 || (order.ClosePosition ? order.Quantity != 0 : order.Quantity <= 0 || order.Quantity % book.Step != 0)
+            || (AlgoIsLimit(order) && (order.Price <= 0 || order.Price % book.Tick != 0)))
+            return AlgoRefusal.Filter;
+        if (Reached(order, book.LastPrice))
+            return AlgoRefusal.WouldTrigger;
+        _algoOrders[order.Id] = order;
+        AlgoChange(order);
+        return null;
     }
 
-    /// <summary>A stop buys once the price rises to its trigger and sells once it falls to it; a take-profit the other way.</summary>
+    /// <summary>The conditional orders still waiting (of one symbol, or all).</summary>
+    private IEnumerable<Order> OpenAlgos(string? symbol) => _algoOrders.Values.Where(o => o.Status == "NEW" && (symbol is null || o.Symbol == symbol));
+
+    private Order? FindAlgo(string? algoId, string? clientId) =>
+        long.TryParse(algoId, out var id) ? _algoOrders.GetValueOrDefault(id) : _algoOrders.Values.LastOrDefault(o => o.ClientId == clientId);
+
+    /// <summary>Cancels a waiting conditional order and tells of it; false when it no longer waits.</summary>
+    private bool CancelAlgo(Order algo)
+    {
+        if (algo.Status != "NEW")
+            return false;
+        algo.Status = "CANCELED";
+        algo.UpdateTime = Clock.Now;
+        AlgoChange(algo);
+        return true;
+    }
+
+    /// <summary>Cancels the waiting conditional orders of one symbol (or all) and returns them.</summary>
+    private List<Order> CancelAlgos(string? symbol) => OpenAlgos(symbol).ToList().Where(CancelAlgo).ToList();
+
     private static bool Reached(Order algo, decimal price) =>
-        price > 0 && (algo.Buy == algo.Type.StartsWith("STOP", StringComparison.Ordinal) ? price >= algo.StopPrice : price <= algo.StopPrice);
+        price > 0 && (AlgoRises(algo) ? price >= algo.StopPrice : price <= algo.StopPrice);
 
     /// <summary>Sends each of the symbol's waiting algo orders that a trade since the tick began (or the last price) reached to the book.</summary>
     private void TriggerAlgoOrders(OrderBook book, long lastTrade)
@@ -72,32 +85,70 @@ internal sealed partial class Market
             if (quantity == 0)
             {
                 algo.Status = "EXPIRED";
-                PublishAlgo(algo);
+                AlgoChange(algo);
                 continue;
             }
 
             var (_, placed) = PlaceOrder(book, new Dictionary<string, string>
             {
-                ["side"] = algo.Buy ? "BUY" : "SELL", ["type"] = algo.Type == "STOP" ? "LIMIT" : "MARKET", ["quantity"] = D(quantity), ["price"] = D(algo.Price),
+                ["side"] = algo.Buy ? "BUY" : "SELL", ["type"] = AlgoIsLimit(algo) ? "LIMIT" : "MARKET", ["quantity"] = D(quantity), ["price"] = D(algo.Price),
                 ["timeInForce"] = algo.TimeInForce, ["reduceOnly"] = algo.ReduceOnly || algo.ClosePosition ? "true" : "false",
             });
             algo.Status = "TRIGGERED";
-            PublishAlgo(algo, placed["orderId"]?.ToString());
+            AlgoChange(algo, placed["orderId"]?.ToString());
             // Done once its order left the book (a market order at once).
             if (placed["status"]?.ToString() is "FILLED" or "EXPIRED")
             {
                 algo.Status = "FINISHED";
-                PublishAlgo(algo, placed["orderId"]?.ToString());
+                AlgoChange(algo, placed["orderId"]?.ToString());
             }
         }
     }
 
-    private JsonNode CancelAlgo(Order algo)
+    /// <summary>Tells a conditional order's change to the dialects that listen, and to the Binance futures user streams.</summary>
+    private void AlgoChange(Order algo, string? actualOrderId = null)
     {
-        algo.Status = "CANCELED";
-        algo.UpdateTime = Clock.Now;
-        PublishAlgo(algo);
-        return AlgoReply(algo);
+        AlgoChanged?.Invoke(algo, actualOrderId);
+        if (_futures)
+            PublishAlgo(algo, actualOrderId);
+    }
+
+    // Binance futures' calls on its conditional orders.
+    private (int, JsonNode) AlgoOrders(HttpRequest request, string path, OrderBook? book, string? symbol, Dictionary<string, string> query)
+    {
+        switch (request.Method, path)
+        {
+            case ("GET", "/openAlgoOrders"):
+                return (200, new JsonArray(OpenAlgos(symbol).Select(AlgoReply).ToArray()));
+            case ("DELETE", "/algoOrder"):
+                var algo = FindAlgo(request.Query["algoId"], request.Query["clientAlgoId"]);
+                return algo is not null && CancelAlgo(algo) ? (200, AlgoReply(algo)) : Error(400, -2011, "Unknown order sent.");
+            case ("DELETE", "/algoOpenOrders"):
+                CancelAlgos(symbol ?? string.Empty);
+                return (200, new JsonObject { ["code"] = 200, ["msg"] = "The operation of cancel all open order is done." });
+            case ("POST", "/algoOrder") when book is not null:
+                var type = query.GetValueOrDefault("type") ?? string.Empty;
+                if (type is not ("STOP_MARKET" or "TAKE_PROFIT_MARKET" or "STOP"))
+                    return Error(400, -1116, "Invalid orderType.");
+                decimal.TryParse(query.GetValueOrDefault("quantity"), CultureInfo.InvariantCulture, out var quantity);
+                decimal.TryParse(query.GetValueOrDefault("price"), CultureInfo.InvariantCulture, out var price);
+                decimal.TryParse(query.GetValueOrDefault("triggerPrice"), CultureInfo.InvariantCulture, out var trigger);
+                var order = new Order
+                {
+                    Id = _nextOrderId++, ClientId = query.GetValueOrDefault("clientAlgoId") ?? Guid.NewGuid().ToString("N"), Symbol = book.Symbol,
+                    Buy = query.GetValueOrDefault("side") == "BUY", Type = type, TimeInForce = query.GetValueOrDefault("timeInForce") ?? "GTC", Price = price,
+                    Quantity = quantity, StopPrice = trigger, ClosePosition = query.GetValueOrDefault("closePosition") == "true",
+                    ReduceOnly = query.GetValueOrDefault("reduceOnly") == "true", IsAccount = true,
+                };
+                return PlaceAlgo(book, order) switch
+                {
+                    AlgoRefusal.Filter => Error(400, -1013, "Filter failure: PRICE_FILTER or LOT_SIZE."),
+                    AlgoRefusal.WouldTrigger => Error(400, -2021, "Order would immediately trigger."),
+                    _ => (200, AlgoReply(order)),
+                };
+            default:
+                return Error(400, -1121, "Invalid symbol.");
+        }
     }
 
     private void PublishAlgo(Order algo, string? actualOrderId = null)
