@@ -5,7 +5,9 @@
 // orderbook.N, publicTrade, tickers, ping); with the key pair it was started with (X-BAPI-SIGN as
 // the connector signs): key info, member type, account info, fee rate, wallet, positions,
 // leverage, open orders, executions, orders created, amended and cancelled (one, a batch, all) and
-// the private socket (/v5/private: auth, then order, execution, position and wallet).
+// the private socket (/v5/private: auth, then order, execution, position and wallet). Stop orders
+// (order/create with a trigger price, StopOrder and tpslOrder on the lists and cancel-all, and the
+// position's stop loss set by position/trading-stop) are the shared conditional orders of AlgoOrders.cs.
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Net.WebSockets;
@@ -34,6 +36,8 @@ internal sealed partial class Market
     private readonly ConcurrentDictionary<Client, byte> _bybitClients = new();
     private readonly Dictionary<string, (Dictionary<decimal, decimal> Bids, Dictionary<decimal, decimal> Asks, long LastTrade)> _bybitSeen = [];
     private int _bybitTicks;
+    /// <summary>The stopOrderType of each conditional order placed here: Stop, tpslOrder, or StopLoss (a position's, from trading-stop).</summary>
+    private readonly Dictionary<long, string> _bybitStopTypes = [];
     private (string Coin, decimal Wallet, decimal Locked, decimal Unrealized)[] _bybitWalletPart = [];
 
     private string BybitCategory => _futures ? "linear" : "spot";
@@ -121,18 +125,20 @@ internal sealed partial class Market
                 case "/v5/position/list":
                     return BybitReply(BybitList(_futures ? _books.Keys.Where(s => symbol is null || s == symbol).Select(BybitPosition) : [], BybitCategory));
                 case "/v5/order/realtime":
-                    // Only plain orders: the stand-in holds no stop or take-profit ones.
-                    return BybitReply(BybitList(_orders.Values.Where(o => o.Status is "NEW" or "PARTIALLY_FILLED" && (symbol is null || o.Symbol == symbol)
-                        && (args["orderFilter"] is null || args["orderFilter"]!.ToString() == "Order")).Reverse().Select(BybitOrder), BybitCategory));
+                    // Without a filter, the plain orders and the waiting stop orders.
+                    var filter = args["orderFilter"]?.ToString();
+                    return BybitReply(BybitList(_orders.Values.Where(o => o.Status is "NEW" or "PARTIALLY_FILLED" && (symbol is null || o.Symbol == symbol) && filter is null or "Order")
+                        .Reverse().Select(BybitOrder).Concat(BybitStops(symbol, filter).Reverse().Select(BybitStop)), BybitCategory));
                 case "/v5/execution/list":
                     return BybitReply(BybitList(_accountFills.Where(f => symbol is null || f.Order.Symbol == symbol).TakeLast(100).Reverse().Select(f => BybitExecution(f.Id, f.Order, f.Fill, f.Time)), BybitCategory));
                 case "/v5/position/set-leverage" when book is not null:
                     var leverage = (int)decimal.Parse(args["buyLeverage"]?.ToString() ?? "20", CultureInfo.InvariantCulture);
                     _positions[book.Symbol] = _positions.GetValueOrDefault(book.Symbol) with { Leverage = leverage };
                     return BybitReply(new JsonObject { ["symbol"] = book.Symbol, ["leverage"] = leverage.ToString(CultureInfo.InvariantCulture) });
-                case "/v5/order/create" when args["triggerPrice"] is not null:
-                    // Conditional (stop) orders are not served: refused, not placed as plain orders.
-                    return BybitReply(null, 10001, "Conditional orders are not served by the stand-in exchange.");
+                case "/v5/order/create" when args["triggerPrice"] is not null && book is not null:
+                    return BybitPlaceStop(book, args);
+                case "/v5/position/trading-stop" when book is not null && _futures:
+                    return BybitPositionStop(book, args);
                 case "/v5/order/create" when book is not null:
                     return BybitPlace(book, args, null);
                 case "/v5/order/amend":
@@ -144,7 +150,10 @@ internal sealed partial class Market
                 case "/v5/order/cancel-batch":
                     return BybitBatch(args, BybitCancel);
                 case "/v5/order/cancel-all":
-                    var cancelled = _orders.Values.Where(o => (symbol is null || o.Symbol == symbol) && Cancel(o)).ToList();
+                    // Without a filter (or with Order) the plain orders; with StopOrder or tpslOrder those stop orders.
+                    var cancelled = args["orderFilter"]?.ToString() is null or "Order"
+                        ? _orders.Values.Where(o => (symbol is null || o.Symbol == symbol) && Cancel(o)).ToList()
+                        : BybitStops(symbol, args["orderFilter"]!.ToString()).ToList().Where(CancelAlgo).ToList();
                     return BybitReply(new JsonObject
                     {
                         ["list"] = new JsonArray(cancelled.Select(o => (JsonNode)new JsonObject { ["orderId"] = o.Id.ToString(CultureInfo.InvariantCulture), ["orderLinkId"] = o.ClientId }).ToArray()), ["success"] = "1",
@@ -172,9 +181,76 @@ internal sealed partial class Market
 
     private Order? BybitFind(JsonNode args) => Find(args["orderId"]?.ToString(), args["orderLinkId"]?.ToString());
 
-    private JsonObject BybitCancel(JsonNode args) => BybitFind(args) is { } order && Cancel(order)
-        ? BybitReply(new JsonObject { ["orderId"] = order.Id.ToString(CultureInfo.InvariantCulture), ["orderLinkId"] = order.ClientId })
-        : BybitReply(null, 110001, "Order does not exist.");
+    private JsonObject BybitCancel(JsonNode args)
+    {
+        var order = BybitFind(args) is { } plain && Cancel(plain) ? plain
+            : FindAlgo(args["orderId"]?.ToString(), args["orderLinkId"]?.ToString()) is { } stop && _bybitStopTypes.ContainsKey(stop.Id) && CancelAlgo(stop) ? stop : null;
+        return order is not null
+            ? BybitReply(new JsonObject { ["orderId"] = order.Id.ToString(CultureInfo.InvariantCulture), ["orderLinkId"] = order.ClientId })
+            : BybitReply(null, 110001, "Order does not exist.");
+    }
+
+    /// <summary>The waiting stop orders placed here (of one symbol or all) that the order filter names (none: all of them).</summary>
+    private IEnumerable<Order> BybitStops(string? symbol, string? filter) => OpenAlgos(symbol).Where(o => _bybitStopTypes.TryGetValue(o.Id, out var type)
+        && (filter is null || (filter == "tpslOrder" ? type == "tpslOrder" : filter == "StopOrder" && type != "tpslOrder")));
+
+    /// <summary>
+    /// A conditional order: it rises to its trigger (triggerDirection 1) or falls to it (2; on spot, which sends none, the side of
+    /// the last price it lies on); a spot market buy's qty is in USDT at the trigger price; closeOnTrigger with no qty closes the position.
+    /// </summary>
+    private JsonObject BybitPlaceStop(OrderBook book, JsonObject args)
+    {
+        decimal.TryParse(args["triggerPrice"]?.ToString(), CultureInfo.InvariantCulture, out var trigger);
+        decimal.TryParse(args["qty"]?.ToString(), CultureInfo.InvariantCulture, out var quantity);
+        decimal.TryParse(args["price"]?.ToString(), CultureInfo.InvariantCulture, out var price);
+        var buy = args["side"]?.ToString() == "Buy";
+        var limit = args["orderType"]?.ToString() == "Limit";
+        if (!_futures && buy && !limit && trigger > 0)
+            quantity = Math.Round(quantity / trigger / book.Step) * book.Step;
+        var closePosition = args["closeOnTrigger"]?.ToString() == "true" && quantity == 0;
+        var rises = args["triggerDirection"]?.ToString() is { } direction ? direction == "1" : trigger > book.LastPrice;
+        var stop = new Order
+        {
+            Id = _nextOrderId++, ClientId = args["orderLinkId"]?.ToString() ?? Guid.NewGuid().ToString("N"), Symbol = book.Symbol, Buy = buy,
+            Type = AlgoType(buy, rises, limit), TimeInForce = limit ? "GTC" : "IOC", Price = limit ? price : 0, Quantity = quantity, StopPrice = trigger, ClosePosition = closePosition,
+            ReduceOnly = args["reduceOnly"]?.ToString() == "true" || args["closeOnTrigger"]?.ToString() == "true", IsAccount = true,
+        };
+        _bybitStopTypes[stop.Id] = args["orderFilter"]?.ToString() == "tpslOrder" ? "tpslOrder" : "Stop";
+        return PlaceAlgo(book, stop) switch
+        {
+            AlgoRefusal.Filter => BybitReply(null, 10001, "Qty or trigger price invalid."),
+            AlgoRefusal.WouldTrigger => BybitReply(null, 110093, $"expect {(rises ? "Rising" : "Falling")}, but trigger_price[{D(trigger)}] {(rises ? "<=" : ">=")} current[{D(book.LastPrice)}]"),
+            _ => BybitReply(new JsonObject { ["orderId"] = stop.Id.ToString(CultureInfo.InvariantCulture), ["orderLinkId"] = stop.ClientId }),
+        };
+    }
+
+    /// <summary>The position's stop loss (tpslMode Full): one stop that closes the whole position, set anew by each call (a stopLoss of 0 takes it off).</summary>
+    private JsonObject BybitPositionStop(OrderBook book, JsonObject args)
+    {
+        var held = _positions.GetValueOrDefault(book.Symbol).Amount;
+        if (held == 0)
+            return BybitReply(null, 10001, "can not set tp/sl/ts for zero position");
+        decimal.TryParse(args["stopLoss"]?.ToString(), CultureInfo.InvariantCulture, out var trigger);
+        var old = BybitStops(book.Symbol, "StopOrder").Where(o => _bybitStopTypes[o.Id] == "StopLoss").ToList();
+        if (trigger == 0)
+        {
+            old.ForEach(o => CancelAlgo(o));
+            return BybitReply(new JsonObject());
+        }
+
+        var stop = new Order
+        {
+            Id = _nextOrderId++, ClientId = string.Empty, Symbol = book.Symbol, Buy = held < 0, Type = AlgoType(held < 0, held < 0, false), TimeInForce = "IOC",
+            StopPrice = trigger, ClosePosition = true, ReduceOnly = true, IsAccount = true,
+        };
+        _bybitStopTypes[stop.Id] = "StopLoss";
+        if (PlaceAlgo(book, stop) is { } refused)
+            return BybitReply(null, 10001, refused == AlgoRefusal.WouldTrigger
+                ? $"StopLoss:{D(trigger)} set for {(held > 0 ? "Buy" : "Sell")} position should be {(held > 0 ? "lower" : "higher")} than base_price:{D(book.LastPrice)}"
+                : "StopLoss price invalid.");
+        old.ForEach(o => CancelAlgo(o));
+        return BybitReply(new JsonObject());
+    }
 
     /// <summary>The order keeps its id and link id, at its new price and quantity.</summary>
     private JsonObject BybitAmend(JsonNode args)
@@ -261,6 +337,23 @@ internal sealed partial class Market
         ["createdTime"] = o.Time.ToString(CultureInfo.InvariantCulture), ["updatedTime"] = o.UpdateTime.ToString(CultureInfo.InvariantCulture),
     };
 
+    /// <summary>A stop order as Bybit shows it: Untriggered while it waits, then Triggered (its order is placed under an id of its own) or Deactivated.</summary>
+    private JsonNode BybitStop(Order o)
+    {
+        var reply = BybitOrder(o);
+        var type = _bybitStopTypes[o.Id];
+        reply["orderType"] = AlgoIsLimit(o) ? "Limit" : "Market";
+        reply["orderStatus"] = o.Status switch { "NEW" => "Untriggered", "TRIGGERED" or "FINISHED" => "Triggered", _ => "Deactivated" };
+        reply["cancelType"] = o.Status == "CANCELED" ? "CancelByUser" : "UNKNOWN";
+        reply["leavesQty"] = D(o.Status == "NEW" ? o.Quantity : 0);
+        reply["stopOrderType"] = type;
+        reply["triggerPrice"] = D(o.StopPrice);
+        reply["triggerDirection"] = AlgoRises(o) ? 1 : 2;
+        reply["triggerBy"] = "LastPrice";
+        reply["closeOnTrigger"] = o.ClosePosition;
+        return reply;
+    }
+
     private JsonNode BybitExecution(long id, Order order, Fill fill, long time) => new JsonObject
     {
         ["category"] = BybitCategory, ["symbol"] = order.Symbol, ["orderId"] = order.Id.ToString(CultureInfo.InvariantCulture), ["orderLinkId"] = order.ClientId,
@@ -338,6 +431,7 @@ internal sealed partial class Market
         var client = new Client(socket, false) { UserStream = spot is not null };
         var markets = spot is null ? [this] : new[] { spot, this };
         Action<Order, Fill?>[] handlers = markets.Select(m => (Action<Order, Fill?>)((order, fill) => m.BybitUserUpdate(client, order, fill, () => BybitWallet(spot!, futures)))).ToArray();
+        Action<Order, string?>[] stopHandlers = markets.Select(m => (Action<Order, string?>)((stop, _) => m.BybitStopUpdate(client, stop))).ToArray();
         if (spot is null)
             _bybitClients[client] = 0;
         var sending = client.RunAsync(context.RequestAborted);
@@ -363,7 +457,10 @@ internal sealed partial class Market
                                      && topics[2] == Sign("GET/realtime" + topics[1]);
                         if (authorised && client.Streams.Add("auth"))
                             for (var i = 0; i < markets.Length; i++)
+                            {
                                 markets[i].AccountChanged += handlers[i];
+                                markets[i].AlgoChanged += stopHandlers[i];
+                            }
                         reply["success"] = authorised;
                         reply["ret_msg"] = authorised ? "" : "Invalid apikey or signature";
                         client.Send(reply);
@@ -392,10 +489,20 @@ internal sealed partial class Market
         }
 
         for (var i = 0; i < markets.Length; i++)
+        {
             markets[i].AccountChanged -= handlers[i];
+            markets[i].AlgoChanged -= stopHandlers[i];
+        }
         _bybitClients.TryRemove(client, out _);
         client.Complete();
         await sending.ConfigureAwait(false);
+    }
+
+    /// <summary>Sends a stop order's change (placed here; a trigger's finish is told by its order) to a private socket's order topic.</summary>
+    private void BybitStopUpdate(Client client, Order stop)
+    {
+        if (client.Streams.Contains("order") && _bybitStopTypes.ContainsKey(stop.Id) && stop.Status != "FINISHED")
+            client.Send(new JsonObject { ["id"] = Guid.NewGuid().ToString("N"), ["topic"] = "order", ["creationTime"] = Clock.Now, ["data"] = new JsonArray(BybitStop(stop)) });
     }
 
     /// <summary>Sends an order change (and on a fill the execution, position and wallet) to a private socket's subscribed topics.</summary>

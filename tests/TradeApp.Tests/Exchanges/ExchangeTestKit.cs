@@ -57,6 +57,54 @@ internal static class ExchangeTestKit
         await exchange.DisconnectMarketDataAsync();
     }
 
+    /// <summary>
+    /// A DOM's AutoStop on a futures position, on a stand-in exchange's dialect: a stop that closes the position rests (not
+    /// filled at once), a connection made after it lists it, cancel-all cancels it; placed again a few ticks under the best bid, it
+    /// fires once sales push the price to it and closes the position. The connections and the market data are then left disconnected.
+    /// </summary>
+    internal static async Task PositionStopRestsIsListedFiresAndIsCancelledAsync(ExchangeType exchangeType, Func<string, IUserConnectionSettings> settingsFactory)
+    {
+        var exchange = await StandInAsync(exchangeType);
+        var connection = exchange.AddUserConnection(settingsFactory("stop"));
+        var listing = exchange.AddUserConnection(settingsFactory("listing"));
+        try
+        {
+            Assert.True(await connection.ConnectAsync());
+            await WaitForAsync(() => connection.Status == ExchangeStatus.Connected, "not connected");
+            var symbol = exchange.SymbolStorage.GetSymbols(SymbolType.Future).Single(s => s.Name == "BTCUSDT");
+            var account = connection.GetUserConnection(SymbolType.Future)!;
+            await BookMovesAsync(exchange, symbol);
+            await account.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.Market, OrderSide.Buy, DateTime.UtcNow) { Quantity = 3m }, "test");
+            // (on a position that another test may have left)
+            await WaitForAsync(() => connection.Account.GetPosition(symbol)?.Quantity >= symbol.GetLongQuantity(3m), "no position");
+            Order? Stop(IExchangeUserConnection c) => c.Account.GetOrders().FirstOrDefault(o => o.Symbol == symbol && o.Type == OrderType.StopLoss && o.Status == OrderStatus.Open);
+            Task PlaceStopAsync(decimal price) => account.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.StopLoss, OrderSide.Sell, DateTime.UtcNow)
+            {
+                StopPrice = symbol.GetLongPrice(price), IsPositionClose = true, TimeInForce = TimeInForce.GTC,
+            }, "test");
+
+            await PlaceStopAsync(50_000m);
+            await WaitForAsync(() => Stop(connection)?.StopPrice == symbol.GetLongPrice(50_000m), "the stop does not rest");
+            Assert.True(await listing.ConnectAsync());
+            await WaitForAsync(() => Stop(listing)?.StopPrice == symbol.GetLongPrice(50_000m), "the stop is not listed");
+            await account.CancelAllOrdersAsync(symbol, "test");
+            await WaitForAsync(() => Stop(connection) is null, "the stop is not cancelled by cancel-all");
+
+            await PlaceStopAsync(symbol.GetRealPrice(symbol.OrderBook.BestBid) - 3 * symbol.TickSize);
+            await WaitForAsync(() => Stop(connection) is not null, "the near stop does not rest");
+            for (var sold = 0; sold < 10 && connection.Account.GetPosition(symbol)?.Quantity > 0; sold++)
+                await account.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.Market, OrderSide.Sell, DateTime.UtcNow) { Quantity = 0.25m }, "test");
+            await WaitForAsync(() => connection.Account.GetPosition(symbol) is null or { Quantity: 0 }, "the stop does not close the position");
+            Assert.Null(Stop(connection));
+        }
+        finally
+        {
+            await RemoveConnectionAsync(connection);
+            await RemoveConnectionAsync(listing);
+            await exchange.DisconnectMarketDataAsync();
+        }
+    }
+
     /// <summary>A DOM's subscription to the symbol: its book gets ready, with its best bid under its best ask, and then moves.</summary>
     internal static async Task BookMovesAsync(IExchange exchange, Symbol symbol)
     {
