@@ -6,7 +6,8 @@
 // started with (OK-ACCESS-SIGN, base64 HMAC as the connector signs): account config, fee,
 // balance, positions, leverage, pending orders, fills, orders placed, amended and cancelled, and
 // the private and business sockets (/ws/v5/private and /ws/v5/business: login, then account,
-// positions and orders; the business socket's algo orders stay empty: the stand-in has none).
+// positions, orders and orders-algo). Algo orders (order-algo's conditional stops, closeFraction
+// closing the position, orders-algo-pending, cancel-algos) are the shared conditional orders of AlgoOrders.cs.
 using System.Globalization;
 using System.Net.WebSockets;
 using System.Text;
@@ -92,7 +93,9 @@ internal sealed partial class Market
             case "/api/v5/trade/orders-pending":
                 return OkxReply(all.SelectMany(m => m.Locked(x => x._orders.Values.Where(o => o.Status is "NEW" or "PARTIALLY_FILLED").Reverse().Select(x.OkxOrder).ToList())));
             case "/api/v5/trade/orders-algo-pending":
-                return OkxReply([]);
+                return OkxReply(all.SelectMany(m => m.Locked(x => x.OpenAlgos(null).Reverse().Select(a => x.OkxAlgo(a, null)).ToList())));
+            case "/api/v5/trade/order-algo":
+                return OkxBatch(args, a => Of(a) is (var m, { } s) ? m.Locked(x => x.OkxPlaceAlgo(s, a)) : OkxResult("51001", "Instrument ID does not exist."));
             case "/api/v5/trade/fills-history" or "/api/v5/trade/fills":
                 return OkxReply(all.SelectMany(m => m.Locked(x => x._accountFills.TakeLast(100).Reverse().Select(f => x.OkxFill(f.Id, f.Order, f.Fill, f.Time)).ToList())));
             case "/api/v5/account/leverage-info":
@@ -124,7 +127,8 @@ internal sealed partial class Market
                 closeMarket.Locked(m => m.OkxPlace(closeSymbol!, new JsonObject { ["side"] = amount > 0 ? "sell" : "buy", ["ordType"] = "market", ["sz"] = D(Math.Abs(amount)), ["clOrdId"] = args["clOrdId"]?.DeepClone() }, null));
                 return OkxReply([new JsonObject { ["instId"] = args["instId"]?.DeepClone(), ["posSide"] = "net", ["clOrdId"] = args["clOrdId"]?.DeepClone() ?? "" }]);
             case "/api/v5/trade/cancel-algos":
-                return OkxBatch(args, _ => OkxResult("51603", "Order does not exist."));
+                return OkxBatch(args, a => Of(a).Item1.Locked(x => x.FindAlgo(a["algoId"]?.ToString(), a["algoClOrdId"]?.ToString()) is { } o && x.CancelAlgo(o)
+                    ? OkxAlgoResult("0", "", o) : OkxAlgoResult("51603", "Order does not exist.")));
         }
 
         return OkxError(404, "50004", $"{request.Method} {path} is not served by the stand-in exchange.");
@@ -165,6 +169,62 @@ internal sealed partial class Market
         return status == 200
             ? OkxResult("0", "Order placed", _orders[reply["orderId"]!.GetValue<long>()])
             : OkxResult(reply["code"]?.GetValue<int>() == -2010 ? "51008" : "51000", reply["msg"]?.ToString() ?? "rejected");
+    }
+
+    private static JsonObject OkxAlgoResult(string code, string message, Order? algo = null) => new()
+    {
+        ["algoId"] = algo?.Id.ToString(CultureInfo.InvariantCulture) ?? "", ["algoClOrdId"] = algo?.ClientId ?? "", ["clOrdId"] = "", ["tag"] = "", ["sCode"] = code, ["sMsg"] = message,
+    };
+
+    /// <summary>
+    /// A conditional algo order (its stop loss: a sell once the price falls to slTriggerPx, a buy once it rises to it), traded at
+    /// slOrdPx or at market (-1); closeFraction 1 closes the whole position.
+    /// </summary>
+    private JsonObject OkxPlaceAlgo(string symbol, JsonNode args)
+    {
+        if (args["ordType"]?.ToString() != "conditional")
+            return OkxAlgoResult("51000", "Parameter ordType error.");
+        var book = _books[symbol].Book;
+        decimal.TryParse(args["slTriggerPx"]?.ToString(), CultureInfo.InvariantCulture, out var trigger);
+        decimal.TryParse(args["slOrdPx"]?.ToString(), CultureInfo.InvariantCulture, out var price);
+        decimal.TryParse(args["sz"]?.ToString(), CultureInfo.InvariantCulture, out var quantity);
+        var buy = args["side"]?.ToString() == "buy";
+        var closePosition = args["closeFraction"]?.ToString() == "1";
+        var algo = new Order
+        {
+            Id = _nextOrderId++, ClientId = args["algoClOrdId"]?.ToString() is { Length: > 0 } id ? id : Guid.NewGuid().ToString("N"), Symbol = symbol, Buy = buy,
+            Type = AlgoType(buy, buy, price > 0), TimeInForce = price > 0 ? "GTC" : "IOC", Price = Math.Max(price, 0), Quantity = closePosition ? 0 : quantity, StopPrice = trigger,
+            ClosePosition = closePosition, ReduceOnly = args["reduceOnly"]?.ToString() == "true", IsAccount = true,
+        };
+        return PlaceAlgo(book, algo) switch
+        {
+            AlgoRefusal.Filter => OkxAlgoResult("51000", "Parameter sz or slTriggerPx error."),
+            AlgoRefusal.WouldTrigger => OkxAlgoResult("51280", $"SL trigger price must be {(buy ? "greater" : "less")} than the last price."),
+            _ => OkxAlgoResult("0", "Order placed", algo),
+        };
+    }
+
+    /// <summary>An algo order as its pending list and its channel show it: live while it waits, then effective (with the order it placed) or canceled.</summary>
+    private JsonNode OkxAlgo(Order a, string? placedId)
+    {
+        var reply = new JsonObject
+        {
+            ["instType"] = OkxType, ["instId"] = OkxId(a.Symbol), ["algoId"] = a.Id.ToString(CultureInfo.InvariantCulture), ["algoClOrdId"] = a.ClientId, ["clOrdId"] = "",
+            ["ordId"] = placedId ?? "", ["ordType"] = "conditional", ["side"] = a.Buy ? "buy" : "sell", ["posSide"] = "net", ["tdMode"] = _futures ? "cross" : "cash",
+            ["sz"] = a.ClosePosition ? "" : D(a.Quantity), ["actualSz"] = placedId is null ? "" : D(a.Quantity), ["closeFraction"] = a.ClosePosition ? "1" : "",
+            ["slTriggerPx"] = D(a.StopPrice), ["slOrdPx"] = AlgoIsLimit(a) ? D(a.Price) : "-1",
+            ["tpTriggerPx"] = "", ["slTriggerPxType"] = "last", ["reduceOnly"] = a.ReduceOnly ? "true" : "false",
+            ["state"] = a.Status switch { "NEW" => "live", "TRIGGERED" or "FINISHED" => "effective", _ => "canceled" },
+            ["cTime"] = a.Time.ToString(CultureInfo.InvariantCulture), ["uTime"] = a.UpdateTime.ToString(CultureInfo.InvariantCulture),
+            ["triggerTime"] = a.UpdateTime.ToString(CultureInfo.InvariantCulture),
+        };
+        // A market stop has no px (an empty one reads as a limit price).
+        if (AlgoIsLimit(a))
+        {
+            reply["px"] = D(a.Price);
+            reply["ordPx"] = D(a.Price);
+        }
+        return reply;
     }
 
     /// <summary>The order keeps its id and client id, at its new price and size.</summary>
@@ -360,6 +420,7 @@ internal sealed partial class Market
         var client = new Client(socket, false);
         var markets = new[] { spot, futures };
         Action<Order, Fill?>[] handlers = markets.Select(m => (Action<Order, Fill?>)((order, fill) => m.OkxUserUpdate(client, order, fill, spot, futures))).ToArray();
+        Action<Order, string?>[] algoHandlers = markets.Select(m => (Action<Order, string?>)((algo, placedId) => m.OkxAlgoUpdate(client, algo, placedId))).ToArray();
         var sending = client.RunAsync(context.RequestAborted);
         var loggedIn = false;
         try
@@ -389,7 +450,10 @@ internal sealed partial class Market
                         && a["sign"]?.ToString() == spot.SignBase64(a["timestamp"] + "GET/users/self/verify");
                     if (loggedIn && client.Streams.Add("login"))
                         for (var i = 0; i < markets.Length; i++)
+                        {
                             markets[i].AccountChanged += handlers[i];
+                            markets[i].AlgoChanged += algoHandlers[i];
+                        }
                     client.Send(loggedIn
                         ? new JsonObject { ["event"] = "login", ["code"] = "0", ["msg"] = "", ["connId"] = "stand-in" }
                         : new JsonObject { ["event"] = "error", ["code"] = "60009", ["msg"] = "Login failed.", ["connId"] = "stand-in" });
@@ -445,11 +509,22 @@ internal sealed partial class Market
         }
 
         for (var i = 0; i < markets.Length; i++)
+        {
             markets[i].AccountChanged -= handlers[i];
+            markets[i].AlgoChanged -= algoHandlers[i];
+        }
+
         foreach (var market in markets)
             market._okxClients.TryRemove(client, out _);
         client.Complete();
         await sending.ConfigureAwait(false);
+    }
+
+    /// <summary>Sends an algo order's change (a trigger told once, when its order is placed) to a socket's orders-algo channel.</summary>
+    private void OkxAlgoUpdate(Client client, Order algo, string? placedId)
+    {
+        if (algo.Status != "FINISHED" && (client.Streams.Contains("orders-algo:" + OkxType) || client.Streams.Contains("orders-algo:ANY")))
+            client.Send(new JsonObject { ["arg"] = new JsonObject { ["channel"] = "orders-algo", ["instType"] = OkxType, ["uid"] = "1" }, ["data"] = new JsonArray(OkxAlgo(algo, placedId)) });
     }
 
     /// <summary>Sends an order change (and on a fill the position and account) to a private socket's subscribed channels.</summary>

@@ -62,7 +62,8 @@ internal static class ExchangeTestKit
     /// filled at once), a connection made after it lists it, cancel-all cancels it; placed again a few ticks under the best bid, it
     /// fires once sales push the price to it and closes the position. The connections and the market data are then left disconnected.
     /// </summary>
-    internal static async Task PositionStopRestsIsListedFiresAndIsCancelledAsync(ExchangeType exchangeType, Func<string, IUserConnectionSettings> settingsFactory)
+    internal static async Task PositionStopRestsIsListedFiresAndIsCancelledAsync(ExchangeType exchangeType, Func<string, IUserConnectionSettings> settingsFactory,
+        string symbolName = "BTCUSDT", SymbolType accountType = SymbolType.Future)
     {
         var exchange = await StandInAsync(exchangeType);
         var connection = exchange.AddUserConnection(settingsFactory("stop"));
@@ -71,13 +72,14 @@ internal static class ExchangeTestKit
         {
             Assert.True(await connection.ConnectAsync());
             await WaitForAsync(() => connection.Status == ExchangeStatus.Connected, "not connected");
-            var symbol = exchange.SymbolStorage.GetSymbols(SymbolType.Future).Single(s => s.Name == "BTCUSDT");
-            var account = connection.GetUserConnection(SymbolType.Future)!;
+            var symbol = exchange.SymbolStorage.GetSymbols(SymbolType.Future).Single(s => s.Name == symbolName);
+            var account = connection.GetUserConnection(accountType)!;
             await BookMovesAsync(exchange, symbol);
             await account.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.Market, OrderSide.Buy, DateTime.UtcNow) { Quantity = 3m }, "test");
             // (on a position that another test may have left)
             await WaitForAsync(() => connection.Account.GetPosition(symbol)?.Quantity >= symbol.GetLongQuantity(3m), "no position");
-            Order? Stop(IExchangeUserConnection c) => c.Account.GetOrders().FirstOrDefault(o => o.Symbol == symbol && o.Type == OrderType.StopLoss && o.Status == OrderStatus.Open);
+            // (a stop that the DOM's strategic orders did not place may be listed as a stop market)
+            Order? Stop(IExchangeUserConnection c) => c.Account.GetOrders().FirstOrDefault(o => o.Symbol == symbol && o.Type is OrderType.StopLoss or OrderType.StopMarket && o.Status == OrderStatus.Open);
             Task PlaceStopAsync(decimal price) => account.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.StopLoss, OrderSide.Sell, DateTime.UtcNow)
             {
                 StopPrice = symbol.GetLongPrice(price), IsPositionClose = true, TimeInForce = TimeInForce.GTC,
