@@ -3,9 +3,11 @@
 // matching and account (ExchangeApp.cs): time, symbols and contracts, fills, candles; the public
 // socket (/v2/ws/public: books, trade, ticker, text ping); with the key pair and passphrase it was
 // started with (ACCESS-SIGN, base64 HMAC as the connector signs): account info, assets and
-// accounts, positions, leverage, pending orders (plan orders stay empty: the stand-in has none),
-// fills, orders placed, modified and cancelled (one, a batch, a symbol's), and the private socket
-// (/v2/ws/private: login, then account, positions, orders and fill).
+// accounts, positions, leverage, pending orders, fills, orders placed, modified and cancelled (one,
+// a batch, a symbol's), and the private socket (/v2/ws/private: login, then account, positions,
+// orders, orders-algo and fill). Plan orders (spot and futures place-plan-order, the position's
+// stop loss or take profit by place-tpsl-order, the pending plan lists, cancel-plan-order and its
+// batch) are the shared conditional orders of AlgoOrders.cs.
 using System.Globalization;
 using System.Net.WebSockets;
 using System.Text;
@@ -26,6 +28,8 @@ internal sealed partial class Market
     private readonly System.Collections.Concurrent.ConcurrentDictionary<Client, byte> _bitgetClients = new();
     private readonly Dictionary<string, (Dictionary<decimal, decimal> Bids, Dictionary<decimal, decimal> Asks, long LastTrade, long Seq)> _bitgetSeen = [];
     private int _bitgetTicks;
+    /// <summary>The planType of each plan order placed here: normal_plan (futures), amount (spot), pos_loss or pos_profit.</summary>
+    private readonly Dictionary<long, string> _bitgetPlanTypes = [];
 
     private string BitgetType => _futures ? "USDT-FUTURES" : "SPOT";
 
@@ -129,9 +133,12 @@ internal sealed partial class Market
                 case "/order/orders-pending":
                     return BitgetReply(new JsonObject { ["entrustedList"] = new JsonArray(BitgetOpenOrders(symbol).ToArray()), ["endId"] = "" });
                 case "/trade/current-plan-order":
-                    return BitgetReply(new JsonObject { ["nextFlag"] = false, ["idLessThan"] = "", ["orderList"] = new JsonArray() });
+                    return BitgetReply(new JsonObject { ["nextFlag"] = false, ["idLessThan"] = "", ["orderList"] = new JsonArray(BitgetPlans(symbol, null).Select(BitgetPlan).ToArray()) });
                 case "/order/orders-plan-pending":
-                    return BitgetReply(new JsonObject { ["entrustedList"] = null, ["endId"] = "" });
+                    // The position's stop losses and take profits are asked for as profit_loss.
+                    var plans = BitgetPlans(symbol, query.GetValueOrDefault("planType") switch { "profit_loss" => ["pos_loss", "pos_profit"], var t => [t ?? "normal_plan"] })
+                        .Select(BitgetPlan).ToArray();
+                    return BitgetReply(new JsonObject { ["entrustedList"] = plans.Length == 0 ? null : new JsonArray(plans), ["endId"] = "" });
                 case "/trade/fills":
                     return BitgetReply(new JsonArray(_accountFills.Where(f => symbol is null || f.Order.Symbol == symbol).TakeLast(100).Reverse().Select(f => BitgetFill(f.Id, f.Order, f.Fill, f.Time)).ToArray()));
                 case "/order/fills" or "/order/fill-history":
@@ -174,10 +181,21 @@ internal sealed partial class Market
                     return BitgetModify(args) is ({ } modified, true)
                         ? BitgetReply(new JsonObject { ["orderId"] = Ms(modified.Id), ["clientOid"] = modified.ClientId })
                         : BitgetError(400, "43001", "The order does not exist");
-                case "/trade/place-plan-order" or "/order/place-plan-order" or "/order/place-tpsl-order":
-                    return BitgetError(400, "40808", "Plan orders are not served by the stand-in exchange.");
-                case "/trade/cancel-plan-order" or "/trade/batch-cancel-plan-order" or "/order/cancel-plan-order":
-                    return BitgetReply(new JsonObject { ["successList"] = new JsonArray(), ["failureList"] = new JsonArray() });
+                case "/trade/place-plan-order" or "/order/place-plan-order" or "/order/place-tpsl-order" when book is not null:
+                    return BitgetPlacePlan(book, args, name == "/order/place-tpsl-order");
+                case "/trade/cancel-plan-order" when args["orderId"] is not null || args["clientOid"] is not null:
+                    return FindAlgo(args["orderId"]?.ToString(), args["clientOid"]?.ToString()) is { } plan && _bitgetPlanTypes.ContainsKey(plan.Id) && CancelAlgo(plan)
+                        ? BitgetReply(new JsonObject { ["result"] = "success" })
+                        : BitgetError(400, "43001", "The order does not exist");
+                case "/order/cancel-plan-order" when args["orderIdList"] is JsonArray list:
+                    var cancels = list.Select(x => (x!, Order: FindAlgo(x!["orderId"]?.ToString(), x["clientOid"]?.ToString())))
+                        .Select(x => (x.Item1, x.Order, Done: x.Order is not null && _bitgetPlanTypes.ContainsKey(x.Order.Id) && CancelAlgo(x.Order))).ToList();
+                    return BitgetReply(BitgetBatch(cancels));
+                case "/order/cancel-plan-order" or "/trade/batch-cancel-plan-order":
+                    // A symbol's (or, spot, a list of symbols') plan orders, of the plan type asked for or all.
+                    var symbols = (args["symbolList"] as JsonArray)?.Select(x => x!.ToString()).ToList() ?? [symbol];
+                    var cancelled = symbols.SelectMany(s => BitgetPlans(s, args["planType"]?.ToString() is { } t ? [t] : null)).ToList().Where(CancelAlgo).ToList();
+                    return BitgetReply(BitgetBatch(cancelled.Select(o => ((JsonNode)new JsonObject(), (Order?)o, true)).ToList()));
             }
 
             return BitgetError(404, "40404", $"{request.Method} {path} is not served by the stand-in exchange.");
@@ -263,6 +281,53 @@ internal sealed partial class Market
             ["total"] = D(Math.Abs(amount)), ["available"] = D(Math.Abs(amount)), ["frozen"] = "0", ["locked"] = "0", ["openPriceAvg"] = D(entry), ["leverage"] = Ms(leverage == 0 ? 20 : leverage),
             ["unrealizedPL"] = D(Unrealized(symbol)), ["achievedProfits"] = "0", ["marginSize"] = D(Math.Abs(amount) * entry / (leverage == 0 ? 20 : leverage)),
             ["markPrice"] = D(_books[symbol].Book.LastPrice), ["liquidationPrice"] = "0", ["cTime"] = Ms(Clock.Now), ["uTime"] = Ms(Clock.Now),
+        };
+    }
+
+    /// <summary>The waiting plan orders placed here (of one symbol or all) of the plan types given (none: all).</summary>
+    private IEnumerable<Order> BitgetPlans(string? symbol, string?[]? planTypes) =>
+        OpenAlgos(symbol).Where(o => _bitgetPlanTypes.TryGetValue(o.Id, out var type) && (planTypes is null || planTypes.Contains(type))).Reverse();
+
+    /// <summary>
+    /// A plan order: normal_plan and spot's amount fire once the price reaches triggerPrice from the side it lies on now, traded at
+    /// market or at price (spot: executePrice); a position's pos_loss or pos_profit (holdSide the position's side) closes all of it.
+    /// </summary>
+    private (int, JsonNode) BitgetPlacePlan(OrderBook book, JsonNode args, bool positionStop)
+    {
+        decimal.TryParse(args["triggerPrice"]?.ToString(), CultureInfo.InvariantCulture, out var trigger);
+        decimal.TryParse((args["executePrice"] ?? args["price"])?.ToString(), CultureInfo.InvariantCulture, out var price);
+        decimal.TryParse(args["size"]?.ToString(), CultureInfo.InvariantCulture, out var quantity);
+        var planType = args["planType"]?.ToString() ?? (_futures ? "normal_plan" : "amount");
+        var buy = positionStop ? args["holdSide"]?.ToString() == "sell" : args["side"]?.ToString() == "buy";
+        var limit = !positionStop && args["orderType"]?.ToString() == "limit";
+        var rises = positionStop ? buy == (planType == "pos_loss") : trigger > book.LastPrice;
+        var plan = new Order
+        {
+            Id = _nextOrderId++, ClientId = args["clientOid"]?.ToString() is { Length: > 0 } id ? id : Guid.NewGuid().ToString("N"), Symbol = book.Symbol, Buy = buy,
+            Type = AlgoType(buy, rises, limit), TimeInForce = limit ? "GTC" : "IOC", Price = limit ? price : 0, Quantity = positionStop ? 0 : quantity, StopPrice = trigger,
+            ClosePosition = positionStop, ReduceOnly = positionStop || args["reduceOnly"]?.ToString() == "YES", IsAccount = true,
+        };
+        _bitgetPlanTypes[plan.Id] = planType;
+        return PlaceAlgo(book, plan) switch
+        {
+            AlgoRefusal.Filter => BitgetError(400, "40808", "Parameter verification exception"),
+            AlgoRefusal.WouldTrigger => BitgetError(400, "43035", "The trigger price should be " + (rises ? "greater" : "less") + " than the current price"),
+            _ => BitgetReply(new JsonObject { ["orderId"] = Ms(plan.Id), ["clientOid"] = plan.ClientId }),
+        };
+    }
+
+    /// <summary>A plan order as the pending lists and orders-algo show it: live while it waits, then executed or cancelled.</summary>
+    private JsonNode BitgetPlan(Order o)
+    {
+        var price = AlgoIsLimit(o) ? D(o.Price) : "0";
+        return new JsonObject
+        {
+            ["symbol"] = o.Symbol, ["instId"] = o.Symbol, ["orderId"] = Ms(o.Id), ["clientOid"] = o.ClientId, ["price"] = price, ["priceAvg"] = price, ["executePrice"] = price,
+            ["triggerPrice"] = D(o.StopPrice), ["size"] = D(o.Quantity), ["baseVolume"] = "0", ["accBaseVolume"] = "0", ["orderType"] = AlgoIsLimit(o) ? "limit" : "market",
+            ["side"] = o.Buy ? "buy" : "sell", ["status"] = o.Status switch { "NEW" => "live", "TRIGGERED" or "FINISHED" => "executed", _ => "cancelled" },
+            ["planType"] = _bitgetPlanTypes[o.Id], ["triggerType"] = "fill_price", ["force"] = "gtc", ["marginCoin"] = "USDT", ["marginMode"] = "crossed", ["posMode"] = "one_way_mode",
+            ["posSide"] = "net", ["tradeSide"] = _futures ? (o.ClosePosition ? "close" : "open") : null, ["reduceOnly"] = o.ReduceOnly ? "yes" : "no",
+            ["cTime"] = Ms(o.Time), ["uTime"] = Ms(o.UpdateTime),
         };
     }
 
@@ -361,6 +426,7 @@ internal sealed partial class Market
         var client = new Client(socket, false);
         var markets = new[] { spot, futures };
         Action<Order, Fill?>[] handlers = markets.Select(m => (Action<Order, Fill?>)((order, fill) => m.BitgetUserUpdate(client, order, fill))).ToArray();
+        Action<Order, string?>[] planHandlers = markets.Select(m => (Action<Order, string?>)((plan, _) => m.BitgetPlanUpdate(client, plan))).ToArray();
         var sending = client.RunAsync(context.RequestAborted);
         var loggedIn = false;
         try
@@ -390,7 +456,10 @@ internal sealed partial class Market
                         && a["sign"]?.ToString() == spot.SignBase64(a["timestamp"] + "GET/user/verify");
                     if (loggedIn && client.Streams.Add("login"))
                         for (var i = 0; i < markets.Length; i++)
+                        {
                             markets[i].AccountChanged += handlers[i];
+                            markets[i].AlgoChanged += planHandlers[i];
+                        }
                     client.Send(loggedIn
                         ? new JsonObject { ["event"] = "login", ["code"] = 0, ["msg"] = "" }
                         : new JsonObject { ["event"] = "error", ["code"] = 30005, ["msg"] = "Invalid ACCESS_KEY, passphrase or signature" });
@@ -440,11 +509,26 @@ internal sealed partial class Market
         }
 
         for (var i = 0; i < markets.Length; i++)
+        {
             markets[i].AccountChanged -= handlers[i];
+            markets[i].AlgoChanged -= planHandlers[i];
+        }
+
         foreach (var market in markets)
             market._bitgetClients.TryRemove(client, out _);
         client.Complete();
         await sending.ConfigureAwait(false);
+    }
+
+    /// <summary>Sends a plan order's change (placed here; a trigger told once) to a private socket's orders-algo channel.</summary>
+    private void BitgetPlanUpdate(Client client, Order plan)
+    {
+        if (plan.Status != "FINISHED" && _bitgetPlanTypes.ContainsKey(plan.Id) && client.Streams.Contains("orders-algo:" + BitgetType))
+            client.Send(new JsonObject
+            {
+                ["action"] = "snapshot", ["arg"] = new JsonObject { ["instType"] = BitgetType, ["channel"] = "orders-algo", ["instId"] = "default" },
+                ["data"] = new JsonArray(BitgetPlan(plan)), ["ts"] = Clock.Now,
+            });
     }
 
     /// <summary>Sends an order change (and on a fill the fill, the position and the account) to a private socket's subscribed channels.</summary>

@@ -25,6 +25,10 @@ public sealed class BitgetStandInTests
     }
 
     [AvaloniaFact]
+    public Task PositionStop_RestsIsListedFiresAndIsCancelled() => ExchangeTestKit.PositionStopRestsIsListedFiresAndIsCancelledAsync(ExchangeType.Bitget,
+        name => new BitgetUserConnectionSettings(Guid.NewGuid(), name, 0, default, false, true, new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey, StandInExchange.Passphrase)));
+
+    [AvaloniaFact]
     public async Task ASymbolAboutToList_IsNotListedByItsListingSubscriptionsReply()
     {
         var exchange = await ExchangeTestKit.StandInAsync(ExchangeType.Bitget);
