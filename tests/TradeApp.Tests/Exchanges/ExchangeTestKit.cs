@@ -75,9 +75,15 @@ internal static class ExchangeTestKit
             var symbol = exchange.SymbolStorage.GetSymbols(SymbolType.Future).Single(s => s.Name == symbolName);
             var account = connection.GetUserConnection(accountType)!;
             await BookMovesAsync(exchange, symbol);
-            await account.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.Market, OrderSide.Buy, DateTime.UtcNow) { Quantity = 3m }, "test");
-            // (on a position that another test may have left)
-            await WaitForAsync(() => connection.Account.GetPosition(symbol)?.Quantity >= symbol.GetLongQuantity(3m), "no position");
+            long? Held() => connection.Account.GetPosition(symbol)?.Quantity;
+            // Bought in two halves (the house refills the asks between them), on a position that another test may have left.
+            foreach (var _ in new[] { 1, 2 })
+            {
+                await account.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.Market, OrderSide.Buy, DateTime.UtcNow) { Quantity = 5m }, "test");
+                await Task.Delay(500);
+            }
+
+            await WaitForAsync(() => Held() >= symbol.GetLongQuantity(10m), "no position");
             // (a stop that the DOM's strategic orders did not place may be listed as a stop market)
             Order? Stop(IExchangeUserConnection c) => c.Account.GetOrders().FirstOrDefault(o => o.Symbol == symbol && o.Type is OrderType.StopLoss or OrderType.StopMarket && o.Status == OrderStatus.Open);
             Task PlaceStopAsync(decimal price) => account.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.StopLoss, OrderSide.Sell, DateTime.UtcNow)
@@ -92,12 +98,19 @@ internal static class ExchangeTestKit
             await account.CancelAllOrdersAsync(symbol, "test");
             await WaitForAsync(() => Stop(connection) is null, "the stop is not cancelled by cancel-all");
 
-            await PlaceStopAsync(symbol.GetRealPrice(symbol.OrderBook.BestBid) - 3 * symbol.TickSize);
+            // A sale of 9 sweeps the bids well under the stop (the house's first nine levels hold less), keeping the position long;
+            // should the house have moved up meanwhile, small sales follow, each once the last one's fill is seen.
+            await PlaceStopAsync(symbol.GetRealPrice(symbol.OrderBook.BestBid) - 6 * symbol.TickSize);
             await WaitForAsync(() => Stop(connection) is not null, "the near stop does not rest");
-            for (var sold = 0; sold < 10 && connection.Account.GetPosition(symbol)?.Quantity > 0; sold++)
-                await account.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.Market, OrderSide.Sell, DateTime.UtcNow) { Quantity = 0.25m }, "test");
-            await WaitForAsync(() => connection.Account.GetPosition(symbol) is null or { Quantity: 0 }, "the stop does not close the position");
-            Assert.Null(Stop(connection));
+            for (var sold = 0; sold < 5 && Held() > 0; sold++)
+            {
+                await account.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.Market, OrderSide.Sell, DateTime.UtcNow) { Quantity = sold == 0 ? 9m : 0.2m }, "test");
+                for (var end = DateTime.UtcNow.AddSeconds(1); DateTime.UtcNow < end && Held() > 0;)
+                    await Task.Delay(50);
+            }
+
+            await WaitForAsync(() => Held() is null or 0, "the stop does not close the position");
+            await WaitForAsync(() => Stop(connection) is null, "the stop stays open");
         }
         finally
         {
