@@ -133,7 +133,8 @@ internal sealed partial class Market
                 case "/order/orders-pending":
                     return BitgetReply(new JsonObject { ["entrustedList"] = new JsonArray(BitgetOpenOrders(symbol).ToArray()), ["endId"] = "" });
                 case "/trade/current-plan-order":
-                    return BitgetReply(new JsonObject { ["nextFlag"] = false, ["idLessThan"] = "", ["orderList"] = new JsonArray(BitgetPlans(symbol, null).Select(BitgetPlan).ToArray()) });
+                    // (an empty symbol, as the spot connection sends it, asks for every symbol's)
+                    return BitgetReply(new JsonObject { ["nextFlag"] = false, ["idLessThan"] = "", ["orderList"] = new JsonArray(BitgetPlans(symbol is "" ? null : symbol, null).Select(BitgetPlan).ToArray()) });
                 case "/order/orders-plan-pending":
                     // The position's stop losses and take profits are asked for as profit_loss.
                     var plans = BitgetPlans(symbol, query.GetValueOrDefault("planType") switch { "profit_loss" => ["pos_loss", "pos_profit"], var t => [t ?? "normal_plan"] })
