@@ -21,6 +21,8 @@ internal enum AlgoRefusal { Filter, WouldTrigger }
 internal sealed partial class Market
 {
     private readonly Dictionary<long, Order> _algoOrders = new();
+    /// <summary>Per symbol, the last trade the waiting orders were checked against.</summary>
+    private readonly Dictionary<string, long> _algoCheckedTrade = new();
 
     /// <summary>Each change of a conditional order (with the id of the order its trigger placed, if any), for the other dialects' user sockets.</summary>
     public event Action<Order, string?>? AlgoChanged;
@@ -76,6 +78,12 @@ internal sealed partial class Market
     /// <summary>Sends each of the symbol's waiting algo orders that a trade since the tick began (or the last price) reached to the book.</summary>
     private void TriggerAlgoOrders(OrderBook book, long lastTrade)
     {
+        // Checked as the house has just quoted anew (every third tick), so that what a trigger sends meets a book that
+        // a sweep has not left empty; the trades since the last check count, the account's own calls' too.
+        if (_ticks % 3 != 0)
+            return;
+        lastTrade = Math.Min(lastTrade, _algoCheckedTrade.GetValueOrDefault(book.Symbol, lastTrade));
+        _algoCheckedTrade[book.Symbol] = book.Trades.Count > 0 ? book.Trades[^1].Id : 0;
         var prices = book.Trades.Where(t => t.Id > lastTrade).Select(t => t.Price).Append(book.LastPrice).ToList();
         foreach (var algo in _algoOrders.Values.Where(o => o.Symbol == book.Symbol && o.Status == "NEW" && prices.Any(p => Reached(o, p))).ToList())
         {
