@@ -57,6 +57,69 @@ internal static class ExchangeTestKit
         await exchange.DisconnectMarketDataAsync();
     }
 
+    /// <summary>
+    /// A DOM's AutoStop on a futures position, on a stand-in exchange's dialect: a stop that closes the position rests (not
+    /// filled at once), a connection made after it lists it, cancel-all cancels it; placed again a few ticks under the best bid, it
+    /// fires once sales push the price to it and closes the position. The connections and the market data are then left disconnected.
+    /// </summary>
+    internal static async Task PositionStopRestsIsListedFiresAndIsCancelledAsync(ExchangeType exchangeType, Func<string, IUserConnectionSettings> settingsFactory,
+        string symbolName = "BTCUSDT", SymbolType accountType = SymbolType.Future)
+    {
+        var exchange = await StandInAsync(exchangeType);
+        var connection = exchange.AddUserConnection(settingsFactory("stop"));
+        var listing = exchange.AddUserConnection(settingsFactory("listing"));
+        try
+        {
+            Assert.True(await connection.ConnectAsync());
+            await WaitForAsync(() => connection.Status == ExchangeStatus.Connected, "not connected");
+            var symbol = exchange.SymbolStorage.GetSymbols(SymbolType.Future).Single(s => s.Name == symbolName);
+            var account = connection.GetUserConnection(accountType)!;
+            await BookMovesAsync(exchange, symbol);
+            long? Held() => connection.Account.GetPosition(symbol)?.Quantity;
+            // Bought in two halves (the house refills the asks between them), on a position that another test may have left.
+            foreach (var _ in new[] { 1, 2 })
+            {
+                await account.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.Market, OrderSide.Buy, DateTime.UtcNow) { Quantity = 5m }, "test");
+                await Task.Delay(500);
+            }
+
+            await WaitForAsync(() => Held() >= symbol.GetLongQuantity(10m), "no position");
+            // (a stop that the DOM's strategic orders did not place may be listed as a stop market)
+            Order? Stop(IExchangeUserConnection c) => c.Account.GetOrders().FirstOrDefault(o => o.Symbol == symbol && o.Type is OrderType.StopLoss or OrderType.StopMarket && o.Status == OrderStatus.Open);
+            Task PlaceStopAsync(decimal price) => account.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.StopLoss, OrderSide.Sell, DateTime.UtcNow)
+            {
+                StopPrice = symbol.GetLongPrice(price), IsPositionClose = true, TimeInForce = TimeInForce.GTC,
+            }, "test");
+
+            await PlaceStopAsync(50_000m);
+            await WaitForAsync(() => Stop(connection)?.StopPrice == symbol.GetLongPrice(50_000m), "the stop does not rest");
+            Assert.True(await listing.ConnectAsync());
+            await WaitForAsync(() => Stop(listing)?.StopPrice == symbol.GetLongPrice(50_000m), "the stop is not listed");
+            await account.CancelAllOrdersAsync(symbol, "test");
+            await WaitForAsync(() => Stop(connection) is null, "the stop is not cancelled by cancel-all");
+
+            // A sale of 9 sweeps the bids well under the stop (the house's first nine levels hold less), keeping the position long;
+            // should the house have moved up meanwhile, small sales follow, each once the last one's fill is seen.
+            await PlaceStopAsync(symbol.GetRealPrice(symbol.OrderBook.BestBid) - 6 * symbol.TickSize);
+            await WaitForAsync(() => Stop(connection) is not null, "the near stop does not rest");
+            for (var sold = 0; sold < 5 && Held() > 0; sold++)
+            {
+                await account.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.Market, OrderSide.Sell, DateTime.UtcNow) { Quantity = sold == 0 ? 9m : 0.2m }, "test");
+                for (var end = DateTime.UtcNow.AddSeconds(1); DateTime.UtcNow < end && Held() > 0;)
+                    await Task.Delay(50);
+            }
+
+            await WaitForAsync(() => Held() is null or 0, "the stop does not close the position");
+            await WaitForAsync(() => Stop(connection) is null, "the stop stays open");
+        }
+        finally
+        {
+            await RemoveConnectionAsync(connection);
+            await RemoveConnectionAsync(listing);
+            await exchange.DisconnectMarketDataAsync();
+        }
+    }
+
     /// <summary>A DOM's subscription to the symbol: its book gets ready, with its best bid under its best ask, and then moves.</summary>
     internal static async Task BookMovesAsync(IExchange exchange, Symbol symbol)
     {
