@@ -40,8 +40,10 @@ public sealed class NotificationsTableTests : IDisposable
         var path = Path.Combine(_folder, ExchangeDBContext.DBFileName);
         var notices = new TableNotifier();
         notices.Notify(new NotificationSettings(NotificationType.Table).WithExchange(ExchangeType.Bybit).WithErrorCode(10006).WithKBAnchor("rate-limits"), "Too many visits");
-        // A notice of no exchange has no row.
+        // A notice of no exchange has no row; one without a link is kept beside the others (the
+        // same save writes the DOM's price levels and drawings).
         notices.Notify(new NotificationSettings(NotificationType.Table), "Saved");
+        notices.Notify(new NotificationSettings(NotificationType.Table).WithExchange(ExchangeType.Binance), "Reconnected");
         using (var exchanges = new ExchangeDBContext(path))
         {
             notices.SaveExceptionsSourceToDB(exchanges);
@@ -52,7 +54,8 @@ public sealed class NotificationsTableTests : IDisposable
         using (var exchanges = new ExchangeDBContext(path))
             restarted.LoadExceptionsSourceFromDB(exchanges);
 
-        var row = Assert.Single(restarted.NotificationRecords);
+        Assert.Equal(2, restarted.NotificationRecords.Count);
+        var row = restarted.NotificationRecords.Single(r => r.Exchange == ExchangeType.Bybit);
         Assert.Equal((ExchangeType.Bybit, "10006", "Too many visits", "rate-limits", true),
             (row.Exchange, row.ExceptionID, row.ExceptionMessage, row.Link, row.ShowLinkButton));
     }

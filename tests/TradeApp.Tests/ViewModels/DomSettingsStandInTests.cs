@@ -6,6 +6,7 @@ using Avalonia.VisualTree;
 using TradeApp.Controls;
 using TradeApp.Controls.DOM.Settings;
 using TradeApp.Core;
+using TradeApp.Tests.Exchanges;
 using TradeApp.Tests.Exchanges.Binance;
 using TradeApp.ViewModels.Docking.Documents;
 using TradeApp.ViewModels.Controls.DOM.Settings;
@@ -94,6 +95,17 @@ public sealed class DomSettingsStandInTests
             Assert.True(general.AutoPopulateVolumes);
             Assert.True(general.FullScaleVolumeInUSD > 0, "the switch reads on with no values");
             Assert.InRange(general.FullScaleVolume - symbol.GetLotsFromUSD(general.FullScaleVolumeInUSD), -0.01m, 0.01m);
+
+            // Another symbol chosen in the DOM gets values of its own book (its stored ones load with
+            // its book, then its trades recalculate them), without the switch turned off and on again,
+            // once the recalculations after the first symbol's first trade (3 and 6 s on) are over.
+            await Task.Delay(6000);
+            var (_, _, btc) = await DomStandInTests.OpenDomAsync(null, dom, "BTCUSDT");
+            await Task.Delay(2000);
+            var loaded = dom.UserSettings.GeneralConfig.FullScaleVolumeInUSD;
+            await ExchangeTestKit.WaitForAsync(() => dom.UserSettings.GeneralConfig is { AutoPopulateVolumes: true, FullScaleVolumeInUSD: > 0 } other
+                && other.FullScaleVolumeInUSD != loaded && Math.Abs(other.FullScaleVolume - btc.GetLotsFromUSD(other.FullScaleVolumeInUSD)) <= 0.01m,
+                "the new symbol's auto volumes stay as loaded", 10);
         }
         finally
         {

@@ -3,6 +3,8 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Braroro.Enums;
+using TradeApp.Core;
+using TradeApp.Core.Interfaces;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Binance;
@@ -55,7 +57,9 @@ public sealed class DomStrategicOrdersTests
             await ExchangeTestKit.WaitForAsync(() => handler.GetAppSideOrders(connection, symbol).Count > 0, "the S-click set no order");
             var stop = Assert.Single(handler.GetAppSideOrders(connection, symbol));
             Assert.Equal((OrderType.AppStopLoss, OrderSide.Sell), (stop.Type, stop.Side));
-            // The stand-in's trades stay near the bid meanwhile: the stop rests and the long stays open.
+            // The stand-in's trades stay near the bid meanwhile: the stop rests and the long stays open,
+            // past the connection's next account snapshot, in which the position has not changed.
+            ProgramCore.BusService.SendMessage((IBusSender)futures, TradingCore.TradingSystem, connection.Account);
             await Task.Delay(1000);
             Assert.Same(stop, Assert.Single(handler.GetAppSideOrders(connection, symbol)));
             Assert.Equal(bought, connection.Account.GetPosition(symbol)?.Quantity);

@@ -70,13 +70,14 @@ namespace TradeApp.Core.UserNotifications
             if (!settings.Exchange.HasValue)
                 return;
 
-            // A missing error code becomes an empty string rather than null.
+            // A missing error code or link becomes an empty string rather than null (the stored
+            // record's columns refuse null).
             var exceptionRecordDescription = new NotificationRecord(
                 DateTime.Now,
                 settings.Exchange.Value, 
                 settings.ErrorCode?.ToString() ?? string.Empty,
                 message,
-                settings.KBAnchor,
+                settings.KBAnchor ?? string.Empty,
                 settings.ShowKBLink);
 
             lock (_sync)

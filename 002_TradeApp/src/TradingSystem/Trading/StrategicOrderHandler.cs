@@ -807,7 +807,8 @@ internal sealed class StrategicOrderHandler : IStrategicOrderHandler, IStrategic
                 // Positions in the snapshot that were changed but not closed count as "removed",
                 // and those get their orders actualized. Closed or reversed positions have their
                 // orders cancelled. New or reversed positions without orders get auto stop and
-                // take orders.
+                // take orders. Terminal-held orders are kept for every position that the snapshot
+                // holds and that was not closed or reversed, changed or not.
                 var positions = exchAccount.GetPositions();
                 var aggregatesModel = new List<Position>();
                 var closedModels = new List<Position>();
@@ -843,7 +844,7 @@ internal sealed class StrategicOrderHandler : IStrategicOrderHandler, IStrategic
                 removeEvent.ForEach(item => _positionChangedMessages.Remove(item));
 
                 SyncPositionOrders(exchAccount, removed, closedModels);
-                RemoveOrdersWithoutPositions(exchAccount.Owner, removed);
+                RemoveOrdersWithoutPositions(exchAccount.Owner, positions.Except(closedModels).ToList());
                 MapUnboundOrders(exchAccount.Owner, added);
                 break;
 

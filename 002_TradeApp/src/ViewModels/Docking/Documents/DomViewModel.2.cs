@@ -762,6 +762,9 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
             _symbolReset = true;
             _hasInitialOrderBook = false;
             _hasInitialTicker = false;
+            // The new symbol's first trade recalculates its auto volumes again.
+            _firstTickProcessed = false;
+            _autoPopulateRecalculated = false;
             if (_symbol != null)
             {
                 IExchange exchange2 = TradingCore.ExchangeStorage[_symbol.Exchange];
