@@ -97,11 +97,12 @@ public sealed class DomLevelsAndClustersTests
     }
 
     /// <summary>
-    /// With EnableDoubleClickClustersHide on, a double click in the deals area opens the clusters
-    /// panel beside it, and its frames draw the stand-in's trades bucket by bucket.
+    /// A new DOM shows the clusters panel beside the deals area, and its frames draw the stand-in's
+    /// trades bucket by bucket; with EnableDoubleClickClustersHide on, a double click in the deals
+    /// area hides it (the deals take the whole width).
     /// </summary>
     [AvaloniaFact]
-    public async Task Dom_DoubleClickOpensTheClustersPanel_WhichDrawsTheTradesBuckets()
+    public async Task Dom_TheClustersPanelDrawsTheTradesBuckets_AndADoubleClickHidesIt()
     {
         var (dom, window, _) = await DomStandInTests.OpenDomAsync(null);
         var domView = dom.OwnerWindow;
@@ -109,6 +110,18 @@ public sealed class DomLevelsAndClustersTests
         var setting = ProgramCore.ConfigManager.DOM.EnableDoubleClickClustersHide;
         try
         {
+            await ExchangeTestKit.WaitForAsync(() =>
+            {
+                using var lease = dom.ClustersElements.AcquireClusters(dom.TimeFrame, dom.RenderScalePrice);
+                return lease.Snapshot.Count > 0;
+            }, "no trade reached the clusters");
+            domView.BeforeRender(true, true);
+            Assert.True(domView.ClustersArea.Rect.Width > 0, "the DOM shows no clusters panel");
+            var frame = new List<IRenderCommand>();
+            domView.ClustersArea.BuildBackground(ref frame, domView.Options!);
+            // Each bucket drawn is clipped to its own column, inside the panel's own clip.
+            Assert.True(frame.OfType<ClipRectCommand>().Count() > 1, "the clusters panel draws no bucket");
+
             ProgramCore.ConfigManager.DOM.EnableDoubleClickClustersHide = true;
             var at = new Point(domView.DealsArea.Rect.MidX, domView.DealsArea.Rect.MidY);
             window.MouseMove(at, RawInputModifiers.None);
@@ -117,18 +130,7 @@ public sealed class DomLevelsAndClustersTests
                 window.MouseDown(at, MouseButton.Left, RawInputModifiers.None);
                 window.MouseUp(at, MouseButton.Left, RawInputModifiers.None);
             }
-            Assert.True(domView.ClustersArea.Rect.Width > 0, "the double click opened no clusters panel");
-
-            await ExchangeTestKit.WaitForAsync(() =>
-            {
-                using var lease = dom.ClustersElements.AcquireClusters(dom.TimeFrame, dom.RenderScalePrice);
-                return lease.Snapshot.Count > 0;
-            }, "no trade reached the clusters");
-            domView.BeforeRender(true, true);
-            var frame = new List<IRenderCommand>();
-            domView.ClustersArea.BuildBackground(ref frame, domView.Options!);
-            // Each bucket drawn is clipped to its own column, inside the panel's own clip.
-            Assert.True(frame.OfType<ClipRectCommand>().Count() > 1, "the clusters panel draws no bucket");
+            Assert.Equal(0, domView.ClustersArea.Rect.Width);
         }
         finally
         {

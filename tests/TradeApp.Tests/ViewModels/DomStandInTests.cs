@@ -114,7 +114,9 @@ public sealed class DomStandInTests
     {
         var (dom, window, _) = await OpenDomAsync(null);
         var domView = dom.OwnerWindow;
-        Assert.True(domView.BeforeRender(true, true));
+        // The deals area is laid out beside the clusters panel once the quotes have their width.
+        await LayOutAsync(dom);
+        domView.BeforeRender(true, true);
         var button = domView.DealsArea.SettingsButton;
         window.MouseMove(new Point(button.Shift.X + button.Bounds.Width / 2, button.Shift.Y + button.Bounds.Height / 2), RawInputModifiers.None);
         Assert.Same(button, domView.LastHovered);

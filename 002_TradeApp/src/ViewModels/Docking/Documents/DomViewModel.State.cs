@@ -133,7 +133,8 @@ internal sealed partial class DomViewModel
     private bool UJCvJbynZl;
     private TimeFrame UOlv6Vh5DG;
     private bool VCfvss5Jnk;
-    private decimal VvSvW2ukWQ;
+    // The clusters panel's width in percent; -1 until its first split (ClusterDealsArea).
+    private decimal VvSvW2ukWQ = -1;
     private bool Vvsvbb3BRb;
     private bool W4svQLCyaO;
     private bool WhtvKnh25M;
