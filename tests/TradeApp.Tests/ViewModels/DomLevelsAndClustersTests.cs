@@ -12,6 +12,7 @@ using TradeApp.Windows.DOM;
 using TradeApp.Controls.Render.Commands;
 using TradeApp.Core;
 using TradeApp.Tests.Exchanges;
+using TradeApp.TradingSystem;
 using TradeApp.ViewModels.Docking.Documents;
 
 namespace TradeApp.Tests.ViewModels;
@@ -63,6 +64,31 @@ public sealed class DomLevelsAndClustersTests
         {
             DomViewModel.IsLevelsProcessing = false;
             symbol.PriceLevels.Remove(symbol.PriceLevels.GetLevelsSnapshot());
+            window.Close();
+            dom.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// The exchange's symbol list loaded again keeps the DOM's symbol the stored one, which was
+    /// loaded from the database, when that one carries another server hash (as the market services'
+    /// listing stores its symbols): a level added in the DOM is saved with it and comes back after
+    /// a restart.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task Dom_TheSymbolListLoadedAgain_KeepsTheDomsSymbolWhoseLevelsAreSaved()
+    {
+        var (dom, window, symbol) = await DomStandInTests.OpenDomAsync(null);
+        var exchange = TradingCore.ExchangeStorage[symbol.Exchange];
+        try
+        {
+            symbol.ServerHashCode = ~symbol.ServerHashCode;
+            Assert.True(await TradingCore.SymbolsManager.GetSymbolsByExchangesAsync(exchange.MarketDataProvider[symbol.Type]));
+            Assert.Same(symbol, exchange.SymbolStorage[symbol.GetHashCode()]);
+            Assert.True(symbol.PriceLevels.IsLoaded, "the DOM's symbol saves no level");
+        }
+        finally
+        {
             window.Close();
             dom.Dispose();
         }

@@ -311,7 +311,7 @@ internal sealed class SymbolsManager : IAsyncDisposable
 		// that type are candidates for removal.
 		SymbolType currentSymbolType = currentSymbols[0].Type;
 		List<Symbol> removedSymbols = provider.Storage.GetSymbols(false)
-			.Where((x) => x.Type == currentSymbolType && !currentSymbols.Exists(y => y.ServerHashCode.Equals(x.ServerHashCode)))
+			.Where((x) => x.Type == currentSymbolType && !currentSymbols.Exists(y => y.ServerHashCode.Equals(x.ServerHashCode) || y.Equals(x)))
 			.ToList();
 
 		provider.RemoveSymbols(removedSymbols);
