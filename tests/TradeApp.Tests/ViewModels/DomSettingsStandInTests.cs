@@ -72,6 +72,35 @@ public sealed class DomSettingsStandInTests
     }
 
     /// <summary>
+    /// The big-volume multiplier's up arrow (GeneralDOMSettingsControl) steps on from the ×1 in
+    /// effect while none is set: ×2, not ×0, which would make big volume 1 zero.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task Dom_TheMultipliersUpArrow_StepsFromTheMultiplierInEffect()
+    {
+        var (dom, window, _) = await DomStandInTests.OpenDomAsync(null);
+        var general = dom.UserSettings.GeneralConfig;
+        var multiplier = general.BigVolume1Multiplier;
+        general.BigVolume1Multiplier = null;
+        var control = new GeneralDOMSettingsControl { Owner = dom.OwnerWindow };
+        var settings = new Window { Content = control };
+        try
+        {
+            settings.Show();
+            var spinner = control.FindControl<NumericUpDownExtended>("Multiplier1Numeric")!.GetVisualDescendants().OfType<ButtonSpinner>().Single();
+            spinner.RaiseEvent(new SpinEventArgs(ButtonSpinner.SpinEvent, SpinDirection.Increase));
+            Assert.Equal(2m, general.BigVolume1Multiplier);
+        }
+        finally
+        {
+            general.BigVolume1Multiplier = multiplier;
+            settings.Close();
+            window.Close();
+            dom.Dispose();
+        }
+    }
+
+    /// <summary>
     /// The auto-volume switch (P, AutoPopulateVolumesCommand) turned on fills the full scale from the
     /// book, in dollars and in the symbol's lots at its price, and the values stay while it is on
     /// (the view's next settings, as a scroll of the middle price takes them, keep them).
