@@ -12,6 +12,7 @@ using TradeApp.Windows.DOM;
 using TradeApp.Controls.Render.Commands;
 using TradeApp.Core;
 using TradeApp.Tests.Exchanges;
+using TradeApp.TradingSystem;
 using TradeApp.ViewModels.Docking.Documents;
 
 namespace TradeApp.Tests.ViewModels;
@@ -69,6 +70,31 @@ public sealed class DomLevelsAndClustersTests
     }
 
     /// <summary>
+    /// The exchange's symbol list loaded again keeps the DOM's symbol the stored one, which was
+    /// loaded from the database, when that one carries another server hash (as the market services'
+    /// listing stores its symbols): a level added in the DOM is saved with it and comes back after
+    /// a restart.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task Dom_TheSymbolListLoadedAgain_KeepsTheDomsSymbolWhoseLevelsAreSaved()
+    {
+        var (dom, window, symbol) = await DomStandInTests.OpenDomAsync(null);
+        var exchange = TradingCore.ExchangeStorage[symbol.Exchange];
+        try
+        {
+            symbol.ServerHashCode = ~symbol.ServerHashCode;
+            Assert.True(await TradingCore.SymbolsManager.GetSymbolsByExchangesAsync(exchange.MarketDataProvider[symbol.Type]));
+            Assert.Same(symbol, exchange.SymbolStorage[symbol.GetHashCode()]);
+            Assert.True(symbol.PriceLevels.IsLoaded, "the DOM's symbol saves no level");
+        }
+        finally
+        {
+            window.Close();
+            dom.Dispose();
+        }
+    }
+
+    /// <summary>
     /// The levels editor (a double click on a level's line opens it): a click on a level's colour
     /// swatch opens the colour picker's palette, where its colour is chosen.
     /// </summary>
@@ -97,11 +123,12 @@ public sealed class DomLevelsAndClustersTests
     }
 
     /// <summary>
-    /// With EnableDoubleClickClustersHide on, a double click in the deals area opens the clusters
-    /// panel beside it, and its frames draw the stand-in's trades bucket by bucket.
+    /// A new DOM shows the clusters panel beside the deals area, and its frames draw the stand-in's
+    /// trades bucket by bucket; with EnableDoubleClickClustersHide on, a double click in the deals
+    /// area hides it (the deals take the whole width).
     /// </summary>
     [AvaloniaFact]
-    public async Task Dom_DoubleClickOpensTheClustersPanel_WhichDrawsTheTradesBuckets()
+    public async Task Dom_TheClustersPanelDrawsTheTradesBuckets_AndADoubleClickHidesIt()
     {
         var (dom, window, _) = await DomStandInTests.OpenDomAsync(null);
         var domView = dom.OwnerWindow;
@@ -109,6 +136,18 @@ public sealed class DomLevelsAndClustersTests
         var setting = ProgramCore.ConfigManager.DOM.EnableDoubleClickClustersHide;
         try
         {
+            await ExchangeTestKit.WaitForAsync(() =>
+            {
+                using var lease = dom.ClustersElements.AcquireClusters(dom.TimeFrame, dom.RenderScalePrice);
+                return lease.Snapshot.Count > 0;
+            }, "no trade reached the clusters");
+            domView.BeforeRender(true, true);
+            Assert.True(domView.ClustersArea.Rect.Width > 0, "the DOM shows no clusters panel");
+            var frame = new List<IRenderCommand>();
+            domView.ClustersArea.BuildBackground(ref frame, domView.Options!);
+            // Each bucket drawn is clipped to its own column, inside the panel's own clip.
+            Assert.True(frame.OfType<ClipRectCommand>().Count() > 1, "the clusters panel draws no bucket");
+
             ProgramCore.ConfigManager.DOM.EnableDoubleClickClustersHide = true;
             var at = new Point(domView.DealsArea.Rect.MidX, domView.DealsArea.Rect.MidY);
             window.MouseMove(at, RawInputModifiers.None);
@@ -117,18 +156,7 @@ public sealed class DomLevelsAndClustersTests
                 window.MouseDown(at, MouseButton.Left, RawInputModifiers.None);
                 window.MouseUp(at, MouseButton.Left, RawInputModifiers.None);
             }
-            Assert.True(domView.ClustersArea.Rect.Width > 0, "the double click opened no clusters panel");
-
-            await ExchangeTestKit.WaitForAsync(() =>
-            {
-                using var lease = dom.ClustersElements.AcquireClusters(dom.TimeFrame, dom.RenderScalePrice);
-                return lease.Snapshot.Count > 0;
-            }, "no trade reached the clusters");
-            domView.BeforeRender(true, true);
-            var frame = new List<IRenderCommand>();
-            domView.ClustersArea.BuildBackground(ref frame, domView.Options!);
-            // Each bucket drawn is clipped to its own column, inside the panel's own clip.
-            Assert.True(frame.OfType<ClipRectCommand>().Count() > 1, "the clusters panel draws no bucket");
+            Assert.Equal(0, domView.ClustersArea.Rect.Width);
         }
         finally
         {

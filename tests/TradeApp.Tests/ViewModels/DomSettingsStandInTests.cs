@@ -6,6 +6,7 @@ using Avalonia.VisualTree;
 using TradeApp.Controls;
 using TradeApp.Controls.DOM.Settings;
 using TradeApp.Core;
+using TradeApp.Tests.Exchanges;
 using TradeApp.Tests.Exchanges.Binance;
 using TradeApp.ViewModels.Docking.Documents;
 using TradeApp.ViewModels.Controls.DOM.Settings;
@@ -71,6 +72,35 @@ public sealed class DomSettingsStandInTests
     }
 
     /// <summary>
+    /// The big-volume multiplier's up arrow (GeneralDOMSettingsControl) steps on from the ×1 in
+    /// effect while none is set: ×2, not ×0, which would make big volume 1 zero.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task Dom_TheMultipliersUpArrow_StepsFromTheMultiplierInEffect()
+    {
+        var (dom, window, _) = await DomStandInTests.OpenDomAsync(null);
+        var general = dom.UserSettings.GeneralConfig;
+        var multiplier = general.BigVolume1Multiplier;
+        general.BigVolume1Multiplier = null;
+        var control = new GeneralDOMSettingsControl { Owner = dom.OwnerWindow };
+        var settings = new Window { Content = control };
+        try
+        {
+            settings.Show();
+            var spinner = control.FindControl<NumericUpDownExtended>("Multiplier1Numeric")!.GetVisualDescendants().OfType<ButtonSpinner>().Single();
+            spinner.RaiseEvent(new SpinEventArgs(ButtonSpinner.SpinEvent, SpinDirection.Increase));
+            Assert.Equal(2m, general.BigVolume1Multiplier);
+        }
+        finally
+        {
+            general.BigVolume1Multiplier = multiplier;
+            settings.Close();
+            window.Close();
+            dom.Dispose();
+        }
+    }
+
+    /// <summary>
     /// The auto-volume switch (P, AutoPopulateVolumesCommand) turned on fills the full scale from the
     /// book, in dollars and in the symbol's lots at its price, and the values stay while it is on
     /// (the view's next settings, as a scroll of the middle price takes them, keep them).
@@ -94,6 +124,17 @@ public sealed class DomSettingsStandInTests
             Assert.True(general.AutoPopulateVolumes);
             Assert.True(general.FullScaleVolumeInUSD > 0, "the switch reads on with no values");
             Assert.InRange(general.FullScaleVolume - symbol.GetLotsFromUSD(general.FullScaleVolumeInUSD), -0.01m, 0.01m);
+
+            // Another symbol chosen in the DOM gets values of its own book (its stored ones load with
+            // its book, then its trades recalculate them), without the switch turned off and on again,
+            // once the recalculations after the first symbol's first trade (3 and 6 s on) are over.
+            await Task.Delay(6000);
+            var (_, _, btc) = await DomStandInTests.OpenDomAsync(null, dom, "BTCUSDT");
+            await Task.Delay(2000);
+            var loaded = dom.UserSettings.GeneralConfig.FullScaleVolumeInUSD;
+            await ExchangeTestKit.WaitForAsync(() => dom.UserSettings.GeneralConfig is { AutoPopulateVolumes: true, FullScaleVolumeInUSD: > 0 } other
+                && other.FullScaleVolumeInUSD != loaded && Math.Abs(other.FullScaleVolume - btc.GetLotsFromUSD(other.FullScaleVolumeInUSD)) <= 0.01m,
+                "the new symbol's auto volumes stay as loaded", 10);
         }
         finally
         {
