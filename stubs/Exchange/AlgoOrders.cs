@@ -4,7 +4,8 @@
 // order) through the same matching as the others; closePosition closes what the position holds
 // against the order's side. The core holds, lists, finds, cancels and triggers them, and tells each
 // change to the Binance futures user streams (ALGO_UPDATE) and to AlgoChanged, which the other
-// dialects' user sockets hear. Its vocabulary is Binance's: Type STOP_MARKET / TAKE_PROFIT_MARKET
+// dialects' user sockets hear. A stop placed on an order call (TriggersInPlace: Binance spot's, Aster's
+// futures) is told as an order of the account instead, and once triggered goes to the book as itself. Its vocabulary is Binance's: Type STOP_MARKET / TAKE_PROFIT_MARKET
 // (market on trigger), STOP / TAKE_PROFIT (limit), status NEW, CANCELED, EXPIRED, TRIGGERED,
 // FINISHED; a dialect maps its calls onto PlaceAlgo, OpenAlgos, FindAlgo, CancelAlgo and CancelAlgos.
 // Binance futures' own calls: POST /fapi/v1/algoOrder (STOP_MARKET and TAKE_PROFIT_MARKET with a
@@ -21,6 +22,8 @@ internal enum AlgoRefusal { Filter, WouldTrigger }
 internal sealed partial class Market
 {
     private readonly Dictionary<long, Order> _algoOrders = new();
+    /// <summary>Per symbol, the last trade the waiting orders were checked against.</summary>
+    private readonly Dictionary<string, long> _algoCheckedTrade = new();
 
     /// <summary>Each change of a conditional order (with the id of the order its trigger placed, if any), for the other dialects' user sockets.</summary>
     public event Action<Order, string?>? AlgoChanged;
@@ -76,11 +79,17 @@ internal sealed partial class Market
     /// <summary>Sends each of the symbol's waiting algo orders that a trade since the tick began (or the last price) reached to the book.</summary>
     private void TriggerAlgoOrders(OrderBook book, long lastTrade)
     {
+        // The trades the account's calls made since the last tick count too.
+        lastTrade = Math.Min(lastTrade, _algoCheckedTrade.GetValueOrDefault(book.Symbol, lastTrade));
+        _algoCheckedTrade[book.Symbol] = book.Trades.Count > 0 ? book.Trades[^1].Id : 0;
         var prices = book.Trades.Where(t => t.Id > lastTrade).Select(t => t.Price).Append(book.LastPrice).ToList();
         foreach (var algo in _algoOrders.Values.Where(o => o.Symbol == book.Symbol && o.Status == "NEW" && prices.Any(p => Reached(o, p))).ToList())
         {
             var held = _positions.GetValueOrDefault(algo.Symbol).Amount;
             var quantity = algo.ClosePosition ? Math.Max(0, algo.Buy ? -held : held) : algo.Quantity;
+            // A reduce-only one (futures) closes no more than the position holds against its side either.
+            if (algo.ReduceOnly && _futures)
+                quantity = Math.Min(quantity, Math.Max(0, algo.Buy ? -held : held));
             algo.UpdateTime = Clock.Now;
             if (quantity == 0)
             {
@@ -93,7 +102,8 @@ internal sealed partial class Market
             {
                 ["side"] = algo.Buy ? "BUY" : "SELL", ["type"] = AlgoIsLimit(algo) ? "LIMIT" : "MARKET", ["quantity"] = D(quantity), ["price"] = D(algo.Price),
                 ["timeInForce"] = algo.TimeInForce, ["reduceOnly"] = algo.ReduceOnly || algo.ClosePosition ? "true" : "false",
-            });
+                ["newClientOrderId"] = algo.TriggersInPlace ? algo.ClientId : Guid.NewGuid().ToString("N"),
+            }, algo.TriggersInPlace ? algo.Id : null);
             algo.Status = "TRIGGERED";
             AlgoChange(algo, placed["orderId"]?.ToString());
             // Done once its order left the book (a market order at once).
@@ -109,7 +119,13 @@ internal sealed partial class Market
     private void AlgoChange(Order algo, string? actualOrderId = null)
     {
         AlgoChanged?.Invoke(algo, actualOrderId);
-        if (_futures)
+        // One that goes to the book as itself (a stop of the order call) is told as the account's order until then.
+        if (algo.TriggersInPlace)
+        {
+            if (algo.Status is "NEW" or "CANCELED" or "EXPIRED")
+                Publish(algo, algo.Status, null);
+        }
+        else if (_futures)
             PublishAlgo(algo, actualOrderId);
     }
 

@@ -5,7 +5,8 @@
 // it was started with: account, balances, positions, orders (limit and market, placed, matched
 // and cancelled on its own books), listen keys and the user streams (futures /private/ws/<key>,
 // spot websocket API userDataStream.subscribe.signature). Paths under /fapi, /public, /market
-// and /private are the futures market; the others the spot market. Futures conditional orders: AlgoOrders.cs.
+// and /private are the futures market; the others the spot market. Futures conditional orders: AlgoOrders.cs; the stops
+// placed on the order call (spot STOP_LOSS(_LIMIT) and TAKE_PROFIT(_LIMIT); Aster's futures STOP(_MARKET), TAKE_PROFIT(_MARKET)) too.
 // Other exchanges' dialects (Bybit.cs, Okx.cs, Bitget.cs, Mexc.cs) are served on ports of their own over these markets.
 using System.Collections.Concurrent;
 using System.Globalization;
@@ -247,7 +248,8 @@ internal sealed partial class Market
                 case ("GET", "/positionRisk"): return (200, new JsonArray(Positions().ToArray()));
                 case ("GET", "/account/status"): return (200, new JsonObject { ["data"] = "Normal" });
                 case ("GET", "/account/apiRestrictions"): return (200, new JsonObject { ["enableReading"] = true, ["enableSpotAndMarginTrading"] = true, ["enableFutures"] = true, ["ipRestrict"] = false });
-                case ("GET", "/openOrders"): return (200, new JsonArray(_orders.Values.Where(o => o.Status is "NEW" or "PARTIALLY_FILLED" && (symbol is null || o.Symbol == symbol)).Select(OrderReply).ToArray()));
+                case ("GET", "/openOrders"): return (200, new JsonArray(_orders.Values.Where(o => o.Status is "NEW" or "PARTIALLY_FILLED" && (symbol is null || o.Symbol == symbol))
+                    .Concat(OpenAlgos(symbol).Where(o => o.TriggersInPlace)).Select(OrderReply).ToArray()));
                 case ("GET", "/adlQuantile"): return (200, EmptyArray.DeepClone());
                 case ("GET", "/openAlgoOrders") or ("POST" or "DELETE", "/algoOrder") or ("DELETE", "/algoOpenOrders"): return AlgoOrders(request, path, book, symbol, query);
                 case ("GET", "/myTrades" or "/userTrades"):
@@ -257,11 +259,14 @@ internal sealed partial class Market
                         ["time"] = f.Time, ["isBuyer"] = f.Order.Buy, ["side"] = f.Order.Buy ? "BUY" : "SELL", ["isMaker"] = f.Fill.Maker == f.Order,
                         ["commission"] = "0", ["commissionAsset"] = "USDT",
                     }).ToArray()));
+                case ("POST", "/order") when book is not null && StopType(query.GetValueOrDefault("type")) is { } stopType: return PlaceStopOrder(book, query, stopType);
                 case ("POST", "/order") when book is not null: return PlaceOrder(book, query);
                 case ("DELETE", "/order"):
                     return Find(query.GetValueOrDefault("orderId"), query.GetValueOrDefault("origClientOrderId")) is { } order && Cancel(order)
                         ? (200, OrderReply(order))
-                        : Error(400, -2011, "Unknown order sent.");
+                        : FindAlgo(query.GetValueOrDefault("orderId"), query.GetValueOrDefault("origClientOrderId")) is { TriggersInPlace: true } stop && CancelAlgo(stop)
+                            ? (200, OrderReply(stop))
+                            : Error(400, -2011, "Unknown order sent.");
                 case ("POST", "/order/cancelReplace") when book is not null:
                     // STOP_ON_FAILURE: a failed cancel places nothing.
                     if (Find(query.GetValueOrDefault("cancelOrderId"), query.GetValueOrDefault("cancelOrigClientOrderId")) is not { } replaced || !Cancel(replaced))
@@ -293,7 +298,8 @@ internal sealed partial class Market
                     var ids = List("orderIdList").Select(x => (x, (string?)null)).Concat(List("origClientOrderIdList").Select(x => ((string?)null, x)));
                     return (200, new JsonArray(ids.Select(x => Find(x.Item1, x.Item2) is { } o && Cancel(o) ? OrderReply(o) : Error(400, -2011, "Unknown order sent.").Item2).ToArray()));
                 case ("DELETE", "/openOrders" or "/allOpenOrders"):
-                    var cancelled = _orders.Values.Where(o => o.Symbol == symbol && Cancel(o)).ToList();
+                    var cancelled = _orders.Values.Where(o => o.Symbol == symbol && Cancel(o))
+                        .Concat(OpenAlgos(symbol).Where(o => o.TriggersInPlace && o.Symbol == symbol).ToList().Where(CancelAlgo)).ToList();
                     return (200, _futures ? new JsonObject { ["code"] = 200, ["msg"] = "The operation of cancel all open order is done." } : new JsonArray(cancelled.Select(OrderReply).ToArray()));
                 case ("POST", "/leverage") when book is not null:
                     var leverage = int.Parse(query.GetValueOrDefault("leverage") ?? "20", CultureInfo.InvariantCulture);
@@ -311,6 +317,43 @@ internal sealed partial class Market
 
             return Error(404, -5000, $"{request.Method} {request.Path} is not served by the stand-in exchange.");
         }
+    }
+
+    /// <summary>The core's type (AlgoOrders.cs) of a stop placed on the order call: spot's names, or futures' (the core's own); null for any other type.</summary>
+    private string? StopType(string? type) => (type, _futures) switch
+    {
+        ("STOP_LOSS_LIMIT", false) => "STOP", ("TAKE_PROFIT_LIMIT", false) => "TAKE_PROFIT", ("STOP_LOSS", false) => "STOP_MARKET", ("TAKE_PROFIT", false) => "TAKE_PROFIT_MARKET",
+        ("STOP" or "TAKE_PROFIT" or "STOP_MARKET" or "TAKE_PROFIT_MARKET", true) => type,
+        _ => null,
+    };
+
+    /// <summary>An order's type as told: a spot stop (waiting, or gone to the book as itself) keeps its spot name.</summary>
+    private string TypeName(Order o) => !_futures && _algoOrders.GetValueOrDefault(o.Id) is { } stop
+        ? stop.Type switch { "STOP" => "STOP_LOSS_LIMIT", "TAKE_PROFIT" => "TAKE_PROFIT_LIMIT", "STOP_MARKET" => "STOP_LOSS", _ => "TAKE_PROFIT" }
+        : o.Type;
+
+    /// <summary>
+    /// A stop placed on the order call (Binance spot's; Aster's futures, with a quantity or closePosition): held by the
+    /// core (AlgoOrders.cs) until a trade reaches stopPrice, then it goes to the book as itself, its id and client id kept.
+    /// </summary>
+    private (int, JsonNode) PlaceStopOrder(OrderBook book, Dictionary<string, string> query, string type)
+    {
+        decimal.TryParse(query.GetValueOrDefault("quantity"), CultureInfo.InvariantCulture, out var quantity);
+        decimal.TryParse(query.GetValueOrDefault("price"), CultureInfo.InvariantCulture, out var price);
+        decimal.TryParse(query.GetValueOrDefault("stopPrice"), CultureInfo.InvariantCulture, out var trigger);
+        var order = new Order
+        {
+            Id = _nextOrderId++, ClientId = query.GetValueOrDefault("newClientOrderId") ?? Guid.NewGuid().ToString("N"), Symbol = book.Symbol, Buy = query.GetValueOrDefault("side") == "BUY",
+            Type = type, TimeInForce = query.GetValueOrDefault("timeInForce") ?? "GTC", Price = price, Quantity = quantity, StopPrice = trigger,
+            ClosePosition = string.Equals(query.GetValueOrDefault("closePosition"), "true", StringComparison.OrdinalIgnoreCase),
+            ReduceOnly = string.Equals(query.GetValueOrDefault("reduceOnly"), "true", StringComparison.OrdinalIgnoreCase), IsAccount = true, TriggersInPlace = true,
+        };
+        return PlaceAlgo(book, order) switch
+        {
+            null => (200, OrderReply(order)),
+            AlgoRefusal.WouldTrigger => _futures ? Error(400, -2021, "Order would immediately trigger.") : Error(400, -2010, "Stop price would trigger immediately."),
+            _ => Error(400, -1013, "Filter failure: PRICE_FILTER or LOT_SIZE."),
+        };
     }
 
     private (int, JsonNode)? CheckSigned(HttpRequest request)
@@ -441,8 +484,8 @@ internal sealed partial class Market
         ["symbol"] = o.Symbol, ["orderId"] = o.Id, ["clientOrderId"] = o.ClientId, ["price"] = D(o.Price), ["origQty"] = D(o.Quantity),
         ["executedQty"] = D(o.Filled), ["cummulativeQuoteQty"] = D(o.QuoteFilled), ["cumQuote"] = D(o.QuoteFilled),
         ["avgPrice"] = D(o.Filled == 0 ? 0 : o.QuoteFilled / o.Filled), ["status"] = o.Status, ["timeInForce"] = o.TimeInForce,
-        ["type"] = o.Type, ["side"] = o.Buy ? "BUY" : "SELL", ["stopPrice"] = "0", ["time"] = o.Time, ["updateTime"] = o.UpdateTime,
-        ["reduceOnly"] = o.ReduceOnly, ["closePosition"] = false, ["positionSide"] = "BOTH", ["goodTillDate"] = 0,
+        ["type"] = TypeName(o), ["side"] = o.Buy ? "BUY" : "SELL", ["stopPrice"] = D(_algoOrders.GetValueOrDefault(o.Id)?.StopPrice ?? 0), ["time"] = o.Time, ["updateTime"] = o.UpdateTime,
+        ["reduceOnly"] = o.ReduceOnly, ["closePosition"] = o.ClosePosition, ["positionSide"] = "BOTH", ["goodTillDate"] = 0,
     };
 
     /// <summary>The symbol to be listed later shows until then as about to trade (spot PRE_TRADING, futures PENDING_TRADING, its listing time as onboard date).</summary>
@@ -565,6 +608,7 @@ internal sealed partial class Market
             return;
         JsonNode update;
         JsonNode? account = null;
+        var stop = _algoOrders.GetValueOrDefault(order.Id);
         if (_futures)
         {
             update = new JsonObject
@@ -572,10 +616,10 @@ internal sealed partial class Market
                 ["e"] = "ORDER_TRADE_UPDATE", ["E"] = now, ["T"] = now, ["o"] = new JsonObject
                 {
                     ["s"] = order.Symbol, ["c"] = order.ClientId, ["S"] = order.Buy ? "BUY" : "SELL", ["o"] = order.Type, ["f"] = order.TimeInForce,
-                    ["q"] = D(order.Quantity), ["p"] = D(order.Price), ["ap"] = D(order.Filled == 0 ? 0 : order.QuoteFilled / order.Filled), ["sp"] = "0",
+                    ["q"] = D(order.Quantity), ["p"] = D(order.Price), ["ap"] = D(order.Filled == 0 ? 0 : order.QuoteFilled / order.Filled), ["sp"] = D(stop?.StopPrice ?? 0),
                     ["x"] = execution, ["X"] = order.Status, ["i"] = order.Id, ["l"] = D(lastQuantity), ["z"] = D(order.Filled), ["L"] = D(lastPrice),
                     ["n"] = "0", ["N"] = "USDT", ["T"] = now, ["t"] = fill is null ? 0 : now, ["m"] = fill is not null && fill.Maker == order,
-                    ["R"] = order.ReduceOnly, ["ps"] = "BOTH", ["cp"] = false, ["rp"] = "0", ["wt"] = "CONTRACT_PRICE", ["ot"] = order.Type,
+                    ["R"] = order.ReduceOnly, ["ps"] = "BOTH", ["cp"] = (stop ?? order).ClosePosition, ["rp"] = "0", ["wt"] = "CONTRACT_PRICE", ["ot"] = stop?.Type ?? order.Type,
                 },
             };
             if (fill is not null)
@@ -597,7 +641,7 @@ internal sealed partial class Market
             update = new JsonObject
             {
                 ["e"] = "executionReport", ["E"] = now, ["s"] = order.Symbol, ["c"] = order.ClientId, ["C"] = "", ["S"] = order.Buy ? "BUY" : "SELL",
-                ["o"] = order.Type, ["f"] = order.TimeInForce, ["q"] = D(order.Quantity), ["p"] = D(order.Price), ["P"] = "0", ["x"] = execution,
+                ["o"] = TypeName(order), ["f"] = order.TimeInForce, ["q"] = D(order.Quantity), ["p"] = D(order.Price), ["P"] = D(stop?.StopPrice ?? 0), ["x"] = execution,
                 ["X"] = order.Status, ["r"] = "NONE", ["i"] = order.Id, ["l"] = D(lastQuantity), ["z"] = D(order.Filled), ["L"] = D(lastPrice),
                 ["n"] = "0", ["N"] = fill is null ? null : order.Buy ? _books[order.Symbol].Base : "USDT", ["T"] = now, ["t"] = fill is null ? -1 : now, ["m"] = fill is not null && fill.Maker == order,
                 ["O"] = order.Time, ["Z"] = D(order.QuoteFilled),

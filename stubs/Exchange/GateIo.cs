@@ -5,10 +5,10 @@
 // spot socket (/ws/v4/) and the futures sockets (/v4/ws/usdt, /v4/ws/btc): ping, order book (a full
 // book first, then numbered updates), trades and tickers; with the key pair it was started with
 // (KEY, Timestamp and SIGN, hex HMAC-SHA512 as the connector signs; any other key refused):
-// balances, accounts, positions, leverage, risk tiers and fees, open orders (price orders stay
-// empty: the stand-in has none), own trades, orders placed, amended and cancelled (one, a batch, a
-// contract's), and the private channels on the same sockets, each subscription signed
-// (channel=..&event=..&time=..): orders, own trades, balances and positions.
+// balances, accounts, positions, leverage, risk tiers and fees, open orders, own trades, orders placed,
+// amended and cancelled (one, a batch, a contract's), price orders (held, triggered, listed and cancelled
+// by the conditional orders' core, AlgoOrders.cs), and the private channels on the same sockets, each
+// subscription signed (channel=..&event=..&time=..): orders, own trades, balances, positions and price orders.
 using System.Globalization;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
@@ -121,8 +121,16 @@ internal sealed partial class Market
                     }).ToArray()));
                 case ("GET", "/orders") when _futures:
                     return (200, new JsonArray(empty ? [] : GateIoOpen(book?.Symbol).Select(o => GateIoOrder(o)).ToArray()));
-                case ("GET", "/price_orders") or ("DELETE", "/price_orders"):
-                    return (200, new JsonArray());
+                case ("POST", "/price_orders"):
+                    return GateIoPlaceTrigger(args);
+                case ("GET", "/price_orders"):
+                    // Listed a page at a time (offset, limit), as the connector pages through them.
+                    return (200, new JsonArray(empty ? [] : OpenAlgos(book?.Symbol).Skip(int.TryParse(query.GetValueOrDefault("offset"), out var skip) ? skip : 0)
+                        .Take(int.TryParse(query.GetValueOrDefault("limit"), out var take) ? take : 100).Select(GateIoTrigger).ToArray()));
+                case ("DELETE", "/price_orders"):
+                    return (200, new JsonArray(empty ? [] : CancelAlgos(book?.Symbol).Select(GateIoTrigger).ToArray()));
+                case ("DELETE", _) when name.Split('/') is [_, "price_orders", var triggerId]:
+                    return GateFindTrigger(triggerId) is { } trigger && CancelAlgo(trigger) ? (200, GateIoTrigger(trigger)) : GateError(404, "AUTO_ORDER_NOT_FOUND", "Auto order not found");
                 case ("GET", "/positions"):
                     return (200, new JsonArray(empty ? [] : _positions.Where(p => p.Value.Amount != 0).Select(p => GateIoPosition(p.Key)).ToArray()));
                 case ("GET", "/risk_limit_tiers"):
@@ -222,6 +230,97 @@ internal sealed partial class Market
         if (status != 200)
             return reply["code"]?.GetValue<int>() == -2010 ? GateError(400, "BALANCE_NOT_ENOUGH", "Not enough balance") : GateError(400, "INVALID_PARAM_VALUE", reply["msg"]?.ToString() ?? "");
         return (201, GateIoOrder(_orders[(long)reply["orderId"]!]));
+    }
+
+    private Order? GateFindTrigger(string id) =>
+        long.TryParse(id, out var n) ? FindAlgo((n - (_futures ? 1_000_000_000 : 0)).ToString(CultureInfo.InvariantCulture), null) : null;
+
+    /// <summary>
+    /// A price (trigger) order: spot's put (amount in base units) fires by its rule (">=": once the price rises to
+    /// the trigger), futures' initial (size in contracts, negative to sell; close for the whole position, its side
+    /// by the rule: 1, ">=", buys) by rule 1 or 2; price 0 goes to the book at market (AlgoOrders.cs).
+    /// </summary>
+    private (int, JsonNode) GateIoPlaceTrigger(JsonNode args)
+    {
+        var put = args[_futures ? "initial" : "put"];
+        var symbol = (_futures ? put?["contract"] : args["market"])?.ToString().Replace("_", "", StringComparison.Ordinal);
+        if (symbol is null || !_books.TryGetValue(symbol, out var entry))
+            return GateError(400, "INVALID_CURRENCY_PAIR", "Invalid currency pair");
+        var book = entry.Book;
+        decimal.TryParse(args["trigger"]?["price"]?.ToString(), CultureInfo.InvariantCulture, out var trigger);
+        decimal.TryParse(put?["price"]?.ToString(), CultureInfo.InvariantCulture, out var price);
+        decimal.TryParse((put?["size"] ?? put?["amount"])?.ToString(), CultureInfo.InvariantCulture, out var size);
+        var rises = args["trigger"]?["rule"]?.ToString() is ">=" or "1";
+        var close = _futures && put?["close"]?.ToString() == "true";
+        var buy = _futures ? size == 0 ? rises : size > 0 : put?["side"]?.ToString() == "buy";
+        var limit = _futures ? price > 0 : put?["type"]?.ToString() == "limit";
+        var order = new Order
+        {
+            Id = _nextOrderId++, ClientId = put?["text"]?.ToString() ?? string.Empty, Symbol = symbol, Buy = buy, Type = AlgoType(buy, rises, limit),
+            TimeInForce = limit ? "GTC" : "IOC", Price = limit ? price : 0, Quantity = close ? 0 : _futures ? Math.Abs(size) * book.Step : size, StopPrice = trigger,
+            ClosePosition = close, ReduceOnly = put?["reduce_only"]?.ToString() == "true", IsAccount = true,
+        };
+        return PlaceAlgo(book, order) switch
+        {
+            null => (201, new JsonObject { ["id"] = GateId(order) }),
+            AlgoRefusal.WouldTrigger => GateError(400, "INVALID_PARAM_VALUE", "Trigger price would trigger immediately"),
+            _ => GateError(400, "INVALID_PARAM_VALUE", "Invalid trigger price or size"),
+        };
+    }
+
+    private static string GateTriggerFinish(Order o) => o.Status switch { "NEW" => "", "TRIGGERED" or "FINISHED" => "succeeded", "EXPIRED" => "expired", _ => "cancelled" };
+
+    /// <summary>A price order as the REST replies carry it (spot: market, trigger, put; futures: initial, trigger), times in seconds.</summary>
+    private JsonNode GateIoTrigger(Order o)
+    {
+        var rises = AlgoRises(o);
+        var open = o.Status == "NEW";
+        if (_futures)
+            return new JsonObject
+            {
+                ["id"] = GateId(o), ["user"] = 1, ["create_time"] = o.Time / 1000, ["finish_time"] = open ? null : o.UpdateTime / 1000, ["status"] = open ? "open" : "finished",
+                ["finish_as"] = GateTriggerFinish(o), ["reason"] = "",
+                ["initial"] = new JsonObject
+                {
+                    ["contract"] = GateName(o.Symbol), ["size"] = (long)Size(o.Symbol, o.Buy ? o.Quantity : -o.Quantity), ["price"] = D(o.Price),
+                    ["tif"] = AlgoIsLimit(o) ? "gtc" : "ioc", ["text"] = o.ClientId, ["close"] = o.ClosePosition, ["is_close"] = o.ClosePosition, ["reduce_only"] = o.ReduceOnly,
+                },
+                ["trigger"] = new JsonObject { ["strategy_type"] = 0, ["price_type"] = 0, ["price"] = D(o.StopPrice), ["rule"] = rises ? 1 : 2, ["expiration"] = 0 },
+            };
+        return new JsonObject
+        {
+            ["id"] = GateId(o), ["user"] = 1, ["market"] = GateName(o.Symbol), ["ctime"] = o.Time / 1000, ["ftime"] = open ? 0 : o.UpdateTime / 1000,
+            ["status"] = GateTriggerReason(o), ["reason"] = GateTriggerReason(o),
+            ["trigger"] = new JsonObject { ["price"] = D(o.StopPrice), ["rule"] = rises ? ">=" : "<=", ["expiration"] = 0 },
+            ["put"] = new JsonObject
+            {
+                ["type"] = AlgoIsLimit(o) ? "limit" : "market", ["side"] = o.Buy ? "buy" : "sell", ["price"] = D(o.Price), ["amount"] = D(o.Quantity), ["account"] = "normal",
+                ["time_in_force"] = AlgoIsLimit(o) ? "gtc" : "ioc", ["text"] = o.ClientId,
+            },
+        };
+    }
+
+    private static string GateTriggerReason(Order o) => o.Status switch { "NEW" => "open", "TRIGGERED" or "FINISHED" => "finish", "EXPIRED" => "failed", _ => "canceled" };
+
+    /// <summary>A price order's change (placed, fired, cancelled) to a socket's spot.priceorders (one object) or futures.autoorders (an array) channel.</summary>
+    private void GateIoTriggerUpdate(Client client, Order o)
+    {
+        if (o.Status == "FINISHED")
+            return;
+        if (_futures)
+        {
+            if (client.Streams.Contains("futures.autoorders"))
+                client.Send(GateFrame("futures.autoorders", "update", new JsonArray(GateIoTrigger(o))));
+            return;
+        }
+
+        if (client.Streams.Contains("spot.priceorders"))
+            client.Send(GateFrame("spot.priceorders", "update", new JsonObject
+            {
+                ["id"] = GateId(o).ToString(CultureInfo.InvariantCulture), ["market"] = GateName(o.Symbol), ["ctime"] = (o.Time / 1000).ToString(CultureInfo.InvariantCulture),
+                ["order_type"] = AlgoIsLimit(o) ? "limit" : "market", ["side"] = o.Buy ? "buy" : "sell", ["reason"] = GateTriggerReason(o), ["amount"] = D(o.Quantity),
+                ["price"] = D(o.Price), ["trigger_price"] = D(o.StopPrice), ["trigger_rule"] = AlgoRises(o) ? ">=" : "<=",
+            }));
     }
 
     private IEnumerable<Order> GateIoOpen(string? symbol) =>
@@ -418,6 +517,7 @@ internal sealed partial class Market
         using var socket = await context.WebSockets.AcceptWebSocketAsync().ConfigureAwait(false);
         var client = new Client(socket, false);
         Action<Order, Fill?> handler = (order, fill) => account?.GateIoUserUpdate(client, order, fill);
+        Action<Order, string?> triggerHandler = (trigger, _) => account?.GateIoTriggerUpdate(client, trigger);
         var listening = false;
         var sending = client.RunAsync(context.RequestAborted);
         try
@@ -453,7 +553,11 @@ internal sealed partial class Market
                     {
                         _ = @event == "subscribe" ? client.Streams.Add(channel) : client.Streams.Remove(channel);
                         if (account is not null && !listening)
+                        {
                             account.AccountChanged += handler;
+                            account.AlgoChanged += triggerHandler;
+                        }
+
                         listening = true;
                         client.Send(reply);
                     }
@@ -482,7 +586,11 @@ internal sealed partial class Market
         }
 
         if (account is not null)
+        {
             account.AccountChanged -= handler;
+            account.AlgoChanged -= triggerHandler;
+        }
+
         spot._gateClients.TryRemove(client, out _);
         futures._gateClients.TryRemove(client, out _);
         client.Complete();

@@ -8,7 +8,8 @@
 // with (KC-API-SIGN and KC-API-PASSPHRASE, base64 HMAC as the connector signs): the key's permissions,
 // accounts, fees, positions, cross leverage and risk limits, margin mode, orders placed, listed and
 // cancelled (one, a batch or all), fills, and the bullet-private token whose socket (the same address)
-// takes the private topics (orders, balance and wallet, positions; stop orders stay empty: none are served).
+// takes the private topics (orders, balance and wallet, positions, stop orders). Stop orders (spot stop-order, futures
+// orders with stop and stopOrders) are held, triggered, listed and cancelled by the conditional orders' core (AlgoOrders.cs).
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Net.WebSockets;
@@ -42,6 +43,8 @@ internal sealed partial class Market
     private string KcId(Order o) => ((_futures ? 2 : 1) * 1_000_000_000_000L + o.Id).ToString(CultureInfo.InvariantCulture);
 
     private Order? KcFind(string? id) => long.TryParse(id, out var n) ? _orders.GetValueOrDefault(n % 1_000_000_000_000L) : null;
+
+    private Order? KcFindStop(string? id) => long.TryParse(id, out var n) ? FindAlgo((n % 1_000_000_000_000L).ToString(CultureInfo.InvariantCulture), null) : null;
 
     private static (Market Market, string? Symbol) KcOf(string? name, Market spot, Market futures)
     {
@@ -112,11 +115,14 @@ internal sealed partial class Market
             case ("GET", "/api/v1/orders"):
                 return KcOk(KcPage(futures.Locked(m => m.KcOpen(symbol).Select(m.KcOrder).ToList())));
             case ("GET", "/api/v1/stop-order" or "/api/v1/stopOrders"):
-                return KcOk(KcPage([]));
+                var listed = path == "/api/v1/stopOrders" ? futures : spot;
+                return KcOk(KcPage(listed.Locked(m => m.OpenAlgos(symbol is null || market != listed ? null : symbol).Select(m.KcStop).ToList())));
             case ("GET", "/api/v1/hf/fills"):
                 return KcOk(new JsonObject { ["items"] = new JsonArray(spot.Locked(m => m.KcFills(symbol))), ["lastId"] = 0 });
             case ("GET", "/api/v1/fills"):
                 return KcOk(KcPage(futures.Locked(m => m.KcFills(symbol))));
+            case ("POST", "/api/v1/stop-order" or "/api/v1/orders") when args["stop"] is not null && symbol is not null && market._futures == (path == "/api/v1/orders"):
+                return market.Locked(m => m.KcPlaceStop(symbol, args));
             case ("POST", "/api/v1/hf/orders" or "/api/v1/orders") when symbol is null || market._futures != (path == "/api/v1/orders"):
                 return KcError(400, "400100", "Unsupported trading pair.");
             case ("POST", "/api/v1/hf/orders" or "/api/v1/orders"):
@@ -130,10 +136,17 @@ internal sealed partial class Market
                 var cancelled = all.Locked(m => m.KcOpen(symbol is null || market != all ? null : symbol).Where(m.Cancel).Select(x => (JsonNode)m.KcId(x)).ToArray());
                 return KcOk(new JsonObject { ["cancelledOrderIds"] = new JsonArray(cancelled), ["succeedSymbols"] = new JsonArray(), ["failedSymbols"] = new JsonArray() });
             case ("DELETE", "/api/v1/stop-order/cancel" or "/api/v1/stopOrders"):
-                return KcOk(new JsonObject { ["cancelledOrderIds"] = new JsonArray() });
+                var stops = path == "/api/v1/stopOrders" ? futures : spot;
+                return KcOk(new JsonObject { ["cancelledOrderIds"] = new JsonArray(stops.Locked(m => m.CancelAlgos(symbol is null || market != stops ? null : symbol).Select(x => (JsonNode)m.KcId(x)).ToArray())) });
+            case ("DELETE", _) when path.StartsWith("/api/v1/stop-order/", StringComparison.Ordinal):
+                var stopId = path[(path.LastIndexOf('/') + 1)..];
+                return spot.Locked(m => m.KcFindStop(stopId) is { } x && m.CancelAlgo(x)
+                    ? KcOk(new JsonObject { ["cancelledOrderIds"] = new JsonArray(stopId) })
+                    : KcError(400, "400100", "order_not_exist_or_not_allow_to_cancel"));
             case ("DELETE", _) when path.StartsWith("/api/v1/hf/orders/", StringComparison.Ordinal) || path.StartsWith("/api/v1/orders/", StringComparison.Ordinal):
                 var id = path[(path.LastIndexOf('/') + 1)..];
-                return (path.StartsWith("/api/v1/hf/", StringComparison.Ordinal) ? spot : futures).Locked(m => m.KcFind(id) is { } x && m.Cancel(x)
+                // A futures stop order is cancelled on the same path as the other orders.
+                return (path.StartsWith("/api/v1/hf/", StringComparison.Ordinal) ? spot : futures).Locked(m => m.KcFind(id) is { } x && m.Cancel(x) || m.KcFindStop(id) is { } s && m.CancelAlgo(s)
                     ? KcOk(new JsonObject { ["orderId"] = id, ["cancelledOrderIds"] = new JsonArray(id) })
                     : KcError(400, "400100", "order_not_exist_or_not_allow_to_cancel"));
             case ("GET", "/api/v1/account-overview"):
@@ -310,6 +323,46 @@ internal sealed partial class Market
             : KcError(400, reply["code"]?.GetValue<int>() == -2010 ? "200004" : "400100", reply["msg"]?.ToString() ?? "rejected");
     }
 
+    /// <summary>
+    /// A stop order (spot stop-order, or a futures order with stop): "entry" and "up" fire once the price rises to
+    /// stopPrice, "loss" and "down" once it falls to it; a limit one then goes to the book at its price (AlgoOrders.cs).
+    /// </summary>
+    private (int, JsonNode) KcPlaceStop(string symbol, JsonObject args)
+    {
+        var book = _books[symbol].Book;
+        decimal.TryParse(args["size"]?.ToString(), CultureInfo.InvariantCulture, out var size);
+        decimal.TryParse(args["price"]?.ToString(), CultureInfo.InvariantCulture, out var price);
+        decimal.TryParse(args["stopPrice"]?.ToString(), CultureInfo.InvariantCulture, out var trigger);
+        var (buy, limit) = (args["side"]?.ToString() == "buy", args["type"]?.ToString() == "limit");
+        var order = new Order
+        {
+            Id = _nextOrderId++, ClientId = args["clientOid"]?.ToString() is { Length: > 0 } id ? id : Guid.NewGuid().ToString("N"), Symbol = symbol, Buy = buy,
+            Type = AlgoType(buy, args["stop"]?.ToString() is "entry" or "up", limit), TimeInForce = args["timeInForce"]?.ToString() ?? "GTC", Price = limit ? price : 0,
+            Quantity = _futures ? size * book.Step : size, StopPrice = trigger, ReduceOnly = args["reduceOnly"]?.ToString() == "true", IsAccount = true,
+        };
+        return PlaceAlgo(book, order) switch
+        {
+            null => KcOk(new JsonObject { ["orderId"] = KcId(order), ["clientOid"] = order.ClientId }),
+            AlgoRefusal.WouldTrigger => KcError(400, "400100", "The stop price would trigger immediately"),
+            _ => KcError(400, "400100", "Invalid size or price"),
+        };
+    }
+
+    private string KcStopSide(Order stop) => (AlgoRises(stop), _futures) switch { (true, true) => "up", (false, true) => "down", (true, false) => "entry", _ => "loss" };
+
+    /// <summary>A waiting stop order as the stop-order lists carry it (a spot stop, or a futures order with its stop price).</summary>
+    private JsonNode KcStop(Order stop)
+    {
+        var order = (JsonObject)KcOrder(stop);
+        order["type"] = AlgoIsLimit(stop) ? "limit" : "market";
+        order["stop"] = KcStopSide(stop);
+        order["stopPrice"] = D(stop.StopPrice);
+        order["stopPriceType"] = "TP";
+        if (!_futures)
+            order["status"] = "NEW";
+        return order;
+    }
+
     private JsonObject KcFuturesAccount()
     {
         var unrealized = _positions.Keys.Sum(Unrealized);
@@ -427,6 +480,7 @@ internal sealed partial class Market
         var privateTopics = new ConcurrentDictionary<string, byte>();
         var markets = new[] { spot, futures };
         Action<Order, Fill?>[] handlers = markets.Select(m => (Action<Order, Fill?>)((order, fill) => m.KcUserUpdate(client, privateTopics, order, fill))).ToArray();
+        Action<Order, string?>[] stopHandlers = markets.Select(m => (Action<Order, string?>)((stop, _) => m.KcStopUpdate(client, privateTopics, stop))).ToArray();
         var sending = client.RunAsync(context.RequestAborted);
         client.Send(new JsonObject { ["id"] = context.Request.Query["connectId"].ToString(), ["type"] = "welcome" });
         try
@@ -465,7 +519,11 @@ internal sealed partial class Market
 
                     if (type == "subscribe" && privateTopics.IsEmpty)
                         for (var i = 0; i < markets.Length; i++)
+                        {
                             markets[i].AccountChanged += handlers[i];
+                            markets[i].AlgoChanged += stopHandlers[i];
+                        }
+
                     _ = type == "subscribe" ? privateTopics.TryAdd(topic, 0) : privateTopics.TryRemove(topic, out _);
                 }
                 else
@@ -488,11 +546,30 @@ internal sealed partial class Market
         }
 
         for (var i = 0; i < markets.Length; i++)
+        {
             markets[i].AccountChanged -= handlers[i];
+            markets[i].AlgoChanged -= stopHandlers[i];
+        }
+
         foreach (var market in markets)
             market._kcClients.TryRemove(client, out _);
         client.Complete();
         await sending.ConfigureAwait(false);
+    }
+
+    /// <summary>A stop order's change (open, triggered, cancel) to a private socket's stop-order topic; runs under this market's lock.</summary>
+    private void KcStopUpdate(Client client, ConcurrentDictionary<string, byte> topics, Order stop)
+    {
+        var topic = _futures ? "/contractMarket/advancedOrders" : "/spotMarket/advancedOrders";
+        var type = stop.Status switch { "NEW" => "open", "TRIGGERED" => "triggered", "CANCELED" or "EXPIRED" => "cancel", _ => null };
+        if (type is null || !topics.ContainsKey(topic))
+            return;
+        client.Send(KcMessage(topic, "stopOrder", new JsonObject
+        {
+            ["symbol"] = KcName(stop.Symbol), ["side"] = stop.Buy ? "buy" : "sell", ["orderId"] = KcId(stop), ["type"] = type, ["orderType"] = "stop",
+            ["size"] = _futures ? Kc(stop.Symbol, stop.Quantity) : D(stop.Quantity), ["orderPrice"] = D(stop.Price), ["stopPrice"] = D(stop.StopPrice),
+            ["stop"] = KcStopSide(stop), ["stopPriceType"] = "TP", ["createdAt"] = stop.Time, ["ts"] = Clock.Now * 1_000_000,
+        }, true));
     }
 
     /// <summary>An account order change (and on a fill the position and balances) to a private socket's subscribed topics; runs under this market's lock.</summary>

@@ -23,6 +23,8 @@ internal sealed class Order
     /// <summary>A conditional (algo) order's trigger price, and whether it closes the whole position (AlgoOrders.cs).</summary>
     public decimal StopPrice { get; init; }
     public bool ClosePosition { get; init; }
+    /// <summary>A conditional order that goes to the book as itself once triggered, its id and client id kept (a stop of the order call).</summary>
+    public bool TriggersInPlace { get; init; }
     /// <summary>False for the house participant's orders.</summary>
     public bool IsAccount { get; init; }
     public decimal Remaining => Quantity - Filled;
