@@ -79,7 +79,10 @@ internal sealed partial class Market
     /// <summary>Sends each of the symbol's waiting algo orders that a trade since the tick began (or the last price) reached to the book.</summary>
     private void TriggerAlgoOrders(OrderBook book, long lastTrade)
     {
-        // The trades the account's calls made since the last tick count too.
+        // Checked as the house has just quoted anew (every third tick), so that what a trigger sends meets a book that
+        // a sweep has not left empty; the trades since the last check count, the account's own calls' too.
+        if (_ticks % 3 != 0)
+            return;
         lastTrade = Math.Min(lastTrade, _algoCheckedTrade.GetValueOrDefault(book.Symbol, lastTrade));
         _algoCheckedTrade[book.Symbol] = book.Trades.Count > 0 ? book.Trades[^1].Id : 0;
         var prices = book.Trades.Where(t => t.Id > lastTrade).Select(t => t.Price).Append(book.LastPrice).ToList();

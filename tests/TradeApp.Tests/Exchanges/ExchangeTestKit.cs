@@ -61,9 +61,10 @@ internal static class ExchangeTestKit
     /// A DOM's AutoStop on a futures position, on a stand-in exchange's dialect: a stop that closes the position rests (not
     /// filled at once), a connection made after it lists it, cancel-all cancels it; placed again a few ticks under the best bid, it
     /// fires once sales push the price to it and closes the position. The connections and the market data are then left disconnected.
+    /// (stopQuantity: for a connector whose DOM stop carries the position's size rather than closing all of it)
     /// </summary>
     internal static async Task PositionStopRestsIsListedFiresAndIsCancelledAsync(ExchangeType exchangeType, Func<string, IUserConnectionSettings> settingsFactory,
-        string symbolName = "BTCUSDT", SymbolType accountType = SymbolType.Future)
+        string symbolName = "BTCUSDT", SymbolType accountType = SymbolType.Future, decimal stopQuantity = 0)
     {
         var exchange = await StandInAsync(exchangeType);
         var connection = exchange.AddUserConnection(settingsFactory("stop"));
@@ -88,7 +89,7 @@ internal static class ExchangeTestKit
             Order? Stop(IExchangeUserConnection c) => c.Account.GetOrders().FirstOrDefault(o => o.Symbol == symbol && o.Type is OrderType.StopLoss or OrderType.StopMarket && o.Status == OrderStatus.Open);
             Task PlaceStopAsync(decimal price) => account.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.StopLoss, OrderSide.Sell, DateTime.UtcNow)
             {
-                StopPrice = symbol.GetLongPrice(price), IsPositionClose = true, TimeInForce = TimeInForce.GTC,
+                StopPrice = symbol.GetLongPrice(price), IsPositionClose = true, TimeInForce = TimeInForce.GTC, Quantity = stopQuantity,
             }, "test");
 
             await PlaceStopAsync(50_000m);
@@ -100,7 +101,8 @@ internal static class ExchangeTestKit
 
             // A sale of 9 sweeps the bids well under the stop (the house's first nine levels hold less), keeping the position long;
             // should the house have moved up meanwhile, small sales follow, each once the last one's fill is seen.
-            await PlaceStopAsync(symbol.GetRealPrice(symbol.OrderBook.BestBid) - 6 * symbol.TickSize);
+            // (under the last trade too: the house's quotes may have moved up since, and a stop the last price reached is refused)
+            await PlaceStopAsync(symbol.GetRealPrice(Math.Min(symbol.OrderBook.BestBid, symbol.LastTick?.Price ?? long.MaxValue)) - 6 * symbol.TickSize);
             await WaitForAsync(() => Stop(connection) is not null, "the near stop does not rest");
             for (var sold = 0; sold < 5 && Held() > 0; sold++)
             {

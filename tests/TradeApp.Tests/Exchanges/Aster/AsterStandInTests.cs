@@ -7,6 +7,8 @@ using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Aster;
 using TradeApp.Tests.Exchanges.Binance;
+using TradeApp.TradingSystem.Interfaces;
+using TradeApp.TradingSystem.Interfaces.Data;
 
 namespace TradeApp.Tests.Exchanges.Aster;
 
@@ -23,16 +25,34 @@ public sealed class AsterStandInTests
         var exchange = await ExchangeTestKit.StandInAsync(ExchangeType.Aster);
         var connection = exchange.AddUserConnection(new AsterUserConnectionSettings(Guid.NewGuid(), "stand-in", 0, default, false, true,
             new ExchangeCredential(string.Empty, string.Empty), UserConnectionType.Wallet));
-        var auth = exchange.GetWalletAuthService(connection.Settings.Network)!;
-        // What the connect page has the user's wallet sign: the payload's typed data.
-        async Task<bool> ApproveAsync(EthECKey wallet) => await auth.ApproveAgentOnExchangeAsync(exchange, connection.Settings, new Eip712TypedDataSigner().SignTypedDataV4(
-            JsonNode.Parse(await auth.GetApprovePayloadAsync(wallet.GetPublicAddress()))![0]!.ToJsonString(), wallet));
-
-        Assert.False(await ApproveAsync(new EthECKey(new string('2', 64))));
-        Assert.True(await ApproveAsync(StandInExchange.AsterWallet));
+        Assert.False(await ApproveAsync(exchange, connection.Settings, new EthECKey(new string('2', 64))));
+        Assert.True(await ApproveAsync(exchange, connection.Settings, StandInExchange.AsterWallet));
         Assert.True(await connection.ConnectAsync());
         await ExchangeTestKit.WaitForAsync(() => connection.Status == ExchangeStatus.Connected, "spot not connected");
         var symbol = exchange.SymbolStorage.GetSymbols(SymbolType.Future).Single(s => s.Name == "BTCUSDT");
         await ExchangeTestKit.BookMovesAndOrdersTradeAsync(exchange, connection, connection.GetUserConnection(SymbolType.Future)!, symbol);
+    }
+
+    /// <summary>The DOM's stop on a position (STOP_MARKET with closePosition on Aster's order call), each connection's agent approved by the wallet.</summary>
+    [AvaloniaFact]
+    public async Task PositionStop_RestsIsListedFiresAndIsCancelled()
+    {
+        var exchange = await ExchangeTestKit.StandInAsync(ExchangeType.Aster);
+        var approved = new Dictionary<string, IUserConnectionSettings>();
+        foreach (var name in new[] { "stop", "listing" })
+        {
+            approved[name] = new AsterUserConnectionSettings(Guid.NewGuid(), name, 0, default, false, true, new ExchangeCredential(string.Empty, string.Empty), UserConnectionType.Wallet);
+            Assert.True(await ApproveAsync(exchange, approved[name], StandInExchange.AsterWallet));
+        }
+
+        await ExchangeTestKit.PositionStopRestsIsListedFiresAndIsCancelledAsync(ExchangeType.Aster, name => approved[name]);
+    }
+
+    /// <summary>What the connect page has the user's wallet sign for the connection: the approval payload's typed data.</summary>
+    private static async Task<bool> ApproveAsync(IExchange exchange, IUserConnectionSettings settings, EthECKey wallet)
+    {
+        var auth = exchange.GetWalletAuthService(settings.Network)!;
+        return await auth.ApproveAgentOnExchangeAsync(exchange, settings, new Eip712TypedDataSigner().SignTypedDataV4(
+            JsonNode.Parse(await auth.GetApprovePayloadAsync(wallet.GetPublicAddress()))![0]!.ToJsonString(), wallet));
     }
 }

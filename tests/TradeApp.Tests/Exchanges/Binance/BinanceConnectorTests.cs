@@ -218,6 +218,58 @@ public sealed class BinanceConnectorTests
     }
 
     /// <summary>
+    /// A stop-limit from a spot DOM (STOP_LOSS_LIMIT on the order call) rests until a trade reaches its stop price: a connection
+    /// made after it lists it, cancel-all cancels it; placed again a few ticks under the best bid, it fires once a sale pushes
+    /// the price to it, and the same order is filled.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task SpotUserConnection_StopLimitRestsIsListedFiresAndIsCancelled()
+    {
+        await StandInExchange.StartAsync();
+        var exchange = TradingCore.ExchangeStorage[ExchangeType.Binance];
+        if (!exchange.SymbolStorage.GetSymbols(SymbolType.Spot).Any(s => s.Name == "ETHUSDT"))
+            Assert.True(await exchange.ConnectMarketDataAsync(null!, new CancellationTokenSource(TimeSpan.FromSeconds(15))));
+        BinanceUserConnectionSettings Settings(string title) => new(Guid.NewGuid(), title, 0, default, false, true, new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey));
+        var connection = exchange.AddUserConnection(Settings("spot stop"));
+        var listing = exchange.AddUserConnection(Settings("spot listing"));
+        try
+        {
+            Assert.True(await connection.ConnectAsync());
+            var spot = connection.GetUserConnection(SymbolType.Spot)!;
+            await ExchangeTestKit.WaitForAsync(() => exchange.SymbolStorage.GetSymbols(SymbolType.Spot).Any(s => s.Name == "ETHUSDT"));
+            var symbol = exchange.SymbolStorage.GetSymbols(SymbolType.Spot).Single(s => s.Name == "ETHUSDT");
+            await ExchangeTestKit.BookMovesAsync(exchange, symbol);
+            var stop = new Order(string.Empty, symbol, OrderType.StopLimit, OrderSide.Sell, DateTime.UtcNow);
+            Order? Own(TradeApp.TradingSystem.Interfaces.IExchangeUserConnection c) => c.Account.GetOrders().FirstOrDefault(o => o.ClientID == stop.ClientID);
+            Task PlaceStopAsync(decimal price)
+            {
+                stop = new Order(string.Empty, symbol, OrderType.StopLimit, OrderSide.Sell, DateTime.UtcNow)
+                {
+                    StopPrice = symbol.GetLongPrice(price), Price = symbol.GetLongPrice(price - 100 * symbol.TickSize), Quantity = 1m, TimeInForce = TimeInForce.GTC,
+                };
+                return spot.PlaceNewOrderAsync(stop, "test");
+            }
+
+            await PlaceStopAsync(2_000m);
+            await ExchangeTestKit.WaitForAsync(() => Own(connection) is { Status: OrderStatus.Open, Type: OrderType.StopLimit } o && o.StopPrice == stop.StopPrice, "the stop does not rest");
+            Assert.True(await listing.ConnectAsync());
+            await ExchangeTestKit.WaitForAsync(() => Own(listing) is { Status: OrderStatus.Open } o && o.StopPrice == stop.StopPrice, "the stop is not listed");
+            await spot.CancelAllOrdersAsync(symbol, "test");
+            await ExchangeTestKit.WaitForAsync(() => Own(connection)?.Status == OrderStatus.Cancelled, "the stop is not cancelled by cancel-all");
+
+            await PlaceStopAsync(symbol.GetRealPrice(Math.Min(symbol.OrderBook.BestBid, symbol.LastTick?.Price ?? long.MaxValue)) - 4 * symbol.TickSize);
+            await ExchangeTestKit.WaitForAsync(() => Own(connection)?.Status == OrderStatus.Open, "the near stop does not rest");
+            await spot.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.Market, OrderSide.Sell, DateTime.UtcNow) { Quantity = 5m }, "test");
+            await ExchangeTestKit.WaitForAsync(() => Own(connection) is { Status: OrderStatus.Filled } o && o.ExecutedQuantity == 1m, "the stop does not fire");
+        }
+        finally
+        {
+            await ExchangeTestKit.RemoveConnectionAsync(connection);
+            await ExchangeTestKit.RemoveConnectionAsync(listing);
+        }
+    }
+
+    /// <summary>
     /// Spot orders are filled through the user stream's executionReport, whose trade names the
     /// commission's asset: a market buy and the sell back each leave the open orders as filled.
     /// </summary>

@@ -29,4 +29,9 @@ public sealed class GateIoStandInTests
         await ExchangeTestKit.WaitForAsync(() => Own() is null or { Status: OrderStatus.Cancelled }, "spot order left open");
         await ExchangeTestKit.BookMovesAndOrdersTradeAsync(exchange, connection, connection.GetUserConnection(SymbolType.Future)!, symbol);
     }
+
+    /// <summary>The DOM's stop on a position (a futures price order that closes it), told on futures.autoorders.</summary>
+    [AvaloniaFact]
+    public Task PositionStop_RestsIsListedFiresAndIsCancelled() => ExchangeTestKit.PositionStopRestsIsListedFiresAndIsCancelledAsync(ExchangeType.GateIo,
+        name => new GateIoUserConnectionSettings(Guid.NewGuid(), name, 0, default, false, true, new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey)), "BTC_USDT");
 }

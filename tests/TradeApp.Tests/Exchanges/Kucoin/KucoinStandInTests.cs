@@ -23,4 +23,10 @@ public sealed class KucoinStandInTests
         Assert.Contains(exchange.SymbolStorage.GetSymbols(SymbolType.Spot), s => s.Name == "ETH-USDT");
         await ExchangeTestKit.BookMovesAndOrdersTradeAsync(exchange, connection, connection.GetUserConnection(SymbolType.Future)!, symbol);
     }
+
+    /// <summary>The DOM's stop on a position (a reduce-only futures order with stop, of the position's size), told on the stop-order topic.</summary>
+    [AvaloniaFact]
+    public Task PositionStop_RestsIsListedFiresAndIsCancelled() => ExchangeTestKit.PositionStopRestsIsListedFiresAndIsCancelledAsync(ExchangeType.Kucoin,
+        name => new KucoinUserConnectionSettings(Guid.NewGuid(), name, 0, default, false, true, new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey, StandInExchange.Passphrase)),
+        "BTCUSDTM", stopQuantity: 10m);
 }
