@@ -33,7 +33,8 @@ internal static class ExchangeTestKit
         {
             Price = symbol.GetLongPrice(50_000m), Quantity = 0.01m, TimeInForce = TimeInForce.GTC,
         };
-        Order? Own(Order order) => connection.Account.GetOrders().FirstOrDefault(o => o.ClientID == order.ClientID);
+        // A move by cancel and new order keeps the client id, so the account holds the cancelled order beside the new one: the live one is taken.
+        Order? Own(Order order) => connection.Account.GetOrders().Where(o => o.ClientID == order.ClientID).MinBy(o => o.Status == OrderStatus.Cancelled);
         await account.PlaceNewOrderAsync(resting, "test");
         await WaitForAsync(() => Own(resting)?.Status == OrderStatus.Open, "not open");
         // Moved as a DOM drag moves it: a copy at the new price, with the order it changes.
