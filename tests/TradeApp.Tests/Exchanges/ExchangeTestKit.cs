@@ -143,6 +143,23 @@ internal static class ExchangeTestKit
     }
 
     /// <summary>
+    /// The stand-in's spot symbol, listed by Binance's market data with spot on. Market data that another test left
+    /// connected without it (its spot off or not listing it: a connect then returns at once) is connected again.
+    /// </summary>
+    internal static async Task<Symbol> StandInSpotAsync(string name)
+    {
+        var exchange = await StandInAsync(ExchangeType.Binance);
+        bool Listed() => exchange.SymbolStorage.GetSymbols(SymbolType.Spot).Any(s => s.Name == name);
+        if (!Listed())
+        {
+            await exchange.DisconnectMarketDataAsync();
+            Assert.True(await exchange.ConnectMarketDataAsync(null!, new CancellationTokenSource(TimeSpan.FromSeconds(15))));
+        }
+        await WaitForAsync(Listed, $"no spot {name}");
+        return exchange.SymbolStorage.GetSymbols(SymbolType.Spot).Single(s => s.Name == name);
+    }
+
+    /// <summary>
     /// Connects the exchange to the stand-in as its settings page does: a connection with the wrong credential is refused,
     /// one with the right credential connects (spot too, which may follow futures), with the exchange's symbols loaded.
     /// </summary>

@@ -29,7 +29,7 @@ public sealed class AlertsTests
     public async Task ASignalLevel_IsListedActive_AndOnceFired_Triggered()
     {
         await HeadlessSetup.SignInAsync();
-        var symbol = await StandInSpotAsync("ETHUSDT");
+        var symbol = await ExchangeTestKit.StandInSpotAsync("ETHUSDT");
         var level = new PriceLevel(Guid.NewGuid(), symbol.Name, ExchangeType.Binance, SymbolType.Spot, PriceLevelType.Signal, DateTime.UtcNow, 100.5m,
             Colors.Red, 1, false, false, symbol.TickSizeCount, DashStyle.Solid);
         symbol.PriceLevels.Add(level);
@@ -52,7 +52,7 @@ public sealed class AlertsTests
     public async Task TheTablesListTheAlertsAfterAnotherTabWasShown()
     {
         await HeadlessSetup.SignInAsync();
-        var symbol = await StandInSpotAsync("ETHUSDT");
+        var symbol = await ExchangeTestKit.StandInSpotAsync("ETHUSDT");
         var level = new PriceLevel(Guid.NewGuid(), symbol.Name, ExchangeType.Binance, SymbolType.Spot, PriceLevelType.Signal, DateTime.UtcNow, 100.5m,
             Colors.Red, 1, false, false, symbol.TickSizeCount, DashStyle.Solid);
         symbol.PriceLevels.Add(level);
@@ -80,22 +80,5 @@ public sealed class AlertsTests
         Assert.Equal((0, 1), (Listed<ActiveAlertsTable>(), Listed<ExecutedAlertsTable>()));
         symbol.PriceLevels.Remove([level]);
         factory.RemoveWindow(window);
-    }
-
-    /// <summary>
-    /// The stand-in's spot symbol, listed by Binance's market data with spot on. Market data that another test left
-    /// connected without it (its spot off or not listing it: a connect then returns at once) is connected again.
-    /// </summary>
-    private static async Task<TradeApp.Models.TradingSystem.Symbol> StandInSpotAsync(string name)
-    {
-        var exchange = await ExchangeTestKit.StandInAsync(ExchangeType.Binance);
-        bool Listed() => exchange.SymbolStorage.GetSymbols(SymbolType.Spot).Any(s => s.Name == name);
-        if (!Listed())
-        {
-            await exchange.DisconnectMarketDataAsync();
-            Assert.True(await exchange.ConnectMarketDataAsync(null!, new CancellationTokenSource(TimeSpan.FromSeconds(15))));
-        }
-        await ExchangeTestKit.WaitForAsync(Listed, $"no spot {name}");
-        return exchange.SymbolStorage.GetSymbols(SymbolType.Spot).Single(s => s.Name == name);
     }
 }

@@ -225,10 +225,8 @@ public sealed class BinanceConnectorTests
     [AvaloniaFact]
     public async Task SpotUserConnection_StopLimitRestsIsListedFiresAndIsCancelled()
     {
-        await StandInExchange.StartAsync();
+        await ExchangeTestKit.StandInSpotAsync("ETHUSDT");
         var exchange = TradingCore.ExchangeStorage[ExchangeType.Binance];
-        if (!exchange.SymbolStorage.GetSymbols(SymbolType.Spot).Any(s => s.Name == "ETHUSDT"))
-            Assert.True(await exchange.ConnectMarketDataAsync(null!, new CancellationTokenSource(TimeSpan.FromSeconds(15))));
         BinanceUserConnectionSettings Settings(string title) => new(Guid.NewGuid(), title, 0, default, false, true, new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey));
         var connection = exchange.AddUserConnection(Settings("spot stop"));
         var listing = exchange.AddUserConnection(Settings("spot listing"));
