@@ -60,7 +60,7 @@ internal static class Aster
         var text = query.TrimStart('?');
         var at = text.LastIndexOf("&signature=", StringComparison.Ordinal);
         var msg = at >= 0 ? text[..at] : text.StartsWith("signature=", StringComparison.Ordinal) ? string.Empty : text;
-        return TypedData("Message", 1666, [("msg", "string", msg)]);
+        return TypedData("AsterSignTransaction", 1666, "Message", [("msg", "string", msg)]);
     }
 
     /// <summary>The ApproveAgent typed data the wallet signed, rebuilt from the approval's query.</summary>
@@ -69,7 +69,7 @@ internal static class Aster
         JsonNode S(string key) => q[key].ToString();
         JsonNode B(string key) => bool.Parse(q[key].ToString());
         JsonNode N(string key) => long.Parse(q[key].ToString(), System.Globalization.CultureInfo.InvariantCulture);
-        return TypedData("ApproveAgent", long.Parse(q["signatureChainId"].ToString(), System.Globalization.CultureInfo.InvariantCulture),
+        return TypedData("AsterSignTransaction", long.Parse(q["signatureChainId"].ToString(), System.Globalization.CultureInfo.InvariantCulture), "ApproveAgent",
         [
             ("AgentName", "string", S("agentName")), ("AgentAddress", "string", S("agentAddress")), ("IpWhitelist", "string", S("ipWhitelist")),
             ("Expired", "uint256", N("expired")), ("CanSpotTrade", "bool", B("canSpotTrade")), ("CanPerpTrade", "bool", B("canPerpTrade")),
@@ -78,8 +78,8 @@ internal static class Aster
         ]);
     }
 
-    /// <summary>EIP-712 typed data of Aster's domain (AsterSignTransaction, version 1, no verifying contract) with one struct.</summary>
-    private static string TypedData(string type, long chainId, (string Name, string Type, JsonNode Value)[] fields)
+    /// <summary>EIP-712 typed data of one struct in a domain with no verifying contract (Aster's AsterSignTransaction, version 1; Hyperliquid's too).</summary>
+    internal static string TypedData(string domain, long chainId, string type, (string Name, string Type, JsonNode? Value)[] fields)
     {
         JsonArray Types(params (string Name, string Type)[] members) => new(members.Select(m => (JsonNode)new JsonObject { ["name"] = m.Name, ["type"] = m.Type }).ToArray());
         return new JsonObject
@@ -90,19 +90,19 @@ internal static class Aster
                 [type] = Types(fields.Select(f => (f.Name, f.Type)).ToArray()),
             },
             ["primaryType"] = type,
-            ["domain"] = new JsonObject { ["name"] = "AsterSignTransaction", ["version"] = "1", ["chainId"] = chainId, ["verifyingContract"] = "0x0000000000000000000000000000000000000000" },
-            ["message"] = new JsonObject(fields.Select(f => KeyValuePair.Create(f.Name, (JsonNode?)f.Value))),
+            ["domain"] = new JsonObject { ["name"] = domain, ["version"] = "1", ["chainId"] = chainId, ["verifyingContract"] = "0x0000000000000000000000000000000000000000" },
+            ["message"] = new JsonObject(fields.Select(f => KeyValuePair.Create(f.Name, f.Value))),
         }.ToJsonString();
     }
 
-    /// <summary>The address whose key made the typed data's signature (none for a signature that does not parse).</summary>
-    private static string? Recover(string typedData, string signature)
+    /// <summary>The address whose key made the typed data's signature (none for one that does not parse).</summary>
+    internal static string? Recover(string typedData, string signature)
     {
         try
         {
             return new Eip712TypedDataSigner().RecoverFromSignatureV4(typedData, signature);
         }
-        catch (Exception e) when (e is FormatException or ArgumentException or IndexOutOfRangeException)
+        catch (Exception e) when (e is FormatException or ArgumentException or IndexOutOfRangeException or InvalidOperationException or Nethereum.ABI.FunctionEncoding.AbiEncodingException)
         {
             return null;
         }

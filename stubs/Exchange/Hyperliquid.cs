@@ -26,6 +26,7 @@ using System.Threading.Channels;
 using MessagePack;
 using Nethereum.Signer.EIP712;
 using Nethereum.Util;
+using static TradeApp.Stubs.Exchange.Aster;
 
 namespace TradeApp.Stubs.Exchange;
 
@@ -163,36 +164,6 @@ internal static class Hyperliquid
             case JsonValue number:
                 writer.Write(number.GetValue<double>());
                 break;
-        }
-    }
-
-    /// <summary>EIP-712 typed data of one struct in a domain with no verifying contract.</summary>
-    private static string TypedData(string domain, long chainId, string type, (string Name, string Type, JsonNode? Value)[] fields)
-    {
-        JsonArray Types(params (string Name, string Type)[] members) => new(members.Select(m => (JsonNode)new JsonObject { ["name"] = m.Name, ["type"] = m.Type }).ToArray());
-        return new JsonObject
-        {
-            ["types"] = new JsonObject
-            {
-                ["EIP712Domain"] = Types(("name", "string"), ("version", "string"), ("chainId", "uint256"), ("verifyingContract", "address")),
-                [type] = Types(fields.Select(f => (f.Name, f.Type)).ToArray()),
-            },
-            ["primaryType"] = type,
-            ["domain"] = new JsonObject { ["name"] = domain, ["version"] = "1", ["chainId"] = chainId, ["verifyingContract"] = "0x0000000000000000000000000000000000000000" },
-            ["message"] = new JsonObject(fields.Select(f => KeyValuePair.Create(f.Name, f.Value))),
-        }.ToJsonString();
-    }
-
-    /// <summary>The address whose key made the typed data's signature (none for one that does not parse).</summary>
-    private static string? Recover(string typedData, string signature)
-    {
-        try
-        {
-            return new Eip712TypedDataSigner().RecoverFromSignatureV4(typedData, signature);
-        }
-        catch (Exception e) when (e is FormatException or ArgumentException or IndexOutOfRangeException or InvalidOperationException or Nethereum.ABI.FunctionEncoding.AbiEncodingException)
-        {
-            return null;
         }
     }
 
