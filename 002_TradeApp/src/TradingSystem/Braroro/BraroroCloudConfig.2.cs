@@ -18,8 +18,9 @@ namespace TradeApp.TradingSystem.Braroro
     {
         /// <summary>
         /// The returned action restores only levels the server already knows (non-empty
-        /// BaseVersion) that are not deleted or sync-disabled. It is null when there is no journal
-        /// or nothing matches.
+        /// BaseVersion) that are not deleted or sync-disabled and that the symbol no longer holds
+        /// (a level still held keeps its pending edit). It is null when there is no journal or
+        /// nothing matches.
         /// </summary>
         internal Action? PrepareLocalLevelDeletions(Symbol symbol)
         {
@@ -46,7 +47,8 @@ namespace TradeApp.TradingSystem.Braroro
                     !entry.Deleted &&
                     !entry.IsSynchronizationDisabled &&
                     entry.Level.Symbol == symbol.Name &&
-                    !entry.IsLocalOnly)
+                    !entry.IsLocalOnly &&
+                    symbol.PriceLevels[entry.Level.Id] == null)
                 .ToArray();
             if (removed.Length > 0)
                 return () =>
