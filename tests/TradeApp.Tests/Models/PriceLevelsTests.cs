@@ -1,6 +1,12 @@
+using Avalonia.Headless.XUnit;
 using Avalonia.Media;
 using Braroro.Enums;
+using TradeApp.Core;
+using TradeApp.Models.TradingSystem;
+using TradeApp.Models.TradingSystem.BraroroLK.CloudConfig;
 using TradeApp.Models.TradingSystem.PriceLevels;
+using TradeApp.TradingSystem.Braroro;
+using TradeApp.Tests.Windows;
 using DashStyle = TradeApp.Core.Enums.DashStyle;
 
 namespace TradeApp.Tests.Models;
@@ -44,5 +50,46 @@ public sealed class PriceLevelsTests
         Assert.False(level.TryActivate(now.AddSeconds(59)));
         Assert.True(level.TryActivate(now.AddSeconds(61)));
         Assert.False(Level(PriceLevelType.Simple).TryActivate(now));
+    }
+
+    /// <summary>
+    /// With cloud sync on, each keystroke of a price typed in the levels editor is a level edit
+    /// journaled for the cloud; the follow-up of a save of the symbol's levels
+    /// (PrepareLocalLevelDeletions, run by ExchangeStorage.SavePendingDrawingsAndLevels) undoes the
+    /// sent edits of levels the symbol no longer holds only: a held level keeps its typed price.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task ASaveOfTheLevels_UndoesTheSentEditOfADeletedLevel_AndKeepsTheTypedPriceOfAHeldOne()
+    {
+        await HeadlessSetup.SignInAsync();
+        var config = new BraroroLK().CloudConfig;
+        var path = Path.Combine(ProgramCore.SavingManager.SettingsPath, "CloudLevels", config.DeviceLevelSyncPreferenceKey + ".json");
+        var symbol = new Symbol("BTCUSDT", ExchangeType.Binance, SymbolType.Future) { TickSize = 0.1m };
+        PriceLevel Typed(Guid id, decimal price) => new(id, symbol.Name, symbol.Exchange, symbol.Type, PriceLevelType.Simple, DateTime.UtcNow,
+            price, Colors.Red, 1, false, false, 1, DashStyle.Solid);
+        var held = Typed(Guid.NewGuid(), 60012m);
+        var gone = Guid.NewGuid();
+        symbol.PriceLevels.Add(held, isLoading: true, notifyDatabase: false, broadcast: false);
+        // The account's journal as the last run left it: each level's first keystroke (6) known
+        // to the server, then the edit typed after it, sent.
+        var journal = new PriceLevelSyncJournal(path);
+        foreach (var id in new[] { held.ID, gone })
+        {
+            journal.Record(new BraroroPriceLevelConfig(Typed(id, 6m)), false);
+            journal.Record(new BraroroPriceLevelConfig(Typed(id, 60012m)), false, isOffline: false);
+        }
+        try
+        {
+            // (the journal is taken up on its first use, here a level kept local after a quota)
+            await config.KeepLevelLocalAsync(Typed(Guid.NewGuid(), 1m));
+            config.PrepareLocalLevelDeletions(symbol)?.Invoke();
+
+            journal = new PriceLevelSyncJournal(path);
+            Assert.Equal((60012m, 6m), (journal.Find(held.ID)!.Level.TriggerPrices![0].Price, journal.Find(gone)!.Level.TriggerPrices![0].Price));
+        }
+        finally
+        {
+            File.Delete(path);
+        }
     }
 }
