@@ -867,8 +867,11 @@ internal sealed class StrategicOrderHandler : IStrategicOrderHandler, IStrategic
                 }
 
                 foreach (var item in existingOrders) {
+                    // A tracked order that is already done (e.g. cancelled by a cancel-all) is the
+                    // account's record of that order and is not turned into the new one.
                     if (item.ExchangeConnectionID != order.ExchangeConnectionID ||
                         item.Type != order.Type ||
+                        item.Status is OrderStatus.Filled or OrderStatus.Cancelled or OrderStatus.Rejected ||
                         !item.Symbol.Equals(order.Symbol)) continue;
 
                     // An open order that matches a tracked strategic order by connection, type and
