@@ -154,7 +154,7 @@ internal sealed partial class Market
                 decimal.TryParse(query.GetValueOrDefault("triggerPrice"), CultureInfo.InvariantCulture, out var trigger);
                 var order = new Order
                 {
-                    Id = _nextOrderId++, ClientId = query.GetValueOrDefault("clientAlgoId") ?? Guid.NewGuid().ToString("N"), Symbol = book.Symbol,
+                    Id = Interlocked.Increment(ref _nextOrderId), ClientId = query.GetValueOrDefault("clientAlgoId") ?? Guid.NewGuid().ToString("N"), Symbol = book.Symbol,
                     Buy = query.GetValueOrDefault("side") == "BUY", Type = type, TimeInForce = query.GetValueOrDefault("timeInForce") ?? "GTC", Price = price,
                     Quantity = quantity, StopPrice = trigger, ClosePosition = query.GetValueOrDefault("closePosition") == "true",
                     ReduceOnly = query.GetValueOrDefault("reduceOnly") == "true", IsAccount = true,

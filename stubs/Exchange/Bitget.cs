@@ -304,7 +304,7 @@ internal sealed partial class Market
         var rises = positionStop ? buy == (planType == "pos_loss") : trigger > book.LastPrice;
         var plan = new Order
         {
-            Id = _nextOrderId++, ClientId = args["clientOid"]?.ToString() is { Length: > 0 } id ? id : Guid.NewGuid().ToString("N"), Symbol = book.Symbol, Buy = buy,
+            Id = Interlocked.Increment(ref _nextOrderId), ClientId = args["clientOid"]?.ToString() is { Length: > 0 } id ? id : Guid.NewGuid().ToString("N"), Symbol = book.Symbol, Buy = buy,
             Type = AlgoType(buy, rises, limit), TimeInForce = limit ? "GTC" : "IOC", Price = limit ? price : 0, Quantity = positionStop ? 0 : quantity, StopPrice = trigger,
             ClosePosition = positionStop, ReduceOnly = positionStop || args["reduceOnly"]?.ToString() == "YES", IsAccount = true,
         };

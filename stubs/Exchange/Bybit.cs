@@ -211,7 +211,7 @@ internal sealed partial class Market
         var rises = args["triggerDirection"]?.ToString() is { } direction ? direction == "1" : trigger > book.LastPrice;
         var stop = new Order
         {
-            Id = _nextOrderId++, ClientId = args["orderLinkId"]?.ToString() ?? Guid.NewGuid().ToString("N"), Symbol = book.Symbol, Buy = buy,
+            Id = Interlocked.Increment(ref _nextOrderId), ClientId = args["orderLinkId"]?.ToString() ?? Guid.NewGuid().ToString("N"), Symbol = book.Symbol, Buy = buy,
             Type = AlgoType(buy, rises, limit), TimeInForce = limit ? "GTC" : "IOC", Price = limit ? price : 0, Quantity = quantity, StopPrice = trigger, ClosePosition = closePosition,
             ReduceOnly = args["reduceOnly"]?.ToString() == "true" || args["closeOnTrigger"]?.ToString() == "true", IsAccount = true,
         };
@@ -240,7 +240,7 @@ internal sealed partial class Market
 
         var stop = new Order
         {
-            Id = _nextOrderId++, ClientId = string.Empty, Symbol = book.Symbol, Buy = held < 0, Type = AlgoType(held < 0, held < 0, false), TimeInForce = "IOC",
+            Id = Interlocked.Increment(ref _nextOrderId), ClientId = string.Empty, Symbol = book.Symbol, Buy = held < 0, Type = AlgoType(held < 0, held < 0, false), TimeInForce = "IOC",
             StopPrice = trigger, ClosePosition = true, ReduceOnly = true, IsAccount = true,
         };
         _bybitStopTypes[stop.Id] = "StopLoss";

@@ -171,8 +171,9 @@ internal sealed partial class Market
     private readonly Dictionary<long, Order> _orders = new();
     private readonly List<(long Id, Order Order, Fill Fill, long Time)> _accountFills = [];
     private readonly HashSet<string> _listenKeys = [];
-    /// <summary>One numbering for the orders of every book (spot and futures): an exchange reuses no order id across its markets.</summary>
-    private static long _nextOrderId = 1;
+    /// <summary>One numbering for the orders of every book (spot and futures): an exchange reuses no order id across its markets
+    /// (taken with Interlocked.Increment, as each market places under its own lock; the first id is 1).</summary>
+    private static long _nextOrderId;
     private readonly long _listAt;
     private int _ticks;
 
@@ -346,7 +347,7 @@ internal sealed partial class Market
         decimal.TryParse(query.GetValueOrDefault("stopPrice"), CultureInfo.InvariantCulture, out var trigger);
         var order = new Order
         {
-            Id = _nextOrderId++, ClientId = query.GetValueOrDefault("newClientOrderId") ?? Guid.NewGuid().ToString("N"), Symbol = book.Symbol, Buy = query.GetValueOrDefault("side") == "BUY",
+            Id = Interlocked.Increment(ref _nextOrderId), ClientId = query.GetValueOrDefault("newClientOrderId") ?? Guid.NewGuid().ToString("N"), Symbol = book.Symbol, Buy = query.GetValueOrDefault("side") == "BUY",
             Type = type, TimeInForce = query.GetValueOrDefault("timeInForce") ?? "GTC", Price = price, Quantity = quantity, StopPrice = trigger,
             ClosePosition = string.Equals(query.GetValueOrDefault("closePosition"), "true", StringComparison.OrdinalIgnoreCase),
             ReduceOnly = string.Equals(query.GetValueOrDefault("reduceOnly"), "true", StringComparison.OrdinalIgnoreCase), IsAccount = true, TriggersInPlace = true,
@@ -391,7 +392,7 @@ internal sealed partial class Market
         var buy = query.GetValueOrDefault("side") == "BUY";
         var order = new Order
         {
-            Id = orderId ?? _nextOrderId++, ClientId = query.GetValueOrDefault("newClientOrderId") ?? Guid.NewGuid().ToString("N"), Symbol = book.Symbol,
+            Id = orderId ?? Interlocked.Increment(ref _nextOrderId), ClientId = query.GetValueOrDefault("newClientOrderId") ?? Guid.NewGuid().ToString("N"), Symbol = book.Symbol,
             Buy = buy, Type = type, TimeInForce = query.GetValueOrDefault("timeInForce") ?? (type == "LIMIT" ? "GTC" : "IOC"),
             Price = price, Quantity = quantity, ReduceOnly = query.GetValueOrDefault("reduceOnly") == "true", IsAccount = true,
         };

@@ -256,7 +256,7 @@ internal sealed partial class Market
         var limit = _futures ? price > 0 : put?["type"]?.ToString() == "limit";
         var order = new Order
         {
-            Id = _nextOrderId++, ClientId = put?["text"]?.ToString() ?? string.Empty, Symbol = symbol, Buy = buy, Type = AlgoType(buy, rises, limit),
+            Id = Interlocked.Increment(ref _nextOrderId), ClientId = put?["text"]?.ToString() ?? string.Empty, Symbol = symbol, Buy = buy, Type = AlgoType(buy, rises, limit),
             TimeInForce = limit ? "GTC" : "IOC", Price = limit ? price : 0, Quantity = close ? 0 : _futures ? Math.Abs(size) * book.Step : size, StopPrice = trigger,
             ClosePosition = close, ReduceOnly = put?["reduce_only"]?.ToString() == "true", IsAccount = true,
         };

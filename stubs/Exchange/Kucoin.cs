@@ -336,7 +336,7 @@ internal sealed partial class Market
         var (buy, limit) = (args["side"]?.ToString() == "buy", args["type"]?.ToString() == "limit");
         var order = new Order
         {
-            Id = _nextOrderId++, ClientId = args["clientOid"]?.ToString() is { Length: > 0 } id ? id : Guid.NewGuid().ToString("N"), Symbol = symbol, Buy = buy,
+            Id = Interlocked.Increment(ref _nextOrderId), ClientId = args["clientOid"]?.ToString() is { Length: > 0 } id ? id : Guid.NewGuid().ToString("N"), Symbol = symbol, Buy = buy,
             Type = AlgoType(buy, args["stop"]?.ToString() is "entry" or "up", limit), TimeInForce = args["timeInForce"]?.ToString() ?? "GTC", Price = limit ? price : 0,
             Quantity = _futures ? size * book.Step : size, StopPrice = trigger, ReduceOnly = args["reduceOnly"]?.ToString() == "true", IsAccount = true,
         };

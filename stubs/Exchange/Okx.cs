@@ -192,7 +192,7 @@ internal sealed partial class Market
         var closePosition = args["closeFraction"]?.ToString() == "1";
         var algo = new Order
         {
-            Id = _nextOrderId++, ClientId = args["algoClOrdId"]?.ToString() is { Length: > 0 } id ? id : Guid.NewGuid().ToString("N"), Symbol = symbol, Buy = buy,
+            Id = Interlocked.Increment(ref _nextOrderId), ClientId = args["algoClOrdId"]?.ToString() is { Length: > 0 } id ? id : Guid.NewGuid().ToString("N"), Symbol = symbol, Buy = buy,
             Type = AlgoType(buy, buy, price > 0), TimeInForce = price > 0 ? "GTC" : "IOC", Price = Math.Max(price, 0), Quantity = closePosition ? 0 : quantity, StopPrice = trigger,
             ClosePosition = closePosition, ReduceOnly = args["reduceOnly"]?.ToString() == "true", IsAccount = true,
         };
