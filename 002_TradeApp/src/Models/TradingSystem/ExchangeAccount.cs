@@ -94,6 +94,11 @@ class ExchangeAccount(IExchangeUserConnection owner) : IBusSender
 	public virtual bool HasUnifiedAccountBalance => false;
 
 	/// <summary>
+	/// The trading server sends each closed deal with its result (prop), so a closed position adds no deal of its own.
+	/// </summary>
+	private protected virtual bool DealsFromServer => false;
+
+	/// <summary>
 	/// Являются ли информацией по кредитному плечу пустыми
 	/// </summary>
 	public bool IsEmptyLeverage => _leverages.IsEmpty;
@@ -917,10 +922,10 @@ class ExchangeAccount(IExchangeUserConnection owner) : IBusSender
 		CancelOrders(position);
 
 		// On a reversal the position keeps its close handler because it continues in the other
-		// direction. Only a full close removes it and the map entry. A prop deal is added when the
-		// trading server sends it with its result (PropBraroroExchangeAccount.Append), which values
-		// the lot; the position's own would count it twice.
-		if (this is Exchanges.PropBraroro.PropBraroroExchangeAccount)
+		// direction. Only a full close removes it and the map entry. An account whose server sends
+		// each closed deal with its result (DealsFromServer) adds that one; the position's own would
+		// count it twice.
+		if (DealsFromServer)
 		{
 			if (!args.IsRevers)
 				position.OnPositionClosed -= HandlePositionClosed;

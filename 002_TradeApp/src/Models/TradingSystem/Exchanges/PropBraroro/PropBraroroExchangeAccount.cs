@@ -95,6 +95,9 @@ internal sealed class PropBraroroExchangeAccount : ExchangeAccount
     /// </summary>
     public void Append(Deal deal) => AddDeal(deal, null, false);
 
+    /// <summary>The trading server's deals (Append) are the account's; a closed position adds none.</summary>
+    private protected override bool DealsFromServer => true;
+
     /// <summary>
     /// Clears all stored state for one symbol type.
     /// </summary>
