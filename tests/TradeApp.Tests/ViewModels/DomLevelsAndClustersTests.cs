@@ -14,6 +14,8 @@ using TradeApp.Core;
 using TradeApp.Tests.Exchanges;
 using TradeApp.TradingSystem;
 using TradeApp.ViewModels.Docking.Documents;
+using TradeApp.ViewModels.Controls.DOM;
+using SkiaSharp;
 
 namespace TradeApp.Tests.ViewModels;
 
@@ -63,6 +65,50 @@ public sealed class DomLevelsAndClustersTests
         finally
         {
             DomViewModel.IsLevelsProcessing = false;
+            symbol.PriceLevels.Remove(symbol.PriceLevels.GetLevelsSnapshot());
+            window.Close();
+            dom.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// A level's line double-clicked (which opens the levels editor) and its price then edited in the
+    /// editor's row is drawn at the edited price, not where it was pressed.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task Dom_ALevelDoubleClickedAndEditedInTheEditor_IsDrawnAtItsNewPrice()
+    {
+        var (dom, window, symbol) = await DomStandInTests.OpenDomAsync(null);
+        var domView = dom.OwnerWindow;
+        await DomStandInTests.LayOutAsync(dom);
+        long from = dom.BestBid - 5 * dom.RenderScalePrice, to = from - 3 * dom.RenderScalePrice;
+        var level = new PriceLevel(PriceLevelType.Simple, symbol.TickSizeCount)
+            { SymbolName = symbol.Name, ExchangeType = symbol.Exchange, SymbolType = symbol.Type, PriceLong = from };
+        await symbol.PriceLevels.AddNewLevelAsync(level);
+        try
+        {
+            domView.BeforeRender(true, true);
+            var at = new Point(domView.DealsArea.Rect.MidX, dom.PriceToY(from));
+            window.MouseMove(at, RawInputModifiers.None);
+            for (var click = 0; click < 2; click++)
+            {
+                window.MouseDown(at, MouseButton.Left, RawInputModifiers.None);
+                window.MouseUp(at, MouseButton.Left, RawInputModifiers.None);
+            }
+            using (var row = new PriceLevelViewModel(symbol, level))
+                row.Price = symbol.GetRealPrice(to);
+
+            domView.BeforeRender(true, true);
+            var frame = new List<IRenderCommand>();
+            domView.ClusterDealsArea.DrawLevels(ref frame, domView.Options!, domView.DealsArea.Rect, false);
+            using var bitmap = new SKBitmap((int)domView.Bounds.Width, (int)domView.Bounds.Height);
+            using (var canvas = new SKCanvas(bitmap))
+                frame.ForEach(command => command.Execute(canvas));
+            bool Drawn(long price) => bitmap.GetPixel((int)at.X, dom.PriceToY(price)).Alpha > 0;
+            Assert.True(Drawn(to) && !Drawn(from), "the level is not drawn at its edited price");
+        }
+        finally
+        {
             symbol.PriceLevels.Remove(symbol.PriceLevels.GetLevelsSnapshot());
             window.Close();
             dom.Dispose();

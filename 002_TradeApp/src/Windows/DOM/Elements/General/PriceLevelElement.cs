@@ -354,13 +354,13 @@ namespace TradeApp.Windows.DOM.Elements.General
 						// only _movedPrice and the drawing change.
 						if (_movedPrice.HasValue)
 							symbol.PriceLevels.ChangePrice(Source as PriceLevel, _movedPrice.Value);
-						_movedPrice = null;
 					}
 					else if (DomViewModel.IsLevelsProcessing || DomViewModel.IsSignalLevelsProcessing)
 						symbol.PriceLevels.Remove([Source as PriceLevel]);
 				}
 				// The flags and the redraw request are reset even when the symbol is missing, so
-				// the element never stays stuck in the pressed state.
+				// the element never stays stuck in the pressed state nor drawn at the pressed price.
+				_movedPrice = null;
 				InInteraction = false;
 				IsPressed = false;
 				model?.PriceLevelChanged();
