@@ -8,6 +8,7 @@ using TradeApp.Core.Enums;
 using TradeApp.Models.Authorization;
 using TradeApp.Models.Configuration;
 using TradeApp.Models.Configuration.App;
+using TradeApp.Models.Configuration.App.Enums;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.PropBraroro;
 using TradeApp.Stubs.PropServers;
@@ -116,6 +117,30 @@ public sealed class PropStandInTests
         Assert.Equal((symbol, OrderSide.Buy), (deal.Symbol, deal.Side));
         await ExchangeTestKit.WaitForAsync(() => account.GetPortfolios().Any(p => p.RealizedPnl == deal.Profit && p.RealizedPnl == (deal.ClosePrice - deal.OpenPrice) * 3 * 10),
             $"the deal's profit {deal.Profit} is not the server's");
+    }
+
+    /// <summary>
+    /// A position's profit (the Positions table's, the DOM's, the chart's) is the trading server's: its
+    /// price steps times the step's value, so a Sberbank lot (10 shares) gains ten times its price move.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task Position_Profit_IsItsStepsTimesTheStepValue()
+    {
+        // The market stands still (the house does not step), so the book the profit is valued on stays.
+        await using var session = await ConnectAsync(new PropServersOptions { Tick = TimeSpan.FromHours(1) });
+        var (account, orders) = (session.Connection.Account, session.Connection.GetUserConnection(SymbolType.Unified));
+        foreach (var (name, shares) in new[] { ("Sberbank", 10m), ("Si-12.26", 1m) })
+        {
+            var symbol = session.Exchange.SymbolStorage[name, SymbolType.Unified]!;
+            Assert.True(await session.Exchange.MarketDataProvider[SymbolType.Unified].SubscribeToCombinedUpdateAsync(symbol, new SubscriptionParams(SubscriptionType.OrderBook | SubscriptionType.Tickers)));
+            await ExchangeTestKit.WaitForAsync(() => symbol.OrderBook.BestBid > 0 && symbol.LastTicker is not null, "no book or quotes");
+            await orders.PlaceNewOrderAsync(new Order(Guid.NewGuid().ToString(), symbol, OrderType.Market, OrderSide.Buy, DateTime.UtcNow) { Quantity = 1 }, "test");
+            await ExchangeTestKit.WaitForAsync(() => account.GetPosition(symbol) is { Quantity: 1 } p && p.GetAveragePrice(CalculateAveragePriceType.Dynamic) > 0, "the fill opens no position");
+            var position = account.GetPosition(symbol)!;
+            var move = symbol.GetRealPrice(symbol.OrderBook.BestBid - position.GetAveragePrice(CalculateAveragePriceType.Dynamic));
+            Assert.NotEqual(0m, move);
+            Assert.Equal(move * shares, position.GetUnrealizedProfit(CalculateAveragePriceType.Dynamic, ProfitDisplayType.Money));
+        }
     }
 
     /// <summary>AutoStop and AutoTake of an open position close its whole size: they rest on the server.</summary>

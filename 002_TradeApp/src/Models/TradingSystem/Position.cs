@@ -6,6 +6,7 @@ using TradeApp.Core.Interfaces;
 using TradeApp.Core.Utils;
 using TradeApp.Models.Configuration.App.Enums;
 using TradeApp.Models.TradingSystem.AveragePrices;
+using TradeApp.Models.TradingSystem.Exchanges.PropBraroro.Instruments;
 using TradeApp.TradingSystem;
 using TradeApp.TradingSystem.Interfaces;
 using Enums = Braroro.Enums;
@@ -216,6 +217,10 @@ internal sealed class Position : IMappable<Position>
 
 		switch (type)
 		{
+			// A prop position is worth its price steps times the step's value, as the trading server and
+			// the DOM ruler's prop PnL value it (a Sberbank lot is 10 shares: 17 steps of 0.1 are 1.7).
+			case ProfitDisplayType.Money when this.Symbol is PropBraroroSymbol prop:
+				return roundedPriceSpread / prop.TickSize * prop.PriceStepValue * this.Symbol.GetRealQuantity(Math.Abs(this.Quantity));
 			case ProfitDisplayType.Money:
 				return roundedMoneySpread;
 			case ProfitDisplayType.Percent:

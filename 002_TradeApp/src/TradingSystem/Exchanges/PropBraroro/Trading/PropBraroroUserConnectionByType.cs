@@ -873,8 +873,10 @@ internal sealed class PropBraroroUserConnectionByType : IExchangeUserConnectionB
             return;
         }
 
-        PropBraroroSymbol symbol = new(id, boardId, code, name, description, currency, boardCode,
-            symbolType.ToSymbolType(), priceStep, priceStepCost, lotSize, decimals, isTradable) {
+        // The message sends no class code, face value or short flag; its currency, decimals (the step's
+        // scale gives the precision) and tradable flag (Status below) have no parameter.
+        PropBraroroSymbol symbol = new(id, boardId, code, serverName: name, description, classCode: string.Empty, board: boardCode,
+            type: symbolType.ToSymbolType(), tickSize: priceStep, pointValue: priceStepCost, faceValue: 0m, lotSize: (int)lotSize, shortAllowed: true) {
             // Orders, trades and positions name their instrument by this id.
             WebSocketName = id.ToString(System.Globalization.CultureInfo.InvariantCulture),
             // An instrument the trading server lists is traded (KlineStorage serves bars only then).
