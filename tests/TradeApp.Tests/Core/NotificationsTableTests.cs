@@ -132,4 +132,52 @@ public sealed class NotificationsTableTests : IDisposable
         storage.Remove(storage[pending.Name, SymbolType.Future]!);
         ProgramCore.DockingManager.GetFactory().RemoveWindow(window);
     }
+
+    /// <summary>
+    /// One listing of a symbol on a market is one row, whichever way it comes: the listing sockets of
+    /// Binance and of its Braroro link (both fed by Binance's market data) list their pre-trading symbol
+    /// with the exchange's listing time (long.MaxValue from Binance's spot exchange info), and the listing
+    /// stream, whose check found it pre-trading just before, then lists it with its own listing time.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task ASymbolListedByTheSocketsAndTheStreamIsOneRow()
+    {
+        await StandInExchange.StartAsync();
+        HeadlessSetup.ForgetSavedLayout();
+        var window = ProgramCore.DockingManager.CreateStartWindow()!;
+        // (the symbol's title is its name)
+        var notice = NotificationService.GetNotificationMessage(AppNotificationInfoAttribute.GetAttribute(AppNotification.SymbolListing), "ONCELISTUSDT");
+        int Rows() => ProgramCore.Notifier.TableNotifier.NotificationRecords.ToArray().Count(r => r.ExceptionMessage == notice);
+        var before = Rows();
+        var stored = new List<Symbol>();
+        foreach (var exchange in new[] { ExchangeType.Binance, ExchangeType.BinanceBraroro })
+        {
+            var provider = TradingCore.ExchangeStorage[exchange].MarketDataProvider[SymbolType.Spot];
+            var pending = new Symbol("ONCELISTUSDT", exchange, SymbolType.Spot)
+            {
+                TickSize = 0.01m, StepSize = 0.01m, BaseAsset = "ONCELIST", QuoteAsset = "USDT", Status = TradeStatus.PreTrading, ListingTime = long.MaxValue,
+            };
+            pending.Initialize(provider);
+            provider.Storage.AddRange([pending], SymbolType.Spot, SymbolsStorageInsertMode.AddSingle);
+            var listed = new Symbol(pending.Name, exchange, SymbolType.Spot);
+            pending.Map(listed);
+            listed.Status = TradeStatus.Trading;
+            provider.Storage.AddRange([listed], SymbolType.Spot, SymbolsStorageInsertMode.Modify);
+            stored.Add(provider.Storage[pending.Name, SymbolType.Spot]!);
+        }
+
+        // The stream's listing, as SymbolsManager.ProcessMessage hands it on: stored, then raised.
+        var streamed = new Symbol("ONCELISTUSDT", ExchangeType.Binance, SymbolType.Spot);
+        stored[0].Map(streamed);
+        streamed.ListingTime = DateTime.UtcNow.Ticks;
+        stored[0].Owner.AddSymbols([streamed], SymbolType.Spot, SymbolsStorageInsertMode.AddSingle);
+        TradingCore.SymbolsManager.RaiseListing(stored[0]);
+
+        await ExchangeTestKit.WaitForAsync(() => Rows() > before, "no listing notice");
+        await Task.Delay(1000);
+        Assert.Equal(before + 1, Rows());
+        foreach (var symbol in stored)
+            symbol.Owner.Storage.Remove(symbol);
+        ProgramCore.DockingManager.GetFactory().RemoveWindow(window);
+    }
 }

@@ -13,6 +13,7 @@ using TradeApp.TradingSystem;
 using TradeApp.TradingSystem.Interfaces;
 using Braroro;
 using Braroro.Enums;
+using Braroro.Utils;
 using static TradeApp.TradingSystem.TradingCore;
 
 /// <summary>
@@ -967,12 +968,14 @@ internal sealed class SymbolsManager : IAsyncDisposable
 		bool shouldPublish = ProgramCore.ConfigManager.General.ListingsExchangesFilter.Contains(symbol.Exchange)
 			&& ProgramCore.ConfigManager.Tables.ListingNotificationOffset.Contains(offset);
 
-		// The same symbol, listing time and offset notify at most once per day. The filters are
-		// checked, but the id is recorded even when publishing is filtered out.
-		int id = HashCode.Combine(symbol, symbol.ListingTime, offset);
+		// The same symbol and market (a Braroro link's is its exchange's) and offset notify at most
+		// once per day, whichever path raises it first and with whatever listing time it gives. The
+		// id is recorded only when it is published, so a listing filtered out on one exchange of a
+		// pair still notifies on the other.
+		int id = HashCode.Combine(symbol.Name, symbol.Type, symbol.Exchange.GetBaseExchangeType(), offset);
 		using (this._listingLock.EnterScope())
 		{
-			if (!this.s_recentListings.Add(id))
+			if (shouldPublish && !this.s_recentListings.Add(id))
 			{
 				shouldPublish = false;
 			}
