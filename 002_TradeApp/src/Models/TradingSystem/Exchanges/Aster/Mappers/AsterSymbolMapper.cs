@@ -84,6 +84,7 @@ namespace TradeApp.Models.TradingSystem.Exchanges.Aster.Mappers
                 Title = asterSymbol.Name,
                 Status = status,
                 ListingTime = asterSymbol.ListingTime != null ? asterSymbol.ListingTime.Value.Ticks : long.MaxValue,
+                AllowedOrderTypes = SymbolsManager.DefaultAllowedOrderTypesMask,
             };
 
             ProcessingSymbolFilterFutures(asterSymbol, result);
