@@ -502,7 +502,10 @@ internal sealed partial class Market
         {
             ["symbol"] = b.Symbol, ["status"] = _books.ContainsKey(b.Symbol) ? "TRADING" : _futures ? "PENDING_TRADING" : "PRE_TRADING", ["baseAsset"] = b.Base, ["quoteAsset"] = "USDT",
             ["contractType"] = _futures ? "PERPETUAL" : null, ["onboardDate"] = _futures ? (b.Symbol == _options.ListLater ? _listAt : 1_569_398_400_000) : null,
-            ["orderTypes"] = new JsonArray("LIMIT", "MARKET"), ["timeInForce"] = new JsonArray("GTC", "IOC", "FOK", "GTX"),
+            // The order types it serves: the stops of spot's order call, of futures' order call (Aster's) and algoOrder (AlgoOrders.cs).
+            ["orderTypes"] = _futures ? new JsonArray("LIMIT", "MARKET", "STOP", "STOP_MARKET", "TAKE_PROFIT", "TAKE_PROFIT_MARKET")
+                : new JsonArray("LIMIT", "MARKET", "STOP_LOSS", "STOP_LOSS_LIMIT", "TAKE_PROFIT", "TAKE_PROFIT_LIMIT"),
+            ["timeInForce"] = new JsonArray("GTC", "IOC", "FOK", "GTX"),
             ["isSpotTradingAllowed"] = !_futures, ["baseAssetPrecision"] = 8, ["quotePrecision"] = 8,
             ["filters"] = new JsonArray(
                 new JsonObject { ["filterType"] = "PRICE_FILTER", ["minPrice"] = D(b.Tick), ["maxPrice"] = "1000000", ["tickSize"] = D(b.Tick) },

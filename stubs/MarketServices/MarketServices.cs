@@ -68,8 +68,13 @@ internal sealed class ListingService(ExchangeFeed feed) : Messenger.MessengerBas
         {
             Name = listed.Name, Exchange = 0, Type = listed.Futures ? 1u : 0u, BaseAsset = info["baseAsset"]!.GetValue<string>(),
             QuoteAsset = info["quoteAsset"]!.GetValue<string>(), Title = listed.Name,
-            // Market 1 and limit 2 (the terminal's OrderType flags).
-            AllowedOrderTypes = info["orderTypes"]!.AsArray().Aggregate(0ul, (flags, t) => flags | (t!.GetValue<string>() switch { "MARKET" => 1ul, "LIMIT" => 2ul, _ => 0ul })),
+            // The terminal's OrderType flags, as its Binance mapper takes the exchange's names (BinanceEnumConverters.ConvertOrderType):
+            // market 1, limit 2, stop limit 4, stop loss 16, take profit 32.
+            AllowedOrderTypes = info["orderTypes"]!.AsArray().Aggregate(0ul, (flags, t) => flags | (t!.GetValue<string>() switch
+            {
+                "MARKET" => 1ul, "LIMIT" => 2ul, "STOP" or "STOP_LOSS_LIMIT" => 4ul,
+                "STOP_MARKET" or "STOP_LOSS" => 16ul, "TAKE_PROFIT_MARKET" or "TAKE_PROFIT_LIMIT" => 32ul, _ => 0ul,
+            })),
             TickSize = Number(price, "tickSize"), MinPrice = Number(price, "minPrice"), MaxPrice = Number(price, "maxPrice"),
             StepSize = Number(lot, "stepSize"), MinQuantity = Number(lot, "minQty"), MaxQuantity = Number(lot, "maxQty"),
             MarketMaxQuantity = Number(Filter("MARKET_LOT_SIZE"), "maxQty"),
