@@ -6,9 +6,9 @@
 // change to the Binance futures user streams (ALGO_UPDATE) and to AlgoChanged, which the other
 // dialects' user sockets hear. A stop placed on an order call (TriggersInPlace: Binance spot's, Aster's
 // futures) is told as an order of the account instead, and once triggered goes to the book as itself. Its vocabulary is Binance's: Type STOP_MARKET / TAKE_PROFIT_MARKET
-// (market on trigger), STOP / TAKE_PROFIT (limit), status NEW, CANCELED, EXPIRED, TRIGGERED,
+// (market on trigger; TRAILING_STOP_MARKET too, its trigger following the price), STOP / TAKE_PROFIT (limit), status NEW, CANCELED, EXPIRED, TRIGGERED,
 // FINISHED; a dialect maps its calls onto PlaceAlgo, OpenAlgos, FindAlgo, CancelAlgo and CancelAlgos.
-// Binance futures' own calls: POST /fapi/v1/algoOrder (STOP_MARKET and TAKE_PROFIT_MARKET with a
+// Binance futures' own calls: POST /fapi/v1/algoOrder (STOP_MARKET, TAKE_PROFIT_MARKET and TRAILING_STOP_MARKET with a
 // quantity or closePosition, STOP with a limit price), GET openAlgoOrders, DELETE algoOrder (by
 // algoId or clientAlgoId) and DELETE algoOpenOrders (a symbol's all).
 using System.Globalization;
@@ -32,7 +32,7 @@ internal sealed partial class Market
     internal static string AlgoType(bool buy, bool rises, bool limit) => (buy == rises ? "STOP" : "TAKE_PROFIT") + (limit ? string.Empty : "_MARKET");
 
     /// <summary>Whether the order fires once the price rises to its trigger (else once it falls to it).</summary>
-    internal static bool AlgoRises(Order algo) => algo.Buy == algo.Type.StartsWith("STOP", StringComparison.Ordinal);
+    internal static bool AlgoRises(Order algo) => algo.Buy == algo.Type.Contains("STOP", StringComparison.Ordinal);
 
     /// <summary>Whether the order goes to the book as a limit order at its price once triggered (else as a market order).</summary>
     internal static bool AlgoIsLimit(Order algo) => algo.Type is "STOP" or "TAKE_PROFIT";
@@ -43,6 +43,9 @@ internal sealed partial class Market
     /// </summary>
     private AlgoRefusal? PlaceAlgo(OrderBook book, Order order)
     {
+        // A trailing stop (callbackRate 0.1 to 10 %) starts behind the last price (no activation price is served).
+        if (order.Type == "TRAILING_STOP_MARKET")
+            order.StopPrice = order.CallbackRate is >= 0.1m and <= 10m ? Trailed(order, book.Tick, book.LastPrice) : 0;
         if (order.StopPrice <= 0 || order.StopPrice % book.Tick != 0 || (order.ClosePosition ? order.Quantity != 0 : order.Quantity <= 0 || order.Quantity % book.Step != 0)
             || (AlgoIsLimit(order) && (order.Price <= 0 || order.Price % book.Tick != 0)))
             return AlgoRefusal.Filter;
@@ -76,6 +79,18 @@ internal sealed partial class Market
     private static bool Reached(Order algo, decimal price) =>
         price > 0 && (AlgoRises(algo) ? price >= algo.StopPrice : price <= algo.StopPrice);
 
+    /// <summary>A trailing stop's trigger follows a price that went its way; false (that price did not reach it).</summary>
+    private static bool Trails(Order algo, decimal tick, decimal price)
+    {
+        if (algo.Type == "TRAILING_STOP_MARKET" && price > 0)
+            algo.StopPrice = algo.Buy ? Math.Min(algo.StopPrice, Trailed(algo, tick, price)) : Math.Max(algo.StopPrice, Trailed(algo, tick, price));
+        return false;
+    }
+
+    /// <summary>A trailing stop's trigger for a price: its callback rate away from it, on the book's ticks.</summary>
+    private static decimal Trailed(Order algo, decimal tick, decimal price) =>
+        (algo.Buy ? Math.Ceiling(price * (1 + algo.CallbackRate / 100) / tick) : Math.Floor(price * (1 - algo.CallbackRate / 100) / tick)) * tick;
+
     /// <summary>Sends each of the symbol's waiting algo orders that a trade since the tick began (or the last price) reached to the book.</summary>
     private void TriggerAlgoOrders(OrderBook book, long lastTrade)
     {
@@ -86,7 +101,7 @@ internal sealed partial class Market
         lastTrade = Math.Min(lastTrade, _algoCheckedTrade.GetValueOrDefault(book.Symbol, lastTrade));
         _algoCheckedTrade[book.Symbol] = book.Trades.Count > 0 ? book.Trades[^1].Id : 0;
         var prices = book.Trades.Where(t => t.Id > lastTrade).Select(t => t.Price).Append(book.LastPrice).ToList();
-        foreach (var algo in _algoOrders.Values.Where(o => o.Symbol == book.Symbol && o.Status == "NEW" && prices.Any(p => Reached(o, p))).ToList())
+        foreach (var algo in _algoOrders.Values.Where(o => o.Symbol == book.Symbol && o.Status == "NEW" && prices.Any(p => Reached(o, p) || Trails(o, book.Tick, p))).ToList())
         {
             var held = _positions.GetValueOrDefault(algo.Symbol).Amount;
             var quantity = algo.ClosePosition ? Math.Max(0, algo.Buy ? -held : held) : algo.Quantity;
@@ -147,17 +162,18 @@ internal sealed partial class Market
                 return (200, new JsonObject { ["code"] = 200, ["msg"] = "The operation of cancel all open order is done." });
             case ("POST", "/algoOrder") when book is not null:
                 var type = query.GetValueOrDefault("type") ?? string.Empty;
-                if (type is not ("STOP_MARKET" or "TAKE_PROFIT_MARKET" or "STOP"))
+                if (type is not ("STOP_MARKET" or "TAKE_PROFIT_MARKET" or "STOP" or "TRAILING_STOP_MARKET"))
                     return Error(400, -1116, "Invalid orderType.");
                 decimal.TryParse(query.GetValueOrDefault("quantity"), CultureInfo.InvariantCulture, out var quantity);
                 decimal.TryParse(query.GetValueOrDefault("price"), CultureInfo.InvariantCulture, out var price);
                 decimal.TryParse(query.GetValueOrDefault("triggerPrice"), CultureInfo.InvariantCulture, out var trigger);
+                decimal.TryParse(query.GetValueOrDefault("callbackRate"), CultureInfo.InvariantCulture, out var rate);
                 var order = new Order
                 {
                     Id = Interlocked.Increment(ref _nextOrderId), ClientId = query.GetValueOrDefault("clientAlgoId") ?? Guid.NewGuid().ToString("N"), Symbol = book.Symbol,
                     Buy = query.GetValueOrDefault("side") == "BUY", Type = type, TimeInForce = query.GetValueOrDefault("timeInForce") ?? "GTC", Price = price,
                     Quantity = quantity, StopPrice = trigger, ClosePosition = query.GetValueOrDefault("closePosition") == "true",
-                    ReduceOnly = query.GetValueOrDefault("reduceOnly") == "true", IsAccount = true,
+                    ReduceOnly = query.GetValueOrDefault("reduceOnly") == "true", IsAccount = true, CallbackRate = rate,
                 };
                 return PlaceAlgo(book, order) switch
                 {

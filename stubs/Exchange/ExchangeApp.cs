@@ -6,7 +6,7 @@
 // and cancelled on its own books), listen keys and the user streams (futures /private/ws/<key>,
 // spot websocket API userDataStream.subscribe.signature). Paths under /fapi, /public, /market
 // and /private are the futures market; the others the spot market. Futures conditional orders: AlgoOrders.cs; the stops
-// placed on the order call (spot STOP_LOSS(_LIMIT) and TAKE_PROFIT(_LIMIT); Aster's futures STOP(_MARKET), TAKE_PROFIT(_MARKET)) too.
+// placed on the order call (spot STOP_LOSS(_LIMIT) and TAKE_PROFIT(_LIMIT); Aster's futures STOP(_MARKET), TAKE_PROFIT(_MARKET), TRAILING_STOP_MARKET) too.
 // Other exchanges' dialects (Bybit.cs, Okx.cs, Bitget.cs, Mexc.cs) are served on ports of their own over these markets.
 using System.Collections.Concurrent;
 using System.Globalization;
@@ -327,7 +327,7 @@ internal sealed partial class Market
     private string? StopType(string? type) => (type, _futures) switch
     {
         ("STOP_LOSS_LIMIT", false) => "STOP", ("TAKE_PROFIT_LIMIT", false) => "TAKE_PROFIT", ("STOP_LOSS", false) => "STOP_MARKET", ("TAKE_PROFIT", false) => "TAKE_PROFIT_MARKET",
-        ("STOP" or "TAKE_PROFIT" or "STOP_MARKET" or "TAKE_PROFIT_MARKET", true) => type,
+        ("STOP" or "TAKE_PROFIT" or "STOP_MARKET" or "TAKE_PROFIT_MARKET" or "TRAILING_STOP_MARKET", true) => type,
         _ => null,
     };
 
@@ -345,12 +345,13 @@ internal sealed partial class Market
         decimal.TryParse(query.GetValueOrDefault("quantity"), CultureInfo.InvariantCulture, out var quantity);
         decimal.TryParse(query.GetValueOrDefault("price"), CultureInfo.InvariantCulture, out var price);
         decimal.TryParse(query.GetValueOrDefault("stopPrice"), CultureInfo.InvariantCulture, out var trigger);
+        decimal.TryParse(query.GetValueOrDefault("callbackRate"), CultureInfo.InvariantCulture, out var rate);
         var order = new Order
         {
             Id = Interlocked.Increment(ref _nextOrderId), ClientId = query.GetValueOrDefault("newClientOrderId") ?? Guid.NewGuid().ToString("N"), Symbol = book.Symbol, Buy = query.GetValueOrDefault("side") == "BUY",
             Type = type, TimeInForce = query.GetValueOrDefault("timeInForce") ?? "GTC", Price = price, Quantity = quantity, StopPrice = trigger,
             ClosePosition = string.Equals(query.GetValueOrDefault("closePosition"), "true", StringComparison.OrdinalIgnoreCase),
-            ReduceOnly = string.Equals(query.GetValueOrDefault("reduceOnly"), "true", StringComparison.OrdinalIgnoreCase), IsAccount = true, TriggersInPlace = true,
+            ReduceOnly = string.Equals(query.GetValueOrDefault("reduceOnly"), "true", StringComparison.OrdinalIgnoreCase), IsAccount = true, TriggersInPlace = true, CallbackRate = rate,
         };
         return PlaceAlgo(book, order) switch
         {
@@ -503,7 +504,7 @@ internal sealed partial class Market
             ["symbol"] = b.Symbol, ["status"] = _books.ContainsKey(b.Symbol) ? "TRADING" : _futures ? "PENDING_TRADING" : "PRE_TRADING", ["baseAsset"] = b.Base, ["quoteAsset"] = "USDT",
             ["contractType"] = _futures ? "PERPETUAL" : null, ["onboardDate"] = _futures ? (b.Symbol == _options.ListLater ? _listAt : 1_569_398_400_000) : null,
             // The order types it serves: the stops of spot's order call, of futures' order call (Aster's) and algoOrder (AlgoOrders.cs).
-            ["orderTypes"] = _futures ? new JsonArray("LIMIT", "MARKET", "STOP", "STOP_MARKET", "TAKE_PROFIT", "TAKE_PROFIT_MARKET")
+            ["orderTypes"] = _futures ? new JsonArray("LIMIT", "MARKET", "STOP", "STOP_MARKET", "TAKE_PROFIT", "TAKE_PROFIT_MARKET", "TRAILING_STOP_MARKET")
                 : new JsonArray("LIMIT", "MARKET", "STOP_LOSS", "STOP_LOSS_LIMIT", "TAKE_PROFIT", "TAKE_PROFIT_LIMIT"),
             ["timeInForce"] = new JsonArray("GTC", "IOC", "FOK", "GTX"),
             ["isSpotTradingAllowed"] = !_futures, ["baseAssetPrecision"] = 8, ["quotePrecision"] = 8,

@@ -20,9 +20,11 @@ internal sealed class Order
     public long Time { get; init; } = Clock.Now;
     public long UpdateTime { get; set; } = Clock.Now;
     public bool ReduceOnly { get; init; }
-    /// <summary>A conditional (algo) order's trigger price, and whether it closes the whole position (AlgoOrders.cs).</summary>
-    public decimal StopPrice { get; init; }
+    /// <summary>A conditional (algo) order's trigger price (a trailing stop's follows the price), and whether it closes the whole position (AlgoOrders.cs).</summary>
+    public decimal StopPrice { get; set; }
     public bool ClosePosition { get; init; }
+    /// <summary>A trailing stop's distance behind the best price since it was placed, in percent.</summary>
+    public decimal CallbackRate { get; init; }
     /// <summary>A conditional order that goes to the book as itself once triggered, its id and client id kept (a stop of the order call).</summary>
     public bool TriggersInPlace { get; init; }
     /// <summary>False for the house participant's orders.</summary>

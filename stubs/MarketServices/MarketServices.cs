@@ -69,10 +69,10 @@ internal sealed class ListingService(ExchangeFeed feed) : Messenger.MessengerBas
             Name = listed.Name, Exchange = 0, Type = listed.Futures ? 1u : 0u, BaseAsset = info["baseAsset"]!.GetValue<string>(),
             QuoteAsset = info["quoteAsset"]!.GetValue<string>(), Title = listed.Name,
             // The terminal's OrderType flags, as its Binance mapper takes the exchange's names (BinanceEnumConverters.ConvertOrderType):
-            // market 1, limit 2, stop limit 4, stop loss 16, take profit 32.
+            // market 1, limit 2, stop limit 4, stop market 8, stop loss 16, take profit 32.
             AllowedOrderTypes = info["orderTypes"]!.AsArray().Aggregate(0ul, (flags, t) => flags | (t!.GetValue<string>() switch
             {
-                "MARKET" => 1ul, "LIMIT" => 2ul, "STOP" or "STOP_LOSS_LIMIT" => 4ul,
+                "MARKET" => 1ul, "LIMIT" => 2ul, "STOP" or "STOP_LOSS_LIMIT" => 4ul, "TRAILING_STOP_MARKET" => 8ul,
                 "STOP_MARKET" or "STOP_LOSS" => 16ul, "TAKE_PROFIT_MARKET" or "TAKE_PROFIT_LIMIT" => 32ul, _ => 0ul,
             })),
             TickSize = Number(price, "tickSize"), MinPrice = Number(price, "minPrice"), MaxPrice = Number(price, "maxPrice"),
