@@ -1,5 +1,7 @@
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
 using TradeApp.Core.Configuration.Contexts;
 using TradeApp.Models.Configuration;
 
@@ -66,5 +68,17 @@ public sealed class LocalDatabasesTests : IDisposable
 
         Assert.Equal(["a", "b"], migrated.VChartThemes.Select(t => t.ID).OrderBy(id => id).ToList());
         Assert.Single(AppliedMigrations(migrated));
+    }
+
+    [Fact]
+    public void AMigrationLockLeftByAnEndedProcessDoesNotStopTheNextStart()
+    {
+        var path = PathOf(ExchangeDBContext.DBFileName);
+        using (var ended = new ExchangeDBContext(path))
+            // Taken as Migrate takes it, and never released: the process ended holding it.
+            ended.Database.GetService<IHistoryRepository>().AcquireDatabaseLock();
+
+        var next = Task.Run(() => new ExchangeDBContext(path).Dispose());
+        Assert.True(next.Wait(TimeSpan.FromSeconds(30)), "the next context waits for the lock left behind");
     }
 }

@@ -20,7 +20,9 @@ internal static class DBUtility
         var creator = database.GetService<IRelationalDatabaseCreator>();
         if (creator.Exists() && creator.HasTables())
         {
-            database.Migrate();
+            // Migrate takes the migration lock (a row in the file that an ended process leaves behind).
+            if (database.GetPendingMigrations().Any())
+                database.Migrate();
             return;
         }
 
