@@ -42,8 +42,10 @@ public sealed class AlertsTests
         TradingCore.ExchangeStorage.RaisePriceLevelAlerted(symbol, level);
         Dispatcher.UIThread.RunJobs();
         Assert.True(alerts.ExecutedAlertsViewModel.HasRecords, "the fired level is not listed among the triggered alerts");
-        symbol.PriceLevels.Remove([level]);
+        // The alerts let go of the levels' events before the removal goes through the trading system's loop: their handler
+        // waits on this test's dispatcher, which is gone once the test ends (the loop then stops for the tests after).
         alerts.Dispose();
+        symbol.PriceLevels.Remove([level]);
     }
 
     /// <summary>Switching to another tab and back shows the alerts window again with the context it
@@ -78,7 +80,7 @@ public sealed class AlertsTests
         TradingCore.ExchangeStorage.RaisePriceLevelAlerted(symbol, level);
         Dispatcher.UIThread.RunJobs();
         Assert.Equal((0, 1), (Listed<ActiveAlertsTable>(), Listed<ExecutedAlertsTable>()));
-        symbol.PriceLevels.Remove([level]);
         factory.RemoveWindow(window);
+        symbol.PriceLevels.Remove([level]);
     }
 }
