@@ -111,25 +111,14 @@ public sealed class NotificationsTableTests : IDisposable
         var window = ProgramCore.DockingManager.CreateStartWindow()!;
         // The notices' processor, as the program's notification provider makes it when it starts (Initialize).
         using var processor = new NotificationsProcessor();
-        var storage = TradingCore.ExchangeStorage[ExchangeType.Binance].SymbolStorage;
-        var pending = new Symbol("FIRSTLISTUSDT", ExchangeType.Binance, SymbolType.Future)
-        {
-            TickSize = 0.01m, StepSize = 0.01m, BaseAsset = "FIRSTLIST", QuoteAsset = "USDT", Status = TradeStatus.PreTrading, ListingTime = DateTime.UtcNow.Ticks,
-        };
-        pending.Initialize(TradingCore.ExchangeStorage[ExchangeType.Binance].MarketDataProvider[SymbolType.Future]);
-        storage.AddRange([pending], SymbolType.Future, SymbolsStorageInsertMode.AddSingle);
-        // Listed as the connector's listing socket lists it on its first trade.
-        var listed = new Symbol(pending.Name, pending.Exchange, pending.Type);
-        pending.Map(listed);
-        listed.Status = TradeStatus.Trading;
-        storage.AddRange([listed], SymbolType.Future, SymbolsStorageInsertMode.Modify);
+        var listed = ListAsTheSocketDoes("FIRSTLISTUSDT", ExchangeType.Binance, SymbolType.Future, DateTime.UtcNow.Ticks);
 
         // (its notice had no text, which a table row and a toast take for a notice that is not shown)
         var notice = NotificationService.GetNotificationMessage(AppNotificationInfoAttribute.GetAttribute(AppNotification.SymbolListing), listed.Title);
         Assert.NotNull(notice);
         await ExchangeTestKit.WaitForAsync(() => ProgramCore.Notifier.TableNotifier.NotificationRecords.ToArray().Any(r => r.Exchange == ExchangeType.Binance && r.ExceptionMessage == notice),
             "no listing notice");
-        storage.Remove(storage[pending.Name, SymbolType.Future]!);
+        listed.Owner.Storage.Remove(listed);
         ProgramCore.DockingManager.GetFactory().RemoveWindow(window);
     }
 
@@ -149,22 +138,8 @@ public sealed class NotificationsTableTests : IDisposable
         var notice = NotificationService.GetNotificationMessage(AppNotificationInfoAttribute.GetAttribute(AppNotification.SymbolListing), "ONCELISTUSDT");
         int Rows() => ProgramCore.Notifier.TableNotifier.NotificationRecords.ToArray().Count(r => r.ExceptionMessage == notice);
         var before = Rows();
-        var stored = new List<Symbol>();
-        foreach (var exchange in new[] { ExchangeType.Binance, ExchangeType.BinanceBraroro })
-        {
-            var provider = TradingCore.ExchangeStorage[exchange].MarketDataProvider[SymbolType.Spot];
-            var pending = new Symbol("ONCELISTUSDT", exchange, SymbolType.Spot)
-            {
-                TickSize = 0.01m, StepSize = 0.01m, BaseAsset = "ONCELIST", QuoteAsset = "USDT", Status = TradeStatus.PreTrading, ListingTime = long.MaxValue,
-            };
-            pending.Initialize(provider);
-            provider.Storage.AddRange([pending], SymbolType.Spot, SymbolsStorageInsertMode.AddSingle);
-            var listed = new Symbol(pending.Name, exchange, SymbolType.Spot);
-            pending.Map(listed);
-            listed.Status = TradeStatus.Trading;
-            provider.Storage.AddRange([listed], SymbolType.Spot, SymbolsStorageInsertMode.Modify);
-            stored.Add(provider.Storage[pending.Name, SymbolType.Spot]!);
-        }
+        var stored = new[] { ExchangeType.Binance, ExchangeType.BinanceBraroro }
+            .Select(exchange => ListAsTheSocketDoes("ONCELISTUSDT", exchange, SymbolType.Spot, long.MaxValue)).ToList();
 
         // The stream's listing, as SymbolsManager.ProcessMessage hands it on: stored, then raised.
         var streamed = new Symbol("ONCELISTUSDT", ExchangeType.Binance, SymbolType.Spot);
@@ -179,5 +154,25 @@ public sealed class NotificationsTableTests : IDisposable
         foreach (var symbol in stored)
             symbol.Owner.Storage.Remove(symbol);
         ProgramCore.DockingManager.GetFactory().RemoveWindow(window);
+    }
+
+    /// <summary>
+    /// A pre-trading symbol stored, then listed as the connector's listing socket lists it on its first
+    /// trade; the symbol the storage then holds.
+    /// </summary>
+    private static Symbol ListAsTheSocketDoes(string name, ExchangeType exchange, SymbolType type, long listingTime)
+    {
+        var provider = TradingCore.ExchangeStorage[exchange].MarketDataProvider[type];
+        var pending = new Symbol(name, exchange, type)
+        {
+            TickSize = 0.01m, StepSize = 0.01m, BaseAsset = name[..^"USDT".Length], QuoteAsset = "USDT", Status = TradeStatus.PreTrading, ListingTime = listingTime,
+        };
+        pending.Initialize(provider);
+        provider.Storage.AddRange([pending], type, SymbolsStorageInsertMode.AddSingle);
+        var listed = new Symbol(name, exchange, type);
+        pending.Map(listed);
+        listed.Status = TradeStatus.Trading;
+        provider.Storage.AddRange([listed], type, SymbolsStorageInsertMode.Modify);
+        return provider.Storage[name, type]!;
     }
 }
