@@ -6,10 +6,13 @@ using Avalonia.VisualTree;
 using TradeApp.Controls;
 using TradeApp.Controls.DOM.Settings;
 using TradeApp.Core;
+using TradeApp.Core.Bus.GeneralMessages;
+using TradeApp.Models.Configuration.DOM;
 using TradeApp.Tests.Exchanges;
 using TradeApp.Tests.Exchanges.Binance;
 using TradeApp.ViewModels.Docking.Documents;
 using TradeApp.ViewModels.Controls.DOM.Settings;
+using TradeApp.Windows.DOM;
 
 namespace TradeApp.Tests.ViewModels;
 
@@ -141,6 +144,35 @@ public sealed class DomSettingsStandInTests
             window.Close();
             dom.Dispose();
             ProgramCore.DockingManager.GetFactory().RemoveWindow(start);
+        }
+    }
+
+    /// <summary>
+    /// AutoStop 20 set in the settings dialog after a volume update, then a scroll of the middle
+    /// price while it is open: the dialog's save on closing stores it for the symbol.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task Dom_SettingsDialogEdit_IsStoredAfterAVolumeUpdateAndAScroll()
+    {
+        var (dom, window, symbol) = await DomStandInTests.OpenDomAsync(null);
+        var dialog = new DOMSettingsWindow(dom.OwnerWindow!, default);
+        try
+        {
+            new ShowDOMSettingsMessage(dialog, window, dom).ShowDialog();
+            Dispatcher.UIThread.RunJobs();
+            dom.RecalculateVolumeItems();
+            ((TradingDOMSettingsViewModel)dialog.TradingSettingsControl.DataContext!).AutoStop = 20;
+            dom.MiddlePrice += 10 * dom.RenderScalePrice;
+            dialog.Close();
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal(20, DOMUserConfig.GetSettings(symbol).TradingConfig.AutoStop);
+        }
+        finally
+        {
+            // The symbol's stored AutoStop follows the exchange's again (0) for the other tests.
+            DOMUserConfig.GetSettings(symbol).TradingConfig.IsAutoStopSetLocally = false;
+            window.Close();
+            dom.Dispose();
         }
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using TradeApp.Core;
 using TradeApp.Models.Configuration.App;
 using TradeApp.Models.Configuration.DOM;
@@ -65,12 +64,12 @@ internal static class AutoPopulateSettingsHelper
             clusterConfig.UpdateLotsAndUSDValues(viewModel.Symbol);
         }
         
-        // Per-instrument settings are keyed by the symbol's hash code. The clone's name uses the
-        // invariant culture, so the text is the same on every locale.
+        // Per-instrument settings are keyed by the symbol's hash code. The DOM's own settings are
+        // stored, not a copy, so the DOM (and its settings dialog) keeps them.
         int hashCode = viewModel.Symbol.GetHashCode();
         DOMUserConfig.AddOrUpdateSettings(
             hashCode,
-            viewModel.UserSettings.Clone(hashCode.ToString(CultureInfo.InvariantCulture)),
+            viewModel.UserSettings,
             true
         );
     }
@@ -109,7 +108,7 @@ internal static class AutoPopulateSettingsHelper
         int hashCode = viewModel.Symbol.GetHashCode();
         DOMUserConfig.AddOrUpdateSettings(
             hashCode,
-            viewModel.UserSettings.Clone(hashCode.ToString(CultureInfo.InvariantCulture)),
+            viewModel.UserSettings,
             true
         );
     }
@@ -162,12 +161,12 @@ internal static class AutoPopulateSettingsHelper
         int hashCode = viewModel.Symbol.GetHashCode();
         DOMUserConfig.AddOrUpdateSettings(
             hashCode,
-            viewModel.UserSettings.Clone(hashCode.ToString(CultureInfo.InvariantCulture)),
+            viewModel.UserSettings,
             true
         );
 
-        // This runs after the save, so the saved snapshot holds the zeroed values. The
-        // recalculated values are not saved by this method. Nothing is recalculated when the
+        // This runs after the save is queued. The deferred save writes the DOM's settings as they
+        // are by then, so it may hold the recalculated values. Nothing is recalculated when the
         // symbol is null or the algorithm returns zero.
         RecalculateAutoPopulateVolumes(viewModel);
     }
@@ -209,7 +208,7 @@ internal static class AutoPopulateSettingsHelper
         int hashcode = viewModel.Symbol.GetHashCode();
         DOMUserConfig.AddOrUpdateSettings(
             hashcode,
-            viewModel.UserSettings.Clone(hashcode.ToString(CultureInfo.InvariantCulture)),
+            viewModel.UserSettings,
             true
         );
     }

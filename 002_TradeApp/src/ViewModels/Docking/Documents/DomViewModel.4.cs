@@ -178,7 +178,9 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener
         volumesConfig.LastChangedTimestamp = globalVolumes.LastAppliedTimestamp;
 
         int symbolHash = symbol.GetHashCode();
-        DOMUserConfig.AddOrUpdateSettings(symbolHash, UserSettings.Clone(symbolHash.ToString(CultureInfo.InvariantCulture)));
+        // The DOM's own settings, not a copy: the symbol's next read (UpdateSettings) gives them back,
+        // so the settings dialog keeps editing what the DOM uses.
+        DOMUserConfig.AddOrUpdateSettings(symbolHash, UserSettings);
         // Clears the "already recalculated" flag so the next draw recalculates the buttons with
         // the new volumes.
         g708UwwfdF = false;
@@ -232,9 +234,10 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener
 
 
         // Settings are stored under the symbol hash, or under -1 when no symbol is set. All
-        // windows without a symbol therefore share one entry.
+        // windows without a symbol therefore share one entry. The DOM's own settings are stored,
+        // as in UpdateVolumes.
         int symbolHash = Symbol?.GetHashCode() ?? -1;
-        DOMUserConfig.AddOrUpdateSettings(symbolHash, UserSettings.Clone(symbolHash.ToString(CultureInfo.InvariantCulture)), false);
+        DOMUserConfig.AddOrUpdateSettings(symbolHash, UserSettings, false);
     }
 
     [MemberNotNull(nameof(UserSettings), nameof(QuotePriceFontMeasure), nameof(QuoteBoldPriceFontMeasure),

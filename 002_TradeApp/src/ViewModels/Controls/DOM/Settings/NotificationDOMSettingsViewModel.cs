@@ -2,7 +2,6 @@ using Avalonia.Threading;
 using ReactiveUI;
 using System;
 using System.Collections.ObjectModel;
-using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using TradeApp.Core;
@@ -572,13 +571,11 @@ internal sealed class NotificationDOMSettingsViewModel : ViewModelBase
     ///</summary>
     private void SaveSettingPerSymbol()
     {
-        // The instrument's hash code is the storage key, and -1 is used when no symbol is set. The
-        // key is also formatted with the invariant culture, which keeps its text form independent
-        // of the user's locale.
+        // The instrument's hash code is the storage key, and -1 is used when no symbol is set.
         var symbolHash = _parentViewModel.Symbol?.GetHashCode() ?? -1;
-        // A clone of the whole user settings is stored, not just the notification part. Later
-        // edits to the live config are only saved by the next call to this method.
-        DOMUserConfig.AddOrUpdateSettings(symbolHash, _parentViewModel.UserSettings.Clone(symbolHash.ToString(CultureInfo.InvariantCulture)), true);
+        // The DOM's whole user settings are stored, not just the notification part, and not a
+        // copy, so the DOM keeps the settings the dialog's other pages edit.
+        DOMUserConfig.AddOrUpdateSettings(symbolHash, _parentViewModel.UserSettings, true);
     }
     #endregion
     #region Sound operations
