@@ -1,9 +1,16 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Notifications;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using Braroro.Enums;
+using TradeApp.Core;
 using TradeApp.Core.UserNotifications;
+using TradeApp.Models.TradingSystem;
 using TradeApp.Models.Notification;
 using TradeApp.Windows;
 
@@ -32,5 +39,28 @@ public sealed class ToastTests
         Assert.Contains("BTCUSDT 1 @ 100", texts);
         host.Close();
         log.AssertNone();
+    }
+
+    /// <summary>
+    /// A listing's notice carries its symbol (NotificationSettings.WithSymbol), and a press on the
+    /// notice starts the symbol's drag, which copies its title.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task APressOnAListingsNoticeCopiesItsSymbolsTitle()
+    {
+        await HeadlessSetup.SignInAsync();
+        var window = ProgramCore.DockingManager.CreateStartWindow()!;
+        Dispatcher.UIThread.RunJobs();
+        var host = (Window)window.Host!;
+        var symbol = new Symbol("NEWUSDT", ExchangeType.Binance, SymbolType.Future);
+
+        ProgramCore.Notifier.Publish(AppNotification.SymbolListing,
+            new NotificationSettings(TradeApp.Core.Enums.NotificationType.Toast).WithExchange(symbol.Exchange).WithSymbol(symbol), symbol.Title);
+        var toast = await HeadlessSetup.UntilAsync(() => host.OwnedWindows.OfType<NotificationWindow>().LastOrDefault());
+        toast.MouseDown(new Point(200, 45), MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal("NEWUSDT", await toast.Clipboard!.TryGetTextAsync());
+        ProgramCore.DockingManager.GetFactory().RemoveWindow(window);
     }
 }

@@ -32,7 +32,8 @@ internal interface INotifier
         ExchangeType exchangeType,
         TimeSpan? expiration = null,
         string? knowledgeBaseLink = null,
-        INotifiable? host = null);
+        INotifiable? host = null,
+        Symbol? symbol = null);
 
     void Notify(
         AppNotificationGroupType groupType,

@@ -30,7 +30,7 @@ internal sealed class NotificationService
             return;
 
         if (settings.Exchange is { } exchange)
-            _notifier.Notify(notification, messageParameters, exchange, settings.Expiration, settings.KBAnchor, settings.Host);
+            _notifier.Notify(notification, messageParameters, exchange, settings.Expiration, settings.KBAnchor, settings.Host, settings.Symbol);
         else
             _notifier.Notify(notification, messageParameters, settings.Host);
     }

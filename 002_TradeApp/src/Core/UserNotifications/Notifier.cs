@@ -46,7 +46,8 @@ namespace TradeApp.Core.UserNotifications
             ExchangeType exchangeType,
             TimeSpan? expiration = null,
             string? knowledgeBaseLink = null,
-            INotifiable? host = null)
+            INotifiable? host = null,
+            Symbol? symbol = null)
         {
             // The group, severity and text pattern of a notice code come from the attribute on its
             // enum value.
@@ -67,8 +68,8 @@ namespace TradeApp.Core.UserNotifications
 
             var notificationType = CorrectAppNotificationType(notificationInfo.Type);
 
-            // The message code is always null here; only the exchange, link and expiration passed
-            // by the caller are carried.
+            // The message code is always null here; only the exchange, link, expiration and symbol
+            // passed by the caller are carried.
             UserNotification userNotification = new(
                 nType,
                 messageText,
@@ -76,7 +77,7 @@ namespace TradeApp.Core.UserNotifications
                 null,
                 knowledgeBaseLink,
                 exchangeType,
-                expiration);
+                expiration) { Symbol = symbol };
 
             Notify(userNotification, host);
         }
