@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Globalization;
+using System.Reflection;
 using System.Text.Json;
 using Avalonia;
 using Avalonia.Controls;
@@ -228,6 +229,38 @@ public sealed class DomStandInTests
         fullScreen.Close();
         window.Close();
         dom.Dispose();
+    }
+
+    /// <summary>
+    /// A DOM with a position open: the frame its view draws (DOMWindow.DrawLayers, each frame's
+    /// layers) shows the position strip, whose PnL, in the money unit, reaches the canvas.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task Dom_WithAPosition_DrawsThePositionStrip()
+    {
+        var connection = await ConnectAsync();
+        var (dom, window, symbol) = await OpenDomAsync(connection);
+        var futures = connection.GetUserConnection(SymbolType.Future)!;
+        await futures.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.Market, OrderSide.Buy, DateTime.UtcNow) { Quantity = 0.001m }, "test");
+        try
+        {
+            await ExchangeTestKit.WaitForAsync(() => dom.HasPosition, "the buy opened no position");
+            await LayOutAsync(dom);
+            // The canvas keeps the texts drawn on it (an SVG's text elements).
+            using var svg = new MemoryStream();
+            using (var canvas = SKSvgCanvas.Create(new SKRect(0, 0, 800, 600), svg))
+                typeof(DOMWindow).GetMethod("DrawLayers", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(dom.OwnerWindow, [canvas]);
+            Assert.Matches(@">\s*-?\d+([.,]\d\d)?\$\s*</text>", System.Text.Encoding.UTF8.GetString(svg.ToArray()));
+        }
+        finally
+        {
+            // The account is left as it was found (the stand-in's account serves every test).
+            await futures.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.Market, OrderSide.Sell, DateTime.UtcNow) { Quantity = 0.001m }, "test");
+            await ExchangeTestKit.WaitForAsync(() => !dom.HasPosition, "the long was not closed");
+            window.Close();
+            dom.Dispose();
+            await ExchangeTestKit.RemoveConnectionAsync(connection);
+        }
     }
 
     /// <summary>

@@ -754,11 +754,14 @@ internal sealed partial class DomViewModel
 
 
                     // A position change only sets a flag, and the orders are reloaded here once
-                    // per message.
+                    // per message; the frame is redrawn whole (its layout keeps clear of the
+                    // position strip), the strip with its foreground.
                     if (NeedUpdatePosition)
                     {
                         Orders = TradingCore.TradingSystem.GetOrders(ActiveConnection, Symbol);
                         NeedUpdatePosition = false;
+                        UpdateBackground();
+                        OwnerWindow?.UpdateForeground(false);
                     }
 
                 }
