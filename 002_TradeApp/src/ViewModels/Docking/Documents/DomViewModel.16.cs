@@ -755,13 +755,12 @@ internal sealed partial class DomViewModel
 
                     // A position change only sets a flag, and the orders are reloaded here once
                     // per message; the frame is redrawn whole (its layout keeps clear of the
-                    // position strip), the strip with its foreground.
+                    // position strip, which every frame's foreground draws).
                     if (NeedUpdatePosition)
                     {
                         Orders = TradingCore.TradingSystem.GetOrders(ActiveConnection, Symbol);
                         NeedUpdatePosition = false;
                         UpdateBackground();
-                        OwnerWindow?.UpdateForeground(false);
                     }
 
                 }
