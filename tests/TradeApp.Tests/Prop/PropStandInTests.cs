@@ -23,6 +23,7 @@ using TradeApp.TradingSystem.Prop.Login;
 using TradeApp.TradingSystem.Trading;
 using TradeApp.ViewModels.Docking.Documents;
 using TradeApp.Windows.DOM.Elements.Clusters;
+using TradeApp.Windows.DOM.Elements.Deals;
 
 namespace TradeApp.Tests.Prop;
 
@@ -141,6 +142,21 @@ public sealed class PropStandInTests
             Assert.NotEqual(0m, move);
             Assert.Equal(move * shares, position.GetUnrealizedProfit(CalculateAveragePriceType.Dynamic, ProfitDisplayType.Money));
         }
+    }
+
+    /// <summary>The DOM's SL/TP labels value a share position as the ruler and the strip do: 10 steps of a lot (step value 0.1) are 1.</summary>
+    [AvaloniaFact]
+    public async Task SlTpPnl_OfASharePosition_IsItsStepsTimesTheStepValue()
+    {
+        await using var session = await ConnectAsync(new PropServersOptions { Tick = TimeSpan.FromHours(1) });
+        var (symbol, account) = (session.Symbol, session.Connection.Account);
+        Assert.True(await session.Exchange.MarketDataProvider[SymbolType.Unified].SubscribeToCombinedUpdateAsync(symbol, new SubscriptionParams(SubscriptionType.Tickers)));
+        await session.Connection.GetUserConnection(SymbolType.Unified).PlaceNewOrderAsync(new Order(Guid.NewGuid().ToString(), symbol, OrderType.Market, OrderSide.Buy, DateTime.UtcNow) { Quantity = 2 }, "test");
+        await ExchangeTestKit.WaitForAsync(() => symbol.LastTicker is not null && account.GetPosition(symbol) is { Quantity: 2 } p && p.GetAveragePrice(CalculateAveragePriceType.Dynamic) > 0, "no quotes or position");
+        var position = account.GetPosition(symbol)!;
+        long stop = position.GetAveragePrice(CalculateAveragePriceType.Dynamic) - symbol.GetLongPrice(10 * symbol.TickSize);
+        Assert.True(SlTpPnl.TryCalculate(position, stop, CalculateAveragePriceType.Dynamic, out var money, out _));
+        Assert.Equal(-2m, money);
     }
 
     /// <summary>AutoStop and AutoTake of an open position close its whole size: they rest on the server.</summary>

@@ -7,6 +7,8 @@ using Core.Utils;
 using static Core.Utils.TextUtility;
 using Models.Configuration.App.Enums;
 using Models.TradingSystem;
+using Models.TradingSystem.Exchanges.PropBraroro.Instruments;
+using Quotes;
 
 internal static class SlTpPnl
 {
@@ -46,7 +48,10 @@ internal static class SlTpPnl
             decimal notional = Math.Abs(sizeInBase) * entry;
             // Converting with the symbol can overflow for large raw values; that counts as "no
             // result" and is not thrown.
-            return TryCalculate(entry, symbol.GetRealPrice(target), notional, Math.Sign(sizeInBase), out money, out percent);
+            if (!TryCalculate(entry, symbol.GetRealPrice(target), notional, Math.Sign(sizeInBase), out money, out percent)) return false;
+            // A prop position's money is its price steps times the step's value, as the ruler and the position strip value it.
+            if (symbol is PropBraroroSymbol prop) money = DOMRulerCalculator.CalculatePnl(entry, symbol.GetRealPrice(target), sizeInBase, sizeInBase < 0, prop.TickSize, prop.PriceStepValue);
+            return true;
         }
         catch (OverflowException)
         {
