@@ -81,4 +81,68 @@ public sealed class DomStrategicOrdersTests
             await ExchangeTestKit.RemoveConnectionAsync(connection);
         }
     }
+
+    /// <summary>
+    /// The held stop-loss of a long, pressed on its mark in a DOM of the workspace, dragged four rows
+    /// down and released there (the release is the main window's): the terminal holds one stop-loss,
+    /// at the row it was released on.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task Dom_HeldStopLossDraggedToAnotherRow_IsHeldThereAlone()
+    {
+        await StandInExchange.StartAsync();
+        var connection = TradingCore.ExchangeStorage[ExchangeType.Binance].AddUserConnection(new BinanceUserConnectionSettings(Guid.NewGuid(), "stand-in", 0,
+            default, false, true, new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey)));
+        Assert.True(await connection.ConnectAsync());
+        await ExchangeTestKit.WaitForAsync(() => connection.Account.GetAsset("USDT", AssetType.Future) is not null, "the account shows no balance");
+        var start = ProgramCore.DockingManager.CreateStartWindow()!;
+        var (dom, window, symbol) = await DomStandInTests.OpenDomAsync(connection,
+            (DomViewModel)ProgramCore.DockingManager.GetFactory().CreateWindowDocument<DomViewModel>(start)!);
+        var futures = connection.GetUserConnection(SymbolType.Future)!;
+        var handler = TradingCore.TradingSystem.StrategicOrderHandler;
+        var before = connection.Account.GetPosition(symbol)?.Quantity ?? 0;
+        try
+        {
+            await futures.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.Market, OrderSide.Buy, DateTime.UtcNow) { Quantity = 0.001m }, "test");
+            await ExchangeTestKit.WaitForAsync(() => connection.Account.GetPosition(symbol)?.Quantity > before, "the buy opened no long");
+            await DomStandInTests.LayOutAsync(dom);
+            var domView = dom.OwnerWindow;
+            Point At(double x, long price) => domView.TranslatePoint(new Point(x, dom.PriceToY(price)), window)!.Value;
+            var row = At(domView.QuotesArea.Rect.Left + 10, dom.BestBid - 10 * dom.RenderScalePrice);
+            window.MouseMove(row, RawInputModifiers.None);
+            domView.BeforeRender(false, false);
+            DomViewModel.TradingIndicator = IndicatorState.SlTp;
+            window.MouseDown(row, MouseButton.Left, RawInputModifiers.None);
+            window.MouseUp(row, MouseButton.Left, RawInputModifiers.None);
+            DomViewModel.TradingIndicator = IndicatorState.None;
+            await ExchangeTestKit.WaitForAsync(() => handler.GetAppSideOrders(connection, symbol).Count > 0, "the S-click set no order");
+            var stop = Assert.Single(handler.GetAppSideOrders(connection, symbol));
+
+            // Its mark is the quantity at the book's right edge, on its row; pressed there, dragged
+            // four rows down and released.
+            domView.BeforeRender(true, true);
+            var edge = domView.RootArea.Rect.Right - 5;
+            var to = stop.StopPrice!.Value - 4 * dom.RenderScalePrice;
+            window.MouseMove(At(edge, stop.StopPrice.Value), RawInputModifiers.None);
+            window.MouseDown(At(edge, stop.StopPrice.Value), MouseButton.Left, RawInputModifiers.None);
+            window.MouseMove(At(edge, to), RawInputModifiers.None);
+            window.MouseUp(At(edge, to), MouseButton.Left, RawInputModifiers.None);
+
+            await ExchangeTestKit.WaitForAsync(() => handler.GetAppSideOrders(connection, symbol) is [{ Type: OrderType.AppStopLoss } moved] && moved.StopPrice == to,
+                "the dragged stop-loss is not held alone at its new row");
+        }
+        finally
+        {
+            DomViewModel.TradingIndicator = IndicatorState.None;
+            handler.CancelAppSideOrders(connection, symbol);
+            var left = (connection.Account.GetPosition(symbol)?.Quantity ?? 0) - before;
+            if (left != 0)
+                await futures.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.Market, left > 0 ? OrderSide.Sell : OrderSide.Buy, DateTime.UtcNow)
+                    { Quantity = symbol.GetRealQuantity(Math.Abs(left)) }, "test");
+            window.Close();
+            dom.Dispose();
+            ProgramCore.DockingManager.GetFactory().RemoveWindow(start);
+            await ExchangeTestKit.RemoveConnectionAsync(connection);
+        }
+    }
 }

@@ -532,8 +532,8 @@ internal sealed class StrategicOrderHandler : IStrategicOrderHandler, IStrategic
     /// <summary>
     /// StopLoss and TakeProfit orders go to the exchange handler and are never stored directly
     /// here. They are placed when none of that type exists for the connection and symbol, and
-    /// replaced otherwise. Any other type is kept client-side and announced through
-    /// OrdersChangedMessage.
+    /// replaced otherwise. Any other type is kept client-side, open, in place of the held one of
+    /// its type, and announced through OrdersChangedMessage.
     /// </summary>
     internal void ActualizeOrder(Order order, string sourceID = null) {
         var isPositionOrder = order.Type is OrderType.StopLoss or OrderType.TakeProfit;
@@ -566,7 +566,9 @@ internal sealed class StrategicOrderHandler : IStrategicOrderHandler, IStrategic
             return;
         }
 
+        order.Status = OrderStatus.Open;
         lock (_appSideOrdersLocker) {
+            if (existed is not null) _appSideOrders.Remove(existed);
             _appSideOrders.Add(order);
         }
 
