@@ -45,12 +45,13 @@ internal static class SlTpPnl
             // The position's sign gives the side: positive is long and negative is short.
             decimal sizeInBase = symbol.GetRealQuantity(positionQuantity);
             decimal entry = symbol.GetRealPrice(averagePrice);
+            decimal exit = symbol.GetRealPrice(target);
             decimal notional = Math.Abs(sizeInBase) * entry;
             // Converting with the symbol can overflow for large raw values; that counts as "no
             // result" and is not thrown.
-            if (!TryCalculate(entry, symbol.GetRealPrice(target), notional, Math.Sign(sizeInBase), out money, out percent)) return false;
+            if (!TryCalculate(entry, exit, notional, Math.Sign(sizeInBase), out money, out percent)) return false;
             // A prop position's money is its price steps times the step's value, as the ruler and the position strip value it.
-            if (symbol is PropBraroroSymbol prop) money = DOMRulerCalculator.CalculatePnl(entry, symbol.GetRealPrice(target), sizeInBase, sizeInBase < 0, prop.TickSize, prop.PriceStepValue);
+            if (symbol is PropBraroroSymbol prop) money = DOMRulerCalculator.CalculatePnl(entry, exit, sizeInBase, sizeInBase < 0, prop.TickSize, prop.PriceStepValue);
             return true;
         }
         catch (OverflowException)
