@@ -5,12 +5,15 @@ using Avalonia.Input;
 using Braroro.Enums;
 using TradeApp.Core;
 using TradeApp.Core.Interfaces;
+using TradeApp.Models.Configuration;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Binance;
 using TradeApp.Tests.Exchanges;
 using TradeApp.Tests.Exchanges.Binance;
 using TradeApp.TradingSystem;
+using TradeApp.TradingSystem.Exchanges.Binance.Trading;
+using TradeApp.TradingSystem.Trading;
 using TradeApp.ViewModels.Docking.Documents;
 using TradeApp.Windows.DOM.Indicators;
 
@@ -139,6 +142,68 @@ public sealed class DomStrategicOrdersTests
             if (left != 0)
                 await futures.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.Market, left > 0 ? OrderSide.Sell : OrderSide.Buy, DateTime.UtcNow)
                     { Quantity = symbol.GetRealQuantity(Math.Abs(left)) }, "test");
+            window.Close();
+            dom.Dispose();
+            ProgramCore.DockingManager.GetFactory().RemoveWindow(start);
+            await ExchangeTestKit.RemoveConnectionAsync(connection);
+        }
+    }
+
+    /// <summary>
+    /// An exchange-side stop-loss for the whole position (Binance futures closePosition, no quantity)
+    /// has no quantity at the book's edge, only its SL label in the deals area: pressed there, dragged
+    /// four rows down and released, the stand-in keeps one stop, at the row it was released on.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task Dom_ClosePositionStopLossLabelDraggedInTheDeals_MovesTheStop()
+    {
+        await StandInExchange.StartAsync();
+        var connection = TradingCore.ExchangeStorage[ExchangeType.Binance].AddUserConnection(new BinanceUserConnectionSettings(Guid.NewGuid(), "stand-in", 0,
+            default, false, true, new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey)));
+        Assert.True(await connection.ConnectAsync());
+        await ExchangeTestKit.WaitForAsync(() => connection.Account.GetAsset("USDT", AssetType.Future) is not null, "the account shows no balance");
+        var start = ProgramCore.DockingManager.CreateStartWindow()!;
+        var (dom, window, symbol) = await DomStandInTests.OpenDomAsync(connection,
+            (DomViewModel)ProgramCore.DockingManager.GetFactory().CreateWindowDocument<DomViewModel>(start)!);
+        var futures = connection.GetUserConnection(SymbolType.Future)!;
+        var before = connection.Account.GetPosition(symbol)?.Quantity ?? 0;
+        Order[] Stops() => connection.Account.GetOrders().Where(o => o.Symbol == symbol && o.Type == OrderType.StopLoss && o.Status == OrderStatus.Open).ToArray();
+        try
+        {
+            await futures.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.Market, OrderSide.Buy, DateTime.UtcNow) { Quantity = 0.001m }, "test");
+            await ExchangeTestKit.WaitForAsync(() => connection.Account.GetPosition(symbol)?.Quantity > before, "the buy opened no long");
+            // The DOM's AutoStop as the terminal places it for a new position: for the whole position, with no quantity.
+            new BinanceFutureStrategicOrderHandler((StrategicOrderHandler)TradingCore.TradingSystem.StrategicOrderHandler).PlaceAutoStopLoss(
+                new AutoOrderParams(symbol) { ExchangeConnectionID = connection.ID, OrderType = OrderType.StopLoss, Offset = 10, OffsetMode = AutoTakeStopMode.Ticks });
+            await ExchangeTestKit.WaitForAsync(() => Stops().Length == 1, "the stop does not rest");
+            var from = Stops()[0].StopPrice!.Value;
+            await DomStandInTests.LayOutAsync(dom);
+            var domView = dom.OwnerWindow;
+            // A frame draws the SL label at the deals area's right edge, on the stop's row.
+            domView.BeforeRender(true, true);
+            using (var surface = SkiaSharp.SKSurface.Create(new SkiaSharp.SKImageInfo(800, 600)))
+                domView.DealsArea.DrawSlTpPnl(surface.Canvas, domView.Options!);
+            Point At(long price) => domView.TranslatePoint(new Point(domView.DealsArea.Rect.Right - 5, dom.PriceToY(price)), window)!.Value;
+            var to = from - 4 * dom.RenderScalePrice;
+            window.MouseMove(At(from), RawInputModifiers.None);
+            window.MouseDown(At(from), MouseButton.Left, RawInputModifiers.None);
+            Assert.True(domView.RootArea.IsMovingSlTp);
+            window.MouseMove(At(to), RawInputModifiers.None);
+            window.MouseUp(At(to), MouseButton.Left, RawInputModifiers.None);
+
+            await ExchangeTestKit.WaitForAsync(() => Stops() is [var moved] && moved.StopPrice == to, "the dragged stop-loss does not rest alone at its new row");
+        }
+        finally
+        {
+            foreach (var stop in Stops())
+                await futures.CancelOrderAsync(stop, "test");
+            var left = (connection.Account.GetPosition(symbol)?.Quantity ?? 0) - before;
+            if (left != 0)
+            {
+                await futures.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.Market, left > 0 ? OrderSide.Sell : OrderSide.Buy, DateTime.UtcNow)
+                    { Quantity = symbol.GetRealQuantity(Math.Abs(left)) }, "test");
+                await ExchangeTestKit.WaitForAsync(() => (connection.Account.GetPosition(symbol)?.Quantity ?? 0) == before, "the long was not closed");
+            }
             window.Close();
             dom.Dispose();
             ProgramCore.DockingManager.GetFactory().RemoveWindow(start);

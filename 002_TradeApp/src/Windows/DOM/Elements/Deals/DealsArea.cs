@@ -1694,6 +1694,11 @@ internal sealed partial class DealsArea : VisualArea
         if (!fullBounds.Contains((float)mousePoint.Position.X, (float)mousePoint.Position.Y))
             return false;
 
+        // A press on an order's marker here (an SL/TP label) grabs it, as the quotes area's press
+        // grabs its own; elsewhere the press goes on.
+        if (DomParent.RootArea.ProcessDragOrder(new Dictionary<int, VisualOrder>(domViewModel.VisualOrders), mousePoint, modifiers, Rect.Right, this))
+            return true;
+
         if (UserControlUtility.IsRightButtonClicked(mousePoint, modifiers))
         {
             var contextMenu = GetContextMenu();

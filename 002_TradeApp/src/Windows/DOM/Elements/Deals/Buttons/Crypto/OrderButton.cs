@@ -67,9 +67,13 @@ internal class OrderButton : IMouseInteractionObject
         return false;
     }
 
+    /// <summary>
+    /// The zone is a marker of the deals area, so a press on it is the deals area's (there an
+    /// SL/TP label is grabbed for dragging).
+    /// </summary>
     public bool OnMouseDown(KeyModifiers modifiers, PointerPoint pos)
     {
-        return false;
+        return _domViewModel.OwnerWindow?.DealsArea?.OnMouseDown(modifiers, pos) == true;
     }
 
     public bool OnMouseEnter(KeyModifiers modifiers, PointerPoint pos)
