@@ -183,7 +183,8 @@ public sealed class DomStrategicOrdersTests
             domView.BeforeRender(true, true);
             using (var surface = SkiaSharp.SKSurface.Create(new SkiaSharp.SKImageInfo(800, 600)))
                 domView.DealsArea.DrawSlTpPnl(surface.Canvas, domView.Options!);
-            Point At(long price) => domView.TranslatePoint(new Point(domView.DealsArea.Rect.Right - 5, dom.PriceToY(price)), window)!.Value;
+            // Grabbed by its PnL row, the row under the label's price row.
+            Point At(long price) => domView.TranslatePoint(new Point(domView.DealsArea.Rect.Right - 5, dom.PriceToY(price) + dom.QuoteElementHeight), window)!.Value;
             var to = from - 4 * dom.RenderScalePrice;
             window.MouseMove(At(from), RawInputModifiers.None);
             window.MouseDown(At(from), MouseButton.Left, RawInputModifiers.None);
