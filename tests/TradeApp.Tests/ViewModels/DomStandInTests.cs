@@ -288,7 +288,7 @@ public sealed class DomStandInTests
     }
 
     /// <summary>The user's Binance connection on the stand-in, as the settings' Connections add and switch it on.</summary>
-    private static async Task<IExchangeUserConnection> ConnectAsync()
+    internal static async Task<IExchangeUserConnection> ConnectAsync()
     {
         await StandInExchange.StartAsync();
         var connection = TradingCore.ExchangeStorage[ExchangeType.Binance].AddUserConnection(new BinanceUserConnectionSettings(Guid.NewGuid(), "stand-in", 0, default, false, true,

@@ -8,10 +8,9 @@ using TradeApp.Core.Interfaces;
 using TradeApp.Models.Configuration;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Enums;
-using TradeApp.Models.TradingSystem.Exchanges.Binance;
 using TradeApp.Tests.Exchanges;
-using TradeApp.Tests.Exchanges.Binance;
 using TradeApp.TradingSystem;
+using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Exchanges.Binance.Trading;
 using TradeApp.TradingSystem.Trading;
 using TradeApp.ViewModels.Docking.Documents;
@@ -32,12 +31,7 @@ public sealed class DomStrategicOrdersTests
     [AvaloniaFact]
     public async Task Dom_SClickUnderALongsPrice_SetsAStopLossThatRests()
     {
-        await StandInExchange.StartAsync();
-        var exchange = TradingCore.ExchangeStorage[ExchangeType.Binance];
-        var connection = exchange.AddUserConnection(new BinanceUserConnectionSettings(Guid.NewGuid(), "stand-in", 0, default, false, true,
-            new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey)));
-        Assert.True(await connection.ConnectAsync());
-        await ExchangeTestKit.WaitForAsync(() => connection.Account.GetAsset("USDT", AssetType.Future) is not null, "the account shows no balance");
+        var connection = await DomStandInTests.ConnectAsync();
         var (dom, window, symbol) = await DomStandInTests.OpenDomAsync(connection);
         var futures = connection.GetUserConnection(SymbolType.Future)!;
         var before = connection.Account.GetPosition(symbol)?.Quantity ?? 0;
@@ -71,14 +65,7 @@ public sealed class DomStrategicOrdersTests
         {
             DomViewModel.TradingIndicator = IndicatorState.None;
             TradingCore.TradingSystem.StrategicOrderHandler.CancelAppSideOrders(connection, symbol);
-            // The account is left as it was found (the stand-in's account serves every test).
-            var left = (connection.Account.GetPosition(symbol)?.Quantity ?? 0) - before;
-            if (left != 0)
-            {
-                await futures.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.Market, left > 0 ? OrderSide.Sell : OrderSide.Buy, DateTime.UtcNow)
-                    { Quantity = symbol.GetRealQuantity(Math.Abs(left)) }, "test");
-                await ExchangeTestKit.WaitForAsync(() => (connection.Account.GetPosition(symbol)?.Quantity ?? 0) == before, "the long was not closed");
-            }
+            await RestorePositionAsync(connection, symbol, before);
             window.Close();
             dom.Dispose();
             await ExchangeTestKit.RemoveConnectionAsync(connection);
@@ -93,11 +80,7 @@ public sealed class DomStrategicOrdersTests
     [AvaloniaFact]
     public async Task Dom_HeldStopLossDraggedToAnotherRow_IsHeldThereAlone()
     {
-        await StandInExchange.StartAsync();
-        var connection = TradingCore.ExchangeStorage[ExchangeType.Binance].AddUserConnection(new BinanceUserConnectionSettings(Guid.NewGuid(), "stand-in", 0,
-            default, false, true, new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey)));
-        Assert.True(await connection.ConnectAsync());
-        await ExchangeTestKit.WaitForAsync(() => connection.Account.GetAsset("USDT", AssetType.Future) is not null, "the account shows no balance");
+        var connection = await DomStandInTests.ConnectAsync();
         var start = ProgramCore.DockingManager.CreateStartWindow()!;
         var (dom, window, symbol) = await DomStandInTests.OpenDomAsync(connection,
             (DomViewModel)ProgramCore.DockingManager.GetFactory().CreateWindowDocument<DomViewModel>(start)!);
@@ -138,10 +121,7 @@ public sealed class DomStrategicOrdersTests
         {
             DomViewModel.TradingIndicator = IndicatorState.None;
             handler.CancelAppSideOrders(connection, symbol);
-            var left = (connection.Account.GetPosition(symbol)?.Quantity ?? 0) - before;
-            if (left != 0)
-                await futures.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.Market, left > 0 ? OrderSide.Sell : OrderSide.Buy, DateTime.UtcNow)
-                    { Quantity = symbol.GetRealQuantity(Math.Abs(left)) }, "test");
+            await RestorePositionAsync(connection, symbol, before);
             window.Close();
             dom.Dispose();
             ProgramCore.DockingManager.GetFactory().RemoveWindow(start);
@@ -157,11 +137,7 @@ public sealed class DomStrategicOrdersTests
     [AvaloniaFact]
     public async Task Dom_ClosePositionStopLossLabelDraggedInTheDeals_MovesTheStop()
     {
-        await StandInExchange.StartAsync();
-        var connection = TradingCore.ExchangeStorage[ExchangeType.Binance].AddUserConnection(new BinanceUserConnectionSettings(Guid.NewGuid(), "stand-in", 0,
-            default, false, true, new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey)));
-        Assert.True(await connection.ConnectAsync());
-        await ExchangeTestKit.WaitForAsync(() => connection.Account.GetAsset("USDT", AssetType.Future) is not null, "the account shows no balance");
+        var connection = await DomStandInTests.ConnectAsync();
         var start = ProgramCore.DockingManager.CreateStartWindow()!;
         var (dom, window, symbol) = await DomStandInTests.OpenDomAsync(connection,
             (DomViewModel)ProgramCore.DockingManager.GetFactory().CreateWindowDocument<DomViewModel>(start)!);
@@ -198,17 +174,22 @@ public sealed class DomStrategicOrdersTests
         {
             foreach (var stop in Stops())
                 await futures.CancelOrderAsync(stop, "test");
-            var left = (connection.Account.GetPosition(symbol)?.Quantity ?? 0) - before;
-            if (left != 0)
-            {
-                await futures.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.Market, left > 0 ? OrderSide.Sell : OrderSide.Buy, DateTime.UtcNow)
-                    { Quantity = symbol.GetRealQuantity(Math.Abs(left)) }, "test");
-                await ExchangeTestKit.WaitForAsync(() => (connection.Account.GetPosition(symbol)?.Quantity ?? 0) == before, "the long was not closed");
-            }
+            await RestorePositionAsync(connection, symbol, before);
             window.Close();
             dom.Dispose();
             ProgramCore.DockingManager.GetFactory().RemoveWindow(start);
             await ExchangeTestKit.RemoveConnectionAsync(connection);
         }
+    }
+
+    /// <summary>The account is left as it was found (the stand-in's account serves every test): the position is traded back to its quantity before the test.</summary>
+    private static async Task RestorePositionAsync(IExchangeUserConnection connection, Symbol symbol, long before)
+    {
+        var left = (connection.Account.GetPosition(symbol)?.Quantity ?? 0) - before;
+        if (left == 0)
+            return;
+        await connection.GetUserConnection(SymbolType.Future)!.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.Market,
+            left > 0 ? OrderSide.Sell : OrderSide.Buy, DateTime.UtcNow) { Quantity = symbol.GetRealQuantity(Math.Abs(left)) }, "test");
+        await ExchangeTestKit.WaitForAsync(() => (connection.Account.GetPosition(symbol)?.Quantity ?? 0) == before, "the long was not closed");
     }
 }
