@@ -333,10 +333,13 @@ namespace TradeApp.Setup.BA
 
         private void OnExecuteError(object sender, WixToolset.Mba.Core.ErrorEventArgs e)
         {
-            lock (this)
+            Model.Bootstrapper.Dispatcher.Invoke(new Action(() =>
             {
-                MessageBox.Show(Model.MainWindow, e.ErrorMessage);
-            }
+                lock (this)
+                {
+                    MessageBox.Show(Model.MainWindow, e.ErrorMessage);
+                }
+            }));
         }
 
         private SystemCompatibilityError? CheckInstallationCompatibility()
