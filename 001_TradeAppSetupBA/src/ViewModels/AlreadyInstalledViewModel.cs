@@ -133,10 +133,13 @@ public class AlreadyInstalledViewModel : ViewModel
     /// </summary>
     private void OnExecuteError(object sender, ErrorEventArgs e)
     {
-        lock (this)
+        Model.Bootstrapper.Dispatcher.Invoke(new Action(() =>
         {
-            MessageBox.Show(Model.MainWindow, e.ErrorMessage);
-        }
+            lock (this)
+            {
+                MessageBox.Show(Model.MainWindow, e.ErrorMessage);
+            }
+        }));
     }
 
     #endregion Event Listners
