@@ -230,7 +230,11 @@ public class InstallationViewModel : ViewModel
     {
         lock (this)
         {
-            MessageBox.Show(Model.MainWindow, e.ErrorMessage);
+            var errorMessage = e.ErrorMessage;
+            Model.Bootstrapper.Dispatcher.BeginInvoke(new Action(() =>
+            {
+                MessageBox.Show(Model.MainWindow, errorMessage);
+            }));
         }
     }
 
