@@ -236,6 +236,16 @@ public class WelcomeViewModel : ViewModel
             return;
         }
 
+        // A failed plan is reported and nothing is applied.
+        if (e.Status < 0)
+        {
+            Model.Bootstrapper.Dispatcher.BeginInvoke(new Action(() =>
+            {
+                MessageBox.Show(Model.MainWindow, new System.ComponentModel.Win32Exception(e.Status).Message);
+            }));
+            return;
+        }
+
         // The view switch is queued on the dispatcher, while ApplyAction runs straight away, so
         // applying can begin before the installation view appears.
         Model.Bootstrapper.Dispatcher.BeginInvoke(new Action(() =>
