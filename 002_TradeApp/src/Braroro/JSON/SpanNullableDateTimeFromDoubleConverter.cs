@@ -41,12 +41,17 @@ namespace Braroro.JSON
         }
 
         /// <summary>
-        /// A JSON null is not checked for before reading the number.
+        /// A JSON null is read as a null value before reading the number.
         /// </summary>
         public DateTime? Deserialize(ref JsonReader<byte> reader)
         {
-            // The value must be a JSON number; the nullable result comes only from the conversion
+            // The value must be a JSON number or null; otherwise the nullable result comes from the conversion
             // helper.
+            if (reader.ReadIsNull())
+            {
+                return null;
+            }
+
             var unix = DoubleUtf8Formatter.Default.Deserialize(ref reader);
             return DateTimeUtility.ConvertNullableNixDateTime(unix);
         }
