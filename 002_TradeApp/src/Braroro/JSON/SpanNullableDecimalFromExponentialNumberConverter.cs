@@ -13,6 +13,9 @@ namespace Braroro.JSON {
         public object Arguments { get; set; } = null!;
 
         public decimal? Deserialize(ref JsonReader<byte> reader) {
+            if (reader.ReadIsNull()) {
+                return null;
+            }
             // Convert.ToDecimal throws OverflowException for values outside the decimal range.
             return Convert.ToDecimal(reader.ReadUtf8Double(), CultureInfo.InvariantCulture);
         }
