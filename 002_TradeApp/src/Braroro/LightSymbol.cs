@@ -106,6 +106,7 @@ public class LightSymbol
         AssetType == compared.AssetType &&
         MarketRegion == compared.MarketRegion &&
         IsRWA == compared.IsRWA &&
+        ExchangeState == compared.ExchangeState &&
         AllowedOrderTypes == compared.AllowedOrderTypes &&
         MarketMaxQuantity == compared.MarketMaxQuantity &&
         MaxPrice == compared.MaxPrice &&
