@@ -58,9 +58,9 @@ internal sealed partial class DOMScalePopup : UserControl
         
         
         var numericUpDownExtended = _viewModel.IsScaleInValue?ScalePriceNumeric:ScalePercentNumeric;
-        // An emptied box falls back to the saved ScalePrice. The result goes to the passed view
-        // model, not to the popup's own one.
-        viewModel.ScalePriceTemp = !numericUpDownExtended.Value.HasValue?(decimal)viewModel.UserSettings.ScalePrice:numericUpDownExtended.Value;
+        // An emptied box falls back to the saved step for the visible mode. The result goes to the
+        // passed view model, not to the popup's own one.
+        viewModel.ScalePriceTemp = !numericUpDownExtended.Value.HasValue?(decimal)(_viewModel.IsScaleInValue?viewModel.UserSettings.ScalePrice:viewModel.UserSettings.ScalePercent):numericUpDownExtended.Value;
     }
 
     private void ScaleButton_OnClick(object? sender, RoutedEventArgs e)
