@@ -67,8 +67,15 @@ public partial class NotificationDOMSettingsControl : UserControl
     {
         // Unsubscribing stops the shared localizer from keeping this detached control alive.
         DataContext = null;
+        _parentWindow = null;
         ProgramCore.Localizer.OnLanguageChanged -= OnLanguageChanged;
         base.OnDetachedFromLogicalTree(e);
+    }
+    protected override void OnAttachedToLogicalTree(Avalonia.LogicalTree.LogicalTreeAttachmentEventArgs e)
+    {
+        base.OnAttachedToLogicalTree(e);
+        ProgramCore.Localizer.OnLanguageChanged -= OnLanguageChanged;
+        ProgramCore.Localizer.OnLanguageChanged += OnLanguageChanged;
     }
     private void OnLanguageChanged(object sender, string a)
     {
