@@ -25,6 +25,8 @@ public partial class TabDocumentStripItemControl : UserControl, IHighlghtedTab
 
     private TabDocumentViewModel? _tabDocumentModel;
 
+    private Dock.Avalonia.Controls.DocumentTabStripItem? _hostTab;
+
     public TabDocumentStripItemControl()
     {
         InitializeComponent();
@@ -65,12 +67,18 @@ public partial class TabDocumentStripItemControl : UserControl, IHighlghtedTab
             // This menu stands in for the docking library's, which would open over it.
             tab.DocumentContextMenu = null;
             tab.PointerPressed += OnTabPointerPressed;
+            _hostTab = tab;
         }
     }
 
     protected override void OnDetachedFromVisualTree(VisualTreeAttachmentEventArgs e)
     {
         ProgramCore.ThemesManager.OnDOMThemeChanged -= OnDomThemeChanged;
+        if (_hostTab != null)
+        {
+            _hostTab.PointerPressed -= OnTabPointerPressed;
+            _hostTab = null;
+        }
         base.OnDetachedFromVisualTree(e);
     }
 
