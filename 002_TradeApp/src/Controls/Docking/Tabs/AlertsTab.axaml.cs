@@ -32,6 +32,8 @@ public partial class AlertsTab : UserControl
 
     private AlertsWindowViewModel? _viewModel;
 
+    private DocumentTabStripItem? _documentTabStripItem;
+
     #endregion
 
     #region [ ПУБЛИЧНЫЕ МЕТОДЫ ]
@@ -77,10 +79,10 @@ public partial class AlertsTab : UserControl
         // поиск и подключение обработчика события "Необходимо показать контекстное меню"
         DocumentTabStripItem? documentTabStripItem = this.FindAncestorOfType<DocumentTabStripItem>();
         // The tab strip item is a templated ancestor, so it may be absent when attached outside a
-        // dock; then no context menu is wired. The handler is never unsubscribed on detach, so
-        // reattaching adds it again.
+        // dock; then no context menu is wired. The handler is unsubscribed on detach.
         if (documentTabStripItem is not null)
             documentTabStripItem.PointerPressed += PointerPressedEventHandler;
+        _documentTabStripItem = documentTabStripItem;
     }
 
     /// <summary>
@@ -90,6 +92,10 @@ public partial class AlertsTab : UserControl
     {
         // отключение обработчика события "Сменилась тема..."
         ThemesManager.OnDOMThemeChanged -= ThemeChangedEventHandler;
+
+        if (_documentTabStripItem is not null)
+            _documentTabStripItem.PointerPressed -= PointerPressedEventHandler;
+        _documentTabStripItem = null;
 
         // отключение ViewModel
         _viewModel?.SetupTab(null);
