@@ -28,6 +28,7 @@ public partial class DealsTableTab : UserControl
 {
     // Члены
     private DealsTableViewModel _vm;
+    private DocumentTabStripItem _parentTab;
 
     // Конструктор
     public DealsTableTab()
@@ -44,6 +45,17 @@ public partial class DealsTableTab : UserControl
         DocumentTabStripItem parent = this.FindAncestorOfType<DocumentTabStripItem>();
         if (parent is not null)
             parent.PointerPressed += OnParentPointerPressed;
+        _parentTab = parent;
+    }
+
+    ///<summary>Действия при отсоединении от визуального дерева</summary>
+    protected override void OnDetachedFromVisualTree(VisualTreeAttachmentEventArgs e)
+    {
+        base.OnDetachedFromVisualTree(e);
+
+        if (_parentTab is not null)
+            _parentTab.PointerPressed -= OnParentPointerPressed;
+        _parentTab = null;
     }
 
     ///<summary>Действия при изменении контекста данных</summary>
