@@ -20,6 +20,8 @@ public partial class EquityTableTab : UserControl
 {
 	private EquityTableViewModel _viewModel;
 
+	private DocumentTabStripItem _documentTabStripItem;
+
 	public EquityTableTab()
 	{
 		StylesHelper.InitializeIconResources();
@@ -36,6 +38,17 @@ public partial class EquityTableTab : UserControl
 		if (documentTabStripItem != null)
 		{
 			documentTabStripItem.PointerPressed += TitleBorder_OnPointerPressed;
+		}
+		_documentTabStripItem = documentTabStripItem;
+	}
+
+	protected override void OnDetachedFromVisualTree(VisualTreeAttachmentEventArgs e)
+	{
+		base.OnDetachedFromVisualTree(e);
+		if (_documentTabStripItem != null)
+		{
+			_documentTabStripItem.PointerPressed -= TitleBorder_OnPointerPressed;
+			_documentTabStripItem = null;
 		}
 	}
 
