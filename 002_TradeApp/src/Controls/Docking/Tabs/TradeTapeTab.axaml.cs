@@ -25,6 +25,7 @@ namespace TradeApp.Controls.Docking.Tabs
     {
         readonly TabAlertedAnimationProcessor _tabAlertedAnimationProcessor;
         TradeTapeViewModel? _tradeTapeViewModel;
+        DocumentTabStripItem? _tabStripItem;
 
         public TradeTapeTab()
         {
@@ -120,12 +121,14 @@ namespace TradeApp.Controls.Docking.Tabs
         {
             base.OnAttachedToVisualTree(e);
             ProgramCore.ThemesManager.OnDOMThemeChanged += onDOMThemeChanged;
+            _tradeTapeViewModel?.SetupTab(this);
 
             // Right-clicks are taken from the surrounding dock tab strip item, which covers the
             // whole tab header, not only this control.
             if (this.FindAncestorOfType<DocumentTabStripItem>() is { } tab)
             {
                 tab.PointerPressed += onTabPointerPressed;
+                _tabStripItem = tab;
             }
         }
 
@@ -134,6 +137,11 @@ namespace TradeApp.Controls.Docking.Tabs
             // Theme and symbol subscriptions are dropped on detach. Attaching again subscribes to
             // the theme afresh.
             ProgramCore.ThemesManager.OnDOMThemeChanged -= onDOMThemeChanged;
+            if (_tabStripItem != null)
+            {
+                _tabStripItem.PointerPressed -= onTabPointerPressed;
+                _tabStripItem = null;
+            }
             UnsubscribeEvents();
             _tradeTapeViewModel?.SetupTab(null);
             base.OnDetachedFromVisualTree(e);
