@@ -73,9 +73,9 @@ public partial class NumericUpDownHintable : UserControl
         Minimum = 0;
         Maximum = decimal.MaxValue;
         FormatString = "#,0.#";
-        // Only a decimal point is accepted when parsing, so text with a sign or group separators
+        // Only a decimal point and group separators are accepted when parsing, so text with a sign
         // does not parse unless a caller widens this.
-        ParsingNumberStyle = NumberStyles.AllowDecimalPoint;
+        ParsingNumberStyle = NumberStyles.AllowDecimalPoint | NumberStyles.AllowThousands;
         IsPercent = false;
     }
 
