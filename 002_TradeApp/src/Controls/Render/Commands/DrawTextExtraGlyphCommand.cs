@@ -120,8 +120,8 @@ public sealed class DrawTextExtraGlyphCommand : IRenderCommand
 
     private static void DrawLayout(SKCanvas canvas, TextLayout layout, float x, float y, SKPaint paint, bool isCenter)
     {
-        // Centring uses the whole layout width, while the paint's own alignment is applied to each
-        // segment separately.
+        // Centring uses the whole layout width, and so does the paint's own alignment when
+        // centring is not requested.
         var currentX = isCenter ? x - layout.Width / 2f : x;
         var align = paint.TextAlign;
 
@@ -133,13 +133,13 @@ public sealed class DrawTextExtraGlyphCommand : IRenderCommand
             }
 
             var drawX = currentX + segment.Offset;
-            if (align == SKTextAlign.Center)
+            if (!isCenter && align == SKTextAlign.Center)
             {
-                drawX -= segment.AlignWidth * 0.5f;
+                drawX -= layout.Width * 0.5f;
             }
-            else if (align == SKTextAlign.Right)
+            else if (!isCenter && align == SKTextAlign.Right)
             {
-                drawX -= segment.AlignWidth;
+                drawX -= layout.Width;
             }
 
             canvas.DrawText(segment.Blob, drawX, y, paint);
