@@ -62,7 +62,8 @@ internal static class CompositorBalancer
     {
         if (window is null || Timer is null || !Dispatcher.UIThread.CheckAccess()) return;
         Visibilitys.GetValue(window, static _ => new System.Runtime.CompilerServices.StrongBox<long>()).Value = Environment.TickCount64;
-        if (Pending is PendingMove move && !MoveInFlight && CompositorPool.GetIndex(window) == move.Source)
+        if (Pending is PendingMove move && !MoveInFlight && CompositorPool.GetIndex(window) == move.Source
+            && (move.Kind != "adapter" || (WindowAdapters.TryGetValue(window, out var seen) && seen.Value == move.Adapter)))
         {
             Pending = null;
             MigratePendingMove(window, move, "redraw");
