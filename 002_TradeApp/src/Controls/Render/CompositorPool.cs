@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
@@ -114,18 +115,26 @@ internal static class CompositorPool
         // graphics.
         await prepared.ConfigureAwait(true);
 
+        var switchedGraphics = new List<(RenderThreadPool Thread, IPlatformGraphics? Graphics)>();
+        var switchedDevices = new List<RenderThreadPool>();
+
         foreach (var renderThread in pools)
         {
             var graphics = Invoke("GetCompositorGraphics", index) as IPlatformGraphics;
+            var current = renderThread.Graphics ?? AvaloniaLocator.Current.GetService<IPlatformGraphics>();
 
             // A thread switches only when it would render with different graphics and the target
             // adapter differs from the window's current one; one refused switch aborts the move.
-            if (graphics is { } && (renderThread.Graphics
-                    ?? AvaloniaLocator.Current.GetService<IPlatformGraphics>()) != graphics
-                && GetAdapter(index) != GetAdapter(GetIndex(topLevel))
-                && !await renderThread.SwitchGraphicsAsync(graphics).ConfigureAwait(true))
+            if (graphics is { } && current != graphics
+                && GetAdapter(index) != GetAdapter(GetIndex(topLevel)))
             {
-                return false;
+                if (!await renderThread.SwitchGraphicsAsync(graphics).ConfigureAwait(true))
+                {
+                    await RevertAsync(topLevel, switchedGraphics, switchedDevices).ConfigureAwait(true);
+                    return false;
+                }
+
+                switchedGraphics.Add((renderThread, current));
             }
         }
 
@@ -136,10 +145,15 @@ internal static class CompositorPool
             if (renderThread.VulkanDevice != 0
                 && await GetCompositorGpuContextAsync(index).ConfigureAwait(true)
                     is IVulkanPlatformGraphicsContext context
-                && context.Device.Handle.ToInt64() != renderThread.VulkanDevice
-                && !await renderThread.SwitchVulkanDeviceAsync(context).ConfigureAwait(true))
+                && context.Device.Handle.ToInt64() != renderThread.VulkanDevice)
             {
-                return false;
+                if (!await renderThread.SwitchVulkanDeviceAsync(context).ConfigureAwait(true))
+                {
+                    await RevertAsync(topLevel, switchedGraphics, switchedDevices).ConfigureAwait(true);
+                    return false;
+                }
+
+                switchedDevices.Add(renderThread);
             }
         }
 
@@ -147,6 +161,31 @@ internal static class CompositorPool
         Action<TopLevel> publish = InvalidateVisual;
 
         return Invoke("MoveToCompositor", topLevel, index, publish) is true;
+    }
+
+    private static async Task RevertAsync(
+        TopLevel topLevel,
+        List<(RenderThreadPool Thread, IPlatformGraphics? Graphics)> graphics,
+        List<RenderThreadPool> devices)
+    {
+        // Devices return to the window's current compositor context before graphics are restored.
+        if (devices.Count > 0
+            && await GetCompositorGpuContextAsync(GetIndex(topLevel)).ConfigureAwait(true)
+                is IVulkanPlatformGraphicsContext context)
+        {
+            foreach (var renderThread in devices)
+            {
+                await renderThread.SwitchVulkanDeviceAsync(context).ConfigureAwait(true);
+            }
+        }
+
+        foreach (var (renderThread, previous) in graphics)
+        {
+            if (previous is { })
+            {
+                await renderThread.SwitchGraphicsAsync(previous).ConfigureAwait(true);
+            }
+        }
     }
 
     private static async Task<IPlatformGraphicsContext?> GetCompositorGpuContextAsync(int index)
