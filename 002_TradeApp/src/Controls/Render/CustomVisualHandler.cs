@@ -179,8 +179,9 @@ internal sealed class CustomVisualHandler : CompositionCustomVisualHandler
 
         var watch = Watch.ElapsedMilliseconds;
 
-        // Never invalidate more often than every 10 ms.
-        if (watch - LastFrame < 10)
+        // Never invalidate more often than the frame period measured from the compositor's
+        // ticks (4-10 ms).
+        if (watch - LastFrame < CompositorRate.FramePeriodMs)
         {
             metrics?.CompositorDelayed(CompositorDelayReason.MinInterval);
 
