@@ -87,10 +87,10 @@ internal sealed class GpuAtlas : IDisposable
             if (layout is null)
                 return null;
 
-            // A frame is being written into the current swap chain. The new layout waits in
+            // While a frame is being written or still awaits CompleteFrame, the new layout waits in
             // _activeLayout until CompleteFrame applies it, and later regions are placed into it
             // meanwhile.
-            if (_writingTag is null)
+            if (_writingTag is null && _activeLayout is null)
                 Apply(layout);
             else
                 _activeLayout = layout;
