@@ -121,7 +121,7 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 				MessageBox.ButtonsType.YesNo,
 				MessageBox.ConfirmationType.Removing);
 			if (TopLevel.GetTopLevel(this) is Window window && await msgBox.ShowDialog<bool>(window)
-				.ConfigureAwait(false))
+				.ConfigureAwait(true))
 			{
 				ViewModel.RemoveSelectedConnection();
 			}
