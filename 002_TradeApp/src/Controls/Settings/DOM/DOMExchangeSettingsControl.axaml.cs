@@ -323,7 +323,7 @@ public partial class DOMExchangeSettingsControl : UserControl
         var isUkraineLanguage = string.Equals(ProgramCore.Localizer.Language, "uk-UA", StringComparison.Ordinal);
         var isSpanishLanguage = string.Equals(ProgramCore.Localizer.Language, "es-LA", StringComparison.Ordinal);
         var hKnowledgeBaseURL = isUkraineLanguage || isSpanishLanguage
-            ? "https://knowledge-base.example/docs/terminal"
+            ? "https://knowledge-base.example/docs/terminal/"
             : ProgramCore.KnowledgeBaseURL;
 
         HttpUtility.OpenUrl(hKnowledgeBaseURL + "terminal-window-orderbook/volume-lifetime#минимальные-значения-объемов-в-режиме-отображения-времени-жизни-плотности");
