@@ -87,11 +87,12 @@ public partial class GeneralSettingsControl : UserControl
     private void ConfigureUI()
     {
         var fontsList = GetFonts();
+        var savedFont = ViewModel.Font;
         FontComboBox.ItemsSource = fontsList;
 
         // Comparison is ordinal and by directory name; if the saved font is not in the list, the
         // selection stays null.
-        var lastFont = fontsList.Find(x => string.Equals(x.DirName, ViewModel.Font, StringComparison.Ordinal));
+        var lastFont = fontsList.Find(x => string.Equals(x.DirName, savedFont, StringComparison.Ordinal));
         FontComboBox.SelectedItem = lastFont;
 
         LanguageComboBox.ItemsSource = Localizer.AvailableLanguages;
