@@ -210,6 +210,13 @@ internal sealed class SymbolDragDropProcessor(Control owner)
                 }
     
                 ProgramCore.DockingManager.UpdateCursor(Cursor.Default);
+                return;
+            }
+
+            if (window.IsVisible && new Rect(window.ClientSize).Contains(relPoint))
+            {
+                ProgramCore.DockingManager.UpdateCursor(Cursor.Default);
+                return;
             }
         }
         
@@ -219,10 +226,10 @@ internal sealed class SymbolDragDropProcessor(Control owner)
     private void OnPointerReleased(object? sender, PointerReleasedEventArgs a)
     {
         UnsubscribeHandlers();
+        _startPoint = null;
         
         if (IsStratDragging)
         {
-            _startPoint = null;
             IsStratDragging = false;
             
             ProgramCore.DockingManager.UpdateCursor(Cursor.Default);
