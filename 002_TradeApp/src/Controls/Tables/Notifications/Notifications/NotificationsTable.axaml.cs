@@ -132,6 +132,12 @@ internal sealed partial class NotificationsTable : BaseTable
 	/// </remarks>
 	protected override void OnAttachedToVisualTree(VisualTreeAttachmentEventArgs e)
 	{
+		if (DataGrid is not null)
+		{
+			DataGrid.Sorting -= OnDataGridSorting;
+			DataGrid.Sorting += OnDataGridSorting;
+		}
+
 		if (ViewModel is not null)
 		{
 			ViewModel.OnAttachedToVisualTree();
