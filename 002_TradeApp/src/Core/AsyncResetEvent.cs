@@ -100,19 +100,23 @@ public sealed class AsyncResetEvent : IDisposable
             var tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
 
             // Если задан таймаут — создаём связанный CancellationTokenSource и подменяем токен на связанный (auto-cancel по таймауту).
+            CancellationTokenSource? delayCts = null;
+            CancellationTokenSource? linkedCts = null;
+
             if (timeout != null)
             {
                 // The timeout source is linked with the caller token, so either the timeout or the
                 // caller's cancellation ends the wait with false.
-                var delayCts = new CancellationTokenSource(timeout.Value);
+                delayCts = new CancellationTokenSource(timeout.Value);
 
                 // The token is replaced before registration, so the callback below fires on
                 // timeout as well as on the caller's cancellation.
-                ct = CancellationTokenSource.CreateLinkedTokenSource(delayCts.Token, ct).Token;
+                linkedCts = CancellationTokenSource.CreateLinkedTokenSource(delayCts.Token, ct);
+                ct = linkedCts.Token;
             }
 
             // Регистрируем колбэк на отмену токена: при отмене — завершаем ожидание результатом false и очищаем очередь от этой задачи.
-            ct.Register(() =>
+            var registration = ct.Register(() =>
             {
                 // The queue is rebuilt without this waiter under the same lock that Set uses;
                 // TrySetResult keeps a waiter that Set already completed from being completed
@@ -123,9 +127,21 @@ public sealed class AsyncResetEvent : IDisposable
                     tcs.TrySetResult(false);
 
                     // Удаляем данную задачу из очереди ожидания.
-                    _tasks = new Queue<TaskCompletionSource<bool>>(_tasks.Where(i => !ReferenceEquals(i, tcs)));
+                    var rest = _tasks.Where(i => !ReferenceEquals(i, tcs)).ToList();
+                    _tasks.Clear();
+                    foreach (var item in rest)
+                    {
+                        _tasks.Enqueue(item);
+                    }
                 }
             });
+
+            _ = tcs.Task.ContinueWith(t =>
+            {
+                registration.Dispose();
+                linkedCts?.Dispose();
+                delayCts?.Dispose();
+            }, TaskScheduler.Default);
 
             // Добавляем задачу в очередь ожидающих.
             _tasks.Enqueue(tcs);
