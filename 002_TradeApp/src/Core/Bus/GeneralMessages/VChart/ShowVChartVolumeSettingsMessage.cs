@@ -34,11 +34,17 @@ internal sealed class ShowVChartVolumeSettingsMessage
             var windows = ProgramCore.IsMacOS ? ProgramCore.DockingManager.GetMainWindows() : [];
             if (ProgramCore.IsMacOS)
                 foreach (InputElement w in windows) w.IsEnabled = false;
-            await _dialog.ShowDialog(_parent).ConfigureAwait(true);
-            // Runs before the windows are re-enabled; if it throws, they stay disabled.
-            _indicator.UpdateAll();
-            if (ProgramCore.IsMacOS)
-                foreach (InputElement w in windows) w.IsEnabled = true;
+            try
+            {
+                await _dialog.ShowDialog(_parent).ConfigureAwait(true);
+                // Runs before the windows are re-enabled; they are re-enabled even if it throws.
+                _indicator.UpdateAll();
+            }
+            finally
+            {
+                if (ProgramCore.IsMacOS)
+                    foreach (InputElement w in windows) w.IsEnabled = true;
+            }
         }
         catch (Exception ex) { ProgramCore.LogManager.Logging(AppNotification.AvaloniaException, ex); }
     }
