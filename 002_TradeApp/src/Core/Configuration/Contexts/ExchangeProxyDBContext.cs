@@ -14,6 +14,8 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
+using Microsoft.EntityFrameworkCore.ChangeTracking;
+using Microsoft.EntityFrameworkCore.ValueGeneration;
 using static TradeApp.Core.ProgramCore;
 using System.IO;
 
@@ -47,7 +49,15 @@ namespace TradeApp.Core.Configuration.Contexts
         {
             modelBuilder.Entity<ExchangeProxy>()
                .Property(e => e.ID)
-               .HasDefaultValue(GuidUtility.GenerateNotCryptoQualityGuid());
+               .HasDefaultValue(GuidUtility.GenerateNotCryptoQualityGuid())
+               .HasValueGenerator<ProxyIdGenerator>();
+        }
+
+        private sealed class ProxyIdGenerator : ValueGenerator
+        {
+            public override bool GeneratesTemporaryValues => false;
+
+            protected override object NextValue(EntityEntry entry) => GuidUtility.GenerateNotCryptoQualityGuid();
         }
     }
 }
