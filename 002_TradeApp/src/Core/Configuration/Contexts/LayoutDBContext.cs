@@ -70,8 +70,8 @@ internal sealed class LayoutDBContext : DbContext
                 _windowConfig[s.ID] = s;
             }
         };
-        // Detaching a setting drops it from the map, so a Find after detach gives null instead of
-        // the detached object.
+        // Detaching a setting drops it from the map, so a Find after detach queries the database
+        // instead of returning the detached object.
         ChangeTracker.StateChanged += (_, e) =>
         {
             if (e.NewState == EntityState.Detached && e.Entry.Entity is DBSettingItem s)
@@ -97,7 +97,7 @@ internal sealed class LayoutDBContext : DbContext
         {
             return _windowConfig.TryGetValue(key, out var cached)
                 ? (TEntity)(object)cached
-                : null;
+                : base.Find<TEntity>(keyValues);
         }
         return base.Find<TEntity>(keyValues);
     }
