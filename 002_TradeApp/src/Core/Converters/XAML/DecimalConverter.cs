@@ -41,8 +41,9 @@ internal sealed class DecimalConverter : IValueConverter
 
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
     {
-        // Parsing uses the binding culture, unlike Convert. Text that does not parse gives null.
-        if (value is string s && decimal.TryParse(s, System.Globalization.NumberStyles.Any, culture, out var d))
+        // Parsing uses the same culture as Convert when a format is given, else the binding culture. Text that does not parse gives null.
+        var parseCulture = string.IsNullOrWhiteSpace(parameter?.ToString()) ? culture : Braroro.Utils.NumericUtility.InvariantCultureInfo;
+        if (value is string s && decimal.TryParse(s, System.Globalization.NumberStyles.Any, parseCulture, out var d))
             return d;
         if (value is decimal) return value;
         return null;
