@@ -32,7 +32,7 @@ internal sealed class WalAndSynchronousInterceptor : DbConnectionInterceptor
     /// Asks for WAL journaling with full sync on each SQLite connection. Other providers pass to
     /// the base unchanged.
     /// </summary>
-    public override async ValueTask<InterceptionResult> ConnectionOpeningAsync(DbConnection connection, ConnectionEventData eventData, InterceptionResult result, CancellationToken cancellationToken = default)
+    public override async Task ConnectionOpenedAsync(DbConnection connection, ConnectionEndEventData eventData, CancellationToken cancellationToken = default)
     {
         if (connection is SqliteConnection sqliteConnection) 
         {
@@ -44,6 +44,6 @@ internal sealed class WalAndSynchronousInterceptor : DbConnectionInterceptor
             await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
         }
 
-        return await base.ConnectionOpeningAsync(connection, eventData, result, cancellationToken).ConfigureAwait(false);
+        await base.ConnectionOpenedAsync(connection, eventData, cancellationToken).ConfigureAwait(false);
     }
 }
