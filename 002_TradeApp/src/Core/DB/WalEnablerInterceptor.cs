@@ -18,9 +18,11 @@ internal sealed class WalEnablerInterceptor : DbConnectionInterceptor
     {
         if (connection is SqliteConnection sqliteConnection) 
         {
+            await sqliteConnection.OpenAsync(cancellationToken).ConfigureAwait(false);
             await using SqliteCommand command = sqliteConnection.CreateCommand();
             command.CommandText = "PRAGMA journal_mode=WAL;";
             await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
+            return InterceptionResult.Suppress();
         }
 
         return await base.ConnectionOpeningAsync(connection, eventData, result, cancellationToken).ConfigureAwait(false);
