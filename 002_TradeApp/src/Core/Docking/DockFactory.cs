@@ -1488,6 +1488,9 @@ internal sealed class DockFactory : Factory, IDisposable
         SetDataIdAndRemoveLinks(newTab, dockableData!, ref linkDictionary);
         ResetDataIdAndRemoveLinks(dockableData!, linkDictionary);
 
+        if (firstDockable is not null)
+            GoToChildrens(firstDockable, newTab);
+
         this.SetActiveDockable(newTab);
         this.SetFocusedDockable(documentDockData, newTab);
 
