@@ -566,8 +566,8 @@ namespace TradeApp.Core.HotKeys
                 KeyCode.VcTab => Key.Tab,
                 KeyCode.VcCapsLock => Key.CapsLock,
                 KeyCode.VcOpenBracket => Key.OemOpenBrackets,
-                KeyCode.VcBackslash => Key.OemCloseBrackets,
-                KeyCode.VcCloseBracket => Key.OemPipe,
+                KeyCode.VcBackslash => Key.OemPipe,
+                KeyCode.VcCloseBracket => Key.OemCloseBrackets,
                 KeyCode.VcSemicolon => Key.OemSemicolon,
                 KeyCode.VcQuote => Key.OemQuotes,
                 KeyCode.VcEnter => Key.Enter,
@@ -652,6 +652,7 @@ namespace TradeApp.Core.HotKeys
                 // Detaching here means a cancelled hook can no longer feed the channel.
                 poolHook.KeyPressed -= OnHookKeyPressed;
                 poolHook.KeyReleased -= OnHookKeyReleased;
+                poolHook.Dispose();
                 // The field is cleared before disposal so Dispose and a restart see null rather
                 // than a disposed source.
                 var cancellation = _hookCancellation;
@@ -682,8 +683,12 @@ namespace TradeApp.Core.HotKeys
             finally
             {
                 // Completing the writer is permanent. After this, TryWrite fails and later hook
-                // events are dropped for this instance.
-                _ = _hookEvents.Writer.TryComplete();
+                // events are dropped for this instance. A cancelled reader leaves the channel open
+                // so a restarted hook can reuse it.
+                if (!token.IsCancellationRequested)
+                {
+                    _ = _hookEvents.Writer.TryComplete();
+                }
             }
         }
         private void OnHookKeyDown(KeyboardHookEventArgs args)
