@@ -684,7 +684,8 @@ internal static class ProgramCore
 
         var desktop = Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime;
         IsShutdown = true;
-        desktop.TryShutdown();
+        if (!desktop.TryShutdown())
+            IsShutdown = false;
     }
 
     internal static void RestartApplication(List<string> args)
@@ -731,6 +732,12 @@ internal static class ProgramCore
         // Here shutdown is requested before the new process is started.
         IsRestarting = true;
         ShutdownApplication();
+        if (!IsShutdown)
+        {
+            IsRestarting = false;
+            return;
+        }
+
         Process.Start(Environment.ProcessPath, args);
     }
 
