@@ -411,12 +411,14 @@ namespace TradeApp.Core.SoundNotifications
             IEnumerable<Uri> uris = AssetLoader.GetAssets(new Uri(SystemSoundsAssetPath), null);
             foreach (Uri uri in uris)
             {
-                // Unlike the default copy, this name is not unescaped, so the existence check and
-                // the written file use the encoded segment.
+                // As in the default copy, the segment is unescaped, so the existence check and
+                // the written file use the real name.
                 string fileName = uri.Segments.LastOrDefault();
 
                 if (string.IsNullOrWhiteSpace(fileName))
                     continue;
+
+                fileName = Uri.UnescapeDataString(fileName);
 
                 using Stream sourceStream = AssetLoader.Open(uri, null);
                 string systemFilePath = Path.Combine(systemSoundsPath, fileName);
