@@ -101,7 +101,9 @@ internal sealed class WindowsPlayer : SoundPlayerBase
         {
             lock (PlaybackSync)
             {
+                var wasSpecialPlaying = IsSpecialPlaying;
                 IsSpecialPlaying = false;
+                if (wasSpecialPlaying) StopSpecialPlayback();
                 // Stopping only affects MCI playback this instance owns. Another player's sound is
                 // left running.
                 if (!ReferenceEquals(MciOwner, this)) return;
