@@ -81,6 +81,10 @@ internal sealed class UpdateManager
 
                     _ = process.Start();
                     process.WaitForExit();
+                    if (process.ExitCode != 0)
+                    {
+                        throw new InvalidOperationException($"Installer exited with code {process.ExitCode}");
+                    }
 
                     File.Delete(UpdateFile);
                     break;
