@@ -70,6 +70,8 @@ public sealed class UserNotificationsManager : IDisposable
         else if (_control is not null)
             _control.Control.PropertyChanged -= control_PropertyChanged;
 
+        // Queued notifications are dropped, so a handler polling for a hidden host stops.
+        _notificationQueue.Clear();
         _poolLock.Dispose();
         GC.SuppressFinalize(this);
     }
@@ -146,19 +148,21 @@ public sealed class UserNotificationsManager : IDisposable
     /// </summary>
     private async void HandleNotificationQueue()
     {
+        if (_notificationQueue.IsEmpty) return;
+
+        // While the host is hidden, the notification stays queued and the handler polls again
+        // after a short delay. It keeps polling only while the queue still has items.
+        if (!IsHostVisible())
+        {
+            DispatcherTimer.RunOnce(HandleNotificationQueue, TimeSpan.FromMilliseconds(250));
+            return;
+        }
+
         var notification = DequeueUserNotification();
         if (notification is null) return;
 
         // Makes room before the new window is added, so the pool never grows past five.
         LimitPoolCount();
-
-        // While the host is hidden, the dequeued notification is dropped and the handler re-posts
-        // itself. It keeps polling only while the queue still has items.
-        if (!IsHostVisible())
-        {
-            Dispatcher.UIThread.Post(HandleNotificationQueue);
-            return;
-        }
 
         var notificationWindow = _control is null ? new NotificationWindow(_window, notification) : new NotificationWindow(_control, notification);
         
