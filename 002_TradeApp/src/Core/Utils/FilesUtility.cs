@@ -73,9 +73,8 @@ namespace TradeApp.Core.Utils
 			try
 			{
 				// The entry is made from a copy so a file held open elsewhere can still be read.
-				// Without throwOnError a fixed name is reused, so a leftover copy makes File.Copy
-				// fail on the next call.
-				tempFilePath = Path.Combine(SavingManager.SettingsPath, throwOnError ? Guid.NewGuid().ToString("N") + ".tmp" : "tempCopy");
+				// Each call uses its own copy name.
+				tempFilePath = Path.Combine(SavingManager.SettingsPath, Guid.NewGuid().ToString("N") + ".tmp");
 
 				File.Copy(filePath, tempFilePath);
 
@@ -94,7 +93,7 @@ namespace TradeApp.Core.Utils
 			{
 				// Removes the copy when a step after File.Copy failed. Deleting a missing file
 				// does nothing.
-				if(throwOnError && tempFilePath is not null)
+				if(tempFilePath is not null)
 					File.Delete(tempFilePath);
 			}
 		}
