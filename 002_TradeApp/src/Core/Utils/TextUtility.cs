@@ -538,7 +538,13 @@ internal static class TextUtility
             return Math.Floor(value / 1000) * 1000;
         if (absValue < 1000000)
             return Math.Floor(value / 1000) * 1000;
-        return Math.Floor(value / 100000) * 100000;
+        if (absValue < 10000000)
+            return Math.Floor(value / 100000) * 100000;
+        if (absValue < 1000000000)
+            return Math.Floor(value / 1000000) * 1000000;
+        if (absValue < 10000000000)
+            return Math.Floor(value / 100000000) * 100000000;
+        return Math.Floor(value / 1000000000) * 1000000000;
     }
 
     internal sealed class TextSettings
