@@ -182,7 +182,7 @@ namespace TradeApp.Core.Voices
             {
                 // A null source means the utterance was already stopped or replaced; completion
                 // events from cancellations are ignored here.
-                if (_playCompletionSource is null) return;
+                if (_playCompletionSource is null || e.Cancelled) return;
                 _playCompletionSource.TrySetResult(true);
                 _playCompletionSource = null;
                 callbackToInvoke = _finishedCallback;
