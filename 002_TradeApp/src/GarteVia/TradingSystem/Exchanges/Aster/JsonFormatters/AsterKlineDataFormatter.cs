@@ -115,6 +115,7 @@ internal sealed class AsterKlineDataFormatter : ICustomJsonFormatter<AsterKlineD
         }
         catch (JsonParserException)
         {
+            throw;
         }
 
         return result;
