@@ -242,6 +242,7 @@ namespace TradeApp.Models.Configuration.App
                                 new DBSettingItem(GetPropertyID(nameof(TradingViewOiStyle)), TradingViewOiStyle),
                                 new DBSettingItem(GetPropertyID(nameof(OpenInterestMeasures)), JsonSerializer.Generic.Utf16.Serialize(OpenInterestMeasures)),
                                 new DBSettingItem(GetPropertyID(nameof(ShowPriceChangesInTab)), ShowPriceChangesInTab.ToString()),
+                                new DBSettingItem(GetPropertyID(nameof(ShowVolumeInTab)), ShowVolumeInTab.ToString()),
                                 new DBSettingItem(GetPropertyID(nameof(PnlSettings)), DBSettingItemBase.ToString(PnlSettings)),
                                 new DBSettingItem(GetPropertyID(nameof(ShowExchangeIconInTab)), ShowExchangeIconInTab.ToString()),
                                 new DBSettingItem(GetPropertyID(nameof(ChartType)), ChartType.ToString(CultureInfo.InvariantCulture)),
@@ -405,6 +406,9 @@ namespace TradeApp.Models.Configuration.App
 
                 item = context.Find<DBSettingItem>(GetPropertyID(nameof(ShowPriceChangesInTab)));
                 ShowPriceChangesInTab = item != null && bool.TryParse(item.Data, out value) ? value : true;
+
+                item = context.Find<DBSettingItem>(GetPropertyID(nameof(ShowVolumeInTab)));
+                ShowVolumeInTab = item != null && bool.TryParse(item.Data, out value) ? value : true;
 
                 item = context.Find<DBSettingItem>(GetPropertyID(nameof(PnlSettings)));
                 // A missing row gives the default PnL columns. A fresh list is built so edits
