@@ -52,7 +52,7 @@ internal sealed class OpenInterestSettings : IIndicatorSettings, INotifyProperty
     // ReSharper disable once InconsistentNaming
     private static bool _showLabels = true;
 
-    private static IndicatorDisplayMode _displayMode;
+    private static IndicatorDisplayMode _displayMode = IndicatorDisplayMode.Candles;
 
     public event PropertyChangedEventHandler PropertyChanged;
     public event PropertyChangedEventHandler OpeninterestSubscribeChanged;
@@ -94,7 +94,6 @@ internal sealed class OpenInterestSettings : IIndicatorSettings, INotifyProperty
         _upWickColor = DefaultUpWickColor;
         _downWickColor = DefaultDownWickColor;
         _measureUnit = Measure.Coin;
-        _displayMode = IndicatorDisplayMode.Candles;
         _exchanges = [];
         _noData = true;
 
