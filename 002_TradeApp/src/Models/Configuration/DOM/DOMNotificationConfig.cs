@@ -493,11 +493,11 @@ internal sealed class DOMNotificationConfig
     public void CopyFrom(DOMNotificationConfig source)
     {
         // Fields are assigned directly before the property setters run, so the thresholds below
-        // rescale with the source's exponents. Copying the exponents does not by itself refresh
-        // the existing scaled values. Those values change only when a threshold differs from the
-        // current one.
+        // rescale with the source's exponents. The existing scaled values are refreshed with the
+        // copied exponents right after they are assigned.
         minStepExponent = source.minStepExponent;
         minVolumeExponent = source.minVolumeExponent;
+        UpdateLongValue(minStepExponent, (byte)(minVolumeExponent - minStepExponent));
         //Large volume
         LargeVolumeSelectedSound = source.LargeVolumeSelectedSound;
         LargeVolumeCustomVoiceText = source.LargeVolumeCustomVoiceText;
