@@ -458,8 +458,9 @@ namespace TradeApp.Models.Configuration.DOM
                         domUserConfig.TradingConfig.MigrateAutoTakeStopModes();
                     }
 
-                    // Stamped after the steps so a loaded config is not upgraded again.
-                    domUserConfig.JsonVersion = 7;
+                    // Stamped 6 after the steps so a loaded config is not upgraded again; the
+                    // trading flags step in ApplyUndefinedTradingConfigFlags then stamps 7.
+                    domUserConfig.JsonVersion = domUserConfig.JsonVersion < 7 ? 6 : 7;
                 }
             }
             catch (Exception ex)
