@@ -47,10 +47,9 @@ internal readonly struct NotificationSettings
 		ErrorCode = errorCode ?? source.ErrorCode;
 		Symbol = symbol ?? source.Symbol;
 
-		// Host and Expiration are not copied from the source, so every With call except WithHost
-		// drops the host and every With call except WithExpiration drops the expiration.
-		Host = host;
-		Expiration = expiration;
+		// Host and Expiration are kept from the source unless a new value is given.
+		Host = host ?? source.Host;
+		Expiration = expiration ?? source.Expiration;
 	}
 
 	#pragma warning disable SA1600
