@@ -111,7 +111,7 @@ public sealed record BraroroPriceLevelConfig
 
         // The date is read as UTC whatever its Kind. The same instant becomes LevelDate, so
         // Timestamp and LevelDate agree at construction.
-        Timestamp = new DateTimeOffset(date, TimeSpan.Zero).ToUnixTimeMilliseconds();
+        Timestamp = new DateTimeOffset(DateTime.SpecifyKind(date, DateTimeKind.Utc), TimeSpan.Zero).ToUnixTimeMilliseconds();
 
         Symbol = level.SymbolName;
 
