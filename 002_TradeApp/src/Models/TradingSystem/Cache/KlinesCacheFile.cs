@@ -504,14 +504,20 @@ internal sealed class KlinesCacheFile : IDisposable
                 }
 
                 // The file is padded back to the default size when the live data is smaller.
-                // Otherwise it keeps exactly the length of the live records.
+                // Otherwise it is extended by one default size beyond the live records.
                 if (currentOffset < maxFileSize)
                 {
                     var remainingSpace = new byte[maxFileSize - currentOffset];
                     fs.Write(remainingSpace, 0, remainingSpace.Length);
                 }
+                else
+                {
+                    var extraSpace = new byte[maxFileSize];
+                    fs.Write(extraSpace, 0, extraSpace.Length);
+                }
 
                 fs.Flush(true);
+                fs.Dispose();
 
                 // The mapping must be released before File.Copy can replace the mapped file.
                 _accessor.Dispose();
