@@ -28,8 +28,8 @@ internal sealed record BinanceTrade : BinanceSocketMessage, IAppDataSymbolConver
     public DateTime TradeTime { get; set; }
 
     /// <summary>
-    /// True when the buyer was the maker, which makes the seller the aggressor; Convert still maps
-    /// true to a buy tick.
+    /// True when the buyer was the maker, which makes the seller the aggressor; Convert maps
+    /// true to a sell tick.
     /// </summary>
     [DataMember(Name = "m")]
     public bool IsBuyerMarketMaker { get; set; }
@@ -45,6 +45,6 @@ internal sealed record BinanceTrade : BinanceSocketMessage, IAppDataSymbolConver
         long priceLong = NumericUtility.ParseLongFromDecimal(Price, symbol.TickSizeCount);
         long quantityLong = NumericUtility.ParseLongFromDecimal(Quantity, symbol.StepSizeCount);
 
-        return new Tick(symbol, priceLong, quantityLong, TradeTime, IsBuyerMarketMaker ? OrderSide.Buy : OrderSide.Sell);
+        return new Tick(symbol, priceLong, quantityLong, TradeTime, IsBuyerMarketMaker ? OrderSide.Sell : OrderSide.Buy);
     }
 }
