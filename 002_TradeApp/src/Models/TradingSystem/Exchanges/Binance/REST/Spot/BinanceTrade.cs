@@ -55,13 +55,13 @@ internal sealed record BinanceTrade : BinanceSocketMessage, IAppDataSymbolConver
         long price = NumericUtility.ParseLongFromDecimal(Price, symbol.TickSizeCount);
         long quantity = NumericUtility.ParseLongFromDecimal(Quantity, symbol.StepSizeCount);
 
-        // When the buyer is the maker, this maps to Buy. An empty Price or Quantity, which is the
+        // When the buyer is the maker, this maps to Sell. An empty Price or Quantity, which is the
         // default, is passed straight to the parser.
         return new Tick(
             symbol,
             price,
             quantity,
             TradeTime,
-            IsBuyerMarketMaker ? OrderSide.Buy : OrderSide.Sell);
+            IsBuyerMarketMaker ? OrderSide.Sell : OrderSide.Buy);
     }
 }
