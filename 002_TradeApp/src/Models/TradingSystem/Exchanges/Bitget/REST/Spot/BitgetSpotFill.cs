@@ -58,10 +58,16 @@ internal sealed record BitgetSpotFill : BitgetFillMessage
 	public override decimal Quantity { get; set; }
 
 	/// <summary>
-	/// Gets the fee detail for this fill.
+	/// Gets or sets the fee detail for this fill, as the payload holds it.
 	/// </summary>
 	[DataMember(Name = "feeDetail")]
-	public override BitgetFeeDetailMessage FeeDetail { get; } = null!;
+	public BitgetFeeDetailMessage? StoredFeeDetail { get; set; }
+
+	/// <summary>
+	/// Gets the fee detail for this fill.
+	/// </summary>
+	[IgnoreDataMember]
+	public override BitgetFeeDetailMessage? FeeDetail => StoredFeeDetail;
 
 	/// <summary>
 	/// Gets or sets the fill creation time.
