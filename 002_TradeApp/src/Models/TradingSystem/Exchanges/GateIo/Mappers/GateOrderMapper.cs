@@ -157,8 +157,9 @@ internal static class GateOrderMapper
             gateOrder.Order.Price,
             orderQuantity,
             gateOrder.Trigger.Price);
-        // The side comes from the trigger rule: rule 1 means Buy, and any other value means Sell.
-        OrderSide side = gateOrder.Trigger.Rule == 1 ? OrderSide.Buy : OrderSide.Sell;
+        // The quantity sign gives the side; a close-position order has no size, so its trigger
+        // rule does (rule 1 means Buy).
+        OrderSide side = orderQuantity > 0 || orderQuantity == 0 && gateOrder.Trigger.Rule == 1 ? OrderSide.Buy : OrderSide.Sell;
 
         Order order = new Order(orderText, symbol, type, side, gateOrder.CreateTime)
         {
