@@ -64,4 +64,16 @@ public static class JsonSerializer
             }
         }
     }
+
+    /// <summary>Writes a value as its runtime type, so a derived type's members are written too.</summary>
+    public static class NonGeneric
+    {
+        public static class Utf16
+        {
+            public static string Serialize(object input) =>
+                (string)typeof(Generic.Utf16).GetMethods()
+                    .First(method => method.Name == nameof(Generic.Utf16.Serialize) && method.GetGenericArguments().Length == 1)
+                    .MakeGenericMethod(input.GetType()).Invoke(null, [input])!;
+        }
+    }
 }

@@ -38,7 +38,7 @@ namespace TradeApp.Models.TradingSystem.Exchanges.GateIo.Socket
         /// Serialized again on every read. Changes made after construction are therefore reflected.
         /// </summary>
         [IgnoreDataMember]
-        public string RequestStr => JsonSerializer.Generic.Utf16.Serialize(this);
+        public string RequestStr => JsonSerializer.NonGeneric.Utf16.Serialize(this);
 
         public GateIoSocketRequest() { }
         /// <summary>
