@@ -84,10 +84,10 @@ internal static class HyperliquidOrderBookMapper
         if (source.Length == 0)
             return target;
 
-        // The first price is scaled and then converted back to a real price before it is used to
-        // refresh the tick size, before the loop scales every level.
-        var firstPrice = source[0].Price.ToScaled(symbol.TickSizeCount);
-        HyperliquidMarketDataProviderHelper.TryUpdateSymbolTickSize(symbol, symbol.GetRealPrice(firstPrice));
+        // The first price is used unscaled to refresh the tick size, before the loop scales every
+        // level.
+        var firstPrice = source[0].Price;
+        HyperliquidMarketDataProviderHelper.TryUpdateSymbolTickSize(symbol, (decimal)firstPrice.Value / NumericUtility.Pow10(firstPrice.Decimals));
 
         for (var i = 0; i < source.Length; i++)
         {
