@@ -14,6 +14,7 @@ namespace TradeApp.Models.TradingSystem.Exchanges.Hyperliquid.REST;
 [SuppressMessage("ReSharper", "RedundantNameQualifier")]
 [SuppressMessage("ReSharper", "SuggestVarOrType_SimpleTypes")]
 [SuppressMessage("ReSharper", "InheritdocConsiderUsage")]
+[DataContract]
 internal sealed class HyperliquidOrderResult : IEquatable<HyperliquidOrderResult>
 {
     #region Properties
