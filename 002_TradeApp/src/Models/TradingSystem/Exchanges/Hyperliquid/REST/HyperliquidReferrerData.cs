@@ -15,6 +15,7 @@ namespace TradeApp.Models.TradingSystem.Exchanges.Hyperliquid.REST;
 [SuppressMessage("ReSharper", "RedundantNameQualifier")]
 [SuppressMessage("ReSharper", "SuggestVarOrType_SimpleTypes")]
 [SuppressMessage("ReSharper", "InheritdocConsiderUsage")]
+[DataContract]
 internal sealed class HyperliquidReferrerData : IEquatable<HyperliquidReferrerData>
 {
     #region Properties
