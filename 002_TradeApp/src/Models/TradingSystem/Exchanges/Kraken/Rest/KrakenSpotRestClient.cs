@@ -218,13 +218,14 @@ internal sealed class KrakenSpotRestClient : RestClientPrivateBase
         if (error != null)
             return (null, error);
 
-        var tradesResponse = await response.Content.ReadFromJsonAsync<KrakenResponse<Dictionary<string, string[][]>>>(cancellationToken: token).ConfigureAwait(false) ??
+        var tradesResponse = await response.Content.ReadFromJsonAsync<KrakenResponse<Dictionary<string, JsonElement>>>(cancellationToken: token).ConfigureAwait(false) ??
                              throw new ArgumentException("Trades response is empty.");
 
         if (tradesResponse.Error.Count > 0)
             return (null, new Error(-1, string.Join(" | ", tradesResponse.Error)));
 
-        var trades = tradesResponse.Result![marketSymbolName];
+        var trades = tradesResponse.Result![marketSymbolName].EnumerateArray()
+            .Select(row => row.EnumerateArray().Select(field => field.ToString()).ToArray()).ToArray();
 
         // Trade fields come as strings with '.' as the decimal separator; it is swapped for the
         // local separator before decimal.Parse so parsing works under any culture.
