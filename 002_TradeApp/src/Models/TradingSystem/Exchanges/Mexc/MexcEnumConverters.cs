@@ -66,16 +66,16 @@ internal static class MexcEnumConverters
         };
         
     /// <summary>
-    /// Partially filled and partially cancelled orders still count as open; unlisted statuses
+    /// Partially filled orders still count as open, partially cancelled ones as cancelled; unlisted statuses
     /// become None.
     /// </summary>
     internal static SystemOrderStatus ConvertOrderStatus(MexcOrderStatus mexcStatus) =>
         mexcStatus switch
         {
-            MexcOrderStatus.NEW or MexcOrderStatus.PARTIALLY_FILLED or MexcOrderStatus.PARTIALLY_CANCELED =>
+            MexcOrderStatus.NEW or MexcOrderStatus.PARTIALLY_FILLED =>
                 SystemOrderStatus.Open,
             MexcOrderStatus.FILLED => SystemOrderStatus.Filled,
-            MexcOrderStatus.CANCELED => SystemOrderStatus.Cancelled,
+            MexcOrderStatus.CANCELED or MexcOrderStatus.PARTIALLY_CANCELED => SystemOrderStatus.Cancelled,
             _ => SystemOrderStatus.None
         };
 
