@@ -59,6 +59,7 @@ internal sealed class PropBraroroTcpConnection : IPropBraroroTcpConnection, Trad
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(
                 cancellationToken,
                 this.shutdownCancellation.Token);
+            timeout.CancelAfter(ConnectTimeout);
             await connectingClient.ConnectAsync(host, port, timeout.Token).ConfigureAwait(false);
             this.client = connectingClient;
             this.stream = connectingClient.GetStream();
@@ -170,6 +171,10 @@ internal sealed class PropBraroroTcpConnection : IPropBraroroTcpConnection, Trad
         await this.sendLock.WaitAsync(cancellationToken).ConfigureAwait(false);
         try {
             await PropBraroroFramedStream.WriteAsync(currentStream, payload, cancellationToken).ConfigureAwait(false);
+        } catch (OperationCanceledException exception) when (cancellationToken.IsCancellationRequested) {
+            // A write cut short may leave a partial frame on the wire, so the link cannot be reused.
+            await this.FailForLocalShutdownAsync(exception).ConfigureAwait(false);
+            throw;
         } finally {
             this.sendLock.Release();
         }
