@@ -358,9 +358,9 @@ internal sealed class PriceLevelsStorage : IEnumerable<PriceLevel>, IDBData, IDi
             ProgramCore.BusService.SendMessage(this, typeof(IPriceLevelListener), new PriceLevelsMessage(PriceLevelActionType.Remove, _symbol, removedLevels));
         }
 
-        // Clear always unsubscribes, even when it removes only one type and active levels of
-        // another type remain.
-        Unsubscribe();
+        // Clear unsubscribes only when no active levels remain.
+        if (!HasActiveLevels())
+            Unsubscribe();
     }
 
     public Task ApplyNewTickAsync(Tick tick)
