@@ -682,8 +682,8 @@ namespace TradeApp.Models.TradingSystem
         public Decimal GetUSDFromLots(Decimal lots)
         {
             var bestAsk = OrderBook.BestAsk;
-            var priceInUSD = lots * bestAsk;
-            return AdjustQuantityByStepSize(priceInUSD);
+            var priceInUSD = lots * GetRealPrice(bestAsk);
+            return priceInUSD;
         }
         
         public long GetLongQuantity(Decimal quantity)
