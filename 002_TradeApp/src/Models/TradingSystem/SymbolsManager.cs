@@ -632,11 +632,12 @@ internal sealed class SymbolsManager : IAsyncDisposable
 	{
 		// Connect blocks until its own loop ends. That happens only when the token source is
 		// cancelled or set to null.
-		while (_cancelTokenSource != null && !_cancelTokenSource.Token.IsCancellationRequested)
+		CancellationTokenSource? cts = _cancelTokenSource;
+		while (cts != null && !cts.IsCancellationRequested && ReferenceEquals(cts, _cancelTokenSource))
 		{
 			Connect().Wait();
 
-			if (_cancelTokenSource != null && !_cancelTokenSource.Token.IsCancellationRequested)
+			if (ReferenceEquals(cts, _cancelTokenSource) && !cts.IsCancellationRequested)
 			{
 				ProgramCore.LogManager.Logging(AppNotification.SymbolsManagerConnectionException, exception: null);
 			}
@@ -645,6 +646,7 @@ internal sealed class SymbolsManager : IAsyncDisposable
 
 	private async Task Connect()
 	{
+		CancellationTokenSource? cts = _cancelTokenSource;
 		try
 		{
 			string currentServer;
@@ -652,7 +654,7 @@ internal sealed class SymbolsManager : IAsyncDisposable
 			// The buffer collects type 0 packets until a type 3 message applies them.
 			this.__symbols = new List<Braroro.Symbol>(24576);
 
-			while (_cancelTokenSource != null && !_cancelTokenSource.Token.IsCancellationRequested)
+			while (cts != null && !cts.IsCancellationRequested)
 			{
 				GrpcChannel? currentChannel = null;
 				try
@@ -684,12 +686,12 @@ internal sealed class SymbolsManager : IAsyncDisposable
 					// Each new stream starts with an empty buffer, so a partial snapshot from a
 					// dropped stream is never applied.
 					this.__symbols!.Clear();
-					while (_cancelTokenSource != null && !_cancelTokenSource.Token.IsCancellationRequested)
+					while (!cts.IsCancellationRequested)
 					{
 						// If no message arrives within 20 seconds, MoveNext is cancelled. This
 						// counts as a failure, and the next server is tried.
 						using var streamCts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-						using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(_cancelTokenSource.Token, streamCts.Token);
+						using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(cts.Token, streamCts.Token);
 
 						bool hasNext = await responseStream.MoveNext(linkedCts.Token).ConfigureAwait(false);
 						if (!hasNext)
@@ -753,8 +755,8 @@ internal sealed class SymbolsManager : IAsyncDisposable
 		finally
 		{
 			// Clearing the source here ends the outer loop in RunSymbolsConnectionLoop.
-			_cancelTokenSource?.Dispose();
-			_cancelTokenSource = null;
+			cts?.Dispose();
+			Interlocked.CompareExchange(ref _cancelTokenSource, null, cts);
 			ProgramCore.LogManager.Logging(AppNotification.SymbolsManagerConnectionEnd, exception: null);
 		}
 	}
