@@ -91,6 +91,8 @@ namespace TradeApp.Models.TradingSystem
 			var clone = new Volume(Order, IsUSD, Value!.Value, IsActive, IsLocked);
 			clone.symbolPriceDecimals = symbolPriceDecimals;
 			clone.symbolQuantityDecimals = symbolQuantityDecimals;
+			clone.QuantityLong = QuantityLong;
+			clone.PriceLong = PriceLong;
 			return clone;
 		}
 	}
