@@ -18,7 +18,7 @@ namespace TradeApp.Models.TradingSystem.VolumeDensity;
 
 /// <summary>
 /// Fetches density-lifetime snapshots over gRPC, trying the last address that answered before the
-/// configured list; keeps one channel at a time.
+/// configured list; keeps one channel per address.
 /// </summary>
 internal sealed class DensityLifetimeClient : IDisposable
 {
@@ -29,6 +29,7 @@ internal sealed class DensityLifetimeClient : IDisposable
 
     private readonly HttpClient _httpClient;
     private readonly object _syncRoot = new();
+    private readonly Dictionary<string, GrpcChannel> _retiredChannels = new(StringComparer.OrdinalIgnoreCase);
     private GrpcChannel? _channel;
     private DensityLifetimeProtoClient? _protoClient;
     private string? _channelAddress;
@@ -167,6 +168,9 @@ internal sealed class DensityLifetimeClient : IDisposable
         {
             _channel?.Dispose();
             _channel = null;
+            foreach (var retired in _retiredChannels.Values)
+                retired.Dispose();
+            _retiredChannels.Clear();
             _protoClient = null;
             _channelAddress = null;
             _preferredAddress = null;
@@ -214,8 +218,8 @@ internal sealed class DensityLifetimeClient : IDisposable
     }
 
     /// <summary>
-    /// Returns the cached client when the address matches; otherwise replaces the channel, so
-    /// alternating addresses rebuilds a channel each time.
+    /// Returns the cached client when the address matches; otherwise switches to the channel
+    /// kept for that address, or builds one.
     /// </summary>
     private DensityLifetimeProtoClient GetProtoClient(string address)
     {
@@ -229,11 +233,14 @@ internal sealed class DensityLifetimeClient : IDisposable
                 return _protoClient;
             }
 
-            // The old channel is disposed while a call on it may still be in flight from another
-            // thread; the shared HttpClient survives because it is passed in, not owned by the
-            // channel.
-            _channel?.Dispose();
-            _channel = GrpcChannel.ForAddress(
+            // The old channel is kept, one per address, until this client is disposed, since a call
+            // on it may still be in flight from another thread; the shared HttpClient survives
+            // because it is passed in, not owned by the channel.
+            if (_channel is not null && _channelAddress is not null)
+                _retiredChannels[_channelAddress] = _channel;
+            _channel = _retiredChannels.Remove(address, out var keptChannel)
+                ? keptChannel
+                : GrpcChannel.ForAddress(
                 address,
                 new GrpcChannelOptions
                 {
