@@ -123,9 +123,11 @@ internal static class AutoPopulateSettingsHelper
         }
 
         // The cache must be filled before the values below are overwritten, or a later disable has
-        // nothing manual to restore. With force, this also runs when auto is already on, so the
-        // cache then holds the auto values.
-        CopyCurrentValuesToManualCache(viewModel, generalConfig);
+        // nothing manual to restore. When auto is already on, the cache keeps the manual values.
+        if (!generalConfig.AutoPopulateVolumes)
+        {
+            CopyCurrentValuesToManualCache(viewModel, generalConfig);
+        }
 
         BaseDOMExchangeConfig exchangeConfig = TradingCore.ExchangeStorage.GetDOMConfig(viewModel.Symbol.Exchange);
 
@@ -239,12 +241,12 @@ internal static class AutoPopulateSettingsHelper
         // symbol type show values in lots.
         decimal appliedFullScale = inLots ? symbol.GetLotsFromUSD(fullScaleBase) : fullScaleBase;
 
-        // Every open DOM on an equal symbol gets the same values, not just the caller, and the
-        // lots/USD choice of the caller applies to all of them. None of these DOMs' settings are
-        // saved here.
+        // Every open DOM in auto mode on an equal symbol gets the same values, not just the caller,
+        // and the lots/USD choice of the caller applies to all of them. None of these DOMs'
+        // settings are saved here.
         foreach (DomViewModel dom in ProgramCore.DockingManager.GetDOMs())
         {
-            if (dom.Symbol is null || !dom.Symbol.Equals(symbol))
+            if (dom.Symbol is null || !dom.Symbol.Equals(symbol) || !dom.UserSettings.GeneralConfig.AutoPopulateVolumes)
             {
                 continue;
             }
