@@ -50,6 +50,7 @@ internal sealed partial class BraroroCloudConfig
                 ProgramCore.ConfigManager.General.UpdateSilentCloudSync(false);
                 StopPeriodicSync(false);
                 ApplyLevelsSnapshot();
+                initialized = true;
                 return true;
             }
 
