@@ -151,6 +151,7 @@ internal sealed class BraroroHistoryService : IDisposable
         catch (Exception ex)
         {
             _ = LogManager.Logging(AppNotification.UnhandledException, ex);
+            fetchResult ??= BraroroClusterHistoryFetchResult.Fail(BraroroHistoryFetchStatus.ServerError, ex.Message);
         }
 
         return fetchResult!;
@@ -205,6 +206,7 @@ internal sealed class BraroroHistoryService : IDisposable
         catch (Exception ex)
         {
             _ = LogManager.Logging(AppNotification.UnhandledException, ex);
+            fetchResult ??= BraroroKlinesHistoryFetchResult.Fail(BraroroHistoryFetchStatus.ServerError, ex.Message);
         }
 
         return fetchResult!;
