@@ -345,9 +345,9 @@ internal sealed class BraroroHistoryServiceClient : IDisposable
                             // поэтому они объединяются до итогового сортированного списка.
                             if (!clusterByTime.TryGetValue(cluster.TimeMs, out var mergedCluster))
                             {
-                                // The first part seen for a timestamp becomes the merged instance,
-                                // and later parts append their levels to it.
-                                clusterByTime.Add(cluster.TimeMs, cluster);
+                                // A copy of the first part seen for a timestamp becomes the merged
+                                // instance, and later parts append their levels to it.
+                                clusterByTime.Add(cluster.TimeMs, cluster.Clone());
                             }
                             else
                             {
@@ -499,7 +499,14 @@ internal sealed class BraroroHistoryServiceClient : IDisposable
                             // Each non-empty chunk is pushed as soon as it arrives, with false as
                             // the second argument. The full list is returned only after the stream
                             // ends.
-                            asyncUpdate(ToKlinesFetchResult(chunk).ConvertToKlines(interval).ToArray(), false);
+                            var chunkResponse = new GetKlinesResponse
+                            {
+                                Code = firstResponse.Code,
+                                Message = firstResponse.Message
+                            };
+                            chunkResponse.Klines.AddRange(chunk.Klines);
+                            asyncUpdate(ToKlinesFetchResult(chunkResponse).ConvertToKlines(interval).ToArray(),
+                                false);
                         }
                     }
 
