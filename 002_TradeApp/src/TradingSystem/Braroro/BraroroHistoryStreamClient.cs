@@ -124,7 +124,7 @@ internal sealed class BraroroHistoryStreamClient : IDisposable
 					// Clusters with the same TimeMs are merged by appending levels to the first
 					// instance seen, so chunks that split one time slot end as one cluster.
 					if (!clusters.TryGetValue(cluster.TimeMs, out var existing))
-						clusters.Add(cluster.TimeMs, cluster);
+						clusters.Add(cluster.TimeMs, cluster.Clone());
 					else
 						existing.Levels.AddRange(cluster.Levels);
 				}
@@ -364,7 +364,14 @@ internal sealed class BraroroHistoryStreamClient : IDisposable
 			using var linked = CancellationTokenSource.CreateLinkedTokenSource(_shutdown.Token, cancellationToken);
 			// Only one write may be in flight on the duplex request stream, so the semaphore
 			// serialises requests, cancels and pings.
-			await _send.WaitAsync(linked.Token).ConfigureAwait(false);
+			try
+			{
+				await _send.WaitAsync(linked.Token).ConfigureAwait(false);
+			}
+			catch (OperationCanceledException ex) when (!cancellationToken.IsCancellationRequested)
+			{
+				throw new StreamClosedException(ex.Message, ex);
+			}
 			try
 			{
 				await _call.RequestStream.WriteAsync(request, linked.Token).ConfigureAwait(false);
