@@ -154,7 +154,7 @@ internal sealed class BraroroSocketProcessor
         }
     }
 
-    internal Task Send(BraroroSocketRequest request) => _socket?.Send(request)!;
+    internal Task Send(BraroroSocketRequest request) => _socket?.Send(request) ?? Task.CompletedTask;
 
     /// <summary>
     /// Sends a Cloud Config update and waits for the immediate transport ACK.
@@ -269,6 +269,8 @@ internal sealed class BraroroSocketProcessor
 
     internal Task SendAlert(Dictionary<string, object?> requestParams)
     {
+        if (_socket == null)
+            return Task.CompletedTask;
         // Only the 10 most recent alerts are tracked; the oldest is dropped first. Its later echo
         // or error is then treated as coming from someone else.
         if (_alertsOrder.Count >= 10)
