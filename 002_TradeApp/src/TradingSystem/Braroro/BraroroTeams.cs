@@ -94,7 +94,7 @@ internal sealed class BraroroTeams
             {
                 // The three requests finish before this check. A cancel that comes in late still
                 // stops the results from being applied.
-                cancellationToken.Token.ThrowIfCancellationRequested();
+                cancellationToken?.Token.ThrowIfCancellationRequested();
 
                 // The order matters here. UpdateTeams fills AvailableTeamsToSend, and the preset
                 // templates and sending both read it.
@@ -335,14 +335,19 @@ internal sealed class BraroroTeams
         using BraroroMultiEndpointApiClient apiClient = new();
 
         // When no team can send, an empty collection takes the place of the request. A failed
-        // request gives null, which is passed to UpdatePresets.
+        // request gives null, and then the current presets are kept.
         var presents =
             AvailableTeamsToSend.Count > 0
             ? await GetAlertsPresetsAsync(apiClient, servicePublicKey, serviceSecretKey).ConfigureAwait(false)
             : [];
 
 
-        UpdatePresets(presents!);
+        if (presents == null)
+        {
+            return;
+        }
+
+        UpdatePresets(presents);
     }
 
     private void ResetTeamData()
