@@ -25,7 +25,7 @@ internal sealed class OiTfBuffer {
 		long currentTime = TradingCore.GetFastUnixTimeMs() + (data.Symbol.Owner.TimeSyncer?.OffsetMs ?? 0);
 
 		// A reading stamped more than 20 s before the adjusted clock counts as history. Only such
-		// readings trigger gap filling up to the current period.
+		// readings trigger gap filling up to the reading's own period.
 		bool isHistoryTick = openTime < currentTime && (currentTime - openTime) > 20000;
 
 		currentTime = GetPeriodStart(currentTime, tf);
@@ -35,10 +35,10 @@ internal sealed class OiTfBuffer {
 			OiCandle? currentCandle = _candles.Count > 0 ? _candles[^1] : null;
 
 			if(isHistoryTick && currentCandle != null) {
-				// This fills every missing period between the last candle and the current one with
+				// This fills every missing period between the last candle and the reading's one with
 				// a closed, flat candle at the last close. That keeps the series contiguous with
 				// no time holes.
-				while(GetNextPeriodStart(currentCandle.Value.StartTime, tf) < currentTime) {
+				while(GetNextPeriodStart(currentCandle.Value.StartTime, tf) < openTime) {
 					_candles[^1] = currentCandle.Value with { IsClosed = true };
 					long nextStart = GetNextPeriodStart(currentCandle.Value.StartTime, tf);
 					double flat = currentCandle.Value.CloseCoin;
@@ -71,7 +71,7 @@ internal sealed class OiTfBuffer {
 
 			TrimIfNeeded();
 			_cachedSnapshot = _candles.ToArray();
-			return _candles;
+			return _cachedSnapshot;
 		}
 	}
 
@@ -135,7 +135,7 @@ internal sealed class OiTfBuffer {
 
 			TrimIfNeeded();
 			_cachedSnapshot = _candles.ToArray();
-			return _candles;
+			return _cachedSnapshot;
 		}
 	}
 
