@@ -927,7 +927,7 @@ sealed class OpenInterestManager : IDisposable
         {
             targetEndTime = tfCtx.MinBarTime - 1;
             var barIntervalMs = (int)tf * 1000L;
-            targetStartTime = Math.Min(targetStartTime, targetEndTime - (1000 * barIntervalMs));
+            targetStartTime = Math.Max(targetStartTime, targetEndTime - (1000 * barIntervalMs));
             if (targetEndTime <= targetStartTime)
             {
                 return;
