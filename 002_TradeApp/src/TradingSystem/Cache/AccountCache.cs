@@ -586,7 +586,7 @@ internal static class AccountCache
         command.Parameters.AddWithValue(":Profit", dbDeal.Profit);
         command.Parameters.AddWithValue(":Side", dbDeal.Side);
         command.Parameters.AddWithValue(":SymbolHash", dbDeal.SymbolHash);
-        command.Parameters.AddWithValue(":TickSizeCount", dbDeal.TickSizeCount);
+        command.Parameters.AddWithValue(":TickSizeCount", (object?)dbDeal.TickSizeCount ?? DBNull.Value);
 
         _ = command.ExecuteNonQuery();
     }
