@@ -28,6 +28,7 @@ internal static class KlinesCache
     };
 
     private static readonly ConcurrentDictionary<long, int> _symbolUsageRefCount = new();
+    private static readonly object _symbolUsageLock = new();
 
     private static Task _maintenanceTask;
     private static CancellationTokenSource _cts;
@@ -148,7 +149,8 @@ internal static class KlinesCache
         // Symbols are counted by hash code, so two symbols with the same hash share one count and
         // one set of cache keys.
         var symbolHash = symbol.GetHashCode();
-        _symbolUsageRefCount.AddOrUpdate(symbolHash, 1, (_, current) => current + 1);
+        lock (_symbolUsageLock)
+            _symbolUsageRefCount.AddOrUpdate(symbolHash, 1, (_, current) => current + 1);
     }
 
     internal static void UnregisterSymbolUsage(Symbol symbol)
@@ -159,6 +161,8 @@ internal static class KlinesCache
         var symbolHash = symbol.GetHashCode();
         // An unknown symbol is added with 0, so an unmatched unregister removes it and releases
         // its files instead of going negative.
+        lock (_symbolUsageLock)
+        {
         _symbolUsageRefCount.AddOrUpdate(symbolHash, 0, (_, current) => current - 1);
 
         if (!_symbolUsageRefCount.TryGetValue(symbolHash, out var refCount) || refCount > 0)
@@ -177,6 +181,7 @@ internal static class KlinesCache
 
             cacheFile.Dispose();
             _cache.TryRemove(key, out _);
+        }
         }
     }
 
