@@ -62,7 +62,9 @@ sealed class AsterApiRestService : AsterBaseRestService
         // the query.
         if (timestamp != 0)
         {
-            query ??= new Dictionary<string, object>(StringComparer.Ordinal);
+            query = query == null
+                ? new Dictionary<string, object>(StringComparer.Ordinal)
+                : new Dictionary<string, object>(query, query.Comparer);
             query.Add("timestamp", timestamp);
             query.Add("recvWindow", recvWindow);
         }
