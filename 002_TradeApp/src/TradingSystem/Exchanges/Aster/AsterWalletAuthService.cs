@@ -71,8 +71,8 @@ namespace TradeApp.TradingSystem.Exchanges.Aster
 
 		static AsterWalletAuthService()
 		{
-			// Normalized once to its EIP-55 checksum form for the request, while the signed
-			// message carries the constant exactly as written.
+			// Normalized once to its EIP-55 checksum form, used by both the signed message and
+			// the request.
 			_builderAddress = AddressUtil.Current.ConvertToChecksumAddress(BuilderWalletAddress);
 		}
 
@@ -135,7 +135,7 @@ namespace TradeApp.TradingSystem.Exchanges.Aster
 					CanSpotTrade = true,
 					CanPerpTrade = true,
 					CanWithdraw = false,
-					Builder = BuilderWalletAddress,
+					Builder = BuilderAddress,
 					MaxFeeRate = BuliderMaxFeeRate,
 					BuilderName = "Braroro",
 					AsterChain = "Mainnet",
