@@ -1258,14 +1258,12 @@ internal sealed class AsterSpotMarketDataProvider : IMarketDataProvider, IAsyncD
 
 	private void ProcessListingMessage(ReadOnlySpan<byte> data)
 	{
-		ReadOnlySpan<byte> streamValue = AsterMarketDataProviderHelper.ExtractStreamValue(data);
-
-		if (streamValue.Length == 0) return;
+		if (data.Length == 0) return;
 
 		// Any message on a listing socket is read as a trade. The first trade on a pre-trading
 		// symbol closes that socket and switches the symbol to Trading.
 		AsterTradeMessage tradeMessage = JsonSerializer.Generic.Utf8.Deserialize<AsterTradeMessage>(ref data);
-		if (tradeMessage != null)
+		if (tradeMessage?.Symbol != null)
 		{
 			Symbol symbol = Storage[tradeMessage.Symbol, SymbolType.Spot];
 
