@@ -106,7 +106,7 @@ internal sealed class AsterFuturesStrategicOrderHandler : ExchangeStrategicOrder
             case OrderType.AppTakeProfit:
                 // Only app-managed stop-loss and take-profit orders copy the position quantity;
                 // other order types keep the default quantity.
-                order.Quantity = position.Quantity;
+                order.Quantity = Math.Abs(position.Quantity);
                 break;
         }
         return order;
