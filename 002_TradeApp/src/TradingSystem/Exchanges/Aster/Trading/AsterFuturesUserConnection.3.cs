@@ -72,6 +72,16 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
         {
             var positions = new List<Position>();
 
+            // The private stream is authorised once for the account, and any earlier listen key
+            // is released first. A failed authorisation aborts the whole initialisation through
+            // InitializeException.
+            var initialVerificationStatus = await VerifyListenKeyAsync(null!, cancellationTokenSource).ConfigureAwait(false);
+
+            if (!initialVerificationStatus)
+                throw new InitializeException();
+
+            ThrowIfRestartInitialize();
+
             foreach (var position in account.Positions)
             {
                 var symbol = Exchange.SymbolStorage[position.Symbol, SymbolType.Future];
@@ -86,14 +96,6 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
 
                 if (translatedPosition == null)
                     continue;
-
-                // The private stream is authorised again for each translated position, and any
-                // earlier listen key is released first. One failed authorisation aborts the whole
-                // initialisation through InitializeException.
-                var initialVerificationStatus = await VerifyListenKeyAsync(translatedPosition, cancellationTokenSource).ConfigureAwait(false);
-
-                if (!initialVerificationStatus)
-                    throw new InitializeException();
 
                 ThrowIfRestartInitialize();
 
