@@ -195,8 +195,8 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
                 if (item.Code != 0)
                 {
                     __OrderCancellingError?.Invoke(this,
-                        new OrderIdInfo(item.Id.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                        item.ClientOrderId));
+                        new OrderIdInfo(orderResult.ExchangeOrderID,
+                        orderResult.ClientID));
                     new DefaultRestException(item.Message)
                     {
                         ApiException = new AsterAPIException(item.Message, item.Code)
