@@ -122,11 +122,27 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
     }
 
     /// <summary>
-    /// Runs without taking _semaphore, unlike DisconnectAsync and DisposeAsync, so a connect can
+    /// Takes _semaphore, like DisconnectAsync and DisposeAsync, so a connect cannot
     /// overlap a disconnect or dispose. Returns true when futures are switched off for this
     /// exchange, with Status set to None; false means a failed or cancelled attempt.
     /// </summary>
     public async Task<bool> ConnectAsync(CancellationTokenSource? cancellationTokenSource)
+    {
+        await _semaphore.WaitAsync().ConfigureAwait(false);
+        try
+        {
+            return await ConnectCoreAsync(cancellationTokenSource).ConfigureAwait(false);
+        }
+        finally
+        {
+            _semaphore.Release();
+        }
+    }
+
+    /// <summary>
+    /// The caller holds _semaphore.
+    /// </summary>
+    private async Task<bool> ConnectCoreAsync(CancellationTokenSource? cancellationTokenSource)
     {
         if (isDisposed)
         {
