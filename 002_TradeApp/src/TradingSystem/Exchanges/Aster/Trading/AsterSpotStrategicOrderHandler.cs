@@ -94,11 +94,17 @@ internal sealed class AsterSpotStrategicOrderHandler : ExchangeStrategicOrderHan
     public override void PrepareOrderToPlace(ref Order order)
     {
         var account = TradingCore.ExchangeUserConnectionStorage[order.ExchangeConnectionID].Account;
+        var position = account.GetPosition(order.Symbol);
+        if (position == null)
+        {
+            return;
+        }
+
         // Quantity is taken again from the current position at placement time, so fills since
         // creation are reflected. The absolute value is used because the side already carries the
         // direction.
         order.Quantity = Math.Abs(order.Symbol.GetRealQuantity(
-            account.GetPosition(order.Symbol).Quantity));
+            position.Quantity));
         order.Price = GetOffsetPrice(order);
     }
 
