@@ -172,8 +172,9 @@ internal abstract class BaseExchangeLifecycle : IDisposable
     {
         Task? taskLifeCycleKeys = null;
         Task? taskLifeCycleCheckPingable = null;
+        var token = cancellation.Token;
 
-        while (!cancellation.Token.IsCancellationRequested)
+        while (!token.IsCancellationRequested)
         {
             try
             {
@@ -185,7 +186,7 @@ internal abstract class BaseExchangeLifecycle : IDisposable
                 if (taskLifeCycleCheckPingable is null || taskLifeCycleCheckPingable.IsCompleted)
                     taskLifeCycleCheckPingable = this.__baseLifeCycle_pingable();
 
-                await Task.Delay(this.LifeCycleInterval, cancellation.Token).ConfigureAwait(false);
+                await Task.Delay(this.LifeCycleInterval, token).ConfigureAwait(false);
             }
             catch (OperationCanceledException)
             {
