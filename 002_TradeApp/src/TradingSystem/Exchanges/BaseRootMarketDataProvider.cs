@@ -121,10 +121,11 @@ internal abstract class BaseRootMarketDataProvider : IMarketDataRootProvider, IM
 	{
 		get
 		{
-			// Disabled has no arm here, so reading ShortStatus while Disabled throws.
+			// Disabled is reported as Disconnected.
 			return Status switch
 			{
 				ConnectionStatus.None => ExchangeStatus.Disconnected,
+				ConnectionStatus.Disabled => ExchangeStatus.Disconnected,
 				ConnectionStatus.Disconnected => ExchangeStatus.Disconnected,
 				ConnectionStatus.Disposed => ExchangeStatus.Disconnected,
 				ConnectionStatus.Connected => ExchangeStatus.Connected,
@@ -298,13 +299,12 @@ internal abstract class BaseRootMarketDataProvider : IMarketDataRootProvider, IM
 			SymbolType[] failedTypes = [];
 			try
 			{
-				// A failed proxy check disconnects and returns true, which ends the retry loop
-				// without any feed being connected.
+				// A failed proxy check disconnects and throws, so the retry strategy tries again.
 				if (Proxy is not null && !await Proxy.CheckProxyHealthAsync(t).ConfigureAwait(false))
 				{
 					await DisconnectAsync().ConfigureAwait(false);
 
-					return true;
+					throw new DefaultRestException("Proxy health check failed");
 				}
 
 				bool result = true;
