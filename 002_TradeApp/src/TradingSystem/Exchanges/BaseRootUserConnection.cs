@@ -431,7 +431,14 @@ internal abstract class BaseRootUserConnection : IExchangeUserConnection, IBusLi
             // The attempt counter always restarts from zero, so the next ConnectAsync gets no
             // initial 5-second delay.
             ConnectAttemptCount = 0;
-            cancellationTokenSource.Cancel();
+            try
+            {
+                cancellationTokenSource.Cancel();
+            }
+            catch (ObjectDisposedException)
+            {
+                // DisconnectAsync has already cancelled and disposed this source.
+            }
             cancellationTokenSource.Dispose();
         }
         return isConnected;
