@@ -107,9 +107,8 @@ internal abstract class BaseWebSocketWrapper : IDisposable
         IDictionary<string, string>? headers = null)
     {
         Interlocked.Increment(ref _usageCount);
-        // This wait is not awaited, so the body runs whether or not the semaphore was acquired,
-        // and Release follows regardless.
-        _connectionLock.WaitAsync().ConfigureAwait(false);
+        // Blocks until the semaphore is acquired, so the body runs only while holding it.
+        _connectionLock.Wait();
         {
             try
             {
