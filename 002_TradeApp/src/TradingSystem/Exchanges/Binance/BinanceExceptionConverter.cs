@@ -230,7 +230,7 @@ internal sealed class BinanceExceptionConverter : IExchangeExceptionConverter
         if (exception.Code == -1003 && exception.Message != null &&
             exception.Message.Contains("way too", StringComparison.OrdinalIgnoreCase))
         {
-            data.KnowledgeBaseLink = "BinanceExceptionBannedUntil";
+            data = new AppRestExceptionInfo(AppNotification.ExchangeTooManyRequests, 1003, NotificationOutputType.Global) { KnowledgeBaseLink = "BinanceExceptionBannedUntil" };
         }
 
         return data;
