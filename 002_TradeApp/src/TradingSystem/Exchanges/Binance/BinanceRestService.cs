@@ -65,9 +65,9 @@ internal sealed partial class BinanceRestService : IRestService, IDisposable
         get => _type;
         set
         {
-            // Setting the same mode again returns early, so the base URL is rewritten only on a
-            // real change between Spot and Futures.
-            if (_type == value) return;
+            // Setting the same mode again returns early once a base URL is set, so the base URL is
+            // rewritten only on a real change between Spot and Futures.
+            if (_type == value && _baseUrl.Length > 0) return;
             _type = value;
             // Every mode other than Spot, including Unified, selects the Futures base URL.
             _baseUrl = _type == SymbolType.Spot ? DefaultBaseSpotUrl : DefaultBaseFuturesUrl;
@@ -88,8 +88,8 @@ internal sealed partial class BinanceRestService : IRestService, IDisposable
         // All instances share one coordinator, so spot and futures services created separately
         // still draw from the same rate-limit budget.
         _rateLimitCoordinator = BinanceRateLimiterCoordinator.Shared;
-        // Assigning through the property rather than the field is what sets the base URL; the
-        // field starts as Unified, so passing Unified leaves the URL empty.
+        // Assigning through the property rather than the field is what sets the base URL, even
+        // when Unified, the field's initial value, is passed.
         Type = symbolType;
         UseProxy = useProxy;
     }
