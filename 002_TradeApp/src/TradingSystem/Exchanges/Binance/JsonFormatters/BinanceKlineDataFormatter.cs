@@ -100,7 +100,7 @@ internal sealed class BinanceKlineDataFormatter : ICustomJsonFormatter<BinanceKl
         }
         catch (JsonParserException)
         {
-            // ignored
+            throw;
         }
 
         return klines;
