@@ -49,7 +49,7 @@ internal sealed class BinanceOrderBookEntryArrayFormatter : ICustomJsonFormatter
                 resultList.Add(RawDecimalOrderBookEntry.ReadEntry(ref reader));
             }
         }
-        catch { /* ignore */ }
+        catch { resultList.Clear(); throw; }
 
         // Returns a copy because the scratch list is reused by the next call on this thread.
         return new List<RawDecimalOrderBookEntry>(resultList);
