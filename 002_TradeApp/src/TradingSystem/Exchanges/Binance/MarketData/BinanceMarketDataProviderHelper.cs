@@ -15,8 +15,8 @@ internal static class BinanceMarketDataProviderHelper
 {
     internal static string FormatRawEndPointUrl(string baseUrl, string symbolName, string streamName)
     {
-        // Lower-casing uses the current culture, so the result can vary with the user's locale.
-        return $"{baseUrl}/ws/{symbolName.ToLower(CultureInfo.CurrentCulture)}{streamName}";
+        // Lower-casing uses the invariant culture, so the result does not vary with the user's locale.
+        return $"{baseUrl}/ws/{symbolName.ToLower(CultureInfo.InvariantCulture)}{streamName}";
     }
 
     internal static string FormatSubscriptionEndPointUrl(string baseUrl)
@@ -34,7 +34,7 @@ internal static class BinanceMarketDataProviderHelper
     internal static string FormatCombinedEndPointUrl(string baseUrl, string symbolName, string[] streamNames)
     {
         for (var i = 0; i < streamNames.Length; i++)
-            streamNames[i] = $"{symbolName.ToLower(CultureInfo.CurrentCulture)}{streamNames[i]}";
+            streamNames[i] = $"{symbolName.ToLower(CultureInfo.InvariantCulture)}{streamNames[i]}";
 
         return $"{baseUrl}/stream?streams={string.Join('/', streamNames)}";
     }
