@@ -319,7 +319,7 @@ internal sealed class BinanceSpotMarketDataProvider : IMarketDataProvider, IAsyn
                     continue;
                 }
 
-                requestArgsList.Add(new WatchlistSocketSubscriptionArgs(hash, $"{symbol.Name.ToLower(CultureInfo.CurrentCulture)}{streamName}"));
+                requestArgsList.Add(new WatchlistSocketSubscriptionArgs(hash, $"{symbol.Name.ToLower(CultureInfo.InvariantCulture)}{streamName}"));
 
                 // Symbols are batched into full sockets of MaxSymbolSubscribedCount streams; each
                 // full batch opens a new socket at once.
@@ -409,7 +409,7 @@ internal sealed class BinanceSpotMarketDataProvider : IMarketDataProvider, IAsyn
                         unsubscribeData.Add(watchlistSocket, value);
                     }
 
-                    value.Add($"{symbol.Name.ToLower(CultureInfo.CurrentCulture)}{streamName}");
+                    value.Add($"{symbol.Name.ToLower(CultureInfo.InvariantCulture)}{streamName}");
                     break;
                 }
             }
@@ -500,7 +500,7 @@ internal sealed class BinanceSpotMarketDataProvider : IMarketDataProvider, IAsyn
             foreach (var symbol in symbols)
             {
                 // The result is unused here; the URL is built again below.
-                _ = BinanceMarketDataProviderHelper.FormatRawEndPointUrl(GetStreamUrl(), symbol.Name.ToLower(CultureInfo.CurrentCulture), streamName);
+                _ = BinanceMarketDataProviderHelper.FormatRawEndPointUrl(GetStreamUrl(), symbol.Name.ToLower(CultureInfo.InvariantCulture), streamName);
 
                 var hash = symbol.GetHashCode();
 
@@ -514,18 +514,18 @@ internal sealed class BinanceSpotMarketDataProvider : IMarketDataProvider, IAsyn
 
                 // Each listing symbol gets its own socket with one stream, because the first trade
                 // on it must be matched back to exactly that symbol.
-                var requestArgs = new WatchlistSocketSubscriptionArgs(hash, $"{symbol.Name.ToLower(CultureInfo.CurrentCulture)}{streamName}");
+                var requestArgs = new WatchlistSocketSubscriptionArgs(hash, $"{symbol.Name.ToLower(CultureInfo.InvariantCulture)}{streamName}");
                 var request = CreateSocketRequest("SUBSCRIBE", [requestArgs.Args]);
 
                 searchSocket = new ListingWebSocketWrapper();
                 listingSockets.Add(searchSocket);
 
-                var url = BinanceMarketDataProviderHelper.FormatRawEndPointUrl(GetStreamUrl(), symbol.Name.ToLower(CultureInfo.CurrentCulture), streamName);
+                var url = BinanceMarketDataProviderHelper.FormatRawEndPointUrl(GetStreamUrl(), symbol.Name.ToLower(CultureInfo.InvariantCulture), streamName);
 
                 var urlsFallback = new List<string>();
                 foreach (var endpoint in endpoints)
                 {
-                    urlsFallback.Add(BinanceMarketDataProviderHelper.FormatRawEndPointUrl(endpoint, symbol.Name.ToLower(CultureInfo.CurrentCulture), streamName));
+                    urlsFallback.Add(BinanceMarketDataProviderHelper.FormatRawEndPointUrl(endpoint, symbol.Name.ToLower(CultureInfo.InvariantCulture), streamName));
                 }
                 urlsFallback.Remove(url);
                 urlsFallback.Insert(0, url);
@@ -552,7 +552,7 @@ internal sealed class BinanceSpotMarketDataProvider : IMarketDataProvider, IAsyn
                 return;
             }
 
-            var request = CreateSocketRequest("UNSUBSCRIBE", [$"{symbol.Name.ToLower(CultureInfo.CurrentCulture)}{streamName}"]);
+            var request = CreateSocketRequest("UNSUBSCRIBE", [$"{symbol.Name.ToLower(CultureInfo.InvariantCulture)}{streamName}"]);
 
             searchSocket.Unsubscribe(request);
 
@@ -1293,7 +1293,7 @@ internal sealed class BinanceSpotMarketDataProvider : IMarketDataProvider, IAsyn
 
                 var streamName = BinanceMarketDataProviderHelper.GetSubscriptionStreamName(new SubscriptionParams(subscriptionType), false);
 
-                var url = symbol.Name.ToLower(CultureInfo.CurrentCulture) + streamName;
+                var url = symbol.Name.ToLower(CultureInfo.InvariantCulture) + streamName;
 
                 var request = CreateSocketRequest("SUBSCRIBE", [url]);
 
@@ -1352,7 +1352,7 @@ internal sealed class BinanceSpotMarketDataProvider : IMarketDataProvider, IAsyn
 
                 var streamName = BinanceMarketDataProviderHelper.GetSubscriptionStreamName(new SubscriptionParams(subscriptionType), false);
 
-                var url = symbol.Name.ToLower(CultureInfo.CurrentCulture) + streamName;
+                var url = symbol.Name.ToLower(CultureInfo.InvariantCulture) + streamName;
 
                 var request = CreateSocketRequest("UNSUBSCRIBE", [url]);
 
