@@ -381,7 +381,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
 
         private void RunAdlMarginRatioJobs()
         {
-            if (s11lvJ7WlSA)
+            if (!s11lvJ7WlSA)
             {
                 return;
             }
