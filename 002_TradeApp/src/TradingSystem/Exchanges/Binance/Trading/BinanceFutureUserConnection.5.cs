@@ -91,7 +91,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading {
 
         /// <summary>
         /// Cancels a set of orders that all share the symbol of the first order. Orders without a
-        /// position are skipped. Plain orders are cancelled one by one, and the rest go in batch
+        /// position are skipped. Algo orders are cancelled one by one, and plain orders go in batch
         /// calls of at most ten.
         /// </summary>
         public async Task CancelOrdersAsync(List<Order> orders, string senderID) {
@@ -105,9 +105,9 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading {
             var symbol = orders[0].Symbol;
 
             var useFor = orders.Where(w => w.Position != null).ToList();
-            // Only Market, Limit and LimitGTD orders take the single-cancel path. All other types
-            // stay in useFor for the batch.
-            var futureOrders = useFor.Where(w => w.Type is OrderType.Market or OrderType.Limit or OrderType.LimitGTD).ToArray();
+            // All types other than Market, Limit and LimitGTD take the single-cancel path. Those three
+            // types stay in useFor for the batch.
+            var futureOrders = useFor.Where(w => w.Type is not (OrderType.Market or OrderType.Limit or OrderType.LimitGTD)).ToArray();
             if (futureOrders.Length != 0) {
                 foreach (var futureOrder in futureOrders) {
                     _ = useFor.Remove(futureOrder);
