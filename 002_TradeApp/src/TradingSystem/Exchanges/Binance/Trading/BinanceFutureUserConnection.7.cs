@@ -129,6 +129,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
             }
 
             List<Dictionary<string, object>> orders = new(modifiedOrders.Count);
+            List<Order> sentOrders = new(modifiedOrders.Count);
 
             foreach(Order modifiedOrder in modifiedOrders)
             {
@@ -149,6 +150,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                 };
 
                 orders.Add(order);
+                sentOrders.Add(modifiedOrder);
             }
 
             Dictionary<string, object> requestParameters = new(StringComparer.Ordinal)
@@ -164,11 +166,11 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                     BinanceFuturesModifyOrder[] modifiedOrdersResult = await _restService.SendSignedAsync<BinanceFuturesModifyOrder[]>("/fapi/v1/batchOrders", HttpMethod.Put, SyncDateTime, 45000, timeoutCts.Token, requestParameters).ConfigureAwait(false);
                     stopwatch.Stop();
 
-                    // Each result is paired with the order at the same position in modifiedOrders.
+                    // Each result is paired with the order at the same position in the sent batch.
                     for(int i = 0; i < modifiedOrdersResult.Length; i++)
                     {
                         BinanceFuturesModifyOrder modifiedOrder = modifiedOrdersResult[i];
-                        Order order = modifiedOrders[i];
+                        Order order = sentOrders[i];
                         if(modifiedOrder.Code != 0)
                         {
                             // On a rejected change, the price and stop price are restored from the
