@@ -86,11 +86,16 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
 
         public override void PrepareOrderToPlace(ref Order order)
         {
-            ExchangeAccount account = TradingCore.ExchangeUserConnectionStorage[order.ExchangeConnectionID].Account;
+            IExchangeUserConnection? userConnection = TradingCore.ExchangeUserConnectionStorage[order.ExchangeConnectionID];
+            if (userConnection == null) return;
+
+            ExchangeAccount account = userConnection.Account;
+            Position? position = account.GetPosition(order.Symbol);
+            if (position == null) return;
 
             // Quantity is re-read from the current position at placement, so partial fills since
             // creation are reflected; Abs keeps short holdings positive.
-            order.Quantity = Math.Abs(order.Symbol.GetRealQuantity(account.GetPosition(order.Symbol).Quantity));
+            order.Quantity = Math.Abs(order.Symbol.GetRealQuantity(position.Quantity));
 
             order.Price = GetOffsetPrice(order);
         }
