@@ -355,6 +355,7 @@ internal sealed class BinanceAlphaExchange<T> : IExchange where T : class, IUser
 
         dbContext.AddRange
         (
+            new DBSettingItem(GetProperiesName(nameof(IsConnectSpot)), IsConnectSpot.ToString()),
             new DBSettingItem(GetProperiesName(nameof(IsConnectFutures)), IsConnectFutures.ToString())
         );
 
@@ -367,12 +368,13 @@ internal sealed class BinanceAlphaExchange<T> : IExchange where T : class, IUser
     public void LoadFromDB(ExchangeDBContext dbContext)
     {
         ProgramCore.LogManager.Logging(AppNotification.ExchangeLoading, Type);
-        // The key is read under IsConnectSpot, while SaveToDB writes only IsConnectFutures, so a
-        // value for this key has to come from another writer or the default applies.
+        // The key is read under IsConnectSpot, the same key that SaveToDB writes.
         var isConnectSpot = dbContext.Find<DBSettingItem>(GetProperiesName(nameof(IsConnectSpot)));
         // A missing row or an unparsable value both fall back to true, so spot data is on by
         // default; only a stored "False" turns it off.
         IsConnectSpot = isConnectSpot is null || !bool.TryParse(isConnectSpot.Data, out bool value) || value;
+        var isConnectFutures = dbContext.Find<DBSettingItem>(GetProperiesName(nameof(IsConnectFutures)));
+        IsConnectFutures = isConnectFutures is not null && bool.TryParse(isConnectFutures.Data, out bool futuresValue) && futuresValue;
 
         MarketDataProvider.LoadFromDB(dbContext);
 
