@@ -70,7 +70,7 @@ internal sealed class BinanceAlphaMarketDataProvider : BaseRootMarketDataProvide
 internal static class BinanceAlphaMarketDataProviderHelper
 {
     internal static string FormatRawEndPointUrl(string baseUrl, string symbolName, string streamName)
-        => baseUrl + "/ws/" + symbolName.ToLower(CultureInfo.CurrentCulture) + streamName;
+        => baseUrl + "/ws/" + symbolName.ToLower(CultureInfo.InvariantCulture) + streamName;
 
     /// <summary>
     /// Rewrites the caller's array in place; pass a copy if the names are needed afterwards.
@@ -78,7 +78,7 @@ internal static class BinanceAlphaMarketDataProviderHelper
     internal static string FormatAggregateRawEndPointUrl(string baseUrl, string[] symbolNames, string streamName)
     {
         for (int i = 0; i < symbolNames.Length; i++)
-            symbolNames[i] = symbolNames[i].ToLower(CultureInfo.CurrentCulture) + streamName;
+            symbolNames[i] = symbolNames[i].ToLower(CultureInfo.InvariantCulture) + streamName;
 
         // e.g. ["A","B"] with "@aggTrade" gives "/stream?streams=a@aggTrade/b@aggTrade".
         return baseUrl + "/stream?streams=" + string.Join('/', symbolNames);
@@ -90,7 +90,7 @@ internal static class BinanceAlphaMarketDataProviderHelper
     internal static string FormatCombinedEndPointUrl(string baseUrl, string symbolName, string[] streamNames)
     {
         for (int i = 0; i < streamNames.Length; i++)
-            streamNames[i] = symbolName.ToLower(CultureInfo.CurrentCulture) + streamNames[i];
+            streamNames[i] = symbolName.ToLower(CultureInfo.InvariantCulture) + streamNames[i];
 
         return baseUrl + "/stream?streams=" + string.Join('/', streamNames);
     }
