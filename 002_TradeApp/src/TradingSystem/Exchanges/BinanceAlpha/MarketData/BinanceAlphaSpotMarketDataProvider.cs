@@ -366,9 +366,11 @@ internal sealed class BinanceAlphaSpotMarketDataProvider : IMarketDataProvider, 
                 ref data).Data;
         // The previous accepted trade's price and side are passed to ToTick as state; with no
         // entry yet, the first trade for a symbol is mapped with null state.
-        var state = _tradeVisibilityStates.TryGetValue(symbol, out var visibilityState)
-            ? visibilityState
-            : null;
+        BinanceAlphaTickState? state;
+        lock (_syncRoot)
+            state = _tradeVisibilityStates.TryGetValue(symbol, out var visibilityState)
+                ? visibilityState
+                : null;
         var item = localData is null ? null : (Tick?)localData.ToTick(symbol, state);
         if (item is not null && localData is not null)
         {
@@ -387,8 +389,9 @@ internal sealed class BinanceAlphaSpotMarketDataProvider : IMarketDataProvider, 
             // Only accepted trades update the state, so a rejected but non-duplicate trade never
             // becomes the reference for the next one.
             if (accepted)
-                _tradeVisibilityStates[symbol] =
-                    new BinanceAlphaTickState((decimal)item.Value.Price, item.Value.OrderSide);
+                lock (_syncRoot)
+                    _tradeVisibilityStates[symbol] =
+                        new BinanceAlphaTickState((decimal)item.Value.Price, item.Value.OrderSide);
 
             symbol.OnTickUpdate(item.Value);
         }
