@@ -286,6 +286,12 @@ internal class BingXBaseMarketDataProviderByType(
             ..listingSockets.Select(x => DisconnectWebSocketAsync(x, false))
         ]).ConfigureAwait(false);
 
+        using (_syncObject.EnterScope()) {
+            _combinedSockets.RemoveAll(x => combinedSockets.Contains(x));
+            _watchlistSockets.RemoveAll(x => watchlistSockets.Contains(x));
+            _listingSockets.RemoveAll(x => listingSockets.Contains(x));
+        }
+
         // Always returns false, whatever the outcome.
         return false;
     }
@@ -321,7 +327,7 @@ internal class BingXBaseMarketDataProviderByType(
             foreach (var symbol in symbols) {
                 var hashCode = symbol.GetHashCode();
                 var fundingRateHash = GetSubscriptionHash(symbol, SubscriptionType.FundingRate);
-                var includeFunding = SymbolType == SymbolType.Future && includeMarkPrice;
+                var includeFunding = SymbolType == SymbolType.Future && includeFundingRate;
             
                 // A symbol counts as already placed if any watchlist socket holds either its
                 // ticker hash or its funding hash. Only the streams missing on that socket are
@@ -399,7 +405,7 @@ internal class BingXBaseMarketDataProviderByType(
             foreach (var symbol in symbols) {
                 var hashCode = symbol.GetHashCode();
                 var fundingRateHash = GetSubscriptionHash(symbol, SubscriptionType.FundingRate);
-                var includeFunding = SymbolType == SymbolType.Future && includeMarkPrice;
+                var includeFunding = SymbolType == SymbolType.Future && includeFundingRate;
                 
                 foreach (var socket in _watchlistSockets) {
                     var subscribed = socket.Contains(hashCode) && socket.IsUnsubscribed(hashCode);
@@ -720,7 +726,12 @@ internal class BingXBaseMarketDataProviderByType(
 
                         var retryStart = start + unit * chunkIndex;
                         var retryEnd = Math.Min(end, retryStart + unit);
-                        var retried = await GetKlineData(symbol, intervalType, retryStart, retryEnd, ct).ConfigureAwait(false);
+                        Kline[]? retried;
+                        try {
+                            retried = await GetKlineData(symbol, intervalType, retryStart, retryEnd, ct).ConfigureAwait(false);
+                        } catch (Exception) when (!ct.IsCancellationRequested) {
+                            retried = null;
+                        }
                         if (retried != null) {
                             klines = retried;
                             break;
@@ -789,7 +800,11 @@ internal class BingXBaseMarketDataProviderByType(
                     break;
                 }
 
-                await GetServerTimeAsync().ConfigureAwait(false);
+                try {
+                    await GetServerTimeAsync().ConfigureAwait(false);
+                } catch (Exception e) {
+                    LogManager.Logging(AppNotification.MarketDataProviderConnectionError, Type, SymbolType, exception: e);
+                }
             }
         });
     }
