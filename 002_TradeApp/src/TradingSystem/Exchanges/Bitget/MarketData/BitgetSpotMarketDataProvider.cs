@@ -591,9 +591,8 @@ internal sealed class BitgetSpotMarketDataProvider : IMarketDataProvider, IAsync
                     await Task.Delay(100 * attempt, ct).ConfigureAwait(false);
                 }
 
-                // If every retry failed (entries still null), klineIntervalEnd is not moved, so
-                // the same page is tried again on the next pass of the while loop until it
-                // succeeds, the range is empty, or the token is cancelled.
+                // If every retry failed (entries still null) or the provider is banned, loading
+                // stops and the candles gathered so far are returned.
                 if (entries != null)
                 {
                     if (entries.Length == 0)
@@ -608,6 +607,8 @@ internal sealed class BitgetSpotMarketDataProvider : IMarketDataProvider, IAsync
                     asyncUpdateKlines?.Invoke(entries, false);
                     klineIntervalEnd = maxIntervalStart;
                 }
+                else
+                    break;
             }
             return new KlineData { Klines = klines, IntervalType = intervalType };
         }
@@ -999,7 +1000,10 @@ internal sealed class BitgetSpotMarketDataProvider : IMarketDataProvider, IAsync
             return true;
 
         var hash = symbol.GetHashCode();
-        if (_dayKlinesHasOpenState.TryGetValue(hash, out var result))
+        bool found, result;
+        lock (_dayKlinesHasOpenState)
+            found = _dayKlinesHasOpenState.TryGetValue(hash, out result);
+        if (found)
             return result;
 
         // Double-checked lookup: the semaphore lets only one caller probe the exchange, and the
@@ -1015,7 +1019,8 @@ internal sealed class BitgetSpotMarketDataProvider : IMarketDataProvider, IAsync
             if (!hasOpenState.HasValue)
                 return true;
 
-            _dayKlinesHasOpenState[hash] = hasOpenState.Value;
+            lock (_dayKlinesHasOpenState)
+                _dayKlinesHasOpenState[hash] = hasOpenState.Value;
             return hasOpenState.Value;
         }
         finally
