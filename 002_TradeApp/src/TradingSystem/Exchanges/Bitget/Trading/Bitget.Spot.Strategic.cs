@@ -139,7 +139,7 @@ internal class BitgetSpotStrategicOrderHandler : ExchangeStrategicOrderHandler
         var account = TradingCore.ExchangeUserConnectionStorage[order.ExchangeConnectionID].Account;
         // Quantity is re-read from the current position just before placement, so a position
         // changed by other means still closes at its present size, always as a positive value.
-        order.Quantity = Math.Abs(order.Symbol.GetRealQuantity(account.GetPosition(order.Symbol).Quantity));
+        order.Quantity = Math.Abs(order.Symbol.GetRealQuantity(account.GetPosition(order.Symbol)?.Quantity ?? 0));
     }
 
     /// <inheritdoc />
