@@ -966,7 +966,7 @@ internal abstract class BitgetBaseUserConnection(
                                                                           StringComparison.Ordinal));
                     currentOrder.Ping = (uint)stopwatch.ElapsedMilliseconds;
 
-                    RaiseOnOrderCancelledError(this, bitgetOrderResponse.ErrorMessage);
+                    RaiseOnOrderCancelledError(this, currentOrder.ClientID ?? string.Empty);
 
                     var exception = new DefaultRestException(bitgetOrderResponse.ErrorMessage)
                     {
