@@ -378,7 +378,7 @@ internal sealed partial class BitgetFutureUserConnection : BitgetBaseUserConnect
         catch (OperationCanceledException) when (token.IsCancellationRequested)
         {
         }
-        catch (Exception ex) when (ex.Message.Contains("try after"))
+        catch (Exception ex)
         {
             ProgramCore.LogManager.Logging(AppNotification.ExchangeLoadAccountFailed, new object[] { Owner.Type, SymbolType, Owner.Settings.Title }, ex);
         }
