@@ -41,6 +41,7 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading
                     }
                     catch (RestartInitializeException)
                     {
+                        this.restartRequested = true;
                     }
                 }
                 while (this.restartRequested);
