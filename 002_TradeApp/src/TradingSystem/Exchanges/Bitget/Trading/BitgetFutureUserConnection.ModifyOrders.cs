@@ -67,6 +67,9 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading {
 
 			// Registered before the request so that a reply arriving on the stream ahead of the
 			// REST response can still be matched by client ID.
+			if (modifiedOrder.Type == OrderType.Limit) {
+				modifiedOrder.ClientID = GuidUtility.GenerateNotCryptoQualityGuid().ToString();
+			}
 			Owner.AddWaitedMessage(modifiedOrder.ClientID, new BusMessage(this, new OutputModifyOrder(modifiedOrder)));
 			Dictionary<string, object> parameters = new Dictionary<string, object>(StringComparer.Ordinal) {
 				{ "productType", BitgetEnumConverters.ConvertToSymbolTypeString(modifiedOrder.Symbol.Type, modifiedOrder.Symbol.QuoteAsset) },
@@ -92,7 +95,7 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading {
 			// Every other type goes to the plan-order endpoint and needs StopPrice set.
 			if (modifiedOrder.Type == OrderType.Limit) {
 				endpoint = "/api/v2/mix/order/modify-order";
-				parameters.Add("newClientOid", GuidUtility.GenerateNotCryptoQualityGuid().ToString());
+				parameters.Add("newClientOid", modifiedOrder.ClientID);
 			} else {
 				endpoint = "/api/v2/mix/order/modify-plan-order";
 				parameters.Add("newTriggerPrice", modifiedOrder.Symbol.GetRealPrice(modifiedOrder.StopPrice!.Value).ToString(CultureInfoUtility.DefaultCultureInfo));
