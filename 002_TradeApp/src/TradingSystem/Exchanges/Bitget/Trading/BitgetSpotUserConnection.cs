@@ -798,7 +798,7 @@ internal class BitgetSpotUserConnection : BitgetBaseUserConnection
         catch (DefaultRestException ex)
         {
             stopwatch.Stop();
-            foreach (var order in modifiedOrders)
+            foreach (var order in reqOrders)
             {
                 order.Ping = (uint)stopwatch.ElapsedMilliseconds;
                 if (order.Position != null)
@@ -814,7 +814,7 @@ internal class BitgetSpotUserConnection : BitgetBaseUserConnection
         catch (Exception ex)
         {
             stopwatch.Stop();
-            foreach (var order in modifiedOrders)
+            foreach (var order in reqOrders)
             {
                 order.Ping = (uint)stopwatch.ElapsedMilliseconds;
                 if (order.Position != null)
