@@ -289,7 +289,7 @@ internal sealed class BybitRestService : IRestService, IDisposable
             }
         }
         catch (Exception e)
-        when (e is InvalidOperationException or JsonParserException or InvalidCastException)
+        when (response.IsSuccessStatusCode && e is InvalidOperationException or JsonParserException or InvalidCastException)
         {
             throw new DefaultRestException("Failed to map response from " + requestUri, e)
             {
@@ -303,6 +303,12 @@ internal sealed class BybitRestService : IRestService, IDisposable
                     { "ResponseContent", Encoding.UTF8.GetString(responseContent) }
                 }
             };
+        }
+        catch (Exception e)
+        when (e is InvalidOperationException or JsonParserException or InvalidCastException)
+        {
+            // A failed response whose body is not a Bybit response is reported below.
+            dto = default!;
         }
 
         // Bybit unsuccessful exception
