@@ -178,7 +178,7 @@ internal static class BybitFundingPollingService
             LogManager.Logging(AppNotification.ExchangeFundingSyncFailed,
                 new object[] { provider.Type, SymbolType.Future, "MarketData" }, ex);
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !token.IsCancellationRequested)
         {
             LogManager.Logging(AppNotification.ExchangeFundingSyncFailed,
                 new object[] { provider.Type, SymbolType.Future, "MarketData" }, ex);
