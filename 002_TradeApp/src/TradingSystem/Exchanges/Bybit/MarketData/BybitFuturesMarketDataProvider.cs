@@ -170,10 +170,10 @@ internal sealed class BybitFuturesMarketDataProvider : BybitBaseMarketDataByType
             symbol.OnTickersUpdate(ticker.Value);
 
 
-        // The funding time is moved by the same clock offset as the latency. Either field alone is
+        // The funding time is moved back onto the local clock by the offset the latency uses. Either field alone is
         // enough to raise the funding update, and a missing time stays null.
         if (message.Data.FundingRate != null || message.Data.NextFundingTime != null)
-            symbol.OnFundingInfoUpdate(message.Data.FundingRate, message.Data.NextFundingTime != null ? message.Data.NextFundingTime + TimeSyncer.OffsetMs : null);
+            symbol.OnFundingInfoUpdate(message.Data.FundingRate, message.Data.NextFundingTime != null ? message.Data.NextFundingTime - TimeSyncer.OffsetMs : null);
     }
 
     private void ProcessOrderBook(ReadOnlySpan<byte> data, long receivedAtMs, ReadOnlySpan<byte> topicValue)
