@@ -61,11 +61,11 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
 			query.Add("closeOnTrigger", true);			// This is only accepted when linear & inverse
 		}
 
-		// reduceOnly is skipped for spot, for alt close mode and for stop loss or take profit
+		// reduceOnly is skipped for spot, for alt close mode and for stop loss
 		// orders. The close-on-trigger check above does not affect it, so a futures close can
 		// carry both flags.
 		if (order.ReduceOnly && category != BybitCategory.spot && order.IsAltCloseMode == false &&  // spot category does not support ReduceOnly flag
-			order.Type != OrderType.StopLoss && order.Type != OrderType.TakeProfit)	// Sl, TP is handled by TradingView
+			order.Type != OrderType.StopLoss)	// Sl is handled by TradingView
 		{
 			query.Add("reduceOnly", true);				// This is only accepted when linear & inverse
 		}
@@ -180,7 +180,7 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
 			}
 
 			// On spot, take profit is built the same way as stop loss. On other symbols it is a
-			// plain limit order at StopPrice, with no trigger or reduceOnly added.
+			// plain limit order at StopPrice, with no trigger added.
 			case OrderType.TakeProfit:
 			{
 				if (order.Symbol.Type == SymbolType.Spot)
