@@ -590,7 +590,10 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
             var connection =
                 Owner.GetUserConnection(symbolType) as BybitBaseUserConnection;
 
-            connection?.updateDataProviderInformation(socket);
+            if (connection != null)
+            {
+                connection.LastConnectionIssue = socket.LastConnectionIssue;
+            }
         }
     }
 
