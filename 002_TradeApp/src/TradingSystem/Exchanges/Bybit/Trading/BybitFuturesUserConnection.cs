@@ -322,6 +322,7 @@ internal class BybitFuturesUserConnection : BybitBaseUserConnection
                 {
                     IsUmatchedIp = false;
                     Status = ConnectionStatus.Disconnected;
+                    _setLeverages.TryRemove(symbol, out canRemoved);
                     return false;
                 }
 
