@@ -134,9 +134,8 @@ internal sealed class CoinbaseExchange<T> : IExchange, IAsyncDisposable
         get => proxy;
         set
         {
-            // A repeated equal value is ignored, but a null assigned while proxy is already null
-            // still passes this check and triggers the disconnect and reconnect below.
-            if (proxy is not null && proxy.Equals(value))
+            // A repeated equal value is ignored, including a null assigned while proxy is already null.
+            if (Equals(proxy, value))
             {
                 return;
             }
