@@ -834,8 +834,11 @@ internal partial class CoinbaseBaseMarketDataProviderByType : IMarketDataProvide
                     await Task.Delay(100 * (i + 1), cancellationToken.Value).ConfigureAwait(false);
                 }
 
-                // If every retry returns null, endLocal stays the same, so the same window is
-                // tried again on the next loop pass.
+                // If every retry returns null, or IsBanned is set, the loop stops and returns
+                // what was loaded so far.
+                if (values is null)
+                    break;
+
                 if (values is not null)
                 {
                     if (values.Length == 0)
