@@ -16,9 +16,12 @@ internal sealed class ExchangeConnectionStorage : IExchangeUserConnectionStorage
     {
         get
         {
-            foreach (var (key, _) in _list)
-                if (key.ID == exchangeId)
-                    return key;
+            using (_lock.EnterScope())
+            {
+                foreach (var (key, _) in _list)
+                    if (key.ID == exchangeId)
+                        return key;
+            }
 
             return null;
         }
@@ -102,10 +105,10 @@ internal sealed class ExchangeConnectionStorage : IExchangeUserConnectionStorage
 
     #region Action
 
-    public Task<bool> ConnectAsync()
+    public async Task<bool> ConnectAsync()
     {
-        return Task.FromResult(
-            Task.WhenAll(_list.Select(x => x.Key.ConnectAsync())).Result.Aggregate(true, (current, item) => current & item));
+        var results = await Task.WhenAll(_list.Select(x => x.Key.ConnectAsync())).ConfigureAwait(false);
+        return results.Aggregate(true, (current, item) => current & item);
     }
 
     public Task DisconnectAsync()
