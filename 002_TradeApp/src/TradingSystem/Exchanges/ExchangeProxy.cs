@@ -210,7 +210,7 @@ internal sealed class ExchangeProxy : IEquatable<ExchangeProxy>, IDisposable
     /// <summary>
     /// Returns the hash code of this proxy.
     /// </summary>
-    public override int GetHashCode() => HashCode.Combine(Host, Port);
+    public override int GetHashCode() => HashCode.Combine(Title);
 
     /// <inheritdoc/>
     public bool Equals(ExchangeProxy? other)
