@@ -681,9 +681,16 @@ internal sealed class ExchangeStorage : IEnumerable<IExchange>
     private void SavePendingDrawingsAndLevels(bool throwOnError)
     {
         List<Symbol> drawingsSymbols = _savingDrawingsMap.Values.ToList();
-        _savingDrawingsMap.Clear();
+        foreach (Symbol queued in drawingsSymbols)
+        {
+            _savingDrawingsMap.TryRemove(queued.GetHashCode(), out _);
+        }
+
         List<Symbol> levelsSymbols = _savingLevelsMap.Values.ToList();
-        _savingLevelsMap.Clear();
+        foreach (Symbol queued in levelsSymbols)
+        {
+            _savingLevelsMap.TryRemove(queued.GetHashCode(), out _);
+        }
 
         ExchangeDBContext? context = null;
         IDbContextTransaction? tx = null;
