@@ -584,7 +584,23 @@ namespace TradeApp.TradingSystem.Exchanges
                 return;
             }
 
-            Clear();
+            List<Symbol> symbols;
+            _storageSync.EnterWriteLock();
+            try
+            {
+                symbols = _symbols.Values.ToList();
+                _symbols.Clear();
+            }
+            finally
+            {
+                _storageSync.ExitWriteLock();
+            }
+
+            foreach (var symbol in symbols)
+            {
+                symbol.Dispose();
+            }
+
             _storageSync.Dispose();
             _groupsSync.Dispose();
         }
