@@ -297,6 +297,16 @@ internal sealed class ExchangeWebSocket : IAsyncDisposable
         }
         catch (Exception e)
         {
+            if (_client != null)
+            {
+                _client.OnStreamMessage -= ClientOnStreamMessage;
+                _client.OnClose -= ClientOnClose;
+                _client.OnError -= ClientOnError;
+                _client.OnReconnected -= ClientOnReconnected;
+                _client.OnReconnecting -= ClientOnReconnecting;
+                _client.OnTimeoutReconnecting -= ClientOnTimeoutReconnecting;
+            }
+
             Status = Status == ConnectionStatus.Reconnecting ? ConnectionStatus.Reconnecting : ConnectionStatus.Disconnected;
             LogManager.Logging(AppNotification.SocketConnectionFailed, new object[] { Id, -1 }, e);
             return false;
@@ -387,10 +397,11 @@ internal sealed class ExchangeWebSocket : IAsyncDisposable
 
     public void StartPeriodicTask(TimeSpan interval, string periodicRequest)
     {
-        _cts = new CancellationTokenSource();
+        var cts = new CancellationTokenSource();
+        Interlocked.Exchange(ref _cts, cts)?.Cancel();
         // The loop runs on a dedicated long-running task. _cts both cancels the delay and signals
         // the loop to stop.
-        Task.Factory.StartNew(() => StartPeriodicTaskAsync(interval, periodicRequest), _cts.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
+        Task.Factory.StartNew(() => StartPeriodicTaskAsync(interval, periodicRequest, cts), cts.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
     }
 
     public void SendSubscriptionRequests()
@@ -458,8 +469,8 @@ internal sealed class ExchangeWebSocket : IAsyncDisposable
 
         if (_periodicSubscription.HasValue)
         {
-            // Each call creates a new _cts and starts another periodic loop, and the previous
-            // source is overwritten without being cancelled here.
+            // Each call creates a new _cts and starts another periodic loop, and StartPeriodicTask
+            // cancels the previous source.
             StartPeriodicTask(TimeSpan.FromSeconds(_periodicSubscription.Value.Timeout), _periodicSubscription.Value.Request);
         }
     }
@@ -632,7 +643,7 @@ internal sealed class ExchangeWebSocket : IAsyncDisposable
         await Task.CompletedTask;
     }
 
-    private async Task StartPeriodicTaskAsync(TimeSpan interval, string periodicRequest)
+    private async Task StartPeriodicTaskAsync(TimeSpan interval, string periodicRequest, CancellationTokenSource ownCts)
     {
         // The loop keeps running through Connecting and Reconnecting and stops only on
         // Disconnecting, Disconnected or Disposed.
@@ -641,7 +652,7 @@ internal sealed class ExchangeWebSocket : IAsyncDisposable
             try
             {
                 var cts = _cts;
-                if (cts == null || cts.IsCancellationRequested)
+                if (cts == null || cts != ownCts || cts.IsCancellationRequested)
                 {
                     break;
                 }
@@ -665,10 +676,10 @@ internal sealed class ExchangeWebSocket : IAsyncDisposable
             }
         }
 
-        // The loop owns the _cts it was started with, but here it disposes whatever source the
-        // field currently holds.
-        _cts?.Dispose();
-        _cts = null;
+        // The loop owns the _cts it was started with and disposes only that source, clearing the
+        // field only if it still holds it.
+        Interlocked.CompareExchange(ref _cts, null, ownCts);
+        ownCts.Dispose();
     }
     #endregion Private methods
 
