@@ -1098,11 +1098,12 @@ namespace TradeApp.TradingSystem.Exchanges.GateIo.MarketData
 
             GateIoSocketRequest request = GetSubscriptionChannelArgs(channel, "subscribe", [.. batch.Select(x => x.Args)]);
 
-            // A remainder joins an existing live socket only if it fits under the 512 cap.
-            // Otherwise a new socket is opened with it.
+            // A remainder joins an existing live socket of the same endpoint only if it fits under
+            // the 512 cap. Otherwise a new socket is opened with it.
             var wsw = _watchlistSockets.Find(x =>
                 x.WebSocket != null
                 && (x.WebSocket.Status == ConnectionStatus.Connected || x.WebSocket.Status == ConnectionStatus.Connecting)
+                && string.Equals(x.WebSocket.Url, url, StringComparison.Ordinal)
                 && x.SubscriptionsCount + batch.Count <= MaxSymbolSubscribedCount);
 
             if (wsw == null)
@@ -1137,6 +1138,7 @@ namespace TradeApp.TradingSystem.Exchanges.GateIo.MarketData
             var wsw = _listingSockets.Find(x =>
                 x.WebSocket != null
                 && (x.WebSocket.Status == ConnectionStatus.Connected || x.WebSocket.Status == ConnectionStatus.Connecting)
+                && string.Equals(x.WebSocket.Url, url, StringComparison.Ordinal)
                 && x.SubscriptionsCount + batch.Count <= MaxSymbolSubscribedCount);
 
             if (wsw == null)
