@@ -87,10 +87,13 @@ namespace TradeApp.TradingSystem.Exchanges.GateIo.Trading
         public override void PrepareOrderToPlace(ref Order order)
         {
             var account = TradingCore.ExchangeUserConnectionStorage[order.ExchangeConnectionID].Account;
+            var position = account.GetPosition(order.Symbol);
+            if (position == null)
+                return;
             // Quantity is recomputed from the live position just before placement, so the order
             // closes whatever size is open at that moment; Abs makes it a positive size for either
             // side.
-            order.Quantity = Math.Abs(order.Symbol.GetRealQuantity(account.GetPosition(order.Symbol).Quantity));
+            order.Quantity = Math.Abs(order.Symbol.GetRealQuantity(position.Quantity));
         }
         public override void ReplaceOrder(Order newOrder, Order oldOrder, string sourceID = null)
         {
