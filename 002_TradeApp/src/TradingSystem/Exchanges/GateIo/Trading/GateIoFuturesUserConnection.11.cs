@@ -98,7 +98,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
         try
         {
             var settleAsset = GateIoEnumConverters.ConvertToSettleAssetType(modifiedOrder.Symbol.QuoteAsset);
-            var url = string.Format(CultureInfoUtility.DefaultCultureInfo, GateIoConsts.ProcessFuturesOrderUrl, settleAsset) + "/" + modifiedOrder.ExchangeOrderID;
+            var url = string.Format(CultureInfoUtility.DefaultCultureInfo, GateIoConsts.ProcessFuturesOrderUrl, settleAsset) + "/" + (!string.IsNullOrWhiteSpace(modifiedOrder.ExchangeOrderID) ? modifiedOrder.ExchangeOrderID : modifiedOrder.ClientID);
             // The token cancels after 15 seconds, well before the 45000 ms value passed to the
             // service, so the shorter limit applies first.
             using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15)))
