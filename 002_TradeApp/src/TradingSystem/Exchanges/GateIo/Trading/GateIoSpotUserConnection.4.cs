@@ -114,7 +114,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
         if (order.Type is OrderType.StopLimit or OrderType.StopMarket or OrderType.StopLoss) {
             // Stop-type orders live under the trigger-order endpoint (price_orders), so they are
             // sent there. This method then returns without using the regular-order path below.
-            CancelTriggerOrder(order: order, senderID: senderID);
+            await CancelTriggerOrder(order: order, senderID: senderID).ConfigureAwait(continueOnCapturedContext: false);
 
             return;
         }
