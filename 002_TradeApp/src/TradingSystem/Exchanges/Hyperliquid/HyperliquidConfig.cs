@@ -62,7 +62,7 @@ internal sealed class HyperliquidDOMExchangeBySymbolTypeConfig : DOMExchangeBySy
         // again.
         if (exchange.DepthValidation(depthType))
         {
-            DepthUpdateInfo = LoadedDepthUpdateInfo;
+            DepthUpdateInfo = _useLegacyWhenUnset ? new DomDepthInfo(depthType) : LoadedDepthUpdateInfo;
             LoadedDepthUpdateInfo = null;
             exchange.MarketDataProvider.ResubscribeOrderBookAsync(SymbolType);
             _useLegacyWhenUnset = false;
