@@ -788,9 +788,8 @@ internal abstract class HyperliquidBaseMarketDataByTypeProvider : IMarketDataPro
                 WatchlistWebSocketWrapper? socket = _watchlistWebSockets
                     .Find(x => x.Contains(hashCode));
 
-                // Symbols already subscribed are skipped. The match to the last array element
-                // still uses Equals, so if the last symbol is skipped the unsent remainder is not
-                // flushed.
+                // Symbols already subscribed are skipped. Any unsent remainder left when the last
+                // symbol is skipped is flushed after the loop.
                 if (socket?.IsSubscribed(hashCode) == true)
                     continue;
 
@@ -825,6 +824,22 @@ internal abstract class HyperliquidBaseMarketDataByTypeProvider : IMarketDataPro
 
                     currentList.Clear();
                 }
+            }
+
+            if (currentList.Count > 0)
+            {
+                var remainderSocket = new WatchlistWebSocketWrapper();
+                _watchlistWebSockets.Add(remainderSocket);
+                remainderSocket.Connect(
+                    HyperliquidConsts.WebSocketUrl,
+                    currentList,
+                    currentList.Select(x =>
+                        (x.Args ?? throw new InvalidOperationException("A subscription requires arguments.")).SymbolHash),
+                    Proxy,
+                    OnMessageReceived
+                );
+
+                currentList.Clear();
             }
         }
     }
