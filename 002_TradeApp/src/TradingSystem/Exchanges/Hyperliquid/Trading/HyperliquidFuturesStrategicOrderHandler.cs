@@ -138,9 +138,16 @@ internal sealed class HyperliquidFuturesStrategicOrderHandler : ExchangeStrategi
 	public override void PrepareOrderToPlace(ref Order order)
 	{
 		ExchangeAccount account = TradingCore.ExchangeUserConnectionStorage[order.ExchangeConnectionID].Account;
+		Position position = account.GetPosition(order.Symbol);
+
+		if (position == null)
+		{
+			return;
+		}
+
 		// Quantity is re-read from the live position at placement time and made positive, so the
 		// order closes whatever is open then rather than what was open when it was built.
-		order.Quantity = Math.Abs(order.Symbol.GetRealQuantity(account.GetPosition(order.Symbol).Quantity));
+		order.Quantity = Math.Abs(order.Symbol.GetRealQuantity(position.Quantity));
 	}
 
 	public override void ReplaceOrder(Order newOrder, Order oldOrder, string sourceID = null)
