@@ -293,7 +293,7 @@ internal sealed class HyperliquidFuturesUserConnection : HyperliquidBaseUserConn
     }
 
     /// <summary>
-    /// Returns the notional (balance × leverage) when OrdersInDollars is set, otherwise a quantity
+    /// Returns the notional (balance × leverage) when OrdersInDollars or withoutLeverage is set, otherwise a quantity
     /// in units. For example, balance 100 at leverage 5 gives 500. At price 25 that is 20 units.
     /// </summary>
     private static decimal? GetMaxPurchasing(Symbol symbol, decimal leverage, decimal balance, bool withoutLeverage = false) {
@@ -306,6 +306,6 @@ internal sealed class HyperliquidFuturesUserConnection : HyperliquidBaseUserConn
         var price = symbol.GetRealPrice(tickTick.Value);
         var number = balance * leverage;
         var value = number / price;
-        return ProgramCore.ConfigManager.DOM.OrdersInDollars ? number : value;
+        return withoutLeverage || ProgramCore.ConfigManager.DOM.OrdersInDollars ? number : value;
     }
 }
