@@ -50,7 +50,7 @@ internal sealed class KrakenSpotKlineFormatter : ICustomJsonFormatter<KrakenSpot
         }
         catch (JsonParserException)
         {
-            return result;
+            throw;
         }
 
         return result;
