@@ -43,6 +43,7 @@ internal sealed class KucoinFuturesKlineDataFormatter :
     private static KucoinFuturesKlineData? ReadKlineData<TSymbol>(ref JsonReader<TSymbol> reader)
         where TSymbol : struct
     {
+        var start = reader;
         try
         {
             if (reader.ReadIsNull())
@@ -80,6 +81,8 @@ internal sealed class KucoinFuturesKlineDataFormatter :
         catch
         {
             // A malformed candle yields null instead of aborting the surrounding list.
+            reader = start;
+            reader.SkipNextSegment();
             return null;
         }
     }
