@@ -261,10 +261,13 @@ public class WelcomeViewModel : ViewModel
     /// </summary>
     private void OnExecuteError(object sender, ErrorEventArgs e)
     {
-        lock (this)
+        Model.Bootstrapper.Dispatcher.Invoke(new Action(() =>
         {
-            MessageBox.Show(Model.MainWindow, e.ErrorMessage);
-        }
+            lock (this)
+            {
+                MessageBox.Show(Model.MainWindow, e.ErrorMessage);
+            }
+        }));
     }
 
     #endregion Event Listners
