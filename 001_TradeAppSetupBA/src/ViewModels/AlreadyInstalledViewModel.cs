@@ -120,6 +120,13 @@ public class AlreadyInstalledViewModel : ViewModel
             return;
         }
 
+        // A failed plan is not applied; WelcomeViewModel, which also handles PlanComplete, reports
+        // it.
+        if (e.Status < 0)
+        {
+            return;
+        }
+
         Model.Bootstrapper.Dispatcher.BeginInvoke(new Action(() =>
         {
             MainWindowViewModel.CurrentView = new Views.InstallationView(MainWindowViewModel.InstallationViewModel);
