@@ -32,7 +32,7 @@ public partial class App : Application
         "red",
         "primary",
         "green",
-        "yelllow",
+        "yellow",
         "primary",
         "level_signal_default",
         "green",
