@@ -39,7 +39,7 @@ namespace TradeApp
 
             public static object Build_155(global::System.IServiceProvider param) => BuildColorBrush(param, "green");
 
-            public static object Build_156(global::System.IServiceProvider param) => BuildColorBrush(param, "yelllow");
+            public static object Build_156(global::System.IServiceProvider param) => BuildColorBrush(param, "yellow");
 
             public static object Build_157(global::System.IServiceProvider param) => BuildColorBrush(param, "primary");
 
