@@ -74,11 +74,10 @@ namespace TradeApp
                 => BuildResourceBrush(serviceProvider, "connection_inactive");
 
             /// <summary>
-            /// The key differs from "yellow" used above; renaming either side alone breaks the
-            /// lookup, so the key must match the resource name exactly.
+            /// The key must match the resource name exactly.
             /// </summary>
             public static object BuildYelllowBrush(IServiceProvider serviceProvider)
-                => BuildResourceBrush(serviceProvider, "yelllow");
+                => BuildResourceBrush(serviceProvider, "yellow");
 
             public static object BuildLevelSignalDefaultBrush(IServiceProvider serviceProvider)
                 => BuildResourceBrush(serviceProvider, "level_signal_default");
