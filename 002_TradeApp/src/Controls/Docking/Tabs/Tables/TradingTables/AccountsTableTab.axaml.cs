@@ -19,6 +19,7 @@ namespace TradeApp.Controls.Docking.Tabs.Tables.TradingTables
     public partial class AccountsTableTab : UserControl
     {
         private AccountsTableViewModel? _accountsTableContext;
+        private Dock.Avalonia.Controls.DocumentTabStripItem? _documentTabStripItem;
 
 
         /// <summary>
@@ -41,7 +42,22 @@ namespace TradeApp.Controls.Docking.Tabs.Tables.TradingTables
                 // The handler is on the enclosing tab strip item so that a right-click anywhere on
                 // the tab header, including its padding outside this control, opens the menu.
                 item.PointerPressed += OnRightButtonClick;
+                _documentTabStripItem = item;
             }
+        }
+
+        /// <summary>
+        /// Removes the right-click handler from the tab strip item, so a re-attach does not add a
+        /// second one.
+        /// </summary>
+        protected override void OnDetachedFromVisualTree(VisualTreeAttachmentEventArgs e)
+        {
+            if (_documentTabStripItem is not null)
+            {
+                _documentTabStripItem.PointerPressed -= OnRightButtonClick;
+                _documentTabStripItem = null;
+            }
+            base.OnDetachedFromVisualTree(e);
         }
 
         /// <summary>
