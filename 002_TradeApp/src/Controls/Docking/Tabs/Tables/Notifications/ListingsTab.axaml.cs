@@ -24,6 +24,8 @@ namespace TradeApp.Controls.Docking.Tabs.Tables.Notifications
 
     private ListingsTableViewModel _viewModel;
 
+    private DocumentTabStripItem _documentTabStripItem;
+
     public ListingsTab()
     {
       InitializeComponent();
@@ -64,6 +66,7 @@ namespace TradeApp.Controls.Docking.Tabs.Tables.Notifications
       DocumentTabStripItem documentTabStripItem = this.FindAncestorOfType<DocumentTabStripItem>();
       if (documentTabStripItem != null)
         documentTabStripItem.PointerPressed += OnPointerPressed;
+      _documentTabStripItem = documentTabStripItem;
     }
 
     /// <inheritdoc />
@@ -72,6 +75,10 @@ namespace TradeApp.Controls.Docking.Tabs.Tables.Notifications
       // Unsubscribe from the global theme event so a detached tab is not kept alive by it or
       // repainted.
       ProgramCore.ThemesManager.OnDOMThemeChanged -= OnThemeChanged;
+
+      if (_documentTabStripItem != null)
+        _documentTabStripItem.PointerPressed -= OnPointerPressed;
+      _documentTabStripItem = null;
 
       base.OnDetachedFromVisualTree(e);
     }
