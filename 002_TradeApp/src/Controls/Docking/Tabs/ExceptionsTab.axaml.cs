@@ -25,6 +25,8 @@ public partial class ExceptionsTab : UserControl
 
     private NotificationsTableViewModel? _notificationsTableViewModel;
 
+    private DocumentTabStripItem? _documentTabStripItem;
+
     #endregion
 
 
@@ -51,7 +53,19 @@ public partial class ExceptionsTab : UserControl
             // The handler is attached to the enclosing tab strip item rather than this control, so
             // a right-click anywhere on the tab header opens the menu, not only over the title.
             dockableChild.PointerPressed += OnPointerPressed ;
+            _documentTabStripItem = dockableChild;
         }
+    }
+
+    protected override void OnDetachedFromVisualTree(VisualTreeAttachmentEventArgs e)
+    {
+        if (_documentTabStripItem != null)
+        {
+            _documentTabStripItem.PointerPressed -= OnPointerPressed;
+            _documentTabStripItem = null;
+        }
+
+        base.OnDetachedFromVisualTree(e);
     }
 
     protected override void OnDataContextChanged(EventArgs e)
