@@ -76,6 +76,9 @@ public partial class AlertsTab : UserControl
         // подключение обработчика события "Сменилась тема..."
         ThemesManager.OnDOMThemeChanged += ThemeChangedEventHandler;
 
+        // The link to the view model, cleared on detach, is set again on re-attach.
+        _viewModel?.SetupTab(this);
+
         // поиск и подключение обработчика события "Необходимо показать контекстное меню"
         DocumentTabStripItem? documentTabStripItem = this.FindAncestorOfType<DocumentTabStripItem>();
         // The tab strip item is a templated ancestor, so it may be absent when attached outside a
