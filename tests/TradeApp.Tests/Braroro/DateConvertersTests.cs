@@ -26,6 +26,9 @@ public class DateConvertersTests
         [DataMember(Name = "d"), JsonCustomSerializer(typeof(SpanDateTimeFromDoubleConverter))]
         public DateTime FromDouble { get; set; }
 
+        [DataMember(Name = "nd"), JsonCustomSerializer(typeof(SpanNullableDateTimeFromDoubleConverter))]
+        public DateTime? NullableFromDouble { get; set; } = DateTime.MaxValue;
+
         [DataMember(Name = "s"), JsonCustomSerializer(typeof(SpanDateTimeFromStringConverter))]
         public DateTime FromString { get; set; }
 
@@ -86,6 +89,17 @@ public class DateConvertersTests
 
         Assert.Throws<FormatException>(() => Read<Stamps>("""{"s":"12:xx"}"""));
         Assert.Equal(DateTime.MinValue, DateTimeUtility.ConvertNixDateTime(-1L));
+    }
+
+    [Fact]
+    public void ANullUnixNumberReadsAsNoTime()
+    {
+        // A timestamp sent as JSON null, as GateIoFuturesOrderMessage's finish_time may be.
+        var open = Read<Stamps>("""{"nd":null,"d":1700000000.25}""");
+        Assert.Null(open.NullableFromDouble);
+        Assert.Equal(Base.AddMilliseconds(250), open.FromDouble);
+
+        Assert.Equal(Base.AddMilliseconds(250), Read<Stamps>("""{"nd":1700000000.25}""").NullableFromDouble);
     }
 
     [Fact]
