@@ -287,6 +287,28 @@ public sealed class DomStandInTests
         await ExchangeTestKit.RemoveConnectionAsync(connection);
     }
 
+    /// <summary>
+    /// The scale popup (DOMScalePopup) in percent mode: its box emptied and Enter fall back to the
+    /// saved percent step, not to the price step.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task Dom_ScaleBoxEmptiedInPercentMode_FallsBackToThePercentStep()
+    {
+        var (dom, window, _) = await OpenDomAsync(null);
+        var popup = new DOMScalePopup(dom);
+        ((TradeApp.ViewModels.Controls.DOM.DOMScalePopupViewModel)popup.DataContext!).IsScaleInPercent = true;
+        var popupWindow = new Window { Content = popup };
+        popupWindow.Show();
+        popup.FindControl<NumericUpDownExtended>("ScalePercentNumeric")!.Focus();
+        popupWindow.KeyPress(Key.A, RawInputModifiers.Control, PhysicalKey.A, "a");
+        popupWindow.KeyPress(Key.Back, RawInputModifiers.None, PhysicalKey.Backspace, null);
+        popupWindow.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        Assert.Equal(dom.UserSettings.ScalePercent, Convert.ToDecimal(dom.ScalePriceTemp, CultureInfo.InvariantCulture));
+        popupWindow.Close();
+        window.Close();
+        dom.Dispose();
+    }
+
     /// <summary>The user's Binance connection on the stand-in, as the settings' Connections add and switch it on.</summary>
     internal static async Task<IExchangeUserConnection> ConnectAsync()
     {
