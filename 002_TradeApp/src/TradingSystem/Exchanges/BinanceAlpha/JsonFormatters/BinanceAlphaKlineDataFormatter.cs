@@ -39,8 +39,7 @@ sealed class BinanceAlphaKlineDataFormatter : ICustomJsonFormatter<BinanceAlphaK
         var count = 0;
 
         reader.ReadBeginArrayOrThrow();
-        // A parse error stops reading and returns the rows read so far. A partly read row is not
-        // added.
+        // A parse error is passed on to the caller, so no partial list is returned.
         try
         {
             while (!reader.TryReadIsEndArrayOrValueSeparator(ref count))
@@ -100,6 +99,7 @@ sealed class BinanceAlphaKlineDataFormatter : ICustomJsonFormatter<BinanceAlphaK
         }
         catch (JsonParserException)
         {
+            throw;
         }
 
         return result;
