@@ -21,9 +21,9 @@ namespace TradeApp.Models.TradingSystem.Exchanges.Binance.Mappers
             long price = NumericUtility.ToScaled(binanceTrade.Price, symbol.TickSizeCount);
             long quantity = NumericUtility.ToScaled(binanceTrade.Quantity, symbol.StepSizeCount);
 
-            // A true IsBuyerMarketMaker maps to Buy here; the three ToTick overloads share this
-            // mapping, so change them together.
-            return new Tick(symbol, price, quantity, binanceTrade.TradeTime, binanceTrade.IsBuyerMarketMaker ? OrderSide.Buy : OrderSide.Sell);
+            // A true IsBuyerMarketMaker (the seller was the aggressor) maps to Sell here; the three
+            // ToTick overloads share this mapping, so change them together.
+            return new Tick(symbol, price, quantity, binanceTrade.TradeTime, binanceTrade.IsBuyerMarketMaker ? OrderSide.Sell : OrderSide.Buy);
         }
 
         public static Tick ToTick(this BinanceFuturesTrade binanceTrade, Symbol symbol)
@@ -31,7 +31,7 @@ namespace TradeApp.Models.TradingSystem.Exchanges.Binance.Mappers
             long price = NumericUtility.ToScaled(binanceTrade.Price, symbol.TickSizeCount);
             long quantity = NumericUtility.ToScaled(binanceTrade.Quantity, symbol.StepSizeCount);
 
-            return new Tick(symbol, price, quantity, binanceTrade.TradeTime, binanceTrade.IsBuyerMarketMaker ? OrderSide.Buy : OrderSide.Sell);
+            return new Tick(symbol, price, quantity, binanceTrade.TradeTime, binanceTrade.IsBuyerMarketMaker ? OrderSide.Sell : OrderSide.Buy);
         }
 
         public static Tick ToTick(this BinanceSpotTrade binanceTrade, Symbol symbol)
@@ -39,7 +39,7 @@ namespace TradeApp.Models.TradingSystem.Exchanges.Binance.Mappers
             long price = NumericUtility.ToScaled(binanceTrade.Price, symbol.TickSizeCount);
             long quantity = NumericUtility.ToScaled(binanceTrade.Quantity, symbol.StepSizeCount);
 
-            return new Tick(symbol, price, quantity, binanceTrade.TradeTime, binanceTrade.IsBuyerMarketMaker ? OrderSide.Buy : OrderSide.Sell);
+            return new Tick(symbol, price, quantity, binanceTrade.TradeTime, binanceTrade.IsBuyerMarketMaker ? OrderSide.Sell : OrderSide.Buy);
         }
 
         public static Trade? ToTrade(this BinanceFuturesUserTrade binanceUserTrade, IExchange exchange, SymbolType type)
