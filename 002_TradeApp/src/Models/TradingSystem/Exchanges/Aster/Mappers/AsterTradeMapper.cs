@@ -12,13 +12,12 @@ namespace TradeApp.Models.TradingSystem.Exchanges.Aster.Mappers
     {
         public static Tick ToTick(this AsterTradeMessage asterTrade, Symbol symbol)
         {
-            // IsBuyerMarketMaker true maps to Buy; this mapping is reversed from the usual
-            // taker-side reading, so keep it in step with consumers of Tick.
+            // IsBuyerMarketMaker true means the seller was the aggressor, so it maps to Sell.
             return new Tick(symbol,
                 asterTrade.Price.ToScaled(symbol.TickSizeCount),
                 asterTrade.Quantity.ToScaled(symbol.StepSizeCount),
                  asterTrade.TradeTime,
-                asterTrade.IsBuyerMarketMaker ? OrderSide.Buy : OrderSide.Sell);
+                asterTrade.IsBuyerMarketMaker ? OrderSide.Sell : OrderSide.Buy);
         }
 
         public static Tick ToTick(this AsterTrade asterTrade, Symbol symbol)
@@ -27,7 +26,7 @@ namespace TradeApp.Models.TradingSystem.Exchanges.Aster.Mappers
             asterTrade.Price.ToScaled(symbol.TickSizeCount),
             asterTrade.Quantity.ToScaled(symbol.StepSizeCount),
             asterTrade.TradeTime,
-            asterTrade.IsBuyerMarketMaker ? OrderSide.Buy : OrderSide.Sell);
+            asterTrade.IsBuyerMarketMaker ? OrderSide.Sell : OrderSide.Buy);
         }
 
         public static Ticker? ToTicker(this AsterTickerMessage asterTicker, Symbol symbol)
