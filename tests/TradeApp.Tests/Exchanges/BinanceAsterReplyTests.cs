@@ -1,6 +1,7 @@
 using System.Text;
 using Braroro.Enums;
 using Braroro.Utils;
+using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.Aster.Mappers;
 using TradeApp.Models.TradingSystem.Exchanges.Aster.Socket.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.Mappers;
@@ -68,6 +69,19 @@ public sealed class BinanceAsterReplyTests
         Assert.Equal(1746835199999L, row.CloseTime);
         Assert.Equal(812, row.NumberOfTrades);
         Assert.Equal(123456.7m, row.Volume);
+    }
+
+    [Fact]
+    public void BinanceAggTrades_TakeTheSideOfTheTaker()
+    {
+        // /fapi/v1/aggTrades: "m" is true when the buyer was the maker, so the seller took the trade.
+        var symbol = new Symbol("BTCUSDT", ExchangeType.Binance, SymbolType.Future) { TickSize = 0.1m, StepSize = 0.001m };
+        var trades = Read<BinanceFuturesTrade[]>("""
+            [{"a":26129,"p":"67000.5","q":"0.010","f":27781,"l":27781,"T":1498793709153,"m":true},
+             {"a":26130,"p":"67000.6","q":"0.020","f":27782,"l":27782,"T":1498793709154,"m":false}]
+            """);
+
+        Assert.Equal([OrderSide.Sell, OrderSide.Buy], trades.Select(t => t.ToTick(symbol).OrderSide));
     }
 
     [Fact]
