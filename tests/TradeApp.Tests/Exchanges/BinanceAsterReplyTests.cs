@@ -3,6 +3,7 @@ using Braroro.Enums;
 using Braroro.Utils;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.Aster.Mappers;
+using TradeApp.Models.TradingSystem.Exchanges.Aster.REST;
 using TradeApp.Models.TradingSystem.Exchanges.Aster.Socket.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.Mappers;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.REST;
@@ -160,6 +161,19 @@ public sealed class BinanceAsterReplyTests
         Assert.Equal(4L, order.OrderID);
         Assert.Equal("cancelMyOrder1", order.ClientOrderID);
         Assert.Equal("myOrder1", order.OrigClientOrderID);
+    }
+
+    [Fact]
+    public void AsterAggTrades_TakeTheSideOfTheTaker()
+    {
+        // /fapi/v3/aggTrades, in Binance's shape: "m" true means the seller took the trade.
+        var symbol = new Symbol("BTCUSDT", ExchangeType.Aster, SymbolType.Future) { TickSize = 0.1m, StepSize = 0.001m };
+        var trades = Read<AsterTrade[]>("""
+            [{"a":26129,"p":"67000.5","q":"0.010","f":27781,"l":27781,"T":1498793709153,"m":true},
+             {"a":26130,"p":"67000.6","q":"0.020","f":27782,"l":27782,"T":1498793709154,"m":false}]
+            """);
+
+        Assert.Equal([OrderSide.Sell, OrderSide.Buy], trades.Select(t => t.ToTick(symbol).OrderSide));
     }
 
     [Fact]
