@@ -41,6 +41,18 @@ public sealed class ToastTests
         log.AssertNone();
     }
 
+    /// <summary>A notice's expiry outlasts the symbol and exchange set after it, as a large-print notice sets them.</summary>
+    [Fact]
+    public void ANoticesExpiryIsKeptByTheSymbolAndExchangeSetAfterIt()
+    {
+        var symbol = new Symbol("BTCUSDT", ExchangeType.Binance, SymbolType.Future);
+
+        var settings = new NotificationSettings(TradeApp.Core.Enums.NotificationType.Toast).WithExpiration(TimeSpan.FromSeconds(7))
+            .WithSymbol(symbol).WithExchange(symbol.Exchange);
+
+        Assert.Equal(TimeSpan.FromSeconds(7), settings.Expiration);
+    }
+
     /// <summary>
     /// A listing's notice carries its symbol (NotificationSettings.WithSymbol), and a press on the
     /// notice starts the symbol's drag, which copies its title.
