@@ -7,6 +7,7 @@ using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.GateIo;
 using TradeApp.Models.TradingSystem.Exchanges.GateIo.REST;
+using TradeApp.TradingSystem;
 using TradeApp.TradingSystem.Exchanges.GateIo;
 
 using TradeApp.Models.TradingSystem.Exchanges.GateIo.Mappers;
@@ -78,6 +79,23 @@ public class GateIoConnectorTests
         Assert.False(contiguous.ShouldBeDroppedByDOM(100));
         Assert.True(overlapping.ShouldBeDroppedByDOM(100));
         Assert.True(contiguous.ShouldBeDropped(105));
+    }
+
+    [AvaloniaFact]
+    public void FuturesPriceOrders_TakeTheSideOfTheSizeSign_OrOfTheRuleWhenTheyCloseThePosition()
+    {
+        var symbol = ExchangeTestKit.AddSymbol(ExchangeType.GateIo, "GTTST_USDT", SymbolType.Future, 0.1m, 0.0001m);
+        symbol.ContractValue = 0.0001m;
+        var exchange = TradingCore.ExchangeStorage[ExchangeType.GateIo];
+        GateIoFuturesTriggerOrder<GateIoFuturesTriggerOrderInitialRest> PriceOrder(int size, int rule) => new()
+        {
+            Id = 1, Order = new GateIoFuturesTriggerOrderInitialRest { Contract = "GTTST_USDT", Quantity = size, Price = 0, Text = "t-1" },
+            Trigger = new GateIoFuturesTriggerOrderTrigger { Price = 61_000m, Rule = rule },
+        };
+
+        // A sale of 2 contracts once the price rises to 61,000 (a long's take-profit), and a close of the position there (a short's stop).
+        Assert.Equal(OrderSide.Sell, PriceOrder(-2, 1).ToOrder(exchange).Side);
+        Assert.Equal(OrderSide.Buy, PriceOrder(0, 1).ToOrder(exchange).Side);
     }
 
     [Fact]
