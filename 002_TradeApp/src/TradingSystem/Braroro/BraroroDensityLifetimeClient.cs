@@ -17,6 +17,7 @@ internal sealed class BraroroDensityLifetimeClient : IDisposable
     private static readonly TimeSpan s_requestTimeout = TimeSpan.FromSeconds(30);
 
     private readonly Lock _gate;
+    private readonly Dictionary<string, GrpcChannel> _retiredChannels = new(StringComparer.OrdinalIgnoreCase);
     private HttpClient? _httpClient;
     private GrpcChannel? _channel;
     private DensityLifetime.DensityLifetimeClient? _client;
@@ -151,6 +152,9 @@ internal sealed class BraroroDensityLifetimeClient : IDisposable
         {
             _channel?.Dispose();
             _channel = null;
+            foreach (var retired in _retiredChannels.Values)
+                retired.Dispose();
+            _retiredChannels.Clear();
             _client = null;
             _channelAddress = null;
             _lastSuccessfulAddress = null;
@@ -164,6 +168,15 @@ internal sealed class BraroroDensityLifetimeClient : IDisposable
     {
         _httpClient!.Dispose();
         _client = null;
+        // Channels built on the disposed HttpClient are not kept for reuse.
+        using (_gate.EnterScope())
+        {
+            _channel?.Dispose();
+            _channel = null;
+            foreach (var retired in _retiredChannels.Values)
+                retired.Dispose();
+            _retiredChannels.Clear();
+        }
         InitializeClient();
     }
 
@@ -299,16 +312,19 @@ internal sealed class BraroroDensityLifetimeClient : IDisposable
         {
             ObjectDisposedException.ThrowIf(_disposed, this);
 
-            // Only one channel exists at a time. Switching to another address disposes the old
-            // channel, so alternating between servers rebuilds it on each switch.
+            // Switching to another address keeps the old channel, one per address, until this
+            // client is disposed, since a call on it may still be in flight from another thread.
             if (_client is not null && string.Equals(_channelAddress, address, StringComparison.OrdinalIgnoreCase))
                 return _client;
 
-            _channel?.Dispose();
-            _channel = GrpcChannel.ForAddress(address, new GrpcChannelOptions
-            {
-                HttpClient = _httpClient,
-            });
+            if (_channel is not null && _channelAddress is not null)
+                _retiredChannels[_channelAddress] = _channel;
+            _channel = _retiredChannels.Remove(address, out var keptChannel)
+                ? keptChannel
+                : GrpcChannel.ForAddress(address, new GrpcChannelOptions
+                {
+                    HttpClient = _httpClient,
+                });
             _client = new DensityLifetime.DensityLifetimeClient(_channel);
             _channelAddress = address;
             return _client;
