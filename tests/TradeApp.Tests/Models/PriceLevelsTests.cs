@@ -1,3 +1,4 @@
+using System.Reflection;
 using Avalonia.Headless.XUnit;
 using Avalonia.Media;
 using Braroro.Enums;
@@ -6,6 +7,7 @@ using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.BraroroLK.CloudConfig;
 using TradeApp.Models.TradingSystem.PriceLevels;
 using TradeApp.TradingSystem.Braroro;
+using TradeApp.Tests.Exchanges;
 using TradeApp.Tests.Windows;
 using DashStyle = TradeApp.Core.Enums.DashStyle;
 
@@ -50,6 +52,33 @@ public sealed class PriceLevelsTests
         Assert.False(level.TryActivate(now.AddSeconds(59)));
         Assert.True(level.TryActivate(now.AddSeconds(61)));
         Assert.False(Level(PriceLevelType.Simple).TryActivate(now));
+    }
+
+    /// <summary>
+    /// Clearing a symbol's simple levels (the chart's and DOM's "remove all") leaves its signal levels
+    /// subscribed to the symbol's trades, so they still fire.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task ClearingTheSimpleLevels_KeepsTheSignalLevelsTrades()
+    {
+        await HeadlessSetup.SignInAsync();
+        var symbol = await ExchangeTestKit.StandInSpotAsync("ETHUSDT");
+        PriceLevel Of(PriceLevelType type) => new(Guid.NewGuid(), symbol.Name, ExchangeType.Binance, SymbolType.Spot, type, DateTime.UtcNow, 100.5m,
+            Colors.Red, 1, false, false, symbol.TickSizeCount, DashStyle.Solid);
+        bool Subscribed() => (bool)typeof(PriceLevelsStorage).GetField("_isSubscribedToTrades", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(symbol.PriceLevels)!;
+        var signal = Of(PriceLevelType.Signal);
+        symbol.PriceLevels.Add(signal);
+        symbol.PriceLevels.Add(Of(PriceLevelType.Simple));
+        try
+        {
+            Assert.True(Subscribed());
+            symbol.PriceLevels.Clear(PriceLevelType.Simple);
+            Assert.True(Subscribed(), "the signal level no longer gets the symbol's trades");
+        }
+        finally
+        {
+            symbol.PriceLevels.Remove([signal]);
+        }
     }
 
     /// <summary>
