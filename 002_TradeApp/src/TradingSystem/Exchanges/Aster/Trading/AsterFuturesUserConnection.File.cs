@@ -88,7 +88,7 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
                         {
                             // The exchange rejected this order, but it is still raised as
                             // uncertain so listeners can reconcile its state.
-                            __OrderPlacingError?.Invoke(this, new OrderIdInfo(result.Id.ToString(CultureInfo.InvariantCulture), result.ClientOrderId));
+                            __OrderPlacingError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
                             var exception = new DefaultRestException(result.Message)
                             {
                                 ApiException = new AsterAPIException(result.Message, result.Code)
