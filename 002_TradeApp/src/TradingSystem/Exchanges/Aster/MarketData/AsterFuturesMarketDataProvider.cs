@@ -1151,30 +1151,20 @@ internal sealed class AsterFuturesMarketDataProvider : IMarketDataProvider, IAsy
             return;
         }
 
-        var stream = AsterMarketDataProviderHelper.ExtractStreamValue(data);
-
-        if (stream.Length == 0)
+        var trade = SpanJson.JsonSerializer.Generic.Utf8.Deserialize<AsterTradeMessage>(ref data);
+        if (trade != null)
         {
-            return;
-        }
-
-        if (stream.EndsWith(AsterConsts.TradeUrlBytes))
-        {
-            var trade = SpanJson.JsonSerializer.Generic.Utf8.Deserialize<AsterTradeMessage>(ref data);
-            if (trade != null)
+            var symbol = Storage[trade.Symbol, SymbolType.Future];
+            if (symbol != null)
             {
-                var symbol = Storage[trade.Symbol, SymbolType.Future];
-                if (symbol != null)
-                {
-                    // After the first trade the listing stream is no longer needed. The symbol is
-                    // replaced by a copy with status Trading, using Modify mode, so storage
-                    // listeners see it as a change to an existing symbol.
-                    UnsubscribeListing(symbol);
-                    var newSymbol = new Symbol(symbol.Name, symbol.Exchange, symbol.Type);
-                    symbol.Map(newSymbol);
-                    newSymbol.Status = TradeStatus.Trading;
-                    Storage.AddRange([newSymbol], SymbolType.Future, SymbolsStorageInsertMode.Modify);
-                }
+                // After the first trade the listing stream is no longer needed. The symbol is
+                // replaced by a copy with status Trading, using Modify mode, so storage
+                // listeners see it as a change to an existing symbol.
+                UnsubscribeListing(symbol);
+                var newSymbol = new Symbol(symbol.Name, symbol.Exchange, symbol.Type);
+                symbol.Map(newSymbol);
+                newSymbol.Status = TradeStatus.Trading;
+                Storage.AddRange([newSymbol], SymbolType.Future, SymbolsStorageInsertMode.Modify);
             }
         }
     }
