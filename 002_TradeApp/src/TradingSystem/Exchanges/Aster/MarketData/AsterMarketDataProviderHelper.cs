@@ -13,7 +13,7 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.MarketData;
 
 internal static class AsterMarketDataProviderHelper
 {
-	internal static string FormatRawEndPointUrl(string baseUrl, string symbolName, string streamName) => $"{baseUrl}/ws/{symbolName.ToLower(CultureInfo.CurrentCulture)}{streamName}";
+	internal static string FormatRawEndPointUrl(string baseUrl, string symbolName, string streamName) => $"{baseUrl}/ws/{symbolName.ToLower(CultureInfo.InvariantCulture)}{streamName}";
 
 	internal static string FormatSubscriptionEndPointUrl(string baseUrl) => $"{baseUrl}/stream";
 
@@ -25,7 +25,7 @@ internal static class AsterMarketDataProviderHelper
 	{
 		for (int i = 0; i < streamNames.Length; i++)
 		{
-			streamNames[i] = $"{symbolName.ToLower(CultureInfo.CurrentCulture)}{streamNames[i]}";
+			streamNames[i] = $"{symbolName.ToLower(CultureInfo.InvariantCulture)}{streamNames[i]}";
 		}
 
 		return $"{baseUrl}/stream?streams={string.Join('/', streamNames)}";
