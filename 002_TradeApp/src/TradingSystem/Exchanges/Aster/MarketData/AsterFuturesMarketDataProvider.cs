@@ -664,14 +664,14 @@ internal sealed class AsterFuturesMarketDataProvider : IMarketDataProvider, IAsy
             foreach (var symbol in symbols)
             {
                 var hash = symbol.GetHashCode();
-                var url = AsterMarketDataProviderHelper.FormatRawEndPointUrl(AsterConsts.DefaultFuturesSocketUrl, symbol.Name.ToLower(CultureInfo.CurrentCulture), subscriptionStreamName);
+                var url = AsterMarketDataProviderHelper.FormatRawEndPointUrl(AsterConsts.DefaultFuturesSocketUrl, symbol.Name.ToLower(CultureInfo.InvariantCulture), subscriptionStreamName);
 
                 var ws = _onListingWebsockets.Find(x => x.Contains(hash));
                 // A symbol is skipped when an existing listing socket already reports it as
                 // subscribed, so repeated calls do not open duplicate sockets.
                 if (ws is not {} || !ws.IsSubscribed(hash))
                 {
-                    var args = new WatchlistSocketSubscriptionArgs(hash, symbol.Name.ToLower(CultureInfo.CurrentCulture) + subscriptionStreamName);
+                    var args = new WatchlistSocketSubscriptionArgs(hash, symbol.Name.ToLower(CultureInfo.InvariantCulture) + subscriptionStreamName);
                     var request = CreateSocketRequest("SUBSCRIBE", [args.Args]);
                     
                     ws = new ListingWebSocketWrapper();
@@ -755,12 +755,12 @@ internal sealed class AsterFuturesMarketDataProvider : IMarketDataProvider, IAsy
                     var channelsList = new List<string>(2);
                     if (!ws.IsSubscribed(symbolHashCode))
                     {
-                        channelsList.Add(symbol.Name.ToLower(CultureInfo.CurrentCulture) + tickerChannel);
+                        channelsList.Add(symbol.Name.ToLower(CultureInfo.InvariantCulture) + tickerChannel);
                     }
 
                     if (isFutures && !ws.IsSubscribed(fundingHashCode))
                     {
-                        channelsList.Add(symbol.Name.ToLower(CultureInfo.CurrentCulture) + fundingRateChannel);
+                        channelsList.Add(symbol.Name.ToLower(CultureInfo.InvariantCulture) + fundingRateChannel);
                     }
 
                     if (channelsList.Count > 0)
@@ -772,11 +772,11 @@ internal sealed class AsterFuturesMarketDataProvider : IMarketDataProvider, IAsy
                 }
 
                 hashCodes.Add(symbolHashCode);
-                channels.Add(symbol.Name.ToLower(CultureInfo.CurrentCulture) + tickerChannel);
+                channels.Add(symbol.Name.ToLower(CultureInfo.InvariantCulture) + tickerChannel);
                 if (isFutures)
                 {
                     hashCodes.Add(fundingHashCode);
-                    channels.Add(symbol.Name.ToLower(CultureInfo.CurrentCulture) + fundingRateChannel);
+                    channels.Add(symbol.Name.ToLower(CultureInfo.InvariantCulture) + fundingRateChannel);
                 }
 
                 // A socket is opened once 100 hash codes have accumulated. With funding that is 50
@@ -885,7 +885,7 @@ internal sealed class AsterFuturesMarketDataProvider : IMarketDataProvider, IAsy
                 return;
             }
 
-            var request = CreateSocketRequest("UNSUBSCRIBE", [symbol.Name.ToLower(CultureInfo.CurrentCulture) + channel]);
+            var request = CreateSocketRequest("UNSUBSCRIBE", [symbol.Name.ToLower(CultureInfo.InvariantCulture) + channel]);
             ws.Unsubscribe(request);
             ws.Disconnect();
             _onListingWebsockets.Remove(ws);
@@ -929,12 +929,12 @@ internal sealed class AsterFuturesMarketDataProvider : IMarketDataProvider, IAsy
 
                     if (needTick)
                     {
-                        list.Add(symbol.Name.ToLower(CultureInfo.CurrentCulture) + tickChannel);
+                        list.Add(symbol.Name.ToLower(CultureInfo.InvariantCulture) + tickChannel);
                     }
 
                     if (needFunding)
                     {
-                        list.Add(symbol.Name.ToLower(CultureInfo.CurrentCulture) + fundingChannel);
+                        list.Add(symbol.Name.ToLower(CultureInfo.InvariantCulture) + fundingChannel);
                     }
                 }
             }
@@ -1506,7 +1506,7 @@ internal sealed class AsterFuturesMarketDataProvider : IMarketDataProvider, IAsy
                 }
 
                 var subscriptionStreamName = AsterMarketDataProviderHelper.GetSubscriptionStreamName(new SubscriptionParams(type));
-                var singleParam = symbol.Name.ToLower(CultureInfo.CurrentCulture) + subscriptionStreamName;
+                var singleParam = symbol.Name.ToLower(CultureInfo.InvariantCulture) + subscriptionStreamName;
                 var request = CreateSocketRequest("SUBSCRIBE", [singleParam]);
                 requestsToSend.Add(request);
             }
@@ -1551,7 +1551,7 @@ internal sealed class AsterFuturesMarketDataProvider : IMarketDataProvider, IAsy
             }
 
             var subscriptionStreamName = AsterMarketDataProviderHelper.GetSubscriptionStreamName(new SubscriptionParams(type));
-            var singleParam = symbol.Name.ToLower(CultureInfo.CurrentCulture) + subscriptionStreamName;
+            var singleParam = symbol.Name.ToLower(CultureInfo.InvariantCulture) + subscriptionStreamName;
             var obRequest = CreateSocketRequest("UNSUBSCRIBE", [singleParam]);
             ws.Unsubscribe(obRequest);
         }
