@@ -516,12 +516,12 @@ internal sealed class BinanceFutureMarketDataProvider : IMarketDataProvider, IAs
                     // call for the same symbol sends nothing.
                     if (!wrapper.IsSubscribed(symbolHashCode))
                     {
-                        subscriptions.Add(value.Name.ToLower(CultureInfo.CurrentCulture) + tickerStreamName);
+                        subscriptions.Add(value.Name.ToLower(CultureInfo.InvariantCulture) + tickerStreamName);
                     }
 
                     if (useFundingRate && !wrapper.IsSubscribed(fundingHashCode))
                     {
-                        subscriptions.Add(value.Name.ToLower(CultureInfo.CurrentCulture) + fundingStreamName);
+                        subscriptions.Add(value.Name.ToLower(CultureInfo.InvariantCulture) + fundingStreamName);
                     }
 
                     if (subscriptions.Count > 0)
@@ -534,12 +534,12 @@ internal sealed class BinanceFutureMarketDataProvider : IMarketDataProvider, IAs
                 }
 
                 ownerIndexes.Add(symbolHashCode);
-                addedParams.Add(value.Name.ToLower(CultureInfo.CurrentCulture) + tickerStreamName);
+                addedParams.Add(value.Name.ToLower(CultureInfo.InvariantCulture) + tickerStreamName);
 
                 if (useFundingRate)
                 {
                     ownerIndexes.Add(fundingHashCode);
-                    addedParams.Add(value.Name.ToLower(CultureInfo.CurrentCulture) + fundingStreamName);
+                    addedParams.Add(value.Name.ToLower(CultureInfo.InvariantCulture) + fundingStreamName);
                 }
 
                 // Если количество достигло максимума - то подключаемся
@@ -620,12 +620,12 @@ internal sealed class BinanceFutureMarketDataProvider : IMarketDataProvider, IAs
 
                     if (contains)
                     {
-                        list.Add(ticker.Name.ToLower(CultureInfo.CurrentCulture) + streamName);
+                        list.Add(ticker.Name.ToLower(CultureInfo.InvariantCulture) + streamName);
                     }
 
                     if (containsFunding)
                     {
-                        list.Add(ticker.Name.ToLower(CultureInfo.CurrentCulture) + fundingStreamName);
+                        list.Add(ticker.Name.ToLower(CultureInfo.InvariantCulture) + fundingStreamName);
                     }
                 }
             }
@@ -719,7 +719,7 @@ internal sealed class BinanceFutureMarketDataProvider : IMarketDataProvider, IAs
             foreach (var value in symbols)
             {
                 var endpointUrl = BinanceMarketDataProviderHelper.GetEndpointBySubscription(SubscriptionType.Trades, experimentalDom);
-                var url = BinanceMarketDataProviderHelper.FormatRawEndPointUrl(BinanceConsts.SocketFuturesUrl + endpointUrl, value.Name.ToLower(CultureInfo.CurrentCulture), streamName);
+                var url = BinanceMarketDataProviderHelper.FormatRawEndPointUrl(BinanceConsts.SocketFuturesUrl + endpointUrl, value.Name.ToLower(CultureInfo.InvariantCulture), streamName);
                 var symbolHashCode = value.GetHashCode();
                 var wrapper = this.listingSockets.Find(x => x.Contains(symbolHashCode));
                 // A symbol that is already subscribed is skipped. Otherwise it gets its own socket
@@ -730,7 +730,7 @@ internal sealed class BinanceFutureMarketDataProvider : IMarketDataProvider, IAs
                     continue;
                 }
 
-                var @params = new WatchlistSocketSubscriptionArgs(symbolHashCode, value.Name.ToLower(CultureInfo.CurrentCulture) + streamName);
+                var @params = new WatchlistSocketSubscriptionArgs(symbolHashCode, value.Name.ToLower(CultureInfo.InvariantCulture) + streamName);
                 var subListRequest = this.CreateSocketRequest("SUBSCRIBE", @params.Args);
                 wrapper = new ListingWebSocketWrapper();
                 listingSockets.Add(wrapper);
@@ -761,7 +761,7 @@ internal sealed class BinanceFutureMarketDataProvider : IMarketDataProvider, IAs
 
             // Each listing socket carries one symbol, so it is closed and disposed right after
             // unsubscribing.
-            var request = CreateSocketRequest("UNSUBSCRIBE", symbol.Name.ToLower(CultureInfo.CurrentCulture) + streamName);
+            var request = CreateSocketRequest("UNSUBSCRIBE", symbol.Name.ToLower(CultureInfo.InvariantCulture) + streamName);
             wrapper.Unsubscribe(request);
             wrapper.Disconnect();
             listingSockets.Remove(wrapper);
@@ -1789,7 +1789,7 @@ internal sealed class BinanceFutureMarketDataProvider : IMarketDataProvider, IAs
                     var streamName =
                         BinanceMarketDataProviderHelper.GetSubscriptionStreamName(new SubscriptionParams(se), subscriptionParams.IsExperimentalDom
                             ?? useExperimentalDom);
-                    var request = CreateSocketRequest("SUBSCRIBE", symbol.Name.ToLower(CultureInfo.CurrentCulture) + streamName);
+                    var request = CreateSocketRequest("SUBSCRIBE", symbol.Name.ToLower(CultureInfo.InvariantCulture) + streamName);
                     if (isSubscribed)
                     {
                         wrapper.Connect(BinanceMarketDataProviderHelper.FormatSubscriptionEndPointUrl(BinanceConsts.SocketFuturesUrl + endpointUrl),
@@ -1844,7 +1844,7 @@ internal sealed class BinanceFutureMarketDataProvider : IMarketDataProvider, IAs
 
                 {
                     var streamName = BinanceMarketDataProviderHelper.GetSubscriptionStreamName(new SubscriptionParams(se), subscriptionParams.IsExperimentalDom ?? useExperimentalDom);
-                    var request = CreateSocketRequest("UNSUBSCRIBE", symbol.Name.ToLower(CultureInfo.CurrentCulture) + streamName);
+                    var request = CreateSocketRequest("UNSUBSCRIBE", symbol.Name.ToLower(CultureInfo.InvariantCulture) + streamName);
                     wrapper.Unsubscribe(request);
 
                     // The wrapper is torn down only after its last subscription is gone. The
