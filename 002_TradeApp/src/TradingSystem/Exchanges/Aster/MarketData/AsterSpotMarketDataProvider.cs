@@ -658,7 +658,7 @@ internal sealed class AsterSpotMarketDataProvider : IMarketDataProvider, IAsyncD
 		{
 			foreach (Symbol symbol in symbols)
 			{
-				string listingUrl = AsterMarketDataProviderHelper.FormatRawEndPointUrl(AsterConsts.DefaultSpotSocketUrl, symbol.Name.ToLower(), streamName);
+				string listingUrl = AsterMarketDataProviderHelper.FormatRawEndPointUrl(AsterConsts.DefaultSpotSocketUrl, symbol.Name.ToLowerInvariant(), streamName);
 				int symbolHash = symbol.GetHashCode();
 
 				// Each listing symbol gets its own socket on a raw per-symbol stream URL. Symbols
@@ -666,7 +666,7 @@ internal sealed class AsterSpotMarketDataProvider : IMarketDataProvider, IAsyncD
 				ListingWebSocketWrapper socketWrapper = _listingWebSocketWrappers.Find(x => x.Contains(symbolHash));
 				if (socketWrapper != null && socketWrapper.IsSubscribed(symbolHash)) continue;
 
-				WatchlistSocketSubscriptionArgs args = new(symbolHash, $"{symbol.Name.ToLower()}{streamName}");
+				WatchlistSocketSubscriptionArgs args = new(symbolHash, $"{symbol.Name.ToLowerInvariant()}{streamName}");
 				AsterSocketRequest request = CreateSocketRequest("SUBSCRIBE", args.Args);
 
 				socketWrapper = new();
@@ -737,7 +737,7 @@ internal sealed class AsterSpotMarketDataProvider : IMarketDataProvider, IAsyncD
 			// unsubscribed.
 			if (socketWrapper == null || !socketWrapper.IsUnsubscribed(symbolHash)) return;
 
-			AsterSocketRequest request = CreateSocketRequest("UNSUBSCRIBE", [$"{symbol.Name.ToLower()}{listingUrl}"]);
+			AsterSocketRequest request = CreateSocketRequest("UNSUBSCRIBE", [$"{symbol.Name.ToLowerInvariant()}{listingUrl}"]);
 
 			socketWrapper.Unsubscribe(request);
 			socketWrapper.Disconnect();
@@ -768,7 +768,7 @@ internal sealed class AsterSpotMarketDataProvider : IMarketDataProvider, IAsyncD
 				WatchlistWebSocketWrapper spotWatchlistSocketWrapper = _allWatchlistWebsocket.Find(x => x.Contains(symbolHash));
 				if (spotWatchlistSocketWrapper != null && spotWatchlistSocketWrapper.IsSubscribed(symbolHash)) continue;
 
-				spotSocketSubscriptionArgs.Add(new WatchlistSocketSubscriptionArgs(symbolHash, $"{symbol.Name.ToLower()}{subscriptionArgsStr}"));
+				spotSocketSubscriptionArgs.Add(new WatchlistSocketSubscriptionArgs(symbolHash, $"{symbol.Name.ToLowerInvariant()}{subscriptionArgsStr}"));
 
 				// Full batches of MaxSymbolSubscribedCount (512) streams each get a fresh socket.
 				if (spotSocketSubscriptionArgs.Count == MaxSymbolSubscribedCount)
@@ -895,7 +895,7 @@ internal sealed class AsterSpotMarketDataProvider : IMarketDataProvider, IAsyncD
 						socketsArgs.Add(socketWrapper, value);
 					}
 
-					value.Add($"{symbol.Name.ToLower()}{subscriptionArgsStr}");
+					value.Add($"{symbol.Name.ToLowerInvariant()}{subscriptionArgsStr}");
 					break;
 				}
 			}
@@ -1037,7 +1037,7 @@ internal sealed class AsterSpotMarketDataProvider : IMarketDataProvider, IAsyncD
 				if (socketWrapper.IsSubscribed(subscriptionType)) continue;
 
 				string args = AsterMarketDataProviderHelper.GetSubscriptionStreamName(new SubscriptionParams(subscriptionType));
-				string symbolSubscriptionArgs = $"{symbol.Name.ToLower()}{args}";
+				string symbolSubscriptionArgs = $"{symbol.Name.ToLowerInvariant()}{args}";
 
 				AsterSocketRequest request = CreateSocketRequest("SUBSCRIBE", symbolSubscriptionArgs);
 				newRequests.Add(request);
@@ -1075,7 +1075,7 @@ internal sealed class AsterSpotMarketDataProvider : IMarketDataProvider, IAsyncD
 				if (!socketWrapper.IsUnsubscribed(subscriptionType)) continue;
 
 				string args = AsterMarketDataProviderHelper.GetSubscriptionStreamName(new SubscriptionParams(subscriptionType));
-				string symbolSubscriptionArgs = $"{symbol.Name.ToLower()}{args}";
+				string symbolSubscriptionArgs = $"{symbol.Name.ToLowerInvariant()}{args}";
 
 				AsterSocketRequest request = CreateSocketRequest("UNSUBSCRIBE", symbolSubscriptionArgs);
 				socketWrapper.Unsubscribe(request);
