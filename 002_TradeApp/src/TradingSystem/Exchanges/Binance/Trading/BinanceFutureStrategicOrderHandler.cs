@@ -117,11 +117,11 @@ internal class BinanceFutureStrategicOrderHandler : ExchangeStrategicOrderHandle
             ExchangeConnectionID = autoOrderParams.ExchangeConnectionID,
             IsPositionClose = true,
         };
-        // Only app-managed stop and take-profit orders copy the position quantity, which keeps its
-        // sign. Other types leave Quantity unset.
+        // Only app-managed stop and take-profit orders copy the position size, without its sign.
+        // Other types leave Quantity unset.
         if (autoOrderParams.OrderType is OrderType.AppStopLoss or OrderType.AppTakeProfit)
         {
-            res.Quantity = position.Quantity;
+            res.Quantity = Math.Abs(position.Quantity);
         }
         return res;
     }
