@@ -76,9 +76,10 @@ internal class BybitFuturesStrategicOrderHandler : ExchangeStrategicOrderHandler
     {
         if (order.Type != OrderType.TakeProfit) return;
         var account = TradingCore.ExchangeUserConnectionStorage[order.ExchangeConnectionID].Account!;
+        if (account.GetPosition(order.Symbol) is not { } position) return;
         // At placement time the quantity is reset to the absolute size of the current position, so
         // it follows changes made after creation.
-        order.Quantity = Math.Abs(order.Symbol.GetRealQuantity(account.GetPosition(order.Symbol).Quantity));
+        order.Quantity = Math.Abs(order.Symbol.GetRealQuantity(position.Quantity));
     }
 
     public override void ReplaceOrder(Order newOrder, Order oldOrder, string? sourceID = null)
