@@ -70,9 +70,10 @@ internal class BybitSpotStrategicOrderHandler : ExchangeStrategicOrderHandler
     public override void PrepareOrderToPlace(ref Order order)
     {
         var account = TradingCore.ExchangeUserConnectionStorage[order.ExchangeConnectionID].Account;
+        if (account.GetPosition(order.Symbol) is not { } position) return;
         // The quantity is re-read from the live position at placement time, so an order created
         // earlier follows later fills; Math.Abs keeps it positive for short positions.
-        order.Quantity = Math.Abs(order.Symbol.GetRealQuantity(account.GetPosition(order.Symbol).Quantity));
+        order.Quantity = Math.Abs(order.Symbol.GetRealQuantity(position.Quantity));
     }
 
     public override void ReplaceOrder(Order newOrder, Order oldOrder, string? sourceID = null)
