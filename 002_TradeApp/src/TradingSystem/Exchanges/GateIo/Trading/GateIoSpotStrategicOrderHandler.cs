@@ -52,8 +52,9 @@ internal sealed class GateIoSpotStrategicOrderHandler : ExchangeStrategicOrderHa
     public override void PrepareOrderToPlace(ref Order order)
     {
         ExchangeAccount account = TradingCore.ExchangeUserConnectionStorage[order.ExchangeConnectionID].Account;
+        if (account.GetPosition(order.Symbol) is not { } position) return;
         // The size is read from the holding at placement; Abs keeps it positive for either side.
-        order.Quantity = Math.Abs(order.Symbol.GetRealQuantity(account.GetPosition(order.Symbol).Quantity));
+        order.Quantity = Math.Abs(order.Symbol.GetRealQuantity(position.Quantity));
         order.Price = GetOffsetPrice(order);
     }
 
