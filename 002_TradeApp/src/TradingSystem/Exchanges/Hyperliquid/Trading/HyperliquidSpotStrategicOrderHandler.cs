@@ -120,9 +120,10 @@ namespace TradeApp.TradingSystem.Exchanges.Hyperliquid.Trading
         public override void PrepareOrderToPlace(ref Order order)
         {
             ExchangeAccount account = TradingCore.ExchangeUserConnectionStorage[order.ExchangeConnectionID].Account;
+            if (account.GetPosition(order.Symbol) is not { } position) return;
             // The quantity is taken from the live position at placement time, and Math.Abs keeps
             // it non-negative when the position is short.
-            order.Quantity = Math.Abs(order.Symbol.GetRealQuantity(account.GetPosition(order.Symbol).Quantity));
+            order.Quantity = Math.Abs(order.Symbol.GetRealQuantity(position.Quantity));
         }
 
         public override void ReplaceOrder(Order newOrder, Order oldOrder, string sourceID = null)
