@@ -117,9 +117,10 @@ internal sealed class KucoinFutureStrategicOrderHandler : ExchangeStrategicOrder
 	public override void PrepareOrderToPlace(ref Order order)
 	{
 		ExchangeAccount account = TradingCore.ExchangeUserConnectionStorage[order.ExchangeConnectionID].Account;
+		if (account.GetPosition(order.Symbol) is not { } position) return;
 		// Quantity is taken from the live position at placement time and made positive, so the
 		// close covers the whole position even if it changed after creation.
-		order.Quantity = Math.Abs(order.Symbol.GetRealQuantity(account.GetPosition(order.Symbol).Quantity));
+		order.Quantity = Math.Abs(order.Symbol.GetRealQuantity(position.Quantity));
 	}
 	
 	public override void ReplaceOrder(Order newOrder, Order oldOrder, string sourceID = null)
