@@ -94,9 +94,10 @@ namespace TradeApp.TradingSystem.Exchanges.Kucoin.Trading;
     public override void PrepareOrderToPlace(ref Order order)
     {
       ExchangeAccount currentAccount = TradingCore.ExchangeUserConnectionStorage[order.ExchangeConnectionID].Account;
+      if (currentAccount.GetPosition(order.Symbol) is not { } position) return;
       // Quantity is re-read from the live position just before placing, and its sign is dropped
       // because the side already gives the direction.
-      order.Quantity = Math.Abs(order.Symbol.GetRealQuantity(currentAccount.GetPosition(order.Symbol).Quantity));
+      order.Quantity = Math.Abs(order.Symbol.GetRealQuantity(position.Quantity));
     }
 
     public override void ReplaceOrder(Order newOrder, Order oldOrder, string? sourceID = null)
