@@ -93,10 +93,10 @@ namespace TradeApp.TradingSystem.Exchanges.Mexc.Trading
         public override void PrepareOrderToPlace(ref Order order)
         {
             var exchangeAccount = TradingCore.ExchangeUserConnectionStorage[order.ExchangeConnectionID].Account;
+            if (exchangeAccount.GetPosition(order.Symbol) is not { } position) return;
             // Recomputes quantity from the live position right before placing, as an absolute
-            // value, so a short or changed position still gives a positive size. A missing
-            // position is not checked here.
-            order.Quantity = Math.Abs(order.Symbol.GetRealQuantity(exchangeAccount.GetPosition(order.Symbol).Quantity));
+            // value, so a short or changed position still gives a positive size.
+            order.Quantity = Math.Abs(order.Symbol.GetRealQuantity(position.Quantity));
         }
 
         public override void ReplaceOrder(Order newOrder, Order oldOrder, string sourceID = null)
