@@ -99,9 +99,10 @@ sealed class OKXStrategicOrderHandler : ExchangeStrategicOrderHandler
     {
         var account = TradingCore.ExchangeUserConnectionStorage[order.ExchangeConnectionID].Account;
 
+        if (account.GetPosition(order.Symbol) is not { } position) return;
         // The quantity is taken from the current position so the close order covers the whole
         // position, as a positive amount whatever the position direction.
-        order.Quantity = Math.Abs(order.Symbol.GetRealQuantity(account.GetPosition(order.Symbol).Quantity));
+        order.Quantity = Math.Abs(order.Symbol.GetRealQuantity(position.Quantity));
     }
 
     public override void ReplaceOrder(Order newOrder, Order oldOrder, string sourceID = null)
