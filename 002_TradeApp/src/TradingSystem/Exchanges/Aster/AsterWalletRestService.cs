@@ -94,7 +94,9 @@ internal sealed class AsterWalletRestService : AsterBaseRestService
         // A zero timestamp adds no auth parameters, but the existing query is still signed.
         if (timestamp != 0)
         {
-            query ??= new Dictionary<string, object>(StringComparer.Ordinal);
+            query = query == null
+                ? new Dictionary<string, object>(StringComparer.Ordinal)
+                : new Dictionary<string, object>(query, query.Comparer);
             // Add throws if the caller's query already holds any of these keys.
             query.Add("asterChain", "Mainnet");
             query.Add("user", _walletAddress);
