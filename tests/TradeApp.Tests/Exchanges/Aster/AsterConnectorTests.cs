@@ -46,6 +46,22 @@ public class AsterConnectorTests
     }
 
     [AvaloniaFact]
+    public async Task FuturesBatchCancel_AnOrderTheExchangeRefusesIsReportedByItsOwnIds()
+    {
+        var handler = new CannedReplyHandler(HttpStatusCode.OK, """[{"code":-2011,"msg":"Unknown order sent."}]""");
+        var (futures, symbol) = await ConnectFuturesAsync(UserConnectionType.ApiKey, handler);
+        var order = Open(symbol, 590_000);
+        order.ExchangeOrderID = "42";
+        OrderIdInfo? reported = null;
+        futures.OnOrderCancelledError += (_, ids) => reported = ids;
+
+        await futures.CancelOrdersAsync([order], "test");
+
+        Assert.Equal("42", reported?.ExchangeId);
+        Assert.Equal(order.ClientID, reported?.ClientId);
+    }
+
+    [AvaloniaFact]
     public async Task ApiKeyConnection_SignsItsRequestsWithTheSecretsHmac()
     {
         var handler = new CannedReplyHandler(HttpStatusCode.OK, """{"orderId":1,"clientOrderId":"x"}""");
