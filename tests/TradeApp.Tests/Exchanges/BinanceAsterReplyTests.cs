@@ -45,15 +45,12 @@ public sealed class BinanceAsterReplyTests
     }
 
     [Fact]
-    public void BinanceKlines_TruncatedReplyKeepsTheRowsReadBeforeTheBreak()
+    public void BinanceKlines_TruncatedReplyIsRefused()
     {
-        var klines = Read<BinanceKlineData>("""
+        Assert.ThrowsAny<Exception>(() => Read<BinanceKlineData>("""
             [[1499040000000,"1","2","0.5","1.5","10",1499644799999,"15",3,"5","7","0"],
              [1499644800000,"1.5","
-            """);
-
-        var row = Assert.Single(klines.KlineData);
-        Assert.Equal(1.5m, row.Close);
+            """));
     }
 
     [Fact]
