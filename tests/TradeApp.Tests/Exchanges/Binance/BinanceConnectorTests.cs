@@ -8,6 +8,7 @@ using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.Binance;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.BraroroLink;
 using TradeApp.TradingSystem;
+using TradeApp.TradingSystem.Exchanges.Binance;
 using TradeApp.TradingSystem.Trading;
 
 namespace TradeApp.Tests.Exchanges.Binance;
@@ -294,4 +295,14 @@ public sealed class BinanceConnectorTests
         }
         await ExchangeTestKit.RemoveConnectionAsync(connection);
     }
+
+    [Fact]
+    public void RateLimitError_PointsToTheBanArticleOnlyWhenTheMessageTellsOfABan()
+    {
+        var converter = new BinanceExceptionConverter();
+
+        Assert.Equal("BinanceExceptionBannedUntil", converter.Convert(SymbolType.Spot, new DefaultApiException("Way too many requests; IP banned until 1700000000000.", -1003))!.KnowledgeBaseLink);
+        Assert.Equal("KBTooMuchRequests", converter.Convert(SymbolType.Spot, new DefaultApiException("Too many requests.", -1003))!.KnowledgeBaseLink);
+    }
+
 }
