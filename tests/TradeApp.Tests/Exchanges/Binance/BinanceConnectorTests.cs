@@ -1,3 +1,4 @@
+using System.Globalization;
 using Avalonia.Headless.XUnit;
 using Braroro.Enums;
 using TradeApp.Core.UserNotifications;
@@ -9,6 +10,7 @@ using TradeApp.Models.TradingSystem.Exchanges.Binance;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.BraroroLink;
 using TradeApp.TradingSystem;
 using TradeApp.TradingSystem.Exchanges.Binance;
+using TradeApp.TradingSystem.Exchanges.Binance.MarketData;
 using TradeApp.TradingSystem.Trading;
 
 namespace TradeApp.Tests.Exchanges.Binance;
@@ -305,4 +307,19 @@ public sealed class BinanceConnectorTests
         Assert.Equal("KBTooMuchRequests", converter.Convert(SymbolType.Spot, new DefaultApiException("Too many requests.", -1003))!.KnowledgeBaseLink);
     }
 
+    [Fact]
+    public void StreamNames_LowerCaseTheSymbolAlikeInEveryCulture()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("tr-TR");
+        try
+        {
+            Assert.Equal("wss://stream/ws/linkusdt@aggTrade", BinanceMarketDataProviderHelper.FormatRawEndPointUrl("wss://stream", "LINKUSDT", "@aggTrade"));
+            Assert.Equal("wss://stream/stream?streams=linkusdt@depth", BinanceMarketDataProviderHelper.FormatCombinedEndPointUrl("wss://stream", "LINKUSDT", ["@depth"]));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+    }
 }
