@@ -132,7 +132,7 @@ internal class BitgetFutureStrategicOrderHandler : ExchangeStrategicOrderHandler
         {
             ExchangeConnectionID = autoOrderParams.ExchangeConnectionID,
             IsPositionClose = true,
-            Quantity = position.Quantity
+            Quantity = Math.Abs(position.Quantity)
         };
     }
 
