@@ -577,7 +577,7 @@ internal sealed class BinanceAlphaSpotMarketDataProvider : IMarketDataProvider, 
             {
                 var endPointUrl = BinanceAlphaMarketDataProviderHelper.FormatRawEndPointUrl(
                     BinanceAlphaConsts.SocketBaseUrl,
-                    symbol.Name.ToLower(CultureInfo.CurrentCulture), subscriptionStreamName);
+                    symbol.Name.ToLower(CultureInfo.InvariantCulture), subscriptionStreamName);
                 var hashCode = symbol.GetHashCode();
 
                 // A symbol whose stream is already subscribed is skipped. Otherwise each symbol
@@ -587,7 +587,7 @@ internal sealed class BinanceAlphaSpotMarketDataProvider : IMarketDataProvider, 
                     continue;
 
                 var subscriptionArgs = new WatchlistSocketSubscriptionArgs(hashCode,
-                    symbol.Name.ToLower(CultureInfo.CurrentCulture) + subscriptionStreamName);
+                    symbol.Name.ToLower(CultureInfo.InvariantCulture) + subscriptionStreamName);
                 var request = CreateSocketRequest("SUBSCRIBE", [subscriptionArgs.Args]);
 
                 listingWrapper = new ListingWebSocketWrapper();
@@ -613,7 +613,7 @@ internal sealed class BinanceAlphaSpotMarketDataProvider : IMarketDataProvider, 
                 return;
 
             var request = CreateSocketRequest("UNSUBSCRIBE",
-                [symbol.Name.ToLower(CultureInfo.CurrentCulture) + subscriptionStreamName]);
+                [symbol.Name.ToLower(CultureInfo.InvariantCulture) + subscriptionStreamName]);
             listingWrapper.Unsubscribe(request);
             listingWrapper.Disconnect();
             _listingWrappers.Remove(listingWrapper);
@@ -663,7 +663,7 @@ internal sealed class BinanceAlphaSpotMarketDataProvider : IMarketDataProvider, 
                          {
                              Symbol = symbol,
                              Stream =
-                                 symbol.Name.ToLower(CultureInfo.CurrentCulture) + subscriptionStreamName
+                                 symbol.Name.ToLower(CultureInfo.InvariantCulture) + subscriptionStreamName
                          })
                          .Chunk(MaxSymbolSubscribedCount / 6)
                          .Select(part => new
@@ -735,7 +735,7 @@ internal sealed class BinanceAlphaSpotMarketDataProvider : IMarketDataProvider, 
                         candidates.Add(watchlistWebSocketWrapper, unsubscribeList);
                     }
 
-                    var unsubscribeStr = symbol.Name.ToLower(CultureInfo.CurrentCulture) + subscriptionStreamName;
+                    var unsubscribeStr = symbol.Name.ToLower(CultureInfo.InvariantCulture) + subscriptionStreamName;
                     unsubscribeList.Add(unsubscribeStr);
                     break;
                 }
@@ -794,7 +794,7 @@ internal sealed class BinanceAlphaSpotMarketDataProvider : IMarketDataProvider, 
 
                 var subscriptionStreamName =
                     BinanceAlphaMarketDataProviderHelper.GetSubscriptionStreamName(new(subscriptionType));
-                var streamName = symbol.Name.ToLower(CultureInfo.CurrentCulture) + subscriptionStreamName;
+                var streamName = symbol.Name.ToLower(CultureInfo.InvariantCulture) + subscriptionStreamName;
                 var subReqest = CreateSocketRequest("SUBSCRIBE", [streamName]);
                 toSubscribeList.Add(subReqest);
             }
@@ -830,7 +830,7 @@ internal sealed class BinanceAlphaSpotMarketDataProvider : IMarketDataProvider, 
                 if (!ws.IsUnsubscribed(subscriptionType)) continue;
 
                 var descriptor = BinanceAlphaMarketDataProviderHelper.GetSubscriptionStreamName(new(subscriptionType));
-                var streamName = symbol.Name.ToLower(CultureInfo.CurrentCulture) + descriptor;
+                var streamName = symbol.Name.ToLower(CultureInfo.InvariantCulture) + descriptor;
                 var unsubReqest = CreateSocketRequest("UNSUBSCRIBE", [streamName]);
                 ws.Unsubscribe(unsubReqest);
 
