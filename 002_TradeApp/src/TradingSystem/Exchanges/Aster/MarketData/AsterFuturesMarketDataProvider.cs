@@ -1099,7 +1099,7 @@ internal sealed class AsterFuturesMarketDataProvider : IMarketDataProvider, IAsy
     {
         // The next funding time is shifted by the synced server-clock offset before it reaches the
         // symbol.
-        symbol.OnFundingInfoUpdate(fundingRate.FundingRate, fundingRate.NextFundingTime + _timeSyncer.OffsetMs);
+        symbol.OnFundingInfoUpdate(fundingRate.FundingRate, fundingRate.NextFundingTime - _timeSyncer.OffsetMs);
         // The mark price is forwarded only when it is positive, so funding-only messages never
         // overwrite it with zero.
         if (fundingRate.MarkPrice > 0)
