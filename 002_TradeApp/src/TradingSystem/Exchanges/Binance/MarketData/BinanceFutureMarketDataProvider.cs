@@ -1602,9 +1602,9 @@ internal sealed class BinanceFutureMarketDataProvider : IMarketDataProvider, IAs
 
     private void OnFundingRateMessage(BinanceFundingRateMessage message, Symbol? symbol)
     {
-        // The next funding time is converted to the local clock by adding the measured server
+        // The next funding time is converted to the local clock by subtracting the measured server
         // offset.
-        symbol?.OnFundingInfoUpdate(message.FundingRate, message.NextFundingTime + this.TimeSyncer.OffsetMs);
+        symbol?.OnFundingInfoUpdate(message.FundingRate, message.NextFundingTime - this.TimeSyncer.OffsetMs);
 
         // A mark price of zero or less is not forwarded. This keeps a zero price from funding-only
         // payloads out of the symbol.
