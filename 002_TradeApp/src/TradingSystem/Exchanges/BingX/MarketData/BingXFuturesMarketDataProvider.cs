@@ -486,7 +486,7 @@ internal sealed class BingXFuturesMarketDataProvider : BingXBaseMarketDataProvid
                         var symbol = Exchange.SymbolStorage[r.Symbol, SymbolType];
                         // NextFundingTime is shifted by the synced offset to convert exchange time
                         // into local time. Rates for symbols not in storage are skipped.
-                        symbol?.OnFundingInfoUpdate(r.FundingRate, r.NextFundingTime + TimeSyncer.OffsetMs);
+                        symbol?.OnFundingInfoUpdate(r.FundingRate, r.NextFundingTime - TimeSyncer.OffsetMs);
                     }
                 }
 
