@@ -1090,7 +1090,7 @@ internal sealed class BitgetFuturesMarketDataProvider : IMarketDataProvider, IAs
                 symbol.OnTickersUpdate(ticker.Value);
             
             if (item is { FundingRate: not null, NextFundingTime: not null })
-                symbol.OnFundingInfoUpdate(item.FundingRate, item.NextFundingTime + TimeSyncer.OffsetMs);
+                symbol.OnFundingInfoUpdate(item.FundingRate, item.NextFundingTime - TimeSyncer.OffsetMs);
         }
     }
     
