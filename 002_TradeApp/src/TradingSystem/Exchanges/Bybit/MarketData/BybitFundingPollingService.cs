@@ -197,9 +197,9 @@ internal static class BybitFundingPollingService
             // Symbols not known to this exchange's storage are skipped through the null check.
             var symbol = provider.Exchange.SymbolStorage[item.Symbol, SymbolType.Future];
             // The next funding time is shifted by the server offset in ms; for example 1000000
-            // with an offset of -250 becomes 999750.
+            // with an offset of -250 becomes 1000250.
             symbol?.OnFundingInfoUpdate(item.FundingRate, item.NextFundingTime is { } ts
-                ? ts + provider.FundingServerTimeOffsetMs
+                ? ts - provider.FundingServerTimeOffsetMs
                 : null);
         }
     }
