@@ -49,7 +49,7 @@ internal sealed partial class OKXMarketDataByTypeProvider : IMarketDataProvider,
 			{
 				Symbol? symbol = Storage[message.IntrumentId, SymbolType];
 
-				symbol?.OnFundingInfoUpdate(message.FundingRate.Value, message.NextFundingTime.Value + TimeSyncer.OffsetMs);
+				symbol?.OnFundingInfoUpdate(message.FundingRate.Value, message.NextFundingTime.Value - TimeSyncer.OffsetMs);
 			}
 		}
 	}
