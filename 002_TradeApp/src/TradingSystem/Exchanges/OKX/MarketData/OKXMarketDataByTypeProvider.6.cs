@@ -336,7 +336,7 @@ internal sealed partial class OKXMarketDataByTypeProvider
             foreach (var message in res.Data)
             {
                 if (message.FundingRate.HasValue && message.NextFundingTime.HasValue)
-                    Storage[message.IntrumentId, SymbolType]?.OnFundingInfoUpdate(message.FundingRate.Value, message.NextFundingTime.Value + TimeSyncer.OffsetMs);
+                    Storage[message.IntrumentId, SymbolType]?.OnFundingInfoUpdate(message.FundingRate.Value, message.NextFundingTime.Value - TimeSyncer.OffsetMs);
             }
 
             return true;
