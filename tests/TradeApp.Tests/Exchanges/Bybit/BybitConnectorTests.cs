@@ -92,6 +92,17 @@ public class BybitConnectorTests
     }
 
     [AvaloniaFact]
+    public void FuturesTakeProfitClosingAPosition_IsSentReduceOnly()
+    {
+        var symbol = ExchangeTestKit.AddSymbol(ExchangeType.Bybit, "BYTPRUSDT", SymbolType.Future, 0.1m, 0.001m);
+        var takeProfit = new Order("tp-1", symbol, OrderType.TakeProfit, OrderSide.Sell, DateTime.Now) { Quantity = 1m, StopPrice = 300005L, ReduceOnly = true };
+
+        var query = TradeApp.TradingSystem.Exchanges.Bybit.Trading.BybitBaseUserConnection.GeneratePlaceOrderQuery(takeProfit, BybitCategory.linear, BybitExchangeAccountType.Unified, null);
+
+        Assert.Equal(true, query["reduceOnly"]);
+    }
+
+    [AvaloniaFact]
     public void Positions_SellSideIsNegative_EmptySlotIsNone()
     {
         ExchangeTestKit.AddSymbol(ExchangeType.Bybit, "BYPOSUSDT", SymbolType.Future, 0.1m, 0.001m);
