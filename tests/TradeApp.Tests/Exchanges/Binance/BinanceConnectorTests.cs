@@ -202,6 +202,49 @@ public sealed class BinanceConnectorTests
     }
 
     /// <summary>
+    /// A position's stop cancelled together with the other orders of its symbol (as cancelling
+    /// all but the strategic orders does) is cancelled as the conditional order it is.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task UserConnection_PositionStopCancelledWithTheSymbolsOrders_IsCancelled()
+    {
+        await StandInExchange.StartAsync();
+        var exchange = TradingCore.ExchangeStorage[ExchangeType.Binance];
+        if (!exchange.SymbolStorage.GetSymbols(SymbolType.Future).Any(s => s.Name == "BTCUSDT"))
+            Assert.True(await exchange.ConnectMarketDataAsync(null!, new CancellationTokenSource(TimeSpan.FromSeconds(15))));
+        var connection = exchange.AddUserConnection(new BinanceUserConnectionSettings(Guid.NewGuid(), "batch-cancel", 0, default, false, true,
+            new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey)));
+        try
+        {
+            Assert.True(await connection.ConnectAsync());
+            var futures = connection.GetUserConnection(SymbolType.Future)!;
+            await ExchangeTestKit.WaitForAsync(() => exchange.SymbolStorage.GetSymbols(SymbolType.Future).Any(s => s.Name == "BTCUSDT"));
+            var symbol = exchange.SymbolStorage.GetSymbols(SymbolType.Future).Single(s => s.Name == "BTCUSDT");
+            var quantity = connection.Account.GetPosition(symbol)?.Quantity ?? 0;
+            await futures.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.Market, OrderSide.Buy, DateTime.UtcNow) { Quantity = 0.01m }, "test");
+            await ExchangeTestKit.WaitForAsync(() => connection.Account.GetPosition(symbol)?.Quantity == quantity + symbol.GetLongQuantity(0.01m));
+            var stop = new Order(string.Empty, symbol, OrderType.StopLoss, OrderSide.Sell, DateTime.UtcNow)
+            {
+                StopPrice = symbol.GetLongPrice(50_000m), IsPositionClose = true, TimeInForce = TimeInForce.GTC,
+            };
+            Order? Own() => connection.Account.GetOrders().FirstOrDefault(o => o.ClientID == stop.ClientID);
+
+            await futures.PlaceNewOrderAsync(stop, "test");
+            await ExchangeTestKit.WaitForAsync(() => Own()?.Status == OrderStatus.Open, "the stop does not rest");
+            var own = Own()!;
+            own.Position ??= connection.Account.GetPosition(symbol);
+            await futures.CancelOrdersAsync([own], "test");
+            await ExchangeTestKit.WaitForAsync(() => Own()?.Status == OrderStatus.Cancelled, "the stop is not cancelled");
+            await futures.PlaceNewOrderAsync(new Order(string.Empty, symbol, OrderType.Market, OrderSide.Sell, DateTime.UtcNow) { Quantity = 0.01m }, "test");
+            await ExchangeTestKit.WaitForAsync(() => (connection.Account.GetPosition(symbol)?.Quantity ?? 0) == quantity);
+        }
+        finally
+        {
+            await ExchangeTestKit.RemoveConnectionAsync(connection);
+        }
+    }
+
+    /// <summary>
     /// A Binance Link connection has its key checked with the account server before it connects:
     /// the account stand-in cannot read the key (it comes encrypted for the real server) and
     /// answers that it is unknown, so the Link connection is refused with the wrong-type message.
