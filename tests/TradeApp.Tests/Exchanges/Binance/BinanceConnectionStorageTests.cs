@@ -3,6 +3,8 @@ using Microsoft.Data.Sqlite;
 using TradeApp.Core.Configuration.Contexts;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.Binance;
+using TradeApp.TradingSystem;
+using Braroro.Enums;
 
 namespace TradeApp.Tests.Exchanges.Binance;
 
@@ -27,5 +29,34 @@ public sealed class BinanceConnectionStorageTests
             Assert.Equal("key", reopened.BinanceUserConnections.Single(c => c.ID == id).Credential.APIKey);
         SqliteConnection.ClearAllPools();
         Directory.Delete(Path.GetDirectoryName(path)!, true);
+    }
+
+    [AvaloniaFact]
+    public void BinanceAlphaSpotOffFuturesOnIsSavedAndLoadedBack()
+    {
+        ExchangeTestKit.EnsureExchanges();
+        var exchange = TradingCore.ExchangeStorage[ExchangeType.BinanceAlpha];
+        var (spot, futures) = (exchange.IsConnectSpot, exchange.IsConnectFutures);
+        var path = Path.Combine(Directory.CreateTempSubdirectory("binance-db-").FullName, ExchangeDBContext.DBFileName);
+        try
+        {
+            (exchange.IsConnectSpot, exchange.IsConnectFutures) = (false, true);
+            using (var context = new ExchangeDBContext(path))
+            {
+                exchange.SaveToDB(context);
+                context.SaveChanges();
+            }
+
+            (exchange.IsConnectSpot, exchange.IsConnectFutures) = (true, false);
+            using (var reopened = new ExchangeDBContext(path))
+                exchange.LoadFromDB(reopened);
+            Assert.Equal((false, true), (exchange.IsConnectSpot, exchange.IsConnectFutures));
+        }
+        finally
+        {
+            (exchange.IsConnectSpot, exchange.IsConnectFutures) = (spot, futures);
+            SqliteConnection.ClearAllPools();
+            Directory.Delete(Path.GetDirectoryName(path)!, true);
+        }
     }
 }
