@@ -353,7 +353,7 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget
             return new()
             {
                 Seconds = ["1", "5", "10", "15", "30"],
-                Intraday = ["1", "5", "15", "30", "60", "240", "480"],
+                Intraday = ["1", "5", "15", "30", "60", "240"],
                 Daily = ["1", "7"],
                 Weekly = ["1"],
                 Monthly = ["1"]
