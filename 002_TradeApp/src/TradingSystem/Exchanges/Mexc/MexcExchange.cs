@@ -530,14 +530,13 @@ namespace TradeApp.TradingSystem.Exchanges.Mexc
 
         /// <summary>
         /// These multiplier strings are meant to correspond to GetSupportedTimeframe; for example,
-        /// Intraday "240" matches FourHours. Intraday also lists "480", which has no matching entry
-        /// there.
+        /// Intraday "240" matches FourHours.
         /// </summary>
         public TimeframeMultipliers GetChartTimeframeMultipliers() =>
             new()
             {
                 Seconds = [.. new[] { "1", "5", "10", "15", "30" }],
-                Intraday = [.. new[] { "1", "5", "15", "30", "60", "240", "480" }],
+                Intraday = [.. new[] { "1", "5", "15", "30", "60", "240" }],
                 Daily = [.. new[] { "1", "7" }],
                 Weekly = [.. new[] { "1" }],
                 Monthly = [.. new[] { "1" }]
