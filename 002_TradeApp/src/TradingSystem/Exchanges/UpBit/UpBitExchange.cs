@@ -548,14 +548,14 @@ internal sealed class UpBitExchange<T> : IExchange where T : class, IUserConnect
 
     /// <summary>
     /// Multipliers line up with GetSupportedTimeframe: for example Intraday "240" is FourHours.
-    /// Intraday also lists "480", and Daily lists "7", which that list does not have.
+    /// Daily lists "7", which that list does not have.
     /// </summary>
     public TimeframeMultipliers GetChartTimeframeMultipliers()
     {
         return new TimeframeMultipliers()
         {
             Seconds = new[] { "1", "5", "10", "15", "30" },
-            Intraday = new[] { "1", "5", "15", "30", "60", "240", "480" },
+            Intraday = new[] { "1", "5", "15", "30", "60", "240" },
             Daily = new[] { "1", "7" },
             Weekly = new[] { "1" },
             Monthly = new[] { "1" }
