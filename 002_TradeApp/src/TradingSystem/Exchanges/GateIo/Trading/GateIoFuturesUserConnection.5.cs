@@ -185,10 +185,10 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
     {
         switch (order.Type)
         {
-            // Stop-type orders go through the trigger-order endpoint. That call is not awaited, so
-            // this method returns before that cancel has finished.
+            // Stop-type orders go through the trigger-order endpoint, and this method returns once
+            // that cancel has finished.
             case OrderType.StopLimit or OrderType.StopMarket or OrderType.StopLoss:
-                _ = CancelTriggerOrder(order, senderID);
+                await CancelTriggerOrder(order, senderID).ConfigureAwait(false);
                 return;
             default:
                 if (_restService?.IsDisposed ?? true)
