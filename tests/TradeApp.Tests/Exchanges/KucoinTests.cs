@@ -1,4 +1,5 @@
 using System.Text;
+using TradeApp.Models.TradingSystem.Exchanges.Kucoin.REST.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.Kucoin.REST.Spot;
 
 namespace TradeApp.Tests.Exchanges;
@@ -20,5 +21,19 @@ public class KucoinTests
         Assert.Equal(102m, kline.HighPrice);
         Assert.Equal(99.5m, kline.LowPrice);
         Assert.Equal(12.5m, kline.Volume);
+    }
+
+    [Fact]
+    public void FuturesKlineRowThatCannotBeRead_IsSkipped_AndTheNextRowStillReads()
+    {
+        // /api/v1/kline/query rows: time, open, high, low, close, volume, turnover; the first row's volume is fractional.
+        var klines = Read<KucoinFuturesKlineData[]>("""[[1700000000000,100,102,99.5,101.5,12.5,1262.5],[1700000060000,101.5,103,101,102,7,714]]""");
+
+        Assert.Equal(2, klines.Length);
+        Assert.Null(klines[0]);
+        Assert.Equal(1700000060000L, klines[1].Time);
+        Assert.Equal(101.5m, klines[1].OpenPrice);
+        Assert.Equal(102m, klines[1].ClosePrice);
+        Assert.Equal(7L, klines[1].Volume);
     }
 }
