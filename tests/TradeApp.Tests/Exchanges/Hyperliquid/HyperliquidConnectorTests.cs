@@ -1,5 +1,6 @@
 using Avalonia.Headless.XUnit;
 using Braroro.Enums;
+using TradeApp.Core;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.Hyperliquid.Mappers;
@@ -7,6 +8,7 @@ using TradeApp.Models.TradingSystem.Exchanges.Hyperliquid.Socket;
 using TradeApp.Models.TradingSystem.Exchanges.Hyperliquid.Socket.Futures;
 using TradeApp.TradingSystem;
 using TradeApp.TradingSystem.Exchanges.Hyperliquid;
+using TradeApp.TradingSystem.Exchanges.Hyperliquid.Trading;
 
 namespace TradeApp.Tests.Exchanges.Hyperliquid;
 
@@ -42,6 +44,27 @@ public class HyperliquidConnectorTests
         Assert.Equal(-2500L, position.Quantity);
         Assert.Equal(-1.5m, position.UnrealizedPnl);
         Assert.Null(new HyperliuqidPositionData { Symbol = "HLPOS" }.ToPosition(exchange));
+    }
+
+    [AvaloniaFact]
+    public void PurchasingPower_IsTheNotional_AlsoWhenOrdersAreInUnits()
+    {
+        var symbol = ExchangeTestKit.AddSymbol(ExchangeType.Hyperliquid, "HLPOWER", SymbolType.Future, 0.5m, 0.0001m);
+        symbol.OnTickUpdate(new Tick(symbol, symbol.GetLongPrice(25m), 1, DateTime.UtcNow, OrderSide.Buy));
+        var getMaxPurchasing = typeof(HyperliquidFuturesUserConnection).GetMethod("GetMaxPurchasing", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+        var inDollars = ProgramCore.ConfigManager.DOM.OrdersInDollars;
+        try
+        {
+            ProgramCore.ConfigManager.DOM.OrdersInDollars = false;
+
+            // Balance 100 at leverage 5: GetMaxPurchasingPower asks for the notional, 500; a position size in units is 500 / 25 = 20.
+            Assert.Equal(500m, getMaxPurchasing.Invoke(null, [symbol, 5m, 100m, true]));
+            Assert.Equal(20m, getMaxPurchasing.Invoke(null, [symbol, 5m, 100m, false]));
+        }
+        finally
+        {
+            ProgramCore.ConfigManager.DOM.OrdersInDollars = inDollars;
+        }
     }
 
     [Theory]
