@@ -293,9 +293,9 @@ namespace TradeApp.TradingSystem.Exchanges.Aster
 			get => proxy;
 			set
 			{
-				// The equality shortcut applies only while a proxy is set. Assigning null when the
-				// proxy is already null still goes on to reconnect.
-				if (proxy != null && proxy.Equals(value))
+				// An equal value is ignored, including a null assigned while the proxy is already
+				// null.
+				if (Equals(proxy, value))
 				{
 					return;
 				}
