@@ -175,9 +175,8 @@ internal class BinanceExchange<T> : IExchange, IAsyncDisposable, IBusSender
     get => _proxy;
     set
     {
-      // The change is skipped only when a proxy is already set and equals the new one; moving from
-      // null to null still runs the disconnect and reconnect below.
-      if (_proxy != null && _proxy.Equals(value))
+      // The change is skipped when the new proxy equals the current one, null over null included.
+      if (Equals(_proxy, value))
       {
         return;
       }
