@@ -105,9 +105,8 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget
             get => proxy;
             set
             {
-                // Assigning an equal proxy is a no-op; when the current proxy is null any
-                // assignment, even null, goes on to reconnect.
-                if (proxy is not null && proxy.Equals(value)) return;
+                // Assigning an equal proxy is a no-op, including null over null.
+                if (Equals(proxy, value)) return;
                 proxy = value;
                 // While the program is still initializing the value is only stored, so loading
                 // settings does not drop connections or restart market data.
