@@ -271,9 +271,8 @@ namespace TradeApp.TradingSystem.Exchanges.Bybit
             get => _proxy;
             set
             {
-                // A null current proxy never short-circuits, so assigning null over null still
-                // runs the reconnect below outside initialization.
-                if (_proxy != null && _proxy.Equals(value))
+                // An equal proxy, or null over null, returns before the reconnect below.
+                if (Equals(_proxy, value))
                     return;
 
                 _proxy = value;
