@@ -178,9 +178,9 @@ namespace TradeApp.TradingSystem.Exchanges.GateIo
             get => _proxy;
             set
             {
-                // A null current proxy always falls through and takes the new value, so the first
-                // assignment is never skipped, even if the value is null.
-                if (_proxy != null && _proxy.Equals(value))
+                // An equal value is ignored, including a null assigned while the proxy is already
+                // null.
+                if (Equals(_proxy, value))
                 {
                     return;
                 }
