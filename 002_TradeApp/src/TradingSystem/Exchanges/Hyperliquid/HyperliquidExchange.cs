@@ -196,9 +196,8 @@ internal sealed class HyperliquidExchange<T> : IExchange
         get => _proxy;
         set
         {
-            // A null current proxy never short-circuits, so the first assignment always goes on to
-            // the reconnect branch unless the app is still initialising.
-            if (_proxy != null && _proxy.Equals(value)) return;
+            // An equal proxy, or null over null, returns before the reconnect branch.
+            if (Equals(_proxy, value)) return;
             _proxy = value;
             // During startup the connections are not yet live, so reconnecting here would only
             // churn. After startup a proxy change drops every user connection and restarts market
