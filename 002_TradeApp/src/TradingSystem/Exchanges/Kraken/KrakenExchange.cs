@@ -127,9 +127,9 @@ namespace TradeApp.TradingSystem.Exchanges.Kraken
             get => _proxy;
             set
             {
-                // An equal proxy returns early, so assigning the same value never drops
-                // connections. A first assignment while _proxy is null always proceeds.
-                if ((_proxy != null) && (_proxy.Equals(value)))
+                // An equal proxy, or null over null, returns early, so assigning the same value
+                // never drops connections.
+                if (Equals(_proxy, value))
                     return;
 
                 _proxy = value;
