@@ -113,9 +113,8 @@ internal class KucoinExchange<T> : IExchange, IAsyncDisposable where T : class, 
         
         set
         {
-            // Assigning an equal proxy is a no-op, but assigning any value while the current proxy
-            // is null always proceeds, including null over null.
-            if ((_proxy is not null && _proxy.Equals(value)))
+            // Assigning an equal proxy is a no-op, including null over null.
+            if (Equals(_proxy, value))
                 return;
             
             _proxy = value;
