@@ -268,9 +268,8 @@ namespace TradeApp.TradingSystem.Exchanges.Mexc
 
             set
             {
-                // An equal proxy is ignored; assigning null while proxy is already null is not
-                // caught here, so it reaches the reconnect below.
-                if (proxy != null && proxy.Equals(value))
+                // An equal proxy is ignored, including null assigned while proxy is already null.
+                if (Equals(proxy, value))
                 {
                     return;
                 }
