@@ -224,9 +224,9 @@ internal class OKXExchange<T> : IExchange where T : class, IUserConnectionSettin
         get { return proxy; }
         set
         {
-            // Setting an equal proxy returns early, so no disconnect or reconnect happens; a null
-            // current proxy always counts as a change.
-            if (proxy?.Equals(value) == true)
+            // Setting an equal proxy, or null over null, returns early, so no disconnect or
+            // reconnect happens.
+            if (Equals(proxy, value))
                 return;
 
             proxy = value;
