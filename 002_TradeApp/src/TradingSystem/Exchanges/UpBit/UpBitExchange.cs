@@ -297,10 +297,9 @@ internal sealed class UpBitExchange<T> : IExchange where T : class, IUserConnect
         get => _exchangeProxy;
         set
         {
-            // Equal proxies return early so reassigning the same settings does not drop live
-            // connections. A null current proxy always falls through, even when the new value is
-            // also null.
-            if (_exchangeProxy != null && _exchangeProxy.Equals(value))
+            // Equal proxies, or null over null, return early so reassigning the same settings does
+            // not drop live connections.
+            if (Equals(_exchangeProxy, value))
             {
                 return;
             }
