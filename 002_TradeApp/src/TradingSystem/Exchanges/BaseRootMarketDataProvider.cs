@@ -46,8 +46,8 @@ internal abstract class BaseRootMarketDataProvider : IMarketDataRootProvider, IM
 		get => Exchange.Proxy;
 		set
 		{
-			// If the current proxy is null, setting null still raises OnProxyChanged.
-			if (Exchange.Proxy is not null && Exchange.Proxy.Equals(value))
+			// An equal proxy, null over null included, raises nothing.
+			if (Equals(Exchange.Proxy, value))
 			{
 				return;
 			}
