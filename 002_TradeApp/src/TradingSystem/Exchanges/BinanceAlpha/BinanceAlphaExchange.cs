@@ -197,9 +197,8 @@ internal sealed class BinanceAlphaExchange<T> : IExchange where T : class, IUser
         get => _Proxy;
         set
         {
-            // A null current proxy never counts as equal, so assigning null over null still
-            // disconnects and reconnects once initialization is done.
-            if (_Proxy is not null && _Proxy.Equals(value))
+            // An equal proxy, null over null included, is ignored.
+            if (Equals(_Proxy, value))
             {
                 return;
             }
