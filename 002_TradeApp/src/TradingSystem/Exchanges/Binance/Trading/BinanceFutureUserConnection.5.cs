@@ -151,7 +151,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading {
                     // A nonzero code marks a per-order failure inside a successful batch. It is
                     // reported and processed without failing the other entries.
                     if (restOrder.Code != 0) {
-                        OnOrderCancelledError?.Invoke(this, new OrderIdInfo(restOrder.Id.ToString(CultureInfo.InvariantCulture), restOrder.ClientOrderId));
+                        OnOrderCancelledError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
                         var error = new DefaultRestException(restOrder.Message) { ApiException = new BinanceAPIException(restOrder.Message, restOrder.Code) };
                         error.ProcessException(ExchangeType, SymbolType.Future, this, senderID, order.Symbol, order, param);
                     } else {
