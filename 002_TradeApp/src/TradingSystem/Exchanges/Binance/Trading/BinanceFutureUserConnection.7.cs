@@ -182,7 +182,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                                 order.Price = originalOrder.Price;
                                 order.StopPrice = originalOrder.StopPrice;
                             }
-                            OnOrderPlacedError?.Invoke(this, new OrderIdInfo(modifiedOrder.Id.ToString(CultureInfo.InvariantCulture), modifiedOrder.ClientOrderId));
+                            OnOrderPlacedError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
 
                             new DefaultRestException(modifiedOrder.Message)
                             {
