@@ -53,6 +53,27 @@ public sealed class ToastTests
         Assert.Equal(TimeSpan.FromSeconds(7), settings.Expiration);
     }
 
+    /// <summary>A notification that arrives while its window is hidden shows once the window is shown again.</summary>
+    [AvaloniaFact]
+    public async Task ANotificationForAHiddenWindowShowsWhenTheWindowShowsAgain()
+    {
+        await HeadlessSetup.SignInAsync();
+        var host = new Window();
+        host.Show();
+        UserNotification.Init();
+        Dispatcher.UIThread.RunJobs();
+        using var manager = new UserNotificationsManager(host);
+        host.Hide();
+
+        manager.Show(new UserNotification("Order filled", "BTCUSDT 1 @ 100", NotificationType.Success));
+        Dispatcher.UIThread.RunJobs();
+        host.Show();
+
+        var toast = await HeadlessSetup.UntilAsync(() => host.OwnedWindows.OfType<NotificationWindow>().FirstOrDefault());
+        Assert.Contains("Order filled", toast.GetVisualDescendants().OfType<TextBlock>().Select(x => x.Text));
+        host.Close();
+    }
+
     /// <summary>
     /// A listing's notice carries its symbol (NotificationSettings.WithSymbol), and a press on the
     /// notice starts the symbol's drag, which copies its title.
