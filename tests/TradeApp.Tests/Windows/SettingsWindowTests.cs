@@ -57,6 +57,31 @@ public sealed class SettingsWindowTests
         ProgramCore.DockingManager.GetFactory().RemoveWindow(start);
     }
 
+    /// <summary>The general page keeps the chosen font when the language is switched.</summary>
+    [AvaloniaFact]
+    public async Task TheGeneralPageKeepsTheFontWhenTheLanguageIsSwitched()
+    {
+        await HeadlessSetup.SignInAsync();
+        var general = ProgramCore.ConfigManager.General;
+        var (font, language) = (general.Font, ProgramCore.Localizer.Language);
+        general.Font = "AnonymousPro";
+        var window = new Window { Content = new TradeApp.Controls.Settings.GeneralSettingsControl() };
+        window.Show();
+        try
+        {
+            ProgramCore.Localizer.SwitchLanguage(language == "ru-RU" ? "en-US" : "ru-RU");
+            Dispatcher.UIThread.RunJobs();
+
+            Assert.Equal("AnonymousPro", general.Font);
+        }
+        finally
+        {
+            ProgramCore.Localizer.SwitchLanguage(language);
+            window.Close();
+            general.Font = font;
+        }
+    }
+
     /// <summary>Job 19: a key pressed in a row of the hot-keys page becomes that row's command's key,
     /// and a key another command holds is refused (the row is cleared).</summary>
     [AvaloniaFact]
