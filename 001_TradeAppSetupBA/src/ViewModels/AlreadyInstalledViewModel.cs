@@ -120,6 +120,13 @@ public class AlreadyInstalledViewModel : ViewModel
             return;
         }
 
+        // A failed plan is not applied; WelcomeViewModel, which also handles PlanComplete, reports
+        // it.
+        if (e.Status < 0)
+        {
+            return;
+        }
+
         Model.Bootstrapper.Dispatcher.BeginInvoke(new Action(() =>
         {
             MainWindowViewModel.CurrentView = new Views.InstallationView(MainWindowViewModel.InstallationViewModel);
@@ -133,10 +140,13 @@ public class AlreadyInstalledViewModel : ViewModel
     /// </summary>
     private void OnExecuteError(object sender, ErrorEventArgs e)
     {
-        lock (this)
+        Model.Bootstrapper.Dispatcher.Invoke(new Action(() =>
         {
-            MessageBox.Show(Model.MainWindow, e.ErrorMessage);
-        }
+            lock (this)
+            {
+                MessageBox.Show(Model.MainWindow, e.ErrorMessage);
+            }
+        }));
     }
 
     #endregion Event Listners

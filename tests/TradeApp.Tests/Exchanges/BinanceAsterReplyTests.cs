@@ -1,7 +1,9 @@
 using System.Text;
 using Braroro.Enums;
 using Braroro.Utils;
+using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.Aster.Mappers;
+using TradeApp.Models.TradingSystem.Exchanges.Aster.REST;
 using TradeApp.Models.TradingSystem.Exchanges.Aster.Socket.Futures;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.Mappers;
 using TradeApp.Models.TradingSystem.Exchanges.Binance.REST;
@@ -43,15 +45,12 @@ public sealed class BinanceAsterReplyTests
     }
 
     [Fact]
-    public void BinanceKlines_TruncatedReplyKeepsTheRowsReadBeforeTheBreak()
+    public void BinanceKlines_TruncatedReplyIsRefused()
     {
-        var klines = Read<BinanceKlineData>("""
+        Assert.ThrowsAny<Exception>(() => Read<BinanceKlineData>("""
             [[1499040000000,"1","2","0.5","1.5","10",1499644799999,"15",3,"5","7","0"],
              [1499644800000,"1.5","
-            """);
-
-        var row = Assert.Single(klines.KlineData);
-        Assert.Equal(1.5m, row.Close);
+            """));
     }
 
     [Fact]
@@ -68,6 +67,19 @@ public sealed class BinanceAsterReplyTests
         Assert.Equal(1746835199999L, row.CloseTime);
         Assert.Equal(812, row.NumberOfTrades);
         Assert.Equal(123456.7m, row.Volume);
+    }
+
+    [Fact]
+    public void BinanceAggTrades_TakeTheSideOfTheTaker()
+    {
+        // /fapi/v1/aggTrades: "m" is true when the buyer was the maker, so the seller took the trade.
+        var symbol = new Symbol("BTCUSDT", ExchangeType.Binance, SymbolType.Future) { TickSize = 0.1m, StepSize = 0.001m };
+        var trades = Read<BinanceFuturesTrade[]>("""
+            [{"a":26129,"p":"67000.5","q":"0.010","f":27781,"l":27781,"T":1498793709153,"m":true},
+             {"a":26130,"p":"67000.6","q":"0.020","f":27782,"l":27782,"T":1498793709154,"m":false}]
+            """);
+
+        Assert.Equal([OrderSide.Sell, OrderSide.Buy], trades.Select(t => t.ToTick(symbol).OrderSide));
     }
 
     [Fact]
@@ -146,6 +158,19 @@ public sealed class BinanceAsterReplyTests
         Assert.Equal(4L, order.OrderID);
         Assert.Equal("cancelMyOrder1", order.ClientOrderID);
         Assert.Equal("myOrder1", order.OrigClientOrderID);
+    }
+
+    [Fact]
+    public void AsterAggTrades_TakeTheSideOfTheTaker()
+    {
+        // /fapi/v3/aggTrades, in Binance's shape: "m" true means the seller took the trade.
+        var symbol = new Symbol("BTCUSDT", ExchangeType.Aster, SymbolType.Future) { TickSize = 0.1m, StepSize = 0.001m };
+        var trades = Read<AsterTrade[]>("""
+            [{"a":26129,"p":"67000.5","q":"0.010","f":27781,"l":27781,"T":1498793709153,"m":true},
+             {"a":26130,"p":"67000.6","q":"0.020","f":27782,"l":27782,"T":1498793709154,"m":false}]
+            """);
+
+        Assert.Equal([OrderSide.Sell, OrderSide.Buy], trades.Select(t => t.ToTick(symbol).OrderSide));
     }
 
     [Fact]

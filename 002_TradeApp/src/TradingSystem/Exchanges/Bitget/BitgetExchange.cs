@@ -105,9 +105,8 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget
             get => proxy;
             set
             {
-                // Assigning an equal proxy is a no-op; when the current proxy is null any
-                // assignment, even null, goes on to reconnect.
-                if (proxy is not null && proxy.Equals(value)) return;
+                // Assigning an equal proxy is a no-op, including null over null.
+                if (Equals(proxy, value)) return;
                 proxy = value;
                 // While the program is still initializing the value is only stored, so loading
                 // settings does not drop connections or restart market data.
@@ -353,7 +352,7 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget
             return new()
             {
                 Seconds = ["1", "5", "10", "15", "30"],
-                Intraday = ["1", "5", "15", "30", "60", "240", "480"],
+                Intraday = ["1", "5", "15", "30", "60", "240"],
                 Daily = ["1", "7"],
                 Weekly = ["1"],
                 Monthly = ["1"]

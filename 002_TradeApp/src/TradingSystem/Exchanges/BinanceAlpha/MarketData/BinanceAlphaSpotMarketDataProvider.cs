@@ -366,9 +366,11 @@ internal sealed class BinanceAlphaSpotMarketDataProvider : IMarketDataProvider, 
                 ref data).Data;
         // The previous accepted trade's price and side are passed to ToTick as state; with no
         // entry yet, the first trade for a symbol is mapped with null state.
-        var state = _tradeVisibilityStates.TryGetValue(symbol, out var visibilityState)
-            ? visibilityState
-            : null;
+        BinanceAlphaTickState? state;
+        lock (_syncRoot)
+            state = _tradeVisibilityStates.TryGetValue(symbol, out var visibilityState)
+                ? visibilityState
+                : null;
         var item = localData is null ? null : (Tick?)localData.ToTick(symbol, state);
         if (item is not null && localData is not null)
         {
@@ -387,8 +389,9 @@ internal sealed class BinanceAlphaSpotMarketDataProvider : IMarketDataProvider, 
             // Only accepted trades update the state, so a rejected but non-duplicate trade never
             // becomes the reference for the next one.
             if (accepted)
-                _tradeVisibilityStates[symbol] =
-                    new BinanceAlphaTickState((decimal)item.Value.Price, item.Value.OrderSide);
+                lock (_syncRoot)
+                    _tradeVisibilityStates[symbol] =
+                        new BinanceAlphaTickState((decimal)item.Value.Price, item.Value.OrderSide);
 
             symbol.OnTickUpdate(item.Value);
         }
@@ -574,7 +577,7 @@ internal sealed class BinanceAlphaSpotMarketDataProvider : IMarketDataProvider, 
             {
                 var endPointUrl = BinanceAlphaMarketDataProviderHelper.FormatRawEndPointUrl(
                     BinanceAlphaConsts.SocketBaseUrl,
-                    symbol.Name.ToLower(CultureInfo.CurrentCulture), subscriptionStreamName);
+                    symbol.Name.ToLower(CultureInfo.InvariantCulture), subscriptionStreamName);
                 var hashCode = symbol.GetHashCode();
 
                 // A symbol whose stream is already subscribed is skipped. Otherwise each symbol
@@ -584,7 +587,7 @@ internal sealed class BinanceAlphaSpotMarketDataProvider : IMarketDataProvider, 
                     continue;
 
                 var subscriptionArgs = new WatchlistSocketSubscriptionArgs(hashCode,
-                    symbol.Name.ToLower(CultureInfo.CurrentCulture) + subscriptionStreamName);
+                    symbol.Name.ToLower(CultureInfo.InvariantCulture) + subscriptionStreamName);
                 var request = CreateSocketRequest("SUBSCRIBE", [subscriptionArgs.Args]);
 
                 listingWrapper = new ListingWebSocketWrapper();
@@ -610,7 +613,7 @@ internal sealed class BinanceAlphaSpotMarketDataProvider : IMarketDataProvider, 
                 return;
 
             var request = CreateSocketRequest("UNSUBSCRIBE",
-                [symbol.Name.ToLower(CultureInfo.CurrentCulture) + subscriptionStreamName]);
+                [symbol.Name.ToLower(CultureInfo.InvariantCulture) + subscriptionStreamName]);
             listingWrapper.Unsubscribe(request);
             listingWrapper.Disconnect();
             _listingWrappers.Remove(listingWrapper);
@@ -660,7 +663,7 @@ internal sealed class BinanceAlphaSpotMarketDataProvider : IMarketDataProvider, 
                          {
                              Symbol = symbol,
                              Stream =
-                                 symbol.Name.ToLower(CultureInfo.CurrentCulture) + subscriptionStreamName
+                                 symbol.Name.ToLower(CultureInfo.InvariantCulture) + subscriptionStreamName
                          })
                          .Chunk(MaxSymbolSubscribedCount / 6)
                          .Select(part => new
@@ -732,7 +735,7 @@ internal sealed class BinanceAlphaSpotMarketDataProvider : IMarketDataProvider, 
                         candidates.Add(watchlistWebSocketWrapper, unsubscribeList);
                     }
 
-                    var unsubscribeStr = symbol.Name.ToLower(CultureInfo.CurrentCulture) + subscriptionStreamName;
+                    var unsubscribeStr = symbol.Name.ToLower(CultureInfo.InvariantCulture) + subscriptionStreamName;
                     unsubscribeList.Add(unsubscribeStr);
                     break;
                 }
@@ -791,7 +794,7 @@ internal sealed class BinanceAlphaSpotMarketDataProvider : IMarketDataProvider, 
 
                 var subscriptionStreamName =
                     BinanceAlphaMarketDataProviderHelper.GetSubscriptionStreamName(new(subscriptionType));
-                var streamName = symbol.Name.ToLower(CultureInfo.CurrentCulture) + subscriptionStreamName;
+                var streamName = symbol.Name.ToLower(CultureInfo.InvariantCulture) + subscriptionStreamName;
                 var subReqest = CreateSocketRequest("SUBSCRIBE", [streamName]);
                 toSubscribeList.Add(subReqest);
             }
@@ -827,7 +830,7 @@ internal sealed class BinanceAlphaSpotMarketDataProvider : IMarketDataProvider, 
                 if (!ws.IsUnsubscribed(subscriptionType)) continue;
 
                 var descriptor = BinanceAlphaMarketDataProviderHelper.GetSubscriptionStreamName(new(subscriptionType));
-                var streamName = symbol.Name.ToLower(CultureInfo.CurrentCulture) + descriptor;
+                var streamName = symbol.Name.ToLower(CultureInfo.InvariantCulture) + descriptor;
                 var unsubReqest = CreateSocketRequest("UNSUBSCRIBE", [streamName]);
                 ws.Unsubscribe(unsubReqest);
 
