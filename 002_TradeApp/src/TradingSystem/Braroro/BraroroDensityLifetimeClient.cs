@@ -150,11 +150,7 @@ internal sealed class BraroroDensityLifetimeClient : IDisposable
         // concurrent attempt therefore cannot build a new channel after disposal.
         using (_gate.EnterScope())
         {
-            _channel?.Dispose();
-            _channel = null;
-            foreach (var retired in _retiredChannels.Values)
-                retired.Dispose();
-            _retiredChannels.Clear();
+            DisposeChannels();
             _client = null;
             _channelAddress = null;
             _lastSuccessfulAddress = null;
@@ -164,6 +160,18 @@ internal sealed class BraroroDensityLifetimeClient : IDisposable
         _httpClient!.Dispose();
     }
 
+    /// <summary>
+    /// Disposes the current channel and the ones kept per address. The caller holds _gate.
+    /// </summary>
+    private void DisposeChannels()
+    {
+        _channel?.Dispose();
+        _channel = null;
+        foreach (var retired in _retiredChannels.Values)
+            retired.Dispose();
+        _retiredChannels.Clear();
+    }
+
     internal void ReInitializeClient()
     {
         _httpClient!.Dispose();
@@ -171,11 +179,7 @@ internal sealed class BraroroDensityLifetimeClient : IDisposable
         // Channels built on the disposed HttpClient are not kept for reuse.
         using (_gate.EnterScope())
         {
-            _channel?.Dispose();
-            _channel = null;
-            foreach (var retired in _retiredChannels.Values)
-                retired.Dispose();
-            _retiredChannels.Clear();
+            DisposeChannels();
         }
         InitializeClient();
     }
