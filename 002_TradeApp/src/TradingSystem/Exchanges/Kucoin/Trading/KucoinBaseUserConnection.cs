@@ -52,6 +52,7 @@ internal abstract class KucoinBaseUserConnection : IExchangeUserConnectionByType
     {
         Owner = owner;
         Handler = handler;
+        _handler = handler;
     }
 
     public event EventHandler<OrderPlacedEventArgs>? OnOrderPlaced
@@ -336,6 +337,7 @@ internal abstract class KucoinBaseUserConnection : IExchangeUserConnectionByType
         }
         catch (OperationCanceledException)
         {
+            await ReleaseSocketAndListenKeyAsync().ConfigureAwait(false);
             LastConnectionIssue = ConnectionIssueReason.User;
             // Going through Disconnecting first means the Status setter sees a transition out of
             // Connecting before it reaches Disconnected.
@@ -345,6 +347,7 @@ internal abstract class KucoinBaseUserConnection : IExchangeUserConnectionByType
         }
         catch (ConnectionLostException)
         {
+            await ReleaseSocketAndListenKeyAsync().ConfigureAwait(false);
             LastConnectionIssue = ConnectionIssueReason.ConnectionLost;
             Status = ConnectionStatus.Disconnecting;
             Status = ConnectionStatus.Disconnected;
@@ -354,6 +357,7 @@ internal abstract class KucoinBaseUserConnection : IExchangeUserConnectionByType
         }
         catch (Exception e)
         {
+            await ReleaseSocketAndListenKeyAsync().ConfigureAwait(false);
             LastConnectionIssue = ConnectionIssueReason.AppIssue;
             Status = ConnectionStatus.Disconnecting;
             Status = ConnectionStatus.Disconnected;
@@ -1348,6 +1352,18 @@ internal abstract class KucoinBaseUserConnection : IExchangeUserConnectionByType
         await _socket.DisposeAsync().ConfigureAwait(false);
 
         _socket = null;
+    }
+
+    private async Task ReleaseSocketAndListenKeyAsync()
+    {
+        await DisposeSocketAsync().ConfigureAwait(false);
+
+        if (_listenKey is not null)
+        {
+            _listenKey.OnExpired -= ListenKeyOnOnExpired;
+            Exchange.Authorizer.RemoveListenKey(this);
+            _listenKey = null;
+        }
     }
 
     /// <summary>
