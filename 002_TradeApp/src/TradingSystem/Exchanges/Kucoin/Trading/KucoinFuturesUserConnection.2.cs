@@ -49,7 +49,7 @@ internal sealed partial class KucoinFuturesUserConnection :
         try
         {
             cancellationTokenSource?.Token.ThrowIfCancellationRequested();
-            var leverageResult = await GetCrossPositionLeverageAsync(position.Symbol).ConfigureAwait(false);
+            var leverageResult = await GetCrossPositionLeverageAsync(position.Symbol, cancellationTokenSource?.Token ?? CancellationToken.None).ConfigureAwait(false);
             cancellationTokenSource?.Token.ThrowIfCancellationRequested();
             if (leverageResult != null)
                 position.Leverage = Owner.Account.AddOrUpdateLeverage(
@@ -283,7 +283,16 @@ internal sealed partial class KucoinFuturesUserConnection :
                         if (token.IsCancellationRequested)
                             break;
 
-                        var result = await GetUserTradesDataAsync(symbol, iteration, pageCts).ConfigureAwait(false);
+                        KucoinRestDataList<KucoinFuturesUserTrade> result;
+                        try
+                        {
+                            result = await GetUserTradesDataAsync(symbol, iteration, pageCts).ConfigureAwait(false);
+                        }
+                        catch
+                        {
+                            break;
+                        }
+
                         var items = result.Items;
 
                         if (items.Length == 0)
@@ -353,7 +362,7 @@ internal sealed partial class KucoinFuturesUserConnection :
         var leverage = CalculateMaxLeverage(symbol, balance, marginLosePer, false);
         // A result below 1 means no usable leverage, so null is returned and callers treat the
         // setup as failed.
-        if (leverage < 1M)
+        if (leverage == null || leverage < 1M)
             return null;
 
         var result = new KucoinFuturesCrossLeverageResponse
