@@ -24,7 +24,9 @@ internal sealed class OKXRestOrderBookEntryConverter : ICustomJsonFormatter<OKXO
         reader.SkipNextSegment();
         var quantitySpan = reader.ReadStringSpan();
         var quantity = NumericUtility.ParseDecimal(ref quantitySpan);
+        reader.SkipNextSegment();
         reader.SkipNextSegment(); // 0_the liquidated order at this price level is without a crossing price order
+        reader.SkipNextSegment();
         // The last field is read only to move the reader to the closing bracket; the value is
         // thrown away.
         quantitySpan = reader.ReadStringSpan();
