@@ -230,14 +230,13 @@ internal sealed partial class OKXMarketDataByTypeProvider : IMarketDataProvider,
 					}
 					else if (receivedAt - symbol.LastPingUIUpdate >= 5000)
 					{
-						// The first qualifying message only starts the 5000 ms warm-up window and
-						// leaves the method, so any later entries in the same batch are not
-						// processed.
+						// The first qualifying message only starts the 5000 ms warm-up window;
+						// later entries in the same batch are still processed.
 						if (symbol.LastPingUIUpdate == 0)
 						{
 							symbol.LastPingUIUpdate = receivedAt;
 
-							return;
+							continue;
 						}
 
 						// After warm-up, ping samples reach the UI at most once per 300 ms per
