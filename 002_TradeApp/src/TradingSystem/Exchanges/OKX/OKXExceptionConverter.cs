@@ -319,7 +319,7 @@ namespace TradeApp.TradingSystem.Exchanges.OKX
         {
             var matches = _floatRunRegex.Matches(restMessage).ToArray();
 
-            if (matches == null)
+            if (matches.Length == 0)
                 return ProgramCore.Localizer[defaultMessage];
 
             var values = new List<string>();
