@@ -149,7 +149,7 @@ sealed class OKXStrategicOrderHandler : ExchangeStrategicOrderHandler
         {
             ExchangeConnectionID = a.ExchangeConnectionID,
             IsPositionClose = true,
-            Quantity = a.OrderType == OrderType.TakeProfit ? b.Quantity : 0
+            Quantity = a.OrderType == OrderType.TakeProfit ? Math.Abs(a.Symbol.GetRealQuantity(b.Quantity)) : 0
         };
     }
 
