@@ -115,10 +115,10 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.Trading
                         // Конвертируем в доменную модель
                         var trade = OKXTradeMapper.ToTrade(okxTrade, Exchange, symbol.Type);
 
-                        // A trade that cannot be mapped ends this page. The loop still moves on to
-                        // the next page while the remainder is not zero.
+                        // A trade that cannot be mapped is skipped, and the rest of the page is
+                        // still processed.
                         if (trade == null)
-                            break;
+                            continue;
 
                         // Добавляем во временный список
                         newTrades.Add(trade);
