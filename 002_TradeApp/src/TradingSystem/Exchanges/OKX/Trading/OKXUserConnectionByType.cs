@@ -153,10 +153,10 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.Trading
                 if (value == status) return;
 
                 // The old status is checked before it is overwritten, so wasConnected becomes true
-                // only when leaving Connected, and every later transition takes the reconnect
-                // branch below.
+                // only when leaving Connected, and that transition and every later one take the
+                // reconnect branch below.
                 if (status == ConnectionStatus.Connected) wasConnected = true;
-                else if (wasConnected)
+                if (wasConnected)
                 {
                     // After an earlier connection, dropping to Disconnected cancels pending
                     // network work, clears both the Future and Spot balances, and lifts the IP ban
