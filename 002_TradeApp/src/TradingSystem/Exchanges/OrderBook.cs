@@ -702,7 +702,7 @@ internal abstract class OrderBook : IDisposable
 			// Best ask below best bid means the local book has diverged from the exchange, so a
 			// full reload is requested. Books that support auction orders may legitimately cross
 			// and are exempt from this check.
-			if (BestAsk < BestBid && !IsAuctionSupported)
+			if (BestAsk != 0 && BestAsk < BestBid && !IsAuctionSupported)
 				await RestoreOrderBookAsync(OrderBookRestoreReasons.BidAskOutOfSync).ConfigureAwait(false);
 		}
 	}
