@@ -16,6 +16,7 @@ internal sealed class TradeStorage : ITradeStorage, IDisposable
     /// </summary>
     private readonly BlockingCollection<StrongBox<Tick>> _ticks;
     private Tick? _last;
+    private readonly object _lastLock = new();
 
     public TradeStorage() => _ticks = new();
     /// <summary>
@@ -25,8 +26,11 @@ internal sealed class TradeStorage : ITradeStorage, IDisposable
     {
         // Only a strictly later TradeTime replaces the latest trade. A tick with the same or an
         // earlier time is still stored but does not become the latest.
-        if (!_last.HasValue || tick.TradeTime > _last.Value.TradeTime)
-            _last = tick;
+        lock (_lastLock)
+        {
+            if (!_last.HasValue || tick.TradeTime > _last.Value.TradeTime)
+                _last = tick;
+        }
 
         _ticks.Add(new StrongBox<Tick>(tick));
     }
@@ -35,7 +39,7 @@ internal sealed class TradeStorage : ITradeStorage, IDisposable
     /// <summary>
     /// Возвращает последнюю по времени сделку
     /// </summary>
-    public Tick? GetLast() => _last;
+    public Tick? GetLast() { lock (_lastLock) return _last; }
     /// <summary>
     /// Возвращает все сделки, доступные в данный момент
     /// </summary>
@@ -46,7 +50,7 @@ internal sealed class TradeStorage : ITradeStorage, IDisposable
     public void Clear()
     {
         // Clearing drops the latest trade first, then drains the queue until it is empty.
-        _last = null;
+        lock (_lastLock) _last = null;
         while (_ticks.TryTake(out _)) ;
     }
     #endregion
