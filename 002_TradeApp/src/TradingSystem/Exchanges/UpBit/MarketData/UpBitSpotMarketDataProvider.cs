@@ -697,7 +697,7 @@ internal sealed class UpBitSpotMarketDataProvider(
             {
                 {"market", symbol.Name},
                 {"to", DateTimeOffset.FromUnixTimeMilliseconds(end).UtcDateTime
-                    .ToString("yyyy-MM-ddTHH:mm:ss'Z'", NumberFormatInfo.InvariantInfo)},
+                    .ToString("yyyy-MM-ddTHH:mm:ss'Z'", CultureInfo.InvariantCulture)},
                 {"count", KlinesCountLimit(intervalType)}
             };
 
