@@ -91,7 +91,7 @@ internal sealed class PropSharedHistoryRequest<T> : IDisposable
             }
 
             waiterCount--;
-            if (waiterCount == 0 && !IsCompleted)
+            if (waiterCount == 0 && !disposed && !IsCompleted)
             {
                 // Once cancellation starts, new waiters are refused so none can join a request
                 // being cancelled.
@@ -102,7 +102,14 @@ internal sealed class PropSharedHistoryRequest<T> : IDisposable
 
         if (cancelUnfinishedRequest)
         {
-            sharedCancellation.Cancel();
+            try
+            {
+                sharedCancellation.Cancel();
+            }
+            catch (ObjectDisposedException)
+            {
+                // Dispose ran after the check and has already cancelled any unfinished request.
+            }
         }
     }
 }
