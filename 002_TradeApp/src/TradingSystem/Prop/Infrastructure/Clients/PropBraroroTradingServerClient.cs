@@ -276,6 +276,11 @@ internal sealed class PropBraroroTradingServerClient : PropBraroroInfrastructure
             catch (ChannelClosedException)
             {
             }
+            catch (Exception)
+            {
+                // A consumer failure is reported through WaitForDisconnectAsync; disposal of the
+                // catalogs still has to happen.
+            }
         }
 
         accounts.Dispose();
