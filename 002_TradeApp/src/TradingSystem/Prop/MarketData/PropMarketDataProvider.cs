@@ -21,7 +21,7 @@ namespace TradeApp.TradingSystem.Prop.MarketData;
 internal sealed class PropMarketDataProvider : IMarketDataRootProvider
 {
     private readonly IPropBraroroServerConnectionState connectionState;
-    private readonly List<SymbolType> supportedSymbolTypes;
+    private readonly List<SymbolType> supportedSymbolTypes = [];
     private IPropMarketDataSubscriptionService? subscriptionService;
     private IPropHistoryDataService? historyDataService;
     private ConnectionStatus connectionStatus;
