@@ -204,10 +204,11 @@ internal sealed class StrategicOrderHandler : IStrategicOrderHandler, IStrategic
             RemoveOrder(item);
         }
 
+        var newOrders = context.ChangeTracker.Entries<ConfigOrder>().Where(entry => entry.State == EntityState.Added).Select(entry => entry.Entity).ToList();
         foreach (var order in tempConfigOrders) {
-            // An old row is re-added only when no row with the same connection, symbol and type is
-            // already pending in the context.
-            if (!context.Orders.Any(item => item.ConnectionID == order.ID &&
+            // An old row is re-added only when no new row written above has the same connection,
+            // symbol and type.
+            if (!newOrders.Any(item => item.ConnectionID == order.ConnectionID &&
                 item.SymbolHash == order.SymbolHash &&
                 (int)item.Type == (int)order.Type)) {
                 context.Orders.Add(order);
