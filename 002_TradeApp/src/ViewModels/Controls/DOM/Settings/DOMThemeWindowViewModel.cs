@@ -64,6 +64,7 @@ internal sealed class DOMThemeWindowViewModel : ViewModelBase
 			// duplicate.
 			if (string.Equals(newSettings.Title, value, StringComparison.Ordinal))
 			{
+				CanBeSaved = true;
 				return;
 			}
 			// Empty, null or whitespace-only titles, such as "   ", are rejected and block saving.
@@ -1410,19 +1411,19 @@ internal sealed class DOMThemeWindowViewModel : ViewModelBase
 	/// </summary>
 	internal void RestoreDefaults()
 	{
+		if (!isNewTheme)
+		{
+			// The index has to be read before Remove, so the snapshot goes back into the same
+			// list position. This swaps the edited instance for the untouched clone rather
+			// than copying values back.
+			var index = DomViewModel.UserThemes.IndexOf(newSettings);
+			DomViewModel.UserThemes.Remove(newSettings);
+			DomViewModel.UserThemes.Insert(index, baseSettings);
+		}
 		// Only when the user was already on a custom theme does DefaultSettings need to point back
 		// to the original. For built-in themes, restoring the DOMTheme value below is enough.
 		if (currentInterfaceTheme == DOMThemeType.Custom)
 		{
-			if (!isNewTheme)
-			{
-				// The index has to be read before Remove, so the snapshot goes back into the same
-				// list position. This swaps the edited instance for the untouched clone rather
-				// than copying values back.
-				var index = DomViewModel.UserThemes.IndexOf(newSettings);
-				DomViewModel.UserThemes.Remove(newSettings);
-				DomViewModel.UserThemes.Insert(index, baseSettings);
-			}
 			DomViewModel.DefaultSettings = baseSettings;
 		}
 		// Always runs, so the previous theme type comes back even when it was not Custom.
