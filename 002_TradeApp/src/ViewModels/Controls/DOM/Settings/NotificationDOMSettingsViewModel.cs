@@ -840,8 +840,8 @@ internal sealed class NotificationDOMSettingsViewModel : ViewModelBase
     ///</summary>
     private async void UploadNewSoundAsync()
     {
-        // The continuation may run off the UI thread because of ConfigureAwait(false).
-        var (isUploaded, soundName) = await ProgramCore.SoundsProvider.UploadNewSoundAsync().ConfigureAwait(false);
+        // The continuation resumes on the captured UI context, so the list and selectors are updated on the UI thread.
+        var (isUploaded, soundName) = await ProgramCore.SoundsProvider.UploadNewSoundAsync().ConfigureAwait(true);
         if (!isUploaded) return;
         // The list is reloaded first so the new entry exists before it is looked up by the name
         // the provider returned.
