@@ -205,13 +205,15 @@ namespace TradeApp.ViewModels.Controls.DOM
 
             if (symbol != null)
             {
-                foreach (PriceLevel level in levelsBySource)
+                for (int index = 0; index < levelsBySource.Count; index++)
                 {
+                    PriceLevel level = levelsBySource[index];
+
                     // Add returns false for levels already shown, so only new ones get a view
-                    // model; new ones are appended after the kept rows.
+                    // model; new ones are inserted at their position in the sorted order.
                     if (existingSourceTokens.Add(level))
                     {
-                        this.Levels.Add(new PriceLevelViewModel(symbol, level));
+                        this.Levels.Insert(index, new PriceLevelViewModel(symbol, level));
                     }
                 }
             }
