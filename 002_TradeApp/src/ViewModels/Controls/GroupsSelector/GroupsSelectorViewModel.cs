@@ -277,16 +277,24 @@ internal sealed class GroupsSelectorViewModel : ViewModelBase, IActivatableViewM
     /// </summary>
     internal void BeginInternalInit()
     {
-        _internalInitDepth++;
+        Interlocked.Increment(ref _internalInitDepth);
     }
 
     internal void EndInternalInit()
     {
         // Clamped at zero so an extra End call cannot push the depth negative.
-        if (_internalInitDepth != 0)
+        int current;
+
+        do
         {
-            _internalInitDepth--;
+            current = Volatile.Read(ref _internalInitDepth);
+
+            if (current == 0)
+            {
+                return;
+            }
         }
+        while (Interlocked.CompareExchange(ref _internalInitDepth, current - 1, current) != current);
     }
 
     internal void UpdateOwner(GroupsSelectorControl owner)
