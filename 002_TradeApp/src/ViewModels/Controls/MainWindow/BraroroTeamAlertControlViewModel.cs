@@ -122,12 +122,31 @@ internal sealed class BraroroTeamAlertControlViewModel : ViewModelBase
             }
         }
         
-        // Timeframe is set before the symbol check, so it still updates for alerts without a
-        // symbol; the other text fields keep their previous values in that case.
+        // Timeframe, sender, content and price/volume are set before the symbol check, so they
+        // still update for alerts without a symbol; the symbol fields and tint are reset then.
         TimeFrameDescription = alert.Timeframe ?? string.Empty;
 
+        SenderTitle = $"{alert.UserUuid}/{alert.TeamTitle}";
+
+        // Breaking alerts always show the localized title instead of the sent text.
+        Content = isBreaking ? ProgramCore.Localizer["BreakingAlertTitle"] : alert.Content;
+
+        // Shows "price | volume" only when both are present; one alone yields an empty string.
+        PriceVolumeString = !string.IsNullOrEmpty(alert.PriceString) && !string.IsNullOrEmpty(alert.VolumeString)
+            ? alert.PriceString + " | " + alert.VolumeString
+            : string.Empty;
+
         if (Symbol is not { } s)
+        {
+            TabBaseAssetTitle = TabQuoteAssetTitle = SymbolTypeTitle = string.Empty;
+            GroupName = null;
+            Dispatcher.UIThread.Post(() =>
+            {
+                ConnectionColor = ColorsUtility.GetBrush("tabheader_hover_bg_brush");
+                RaisePropertyChanged(nameof(ConnectionColor));
+            });
             return;
+        }
 
         var isPerp = s.ContractType == ContractType.Perpetual;
 
@@ -143,16 +162,6 @@ internal sealed class BraroroTeamAlertControlViewModel : ViewModelBase
         SymbolTypeTitle = s.Type.GetLabel();
         
         GroupName = s.GroupName;
-
-        SenderTitle = $"{alert.UserUuid}/{alert.TeamTitle}";
-
-        // Breaking alerts always show the localized title instead of the sent text.
-        Content = isBreaking ? ProgramCore.Localizer["BreakingAlertTitle"] : alert.Content;
-
-        // Shows "price | volume" only when both are present; one alone yields an empty string.
-        PriceVolumeString = !string.IsNullOrEmpty(alert.PriceString) && !string.IsNullOrEmpty(alert.VolumeString)
-            ? alert.PriceString + " | " + alert.VolumeString
-            : string.Empty;
         
         // Resolved here, outside the UI post, so the lambda captures a fixed connection.
         var connection = GetDesiredSymbol()?.Owner.Exchange.DefaultExchangeUserConnection;
