@@ -48,6 +48,14 @@ internal sealed class MultiSelectComboboxViewModel
   private string _emptySelectionText = string.Empty;
 
   /// <summary>
+  /// Initializes a new instance of the <see cref="MultiSelectComboboxViewModel"/> class.
+  /// </summary>
+  public MultiSelectComboboxViewModel( )
+    {
+    ( (INotifyCollectionChanged)_selectedItems! ).CollectionChanged += OnSelectedItemsCollectionChanged;
+    }
+
+  /// <summary>
   /// Gets or sets the items.
   /// </summary>
   /// <value>
