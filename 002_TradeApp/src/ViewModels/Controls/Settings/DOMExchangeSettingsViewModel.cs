@@ -872,7 +872,7 @@ internal sealed class DOMExchangeSettingsViewModel : ViewModelBase, INotifyDataE
         {
             // A null selection is ignored, so the stored spot depth is never cleared from the UI.
             if (value == null || SpotDepthsSource == null || IsLoading ||
-                value == SpotDepthsSource[((DOMExchangeBySymbolTypeConfig)_source.GetSymbolTypeSettings(SymbolType.Spot)).DepthUpdateInfo.DepthType])
+                value == SpotDepthUpdate)
                 return;
 
             ((DOMExchangeBySymbolTypeConfig)_source.GetSymbolTypeSettings(SymbolType.Spot)).DepthUpdateInfo = value.DepthInfo;
