@@ -2,6 +2,7 @@ namespace TradeApp.ViewModels.Controls.Settings.Hotkeys;
 
 using System;
 using System.ComponentModel;
+using System.Linq;
 using System.Reactive.Disposables;
 using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
@@ -22,6 +23,7 @@ internal sealed class ChartHotkeysSettingsViewModel : ViewModelBase, IHotkeyVali
     private readonly ReactiveCommand<Unit, Unit> _setDefaultsCommand;
     private readonly ReactiveCommand<Unit, Unit> _setEmptyHotkeysCommand;
     private readonly ViewModelActivator _activator;
+    private bool _isActive;
 
     public event EventHandler OnValidation;
 
@@ -37,7 +39,7 @@ internal sealed class ChartHotkeysSettingsViewModel : ViewModelBase, IHotkeyVali
         InitializeHotkeysMenuItems();
 
         // Items are activated only while the view is active and deactivated when it goes away;
-        // items rebuilt while active are not activated here.
+        // items rebuilt while active are swapped in InitializeHotkeysMenuItems.
         this.WhenActivated(d =>
         {
             foreach (var actionItem in ActionItems)
@@ -55,8 +57,11 @@ internal sealed class ChartHotkeysSettingsViewModel : ViewModelBase, IHotkeyVali
                 drawingItem.Activate();
             }
 
+            _isActive = true;
+
             Disposable.Create(() =>
             {
+                _isActive = false;
                 foreach (var actionItem in ActionItems)
                 {
                     actionItem.Deactivate();
@@ -189,6 +194,14 @@ internal sealed class ChartHotkeysSettingsViewModel : ViewModelBase, IHotkeyVali
     /// </summary>
     private void InitializeHotkeysMenuItems()
     {
+        if (_isActive)
+        {
+            foreach (var oldItem in ActionItems.Concat(TimeframeItems).Concat(DrawingItems))
+            {
+                oldItem.Deactivate();
+            }
+        }
+
         ActionItems.Clear();
         TimeframeItems.Clear();
         DrawingItems.Clear();
@@ -235,6 +248,14 @@ internal sealed class ChartHotkeysSettingsViewModel : ViewModelBase, IHotkeyVali
                 case HotkeyGroup.Drawing:
                     DrawingItems.Add(viewModel);
                     break;
+            }
+        }
+
+        if (_isActive)
+        {
+            foreach (var newItem in ActionItems.Concat(TimeframeItems).Concat(DrawingItems))
+            {
+                newItem.Activate();
             }
         }
     }
