@@ -1008,7 +1008,7 @@ internal sealed class NotificationsSettingsViewModel : ViewModelBase
 	/// </summary>
 	private async void UploadNewSound()
 	{
-		(bool ok, string name) = await ProgramCore.SoundsProvider.UploadNewSoundAsync().ConfigureAwait(continueOnCapturedContext: false);
+		(bool ok, string name) = await ProgramCore.SoundsProvider.UploadNewSoundAsync().ConfigureAwait(continueOnCapturedContext: true);
 		if (!ok)
 		{
 			return;
