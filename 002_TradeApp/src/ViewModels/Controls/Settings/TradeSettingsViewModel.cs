@@ -233,37 +233,35 @@ internal sealed class TradeSettingsViewModel : ViewModelBase {
     }
 
     /// <summary>
-    /// The check on item == selectedExchange leaves the chosen tab checked. The loop body runs once
-    /// per other exchange, so a single exchange means no view model swap happens at all.
+    /// The check on item == selectedExchange leaves the chosen tab checked. The view model swap
+    /// runs once per selection, including when only a single exchange is listed.
     /// </summary>
     internal void SelectExchange(TradeSettingsExchangeItem selectedExchange) {
         foreach (var item in Exchanges) {
-            if (item == selectedExchange) {
-                continue;
+            if (item != selectedExchange) {
+                item.IsChecked = false;
             }
-
-            // The view models currently bound to the shared controls are cached by exchange before
-            // being replaced, so switching back reuses them and keeps unsaved edits.
-            if (_owner.GlobalVolumesControl.DataContext is ExchangeGlobalVolumesControlViewModel volumesViewModel) {
-                _volumes[volumesViewModel.ExchangeType] = volumesViewModel;
-            }
-
-            if (_owner.TradingExchangeSettingsControl.DataContext is TradingExchangeSettingsViewModel settingsViewModel) {
-                _settings[settingsViewModel.ExchangeType] = settingsViewModel;
-            }
-
-            var volumes = _volumes.TryGetValue(selectedExchange.ExchangeType, out var existingVolumes)
-                ? existingVolumes
-                : new ExchangeGlobalVolumesControlViewModel(selectedExchange.ExchangeType);
-            // The shorten-after-1K flag is re-read on every switch, so a cached volumes view model
-            // picks up the current config value.
-            volumes.ShortenVolumesAfter1K = TradeApp.Core.ProgramCore.ConfigManager.Trade.ShortenVolumeAfter1K;
-            _owner.GlobalVolumesControl.DataContext = volumes;
-            _owner.TradingExchangeSettingsControl.DataContext = _settings.TryGetValue(selectedExchange.ExchangeType, out var existingSettings)
-                ? existingSettings
-                : new TradingExchangeSettingsViewModel(selectedExchange.ExchangeType);
-
-            item.IsChecked = false;
         }
+
+        // The view models currently bound to the shared controls are cached by exchange before
+        // being replaced, so switching back reuses them and keeps unsaved edits.
+        if (_owner.GlobalVolumesControl.DataContext is ExchangeGlobalVolumesControlViewModel volumesViewModel) {
+            _volumes[volumesViewModel.ExchangeType] = volumesViewModel;
+        }
+
+        if (_owner.TradingExchangeSettingsControl.DataContext is TradingExchangeSettingsViewModel settingsViewModel) {
+            _settings[settingsViewModel.ExchangeType] = settingsViewModel;
+        }
+
+        var volumes = _volumes.TryGetValue(selectedExchange.ExchangeType, out var existingVolumes)
+            ? existingVolumes
+            : new ExchangeGlobalVolumesControlViewModel(selectedExchange.ExchangeType);
+        // The shorten-after-1K flag is re-read on every switch, so a cached volumes view model
+        // picks up the current config value.
+        volumes.ShortenVolumesAfter1K = TradeApp.Core.ProgramCore.ConfigManager.Trade.ShortenVolumeAfter1K;
+        _owner.GlobalVolumesControl.DataContext = volumes;
+        _owner.TradingExchangeSettingsControl.DataContext = _settings.TryGetValue(selectedExchange.ExchangeType, out var existingSettings)
+            ? existingSettings
+            : new TradingExchangeSettingsViewModel(selectedExchange.ExchangeType);
     }
 }
