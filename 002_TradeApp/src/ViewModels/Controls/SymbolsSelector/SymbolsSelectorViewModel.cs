@@ -41,7 +41,7 @@ internal sealed class SymbolsSelectorViewModel : ViewModelBase, IActivatableView
     private List<Symbol> _symbols = [];
     private SymbolViewModel? selectedSymbol;
     private SymbolsSelectorControl owner;
-    private string? lastLanguage = string.Empty;
+    private string? lastLanguage;
     private int internalInitCount;
     private bool isDisposed;
     private bool isActive;
@@ -939,7 +939,7 @@ internal sealed class SymbolsSelectorViewModel : ViewModelBase, IActivatableView
 
             // Quote items are rebuilt on a language change because the "All" label is localized
             // and is used as the stored filter key. The first activation is skipped because
-            // prevLanguage starts out empty rather than null, and VeryfySymbols builds the items
+            // prevLanguage starts out null, and VeryfySymbols builds the items
             // anyway.
             if (!string.Equals(lastLanguage, ProgramCore.Localizer.Language, StringComparison.Ordinal))
             {
@@ -1189,7 +1189,7 @@ internal sealed class SymbolsSelectorViewModel : ViewModelBase, IActivatableView
 
         RefreshLocalSymbols();
 
-        FilterSymbols();
+        Dispatcher.UIThread.Post(FilterSymbols);
     }
 
     private void OnSymbolsRefresh(object? sender, EventArgs e)
@@ -1214,7 +1214,7 @@ internal sealed class SymbolsSelectorViewModel : ViewModelBase, IActivatableView
             }
         }
 
-        FilterSymbols();
+        Dispatcher.UIThread.Post(FilterSymbols);
     }
 
     private void OnListing(object? sender, Models.TradingSystem.Args.ListingEventArgs e)
@@ -1224,10 +1224,9 @@ internal sealed class SymbolsSelectorViewModel : ViewModelBase, IActivatableView
             if (isActive && _symbols != null && e.Symbol.IsActive && !_symbols.Contains(e.Symbol))
             {
                 _symbols.Add(e.Symbol);
-                // FilterSymbols is called while the lock is held. Lock is reentrant, so
-                // FilterSymbols taking it again does not deadlock, but the whole filter pass then
-                // blocks other event handlers.
-                FilterSymbols();
+                // FilterSymbols is queued to the UI thread, so the filter pass runs after any
+                // init block in progress there and does not hold the lock.
+                Dispatcher.UIThread.Post(FilterSymbols);
             }
         }
     }
@@ -1239,7 +1238,7 @@ internal sealed class SymbolsSelectorViewModel : ViewModelBase, IActivatableView
             if (isActive && _symbols?.Contains(e.Symbol) == true)
             {
                 _symbols.Remove(e.Symbol);
-                FilterSymbols();
+                Dispatcher.UIThread.Post(FilterSymbols);
             }
         }
     }
