@@ -50,7 +50,9 @@ internal sealed class VChartOpenInterestSettingsWindowViewModel : ViewModelBase,
         get => _selectedExchanges;
         set
         {
+            _selectedExchanges.CollectionChanged -= OnDataChanged;
             _selectedExchanges = value;
+            _selectedExchanges.CollectionChanged += OnDataChanged;
             // Stores a copy, so the settings never share a list instance with the view.
             _settings.Exchanges = [.. _selectedExchanges];
             this.RaisePropertyChanged(nameof(Exchange));
