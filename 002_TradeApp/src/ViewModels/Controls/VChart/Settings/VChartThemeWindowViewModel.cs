@@ -164,6 +164,7 @@ internal sealed class VChartThemeWindowViewModel : ViewModelBase
             // being edited.
             if (string.Equals(_currentTheme.Title, value, StringComparison.Ordinal))
             {
+                CanBeSaved = true;
                 return;
             }
             // Empty or whitespace titles are rejected. DataValidationException lets Avalonia show
@@ -846,24 +847,25 @@ internal sealed class VChartThemeWindowViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Cancel path. The theme's slot in UserThemes and ThemeSettings.Instance are rolled back only
-    /// when Custom was active before; in every case the previous chart theme type is restored.
+    /// Cancel path. The theme's slot in UserThemes is always rolled back; ThemeSettings.Instance is
+    /// rolled back only when Custom was active before; in every case the previous chart theme type
+    /// is restored.
     /// </summary>
     internal void RestoreDefaults()
     {
+        // An edited existing theme was changed in place, so the snapshot clone goes back into
+        // the same position in the list. A new theme was never added, so there is nothing to
+        // remove.
+        if (!_isNewTheme)
+        {
+            // IndexOf must run before Remove, otherwise the original position would be lost.
+            var index = ChartViewModelNew.UserThemes.IndexOf(_currentTheme);
+            ChartViewModelNew.UserThemes.Remove(_currentTheme);
+            ChartViewModelNew.UserThemes.Insert(index, _originalTheme);
+        }
+
         if (_originalVChartTheme == VChartThemeType.Custom)
         {
-            // An edited existing theme was changed in place, so the snapshot clone goes back into
-            // the same position in the list. A new theme was never added, so there is nothing to
-            // remove.
-            if (!_isNewTheme)
-            {
-                // IndexOf must run before Remove, otherwise the original position would be lost.
-                var index = ChartViewModelNew.UserThemes.IndexOf(_currentTheme);
-                ChartViewModelNew.UserThemes.Remove(_currentTheme);
-                ChartViewModelNew.UserThemes.Insert(index, _originalTheme);
-            }
-
             ThemeSettings.Instance = _originalTheme;
         }
         ProgramCore.ConfigManager.General.VChartTheme = _originalVChartTheme;
