@@ -47,10 +47,10 @@ namespace TradeApp.ViewModels.Docking.Documents {
             var startTime = interval == KlineIntervalType.OneMonth ? DateTimeUtility.ConvertToSeconds(new DateTime(tick.TradeTime.Year, tick.TradeTime.Month, 1)).Value : DateTimeUtility.ConvertToSeconds(tick.TradeTime).Value;
 
             if (interval != KlineIntervalType.OneMonth) {
-                // Unix time 0 fell on a Thursday. Shifting by 345600 s (4 days) before flooring
+                // Unix time 0 fell on a Thursday. Shifting by 259200 s (3 days) before flooring
                 // and back after makes weekly candles start on Monday 00:00 instead of Thursday.
                 if (interval == KlineIntervalType.OneWeek)
-                    startTime += 345600;
+                    startTime += 259200;
 
                 // Integer division then multiplication floors to the interval boundary, e.g. 3725
                 // s with a 3600 s interval gives 3600.
@@ -58,7 +58,7 @@ namespace TradeApp.ViewModels.Docking.Documents {
                 startTime *= (int) interval;
 
                 if (interval == KlineIntervalType.OneWeek) {
-                    startTime -= 345600;
+                    startTime -= 259200;
                 }
             }
 
