@@ -91,10 +91,14 @@ internal sealed partial class DomViewModel :
                         }
                         catch (Exception exception) when (tick.Symbol?.Exchange == ExchangeType.Prop)
                         {
-                            // Only failures on prop-exchange symbols are logged and swallowed
-                            // here; any other exception ends the loop and goes on to the finally
-                            // below.
+                            // Failures on prop-exchange symbols are logged and swallowed here;
+                            // any other exception is handled by the next clause.
                             LogManager.Logging(AppNotification.PropTickDomProcessingError, exception);
+                        }
+                        catch (Exception exception)
+                        {
+                            // Other failures are logged and swallowed so the loop keeps running.
+                            LogManager.Logging(AppNotification.UnhandledException, exception);
                         }
                         finally
                         {
