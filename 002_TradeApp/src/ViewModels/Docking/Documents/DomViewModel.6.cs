@@ -519,10 +519,10 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 		var nearestOffer = Symbol?.OrderBook.BestAsk ?? 0L;
 		var lastTick = Symbol?.LastTick?.Price ?? 0L;
 		var type = OrderType.StopMarket;
-		// The stop goes one step above the last tick when the last tick is at or above the best
-		// ask, so the stop sits beyond the current trade price. Example: ask 100 with last tick
+		// The stop goes one step above the last tick when the last tick is positive and at or above
+		// the best ask, so the stop sits beyond the current trade price. Example: ask 100 with last tick
 		// 100 gives a stop at 101.
-		var stopPrice = lastTick >= nearestOffer ? lastTick + 1 : nearestOffer;
+		var stopPrice = lastTick > 0 && lastTick >= nearestOffer ? lastTick + 1 : nearestOffer;
 		var price = CalculateOffsetStopPrice(OrderSide.Buy, stopPrice, ref type);
 		// This check runs after CalculateOffsetStopPrice, so CalculateOffsetStopPrice also receives a stop price of zero
 		// or below before the order is rejected.
