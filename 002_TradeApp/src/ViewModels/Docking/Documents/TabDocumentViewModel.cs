@@ -177,9 +177,11 @@ namespace TradeApp.ViewModels.Docking.Documents
 
         public virtual void OnDragging(double x, double y)
         {
-            // Assumes a successful start created the preview; a start that returned early leaves
-            // these fields unset.
-            var position = _currentMainWindow!.MainWindow.PointToScreen(new Point(x, y));
+            // A start that returned early leaves these fields unset, so there is no preview to move.
+            if (_currentMainWindow is null || _dragDropWindow is null)
+                return;
+
+            var position = _currentMainWindow.MainWindow.PointToScreen(new Point(x, y));
             // Offsets the preview 10 pixels down and right so it does not sit under the pointer.
             position = new PixelPoint(position.X + 10, position.Y + 10);
             _dragDropWindow!.Position = position;
