@@ -74,7 +74,7 @@ internal sealed class DocumentTabsSelectorWindowViewModel: ViewModelBase
 		List<TabInfo> result = [];
 
 		var visibleDockables = documentDock.VisibleDockables;
-		var logicalDescendants = documentTabStrip.GetLogicalDescendants().ToArray();
+		var logicalDescendants = documentTabStrip.GetLogicalDescendants().OfType<TabStripItem>().ToArray();
 		var scrollViewer = documentTabStrip.FindDescendantOfType<ScrollViewer>(false);
 
 		// Before the tab strip has a template with a ScrollViewer, or when the dock has no tabs,
