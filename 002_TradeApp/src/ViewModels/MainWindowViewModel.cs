@@ -520,7 +520,15 @@ namespace TradeApp.ViewModels
         public bool IsGateIoConnectionsEmpty
         {
             get => isGateIoConnectionsEmpty;
-            set => this.RaiseAndSetIfChanged(ref isGateIoConnectionsEmpty, value);
+            set
+            {
+                if (isGateIoConnectionsEmpty != value)
+                {
+                    isGateIoConnectionsEmpty = value;
+                    RaisePropertyChanged("IsGateIoConnectionsEmpty");
+                    RaisePropertyChanged("HasAnyConnection");
+                }
+            }
         }
 
         public bool IsBitgetConnectionsEmpty
