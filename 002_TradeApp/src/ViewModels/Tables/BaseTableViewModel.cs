@@ -319,13 +319,11 @@ abstract internal class BaseTableViewModel : WindowDocument, ITableViewModel, IB
     /// triggers a refresh. For example, Begin, Begin, End leaves the counter at 1 and no refresh
     /// happens.
     /// </summary>
-    protected virtual void BeginBatchLoad() => _batchCounter++;
+    protected virtual void BeginBatchLoad() => Interlocked.Increment(ref _batchCounter);
 
     protected virtual void EndBatchLoad()
     {
-        _batchCounter--;
-
-        if (!IsBatchLoading)
+        if (Interlocked.Decrement(ref _batchCounter) == 0)
             Refresh();
     }
 
