@@ -72,7 +72,9 @@ internal sealed class TeamAlertsTableViewModel : ViewModelBase, ITableViewModel
 	{
 		// Matches by substring, so a column name contained in another visibility property name
 		// would hit the first match in list order.
-		var propertyName = ColumnsVisibilityPropertiesName.Find(item => item.Contains(columnName, StringComparison.Ordinal));
+		var propertyName = columnName == nameof(TeamAlertRecord.PriceVolumeString)
+			? nameof(IsPriceVolumeVisible)
+			: ColumnsVisibilityPropertiesName.Find(item => item.Contains(columnName, StringComparison.Ordinal));
 		if (propertyName != default)
 			RaisePropertyChanged(propertyName);
 	}
