@@ -305,6 +305,8 @@ internal sealed class AccountsTableViewModel : BaseTableViewModel, IPropBraroroP
         {
             Dispatcher.UIThread.Post(() =>
             {
+                if (Volatile.Read(ref _isDisposed) == 1)
+                    return;
                 try
                 {
                     _lockerRecordsRow.EnterWriteLock();
@@ -323,7 +325,7 @@ internal sealed class AccountsTableViewModel : BaseTableViewModel, IPropBraroroP
     {
         // Messages are ignored until a table control exists, and any sender other than a Prop
         // account is ignored.
-        if (message?.Sender is not PropBraroroExchangeAccount || TableControl == null)
+        if (message?.Sender is not PropBraroroExchangeAccount || TableControl == null || Volatile.Read(ref _isDisposed) == 1)
             return;
 
         if (message.Value is PropBraroroPortfolio portfolio)
@@ -392,10 +394,25 @@ internal sealed class AccountsTableViewModel : BaseTableViewModel, IPropBraroroP
             // runs.
             Dispatcher.UIThread.Post(() =>
             {
+                if (Volatile.Read(ref _isDisposed) == 1)
+                    return;
                 try
                 {
                     _lockerRecordsRow.EnterWriteLock();
-                    _accounts.Add(accountRecord);
+                    var existing = _accounts.FirstOrDefault(r => data.AccountId == r.AccountId && data.BoardId == r.BoardId);
+                    if (existing == null)
+                    {
+                        _accounts.Add(accountRecord);
+                    }
+                    else
+                    {
+                        existing.Balance = data.Balance;
+                        existing.Drawdown = data.Drawdown;
+                        existing.BuyingPower = data.BuyingPower;
+                        existing.FreeMargin = data.FreeMargin;
+                        existing.UsedMargin = data.UsedMargin;
+                        existing.FinRes = data.FinRes;
+                    }
                 }
                 finally
                 {
