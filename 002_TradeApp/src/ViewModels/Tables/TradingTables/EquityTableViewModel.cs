@@ -482,6 +482,9 @@ internal sealed class EquityTableViewModel : WindowDocument, IWindowViewModel, I
         SelectedUserConnectionsIds.Clear();
         foreach (var userConnectionsId in o.SelectedUserConnectionsIds)
             SelectedUserConnectionsIds.Add(userConnectionsId);
+
+        InitUserConnections();
+        InitializeData();
     }
 
     internal void OnLoaded(CartesianChart chart)
