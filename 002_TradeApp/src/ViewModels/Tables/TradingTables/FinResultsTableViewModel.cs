@@ -470,6 +470,8 @@ internal sealed class FinResultsTableViewModel : BaseTableViewModel,
         {
             Dispatcher.UIThread.Post(() =>
             {
+                if (isDisposed == 1) { return; }
+
                 locker.EnterWriteLock();
                 try
                 {
@@ -597,6 +599,8 @@ internal sealed class FinResultsTableViewModel : BaseTableViewModel,
             {
                 Dispatcher.UIThread.Post(() =>
                 {
+                    if (isDisposed == 1) { return; }
+
                     locker.EnterWriteLock();
                     try
                     {
@@ -630,10 +634,25 @@ internal sealed class FinResultsTableViewModel : BaseTableViewModel,
             FinancialResultRecord newRecord = new(asset, userConnection.Settings.Title);
             Dispatcher.UIThread.Post(() =>
             {
+                if (isDisposed == 1) { return; }
+
                 locker.EnterWriteLock();
                 try
                 {
-                    Assets.Add(newRecord);
+                    FinancialResultRecord? existing = Assets.FirstOrDefault(item =>
+                        string.Equals(item.AssetName, newRecord.AssetName, StringComparison.Ordinal) &&
+                        newRecord.AssetType == item.AssetType &&
+                        item.ConnectionID == newRecord.ConnectionID);
+                    if (existing == null)
+                    {
+                        Assets.Add(newRecord);
+                    }
+                    else
+                    {
+                        existing.TotalBalance = newRecord.TotalBalance;
+                        existing.AvailableBalance = newRecord.AvailableBalance;
+                        existing.LockedBalance = newRecord.LockedBalance;
+                    }
                 }
                 finally
                 {
