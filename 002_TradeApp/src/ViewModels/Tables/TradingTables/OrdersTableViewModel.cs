@@ -396,10 +396,13 @@ internal sealed class OrdersTableViewModel : BaseTableViewModel, IBusSender, IOr
     protected override void InitializeData()
     {
         // Clear existing records
-        using (_lock.EnterScope())
+        Dispatcher.UIThread.Invoke(() =>
         {
-            Orders.Clear();
-        }
+            using (_lock.EnterScope())
+            {
+                Orders.Clear();
+            }
+        });
 
         // Records are built outside the lock and off the UI thread, then added in a single
         // dispatch. Only orders with Open status are kept, including trigger orders from the
@@ -555,7 +558,8 @@ internal sealed class OrdersTableViewModel : BaseTableViewModel, IBusSender, IOr
                     // matches are gathered first and then removed in one UI-thread pass.
                     record = Orders.FirstOrDefault(item =>
                         string.Equals(item.OrderID, clearedOrder.ClientID, StringComparison.Ordinal)
-                        || string.Equals(item.ExchangeOrderID, clearedOrder.ExchangeOrderID, StringComparison.Ordinal));
+                        || (!string.IsNullOrEmpty(clearedOrder.ExchangeOrderID)
+                            && string.Equals(item.ExchangeOrderID, clearedOrder.ExchangeOrderID, StringComparison.Ordinal)));
                 }
 
                 if (record != null)
