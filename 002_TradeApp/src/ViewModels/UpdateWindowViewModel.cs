@@ -243,7 +243,7 @@ namespace TradeApp.ViewModels
                     await _httpClient!.DownloadDataAsync(url, _downloadStream, progress, token).ConfigureAwait(true);
                     isCompleted = true;
                 }
-                catch (TaskCanceledException)
+                catch (TaskCanceledException) when (token.IsCancellationRequested)
                 {
                     ProgramCore.LogManager.Logging(AppNotification.UpdateCanceledByUser);
                 }
