@@ -75,7 +75,7 @@ public partial class KrakenExchangeConnectionSettingsView : UserControl
         // skipped if this run was cancelled.
         foreach (var tab in SettingContent.ConnectionTabs.ToArray())
             if (tab.Content is UserConnection con)
-                await UserConnection.DisconnectAsync(con, cancellationToken).ConfigureAwait(false);
+                await UserConnection.DisconnectAsync(con, cancellationToken).ConfigureAwait(true);
         if (cancellationToken.IsCancellationRequested)
             return;
 
