@@ -44,6 +44,13 @@ public abstract class AuthorizationWindowBase : Window
         ApplyProductIcon();
     }
 
+    protected override void OnClosed(EventArgs e)
+    {
+        base.OnClosed(e);
+
+        _authorizationTaskCompletionSource?.TrySetResult(false);
+    }
+
     protected void ApplyProductIcon()
     {
         // Before initialization the window keeps its default icon.
