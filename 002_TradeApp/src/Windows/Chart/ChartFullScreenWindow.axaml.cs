@@ -71,7 +71,7 @@ public partial class ChartFullScreenWindow : Window
 
         // Position and size set the window on the chosen monitor before it is maximized, so
         // maximizing happens on that monitor rather than on the primary one.
-        WindowStartupLocation = WindowStartupLocation.CenterScreen;
+        WindowStartupLocation = WindowStartupLocation.Manual;
         if (screen != null)
         {
             Position = screen.Bounds.Position;
