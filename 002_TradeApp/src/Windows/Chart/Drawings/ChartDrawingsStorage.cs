@@ -328,9 +328,9 @@ internal sealed class ChartDrawingsStorage : IEnumerable<DrawingObject>, IDBData
 					for (int num = _drawings.Count - 1; num >= 0; num--)
 					{
 						DrawingObject drawingObject2 = _drawings[num];
-						// A non-level drawing, or a level at the same price, is compared. If a
+						// Only a level at the same price is compared. If a
 						// match has the same style, the whole add is skipped.
-						if (drawingObject2.IsLevel && drawingObject2.PriceLong != newDrawing.PriceLong)
+						if (!drawingObject2.IsLevel || drawingObject2.PriceLong != newDrawing.PriceLong)
 						{
 							continue;
 						}
@@ -338,7 +338,7 @@ internal sealed class ChartDrawingsStorage : IEnumerable<DrawingObject>, IDBData
 						{
 							return;
 						}
-						if (drawingObject2.ID.Equals(newDrawing.ID))
+						if (drawingObject2.ID.Equals(newDrawing.ID) && !ReferenceEquals(drawingObject2, _drawings.Find((DrawingObject x) => x.ID == newDrawing.ID)))
 						{
 							Remove(drawingObject2, source);
 						}
