@@ -331,8 +331,6 @@ namespace TradeApp.Windows.ChartNew.Elements
             }
             RestoreCommand.Add(res, state);
             state = SaveCommand.Add(res);
-            RestoreCommand.Add(res);
-            RestoreCommand.Add(res);
             if (point2Ds.Length > 1)
             {
                 // Only the first two points give the shaded span on the time and price axes.
@@ -375,7 +373,6 @@ namespace TradeApp.Windows.ChartNew.Elements
                 canvas.DrawOval(new SKRect((float)(item.X - Eps), (float)(item.Y - Eps), (float)(item.X + Eps), (float)(item.Y + Eps)), fillEmpty);
                 canvas.DrawOval(new SKRect((float)(item.X - Eps), (float)(item.Y - Eps), (float)(item.X + Eps), (float)(item.Y + Eps)), foregroundPaint);
             }
-            canvas.Restore();
             canvas.Restore();
             // Axis spans and labels are drawn only for a selected object, while the markers are
             // always drawn.
