@@ -509,7 +509,8 @@ internal sealed class TimeBarArea : VisualArea
                 var modifier = (int)ConfigManager.General.TimeZone;
                 if (modifier != 0)
                     dt = dt.AddHours(modifier);
-                result.Add(b1, dt.ToString("HH:mm", CultureInfo.InvariantCulture));
+                result.Add(b1, dt.ToString((int)ds.TimeFrame >= (int)KlineIntervalType.OneDay ? "dd MMM" : "HH:mm",
+                    CultureInfo.InvariantCulture));
             }
 
             i2 -= hDataTime;
