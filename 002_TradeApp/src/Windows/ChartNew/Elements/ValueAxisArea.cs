@@ -1122,7 +1122,7 @@ namespace TradeApp.Windows.ChartNew.Elements
 			}
 			else
 			{
-				hdelta = endScale;
+				hdelta = endScale - startScale;
 			}
 
 			// The first label is the smallest multiple of the step that is not below the range
