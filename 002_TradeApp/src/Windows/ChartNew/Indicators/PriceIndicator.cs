@@ -212,7 +212,7 @@ internal sealed class PriceIndicator : IndicatorArea
 			List<SKPoint> wickCoords = (isUp ? _upLines : _downLines);
 			if (dPriceLowF != dPriceHighF)
 			{
-				SKRect hitArea = new SKRect(timeBarRectF - 1f, dPriceLowF, timeBarRectF + 1f, dPriceHighF);
+				SKRect hitArea = new SKRect(timeBarRectF - 1f, dPriceHighF, timeBarRectF + 1f, dPriceLowF);
 				wickCoords.Add(new SKPoint(timeBarRectF, dPriceLowF));
 				wickCoords.Add(new SKPoint(timeBarRectF, dPriceHighF));
 				_hitAreas[kline.StartTime] = hitArea;
