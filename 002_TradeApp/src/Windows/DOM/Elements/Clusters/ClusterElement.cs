@@ -49,7 +49,7 @@ internal sealed class ClusterElement
         }
 
         // Capped at 3 so a sell-dominant element never reaches the buy half of the gradient.
-        return Math.Min((int)((float)elementSell / maxSellByColumn * 3f), 3);
+        return 3 - Math.Min((int)((float)elementSell / maxSellByColumn * 3f), 3);
     }
     
     internal long GetDelta(bool inMoney)
