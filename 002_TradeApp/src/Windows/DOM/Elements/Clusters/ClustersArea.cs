@@ -256,7 +256,7 @@ internal sealed class ClustersArea : VisualArea
     /// 4 when maxBuyByColumn is &lt;= 0 (no scale to measure against), otherwise
     /// 4 + floor((elementBuy / maxBuyByColumn) * 3), capped at 7.
     /// Otherwise the result is 4 when maxSellByColumn is &lt;= 0,
-    /// otherwise floor((elementSell / maxSellByColumn) * 3), capped at 3.
+    /// otherwise 3 - floor((elementSell / maxSellByColumn) * 3), with the floor capped at 3.
     /// Which axis is normalized (buy vs sell) matches the predominant side of the cell.
     /// </remarks>
     internal static int GetDeltaGradientBucket(long elementBuy, long elementSell,
@@ -272,7 +272,7 @@ internal sealed class ClustersArea : VisualArea
 
         return maxSellByColumn <= 0
             ? 4
-            : Math.Min((int)((float)elementSell / maxSellByColumn * 3f), 3);
+            : 3 - Math.Min((int)((float)elementSell / maxSellByColumn * 3f), 3);
     }
 
     internal void OnUpdateSettingsFont()
