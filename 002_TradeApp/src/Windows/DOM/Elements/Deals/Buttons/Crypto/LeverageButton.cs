@@ -91,7 +91,7 @@ internal class LeverageButton : IMouseInteractionObject, IDisposable
             return;
         }
 
-        SKRect rect = new((int)(Shift.X + Bounds.X), (int)(Shift.Y + Bounds.Y), (int)(Shift.X + Bounds.Width), (int)(Shift.Y + Bounds.Height));
+        SKRect rect = new((int)(Shift.X + Bounds.X), (int)(Shift.Y + Bounds.Y), (int)(Shift.X + Bounds.X + Bounds.Width), (int)(Shift.Y + Bounds.Y + Bounds.Height));
         Avalonia.Media.Color buttonColor = IsActive
             ? _domViewModel.RenderSettings.FocusedVolumeButtonBackgroundColor
             : _domViewModel.RenderSettings.VolumeButtonBackgroundColor;
@@ -135,7 +135,7 @@ internal class LeverageButton : IMouseInteractionObject, IDisposable
             return null;
         }
 
-        SKRect rect = new((int)(Shift.X + Bounds.X), (int)(Shift.Y + Bounds.Y), (int)(Shift.X + Bounds.Width), (int)(Shift.Y + Bounds.Height));
+        SKRect rect = new((int)(Shift.X + Bounds.X), (int)(Shift.Y + Bounds.Y), (int)(Shift.X + Bounds.X + Bounds.Width), (int)(Shift.Y + Bounds.Y + Bounds.Height));
         if (!rect.Contains((float)cursorLocation.X, (float)cursorLocation.Y))
         {
             return null;
