@@ -72,8 +72,8 @@ internal class ScaleButton : IMouseInteractionObject, IDisposable
         var rectangle = new SKRect(
             (int)(Shift.X + Bounds.X),
             (int)(Shift.Y + Bounds.Y),
-            (int)(Shift.X + Bounds.Width),
-            (int)(Shift.Y + Bounds.Height));
+            (int)(Shift.X + Bounds.X + Bounds.Width),
+            (int)(Shift.Y + Bounds.Y + Bounds.Height));
         // The focused colour marks the popup as open while IsActive is set.
         var background = IsActive
             ? domViewModel.RenderSettings.FocusedControlButtonBackgroundColor
@@ -111,8 +111,8 @@ internal class ScaleButton : IMouseInteractionObject, IDisposable
         var rectangle = new SKRect(
             (int)(Shift.X + Bounds.X),
             (int)(Shift.Y + Bounds.Y),
-            (int)(Shift.X + Bounds.Width),
-            (int)(Shift.Y + Bounds.Height));
+            (int)(Shift.X + Bounds.X + Bounds.Width),
+            (int)(Shift.Y + Bounds.Y + Bounds.Height));
         if (!rectangle.Contains((float)cursorLocation.X, (float)cursorLocation.Y))
         {
             return null;
