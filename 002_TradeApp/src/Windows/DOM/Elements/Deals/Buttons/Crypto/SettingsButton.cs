@@ -59,7 +59,7 @@ internal class SettingsButton(DealsArea parent) : IMouseInteractionObject, IDisp
         // so the drawn area and the hit area must change together.
         var settingsBounds = new SKRect(
             (int)(Shift.X + Bounds.X), (int)(Shift.Y + Bounds.Y), 
-            (int)(Shift.X + Bounds.Width), (int)(Shift.Y + Bounds.Height)
+            (int)(Shift.X + Bounds.X + Bounds.Width), (int)(Shift.Y + Bounds.Y + Bounds.Height)
         );
 
         // When a subclass turns off the background, only the icon is drawn.
@@ -107,7 +107,7 @@ internal class SettingsButton(DealsArea parent) : IMouseInteractionObject, IDisp
     {
         var settingsBounds = new SKRect(
             (int)(Shift.X + Bounds.X), (int)(Shift.Y + Bounds.Y), 
-            (int)(Shift.X + Bounds.Width), (int)(Shift.Y + Bounds.Height)
+            (int)(Shift.X + Bounds.X + Bounds.Width), (int)(Shift.Y + Bounds.Y + Bounds.Height)
         );
 
         // Null means the pointer is outside and this button is not the hover target.
