@@ -42,7 +42,7 @@ internal sealed class PropPriceStepButton(DealsArea parent)
             return;
         }
 
-        SKRect rect = new((int)(Shift.X + Bounds.X), (int)(Shift.Y + Bounds.Y), (int)(Shift.X + Bounds.Width), (int)(Shift.Y + Bounds.Height));
+        SKRect rect = new((int)(Shift.X + Bounds.X), (int)(Shift.Y + Bounds.Y), (int)(Shift.X + Bounds.Right), (int)(Shift.Y + Bounds.Bottom));
         Color fontColor = viewModel.RenderSettings.ControlButtonFontColor;
 
         // The value shown is the tick cost times the DOM scale, not the raw tick cost.
