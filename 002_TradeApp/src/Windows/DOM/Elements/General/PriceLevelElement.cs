@@ -194,6 +194,7 @@ namespace TradeApp.Windows.DOM.Elements.General
 				// The press from the first click of the double click is cleared so that no drag
 				// starts after the editor opens.
 				IsPressed = false;
+				_movedPrice = null;
 				return true;
 			}
 			return false;
@@ -215,8 +216,8 @@ namespace TradeApp.Windows.DOM.Elements.General
 					&& Source.IsActivated)
 				{
 					SkiaSharp.SKPoint offset = pos.Position.ToSKPoint();
-					// _activableArea holds the last toggle drawn and stays null until one has been
-					// drawn; a click inside it resets the active state and does not start a drag.
+					// _activableArea holds the last toggle drawn and is null outside signal levels
+					// processing; a click inside it resets the active state and does not start a drag.
 					if (_activableArea is not null && _activableArea.Value.Contains(offset))
 					{
 						parent.ViewModel?.Symbol?.PriceLevels.ResetActiveState(Source as PriceLevel);
@@ -443,6 +444,8 @@ namespace TradeApp.Windows.DOM.Elements.General
 					iconSize, RenderInfo.GetBlendPaint(model, drawingColor));
 			}
 
+			if (!DomViewModel.IsSignalLevelsProcessing)
+				_activableArea = null;
 			if (Source.Type is (PriceLevelType.ServerAlert or PriceLevelType.Simple)
 				&& DomViewModel.IsSignalLevelsProcessing
 				&& drawIcon)
