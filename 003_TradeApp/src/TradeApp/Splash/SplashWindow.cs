@@ -89,7 +89,7 @@ namespace TradeApp.Splash
                         while (stream.IsConnected)
                             await Task.Delay(TimeSpan.FromSeconds(1));
 
-                        KillThisIfParentIsMissing();
+                        Dispatcher.UIThread.Post(KillThisIfParentIsMissing);
                     });
 
                     var reader = new StreamReader(stream);
