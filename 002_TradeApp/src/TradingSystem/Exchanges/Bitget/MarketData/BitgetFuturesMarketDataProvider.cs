@@ -1025,7 +1025,7 @@ internal sealed class BitgetFuturesMarketDataProvider : IMarketDataProvider, IAs
                             if (symbol.LastPingUIUpdate == 0)
                             {
                                 symbol.LastPingUIUpdate = receivedAtMs;
-                                return;
+                                continue;
                             }
 
                             symbol.IsPingWarmedUp = true;
