@@ -1169,7 +1169,7 @@ internal sealed class BitgetSpotMarketDataProvider : IMarketDataProvider, IAsync
                             if (symbol.LastPingUIUpdate == 0)
                             {
                                 symbol.LastPingUIUpdate = localTimestampMs;
-                                return;
+                                continue;
                             }
 
                             symbol.IsPingWarmedUp = true;
