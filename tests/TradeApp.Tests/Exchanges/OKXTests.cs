@@ -62,6 +62,19 @@ public class OKXTests
     }
 
     [Fact]
+    public void RestBookRows_OfFourFieldsAreReadWhole()
+    {
+        // market/books-full rows: price, size, "0", orders count.
+        var book = SpanJson.JsonSerializer.Generic.Utf8.Deserialize<OKXOrderBook>(Encoding.UTF8.GetBytes(
+            """{"asks":[["41006.8","0.6","0","1"]],"bids":[["41006.3","0.3","0","2"],["41006.1","1.5","0","3"]],"ts":"1629966436396","seqId":7}"""));
+
+        Assert.Equal(0.6m, book.Asks[0].Quantity);
+        Assert.Equal(2, book.Bids.Count);
+        Assert.Equal(1.5m, book.Bids[1].Quantity);
+        Assert.Equal(7, book.SequenceId);
+    }
+
+    [Fact]
     public void BalanceDetail_BecomesUnifiedAssetOfAvailablePlusFrozen()
     {
         var detail = SpanJson.JsonSerializer.Generic.Utf8.Deserialize<OKXAccountBalanceDetail>(Encoding.UTF8.GetBytes(
