@@ -118,6 +118,7 @@ internal partial class BinanceFutureUserConnection : IExchangeUserConnectionByTy
         }
         catch (OperationCanceledException)
         {
+            await DisposeUserSocketAsync().ConfigureAwait(false);
             // Cancellation is recorded as a user-initiated disconnect and is not logged as a
             // failure.
             LastConnectionIssue = ConnectionIssueReason.User;
@@ -129,6 +130,7 @@ internal partial class BinanceFutureUserConnection : IExchangeUserConnectionByTy
         }
         catch (ConnectionLostException)
         {
+            await DisposeUserSocketAsync().ConfigureAwait(false);
             LastConnectionIssue = ConnectionIssueReason.ConnectionLost;
             Status = ConnectionStatus.Disconnecting;
             Status = ConnectionStatus.Disconnected;
@@ -137,6 +139,7 @@ internal partial class BinanceFutureUserConnection : IExchangeUserConnectionByTy
         }
         catch (Exception e)
         {
+            await DisposeUserSocketAsync().ConfigureAwait(false);
             LastConnectionIssue = ConnectionIssueReason.AppIssue;
             Status = ConnectionStatus.Disconnecting;
             Status = ConnectionStatus.Disconnected;
