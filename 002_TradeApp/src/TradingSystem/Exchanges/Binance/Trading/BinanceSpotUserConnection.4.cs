@@ -155,6 +155,7 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
 		}
 		catch (OperationCanceledException)
 		{
+			await CloseAndDisposeAsync().ConfigureAwait(false);
 			LastConnectionIssue = ConnectionIssueReason.User;
 
 			// Both states are raised in turn so that listeners always observe Disconnecting before
@@ -167,6 +168,7 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
 		}
 		catch (ConnectionLostException)
 		{
+			await CloseAndDisposeAsync().ConfigureAwait(false);
 			LastConnectionIssue = ConnectionIssueReason.ConnectionLost;
 
 			Status = ConnectionStatus.Disconnecting;
@@ -179,6 +181,7 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
 		}
 		catch (Exception exception)
 		{
+			await CloseAndDisposeAsync().ConfigureAwait(false);
 			LastConnectionIssue = ConnectionIssueReason.AppIssue;
 
 			Status = ConnectionStatus.Disconnecting;
