@@ -592,6 +592,7 @@ internal partial class AsterSpotUserConnection : IExchangeUserConnectionByType, 
     }
     catch (OperationCanceledException)
     {
+      await CloseSocket().ConfigureAwait(false);
       // Both states are set in turn so listeners see the full shutdown sequence; the same applies
       // in the two handlers below.
       LastConnectionIssue = ConnectionIssueReason.User;
@@ -602,6 +603,7 @@ internal partial class AsterSpotUserConnection : IExchangeUserConnectionByType, 
     }
     catch (ConnectionLostException)
     {
+      await CloseSocket().ConfigureAwait(false);
       LastConnectionIssue = ConnectionIssueReason.ConnectionLost;
       Status = ConnectionStatus.Disconnecting;
       Status = ConnectionStatus.Disconnected;
@@ -611,6 +613,7 @@ internal partial class AsterSpotUserConnection : IExchangeUserConnectionByType, 
     }
     catch (Exception ex)
     {
+      await CloseSocket().ConfigureAwait(false);
       LastConnectionIssue = ConnectionIssueReason.AppIssue;
       Status = ConnectionStatus.Disconnecting;
       Status = ConnectionStatus.Disconnected;
