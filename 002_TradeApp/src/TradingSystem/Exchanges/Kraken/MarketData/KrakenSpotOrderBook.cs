@@ -179,7 +179,7 @@ internal sealed class KrakenSpotOrderBook : OrderBook
         }
 
         // A crossed book, where the best ask is below the best bid, also triggers a restore.
-        if (BestAsk < BestBid)
+        if (BestAsk != 0 && BestAsk < BestBid)
         {
             await RestoreOrderBookAsync(OrderBookRestoreReasons.BidAskOutOfSync).ConfigureAwait(false);
         }
