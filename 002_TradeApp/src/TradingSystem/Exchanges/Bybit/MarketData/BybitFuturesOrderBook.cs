@@ -275,7 +275,7 @@ namespace TradeApp.TradingSystem.Exchanges.Bybit.MarketData
 
                 // A crossed book (best bid above best ask) means the local copy is out of sync, so
                 // it is rebuilt; equal prices are accepted.
-                if (BestAsk >= BestBid)
+                if (BestAsk == 0 || BestAsk >= BestBid)
                     return;
 
                 await RestoreOrderBookAsync(OrderBookRestoreReasons.BidAskOutOfSync).ConfigureAwait(false);
