@@ -66,6 +66,21 @@ public class OrderBookBaseTests
         Assert.Equal(0, book.BestAsk);
     }
 
+    [AvaloniaFact]
+    public async Task IncrementEmptyingTheAskSide_KeepsTheBook()
+    {
+        // With no asks left the best ask is 0, which is not a crossed book.
+        var book = SnapshotBook(out _);
+
+        Assert.True(await BookDriver.PushAsync(book, () => book.BestBid == 100,
+            new BitgetOrderBookUpdate { PreviousUpdateID = 100, LastUpdateId = 101, Asks = [new(101, 0), new(102, 0)] },
+            new BitgetOrderBookUpdate { PreviousUpdateID = 101, LastUpdateId = 102, Bids = [new(100, 1)] }));
+
+        Assert.Equal(0, book.AskCount);
+        Assert.Equal(3, book.BidCount);
+        book.StopProcess();
+    }
+
     [Fact]
     public void QuotesUpdate_KeepsTheBestLevelWhenItIsRemovedOrBettered()
     {
