@@ -27,6 +27,7 @@ namespace TradeApp.ViewModels.Controls.Settings.Hotkeys
         private AvaloniaList<HotkeyCommandViewModel> _centeringItems;
         private AvaloniaList<HotkeyCommandViewModel> _scalingItems;
         private ViewModelActivator _activator;
+        private bool _isActive;
 
         public DOMHotkeysSettingsViewModel()
         {
@@ -176,6 +177,13 @@ namespace TradeApp.ViewModels.Controls.Settings.Hotkeys
 
         private void Initialize()
         {
+            // Rows rebuilt while the page is active are swapped: the old ones are released and
+            // the new ones activated below.
+            if (_isActive)
+            {
+                Deactivate();
+            }
+
             TradingItems.Clear();
             ActionItems.Clear();
             MouseWheelActionItems.Clear();
@@ -223,6 +231,14 @@ namespace TradeApp.ViewModels.Controls.Settings.Hotkeys
                     case HotkeyGroup.Scaling:
                         ScalingItems.Add(vm);
                         break;
+                }
+            }
+
+            if (_isActive)
+            {
+                foreach (HotkeyCommandViewModel viewModel in TradingItems.Concat(ActionItems).Concat(MouseWheelActionItems).Concat(CenteringItems).Concat(ScalingItems))
+                {
+                    viewModel.Activate();
                 }
             }
         }
@@ -282,9 +298,15 @@ namespace TradeApp.ViewModels.Controls.Settings.Hotkeys
                 viewModel.Activate();
             }
 
+            _isActive = true;
+
             // As on the general page, this unsubscribes only the rows that are in the lists when
             // the scope is disposed.
-            Disposable.Create(Deactivate).DisposeWith(disposable);
+            Disposable.Create(() =>
+            {
+                _isActive = false;
+                Deactivate();
+            }).DisposeWith(disposable);
         }
 
         private void Vm_HotkeyStrChanged(string s)
