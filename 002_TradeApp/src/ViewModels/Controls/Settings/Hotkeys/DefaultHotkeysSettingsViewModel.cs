@@ -26,6 +26,7 @@ namespace TradeApp.ViewModels.Controls.Settings.Hotkeys
         private AvaloniaList<HotkeyCommandViewModel> _actionItems;
         private AvaloniaList<HotkeyCommandViewModel> _tableItems;
         private ViewModelActivator _activator;
+        private bool _isActive;
 
         public DefaultHotkeysSettingsViewModel()
         {
@@ -106,6 +107,13 @@ namespace TradeApp.ViewModels.Controls.Settings.Hotkeys
 
         private void Initialize()
         {
+            // Rows rebuilt while the page is active are swapped: the old ones are released and
+            // the new ones activated below.
+            if (_isActive)
+            {
+                Deactivate();
+            }
+
             // The lists are rebuilt in place rather than replaced, so bindings to ActionItems and
             // TableItems stay attached.
             ActionItems.Clear();
@@ -141,6 +149,14 @@ namespace TradeApp.ViewModels.Controls.Settings.Hotkeys
                         break;
                 }
             }
+
+            if (_isActive)
+            {
+                foreach (HotkeyCommandViewModel viewModel in ActionItems.Concat(TableItems))
+                {
+                    viewModel.Activate();
+                }
+            }
         }
 
         private void Deactivate()
@@ -168,9 +184,15 @@ namespace TradeApp.ViewModels.Controls.Settings.Hotkeys
                 viewModel.Activate();
             }
 
-            // Deactivate walks the lists as they are at disposal time. Rows rebuilt by Initialize
-            // while active were never activated, and unsubscribing them does nothing.
-            Disposable.Create(Deactivate).DisposeWith(disposable);
+            _isActive = true;
+
+            // Deactivate walks the lists as they are at disposal time, so rows rebuilt by
+            // Initialize while active are released too.
+            Disposable.Create(() =>
+            {
+                _isActive = false;
+                Deactivate();
+            }).DisposeWith(disposable);
         }
 
         private void Vm_HotkeyStrChanged(string s)
