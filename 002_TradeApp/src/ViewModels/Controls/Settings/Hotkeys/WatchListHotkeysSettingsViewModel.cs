@@ -22,6 +22,7 @@ internal sealed class WatchListHotkeysSettingsViewModel : ViewModelBase, IHotkey
     private readonly ReactiveCommand<Unit, Unit> _setEmptyHotkeysCommand;
 
     private AvaloniaList<HotkeyCommandViewModel> _items;
+    private bool _isActive;
 
     public WatchListHotkeysSettingsViewModel()
     {
@@ -42,8 +43,11 @@ internal sealed class WatchListHotkeysSettingsViewModel : ViewModelBase, IHotkey
                 vm.Activate();
             }
 
+            _isActive = true;
+
             Disposable.Create(() =>
             {
+                _isActive = false;
                 foreach (HotkeyCommandViewModel vm in Items)
                 {
                     vm.Deactivate();
@@ -97,7 +101,16 @@ internal sealed class WatchListHotkeysSettingsViewModel : ViewModelBase, IHotkey
 
     private void Init()
     {
-        // Old items are dropped without being deactivated or unsubscribed.
+        // Items rebuilt while the page is active are swapped: the old ones are released here and
+        // the new ones activated below.
+        if (_isActive)
+        {
+            foreach (HotkeyCommandViewModel vm in Items)
+            {
+                vm.Deactivate();
+            }
+        }
+
         Items.Clear();
 
         IReadOnlyList<HotkeyCommand> collection = [.. ProgramCore.HotKeysManager[HotkeyType.Watchlist]];
@@ -113,6 +126,14 @@ internal sealed class WatchListHotkeysSettingsViewModel : ViewModelBase, IHotkey
                 // item while Init runs, before any edit.
                 hotkeyCommandViewModel.WhenAnyValue(x => x.HotKeyStr).Subscribe(OnValidationEvent);
                 Items.Add(hotkeyCommandViewModel);
+            }
+        }
+
+        if (_isActive)
+        {
+            foreach (HotkeyCommandViewModel vm in Items)
+            {
+                vm.Activate();
             }
         }
     }
