@@ -71,6 +71,36 @@ public sealed class ThemeWindowTests
         }
     }
 
+    /// <summary>Restore defaults on a saved DOM theme edited while a built-in theme is active puts the
+    /// theme in the list back as it was.</summary>
+    [AvaloniaFact]
+    public async Task Restoring_defaults_on_a_saved_dom_theme_under_a_built_in_theme_undoes_the_edits()
+    {
+        await HeadlessSetup.SignInAsync();
+        var theme = ProgramCore.ConfigManager.General.DOMTheme;
+        var active = DomViewModel.DefaultSettings;
+        var saved = (VisualSettings)active.Clone();
+        saved.Title = "Restored";
+        saved.AreaBackColor = Colors.Black;
+        DomViewModel.UserThemes.Add(saved);
+        ProgramCore.ConfigManager.General.DOMTheme = DOMThemeType.Obsidian;
+        try
+        {
+            var editor = new DOMThemeWindowViewModel(saved, false);
+            editor.Background = Colors.Orange;
+            editor.RestoreDefaults();
+
+            Assert.Equal(Colors.Black, Assert.Single(DomViewModel.UserThemes, x => x.Title == "Restored").AreaBackColor);
+            Assert.Equal(DOMThemeType.Obsidian, ProgramCore.ConfigManager.General.DOMTheme);
+        }
+        finally
+        {
+            DomViewModel.UserThemes.RemoveAll(DomViewModel.UserThemes.Where(x => x.Title == "Restored").ToList());
+            DomViewModel.DefaultSettings = active;
+            ProgramCore.ConfigManager.General.DOMTheme = theme;
+        }
+    }
+
     /// <summary>The chart theme list's "new" opens the chart theme window (its code-built markup
     /// asks the localizer's and the configuration's extensions without a service provider); its
     /// colour pickers are drawn, and a colour chosen in one goes into the theme the charts draw.</summary>
