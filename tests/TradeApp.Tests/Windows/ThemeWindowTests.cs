@@ -8,6 +8,7 @@ using TradeApp.Core;
 using TradeApp.Models.Configuration.DOM;
 using TradeApp.Models.Configuration.App.Enums;
 using TradeApp.ViewModels.Controls.DOM.Settings;
+using TradeApp.ViewModels.Controls.VChart.Settings;
 using TradeApp.ViewModels.Docking.Documents;
 using TradeApp.Windows;
 using TradeApp.Windows.ChartNew;
@@ -134,6 +135,36 @@ public sealed class ThemeWindowTests
         finally
         {
             owner.Close();
+        }
+    }
+
+    /// <summary>Cancelling the chart theme window on a saved theme, opened while a built-in chart
+    /// theme is active, leaves the saved theme as it was.</summary>
+    [AvaloniaFact]
+    public async Task Cancelling_an_edited_chart_theme_keeps_its_colours()
+    {
+        await HeadlessSetup.SignInAsync();
+        var theme = ProgramCore.ConfigManager.General.VChartTheme;
+        var instance = ThemeSettings.Instance;
+        var saved = (ThemeSettings)instance.Clone();
+        saved.Title = "Cancelled edit";
+        var back = saved.Global.BackColor;
+        ChartViewModelNew.UserThemes!.Add(saved);
+        try
+        {
+            ProgramCore.ConfigManager.General.VChartTheme = VChartThemeType.Asphalt;
+            var editor = new VChartThemeWindowViewModel(saved, false);
+            editor.BackColor = Colors.Orange;
+            editor.RestoreDefaults();
+
+            Assert.Equal(back, Assert.Single(ChartViewModelNew.UserThemes, t => t.Title == "Cancelled edit").Global.BackColor);
+        }
+        finally
+        {
+            foreach (var t in ChartViewModelNew.UserThemes.Where(t => t.Title == "Cancelled edit").ToList())
+                ChartViewModelNew.UserThemes.Remove(t);
+            ThemeSettings.Instance = instance;
+            ProgramCore.ConfigManager.General.VChartTheme = theme;
         }
     }
 
