@@ -84,4 +84,37 @@ public sealed class WatchlistTests
         popup.Close();
         watchlist.Dispose();
     }
+
+    /// <summary>The selector's first opening, with no quote filter saved yet, filters on USDT.</summary>
+    [AvaloniaFact]
+    public async Task TheSelectorsFirstOpening_FiltersOnUsdt()
+    {
+        await HeadlessSetup.SignInAsync();
+        await StandInExchange.StartAsync();
+        var exchange = TradingCore.ExchangeStorage[ExchangeType.Binance];
+        if (!exchange.SymbolStorage.GetSymbols(SymbolType.Future).Any(s => s.Name == "ETHUSDT"))
+            Assert.True(await exchange.ConnectMarketDataAsync(null!, new CancellationTokenSource(TimeSpan.FromSeconds(15))));
+        var general = TradeApp.Core.ProgramCore.ConfigManager.General;
+        var saved = general.SymbolsSelectorQuotesFilter;
+        general.SymbolsSelectorQuotesFilter = [];
+
+        var watchlist = new WatchlistViewModel();
+        var selector = new SymbolsSelectorControl { DataContext = watchlist.SymbolsSelectorViewModel };
+        watchlist.SymbolsSelectorViewModel.UpdateOwner(selector);
+        var popup = new Window { Content = selector };
+        popup.Show();
+        try
+        {
+            selector.OnOpen();
+            Dispatcher.UIThread.RunJobs();
+
+            Assert.Equal("USDT", Assert.Single(general.SymbolsSelectorQuotesFilter));
+        }
+        finally
+        {
+            popup.Close();
+            watchlist.Dispose();
+            general.SymbolsSelectorQuotesFilter = saved;
+        }
+    }
 }
