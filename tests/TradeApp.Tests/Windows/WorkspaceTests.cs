@@ -248,6 +248,29 @@ public sealed class WorkspaceTests
         ProgramCore.DockingManager.GetFactory().RemoveWindow(window);
     }
 
+    /// <summary>The tabs picker beside the tab strip lists each tab of the window, paired with its own document.</summary>
+    [AvaloniaFact]
+    public async Task TheTabsPickerListsEveryTabWithItsDocument()
+    {
+        await HeadlessSetup.SignInAsync();
+        var window = ProgramCore.DockingManager.CreateStartWindow()!;
+        var host = (MainWindow)window.Host!;
+        host.Show();
+        var factory = ProgramCore.DockingManager.GetFactory();
+        var tabs = factory.GetActiveTabDocumentDock(window)!;
+        factory.AddNewTab(tabs);
+        factory.AddNewTab(tabs);
+        Dispatcher.UIThread.RunJobs();
+        AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+        host.UpdateLayout();
+        var strip = host.GetVisualDescendants().OfType<DocumentTabStrip>().Single(x => x.DataContext == tabs);
+
+        var listed = TradeApp.ViewModels.DocumentTabsSelectorWindowViewModel.GetTabs(tabs, strip, false);
+        Assert.Equal(tabs.VisibleDockables!, listed.Select(x => x.Dockable));
+        Assert.All(listed, x => Assert.Same(x.Dockable, x.TabStripItem.DataContext));
+        factory.RemoveWindow(window);
+    }
+
     [AvaloniaFact]
     public async Task ATabsMenuRenamesClonesAndClosesAllTabs()
     {
