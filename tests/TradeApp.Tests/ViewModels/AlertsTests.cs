@@ -83,4 +83,21 @@ public sealed class AlertsTests
         factory.RemoveWindow(window);
         symbol.PriceLevels.Remove([level]);
     }
+
+    /// <summary>Unticking the price/volume column in the team alerts' column list hides that column: the table
+    /// reports the property the column's visibility is bound to.</summary>
+    [AvaloniaFact]
+    public async Task TheTeamAlertsPriceVolumeColumnHidesWhenUnticked()
+    {
+        await HeadlessSetup.SignInAsync();
+        var team = new TeamAlertsTableViewModel();
+        var raised = new List<string?>();
+        team.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
+        var column = team.TableVisibilityViewModel.Source.Single(x => x.Name == "PriceVolumeString");
+        column.IsVisible = false;
+        team.TableVisibilityViewModel.TableViewModel.UpdateVisibility(column.Name);
+
+        Assert.False(team.IsPriceVolumeVisible);
+        Assert.Contains(nameof(team.IsPriceVolumeVisible), raised);
+    }
 }
