@@ -83,7 +83,7 @@ public partial class VChartFullScreenWindow : Window {
         sourceViewModel.OwnerControl        = ChartControl;
         sourceViewModel.FullScreenWindowOwner = this;
         ShowActivated                         = true;
-        WindowStartupLocation                 = WindowStartupLocation.CenterScreen;
+        WindowStartupLocation                 = WindowStartupLocation.Manual;
         WindowState                           = WindowState.Maximized;
         Topmost                               = true;
     }
