@@ -1159,12 +1159,12 @@ internal sealed class OpenInterestIndicator : IndicatorArea
                     {
                         wicks.Add(new SKPoint(wickX, yOpen));
                         wicks.Add(new SKPoint(wickX, yClose));
-                        _currentCandleHitRects[kline.StartTime] = new SKRect(wickX - 1, yOpen, wickX + 1, yClose);
+                        _currentCandleHitRects[kline.StartTime] = new SKRect(wickX - 1, yClose, wickX + 1, yOpen);
                     }
                 }
                 else if (yLow != yHigh)
                 {
-                    var wickHitRect = new SKRect(wickX - 1, yLow, wickX + 1, yHigh);
+                    var wickHitRect = new SKRect(wickX - 1, yHigh, wickX + 1, yLow);
 
                     wicks.Add(new SKPoint(wickX, yLow));
                     wicks.Add(new SKPoint(wickX, yHigh));
