@@ -39,6 +39,19 @@ public class PropSignInWindowTests
         }
     }
 
+    // Closing the sign-in window with the window's own close button ends the start's wait with no
+    // sign-in, so the program shuts down instead of waiting with no window.
+    [AvaloniaFact]
+    public async Task ClosingTheWindow_EndsTheWaitWithoutSigningIn()
+    {
+        var window = new PropBraroroAuthorizationWindow(new PropBraroroAuthorizer(new PropBraroroLoginService(new PropBraroroLoginTcpTransport())));
+        var shown = window.ShowAndWaitAsync();
+
+        window.Close();
+
+        Assert.False(await shown.WaitAsync(TimeSpan.FromSeconds(5)));
+    }
+
     // Each server keeps the login typed for it: a server with none shows an empty form (no
     // password to decrypt), and coming back restores the first one's.
     [AvaloniaFact]
