@@ -9,6 +9,7 @@ using Braroro.Enums;
 using TradeApp.Models.TradingSystem.PriceLevels;
 using TradeApp.Tests.Windows;
 using TradeApp.Windows.DOM;
+using TradeApp.Windows.DOM.Elements.Clusters;
 using TradeApp.Controls.Render.Commands;
 using TradeApp.Core;
 using TradeApp.Tests.Exchanges;
@@ -210,5 +211,18 @@ public sealed class DomLevelsAndClustersTests
             window.Close();
             dom.Dispose();
         }
+    }
+
+    /// <summary>
+    /// With gradient colouring, a cell's colour deepens with its side's share of the column's maximum
+    /// on both sides: the column's strongest sell takes the full ask colour (index 0) as its strongest
+    /// buy takes the full bid colour (7), and a small sell a faded ask colour (3).
+    /// </summary>
+    [Fact]
+    public void Clusters_TheColumnsStrongestSell_TakesTheFullAskColour()
+    {
+        Assert.Equal(7, ClustersArea.GetDeltaGradientBucket(100, 0, 100, 100));
+        Assert.Equal(0, ClustersArea.GetDeltaGradientBucket(0, 100, 100, 100));
+        Assert.Equal(3, ClustersArea.GetDeltaGradientBucket(0, 10, 100, 100));
     }
 }
