@@ -8,6 +8,7 @@ using TradeApp.Core;
 using TradeApp.Models.Configuration.DOM;
 using TradeApp.Models.Configuration.App.Enums;
 using TradeApp.ViewModels.Controls.DOM.Settings;
+using TradeApp.ViewModels.Controls.VChart.Settings;
 using TradeApp.ViewModels.Docking.Documents;
 using TradeApp.Windows;
 using TradeApp.Windows.ChartNew;
@@ -71,6 +72,36 @@ public sealed class ThemeWindowTests
         }
     }
 
+    /// <summary>Restore defaults on a saved DOM theme edited while a built-in theme is active puts the
+    /// theme in the list back as it was.</summary>
+    [AvaloniaFact]
+    public async Task Restoring_defaults_on_a_saved_dom_theme_under_a_built_in_theme_undoes_the_edits()
+    {
+        await HeadlessSetup.SignInAsync();
+        var theme = ProgramCore.ConfigManager.General.DOMTheme;
+        var active = DomViewModel.DefaultSettings;
+        var saved = (VisualSettings)active.Clone();
+        saved.Title = "Restored";
+        saved.AreaBackColor = Colors.Black;
+        DomViewModel.UserThemes.Add(saved);
+        ProgramCore.ConfigManager.General.DOMTheme = DOMThemeType.Obsidian;
+        try
+        {
+            var editor = new DOMThemeWindowViewModel(saved, false);
+            editor.Background = Colors.Orange;
+            editor.RestoreDefaults();
+
+            Assert.Equal(Colors.Black, Assert.Single(DomViewModel.UserThemes, x => x.Title == "Restored").AreaBackColor);
+            Assert.Equal(DOMThemeType.Obsidian, ProgramCore.ConfigManager.General.DOMTheme);
+        }
+        finally
+        {
+            DomViewModel.UserThemes.RemoveAll(DomViewModel.UserThemes.Where(x => x.Title == "Restored").ToList());
+            DomViewModel.DefaultSettings = active;
+            ProgramCore.ConfigManager.General.DOMTheme = theme;
+        }
+    }
+
     /// <summary>The chart theme list's "new" opens the chart theme window (its code-built markup
     /// asks the localizer's and the configuration's extensions without a service provider); its
     /// colour pickers are drawn, and a colour chosen in one goes into the theme the charts draw.</summary>
@@ -104,6 +135,36 @@ public sealed class ThemeWindowTests
         finally
         {
             owner.Close();
+        }
+    }
+
+    /// <summary>Cancelling the chart theme window on a saved theme, opened while a built-in chart
+    /// theme is active, leaves the saved theme as it was.</summary>
+    [AvaloniaFact]
+    public async Task Cancelling_an_edited_chart_theme_keeps_its_colours()
+    {
+        await HeadlessSetup.SignInAsync();
+        var theme = ProgramCore.ConfigManager.General.VChartTheme;
+        var instance = ThemeSettings.Instance;
+        var saved = (ThemeSettings)instance.Clone();
+        saved.Title = "Cancelled edit";
+        var back = saved.Global.BackColor;
+        ChartViewModelNew.UserThemes!.Add(saved);
+        try
+        {
+            ProgramCore.ConfigManager.General.VChartTheme = VChartThemeType.Asphalt;
+            var editor = new VChartThemeWindowViewModel(saved, false);
+            editor.BackColor = Colors.Orange;
+            editor.RestoreDefaults();
+
+            Assert.Equal(back, Assert.Single(ChartViewModelNew.UserThemes, t => t.Title == "Cancelled edit").Global.BackColor);
+        }
+        finally
+        {
+            foreach (var t in ChartViewModelNew.UserThemes.Where(t => t.Title == "Cancelled edit").ToList())
+                ChartViewModelNew.UserThemes.Remove(t);
+            ThemeSettings.Instance = instance;
+            ProgramCore.ConfigManager.General.VChartTheme = theme;
         }
     }
 
