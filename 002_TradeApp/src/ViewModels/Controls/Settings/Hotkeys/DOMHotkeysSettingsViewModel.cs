@@ -236,10 +236,7 @@ namespace TradeApp.ViewModels.Controls.Settings.Hotkeys
 
             if (_isActive)
             {
-                foreach (HotkeyCommandViewModel viewModel in TradingItems.Concat(ActionItems).Concat(MouseWheelActionItems).Concat(CenteringItems).Concat(ScalingItems))
-                {
-                    viewModel.Activate();
-                }
+                Activate();
             }
         }
 
@@ -271,7 +268,7 @@ namespace TradeApp.ViewModels.Controls.Settings.Hotkeys
             }
         }
 
-        private void OnActivated(ReactiveUI.Primitives.Disposables.MultipleDisposable disposable)
+        private void Activate()
         {
             foreach (HotkeyCommandViewModel viewModel in TradingItems)
             {
@@ -297,6 +294,11 @@ namespace TradeApp.ViewModels.Controls.Settings.Hotkeys
             {
                 viewModel.Activate();
             }
+        }
+
+        private void OnActivated(ReactiveUI.Primitives.Disposables.MultipleDisposable disposable)
+        {
+            Activate();
 
             _isActive = true;
 

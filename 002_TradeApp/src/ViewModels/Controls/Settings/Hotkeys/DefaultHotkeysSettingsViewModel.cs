@@ -152,10 +152,7 @@ namespace TradeApp.ViewModels.Controls.Settings.Hotkeys
 
             if (_isActive)
             {
-                foreach (HotkeyCommandViewModel viewModel in ActionItems.Concat(TableItems))
-                {
-                    viewModel.Activate();
-                }
+                Activate();
             }
         }
 
@@ -172,7 +169,7 @@ namespace TradeApp.ViewModels.Controls.Settings.Hotkeys
             }
         }
 
-        private void OnActivated(ReactiveUI.Primitives.Disposables.MultipleDisposable disposable)
+        private void Activate()
         {
             foreach (HotkeyCommandViewModel viewModel in ActionItems)
             {
@@ -183,6 +180,11 @@ namespace TradeApp.ViewModels.Controls.Settings.Hotkeys
             {
                 viewModel.Activate();
             }
+        }
+
+        private void OnActivated(ReactiveUI.Primitives.Disposables.MultipleDisposable disposable)
+        {
+            Activate();
 
             _isActive = true;
 
