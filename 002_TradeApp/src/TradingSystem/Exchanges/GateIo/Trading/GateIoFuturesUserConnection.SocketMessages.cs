@@ -36,15 +36,13 @@ using global::Braroro.Utils;
 
 internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnectionByType
 {
-	private readonly HashSet<Symbol> GxdlcslNhUk = [];
-	private readonly Lock kHPlSMrX9sS = new();
-	private readonly Lock gI0lSv4E8rI = new();
-	private CancellationTokenSource? DIPlSzvBKU6;
-	private int vU6lc6fC98H;
-	private int H5tlc9dqw8d;
-	private DateTime OealSgpJ6Dj;
-
-	private static DateTime G0LlSWqh4ob => DateTime.UtcNow;
+	private readonly HashSet<Symbol> _pendingLeverageSubscriptions = [];
+	private readonly Lock _leverageRefreshLock = new();
+	private readonly Lock _fetchedPositionsLock = new();
+	private CancellationTokenSource? _leverageRefreshCts;
+	private int _leverageRefreshPending;
+	private int _leverageRefreshRunning;
+	private DateTime _lastUserDataTime;
 
 	#region Socket Events
 	private void SocketMessageReceived(ExchangeWebSocket socket, ReadOnlySpan<byte> bytes, long timestamp)
@@ -69,35 +67,35 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 			// refreshed before the payload is parsed.
 			if (channelSpan.SequenceEqual(GateIoConsts.FuturesUserTradesChannelNameBytes))
 			{
-				OealSgpJ6Dj = G0LlSWqh4ob;
+				_lastUserDataTime = DateTime.UtcNow;
 				var result = JsonSerializer.Generic.Utf8.Deserialize<GateIoSocketMessage<GateIoFuturesUserTradeMessage[]>>(ref bytes);
 				ProcessUserTrades(result.Result);
 				return;
 			}
 			if (channelSpan.SequenceEqual(GateIoConsts.FuturesOrdersChannelNameBytes))
 			{
-				OealSgpJ6Dj = G0LlSWqh4ob;
+				_lastUserDataTime = DateTime.UtcNow;
 				var result = JsonSerializer.Generic.Utf8.Deserialize<GateIoSocketMessage<GateIoFuturesOrderMessage[]>>(ref bytes);
 				ProcessOrders(result.Result);
 				return;
 			}
 			if (channelSpan.SequenceEqual(GateIoConsts.FuturesBalancesChannelNameBytes))
 			{
-				OealSgpJ6Dj = G0LlSWqh4ob;
+				_lastUserDataTime = DateTime.UtcNow;
 				var result = JsonSerializer.Generic.Utf8.Deserialize<GateIoSocketMessage<GateIoFuturesBalancesMessage[]>>(ref bytes);
 				ProcessAssets(result.Result);
 				return;
 			}
 			if (channelSpan.SequenceEqual(GateIoConsts.FuturesAutoOrdersChannelNameBytes))
 			{
-				OealSgpJ6Dj = G0LlSWqh4ob;
+				_lastUserDataTime = DateTime.UtcNow;
 				var result = JsonSerializer.Generic.Utf8.Deserialize<GateIoSocketMessage<GateIoFuturesTriggerOrder<GateIoFuturesTriggerOrderInitialSocket>[]>>(ref bytes);
 				ProcessAutoOrders(result.Result);
 				return;
 			}
 			if (channelSpan.SequenceEqual(GateIoConsts.FuturesPositionsChannelNameBytes))
 			{
-				OealSgpJ6Dj = G0LlSWqh4ob;
+				_lastUserDataTime = DateTime.UtcNow;
 				var result = JsonSerializer.Generic.Utf8.Deserialize<GateIoSocketMessage<GateIoFuturesPositionMessage[]>>(ref bytes);
 				ProcessPositions(result.Result);
 				return;
@@ -294,7 +292,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 				// Removing the symbol from the set tells AddOrUpdateLeverage whether this update
 				// answers a pending subscription; only the first update for that symbol reports
 				// true.
-				var wasSubscribed = GxdlcslNhUk.Remove(symbol);
+				var wasSubscribed = _pendingLeverageSubscriptions.Remove(symbol);
 				Owner.Account.AddOrUpdateLeverage(symbol, null, message.MaxLeverage, leverage, wasSubscribed, LeverageSetupType.User);
 			}
 		}
@@ -329,42 +327,42 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 
 		// The pending flag is raised before the running marker is tested, so a loop that is about
 		// to exit still sees this request.
-		Interlocked.Exchange(ref vU6lc6fC98H, 1);
+		Interlocked.Exchange(ref _leverageRefreshPending, 1);
 		// Only the caller that moves the running marker from 0 to 1 starts a refresh loop; every
 		// other caller just leaves the pending flag set.
-		if (Interlocked.CompareExchange(ref H5tlc9dqw8d, 1, 0) != 0)
+		if (Interlocked.CompareExchange(ref _leverageRefreshRunning, 1, 0) != 0)
 		{
 			return;
 		}
 
 		CancellationToken token;
-		using (kHPlSMrX9sS.EnterScope())
+		using (_leverageRefreshLock.EnterScope())
 		{
 			// A source that was cancelled or released is replaced under the lock so the new loop
 			// does not start on a token that is already cancelled.
-			var cancellationSource = DIPlSzvBKU6;
+			var cancellationSource = _leverageRefreshCts;
 			if (cancellationSource is null || cancellationSource.IsCancellationRequested)
 			{
-				DIPlSzvBKU6?.Dispose();
-				DIPlSzvBKU6 = new CancellationTokenSource();
+				_leverageRefreshCts?.Dispose();
+				_leverageRefreshCts = new CancellationTokenSource();
 			}
-			token = DIPlSzvBKU6.Token;
+			token = _leverageRefreshCts.Token;
 		}
 		_ = RunLeverageRefreshAsync(token);
 	}
 	private void ResetLeverageState()
 	{
 		CancellationTokenSource? cancellationSource;
-		using (kHPlSMrX9sS.EnterScope())
+		using (_leverageRefreshLock.EnterScope())
 		{
 			// The source is detached under the same lock that ScheduleFetchPositions uses, then
 			// cancelled and disposed outside it, so a new schedule call creates a fresh source.
-			cancellationSource = DIPlSzvBKU6;
-			DIPlSzvBKU6 = null;
+			cancellationSource = _leverageRefreshCts;
+			_leverageRefreshCts = null;
 		}
 		// Clearing the pending flag keeps a loop that is still running from starting one more
 		// fetch after the reset.
-		Interlocked.Exchange(ref vU6lc6fC98H, 0);
+		Interlocked.Exchange(ref _leverageRefreshPending, 0);
 		cancellationSource?.Cancel();
 		cancellationSource?.Dispose();
 	}
@@ -374,7 +372,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 		{
 			// The swap to 0 claims the pending request; a request raised while the fetch runs sets
 			// the flag again and is picked up by the next pass.
-			if (Interlocked.Exchange(ref vU6lc6fC98H, 0) == 1)
+			if (Interlocked.Exchange(ref _leverageRefreshPending, 0) == 1)
 			{
 				using var source = CancellationTokenSource.CreateLinkedTokenSource(token);
 				var response = await LoadPositionsAsync(source);
@@ -386,18 +384,18 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 			// The running marker is cleared before the pending flag is rechecked, so a request
 			// that arrives between the fetch and this point either starts its own loop or is seen
 			// by this one, never lost.
-			Interlocked.Exchange(ref H5tlc9dqw8d, 0);
+			Interlocked.Exchange(ref _leverageRefreshRunning, 0);
 			// CompareExchange(1, 0) only reads the flag here: it returns 0 and changes nothing
 			// when no new request arrived, so the loop ends; it returns 1 and leaves the flag set
 			// when one did.
 			if (token.IsCancellationRequested ||
-			    Interlocked.CompareExchange(ref vU6lc6fC98H, 1, 0) == 0)
+			    Interlocked.CompareExchange(ref _leverageRefreshPending, 1, 0) == 0)
 			{
 				return;
 			}
 			// Another caller may have started its own loop after the marker was cleared; only one
 			// loop keeps running.
-			if (Interlocked.CompareExchange(ref H5tlc9dqw8d, 1, 0) != 0)
+			if (Interlocked.CompareExchange(ref _leverageRefreshRunning, 1, 0) != 0)
 			{
 				return;
 			}
@@ -420,7 +418,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 		List<Position>? updatedPositions = null;
 		// The fetched snapshot is replaced and compared while the lock is held; listener messages
 		// are sent after it is released.
-		using (gI0lSv4E8rI.EnterScope())
+		using (_fetchedPositionsLock.EnterScope())
 		{
 			StoreFetchedPositions(positions);
 			foreach (var position in openedPositions)
