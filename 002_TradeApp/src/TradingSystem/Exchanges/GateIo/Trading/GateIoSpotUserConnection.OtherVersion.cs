@@ -149,7 +149,7 @@ internal sealed partial class GateIoSpotUserConnection
     {
         cancellationTokenSource ??= new(TimeSpan.FromSeconds(15));
         int current = 0;
-        while (!sa7lq1dSgDZ && Owner.IsSessionOwner && current++ < 30)
+        while (!_restartInitializeRequested && Owner.IsSessionOwner && current++ < 30)
         {
             try
             {
@@ -157,7 +157,7 @@ internal sealed partial class GateIoSpotUserConnection
             }
             catch (OperationCanceledException)
             {
-                if (sa7lq1dSgDZ)
+                if (_restartInitializeRequested)
                 {
                     ProgramCore.LogManager.Logging(AppNotification.WebSocketSubscribedByTimeLimit, TimeSpan.FromSeconds(15));
                 }
@@ -172,7 +172,7 @@ internal sealed partial class GateIoSpotUserConnection
             AppNotification.WebSocketHasNotReceivedData.Log(current, 30);
         }
 
-        return sa7lq1dSgDZ;
+        return _restartInitializeRequested;
     }
 
     // From GateIoSpotUserConnection.3.cs; orders are placed by PlaceNewOrderAsync and PlaceNewTriggerOrderAsync (.9), cancelled by CancelOrderAsync, CancelOrdersAsync and CancelTriggerOrder (.4) and modified by ModifyOrdersAsync.
@@ -344,16 +344,16 @@ internal sealed partial class GateIoSpotUserConnection
     {
         try
         {
-            if (this.T56lq7FURAG is null)
+            if (this._socketStatus is null)
             {
                 return;
             }
 
             // Once the close-and-unsubscribe cycle has run the allowed number of times, a full
             // reconnect replaces another unsubscribe.
-            if (this.T56lq7FURAG.ReconnectionCount >= PrivateWebSocketState.CY5lq0iukyi)
+            if (this._socketStatus.ReconnectionCount >= PrivateWebSocketState.MaxReconnectionAmount)
             {
-                await TryReconnectSocketAsync(this.T56lq7FURAG.ReconnectionCount)
+                await TryReconnectSocketAsync(this._socketStatus.ReconnectionCount)
                 .ConfigureAwait(false);
 
                 return;
@@ -361,17 +361,17 @@ internal sealed partial class GateIoSpotUserConnection
 
             // Confirmed channels are cleared before unsubscribing. OnConnected then reports
             // connected only after every required channel has been confirmed again.
-            this.T56lq7FURAG.ConfirmedChannels.Clear();
+            this._socketStatus.ConfirmedChannels.Clear();
 
-            _ = await this.T56lq7FURAG.Socket.SendAsync(new GateIoSocketAuthRequest(
+            _ = await this._socketStatus.Socket.SendAsync(new GateIoSocketAuthRequest(
                 "spot.unsubscribe",
-                NJvlBJhCugB
+                AllPairsPayload
             ))
             .ConfigureAwait(false);
 
             // The counter grows only after the unsubscribe was sent. A failed send is logged and
             // leaves it unchanged.
-            ++this.T56lq7FURAG.ReconnectionCount;
+            ++this._socketStatus.ReconnectionCount;
         }
         catch (Exception exception)
         {
@@ -379,8 +379,8 @@ internal sealed partial class GateIoSpotUserConnection
             [
                 this.ExchangeType,
                 this.SymbolType,
-                this.T56lq7FURAG!.ReconnectionCount,
-                this.T56lq7FURAG!.Endpoint.EndpointName
+                this._socketStatus!.ReconnectionCount,
+                this._socketStatus!.Endpoint.EndpointName
             ],
             exception
             );
@@ -394,8 +394,8 @@ internal sealed partial class GateIoSpotUserConnection
         // loading is cancelled. The socket is then opened from scratch.
         if (Status is not (ConnectionStatus.Connected or ConnectionStatus.Connecting))
         {
-            this.T56lq7FURAG = null;
-            Bfnlq0160Yv = false;
+            this._socketStatus = null;
+            _isInitialized = false;
             if (Tasks.TryRemove(nameof(InitializeAccountAsync), out var task))
             {
                 task.Cancel();
@@ -415,7 +415,7 @@ internal sealed partial class GateIoSpotUserConnection
             .ConfigureAwait(false);
         }
 
-        Bfnlq0160Yv = false;
+        _isInitialized = false;
         await this.RestartInitializeAccountAsync()
         .ConfigureAwait(false);
 
@@ -427,12 +427,12 @@ internal sealed partial class GateIoSpotUserConnection
     {
         // This flag guards against overlapping runs, and a second call returns false straight
         // away. The finally block clears the flag even when loading throws.
-        if (sa7lq1dSgDZ)
+        if (_restartInitializeRequested)
         {
             return false;
         }
 
-        sa7lq1dSgDZ = true;
+        _restartInitializeRequested = true;
         try
         {
             cancellationTokenSource?.Token.ThrowIfCancellationRequested();
@@ -450,12 +450,12 @@ internal sealed partial class GateIoSpotUserConnection
 
             // Account data counts as loaded only after both steps succeed. A false result from
             // either step leaves it unset.
-            Bfnlq0160Yv = true;
+            _isInitialized = true;
             return true;
         }
         finally
         {
-            sa7lq1dSgDZ = false;
+            _restartInitializeRequested = false;
         }
     }
 

@@ -30,17 +30,7 @@ namespace TradeApp.TradingSystem.Exchanges.GateIo.Trading;
 
 internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnectionByType, IRestProvider, IAsyncDisposable, ISecureConnection, IBusSender
 {
-    private WebSocketState T56lq7FURAG => _socketStatus;
-    private bool sa7lq1dSgDZ { get => _restartInitializeRequested; set => _restartInitializeRequested = value; }
-    private bool g5xlqiIrOGq => _isInitializing;
-    private PrivateSocketStatus oTolqHfuRrH { get => _privateSocketStatus; set => _privateSocketStatus = value; }
-    private static readonly string[] NJvlBJhCugB;
-    private GateIoSignatureService d15lqZhi0Ap => _signatureService;
-    private ConcurrentDictionary<string, List<Trade>> JEqlBnoLEZw => _currentOrderTrades;
-    private SemaphoreSlim JdHlBWTAfhx => _listIdSemaphoreSlim;
-    private Dictionary<string, string> h6blBDGB868 => _listIds;
-    private ExchangeWebSocket? Oa9lBzG0mKs => _currentSocket;
-    private bool Bfnlq0160Yv { get => _isInitialized; set => _isInitialized = value; }
+    private static readonly string[] AllPairsPayload;
 
     public Task LoadTradesAsync(Symbol symbol)
     {
@@ -178,15 +168,15 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
         // The list is given a capacity of 3 but receives four requests, so it grows once.
         List<ISocketRequest> array = new(3);
         {
-            GateIoSocketAuthRequest request = new(OnPreOpenWebSocket, "spot.usertrades", "subscribe", NJvlBJhCugB);
+            GateIoSocketAuthRequest request = new(OnPreOpenWebSocket, "spot.usertrades", "subscribe", AllPairsPayload);
             array.Add(request);
-            request = new GateIoSocketAuthRequest(OnPreOpenWebSocket, "spot.orders", "subscribe", NJvlBJhCugB);
+            request = new GateIoSocketAuthRequest(OnPreOpenWebSocket, "spot.orders", "subscribe", AllPairsPayload);
             array.Add(request);
             // The balances channel subscribes without the extra argument that the other three
             // channels pass.
             request = new GateIoSocketAuthRequest(OnPreOpenWebSocket, "spot.balances", "subscribe", null);
             array.Add(request);
-            request = new GateIoSocketAuthRequest(OnPreOpenWebSocket, "spot.priceorders", "subscribe", NJvlBJhCugB);
+            request = new GateIoSocketAuthRequest(OnPreOpenWebSocket, "spot.priceorders", "subscribe", AllPairsPayload);
             array.Add(request);
         }
         return array;
@@ -210,7 +200,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
             // orders. Each confirmation can therefore trigger another load attempt.
             if (BinaryPrimitivesUtility.ExtractKeyValueString(GateIoConsts.EventKey, message).SequenceEqual(GateIoConsts.EventSubscribeValue))
             {
-                T56lq7FURAG?.ConfirmedChannels.Add(Encoding.UTF8.GetString(channel) ?? "");
+                _socketStatus?.ConfirmedChannels.Add(Encoding.UTF8.GetString(channel) ?? "");
                 OnConnected();
                 return;
             }
@@ -218,25 +208,25 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
             {
                 // Any data message on a private channel during an initialization asks it to load
                 // its snapshot again, so no update is lost under it.
-                sa7lq1dSgDZ = g5xlqiIrOGq;
+                _restartInitializeRequested = _isInitializing;
                 GateIoSocketMessage<GateIoSpotUserTradeMessage[]> t = SpanJson.JsonSerializer.Generic.Utf8.Deserialize<GateIoSocketMessage<GateIoSpotUserTradeMessage[]>>(message);
                 SpotUserTrades(t.Result);
             }
             else if (channel.SequenceEqual(GateIoConsts.SpotOrdersChannelNameBytes))
             {
-                sa7lq1dSgDZ = g5xlqiIrOGq;
+                _restartInitializeRequested = _isInitializing;
                 GateIoSocketMessage<GateIoSpotOrderMessage[]> t = SpanJson.JsonSerializer.Generic.Utf8.Deserialize<GateIoSocketMessage<GateIoSpotOrderMessage[]>>(message);
                 SpotOrders(t.Result);
             }
             else if (channel.SequenceEqual(GateIoConsts.SpotBalancesChannelNameBytes))
             {
-                sa7lq1dSgDZ = g5xlqiIrOGq;
+                _restartInitializeRequested = _isInitializing;
                 GateIoSocketMessage<GateIoSpotBalanceMessage[]> t = SpanJson.JsonSerializer.Generic.Utf8.Deserialize<GateIoSocketMessage<GateIoSpotBalanceMessage[]>>(message);
                 SpotBalances(t.Result);
             }
             else if (channel.SequenceEqual(GateIoConsts.SpotPriceOrdersChannelNameBytes))
             {
-                sa7lq1dSgDZ = g5xlqiIrOGq;
+                _restartInitializeRequested = _isInitializing;
                 // Trigger updates carry a single object, while the other channels carry arrays.
                 GateIoSocketMessage<GateIoSpotTriggerOrderMessage> t = SpanJson.JsonSerializer.Generic.Utf8.Deserialize<GateIoSocketMessage<GateIoSpotTriggerOrderMessage>>(message);
                 Trigger(t.Result);
@@ -271,7 +261,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
             Owner.Account.Append(o);
             // Trades that arrived before their order was known are replayed once the order is
             // appended. TryRemove makes sure each buffered list is applied only once.
-            if (JEqlBnoLEZw.TryRemove(o.ExchangeOrderID, out List<Trade>? l) && l != null)
+            if (_currentOrderTrades.TryRemove(o.ExchangeOrderID, out List<Trade>? l) && l != null)
             {
                 foreach (var trade in l)
                 {
@@ -296,18 +286,18 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
         {
             // The semaphore guards the map from exchange ID to client ID, so a pending placement
             // and this update do not race. The entry is removed after use, so it maps only once.
-            JdHlBWTAfhx.Wait();
+            _listIdSemaphoreSlim.Wait();
             try
             {
-                if (h6blBDGB868.TryGetValue(mes.Id, out string? value))
+                if (_listIds.TryGetValue(mes.Id, out string? value))
                 {
                     mes.ClientID = value;
-                    _ = h6blBDGB868.Remove(mes.Id);
+                    _ = _listIds.Remove(mes.Id);
                 }
             }
             finally
             {
-                _ = JdHlBWTAfhx.Release();
+                _ = _listIdSemaphoreSlim.Release();
             }
 
             o = mes.ToOrder(Exchange);
@@ -316,7 +306,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
                 return;
             }
             Owner.Account.Append(o);
-            if (JEqlBnoLEZw.TryRemove(o.ExchangeOrderID, out l) && l != null)
+            if (_currentOrderTrades.TryRemove(o.ExchangeOrderID, out l) && l != null)
             {
                 foreach (var trade in l)
                 {
@@ -358,13 +348,13 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
                 {
                     // The TryGetValue and TryAdd pair is not atomic. Concurrent callers for the
                     // same order could each create a list, and TryAdd would drop the second one.
-                    if (JEqlBnoLEZw.TryGetValue(order.ExchangeOrderID, out List<Trade>? l))
+                    if (_currentOrderTrades.TryGetValue(order.ExchangeOrderID, out List<Trade>? l))
                     {
                         l.Add(o);
                     }
                     else
                     {
-                        _ = JEqlBnoLEZw.TryAdd(order.ExchangeOrderID, [o]);
+                        _ = _currentOrderTrades.TryAdd(order.ExchangeOrderID, [o]);
                     }
                 }
                 else
@@ -385,9 +375,9 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
         // Transitions this connection starts itself are ignored, so socket events do not overwrite
         // them.
         if (this.Status is ConnectionStatus.Connecting or ConnectionStatus.Disconnecting) { return; }
-        if (this.Oa9lBzG0mKs == null) { return; }
+        if (this._currentSocket == null) { return; }
         LastConnectionIssue = (sender as ExchangeWebSocket)?.LastConnectionIssue;
-        Status = this.Oa9lBzG0mKs.Status; //Последнее необходимо во избежении активации Disconnection
+        Status = this._currentSocket.Status; //Последнее необходимо во избежении активации Disconnection
     }
 
     private void Socket_Opening(ExchangeWebSocket socket) => LastConnectionIssue = socket.LastConnectionIssue;
@@ -399,13 +389,13 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
         {
             // A new connection restarts the 20-second confirmation timer as a one-shot, with no
             // period.
-            T56lq7FURAG?.ConfirmationTimer?.Change(TimeSpan.FromSeconds(20), Timeout.InfiniteTimeSpan);
+            _socketStatus?.ConfirmationTimer?.Change(TimeSpan.FromSeconds(20), Timeout.InfiniteTimeSpan);
         }
         else
         {
             if (this.Status is ConnectionStatus.Connecting or ConnectionStatus.Disconnecting) { return; }
             Status = s.Status; //отправляем уведомление раньше чем статус результата на вебсокете, что бы отменить потоки ожидающие по сокетам
-            T56lq7FURAG?.ResetSocketState();
+            _socketStatus?.ResetSocketState();
             LastConnectionIssue = s.LastConnectionIssue;
         }
     }

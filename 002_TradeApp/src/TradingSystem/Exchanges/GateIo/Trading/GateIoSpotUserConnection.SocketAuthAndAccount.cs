@@ -33,9 +33,9 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
 {
     static GateIoSpotUserConnection()
     {
-        // This single channel list is used to unsubscribe from every private spot channel in one
-        // request.
-        NJvlBJhCugB = ["!all"];
+        // This single payload asks for every currency pair; each private spot channel request
+        // sends it.
+        AllPairsPayload = ["!all"];
     }
 
     /// <summary>
@@ -61,7 +61,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
             $"channel={authRequest.Channel}&event={authRequest.Event}&time={authRequest.Timestamp}"
         );
 
-        string? signatureHex = d15lqZhi0Ap?.Sign(message);
+        string? signatureHex = _signatureService?.Sign(message);
         // When nothing can sign the message, an empty signature is sent instead of null. The
         // serializer then always writes a Sign field.
         string sign = signatureHex ?? string.Empty;
@@ -122,20 +122,20 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
     {
         // The connected state is reached only once every required channel has confirmed. A partial
         // set of confirmations returns without changing anything.
-        if (T56lq7FURAG is null || T56lq7FURAG.ConfirmedChannels.Count != T56lq7FURAG.RequiredChannels.Count)
+        if (_socketStatus is null || _socketStatus.ConfirmedChannels.Count != _socketStatus.RequiredChannels.Count)
         {
             return;
         }
 
-        if (T56lq7FURAG is not null)
+        if (_socketStatus is not null)
         {
-            T56lq7FURAG.ReconnectionCount = 0;
+            _socketStatus.ReconnectionCount = 0;
             // The confirmation timer is stopped so that it cannot fire after all channels have
             // confirmed.
-            T56lq7FURAG.ConfirmationTimer?.Change(Timeout.Infinite, Timeout.Infinite);
+            _socketStatus.ConfirmationTimer?.Change(Timeout.Infinite, Timeout.Infinite);
         }
 
-        oTolqHfuRrH = PrivateSocketStatus.Connected;
+        _privateSocketStatus = PrivateSocketStatus.Connected;
         // Permissions are checked and the connection is logged only while connecting or
         // reconnecting, not when channels confirm again on a live connection.
         if (Status is ConnectionStatus.Connecting or ConnectionStatus.Reconnecting)
@@ -149,7 +149,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
     {
         // Both the private socket and the loaded account data are required before the status
         // changes.
-        if (oTolqHfuRrH is not PrivateSocketStatus.Connected || !Bfnlq0160Yv)
+        if (_privateSocketStatus is not PrivateSocketStatus.Connected || !_isInitialized)
         {
             return;
         }
@@ -243,7 +243,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
 
     private void RestartInitializeSyncCheck()
     {
-        if (sa7lq1dSgDZ)
+        if (_restartInitializeRequested)
         {
             throw new RestartInitializeException();
         }
