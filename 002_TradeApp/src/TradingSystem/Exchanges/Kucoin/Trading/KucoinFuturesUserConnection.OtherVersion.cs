@@ -29,9 +29,9 @@ internal sealed partial class KucoinFuturesUserConnection :
 
     static KucoinFuturesUserConnection()
     {
-        FcLlsLYNWBZ = TimeSpan.FromSeconds(30.0);
-        BMnlsVtU2v0 = TimeSpan.FromMilliseconds(500.0);
-        R2OlspoIMon = new();
+        LeveragePollingInterval = TimeSpan.FromSeconds(30.0);
+        AccountPositionsPollingInterval = TimeSpan.FromMilliseconds(500.0);
+        s_riskLimitCache = new();
     }
 
     #endregion
@@ -148,7 +148,7 @@ internal sealed partial class KucoinFuturesUserConnection :
         {
             while (!_disposed && !token.IsCancellationRequested)
             {
-                await Task.Delay(BMnlsVtU2v0, token).ConfigureAwait(false);
+                await Task.Delay(AccountPositionsPollingInterval, token).ConfigureAwait(false);
 
                 List<Position> targetPositions = [];
                 foreach (var position in Owner.Account.GetPositions())
@@ -179,12 +179,12 @@ internal sealed partial class KucoinFuturesUserConnection :
                 List<Position>? changedPositions = null;
                 // The lock covers both rebuilding the ADL map and reading it, so the stream
                 // handler cannot clear the map halfway through a comparison.
-                using (FM1lsk15rKc.EnterScope())
+                using (_savedPositionsLock.EnterScope())
                 {
                     UpdateLastUsPartPositions(positions);
                     foreach (var position in targetPositions)
                     {
-                        if (!umGlsjrWYyp.TryGetValue(position.Symbol.Name, out var futuresPosition))
+                        if (!_savedPositions.TryGetValue(position.Symbol.Name, out var futuresPosition))
                             continue;
 
                         var adlRiskLevel = KucoinOrderMapper.ToAdlRiskLevel(futuresPosition.AdlPercentage);
@@ -265,7 +265,7 @@ internal sealed partial class KucoinFuturesUserConnection :
         {
             while (!_disposed && !token.IsCancellationRequested)
             {
-                await Task.Delay(BMnlsVtU2v0, token).ConfigureAwait(false);
+                await Task.Delay(AccountPositionsPollingInterval, token).ConfigureAwait(false);
 
                 List<KucoinFuturesUserTrade> trades = [];
                 foreach (var (key, symbol) in Exchange.SymbolStorage.GetCachedSymbols())
@@ -447,17 +447,17 @@ internal sealed partial class KucoinFuturesUserConnection :
     /// <summary>
     /// Rebuilds the ADL map from scratch, so symbols missing from the latest response drop out.
     /// Entries without an AdlPercentage are skipped, and when a symbol repeats, its first entry is
-    /// kept. The caller must hold FM1lsk15rKc.
+    /// kept. The caller must hold _savedPositionsLock.
     /// </summary>
     private void UpdateLastUsPartPositions(List<KucoinFuturesPosition> positions)
     {
-        umGlsjrWYyp.Clear();
+        _savedPositions.Clear();
         foreach (var position in positions)
         {
             if (!position.AdlPercentage.HasValue)
                 continue;
 
-            umGlsjrWYyp.TryAdd(position.Symbol, position);
+            _savedPositions.TryAdd(position.Symbol, position);
         }
     }
 
@@ -465,12 +465,12 @@ internal sealed partial class KucoinFuturesUserConnection :
     {
         List<Position>? changedPositions = null;
 
-        using (FM1lsk15rKc.EnterScope())
+        using (_savedPositionsLock.EnterScope())
         {
             UpdateLastUsPartPositions(positions);
             foreach (var position in currentPositions)
             {
-                if (!umGlsjrWYyp.TryGetValue(position.Symbol.Name, out var futuresPosition))
+                if (!_savedPositions.TryGetValue(position.Symbol.Name, out var futuresPosition))
                     continue;
 
                 var adlRiskLevel = KucoinOrderMapper.ToAdlRiskLevel(futuresPosition.AdlPercentage);
@@ -520,18 +520,18 @@ internal sealed partial class KucoinFuturesUserConnection :
     /// </summary>
     private void ReceivedPositionModeTopic()
     {
-        Interlocked.Exchange(ref xHXlsvSLZSQ, 1);
+        Interlocked.Exchange(ref _needToUpdateBalance, 1);
 
         if (Interlocked.CompareExchange(
-                ref tYylshqWF25,
+                ref _isAccountsPositionsReadingInProgress,
                 1,
                 0) != 0)
             return;
 
         CancellationToken cancellationToken;
         // The token is read under the lock so it matches the current source.
-        using (uMKlsFYUjLV.EnterScope())
-            cancellationToken = wx2ls8ExMB0?.Token ?? CancellationToken.None;
+        using (_accountPositionsPollingLock.EnterScope())
+            cancellationToken = _positionsPollingCts?.Token ?? CancellationToken.None;
 
         Task.Run(() => UpdateAccountAsync(cancellationToken), cancellationToken);
     }
@@ -569,7 +569,7 @@ internal sealed partial class KucoinFuturesUserConnection :
                     ? position.CrossLeverage
                     : position.IsolatedLeverage);
 
-                var positionFlag = await SetupPositionLeverageAsync(cachedPosition, wx2ls8ExMB0).ConfigureAwait(false);
+                var positionFlag = await SetupPositionLeverageAsync(cachedPosition, _positionsPollingCts).ConfigureAwait(false);
                 // A single position that fails leverage setup aborts the whole account load.
                 if (!positionFlag)
                     throw new InitializeException();
@@ -757,7 +757,7 @@ internal sealed partial class KucoinFuturesUserConnection :
         // When risk tiers are cached for the symbol, the notional value is capped by the
         // RiskLimitValue of the first tier whose MaxLeverage is at least the balance. If no tier
         // qualifies, the last tier is used.
-        if (R2OlspoIMon.TryGetValue(symbol, out var riskTier) && riskTier.Tiers.Values.Count > 0)
+        if (s_riskLimitCache.TryGetValue(symbol, out var riskTier) && riskTier.Tiers.Values.Count > 0)
         {
             var currentRiskTier = riskTier.Tiers.Values.FirstOrDefault(x => x.MaxLeverage >= balance)
                                   ?? riskTier.Tiers.Values.Last();
