@@ -53,20 +53,20 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
         // The handler moves to the new key before reconnecting, so the expired key raises no more
         // events and the URL below uses the new key.
         expiredKey.OnExpired -= OnListenKeyExpired;
-        NuH9ucGlVmd = newKey;
-        NuH9ucGlVmd.OnExpired += OnListenKeyExpired;
+        _listenKey = newKey;
+        _listenKey.OnExpired += OnListenKeyExpired;
         // Waits synchronously for the reconnect, which blocks the thread that raised the expiry
         // event.
-        uTN9uZyM9oH?.ReconnectAsync(ConnectionIssueReason.ListenKeyExpired, GetSocketUrl()).Wait();
+        _exchangeWebSocket?.ReconnectAsync(ConnectionIssueReason.ListenKeyExpired, GetSocketUrl()).Wait();
     }
 
     private string GetSocketUrl()
     {
-        if (NuH9ucGlVmd != null)
+        if (_listenKey != null)
         {
             // Without a listen key the bare URL is used and the private channels get no
             // authentication.
-            return MexcConsts.SpotSocketUrl + "?listenKey=" + NuH9ucGlVmd.Key;
+            return MexcConsts.SpotSocketUrl + "?listenKey=" + _listenKey.Key;
         }
         return MexcConsts.SpotSocketUrl;
     }
@@ -99,7 +99,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
         // channels are confirmed.
         if (socket.Status == ConnectionStatus.Connected)
         {
-            Gma9uAUTpuB?.ConfirmationTimer?.Change(TimeSpan.FromSeconds(20), Timeout.InfiniteTimeSpan);
+            _websocketState?.ConfirmationTimer?.Change(TimeSpan.FromSeconds(20), Timeout.InfiniteTimeSpan);
             return;
         }
 
@@ -112,7 +112,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
 
         Status = socket.Status;
         // Any socket state other than Connected clears the confirmation state.
-        Gma9uAUTpuB?.ResetSocketState();
+        _websocketState?.ResetSocketState();
         LastConnectionIssue = socket.LastConnectionIssue;
     }
 
@@ -181,7 +181,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
                     {
                         // A missing message is recorded as an empty channel name; it still adds to
                         // the count.
-                        Gma9uAUTpuB?.ConfirmedChannels.Add(_response.Message ?? "");
+                        _websocketState?.ConfirmedChannels.Add(_response.Message ?? "");
                         UpdateStatusAndCancelReconfirmation();
                     }
                 }
@@ -197,15 +197,15 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
                         // Any private push sets the socket-data flag from the REST flag; Confirm
                         // returns this value, and SetAccountInfo restarts initialization when it
                         // is set.
-                        Fm39uNqnd1X = Iy99uTQJuMX;
+                        _restartInitialization = _isInitializing;
                         OnSpotTradeMessageReceived(response);
                         break;
                     case PushDataV3ApiWrapper.BodyOneofCase.PrivateAccount:
-                        Fm39uNqnd1X = Iy99uTQJuMX;
+                        _restartInitialization = _isInitializing;
                         OnSpotAccountMessageReceived(response.PrivateAccount);
                         break;
                     case PushDataV3ApiWrapper.BodyOneofCase.PrivateOrders:
-                        Fm39uNqnd1X = Iy99uTQJuMX;
+                        _restartInitialization = _isInitializing;
                         OnSpotOrderMessageReceived(response);
                         break;
                 }
@@ -222,20 +222,20 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
     private void UpdateStatusAndCancelReconfirmation()
     {
         // The reset and the status change only happen after every required channel is confirmed.
-        if (Gma9uAUTpuB == null || Gma9uAUTpuB.ConfirmedChannels.Count != Gma9uAUTpuB.RequiredChannels.Count)
+        if (_websocketState == null || _websocketState.ConfirmedChannels.Count != _websocketState.RequiredChannels.Count)
         {
             return;
         }
 
-        if (Gma9uAUTpuB != null)
+        if (_websocketState != null)
         {
-            Gma9uAUTpuB.ReconnectionCount = 0;
+            _websocketState.ReconnectionCount = 0;
             // Stops the confirmation timer that is started 20 seconds after the socket connects,
             // so no reconfirmation runs.
-            Gma9uAUTpuB.ConfirmationTimer?.Change(-1, -1);
+            _websocketState.ConfirmationTimer?.Change(-1, -1);
         }
 
-        kbL9uSxs5ip = PrivateSocketStatus.Connected;
+        _privateSocketStatus = PrivateSocketStatus.Connected;
 
         var status = Status;
         if (status == ConnectionStatus.Connecting || status == ConnectionStatus.Reconnecting)
@@ -249,7 +249,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
     {
         // Both the private socket and the second flag must be set. Either call order works, since
         // each path checks the other's state here.
-        if (kbL9uSxs5ip != PrivateSocketStatus.Connected || !QGo9ueXq6Ye)
+        if (_privateSocketStatus != PrivateSocketStatus.Connected || !_isConnected)
         {
             return;
         }
@@ -332,7 +332,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
 
     private void ProcessRestartInitialize()
     {
-        if (Fm39uNqnd1X)
+        if (_restartInitialization)
         {
             throw new RestartInitializeException();
         }
@@ -405,13 +405,13 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
                 // 1) The trade message came before order message - let's store the trade to store in the future
                 // 2) The order is a limit order which might have multiple trades
 
-                if (yAg9uKvoK70.TryGetValue(order.ExchangeOrderID, out var trades))
+                if (_tradesBySymbol.TryGetValue(order.ExchangeOrderID, out var trades))
                 {
                     trades.Add(trade);
                 }
                 else
                 {
-                    _ = yAg9uKvoK70.TryAdd(order.ExchangeOrderID, new List<Trade>(1) { trade });
+                    _ = _tradesBySymbol.TryAdd(order.ExchangeOrderID, new List<Trade>(1) { trade });
                 }
             }
             else
@@ -438,7 +438,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
 
             // Removing the held trades here drops them from the pending map, so a later orders
             // push for the same order will not append them a second time.
-            if (yAg9uKvoK70.TryRemove(order.ExchangeOrderID, out var trades))
+            if (_tradesBySymbol.TryRemove(order.ExchangeOrderID, out var trades))
             {
                 // Dump all stored trades to Account to avoid networth desync
                 foreach (var trade in trades)
@@ -481,7 +481,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
         if (position != null && position.IsClosing && orderType != OrderType.Limit && data.Status == 4 && string.Equals(data.CumulativeQuantity, "0", StringComparison.Ordinal))
         {
             position.IsClosing = false;
-            R0c9uONe8dY?.Invoke(this, new OrderIdInfo(data.Id, data.ClientId));
+            OnOrderPlacedError?.Invoke(this, new OrderIdInfo(data.Id, data.ClientId));
             return null;
         }
 

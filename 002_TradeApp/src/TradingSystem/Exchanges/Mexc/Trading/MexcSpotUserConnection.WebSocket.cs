@@ -14,32 +14,11 @@ using ProgramCore = TradeApp.Core.ProgramCore;
 using TradeApp.Models.Exceptions;
 using TradeApp.TradingSystem.Interfaces;
 using TradeApp.TradingSystem.Interfaces.Data;
-using State = TradeApp.Core.Net.WebSocketState;
 
 namespace TradeApp.TradingSystem.Exchanges.Mexc.Trading;
 
 internal sealed partial class MexcSpotUserConnection
 {
-    IExchangeUserConnection Gwl9gg14c63() => _actuator;
-    MexcRestService? y0F9u79VGuU => _restService;
-    MexcRestBrowserService? GKi9uIObDIM => _restBrowserService;
-    ExchangeWebSocket? uTN9uZyM9oH => _exchangeWebSocket;
-    State Gma9uAUTpuB => _websocketState;
-    EventHandler<OrderPlacedEventArgs>? MYC9uqLUEuO => OnOrderPlaced;
-    EventHandler<OrderIdInfo>? R0c9uONe8dY => OnOrderPlacedError;
-    void eBx9gXrhhcG(DefaultRestException exception, string? senderID, Symbol? symbol, Order? order, object? data) =>
-        OnWebSocketException(exception, senderID, symbol, order, data);
-    Dictionary<string, object> uyA9gfV5QQm(Order order, bool socketAPIEnabled) => GetOrderArguments(order, socketAPIEnabled);
-    Dictionary<string, object>? ibw9gaUSP8M(Order order) => GetOrderArgumentsFromBrowserSymbolInformation(order);
-    string zpM9gbr6S4x() => GetSocketUrl();
-    Task<bool> tkF9goTAuFj(int reconnectionCount) => ReconnectSocketAsync(reconnectionCount);
-    Task UyU9gOhFKG2() => ReInitializeConnection();
-    IListenKey? NuH9ucGlVmd { get => _listenKey; set => _listenKey = value; }
-    PrivateSocketStatus kbL9uSxs5ip { get => _privateSocketStatus; set => _privateSocketStatus = value; }
-    System.Collections.Concurrent.ConcurrentDictionary<string, List<Trade>> yAg9uKvoK70 => _tradesBySymbol;
-    bool Iy99uTQJuMX { get => _isInitializing; set => _isInitializing = value; }
-    bool QGo9ueXq6Ye => _isConnected;
-
     /// <summary>
     /// The REST side is up: the account is confirmed once the private socket is connected too.
     /// </summary>
@@ -49,8 +28,6 @@ internal sealed partial class MexcSpotUserConnection
         TryToConfirmAccountManagement();
     }
 
-    bool Fm39uNqnd1X { get => _restartInitialization; set => _restartInitialization = value; }
-
     /// <summary>
     /// Timer-style callback that re-sends socket subscriptions while the connection is still coming
     /// up. It is async void, so an exception thrown here is not observed by any caller.
@@ -58,7 +35,7 @@ internal sealed partial class MexcSpotUserConnection
     async void ResubscribeIfIncomplete(
         object state)
     {
-        var socketState = Gma9uAUTpuB;
+        var socketState = _websocketState;
         if (state is not ExchangeWebSocket || socketState is null)
         {
             return;
@@ -82,7 +59,7 @@ internal sealed partial class MexcSpotUserConnection
                 var counter = ++socketState.ReconnectionCount;
                 // On success only the re-send is logged and the chain ends. A failed re-send
                 // recurses at once with the incremented counter.
-                if (await tkF9goTAuFj(counter).ConfigureAwait(false))
+                if (await ReconnectSocketAsync(counter).ConfigureAwait(false))
                 {
                     ProgramCore.LogManager.Logging(
                         AppNotification.SocketSubscriptionResend,
@@ -96,7 +73,7 @@ internal sealed partial class MexcSpotUserConnection
 
             // Past the retry limit, a different recovery step runs first, then the check repeats.
             // The counter is not reset here, so every later pass lands on this branch again.
-            await UyU9gOhFKG2().ConfigureAwait(false);
+            await ReInitializeConnection().ConfigureAwait(false);
             ResubscribeIfIncomplete(socketState);
         }
     }
@@ -115,7 +92,7 @@ internal sealed partial class MexcSpotUserConnection
     {
         // Treats a null service and a disposed service the same. The keep-alive then reports
         // failure without sending anything.
-        if (y0F9u79VGuU?.IsDisposed != false)
+        if (_restService?.IsDisposed != false)
         {
             return false;
         }
@@ -123,7 +100,7 @@ internal sealed partial class MexcSpotUserConnection
         try
         {
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
-            await y0F9u79VGuU.SendSignedAsync<object>(
+            await _restService.SendSignedAsync<object>(
                     "/api/v3/userDataStream", HttpMethod.Put, SyncDateTime, 45000, cts.Token,
                     new Dictionary<string, object>(StringComparer.Ordinal)
                     {
@@ -136,16 +113,16 @@ internal sealed partial class MexcSpotUserConnection
         {
             ProgramCore.LogManager.Logging(
                 AppNotification.ExchangePingListenKeyFailed,
-                new object[] { Gwl9gg14c63().Type, SymbolType, Gwl9gg14c63().Settings.Title }, ex);
+                new object[] { _actuator.Type, SymbolType, _actuator.Settings.Title }, ex);
             if (!await AuthorizeAsync().ConfigureAwait(false) ||
-                uTN9uZyM9oH is not { } socket)
+                _exchangeWebSocket is not { } socket)
             {
                 return false;
             }
 
             await socket
                 .ReconnectAsync(
-                    ConnectionIssueReason.ListenKeyExpired, zpM9gbr6S4x())
+                    ConnectionIssueReason.ListenKeyExpired, GetSocketUrl())
                 .ConfigureAwait(false);
             // True here means recovery was started, not that the original key was extended.
             return true;
@@ -155,7 +132,7 @@ internal sealed partial class MexcSpotUserConnection
             // Other failures, such as the 15 s timeout, are only logged. No reconnect is
             // attempted.
             ProgramCore.LogManager.Logging(AppNotification.ExchangePingListenKeyFailed,
-                new object[] { Gwl9gg14c63().Type, SymbolType, Gwl9gg14c63().Settings.Title }, ex);
+                new object[] { _actuator.Type, SymbolType, _actuator.Settings.Title }, ex);
             return false;
         }
     }
@@ -163,7 +140,7 @@ internal sealed partial class MexcSpotUserConnection
     async Task PlaceApiOrderAsync(
         Order order, string senderID)
     {
-        if (y0F9u79VGuU?.IsDisposed != false)
+        if (_restService?.IsDisposed != false)
         {
             ProgramCore.LogManager.Logging(
                 AppNotification.RestServiceDisposed,
@@ -177,12 +154,12 @@ internal sealed partial class MexcSpotUserConnection
 
         try
         {
-            values = uyA9gfV5QQm(order, false);
+            values = GetOrderArguments(order, false);
             sw = Stopwatch.StartNew();
 
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
 
-            var orderResult = await y0F9u79VGuU
+            var orderResult = await _restService
                 .SendSignedAsync<MexcSpotOrder>(
                     "/api/v3/order", HttpMethod.Post, SyncDateTime, 45000,
                     cts.Token, values)
@@ -192,7 +169,7 @@ internal sealed partial class MexcSpotUserConnection
             // is stored as 37.
             order.Ping = (uint)sw.ElapsedMilliseconds;
 
-            MYC9uqLUEuO?.Invoke(this, new OrderPlacedEventArgs(orderResult.OrderId, order.ClientID));
+            OnOrderPlaced?.Invoke(this, new OrderPlacedEventArgs(orderResult.OrderId, order.ClientID));
         }
         catch (DefaultRestException ex)
         {
@@ -205,8 +182,8 @@ internal sealed partial class MexcSpotUserConnection
             }
 
             // The failure event carries whatever IDs the order held before the request.
-            R0c9uONe8dY?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
-            eBx9gXrhhcG(ex, senderID, order.Symbol, order, values);
+            OnOrderPlacedError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+            OnWebSocketException(ex, senderID, order.Symbol, order, values);
         }
         catch (Exception ex)
         {
@@ -217,17 +194,17 @@ internal sealed partial class MexcSpotUserConnection
                 order.Position.IsClosing = false;
             }
 
-            R0c9uONe8dY?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+            OnOrderPlacedError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
             ProgramCore.LogManager.Logging(
                 AppNotification.ExchangePlaceOrderFailed,
-                new object[] { Exchange.Type, Gwl9gg14c63().Settings.Title, order }, ex);
+                new object[] { Exchange.Type, _actuator.Settings.Title, order }, ex);
         }
     }
 
     async Task PlaceBrowserOrderAsync(
         Order order, string senderID)
     {
-        if (GKi9uIObDIM?.IsDisposed != false)
+        if (_restBrowserService?.IsDisposed != false)
         {
             ProgramCore.LogManager.Logging(
                 AppNotification.RestServiceDisposed,
@@ -239,7 +216,7 @@ internal sealed partial class MexcSpotUserConnection
 
         try
         {
-            values = ibw9gaUSP8M(order);
+            values = GetOrderArgumentsFromBrowserSymbolInformation(order);
             if (values is null)
             {
                 // A null request body means the order cannot be sent through the web session. The
@@ -255,7 +232,7 @@ internal sealed partial class MexcSpotUserConnection
                 "/api/platform/spot/v4/order/place" :
                 "/api/platform/spot/order/place";
 
-            var response = await GKi9uIObDIM
+            var response = await _restBrowserService
                 .SendSignedAsync<MexcRestResponse<string>>(
                     path, HttpMethod.Post, SyncDateTime, 45000, cts.Token, values)
                 .ConfigureAwait(false);
@@ -276,7 +253,7 @@ internal sealed partial class MexcSpotUserConnection
             // the exchange ID.
             order.ClientID = order.ExchangeOrderID = response.Data;
 
-            MYC9uqLUEuO?.Invoke(this, new OrderPlacedEventArgs(response.Data, response.Data));
+            OnOrderPlaced?.Invoke(this, new OrderPlacedEventArgs(response.Data, response.Data));
         }
         catch (DefaultRestException ex)
         {
@@ -287,8 +264,8 @@ internal sealed partial class MexcSpotUserConnection
                 order.Position.IsClosing = false;
             }
 
-            R0c9uONe8dY?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
-            eBx9gXrhhcG(ex, senderID, order.Symbol, order, values);
+            OnOrderPlacedError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+            OnWebSocketException(ex, senderID, order.Symbol, order, values);
         }
         catch (Exception ex)
         {
@@ -299,10 +276,10 @@ internal sealed partial class MexcSpotUserConnection
                 order.Position.IsClosing = false;
             }
 
-            R0c9uONe8dY?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+            OnOrderPlacedError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
             ProgramCore.LogManager.Logging(
                 AppNotification.ExchangePlaceOrderFailed,
-                new object[] { Exchange.Type, Gwl9gg14c63().Settings.Title, order }, ex);
+                new object[] { Exchange.Type, _actuator.Settings.Title, order }, ex);
         }
     }
 
@@ -313,7 +290,7 @@ internal sealed partial class MexcSpotUserConnection
         // The browser path is used only when the symbol is browser-only and a browser user token
         // is set. Otherwise a browser-only symbol still goes through the API path.
         if (order.Symbol.IsBrowserOnly &&
-            !string.IsNullOrWhiteSpace(Gwl9gg14c63().Settings.Credential.BrowserUserToken))
+            !string.IsNullOrWhiteSpace(_actuator.Settings.Credential.BrowserUserToken))
         {
             await PlaceBrowserOrderAsync(order, senderID).ConfigureAwait(false);
             return;
