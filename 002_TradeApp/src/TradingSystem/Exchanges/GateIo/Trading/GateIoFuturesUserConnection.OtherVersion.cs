@@ -5,7 +5,7 @@ namespace TradeApp.TradingSystem.Exchanges.GateIo.Trading;
 
 internal sealed partial class GateIoFuturesUserConnection
 {
-    // From GateIoFuturesUserConnection.cs; GetServerTimeAsync (.7) syncs the time through the REST service.
+    // From GateIoFuturesUserConnection.cs; GetServerTimeAsync (.AccountAndDisconnect) syncs the time through the REST service.
     /// <summary>
     /// Synchronizes local time with server time using multiple samples.
     /// </summary>
@@ -124,7 +124,7 @@ internal sealed partial class GateIoFuturesUserConnection
         return SyncDateTime;
     }
 
-    // From GateIoFuturesUserConnection.cs; RefreshAccount and LoadAccountInfo (.7) load the account, RefreshFeeRatesAsync (.8) and LoadRiskTiersAsync (.10) the fee rates and risk tiers.
+    // From GateIoFuturesUserConnection.cs; RefreshAccount and LoadAccountInfo (.AccountAndDisconnect) load the account, RefreshFeeRatesAsync (.UserStreamAndFees) and LoadRiskTiersAsync (.PositionsAndRiskTiers) the fee rates and risk tiers.
     /// <summary>
     /// Initializes account and loads all futures trading data.
     /// </summary>
@@ -297,7 +297,7 @@ internal sealed partial class GateIoFuturesUserConnection
         return true;
     }
 
-    // From GateIoFuturesUserConnection.cs; ConnectUserStreamAsync (.8) opens the private sockets.
+    // From GateIoFuturesUserConnection.cs; ConnectUserStreamAsync (.UserStreamAndFees) opens the private sockets.
     /// <summary>
     /// Initializes WebSocket connections for real-time updates.
     /// </summary>
@@ -350,7 +350,7 @@ internal sealed partial class GateIoFuturesUserConnection
         return true;
     }
 
-    // From GateIoFuturesUserConnection.cs; DisposeAsync (.7) disposes the connection.
+    // From GateIoFuturesUserConnection.cs; DisposeAsync (.AccountAndDisconnect) disposes the connection.
     /// <summary>
     /// Disposes resources and cancels all pending operations.
     /// </summary>
@@ -377,7 +377,7 @@ internal sealed partial class GateIoFuturesUserConnection
             _connectionCts?.Cancel();
     }
 
-  // From GateIoFuturesUserConnection.2.cs; CancelAllOrdersAsync points at CancelOrderAsync(Symbol) (.5), LoadTradesAsync at UpdateDailyTradesAsync (.11), ModifyOrdersAsync is .11's.
+  // From GateIoFuturesUserConnection.LeverageAndQueries.cs; CancelAllOrdersAsync points at CancelOrderAsync(Symbol) (.AccountSnapshotAndCancel), LoadTradesAsync at UpdateDailyTradesAsync (.ModifyAndPing), ModifyOrdersAsync is in .ModifyAndPing.
   public async Task<bool> CancelAllOrdersAsync(Symbol symbol, string? senderID)
   {
     // The pattern binds result to false so the early return reports failure when there is nothing
@@ -559,7 +559,7 @@ internal sealed partial class GateIoFuturesUserConnection
     });
   }
 
-  // From GateIoFuturesUserConnection.2.cs; the REST reads are .8's (accounts, fee rates), .9's (open orders) and .10's (positions, risk tiers, trades).
+  // From GateIoFuturesUserConnection.LeverageAndQueries.cs; the REST reads are in .UserStreamAndFees (accounts, fee rates), .OpenOrders (open orders) and .PositionsAndRiskTiers (positions, risk tiers, trades).
   private async Task<List<GateIoFuturesAccount>?> GetAccountsAsync(CancellationTokenSource? cancellationTokenSource = null)
     => await "futures/accounts".GET<GateIoFuturesAccount[]>(_RestClient, cancellationTokenSource) is GateIoFuturesAccount[] arr
       ? (arr is [] ? [] : [.. arr])
@@ -761,7 +761,7 @@ internal sealed partial class GateIoFuturesUserConnection
     return true;
   }
 
-	// From GateIoFuturesUserConnection.3.cs; nothing calls these; modify is .11's ModifyOrdersAsync.
+	// From GateIoFuturesUserConnection.SocketMessages.cs; nothing calls these; modify is ModifyOrdersAsync in .ModifyAndPing.
 	private async Task ResendOrderAsync(Order modifiedOrder, Order originalOrder, string senderID, Guid chainID)
 	{
 		//Create a new ClientOrderID to distinguish between forthcoming modified and original orders.
@@ -821,7 +821,7 @@ internal sealed partial class GateIoFuturesUserConnection
 		ProgramCore.BusService.SendMessage(this, GetConnectionModule(), new InputPlaceOrder(modifiedOrder));
 	}
 
-	// From GateIoFuturesUserConnection.3.cs; cancel is .5's and .6's, placement .12's.
+	// From GateIoFuturesUserConnection.SocketMessages.cs; cancel is in .AccountSnapshotAndCancel and .ConnectAndBatchCancel, placement in .PlaceOrders.
 	#region Cancel orders
 	private async Task AbortOrdersAsync(List<Order> orders, GateIoFuturesSettleAssetType settle, string senderID)
 	{
@@ -1005,7 +1005,7 @@ internal sealed partial class GateIoFuturesUserConnection
 	}
 	#endregion
 
-    // From GateIoFuturesUserConnection.4.cs; nothing calls it.
+    // From GateIoFuturesUserConnection.StatusAndMaxLeverage.cs; nothing calls it.
     private Task<bool> LoadLimitOrdersParametersFromRestAndSendUpdates(Position position, CancellationTokenSource? cancellationTokenSource = null)
     {
         return ActionWithRetry(LoadLimitOrdersParametersFromRestAndSendUpdates, "LoadLimitOrdersParametersForOpenedPosition", cancellationTokenSource);
@@ -1030,7 +1030,7 @@ internal sealed partial class GateIoFuturesUserConnection
         }
     }
 
-    // From GateIoFuturesUserConnection.4.cs; ConnectUserStreamAsync (.8) opens the sockets.
+    // From GateIoFuturesUserConnection.StatusAndMaxLeverage.cs; ConnectUserStreamAsync (.UserStreamAndFees) opens the sockets.
     private Task ConnectAllChannels()
     {
         if (_sockets.Values.Any(channel => channel.IsRequiresInitialize()))
@@ -1041,7 +1041,7 @@ internal sealed partial class GateIoFuturesUserConnection
         return Task.CompletedTask;
     }
 
-    // From GateIoFuturesUserConnection.4.cs; CheckSubscriptionsCallback (.11) resends or restarts a socket, LoadAccountInfo (.7) reloads the account.
+    // From GateIoFuturesUserConnection.StatusAndMaxLeverage.cs; CheckSubscriptionsCallback (.ModifyAndPing) resends or restarts a socket, LoadAccountInfo (.AccountAndDisconnect) reloads the account.
     /// <summary>
     /// async void timer callback: any exception must be caught here or it would escape to the timer
     /// thread.
@@ -1241,7 +1241,7 @@ internal sealed partial class GateIoFuturesUserConnection
         }
     }
 
-    // From GateIoFuturesUserConnection.12.cs; RefreshAccount (.7) reloads the account, CheckSubscriptionsCallback (.11) restarts a socket.
+    // From GateIoFuturesUserConnection.PlaceOrders.cs; RefreshAccount (.AccountAndDisconnect) reloads the account, CheckSubscriptionsCallback (.ModifyAndPing) restarts a socket.
     private async Task AccountUpdateLoopAsync(CancellationToken token)
     {
         try

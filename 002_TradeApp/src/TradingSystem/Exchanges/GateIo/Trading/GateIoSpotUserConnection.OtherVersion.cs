@@ -5,7 +5,7 @@ namespace TradeApp.TradingSystem.Exchanges.GateIo.Trading;
 
 internal sealed partial class GateIoSpotUserConnection
 {
-    // From GateIoSpotUserConnection.cs; ValidateCredentialsAsync (.6) does the check.
+    // From GateIoSpotUserConnection.cs; ValidateCredentialsAsync (.UserStreamAndCredentials) does the check.
     public async Task<CredentialValidationResult> IsValidAsync(ExchangeCredential credential, CancellationTokenSource cancellationToken)
     {
         // A throwaway connection is built for the credential check. Network use is blocked through
@@ -32,7 +32,7 @@ internal sealed partial class GateIoSpotUserConnection
             : new CredentialValidationResult(false, ValidationFailureReason.InvalidCredentials, userConn.LastConnectionIssue);
     }
 
-    // From GateIoSpotUserConnection.cs; GetPingAsync (.8) measures the ping.
+    // From GateIoSpotUserConnection.cs; GetPingAsync (.ModifyAndHeartbeat) measures the ping.
     /// <summary>
     /// This uses a fixed 3-second timeout and the account's first symbol, so it throws if the
     /// account has no symbols. It returns null when the request is not valid.
@@ -46,7 +46,7 @@ internal sealed partial class GateIoSpotUserConnection
         return valid is false ? null : response!.Item2;
     }
 
-    // From GateIoSpotUserConnection.2.cs, LoadTradesAsync's body; UpdateDailyTradesAsync (.8) loads the trades.
+    // From GateIoSpotUserConnection.QueriesAndSocketMessages.cs, LoadTradesAsync's body; UpdateDailyTradesAsync (.ModifyAndHeartbeat) loads the trades.
         Pagination pagination = new()
         {
             Page = 1,
@@ -55,13 +55,13 @@ internal sealed partial class GateIoSpotUserConnection
         };
         return Task.CompletedTask;
 
-    // From GateIoSpotUserConnection.2.cs; IsValidAPIKeyByExchange (.6) does the check.
+    // From GateIoSpotUserConnection.QueriesAndSocketMessages.cs; IsValidAPIKeyByExchange (.UserStreamAndCredentials) does the check.
     internal Task IsValidAPIKeyByExchange()
     {
         return Task.CompletedTask;
     }
 
-    // From GateIoSpotUserConnection.2.cs; the balances, open orders and trigger orders are read over REST by GetSpotBalancesWithoutCacheAsync, GetSpotOrderGroupList and GetTriggerOrdersList (.7).
+    // From GateIoSpotUserConnection.QueriesAndSocketMessages.cs; the balances, open orders and trigger orders are read over REST by GetSpotBalancesWithoutCacheAsync, GetSpotOrderGroupList and GetTriggerOrdersList (.RestLoads).
     /// <summary>
     /// Races a one-shot balances subscription against a 15-second delay. The call returns null on
     /// timeout or on a non-completed state, and an empty array on an exception.
@@ -103,7 +103,7 @@ internal sealed partial class GateIoSpotUserConnection
 
     private async Task<GateIoSpotTriggerOrder[]?>
 
-    // From GateIoSpotUserConnection.2.cs; GetTriggerOrdersList and GetSymbolMyTradesAsync (.7) read these over REST, and the subscribe acknowledgements reach OnConnected (.3) through ParseMessage.
+    // From GateIoSpotUserConnection.QueriesAndSocketMessages.cs; GetTriggerOrdersList and GetSymbolMyTradesAsync (.RestLoads) read these over REST, and the subscribe acknowledgements reach OnConnected (.SocketAuthAndAccount) through ParseMessage.
     private async Task<GateIoSpotTriggerOrder[]?>
  GetTriggerOrderByRestAPI(int offset, CancellationTokenSource? cancellationTokenSource = null)
     {
@@ -175,7 +175,7 @@ internal sealed partial class GateIoSpotUserConnection
         return _restartInitializeRequested;
     }
 
-    // From GateIoSpotUserConnection.3.cs; orders are placed by PlaceNewOrderAsync and PlaceNewTriggerOrderAsync (.9), cancelled by CancelOrderAsync, CancelOrdersAsync and CancelTriggerOrder (.4) and modified by ModifyOrdersAsync.
+    // From GateIoSpotUserConnection.SocketAuthAndAccount.cs; orders are placed by PlaceNewOrderAsync and PlaceNewTriggerOrderAsync (.PlaceOrdersAndConnect), cancelled by CancelOrderAsync, CancelOrdersAsync and CancelTriggerOrder (.CancelOrders) and modified by ModifyOrdersAsync.
     private async Task OnUpdateOrdersAsync(List<Order> orders, string senderID)
     {
         foreach (var order in orders)
@@ -334,7 +334,7 @@ internal sealed partial class GateIoSpotUserConnection
         }
     }
 
-    // From GateIoSpotUserConnection.3.cs; the confirmation timer runs DoHeartbeat (.8), which resends the subscriptions and restarts the socket through OnWebSocketCloseFailed.
+    // From GateIoSpotUserConnection.SocketAuthAndAccount.cs; the confirmation timer runs DoHeartbeat (.ModifyAndHeartbeat), which resends the subscriptions and restarts the socket through OnWebSocketCloseFailed.
 #pragma warning disable VSTHRD100 // Avoid async void methods
     /// <summary>
     /// This is an async void callback, so every exception has to be caught here. An escaping
@@ -422,7 +422,7 @@ internal sealed partial class GateIoSpotUserConnection
         return true;
     }
 
-    // From GateIoSpotUserConnection.3.cs; InitializeAsync (.6) loads the snapshot.
+    // From GateIoSpotUserConnection.SocketAuthAndAccount.cs; InitializeAsync (.UserStreamAndCredentials) loads the snapshot.
     private async Task<bool> InitializeAsync(CancellationTokenSource? cancellationTokenSource = null)
     {
         // This flag guards against overlapping runs, and a second call returns false straight
@@ -459,7 +459,7 @@ internal sealed partial class GateIoSpotUserConnection
         }
     }
 
-    // From GateIoSpotUserConnection.7.cs; LoadSymbolTradesAsync (.8) reads the symbol's trades.
+    // From GateIoSpotUserConnection.RestLoads.cs; LoadSymbolTradesAsync (.ModifyAndHeartbeat) reads the symbol's trades.
     /// <summary>
     /// Check GateIoSpotUserTrade at documentation about batchSize
     /// </summary>
@@ -495,7 +495,7 @@ internal sealed partial class GateIoSpotUserConnection
         return null;
     }
 
-    // From GateIoSpotUserConnection.8.cs: a margin-account order opening (isolated, cross and custom margin, price offsets); PlaceNewOrderAsync (.9) places the spot orders.
+    // From GateIoSpotUserConnection.ModifyAndHeartbeat.cs: a margin-account order opening (isolated, cross and custom margin, price offsets); PlaceNewOrderAsync (.PlaceOrdersAndConnect) places the spot orders.
 	public async Task OpenOrderAsync(Order order, string senderID)
 	{
 		try

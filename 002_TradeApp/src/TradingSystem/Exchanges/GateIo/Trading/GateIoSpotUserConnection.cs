@@ -104,7 +104,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
                 }
 
                 // On a return to Connected after a reset, the account is loaded again (ConnectAsync
-                // of .9) and the method returns early. In that case no bus message is sent,
+                // of .PlaceOrdersAndConnect) and the method returns early. In that case no bus message is sent,
                 // _localStatus stays as it was and OnStatusChanged is not raised; the load sets
                 // Connected once it succeeds.
                 if (value == ConnectionStatus.Connected)
