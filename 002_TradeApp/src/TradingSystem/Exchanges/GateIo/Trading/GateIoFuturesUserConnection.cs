@@ -40,7 +40,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
     private static readonly Dictionary<string, object> OpenOrdersParameters = new(StringComparer.Ordinal) { { "status", GateIoOrderStatus.open } };
     private readonly TimeSpan? _requestTimeout = TimeSpan.FromSeconds(20);
     private readonly HttpMessageHandler _handler;
-    private readonly ConcurrentDictionary<string, List<Trade>> _recentTrades = new(StringComparer.Ordinal); // Recent trades by symbol (ASSET_SIDE key)
+    private readonly ConcurrentDictionary<string, List<Trade>> _recentTrades = new(StringComparer.Ordinal); // Trades that arrived before their order, by exchange order ID
     private readonly string[] _notFoundErrorLabels = ["USER_NOT_FOUND", "NOT_FOUND", "NO_CONTENT"];
     private readonly List<string> _privateChannels = new() { "futures.usertrades", "futures.orders", "futures.balances", "futures.autoorders", "futures.positions" };
 

@@ -405,13 +405,13 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
                 // 1) The trade message came before order message - let's store the trade to store in the future
                 // 2) The order is a limit order which might have multiple trades
 
-                if (_tradesBySymbol.TryGetValue(order.ExchangeOrderID, out var trades))
+                if (_tradesByOrderId.TryGetValue(order.ExchangeOrderID, out var trades))
                 {
                     trades.Add(trade);
                 }
                 else
                 {
-                    _ = _tradesBySymbol.TryAdd(order.ExchangeOrderID, new List<Trade>(1) { trade });
+                    _ = _tradesByOrderId.TryAdd(order.ExchangeOrderID, new List<Trade>(1) { trade });
                 }
             }
             else
@@ -438,7 +438,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
 
             // Removing the held trades here drops them from the pending map, so a later orders
             // push for the same order will not append them a second time.
-            if (_tradesBySymbol.TryRemove(order.ExchangeOrderID, out var trades))
+            if (_tradesByOrderId.TryRemove(order.ExchangeOrderID, out var trades))
             {
                 // Dump all stored trades to Account to avoid networth desync
                 foreach (var trade in trades)

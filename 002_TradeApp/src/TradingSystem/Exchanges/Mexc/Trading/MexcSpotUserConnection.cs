@@ -36,9 +36,9 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
    ];
    readonly Lock _socketSyncRoot = new();
    /// <summary>
-   /// Ordinal comparison keeps symbol keys case-sensitive and culture-independent.
+   /// Ordinal comparison keeps order ID keys case-sensitive and culture-independent.
    /// </summary>
-   readonly ConcurrentDictionary<string, List<Trade>> _tradesBySymbol = new(StringComparer.Ordinal);
+   readonly ConcurrentDictionary<string, List<Trade>> _tradesByOrderId = new(StringComparer.Ordinal);
    readonly IExchangeUserConnection _actuator;
    ExchangeWebSocket? _exchangeWebSocket;
    bool _isConnected;
