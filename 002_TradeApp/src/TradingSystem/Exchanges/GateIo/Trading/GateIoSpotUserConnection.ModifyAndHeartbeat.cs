@@ -100,7 +100,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
 			{
 				{
 					"order_id",
-					(!string.IsNullOrWhiteSpace(modify.ExchangeOrderID)) ? ((object)modify.ExchangeOrderID) : ((object)modify.ClientID)
+					!string.IsNullOrWhiteSpace(modify.ExchangeOrderID) ? modify.ExchangeOrderID : modify.ClientID
 				},
 				{ "currency_pair", modify.Symbol.Name },
 				{ "amend_text", modify.ClientID },

@@ -313,7 +313,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
             {
                 if (index == 5)
                 {
-                    _ = ModifyTwentyOrdersAsync(bufferModified, bufferOriginal, senderID, chainID);
+                    _ = ModifyOrderBatchAsync(bufferModified, bufferOriginal, senderID, chainID);
                     index = 0;
                     bufferModified = new List<Order>(5);
                     bufferOriginal = new List<Order>(5);
@@ -327,7 +327,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
 
         if (bufferModified.Count > 0)
         {
-            _ = ModifyTwentyOrdersAsync(bufferModified, bufferOriginal, senderID, chainID);
+            _ = ModifyOrderBatchAsync(bufferModified, bufferOriginal, senderID, chainID);
         }
 
         return Task.CompletedTask;
@@ -356,7 +356,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
             }
         }
 
-        async Task ModifyTwentyOrdersAsync(List<Order> tempModifiedOrders, List<Order> tempOriginalOrders, string tempSenderID, Guid tempChainID)
+        async Task ModifyOrderBatchAsync(List<Order> tempModifiedOrders, List<Order> tempOriginalOrders, string tempSenderID, Guid tempChainID)
         {
             for (var index = 0; index < tempModifiedOrders.Count; index++)
             {
