@@ -31,7 +31,7 @@ namespace TradeApp.TradingSystem.Exchanges.Mexc.Trading
 
             // Spot being switched off for this exchange is not a failure: the status becomes None
             // and the call returns true.
-            if (!TradingCore.ExchangeStorage[_actuator.Type].IsConnectSpot)
+            if (!TradingCore.ExchangeStorage[_owner.Type].IsConnectSpot)
             {
                 this.Status = ConnectionStatus.None;
                 return true;
@@ -41,7 +41,7 @@ namespace TradeApp.TradingSystem.Exchanges.Mexc.Trading
             {
                 var cancellationToken = cancellationTokenSource?.Token;
                 this.Status = ConnectionStatus.Connecting;
-                ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeConnecting, [SymbolType, _actuator.Settings.Title, _actuator.Type]);
+                ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeConnecting, [SymbolType, _owner.Settings.Title, _owner.Type]);
                 // Old services are disposed before new ones are built, so a reconnect never leaves
                 // two clients alive for one account.
                 _restService?.Dispose();
@@ -49,26 +49,26 @@ namespace TradeApp.TradingSystem.Exchanges.Mexc.Trading
                 var httpClient = HttpUtility.Create(_handler, Exchange.Proxy, null);
                 _restService = new MexcRestService(httpClient,
                                                     MexcConsts.ApiUrl,
-                                                    _actuator.Settings.Credential.APIKey,
-                                                    new MexcSignatureService(_actuator.Settings.Credential.APISecret),
+                                                    _owner.Settings.Credential.APIKey,
+                                                    new MexcSignatureService(_owner.Settings.Credential.APISecret),
                         Exchange.Proxy != null || _handler != null);
 
                 // The browser-session client is built only when a token is set; otherwise
                 // _restBrowserService keeps whatever it held, which was already disposed just
                 // above.
-                if (string.IsNullOrWhiteSpace(_actuator.Settings.Credential.BrowserUserToken) == false)
+                if (string.IsNullOrWhiteSpace(_owner.Settings.Credential.BrowserUserToken) == false)
                 {
                     var cookieContainer = new CookieContainer();
                     var baseUrl = new Uri(MexcConsts.WebUrl);
                     // The same token is sent as both cookies for the site origin, and is also
                     // handed to the browser signature service.
-                    cookieContainer.Add(baseUrl, new Cookie("u_id", _actuator.Settings.Credential.BrowserUserToken));
-                    cookieContainer.Add(baseUrl, new Cookie("uc_token", _actuator.Settings.Credential.BrowserUserToken));
+                    cookieContainer.Add(baseUrl, new Cookie("u_id", _owner.Settings.Credential.BrowserUserToken));
+                    cookieContainer.Add(baseUrl, new Cookie("uc_token", _owner.Settings.Credential.BrowserUserToken));
 
                     var httpClient1 = HttpUtility.Create(_handler, Exchange.Proxy, cookieContainer);
                     _restBrowserService = new MexcRestBrowserService(httpClient1,
                                                         MexcConsts.WebUrl,
-                                                        new MexcBrowserSignatureService(_actuator.Settings.Credential.BrowserUserToken),
+                                                        new MexcBrowserSignatureService(_owner.Settings.Credential.BrowserUserToken),
                                                         Exchange.Proxy != null || _handler != null);
                 }
 
@@ -90,10 +90,10 @@ namespace TradeApp.TradingSystem.Exchanges.Mexc.Trading
                 isOnline &= await InitializeAccountAsync(cancellationTokenSource).ConfigureAwait(false);
                 BaseRootUserConnection.ThrowIfCancellationRequested(cancellationToken, isOnline);
 
-                if (isOnline && !_actuator.Account.Permissions.HasPermission(SymbolType))
+                if (isOnline && !_owner.Account.Permissions.HasPermission(SymbolType))
                 {
                     AccountCanTrade = false;
-                    ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeAccountCantTrade, [SymbolType, _actuator.Type, _actuator.Settings.Title]);
+                    ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeAccountCantTrade, [SymbolType, _owner.Type, _owner.Settings.Title]);
                 }
 
                 if (isOnline)
@@ -121,7 +121,7 @@ namespace TradeApp.TradingSystem.Exchanges.Mexc.Trading
                 LastConnectionIssue = ConnectionIssueReason.ConnectionLost;
                 Status = ConnectionStatus.Disconnecting;
                 Status = ConnectionStatus.Disconnected;
-                ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeCantConnect, [_actuator.Type, SymbolType, _actuator.Settings.Title]);
+                ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeCantConnect, [_owner.Type, SymbolType, _owner.Settings.Title]);
                 return false;
             }
             catch (Exception ex)
@@ -129,7 +129,7 @@ namespace TradeApp.TradingSystem.Exchanges.Mexc.Trading
                 LastConnectionIssue = ConnectionIssueReason.AppIssue;
                 Status = ConnectionStatus.Disconnecting;
                 Status = ConnectionStatus.Disconnected;
-                ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeCantConnect, [_actuator.Type, SymbolType, _actuator.Settings.Title], ex);
+                ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeCantConnect, [_owner.Type, SymbolType, _owner.Settings.Title], ex);
                 return false;
             }
         }
@@ -156,7 +156,7 @@ namespace TradeApp.TradingSystem.Exchanges.Mexc.Trading
             }
             LastConnectionIssue = ConnectionIssueReason.User;
             Status = ConnectionStatus.Disconnecting;
-            ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeDisconnecting, [SymbolType, _actuator.Settings.Title, _actuator.Type]);
+            ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeDisconnecting, [SymbolType, _owner.Settings.Title, _owner.Type]);
 
             // Detach runs before the socket closes and the REST services are disposed, so the
             // lifecycle stops driving this connection before its resources go away.
@@ -165,7 +165,7 @@ namespace TradeApp.TradingSystem.Exchanges.Mexc.Trading
             _restService?.Dispose();
             _restBrowserService?.Dispose();
             Status = ConnectionStatus.Disconnected;
-            ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeDisconnected, [SymbolType, _actuator.Settings.Title, _actuator.Type]);
+            ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeDisconnected, [SymbolType, _owner.Settings.Title, _owner.Type]);
         }
 
         async Task<string?> IAuthorizable.CreateListenKeyAsync()
@@ -190,7 +190,7 @@ namespace TradeApp.TradingSystem.Exchanges.Mexc.Trading
             }
             catch (Exception e)
             {
-                ProgramCore.LogManager.Logging(AppNotification.ExchangeCreateListenKeyFailed, [_actuator.Type, SymbolType, _actuator.Settings.Title], e);
+                ProgramCore.LogManager.Logging(AppNotification.ExchangeCreateListenKeyFailed, [_owner.Type, SymbolType, _owner.Settings.Title], e);
             }
 
             return null;
@@ -203,8 +203,8 @@ namespace TradeApp.TradingSystem.Exchanges.Mexc.Trading
 
             // The account is published on the bus before its data is restored, and the trade flag
             // and its reported-state are reset, so a later permission check starts clean.
-            ProgramCore.BusService.SendMessage(this, TradingCore.TradingSystem, _actuator.Account, GuidUtility.GenerateNotCryptoQualityGuid());
-            _actuator.Account.RestoreAccountData(_actuator, SymbolType);
+            ProgramCore.BusService.SendMessage(this, TradingCore.TradingSystem, _owner.Account, GuidUtility.GenerateNotCryptoQualityGuid());
+            _owner.Account.RestoreAccountData(_owner, SymbolType);
             AccountCanTrade = true;
             accountCantTradeReported = false;
             ProgramCore.LogManager.CriticalErrorResolved(AppNotification.UserConnectionByTypeAccountCantTrade);
@@ -235,7 +235,7 @@ namespace TradeApp.TradingSystem.Exchanges.Mexc.Trading
             }
             catch (Exception e)
             {
-                ProgramCore.LogManager.Logging(AppNotification.ExchangeServerTimeFailed, [_actuator.Type, SymbolType, _actuator.Settings.Title], e);
+                ProgramCore.LogManager.Logging(AppNotification.ExchangeServerTimeFailed, [_owner.Type, SymbolType, _owner.Settings.Title], e);
                 return default;
             }
 

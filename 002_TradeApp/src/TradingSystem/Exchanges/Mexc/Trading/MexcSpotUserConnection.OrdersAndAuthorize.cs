@@ -106,7 +106,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
             foreach (var order in newOrders)
             {
                 OnOrderPlacedError?.Invoke(this, new(order.ExchangeOrderID, order.ClientID));
-                LogManager.Logging(AppNotification.ExchangeModifyOrderFailed, order.ClientID, _actuator.Type, SymbolType, _actuator.Settings.Title, exception: ex);
+                LogManager.Logging(AppNotification.ExchangeModifyOrderFailed, order.ClientID, _owner.Type, SymbolType, _owner.Settings.Title, exception: ex);
             }
         }
     }
@@ -178,7 +178,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
         {
             sw.Stop();
             order.Ping = (uint)sw.ElapsedMilliseconds;
-            LogManager.Logging(AppNotification.ExchangeCancelOrderFailed, order, Exchange.Type, SymbolType, _actuator.Settings.Title, exception: ex);
+            LogManager.Logging(AppNotification.ExchangeCancelOrderFailed, order, Exchange.Type, SymbolType, _owner.Settings.Title, exception: ex);
             OnOrderCancelledError?.Invoke(this, new(order.ExchangeOrderID, order.ClientID));
         }
     }
@@ -217,7 +217,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
         }
         catch (Exception ex)
         {
-            LogManager.Logging(AppNotification.ExchangeCancelAllOrdersFailed, Exchange.Type, _actuator.Settings.Title, symbol.Title, exception: ex);
+            LogManager.Logging(AppNotification.ExchangeCancelAllOrdersFailed, Exchange.Type, _owner.Settings.Title, symbol.Title, exception: ex);
         }
         return false;
     }

@@ -241,7 +241,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
         if (status == ConnectionStatus.Connecting || status == ConnectionStatus.Reconnecting)
         {
             TryToConfirmAccountManagement();
-            ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeConnected, new object[] { SymbolType.GetDescription(), _actuator.Settings.Title, _actuator.Type }, null);
+            ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeConnected, new object[] { SymbolType.GetDescription(), _owner.Settings.Title, _owner.Type }, null);
         }
     }
 
@@ -254,7 +254,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
             return;
         }
 
-        if (TradingPermissionExtension.HasPermission(_actuator.Account.Permissions, SymbolType))
+        if (TradingPermissionExtension.HasPermission(_owner.Account.Permissions, SymbolType))
         {
             AccountCanTrade = true;
             // The status becomes Connected either way; only AccountCanTrade depends on the spot
@@ -351,28 +351,28 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
         // response.
         if (accountInfo.Permissions.Contains("SPOT", StringComparer.OrdinalIgnoreCase))
         {
-            _actuator.Account.Permissions |= TradingPermissionType.Spot;
+            _owner.Account.Permissions |= TradingPermissionType.Spot;
         }
         else
         {
-            _actuator.Account.Permissions &= ~TradingPermissionType.Spot;
+            _owner.Account.Permissions &= ~TradingPermissionType.Spot;
         }
 
-        _actuator.Account.Append(MexcAccountMapper.ToAsset(accountInfo, Exchange, AssetType.Spot));
+        _owner.Account.Append(MexcAccountMapper.ToAsset(accountInfo, Exchange, AssetType.Spot));
 
         foreach (var order in openOrders)
         {
             var convertedOrder = MexcOrderMapper.ToOrder(order, Exchange);
             if (convertedOrder != null)
             {
-                convertedOrder.ExchangeConnectionID = _actuator.ID;
+                convertedOrder.ExchangeConnectionID = _owner.ID;
                 // Stop-limit and take-profit orders from the snapshot start in the Loading
                 // modifying status.
                 if (convertedOrder.Type == OrderType.StopLimit || convertedOrder.Type == OrderType.TakeProfit)
                 {
                     convertedOrder.ModifyingStatus = OrderModifyingStatus.Loading;
                 }
-                _actuator.Account.Append(convertedOrder);
+                _owner.Account.Append(convertedOrder);
             }
         }
         // Runs after the snapshot is applied; if socket data has already arrived it throws
@@ -395,7 +395,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
                 return;
             }
 
-            var order = _actuator.Account.GetOrder(pushMessage.PrivateDeals.OrderId);
+            var order = _owner.Account.GetOrder(pushMessage.PrivateDeals.OrderId);
 
             // An order might already be filled when its status comes in the orders push message.
             // We don't want to update networth when the trade comes in and order is already filled.
@@ -417,8 +417,8 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
             else
             {
                 // The order is already filled or it is a market order
-                _actuator.Account.Append(trade, pushMessage.PrivateDeals.OrderId, pushMessage.PrivateDeals.ClientOrderId);
-                ProgramCore.BusService.SendMessage(this, TradingCore.TradingSystem, _actuator.Account, GuidUtility.GenerateNotCryptoQualityGuid());
+                _owner.Account.Append(trade, pushMessage.PrivateDeals.OrderId, pushMessage.PrivateDeals.ClientOrderId);
+                ProgramCore.BusService.SendMessage(this, TradingCore.TradingSystem, _owner.Account, GuidUtility.GenerateNotCryptoQualityGuid());
             }
         }
         catch (NotSupportedException) { }
@@ -434,7 +434,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
                 return;
             }
 
-            _actuator.Account.Append(order);
+            _owner.Account.Append(order);
 
             // Removing the held trades here drops them from the pending map, so a later orders
             // push for the same order will not append them a second time.
@@ -443,11 +443,11 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
                 // Dump all stored trades to Account to avoid networth desync
                 foreach (var trade in trades)
                 {
-                    _actuator.Account.Append(trade, order.ExchangeOrderID, order.ClientID);
+                    _owner.Account.Append(trade, order.ExchangeOrderID, order.ClientID);
                 }
             }
 
-            ProgramCore.BusService.SendMessage(this, TradingCore.TradingSystem, _actuator.Account, GuidUtility.GenerateNotCryptoQualityGuid());
+            ProgramCore.BusService.SendMessage(this, TradingCore.TradingSystem, _owner.Account, GuidUtility.GenerateNotCryptoQualityGuid());
         }
         catch (NotSupportedException) { }
     }
@@ -459,7 +459,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
         // frozen give 7.5 free.
         var freeQuantity = quantity - NumericUtility.ParseDecimal(privateAccount.FrozenAmount);
         var asset = new Asset(privateAccount.VcoinName, AssetType.Spot, quantity, freeQuantity);
-        _actuator.Account.Append(new[] { asset });
+        _owner.Account.Append(new[] { asset });
     }
 
     private Order? GetSpotOrder(PushDataV3ApiWrapper pushMessage)
@@ -474,7 +474,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
         var data = pushMessage.PrivateOrders;
         var orderType = MexcEnumConverters.ConvertOrderProtoType(data.OrderType);
 
-        var position = _actuator.Account.GetPosition(symbol);
+        var position = _owner.Account.GetPosition(symbol);
         // A non-limit order with proto status 4 and cumulative quantity "0" while its position is
         // closing ends the close: the flag is cleared, listeners get the order ids and the order
         // itself is not added.

@@ -58,7 +58,7 @@ internal sealed partial class MexcSpotUserConnection
         {
             LogManager.Logging(
                 AppNotification.ExchangeLoadOpenOrdersFailed,
-                new object[] { _actuator.Type, SymbolType, _actuator.Settings.Title },
+                new object[] { _owner.Type, SymbolType, _owner.Settings.Title },
                 exception);
         }
 
@@ -119,7 +119,7 @@ internal sealed partial class MexcSpotUserConnection
         {
             LogManager.Logging(
                 AppNotification.ExchangeLoadTradesFailed,
-                new object[] { symbol.Name, _actuator.Type, SymbolType, _actuator.Settings.Title },
+                new object[] { symbol.Name, _owner.Type, SymbolType, _owner.Settings.Title },
                 exception);
         }
 
@@ -148,7 +148,7 @@ internal sealed partial class MexcSpotUserConnection
             }
         }
 
-        _actuator.Account.UpdateDailyTrades(symbol, symbolTrades);
+        _owner.Account.UpdateDailyTrades(symbol, symbolTrades);
     }
 
     public async Task ExecuteUpdateOrdersAsync(List<Order> modifiedOrders, List<Order> originalOrders, string senderID)
@@ -250,7 +250,7 @@ internal sealed partial class MexcSpotUserConnection
 
         // The browser path is taken only when the symbol is browser-only and a non-blank browser
         // token is set; otherwise the REST cancel-replace path is used.
-        if (symbol.IsBrowserOnly && !string.IsNullOrWhiteSpace(_actuator.Settings.Credential.BrowserUserToken))
+        if (symbol.IsBrowserOnly && !string.IsNullOrWhiteSpace(_owner.Settings.Credential.BrowserUserToken))
         {
             await CancelReplaceOrdersAsync(modifiedOrders, originalOrders, senderID, chainID).ConfigureAwait(false);
         }

@@ -41,10 +41,10 @@ internal sealed partial class MexcSpotUserConnection
             if (exception.ApiException?.Code == 10072)
             {
                 var notificationSettings = new NotificationSettings(NotificationType.Toast)
-                    .WithExchange(_actuator.Type);
+                    .WithExchange(_owner.Type);
                 ProgramCore.Notifier.Publish(AppNotification.ExchangeAPIKeyInvalidFormat, notificationSettings);
                 ProgramCore.LogManager.Logging(AppNotification.ExchangeAPIKeyInvalidFormat,
-                    StringUtility.MaskApiKey(_actuator.Settings.Credential.APIKey), null);
+                    StringUtility.MaskApiKey(_owner.Settings.Credential.APIKey), null);
 
                 return new
                     CredentialValidationResult(ExchangeCredentialValidationStatus.APIKeyInvalid,
@@ -70,7 +70,7 @@ internal sealed partial class MexcSpotUserConnection
         catch (Exception exception)
         {
             ProgramCore.LogManager.Logging(AppNotification.ExchangeServerTimeFailed,
-                new object?[] { _actuator.Type, SymbolType, _actuator.Settings.Title }, exception);
+                new object?[] { _owner.Type, SymbolType, _owner.Settings.Title }, exception);
             return new CredentialValidationResult(ExchangeCredentialValidationStatus.Invalid,
                 AppNotification.UnknownConnectionException, exception.Message);
         }
@@ -109,7 +109,7 @@ internal sealed partial class MexcSpotUserConnection
         catch (Exception exception)
         {
             ProgramCore.LogManager.Logging(AppNotification.ExchangeLoadAccountFailed,
-                new object?[] { _actuator.Type, SymbolType, _actuator.Settings.Title }, exception);
+                new object?[] { _owner.Type, SymbolType, _owner.Settings.Title }, exception);
         }
 
         // Every failure path ends here with null; callers cannot tell a failure from an absent
@@ -129,7 +129,7 @@ internal sealed partial class MexcSpotUserConnection
                 _restartInitialization = false;
                 // Account state is cleared before every pass so a restarted load never merges with
                 // balances or orders from an earlier one.
-                _actuator.Account.ClearAccount(SymbolType);
+                _owner.Account.ClearAccount(SymbolType);
 
                 try
                 {
@@ -207,7 +207,7 @@ internal sealed partial class MexcSpotUserConnection
             // Disconnected state.
             await CloseSubscription().ConfigureAwait(false);
             ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeUserStreamConnectionFailed,
-                new object?[] { SymbolType, _actuator.Type, null }, null);
+                new object?[] { SymbolType, _owner.Type, null }, null);
             return false;
         }
 
@@ -224,8 +224,8 @@ internal sealed partial class MexcSpotUserConnection
         // The client is disposed with this service, so a fresh HTTP client is built on each call;
         // with a custom handler, passing true hands the handler over to be disposed as well.
         using var restService = new MexcRestService(httpClient,
-            MexcConsts.ApiUrl, Encoding.ASCII.GetString(Encoding.ASCII.GetBytes(_actuator.Settings.Credential.APIKey)),
-            new MexcSignatureService(_actuator.Settings.Credential.APISecret), Exchange.Proxy != null);
+            MexcConsts.ApiUrl, Encoding.ASCII.GetString(Encoding.ASCII.GetBytes(_owner.Settings.Credential.APIKey)),
+            new MexcSignatureService(_owner.Settings.Credential.APISecret), Exchange.Proxy != null);
 
         using var timeEndLinkedCts = new CancellationTokenSource(TimeSpan.FromSeconds(120));
         var mexcTime = await restService.SendPublicAsync<MexcServerTime>("/api/v3/time",

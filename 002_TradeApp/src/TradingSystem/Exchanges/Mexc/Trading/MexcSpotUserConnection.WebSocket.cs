@@ -113,7 +113,7 @@ internal sealed partial class MexcSpotUserConnection
         {
             ProgramCore.LogManager.Logging(
                 AppNotification.ExchangePingListenKeyFailed,
-                new object[] { _actuator.Type, SymbolType, _actuator.Settings.Title }, ex);
+                new object[] { _owner.Type, SymbolType, _owner.Settings.Title }, ex);
             if (!await AuthorizeAsync().ConfigureAwait(false) ||
                 _exchangeWebSocket is not { } socket)
             {
@@ -132,7 +132,7 @@ internal sealed partial class MexcSpotUserConnection
             // Other failures, such as the 15 s timeout, are only logged. No reconnect is
             // attempted.
             ProgramCore.LogManager.Logging(AppNotification.ExchangePingListenKeyFailed,
-                new object[] { _actuator.Type, SymbolType, _actuator.Settings.Title }, ex);
+                new object[] { _owner.Type, SymbolType, _owner.Settings.Title }, ex);
             return false;
         }
     }
@@ -197,7 +197,7 @@ internal sealed partial class MexcSpotUserConnection
             OnOrderPlacedError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
             ProgramCore.LogManager.Logging(
                 AppNotification.ExchangePlaceOrderFailed,
-                new object[] { Exchange.Type, _actuator.Settings.Title, order }, ex);
+                new object[] { Exchange.Type, _owner.Settings.Title, order }, ex);
         }
     }
 
@@ -279,7 +279,7 @@ internal sealed partial class MexcSpotUserConnection
             OnOrderPlacedError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
             ProgramCore.LogManager.Logging(
                 AppNotification.ExchangePlaceOrderFailed,
-                new object[] { Exchange.Type, _actuator.Settings.Title, order }, ex);
+                new object[] { Exchange.Type, _owner.Settings.Title, order }, ex);
         }
     }
 
@@ -290,7 +290,7 @@ internal sealed partial class MexcSpotUserConnection
         // The browser path is used only when the symbol is browser-only and a browser user token
         // is set. Otherwise a browser-only symbol still goes through the API path.
         if (order.Symbol.IsBrowserOnly &&
-            !string.IsNullOrWhiteSpace(_actuator.Settings.Credential.BrowserUserToken))
+            !string.IsNullOrWhiteSpace(_owner.Settings.Credential.BrowserUserToken))
         {
             await PlaceBrowserOrderAsync(order, senderID).ConfigureAwait(false);
             return;

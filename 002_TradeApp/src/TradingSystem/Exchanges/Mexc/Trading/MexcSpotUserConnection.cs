@@ -39,7 +39,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
    /// Ordinal comparison keeps order ID keys case-sensitive and culture-independent.
    /// </summary>
    readonly ConcurrentDictionary<string, List<Trade>> _tradesByOrderId = new(StringComparer.Ordinal);
-   readonly IExchangeUserConnection _actuator;
+   readonly IExchangeUserConnection _owner;
    ExchangeWebSocket? _exchangeWebSocket;
    bool _isConnected;
    bool _isStatusChanged;
@@ -67,7 +67,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
 
    public MexcSpotUserConnection(IExchangeUserConnection owner, HttpMessageHandler? handler = null)
    {
-      _actuator = owner;
+      _owner = owner;
       _handler = handler;
    }
 
@@ -108,7 +108,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
 
                // The returned task is discarded, so clearing the account may still run after the
                // new status is published.
-               _actuator.Account.ClearAccount(this.SymbolType);
+               _owner.Account.ClearAccount(this.SymbolType);
                _isPrivateStreamStarted = false;
             }
 
@@ -144,7 +144,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
    public string BaseURL => MexcConsts.ApiUrl;
 
    [IgnoreDataMember]
-   public ExchangeType ExchangeType => this._actuator.Type;
+   public ExchangeType ExchangeType => this._owner.Type;
 
    [IgnoreDataMember]
    public bool AccountCanTrade
@@ -196,13 +196,13 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
    }
 
    [SuppressMessage("ReSharper", "ConvertToAutoProperty")]
-   IExchangeUserConnection UserConnection => this._actuator;
+   IExchangeUserConnection UserConnection => this._owner;
 
 // ReSharper disable once InconsistentNaming
    System.Net.Http.HttpMessageHandler? HttpHandler => this._handler;
 
    [IgnoreDataMember]
-   IExchange Exchange => TradingCore.ExchangeStorage[_actuator.Type];
+   IExchange Exchange => TradingCore.ExchangeStorage[_owner.Type];
 
    public bool IsSupportType(SymbolType type) => type == SymbolType;
 
@@ -220,7 +220,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
       catch (Exception e)
       {
          if (isLoggable)
-            ProgramCore.LogManager.Logging(AppNotification.ExchangePingFailed, [_actuator.Type, SymbolType, _actuator.Settings.Title], e);
+            ProgramCore.LogManager.Logging(AppNotification.ExchangePingFailed, [_owner.Type, SymbolType, _owner.Settings.Title], e);
          return null;
       }
       sw.Stop();
@@ -264,7 +264,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
    {
       // Spot has no leverage, so the purchasing power is the quote asset's total balance. It is
       // null when the account holds no such asset.
-      var asset = this._actuator.Account.GetAsset(symbol.QuoteAsset, AssetType.Spot);
+      var asset = this._owner.Account.GetAsset(symbol.QuoteAsset, AssetType.Spot);
       return asset?.TotalBalance;
    }
 
