@@ -51,11 +51,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
         // A null client is treated the same as a disposed one: log and report failure without
         // sending anything.
         if (_currentTraderService?.IsDisposed ?? true) {
-            #region FixTooltipMessage
-            const AppNotification appNotification = AppNotification.RestServiceDisposed;
-            string logMessage = $"GateIO.{SymbolType}.CancelAllTriggerOrders";
-            ProgramCore.LogManager.Logging(notification: appNotification, messageParameter: logMessage, exception: null);
-            #endregion
+            ProgramCore.LogManager.Logging(notification: AppNotification.RestServiceDisposed, messageParameter: $"GateIO.{SymbolType}.CancelAllTriggerOrders", exception: null);
 
             return false;
         }
@@ -97,13 +93,9 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
                                            symbol: symbol,
                                            request: parameters);
         } catch (Exception exc) {
-            #region FixTooltipMessage
-            const AppNotification appNotification = AppNotification.ExchangeCancelAllOrdersFailed;
-            object[] messageParameters = { Exchange.Type, Owner.Settings.Title, symbol.Title };
-            ProgramCore.LogManager.Logging(notification: appNotification,
-                                           messageParameters: messageParameters,
-                                           exception: exc); // let's see log
-            #endregion
+            ProgramCore.LogManager.Logging(notification: AppNotification.ExchangeCancelAllOrdersFailed,
+                                           messageParameters: new object[] { Exchange.Type, Owner.Settings.Title, symbol.Title },
+                                           exception: exc);
         }
 
         return false;
@@ -122,11 +114,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
         // A null or disposed client ends the call after logging; no cancel events are raised, and
         // Ping is left untouched.
         if (_currentTraderService?.IsDisposed ?? true) {
-            #region FixTooltipMessage
-            const AppNotification appNotification = AppNotification.RestServiceDisposed;
-            string logMessage = $"GateIO.{SymbolType}.CancelOrder";
-            ProgramCore.LogManager.Logging(notification: appNotification, messageParameter: logMessage, exception: null);
-            #endregion
+            ProgramCore.LogManager.Logging(notification: AppNotification.RestServiceDisposed, messageParameter: $"GateIO.{SymbolType}.CancelOrder", exception: null);
 
             return;
         }
@@ -189,13 +177,9 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
             sw.Stop();
             order.Ping = (uint)sw.ElapsedMilliseconds;
 
-            #region FixTooltipMessage
-            const AppNotification appNotification = AppNotification.ExchangeCancelOrderFailed;
-            object[] messageParameters = { order, Exchange.Type, SymbolType, Owner.Settings.Title };
-            ProgramCore.LogManager.Logging(notification: appNotification,
-                                           messageParameters: messageParameters,
+            ProgramCore.LogManager.Logging(notification: AppNotification.ExchangeCancelOrderFailed,
+                                           messageParameters: new object[] { order, Exchange.Type, SymbolType, Owner.Settings.Title },
                                            exception: exc);
-            #endregion
             // After an unexpected failure the order is assumed to still exist on the exchange.
             OnOrderCancelledError?.Invoke(this, new OrderIdInfo(exchangeId: order.ExchangeOrderID, clientOrderId: order.ClientID));
         }
@@ -205,11 +189,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
     public async Task CancelOrdersAsync(List<Order> orders, string senderID) {
         // With no usable client, nothing is sent and no order receives a Ping or event.
         if (_currentTraderService?.IsDisposed ?? true) {
-            #region FixTooltipMessage
-            const AppNotification appNotification = AppNotification.RestServiceDisposed;
-            string logMessage = $"GateIO.{SymbolType}.CancelOrders";
-            ProgramCore.LogManager.Logging(notification: appNotification, messageParameter: logMessage, exception: null);
-            #endregion
+            ProgramCore.LogManager.Logging(notification: AppNotification.RestServiceDisposed, messageParameter: $"GateIO.{SymbolType}.CancelOrders", exception: null);
 
             return;
         }
@@ -329,13 +309,9 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
                 OnOrderCancelledError?.Invoke(this,
                                         new OrderIdInfo(exchangeId: order.ExchangeOrderID, clientOrderId: order.ClientID));
 
-                #region FixTooltipMessage
-                const AppNotification appNotification = AppNotification.ExchangeModifyOrderFailed;
-                object[] messageParameters = { order.ClientID, Owner.Type, SymbolType, Owner.Settings.Title };
-                ProgramCore.LogManager.Logging(notification: appNotification,
-                                               messageParameters: messageParameters,
+                ProgramCore.LogManager.Logging(notification: AppNotification.ExchangeModifyOrderFailed,
+                                               messageParameters: new object[] { order.ClientID, Owner.Type, SymbolType, Owner.Settings.Title },
                                                exception: exc);
-                #endregion
             }
         }
     }
@@ -343,11 +319,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
     // Cancel trigger order
     private async Task CancelTriggerOrder(Order order, string senderID) {
         if (_currentTraderService?.IsDisposed ?? true) {
-            #region FixTooltipMessage
-            const AppNotification appNotification = AppNotification.RestServiceDisposed;
-            string logMessage = $"GateIO.{SymbolType}.CancelTriggerOrder";
-            ProgramCore.LogManager.Logging(notification: appNotification, messageParameter: logMessage, exception: null);
-            #endregion
+            ProgramCore.LogManager.Logging(notification: AppNotification.RestServiceDisposed, messageParameter: $"GateIO.{SymbolType}.CancelTriggerOrder", exception: null);
 
             return;
         }
@@ -429,13 +401,9 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
             sw.Stop();
             order.Ping = (uint)sw.ElapsedMilliseconds;
 
-            #region FixTooltipMessage
-            const AppNotification appNotification = AppNotification.ExchangeCancelOrderFailed;
-            object[] messageParameters = { order, Exchange.Type, SymbolType, Owner.Settings.Title };
-            ProgramCore.LogManager.Logging(notification: appNotification,
-                                           messageParameters: messageParameters,
+            ProgramCore.LogManager.Logging(notification: AppNotification.ExchangeCancelOrderFailed,
+                                           messageParameters: new object[] { order, Exchange.Type, SymbolType, Owner.Settings.Title },
                                            exception: exc);
-            #endregion
             // As with regular orders, an unexpected failure leaves the trigger order reported as
             // still existing.
             OnOrderCancelledError?.Invoke(this, new OrderIdInfo(exchangeId: order.ExchangeOrderID, clientOrderId: order.ClientID));
