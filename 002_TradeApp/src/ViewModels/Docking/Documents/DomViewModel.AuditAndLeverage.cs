@@ -77,13 +77,13 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 
         // This flag is set when a popup opens and cleared here; every close handler resets it so
         // the DOM does not stay flagged as having a menu open.
-        LClM0KSJHa = false;
+        _hotkeysDisabledByPopup = false;
         // Clearing the temporary value stops the next open from comparing against a stale edit.
         ScalePriceTemp = null;
     }
 
     private void MenuLeverages_MenuOpened(object sender, EventArgs e) {
-        LClM0KSJHa = true;
+        _hotkeysDisabledByPopup = true;
         ProgramCore.HotKeysManager.SetState(false, "DOM.Leverages.Activation");
 
         // The popup is looked up by type among the panel children; if none is present the open
@@ -99,11 +99,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
         contextMenu.Opened -= MenuLeverages_MenuOpened;
 
         ProgramCore.HotKeysManager.SetState(true, "DOM.Leverages.Deactivation");
-        LClM0KSJHa = false;
+        _hotkeysDisabledByPopup = false;
     }
 
     private void MenuTeamAlerts_MenuOpened(object sender, EventArgs e) {
-        LClM0KSJHa = true;
+        _hotkeysDisabledByPopup = true;
         ProgramCore.HotKeysManager.SetState(false, "DOM.TeamAlerts.Activation");
     }
 
@@ -125,12 +125,12 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
         contextMenu.Opened -= MenuTeamAlerts_MenuOpened;
 
         ProgramCore.HotKeysManager.SetState(true, "DOM.TeamAlerts.Deactivation");
-        LClM0KSJHa = false;
+        _hotkeysDisabledByPopup = false;
     }
 
 
     private void MenuVolumeEdit_MenuOpened(object sender, EventArgs e) {
-        LClM0KSJHa = true;
+        _hotkeysDisabledByPopup = true;
         ProgramCore.HotKeysManager.SetState(false, "DOM.VolumeEdit.Activation");
     }
 
@@ -148,7 +148,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
             volumeEditPopup.ViewModel.Apply();
             ProgramCore.HotKeysManager.SetState(true, "DOM.VolumeEdit.Deactivation");
         } finally {
-            LClM0KSJHa = false;
+            _hotkeysDisabledByPopup = false;
         }
     }
 
@@ -159,11 +159,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
     private DomActionAuditScope BeginDomActionAudit(string actionName, FormattableString values = null) {
         // Only the outermost action in a nested chain becomes primary; inner calls reuse its name
         // and id, so one user action logs a single request under one correlation id.
-        bool isPrimary = GYh8XdIqfc is null;
+        bool isPrimary = _auditActionName is null;
 
         if (isPrimary) {
-            GYh8XdIqfc = actionName;
-            xrJ8O0s4N0 = Guid.NewGuid();
+            _auditActionName = actionName;
+            _auditActionId = Guid.NewGuid();
             LogDomTradingAction(AppNotification.DomTradeActionRequested, actionValues: values);
         }
 
@@ -195,8 +195,8 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
                 "connectionId={7} connectionStatus={8} canTrade={9} indicator={10} previewMode={11} " +
                 "connectionPreviewMode={12} currentPrice={13} bestBid={14} bestAsk={15} positionQuantity={16} " +
                 "positionClosing={17} permissions={18} rmsBlockedUntil={19} volumeMode={20} volumeIndex={21} purchasingPower={22}",
-                GYh8XdIqfc ?? "None",
-                xrJ8O0s4N0,
+                _auditActionName ?? "None",
+                _auditActionId,
                 reason ?? "None",
                 Id,
                 symbol?.Name,
@@ -217,7 +217,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
                 account?.RMSBlockedUntil?.ToString("O"),
                 UserSettings?.VolumesConfig.VolumeModeType,
                 UserSettings?.VolumesConfig.ActiveVolumeIndex,
-                sb4McQnRF6);
+                _totalPurchasingPower);
 
             if (actionValues is not null)
                 details = $"{details} {FormattableString.Invariant(actionValues)}";
@@ -262,19 +262,19 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
     }
 
     private void NotificationManager_SymbolLoaded(object a, SymbolLoadedEventArgs b) {
-        if (vBF8tgj1UD is null || b is null) {
+        if (_lastSymbolLayout is null || b is null) {
             return;
         }
 
         // Unified symbol loads refresh prices for any exchange; other loads must match this DOM's
         // exchange and symbol type.
         if (b.SymbolType != SymbolType.Unified) {
-            if (b.ExchangeType != vBF8tgj1UD.Exchange || b.SymbolType != vBF8tgj1UD.Type) {
+            if (b.ExchangeType != _lastSymbolLayout.Exchange || b.SymbolType != _lastSymbolLayout.Type) {
                 return;
             }
         }
 
-        var exchange = TradingCore.ExchangeStorage[vBF8tgj1UD.Exchange];
+        var exchange = TradingCore.ExchangeStorage[_lastSymbolLayout.Exchange];
         // Symbols load on the market data's thread; the symbol is set on the UI thread, where the
         // DOM's view reads it.
         Dispatcher.UIThread.Post(() => OnExchangeCollectionChanged(exchange));
@@ -372,7 +372,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
                 // the signed-in user.
                 IsLeverageEnabled = !connection.IsBraroro || connection.Settings.IsKeyBelongsToAuthUser == KeyBelongsToAuthUserEnum.IsBelongs;
                 if (IsLeverageEnabled) {
-                    var leverage = connection.Account.GetCurrentLeverage(symbol, f6kMHGvcWM);
+                    var leverage = connection.Account.GetCurrentLeverage(symbol, _leverageRequestCancellation);
                     if (leverage.HasValue) {
                         var maxPositionValue = userConnection.GetMaxPositionByLeverage(symbol, leverage.Value);
                         SetLeveragePair(leverage.Value, maxPositionValue);
@@ -394,7 +394,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 
     private void SetLeveragePair(decimal leverageValue, decimal? maxPositionSize) {
         IsLeverageVisible = true;
-        yu4MN5ovet = leverageValue;
+        _currentLeverage = leverageValue;
 
         // The leverage is shown with no decimals and a leading x, for example 20 shows as "x20".
         CurrentLeverageStr = string.Create(CultureInfo.InvariantCulture, $"x{leverageValue:0}");
@@ -407,10 +407,10 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
     private void UpdateTotalPurchasingPower() {
         const int leverageForSpot = 1;
         var symbol = Symbol;
-        var leverage = yu4MN5ovet;
+        var leverage = _currentLeverage;
 
         if (symbol == null) {
-            sb4McQnRF6 = null;
+            _totalPurchasingPower = null;
             return;
         }
 
@@ -421,24 +421,24 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 
         // A missing or zero leverage clears the value, which also avoids a divide by zero below.
         if (!leverage.HasValue || leverage == decimal.Zero) {
-            sb4McQnRF6 = null;
+            _totalPurchasingPower = null;
             return;
         }
 
         var maxBasePosition = GetMaxPurchasingPowerBase(leverage);
         if (!maxBasePosition.HasValue) {
-            sb4McQnRF6 = null;
+            _totalPurchasingPower = null;
             return;
         }
 
         if (symbol.Type == SymbolType.Spot) {
             // Для спота, покупательная способность - это баланс монеты котировки
-            sb4McQnRF6 = maxBasePosition;
+            _totalPurchasingPower = maxBasePosition;
             return;
         }
 
         // Для остальных инструментов покупательная способность = maxBasePosition / leverage
-        sb4McQnRF6 = maxBasePosition.Value / leverage.Value;
+        _totalPurchasingPower = maxBasePosition.Value / leverage.Value;
         return;
     }
 
@@ -566,7 +566,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 
             // Nested scopes leave the action name alone so the outer action keeps its context
             // until it finishes.
-            viewModel.GYh8XdIqfc = null;
+            viewModel._auditActionName = null;
         }
     }
 

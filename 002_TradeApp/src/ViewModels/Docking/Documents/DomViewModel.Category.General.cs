@@ -48,9 +48,9 @@ internal sealed partial class DomViewModel
         // the bold flag.
         var charMeasure = isPriceMeasure switch
         {
-            true when isBold => z3LMlcQky7,
-            true when !isBold => ObqM9hHPtb,
-            _ => kQHMsq75TC
+            true when isBold => _boldPriceDigitWidth,
+            true when !isBold => _priceDigitWidth,
+            _ => _volumeDigitWidth
         };
 
         if (text.IndexOf('.', StringComparison.Ordinal) != -1)
@@ -58,7 +58,7 @@ internal sealed partial class DomViewModel
             // A number containing a '.' is measured as one narrower separator glyph plus
             // full-width glyphs for the rest, e.g. "12.5" is three char widths plus one separator
             // width.
-            return charMeasure * (text.Length - 1) + (isPriceMeasure ? mW6MRbDrFa : vE4MKN5aHQ);
+            return charMeasure * (text.Length - 1) + (isPriceMeasure ? _priceSeparatorWidth : _volumeSeparatorWidth);
         }
 
         return charMeasure * text.Length;
@@ -89,7 +89,7 @@ internal sealed partial class DomViewModel
         }
 
         // Получаем сегменты линий в клиентских координатах.
-        using (Ebu8sUZNuB.EnterScope())
+        using (_gridPricesLock.EnterScope())
         {
             foreach (var price in MajorGridPrices)
             {
@@ -105,7 +105,7 @@ internal sealed partial class DomViewModel
 
             // The point list is a reused field, cleared before each pass, so it must not be kept
             // by the draw command beyond this call.
-            var linesPoints = mYZ8KnhbGO;
+            var linesPoints = _points;
             linesPoints.Clear();
 
             // All minor lines are batched into one draw command made of point pairs (left, right),
@@ -125,7 +125,7 @@ internal sealed partial class DomViewModel
 
             if (linesPoints.Count > 0)
             {
-                DrawLinesCommand.Add(res, linesPoints, ref q2g8ipstZc, paint, false);
+                DrawLinesCommand.Add(res, linesPoints, ref _pathPointsBuffer, paint, false);
             }
         }
     }
@@ -175,7 +175,7 @@ internal sealed partial class DomViewModel
             chartDrawings.IsAnimated = false;
         }
 
-        gIEM1djZ8Z?.ResetAlertedState();
+        _owner?.ResetAlertedState();
 
         DockFactory.FindOwner<TabDocumentViewModel>(this)?.ResetAlertedState();
     }
@@ -194,9 +194,9 @@ internal sealed partial class DomViewModel
         {
             // With no owner window the popup cannot be shown; if the flag is set, hotkeys are
             // turned back on here so they are not left disabled.
-            if (LClM0KSJHa)
+            if (_hotkeysDisabledByPopup)
             {
-                LClM0KSJHa = false;
+                _hotkeysDisabledByPopup = false;
                 ProgramCore.HotKeysManager.SetState(true, "DOM.TimeFrame.Deactivation");
             }
 
@@ -232,9 +232,9 @@ internal sealed partial class DomViewModel
 
         if (dom == null)
         {
-            if (LClM0KSJHa)
+            if (_hotkeysDisabledByPopup)
             {
-                LClM0KSJHa = false;
+                _hotkeysDisabledByPopup = false;
                 ProgramCore.HotKeysManager.SetState(true, "DOM.Scale.Deactivation");
             }
 
@@ -282,9 +282,9 @@ internal sealed partial class DomViewModel
         DOMWindow? dom = OwnerWindow;
         if (dom == null)
         {
-            if (LClM0KSJHa)
+            if (_hotkeysDisabledByPopup)
             {
-                LClM0KSJHa = false;
+                _hotkeysDisabledByPopup = false;
                 ProgramCore.HotKeysManager.SetState(true, "DOM.VolumeEdit.Deactivation");
             }
 
@@ -339,9 +339,9 @@ internal sealed partial class DomViewModel
 
         if (dom == null)
         {
-            if (LClM0KSJHa)
+            if (_hotkeysDisabledByPopup)
             {
-                LClM0KSJHa = false;
+                _hotkeysDisabledByPopup = false;
                 ProgramCore.HotKeysManager.SetState(true, "DOM.Leverages.Deactivation");
             }
 
@@ -382,9 +382,9 @@ internal sealed partial class DomViewModel
 
         if (dom == null)
         {
-            if (LClM0KSJHa)
+            if (_hotkeysDisabledByPopup)
             {
-                LClM0KSJHa = false;
+                _hotkeysDisabledByPopup = false;
                 ProgramCore.HotKeysManager.SetState(true, "DOM.TeamAlerts.Deactivation");
             }
 
@@ -488,20 +488,20 @@ internal sealed partial class DomViewModel
 
     internal void OpenSymbolsSelector(Point point)
     {
-        if (gIEM1djZ8Z == null)
+        if (_owner == null)
         {
             return;
         }
 
         ProgramCore.ContextMenuManager.ShowContextMenu(
-            CreateSymbolsMenuWindow, gIEM1djZ8Z, point, SymbolsSelectorId);
+            CreateSymbolsMenuWindow, _owner, point, SymbolsSelectorId);
     }
 
     internal async void PasteTickerFromClipboard()
     {
         // A paste is ignored while focus is inside the window's own controls, so normal text
         // pasting there still works.
-        if (gIEM1djZ8Z is { IsKeyboardFocusWithin: true })
+        if (_owner is { IsKeyboardFocusWithin: true })
         {
             return;
         }
@@ -513,7 +513,7 @@ internal sealed partial class DomViewModel
 
         var clipboardText = await clipboard.TryGetTextAsync();
 
-        var selectedSymbol = gIEM1djZ8Z?.CmbSymbolSelector.SelectedSymbol;
+        var selectedSymbol = _owner?.CmbSymbolSelector.SelectedSymbol;
         var ticker = clipboardText?.Trim();
 
         if (selectedSymbol != null && !string.IsNullOrEmpty(ticker))
@@ -606,7 +606,7 @@ internal sealed partial class DomViewModel
     {
         if (UserSettings.ScalesViewMode != DOMScalesViewMode.Percent)
         {
-            MFn8oJknsW = false;
+            _scalePercentRestorePending = false;
             return;
         }
 
@@ -614,7 +614,7 @@ internal sealed partial class DomViewModel
 
         if (savedPercent <= 0)
         {
-            MFn8oJknsW = false;
+            _scalePercentRestorePending = false;
             return;
         }
 
@@ -622,13 +622,13 @@ internal sealed partial class DomViewModel
         // the flag is set so the restore can be tried again later.
         if (TryConvertScaleInPercentToPrice(savedPercent))
         {
-            MFn8oJknsW = false;
+            _scalePercentRestorePending = false;
             UserSettings.ScalePercent = 0;
             ChangeScalePrice(savedPercent, false, true, false);
         }
         else
         {
-            MFn8oJknsW = true;
+            _scalePercentRestorePending = true;
         }
     }
 

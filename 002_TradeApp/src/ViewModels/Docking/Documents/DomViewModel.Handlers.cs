@@ -19,7 +19,7 @@ internal sealed partial class DomViewModel
     /// </summary>
     private void FlushPriceLevelChanged()
     {
-        Interlocked.Exchange(ref L2Y8QU0NlU, 0);
+        Interlocked.Exchange(ref _priceLevelFlushPosted, 0);
         OnPriceLevelChanged();
     }
 
@@ -30,7 +30,7 @@ internal sealed partial class DomViewModel
             return;
 
         IsTabAlerted = false;
-        gIEM1djZ8Z?.ResetAlertedState();
+        _owner?.ResetAlertedState();
         DockFactory.FindOwner<TabDocumentViewModel>(this)?.ResetAlertedState();
     }
 

@@ -76,7 +76,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
     long marketPrice = BestAsk + BestBid;
     // The local best prices are used only once the book has started; otherwise, or when their sum
     // is not positive, the symbol's own book is used. A sum of zero would divide by zero below.
-    if (!IsOrderbookStarted || yv585Xngfw == 0 || marketPrice <= 0)
+    if (!IsOrderbookStarted || _lastUpdateId == 0 || marketPrice <= 0)
       marketPrice = symbol.OrderBook.BestAsk + symbol.OrderBook.BestBid;
 
     if (marketPrice <= 0)
@@ -376,14 +376,14 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 
   private void TriggerNotificationIfSymbolMatches(DealElement x, Symbol symbol)
   {
-    if (!HAt8aiMxju && ReferenceEquals(Symbol, symbol))
+    if (!_isDisposed && ReferenceEquals(Symbol, symbol))
       ProgramCore.NotificationProvider.TriggerLargePrintNotification(x, symbol, this);
   }
 
   private bool CheckHasOrderBookUpdates()
   {
     // TryPeek reports pending ticks without taking them off the channel.
-    return (TickMessages?.Reader.TryPeek(out _) ?? false) || jPq8HC1MEZ;
+    return (TickMessages?.Reader.TryPeek(out _) ?? false) || _hasPendingOrderBookUpdates;
   }
 
   private async void ProcessHideWindow()
@@ -443,7 +443,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
   /// </summary>
   private void ClusteringLoad()
   {
-    Interlocked.Exchange(ref L2Y8QU0NlU, 0);
+    Interlocked.Exchange(ref _priceLevelFlushPosted, 0);
     NeedRebuildClustes = true;
   }
 
@@ -456,7 +456,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 
   private bool IsSelectedConnection(IExchangeUserConnection item)
   {
-    return item.ID == eMe8fbcDaX;
+    return item.ID == _savedConnectionId;
   }
 
   private readonly struct PendingResetScope : IDisposable
@@ -477,8 +477,8 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
     {
       if (_resetOnDispose)
       {
-        _owner.GYh8XdIqfc = null;
-        _owner.xrJ8O0s4N0 = Guid.Empty;
+        _owner._auditActionName = null;
+        _owner._auditActionId = Guid.Empty;
       }
     }
   }

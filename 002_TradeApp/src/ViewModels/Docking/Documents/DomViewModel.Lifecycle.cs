@@ -35,14 +35,14 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener
 {
     internal bool IsBraroroConnection
     {
-        get => this.zwJhBlcUES;
-        set => this.RaiseAndSetIfChanged(ref this.zwJhBlcUES, value);
+        get => this._isBraroroConnection;
+        set => this.RaiseAndSetIfChanged(ref this._isBraroroConnection, value);
     }
 
     internal SvgImage? ExchangeIcon
     {
-        get => this.GfchqMej66;
-        set => this.RaiseAndSetIfChanged(ref this.GfchqMej66, value);
+        get => this._exchangeIcon;
+        set => this.RaiseAndSetIfChanged(ref this._exchangeIcon, value);
     }
 
     internal Avalonia.Styling.ThemeVariant DOMTheme => TradeApp.Core.Configuration.ConfigManager.GetAvaloniaTheme(DefaultSettings!.InterfaceTheme);
@@ -54,8 +54,8 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener
     internal uint LastOrderPing { get; private set; }
     internal bool HasOrderPingData { get; private set; }
 
-    internal long? PropLongBuyingPowerLots => CalculatePropBuyingPowerLots(this.VhP8ennv5X, this.GetPropInstrumentPrice());
-    internal long? PropShortBuyingPowerLots => CalculatePropBuyingPowerLots(this.VhP8ennv5X, this.GetPropInstrumentPrice());
+    internal long? PropLongBuyingPowerLots => CalculatePropBuyingPowerLots(this._propFreeBuyingPower, this.GetPropInstrumentPrice());
+    internal long? PropShortBuyingPowerLots => CalculatePropBuyingPowerLots(this._propFreeBuyingPower, this.GetPropInstrumentPrice());
 
     internal uint LastMarketPing { get; private set; }
 
@@ -71,39 +71,39 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener
 
     internal bool VisibleLimitsOrders
     {
-        get => this.NUshwAM7QH;
+        get => this._visibleLimitsOrders;
         set
         {
-            if (value == this.NUshwAM7QH)
+            if (value == this._visibleLimitsOrders)
                 return;
 
-            this.NUshwAM7QH = value;
+            this._visibleLimitsOrders = value;
         }
     }
 
     internal string ScaleMenuId => "DOMScale" + Id;
     internal string CurrentLeverageStr
     {
-        get => this.WA1hmXyjSG;
+        get => this._currentLeverageStr;
         set
         {
-            if (string.Equals(this.WA1hmXyjSG, value, StringComparison.Ordinal))
+            if (string.Equals(this._currentLeverageStr, value, StringComparison.Ordinal))
                 return;
 
-            this.WA1hmXyjSG = value;
+            this._currentLeverageStr = value;
             UpdateMiddle();
         }
     }
 
     internal string CurrentMaxPSStr
     {
-        get => this.GEQhrmbGKe;
+        get => this._currentMaxPSStr;
         set
         {
-            if (string.Equals(this.GEQhrmbGKe, value, StringComparison.Ordinal))
+            if (string.Equals(this._currentMaxPSStr, value, StringComparison.Ordinal))
                 return;
 
-            this.GEQhrmbGKe = value;
+            this._currentMaxPSStr = value;
             UpdateMiddle();
         }
     }
@@ -183,7 +183,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener
         DOMUserConfig.AddOrUpdateSettings(symbolHash, UserSettings);
         // Clears the "already recalculated" flag so the next draw recalculates the buttons with
         // the new volumes.
-        g708UwwfdF = false;
+        _volumeItemsRecalculated = false;
 
         VolumesConfigLogger.LogVolumesChanged(symbol, volumesConfig);
     }
@@ -198,11 +198,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener
     {
         // The flag is set only after a non-zero value was seen. While that value is null or zero,
         // recalculation repeats on every draw until the data arrives.
-        if (g708UwwfdF) return;
+        if (_volumeItemsRecalculated) return;
 
         RecalculateVolumeItems();
-        if (sb4McQnRF6.HasValue && sb4McQnRF6.Value != 0)
-            g708UwwfdF = true;
+        if (_totalPurchasingPower.HasValue && _totalPurchasingPower.Value != 0)
+            _volumeItemsRecalculated = true;
     }
 
     /// <summary>
@@ -253,26 +253,26 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener
         // a factor of 1.5 with a padding of 5 gives 7.
         RenderSettings = new VisualSettings
         {
-            QuotePadding = (int)Math.Floor(this.RAZ8lTSh5t * DefaultSettings!.QuotePadding),
-            VolumeButtonPaddingX = (int)Math.Floor(this.RAZ8lTSh5t * DefaultSettings.VolumeButtonPaddingX),
-            VolumeButtonPaddingY = (int)Math.Floor(this.RAZ8lTSh5t * DefaultSettings.VolumeButtonPaddingY),
-            VolumeButtonMarginX = (int)Math.Floor(this.RAZ8lTSh5t * DefaultSettings.VolumeButtonMarginX),
-            VolumeButtonMarginY = (int)Math.Floor(this.RAZ8lTSh5t * DefaultSettings.VolumeButtonMarginY),
-            VolumeButtonRoundX = (int)Math.Floor(this.RAZ8lTSh5t * DefaultSettings.VolumeButtonRoundX),
-            VolumeButtonRoundY = (int)Math.Floor(this.RAZ8lTSh5t * DefaultSettings.VolumeButtonRoundY),
-            ControlButtonWidth = (int)Math.Floor(this.RAZ8lTSh5t * DefaultSettings.ControlButtonWidth),
-            ControlButtonHeight = (int)Math.Floor(this.RAZ8lTSh5t * DefaultSettings.ControlButtonHeight),
-            ControlButtonMarginX= (int)Math.Floor(this.RAZ8lTSh5t * DefaultSettings.ControlButtonMarginX),
-            ControlButtonMarginY = (int)Math.Floor(this.RAZ8lTSh5t * DefaultSettings.ControlButtonMarginY),
-            ControlButtonRound = (int)Math.Floor(this.RAZ8lTSh5t * DefaultSettings.ControlButtonRound),
-            LeverageMaxPSMarginX = (int)Math.Floor(this.RAZ8lTSh5t * DefaultSettings.LeverageMaxPSMarginX),
-            LeverageButtonMarginX = (int)Math.Floor(this.RAZ8lTSh5t * DefaultSettings.LeverageButtonMarginX),
-            LeverageButtonMarginY = (int)Math.Floor(this.RAZ8lTSh5t * DefaultSettings.LeverageButtonMarginY),
-            TeamAlertsButtonMarginX = (int)Math.Floor(this.RAZ8lTSh5t * DefaultSettings.TeamAlertsButtonMarginX),
-            TeamAlertsButtonMarginY = (int)Math.Floor(this.RAZ8lTSh5t * DefaultSettings.TeamAlertsButtonMarginY),
-            AreaBorderWidth = (int)Math.Floor(this.RAZ8lTSh5t * DefaultSettings.AreaBorderWidth),
-            AreaPaddingX = (int)Math.Floor(this.RAZ8lTSh5t * DefaultSettings.AreaPaddingX),
-            AreaPaddingY = (int)Math.Floor(this.RAZ8lTSh5t * DefaultSettings.AreaPaddingY)
+            QuotePadding = (int)Math.Floor(this._scaleFactor * DefaultSettings!.QuotePadding),
+            VolumeButtonPaddingX = (int)Math.Floor(this._scaleFactor * DefaultSettings.VolumeButtonPaddingX),
+            VolumeButtonPaddingY = (int)Math.Floor(this._scaleFactor * DefaultSettings.VolumeButtonPaddingY),
+            VolumeButtonMarginX = (int)Math.Floor(this._scaleFactor * DefaultSettings.VolumeButtonMarginX),
+            VolumeButtonMarginY = (int)Math.Floor(this._scaleFactor * DefaultSettings.VolumeButtonMarginY),
+            VolumeButtonRoundX = (int)Math.Floor(this._scaleFactor * DefaultSettings.VolumeButtonRoundX),
+            VolumeButtonRoundY = (int)Math.Floor(this._scaleFactor * DefaultSettings.VolumeButtonRoundY),
+            ControlButtonWidth = (int)Math.Floor(this._scaleFactor * DefaultSettings.ControlButtonWidth),
+            ControlButtonHeight = (int)Math.Floor(this._scaleFactor * DefaultSettings.ControlButtonHeight),
+            ControlButtonMarginX= (int)Math.Floor(this._scaleFactor * DefaultSettings.ControlButtonMarginX),
+            ControlButtonMarginY = (int)Math.Floor(this._scaleFactor * DefaultSettings.ControlButtonMarginY),
+            ControlButtonRound = (int)Math.Floor(this._scaleFactor * DefaultSettings.ControlButtonRound),
+            LeverageMaxPSMarginX = (int)Math.Floor(this._scaleFactor * DefaultSettings.LeverageMaxPSMarginX),
+            LeverageButtonMarginX = (int)Math.Floor(this._scaleFactor * DefaultSettings.LeverageButtonMarginX),
+            LeverageButtonMarginY = (int)Math.Floor(this._scaleFactor * DefaultSettings.LeverageButtonMarginY),
+            TeamAlertsButtonMarginX = (int)Math.Floor(this._scaleFactor * DefaultSettings.TeamAlertsButtonMarginX),
+            TeamAlertsButtonMarginY = (int)Math.Floor(this._scaleFactor * DefaultSettings.TeamAlertsButtonMarginY),
+            AreaBorderWidth = (int)Math.Floor(this._scaleFactor * DefaultSettings.AreaBorderWidth),
+            AreaPaddingX = (int)Math.Floor(this._scaleFactor * DefaultSettings.AreaPaddingX),
+            AreaPaddingY = (int)Math.Floor(this._scaleFactor * DefaultSettings.AreaPaddingY)
         };
 
         UpdateFont();
@@ -282,9 +282,9 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener
 
         // Cluster widths use the ceiling of the scaled value, unlike the floored metrics above.
         // Example: a factor of 1.25 gives a width of 75, a minimum of 13 and a maximum of 500.
-        ClusterElementWidth = (int)Math.Ceiling(60 * this.RAZ8lTSh5t);
-        MinClusterElementWidth = (int)Math.Ceiling(10 * this.RAZ8lTSh5t);
-        MaxClusterElementWidth = (int)Math.Ceiling(400 * this.RAZ8lTSh5t);
+        ClusterElementWidth = (int)Math.Ceiling(60 * this._scaleFactor);
+        MinClusterElementWidth = (int)Math.Ceiling(10 * this._scaleFactor);
+        MaxClusterElementWidth = (int)Math.Ceiling(400 * this._scaleFactor);
 
         SetDOMTheme();
     }
@@ -293,20 +293,20 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener
     {
         // Repeated Dispose calls return here. The flag is set under the sync root of the disposed
         // object, so a thread holding that lock does not see a half-disposed state.
-        if (this.HAt8aiMxju)
+        if (this._isDisposed)
             return;
 
-        lock (LPN8IPUjm9.SyncRoot)
+        lock (_largePrintScheduler.SyncRoot)
         {
-            this.HAt8aiMxju = true;
-            LPN8IPUjm9.Dispose();
+            this._isDisposed = true;
+            _largePrintScheduler.Dispose();
         }
 
         ClustersElements?.Dispose();
         CancelTabAlertAutoClear();
 
         // Hot keys are switched back on only if this window had turned them off.
-        if (this.LClM0KSJHa)
+        if (this._hotkeysDisabledByPopup)
             ProgramCore.HotKeysManager.SetState(true, "DOM.Disposing");
 
         // The message and tick loops stop (each disposes its own token source once it has ended),
@@ -314,15 +314,15 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener
         _messagesCancellation?.Cancel();
         _tickProcessingCts?.Cancel();
         _clustersLoadCancellation?.Cancel();
-        FOn81EfuvH?.Cancel();
-        MN580rfBI6?.Cancel();
-        MfXMe4KvTx?.Cancel();
-        MfXMe4KvTx?.Dispose();
+        _unassignedCancellationA?.Cancel();
+        _unassignedCancellationB?.Cancel();
+        _densityLifetimeHideCancellation?.Cancel();
+        _densityLifetimeHideCancellation?.Dispose();
 
         // Symbol data is unsubscribed only while the program is still running. During shutdown
         // this is skipped.
-        if (Vtt8ERmKD0 is not null && !ProgramCore.IsShutdown)
-            OnSymbolRemoved(Vtt8ERmKD0);
+        if (_subscribedSymbol is not null && !ProgramCore.IsShutdown)
+            OnSymbolRemoved(_subscribedSymbol);
 
 
         ProgramCore.LogManager.OnCriticalError -= AddIgnoreNotification;
@@ -426,7 +426,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener
         if (OwnerWindow == null)
         {
             //В случае когда нужно просто поставить значение, а не перемещать экран независимо от окна, сразу ставим нужное значение
-            this.XCf8NmolIC = newMiddlePrice;
+            this._scrollStartPrice = newMiddlePrice;
             return;
         }
 
@@ -451,7 +451,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener
             OwnerWindow.ScrollStepStart = OwnerWindow.ScrollStep = Math.Min(7, Math.Max(1, (int)step)); //предельное значение - 7
             // The window animates from the current middle price toward ScrollToPrice. Start and
             // step are set here together so that the animation begins from a consistent state.
-            OwnerWindow.ScrollStart = XCf8NmolIC;
+            OwnerWindow.ScrollStart = _scrollStartPrice;
         }
     }
 
@@ -510,14 +510,14 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener
 
         // Shows the saved old title for the stored symbol layout when one is known, and the
         // default window name otherwise.
-        if (vBF8tgj1UD == null
-            || !ProgramCore.OldSymbolTitles.ContainsKey(vBF8tgj1UD.GetHashCode()))
+        if (_lastSymbolLayout == null
+            || !ProgramCore.OldSymbolTitles.ContainsKey(_lastSymbolLayout.GetHashCode()))
         {
             TabTitle = TabBaseAssetTitle = ProgramCore.Localizer["DOMButtonTitle"];
             return;
         }
 
-        TabTitle = TabBaseAssetTitle = ProgramCore.OldSymbolTitles[vBF8tgj1UD.GetHashCode()];
+        TabTitle = TabBaseAssetTitle = ProgramCore.OldSymbolTitles[_lastSymbolLayout.GetHashCode()];
     }
 
     public override void CopyFrom(WindowDocument source)
@@ -541,7 +541,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener
         // loaded its symbol keeps it.
         SymbolLayout? symbolLayout = Symbol != null
             ? new SymbolLayout(Symbol)
-            : vBF8tgj1UD;
+            : _lastSymbolLayout;
 
         if (symbolLayout != null)
             context.WindowConfig.Add(new(GetPropertyID("SymbolLayout"), symbolLayout.ToString()));
@@ -552,11 +552,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener
         {
             connectionId = ActiveConnection.ID.ToString();
         }
-        else if (vBF8tgj1UD != null)
+        else if (_lastSymbolLayout != null)
         {
             // Если активного коннекшана нет, но мы присоединены к символу (из меню символов)
             // сохраняем последний подключенный коннекшн, чтобы не привязывать окно к дефолтному коннекшану
-            connectionId = eMe8fbcDaX.ToString();
+            connectionId = _savedConnectionId.ToString();
         }
 
         context.WindowConfig.Add(new(GetPropertyID("ActiveConnection"),

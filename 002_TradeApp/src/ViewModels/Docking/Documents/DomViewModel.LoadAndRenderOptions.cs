@@ -66,12 +66,12 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
     public override void LoadFromDB(LayoutDBContext context)
     {
         var symbolLayoutItem = context.Find<DBSettingItem>(GetPropertyID(nameof(SymbolLayout)));
-        vBF8tgj1UD = symbolLayoutItem == null ? null : new SymbolLayout(symbolLayoutItem.Data);
+        _lastSymbolLayout = symbolLayoutItem == null ? null : new SymbolLayout(symbolLayoutItem.Data);
 
         var activeConnectionItem = context.Find<DBSettingItem>(GetPropertyID(nameof(ActiveConnection)));
         if (activeConnectionItem != null && Guid.TryParse(activeConnectionItem.Data, out var id))
         {
-            eMe8fbcDaX = id;
+            _savedConnectionId = id;
         }
 
         var clusterElementWidthItem = context.Find<DBSettingItem>(GetPropertyID(nameof(ClusterElementWidth)));
@@ -138,7 +138,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 
         // User settings are keyed by the layout's hash code. When there is no saved layout, -1 is
         // used.
-        UserSettings = DOMUserConfig.LoadFromDB(context, vBF8tgj1UD?.GetHashCode() ?? -1);
+        UserSettings = DOMUserConfig.LoadFromDB(context, _lastSymbolLayout?.GetHashCode() ?? -1);
 
         var timeFrameItem = context.Find<DBSettingItem>(GetPropertyID(nameof(TimeFrame)));
         // Without a stored time frame the user setting's frame is used. A stored value that cannot
@@ -146,16 +146,16 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
         TimeFrame = timeFrameItem == null ? UserSettings.Frame : timeFrameItem.Data.FromString(TimeFrame.FiveMinutes);
 
         // The settings are loaded first so they exist before the exchange is remapped below.
-        if (vBF8tgj1UD != null)
+        if (_lastSymbolLayout != null)
         {
-            var exchange = TradeApp.TradingSystem.TradingCore.ExchangeStorage.GetRelatedExchange(vBF8tgj1UD.Exchange);
+            var exchange = TradeApp.TradingSystem.TradingCore.ExchangeStorage.GetRelatedExchange(_lastSymbolLayout.Exchange);
             // When the saved exchange maps to a different related exchange, the layout is switched
             // to it. Its hash then changes, so a clone of the current settings is stored under the
             // new hash. Without this, the next load would not find them.
-            if (exchange != null && exchange.Type != vBF8tgj1UD.Exchange)
+            if (exchange != null && exchange.Type != _lastSymbolLayout.Exchange)
             {
-                vBF8tgj1UD.Exchange = exchange.Type;
-                var hash = vBF8tgj1UD.GetHashCode();
+                _lastSymbolLayout.Exchange = exchange.Type;
+                var hash = _lastSymbolLayout.GetHashCode();
 
                 DOMUserConfig.AddOrUpdateSettings(hash, UserSettings.Clone(hash.ToString(CultureInfo.InvariantCulture)), true);
             }
@@ -216,7 +216,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
             {
                 IsKeyFrame = false,
                 IsMiddlePriceChanged = false,
-                IsSubscribed = jd98SVNvwP && IsOrderbookStarted,
+                IsSubscribed = _isSubscribed && IsOrderbookStarted,
                 IsPreTrading = IsPreTradingMode,
                 OrderSpaceWidth = ConfigManager.DOM.OrderSpaceWidth,
                 DisplayBottomTradeStats = ConfigManager.DOM.DisplayBottomTradeStats,
@@ -286,17 +286,17 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
         // Recalculating the middle price, shifting the quotes offset and reading the visible
         // quotes happen under one lock. This keeps them consistent with each other while book
         // updates arrive on other threads.
-        lock (S8M8RXLWG9)
+        lock (_visibleQuotesLock)
         {
             var isRecalculationNeeded = true;
             // By default the middle price is recalculated and the quotes offset refreshed.
             // Recalculation is skipped only when no snapshot has been processed, one of the two
             // listed conditions holds, and the quotes area is missing or its price count still
             // matches the stored count.
-            if ((zkg8JcMEBv == MiddlePrice || I5H8TJGWeU != fvs82cqPAk) && !IsSnapshotProcessed)
+            if ((_laidOutMiddlePrice == MiddlePrice || _mergedScalePrice != _laidOutScalePrice) && !IsSnapshotProcessed)
             {
                 var quotesArea = OwnerWindow?.QuotesArea;
-                isRecalculationNeeded = quotesArea != null && quotesArea.PriceCount != YQN8nv3LZT;
+                isRecalculationNeeded = quotesArea != null && quotesArea.PriceCount != _laidOutRowCount;
             }
 
             if (isRecalculationNeeded)
@@ -314,7 +314,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
         var renderOptions2 = new DomRenderOptions(this, visibleQuotes)
         {
             IsKeyFrame = keyFrame,
-            IsSubscribed = jd98SVNvwP && IsOrderbookStarted,
+            IsSubscribed = _isSubscribed && IsOrderbookStarted,
             IsPreTrading = IsPreTradingMode,
             OrderSpaceWidth = ConfigManager.DOM.OrderSpaceWidth,
             DisplayBottomTradeStats = ConfigManager.DOM.DisplayBottomTradeStats,
@@ -552,7 +552,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
     public void Highlight(bool isActive)
     {
         OwnerWindow?.Highlight(isActive);
-        gIEM1djZ8Z?.HighlightTab(isActive);
+        _owner?.HighlightTab(isActive);
     }
 
     public void SetAlertedState()
@@ -560,7 +560,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
         // The flag is set before the visuals are updated, so the tab, the window and the owning
         // tab document all show the alert.
         IsTabAlerted = true;
-        gIEM1djZ8Z?.SetAlertedState(Symbol?.PriceLevels, null);
+        _owner?.SetAlertedState(Symbol?.PriceLevels, null);
         DockFactory.FindOwner<TabDocumentViewModel>(this)?.SetAlertedState();
     }
 

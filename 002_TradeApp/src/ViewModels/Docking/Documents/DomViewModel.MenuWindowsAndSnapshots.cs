@@ -115,9 +115,9 @@ namespace TradeApp.ViewModels.Docking.Documents
         /// </summary>
         private void ClearInactiveDensityLifetimeMarkers()
         {
-            MfXMe4KvTx?.Cancel();
-            MfXMe4KvTx?.Dispose();
-            MfXMe4KvTx = null;
+            _densityLifetimeHideCancellation?.Cancel();
+            _densityLifetimeHideCancellation?.Dispose();
+            _densityLifetimeHideCancellation = null;
 
             if (!IsDensityLifetimeVisible && GetDensityLifetimeItems().Count == 0)
                 return;
@@ -134,7 +134,7 @@ namespace TradeApp.ViewModels.Docking.Documents
 
         private void RestoreIndicatorsSwitchState()
         {
-            if (MFn8oJknsW)
+            if (_scalePercentRestorePending)
                 RestoreScalePercent();
         }
 
@@ -183,7 +183,7 @@ namespace TradeApp.ViewModels.Docking.Documents
                     TradeApp.TradingSystem.TradingCore.ExchangeStorage.RaiseSymbolAlertsReset(symbolForAlerts);
             }
 
-            gIEM1djZ8Z?.ResetAlertedState();
+            _owner?.ResetAlertedState();
 
             DockFactory.FindOwner<TabDocumentViewModel>(this)?.ResetAlertedState();
         }
@@ -303,7 +303,7 @@ namespace TradeApp.ViewModels.Docking.Documents
             // since a new control is created each time the menu opens.
             SymbolsSelectorViewModel.UpdateOwner(symbolsSelector);
 
-            ContextMenuWindow window = new([symbolsSelector], gIEM1djZ8Z!, this, docID)
+            ContextMenuWindow window = new([symbolsSelector], _owner!, this, docID)
             {
                 WindowStartupLocation = WindowStartupLocation.Manual,
                 AllowVerticalResizing = true,
@@ -477,24 +477,24 @@ namespace TradeApp.ViewModels.Docking.Documents
             long scalePrice = RenderScalePrice;
             int count = priceCount;
 
-            zkg8JcMEBv = middlePrice;
-            fvs82cqPAk = scalePrice;
-            YQN8nv3LZT = count;
+            _laidOutMiddlePrice = middlePrice;
+            _laidOutScalePrice = scalePrice;
+            _laidOutRowCount = count;
 
             // With no rows laid out, an existing non-empty snapshot is kept. An empty one only
             // gets its prices and generation refreshed and is marked dirty.
             if (count == 0)
             {
-                using (f5N8ZEiBew.EnterScope())
+                using (_workingQuotesLock.EnterScope())
                 {
-                    if (NTS8PwqAI3.Count == 0)
+                    if (_workingQuotes.Count == 0)
                     {
-                        NTS8PwqAI3.BestAsk = BestAsk;
-                        NTS8PwqAI3.BestBid = BestBid;
-                        NTS8PwqAI3.Symbol = TeO8Wv4OpF;
-                        NTS8PwqAI3.RenderScalePrice = I5H8TJGWeU;
-                        NTS8PwqAI3.OrderBookGeneration = Volatile.Read(ref h5V8gn5QfB);
-                        S7ZM6gRgxa = true;
+                        _workingQuotes.BestAsk = BestAsk;
+                        _workingQuotes.BestBid = BestBid;
+                        _workingQuotes.Symbol = _mergedSymbol;
+                        _workingQuotes.RenderScalePrice = _mergedScalePrice;
+                        _workingQuotes.OrderBookGeneration = Volatile.Read(ref _visibleQuotesGeneration);
+                        _workingQuotesChanged = true;
                         return;
                     }
                 }
@@ -520,16 +520,16 @@ namespace TradeApp.ViewModels.Docking.Documents
             visibleQuotes.BestBid = BestBid;
             visibleQuotes.AuctionMode = AuctionMode;
             visibleQuotes.AuctionPrice = GetAuctionPrice(scalePrice);
-            visibleQuotes.Symbol = TeO8Wv4OpF;
-            visibleQuotes.RenderScalePrice = I5H8TJGWeU;
-            visibleQuotes.OrderBookGeneration = Volatile.Read(ref h5V8gn5QfB);
+            visibleQuotes.Symbol = _mergedSymbol;
+            visibleQuotes.RenderScalePrice = _mergedScalePrice;
+            visibleQuotes.OrderBookGeneration = Volatile.Read(ref _visibleQuotesGeneration);
 
             // The snapshot is swapped under the same lock that GetReadySnapshot copies under, so a
             // reader never sees a half-replaced snapshot.
-            using (f5N8ZEiBew.EnterScope())
+            using (_workingQuotesLock.EnterScope())
             {
-                NTS8PwqAI3 = visibleQuotes;
-                S7ZM6gRgxa = true;
+                _workingQuotes = visibleQuotes;
+                _workingQuotesChanged = true;
             }
         }
 
@@ -540,27 +540,27 @@ namespace TradeApp.ViewModels.Docking.Documents
         /// </summary>
         private VisibleQuotes GetReadySnapshot()
         {
-            using (f5N8ZEiBew.EnterScope())
+            using (_workingQuotesLock.EnterScope())
             {
-                if (S7ZM6gRgxa)
+                if (_workingQuotesChanged)
                 {
                     // The slot index wraps around. For example, with 3 slots it cycles 0, 1, 2, 0,
                     // and a slot is allocated the first time it is used.
-                    RCF8zagTxV =
-                        (RCF8zagTxV + 1) % sL28uGaeID.Length;
+                    _quotesReadCopyIndex =
+                        (_quotesReadCopyIndex + 1) % _quotesReadCopies.Length;
 
                     VisibleQuotes target =
-                        sL28uGaeID[RCF8zagTxV] ??=
+                        _quotesReadCopies[_quotesReadCopyIndex] ??=
                             new VisibleQuotes();
 
-                    NTS8PwqAI3.CopyTo(target);
+                    _workingQuotes.CopyTo(target);
 
-                    Volatile.Write(ref SEq8DpWQOw, target);
+                    Volatile.Write(ref _publishedQuotes, target);
 
-                    S7ZM6gRgxa = false;
+                    _workingQuotesChanged = false;
                 }
 
-                return SEq8DpWQOw!;
+                return _publishedQuotes!;
             }
         }
 

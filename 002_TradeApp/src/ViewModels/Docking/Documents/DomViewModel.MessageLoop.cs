@@ -73,17 +73,17 @@ internal sealed partial class DomViewModel
             // Registers a wake-up on the writer so a cancel of the token releases a reader parked
             // in WaitToReadAsync. Without it, cancellation would only be seen when the next
             // message arrived. The registration is disposed when the loop exits.
-            using var registration = ChannelUtility.WakeReaderOnCancel(Messages.Writer, cancellationTokenSource?.Token ?? CancellationToken.None);
+            using var registration = ChannelUtility.WakeReaderOnCancel(Messages.Writer, _messagesCancellation?.Token ?? CancellationToken.None);
 
             // Already queued messages are drained with TryRead even after cancellation. The loop
             // waits only while a token source exists and is not cancelled, so a null source ends
             // the loop once the queue is empty. WaitToReadAsync returns false when the writer is
             // completed, which also ends the loop.
-            while (Messages.Reader.TryRead(out var message) || cancellationTokenSource is { IsCancellationRequested: false } && await Messages.Reader.WaitToReadAsync().ConfigureAwait(false))
+            while (Messages.Reader.TryRead(out var message) || _messagesCancellation is { IsCancellationRequested: false } && await Messages.Reader.WaitToReadAsync().ConfigureAwait(false))
             {
                 // Null messages and messages arriving after disposal are dropped. The loop still
                 // keeps draining, so the channel never backs up behind a disposed window.
-                if (message == null || IsDisposed)
+                if (message == null || _isDisposed)
                     continue;
 
                 try
@@ -282,7 +282,7 @@ internal sealed partial class DomViewModel
                     // been handled, and only when the rendered scale differs from the working
                     // scale. _dontContinueProcessing is cleared before MakeRangeDeal so the range
                     // rebuild is not cut short.
-                    if (_lastUpdateTicks > 0 && _ordersProcessed.Count > 0 && RenderScalePrice != _scalePrice)
+                    if (_lastUpdateTicks > 0 && _orders.Count > 0 && RenderScalePrice != _scalePrice)
                     {
                         RecalculateScale();
                         OnPriceLevelChanged();
@@ -440,14 +440,14 @@ internal sealed partial class DomViewModel
                                 case AuctionInfo:
                                     {
                                         // The auction fields of the visible rows are written
-                                        // under their lock, and S7ZM6gRgxa flags the new values
+                                        // under their lock, and _workingQuotesChanged flags the new values
                                         // for the next copy the renderer reads.
-                                        using (f5N8ZEiBew.EnterScope())
+                                        using (_workingQuotesLock.EnterScope())
                                         {
-                                            NTS8PwqAI3.AuctionMode = AuctionMode;
-                                            NTS8PwqAI3.AuctionPrice = GetAuctionPrice(_scalePrice);
+                                            _workingQuotes.AuctionMode = AuctionMode;
+                                            _workingQuotes.AuctionPrice = GetAuctionPrice(_scalePrice);
 
-                                            S7ZM6gRgxa = true;
+                                            _workingQuotesChanged = true;
                                         }
 
                                         OwnerWindow?.UpdateBackground();
@@ -777,8 +777,8 @@ internal sealed partial class DomViewModel
         {
             // The token source is disposed and cleared when the loop ends, including on
             // cancellation, so a later start must create a new one.
-            cancellationTokenSource?.Dispose();
-            cancellationTokenSource = null;
+            _messagesCancellation?.Dispose();
+            _messagesCancellation = null;
         }
     }
 }

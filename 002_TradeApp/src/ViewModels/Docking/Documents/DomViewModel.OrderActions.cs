@@ -484,7 +484,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 			TabQuoteAssetTitle = SymbolTypeTitle = TabBaseAssetTitle = string.Empty;
 		}
 
-		PositionChanged = false;
+		_positionsChanged = false;
 		Symbol = e.Symbol;
 		// If e.Connection is null, the current connection is kept only when its type matches the
 		// new symbol's exchange. Otherwise the connection becomes null.

@@ -6,16 +6,16 @@ namespace TradeApp.ViewModels.Docking.Documents;
 internal sealed partial class DomViewModel
 {
     /// <summary>Increments that came before the symbol's book was ready, applied after its first snapshot.</summary>
-    private readonly Queue<OrderBookUpdate> qn989eNDsQ = new();
+    private readonly Queue<OrderBookUpdate> _pendingOrderBookUpdates = new();
 
     /// <summary>
     /// On a combined book, the edges of its regular part (deepest bid and ask) that the deeper extra
     /// levels are cut against; null on other books.
     /// </summary>
-    private OrderBookPriceSet? yFYMBUv2ng;
+    private OrderBookPriceSet? _visibleBestPrices;
 
     /// <summary>True once a snapshot has been merged (the last applied update id is set).</summary>
-    private bool OrderBookInitialized => yv585Xngfw != 0;
+    private bool OrderBookInitialized => _lastUpdateId != 0;
 
     /// <summary>
     /// Merges one update of the symbol's book. Before the first snapshot, increments wait until the
@@ -31,7 +31,7 @@ internal sealed partial class DomViewModel
 
         if (update.IsSnapshot)
         {
-            qn989eNDsQ.Clear();
+            _pendingOrderBookUpdates.Clear();
             UpdateOrderBookBySnapshot(update);
             return;
         }
@@ -39,19 +39,19 @@ internal sealed partial class DomViewModel
         if (!OrderBookInitialized)
         {
             if (!update.IsExtraUpdate)
-                qn989eNDsQ.Enqueue(update);
+                _pendingOrderBookUpdates.Enqueue(update);
 
             if (!symbol.OrderBook.IsReady || !ApplyCurrentOrderBookSnapshot())
                 return;
 
             // The snapshot already holds what the queued increments up to its id changed.
             var first = true;
-            while (qn989eNDsQ.TryDequeue(out var pending))
+            while (_pendingOrderBookUpdates.TryDequeue(out var pending))
             {
-                if (pending.LastUpdateId <= yv585Xngfw)
+                if (pending.LastUpdateId <= _lastUpdateId)
                     continue;
 
-                if (first ? pending.IsFirstProcessedIncrementUpdateValid(yv585Xngfw) : pending.IsIncrementUpdateValid(yv585Xngfw))
+                if (first ? pending.IsFirstProcessedIncrementUpdateValid(_lastUpdateId) : pending.IsIncrementUpdateValid(_lastUpdateId))
                 {
                     first = false;
                     UpdateOrderBookBySnapshot(pending);
@@ -67,12 +67,12 @@ internal sealed partial class DomViewModel
             return;
         }
 
-        if (update.ShouldBeDroppedByDOM(yv585Xngfw))
+        if (update.ShouldBeDroppedByDOM(_lastUpdateId))
             return;
 
-        if (update.IsIncrementUpdateValid(yv585Xngfw))
+        if (update.IsIncrementUpdateValid(_lastUpdateId))
         {
-            UpdateOrderBookBySnapshot(update.WithoutAppliedChanges(yv585Xngfw));
+            UpdateOrderBookBySnapshot(update.WithoutAppliedChanges(_lastUpdateId));
             return;
         }
 
@@ -85,8 +85,8 @@ internal sealed partial class DomViewModel
         }
         else
         {
-            yv585Xngfw = 0;
-            qn989eNDsQ.Enqueue(update);
+            _lastUpdateId = 0;
+            _pendingOrderBookUpdates.Enqueue(update);
         }
     }
 
@@ -97,8 +97,8 @@ internal sealed partial class DomViewModel
     private void RefreshBigVolumes()
     {
         BigVolumeNeedToUpdate = false;
-        qn989eNDsQ.Clear();
-        yv585Xngfw = 0;
+        _pendingOrderBookUpdates.Clear();
+        _lastUpdateId = 0;
         ApplyCurrentOrderBookSnapshot();
     }
     /// <summary>

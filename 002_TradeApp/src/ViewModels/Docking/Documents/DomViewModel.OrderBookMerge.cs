@@ -33,7 +33,7 @@ namespace TradeApp.ViewModels.Docking.Documents
         /// </summary>
         private void UpdateMinorAndMajorGridPrices()
         {
-            using (Ebu8sUZNuB.EnterScope())
+            using (_gridPricesLock.EnterScope())
             {
                 var priceCount = Symbol != null &&
                                  (ProgramCore.ConfigManager.DOM.ShowGrid || ProgramCore.ConfigManager.DOM.GridPriceMode != DOMGridPriceMode.Disabled)
@@ -235,11 +235,11 @@ namespace TradeApp.ViewModels.Docking.Documents
         {
             // Order matters here. The parameters are reset before the snapshot is reapplied, and
             // the update id is zeroed so that the snapshot is what sets it again.
-            qn989eNDsQ.Clear();
+            _pendingOrderBookUpdates.Clear();
             ResetOrderBookParameters();
-            yv585Xngfw = 0;
+            _lastUpdateId = 0;
             ApplyCurrentOrderBookSnapshot();
-            NSd848v4mC = false;
+            _isOrderBookOutdated = false;
             RecalculateMiddlePrice();
             EnsureSynchronizedVisibleQuotesCapacity(false);
         }
@@ -273,7 +273,7 @@ namespace TradeApp.ViewModels.Docking.Documents
         private bool UpdateOrderBookBySnapshot(OrderBookUpdate snapshot)
         {
             // Makes sure the visible quotes have capacity before the first application fills them.
-            if (NTS8PwqAI3.Count == 0)
+            if (_workingQuotes.Count == 0)
                 EnsureSynchronizedVisibleQuotesCapacity();
 
             var symbol = Symbol;
@@ -286,40 +286,40 @@ namespace TradeApp.ViewModels.Docking.Documents
                 // A BinanceAlpha visibility price is accepted only from an equal or newer
                 // visibility version, so an older update cannot roll it back. Other exchanges use
                 // the last tick price.
-                if (alphaUpdate.VisibilityVersion >= IFuMOBbYdL)
+                if (alphaUpdate.VisibilityVersion >= _visibilityVersion)
                 {
-                    K8HMXvMUa3 = alphaUpdate.VisibilityPrice.GetValueOrDefault();
-                    IFuMOBbYdL = alphaUpdate.VisibilityVersion;
+                    _visibilityPrice = alphaUpdate.VisibilityPrice.GetValueOrDefault();
+                    _visibilityVersion = alphaUpdate.VisibilityVersion;
                 }
             }
             else
             {
-                K8HMXvMUa3 = symbol.OrderBook.LastTickPrice;
+                _visibilityPrice = symbol.OrderBook.LastTickPrice;
             }
 
             // If the render scale changed since the last merge, the existing ranges are
             // re-bucketed to the new scale before this update is merged into them. Snapshots skip
             // this, because they reset the book anyway. The check on the stored symbol avoids
             // re-bucketing another symbol's data.
-            if (!snapshot.IsSnapshot && I5H8TJGWeU != RenderScalePrice && TeO8Wv4OpF == symbol)
+            if (!snapshot.IsSnapshot && _mergedScalePrice != RenderScalePrice && _mergedSymbol == symbol)
                 UpdateOrderBookByRenderScalePrice();
 
-            I5H8TJGWeU = RenderScalePrice;
+            _mergedScalePrice = RenderScalePrice;
 
             var accuracy = symbol.StepSize;
-            var finalScalePrice = I5H8TJGWeU;
+            var finalScalePrice = _mergedScalePrice;
 
             // A snapshot replaces the whole book, so all ranges and best/worst prices are cleared
             // first.
             if (snapshot.IsSnapshot)
             {
                 ResetOrderBookParameters();
-                TeO8Wv4OpF = symbol;
+                _mergedSymbol = symbol;
             }
 
-            if (yFYMBUv2ng.HasValue)
+            if (_visibleBestPrices.HasValue)
             {
-                var freqContext = yFYMBUv2ng.Value;
+                var freqContext = _visibleBestPrices.Value;
 
                 if (snapshot.IsExtraUpdate)
                 {
@@ -403,8 +403,8 @@ namespace TradeApp.ViewModels.Docking.Documents
                     }
 
                     // Only prices that are currently visible are queued for re-rendering.
-                    if (NTS8PwqAI3.ContainsKey(priceStep))
-                        QYLMq4npwV.Add(priceStep);
+                    if (_workingQuotes.ContainsKey(priceStep))
+                        _changedQuotePrices.Add(priceStep);
                 }
 
                 foreach (var ask in asks)
@@ -452,8 +452,8 @@ namespace TradeApp.ViewModels.Docking.Documents
                             WorstAsk = priceStep;
                     }
 
-                    if (NTS8PwqAI3.ContainsKey(priceStep))
-                        QYLMq4npwV.Add(priceStep);
+                    if (_workingQuotes.ContainsKey(priceStep))
+                        _changedQuotePrices.Add(priceStep);
                 }
 
                 // In crossed-allowed books, best and worst are recomputed from the cross visible
@@ -462,28 +462,28 @@ namespace TradeApp.ViewModels.Docking.Documents
                     UpdateCrossOrderBookByVisibilityPrice(symbol, true);
             }
 
-            using (f5N8ZEiBew.EnterScope())
+            using (_workingQuotesLock.EnterScope())
             {
                 // Render elements are rebuilt only for the queued prices. The generation stamp
                 // lets readers tell this state apart from one issued before the last reset.
-                foreach (var quotePrice in QYLMq4npwV)
-                    NTS8PwqAI3[quotePrice] = GetQuoteRenderElement(quotePrice, false, symbol.OrderBook.IsAllowCrossed);
+                foreach (var quotePrice in _changedQuotePrices)
+                    _workingQuotes[quotePrice] = GetQuoteRenderElement(quotePrice, false, symbol.OrderBook.IsAllowCrossed);
 
-                NTS8PwqAI3.BestAsk = BestAsk;
-                NTS8PwqAI3.BestBid = BestBid;
-                NTS8PwqAI3.AuctionMode = AuctionMode;
-                NTS8PwqAI3.AuctionPrice = GetAuctionPrice(finalScalePrice);
-                NTS8PwqAI3.Symbol = TeO8Wv4OpF;
-                NTS8PwqAI3.RenderScalePrice = I5H8TJGWeU;
-                NTS8PwqAI3.OrderBookGeneration = Volatile.Read(ref h5V8gn5QfB);
-                S7ZM6gRgxa = true;
+                _workingQuotes.BestAsk = BestAsk;
+                _workingQuotes.BestBid = BestBid;
+                _workingQuotes.AuctionMode = AuctionMode;
+                _workingQuotes.AuctionPrice = GetAuctionPrice(finalScalePrice);
+                _workingQuotes.Symbol = _mergedSymbol;
+                _workingQuotes.RenderScalePrice = _mergedScalePrice;
+                _workingQuotes.OrderBookGeneration = Volatile.Read(ref _visibleQuotesGeneration);
+                _workingQuotesChanged = true;
             }
 
-            QYLMq4npwV.Clear();
+            _changedQuotePrices.Clear();
 
             // Extra updates do not advance the last applied update id.
             if (!snapshot.IsExtraUpdate)
-                yv585Xngfw = snapshot.LastUpdateId;
+                _lastUpdateId = snapshot.LastUpdateId;
 
             if (snapshot.IsSnapshot)
             {
@@ -496,7 +496,7 @@ namespace TradeApp.ViewModels.Docking.Documents
             if (BestBid > BestAsk && !symbol.OrderBook.IsAuctionSupported && symbol.Exchange != ExchangeType.Kucoin)
             {
                 ResetOrderBookParameters();
-                yv585Xngfw = 0;
+                _lastUpdateId = 0;
                 isOrderBookUpdated = false;
             }
 
@@ -552,11 +552,11 @@ namespace TradeApp.ViewModels.Docking.Documents
             {
                 // When addToVisible is set, only levels whose visible volume changed and that are
                 // currently displayed are queued for re-rendering.
-                if (data.UpdateVisibleVolume(K8HMXvMUa3, true, symbol, symbol.Exchange == ExchangeType.BinanceAlpha) &&
+                if (data.UpdateVisibleVolume(_visibilityPrice, true, symbol, symbol.Exchange == ExchangeType.BinanceAlpha) &&
                     addToVisible &&
-                    NTS8PwqAI3.ContainsKey(logBid))
+                    _workingQuotes.ContainsKey(logBid))
                 {
-                    QYLMq4npwV.Add(logBid);
+                    _changedQuotePrices.Add(logBid);
                 }
 
                 if (data.CrossVisibleVolume > 0)
@@ -572,11 +572,11 @@ namespace TradeApp.ViewModels.Docking.Documents
             // Handle asks
             foreach (var (logAsk, data) in Asks)
             {
-                if (data.UpdateVisibleVolume(K8HMXvMUa3, false, symbol, symbol.Exchange == ExchangeType.BinanceAlpha) &&
+                if (data.UpdateVisibleVolume(_visibilityPrice, false, symbol, symbol.Exchange == ExchangeType.BinanceAlpha) &&
                     addToVisible &&
-                    NTS8PwqAI3.ContainsKey(logAsk))
+                    _workingQuotes.ContainsKey(logAsk))
                 {
-                    QYLMq4npwV.Add(logAsk);
+                    _changedQuotePrices.Add(logAsk);
                 }
 
                 if (data.CrossVisibleVolume > 0)
@@ -597,14 +597,14 @@ namespace TradeApp.ViewModels.Docking.Documents
         /// </summary>
         private void ResetVisibleQuotesWindow()
         {
-            using (f5N8ZEiBew.EnterScope())
+            using (_workingQuotesLock.EnterScope())
             {
                 // Clearing the symbol and incrementing the generation makes earlier visible quotes
                 // identifiable as stale.
-                TeO8Wv4OpF = null;
-                Interlocked.Increment(ref h5V8gn5QfB);
-                Volatile.Write(ref SEq8DpWQOw, PAZdzkwHWB);
-                S7ZM6gRgxa = false;
+                _mergedSymbol = null;
+                Interlocked.Increment(ref _visibleQuotesGeneration);
+                Volatile.Write(ref _publishedQuotes, EmptyVisibleQuotes);
+                _workingQuotesChanged = false;
             }
         }
 
@@ -614,12 +614,12 @@ namespace TradeApp.ViewModels.Docking.Documents
         private void ResetOrderBookParameters()
         {
             ResetVisibleQuotesWindow();
-            LPN8IPUjm9.Cancel();
+            _largePrintScheduler.Cancel();
 
             // A combined order book gets fresh visible-best tracking. Other books have none. With
             // no symbol, the previous tracking is kept.
             if (Symbol != null)
-                yFYMBUv2ng = Symbol.OrderBook.IsCombined ? new OrderBookPriceSet() : null;
+                _visibleBestPrices = Symbol.OrderBook.IsCombined ? new OrderBookPriceSet() : null;
 
             lock (OrderBookSyncRoot)
             {
@@ -632,11 +632,11 @@ namespace TradeApp.ViewModels.Docking.Documents
             WorstBid = long.MaxValue;
             WorstAsk = long.MinValue;
 
-            using (f5N8ZEiBew.EnterScope())
+            using (_workingQuotesLock.EnterScope())
             {
-                NTS8PwqAI3.BestBid = BestBid;
-                NTS8PwqAI3.BestAsk = BestAsk;
-                NTS8PwqAI3.Symbol = null;
+                _workingQuotes.BestBid = BestBid;
+                _workingQuotes.BestAsk = BestAsk;
+                _workingQuotes.Symbol = null;
             }
         }
 
@@ -646,7 +646,7 @@ namespace TradeApp.ViewModels.Docking.Documents
         private void UpdateOrderBookByRenderScalePrice()
         {
             // Stored first, so a later update at the same scale does not rebucket again.
-            I5H8TJGWeU = RenderScalePrice;
+            _mergedScalePrice = RenderScalePrice;
 
             BestAsk = long.MaxValue;
             BestBid = long.MinValue;
@@ -661,7 +661,7 @@ namespace TradeApp.ViewModels.Docking.Documents
                 return;
 
             var accuracy = symbol.StepSize;
-            var finalScalePrice = I5H8TJGWeU;
+            var finalScalePrice = _mergedScalePrice;
 
             // New dictionaries are filled off-lock and swapped in at the end. Readers under
             // OrderBookSyncRoot see either the old book or the new one, never a half-built one.

@@ -188,11 +188,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 
 	internal bool TryGetAutoCenterPrice(out long price)
 	{
-		using var _ = f5N8ZEiBew.EnterScope();
-		var quotes = Volatile.Read(in SEq8DpWQOw);
+		using var _ = _workingQuotesLock.EnterScope();
+		var quotes = Volatile.Read(in _publishedQuotes);
 		var symbol = Symbol;
 		var scalePrice = RenderScalePrice;
-		var orderBookGeneration = Volatile.Read(in h5V8gn5QfB);
+		var orderBookGeneration = Volatile.Read(in _visibleQuotesGeneration);
 		price = 0;
 		// Snapshot of symbol, scale price and order-book generation taken under the scope; a
 		// cached quote set built for another symbol, scale or generation is not used to center the
@@ -211,7 +211,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 		// Checked again after computing, so a symbol, scale or book change that happened meanwhile
 		// discards the price rather than centering on stale data.
 		if (!ReferenceEquals(Symbol, symbol) || RenderScalePrice != scalePrice ||
-		    Volatile.Read(in h5V8gn5QfB) != orderBookGeneration)
+		    Volatile.Read(in _visibleQuotesGeneration) != orderBookGeneration)
 		{
 			price = 0;
 			return false;
@@ -271,21 +271,21 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	internal void SetPropFreeBuyingPower(decimal? freeBuyingPower)
 	{
 		// Skips the redraw when the value is unchanged, including null to null.
-		if (VhP8ennv5X == freeBuyingPower)
+		if (_propFreeBuyingPower == freeBuyingPower)
 			return;
-		VhP8ennv5X = freeBuyingPower;
+		_propFreeBuyingPower = freeBuyingPower;
 		OwnerWindow?.UpdateMiddle();
 	}
 
 	internal void CancelTabAlertAutoClear()
 	{
-		gIEM1djZ8Z?.CancelPendingTabAlertAnimationCompletion();
+		_owner?.CancelPendingTabAlertAnimationCompletion();
 	}
 
 	internal void SetVolumePrintNotificationTabAlert()
 	{
 		IsTabAlerted = true;
-		gIEM1djZ8Z?.SetAlertedState(Symbol?.PriceLevels, () => IsTabAlerted = false);
+		_owner?.SetAlertedState(Symbol?.PriceLevels, () => IsTabAlerted = false);
 		DockFactory.FindOwner<TabDocumentViewModel>(this)?.SetAlertedState();
 	}
 

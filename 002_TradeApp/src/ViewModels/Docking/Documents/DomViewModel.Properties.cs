@@ -36,7 +36,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return JccMugottg;
+			return _activeConnection;
 		}
 		set
 		{
@@ -49,22 +49,22 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 			// Handlers on the previous connection are dropped before the field is replaced;
 			// otherwise the old connection would keep calling into this window.
 			UnsubscribeConnectionEvents();
-			JccMugottg = value;
+			_activeConnection = value;
 			// Stays transparent when the connection is cleared, so the posted brush below always
 			// has a value.
 			Color color = Colors.Transparent;
-			if (JccMugottg != null)
+			if (_activeConnection != null)
 			{
-				JccMugottg.Settings.PropertyChanged += OnConnectionSettingsChanged;
-				JccMugottg.OnStatusChanged += OnUserConnectionStatusChanged;
-				color = new Color(JccMugottg.Settings.Color.A, JccMugottg.Settings.Color.R, JccMugottg.Settings.Color.G, JccMugottg.Settings.Color.B);
+				_activeConnection.Settings.PropertyChanged += OnConnectionSettingsChanged;
+				_activeConnection.OnStatusChanged += OnUserConnectionStatusChanged;
+				color = new Color(_activeConnection.Settings.Color.A, _activeConnection.Settings.Color.R, _activeConnection.Settings.Color.G, _activeConnection.Settings.Color.B);
 				Symbol symbol = Symbol;
 				// Risk tiers are requested only when the connection's exchange matches the
 				// symbol's exchange and the status value is zero; the task is started and not
 				// awaited.
-				if (symbol != null && JccMugottg.Type == symbol.Exchange && (int)JccMugottg.Status == 0)
+				if (symbol != null && _activeConnection.Type == symbol.Exchange && (int)_activeConnection.Status == 0)
 				{
-					JccMugottg?.GetUserConnection(symbol.Type)?.LoadRiskTiersAsync(symbol, null).ConfigureAwait(false);
+					_activeConnection?.GetUserConnection(symbol.Type)?.LoadRiskTiersAsync(symbol, null).ConfigureAwait(false);
 				}
 			}
 			// These refreshes read the new connection, so they must run after the field is
@@ -89,13 +89,13 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 			// instead.
 			if (ActiveConnection != null)
 			{
-				return wMOMz23ceO;
+				return _connectionColor;
 			}
 			return ColorsUtility.GetBrush("tabheader_hover_bg_brush");
 		}
 		private set
 		{
-			wMOMz23ceO = value;
+			_connectionColor = value;
 		}
 	}
 
@@ -103,16 +103,16 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return UOlv6Vh5DG;
+			return _timeFrame;
 		}
 		set
 		{
-			if (UOlv6Vh5DG != value)
+			if (_timeFrame != value)
 			{
-				UOlv6Vh5DG = value;
+				_timeFrame = value;
 				// The display string is recomputed only when the frame actually changes, so it
 				// always matches the current frame.
-				TimeFrameStr = DateTimeUtility.FrameToFormat(UOlv6Vh5DG);
+				TimeFrameStr = DateTimeUtility.FrameToFormat(_timeFrame);
 			}
 		}
 	}
@@ -121,11 +121,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return SK1v9aMCKO;
+			return _timeFrameStr;
 		}
 		private set
 		{
-			SK1v9aMCKO = value;
+			_timeFrameStr = value;
 		}
 	}
 
@@ -133,11 +133,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return NeOvlhXePj;
+			return _maxClustersCount;
 		}
 		set
 		{
-			NeOvlhXePj = value;
+			_maxClustersCount = value;
 		}
 	}
 
@@ -145,11 +145,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return jedvRFOtLc;
+			return _maxDealsCount;
 		}
 		set
 		{
-			jedvRFOtLc = value;
+			_maxDealsCount = value;
 		}
 	}
 
@@ -157,11 +157,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return VCfvss5Jnk;
+			return _needRebuildClusters;
 		}
 		set
 		{
-			VCfvss5Jnk = value;
+			_needRebuildClusters = value;
 		}
 	}
 
@@ -169,11 +169,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return WhtvKnh25M;
+			return _needUpdateDealsElements;
 		}
 		set
 		{
-			WhtvKnh25M = value;
+			_needUpdateDealsElements = value;
 		}
 	}
 
@@ -181,19 +181,19 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return puZvZU2GFx;
+			return _needRebuildDeals;
 		}
 		set
 		{
 			// Setting true cancels pending deal work under the same lock that guards that work, so
 			// a rebuild never overlaps a cancelled build.
-			lock (LPN8IPUjm9.SyncRoot)
+			lock (_largePrintScheduler.SyncRoot)
 			{
 				if (value)
 				{
-					LPN8IPUjm9.Cancel();
+					_largePrintScheduler.Cancel();
 				}
-				puZvZU2GFx = value;
+				_needRebuildDeals = value;
 			}
 		}
 	}
@@ -202,11 +202,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return Ujav7bNkx9;
+			return _dealsSettings;
 		}
 		set
 		{
-			Ujav7bNkx9 = value;
+			_dealsSettings = value;
 		}
 	}
 
@@ -214,11 +214,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return MPBvIC4syJ;
+			return _needUpdatePosition;
 		}
 		set
 		{
-			MPBvIC4syJ = value;
+			_needUpdatePosition = value;
 		}
 	}
 
@@ -226,11 +226,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return PNyvih1EyD;
+			return _symbolsSelectorViewModel;
 		}
 		set
 		{
-			PNyvih1EyD = value;
+			_symbolsSelectorViewModel = value;
 		}
 	}
 
@@ -238,11 +238,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return SW8v1ZuH8T;
+			return _isHotkeysBlocked;
 		}
 		set
 		{
-			SW8v1ZuH8T = value;
+			_isHotkeysBlocked = value;
 		}
 	}
 
@@ -250,11 +250,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return E3qv0rT4rT;
+			return _isVolumeEditing;
 		}
 		set
 		{
-			E3qv0rT4rT = value;
+			_isVolumeEditing = value;
 		}
 	}
 
@@ -262,11 +262,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return FotvHtYb57;
+			return _userSettings;
 		}
 		private set
 		{
-			FotvHtYb57 = value;
+			_userSettings = value;
 		}
 	}
 
@@ -274,11 +274,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return KUsv3LyGIM;
+			return _tabTitle;
 		}
 		set
 		{
-			KUsv3LyGIM = value;
+			_tabTitle = value;
 		}
 	}
 
@@ -286,11 +286,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return DyQvAI6YDH;
+			return _tabBaseAssetTitle;
 		}
 		set
 		{
-			this.RaiseAndSetIfChanged(ref DyQvAI6YDH, value, "TabBaseAssetTitle");
+			this.RaiseAndSetIfChanged(ref _tabBaseAssetTitle, value, "TabBaseAssetTitle");
 		}
 	}
 
@@ -298,11 +298,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return AkgvExBknh;
+			return _tabQuoteAssetTitle;
 		}
 		set
 		{
-			this.RaiseAndSetIfChanged(ref AkgvExBknh, value, "TabQuoteAssetTitle");
+			this.RaiseAndSetIfChanged(ref _tabQuoteAssetTitle, value, "TabQuoteAssetTitle");
 		}
 	}
 
@@ -310,11 +310,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return r8lvT14sQ3;
+			return _symbolTypeTitle;
 		}
 		set
 		{
-			this.RaiseAndSetIfChanged(ref r8lvT14sQ3, value, "SymbolTypeTitle");
+			this.RaiseAndSetIfChanged(ref _symbolTypeTitle, value, "SymbolTypeTitle");
 		}
 	}
 
@@ -322,11 +322,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return SKQvNNUGqr;
+			return _linkedSenderID;
 		}
 		set
 		{
-			SKQvNNUGqr = value;
+			_linkedSenderID = value;
 		}
 	}
 
@@ -336,13 +336,13 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 
 	public bool IsSingleItem => false;
 
-	public ConcurrentDictionary<(SKColor, float, float, bool, int), SKPaint> DrawPaints => KcgveGSMjr;
+	public ConcurrentDictionary<(SKColor, float, float, bool, int), SKPaint> DrawPaints => _strokePaintCache;
 
-	public ConcurrentDictionary<(SKColor, float, string, int, SKFontStyleSlant), SKPaint> TextPaints => vrfvSNbNUk;
+	public ConcurrentDictionary<(SKColor, float, string, int, SKFontStyleSlant), SKPaint> TextPaints => _textPaintCache;
 
-	public ConcurrentDictionary<(SKColor, float, bool), SKPaint> FillPaints => kkLvcnv9GB;
+	public ConcurrentDictionary<(SKColor, float, bool), SKPaint> FillPaints => _fillPaintCache;
 
-	public ConcurrentDictionary<long, SKPaint> BlendPaints => f5yvBC5TVm;
+	public ConcurrentDictionary<long, SKPaint> BlendPaints => _colorPaintCache;
 
 	internal static bool IsPropMode
 	{
@@ -364,11 +364,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return SRjvqHxYr8;
+			return _defaultSettings;
 		}
 		set
 		{
-			SRjvqHxYr8 = value;
+			_defaultSettings = value;
 		}
 	}
 
@@ -376,11 +376,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return N57vXYSZOs;
+			return _count;
 		}
 		set
 		{
-			N57vXYSZOs = value;
+			_count = value;
 		}
 	}
 
@@ -388,13 +388,13 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return wT4vOscfpE;
+			return _isLevelsProcessing;
 		}
 		set
 		{
 			// Double clicks are blocked for as long as level processing runs, and listeners are
 			// told on every assignment, even an unchanged one.
-			wT4vOscfpE = value;
+			_isLevelsProcessing = value;
 			IsBlockedDoubleClick = value;
 			PriceLevelsChanged();
 		}
@@ -404,16 +404,16 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return Wvovt8w8TT;
+			return _isSignalLevelsProcessing;
 		}
 		set
 		{
 			// The double-click block follows every assignment, but listeners are told only when
 			// the value changes.
 			IsBlockedDoubleClick = value;
-			if (Wvovt8w8TT != value)
+			if (_isSignalLevelsProcessing != value)
 			{
-				Wvovt8w8TT = value;
+				_isSignalLevelsProcessing = value;
 				PriceLevelsChanged();
 			}
 		}
@@ -423,11 +423,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return bZ8v52Eb1W;
+			return _isBlockedDoubleClick;
 		}
 		set
 		{
-			bZ8v52Eb1W = value;
+			_isBlockedDoubleClick = value;
 		}
 	}
 
@@ -435,11 +435,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return ftHv4VXHkC;
+			return _userThemes;
 		}
 		set
 		{
-			ftHv4VXHkC = value;
+			_userThemes = value;
 		}
 	}
 
@@ -447,11 +447,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return wvlvoIdMeE;
+			return _mobileNotificationIconSize;
 		}
 		private set
 		{
-			wvlvoIdMeE = value;
+			_mobileNotificationIconSize = value;
 		}
 	}
 
@@ -459,11 +459,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return jjYvf2EaHo;
+			return _isDensityLifetimeVisible;
 		}
 		private set
 		{
-			jjYvf2EaHo = value;
+			_isDensityLifetimeVisible = value;
 		}
 	}
 
@@ -471,11 +471,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return RZtvaVTCAu;
+			return _densityLifetimeRenderVersion;
 		}
 		private set
 		{
-			RZtvaVTCAu = value;
+			_densityLifetimeRenderVersion = value;
 		}
 	}
 
@@ -483,11 +483,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return W4svQLCyaO;
+			return _showHorizontalHeader;
 		}
 		set
 		{
-			this.RaiseAndSetIfChanged(ref W4svQLCyaO, value, "ShowHorisontalHeader");
+			this.RaiseAndSetIfChanged(ref _showHorizontalHeader, value, "ShowHorisontalHeader");
 		}
 	}
 
@@ -495,11 +495,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return FffvC0RDdX;
+			return _awaitClear;
 		}
 		set
 		{
-			FffvC0RDdX = value;
+			_awaitClear = value;
 		}
 	}
 
@@ -507,11 +507,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return IFfvwm2iaT;
+			return _showFPS;
 		}
 		set
 		{
-			IFfvwm2iaT = value;
+			_showFPS = value;
 		}
 	}
 
@@ -519,11 +519,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return tV4vmbvuew;
+			return _showVerticalHeader;
 		}
 		set
 		{
-			this.RaiseAndSetIfChanged(ref tV4vmbvuew, value, "ShowVerticalHeader");
+			this.RaiseAndSetIfChanged(ref _showVerticalHeader, value, "ShowVerticalHeader");
 		}
 	}
 
@@ -531,13 +531,13 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return cw4vrK2UIy;
+			return _normalTypeFace;
 		}
 		set
 		{
-			cw4vrK2UIy = value;
+			_normalTypeFace = value;
 			// The family name is cached with the typeface; a null typeface throws here.
-			NormalTypeFaceFamilyName = cw4vrK2UIy.FamilyName;
+			NormalTypeFaceFamilyName = _normalTypeFace.FamilyName;
 		}
 	}
 
@@ -545,12 +545,12 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return Y6JvyLmBCw;
+			return _semiBoldTypeFace;
 		}
 		set
 		{
-			Y6JvyLmBCw = value;
-			SemiBoldTypeFaceFamilyName = Y6JvyLmBCw.FamilyName;
+			_semiBoldTypeFace = value;
+			SemiBoldTypeFaceFamilyName = _semiBoldTypeFace.FamilyName;
 		}
 	}
 
@@ -558,12 +558,12 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return CK5vLlbRla;
+			return _robotoBoldTypeFace;
 		}
 		set
 		{
-			CK5vLlbRla = value;
-			RobotoBoldTypeFaceFamilyName = CK5vLlbRla.FamilyName;
+			_robotoBoldTypeFace = value;
+			RobotoBoldTypeFaceFamilyName = _robotoBoldTypeFace.FamilyName;
 		}
 	}
 
@@ -571,12 +571,12 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return KI6vVLp7Qv;
+			return _controlButtonTypeFace;
 		}
 		set
 		{
-			KI6vVLp7Qv = value;
-			ControlButtonTypeFaceFamilyName = KI6vVLp7Qv.FamilyName;
+			_controlButtonTypeFace = value;
+			ControlButtonTypeFaceFamilyName = _controlButtonTypeFace.FamilyName;
 		}
 	}
 
@@ -584,11 +584,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return Ak0vpRkYVB;
+			return _normalTypeFaceFamilyName;
 		}
 		private set
 		{
-			Ak0vpRkYVB = value;
+			_normalTypeFaceFamilyName = value;
 		}
 	}
 
@@ -596,11 +596,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return ypQvGZHFYO;
+			return _semiBoldTypeFaceFamilyName;
 		}
 		private set
 		{
-			ypQvGZHFYO = value;
+			_semiBoldTypeFaceFamilyName = value;
 		}
 	}
 
@@ -608,11 +608,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return OAivFtkwD5;
+			return _robotoBoldTypeFaceFamilyName;
 		}
 		set
 		{
-			OAivFtkwD5 = value;
+			_robotoBoldTypeFaceFamilyName = value;
 		}
 	}
 
@@ -620,11 +620,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return JlOvk1Y3Ld;
+			return _controlButtonTypeFaceFamilyName;
 		}
 		private set
 		{
-			JlOvk1Y3Ld = value;
+			_controlButtonTypeFaceFamilyName = value;
 		}
 	}
 
@@ -632,11 +632,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return GTSvjoOUB8;
+			return _isPriceLevelChanged;
 		}
 		set
 		{
-			GTSvjoOUB8 = value;
+			_isPriceLevelChanged = value;
 		}
 	}
 
@@ -644,11 +644,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return e2GvUBel8Q;
+			return _isSnapshotProcessed;
 		}
 		private set
 		{
-			e2GvUBel8Q = value;
+			_isSnapshotProcessed = value;
 		}
 	}
 
@@ -658,7 +658,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 		{
 			// The book counts as outdated only outside pre-trading mode, where stale data is
 			// expected.
-			if (NSd848v4mC)
+			if (_isOrderBookOutdated)
 			{
 				return !IsPreTradingMode;
 			}
@@ -670,11 +670,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return Vvsvbb3BRb;
+			return _isRenderOnUpdateSettingsRequested;
 		}
 		private set
 		{
-			Vvsvbb3BRb = value;
+			_isRenderOnUpdateSettingsRequested = value;
 		}
 	}
 
@@ -682,11 +682,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return FasvdQdak7;
+			return _isOrderbookStarted;
 		}
 		set
 		{
-			FasvdQdak7 = value;
+			_isOrderbookStarted = value;
 		}
 	}
 
@@ -694,11 +694,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return YMZv8vXYJ1;
+			return _visualOrders;
 		}
 		set
 		{
-			YMZv8vXYJ1 = value;
+			_visualOrders = value;
 		}
 	}
 
@@ -706,11 +706,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return E4HvMaacwa;
+			return _isPreviewMode;
 		}
 		set
 		{
-			this.RaiseAndSetIfChanged(ref E4HvMaacwa, value, "IsPreviewMode");
+			this.RaiseAndSetIfChanged(ref _isPreviewMode, value, "IsPreviewMode");
 		}
 	}
 
@@ -718,11 +718,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return PaavvB6bC2;
+			return _previewModeTitle;
 		}
 		private set
 		{
-			PaavvB6bC2 = value;
+			_previewModeTitle = value;
 		}
 	}
 
@@ -735,7 +735,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 			// otherwise rendering needs the started book and an initialised window area.
 			if (!AwaitClear && !IsPreTradingMode)
 			{
-				if (jd98SVNvwP && IsOrderbookStarted)
+				if (_isSubscribed && IsOrderbookStarted)
 				{
 					DOMWindow ownerWindow = OwnerWindow;
 					isActive = ownerWindow != null && ownerWindow.IsAreaInitialized;
@@ -751,12 +751,12 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 			}
 			// The change hook runs before the stored value is updated, so it can still compare
 			// against the previous state; each read of this getter may fire it.
-			if (isActive != RYIvhgxSqP)
+			if (isActive != _renderActive)
 			{
 				OnRenderActiveChanged();
 			}
-			RYIvhgxSqP = isActive;
-			return RYIvhgxSqP;
+			_renderActive = isActive;
+			return _renderActive;
 		}
 	}
 
@@ -764,11 +764,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return ajvvYvGPqO;
+			return _needFullRefresh;
 		}
 		private set
 		{
-			ajvvYvGPqO = value;
+			_needFullRefresh = value;
 		}
 	}
 
@@ -776,15 +776,15 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return Q8RvxSa9tv;
+			return _isPreTradingMode;
 		}
 		private set
 		{
 			// Bounds and background depend on this mode, so they are recomputed only on a real
 			// change, before listeners are told.
-			if (Q8RvxSa9tv != value)
+			if (_isPreTradingMode != value)
 			{
-				Q8RvxSa9tv = value;
+				_isPreTradingMode = value;
 				OwnerWindow?.ClusterDealsArea?.UpdateBounds();
 				OwnerWindow?.QuotesArea?.UpdateBounds();
 				UpdateBackground();
@@ -797,11 +797,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return qMXvPN9KFJ;
+			return _isLeverageVisible;
 		}
 		private set
 		{
-			qMXvPN9KFJ = value;
+			_isLeverageVisible = value;
 		}
 	}
 
@@ -809,11 +809,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return UJCvJbynZl;
+			return _isLeverageEnabled;
 		}
 		private set
 		{
-			UJCvJbynZl = value;
+			_isLeverageEnabled = value;
 		}
 	}
 
@@ -821,17 +821,17 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return XPdv2HkybJ;
+			return _isConnectionPreviewMode;
 		}
 		set
 		{
 			// The middle section is updated before the new value is stored and the change is
 			// raised.
-			if (XPdv2HkybJ != value)
+			if (_isConnectionPreviewMode != value)
 			{
 				OwnerWindow?.UpdateMiddle();
 			}
-			this.RaiseAndSetIfChanged(ref XPdv2HkybJ, value, "IsConnectionPreviewMode");
+			this.RaiseAndSetIfChanged(ref _isConnectionPreviewMode, value, "IsConnectionPreviewMode");
 		}
 	}
 
@@ -839,11 +839,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return GhJvntJvbw;
+			return _processedCount;
 		}
 		set
 		{
-			GhJvntJvbw = value;
+			_processedCount = value;
 		}
 	}
 
@@ -851,11 +851,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return rjPvDfuiQW;
+			return _prevBuildTime;
 		}
 		set
 		{
-			rjPvDfuiQW = value;
+			_prevBuildTime = value;
 		}
 	}
 
@@ -863,11 +863,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return VvSvW2ukWQ;
+			return _clustersAreaWidth;
 		}
 		set
 		{
-			VvSvW2ukWQ = value;
+			_clustersAreaWidth = value;
 		}
 	}
 
@@ -875,11 +875,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return XpZvgMKXLC;
+			return _clustersAreaPosition;
 		}
 		set
 		{
-			XpZvgMKXLC = value;
+			_clustersAreaPosition = value;
 		}
 	}
 
@@ -887,11 +887,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return gwvvuUIw1T;
+			return _quotesAreaWidth;
 		}
 		set
 		{
-			gwvvuUIw1T = value;
+			_quotesAreaWidth = value;
 		}
 	}
 
@@ -899,11 +899,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return IZ0vzDvInQ;
+			return _dealsAreaWidth;
 		}
 		set
 		{
-			IZ0vzDvInQ = value;
+			_dealsAreaWidth = value;
 		}
 	}
 
@@ -911,11 +911,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return srGh6FfxhJ;
+			return _fontSize;
 		}
 		set
 		{
-			srGh6FfxhJ = value;
+			_fontSize = value;
 		}
 	}
 
@@ -923,11 +923,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return t2hh92j8OK;
+			return _isClustersAreaExpanded;
 		}
 		set
 		{
-			t2hh92j8OK = value;
+			_isClustersAreaExpanded = value;
 		}
 	}
 
@@ -935,11 +935,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return Pq6hllbMmI;
+			return _isDealsAreaExpanded;
 		}
 		set
 		{
-			Pq6hllbMmI = value;
+			_isDealsAreaExpanded = value;
 		}
 	}
 
@@ -947,11 +947,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return gGNhRKWbCk;
+			return _isScaleChanged;
 		}
 		set
 		{
-			gGNhRKWbCk = value;
+			_isScaleChanged = value;
 		}
 	}
 
@@ -959,11 +959,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return y0VhsRbKlQ;
+			return _currentPriceY;
 		}
 		private set
 		{
-			y0VhsRbKlQ = value;
+			_currentPriceY = value;
 		}
 	}
 
@@ -991,17 +991,17 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 		}
 	}
 
-	internal object OrderBookSyncRoot => T2Sh71MjeY;
+	internal object OrderBookSyncRoot => _orderBookSyncRoot;
 
 	internal long BestBid
 	{
 		get
 		{
-			return DHdhIYDwlP;
+			return _bestBid;
 		}
 		private set
 		{
-			DHdhIYDwlP = value;
+			_bestBid = value;
 		}
 	}
 
@@ -1009,11 +1009,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return cY7hihDw8n;
+			return _bestAsk;
 		}
 		private set
 		{
-			cY7hihDw8n = value;
+			_bestAsk = value;
 		}
 	}
 
@@ -1043,11 +1043,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return SwXh1haayK;
+			return _worstBid;
 		}
 		private set
 		{
-			SwXh1haayK = value;
+			_worstBid = value;
 		}
 	}
 
@@ -1055,11 +1055,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return ryth0SWSBV;
+			return _worstAsk;
 		}
 		private set
 		{
-			ryth0SWSBV = value;
+			_worstAsk = value;
 		}
 	}
 
@@ -1067,11 +1067,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return PwrhHKMfXD;
+			return _renderScaleAccuracy;
 		}
 		private set
 		{
-			PwrhHKMfXD = value;
+			_renderScaleAccuracy = value;
 		}
 	}
 
@@ -1079,11 +1079,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return AwPh3xep1A;
+			return _majorGridPrices;
 		}
 		private set
 		{
-			AwPh3xep1A = value;
+			_majorGridPrices = value;
 		}
 	}
 
@@ -1091,11 +1091,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return mS0hAFnL9W;
+			return _minorGridPrices;
 		}
 		private set
 		{
-			mS0hAFnL9W = value;
+			_minorGridPrices = value;
 		}
 	}
 
@@ -1103,15 +1103,15 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return EayhEpCPpo;
+			return _isRangeRulerModeEnabled;
 		}
 		set
 		{
 			// The quotes refresh and background update run only on a real change, since each one
 			// redraws.
-			if (EayhEpCPpo != value)
+			if (_isRangeRulerModeEnabled != value)
 			{
-				EayhEpCPpo = value;
+				_isRangeRulerModeEnabled = value;
 				ProgramCore.BusService.SendMessage(this, this, new RefreshQuotesMessage(true));
 				OwnerWindow?.UpdateBackground();
 			}
@@ -1122,19 +1122,19 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return Cm1hTEasbZ;
+			return _changePercent;
 		}
 		set
 		{
-			decimal? num = Cm1hTEasbZ;
+			decimal? num = _changePercent;
 			decimal? num2 = value;
 			// Nullable equality: null and zero differ here because HasValue is compared as well.
 			if (num.GetValueOrDefault() == num2.GetValueOrDefault() && num.HasValue == num2.HasValue)
 			{
 				return;
 			}
-			decimal? obj = Cm1hTEasbZ;
-			Cm1hTEasbZ = value;
+			decimal? obj = _changePercent;
+			_changePercent = value;
 			// Listeners are told only when the shown value differs, so small changes that display
 			// the same are not raised, though the stored value still changes.
 			if (!ChangePercentUtility.IsShownEqual(obj, value))
@@ -1154,15 +1154,15 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return sjuhNPAR3d;
+			return _priceStepValue;
 		}
 		set
 		{
-			decimal? obj = sjuhNPAR3d;
+			decimal? obj = _priceStepValue;
 			decimal? num = value;
 			if (!(obj.GetValueOrDefault() == num.GetValueOrDefault() && obj.HasValue == num.HasValue))
 			{
-				sjuhNPAR3d = value;
+				_priceStepValue = value;
 				this.RaisePropertyChanged("PriceStepValue");
 			}
 		}
@@ -1172,13 +1172,13 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return b65heqDH1C;
+			return _symbolsSelectorIsOpen;
 		}
 		set
 		{
-			if (b65heqDH1C != value)
+			if (_symbolsSelectorIsOpen != value)
 			{
-				b65heqDH1C = value;
+				_symbolsSelectorIsOpen = value;
 				this.RaisePropertyChanged("SymbolsSelectorIsOpen");
 			}
 		}
@@ -1188,11 +1188,11 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 	{
 		get
 		{
-			return pYVhS6qW7F;
+			return _changePercentBrush;
 		}
 		set
 		{
-			this.RaiseAndSetIfChanged(ref pYVhS6qW7F, value, "ChangePercentBrush");
+			this.RaiseAndSetIfChanged(ref _changePercentBrush, value, "ChangePercentBrush");
 		}
 	}
 
@@ -1202,16 +1202,16 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 		{
 			// Built on first read from the render settings; setting null makes the next read
 			// rebuild it.
-			if (EJ3hcGbpBH == null)
+			if (_alertsTabBackground == null)
 			{
-				EJ3hcGbpBH = new SolidColorBrush(RenderSettings.AlertsTabBackground, 1.0);
+				_alertsTabBackground = new SolidColorBrush(RenderSettings.AlertsTabBackground, 1.0);
 			}
-			return EJ3hcGbpBH;
+			return _alertsTabBackground;
 		}
 		[param: AllowNull]
 		private set
 		{
-			EJ3hcGbpBH = value;
+			_alertsTabBackground = value;
 		}
 	}
 
@@ -1222,7 +1222,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 			if (ProgramCore.ConfigManager.DOM.ShowPriceChangesInTab)
 			{
 				// Tab price changes need both the global option and this window's own flag.
-				return jd98SVNvwP;
+				return _isSubscribed;
 			}
 			return false;
 		}

@@ -5,22 +5,19 @@ namespace TradeApp.ViewModels.Docking.Documents;
 /// <summary>The ladder's visible rows: the window around the middle price, and the read copies the renderer takes.</summary>
 internal sealed partial class DomViewModel
 {
-    /// <summary>The published read model while nothing has been built for the current symbol.</summary>
-    private static readonly VisibleQuotes PAZdzkwHWB = new();
-
     /// <summary>Rotating read copies; the one the renderer holds is never overwritten by the next publish.</summary>
-    private readonly VisibleQuotes?[] sL28uGaeID = new VisibleQuotes?[3];
+    private readonly VisibleQuotes?[] _quotesReadCopies = new VisibleQuotes?[3];
 
     /// <summary>The working rows of another symbol are dropped, so the not-ready screen shows none of them.</summary>
     private void SyncReadySnapshotState()
     {
-        using (f5N8ZEiBew.EnterScope())
+        using (_workingQuotesLock.EnterScope())
         {
-            if (NTS8PwqAI3.Symbol != null && !ReferenceEquals(NTS8PwqAI3.Symbol, Symbol))
+            if (_workingQuotes.Symbol != null && !ReferenceEquals(_workingQuotes.Symbol, Symbol))
             {
-                NTS8PwqAI3.Clear();
-                NTS8PwqAI3.Symbol = null;
-                S7ZM6gRgxa = true;
+                _workingQuotes.Clear();
+                _workingQuotes.Symbol = null;
+                _workingQuotesChanged = true;
             }
         }
     }
@@ -65,9 +62,9 @@ internal sealed partial class DomViewModel
         var middlePrice = MiddlePrice;
         var scalePrice = RenderScalePrice;
 
-        zkg8JcMEBv = middlePrice;
-        fvs82cqPAk = scalePrice;
-        YQN8nv3LZT = count;
+        _laidOutMiddlePrice = middlePrice;
+        _laidOutScalePrice = scalePrice;
+        _laidOutRowCount = count;
 
         var visibleQuotes = new VisibleQuotes(count * 2);
         lock (OrderBookSyncRoot)
@@ -87,14 +84,14 @@ internal sealed partial class DomViewModel
 
         visibleQuotes.AuctionMode = AuctionMode;
         visibleQuotes.AuctionPrice = GetAuctionPrice(scalePrice);
-        visibleQuotes.Symbol = TeO8Wv4OpF;
-        visibleQuotes.RenderScalePrice = I5H8TJGWeU;
-        visibleQuotes.OrderBookGeneration = Volatile.Read(ref h5V8gn5QfB);
+        visibleQuotes.Symbol = _mergedSymbol;
+        visibleQuotes.RenderScalePrice = _mergedScalePrice;
+        visibleQuotes.OrderBookGeneration = Volatile.Read(ref _visibleQuotesGeneration);
 
-        using (f5N8ZEiBew.EnterScope())
+        using (_workingQuotesLock.EnterScope())
         {
-            NTS8PwqAI3 = visibleQuotes;
-            S7ZM6gRgxa = true;
+            _workingQuotes = visibleQuotes;
+            _workingQuotesChanged = true;
         }
     }
 
@@ -114,5 +111,5 @@ internal sealed partial class DomViewModel
     }
 
     /// <summary>The rows for this frame: the last published copy of the working rows.</summary>
-    private VisibleQuotes GetVisibleQuotes() => GetReadySnapshot() ?? PAZdzkwHWB;
+    private VisibleQuotes GetVisibleQuotes() => GetReadySnapshot() ?? EmptyVisibleQuotes;
 }

@@ -33,7 +33,7 @@ internal sealed partial class DomViewModel
     private void OnRenderActiveChanged() => UpdateBackground();
 
     /// <summary>The volume buttons are recalculated on the next draw (accuracy, grid or volume display changed).</summary>
-    private void NeedUpdateVolumes() => g708UwwfdF = false;
+    private void NeedUpdateVolumes() => _volumeItemsRecalculated = false;
 
     /// <summary>The deal labels are measured and drawn again with the settings just changed.</summary>
     private void NeedUpdateDealsElementsTooltips() => RequestRenderOnUpdateSettings();

@@ -24,8 +24,7 @@ namespace TradeApp.ViewModels.Docking.Documents;
 
 /// <summary>
 /// State the pieces of the DOM view model read and write that none of them declares: the backing
-/// fields of their properties and the fields their methods share. The obfuscated pieces keep their
-/// names; where a readable field already holds the same value, the obfuscated name refers to it.
+/// fields of their properties and the fields their methods share.
 /// </summary>
 internal sealed partial class DomViewModel
 {
@@ -93,79 +92,79 @@ internal sealed partial class DomViewModel
     private List<int> _visibleAskRows;
     private List<int> _visibleBidRows;
 
-    // The obfuscated pieces' state, under the names they use.
-    private string? Ak0vpRkYVB;
-    private string AkgvExBknh;
-    private List<long> AwPh3xep1A = [];
-    private SKTypeface CK5vLlbRla;
-    private decimal? Cm1hTEasbZ;
-    private long DHdhIYDwlP;
-    private string DyQvAI6YDH;
-    private bool E3qv0rT4rT;
-    private bool E4HvMaacwa;
-    private bool EayhEpCPpo;
-    private bool FasvdQdak7;
-    private bool FffvC0RDdX;
-    private DOMUserConfig FotvHtYb57;
-    private bool GTSvjoOUB8;
-    private List<int>? GhJvntJvbw = [];
-    private bool IFfvwm2iaT;
-    private decimal IZ0vzDvInQ;
-    private IExchangeUserConnection? JccMugottg;
-    private string? JlOvk1Y3Ld;
-    private SKTypeface KI6vVLp7Qv;
-    private string KUsv3LyGIM;
-    private bool MPBvIC4syJ;
-    private static int N57vXYSZOs;
-    private int NeOvlhXePj;
-    private string? OAivFtkwD5;
-    private SymbolsSelectorViewModel? PNyvih1EyD;
-    private string PaavvB6bC2;
-    private bool Pq6hllbMmI;
-    private byte PwrhHKMfXD;
-    private bool Q8RvxSa9tv;
-    private int RZtvaVTCAu;
-    private string SK1v9aMCKO;
-    private string? SKQvNNUGqr = string.Empty;
-    private static VisualSettings SRjvqHxYr8;
-    private bool SW8v1ZuH8T;
-    private long SwXh1haayK;
-    private bool UJCvJbynZl;
-    private TimeFrame UOlv6Vh5DG;
-    private bool VCfvss5Jnk;
+    // The backing fields of the properties in DomViewModel.Properties.cs.
+    private string? _normalTypeFaceFamilyName;
+    private string _tabQuoteAssetTitle;
+    private List<long> _majorGridPrices = [];
+    private SKTypeface _robotoBoldTypeFace;
+    private decimal? _changePercent;
+    private long _bestBid;
+    private string _tabBaseAssetTitle;
+    private bool _isVolumeEditing;
+    private bool _isPreviewMode;
+    private bool _isRangeRulerModeEnabled;
+    private bool _isOrderbookStarted;
+    private bool _awaitClear;
+    private DOMUserConfig _userSettings;
+    private bool _isPriceLevelChanged;
+    private List<int>? _processedCount = [];
+    private bool _showFPS;
+    private decimal _dealsAreaWidth;
+    private IExchangeUserConnection? _activeConnection;
+    private string? _controlButtonTypeFaceFamilyName;
+    private SKTypeface _controlButtonTypeFace;
+    private string _tabTitle;
+    private bool _needUpdatePosition;
+    private static int _count;
+    private int _maxClustersCount;
+    private string? _robotoBoldTypeFaceFamilyName;
+    private SymbolsSelectorViewModel? _symbolsSelectorViewModel;
+    private string _previewModeTitle;
+    private bool _isDealsAreaExpanded;
+    private byte _renderScaleAccuracy;
+    private bool _isPreTradingMode;
+    private int _densityLifetimeRenderVersion;
+    private string _timeFrameStr;
+    private string? _linkedSenderID = string.Empty;
+    private static VisualSettings _defaultSettings;
+    private bool _isHotkeysBlocked;
+    private long _worstBid;
+    private bool _isLeverageEnabled;
+    private TimeFrame _timeFrame;
+    private bool _needRebuildClusters;
     // The clusters panel's width in percent; -1 until its first split (ClusterDealsArea).
-    private decimal VvSvW2ukWQ = -1;
-    private bool Vvsvbb3BRb;
-    private bool W4svQLCyaO;
-    private bool WhtvKnh25M;
-    private static bool Wvovt8w8TT;
-    private bool XPdv2HkybJ;
-    private long XpZvgMKXLC;
-    private SKTypeface Y6JvyLmBCw;
-    private bool ajvvYvGPqO;
-    private bool b65heqDH1C;
-    private static bool bZ8v52Eb1W;
-    private SKTypeface cw4vrK2UIy;
-    private bool e2GvUBel8Q;
-    private static AvaloniaList<VisualSettings> ftHv4VXHkC = [];
-    private decimal gwvvuUIw1T;
-    private int jedvRFOtLc;
-    private bool jjYvf2EaHo;
-    private List<long> mS0hAFnL9W = [];
-    private SolidColorBrush? pYVhS6qW7F;
-    private bool puZvZU2GFx;
-    private bool qMXvPN9KFJ;
-    private string r8lvT14sQ3;
-    private List<int>? rjPvDfuiQW = [];
-    private long ryth0SWSBV;
-    private decimal? sjuhNPAR3d;
-    private int srGh6FfxhJ;
-    private bool t2hh92j8OK;
-    private bool tV4vmbvuew;
-    private static bool wT4vOscfpE;
-    private int wvlvoIdMeE;
-    private int y0VhsRbKlQ;
-    private string? ypQvGZHFYO;
+    private decimal _clustersAreaWidth = -1;
+    private bool _isRenderOnUpdateSettingsRequested;
+    private bool _showHorizontalHeader;
+    private bool _needUpdateDealsElements;
+    private static bool _isSignalLevelsProcessing;
+    private bool _isConnectionPreviewMode;
+    private long _clustersAreaPosition;
+    private SKTypeface _semiBoldTypeFace;
+    private bool _needFullRefresh;
+    private bool _symbolsSelectorIsOpen;
+    private static bool _isBlockedDoubleClick;
+    private SKTypeface _normalTypeFace;
+    private bool _isSnapshotProcessed;
+    private static AvaloniaList<VisualSettings> _userThemes = [];
+    private decimal _quotesAreaWidth;
+    private int _maxDealsCount;
+    private bool _isDensityLifetimeVisible;
+    private List<long> _minorGridPrices = [];
+    private SolidColorBrush? _changePercentBrush;
+    private bool _needRebuildDeals;
+    private bool _isLeverageVisible;
+    private string _symbolTypeTitle;
+    private List<int>? _prevBuildTime = [];
+    private long _worstAsk;
+    private decimal? _priceStepValue;
+    private int _fontSize;
+    private bool _isClustersAreaExpanded;
+    private bool _showVerticalHeader;
+    private static bool _isLevelsProcessing;
+    private int _mobileNotificationIconSize;
+    private int _currentPriceY;
+    private string? _semiBoldTypeFaceFamilyName;
 
 
     // State whose type its uses give.
@@ -195,7 +194,6 @@ internal sealed partial class DomViewModel
     private ConcurrentDictionary<(SKColor, float, bool), SKPaint> _fillPaintCache;
     private ConcurrentDictionary<(SKColor, float, float, bool, int), SKPaint> _strokePaintCache;
     private ConcurrentDictionary<(SKColor, float, string, int, SKFontStyleSlant), SKPaint> _textPaintCache;
-    private bool _isSubscribed => jd98SVNvwP;
     private bool _oldConnectionStatus;
     private bool _symbolVolumesSetUp;
     private bool _ticksSuspended;
@@ -211,72 +209,72 @@ internal sealed partial class DomViewModel
     private Symbol? _symbolChangeInProgress;
 
 
-    // The obfuscated pieces' state whose type its uses give.
-    private bool A3hM7cGLhh;
-    private bool H2Q8clkDOv;
-    private bool HAt8aiMxju;
-    private bool Irj8AQQIlJ;
-    private bool LClM0KSJHa;
-    private bool MFn8oJknsW;
-    private bool NSd848v4mC;
-    private bool S7ZM6gRgxa;
-    private bool RYIvhgxSqP;
-    private long IFuMOBbYdL;
-    private Guid eMe8fbcDaX;
-    private Symbol? Vtt8ERmKD0;
-    private CancellationTokenSource? f6kMHGvcWM;
-    private readonly HashSet<long> QYLMq4npwV = new();
-    private bool dLBMIT2O3p;
-    private bool g708UwwfdF;
-    private bool jPq8HC1MEZ;
-    private bool jd98SVNvwP;
-    private bool jp78qQnxW4;
-    private bool uo08B9PC0L;
-    private readonly object Bne87uQWAd = new();
-    private readonly object S8M8RXLWG9 = new();
-    private readonly object T2Sh71MjeY = new();
-    private readonly Lock Ebu8sUZNuB = new();
-    private readonly Lock f5N8ZEiBew = new();
-    private CancellationTokenSource? FOn81EfuvH;
-    private CancellationTokenSource? MN580rfBI6;
-    private CancellationTokenSource? MfXMe4KvTx;
-    private CancellationTokenSource? ROuM3AG2KZ;
-    private SolidColorBrush? EJ3hcGbpBH;
-    private SolidColorBrush wMOMz23ceO;
-    private string? GYh8XdIqfc;
-    private long I5H8TJGWeU;
-    private long fvs82cqPAk;
-    private long XCf8NmolIC;
-    private long zkg8JcMEBv;
-    private long yv585Xngfw;
-    private long h5V8gn5QfB;
-    private long K8HMXvMUa3;
-    private int L2Y8QU0NlU;
-    private int ObqM9hHPtb;
-    private int kQHMsq75TC;
-    private int mW6MRbDrFa;
-    private int vE4MKN5aHQ;
-    private int z3LMlcQky7;
-    private int YQN8nv3LZT;
-    private int RCF8zagTxV;
-    private VisibleQuotes NTS8PwqAI3 = new();
-    private VisibleQuotes? SEq8DpWQOw;
-    private Symbol? TeO8Wv4OpF;
-    private Symbol? w7483uAC8x;
-    private decimal? VhP8ennv5X;
-    private decimal? yu4MN5ovet;
-    private Guid xrJ8O0s4N0;
+    // More state whose type its uses give.
+    private bool _settingsAppliedWithEmptyBook;
+    private bool _isWatchlistSubscribed;
+    private bool _isDisposed;
+    private bool _hasPendingAggregatedDeal;
+    private bool _hotkeysDisabledByPopup;
+    private bool _scalePercentRestorePending;
+    private bool _isOrderBookOutdated;
+    private bool _workingQuotesChanged;
+    private bool _renderActive;
+    private long _visibilityVersion;
+    private Guid _savedConnectionId;
+    private Symbol? _subscribedSymbol;
+    private CancellationTokenSource? _leverageRequestCancellation;
+    private readonly HashSet<long> _changedQuotePrices = new();
+    private bool _forceSettingsReapply;
+    private bool _volumeItemsRecalculated;
+    private bool _hasPendingOrderBookUpdates;
+    private bool _isSubscribed;
+    private bool _watchlistWithPremium;
+    private bool _watchlistWithTrades;
+    private readonly object _symbolEventsGenerationLock = new();
+    private readonly object _visibleQuotesLock = new();
+    private readonly object _orderBookSyncRoot = new();
+    private readonly Lock _gridPricesLock = new();
+    private readonly Lock _workingQuotesLock = new();
+    private CancellationTokenSource? _unassignedCancellationA;
+    private CancellationTokenSource? _unassignedCancellationB;
+    private CancellationTokenSource? _densityLifetimeHideCancellation;
+    private CancellationTokenSource? _symbolEventsCancellation;
+    private SolidColorBrush? _alertsTabBackground;
+    private SolidColorBrush _connectionColor;
+    private string? _auditActionName;
+    private long _mergedScalePrice;
+    private long _laidOutScalePrice;
+    private long _scrollStartPrice;
+    private long _laidOutMiddlePrice;
+    private long _lastUpdateId;
+    private long _visibleQuotesGeneration;
+    private long _visibilityPrice;
+    private int _priceLevelFlushPosted;
+    private int _priceDigitWidth;
+    private int _volumeDigitWidth;
+    private int _priceSeparatorWidth;
+    private int _volumeSeparatorWidth;
+    private int _boldPriceDigitWidth;
+    private int _laidOutRowCount;
+    private int _quotesReadCopyIndex;
+    private VisibleQuotes _workingQuotes = new();
+    private VisibleQuotes? _publishedQuotes;
+    private Symbol? _mergedSymbol;
+    private Symbol? _dealFeedSymbol;
+    private decimal? _propFreeBuyingPower;
+    private decimal? _currentLeverage;
+    private Guid _auditActionId;
     private long _lastUpdateTicks;
     private decimal? _purchasingPower;
-    private decimal? sb4McQnRF6;
+    private decimal? _totalPurchasingPower;
 
-    private string WA1hmXyjSG = string.Empty;
+    private string _currentLeverageStr = string.Empty;
     // VisibleLimitsOrders: limit orders show (and can be dragged) until VisibleOfLimitsCommand hides them.
-    private bool NUshwAM7QH = true;
-    private string GEQhrmbGKe = string.Empty;
-    private bool zwJhBlcUES;
-    private SvgImage? GfchqMej66;
-    private double RAZ8lTSh5t = 1d;
+    private bool _visibleLimitsOrders = true;
+    private string _currentMaxPSStr = string.Empty;
+    private bool _isBraroroConnection;
+    private SvgImage? _exchangeIcon;
+    private double _scaleFactor = 1d;
 
 
     // The settings last applied to the view; a difference triggers a rebuild once.
@@ -295,31 +293,10 @@ internal sealed partial class DomViewModel
     private object? _pasteTarget;
     private string BackgroundString { get; set; } = string.Empty;
     private Order? _blockedPositionClosingOrder;
-    private bool OfsMiMDyUZ;
-    private long HRRMAduOJl;
+    private bool _updateVolumesOnSettingsApply;
+    private long _symbolEventsGeneration;
     private bool WasScalePercentScrolled;
-
-    // The dispose flag under its readable name.
-    private bool IsDisposed => HAt8aiMxju;
 
     // A connection that is up, for picking the active one.
     private static bool IsConnected(IExchangeUserConnection connection) => connection.Status == Braroro.Enums.ExchangeStatus.Connected;
-
-    // Obfuscated names of state a readable field already holds.
-    private ref CancellationTokenSource? cancellationTokenSource => ref _messagesCancellation;
-    private ref Dictionary<int, VisualOrder> YMZv8vXYJ1 => ref _visualOrders;
-    private ConcurrentDictionary<(SKColor, float, float, bool, int), SKPaint> KcgveGSMjr => _strokePaintCache;
-    private ref bool PositionChanged => ref _positionsChanged;
-    private List<Order> _ordersProcessed => _orders;
-    private ref DealsSettings Ujav7bNkx9 => ref _dealsSettings;
-    private ref bool gGNhRKWbCk => ref _isScaleChanged;
-    private ref long cY7hihDw8n => ref _bestAsk;    private LargePrintNotificationScheduler LPN8IPUjm9 => _largePrintScheduler;
-    private Dictionary<AppNotification, int> XqL86uTsqk => _notificationCounters;
-    private ConcurrentDictionary<(SKColor, float, bool), SKPaint> kkLvcnv9GB => _fillPaintCache;
-    private ConcurrentDictionary<(SKColor, float, string, int, SKFontStyleSlant), SKPaint> vrfvSNbNUk => _textPaintCache;
-    private ConcurrentDictionary<long, SKPaint> f5yvBC5TVm => _colorPaintCache;
-    private List<SKPoint> mYZ8KnhbGO => _points;
-    private ref SKPoint[] q2g8ipstZc => ref _pathPointsBuffer;
-    private ref SymbolLayout vBF8tgj1UD => ref _lastSymbolLayout;
-    private ref DOMTab gIEM1djZ8Z => ref _owner;
 }

@@ -87,23 +87,23 @@ namespace TradeApp.ViewModels.Docking.Documents
             // completed once, and then every tick is drawn on its own.
             if(!UserSettings.DealsConfig.AggregateDeals)
             {
-                if (Irj8AQQIlJ)
+                if (_hasPendingAggregatedDeal)
                 {
-                    LPN8IPUjm9.CompletePending();
-                    Irj8AQQIlJ = false;
+                    _largePrintScheduler.CompletePending();
+                    _hasPendingAggregatedDeal = false;
                 }
-                if(!HAt8aiMxju && Equals(tick.Symbol, Symbol))
+                if(!_isDisposed && Equals(tick.Symbol, Symbol))
                     DrawTick(tick, false);
                 return;
             }
 
             // Drawing happens under the feed's SyncRoot, so a pending aggregated element is not
             // changed while it is being completed or cancelled.
-            lock (LPN8IPUjm9.SyncRoot)
+            lock (_largePrintScheduler.SyncRoot)
             {
-                if(!HAt8aiMxju && Equals(tick.Symbol, Symbol))
+                if(!_isDisposed && Equals(tick.Symbol, Symbol))
                 {
-                    Irj8AQQIlJ = true;
+                    _hasPendingAggregatedDeal = true;
                     DrawTick(tick, true);
                 }
             }
@@ -115,11 +115,11 @@ namespace TradeApp.ViewModels.Docking.Documents
         /// </summary>
         private void ResetDealFeed()
         {
-            lock(LPN8IPUjm9.SyncRoot)
+            lock(_largePrintScheduler.SyncRoot)
             {
-                LPN8IPUjm9.Cancel();
+                _largePrintScheduler.Cancel();
                 DealElements.Clear();
-                w7483uAC8x = Symbol;
+                _dealFeedSymbol = Symbol;
                 
             }
         }
@@ -127,7 +127,7 @@ namespace TradeApp.ViewModels.Docking.Documents
         {
             // The check is by reference, so any change of Symbol instance wipes deals left over
             // from the previous instrument before the new tick is drawn.
-            if (!ReferenceEquals(w7483uAC8x, Symbol))
+            if (!ReferenceEquals(_dealFeedSymbol, Symbol))
             {
                 ResetDealFeed();
             }
@@ -222,7 +222,7 @@ namespace TradeApp.ViewModels.Docking.Documents
             {
                 // The timer lets the aggregated element be finalised after the range expires even
                 // if no further tick arrives.
-                LPN8IPUjm9.Update(deal, Symbol, aggregate: true,UserSettings.DealsConfig.AggregateDealsRangeInTicks);
+                _largePrintScheduler.Update(deal, Symbol, aggregate: true,UserSettings.DealsConfig.AggregateDealsRangeInTicks);
             }
         }
         private void OnDealElementsSettingsChanged(long minQuantity, long maxQuantity)
@@ -252,14 +252,14 @@ namespace TradeApp.ViewModels.Docking.Documents
 
         private void OnPriceLevelChanged()
         {
-            if (HAt8aiMxju)
+            if (_isDisposed)
                 return;
             // When called off the UI thread, only the call that flips the flag from 0 to 1 posts a
             // flush. Later calls are dropped while the flag stays 1, so a burst of level events
             // produces one UI refresh.
             if (!Dispatcher.UIThread.CheckAccess())
             {
-                if (Interlocked.Exchange(ref L2Y8QU0NlU, 1) == 0)
+                if (Interlocked.Exchange(ref _priceLevelFlushPosted, 1) == 0)
                 {
                     Dispatcher.UIThread.Post(FlushPriceLevelChanged);
                 }
@@ -289,7 +289,7 @@ namespace TradeApp.ViewModels.Docking.Documents
                 return;
             
             IsTabAlerted = true;
-            gIEM1djZ8Z?.SetAlertedState(priceLevels);
+            _owner?.SetAlertedState(priceLevels);
             DockFactory.FindOwner<TabDocumentViewModel>(this)?.SetAlertedState();
         }
         
@@ -324,7 +324,7 @@ namespace TradeApp.ViewModels.Docking.Documents
         {
             // The flag guards against subscribing twice. It is cleared only in OnSymbolRemoved, so
             // a new symbol needs a remove first.
-            if (symbol == null || jd98SVNvwP)
+            if (symbol == null || _isSubscribed)
                 return;
 
             NeedRebuildClustes = true;
@@ -334,7 +334,7 @@ namespace TradeApp.ViewModels.Docking.Documents
             PriceStepValue = null;
             
             // A combined order book gets its own helper instance, and any other book gets none.
-            yFYMBUv2ng = symbol.OrderBook.IsCombined ? new OrderBookPriceSet() : null;
+            _visibleBestPrices = symbol.OrderBook.IsCombined ? new OrderBookPriceSet() : null;
             
             OnDealElementsSettingsChanged(symbol.GetLongQuantity(symbol.StepSize), 1);
             SetSizes((int)(QuoteElementHeight * 1.5), 100);
@@ -344,19 +344,19 @@ namespace TradeApp.ViewModels.Docking.Documents
             // The subscription is made before the flag is set. The watchlist state is reset before
             // SubscribeToWatchlist, which subscribes only when it sees no active watchlist.
             symbol.CombinedSubscribeAsync(new SubscriptionParams(SubscriptionType.OrderBook | SubscriptionType.Trades, depthInfo), OwnerWindow == null );
-            jd98SVNvwP = true;
-            Vtt8ERmKD0 = symbol;
-            H2Q8clkDOv = false;
-            uo08B9PC0L = false;
-            jp78qQnxW4 = false;
+            _isSubscribed = true;
+            _subscribedSymbol = symbol;
+            _isWatchlistSubscribed = false;
+            _watchlistWithTrades = false;
+            _watchlistWithPremium = false;
             SubscribeToWatchlist(symbol);
             
             
             this.RaisePropertyChanged(nameof(ShowPriceChangesInTab));
-            qn989eNDsQ.Clear();
-            yv585Xngfw = 0;
-            K8HMXvMUa3 = 0;
-            IFuMOBbYdL = 0;
+            _pendingOrderBookUpdates.Clear();
+            _lastUpdateId = 0;
+            _visibilityPrice = 0;
+            _visibilityVersion = 0;
             IsOrderbookStarted = false;
 
             // An already animating alert on the new symbol is shown on the tab straight away.
@@ -364,12 +364,12 @@ namespace TradeApp.ViewModels.Docking.Documents
             if (symbol.PriceLevels.IsAnimated)
             {
                 IsTabAlerted = true;
-                gIEM1djZ8Z?.SetAlertedState(symbol.PriceLevels);
+                _owner?.SetAlertedState(symbol.PriceLevels);
             }
             else
             {
                 IsTabAlerted = false;
-                gIEM1djZ8Z?.ResetAlertedState();
+                _owner?.ResetAlertedState();
             }
 
             UpdateBackground();
@@ -377,21 +377,21 @@ namespace TradeApp.ViewModels.Docking.Documents
 
         private void OnSettingsChanged()
         {
-            if (HAt8aiMxju)
+            if (_isDisposed)
                 return;
 
             var symbol = Symbol;
             // Unless forced by the flag, settings are reapplied only while the order book is
             // processing or when no symbol is set.
-            if (symbol is { OrderBook.IsProcessing: false } && !dLBMIT2O3p)
+            if (symbol is { OrderBook.IsProcessing: false } && !_forceSettingsReapply)
                 return;
                 
-            dLBMIT2O3p = false;
+            _forceSettingsReapply = false;
             
 
-            if (vBF8tgj1UD is null)
+            if (_lastSymbolLayout is null)
             {
-                A3hM7cGLhh = symbol is { OrderBook.BestAsk: 0 };
+                _settingsAppliedWithEmptyBook = symbol is { OrderBook.BestAsk: 0 };
                 
                 var settings = DOMUserConfig.GetSettings(symbol, this);
                 // The settings are cloned per symbol, keyed by the symbol's hash code, so edits in
@@ -400,9 +400,9 @@ namespace TradeApp.ViewModels.Docking.Documents
 
                 EnsureGlobalVolumeSettingsAreApplied();
 
-                if (OfsMiMDyUZ)
+                if (_updateVolumesOnSettingsApply)
                 {
-                    OfsMiMDyUZ = false;
+                    _updateVolumesOnSettingsApply = false;
                     UpdateVolumes();
                 }
                 
@@ -411,8 +411,8 @@ namespace TradeApp.ViewModels.Docking.Documents
             }
             else
             {
-                vBF8tgj1UD = null;
-                eMe8fbcDaX = Guid.Empty;
+                _lastSymbolLayout = null;
+                _savedConnectionId = Guid.Empty;
             }
 
             if (symbol is not null)
@@ -424,11 +424,11 @@ namespace TradeApp.ViewModels.Docking.Documents
         private void OnSymbolRemoved(Symbol? symbol)
         {
             // This is cleared before the guard, so it is reset even when nothing was subscribed.
-            Vtt8ERmKD0 = null;
+            _subscribedSymbol = null;
             
             // Unsubscribing is skipped unless SubscribeMarketData completed its subscription, which
             // keeps subscribe and unsubscribe calls paired.
-            if (!jd98SVNvwP)
+            if (!_isSubscribed)
                 return;
 
             if (symbol != null)
@@ -439,26 +439,26 @@ namespace TradeApp.ViewModels.Docking.Documents
                 symbol.CombinedUnsubscribeAsync(new SubscriptionParams(SubscriptionType.OrderBook | SubscriptionType.Trades, depthInfo ));
                 
                 
-                if (H2Q8clkDOv)
+                if (_isWatchlistSubscribed)
                 {
                     // The recorded trade and premium flags are passed, so exactly what was
                     // subscribed is removed.
-                    symbol.Owner.UnsubscribeWatchlist([symbol], uo08B9PC0L, jp78qQnxW4);
-                    H2Q8clkDOv = false;
-                    uo08B9PC0L = false;
-                    jp78qQnxW4 = false;
+                    symbol.Owner.UnsubscribeWatchlist([symbol], _watchlistWithTrades, _watchlistWithPremium);
+                    _isWatchlistSubscribed = false;
+                    _watchlistWithTrades = false;
+                    _watchlistWithPremium = false;
                 }
             }
 
             NeedRebuildClustes = true;
             NeedRebuildDeals = true;
             NeedUpdatePosition = true;
-            jd98SVNvwP = false;
+            _isSubscribed = false;
             IsOrderbookStarted = false;
             AwaitClear = true;
             ChangePercent = null;
             PriceStepValue = null;
-            yFYMBUv2ng = null;
+            _visibleBestPrices = null;
             this.RaisePropertyChanged(nameof(ShowPriceChangesInTab));
             UpdatePriceChangesTabColor();
             UpdateBackground();
@@ -472,7 +472,7 @@ namespace TradeApp.ViewModels.Docking.Documents
 
         private void SubscribeToWatchlist(Symbol? symbol, bool forceResubscribe = false)
         {
-            if (symbol == null || !jd98SVNvwP)
+            if (symbol == null || !_isSubscribed)
                 return;
 
             var shouldUseTradesWatchlist = FundingInfoVisibility(symbol);
@@ -482,29 +482,29 @@ namespace TradeApp.ViewModels.Docking.Documents
             // A live watchlist is recreated when the needed trade or premium parts differ from the
             // subscribed ones, because the subscription's kind cannot be changed in place.
             var needResubscribe = forceResubscribe ||
-                                  (H2Q8clkDOv && 
-                                   (uo08B9PC0L != shouldUseTradesWatchlist ||
-                                    jp78qQnxW4 != shouldUsePremiumWatchlist));
+                                  (_isWatchlistSubscribed && 
+                                   (_watchlistWithTrades != shouldUseTradesWatchlist ||
+                                    _watchlistWithPremium != shouldUsePremiumWatchlist));
 
             if (needResubscribe || !shouldBeActive)
             {
-                if (H2Q8clkDOv)
+                if (_isWatchlistSubscribed)
                 {
-                    symbol.Owner.UnsubscribeWatchlist([symbol], uo08B9PC0L, jp78qQnxW4);
-                    H2Q8clkDOv = false;
-                    uo08B9PC0L = false;
-                    jp78qQnxW4 = false;
+                    symbol.Owner.UnsubscribeWatchlist([symbol], _watchlistWithTrades, _watchlistWithPremium);
+                    _isWatchlistSubscribed = false;
+                    _watchlistWithTrades = false;
+                    _watchlistWithPremium = false;
                 }
             }
 
             // The recorded flags always mirror the last SubscribeWatchlist call, so the
             // unsubscribe calls above can repeat them.
-            if (shouldBeActive && !H2Q8clkDOv)
+            if (shouldBeActive && !_isWatchlistSubscribed)
             {
                 symbol.Owner.SubscribeWatchlist([symbol], shouldUseTradesWatchlist, shouldUsePremiumWatchlist);
-                H2Q8clkDOv = true;
-                uo08B9PC0L = shouldUseTradesWatchlist;
-                jp78qQnxW4 = shouldUsePremiumWatchlist;
+                _isWatchlistSubscribed = true;
+                _watchlistWithTrades = shouldUseTradesWatchlist;
+                _watchlistWithPremium = shouldUsePremiumWatchlist;
             }
         }
 
@@ -525,22 +525,22 @@ namespace TradeApp.ViewModels.Docking.Documents
             if (!exchange.IsBraroro)
                 TradingCore.ExchangeStorage.GetBraroro(Symbol.Exchange).UserConnections.OnCollectionChanged -= ExchangeOnUserConnectionsUpdated;
 
-            if (f6kMHGvcWM != null)
+            if (_leverageRequestCancellation != null)
             {
-                f6kMHGvcWM.Cancel();
-                f6kMHGvcWM.Dispose();
+                _leverageRequestCancellation.Cancel();
+                _leverageRequestCancellation.Dispose();
             }
 
-            if (ROuM3AG2KZ != null)
+            if (_symbolEventsCancellation != null)
             {
                 // The counter is incremented under the lock before cancelling, so work tied to the
                 // old value can tell it has been superseded.
-                lock (Bne87uQWAd)
+                lock (_symbolEventsGenerationLock)
                 {
-                    HRRMAduOJl++;
+                    _symbolEventsGeneration++;
                 }
-                ROuM3AG2KZ.Cancel();
-                ROuM3AG2KZ.Dispose();
+                _symbolEventsCancellation.Cancel();
+                _symbolEventsCancellation.Dispose();
             }
         }
 
@@ -650,9 +650,9 @@ namespace TradeApp.ViewModels.Docking.Documents
             // The first connected account is preferred, then the exchange default.
             ActiveConnection = exchange.UserConnections.FirstOrDefault(IsConnected) ?? exchange.DefaultExchangeUserConnection;
 
-            if (vBF8tgj1UD != null)
+            if (_lastSymbolLayout != null)
             {
-                var hash = (int)vBF8tgj1UD.GetHashCode();
+                var hash = (int)_lastSymbolLayout.GetHashCode();
                 Symbol = exchange.SymbolStorage[hash];
             }
 
@@ -664,12 +664,12 @@ namespace TradeApp.ViewModels.Docking.Documents
         {
             // Ignored notifications are reference counted, and an entry is removed when its count
             // reaches 0. Removing an unknown notification changes nothing and refreshes no state.
-            if (!XqL86uTsqk.ContainsKey(notification)) 
+            if (!_notificationCounters.ContainsKey(notification)) 
                 return;
             
-            XqL86uTsqk[notification] -= 1; 
-            if(XqL86uTsqk[notification] == 0)
-                XqL86uTsqk.Remove(notification);
+            _notificationCounters[notification] -= 1; 
+            if(_notificationCounters[notification] == 0)
+                _notificationCounters.Remove(notification);
             
             UpdatePreviewMode();
             UpdateConnectionPreviewMode();
@@ -678,8 +678,8 @@ namespace TradeApp.ViewModels.Docking.Documents
         private void AddIgnoreNotification(AppException appException)
         {
             // TryAdd seeds the count at 0, so the first add sets it to 1 and repeats stack.
-            XqL86uTsqk.TryAdd(appException.Notification, 0);
-            XqL86uTsqk[appException.Notification] += 1;
+            _notificationCounters.TryAdd(appException.Notification, 0);
+            _notificationCounters[appException.Notification] += 1;
             
             UpdatePreviewMode();
             UpdateConnectionPreviewMode();

@@ -169,12 +169,12 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
         // Cancelling the previous token stops an earlier hide timer from clearing the overlay
         // early after the hotkey is pressed again; the old source is disposed before being
         // replaced so it is not leaked.
-        MfXMe4KvTx?.Cancel();
-        MfXMe4KvTx?.Dispose();
-        MfXMe4KvTx = new CancellationTokenSource();
+        _densityLifetimeHideCancellation?.Cancel();
+        _densityLifetimeHideCancellation?.Dispose();
+        _densityLifetimeHideCancellation = new CancellationTokenSource();
         // The hide task is not awaited, so the hotkey handler returns at once and the overlay is
         // cleared later by the delayed call.
-        _ = HideDensityLifetimeOverlayAfterDelay(MfXMe4KvTx.Token);
+        _ = HideDensityLifetimeOverlayAfterDelay(_densityLifetimeHideCancellation.Token);
         UpdateBackground();
     }
 

@@ -207,7 +207,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
     {
         // The quote font size scales FontSize by a factor and rounds down to whole points, so text
         // never exceeds the computed size.
-        RenderSettings.QuoteFontSize = (float)Math.Floor(RAZ8lTSh5t * FontSize);
+        RenderSettings.QuoteFontSize = (float)Math.Floor(_scaleFactor * FontSize);
 
         var fontDir = Path.Combine(FontsUtility.FontsDir, ProgramCore.ConfigManager.General.Font);
         var robotoFontDir = Path.Combine(FontsUtility.FontsDir, "Roboto");
@@ -265,17 +265,17 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
         // Digit widths are measured from "00" and halved, rounding up, to get a per-digit width. A
         // pair averages out per-glyph bearings that a single digit would carry.
         var worstWidthPrice = QuotePriceFontMeasure.MeasureText("00");
-        ObqM9hHPtb = (int)Math.Ceiling(worstWidthPrice / 2);
-        z3LMlcQky7 = (int)Math.Ceiling(QuoteBoldPriceFontMeasure.MeasureText("00") / 2);
+        _priceDigitWidth = (int)Math.Ceiling(worstWidthPrice / 2);
+        _boldPriceDigitWidth = (int)Math.Ceiling(QuoteBoldPriceFontMeasure.MeasureText("00") / 2);
         var worstWidthVolume = QuoteVolumeFontMeasure.MeasureText("00");
-        kQHMsq75TC = (int)Math.Ceiling(worstWidthVolume / 2);
+        _volumeDigitWidth = (int)Math.Ceiling(worstWidthVolume / 2);
 
         // The decimal separator width is "0.0" less "00", plus 2 pixels of padding, rounded to
         // even. Example: 21.4 minus 14.0 plus 2 is 9.4, which rounds to 9.
         var delimiterWidthPrice = QuotePriceFontMeasure.MeasureText("0.0");
-        mW6MRbDrFa = (int)Math.Round(delimiterWidthPrice - worstWidthPrice + 2, MidpointRounding.ToEven);
+        _priceSeparatorWidth = (int)Math.Round(delimiterWidthPrice - worstWidthPrice + 2, MidpointRounding.ToEven);
         var delimiterWidthVolume = QuoteVolumeFontMeasure.MeasureText("0.0");
-        vE4MKN5aHQ = (int)Math.Round(delimiterWidthVolume - worstWidthVolume + 2, MidpointRounding.ToEven);
+        _volumeSeparatorWidth = (int)Math.Round(delimiterWidthVolume - worstWidthVolume + 2, MidpointRounding.ToEven);
         // This runs after the paints are built because the sizes derive from QuoteElementHeight.
         // The next call then recomputes that height from the new font.
         SetSizes((int)(QuoteElementHeight * 1.5), 100);
@@ -348,7 +348,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
             nameof(TradeApp.Models.Configuration.App.DOMConfig.ShowGrid))
         {
             // The grid prices are rebuilt under the lock the visible quotes are read under.
-            lock (S8M8RXLWG9)
+            lock (_visibleQuotesLock)
                 UpdateMinorAndMajorGridPrices();
             OwnerWindow?.UpdateBackground();
             return;
@@ -577,7 +577,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
     /// </summary>
     private void OnTfContextMenuOpened(object? sender, EventArgs a)
     {
-        LClM0KSJHa = true;
+        _hotkeysDisabledByPopup = true;
 
         ProgramCore.HotKeysManager.SetState(false, "DOM.TimeFrame.Activation");
 
@@ -594,7 +594,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 
         ProgramCore.HotKeysManager.SetState(true, "DOM.TimeFrame.Deactivation");
 
-        LClM0KSJHa = false;
+        _hotkeysDisabledByPopup = false;
     }
 
     #endregion
@@ -607,7 +607,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
     /// </summary>
     private void OnScaleContextMenuOpened(object? sender, EventArgs a)
     {
-        LClM0KSJHa = true;
+        _hotkeysDisabledByPopup = true;
 
         ProgramCore.HotKeysManager.SetState(false, "DOM.Scale.Activation");
 

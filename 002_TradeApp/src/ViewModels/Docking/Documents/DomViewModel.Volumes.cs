@@ -12,7 +12,7 @@ internal sealed partial class DomViewModel
     private void RecalculatePurchasingPower()
     {
         UpdateTotalPurchasingPower();
-        _purchasingPower = sb4McQnRF6;
+        _purchasingPower = _totalPurchasingPower;
     }
     /// <summary>
     /// The USDT a leverage volume stands for: that multiple of the purchasing power (the inverse of
