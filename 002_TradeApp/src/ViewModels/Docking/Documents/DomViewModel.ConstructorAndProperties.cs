@@ -767,20 +767,20 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
             _autoPopulateRecalculated = false;
             if (_symbol != null)
             {
-                IExchange exchange2 = TradingCore.ExchangeStorage[_symbol.Exchange];
+                IExchange exchange = TradingCore.ExchangeStorage[_symbol.Exchange];
                 // SymbolScalePrice is the tick size expressed in integer price units, the unit in
                 // which the ladder steps.
                 SymbolScalePrice = (int)_symbol.GetLongPrice(_symbol.TickSize);
                 _symbolCancellation = new CancellationTokenSource();
                 _symbolDataCancellation = new CancellationTokenSource();
-                _symbol.PriceLevels.OnLevelAdded += OnPriceLevelRemoved;
+                _symbol.PriceLevels.OnLevelAdded += OnPriceLevelAdded;
                 _symbol.PriceLevels.OnLevelsRemoved += OnPriceLevelsRemoved;
                 _symbol.PriceLevels.OnLevelChanged += OnPriceLevelChanged;
                 // A connection is chosen from the exchange default only when none is set, so a
                 // user-picked connection survives symbol changes.
                 if (ActiveConnection == null)
                 {
-                    ActiveConnection = exchange2.DefaultExchangeUserConnection;
+                    ActiveConnection = exchange.DefaultExchangeUserConnection;
                 }
                 // Risk tiers are requested only when the active connection belongs to this
                 // symbol's exchange and is connected. The call is not awaited, so the setter does
@@ -789,17 +789,17 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
                 {
                     ActiveConnection?.GetUserConnection(_symbol.Type)?.LoadRiskTiersAsync(_symbol).ConfigureAwait(continueOnCapturedContext: false);
                 }
-                exchange2.UserConnections.OnCollectionChanged += ExchangeOnUserConnectionsUpdated;
+                exchange.UserConnections.OnCollectionChanged += ExchangeOnUserConnectionsUpdated;
                 // For an exchange that is not itself Braroro, connection changes on the matching
                 // Braroro exchange are also followed.
-                if (!exchange2.IsBraroro)
+                if (!exchange.IsBraroro)
                 {
                     TradingCore.ExchangeStorage.GetBraroro(_symbol.Exchange).UserConnections.OnCollectionChanged += ExchangeOnUserConnectionsUpdated;
                 }
                 // Captured here and used further down, so quotes are refreshed only if market data
                 // was connected when the symbol was set; a feed already connected also lets the
                 // message loop subscribe, as its Connected status message would.
-                _isConnected = _oldConnectionStatus = exchange2.MarketDataProvider.Status == ConnectionStatus.Connected;
+                _isConnected = _oldConnectionStatus = exchange.MarketDataProvider.Status == ConnectionStatus.Connected;
                 IsPreTradingMode = _symbol.Status == TradeStatus.PreTrading;
             }
             else

@@ -447,7 +447,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
     NeedRebuildClustes = true;
   }
 
-  private bool NotBondExchange(IExchangeUserConnection item)
+  private bool SupportsSymbolType(IExchangeUserConnection item)
   {
     // The connection counts only if it supports the current symbol's type; Symbol must be non-null
     // here.

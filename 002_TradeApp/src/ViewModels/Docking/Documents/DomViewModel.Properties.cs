@@ -60,9 +60,9 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 				color = new Color(_activeConnection.Settings.Color.A, _activeConnection.Settings.Color.R, _activeConnection.Settings.Color.G, _activeConnection.Settings.Color.B);
 				Symbol symbol = Symbol;
 				// Risk tiers are requested only when the connection's exchange matches the
-				// symbol's exchange and the status value is zero; the task is started and not
+				// symbol's exchange and the connection is up; the task is started and not
 				// awaited.
-				if (symbol != null && _activeConnection.Type == symbol.Exchange && (int)_activeConnection.Status == 0)
+				if (symbol != null && _activeConnection.Type == symbol.Exchange && _activeConnection.Status == Braroro.Enums.ExchangeStatus.Connected)
 				{
 					_activeConnection?.GetUserConnection(symbol.Type)?.LoadRiskTiersAsync(symbol, null).ConfigureAwait(false);
 				}
@@ -1126,24 +1126,22 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 		}
 		set
 		{
-			decimal? num = _changePercent;
-			decimal? num2 = value;
-			// Nullable equality: null and zero differ here because HasValue is compared as well.
-			if (num.GetValueOrDefault() == num2.GetValueOrDefault() && num.HasValue == num2.HasValue)
+			// Nullable equality: null and zero differ.
+			if (_changePercent == value)
 			{
 				return;
 			}
-			decimal? obj = _changePercent;
+			decimal? previous = _changePercent;
 			_changePercent = value;
 			// Listeners are told only when the shown value differs, so small changes that display
 			// the same are not raised, though the stored value still changes.
-			if (!ChangePercentUtility.IsShownEqual(obj, value))
+			if (!ChangePercentUtility.IsShownEqual(previous, value))
 			{
 				this.RaisePropertyChanged("ChangePercent");
 			}
 			// The brush follows the sign, so it is rebuilt only when the sign changes, for example
 			// from -0.5 to 0.3.
-			if (!ChangePercentUtility.IsSignEqual(obj, value))
+			if (!ChangePercentUtility.IsSignEqual(previous, value))
 			{
 				UpdatePriceChangesTabColor();
 			}
@@ -1158,9 +1156,7 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
 		}
 		set
 		{
-			decimal? obj = _priceStepValue;
-			decimal? num = value;
-			if (!(obj.GetValueOrDefault() == num.GetValueOrDefault() && obj.HasValue == num.HasValue))
+			if (_priceStepValue != value)
 			{
 				_priceStepValue = value;
 				this.RaisePropertyChanged("PriceStepValue");

@@ -240,7 +240,7 @@ namespace TradeApp.ViewModels.Docking.Documents
             OnPriceLevelChanged();
         }
 
-        private void OnPriceLevelRemoved(object sender, PriceLevelEventArgs e)
+        private void OnPriceLevelAdded(object sender, PriceLevelEventArgs e)
         {
             OnPriceLevelChanged();
         }
@@ -513,7 +513,7 @@ namespace TradeApp.ViewModels.Docking.Documents
             if (Symbol == null)
                 return;
 
-            Symbol.PriceLevels.OnLevelAdded -= OnPriceLevelRemoved;
+            Symbol.PriceLevels.OnLevelAdded -= OnPriceLevelAdded;
             Symbol.PriceLevels.OnLevelsRemoved -= OnPriceLevelsRemoved;
             Symbol.PriceLevels.OnLevelChanged -= OnPriceLevelChanged;
 
@@ -557,8 +557,8 @@ namespace TradeApp.ViewModels.Docking.Documents
         {
             var symbol = Symbol;
             // Risk tiers are loaded only when the active connection belongs to the symbol's
-            // exchange and its status is the default value.
-            if (ActiveConnection != null && symbol != null && ActiveConnection.Type == symbol.Exchange && ActiveConnection.Status == default)
+            // exchange and is connected.
+            if (ActiveConnection != null && symbol != null && ActiveConnection.Type == symbol.Exchange && ActiveConnection.Status == ExchangeStatus.Connected)
                 _ = ActiveConnection?.GetUserConnection(symbol.Type)?.LoadRiskTiersAsync(symbol).ConfigureAwait(false);
 
             UpdatePreviewMode();
@@ -652,7 +652,7 @@ namespace TradeApp.ViewModels.Docking.Documents
 
             if (_lastSymbolLayout != null)
             {
-                var hash = (int)_lastSymbolLayout.GetHashCode();
+                var hash = _lastSymbolLayout.GetHashCode();
                 Symbol = exchange.SymbolStorage[hash];
             }
 
