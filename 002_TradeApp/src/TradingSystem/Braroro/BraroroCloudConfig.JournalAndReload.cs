@@ -31,18 +31,18 @@ namespace TradeApp.TradingSystem.Braroro
         private sealed partial record Empty<T>(List<T> Items, long? Version, long Timestamp);
         private BraroroCloudConfigFullSyncResult? CreateLevelsUpload(out long revision)
         {
-            lock (WyN9Hwi48Qd)
+            lock (_synchronizationGate)
             {
-                revision = xBG93lZRwoh;
+                revision = _levelsRevision;
                 BraroroCloudConfigFullSyncResult? snapshot = null;
                 // An upload snapshot is made only when a server copy exists and its levels version
                 // matches LevelsVersion; otherwise null is returned. The list is copied so the
                 // upload does not see later changes.
-                if (Hb290YoJR1C() && XNR9H2mnFip == LevelsVersion)
+                if (HasSnapshotLevels() && _serverRevision == LevelsVersion)
                 {
                     snapshot = new()
                     {
-                        Levels = new(Dd393RiZEPh!.Levels)
+                        Levels = new(_fullSyncResult!.Levels)
                     };
                 }
                 return snapshot;
@@ -50,10 +50,10 @@ namespace TradeApp.TradingSystem.Braroro
         }
         private bool IsConfirmedByServer(PriceLevelSyncJournalEntry entry)
         {
-            lock (WyN9Hwi48Qd)
+            lock (_synchronizationGate)
             {
-                if (!Hb290YoJR1C() || XNR9H2mnFip != LevelsVersion) return false;
-                var confirmed = Dd393RiZEPh!.Levels.Find(l => l.Id == entry.Level.Id);
+                if (!HasSnapshotLevels() || _serverRevision != LevelsVersion) return false;
+                var confirmed = _fullSyncResult!.Levels.Find(l => l.Id == entry.Level.Id);
                 // A newer server timestamp also counts as confirmed, because the server has moved
                 // past this entry.
                 return PriceLevelSyncJournal.IsConfirmed(entry, confirmed)
@@ -66,50 +66,50 @@ namespace TradeApp.TradingSystem.Braroro
             // The old completion is swapped out before it is signalled, so a waiter that wakes up
             // waits on the new one. RunContinuationsAsynchronously keeps the waiters'
             // continuations off this thread.
-            completion = cc39HzCJMHf;
-            cc39HzCJMHf = new(TaskCreationOptions.RunContinuationsAsynchronously);
+            completion = appliedSignal;
+            appliedSignal = new(TaskCreationOptions.RunContinuationsAsynchronously);
             completion.TrySetResult(true);
         }
         private bool IsCurrentSession(int generation, string account)
         {
-            return generation == ye19HMuN7I4 && string.Equals(account, HWg9HBL3usl(), StringComparison.Ordinal);
+            return generation == _operationGeneration && string.Equals(account, CurrentNetworkScope(), StringComparison.Ordinal);
         }
         private void ResetClient()
         {
-            lock (qgM9HpN64t9)
+            lock (_clientGate)
             {
-                c8M9HksqWqT?.Dispose();
-                c8M9HksqWqT = null;
-                DvS9HjNggCB = null;
-                FPk9HUWhZgf = null;
+                _client?.Dispose();
+                _client = null;
+                _clientScope = null;
+                _clientProxy = null;
             }
         }
         private void EnsureJournal()
         {
-            GetJournal(HWg9HBL3usl());
+            GetJournal(CurrentNetworkScope());
         }
         private PriceLevelSyncJournal GetJournal(string account)
         {
             PriceLevelSyncJournal pending;
-            lock (WyN9Hwi48Qd)
+            lock (_synchronizationGate)
             {
                 // Fast path with the current account's cached journal. The cache is checked again
                 // under the same lock after creation, because another thread may have set it
                 // meanwhile.
-                if (string.Equals(lea9Hb6dpHC, account, StringComparison.Ordinal) && BXE9HFV63oA is not null) return BXE9HFV63oA;
+                if (string.Equals(_journalScope, account, StringComparison.Ordinal) && _journal is not null) return _journal;
             }
             try
             {
-                lock (z6O9HLO15Jj)
+                lock (_deviceJournalsGate)
                 {
-                    ObjectDisposedException.ThrowIf(lV69HGiLkwo, this);
-                    if (!Emj9Hyb6CxI.TryGetValue(account, out pending!))
+                    ObjectDisposedException.ThrowIf(_disposed, this);
+                    if (!_deviceJournals.TryGetValue(account, out pending!))
                     {
                         // The file name is a SHA-256 hex of the account, so the account text never
                         // appears in the path and always yields a valid file name.
                         var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(account)));
                         pending = new(Path.Combine(ProgramCore.SavingManager.SettingsPath, "CloudLevels", hash + ".json"));
-                        Emj9Hyb6CxI.Add(account, pending);
+                        _deviceJournals.Add(account, pending);
                     }
                 }
             }
@@ -117,22 +117,22 @@ namespace TradeApp.TradingSystem.Braroro
             {
                 // A failure is reported only for the current account; the exception is always
                 // rethrown.
-                if (string.Equals(account, HWg9HBL3usl(), StringComparison.Ordinal))
+                if (string.Equals(account, CurrentNetworkScope(), StringComparison.Ordinal))
                 {
                     IsInitializationRejected = true;
                     SetSynchronizationError(ProgramCore.Localizer["PublicWalletConnectionFailed"]);
                 }
                 throw;
             }
-            lock (WyN9Hwi48Qd)
+            lock (_synchronizationGate)
             {
-                if (string.Equals(lea9Hb6dpHC, account, StringComparison.Ordinal) && BXE9HFV63oA is not null) return BXE9HFV63oA;
+                if (string.Equals(_journalScope, account, StringComparison.Ordinal) && _journal is not null) return _journal;
                 // Only the current account's journal is cached; a journal made for any other
                 // account is returned but not cached.
-                if (string.Equals(account, HWg9HBL3usl(), StringComparison.Ordinal))
+                if (string.Equals(account, CurrentNetworkScope(), StringComparison.Ordinal))
                 {
-                    BXE9HFV63oA = pending;
-                    lea9Hb6dpHC = account;
+                    _journal = pending;
+                    _journalScope = account;
                 }
             }
             return pending;
@@ -145,7 +145,7 @@ namespace TradeApp.TradingSystem.Braroro
             IsInitializationRejected |= response.StatusCode is HttpStatusCode.BadRequest or HttpStatusCode.Forbidden;
             if (is400OnUnavailableLimits && response.StatusCode == HttpStatusCode.BadRequest)
             {
-                v0A9H4ZUrd3.UserLimits.Invalidate();
+                _LK.UserLimits.Invalidate();
             }
             var errorMessage = BraroroCloudConfigParser.ParseErrorMessage(resultBody);
             SetSynchronizationError(string.IsNullOrWhiteSpace(errorMessage) ? ProgramCore.Localizer["PublicWalletConnectionFailed"] : errorMessage);
@@ -153,7 +153,7 @@ namespace TradeApp.TradingSystem.Braroro
         private void SetSynchronizationError(string? message)
         {
             SynchronizationError = message;
-            YrW937v4mSp?.Invoke(this, EventArgs.Empty);
+            SynchronizationStateChanged?.Invoke(this, EventArgs.Empty);
         }
         private void RejectJournalEntry(PriceLevelSyncJournal journal, PriceLevelSyncJournalEntry entry, bool notify = true)
         {
@@ -168,9 +168,9 @@ namespace TradeApp.TradingSystem.Braroro
         }
         private void UpdateSnapshotLevel(BraroroPriceLevelConfig level, BraroroCloudConfigAction action)
         {
-            lock (WyN9Hwi48Qd)
+            lock (_synchronizationGate)
             {
-                if (Dd393RiZEPh?.Levels is not List<BraroroPriceLevelConfig> levels) return;
+                if (_fullSyncResult?.Levels is not List<BraroroPriceLevelConfig> levels) return;
                 var current = levels.Find(l => l.Id == level.Id);
                 // An older incoming create or update never replaces a newer stored level, but a
                 // delete always removes it.
@@ -185,23 +185,23 @@ namespace TradeApp.TradingSystem.Braroro
             if (!storage.Contains(exchangeType)) return;
             // With sync or levels off, or no server copy held, the charts are left as they are and
             // only pending journal changes are resent.
-            if (!IsDeviceSyncEnabled || !AreLevelsEnabled || Dd393RiZEPh?.Levels is null)
+            if (!IsDeviceSyncEnabled || !AreLevelsEnabled || _fullSyncResult?.Levels is null)
             {
                 ResendJournalEntries(exchangeType);
                 return;
             }
-            var generation = ye19HMuN7I4;
-            var account = HWg9HBL3usl();
+            var generation = _operationGeneration;
+            var account = CurrentNetworkScope();
             IExchange exchange = storage[exchangeType];
             EnterApplyScope();
             try
             {
                 BraroroPriceLevelConfig[] levels;
                 var cloudExchange = ExchangeTypeUtility.GetCloudLK(exchangeType);
-                lock (WyN9Hwi48Qd)
+                lock (_synchronizationGate)
                 {
-                    if (!IsCurrentSession(generation, account) || !IsDeviceSyncEnabled || !AreLevelsEnabled || Dd393RiZEPh?.Levels is null) return;
-                    levels = [.. Dd393RiZEPh.Levels.Where(i => i.Exchange == cloudExchange)];
+                    if (!IsCurrentSession(generation, account) || !IsDeviceSyncEnabled || !AreLevelsEnabled || _fullSyncResult?.Levels is null) return;
+                    levels = [.. _fullSyncResult.Levels.Where(i => i.Exchange == cloudExchange)];
                 }
                 HashSet<Guid> ids = [.. levels.Select(l => l.Id)];
                 // Stale removal runs before levels are applied, so a level whose id is gone from
@@ -235,17 +235,17 @@ namespace TradeApp.TradingSystem.Braroro
             if (string.IsNullOrEmpty(ApiKey)) return;
             try
             {
-                var journal = GetJournal(HWg9HBL3usl());
+                var journal = GetJournal(CurrentNetworkScope());
                 foreach (var entry in journal.Snapshot())
                 {
                     // A deletion made while sync was disabled is not resent once sync is on and a
                     // server copy exists; the reload above has already brought the chart in line
                     // with the server.
-                    if (entry.Deleted && entry.IsSynchronizationDisabled && IsDeviceSyncEnabled && Dd393RiZEPh?.Levels is not null) continue;
+                    if (entry.Deleted && entry.IsSynchronizationDisabled && IsDeviceSyncEnabled && _fullSyncResult?.Levels is not null) continue;
                     // When an entry turned a level into a SERVER_ALERT, the previous non-alert
                     // form is resent instead of the alert.
                     var level = !entry.Deleted && entry.Level.LevelType == BraroroPriceLevelType.SERVER_ALERT && entry.PreviousLevel is not null && entry.PreviousLevel.LevelType != BraroroPriceLevelType.SERVER_ALERT ? entry.PreviousLevel : entry.Level;
-                    UK990G7AI0k(entry.Deleted ? BraroroCloudConfigAction.DELETE : BraroroCloudConfigAction.CREATE, exchangeType, level, true, true);
+                    ApplyLevel(entry.Deleted ? BraroroCloudConfigAction.DELETE : BraroroCloudConfigAction.CREATE, exchangeType, level, true, true);
                 }
             }
             catch (Exception ex)
@@ -258,11 +258,11 @@ namespace TradeApp.TradingSystem.Braroro
         {
             // Counter of nested apply scopes; increments and decrements must stay paired, which
             // the try/finally in the reload ensures.
-            M4W9Hr16JDx.Value++;
+            _pushWriteReentry.Value++;
         }
         private void ExitApplyScope()
         {
-            M4W9Hr16JDx.Value--;
+            _pushWriteReentry.Value--;
         }
         private void ApplyLevelsVersion(BraroroCloudConfigSectionType section, BraroroCloudConfigSettingsResponse? parsed)
         {
@@ -274,9 +274,9 @@ namespace TradeApp.TradingSystem.Braroro
             if (!IsDeviceSyncEnabled || !AreLevelsEnabled) return;
             // A refresh is limited to 15 seconds and also ends when the linked token is cancelled.
             // The task is not awaited.
-            var cts = CancellationTokenSource.CreateLinkedTokenSource(h6g9HvnbLkO.Token);
+            var cts = CancellationTokenSource.CreateLinkedTokenSource(_periodicSyncCancellation.Token);
             cts.CancelAfter(TimeSpan.FromSeconds(15));
-            _ = P4n9H0w0I6e(cts);
+            _ = SyncServerTimeAndDisposeAsync(cts);
         }
         private List<BraroroPriceLevelConfig> CollectLocalLevels()
         {

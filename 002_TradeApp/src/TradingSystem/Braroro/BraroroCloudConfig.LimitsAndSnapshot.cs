@@ -26,18 +26,18 @@ namespace TradeApp.TradingSystem.Braroro
         {
             var currentAccount = CurrentNetworkScope();
             PriceLevelSyncJournal? journal;
-            lock (WyN9Hwi48Qd)
+            lock (_synchronizationGate)
             {
-                journal = string.Equals(lea9Hb6dpHC, currentAccount, StringComparison.Ordinal)
-                    ? BXE9HFV63oA
+                journal = string.Equals(_journalScope, currentAccount, StringComparison.Ordinal)
+                    ? _journal
                     : null;
             }
             // If the active journal belongs to another account, the per-account journal dictionary
             // is used instead.
             if (journal == null)
-                lock (z6O9HLO15Jj)
+                lock (_deviceJournalsGate)
                 {
-                    Emj9Hyb6CxI.TryGetValue(currentAccount, out journal);
+                    _deviceJournals.TryGetValue(currentAccount, out journal);
                 }
             if (journal == null)
                 return null;
@@ -62,9 +62,9 @@ namespace TradeApp.TradingSystem.Braroro
 
         internal bool IsOwnPendingLevelChange(Guid levelId)
         {
-            lock (WyN9Hwi48Qd)
+            lock (_synchronizationGate)
             {
-                var entry = BXE9HFV63oA?.Find(levelId);
+                var entry = _journal?.Find(levelId);
                 // A pending journal entry counts as our own change unless it is a deleted,
                 // sync-disabled entry while device sync is on and server levels are loaded.
                 // Otherwise the publisher map decides.
@@ -72,9 +72,9 @@ namespace TradeApp.TradingSystem.Braroro
                     !(entry.Deleted &&
                       entry.IsSynchronizationDisabled &&
                       IsDeviceSyncEnabled &&
-                      Dd393RiZEPh?.Levels != null))
+                      _fullSyncResult?.Levels != null))
                     return true;
-                return bvg93HYawIs.TryGetValue(levelId, out var publisher) &&
+                return _locallyCreatedLevels.TryGetValue(levelId, out var publisher) &&
                        string.Equals(publisher, CurrentNetworkScope(), StringComparison.Ordinal);
             }
         }
@@ -84,16 +84,16 @@ namespace TradeApp.TradingSystem.Braroro
             BraroroPriceLevelConfig updated
         )
         {
-            if (v0A9H4ZUrd3.UserLimits.Limits is not { } limits)
+            if (_LK.UserLimits.Limits is not { } limits)
                 return null;
             limits = IncludePendingCrossings(limits, updated.Id);
 
             var journal = string.Equals(
-                lea9Hb6dpHC,
+                _journalScope,
                 CurrentNetworkScope(),
                 StringComparison.Ordinal
             )
-                ? BXE9HFV63oA
+                ? _journal
                 : null;
             int signals = 0, crossings = 0;
             foreach (var level in source.GetLevelsSnapshot())
@@ -128,25 +128,25 @@ namespace TradeApp.TradingSystem.Braroro
         {
             // The whole calculation runs under the same lock that guards the journal and snapshot
             // fields.
-            using var _ = WyN9Hwi48Qd.EnterScope();
+            using var _ = _synchronizationGate.EnterScope();
             // Current limits take precedence over the argument, which is only a fallback.
-            limits = v0A9H4ZUrd3.UserLimits.Limits ?? limits;
-            var server = Dd393RiZEPh?.Levels?.Count ?? 0;
+            limits = _LK.UserLimits.Limits ?? limits;
+            var server = _fullSyncResult?.Levels?.Count ?? 0;
             var pending = limits.Clone();
             // The server list size is a floor for created signals. With 7 levels on the server and
             // a limit reporting 4, 7 is used.
             pending.SignalsCreated = Math.Max(limits.SignalsCreated, server);
             limits = pending;
-            if (BXE9HFV63oA == null ||
+            if (_journal == null ||
                 !string.Equals(
-                    lea9Hb6dpHC,
+                    _journalScope,
                     CurrentNetworkScope(),
                     StringComparison.Ordinal
                 ))
                 return limits;
 
             int crossings = 0, signals = 0;
-            foreach (var entry in BXE9HFV63oA.Snapshot())
+            foreach (var entry in _journal.Snapshot())
             {
                 // The level under validation is skipped so that it is not counted twice against
                 // its own creation.
@@ -155,7 +155,7 @@ namespace TradeApp.TradingSystem.Braroro
                     entry.IsSynchronizationDisabled)
                     continue;
 
-                var accepted = Dd393RiZEPh?.Levels?.Find(x => x.Id == entry.Level.Id);
+                var accepted = _fullSyncResult?.Levels?.Find(x => x.Id == entry.Level.Id);
                 // If the server copy is newer than the pending entry, the server already reflects
                 // it.
                 if (accepted is not null && accepted.Timestamp > entry.Level.Timestamp)
@@ -163,11 +163,11 @@ namespace TradeApp.TradingSystem.Braroro
                 // New signals are counted only when the server list is loaded or the entry was
                 // never uploaded.
                 if (accepted is null &&
-                    (Dd393RiZEPh?.Levels is not null || entry.IsLocalOnly))
+                    (_fullSyncResult?.Levels is not null || entry.IsLocalOnly))
                     signals++;
                 if (BraroroUserLimits.IsTracked(entry.Level) &&
                     !BraroroUserLimits.IsTracked(accepted))
-                    if (Dd393RiZEPh?.Levels is not null || entry.IsLocalOnly)
+                    if (_fullSyncResult?.Levels is not null || entry.IsLocalOnly)
                         crossings++;
             }
 
@@ -175,11 +175,11 @@ namespace TradeApp.TradingSystem.Braroro
             // Without a server list, pending counts are added to the limits. With one, the larger
             // of the limits and the server-plus-pending count wins. For example, limits 4, 3
             // tracked on the server and 2 pending gives max(4, 5) = 5.
-            result.CrossingsCreated = Dd393RiZEPh?.Levels is null
+            result.CrossingsCreated = _fullSyncResult?.Levels is null
                 ? limits.CrossingsCreated + crossings
                 : Math.Max(limits.CrossingsCreated,
-                    Dd393RiZEPh.Levels.Count(BraroroUserLimits.IsTracked) + crossings);
-            result.SignalsCreated = Dd393RiZEPh?.Levels is null
+                    _fullSyncResult.Levels.Count(BraroroUserLimits.IsTracked) + crossings);
+            result.SignalsCreated = _fullSyncResult?.Levels is null
                 ? limits.SignalsCreated + signals
                 : Math.Max(limits.SignalsCreated, server + signals);
             return result;
@@ -189,13 +189,13 @@ namespace TradeApp.TradingSystem.Braroro
         {
             // Bumping the generation makes in-flight flushes and patch applications bail out at
             // their generation checks.
-            Interlocked.Increment(ref ye19HMuN7I4);
-            a319HhyHfxV = -1;
-            Cnh9HYYQ75D = -1;
+            Interlocked.Increment(ref _operationGeneration);
+            _runtimeGeneration = -1;
+            _levelSyncEnablingGeneration = -1;
             // The new token is installed before the old one is cancelled, so code reacting to
             // cancellation already sees the replacement.
             var previous = Interlocked.Exchange(
-                ref h6g9HvnbLkO,
+                ref _periodicSyncCancellation,
                 new CancellationTokenSource()
             );
             previous.Cancel();
@@ -205,23 +205,23 @@ namespace TradeApp.TradingSystem.Braroro
 
         internal void RefreshLevelLimit()
         {
-            lock (WyN9Hwi48Qd)
+            lock (_synchronizationGate)
             {
-                if (!string.Equals(UKW93sSADys, CurrentNetworkScope(), StringComparison.Ordinal))
+                if (!string.Equals(_levelLimitScope, CurrentNetworkScope(), StringComparison.Ordinal))
                     return;
                 // The count is refreshed only from the journal of the same account that was
                 // rejected.
-                if (BXE9HFV63oA != null &&
-                    string.Equals(lea9Hb6dpHC, UKW93sSADys, StringComparison.Ordinal))
-                    rZN93KdOmu8 = BXE9HFV63oA.Snapshot().Count(item => !item.Deleted);
-                var limits = v0A9H4ZUrd3.UserLimits.Limits;
+                if (_journal != null &&
+                    string.Equals(_journalScope, _levelLimitScope, StringComparison.Ordinal))
+                    _levelUsage = _journal.Snapshot().Count(item => !item.Deleted);
+                var limits = _LK.UserLimits.Limits;
                 if (limits != null)
-                    Sgi93ZAkFtV = limits.SignalLimit;
+                    _levelLimit = limits.SignalLimit;
                 // A negative limit means no cap. The rejection is cleared once the live count fits
                 // under the limit.
-                if (Sgi93ZAkFtV < 0 || rZN93KdOmu8 <= Sgi93ZAkFtV)
+                if (_levelLimit < 0 || _levelUsage <= _levelLimit)
                 {
-                    UKW93sSADys = null;
+                    _levelLimitScope = null;
                     IsInitializationRejected = false;
                 }
             }
@@ -230,7 +230,7 @@ namespace TradeApp.TradingSystem.Braroro
 
         internal Task<bool> FlushPendingLevelsAsync()
         {
-            return FlushPendingLevelsCoreAsync(ye19HMuN7I4, CurrentNetworkScope(), false);
+            return FlushPendingLevelsCoreAsync(_operationGeneration, CurrentNetworkScope(), false);
         }
 
         private bool CanApplyRestrictedServerPatch(
@@ -245,9 +245,9 @@ namespace TradeApp.TradingSystem.Braroro
                 update.Data is not { Length: > 0 } ||
                 update.NewVersion == null ||
                 !CanUseRestrictedPriceLevelReply() ||
-                XNR9H2mnFip != LevelsVersion ||
-                rTy9HnsKXoj <= revision ||
-                update.NewVersion > XNR9H2mnFip)
+                _serverRevision != LevelsVersion ||
+                _snapshotRevision <= revision ||
+                update.NewVersion > _serverRevision)
                 return false;
             foreach (var item in update.Data)
             {
@@ -256,7 +256,7 @@ namespace TradeApp.TradingSystem.Braroro
                     return false;
                 // These non-null assertions rely on CanUseRestrictedPriceLevelReply having checked
                 // that Levels is loaded.
-                var snapshotItem = Dd393RiZEPh!.Levels!.Find(x => x.Id == settings.Id);
+                var snapshotItem = _fullSyncResult!.Levels!.Find(x => x.Id == settings.Id);
                 // An empty id rejects the whole patch.
                 if (settings.Id == Guid.Empty)
                     return false;
@@ -322,9 +322,9 @@ namespace TradeApp.TradingSystem.Braroro
             if (update.Section != BraroroCloudConfigSectionType.LEVELS)
                 return;
             var invalidate = false;
-            lock (WyN9Hwi48Qd)
+            lock (_synchronizationGate)
             {
-                var knownVersion = XNR9H2mnFip ?? LevelsVersion;
+                var knownVersion = _serverRevision ?? LevelsVersion;
                 // An update already at the known version changes nothing.
                 if (update.NewVersion == knownVersion)
                     return;
@@ -335,14 +335,14 @@ namespace TradeApp.TradingSystem.Braroro
                 {
                     if (item?.SettingsData == null || item.SettingsData.Id == Guid.Empty)
                         invalidate = true;
-                    else if (Dd393RiZEPh?.Levels?.Find(
+                    else if (_fullSyncResult?.Levels?.Find(
                              x => x.Id == item.SettingsData.Id) == null &&
                              item.Action != BraroroCloudConfigAction.CREATE)
                         invalidate = true;
                 }
             }
             if (invalidate)
-                v0A9H4ZUrd3.UserLimits.Invalidate();
+                _LK.UserLimits.Invalidate();
         }
 
         internal void ApplyAckedVersion(
@@ -354,22 +354,22 @@ namespace TradeApp.TradingSystem.Braroro
                 return;
 
             if (section == BraroroCloudConfigSectionType.LEVELS)
-                lock (WyN9Hwi48Qd)
+                lock (_synchronizationGate)
                 {
                     // Max stops out-of-order acknowledgements from moving the version backwards. A
                     // missing version counts as 0.
                     LevelsVersion = Math.Max(LevelsVersion ?? 0, newVersion.Value);
                     // The revision bump makes snapshot applications started before this
                     // acknowledgement fail their revision check.
-                    xBG93lZRwoh++;
+                    _levelsRevision++;
                 }
         }
 
         internal BraroroMultiEndpointApiClient GetApiClient()
         {
-            using var _ = qgM9HpN64t9.EnterScope();
+            using var _ = _clientGate.EnterScope();
             var account = CurrentNetworkScope();
-            var proxy = v0A9H4ZUrd3.Proxy;
+            var proxy = _LK.Proxy;
             (string Host, int Port, string Login, string PasswordEncrypted)? proxySnapshot = proxy == null
                 ? null
                 : (
@@ -381,17 +381,17 @@ namespace TradeApp.TradingSystem.Braroro
 
             // The client is rebuilt when the account or any of the four proxy fields change. Tuple
             // equality compares them field by field. The old client is disposed first.
-            if (c8M9HksqWqT == null ||
-                !string.Equals(DvS9HjNggCB, account, StringComparison.Ordinal) ||
-                FPk9HUWhZgf != proxySnapshot)
+            if (_client == null ||
+                !string.Equals(_clientScope, account, StringComparison.Ordinal) ||
+                _clientProxy != proxySnapshot)
             {
-                c8M9HksqWqT?.Dispose();
-                c8M9HksqWqT = xl79HogOuDb();
-                DvS9HjNggCB = account;
-                FPk9HUWhZgf = proxySnapshot;
+                _client?.Dispose();
+                _client = _createClient();
+                _clientScope = account;
+                _clientProxy = proxySnapshot;
             }
 
-            return c8M9HksqWqT;
+            return _client;
         }
 
         internal bool TryApplyLevelsSnapshot(
@@ -400,28 +400,28 @@ namespace TradeApp.TradingSystem.Braroro
             long observedRevision
         )
         {
-            lock (WyN9Hwi48Qd)
+            lock (_synchronizationGate)
             {
                 // The apply is rejected on a stale observed revision, a null version, or any
                 // tracked level whose symbol is not allowed.
-                if (observedRevision != xBG93lZRwoh || version is null ||
+                if (observedRevision != _levelsRevision || version is null ||
                     levels.Exists(level => BraroroUserLimits.IsTracked(level) &&
                                            !IsSupportServerAlerts(ExchangeTypeUtility.FromCloudLK(level.Exchange))))
                     return false;
 
                 LevelsVersion = version;
-                xBG93lZRwoh++;
+                _levelsRevision++;
                 // The revision at which the snapshot was applied is recorded, and restricted
                 // patches must carry an earlier revision.
-                rTy9HnsKXoj = xBG93lZRwoh;
-                Dd393RiZEPh ??= new BraroroCloudConfigFullSyncResult();
-                Dd393RiZEPh.Levels = levels;
-                XNR9H2mnFip = version;
-                cVx9HDdMltp = CurrentNetworkScope();
+                _snapshotRevision = _levelsRevision;
+                _fullSyncResult ??= new BraroroCloudConfigFullSyncResult();
+                _fullSyncResult.Levels = levels;
+                _serverRevision = version;
+                _snapshotScope = CurrentNetworkScope();
                 // The patch is dropped if the revision moved or the snapshot object was replaced
                 // while the journal loaded. Merging onto a stale base would resurrect or lose
                 // levels.
-                fhQ9HWmGmUy = ye19HMuN7I4;
+                _snapshotGeneration = _operationGeneration;
                 ApplyLevelTrackedCount();
                 SignalLevelsChanged();
                 return true;
@@ -430,21 +430,21 @@ namespace TradeApp.TradingSystem.Braroro
 
         internal void InvalidateLevelsSnapshot([CallerMemberName] string caller = "")
         {
-            lock (WyN9Hwi48Qd)
+            lock (_synchronizationGate)
             {
                 // Clearing the snapshot version disables restricted patches until a new snapshot
                 // is applied.
-                XNR9H2mnFip = null;
-                xBG93lZRwoh++;
+                _serverRevision = null;
+                _levelsRevision++;
                 SignalLevelsChanged();
             }
         }
 
         private SnapshotUpload? GetReadyBootstrapGate()
         {
-            lock (WyN9Hwi48Qd)
-                return ztF9HuYFhJn?.SnapshotUploadedTask.Task.IsCompleted == true
-                    ? ztF9HuYFhJn
+            lock (_synchronizationGate)
+                return _snapshotUpload?.SnapshotUploadedTask.Task.IsCompleted == true
+                    ? _snapshotUpload
                     : null;
         }
 
@@ -465,17 +465,17 @@ namespace TradeApp.TradingSystem.Braroro
 
             SnapshotUpload gate;
             bool isOwner;
-            lock (WyN9Hwi48Qd)
+            lock (_synchronizationGate)
             {
                 if (!IsCurrentSession(generation, account))
                     return Task.FromResult(false);
                 // A running gate for the same generation, account and sections is shared. A new
                 // one is created when the caller passes that gate in as already completed.
-                isOwner = ztF9HuYFhJn == null ||
-                          ztF9HuYFhJn.Generation != generation ||
-                          !string.Equals(ztF9HuYFhJn.Account, account, StringComparison.Ordinal) ||
-                          ztF9HuYFhJn.Sections != sections ||
-                          ReferenceEquals(ztF9HuYFhJn, completedUpload);
+                isOwner = _snapshotUpload == null ||
+                          _snapshotUpload.Generation != generation ||
+                          !string.Equals(_snapshotUpload.Account, account, StringComparison.Ordinal) ||
+                          _snapshotUpload.Sections != sections ||
+                          ReferenceEquals(_snapshotUpload, completedUpload);
                 gate = isOwner
                     ? new SnapshotUpload(
                         generation,
@@ -483,9 +483,9 @@ namespace TradeApp.TradingSystem.Braroro
                         sections,
                         allowDisabledDeviceSync
                     )
-                    : ztF9HuYFhJn!;
+                    : _snapshotUpload!;
                 if (isOwner)
-                    ztF9HuYFhJn = gate;
+                    _snapshotUpload = gate;
             }
 
             // Only the creator of the gate publishes to it. Callers sharing it just await its
@@ -496,21 +496,21 @@ namespace TradeApp.TradingSystem.Braroro
         }
 
         private bool CanUseRestrictedPriceLevelReply() =>
-            XNR9H2mnFip.HasValue &&
-            Dd393RiZEPh?.Levels != null &&
-            IsCurrentSession(fhQ9HWmGmUy, cVx9HDdMltp!);
+            _serverRevision.HasValue &&
+            _fullSyncResult?.Levels != null &&
+            IsCurrentSession(_snapshotGeneration, _snapshotScope!);
 
         private void ApplyLevelTrackedCount()
         {
             var tracked = 0;
-            var levels = Dd393RiZEPh?.Levels;
+            var levels = _fullSyncResult?.Levels;
             if (levels == null)
                 return;
             foreach (var level in levels)
                 if (BraroroUserLimits.IsTracked(level))
                     tracked++;
             // Both the tracked count and the total level count are passed on.
-            v0A9H4ZUrd3.UserLimits.ApplyTrackedCount(tracked, levels.Count);
+            _LK.UserLimits.ApplyTrackedCount(tracked, levels.Count);
         }
     }
 }

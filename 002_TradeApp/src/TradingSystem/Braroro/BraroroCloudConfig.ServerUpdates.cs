@@ -57,7 +57,7 @@ internal sealed partial class BraroroCloudConfig
 			// retries of one page share an id but carry different attempt numbers.
 			int attempt = this.attempt + 1;
 			this.attempt = attempt;
-			response = await BraroroCloudConfig.xc490uRi5bt(this.context.client, "/v1/terminal/cloud_config/", this.queryParamsStr, this.context.apiKey, this.context.secretKey, HttpMethod.Get, null, false, BraroroSignatureVersion.V2, ct, this.requestId, attempt, "FetchSectionAsync").ConfigureAwait(continueOnCapturedContext: false);
+			response = await BraroroCloudConfig.SendRequestAsync(this.context.client, "/v1/terminal/cloud_config/", this.queryParamsStr, this.context.apiKey, this.context.secretKey, HttpMethod.Get, null, false, BraroroSignatureVersion.V2, ct, this.requestId, attempt, "FetchSectionAsync").ConfigureAwait(continueOnCapturedContext: false);
 			try
 			{
 				// A null response still yields an empty body, so the status checks below run the
@@ -97,7 +97,7 @@ internal sealed partial class BraroroCloudConfig
 
 		internal Task<BraroroCloudConfigClientUpdateMessage?> SendUpdateAndAwaitAckAsync(BraroroCloudConfigSectionType section, BraroroSocketRequest request, CancellationToken token)
 		{
-			return this.BraroroLK.BraroroSocket.SendCloudConfigUpdateAndAwaitAck(section, request, BraroroCloudConfig.Drq9HXLVfNO, token);
+			return this.BraroroLK.BraroroSocket.SendCloudConfigUpdateAndAwaitAck(section, request, BraroroCloudConfig.SocketAckTimeout, token);
 		}
 	}
 
@@ -132,7 +132,7 @@ internal sealed partial class BraroroCloudConfig
 		{
 			return;
 		}
-		// Generation, account and revision are captured before the lock is awaited; isB90ngHn9Y
+		// Generation, account and revision are captured before the lock is awaited; IsCurrentSession
 		// later compares them to spot a switch made in the meantime.
 		int generation = _operationGeneration;
 		string account = CurrentNetworkScope();
@@ -143,7 +143,7 @@ internal sealed partial class BraroroCloudConfig
 		{
 			await _fullLoadGate.WaitAsync(linkedCts.Token).ConfigureAwait(continueOnCapturedContext: false);
 			lockTaken = true;
-			if (!IsDeviceSyncEnabled || !isB90ngHn9Y(generation, account))
+			if (!IsDeviceSyncEnabled || !IsCurrentSession(generation, account))
 			{
 				return;
 			}
@@ -152,7 +152,7 @@ internal sealed partial class BraroroCloudConfig
 			{
 				// Drops an update whose target version equals the version already held, so a
 				// replayed or duplicate push is not applied twice.
-				if (Hb290YoJR1C() && update.NewVersion == XNR9H2mnFip)
+				if (HasSnapshotLevels() && update.NewVersion == _serverRevision)
 				{
 					return;
 				}
@@ -161,7 +161,7 @@ internal sealed partial class BraroroCloudConfig
 				bool dataComplete = update.Data != null && !Array.Exists(update.Data, (BraroroCloudConfigServerUpdateItem<BraroroPriceLevelConfig> item) => item.SettingsData == null);
 				// Fast path: items are applied in place against the existing level that matches,
 				// and the stored version is left untouched.
-				if (dataComplete && o8o90kicY4J(update, revision))
+				if (dataComplete && CanApplyRestrictedServerPatch(update, revision))
 				{
 					BraroroCloudConfigServerUpdateItem<BraroroPriceLevelConfig>[] entries = update.Data;
 					for (int i = 0; i < entries.Length; i++)
@@ -170,7 +170,7 @@ internal sealed partial class BraroroCloudConfig
 						// The account, generation or sync flags can change while items are
 						// applied, so each item checks again and stops partway if the context is
 						// gone.
-						if (!isB90ngHn9Y(generation, account) || !IsDeviceSyncEnabled || !AreLevelsEnabled)
+						if (!IsCurrentSession(generation, account) || !IsDeviceSyncEnabled || !AreLevelsEnabled)
 						{
 							return;
 						}
@@ -178,7 +178,7 @@ internal sealed partial class BraroroCloudConfig
 						// not overwrite an edit that has not been acknowledged yet.
 						if (!IsOwnPendingLevelChange(updateEntry.SettingsData.Id))
 						{
-							BraroroPriceLevelConfig existingLevel = Dd393RiZEPh.Levels.Find((BraroroPriceLevelConfig level) => IsSameLevel(level, updateEntry.SettingsData));
+							BraroroPriceLevelConfig existingLevel = _fullSyncResult.Levels.Find((BraroroPriceLevelConfig level) => IsSameLevel(level, updateEntry.SettingsData));
 							ApplyLevel(updateEntry.Action, null, existingLevel ?? updateEntry.SettingsData, true);
 						}
 					}
@@ -188,15 +188,15 @@ internal sealed partial class BraroroCloudConfig
 				needsRecovery = true;
 				// Recovery can be avoided only when the update's previous version matches the held
 				// one; a new version below it still forces a full reload.
-				if (dataComplete && Hb290YoJR1C() && update.NewVersion.HasValue && update.PrevVersion == XNR9H2mnFip)
+				if (dataComplete && HasSnapshotLevels() && update.NewVersion.HasValue && update.PrevVersion == _serverRevision)
 				{
-					needsRecovery = update.NewVersion < XNR9H2mnFip;
+					needsRecovery = update.NewVersion < _serverRevision;
 				}
 				if (!needsRecovery && update.Data != null)
 				{
 					foreach (BraroroCloudConfigServerUpdateItem<BraroroPriceLevelConfig> updateItem in update.Data)
 					{
-						if (!isB90ngHn9Y(generation, account) || !IsDeviceSyncEnabled || !AreLevelsEnabled)
+						if (!IsCurrentSession(generation, account) || !IsDeviceSyncEnabled || !AreLevelsEnabled)
 						{
 							return;
 						}
@@ -204,18 +204,18 @@ internal sealed partial class BraroroCloudConfig
 						{
 							ApplyLevel(updateItem.Action, null, updateItem.SettingsData, false);
 						}
-						oIr9HlWGqfp(updateItem.SettingsData, updateItem.Action);
+						UpdateSnapshotLevel(updateItem.SettingsData, updateItem.Action);
 					}
-					if (!isB90ngHn9Y(generation, account) || !IsDeviceSyncEnabled || !AreLevelsEnabled)
+					if (!IsCurrentSession(generation, account) || !IsDeviceSyncEnabled || !AreLevelsEnabled)
 					{
 						return;
 					}
 					// The version is advanced only after every item has been applied and the
 					// context checked once more, so an interrupted run keeps the old version.
-					XNR9H2mnFip = update.NewVersion;
+					_serverRevision = update.NewVersion;
 					ApplyAckedVersion(update.Section, update.NewVersion);
-					Dqw90xZV5f1();
-					Sbi902ecVDd();
+					ApplyLevelTrackedCount();
+					SignalLevelsChanged();
 				}
 				else
 				{
@@ -228,7 +228,7 @@ internal sealed partial class BraroroCloudConfig
 			if (needsRecovery)
 			{
 				BraroroCloudConfigFullSyncResult result = await FullSyncWaitedAsync(BraroroCloudConfigSectionType.LEVELS, "ApplyServerLevelUpdateAsync:server_event_recovery").WaitAsync(linkedCts.Token).ConfigureAwait(continueOnCapturedContext: false);
-				if (result?.Levels != null && isB90ngHn9Y(generation, account) && IsDeviceSyncEnabled)
+				if (result?.Levels != null && IsCurrentSession(generation, account) && IsDeviceSyncEnabled)
 				{
 					ApplyLevelsSnapshot();
 				}
@@ -241,7 +241,7 @@ internal sealed partial class BraroroCloudConfig
 		{
 			// The snapshot is invalidated only when the failure belongs to the current generation
 			// and account, so a stale run cannot clear fresh state.
-			if (isB90ngHn9Y(generation, account))
+			if (IsCurrentSession(generation, account))
 			{
 				InvalidateLevelsSnapshot("ApplyServerLevelUpdateAsync");
 			}
@@ -282,7 +282,7 @@ internal sealed partial class BraroroCloudConfig
 			BraroroCloudConfigSettingsResponse settings = await GetSettingsAsync(GetApiClient(), linkedCts, "ApplyServerSettingsAsync").ConfigureAwait(continueOnCapturedContext: false);
 			// Results arriving after a cancel or an account or generation switch are dropped
 			// without reporting a failure.
-			if (linkedCts.IsCancellationRequested || !isB90ngHn9Y(generation, account))
+			if (linkedCts.IsCancellationRequested || !IsCurrentSession(generation, account))
 			{
 				return;
 			}
@@ -302,7 +302,7 @@ internal sealed partial class BraroroCloudConfig
 		catch (Exception exception)
 		{
 			ProgramCore.LogManager.Logging(AppNotification.CloudConfigException, exception);
-			if (isB90ngHn9Y(generation, account))
+			if (IsCurrentSession(generation, account))
 			{
 				SetSynchronizationError(ProgramCore.Localizer["PublicWalletConnectionFailed"]);
 			}

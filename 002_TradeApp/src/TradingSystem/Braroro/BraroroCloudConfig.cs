@@ -45,7 +45,7 @@ namespace TradeApp.TradingSystem.Braroro
         private readonly Dictionary<string, PriceLevelSyncJournal> _deviceJournals = new(StringComparer.Ordinal);
         private readonly Lock _deviceJournalsGate = new();
         private readonly Lock _deviceSyncPreferenceGate = new();
-        private readonly Lock _libraryGate = new();
+        private readonly Lock _clientGate = new();
 
         private volatile bool _deviceSyncEnabled;
         private PriceLevelSyncJournal? _journal;
