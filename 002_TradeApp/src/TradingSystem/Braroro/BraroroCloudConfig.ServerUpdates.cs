@@ -23,7 +23,7 @@ namespace TradeApp.TradingSystem.Braroro;
 
 internal sealed partial class BraroroCloudConfig
 {
-	private sealed class rt<T>
+	private sealed class SectionFetchContext<T>
 	{
 		public string apiKey;
 
@@ -38,7 +38,7 @@ internal sealed partial class BraroroCloudConfig
 		public BraroroMultiEndpointApiClient client;
 	}
 
-	private sealed class ru<T>
+	private sealed class SectionPageRequest<T>
 	{
 		public string queryParamsStr;
 
@@ -48,7 +48,7 @@ internal sealed partial class BraroroCloudConfig
 
 		public int currentPage;
 
-		public rt<T> context;
+		public SectionFetchContext<T> context;
 
 		internal async ValueTask<BraroroCloudConfigResponse<T>> FetchPageAsync(CancellationToken ct)
 		{
@@ -86,7 +86,7 @@ internal sealed partial class BraroroCloudConfig
 		}
 	}
 
-	private sealed class rv
+	private sealed class SocketAccess
 	{
 		public BraroroLK BraroroLK;
 
@@ -101,7 +101,7 @@ internal sealed partial class BraroroCloudConfig
 		}
 	}
 
-	private sealed class rw
+	private sealed class LevelIdMatch
 	{
 		public PriceLevel settingsData;
 

@@ -185,12 +185,12 @@ internal sealed partial class BraroroCloudConfig
                 // One request ID is shared by all retry attempts for a page, so server logs can
                 // group them.
                 var requestId = Guid.NewGuid();
-                var page = new ru<T>
+                var page = new SectionPageRequest<T>
                 {
                     queryParamsStr = queryParamsStr,
                     requestId = requestId,
                     currentPage = requestedPage,
-                    context = new rt<T> { apiKey = apiKey, secretKey = secretKey, braroroCloudConfig = this, generation = generation, account = account, client = client }
+                    context = new SectionFetchContext<T> { apiKey = apiKey, secretKey = secretKey, braroroCloudConfig = this, generation = generation, account = account, client = client }
                 };
 
                 var response = await PollyPolicies.CloudConfigReadPipeline.ExecuteAsync(page.FetchPageAsync, cancellationToken.Token).ConfigureAwait(false);

@@ -95,8 +95,8 @@ namespace TradeApp.TradingSystem.Braroro
         private static readonly TimeSpan SectionRequestTimeout = TimeSpan.FromSeconds(30);
 
         internal BraroroCloudConfig(BraroroLK lk)
-            : this(lk, () => new BraroroMultiEndpointApiClient(), new rv { BraroroLK = lk }.GetSocketStatus,
-                new rv { BraroroLK = lk }.SendUpdateAndAwaitAckAsync)
+            : this(lk, () => new BraroroMultiEndpointApiClient(), new SocketAccess { BraroroLK = lk }.GetSocketStatus,
+                new SocketAccess { BraroroLK = lk }.SendUpdateAndAwaitAckAsync)
         {
         }
 
