@@ -80,7 +80,7 @@ internal sealed partial class BraroroCloudConfig
 			{
 				if (response != null)
 				{
-					((IDisposable)response).Dispose();
+					response.Dispose();
 				}
 			}
 		}
