@@ -38,7 +38,7 @@ namespace TradeApp.TradingSystem.Braroro
                 // An upload snapshot is made only when a server copy exists and its levels version
                 // matches LevelsVersion; otherwise null is returned. The list is copied so the
                 // upload does not see later changes.
-                if (HasSnapshotLevels() && _serverRevision == LevelsVersion)
+                if (HasSnapshotLevels() && _snapshotVersion == LevelsVersion)
                 {
                     snapshot = new()
                     {
@@ -52,7 +52,7 @@ namespace TradeApp.TradingSystem.Braroro
         {
             lock (_synchronizationGate)
             {
-                if (!HasSnapshotLevels() || _serverRevision != LevelsVersion) return false;
+                if (!HasSnapshotLevels() || _snapshotVersion != LevelsVersion) return false;
                 var confirmed = _fullSyncResult!.Levels.Find(l => l.Id == entry.Level.Id);
                 // A newer server timestamp also counts as confirmed, because the server has moved
                 // past this entry.

@@ -245,9 +245,9 @@ namespace TradeApp.TradingSystem.Braroro
                 update.Data is not { Length: > 0 } ||
                 update.NewVersion == null ||
                 !CanUseRestrictedPriceLevelReply() ||
-                _serverRevision != LevelsVersion ||
+                _snapshotVersion != LevelsVersion ||
                 _snapshotRevision <= revision ||
-                update.NewVersion > _serverRevision)
+                update.NewVersion > _snapshotVersion)
                 return false;
             foreach (var item in update.Data)
             {
@@ -324,7 +324,7 @@ namespace TradeApp.TradingSystem.Braroro
             var invalidate = false;
             lock (_synchronizationGate)
             {
-                var knownVersion = _serverRevision ?? LevelsVersion;
+                var knownVersion = _snapshotVersion ?? LevelsVersion;
                 // An update already at the known version changes nothing.
                 if (update.NewVersion == knownVersion)
                     return;
@@ -416,7 +416,7 @@ namespace TradeApp.TradingSystem.Braroro
                 _snapshotRevision = _levelsRevision;
                 _fullSyncResult ??= new BraroroCloudConfigFullSyncResult();
                 _fullSyncResult.Levels = levels;
-                _serverRevision = version;
+                _snapshotVersion = version;
                 _snapshotScope = CurrentNetworkScope();
                 // The patch is dropped if the revision moved or the snapshot object was replaced
                 // while the journal loaded. Merging onto a stale base would resurrect or lose
@@ -434,7 +434,7 @@ namespace TradeApp.TradingSystem.Braroro
             {
                 // Clearing the snapshot version disables restricted patches until a new snapshot
                 // is applied.
-                _serverRevision = null;
+                _snapshotVersion = null;
                 _levelsRevision++;
                 SignalLevelsChanged();
             }
@@ -496,7 +496,7 @@ namespace TradeApp.TradingSystem.Braroro
         }
 
         private bool CanUseRestrictedPriceLevelReply() =>
-            _serverRevision.HasValue &&
+            _snapshotVersion.HasValue &&
             _fullSyncResult?.Levels != null &&
             IsCurrentSession(_snapshotGeneration, _snapshotScope!);
 

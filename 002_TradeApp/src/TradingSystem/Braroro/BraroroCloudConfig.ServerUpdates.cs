@@ -152,7 +152,7 @@ internal sealed partial class BraroroCloudConfig
 			{
 				// Drops an update whose target version equals the version already held, so a
 				// replayed or duplicate push is not applied twice.
-				if (HasSnapshotLevels() && update.NewVersion == _serverRevision)
+				if (HasSnapshotLevels() && update.NewVersion == _snapshotVersion)
 				{
 					return;
 				}
@@ -188,9 +188,9 @@ internal sealed partial class BraroroCloudConfig
 				needsRecovery = true;
 				// Recovery can be avoided only when the update's previous version matches the held
 				// one; a new version below it still forces a full reload.
-				if (dataComplete && HasSnapshotLevels() && update.NewVersion.HasValue && update.PrevVersion == _serverRevision)
+				if (dataComplete && HasSnapshotLevels() && update.NewVersion.HasValue && update.PrevVersion == _snapshotVersion)
 				{
-					needsRecovery = update.NewVersion < _serverRevision;
+					needsRecovery = update.NewVersion < _snapshotVersion;
 				}
 				if (!needsRecovery && update.Data != null)
 				{
@@ -212,7 +212,7 @@ internal sealed partial class BraroroCloudConfig
 					}
 					// The version is advanced only after every item has been applied and the
 					// context checked once more, so an interrupted run keeps the old version.
-					_serverRevision = update.NewVersion;
+					_snapshotVersion = update.NewVersion;
 					ApplyAckedVersion(update.Section, update.NewVersion);
 					ApplyLevelTrackedCount();
 					SignalLevelsChanged();

@@ -62,7 +62,7 @@ namespace TradeApp.TradingSystem.Braroro
         private bool _isInitialized;
         private bool _isInitializationAllowed;
         private bool _synchronizationSuppressed;
-        private long? _serverRevision;
+        private long? _snapshotVersion;
         private long _levelsEpoch;
         private string? _synchronizationScope;
         private int _settingsMutationGate;
