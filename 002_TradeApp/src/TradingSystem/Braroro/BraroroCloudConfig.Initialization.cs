@@ -13,12 +13,12 @@ internal sealed partial class BraroroCloudConfig
 {
     public async Task<bool> InitializeAsync(CancellationTokenSource cancellationToken)
     {
-        var startVersion = _operationGeneration;
-        var startAccountHash = CurrentNetworkScope();
+        var startGeneration = _operationGeneration;
+        var startAccount = CurrentNetworkScope();
         var deviceLevelSyncPreferenceKey = DeviceLevelSyncPreferenceKey;
         using var internalToken = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken.Token, _periodicSyncCancellation.Token);
 
-        var initializationContext = GetReadyBootstrapGate();
+        var completedUpload = GetReadyBootstrapGate();
         var initialized = false;
         var stage = "settings";
         var startTimestamp = Stopwatch.GetTimestamp();
@@ -26,7 +26,7 @@ internal sealed partial class BraroroCloudConfig
         ProgramCore.LogManager.Logging(AppNotification.CloudSyncStageDiagnostic,
             new object[]
             {
-                startVersion, "initialize-start",
+                startGeneration, "initialize-start",
                 $"requested={IsLevelSyncRequested}; levelsEnabled={AreLevelsEnabled}"
             }, null);
 
@@ -36,7 +36,7 @@ internal sealed partial class BraroroCloudConfig
             var settings = await GetSettingsAsync(client, internalToken, nameof(InitializeAsync)).ConfigureAwait(false);
             // A null result covers both a failed request and an account switch while awaiting, and
             // either one ends initialization without applying anything.
-            if (settings is null || !IsCurrentSession(startVersion, startAccountHash)) return false;
+            if (settings is null || !IsCurrentSession(startGeneration, startAccount)) return false;
 
             var token = internalToken.Token;
             token.ThrowIfCancellationRequested();
@@ -62,16 +62,16 @@ internal sealed partial class BraroroCloudConfig
             // Local levels are captured only when this device asked for sync in this session or
             // the server holds no levels version yet; otherwise the server copy wins and nothing
             // local is uploaded.
-            var captureLocalLevels = _levelSyncEnablingGeneration == startVersion || settings.Levels?.Version is null;
+            var captureLocalLevels = _levelSyncEnablingGeneration == startGeneration || settings.Levels?.Version is null;
             stage = "capture-local-levels";
             if (captureLocalLevels &&
-                (await GetSyncJournalAsync(startAccountHash, startVersion).ConfigureAwait(false)) is null)
+                (await GetSyncJournalAsync(startAccount, startGeneration).ConfigureAwait(false)) is null)
                 return false;
-            if (!IsCurrentSession(startVersion, startAccountHash)) return false;
+            if (!IsCurrentSession(startGeneration, startAccount)) return false;
 
             // This marks the account version as mid-initialization; the finally block resets it to
             // -1, but only while the session is still current.
-            _runtimeGeneration = startVersion;
+            _runtimeGeneration = startGeneration;
             var uploadSections = BraroroCloudConfigSectionType.None;
             var loadSections = BraroroCloudConfigSectionType.None;
             if (settings.Enabled)
@@ -86,8 +86,8 @@ internal sealed partial class BraroroCloudConfig
                 var hasServerLevels = settings.Levels?.Version is not null;
                 stage = hasServerLevels ? "merge-local-levels" : "upload-initial-snapshot";
                 if (uploadSections != BraroroCloudConfigSectionType.None &&
-                    !await CreatePriceLevelUploadTask(uploadSections, startVersion, startAccountHash,
-                        initializationContext, nameof(InitializeAsync), hasServerLevels).ConfigureAwait(false))
+                    !await CreatePriceLevelUploadTask(uploadSections, startGeneration, startAccount,
+                        completedUpload, nameof(InitializeAsync), hasServerLevels).ConfigureAwait(false))
                     return false;
 
                 if (loadSections != BraroroCloudConfigSectionType.None)
@@ -113,13 +113,13 @@ internal sealed partial class BraroroCloudConfig
             // arrived during upload or load stops the work before anything is applied.
             token = internalToken.Token;
             token.ThrowIfCancellationRequested();
-            if (!IsCurrentSession(startVersion, startAccountHash)) return false;
+            if (!IsCurrentSession(startGeneration, startAccount)) return false;
 
             stage = "apply-snapshot-and-save-preference";
             ApplyLevelsSnapshot();
             // The device preference is saved only when this session made the sync request; a
             // failed save counts as a failed initialization.
-            if (_levelSyncEnablingGeneration == startVersion &&
+            if (_levelSyncEnablingGeneration == startGeneration &&
                 !ProgramCore.ConfigManager.UpdateDeviceLevelSyncPreference(deviceLevelSyncPreferenceKey, true, false))
             {
                 SetSynchronizationError(ProgramCore.Localizer["PublicWalletConnectionFailed"]);
@@ -142,12 +142,12 @@ internal sealed partial class BraroroCloudConfig
             ProgramCore.LogManager.Logging(AppNotification.CloudSyncStageDiagnostic,
                 new object[]
                 {
-                    startVersion, "initialize-finish",
-                    $"initialized={initialized}; stage={stage}; current={IsCurrentSession(startVersion, startAccountHash)}; cancelled={internalToken.IsCancellationRequested}; rejected={IsInitializationRejected}; version={LevelsVersion}; elapsedMs={Stopwatch.GetElapsedTime(startTimestamp).TotalMilliseconds:F0}"
+                    startGeneration, "initialize-finish",
+                    $"initialized={initialized}; stage={stage}; current={IsCurrentSession(startGeneration, startAccount)}; cancelled={internalToken.IsCancellationRequested}; rejected={IsInitializationRejected}; version={LevelsVersion}; elapsedMs={Stopwatch.GetElapsedTime(startTimestamp).TotalMilliseconds:F0}"
                 }, null);
             // The cleanup runs only for the session that started this call, so a newer account's
             // state is never reset or marked with an error by a stale run.
-            if (IsCurrentSession(startVersion, startAccountHash))
+            if (IsCurrentSession(startGeneration, startAccount))
             {
                 _runtimeGeneration = -1;
                 if (!initialized)
@@ -168,8 +168,8 @@ internal sealed partial class BraroroCloudConfig
         CancellationTokenSource cancellationToken,
         string caller)
     {
-        var version = _operationGeneration;
-        var accountHash = CurrentNetworkScope();
+        var generation = _operationGeneration;
+        var account = CurrentNetworkScope();
         using var internalToken = CancellationTokenSource.CreateLinkedTokenSource(
             cancellationToken.Token,
             _periodicSyncCancellation.Token);
@@ -179,8 +179,8 @@ internal sealed partial class BraroroCloudConfig
         {
             // The session journal is loaded on a worker thread, and the session is checked again
             // afterwards because the account may change during the wait.
-            await Task.Run(() => GetJournal(accountHash), internalToken.Token).ConfigureAwait(false);
-            if (!IsCurrentSession(version, accountHash)) return null;
+            await Task.Run(() => GetJournal(account), internalToken.Token).ConfigureAwait(false);
+            if (!IsCurrentSession(generation, account)) return null;
 
             using var response = await SendRequestAsync(
                 client,
@@ -204,19 +204,19 @@ internal sealed partial class BraroroCloudConfig
                 ProgramCore.LogManager.Logging(AppNotification.CloudSyncStageDiagnostic,
                     new object[]
                     {
-                        version, "settings-loaded",
+                        generation, "settings-loaded",
                         $"caller={caller}; enabled={settings.Enabled}; levelsEnabled={settings.Levels?.Enabled}; version={settings.Levels?.Version}"
                     }, null);
-                if (!IsCurrentSession(version, accountHash))
+                if (!IsCurrentSession(generation, account))
                     return null;
                 var levelsEnabled = settings.Enabled && settings.Levels is { Enabled: true };
                 // The device preference is updated before the in-memory flags. If it fails, or the
                 // session changes, the method returns null and the flags stay as they were.
                 if (!ProgramCore.ConfigManager.UpdateDeviceLevelSyncPreference(deviceLevelSyncPreferenceKey, false, levelsEnabled) ||
-                    !IsCurrentSession(version, accountHash))
+                    !IsCurrentSession(generation, account))
                     return null;
                 AreLevelsEnabled = levelsEnabled;
-                _settingsScope = accountHash;
+                _settingsScope = account;
                 ProgramCore.ConfigManager.General.UpdateLevelSyncState();
                 return settings;
             }
@@ -226,7 +226,7 @@ internal sealed partial class BraroroCloudConfig
             if (response?.StatusCode is HttpStatusCode.BadRequest or HttpStatusCode.Forbidden)
                 ReportFailedResponse(response,
                     await response.Content.ReadAsByteArrayAsync(internalToken.Token).ConfigureAwait(false),
-                    version, accountHash, false);
+                    generation, account, false);
         }
         catch (OperationCanceledException) when (internalToken.IsCancellationRequested)
         {

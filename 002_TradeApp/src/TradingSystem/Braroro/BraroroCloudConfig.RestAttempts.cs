@@ -19,11 +19,11 @@ namespace TradeApp.TradingSystem.Braroro
 		/// attempt count and rejection flag outlive each call.
 		/// </summary>
 		private async ValueTask<bool> TrySendSnapshotAsync(
-			int baseUrlIndex,
-			string apiKey,
+			int generation,
+			string account,
 			List<BraroroPriceLevelConfig>? levels,
-			string endpoint,
-			string? hmacSecret,
+			string apiKey,
+			string? secretKey,
 			Dictionary<string, object> parameters,
 			Guid requestId,
 			StrongBox<int> attempt,
@@ -32,7 +32,7 @@ namespace TradeApp.TradingSystem.Braroro
 		{
 			// A null levels list skips the device-sync check, so only a real snapshot depends on
 			// that setting.
-			if (!IsCurrentSession(baseUrlIndex, apiKey) || levels != null && !IsDeviceSyncEnabled)
+			if (!IsCurrentSession(generation, account) || levels != null && !IsDeviceSyncEnabled)
 				throw new OperationCanceledException(ct);
 
 			var api = GetApiClient();
@@ -45,8 +45,8 @@ namespace TradeApp.TradingSystem.Braroro
 					api,
 					urlPath,
 					null,
-					endpoint,
-					hmacSecret,
+					apiKey,
+					secretKey,
 					HttpMethod.Post,
 					parameters,
 					false,
@@ -62,13 +62,13 @@ namespace TradeApp.TradingSystem.Braroro
 
 				// The session can change while the body is read; a response for an old session or
 				// key is dropped.
-				if (!IsCurrentSession(baseUrlIndex, apiKey))
+				if (!IsCurrentSession(generation, account))
 					throw new OperationCanceledException(ct);
 
 				if (responseMessage?.IsSuccessStatusCode == true)
 				{
 					ct.ThrowIfCancellationRequested();
-					if (!IsCurrentSession(baseUrlIndex, apiKey))
+					if (!IsCurrentSession(generation, account))
 						throw new OperationCanceledException(ct);
 
 					var settingsResponse = SpanJson.JsonSerializer.Generic.Utf8.Deserialize<BraroroCloudConfigSettingsResponse>(data);
@@ -85,7 +85,7 @@ namespace TradeApp.TradingSystem.Braroro
 					if (statusCode >= 400 && statusCode < 500 && responseMessage.StatusCode != HttpStatusCode.TooManyRequests)
 					{
 						rejected.Value = true;
-						ReportFailedResponse(responseMessage, data, baseUrlIndex, apiKey, true);
+						ReportFailedResponse(responseMessage, data, generation, account, true);
 						return true;
 					}
 				}
@@ -102,11 +102,11 @@ namespace TradeApp.TradingSystem.Braroro
 		/// as the snapshot send. Force is passed to AllowLevelSync at both checks.
 		/// </summary>
 		private async ValueTask<bool> TrySendCloudConfigUpdatesAsync(
-	int baseUrlIndex,
-	string apiKey,
+	int generation,
+	string account,
 	bool force,
-	string endpoint,
-	string? hmacSecret,
+	string apiKey,
+	string? secretKey,
 	Dictionary<string, object> parameters,
 	Guid requestId,
 	StrongBox<int> attempt,
@@ -114,7 +114,7 @@ namespace TradeApp.TradingSystem.Braroro
 		{
 			ct.ThrowIfCancellationRequested();
 
-			if (!IsCurrentSession(baseUrlIndex, apiKey) || !AllowLevelSync(force))
+			if (!IsCurrentSession(generation, account) || !AllowLevelSync(force))
 				throw new OperationCanceledException(ct);
 
 			var api = GetApiClient();
@@ -126,8 +126,8 @@ namespace TradeApp.TradingSystem.Braroro
 					api,
 					urlPath,
 					null,
-					endpoint,
-					hmacSecret,
+					apiKey,
+					secretKey,
 					HttpMethod.Put,
 					parameters,
 					false,
@@ -139,7 +139,7 @@ namespace TradeApp.TradingSystem.Braroro
 			try
 			{
 				ct.ThrowIfCancellationRequested();
-				if (!IsCurrentSession(baseUrlIndex, apiKey) || !AllowLevelSync(force))
+				if (!IsCurrentSession(generation, account) || !AllowLevelSync(force))
 					throw new OperationCanceledException(ct);
 
 				if (responseMessage != null)
@@ -148,7 +148,7 @@ namespace TradeApp.TradingSystem.Braroro
 				if (responseMessage?.IsSuccessStatusCode == true)
 				{
 					ct.ThrowIfCancellationRequested();
-					if (!IsCurrentSession(baseUrlIndex, apiKey))
+					if (!IsCurrentSession(generation, account))
 						throw new OperationCanceledException(ct);
 
 					var responses = SpanJson.JsonSerializer.Generic.Utf8.Deserialize<BraroroCloudConfigClientUpdateResponse[]>(data);
@@ -167,10 +167,10 @@ namespace TradeApp.TradingSystem.Braroro
 						// Set before the session check, so a rejection is recorded even when the
 						// session has moved on and the handler is skipped.
 						updateRejected = true;
-						if (!IsCurrentSession(baseUrlIndex, apiKey))
+						if (!IsCurrentSession(generation, account))
 							throw new OperationCanceledException(ct);
 
-						ReportFailedResponse(responseMessage, data, baseUrlIndex, apiKey, true);
+						ReportFailedResponse(responseMessage, data, generation, account, true);
 						return true;
 					}
 				}

@@ -19,7 +19,7 @@ internal sealed partial class BraroroCloudConfig
             return false;
 
         var generation = _operationGeneration;
-        var endpoint = CurrentNetworkScope();
+        var account = CurrentNetworkScope();
         using var cancellationSource = CancellationTokenSource
             .CreateLinkedTokenSource(cancellationToken.Token, _periodicSyncCancellation.Token);
 
@@ -59,10 +59,10 @@ internal sealed partial class BraroroCloudConfig
                 var localTime = requestStarted
                                 + TimeSpan.FromTicks((responseReceived - requestStarted).Ticks / 2L);
 
-                // The generation and endpoint were captured before the await. If a newer sync
-                // started or the endpoint changed meanwhile, this result is dropped so it cannot
+                // The generation and account were captured before the await. If a newer sync
+                // started or the account changed meanwhile, this result is dropped so it cannot
                 // overwrite the newer state.
-                if (!IsCurrentSession(generation, endpoint))
+                if (!IsCurrentSession(generation, account))
                     return false;
 
                 var offset = serverTime - localTime;
@@ -89,7 +89,7 @@ internal sealed partial class BraroroCloudConfig
             {
                 var content = await response.Content.ReadAsByteArrayAsync(cancellationSource.Token)
                     .ConfigureAwait(false);
-                ReportFailedResponse(response, content, generation, endpoint, false);
+                ReportFailedResponse(response, content, generation, account, false);
             }
 
             return false;
@@ -115,8 +115,8 @@ internal sealed partial class BraroroCloudConfig
 
         IsInitializationRejected = false;
         var generation = _operationGeneration;
-        var endpoint = CurrentNetworkScope();
-        var deviceToken = GetReadyBootstrapGate();
+        var account = CurrentNetworkScope();
+        var completedUpload = GetReadyBootstrapGate();
 
         try
         {
@@ -126,7 +126,7 @@ internal sealed partial class BraroroCloudConfig
             var settings = await GetSettingsAsync(api, cancellationToken, caller)
                 .ConfigureAwait(false);
 
-            if (!IsCurrentSession(generation, endpoint))
+            if (!IsCurrentSession(generation, account))
                 return false;
 
             if (settings == null)
@@ -161,8 +161,8 @@ internal sealed partial class BraroroCloudConfig
                 && !await CreatePriceLevelUploadTask(
                         BraroroCloudConfigSectionType.LEVELS,
                         generation,
-                        endpoint,
-                        deviceToken,
+                        account,
+                        completedUpload,
                         caller,
                         false)
                     .ConfigureAwait(false))
@@ -190,7 +190,7 @@ internal sealed partial class BraroroCloudConfig
         {
             // The error is recorded only when this run is still current, so a stale failure cannot
             // overwrite the status of a newer sync.
-            if (IsCurrentSession(generation, endpoint))
+            if (IsCurrentSession(generation, account))
                 SetSynchronizationError(ex.Message);
 
             return false;
@@ -202,7 +202,7 @@ internal sealed partial class BraroroCloudConfig
         CancellationTokenSource cancellationToken)
     {
         var generation = _operationGeneration;
-        var endpoint = CurrentNetworkScope();
+        var account = CurrentNetworkScope();
 
         try
         {
@@ -241,7 +241,7 @@ internal sealed partial class BraroroCloudConfig
             {
                 var content = await response.Content.ReadAsByteArrayAsync(cancellationToken.Token)
                     .ConfigureAwait(false);
-                ReportFailedResponse(response, content, generation, endpoint, false);
+                ReportFailedResponse(response, content, generation, account, false);
             }
 
             return false;
@@ -264,7 +264,7 @@ internal sealed partial class BraroroCloudConfig
         if (current is not null && updated.LevelType != BraroroPriceLevelType.SERVER_ALERT)
             return true;
 
-        // Journal entries apply only to the endpoint they were recorded against. A level with sync
+        // Journal entries apply only to the account they were recorded against. A level with sync
         // disabled and not deleted is treated as new, so it counts fully against the limits.
         if (current is not null && string.Equals(
                 _journalScope, CurrentNetworkScope(), StringComparison.Ordinal))
@@ -302,13 +302,13 @@ internal sealed partial class BraroroCloudConfig
         }
 
         var generation = _operationGeneration;
-        var endpoint = CurrentNetworkScope();
+        var account = CurrentNetworkScope();
 
         try
         {
             var remote = await _LK.UserLimits.GetForValidationAsync().ConfigureAwait(false);
 
-            if (!IsCurrentSession(generation, endpoint) || !AllowLevelSync(initializing))
+            if (!IsCurrentSession(generation, account) || !AllowLevelSync(initializing))
                 return false;
 
             // Crossings not yet sent are added to the server's counts for everything except this
@@ -325,7 +325,7 @@ internal sealed partial class BraroroCloudConfig
         }
         catch (Exception ex)
         {
-            if (IsCurrentSession(generation, endpoint))
+            if (IsCurrentSession(generation, account))
                 SetSynchronizationError(ex.Message);
         }
 
