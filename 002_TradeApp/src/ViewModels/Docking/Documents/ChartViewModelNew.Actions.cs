@@ -95,7 +95,7 @@ public void UpdateAdditionalSubscribes()
 		Interlocked.Increment(ref _subscriptionGeneration);
 		// This drops queued kline updates so nothing from the old set reaches the cleared
 		// dictionary.
-		while (_klineUpdatesChannel.Reader.TryRead(out _)) { }
+		while (_viewportCachePrefetchChannel.Reader.TryRead(out _)) { }
 		lock (_subscribedKlinesLock) _subscribedKlines.Clear();
 		// The forced update applies once. Resetting the flag here keeps the next call from
 		// resubscribing again when nothing has changed.
@@ -564,7 +564,7 @@ internal ChartRenderOptions? GetRenderOptions(bool force = false)
 	return new ChartRenderOptions(Symbol, newOrders, subscribedKlines)
 	{
 		IsKeyFrame = needUpdateData,
-		IsSubscribed = lnZFlxTJLK,
+		IsSubscribed = _isSubscribed,
 		Klines = klines ?? [],
 		DrawGrid = drawGrid,
 		DrawWaterMark = drawWatermark,

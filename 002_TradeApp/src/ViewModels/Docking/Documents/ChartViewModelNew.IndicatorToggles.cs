@@ -141,9 +141,9 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
         // exchange's timeframes.
         SupportedIntervalTypes.Clear();
 
-        if (JQbG8QFVii is not null)
+        if (_symbol is not null)
             SupportedIntervalTypes.AddRange(
-                TradingCore.ExchangeStorage[JQbG8QFVii.Exchange].GetSupportedTimeframe(JQbG8QFVii.Type)
+                TradingCore.ExchangeStorage[_symbol.Exchange].GetSupportedTimeframe(_symbol.Type)
             );
     }
 

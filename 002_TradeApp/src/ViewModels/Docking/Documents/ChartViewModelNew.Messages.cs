@@ -127,11 +127,11 @@ namespace TradeApp.ViewModels.Docking.Documents {
                         continue;
 
                     try {
-                        // A symbol waiting in vIkFAPofcM is resolved only once the exchange's
+                        // A symbol waiting in _symbolHash is resolved only once the exchange's
                         // market data is connected and its symbols came from the database. It is
                         // retried on every message until then and reset to -1 once it succeeds.
-                        if (vIkFAPofcM != -1) {
-                            var loadedExchange = TradingCore.ExchangeStorage[iLHFEpFJXu];
+                        if (_symbolHash != -1) {
+                            var loadedExchange = TradingCore.ExchangeStorage[_symbolExchange];
 
                             if (loadedExchange != null) {
                                 var rootProvider = loadedExchange.MarketDataProvider;
@@ -142,19 +142,19 @@ namespace TradeApp.ViewModels.Docking.Documents {
                                     // restoring the symbol does not change the link.
                                     var senderId = LinkedSenderID;
 
-                                    Symbol = loadedExchange.SymbolStorage[vIkFAPofcM];
+                                    Symbol = loadedExchange.SymbolStorage[_symbolHash];
 
                                     // A BitgetBraroro symbol is mapped to the Bitget symbol with
                                     // the same name and type.
                                     if (Symbol != null && Symbol.Exchange == ExchangeType.BitgetBraroro)
                                         Symbol = TradingCore.ExchangeStorage[ExchangeType.Bitget].SymbolStorage[Symbol.Name, Symbol.Type];
 
-                                    Guid.TryParse(JKyFT9V4kS, out var connectionId);
+                                    Guid.TryParse(_connectionId, out var connectionId);
 
                                     // Falls back to the exchange default connection when the
                                     // stored ID does not parse or matches no user connection.
                                     ActiveConnection = loadedExchange.UserConnections.FirstOrDefault(m => m.ID == connectionId) ?? loadedExchange.DefaultExchangeUserConnection;
-                                    vIkFAPofcM = -1;
+                                    _symbolHash = -1;
                                     LinkedSenderID = senderId;
                                 }
                             }
@@ -320,8 +320,8 @@ namespace TradeApp.ViewModels.Docking.Documents {
                                 var isOwnSymbol = false;
                                 var providerExchange = TradingCore.ExchangeStorage[marketDataProvider.Exchange.Type];
 
-                                if (JQbG8QFVii != null)
-                                    isOwnSymbol = marketDataProvider.Exchange.Type == JQbG8QFVii.Exchange && providerExchange.SymbolStorage[JQbG8QFVii.Name, JQbG8QFVii.Type] != null;
+                                if (_symbol != null)
+                                    isOwnSymbol = marketDataProvider.Exchange.Type == _symbol.Exchange && providerExchange.SymbolStorage[_symbol.Name, _symbol.Type] != null;
 
                                 if (isOwnSymbol) {
                                     switch (connectionStatus) {
@@ -358,7 +358,7 @@ namespace TradeApp.ViewModels.Docking.Documents {
                                 }
                             }
                             else if (message != null && message.Sender is IExchangeUserConnectionByType connectionByType && message.Value is BannedStatusMessage bannedMessage) {
-                                var currentSymbol = JQbG8QFVii;
+                                var currentSymbol = _symbol;
 
                                 // When a ban on this chart's exchange and symbol type is lifted,
                                 // history is requested if it never loaded. Otherwise the chart
@@ -416,7 +416,7 @@ namespace TradeApp.ViewModels.Docking.Documents {
         private void OnConnectionSettingsPropertyChanged(object sender, PropertyChangedEventArgs e) {
             if (string.Equals(e.PropertyName, "Color", StringComparison.OrdinalIgnoreCase)) {
                 var clr = Colors.Transparent;
-                var pair = VChGGL8nTn?.Settings;
+                var pair = _activeConnection?.Settings;
 
                 if (pair != null)
                     clr = new Color(pair.Color.A, pair.Color.R, pair.Color.G, pair.Color.B);
@@ -502,9 +502,9 @@ namespace TradeApp.ViewModels.Docking.Documents {
         }
 
         private void OnDrawingsMenuOpened(object sender, EventArgs e) {
-            // While the menu is open, OZyF5XJjah is true and the drawing hotkeys are disabled.
+            // While the menu is open, _hotKeysSuspended is true and the drawing hotkeys are disabled.
             // OnDrawingsMenuHidden reverses both.
-            OZyF5XJjah = true;
+            _hotKeysSuspended = true;
             ProgramCore.HotKeysManager.SetState(false, "VChart.DrawingButtons.Activation");
             ((VChartDrawingsPopup) ((ContextMenuWindow) sender).ControlsPanel.Children.FirstOrDefault(m => m is VChartDrawingsPopup)).OnPopupOpen();
 
@@ -519,7 +519,7 @@ namespace TradeApp.ViewModels.Docking.Documents {
             // NeedUpdateButtons lets the chart redraw its toolbar button state after the menu is
             // gone.
             ProgramCore.HotKeysManager.SetState(true, "VChart.DrawingButtons.Deactivation");
-            OZyF5XJjah = false;
+            _hotKeysSuspended = false;
 
             if (OwnerWindow is { } window) {
                 window.IsMenuDrawingsOpened = false;
@@ -528,9 +528,9 @@ namespace TradeApp.ViewModels.Docking.Documents {
         }
 
         private void OnIndicatorsMenuOpened(object sender, EventArgs e) {
-            // While the menu is open, OZyF5XJjah is true and the indicator hotkeys are disabled.
+            // While the menu is open, _hotKeysSuspended is true and the indicator hotkeys are disabled.
             // OnIndicatorsMenuHidden reverses both.
-            OZyF5XJjah = true;
+            _hotKeysSuspended = true;
             ProgramCore.HotKeysManager.SetState(false, "VChart.IndicatorsButton.Activation");
             ((VChartIndicatorsPopup) ((ContextMenuWindow) sender).ControlsPanel.Children.FirstOrDefault(m => m is VChartIndicatorsPopup)).OnPopupOpen();
 
@@ -543,7 +543,7 @@ namespace TradeApp.ViewModels.Docking.Documents {
             (sender as ContextMenuWindow).OnHide -= OnIndicatorsMenuHidden;
             (sender as ContextMenuWindow).Opened -= OnIndicatorsMenuOpened;
             ProgramCore.HotKeysManager.SetState(true, "VChart.IndicatorsButton.Deactivation");
-            OZyF5XJjah = false;
+            _hotKeysSuspended = false;
 
             if (OwnerWindow is { } window) {
                 window.IsMenuIndicatorsOpened = false;

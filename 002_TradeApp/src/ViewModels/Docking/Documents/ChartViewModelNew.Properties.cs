@@ -45,23 +45,23 @@ internal sealed partial class ChartViewModelNew :
 {
     public Symbol? Symbol
     {
-        get => JQbG8QFVii;
+        get => _symbol;
         set
         {
             // Setting the same symbol again is a no-op, so subscriptions are not torn down and
             // rebuilt.
-            if (JQbG8QFVii != null && JQbG8QFVii.Equals(value)) return;
+            if (_symbol != null && _symbol.Equals(value)) return;
 
             // Handlers are detached from the old symbol before it is released, so its drawing and
             // level events no longer reach this tab.
-            if (JQbG8QFVii != null)
+            if (_symbol != null)
             {
-                JQbG8QFVii.VDrawings.OnDrawingObjectAdded -= VDrawings_OnDrawingObjectAdded;
-                JQbG8QFVii.VDrawings.OnDrawingObjectsRemoved -= VDrawings_OnDrawingObjectsRemoved;
-                JQbG8QFVii.VDrawings.OnDrawingObjectChanged -= VDrawings_OnDrawingObjectChanged;
-                JQbG8QFVii.PriceLevels.OnLevelAdded -= PriceLevels_OnLevelAdded;
-                JQbG8QFVii.PriceLevels.OnLevelsRemoved -= PriceLevels_OnLevelsRemoved;
-                JQbG8QFVii.PriceLevels.OnLevelChanged -= PriceLevels_OnLevelChanged;
+                _symbol.VDrawings.OnDrawingObjectAdded -= VDrawings_OnDrawingObjectAdded;
+                _symbol.VDrawings.OnDrawingObjectsRemoved -= VDrawings_OnDrawingObjectsRemoved;
+                _symbol.VDrawings.OnDrawingObjectChanged -= VDrawings_OnDrawingObjectChanged;
+                _symbol.PriceLevels.OnLevelAdded -= PriceLevels_OnLevelAdded;
+                _symbol.PriceLevels.OnLevelsRemoved -= PriceLevels_OnLevelsRemoved;
+                _symbol.PriceLevels.OnLevelChanged -= PriceLevels_OnLevelChanged;
             }
 
             UnsubscribeFromSymbol();
@@ -70,12 +70,12 @@ internal sealed partial class ChartViewModelNew :
 
             // State is saved only when switching from one symbol to another, not on the first
             // assignment or when clearing to null.
-            if (JQbG8QFVii != null && value != null)
+            if (_symbol != null && value != null)
                 SaveTabGroupIndicators();
 
             // The new symbol is stored before the refresh and subscribe calls below, because they
             // read it.
-            JQbG8QFVii = value;
+            _symbol = value;
             UpdateTabTitle();
             RefreshTimeFrameState();
 
@@ -85,22 +85,22 @@ internal sealed partial class ChartViewModelNew :
             OwnerWindow?.RootArea.ChartArea.TimeBar.SetPixelShift(0, false);
             ResetVisibleState();
             // The connected flag comes from the symbol's owner status, not from ActiveConnection.
-            IsConnected = JQbG8QFVii != null && JQbG8QFVii.Owner.Status == Braroro.Enums.ConnectionStatus.Connected;
+            IsConnected = _symbol != null && _symbol.Owner.Status == Braroro.Enums.ConnectionStatus.Connected;
             SubscribeKlines(true);
 
-            if (JQbG8QFVii != null)
+            if (_symbol != null)
             {
-                JQbG8QFVii.VDrawings.OnDrawingObjectAdded += VDrawings_OnDrawingObjectAdded;
-                JQbG8QFVii.VDrawings.OnDrawingObjectsRemoved += VDrawings_OnDrawingObjectsRemoved;
-                JQbG8QFVii.VDrawings.OnDrawingObjectChanged += VDrawings_OnDrawingObjectChanged;
-                JQbG8QFVii.PriceLevels.OnLevelAdded += PriceLevels_OnLevelAdded;
-                JQbG8QFVii.PriceLevels.OnLevelsRemoved += PriceLevels_OnLevelsRemoved;
-                JQbG8QFVii.PriceLevels.OnLevelChanged += PriceLevels_OnLevelChanged;
-                ConditionHash = JQbG8QFVii.GetHashCode();
+                _symbol.VDrawings.OnDrawingObjectAdded += VDrawings_OnDrawingObjectAdded;
+                _symbol.VDrawings.OnDrawingObjectsRemoved += VDrawings_OnDrawingObjectsRemoved;
+                _symbol.VDrawings.OnDrawingObjectChanged += VDrawings_OnDrawingObjectChanged;
+                _symbol.PriceLevels.OnLevelAdded += PriceLevels_OnLevelAdded;
+                _symbol.PriceLevels.OnLevelsRemoved += PriceLevels_OnLevelsRemoved;
+                _symbol.PriceLevels.OnLevelChanged += PriceLevels_OnLevelChanged;
+                ConditionHash = _symbol.GetHashCode();
                 // Daily trades are loaded only when the active account belongs to the symbol's
                 // exchange. Otherwise the previous list is left as it is.
-                if (ActiveConnection?.Type == JQbG8QFVii?.Exchange)
-                    Trades = ActiveConnection?.Account?.GetDailyTrades(JQbG8QFVii);
+                if (ActiveConnection?.Type == _symbol?.Exchange)
+                    Trades = ActiveConnection?.Account?.GetDailyTrades(_symbol);
 
                 var owner = OwnerWindow;
                 if (owner != null)
@@ -114,61 +114,61 @@ internal sealed partial class ChartViewModelNew :
                 // The indexer is assumed to hold an entry for every symbol exchange. Listeners are
                 // also attached to the Braroro storage for non-Braroro exchanges, so connection
                 // changes on either side are seen.
-                var exchange = TradeApp.TradingSystem.TradingCore.ExchangeStorage[JQbG8QFVii!.Exchange];
+                var exchange = TradeApp.TradingSystem.TradingCore.ExchangeStorage[_symbol!.Exchange];
                 exchange.UserConnections.OnCollectionChanged += UserConnections_OnCollectionChanged;
                 if (!exchange.IsBraroro)
-                    TradeApp.TradingSystem.TradingCore.ExchangeStorage.GetBraroro(JQbG8QFVii.Exchange).UserConnections.OnCollectionChanged += UserConnections_OnCollectionChanged;
+                    TradeApp.TradingSystem.TradingCore.ExchangeStorage.GetBraroro(_symbol.Exchange).UserConnections.OnCollectionChanged += UserConnections_OnCollectionChanged;
                 
                 // Animated levels put the chart into the alerted state. Otherwise any earlier
                 // alert highlight is cleared.
-                if (JQbG8QFVii.PriceLevels.IsAnimated)
+                if (_symbol.PriceLevels.IsAnimated)
                 {
-                    KJIGxDBnAX = true;
-                    qXjGYGGhHM?.SetAlertedState(JQbG8QFVii.PriceLevels);
+                    _isAlerted = true;
+                    _tab?.SetAlertedState(_symbol.PriceLevels);
                 }
                 else
                 {
-                    KJIGxDBnAX = false;
-                    qXjGYGGhHM?.ResetAlertedState();
+                    _isAlerted = false;
+                    _tab?.ResetAlertedState();
                 }
 
-                IsPreTradingMode = JQbG8QFVii.Status == Braroro.Enums.TradeStatus.PreTrading;
+                IsPreTradingMode = _symbol.Status == Braroro.Enums.TradeStatus.PreTrading;
             }
 
             this.RaisePropertyChanged(nameof(Symbol));
             // The callback gets the new symbol after the property change has been raised, and it
             // also fires for null.
-            vBWFC7qAdi?.Invoke(this, Symbol);
+            _symbolChanged?.Invoke(this, Symbol);
         }
     }
 
     public List<Trade>? Trades
     {
-        get => H67FG54SwJ;
-        set => H67FG54SwJ = value;
+        get => _trades;
+        set => _trades = value;
     }
 
-    public SymbolFilterType SymbolFilterType { get => IGfFFMOjpa; set => IGfFFMOjpa = value; }
+    public SymbolFilterType SymbolFilterType { get => _symbolFilterType; set => _symbolFilterType = value; }
 
     public string? SymbolTypeTitle
     {
-        get => rNpGbbulmF;
-        set => this.RaiseAndSetIfChanged(ref rNpGbbulmF, value);
+        get => _symbolTypeTitle;
+        set => this.RaiseAndSetIfChanged(ref _symbolTypeTitle, value);
     }
     
     public string TimeFrameDescription => TimeFrame.GetDescription();
 
     public Braroro.Enums.KlineIntervalType TimeFrame
     {
-        get => LvBF9CVLdI;
+        get => _timeFrame;
         set
         {
-            if (LvBF9CVLdI.Equals(value)) return;
+            if (_timeFrame.Equals(value)) return;
 
             UnsubscribeKlines();
             UnsubscribeAdditional();
 
-            LvBF9CVLdI = value;
+            _timeFrame = value;
             // An interval that is not supported is stored, but nothing is resubscribed or raised.
             // RefreshTimeFrameState is left to correct it. An empty supported list accepts any
             // interval.
@@ -193,106 +193,106 @@ internal sealed partial class ChartViewModelNew :
     public SolidColorBrush? ConnectionColor
     {
         // With no connection the tab uses the hover background brush, whatever brush is cached.
-        get => ActiveConnection == null ? ColorsUtility.GetBrush("tabheader_hover_bg_brush") : mlqGFllncV;
+        get => ActiveConnection == null ? ColorsUtility.GetBrush("tabheader_hover_bg_brush") : _connectionColor;
     }
 
     public bool UseConnection => true;
 
     public TradeApp.TradingSystem.Interfaces.IExchangeUserConnection? ActiveConnection
     {
-        get => VChGGL8nTn;
+        get => _activeConnection;
         set
         {
             // The comparison is by reference, so an equal but different connection object still
             // rebinds.
             if (ActiveConnection == value) return;
             
-            if (VChGGL8nTn != null)
+            if (_activeConnection != null)
             {
-                VChGGL8nTn.Settings.PropertyChanged -= OnConnectionSettingsPropertyChanged;
-                VChGGL8nTn.OnStatusChanged -= OnStatusChanged;
+                _activeConnection.Settings.PropertyChanged -= OnConnectionSettingsPropertyChanged;
+                _activeConnection.OnStatusChanged -= OnStatusChanged;
             }
             
-            VChGGL8nTn = value;
+            _activeConnection = value;
             var newColor = Colors.Transparent;
 
-            if (VChGGL8nTn != null)
+            if (_activeConnection != null)
             {
-                VChGGL8nTn.Settings.PropertyChanged += OnConnectionSettingsPropertyChanged;
-                VChGGL8nTn.OnStatusChanged += OnStatusChanged;
+                _activeConnection.Settings.PropertyChanged += OnConnectionSettingsPropertyChanged;
+                _activeConnection.OnStatusChanged += OnStatusChanged;
                 // Trades are loaded only if the connection is already up and matches the symbol's
                 // exchange.
-                if (VChGGL8nTn.Status == ExchangeStatus.Connected && JQbG8QFVii != null &&
-                    VChGGL8nTn.Type == JQbG8QFVii?.Exchange)
-                    Trades = VChGGL8nTn.Account?.GetDailyTrades(JQbG8QFVii);
+                if (_activeConnection.Status == ExchangeStatus.Connected && _symbol != null &&
+                    _activeConnection.Type == _symbol?.Exchange)
+                    Trades = _activeConnection.Account?.GetDailyTrades(_symbol);
 
-                newColor =  new Color(VChGGL8nTn.Settings.Color.A,
-                    VChGGL8nTn.Settings.Color.R,
-                    VChGGL8nTn.Settings.Color.G,
-                    VChGGL8nTn.Settings.Color.B);
+                newColor =  new Color(_activeConnection.Settings.Color.A,
+                    _activeConnection.Settings.Color.R,
+                    _activeConnection.Settings.Color.G,
+                    _activeConnection.Settings.Color.B);
             }
             // The brush is built on the UI thread asynchronously. Until that runs, ConnectionColor
             // can return the previous brush, even though the property change below has already
             // been raised.
-            Dispatcher.UIThread.InvokeAsync(() => { mlqGFllncV = new SolidColorBrush(newColor); });
+            Dispatcher.UIThread.InvokeAsync(() => { _connectionColor = new SolidColorBrush(newColor); });
             this.RaisePropertyChanged(nameof(ActiveConnection));
         }
     }
 
-    public SymbolsSelectorViewModel? SymbolsSelectorViewModel { get => v75FkOqjID; set => v75FkOqjID = value; }
+    public SymbolsSelectorViewModel? SymbolsSelectorViewModel { get => _symbolsSelectorViewModel; set => _symbolsSelectorViewModel = value; }
 
     public ChartWindowNew? OwnerWindow => OwnerControl as ChartWindowNew;
 
     public bool IsHotkeysBlocked
     {
-        get => JKiFje21wK;
-        set => JKiFje21wK = value;
+        get => _isHotkeysBlocked;
+        set => _isHotkeysBlocked = value;
     }
 
     public bool IsLoaded
     {
-        get => jfxFUVxyGX;
-        set => jfxFUVxyGX = value;
+        get => _isLoaded;
+        set => _isLoaded = value;
     }
 
     public bool IsBanned => Symbol?.Owner?.IsBanned == true;
     
     public bool IsConnected
     {
-        get => PiJGhiRq4N;
-        set => this.RaiseAndSetIfChanged(ref PiJGhiRq4N, value);
+        get => _isConnected;
+        set => this.RaiseAndSetIfChanged(ref _isConnected, value);
     }
 
     #region IBusListener
     public string? LinkedSenderID
     {
-        get => QudFbO4V5d;
-        set => QudFbO4V5d = value;
+        get => _linkedSenderId;
+        set => _linkedSenderId = value;
     }
     #endregion
 
     internal string? TabGroupSlot
     {
-        get => gK5FdkgXw4;
-        set => gK5FdkgXw4 = value;
+        get => _tabGroupSlot;
+        set => _tabGroupSlot = value;
     }
 
-    public List<Braroro.Enums.KlineIntervalType> SupportedIntervalTypes { get => b2dF8OkxGF; }
+    public List<Braroro.Enums.KlineIntervalType> SupportedIntervalTypes { get => _supportedIntervalTypes; }
 
     /// <summary>
     /// Paints are cached by their drawing parameters so render passes reuse SKPaint objects instead
     /// of allocating them each frame. The concurrent maps allow access from the render thread.
     /// </summary>
-    public ConcurrentDictionary<long, SKPaint> BlendPaints { get => SEPFMP6bQx; }
+    public ConcurrentDictionary<long, SKPaint> BlendPaints { get => _blendPaints; }
 
     public ConcurrentDictionary<(SkiaSharp.SKColor, float, float,
-        bool, int), SKPaint> DrawPaints { get => kjOFvcOAMv; }
+        bool, int), SKPaint> DrawPaints { get => _drawPaints; }
 
     public ConcurrentDictionary<(SkiaSharp.SKColor, float, string,
-        int, SkiaSharp.SKFontStyleSlant), SKPaint> TextPaints { get => pUBFhEstjo; }
+        int, SkiaSharp.SKFontStyleSlant), SKPaint> TextPaints { get => _textPaints; }
 
     public ConcurrentDictionary<(SkiaSharp.SKColor, float, bool),
-        SKPaint> FillPaints{ get => nCLFYDPxEI; }
+        SKPaint> FillPaints{ get => _fillPaints; }
     
     internal static bool IsPropMode =>
         TradeApp.Core.Product.ProductContext.IsInitialized &&
@@ -304,22 +304,22 @@ internal sealed partial class ChartViewModelNew :
 
     internal static UpdateAllVolumesMessage? UpdateAllVolumesMessage
     {
-        get => zKnFxfLEoW;
-        set => zKnFxfLEoW = value;
+        get => _updateAllVolumesMessage;
+        set => _updateAllVolumesMessage = value;
     }
 
     internal static UpdateAllOpenInterestMessage? UpdateAllOpenInterestMessage
     {
-        get => FfcFPKPv1b;
-        set => FfcFPKPv1b = value;
+        get => _updateAllOpenInterestMessage;
+        set => _updateAllOpenInterestMessage = value;
     }
     
     internal static Dictionary<int, List<int[]>> SpacingDict
     {
-        get => HguGtyaDxE!;
+        get => _spacingDict!;
         set
         {
-            HguGtyaDxE = value;
+            _spacingDict = value;
             // Only entries whose first cell is above 1 count. Their third row's first cell becomes
             // a spacing width, sorted ascending. Every value needs at least three non-empty rows.
             SpacingIndexes = value.Where(x => x.Value[0][0] > 1)
@@ -331,70 +331,70 @@ internal sealed partial class ChartViewModelNew :
 
     internal static List<int>? SpacingIndexes
     {
-        get => YhDFJtuOeh;
-        set => YhDFJtuOeh = value;
+        get => _spacingIndexes;
+        set => _spacingIndexes = value;
     }
     
     internal static AvaloniaList<ThemeSettings>? UserThemes
     {
-        get => VvmF2Z5pej;
-        set => VvmF2Z5pej = value;
+        get => _userThemes;
+        set => _userThemes = value;
     }
 
     internal bool SocketStateChanged
     {
-        get => jMPFn3ZJ0Z;
-        set => jMPFn3ZJ0Z = value;
+        get => _socketStateChanged;
+        set => _socketStateChanged = value;
     }
 
     internal int VisibleCount
     {
-        get => aJFFDpaCXD;
-        set => aJFFDpaCXD = value;
+        get => _visibleCount;
+        set => _visibleCount = value;
     }
 
     internal bool UseMagnet
     {
         // The global magnet state overrides the tab's own flag. The setter changes only the tab
         // flag.
-        get => ChartWindowNew.MagnetState || V30FtdUgXB;
-        set => V30FtdUgXB = value;
+        get => ChartWindowNew.MagnetState || _useMagnet;
+        set => _useMagnet = value;
     }
 
     internal EditPanelSettings EditPanelSettings
     {
-        get => nMIFWHTeOO;
-        init => nMIFWHTeOO = value;
+        get => _editPanelSettings;
+        init => _editPanelSettings = value;
     }
 
     internal decimal VisibleMinPrice
     {
-        get => Y4MFgwUI9n;
-        private set => Y4MFgwUI9n = value;
+        get => _visibleMinPrice;
+        private set => _visibleMinPrice = value;
     }
 
     internal decimal VisibleMaxPrice
     {
-        get => Q3uFu0GaVD;
-        private set => Q3uFu0GaVD = value;
+        get => _visibleMaxPrice;
+        private set => _visibleMaxPrice = value;
     }
 
     internal bool HasData
     {
-        get => q9BFzEwWaM;
-        set => q9BFzEwWaM = value;
+        get => _hasData;
+        set => _hasData = value;
     }
 
     internal decimal VisibleMinVolume
     {
-        get => CHGk6AeUX3;
-        private set => CHGk6AeUX3 = value;
+        get => _visibleMinVolume;
+        private set => _visibleMinVolume = value;
     }
 
     internal decimal VisibleMaxVolume
     {
-        get => M9jk91hS2W;
-        private set => M9jk91hS2W = value;
+        get => _visibleMaxVolume;
+        private set => _visibleMaxVolume = value;
     }
 
     #region LastSlotTimeMarker
@@ -406,13 +406,13 @@ internal sealed partial class ChartViewModelNew :
     /// </summary>
     internal long LastVisibleTime
     {
-        get => zrFFOpJVBo;
+        get => _lastVisibleTime;
         set
         {
             // not loaded
             if (Klines.GetLast()?.StartTime is not { } lastTime || lastTime <= 0)
             {
-                zrFFOpJVBo = -10;
+                _lastVisibleTime = -10;
                 return;
             }
 
@@ -430,22 +430,22 @@ internal sealed partial class ChartViewModelNew :
             // so diff becomes -48.
             if (2 - diff >= VisibleCount)
                 diff = 2 - VisibleCount;
-            zrFFOpJVBo = diff < 0 ? diff : value;
+            _lastVisibleTime = diff < 0 ? diff : value;
         }
     }
 
     internal long ActualLastVisibleTime
     {
-        get => sP3klfdk5B;
-        set => sP3klfdk5B = value;
+        get => _actualLastVisibleTime;
+        set => _actualLastVisibleTime = value;
     }
 
     #endregion
 
     internal int CurrentIndexWidth
     {
-        get => Nk1kRTvEpy;
-        set => Nk1kRTvEpy = value;
+        get => _currentIndexWidth;
+        set => _currentIndexWidth = value;
     }
 
     /// <summary>
@@ -457,17 +457,17 @@ internal sealed partial class ChartViewModelNew :
 
     internal int SpacingIndex
     {
-        get => EsfksO0Lcd;
-        set => EsfksO0Lcd = value;
+        get => _spacingIndex;
+        set => _spacingIndex = value;
     }
 
     internal bool IsPreTradingMode
     {
-        get => dZjFi7AoJo;
+        get => _isPreTradingMode;
         private set
         {
-            if (dZjFi7AoJo == value) return;
-            dZjFi7AoJo = value;
+            if (_isPreTradingMode == value) return;
+            _isPreTradingMode = value;
             this.RaisePropertyChanged(nameof(IsPreTradingMode));
         }
     }
@@ -476,15 +476,15 @@ internal sealed partial class ChartViewModelNew :
 
     internal decimal? ChangePercent
     {
-        get => fPUFsbiDCQ;
+        get => _changePercent;
         set
         {
             // A change notification is raised only when the displayed value differs. The brush is
             // recomputed only when the sign flips, so small moves do not restyle the tab.
-            if (fPUFsbiDCQ == value) return;
+            if (_changePercent == value) return;
             
-            var prev = fPUFsbiDCQ;
-            fPUFsbiDCQ = value;
+            var prev = _changePercent;
+            _changePercent = value;
             
             if (!ChangePercentUtility.IsShownEqual(prev, value))
                 this.RaisePropertyChanged(nameof(ChangePercent));
@@ -496,14 +496,14 @@ internal sealed partial class ChartViewModelNew :
     
     internal SolidColorBrush? ChangePercentBrush
     {
-        get => eXKF7slR08;
-        set => this.RaiseAndSetIfChanged(ref eXKF7slR08, value);
+        get => _changePercentBrush;
+        set => this.RaiseAndSetIfChanged(ref _changePercentBrush, value);
     }
 
     /// <summary>
     /// The global setting and the tab's own flag must both be on.
     /// </summary>
-    internal bool ShowPriceChangesInTab => TradeApp.Core.ProgramCore.ConfigManager.Chart.ShowPriceChangesInTab && dZOFRdS6Y9;
+    internal bool ShowPriceChangesInTab => TradeApp.Core.ProgramCore.ConfigManager.Chart.ShowPriceChangesInTab && _showPriceChangesInTab;
     #endregion
 
     internal bool ShowExchangeIconInTab => TradeApp.Core.ProgramCore.ConfigManager.Chart.ShowExchangeIconInTab;
@@ -515,23 +515,23 @@ internal sealed partial class ChartViewModelNew :
 
     internal bool NeedResetScale
     {
-        get => dT4kKwqmQs;
-        set => dT4kKwqmQs = value;
+        get => _needResetScale;
+        set => _needResetScale = value;
     }
 
     internal VChartFullScreenWindow? FullScreenWindowOwner
     {
-        get => i4mkZIpQVd;
-        set => i4mkZIpQVd = value;
+        get => _fullScreenWindowOwner;
+        set => _fullScreenWindowOwner = value;
     }
 
     internal bool SymbolsSelectorIsOpen
     {
-        get => vQMFIFugYF;
+        get => _symbolsSelectorIsOpen;
         set
         {
-            if (vQMFIFugYF == value) return;
-            vQMFIFugYF = value;
+            if (_symbolsSelectorIsOpen == value) return;
+            _symbolsSelectorIsOpen = value;
             this.RaisePropertyChanged(nameof(SymbolsSelectorIsOpen));
         }
     }
@@ -545,14 +545,14 @@ internal sealed partial class ChartViewModelNew :
 
     internal bool IsBraroroConnection
     {
-        get => tAWF1OCwCR;
-        set => this.RaiseAndSetIfChanged(ref tAWF1OCwCR, value);
+        get => _isBraroroConnection;
+        set => this.RaiseAndSetIfChanged(ref _isBraroroConnection, value);
     }
 
     internal SvgImage? ExchangeIcon
     {
-        get => s7GF0mJiMw;
-        set => this.RaiseAndSetIfChanged(ref s7GF0mJiMw, value);
+        get => _exchangeIcon;
+        set => this.RaiseAndSetIfChanged(ref _exchangeIcon, value);
     }
 
     /// <summary>
@@ -562,46 +562,46 @@ internal sealed partial class ChartViewModelNew :
 
     internal KlinesPages Klines
     {
-        get => DU9k7CHCdx;
-        set => DU9k7CHCdx = value;
+        get => _klines;
+        set => _klines = value;
     }
     
     internal SkiaSharp.SKTypeface NormalTypeFace
     {
-        get => OswGgP12qB!;
+        get => _normalTypeFace!;
         set
         {
-            OswGgP12qB = value;
+            _normalTypeFace = value;
             // The family name is cached when the typeface is set, so the value must not be null.
-            NormalTypeFaceFamilyName = OswGgP12qB.FamilyName;
+            NormalTypeFaceFamilyName = _normalTypeFace.FamilyName;
         }
     }
     internal SkiaSharp.SKTypeface SemiBoldTypeFace
     {
-        get => KUHGu3FFgj!;
+        get => _semiBoldTypeFace!;
         set
         {
-            KUHGu3FFgj = value;
-            SemiBoldTypeFaceFamilyName = KUHGu3FFgj.FamilyName;
+            _semiBoldTypeFace = value;
+            SemiBoldTypeFaceFamilyName = _semiBoldTypeFace.FamilyName;
         }
     }
     internal string NormalTypeFaceFamilyName
     {
-        get => SHgkI0QwOJ;
-        private set => SHgkI0QwOJ = value;
+        get => _normalTypeFaceFamilyName;
+        private set => _normalTypeFaceFamilyName = value;
     }
     internal string SemiBoldTypeFaceFamilyName
     {
-        get => mIxkiHOES4;
-        private set => mIxkiHOES4 = value;
+        get => _semiBoldTypeFaceFamilyName;
+        private set => _semiBoldTypeFaceFamilyName = value;
     }
 
     internal bool NeedUpdateData
     {
-        get => uB4GVb3wWD;
+        get => _needUpdateData;
         set
         {
-            uB4GVb3wWD = value;
+            _needUpdateData = value;
             // Only setting the flag to true requests a render. Clearing it does not trigger a
             // redraw.
             if (value) OwnerWindow?.RenderThread?.RequestRender();
@@ -612,10 +612,10 @@ internal sealed partial class ChartViewModelNew :
     {
         // While cross sync is disabled this reads as null, but the stored chart is kept for when
         // it is enabled again.
-        get => TradeApp.Core.ProgramCore.ConfigManager.Chart.SyncCross ? bVUF3Hfuby : null;
+        get => TradeApp.Core.ProgramCore.ConfigManager.Chart.SyncCross ? _syncCross : null;
         set
         {
-            bVUF3Hfuby = value;
+            _syncCross = value;
             // The foreground is redrawn so the synced cross updates at once.
             OwnerWindow?.UpdateForeground(false);
         }
@@ -623,44 +623,44 @@ internal sealed partial class ChartViewModelNew :
 
     internal long CurrentTime
     {
-        get => PVRk1Ffb0t;
-        set => PVRk1Ffb0t = value;
+        get => _currentTime;
+        set => _currentTime = value;
     }
 
     internal ConcurrentDictionary<Guid, Windows.ChartNew.Elements.ValueAxisSettings> AxisSettings
     {
-        get => ahjk0btUTa;
-        set => ahjk0btUTa = value;
+        get => _axisSettings;
+        set => _axisSettings = value;
     }
 
     internal decimal CurrentPrice
     {
-        get => hJokHnwjNg;
-        set => hJokHnwjNg = value;
+        get => _currentPrice;
+        set => _currentPrice = value;
     }
 
     internal decimal CurrentVolume
     {
-        get => aASk3fljaA;
-        set => aASk3fljaA = value;
+        get => _currentVolume;
+        set => _currentVolume = value;
     }
 
     internal ChartLayout Layout
     {
-        get => a9LkA0YrgJ;
-        set => a9LkA0YrgJ = value;
+        get => _layout;
+        set => _layout = value;
     }
 
     internal Deal? Deal
     {
-        get => TLiFNXtjb8;
+        get => _deal;
         set
         {
             // The comparison is by reference. A new object with equal content still marks trades
             // for redraw.
-            if (!ReferenceEquals(TLiFNXtjb8, value))
+            if (!ReferenceEquals(_deal, value))
             {
-                TLiFNXtjb8 = value;
+                _deal = value;
                 if (OwnerWindow != null)
                     OwnerWindow.NeedUpdateTrades = true;
             }
@@ -669,7 +669,7 @@ internal sealed partial class ChartViewModelNew :
 
     internal string? TimeToNext
     {
-        get => xV4kEX2h32;
-        set => xV4kEX2h32 = value;
+        get => _timeToNext;
+        set => _timeToNext = value;
     }
 }

@@ -32,114 +32,97 @@ namespace TradeApp.ViewModels.Docking.Documents;
 
 /// <summary>
 /// State the pieces of the chart view model read and write that none of them declares: the backing
-/// fields of their properties and the fields their methods share. The obfuscated pieces keep their
-/// names; where a readable piece names the same value otherwise, that name refers to the one field.
+/// fields of their properties and the fields their methods share.
 /// </summary>
 internal sealed partial class ChartViewModelNew
 {
-    private Symbol? JQbG8QFVii;
-    private List<Trade>? H67FG54SwJ;
-    private SymbolFilterType IGfFFMOjpa;
-    private string? rNpGbbulmF;
-    private Braroro.Enums.KlineIntervalType LvBF9CVLdI = Braroro.Enums.KlineIntervalType.OneMinute;
-    private SolidColorBrush? mlqGFllncV;
-    private TradeApp.TradingSystem.Interfaces.IExchangeUserConnection? VChGGL8nTn;
-    private SymbolsSelectorViewModel? v75FkOqjID;
-    private bool JKiFje21wK;
-    private bool jfxFUVxyGX;
-    private bool PiJGhiRq4N;
-    private string? QudFbO4V5d = string.Empty;
-    private string? gK5FdkgXw4;
-    private readonly List<Braroro.Enums.KlineIntervalType> b2dF8OkxGF = new();
-    private readonly ConcurrentDictionary<long, SKPaint> SEPFMP6bQx = new();
+    private Symbol? _symbol;
+    private List<Trade>? _trades;
+    private SymbolFilterType _symbolFilterType;
+    private string? _symbolTypeTitle;
+    private Braroro.Enums.KlineIntervalType _timeFrame = Braroro.Enums.KlineIntervalType.OneMinute;
+    private SolidColorBrush? _connectionColor;
+    private TradeApp.TradingSystem.Interfaces.IExchangeUserConnection? _activeConnection;
+    private SymbolsSelectorViewModel? _symbolsSelectorViewModel;
+    private bool _isHotkeysBlocked;
+    private bool _isLoaded;
+    private bool _isConnected;
+    private string? _linkedSenderId = string.Empty;
+    private string? _tabGroupSlot;
+    private readonly List<Braroro.Enums.KlineIntervalType> _supportedIntervalTypes = new();
+    private readonly ConcurrentDictionary<long, SKPaint> _blendPaints = new();
     private readonly ConcurrentDictionary<(SkiaSharp.SKColor, float, float,
-        bool, int), SKPaint> kjOFvcOAMv = new();
+        bool, int), SKPaint> _drawPaints = new();
     private readonly ConcurrentDictionary<(SkiaSharp.SKColor, float, string,
-        int, SkiaSharp.SKFontStyleSlant), SKPaint> pUBFhEstjo = new();
+        int, SkiaSharp.SKFontStyleSlant), SKPaint> _textPaints = new();
     private readonly ConcurrentDictionary<(SkiaSharp.SKColor, float, bool),
-        SKPaint> nCLFYDPxEI = new();
-    private static UpdateAllVolumesMessage? zKnFxfLEoW;
-    private static UpdateAllOpenInterestMessage? FfcFPKPv1b;
-    private static Dictionary<int, List<int[]>>? HguGtyaDxE;
-    private static List<int>? YhDFJtuOeh;
-    private static AvaloniaList<ThemeSettings>? VvmF2Z5pej = [];
-    private bool jMPFn3ZJ0Z;
-    private int aJFFDpaCXD;
-    private bool V30FtdUgXB;
-    private EditPanelSettings nMIFWHTeOO;
-    private decimal Y4MFgwUI9n;
-    private decimal Q3uFu0GaVD;
-    private bool q9BFzEwWaM;
-    private decimal CHGk6AeUX3;
-    private decimal M9jk91hS2W;
-    private long zrFFOpJVBo = -10;
-    private long sP3klfdk5B;
+        SKPaint> _fillPaints = new();
+    private static UpdateAllVolumesMessage? _updateAllVolumesMessage;
+    private static UpdateAllOpenInterestMessage? _updateAllOpenInterestMessage;
+    private static Dictionary<int, List<int[]>>? _spacingDict;
+    private static List<int>? _spacingIndexes;
+    private static AvaloniaList<ThemeSettings>? _userThemes = [];
+    private bool _socketStateChanged;
+    private int _visibleCount;
+    private bool _useMagnet;
+    private EditPanelSettings _editPanelSettings;
+    private decimal _visibleMinPrice;
+    private decimal _visibleMaxPrice;
+    private bool _hasData;
+    private decimal _visibleMinVolume;
+    private decimal _visibleMaxVolume;
+    private long _lastVisibleTime = -10;
+    private long _actualLastVisibleTime;
     // A new chart starts at the width that a double click on the time bar resets to (TimeBarArea).
-    private int Nk1kRTvEpy = 7;
-    private int EsfksO0Lcd;
-    private bool dZjFi7AoJo;
-    private decimal? fPUFsbiDCQ;
-    private SolidColorBrush? eXKF7slR08;
-    private bool dZOFRdS6Y9 = true;
-    private bool dT4kKwqmQs;
-    private VChartFullScreenWindow? i4mkZIpQVd;
-    private bool vQMFIFugYF;
-    private bool tAWF1OCwCR;
-    private SvgImage? s7GF0mJiMw;
-    private KlinesPages DU9k7CHCdx;
-    private SkiaSharp.SKTypeface? OswGgP12qB;
-    private SkiaSharp.SKTypeface? KUHGu3FFgj;
-    private string SHgkI0QwOJ = string.Empty;
-    private string mIxkiHOES4 = string.Empty;
-    private bool uB4GVb3wWD;
-    private ChartViewModelNew? bVUF3Hfuby;
-    private long PVRk1Ffb0t;
-    private ConcurrentDictionary<Guid, Windows.ChartNew.Elements.ValueAxisSettings> ahjk0btUTa = new();
-    private decimal hJokHnwjNg;
-    private decimal aASk3fljaA;
-    private ChartLayout a9LkA0YrgJ = ChartLayout.GetDefaultChartLayout();
-    private Deal? TLiFNXtjb8;
-    private string? xV4kEX2h32;
-    private bool KJIGxDBnAX;
-    private ChartTabNew? qXjGYGGhHM;
-    private int vIkFAPofcM = -1;
-    private ExchangeType iLHFEpFJXu;
-    private string JKyFT9V4kS = string.Empty;
-    private bool OZyF5XJjah;
-    private bool lnZFlxTJLK;
-    private long BwYFoe3328;
-    private int DSBF4HERkr;
-    private int eyqFahg3Xo;
-    private int puvGM7xIKQ;
-    private bool sUoFQvuY65;
-    private long xcVFftsTOn;
-    private CancellationTokenSource? n40GdrySYq;
-    private readonly Lock XI9GCqwyVo = new();
-    private Symbol? aSNGv3cMqm;
-    private EventHandler<Symbol?>? vBWFC7qAdi;
-    private Dictionary<Symbol, Dictionary<KlineIntervalType, int>> P7KFKceXbt = new();
-    private readonly Dictionary<Symbol, Dictionary<KlineIntervalType, List<Kline>>> RFkG5kIdSG = new();
-    private readonly Channel<ViewportDataRangeRequest> acmGoXOcx6 = Channel.CreateUnbounded<ViewportDataRangeRequest>();
-    private readonly Channel<ViewportCachePrefetchRequest> asGGaFKPQk = Channel.CreateUnbounded<ViewportCachePrefetchRequest>();
-    private static readonly string[] aw7GqEDXs3 = ["янв", "фев", "мар", "апр", "май", "июн", "июл", "авг", "сен", "окт", "ноя", "дек"];
-    private static readonly string[] tttGXvLUXM = ["січ", "лют", "бер", "кві", "тра", "чер", "лип", "сер", "вер", "жов", "лис", "гру"];
-    private static readonly string[] rtMGOQZITc = ["ene", "feb", "mar", "abr", "may", "jun", "jul", "ago", "sep", "oct", "nov", "dic"];
-
-    // Readable names of the pieces that use them, over the one stored value.
-    private ref Dictionary<Symbol, Dictionary<KlineIntervalType, int>> _additionalSubscribers => ref P7KFKceXbt;
-    private Dictionary<Symbol, Dictionary<KlineIntervalType, List<Kline>>> _subscribedKlines => RFkG5kIdSG;
-    private Lock _subscribedKlinesLock => XI9GCqwyVo;
-    private ref int _subscriptionGeneration => ref eyqFahg3Xo;
-    private ref bool _forceSubscriptionUpdate => ref sUoFQvuY65;
-    private Channel<ViewportCachePrefetchRequest> _klineUpdatesChannel => asGGaFKPQk;
-    private ref ChartTabNew? _tab => ref qXjGYGGhHM;
-    private ref int _symbolHash => ref vIkFAPofcM;
-    private ref ExchangeType _symbolExchange => ref iLHFEpFJXu;
-    private ref string _connectionId => ref JKyFT9V4kS;
-    private ref bool _isAlerted => ref KJIGxDBnAX;
-    private ref bool _hotKeysSuspended => ref OZyF5XJjah;
-    private ref int disposeState => ref puvGM7xIKQ;
-    private CancellationTokenSource? chartTokenSource => n40GdrySYq;
+    private int _currentIndexWidth = 7;
+    private int _spacingIndex;
+    private bool _isPreTradingMode;
+    private decimal? _changePercent;
+    private SolidColorBrush? _changePercentBrush;
+    private bool _showPriceChangesInTab = true;
+    private bool _needResetScale;
+    private VChartFullScreenWindow? _fullScreenWindowOwner;
+    private bool _symbolsSelectorIsOpen;
+    private bool _isBraroroConnection;
+    private SvgImage? _exchangeIcon;
+    private KlinesPages _klines;
+    private SkiaSharp.SKTypeface? _normalTypeFace;
+    private SkiaSharp.SKTypeface? _semiBoldTypeFace;
+    private string _normalTypeFaceFamilyName = string.Empty;
+    private string _semiBoldTypeFaceFamilyName = string.Empty;
+    private bool _needUpdateData;
+    private ChartViewModelNew? _syncCross;
+    private long _currentTime;
+    private ConcurrentDictionary<Guid, Windows.ChartNew.Elements.ValueAxisSettings> _axisSettings = new();
+    private decimal _currentPrice;
+    private decimal _currentVolume;
+    private ChartLayout _layout = ChartLayout.GetDefaultChartLayout();
+    private Deal? _deal;
+    private string? _timeToNext;
+    private bool _isAlerted;
+    private ChartTabNew? _tab;
+    private int _symbolHash = -1;
+    private ExchangeType _symbolExchange;
+    private string _connectionId = string.Empty;
+    private bool _hotKeysSuspended;
+    private bool _isSubscribed;
+    private long _lastRequestedFirstDate;
+    private int _connectionGeneration;
+    private int _subscriptionGeneration;
+    private int disposeState;
+    private bool _forceSubscriptionUpdate;
+    private long _rangeLoadStamp;
+    private CancellationTokenSource? chartTokenSource;
+    private readonly Lock _subscribedKlinesLock = new();
+    private Symbol? _tradesSubscribedSymbol;
+    private EventHandler<Symbol?>? _symbolChanged;
+    private Dictionary<Symbol, Dictionary<KlineIntervalType, int>> _additionalSubscribers = new();
+    private readonly Dictionary<Symbol, Dictionary<KlineIntervalType, List<Kline>>> _subscribedKlines = new();
+    private readonly Channel<ViewportDataRangeRequest> _viewportDataRangeChannel = Channel.CreateUnbounded<ViewportDataRangeRequest>();
+    private readonly Channel<ViewportCachePrefetchRequest> _viewportCachePrefetchChannel = Channel.CreateUnbounded<ViewportCachePrefetchRequest>();
+    private static readonly string[] RussianMonthAbbreviations = ["янв", "фев", "мар", "апр", "май", "июн", "июл", "авг", "сен", "окт", "ноя", "дек"];
+    private static readonly string[] UkrainianMonthAbbreviations = ["січ", "лют", "бер", "кві", "тра", "чер", "лип", "сер", "вер", "жов", "лис", "гру"];
+    private static readonly string[] SpanishMonthAbbreviations = ["ene", "feb", "mar", "abr", "may", "jun", "jul", "ago", "sep", "oct", "nov", "dic"];
 
     private readonly AdditionalKlinesCache<Symbol> _subscribedKlinesSnapshot = new();
     /// <summary>
@@ -213,7 +196,7 @@ internal sealed partial class ChartViewModelNew
     /// </summary>
     private static void LoadSpacing()
     {
-        if (HguGtyaDxE != null)
+        if (_spacingDict != null)
             return;
         using var reader = new System.IO.StreamReader(Avalonia.Platform.AssetLoader.Open(new Uri("avares://" + Program.DefaultAppName + "/Assets/Settings/chartspacing.json")));
         SpacingDict = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<int, List<int[]>>>(reader.ReadToEnd())!;

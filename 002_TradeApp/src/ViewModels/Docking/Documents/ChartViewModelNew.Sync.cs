@@ -38,13 +38,13 @@ internal sealed partial class ChartViewModelNew
         switch (twoLetterIsoLanguage)
         {
             case "ru":
-                monthAbbrev = aw7GqEDXs3[val.Month - 1];
+                monthAbbrev = RussianMonthAbbreviations[val.Month - 1];
                 break;
             case "uk":
-                monthAbbrev = tttGXvLUXM[val.Month - 1];
+                monthAbbrev = UkrainianMonthAbbreviations[val.Month - 1];
                 break;
             case "es":
-                monthAbbrev = rtMGOQZITc[val.Month - 1];
+                monthAbbrev = SpanishMonthAbbreviations[val.Month - 1];
                 break;
             default:
                 monthAbbrev = val.ToString("MMM", culture);
@@ -346,8 +346,8 @@ internal sealed partial class ChartViewModelNew
 
         if (!e.IsSilentForUser)
         {
-            KJIGxDBnAX = true;
-            qXjGYGGhHM?.SetAlertedState(priceLevels);
+            _isAlerted = true;
+            _tab?.SetAlertedState(priceLevels);
             DockFactory.FindOwner<TabDocumentViewModel>(this)
                 ?.SetAlertedState();
         }
@@ -388,10 +388,10 @@ internal sealed partial class ChartViewModelNew
     /// </summary>
     private void OnStatusChanged(object? sender, StatusChangedEventArgs e)
     {
-        if (ActiveConnection?.Status == ExchangeStatus.Connected && JQbG8QFVii is not null &&
-            ActiveConnection?.Type == JQbG8QFVii?.Exchange)
+        if (ActiveConnection?.Status == ExchangeStatus.Connected && _symbol is not null &&
+            ActiveConnection?.Type == _symbol?.Exchange)
         {
-            Trades = ActiveConnection?.Account?.GetDailyTrades(JQbG8QFVii);
+            Trades = ActiveConnection?.Account?.GetDailyTrades(_symbol);
         }
     }
 
@@ -402,7 +402,7 @@ internal sealed partial class ChartViewModelNew
     /// </summary>
     private void UnsubscribeFromSymbol()
     {
-        if (JQbG8QFVii is not { } symbol)
+        if (_symbol is not { } symbol)
             return;
 
         symbol.VDrawings.OnDrawingObjectAdded -= VDrawings_OnDrawingObjectAdded;
@@ -431,40 +431,40 @@ internal sealed partial class ChartViewModelNew
     /// </summary>
     private void CancelAndResetRangeLoad()
     {
-        if (Volatile.Read(in puvGM7xIKQ) != 0)
+        if (Volatile.Read(in disposeState) != 0)
             return;
 
         try
         {
-            n40GdrySYq?.Cancel();
+            chartTokenSource?.Cancel();
         }
         catch (ObjectDisposedException)
         {
         }
 
-        n40GdrySYq = new CancellationTokenSource();
+        chartTokenSource = new CancellationTokenSource();
 
         // The increments run after the new token exists, so work tagged with the earlier counter
         // values can be told apart from work started after this reset.
-        _ = Interlocked.Increment(ref DSBF4HERkr);
-        Volatile.Write(ref xcVFftsTOn, 0L);
+        _ = Interlocked.Increment(ref _connectionGeneration);
+        Volatile.Write(ref _rangeLoadStamp, 0L);
 
-        _ = Interlocked.Increment(ref eyqFahg3Xo);
+        _ = Interlocked.Increment(ref _subscriptionGeneration);
 
         // Empties the reader without awaiting; stops as soon as nothing is left to read.
-        while (acmGoXOcx6.Reader.TryRead(out var _))
+        while (_viewportDataRangeChannel.Reader.TryRead(out var _))
         {
         }
 
         // The second queue and the collection are drained and cleared under the same lock, so code
         // holding that lock never sees one emptied and the other still filled.
-        lock (XI9GCqwyVo)
+        lock (_subscribedKlinesLock)
         {
-            while (asGGaFKPQk.Reader.TryRead(out var _))
+            while (_viewportCachePrefetchChannel.Reader.TryRead(out var _))
             {
             }
 
-            RFkG5kIdSG.Clear();
+            _subscribedKlines.Clear();
         }
     }
 
@@ -473,21 +473,21 @@ internal sealed partial class ChartViewModelNew
     /// </summary>
     private void LoadSymbolData()
     {
-        if (JQbG8QFVii is null)
+        if (_symbol is null)
             return;
 
         // Klines are reset for the current time frame before the range load starts, so the loaded
         // bars fill a fresh series.
-        Klines.Initialize(TimeFrame, JQbG8QFVii);
+        Klines.Initialize(TimeFrame, _symbol);
 
         // End time is one interval past the current time, with the exchange clock offset added
         // when a time syncer exists.
-        var endTime = KlineIntervalTypeUtility.ShiftTime(TimeFrame, TradingCore.GetFastUnixTimeMs() + (JQbG8QFVii.Owner.TimeSyncer?.OffsetMs ?? 0), 1);
+        var endTime = KlineIntervalTypeUtility.ShiftTime(TimeFrame, TradingCore.GetFastUnixTimeMs() + (_symbol.Owner.TimeSyncer?.OffsetMs ?? 0), 1);
         // The window spans max(limit - 1, VisibleCount) intervals, capped at ten times the limit.
         // With a limit of 1000 and 300 visible bars it is 999 intervals; with 20000 visible it is
         // capped at 10000.
         var fromTime = KlineIntervalTypeUtility.ShiftTime(TimeFrame, endTime,
-            -Math.Min(10 * JQbG8QFVii.Owner.KlinesCountLimit(TimeFrame), Math.Max(JQbG8QFVii.Owner.KlinesCountLimit(TimeFrame) - 1, VisibleCount)));
+            -Math.Min(10 * _symbol.Owner.KlinesCountLimit(TimeFrame), Math.Max(_symbol.Owner.KlinesCountLimit(TimeFrame) - 1, VisibleCount)));
 
         // Clamped so a long window on a large time frame never asks for negative unix time.
         if (fromTime < 0)
@@ -498,7 +498,7 @@ internal sealed partial class ChartViewModelNew
         if (!IsPropMode && TimeFrame < KlineIntervalType.OneMinute)
             fromTime = endTime - (long)TimeSpan.FromHours(4).TotalMilliseconds;
 
-        LoadRangeAsync(TimeFrame, JQbG8QFVii, fromTime, endTime);
+        LoadRangeAsync(TimeFrame, _symbol, fromTime, endTime);
     }
 
     private void UserConnections_OnCollectionChanged(object? sender, UserConnectionsUpdatedEventArgs e)
@@ -586,10 +586,10 @@ internal sealed partial class ChartViewModelNew
     /// </summary>
     internal uint BackgroundColor
     {
-        get => mlqGFllncV?.Color.ToUInt32() ?? 0;
+        get => _connectionColor?.Color.ToUInt32() ?? 0;
         set
         {
-            mlqGFllncV = new SolidColorBrush(Color.FromUInt32(value));
+            _connectionColor = new SolidColorBrush(Color.FromUInt32(value));
             this.RaisePropertyChanged(nameof(ConnectionColor));
         }
     }
@@ -612,12 +612,12 @@ internal sealed partial class ChartViewModelNew
     private void UnsubscribeKlines()
     {
         CancelAndResetRangeLoad();
-        if (aSNGv3cMqm is { } subscribed)
+        if (_tradesSubscribedSymbol is { } subscribed)
         {
             subscribed.Owner.OnSocketStatusChanged -= OnSocketStatusChanged;
             _ = subscribed.CombinedUnsubscribeAsync(new SubscriptionParams(SubscriptionType.Trades));
         }
-        aSNGv3cMqm = null;
+        _tradesSubscribedSymbol = null;
     }
 
     /// <summary>

@@ -80,16 +80,16 @@ internal sealed partial class ChartViewModelNew
         var isCompressedMode = timeBar is not null && timeBar.CollapseAllGaps;
 
         // Проверим возможность подгрузки данных
-        if (Klines.FirstRequestedDate > 0 && !Klines.AllLoaded && (!isCompressedMode || Klines.FirstRequestedDate != BwYFoe3328))
+        if (Klines.FirstRequestedDate > 0 && !Klines.AllLoaded && (!isCompressedMode || Klines.FirstRequestedDate != _lastRequestedFirstDate))
         {
             if (from < Klines.FirstRequestedDate)
             {
-                BwYFoe3328 = Klines.FirstRequestedDate;
+                _lastRequestedFirstDate = Klines.FirstRequestedDate;
                 RequestSocketDataRange(TimeFrame, Symbol, from, Klines.FirstRequestedDate);
             }
             else if (isCompressedMode && from <= Klines.FirstDate && !Klines.IsLoading)
             {
-                BwYFoe3328 = Klines.FirstRequestedDate;
+                _lastRequestedFirstDate = Klines.FirstRequestedDate;
 
                 var requestedFrom =
                     KlineIntervalTypeUtility.ShiftTime(TimeFrame, Klines.FirstRequestedDate, -Math.Max(1, VisibleCount));
@@ -206,15 +206,15 @@ internal sealed partial class ChartViewModelNew
         // The trade subscription is switched only when the target differs from the current one.
         // The old one is unsubscribed and its status handler removed before the new one is added,
         // so no handler is attached twice.
-        if (!Equals(aSNGv3cMqm, JQbG8QFVii))
+        if (!Equals(_tradesSubscribedSymbol, _symbol))
         {
-            if (aSNGv3cMqm is not null)
+            if (_tradesSubscribedSymbol is not null)
             {
-                aSNGv3cMqm.Owner.OnSocketStatusChanged -= OnSocketStatusChanged;
-                _ = aSNGv3cMqm.CombinedUnsubscribeAsync(new SubscriptionParams(SubscriptionType.Trades));
+                _tradesSubscribedSymbol.Owner.OnSocketStatusChanged -= OnSocketStatusChanged;
+                _ = _tradesSubscribedSymbol.CombinedUnsubscribeAsync(new SubscriptionParams(SubscriptionType.Trades));
             }
 
-            var available = JQbG8QFVii;
+            var available = _symbol;
             if (available is not null && !ProgramCore.IsShutdown && IsConnected)
             {
                 _ = available.CombinedSubscribeAsync(new SubscriptionParams(SubscriptionType.Trades), OwnerWindow is null);
@@ -224,7 +224,7 @@ internal sealed partial class ChartViewModelNew
 
         // When disconnected the current value is cleared, so the next connection counts as a
         // change and subscribes again.
-        aSNGv3cMqm = IsConnected ? JQbG8QFVii : null;
+        _tradesSubscribedSymbol = IsConnected ? _symbol : null;
         UpdateTabTitle();
     }
 
@@ -476,14 +476,14 @@ internal sealed partial class ChartViewModelNew
 
     private void RequestSocketDataRange(KlineIntervalType timeFrame, Symbol? symbol, long from, long to)
     {
-        // Nothing is queued while puvGM7xIKQ is set, for a null symbol, or for an empty or
+        // Nothing is queued while disposeState is set, for a null symbol, or for an empty or
         // reversed range.
-        if (symbol is null || Volatile.Read(ref puvGM7xIKQ) != 0 || to <= from)
+        if (symbol is null || Volatile.Read(ref disposeState) != 0 || to <= from)
             return;
 
         // The connection generation is captured now, so requests queued before a reconnect are
         // dropped later.
-        var connectionGeneration = Volatile.Read(ref DSBF4HERkr);
+        var connectionGeneration = Volatile.Read(ref _connectionGeneration);
         var duration = (int)timeFrame * 1000L;
         var slotsCount = KlineIntervalTypeUtility.GetSlotDistance(timeFrame, from, to) + 1L;
         // The request is widened backwards to use the exchange's full limit per request. For
@@ -504,12 +504,12 @@ internal sealed partial class ChartViewModelNew
             }
         }
 
-        acmGoXOcx6.Writer.TryWrite(new ViewportDataRangeRequest(symbol, timeFrame, from, to, connectionGeneration));
+        _viewportDataRangeChannel.Writer.TryWrite(new ViewportDataRangeRequest(symbol, timeFrame, from, to, connectionGeneration));
     }
 
     private List<ViewportDataRangeRequest> TakeViewportRequests(ViewportDataRangeRequest firstRequest)
     {
-        var currentConnectionGeneration = Volatile.Read(ref DSBF4HERkr);
+        var currentConnectionGeneration = Volatile.Read(ref _connectionGeneration);
         var syncRoot = Symbol;
         var timeFrame = TimeFrame;
 
@@ -521,7 +521,7 @@ internal sealed partial class ChartViewModelNew
         var requests = new List<ViewportDataRangeRequest> { firstRequest };
 
         // The channel is drained completely, and stale entries are discarded along the way.
-        while (acmGoXOcx6.Reader.TryRead(out var request))
+        while (_viewportDataRangeChannel.Reader.TryRead(out var request))
         {
             if (!ReferenceEquals(request.Symbol, syncRoot) || request.TimeFrame != timeFrame || request.ConnectionGeneration != currentConnectionGeneration)
                 continue;
@@ -575,41 +575,41 @@ internal sealed partial class ChartViewModelNew
 
     private bool IsCurrentViewportDataRangeRequest(ViewportDataRangeRequest request)
     {
-        return Volatile.Read(ref puvGM7xIKQ) == 0
+        return Volatile.Read(ref disposeState) == 0
                && ReferenceEquals(request.Symbol, Symbol)
                && request.TimeFrame == TimeFrame
-               && request.ConnectionGeneration == Volatile.Read(ref DSBF4HERkr);
+               && request.ConnectionGeneration == Volatile.Read(ref _connectionGeneration);
     }
 
     private void DrainViewportCachePrefetchQueue()
     {
         // The generation is bumped first, so prefetch requests already taken from the queue fail
         // their check even though the queue is then emptied.
-        Interlocked.Increment(ref eyqFahg3Xo);
-        sUoFQvuY65 = true;
+        Interlocked.Increment(ref _subscriptionGeneration);
+        _forceSubscriptionUpdate = true;
 
-        while (asGGaFKPQk.Reader.TryRead(out _))
+        while (_viewportCachePrefetchChannel.Reader.TryRead(out _))
         {
         }
 
-        lock (XI9GCqwyVo)
+        lock (_subscribedKlinesLock)
         {
-            RFkG5kIdSG.Clear();
+            _subscribedKlines.Clear();
         }
     }
 
     private void QueueViewportCachePrefetchRequests()
     {
-        if (Volatile.Read(ref puvGM7xIKQ) != 0 || Symbol is null)
+        if (Volatile.Read(ref disposeState) != 0 || Symbol is null)
             return;
 
         // The current time is the server time, corrected by the time-sync offset when there is
         // one.
         var currentTime = TradingCore.GetFastUnixTimeMs() + (Symbol.Owner.TimeSyncer?.OffsetMs ?? 0);
-        var connectionGeneration = Volatile.Read(ref eyqFahg3Xo);
-        var cancellationToken = n40GdrySYq?.Token ?? CancellationToken.None;
+        var connectionGeneration = Volatile.Read(ref _subscriptionGeneration);
+        var cancellationToken = chartTokenSource?.Token ?? CancellationToken.None;
 
-        foreach (var kvp in P7KFKceXbt)
+        foreach (var kvp in _additionalSubscribers)
         {
             foreach (var interval in kvp.Value)
             {
@@ -622,12 +622,12 @@ internal sealed partial class ChartViewModelNew
                 if (earliestTime < 0)
                     earliestTime = 0;
 
-                lock (XI9GCqwyVo)
+                lock (_subscribedKlinesLock)
                 {
-                    if (!RFkG5kIdSG.TryGetValue(kvp.Key, out var byTimeFrame))
+                    if (!_subscribedKlines.TryGetValue(kvp.Key, out var byTimeFrame))
                     {
                         byTimeFrame = new Dictionary<KlineIntervalType, List<Kline>>();
-                        RFkG5kIdSG[kvp.Key] = byTimeFrame;
+                        _subscribedKlines[kvp.Key] = byTimeFrame;
                     }
 
                     byTimeFrame[interval.Key] = klinesToSend;
@@ -635,7 +635,7 @@ internal sealed partial class ChartViewModelNew
 
                 if (currentTime > earliestTime)
                 {
-                    asGGaFKPQk.Writer.TryWrite(new ViewportCachePrefetchRequest(
+                    _viewportCachePrefetchChannel.Writer.TryWrite(new ViewportCachePrefetchRequest(
                         kvp.Key,
                         interval.Key,
                         earliestTime,
@@ -650,19 +650,19 @@ internal sealed partial class ChartViewModelNew
 
     private bool IsViewportCachePrefetchSlotWantedNow(ViewportCachePrefetchRequest request)
     {
-        if (Volatile.Read(ref puvGM7xIKQ) != 0
+        if (Volatile.Read(ref disposeState) != 0
             || request.CancellationToken.IsCancellationRequested
-            || request.ConnectionGeneration != Volatile.Read(ref eyqFahg3Xo))
+            || request.ConnectionGeneration != Volatile.Read(ref _subscriptionGeneration))
             return false;
 
-        lock (XI9GCqwyVo)
+        lock (_subscribedKlinesLock)
         {
             // A request is still wanted only if its list is still the one stored for that slot and
             // the slot is still subscribed.
-            return RFkG5kIdSG.TryGetValue(request.Symbol, out var byTimeFrame)
+            return _subscribedKlines.TryGetValue(request.Symbol, out var byTimeFrame)
                    && byTimeFrame.TryGetValue(request.SourceTimeFrame, out var cachedKlines)
                    && ReferenceEquals(cachedKlines, request.TargetCacheReference)
-                   && P7KFKceXbt.TryGetValue(request.Symbol, out var visibleCount)
+                   && _additionalSubscribers.TryGetValue(request.Symbol, out var visibleCount)
                    && visibleCount.ContainsKey(request.SourceTimeFrame);
         }
     }
@@ -678,10 +678,10 @@ internal sealed partial class ChartViewModelNew
     /// </summary>
     private async void LoadRangeAsync(KlineIntervalType timeFrame, Symbol symbol, long from, long to)
     {
-        var request = new ViewportDataRangeRequest(symbol, timeFrame, from, to, Volatile.Read(ref DSBF4HERkr));
+        var request = new ViewportDataRangeRequest(symbol, timeFrame, from, to, Volatile.Read(ref _connectionGeneration));
         try
         {
-            var klines = await symbol.Klines.GetKlines(timeFrame, from, to, n40GdrySYq?.Token ?? CancellationToken.None).ConfigureAwait(false);
+            var klines = await symbol.Klines.GetKlines(timeFrame, from, to, chartTokenSource?.Token ?? CancellationToken.None).ConfigureAwait(false);
             if (IsCurrentViewportDataRangeRequest(request))
                 ApplyCurrentDataRangeLoadResult(klines, klines.Length == 0);
         }
@@ -694,16 +694,16 @@ internal sealed partial class ChartViewModelNew
     {
         try
         {
-            while (await acmGoXOcx6.Reader.WaitToReadAsync().ConfigureAwait(false))
+            while (await _viewportDataRangeChannel.Reader.WaitToReadAsync().ConfigureAwait(false))
             {
-                if (!acmGoXOcx6.Reader.TryRead(out var first))
+                if (!_viewportDataRangeChannel.Reader.TryRead(out var first))
                     continue;
                 foreach (var request in TakeViewportRequests(first))
                 {
                     if (!IsCurrentViewportDataRangeRequest(request))
                         break;
                     var klines = await request.Symbol.Klines.GetKlines(request.TimeFrame, request.RequestedFrom, request.RequestedTo,
-                        n40GdrySYq?.Token ?? CancellationToken.None).ConfigureAwait(false);
+                        chartTokenSource?.Token ?? CancellationToken.None).ConfigureAwait(false);
                     if (!IsCurrentViewportDataRangeRequest(request))
                         break;
                     ApplyCurrentDataRangeLoadResult(klines, klines.Length == 0);
@@ -719,9 +719,9 @@ internal sealed partial class ChartViewModelNew
     {
         try
         {
-            while (await asGGaFKPQk.Reader.WaitToReadAsync().ConfigureAwait(false))
+            while (await _viewportCachePrefetchChannel.Reader.WaitToReadAsync().ConfigureAwait(false))
             {
-                while (asGGaFKPQk.Reader.TryRead(out var request))
+                while (_viewportCachePrefetchChannel.Reader.TryRead(out var request))
                 {
                     if (!IsViewportCachePrefetchSlotWantedNow(request))
                         continue;
@@ -732,7 +732,7 @@ internal sealed partial class ChartViewModelNew
                             request.CancellationToken).ConfigureAwait(false);
                     }
                     catch (OperationCanceledException) { continue; }
-                    lock (XI9GCqwyVo)
+                    lock (_subscribedKlinesLock)
                     {
                         if (!IsViewportCachePrefetchSlotWantedNow(request))
                             continue;

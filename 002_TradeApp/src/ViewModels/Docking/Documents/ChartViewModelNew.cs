@@ -149,8 +149,8 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
             ticksProcessTokenSource?.Cancel();
             _oiLoadCts?.Cancel();
             TickMessages?.Writer.TryComplete();
-            acmGoXOcx6.Writer.TryComplete();
-            asGGaFKPQk.Writer.TryComplete();
+            _viewportDataRangeChannel.Writer.TryComplete();
+            _viewportCachePrefetchChannel.Writer.TryComplete();
             try { _updateSettingsWorker?.Cancel(); } catch (ObjectDisposedException) { }
             try { _widgetDataDebouncer?.Cancel(); } catch (ObjectDisposedException) { }
             try
