@@ -37,9 +37,9 @@ public partial class ChartWindowNew : IRenderObject
         // commands for this key.
         if (useGpu && preparedSurface == null)
         {
-            List<IRenderCommand> gpuList = CanvasCommandList.Reuse(ref T7wZ1dGvbj5, CreateCanvas(info!));
+            List<IRenderCommand> gpuList = CanvasCommandList.Reuse(ref specialLayerProbe, CreateCanvas(info!));
             ApplyScaleAndRoot(gpuList, options, action);
-            if (T7wZ1dGvbj5.ContentCalls == 0) return;
+            if (specialLayerProbe.ContentCalls == 0) return;
 
             preparedSurface = info!.CreateSpecialSurface(layerKey);
         }

@@ -44,7 +44,7 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
     private readonly Lock MiddleAdd = new();
     private readonly List<IRenderCommand> VTopSurface = new();
     // Records a special layer on the no-draw canvas before a GPU surface is made for it.
-    private CanvasCommandList? T7wZ1dGvbj5;
+    private CanvasCommandList? specialLayerProbe;
     private bool needForceUpdate;
     private bool renderStackReleasePending;
     private bool presenterDirty;
