@@ -443,7 +443,7 @@ internal string VolumeTextFormat(decimal value)
 	var count = money ? Symbol.MoneySizeCount : Symbol.StepSizeCount;
 	const byte pCount = 0;
 	const byte mCount = 0;
-	return TextUtility.ValueToText(rounded, count, decorate, pCount, false, (byte)mCount);
+	return TextUtility.ValueToText(rounded, count, decorate, pCount, false, mCount);
 }
 
 /// <summary>

@@ -440,13 +440,13 @@ namespace TradeApp.ViewModels.Docking.Documents {
 
         private void OnLinkMenuItemPointerEntered(object sender, PointerEventArgs e) {
             if ((sender as Control)?.Tag is ILinkSender linkSender) {
-                var hmm = DockFactory.FindOwner<TabDocumentViewModel>(this);
-                var fuck = DockFactory.FindOwner<TabDocumentViewModel>(linkSender as Dock.Model.Core.IDockable);
+                var ownTab = DockFactory.FindOwner<TabDocumentViewModel>(this);
+                var senderTab = DockFactory.FindOwner<TabDocumentViewModel>(linkSender as Dock.Model.Core.IDockable);
 
                 // A sender in another tab also gets that tab highlighted, so a linked window
                 // hidden behind another tab can still be found. The exit handler undoes both.
-                if (hmm != fuck) {
-                    fuck?.AlertTab?.HighlightTab(true);
+                if (ownTab != senderTab) {
+                    senderTab?.AlertTab?.HighlightTab(true);
                     linkSender.Highlight(true);
                 }
                 else linkSender.Highlight(true);
@@ -455,11 +455,11 @@ namespace TradeApp.ViewModels.Docking.Documents {
 
         private void OnLinkMenuItemPointerExited(object sender, PointerEventArgs e) {
             if ((sender as Control)?.Tag is ILinkSender linkSender) {
-                var hmm = DockFactory.FindOwner<TabDocumentViewModel>(this);
-                var fuck = DockFactory.FindOwner<TabDocumentViewModel>(linkSender as Dock.Model.Core.IDockable);
+                var ownTab = DockFactory.FindOwner<TabDocumentViewModel>(this);
+                var senderTab = DockFactory.FindOwner<TabDocumentViewModel>(linkSender as Dock.Model.Core.IDockable);
 
-                if (hmm != fuck) {
-                    fuck?.AlertTab?.HighlightTab(false);
+                if (ownTab != senderTab) {
+                    senderTab?.AlertTab?.HighlightTab(false);
                     linkSender.Highlight(false);
                 }
                 else linkSender.Highlight(false);
