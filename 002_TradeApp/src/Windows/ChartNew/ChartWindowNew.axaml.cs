@@ -125,9 +125,9 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
                 var format = @"mm\:ss";
                 // Example: 90 000 000 ms is 25 hours and shows in the dd.hh form as "01.01"; the
                 // mm:ss form would drop the hours.
-                if (leftTime >= 24 * 60 * 60 * 1000) // 24 hour
+                if (leftTime >= TimeFrameUtility.OneDayInMs) // 24 hour
                     format = @"dd\.hh";
-                else if (leftTime > 60 * 60 * 1000) // >1 hour
+                else if (leftTime > TimeFrameUtility.OneHourInMs) // >1 hour
                     format = @"hh\:mm\:ss";
                 viewModel.TimeToNext = timeSpan.ToString(format, CultureInfo.InvariantCulture);
                 time = roundedLeft;

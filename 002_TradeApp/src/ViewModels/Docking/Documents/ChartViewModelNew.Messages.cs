@@ -40,7 +40,7 @@ namespace TradeApp.ViewModels.Docking.Documents {
         #region Private methods
 
         private void UpdateKlinesFromTick(List<Kline> klines, Tick tick, KlineIntervalType interval, Models.TradingSystem.Symbol symbol) {
-            var intervalMs = (int) interval * 1000L;
+            var intervalMs = (int) interval * TimeFrameUtility.OneSecondInMs;
             // OneMonth candles start at the first day of the tick's month, so they are not rounded
             // to a fixed length below; every other interval is floored to a multiple of its length
             // in seconds.

@@ -72,7 +72,7 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
 								{
 									// Interval enum value is seconds, so this is the candle length
 									// in milliseconds, e.g. a value of 60 gives 60000.
-									var ticksGroupMs = (int)TimeFrame * 1000L;
+									var ticksGroupMs = (int)TimeFrame * TimeFrameUtility.OneSecondInMs;
 									// Monthly candles start on the first day of the tick's month,
 									// so the time is truncated before conversion.
 									var tickTimeMs = DateTimeUtility.ConvertToSeconds(
@@ -227,7 +227,7 @@ internal sealed partial class ChartViewModelNew : WindowDocument, IRenderObjectM
 				{
 					// Clamped at zero so the window never goes before the epoch; reaching zero
 					// ends the probing.
-					long nowClosedKlineStart = Math.Max(0, request.GetEndTime() - (hours * 3600 * 1_000L));
+					long nowClosedKlineStart = Math.Max(0, request.GetEndTime() - (hours * TimeFrameUtility.OneHourInMs));
 					var hourKlines = await request.Symbol.Klines.GetKlines(KlineIntervalType.OneHour, nowClosedKlineStart, request.GetEndTime(), token).ConfigureAwait(false);
 					// A newer request replaces this one, so stale results are discarded.
 					if (!IsRequestActive(request))

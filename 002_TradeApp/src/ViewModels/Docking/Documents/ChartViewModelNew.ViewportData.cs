@@ -484,7 +484,7 @@ internal sealed partial class ChartViewModelNew
         // The connection generation is captured now, so requests queued before a reconnect are
         // dropped later.
         var connectionGeneration = Volatile.Read(ref _connectionGeneration);
-        var duration = (int)timeFrame * 1000L;
+        var duration = (int)timeFrame * TimeFrameUtility.OneSecondInMs;
         var slotsCount = KlineIntervalTypeUtility.GetSlotDistance(timeFrame, from, to) + 1L;
         // The request is widened backwards to use the exchange's full limit per request. For
         // example, 100 slots with a limit of 1000 moves from back by 900 bars, clamped at zero.
@@ -534,7 +534,7 @@ internal sealed partial class ChartViewModelNew
         var merged = new List<ViewportDataRangeRequest>(requests.Count);
         var currentRequest = requests[0];
 
-        var duration = (int)currentRequest.TimeFrame * 1000L;
+        var duration = (int)currentRequest.TimeFrame * TimeFrameUtility.OneSecondInMs;
         for (var i = 1; i < requests.Count; i++)
         {
             var request = requests[i];
