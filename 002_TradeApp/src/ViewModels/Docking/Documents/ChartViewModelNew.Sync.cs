@@ -424,10 +424,10 @@ internal sealed partial class ChartViewModelNew
     }
 
     /// <summary>
-    /// Does nothing while the counter read here is non-zero. Otherwise it cancels the current
-    /// range-load token, issues a fresh one, bumps both generation counters, zeroes the stored
-    /// value and drains both queues. The old token may already be disposed, so that exception is
-    /// swallowed and a new source is created either way.
+    /// Does nothing once disposeState is set. Otherwise it cancels the current range-load token,
+    /// issues a fresh one, bumps both generation counters, zeroes _rangeLoadStamp and drains both
+    /// queues. The old token may already be disposed, so that exception is swallowed and a new
+    /// source is created either way.
     /// </summary>
     private void CancelAndResetRangeLoad()
     {
