@@ -29,7 +29,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType
     static OKXUserConnectionByType()
     {
         // Keys are compared case-insensitively, so "ordtype" and "ORDTYPE" find the same entry.
-        pg49JtuaqS1 = new(StringComparer.OrdinalIgnoreCase)
+        algoPendingParameters = new(StringComparer.OrdinalIgnoreCase)
         {
             { "ordType", "conditional" }
         };
@@ -81,7 +81,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType
 
         // Without a fee rate for this instrument type no size can be computed, so null is
         // returned.
-        if (!ATt9JU7ZyTe.TryGetValue(
+        if (!instrumentFeeRates.TryGetValue(
                 OKXEnumConverters.ConvertSymbolType(symbol.Type, symbol.ContractType == ContractType.Timed),
                 out var feeRate))
         {

@@ -25,32 +25,16 @@ internal partial class OKXUserConnectionByType
     private CancellationTokenSource? cachedDataUpdaterCancellationTokenSource;
 
     // Socket states by socket, the private socket status and the fee rates by instrument type.
-    private Dictionary<ExchangeWebSocket, WebSocketState> AqY9JfxtkMl => socketStates;
     private Dictionary<ExchangeWebSocket, WebSocketState> ExchangePingPongSockets => socketStates;
-    private ref PrivateSocketStatus fqK9JkqiYPU => ref privateSocketStatus;
     private PrivateSocketStatus PrivateSocketStatus { get => privateSocketStatus; set => privateSocketStatus = value; }
-    private Dictionary<OKXInstrumentType, OKXFeeRate> ATt9JU7ZyTe => instrumentFeeRates;
     private Dictionary<OKXInstrumentType, OKXFeeRate> allFeeRatio => instrumentFeeRates;
 
     // Symbols whose leverage is polled, each with the number of open requests for it.
-    private ConcurrentDictionary<Symbol, int> NjD9Jjod8TD => symbolOrderCounters;
     private ConcurrentDictionary<Symbol, int> symbolLeverages => symbolOrderCounters;
 
-    // A data push during the account load asks for one more pass of the load.
-    private ref bool sZK9JG72sQ1 => ref _isAccountDataReinitializeRequested;
-    private ref bool zkl9JpO6RG8 => ref _isAccountDataInitializing;
-    private ref bool D5e9JFYMkEG => ref isInitialized;
-
     // The socket check loop: its lock, task and cancellation.
-    private Lock Ocj9JQJPAgE => socketCheckLock;
     private Lock socketSemaphore => socketCheckLock;
-    private ref Task? m6L9JdGVo6l => ref socketCheckTask;
     private ref Task? CheckerTaskToken => ref socketCheckTask;
-    private ref CancellationTokenSource? B8C9JbRbYUq => ref socketCheckCancellation;
-
-    // The query of pending algo orders (ordType=conditional).
-    private static ref Dictionary<string, object> pg49JtuaqS1 => ref registeredFunctions;
-    private static Dictionary<string, object> algoPendingParameters => registeredFunctions;
 
     private OKXSignatureService signatureService { get => SignatureService; set => SignatureService = value; }
     private Lock lockObject => cancellationLock;

@@ -112,9 +112,9 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
         // Each call adds one to the count for the symbol, and cancelling the source takes one off
         // again without going below zero. No leverage is loaded here, so the result is always
         // false.
-        NjD9Jjod8TD.AddOrUpdate(symbol, addValueFactory: _ => 1, (_, value) => value + 1);
+        symbolOrderCounters.AddOrUpdate(symbol, addValueFactory: _ => 1, (_, value) => value + 1);
 
-        cancellationTokenSource.Token.Register(() => NjD9Jjod8TD.AddOrUpdate(symbol, _ => 0, (_, value) => Math.Max(value - 1, 0)));
+        cancellationTokenSource.Token.Register(() => symbolOrderCounters.AddOrUpdate(symbol, _ => 0, (_, value) => Math.Max(value - 1, 0)));
 
         return Task.FromResult(false);
     }
@@ -401,7 +401,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
         {
             // Once the socket connects, the confirmation timer is started once for 20 seconds,
             // during which login and subscriptions must be confirmed.
-            AqY9JfxtkMl[socket].ConfirmationTimer?.Change(TimeSpan.FromSeconds(20), Timeout.InfiniteTimeSpan);
+            socketStates[socket].ConfirmationTimer?.Change(TimeSpan.FromSeconds(20), Timeout.InfiniteTimeSpan);
 
             return;
         }
@@ -417,7 +417,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
 
         // Login and confirmed channels are cleared, so a reconnect has to authenticate and
         // subscribe again.
-        AqY9JfxtkMl[socket].ResetSocketState();
+        socketStates[socket].ResetSocketState();
 
         LastConnectionIssue = socket.LastConnectionIssue;
     }
@@ -502,7 +502,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
             {
                 // Subscriptions are sent only after the login event, because the private channels
                 // accept subscribe requests only on an authenticated socket.
-                AqY9JfxtkMl[socket].IsAuthenticated = true;
+                socketStates[socket].IsAuthenticated = true;
 
                 // Begin request common topics for all exchange types after receiving successful register
                 socket.SendSubscriptionRequests();
@@ -515,7 +515,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
                 var subscribed = SpanJson.JsonSerializer.Generic.Utf8.Deserialize<OKXSocketMessage>(ref message);
                 // The key is "channel.instType", for example "orders.SWAP", so each instrument
                 // type of one channel counts as its own confirmation for UpdateAuthenticatedState.
-                AqY9JfxtkMl[socket].ConfirmedChannels.Add($"{subscribed.Args.Channel}.{subscribed.Args.InstrumentType}");
+                socketStates[socket].ConfirmedChannels.Add($"{subscribed.Args.Channel}.{subscribed.Args.InstrumentType}");
 
                 UpdateAuthenticatedState();
 
@@ -536,19 +536,19 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
                 // Every data push on the account, positions or orders channel refreshes this
                 // field, so it only changes when real private data arrives, not on pongs, logins
                 // or subscribe acks.
-                sZK9JG72sQ1 = zkl9JpO6RG8;
+                _isAccountDataReinitializeRequested = _isAccountDataInitializing;
 
                 UpdateAccount(message);
             }
             else if (c.SequenceEqual(OKXConsts.PositionsChannelBytes))
             {
-                sZK9JG72sQ1 = zkl9JpO6RG8;
+                _isAccountDataReinitializeRequested = _isAccountDataInitializing;
 
                 UpdateFuturesPositions(message);
             }
             else if (c.SequenceEqual(OKXConsts.OrdersChannelBytes))
             {
-                sZK9JG72sQ1 = zkl9JpO6RG8;
+                _isAccountDataReinitializeRequested = _isAccountDataInitializing;
 
                 UpdateOrders(message);
             }

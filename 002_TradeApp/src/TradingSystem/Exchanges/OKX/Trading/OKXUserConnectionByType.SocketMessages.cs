@@ -71,7 +71,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
             if (eventData.SequenceEqual(LoginEventBytes))
             {
                 // Login process completed.
-                AqY9JfxtkMl[socket]!.IsAuthenticated = true;
+                socketStates[socket]!.IsAuthenticated = true;
                 socket.SendSubscriptionRequests();
                 return;
             }
@@ -82,7 +82,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
                 var response = SpanJson.JsonSerializer.Generic.Utf8.Deserialize<OKXSocketMessage>(data);
                 // Channels are recorded as "channel.instrumentType", for example "orders.SWAP", so
                 // the same channel for two instrument types counts as two confirmations.
-                AqY9JfxtkMl[socket]!.ConfirmedChannels.Add($"{response.Args.Channel}.{response.Args.InstrumentType}");
+                socketStates[socket]!.ConfirmedChannels.Add($"{response.Args.Channel}.{response.Args.InstrumentType}");
                 TrySetSocketConnectionStatusConnected();
                 return;
             }
@@ -99,7 +99,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
                 // Receiving an algo order push copies this value into the field that
                 // ThrowIfRestartRequested checks, so a set value makes a running initialization
                 // throw RestartInitializeException.
-                sZK9JG72sQ1 = zkl9JpO6RG8;
+                _isAccountDataReinitializeRequested = _isAccountDataInitializing;
                 ProcessAlgoOrderMessage(data);
             }
         }
@@ -117,10 +117,10 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
         // state counts as unconfirmed, so one missing entry holds the whole connection back. Both
         // the user and the business socket must be tracked, or the user socket alone would
         // count as the whole private connection before the business socket is opened.
-        if (SocketUserStream is null || SocketBusinessStream is null || !AqY9JfxtkMl.Values.All(static state => state?.IsSocketStateValid() == true))
+        if (SocketUserStream is null || SocketBusinessStream is null || !socketStates.Values.All(static state => state?.IsSocketStateValid() == true))
             return;
 
-        foreach (var socketState in AqY9JfxtkMl.Values)
+        foreach (var socketState in socketStates.Values)
         {
             if (socketState is null)
                 continue;
@@ -132,7 +132,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
             socketState.ReconnectionCount = 0;
         }
 
-        fqK9JkqiYPU = PrivateSocketStatus.Connected;
+        privateSocketStatus = PrivateSocketStatus.Connected;
 
         // Only a connection still in a connecting or reconnecting state is promoted here, so
         // repeated subscribe confirmations on a live connection neither reset the status nor log
@@ -149,7 +149,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
         // Both conditions must hold: the private socket is connected and the flag tested here is
         // set. Whichever side finishes second is the one that actually flips the status, so this
         // may be called from either path.
-        if (fqK9JkqiYPU is not PrivateSocketStatus.Connected || !D5e9JFYMkEG)
+        if (privateSocketStatus is not PrivateSocketStatus.Connected || !isInitialized)
             return;
 
         AccountCanTrade = true;
@@ -295,7 +295,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
 
     private void ThrowIfRestartRequested()
     {
-        if (sZK9JG72sQ1)
+        if (_isAccountDataReinitializeRequested)
             throw new RestartInitializeException();
     }
 
@@ -307,17 +307,17 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
 
     private void TriggerInitializationIfNeeded()
     {
-        using var _ = Ocj9JQJPAgE.EnterScope();
+        using var _ = socketCheckLock.EnterScope();
 
         // Only one loop runs at a time; a completed or faulted loop is replaced together with a
         // fresh token source.
-        if (m6L9JdGVo6l is not null && !m6L9JdGVo6l.IsCompleted) // Loop is already running
+        if (socketCheckTask is not null && !socketCheckTask.IsCompleted) // Loop is already running
             return;
 
-        B8C9JbRbYUq?.Dispose();
-        B8C9JbRbYUq = new CancellationTokenSource();
+        socketCheckCancellation?.Dispose();
+        socketCheckCancellation = new CancellationTokenSource();
 
-        m6L9JdGVo6l = RunInternalSocketLoopAsync(B8C9JbRbYUq.Token);
+        socketCheckTask = RunInternalSocketLoopAsync(socketCheckCancellation.Token);
     }
 
     private async Task RunInternalSocketLoopAsync(CancellationToken token)

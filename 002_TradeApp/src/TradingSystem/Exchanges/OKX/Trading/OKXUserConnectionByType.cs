@@ -19,7 +19,8 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.Trading
 {
     internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, IRestProvider, IAsyncDisposable, ISecureConnection, IBusSender
     {
-        private static Dictionary<string, object> registeredFunctions;
+        // The query of pending algo orders (ordType=conditional).
+        private static Dictionary<string, object> algoPendingParameters;
 
         #region Поля 
 
