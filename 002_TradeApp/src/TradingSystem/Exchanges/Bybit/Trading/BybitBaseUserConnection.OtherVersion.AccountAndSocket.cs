@@ -399,13 +399,13 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
                     order.Type != OrderType.Market)
                 {
                     var orderId = trade.OrderId;
-                    if (IjLlCVYkl3M.TryGetValue(orderId, out var existingTrades))
+                    if (_tradesBySymbol.TryGetValue(orderId, out var existingTrades))
                     {
                         existingTrades.Add(newTrade);
                     }
                     else
                     {
-                        IjLlCVYkl3M.TryAdd(orderId, [newTrade]);
+                        _tradesBySymbol.TryAdd(orderId, [newTrade]);
                     }
                 }
                 else
@@ -451,7 +451,7 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
 
                 Owner.Account.Append(order);
 
-                if (IjLlCVYkl3M.TryRemove(order.ExchangeOrderID, out var trades))
+                if (_tradesBySymbol.TryRemove(order.ExchangeOrderID, out var trades))
                 {
                     foreach (var trade in trades)
                     {
@@ -652,7 +652,7 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
             return false;
         }
 
-        if (!FxFlC86cDyh && !SEXlCd1QBIH)
+        if (!Authorized && !_wasConnected)
         {
             return false;
         }
@@ -769,7 +769,7 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
             return;
         }
 
-        if (!FxFlC86cDyh)
+        if (!Authorized)
         {
             return;
         }
@@ -805,7 +805,7 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
             return;
         }
 
-        if (!connection.FxFlC86cDyh)
+        if (!connection.Authorized)
         {
             return;
         }
@@ -875,7 +875,7 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
 
     private void startTrading()
     {
-        mWmlCYw6cpE = UHulChh3rA3;
+        ResetLoadStates = _isSynchronizing;
         var symbolType = SymbolType == SymbolType.Future ? SymbolType.Spot : SymbolType.Future;
         var connection = Owner.GetUserConnection(symbolType) as BybitBaseUserConnection;
         if (connection == null)
@@ -883,13 +883,13 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
             return;
         }
 
-        connection.mWmlCYw6cpE = connection.UHulChh3rA3;
+        connection.ResetLoadStates = connection._isSynchronizing;
     }
 
     private async Task<bool> canTradeAsync(CancellationTokenSource ctp = null)
     {
         var hasAssets = Owner.Account.Balance[ExchangeType, SymbolType]?.Assets is { Length: > 0 };
-        if (hasAssets && !UHulChh3rA3)
+        if (hasAssets && !_isSynchronizing)
         {
             return true;
         }
@@ -965,7 +965,7 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
 
         lockFeeCollection.ExitWriteLock();
 
-        if (UHulChh3rA3)
+        if (_isSynchronizing)
         {
             await initializeExchangeProvider(wallets, null, null, ctp);
             startTrading();
@@ -1164,12 +1164,12 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
 
         #endregion
 
-        return mWmlCYw6cpE;
+        return ResetLoadStates;
     }
 
     private void throwIfRestartRequired()
     {
-        if (mWmlCYw6cpE)
+        if (ResetLoadStates)
         {
             throw new RestartInitializeException();
         }
