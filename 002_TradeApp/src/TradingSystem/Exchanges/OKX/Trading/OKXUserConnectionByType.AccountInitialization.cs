@@ -58,7 +58,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType
         {
             // A REST error does not return default here; it falls through and returns the previous
             // SyncDateTime value.
-            OnDefaultRestExceptionOccurred(restException);
+            OnRestException(restException);
         }
         catch (Exception exception)
         {
@@ -130,10 +130,10 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType
 
                 try
                 {
-                    var balancesElement = await ExecuteWithAuthenticationCheck(GetRestBalances, cancellationTokenSource).ConfigureAwait(false);
-                    var usdtPosition = await ExecuteWithAuthenticationCheck(GetRestPositions, cancellationTokenSource).ConfigureAwait(false);
-                    var orders = await ExecuteWithAuthenticationCheck(GetRestOpenOrders, cancellationTokenSource).ConfigureAwait(false);
-                    var ordersPending = await ExecuteWithAuthenticationCheck(GetRestPendingOrders, cancellationTokenSource).ConfigureAwait(false);
+                    var balancesElement = await CatchGetData(LoadAccount, cancellationTokenSource).ConfigureAwait(false);
+                    var usdtPosition = await CatchGetData(GetPositions, cancellationTokenSource).ConfigureAwait(false);
+                    var orders = await CatchGetData(GetOpenOrders, cancellationTokenSource).ConfigureAwait(false);
+                    var ordersPending = await CatchGetData(GetOpenAlgoOrders, cancellationTokenSource).ConfigureAwait(false);
                     var listOrders = new List<OKXOrder>();
                     listOrders.AddRange(orders);
                     listOrders.AddRange(ordersPending);
@@ -163,10 +163,10 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType
     {
         // Any status other than Disconnected, including InProgress, counts as success, so
         // concurrent callers do not open a second socket.
-        if (PrivateSocketStatus != PrivateSocketStatus.Disconnected)
+        if (privateSocketStatus != PrivateSocketStatus.Disconnected)
             return true;
         
-        PrivateSocketStatus = PrivateSocketStatus.InProgress;
+        privateSocketStatus = PrivateSocketStatus.InProgress;
 
         var isPrivateSocketConnected = await ConnectPrivateSocket(cancellationTokenSource).ConfigureAwait(false);
         // The REST load runs even when the socket failed, and both results are checked together
@@ -177,7 +177,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType
         {
             // On either failure the whole connection is torn down rather than keeping a
             // half-initialized state.
-            await OnDisconnect().ConfigureAwait(false);
+            await DisconnectSocketUserStreamIfAny().ConfigureAwait(false);
             ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeUserStreamConnectionFailed, [SymbolType, Owner.Type, null], null);
             return false;
         }

@@ -133,7 +133,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
 
         foreach (var zone in zones)
         {
-            var result = await LoadFeeRate(zone).ConfigureAwait(false);
+            var result = await ValidateApiKeyAccessAsync(zone).ConfigureAwait(false);
             if (result == ApiKeyValidationStatus.Valid)
                 return;
 
@@ -166,7 +166,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
             {
                 // Takes a snapshot of the keys so that symbols added or removed during a pass do
                 // not disturb the iteration.
-                var symbols = symbolLeverages.Keys.ToList();
+                var symbols = symbolOrderCounters.Keys.ToList();
                 if (symbols.Count == 0)
                 {
                     await Task.Delay(5000, token).ConfigureAwait(false);
@@ -177,13 +177,13 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
                 // 5.
                 foreach (var batch in symbols.Chunk(20))
                 {
-                    var leverageResponses = await LoadLeverageBatchAsync(batch, token).ConfigureAwait(false);
+                    var leverageResponses = await GetLeverageResponse(batch, token).ConfigureAwait(false);
                     // A null batch result is skipped and the loop goes on with the next batch.
                     if (leverageResponses != null)
                     {
                         foreach (var leverageResponse in leverageResponses)
                         {
-                            ApplyLeverage(leverageResponse);
+                            OnLeverageResponse(leverageResponse);
                         }
                     }
 
@@ -268,7 +268,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
             var response = await RestService.SendSignedAsync<OKXRestResponse<OKXAccountBalance[]>>(url, HttpMethod.Get, SyncDateTime, 45000, cts.Token).ConfigureAwait(false);
 
             // A positive exchange error code becomes a DefaultRestException, so it goes through
-            // ProcessRestException like transport-level REST errors.
+            // OnRestException like transport-level REST errors.
             if (response.ErrorCode > 0)
             {
                 var msg = response.ErrorMessage ?? string.Empty;
@@ -281,7 +281,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
         }
         catch (DefaultRestException ex)
         {
-            ProcessRestException(ex);
+            OnRestException(ex);
         }
         catch (Exception ex)
         {

@@ -162,7 +162,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
                         // parses to 0 and gets reported.
                         if (respItem.OrderId.HasValue || !string.IsNullOrWhiteSpace(respItem.AlgoOrderId))
                         {
-                            OrderCanceled?.Invoke(this,
+                            OnOrderCancelled?.Invoke(this,
                             new OrderCancelledEventArgs((respItem.OrderId.HasValue ? respItem.OrderId.Value.ToString(CultureInfo.InvariantCulture) : null) ?? respItem.AlgoOrderId, order.ClientID));
                             continue;
                         }
@@ -180,7 +180,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
                     {
                         // Codes 51400, 1 and 2 are not reported per order, and neither are
                         // messages starting with "Bulk operation". Every order still raises
-                        // OrderRawInfoGetted.
+                        // OnOrderCancelledError.
                         case var _ when resultCode == 51400:
                         case var _ when resultCode == 1:
                         case var _ when resultCode == 2:
@@ -201,7 +201,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
                         }.ProcessException(ExchangeType, order.Symbol.Type, this, senderID, order.Symbol, order, listToSend);
                     }
 
-                    OrderRawInfoGetted?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+                    OnOrderCancelledError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
                 }
             }
         }
@@ -216,13 +216,13 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
                     order.Position.IsClosing = false;
                 }
 
-                OrderRawInfoGetted?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+                OnOrderCancelledError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
 
                 // Code 2 is not passed on for processing, but Position.IsClosing is still reset
                 // and raw info is still raised.
                 if (dre.ApiException?.Code != 2)
                 {
-                    ProcessExceptMethod(dre, senderID, order.Symbol, order, listToSend);
+                    OnRestException(dre, senderID, order.Symbol, order, listToSend);
                 }
             }
         }
@@ -237,7 +237,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
                     order.Position.IsClosing = false;
                 }
 
-                OrderRawInfoGetted?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+                OnOrderCancelledError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
                 // Failures other than REST errors are only logged, once per order.
                 ProgramCore.LogManager.Logging(AppNotification.ExchangeModifyOrderFailed, new object[] { order.ClientID, Owner.Type, SymbolType, Owner.Settings.Title }, ex);
             }
@@ -311,7 +311,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
                     }
 
                     // The zone is stored only after a signed call succeeds.
-                    LocationZone = zone;
+                    locationZone = zone;
 
                     return ApiKeyValidationStatus.Valid;
                 }

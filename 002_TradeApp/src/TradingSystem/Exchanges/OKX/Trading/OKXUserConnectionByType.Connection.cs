@@ -27,7 +27,7 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.Trading
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public async Task CloseFuturePositionAsync(string senderID, Models.TradingSystem.Order order)
     {
-      // With no REST service, or a disposed one, the method returns without raising OrderFailed,
+      // With no REST service, or a disposed one, the method returns without raising OnOrderPlacedError,
       // and IsClosing is left unchanged.
       if (RestService?.IsDisposed ?? true)
       {
@@ -41,7 +41,7 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.Trading
           { "clOrdId", order.ClientID }
       };
 
-      body.Add("tag", signatureService?.Referer ?? string.Empty);
+      body.Add("tag", SignatureService?.Referer ?? string.Empty);
       // Any margin mode other than Isolated is sent as cross.
       body.Add("mgnMode", Owner.Settings.MarginMode == global::Braroro.Enums.MarginMode.Isolated ? "isolated" : "cross");
       body.Add("autoCxl", true);
@@ -65,14 +65,14 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.Trading
         order.Ping = (uint)sw.ElapsedMilliseconds;
 
         // A zero error code with an empty or missing data array still counts as a failure, so
-        // OrderPlaced fires only when the exchange returns a close result.
+        // OnOrderPlaced fires only when the exchange returns a close result.
         if (response.ErrorCode > 0 || first == null)
         {
           string errorMessage = response.ErrorMessage ?? string.Empty;
           throw new DefaultRestException(errorMessage) { ApiException = new DefaultApiException(errorMessage, response.ErrorCode) };
         }
 
-        OrderPlaced?.Invoke(this, new OrderPlacedEventArgs(order.ExchangeOrderID, first.ClientOrderId ?? string.Empty));
+        OnOrderPlaced?.Invoke(this, new OrderPlacedEventArgs(order.ExchangeOrderID, first.ClientOrderId ?? string.Empty));
       }
       catch (DefaultRestException ex)
       {
@@ -84,9 +84,9 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.Trading
         if (order.Position != null)
           order.Position.IsClosing = false;
 
-        OrderFailed?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+        OnOrderPlacedError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
 
-        HandleRestException(ex, senderID, order.Symbol, order, body);
+        OnRestException(ex, senderID, order.Symbol, order, body);
       }
       catch (Exception ex)
       {
@@ -97,7 +97,7 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.Trading
         if (order.Position != null)
           order.Position.IsClosing = false;
 
-        OrderFailed?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+        OnOrderPlacedError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
 
         ProgramCore.LogManager.Logging(AppNotification.ExchangePlaceOrderFailed, new object[] { Exchange.Type, Owner.Settings.Title, order }, ex);
       }
@@ -124,10 +124,10 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.Trading
         ProgramCore.LogManager.Logging(AppNotification.UserConnectionByTypeConnecting, new object[] { SymbolType.GetDescription(), Owner.Settings.Title, Owner.Type }, null);
 
         RestService?.Dispose();
-        signatureService = new OKXSignatureService(Owner.Settings.Credential.APISecret);
+        SignatureService = new OKXSignatureService(Owner.Settings.Credential.APISecret);
         var client = HttpUtility.Create(Handler, Exchange.Proxy);
 
-        RestService = new OKXRestService(client, BaseURL, Owner.Settings.Credential, signatureService, Exchange.Proxy != null);
+        RestService = new OKXRestService(client, BaseURL, Owner.Settings.Credential, SignatureService, Exchange.Proxy != null);
 
         // With a Handler set, the method stops once the REST service is built. It skips time sync,
         // socket, account and initial data, leaves isInitialized false and does not set Status
@@ -146,7 +146,7 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.Trading
         timeSyncResult &= await InitializeAccountAsync(cancellationTokenSource).ConfigureAwait(false);
 
         BaseRootUserConnection.ThrowIfCancellationRequested(token, timeSyncResult);
-        timeSyncResult &= await LoadInitialDataAsync(cancellationTokenSource).ConfigureAwait(false);
+        timeSyncResult &= await LoadFeeRatio(cancellationTokenSource).ConfigureAwait(false);
 
         BaseRootUserConnection.ThrowIfCancellationRequested(token, timeSyncResult);
 
@@ -212,7 +212,7 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.Trading
         && status != global::Braroro.Enums.ConnectionStatus.Reconnecting
         && status != global::Braroro.Enums.ConnectionStatus.Connecting)
       {
-        await DisconnectSocketAsync().ConfigureAwait(false);
+        await DisconnectSocketUserStreamIfAny().ConfigureAwait(false);
         return;
       }
 
@@ -224,7 +224,7 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.Trading
       // are torn down.
       Exchange.Lifecycle.Detach(this);
 
-      await DisconnectSocketAsync().ConfigureAwait(false);
+      await DisconnectSocketUserStreamIfAny().ConfigureAwait(false);
       await CleanupAsync().ConfigureAwait(false);
 
       // The REST service is disposed after cleanup, so later calls such as
@@ -245,11 +245,11 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.Trading
 
         // Cancel comes before Dispose so that operations still waiting on the token observe
         // cancellation. Setting the field to null stops later code from using the disposed source.
-        lock (lockObject)
+        lock (cancellationLock)
         {
-          cancellationTokenSource?.Cancel();
-          cancellationTokenSource?.Dispose();
-          cancellationTokenSource = null;
+          connectionCancellation?.Cancel();
+          connectionCancellation?.Dispose();
+          connectionCancellation = null;
         }
 
         cachedDataUpdaterCancellationTokenSource?.Dispose();
@@ -289,7 +289,7 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.Trading
       {
         // Every failure path returns null, just as the early return for a missing or disposed REST
         // service does.
-        HandleRestException(ex, null, null, null, null);
+        OnRestException(ex);
       }
       catch (Exception ex)
       {

@@ -44,11 +44,11 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
 
         // Keep-alive state is reset and disposed before the socket itself, and its entry removed,
         // so no ping loop keeps referencing a socket being torn down.
-        if (ExchangePingPongSockets.TryGetValue(socket, out var state))
+        if (socketStates.TryGetValue(socket, out var state))
         {
             state.ResetSocketState();
             state.Dispose();
-            ExchangePingPongSockets.Remove(socket);
+            socketStates.Remove(socket);
         }
 
         await socket.DisposeAsync().ConfigureAwait(false);
@@ -106,7 +106,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
         }
         catch (DefaultRestException ex)
         {
-            SelfCatchRestException(ex);
+            OnRestException(ex);
         }
         catch (Exception e)
         {
@@ -122,12 +122,12 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
         Task? checkerTaskToClose;
         // Fields are swapped to null under the semaphore so a concurrent caller cannot pick up a
         // token or task that this call is about to cancel and dispose.
-        using (socketSemaphore.EnterScope())
+        using (socketCheckLock.EnterScope())
         {
             cancelationToClose = socketCheckCancellation;
-            checkerTaskToClose = CheckerTaskToken;
+            checkerTaskToClose = socketCheckTask;
             socketCheckCancellation = null;
-            CheckerTaskToken = null;
+            socketCheckTask = null;
         }
 
         if (cancelationToClose != null)
@@ -161,13 +161,13 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
 
         // The per-socket cleanup above only removes states for the two known streams; any
         // remaining entries are reset and disposed here before the map is cleared.
-        foreach (var kvp in ExchangePingPongSockets)
+        foreach (var kvp in socketStates)
         {
             kvp.Value.ResetSocketState();
             kvp.Value.Dispose();
         }
-        ExchangePingPongSockets.Clear();
+        socketStates.Clear();
 
-        PrivateSocketStatus = PrivateSocketStatus.Disconnected;
+        privateSocketStatus = PrivateSocketStatus.Disconnected;
     }
 }

@@ -217,7 +217,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType
                 {
                     if (t.OrderId != null)
                     {
-                        OrderPlaced?.Invoke(this, new OrderPlacedEventArgs(t.OrderId.Value.ToString(CultureInfo.InvariantCulture), t.ClientOrderId));
+                        OnOrderPlaced?.Invoke(this, new OrderPlacedEventArgs(t.OrderId.Value.ToString(CultureInfo.InvariantCulture), t.ClientOrderId));
 
                         index++;
                         continue;

@@ -304,7 +304,7 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.Trading
                 var clientID = (string.IsNullOrWhiteSpace(obj.ClientOrderId) ? obj.ClientAlgoOrderId : obj.ClientOrderId);
 
                 // Информируем контрол о том, что ордер успешно выставлен
-                OrderPlaced?.Invoke(this, new OrderPlacedEventArgs(orderID, clientID ?? string.Empty));
+                OnOrderPlaced?.Invoke(this, new OrderPlacedEventArgs(orderID, clientID ?? string.Empty));
             }
             catch (DefaultRestException ex)
             {

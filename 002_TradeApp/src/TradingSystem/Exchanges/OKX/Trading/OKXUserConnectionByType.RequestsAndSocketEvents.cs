@@ -47,7 +47,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
         }
 
         // The user setting chooses whether the maximum is given in dollars or in base units.
-        return CalculateMaxPosition(symbol, targetLeverage, availableBalance.Value, ProgramCore.ConfigManager.DOM.OrdersInDollars);
+        return GetMaxOrderSize(symbol, targetLeverage, availableBalance.Value, ProgramCore.ConfigManager.DOM.OrdersInDollars);
     }
 
     /// <summary>
@@ -76,7 +76,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
         }
 
         // Buying power is always given in dollars, whatever the user setting.
-        return CalculateMaxPosition(symbol, leverage.Value, totalBalance.Value, true);
+        return GetMaxOrderSize(symbol, leverage.Value, totalBalance.Value, true);
     }
 
     /// <summary>
@@ -514,10 +514,10 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
             {
                 var subscribed = SpanJson.JsonSerializer.Generic.Utf8.Deserialize<OKXSocketMessage>(ref message);
                 // The key is "channel.instType", for example "orders.SWAP", so each instrument
-                // type of one channel counts as its own confirmation for UpdateAuthenticatedState.
+                // type of one channel counts as its own confirmation for TrySetSocketConnectionStatusConnected.
                 socketStates[socket].ConfirmedChannels.Add($"{subscribed.Args.Channel}.{subscribed.Args.InstrumentType}");
 
-                UpdateAuthenticatedState();
+                TrySetSocketConnectionStatusConnected();
 
                 return;
             }
@@ -538,19 +538,19 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, 
                 // or subscribe acks.
                 _isAccountDataReinitializeRequested = _isAccountDataInitializing;
 
-                UpdateAccount(message);
+                ProcessAccountUpdate(message);
             }
             else if (c.SequenceEqual(OKXConsts.PositionsChannelBytes))
             {
                 _isAccountDataReinitializeRequested = _isAccountDataInitializing;
 
-                UpdateFuturesPositions(message);
+                ProcessPositionUpdate(message);
             }
             else if (c.SequenceEqual(OKXConsts.OrdersChannelBytes))
             {
                 _isAccountDataReinitializeRequested = _isAccountDataInitializing;
 
-                UpdateOrders(message);
+                ProcessOrderUpdate(message);
             }
         }
         catch (Exception e)

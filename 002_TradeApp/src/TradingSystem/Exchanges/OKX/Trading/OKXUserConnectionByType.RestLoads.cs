@@ -19,14 +19,14 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.Trading;
 internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType
 {
     /// <summary>
-    /// Loads the FUTURES and SWAP fee rates into allFeeRatio. Returns false as soon as either
+    /// Loads the FUTURES and SWAP fee rates into instrumentFeeRates. Returns false as soon as either
     /// request yields null, leaving only the types already loaded.
     /// </summary>
     public async Task<bool> LoadFeeRatio(CancellationTokenSource? cancellationTokenSource = null)
     {
         // Cleared first so a reload never keeps rates from an earlier call, even when a type now
         // returns an empty array.
-        allFeeRatio.Clear();
+        instrumentFeeRates.Clear();
         OKXInstrumentType[] instrumentTypes = new OKXInstrumentType[2]
         {
             OKXInstrumentType.FUTURES,
@@ -34,7 +34,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType
         };
         foreach (OKXInstrumentType instType in instrumentTypes)
         {
-            OKXFeeRate[]? feeRates = await GetFeeRateAsync(instType, cancellationTokenSource).ConfigureAwait(continueOnCapturedContext: false);
+            OKXFeeRate[]? feeRates = await LoadFeeRatesAsync(instType, cancellationTokenSource).ConfigureAwait(continueOnCapturedContext: false);
             if (feeRates == null)
             {
                 return false;
@@ -44,7 +44,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType
             OKXFeeRate? feeRate = feeRates.FirstOrDefault();
             if (feeRate != null)
             {
-                allFeeRatio.Add(instType, feeRate);
+                instrumentFeeRates.Add(instType, feeRate);
             }
             // Runs after each type, so a cancelled token stops the loop before the next request is
             // sent.
@@ -93,7 +93,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType
         catch (DefaultRestException ex)
         {
             DefaultRestException restException = ex;
-            HandleException(restException);
+            OnRestException(restException);
         }
         catch (Exception ex2)
         {
@@ -120,7 +120,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType
             tokenSource.CancelAfter(TimeSpan.FromSeconds(120.0));
             OKXRestResponse<OKXOrder[]> response = await RestService.SendSignedAsync<OKXRestResponse<OKXOrder[]>>("/api/v5/trade/orders-algo-pending", HttpMethod.Get, SyncDateTime, 45000, tokenSource.Token, algoPendingParameters).ConfigureAwait(continueOnCapturedContext: false);
             // A positive ErrorCode means the API reported a failure; it is rethrown as
-            // DefaultRestException so HandleException treats it like a transport error.
+            // DefaultRestException so OnRestException treats it like a transport error.
             if (response.ErrorCode > 0)
             {
                 string message = response.ErrorMessage ?? string.Empty;
@@ -133,7 +133,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType
         }
         catch (DefaultRestException restException)
         {
-            HandleException(restException);
+            OnRestException(restException);
         }
         catch (Exception exception)
         {
@@ -171,7 +171,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType
         }
         catch (DefaultRestException restException)
         {
-            HandleException(restException);
+            OnRestException(restException);
         }
         catch (Exception exception)
         {
@@ -207,7 +207,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType
         }
         catch (DefaultRestException restException)
         {
-            HandleException(restException);
+            OnRestException(restException);
         }
         catch (Exception exception)
         {
