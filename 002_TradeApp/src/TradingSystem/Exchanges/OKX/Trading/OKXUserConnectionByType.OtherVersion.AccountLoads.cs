@@ -2,11 +2,12 @@ using Braroro.Enums;
 
 namespace TradeApp.TradingSystem.Exchanges.OKX.Trading;
 
-// Members of OKXUserConnectionByType.2.cs written against another version of the program (a
-// GetAsync REST helper, CredentialValidationResult(bool) with At, Owner.SymbolMap). They repeat
-// members this version holds: DisposeAsync (.6), IsValidAsync (answered by .8's IsValidApiKey),
-// IsValidAPIKeyByExchange (.8), and the account, order and position loads (.8's LoadAccount,
-// .9's GetOpenOrders, GetOpenAlgoOrders, GetPositions). Kept out of the build (LeftOut.props).
+// Members of OKXUserConnectionByType.RequestsAndSocketEvents.cs written against another version of
+// the program (a GetAsync REST helper, CredentialValidationResult(bool) with At, Owner.SymbolMap).
+// They repeat members this version holds: DisposeAsync (Connection), IsValidAsync (answered by
+// ApiKeyAndLoaders' IsValidApiKey), IsValidAPIKeyByExchange (ApiKeyAndLoaders), and the account,
+// order and position loads (ApiKeyAndLoaders' LoadAccount, RestLoads' GetOpenOrders,
+// GetOpenAlgoOrders, GetPositions). Kept out of the build (LeftOut.props).
 internal partial class OKXUserConnectionByType
 {
     /// <inheritdoc/>

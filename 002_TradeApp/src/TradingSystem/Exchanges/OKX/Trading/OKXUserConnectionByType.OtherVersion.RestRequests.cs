@@ -11,11 +11,11 @@ using ApiKeyValidationStatus = Braroro.Enums.ApiKeyValidationStatus;
 
 namespace TradeApp.TradingSystem.Exchanges.OKX.Trading;
 
-// Members of OKXUserConnectionByType.3.cs written against another version of the program: a
+// Members of OKXUserConnectionByType.SocketMessages.cs written against another version of the program: a
 // typed REST client (Rest, OKXRest), OKXResponseValidator, a personal-socket WebSocketManager,
 // OKXOperation and OKXErrorCode, none of which this version has. Nothing in this version calls
-// them; this version places, amends and cancels orders through RestService (.5, .6,
-// OKXUserConnectionByType.Trading.cs). Kept out of the build (LeftOut.props).
+// them; this version places, amends and cancels orders through RestService
+// (OKXUserConnectionByType.CancelAndKeyValidation.cs, .Connection.cs, .Trading.cs). Kept out of the build (LeftOut.props).
 internal partial class OKXUserConnectionByType
 {
     #region Trading

@@ -22,8 +22,9 @@ using Braroro.Enums;
 namespace TradeApp.TradingSystem.Exchanges.OKX.Trading;
 
 // The interface members that no piece holds, written as the other connectors write them, on the
-// pieces' own steps: connect (.6) runs time sync (.7), the user socket (.8), the account (.7, .9)
-// and the fee rates (.9); orders go through RestService with the queries of .2.
+// pieces' own steps: connect (Connection) runs time sync (AccountInitialization), the user socket
+// (ApiKeyAndLoaders), the account (AccountInitialization, RestLoads) and the fee rates (RestLoads);
+// orders go through RestService with the queries of RequestsAndSocketEvents.
 internal partial class OKXUserConnectionByType
 {
     public Task<SyncDateTime> GetServerTimeAsync(CancellationTokenSource? cancellationTokenSource = null) => GetExchangeServerTime(cancellationTokenSource);
@@ -326,7 +327,7 @@ internal partial class OKXUserConnectionByType
     }
 
     /// <summary>
-    /// Fills the account from the REST load of AccountDataInitialize (.7). A data push that came
+    /// Fills the account from the REST load of AccountDataInitialize (AccountInitialization). A data push that came
     /// during the load asks for one more pass (ThrowIfRestartRequested).
     /// </summary>
     private Task ApplyAccountResponse(OKXAccountBalance balance, OKXPosition[] positions, List<OKXOrder> orders, CancellationTokenSource? cancellationTokenSource)
@@ -448,7 +449,8 @@ internal partial class OKXUserConnectionByType
         }
     }
 
-    // The socket check loop (.3) starts with the connection and stops on disconnect (.12).
+    // The socket check loop (SocketMessages) starts with the connection and stops on disconnect
+    // (DisconnectAndLeverage).
     private void RegisterCallbacks() => TriggerInitializationIfNeeded();
 
     /// <summary>
