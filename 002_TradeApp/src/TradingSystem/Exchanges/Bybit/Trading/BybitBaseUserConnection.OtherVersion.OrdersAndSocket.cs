@@ -156,14 +156,14 @@ internal abstract partial class BybitBaseUserConnection(ExchangeType exchangeTyp
             stopWatch.Stop();
 
             // Ping records the round-trip time of the request, whether it succeeded or failed.
-            order.Ping = (uint)(int)stopWatch.ElapsedMilliseconds;
+            order.Ping = (uint)stopWatch.ElapsedMilliseconds;
 
             OnOrderPlaced?.Invoke(this, new OrderPlacedEventArgs(order.ExchangeOrderID, order.ClientID));
         }
         catch (DefaultRestException ex)
         {
             stopWatch.Stop();
-            order.Ping = (uint)(int)stopWatch.ElapsedMilliseconds;
+            order.Ping = (uint)stopWatch.ElapsedMilliseconds;
             // On failure the closing flag is cleared, so the position can be closed again.
             if (order.Position != null)
             {
@@ -181,7 +181,7 @@ internal abstract partial class BybitBaseUserConnection(ExchangeType exchangeTyp
         catch (Exception ex)
         {
             stopWatch.Stop();
-            order.Ping = (uint)(int)stopWatch.ElapsedMilliseconds;
+            order.Ping = (uint)stopWatch.ElapsedMilliseconds;
             if (order.Position != null)
             {
                 order.Position.IsClosing = false;
@@ -197,7 +197,7 @@ internal abstract partial class BybitBaseUserConnection(ExchangeType exchangeTyp
             if (stopWatch.IsRunning)
             {
                 stopWatch.Stop();
-                order.Ping = (uint)(int)stopWatch.ElapsedMilliseconds;
+                order.Ping = (uint)stopWatch.ElapsedMilliseconds;
             }
         }
     }
@@ -314,7 +314,7 @@ internal abstract partial class BybitBaseUserConnection(ExchangeType exchangeTyp
             BybitRestResponse<BybitOrderResult> response = await RestService.SendSignedAsync<BybitRestResponse<BybitOrderResult>>("/v5/order/create", HttpMethod.Post, SyncDateTime, 45000, cancelation.Token, content: query).ConfigureAwait(false);
             stopWatch.Stop();
 
-            order.Ping = (uint)(int)stopWatch.ElapsedMilliseconds;
+            order.Ping = (uint)stopWatch.ElapsedMilliseconds;
 
             // A response without a result is treated as a REST error, so the failure path runs.
             BybitOrderResult result = response.Result ?? throw new DefaultRestException("Bybit response is missing its result.");
@@ -324,7 +324,7 @@ internal abstract partial class BybitBaseUserConnection(ExchangeType exchangeTyp
         catch (DefaultRestException ex)
         {
             stopWatch.Stop();
-            order.Ping = (uint)(int)stopWatch.ElapsedMilliseconds;
+            order.Ping = (uint)stopWatch.ElapsedMilliseconds;
             if (order.Position != null)
             {
                 order.Position.IsClosing = false;
@@ -339,7 +339,7 @@ internal abstract partial class BybitBaseUserConnection(ExchangeType exchangeTyp
         catch (Exception ex)
         {
             stopWatch.Stop();
-            order.Ping = (uint)(int)stopWatch.ElapsedMilliseconds;
+            order.Ping = (uint)stopWatch.ElapsedMilliseconds;
             if (order.Position != null)
             {
                 order.Position.IsClosing = false;
@@ -353,7 +353,7 @@ internal abstract partial class BybitBaseUserConnection(ExchangeType exchangeTyp
             if (stopWatch.IsRunning)
             {
                 stopWatch.Stop();
-                order.Ping = (uint)(int)stopWatch.ElapsedMilliseconds;
+                order.Ping = (uint)stopWatch.ElapsedMilliseconds;
             }
         }
     }

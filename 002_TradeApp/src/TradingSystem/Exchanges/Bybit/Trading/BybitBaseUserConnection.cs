@@ -826,7 +826,7 @@ internal abstract partial class BybitBaseUserConnection
             BybitRestResponse<BybitOrderResult> response = await RestService.SendSignedAsync<BybitRestResponse<BybitOrderResult>>("/v5/order/create", HttpMethod.Post, SyncDateTime, 45000, cancelation.Token, content: query).ConfigureAwait(false);
             stopWatch.Stop();
 
-            order.Ping = (uint)(int)stopWatch.ElapsedMilliseconds;
+            order.Ping = (uint)stopWatch.ElapsedMilliseconds;
 
             // A response without a result is treated as a REST error, so the failure path runs.
             BybitOrderResult result = response.Result ?? throw new DefaultRestException("Bybit response is missing its result.");
@@ -836,7 +836,7 @@ internal abstract partial class BybitBaseUserConnection
         catch (DefaultRestException ex)
         {
             stopWatch.Stop();
-            order.Ping = (uint)(int)stopWatch.ElapsedMilliseconds;
+            order.Ping = (uint)stopWatch.ElapsedMilliseconds;
             if (order.Position != null)
             {
                 order.Position.IsClosing = false;
@@ -851,7 +851,7 @@ internal abstract partial class BybitBaseUserConnection
         catch (Exception ex)
         {
             stopWatch.Stop();
-            order.Ping = (uint)(int)stopWatch.ElapsedMilliseconds;
+            order.Ping = (uint)stopWatch.ElapsedMilliseconds;
             if (order.Position != null)
             {
                 order.Position.IsClosing = false;
@@ -865,7 +865,7 @@ internal abstract partial class BybitBaseUserConnection
             if (stopWatch.IsRunning)
             {
                 stopWatch.Stop();
-                order.Ping = (uint)(int)stopWatch.ElapsedMilliseconds;
+                order.Ping = (uint)stopWatch.ElapsedMilliseconds;
             }
         }
     }
@@ -913,14 +913,14 @@ internal abstract partial class BybitBaseUserConnection
             stopWatch.Stop();
 
             // Ping records the round-trip time of the request, whether it succeeded or failed.
-            order.Ping = (uint)(int)stopWatch.ElapsedMilliseconds;
+            order.Ping = (uint)stopWatch.ElapsedMilliseconds;
 
             OnOrderPlaced?.Invoke(this, new OrderPlacedEventArgs(order.ExchangeOrderID, order.ClientID));
         }
         catch (DefaultRestException ex)
         {
             stopWatch.Stop();
-            order.Ping = (uint)(int)stopWatch.ElapsedMilliseconds;
+            order.Ping = (uint)stopWatch.ElapsedMilliseconds;
             // On failure the closing flag is cleared, so the position can be closed again.
             if (order.Position != null)
             {
@@ -938,7 +938,7 @@ internal abstract partial class BybitBaseUserConnection
         catch (Exception ex)
         {
             stopWatch.Stop();
-            order.Ping = (uint)(int)stopWatch.ElapsedMilliseconds;
+            order.Ping = (uint)stopWatch.ElapsedMilliseconds;
             if (order.Position != null)
             {
                 order.Position.IsClosing = false;
@@ -954,7 +954,7 @@ internal abstract partial class BybitBaseUserConnection
             if (stopWatch.IsRunning)
             {
                 stopWatch.Stop();
-                order.Ping = (uint)(int)stopWatch.ElapsedMilliseconds;
+                order.Ping = (uint)stopWatch.ElapsedMilliseconds;
             }
         }
     }

@@ -60,7 +60,7 @@ internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType
             var bounds = Owner.Account.GetLeverageBounds(symbol);
 
             // The stored value is capped at the account's maximum leverage bound.
-            Owner.Account.AddOrUpdateLeverage(symbol, null, null, Math.Min(bounds.MaxLeverage, (decimal)response.Leverage!.Value), false, LeverageSetupType.User);
+            Owner.Account.AddOrUpdateLeverage(symbol, null, null, Math.Min(bounds.MaxLeverage, response.Leverage!.Value), false, LeverageSetupType.User);
 
             ProgramCore.BusService.SendMessage(this, typeof(DomViewModel),
                 new LeverageChangedMessage(symbol, Owner, response.Leverage!.Value),
