@@ -28,7 +28,7 @@ namespace TradeApp.TradingSystem.Exchanges.OKX.Trading;
 /// </summary>
 internal partial class OKXUserConnectionByType : IExchangeUserConnectionByType, IRestProvider, IAsyncDisposable, ISecureConnection, IBusSender
 {
-    public async Task Mass_CancelOrder(List<Order> orders, string senderID)
+    public async Task CancelOrdersInBatchesAsync(List<Order> orders, string senderID)
     {
 
         var tasksWithOrders = new List<Task>();

@@ -128,7 +128,7 @@ internal partial class OKXUserConnectionByType
 
     public Task CancelOrderAsync(Order order, string senderID) => CancelOrders([order], senderID, IsAlgoOrder(order));
 
-    public Task CancelOrdersAsync(List<Order> orders, string senderID) => Mass_CancelOrder(orders, senderID);
+    public Task CancelOrdersAsync(List<Order> orders, string senderID) => CancelOrdersInBatchesAsync(orders, senderID);
 
     /// <summary>
     /// OKX has no cancel-all for one instrument, so the symbol's open orders are cancelled in
@@ -144,7 +144,7 @@ internal partial class OKXUserConnectionByType
 
         try
         {
-            await Mass_CancelOrder(orders, senderID).ConfigureAwait(false);
+            await CancelOrdersInBatchesAsync(orders, senderID).ConfigureAwait(false);
             return true;
         }
         catch (Exception ex)
