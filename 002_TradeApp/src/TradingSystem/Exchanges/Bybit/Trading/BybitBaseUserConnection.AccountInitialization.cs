@@ -218,7 +218,7 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
             SocketUserStream.OnStatusChanged += SocketUserStreamOnStatusChanged;
 
             var subscriptionArgs = ExchangeSocketGetSubscriptionInfoForPing();
-            var initialRequests = ExchangeSocketGetSubscriptionInfoFordata();
+            var initialRequests = ExchangeSocketGetSubscriptionInfoForData();
             // Periodic subscriptions are attached together with the sign-in confirmation callback
             // before connecting, and the initial requests are queued before connecting too.
             SocketUserStream.AttachSubscriptionArgs(ConfirmationSignInAsync, subscriptionArgs);

@@ -444,7 +444,7 @@ internal abstract partial class BybitBaseUserConnection : IExchangeUserConnectio
 	/// One subscribe request is built per topic. Each successful reply adds one confirmed-channel
 	/// entry.
 	/// </summary>
-	private static List<ISocketRequest> ExchangeSocketGetSubscriptionInfoFordata()
+	private static List<ISocketRequest> ExchangeSocketGetSubscriptionInfoForData()
 	{
 		return
 		[
