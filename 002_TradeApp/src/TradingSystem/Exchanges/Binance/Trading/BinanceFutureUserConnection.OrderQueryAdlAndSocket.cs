@@ -200,8 +200,8 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
 
         internal void InitializeForTesting(BinanceRestService restService, ConnectionStatus status)
         {
-            oW9lvPDbA00 = restService;
-            c4Jlv23owEj = status;
+            _restService = restService;
+            _status = status;
         }
 
         internal void SocketOnMessageReceived(ExchangeWebSocket socket, ReadOnlySpan<byte> message, long receivedAtMs)
@@ -218,7 +218,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                 {
                     // Each account or order event records the current value in this field.
                     // Listen-key expiry does not.
-                    isKlhRY7qN3 = lLilhl8ZrGb;
+                    _needReinitialize = _isInitializing;
                     var update = SpanJson.JsonSerializer.Generic.Utf8.Deserialize<BinanceFuturesAccountMessage>(
                         message);
                     ProcessOrderWs_OnBinanceAccountUpdate(update);
@@ -227,7 +227,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
 
                 if (eventType.StartsWith(BinanceConsts.AccountConfigUpdateEventBytes))
                 {
-                    isKlhRY7qN3 = lLilhl8ZrGb;
+                    _needReinitialize = _isInitializing;
                     var update =
                         SpanJson.JsonSerializer.Generic.Utf8.Deserialize<BinanceAccountConfigMessage>(
                             message);
@@ -239,7 +239,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
 
                 if (eventType.StartsWith(BinanceConsts.OrderTradeUpdateEventBytes))
                 {
-                    isKlhRY7qN3 = lLilhl8ZrGb;
+                    _needReinitialize = _isInitializing;
                     var update =
                         SpanJson.JsonSerializer.Generic.Utf8
                             .Deserialize<BinanceFuturesOrderMessage<BinanceFuturesOrderDataMessage>>(message);
@@ -249,7 +249,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
 
                 if (eventType.StartsWith(BinanceConsts.AlgoUpdateEventBytes))
                 {
-                    isKlhRY7qN3 = lLilhl8ZrGb;
+                    _needReinitialize = _isInitializing;
                     var update =
                         SpanJson.JsonSerializer.Generic.Utf8
                             .Deserialize<BinanceFuturesOrderMessage<BinanceFuturesAlgoOrderDataMessage>>(message);
@@ -267,7 +267,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
 
                 if (eventType.StartsWith(BinanceConsts.ConditionalOrderTriggerEventBytes))
                 {
-                    isKlhRY7qN3 = lLilhl8ZrGb;
+                    _needReinitialize = _isInitializing;
                     var update =
                         SpanJson.JsonSerializer.Generic.Utf8.Deserialize<BinanceFuturesOrderRejectMessage>(
                             message);
@@ -318,7 +318,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
         protected virtual async Task<bool> LoadRiskTiersAsync(
             CancellationTokenSource cancellationTokenSource = null)
         {
-            if (!s11lvJ7WlSA)
+            if (!IsRestServiceUsable)
                 return false;
 
             // When the caller gives no source, a five-second source is created here and owned by
@@ -375,28 +375,28 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
         {
             // The cache is rebuilt from scratch on each update, so symbols missing from the latest
             // response lose their entry. A duplicate symbol in one response makes Add throw.
-            FEOlvh2rcj3.Clear();
-            foreach (var adlRank in adlRanks) FEOlvh2rcj3.Add(adlRank.Symbol, adlRank);
+            _adlRanks.Clear();
+            foreach (var adlRank in adlRanks) _adlRanks.Add(adlRank.Symbol, adlRank);
         }
 
         private void RunAdlMarginRatioJobs()
         {
-            if (!s11lvJ7WlSA)
+            if (!IsRestServiceUsable)
             {
                 return;
             }
 
-            using var _ = Vc1lvM0pwGo.EnterScope();
+            using var _ = _adlSchedulerLock.EnterScope();
             // A scheduler that is still running is kept, so at most one loop exists at a time.
-            if (H18lvz84U7k?.IsCompleted == false)
+            if (_adlSchedulerTask?.IsCompleted == false)
                 return;
 
             // The previous source belongs to a completed task, so it can be disposed before being
             // replaced.
-            lBLlvueUX4E?.Dispose();
+            _adlSchedulerTokenSource?.Dispose();
             var cancellationTokenSource = new CancellationTokenSource();
-            lBLlvueUX4E = cancellationTokenSource;
-            H18lvz84U7k = Task.Run(() => SchedulerLoopAsync(cancellationTokenSource.Token),
+            _adlSchedulerTokenSource = cancellationTokenSource;
+            _adlSchedulerTask = Task.Run(() => SchedulerLoopAsync(cancellationTokenSource.Token),
                 cancellationTokenSource.Token);
         }
 
@@ -405,14 +405,14 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
             CancellationTokenSource cancellationTokenSource;
             Task schedulerTask;
 
-            using (Vc1lvM0pwGo.EnterScope())
+            using (_adlSchedulerLock.EnterScope())
             {
                 // The fields are taken and cleared under the lock, so a concurrent Run call sees
                 // no task and may start a fresh scheduler. Cancelling happens outside the lock.
-                cancellationTokenSource = lBLlvueUX4E;
-                schedulerTask = H18lvz84U7k;
-                lBLlvueUX4E = null;
-                H18lvz84U7k = null;
+                cancellationTokenSource = _adlSchedulerTokenSource;
+                schedulerTask = _adlSchedulerTask;
+                _adlSchedulerTokenSource = null;
+                _adlSchedulerTask = null;
             }
 
             if (cancellationTokenSource is null)
@@ -440,7 +440,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                     // The flag is set to 1 on every pass. If it was already 1, the loop only
                     // sleeps for the idle interval. Otherwise it rebuilds and then waits for the
                     // full rebuild interval.
-                    if (Interlocked.Exchange(ref OnZlh6cXMLE, 1) == 1)
+                    if (Interlocked.Exchange(ref _adlRebuildMark, 1) == 1)
                         await Task.Delay(TimeSpan.FromMilliseconds(BinanceConsts.SchedulerIdleMs), token);
                     else
                     {
@@ -457,7 +457,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
             {
                 // Clearing this flag when the loop exits lets RequestAdlRebuild start a direct
                 // rebuild again.
-                Interlocked.Exchange(ref mdnlh9Uc1vV, 0);
+                Interlocked.Exchange(ref _adlDirectRebuildRunning, 0);
             }
         }
 
@@ -465,19 +465,19 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
         {
             // Marks a pending rebuild for the scheduler loop before checking whether a direct run
             // is allowed.
-            Interlocked.Exchange(ref OnZlh6cXMLE, 1);
+            Interlocked.Exchange(ref _adlRebuildMark, 1);
             // Only the first caller while the flag is 0 starts a direct rebuild. Later callers
             // return until the scheduler loop's exit resets the flag.
-            if (Interlocked.CompareExchange(ref mdnlh9Uc1vV, 1, 0) != 0)
+            if (Interlocked.CompareExchange(ref _adlDirectRebuildRunning, 1, 0) != 0)
                 return;
 
             CancellationToken linkedToken;
-            using (Vc1lvM0pwGo.EnterScope())
+            using (_adlSchedulerLock.EnterScope())
             {
                 // The token is read under the lock because StopAdlMarginRatioJobs may swap the
                 // source out concurrently. With no running scheduler, the rebuild cannot be
                 // cancelled.
-                linkedToken = lBLlvueUX4E?.Token ?? CancellationToken.None;
+                linkedToken = _adlSchedulerTokenSource?.Token ?? CancellationToken.None;
             }
 
             _ = RunAdlRebuildAsync(linkedToken);
@@ -485,7 +485,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
 
         private async Task RunAdlRebuildAsync(CancellationToken token)
         {
-            if (!s11lvJ7WlSA)
+            if (!IsRestServiceUsable)
                 return;
 
             // The caller's token is linked with a timeout, so a hung request ends after the
@@ -503,7 +503,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
 
         private async Task RefreshPositionsFromAccountAsync(CancellationToken token)
         {
-            if (!s11lvJ7WlSA)
+            if (!IsRestServiceUsable)
                 return;
 
             using var watchdogSource = CancellationTokenSource.CreateLinkedTokenSource(token);
@@ -523,13 +523,13 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
             List<Position> changedPositions = null;
             // The cache replacement and level updates run under one lock, so readers never see a
             // half-rebuilt cache.
-            using (miblvvamsYa.EnterScope())
+            using (_adlRankLock.EnterScope())
             {
                 ReplaceAdlCaches(adlRanks);
 
                 foreach (var position in positions)
                 {
-                    var adlRiskLevel = GetAdlRiskLevel(FEOlvh2rcj3, position);
+                    var adlRiskLevel = GetAdlRiskLevel(_adlRanks, position);
                     // Only positions whose level actually changed are collected, so unchanged ones
                     // raise no message.
                     if (position.AdlRiskLevel == adlRiskLevel)

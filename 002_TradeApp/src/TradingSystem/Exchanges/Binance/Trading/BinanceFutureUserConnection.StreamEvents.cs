@@ -48,9 +48,9 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
             var volumeInUsd = volume * leverage;
 
             // The risk-tier map is read under the lock because other paths replace it.
-            using (sjblv86Synx.EnterScope())
+            using (_riskTiersLock.EnterScope())
             {
-                if (GislvdtuLUv.TryGetValue(symbol, out var tiers) && tiers.Count > 0)
+                if (_riskTiers.TryGetValue(symbol, out var tiers) && tiers.Count > 0)
                 {
                     // Takes the first tier whose MaxLeverage still allows the requested leverage;
                     // if none does, the last tier is used. This relies on the tier collection's
@@ -78,12 +78,12 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
         {
             deadKey.OnExpired -= ListenKey_OnExpired;
 
-            L12lvYuHHL0 = newKey;
-            L12lvYuHHL0.OnExpired += ListenKey_OnExpired;
+            _listenKey = newKey;
+            _listenKey.OnExpired += ListenKey_OnExpired;
 
             // Blocks until the private stream reconnects on the new key; if there is no stream,
             // only the key is swapped.
-            INHlvxvxO4Y?.ReconnectAsync(ConnectionIssueReason.ListenKeyExpired, BinanceConsts.FuturesDefaultUserStreamUrl + L12lvYuHHL0.Key).Wait();
+            _futureUserHandler?.ReconnectAsync(ConnectionIssueReason.ListenKeyExpired, BinanceConsts.FuturesDefaultUserStreamUrl + _listenKey.Key).Wait();
         }
 
         private void ProcessOrderWs_OnBinanceAccountUpdate(BinanceFuturesAccountMessage message)
@@ -168,10 +168,10 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
             // changes are ignored.
             if (Status is ConnectionStatus.Connecting or ConnectionStatus.Disconnecting) return;
 
-            if (INHlvxvxO4Y == null) return;
+            if (_futureUserHandler == null) return;
 
-            LastConnectionIssue = INHlvxvxO4Y.LastConnectionIssue;
-            Status = INHlvxvxO4Y.Status;
+            LastConnectionIssue = _futureUserHandler.LastConnectionIssue;
+            Status = _futureUserHandler.Status;
         }
 
         private void ProcessStreamConnection_OnReconnectionHappened(ExchangeWebSocket sender)
@@ -181,7 +181,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
 
         private void ThrowIfInitializeStopped()
         {
-            if (isKlhRY7qN3)
+            if (_needReinitialize)
                 throw new RestartInitializeException();
         }
 
