@@ -7,8 +7,7 @@ using Braroro.Enums;
 namespace TradeApp.TradingSystem.Exchanges.Binance.Trading;
 
 /// <summary>
-/// State the pieces of this class share under other names: each name used by a piece points at
-/// the one field that holds that role.
+/// State and helpers the pieces of this class share.
 /// </summary>
 internal partial class BinanceSpotUserConnection
 {
@@ -19,20 +18,12 @@ internal partial class BinanceSpotUserConnection
     /// <summary>
     /// The channels the private stream must confirm before it counts as ready.
     /// </summary>
-    private static readonly List<string> PrivateStreamTimeout = ["userDataStream"];
+    private static readonly List<string> PrivateStreamChannels = ["userDataStream"];
 
     /// <summary>
     /// Id of the user-data subscription the exchange confirmed; -1 while none is confirmed.
     /// </summary>
-    private int xqYlYGaUQAl = -1;
-
-    private BinanceRestService eO9lYmo3DfL { get => _binanceRestService; set => _binanceRestService = value; }
-    private BinanceSignatureService EP5lYkX9rwU { get => _binanceSignatureService; set => _binanceSignatureService = value; }
-    private ExchangeWebSocket XF8lYCCpNyZ { get => _userWebSocket; set => _userWebSocket = value; }
-    private WebSocketState TtvlYw9ydcy { get => _webSocketState; set => _webSocketState = value; }
-    private bool F7ylYUq6M1D { get => _needUpdate; set => _needUpdate = value; }
-    private bool IXZlYjBtaR4 => _isUpdatingAssetsDuringStartup;
-    private ConnectionStatus Q7llYyEL4Po { get => _status; set => _status = value; }
+    private int _confirmedSubscriptionId = -1;
 
     /// <summary>
     /// Marks the connection Connected once every connect step has passed.

@@ -112,7 +112,7 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
 
             // The keep-alive timer is created stopped, with infinite due time and period, and
             // receives the stream as its state.
-            _webSocketState = new WebSocketState(PrivateStreamTimeout) { ConfirmationTimer = new Timer(ResendSocketRequests, _userWebSocket, Timeout.Infinite, Timeout.Infinite) };
+            _webSocketState = new WebSocketState(PrivateStreamChannels) { ConfirmationTimer = new Timer(ResendSocketRequests, _userWebSocket, Timeout.Infinite, Timeout.Infinite) };
 
             var connectResult = await _userWebSocket.ConnectAsync(cancellationTokenSource).ConfigureAwait(false);
             if (connectResult)

@@ -96,7 +96,7 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
 
     private bool CheckSubscription(BinanceSubscriptionInfo x)
     {
-        return x.SubscriptionID == xqYlYGaUQAl;
+        return x.SubscriptionID == _confirmedSubscriptionId;
     }
 
     private void ThrowRestartInitializeExceptionIfReloaded()

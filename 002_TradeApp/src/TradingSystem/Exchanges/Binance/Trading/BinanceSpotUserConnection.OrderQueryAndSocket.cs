@@ -151,10 +151,10 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
         /// Lets tests inject the REST service and a starting status without running the normal
         /// connect sequence.
         /// </summary>
-        internal void InitializeForTesting(BinanceRestService _binanceRestService, ConnectionStatus status)
+        internal void InitializeForTesting(BinanceRestService restService, ConnectionStatus status)
         {
-            this.eO9lYmo3DfL = _binanceRestService;
-            this.Q7llYyEL4Po = status;
+            _binanceRestService = restService;
+            _status = status;
         }
 
         internal void SocketUserStreamOnMessageReceived(ExchangeWebSocket socket, ReadOnlySpan<byte> message, long receivedAtMs)
@@ -166,7 +166,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                 // Обработка PING-сообщения
                 if (eventID.StartsWith(BinanceConsts.EventIdPingBytes))
                 {
-                    if (TtvlYw9ydcy != null && TtvlYw9ydcy.IsAuthenticated)
+                    if (_webSocketState != null && _webSocketState.IsAuthenticated)
                     {
                         BinanceSocketSpotAllSubscriptionsMessage subscriptionStatus = JsonSerializer.Generic.Utf8.Deserialize<BinanceSocketSpotAllSubscriptionsMessage>(message);
 
@@ -178,13 +178,13 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                         {
                             // -1 marks "no confirmed subscription", so the next subscribe
                             // confirmation with any real id is accepted as new.
-                            xqYlYGaUQAl = -1;
+                            _confirmedSubscriptionId = -1;
 
-                            TtvlYw9ydcy?.ResetSocketState();
+                            _webSocketState?.ResetSocketState();
 
                             Status = ConnectionStatus.Reconnecting;
 
-                            OnSubscriptionFailed(XF8lYCCpNyZ);
+                            OnSubscriptionFailed(_userWebSocket);
                         }
                     }
 
@@ -201,17 +201,17 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                         // A confirmation repeating the id already stored is ignored, so duplicate
                         // acknowledgements do not rerun the confirmation steps or reset the
                         // reconnection counter twice.
-                        if (subscriptionStatus.Subscription != null && subscriptionStatus.Subscription.SubscriptionID != xqYlYGaUQAl)
+                        if (subscriptionStatus.Subscription != null && subscriptionStatus.Subscription.SubscriptionID != _confirmedSubscriptionId)
                         {
-                            TtvlYw9ydcy?.ConfirmedChannels.Add("userDataStream");
+                            _webSocketState?.ConfirmedChannels.Add("userDataStream");
 
                             // The id is stored before HandleSocketConfirmation runs, so a second
                             // confirmation arriving for the same subscription is filtered out
                             // above.
-                            xqYlYGaUQAl = subscriptionStatus.Subscription.SubscriptionID;
+                            _confirmedSubscriptionId = subscriptionStatus.Subscription.SubscriptionID;
 
-                            if (TtvlYw9ydcy != null)
-                                TtvlYw9ydcy.IsAuthenticated = true;
+                            if (_webSocketState != null)
+                                _webSocketState.IsAuthenticated = true;
 
                             HandleSocketConfirmation();
                         }
@@ -223,11 +223,11 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                         // just as for a dropped channel.
                         ProgramCore.LogManager.Logging(AppNotification.SocketSubscriptionRejected, [ExchangeType, Encoding.UTF8.GetString(message)]);
 
-                        xqYlYGaUQAl = -1;
+                        _confirmedSubscriptionId = -1;
 
-                        TtvlYw9ydcy?.ResetSocketState();
+                        _webSocketState?.ResetSocketState();
 
-                        OnSubscriptionFailed(XF8lYCCpNyZ);
+                        OnSubscriptionFailed(_userWebSocket);
                     }
 
                     return;
@@ -243,10 +243,10 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
 
                 if (@event.SequenceEqual(BinanceConsts.OutboundAccountPositionEventBytes))
                 {
-                    // Each user data event refreshes this timestamp field with the current value
-                    // of IXZlYjBtaR4; all three event kinds do this before deserializing, so even
+                    // Each user data event that arrives while the startup load runs sets _needUpdate,
+                    // so the load repeats; all three event kinds do this before deserializing, so even
                     // a message that later fails to parse counts as activity.
-                    F7ylYUq6M1D = IXZlYjBtaR4;
+                    _needUpdate = _isUpdatingAssetsDuringStartup;
 
                     BinanceSocketMessage<BinanceSpotAccountMessage> account = JsonSerializer.Generic.Utf8.Deserialize<BinanceSocketMessage<BinanceSpotAccountMessage>>(message);
 
@@ -254,7 +254,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                 }
                 else if (@event.SequenceEqual(BinanceConsts.ExecutionReportEventBytes))
                 {
-                    F7ylYUq6M1D = IXZlYjBtaR4;
+                    _needUpdate = _isUpdatingAssetsDuringStartup;
 
                     BinanceSocketMessage<BinanceSpotOrderMessage> order = JsonSerializer.Generic.Utf8.Deserialize<BinanceSocketMessage<BinanceSpotOrderMessage>>(message);
 
@@ -262,7 +262,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                 }
                 else if (@event.SequenceEqual(BinanceConsts.BalanceUpdateEventBytes))
                 {
-                    F7ylYUq6M1D = IXZlYjBtaR4;
+                    _needUpdate = _isUpdatingAssetsDuringStartup;
 
                     BinanceSocketMessage<BinanceSpotBalanceMessage> balance = JsonSerializer.Generic.Utf8.Deserialize<BinanceSocketMessage<BinanceSpotBalanceMessage>>(message);
 
@@ -409,12 +409,12 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
             if (Status is ConnectionStatus.Connecting or ConnectionStatus.Disconnecting)
                 return;
 
-            if (XF8lYCCpNyZ == null)
+            if (_userWebSocket == null)
                 return;
 
             LastConnectionIssue = (sender as ExchangeWebSocket)?.LastConnectionIssue;
 
-            Status = XF8lYCCpNyZ.Status;
+            Status = _userWebSocket.Status;
         }
 
         private void OnSocketUserStreamSubscriptionError(ExchangeWebSocket socket)
@@ -431,7 +431,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
             // disarms it once the subscription is acknowledged.
             if (webSocket.Status == ConnectionStatus.Connected)
             {
-                TtvlYw9ydcy?.ConfirmationTimer?.Change(TimeSpan.FromSeconds(20), Timeout.InfiniteTimeSpan);
+                _webSocketState?.ConfirmationTimer?.Change(TimeSpan.FromSeconds(20), Timeout.InfiniteTimeSpan);
                 return;
             }
 
@@ -442,9 +442,9 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
 
             // Any non-connected socket status invalidates the subscription, so the id and socket
             // state are cleared to force a fresh confirmation.
-            xqYlYGaUQAl = -1;
+            _confirmedSubscriptionId = -1;
 
-            TtvlYw9ydcy?.ResetSocketState();
+            _webSocketState?.ResetSocketState();
 
             LastConnectionIssue = webSocket.LastConnectionIssue;
         }
@@ -454,12 +454,12 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
             // Confirmation only counts when the socket state is valid. On success the retry
             // counter resets and the confirmation timer is stopped, so it cannot trigger a
             // reconnect afterwards.
-            if(TtvlYw9ydcy == null || !TtvlYw9ydcy.IsSocketStateValid())
+            if(_webSocketState == null || !_webSocketState.IsSocketStateValid())
                 return;
 
-            TtvlYw9ydcy.ReconnectionCount = 0;
+            _webSocketState.ReconnectionCount = 0;
 
-            TtvlYw9ydcy.ConfirmationTimer?.Change(Timeout.Infinite, Timeout.Infinite);
+            _webSocketState.ConfirmationTimer?.Change(Timeout.Infinite, Timeout.Infinite);
 
             // Only a pending connect or reconnect is promoted to Connected, so a repeated
             // confirmation does not log a new connection.
@@ -487,7 +487,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
                 ["recvWindow"] = 45000
             }, true, true);
 
-            string signature = EP5lYkX9rwU?.Sign(request.ToString()) ?? string.Empty;
+            string signature = _binanceSignatureService?.Sign(request.ToString()) ?? string.Empty;
 
             var authSocketRequest = new BinanceSpotAuthSocketRequest("userDataStream.subscribe.signature", new BinanceSpotAuthSocketParams(Owner.Settings.Credential.APIKey, signature, timestamp), 4);
 
@@ -502,7 +502,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
         {
             try
             {
-                var currentState = TtvlYw9ydcy;
+                var currentState = _webSocketState;
 
                 if (currentState == null)
                     return;

@@ -57,7 +57,7 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
             _webSocketState?.Dispose();
             _webSocketState = null;
             // -1 marks that no stream is currently open.
-            xqYlYGaUQAl = -1;
+            _confirmedSubscriptionId = -1;
             _userWebSocket = null;
         }
     }
