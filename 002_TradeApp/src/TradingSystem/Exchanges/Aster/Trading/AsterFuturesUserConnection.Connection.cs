@@ -44,7 +44,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
         }
 
         _isStopped = true;
-        await _reconnectWatcher.StopAsync().ConfigureAwait(false);
+        await adlRiskPolling.StopAsync().ConfigureAwait(false);
 
         // Only a live or reconnecting connection is detached from the lifecycle and releases its
         // listen key. Other states just close sockets and dispose REST, and Disabled becomes
@@ -152,7 +152,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
         // Stopping the reconnect watcher first keeps it from starting its own reconnect while this
         // attempt rebuilds the REST service.
         _isStopped = true;
-        await _reconnectWatcher.StopAsync().ConfigureAwait(false);
+        await adlRiskPolling.StopAsync().ConfigureAwait(false);
         if (TradingCore.ExchangeStorage[Owner.Type].IsConnectFutures == false)
         {
             Status = ConnectionStatus.None;

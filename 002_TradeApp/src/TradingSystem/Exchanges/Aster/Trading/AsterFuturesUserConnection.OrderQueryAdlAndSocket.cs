@@ -214,15 +214,15 @@ internal partial class AsterFuturesUserConnection :
     {
         // The cache is fully replaced on each refresh. A symbol absent from the new ranks loses
         // its entry.
-        OBulzuR842m.Clear();
+        adlRanks.Clear();
 
         foreach (var adlPercentile in adlQuantilesBySymbol)
-            OBulzuR842m.Add(adlPercentile.Symbol, adlPercentile);
+            adlRanks.Add(adlPercentile.Symbol, adlPercentile);
     }
 
     private void RequestAdlRiskUpdate()
     {
-        N9ulzD7x5QT.RequestUpdate();
+        adlRiskPolling.RequestUpdate();
     }
 
     private async Task<Models.TradingSystem.Exchanges.Aster.REST.Futures.AsterFuturesAccount?> GetUserAccountDataAsync(CancellationTokenSource? cancellationTokenSource = null)
@@ -240,13 +240,13 @@ internal partial class AsterFuturesUserConnection :
         List<Position>? changedPositions = null;
         // The cache rebuild and the per-position level writes share one scope, so readers never
         // see a half-rebuilt map. Bus messages are sent only after the scope is left.
-        using (mfRlzgrJA4R.EnterScope())
+        using (positionsLock.EnterScope())
         {
             RefreshAdlRankCache(adlRanks);
             foreach (var position in positions)
             {
                 //apply new adl rank
-                var newAdlRiskLevel = GetAdlRiskLevel(OBulzuR842m, position);
+                var newAdlRiskLevel = GetAdlRiskLevel(this.adlRanks, position);
                 if (position.AdlRiskLevel == newAdlRiskLevel) 
                     continue;
                 
@@ -321,12 +321,12 @@ internal partial class AsterFuturesUserConnection :
         // The handler is moved from the old key to the new one. This keeps each expiry handled
         // once and stops the old key from raising events again.
         oldListenKey.OnExpired -= OnListenKeyChangeHandler;
-        uqUR66jUuTV = newListenKey;
-        uqUR66jUuTV.OnExpired += OnListenKeyChangeHandler;
+        listenKey = newListenKey;
+        listenKey.OnExpired += OnListenKeyChangeHandler;
 
         // The reconnect is waited on synchronously, so this handler blocks until the socket has
         // reconnected to the new key's URL.
-        GfdR69pfmTf?.ReconnectAsync(ConnectionIssueReason.ListenKeyExpired, AsterConsts.DefaultFuturesSocketUrl + "/ws/" + uqUR66jUuTV.Key).Wait();
+        socket?.ReconnectAsync(ConnectionIssueReason.ListenKeyExpired, AsterConsts.DefaultFuturesSocketUrl + "/ws/" + listenKey.Key).Wait();
     }
 
     private async Task<bool> LoadAdlRiskRankAsync(CancellationTokenSource? cancellationTokenSource)
@@ -346,7 +346,7 @@ internal partial class AsterFuturesUserConnection :
 
     #region Socket Regions
 
-    private void HandleUserData(ExchangeWebSocket socket, ReadOnlySpan<byte> data, long bytesReceived)
+    private void HandleUserData(ExchangeWebSocket socket, ReadOnlySpan<byte> data, long receivedAtMs)
     {
         try
         {
@@ -357,21 +357,21 @@ internal partial class AsterFuturesUserConnection :
 
             if (eventType.StartsWith(AsterConsts.AccountUpdateEventBytes))
             {
-                // Each account-related event records the current value in YPTR60sPGaU. Listen-key
-                // expiry is the only branch that skips this.
-                this.YPTR60sPGaU = this.WdUR61hYG4G;
+                // Each account-related event records the current value in _restartInitialization.
+                // Listen-key expiry is the only branch that skips this.
+                this._restartInitialization = this._isInitializing;
                 var update = JsonSerializer.Generic.Utf8.Deserialize<AsterFuturesAccountMessage>(ref data);
                 this.UpdateUserAccountData(update);
             }
             else if (eventType.StartsWith(AsterConsts.AccountConfigUpdateEventBytes))
             {
-                this.YPTR60sPGaU = this.WdUR61hYG4G;
+                this._restartInitialization = this._isInitializing;
                 var update = JsonSerializer.Generic.Utf8.Deserialize<AsterAccountConfigMessage>(ref data);
                 this.UpdateSymbolLeverage([(update.AccountConfig.Symbol, update.AccountConfig.Leverage)]);
             }
             else if (eventType.StartsWith(AsterConsts.OrderTradeUpdateEventBytes))
             {
-                this.YPTR60sPGaU = this.WdUR61hYG4G;
+                this._restartInitialization = this._isInitializing;
 
                 var update = JsonSerializer.Generic.Utf8.Deserialize<AsterFuturesOrderMessage>(ref data);
                 this.CB_AuthorizedEventHandler(update);
@@ -385,7 +385,7 @@ internal partial class AsterFuturesUserConnection :
             }
             else if (eventType.StartsWith(AsterConsts.ConditionalOrderTriggerEventBytes))
             {
-                this.YPTR60sPGaU = this.WdUR61hYG4G;
+                this._restartInitialization = this._isInitializing;
                 var result = JsonSerializer.Generic.Utf8.Deserialize<AsterFuturesOrderRejectMessage>(ref data);
                 var rej = result.RejectData;
 

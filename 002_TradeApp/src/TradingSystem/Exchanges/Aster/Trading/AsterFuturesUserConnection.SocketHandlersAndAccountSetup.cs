@@ -48,11 +48,11 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
             if (Status == ConnectionStatus.Connecting || Status == ConnectionStatus.Disconnecting)
                 return;
 
-            if (GfdR69pfmTf == null) 
+            if (socket == null) 
                 return;
             
-            LastConnectionIssue = GfdR69pfmTf.LastConnectionIssue;
-            Status = GfdR69pfmTf.Status;
+            LastConnectionIssue = socket.LastConnectionIssue;
+            Status = socket.Status;
         }
 
         private void CB_ExchangeWebSocket_ConnectionIssueChanged(ExchangeWebSocket ws)
@@ -187,7 +187,7 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
 
         private void ThrowIfRestartInitialize()
         {
-            if (YPTR60sPGaU)
+            if (_restartInitialization)
                 throw new RestartInitializeException();
         }
 
@@ -205,11 +205,11 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
 
             // Requested order value before the tier cap: margin times leverage, so 100 at leverage
             // 20 gives a notional of 2000.
-            var dusty = notionalTargetValue * leverage;
+            var leveragedNotional = notionalTargetValue * leverage;
 
             // With no tiers stored for the symbol, or an empty tier set, the uncapped leveraged
             // value is returned without any bracket limit.
-            if (lvflzzd4AFG.TryGetValue(symbol, out var tier) && tier.Count > 0)
+            if (riskTiersBySymbol.TryGetValue(symbol, out var tier) && tier.Count > 0)
             {
                 // Takes the first tier, in the collection's enumeration order, whose MaxLeverage
                 // is at least the requested leverage. When none qualifies, the last tier is used.
@@ -219,7 +219,7 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
 
                 // Caps the notional at the chosen tier's limit. With 2000 requested and a cap of
                 // 1500, the result is 1500.
-                var res = Math.Min(dusty, brackets.NotionalCap);
+                var res = Math.Min(leveragedNotional, brackets.NotionalCap);
 
                 // For a base-asset result the capped notional is divided by the price, so 1500 at
                 // a price of 30 gives 50. The result is in quote units only when isQuoteAsset is
@@ -227,7 +227,7 @@ namespace TradeApp.TradingSystem.Exchanges.Aster.Trading
                 return isQuoteAsset ? res : res / markPrice;
             }
 
-            return isQuoteAsset ? dusty : dusty / markPrice;
+            return isQuoteAsset ? leveragedNotional : leveragedNotional / markPrice;
         }
     }
 }
