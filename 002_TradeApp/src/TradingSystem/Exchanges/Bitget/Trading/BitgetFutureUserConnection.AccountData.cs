@@ -33,13 +33,13 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading;
 
 internal sealed partial class BitgetFutureUserConnection : BitgetBaseUserConnection
 {
-    private readonly Lock NlylpH7muFP = new();
-    private Task dN0lpBip3Lw;
-    private CancellationTokenSource CBPlpSeyq89;
-    private bool iUNlpTbIwed;
-    private int me0lpqLcIow;
-    private int OgRlpX6oUCW;
-    private CancellationTokenSource JB5lpcxE657;
+    private readonly Lock _backgroundLoadLock = new();
+    private Task _positionsLoadTask;
+    private CancellationTokenSource _positionsLoadTokenSource;
+    private bool _needRestartInitialization;
+    private int _isBalanceSnapshotRequested;
+    private int _isBalanceSnapshotRunning;
+    private CancellationTokenSource _balanceSnapshotTokenSource;
 
     private static byte? GetAdlRiskLevelOrNull(Dictionary<string, BitgetPositionAdlRank> adlRanksByPosition, Position position)
     {
@@ -113,20 +113,20 @@ internal sealed partial class BitgetFutureUserConnection : BitgetBaseUserConnect
 
     private void LoadPositions()
     {
-        lock (NlylpH7muFP)
+        lock (_backgroundLoadLock)
         {
             // Only one load runs at a time; a new call while the previous task is unfinished does
             // nothing.
-            if (dN0lpBip3Lw?.IsCompleted == false)
+            if (_positionsLoadTask?.IsCompleted == false)
             {
                 return; // Reconnection already pending, wait
             }
 
             // The previous token source belongs to a finished task, so it can be disposed before
             // being replaced.
-            CBPlpSeyq89?.Dispose();
-            CBPlpSeyq89 = new CancellationTokenSource();
-            dN0lpBip3Lw = LoadDataTask(CBPlpSeyq89.Token);
+            _positionsLoadTokenSource?.Dispose();
+            _positionsLoadTokenSource = new CancellationTokenSource();
+            _positionsLoadTask = LoadDataTask(_positionsLoadTokenSource.Token);
         }
     }
 
@@ -297,7 +297,7 @@ internal sealed partial class BitgetFutureUserConnection : BitgetBaseUserConnect
 
     private void CheckRestartInitialization()
     {
-        if (iUNlpTbIwed)
+        if (_needRestartInitialization)
         {
             // Aborts the current initialization so it restarts from the beginning.
             throw new RestartInitializeException();
@@ -327,26 +327,26 @@ internal sealed partial class BitgetFutureUserConnection : BitgetBaseUserConnect
     private void TryRunBalanceSnapshot()
     {
         // Marks that a snapshot is wanted even if one is already running.
-        Interlocked.Exchange(ref me0lpqLcIow, 1);
+        Interlocked.Exchange(ref _isBalanceSnapshotRequested, 1);
         // Only one snapshot runs at a time; the flag is cleared in the finally block of the
         // running snapshot.
-        if (Interlocked.CompareExchange(ref OgRlpX6oUCW, 1, 0) != 0)
+        if (Interlocked.CompareExchange(ref _isBalanceSnapshotRunning, 1, 0) != 0)
         {
             return;
         }
 
         CancellationToken token;
-        using (NlylpH7muFP.EnterScope())
+        using (_backgroundLoadLock.EnterScope())
         {
-            var existingTokenSource = JB5lpcxE657;
+            var existingTokenSource = _balanceSnapshotTokenSource;
             // A cancelled source is replaced so a snapshot after a stop gets a live token.
             if (existingTokenSource == null || existingTokenSource.IsCancellationRequested)
             {
-                JB5lpcxE657?.Dispose();
-                JB5lpcxE657 = new CancellationTokenSource();
+                _balanceSnapshotTokenSource?.Dispose();
+                _balanceSnapshotTokenSource = new CancellationTokenSource();
             }
 
-            token = JB5lpcxE657.Token;
+            token = _balanceSnapshotTokenSource.Token;
         }
 
         // Fire and forget; errors are handled inside the snapshot itself.
@@ -356,15 +356,15 @@ internal sealed partial class BitgetFutureUserConnection : BitgetBaseUserConnect
     private void StopBalanceSnapshot()
     {
         CancellationTokenSource cancellationTokenSource;
-        using (NlylpH7muFP.EnterScope())
+        using (_backgroundLoadLock.EnterScope())
         {
-            cancellationTokenSource = JB5lpcxE657;
+            cancellationTokenSource = _balanceSnapshotTokenSource;
             // The field is cleared under the lock so a concurrent start creates a new source
             // instead of using the disposed one.
-            JB5lpcxE657 = null;
+            _balanceSnapshotTokenSource = null;
         }
 
-        Interlocked.Exchange(ref me0lpqLcIow, 0);
+        Interlocked.Exchange(ref _isBalanceSnapshotRequested, 0);
         cancellationTokenSource?.Cancel();
         cancellationTokenSource?.Dispose();
     }
@@ -385,7 +385,7 @@ internal sealed partial class BitgetFutureUserConnection : BitgetBaseUserConnect
         finally
         {
             // Always released so the next request can start a snapshot, even after an error.
-            Interlocked.Exchange(ref OgRlpX6oUCW, 0);
+            Interlocked.Exchange(ref _isBalanceSnapshotRunning, 0);
         }
     }
 
