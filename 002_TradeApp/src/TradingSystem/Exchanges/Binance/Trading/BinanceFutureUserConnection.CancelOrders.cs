@@ -121,11 +121,11 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading {
             if (sOrders.Length == 0) {
                 return;
             }
-            if (sOrders.Length > 10) {
-                for (var i = 0; i < sOrders.Length; i += 10) {
+            if (sOrders.Length > BinanceConsts.MaxBatchCancelOrdersCount) {
+                for (var i = 0; i < sOrders.Length; i += BinanceConsts.MaxBatchCancelOrdersCount) {
                     // Recursive calls are not awaited. For example, 23 orders become chunks of 10,
                     // 10 and 3, and each chunk re-enters this method with at most ten orders.
-                    CancelOrdersAsync([.. sOrders[i..Math.Min(i + 10, sOrders.Length)]], senderID);
+                    CancelOrdersAsync([.. sOrders[i..Math.Min(i + BinanceConsts.MaxBatchCancelOrdersCount, sOrders.Length)]], senderID);
                 }
 
                 return;

@@ -431,7 +431,7 @@ namespace TradeApp.TradingSystem.Exchanges.Binance.Trading
             // disarms it once the subscription is acknowledged.
             if (webSocket.Status == ConnectionStatus.Connected)
             {
-                _webSocketState?.ConfirmationTimer?.Change(TimeSpan.FromSeconds(20), Timeout.InfiniteTimeSpan);
+                _webSocketState?.ConfirmationTimer?.Change(TimeSpan.FromSeconds(BinanceConsts.SocketConfirmationTimeout), Timeout.InfiniteTimeSpan);
                 return;
             }
 
