@@ -31,8 +31,6 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading
     {
         #region Fields
 
-        private const Int32 bitgetMaxBatchSize = 50;
-
         private static readonly ConcurrentDictionary<Symbol, BitgetRiskLimitCacheItem> RiskLimitBySymbol = new();
         private static readonly TimeSpan RiskLimitCacheTtl = TimeSpan.FromMinutes(5);
         private static readonly TimeSpan RetryDelay = TimeSpan.FromSeconds(2);
@@ -89,14 +87,14 @@ namespace TradeApp.TradingSystem.Exchanges.Bitget.Trading
 
         public override async Task ModifyOrdersAsync(List<Order> modifiedOrders, List<Order> originalOrders, String senderID, Guid chainID)
         {
-            if (modifiedOrders.Count > bitgetMaxBatchSize)
+            if (modifiedOrders.Count > BitgetConsts.MaxBatchModifyOrdersCount)
             {
-                Int32 batchCount = (modifiedOrders.Count + bitgetMaxBatchSize - 1) / bitgetMaxBatchSize;
+                Int32 batchCount = (modifiedOrders.Count + BitgetConsts.MaxBatchModifyOrdersCount - 1) / BitgetConsts.MaxBatchModifyOrdersCount;
 
                 for (Int32 batchIndex = 0; batchIndex < batchCount; batchIndex++)
                 {
-                    Int32 startIndex = batchIndex * bitgetMaxBatchSize;
-                    Int32 endIndex = Math.Min(startIndex + bitgetMaxBatchSize, modifiedOrders.Count);
+                    Int32 startIndex = batchIndex * BitgetConsts.MaxBatchModifyOrdersCount;
+                    Int32 endIndex = Math.Min(startIndex + BitgetConsts.MaxBatchModifyOrdersCount, modifiedOrders.Count);
 
                     await ModifyOrdersAsync(modifiedOrders.GetRange(startIndex, endIndex - startIndex), originalOrders.GetRange(startIndex, endIndex - startIndex), senderID, chainID);
                 }
