@@ -47,7 +47,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
         }
 
         string socketUrlAddress = AsterConsts.DefaultFuturesSocketUrl + "/ws/" + listenKey.Key;
-        this.socket = new ExchangeWebSocket(_timeOffset, Exchange.Proxy, socketUrlAddress);
+        this.socket = new ExchangeWebSocket(_socketTimeout, Exchange.Proxy, socketUrlAddress);
         if (this.socket == null)
         {
             return false;

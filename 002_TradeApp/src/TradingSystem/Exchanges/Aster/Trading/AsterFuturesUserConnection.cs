@@ -16,7 +16,7 @@ internal partial class AsterFuturesUserConnection : IExchangeUserConnectionByTyp
     IAuthorizable, IBusSender
 {
     private readonly HttpMessageHandler? _handler;
-    private readonly TimeSpan? _timeOffset = TimeSpan.FromSeconds(20);
+    private readonly TimeSpan? _socketTimeout = TimeSpan.FromSeconds(20);
     private readonly Lock operationLock = new();
     private readonly AsterAdlRiskPolling adlRiskPolling;
     private readonly SemaphoreSlim accountSnapshotSemaphore = new(1, 1);
