@@ -32,7 +32,7 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 {
 	/// <summary>
 	/// The page is built in code: the connections list on the left (rows from
-	/// BuildConnectionItem) with the add button, its exchange popup and the market-data filters
+	/// BuildConnectionRow) with the add button, its exchange popup and the market-data filters
 	/// button, and the selected connection's settings on the right (BuildConnectionSettingsView).
 	/// </summary>
 	private void InitializeComponent()

@@ -50,23 +50,23 @@ internal sealed partial class ConnectionSettingsControl : TradeAppReactiveUserCo
 				{
 					// The lookup uses the exchange value from the row, so it relies on the storage
 					// holding an entry for every exchange listed in the market data rows.
-					IExchange e1 = TradingCore.ExchangeStorage[item.Exchange.Value];
+					IExchange exchange = TradingCore.ExchangeStorage[item.Exchange.Value];
 					// Reconcile each feed with the user's choice: a feed that is not fully
 					// disconnected but that the user has disabled is shut down, and a disconnected
 					// feed the user enabled is started. Any other combination is left as it is.
-					if (e1.MarketDataProvider.Status is not ConnectionStatus.Disconnected &&
-						!e1.MarketDataProvider.IsUserEnabled)
+					if (exchange.MarketDataProvider.Status is not ConnectionStatus.Disconnected &&
+						!exchange.MarketDataProvider.IsUserEnabled)
 					{
 						// The task is not awaited, so the panel finishes unloading without waiting
 						// for the exchange to disconnect.
-						e1.DisconnectMarketDataAsync().ConfigureAwait(false);
+						exchange.DisconnectMarketDataAsync().ConfigureAwait(false);
 					}
-					else if (e1.MarketDataProvider.Status is ConnectionStatus.Disconnected &&
-							 e1.MarketDataProvider.IsUserEnabled)
+					else if (exchange.MarketDataProvider.Status is ConnectionStatus.Disconnected &&
+							 exchange.MarketDataProvider.IsUserEnabled)
 					{
 						// Not awaited either. Both arguments are passed as null for this connect
 						// call.
-						e1.ConnectMarketDataAsync(null, null).ConfigureAwait(false);
+						exchange.ConnectMarketDataAsync(null, null).ConfigureAwait(false);
 					}
 				}
 			}

@@ -174,15 +174,15 @@ namespace TradeApp.Controls.Settings.Connections
             }
         }
 
-        private void UIDInputsControl_OnPointerEntered(object? a, PointerEventArgs b)
+        private void UIDInputsControl_OnPointerEntered(object? sender, PointerEventArgs a)
         {
-            if (a is Control uIDInputsControl)
+            if (sender is Control uIDInputsControl)
                 FlyoutBase.ShowAttachedFlyout(uIDInputsControl);
         }
 
-        private void RateLimitsControl_OnPointerEntered(object? a, PointerEventArgs b)
+        private void RateLimitsControl_OnPointerEntered(object? sender, PointerEventArgs a)
         {
-            if (a is Control rateLimitsControl)
+            if (sender is Control rateLimitsControl)
                 FlyoutBase.ShowAttachedFlyout(rateLimitsControl);
         }
 
