@@ -76,14 +76,14 @@ public partial class HeaderPanel : UserControl
     #region Кнопки шапки
 
     /// <summary>
-    /// Нажатие на кнопку "Подключение"
-    /// </summary>
-    /// <summary>
     /// Runs on Click alongside the bound command of the header's action buttons, moving focus away
     /// from docked panels.
     /// </summary>
     private void ActionButton_Click(object? sender, RoutedEventArgs a) => DockingManager.ClearFocus(this);
 
+    /// <summary>
+    /// Нажатие на кнопку "Подключение"
+    /// </summary>
     private void ConnectionsButton_Click(object? sender, RoutedEventArgs a)
     {
         //Если мы окно подключения открыто - тогда закрываем его при нажатии на кнопку
@@ -100,13 +100,13 @@ public partial class HeaderPanel : UserControl
 
         //Создание окна подключения
         if (sender is not Button button || button.Tag == null) return;
-        var p = new ExchangeConnectionsFlyoutControl
+        var connectionsControl = new ExchangeConnectionsFlyoutControl
         {
             ExchangeType = (ExchangeType)button.Tag,
             MainWindow = ViewModel?.MainWindow
         };
 
-        _connectionsFlyout = new ContextMenuWindow([p])
+        _connectionsFlyout = new ContextMenuWindow([connectionsControl])
         {
             WindowStartupLocation = WindowStartupLocation.Manual,
         };
@@ -247,8 +247,7 @@ public partial class HeaderPanel : UserControl
         };
         items.Add(versionMenuItem);
 
-        var separator1 = new Separator { Margin = new Thickness(0, 1), Height = 3 };
-        items.Add(separator1);
+        items.Add(new Separator { Margin = new Thickness(0, 1), Height = 3 });
 
         ContextMenuItem supReportMenuItem = new()
         {
@@ -267,8 +266,7 @@ public partial class HeaderPanel : UserControl
         logsMenuItem.OnClick += LogsMenuItem_OnClick;
         items.Add(logsMenuItem);
 
-        var separator2 = new Separator { Margin = new Thickness(0, 1), Height = 3 };
-        items.Add(separator2);
+        items.Add(new Separator { Margin = new Thickness(0, 1), Height = 3 });
 
         ContextMenuItem documentationMenuItem = new()
         {
@@ -301,8 +299,7 @@ public partial class HeaderPanel : UserControl
         aboutMenuItem.OnClick += AboutMenuItem_OnClick;
         items.Add(aboutMenuItem);
 
-        var separator3 = new Separator { Margin = new Thickness(0, 1), Height = 3 };
-        items.Add(separator3);
+        items.Add(new Separator { Margin = new Thickness(0, 1), Height = 3 });
 
         QRCodeContextItem qrMenuItem = new()
         {
@@ -471,9 +468,9 @@ public partial class HeaderPanel : UserControl
     {
         var mainWindow = ViewModel?.MainWindow;
         if (mainWindow == null) return;
-        var sender2 = mainWindow.ViewModel;
-        if (sender2 == null) return;
-        ProgramCore.BusService.SendMessage(sender2, ProgramCore.DockingManager,
+        var mainWindowViewModel = mainWindow.ViewModel;
+        if (mainWindowViewModel == null) return;
+        ProgramCore.BusService.SendMessage(mainWindowViewModel, ProgramCore.DockingManager,
             new ShowUpdateWindowMessage(mainWindow));
     }
 
@@ -497,9 +494,9 @@ public partial class HeaderPanel : UserControl
         };
 
         // The export request is sent from the active docking window, not from this panel.
-        var sender2 = ProgramCore.DockingManager.ActiveWindow;
+        var activeWindow = ProgramCore.DockingManager.ActiveWindow;
 
-        ProgramCore.BusService.SendMessage(sender2, ProgramCore.DockingManager,
+        ProgramCore.BusService.SendMessage(activeWindow, ProgramCore.DockingManager,
             new ExportSupReportMessage(mainWindow, options));
     }
     #endregion
