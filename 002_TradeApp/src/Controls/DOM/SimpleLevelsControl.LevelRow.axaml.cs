@@ -60,7 +60,7 @@ public partial class SimpleLevelsControl : UserControl
             }
         };
         // The handler is added with handledEventsToo set to false, so it runs only while Click is
-        // unhandled. Tag is bound to "Level", so the handler can tell which level was clicked
+        // unhandled. Tag is bound to "Self", so the handler can tell which level was clicked
         // without walking up to the row's data context.
         colorPreviewButton.AddHandler(Button.ClickEvent, OpenLevelColorPicker, RoutingStrategies.Direct | RoutingStrategies.Bubble, false);
         // The name is registered by hand because controls built in code do not enter a name scope
@@ -115,12 +115,12 @@ public partial class SimpleLevelsControl : UserControl
                 }
             }
         };
-        // IsChecked is bound one way, so clicking the toggle never writes SignalEnabled back; the
+        // IsChecked is bound one way, so clicking the toggle never writes IsSignal back; the
         // click handler decides the new state. The "Active" class follows the same property, so
         // styles track the bound value, not the local check state the click leaves behind.
         signalButton.BindClass("Active", new Avalonia.Data.Binding("IsSignal"), null);
-        // This handler is also registered with handledEventsToo false. While IsBusy is true, the
-        // "!IsBusy" hit-test binding keeps the click from arriving at all.
+        // This handler is also registered with handledEventsToo false. While IsChangingType is true, the
+        // "!IsChangingType" hit-test binding keeps the click from arriving at all.
         signalButton.AddHandler(Button.ClickEvent, LevelType_OnClick, RoutingStrategies.Direct | RoutingStrategies.Bubble, false);
 
         // The button is visible when the level can change type and either its exchange has no
@@ -221,7 +221,7 @@ public partial class SimpleLevelsControl : UserControl
                 }
             }
         };
-        // As with the signal toggle, "Active" mirrors PushEnabled, so the highlight reflects the
+        // As with the signal toggle, "Active" mirrors IsServerAlert, so the highlight reflects the
         // bound state, not the press.
         pushButton.BindClass("Active", new Avalonia.Data.Binding("IsServerAlert"), null);
         pushButton.AddHandler(Button.ClickEvent, TogglePushButton_OnClick, RoutingStrategies.Direct | RoutingStrategies.Bubble, false);

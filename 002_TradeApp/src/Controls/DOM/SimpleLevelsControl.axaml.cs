@@ -64,7 +64,7 @@ public partial class SimpleLevelsControl : UserControl
 
     private void OnDeleteLevelClick(object? sender, RoutedEventArgs e)
     {
-        if (ViewModel is not SimpleLevelsViewModel vm)
+        if (ViewModel is not { } vm)
             return;
 
         // Requires a Window top level, so these actions do nothing when the control is hosted
