@@ -77,9 +77,8 @@ public partial class GeneralSettingsControl : UserControl
         List<FontInfoViewModel> result = new();
         foreach (var font in FontsUtility.AvailableDOMFonts)
         {
-            FontInfoViewModel tmpFont = new FontInfoViewModel(font.Value.UserTitle, font.Value.FontName,
-                font.Key);
-            result.Add(tmpFont);
+            result.Add(new FontInfoViewModel(font.Value.UserTitle, font.Value.FontName,
+                font.Key));
         }
         return result;
     }
@@ -116,8 +115,7 @@ public partial class GeneralSettingsControl : UserControl
 
         // A null selection, such as an unmatched saved font, falls back to "Verdana" instead of
         // leaving the font unset.
-        string font = (comboBox.SelectedItem as FontInfoViewModel)?.DirName ?? "Verdana";
-        ViewModel.Font = font;
+        ViewModel.Font = (comboBox.SelectedItem as FontInfoViewModel)?.DirName ?? "Verdana";
     }
 
     private void DOMThemePopup_OnClosed(object? sender, EventArgs e)
