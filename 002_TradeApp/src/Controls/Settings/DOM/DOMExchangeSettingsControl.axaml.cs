@@ -322,11 +322,11 @@ public partial class DOMExchangeSettingsControl : UserControl
         // join correctly.
         var isUkraineLanguage = string.Equals(ProgramCore.Localizer.Language, "uk-UA", StringComparison.Ordinal);
         var isSpanishLanguage = string.Equals(ProgramCore.Localizer.Language, "es-LA", StringComparison.Ordinal);
-        var hKnowledgeBaseURL = isUkraineLanguage || isSpanishLanguage
+        var knowledgeBaseURL = isUkraineLanguage || isSpanishLanguage
             ? "https://knowledge-base.example/docs/terminal/"
             : ProgramCore.KnowledgeBaseURL;
 
-        HttpUtility.OpenUrl(hKnowledgeBaseURL + "terminal-window-orderbook/volume-lifetime#минимальные-значения-объемов-в-режиме-отображения-времени-жизни-плотности");
+        HttpUtility.OpenUrl(knowledgeBaseURL + "terminal-window-orderbook/volume-lifetime#минимальные-значения-объемов-в-режиме-отображения-времени-жизни-плотности");
 
         // After the link opens, this closes the popup of the flyout that contains the info icon,
         // if the sender is inside one.
@@ -349,8 +349,8 @@ public partial class DOMExchangeSettingsControl : UserControl
             return;
 
         // Only the first added item is used, since a ComboBox selects one item at a time.
-        if (e.AddedItems[0] is DOMDepthInfoViewModel hDepthInfo)
-            HandleDepthSelectionChanged((ComboBox)sender, hDepthInfo, "SpotDepthUpdate", SymbolType.Spot,
+        if (e.AddedItems[0] is DOMDepthInfoViewModel depthInfo)
+            HandleDepthSelectionChanged((ComboBox)sender, depthInfo, "SpotDepthUpdate", SymbolType.Spot,
                 ref previousSpotDepth);
     }
 
@@ -359,8 +359,8 @@ public partial class DOMExchangeSettingsControl : UserControl
         if (e.AddedItems.Count == 0)
             return;
 
-        if (e.AddedItems[0] is DOMDepthInfoViewModel hDepthInfo)
-            HandleDepthSelectionChanged((ComboBox)sender, hDepthInfo, "FuturesDepthUpdate", SymbolType.Future,
+        if (e.AddedItems[0] is DOMDepthInfoViewModel depthInfo)
+            HandleDepthSelectionChanged((ComboBox)sender, depthInfo, "FuturesDepthUpdate", SymbolType.Future,
                 ref previousFuturesDepth);
     }
 
