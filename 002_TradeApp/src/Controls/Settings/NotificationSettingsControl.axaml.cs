@@ -368,11 +368,11 @@ public partial class NotificationSettingsControl : UserControl
         // null because they have a show-notification toggle and no enable switch.
         if (enabledPath != null)
             BindPath(comboBox, InputElement.IsEnabledProperty, enabledPath);
-        comboBox.DropDownOpened += control.ComboBox_SelectionChanged;
+        comboBox.DropDownOpened += control.ComboBox_DropDownOpened;
         comboBox.DropDownClosed += control.ComboBox_DropDownClosed;
         // GotFocus is hooked with Bubble as well as Direct, so focus landing on a child of the
         // combo box still reaches the control's handler.
-        comboBox.AddHandler(InputElement.GotFocusEvent, control.ComboBox_LostFocus, RoutingStrategies.Direct | RoutingStrategies.Bubble);
+        comboBox.AddHandler(InputElement.GotFocusEvent, control.ComboBox_GotFocus, RoutingStrategies.Direct | RoutingStrategies.Bubble);
         return comboBox;
     }
 

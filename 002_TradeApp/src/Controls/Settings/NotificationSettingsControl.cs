@@ -45,7 +45,7 @@ public partial class NotificationSettingsControl : UserControl
         NewChartKlineNotificationTimeoutUpDownExtended.Value = ViewModel?.NewChartKlineNotificationTimeout;
     }
 
-    private void ComboBox_SelectionChanged(object? sender, System.EventArgs e)
+    private void ComboBox_DropDownOpened(object? sender, System.EventArgs e)
     {
         if (sender is not ComboBox comboBox)
             return;
@@ -64,7 +64,7 @@ public partial class NotificationSettingsControl : UserControl
         ProgramCore.NotificationProvider.StopPreview();
     }
 
-    private void ComboBox_LostFocus(object? sender, Avalonia.Input.FocusChangedEventArgs e)
+    private void ComboBox_GotFocus(object? sender, Avalonia.Input.FocusChangedEventArgs e)
     {
         if (sender is not ComboBox comboBox)
             return;
