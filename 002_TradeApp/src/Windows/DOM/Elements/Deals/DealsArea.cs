@@ -82,8 +82,8 @@ internal sealed partial class DealsArea : VisualArea
 
     private readonly Dictionary<VisualOrder, SKRect> _cancelationOrders = new();
     private readonly Dictionary<VisualOrder, SKRect> _markerOrders = new();
-    private Dictionary<VisualOrder, (SKRect, SKRect, SKRect)> _slTpPnLM8 = new();
-    private Dictionary<VisualOrder, (SKRect, SKRect, SKRect)> _pendingSlTpPnLM8 = new();
+    private Dictionary<VisualOrder, (SKRect, SKRect, SKRect)> _slTpPnlStacks = new();
+    private Dictionary<VisualOrder, (SKRect, SKRect, SKRect)> _pendingSlTpPnlStacks = new();
     private readonly List<Point> _points = [];
     private readonly DealsFeedShift _shiftEngine = new();
     private readonly ConditionalWeakTable<Order, SlTpPnlCache> _slTpPnlCache = new();
@@ -275,7 +275,7 @@ internal sealed partial class DealsArea : VisualArea
         // never see a half-built dictionary.
         using (_slTpPnlLock.EnterScope())
         {
-            foreach (var (key, value) in _slTpPnLM8)
+            foreach (var (key, value) in _slTpPnlStacks)
             {
                 // A stack matches the given order when it is the same visual or shares any related
                 // order. This lets a drag that rebuilt the VisualOrder instance still find its
@@ -300,7 +300,7 @@ internal sealed partial class DealsArea : VisualArea
     {
         // Entries go into the pending table while drawing. Only the final swap makes them visible
         // to hit testing.
-        _pendingSlTpPnLM8.Clear();
+        _pendingSlTpPnlStacks.Clear();
 
         var mode = ProgramCore.ConfigManager.Trade.SlTpPnlDisplay;
 
@@ -452,7 +452,7 @@ internal sealed partial class DealsArea : VisualArea
                 DrawSlTpMarker(canvas, isStopLoss, stopLossRect, stopLossCancelRect, markerPaint, backgroundPaint);
                 // The cancel rect is clipped to the drawing area so a partly hidden cross is only
                 // hittable where it is visible. The full stack bounds go into Item3 for dragging.
-                _pendingSlTpPnLM8.Add(marker,
+                _pendingSlTpPnlStacks.Add(marker,
                     (stopLossRect, SKRect.Intersect(stopLossCancelRect, drawingRect), clipped));
                 if (hasValues)
                 {
@@ -526,10 +526,10 @@ internal sealed partial class DealsArea : VisualArea
     {
         using (_slTpPnlLock.EnterScope())
         {
-            var pending = _pendingSlTpPnLM8;
-            var visible = _slTpPnLM8;
-            _slTpPnLM8 = pending;
-            _pendingSlTpPnLM8 = visible;
+            var pending = _pendingSlTpPnlStacks;
+            var visible = _slTpPnlStacks;
+            _slTpPnlStacks = pending;
+            _pendingSlTpPnlStacks = visible;
         }
     }
 
@@ -1032,7 +1032,7 @@ internal sealed partial class DealsArea : VisualArea
         {
             using (_slTpPnlLock.EnterScope())
             {
-                foreach (var (visual, bounds) in _slTpPnLM8)
+                foreach (var (visual, bounds) in _slTpPnlStacks)
                 {
                     if (ReferenceEquals(visual, order) || visual.RelatedOrders.Overlaps(order.RelatedOrders))
                         return (DomParent.ViewModel?.QuoteElementHeight ?? 0) + bounds.Item1.Width - 1;
@@ -1051,7 +1051,7 @@ internal sealed partial class DealsArea : VisualArea
             // SL/TP entries override any entry for the same key.
             var cancelationOrders = new Dictionary<VisualOrder, SKRect>(_cancelationOrders);
 
-            foreach (var (k, v) in _slTpPnLM8)
+            foreach (var (k, v) in _slTpPnlStacks)
                 cancelationOrders[k] = v.Item2;
 
             return cancelationOrders;
@@ -1064,7 +1064,7 @@ internal sealed partial class DealsArea : VisualArea
         {
             var markerOrders = new Dictionary<VisualOrder, SKRect>(_markerOrders);
 
-            foreach (var (k, v) in _slTpPnLM8)
+            foreach (var (k, v) in _slTpPnlStacks)
                 markerOrders[k] = v.Item3;
 
             return markerOrders;
