@@ -177,7 +177,7 @@ namespace TradeApp.Windows.Chart
         private static int StickerSize = 18;
         private static TradingViewConfiguration _configuration;
 
-        private readonly ChartViewModel _voewModel;
+        private readonly ChartViewModel _viewModel;
         private readonly ChartOpenInterestBridge _openInterestBridge;
 
         private readonly ConcurrentDictionary<int, TVProperties> _hashToProps = [];
@@ -230,7 +230,7 @@ namespace TradeApp.Windows.Chart
                 _hasSeveralTimes = value;
                 if (_hasSeveralTimes)
                 {
-                    _voewModel.ChartBrowser?.ExecuteJavaScript("window.needUpdateDrawings?.()");
+                    _viewModel.ChartBrowser?.ExecuteJavaScript("window.needUpdateDrawings?.()");
                     return;
                 }
 
@@ -238,10 +238,10 @@ namespace TradeApp.Windows.Chart
             }
         }
 
-        internal ChartBrowserBus(ChartViewModel voewModel)
+        internal ChartBrowserBus(ChartViewModel viewModel)
         {
-            _voewModel = voewModel;
-            _openInterestBridge = new ChartOpenInterestBridge(voewModel);
+            _viewModel = viewModel;
+            _openInterestBridge = new ChartOpenInterestBridge(viewModel);
         }
 
         public static Task<object> AsyncCallNativeMethod(Func<object> nativeMethod)
@@ -262,17 +262,17 @@ namespace TradeApp.Windows.Chart
         {
             TradingViewSettings settings = new()
             {
-                LoadedLayout = CheckChartLayoutIsValidJson(_voewModel.RestoredSettings?.Layout),
-                Symbol = _voewModel.UsedSymbol == null ? string.Empty : _voewModel.UsedSymbol.Exchange + _voewModel.UsedSymbol.Title,
-                MainPanelVisibility = _voewModel.MainPanelVisibility,
-                TimeFrame = ((TradingViewKLineIntervalType)(_voewModel.UsedTimeFrame ?? KlineIntervalType.OneMinute)).GetDescription()
+                LoadedLayout = CheckChartLayoutIsValidJson(_viewModel.RestoredSettings?.Layout),
+                Symbol = _viewModel.UsedSymbol == null ? string.Empty : _viewModel.UsedSymbol.Exchange + _viewModel.UsedSymbol.Title,
+                MainPanelVisibility = _viewModel.MainPanelVisibility,
+                TimeFrame = ((TradingViewKLineIntervalType)(_viewModel.UsedTimeFrame ?? KlineIntervalType.OneMinute)).GetDescription()
             };
 
             settings.Theme = ProgramCore.ConfigManager.General.ChartTheme == ChartThemeType.Dark ? "dark" : "light";
             settings.Lang = ProgramCore.Localizer.Language.Substring(0, 2);
             settings.StorageSettings = ProgramCore.ConfigManager.Chart.TradingViewSettings;
             settings.Timezone = ProgramCore.ConfigManager.General.TimeZone.GetDescription();
-            settings.Connected = _voewModel.UsedSymbol?.Owner != null && _voewModel.UsedSymbol.Owner.Status == ConnectionStatus.Connected;
+            settings.Connected = _viewModel.UsedSymbol?.Owner != null && _viewModel.UsedSymbol.Owner.Status == ConnectionStatus.Connected;
             settings.NeedAutoSave = ProgramCore.IsMacOS;
             settings.ChartType = ProgramCore.ConfigManager.Chart.ChartType;
             settings.OiShowWicks = OpenInterestSettings.ShowWicks;
@@ -293,7 +293,7 @@ namespace TradeApp.Windows.Chart
 
         public void OverrideChanged(string key, string settingVal)
         {
-            if (_voewModel == null)
+            if (_viewModel == null)
             {
                 return;
             }
@@ -324,12 +324,12 @@ namespace TradeApp.Windows.Chart
                 return;
             }
 
-            ProgramCore.BusService.SendMessage(_voewModel, typeof(ChartViewModel), new OverrideMessage(key, settingVal));
+            ProgramCore.BusService.SendMessage(_viewModel, typeof(ChartViewModel), new OverrideMessage(key, settingVal));
         }
 
         public void ApplyOverride(string key, string value)
         {
-            _voewModel?.ChartBrowser?.ExecuteJavaScript($"window.applyOverrides('{key}', '{value}')");
+            _viewModel?.ChartBrowser?.ExecuteJavaScript($"window.applyOverrides('{key}', '{value}')");
         }
 
         public List<KeyValuePair<string, string>> GetAllOverrides()
@@ -339,7 +339,7 @@ namespace TradeApp.Windows.Chart
 
         public void SettingsChanged(int chartType, Dictionary<string, object> settings)
         {
-            if (_voewModel == null)
+            if (_viewModel == null)
             {
                 return;
             }
@@ -354,7 +354,7 @@ namespace TradeApp.Windows.Chart
             {
                 ProgramCore.ConfigManager.Chart.SeriesSettings.TryAdd(chartType, newSettings);
                 SettingsSaver.Execute(ProgramCore.ConfigManager.SaveGlobalSettingsToDB);
-                ProgramCore.BusService.SendMessage(_voewModel, typeof(ChartViewModel), newSettings);
+                ProgramCore.BusService.SendMessage(_viewModel, typeof(ChartViewModel), newSettings);
                 return;
             }
 
@@ -362,13 +362,13 @@ namespace TradeApp.Windows.Chart
             {
                 ProgramCore.ConfigManager.Chart.SeriesSettings[chartType] = newSettings;
                 SettingsSaver.Execute(ProgramCore.ConfigManager.SaveGlobalSettingsToDB);
-                ProgramCore.BusService.SendMessage(_voewModel, typeof(ChartViewModel), newSettings);
+                ProgramCore.BusService.SendMessage(_viewModel, typeof(ChartViewModel), newSettings);
             }
         }
 
         public void ApplyCandleStyle(SeriesSettings settings)
         {
-            _voewModel?.ChartBrowser?.ExecuteJavaScript("window.updateCandleSettings()");
+            _viewModel?.ChartBrowser?.ExecuteJavaScript("window.updateCandleSettings()");
         }
 
         public string GetOiStyle()
@@ -378,14 +378,14 @@ namespace TradeApp.Windows.Chart
 
         public void OiStyleChanged(string style)
         {
-            if (_voewModel == null || string.IsNullOrEmpty(style) || string.Equals(ProgramCore.ConfigManager.Chart.TradingViewOiStyle, style, StringComparison.Ordinal))
+            if (_viewModel == null || string.IsNullOrEmpty(style) || string.Equals(ProgramCore.ConfigManager.Chart.TradingViewOiStyle, style, StringComparison.Ordinal))
             {
                 return;
             }
 
             ProgramCore.ConfigManager.Chart.TradingViewOiStyle = style;
             SettingsSaver.Execute(ProgramCore.ConfigManager.SaveGlobalSettingsToDB);
-            ProgramCore.BusService.SendMessage(_voewModel, typeof(ChartViewModel), new OiStyleMessage(style));
+            ProgramCore.BusService.SendMessage(_viewModel, typeof(ChartViewModel), new OiStyleMessage(style));
         }
 
         public string GetOiMeasure(string exchange)
@@ -407,7 +407,7 @@ namespace TradeApp.Windows.Chart
 
         public void ApplyOiStyle()
         {
-            _voewModel?.ChartBrowser?.ExecuteJavaScript("window.applyOiStyles?.()");
+            _viewModel?.ChartBrowser?.ExecuteJavaScript("window.applyOiStyles?.()");
         }
 
         public void UpdateNavigationVisibility(string value)
@@ -419,7 +419,7 @@ namespace TradeApp.Windows.Chart
 
             ProgramCore.ConfigManager.Chart.NavigationVisibility = value;
 
-            foreach (ChartViewModel chart in ProgramCore.DockingManager.GetCharts().Where(a => a != _voewModel).ToArray())
+            foreach (ChartViewModel chart in ProgramCore.DockingManager.GetCharts().Where(a => a != _viewModel).ToArray())
             {
                 chart.SetNavigationVisibility(value);
             }
@@ -433,7 +433,7 @@ namespace TradeApp.Windows.Chart
         public void SetChartType(int chartType)
         {
             ProgramCore.ConfigManager.Chart.ChartType = chartType;
-            ProgramCore.BusService.SendMessage(_voewModel, typeof(ChartViewModel), new SetChartTypeMessage(chartType));
+            ProgramCore.BusService.SendMessage(_viewModel, typeof(ChartViewModel), new SetChartTypeMessage(chartType));
         }
 
         public Dictionary<string, object> GetCandleSettings(int chartType)
@@ -451,14 +451,14 @@ namespace TradeApp.Windows.Chart
             TradingViewKLineIntervalType interval = Enum.GetValues<TradingViewKLineIntervalType>().FirstOrDefault(value => string.Equals(resolution, value.GetDescription(), StringComparison.Ordinal));
             if (interval > 0)
             {
-                if (_voewModel?.Symbol?.Owner.Status == ConnectionStatus.Connected)
+                if (_viewModel?.Symbol?.Owner.Status == ConnectionStatus.Connected)
                 {
-                    _voewModel.TimeFrame = (KlineIntervalType)interval;
+                    _viewModel.TimeFrame = (KlineIntervalType)interval;
                     return;
                 }
             }
 
-            _voewModel?.ChartBrowser?.ExecuteJavaScript("window.updateView?.(true);");
+            _viewModel?.ChartBrowser?.ExecuteJavaScript("window.updateView?.(true);");
         }
         
         public void WidgetCreated()
@@ -468,7 +468,7 @@ namespace TradeApp.Windows.Chart
         public void DocumentCreated()
         {
             BlockHotKeys = false;
-            _voewModel.UpdateView();
+            _viewModel.UpdateView();
         }
 
         public void ClearLastBar()
@@ -482,7 +482,7 @@ namespace TradeApp.Windows.Chart
         
         public void SetDrawingToolsVisibility(bool visible)
         {
-            _voewModel.ChartBrowser?.ExecuteJavaScript("if(window.showDrawingTools != undefined) window.showDrawingTools(" + visible.ToString().ToLowerInvariant() + ")");
+            _viewModel.ChartBrowser?.ExecuteJavaScript("if(window.showDrawingTools != undefined) window.showDrawingTools(" + visible.ToString().ToLowerInvariant() + ")");
         }
         
         public void OpenUrl(string url)
@@ -497,7 +497,7 @@ namespace TradeApp.Windows.Chart
 
         public long GetTimeFrame()
         {
-            return (int)_voewModel.TimeFrame;
+            return (int)_viewModel.TimeFrame;
         }
         
         public void OnKeyDown(string code, bool shiftPressed, bool controlPressed, bool altPressed)
@@ -514,8 +514,8 @@ namespace TradeApp.Windows.Chart
         {
             Dispatcher.UIThread.Invoke(() =>
             {
-                ProgramCore.DockingManager.SetActive(_voewModel);
-                _voewModel.Activate();
+                ProgramCore.DockingManager.SetActive(_viewModel);
+                _viewModel.Activate();
             });
         }
 
@@ -661,19 +661,19 @@ namespace TradeApp.Windows.Chart
                 long.TryParse(Convert.ToString(d["title"], CultureInfo.InvariantCulture), CultureInfo.InvariantCulture, out dateStart);
             }
 
-            if (_voewModel is not { IsLoaded: true })
+            if (_viewModel is not { IsLoaded: true })
             {
                 return;
             }
 
-            Symbol activeSymbol = _voewModel?.UsedSymbol;
-            IExchangeUserConnection activeConnection = _voewModel?.ActiveConnection;
-            if (activeSymbol == null || activeConnection == null || activeConnection.GetUserConnection(activeSymbol.Type)?.Status != ConnectionStatus.Connected || _voewModel == null)
+            Symbol activeSymbol = _viewModel?.UsedSymbol;
+            IExchangeUserConnection activeConnection = _viewModel?.ActiveConnection;
+            if (activeSymbol == null || activeConnection == null || activeConnection.GetUserConnection(activeSymbol.Type)?.Status != ConnectionStatus.Connected || _viewModel == null)
             {
                 return;
             }
 
-            if (!_voewModel.ShowTrades)
+            if (!_viewModel.ShowTrades)
             {
                 return;
             }
@@ -722,7 +722,7 @@ namespace TradeApp.Windows.Chart
 
         public void RefreshSettings(string key, string settingValue)
         {
-            if (_voewModel.ChartBrowser == null)
+            if (_viewModel.ChartBrowser == null)
             {
                 return;
             }
@@ -765,7 +765,7 @@ namespace TradeApp.Windows.Chart
                 return;
             }
 
-            _voewModel.ChartBrowser?.ExecuteJavaScript($"window.kline?.('{id}', {kline.StartTime},{kline.OpenPrice.ToString(Provider)},{kline.ClosePrice.ToString(Provider)},{kline.LowPrice.ToString(Provider)},{kline.HighPrice.ToString(Provider)},{kline.Volume.ToString(Provider)})");
+            _viewModel.ChartBrowser?.ExecuteJavaScript($"window.kline?.('{id}', {kline.StartTime},{kline.OpenPrice.ToString(Provider)},{kline.ClosePrice.ToString(Provider)},{kline.LowPrice.ToString(Provider)},{kline.HighPrice.ToString(Provider)},{kline.Volume.ToString(Provider)})");
         }
 
         public async void ScreenToFile(byte[] array)
@@ -838,7 +838,7 @@ namespace TradeApp.Windows.Chart
         
         public List<TVProperties> GetAllDrawings()
         {
-            Symbol activeSymbol = _voewModel.UsedSymbol;
+            Symbol activeSymbol = _viewModel.UsedSymbol;
             DrawingObject[] drawings = activeSymbol?.Drawings.ToArray();
             if (drawings == null || activeSymbol is null)
             {
@@ -894,13 +894,12 @@ namespace TradeApp.Windows.Chart
         {
             (bool available, bool pushAvailable, PriceLevelType? signalType, string signalTitle, string title, int? limit, int? counter, ExchangeType? Exchange, SymbolType? Type, string Name) = await Dispatcher.UIThread.InvokeAsync(() =>
             {
-                Symbol symbol1 = _voewModel.UsedSymbol;
-                PriceLevel priceLevel = symbol1 == null || !ProgramCore.ConfigManager.Chart.LevelTranslation ? null : TradingViewSignalLevels.GetSignal(symbol1, globalId);
+                Symbol usedSymbol = _viewModel.UsedSymbol;
+                PriceLevel priceLevel = usedSymbol == null || !ProgramCore.ConfigManager.Chart.LevelTranslation ? null : TradingViewSignalLevels.GetSignal(usedSymbol, globalId);
                 BraroroUserLimits limits = TradingCore.BraroroLK.UserLimits.Limits;
                 bool isAvailable = priceLevel != null;
-                bool isPushAvailable = priceLevel != null && !priceLevel.IsChangingType && ProgramCore.ConfigManager.General.IsLevelPushEnabled && BraroroCloudConfig.IsSupportServerAlerts(symbol1.Exchange);
-                PriceLevelType? signalType1 = priceLevel?.Type;
-                return (isAvailable, isPushAvailable, signalType1, ProgramCore.Localizer[priceLevel?.Type is PriceLevelType.Signal or PriceLevelType.ServerAlert ? "RemoveLevelAlert" : "AddLevelAlert"], ProgramCore.Localizer[priceLevel?.Type == PriceLevelType.ServerAlert ? "SignalRemovePushToPhone" : "SignalPushToPhone"], limits?.CrossingLimit, limits?.CrossingsCreated, symbol1?.Exchange, symbol1?.Type, symbol1?.Name);
+                bool isPushAvailable = priceLevel != null && !priceLevel.IsChangingType && ProgramCore.ConfigManager.General.IsLevelPushEnabled && BraroroCloudConfig.IsSupportServerAlerts(usedSymbol.Exchange);
+                return (isAvailable, isPushAvailable, priceLevel?.Type, ProgramCore.Localizer[priceLevel?.Type is PriceLevelType.Signal or PriceLevelType.ServerAlert ? "RemoveLevelAlert" : "AddLevelAlert"], ProgramCore.Localizer[priceLevel?.Type == PriceLevelType.ServerAlert ? "SignalRemovePushToPhone" : "SignalPushToPhone"], limits?.CrossingLimit, limits?.CrossingsCreated, usedSymbol?.Exchange, usedSymbol?.Type, usedSymbol?.Name);
             }).GetTask().ConfigureAwait(false);
 
             Dictionary<string, object> data = new(StringComparer.Ordinal)
@@ -938,7 +937,7 @@ namespace TradeApp.Windows.Chart
             bool saved = false;
             await Dispatcher.UIThread.InvokeAsync(async () =>
             {
-                Symbol symbol = _voewModel.UsedSymbol;
+                Symbol symbol = _viewModel.UsedSymbol;
                 if (_isChangingLevelType || symbol == null || !ProgramCore.ConfigManager.Chart.LevelTranslation || !string.Equals(symbolKey, $"{symbol.Exchange}:{symbol.Type}:{symbol.Name}", StringComparison.Ordinal))
                 {
                     return;
@@ -951,11 +950,11 @@ namespace TradeApp.Windows.Chart
                     saved = await TradingViewSignalLevels.ChangeTypeAsync(symbol, globalId, (PriceLevelType)type, resolved => limit = resolved).ConfigureAwait(true);
                     if (!saved)
                     {
-                        if (ReferenceEquals(symbol, _voewModel.UsedSymbol))
+                        if (ReferenceEquals(symbol, _viewModel.UsedSymbol))
                         {
                             if (limit.HasValue)
                             {
-                                _voewModel.OwnerWindow?.ShowSignalPushLimit(limit.Value, x, y);
+                                _viewModel.OwnerWindow?.ShowSignalPushLimit(limit.Value, x, y);
                             }
                             else
                             {
@@ -979,12 +978,12 @@ namespace TradeApp.Windows.Chart
 
         public decimal GetTick()
         {
-            return _voewModel.UsedSymbol?.TickSize ?? decimal.Zero;
+            return _viewModel.UsedSymbol?.TickSize ?? decimal.Zero;
         }
         
         public void RemoveLevelById(string id)
         {
-            Symbol symbol = _voewModel.UsedSymbol;
+            Symbol symbol = _viewModel.UsedSymbol;
             ChartDrawingsStorage drawings = symbol?.Drawings;
             if (symbol == null)
             {
@@ -1005,23 +1004,23 @@ namespace TradeApp.Windows.Chart
         
         public void CreateTrades()
         {
-            if (_voewModel is not { IsLoaded: true })
+            if (_viewModel is not { IsLoaded: true })
             {
                 _isFirstTimeTakeScreen = false;
                 return;
             }
 
-            Symbol activeSymbol = _voewModel?.UsedSymbol;
-            IExchangeUserConnection activeConnection = _voewModel?.ActiveConnection;
-            if (activeSymbol == null || activeConnection == null || activeConnection.GetUserConnection(activeSymbol.Type)?.Status != ConnectionStatus.Connected || _voewModel == null)
+            Symbol activeSymbol = _viewModel?.UsedSymbol;
+            IExchangeUserConnection activeConnection = _viewModel?.ActiveConnection;
+            if (activeSymbol == null || activeConnection == null || activeConnection.GetUserConnection(activeSymbol.Type)?.Status != ConnectionStatus.Connected || _viewModel == null)
             {
                 _isFirstTimeTakeScreen = false;
                 return;
             }
 
-            if (!_voewModel.ShowTrades)
+            if (!_viewModel.ShowTrades)
             {
-                _voewModel.ChartBrowser?.ExecuteJavaScript("window.clearTrades();");
+                _viewModel.ChartBrowser?.ExecuteJavaScript("window.clearTrades();");
                 HideDeals();
                 _isFirstTimeTakeScreen = false;
                 return;
@@ -1039,7 +1038,7 @@ namespace TradeApp.Windows.Chart
         
         public void CreateLevels()
         {
-            DrawingObject[] prepatedDrawings = _voewModel?.UsedSymbol?.Drawings.ToArray();
+            DrawingObject[] prepatedDrawings = _viewModel?.UsedSymbol?.Drawings.ToArray();
             if (prepatedDrawings == null)
             {
                 return;
@@ -1060,22 +1059,22 @@ namespace TradeApp.Windows.Chart
 
         public void SetLastLayout(string layout)
         {
-            _voewModel.LastLayout = layout;
+            _viewModel.LastLayout = layout;
         }
         
         public bool NeedResetScale()
         {
-            return _voewModel.NeedResetScale;
+            return _viewModel.NeedResetScale;
         }
         
         public void ScaleWasReset()
         {
-            _voewModel.NeedResetScale = false;
+            _viewModel.NeedResetScale = false;
         }
         
         public async Task<string> AddDrawing(string tool, object points, object props, string jsonProps)
         {
-            Symbol activeSymbol = _voewModel.UsedSymbol;
+            Symbol activeSymbol = _viewModel.UsedSymbol;
             ChartDrawingsStorage drawingStorage = activeSymbol?.Drawings;
             if (drawingStorage == null || activeSymbol == null || points is not IEnumerable<object> pts || props is not Dictionary<string, object> properties)
             {
@@ -1185,7 +1184,7 @@ namespace TradeApp.Windows.Chart
 
         public void UpdateDrawingProperties(string globalId, string tool, object props, string jsonProps)
         {
-            Symbol symbol = _voewModel.UsedSymbol;
+            Symbol symbol = _viewModel.UsedSymbol;
             ChartDrawingsStorage drawingStorage = symbol?.Drawings;
             if (drawingStorage == null || symbol == null || props is not Dictionary<string, object> properties)
             {
@@ -1256,7 +1255,7 @@ namespace TradeApp.Windows.Chart
 
         public void UpdateDrawingPoints(string globalId, string tool, object points)
         {
-            Symbol symbol = _voewModel.UsedSymbol;
+            Symbol symbol = _viewModel.UsedSymbol;
             ChartDrawingsStorage drawingStorage = symbol?.Drawings;
             if (drawingStorage == null || symbol == null || points is not IEnumerable<object> pts)
             {
@@ -1325,7 +1324,7 @@ namespace TradeApp.Windows.Chart
         
         public void AddLevel(string id, string tool, object points, object props, string jsonProps)
         {
-            Symbol activeSymbol = _voewModel?.UsedSymbol;
+            Symbol activeSymbol = _viewModel?.UsedSymbol;
             ChartDrawingsStorage drawingStorage = activeSymbol?.Drawings;
             if (drawingStorage == null || activeSymbol == null || points is not IEnumerable<object> pts || props is not Dictionary<string, object> properties)
             {
@@ -1389,7 +1388,7 @@ namespace TradeApp.Windows.Chart
 
         public bool IsSignalLevelMode()
         {
-            return _voewModel.DrawSignalMode;
+            return _viewModel.DrawSignalMode;
         }
 
         public void VisibilityIndicatorsWindw(bool isIndicatorsWindwoShowed)
@@ -1404,22 +1403,22 @@ namespace TradeApp.Windows.Chart
 
         public void ClearSignalLevels()
         {
-            if (_voewModel.UsedSymbol == null)
+            if (_viewModel.UsedSymbol == null)
             {
                 return;
             }
 
-            _voewModel.ChartBrowser?.ExecuteJavaScript("window.clearSignalLevels();");
+            _viewModel.ChartBrowser?.ExecuteJavaScript("window.clearSignalLevels();");
         }
 
         public void ClearAllDrawings()
         {
-            _voewModel.ChartBrowser?.EvaluateJavaScript<bool>("if(window != null) window.clearAllDrawings();");
+            _viewModel.ChartBrowser?.EvaluateJavaScript<bool>("if(window != null) window.clearAllDrawings();");
         }
 
         public void DrawLineTool(string lineToolName)
         {
-            _voewModel.ChartBrowser?.EvaluateJavaScript<bool>("if(window != null) window.drawLineTool('" + lineToolName + "');");
+            _viewModel.ChartBrowser?.EvaluateJavaScript<bool>("if(window != null) window.drawLineTool('" + lineToolName + "');");
         }
 
         public long GetTime()
@@ -1587,7 +1586,7 @@ namespace TradeApp.Windows.Chart
         {
             if (HasSeveralBars && !_drawingsUpdated)
             {
-                _voewModel.ChartBrowser?.ExecuteJavaScript("window.needUpdateDrawings?.()");
+                _viewModel.ChartBrowser?.ExecuteJavaScript("window.needUpdateDrawings?.()");
             }
         }
 
@@ -1652,47 +1651,47 @@ namespace TradeApp.Windows.Chart
         {
             if (LoadedData)
             {
-                _voewModel.ChartBrowser?.ExecuteJavaScript("window.needUpdateDrawings()");
+                _viewModel.ChartBrowser?.ExecuteJavaScript("window.needUpdateDrawings()");
             }
         }
 
         internal void UpdateView()
         {
-            if (_voewModel.ChartBrowser is not { IsInitialized: true } || !_voewModel.IsLoaded || _voewModel.IsBanned)
+            if (_viewModel.ChartBrowser is not { IsInitialized: true } || !_viewModel.IsLoaded || _viewModel.IsBanned)
             {
                 return;
             }
 
-            _voewModel.ChartBrowser.ExecuteJavaScript("window.updateView?.();");
+            _viewModel.ChartBrowser.ExecuteJavaScript("window.updateView?.();");
         }
 
         internal void UpdateAppTheme()
         {
-            if (_voewModel.ChartBrowser is not { IsInitialized: true } || !_voewModel.IsLoaded || _voewModel.IsBanned)
+            if (_viewModel.ChartBrowser is not { IsInitialized: true } || !_viewModel.IsLoaded || _viewModel.IsBanned)
             {
                 return;
             }
 
             ThemeType theme = ProgramCore.ConfigManager.General.Theme ?? ThemeType.Obsidian;
-            _voewModel.ChartBrowser.ExecuteJavaScript($"window.changeAppTheme('{theme.ToString().ToLower(CultureInfo.InvariantCulture)}');");
+            _viewModel.ChartBrowser.ExecuteJavaScript($"window.changeAppTheme('{theme.ToString().ToLower(CultureInfo.InvariantCulture)}');");
         }
         
         internal void Register()
         {
-            if (_voewModel.ChartBrowser is not { IsInitialized: true } || !_voewModel.IsLoaded || _voewModel.IsBanned)
+            if (_viewModel.ChartBrowser is not { IsInitialized: true } || !_viewModel.IsLoaded || _viewModel.IsBanned)
             {
                 return;
             }
 
-            _voewModel.ChartBrowser.RegisterJavascriptObject(this, "chartBus", AsyncCallNativeMethod);
-            _voewModel.ChartBrowser.ExecuteJavaScript("window.chartBus = chartBus; window.chartBus.documentCreated();");
+            _viewModel.ChartBrowser.RegisterJavascriptObject(this, "chartBus", AsyncCallNativeMethod);
+            _viewModel.ChartBrowser.ExecuteJavaScript("window.chartBus = chartBus; window.chartBus.documentCreated();");
         }
         
         internal void SendRealTimeBar(Symbol symbol, Kline kline, bool isFake = false)
         {
             try
             {
-                if (!_voewModel.IsLoaded || _voewModel.IsBanned)
+                if (!_viewModel.IsLoaded || _viewModel.IsBanned)
                 {
                     return;
                 }
@@ -1710,7 +1709,7 @@ namespace TradeApp.Windows.Chart
                 UpdateDrawings();
                 IMarketDataRootProvider provider = TradingCore.ExchangeStorage[symbol.Exchange].MarketDataProvider;
                 if (!provider.KlineIntervalEquals(symbol.Type, kline.IntervalType, (KlineIntervalType)_lastFrame.Value) ||
-                    !provider.KlineIntervalEquals(symbol.Type, kline.IntervalType, _voewModel.TimeFrame))
+                    !provider.KlineIntervalEquals(symbol.Type, kline.IntervalType, _viewModel.TimeFrame))
                 {
                     return;
                 }
@@ -1767,7 +1766,7 @@ namespace TradeApp.Windows.Chart
                             }
 
                             oldLastRealKline = kline;
-                            _voewModel.ChartBrowser?.ExecuteJavaScript($"window.kline?.('{id}', {item.time},{item.open.ToString(Provider)},{item.close.ToString(Provider)},{item.low.ToString(Provider)},{item.high.ToString(Provider)},{item.volume.ToString(Provider)})");
+                            _viewModel.ChartBrowser?.ExecuteJavaScript($"window.kline?.('{id}', {item.time},{item.open.ToString(Provider)},{item.close.ToString(Provider)},{item.low.ToString(Provider)},{item.high.ToString(Provider)},{item.volume.ToString(Provider)})");
                         }
                     }
 
@@ -1786,13 +1785,13 @@ namespace TradeApp.Windows.Chart
                             IsClosed = true,
                             StartTime = (DateTimeUtility.ConvertToMilliseconds(cr) + (int)oldLastRealKline.IntervalType * 1000L).Value
                         };
-                        _voewModel.ChartBrowser?.ExecuteJavaScript($"window.kline?.('{id}', {oldLastRealKline.StartTime},{oldLastRealKline.OpenPrice.ToString(Provider)},{oldLastRealKline.ClosePrice.ToString(Provider)},{oldLastRealKline.LowPrice.ToString(Provider)},{oldLastRealKline.HighPrice.ToString(Provider)},{oldLastRealKline.Volume.ToString(Provider)})");
+                        _viewModel.ChartBrowser?.ExecuteJavaScript($"window.kline?.('{id}', {oldLastRealKline.StartTime},{oldLastRealKline.OpenPrice.ToString(Provider)},{oldLastRealKline.ClosePrice.ToString(Provider)},{oldLastRealKline.LowPrice.ToString(Provider)},{oldLastRealKline.HighPrice.ToString(Provider)},{oldLastRealKline.Volume.ToString(Provider)})");
                     }
                 }
 
                 if (!replacedLast)
                 {
-                    _voewModel.ChartBrowser?.ExecuteJavaScript($"window.kline?.('{id}', {kline.StartTime},{kline.OpenPrice.ToString(Provider)},{kline.ClosePrice.ToString(Provider)},{kline.LowPrice.ToString(Provider)},{kline.HighPrice.ToString(Provider)},{kline.Volume.ToString(Provider)})");
+                    _viewModel.ChartBrowser?.ExecuteJavaScript($"window.kline?.('{id}', {kline.StartTime},{kline.OpenPrice.ToString(Provider)},{kline.ClosePrice.ToString(Provider)},{kline.LowPrice.ToString(Provider)},{kline.HighPrice.ToString(Provider)},{kline.Volume.ToString(Provider)})");
                 }
 
                 if (_firstRealtimeKline == null)
@@ -1856,7 +1855,7 @@ namespace TradeApp.Windows.Chart
 
                 _isFirstTimeTakeScreen = true;
 
-                Task<object> task = _voewModel.ChartBrowser?.EvaluateJavaScript<object>("window.updateTrades();");
+                Task<object> task = _viewModel.ChartBrowser?.EvaluateJavaScript<object>("window.updateTrades();");
                 if (task != null && System.OperatingSystem.IsWindows())
                 {
                     task.Wait();
@@ -1888,7 +1887,7 @@ namespace TradeApp.Windows.Chart
                     _tradesLock.ExitWriteLock();
                 }
 
-                _voewModel.ChartBrowser?.ExecuteJavaScript("window.clearTrades();");
+                _viewModel.ChartBrowser?.ExecuteJavaScript("window.clearTrades();");
                 HideDeals();
             }
             catch (Exception e)
@@ -1906,12 +1905,12 @@ namespace TradeApp.Windows.Chart
 
             try
             {
-                if (_voewModel is not { IsLoaded: true })
+                if (_viewModel is not { IsLoaded: true })
                 {
                     return;
                 }
 
-                if (!_voewModel.ShowTrades || trade == null)
+                if (!_viewModel.ShowTrades || trade == null)
                 {
                     return;
                 }
@@ -1942,7 +1941,7 @@ namespace TradeApp.Windows.Chart
                 }
 
                 _hashToProps.AddOrUpdate(hash, newTrade, (_, _) => newTrade);
-                _voewModel.ChartBrowser?.EvaluateJavaScript<object>($"window.createShape({hash}, 0);");
+                _viewModel.ChartBrowser?.EvaluateJavaScript<object>($"window.createShape({hash}, 0);");
             }
             catch (Exception e)
             {
@@ -1960,14 +1959,14 @@ namespace TradeApp.Windows.Chart
             int hash = eAddedDrawing.GetHashCode() + (int)DateTime.Now.Ticks;
             TVProperties newDrawing = new() { ToolName = eAddedDrawing.ToolName, Properties = eAddedDrawing.Properties, Points = eAddedDrawing.Points, JSON = eAddedDrawing.PropertiesJSON, GlobalID = eAddedDrawing.ID.ToString() };
             _hashToProps.AddOrUpdate(hash, newDrawing, (_, _) => newDrawing);
-            _voewModel.ChartBrowser?.EvaluateJavaScript<object>($"window.createDrawing({hash}, {(changeSubscribe ? 1 : 0)});");
+            _viewModel.ChartBrowser?.EvaluateJavaScript<object>($"window.createDrawing({hash}, {(changeSubscribe ? 1 : 0)});");
         }
 
         internal void RemoveLevel(List<DrawingObject> eRemovedDrawings)
         {
             foreach (DrawingObject removed in eRemovedDrawings)
             {
-                _voewModel.ChartBrowser?.EvaluateJavaScript<bool>($"if(window != null) window.removeDrawing('{removed.ID}'); return true;");
+                _viewModel.ChartBrowser?.EvaluateJavaScript<bool>($"if(window != null) window.removeDrawing('{removed.ID}'); return true;");
             }
         }
 
@@ -2000,22 +1999,22 @@ namespace TradeApp.Windows.Chart
                 _hashToProps.AddOrUpdate(hash, newDrawing, (_, _) => newDrawing);
             }
 
-            _voewModel.ChartBrowser?.ExecuteJavaScript($"window.updateDrawing({hash});");
+            _viewModel.ChartBrowser?.ExecuteJavaScript($"window.updateDrawing({hash});");
         }
 
         internal void SetAllOverrides()
         {
-            _voewModel.ChartBrowser?.ExecuteJavaScript("window.setAllOverrides();");
+            _viewModel.ChartBrowser?.ExecuteJavaScript("window.setAllOverrides();");
         }
         
         internal void TakeScreenshotToFile()
         {
-            _voewModel.ChartBrowser?.ExecuteJavaScript("window.takeScreenshotToFile();");
+            _viewModel.ChartBrowser?.ExecuteJavaScript("window.takeScreenshotToFile();");
         }
 
         internal void TakeScreenshotToClipboard()
         {
-            _voewModel.ChartBrowser?.ExecuteJavaScript("window.takeScreenshotToClipboard();");
+            _viewModel.ChartBrowser?.ExecuteJavaScript("window.takeScreenshotToClipboard();");
         }
         
         internal void SetLastRealKline(Kline value, bool needTimerRefresh = false)
@@ -2087,7 +2086,7 @@ namespace TradeApp.Windows.Chart
         private void OnRealtimeBarTimerElapsed(object sender, ElapsedEventArgs e)
         {
             Kline lastKline = _lastRealKline;
-            if (!_checkIntervalFirstTime || _lastRealtimeBarTimeSeconds == 0 || lastKline == null || _voewModel.SocketStateChanged)
+            if (!_checkIntervalFirstTime || _lastRealtimeBarTimeSeconds == 0 || lastKline == null || _viewModel.SocketStateChanged)
             {
                 return;
             }
@@ -2149,7 +2148,7 @@ namespace TradeApp.Windows.Chart
 
         private bool ContainsTradeKey(Dictionary<TradeKey, TVProperties> trades, TradeKey? key)
         {
-            if (key.HasValue && _voewModel.UsedSymbol != null && _voewModel.UsedTimeFrame.HasValue)
+            if (key.HasValue && _viewModel.UsedSymbol != null && _viewModel.UsedTimeFrame.HasValue)
             {
                 return trades.ContainsKey(key.Value);
             }
@@ -2159,7 +2158,7 @@ namespace TradeApp.Windows.Chart
 
         private void HideDeals()
         {
-            _voewModel.ChartBrowser?.ExecuteJavaScript("window.hideDeals();");
+            _viewModel.ChartBrowser?.ExecuteJavaScript("window.hideDeals();");
         }
 
         private WriteableBitmap DrawLogo(byte[] array)
@@ -2180,8 +2179,8 @@ namespace TradeApp.Windows.Chart
         {
             List<string> parts = new();
             Symbol symbol = deal.Symbol;
-            IExchangeUserConnection connection = _voewModel?.ActiveConnection;
-            if (connection == null || connection.GetUserConnection(symbol.Type)?.Status != ConnectionStatus.Connected || _voewModel == null)
+            IExchangeUserConnection connection = _viewModel?.ActiveConnection;
+            if (connection == null || connection.GetUserConnection(symbol.Type)?.Status != ConnectionStatus.Connected || _viewModel == null)
             {
                 return;
             }
@@ -2278,7 +2277,7 @@ namespace TradeApp.Windows.Chart
             byte tickSizeCount = buyQuantityAbs == 0 || sellQuantityAbs == 0 ? deal.TickSizeCount : deal.Symbol.TickSizeCount;
             decimal openReal = Symbol.GetReal(openPrice, tickSizeCount);
             decimal closeReal = Symbol.GetReal(closePrice, tickSizeCount);
-            _voewModel.ChartBrowser?.ExecuteJavaScript($"window.showDeal('{open}', '{close}', '{text}', '{openReal.ToString(CultureInfo.InvariantCulture)}', '{DateTimeUtility.ConvertToSeconds(deal.OpenTime).Value}','{closeReal.ToString(CultureInfo.InvariantCulture)}', '{DateTimeUtility.ConvertToSeconds(deal.CloseTime).Value}', '{deal.FinRes >= decimal.Zero}');");
+            _viewModel.ChartBrowser?.ExecuteJavaScript($"window.showDeal('{open}', '{close}', '{text}', '{openReal.ToString(CultureInfo.InvariantCulture)}', '{DateTimeUtility.ConvertToSeconds(deal.OpenTime).Value}','{closeReal.ToString(CultureInfo.InvariantCulture)}', '{DateTimeUtility.ConvertToSeconds(deal.CloseTime).Value}', '{deal.FinRes >= decimal.Zero}');");
         }
 
         private TVProperties CreateTradeMark(Trade trade, string theme)
@@ -2292,7 +2291,7 @@ namespace TradeApp.Windows.Chart
                 { "title", DateTimeUtility.ConvertToMilliseconds(trade.CreateTime).Value }
             };
             decimal price = trade.Symbol.GetRealPrice(trade.Price);
-            long time = AlignTime(DateTimeUtility.ConvertToSeconds(trade.CreateTime).Value, (int)_voewModel.TimeFrame);
+            long time = AlignTime(DateTimeUtility.ConvertToSeconds(trade.CreateTime).Value, (int)_viewModel.TimeFrame);
             properties.Points = new List<DrawingPoint> { new DrawingPoint(price, time) };
             properties.ToolName = "sticker";
             return properties;
@@ -2300,14 +2299,14 @@ namespace TradeApp.Windows.Chart
 
         private TradeKey? KeyByTrade(TVProperties properties)
         {
-            if (_voewModel.UsedSymbol == null || !_voewModel.UsedTimeFrame.HasValue)
+            if (_viewModel.UsedSymbol == null || !_viewModel.UsedTimeFrame.HasValue)
             {
                 return null;
             }
 
             string sticker = properties.Properties["sticker"].ToString() ?? "up-";
-            long price = (long)(properties.Points[0].Price / (_voewModel.UsedSymbol.TickSize * 10m));
-            long time = properties.Points[0].Time / (int)_voewModel.UsedTimeFrame.Value;
+            long price = (long)(properties.Points[0].Price / (_viewModel.UsedSymbol.TickSize * 10m));
+            long time = properties.Points[0].Time / (int)_viewModel.UsedTimeFrame.Value;
             return new TradeKey(sticker.StartsWith("up-", StringComparison.OrdinalIgnoreCase), price, time);
         }
 
