@@ -30,11 +30,9 @@ internal sealed class ListingsTableExchangeViewModel : ViewModelBase
 		}
 		set
 		{
-			bool? isChecked2 = isChecked;
-			bool? newValue = value;
 			// Compares both the value and HasValue, so null and false count as different states
 			// and moving between them still runs the setter.
-			if (isChecked2.GetValueOrDefault() == newValue.GetValueOrDefault() && isChecked2.HasValue == newValue.HasValue)
+			if (isChecked == value)
 			{
 				return;
 			}
