@@ -318,8 +318,8 @@ internal sealed class TradingSystem : ITradingSystem, IBusSender, IBusListener, 
                     if (inputPlaceOrder.RelatedPosition != null)
                         inputPlaceOrder.RelatedPosition.IsClosing = false;
 
-                    if (message.Sender is IBusListener busListener3)
-                        ProgramCore.BusService.SendMessage(this, busListener3, new OutputValidationFailed(result.Order), message.ChainID);
+                    if (message.Sender is IBusListener senderListener)
+                        ProgramCore.BusService.SendMessage(this, senderListener, new OutputValidationFailed(result.Order), message.ChainID);
                     else if (message.Sender is IStrategicOrderBusSender)
                         ProgramCore.BusService.SendMessage(this, _strategicOrderHandler, new OutputValidationFailed(result.Order), message.ChainID);
                     ProgramCore.LogManager.Logging(AppNotification.OrderValidationError, result.Order!);
@@ -366,13 +366,13 @@ internal sealed class TradingSystem : ITradingSystem, IBusSender, IBusListener, 
 
                 // If the connection ID is unknown or no order passed validation, nothing is sent
                 // and the request is silently dropped.
-                if (TradingCore.ExchangeUserConnectionStorage[inputPlaceOrder.Order.ExchangeConnectionID] is IBusListener busListener2 && result.ValidOrders.Count > 0)
+                if (TradingCore.ExchangeUserConnectionStorage[inputPlaceOrder.Order.ExchangeConnectionID] is IBusListener connectionListener && result.ValidOrders.Count > 0)
                 {
-                    ProgramCore.BusService.SendMessage(this, busListener2, new InputPlaceOrder(result.ValidOrders[0]) { SourceID = inputPlaceOrder.SourceID }, message.ChainID);
+                    ProgramCore.BusService.SendMessage(this, connectionListener, new InputPlaceOrder(result.ValidOrders[0]) { SourceID = inputPlaceOrder.SourceID }, message.ChainID);
                     ProgramCore.LogManager.Logging(AppNotification.SendingPlaceOrder, result.ValidOrders[0]);
                     for (var i = 1; i < result.ValidOrders.Count; i++)
                     {
-                        ProgramCore.BusService.SendMessage(this, busListener2, new InputPlaceOrder(result.ValidOrders[i]) { SourceID = inputPlaceOrder.SourceID });
+                        ProgramCore.BusService.SendMessage(this, connectionListener, new InputPlaceOrder(result.ValidOrders[i]) { SourceID = inputPlaceOrder.SourceID });
                         ProgramCore.LogManager.Logging(AppNotification.SendingPlaceOrder, result.ValidOrders[i]);
                     }
                 }
@@ -467,8 +467,8 @@ internal sealed class TradingSystem : ITradingSystem, IBusSender, IBusListener, 
                     var validationResult = Validator.Validate(order);
                     if (!validationResult.IsValid)
                     {
-                        if (message.Sender is IBusListener busListener3)
-                            ProgramCore.BusService.SendMessage(this, busListener3, new OutputValidationFailed(validationResult.Order), message.ChainID);
+                        if (message.Sender is IBusListener senderListener)
+                            ProgramCore.BusService.SendMessage(this, senderListener, new OutputValidationFailed(validationResult.Order), message.ChainID);
                         ProgramCore.LogManager.Logging(AppNotification.OrderValidationError, validationResult.Order!);
                         continue;
                     }
