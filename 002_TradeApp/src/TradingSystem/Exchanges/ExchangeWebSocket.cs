@@ -408,7 +408,7 @@ internal sealed class ExchangeWebSocket : IAsyncDisposable
     {
         // Sends are started without being awaited while the lock is held, so with throttling they
         // queue on the semaphore.
-        using var lock2 = _locker.EnterScope();
+        using var lockScope = _locker.EnterScope();
         foreach (var subscription in _subscriptions)
         {
             if (subscription.Value != null)
@@ -490,7 +490,7 @@ internal sealed class ExchangeWebSocket : IAsyncDisposable
 
     internal ISocketRequest? GetSubscriptionParam(string requestStirng)
     {
-        using var lock2 = _locker.EnterScope();
+        using var lockScope = _locker.EnterScope();
         foreach (var subscription in _subscriptions.Values)
         {
             // Returns the first stored request whose text contains the argument, using ordinal

@@ -188,10 +188,10 @@ internal sealed class NotificationExchangeConfig : IDBSettings
         var largePrintShowNotificationParsed = bool.TryParse(largePrintShowNotificationDBItem?.Data, out var largePrintShowNotificationResult);
         LargePrintShowNotification = !largePrintShowNotificationParsed || largePrintShowNotificationResult;
 
-        var intervalMs = context.Find<DBSettingItem>(GetPropertyID(nameof(LargePrintIntervalMs)));
+        var intervalMsDBItem = context.Find<DBSettingItem>(GetPropertyID(nameof(LargePrintIntervalMs)));
         // Parsed without ToCulteredNumberStr, unlike the decimal fields; a missing or unparsable
         // row gives 5000 ms.
-        LargePrintIntervalMs = intervalMs != null && int.TryParse(intervalMs.Data, NumberStyles.Any, CultureInfoUtility.DefaultCultureInfo, out var intervalMs1) ? intervalMs1 : 5000;
+        LargePrintIntervalMs = intervalMsDBItem != null && int.TryParse(intervalMsDBItem.Data, NumberStyles.Any, CultureInfoUtility.DefaultCultureInfo, out var parsedIntervalMs) ? parsedIntervalMs : 5000;
 
         // The connection-restored group is keyed on its sound row alone: when that row is absent,
         // sound, voice text and enable flag all come from the global notification settings, so an

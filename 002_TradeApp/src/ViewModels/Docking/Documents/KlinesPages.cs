@@ -435,10 +435,10 @@ namespace TradeApp.ViewModels.Docking.Documents
             }
 
             var pagesToRemove = new List<long>();
-            foreach (var pageIndex2 in _pages.Keys)
+            foreach (var storedPageIndex in _pages.Keys)
             {
-                if (pageIndex2 > pageIndex)
-                    pagesToRemove.Add(pageIndex2);
+                if (storedPageIndex > pageIndex)
+                    pagesToRemove.Add(storedPageIndex);
             }
             foreach (var pi in pagesToRemove)
             {

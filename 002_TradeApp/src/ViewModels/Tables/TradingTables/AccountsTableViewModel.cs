@@ -187,20 +187,20 @@ internal sealed class AccountsTableViewModel : BaseTableViewModel, IPropBraroroP
     }
     public override void LoadFromDB(LayoutDBContext context)
     {
-        var data = context.Find<DBSettingItem>(GetPropertyID(nameof(TableSortingColumnIndex)));
+        var tableSortingColumnIndexSetting = context.Find<DBSettingItem>(GetPropertyID(nameof(TableSortingColumnIndex)));
         // An unparsable value, or one of 8 or more (past the eight columns), falls back to -1,
         // meaning no sort.
-        TableSortingColumnIndex = data != null && int.TryParse(data.Data, CultureInfo.InvariantCulture, out int value) && value < 8
+        TableSortingColumnIndex = tableSortingColumnIndexSetting != null && int.TryParse(tableSortingColumnIndexSetting.Data, CultureInfo.InvariantCulture, out int value) && value < 8
             ? value
             : -1;
 
-        var data2 = context.Find<DBSettingItem>(GetPropertyID(nameof(TableSortingMode)));
-        TableSortingMode = data2 == null ? ListSortDirectionEnum.None : data2.Data.FromString(ListSortDirectionEnum.None);
+        var tableSortingModeSetting = context.Find<DBSettingItem>(GetPropertyID(nameof(TableSortingMode)));
+        TableSortingMode = tableSortingModeSetting == null ? ListSortDirectionEnum.None : tableSortingModeSetting.Data.FromString(ListSortDirectionEnum.None);
 
-        var data3 = context.Find<DBSettingItem>(GetPropertyID(nameof(ColumnsInfo)));
+        var columnsInfoSetting = context.Find<DBSettingItem>(GetPropertyID(nameof(ColumnsInfo)));
         // Stored columns are merged by name. Columns missing from the stored data keep their
         // current settings.
-        foreach (var ci in data3 == null ? [] : TableColumnInfo.FromListString(data3.Data))
+        foreach (var ci in columnsInfoSetting == null ? [] : TableColumnInfo.FromListString(columnsInfoSetting.Data))
             ColumnsInfo[ci.Name] = ci;
 
         // This runs after the merge so that stored widths are adjusted before they are pushed to

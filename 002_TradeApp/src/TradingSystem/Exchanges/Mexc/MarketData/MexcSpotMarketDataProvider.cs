@@ -288,12 +288,12 @@ internal sealed class MexcSpotMarketDataProvider : IMarketDataProvider, IAsyncDi
                     // no existing socket is asked to exceed its per-socket limit.
                     if (uniqueArgs.Count == MaxSymbolSubscribedCount)
                     {
-                        var payload1 = new List<string>();
-                        payload1.Add(uniqueArgs.Select(x => (string)x.Args));
-                        var request1 = GetSocketRequest("SUBSCRIPTION", payload1);
-                        var webSocket1 = new WatchlistWebSocketWrapper(periodicSubscription: MexcConsts.GetPeriodicPingArgs());
-                        _privateSubscriptions.Add(webSocket1);
-                        webSocket1.Connect(MexcConsts.SpotSocketUrl, [request1],
+                        var fullBatchPayload = new List<string>();
+                        fullBatchPayload.Add(uniqueArgs.Select(x => (string)x.Args));
+                        var fullBatchRequest = GetSocketRequest("SUBSCRIPTION", fullBatchPayload);
+                        var fullBatchSocket = new WatchlistWebSocketWrapper(periodicSubscription: MexcConsts.GetPeriodicPingArgs());
+                        _privateSubscriptions.Add(fullBatchSocket);
+                        fullBatchSocket.Connect(MexcConsts.SpotSocketUrl, [fullBatchRequest],
                             uniqueArgs.Select(x => x.SymbolHash),
                             Proxy,
                             (_, data, receivedAtMs) => ParseMarketUpdate(data, receivedAtMs),
@@ -453,12 +453,12 @@ internal sealed class MexcSpotMarketDataProvider : IMarketDataProvider, IAsyncDi
                     // has started.
                     if (uniqueArgs.Count == MaxSymbolSubscribedCount)
                     {
-                        var payload1 = new List<string>();
-                        payload1.Add(uniqueArgs.Select(x => (string)x.Args));
-                        var request1 = GetSocketRequest("SUBSCRIPTION", payload1);
-                        var webSocket1 = new ListingWebSocketWrapper(periodicSubscription: MexcConsts.GetPeriodicPingArgs());
-                        _listingWebSockets.Add(webSocket1);
-                        webSocket1.Connect(MexcConsts.SpotSocketUrl, [request1],
+                        var fullBatchPayload = new List<string>();
+                        fullBatchPayload.Add(uniqueArgs.Select(x => (string)x.Args));
+                        var fullBatchRequest = GetSocketRequest("SUBSCRIPTION", fullBatchPayload);
+                        var fullBatchSocket = new ListingWebSocketWrapper(periodicSubscription: MexcConsts.GetPeriodicPingArgs());
+                        _listingWebSockets.Add(fullBatchSocket);
+                        fullBatchSocket.Connect(MexcConsts.SpotSocketUrl, [fullBatchRequest],
                             uniqueArgs.Select(x => x.SymbolHash),
                             Proxy,
                             (_, data, _) => ParsePublicDealsUpdate(data),
