@@ -106,10 +106,10 @@ public partial class VChartThemeSelectorControl : UserControl
             AllowMultiple = true
         };
 
-        var sender2 = ProgramCore.DockingManager.ActiveWindow;
+        var activeWindow = ProgramCore.DockingManager.ActiveWindow;
         // The import itself goes through the bus with the view model, so the list can be updated
         // from there. The panel closes right after the message is sent.
-        ProgramCore.BusService.SendMessage(sender2, ProgramCore.DockingManager, new ImportVChartThemeMessage(win, options, ViewModel));
+        ProgramCore.BusService.SendMessage(activeWindow, ProgramCore.DockingManager, new ImportVChartThemeMessage(win, options, ViewModel));
         OnClose?.Invoke(this, EventArgs.Empty);
     }
 
@@ -144,9 +144,9 @@ public partial class VChartThemeSelectorControl : UserControl
             FileTypeChoices = [fileType]
         };
 
-        var sender2 = ProgramCore.DockingManager.ActiveWindow;
+        var activeWindow = ProgramCore.DockingManager.ActiveWindow;
         // Unlike import, export leaves the panel open.
-        ProgramCore.BusService.SendMessage(sender2, ProgramCore.DockingManager, new ExportVChartThemeMessage(win, options, theme));
+        ProgramCore.BusService.SendMessage(activeWindow, ProgramCore.DockingManager, new ExportVChartThemeMessage(win, options, theme));
     }
 
     private void EditBtn_OnClick(object? sender, RoutedEventArgs a)
@@ -167,9 +167,9 @@ public partial class VChartThemeSelectorControl : UserControl
             return;
         }
 
-        var sender2 = ProgramCore.DockingManager.ActiveWindow;
+        var activeWindow = ProgramCore.DockingManager.ActiveWindow;
         // Passes this control so the handler can use IsRemoving on it.
-        ProgramCore.BusService.SendMessage(sender2, ProgramCore.DockingManager, new RemoveVChartThemeMessage(this, theme));
+        ProgramCore.BusService.SendMessage(activeWindow, ProgramCore.DockingManager, new RemoveVChartThemeMessage(this, theme));
     }
 
     /// <summary>
