@@ -626,14 +626,14 @@ namespace TradeApp.Core.SoundNotifications
 
             if (exchangeConfig.ExchangeLostСonnectionShowNotification)
             {
-                var message2 = string.Format(CultureInfo.InvariantCulture, ProgramCore.Localizer["ExchangeLostConnectionNotification"],
+                var notificationText = string.Format(CultureInfo.InvariantCulture, ProgramCore.Localizer["ExchangeLostConnectionNotification"],
                     ProgramCore.Localizer[message.SymbolType.GetDescription()],
                     message.ExchangeType);
 
                 ProgramCore.Notifier.Publish(
                     AppNotificationGroupType.Network,
                     ToastNotificationType.Warning,
-                    message2,
+                    notificationText,
                     new NotificationSettings(NotificationType.Both)
                         .WithExpiration(NotificationDuration)
                         .WithExchange(message.ExchangeType)
@@ -678,13 +678,13 @@ namespace TradeApp.Core.SoundNotifications
                 // go through GetRealPrice.
                 var priceString = level.Price.ToString(symbol.TickSizeFormatSeparated, NumericUtility.InvariantCultureInfo);
                 var title = ProgramCore.Localizer["SignalLevelNotificationTitle"];
-                var message2 = string.Format(CultureInfo.InvariantCulture,
+                var notificationText = string.Format(CultureInfo.InvariantCulture,
                     ProgramCore.Localizer["SignalLevelNotificationMessage"],
                     symbol.Title, priceString);
 
                 var userNotification = new UserNotification(
                     title,
-                    message2,
+                    notificationText,
                     ToastNotificationType.Information,
                     null,
                     null,
@@ -732,13 +732,13 @@ namespace TradeApp.Core.SoundNotifications
             {
                 var priceString = level.Price.ToString(symbol.TickSizeFormatSeparated, NumericUtility.InvariantCultureInfo);
                 var title = ProgramCore.Localizer["SignalLevelNotificationTitle"];
-                var message2 = string.Format(CultureInfo.InvariantCulture,
+                var notificationText = string.Format(CultureInfo.InvariantCulture,
                     ProgramCore.Localizer["SignalLevelNotificationMessage"],
                     symbol.Title, priceString);
 
                 var userNotification = new UserNotification(
                     title,
-                    message2,
+                    notificationText,
                     ToastNotificationType.Information,
                     null,
                     null,
@@ -1115,14 +1115,14 @@ namespace TradeApp.Core.SoundNotifications
                 // The unit follows the same range mode as the value: "$" for USD, a localized lots
                 // word otherwise.
                 var unit = isLargePrintUsdMode ? "$" : ProgramCore.Localizer["NotificationVolumeUnit_Lots"];
-                var message2 = string.Format(CultureInfo.InvariantCulture,
+                var notificationText = string.Format(CultureInfo.InvariantCulture,
                     ProgramCore.Localizer["LargePrintNotification"],
                     symbol.Title, volumeString, unit);
 
                 ProgramCore.Notifier.Publish(
                     AppNotificationGroupType.Trading,
                     ToastNotificationType.Information,
-                    message2,
+                    notificationText,
                     new NotificationSettings(NotificationType.Both)
                         .WithExpiration(NotificationDuration)
                         .WithSymbol(symbol)
@@ -1682,7 +1682,7 @@ namespace TradeApp.Core.SoundNotifications
 
                 var priceString = symbol.GetRealPrice(price).ToString(symbol.TickSizeFormatSeparated, NumericUtility.InvariantCultureInfo);
                 var title = ProgramCore.Localizer["LargeVolumesLocalNotificationCaption"];
-                var message2 = string.Format(CultureInfo.InvariantCulture,
+                var notificationText = string.Format(CultureInfo.InvariantCulture,
                     ProgramCore.Localizer["LargeVolumeNotification"],
                     symbol.Title, volumeString, selectedRangeMode == NotificationVolumeType.USD ? "$" : ProgramCore.Localizer["NotificationVolumeUnit_Lots"], priceString);
 
@@ -1690,7 +1690,7 @@ namespace TradeApp.Core.SoundNotifications
                 ProgramCore.Notifier.Publish(
                     AppNotificationGroupType.Trading,
                     ToastNotificationType.Information,
-                    message2,
+                    notificationText,
                     new NotificationSettings(NotificationType.Both)
                         .WithExpiration(NotificationDuration)
                         .WithSymbol(symbol)
