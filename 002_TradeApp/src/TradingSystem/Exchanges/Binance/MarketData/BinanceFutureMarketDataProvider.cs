@@ -907,11 +907,11 @@ internal sealed class BinanceFutureMarketDataProvider : IMarketDataProvider, IAs
         for (var i = 0; i < requestCount; i++)
         {
             var index = i;
-            var start0 = start + periodOfOneRequest * index;
-            var end0 = Math.Min(end, start0 + periodOfOneRequest);
+            var chunkStart = start + periodOfOneRequest * index;
+            var chunkEnd = Math.Min(end, chunkStart + periodOfOneRequest);
             // The +1 counts both the first and the last candle open time in the chunk. For
             // example, a 30,000,000 ms chunk of one-minute candles asks for 501.
-            var limit = (int)((end0 - start0) / periodInMs) + 1;
+            var limit = (int)((chunkEnd - chunkStart) / periodInMs) + 1;
 
             // Every chunk is started at once. A failure or a timeout not caused by the caller
             // completes the source with null, so the loop below can retry it. Only a cancellation
@@ -920,7 +920,7 @@ internal sealed class BinanceFutureMarketDataProvider : IMarketDataProvider, IAs
             {
                 try
                 {
-                    var data = await this.RequestKlinesPartAsync(symbol, intervalType, start0, end0, limit, token).ConfigureAwait(false);
+                    var data = await this.RequestKlinesPartAsync(symbol, intervalType, chunkStart, chunkEnd, limit, token).ConfigureAwait(false);
                     taskSources[index].TrySetResult(data);
                 }
                 catch (OperationCanceledException)
@@ -967,11 +967,11 @@ internal sealed class BinanceFutureMarketDataProvider : IMarketDataProvider, IAs
 
                             // The chunk bounds are computed again with the same formulas as the
                             // first attempt, so a retry asks for exactly the same window.
-                            var start0 = start + periodOfOneRequest * i;
-                            var end0 = Math.Min(end, start0 + periodOfOneRequest);
-                            var limit = (int)((end0 - start0) / periodInMs) + 1;
+                            var chunkStart = start + periodOfOneRequest * i;
+                            var chunkEnd = Math.Min(end, chunkStart + periodOfOneRequest);
+                            var limit = (int)((chunkEnd - chunkStart) / periodInMs) + 1;
 
-                            klineData0 = await this.RequestKlinesPartAsync(symbol, intervalType, start0, end0, limit, token).ConfigureAwait(false);
+                            klineData0 = await this.RequestKlinesPartAsync(symbol, intervalType, chunkStart, chunkEnd, limit, token).ConfigureAwait(false);
                             if (klineData0 != null)
                             {
                                 break;
@@ -1124,11 +1124,11 @@ internal sealed class BinanceFutureMarketDataProvider : IMarketDataProvider, IAs
                 { "symbol", symbol.Name }
             };
 
-            var cancellationToken0 = cancellationToken ?? CancellationToken.None;
+            var callerToken = cancellationToken ?? CancellationToken.None;
             using var timeoutCts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
 
             using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(
-                cancellationToken0,
+                callerToken,
                 timeoutCts.Token);
 
             var response = await this._restService.SendPublicAsync<BinanceFuturesOpenInterestData>(
@@ -1229,12 +1229,12 @@ internal sealed class BinanceFutureMarketDataProvider : IMarketDataProvider, IAs
             };
 
             // Добавляем таймаут на отмену по внутреннему таймеру
-            var cancellationToken0 = cancellationToken ?? CancellationToken.None;
+            var callerToken = cancellationToken ?? CancellationToken.None;
             using var timeoutCts = new CancellationTokenSource(TimeSpan.FromSeconds(15)); // Таймаут 15 секунд
 
             // Связываем внешний токен и таймаут
             using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(
-                cancellationToken0,
+                callerToken,
                 timeoutCts.Token);
 
             // Выполнение запроса с таймаутом
@@ -1722,11 +1722,11 @@ internal sealed class BinanceFutureMarketDataProvider : IMarketDataProvider, IAs
 
         // A copy with Trading status is stored in Modify mode instead of changing the stored
         // instance in place.
-        var symbol0 = new Symbol(symbol.Name, symbol.Exchange, symbol.Type);
-        symbol.Map(symbol0);
-        symbol0.Status = TradeStatus.Trading;
+        var tradingSymbol = new Symbol(symbol.Name, symbol.Exchange, symbol.Type);
+        symbol.Map(tradingSymbol);
+        tradingSymbol.Status = TradeStatus.Trading;
 
-        this.Storage.AddRange([symbol0], SymbolType.Future, SymbolsStorageInsertMode.Modify);
+        this.Storage.AddRange([tradingSymbol], SymbolType.Future, SymbolsStorageInsertMode.Modify);
     }
     #endregion
 

@@ -446,10 +446,10 @@ internal sealed class BinanceAlphaSpotMarketDataProvider : IMarketDataProvider, 
 
         UnsubscribeListing(symbol);
 
-        var symbol2 = new TradingSymbol(symbol.Name, symbol.Exchange, symbol.Type);
-        symbol.Map(symbol2);
-        symbol2.Status = TradeStatus.Trading;
-        Storage.AddRange([symbol2], SymbolType.Spot, SymbolsStorageInsertMode.Modify);
+        var tradingSymbol = new TradingSymbol(symbol.Name, symbol.Exchange, symbol.Type);
+        symbol.Map(tradingSymbol);
+        tradingSymbol.Status = TradeStatus.Trading;
+        Storage.AddRange([tradingSymbol], SymbolType.Spot, SymbolsStorageInsertMode.Modify);
     }
 
     private void ProcessWatchlistMessage(ReadOnlySpan<byte> data)

@@ -829,10 +829,10 @@ internal sealed class UpBitSpotMarketDataProvider(
             if (sym.Type != symbolType)
                 continue;
 
-            var symbol1 = new Symbol(sym.Name, Exchange.Type, sym.Type);
-            sym.Map(symbol1);
-            symbol1.Initialize(this);
-            symbols[l++] = symbol1;
+            var symbol = new Symbol(sym.Name, Exchange.Type, sym.Type);
+            sym.Map(symbol);
+            symbol.Initialize(this);
+            symbols[l++] = symbol;
         }
 
         Storage.AddRange(symbols, symbolType, insertMode);
