@@ -152,15 +152,15 @@ internal sealed class BinanceAlphaRestService : IRestService, IDisposable
             }
         }
 
-        string content1 = Encoding.UTF8.GetString(jsonBytes);
-        DefaultRestException exception = new(content1);
+        string responseText = Encoding.UTF8.GetString(jsonBytes);
+        DefaultRestException exception = new(responseText);
         int statusCode = (int)res.StatusCode;
         int? apiExceptionCode = null;
         // Only 4xx bodies are parsed as API errors. Any other status keeps the raw body text as
         // the exception message.
         if (statusCode >= 400 && statusCode < 500)
         {
-            if (string.IsNullOrWhiteSpace(content1))
+            if (string.IsNullOrWhiteSpace(responseText))
             {
                 // An empty 429 body is mapped to the rate-limit exception with code -1003.
                 // apiExceptionCode stays null here, while the other empty 4xx responses pass -1
@@ -187,18 +187,18 @@ internal sealed class BinanceAlphaRestService : IRestService, IDisposable
                 {
                     // Spaces are stripped so that an HTML 403 page matches however it is spaced.
                     // Such a page is treated as a rate limit, not as a parse error.
-                    string content2 = content1.Replace(" ", string.Empty, StringComparison.Ordinal);
-                    exception = content2.Contains("<head><title>403Forbidden</title></head>", StringComparison.OrdinalIgnoreCase)
-                        || content2.Contains("<H1>403ERROR</H1>", StringComparison.OrdinalIgnoreCase)
+                    string compactContent = responseText.Replace(" ", string.Empty, StringComparison.Ordinal);
+                    exception = compactContent.Contains("<head><title>403Forbidden</title></head>", StringComparison.OrdinalIgnoreCase)
+                        || compactContent.Contains("<H1>403ERROR</H1>", StringComparison.OrdinalIgnoreCase)
                             ? CreateRateLimitException()
-                            : new DefaultRestException(content1, e);
+                            : new DefaultRestException(responseText, e);
                 }
             }
         }
 
         // Every failed response, whatever its status, is reported to the coordinator before the
         // throw, so it can update the shared limit state.
-        _rateLimiterCoordinator.ProcessPublicResponse(res.StatusCode, content1, apiExceptionCode);
+        _rateLimiterCoordinator.ProcessPublicResponse(res.StatusCode, responseText, apiExceptionCode);
         exception.StatusCode = statusCode;
         exception.Headers = res.Headers.ToDictionary(h => h.Key, h => h.Value, StringComparer.Ordinal);
         throw exception;

@@ -190,8 +190,8 @@ namespace TradeApp.TradingSystem.Exchanges.Mexc
                 };
             }
             
-            var content2 = Encoding.UTF8.GetString(bytes);
-            var restException = new DefaultRestException(content2);
+            var responseText = Encoding.UTF8.GetString(bytes);
+            var restException = new DefaultRestException(responseText);
             if (apiResponse == null)
             {
                 restException.ApiException = new DefaultApiException("Unsuccessful response with no content", -1);
@@ -204,7 +204,7 @@ namespace TradeApp.TradingSystem.Exchanges.Mexc
                 }
                 catch (JsonParserException ex)
                 {
-                    restException = new DefaultRestException(content2, ex);
+                    restException = new DefaultRestException(responseText, ex);
                 }
             }
             restException.StatusCode = (int) httpResponse.StatusCode;
