@@ -45,7 +45,7 @@ namespace TradeApp.TradingSystem.Braroro
         private readonly Dictionary<string, PriceLevelSyncJournal> _deviceJournals = new(StringComparer.Ordinal);
         private readonly Lock _deviceJournalsGate = new();
         private readonly Lock _deviceSyncPreferenceGate = new();
-        private readonly Lock _libraryGate = new();
+        private readonly Lock _clientGate = new();
 
         private volatile bool _deviceSyncEnabled;
         private PriceLevelSyncJournal? _journal;
@@ -62,7 +62,7 @@ namespace TradeApp.TradingSystem.Braroro
         private bool _isInitialized;
         private bool _isInitializationAllowed;
         private bool _synchronizationSuppressed;
-        private long? _serverRevision;
+        private long? _snapshotVersion;
         private long _levelsEpoch;
         private string? _synchronizationScope;
         private int _settingsMutationGate;
@@ -95,8 +95,8 @@ namespace TradeApp.TradingSystem.Braroro
         private static readonly TimeSpan SectionRequestTimeout = TimeSpan.FromSeconds(30);
 
         internal BraroroCloudConfig(BraroroLK lk)
-            : this(lk, () => new BraroroMultiEndpointApiClient(), new rv { BraroroLK = lk }.GetSocketStatus,
-                new rv { BraroroLK = lk }.SendUpdateAndAwaitAckAsync)
+            : this(lk, () => new BraroroMultiEndpointApiClient(), new SocketAccess { BraroroLK = lk }.GetSocketStatus,
+                new SocketAccess { BraroroLK = lk }.SendUpdateAndAwaitAckAsync)
         {
         }
 

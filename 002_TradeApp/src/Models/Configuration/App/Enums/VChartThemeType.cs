@@ -1,32 +1,24 @@
 using System.ComponentModel;
-using System.ComponentModel.DataAnnotations;
 
-namespace TradeApp.Models.Configuration.App.Enums
+namespace TradeApp.Models.Configuration.App.Enums;
+
+/// <summary>
+/// Same members as DOMThemeType, declared in the same order.
+/// </summary>
+public enum VChartThemeType
 {
-    /// <summary>
-    /// Chart colour presets; Custom means the active colours come from a user-defined ThemeSettings
-    /// rather than a built-in preset.
-    /// </summary>
-    internal enum VChartThemeType
-    {
+	[Description(nameof(Light))]
+	Light,
 
-        [Display(Name = "DARK_v1")]
-        [Description("StandardDark")]
-        DarkMono,
+	[Description(nameof(Asphalt))]
+	Asphalt,
 
-        [Description("ОБСИДИАН")]
-        Obsidian,
+	[Description(nameof(Obsidian))]
+	Obsidian,
 
-        [Display(Name = "#BLACKROGUE")]
-        [Description("БЛЭКРОУГ")]
-        BlackRogue,
+	[Description(nameof(Graphite))]
+	Graphite,
 
-        [Description("StandardLight")]
-        StandardLight,
-
-        [Description("Пользовательские")]
-        Custom
-
-    }
-
+	[Description(nameof(Custom))]
+	Custom
 }

@@ -104,7 +104,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
                 }
 
                 // On a return to Connected after a reset, the account is loaded again (ConnectAsync
-                // of .9) and the method returns early. In that case no bus message is sent,
+                // of .PlaceOrdersAndConnect) and the method returns early. In that case no bus message is sent,
                 // _localStatus stays as it was and OnStatusChanged is not raised; the load sets
                 // Connected once it succeeds.
                 if (value == ConnectionStatus.Connected)
@@ -313,7 +313,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
             {
                 if (index == 5)
                 {
-                    _ = ModifyTwentyOrdersAsync(bufferModified, bufferOriginal, senderID, chainID);
+                    _ = ModifyOrderBatchAsync(bufferModified, bufferOriginal, senderID, chainID);
                     index = 0;
                     bufferModified = new List<Order>(5);
                     bufferOriginal = new List<Order>(5);
@@ -327,7 +327,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
 
         if (bufferModified.Count > 0)
         {
-            _ = ModifyTwentyOrdersAsync(bufferModified, bufferOriginal, senderID, chainID);
+            _ = ModifyOrderBatchAsync(bufferModified, bufferOriginal, senderID, chainID);
         }
 
         return Task.CompletedTask;
@@ -356,7 +356,7 @@ internal sealed partial class GateIoSpotUserConnection : IExchangeUserConnection
             }
         }
 
-        async Task ModifyTwentyOrdersAsync(List<Order> tempModifiedOrders, List<Order> tempOriginalOrders, string tempSenderID, Guid tempChainID)
+        async Task ModifyOrderBatchAsync(List<Order> tempModifiedOrders, List<Order> tempOriginalOrders, string tempSenderID, Guid tempChainID)
         {
             for (var index = 0; index < tempModifiedOrders.Count; index++)
             {

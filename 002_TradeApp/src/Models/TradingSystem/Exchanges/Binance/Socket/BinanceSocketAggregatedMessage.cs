@@ -2,11 +2,11 @@ using System.Runtime.Serialization;
 
 namespace TradeApp.Models.TradingSystem.Exchanges.Binance.Socket;
 
-internal sealed record BinanceSocketAggregatedMessage<T>
+internal record BinanceSocketAggregatedMessage
 {
     /// <summary>
-    /// Only the "data" field is mapped; other fields of the combined stream are ignored.
+    /// Only the stream name is bound; other fields of the combined message are ignored.
     /// </summary>
-    [DataMember(Name = "data")]
-    public T Data { get; set; } = default!;
+    [DataMember(Name = "stream")]
+    public string Stream { get; set; } = string.Empty;
 }
