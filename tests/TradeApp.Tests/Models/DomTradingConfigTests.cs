@@ -32,6 +32,19 @@ public sealed class DomTradingConfigTests
     }
 
     [Fact]
+    public void AFalsePercentFlagKeepsTheMoneyOrTicksDistance()
+    {
+        // Saved before modes existed: an absolute auto-stop; and saved with the flag after the mode.
+        var older = JsonConvert.DeserializeObject<TradingConfig>("{\"AutoStop\":15,\"AutoStopIsPercent\":false}")!;
+        var withFlag = JsonConvert.DeserializeObject<TradingConfig>("{\"AutoTake\":12,\"AutoTakeMode\":\"Ticks\",\"AutoTakeIsPercent\":false}")!;
+        older.MigrateAutoTakeStopModes();
+        withFlag.MigrateAutoTakeStopModes();
+
+        Assert.Equal((15m, AutoTakeStopMode.Money), (older.AutoStop, older.AutoStopMode));
+        Assert.Equal((12m, AutoTakeStopMode.Ticks), (withFlag.AutoTake, withFlag.AutoTakeMode));
+    }
+
+    [Fact]
     public void ExchangeSettingsReachOnlyTheGroupsNotSetLocally()
     {
         var dom = new TradingConfig { AutoStop = 1m, AutoStopMode = AutoTakeStopMode.Ticks, IsAutoStopSetLocally = true };

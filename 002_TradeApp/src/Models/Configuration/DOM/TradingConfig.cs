@@ -38,13 +38,13 @@ namespace TradeApp.Models.Configuration.DOM
         public bool AutoStopIsPercent
         {
             get => AutoStopMode == AutoTakeStopMode.Percent;
-            // Setting false stores None, not Money; only true selects Percent. So a false value
-            // means "no auto-stop mode" until MigrateAutoTakeStopModes rewrites it.
-            set => AutoStopMode = value ? AutoTakeStopMode.Percent : AutoTakeStopMode.None;
+            // Only true selects Percent; false, as in settings saved before modes existed, turns
+            // Percent into Money and keeps a money or ticks mode already read.
+            set => AutoStopMode = value ? AutoTakeStopMode.Percent : AutoStopMode == AutoTakeStopMode.Percent ? AutoTakeStopMode.Money : AutoStopMode;
         }
         /// <summary>
         /// The mode is what is saved: this flag is only read from settings saved before modes
-        /// existed. Written after the mode, it would turn a money or ticks mode into None on load.
+        /// existed. Read after the mode, a false flag leaves a money or ticks mode as it is.
         /// </summary>
         public bool ShouldSerializeAutoStopIsPercent() => false;
         // Special flag to indicate if displayed local changes aren't synchronized with global settings.
@@ -63,9 +63,9 @@ namespace TradeApp.Models.Configuration.DOM
         public bool AutoTakeIsPercent
         {
             get => AutoTakeMode == AutoTakeStopMode.Percent;
-            // Same mapping as AutoStopIsPercent: false stores None, which MigrateAutoTakeStopModes
-            // later turns into a zero Percent take.
-            set => AutoTakeMode = value ? AutoTakeStopMode.Percent : AutoTakeStopMode.None;
+            // Same mapping as AutoStopIsPercent: false keeps a money or ticks mode, and Percent
+            // becomes Money.
+            set => AutoTakeMode = value ? AutoTakeStopMode.Percent : AutoTakeMode == AutoTakeStopMode.Percent ? AutoTakeStopMode.Money : AutoTakeMode;
         }
         public bool ShouldSerializeAutoTakeIsPercent() => false;
         // Special flag to indicate if displayed local changes aren't synchronized with global settings.
@@ -140,16 +140,16 @@ namespace TradeApp.Models.Configuration.DOM
                 : decimal.Zero;
 
             DBSettingItem? autoStopIsPercentRecord = context.Find<DBSettingItem>(GetSettingsStorageKey(nameof(AutoStopIsPercent), ownerIdentifier));
-            // A missing or unparsable record counts as false, which this setter turns into None
-            // mode.
+            // A missing or unparsable record counts as false, which leaves the Money mode a new
+            // config starts with.
             AutoStopIsPercent = autoStopIsPercentRecord is not null && bool.TryParse(autoStopIsPercentRecord.Data, out bool valueBl) && valueBl;
 
             DBSettingItem? autoTakeIsPercentRecord = context.Find<DBSettingItem>(GetSettingsStorageKey(nameof(AutoTakeIsPercent), ownerIdentifier));
             AutoTakeIsPercent = autoTakeIsPercentRecord is not null && bool.TryParse(autoTakeIsPercentRecord.Data, out valueBl) && valueBl;
-            // This must run after both IsPercent flags are read. Any mode left as None, because
-            // its flag was false or missing, becomes Percent with a zero distance, and its local
-            // flag is cleared. Example: a stored AutoStop of "15" with AutoStopIsPercent "false"
-            // ends as AutoStop 0 in Percent mode.
+            // This must run after both IsPercent flags are read. Any mode left as None becomes
+            // Percent with a zero distance, and its local flag is cleared; a false or missing flag
+            // never gives None, so a stored AutoStop of "15" with AutoStopIsPercent "false"
+            // stays 15 in Money mode.
             MigrateAutoTakeStopModes();
 
             DBSettingItem? triggerOrderSlippageRecord = context.Find<DBSettingItem>(GetSettingsStorageKey(nameof(TriggerOrderSlippage), ownerIdentifier));
