@@ -148,6 +148,34 @@ public sealed class DomSettingsStandInTests
     }
 
     /// <summary>
+    /// The exchange's sizes in USDT applied to a futures DOM (connected, so its purchasing power is
+    /// known) recalculate its leverages; its percents keep their defaults.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task Dom_GlobalVolumesInUSDT_RecalculateTheFuturesLeverages()
+    {
+        var connection = await DomStandInTests.ConnectAsync();
+        var (dom, window, _) = await DomStandInTests.OpenDomAsync(connection);
+        try
+        {
+            await ExchangeTestKit.WaitForAsync(() => dom.GetPurchasingPower(true) > 0, "the DOM knows no purchasing power");
+            var volumes = new VolumesConfig();
+            var global = new TradeApp.Models.Configuration.VolumeSettings { GlobalVolumeModeType = TradeApp.Core.Enums.GlobalVolumeModeType.USDT };
+            global.Volumes[TradeApp.Core.Enums.GlobalVolumeModeType.USDT] = [1000m, 2000m, 3000m, 4000m, 5000m];
+            volumes.ApplyGlobalSettings(global, dom);
+
+            Assert.Equal(VolumesConfig.GetDefaultVolumes(TradeApp.Core.Enums.LocalVolumeModeType.PercentFromPurchasingPower), volumes.Volumes[TradeApp.Core.Enums.LocalVolumeModeType.PercentFromPurchasingPower]);
+            Assert.Equal(dom.RecalculateFromUSDT(5000m).percentValue, volumes.Volumes[TradeApp.Core.Enums.LocalVolumeModeType.Leverage][4]);
+        }
+        finally
+        {
+            window.Close();
+            dom.Dispose();
+            await ExchangeTestKit.RemoveConnectionAsync(connection);
+        }
+    }
+
+    /// <summary>
     /// AutoStop 20 set in the settings dialog after a volume update, then a scroll of the middle
     /// price while it is open: the dialog's save on closing stores it for the symbol.
     /// </summary>

@@ -174,10 +174,10 @@ internal sealed class VolumesConfig
 
                     default:
                         // In the USDT branch the first recalculated value goes to Lot and the
-                        // second to percent or leverage depending on symbol type, unlike the other
+                        // second to percent (spot) or leverage (futures), unlike the other
                         // branches.
                         Volumes[LocalVolumeModeType.Lot][i] = actualUssdtVolume;
-                        if (domainViewModel.Symbol.Type == Braroro.Enums.SymbolType.Future)
+                        if (domainViewModel.Symbol.Type == Braroro.Enums.SymbolType.Spot)
                         {
                             Volumes[LocalVolumeModeType.PercentFromPurchasingPower][i] = actualLotVolume;
                         }
