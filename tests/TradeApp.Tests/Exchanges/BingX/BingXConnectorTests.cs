@@ -1,4 +1,5 @@
 using Braroro.Enums;
+using Braroro.Utils;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.BingX;
 using TradeApp.Models.TradingSystem.Exchanges.BingX.Enums;
@@ -43,5 +44,11 @@ public class BingXConnectorTests
         Assert.Equal(firstValid, update.IsFirstProcessedIncrementUpdateValid(applied));
         Assert.Equal(valid, update.IsIncrementUpdateValid(applied));
         Assert.Equal(dropped, update.ShouldBeDropped(applied));
+    }
+
+    [Fact]
+    public void TwoHourCandles_AreAskedForWithTheExchangesTwoHourInterval()
+    {
+        Assert.Equal("2h", KlineIntervalType.TwoHours.ConvertToKlineIntervalType().GetDescription());
     }
 }

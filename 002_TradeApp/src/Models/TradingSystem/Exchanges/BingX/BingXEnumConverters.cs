@@ -6,8 +6,7 @@ namespace TradeApp.Models.TradingSystem.Exchanges.BingX;
 internal static class BingXEnumConverters
 {
     /// <summary>
-    /// Intervals with no direct match fall back: two hours uses one hour, and anything unlisted
-    /// uses one minute.
+    /// Anything unlisted falls back to one minute.
     /// </summary>
     internal static BingXKlineIntervalType ConvertToKlineIntervalType(this KlineIntervalType intervalType)
     {
@@ -18,7 +17,7 @@ internal static class BingXEnumConverters
             KlineIntervalType.FifteenMinutes => BingXKlineIntervalType.FifteenMinutes,
             KlineIntervalType.ThirtyMinutes => BingXKlineIntervalType.ThirtyMinutes,
             KlineIntervalType.OneHour => BingXKlineIntervalType.OneHour,
-            KlineIntervalType.TwoHours => BingXKlineIntervalType.OneHour,
+            KlineIntervalType.TwoHours => BingXKlineIntervalType.TwoHours,
             KlineIntervalType.FourHours => BingXKlineIntervalType.FourHours,
             KlineIntervalType.OneDay => BingXKlineIntervalType.OneDay,
             KlineIntervalType.OneWeek => BingXKlineIntervalType.OneWeek,
