@@ -1,8 +1,11 @@
 using Avalonia.Headless.XUnit;
 using Braroro.Enums;
+using Braroro.Utils;
 using TradeApp.Core;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
+using TradeApp.Models.TradingSystem.Exchanges.Hyperliquid;
+using TradeApp.Models.TradingSystem.Exchanges.Hyperliquid.REST;
 using TradeApp.Models.TradingSystem.Exchanges.Hyperliquid.Mappers;
 using TradeApp.Models.TradingSystem.Exchanges.Hyperliquid.Socket;
 using TradeApp.Models.TradingSystem.Exchanges.Hyperliquid.Socket.Futures;
@@ -75,5 +78,15 @@ public class HyperliquidConnectorTests
     public void RefusalTexts_MapByTheirMostSpecificPrefix(string message, AppNotification expected)
     {
         Assert.Equal(expected, new HyperliquidExceptionConverter().Convert(SymbolType.Future, new DefaultApiException(message, 0)).AppNotification);
+    }
+
+    [Fact]
+    public void TwoHourCandles_AreAskedForAsTwoHours_AndReadBackAsTwoHours()
+    {
+        var candle = ExchangeTestKit.Read<HyperliquidKline>(
+            """{"t":1700000000000,"T":1700007199999,"s":"BTC","i":"2h","o":"64000","c":"64100","h":"64200","l":"63900","v":"1.5","n":3}""");
+
+        Assert.Equal("2h", HyperliquidEnumConverter.ConvertToKlineIntervalType(KlineIntervalType.TwoHours).GetEnumMemberValue());
+        Assert.Equal(KlineIntervalType.TwoHours, candle.ToKline().IntervalType);
     }
 }

@@ -18,6 +18,7 @@ internal static class HyperliquidEnumConverter
 			HyperliquidKlineIntervalType.Minute15 => KlineIntervalType.FifteenMinutes,
 			HyperliquidKlineIntervalType.Minute30 => KlineIntervalType.ThirtyMinutes,
 			HyperliquidKlineIntervalType.Hour1    => KlineIntervalType.OneHour,
+			HyperliquidKlineIntervalType.Hour2    => KlineIntervalType.TwoHours,
 			HyperliquidKlineIntervalType.Hour4    => KlineIntervalType.FourHours,
 			HyperliquidKlineIntervalType.Day1     => KlineIntervalType.OneDay,
 			HyperliquidKlineIntervalType.Week1    => KlineIntervalType.OneWeek,
@@ -28,8 +29,7 @@ internal static class HyperliquidEnumConverter
 	}
 	
 	/// <summary>
-	/// The mapping is not reversible: two hours is sent as one hour, and unlisted intervals become
-	/// one minute.
+	/// The mapping is not reversible: unlisted intervals become one minute.
 	/// </summary>
 	internal static HyperliquidKlineIntervalType ConvertToKlineIntervalType(KlineIntervalType intervalType)
 	{
@@ -40,7 +40,7 @@ internal static class HyperliquidEnumConverter
 			KlineIntervalType.FifteenMinutes => HyperliquidKlineIntervalType.Minute15,
 			KlineIntervalType.ThirtyMinutes  => HyperliquidKlineIntervalType.Minute30,
 			KlineIntervalType.OneHour        => HyperliquidKlineIntervalType.Hour1,
-			KlineIntervalType.TwoHours       => HyperliquidKlineIntervalType.Hour1,
+			KlineIntervalType.TwoHours       => HyperliquidKlineIntervalType.Hour2,
 			KlineIntervalType.FourHours      => HyperliquidKlineIntervalType.Hour4,
 			KlineIntervalType.OneDay         => HyperliquidKlineIntervalType.Day1,
 			KlineIntervalType.OneWeek        => HyperliquidKlineIntervalType.Week1,
