@@ -115,4 +115,11 @@ public class KucoinConnectorTests
         Assert.Equal((byte)5, KucoinOrderMapper.ToAdlRiskLevel(1.7));
         Assert.Null(KucoinOrderMapper.ToAdlRiskLevel("n/a"));
     }
+
+    [Fact]
+    public void TwoHourCandles_AreAskedForAsTwoHours_OnBothMarkets()
+    {
+        Assert.Equal(120, (int)KucoinEnumConverters.ConvertToKlineIntervalType(KlineIntervalType.TwoHours));
+        Assert.Equal("2hour", KucoinEnumConverters.GetSpotKlineDescription(KlineIntervalType.TwoHours));
+    }
 }
