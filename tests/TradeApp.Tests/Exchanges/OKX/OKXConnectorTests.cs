@@ -89,4 +89,13 @@ public class OKXConnectorTests
         Assert.Equal(430005L, position.EntryPrice);
         Assert.Null(new OKXPosition { Symbol = "BTC-USDT-SWAP", PositionSide = OKXPositionSide.net }.ToPosition(symbol));
     }
+
+    [Fact]
+    public void PublicTrade_TakesItsTakersSide_AsTheUserTradesDo()
+    {
+        var symbol = new Symbol("BTC-USDT", ExchangeType.OKX, SymbolType.Spot) { TickSize = 0.1m, StepSize = 0.00000001m };
+        var trade = ExchangeTestKit.Read<OKXTrade>("""{"instId":"BTC-USDT","tradeId":"130639474","px":"42219.9","sz":"0.12060306","side":"buy","ts":"1630048897897"}""");
+
+        Assert.Equal(OrderSide.Buy, trade.ToTick(symbol)!.Value.OrderSide);
+    }
 }

@@ -17,11 +17,11 @@ internal static class OKXTradeMapper
 	/// </summary>
 	public static Tick? ToTick(this OKXTrade okxTrade, Symbol symbol)
 	{
-		// Side is inverted for public trades, so a trade reported as buy becomes Sell here.
+		// A public trade's side is its taker's, so a trade reported as buy is a Buy.
 		OrderSide tradeSide = okxTrade.Side switch
 		{
-			Enums.OKXTradeSide.buy => OrderSide.Sell,
-			_ => OrderSide.Buy,
+			Enums.OKXTradeSide.buy => OrderSide.Buy,
+			_ => OrderSide.Sell,
 		};
 
 		long tradeQuantity;
