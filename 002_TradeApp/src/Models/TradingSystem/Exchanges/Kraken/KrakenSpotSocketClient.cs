@@ -11,8 +11,8 @@ using Kline = TradeApp.Models.TradingSystem.Kline;
 namespace TradeApp.Models.TradingSystem.Exchanges.Kraken;
 
 /// <summary>
-/// Public Kraken spot feed; book subscriptions use depth 25 and several symbols in one message,
-/// other channels one symbol per message.
+/// Public Kraken spot feed; book subscriptions use depth 25 and can take several symbols in one
+/// message, other channels one symbol per message.
 /// </summary>
 internal sealed class KrakenSpotSocketClient : SocketClientBase
 {
@@ -57,6 +57,11 @@ internal sealed class KrakenSpotSocketClient : SocketClientBase
         {
             // A raw name missing from SpotMapping throws and stops the remaining resubscriptions.
             var symbol = _symbolNameTranslator.SpotMapping[query.Symbol.RawName];
+
+            if (query.IsSubscribeOnOrderBook)
+            {
+                await SubscribeAsync(KrakenChannelType.book, 25, [symbol], token);
+            }
 
             if (query.IsSubscribeOnTrades)
             {
