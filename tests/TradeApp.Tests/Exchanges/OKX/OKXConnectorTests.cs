@@ -1,4 +1,5 @@
 using System.Net;
+using System.Reflection;
 using Avalonia.Headless.XUnit;
 using Braroro.Enums;
 using TradeApp.Models.Notification;
@@ -7,7 +8,9 @@ using TradeApp.Models.TradingSystem.Exchanges.OKX;
 using TradeApp.Models.TradingSystem.Exchanges.OKX.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.OKX.Mappers;
 using TradeApp.Models.TradingSystem.Exchanges.OKX.REST;
+using TradeApp.TradingSystem;
 using TradeApp.TradingSystem.Exchanges.OKX;
+using TradeApp.TradingSystem.Exchanges.OKX.MarketData;
 
 namespace TradeApp.Tests.Exchanges.OKX;
 
@@ -52,6 +55,42 @@ public class OKXConnectorTests
         Assert.Equal(AppNotification.ExchangeInvalidSignature, new OKXExceptionConverter().Convert(SymbolType.Spot, error.ApiException).AppNotification);
         // A known message wins over the code table.
         Assert.Equal(AppNotification.ExchangeHedgeModeEnabled, new OKXExceptionConverter().Convert(SymbolType.Future, new DefaultApiException("Parameter posSide error", 50113)).AppNotification);
+    }
+
+    /// <summary>Answers every request with an OKX success, and like the runtime's handlers refuses to once disposed.</summary>
+    private sealed class TimeReplyHandler : HttpMessageHandler
+    {
+        private bool _disposed;
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            ObjectDisposedException.ThrowIf(_disposed, this);
+            return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent("""{"code":"0","msg":"","data":[]}""") });
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            _disposed = true;
+            base.Dispose(disposing);
+        }
+    }
+
+    /// <summary>
+    /// A market data provider on a preset handler (which the spot and futures providers share) releases
+    /// its REST service on a new connect and builds the next one on the same handler.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task PresetHandler_OutlivesAReleasedRestService_ForTheNextConnect()
+    {
+        ExchangeTestKit.EnsureExchanges();
+        using var handler = new TimeReplyHandler();
+        var provider = new OKXMarketDataByTypeProvider(MarketDataProviderType.OKX, SymbolType.Future, TradingCore.ExchangeStorage[ExchangeType.OKX], handler);
+        var createRestService = typeof(OKXMarketDataByTypeProvider).GetMethod("CreateRestService", BindingFlags.NonPublic | BindingFlags.Instance)!;
+
+        ((OKXRestService)createRestService.Invoke(provider, null)!).Dispose();
+        using var next = (OKXRestService)createRestService.Invoke(provider, null)!;
+
+        Assert.Equal(0, (await next.SendPublicAsync<OKXRestResponse>("/api/v5/public/time", HttpMethod.Get, CancellationToken.None)).ErrorCode);
     }
 
     [Fact]

@@ -338,10 +338,11 @@ internal sealed partial class OKXMarketDataByTypeProvider : IMarketDataProvider,
 	{
 		try
 		{
-			// A preset handler is owned by the new client and disposed with it; without one, the
-			// client is built from the proxy settings.
+			// A preset handler stays open when the client is disposed, for the region probes and REST
+			// services of later connects and of the other symbol type's provider, which share it;
+			// without one, the client is built from the proxy settings.
 			HttpClient httpClient = _restHandler is not null
-				? new HttpClient(_restHandler, disposeHandler: true)
+				? new HttpClient(_restHandler, disposeHandler: false)
 				: HttpUtility.SetupSecurityProtocol(Proxy?.ConvertToHTTPProxy(), null);
 
 			// The last argument tells the REST service whether a proxy is in use.
