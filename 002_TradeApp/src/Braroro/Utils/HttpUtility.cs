@@ -73,9 +73,10 @@ internal static class HttpUtility
     internal static HttpClient Create(HttpMessageHandler? handler, ExchangeProxy? proxy,
         CookieContainer cookieContainer = null)
     {
-        // A supplied handler is owned and disposed by the new client. The proxy and cookies are
-        // only used when no handler is given.
-        return handler != null ? new HttpClient(handler, disposeHandler: true) : SetupSecurityProtocol(proxy?.ConvertToHTTPProxy(), cookieContainer);
+        // A supplied handler stays open when the new client is disposed: its owner builds the next
+        // client on it (a later connect, the other symbol type). The proxy and cookies are only used
+        // when no handler is given.
+        return handler != null ? new HttpClient(handler, disposeHandler: false) : SetupSecurityProtocol(proxy?.ConvertToHTTPProxy(), cookieContainer);
     }
 
     internal static HttpClient SetupSecurityProtocol(WebProxy? proxy, CookieContainer? cookieContainer = null)

@@ -1574,7 +1574,7 @@ internal abstract class HyperliquidBaseUserConnection(
     {
         var client = Handler == null
             ? HttpUtility.SetupSecurityProtocol(Exchange.Proxy?.ConvertToHTTPProxy(), null)
-            : new HttpClient(Handler, true);
+            : new HttpClient(Handler, false);
 
         return new HyperliquidRestService(client, BaseURL, Owner.Settings.Credential.PublicWallet,
             new HyperliquidSignatureService(Owner.Settings.Credential.APISecret, Exchange.Referer), Exchange.Proxy != null || handler != null);

@@ -1273,7 +1273,7 @@ internal abstract class KucoinBaseUserConnection : IExchangeUserConnectionByType
     {
         HttpClient client = Handler == null
             ? HttpUtility.SetupSecurityProtocol(Exchange.Proxy?.ConvertToHTTPProxy(), null)
-            : new HttpClient(Handler, true);
+            : new HttpClient(Handler, false);
 
         using KucoinRestService restService = new(client,
             Owner.Settings.Credential.APIKey, Owner.Settings.Credential.PassPhrase, KucoinConsts.DefaultSpotUrl, SymbolType,

@@ -219,10 +219,10 @@ internal sealed partial class MexcSpotUserConnection
         // 1. sync time
         var httpClient = _handler == null
             ? HttpUtility.SetupSecurityProtocol(Exchange.Proxy?.ConvertToHTTPProxy())
-            : new HttpClient(_handler, true);
+            : new HttpClient(_handler, false);
 
         // The client is disposed with this service, so a fresh HTTP client is built on each call;
-        // with a custom handler, passing true hands the handler over to be disposed as well.
+        // a custom handler stays open, for the connection's own REST service built on it.
         using var restService = new MexcRestService(httpClient,
             MexcConsts.ApiUrl, Encoding.ASCII.GetString(Encoding.ASCII.GetBytes(_owner.Settings.Credential.APIKey)),
             new MexcSignatureService(_owner.Settings.Credential.APISecret), Exchange.Proxy != null);
