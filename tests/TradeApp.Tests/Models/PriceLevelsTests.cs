@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Reflection;
 using Avalonia.Headless.XUnit;
 using Avalonia.Media;
@@ -120,5 +121,23 @@ public sealed class PriceLevelsTests
         {
             File.Delete(path);
         }
+    }
+
+    /// <summary>
+    /// An upload refused for holding more levels than the account's signal limit (51 of 50) leaves the
+    /// settings' limit warning: the stored count against the limit, as the account's limits summary
+    /// writes it, not a connection failure.
+    /// </summary>
+    [AvaloniaFact]
+    public void LevelsOverTheSignalLimit_AreWarnedAsTheStoredCountAgainstTheLimit()
+    {
+        var config = new BraroroLK().CloudConfig;
+        void Set(string field, object value) => typeof(BraroroCloudConfig).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(config, value);
+        // What the refused upload records (TryUploadPriceLevelSnapshotAsync) for the account that is current.
+        Set("_levelLimitScope", typeof(BraroroCloudConfig).GetMethod("CurrentNetworkScope", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(config, null)!);
+        Set("_levelUsage", 51);
+        Set("_levelLimit", 50);
+
+        Assert.Equal(string.Format(CultureInfo.InvariantCulture, ProgramCore.Localizer["SignalStoredLimitFormat"], 51, 50), config.LevelLimitError);
     }
 }

@@ -128,7 +128,7 @@ namespace TradeApp.TradingSystem.Braroro
                 // The limit error is reported only if usage and limit were recorded for the
                 // server/key scope that is current. Counts from another key are ignored.
                 return string.Equals(_levelLimitScope, CurrentNetworkScope(), StringComparison.Ordinal) && _levelUsage > _levelLimit
-                    ? Localizer["PublicWalletConnectionFailed"]
+                    ? string.Format(System.Globalization.CultureInfo.InvariantCulture, Localizer["SignalStoredLimitFormat"], _levelUsage, _levelLimit)
                     : null;
             }
         }
