@@ -62,6 +62,24 @@ public class AsterConnectorTests
     }
 
     [AvaloniaFact]
+    public async Task SpotModify_WhenTheCancelIsRefused_PlacesNoReplacement()
+    {
+        var handler = new CannedReplyHandler(HttpStatusCode.BadRequest, """{"code":-1000,"msg":"An unknown error occurred while processing the request."}""");
+        var symbol = ExchangeTestKit.AddSymbol(ExchangeType.Aster, "ASTTSTUSDT", SymbolType.Spot, 0.1m, 0.001m);
+        TradingCore.ExchangeStorage[ExchangeType.Aster].IsConnectSpot = true;
+        var settings = new AsterUserConnectionSettings(Guid.NewGuid(), "aster", 0, Colors.White, false, false,
+            new ExchangeCredential("0x00000000000000000000000000000000000000a1", Secret, string.Empty, "0x00000000000000000000000000000000000000b2"), UserConnectionType.ApiKey);
+        var spot = (AsterSpotUserConnection)new AsterUserConnection(settings, handler).GetUserConnections().Single(c => c.SymbolType == SymbolType.Spot);
+        Assert.True(await spot.ConnectAsync(null));
+
+        await spot.ModifyOrdersAsync([Open(symbol, 600_000)], [Open(symbol, 590_000)], "test", Guid.NewGuid());
+        await Task.Delay(200);
+
+        // The original still rests, so the moved order is not sent beside it.
+        Assert.Equal(HttpMethod.Delete, handler.Request?.Method);
+    }
+
+    [AvaloniaFact]
     public async Task ApiKeyConnection_SignsItsRequestsWithTheSecretsHmac()
     {
         var handler = new CannedReplyHandler(HttpStatusCode.OK, """{"orderId":1,"clientOrderId":"x"}""");

@@ -789,16 +789,20 @@ internal partial class AsterSpotUserConnection : IExchangeUserConnectionByType, 
     };
   }
 
-  public Task CancelOrderAsync(Order order, string? senderID)
+  /// <summary>
+  /// True only when the exchange confirmed the cancel; ModifyOrdersAsync places the replacement on
+  /// that alone.
+  /// </summary>
+  public Task<bool> CancelOrderAsync(Order order, string? senderID)
   {
     return CancelOrderInternalAsync(order, senderID);
 
-    async Task CancelOrderInternalAsync(Order order, string? senderID)
+    async Task<bool> CancelOrderInternalAsync(Order order, string? senderID)
     {
       if (_rest?.IsDisposed ?? true)
       {
         ProgramCore.LogManager.Logging(AppNotification.RestServiceDisposed, $"Aster.{SymbolType}.CancelOrder");
-        return;
+        return false;
       }
 
       // The new client ID repeats the original one, so the cancelled order keeps its identifier.
@@ -822,6 +826,7 @@ internal partial class AsterSpotUserConnection : IExchangeUserConnectionByType, 
         order.Ping = (uint)sw.ElapsedMilliseconds;
 
         OnOrderCancelled?.Invoke(this, new OrderCancelledEventArgs(result.OrderID.ToString(System.Globalization.CultureInfo.InvariantCulture), result.ClientOrderID));
+        return true;
       }
       catch (DefaultRestException ex)
       {
@@ -856,8 +861,12 @@ internal partial class AsterSpotUserConnection : IExchangeUserConnectionByType, 
           [order, Exchange.Type, SymbolType, Owner.Settings.Title], ex);
         OnOrderCancelledError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
       }
+
+      return false;
     }
   }
+
+  Task IExchangeUserConnectionByType.CancelOrderAsync(Order order, string senderID) => CancelOrderAsync(order, senderID);
 
   /// <summary>
   /// Cancels run in parallel, one request per order; failures surface through each order's own
@@ -930,8 +939,9 @@ internal partial class AsterSpotUserConnection : IExchangeUserConnectionByType, 
 
   /// <summary>
   /// Modification is a cancel followed by a fresh placement, 100 ms apart per pair. The placement
-  /// is not awaited, and the lists are paired by index, so originalOrders must be at least as long
-  /// as modifiedOrders.
+  /// is not awaited, and is skipped unless the cancel was confirmed: a refused or timed-out cancel
+  /// leaves the original resting, and an unknown order was already filled or cancelled. The lists
+  /// are paired by index, so originalOrders must be at least as long as modifiedOrders.
   /// </summary>
   public async Task ModifyOrdersAsync(List<Order> modifiedOrders, List<Order> originalOrders, string? senderID,
     Guid chainID)
@@ -939,8 +949,9 @@ internal partial class AsterSpotUserConnection : IExchangeUserConnectionByType, 
     // используем мягкую модификацию
     for (int i = 0; i < modifiedOrders.Count; i++)
     {
-      await CancelOrderAsync(originalOrders[i], senderID)
-        .ConfigureAwait(false);
+      if (!await CancelOrderAsync(originalOrders[i], senderID)
+        .ConfigureAwait(false))
+        continue;
 
       _ = PlaceNewOrderAsync(modifiedOrders[i], senderID)
         .ConfigureAwait(false);
