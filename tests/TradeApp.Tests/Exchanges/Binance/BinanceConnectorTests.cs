@@ -341,6 +341,35 @@ public sealed class BinanceConnectorTests
         await ExchangeTestKit.RemoveConnectionAsync(connection);
     }
 
+    /// <summary>
+    /// A spot move is one cancel-replace call: when its reply tells that the cancel failed, nothing
+    /// new was placed, so the replacement is answered as not placed and the moved copy goes back to
+    /// the price the still resting order has.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task SpotModify_ACancelReplaceWhoseCancelFailed_AnswersTheReplacementAndKeepsThePrice()
+    {
+        var handler = new CannedReplyHandler(System.Net.HttpStatusCode.OK,
+            """{"cancelResult":"FAILURE","newOrderResult":"NOT_ATTEMPTED","cancelResponse":{"code":-2011,"msg":"Unknown order sent."},"newOrderResponse":null}""");
+        var symbol = ExchangeTestKit.AddSymbol(ExchangeType.Binance, "BNBTSTUSDT", SymbolType.Spot, 0.01m, 0.001m);
+        TradingCore.ExchangeStorage[ExchangeType.Binance].IsConnectSpot = true;
+        var connection = new TradeApp.TradingSystem.Exchanges.Binance.Trading.BinanceUserConnection(new BinanceUserConnectionSettings(Guid.NewGuid(), "canned", 0, default, false, true,
+            new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey)), handler);
+        var spot = connection.GetUserConnection(SymbolType.Spot)!;
+        Assert.True(await spot.ConnectAsync(null));
+        var resting = new Order(Guid.NewGuid().ToString("N"), symbol, OrderType.Limit, OrderSide.Buy, DateTime.Now) { Price = 590_000, Quantity = 1, Status = OrderStatus.Open };
+        var moved = resting.Clone(spot, false);
+        moved.Price = 600_000;
+        var notPlaced = new List<string>();
+        spot.OnOrderPlacedError += (_, ids) => notPlaced.Add(ids.ClientId);
+
+        await spot.ModifyOrdersAsync([moved], [resting], "test", Guid.NewGuid());
+
+        await ExchangeTestKit.WaitForAsync(() => notPlaced.Count > 0, "the replacement is never answered", 3);
+        Assert.DoesNotContain(resting.ClientID, notPlaced);
+        Assert.Equal(resting.Price, moved.Price);
+    }
+
     [Fact]
     public void RateLimitError_PointsToTheBanArticleOnlyWhenTheMessageTellsOfABan()
     {

@@ -108,17 +108,14 @@ internal partial class BinanceSpotUserConnection : IExchangeUserConnectionByType
          else
          {
             // This branch runs on a null response or a failed cancel. With STOP_ON_FAILURE nothing
-            // new was placed, and the exchange error code falls back to -1 when no cancel response
-            // is present.
-            OnOrderCancelledError?.Invoke(this, new OrderIdInfo(modifiedOrder.ExchangeOrderID, modifiedOrder.ClientID));
+            // new was placed, so it goes to the catch below as a refused request: the original keeps
+            // its price and both waited messages are answered. The exchange error code falls back to
+            // -1 when no cancel response is present.
             var msg = response?.CancelResponse?.Message ?? string.Empty;
-            new DefaultRestException(msg)
+            throw new DefaultRestException(msg)
             {
                ApiException = new BinanceAPIException(msg, (int) (response?.CancelResponse?.Code ?? -1))
-            }.ProcessException(
-               ExchangeType, SymbolType.Spot, this, senderID, modifiedOrder.Symbol, modifiedOrder, query,
-               out var correctRequestDateTime
-            );
+            };
          }
       }
       catch (DefaultRestException ex)
