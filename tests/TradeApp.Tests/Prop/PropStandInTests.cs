@@ -121,6 +121,33 @@ public sealed class PropStandInTests
     }
 
     /// <summary>
+    /// A move is a cancel and a new order: an order the server no longer holds open (taken off
+    /// before the move reached it) has its cancel refused, and no new order is placed beside it.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task Modify_WhoseCancelTheServerRefuses_PlacesNoNewOrder()
+    {
+        await using var session = await ConnectAsync();
+        var account = (PropBraroroExchangeAccount)session.Connection.Account;
+        var symbol = session.Symbol;
+        var orders = session.Connection.GetUserConnection(SymbolType.Unified);
+        var limit = new Order(Guid.NewGuid().ToString(), symbol, OrderType.Limit, OrderSide.Buy, DateTime.UtcNow) { Price = symbol.GetLongPrice(1m), Quantity = 2 };
+        await orders.PlaceNewOrderAsync(limit, "test");
+        await ExchangeTestKit.WaitForAsync(() => account.GetOrders().Any(o => o.ClientID == limit.ClientID && o.Status == OrderStatus.Open), "the limit order does not rest");
+        var resting = account.GetOrders().Single(o => o.ClientID == limit.ClientID);
+        var moved = resting.Clone(orders, false);
+        moved.Price = symbol.GetLongPrice(2m);
+        await orders.CancelOrderAsync(resting, "test");
+        var placed = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        orders.OnOrderPlaced += (_, e) => { if (e.ClientOrderID == moved.ClientID) placed.TrySetResult(true); };
+        orders.OnOrderPlacedError += (_, ids) => { if (ids.ClientId == moved.ClientID) placed.TrySetResult(false); };
+
+        await orders.ModifyOrdersAsync([moved], [resting], "test", Guid.NewGuid());
+
+        Assert.False(await placed.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+    }
+
+    /// <summary>
     /// A position's profit (the Positions table's, the DOM's, the chart's) is the trading server's: its
     /// price steps times the step's value, so a Sberbank lot (10 shares) gains ten times its price move.
     /// </summary>

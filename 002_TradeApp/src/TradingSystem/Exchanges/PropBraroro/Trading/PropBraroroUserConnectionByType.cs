@@ -1324,11 +1324,15 @@ internal sealed class PropBraroroUserConnectionByType : IExchangeUserConnectionB
 
     public bool IsSupportOrder(Order order) => true;
 
-    public async Task CancelOrderAsync(Order order, string senderID)
+    /// <summary>
+    /// True only when the server confirmed the cancel; ModifyOrdersAsync places the replacement on
+    /// that alone.
+    /// </summary>
+    public async Task<bool> CancelOrderAsync(Order order, string senderID)
     {
         if (_webSocket == null || _webSocket.IsConnected != true) {
             ProgramCore.LogManager.Logging(AppNotification.RestServiceDisposed, $"PropBraroro.{SymbolType}.CancelOrder");
-            return;
+            return false;
         }
 
         var symbol = (PropBraroroSymbol)order.Symbol;
@@ -1354,6 +1358,7 @@ internal sealed class PropBraroroUserConnectionByType : IExchangeUserConnectionB
             }
             else {
                 OnOrderCancelled?.Invoke(this, new OrderCancelledEventArgs(result.OrderId, result.TransId));
+                return true;
             }
         }
         catch (DefaultRestException rex) {
@@ -1369,7 +1374,11 @@ internal sealed class PropBraroroUserConnectionByType : IExchangeUserConnectionB
         finally {
             order.Ping = (uint)stopwatch.ElapsedMilliseconds;
         }
+
+        return false;
     }
+
+    Task IExchangeUserConnectionByType.CancelOrderAsync(Order order, string senderID) => CancelOrderAsync(order, senderID);
 
     public async Task CancelOrdersAsync(List<Order> orders, string senderID)
     {
@@ -1408,7 +1417,12 @@ internal sealed class PropBraroroUserConnectionByType : IExchangeUserConnectionB
                 new BusMessage(this, new OutputCancelOrder() { CancelOrder = orderOrigin }, chainID));
             Owner.AddWaitedMessage(order.ClientID, new BusMessage(this, new OutputPlaceOrder(order), chainID));
 
-            await CancelOrderAsync(orderOrigin, senderID).ConfigureAwait(false);
+            // A cancel the server did not confirm leaves the original live, so no replacement is
+            // placed beside it and the replacement's waited message is answered as not placed.
+            if (!await CancelOrderAsync(orderOrigin, senderID).ConfigureAwait(false)) {
+                OnOrderPlacedError?.Invoke(this, new OrderIdInfo(order.ExchangeOrderID, order.ClientID));
+                continue;
+            }
             // The placement is not awaited. The fixed delay below is the only spacing between this
             // placement and the next pair.
             _ = PlaceNewOrderAsync(order, senderID);
