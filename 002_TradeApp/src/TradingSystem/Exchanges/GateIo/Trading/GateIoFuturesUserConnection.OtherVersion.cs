@@ -714,8 +714,8 @@ internal sealed partial class GateIoFuturesUserConnection
 {
   ["contract"] = symbol.Name,
   ["last_id"] = lastTradeId,
-  ["from"] = DateTimeOffset.UtcNow.AddDays(-16).ToUnixTimeSeconds().ToString(),
-  ["to"] = DateTimeOffset.UtcNow.AddDays(-14).ToUnixTimeSeconds().ToString(),
+  ["from"] = DateTimeOffset.UtcNow.AddDays(-2).ToUnixTimeSeconds().ToString(),
+  ["to"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString(),
 });
 
   private async Task<bool> CloseAllPositionsAsync(CancellationTokenSource? cancellationTokenSource = null)
