@@ -3,6 +3,7 @@ using Braroro.Enums;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Enums;
 using TradeApp.Models.TradingSystem.Exchanges.GateIo;
+using TradeApp.TradingSystem.Interfaces;
 using TradeApp.Tests.Exchanges.Binance;
 
 namespace TradeApp.Tests.Exchanges.GateIo;
@@ -28,6 +29,25 @@ public sealed class GateIoStandInTests
         Assert.True(await connection.GetUserConnection(SymbolType.Spot)!.CancelAllOrdersAsync(spot, "test"));
         await ExchangeTestKit.WaitForAsync(() => Own() is null or { Status: OrderStatus.Cancelled }, "spot order left open");
         await ExchangeTestKit.BookMovesAndOrdersTradeAsync(exchange, connection, connection.GetUserConnection(SymbolType.Future)!, symbol);
+    }
+
+    /// <summary>
+    /// A connection whose pings have failed shows Reconnecting; once they answer again it reloads the account and shows
+    /// Connected again, on futures as on spot.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task RottenConnection_IsConnectedAgain_OnceItsPingsAnswer()
+    {
+        var (_, connection) = await ExchangeTestKit.ConnectStandInAsync(ExchangeType.GateIo, (name, credential) => new GateIoUserConnectionSettings(Guid.NewGuid(), name, 0, default, false, true, credential),
+            new ExchangeCredential(StandInExchange.ApiKey, "wrong-secret"), new ExchangeCredential(StandInExchange.ApiKey, StandInExchange.SecretKey));
+        foreach (var type in new[] { SymbolType.Spot, SymbolType.Future })
+        {
+            var account = connection.GetUserConnection(type)!;
+            ((IRestProvider)account).IsRotten = true;
+            Assert.Equal(ConnectionStatus.Reconnecting, account.Status);
+            ((IRestProvider)account).IsRotten = false;
+            await ExchangeTestKit.WaitForAsync(() => account.Status == ConnectionStatus.Connected, $"{type} left {account.Status}");
+        }
     }
 
     /// <summary>The DOM's stop on a position (a futures price order that closes it), told on futures.autoorders.</summary>

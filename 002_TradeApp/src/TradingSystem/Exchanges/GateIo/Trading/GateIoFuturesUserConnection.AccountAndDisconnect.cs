@@ -131,6 +131,9 @@ internal sealed partial class GateIoFuturesUserConnection :
         _accountCantTradeReported = false;
         ProgramCore.LogManager.CriticalErrorResolved(AppNotification
             .UserConnectionByTypeAccountCantTrade);
+        // Cleared once the account is in, so the next Connected is published instead of starting
+        // another reload.
+        _wasConnected = false;
         return true;
     }
 

@@ -319,7 +319,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
                 {
                     // A reconnect returns before the bus message, the field update and the event.
                     // _status therefore stays unchanged here and no status change is reported on
-                    // this path.
+                    // this path; the reload reports Connected once the account is in again.
                     ResyncAfterReconnectAsync().ConfigureAwait(false);
                     return;
                 }
@@ -676,17 +676,22 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
     /// <summary>
     /// A return to Connected after an earlier connection reloads the account, so fills and
     /// cancels missed while the sockets were down are picked up. While a load is running, the
-    /// load is asked to start over instead of a second one being started.
+    /// load is asked to start over instead of a second one being started. A reload that succeeds
+    /// makes the connection Connected again, as its first connect does.
     /// </summary>
-    private Task<bool> ResyncAfterReconnectAsync()
+    private async Task<bool> ResyncAfterReconnectAsync()
     {
         if (_isLoadingAccount)
         {
             _reloadRequested = true;
-            return Task.FromResult(true);
+            return true;
         }
 
-        return RefreshAccount(null);
+        if (!await RefreshAccount(null).ConfigureAwait(false))
+            return false;
+
+        OnConnected();
+        return true;
     }
 
     #region Trading
