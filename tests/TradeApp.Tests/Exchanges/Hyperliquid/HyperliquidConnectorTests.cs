@@ -70,6 +70,25 @@ public class HyperliquidConnectorTests
         }
     }
 
+    [AvaloniaFact]
+    public void MarketOrder_IsSentAsALimitPricedAHundredTicksThroughTheBook()
+    {
+        var symbol = ExchangeTestKit.AddSymbol(ExchangeType.Hyperliquid, "HLMARKET", SymbolType.Future, 0.5m, 0.0001m);
+        // The futures provider gives it its book, as it does to the symbols it loads.
+        symbol.Initialize(TradingCore.ExchangeStorage[ExchangeType.Hyperliquid].MarketDataProvider[SymbolType.Future]);
+        symbol.OrderBook.ForceUpdate(new HyperliquidOrderBookUpdate
+        {
+            IsSnapshot = true, LastUpdateId = 1, Asks = [new(symbol.GetLongPrice(64000.5m), 1)], Bids = [new(symbol.GetLongPrice(64000m), 1)],
+        });
+
+        var buy = HyperliquidBaseUserConnection.GenerateOrderQuery(new Order("0x1", symbol, OrderType.Market, OrderSide.Buy, DateTime.UtcNow) { Quantity = 0.02m });
+        var sell = HyperliquidBaseUserConnection.GenerateOrderQuery(new Order("0x2", symbol, OrderType.Market, OrderSide.Sell, DateTime.UtcNow) { Quantity = 0.02m });
+
+        // Tick 0.5: a buy at the best ask plus 50, a sell at the best bid minus 50, both of the limit type.
+        Assert.Equal(("64050.5", "63950"), (buy["p"], sell["p"]));
+        Assert.True(((Dictionary<string, object>)buy["t"]).ContainsKey("limit"));
+    }
+
     [Theory]
     [InlineData("Order must have minimum value of $10.", AppNotification.ExchangeMinLotFilter)]
     [InlineData("Cross position does not have sufficient margin available to decrease leverage. asset=0", AppNotification.ExchangeLeverageBelowAllowance)]

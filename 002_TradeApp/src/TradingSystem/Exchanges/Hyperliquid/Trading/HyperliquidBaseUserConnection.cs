@@ -1818,11 +1818,13 @@ internal abstract class HyperliquidBaseUserConnection(
         object? type = null;
         var price = string.Empty;
 
-        // Only limit types build an order type object and a price. For other types "t" stays null
-        // and "p" stays empty.
+        // Only limit and market types build an order type object (a market order is sent as a
+        // limit priced through the book) and a price. For other types "t" stays null and "p"
+        // stays empty.
         switch (order.Type)
         {
             case OrderType.Limit:
+            case OrderType.Market:
             case OrderType.TriggerLimit:
                 type = new Dictionary<string, object>(StringComparer.Ordinal)
                 {
