@@ -1,8 +1,11 @@
 using Avalonia.Headless.XUnit;
 using Braroro.Enums;
+using Braroro.Utils;
 using TradeApp.Core;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
+using TradeApp.Models.TradingSystem.Exchanges.Hyperliquid;
+using TradeApp.Models.TradingSystem.Exchanges.Hyperliquid.REST;
 using TradeApp.Models.TradingSystem.Exchanges.Hyperliquid.Mappers;
 using TradeApp.Models.TradingSystem.Exchanges.Hyperliquid.Socket;
 using TradeApp.Models.TradingSystem.Exchanges.Hyperliquid.Socket.Futures;
@@ -67,6 +70,25 @@ public class HyperliquidConnectorTests
         }
     }
 
+    [AvaloniaFact]
+    public void MarketOrder_IsSentAsALimitPricedAHundredTicksThroughTheBook()
+    {
+        var symbol = ExchangeTestKit.AddSymbol(ExchangeType.Hyperliquid, "HLMARKET", SymbolType.Future, 0.5m, 0.0001m);
+        // The futures provider gives it its book, as it does to the symbols it loads.
+        symbol.Initialize(TradingCore.ExchangeStorage[ExchangeType.Hyperliquid].MarketDataProvider[SymbolType.Future]);
+        symbol.OrderBook.ForceUpdate(new HyperliquidOrderBookUpdate
+        {
+            IsSnapshot = true, LastUpdateId = 1, Asks = [new(symbol.GetLongPrice(64000.5m), 1)], Bids = [new(symbol.GetLongPrice(64000m), 1)],
+        });
+
+        var buy = HyperliquidBaseUserConnection.GenerateOrderQuery(new Order("0x1", symbol, OrderType.Market, OrderSide.Buy, DateTime.UtcNow) { Quantity = 0.02m });
+        var sell = HyperliquidBaseUserConnection.GenerateOrderQuery(new Order("0x2", symbol, OrderType.Market, OrderSide.Sell, DateTime.UtcNow) { Quantity = 0.02m });
+
+        // Tick 0.5: a buy at the best ask plus 50, a sell at the best bid minus 50, both of the limit type.
+        Assert.Equal(("64050.5", "63950"), (buy["p"], sell["p"]));
+        Assert.True(((Dictionary<string, object>)buy["t"]).ContainsKey("limit"));
+    }
+
     [Theory]
     [InlineData("Order must have minimum value of $10.", AppNotification.ExchangeMinLotFilter)]
     [InlineData("Cross position does not have sufficient margin available to decrease leverage. asset=0", AppNotification.ExchangeLeverageBelowAllowance)]
@@ -75,5 +97,15 @@ public class HyperliquidConnectorTests
     public void RefusalTexts_MapByTheirMostSpecificPrefix(string message, AppNotification expected)
     {
         Assert.Equal(expected, new HyperliquidExceptionConverter().Convert(SymbolType.Future, new DefaultApiException(message, 0)).AppNotification);
+    }
+
+    [Fact]
+    public void TwoHourCandles_AreAskedForAsTwoHours_AndReadBackAsTwoHours()
+    {
+        var candle = ExchangeTestKit.Read<HyperliquidKline>(
+            """{"t":1700000000000,"T":1700007199999,"s":"BTC","i":"2h","o":"64000","c":"64100","h":"64200","l":"63900","v":"1.5","n":3}""");
+
+        Assert.Equal("2h", HyperliquidEnumConverter.ConvertToKlineIntervalType(KlineIntervalType.TwoHours).GetEnumMemberValue());
+        Assert.Equal(KlineIntervalType.TwoHours, candle.ToKline().IntervalType);
     }
 }
