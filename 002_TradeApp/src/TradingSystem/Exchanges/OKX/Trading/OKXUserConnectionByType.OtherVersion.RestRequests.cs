@@ -93,6 +93,7 @@ internal partial class OKXUserConnectionByType
 
         var requests = new List<OKXOrderUpdateRequest>();
         var singleRequests = new List<(Order order, OKXOrderUpdateRequest request)>();
+        var batchOrders = new List<(Order original, Order modified)>();
 
         for (var i = 0; i < modifiedOrders.Count; i++)
         {
@@ -119,7 +120,10 @@ internal partial class OKXUserConnectionByType
                 singleRequests.Add((modifiedOrder, request));
             }
             else
+            {
                 requests.Add(request);
+                batchOrders.Add((originalOrder, modifiedOrder));
+            }
         }
 
         // One deadline is computed for all single requests, so later sends in the loop get less of
@@ -174,8 +178,7 @@ internal partial class OKXUserConnectionByType
             singleOrderRequest.order.TimeBook = DateTime.UtcNow;
             singleOrderRequest.order.Status = OrderStatus.Open;
 
-            // A successfully amended single order is added to originalOrders, which shifts the
-            // index pairing used by the batch loop below.
+            // A successfully amended single order is added to originalOrders.
             if (!originalOrders.Contains(singleOrderRequest.order))
                 originalOrders.Add(singleOrderRequest.order);
         }
@@ -191,12 +194,12 @@ internal partial class OKXUserConnectionByType
             {
                 var singleResponse = response[i];
 
-                // Batch responses are matched to orders by index, assuming the exchange answers in
-                // request order.
-                if (modifiedOrders.Count <= i)
+                // Batch responses are matched to the batched orders by index, assuming the exchange
+                // answers in request order.
+                if (batchOrders.Count <= i)
                     break;
 
-                var order = originalOrders[i];
+                var order = batchOrders[i].original;
 
                 if (!result.Contains(order))
                     result.Add(order);
@@ -205,7 +208,7 @@ internal partial class OKXUserConnectionByType
 
                 if (!string.IsNullOrEmpty(message))
                 {
-                    var modifiedOrder = modifiedOrders[i];
+                    var modifiedOrder = batchOrders[i].modified;
 
                     if (originalOrders.Contains(order))
                         originalOrders.Remove(order);
