@@ -124,6 +124,31 @@ public sealed class PriceLevelsTests
     }
 
     /// <summary>
+    /// A level kept local after a quota refusal (KeepLocalLevelAfterQuotaAsync) leaves another
+    /// device's push owner entry for that level in place.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task ALevelKeptLocalAfterAQuota_KeepsAnotherDevicesPushOwner()
+    {
+        await HeadlessSetup.SignInAsync();
+        var config = new BraroroLK().CloudConfig;
+        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".json");
+        var journal = new PriceLevelSyncJournal(path);
+        var entry = journal.Record(new BraroroPriceLevelConfig(Level(PriceLevelType.Signal)), false);
+        var owners = (Dictionary<Guid, string>)typeof(BraroroCloudConfig).GetField("_locallyCreatedLevels", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(config)!;
+        owners[entry.Level.Id] = "other device";
+        try
+        {
+            Assert.True(await config.KeepLocalLevelAfterQuotaAsync(journal, entry, 1));
+            Assert.Equal("other device", owners[entry.Level.Id]);
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+
+    /// <summary>
     /// An upload refused for holding more levels than the account's signal limit (51 of 50) leaves the
     /// settings' limit warning: the stored count against the limit, as the account's limits summary
     /// writes it, not a connection failure.

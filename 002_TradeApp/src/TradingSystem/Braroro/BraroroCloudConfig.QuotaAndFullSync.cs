@@ -33,9 +33,10 @@ internal sealed partial class BraroroCloudConfig
 			// await cancels the local fallback; the push owner entry is removed only when it still
 			// belongs to this device.
 			if (string.Equals(deviceId, this.CurrentNetworkScope(), StringComparison.Ordinal)
-				&& this._locallyCreatedLevels.Remove(entry.Level.Id, out var owner)
+				&& this._locallyCreatedLevels.TryGetValue(entry.Level.Id, out var owner)
 				&& string.Equals(owner, deviceId, StringComparison.Ordinal))
 			{
+				this._locallyCreatedLevels.Remove(entry.Level.Id);
 				// The limit notice is shown only on a non-primary device.
 				showLimit = !string.Equals(this._newLevelsDecisionScope, deviceId, StringComparison.Ordinal);
 				PriceLevelsStorage.DefaultHasPush = false;
