@@ -4,7 +4,9 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Media;
+using Avalonia.Platform.Storage;
 using Avalonia.Styling;
+using Avalonia.Threading;
 using TradeApp.Controls.Docking;
 using TradeApp.Core;
 using TradeApp.Core.Configuration;
@@ -91,6 +93,59 @@ public sealed class ThemesTests
         viewModel.primary = Colors.Orange;
         Assert.Equal(Colors.Orange, ThemesManager.GetResources(ThemeType.Obsidian)!.TryGetResourceOrNull("primary", ThemeVariants.Obsidian));
         viewModel.primary = primary;
+    }
+
+    /// <summary>A theme file chosen in the theme window's import sets its colours on the UI thread,
+    /// where the views that draw with them are told of the change.</summary>
+    [AvaloniaFact]
+    public async Task The_theme_window_imports_a_files_colours_on_the_ui_thread()
+    {
+        await HeadlessSetup.SignInAsync();
+        var file = Path.GetTempFileName();
+        File.WriteAllText(file, "primary=#ffffa500");
+        var window = ProgramCore.DockingManager.CreateStartWindow()!;
+        var host = (Window)window.Host!;
+        host.Activate();
+        // The window's file picker gives the file.
+        typeof(TopLevel).GetField("_storageProvider", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(host, Picker.Create<IStorageProvider>(file));
+        var viewModel = new ThemeWindowViewModel();
+        var primary = viewModel.primary;
+        var offThread = false;
+        EventHandler<ResourcesChangedEventArgs> changed = (_, _) => offThread |= !Dispatcher.UIThread.CheckAccess();
+        Application.Current!.ResourcesChanged += changed;
+        try
+        {
+            viewModel.ImportColorsAsync();
+            await HeadlessSetup.UntilAsync(() => viewModel.primary == Colors.Orange ? file : null);
+            Assert.False(offThread);
+        }
+        finally
+        {
+            Application.Current.ResourcesChanged -= changed;
+            viewModel.primary = primary;
+            ProgramCore.DockingManager.GetFactory().RemoveWindow(window);
+            File.Delete(file);
+        }
+    }
+
+    /// <summary>A file picker that picks the one file it holds (the proxy plays both the picker and the file).</summary>
+    public class Picker : DispatchProxy
+    {
+        private string file = "";
+
+        internal static T Create<T>(string file)
+        {
+            var proxy = Create<T, Picker>();
+            ((Picker)(object)proxy!).file = file;
+            return proxy;
+        }
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args) => method!.Name switch
+        {
+            "OpenFilePickerAsync" => Task.FromResult<IReadOnlyList<IStorageFile>>([Create<IStorageFile>(file)]),
+            "get_Path" => new Uri(file),
+            _ => null,
+        };
     }
 }
 

@@ -63,9 +63,9 @@ internal sealed class ThemeWindowViewModel
         // With no active window there is nothing to host the picker, so the import does nothing.
         if (ProgramCore.DockingManager.ActiveWindow is { } mainWindow)
         {
-            // ConfigureAwait(false) lets the code after this await resume off the UI thread, and
-            // the theme resources are then set from there.
-            var result = await mainWindow.MainWindow.StorageProvider.OpenFilePickerAsync(settings).ConfigureAwait(false);
+            // ConfigureAwait(true) keeps the code after this await on the UI thread, where the
+            // theme resources are then set.
+            var result = await mainWindow.MainWindow.StorageProvider.OpenFilePickerAsync(settings).ConfigureAwait(true);
 
             if (result is not null)
             {
@@ -75,7 +75,7 @@ internal sealed class ThemeWindowViewModel
                 {
                     // The whole file is read before anything is applied. Lines are then applied
                     // one by one, so the keys that parsed before a bad line still take effect.
-                    var lines = await File.ReadAllLinesAsync(result[0].Path.LocalPath).ConfigureAwait(false);
+                    var lines = await File.ReadAllLinesAsync(result[0].Path.LocalPath).ConfigureAwait(true);
 
                     foreach (var line in lines)
                     {
