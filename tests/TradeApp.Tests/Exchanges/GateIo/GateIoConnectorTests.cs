@@ -1,4 +1,5 @@
 using System.Net;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using Avalonia.Headless.XUnit;
@@ -9,6 +10,8 @@ using TradeApp.Models.TradingSystem.Exchanges.GateIo;
 using TradeApp.Models.TradingSystem.Exchanges.GateIo.REST;
 using TradeApp.TradingSystem;
 using TradeApp.TradingSystem.Exchanges.GateIo;
+using TradeApp.TradingSystem.Exchanges.GateIo.Trading;
+using TradeApp.TradingSystem.Trading;
 
 using TradeApp.Models.TradingSystem.Exchanges.GateIo.Mappers;
 using TradeApp.Models.TradingSystem.Exchanges.GateIo.REST.Futures;
@@ -96,6 +99,36 @@ public class GateIoConnectorTests
         // A sale of 2 contracts once the price rises to 61,000 (a long's take-profit), and a close of the position there (a short's stop).
         Assert.Equal(OrderSide.Sell, PriceOrder(-2, 1).ToOrder(exchange).Side);
         Assert.Equal(OrderSide.Buy, PriceOrder(0, 1).ToOrder(exchange).Side);
+    }
+
+    /// <summary>A position's stop told on futures.autoorders in its initial version (text "0") takes the client ID of the strategic stop with its order ID.</summary>
+    [AvaloniaFact]
+    public async Task FuturesAutoOrder_WithZeroText_TakesTheClientIdOfItsStrategicStop()
+    {
+        var symbol = ExchangeTestKit.AddSymbol(ExchangeType.GateIo, "GTSL_USDT", SymbolType.Future, 0.1m, 0.0001m);
+        symbol.ContractValue = 0.0001m;
+        var connection = TradingCore.ExchangeStorage[ExchangeType.GateIo].AddUserConnection(new GateIoUserConnectionSettings(Guid.NewGuid(), "auto-orders", 0, default, false, true,
+            new ExchangeCredential("gate-key", Secret)));
+        var handler = (StrategicOrderHandler)TradingCore.TradingSystem.StrategicOrderHandler;
+        var stop = new Order("t-sl-1", symbol, OrderType.StopLoss, OrderSide.Sell, DateTime.UtcNow) { ExchangeConnectionID = connection.ID, ExchangeOrderID = "4242", StopPrice = symbol.GetLongPrice(60_000m) };
+        handler.AddStrategicOrder(stop);
+        try
+        {
+            var initial = new GateIoFuturesTriggerOrder<GateIoFuturesTriggerOrderInitialSocket>
+            {
+                Id = 4242, Order = new GateIoFuturesTriggerOrderInitialSocket { Contract = "GTSL_USDT", Price = 0, Text = "0" },
+                Trigger = new GateIoFuturesTriggerOrderTrigger { Price = 60_000m, Rule = 2 },
+            };
+            typeof(GateIoFuturesUserConnection).GetMethod("ProcessAutoOrders", BindingFlags.NonPublic | BindingFlags.Instance)!
+                .Invoke(connection.GetUserConnection(SymbolType.Future), [new[] { initial }]);
+
+            Assert.Equal("t-sl-1", connection.Account.GetOrder("4242")?.ClientID);
+        }
+        finally
+        {
+            handler.RemoveStrategicOrder(stop);
+            await ExchangeTestKit.RemoveConnectionAsync(connection);
+        }
     }
 
     [Fact]

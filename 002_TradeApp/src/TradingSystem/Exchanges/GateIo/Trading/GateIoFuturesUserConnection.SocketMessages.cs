@@ -182,7 +182,7 @@ internal sealed partial class GateIoFuturesUserConnection : IExchangeUserConnect
 				//As a solution to such behavior, we set the client ID to the client ID the strategic order.
 				if (mappedOrder.Type is OrderType.StopLoss)
 				{
-					var strategicOrder = TradingCore.TradingSystem.StrategicOrderHandler.GetStrategicOrders(Owner, mappedOrder.Symbol).Find(p => p.ClientID == mappedOrder.ClientID);
+					var strategicOrder = TradingCore.TradingSystem.StrategicOrderHandler.GetStrategicOrders(Owner, mappedOrder.Symbol).Find(p => p.ExchangeOrderID == mappedOrder.ExchangeOrderID);
 					if (strategicOrder is not null)
 					{
 						mappedOrder.ClientID = strategicOrder.ClientID;
