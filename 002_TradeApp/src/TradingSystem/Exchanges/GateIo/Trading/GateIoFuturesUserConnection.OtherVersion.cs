@@ -403,7 +403,7 @@ internal sealed partial class GateIoFuturesUserConnection
   {
     var trades = await GetUserTradesAsync(symbol);
 
-    foreach (var trade in trades)
+    foreach (var trade in trades ?? [])
       await ProcessUserTradeAsync(trade);
   }
 
