@@ -1,6 +1,9 @@
+using Avalonia.Headless.XUnit;
 using Braroro.Enums;
 using TradeApp.Models.Configuration.App.Enums;
 using TradeApp.Models.TradingSystem;
+using TradeApp.Tests.Exchanges;
+using TradeApp.TradingSystem;
 
 namespace TradeApp.Tests.Models;
 
@@ -44,5 +47,20 @@ public sealed class AveragePricesTests
 
         Assert.Equal(110, position.GetAveragePrice(CalculateAveragePriceType.Dynamic));
         Assert.Equal(100, position.GetAveragePrice(CalculateAveragePriceType.AverageFixed));
+    }
+
+    [AvaloniaFact]
+    public void ARestoredShortPositionIsAveragedWithItsNextTrade()
+    {
+        // A trade values the position on the symbol's book, which its exchange makes.
+        ExchangeTestKit.EnsureExchanges();
+        var btc = new Symbol("BTCUSDT", ExchangeType.Binance, SymbolType.Future) { TickSize = 1m, StepSize = 1m };
+        btc.Initialize(TradingCore.ExchangeStorage[ExchangeType.Binance].MarketDataProvider[SymbolType.Future]);
+        // Read as 5 short at 100 with no trades, then sold 5 more at 120.
+        var position = new Position(btc) { Quantity = -5, EntryPrice = 100 };
+        position.AddTrade(new Trade(btc, 120, 5, DateTime.UtcNow, OrderSide.Sell));
+
+        Assert.Equal((-10L, 2), (position.Quantity, position.Trades.Count));
+        Assert.Equal(110, position.GetAveragePrice(CalculateAveragePriceType.AverageFixed));
     }
 }

@@ -320,7 +320,7 @@ internal sealed class Position : IMappable<Position>
 		using var trades_scope = trades_lock.EnterScope();
 
 		// If the position is empty and we trying to open it then add trade instead of 0-position
-		if (Trades.Count == 0 && Quantity >= Symbol.StepSize && EntryPrice >= Symbol.MinPrice)
+		if (Trades.Count == 0 && Math.Abs(Quantity) >= Symbol.StepSize && EntryPrice >= Symbol.MinPrice)
 		{
 			var zeroTrade = new Trade(Symbol, EntryPrice, Math.Abs(this.Quantity),
 				DateTime.Now, this.Quantity > 0 ? Braroro.Enums.OrderSide.Buy : Braroro.Enums.OrderSide.Sell);
