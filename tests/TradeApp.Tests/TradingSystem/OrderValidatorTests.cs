@@ -74,4 +74,19 @@ public class OrderValidatorTests : IAsyncLifetime
         unbounded.MaxPrice = 0;
         Assert.Equal(549L, OrderValidator.GetOffsetPrice(unbounded, OrderSide.Buy, 500));
     }
+
+    /// <summary>
+    /// A stop-limit's price inside the band around its stop price stays as it is, also on a symbol
+    /// with no maximum price.
+    /// </summary>
+    [AvaloniaFact]
+    public void Validate_AStopLimitInsideTheBand_KeepsItsPriceWithNoMaximumPrice()
+    {
+        var unbounded = Symbol();
+        (unbounded.MaxPrice, unbounded.MultiplierDown, unbounded.MultiplierUp) = (0, 0.9m, 1.1m);
+        var order = new Order("e", unbounded, OrderType.StopLimit, OrderSide.Buy, DateTime.Now) { StopPrice = 500, Price = 520, Quantity = 1 };
+
+        Assert.True(new OrderValidator().Validate(order).IsValid);
+        Assert.Equal(520L, order.Price);
+    }
 }

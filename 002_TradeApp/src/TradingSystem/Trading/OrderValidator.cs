@@ -225,9 +225,9 @@ internal sealed class OrderValidator
                 var adjustedPrice = price is 0 && order.Side is OrderSide.Buy ? long.MaxValue : price;
                 // The band is derived from the stop price, not the current price. For example,
                 // stop 1000 with multipliers 0.9 and 1.1 gives a range of 901..1099, capped by the
-                // symbol's limits.
+                // symbol's limits (a zero MaxPrice sets no upper limit).
                 var minPrice = System.Math.Max(order.Symbol.MinPrice, (long)((symbol.MultiplierDown * order.StopPrice) ?? 0)) + 1;
-                var maxPrice = System.Math.Min(order.Symbol.MaxPrice, (long)((symbol.MultiplierUp * order.StopPrice) ?? 0)) - 1;
+                var maxPrice = (order.Symbol.MaxPrice is 0 ? (long)((symbol.MultiplierUp * order.StopPrice) ?? 0) : System.Math.Min(order.Symbol.MaxPrice, (long)((symbol.MultiplierUp * order.StopPrice) ?? 0))) - 1;
 
                 // The upper clamp runs first, so if the band is empty the lower bound wins.
                 adjustedPrice = System.Math.Min(adjustedPrice, maxPrice);
