@@ -1,5 +1,7 @@
+using System.Reflection;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using TradeApp.ViewModels.Docking.Documents;
 using TradeApp.Windows.Chart;
 using Xilium.CefGlue.Avalonia;
@@ -48,5 +50,13 @@ public sealed class BrowserChartTests
         Assert.Contains("chartBus", chart.ChartBrowser.JavascriptObjects.Keys);
         window.Close();
         chart.Dispose();
+    }
+
+    /// <summary>The page sends a key by its code name ("Escape" for Escape), which the bus turns into the hotkey's key.</summary>
+    [Fact]
+    public void KeyFromThePage_Escape_IsTheEscapeKey()
+    {
+        var convert = typeof(ChartBrowserBus).GetMethod("ConvertKeyByName", BindingFlags.NonPublic | BindingFlags.Static)!;
+        Assert.Equal(Key.Escape, convert.Invoke(null, ["Escape"]));
     }
 }

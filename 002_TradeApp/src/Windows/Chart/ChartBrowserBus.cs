@@ -55,7 +55,7 @@ namespace TradeApp.Windows.Chart
 
         private static readonly Dictionary<string, Key> KeyNameLookup = new(StringComparer.Ordinal)
         {
-            { "ECKSPACE", Key.Escape },
+            { "ESCAPE", Key.Escape },
             { "F1", Key.F1 },
             { "F2", Key.F2 },
             { "F3", Key.F3 },
