@@ -2,6 +2,10 @@ using System.Reflection;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Braroro.Enums;
+using TradeApp.TradingSystem;
+using TradeApp.Tests.Exchanges;
+using TradeApp.Tests.Exchanges.Binance;
 using TradeApp.ViewModels.Docking.Documents;
 using TradeApp.Windows.Chart;
 using Xilium.CefGlue.Avalonia;
@@ -58,5 +62,38 @@ public sealed class BrowserChartTests
     {
         var convert = typeof(ChartBrowserBus).GetMethod("ConvertKeyByName", BindingFlags.NonPublic | BindingFlags.Static)!;
         Assert.Equal(Key.Escape, convert.Invoke(null, ["Escape"]));
+    }
+
+    /// <summary>
+    /// The chart follows its symbol's socket states with one handler on the market data; a disconnect and
+    /// reconnect of the market data leaves it one handler, not one more per reconnect.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task Chart_MarketDataReconnected_KeepsOneSocketStatusHandler()
+    {
+        await HeadlessSetup.SignInAsync();
+        await StandInExchange.StartAsync();
+        var exchange = TradingCore.ExchangeStorage[ExchangeType.Binance];
+        Assert.True(await exchange.ConnectMarketDataAsync(null!, new CancellationTokenSource(TimeSpan.FromSeconds(15))));
+        var symbol = exchange.SymbolStorage.GetSymbols(SymbolType.Future).Single(s => s.Name == "BTCUSDT");
+        var chart = new ChartViewModel { Symbol = symbol };
+        var handlers = () => ((Delegate?)symbol.Owner.GetType().GetField("OnSocketStatusChanged", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .GetValue(symbol.Owner))?.GetInvocationList().Count(d => d.Target == chart);
+        // Set once the chart has taken (or, disconnected, dropped) its trade subscription and status handler.
+        var subscribed = () => typeof(ChartViewModel).GetField("_bufferSymbol", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(chart);
+        try
+        {
+            Assert.Equal(1, handlers());
+            await exchange.DisconnectMarketDataAsync();
+            await ExchangeTestKit.WaitForAsync(() => subscribed() is null, "the chart never saw the disconnect");
+            Assert.True(await exchange.ConnectMarketDataAsync(null!, new CancellationTokenSource(TimeSpan.FromSeconds(15))));
+            await ExchangeTestKit.WaitForAsync(() => subscribed() is not null, "the chart never saw the reconnect");
+            Assert.Equal(1, handlers());
+        }
+        finally
+        {
+            chart.Dispose();
+            await exchange.DisconnectMarketDataAsync();
+        }
     }
 }

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Globalization;
+using System.Reflection;
 using System.Text.Json;
 using Avalonia;
 using Avalonia.Controls;
@@ -114,6 +115,25 @@ public sealed class ChartNewTests
             await ExchangeTestKit.RemoveConnectionAsync(connection);
             ProgramCore.DockingManager.GetFactory().RemoveWindow(window);
         }
+    }
+
+    /// <summary>A disconnect and reconnect of the market data leaves the chart the socket status handlers it had, not one more per reconnect.</summary>
+    [AvaloniaFact]
+    public async Task Chart_MarketDataReconnected_AddsNoSocketStatusHandler()
+    {
+        var (window, chart, symbol) = await OpenChartAsync();
+        var exchange = TradingCore.ExchangeStorage[ExchangeType.Binance];
+        var handlers = () => ((Delegate?)symbol.Owner.GetType().GetField("OnSocketStatusChanged", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .GetValue(symbol.Owner))?.GetInvocationList().Count(d => d.Target == chart);
+        // Set once the chart has taken (or, disconnected, dropped) its trade subscription and status handler.
+        var subscribed = () => typeof(TradeApp.ViewModels.Docking.Documents.ChartViewModelNew).GetField("_tradesSubscribedSymbol", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(chart);
+        var before = handlers();
+        await exchange.DisconnectMarketDataAsync();
+        await ExchangeTestKit.WaitForAsync(() => subscribed() is null, "the chart never saw the disconnect");
+        Assert.True(await exchange.ConnectMarketDataAsync(null!, new CancellationTokenSource(TimeSpan.FromSeconds(15))));
+        await ExchangeTestKit.WaitForAsync(() => subscribed() is not null, "the chart never saw the reconnect");
+        Assert.Equal(before, handlers());
+        ProgramCore.DockingManager.GetFactory().RemoveWindow(window);
     }
 
     /// <summary>The main window's chart button opens a chart, and the symbol selector gives it the stand-in's BTCUSDT future; it waits for the first frame.</summary>

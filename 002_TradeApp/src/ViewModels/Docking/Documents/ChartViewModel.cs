@@ -1919,6 +1919,11 @@ internal sealed class ChartViewModel : WindowDocument, IWindowViewModel, IDispos
             }
         }
 
+        // A disconnect drops the trade subscription with the provider's sockets; the status
+        // handler goes with it, so the next connect attaches it once.
+        if (_bufferSymbol is not null && !IsConnected)
+            _bufferSymbol.Owner.OnSocketStatusChanged -= OnConnection_OnStatusChanged;
+
         _bufferSymbol = IsConnected ? _symbol : null;
 
         UpdateView();

@@ -223,7 +223,10 @@ internal sealed partial class ChartViewModelNew
         }
 
         // When disconnected the current value is cleared, so the next connection counts as a
-        // change and subscribes again.
+        // change and subscribes again. The disconnect drops the trade subscription with the
+        // provider's sockets; the status handler goes with it, so the next connect attaches it once.
+        if (_tradesSubscribedSymbol is not null && !IsConnected)
+            _tradesSubscribedSymbol.Owner.OnSocketStatusChanged -= OnSocketStatusChanged;
         _tradesSubscribedSymbol = IsConnected ? _symbol : null;
         UpdateTabTitle();
     }
