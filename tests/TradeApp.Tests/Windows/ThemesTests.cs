@@ -104,10 +104,12 @@ public sealed class ThemesTests
         var file = Path.GetTempFileName();
         File.WriteAllText(file, "primary=#ffffa500");
         var window = ProgramCore.DockingManager.CreateStartWindow()!;
-        var host = (Window)window.Host!;
-        host.Activate();
-        // The window's file picker gives the file.
-        typeof(TopLevel).GetField("_storageProvider", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(host, Picker.Create<IStorageProvider>(file));
+        ((Window)window.Host!).Activate();
+        // The active window's file picker gives the file.
+        var host = ProgramCore.DockingManager.ActiveWindow!.MainWindow;
+        var storage = typeof(TopLevel).GetField("_storageProvider", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        var provider = storage.GetValue(host);
+        storage.SetValue(host, Picker.Create<IStorageProvider>(file));
         var viewModel = new ThemeWindowViewModel();
         var primary = viewModel.primary;
         var offThread = false;
@@ -123,6 +125,7 @@ public sealed class ThemesTests
         {
             Application.Current.ResourcesChanged -= changed;
             viewModel.primary = primary;
+            storage.SetValue(host, provider);
             ProgramCore.DockingManager.GetFactory().RemoveWindow(window);
             File.Delete(file);
         }
