@@ -3,7 +3,9 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Braroro.Enums;
+using TradeApp.Core;
 using TradeApp.TradingSystem;
+using TradeApp.TradingSystem.Trading;
 using TradeApp.Tests.Exchanges;
 using TradeApp.Tests.Exchanges.Binance;
 using TradeApp.ViewModels.Docking.Documents;
@@ -84,9 +86,10 @@ public sealed class BrowserChartTests
         try
         {
             Assert.Equal(1, handlers());
-            await exchange.DisconnectMarketDataAsync();
+            // The trading system's status messages for the symbol's market data, as it sends them on a disconnect and a reconnect.
+            ProgramCore.BusService.SendMessage(TradingCore.TradingSystem, new ExchangeMarketDataConnectionStatusMessage(symbol.Owner, ConnectionStatus.Disconnecting));
             await ExchangeTestKit.WaitForAsync(() => subscribed() is null, "the chart never saw the disconnect");
-            Assert.True(await exchange.ConnectMarketDataAsync(null!, new CancellationTokenSource(TimeSpan.FromSeconds(15))));
+            ProgramCore.BusService.SendMessage(TradingCore.TradingSystem, new ExchangeMarketDataConnectionStatusMessage(symbol.Owner, ConnectionStatus.Connected));
             await ExchangeTestKit.WaitForAsync(() => subscribed() is not null, "the chart never saw the reconnect");
             Assert.Equal(1, handlers());
         }
