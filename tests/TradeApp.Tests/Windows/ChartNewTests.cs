@@ -18,6 +18,7 @@ using TradeApp.Models.TradingSystem.Exchanges.Binance;
 using TradeApp.Tests.Exchanges;
 using TradeApp.Tests.Exchanges.Binance;
 using TradeApp.TradingSystem;
+using TradeApp.TradingSystem.Trading;
 using TradeApp.ViewModels.Controls.SymbolsSelector;
 
 namespace TradeApp.Tests.Windows;
@@ -122,15 +123,15 @@ public sealed class ChartNewTests
     public async Task Chart_MarketDataReconnected_AddsNoSocketStatusHandler()
     {
         var (window, chart, symbol) = await OpenChartAsync();
-        var exchange = TradingCore.ExchangeStorage[ExchangeType.Binance];
         var handlers = () => ((Delegate?)symbol.Owner.GetType().GetField("OnSocketStatusChanged", BindingFlags.NonPublic | BindingFlags.Instance)!
             .GetValue(symbol.Owner))?.GetInvocationList().Count(d => d.Target == chart);
         // Set once the chart has taken (or, disconnected, dropped) its trade subscription and status handler.
         var subscribed = () => typeof(TradeApp.ViewModels.Docking.Documents.ChartViewModelNew).GetField("_tradesSubscribedSymbol", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(chart);
         var before = handlers();
-        await exchange.DisconnectMarketDataAsync();
+        // The trading system's status messages for the symbol's market data, as it sends them on a disconnect and a reconnect.
+        ProgramCore.BusService.SendMessage(TradingCore.TradingSystem, new ExchangeMarketDataConnectionStatusMessage(symbol.Owner, ConnectionStatus.Disconnecting));
         await ExchangeTestKit.WaitForAsync(() => subscribed() is null, "the chart never saw the disconnect");
-        Assert.True(await exchange.ConnectMarketDataAsync(null!, new CancellationTokenSource(TimeSpan.FromSeconds(15))));
+        ProgramCore.BusService.SendMessage(TradingCore.TradingSystem, new ExchangeMarketDataConnectionStatusMessage(symbol.Owner, ConnectionStatus.Connected));
         await ExchangeTestKit.WaitForAsync(() => subscribed() is not null, "the chart never saw the reconnect");
         Assert.Equal(before, handlers());
         ProgramCore.DockingManager.GetFactory().RemoveWindow(window);
