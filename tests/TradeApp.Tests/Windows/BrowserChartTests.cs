@@ -4,6 +4,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Braroro.Enums;
 using TradeApp.Core;
+using TradeApp.Models.TradingSystem;
 using TradeApp.TradingSystem;
 using TradeApp.TradingSystem.Trading;
 using TradeApp.Tests.Exchanges;
@@ -64,6 +65,32 @@ public sealed class BrowserChartTests
     {
         var convert = typeof(ChartBrowserBus).GetMethod("ConvertKeyByName", BindingFlags.NonPublic | BindingFlags.Static)!;
         Assert.Equal(Key.Escape, convert.Invoke(null, ["Escape"]));
+    }
+
+    /// <summary>
+    /// When no market data comes for several intervals, the realtime bar timer fills the gap with one flat
+    /// bar per interval, each one interval after the one before it (not all at the last real bar's next time).
+    /// </summary>
+    [AvaloniaFact]
+    public async Task RealtimeBarTimer_NoDataForSeveralIntervals_FillsOneBarPerInterval()
+    {
+        await HeadlessSetup.SignInAsync();
+        var chart = new ChartViewModel();
+        var bus = (ChartBrowserBus)typeof(ChartViewModel).GetField("_browserBus", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(chart)!;
+        var field = (string name) => typeof(ChartBrowserBus).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!;
+        try
+        {
+            var start = DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 60 * 60_000 - 5 * 60_000;
+            bus.SetLastRealKline(new Kline { IntervalType = KlineIntervalType.OneMinute, StartTime = start, ClosePrice = 100m }, true);
+            // The last bar came four and a half minutes ago: the timer fills three bars (it leaves two intervals open).
+            field("_lastRealtimeBarTimeSeconds").SetValue(bus, DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 270);
+            typeof(ChartBrowserBus).GetMethod("OnRealtimeBarTimerElapsed", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(bus, [null, null]);
+            Assert.Equal(start + 3 * 60_000, ((Kline)field("_lastRealKline").GetValue(bus)!).StartTime);
+        }
+        finally
+        {
+            chart.Dispose();
+        }
     }
 
     /// <summary>

@@ -2096,7 +2096,7 @@ namespace TradeApp.Windows.Chart
             {
                 DateTime start = DateTimeUtility.ConvertFromMilliseconds(lastKline.StartTime);
                 start = new DateTime(start.Year, start.Month, start.Day, start.Hour, start.Minute, start.Second);
-                _lastRealKline = new Kline
+                lastKline = _lastRealKline = new Kline
                 {
                     IntervalType = lastKline.IntervalType,
                     ClosePrice = lastKline.ClosePrice,
