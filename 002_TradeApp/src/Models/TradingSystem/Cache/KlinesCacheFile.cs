@@ -316,7 +316,7 @@ internal sealed class KlinesCacheFile : IDisposable
                 BinaryPrimitives
                    .ReadInt32LittleEndian(bytes.AsSpan(FileHeader.OffsetVolume + 1, FileHeader.OffsetType - (FileHeader.OffsetVolume + 1)));
 
-            return new Kline(open, close, startTime, high, low, volume, intervalType);
+            return new Kline(open, close, startTime, high, low, volume, intervalType) { IsClosed = isClosed };
         }
         catch
         {
