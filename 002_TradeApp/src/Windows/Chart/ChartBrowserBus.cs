@@ -800,7 +800,7 @@ namespace TradeApp.Windows.Chart
         
         public void ScreenToClipboard(byte[] array)
         {
-            Dispatcher.UIThread.Post(() =>
+            Dispatcher.UIThread.Post(async () =>
             {
                 using Bitmap image = DrawLogo(array);
                 using MemoryStream stream = new();
@@ -809,7 +809,7 @@ namespace TradeApp.Windows.Chart
                 DataTransfer data = new();
                 data.Add(DataTransferItem.Create(DataFormat.CreateBytesPlatformFormat("image/png"), stream.ToArray()));
                 IClipboard clip = ProgramCore.DockingManager.ActiveWindow?.MainWindow.Clipboard;
-                clip?.SetDataAsync(data).Wait();
+                await (clip?.SetDataAsync(data) ?? Task.CompletedTask);
             });
         }
         
