@@ -2,6 +2,7 @@ using System.Text;
 using Braroro;
 using Braroro.Utils;
 using SpanJson;
+using TradeApp.Core.Utils;
 
 namespace TradeApp.Tests.Core;
 
@@ -26,6 +27,12 @@ public class NumericUtilityTests
         Assert.Equal(12345, NumericUtility.ToScaled(new RawDecimal(1234500, 4), 2));
         Assert.Equal(1230, NumericUtility.ToScaled(new RawDecimal(123, 1), 2));
         Assert.Equal(1230, NumericUtility.ToScaled(12.3m, 2));
+    }
+
+    [Fact]
+    public void ScaledLongKeepsItsSign()
+    {
+        Assert.Equal((-12L, -12340L), (LongUtility.ScaleValue(-1234L, 2, 0), LongUtility.ScaleValue(-1234L, 2, 3)));
     }
 
     [Fact]

@@ -30,9 +30,6 @@ internal static class LongUtility
         var deltaScale = resultScale - valueScale;
         var ten = NumericUtility.Pow10(Math.Abs(deltaScale));
 
-        // The sign is discarded; the result is always the magnitude.
-        value = Math.Abs(value);
-        
         // This multiply is unchecked, so a large scale-up can wrap.
         if (deltaScale > 0) value *= ten;
         else if (deltaScale < 0) value /= ten;

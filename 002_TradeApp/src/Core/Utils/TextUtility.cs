@@ -155,8 +155,8 @@ internal static class TextUtility
         var isNonPositive = value < 0;
         var abs = isNonPositive ? -value : value;
 
-        // Sign is taken off before rescaling and the magnitude is kept, so rounding in ScaleValue
-        // acts on the absolute value.
+        // The signed value is rescaled and its magnitude kept; ScaleValue's division truncates
+        // toward zero, so the digits are those of the absolute value.
         abs = Math.Abs(LongUtility.ScaleValue(isNonPositive ? -abs : abs, valueScale, resultScale));
 
         // maximum digits in ulong is 20 + minus sign and zero end symbol is 22
