@@ -72,6 +72,27 @@ public class KucoinConnectorTests
         Assert.Equal(75m, connection.Account.GetLeverageBounds(symbol).MaxLeverage);
     }
 
+    [AvaloniaFact]
+    public async Task FuturesInit_WhenTheOrderListsFail_ReportsFailure()
+    {
+        ExchangeTestKit.EnsureExchanges();
+        var settings = new KucoinUserConnectionSettings(Guid.NewGuid(), "init", 0, default, false, true, new ExchangeCredential("kucoin-key", Secret, "kucoin-pass"));
+        var futures = new KucoinFuturesUserConnection(TradingCore.ExchangeStorage[ExchangeType.Kucoin].AddUserConnection(settings));
+        // The account and positions load; both order lists answer with an error code.
+        typeof(KucoinBaseUserConnection).GetProperty("RestService", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
+            .SetValue(futures, new KucoinRestService(new HttpClient(new PathReplyHandler(path => path is "/api/v1/orders" or "/api/v1/stopOrders"
+                ? """{"code":"400001","msg":"Too many requests"}""" : """{"code":"200000","data":[]}""")),
+                "kucoin-key", "kucoin-pass", "http://127.0.0.1:9", SymbolType.Future, new KucoinSignatureService(Secret), false));
+
+        Assert.False(await futures.InitializeAccountAsync());
+    }
+
+    private sealed class PathReplyHandler(Func<string, string> reply) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+            Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(reply(request.RequestUri!.AbsolutePath)) });
+    }
+
     [Fact]
     public void SpotIncrementOverlappingTheBook_KeepsOnlyTheChangesAfterIt()
     {
