@@ -518,7 +518,7 @@ internal sealed partial class GateIoFuturesUserConnection
             ["price"] = ord.StopPrice!.Value.ToString(CultureInfoUtility.DefaultCultureInfo)
           },
           ["initial"] = new Dictionary<string, object?>(2, StringComparer.Ordinal) {
-            ["price"] = ord.Price!.Value.ToString()
+            ["price"] = ord.Price!.Value.ToString(CultureInfoUtility.DefaultCultureInfo)
           }
         };
         // Trigger orders are addressed by exchange order ID. Any quote asset other than USDT goes
