@@ -748,13 +748,13 @@ internal sealed partial class GateIoFuturesUserConnection
       }
 
       // Task.WhenAll rethrows if any request faults, so the status check below only runs when
-      // every request finished. The 2-second delay gives the exchange time before the caller
-      // carries on.
+      // every request finished; a request that failed without faulting returns null. The 2-second
+      // delay gives the exchange time before the caller carries on.
       await Task.WhenAll(tasks);
       await Task.Delay(2000);
       foreach (var task in tasks)
       {
-        if (task.Status != TaskStatus.RanToCompletion)
+        if (task.Status != TaskStatus.RanToCompletion || task is Task<GateIoFuturesOrder?> { Result: null })
           return false;
       }
     }
