@@ -748,15 +748,18 @@ internal sealed partial class GateIoFuturesUserConnection
       }
 
       // Task.WhenAll rethrows if any request faults, so the status check below only runs when
-      // every request finished; a request that failed without faulting returns null. The 2-second
-      // delay gives the exchange time before the caller carries on.
+      // every request finished; a request that failed without faulting returns null, and a
+      // position whose close and liquidate both returned null was not closed. The 2-second delay
+      // gives the exchange time before the caller carries on.
       await Task.WhenAll(tasks);
       await Task.Delay(2000);
       foreach (var task in tasks)
       {
-        if (task.Status != TaskStatus.RanToCompletion || task is Task<GateIoFuturesOrder?> { Result: null })
+        if (task.Status != TaskStatus.RanToCompletion)
           return false;
       }
+      if (tasks.Chunk(2).Any(pair => pair.All(task => task is Task<GateIoFuturesOrder?> { Result: null })))
+        return false;
     }
     return true;
   }
