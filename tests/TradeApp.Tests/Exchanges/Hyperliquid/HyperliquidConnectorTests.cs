@@ -1,3 +1,4 @@
+using System.Net;
 using Avalonia.Headless.XUnit;
 using Braroro.Enums;
 using Braroro.Utils;
@@ -87,6 +88,24 @@ public class HyperliquidConnectorTests
         // Tick 0.5: a buy at the best ask plus 50, a sell at the best bid minus 50, both of the limit type.
         Assert.Equal(("64050.5", "63950"), (buy["p"], sell["p"]));
         Assert.True(((Dictionary<string, object>)buy["t"]).ContainsKey("limit"));
+    }
+
+    [AvaloniaFact]
+    public async Task BatchCancel_AnOrderWithoutAnExchangeIdIsLeftOut_TheStatusGoesToTheOrderSent()
+    {
+        var symbol = ExchangeTestKit.AddSymbol(ExchangeType.Hyperliquid, "HLCANCEL", SymbolType.Future, 0.5m, 0.0001m);
+        TradingCore.ExchangeStorage[ExchangeType.Hyperliquid].IsConnectFutures = true;
+        var handler = new CannedReplyHandler(HttpStatusCode.OK, """{"status":"ok","response":{"type":"cancel","data":{"statuses":["success"]}}}""");
+        var settings = new HyperliquidUserConnectionSettings(Guid.NewGuid(), "hl", 0, default, false, true, new ExchangeCredential("0x00000000000000000000000000000000000000a1", new string('c', 64)));
+        var futures = new HyperliquidUserConnection(settings, handler).GetUserConnections().Single(c => c.SymbolType == SymbolType.Future);
+        Assert.True(await futures.ConnectAsync(null));
+        var cancelled = new List<string>();
+        futures.OnOrderCancelled += (_, e) => cancelled.Add(e.ClientOrderID);
+
+        // The first is still being placed (no exchange id yet); only the second is in the request, and the one status is its.
+        await futures.CancelOrdersAsync([new Order("0x1", symbol, OrderType.Limit, OrderSide.Buy, DateTime.UtcNow), new Order("0x2", symbol, OrderType.Limit, OrderSide.Buy, DateTime.UtcNow) { ExchangeOrderID = "42" }], "test");
+
+        Assert.Equal(["0x2"], cancelled);
     }
 
     [Theory]

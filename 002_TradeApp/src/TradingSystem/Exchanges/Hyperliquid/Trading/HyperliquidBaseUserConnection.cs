@@ -387,6 +387,8 @@ internal abstract class HyperliquidBaseUserConnection(
         try
         {
             var query = GenerateCancelOrderQuery(orders);
+            // The orders the request holds: those without a numeric exchange id are left out of it.
+            var sentOrders = orders.FindAll(o => long.TryParse(o.ExchangeOrderID, CultureInfo.InvariantCulture, out _));
 
             sw = Stopwatch.StartNew();
             using var cancelLifetime = new CancellationTokenSource(TimeSpan.FromSeconds(15));
@@ -402,15 +404,15 @@ internal abstract class HyperliquidBaseUserConnection(
 
             var orderResponse = Generic.Utf16.Deserialize<HyperliquidResponseItem<string[]>>(responseData);
 
-            // Statuses are matched to the orders list by position; the nth status belongs to
-            // orders[n]. Reordering the request or the list breaks that match.
+            // Statuses are matched to the sent orders by position; the nth status belongs to
+            // sentOrders[n]. Reordering the request or the list breaks that match.
             var index = 0;
 
             foreach (var item in orderResponse.Data.Statuses)
             {
                 if (item.Equals("success", StringComparison.OrdinalIgnoreCase))
                 {
-                    var order = orders[index];
+                    var order = sentOrders[index];
                     // Ping is set only for orders that were confirmed; orders that failed keep
                     // their previous value.
                     order.Ping = (uint)sw.ElapsedMilliseconds;
@@ -423,7 +425,7 @@ internal abstract class HyperliquidBaseUserConnection(
                     var singleOrderResponse = System.Text.Json.JsonSerializer.Deserialize<HyperliquidOrderResponse>(item);
 
                     if ((singleOrderResponse == null) || !string.IsNullOrWhiteSpace(singleOrderResponse.Error))
-                        RaiseOnOrderCancelledError(this, orders[index].ClientID);
+                        RaiseOnOrderCancelledError(this, sentOrders[index].ClientID);
                 }
 
                 index++;
