@@ -2,10 +2,12 @@ using System.Net;
 using System.Web;
 using Avalonia.Headless.XUnit;
 using Braroro.Enums;
+using Mexc.Protobuf;
 using TradeApp.Models.Notification;
 using TradeApp.Models.TradingSystem;
 using TradeApp.Models.TradingSystem.Exchanges.Mexc;
 using TradeApp.TradingSystem.Exchanges.Mexc;
+using TradeApp.TradingSystem.Exchanges.Mexc.Trading;
 
 namespace TradeApp.Tests.Exchanges.Mexc;
 
@@ -46,6 +48,23 @@ public class MexcConnectorTests
         Assert.Equal(10101, error.ApiException!.Code);
         Assert.Equal(AppNotification.ExchangeBalanceNotSufficient, new MexcExceptionConverter().Convert(SymbolType.Spot, error.ApiException).AppNotification);
         Assert.Equal(AppNotification.ExchangeUnspecifiedError, new MexcExceptionConverter().Convert(SymbolType.Future, error.ApiException).AppNotification);
+    }
+
+    [AvaloniaFact]
+    public void SpotOrderPush_WithoutAClientId_IsKeyedByItsExchangeId()
+    {
+        ExchangeTestKit.AddSymbol(ExchangeType.Mexc, "MXPUSHUSDT", SymbolType.Spot, 0.01m, 0.001m);
+        var settings = new MexcUserConnectionSettings(Guid.NewGuid(), "mexc", 0, default, false, true, new ExchangeCredential("mexc-key", Secret));
+        var spot = new MexcUserConnection(settings).GetUserConnections().Single(c => c.SymbolType == SymbolType.Spot);
+        // An order placed on the exchange's site: its push carries no client id (field 2 absent).
+        var push = new PushDataV3ApiWrapper
+        {
+            Symbol = "MXPUSHUSDT", PrivateOrders = new PrivateOrdersV3Api { Id = "C02__4242", Price = "1.5", Quantity = "2", RemainQuantity = "2", OrderType = 1, TradeType = 1, Status = 1 },
+        };
+
+        var order = (Order)typeof(MexcSpotUserConnection).GetMethod("GetSpotOrder", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(spot, [push])!;
+
+        Assert.Equal("C02__4242", order.ClientID);
     }
 
     [Theory]

@@ -494,7 +494,7 @@ internal sealed partial class MexcSpotUserConnection : IExchangeUserConnectionBy
         }
         // The order is keyed by client id, falling back to the exchange id. Trade type 1 means
         // buy; any other value means sell.
-        var convertedOrder = new Order(data.ClientId ?? data.Id, symbol, orderType, data.TradeType == 1 ? OrderSide.Buy : OrderSide.Sell, DateTimeUtility.ConvertFromMilliseconds(data.CreateTime))
+        var convertedOrder = new Order(string.IsNullOrEmpty(data.ClientId) ? data.Id : data.ClientId, symbol, orderType, data.TradeType == 1 ? OrderSide.Buy : OrderSide.Sell, DateTimeUtility.ConvertFromMilliseconds(data.CreateTime))
         {
             ExchangeOrderID = data.Id,
             ExecutedQuantity = quantity - NumericUtility.ParseDecimal(data.RemainQuantity),
