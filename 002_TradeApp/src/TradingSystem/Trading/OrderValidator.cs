@@ -311,8 +311,7 @@ internal sealed class OrderValidator
 
                 var splittedOrder = new Order(userConnection?.GenerateClientOrderID(), symbol, order.Type, order.Side, DateTime.Now);
 
-                // Copying also carries over ClientID, so the new ID is applied before the copy and
-                // the first order's IDs are restored after the loop.
+                // Copying leaves ClientID alone, so each chunk keeps the ID generated for it.
                 order.Map(splittedOrder);
 
                 splittedOrder.Quantity = splittedQuantity;
