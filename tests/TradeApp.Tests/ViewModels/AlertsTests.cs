@@ -15,6 +15,7 @@ using TradeApp.Tests.Exchanges;
 using TradeApp.Tests.Windows;
 using TradeApp.TradingSystem;
 using TradeApp.ViewModels.Tables.Notifications;
+using TradeApp.Windows;
 using DashStyle = TradeApp.Core.Enums.DashStyle;
 
 namespace TradeApp.Tests.ViewModels;
@@ -81,6 +82,39 @@ public sealed class AlertsTests
         Dispatcher.UIThread.RunJobs();
         Assert.Equal((0, 1), (Listed<ActiveAlertsTable>(), Listed<ExecutedAlertsTable>()));
         factory.RemoveWindow(window);
+        symbol.PriceLevels.Remove([level]);
+    }
+
+    /// <summary>Clearing the active alerts in one panel clears the active alerts in the others too, not the triggered
+    /// ones another panel shows, and keeps the triggered alerts' history.</summary>
+    [AvaloniaFact]
+    public async Task ClearingTheActiveAlerts_KeepsTheTriggeredOnes()
+    {
+        await HeadlessSetup.SignInAsync();
+        var symbol = await ExchangeTestKit.StandInSpotAsync("ETHUSDT");
+        // A repeatable level stays active once fired, and its trigger is listed and kept in the history.
+        var level = new PriceLevel(Guid.NewGuid(), symbol.Name, ExchangeType.Binance, SymbolType.Spot, PriceLevelType.Signal, DateTime.UtcNow, 100.5m,
+            Colors.Red, 1, true, false, symbol.TickSizeCount, DashStyle.Solid);
+        symbol.PriceLevels.Add(level);
+        // The panel showing the triggered alerts is built first, so it takes the clear before the other.
+        var triggered = new AlertsWindowViewModel();
+        var active = new AlertsWindowViewModel { IsActiveTableSelected = true };
+        Assert.True(level.TryActivate(DateTime.UtcNow));
+        TradingCore.ExchangeStorage.RaisePriceLevelAlerted(symbol, level);
+        Dispatcher.UIThread.RunJobs();
+        var owner = new Window();
+        owner.Show();
+        active.OwnerControl = owner;
+
+        active.ClearAlertsCommand.Execute().Subscribe();
+        HeadlessSetup.Click((await HeadlessSetup.UntilAsync(() => owner.OwnedWindows.OfType<MessageBox>().FirstOrDefault())).YesButton);
+        await HeadlessSetup.UntilAsync(() => active.ActiveAlertsViewModel.HasRecords ? null : active);
+        Assert.True(triggered.ExecutedAlertsViewModel.HasRecords, "the other panel's triggered alerts were cleared");
+        var kept = Assert.Single(TradingCore.ExchangeStorage.ExecutedAlertsHistorySource, x => x.Source == level);
+        triggered.Dispose();
+        active.Dispose();
+        owner.Close();
+        TradingCore.ExchangeStorage.RaiseHistoryExecutedPriceLevelsRemoved([kept.ID]);
         symbol.PriceLevels.Remove([level]);
     }
 

@@ -85,7 +85,7 @@ internal sealed class ExchangeStorage : IEnumerable<IExchange>
 
     public event EventHandler<PriceLevelsEventArgs>? OnHistoryPriceLevelRemoved;
 
-    public event EventHandler? OnPriceLevelsClear;
+    public event EventHandler<AlertsTableType>? OnPriceLevelsClear;
 
     public int Count => _exchanges.Count;
 
@@ -565,10 +565,14 @@ internal sealed class ExchangeStorage : IEnumerable<IExchange>
         this.OnHistoryPriceLevelRemoved?.Invoke(this, new PriceLevelsEventArgs() { IDs = rowIdentifiers });
     }
 
-    public void RaisePriceLevelsClear()
+    public void RaisePriceLevelsClear(AlertsTableType table)
     {
-        ClearExecutedPriceLevelsHistory();
-        this.OnPriceLevelsClear?.Invoke(this, EventArgs.Empty);
+        // Only a clear of the triggered alerts empties their history.
+        if (table == AlertsTableType.Executed)
+        {
+            ClearExecutedPriceLevelsHistory();
+        }
+        this.OnPriceLevelsClear?.Invoke(this, table);
     }
 
     /// <summary>

@@ -24,7 +24,7 @@ namespace TradeApp.TradingSystem.Interfaces
         event EventHandler<PriceLevelEventArgs> OnPriceLevelEdited;
         event EventHandler<PriceLevelsEventArgs> OnPriceLevelsRemoved;
         event EventHandler<PriceLevelsEventArgs> OnHistoryPriceLevelRemoved;
-        event EventHandler<EventArgs> OnPriceLevelsClear;
+        event EventHandler<AlertsTableType> OnPriceLevelsClear;
 
         int Count { get; }
 
@@ -79,7 +79,7 @@ namespace TradeApp.TradingSystem.Interfaces
         /// removed by row.
         /// </summary>
         void RaiseHistoryExecutedPriceLevelsRemoved(IEnumerable<Guid> rowIdentifiers);
-        void RaisePriceLevelsClear();
+        void RaisePriceLevelsClear(AlertsTableType table);
         void RaiseSymbolAlertsReset(Symbol symbol);
         void UpdateDefaultConnection(IExchange exchange, IExchangeUserConnection currentConnection);
         IExchange GetBraroro(ExchangeType exchangeType);

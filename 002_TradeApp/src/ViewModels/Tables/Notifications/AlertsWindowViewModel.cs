@@ -405,7 +405,7 @@ internal sealed class AlertsWindowViewModel : WindowDocument, IWindowViewModel, 
                 MessageBox.ButtonsType.YesNo,
                 MessageBox.ConfirmationType.Removing).ShowDialog<bool>(window).ConfigureAwait(false))
         {
-            ExchangeStorage.RaisePriceLevelsClear();
+            ExchangeStorage.RaisePriceLevelsClear(SelectedTable);
         }
     }
 
@@ -540,11 +540,11 @@ internal sealed class AlertsWindowViewModel : WindowDocument, IWindowViewModel, 
         ExecutedAlertsViewModel?.RemovePriceLevelRows(e.IDs);
     }
 
-    private void ExchangeStorage_OnPriceLevelsClear(object? sender, EventArgs e)
+    private void ExchangeStorage_OnPriceLevelsClear(object? sender, AlertsTableType table)
     {
-        // The clear event is shared by every panel, and each one clears only the table it has
-        // selected. The team table is never cleared.
-        switch (_selectedTable)
+        // The clear event is shared by every panel, and each one clears the table the user
+        // cleared, whichever table it has selected. The team table is never cleared.
+        switch (table)
         {
             case AlertsTableType.Executed:
                 ExecutedAlertsViewModel?.ClearAlerts();
