@@ -75,6 +75,32 @@ public sealed class DomSettingsStandInTests
     }
 
     /// <summary>
+    /// A larger app font size gives taller rows, and the smallest deal circle follows the new row
+    /// height (1.5 rows across), not the old one.
+    /// </summary>
+    [AvaloniaFact]
+    public async Task Dom_FontSizeChanged_SizesDealsFromTheNewRowHeight()
+    {
+        var (dom, window, _) = await DomStandInTests.OpenDomAsync(null);
+        var general = ProgramCore.ConfigManager.General;
+        var size = general.AppFontSize;
+        var height = dom.QuoteElementHeight;
+        try
+        {
+            general.AppFontSize = size + 10;
+            await ExchangeTestKit.WaitForAsync(() => dom.QuoteElementHeight != height
+                && dom.DealsSettings!.MinRadius == (int)Math.Ceiling((int)(dom.QuoteElementHeight * 1.5) / 2f),
+                "the deals keep the old row height's radius", 10);
+        }
+        finally
+        {
+            general.AppFontSize = size;
+            window.Close();
+            dom.Dispose();
+        }
+    }
+
+    /// <summary>
     /// The big-volume multiplier's up arrow (GeneralDOMSettingsControl) steps on from the ×1 in
     /// effect while none is set: ×2, not ×0, which would make big volume 1 zero.
     /// </summary>

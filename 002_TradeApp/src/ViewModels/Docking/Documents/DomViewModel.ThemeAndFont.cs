@@ -276,10 +276,10 @@ internal sealed partial class DomViewModel : RenderContextBase, IAssetListener, 
         _priceSeparatorWidth = (int)Math.Round(delimiterWidthPrice - worstWidthPrice + 2, MidpointRounding.ToEven);
         var delimiterWidthVolume = QuoteVolumeFontMeasure.MeasureText("0.0");
         _volumeSeparatorWidth = (int)Math.Round(delimiterWidthVolume - worstWidthVolume + 2, MidpointRounding.ToEven);
-        // This runs after the paints are built because the sizes derive from QuoteElementHeight.
-        // The next call then recomputes that height from the new font.
-        SetSizes((int)(QuoteElementHeight * 1.5), 100);
+        // This runs after the paints are built because the sizes derive from QuoteElementHeight,
+        // which is first recomputed from the new font.
         UpdateQuoteElementHeight();
+        SetSizes((int)(QuoteElementHeight * 1.5), 100);
         OwnerWindow?.QuotesArea?.OnUpdateSettingsFont(true);
         OwnerWindow?.DensityLifetimeArea?.OnUpdateSettingsFont();
         OwnerWindow?.DealsArea?.OnUpdateSettingsFont();
