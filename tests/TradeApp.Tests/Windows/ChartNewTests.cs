@@ -137,6 +137,30 @@ public sealed class ChartNewTests
         ProgramCore.DockingManager.GetFactory().RemoveWindow(window);
     }
 
+    /// <summary>A weekly chart's countdown to the next bar runs to the next Monday 00:00 UTC, where weekly candles start.</summary>
+    [AvaloniaFact]
+    public async Task Chart_WeeklyCountdown_EndsOnMonday()
+    {
+        var (window, chart, _) = await OpenChartAsync();
+        var config = ProgramCore.ConfigManager.Chart;
+        var show = config.ShowTimeToNext;
+        try
+        {
+            config.ShowTimeToNext = true;
+            chart.ChangeTimeFrame(KlineIntervalType.OneWeek);
+            await ExchangeTestKit.WaitForAsync(() => chart.Klines.HistotyLoaded, "the weekly candles never load");
+            var now = DateTime.UtcNow;
+            chart.OwnerWindow!.BeforeRender(false, false);
+            var left = (long)(now.Date.AddDays(7 - ((int)now.DayOfWeek + 6) % 7) - now).TotalSeconds;
+            Assert.InRange((long)typeof(TradeApp.Windows.ChartNew.ChartWindowNew).GetField("time", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(chart.OwnerWindow)!, left - 60, left + 60);
+        }
+        finally
+        {
+            config.ShowTimeToNext = show;
+            ProgramCore.DockingManager.GetFactory().RemoveWindow(window);
+        }
+    }
+
     /// <summary>The main window's chart button opens a chart, and the symbol selector gives it the stand-in's BTCUSDT future; it waits for the first frame.</summary>
     private static async Task<(Dock.Model.Core.IDockWindow Window, TradeApp.ViewModels.Docking.Documents.ChartViewModelNew Chart, Symbol Symbol)> OpenChartAsync()
     {

@@ -99,11 +99,11 @@ public partial class ChartWindowNew : UserControl, IRenderObject, IDisposable
             {
                 unixPrice = ms / 1000;
                 if (viewModel.TimeFrame == KlineIntervalType.OneWeek)
-                    unixPrice += 4 * 24 * 60 * 60; // the epoch starts on a Thursday, shift so weeks start on Monday
+                    unixPrice -= 4 * 24 * 60 * 60; // the epoch starts on a Thursday, shift so weeks start on Monday
                 unixPrice /= (int)viewModel.TimeFrame;
                 unixPrice *= (int)viewModel.TimeFrame;
                 if (viewModel.TimeFrame == KlineIntervalType.OneWeek)
-                    unixPrice -= 4 * 24 * 60 * 60;
+                    unixPrice += 4 * 24 * 60 * 60;
                 // The result is the start of the next bar. Example with a 60-second frame: ms
                 // 125000 gives 125, floored to 120, plus 60 is 180, so the countdown shows 55 s.
                 unixPrice += (int)viewModel.TimeFrame;
