@@ -10,6 +10,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Braroro.Enums;
+using SkiaSharp;
 using TradeApp.Controls.Docking.Tabs;
 using TradeApp.Controls.Render;
 using TradeApp.Core;
@@ -159,6 +160,20 @@ public sealed class ChartNewTests
             config.ShowTimeToNext = show;
             ProgramCore.DockingManager.GetFactory().RemoveWindow(window);
         }
+    }
+
+    /// <summary>A visible panel of the chart draws its background in the theme's background colour.</summary>
+    [AvaloniaFact]
+    public async Task Chart_Panel_DrawsTheThemesBackground()
+    {
+        var (window, chart, _) = await OpenChartAsync();
+        var panel = new TradeApp.Windows.ChartNew.Elements.PanelElement(chart.OwnerWindow!.RootArea.ChartArea) { Visible = true, Rect = new SKRect(0, 0, 20, 20) };
+        var commands = new List<TradeApp.Controls.Render.Commands.IRenderCommand>();
+        panel.BuildFrame(ref commands);
+        var fill = commands.OfType<TradeApp.Controls.Render.Commands.DrawRectCommand>().Single();
+        Assert.Equal(TradeApp.Windows.ChartNew.Settings.ThemeSettings.Instance.Global.BackColor,
+            ((SKPaint)fill.GetType().GetField("paint", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(fill)!).Color);
+        ProgramCore.DockingManager.GetFactory().RemoveWindow(window);
     }
 
     /// <summary>The main window's chart button opens a chart, and the symbol selector gives it the stand-in's BTCUSDT future; it waits for the first frame.</summary>

@@ -135,7 +135,7 @@ internal class PanelElement : IMouseInteractionObject
             new SKRect(((RoundCornerMask & 1) == 0) ? Rect.Left - ThemeSettings.Instance.Global.ControlButtonRound : Rect.Left, Rect.Top, Rect.Right, Rect.Bottom)
             :
             Rect;
-        var bkgPaint = RenderInfo.GetFillPaint(this.Chart.ViewModel, Colors.Red, false);
+        var bkgPaint = RenderInfo.GetFillPaint(this.Chart.ViewModel, ThemeSettings.Instance.Global.BackColor, false);
         var save = SaveCommand.Add(res);
         // Clip to Rect, not r, so the widened left edge and any button overflow stay inside the
         // panel; the clip lasts until the restore below.
