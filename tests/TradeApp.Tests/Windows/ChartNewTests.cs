@@ -10,6 +10,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Braroro.Enums;
+using SkiaSharp;
 using TradeApp.Controls.Docking.Tabs;
 using TradeApp.Controls.Render;
 using TradeApp.Core;
@@ -134,6 +135,44 @@ public sealed class ChartNewTests
         ProgramCore.BusService.SendMessage(TradingCore.TradingSystem, new ExchangeMarketDataConnectionStatusMessage(symbol.Owner, ConnectionStatus.Connected));
         await ExchangeTestKit.WaitForAsync(() => subscribed() is not null, "the chart never saw the reconnect");
         Assert.Equal(before, handlers());
+        ProgramCore.DockingManager.GetFactory().RemoveWindow(window);
+    }
+
+    /// <summary>A weekly chart's countdown to the next bar runs to the next Monday 00:00 UTC, where weekly candles start.</summary>
+    [AvaloniaFact]
+    public async Task Chart_WeeklyCountdown_EndsOnMonday()
+    {
+        var (window, chart, _) = await OpenChartAsync();
+        var config = ProgramCore.ConfigManager.Chart;
+        var show = config.ShowTimeToNext;
+        try
+        {
+            config.ShowTimeToNext = true;
+            chart.ChangeTimeFrame(KlineIntervalType.OneWeek);
+            await ExchangeTestKit.WaitForAsync(() => chart.Klines.HistotyLoaded, "the weekly candles never load");
+            var now = DateTime.UtcNow;
+            chart.OwnerWindow!.BeforeRender(false, false);
+            var left = (long)(now.Date.AddDays(7 - ((int)now.DayOfWeek + 6) % 7) - now).TotalSeconds;
+            Assert.InRange((long)typeof(TradeApp.Windows.ChartNew.ChartWindowNew).GetField("time", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(chart.OwnerWindow)!, left - 60, left + 60);
+        }
+        finally
+        {
+            config.ShowTimeToNext = show;
+            ProgramCore.DockingManager.GetFactory().RemoveWindow(window);
+        }
+    }
+
+    /// <summary>A visible panel of the chart draws its background in the theme's background colour.</summary>
+    [AvaloniaFact]
+    public async Task Chart_Panel_DrawsTheThemesBackground()
+    {
+        var (window, chart, _) = await OpenChartAsync();
+        var panel = new TradeApp.Windows.ChartNew.Elements.PanelElement(chart.OwnerWindow!.RootArea.ChartArea) { Visible = true, Rect = new SKRect(0, 0, 20, 20) };
+        var commands = new List<TradeApp.Controls.Render.Commands.IRenderCommand>();
+        panel.BuildFrame(ref commands);
+        var fill = commands.OfType<TradeApp.Controls.Render.Commands.DrawRectCommand>().Single();
+        Assert.Equal(TradeApp.Windows.ChartNew.Settings.ThemeSettings.Instance.Global.BackColor,
+            ((SKPaint)fill.GetType().GetField("paint", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(fill)!).Color);
         ProgramCore.DockingManager.GetFactory().RemoveWindow(window);
     }
 

@@ -518,7 +518,7 @@ internal sealed partial class GateIoFuturesUserConnection
             ["price"] = ord.StopPrice!.Value.ToString(CultureInfoUtility.DefaultCultureInfo)
           },
           ["initial"] = new Dictionary<string, object?>(2, StringComparer.Ordinal) {
-            ["price"] = ord.Price!.Value.ToString()
+            ["price"] = ord.Price!.Value.ToString(CultureInfoUtility.DefaultCultureInfo)
           }
         };
         // Trigger orders are addressed by exchange order ID. Any quote asset other than USDT goes
@@ -748,8 +748,9 @@ internal sealed partial class GateIoFuturesUserConnection
       }
 
       // Task.WhenAll rethrows if any request faults, so the status check below only runs when
-      // every request finished. The 2-second delay gives the exchange time before the caller
-      // carries on.
+      // every request finished; a request that failed without faulting returns null, and a
+      // position whose close and liquidate both returned null was not closed. The 2-second delay
+      // gives the exchange time before the caller carries on.
       await Task.WhenAll(tasks);
       await Task.Delay(2000);
       foreach (var task in tasks)
@@ -757,6 +758,8 @@ internal sealed partial class GateIoFuturesUserConnection
         if (task.Status != TaskStatus.RanToCompletion)
           return false;
       }
+      if (tasks.Chunk(2).Any(pair => pair.All(task => task is Task<GateIoFuturesOrder?> { Result: null })))
+        return false;
     }
     return true;
   }
