@@ -205,7 +205,8 @@ public sealed class DomStandInTests
         ProgramCore.ConfigManager.General.Font = GeneralConfig.DefaultFont;
         var dom = new DomViewModel { Title = "DOM", CanFloat = false, HasOwnCloseButton = true };
         dom.UpdateSymbol(new SelectedSymbolArgs(null!, symbol));
-        await ExchangeTestKit.WaitForAsync(() => dom.IsOrderbookStarted && dom.DealElements.Length > 0, "the DOM shows no trades");
+        // Without its view the DOM subscribes after a random 2 to 6 s (Symbol.CombinedSubscribeAsync's delay), then loads its book.
+        await ExchangeTestKit.WaitForAsync(() => dom.IsOrderbookStarted && dom.DealElements.Length > 0, "the DOM shows no trades", 30);
         var window = new Window { Width = 800, Height = 600, Content = new DocumentViewLocator().Build(dom), DataContext = dom };
         window.Show();
         Assert.Contains(RenderFrame(dom.OwnerWindow), c => c is DrawTextCommand);

@@ -22,6 +22,8 @@ internal static class StandInExchange
     internal static readonly string ApiKey = new('a', 64);
     internal static readonly string SecretKey = new('b', 64);
     internal const string Passphrase = "stand-in";
+    /// <summary>The listeners that hold the ports FreeUrl gave, stopped just before the stand-ins bind them.</summary>
+    private static readonly List<TcpListener> Probes = [];
     private static readonly string Url = FreeUrl();
     private static readonly string BybitUrl = FreeUrl();
     private static readonly string OkxUrl = FreeUrl();
@@ -38,26 +40,29 @@ internal static class StandInExchange
     private static readonly string GateIoUrl = FreeUrl();
     private static readonly (string BingX, string UpBit, string Coinbase, string Kraken) MarketDataUrls = (FreeUrl(), FreeUrl(), FreeUrl(), FreeUrl());
     private static readonly Lazy<Task<WebApplication>> Server;
+    /// <summary>The main endpoint of a stand-in that serves another dialect, which no test calls.</summary>
+    private const string AnyPort = "http://127.0.0.1:0";
     private static bool _started;
 
     static StandInExchange()
     {
         Server = new(async () =>
         {
+            Probes.ForEach(probe => probe.Stop());
             // Each other exchange's dialect is served by a stand-in of its own, so that its test has its account to itself.
-            foreach (var dialect in new[] { new ExchangeOptions { Url = FreeUrl(), BybitUrl = BybitUrl, ApiKey = ApiKey, SecretKey = SecretKey },
-                         new ExchangeOptions { Url = FreeUrl(), OkxUrl = OkxUrl, ApiKey = ApiKey, SecretKey = SecretKey, Passphrase = Passphrase },
-                         new ExchangeOptions { Url = FreeUrl(), BitgetUrl = BitgetUrl, ApiKey = ApiKey, SecretKey = SecretKey, Passphrase = Passphrase },
-                         new ExchangeOptions { Url = FreeUrl(), MexcUrl = MexcUrl, ApiKey = ApiKey, SecretKey = SecretKey },
-                         new ExchangeOptions { Url = FreeUrl(), KucoinUrl = KucoinUrl, ApiKey = ApiKey, SecretKey = SecretKey, Passphrase = Passphrase } })
+            foreach (var dialect in new[] { new ExchangeOptions { Url = AnyPort, BybitUrl = BybitUrl, ApiKey = ApiKey, SecretKey = SecretKey },
+                         new ExchangeOptions { Url = AnyPort, OkxUrl = OkxUrl, ApiKey = ApiKey, SecretKey = SecretKey, Passphrase = Passphrase },
+                         new ExchangeOptions { Url = AnyPort, BitgetUrl = BitgetUrl, ApiKey = ApiKey, SecretKey = SecretKey, Passphrase = Passphrase },
+                         new ExchangeOptions { Url = AnyPort, MexcUrl = MexcUrl, ApiKey = ApiKey, SecretKey = SecretKey },
+                         new ExchangeOptions { Url = AnyPort, KucoinUrl = KucoinUrl, ApiKey = ApiKey, SecretKey = SecretKey, Passphrase = Passphrase } })
                 await ExchangeApp.Build(dialect).StartAsync();
-            await ExchangeApp.Build(new ExchangeOptions { Url = FreeUrl(), HyperliquidUrl = HyperliquidUrl, HyperliquidWallet = HyperliquidWallet.GetPublicAddress(), ApiKey = ApiKey, SecretKey = SecretKey }).StartAsync();
-            await ExchangeApp.Build(new ExchangeOptions { Url = FreeUrl(), AsterUrl = AsterUrl, AsterWallet = AsterWallet.GetPublicAddress(), ApiKey = ApiKey, SecretKey = SecretKey }).StartAsync();
-            await ExchangeApp.Build(new ExchangeOptions { Url = FreeUrl(), BinanceAlphaUrl = BinanceAlphaUrl, ApiKey = ApiKey, SecretKey = SecretKey }).StartAsync();
-            await ExchangeApp.Build(new ExchangeOptions { Url = FreeUrl(), GateIoUrl = GateIoUrl, ApiKey = ApiKey, SecretKey = SecretKey }).StartAsync();
+            await ExchangeApp.Build(new ExchangeOptions { Url = AnyPort, HyperliquidUrl = HyperliquidUrl, HyperliquidWallet = HyperliquidWallet.GetPublicAddress(), ApiKey = ApiKey, SecretKey = SecretKey }).StartAsync();
+            await ExchangeApp.Build(new ExchangeOptions { Url = AnyPort, AsterUrl = AsterUrl, AsterWallet = AsterWallet.GetPublicAddress(), ApiKey = ApiKey, SecretKey = SecretKey }).StartAsync();
+            await ExchangeApp.Build(new ExchangeOptions { Url = AnyPort, BinanceAlphaUrl = BinanceAlphaUrl, ApiKey = ApiKey, SecretKey = SecretKey }).StartAsync();
+            await ExchangeApp.Build(new ExchangeOptions { Url = AnyPort, GateIoUrl = GateIoUrl, ApiKey = ApiKey, SecretKey = SecretKey }).StartAsync();
             await ExchangeApp.Build(new ExchangeOptions
             {
-                Url = FreeUrl(), ApiKey = ApiKey, SecretKey = SecretKey,
+                Url = AnyPort, ApiKey = ApiKey, SecretKey = SecretKey,
                 BingXUrl = MarketDataUrls.BingX, UpBitUrl = MarketDataUrls.UpBit, CoinbaseUrl = MarketDataUrls.Coinbase, KrakenUrl = MarketDataUrls.Kraken,
             }).StartAsync();
             var app = ExchangeApp.Build(new ExchangeOptions { Url = Url, ApiKey = ApiKey, SecretKey = SecretKey, Seed = 11 });
@@ -69,14 +74,16 @@ internal static class StandInExchange
     /// <summary>
     /// A free port under the system's ephemeral range (from 32768): the stand-ins bind theirs only at the first
     /// test that needs them, and a port the system handed out meanwhile to an outgoing connection could be taken.
+    /// Its probe holds it until then (Probes), so no later call is given the same port.
     /// </summary>
     private static string FreeUrl()
     {
         while (true)
         {
-            using var probe = new TcpListener(IPAddress.Loopback, Random.Shared.Next(20_000, 32_000));
+            var probe = new TcpListener(IPAddress.Loopback, Random.Shared.Next(20_000, 32_000));
             try { probe.Start(); }
             catch (SocketException) { continue; }
+            Probes.Add(probe);
             return $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
         }
     }
